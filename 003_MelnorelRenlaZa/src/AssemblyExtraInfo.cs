@@ -1,0 +1,14 @@
+using System;
+
+namespace Melnorel.RenlaZa
+{
+    /// <summary>
+    /// Public mutable static fields, so any code can reassign them.
+    /// </summary>
+    public static class AssemblyExtraInfo
+    {
+        public static DateTime BuildDate = new DateTime(2017, 12, 28);
+        public static DateTime BuildSpecialExpiryDate = new DateTime(2099, 12, 31);
+        public static Boolean MostrarNumeroBuildVersao = false;
+    }
+}

@@ -1,0 +1,19 @@
+#nullable enable
+using System.Windows;
+using Melnorel.RenlaZa.Data.CacheDados;
+using Melnorel.RenlaZa.Data.Modelo;
+using Melnorel.RenlaZa.Business.RegrasDeNegocio;
+
+namespace Melnorel.RenlaZa.UI
+{
+    /// <summary>
+    /// Explicit values keep each mode's number fixed if the members are reordered.
+    /// </summary>
+    public enum ModosFuncionamentoTelaLancamentos
+    {
+        UltimosLancamentosTurno = 0,
+        HistoricoVendas = 1,
+        ConsultaFichasPreContasAbertas = 2,
+        GerenciamentoDocumentosFiscaisEmSituacaoAlerta = 3
+    }
+}

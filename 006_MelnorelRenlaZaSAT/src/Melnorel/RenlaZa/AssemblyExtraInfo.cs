@@ -1,0 +1,13 @@
+/*
+ * Static build metadata: a build date, a special expiry date and a flag for displaying the build
+ * number.
+ */
+using System;
+
+namespace Melnorel.RenlaZa {
+    public static class AssemblyExtraInfo {
+        public static DateTime BuildDate = new DateTime(2026, 4, 14);
+        public static DateTime BuildSpecialExpiryDate = new DateTime(2099, 12, 31);
+        public static bool MostrarNumeroBuildVersao = false;
+    }
+}

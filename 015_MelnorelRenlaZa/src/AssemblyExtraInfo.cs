@@ -1,0 +1,14 @@
+using System;
+using Melnorel.RenlaZa.Data;
+
+namespace Melnorel.RenlaZa
+{
+    public static class AssemblyExtraInfo
+    {
+        public static DateTime BuildDate = new DateTime(2017, 12, 28);
+
+        public static DateTime BuildSpecialExpiryDate = new DateTime(2099, 12, 31);
+
+        public static bool MostrarNumeroBuildVersao = false;
+    }
+}

@@ -1,0 +1,115 @@
+using Melnorel.RenlaZa.Data.Enum;
+using System;
+using System.Linq;
+using System.Reflection;
+
+namespace Melnorel.RenlaZa.Data
+{
+    /// <summary>
+    /// The CodigoBarra entity.
+    /// </summary>
+    public class CodigoBarra
+    {
+        /// <summary>
+        /// Gets or sets the ID.
+        /// </summary>
+        /// <value>
+        /// The ID.
+        /// </value>
+        public virtual int Id { get; set; }
+
+        /// <summary>
+        /// Gets or sets the codigo.
+        /// </summary>
+        /// <value>
+        /// The codigo.
+        /// </value>
+        public virtual string Codigo { get; set; }
+
+        /// <summary>
+        /// Gets or sets the pessoa.
+        /// </summary>
+        /// <value>
+        /// The pessoa.
+        /// </value>
+        public virtual Pessoa Pessoa { get; set; }
+
+        /// <summary>
+        /// Gets or sets the veiculo.
+        /// </summary>
+        /// <value>
+        /// The veiculo.
+        /// </value>
+        public virtual Veiculo Veiculo { get; set; }
+
+        /// <summary>
+        /// Determines whether the specified System.Object is equal to the current System.Object.
+        /// </summary>
+        /// <param name="obj">The object to compare with the current object.</param>
+        /// <returns>True if the specified object  is equal to the current object; otherwise, false.</returns>
+        public override bool Equals(object obj)
+        {
+            // Reference check first avoids the reflection pass.
+            if (this == obj)
+            {
+                return true;
+            }
+
+            // Runtime type must match exactly, so a proxy and a plain instance compare unequal.
+            if (obj == null || obj.GetType() != GetType())
+            {
+                return false;
+            }
+
+            // Pessoa and Veiculo are references and are not compared; only Id and Codigo decide
+            // equality.
+            foreach (var prop in GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).Cast<PropertyInfo>().Where(p => p.PropertyType.IsPrimitive || new[] { typeof(string), typeof(DateTime), typeof(TimeSpan) }.Contains(p.PropertyType)))
+            {
+                object a = prop.GetValue(this, null);
+                object b = prop.GetValue(obj, null);
+
+                if (a != null && b != null)
+                {
+                    if (a.Equals(b))
+                    {
+                        continue;
+                    }
+
+                    return false;
+                }
+
+                // Exactly one side null means unequal; both null counts as a match.
+                if (a == null && b != null || a != null && b == null)
+                {
+                    return false;
+                }
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// Serves as a hash function for a particular type.
+        /// </summary>
+        /// <returns>A hash code for the current System.Object.</returns>
+        public override int GetHashCode()
+        {
+            // Ordered by name, e.g. Codigo then Id, so equal objects give equal hashes.
+            var props = GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).Cast<PropertyInfo>().Where(p => p.PropertyType.IsPrimitive || new[] { typeof(string), typeof(DateTime), typeof(TimeSpan) }.Contains(p.PropertyType)).OrderBy(p => p.Name);
+            string fStr = string.Empty;
+            object[] fObj = new object[props.Count()];
+            int count = 0;
+
+            foreach (var prop in props)
+            {
+                fStr += "{" + count + "}|";
+                fObj[count] = prop.GetValue(this, null);
+                count = count + 1;
+            }
+
+            // A changed Codigo changes the hash, so do not alter it while the object is stored in
+            // a hash set.
+            return string.Format(fStr, fObj).GetHashCode();
+        }
+    }
+}

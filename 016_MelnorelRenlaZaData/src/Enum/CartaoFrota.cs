@@ -1,0 +1,37 @@
+/*
+ * Fleet-card brands with display texts. Values are explicit and do not follow declaration order,
+ * so the first listed member is 88 while Outros is 99.
+ */
+using System.ComponentModel;
+
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum CartaoFrota
+    {
+        Nenhum = 0,
+
+        [Description("Ticket Car")]
+        TicketCar = 88,
+
+        [Description("Ticket Log")]
+        TicketLog = 1,
+
+        [Description("Vale Card")]
+        ValeCard = 2,
+
+        [Description("Mais Aceito")]
+        MaisAceito = 3,
+
+        [Description("Fitcard")]
+        Fitcard = 4,
+
+        [Description("Policard")]
+        Policard = 5,
+
+        [Description("Gax (3ia)")]
+        Gax = 6,
+
+        [Description("Outros")]
+        Outros = 99
+    }
+}

@@ -1,0 +1,11 @@
+/*
+ * Categories of downloadable files: 0 means undefined and 1 the installer.
+ */
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum CategoriaArquivoDownload
+    {
+        Indefinida = 0,
+        InstaladorCFWin = 1        
+    }
+}

@@ -1,0 +1,16 @@
+/*
+ * Contexts in which a customer is validated, from identification at the start of a sale (0) to a
+ * payment-method exchange (5).
+ */
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum FinalidadesValidacaoCliente
+    {
+        IdentificacaoClienteInicioVenda = 0,
+        IdentificacaoTitularCheque = 1,
+        TrocaClienteVenda = 2,
+        Adiantamento_Vale = 3,
+        CartaFrete = 4,
+        TrocaFormasPagamento = 5
+    }
+}

@@ -1,0 +1,104 @@
+/*
+ * Identifiers of optional behaviours for reports, fueling nozzles and fiscal documents, numbered
+ * explicitly from 0 to 27 without gaps. Because each value is written out, reordering lines
+ * changes no number.
+ */
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum FuncionalidadesEspeciais
+    {
+        /// <summary>
+        /// Values 0 to 4 select managerial reports about calibration, totalizer discontinuity, and
+        /// nozzles losing or regaining communication, including those without communication at Z
+        /// reduction.
+        /// </summary>
+        ImprimirRelatorioGerencialAfericao = 0,
+
+        ImprimirRelatorioDescontinuidadeEncerrante = 1,
+
+        ImprimirRelatorioPerdaComunicacaoBico = 2,
+
+        ImprimirRelatorioRetornoComunicacaoBico = 3,
+
+        ImprimirRelatorioBicosSemComunicacaoJuntoReducaoZ = 4,
+
+        /// <summary>
+        /// No momento que fechar o caixa trazer a mensagem e bloquear no abastecimento do respectivo Bico referente a encerrante, habilitando apenas a função de recarregar do coletor, ou seja, realizar o comando MudouBomba de forma a criar uma nova sequência de encerrante, caso esteja trabalhando conforme instruções abaixo.
+        /// Registro que trata descontinuidade encerrante.
+        /// </summary>
+        BloquearBicoDescontinuidadeEncerrante = 5,
+
+        ImprimirInformacoesDetalhadasRelatorioControleEncerrantes = 6,
+
+        ExigirAutorizacaoParaReplicarDadosCombustiveis = 7,
+
+        // Registrar NFs emitidas manualmente na base do PF Win
+        // Na tela separada do cupom fiscal
+        RegistrarNFsEmitidasManualmenteEmTelaDiferente = 8,
+
+        // Na tela do cupom fiscal (igual o Protheus faz)
+        RegistrarNFsEmitidasManualmenteNaMesmaTelaCupomFiscal = 9,
+
+        ImprimirMensagemComplementarNotaLegal = 10,
+
+        /// <summary>
+        /// Values 11 and 12 concern generating an official fiscal file and checking MD5 hashes
+        /// against a list of authenticated files.
+        /// </summary>
+        GerarArquivoDFAtoCotepe3505 = 11,
+
+        ValidarMD5ListaArquivosAutenticados = 12,
+
+        IncluirDadosAbastecimentosNosDadosAdicionais_NFCe_e_NFe = 13,
+
+        PermitirCalculoEncerrantesAbastecimentosSemAutomacaoBombas = 14,
+
+        OmitirRegistrosP2E2EmArquivosGeradosJuntoSegundaRZEmDiante = 15,
+
+        MostrarStatusAbastecimentoVendaCanceladaNoArquivoRegistrosPAFECF = 16,
+
+        ImprimirReferenciaAbastecimentoVendaCanceladaCupomFiscalPAFECF = 17,
+
+        /// <summary>
+        /// 18 covers NFC-e authorised for fueling without both the start and end totalizer
+        /// readings; 19 makes the monthly MF-e/MFD files come with the month's first Z reduction.
+        /// </summary>
+        SefazAutorizandoNFCeAbastecimentoSemEncerrantesInicialEFinal = 18,
+
+        GerarArquivosMensaisMFeMFDJuntoPrimeiraRZMes = 19,
+
+        /// <summary>
+        /// Para restaurantes, por enquanto, imprimir na impressora fiscal
+        /// Se indicar que pode imprimir em impressora não fiscal, não ir para o caixa digital.
+        /// Ver comentários do tratamento da funcionalidade, onde concatena os cupons
+        /// </summary>
+        ImprimirOrdemProducaoEOrdemEntregaEmImpressoraNaoFiscal = 20,
+
+        /// <summary>
+        /// Na abertura, fechamento e durante o uso do terminal  verificar a qtde de pendências de redução Z e bloquear em caso de 10 ou mais.
+        /// </summary>
+        BloquearSistemaQuandoExistiremDezXMLsReducaoZComEnvioPendente = 21,
+
+        /// <summary>
+        /// Value 21 above uses a threshold of ten pending Z-reduction XMLs; 22 to 27 are
+        /// restrictions on screens, missing fuelings, interstate NFC-e and fuel sales.
+        /// </summary>
+        MostrarMensagemMenuFiscalInacessivelNestaTela = 22,
+
+        CriarAbastecimentosFaltantesNaSequenciaDoEncerrante = 23,
+
+        ImpedirEmissaoNFCeInterestadual_CFOP5667 = 24,
+
+        ImpedirCancelamentoVendaCombustivel = 25,
+
+        /// <summary>
+        /// Deve adicionar essas informações na tag obs cont e nos dados adicionais da NFC-e.
+        /// </summary>
+        IncluirDadosGrupoEncerranteAbastecimentoNaTagObsContENosDadosAdicionais_NFCe = 26,
+
+        /// <summary>
+        /// This is the last member, so the next free value is 28.
+        /// </summary>
+        ImpedirEmissaoNFeCombustivelLubrificante = 27
+    }
+}

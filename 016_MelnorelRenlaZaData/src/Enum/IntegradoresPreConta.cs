@@ -1,0 +1,23 @@
+/*
+ * Pre-bill integrators numbered 1 to 7, with no zero member, so an unset value matches none;
+ * Description gives display names where it is set.
+ */
+using System.ComponentModel;
+
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum IntegradoresPreConta
+    {
+        Melnorel = 1,
+        Inforlub = 2,
+        BeltaroCar360 = 3,
+        [Description("iFood (Mercado)")]
+        IFoodMercado = 4,
+        [Description("iFood")]
+        IFood = 5,
+        [Description("POSWIFI")]
+        POSWIFI = 6,
+        [Description("Autoatendimento")]
+        Autoatendimento = 7
+    }
+}

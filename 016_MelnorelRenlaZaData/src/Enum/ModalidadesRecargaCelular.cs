@@ -1,0 +1,12 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    /// <summary>
+    /// Ambos (3) equals Pin | Online (1 | 2), so it covers both modes.
+    /// </summary>
+    public enum ModalidadesRecargaCelular       
+    {
+        Pin = 1,
+        Online = 2,
+        Ambos = 3
+    }
+}

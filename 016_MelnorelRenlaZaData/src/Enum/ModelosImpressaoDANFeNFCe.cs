@@ -1,0 +1,18 @@
+using System.ComponentModel;
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    /// <summary>
+    /// Zero means no print; the Description text is what gets shown for each option.
+    /// </summary>
+    public enum ModelosImpressaoDanfeNFCe
+    {     
+        [Description("Nenhum")]
+        Nenhum = 0,
+
+        [Description("Simples")]
+        Simples = 1,
+
+        [Description("Completo")]
+        Completo = 2,
+    }
+}

@@ -1,0 +1,19 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    /// <summary>
+    /// Zero is the default of an unset field and marks an unknown identification mode.
+    /// </summary>
+    public enum ModosIdentificacaoEntidadeItemVenda
+    {
+        Desconhecido = 0,
+        CodigoBarras = 1,
+        EtiquetaBalanca = 2,
+        Codigo = 3,
+        Descricao = 4,        
+        PesquisaGeral = 5,
+        SelecaoBicoCombustivel = 6,
+        InclusaoAbastecimentoManual = 7,        
+        SelecaoAbastecimentoAutomacao = 8,
+        BaixaAutomaticaAbastecimentoPendente = 9
+    }
+}

@@ -1,0 +1,25 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    /// <summary>
+    /// Values are single bits (1, 2, 4, 8, ...), so modes can be combined as a mask, for example
+    /// Placa | Codigo = 5. New modes must take the next unused power of two.
+    /// </summary>
+    public enum ModosIdentificacaoPessoa
+    {
+        Desconhecido = 0,
+        Placa = 1,
+        NumeroFrota = 2,
+        Codigo = 4,
+        CodigoBarras = 8,
+        CartaoMagneticoRFID = 16,        
+        Senha = 32,
+        Nome = 64,
+        PesquisaGeral = 128,
+        PesquisaTelaClienteAvulso = 256,
+        CadastroTelaClienteAvulso = 512,
+        InformacaoDadosClienteAvulso = 1024,
+        CPF_CNPJ = 2048,
+        LeituraBiometrica = 4096,
+        IdentificadoNoAbastecimentoRecebidoAutomacao = 8192
+    }
+}

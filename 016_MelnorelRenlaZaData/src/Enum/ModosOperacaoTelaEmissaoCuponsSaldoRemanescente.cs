@@ -1,0 +1,11 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    /// <summary>
+    /// Zero is the default, so an unset mode selects fuel.
+    /// </summary>
+    public enum ModosOperacaoTelaEmissaoCuponsSaldoRemanescente
+    {
+        SaldoRemanescenteCombustiveis = 0,
+        SaldoRemanescenteProdutos = 1
+    }
+}

@@ -1,0 +1,11 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    /// <summary>
+    /// Credito is 0, so an uninitialized field reads as credit.
+    /// </summary>
+    public enum NaturezasFinanceiras
+    {
+        Credito = 0,
+        Debito = 1
+    }
+}

@@ -1,0 +1,16 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    /// <summary>
+    /// Enumeração que representa os Papeis de Usuário do sistema.
+    /// </summary>
+    public enum PapeisUsuario
+    { 
+        /// <summary>
+        /// Zero is the default, so an unset role is the lowest one, Operador.
+        /// </summary>
+        Operador = 0,
+        Supervisor = 1,
+        Administrador = 2
+    }
+    
+}

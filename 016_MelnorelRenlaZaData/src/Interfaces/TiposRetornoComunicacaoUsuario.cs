@@ -1,0 +1,12 @@
+/*
+ * The three ways a cashier interaction can end: confirm, cancel, or go back a step.
+ */
+namespace Melnorel.RenlaZa.Data.Interfaces
+{
+    public enum TiposRetornoComunicacaoUsuario
+    {
+        Confirmar,
+        Cancelar,
+        Voltar //utilizado ao clicar em anterior em tela do fluxo de desdobramento crediario
+    }
+}

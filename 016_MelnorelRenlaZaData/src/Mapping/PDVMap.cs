@@ -1,0 +1,28 @@
+/*
+ * Maps a till to PDV, with an application-assigned key, a required description of at most 10
+ * characters, the last sale's time, a closing-responsible value, an active flag and a cobertura
+ * reference.
+ */
+using FluentNHibernate.Mapping;
+
+namespace Melnorel.RenlaZa.Data.Mapping
+{
+    public class PDVMap : ClassMap<PDV>
+    {
+        public PDVMap()
+        {
+            Table("PDV");
+
+            Id(x => x.Id, "PDV_ID")
+                .UnsavedValue(0)
+                .GeneratedBy.Assigned();
+
+            Map(x => x.Descricao, "DESCRICAO").Length(10).Not.Nullable();
+            Map(x => x.DataHoraUltimaVenda, "DAT_HORA_ULTIMA_VENDA");
+            Map(x => x.ResponsavelFechamentoEncerrantes, "RESPONSAVEL_FECHAMENTO");
+            Map(x => x.Ativo, "SN_ATIVO");
+
+            References(x => x.Cobertura, "COBERTURA_ID").ForeignKey("FK_PDV_COBERTURA");
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace Melnorel.RenlaZa {
+	/// <summary>
+	/// Build date constants; only the shown fields are set here, nothing in this file reads them.
+	/// </summary>
+	public static class AssemblyExtraInfo {
+		public static DateTime BuildDate = new DateTime(2017, 12, 28);
+		public static DateTime BuildSpecialExpiryDate = new DateTime(2099, 12, 31);
+		public static bool MostrarNumeroBuildVersao = false;
+
+	}
+}

@@ -1,0 +1,51 @@
+namespace Melnorel.RenlaZa.Reports {
+
+    using System;
+    using System.ComponentModel;
+    using System.Drawing;
+    using CrystalDecisions.ReportSource;
+
+    /// <summary>
+    /// Designer component that lets the Crystal Reports cache build the shelf stock count sheet.
+    /// </summary>
+    [ToolboxBitmap(typeof(CrystalDecisions.Shared.ExportOptions), "report.bmp")]
+    public class CachedRelatorioPlanilhaContagemEstoquePrateleira : Component, ICachedReport {
+
+        public CachedRelatorioPlanilhaContagemEstoquePrateleira() {
+        }
+
+        [Browsable(false)]
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public virtual Boolean IsCacheable {
+            // The setter ignores its value, so caching is always reported as on.
+            get { return true; }
+            set { }
+        }
+
+        [Browsable(false)]
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public virtual Boolean ShareDBLogonInfo {
+            // The setter ignores its value, so database logon info is never reported as shared.
+            get { return false; }
+            set { }
+        }
+
+        [Browsable(false)]
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public virtual TimeSpan CacheTimeOut {
+            get { return CachedReportConstants.DEFAULT_TIMEOUT; }
+            set { }
+        }
+
+        public virtual CrystalDecisions.CrystalReports.Engine.ReportDocument CreateReport() {
+            // Passes this component's Site on, so the new report sits in the same design
+            // container.
+            return new RelatorioPlanilhaContagemEstoquePrateleira {Site=base.Site};
+        }
+
+        public virtual String GetCustomizedCacheKey(CrystalDecisions.Shared.RequestContext request) {
+            // Null adds no custom part to the cache key.
+            return (null);
+        }
+    }
+}
