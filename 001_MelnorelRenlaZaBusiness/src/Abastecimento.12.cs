@@ -5,7 +5,6 @@ using System.Linq;
 using NHibernate;
 using NHibernate.Criterion;
 using static Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util.Extenders;
 
 namespace Melnorel.RenlaZa.Business
 {

@@ -16,7 +16,6 @@ using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.ECF;
 using Melnorel.RenlaZa.MID.SAT;
-using Melnorel.RenlaZa.Util;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Criterion.Lambda;

@@ -24,13 +24,10 @@ using Melnorel.RenlaZa.ImpNaoFiscal;
 using Melnorel.RenlaZa.Data.Enums;
 using System.Data.SqlClient;
 using NHibernate.Type;
-using Melnorel.RenlaZa.Util;
-using Melnorel.RenlaZa.Util.Enum;
 using Melnorel.RenlaZa.Reports;
 using NHibernate;
 using Melnorel.RenlaZa.UI.Resources.UIPDV.BoxConversao;
 using Melnorel.RenlaZa.ECF;
-using Melnorel.RenlaZa.Util.Exceptions;
 using ComunicacaoPFSOA;
 
 namespace Melnorel.RenlaZa.Business
@@ -80,7 +77,7 @@ namespace Melnorel.RenlaZa.Business
                 IList<EncerranteTurno> resultadosTurnoNaCaixaEncerranteTurnoNullCriteria = encerranteTurnoNaCaixaNullCriteria.List<EncerranteTurno>();
                 // Both null and empty results collapse to a new empty list, so callers can iterate
                 // without a null check.
-                if (Util.Util.IsNullOrEmpty(resultadosTurnoNaCaixaEncerranteTurnoNullCriteria)) return new List<EncerranteTurno>();
+                if (Util.IsNullOrEmpty(resultadosTurnoNaCaixaEncerranteTurnoNullCriteria)) return new List<EncerranteTurno>();
                 else return resultadosTurnoNaCaixaEncerranteTurnoNullCriteria.ToList();
             }
         }
@@ -156,12 +153,12 @@ namespace Melnorel.RenlaZa.Business
         {
             System.Collections.Generic.List<Data.EncerranteTurno> encerrantesTurnoAtual = recuperarEncerrantesTurnoAtual(caixa);
             List<EncerranteTurno> retorno;
-            if (Util.Util.IsNullOrEmpty(encerrantesTurnoAtual))
+            if (Util.IsNullOrEmpty(encerrantesTurnoAtual))
                 retorno = encerranteTurno;
             else
             {
                 retorno = new List<EncerranteTurno>();
-                if (!Util.Util.IsNullOrEmpty(encerranteTurno))
+                if (!Util.IsNullOrEmpty(encerranteTurno))
                 {
                     foreach (Data.EncerranteTurno encTurno in encerranteTurno)
                     {
@@ -196,7 +193,7 @@ namespace Melnorel.RenlaZa.Business
         private static List<EncerranteTurno> tratarAfericaoEncerranteTurno(Data.Caixa caixa, List<EncerranteTurno> listaEncerrantesTurno)
         {
             List<ItemAfericao> itensRespectivosAAfericoesEfetuadasNoTurno = Afericao.RecuperarAfericaoTurno(caixa);
-            if (Util.Util.IsNullOrEmpty(itensRespectivosAAfericoesEfetuadasNoTurno))
+            if (Util.IsNullOrEmpty(itensRespectivosAAfericoesEfetuadasNoTurno))
                 return listaEncerrantesTurno;
             foreach (EncerranteTurno eTurno in listaEncerrantesTurno)
             {
@@ -219,7 +216,7 @@ namespace Melnorel.RenlaZa.Business
         private static List<EncerranteTurno> tratarPerdaConsumoEncerranteTurno(Data.Caixa caixa, List<EncerranteTurno> listaEncerrantesTurno)
         {
             List<ItemVenda> itensRespectivosAPerdaConsumoEfetuadasNoTurno = recuperarPerdaConsumoTurno(caixa);
-            if (Util.Util.IsNullOrEmpty(itensRespectivosAPerdaConsumoEfetuadasNoTurno))
+            if (Util.IsNullOrEmpty(itensRespectivosAPerdaConsumoEfetuadasNoTurno))
                 return listaEncerrantesTurno;
             foreach (EncerranteTurno eTurno in listaEncerrantesTurno)
             {
@@ -366,7 +363,7 @@ namespace Melnorel.RenlaZa.Business
                     eTurno.EncerranteFinalEditavel = true;
 
                 // -> Ultimo Encerrante e último id do abastecimento da automação... bico específico
-                if (!Util.Util.IsNullOrEmpty(ultEncerranteBico) && (!eTurno.EncerranteFinalEditavel || Fiscal.VerificarAtivacaoCalculoEncerranteAbastecimentoSemAutomacao()))
+                if (!Util.IsNullOrEmpty(ultEncerranteBico) && (!eTurno.EncerranteFinalEditavel || Fiscal.VerificarAtivacaoCalculoEncerranteAbastecimentoSemAutomacao()))
                 {
                     // The automation's last reading applies to non-editable nozzles, or to all
                     // nozzles when the fiscal no-automation calculation is active. A nozzle with

@@ -4,7 +4,6 @@ using System.Linq;
 
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.ComunicacaoPFSOA;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Business {
     public partial class Abastecimento {

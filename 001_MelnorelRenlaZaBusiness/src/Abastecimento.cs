@@ -9,7 +9,6 @@
  */
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Reports;
 using System;
 using System.Collections.Generic;

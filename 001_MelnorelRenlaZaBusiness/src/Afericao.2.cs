@@ -1,7 +1,6 @@
 using FirebirdSql.Data.FirebirdClient;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.SqlCommand;
@@ -59,7 +58,7 @@ namespace Melnorel.RenlaZa.Business
                         // because an automated dispense already carries its own start and end
                         // readings.
                         if (Fiscal.VerificarAtivacaoCalculoEncerranteAbastecimentoSemAutomacao())
-                            comandos.Add(new ComandoBD(String.Format(@"UPDATE ult_encerrante_bico ueb SET ueb.encerrante = round(ueb.encerrante + {0}, 3) WHERE ueb.bico_id = {1}", Util.Util.ToString(item.Quantidade, "0.000", '.'), item.Bico.Id), TipoComandoBD.ExecutarSQL));
+                            comandos.Add(new ComandoBD(String.Format(@"UPDATE ult_encerrante_bico ueb SET ueb.encerrante = round(ueb.encerrante + {0}, 3) WHERE ueb.bico_id = {1}", Util.ToString(item.Quantidade, "0.000", '.'), item.Bico.Id), TipoComandoBD.ExecutarSQL));
                     }
                 }
             }
@@ -122,9 +121,9 @@ namespace Melnorel.RenlaZa.Business
             Melnorel.RenlaZa.Data.Afericao afericao = PDV.AfericaoAtual;
 
             string comprovante = String.Empty;
-            comprovante += Util.Util.CentralizarTexto("============", numeroColunasImpressao) + "\n";
-            comprovante += Util.Util.CentralizarTexto("AFERICAO", numeroColunasImpressao) + "\n";
-            comprovante += Util.Util.CentralizarTexto("============", numeroColunasImpressao) + "\n";
+            comprovante += Util.CentralizarTexto("============", numeroColunasImpressao) + "\n";
+            comprovante += Util.CentralizarTexto("AFERICAO", numeroColunasImpressao) + "\n";
+            comprovante += Util.CentralizarTexto("============", numeroColunasImpressao) + "\n";
             comprovante += "\n";
             comprovante += "Data Mov.: " + afericao.Caixa.DataMovimento.ToString("dd/MM/yyyy") + "     Turno: " + afericao.Caixa.Turno + "\n";
             comprovante += "\n";
@@ -142,12 +141,12 @@ namespace Melnorel.RenlaZa.Business
             {
                 // The text is cut to the description width and padded one column past it, so the
                 // quantity always starts at the same column.
-                comprovante += Util.Util.SubstringEx("B" + item.Bico.Id.ToString("00") + "-" + item.Combustivel.Descricao, numeroCaracteresDESC).PadRight(numeroCaracteresDESC + 1, ' ');
-                comprovante += Util.Util.SubstringEx(item.Quantidade.ToString("0.000"), 7).PadLeft(7, ' ');
+                comprovante += Util.SubstringEx("B" + item.Bico.Id.ToString("00") + "-" + item.Combustivel.Descricao, numeroCaracteresDESC).PadRight(numeroCaracteresDESC + 1, ' ');
+                comprovante += Util.SubstringEx(item.Quantidade.ToString("0.000"), 7).PadLeft(7, ' ');
                 comprovante += " ";
-                comprovante += Util.Util.SubstringEx(item.PrecoUnitario.ToString("0.000"), 6).PadLeft(6, ' ');
+                comprovante += Util.SubstringEx(item.PrecoUnitario.ToString("0.000"), 6).PadLeft(6, ' ');
                 comprovante += " ";
-                comprovante += Util.Util.SubstringEx(item.ValorItem.ToString("0.00"), 8).PadLeft(8, ' ') + "\n";
+                comprovante += Util.SubstringEx(item.ValorItem.ToString("0.00"), 8).PadLeft(8, ' ') + "\n";
             }
 
             comprovante += "\n";
@@ -158,10 +157,10 @@ namespace Melnorel.RenlaZa.Business
                             "".PadLeft(8) + afericao.ValorTotal.ToString("0.00").PadLeft(8) + "\n";
             comprovante += new string('-', numeroColunasImpressao);
 
-            if (!Util.Util.IsNullOrTrimEmpty(afericao.Observacao))
+            if (!Util.IsNullOrTrimEmpty(afericao.Observacao))
             {
                 comprovante += "\nOBSERVACOES:";
-                foreach (String linha in Util.Util.DividirTextoEmLinhas(afericao.Observacao.TrimEnd(), numeroColunasImpressao))
+                foreach (String linha in Util.DividirTextoEmLinhas(afericao.Observacao.TrimEnd(), numeroColunasImpressao))
                     comprovante += "\n" + linha;
             }
 

@@ -12,9 +12,7 @@ using System.Linq;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Atributos;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util.Logger;
 using NHibernate.Criterion;
-using Util = Melnorel.RenlaZa.Util.Util;
 
 namespace Melnorel.RenlaZa.Business
 {

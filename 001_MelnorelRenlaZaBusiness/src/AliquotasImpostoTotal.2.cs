@@ -4,7 +4,6 @@ using System.Linq.Expressions;
 using System.Text;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.SqlCommand;
@@ -96,23 +95,23 @@ namespace Melnorel.RenlaZa.Business
                      // registration, or when the sale has no service items and no municipal tax
                      // was computed.
                      if (Sistema.Empresa.InscricaoMunicipal.IsNullOrTrimEmpty() || (!Venda.VerificarSeVendaContemItensServico(venda) && aliquotasImpostoTotal[TipoAliquotaImpostoTotal.Municipal] == 0))
-                         mensagem.AppendLine(Util.Util.JustificarTexto(colunasImpressao, new[] { String.Format("Trib aprox R$: {0:0.00} Federal e", aliquotasImpostoTotal[TipoAliquotaImpostoTotal.Federal]), String.Format("{0:0.00} Estadual", aliquotasImpostoTotal[TipoAliquotaImpostoTotal.Estadual]) }));
+                         mensagem.AppendLine(Util.JustificarTexto(colunasImpressao, new[] { String.Format("Trib aprox R$: {0:0.00} Federal e", aliquotasImpostoTotal[TipoAliquotaImpostoTotal.Federal]), String.Format("{0:0.00} Estadual", aliquotasImpostoTotal[TipoAliquotaImpostoTotal.Estadual]) }));
                      else
-                         mensagem.AppendLine(Util.Util.JustificarTexto(colunasImpressao, new[] { String.Format("Trib aprox R$: {0:0.00} Fed,", aliquotasImpostoTotal[TipoAliquotaImpostoTotal.Federal]), String.Format("{0:0.00} Est e", aliquotasImpostoTotal[TipoAliquotaImpostoTotal.Estadual]), String.Format("{0:0.00} Mun", aliquotasImpostoTotal[TipoAliquotaImpostoTotal.Municipal]) }));
+                         mensagem.AppendLine(Util.JustificarTexto(colunasImpressao, new[] { String.Format("Trib aprox R$: {0:0.00} Fed,", aliquotasImpostoTotal[TipoAliquotaImpostoTotal.Federal]), String.Format("{0:0.00} Est e", aliquotasImpostoTotal[TipoAliquotaImpostoTotal.Estadual]), String.Format("{0:0.00} Mun", aliquotasImpostoTotal[TipoAliquotaImpostoTotal.Municipal]) }));
                  }
                  else
                  {
                      if (Sistema.Empresa.InscricaoMunicipal.IsNullOrTrimEmpty() || (!Venda.VerificarSeVendaContemItensServico(venda) && aliquotasImpostoTotal[TipoAliquotaImpostoTotal.Municipal] == 0))
-                         mensagem.AppendLine(Util.Util.JustificarTexto(colunasImpressao, new[] { String.Format("Trib aprox R$: {0:0.00} Federal,", aliquotasImpostoTotal[TipoAliquotaImpostoTotal.Federal]), String.Format("{0:0.00} Estadual", aliquotasImpostoTotal[TipoAliquotaImpostoTotal.Estadual]) }));
+                         mensagem.AppendLine(Util.JustificarTexto(colunasImpressao, new[] { String.Format("Trib aprox R$: {0:0.00} Federal,", aliquotasImpostoTotal[TipoAliquotaImpostoTotal.Federal]), String.Format("{0:0.00} Estadual", aliquotasImpostoTotal[TipoAliquotaImpostoTotal.Estadual]) }));
                      else
                      {
-                         mensagem.AppendLine(Util.Util.JustificarTexto(colunasImpressao, new[] { String.Format("Trib apr. R$: {0:0.00} Fed,", aliquotasImpostoTotal[TipoAliquotaImpostoTotal.Federal]), String.Format("{0:0.00} Est,", aliquotasImpostoTotal[TipoAliquotaImpostoTotal.Estadual]), String.Format("{0:0.00} Mun", aliquotasImpostoTotal[TipoAliquotaImpostoTotal.Municipal]) }));
+                         mensagem.AppendLine(Util.JustificarTexto(colunasImpressao, new[] { String.Format("Trib apr. R$: {0:0.00} Fed,", aliquotasImpostoTotal[TipoAliquotaImpostoTotal.Federal]), String.Format("{0:0.00} Est,", aliquotasImpostoTotal[TipoAliquotaImpostoTotal.Estadual]), String.Format("{0:0.00} Mun", aliquotasImpostoTotal[TipoAliquotaImpostoTotal.Municipal]) }));
                      }                  
                  }
 
                  // The source and key of the rate table are printed as a second line, after the
                  // tax totals.
-                 mensagem.AppendLine(Util.Util.JustificarTexto(colunasImpressao, new[] { "Fonte: " + planilhaImpostoTotal.Fonte, planilhaImpostoTotal.Chave }));
+                 mensagem.AppendLine(Util.JustificarTexto(colunasImpressao, new[] { "Fonte: " + planilhaImpostoTotal.Fonte, planilhaImpostoTotal.Chave }));
 
                 #endregion
 
@@ -353,7 +352,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.Erro, "ERRO na consulta de campos do PFWin, para ver se ele está atualizado e preparado para atender a lei de olho no imposto: " + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Erro, "ERRO na consulta de campos do PFWin, para ver se ele está atualizado e preparado para atender a lei de olho no imposto: " + Util.GetExceptionDetails(ex));
             }        
         }
 
@@ -375,7 +374,7 @@ namespace Melnorel.RenlaZa.Business
             catch (Exception ex)
             {
                 sucesso = false;
-                Util.Util.GerarLog(TiposLog.Erro, "ERRO na exclusão de registros da tabela " + "ALIQUOTA_IMPOSTO_TOTAL" + ": " + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Erro, "ERRO na exclusão de registros da tabela " + "ALIQUOTA_IMPOSTO_TOTAL" + ": " + Util.GetExceptionDetails(ex));
             }
 
             return sucesso;
@@ -429,7 +428,7 @@ namespace Melnorel.RenlaZa.Business
             catch (Exception ex)
             {
                 sucesso = false;
-                Util.Util.GerarLog(TiposLog.Erro, "ERRO na reestruturação das tabelas IBPT: " + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Erro, "ERRO na reestruturação das tabelas IBPT: " + Util.GetExceptionDetails(ex));
             }
             #endregion
 

@@ -103,7 +103,7 @@ namespace Melnorel.RenlaZa.Business
             catch (Exception ex)
             {
                 // The caller gets no signal, so a missing audit row can only be found in the log.
-                Util.Util.GerarLog(TiposLog.Erro, "ERRO gravando trilha de auditoria: " + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Erro, "ERRO gravando trilha de auditoria: " + Util.GetExceptionDetails(ex));
             }
         }
 

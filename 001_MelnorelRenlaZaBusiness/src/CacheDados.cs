@@ -9,7 +9,6 @@ using Melnorel.RenlaZa.Data.Enum;
 using log4net;
 using System;
 using System.Collections.Generic;
-using Melnorel.RenlaZa.Util;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Transform;

@@ -8,7 +8,6 @@ using System.Text;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Util;
 
 using NHibernate;
 using NHibernate.Criterion;

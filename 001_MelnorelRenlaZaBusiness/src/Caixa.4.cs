@@ -13,7 +13,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Reports;
 using Melnorel.RenlaZa.TEFDiscado;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.UI.Resources;
 using System;
 using System.Collections.Generic;

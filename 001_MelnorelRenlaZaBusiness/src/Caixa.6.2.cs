@@ -10,10 +10,8 @@ using NHibernate.Criterion;
 using NHibernate.SqlCommand;
 using Melnorel.RenlaZa.Data.Enum;
 using Iesi.Collections;
-using Melnorel.RenlaZa.Util;
 using GrFingerLib;
 using Melnorel.RenlaZa.DP;
-using Melnorel.RenlaZa.Util.Excecao;
 
 using Melnorel.RenlaZa.NFCE;
 using System.Resources;

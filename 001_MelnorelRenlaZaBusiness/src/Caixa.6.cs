@@ -19,7 +19,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.ECF;
 using Melnorel.RenlaZa.SAT;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Business
 {

@@ -16,7 +16,6 @@ using System.Text;
 using System.Windows;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data.Enum;
 using NHibernate;
 using NHibernate.Criterion;
@@ -495,9 +494,9 @@ namespace Melnorel.RenlaZa.Business
             sb.AppendLine(new String('=', numeroColunas));
 
             if(reimpressao)
-                sb.AppendLine(Util.Util.CentralizarTexto(">>> REIMPRESSAO 2a. VIA <<<", numeroColunas));
+                sb.AppendLine(Util.CentralizarTexto(">>> REIMPRESSAO 2a. VIA <<<", numeroColunas));
             // The Id is zero-padded to six digits, so Id 42 prints as "000042".
-            sb.AppendLine(Util.Util.CentralizarTexto("COLETA DE SANGRIA N." + coletaSangria.Id.ToString("000000"), numeroColunas));
+            sb.AppendLine(Util.CentralizarTexto("COLETA DE SANGRIA N." + coletaSangria.Id.ToString("000000"), numeroColunas));
 
             sb.AppendLine(new String('-', numeroColunas));
             sb.AppendLine("DATA  HORA  TN PDV COO   OBS." + new String(' ', numeroColunas-37) + "VALOR R$");

@@ -10,7 +10,6 @@ using Melnorel.RenlaZa.ImpressoraNaoFiscal.ComandosDLL;
 using Melnorel.RenlaZa.ImpressoraCheques;
 using NHibernate.SqlCommand;
 using Melnorel.RenlaZa.Data.CacheDados;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data.Estrutura;
 using Melnorel.RenlaZa.ECF;
 using Melnorel.RenlaZa.CorrespondenteBancario;

@@ -7,7 +7,6 @@ using NHibernate.Criterion;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Dao;
-using Melnorel.RenlaZa.Util;
 using System.Windows.Controls;
 using System.Windows;
 using log4net;
@@ -49,7 +48,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 // Letters without a client or with an empty or non-positive number add no
                 // condition, so they are never reported as reused.
-                if (cartaFrete.Cliente != null && cartaFrete.Cliente.Id > 0 && !Util.Util.IsNullOrTrimEmpty(cartaFrete.NumeroDocumento) && Util.Util.ToInt32(cartaFrete.NumeroDocumento) > 0)
+                if (cartaFrete.Cliente != null && cartaFrete.Cliente.Id > 0 && !Util.IsNullOrTrimEmpty(cartaFrete.NumeroDocumento) && Util.ToInt32(cartaFrete.NumeroDocumento) > 0)
                 {
                     Conjunction conjuncaoRestricoes = new Conjunction();
                     conjuncaoRestricoes.Add(Restrictions.Eq("Cliente.Id", cartaFrete.Cliente.Id));
@@ -115,7 +114,7 @@ namespace Melnorel.RenlaZa.Business
             campoErro = CamposCartaFrete.Cliente;
             cartasFretesConsideradas = new ListaCartasFretes();
 
-            double valorMaximoPermitido = Util.Util.ToDouble(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PermitirCriacaoCreditoComCartaFreteValorMaximo));
+            double valorMaximoPermitido = Util.ToDouble(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PermitirCriacaoCreditoComCartaFreteValorMaximo));
 
             Dictionary<Pessoa, double> dictClienteComValorCartas = new Dictionary<Pessoa, double>();
 
@@ -157,7 +156,7 @@ namespace Melnorel.RenlaZa.Business
                     }
 
                     //se: nenhum n° carta frete informado
-                    if (Util.Util.IsNullOrTrimEmpty(cartaFrete.NumeroDocumento))
+                    if (Util.IsNullOrTrimEmpty(cartaFrete.NumeroDocumento))
                     {
                         CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não é permitido informar uma Carta Frete sem número.\r\nPor favor, revise os dados informados.", TiposMensagem.Erro);
                         linhaCampoInvalido = linha;
@@ -281,7 +280,7 @@ namespace Melnorel.RenlaZa.Business
                     chequesTerceirosTroco = Cheque.SolicitarSelecaoChequesTerceirosParaQuitacao(itensTrocoPorForma[FormasTroco.ChequeTerceiros].Valor, "Selecione os cheques para serem quitados (usados como troco)", out cancelado);
 
                     //se cancelado ou nenhum cheque retornado, refazer o processo.
-                    if (cancelado || Util.Util.IsNullOrEmpty(chequesTerceirosTroco))
+                    if (cancelado || Util.IsNullOrEmpty(chequesTerceirosTroco))
                     {
                         repetirSolicitacaoInformeTroco = true;
                     }

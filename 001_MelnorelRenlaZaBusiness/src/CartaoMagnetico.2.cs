@@ -4,9 +4,7 @@ using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.SqlCommand;
 using AMS.Profile;
-using Melnorel.RenlaZa.Util;
 using System.IO.Ports;
-using Melnorel.RenlaZa.Util.Extensions;
 using NHibernate.Linq;
 using Melnorel.RenlaZa.Data.Enum;
 

@@ -15,7 +15,6 @@ using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.Business.WebServiceFederalCheque;
 using Melnorel.RenlaZa.ImpressoraCheques;
-using Melnorel.RenlaZa.Util;
 
 using System;
 using System.Collections.Generic;
@@ -74,13 +73,13 @@ namespace Melnorel.RenlaZa.Business
             // Each later step runs only while cliente is still null, which makes the order a
             // priority rather than a series of overwrites; the responsible party is tried before
             // the titular.
-            if (cliente == null && !Util.Util.IsNullOrTrimEmpty(cheque.CPF_CNPJ_Responsavel))
+            if (cliente == null && !Util.IsNullOrTrimEmpty(cheque.CPF_CNPJ_Responsavel))
                 cliente = Cliente.RecuperarPorCPF_CNPJ(cheque.CPF_CNPJ_Responsavel);
 
             if (cliente == null && cheque.PessoaTitular != null && cheque.PessoaTitular.Id > 0)
                 cliente = cheque.PessoaTitular;
 
-            if (cliente == null && !Util.Util.IsNullOrTrimEmpty(cheque.CPF_CNPJ_Titular))
+            if (cliente == null && !Util.IsNullOrTrimEmpty(cheque.CPF_CNPJ_Titular))
                 cliente = Cliente.RecuperarPorCPF_CNPJ(cheque.CPF_CNPJ_Titular);
 
             return cliente;
@@ -98,7 +97,7 @@ namespace Melnorel.RenlaZa.Business
             // one is also positive. A value that does not convert to a positive number returns
             // false with no message. This method must run first, because AbrirPorta, FecharPorta
             // and the printing code call the shared Impressora directly.
-            int numeroPortaImpressora = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.NumeroPortaImpressoraCheques));
+            int numeroPortaImpressora = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.NumeroPortaImpressoraCheques));
 
             if (numeroPortaImpressora <= 0)
                 //Sem perfil de impressora, trata-se como modo degradado
@@ -122,7 +121,7 @@ namespace Melnorel.RenlaZa.Business
 
             // An error is shown only when the driver supplied a message; a failure with empty text
             // returns false without telling the operator.
-            if (!retornoImpressora.Sucesso && !Util.Util.IsNullOrTrimEmpty(retornoImpressora.MensagemErro))
+            if (!retornoImpressora.Sucesso && !Util.IsNullOrTrimEmpty(retornoImpressora.MensagemErro))
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(retornoImpressora.MensagemErro, TiposMensagem.ErroCritico);
 
             return retornoImpressora.Sucesso;
@@ -135,7 +134,7 @@ namespace Melnorel.RenlaZa.Business
         {
             // A port that is not positive shows a critical message and returns false without
             // touching the printer.
-            int numeroPortaImpressora = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PortaImpressoraCheques));
+            int numeroPortaImpressora = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PortaImpressoraCheques));
 
             if (numeroPortaImpressora <= 0)
             {
@@ -169,7 +168,7 @@ namespace Melnorel.RenlaZa.Business
             // The message appears only when closing failed, the caller allows messages and the
             // driver gave text. The return value reports the failure either way, so callers
             // closing during cleanup can pass false to stay silent.
-            if (!retornoImpressora.Sucesso & apresentarMensagemFalha && !Util.Util.IsNullOrTrimEmpty(retornoImpressora.MensagemErro))
+            if (!retornoImpressora.Sucesso & apresentarMensagemFalha && !Util.IsNullOrTrimEmpty(retornoImpressora.MensagemErro))
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(retornoImpressora.MensagemErro, TiposMensagem.ErroCritico);
             
             return retornoImpressora.Sucesso;
@@ -257,7 +256,7 @@ namespace Melnorel.RenlaZa.Business
                         // whole batch stops.
                         cidade = Sistema.Registro.Cidade;
 
-                        if (Util.Util.IsNullOrTrimEmpty(cidade))
+                        if (Util.IsNullOrTrimEmpty(cidade))
                         {
                             CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("A cidade de localização do estabelecimento não está definida no certificado do sistema\r\nNão será possível imprimir cheques",
                                                                                 TiposMensagem.ErroCritico);
@@ -278,7 +277,7 @@ namespace Melnorel.RenlaZa.Business
 
                             // With the profile on but no legal name registered, the whole batch is
                             // abandoned rather than printing cheques without a payee.
-                            if (Util.Util.IsNullOrTrimEmpty(favorecido))
+                            if (Util.IsNullOrTrimEmpty(favorecido))
                             {
                                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("A razão social do estabelecimento não está definida no certificado do sistema" +
                                                                                     "\r\nDesative a opção (parâmetro) de impressão do favorecido no cheque, ou corrija o certificado",
@@ -348,7 +347,7 @@ namespace Melnorel.RenlaZa.Business
 
                             CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
 
-                            if (!retornoImpressora.Sucesso && !Util.Util.IsNullOrTrimEmpty(retornoImpressora.MensagemErro))
+                            if (!retornoImpressora.Sucesso && !Util.IsNullOrTrimEmpty(retornoImpressora.MensagemErro))
                                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(retornoImpressora.MensagemErro, TiposMensagem.ErroCritico);
                             
                             // A sale cheque printed without error still asks the operator to check
@@ -684,7 +683,7 @@ namespace Melnorel.RenlaZa.Business
         {
             // Nothing is loaded for a person without a CPF/CNPJ, and SaldoCreditoChequeConsultado
             // then keeps its previous value.
-            if (Util.Util.IsNullOrTrimEmpty(pessoa.NumeroCPFCNPJ))
+            if (Util.IsNullOrTrimEmpty(pessoa.NumeroCPFCNPJ))
                 return;
 
             CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Consultando situação do cliente");
@@ -727,18 +726,18 @@ namespace Melnorel.RenlaZa.Business
             // When the caller gives no titular CPF/CNPJ, it is taken from the titular person, so
             // the external query and the returned-cheque lookup below still have a document to
             // use.
-            if (Util.Util.IsNullOrTrimEmpty(cpf_cnpj_TitularCheque) && pessoaTitularCheque != null && !Util.Util.IsNullOrTrimEmpty(pessoaTitularCheque.NumeroCPFCNPJ))
+            if (Util.IsNullOrTrimEmpty(cpf_cnpj_TitularCheque) && pessoaTitularCheque != null && !Util.IsNullOrTrimEmpty(pessoaTitularCheque.NumeroCPFCNPJ))
                 cpf_cnpj_TitularCheque = pessoaTitularCheque.NumeroCPFCNPJ;
                         
             // The sale's person takes precedence over the cheque titular, so a sale for a
             // registered client is judged on that client's record even when someone else signs the
             // cheque.
-            if (pessoaVenda != null && !Util.Util.IsNullOrTrimEmpty(pessoaVenda.NumeroCPFCNPJ))
+            if (pessoaVenda != null && !Util.IsNullOrTrimEmpty(pessoaVenda.NumeroCPFCNPJ))
             {
                 pessoa = pessoaVenda;
                 cpf_cnpj = pessoaVenda.NumeroCPFCNPJ;
             }
-            else if (pessoaTitularCheque != null && !Util.Util.IsNullOrTrimEmpty(pessoaTitularCheque.NumeroCPFCNPJ))
+            else if (pessoaTitularCheque != null && !Util.IsNullOrTrimEmpty(pessoaTitularCheque.NumeroCPFCNPJ))
             {
                 pessoa = pessoaTitularCheque;
                 cpf_cnpj = pessoaTitularCheque.NumeroCPFCNPJ;
@@ -746,7 +745,7 @@ namespace Melnorel.RenlaZa.Business
 
             // When neither person has a CPF/CNPJ, the query falls back to the titular's document
             // and pessoa stays null, which later marks the result as not registered.
-            if (Util.Util.IsNullOrTrimEmpty(cpf_cnpj) && !Util.Util.IsNullOrTrimEmpty(cpf_cnpj_TitularCheque))
+            if (Util.IsNullOrTrimEmpty(cpf_cnpj) && !Util.IsNullOrTrimEmpty(cpf_cnpj_TitularCheque))
                 cpf_cnpj = cpf_cnpj_TitularCheque;                        
             #endregion
 
@@ -810,7 +809,7 @@ namespace Melnorel.RenlaZa.Business
             int qtdCheques = chequesEmAberto != null ? chequesEmAberto.Count : 0;
             // A maximum of zero or less in QuantidadeMaximaChequesEmAberto disables the count
             // check below.
-            int qtdLimiteCheques = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.QuantidadeMaximaChequesEmAberto));
+            int qtdLimiteCheques = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.QuantidadeMaximaChequesEmAberto));
 
             double limiteCredCheque = 0;
             // Double.MinValue marks the balance as not yet known; it is replaced below either by
@@ -844,7 +843,7 @@ namespace Melnorel.RenlaZa.Business
             // A zero or missing personal limit falls back to the LimiteCreditoCheque profile
             // value.
             if (limiteCredCheque <= 0)
-                limiteCredCheque = Util.Util.ToDouble(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.LimiteCreditoCheque));
+                limiteCredCheque = Util.ToDouble(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.LimiteCreditoCheque));
 
             double valorChequesDevolvidosDestaEmpresa = 0;
             double valorChequesDevolvidosOutrasEmpresas = 0;
@@ -965,7 +964,7 @@ namespace Melnorel.RenlaZa.Business
 
             // Every message line ends with CRLF, so the last one is trimmed to avoid a trailing
             // line break.
-            if (!Util.Util.IsNullOrTrimEmpty(mensagem) && mensagem.EndsWith("\r\n"))
+            if (!Util.IsNullOrTrimEmpty(mensagem) && mensagem.EndsWith("\r\n"))
                 mensagem = mensagem.Substring(0, mensagem.Length - 2);
 
             retornoConsultaCheque.Mensagem = mensagem;
@@ -1098,7 +1097,7 @@ namespace Melnorel.RenlaZa.Business
             if (erroConsultaChequesPFWin)
                 return null;
 
-            if (Util.Util.IsNullOrEmpty(chequesEmAberto))
+            if (Util.IsNullOrEmpty(chequesEmAberto))
             {
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Nenhum cheque em aberto foi encontrado.", TiposMensagem.MensagemInformacao);
                 return null;
@@ -1162,7 +1161,7 @@ namespace Melnorel.RenlaZa.Business
             if (erroConsultaChequesPFWin)
                 return null;
 
-            if (Util.Util.IsNullOrEmpty(chequesEmAberto))
+            if (Util.IsNullOrEmpty(chequesEmAberto))
             {
                 // An empty result here means no pending change cheques matched the back-office
                 // filters.
@@ -1255,8 +1254,8 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception ex)
             {
-                string exceptionCompleta = Util.Util.GetExceptionDetails(ex);
-                Util.Util.GerarLog(TiposLog.PosTo, "ERRO na Quitação (3): " + exceptionCompleta);
+                string exceptionCompleta = Util.GetExceptionDetails(ex);
+                Util.GerarLog(TiposLog.PosTo, "ERRO na Quitação (3): " + exceptionCompleta);
 
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível consultar os cheques em aberto no servidor.\r\n\r\nVerifique a conexão e tente novamente.",
                                                                     TiposMensagem.ErroCritico);
@@ -1288,10 +1287,10 @@ namespace Melnorel.RenlaZa.Business
                     chq.Agencia = dr["NUM_AGENCIA"].ToString();
                     chq.ContaCorrente = dr["NUM_CONTA_CORRENTE"].ToString();
                     chq.NumeroDocumento = dr["NUM_CHEQUE"].ToString();
-                    // The ids go through ToString and Util.Util.ToInt32 instead of a direct cast,
+                    // The ids go through ToString and Util.ToInt32 instead of a direct cast,
                     // so they do not depend on the numeric type the driver returns.
-                    chq.IdEmpresa = Util.Util.ToInt32(dr["empresa_id"].ToString());
-                    chq.IdDocumento = Util.Util.ToInt32(dr["cheque_pre_avista_id"].ToString());
+                    chq.IdEmpresa = Util.ToInt32(dr["empresa_id"].ToString());
+                    chq.IdDocumento = Util.ToInt32(dr["cheque_pre_avista_id"].ToString());
                     chq.CPFCNPJ = dr["NUM_CPF_CNPJ"].ToString();
                     // CHQ_PAV tags the row as coming from cheque_pre_avista; own cheques use the
                     // same IdDocumento field with a different tag.
@@ -1301,7 +1300,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.PosTo, "ERRO na consulta de cheques em aberto no PFWin: " + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.PosTo, "ERRO na consulta de cheques em aberto no PFWin: " + Util.GetExceptionDetails(ex));
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Houve uma falha na consulta dos cheques. Se o erro persistir, entre em contato com o suporte técnico.", TiposMensagem.ErroCritico);
             }
 
@@ -1342,8 +1341,8 @@ namespace Melnorel.RenlaZa.Business
             if (mostrarMsgProcessando)
                 CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Consultando cheques troco pendentes");
             
-            if (Util.Util.GerarLogsAdicionais)
-                Util.Util.GerarLog(TiposLog.PosTo, "Consultando cheques troco pendentes");
+            if (Util.GerarLogsAdicionais)
+                Util.GerarLog(TiposLog.PosTo, "Consultando cheques troco pendentes");
             
             DataSet ds = null;
             erroConsulta = false;
@@ -1430,8 +1429,8 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception ex)
             {
-                string exceptionCompleta = Util.Util.GetExceptionDetails(ex);
-                Util.Util.GerarLog(TiposLog.PosTo, "ERRO na Quitação (3): " + exceptionCompleta);
+                string exceptionCompleta = Util.GetExceptionDetails(ex);
+                Util.GerarLog(TiposLog.PosTo, "ERRO na Quitação (3): " + exceptionCompleta);
 
                 if (mostrarMsgErro)
                 {
@@ -1458,14 +1457,14 @@ namespace Melnorel.RenlaZa.Business
 
             try
             {
-                Util.Util.GerarLog(TiposLog.PosTo, "Preenche campos no DataSet com informações de cheques em aberto");
+                Util.GerarLog(TiposLog.PosTo, "Preenche campos no DataSet com informações de cheques em aberto");
 
                 foreach (DataRow dr in ds.Tables[0].Rows)
                 {
                     DocumentoQuitacaoPostoFacil chq = new DocumentoQuitacaoPostoFacil();
                     // Account fields come from the left join, so they may be empty for a cheque
                     // whose account did not match.
-                    chq.IdContaCorrente = Util.Util.ToInt32(dr["conta_corrente_id"].ToString());
+                    chq.IdContaCorrente = Util.ToInt32(dr["conta_corrente_id"].ToString());
                     chq.DescricaoContaCorrente = dr["conta_corrente_descr"].ToString();
                     chq.ValorTotal = (decimal)dr["val_total"];
                     chq.Usuario = dr["nominal"].ToString();
@@ -1473,15 +1472,15 @@ namespace Melnorel.RenlaZa.Business
                     chq.Agencia = dr["NUM_AGENCIA"].ToString();
                     chq.ContaCorrente = dr["NUM_CONTA_CORRENTE"].ToString();
                     chq.NumeroDocumento = dr["NUM_CHEQUE"].ToString();
-                    chq.IdEmpresa = Util.Util.ToInt32(dr["empresa_id"].ToString());
-                    chq.IdDocumento = Util.Util.ToInt32(dr["cheque_emitido_id"].ToString());
-                    chq.NumeroPDV = Util.Util.ToInt32(dr["pdv_id"].ToString());                    
+                    chq.IdEmpresa = Util.ToInt32(dr["empresa_id"].ToString());
+                    chq.IdDocumento = Util.ToInt32(dr["cheque_emitido_id"].ToString());
+                    chq.NumeroPDV = Util.ToInt32(dr["pdv_id"].ToString());                    
 
                     // The inclusion date is optional: a value that fails to convert leaves
                     // DataInclusao at its default, and the cheque is still listed.
                     try
                     {                                                
-                        chq.DataInclusao = Util.Util.ToDateTime(dr["dat_inclusao"].ToString());
+                        chq.DataInclusao = Util.ToDateTime(dr["dat_inclusao"].ToString());
                     }
                     catch
                     {
@@ -1494,7 +1493,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.PosTo, "ERRO na consulta de cheques em aberto no PFWin: " + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.PosTo, "ERRO na consulta de cheques em aberto no PFWin: " + Util.GetExceptionDetails(ex));
 
                 if (mostrarMsgErro)
                 {
@@ -1510,8 +1509,8 @@ namespace Melnorel.RenlaZa.Business
                 // two columns; otherwise both outputs stay at zero.
                 if (ds.Tables.Count > 1 && !ds.Tables[1].Rows.IsNullOrEmpty() && (ds.Tables[1].Columns != null && ds.Tables[1].Columns.Count >= 2))
                 {
-                    qtdTotalChequesPendentes = Util.Util.ToInt32(ds.Tables[1].Rows[0][0].ToString());
-                    somaValorChequesPendentes = Util.Util.ToDouble(ds.Tables[1].Rows[0][1].ToString().Replace(",", "."));
+                    qtdTotalChequesPendentes = Util.ToInt32(ds.Tables[1].Rows[0][0].ToString());
+                    somaValorChequesPendentes = Util.ToDouble(ds.Tables[1].Rows[0][1].ToString().Replace(",", "."));
                 }
             }
 
@@ -1539,18 +1538,18 @@ namespace Melnorel.RenlaZa.Business
         {
             // Only digits are kept, so a formatted CPF/CNPJ and a bare one give the same query. A
             // document with no digits returns null before any status message or service call.
-            cpfCnpj = Util.Util.ObterApenasNumeros(cpfCnpj);
+            cpfCnpj = Util.ObterApenasNumeros(cpfCnpj);
 
-            if (Util.Util.IsNullOrTrimEmpty(cpfCnpj))
+            if (Util.IsNullOrTrimEmpty(cpfCnpj))
                 return null;
 
             // Credentials come from the system registration; missing values become empty text, and
-            // the user code is whatever Util.Util.ToInt32 makes of its text.
+            // the user code is whatever Util.ToInt32 makes of its text.
             string codigoCliente = Sistema.Registro.CodigoClienteFederalCheque ?? String.Empty;
-            int codigoUsuario = Util.Util.ToInt32(Sistema.Registro.CodigoUsuarioFederalCheque ?? String.Empty);
+            int codigoUsuario = Util.ToInt32(Sistema.Registro.CodigoUsuarioFederalCheque ?? String.Empty);
             string senhaUsuario = Sistema.Registro.SenhaUsuarioFederalCheque ?? String.Empty;
             // The CMC7 line is also reduced to digits and may be empty.
-            cmc7 = Util.Util.ObterApenasNumeros(cmc7 ?? String.Empty);
+            cmc7 = Util.ObterApenasNumeros(cmc7 ?? String.Empty);
 
 
             CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Consultando Federal Cheque");
@@ -1582,7 +1581,7 @@ namespace Melnorel.RenlaZa.Business
                     if (clientFederalCheque == null)
                         clientFederalCheque = new WebServiceSoapClient();
 
-                    Util.Util.GerarLog(TiposLog.PosTo, "Executando consulta Federal Cheque (tentativa " + tentativa + "): " +
+                    Util.GerarLog(TiposLog.PosTo, "Executando consulta Federal Cheque (tentativa " + tentativa + "): " +
                                                        string.Format("CodCliente: {0}, CodUsuario: {1}, CPF/CNPJ: {2}, DataDepositoCheque: {3:dd/MM/yyyy}, Valor: {4:c}, CMC7: {5}",
                                                        codigoCliente, codigoUsuario, cpfCnpj, dataDepositoCheque, valorCheque, cmc7));
 
@@ -1590,13 +1589,13 @@ namespace Melnorel.RenlaZa.Business
                     // arguments are passed unchanged on every call.
                     retorno = clientFederalCheque.Consultar(codigoCliente, codigoUsuario, senhaUsuario, cpfCnpj, dataDepositoCheque, valorCheque, cmc7, 1, 2, 1, 3);
 
-                    Util.Util.GerarLog(TiposLog.PosTo, "Resposta Federal Cheque: " + retorno);
+                    Util.GerarLog(TiposLog.PosTo, "Resposta Federal Cheque: " + retorno);
                 }
                 catch(Exception e)
                 {
                     erro = true;
-                    string eCompleta = Util.Util.GetExceptionDetails(e);
-                    Util.Util.GerarLog(TiposLog.PosTo, string.Format("ERRO na consulta FEDERAL CHEQUE (tentativa {0}): {1}", tentativa, eCompleta));
+                    string eCompleta = Util.GetExceptionDetails(e);
+                    Util.GerarLog(TiposLog.PosTo, string.Format("ERRO na consulta FEDERAL CHEQUE (tentativa {0}): {1}", tentativa, eCompleta));
                 }
 
                 //Verifica se houve erro
@@ -1618,7 +1617,7 @@ namespace Melnorel.RenlaZa.Business
 
                 string resultado = retorno.Substring(10, 1);
                 
-                consultaFederal.ResultadoNumericoConsulta = Util.Util.ToInt32(resultado);
+                consultaFederal.ResultadoNumericoConsulta = Util.ToInt32(resultado);
 
                 TiposResultadoConsultaFederalCheque res;
 
@@ -1629,7 +1628,7 @@ namespace Melnorel.RenlaZa.Business
 
                 consultaFederal.Resultado = res;                
 
-                int tamanhoAviso = Util.Util.ToInt32(retorno.Substring(11, 4));
+                int tamanhoAviso = Util.ToInt32(retorno.Substring(11, 4));
                 // Line endings are normalised to CRLF before the notice is cut out by its declared
                 // length, and a CR or LF left at the end by that cut is removed below.
                 consultaFederal.TextoRetorno = retorno.Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", "\r\n").Substring(15, tamanhoAviso);
@@ -1691,7 +1690,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         public static bool ValidarNomeFavorecidoChequeTrocoProprio(string nome, bool apresentarMsg)
         {
-            if (Util.Util.IsNullOrTrimEmpty(nome))
+            if (Util.IsNullOrTrimEmpty(nome))
             {
                 if (apresentarMsg)
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O nome do favorecido deve ser informado", TiposMensagem.Alerta);
@@ -1721,10 +1720,10 @@ namespace Melnorel.RenlaZa.Business
             incluirCampoImpressao(ref linhasImpressao, layout.ValorY, layout.ValorX, string.Format("#{0:0.00}#", chequeTroco.ValorTotal));
 
             //VALOR (EXTENSO)
-            string valorExtenso = Util.Util.ObterValorPorExtenso(chequeTroco.ValorTotal);
+            string valorExtenso = Util.ObterValorPorExtenso(chequeTroco.ValorTotal);
             // The amount in words is split into pieces no wider than the first field; only the
             // first piece goes on the first line.
-            List<string> linhasValorExtenso = Util.Util.DividirTextoEmLinhas(valorExtenso, (int)layout.Extenso1Tamanho);
+            List<string> linhasValorExtenso = Util.DividirTextoEmLinhas(valorExtenso, (int)layout.Extenso1Tamanho);
             string linhaValorExtenso1 = linhasValorExtenso[0];
             // When the whole amount fits on the first line, it gets a space and is then padded
             // with asterisks to the full width. With a width of 50 and 30 characters of text, the
@@ -1745,7 +1744,7 @@ namespace Melnorel.RenlaZa.Business
                     linhaValorExtenso2 = linhasValorExtenso[1];
             }
 
-            linhaValorExtenso2 = Util.Util.SubstringEx(linhaValorExtenso2, (int)layout.Extenso2Tamanho);
+            linhaValorExtenso2 = Util.SubstringEx(linhaValorExtenso2, (int)layout.Extenso2Tamanho);
             // A short second line is padded with asterisks, after a separating space when it has
             // text; an empty second line becomes a full row of asterisks.
             if (linhaValorExtenso2.Length < layout.Extenso2Tamanho)
@@ -1759,7 +1758,7 @@ namespace Melnorel.RenlaZa.Business
             incluirCampoImpressao(ref linhasImpressao, layout.Extenso2Y, layout.Extenso2X, linhaValorExtenso2);
 
             //NOMINAL
-            if (!Util.Util.IsNullOrTrimEmpty(chequeTroco.Nominal))
+            if (!Util.IsNullOrTrimEmpty(chequeTroco.Nominal))
                 incluirCampoImpressao(ref linhasImpressao, layout.NominalY, layout.NominalX, chequeTroco.Nominal);
 
             //CIDADE
@@ -1767,15 +1766,15 @@ namespace Melnorel.RenlaZa.Business
 
             //DATA
             incluirCampoImpressao(ref linhasImpressao, layout.DiaY, layout.DiaX, chequeTroco.DataMovimento.Day.ToString("00"));
-            // Day as two digits, month by its name from Util.Util.ObterDescricaoMes and year as
+            // Day as two digits, month by its name from Util.ObterDescricaoMes and year as
             // four digits, each at its own layout position and all taken from the cheque's
             // movement date.
-            incluirCampoImpressao(ref linhasImpressao, layout.MesY, layout.MesX, Util.Util.ObterDescricaoMes(chequeTroco.DataMovimento.Month));
+            incluirCampoImpressao(ref linhasImpressao, layout.MesY, layout.MesX, Util.ObterDescricaoMes(chequeTroco.DataMovimento.Month));
             incluirCampoImpressao(ref linhasImpressao, layout.AnoY, layout.AnoX, chequeTroco.DataMovimento.Year.ToString("0000"));
 
             //OBSERVAÇÃO
-            if (!Util.Util.IsNullOrTrimEmpty(chequeTroco.Observacao))
-                incluirCampoImpressao(ref linhasImpressao, layout.ObservacaoY, layout.ObservacaoX, Util.Util.SubstringEx(chequeTroco.Observacao, (int)layout.Extenso2Tamanho));
+            if (!Util.IsNullOrTrimEmpty(chequeTroco.Observacao))
+                incluirCampoImpressao(ref linhasImpressao, layout.ObservacaoY, layout.ObservacaoX, Util.SubstringEx(chequeTroco.Observacao, (int)layout.Extenso2Tamanho));
 
             // The observation, when present, is cut to the second amount line's width. Lines never
             // written stay null in the array and become empty lines in the join.
@@ -1795,7 +1794,7 @@ namespace Melnorel.RenlaZa.Business
 
             string novoTextoLinha;
 
-            if (Util.Util.IsNullOrEmpty(textoLinha))
+            if (Util.IsNullOrEmpty(textoLinha))
             {
                 novoTextoLinha = new string(' ', numColuna - 1) + texto;
             }
@@ -1847,7 +1846,7 @@ namespace Melnorel.RenlaZa.Business
             if (itensTrocoPorForma.IsNullOrEmpty() || !itensTrocoPorForma.ContainsKey(FormasTroco.ChequeTroco))
                 return;
 
-            int tipoImpressao = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TipoImpressaoChequesTroco));
+            int tipoImpressao = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TipoImpressaoChequesTroco));
             if (tipoImpressao <= 0)
                 return;
 
@@ -1878,7 +1877,7 @@ namespace Melnorel.RenlaZa.Business
 
             // A missing printer-type profile is reported, because by now there are cheques
             // waiting; the earlier checks return without a message.
-            int tipoImpressoraMatricial = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TipoImpressoraImprimirChequesTroco));
+            int tipoImpressoraMatricial = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TipoImpressoraImprimirChequesTroco));
             if (tipoImpressoraMatricial <= 0)
             {
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi configurada a impressora para impressão de Cheque Troco.\r\n\r\nNão será possível imprimí-los.", TiposMensagem.ErroCritico);
@@ -1900,7 +1899,7 @@ namespace Melnorel.RenlaZa.Business
                 // combination the port stays 0 and is passed to the print command as it is.
                 if (tipoImpressao == 2 || tipoImpressoraMatricial == 1)
                 {
-                    numeroPortaImpressoraMatricial = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.NumeroPortaImpressoraMatricial));
+                    numeroPortaImpressoraMatricial = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.NumeroPortaImpressoraMatricial));
                     if (numeroPortaImpressoraMatricial <= 0)
                     {
                         CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi configurada a porta de comunicação com a impressora matricial.\r\n\r\nNão será possível imprimir o(s) Cheque(s) Troco.",
@@ -1911,8 +1910,8 @@ namespace Melnorel.RenlaZa.Business
 
                 // The line and column offsets from these profiles shift the whole text on the page
                 // when it is sent to the printer.
-                int qtdLinhasRecuo = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.NumeroLinhasRecuoTextoChequeTroco));
-                int qtdColunasRecuo = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.NumeroColunasRecuoTextoChequeTroco));
+                int qtdLinhasRecuo = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.NumeroLinhasRecuoTextoChequeTroco));
+                int qtdColunasRecuo = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.NumeroColunasRecuoTextoChequeTroco));
 
                 // textoCheques collects the batch text, i holds the 1-based position for the
                 // cancel prompt, and qtdImpressos counts the cheques added to the batch.
@@ -2058,7 +2057,7 @@ namespace Melnorel.RenlaZa.Business
                 
                 retorno = string.Format("TROCA FORMAS PGTO {0}- VALOR: {1:c}",
                                         itemTroco.TrocaFormasPgto.Cliente != null && itemTroco.TrocaFormasPgto.Cliente.Id > 0 ?
-                                          string.Format("CLI:{0}-{1} ", itemTroco.TrocaFormasPgto.Cliente.Codigo, Util.Util.SubstringEx(itemTroco.TrocaFormasPgto.Cliente.Nome, 20)) :
+                                          string.Format("CLI:{0}-{1} ", itemTroco.TrocaFormasPgto.Cliente.Codigo, Util.SubstringEx(itemTroco.TrocaFormasPgto.Cliente.Nome, 20)) :
                                           string.Empty,
                                           itemTroco.TrocaFormasPgto.ValorTotal);
             }
@@ -2067,7 +2066,7 @@ namespace Melnorel.RenlaZa.Business
                 dataMovTrocoCaixa = itemTroco.Quitacao.Caixa.DataMovimento;
                 
                 retorno = string.Format("RECEBIMENTO CLIENTE:{0}-{1} VALOR: {2:c}",
-                                        itemTroco.Quitacao.Cliente.Codigo, Util.Util.SubstringEx(itemTroco.Quitacao.Cliente.Nome, 20), itemTroco.Quitacao.ValorTotal);
+                                        itemTroco.Quitacao.Cliente.Codigo, Util.SubstringEx(itemTroco.Quitacao.Cliente.Nome, 20), itemTroco.Quitacao.ValorTotal);
             }
             else if (itemTroco.Receita != null && itemTroco.Receita.Id > 0)
             {
@@ -2075,7 +2074,7 @@ namespace Melnorel.RenlaZa.Business
                 
                 retorno = string.Format("RECEITA - TIPO:{0} VALOR: {1:c}",
                                         itemTroco.Receita.TipoReceita != null ?
-                                        string.Format("{0}-{1}", itemTroco.Receita.TipoReceita.Id, Util.Util.SubstringEx(itemTroco.Receita.TipoReceita.Descricao, 20)):
+                                        string.Format("{0}-{1}", itemTroco.Receita.TipoReceita.Id, Util.SubstringEx(itemTroco.Receita.TipoReceita.Descricao, 20)):
                                         "0",
                                         itemTroco.Receita.Valor);
             }
@@ -2085,7 +2084,7 @@ namespace Melnorel.RenlaZa.Business
 
                 retorno = string.Format("ADIANTAMENTO/VALE - CLI:{0}-{1} VALOR: {2:c}",
                                         itemTroco.AdiantamentoVale.Cliente.Codigo, 
-                                        Util.Util.SubstringEx(itemTroco.AdiantamentoVale.Cliente.Nome, 20), 
+                                        Util.SubstringEx(itemTroco.AdiantamentoVale.Cliente.Nome, 20), 
                                         itemTroco.AdiantamentoVale.Valor);
             }
 
@@ -2109,7 +2108,7 @@ namespace Melnorel.RenlaZa.Business
                     {
                         foreach (CartaFrete cf in pgto.DetalhePgtoCartasFrete.CartasFrete)
                             descrPgtosRec.Add(string.Format("CARTA FRETE CLI:{0}-{1} NUM:{2:000000} {3} {4:c}",
-                                              cf.Cliente.Codigo, Util.Util.SubstringEx(cf.Cliente.Nome, 20), Util.Util.ToInt64(cf.NumeroDocumento), 
+                                              cf.Cliente.Codigo, Util.SubstringEx(cf.Cliente.Nome, 20), Util.ToInt64(cf.NumeroDocumento), 
                                               cf.Tipo == TiposCartaFrete.Adiantamento ? "Adiant" : "Saldo", 
                                               cf.Valor));
                     }
@@ -2119,7 +2118,7 @@ namespace Melnorel.RenlaZa.Business
                         // CNPJ otherwise.
                         foreach (Data.Cheque chq in pgto.DetalhePgtoCheques.Cheques)
                             descrPgtosRec.Add(string.Format("CHEQUE CLI:{0} NUM:{1:000000} {2}:{3} {4:c}",
-                                              chq.NomeTitular ?? string.Empty, Util.Util.ToInt64(chq.NumeroCheque), chq.CPF_CNPJ_Titular.CPFValido() ? "CPF" : "CNPJ",
+                                              chq.NomeTitular ?? string.Empty, Util.ToInt64(chq.NumeroCheque), chq.CPF_CNPJ_Titular.CPFValido() ? "CPF" : "CNPJ",
                                               chq.CPF_CNPJ_Titular, chq.Valor));
                     }
                     else if (pgto.DetalhePgtoCartao != null && pgto.DetalhePgtoCartao.Cartao != null && pgto.DetalhePgtoCartao.Cartao.PermitirTrocoCartaoFrete.GetValueOrDefault())
@@ -2132,14 +2131,14 @@ namespace Melnorel.RenlaZa.Business
 
             string texto = string.Empty;
 
-            // Cheque numbers are converted with Util.Util.ToInt64 and printed as six digits with
+            // Cheque numbers are converted with Util.ToInt64 and printed as six digits with
             // leading zeros.
-            texto += string.Format("---- COPIA DE CHEQUE TROCO (NUMERO: {0:000000} - VALOR: {1:c}) ----", Util.Util.ToInt64(chq.NumeroCheque), chq.ValorTotal) + "\r\n";
+            texto += string.Format("---- COPIA DE CHEQUE TROCO (NUMERO: {0:000000} - VALOR: {1:c}) ----", Util.ToInt64(chq.NumeroCheque), chq.ValorTotal) + "\r\n";
             if (chq.ContaCorrente != null && chq.ContaCorrente.Id > 0)
                 texto += string.Format("CONTA CORRENTE: {0}-{1}", chq.ContaCorrente.Id, chq.DescricaoContaCorrente) + "\r\n";
             texto += string.Format("DATA MOVIMENTO: {0:dd/MM/yyyy} TURNO:{1} PDV:{2}", chq.DataMovimento, chq.Turno, chq.NumeroPDV) + " - " +
                      string.Format("BOM PARA: {0:dd/MM/yyyy}", chq.DataDeposito) + "\r\n";
-            if (!Util.Util.IsNullOrTrimEmpty(chq.Nominal))
+            if (!Util.IsNullOrTrimEmpty(chq.Nominal))
                 texto += string.Format("FAVORECIDO....: {0}", chq.Nominal) + "\r\n";
             
             // The operation line has no line break, so the received-payments heading is appended
@@ -2152,7 +2151,7 @@ namespace Melnorel.RenlaZa.Business
                 texto += string.Join("\r\n", descrPgtosRec);
             }
             
-            retorno = Util.Util.RemoverCaracteresNaoImprimiveis(Util.Util.RemoverAcentos(texto));
+            retorno = Util.RemoverCaracteresNaoImprimiveis(Util.RemoverAcentos(texto));
 
             string retorno2 = retorno;
             // With an indent, line endings are normalised and every line, including the last, is
@@ -2193,7 +2192,7 @@ namespace Melnorel.RenlaZa.Business
         private static bool comandarImpressaoChequesImpressoraMatricial(int numeroPortaImpressoraMatricial, string textoCheques,
                                                                         int qtdCheques, int qtdLinhasRecuo, int qtdColunasRecuo)
         {
-            textoCheques = Util.Util.RemoverCaracteresNaoImprimiveis(Util.Util.RemoverAcentos(textoCheques));
+            textoCheques = Util.RemoverCaracteresNaoImprimiveis(Util.RemoverAcentos(textoCheques));
 
             // Each line is indented by qtdColunasRecuo spaces, and the lines are rejoined with
             // CRLF.

@@ -6,7 +6,6 @@ using System.Text;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Util;
 using NHibernate.Criterion;
 
 namespace Melnorel.RenlaZa.Business

@@ -11,7 +11,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data;
 using NHibernate.Criterion;
 using Melnorel.RenlaZa.Data.Enum;

@@ -6,7 +6,6 @@ using System.Xml.Linq;
 
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Business
 {
@@ -45,7 +44,7 @@ namespace Melnorel.RenlaZa.Business
             }
 
             //Cria o arquivo na pasta local
-            var caminhoArquivoLocal = Path.Combine(Util.Util.PastaExecutavel, nomeArquivoXML);
+            var caminhoArquivoLocal = Path.Combine(Util.PastaExecutavel, nomeArquivoXML);
 
             try
             {
@@ -95,7 +94,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.FALHA, string.Format("ERRO ao tentar criar/mover o arquivo de comunicação com a catraca ({0}): {1}", nomeArquivoXML, Util.Util.GetExceptionDetails(ex)));
+                Util.GerarLog(TiposLog.FALHA, string.Format("ERRO ao tentar criar/mover o arquivo de comunicação com a catraca ({0}): {1}", nomeArquivoXML, Util.GetExceptionDetails(ex)));
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(string.Format("ATENÇÃO! Houve um erro na criação do arquivo de comunicação com a catraca.\r\nO {0} dessa ficha não foi informado à catraca.",
                     evento == EventosFichaCatraca.C ? "consumo" : "pagamento"),TiposMensagem.ERRO);
                 // If the file could not be written, no move is attempted. The user is told the
@@ -128,8 +127,8 @@ namespace Melnorel.RenlaZa.Business
                 }
                 catch (Exception ex)
                 {
-                    Util.Util.GerarLog(TiposLog.FALHA,
-                        string.Format("ERRO ao tentar mover o arquivo {0} para {1} (tentativa {2}): {3}", caminhoArquivoLocal, caminhoArquivoRemoto, tentativas, Util.Util.GetExceptionDetails(ex)));
+                    Util.GerarLog(TiposLog.FALHA,
+                        string.Format("ERRO ao tentar mover o arquivo {0} para {1} (tentativa {2}): {3}", caminhoArquivoLocal, caminhoArquivoRemoto, tentativas, Util.GetExceptionDetails(ex)));
                 }
 
             } while (!deuCerto && tentativas < 3);
@@ -230,7 +229,7 @@ namespace Melnorel.RenlaZa.Business
             var nomeArquivoXML = string.Format("Exportacao_Fichas_{0:dd-MM-yyyy-HH-mm-ss}.xml", DateTime.Now);
 
             //Cria o arquivo na pasta local
-            var caminhoArquivoLocal = Path.Combine(Util.Util.PastaExecutavel, nomeArquivoXML);
+            var caminhoArquivoLocal = Path.Combine(Util.PastaExecutavel, nomeArquivoXML);
 
             try
             {
@@ -291,7 +290,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.FALHA, string.Format("ERRO ao tentar criar/mover o arquivo de comunicação com a catraca ({0}): {1}", nomeArquivoXML, Util.Util.GetExceptionDetails(ex)));
+                Util.GerarLog(TiposLog.FALHA, string.Format("ERRO ao tentar criar/mover o arquivo de comunicação com a catraca ({0}): {1}", nomeArquivoXML, Util.GetExceptionDetails(ex)));
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("ATENÇÃO! Houve um erro na criação do arquivo de comunicação com a catraca.\r\nA exportação das fichas não foi concluída.",TiposMensagem.ERRO);
                 return;
             }
@@ -315,8 +314,8 @@ namespace Melnorel.RenlaZa.Business
                 }
                 catch (Exception ex)
                 {
-                    Util.Util.GerarLog(TiposLog.FALHA,
-                        string.Format("ERRO ao tentar mover o arquivo {0} para {1} (tentativa {2}): {3}", caminhoArquivoLocal, caminhoArquivoRemoto, tentativas, Util.Util.GetExceptionDetails(ex)));
+                    Util.GerarLog(TiposLog.FALHA,
+                        string.Format("ERRO ao tentar mover o arquivo {0} para {1} (tentativa {2}): {3}", caminhoArquivoLocal, caminhoArquivoRemoto, tentativas, Util.GetExceptionDetails(ex)));
                 }
 
             } while (!deuCerto && tentativas < 3);
@@ -343,7 +342,7 @@ namespace Melnorel.RenlaZa.Business
                 //Faz a leitura da pasta de arquivos XML configurada no sistema
                 pastaArquivosXML = (string)LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PastaArquivosCatraca);
 
-                if (Util.Util.IsNullOrTrimEmpty(pastaArquivosXML))
+                if (Util.IsNullOrTrimEmpty(pastaArquivosXML))
                 {
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O sistema está configurado para integração com catracas, mas a pasta para geração dos arquivos de comunicação não foi configurada.\r\n\r\n" +
                         "A comunicação com as catracas ficará desativada até que a pasta seja configurada corretamente.",TiposMensagem.AVISO);

@@ -13,7 +13,6 @@ using System.Globalization;
 using System.Collections;
 using System.Collections.Generic;
 
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
@@ -279,7 +278,7 @@ namespace Melnorel.RenlaZa.Business
             // Only the profile value "s" turns on the 09/09 agreement mode. Anything else,
             // including empty, turns it off.
             ControleECF.ECFConvenio0909 = LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.ECF_Convenio0909_09) == "s";
-            Util.Util.GerarLog(TiposLog.Parâmetros, "Sistema configurado para ECF do convênio 09/09 = " + (ControleECF.ECFConvenio0909 ? "SIM" : "NÃO"));
+            Util.GerarLog(TiposLog.Parâmetros, "Sistema configurado para ECF do convênio 09/09 = " + (ControleECF.ECFConvenio0909 ? "SIM" : "NÃO"));
 
             // Resets the CNPJ check so it runs again after each initialization.
             Fiscal.ValidouCNPJECF = false;
@@ -356,7 +355,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 numeroSerie = leituraNumeroSerie.Resultado.ToString();
             }
-            if (Util.Util.IsNullOrTrimEmpty(numeroSerie))
+            if (Util.IsNullOrTrimEmpty(numeroSerie))
             {
                 if (!ComunicacaoECF.TratarRetornoECF(ret, "Não foi possível obter o número de série da impressora fiscal.", false))
                 {
@@ -542,7 +541,7 @@ namespace Melnorel.RenlaZa.Business
                 return false;
             }
 
-            gt = Util.Util.ToDouble(acaoECF.Resultado.ToString());
+            gt = Util.ToDouble(acaoECF.Resultado.ToString());
             return true;
         }
 
@@ -568,7 +567,7 @@ namespace Melnorel.RenlaZa.Business
 
             // The first serial number seen is stored as the one in use, so later runs can detect a
             // different printer.
-            if (Util.Util.IsNullOrTrimEmpty(Sistema.NumeroSerieECFUtilizado))
+            if (Util.IsNullOrTrimEmpty(Sistema.NumeroSerieECFUtilizado))
             {
                 Fiscal.RegistrarNumeroSerieECFUtilizado(ControleECF.DadosECF.NumeroSerie);
             }
@@ -609,7 +608,7 @@ namespace Melnorel.RenlaZa.Business
             detalheSituacaoRZ = (DetalhesSituacaoReducaoZ)acaoECF.Resultado;
             if (detalheSituacaoRZ.Situacao == SituacoesReducaoZ.Pendente)
             {
-                Util.Util.GerarLog(TiposLog.Parâmetros, "RZ pendente será impressa agora!");
+                Util.GerarLog(TiposLog.Parâmetros, "RZ pendente será impressa agora!");
                 emitiuRZ = emitirReducaoZ(true);
             }
         }
@@ -628,7 +627,7 @@ namespace Melnorel.RenlaZa.Business
             if (TratarRetornoECF(ret, "Não foi possível identificar se o ECF está no horário de verão.", false))
             {
                 bool horarioVerao = (bool)acaoECF.Resultado;
-                Util.Util.GerarLog(TiposLog.Geral, "O ECF " + (horarioVerao ? string.Empty : "NÃO ") + "está no horário de verão");
+                Util.GerarLog(TiposLog.Geral, "O ECF " + (horarioVerao ? string.Empty : "NÃO ") + "está no horário de verão");
                 return horarioVerao;
             }
 
@@ -659,7 +658,7 @@ namespace Melnorel.RenlaZa.Business
             // A result that is not a short becomes 0. Any later CRZ above 0 then counts as an
             // increment.
             short crzAntesRZ = (acaoECF.Resultado as short?).GetValueOrDefault();
-            Util.Util.GerarLog(TiposLog.Parâmetros, string.Format("CRZ antes da RZ: {0}", crzAntesRZ));
+            Util.GerarLog(TiposLog.Parâmetros, string.Format("CRZ antes da RZ: {0}", crzAntesRZ));
 
             short crzDepoisRZ = 0;
             bool crzIncrementado = false;
@@ -670,7 +669,7 @@ namespace Melnorel.RenlaZa.Business
             // reduction and not answer, so the loop below waits and reads the CRZ again.
             if (!ret.SucessoComando)
             {
-                Util.Util.GerarLog(TiposLog.Parâmetros, "ERRO na emissão de RZ: " + (ret.RetornoDetalhadoECF ?? "NULO"), TiposLogComunicacao.ECF);
+                Util.GerarLog(TiposLog.Parâmetros, "ERRO na emissão de RZ: " + (ret.RetornoDetalhadoECF ?? "NULO"), TiposLogComunicacao.ECF);
 
                 bool continuarAguardando = false;
                 // Each round waits 10 s before reading. With 30 rounds, the user is asked whether
@@ -691,7 +690,7 @@ namespace Melnorel.RenlaZa.Business
                     continuarAguardando = false;
                     Thread.Sleep(1000 * segundosEntreTentativas);
 
-                    Util.Util.GerarLog(TiposLog.Parâmetros, string.Format("Leitura do CRZ para identificar se a RZ foi emitida (tentativa {0})", tentativa));
+                    Util.GerarLog(TiposLog.Parâmetros, string.Format("Leitura do CRZ para identificar se a RZ foi emitida (tentativa {0})", tentativa));
                     acaoECF = new LeituraCRZ();
                     // A single try per read keeps each round to one command, so the wait between
                     // rounds stays close to the 10 s interval.
@@ -700,11 +699,11 @@ namespace Melnorel.RenlaZa.Business
                     if (retornoLeituraCRZ.SucessoComando)
                     {
                         crzDepoisRZ = (acaoECF.Resultado as short?).GetValueOrDefault();
-                        Util.Util.GerarLog(TiposLog.Parâmetros, string.Format("Conseguiu ler CRZ: {0}", crzDepoisRZ));
+                        Util.GerarLog(TiposLog.Parâmetros, string.Format("Conseguiu ler CRZ: {0}", crzDepoisRZ));
                     }
                     else
                     {
-                        Util.Util.GerarLog(TiposLog.Parâmetros, "ERRO na leitura de CRZ: " + (retornoLeituraCRZ.RetornoDetalhadoECF ?? "NULO"));
+                        Util.GerarLog(TiposLog.Parâmetros, "ERRO na leitura de CRZ: " + (retornoLeituraCRZ.RetornoDetalhadoECF ?? "NULO"));
                         // Below the limit the loop continues silently. At the limit the counter
                         // resets to 0, so a "yes" from the user grants another full 30 rounds.
                         if (tentativa < maximoTentativas)
@@ -715,9 +714,9 @@ namespace Melnorel.RenlaZa.Business
                         {
                             tentativa = 0;
                             string mensagemAguardar = "O sistema está aguardando o término da emissão da Redução Z, mas o ECF não está respondendo.\r\n\r\nDeseja continuar aguardando?\r\n\r\nSe a resposta for 'NÃO', o sistema será encerrado.";
-                            Util.Util.GerarLog(TiposLog.Parâmetros, "Apresentando mensagem: " + mensagemAguardar);
+                            Util.GerarLog(TiposLog.Parâmetros, "Apresentando mensagem: " + mensagemAguardar);
                             continuarAguardando = CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagemAguardar, TiposMensagem.Alerta, true);
-                            Util.Util.GerarLog(TiposLog.Parâmetros, "Usuário respondeu: " + (continuarAguardando ? "SIM" : "NÃO"));
+                            Util.GerarLog(TiposLog.Parâmetros, "Usuário respondeu: " + (continuarAguardando ? "SIM" : "NÃO"));
                         }
                     }
                 }
@@ -730,19 +729,19 @@ namespace Melnorel.RenlaZa.Business
                     // The reduction counts as emitted only when the counter rose. An equal or
                     // lower value leaves the failed emit result in charge below.
                     crzIncrementado = crzDepoisRZ > crzAntesRZ;
-                    Util.Util.GerarLog(TiposLog.Parâmetros, string.Format("CRZ antes da RZ: {0} - CRZ depois da RZ: {1}", crzAntesRZ, crzDepoisRZ));
+                    Util.GerarLog(TiposLog.Parâmetros, string.Format("CRZ antes da RZ: {0} - CRZ depois da RZ: {1}", crzAntesRZ, crzDepoisRZ));
                 }
                 else
                 {
                     // The CRZ could not be read and the user declined to wait. The reduction's
                     // state is unknown, so the system asks to shut down instead of carrying on
                     // with possibly inconsistent fiscal data.
-                    Util.Util.GerarLog(TiposLog.Parâmetros, "NÃO conseguiu ler a CRZ depois da RZ");
+                    Util.GerarLog(TiposLog.Parâmetros, "NÃO conseguiu ler a CRZ depois da RZ");
                     string mensagemEncerramento = "ATENÇÃO! Houve um problema na comunicação com o ECF e o sistema será encerrado.\r\n\r\nPor favor, reinicie o sistema.";
-                    Util.Util.GerarLog(TiposLog.Parâmetros, "Apresentando mensagem: " + mensagemEncerramento);
+                    Util.GerarLog(TiposLog.Parâmetros, "Apresentando mensagem: " + mensagemEncerramento);
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagemEncerramento, TiposMensagem.Erro);
                     PDV.DispararEventoSolicitacaoEncerramentoPDV(true);
-                    Util.Util.GerarLog(TiposLog.Parâmetros, "Encerrando sistema!");
+                    Util.GerarLog(TiposLog.Parâmetros, "Encerrando sistema!");
                     return false;
                 }
             }
@@ -751,7 +750,7 @@ namespace Melnorel.RenlaZa.Business
             // through the normal error handling, which fires the error event.
             if (!ret.SucessoComando && crzIncrementado)
             {
-                Util.Util.GerarLog(TiposLog.Parâmetros, "Assumindo que a RZ foi impressa com sucesso, pois o CRZ foi incrementado!");
+                Util.GerarLog(TiposLog.Parâmetros, "Assumindo que a RZ foi impressa com sucesso, pois o CRZ foi incrementado!");
             }
             else if (!TratarRetornoECF(ret, "Não foi possível emitir a Redução Z.", false))
             {
@@ -783,11 +782,11 @@ namespace Melnorel.RenlaZa.Business
 
             // In development mode a HorarioVerao.cfg next to the executable can set a test date in
             // dd/MM/yyyy format. The time of day is still taken from the printer clock.
-            string arquivoConfiguracaoHorarioVerao = Path.Combine(Util.Util.PastaExecutavel, "HorarioVerao.cfg");
+            string arquivoConfiguracaoHorarioVerao = Path.Combine(Util.PastaExecutavel, "HorarioVerao.cfg");
             if (Sistema.ModoDesenvolvimento && File.Exists(arquivoConfiguracaoHorarioVerao))
             {
-                string dataTeste = Util.Util.LerCFG(arquivoConfiguracaoHorarioVerao, "Data ECF Teste").Trim();
-                if (!Util.Util.IsNullOrTrimEmpty(dataTeste))
+                string dataTeste = Util.LerCFG(arquivoConfiguracaoHorarioVerao, "Data ECF Teste").Trim();
+                if (!Util.IsNullOrTrimEmpty(dataTeste))
                 {
                     dataHoraECF = DateTime.MinValue;
                     // NoCurrentDateDefault is passed because the format has no time. The parsed
@@ -795,7 +794,7 @@ namespace Melnorel.RenlaZa.Business
                     // below.
                     if (DateTime.TryParseExact(dataTeste, "dd/MM/yyyy", null, DateTimeStyles.NoCurrentDateDefault, out dataHoraECF))
                     {
-                        Util.Util.GerarLog(TiposLog.Geral, "A data atual do ECF simulada, para testes de horário de verão, foi lida corretamente: " + dataHoraECF.ToString("dd/MM/yyyy"));
+                        Util.GerarLog(TiposLog.Geral, "A data atual do ECF simulada, para testes de horário de verão, foi lida corretamente: " + dataHoraECF.ToString("dd/MM/yyyy"));
                         DateTime horaAtual = ObterDataHoraECF();
                         // A printer clock year before 2013 is treated as not read. The computer
                         // clock supplies the time of day instead.
@@ -809,7 +808,7 @@ namespace Melnorel.RenlaZa.Business
                     }
                     else
                     {
-                        Util.Util.GerarLog(TiposLog.Geral, "A data atual do ECF simulada, para testes de horário de verão, é inválida! (" + dataTeste + "). Abortando tratamento de horário de verão.");
+                        Util.GerarLog(TiposLog.Geral, "A data atual do ECF simulada, para testes de horário de verão, é inválida! (" + dataTeste + "). Abortando tratamento de horário de verão.");
                         return;
                     }
                 }
@@ -822,34 +821,34 @@ namespace Melnorel.RenlaZa.Business
                 dataHoraECF = ObterDataHoraECF();
                 if (dataHoraECF == DateTime.MinValue)
                 {
-                    Util.Util.GerarLog(TiposLog.Geral, "ERRO: Não foi possível ler a data atual do ECF. Mais detalhes no log de comunicação com o ECF. Abortando tratamento de horário de verão.");
+                    Util.GerarLog(TiposLog.Geral, "ERRO: Não foi possível ler a data atual do ECF. Mais detalhes no log de comunicação com o ECF. Abortando tratamento de horário de verão.");
                     return;
                 }
-                Util.Util.GerarLog(TiposLog.Geral, "Data atual lida do ECF: " + dataHoraECF.ToString("dd/MM/yyyy"));
+                Util.GerarLog(TiposLog.Geral, "Data atual lida do ECF: " + dataHoraECF.ToString("dd/MM/yyyy"));
             }
 
             string mensagemErro = null;
             // The rule is checked against the printer's date, not the computer's. The two clocks
             // can differ.
             bool horarioVeraoVigente = Sistema.VerificarVigenciaHorarioVerao(dataHoraECF, out mensagemErro);
-            if (!Util.Util.IsNullOrTrimEmpty(mensagemErro))
+            if (!Util.IsNullOrTrimEmpty(mensagemErro))
             {
-                Util.Util.GerarLog(TiposLog.Geral, "ERRO! Não foi possível fazer os tratamentos referentes a horário de verão, devido a este problema: " + mensagemErro);
+                Util.GerarLog(TiposLog.Geral, "ERRO! Não foi possível fazer os tratamentos referentes a horário de verão, devido a este problema: " + mensagemErro);
                 return;
             }
 
             mensagemErro = null;
             bool ecfHorarioVerao = VerificarECFHorarioVerao(out mensagemErro);
-            if (!Util.Util.IsNullOrTrimEmpty(mensagemErro))
+            if (!Util.IsNullOrTrimEmpty(mensagemErro))
             {
-                Util.Util.GerarLog(TiposLog.Geral, "ERRO! Não foi possível ler o status do horário de verão no ECF, devido a este problema: " + mensagemErro);
+                Util.GerarLog(TiposLog.Geral, "ERRO! Não foi possível ler o status do horário de verão no ECF, devido a este problema: " + mensagemErro);
                 return;
             }
 
             // When the two states already match, no command is sent.
             if (horarioVeraoVigente == ecfHorarioVerao)
             {
-                Util.Util.GerarLog(TiposLog.Geral, string.Format("Não é necessário nenhuma ação de ajuste de horário de verão, pois o status do ECF está correto: Data/Hora Atual do ECF: {0:dd/MM/yyyy HH:mm:ss} - Está no HV? {1}", dataHoraECF, horarioVeraoVigente ? "SIM" : "NÃO"));
+                Util.GerarLog(TiposLog.Geral, string.Format("Não é necessário nenhuma ação de ajuste de horário de verão, pois o status do ECF está correto: Data/Hora Atual do ECF: {0:dd/MM/yyyy HH:mm:ss} - Está no HV? {1}", dataHoraECF, horarioVeraoVigente ? "SIM" : "NÃO"));
                 return;
             }
 
@@ -857,25 +856,25 @@ namespace Melnorel.RenlaZa.Business
             // on the printer. Its COO must equal the printer's current COO.
             if (!verificarSeUltimoDocumentoEmitidoFoiReducaoZ(ultimaRZ))
             {
-                Util.Util.GerarLog(TiposLog.Geral, "Abortando ajuste de horário de verão no ECF pois o último documento emitido não foi uma Redução Z");
+                Util.GerarLog(TiposLog.Geral, "Abortando ajuste de horário de verão no ECF pois o último documento emitido não foi uma Redução Z");
                 return;
             }
 
             // Entering daylight saving is sent right away, with no wait.
             if (horarioVeraoVigente && !ecfHorarioVerao)
             {
-                Util.Util.GerarLog(TiposLog.Geral, "Iniciando procedimento de entrada do horário de verão no ECF");
+                Util.GerarLog(TiposLog.Geral, "Iniciando procedimento de entrada do horário de verão no ECF");
                 CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Executando ajuste de horário de verão no ECF");
                 acaoECF = new AjusteHorarioVerao(true);
                 ret = ControleECF.Realizar(acaoECF);
                 CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                 if (TratarRetornoECF(ret, "Não foi possível ajustar o relógio do ECF (entrada do horário de verão).", true))
                 {
-                    Util.Util.GerarLog(TiposLog.Geral, "O relógio do ECF foi ajustado (entrada do horário de verão)!");
+                    Util.GerarLog(TiposLog.Geral, "O relógio do ECF foi ajustado (entrada do horário de verão)!");
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O relógio do ECF foi ajustado (entrada do horário de verão)");
                     return;
                 }
-                Util.Util.GerarLog(TiposLog.Geral, "ERRO: O relógio do ECF NÃO foi ajustado (entrada do horário de verão)! Mais detalhes no log de comunicação com o ECF");
+                Util.GerarLog(TiposLog.Geral, "ERRO: O relógio do ECF NÃO foi ajustado (entrada do horário de verão)! Mais detalhes no log de comunicação com o ECF");
                 return;
             }
 
@@ -883,7 +882,7 @@ namespace Melnorel.RenlaZa.Business
             // asked to wait before the command is sent.
             if (!horarioVeraoVigente && ecfHorarioVerao)
             {
-                Util.Util.GerarLog(TiposLog.Geral, "Iniciando procedimento de saída do horário de verão no ECF");
+                Util.GerarLog(TiposLog.Geral, "Iniciando procedimento de saída do horário de verão no ECF");
                 CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
 
                 DateTime dataHoraEmissaoUltimaRZ = ultimaRZ.DataHoraEmissao;
@@ -895,7 +894,7 @@ namespace Melnorel.RenlaZa.Business
                 }
 
                 int minutosDesdeUltimaRZ = (int)dataHoraECF.Subtract(dataHoraEmissaoUltimaRZ).TotalMinutes;
-                Util.Util.GerarLog(TiposLog.Geral, string.Format("Minutos desde a emissão da última RZ: {0}", minutosDesdeUltimaRZ));
+                Util.GerarLog(TiposLog.Geral, string.Format("Minutos desde a emissão da última RZ: {0}", minutosDesdeUltimaRZ));
                 // A wait is considered only when the last reduction is under 70 minutes old. Older
                 // reductions send the command immediately.
                 if (minutosDesdeUltimaRZ < 70)
@@ -912,37 +911,37 @@ namespace Melnorel.RenlaZa.Business
                     // Wait = 62 − minutes since recording. Example: recorded 20 minutes ago gives
                     // 62 − 20 = 42 minutes of waiting.
                     int minutosEspera = minutosEsperaMaximo - (int)dataHoraECF.Subtract(dataHoraGravacaoUltimaRZ).TotalMinutes;
-                    Util.Util.GerarLog(TiposLog.Geral, string.Format("Minutos de espera necessários para executar o comando: {0}", minutosEspera));
+                    Util.GerarLog(TiposLog.Geral, string.Format("Minutos de espera necessários para executar o comando: {0}", minutosEspera));
                     // Results outside 0..62 are forced to 62. This covers a recording time in the
                     // future (a negative elapsed time gives more than 62) and an elapsed time
                     // above 62 (a negative wait).
                     if (minutosEspera < 0 || minutosEspera > minutosEsperaMaximo)
                     {
                         minutosEspera = minutosEsperaMaximo;
-                        Util.Util.GerarLog(TiposLog.Geral, string.Format("Minutos de espera necessários para executar o comando (corrigido): {0}", minutosEspera));
+                        Util.GerarLog(TiposLog.Geral, string.Format("Minutos de espera necessários para executar o comando (corrigido): {0}", minutosEspera));
                     }
 
                     // A wait of 0 skips the dialog. Any dialog result other than Ok aborts without
                     // sending the command.
                     if (minutosEspera > 0 && CacheDados.ComunicacaoUsuario.ApresentarMensagemBloqueioHorarioVerao(minutosEspera).Resultado != TiposRetornoComunicacaoUsuario.Ok)
                     {
-                        Util.Util.GerarLog(TiposLog.Geral, "Usuário cancelou a espera para a execução do comando!");
+                        Util.GerarLog(TiposLog.Geral, "Usuário cancelou a espera para a execução do comando!");
                         return;
                     }
                 }
 
-                Util.Util.GerarLog(TiposLog.Geral, "Vai executar o comando de saída de horário de verão no ECF");
+                Util.GerarLog(TiposLog.Geral, "Vai executar o comando de saída de horário de verão no ECF");
                 CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Executando ajuste de horário de verão no ECF");
                 acaoECF = new AjusteHorarioVerao(false);
                 ret = ControleECF.Realizar(acaoECF);
                 CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                 if (TratarRetornoECF(ret, "Não foi possível ajustar o relógio do ECF (saída do horário de verão).", true))
                 {
-                    Util.Util.GerarLog(TiposLog.Geral, "O relógio do ECF foi ajustado (saída do horário de verão)!");
+                    Util.GerarLog(TiposLog.Geral, "O relógio do ECF foi ajustado (saída do horário de verão)!");
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O relógio do ECF foi ajustado (saída do horário de verão)");
                     return;
                 }
-                Util.Util.GerarLog(TiposLog.Geral, "ERRO: O relógio do ECF NÃO foi ajustado (saída do horário de verão)! Mais detalhes no log de comunicação com o ECF");
+                Util.GerarLog(TiposLog.Geral, "ERRO: O relógio do ECF NÃO foi ajustado (saída do horário de verão)! Mais detalhes no log de comunicação com o ECF");
             }
         }
 
@@ -1044,7 +1043,7 @@ namespace Melnorel.RenlaZa.Business
                 return false;
             }
 
-            short crz = Util.Util.ToInt16(acaoECF.Resultado.ToString());
+            short crz = Util.ToInt16(acaoECF.Resultado.ToString());
             // A CRZ of 0 or less means the printer has never emitted a reduction. Only the monthly
             // tank measurement report is handled, and a failure there puts the system in query
             // mode.
@@ -1107,7 +1106,7 @@ namespace Melnorel.RenlaZa.Business
                     if (crz != dadosReducaoZ.ContadorReducaoZ)
                     {
                         string mensagemInconsistencia = "Os dados da RZ retornados pelo ECF estão inconsistentes: CRZ: " + crz.ToString() + " - Num Serie ECF: " + (ControleECF.DadosECF == null || ControleECF.DadosECF.NumeroSerie == null ? "NULL" : ControleECF.DadosECF.NumeroSerie);
-                        Util.Util.GerarLog(TiposLog.Geral, "ERRO: " + mensagemInconsistencia + "\r\nDados RZ: " + dadosReducaoZ.DadosLeituraECF);
+                        Util.GerarLog(TiposLog.Geral, "ERRO: " + mensagemInconsistencia + "\r\nDados RZ: " + dadosReducaoZ.DadosLeituraECF);
                         CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                         return false;
                     }
@@ -1136,7 +1135,7 @@ namespace Melnorel.RenlaZa.Business
                             ret = ControleECF.Realizar(leituraTotalVendaBruta);
                             if (ret.SucessoComando)
                             {
-                                dadosReducaoZ.TotalVendaBruta = Util.Util.ToDouble(leituraTotalVendaBruta.Resultado.ToString());
+                                dadosReducaoZ.TotalVendaBruta = Util.ToDouble(leituraTotalVendaBruta.Resultado.ToString());
                             }
                         }
                     }
@@ -1163,7 +1162,7 @@ namespace Melnorel.RenlaZa.Business
                     // Otherwise it runs when the profile is "s" or when HorarioVerao.cfg exists.
                     if (DadosECFAtual != null && DadosECFAtual.IdFabricante != 38)
                     {
-                        if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.ECF_TratarHorarioVerao) == "s" || File.Exists(Path.Combine(Util.Util.PastaExecutavel, "HorarioVerao.cfg")))
+                        if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.ECF_TratarHorarioVerao) == "s" || File.Exists(Path.Combine(Util.PastaExecutavel, "HorarioVerao.cfg")))
                         {
                             tratarAjusteHorarioVerao(reducaoZ);
                         }
@@ -1204,7 +1203,7 @@ namespace Melnorel.RenlaZa.Business
                 if (Sistema.VersaoClientePadraoNacional && reducaoZ.RZEmitidaAutomaticamentePeloECF)
                 {
                     string mensagemRZAutomatica = "ATENÇÃO! O ECF está configurado para emitir a Redução Z de forma automática.\r\nÉ extremamente recomendável desprogramar a emissão automática da Redução Z.\r\n\r\nFavor providenciar esse ajuste urgentemente, solicitando a intervenção técnica!";
-                    Util.Util.GerarLog(TiposLog.Geral, mensagemRZAutomatica);
+                    Util.GerarLog(TiposLog.Geral, mensagemRZAutomatica);
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagemRZAutomatica, TiposMensagem.Alerta);
                 }
 
@@ -1307,7 +1306,7 @@ namespace Melnorel.RenlaZa.Business
                 return false;
             }
 
-            ultimoCOO = Util.Util.ToInt32(acaoECF.Resultado.ToString());
+            ultimoCOO = Util.ToInt32(acaoECF.Resultado.ToString());
             return true;
         }
 
@@ -1336,7 +1335,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 return false;
             }
-            venda.NumeroCOO = Util.Util.ToInt32(acaoECF.Resultado.ToString());
+            venda.NumeroCOO = Util.ToInt32(acaoECF.Resultado.ToString());
 
             // Non-fiscal vouchers have no CCF, so the CCF read is skipped and the sale keeps its
             // previous NumeroCCF.
@@ -1348,7 +1347,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     return false;
                 }
-                venda.NumeroCCF = Util.Util.ToInt32(acaoECF.Resultado.ToString());
+                venda.NumeroCCF = Util.ToInt32(acaoECF.Resultado.ToString());
             }
 
             // The opening time of the current document is read. MinValue means failure.
@@ -1586,7 +1585,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Quitacao.IndiceTotalizadorNaoFiscalECFQuitacao = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Quitacao.IndiceTotalizadorNaoFiscalECFQuitacao = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             PDV.IndiceTotalizadorNaoFiscalECFReceita = -1;
@@ -1595,7 +1594,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                PDV.IndiceTotalizadorNaoFiscalECFReceita = Util.Util.ToInt32(programacao.Resultado.ToString());
+                PDV.IndiceTotalizadorNaoFiscalECFReceita = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             Caixa.IndiceTotalizadorNaoFiscalHaverCliente = -1;
@@ -1604,7 +1603,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Caixa.IndiceTotalizadorNaoFiscalHaverCliente = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Caixa.IndiceTotalizadorNaoFiscalHaverCliente = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             Caixa.IndiceTotalizadorNaoFiscalRPS = -1;
@@ -1613,7 +1612,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Caixa.IndiceTotalizadorNaoFiscalRPS = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Caixa.IndiceTotalizadorNaoFiscalRPS = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             PDV.IndiceTotalizadorNaoFiscalECFTrocaFormasPgto = -1;
@@ -1622,7 +1621,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                PDV.IndiceTotalizadorNaoFiscalECFTrocaFormasPgto = Util.Util.ToInt32(programacao.Resultado.ToString());
+                PDV.IndiceTotalizadorNaoFiscalECFTrocaFormasPgto = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             PDV.IndiceTotalizadorNaoFiscalECFRecargaCelular = -1;
@@ -1631,7 +1630,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                PDV.IndiceTotalizadorNaoFiscalECFRecargaCelular = Util.Util.ToInt32(programacao.Resultado.ToString());
+                PDV.IndiceTotalizadorNaoFiscalECFRecargaCelular = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             // The bill-payment totalizer is looked up only when the banking correspondent is
@@ -1644,7 +1643,7 @@ namespace Melnorel.RenlaZa.Business
                 ret = ControleECF.Realizar(programacao);
                 if (ret.SucessoComando)
                 {
-                    PDV.IndiceTotalizadorNaoFiscalECFPagamentoConta = Util.Util.ToInt32(programacao.Resultado.ToString());
+                    PDV.IndiceTotalizadorNaoFiscalECFPagamentoConta = Util.ToInt32(programacao.Resultado.ToString());
                 }
             }
         }
@@ -1661,7 +1660,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Fiscal.IndiceTipoRelatorioGerencialIdentificacaoPAFECF = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Fiscal.IndiceTipoRelatorioGerencialIdentificacaoPAFECF = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             Fiscal.IndiceTipoRelatorioGerencialMeiosPagamento = -1;
@@ -1670,7 +1669,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Fiscal.IndiceTipoRelatorioGerencialMeiosPagamento = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Fiscal.IndiceTipoRelatorioGerencialMeiosPagamento = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             Fiscal.IndiceTipoRelatorioGerencialControleEncerrantes = -1;
@@ -1679,7 +1678,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Fiscal.IndiceTipoRelatorioGerencialControleEncerrantes = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Fiscal.IndiceTipoRelatorioGerencialControleEncerrantes = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             Fiscal.IndiceTipoRelatorioGerencialAbastecimentosPendentes = -1;
@@ -1688,7 +1687,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Fiscal.IndiceTipoRelatorioGerencialAbastecimentosPendentes = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Fiscal.IndiceTipoRelatorioGerencialAbastecimentosPendentes = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             Fiscal.IndiceTipoRelatorioGerencialCaixa = -1;
@@ -1697,7 +1696,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Fiscal.IndiceTipoRelatorioGerencialCaixa = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Fiscal.IndiceTipoRelatorioGerencialCaixa = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             Fiscal.IndiceTipoRelatorioGerencialParametrosConfiguracao = -1;
@@ -1706,7 +1705,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Fiscal.IndiceTipoRelatorioGerencialParametrosConfiguracao = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Fiscal.IndiceTipoRelatorioGerencialParametrosConfiguracao = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             Fiscal.IndiceTipoRelatorioGerencialTEF = -1;
@@ -1715,7 +1714,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Fiscal.IndiceTipoRelatorioGerencialTEF = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Fiscal.IndiceTipoRelatorioGerencialTEF = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             Fiscal.IndiceTipoRelatorioGerencialFidelidade = -1;
@@ -1724,7 +1723,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Fiscal.IndiceTipoRelatorioGerencialFidelidade = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Fiscal.IndiceTipoRelatorioGerencialFidelidade = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             Fiscal.IndiceTipoRelatorioGerencialRPS = -1;
@@ -1733,7 +1732,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Fiscal.IndiceTipoRelatorioGerencialRPS = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Fiscal.IndiceTipoRelatorioGerencialRPS = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             Fiscal.IndiceTipoRelatorioGerencialVendaPrazo = -1;
@@ -1742,7 +1741,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Fiscal.IndiceTipoRelatorioGerencialVendaPrazo = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Fiscal.IndiceTipoRelatorioGerencialVendaPrazo = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             Fiscal.IndiceTipoRelatorioGerencialDetalheTroco = -1;
@@ -1751,7 +1750,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Fiscal.IndiceTipoRelatorioGerencialDetalheTroco = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Fiscal.IndiceTipoRelatorioGerencialDetalheTroco = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             Fiscal.IndiceTipoRelatorioGerencialRecebimentoCliente = -1;
@@ -1760,7 +1759,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Fiscal.IndiceTipoRelatorioGerencialRecebimentoCliente = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Fiscal.IndiceTipoRelatorioGerencialRecebimentoCliente = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             Fiscal.IndiceTipoRelatorioGerencialEstoque = -1;
@@ -1769,7 +1768,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Fiscal.IndiceTipoRelatorioGerencialEstoque = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Fiscal.IndiceTipoRelatorioGerencialEstoque = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             Fiscal.IndiceTipoRelatorioGerencialAfericao = -1;
@@ -1778,7 +1777,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Fiscal.IndiceTipoRelatorioGerencialAfericao = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Fiscal.IndiceTipoRelatorioGerencialAfericao = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             Fiscal.IndiceTipoRelatorioGerencialDescontinuidadeEncerrantes = -1;
@@ -1787,7 +1786,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Fiscal.IndiceTipoRelatorioGerencialDescontinuidadeEncerrantes = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Fiscal.IndiceTipoRelatorioGerencialDescontinuidadeEncerrantes = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             Fiscal.IndiceTipoRelatorioGerencialComunicacaoBicos = -1;
@@ -1796,7 +1795,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Fiscal.IndiceTipoRelatorioGerencialComunicacaoBicos = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Fiscal.IndiceTipoRelatorioGerencialComunicacaoBicos = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             Fiscal.IndiceTipoRelatorioGerencialConferenciaConta = -1;
@@ -1805,7 +1804,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Fiscal.IndiceTipoRelatorioGerencialConferenciaConta = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Fiscal.IndiceTipoRelatorioGerencialConferenciaConta = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             Fiscal.IndiceTipoRelatorioGerencialContasAbertas = -1;
@@ -1814,7 +1813,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Fiscal.IndiceTipoRelatorioGerencialContasAbertas = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Fiscal.IndiceTipoRelatorioGerencialContasAbertas = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             Fiscal.IndiceTipoRelatorioGerencialTransferenciaItensEntreContas = -1;
@@ -1823,7 +1822,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Fiscal.IndiceTipoRelatorioGerencialTransferenciaItensEntreContas = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Fiscal.IndiceTipoRelatorioGerencialTransferenciaItensEntreContas = Util.ToInt32(programacao.Resultado.ToString());
             }
 
             Fiscal.IndiceTipoRelatorioGerencialRecargaCelular = -1;
@@ -1832,7 +1831,7 @@ namespace Melnorel.RenlaZa.Business
             ret = ControleECF.Realizar(programacao);
             if (ret.SucessoComando)
             {
-                Fiscal.IndiceTipoRelatorioGerencialRecargaCelular = Util.Util.ToInt32(programacao.Resultado.ToString());
+                Fiscal.IndiceTipoRelatorioGerencialRecargaCelular = Util.ToInt32(programacao.Resultado.ToString());
             }
         }
 
@@ -1848,7 +1847,7 @@ namespace Melnorel.RenlaZa.Business
                 return;
             }
 
-            if (Util.Util.IsNullOrEmpty((IList)CacheDados.FormasPagamentoPadrao))
+            if (Util.IsNullOrEmpty((IList)CacheDados.FormasPagamentoPadrao))
             {
                 return;
             }
@@ -1868,7 +1867,7 @@ namespace Melnorel.RenlaZa.Business
             if (!ret.SucessoComando)
             {
                 string mensagem = "ATENÇÃO! Não foi possível incluir no ECF todas as formas de pagamento necessárias.\r\nAlgumas formas de pagamento podem ser registradas incorretamente!\r\n\r\nEntre em contato com o suporte técnico.";
-                Util.Util.GerarLog(TiposLog.Geral, "ERRO: " + mensagem);
+                Util.GerarLog(TiposLog.Geral, "ERRO: " + mensagem);
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagem, TiposMensagem.Erro);
             }
         }
@@ -1936,7 +1935,7 @@ namespace Melnorel.RenlaZa.Business
         /// <returns>True, caso a impressão seja concluída; false, caso contrário.</returns>
         public static bool ImprimirComprovanteCreditoDebito(string texto, int coo, string descricaoFormaPgto, double valorPgto)
         {
-            texto = Util.Util.RemoverCaracteresNaoImprimiveis(texto);
+            texto = Util.RemoverCaracteresNaoImprimiveis(texto);
 
             ret = ControleECF.Realizar(new AberturaComprovanteCreditoDebito() { Coo = coo, DescricaoFormaPagamento = descricaoFormaPgto, Valor = valorPgto }, true);
             if (ret.SucessoComando)
@@ -1961,7 +1960,7 @@ namespace Melnorel.RenlaZa.Business
         /// <returns>True, caso a impressão seja concluída; false, caso contrário.</returns>
         public static bool ImprimirRelatorioGerencial(int indiceTipoRelatorioGerencial, string titulo, string texto)
         {
-            texto = Util.Util.RemoverCaracteresNaoImprimiveis(texto);
+            texto = Util.RemoverCaracteresNaoImprimiveis(texto);
 
             if (Console)
             {
@@ -1997,7 +1996,7 @@ namespace Melnorel.RenlaZa.Business
         /// <returns>True, caso a impressão seja concluída; false, caso contrário.</returns>
         public static bool ImprimirRelatorioGerencialComTratamentoReinicioEmCasoErro(int indiceTipoRelatorioGerencial, string titulo, string texto)
         {
-            texto = Util.Util.RemoverCaracteresNaoImprimiveis(texto);
+            texto = Util.RemoverCaracteresNaoImprimiveis(texto);
 
             if (ComunicacaoImpressoraNaoFiscal.UsarFilaImpressaoDocumentos)
             {
@@ -2081,7 +2080,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     return true;
                 }
-                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível imprimir a Sangria" + (Util.Util.IsNullOrTrimEmpty(mensagemFalha) ? string.Empty : "\r\n\r\nDetalhes: " + mensagemFalha), TiposMensagem.Erro);
+                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível imprimir a Sangria" + (Util.IsNullOrTrimEmpty(mensagemFalha) ? string.Empty : "\r\n\r\nDetalhes: " + mensagemFalha), TiposMensagem.Erro);
                 return false;
             }
 
@@ -2098,7 +2097,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     return true;
                 }
-                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível imprimir o Suprimento" + (Util.Util.IsNullOrTrimEmpty(mensagemFalha) ? string.Empty : "\r\n\r\nDetalhes: " + mensagemFalha), TiposMensagem.Erro);
+                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível imprimir o Suprimento" + (Util.IsNullOrTrimEmpty(mensagemFalha) ? string.Empty : "\r\n\r\nDetalhes: " + mensagemFalha), TiposMensagem.Erro);
                 return false;
             }
 
@@ -2151,7 +2150,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     return true;
                 }
-                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível imprimir o Suprimento" + (Util.Util.IsNullOrTrimEmpty(mensagemFalha) ? string.Empty : "\r\n\r\nDetalhes: " + mensagemFalha), TiposMensagem.Erro);
+                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível imprimir o Suprimento" + (Util.IsNullOrTrimEmpty(mensagemFalha) ? string.Empty : "\r\n\r\nDetalhes: " + mensagemFalha), TiposMensagem.Erro);
                 return false;
             }
 
@@ -2300,7 +2299,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     return true;
                 }
-                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível imprimir a Sangria" + (Util.Util.IsNullOrTrimEmpty(mensagemFalha) ? string.Empty : "\r\n\r\nDetalhes: " + mensagemFalha), TiposMensagem.Erro);
+                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível imprimir a Sangria" + (Util.IsNullOrTrimEmpty(mensagemFalha) ? string.Empty : "\r\n\r\nDetalhes: " + mensagemFalha), TiposMensagem.Erro);
                 return false;
             }
 
@@ -2333,15 +2332,15 @@ namespace Melnorel.RenlaZa.Business
 
             if (TratarRetornoECF(ret, mensagemFalha, false))
             {
-                if (!Util.Util.IsNullOrTrimEmpty(ret.ArquivoGerado) && File.Exists(ret.ArquivoGerado))
+                if (!Util.IsNullOrTrimEmpty(ret.ArquivoGerado) && File.Exists(ret.ArquivoGerado))
                 {
                     arquivoGerado = ret.ArquivoGerado;
                 }
-                else if (Util.Util.IsNullOrTrimEmpty(nomeArquivo) || !File.Exists(nomeArquivo))
+                else if (Util.IsNullOrTrimEmpty(nomeArquivo) || !File.Exists(nomeArquivo))
                 {
                     // The scan uses the last-write time, so any file in the folder written after
                     // the start time and starting with "E01" can match.
-                    foreach (string arquivo in Directory.GetFiles(Util.Util.PastaArquivosFiscais))
+                    foreach (string arquivo in Directory.GetFiles(Util.PastaArquivosFiscais))
                     {
                         if (File.GetLastWriteTime(arquivo) > dataHoraInicioGeracao)
                         {
@@ -2349,7 +2348,7 @@ namespace Melnorel.RenlaZa.Business
                             if (linhas.Length != 0)
                             {
                                 string primeiraLinha = linhas[0];
-                                if (!Util.Util.IsNullOrTrimEmpty(primeiraLinha) && primeiraLinha.StartsWith("E01"))
+                                if (!Util.IsNullOrTrimEmpty(primeiraLinha) && primeiraLinha.StartsWith("E01"))
                                 {
                                     arquivoGerado = arquivo;
                                     break;
@@ -2363,7 +2362,7 @@ namespace Melnorel.RenlaZa.Business
                     arquivoGerado = nomeArquivo;
                 }
 
-                if (Util.Util.IsNullOrTrimEmpty(arquivoGerado))
+                if (Util.IsNullOrTrimEmpty(arquivoGerado))
                 {
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagemFalha, TiposMensagem.Erro);
                 }
@@ -2376,7 +2375,7 @@ namespace Melnorel.RenlaZa.Business
                     }
                     catch (Exception ex)
                     {
-                        CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível gravar o arquivo\r\n\r\nDetalhes: " + Util.Util.GetExceptionDetails(ex), TiposMensagem.Erro);
+                        CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível gravar o arquivo\r\n\r\nDetalhes: " + Util.GetExceptionDetails(ex), TiposMensagem.Erro);
                         arquivoGerado = string.Empty;
                     }
                 }
@@ -2392,9 +2391,9 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         private static string MoverArquivoPastasFiscais(string arquivoGerado)
         {
-            if (!arquivoGerado.Contains(Util.Util.PastaArquivosFiscais))
+            if (!arquivoGerado.Contains(Util.PastaArquivosFiscais))
             {
-                string arquivoDestino = Path.Combine(Util.Util.PastaArquivosFiscais, Path.GetFileName(arquivoGerado));
+                string arquivoDestino = Path.Combine(Util.PastaArquivosFiscais, Path.GetFileName(arquivoGerado));
                 if (File.Exists(arquivoDestino))
                 {
                     File.Delete(arquivoDestino);
@@ -2423,8 +2422,8 @@ namespace Melnorel.RenlaZa.Business
             // The name carries the serial number and a timestamp, for example
             // TDM<serial>_20150310_143005.TXT. DadosECFAtual must not be null.
             string nomeArquivo = string.Format("TDM{0}_{1:yyyyMMdd}_{1:HHmmss}.TXT", DadosECFAtual.NumeroSerie, DateTime.Now);
-            string arquivoGerado = Path.Combine(Util.Util.PastaArquivosFiscais, nomeArquivo);
-            string pastaArquivosFormatados = Path.Combine(Util.Util.PastaArquivosFiscais, DadosECFAtual.NomeFabricante, "Arquivos TXT Formatados");
+            string arquivoGerado = Path.Combine(Util.PastaArquivosFiscais, nomeArquivo);
+            string pastaArquivosFormatados = Path.Combine(Util.PastaArquivosFiscais, DadosECFAtual.NomeFabricante, "Arquivos TXT Formatados");
             string arquivoFormatado = Path.Combine(pastaArquivosFormatados, Path.GetFileName(arquivoGerado));
 
             if (File.Exists(arquivoGerado))
@@ -2581,9 +2580,9 @@ namespace Melnorel.RenlaZa.Business
                 arquivoGerado = caminhoArquivo;
                 // A file the printer wrote outside the fiscal folder is copied in and its original
                 // deleted. If the copy fails, the requested path is signed instead.
-                if (!Util.Util.IsNullOrTrimEmpty(ret.ArquivoGerado) && File.Exists(ret.ArquivoGerado) && !ret.ArquivoGerado.Contains(Util.Util.PastaArquivosFiscais))
+                if (!Util.IsNullOrTrimEmpty(ret.ArquivoGerado) && File.Exists(ret.ArquivoGerado) && !ret.ArquivoGerado.Contains(Util.PastaArquivosFiscais))
                 {
-                    string arquivoDestino = Path.Combine(Util.Util.PastaArquivosFiscais, Path.GetFileName(ret.ArquivoGerado));
+                    string arquivoDestino = Path.Combine(Util.PastaArquivosFiscais, Path.GetFileName(ret.ArquivoGerado));
                     try
                     {
                         if (File.Exists(arquivoDestino))
@@ -2604,7 +2603,7 @@ namespace Melnorel.RenlaZa.Business
                     }
                     catch (Exception ex)
                     {
-                        CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível gravar o arquivo " + arquivoDestino + "\r\n\r\nDetalhes: " + Util.Util.GetExceptionDetails(ex), TiposMensagem.Erro);
+                        CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível gravar o arquivo " + arquivoDestino + "\r\n\r\nDetalhes: " + Util.GetExceptionDetails(ex), TiposMensagem.Erro);
                     }
                 }
 
@@ -2664,12 +2663,12 @@ namespace Melnorel.RenlaZa.Business
             {
                 EmissaoLeituraXSerial leituraXSerial = new EmissaoLeituraXSerial();
                 ret = ControleECF.Realizar(leituraXSerial, true);
-                if (ret.SucessoComando && !Util.Util.IsNullOrTrimEmpty(leituraXSerial.Resultado as string))
+                if (ret.SucessoComando && !Util.IsNullOrTrimEmpty(leituraXSerial.Resultado as string))
                 {
                     string arquivoOrigem = leituraXSerial.Resultado as string;
                     // The file always gets the fixed name LeituraX.txt and replaces the previous
                     // one.
-                    string arquivoDestino = Path.Combine(Util.Util.PastaArquivosFiscais, "LeituraX.txt");
+                    string arquivoDestino = Path.Combine(Util.PastaArquivosFiscais, "LeituraX.txt");
                     try
                     {
                         if (File.Exists(arquivoDestino))
@@ -2691,7 +2690,7 @@ namespace Melnorel.RenlaZa.Business
                     }
                     catch (Exception ex)
                     {
-                        CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível gravar o arquivo " + arquivoDestino + "\r\n\r\nDetalhes: " + Util.Util.GetExceptionDetails(ex), TiposMensagem.Erro);
+                        CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível gravar o arquivo " + arquivoDestino + "\r\n\r\nDetalhes: " + Util.GetExceptionDetails(ex), TiposMensagem.Erro);
                     }
                 }
                 else
@@ -2716,24 +2715,24 @@ namespace Melnorel.RenlaZa.Business
 
                 if (tipoIntervalo == TiposIntervaloLeituraMemoriaFiscal.ReducaoZ)
                 {
-                    long reducaoInicial = Util.Util.ToInt64(inicial.ToString());
-                    long reducaoFinal = Util.Util.ToInt64(final.ToString());
+                    long reducaoInicial = Util.ToInt64(inicial.ToString());
+                    long reducaoFinal = Util.ToInt64(final.ToString());
                     // The file name holds the full or simplified flag (C/S) and the range, for
                     // example LMFC_[RZ Inicial 0001]_[RZ Final 0010].txt.
-                    arquivoDestino = Path.Combine(Util.Util.PastaArquivosFiscais, "LMF" + (completa ? "C" : "S") + "_[RZ Inicial " + reducaoInicial.ToString("0000") + "]_[RZ Final " + reducaoFinal.ToString("0000") + "].txt");
+                    arquivoDestino = Path.Combine(Util.PastaArquivosFiscais, "LMF" + (completa ? "C" : "S") + "_[RZ Inicial " + reducaoInicial.ToString("0000") + "]_[RZ Final " + reducaoFinal.ToString("0000") + "].txt");
                     leituraMemoriaFiscal = new EmissaoLeituraMemoriaFiscalSerialPorReducaoZ(reducaoInicial, reducaoFinal, completa, true);
                     ret = ControleECF.Realizar(leituraMemoriaFiscal, true);
                 }
                 else if (tipoIntervalo == TiposIntervaloLeituraMemoriaFiscal.Data)
                 {
-                    arquivoDestino = Path.Combine(Util.Util.PastaArquivosFiscais, "LMF" + (completa ? "C" : "S") + "_[Data Inicial " + ((DateTime)inicial).ToString("yyyyMMdd") + "]_[Data Final " + ((DateTime)final).ToString("yyyyMMdd") + "].txt");
+                    arquivoDestino = Path.Combine(Util.PastaArquivosFiscais, "LMF" + (completa ? "C" : "S") + "_[Data Inicial " + ((DateTime)inicial).ToString("yyyyMMdd") + "]_[Data Final " + ((DateTime)final).ToString("yyyyMMdd") + "].txt");
                     leituraMemoriaFiscal = new EmissaoLeituraMemoriaFiscalSerialPorData((DateTime)inicial, (DateTime)final, completa, true);
                     ret = ControleECF.Realizar(leituraMemoriaFiscal, true);
                 }
 
                 // ret stays null when the interval type matches neither branch. The else branch
                 // then passes null to TratarRetornoECF.
-                if (ret != null && ret.SucessoComando && !Util.Util.IsNullOrTrimEmpty(leituraMemoriaFiscal.Resultado as string))
+                if (ret != null && ret.SucessoComando && !Util.IsNullOrTrimEmpty(leituraMemoriaFiscal.Resultado as string))
                 {
                     string arquivoOrigem = leituraMemoriaFiscal.Resultado as string;
                     try
@@ -2757,7 +2756,7 @@ namespace Melnorel.RenlaZa.Business
                     }
                     catch (Exception ex)
                     {
-                        CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível gravar o arquivo\r\n" + arquivoDestino + "\r\n\r\nDetalhes: " + Util.Util.GetExceptionDetails(ex), TiposMensagem.Erro);
+                        CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível gravar o arquivo\r\n" + arquivoDestino + "\r\n\r\nDetalhes: " + Util.GetExceptionDetails(ex), TiposMensagem.Erro);
                     }
                 }
                 else
@@ -3010,7 +3009,7 @@ namespace Melnorel.RenlaZa.Business
                 return false;
             }
 
-            ultimoCONF = Util.Util.ToInt32(acaoECF.Resultado.ToString());
+            ultimoCONF = Util.ToInt32(acaoECF.Resultado.ToString());
             return true;
         }
 
@@ -3038,7 +3037,7 @@ namespace Melnorel.RenlaZa.Business
                 return false;
             }
 
-            ultimoCRG = Util.Util.ToInt32(acaoECF.Resultado.ToString());
+            ultimoCRG = Util.ToInt32(acaoECF.Resultado.ToString());
             return true;
         }
 
@@ -3066,7 +3065,7 @@ namespace Melnorel.RenlaZa.Business
                 return false;
             }
 
-            ultimoCCD = Util.Util.ToInt32(acaoECF.Resultado.ToString());
+            ultimoCCD = Util.ToInt32(acaoECF.Resultado.ToString());
             return true;
         }
 
@@ -3075,27 +3074,27 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         public static void SolicitarEmissaoReducaoZ()
         {
-            Util.Util.GerarLog(TiposLog.Parâmetros, "A emissão da RZ foi solicitada!");
+            Util.GerarLog(TiposLog.Parâmetros, "A emissão da RZ foi solicitada!");
 
             bool emitiuRZ;
             DetalhesSituacaoReducaoZ detalheSituacaoRZ;
             ResolverRZPendente(out emitiuRZ, out detalheSituacaoRZ);
             if (emitiuRZ)
             {
-                Util.Util.GerarLog(TiposLog.Parâmetros, "A RZ estava pendente e foi emitida!");
+                Util.GerarLog(TiposLog.Parâmetros, "A RZ estava pendente e foi emitida!");
                 return;
             }
 
             if (detalheSituacaoRZ.Situacao == SituacoesReducaoZ.Pendente)
             {
-                Util.Util.GerarLog(TiposLog.Parâmetros, "A RZ está pendente e o sistema fez uma tentativa de emissão, mas NÃO foi bem sucedida!");
+                Util.GerarLog(TiposLog.Parâmetros, "A RZ está pendente e o sistema fez uma tentativa de emissão, mas NÃO foi bem sucedida!");
                 return;
             }
 
             if (detalheSituacaoRZ.Situacao == SituacoesReducaoZ.JaEmitida)
             {
                 string mensagemJaEmitida = "A Redução Z de hoje já foi emitida";
-                Util.Util.GerarLog(TiposLog.Parâmetros, "Apresentou msg: " + mensagemJaEmitida);
+                Util.GerarLog(TiposLog.Parâmetros, "Apresentou msg: " + mensagemJaEmitida);
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagemJaEmitida, TiposMensagem.Informacao);
                 return;
             }
@@ -3110,13 +3109,13 @@ namespace Melnorel.RenlaZa.Business
                     mensagemConfirmacao = "Confirma a emissão da Redução Z e o encerramento do movimento do dia " + detalheSituacaoRZ.DiaMovimentoAberto.ToString("dd/MM/yyyy") + " ?";
                 }
 
-                Util.Util.GerarLog(TiposLog.Parâmetros, "Apresentou msg: " + mensagemConfirmacao);
+                Util.GerarLog(TiposLog.Parâmetros, "Apresentou msg: " + mensagemConfirmacao);
                 if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagemConfirmacao, TiposMensagem.Pergunta, true))
                 {
-                    Util.Util.GerarLog(TiposLog.Parâmetros, "Usuário respondeu 'NÃO'");
+                    Util.GerarLog(TiposLog.Parâmetros, "Usuário respondeu 'NÃO'");
                     return;
                 }
-                Util.Util.GerarLog(TiposLog.Parâmetros, "Usuário respondeu 'SIM'");
+                Util.GerarLog(TiposLog.Parâmetros, "Usuário respondeu 'SIM'");
             }
             else
             {
@@ -3124,25 +3123,25 @@ namespace Melnorel.RenlaZa.Business
                 TimeSpan horaMinimaEmissao;
                 // The minimum time applies only when the profile has a non-zero number and matches
                 // hh:mm. Anything else, such as empty, "00:00" or "7h", imposes no limit.
-                if (Util.Util.ToInt32(Util.Util.ObterApenasNumeros(horarioMinimo)) > 0 && TimeSpan.TryParseExact(horarioMinimo, @"hh\:mm", null, out horaMinimaEmissao))
+                if (Util.ToInt32(Util.ObterApenasNumeros(horarioMinimo)) > 0 && TimeSpan.TryParseExact(horarioMinimo, @"hh\:mm", null, out horaMinimaEmissao))
                 {
                     if (DateTime.Now.TimeOfDay < horaMinimaEmissao)
                     {
                         string mensagemHorario = string.Format("A Redução Z só pode ser emitida a partir das {0:hh\\:mm} hs", horaMinimaEmissao);
-                        Util.Util.GerarLog(TiposLog.Parâmetros, "Apresentou msg: " + mensagemHorario);
+                        Util.GerarLog(TiposLog.Parâmetros, "Apresentou msg: " + mensagemHorario);
                         CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagemHorario, TiposMensagem.Informacao);
                         return;
                     }
                 }
 
                 string mensagemBloqueio = "ATENÇÃO! Após a emissão da Redução Z, o ECF ficará bloqueado e não será possível realizar mais vendas no dia de hoje (" + detalheSituacaoRZ.DataHoraRelogioECF.ToString("dd/MM/yyyy") + ").\r\n\r\nTem certeza que deseja emitir a Redução Z?";
-                Util.Util.GerarLog(TiposLog.Parâmetros, "Apresentou msg: " + mensagemBloqueio);
+                Util.GerarLog(TiposLog.Parâmetros, "Apresentou msg: " + mensagemBloqueio);
                 if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagemBloqueio, TiposMensagem.Alerta, false))
                 {
-                    Util.Util.GerarLog(TiposLog.Parâmetros, "Usuário respondeu 'NÃO'");
+                    Util.GerarLog(TiposLog.Parâmetros, "Usuário respondeu 'NÃO'");
                     return;
                 }
-                Util.Util.GerarLog(TiposLog.Parâmetros, "Usuário respondeu 'SIM'");
+                Util.GerarLog(TiposLog.Parâmetros, "Usuário respondeu 'SIM'");
             }
 
             // In the national version the movement date comes from the pending details, or from
@@ -3160,13 +3159,13 @@ namespace Melnorel.RenlaZa.Business
                 {
                     if (!Fiscal.TratarImpressaoRelatorioMensalMedicaoFisicaTanquesPAFECF(dataMovimento, true))
                     {
-                        Util.Util.GerarLog(TiposLog.Parâmetros, "Emissão de RZ abortada por falta de impressão do relatório mensal de medição física (PAF-ECF)");
+                        Util.GerarLog(TiposLog.Parâmetros, "Emissão de RZ abortada por falta de impressão do relatório mensal de medição física (PAF-ECF)");
                         return;
                     }
 
                     if (!Fiscal.BaixarPreContasAbertasDiaAnterior(dataMovimento))
                     {
-                        Util.Util.GerarLog(TiposLog.Parâmetros, "Emissão de RZ abortada por falha na baixa das pré contas abertas no dia anterior (PAF-ECF)");
+                        Util.GerarLog(TiposLog.Parâmetros, "Emissão de RZ abortada por falha na baixa das pré contas abertas no dia anterior (PAF-ECF)");
                         return;
                     }
                 }
@@ -3201,7 +3200,7 @@ namespace Melnorel.RenlaZa.Business
         {
             // Reads the firmware only when it is still empty. A failed read leaves it empty for a
             // later call.
-            if (ControleECF.DadosECF != null && Util.Util.IsNullOrEmpty((IEnumerable)ControleECF.DadosECF.VersaoFirmware))
+            if (ControleECF.DadosECF != null && Util.IsNullOrEmpty((IEnumerable)ControleECF.DadosECF.VersaoFirmware))
             {
                 AcaoECF versaoFirmware = new VersaoFirmware();
                 ret = ControleECF.Realizar(versaoFirmware);
@@ -3259,11 +3258,11 @@ namespace Melnorel.RenlaZa.Business
                 ret = ControleECF.Realizar(consultaNumeroColunas);
                 if (ret.SucessoComando)
                 {
-                    return Util.Util.ToInt32(consultaNumeroColunas.Resultado.ToString());
+                    return Util.ToInt32(consultaNumeroColunas.Resultado.ToString());
                 }
             }
 
-            return Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Impressao_NumeroColunas));
+            return Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Impressao_NumeroColunas));
         }
 
         /// <summary>
@@ -3281,7 +3280,7 @@ namespace Melnorel.RenlaZa.Business
                 cnpj = leituraCNPJ.Resultado.ToString();
             }
 
-            if (Util.Util.IsNullOrTrimEmpty(cnpj) && !TratarRetornoECF(ret, "Não foi possível ler o CNPJ cadastrado na impressora fiscal.", false))
+            if (Util.IsNullOrTrimEmpty(cnpj) && !TratarRetornoECF(ret, "Não foi possível ler o CNPJ cadastrado na impressora fiscal.", false))
             {
                 return string.Empty;
             }
@@ -3437,7 +3436,7 @@ namespace Melnorel.RenlaZa.Business
                 return false;
             }
 
-            crz = Util.Util.ToInt32(acaoECF.Resultado.ToString());
+            crz = Util.ToInt32(acaoECF.Resultado.ToString());
             return true;
         }
 

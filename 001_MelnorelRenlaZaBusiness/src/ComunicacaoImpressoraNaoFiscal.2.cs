@@ -8,7 +8,6 @@ using NHibernate.Criterion;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.ImpressoraNaoFiscal;
-using Melnorel.RenlaZa.Util;
 
 using File = System.IO.File;
 

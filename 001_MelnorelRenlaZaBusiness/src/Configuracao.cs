@@ -14,7 +14,6 @@ using System.IO;
 using AMS.Profile;
 using System.Reflection;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Business
 {

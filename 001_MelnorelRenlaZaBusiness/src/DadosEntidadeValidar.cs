@@ -8,7 +8,6 @@
  */
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using System;
 
 namespace Melnorel.RenlaZa.Business
@@ -21,7 +20,7 @@ namespace Melnorel.RenlaZa.Business
         /// Computed on every read by lowercasing the enum's description, so it always follows the
         /// current TipoEntidade.
         /// </summary>
-        public string NomeTipoEntidade { get => Util.Util.GetDescription(TipoEntidade).ToLower(); }
+        public string NomeTipoEntidade { get => Util.GetDescription(TipoEntidade).ToLower(); }
         public Int32 IdEntidade { get; set; }
         public String Descricao { get; set; }
         public String SiglaUnidadeMedida { get; set; }

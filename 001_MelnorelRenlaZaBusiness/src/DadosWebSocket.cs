@@ -10,7 +10,6 @@ using System;
 using System.Linq;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using NHibernate;
 using NHibernate.Criterion;
 

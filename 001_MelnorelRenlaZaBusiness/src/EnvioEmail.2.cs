@@ -5,7 +5,6 @@ using System.Linq;
 using System.IO;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Gaveta;
 using NHibernate.Criterion;
 

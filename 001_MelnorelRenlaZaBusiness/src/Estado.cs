@@ -6,7 +6,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data.Enum;
 using NHibernate;
 using NHibernate.Transform;

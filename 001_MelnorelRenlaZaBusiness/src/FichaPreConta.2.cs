@@ -5,7 +5,6 @@ using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.SqlCommand;
 
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data.Enum;
 
 namespace Melnorel.RenlaZa.Business
@@ -63,7 +62,7 @@ namespace Melnorel.RenlaZa.Business
             Disjunction disjunction = new Disjunction();
             // placaVeiculo must not be null. The hyphen is stripped only for the emptiness test,
             // while the query still compares the original string.
-            if (!Util.Util.IsNullOrTrimEmpty(placaVeiculo.Replace("-", "")))
+            if (!Util.IsNullOrTrimEmpty(placaVeiculo.Replace("-", "")))
             {
                 disjunction.Add(Restrictions.Eq("PreConta.PlacaVeiculo", placaVeiculo));
             }
@@ -175,7 +174,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.Erro, "ERRO - Não foi possível excluir a ficha: " + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Erro, "ERRO - Não foi possível excluir a ficha: " + Util.GetExceptionDetails(ex));
                 return false;
             }
         }
@@ -201,7 +200,7 @@ namespace Melnorel.RenlaZa.Business
 
                 // A code that does not convert to a positive id falls through to the barcode
                 // lookup, which then uses the code without the "/".
-                int id = Util.Util.ToInt32(codigo);
+                int id = Util.ToInt32(codigo);
                 if (id > 0)
                 {
                     ficha = RecuperarFichaPorId(id);
@@ -244,7 +243,7 @@ namespace Melnorel.RenlaZa.Business
             // when mostrarMsgFichaNaoEncontrada is false.
             if (!ficha.Ativa)
             {
-                string motivoStr = Util.Util.IsNullOrTrimEmpty(ficha.MotivoInativacao) ? 
+                string motivoStr = Util.IsNullOrTrimEmpty(ficha.MotivoInativacao) ? 
                     string.Empty : "\r\n\r\nMotivo: " + ficha.MotivoInativacao;
                 Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Ficha inativa" + motivoStr, Data.Enum.TiposMensagem.Atencao);
                 return null;
@@ -336,7 +335,7 @@ namespace Melnorel.RenlaZa.Business
         public static void LiberarFichasPresasAEsteTerminal()
         {
             List<Data.FichaPreConta> listaFichasPresas = RecuperarFichasPresasAEsteTerminal();
-            if (Util.Util.IsNullOrEmpty(listaFichasPresas))
+            if (Util.IsNullOrEmpty(listaFichasPresas))
                 return;
 
             List<ComandoBD> comandos = new List<ComandoBD>();

@@ -17,7 +17,6 @@ using System.Text;
 using Melnorel.RenlaZa.Data.Enum;
 using Iesi.Collections.Generic;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Business
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Threading;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using static Melnorel.RenlaZa.Data.Enum.FuncionalidadesEspeciais;
 using System.IO;
 

@@ -20,7 +20,6 @@ using NHibernate.SqlCommand;
 using Melnorel.RenlaZa.Data;
 
 using Melnorel.RenlaZa.Business;
-using Melnorel.RenlaZa.Util.Visuais;
 
 using Melnorel.RenlaZa.ECF;
 using Melnorel.RenlaZa.Gaveta;

@@ -8,7 +8,6 @@
  * reassigned together before each Add.
  */
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.Reflection;

@@ -15,8 +15,6 @@ using Melnorel.RenlaZa.Data.Enum;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Melnorel.RenlaZa.Util;
-using Melnorel.RenlaZa.Util.ArquivosTexto;
 using System.IO;
 using System.Windows.Threading;
 
@@ -167,7 +165,7 @@ namespace Melnorel.RenlaZa.Business
             if (ufParaVerificacao.IsNullOrTrimEmpty())
             {
                 string mensagemErro = "O certificado não possui a informação da UF do cliente";
-                Util.Util.GerarLog(TiposLog.Erro, "ERRO: " + mensagemErro);
+                Util.GerarLog(TiposLog.Erro, "ERRO: " + mensagemErro);
                 throw new Exception(mensagemErro);
             }
 
@@ -329,7 +327,7 @@ namespace Melnorel.RenlaZa.Business
             catch (Exception ex)
             {
                 retorno = false;
-                Util.Util.GerarLog(TiposLog.Erro, "ERRO no tratamento dos alertas de retorno de comunicação com os bicos: " + ex.GetExceptionDetails());
+                Util.GerarLog(TiposLog.Erro, "ERRO no tratamento dos alertas de retorno de comunicação com os bicos: " + ex.GetExceptionDetails());
             }
 
             return retorno;
@@ -349,7 +347,7 @@ namespace Melnorel.RenlaZa.Business
             catch (Exception ex)
             {
                 retorno = false;
-                Util.Util.GerarLog(TiposLog.Erro, "ERRO no tratamento dos alertas de perda de comunicação com os bicos: " + ex.GetExceptionDetails());
+                Util.GerarLog(TiposLog.Erro, "ERRO no tratamento dos alertas de perda de comunicação com os bicos: " + ex.GetExceptionDetails());
             }
 
             return retorno;

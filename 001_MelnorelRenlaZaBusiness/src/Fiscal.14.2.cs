@@ -7,7 +7,6 @@ using System.Linq;
 using Melnorel.RenlaZa.Business.ArquivosFiscais;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.ECF.FuncoesECF;
-using Melnorel.RenlaZa.Util;
 using NHibernate;
 using NHibernate.Criterion;
 using System.Threading;

@@ -35,7 +35,6 @@ using Melnorel.RenlaZa.ParceirosAD;
 using Melnorel.RenlaZa.Reports;
 using Melnorel.RenlaZa.SAT;
 using Melnorel.RenlaZa.SaTAD;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.VeiculoClienteTipoRefeicaoAD;
 using System;
 using System.Collections;

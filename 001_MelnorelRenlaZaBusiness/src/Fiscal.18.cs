@@ -15,7 +15,6 @@ using Melnorel.RenlaZa.Data.Exceptions;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.ECF;
 using Melnorel.RenlaZa.SAT;
-using Melnorel.RenlaZa.Util;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.SqlCommand;

@@ -1,5 +1,4 @@
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using NHibernate;

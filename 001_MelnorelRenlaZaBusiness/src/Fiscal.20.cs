@@ -13,7 +13,6 @@ using System.Linq;
 using System.Xml.Linq;
 
 using Melnorel.RenlaZa.SAT.ACBrSAT;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 
@@ -56,7 +55,7 @@ namespace Melnorel.RenlaZa.Business{
             XElement elemMensagem = new XElement("Mensagem");
             XElement elemEstabelecimento = new XElement("Estabelecimento");
             // Only the digits of the state registration are kept.
-            elemEstabelecimento.Add(new XElement("Ie", Util.Util.ObterApenasNumeros(Sistema.Empresa.InscricaoEstadual)));
+            elemEstabelecimento.Add(new XElement("Ie", Util.ObterApenasNumeros(Sistema.Empresa.InscricaoEstadual)));
             XElement elemPafEcf = new XElement("PafEcf");
 
             elemPafEcf.Add(new XElement("NumeroCredenciamento", obterNumeroCredenciamentoPAFECF()));
@@ -100,7 +99,7 @@ namespace Melnorel.RenlaZa.Business{
                         break;
                     case TiposCT.TributadoIntegral:
                         tributacaoICMS = "Tributado pelo ICMS";
-                        aliquotaICMS = Util.Util.ToString(precoCombustivel.PercentualICMS.GetValueOrDefault(), "0.00", true);
+                        aliquotaICMS = Util.ToString(precoCombustivel.PercentualICMS.GetValueOrDefault(), "0.00", true);
                         break;
                     default:
                         tributacaoICMS = "Nao tributado";
@@ -135,14 +134,14 @@ namespace Melnorel.RenlaZa.Business{
                 elemItem.Add(new XElement("CodigoProprio", estoqueCombustivelInicioDia.Combustivel.CodigoFiscal));
                 // The sign is dropped here and reported separately in SituacaoEstoque; a stock of
                 // -5.5 is written as 5.500 with Negativo.
-                elemItem.Add(new XElement("Quantidade", Util.Util.ToString(Math.Abs(quantidade), "0.000", true)));
-                elemItem.Add(new XElement("QuantidadeTotalAquisicao", Util.Util.ToString(qtdTotalAquisicao, "0.000", true)));
+                elemItem.Add(new XElement("Quantidade", Util.ToString(Math.Abs(quantidade), "0.000", true)));
+                elemItem.Add(new XElement("QuantidadeTotalAquisicao", Util.ToString(qtdTotalAquisicao, "0.000", true)));
                 elemItem.Add(new XElement("Unidade", estoqueCombustivelInicioDia.Combustivel.Tipo.SiglaUnidadeMedida));
-                elemItem.Add(new XElement("ValorUnitario", Util.Util.ToString(precoCombustivel.PrecoVendaVista.GetValueOrDefault(), "0.000", true)));
-                elemItem.Add(new XElement("ValorTotalAquisicao", Util.Util.ToString(valorTotalAquisicao, "0.00", true)));
-                elemItem.Add(new XElement("ValorTotalICMSDebitoFornecedor", Util.Util.ToString(valorTotalICMSDebitoFornecedor, "0.00", true)));
-                elemItem.Add(new XElement("ValorBaseCalculoICMSST", Util.Util.ToString(valorTotalBaseCalculoICMSST, "0.00", true)));
-                elemItem.Add(new XElement("ValorTotalICMSST", Util.Util.ToString(valorTotalICMSST, "0.00", true)));
+                elemItem.Add(new XElement("ValorUnitario", Util.ToString(precoCombustivel.PrecoVendaVista.GetValueOrDefault(), "0.000", true)));
+                elemItem.Add(new XElement("ValorTotalAquisicao", Util.ToString(valorTotalAquisicao, "0.00", true)));
+                elemItem.Add(new XElement("ValorTotalICMSDebitoFornecedor", Util.ToString(valorTotalICMSDebitoFornecedor, "0.00", true)));
+                elemItem.Add(new XElement("ValorBaseCalculoICMSST", Util.ToString(valorTotalBaseCalculoICMSST, "0.00", true)));
+                elemItem.Add(new XElement("ValorTotalICMSST", Util.ToString(valorTotalICMSST, "0.00", true)));
                 elemItem.Add(new XElement("SituacaoTributaria", tributacaoICMS));
                 elemItem.Add(new XElement("Aliquota", aliquotaICMS));
                 // True when rounding changed the value: 1234.56789 gives true, while 1234.5 gives
@@ -173,7 +172,7 @@ namespace Melnorel.RenlaZa.Business{
                         break;
                     case TiposCT.TributadoIntegral:
                         tributacaoICMS = "Tributado pelo ICMS";
-                        aliquotaICMS = Util.Util.ToString(estoqueProdutoInicioDia.Produto.PercentualICMS.GetValueOrDefault(), "0.00", true);
+                        aliquotaICMS = Util.ToString(estoqueProdutoInicioDia.Produto.PercentualICMS.GetValueOrDefault(), "0.00", true);
                         break;
                     default:
                         tributacaoICMS = "Nao tributado";
@@ -183,7 +182,7 @@ namespace Melnorel.RenlaZa.Business{
                 String codigoBarrasGTIN = String.Empty;
                 // The first barcode flagged as GTIN is used; if there are no barcodes or none is
                 // flagged, the element stays empty.
-                if (!Util.Util.IsNullOrEmpty(estoqueProdutoInicioDia.Produto.CodigosBarras) &&
+                if (!Util.IsNullOrEmpty(estoqueProdutoInicioDia.Produto.CodigosBarras) &&
                         estoqueProdutoInicioDia.Produto.CodigosBarras.Any(c => c.PadraoGTIN)) codigoBarrasGTIN = estoqueProdutoInicioDia.Produto.CodigosBarras.First(c => c.PadraoGTIN).CodigoBarra;
                 quantidade = Math.Round(estoqueProdutoInicioDia.Quantidade, 3);
 
@@ -207,14 +206,14 @@ namespace Melnorel.RenlaZa.Business{
                 elemItem.Add(new XElement("CodigoCEST", estoqueProdutoInicioDia.Produto.CodigoCEST ?? String.Empty));
                 elemItem.Add(new XElement("CodigoNCMSH", codigoNCM));
                 elemItem.Add(new XElement("CodigoProprio", estoqueProdutoInicioDia.Produto.Id));
-                elemItem.Add(new XElement("Quantidade", Util.Util.ToString(Math.Abs(quantidade), "0.000", true)));
-                elemItem.Add(new XElement("QuantidadeTotalAquisicao", Util.Util.ToString(qtdTotalAquisicao, "0.000", true)));
+                elemItem.Add(new XElement("Quantidade", Util.ToString(Math.Abs(quantidade), "0.000", true)));
+                elemItem.Add(new XElement("QuantidadeTotalAquisicao", Util.ToString(qtdTotalAquisicao, "0.000", true)));
                 elemItem.Add(new XElement("Unidade", estoqueProdutoInicioDia.Produto.SiglaUnidadeMedida));
-                elemItem.Add(new XElement("ValorUnitario", Util.Util.ToString(estoqueProdutoInicioDia.Produto.PrecoVendaVista.GetValueOrDefault(), "0.000", true)));
-                elemItem.Add(new XElement("ValorTotalAquisicao", Util.Util.ToString(valorTotalAquisicao, "0.00", true)));
-                elemItem.Add(new XElement("ValorTotalICMSDebitoFornecedor", Util.Util.ToString(valorTotalICMSDebitoFornecedor, "0.00", true)));
-                elemItem.Add(new XElement("ValorBaseCalculoICMSST", Util.Util.ToString(valorTotalBaseCalculoICMSST, "0.00", true)));
-                elemItem.Add(new XElement("ValorTotalICMSST", Util.Util.ToString(valorTotalICMSST, "0.00", true)));
+                elemItem.Add(new XElement("ValorUnitario", Util.ToString(estoqueProdutoInicioDia.Produto.PrecoVendaVista.GetValueOrDefault(), "0.000", true)));
+                elemItem.Add(new XElement("ValorTotalAquisicao", Util.ToString(valorTotalAquisicao, "0.00", true)));
+                elemItem.Add(new XElement("ValorTotalICMSDebitoFornecedor", Util.ToString(valorTotalICMSDebitoFornecedor, "0.00", true)));
+                elemItem.Add(new XElement("ValorBaseCalculoICMSST", Util.ToString(valorTotalBaseCalculoICMSST, "0.00", true)));
+                elemItem.Add(new XElement("ValorTotalICMSST", Util.ToString(valorTotalICMSST, "0.00", true)));
                 elemItem.Add(new XElement("SituacaoTributaria", tributacaoICMS));
                 elemItem.Add(new XElement("Aliquota", aliquotaICMS));
                 elemItem.Add(new XElement("IsArredondado", estoqueProdutoInicioDia.Quantidade != quantidade ? "true" : "false"));

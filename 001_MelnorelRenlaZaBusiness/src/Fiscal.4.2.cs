@@ -3,8 +3,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Config.Mapeamentos.Fiscal;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Util;
-using Melnorel.RenlaZa.Util.ArquivosFiscais;
 using NHibernate;
 using System;
 using System.Collections.Generic;

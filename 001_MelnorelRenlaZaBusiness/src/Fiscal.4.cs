@@ -6,7 +6,6 @@ using System.ServiceProcess;
 using NHibernate;
 using NHibernate.Criterion;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Business
 {

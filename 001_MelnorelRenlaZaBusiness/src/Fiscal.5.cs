@@ -14,7 +14,6 @@ using Melnorel.RenlaZa.Business.ArquivosFiscais;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

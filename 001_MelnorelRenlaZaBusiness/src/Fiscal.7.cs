@@ -16,7 +16,6 @@ using System.IO;
 using Melnorel.RenlaZa.Business.ArquivosFiscais;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using NHibernate;
 
 namespace Melnorel.RenlaZa.Business

@@ -13,7 +13,6 @@ using System.Linq;
 using System.IO;
 using Newtonsoft.Json.Linq;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.SAT;
 using Melnorel.RenlaZa.ECF;
 using System.Collections;

@@ -21,7 +21,6 @@ using Melnorel.RenlaZa.SAT;
 using Melnorel.RenlaZa.TEFDedicado;
 using Melnorel.RenlaZa.TEFDedicado.HSBC;
 using Melnorel.RenlaZa.TEFDiscado;
-using Melnorel.RenlaZa.Util;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Linq;

@@ -17,7 +17,6 @@ using System.Linq;
 using System.Reflection;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util.Attributes.PAFECF;
 
 namespace Melnorel.RenlaZa.Business
 {

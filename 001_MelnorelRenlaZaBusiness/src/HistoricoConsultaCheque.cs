@@ -8,7 +8,6 @@
 using System;
 using System.Collections.Generic;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Util;
 using NHibernate;
 using NHibernate.Criterion;
 

@@ -7,7 +7,6 @@
 using System;
 using Melnorel.RenlaZa.Data;
 using System.Windows;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data.Enum;
 
 namespace Melnorel.RenlaZa.Business

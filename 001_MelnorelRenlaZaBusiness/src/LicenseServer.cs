@@ -14,7 +14,6 @@ using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.LicenseServer_Json_Classes;
 using Melnorel.RenlaZa.ECF;
 using Melnorel.RenlaZa.SAT;
-using Melnorel.RenlaZa.Util;
 using NHibernate.Criterion;
 using System;
 using System.Linq;
@@ -183,12 +182,12 @@ namespace Melnorel.RenlaZa.Business {
             {
                 // The returned bool is not examined; success is only recorded in the local log.
                 var response = await HttpRequest.PostAsync<bool>(URL_LOG, logLicenseServer);
-                Util.Util.GerarLog(TiposLog.TratamentoException, "Realizado log no License Server");
+                Util.GerarLog(TiposLog.TratamentoException, "Realizado log no License Server");
             }
             catch (System.Exception ex)
             {
                 // Failures are only logged; nothing retries.
-                Util.Util.GerarLog(TiposLog.TratamentoException, "License Server - Erro ao realizar log : " + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.TratamentoException, "License Server - Erro ao realizar log : " + Util.GetExceptionDetails(ex));
             }
         }
 
@@ -220,9 +219,9 @@ namespace Melnorel.RenlaZa.Business {
                     $"TemporaryIdLicencaUso={respostaValidacaoLicenseServer.TemporaryIdLicencaUso}"
             };
 
-            Util.Util.GerarLog(TiposLog.TratamentoException, "Realizada validação no License Server");
-            Util.Util.GerarLog(TiposLog.TratamentoException, "Dados de envio:\n" + String.Join("\n", validacaoEnviada));
-            Util.Util.GerarLog(TiposLog.TratamentoException, "Dados de resposta:\n" + String.Join("\n", respostaRecebida));
+            Util.GerarLog(TiposLog.TratamentoException, "Realizada validação no License Server");
+            Util.GerarLog(TiposLog.TratamentoException, "Dados de envio:\n" + String.Join("\n", validacaoEnviada));
+            Util.GerarLog(TiposLog.TratamentoException, "Dados de resposta:\n" + String.Join("\n", respostaRecebida));
         }
 
         /// <summary>
@@ -250,9 +249,9 @@ namespace Melnorel.RenlaZa.Business {
                     $"LxStatusLicencaClienteName={respostaCadastroLicenseServer.LxStatusLicencaClienteName}",
             };
 
-            Util.Util.GerarLog(TiposLog.TratamentoException, "Realizado cadastro no License Server");
-            Util.Util.GerarLog(TiposLog.TratamentoException, "Dados de envio:\n" + String.Join("\n", cadastroEnviado));
-            Util.Util.GerarLog(TiposLog.TratamentoException, "Dados de resposta:\n" + String.Join("\n", respostaRecebida));
+            Util.GerarLog(TiposLog.TratamentoException, "Realizado cadastro no License Server");
+            Util.GerarLog(TiposLog.TratamentoException, "Dados de envio:\n" + String.Join("\n", cadastroEnviado));
+            Util.GerarLog(TiposLog.TratamentoException, "Dados de resposta:\n" + String.Join("\n", respostaRecebida));
         }
 
         /// <summary>
@@ -283,7 +282,7 @@ namespace Melnorel.RenlaZa.Business {
             }
             catch (System.Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.TratamentoException, "License Server - Erro ao cadastrar licença : " + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.TratamentoException, "License Server - Erro ao cadastrar licença : " + Util.GetExceptionDetails(ex));
             }
         }
 
@@ -311,12 +310,12 @@ namespace Melnorel.RenlaZa.Business {
         /// </summary>
         public static ApiLicenseServer ObterCredenciaisApiAdmRestrita()
         {
-            string credenciaisJson = AdministracaoRemota.LerParametroRemoto(Util.Util.GetDescription(InformacoesGeraisSistema.CredenciasApiLicenseServer));
-            if (!Util.Util.IsNullOrEmpty(credenciaisJson))
+            string credenciaisJson = AdministracaoRemota.LerParametroRemoto(Util.GetDescription(InformacoesGeraisSistema.CredenciasApiLicenseServer));
+            if (!Util.IsNullOrEmpty(credenciaisJson))
             {
                 // The JSON is parsed as dynamic, so a missing field is only detected when it is
                 // read below.
-                dynamic credencialRemota = Util.Util.ToObjectFromJson<object>(credenciaisJson);
+                dynamic credencialRemota = Util.ToObjectFromJson<object>(credenciaisJson);
                 if (credencialRemota != null)
                 {
                     TiposAmbiente ambiente = Sistema.ModoDesenvolvimento ? TiposAmbiente.Desenvolvimento : TiposAmbiente.Producao;
@@ -423,13 +422,13 @@ namespace Melnorel.RenlaZa.Business {
             {
                 // After an exception the method falls through to return false, showing any message
                 // already set.
-                Util.Util.GerarLog(TiposLog.TratamentoException, $"Validação da licença por Regua de Cobrança: {Util.Util.GetExceptionDetails(ex)}");
+                Util.GerarLog(TiposLog.TratamentoException, $"Validação da licença por Regua de Cobrança: {Util.GetExceptionDetails(ex)}");
             }
             finally
             {
                 Data.CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
 
-                if (!Util.Util.IsNullOrEmpty(mensagemUsuario))
+                if (!Util.IsNullOrEmpty(mensagemUsuario))
                 {
                     if (isExibirLinkFatura)
                     {
@@ -538,8 +537,8 @@ namespace Melnorel.RenlaZa.Business {
             {
                 // && binds tighter than ||, so the test reads as (200 and DesbloqueioConfianca) or
                 // (Erro and that error code); the second pair does not check the status code.
-                if (responseJson.StatusCode == Util.Util.GetId(HttpStatusCode.OK) && responseJson.tipo == Util.Util.GetDescription(LicenseServerTipoRegua.DesbloqueioConfianca)
-                    || responseJson.tipo == Util.Util.GetDescription(LicenseServerTipoRegua.Erro) && responseJson.codigo == Util.Util.GetDescription(LicenseServerErroCodigo.NãoForEncontradoFaturaVinculadaAoCnpj))
+                if (responseJson.StatusCode == Util.GetId(HttpStatusCode.OK) && responseJson.tipo == Util.GetDescription(LicenseServerTipoRegua.DesbloqueioConfianca)
+                    || responseJson.tipo == Util.GetDescription(LicenseServerTipoRegua.Erro) && responseJson.codigo == Util.GetDescription(LicenseServerErroCodigo.NãoForEncontradoFaturaVinculadaAoCnpj))
                 {
                     return true;
                 }
@@ -563,7 +562,7 @@ namespace Melnorel.RenlaZa.Business {
             // key keeps the database value.
             if (Sistema.ModoDesenvolvimento)
             {
-                var profile = new Ini(System.IO.Path.Combine(Util.Util.PastaExecutavel, "..\\Config\\cfwin.ini"));
+                var profile = new Ini(System.IO.Path.Combine(Util.PastaExecutavel, "..\\Config\\cfwin.ini"));
                 cnpj = profile.GetValue("MOCK_DATA", "cnpjLicenseServer")?.ToString() ?? cnpj;
             }
 
@@ -582,14 +581,14 @@ namespace Melnorel.RenlaZa.Business {
                 $"{ApiReguaCobrancaEndpoints.V1}/{ApiReguaCobrancaEndpoints.VALIDAR_LICENCA}",
                 TipoMetodoApi.Post,
                 consulta.Token.Conteudo,
-                Util.Util.ToJson(new
+                Util.ToJson(new
                 {
                     Cnpj = getCnpjEmpresa()
                 }));
 
             if (responseJson != null)
             {
-                if (responseJson.StatusCode == Util.Util.GetId(HttpStatusCode.OK))
+                if (responseJson.StatusCode == Util.GetId(HttpStatusCode.OK))
                 {
                     // Licence message, offline days and status come from the licence object; a
                     // billing event below may override the message.
@@ -601,7 +600,7 @@ namespace Melnorel.RenlaZa.Business {
                     {
                         // The event's tipo text is mapped to LicenseServerTipoRegua by matching
                         // enum descriptions.
-                        consulta.TipoReguaCobranca = Util.Util.GetEnumFromDescription<LicenseServerTipoRegua>((string)responseJson.eventoReguaDeCobranca.tipo);
+                        consulta.TipoReguaCobranca = Util.GetEnumFromDescription<LicenseServerTipoRegua>((string)responseJson.eventoReguaDeCobranca.tipo);
                         if (responseJson.eventoReguaDeCobranca.msg != null)
                         {
                             consulta.MensagemTexto = responseJson.eventoReguaDeCobranca.msg;
@@ -613,11 +612,11 @@ namespace Melnorel.RenlaZa.Business {
                             // invoice-link keys are used, and any others are ignored.
                             foreach (var meta in responseJson.eventoReguaDeCobranca.meta)
                             {
-                                if (meta.chave == Util.Util.GetDescription(LicenseServerMetaChave.FimCarenciaOffline))
+                                if (meta.chave == Util.GetDescription(LicenseServerMetaChave.FimCarenciaOffline))
                                 {
                                     consulta.QtdDiasBloqueio = meta.valor;
                                 }
-                                else if (meta.chave == Util.Util.GetDescription(LicenseServerMetaChave.LinkFatura))
+                                else if (meta.chave == Util.GetDescription(LicenseServerMetaChave.LinkFatura))
                                 {
                                     consulta.LinkFatura = meta.valor;
                                 }
@@ -665,14 +664,14 @@ namespace Melnorel.RenlaZa.Business {
                 $"{ApiReguaCobrancaEndpoints.V1}/{ApiReguaCobrancaEndpoints.AUTENTICACAO}",
                 TipoMetodoApi.Post,
                 null,
-                Util.Util.ToJson(new
+                Util.ToJson(new
                 {
                     email = prmApi.Usuario,
                     password = prmApi.Senha
                 }));
             // Expiry is now plus expires_in_hours from the answer; e.g. 24 gives a token valid
             // until the same time next day, which the rule above revokes five minutes earlier.
-            if (jsonResponse != null && jsonResponse.StatusCode == Util.Util.GetId(HttpStatusCode.OK))
+            if (jsonResponse != null && jsonResponse.StatusCode == Util.GetId(HttpStatusCode.OK))
             {
                 var tokenReguaCobranca = new Token
                 {
@@ -705,15 +704,15 @@ namespace Melnorel.RenlaZa.Business {
             {
                 var httpWebRequest = (HttpWebRequest)WebRequest.Create($"{url}/{endpoint}");
                 httpWebRequest.ContentType = "application/json";
-                if (!Util.Util.IsNullOrEmpty(tokenJwt))
+                if (!Util.IsNullOrEmpty(tokenJwt))
                 {
                     httpWebRequest.Headers["Authorization"] = $"Bearer {tokenJwt}";
                 }
 
                 // The HTTP verb is the description text of the TipoMetodoApi value.
-                httpWebRequest.Method = Util.Util.GetDescription(tipoMetodo);
+                httpWebRequest.Method = Util.GetDescription(tipoMetodo);
 
-                if (!Util.Util.IsNullOrEmpty(bodyJson))
+                if (!Util.IsNullOrEmpty(bodyJson))
                 {
                     // The body is written only when there is one. Method and headers are set
                     // before GetRequestStream because HttpWebRequest rejects changes to them once
@@ -732,14 +731,14 @@ namespace Melnorel.RenlaZa.Business {
             }
             catch (WebException webEx)
             {
-                Util.Util.GerarLog(TiposLog.TratamentoException, $"Consulta API License Server [ERRO - {endpoint}]: {webEx.Message}");
+                Util.GerarLog(TiposLog.TratamentoException, $"Consulta API License Server [ERRO - {endpoint}]: {webEx.Message}");
                 // No response means the server was never reached; 500 makes callers that compare
                 // StatusCode to 200 treat it as a failure.
                 if (webEx.Response == null)
                 {
                     return new
                     {
-                        StatusCode = Util.Util.GetId(HttpStatusCode.InternalServerError)
+                        StatusCode = Util.GetId(HttpStatusCode.InternalServerError)
                     };
                 }
 
@@ -752,7 +751,7 @@ namespace Melnorel.RenlaZa.Business {
             }
             catch (Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.TratamentoException, $"Consulta API License Server [ERRO - {endpoint}]: {Util.Util.GetExceptionDetails(ex)}");
+                Util.GerarLog(TiposLog.TratamentoException, $"Consulta API License Server [ERRO - {endpoint}]: {Util.GetExceptionDetails(ex)}");
             }
 
             return null;
@@ -773,16 +772,16 @@ namespace Melnorel.RenlaZa.Business {
         /// </summary>
         private static dynamic ObterRetornoRequisicao(HttpWebResponse response, string endpoint, string url, string bodyJson)
         {
-            Util.Util.GerarLog(
+            Util.GerarLog(
                 TiposLog.TratamentoException, 
                 $"Consulta API License Server [{response.Method} - {endpoint}] - URL: {url}, Body: {ObterDadosReponse(bodyJson)}");
             
             using (var streamReader = new System.IO.StreamReader(response.GetResponseStream()))
             {
-                var jsonResponse = (dynamic)Util.Util.ToObjectFromJson<object>(streamReader.ReadToEnd());
-                jsonResponse.StatusCode = Util.Util.GetId(response.StatusCode);
+                var jsonResponse = (dynamic)Util.ToObjectFromJson<object>(streamReader.ReadToEnd());
+                jsonResponse.StatusCode = Util.GetId(response.StatusCode);
 
-                Util.Util.GerarLog(
+                Util.GerarLog(
                     TiposLog.TratamentoException,
                     $"Consulta API License Server [{response.Method} - {endpoint}] - URL: {url}, Response: {ObterDadosReponse(jsonResponse)}");
                 

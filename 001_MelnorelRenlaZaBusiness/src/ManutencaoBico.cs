@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Util;
 using NHibernate;
 using NHibernate.Criterion;
 

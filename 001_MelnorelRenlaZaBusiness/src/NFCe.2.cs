@@ -1,7 +1,5 @@
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
-using Melnorel.RenlaZa.Util.Enum;
 using log4net;
 using System;
 using System.Collections.Generic;

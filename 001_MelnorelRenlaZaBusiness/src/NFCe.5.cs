@@ -1,7 +1,6 @@
 using FirebirdSql.Data.FirebirdClient;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util.GerenciadorArquivosNFC;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -9,8 +9,6 @@ using NHibernate;
 using NHibernate.Criterion;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
-using Melnorel.RenlaZa.Util.REPLoteNSU;
 using NHibernate.Transform;
 
 namespace Melnorel.RenlaZa.Business

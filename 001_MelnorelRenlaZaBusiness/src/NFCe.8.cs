@@ -4,8 +4,6 @@ using System.Linq;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.ECF;
-using Melnorel.RenlaZa.Util;
-using Melnorel.RenlaZa.Util.Reflection;
 using NHibernate.Criterion;
 
 namespace Melnorel.RenlaZa.Business

@@ -20,7 +20,6 @@ using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.ImpressoraNaoFiscal;
 using Melnorel.RenlaZa.ECF;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Business.WSInvoicyRecepcao;
 
 using Dados = Melnorel.RenlaZa.Data;

@@ -16,7 +16,6 @@ using Melnorel.RenlaZa.Data.Response;
 using Melnorel.RenlaZa.Data.Wi_Fi;
 using Melnorel.RenlaZa.Data.Wi_Fi.MensagensIO;
 using Melnorel.RenlaZa.ECF;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -289,7 +288,7 @@ namespace Melnorel.RenlaZa.Business
                 foreach (var chequeEmitido in iTroco.ChequesEmitidos)
                 {
                     //Com o zero a esquerda, se dá tratamento para busca de cheques sem ter que comparar com blocos de 6 caracteres testes na base nhibernate
-                    chequeEmitido.NumeroCheque = Util.Util.ToInt32(chequeEmitido.NumeroCheque).ToString("000000");
+                    chequeEmitido.NumeroCheque = Util.ToInt32(chequeEmitido.NumeroCheque).ToString("000000");
                     chequeEmitido.ItemTrocoOperacao = iTroco;
 
                     comandos.Add(new ComandoBD { TipoComando = TipoComandoBD.Salvar, Objeto = chequeEmitido });

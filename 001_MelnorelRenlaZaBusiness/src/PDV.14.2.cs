@@ -8,7 +8,6 @@ using Melnorel.RenlaZa.Data.ExceptionsRenlaZa;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.Data.Interfaces.Params;
 using Melnorel.RenlaZa.Data.Mapeamentos;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -10,8 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Melnorel.RenlaZa.Util;
-using Melnorel.RenlaZa.Util.Internet;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.Data.Enum;

@@ -7,7 +7,6 @@ using System.Text;
 using System.Web;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.SAT;
 using Melnorel.RenlaZa.ECF;
 

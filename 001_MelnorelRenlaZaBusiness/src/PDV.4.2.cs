@@ -5,8 +5,6 @@ using Melnorel.RenlaZa.DAO;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.ECF;
-using Melnorel.RenlaZa.Util;
-using Melnorel.RenlaZa.Util.Interfaces;
 
 namespace Melnorel.RenlaZa.Business
 {

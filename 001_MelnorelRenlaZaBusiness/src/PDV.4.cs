@@ -15,7 +15,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.ECF;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Business
 {
@@ -168,7 +167,7 @@ namespace Melnorel.RenlaZa.Business
 							{
 								// A DTEF payment needs a positive terminal NSU to be reversed;
 								// otherwise the cancellation stops at once.
-								if (Util.Util.ToInt32(pgto.DetalhePgtoCartao.NSUSistemaTEF) <= 0)
+								if (Util.ToInt32(pgto.DetalhePgtoCartao.NSUSistemaTEF) <= 0)
 								{
 									CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível estornar o pagamento TEF, portanto não é permitido cancelar a venda", TiposMensagem.Atencao);
 									return false;
@@ -188,12 +187,12 @@ namespace Melnorel.RenlaZa.Business
 								// manual cancellation instead.
 								if (pagtosACancelarManualmente.Count == 0)
 								{
-									if (TEF.RealizarTransacaoDTEF(ConjuntoTransacoesDTEF, pgto.Valor, FuncoesTEF.Cancelamento, Util.Util.ToInt32(pgto.DetalhePgtoCartao.NSUSistemaTEF)))
+									if (TEF.RealizarTransacaoDTEF(ConjuntoTransacoesDTEF, pgto.Valor, FuncoesTEF.Cancelamento, Util.ToInt32(pgto.DetalhePgtoCartao.NSUSistemaTEF)))
 									{
 										// The DTEF set is confirmed right away only in console
 										// mode and only when it already holds transactions.
 										if (ComunicacaoECF.Console && ConjuntoTransacoesDTEF != null &&
-											!Util.Util.IsNullOrEmpty(ConjuntoTransacoesDTEF.Transacoes))
+											!Util.IsNullOrEmpty(ConjuntoTransacoesDTEF.Transacoes))
 										{
 											TEF.ConfirmarConjuntoTransacoesDTEF(ConjuntoTransacoesDTEF, true);
 										}
@@ -205,7 +204,7 @@ namespace Melnorel.RenlaZa.Business
 										// nothing was reversed, so the cancellation is refused;
 										// after earlier successes it continues and lists the
 										// payment instead.
-										if (Util.Util.IsNullOrEmpty(ConjuntoTransacoesDTEF.Transacoes))
+										if (Util.IsNullOrEmpty(ConjuntoTransacoesDTEF.Transacoes))
 										{
 											CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível estornar o pagamento TEF, portanto não é permitido cancelar a venda", TiposMensagem.Atencao);
 											return false;
@@ -219,7 +218,7 @@ namespace Melnorel.RenlaZa.Business
 							}
 							else if (sistemaTEF == SistemasTEF.TEF_Auttar)
 							{
-								int nsuSistemaTEF = Util.Util.ToInt32(pgto.DetalhePgtoCartao.NSUSistemaTEF);
+								int nsuSistemaTEF = Util.ToInt32(pgto.DetalhePgtoCartao.NSUSistemaTEF);
 								if (nsuSistemaTEF <= 0)
 								{
 									CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível estornar o pagamento TEF, portanto não é permitido cancelar a venda", TiposMensagem.Atencao);
@@ -241,7 +240,7 @@ namespace Melnorel.RenlaZa.Business
 									if (!TEF.RealizarTransacaoAuttar(ConjuntoTransacoesAuttar, pgto.Valor, FuncoesTEF.Cancelamento, ref transacaoAuttar, vendaACancelar, nsuSistemaTEF))
 									{
 										pagtosACancelarManualmente.Add(pgto);
-										if (Util.Util.IsNullOrEmpty(ConjuntoTransacoesAuttar.Transacoes))
+										if (Util.IsNullOrEmpty(ConjuntoTransacoesAuttar.Transacoes))
 										{
 											CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível estornar o pagamento TEF, portanto não é permitido cancelar a venda", TiposMensagem.Atencao);
 											return false;
@@ -257,7 +256,7 @@ namespace Melnorel.RenlaZa.Business
 							{
 								// A QRBeltaro payment with a blank NSU ends the cancellation without
 								// a message.
-								if (Util.Util.IsNullOrTrimEmpty(pgto.DetalhePgtoCartao.NSUSistemaTEF))
+								if (Util.IsNullOrTrimEmpty(pgto.DetalhePgtoCartao.NSUSistemaTEF))
 									return false;
 
 								int identificacaoOperacao = vendaACancelar.NumeroCOO;
@@ -291,7 +290,7 @@ namespace Melnorel.RenlaZa.Business
 									if (!resultado.Sucesso)
 									{
 										pagtosACancelarManualmente.Add(pgto);
-										if (Util.Util.IsNullOrEmpty(ConjuntoTransacoesQRBeltaro.Transacoes))
+										if (Util.IsNullOrEmpty(ConjuntoTransacoesQRBeltaro.Transacoes))
 										{
 											return false;
 										}

@@ -7,7 +7,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.Data.Util;
-using Melnorel.RenlaZa.Util;
 using Iesi.Collections.Generic;
 using Melnorel.RenlaZa.TEFDedicado.CliSiTEF;
 
@@ -210,7 +209,7 @@ namespace Melnorel.RenlaZa.Business
                 // transaction to a registered card.
                 if(Cartao.RecuperarQuantidadeCartoes(true, false) <= 0)
                 {
-                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não existem cartões cadastrados ou os cartões não estão associados ao Gerenciador correto.\r\nCadastre o cartão corretamente no " + Util.Util.RetaguardaNome + " ou selecione outra forma de pagamento.", TiposMensagem.Informacao);
+                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não existem cartões cadastrados ou os cartões não estão associados ao Gerenciador correto.\r\nCadastre o cartão corretamente no " + Util.RetaguardaNome + " ou selecione outra forma de pagamento.", TiposMensagem.Informacao);
                     return false;
                 }
 
@@ -421,7 +420,7 @@ namespace Melnorel.RenlaZa.Business
                     // Any earlier cheque in the operation blocks a card while cheque lookup by TEF
                     // is configured, since both would use the same dial-up manager.
                     foreach(var pgto in pagamentosOperacao)
-                        if(pgto.FormaPagamento.Classe == ClassesFormaPagamento.Cheque && System.IO.File.Exists(System.IO.Path.Combine(Util.Util.PastaExecutavel, "ConsultaChequeTEF.cfg")))
+                        if(pgto.FormaPagamento.Classe == ClassesFormaPagamento.Cheque && System.IO.File.Exists(System.IO.Path.Combine(Util.PastaExecutavel, "ConsultaChequeTEF.cfg")))
                             existiuPgtoComChequeIdentificado = true;
 
                     if(existiuPgtoComChequeIdentificado)
@@ -510,8 +509,8 @@ namespace Melnorel.RenlaZa.Business
                                     cancelar = true;
 
                                     string strAvisoErro2 = "ATENÇÃO! Usuário cancelou o pagamento com " + gerenciadorTEFUtilizado.GerenciadorTEFDiscadoCorrespondente.Nome + ", mesmo sendo avisado que a transação não seria estornada no TEF";
-                                    Util.Util.GerarLog(TiposLog.PagamentoTEF, strAvisoErro2);
-                                    Util.Util.GerarLog(TiposLog.Geral, strAvisoErro2);
+                                    Util.GerarLog(TiposLog.PagamentoTEF, strAvisoErro2);
+                                    Util.GerarLog(TiposLog.Geral, strAvisoErro2);
                                     Auditoria.Registrar(strAvisoErro2, OperacoesTrilhaAuditoria.PagamentoTEF);
                                 }
                                 else
@@ -681,7 +680,7 @@ namespace Melnorel.RenlaZa.Business
                 else
                 {
                     string strMensagemErro = "Tipo de TEF desconhecido: " + gerenciadorTEFUtilizado.TipoComunicacaoTEF.ToString();
-                    Util.Util.GerarLog(TiposLog.Geral, "ERRO: " + strMensagemErro);
+                    Util.GerarLog(TiposLog.Geral, "ERRO: " + strMensagemErro);
                     throw new Exception(strMensagemErro);
                 }
 
@@ -705,7 +704,7 @@ namespace Melnorel.RenlaZa.Business
 
                 // Online cheque lookup runs only with the dial-up TEF up and the config file
                 // beside the executable; otherwise cheque data is typed in.
-                if(Sistema.TEFDiscadoInicializado && System.IO.File.Exists(System.IO.Path.Combine(Util.Util.PastaExecutavel, "ConsultaChequeTEF.cfg")))
+                if(Sistema.TEFDiscadoInicializado && System.IO.File.Exists(System.IO.Path.Combine(Util.PastaExecutavel, "ConsultaChequeTEF.cfg")))
                 {
                     bool existiuPgtoComCartaoIdentificado = false;
                     bool existiuPgtoComChequeIdentificado = false;
@@ -725,7 +724,7 @@ namespace Melnorel.RenlaZa.Business
                     foreach(var pgto in pagamentosOperacao)
                         if(pgto.DetalhePgtoCartao != null && pgto.DetalhePgtoCartao.TipoTEF == TiposTEF.TEFDiscado)
                             existiuPgtoComCartaoIdentificado = true;
-                        else if(pgto.FormaPagamento.Classe == ClassesFormaPagamento.Cheque && System.IO.File.Exists(System.IO.Path.Combine(Util.Util.PastaExecutavel, "ConsultaChequeTEF.cfg")))
+                        else if(pgto.FormaPagamento.Classe == ClassesFormaPagamento.Cheque && System.IO.File.Exists(System.IO.Path.Combine(Util.PastaExecutavel, "ConsultaChequeTEF.cfg")))
                             existiuPgtoComChequeIdentificado = true;
 
                     if(existiuPgtoComCartaoIdentificado)
@@ -1008,7 +1007,7 @@ namespace Melnorel.RenlaZa.Business
             }
 
             if(Sistema.GerarLogsAdicionais)
-                Util.Util.GerarLog(TiposLog.Geral, "Vai adicionar o pagamento à operação");
+                Util.GerarLog(TiposLog.Geral, "Vai adicionar o pagamento à operação");
 
             // The payment goes to the same operation the earlier branches worked on, in the same
             // order of precedence.

@@ -11,7 +11,6 @@
 using System;
 using Melnorel.RenlaZa.Data;
 using System.Net.NetworkInformation;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.ImpressoraNaoFiscal;

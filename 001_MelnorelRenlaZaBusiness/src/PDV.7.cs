@@ -23,7 +23,6 @@ using Melnorel.RenlaZa.Data.Pedidos;
 using Melnorel.RenlaZa.Data.QROrders;
 using Melnorel.RenlaZa.NFe;
 using Melnorel.RenlaZa.SAT;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.IO;

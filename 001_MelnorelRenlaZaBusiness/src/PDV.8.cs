@@ -13,10 +13,8 @@ using System.Collections.Generic;
 using NHibernate;
 using NHibernate.Criterion;
 
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.DAO;
-using Melnorel.RenlaZa.Util.Resources;
 using Melnorel.RenlaZa.ECF;
 using Melnorel.RenlaZa.ECF.Util;
 using Melnorel.RenlaZa.Gaveta;

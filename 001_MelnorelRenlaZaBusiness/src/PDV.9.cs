@@ -46,7 +46,6 @@ using Melnorel.RenlaZa.TEFDedicado.Global;
 using Melnorel.RenlaZa.TEFDedicado.Implementacoes.TEFs.CliSiTef;
 using Melnorel.RenlaZa.TEFDedicado.Implementacoes.TEFs.Dtef;
 using Melnorel.RenlaZa.TEFDedicado.Interfaces;
-using Melnorel.RenlaZa.Util;
 using RestSharp;
 using static Melnorel.RenlaZa.Business.Fiscal;
 

@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data.Enum;
 using System.IO;
 using System.Xml.Linq;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Util;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.SqlCommand;
@@ -124,7 +123,7 @@ namespace Melnorel.RenlaZa.Business
                     colunas.Add(new ColunaGridSelecao { Descricao = "Prazo", Propriedade = "Prazo.Descricao", LarguraMinima = 100 });
                 }
 
-                RetornoComunicacaoUsuario retorno = Melnorel.RenlaZa.Data.CacheDados.ComunicacaoUsuario.ApresentarGridSelecao(Util.Util.ApplicationName, colunas, pessoasDesejadas.ToList(), "Selecione o cliente");
+                RetornoComunicacaoUsuario retorno = Melnorel.RenlaZa.Data.CacheDados.ComunicacaoUsuario.ApresentarGridSelecao(Util.ApplicationName, colunas, pessoasDesejadas.ToList(), "Selecione o cliente");
                 // A cancelled grid returns null with clienteCancelou set to true. This lets
                 // callers tell "operator gave up" apart from "nothing found", where the flag stays
                 // false.

@@ -13,7 +13,6 @@ using System.Linq;
 
 using Melnorel.RenlaZa.Data;
 using System.Collections;
-using Melnorel.RenlaZa.Util;
 using NHibernate.Criterion;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Uteis;

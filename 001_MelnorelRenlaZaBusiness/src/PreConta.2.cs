@@ -15,7 +15,6 @@ using Iesi.Collections.Generic;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Business
 {

@@ -21,7 +21,6 @@ using System.Xml;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Util;
 using NHibernate.SqlCommand;
 using Iesi.Collections.Generic;
 using NHibernate;
@@ -68,13 +67,13 @@ namespace Melnorel.RenlaZa.Business
             if(caminho.IsNullOrTrimEmpty())
             {
                 if (Sistema.GerarLogsAdicionais)
-                    Util.Util.GerarLog(TiposLog.Erro, String.Format("ATENÇÃO: Foi abortada a importação de OS do {0} pois não foi configurada a pasta de importação dos arquivos nesta máquina", ObterNomeServicoIntegradorExterno()));
+                    Util.GerarLog(TiposLog.Erro, String.Format("ATENÇÃO: Foi abortada a importação de OS do {0} pois não foi configurada a pasta de importação dos arquivos nesta máquina", ObterNomeServicoIntegradorExterno()));
 
                 return retorno;
             }
             if (!Directory.Exists(caminho))
             {
-                Util.Util.GerarLog(TiposLog.Erro, String.Format("ATENÇÃO: Foi abortada a importação de OS do {0} pois não foi encontrada a pasta de importação dos arquivos - " + caminho, ObterNomeServicoIntegradorExterno()));
+                Util.GerarLog(TiposLog.Erro, String.Format("ATENÇÃO: Foi abortada a importação de OS do {0} pois não foi encontrada a pasta de importação dos arquivos - " + caminho, ObterNomeServicoIntegradorExterno()));
                 return retorno;
             }
 
@@ -107,7 +106,7 @@ namespace Melnorel.RenlaZa.Business
 
                         // Files whose extracted number does not convert to a value above zero are
                         // passed over silently and produce no PreContaExterna.
-                        if (Util.Util.ToInt32(numeroOS) > 0)
+                        if (Util.ToInt32(numeroOS) > 0)
                         {
                             string linha;
                             Data.PreConta preConta = new Data.PreConta();
@@ -234,7 +233,7 @@ namespace Melnorel.RenlaZa.Business
                                     // The code is cut to 20 characters, the same width
                                     // ExportarProdutosParaServicoPreContas pads codes to.
                                     string codigoProduto = vet[2].Trim().SubstringEx(20);
-                                    if (!Util.Util.IsNullOrEmpty(codigoProduto))
+                                    if (!Util.IsNullOrEmpty(codigoProduto))
                                     {
                                         // Lookup tries the code as a barcode first. It falls back
                                         // to reading it as a product id only when it converts to a
@@ -243,7 +242,7 @@ namespace Melnorel.RenlaZa.Business
                                         itemPreConta.Produto = Produto.RecuperarPorCodigoBarras(codigoProduto);
                                         if (itemPreConta.Produto == null)
                                         {
-                                            int produtoId = Util.Util.ToInt32(codigoProduto);
+                                            int produtoId = Util.ToInt32(codigoProduto);
                                             if (produtoId > 0)
                                                 itemPreConta.Produto = Produto.RecuperarPorId(produtoId);
                                         }
@@ -335,7 +334,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     // The exception details and the file path are logged. The file stays in place
                     // and is read again on the next scan.
-                    Util.Util.GerarLog(TiposLog.Erro, String.Format("ERRO - Erro ao tentar importar Pré Conta gerada pelo {0} ({1}) - {2}", ObterNomeServicoIntegradorExterno(), info.FullName, Util.Util.GetExceptionDetails(e)));
+                    Util.GerarLog(TiposLog.Erro, String.Format("ERRO - Erro ao tentar importar Pré Conta gerada pelo {0} ({1}) - {2}", ObterNomeServicoIntegradorExterno(), info.FullName, Util.GetExceptionDetails(e)));
                 }
             }
 
@@ -537,8 +536,8 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception e)
             {
-                string erroMensagem = String.Format("Não foi possível gerar o arquivo de exportação de clientes para o {0}.\r\n\r\nDetalhes: {1}", ObterNomeServicoIntegradorExterno(), Util.Util.GetExceptionDetails(e));
-                Util.Util.GerarLog(TiposLog.Erro, "ERRO: " + erroMensagem);
+                string erroMensagem = String.Format("Não foi possível gerar o arquivo de exportação de clientes para o {0}.\r\n\r\nDetalhes: {1}", ObterNomeServicoIntegradorExterno(), Util.GetExceptionDetails(e));
+                Util.GerarLog(TiposLog.Erro, "ERRO: " + erroMensagem);
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(erroMensagem, TiposMensagem.Erro);
             }
         }
@@ -647,8 +646,8 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception e)
             {
-                string erroMensagem = String.Format("Não foi possível gerar o arquivo de exportação de produtos para o {0}.\r\n\r\nDetalhes: {1}", ObterNomeServicoIntegradorExterno(), Util.Util.GetExceptionDetails(e));
-                Util.Util.GerarLog(TiposLog.Erro, "ERRO: " + erroMensagem);
+                string erroMensagem = String.Format("Não foi possível gerar o arquivo de exportação de produtos para o {0}.\r\n\r\nDetalhes: {1}", ObterNomeServicoIntegradorExterno(), Util.GetExceptionDetails(e));
+                Util.GerarLog(TiposLog.Erro, "ERRO: " + erroMensagem);
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(erroMensagem, TiposMensagem.Erro);
             }
         }
@@ -663,10 +662,10 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         public static Data.Venda ConverterParaVenda(Data.PreConta preConta)
         {
-            Data.Venda venda = Util.Util.ConverterTipoObjeto<Data.Venda>(preConta);
+            Data.Venda venda = Util.ConverterTipoObjeto<Data.Venda>(preConta);
             foreach (ItemPreConta itemPreConta in preConta.Itens)
             {
-                ItemVenda itemVenda = Util.Util.ConverterTipoObjeto<ItemVenda>(itemPreConta);
+                ItemVenda itemVenda = Util.ConverterTipoObjeto<ItemVenda>(itemPreConta);
                 itemVenda.Venda = venda;
                 venda.Itens.Add(itemVenda);
             }
@@ -697,7 +696,7 @@ namespace Melnorel.RenlaZa.Business
                         comando.Objeto = dicionario[idVenda];
                     else
                     {
-                        comando.Objeto = Util.Util.ConverterTipoObjeto<Data.PreConta>(comando.Objeto);
+                        comando.Objeto = Util.ConverterTipoObjeto<Data.PreConta>(comando.Objeto);
                         dicionario.Add(idVenda, comando.Objeto as Data.PreConta);
                     }
                 }
@@ -708,7 +707,7 @@ namespace Melnorel.RenlaZa.Business
                     // parent PreConta.
                     int idVenda = itemVenda.Venda != null ? itemVenda.Venda.Id : 0;
 
-                    comando.Objeto = Util.Util.ConverterTipoObjeto<ItemPreConta>(comando.Objeto);
+                    comando.Objeto = Util.ConverterTipoObjeto<ItemPreConta>(comando.Objeto);
                     if (idVenda > 0)
                     {
                         // When the sale was not seen yet, its PreConta is converted from the
@@ -717,7 +716,7 @@ namespace Melnorel.RenlaZa.Business
                             (comando.Objeto as ItemPreConta).PreConta = dicionario[idVenda];
                         else
                         {
-                            (comando.Objeto as ItemPreConta).PreConta = Util.Util.ConverterTipoObjeto<Data.PreConta>(itemVenda.Venda);
+                            (comando.Objeto as ItemPreConta).PreConta = Util.ConverterTipoObjeto<Data.PreConta>(itemVenda.Venda);
                             dicionario.Add(idVenda, (comando.Objeto as ItemPreConta).PreConta);
                         }
                     }
@@ -791,7 +790,7 @@ namespace Melnorel.RenlaZa.Business
                 PDV.VendaAtual.ClientePrecoEspecial = ficha.PreConta.ClientePrecoEspecial;
 
             if (Sistema.GerarLogsAdicionais)
-                Util.Util.GerarLog(TiposLog.Erro, "Vai iniciar baixa da ficha " + ficha.Id);
+                Util.GerarLog(TiposLog.Erro, "Vai iniciar baixa da ficha " + ficha.Id);
 
             //Marca a ficha como estando sendo usada por VenderPreConta
             ficha.Situacao = SituacoesFichaPreConta.Editando;
@@ -804,7 +803,7 @@ namespace Melnorel.RenlaZa.Business
             PDV.FichaEmEdicao = ficha;
 
             if (Sistema.GerarLogsAdicionais)
-                Util.Util.GerarLog(TiposLog.Erro, "Marcou ficha como 'Baixando'");
+                Util.GerarLog(TiposLog.Erro, "Marcou ficha como 'Baixando'");
 
             // Turns true on the first item VenderItem accepts. It decides both the return value
             // and whether the ficha goes back to open at the end.
@@ -818,12 +817,12 @@ namespace Melnorel.RenlaZa.Business
                 if(!CacheDados.ExecutandoAplicativoPAA)
                     CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Baixando itens da pré conta");
                 if (Sistema.GerarLogsAdicionais)
-                    Util.Util.GerarLog(TiposLog.Erro, "Vai baixar item " + itemPreConta.NumeroItem);
+                    Util.GerarLog(TiposLog.Erro, "Vai baixar item " + itemPreConta.NumeroItem);
                 //Transforma a instância de itemPreConta em uma itemVenda
-                ItemVenda itemVenda = Util.Util.ConverterTipoObjeto<ItemVenda>(itemPreConta);
+                ItemVenda itemVenda = Util.ConverterTipoObjeto<ItemVenda>(itemPreConta);
 
                 if (Sistema.GerarLogsAdicionais)
-                    Util.Util.GerarLog(TiposLog.Erro, "Converteu item " + itemPreConta.NumeroItem);
+                    Util.GerarLog(TiposLog.Erro, "Converteu item " + itemPreConta.NumeroItem);
                 itemVenda.IdItemPreContaOrigem = itemPreConta.Id;
                 // Copies the cancelled flag from the tab item. The loop only goes over active
                 // items, so here it reflects the Ativo filter above.
@@ -853,7 +852,7 @@ namespace Melnorel.RenlaZa.Business
                     }
                 }
                 if (Sistema.GerarLogsAdicionais)
-                    Util.Util.GerarLog(TiposLog.Erro, "Verificou preço especial");
+                    Util.GerarLog(TiposLog.Erro, "Verificou preço especial");
                 #endregion
                 #region Venda do item
                 //Instancia uma entidade (pode ser produto, serviço, bico ou abastecimento do PDV para ser usada na validaçao)
@@ -887,11 +886,11 @@ namespace Melnorel.RenlaZa.Business
                 if (itemVenda.Combustivel != null && itemVenda.Combustivel.Id > 0)
                 {
                     if (Sistema.GerarLogsAdicionais)
-                        Util.Util.GerarLog(TiposLog.Erro, "Vai consultar preço vigente do combustível " + itemVenda.Combustivel.Id);
+                        Util.GerarLog(TiposLog.Erro, "Vai consultar preço vigente do combustível " + itemVenda.Combustivel.Id);
                     //Recupera o preço vigente do combustível
                     PrecoCombustivel preco = Combustivel.RecuperarPrecoVigente(itemVenda.Combustivel);
                     if (Sistema.GerarLogsAdicionais)
-                        Util.Util.GerarLog(TiposLog.Erro, "Consultou preço vigente do combustível " + itemVenda.Combustivel.Id);
+                        Util.GerarLog(TiposLog.Erro, "Consultou preço vigente do combustível " + itemVenda.Combustivel.Id);
                     if (preco == null)
                     {
                         CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(string.Format("{0} - {1}"
@@ -959,7 +958,7 @@ namespace Melnorel.RenlaZa.Business
                 else
                 {
                     if (Sistema.GerarLogsAdicionais)
-                        Util.Util.GerarLog(TiposLog.Erro, "Fazendo validações do item - 1");
+                        Util.GerarLog(TiposLog.Erro, "Fazendo validações do item - 1");
 
                     TipoInconsistencia tipoMensagem = TipoInconsistencia.Erro;
                     // The unit-price check uses the special price when one was applied, or the tab
@@ -997,7 +996,7 @@ namespace Melnorel.RenlaZa.Business
                     }
 
                     if (Sistema.GerarLogsAdicionais)
-                        Util.Util.GerarLog(TiposLog.Erro, "Fazendo validações do item - 2");
+                        Util.GerarLog(TiposLog.Erro, "Fazendo validações do item - 2");
 
                     // A quantity failure skips the item, or under PAA returns false when there is
                     // a message.
@@ -1017,7 +1016,7 @@ namespace Melnorel.RenlaZa.Business
                     else
                     {
                         if (Sistema.GerarLogsAdicionais)
-                            Util.Util.GerarLog(TiposLog.Erro, "Fazendo validações do item - 3");
+                            Util.GerarLog(TiposLog.Erro, "Fazendo validações do item - 3");
 
                         //Calcula o valor de desconto/acréscimo, caso o item tenha entrado com preço especial
                         if (precoEspecial)
@@ -1053,7 +1052,7 @@ namespace Melnorel.RenlaZa.Business
                         else
                         {
                             if (Sistema.GerarLogsAdicionais)
-                                Util.Util.GerarLog(TiposLog.Erro, "Fazendo validações do item - 4");
+                                Util.GerarLog(TiposLog.Erro, "Fazendo validações do item - 4");
 
                             // Called before every VenderItem, so once for each item that passes
                             // all checks.
@@ -1063,7 +1062,7 @@ namespace Melnorel.RenlaZa.Business
                             //Realiza a venda do item de fato, salvando-o e imprimindo no cupom
                             ResultadoMetodo retorno = PDV.VenderItem(itemVendaResumido, true, tipoVenda, TiposOrigemVenda.PreContaExterna, Sistema.UltimoCaixa, CacheDados.ExecutandoAplicativoPOSWiFi);
                             if (Sistema.GerarLogsAdicionais)
-                                Util.Util.GerarLog(TiposLog.Erro, "Executou venda do item");
+                                Util.GerarLog(TiposLog.Erro, "Executou venda do item");
 
                             if (retorno.Sucesso)
                             {
@@ -1074,7 +1073,7 @@ namespace Melnorel.RenlaZa.Business
                                 if (EventoApresentarPainelItensVendidos != null)
                                     EventoApresentarPainelItensVendidos();
                                 if (Sistema.GerarLogsAdicionais)
-                                    Util.Util.GerarLog(TiposLog.Erro, "Atualizou painel de itens vendidos");
+                                    Util.GerarLog(TiposLog.Erro, "Atualizou painel de itens vendidos");
                                 //Se o item ainda estiver cancelado o cancela
                                 if (itemVenda.Situacao == SituacoesItemVenda.Cancelado)
                                 {
@@ -1126,7 +1125,7 @@ namespace Melnorel.RenlaZa.Business
                 if (CacheDados.ExecutandoAplicativoPOSWiFi)
                     CacheDados.gravaLogSmartPos("Não vendeu item da ficha");
                 if (Sistema.GerarLogsAdicionais)
-                    Util.Util.GerarLog(TiposLog.Erro, "Terminou baixa da ficha (NÃO imprimiu itens no cupom)");
+                    Util.GerarLog(TiposLog.Erro, "Terminou baixa da ficha (NÃO imprimiu itens no cupom)");
                 //Não efetivou a venda de nenhum item: marca a ficha como aberta novamente
                 ficha.Situacao = SituacoesFichaPreConta.Aberta_Selecionada;
 
@@ -1136,17 +1135,17 @@ namespace Melnorel.RenlaZa.Business
 
                 // Under PAA the notice is only logged; elsewhere it is shown to the user.
                 if (CacheDados.ExecutandoAplicativoPAA)
-                    Util.Util.GerarLog(TiposLog.Erro, "ATENÇÃO: Nenhum item dessa ficha pôde ser baixado, portanto a ficha continua em aberto!");
+                    Util.GerarLog(TiposLog.Erro, "ATENÇÃO: Nenhum item dessa ficha pôde ser baixado, portanto a ficha continua em aberto!");
                 else
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("ATENÇÃO: Nenhum item dessa ficha pôde ser baixado, portanto a ficha continua em aberto!", TiposMensagem.Information);
 
                 if (Sistema.GerarLogsAdicionais)
-                    Util.Util.GerarLog(TiposLog.Erro, "Ficha marcada como 'Em Aberto'");
+                    Util.GerarLog(TiposLog.Erro, "Ficha marcada como 'Em Aberto'");
             }
             else
             {
                 if (Sistema.GerarLogsAdicionais)
-                    Util.Util.GerarLog(TiposLog.Erro, "Terminou baixa da ficha (imprimiu itens no cupom)");
+                    Util.GerarLog(TiposLog.Erro, "Terminou baixa da ficha (imprimiu itens no cupom)");
                 //Efetivou a venda de pelo menos um item, não faz nada, pois depois que ele emitir o cupom o banco o põe como efetivado
                 if (CacheDados.ExecutandoAplicativoPOSWiFi)
                     CacheDados.gravaLogSmartPos(Sistema.VersaoSmartPos +": SmartPOS/PreConta/EfetivarVendaPreConta - Terminou a baixa da ficha");
@@ -1176,7 +1175,7 @@ namespace Melnorel.RenlaZa.Business
            
             try
             {
-                Data.PreConta preConta = Util.Util.ConverterTipoObjeto<Data.PreConta>(venda);
+                Data.PreConta preConta = Util.ConverterTipoObjeto<Data.PreConta>(venda);
                 ComandoBD comando = new ComandoBD(preConta, TipoComandoBD.UpdateEInsertSeNaoAfetouRegistro);
                 DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sistema.Sessao, comando);
 
@@ -1201,7 +1200,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception e)
             {
-                string erro = Util.Util.GetExceptionDetails(e);
+                string erro = Util.GetExceptionDetails(e);
                 Console.WriteLine(erro);
                 DAO.FinalizarUsoTransacao(false);
                 throw (e);
@@ -1365,7 +1364,7 @@ namespace Melnorel.RenlaZa.Business
             // With extra logging on, the elapsed time of the query and conversion is logged with
             // millisecond precision.
             if (Sistema.GerarLogsAdicionais)
-                Util.Util.GerarLog(TiposLog.Erro, "Acionada tela de consulta de fichas abertas. Tempo de recuperação dos dados (em segundos): " + (fim - inicio).TotalSeconds.ToString("0.000"));
+                Util.GerarLog(TiposLog.Erro, "Acionada tela de consulta de fichas abertas. Tempo de recuperação dos dados (em segundos): " + (fim - inicio).TotalSeconds.ToString("0.000"));
 
             return ret;
         }
@@ -1656,11 +1655,11 @@ namespace Melnorel.RenlaZa.Business
                 )";
                     
             if (Sistema.GerarLogsAdicionais)
-                Util.Util.GerarLog(TiposLog.Erro, "Liberando estoques de produtos reservados indevidamente para pré contas (estoque geral)");
+                Util.GerarLog(TiposLog.Erro, "Liberando estoques de produtos reservados indevidamente para pré contas (estoque geral)");
             // The affected row count is only logged, not returned.
             int linhasAfetadas = DAO.ExecutarSQL(comandoLimparEstoquesReservados);
             if (Sistema.GerarLogsAdicionais)
-                Util.Util.GerarLog(TiposLog.Erro, "Concluiu liberação de estoques de produtos reservados indevidamente para pré contas (estoque geral). Linhas afetadas: " + linhasAfetadas);
+                Util.GerarLog(TiposLog.Erro, "Concluiu liberação de estoques de produtos reservados indevidamente para pré contas (estoque geral). Linhas afetadas: " + linhasAfetadas);
 
             // Location stock is cleared only when the setting reads exactly "s".
             if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Controle_De_Estoque_De_Produtos_Por_Local) == "s")
@@ -1687,10 +1686,10 @@ namespace Melnorel.RenlaZa.Business
                 )";
                   
                 if (Sistema.GerarLogsAdicionais)
-                    Util.Util.GerarLog(TiposLog.Erro, "Liberando estoques de produtos reservados indevidamente para pré contas (local de estoque)");
+                    Util.GerarLog(TiposLog.Erro, "Liberando estoques de produtos reservados indevidamente para pré contas (local de estoque)");
                 linhasAfetadas = DAO.ExecutarSQL(comandoLimparEstoquesReservados);
                 if (Sistema.GerarLogsAdicionais)
-                    Util.Util.GerarLog(TiposLog.Erro, "Concluiu liberação de estoques de produtos reservados indevidamente para pré contas (local de estoque). Linhas afetadas: " + linhasAfetadas);
+                    Util.GerarLog(TiposLog.Erro, "Concluiu liberação de estoques de produtos reservados indevidamente para pré contas (local de estoque). Linhas afetadas: " + linhasAfetadas);
             }
         }
 
@@ -1804,7 +1803,7 @@ namespace Melnorel.RenlaZa.Business
             // Only active items are offered. Cancelled ones stay on the origin tab.
             List<ItemPreConta> itensValidosFichaOrigem = new List<ItemPreConta>();
 
-            if (fichaOrigem.PreConta != null && !Util.Util.IsNullOrEmpty(fichaOrigem.PreConta.Itens))
+            if (fichaOrigem.PreConta != null && !Util.IsNullOrEmpty(fichaOrigem.PreConta.Itens))
             {
                 foreach (ItemPreConta itemVenda in fichaOrigem.PreConta.Itens)
                 {
@@ -1845,7 +1844,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 // Confirming the grid with nothing selected is treated as a cancel, with its own
                 // message.
-                if (Util.Util.IsNullOrEmpty(itensTransferidos))
+                if (Util.IsNullOrEmpty(itensTransferidos))
                 {
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Nenhum item foi selecionado para a transferência", TiposMensagem.Information);
                     continuar = false;
@@ -2009,7 +2008,7 @@ namespace Melnorel.RenlaZa.Business
         public static void ImprimirRelatorioGerencialTransferenciasItensEntreContas()
         {
             List<TransferenciaItensEntrePreContas> transferencias = RecuperarTransferenciasItensParaPreContasAindaAbertas();
-            if (Util.Util.IsNullOrEmpty(transferencias))
+            if (Util.IsNullOrEmpty(transferencias))
             {
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Nenhum item foi transferido para as contas atualmente abertas", TiposMensagem.Alerta);
                 return;
@@ -2037,10 +2036,10 @@ namespace Melnorel.RenlaZa.Business
                 // than two decimals.
                 bool mostrarTrêsCasasDecimaisQtd = transf.ItemTransferido.Combustivel != null && transf.ItemTransferido.Combustivel.Id > 0;
                 string descrProduto = string.Format("{0}-{1}", transf.ItemTransferido.CodigoFiscal, transf.ItemTransferido.DescricaoItem);
-                string qtdStr = ((mostrarTrêsCasasDecimaisQtd || transf.ItemTransferido.Quantidade != Util.Util.TruncarValor(transf.ItemTransferido.Quantidade, 0))
+                string qtdStr = ((mostrarTrêsCasasDecimaisQtd || transf.ItemTransferido.Quantidade != Util.TruncarValor(transf.ItemTransferido.Quantidade, 0))
                     ? transf.ItemTransferido.Quantidade.ToString("0.000")
                     : transf.ItemTransferido.Quantidade.ToString()).SubstringEx(7).PadLeft(3);
-                string precStr = ((mostrarTrêsCasasDecimaisQtd || transf.ItemTransferido.PrecoUnitario != Util.Util.TruncarValor(transf.ItemTransferido.PrecoUnitario, 2))
+                string precStr = ((mostrarTrêsCasasDecimaisQtd || transf.ItemTransferido.PrecoUnitario != Util.TruncarValor(transf.ItemTransferido.PrecoUnitario, 2))
                     ? transf.ItemTransferido.PrecoUnitario.ToString("0.000")
                     : transf.ItemTransferido.PrecoUnitario.ToString("0.00")).SubstringEx(7).PadLeft(7);
 
@@ -2067,10 +2066,10 @@ namespace Melnorel.RenlaZa.Business
             // Fichas without a saved tab are dropped, so only tabs that exist in the database are
             // printed.
             List<Data.FichaPreConta> fichasPreConta = FichaPreConta.RecuperarFichasConsumoAberto();
-            if(Util.Util.IsNullOrEmpty(fichasPreConta)) return;
+            if(Util.IsNullOrEmpty(fichasPreConta)) return;
 
             fichasPreConta = fichasPreConta.Where(f => f.PreConta != null && f.PreConta.Id > 0).ToList();
-            if(Util.Util.IsNullOrEmpty(fichasPreConta)) return;
+            if(Util.IsNullOrEmpty(fichasPreConta)) return;
             
             // The oldest tab is printed first.
             fichasPreConta = ordenarFichasPorDataHoraAbertura(fichasPreConta);
@@ -2082,7 +2081,7 @@ namespace Melnorel.RenlaZa.Business
             foreach (Data.FichaPreConta item in fichasPreConta)
             {
                 // Tabs without items are left out of the report.
-                if ((item.PreConta == null) || (Util.Util.IsNullOrEmpty(item.PreConta.Itens)))
+                if ((item.PreConta == null) || (Util.IsNullOrEmpty(item.PreConta.Itens)))
                     continue;
 
                 // A blank line separates consecutive tabs. Nothing is added before the first one.
@@ -2166,28 +2165,28 @@ namespace Melnorel.RenlaZa.Business
             {
                 if (!textoParaRelatorioContasAbertas)
                 {
-                    sb.AppendLine(Util.Util.CentralizarTexto("AGUARDE A EMISSAO DO CUPOM FISCAL", numeroColunas));
+                    sb.AppendLine(Util.CentralizarTexto("AGUARDE A EMISSAO DO CUPOM FISCAL", numeroColunas));
                     sb.AppendLine();
-                    sb.AppendLine(Util.Util.CentralizarTexto("FECHAMENTO DE CONTA", numeroColunas));
-                    sb.AppendLine(Util.Util.CentralizarTexto("== EXTRATO PARA SIMPLES CONFERENCIA ==", numeroColunas));
+                    sb.AppendLine(Util.CentralizarTexto("FECHAMENTO DE CONTA", numeroColunas));
+                    sb.AppendLine(Util.CentralizarTexto("== EXTRATO PARA SIMPLES CONFERENCIA ==", numeroColunas));
                 }
 
                 sb.AppendLine(new String('-', numeroColunas));
                 
                 if (textoParaRelatorioContasAbertas)
                 {
-                    sb.AppendLine(Util.Util.FormatarTextoImpressao("Conta: " + fichaPreConta.Id, FormatacoesTextoImpressao.AnchoDuplo));
+                    sb.AppendLine(Util.FormatarTextoImpressao("Conta: " + fichaPreConta.Id, FormatacoesTextoImpressao.AnchoDuplo));
                     sb.AppendLine(fichaPreConta.PreConta.DataHoraInicioOperacaoCPU.ToString("dd/MM/yyyy HH:mm  "));
                 }
                 else
                 {
-                    sb.AppendLine(string.Format("{0} v. {1}", Util.Util.ApplicationName, Sistema.Versao.ToString(3)));
+                    sb.AppendLine(string.Format("{0} v. {1}", Util.ApplicationName, Sistema.Versao.ToString(3)));
                     // The attendant printed is the one from the lowest-numbered item that has one.
                     // No line is printed when no item has an attendant.
                     Data.Funcionario funcionarioResponsavel = ObterAtendenteResponsavelPreConta(fichaPreConta.PreConta);
                     if (funcionarioResponsavel != null)
                         sb.AppendLine((("Atendente: " + funcionarioResponsavel.Codigo + "-" + funcionarioResponsavel.Nome).SubstringEx(numeroColunas)));
-                    sb.AppendLine(Util.Util.FormatarTextoImpressao("Conta: " + fichaPreConta.Id, FormatacoesTextoImpressao.AnchoDuplo));
+                    sb.AppendLine(Util.FormatarTextoImpressao("Conta: " + fichaPreConta.Id, FormatacoesTextoImpressao.AnchoDuplo));
                     if (!fichaPreConta.PreConta.ObservacaoPreConta.IsNullOrTrimEmpty())
                         sb.AppendLine("Obs: " + fichaPreConta.PreConta.ObservacaoPreConta);
                     // Start time, terminal and tab id share one line. The PDA app prints the PDA
@@ -2351,7 +2350,7 @@ namespace Melnorel.RenlaZa.Business
                 if (!textoParaRelatorioContasAbertas)
                 {
                     sb.AppendLine();
-                    sb.AppendLine(Util.Util.CentralizarTexto("AGUARDE A EMISSAO DO CUPOM FISCAL", numeroColunas));
+                    sb.AppendLine(Util.CentralizarTexto("AGUARDE A EMISSAO DO CUPOM FISCAL", numeroColunas));
                 }
             }
 
@@ -2386,8 +2385,8 @@ namespace Melnorel.RenlaZa.Business
                 return;
 
             List<PropertyInfo> listaPropriedades = null;
-            Util.Util.ValidarEquivalenciaPropriedades(typeof(Data.PreConta), typeof(Data.Venda), ref listaPropriedades);
-            if (!Util.Util.IsNullOrEmpty(listaPropriedades))
+            Util.ValidarEquivalenciaPropriedades(typeof(Data.PreConta), typeof(Data.Venda), ref listaPropriedades);
+            if (!Util.IsNullOrEmpty(listaPropriedades))
             {
                 foreach (PropertyInfo pInfo in listaPropriedades)
                 {
@@ -2399,8 +2398,8 @@ namespace Melnorel.RenlaZa.Business
 
             // The list is reset so the item comparison reports only its own mismatches.
             listaPropriedades = null;
-            Util.Util.ValidarEquivalenciaPropriedades(typeof(ItemPreConta), typeof(ItemVenda), ref listaPropriedades);
-            if (!Util.Util.IsNullOrEmpty(listaPropriedades))
+            Util.ValidarEquivalenciaPropriedades(typeof(ItemPreConta), typeof(ItemVenda), ref listaPropriedades);
+            if (!Util.IsNullOrEmpty(listaPropriedades))
             {
                 foreach (PropertyInfo pInfo in listaPropriedades)
                 {
@@ -2423,7 +2422,7 @@ namespace Melnorel.RenlaZa.Business
             Iesi.Collections.Generic.ISet<ItemPreConta> itensPreConta = new OrderedSet<ItemPreConta>();
             foreach (ItemVenda itemVenda in venda.Itens)
             {
-                itensPreConta.Add(Util.Util.ConverterTipoObjeto<ItemPreConta>(itemVenda));
+                itensPreConta.Add(Util.ConverterTipoObjeto<ItemPreConta>(itemVenda));
                 // OrderedSet keeps insertion order, so Last() is the copy just added, and its
                 // parent is set before the next copy.
                 itensPreConta.Last().PreConta = fichaPreConta.PreConta;
@@ -2440,7 +2439,7 @@ namespace Melnorel.RenlaZa.Business
 
             // Only setting values 1 and 2 read OS files. Any other value returns an empty list,
             // never null.
-            int tipoServicoIntegradorExterno = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PreContas_ExternasIntegradoras_Importar_Exportar_Clientes_Produtos_Preços));
+            int tipoServicoIntegradorExterno = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PreContas_ExternasIntegradoras_Importar_Exportar_Clientes_Produtos_Preços));
             switch (tipoServicoIntegradorExterno)
             {
                 case 1:
@@ -2527,7 +2526,7 @@ namespace Melnorel.RenlaZa.Business
             // Items are sold in tab order, one by one. A failing item does not stop the rest.
             foreach (ItemPreConta itemServico in preConta.Itens)
             {
-                ItemVenda itemVenda = Util.Util.ConverterTipoObjeto<ItemVenda>(itemServico);
+                ItemVenda itemVenda = Util.ConverterTipoObjeto<ItemVenda>(itemServico);
                 //Faz validações
                 retornoComunicacao = Venda.ValidarItemVenda(itemVenda);
                 // Validation errors are separated by a blank line. Sale errors below are appended
@@ -2584,7 +2583,7 @@ namespace Melnorel.RenlaZa.Business
                         }
                         catch (Exception e)
                         {
-                            Util.Util.GerarLog(TiposLog.Erro, String.Format("ERRO - Erro ao tentar mover arquivo processado do {0} ({1}) - {2}", ObterNomeServicoIntegradorExterno(), caminhoProcessar, Util.Util.GetExceptionDetails(e)));
+                            Util.GerarLog(TiposLog.Erro, String.Format("ERRO - Erro ao tentar mover arquivo processado do {0} ({1}) - {2}", ObterNomeServicoIntegradorExterno(), caminhoProcessar, Util.GetExceptionDetails(e)));
                         }
                         break;
                 }
@@ -2676,7 +2675,7 @@ namespace Melnorel.RenlaZa.Business
                     }
                     catch (Exception e)
                     {
-                        Util.Util.GerarLog(TiposLog.Erro, String.Format("ERRO - Erro ao tentar mover arquivo processado do {0} ({1}) - {2}", ObterNomeServicoIntegradorExterno(), info.FullName, Util.Util.GetExceptionDetails(e)));
+                        Util.GerarLog(TiposLog.Erro, String.Format("ERRO - Erro ao tentar mover arquivo processado do {0} ({1}) - {2}", ObterNomeServicoIntegradorExterno(), info.FullName, Util.GetExceptionDetails(e)));
                     }
                 }
             }
@@ -2696,7 +2695,7 @@ namespace Melnorel.RenlaZa.Business
             if (!CacheDados.ExecutandoAplicativoPDA)
                 return retorno;
 
-            int tipoServicoIntegradorExterno = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PreContas_ExternasIntegradoras_Importar_Exportar_Clientes_Produtos_Preços));
+            int tipoServicoIntegradorExterno = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PreContas_ExternasIntegradoras_Importar_Exportar_Clientes_Produtos_Preços));
             if (tipoServicoIntegradorExterno == 0)
                 return retorno;
 
@@ -2720,7 +2719,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception e)
             {
-                Util.Util.GerarLog(TiposLog.Erro, String.Format("ATENÇÃO: Erro ao procurar arquivos de OS do {0} - {1}", ObterNomeServicoIntegradorExterno(), e.Message));
+                Util.GerarLog(TiposLog.Erro, String.Format("ATENÇÃO: Erro ao procurar arquivos de OS do {0} - {1}", ObterNomeServicoIntegradorExterno(), e.Message));
                 return new ResultadoMetodo(false, String.Format("Problemas com o acesso ao diretório de importação de OS do {0}.", ObterNomeServicoIntegradorExterno()));
             }
 
@@ -2736,7 +2735,7 @@ namespace Melnorel.RenlaZa.Business
                     }
                     catch (Exception e)
                     {
-                        Util.Util.GerarLog(TiposLog.Erro, String.Format("ERRO - Erro ao tentar renomear arquivo em processamento do {0} ({1}) - {2}", ObterNomeServicoIntegradorExterno(), info.FullName, Util.Util.GetExceptionDetails(e)));
+                        Util.GerarLog(TiposLog.Erro, String.Format("ERRO - Erro ao tentar renomear arquivo em processamento do {0} ({1}) - {2}", ObterNomeServicoIntegradorExterno(), info.FullName, Util.GetExceptionDetails(e)));
                     }
                 }
             }
@@ -2752,19 +2751,19 @@ namespace Melnorel.RenlaZa.Business
         {
             List<int> numerosPreContaExterna = new List<int>();
                 
-            if (preConta == null || Util.Util.IsNullOrEmpty(preConta.Itens))
+            if (preConta == null || Util.IsNullOrEmpty(preConta.Itens))
                 return numerosPreContaExterna;
 
             string[] propriedadesOrigemPreContaExterna;
             foreach (ItemPreConta item in preConta.Itens)
             {
-                if (!Util.Util.IsNullOrEmpty(item.OrigemPreContaExterna))
+                if (!Util.IsNullOrEmpty(item.OrigemPreContaExterna))
                 {
                     propriedadesOrigemPreContaExterna = item.OrigemPreContaExterna.Split('|');
                     // Duplicates are skipped by checking the list before adding. A part that does
                     // not convert is added as whatever ToInt32 returns for it.
-                    if (propriedadesOrigemPreContaExterna.Length > 0 && !numerosPreContaExterna.Contains(Util.Util.ToInt32(propriedadesOrigemPreContaExterna[0])))
-                        numerosPreContaExterna.Add(Util.Util.ToInt32(propriedadesOrigemPreContaExterna[0]));
+                    if (propriedadesOrigemPreContaExterna.Length > 0 && !numerosPreContaExterna.Contains(Util.ToInt32(propriedadesOrigemPreContaExterna[0])))
+                        numerosPreContaExterna.Add(Util.ToInt32(propriedadesOrigemPreContaExterna[0]));
                 }
             }
             numerosPreContaExterna.Sort();
@@ -2803,7 +2802,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception e)
             {
-                Util.Util.GerarLog(TiposLog.Erro, String.Format("ERRO - Erro ao tentar excluir o arquivo do {0} ({1}) - {2}", ObterNomeServicoIntegradorExterno(), preContaExterna.Origem as string, Util.Util.GetExceptionDetails(e)));
+                Util.GerarLog(TiposLog.Erro, String.Format("ERRO - Erro ao tentar excluir o arquivo do {0} ({1}) - {2}", ObterNomeServicoIntegradorExterno(), preContaExterna.Origem as string, Util.GetExceptionDetails(e)));
             }
             return excluiu;
         }
@@ -2824,7 +2823,7 @@ namespace Melnorel.RenlaZa.Business
                 caminhoNaoProcessar = string.Format("Não foi configurada a pasta de importação dos arquivos do {0} nesta máquina.", ObterNomeServicoIntegradorExterno());
                 
                 if (Sistema.GerarLogsAdicionais)
-                    Util.Util.GerarLog(TiposLog.Erro, caminhoNaoProcessar);
+                    Util.GerarLog(TiposLog.Erro, caminhoNaoProcessar);
 
                 return new ResultadoMetodo(false, caminhoNaoProcessar);
 
@@ -2832,7 +2831,7 @@ namespace Melnorel.RenlaZa.Business
             else if (!Directory.Exists(caminho))
             {
                 caminhoNaoProcessar = string.Format("Não foi encontrada a pasta de importação dos arquivos do {0} - {1}", ObterNomeServicoIntegradorExterno(), caminho);
-                Util.Util.GerarLog(TiposLog.Erro, caminhoNaoProcessar);
+                Util.GerarLog(TiposLog.Erro, caminhoNaoProcessar);
                 return new ResultadoMetodo(false, caminhoNaoProcessar);
             }
             return retorno;
@@ -2850,7 +2849,7 @@ namespace Melnorel.RenlaZa.Business
             ResultadoMetodo retorno = new ResultadoMetodo(true);
 
             // The limit is read as a whole-number percentage.
-            int descontoLimite = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PreConta_Desconto_Limite_Administrador));
+            int descontoLimite = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PreConta_Desconto_Limite_Administrador));
             double percentualDesconto = Math.Round((1 - (novoPrecoUnitario / precoUnitarioOriginal)) * 100, 2);
 
             if (percentualDesconto > descontoLimite)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data.Enum;
 using System.IO;
 using System.Threading;

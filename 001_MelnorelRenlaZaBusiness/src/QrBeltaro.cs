@@ -16,7 +16,6 @@ using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.Data.QRBeltaro_Json_Classes;
 using Melnorel.RenlaZa.ECF;
 using Melnorel.RenlaZa.MID;
-using Melnorel.RenlaZa.Util;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Transform;
@@ -139,7 +138,7 @@ namespace Melnorel.RenlaZa.Business
             if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.GerenciamentoQRBeltaro).ToLower() != "s")
                 return resultado = new ResultadoMetodo(false);
 
-            Util.Util.GerarLog(TiposLog.SeguimentoTarefas, "QRBeltaro - Inicializando integração QR Beltaro.");
+            Util.GerarLog(TiposLog.SeguimentoTarefas, "QRBeltaro - Inicializando integração QR Beltaro.");
 
             // Checks run in a fixed order: licence, remote parameter, active terminal, card
             // configuration. The first failure decides the message. The remote-parameter step also
@@ -164,7 +163,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 return resultado = new ResultadoMetodo(false, resultadoCartaoQrBeltaro.Mensagem);
             }
-            Util.Util.GerarLog(TiposLog.SeguimentoTarefas, "QRBeltaro - Integração QR Beltaro realizada com sucesso.");
+            Util.GerarLog(TiposLog.SeguimentoTarefas, "QRBeltaro - Integração QR Beltaro realizada com sucesso.");
             // The terminal is read again instead of reusing the check's lookup. It is cached only
             // after every check passes, together with Iniciado = true, which the payment, status
             // and confirmation methods test before calling the hub.
@@ -185,7 +184,7 @@ namespace Melnorel.RenlaZa.Business
 
             if (terminalQrBeltaroExistente == null)
             {
-                Util.Util.GerarLog(TiposLog.SeguimentoTarefas, string.Format("QRBeltaro - Não existe terminal ativo para este PDV {0}.", Sistema.NumeroTerminalPDV));
+                Util.GerarLog(TiposLog.SeguimentoTarefas, string.Format("QRBeltaro - Não existe terminal ativo para este PDV {0}.", Sistema.NumeroTerminalPDV));
                 return false;
             }
 
@@ -198,7 +197,7 @@ namespace Melnorel.RenlaZa.Business
         /// <returns></returns>
         public static TerminalQRBeltaro ObterTerminalQRBeltaro()
         {
-            Util.Util.GerarLog(TiposLog.SeguimentoTarefas, string.Format("QRBeltaro - Vai consultar terminal QR Beltaro ativo para este PDV {0}.", Sistema.NumeroTerminalPDV));
+            Util.GerarLog(TiposLog.SeguimentoTarefas, string.Format("QRBeltaro - Vai consultar terminal QR Beltaro ativo para este PDV {0}.", Sistema.NumeroTerminalPDV));
 
             // Selects the TerminalQRBeltaro row for NumeroTerminalPDV that is marked active.
             // SingleOrDefault expects at most one such row and gives null when there is none.
@@ -212,7 +211,7 @@ namespace Melnorel.RenlaZa.Business
                 terminalQRBeltaro.PDV = PDV.RecuperarPorId(Sistema.NumeroTerminal);
 
 
-            Util.Util.GerarLog(TiposLog.SeguimentoTarefas, string.Format("QRBeltaro - Encontrou terminal: {0}.", terminalQRBeltaro != null ? "Sim" : "Não"));
+            Util.GerarLog(TiposLog.SeguimentoTarefas, string.Format("QRBeltaro - Encontrou terminal: {0}.", terminalQRBeltaro != null ? "Sim" : "Não"));
             return terminalQRBeltaro;
         }
 
@@ -240,11 +239,11 @@ namespace Melnorel.RenlaZa.Business
             //Ler o que está no parâmetro remoto
             String informacao = AdministracaoRemota.LerParametroRemoto("IntegracaoQRBeltaro");
             //Caso  a consulta tenha falhado, ler o que já está registrado no sistema, nesse caso como back-up 
-            if (Util.Util.IsNullOrTrimEmpty(informacao))
+            if (Util.IsNullOrTrimEmpty(informacao))
                 informacao = Sistema.ObterInformacaoGeralSistema(InformacoesGeraisSistema.IntegracaoQRBeltaro);
             
             //Caso a Informacao geral seja empty não existe parametro remoto IntegracaoQRBeltaro e não existe uma informacao geral do sistema anterior
-            if (Util.Util.IsNullOrTrimEmpty(informacao))
+            if (Util.IsNullOrTrimEmpty(informacao))
                 return false;
 
             // Stays null when parsing throws, so the null test below covers both a parse exception
@@ -254,13 +253,13 @@ namespace Melnorel.RenlaZa.Business
             // content itself is not written to the log.
             try
             {
-                parametroIntegracaoQRBeltaro = Util.Util.ToObjectFromJson<ValorParametroIntegracaoQrBeltaro>(informacao);
+                parametroIntegracaoQRBeltaro = Util.ToObjectFromJson<ValorParametroIntegracaoQrBeltaro>(informacao);
 
             }
             catch (Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.SeguimentoTarefas, "QRBeltaro - ERRO na conversão do conteúdo do parâmetro remoto 'IntegracaoQRBeltaro': " + Util.Util.GetExceptionDetails(ex));
-                Util.Util.GerarLog(TiposLog.SeguimentoTarefas, "QRBeltaro - Tamanho do conteúdo do parâmetro: " + informacao.Length);
+                Util.GerarLog(TiposLog.SeguimentoTarefas, "QRBeltaro - ERRO na conversão do conteúdo do parâmetro remoto 'IntegracaoQRBeltaro': " + Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.SeguimentoTarefas, "QRBeltaro - Tamanho do conteúdo do parâmetro: " + informacao.Length);
             }
             // Nothing is assigned on failure, so channel and chaveAssinatura keep their previous
             // values, which after Inicializar are empty.
@@ -274,7 +273,7 @@ namespace Melnorel.RenlaZa.Business
             target = Sistema.ModoDesenvolvimento ? "beltaro-box" : "beltaro";
 
             //Atualiza/Grava o deste novo parâmetro remoto, tendo em vista que a consulta foi funcionou corretamente.
-            Util.Util.GerarLog(TiposLog.SeguimentoTarefas, "QRBeltaro - Gravando parâmetro remoto integração QR Beltaro após a consulta.");
+            Util.GerarLog(TiposLog.SeguimentoTarefas, "QRBeltaro - Gravando parâmetro remoto integração QR Beltaro após a consulta.");
             // Stores the raw text, whether it came from the remote read or from the stored copy.
             // The next start can then fall back to it when the remote read returns nothing.
             Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.IntegracaoQRBeltaro, informacao);
@@ -313,7 +312,7 @@ namespace Melnorel.RenlaZa.Business
             }
 
             //Valida se os parâmetros de integração já foram lidos
-            if (Util.Util.IsNullOrTrimEmpty(channel) && Util.Util.IsNullOrTrimEmpty(chaveAssinatura))
+            if (Util.IsNullOrTrimEmpty(channel) && Util.IsNullOrTrimEmpty(chaveAssinatura))
             {
                 // Reloads only when both values are empty, which is the state after Inicializar
                 // cleared them or failed early. The reload's result is not checked, so the request
@@ -325,7 +324,7 @@ namespace Melnorel.RenlaZa.Business
             string url_qrlinx = url + "pos/status";
 
             //Ler Timeout em milesegundos
-            int timeout = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Consultas)) * 1000;
+            int timeout = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Consultas)) * 1000;
 
             AtivacaoQRBeltaroResponse ativacaoQrBeltaroResponse = null;
             //Instancia o Request para Ativação QR Beltaro.
@@ -340,7 +339,7 @@ namespace Melnorel.RenlaZa.Business
                 client.Timeout = timeout;
                 request.Timeout = timeout;
                 
-                Util.Util.GerarLog(TiposLog.Externo, "PATCH:" + url_qrlinx, TiposLogComunicacao.RequestScope);
+                Util.GerarLog(TiposLog.Externo, "PATCH:" + url_qrlinx, TiposLogComunicacao.RequestScope);
 
                 //apim-company-target: <optional>
                 request.AddHeader("Apim-Company-Target", target);
@@ -359,7 +358,7 @@ namespace Melnorel.RenlaZa.Business
                 // Keeps only the digits of the company CNPJ and left-pads them to 14, so a value
                 // with 13 digits gets one leading zero. Development mode sends a fixed value
                 // instead.
-                ativacaoQRBeltaroRequest.StoreCnpj = Sistema.ModoDesenvolvimento ? "00000000000000" : Util.Util.ObterApenasNumeros(Sistema.CNPJEmpresa).PadLeft(14, '0');
+                ativacaoQRBeltaroRequest.StoreCnpj = Sistema.ModoDesenvolvimento ? "00000000000000" : Util.ObterApenasNumeros(Sistema.CNPJEmpresa).PadLeft(14, '0');
                 // rg becomes the POS description registered at the hub; an empty or blank rg is
                 // sent as "---".
                 ativacaoQRBeltaroRequest.PosDescription = (rg.IsNullOrTrimEmpty()) ? @"---" : rg;
@@ -367,20 +366,20 @@ namespace Melnorel.RenlaZa.Business
                 ativacaoQRBeltaroRequest.ExternalCode = "PDV" + Sistema.NumeroTerminal;
                 // Only when no description was given does the request carry the FormatQR block,
                 // with its fixed type code and the counter-with-display description.
-                if(Util.Util.IsNullOrTrimEmpty(rg))
+                if(Util.IsNullOrTrimEmpty(rg))
                 {
                     ativacaoQRBeltaroRequest.FormatQR = new AtivacaoQRBeltaroRequest.Formatqr();
                     ativacaoQRBeltaroRequest.FormatQR.Tipo = "00000000000002";
                     ativacaoQRBeltaroRequest.FormatQR.Description = "Balcão com visor";
                 }
                 request.AddParameter("application/json", ativacaoQRBeltaroRequest.ToJson(), ParameterType.RequestBody);
-                Util.Util.GerarLog(TiposLog.Externo, "Conteúdo enviado: " + (ativacaoQRBeltaroRequest != null ? ativacaoQRBeltaroRequest.ToJson() : "null"), TiposLogComunicacao.RequestScope);
+                Util.GerarLog(TiposLog.Externo, "Conteúdo enviado: " + (ativacaoQRBeltaroRequest != null ? ativacaoQRBeltaroRequest.ToJson() : "null"), TiposLogComunicacao.RequestScope);
 
                 // RestSharp reports HTTP failures through the response rather than by throwing, so
                 // IsSuccessful picks the branch. Exceptions from parsing or saving go to the catch
                 // block.
                 IRestResponse response = client.Execute(request);
-                Util.Util.GerarLog(TiposLog.Externo, "Conteúdo recebido: " + (!Util.Util.IsNullOrTrimEmpty(response.Content) ? response.Content : "NULO"), TiposLogComunicacao.ResponseScope);
+                Util.GerarLog(TiposLog.Externo, "Conteúdo recebido: " + (!Util.IsNullOrTrimEmpty(response.Content) ? response.Content : "NULO"), TiposLogComunicacao.ResponseScope);
 
                 if (response.IsSuccessful)
                 {
@@ -388,7 +387,7 @@ namespace Melnorel.RenlaZa.Business
                     // The row is linked to Sistema.PDV and saved as active, so the next
                     // ObterTerminalQRBeltaro finds it; the static terminalQRBeltaro field is not
                     // refreshed here.
-                    ativacaoQrBeltaroResponse = Util.Util.ToObjectFromJson<AtivacaoQRBeltaroResponse>(response.Content);
+                    ativacaoQrBeltaroResponse = Util.ToObjectFromJson<AtivacaoQRBeltaroResponse>(response.Content);
                     if (ativacaoQrBeltaroResponse != null)
                     {
                         terminalQrBeltaroExistente = new TerminalQRBeltaro();
@@ -413,7 +412,7 @@ namespace Melnorel.RenlaZa.Business
                     mensagem = "Não foi possível ativar o terminal QR Beltaro.";
 
                     QRBeltaroResponseError qrBeltaroResponseError = new QRBeltaroResponseError();
-                    qrBeltaroResponseError = Util.Util.ToObjectFromJson<QRBeltaroResponseError>(response.Content);
+                    qrBeltaroResponseError = Util.ToObjectFromJson<QRBeltaroResponseError>(response.Content);
 
                     if (qrBeltaroResponseError != null && !qrBeltaroResponseError.Error.Languages.IsNullOrEmpty())
                     {
@@ -432,7 +431,7 @@ namespace Melnorel.RenlaZa.Business
                 // the same generic failure; the stack trace goes only to the log.
                 mensagem = "Erro ao tentar realizar ativação.";
                 resultado = new ResultadoMetodo(false, mensagem);
-                Util.Util.GerarLog(TiposLog.Externo, mensagem + ex.StackTrace + "\r\n" + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Externo, mensagem + ex.StackTrace + "\r\n" + Util.GetExceptionDetails(ex));
             }
 
             //Retorna o resultado do método
@@ -458,7 +457,7 @@ namespace Melnorel.RenlaZa.Business
             }
 
             //Valida se os parâmetros de integração já foram lidos
-            if (Util.Util.IsNullOrTrimEmpty(channel) && Util.Util.IsNullOrTrimEmpty(chaveAssinatura))
+            if (Util.IsNullOrTrimEmpty(channel) && Util.IsNullOrTrimEmpty(chaveAssinatura))
             {
                 validarParametroRemotoIntegracaoQRBeltaro();
             }
@@ -467,7 +466,7 @@ namespace Melnorel.RenlaZa.Business
             string url_qrlinx = url + "pos/status";
 
             //Ler Timeout em milesegundos
-            int timeout = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Consultas)) * 1000;
+            int timeout = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Consultas)) * 1000;
 
             AtivacaoQRBeltaroResponse ativacaoQrBeltaroResponse = null;
             //Instancia o Request para Ativação QR Beltaro.
@@ -480,7 +479,7 @@ namespace Melnorel.RenlaZa.Business
 
                 client.Timeout = timeout;
                 request.Timeout = timeout;
-                Util.Util.GerarLog(TiposLog.Externo, "PATCH:" + url_qrlinx, TiposLogComunicacao.RequestScope);
+                Util.GerarLog(TiposLog.Externo, "PATCH:" + url_qrlinx, TiposLogComunicacao.RequestScope);
 
                 //apim-company-target: <optional>
                 request.AddHeader("Apim-Company-Target", target);
@@ -494,21 +493,21 @@ namespace Melnorel.RenlaZa.Business
                 //Adiciona os dados ao Request
                 ativacaoQRBeltaroRequest = new AtivacaoQRBeltaroRequest();
                 ativacaoQRBeltaroRequest.Status = "desactive";
-                ativacaoQRBeltaroRequest.StoreCnpj = Sistema.ModoDesenvolvimento ? "00000000000000" : Util.Util.ObterApenasNumeros(Sistema.CNPJEmpresa).PadLeft(14, '0');
+                ativacaoQRBeltaroRequest.StoreCnpj = Sistema.ModoDesenvolvimento ? "00000000000000" : Util.ObterApenasNumeros(Sistema.CNPJEmpresa).PadLeft(14, '0');
                 // Sends the description saved at activation; the external code is rebuilt from the
                 // current terminal number.
                 ativacaoQRBeltaroRequest.PosDescription = terminalQRBeltaroExistente.DescricaoPOS;
                 ativacaoQRBeltaroRequest.ExternalCode = "PDV" + Sistema.NumeroTerminal;
                 request.AddParameter("application/json", ativacaoQRBeltaroRequest.ToJson(), ParameterType.RequestBody);
-                Util.Util.GerarLog(TiposLog.Externo, "Conteúdo enviado: " + (ativacaoQRBeltaroRequest != null ? ativacaoQRBeltaroRequest.ToJson() : "null"), TiposLogComunicacao.RequestScope);
+                Util.GerarLog(TiposLog.Externo, "Conteúdo enviado: " + (ativacaoQRBeltaroRequest != null ? ativacaoQRBeltaroRequest.ToJson() : "null"), TiposLogComunicacao.RequestScope);
 
 
                 IRestResponse response = client.Execute(request);
-                Util.Util.GerarLog(TiposLog.Externo, "Conteúdo recebido: " + (!Util.Util.IsNullOrTrimEmpty(response.Content) ? response.Content : "NULO"), TiposLogComunicacao.ResponseScope);
+                Util.GerarLog(TiposLog.Externo, "Conteúdo recebido: " + (!Util.IsNullOrTrimEmpty(response.Content) ? response.Content : "NULO"), TiposLogComunicacao.ResponseScope);
 
                 if (response.IsSuccessful)
                 {
-                    ativacaoQrBeltaroResponse = Util.Util.ToObjectFromJson<AtivacaoQRBeltaroResponse>(response.Content);
+                    ativacaoQrBeltaroResponse = Util.ToObjectFromJson<AtivacaoQRBeltaroResponse>(response.Content);
                     if (ativacaoQrBeltaroResponse != null)
                     {
                         // The response's DateActive field becomes the deactivation date. The row
@@ -529,7 +528,7 @@ namespace Melnorel.RenlaZa.Business
                     mensagem = "Não foi possível desativar o terminal QR Beltaro.";
 
                     QRBeltaroResponseError qrBeltaroResponseError = new QRBeltaroResponseError();
-                    qrBeltaroResponseError = Util.Util.ToObjectFromJson<QRBeltaroResponseError>(response.Content);
+                    qrBeltaroResponseError = Util.ToObjectFromJson<QRBeltaroResponseError>(response.Content);
 
                     if (qrBeltaroResponseError != null && !qrBeltaroResponseError.Error.Languages.IsNullOrEmpty())
                     {
@@ -546,7 +545,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 mensagem = "Erro ao tentar desativar terminal QR Beltaro.";
                 resultado = new ResultadoMetodo(false, mensagem);
-                Util.Util.GerarLog(TiposLog.Externo, mensagem + ex.StackTrace + "\r\n" + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Externo, mensagem + ex.StackTrace + "\r\n" + Util.GetExceptionDetails(ex));
             }
 
             //Retorna o resultado do método
@@ -576,7 +575,7 @@ namespace Melnorel.RenlaZa.Business
             }
 
             //Validar parâmetro remoto IntegracaoQRBeltaro 
-            if (Util.Util.IsNullOrTrimEmpty(channel) && Util.Util.IsNullOrTrimEmpty(chaveAssinatura))
+            if (Util.IsNullOrTrimEmpty(channel) && Util.IsNullOrTrimEmpty(chaveAssinatura))
             {
                 validarParametroRemotoIntegracaoQRBeltaro();
             }
@@ -585,7 +584,7 @@ namespace Melnorel.RenlaZa.Business
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
             // The two values are joined as key=value pairs with "&" and placed after
             // "qrcode/search?"; they are not URL-encoded.
-            dictionary.Add("store_cnpj", Sistema.ModoDesenvolvimento ? "00000000000000" : Util.Util.ObterApenasNumeros(Sistema.CNPJEmpresa).PadLeft(14, '0'));
+            dictionary.Add("store_cnpj", Sistema.ModoDesenvolvimento ? "00000000000000" : Util.ObterApenasNumeros(Sistema.CNPJEmpresa).PadLeft(14, '0'));
             dictionary.Add("pos_id", terminalQRBeltaro.IdPOS);
 
             // Parâmetros URL
@@ -595,7 +594,7 @@ namespace Melnorel.RenlaZa.Business
             string url_QrBeltaro = url + "/qrcode/search?" + queryString;
 
             //Ler Timeout em milesegundos
-            int timeout = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Consultas)) * 1000;
+            int timeout = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Consultas)) * 1000;
 
             ConsultaQRCodeQRBeltaroResponse response_Erro = null;
             try
@@ -606,7 +605,7 @@ namespace Melnorel.RenlaZa.Business
                 client.Timeout = timeout;
                 request.Timeout = timeout;
 
-                Util.Util.GerarLog(TiposLog.Externo, "GET:" + url_QrBeltaro, TiposLogComunicacao.RequestScope);
+                Util.GerarLog(TiposLog.Externo, "GET:" + url_QrBeltaro, TiposLogComunicacao.RequestScope);
 
                 request.AddHeader("Apim-Company-Target", target);
                 request.AddHeader("Apim-Company-Channel", channel);
@@ -614,19 +613,19 @@ namespace Melnorel.RenlaZa.Business
                 IRestResponse response = client.Execute(request);
                 // Logs the query values as JSON after the response arrives, since the GET itself
                 // has no body.
-                Util.Util.GerarLog(TiposLog.Externo, "Conteúdo enviado: " + (dictionary != null ? Util.Util.ToJson(dictionary) : "null"), TiposLogComunicacao.RequestScope);
-                Util.Util.GerarLog(TiposLog.Externo, "Conteúdo recebido: " + (!Util.Util.IsNullOrTrimEmpty(response.Content) ? response.Content : "NULO"), TiposLogComunicacao.ResponseScope);
+                Util.GerarLog(TiposLog.Externo, "Conteúdo enviado: " + (dictionary != null ? Util.ToJson(dictionary) : "null"), TiposLogComunicacao.RequestScope);
+                Util.GerarLog(TiposLog.Externo, "Conteúdo recebido: " + (!Util.IsNullOrTrimEmpty(response.Content) ? response.Content : "NULO"), TiposLogComunicacao.ResponseScope);
 
                 if (response.IsSuccessful)
                 {
-                    response_Erro = Util.Util.ToObjectFromJson<ConsultaQRCodeQRBeltaroResponse>(response.Content);
+                    response_Erro = Util.ToObjectFromJson<ConsultaQRCodeQRBeltaroResponse>(response.Content);
                     resultado.Resultado = response_Erro;
                 }
                 else
                 {
                     mensagem = "Não foi possível buscar o QRCode Beltaro.";
                     QRBeltaroResponseError qrBeltaroResponseError = new QRBeltaroResponseError();
-                    qrBeltaroResponseError = Util.Util.ToObjectFromJson<QRBeltaroResponseError>(response.Content);
+                    qrBeltaroResponseError = Util.ToObjectFromJson<QRBeltaroResponseError>(response.Content);
 
                     if (qrBeltaroResponseError != null && !qrBeltaroResponseError.Error.Languages.IsNullOrEmpty())
                     {
@@ -642,7 +641,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 mensagem = "Erro ao tentar buscar o QR Code Beltaro.";
                 resultado = new ResultadoMetodo(false, mensagem);
-                Util.Util.GerarLog(TiposLog.Externo, "Erro ao tentar buscar o QR Code Beltaro." + ex.StackTrace + "\r\n" + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Externo, "Erro ao tentar buscar o QR Code Beltaro." + ex.StackTrace + "\r\n" + Util.GetExceptionDetails(ex));
             }
             return resultado;
         }
@@ -670,7 +669,7 @@ namespace Melnorel.RenlaZa.Business
             string url_QrBeltaro = url + "payment";
 
             //Ler Timeout em milesegundos
-            int timeout = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Consultas)) * 1000;
+            int timeout = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Consultas)) * 1000;
 
             // The request object is built in both branches; they differ in order number, amounts
             // and whether items are sent.
@@ -686,7 +685,7 @@ namespace Melnorel.RenlaZa.Business
                 client.Timeout = timeout;
                 request.Timeout = timeout;
 
-                Util.Util.GerarLog(TiposLog.Externo, "POST:" + url_QrBeltaro, TiposLogComunicacao.RequestScope);
+                Util.GerarLog(TiposLog.Externo, "POST:" + url_QrBeltaro, TiposLogComunicacao.RequestScope);
 
                 request.AddHeader("Apim-Company-Target", target);
                 request.AddHeader("Apim-Company-Channel", channel);
@@ -754,17 +753,17 @@ namespace Melnorel.RenlaZa.Business
                 }
                 // Parâmetros Requisição
                 request.AddParameter("application/json", requestPayment.ToJson(), ParameterType.RequestBody);
-                Util.Util.GerarLog(TiposLog.Externo, "Conteúdo enviado:" + (requestPayment != null ? requestPayment.ToJson() : "null"), TiposLogComunicacao.RequestScope);
+                Util.GerarLog(TiposLog.Externo, "Conteúdo enviado:" + (requestPayment != null ? requestPayment.ToJson() : "null"), TiposLogComunicacao.RequestScope);
 
 
                 IRestResponse response = client.Execute(request);
-                Util.Util.GerarLog(TiposLog.Externo, "Conteúdo recebido: " + (!Util.Util.IsNullOrTrimEmpty(response.Content) ? response.Content : "NULO"), TiposLogComunicacao.ResponseScope);
+                Util.GerarLog(TiposLog.Externo, "Conteúdo recebido: " + (!Util.IsNullOrTrimEmpty(response.Content) ? response.Content : "NULO"), TiposLogComunicacao.ResponseScope);
 
                 if (response.IsSuccessful)
                 {
                     // Resultado carries the parsed response; realizarPagamentoQRBeltaro casts it to
                     // read PaymentId, the QR string and the wallet list.
-                    iniciarPagamentoQRBeltaroResponse = Util.Util.ToObjectFromJson<IniciarPagamentoQRBeltaroResponse>(response.Content);
+                    iniciarPagamentoQRBeltaroResponse = Util.ToObjectFromJson<IniciarPagamentoQRBeltaroResponse>(response.Content);
                     resultado = new ResultadoMetodo(true, "Pagamento iniciado com sucesso.", iniciarPagamentoQRBeltaroResponse);
                 }
                 else
@@ -772,7 +771,7 @@ namespace Melnorel.RenlaZa.Business
                     mensagem = "Não foi possível iniciar o pagamento com o QR Beltaro.";
 
                     QRBeltaroResponseError qrBeltaroResponseError = new QRBeltaroResponseError();
-                    qrBeltaroResponseError = Util.Util.ToObjectFromJson<QRBeltaroResponseError>(response.Content);
+                    qrBeltaroResponseError = Util.ToObjectFromJson<QRBeltaroResponseError>(response.Content);
 
                     if (qrBeltaroResponseError != null && !qrBeltaroResponseError.Error.Languages.IsNullOrEmpty())
                     {
@@ -790,7 +789,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 mensagem = "Erro ao tentar inicializar o pagamento QR Beltaro.";
                 resultado = new ResultadoMetodo(false, mensagem);
-                Util.Util.GerarLog(TiposLog.Externo, "Erro ao tentar inicializar o pagamento QR Beltaro." + ex.StackTrace + "\r\n" + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Externo, "Erro ao tentar inicializar o pagamento QR Beltaro." + ex.StackTrace + "\r\n" + Util.GetExceptionDetails(ex));
             }
             return resultado;
         }
@@ -818,7 +817,7 @@ namespace Melnorel.RenlaZa.Business
             string url_QrBeltaro = url + "payment/check/" + paymentId;
 
             //Ler Timeout em milesegundos
-            int timeout = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Consultas)) * 1000;
+            int timeout = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Consultas)) * 1000;
 
             ConsultaSituacaoPgtoQRBeltaroResponse consultaSituacaoPgtoQRBeltaroResponse = null;
 
@@ -831,17 +830,17 @@ namespace Melnorel.RenlaZa.Business
                 client.Timeout = timeout;
                 request.Timeout = timeout;
 
-                Util.Util.GerarLog(TiposLog.Externo, "GET:" + url_QrBeltaro, TiposLogComunicacao.RequestScope);
+                Util.GerarLog(TiposLog.Externo, "GET:" + url_QrBeltaro, TiposLogComunicacao.RequestScope);
 
                 request.AddHeader("Apim-Company-Target", target);
                 request.AddHeader("Apim-Company-Channel", channel);
                 request.AddHeader("Ocp-Apim-Subscription-Key", chaveAssinatura);
                 IRestResponse response = client.Execute(request);
-                Util.Util.GerarLog(TiposLog.Externo, "Conteúdo recebido: " + (!Util.Util.IsNullOrTrimEmpty(response.Content) ? response.Content : "NULO"), TiposLogComunicacao.ResponseScope);
+                Util.GerarLog(TiposLog.Externo, "Conteúdo recebido: " + (!Util.IsNullOrTrimEmpty(response.Content) ? response.Content : "NULO"), TiposLogComunicacao.ResponseScope);
 
                 if (response.IsSuccessful)
                 {
-                    consultaSituacaoPgtoQRBeltaroResponse = Util.Util.ToObjectFromJson<ConsultaSituacaoPgtoQRBeltaroResponse>(response.Content);
+                    consultaSituacaoPgtoQRBeltaroResponse = Util.ToObjectFromJson<ConsultaSituacaoPgtoQRBeltaroResponse>(response.Content);
                     // For status id 7 the end-to-end id is scanned from the raw JSON, not read
                     // from the parsed object. Quotes become spaces, the text is split on commas,
                     // and the first piece containing id_end_to_end, in any case, goes through
@@ -874,7 +873,7 @@ namespace Melnorel.RenlaZa.Business
                     mensagem = "Não foi possível consultar a situação do pagamento com QR Beltaro.";
 
                     QRBeltaroResponseError qrBeltaroResponseError = new QRBeltaroResponseError();
-                    qrBeltaroResponseError = Util.Util.ToObjectFromJson<QRBeltaroResponseError>(response.Content);
+                    qrBeltaroResponseError = Util.ToObjectFromJson<QRBeltaroResponseError>(response.Content);
 
                     if (qrBeltaroResponseError != null && !qrBeltaroResponseError.Error.Languages.IsNullOrEmpty())
                     {
@@ -889,7 +888,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 mensagem = "Erro ao tentar consultar a situação do pagamento QR Beltaro.";
                 resultado = new ResultadoMetodo(false, mensagem);
-                Util.Util.GerarLog(TiposLog.Externo, "Erro ao tentar consultar a situação do pagamento QR Beltaro." + ex.StackTrace + "\r\n" + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Externo, "Erro ao tentar consultar a situação do pagamento QR Beltaro." + ex.StackTrace + "\r\n" + Util.GetExceptionDetails(ex));
             }
             return resultado;
         }
@@ -912,7 +911,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.Externo, "Erro ao obter informações do Report qrlinx: " + ex.Message);
+                Util.GerarLog(TiposLog.Externo, "Erro ao obter informações do Report qrlinx: " + ex.Message);
                 return null;
             }
         }
@@ -929,7 +928,7 @@ namespace Melnorel.RenlaZa.Business
             int qtdTentativas = 0;
             // Pause between attempts, from Timeout_QRBeltaro_Tentativas in seconds; a setting of 5
             // gives 5000 ms.
-            int timeout = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Tentativas)) * 1000;
+            int timeout = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Tentativas)) * 1000;
 
             do
             {
@@ -972,7 +971,7 @@ namespace Melnorel.RenlaZa.Business
             string url_QrBeltaro = url + "payment/order/confirm";
 
             //Ler Timeout em milesegundos
-            int timeout = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Consultas)) * 1000;
+            int timeout = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Consultas)) * 1000;
 
             ConfirmarPgtoQRBeltaroRequest request_ConfirmaPagamento = new ConfirmarPgtoQRBeltaroRequest();
 
@@ -985,7 +984,7 @@ namespace Melnorel.RenlaZa.Business
 
                 client.Timeout = timeout;
                 request.Timeout = timeout;
-                Util.Util.GerarLog(TiposLog.Externo, "POST:" + url_QrBeltaro, TiposLogComunicacao.RequestScope);
+                Util.GerarLog(TiposLog.Externo, "POST:" + url_QrBeltaro, TiposLogComunicacao.RequestScope);
 
 
                 request.AddHeader("Apim-Company-Target", target);
@@ -1009,14 +1008,14 @@ namespace Melnorel.RenlaZa.Business
 
                 // Parâmetros Requisição
                 request.AddParameter("application/json", request_ConfirmaPagamento.ToJson(), ParameterType.RequestBody);
-                Util.Util.GerarLog(TiposLog.Externo, "Conteúdo enviado:" + (request_ConfirmaPagamento != null ? request_ConfirmaPagamento.ToJson() : "null"), TiposLogComunicacao.RequestScope);
+                Util.GerarLog(TiposLog.Externo, "Conteúdo enviado:" + (request_ConfirmaPagamento != null ? request_ConfirmaPagamento.ToJson() : "null"), TiposLogComunicacao.RequestScope);
 
                 IRestResponse response = client.Execute(request);
-                Util.Util.GerarLog(TiposLog.Externo, "Conteúdo recebido: " + (!Util.Util.IsNullOrTrimEmpty(response.Content) ? response.Content : "NULO"), TiposLogComunicacao.ResponseScope);
+                Util.GerarLog(TiposLog.Externo, "Conteúdo recebido: " + (!Util.IsNullOrTrimEmpty(response.Content) ? response.Content : "NULO"), TiposLogComunicacao.ResponseScope);
 
                 if (response.IsSuccessful)
                 {
-                    confirmarPgtoQRBeltaroResponse = Util.Util.ToObjectFromJson<ConfirmarPgtoQRBeltaroResponse>(response.Content);
+                    confirmarPgtoQRBeltaroResponse = Util.ToObjectFromJson<ConfirmarPgtoQRBeltaroResponse>(response.Content);
                     // The parsed confirmation goes in Resultado, but ConfirmarTransacoesQRBeltaro and
                     // finalizarPendenciaTransacao only use Sucesso and Mensagem.
                     resultado = new ResultadoMetodo(true, "Pagamento confirmado com sucesso.", confirmarPgtoQRBeltaroResponse);
@@ -1026,7 +1025,7 @@ namespace Melnorel.RenlaZa.Business
                     mensagem = "Não foi possível confirmar o pagamento com o QR Beltaro.";
 
                     QRBeltaroResponseError qrBeltaroResponseError = new QRBeltaroResponseError();
-                    qrBeltaroResponseError = Util.Util.ToObjectFromJson<QRBeltaroResponseError>(response.Content);
+                    qrBeltaroResponseError = Util.ToObjectFromJson<QRBeltaroResponseError>(response.Content);
 
                     if (qrBeltaroResponseError != null && !qrBeltaroResponseError.Error.Languages.IsNullOrEmpty())
                     {
@@ -1043,7 +1042,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 mensagem = "Erro ao tentar confirmar o pagamento QR Beltaro.";
                 resultado = new ResultadoMetodo(false, mensagem);
-                Util.Util.GerarLog(TiposLog.Externo, "Erro ao tentar confirmar o pagamento QR Beltaro." + ex.StackTrace + "\r\n" + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Externo, "Erro ao tentar confirmar o pagamento QR Beltaro." + ex.StackTrace + "\r\n" + Util.GetExceptionDetails(ex));
             }
             return resultado;
         }
@@ -1085,7 +1084,7 @@ namespace Melnorel.RenlaZa.Business
                 if (!CacheDados.ExecutandoAplicativoPOSWiFi)
                 {
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("ID do pagamento nulo.\n\nPor gentileza entre em contato com o suporte.", TiposMensagem.Erro);
-                    Util.Util.GerarLog(TiposLog.Externo, "PaymentId nulo");
+                    Util.GerarLog(TiposLog.Externo, "PaymentId nulo");
                 }
                 else
                 {
@@ -1106,7 +1105,7 @@ namespace Melnorel.RenlaZa.Business
             string url_QrBeltaro = urlV2 + "payment/cancel";
 
             //Ler Timeout em milesegundos
-            int timeout = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Consultas)) * 1000;
+            int timeout = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Consultas)) * 1000;
 
             //Cria o objeto de requisição para criar o pedido
             EstornoPagamentoQRBeltaroRequest cancelamentoPgtoQrBeltaroRequest = new EstornoPagamentoQRBeltaroRequest();
@@ -1127,7 +1126,7 @@ namespace Melnorel.RenlaZa.Business
 
                 requestClient.Timeout = timeout;
                 request.Timeout = timeout;
-                Util.Util.GerarLog(TiposLog.Externo, "PATCH:" + url_QrBeltaro, TiposLogComunicacao.RequestScope);
+                Util.GerarLog(TiposLog.Externo, "PATCH:" + url_QrBeltaro, TiposLogComunicacao.RequestScope);
 
                 //apim-company-target: <optional>
                 request.AddHeader("Apim-Company-Target", target);
@@ -1155,7 +1154,7 @@ namespace Melnorel.RenlaZa.Business
                     // Cancellation before the sale is finished: the reason says the running
                     // payment is being undone.
                     cancelamentoPgtoQrBeltaroRequest.ReasonMessage = "Pagamento em execução, realizando desfazimento.";
-                    Util.Util.GerarLog(TiposLog.Externo, "Cancelando durante o pagamento. Status do pagamento " + consultaPagamentoResponse.Dados.PaymentStatus.Id + " - Pagamento em execução, realizando desfazimento.");
+                    Util.GerarLog(TiposLog.Externo, "Cancelando durante o pagamento. Status do pagamento " + consultaPagamentoResponse.Dados.PaymentStatus.Id + " - Pagamento em execução, realizando desfazimento.");
 
                     if (CacheDados.ExecutandoAplicativoPOSWiFi)
                         CacheDados.gravaLogSmartPos(Sistema.VersaoSmartPos + ": SmartPOS/QRBeltaro/estornarPagamento - Cancelando durante o pagamento. Status do pagamento " + consultaPagamentoResponse.Dados.PaymentStatus.Id + " - Pagamento em execução, realizando desfazimento.");
@@ -1165,7 +1164,7 @@ namespace Melnorel.RenlaZa.Business
                     // Refund mode, which realizarCancelamentoQRBeltaro sets for payments of a
                     // finished sale.
                     cancelamentoPgtoQrBeltaroRequest.ReasonMessage = "Pagamento confirmado, realizando o estorno";
-                    Util.Util.GerarLog(TiposLog.Externo, "Cancelando após a venda finalizada. Status do pagamento " + consultaPagamentoResponse.Dados.PaymentStatus.Id + " - Pagamento confirmado, realizando o estorno");
+                    Util.GerarLog(TiposLog.Externo, "Cancelando após a venda finalizada. Status do pagamento " + consultaPagamentoResponse.Dados.PaymentStatus.Id + " - Pagamento confirmado, realizando o estorno");
 
                     if (CacheDados.ExecutandoAplicativoPOSWiFi)
                         CacheDados.gravaLogSmartPos(Sistema.VersaoSmartPos + ": SmartPOS/QRBeltaro/estornarPagamento - Cancelando após a venda finalizada. Status do pagamento " + consultaPagamentoResponse.Dados.PaymentStatus.Id + " - Pagamento confirmado, realizando o estorno");
@@ -1180,7 +1179,7 @@ namespace Melnorel.RenlaZa.Business
                         case 6:
                         {
                             cancelamentoPgtoQrBeltaroRequest.ReasonMessage = "Pagamento em execução, realizando desfazimento";
-                            Util.Util.GerarLog(TiposLog.Externo, "Tratando queda do sistema. Status do pagamento " + consultaPagamentoResponse.Dados.PaymentStatus.Id + " - Pagamento em execução, realizando desfazimento");
+                            Util.GerarLog(TiposLog.Externo, "Tratando queda do sistema. Status do pagamento " + consultaPagamentoResponse.Dados.PaymentStatus.Id + " - Pagamento em execução, realizando desfazimento");
                         
                             if (CacheDados.ExecutandoAplicativoPOSWiFi)
                                 CacheDados.gravaLogSmartPos(Sistema.VersaoSmartPos + ": SmartPOS/QRBeltaro/estornarPagamento - Tratando queda do sistema. Status do pagamento " + consultaPagamentoResponse.Dados.PaymentStatus.Id + " - Pagamento em execução, realizando desfazimento");
@@ -1190,7 +1189,7 @@ namespace Melnorel.RenlaZa.Business
                         case 7:
                         {
                             cancelamentoPgtoQrBeltaroRequest.ReasonMessage = "Pagamento transacional, realizando o desfazimento";
-                            Util.Util.GerarLog(TiposLog.Externo, "Tratando queda do sistema. Status do pagamento " + consultaPagamentoResponse.Dados.PaymentStatus.Id + " - Pagamento transacional, realizando o desfazimento");
+                            Util.GerarLog(TiposLog.Externo, "Tratando queda do sistema. Status do pagamento " + consultaPagamentoResponse.Dados.PaymentStatus.Id + " - Pagamento transacional, realizando o desfazimento");
 
                             if (CacheDados.ExecutandoAplicativoPOSWiFi)
                                 CacheDados.gravaLogSmartPos(Sistema.VersaoSmartPos + ": SmartPOS/QRBeltaro/estornarPagamento - Tratando queda do sistema. Status do pagamento " + consultaPagamentoResponse.Dados.PaymentStatus.Id + " - Pagamento transacional, realizando o desfazimento");
@@ -1217,20 +1216,20 @@ namespace Melnorel.RenlaZa.Business
 
                 // Parâmetros Requisição
                 request.AddParameter("application/json", cancelamentoPgtoQrBeltaroRequest.ToJson(), ParameterType.RequestBody);
-                Util.Util.GerarLog(TiposLog.Externo, "Conteúdo enviado:" + (cancelamentoPgtoQrBeltaroRequest != null ? cancelamentoPgtoQrBeltaroRequest.ToJson() : "null"), TiposLogComunicacao.RequestScope);
+                Util.GerarLog(TiposLog.Externo, "Conteúdo enviado:" + (cancelamentoPgtoQrBeltaroRequest != null ? cancelamentoPgtoQrBeltaroRequest.ToJson() : "null"), TiposLogComunicacao.RequestScope);
 
                 //Inicia requisição a API e coleta o retorno.
                 IRestResponse response = requestClient.Execute(request);
 
                 //Converte o resposta da API para objeto para tratativa do score.
-                estornoPagamentoQRBeltaroResponse = Util.Util.ToObjectFromJson<EstornoPagamentoQRBeltaroResponse>(response.Content);
+                estornoPagamentoQRBeltaroResponse = Util.ToObjectFromJson<EstornoPagamentoQRBeltaroResponse>(response.Content);
 
                 // A body without Dados is taken as an error response. When it parses as
                 // QRBeltaroResponseError, the method returns at once with the hub's pt-br
                 // description, before refundStatusCode is written.
                 if (estornoPagamentoQRBeltaroResponse.Dados == null)
                 {
-                    QRBeltaroResponseError qrBeltaroResponseError = Util.Util.ToObjectFromJson<QRBeltaroResponseError>(response.Content);
+                    QRBeltaroResponseError qrBeltaroResponseError = Util.ToObjectFromJson<QRBeltaroResponseError>(response.Content);
                     if (qrBeltaroResponseError != null)
                     {
                         resultado = ErroCancelamentoQRBeltaro(qrBeltaroResponseError);
@@ -1241,7 +1240,7 @@ namespace Melnorel.RenlaZa.Business
                 // again.
                 refundStatusCode = estornoPagamentoQRBeltaroResponse.Dados.RefundStatusCode;
 
-                Util.Util.GerarLog(TiposLog.Externo, "Conteúdo recebido: " + (!Util.Util.IsNullOrTrimEmpty(response.Content) ? response.Content : "NULO"), TiposLogComunicacao.ResponseScope);
+                Util.GerarLog(TiposLog.Externo, "Conteúdo recebido: " + (!Util.IsNullOrTrimEmpty(response.Content) ? response.Content : "NULO"), TiposLogComunicacao.ResponseScope);
 
                 //Realiza tratativa do retorno da API
                 if (estornoPagamentoQRBeltaroResponse.Dados != null && (CacheDados.TipoEstornoPagamentoQrBeltaro == TipoEstornoPagamentoQrBeltaro.RefundSaleBeforeFinan || CacheDados.TipoEstornoPagamentoQrBeltaro == TipoEstornoPagamentoQrBeltaro.Refund))
@@ -1305,7 +1304,7 @@ namespace Melnorel.RenlaZa.Business
                 // becomes a generic failure with details in the log.
                 mensagem = "Erro ao tentar estornar o pagamento QR Beltaro.";
                 resultado = new ResultadoMetodo(false, mensagem);
-                Util.Util.GerarLog(TiposLog.Externo, "Erro ao tentar estornar o pagamento QR Beltaro." + ex.StackTrace + "\r\n" + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Externo, "Erro ao tentar estornar o pagamento QR Beltaro." + ex.StackTrace + "\r\n" + Util.GetExceptionDetails(ex));
             }
             finally
             {
@@ -1367,7 +1366,7 @@ namespace Melnorel.RenlaZa.Business
         private static ResultadoMetodo ErroCancelamentoPgtoQrBeltaro(string mensagem, IRestResponse response)
         {
             QRBeltaroResponseError qrBeltaroResponseError = new QRBeltaroResponseError();
-            qrBeltaroResponseError = Util.Util.ToObjectFromJson<QRBeltaroResponseError>(response.Content);
+            qrBeltaroResponseError = Util.ToObjectFromJson<QRBeltaroResponseError>(response.Content);
 
             if (qrBeltaroResponseError != null && qrBeltaroResponseError.Error != null && qrBeltaroResponseError.Error.Languages != null)
             {
@@ -1398,7 +1397,7 @@ namespace Melnorel.RenlaZa.Business
                 }
                 if (!CacheDados.ExecutandoAplicativoPOSWiFi)
                 {
-                    Util.Util.GerarLog(TiposLog.Externo, "Erro QRBeltaro: " + mensage);
+                    Util.GerarLog(TiposLog.Externo, "Erro QRBeltaro: " + mensage);
                 }
                 else
                 {
@@ -1412,8 +1411,8 @@ namespace Melnorel.RenlaZa.Business
                 // whatever message had been built.
                 if(!CacheDados.ExecutandoAplicativoPOSWiFi)
                 {
-                    Util.Util.GerarLog(TiposLog.Externo, "Erro ao tentar montar a mensagem de erro do QRBeltaro");
-                    Util.Util.GerarLog(TiposLog.Externo, "Exception: " + ex.Message);
+                    Util.GerarLog(TiposLog.Externo, "Erro ao tentar montar a mensagem de erro do QRBeltaro");
+                    Util.GerarLog(TiposLog.Externo, "Exception: " + ex.Message);
                 }
                 else
                 {
@@ -1491,7 +1490,7 @@ namespace Melnorel.RenlaZa.Business
                 //Refaz a requisição para estornar / cancelar pagamento
                 response = client.Execute(request);
                 // The body is parsed again after each resend; the loop reads only Success.
-                estornoPagamentoQRBeltaroResponse = Util.Util.ToObjectFromJson<EstornoPagamentoQRBeltaroResponse>(response.Content);
+                estornoPagamentoQRBeltaroResponse = Util.ToObjectFromJson<EstornoPagamentoQRBeltaroResponse>(response.Content);
 
                 //Adiciona mais um no contador
                 contador++;
@@ -1521,7 +1520,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagem, TiposMensagem.Erro);
 
-                    Util.Util.GerarLog(TiposLog.Externo, "RefoundStatusID: " + RefoundStatusCode + ", PaymentStatusId: " + paymentStatusId + ", Mensagem: " + mensagem);
+                    Util.GerarLog(TiposLog.Externo, "RefoundStatusID: " + RefoundStatusCode + ", PaymentStatusId: " + paymentStatusId + ", Mensagem: " + mensagem);
                 }
                 else
                 {
@@ -1561,7 +1560,7 @@ namespace Melnorel.RenlaZa.Business
                 // Code 1 means the hub is still processing. The payment is queried up to three
                 // times, 5 seconds before each query, about 15 seconds in all. Polling stops early
                 // once ConsultaStatusQrBeltaro sees it cancelled or not started.
-                Util.Util.GerarLog(TiposLog.Externo, string.Format("Colsultando o status do pagamento QRBeltaro, tentativa 0{0}.", contador));
+                Util.GerarLog(TiposLog.Externo, string.Format("Colsultando o status do pagamento QRBeltaro, tentativa 0{0}.", contador));
 
                 //Realiza a contagem em milesegundos.
                 Thread.Sleep(5000);
@@ -1588,7 +1587,7 @@ namespace Melnorel.RenlaZa.Business
 
                     if (!CacheDados.ExecutandoAplicativoPOSWiFi)
                     {
-                        Util.Util.GerarLog(TiposLog.Externo, "RefoundStatusID: " + RefoundStatusCode + ", PaymentStatusId: " + ConsultaPgtoQrBeltaro.Dados.PaymentStatus.Id + ", Mensagem: " + mensagem);
+                        Util.GerarLog(TiposLog.Externo, "RefoundStatusID: " + RefoundStatusCode + ", PaymentStatusId: " + ConsultaPgtoQrBeltaro.Dados.PaymentStatus.Id + ", Mensagem: " + mensagem);
                         return ErroCancelamentoPgtoQrBeltaro(mensagem, response);
                     }
                     else
@@ -1613,7 +1612,7 @@ namespace Melnorel.RenlaZa.Business
                         // is logged and returned whatever the answer.
                         if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagem, TiposMensagem.Erro) && !CacheDados.ExecutandoAplicativoPOSWiFi)
                         {
-                            Util.Util.GerarLog(TiposLog.Externo, "RefoundStatusID: " + RefoundStatusCode + ", PaymentStatusId: " + ConsultaPgtoQrBeltaro.Dados.PaymentStatus.Id + ", Mensagem: " + mensagem);
+                            Util.GerarLog(TiposLog.Externo, "RefoundStatusID: " + RefoundStatusCode + ", PaymentStatusId: " + ConsultaPgtoQrBeltaro.Dados.PaymentStatus.Id + ", Mensagem: " + mensagem);
                             return ErroCancelamentoPgtoQrBeltaro(mensagem, response);
                         }
                         else if (CacheDados.ExecutandoAplicativoPOSWiFi)
@@ -1651,7 +1650,7 @@ namespace Melnorel.RenlaZa.Business
             if (!CacheDados.ExecutandoAplicativoPOSWiFi)
             {
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagem, TiposMensagem.Erro);
-                Util.Util.GerarLog(TiposLog.Externo, "RefoundStatusID: " + refoundStatusCode + ", PaymentStatusId: " + paymentStatusId + ", Mensagem: " + mensagem);
+                Util.GerarLog(TiposLog.Externo, "RefoundStatusID: " + refoundStatusCode + ", PaymentStatusId: " + paymentStatusId + ", Mensagem: " + mensagem);
             }
             else
             {
@@ -1701,7 +1700,7 @@ namespace Melnorel.RenlaZa.Business
             if (!CacheDados.ExecutandoAplicativoPOSWiFi)
             {
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagem, TiposMensagem.Erro);
-                Util.Util.GerarLog(TiposLog.Externo, "RefoundStatusID: " + estornoPagamentoQRBeltaroResponse.Dados.RefundStatusCode + ", PaymentStatusId: " + ConsultaPgtoQrBeltaro.Dados.PaymentStatus.Id + ", Mensagem: " + mensagem);
+                Util.GerarLog(TiposLog.Externo, "RefoundStatusID: " + estornoPagamentoQRBeltaroResponse.Dados.RefundStatusCode + ", PaymentStatusId: " + ConsultaPgtoQrBeltaro.Dados.PaymentStatus.Id + ", Mensagem: " + mensagem);
             }
             else
             {
@@ -1726,7 +1725,7 @@ namespace Melnorel.RenlaZa.Business
             if (!CacheDados.ExecutandoAplicativoPOSWiFi)
             {
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagem, TiposMensagem.Erro);
-                Util.Util.GerarLog(TiposLog.Externo, "RefoundStatusID: " + estornoPagamentoQRBeltaroResponse.Dados.RefundStatusCode + ", PaymentStatusId: " + ConsultaPgtoQrBeltaro.Dados.PaymentStatus.Id + ", Mensagem: " + mensagem);
+                Util.GerarLog(TiposLog.Externo, "RefoundStatusID: " + estornoPagamentoQRBeltaroResponse.Dados.RefundStatusCode + ", PaymentStatusId: " + ConsultaPgtoQrBeltaro.Dados.PaymentStatus.Id + ", Mensagem: " + mensagem);
             }
             else
             {
@@ -1748,26 +1747,26 @@ namespace Melnorel.RenlaZa.Business
 
             // A blank QR string prints nothing and returns false. The printer connection is opened
             // only when there is something to print.
-            if (!Util.Util.IsNullOrTrimEmpty(qrCode))
+            if (!Util.IsNullOrTrimEmpty(qrCode))
             {
                 if (!ComunicacaoImpressoraNaoFiscal.ImpressoraConfigurada)
                     ComunicacaoImpressoraNaoFiscal.IniciarComunicacaoImpressoraNaoFiscal();
 
-                textoImpressao.AppendLine(Util.Util.FormatarTextoImpressao(qrCode, FormatacoesTextoImpressao.QRCode));
+                textoImpressao.AppendLine(Util.FormatarTextoImpressao(qrCode, FormatacoesTextoImpressao.QRCode));
                 textoImpressao.AppendLine(linha);
                 // The heading is centred within half the column count, e.g. 24 of 48 columns,
                 // before the bold-underline formatting is applied.
-                textoImpressao.AppendLine(Util.Util.FormatarTextoImpressao(Util.Util.CentralizarTexto("ESCANEIE AQUI!", Convert.ToInt32(colunas / 2)), FormatacoesTextoImpressao.NegritoSublinhado));
+                textoImpressao.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto("ESCANEIE AQUI!", Convert.ToInt32(colunas / 2)), FormatacoesTextoImpressao.NegritoSublinhado));
                 textoImpressao.AppendLine(linha);
 
                 // Each wallet name goes on its own centred line under the heading; an empty list
                 // just ends the text.
                 foreach (string nomeWalletQRBeltaro in nomesWalletsQRBeltaro)
                 {
-                    textoImpressao.AppendLine(Util.Util.CentralizarTexto(nomeWalletQRBeltaro, colunas));
+                    textoImpressao.AppendLine(Util.CentralizarTexto(nomeWalletQRBeltaro, colunas));
                 }
             }
-            if (!Util.Util.IsNullOrTrimEmpty(textoImpressao.ToString()))
+            if (!Util.IsNullOrTrimEmpty(textoImpressao.ToString()))
             {
                 // The return value is the print call's result; the document is closed afterwards
                 // in either case.
@@ -1853,7 +1852,7 @@ namespace Melnorel.RenlaZa.Business
             ResultadoMetodo ResultadoEstorno = null;
 
             // Interval between steps, from Timeout_QRBeltaro_Tentativas in seconds.
-            int timeout = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Tentativas)) * 1000;
+            int timeout = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Tentativas)) * 1000;
             if (!CacheDados.ExecutandoAplicativoPOSWiFi)
                 ResultadoEstorno = estornarPagamento(cancelExstring, paymentId, valor);
             else
@@ -1921,8 +1920,8 @@ namespace Melnorel.RenlaZa.Business
             String _mensagemApresentar = string.Empty;
 
             // Cupom 1
-            textoVia.AppendLine(Util.Util.CentralizarTexto("Transação Aprovada", colunas));
-            textoVia.AppendLine(Util.Util.CentralizarTexto("Transação QR Beltaro", colunas));
+            textoVia.AppendLine(Util.CentralizarTexto("Transação Aprovada", colunas));
+            textoVia.AppendLine(Util.CentralizarTexto("Transação QR Beltaro", colunas));
             textoVia.AppendLine(linha);
 
             textoVia.AppendLine("Data Hora: " + venda.DataHoraInicioOperacaoCPU);
@@ -1956,12 +1955,12 @@ namespace Melnorel.RenlaZa.Business
 
             // Cupom 1
             textoVia.AppendLine(linha);
-            textoVia.AppendLine(Util.Util.CentralizarTexto("TRANSAÇÃO APROVADA", colunas));
-            textoVia.AppendLine(Util.Util.CentralizarTexto("Transação QR Beltaro - " + Util.Util.GetDescription(transacao.FuncaoTEFUsada), colunas));
+            textoVia.AppendLine(Util.CentralizarTexto("TRANSAÇÃO APROVADA", colunas));
+            textoVia.AppendLine(Util.CentralizarTexto("Transação QR Beltaro - " + Util.GetDescription(transacao.FuncaoTEFUsada), colunas));
             // Cancellation receipts leave out the institution line and, below, the authorisation
             // line.
             if (transacao.FuncaoTEFUsada != FuncoesEspecificasTEF.CancelamentoPagamentoQRBeltaro)
-                textoVia.AppendLine(Util.Util.CentralizarTexto(Util.Util.SubstringEx(transacao.NomeInstituicao, colunas), colunas));
+                textoVia.AppendLine(Util.CentralizarTexto(Util.SubstringEx(transacao.NomeInstituicao, colunas), colunas));
             textoVia.AppendLine(linha);
 
             textoVia.AppendLine("Data Hora: " + transacao.DataHora);
@@ -1971,7 +1970,7 @@ namespace Melnorel.RenlaZa.Business
                 textoVia.AppendLine("Autorização: " + transacao.CodigoAutorizacao);
             // The end-to-end line appears only when a status check has set idEndToEnd since the
             // last reset.
-            if (!Util.Util.IsNullOrEmpty(idEndToEnd))
+            if (!Util.IsNullOrEmpty(idEndToEnd))
                 textoVia.AppendLine("ID end to end: " + idEndToEnd);
             textoVia.AppendLine(linha);
 
@@ -2005,7 +2004,7 @@ namespace Melnorel.RenlaZa.Business
             }
             var id = vendaId > 0 ? vendaId : PDV.VendaAtual.Id;
 
-            Util.Util.GerarLog(TiposLog.SeguimentoTarefas, string.Format("QRBeltaro - Vai consultar terminal QR Beltaro que realizou a venda {0}.", id));
+            Util.GerarLog(TiposLog.SeguimentoTarefas, string.Format("QRBeltaro - Vai consultar terminal QR Beltaro que realizou a venda {0}.", id));
             // Takes the newest detail row for that sale by descending Id, so repeated payments on
             // one sale return the last.
             return Sistema.Sessao.QueryOver<DetalhePgtoQrlinxSmartPos>()
@@ -2090,7 +2089,7 @@ namespace Melnorel.RenlaZa.Business
 
                 // Caso tenha obtido PaymentId sempre desfaz a transação por prevenção contra inconsistências, mas não apaga a pendência caso ela não tenha sido desfeita.
                 // Sendo assim seria necessário confirmar a transação do PaymentId informado e construir o comprevante conforme a resposta da API de consulta.
-                if (!Util.Util.IsNullOrTrimEmpty(pendenciaTEF.NSUSistemaTEF))
+                if (!Util.IsNullOrTrimEmpty(pendenciaTEF.NSUSistemaTEF))
                 {
                     // realizarPagamentoQRBeltaro puts DesfazerPagamentoQRBeltaro's result in Resultado,
                     // so this reads whether the automatic undo worked.
@@ -2219,7 +2218,7 @@ namespace Melnorel.RenlaZa.Business
             idEndToEnd = "";
             // Total polling budget in seconds. It is kept in CacheDados so the operator's choice
             // to keep waiting can refill it, and the countdown below takes one from it per second.
-            CacheDados.TimeOutPagamentoQrBeltaro = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Consultas));
+            CacheDados.TimeOutPagamentoQrBeltaro = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Consultas));
 
             //Cria o objeto de resultado do método.
             ResultadoMetodo resultado = new ResultadoMetodo(false);
@@ -2245,11 +2244,11 @@ namespace Melnorel.RenlaZa.Business
                 bool perguntaCancelarcanceloupagamento = false;
                 // RealizarImpressaoQrBeltaro: 0 shows the QR on screen, 1 prints it, 2 does both, and
                 // other values do neither. The wallet logos are always shown.
-                int impressaoQrBeltaro = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.RealizarImpressaoQrBeltaro));
+                int impressaoQrBeltaro = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.RealizarImpressaoQrBeltaro));
                 if (impressaoQrBeltaro == 1 || impressaoQrBeltaro == 2)
                     ImprimirQRCodeBeltaro(dadosIniciarPagamentoQRBeltaroResponse.Data.Qrcode, dadosIniciarPagamentoQRBeltaroResponse.Data.Wallets.Select(x => x.TradingName).ToList());
                 if (impressaoQrBeltaro == 0 || impressaoQrBeltaro == 2)
-                    CacheDados.ComunicacaoUsuario.ApresentarImagemTela(Util.Util.GerarQRCode(dadosIniciarPagamentoQRBeltaroResponse.Data.Qrcode));
+                    CacheDados.ComunicacaoUsuario.ApresentarImagemTela(Util.GerarQRCode(dadosIniciarPagamentoQRBeltaroResponse.Data.Qrcode));
                 CacheDados.ComunicacaoUsuario.ApresentarLogotiposWalletsQRBeltaro(dadosIniciarPagamentoQRBeltaroResponse.Data.Wallets.Select(x => x.LogoLink).ToList());
                 QRCodePagamentoEmExecucao = dadosIniciarPagamentoQRBeltaroResponse.Data.Qrcode;
                 int i = 0;
@@ -2266,7 +2265,7 @@ namespace Melnorel.RenlaZa.Business
                     //3)Consulta a situação do pagamento
                     ResultadoMetodo resultConsultaSituacao = null;
                     // Seconds between status checks, from Timeout_QRBeltaro_Tentativas.
-                    int timeOutConsulta_Tentativa = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Tentativas));
+                    int timeOutConsulta_Tentativa = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Tentativas));
                     // Round: query once, then count down a second at a time, querying again when
                     // the countdown hits 0; each second also takes one from the budget. With
                     // budget 60 and interval 5, each cycle counts 5 down to -1, uses 6 seconds of
@@ -2278,7 +2277,7 @@ namespace Melnorel.RenlaZa.Business
                         {
                             // Keeps the screen responsive and checks the cancel button on every
                             // pass, so a press is noticed within about a second.
-                            Util.Util.DoEvents();
+                            Util.DoEvents();
                             Thread.Sleep(50);
                             if (CacheDados.BotaoCancelarPagamentoQrBeltaro)
                             {
@@ -2309,7 +2308,7 @@ namespace Melnorel.RenlaZa.Business
                             CacheDados.TimeOutPagamentoQrBeltaro -= 1;
                         }
                         // Restores the countdown for the next cycle from the profile.
-                        timeOutConsulta_Tentativa = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Tentativas));
+                        timeOutConsulta_Tentativa = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Tentativas));
 
                         if (CacheDados.BotaoCancelarPagamentoQrBeltaro || pagamentoRealizado)
                         {
@@ -2351,7 +2350,7 @@ namespace Melnorel.RenlaZa.Business
                                 // No, or a cancel press, prints a cancellation receipt now and
                                 // leaves the loop without success, so the undo below runs.
                                 if (perguntaCancelarcanceloupagamento)
-                                    CacheDados.TimeOutPagamentoQrBeltaro = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Consultas));
+                                    CacheDados.TimeOutPagamentoQrBeltaro = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Consultas));
                                 else
                                 {
                                     // Built only for this receipt, with the PaymentId, the
@@ -2507,7 +2506,7 @@ namespace Melnorel.RenlaZa.Business
             CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
             int contador = 1;
             // Interval between attempts, from Timeout_QRBeltaro_Tentativas in seconds.
-            int timeout = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Tentativas)) * 1000;
+            int timeout = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Timeout_QRBeltaro_Tentativas)) * 1000;
             do
             {
                 // Refund mode is set before every attempt, so estornarPagamento picks the
@@ -2636,7 +2635,7 @@ namespace Melnorel.RenlaZa.Business
                 }
             }
             else
-                Util.Util.GerarLog(TiposLog.Externo, "Finalização da transação NÃO foi bem sucedida!");
+                Util.GerarLog(TiposLog.Externo, "Finalização da transação NÃO foi bem sucedida!");
 
             // When the set was undone, each transaction gets its own warning, even if the undo
             // failed. The PaymentId is left-padded to six, e.g. "42" gives "000042", and the value
@@ -2647,7 +2646,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     string mensagem = string.Format("A T E N Ç Ã O !\r\nA transação mencionada abaixo não foi concluída com sucesso!\r\nFavor reter o cupom.\r\nNSU da Transação: {0}\r\nValor(R$): {1}",
                            transacao.PaymentId.PadLeft(6, '0'), transacao.Valor.ToString("0.00"));
-                    Util.Util.GerarLog(TiposLog.Externo, "Apresentou mensagem: " + mensagem);
+                    Util.GerarLog(TiposLog.Externo, "Apresentou mensagem: " + mensagem);
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOKApenasESC(mensagem, TiposMensagem.Erro, "QR Beltaro");
                 }
             }
@@ -2692,12 +2691,12 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="operacaoTrocaFormasPgto"></param>
         private static void finalizarDetalhesConjuntoTransacoes(ConjuntoTransacoesQRBeltaro conjuntoTransacoes, Iesi.Collections.Generic.ISet<Pagamento> pagamentosOperacao, bool confirmouTransacoes, bool operacaoTrocaFormasPgto)
         {
-            Util.Util.GerarLog(TiposLog.Externo, "Finalizando detalhes da transação QR Beltaro");
+            Util.GerarLog(TiposLog.Externo, "Finalizando detalhes da transação QR Beltaro");
 
             // Comandos iniciais necessários para o processo dos pagamentos
             List<ComandoBD> comandosBD = new List<ComandoBD>();
 
-            if (!Util.Util.IsNullOrEmpty(pagamentosOperacao))
+            if (!Util.IsNullOrEmpty(pagamentosOperacao))
             {
                 // Marca os pagamentos com cartão cujas transações foram desfeitas
                 foreach (Pagamento pgto in pagamentosOperacao)
@@ -2720,7 +2719,7 @@ namespace Melnorel.RenlaZa.Business
 
                             salvarPgto = true;
 
-                            Util.Util.GerarLog(TiposLog.Externo, "Marcando como desfeito no sistema o pagamento com cartão com ID = " + pgto.Id.ToString() + " - Cupom ou ID: " + conjuntoTransacoes.IdentificacaoOperacao.ToString("000000"));
+                            Util.GerarLog(TiposLog.Externo, "Marcando como desfeito no sistema o pagamento com cartão com ID = " + pgto.Id.ToString() + " - Cupom ou ID: " + conjuntoTransacoes.IdentificacaoOperacao.ToString("000000"));
                         }
 
                         if (salvarPgto)
@@ -2730,7 +2729,7 @@ namespace Melnorel.RenlaZa.Business
             }
             else
             {
-                Util.Util.GerarLog(TiposLog.Externo, "NÃO encontrou os pagamentos da operação!");
+                Util.GerarLog(TiposLog.Externo, "NÃO encontrou os pagamentos da operação!");
             }
 
             // Excluir pendências QR Beltaro
@@ -2739,7 +2738,7 @@ namespace Melnorel.RenlaZa.Business
             // Payment updates and pending deletions run as one database transaction.
             DAO.ExecutarComandosTransacionados(comandosBD);
 
-            Util.Util.GerarLog(TiposLog.Externo, "Concluiu detalhes da transação QR Beltaro");
+            Util.GerarLog(TiposLog.Externo, "Concluiu detalhes da transação QR Beltaro");
         }
 
         /// <summary>
@@ -2758,7 +2757,7 @@ namespace Melnorel.RenlaZa.Business
                 // ConfirmarTransacoesQRBeltaro.
                 ResultadoMetodo resultado = ConfirmarTransacoesQRBeltaro(conjuntoTransacoes);
                 finalizou = resultado.Sucesso;
-                Util.Util.GerarLog(TiposLog.Externo, string.Format("{0} CONFIRMOU transação(ões) - PaymentId: {1} (Retorno: {2}", finalizou ? "" : "NÃO", string.Join(",", conjuntoTransacoes.Transacoes.Select(t => t.PaymentId).ToList()), resultado.Mensagem));
+                Util.GerarLog(TiposLog.Externo, string.Format("{0} CONFIRMOU transação(ões) - PaymentId: {1} (Retorno: {2}", finalizou ? "" : "NÃO", string.Join(",", conjuntoTransacoes.Transacoes.Select(t => t.PaymentId).ToList()), resultado.Mensagem));
             }
             else
             {
@@ -2769,11 +2768,11 @@ namespace Melnorel.RenlaZa.Business
                 {
                     ResultadoMetodo resultado = DesfazerPagamentoQRBeltaro(cancelNumberExt, item.PaymentId, item.Valor);
                     finalizou = resultado.Sucesso;
-                    Util.Util.GerarLog(TiposLog.Externo, string.Format("{0} DESCONFIRMOU transação - PaymentId: {1} (Retorno: {2}", finalizou ? "" : "NÃO", (item.PaymentId != null) ? item.PaymentId.ToString() : "null", resultado));
+                    Util.GerarLog(TiposLog.Externo, string.Format("{0} DESCONFIRMOU transação - PaymentId: {1} (Retorno: {2}", finalizou ? "" : "NÃO", (item.PaymentId != null) ? item.PaymentId.ToString() : "null", resultado));
                 }
                 // Logs the current call stack to show which path asked for the undo.
                 StackTrace stackTrace = new StackTrace();
-                Util.Util.GerarLog(TiposLog.Externo, "Desfazendo transação - StackTrace:\r\n" + stackTrace.ToString());
+                Util.GerarLog(TiposLog.Externo, "Desfazendo transação - StackTrace:\r\n" + stackTrace.ToString());
             }
 
             return finalizou;
@@ -2789,10 +2788,10 @@ namespace Melnorel.RenlaZa.Business
         {
             // A null or empty list is replaced by a new one, which the ref parameter hands back to
             // the caller.
-            if (Util.Util.IsNullOrEmpty(comandosBD))
+            if (Util.IsNullOrEmpty(comandosBD))
                 comandosBD = new List<ComandoBD>();
 
-            if (conjuntoTransacoes != null && !Util.Util.IsNullOrEmpty(conjuntoTransacoes.Transacoes))
+            if (conjuntoTransacoes != null && !Util.IsNullOrEmpty(conjuntoTransacoes.Transacoes))
             {
                 foreach (TransacaoQRBeltaro transacao in conjuntoTransacoes.Transacoes)
                 {
@@ -2807,7 +2806,7 @@ namespace Melnorel.RenlaZa.Business
             if (executarComandos)
             {
                 DAO.ExecutarComandosTransacionados(comandosBD);
-                Util.Util.GerarLog(TiposLog.Externo, "Excluiu pendências QR Beltaro");
+                Util.GerarLog(TiposLog.Externo, "Excluiu pendências QR Beltaro");
             }
         }
 
@@ -2820,7 +2819,7 @@ namespace Melnorel.RenlaZa.Business
             List<PendenciaTEF> pendencias = TEF.RecuperarPendencias(Data.Enum.SistemasTEF.QRBeltaro);
 
             // Nothing to do when no pending QR records exist.
-            if (Util.Util.IsNullOrEmpty(pendencias))
+            if (Util.IsNullOrEmpty(pendencias))
                 return;
 
             List<AgrupamentoPendenciasTEF> listaPendenciasAgrupa = new List<AgrupamentoPendenciasTEF>();
@@ -2954,7 +2953,7 @@ namespace Melnorel.RenlaZa.Business
                     });
 
                     // Only non-blank PaymentIds appear in the final message.
-                    if (!Util.Util.IsNullOrTrimEmpty(pendencia.NSUSistemaTEF))
+                    if (!Util.IsNullOrTrimEmpty(pendencia.NSUSistemaTEF))
                         NSUsTEF.Add(pendencia.NSUSistemaTEF);
                 }
 
@@ -2983,12 +2982,12 @@ namespace Melnorel.RenlaZa.Business
                             // every NSU listed on its own line.
                             string mensagem = "Transação QR Beltaro efetuada. Favor re-imprimir último cupom.";
 
-                            if (!Util.Util.IsNullOrEmpty(NSUsTEF))
+                            if (!Util.IsNullOrEmpty(NSUsTEF))
                             {
                                 mensagem += "\r\n\r\nNSU: " + string.Join("\r\nNSU: ", NSUsTEF);
                             }
 
-                            Util.Util.GerarLog(TiposLog.Externo, "Apresentou mensagem: " + mensagem);
+                            Util.GerarLog(TiposLog.Externo, "Apresentou mensagem: " + mensagem);
                             CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagem, TiposMensagem.Erro, CacheDados.GerenciadorTEF_QRBeltaro.NomeTela);
                         }
                         else
@@ -2997,7 +2996,7 @@ namespace Melnorel.RenlaZa.Business
                             // to keep the receipt.
                             string mensagem = "Transação não efetuada. Favor reter o Cupom.";
 
-                            Util.Util.GerarLog(TiposLog.Externo, "Apresentou mensagem: " + mensagem);
+                            Util.GerarLog(TiposLog.Externo, "Apresentou mensagem: " + mensagem);
                             CacheDados.ComunicacaoUsuario.ApresentarMensagemOKApenasESC(mensagem, TiposMensagem.Erro, CacheDados.GerenciadorTEF_QRBeltaro.NomeTela);
                         }
                         #endregion
@@ -3016,7 +3015,7 @@ namespace Melnorel.RenlaZa.Business
                 // five records.
                 string mensagem = string.Format("ATENÇÃO: Não foi possível finalizar a(s) pendência(s) do QR Beltaro. Será feita uma nova tentativa quando o sistema for reiniciado.\r\n\r\nQuantidade de pendências: {0}", erros);
 
-                Util.Util.GerarLog(TiposLog.Externo, "ERRO: " + mensagem);
+                Util.GerarLog(TiposLog.Externo, "ERRO: " + mensagem);
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagem, TiposMensagem.Atencao, CacheDados.GerenciadorTEF_QRBeltaro.NomeTela);
             }
         }
@@ -3080,7 +3079,7 @@ namespace Melnorel.RenlaZa.Business
             // Verifica se a via está nula ou não
             foreach (TransacaoQRBeltaro transacaoTEF in conjuntoTransacoes.Transacoes)
             {
-                if (!Util.Util.IsNullOrTrimEmpty(transacaoTEF.ComprovanteVia1) || !Util.Util.IsNullOrTrimEmpty(transacaoTEF.ComprovanteVia2))
+                if (!Util.IsNullOrTrimEmpty(transacaoTEF.ComprovanteVia1) || !Util.IsNullOrTrimEmpty(transacaoTEF.ComprovanteVia2))
                 {
                     resultado = true;
                     break;
@@ -3106,8 +3105,8 @@ namespace Melnorel.RenlaZa.Business
                 return true;
 
             //Obtém as configurações de corte da guilhotina
-            TiposCorteGuilhotina tipoCorte = (TiposCorteGuilhotina)Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TipoCorteGuilhotina));
-            TiposAjustePosicaoCorteGuilhotina tipoAjuste = (TiposAjustePosicaoCorteGuilhotina)Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TipoAjusteLinhasCorte));
+            TiposCorteGuilhotina tipoCorte = (TiposCorteGuilhotina)Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TipoCorteGuilhotina));
+            TiposAjustePosicaoCorteGuilhotina tipoAjuste = (TiposAjustePosicaoCorteGuilhotina)Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TipoAjusteLinhasCorte));
 
             // ImprimindoTEF stays set while printing and is cleared at both normal exits.
             ECF.ControleECF.ImprimindoTEF = true;
@@ -3126,7 +3125,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     // Se as vias de ambos os cupons forem nulos ou não tiver valores 
                     // continua para a próxima transação
-                    if (Util.Util.IsNullOrTrimEmpty(transacaoTEF.ComprovanteVia1) && Util.Util.IsNullOrTrimEmpty(transacaoTEF.ComprovanteVia2))
+                    if (Util.IsNullOrTrimEmpty(transacaoTEF.ComprovanteVia1) && Util.IsNullOrTrimEmpty(transacaoTEF.ComprovanteVia2))
                         continue;
 
                     // Soma o Valor e ValorSaque apenas no cupom para que no BD e no SAT 
@@ -3150,7 +3149,7 @@ namespace Melnorel.RenlaZa.Business
                             viaAtual = transacaoTEF.ComprovanteVia2;
 
                         // Verifica se a via está nula
-                        if (Util.Util.IsNullOrTrimEmpty(viaAtual))
+                        if (Util.IsNullOrTrimEmpty(viaAtual))
                         {
                             iV++;
                             continue;
@@ -3212,9 +3211,9 @@ namespace Melnorel.RenlaZa.Business
                                 if (acionarGuilhotina && linhaAtual >= ((3 * (acionarGuilhotinaDepois + 1))))
                                 {
                                     if (tipoCorte == TiposCorteGuilhotina.Parcial)
-                                        textoImpressao += Util.Util.TagAcionarGuilhotinaCorteParcial;
+                                        textoImpressao += Util.TagAcionarGuilhotinaCorteParcial;
                                     else if (tipoCorte == TiposCorteGuilhotina.Total)
-                                        textoImpressao += Util.Util.TagAcionarGuilhotinaCorteTotal;
+                                        textoImpressao += Util.TagAcionarGuilhotinaCorteTotal;
 
                                     acionarGuilhotina = false;
                                 }
@@ -3311,7 +3310,7 @@ namespace Melnorel.RenlaZa.Business
 
                             // Se as vias de ambos os cupons forem nulos ou não tiver valores 
                             // continua para a próxima transação
-                            if (Util.Util.IsNullOrTrimEmpty(transacaoTEF.ComprovanteVia1) && Util.Util.IsNullOrTrimEmpty(transacaoTEF.ComprovanteVia2) && !cancelamentoPgtoQrBeltaro)
+                            if (Util.IsNullOrTrimEmpty(transacaoTEF.ComprovanteVia1) && Util.IsNullOrTrimEmpty(transacaoTEF.ComprovanteVia2) && !cancelamentoPgtoQrBeltaro)
                                 continue;
 
                             // Soma o Valor e ValorSaque apenas no cupom para que no BD e no SAT 
@@ -3402,7 +3401,7 @@ namespace Melnorel.RenlaZa.Business
                                 else if (iV == 2)
                                     viaAtual = transacaoTEF.ComprovanteVia2;
 
-                                if (Util.Util.IsNullOrTrimEmpty(viaAtual))
+                                if (Util.IsNullOrTrimEmpty(viaAtual))
                                 {
                                     iV++;
                                     continue;
@@ -3533,12 +3532,12 @@ namespace Melnorel.RenlaZa.Business
                         // false.
                         if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagemMsgSimNao, TiposMensagem.Atencao))
                         {
-                            Util.Util.GerarLog(TiposLog.Externo, "ERRO na impressão do comprovante QR Beltaro. Apresentou mensagem: " + mensagemMsgSimNao + " - Usuário respondeu SIM");
+                            Util.GerarLog(TiposLog.Externo, "ERRO na impressão do comprovante QR Beltaro. Apresentou mensagem: " + mensagemMsgSimNao + " - Usuário respondeu SIM");
                             retentarImpressao = true;
                             relatorioGerencial = true;
                         }
                         else
-                            Util.Util.GerarLog(TiposLog.Externo, "ERRO na impressão do comprovante QR Beltaro. Apresentou mensagem: " + mensagemMsgSimNao + " - Usuário respondeu NÃO");
+                            Util.GerarLog(TiposLog.Externo, "ERRO na impressão do comprovante QR Beltaro. Apresentou mensagem: " + mensagemMsgSimNao + " - Usuário respondeu NÃO");
                     }
 
                 } while (retentarImpressao);
@@ -3607,7 +3606,7 @@ namespace Melnorel.RenlaZa.Business
                 var request = new RestRequest(Method.GET);
 
                 //Passa para o log a URL da Api
-                Util.Util.GerarLog(TiposLog.Externo, "GET:" + url_QrBeltaro, TiposLogComunicacao.RequestScope);
+                Util.GerarLog(TiposLog.Externo, "GET:" + url_QrBeltaro, TiposLogComunicacao.RequestScope);
                 // POS Wi-Fi mode reloads the remote parameter before every query, so the headers
                 // are filled there without Inicializar.
                 if (CacheDados.ExecutandoAplicativoPOSWiFi)
@@ -3620,13 +3619,13 @@ namespace Melnorel.RenlaZa.Business
                 IRestResponse response = request_client.Execute(request);
 
                 //Grava no log o retorno da Api
-                Util.Util.GerarLog(TiposLog.Externo, "Conteúdo recebido: " + (!Util.Util.IsNullOrTrimEmpty(response.Content) ? response.Content : "NULO"), TiposLogComunicacao.ResponseScope);
+                Util.GerarLog(TiposLog.Externo, "Conteúdo recebido: " + (!Util.IsNullOrTrimEmpty(response.Content) ? response.Content : "NULO"), TiposLogComunicacao.ResponseScope);
 
                 //Valida a API
                 if (response.IsSuccessful)
                 {
                     //Converte o resposta da API para objeto para tratativa do retorno.
-                    consultaSituacaoPgtoQRBeltaroResponse = Util.Util.ToObjectFromJson<ConsultaSituacaoPgtoQRBeltaroResponse>(response.Content);
+                    consultaSituacaoPgtoQRBeltaroResponse = Util.ToObjectFromJson<ConsultaSituacaoPgtoQRBeltaroResponse>(response.Content);
                     resultado = new ResultadoMetodo(true, "Consulta da situação do pagamento realizado com sucesso", consultaSituacaoPgtoQRBeltaroResponse);
                 }
                 else
@@ -3636,7 +3635,7 @@ namespace Melnorel.RenlaZa.Business
 
                     //Converte o retorno da Api em Objeto
                     QRBeltaroResponseError qrBeltaroResponseError = new QRBeltaroResponseError();
-                    qrBeltaroResponseError = Util.Util.ToObjectFromJson<QRBeltaroResponseError>(response.Content);
+                    qrBeltaroResponseError = Util.ToObjectFromJson<QRBeltaroResponseError>(response.Content);
 
                     if (qrBeltaroResponseError != null && !qrBeltaroResponseError.Error.Languages.IsNullOrEmpty())
                     {
@@ -3654,7 +3653,7 @@ namespace Melnorel.RenlaZa.Business
                 //Caso apresente erro na consulta da API, registra a falha no log.
                 mensagem = "Erro ao tentar consultar a situação do pagamento QR Beltaro.";
                 resultado = new ResultadoMetodo(false, mensagem);
-                Util.Util.GerarLog(TiposLog.Externo, "Erro ao tentar consultar a situação do pagamento QR Beltaro." + ex.StackTrace + "\r\n" + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Externo, "Erro ao tentar consultar a situação do pagamento QR Beltaro." + ex.StackTrace + "\r\n" + Util.GetExceptionDetails(ex));
             }
             return consultaSituacaoPgtoQRBeltaroResponse;
         }

@@ -9,11 +9,9 @@ using System.Text;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.ImpressoraNaoFiscal;
-using Melnorel.RenlaZa.Util;
 using NHibernate;
 using NHibernate.Linq;
 using RestSharp.Extensions;
-using Util = Melnorel.RenlaZa.Util.Util;
 
 namespace Melnorel.RenlaZa.Business
 {

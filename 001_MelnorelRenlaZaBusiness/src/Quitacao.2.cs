@@ -6,7 +6,6 @@ using System.Linq;
 using System.Data;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.CacheDados;
 using Melnorel.RenlaZa.ECF;

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Util;
 using NHibernate;
 using Melnorel.RenlaZa.Data.Enum;
 

@@ -11,7 +11,6 @@ using Melnorel.RenlaZa.ImpressoraNaoFiscal;
 using Melnorel.RenlaZa.SAT;
 using Melnorel.RenlaZa.TEFDedicado;
 using Melnorel.RenlaZa.TEFDiscado;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.ComunicacaoPFSOA;
 using NHibernate.Criterion;
 using DTEF = Melnorel.RenlaZa.TEFDedicado.DTEF;

@@ -14,7 +14,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.ECF;
 using Melnorel.RenlaZa.TEFDedicado;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Business
 {

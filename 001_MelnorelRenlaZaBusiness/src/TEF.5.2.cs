@@ -2,7 +2,6 @@ using Melnorel.RenlaZa.ComunicacaoPFSOA;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.ECF;
-using Melnorel.RenlaZa.Util.TEF;
 using NHibernate.Criterion;
 using System;
 using System.Collections.Generic;
@@ -10,7 +9,6 @@ using System.IO.Ports;
 using System.Linq;
 using System.ServiceModel;
 using System.Text;
-using Melnorel.RenlaZa.Util;
 
 
 namespace Melnorel.RenlaZa.Business

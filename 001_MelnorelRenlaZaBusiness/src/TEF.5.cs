@@ -19,7 +19,6 @@ using Melnorel.RenlaZa.TEFDedicado;
 using Melnorel.RenlaZa.TEFDiscado;
 using NHibernate;
 using NHibernate.Criterion;
-using Melnorel.RenlaZa.Util;
 using System.IO;
 using System.Diagnostics;
 using System.Threading;
@@ -48,12 +47,12 @@ namespace Melnorel.RenlaZa.Business
 
             // The profile number is cast straight to TiposCorteGuilhotina and chooses between no
             // cut (blank lines only), a partial cut or a total cut between the two copies.
-            int modoTicotador = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TPP_IMPEX_MODO_TICOTADOR));
+            int modoTicotador = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TPP_IMPEX_MODO_TICOTADOR));
             TiposCorteGuilhotina tipoCorteGuilhotina = (TiposCorteGuilhotina)modoTicotador;
 
             // The adjustment moves the cut point: EsquerdaMuito gives posCorte 0, EsquerdaPouco 2,
             // EsquerdaMedio 3, and any other value keeps the default 1 set per copy below.
-            int tipoAjustePosicaoTicotador = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TPP_IMPEX_TIPO_AJUSTE_CORTE));
+            int tipoAjustePosicaoTicotador = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TPP_IMPEX_TIPO_AJUSTE_CORTE));
             TiposAjustePosicaoCorteGuilhotina tipoAjustePosicaoCorteGuilhotina = (TiposAjustePosicaoCorteGuilhotina)tipoAjustePosicaoTicotador;
 
             // Set before either print path and cleared before both returns, so other code can tell
@@ -71,7 +70,7 @@ namespace Melnorel.RenlaZa.Business
                 foreach (TransacaoAuttar transacaoAuttar in conjuntoTransacoesAuttar.Transacoes)
                 {
                     // A transaction with neither copy is skipped and produces no print call.
-                    if (Util.Util.IsNullOrTrimEmpty(transacaoAuttar.ComprovanteVia1) && Util.Util.IsNullOrTrimEmpty(transacaoAuttar.ComprovanteVia2))
+                    if (Util.IsNullOrTrimEmpty(transacaoAuttar.ComprovanteVia1) && Util.IsNullOrTrimEmpty(transacaoAuttar.ComprovanteVia2))
                         continue;
 
                     // texto is reset per transaction but not per copy, so copy 1 and copy 2 go out
@@ -92,7 +91,7 @@ namespace Melnorel.RenlaZa.Business
                         else if (via == 2)
                             comprovante = transacaoAuttar.ComprovanteVia2;
 
-                        if (Util.Util.IsNullOrTrimEmpty(comprovante))
+                        if (Util.IsNullOrTrimEmpty(comprovante))
                             continue;
 
                         bool acionarCorte = false;
@@ -167,11 +166,11 @@ namespace Melnorel.RenlaZa.Business
                                 {
                                     if (tipoCorteGuilhotina == TiposCorteGuilhotina.Parcial)
                                     {
-                                        texto += Util.Util.TagAcionarGuilhotinaCorteParcial;
+                                        texto += Util.TagAcionarGuilhotinaCorteParcial;
                                     }
                                     else if (tipoCorteGuilhotina == TiposCorteGuilhotina.Total)
                                     {
-                                        texto += Util.Util.TagAcionarGuilhotinaCorteTotal;
+                                        texto += Util.TagAcionarGuilhotinaCorteTotal;
                                     }
                                     // Clearing the flag limits each copy to a single cut.
                                     acionarCorte = false;
@@ -265,7 +264,7 @@ namespace Melnorel.RenlaZa.Business
                         {
                             qtdTransacoesImpressas++;
 
-                            if (Util.Util.IsNullOrTrimEmpty(transacaoAuttar.ComprovanteVia1) && Util.Util.IsNullOrTrimEmpty(transacaoAuttar.ComprovanteVia2))
+                            if (Util.IsNullOrTrimEmpty(transacaoAuttar.ComprovanteVia1) && Util.IsNullOrTrimEmpty(transacaoAuttar.ComprovanteVia2))
                                 continue;
 
                             // In voucher mode the summed amount also becomes the voucher value
@@ -348,7 +347,7 @@ namespace Melnorel.RenlaZa.Business
 
                                 // Checked after the spacing list is built, so an empty copy adds
                                 // nothing to the printout, not even its blank lines.
-                                if (Util.Util.IsNullOrTrimEmpty(comprovante))
+                                if (Util.IsNullOrTrimEmpty(comprovante))
                                     continue;
                                 // Uses the same line-ending normalization as the queue path.
                                 linhas.AddRange(comprovante.Replace("\r\n", "\n").Split('\n'));
@@ -477,12 +476,12 @@ namespace Melnorel.RenlaZa.Business
                             "está ligada, com papel, e com os cabos conectados corretamente.\r\n\r\nDeseja tentar novamente?";
                         if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagem, TiposMensagem.Atencao))
                         {
-                            Util.Util.GerarLog(TiposLog.ERROSDIVERSOS, "ERRO na impressão do comprovante TEF. Apresentou mensagem: " + mensagem + " - Usuário respondeu SIM");
+                            Util.GerarLog(TiposLog.ERROSDIVERSOS, "ERRO na impressão do comprovante TEF. Apresentou mensagem: " + mensagem + " - Usuário respondeu SIM");
                             repetirImpressao = true;
                             relatorioGerencial = true;
                         }
                         else
-                            Util.Util.GerarLog(TiposLog.ERROSDIVERSOS, "ERRO na impressão do comprovante TEF. Apresentou mensagem: " + mensagem + " - Usuário respondeu NÃO");
+                            Util.GerarLog(TiposLog.ERROSDIVERSOS, "ERRO na impressão do comprovante TEF. Apresentou mensagem: " + mensagem + " - Usuário respondeu NÃO");
                     }
                 } while (repetirImpressao);
 
@@ -533,10 +532,10 @@ namespace Melnorel.RenlaZa.Business
 
             string serverConfigPath = LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TEF_DEDICADO_SERVER_CONFIG_PATH);
             string cnpjCodigoEmpresa = LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.CNPJ_CODIGO_EMPRESA);
-            if (Util.Util.IsNullOrTrimEmpty(serverConfigPath))
+            if (Util.IsNullOrTrimEmpty(serverConfigPath))
                 return new ResultadoMetodo(false, "O endereço do servidor de TEF Dedicado não foi configurado.\r\n" +
                     "Não será possível realizar transações TEF.");
-            if (Util.Util.IsNullOrTrimEmpty(cnpjCodigoEmpresa))
+            if (Util.IsNullOrTrimEmpty(cnpjCodigoEmpresa))
                 return new ResultadoMetodo(false, "A identificação do estabelecimento perante o TEF Dedicado não foi configurada.\r\n" +
                     "Não será possível realizar transações TEF.");
 
@@ -560,7 +559,7 @@ namespace Melnorel.RenlaZa.Business
                     !CacheDados.UtilizarModuloTicketCarSiTefAntigo &&
                     !ComunicacaoECF.Console &&
                     ComunicacaoECF.DadosECFAtual != null &&
-                    !Util.Util.IsNullOrTrimEmpty(ComunicacaoECF.DadosECFAtual.NumeroSerie))
+                    !Util.IsNullOrTrimEmpty(ComunicacaoECF.DadosECFAtual.NumeroSerie))
                 {
                     // These printer identification settings are added only when the newer module
                     // is used, the fiscal printer is not in console mode and it reports a serial
@@ -603,7 +602,7 @@ namespace Melnorel.RenlaZa.Business
                     tratarPendenciasSiTefAposQuedaSistema();
 
                 //inicializa a imagem do correspondente bancario na cor cinza
-                if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.CORRESPONDENTE_BANCARIO_TEM_CORRESPONDENTE) == Util.Util.TrueFalse.s.ToString())
+                if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.CORRESPONDENTE_BANCARIO_TEM_CORRESPONDENTE) == Util.TrueFalse.s.ToString())
                     Sistema.CorrespondenteBancarioAtivo = true;
             }
 
@@ -705,7 +704,7 @@ namespace Melnorel.RenlaZa.Business
                 // notice.
                 if (mostrarMsgsStatusProcessamento)
                     CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Verificando gerenciador " + gerenciador.Nome);
-                Util.Util.GerarLog(TiposLog.TEFDISCADO, "Inicializando Gerenciador " + gerenciador.Nome);
+                Util.GerarLog(TiposLog.TEFDISCADO, "Inicializando Gerenciador " + gerenciador.Nome);
                 // If the process cannot be started there is no recheck, and ativo stays false.
                 if (InicializarGerenciador(gerenciador))
                 {
@@ -713,7 +712,7 @@ namespace Melnorel.RenlaZa.Business
                     System.Threading.Thread.Sleep(5000);
 
                     // Verifica novamente se o gerenciador está ativo
-                    Util.Util.GerarLog(TiposLog.TEFDISCADO, "Verificando ativação do Gerenciador " + gerenciador.Nome);
+                    Util.GerarLog(TiposLog.TEFDISCADO, "Verificando ativação do Gerenciador " + gerenciador.Nome);
                     // Launching only starts the process without confirming it is ready, so
                     // activity is checked again after each wait.
                     ativo = Funcoes.VerificarAtivacaoGerenciador(gerenciador, ref reiniciarManualmente);
@@ -721,13 +720,13 @@ namespace Melnorel.RenlaZa.Business
                     {
                         // Tenta novamente, depois de mais 3 segundos
                         System.Threading.Thread.Sleep(3000);
-                        Util.Util.GerarLog(TiposLog.TEFDISCADO, "Verificando ativação do Gerenciador " + gerenciador.Nome + " (2)");
+                        Util.GerarLog(TiposLog.TEFDISCADO, "Verificando ativação do Gerenciador " + gerenciador.Nome + " (2)");
                         ativo = Funcoes.VerificarAtivacaoGerenciador(gerenciador, ref reiniciarManualmente);
                         if (!ativo)
                         {
                             // Tenta uma última vez, depois de mais 3 segundos
                             System.Threading.Thread.Sleep(3000);
-                            Util.Util.GerarLog(TiposLog.TEFDISCADO, "Verificando ativação do Gerenciador " + gerenciador.Nome + " (3)");
+                            Util.GerarLog(TiposLog.TEFDISCADO, "Verificando ativação do Gerenciador " + gerenciador.Nome + " (3)");
                             ativo = Funcoes.VerificarAtivacaoGerenciador(gerenciador, ref reiniciarManualmente);
                         }
                     }
@@ -780,8 +779,8 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception e)
             {
-                string msgErro = Util.Util.GetExceptionDetails(e);
-                Util.Util.GerarLog(TiposLog.ERROS, "Erro na inicialização do Gerenciador " + gerenciador.Nome + " : " + msgErro);
+                string msgErro = Util.GetExceptionDetails(e);
+                Util.GerarLog(TiposLog.ERROS, "Erro na inicialização do Gerenciador " + gerenciador.Nome + " : " + msgErro);
                 return false;
             }
         }
@@ -833,10 +832,10 @@ namespace Melnorel.RenlaZa.Business
             // message.
             if (sucesso)
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("A atualização de preços foi executada com sucesso!" +
-                                         (Util.Util.IsNullOrTrimEmpty(mensagemObs) ? "" : "\r\n\r\n" + mensagemObs));
+                                         (Util.IsNullOrTrimEmpty(mensagemObs) ? "" : "\r\n\r\n" + mensagemObs));
             else
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível executar a atualização de preços." +
-                                         (Util.Util.IsNullOrTrimEmpty(mensagemObs) ? "" : "\r\n\r\n" + mensagemObs));
+                                         (Util.IsNullOrTrimEmpty(mensagemObs) ? "" : "\r\n\r\n" + mensagemObs));
         }
 
         #endregion
@@ -918,7 +917,7 @@ namespace Melnorel.RenlaZa.Business
             // A null or empty list does nothing. Otherwise each transaction is retried until its
             // cancellation is performed and printed, and the PDV shutdown request is the only
             // early exit, abandoning the remaining transactions.
-            if (Util.Util.IsNullOrEmpty(transacoesConfirmadas))
+            if (Util.IsNullOrEmpty(transacoesConfirmadas))
                 return;
 
             foreach (TransacaoTEFDiscado transacaoConfirmada in transacoesConfirmadas)

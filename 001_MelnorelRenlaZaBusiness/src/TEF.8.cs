@@ -18,7 +18,6 @@ using NHibernate;
 using NHibernate.Criterion;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.TEFDiscado;
 using Melnorel.RenlaZa.TEFDedicado;
 using Melnorel.RenlaZa.ECF;

@@ -21,7 +21,6 @@ using Melnorel.RenlaZa.Data.MID;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Util;
 using NHibernate;
 using System.Collections;
 using Melnorel.RenlaZa.Data.Nominacao;
@@ -42,7 +41,7 @@ namespace Melnorel.RenlaZa.Business
             produtoTicketList.AddRange((IEnumerable<ProdutoTicket>)Bico.ObterBicosTicketCarTEFDedicado());
             produtoTicketList.AddRange((IEnumerable<ProdutoTicket>)Produto.ObterProdutosTicketCarTEFDedicado());
             produtoTicketList.AddRange((IEnumerable<ProdutoTicket>)Servico.ObterServicosTicketCarTEFDedicado());
-            if (!Util.Util.IsNullOrEmpty(produtoTicketList))
+            if (!Util.IsNullOrEmpty(produtoTicketList))
             {
                 foreach (ProdutoTicket produtoTicket in produtoTicketList)
                 {
@@ -52,7 +51,7 @@ namespace Melnorel.RenlaZa.Business
                     // Commas separate fields inside a record, so commas in the description become
                     // spaces to keep the record parseable. Accents and leading whitespace are also
                     // removed.
-                    str1 = str1 + ",d=" + Util.Util.RemoverAcentos(produtoTicket.Descricao).TrimStart().Replace(",", " ");
+                    str1 = str1 + ",d=" + Util.RemoverAcentos(produtoTicket.Descricao).TrimStart().Replace(",", " ");
                     // The host code is formatted to at least five digits, so 42 becomes "00042".
                     str1 = str1 + ",IdHost=" + produtoTicket.CodHost.ToString("00000");
                     // The price is formatted with three decimals in the current culture, then any
@@ -150,8 +149,8 @@ namespace Melnorel.RenlaZa.Business
             else if ((int)funcao == 1)
             {
                 List<ItemListaOpcoes> listaTiposOperacao = new List<ItemListaOpcoes>();
-                listaTiposOperacao.Add(new ItemListaOpcoes((int)Auttar.TiposOperacaoAuttar.VendaCredito, Util.Util.GetDescription(Auttar.TiposOperacaoAuttar.VendaCredito), false));
-                listaTiposOperacao.Add(new ItemListaOpcoes((int)Auttar.TiposOperacaoAuttar.VendaDebito, Util.Util.GetDescription(Auttar.TiposOperacaoAuttar.VendaDebito), false));
+                listaTiposOperacao.Add(new ItemListaOpcoes((int)Auttar.TiposOperacaoAuttar.VendaCredito, Util.GetDescription(Auttar.TiposOperacaoAuttar.VendaCredito), false));
+                listaTiposOperacao.Add(new ItemListaOpcoes((int)Auttar.TiposOperacaoAuttar.VendaDebito, Util.GetDescription(Auttar.TiposOperacaoAuttar.VendaDebito), false));
                 RetornoComunicacaoUsuario comunicacaoUsuario = CacheDados.ComunicacaoUsuario.ApresentarListaOpcoes("TEF", listaTiposOperacao, false, false, "Selecione um tipo de operação");
                 if (comunicacaoUsuario.Resultado == TiposRetornoComunicacaoUsuario.Confirmado)
                 {

@@ -18,7 +18,6 @@ using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.ECF;
 using Melnorel.RenlaZa.Reports;
 using Melnorel.RenlaZa.SAT;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.ImpressoraNaoFiscal;
 using Melnorel.RenlaZa.ImpressoraNaoFiscal.Model;
 using Melnorel.RenlaZa.ImpressoraNaoFiscal.WIN32;

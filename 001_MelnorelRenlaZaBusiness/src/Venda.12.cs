@@ -14,7 +14,6 @@ namespace Melnorel.RenlaZa.Business
     using Melnorel.RenlaZa.Business.WebSockets.Clients;
     using Melnorel.RenlaZa.Data;
     using Melnorel.RenlaZa.Data.Enum;
-    using Melnorel.RenlaZa.Util;
     using System;
     using System.Collections.Generic;
     using System.Linq;

@@ -9,7 +9,6 @@ using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Util;
 using NHibernate;
 using NHibernate.Criterion;
-using Melnorel.RenlaZa.Util;
 using NHibernate.SqlCommand;
 using Melnorel.RenlaZa.Data.Dao;
 

@@ -21,7 +21,6 @@ using NHibernate.Transform;
 using System.Xml.Linq;
 using System.Windows.Documents;
 using System.Windows.Media.TextFormatting;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.ImpressoraNaoFiscal;
 
 namespace Melnorel.RenlaZa.Business
@@ -526,7 +525,7 @@ namespace Melnorel.RenlaZa.Business
 
             // Progress entries go to the fiscal log only when additional logs are switched on.
             if (Sistema.GerarLogsAdicionais)
-                Util.Util.GerarLog(TiposLog.Fiscal, "Fazendo validações do item - 1");
+                Util.GerarLog(TiposLog.Fiscal, "Fazendo validações do item - 1");
 
             // This initial value is replaced by the out argument of the price check.
             TipoInconsistencia tipoInconsistencia = TipoInconsistencia.TodasAsVerificacoes;
@@ -538,7 +537,7 @@ namespace Melnorel.RenlaZa.Business
                 return new ResultadoMetodo(false, mensagemErro);
 
             if (Sistema.GerarLogsAdicionais)
-                Util.Util.GerarLog(TiposLog.Fiscal, "Fazendo validações do item - 2");
+                Util.GerarLog(TiposLog.Fiscal, "Fazendo validações do item - 2");
 
             // Then checks quantity, and after it the total value, each against the same entity and
             // type chosen above.
@@ -546,7 +545,7 @@ namespace Melnorel.RenlaZa.Business
                 return new ResultadoMetodo(false, mensagemErro);
 
             if (Sistema.GerarLogsAdicionais)
-                Util.Util.GerarLog(TiposLog.Fiscal, "Fazendo validações do item - 3");
+                Util.GerarLog(TiposLog.Fiscal, "Fazendo validações do item - 3");
 
             if (!PDV.ValidarValorTotalItemVenda(tipoEntidade, entidade, itemVenda.ValorTotal, out mensagemErro))
                 return new ResultadoMetodo(false, mensagemErro);

@@ -11,7 +11,6 @@
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Gaveta;
-using Melnorel.RenlaZa.Util;
 using NHibernate;
 using NHibernate.Exceptions;
 using System;
@@ -232,7 +231,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         internal static Double ObterQuantidadeTotalCombustiveisVenda(Data.Venda venda)
         {
-            if (venda == null || Util.Util.IsNullOrEmpty(venda.Itens))
+            if (venda == null || Util.IsNullOrEmpty(venda.Itens))
                 return 0.0;
 
             return Math.Round(venda.Itens
@@ -312,7 +311,7 @@ namespace Melnorel.RenlaZa.Business
             }
 
             // An empty command list skips the database call.
-            if (!Util.Util.IsNullOrEmpty(comandos))
+            if (!Util.IsNullOrEmpty(comandos))
                 DAO.ExecutarComandosTransacionados(comandos, Sistema.Sessao, false);
         }
     }

@@ -15,7 +15,6 @@ using Melnorel.RenlaZa.ECF;
 using Melnorel.RenlaZa.ECF.Instrucoes;
 using Melnorel.RenlaZa.Fonte;
 using Melnorel.RenlaZa.Reports;
-using Melnorel.RenlaZa.Util;
 
 using NHibernate;
 using NHibernate.Criterion;

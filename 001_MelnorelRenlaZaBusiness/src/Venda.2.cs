@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.SAT;
-using Melnorel.RenlaZa.Util.Extensoes;
 using System.Text;
 
 namespace Melnorel.RenlaZa.Business

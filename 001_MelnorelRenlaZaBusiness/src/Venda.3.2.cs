@@ -4,7 +4,6 @@ using System.Linq;
 
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Business
 {

@@ -4,11 +4,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util.Assemblagem;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.SqlCommand;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data.VO;
 
 namespace Melnorel.RenlaZa.Business

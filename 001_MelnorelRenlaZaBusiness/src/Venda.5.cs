@@ -20,7 +20,6 @@ using Melnorel.RenlaZa.Data.IHM.Interfaces;
 using NHibernate.Criterion;
 using NHibernate;
 using NHibernate.Criterion.Lambda;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Business
 {

@@ -12,7 +12,6 @@ using Melnorel.RenlaZa.ECF.BematechMP2100;
 using Melnorel.RenlaZa.Persistencia;
 using Melnorel.RenlaZa.PersistenciaBase;
 using Melnorel.RenlaZa.Tags;
-using Melnorel.RenlaZa.Util.PreferenciaUsuario;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -32,7 +31,6 @@ using Melnorel.RenlaZa.Business.ManutCadastros;
 using System.Timers;
 using nsACBrDFe;
 using nsACBrSAT;
-using Melnorel.RenlaZa.Util.GeradorMovimentacaoDiaria;
 using AcrescimoDescontoPorColaborador = Melnorel.RenlaZa.Data.AcrescimoDescontoPorColaborador;
 using System.Windows.Threading;
 using System.Windows;
@@ -42,7 +40,6 @@ using Melnorel.RenlaZa.ImpressoraNaoFiscal;
 using Melnorel.RenlaZa.Data.Constants;
 using Melnorel.RenlaZa.ECF.SwEcfAc;
 using Melnorel.RenlaZa.Data.Exceptions;
-using Melnorel.RenlaZa.Util;
 using System.Diagnostics;
 using Melnorel.RenlaZa.ECF.Daruma;
 using Melnorel.RenlaZa.ECF.Bematech;
@@ -107,7 +104,7 @@ namespace Melnorel.RenlaZa.Business
             }
 
             // Permitir concessão de desconto subtotal se só existirem pagamentos ou retiradas de caixa sem valor (todos os valores deverão ser cancelados antes da concessão do desconto)
-            if (!Util.Util.IsNullOrEmpty(venda.Pagamentos)) //Se existir pagamentos associados a venda
+            if (!Util.IsNullOrEmpty(venda.Pagamentos)) //Se existir pagamentos associados a venda
             {
                 // Any payment already on the sale blocks the discount, whatever its amount, so
                 // payments must be cancelled first and the net total is only cut while nothing has
@@ -194,7 +191,7 @@ namespace Melnorel.RenlaZa.Business
             if (PDV.VendaAtual.ValorDescontoSubtotal <= 0) return false; //Se não for,: retorna false
 
             //Permitir cancelar desconto subtotal se só existirem pagamentos ou retiradas de caixa sem valor (todos os valores deverão ser cancelados antes da concessão do desconto)
-            if (!Util.Util.IsNullOrEmpty(PDV.VendaAtual.Pagamentos)) //Se existir pagamentos associados a venda
+            if (!Util.IsNullOrEmpty(PDV.VendaAtual.Pagamentos)) //Se existir pagamentos associados a venda
             {
                 // Same rule as when granting: payments must be cancelled before the discount can
                 // be removed.
@@ -365,7 +362,7 @@ namespace Melnorel.RenlaZa.Business
                         double qdadTotalOutrosAbastecimentosPendentes = 0.0;
                         qdadTotalOutrosAbastecimentosPendentes = Abastecimento.ObterQuantidadeTotalAbastecimentosPendentesCombustivel(
                             bico.Tanque.Combustivel.Id, abastecimentoPendente);
-                        Util.Util.GerarLog(TiposLog.Debug, "Qtd total de litros dos outros abastecimentos pendentes deste combustível: " + qdadTotalOutrosAbastecimentosPendentes.ToString("0.000"));
+                        Util.GerarLog(TiposLog.Debug, "Qtd total de litros dos outros abastecimentos pendentes deste combustível: " + qdadTotalOutrosAbastecimentosPendentes.ToString("0.000"));
                         // A negative tank balance is accepted only if the other pending fuelings
                         // cover the deficit, e.g. a balance of -20 passes with 25 litres pending
                         // elsewhere and fails with 15. This path reads bico.Tanque.Combustivel, so
@@ -382,7 +379,7 @@ namespace Melnorel.RenlaZa.Business
                 }
             }
 
-            Util.Util.GerarLog(TiposLog.Debug, "Concluiu consulta do saldo disponível em estoque do " + tipoEntidadeDescricao + " com ID = " + idEntidade.ToString() + " - Saldo = " + saldoEstoque.ToString() +
+            Util.GerarLog(TiposLog.Debug, "Concluiu consulta do saldo disponível em estoque do " + tipoEntidadeDescricao + " com ID = " + idEntidade.ToString() + " - Saldo = " + saldoEstoque.ToString() +
                 (estoqueProdutoLocal != null ? " (local de estoque: " + ((estoqueProdutoLocal.LocalEstoque != null && estoqueProdutoLocal.LocalEstoque.Descricao != null) ? estoqueProdutoLocal.LocalEstoque.Descricao : "NULL") + ")" : string.Empty));
             return retorno;
         }
@@ -501,10 +498,10 @@ namespace Melnorel.RenlaZa.Business
                 }
 
                 relatorio.AppendLine(string.Format("{0}|{1}{2}{3}{4}",
-                          Util.Util.SubstringEx(valorDescricao, colunaDescTamanho).PadRight(colunaDescTamanho),
-                          Util.Util.CentralizarTexto("T" + turnoPrincipal1, colunaTurnoTamanhoCorrecao),
-                          turnoPrincipal2 > 0 ? "|" + Util.Util.CentralizarTexto("T" + turnoPrincipal2, colunaTurnoTamanhoCorrecao) : "",
-                          turnoPrincipal3 > 0 ? "|" + (possuiMaisDoQue3turnos ? ("T" + turnoPrincipal3 + "*").PadRight(colunaTurnoTamanhoCorrecao) : Util.Util.CentralizarTexto("T" + turnoPrincipal3, colunaTurnoTamanhoCorrecao)) : "",
+                          Util.SubstringEx(valorDescricao, colunaDescTamanho).PadRight(colunaDescTamanho),
+                          Util.CentralizarTexto("T" + turnoPrincipal1, colunaTurnoTamanhoCorrecao),
+                          turnoPrincipal2 > 0 ? "|" + Util.CentralizarTexto("T" + turnoPrincipal2, colunaTurnoTamanhoCorrecao) : "",
+                          turnoPrincipal3 > 0 ? "|" + (possuiMaisDoQue3turnos ? ("T" + turnoPrincipal3 + "*").PadRight(colunaTurnoTamanhoCorrecao) : Util.CentralizarTexto("T" + turnoPrincipal3, colunaTurnoTamanhoCorrecao)) : "",
                           turnos.Count > 1 ? "|Tot." : ""));
                 StringBuilder sb = new StringBuilder();
                 // One "+----" segment is drawn per turn or total column, matching the '|' cells in
@@ -577,13 +574,13 @@ namespace Melnorel.RenlaZa.Business
                     // any shift not in turnos that is present in itensVendas.
                     double quantidadeTotal = Math.Round(iv.Sum(i => i.Quantidade), numeroCarecteresColunaTurno);
                     // Descriptions longer than the column are cut to fit and never wrap.
-                    string descricaoLinha = Util.Util.SubstringEx(item.CodigoFiscal + " " + item.DescricaoItem, colunaDescTamanho).PadRight(colunaDescTamanho);
+                    string descricaoLinha = Util.SubstringEx(item.CodigoFiscal + " " + item.DescricaoItem, colunaDescTamanho).PadRight(colunaDescTamanho);
                     relatorio.AppendLine(string.Format("{0}|{1}{2}{3}{4}",
                         descricaoLinha,
-                        Util.Util.SubstringEx(quantidadeTurno1.ToString(), colunaTurnoTamanhoCorrecao).PadLeft(colunaTurnoTamanhoCorrecao),
-                        turnoPrincipal2 > 0 ? "|" + Util.Util.SubstringEx(quantidadeTurno2.ToString(), colunaTurnoTamanhoCorrecao).PadLeft(colunaTurnoTamanhoCorrecao) : "",
-                        turnoPrincipal3 > 0 ? "|" + Util.Util.SubstringEx(quantidadeTurno3.ToString(), colunaTurnoTamanhoCorrecao).PadLeft(colunaTurnoTamanhoCorrecao) : "",
-                        turnos.Count > 1 ? "|" + Util.Util.SubstringEx(quantidadeTotal.ToString(), colunaTurnoTamanhoCorrecao).PadLeft(colunaTurnoTamanhoCorrecao) : ""));
+                        Util.SubstringEx(quantidadeTurno1.ToString(), colunaTurnoTamanhoCorrecao).PadLeft(colunaTurnoTamanhoCorrecao),
+                        turnoPrincipal2 > 0 ? "|" + Util.SubstringEx(quantidadeTurno2.ToString(), colunaTurnoTamanhoCorrecao).PadLeft(colunaTurnoTamanhoCorrecao) : "",
+                        turnoPrincipal3 > 0 ? "|" + Util.SubstringEx(quantidadeTurno3.ToString(), colunaTurnoTamanhoCorrecao).PadLeft(colunaTurnoTamanhoCorrecao) : "",
+                        turnos.Count > 1 ? "|" + Util.SubstringEx(quantidadeTotal.ToString(), colunaTurnoTamanhoCorrecao).PadLeft(colunaTurnoTamanhoCorrecao) : ""));
                 }
             }
 

@@ -10,7 +10,6 @@
  */
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util.Log;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -14,7 +14,6 @@ using Melnorel.RenlaZa.ComunicacaoPFSOA;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Reports;
-using Melnorel.RenlaZa.Util;
 using Iesi.Collections.Generic;
 using NHibernate;
 using NHibernate.Criterion;

@@ -22,11 +22,9 @@ using Melnorel.RenlaZa.Data.PlugApps;
 using Melnorel.RenlaZa.Data.Resources;
 using Melnorel.RenlaZa.ECF;
 using Melnorel.RenlaZa.SAT;
-using Melnorel.RenlaZa.Util;
 using NHibernate.Hql.Ast.ANTLR.Util;
 using Prescricao = Melnorel.RenlaZa.Data.PlugApps.Prescricao;
 using StatusProcessamento = Melnorel.RenlaZa.Data.Enum.StatusProcessamento;
-using Util = Melnorel.RenlaZa.Util.Util;
 using Venda = Melnorel.RenlaZa.Data.Venda;
 
 namespace Melnorel.RenlaZa.Business

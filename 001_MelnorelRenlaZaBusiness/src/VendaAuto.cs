@@ -21,7 +21,6 @@ using Melnorel.RenlaZa.ECF;
 using Melnorel.RenlaZa.ECF.Paginas;
 using Melnorel.RenlaZa.ImpressoraNaoFiscal;
 using Melnorel.RenlaZa.SAT;
-using Melnorel.RenlaZa.Util;
 using NHibernate.Criterion;
 using NHibernate.Linq;
 
@@ -42,7 +41,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         public static PreConta LeituraRFID(string numeroCartao)
         {
-            Util.Util.GerarLog(TiposLog.Debug, "Buscando a ficha_pre_conta vinculada ao cartão " + numeroCartao);
+            Util.GerarLog(TiposLog.Debug, "Buscando a ficha_pre_conta vinculada ao cartão " + numeroCartao);
             // Done before the query so the card and its pre-bill are read for this call, not taken
             // from entities an earlier sale left in the session.
             DAO.LimparSessaoAcessoBancoDados();
@@ -52,7 +51,7 @@ namespace Melnorel.RenlaZa.Business
 
             if (fichaCartao == null || fichaCartao.PreConta == null) return null;
 
-            Util.Util.GerarLog(TiposLog.Debug, $"Retorno: ficha_pre_conta {fichaCartao.Id} encontrada. Abastecimentos pendentes reservados para pagamento.");
+            Util.GerarLog(TiposLog.Debug, $"Retorno: ficha_pre_conta {fichaCartao.Id} encontrada. Abastecimentos pendentes reservados para pagamento.");
 
             foreach (var item in fichaCartao.PreConta.Itens)
             {
@@ -243,7 +242,7 @@ namespace Melnorel.RenlaZa.Business
                 catch (Exception _ex)
                 {
                     CacheDados.gravaLogPaa($"Erro ao finalizar operação");
-                    Util.Util.GerarLog(TiposLog.Erro, Util.Util.GetExceptionDetails(_ex));
+                    Util.GerarLog(TiposLog.Erro, Util.GetExceptionDetails(_ex));
                     return false;
                 }
                 finally
@@ -322,7 +321,7 @@ namespace Melnorel.RenlaZa.Business
                 var comandos = new List<Data.ComandoBD>();
                 foreach (var ap in abastecimentosPendentes)
                 {
-                    Util.Util.GerarLog(TiposLog.Debug, $"Abastecimento pendente colocado selecionado para a venda. ID abastecimento pendente: {ap.Id}");
+                    Util.GerarLog(TiposLog.Debug, $"Abastecimento pendente colocado selecionado para a venda. ID abastecimento pendente: {ap.Id}");
                     ap.Situacao = SituacoesAbastecimentoPendente.Pendente;
                     ap.NumeroPDV = 0;
                     ap.IdVenda = 0;
@@ -369,7 +368,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         public static VendaCanceladaResponseAutoAtendimento CancelarVenda(Venda vendaACancelar, bool imprimirComprovantesCancelamentoPgtosTEF, bool cancelarPendenciasTEF, int numeroTerminal, out string mensagemErro)
         {
-            Util.Util.GerarLog(TiposLog.Debug, "Iniciando cancelar venda");
+            Util.GerarLog(TiposLog.Debug, "Iniciando cancelar venda");
             bool cancelarVendaOK = true;
             bool imprimirComprovanteCancelamento
                 = false;
@@ -434,7 +433,7 @@ namespace Melnorel.RenlaZa.Business
                         // empty message.
                         if (!Sistema.NFCeAtiva)
                         {
-                            if (Util.Util.ExecutandoAplicativoPDV)
+                            if (Util.ExecutandoAplicativoPDV)
                                 mensagemErro = "ATENÇÃO! Não foi possível cancelar a venda, pois a integração com o sistema de NFC-e não foi inicializada corretamente.";
                             return null;
                         }
@@ -519,11 +518,11 @@ namespace Melnorel.RenlaZa.Business
                         }
                     });
 
-                    Util.Util.GerarLog(TiposLog.Debug, $"Pagamento valor: {pagamentoCancelado.Valor} NSU: {pagamentoCancelado.DetalhePgtoCartao.NSUSistemaTEF} Data e hora da transação: {pagamentoCancelado.DetalhePgtoCartao.DataHoraTransacao.ToString("yyyy-MM-dd HH:mm:ss")}");
+                    Util.GerarLog(TiposLog.Debug, $"Pagamento valor: {pagamentoCancelado.Valor} NSU: {pagamentoCancelado.DetalhePgtoCartao.NSUSistemaTEF} Data e hora da transação: {pagamentoCancelado.DetalhePgtoCartao.DataHoraTransacao.ToString("yyyy-MM-dd HH:mm:ss")}");
                 }
             }
 
-            Util.Util.GerarLog(TiposLog.Debug, "Venda cancelada com sucesso");
+            Util.GerarLog(TiposLog.Debug, "Venda cancelada com sucesso");
 
             return vendaCanceladaResponse;
         }
@@ -645,7 +644,7 @@ namespace Melnorel.RenlaZa.Business
                 PDV.VendaAtual = new Venda();
             }
 
-            Util.Util.GerarLog(TiposLog.Debug, "Preenchendo a venda atual");
+            Util.GerarLog(TiposLog.Debug, "Preenchendo a venda atual");
 
             PDV.VendaAtual.Iniciada = true;
 
@@ -674,7 +673,7 @@ namespace Melnorel.RenlaZa.Business
             PDV.VendaAtual.CPF_CNPJ_Consumidor = preConta.CPF_CNPJ_Consumidor;
             // The net total is the item totals truncated to two places, e.g. 10.456 + 20.333 =
             // 30.789 becomes 30.78; the pre-bill's values and payments play no part here.
-            PDV.VendaAtual.ValorTotalLiquido = Util.Util.TruncarValor(sale.Items.Sum(x => x.Total), 2);
+            PDV.VendaAtual.ValorTotalLiquido = Util.TruncarValor(sale.Items.Sum(x => x.Total), 2);
             PDV.VendaAtual.DataHoraInicioOperacaoCPU = DateTime.Now;
             PDV.VendaAtual.DataHoraInicioOperacaoECF = DateTime.Now;
 
@@ -690,7 +689,7 @@ namespace Melnorel.RenlaZa.Business
 
             Venda.Salvar(PDV.VendaAtual);
 
-            Util.Util.GerarLog(TiposLog.Debug, "Venda atual preenchida");
+            Util.GerarLog(TiposLog.Debug, "Venda atual preenchida");
         }
 
         /// <summary>
@@ -912,7 +911,7 @@ namespace Melnorel.RenlaZa.Business
                 // The terminal sends 'yyyyMMdd HHmmss'. The parsed value is formatted with pt-BR
                 // patterns and then parsed back by Util.ToDateTime.
                 var dataTransacao = DateTime.ParseExact(payment.Tefs.Datetime, "yyyyMMdd HHmmss", System.Globalization.CultureInfo.InvariantCulture);
-                transacaoDTEF.DataHora = Util.Util.ToDateTime(dataTransacao.ToString(new System.Globalization.CultureInfo("pt-BR", false).DateTimeFormat));
+                transacaoDTEF.DataHora = Util.ToDateTime(dataTransacao.ToString(new System.Globalization.CultureInfo("pt-BR", false).DateTimeFormat));
                 transacaoDTEF.Valor = payment.Value;
 
                 var pagamentoCartao = AdicionarPagamentoPreConta(transacaoDTEF, numeroTerminal);
@@ -1048,7 +1047,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.Erro, Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Erro, Util.GetExceptionDetails(ex));
             }
         }
 
@@ -1059,13 +1058,13 @@ namespace Melnorel.RenlaZa.Business
         public static void AddPayment(SaleRequestAutoAtendimento sale, int numeroTerminal, ref PreConta preConta)
         {
 
-            Util.Util.GerarLog(TiposLog.Debug, $"Adicionando pagamento na venda {sale.Uid}");
+            Util.GerarLog(TiposLog.Debug, $"Adicionando pagamento na venda {sale.Uid}");
 
             preConta.Pagamentos = new Iesi.Collections.Generic.OrderedSet<Pagamento>();
 
             DAO.Salvar(preConta);
 
-            Util.Util.GerarLog(TiposLog.Debug, "Pagamento adicionado");
+            Util.GerarLog(TiposLog.Debug, "Pagamento adicionado");
         }
 
         /// <summary>
@@ -1102,7 +1101,7 @@ namespace Melnorel.RenlaZa.Business
                 transacaoDTEF.ComprovanteVia2 = payment.Tefs.CustomerTefReceipt;
 
                 dataTransacao = DateTime.ParseExact(payment.Tefs.Datetime, "yyyyMMdd HHmmss", System.Globalization.CultureInfo.InvariantCulture);
-                transacaoDTEF.DataHora = Util.Util.ToDateTime(dataTransacao.ToString(new System.Globalization.CultureInfo("pt-BR", false).DateTimeFormat));
+                transacaoDTEF.DataHora = Util.ToDateTime(dataTransacao.ToString(new System.Globalization.CultureInfo("pt-BR", false).DateTimeFormat));
                 transacaoDTEF.Valor = payment.Value;
 
                 var pagamentoCartao = AdicionarPagamentoPreConta(transacaoDTEF, numeroTerminal);
@@ -1115,7 +1114,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.Erro, ex.Message);
+                Util.GerarLog(TiposLog.Erro, ex.Message);
             }
         }
 
@@ -1161,30 +1160,30 @@ namespace Melnorel.RenlaZa.Business
             {
                 if (numeroCartao.IsNullOrEmpty())
                 {
-                    Util.Util.GerarLog(TiposLog.Debug, "Não foi possível iniciar validação dos abastecimentos antigos, pois não possui um número de cartão válido");
+                    Util.GerarLog(TiposLog.Debug, "Não foi possível iniciar validação dos abastecimentos antigos, pois não possui um número de cartão válido");
                     return;
                 }
 
-                Util.Util.GerarLog(TiposLog.Debug, "Iniciando validação dos abastecimentos pendentes antigos do cartão " + numeroCartao);
+                Util.GerarLog(TiposLog.Debug, "Iniciando validação dos abastecimentos pendentes antigos do cartão " + numeroCartao);
 
                 var abastecimentosPendentes = Sistema.Sessao.QueryOver<AbastecimentoPendente>()
                     .Where(x => x.NumeroCartaoClientePAA == numeroCartao && x.SituacaoNumerica != 2).List();
 
                 if (abastecimentosPendentes != null && abastecimentosPendentes.Count > 0)
                 {
-                    Util.Util.GerarLog(TiposLog.Debug, $"{numeroCartao} - Possui {abastecimentosPendentes.Count} abastecimento(s) antigo(s)");
+                    Util.GerarLog(TiposLog.Debug, $"{numeroCartao} - Possui {abastecimentosPendentes.Count} abastecimento(s) antigo(s)");
 
                     var comandos = new List<ComandoBD>();
                     foreach (var abastecimento in abastecimentosPendentes)
                     {
                         var identificacaoAbastecimento = $"{numeroCartao} - abastecimento_pendente_id: {abastecimento.Id}";
 
-                        Util.Util.GerarLog(TiposLog.Debug, $"{identificacaoAbastecimento} => Informação atual do banco de dados | situacao: {abastecimento.SituacaoNumerica} ({abastecimento.Situacao}) venda_id: {abastecimento.IdVenda}");
-                        Util.Util.GerarLog(TiposLog.Debug, $"{identificacaoAbastecimento} => Alterando situacao para 2 (Vendido)");
+                        Util.GerarLog(TiposLog.Debug, $"{identificacaoAbastecimento} => Informação atual do banco de dados | situacao: {abastecimento.SituacaoNumerica} ({abastecimento.Situacao}) venda_id: {abastecimento.IdVenda}");
+                        Util.GerarLog(TiposLog.Debug, $"{identificacaoAbastecimento} => Alterando situacao para 2 (Vendido)");
 
                         if (abastecimento.AbastecimentoAutomacao != null)
                         {
-                            Util.Util.GerarLog(TiposLog.Debug, $"{identificacaoAbastecimento} => Realizando busca pelo venda_id através do abastecimento_automacao_id: {abastecimento.AbastecimentoAutomacao.Id}");
+                            Util.GerarLog(TiposLog.Debug, $"{identificacaoAbastecimento} => Realizando busca pelo venda_id através do abastecimento_automacao_id: {abastecimento.AbastecimentoAutomacao.Id}");
                             // The join limits sales to numeric situation 1 and takes any one
                             // matching item.
                             var itemVenda = Sistema.Sessao.QueryOver<ItemVenda>()
@@ -1198,45 +1197,45 @@ namespace Melnorel.RenlaZa.Business
                                     abastecimento.Situacao = SituacoesAbastecimentoPendente.Vendido;
                                     abastecimento.IdVenda = itemVenda.Venda.Id;
 
-                                    Util.Util.GerarLog(TiposLog.Debug, $"{identificacaoAbastecimento} => Alterada venda_id do abastecimento pendente para " +
+                                    Util.GerarLog(TiposLog.Debug, $"{identificacaoAbastecimento} => Alterada venda_id do abastecimento pendente para " +
                                                             $"{itemVenda.Venda.Id} que esta no item_venda {itemVenda.Id} que possui " +
                                                             $"abastecimento_automacao_id: {abastecimento.AbastecimentoAutomacao.Id} " +
                                                             $"e situação da venda: {itemVenda.Venda.Situacao.GetDescription()}");
 
                                     comandos.Add(new ComandoBD(abastecimento, TipoComandoBD.Atualizar));
 
-                                    Util.Util.GerarLog(TiposLog.Debug, $"{identificacaoAbastecimento} => Enviado para processamento final");
+                                    Util.GerarLog(TiposLog.Debug, $"{identificacaoAbastecimento} => Enviado para processamento final");
                                 }
                                 else
                                 {
-                                    Util.Util.GerarLog(TiposLog.Debug, $"{identificacaoAbastecimento} => Situação da venda '{itemVenda.Venda.Situacao.GetDescription()}' não permite processamento");
+                                    Util.GerarLog(TiposLog.Debug, $"{identificacaoAbastecimento} => Situação da venda '{itemVenda.Venda.Situacao.GetDescription()}' não permite processamento");
                                 }
                             }
                             else
                             {
-                                Util.Util.GerarLog(TiposLog.Debug, $"{identificacaoAbastecimento} => Não foi encontrado item_venda através do abastecimento_automacao_id: {abastecimento.AbastecimentoAutomacao.Id}");
+                                Util.GerarLog(TiposLog.Debug, $"{identificacaoAbastecimento} => Não foi encontrado item_venda através do abastecimento_automacao_id: {abastecimento.AbastecimentoAutomacao.Id}");
                             }
                         }
                         else
                         {
-                            Util.Util.GerarLog(TiposLog.Debug, $"{identificacaoAbastecimento} => Não foi possível alterar venda_id por não possuir abastecimento_automacao_id vinculado para realizar busca através do item_venda");
+                            Util.GerarLog(TiposLog.Debug, $"{identificacaoAbastecimento} => Não foi possível alterar venda_id por não possuir abastecimento_automacao_id vinculado para realizar busca através do item_venda");
                         }
                     }
 
                     if (comandos.Count > 0)
                     {
                         DAO.ExecutarComandosTransacionados(comandos);
-                        Util.Util.GerarLog(TiposLog.Debug, $"{numeroCartao} - Processamento final executado. {comandos.Count} abastecimento(s) pendente(s) alterado(s)");
+                        Util.GerarLog(TiposLog.Debug, $"{numeroCartao} - Processamento final executado. {comandos.Count} abastecimento(s) pendente(s) alterado(s)");
                     }
                 }
                 else
                 {
-                    Util.Util.GerarLog(TiposLog.Debug, $"{numeroCartao} - Não possui abastecimentos antigos");
+                    Util.GerarLog(TiposLog.Debug, $"{numeroCartao} - Não possui abastecimentos antigos");
                 }
             }
             catch (Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.Debug, "Erro ao realizar validação dos abastecimentos pendentes antigos do cartão " + numeroCartao + ". " + ex.Message);
+                Util.GerarLog(TiposLog.Debug, "Erro ao realizar validação dos abastecimentos pendentes antigos do cartão " + numeroCartao + ". " + ex.Message);
             }
         }
 
@@ -1255,11 +1254,11 @@ namespace Melnorel.RenlaZa.Business
                 string tipoNuloVerificado = preConta == null ? "preConta" : venda == null ? "venda" : string.Empty;
                 if (!tipoNuloVerificado.IsNullOrEmpty())
                 {
-                    Util.Util.GerarLog(TiposLog.Debug, $"Não foi possível iniciar validação dos abastecimentos da venda atual, pois o objeto da {tipoNuloVerificado} esta nulo");
+                    Util.GerarLog(TiposLog.Debug, $"Não foi possível iniciar validação dos abastecimentos da venda atual, pois o objeto da {tipoNuloVerificado} esta nulo");
                     return;
                 }
 
-                Util.Util.GerarLog(TiposLog.Debug, $"Iniciando validação dos abastecimentos pendentes da venda atual. VendaId: {venda.Id} PreContaId: {preConta.Id}");
+                Util.GerarLog(TiposLog.Debug, $"Iniciando validação dos abastecimentos pendentes da venda atual. VendaId: {venda.Id} PreContaId: {preConta.Id}");
 
                 var comandos = new List<ComandoBD>();
 
@@ -1267,32 +1266,32 @@ namespace Melnorel.RenlaZa.Business
                 {
                     if (item.AbastecimentoPendente == null)
                     {
-                        Util.Util.GerarLog(TiposLog.Debug, $"O item {item.Id} da pré conta {preConta.Id} não possui abastecimento pendente para validação");
+                        Util.GerarLog(TiposLog.Debug, $"O item {item.Id} da pré conta {preConta.Id} não possui abastecimento pendente para validação");
                         continue;
                     }
 
-                    Util.Util.GerarLog(TiposLog.Debug, $"Abastecimento pendente da venda atual {item.AbastecimentoPendente.Id} - situação: {item.AbastecimentoPendente.Situacao} - vendaId: {item.AbastecimentoPendente.IdVenda}");
+                    Util.GerarLog(TiposLog.Debug, $"Abastecimento pendente da venda atual {item.AbastecimentoPendente.Id} - situação: {item.AbastecimentoPendente.Situacao} - vendaId: {item.AbastecimentoPendente.IdVenda}");
 
                     var abastecimento = DAO.RecuperarUnico<AbastecimentoPendente>(item.AbastecimentoPendente.Id);
 
                     if (abastecimento == null)
                     {
-                        Util.Util.GerarLog(TiposLog.Debug, $"O abastecimento pendente {item.AbastecimentoPendente.Id} vinculado ao item {item.Id} da pré conta {preConta.Id} não retornou resultado da pesquisa no banco de dados");
+                        Util.GerarLog(TiposLog.Debug, $"O abastecimento pendente {item.AbastecimentoPendente.Id} vinculado ao item {item.Id} da pré conta {preConta.Id} não retornou resultado da pesquisa no banco de dados");
                         continue;
                     }
 
-                    Util.Util.GerarLog(TiposLog.Debug, $"Abastecimento pendente no banco de dados {abastecimento.Id} - situação: {abastecimento.Situacao} - vendaId: {abastecimento.IdVenda}");
+                    Util.GerarLog(TiposLog.Debug, $"Abastecimento pendente no banco de dados {abastecimento.Id} - situação: {abastecimento.Situacao} - vendaId: {abastecimento.IdVenda}");
 
                     if (abastecimento.Situacao != SituacoesAbastecimentoPendente.Vendido || abastecimento.IdVenda == 0)
                     {
                         abastecimento.IdVenda = venda.Id;
                         abastecimento.Situacao = SituacoesAbastecimentoPendente.Vendido;
                         comandos.Add(new ComandoBD(abastecimento, TipoComandoBD.Atualizar));
-                        Util.Util.GerarLog(TiposLog.Debug, $"Abastecimento pendente no banco de dados {abastecimento.Id} - houve alterações, atualizado o id da venda ({venda.Id}) e situação para vendido");
+                        Util.GerarLog(TiposLog.Debug, $"Abastecimento pendente no banco de dados {abastecimento.Id} - houve alterações, atualizado o id da venda ({venda.Id}) e situação para vendido");
                     }
                     else
                     {
-                        Util.Util.GerarLog(TiposLog.Debug, $"Abastecimento pendente no banco de dados {abastecimento.Id} - não houve alterações, pois já esta como vendido e possui id da venda");
+                        Util.GerarLog(TiposLog.Debug, $"Abastecimento pendente no banco de dados {abastecimento.Id} - não houve alterações, pois já esta como vendido e possui id da venda");
                     }
                 }
 
@@ -1302,7 +1301,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.Debug, $"Erro ao realizar validação dos abastecimentos da venda atual. {ex.Message}");
+                Util.GerarLog(TiposLog.Debug, $"Erro ao realizar validação dos abastecimentos da venda atual. {ex.Message}");
             }
         }
 

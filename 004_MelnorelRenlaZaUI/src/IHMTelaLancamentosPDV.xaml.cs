@@ -8,7 +8,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.APIs.CRMBonus;
 using Melnorel.RenlaZa.Data.CacheDados;
 using Melnorel.RenlaZa.Data.Modelo;
-using Melnorel.RenlaZa.Util.Xml;
 
 using Ookii.Dialogs.Wpf;
 

@@ -9,7 +9,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Resources;
-using Util = Melnorel.RenlaZa.Util.Util;
 using Cliente = Melnorel.RenlaZa.Data.Cliente;
 using Veiculo = Melnorel.RenlaZa.Data.Veiculo;
 

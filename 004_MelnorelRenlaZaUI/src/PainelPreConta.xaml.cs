@@ -6,7 +6,6 @@ using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Business;
 using System.Windows.Media.Effects;
 using System.Windows.Controls.Primitives;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.UI
 {

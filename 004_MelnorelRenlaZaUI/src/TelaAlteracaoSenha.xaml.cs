@@ -43,13 +43,13 @@ namespace Melnorel.RenlaZa.UI
         {
             if (passwordBox1.Password != passwordBox2.Password)
             {
-                MessageBox.Show("As senhas digitadas não conferem.", Util.Util.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show("As senhas digitadas não conferem.", Util.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Warning);
                 
                 FocusHelper.Focus(passwordBox1);
             }
             else if (passwordBox1.Password.Trim().Length < 4)
             {                
-                MessageBox.Show("A senha deve ter no mínimo 4 dígitos.", Util.Util.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show("A senha deve ter no mínimo 4 dígitos.", Util.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Warning);
                 
                 FocusHelper.Focus(passwordBox1);
             }

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.UI
 {

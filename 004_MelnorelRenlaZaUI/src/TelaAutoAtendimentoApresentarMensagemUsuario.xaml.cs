@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using System.Threading;
 
 namespace Melnorel.RenlaZa.UI
@@ -63,7 +62,7 @@ namespace Melnorel.RenlaZa.UI
             while (manterTravado)
             {
                 Thread.Sleep(20);
-                Util.Util.DoEvents();
+                Util.DoEvents();
             }
             return this.respostaPergunta;
         }

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.UI
 {

@@ -1,6 +1,5 @@
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.Windows;
@@ -151,7 +150,7 @@ namespace Melnorel.RenlaZa.UI
                 ContinuarAguardando = this.ValorDigitado.IsNullOrEmpty();
 
                 System.Threading.Thread.Sleep(20);
-                Util.Util.DoEvents();
+                Util.DoEvents();
             } while (ContinuarAguardando); // Loop até a janela ser fechada
 
             // Disabling the grid stops further key presses once the value has been taken.

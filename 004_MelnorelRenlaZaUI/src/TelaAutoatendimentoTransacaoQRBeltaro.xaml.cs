@@ -6,7 +6,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using System.Timers;
 using Melnorel.RenlaZa.UI.CompPDV;
-using Melnorel.RenlaZa.Util;
 
 
 using System.Windows.Media;

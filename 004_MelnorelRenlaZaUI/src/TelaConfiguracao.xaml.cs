@@ -6,12 +6,10 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using Melnorel.RenlaZa.Util;
 using System.Text.RegularExpressions;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.UI;
-using Melnorel.RenlaZa.Util.Constantes;
 using Melnorel.RenlaZa.Data.Enum;
 
 namespace Melnorel.RenlaZa.UI
@@ -97,8 +95,8 @@ namespace Melnorel.RenlaZa.UI
                 }
                 else if (gp.Id == 1)
                 {
-                    if (Sistema.Cobertura != null && !Util.Util.IsNullOrTrimEmpty(Sistema.Cobertura.Descricao))
-                        descricaoTab = "Cobertura - " + Util.Util.ToPascalCase(Sistema.Cobertura.Descricao);
+                    if (Sistema.Cobertura != null && !Util.IsNullOrTrimEmpty(Sistema.Cobertura.Descricao))
+                        descricaoTab = "Cobertura - " + Util.ToPascalCase(Sistema.Cobertura.Descricao);
                     else
                         descricaoTab = "Cobertura";
                 }
@@ -162,7 +160,7 @@ namespace Melnorel.RenlaZa.UI
                 object elementoFocado = UIFunctions.GetFocusedElement(sender as UIElement);
                 // With a filter typed, the first Escape only clears the filter and is left
                 // unhandled; a second Escape then cancels.
-                if (!Util.Util.IsNullOrTrimEmpty(txtFiltrarParametros.Text))
+                if (!Util.IsNullOrTrimEmpty(txtFiltrarParametros.Text))
                 {
                     btnLimparFiltro_Click(sender, null);
                 }
@@ -253,7 +251,7 @@ namespace Melnorel.RenlaZa.UI
         /// </summary>
         private void tratarFiltroParametros()
         {
-            if (Util.Util.IsNullOrTrimEmpty(txtFiltrarParametros.Text))
+            if (Util.IsNullOrTrimEmpty(txtFiltrarParametros.Text))
             {
                 desfazerFiltro();
                 txtFiltrarParametros.Focus();
@@ -373,7 +371,7 @@ namespace Melnorel.RenlaZa.UI
             string filtro = string.Empty;
             IList<string> listaFiltros = new List<string>();
 
-            search =Melnorel.RenlaZa.Util.Util.RemoverAcentos(search);
+            search =Melnorel.RenlaZa.Util.RemoverAcentos(search);
             listaFiltros = search.Split(' ');
             foreach (string testando in listaFiltros)
             {
@@ -388,7 +386,7 @@ namespace Melnorel.RenlaZa.UI
                                     ,
                                         Regex.Escape(testando.Trim()));
             }
-            input = Melnorel.RenlaZa.Util.Util.RemoverAcentos(input);
+            input = Melnorel.RenlaZa.Util.RemoverAcentos(input);
             Match m = Regex.Match(input, filtro, RegexOptions.IgnoreCase);
             return m;
         }

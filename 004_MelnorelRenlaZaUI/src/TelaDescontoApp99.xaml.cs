@@ -1,4 +1,3 @@
-using Melnorel.RenlaZa.Util;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -4,7 +4,6 @@ using Melnorel.RenlaZa.Data.Extensions;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.Data.Utils;
 using Melnorel.RenlaZa.Data.ViewModels;
-using Melnorel.RenlaZa.Util;
 using Data = Melnorel.RenlaZa.Data;
 using System;
 using System.Collections.Generic;

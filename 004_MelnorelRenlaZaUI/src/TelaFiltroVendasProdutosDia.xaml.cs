@@ -1,7 +1,6 @@
 using Melnorel.RenlaZa.Data;
 using System.Windows;
 using System.Windows.Controls;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.UI
 {

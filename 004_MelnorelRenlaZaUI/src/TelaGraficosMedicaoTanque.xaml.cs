@@ -3,7 +3,6 @@ using Melnorel.RenlaZa.Data;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.UI
 {

@@ -5,7 +5,6 @@ using System.Windows.Input;
 
 using Melnorel.RenlaZa.UI;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data.Wrappers;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Business.Negociador;
@@ -69,7 +68,7 @@ namespace Melnorel.RenlaZa.UI
 
             // The same driver field is reused for the pilot name at airports; only its caption
             // changes, and validarNomeCondutor switches its message wording to match.
-            if (Util.Util.HabilitarParticularidadesAeroporto)
+            if (Util.HabilitarParticularidadesAeroporto)
             {
                 textBoxMotorista.TextBoxInfo = "Piloto";
             }
@@ -140,11 +139,11 @@ namespace Melnorel.RenlaZa.UI
         /// </summary>
         private bool validarNomeCondutor()
         {
-            if (Util.Util.IsNullOrTrimEmpty(textBoxMotorista.Text)
+            if (Util.IsNullOrTrimEmpty(textBoxMotorista.Text)
                 && LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.DependencyFor_Cartao) == "s")
             {
                 var nomeDriver = "motorista";
-                if(Util.Util.HabilitarParticularidadesAeroporto)
+                if(Util.HabilitarParticularidadesAeroporto)
                     nomeDriver = "piloto";
 
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("A informação do nome do " + nomeDriver + " é obrigatória.", TiposMensagem.ERROR);

@@ -7,7 +7,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.UI.Base;
 using Melnorel.RenlaZa.UI.Controls.Dialog;
 using Melnorel.RenlaZa.UI.Dialog;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.UI
 {

@@ -8,9 +8,7 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.UI;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Business;
-using Melnorel.RenlaZa.Util.Constantes;
 using System.Windows.Threading;
 using NHibernate;
 
@@ -183,7 +181,7 @@ namespace Melnorel.RenlaZa.UI
             // after the control is measured.
             this.textBlockInstrucao.MaxWidth = this.dataGrid.ActualWidth;
             this.textBlockInstrucao.Text = this.TextoInstrucao;
-            if (!Util.Util.IsNullOrTrimEmpty(this.textBlockInstrucao.Text))
+            if (!Util.IsNullOrTrimEmpty(this.textBlockInstrucao.Text))
                 this.textBlockInstrucao.Visibility = Visibility.Visible;
         }
 

@@ -6,7 +6,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using Melnorel.RenlaZa.UI.DataGridDevExpressUtil;
 using Melnorel.RenlaZa.Business;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data;
 
 namespace Melnorel.RenlaZa.UI

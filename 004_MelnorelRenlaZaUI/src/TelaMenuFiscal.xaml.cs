@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using Melnorel.RenlaZa.UI.DataGridDevExpressUtil;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.UI
 {
@@ -144,7 +143,7 @@ namespace Melnorel.RenlaZa.UI
         {
             if (dataGridMenuFiscal.SelectedIndex < 0)
             {
-                MessageBox.Show("Selecione uma opção do menu", Util.Util.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show("Selecione uma opção do menu", Util.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
             else

@@ -1,7 +1,6 @@
 using DevExpress.Data.Filtering;
 using DevExpress.Xpf.Grid;
 using Melnorel.RenlaZa.Business;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data;
 using System.Collections.Generic;
 using System.Windows;

@@ -11,7 +11,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.CacheDados;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Util;
 using System.Timers;
 
 namespace Melnorel.RenlaZa.UI

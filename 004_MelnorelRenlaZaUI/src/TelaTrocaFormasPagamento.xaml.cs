@@ -1,6 +1,5 @@
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using System.Windows.Controls;
 using System.Windows.Input;
 

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Business;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data.Enum;
 
 namespace Melnorel.RenlaZa.UI

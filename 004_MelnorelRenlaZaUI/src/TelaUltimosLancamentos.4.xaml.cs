@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.UI.Controls.Dialog;
-using Melnorel.RenlaZa.Util;
 
 using Ookii.Dialogs.Wpf;
 

@@ -14,7 +14,6 @@ using System.Linq;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Business.Ende;
 using Microsoft.Azure.ServiceBus;
 using Microsoft.ServiceBus;

@@ -7,8 +7,6 @@ using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.POSWiFi.Business.DTEF;
-using Melnorel.RenlaZa.Util;
-using Melnorel.RenlaZa.Util.Extensions;
 using System;
 using System.Web.Http;
 using System.Web.Http.Results;

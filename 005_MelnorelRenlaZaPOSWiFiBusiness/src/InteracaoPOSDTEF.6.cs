@@ -11,7 +11,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Business.Sistema;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business
 {

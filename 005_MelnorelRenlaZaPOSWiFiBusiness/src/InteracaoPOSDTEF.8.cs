@@ -11,7 +11,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Business;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.SAT;
-using Melnorel.RenlaZa.Util;
 using Newtonsoft.Json;
 using System;
 using System.Net.Http;

@@ -11,7 +11,6 @@ using System.Linq;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enumeradores;
 using Melnorel.RenlaZa.POSWiFi.Business.DTEF;
-using Melnorel.RenlaZa.Util;
 using static Melnorel.RenlaZa.Data.Enumeradores.Operacao;
 using ApiInterna = Melnorel.RenlaZa.POSWiFi.Business.DTEF.Api;
 

@@ -10,7 +10,6 @@
  */
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -170,7 +169,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             // time below.
             if (tipoMensagemVisor == TiposMensagemVisor.AguardarPressionamentoTecla)
             {
-                mensagemEnviar = Comandos.ExibeMsgAguardaTecla(Util.Util.RemoverAcentos(mensagem), NID, (tipoAlertaSonoro != TiposAlertaSonoro.Nenhum), timeOut);
+                mensagemEnviar = Comandos.ExibeMsgAguardaTecla(Util.RemoverAcentos(mensagem), NID, (tipoAlertaSonoro != TiposAlertaSonoro.Nenhum), timeOut);
             }
             else
             {
@@ -180,7 +179,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                 else if (tipoMensagemVisor == TiposMensagemVisor.NaoAguardar) timeOut = 1;
 
                 // The sound flag is true for any alert type other than Nenhum.
-                mensagemEnviar = Comandos.ExibeMsg(Util.Util.RemoverAcentos(mensagem), NID, timeOut, (tipoAlertaSonoro != TiposAlertaSonoro.Nenhum));
+                mensagemEnviar = Comandos.ExibeMsg(Util.RemoverAcentos(mensagem), NID, timeOut, (tipoAlertaSonoro != TiposAlertaSonoro.Nenhum));
             }
 
             enviarMensagemPOS(numeroTerminal, mensagemEnviar, NID, out sucessoComando);
@@ -208,7 +207,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             if (tipoMensagemVisor == TiposMensagemVisor.AguardarTempoVisualizacao) timeOut = 3;
             else if (tipoMensagemVisor == TiposMensagemVisor.NaoAguardar) timeOut = 1;
 
-            Mensagem mensagemEnviar = Comandos.ColetaSimNao(Util.Util.RemoverAcentos(mensagem), NID, (tipoAlertaSonoro != TiposAlertaSonoro.Nenhum), timeOut);
+            Mensagem mensagemEnviar = Comandos.ColetaSimNao(Util.RemoverAcentos(mensagem), NID, (tipoAlertaSonoro != TiposAlertaSonoro.Nenhum), timeOut);
 
             enviarMensagemPOS(numeroTerminal, mensagemEnviar, NID, out sucessoComando);
 
@@ -355,7 +354,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             int NID = NIDTransacao;
             mensagem = mensagem.Replace("\r", "<br>");
 
-            Mensagem mensagemEnviar = Comandos.ColetaCampo(Util.Util.RemoverAcentos(mensagem), NID, formato, numMinimoDigitos, numMaximoDigitos, alfaNumerico, mascararCaracteres, valorInicial, this.timeOutSegundos);
+            Mensagem mensagemEnviar = Comandos.ColetaCampo(Util.RemoverAcentos(mensagem), NID, formato, numMinimoDigitos, numMaximoDigitos, alfaNumerico, mascararCaracteres, valorInicial, this.timeOutSegundos);
 
             enviarMensagemPOS(numeroTerminal, mensagemEnviar, NID, out sucessoComando);
 
@@ -388,7 +387,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             });
             tituloMenu = tituloMenu.Replace("\r", "<br>");
 
-            Mensagem mensagemEnviar = Comandos.ColetaMenu(Util.Util.RemoverAcentos(tituloMenu), opcoesMenuAlterado.ToArray(), NID, this.timeOutSegundos);
+            Mensagem mensagemEnviar = Comandos.ColetaMenu(Util.RemoverAcentos(tituloMenu), opcoesMenuAlterado.ToArray(), NID, this.timeOutSegundos);
 
 
             enviarMensagemPOS(numeroTerminal, mensagemEnviar, NID, out sucessoComando);
@@ -444,7 +443,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
 
             texto = converterTagsCFWinParaTagsPOSFormatacaoTexto(texto);
 
-            texto = Util.Util.RemoverAcentos(texto);
+            texto = Util.RemoverAcentos(texto);
             this.GerarLog(texto, numeroTerminal);
 
             //BETA- adicionado para resolver os problemas de cortes nas linhas
@@ -874,7 +873,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                         if (tamanhoMsg < 0 || tamanhoMsg > br.BaseStream.Length - br.BaseStream.Position)
                         {
                             System.Console.WriteLine("Tamanho inválido!!!");
-                            Util.Util.GerarLog(Data.Enum.TiposLog.Funcional, "PFPOSWifi - Mensagem com tamanho inválido.");
+                            Util.GerarLog(Data.Enum.TiposLog.Funcional, "PFPOSWifi - Mensagem com tamanho inválido.");
                             break;
                         }
 
@@ -885,7 +884,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                         if (br.Read(campos, 0, tamanhoMsg) != tamanhoMsg || tamanhoMsg < inicio.Length)
                         {
                             System.Console.WriteLine("Tamanho inválido!!!");
-                            Util.Util.GerarLog(Data.Enum.TiposLog.Funcional, "PFPOSWifi - Mensagem com tamanho inválido.");
+                            Util.GerarLog(Data.Enum.TiposLog.Funcional, "PFPOSWifi - Mensagem com tamanho inválido.");
                         }
                         else
                         {
@@ -1067,32 +1066,32 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
 
             // Replacements run in this fixed order over the whole text, each one working on the
             // output of the one before.
-            texto = texto.Replace(Util.Util.TagAtivarFormatacaoNegrito, tagAtivarFormatacaoNegrito);
-            texto = texto.Replace(Util.Util.TagDesativarFormatacaoNegrito, tagDesativarFormatacaoNegrito);
-            texto = texto.Replace(Util.Util.TagAtivarFormatacaoItalico, tagAtivarFormatacaoItalico);
-            texto = texto.Replace(Util.Util.TagDesativarFormatacaoItalico, tagDesativarFormatacaoItalico);
-            texto = texto.Replace(Util.Util.TagAtivarFormatacaoExpandido, tagAtivarFormatacaoExpandido);
-            texto = texto.Replace(Util.Util.TagDesativarFormatacaoExpandido, tagDesativarFormatacaoExpandido);
-            texto = texto.Replace(Util.Util.TagAtivarFormatacaoComprimido, tagAtivarFormatacaoComprimido);
-            texto = texto.Replace(Util.Util.TagDesativarFormatacaoComprimido, tagDesativarFormatacaoComprimido);
-            texto = texto.Replace(Util.Util.TagAtivarFormatacaoSublinhado, tagAtivarFormatacaoSublinhado);
-            texto = texto.Replace(Util.Util.TagDesativarFormatacaoSublinhado, tagDesativarFormatacaoSublinhado);
+            texto = texto.Replace(Util.TagAtivarFormatacaoNegrito, tagAtivarFormatacaoNegrito);
+            texto = texto.Replace(Util.TagDesativarFormatacaoNegrito, tagDesativarFormatacaoNegrito);
+            texto = texto.Replace(Util.TagAtivarFormatacaoItalico, tagAtivarFormatacaoItalico);
+            texto = texto.Replace(Util.TagDesativarFormatacaoItalico, tagDesativarFormatacaoItalico);
+            texto = texto.Replace(Util.TagAtivarFormatacaoExpandido, tagAtivarFormatacaoExpandido);
+            texto = texto.Replace(Util.TagDesativarFormatacaoExpandido, tagDesativarFormatacaoExpandido);
+            texto = texto.Replace(Util.TagAtivarFormatacaoComprimido, tagAtivarFormatacaoComprimido);
+            texto = texto.Replace(Util.TagDesativarFormatacaoComprimido, tagDesativarFormatacaoComprimido);
+            texto = texto.Replace(Util.TagAtivarFormatacaoSublinhado, tagAtivarFormatacaoSublinhado);
+            texto = texto.Replace(Util.TagDesativarFormatacaoSublinhado, tagDesativarFormatacaoSublinhado);
             // QR code and Code 128 openings become terminal escape commands with their parameters,
             // and the Code 128 closing tag is dropped.
-            texto = texto.Replace(Util.Util.TagAtivarFormatacaoQRCode, tagAtivarFormatacaoQRCode);
-            texto = texto.Replace(Util.Util.TagDesativarFormatacaoQRCode, tagDesativarFormatacaoQRCode);
-            texto = texto.Replace(Util.Util.TagAtivarFormatacaoCodeBar128, tagAtivarFormatacaoCodeBar128);
-            texto = texto.Replace(Util.Util.TagDesativarFormatacaoCodeBar128, tagDesativarFormatacaoCodeBar128);
-            texto = texto.Replace(Util.Util.TagAtivarFormatacaoChaveAcessoSAT, tagAtivarFormatacaoChaveAcessoSAT);
-            texto = texto.Replace(Util.Util.TagDesativarFormatacaoChaveAcessoSAT, tagDesativarFormatacaoChaveAcessoSAT);
-            texto = texto.Replace(Util.Util.TagAtivarCentralizacaoTexto, tagAtivarCentralizacaoTexto);
-            texto = texto.Replace(Util.Util.TagDesativarCentralizacaoTexto, tagDesativarCentralizacaoTexto);
-            texto = texto.Replace(Util.Util.TagAtivarSaltoLinhas, tagAtivarSaltoLinhas);
-            texto = texto.Replace(Util.Util.TagDesativarSaltoLinhas, tagDesativarSaltoLinhas);
-            texto = texto.Replace(Util.Util.TagAcionarGuilhotinaCorteParcial, tagAcionarGuilhotinaCorteParcial);
-            texto = texto.Replace(Util.Util.TagAcionarGuilhotinaCorteTotal, tagAcionarGuilhotinaCorteTotal);
+            texto = texto.Replace(Util.TagAtivarFormatacaoQRCode, tagAtivarFormatacaoQRCode);
+            texto = texto.Replace(Util.TagDesativarFormatacaoQRCode, tagDesativarFormatacaoQRCode);
+            texto = texto.Replace(Util.TagAtivarFormatacaoCodeBar128, tagAtivarFormatacaoCodeBar128);
+            texto = texto.Replace(Util.TagDesativarFormatacaoCodeBar128, tagDesativarFormatacaoCodeBar128);
+            texto = texto.Replace(Util.TagAtivarFormatacaoChaveAcessoSAT, tagAtivarFormatacaoChaveAcessoSAT);
+            texto = texto.Replace(Util.TagDesativarFormatacaoChaveAcessoSAT, tagDesativarFormatacaoChaveAcessoSAT);
+            texto = texto.Replace(Util.TagAtivarCentralizacaoTexto, tagAtivarCentralizacaoTexto);
+            texto = texto.Replace(Util.TagDesativarCentralizacaoTexto, tagDesativarCentralizacaoTexto);
+            texto = texto.Replace(Util.TagAtivarSaltoLinhas, tagAtivarSaltoLinhas);
+            texto = texto.Replace(Util.TagDesativarSaltoLinhas, tagDesativarSaltoLinhas);
+            texto = texto.Replace(Util.TagAcionarGuilhotinaCorteParcial, tagAcionarGuilhotinaCorteParcial);
+            texto = texto.Replace(Util.TagAcionarGuilhotinaCorteTotal, tagAcionarGuilhotinaCorteTotal);
             // Line-break tags become plain newlines.
-            texto = texto.Replace(Util.Util.TagQuebraLinha, tagQuebraLinha);
+            texto = texto.Replace(Util.TagQuebraLinha, tagQuebraLinha);
 
             return texto;
         }

@@ -12,7 +12,6 @@ using AMS.Profile;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.IO;
 using System.Collections.Generic;

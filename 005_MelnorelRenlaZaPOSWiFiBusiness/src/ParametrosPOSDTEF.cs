@@ -10,7 +10,6 @@ using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Business.APIs.PayGo;
 using Melnorel.RenlaZa.SAT;
 using Melnorel.RenlaZa.POSWiFi.Business;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business
 {

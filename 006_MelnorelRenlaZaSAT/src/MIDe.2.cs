@@ -4,7 +4,6 @@ using System.Dynamic;
 using System.Linq;
 using System.Xml.Linq;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.SAT
 {

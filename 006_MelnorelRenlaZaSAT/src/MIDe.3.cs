@@ -1,5 +1,4 @@
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.SAT
 {

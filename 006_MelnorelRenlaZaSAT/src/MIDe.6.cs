@@ -1,6 +1,6 @@
 using Melnorel.RenlaZa.Data;
 using System;
-using static Melnorel.RenlaZa.Util.Util;
+using static Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.SAT
 {

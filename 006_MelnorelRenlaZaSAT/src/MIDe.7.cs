@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data.ClientObject;
 
 namespace Melnorel.RenlaZa.SAT

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.SAT
 {
@@ -31,7 +30,7 @@ namespace Melnorel.RenlaZa.SAT
                     // one without a queue id sends its full card data under TEFMSitef. Each
                     // payment goes into exactly one of the three lists, and empty lists are still
                     // sent.
-                    if (Util.Util.ToInt32(pagamento.IDFilaSefazMFE) > 0)
+                    if (Util.ToInt32(pagamento.IDFilaSefazMFE) > 0)
                     {
                         listTefTransacao.Add(new
                         {
@@ -62,8 +61,8 @@ namespace Melnorel.RenlaZa.SAT
                         Autorizacao = pagamento.CodigoAutorizacao,
                         BinCartao = pagamento.BinCartao.ToString(),
                         EmissorCartao = pagamento.NomePortadorCartao,
-                        ValidadeCartao = Util.Util.ObterApenasNumeros(pagamento.ValidadeCartao),
-                        CnpjRedeAdquirente = (!Util.Util.IsNullOrTrimEmpty(pagamento.NomeRede)) ? pagamento.NomeRede : pagamento.CNPJRedeAdquirente,
+                        ValidadeCartao = Util.ObterApenasNumeros(pagamento.ValidadeCartao),
+                        CnpjRedeAdquirente = (!Util.IsNullOrTrimEmpty(pagamento.NomeRede)) ? pagamento.NomeRede : pagamento.CNPJRedeAdquirente,
                         QtdParcelas = pagamento.NumeroParcelas.ToString(),
                         NSUHost = pagamento.NSUHost,
                         ValorPagamento = pagamento.Pagamento.Valor.ToString("0.00"),
@@ -100,7 +99,7 @@ namespace Melnorel.RenlaZa.SAT
                 // Non-digit characters are removed from the access key before it goes into the
                 // query string, so a formatted key reaches the integrator as digits only. The body
                 // is null because the key travels only in the URL.
-                var jsonRetorno = HttpRequest.Post<dynamic>(urlMIDeClient + "Integrador/GetRetornoConciliacaoByChaveNota?chaveAcesso=" + Util.Util.ObterApenasNumeros(chaveAcessoCFe), null, TiposLog.LogPOST);
+                var jsonRetorno = HttpRequest.Post<dynamic>(urlMIDeClient + "Integrador/GetRetornoConciliacaoByChaveNota?chaveAcesso=" + Util.ObterApenasNumeros(chaveAcessoCFe), null, TiposLog.LogPOST);
                 // A filled cStat means the integrator answered with a status instead of the
                 // reconciliation list. That status is returned in Resultado, its xMotivo text goes
                 // in Mensagem, and Sucesso stays false.
@@ -155,7 +154,7 @@ namespace Melnorel.RenlaZa.SAT
             // is always true here.
             dynamic jsonEnvioConsulta = new
             {
-                CNPJ = Util.Util.ObterApenasNumeros(CacheDados.CNPJEmpresa),
+                CNPJ = Util.ObterApenasNumeros(CacheDados.CNPJEmpresa),
                 Ambiente = true,
                 Protocolo = protocolo
             };

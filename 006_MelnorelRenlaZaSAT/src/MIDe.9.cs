@@ -2,7 +2,6 @@ namespace Melnorel.RenlaZa.SAT
 {
     using Melnorel.RenlaZa.Data;
     using Melnorel.RenlaZa.Data.Enum;
-    using Melnorel.RenlaZa.Util;
     using System;
     using System.Dynamic;
     using System.Text;

@@ -12,7 +12,6 @@
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.MID;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

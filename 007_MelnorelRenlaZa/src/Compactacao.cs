@@ -128,6 +128,24 @@ namespace Melnorel.RenlaZa
         }
 
         /// <summary>
+        /// Writes the 8-byte little-endian uncompressed size, then the LZMA data, with the
+        /// properties that descompactar expects.
+        /// </summary>
+        private void compactar(System.IO.Stream inStream, System.IO.Stream outStream)
+        {
+            inStream.Seek(0, SeekOrigin.Begin);
+            long inSize = inStream.Length;
+            for (int i = 0; i < 8; i++)
+                outStream.WriteByte((byte)(inSize >> (8 * i)));
+
+            SevenZip.Compression.LZMA.Encoder encoder = new SevenZip.Compression.LZMA.Encoder();
+            encoder.SetCoderProperties(
+                new SevenZip.CoderPropID[] { SevenZip.CoderPropID.DictionarySize, SevenZip.CoderPropID.PosStateBits, SevenZip.CoderPropID.LitContextBits, SevenZip.CoderPropID.LitPosBits },
+                new object[] { 1 << 23, 2, 3, 0 });
+            encoder.Code(inStream, outStream, -1, -1, null);
+        }
+
+        /// <summary>
         /// The LZMA properties are fixed in code instead of being read from the stream: 8 MiB
         /// dictionary, lc=3, lp=0, pb=2. Data must be compressed with the same settings.
         /// </summary>

@@ -16,7 +16,8 @@ namespace Melnorel.RenlaZa
         GerenciadorTarefas = 11,
         QueuePublisher = 12,
         QueueConsumer = 13,
-        DTEF = 14
+        DTEF = 14,
+        Replicador = 15
     }
 
     public enum TiposLogComunicacao

@@ -8,7 +8,6 @@
  */
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.IO;
 using System.Linq;
@@ -72,7 +71,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
         {
             // Only logs and drives no drawer, so VerificarEstadoGaveta still reports UNDEFINED
             // afterwards.
-            Util.Util.GerarLog(TiposLog.NIVEL_DEBUG, "Comando Acionar Gaveta");
+            Util.GerarLog(TiposLog.NIVEL_DEBUG, "Comando Acionar Gaveta");
         }
 
         /// <summary>
@@ -84,7 +83,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
         {
             // Logs the requested cut kind, for example "Corte Total: True". ImprimirTexto also
             // reaches here when a token matches a cut marker.
-            Util.Util.GerarLog(TiposLog.NIVEL_DEBUG, "Comando Acionar Guilhotina. Corte Total: " + corteTotal);
+            Util.GerarLog(TiposLog.NIVEL_DEBUG, "Comando Acionar Guilhotina. Corte Total: " + corteTotal);
 
             // Codigo is not set here, unlike AbrirPorta, which sets it to 1.
             return new RetornoImpressoraNaoFiscal() { SucessoComando = true };
@@ -97,7 +96,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
         /// <returns>Retorna se conseguiu definir o logotipo na impressora não fiscal</returns>
         public bool DefinirLogotipo(string caminhoLogotipo)
         {
-            Util.Util.GerarLog(TiposLog.NIVEL_DEBUG, "Comando Definir Logotipo");
+            Util.GerarLog(TiposLog.NIVEL_DEBUG, "Comando Definir Logotipo");
 
             // Success only means the file exists; the image is never read or sent. File.Exists
             // gives false, not an exception, for a null or malformed path.
@@ -112,7 +111,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
         {
             // Returns success even if AbrirPorta was never called, because no connection state is
             // tracked.
-            Util.Util.GerarLog(TiposLog.NIVEL_DEBUG, "Comando Fechar Porta");
+            Util.GerarLog(TiposLog.NIVEL_DEBUG, "Comando Fechar Porta");
 
             //Retorno
             return new RetornoImpressoraNaoFiscal() { SucessoComando = true };
@@ -127,10 +126,10 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
         {
             // A null texto throws NullReferenceException at the first Replace, after both log
             // entries are written, since concatenating null into the message does not throw.
-            Util.Util.GerarLog(TiposLog.NIVEL_DEBUG, "Comando Imprimir Texto");
+            Util.GerarLog(TiposLog.NIVEL_DEBUG, "Comando Imprimir Texto");
             // The raw text is logged before any tag is removed, so the log shows the input exactly
             // as the caller built it.
-            Util.Util.GerarLog(TiposLog.NIVEL_DEBUG, "Solicitada a impressão do texto: '" + texto + "'");
+            Util.GerarLog(TiposLog.NIVEL_DEBUG, "Solicitada a impressão do texto: '" + texto + "'");
 
             //Variável que irá retornar os resultados das funções
             var retorno = new RetornoImpressoraNaoFiscal();
@@ -139,7 +138,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
             int ret = 1;
 
             //Substitui as tags de HTML
-            texto = texto.Replace(Util.Util.TagQuebraLinha, "\n");
+            texto = texto.Replace(Util.TagQuebraLinha, "\n");
 
             //Quebrar o texto por linhas
             string[] linhas = texto.Replace("\r\n", "\n").Replace("\r", "\n").Replace("</b>", "").Replace("<b>", "").Replace("</c>", "").Replace("<c>", "").Split('\n');
@@ -152,31 +151,31 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
             foreach (string txt in linhas)
             {
                 //Caso o texto seja uma marca de formatação para QRCode, apenas envia o texto para função de formatação
-                if (txt.StartsWith(Util.Util.TagAtivarFormatacaoQRCode) && txt.EndsWith(Util.Util.TagDesativarFormatacaoQRCode))
+                if (txt.StartsWith(Util.TagAtivarFormatacaoQRCode) && txt.EndsWith(Util.TagDesativarFormatacaoQRCode))
                 {
                     //Remove as tags
-                    linha = txt.Replace(Util.Util.TagAtivarFormatacaoQRCode, "").Replace(Util.Util.TagDesativarFormatacaoQRCode, "");
+                    linha = txt.Replace(Util.TagAtivarFormatacaoQRCode, "").Replace(Util.TagDesativarFormatacaoQRCode, "");
                     // A QR code line must both start and end with its markers; only the content
                     // between them is logged and nothing is rendered.
-                    Util.Util.GerarLog(TiposLog.NIVEL_DEBUG, linha);
+                    Util.GerarLog(TiposLog.NIVEL_DEBUG, linha);
                 }
                 //Caso o texto seja uma marca de formatação para CodeBar128, apenas envia o texto para função de formatação
-                else if (txt.StartsWith(Util.Util.TagAtivarFormatacaoCodeBar128) && txt.EndsWith(Util.Util.TagDesativarFormatacaoCodeBar128))
+                else if (txt.StartsWith(Util.TagAtivarFormatacaoCodeBar128) && txt.EndsWith(Util.TagDesativarFormatacaoCodeBar128))
                 {
                     //Remove as tags
-                    linha = txt.Replace(Util.Util.TagAtivarFormatacaoCodeBar128, "").Replace(Util.Util.TagDesativarFormatacaoCodeBar128, "");
+                    linha = txt.Replace(Util.TagAtivarFormatacaoCodeBar128, "").Replace(Util.TagDesativarFormatacaoCodeBar128, "");
                     // Barcode lines follow the same rule: the content is logged without its
                     // markers.
-                    Util.Util.GerarLog(TiposLog.NIVEL_DEBUG, linha);
+                    Util.GerarLog(TiposLog.NIVEL_DEBUG, linha);
                 }
                 //Caso o texto seja uma marca de formatação para salto de linhas, apenas envia o texto para função de formatação
-                else if (txt.StartsWith(Util.Util.TagAtivarSaltoLinhas) && txt.EndsWith(Util.Util.TagDesativarSaltoLinhas))
+                else if (txt.StartsWith(Util.TagAtivarSaltoLinhas) && txt.EndsWith(Util.TagDesativarSaltoLinhas))
                 {
                     //Remove as tags
-                    linha = txt.Replace(Util.Util.TagAtivarSaltoLinhas, "").Replace(Util.Util.TagDesativarSaltoLinhas, "");
+                    linha = txt.Replace(Util.TagAtivarSaltoLinhas, "").Replace(Util.TagDesativarSaltoLinhas, "");
 
                     //Converte string em número inteiro
-                    int numeroLinhasPular = Util.Util.ToInt32(linha);
+                    int numeroLinhasPular = Util.ToInt32(linha);
 
                     //Caso tenha linhas a serem puladas
                     if (numeroLinhasPular > 0)
@@ -194,13 +193,13 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
                     linha = txt;
 
                     //Caso seja uma formatação de chave de acesso de CFe-SAT
-                    if (linha.Contains(Util.Util.TagAtivarFormatacaoChaveAcessoSAT))
+                    if (linha.Contains(Util.TagAtivarFormatacaoChaveAcessoSAT))
                     {
                         //Troca apenas a ativação da formatação para transformar as linhas pertinentes até o desativador
-                        linha = linha.Replace(Util.Util.TagAtivarFormatacaoChaveAcessoSAT, Util.Util.TagAtivarFormatacaoComprimido + Util.Util.TagAtivarFormatacaoNegrito);
+                        linha = linha.Replace(Util.TagAtivarFormatacaoChaveAcessoSAT, Util.TagAtivarFormatacaoComprimido + Util.TagAtivarFormatacaoNegrito);
                         // The closing marker is rewritten only on a line that also holds the
                         // opening one. The two styles close in the reverse of their opening order.
-                        linha = linha.Replace(Util.Util.TagDesativarFormatacaoChaveAcessoSAT, Util.Util.TagDesativarFormatacaoNegrito + Util.Util.TagDesativarFormatacaoComprimido);
+                        linha = linha.Replace(Util.TagDesativarFormatacaoChaveAcessoSAT, Util.TagDesativarFormatacaoNegrito + Util.TagDesativarFormatacaoComprimido);
                     }
 
                     //Quebra linha em tokens para computar específicas como cortar papel
@@ -214,11 +213,11 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
                         // Each tag is compared after its '\0' characters become spaces and are
                         // trimmed away. A cut marker triggers AcionarGuilhotina, which here only
                         // logs, and the marker itself is not logged as text.
-                        if (token == Util.Util.TagAcionarGuilhotinaCorteParcial.Replace('\0', ' ').Trim()) AcionarGuilhotina(false);
-                        else if (token == Util.Util.TagAcionarGuilhotinaCorteTotal.Replace('\0', ' ').Trim()) AcionarGuilhotina(true);
+                        if (token == Util.TagAcionarGuilhotinaCorteParcial.Replace('\0', ' ').Trim()) AcionarGuilhotina(false);
+                        else if (token == Util.TagAcionarGuilhotinaCorteTotal.Replace('\0', ' ').Trim()) AcionarGuilhotina(true);
 
                         //Caso seja quebra de linha, imprime uma quebra de linha real
-                        else if (token == Util.Util.TagQuebraLinha.Replace('\0', ' ').Trim()) linhaCorrigida = "\n";
+                        else if (token == Util.TagQuebraLinha.Replace('\0', ' ').Trim()) linhaCorrigida = "\n";
 
                         //Senão, imprime o texto de fato
                         else
@@ -226,7 +225,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
                             // Each remaining token is logged on its own, so a line split by '\0'
                             // produces several log entries. A line-break token sets linhaCorrigida
                             // to a newline but is not logged.
-                            Util.Util.GerarLog(TiposLog.NIVEL_DEBUG, linhaCorrigida);
+                            Util.GerarLog(TiposLog.NIVEL_DEBUG, linhaCorrigida);
                         }
                     }
                 }
@@ -236,7 +235,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
                 {
                     // A result other than 1 stops the loop at the failing line and leaves later
                     // lines unhandled.
-                    Util.Util.GerarLog(TiposLog.NIVEL_DEBUG, "Erro no tratamento da linha: '" + txt + "' - Ret: " + ret);
+                    Util.GerarLog(TiposLog.NIVEL_DEBUG, "Erro no tratamento da linha: '" + txt + "' - Ret: " + ret);
                     // Codigo still receives the failing value after the loop, so the caller gets
                     // both this text and the raw code.
                     retorno.Descricao = "Falha de comunicação com a impressora";
@@ -259,7 +258,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
         /// <returns>Retorna objeto com resultado da operação na impressora</returns>
         public RetornoImpressoraNaoFiscal LerStatus()
         {
-            Util.Util.GerarLog(TiposLog.NIVEL_DEBUG, "Comando Ler Status");
+            Util.GerarLog(TiposLog.NIVEL_DEBUG, "Comando Ler Status");
 
             // Status is fixed: always success with Codigo 24, whatever commands ran before.
             return new RetornoImpressoraNaoFiscal() { SucessoComando = true, Codigo = 24 };
@@ -271,7 +270,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
         /// <returns>Retorna fabricante da impressora</returns>
         public FabricanteImpressoraNaoFiscal ObterFabricante()
         {
-            Util.Util.GerarLog(TiposLog.NIVEL_DEBUG, "Comando Obter Fabricante");
+            Util.GerarLog(TiposLog.NIVEL_DEBUG, "Comando Obter Fabricante");
 
             // Always HOMOLOGACAO, so DefineImagemComTextoRodape falls to its default image for
             // this class.
@@ -284,7 +283,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
         /// <returns>Retorna estado da gaveta de dinheiro</returns>
         public TiposStatusGaveta VerificarEstadoGaveta()
         {
-            Util.Util.GerarLog(TiposLog.NIVEL_DEBUG, "Comando Verificar Estado Gaveta");
+            Util.GerarLog(TiposLog.NIVEL_DEBUG, "Comando Verificar Estado Gaveta");
 
             // No drawer sensor exists here, so callers can never tell open from closed.
             return TiposStatusGaveta.UNDEFINED;

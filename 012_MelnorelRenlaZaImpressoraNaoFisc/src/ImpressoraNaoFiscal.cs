@@ -14,7 +14,6 @@ using System.Drawing;
 using System.IO;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.UI.Resources;
 
 namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
@@ -66,13 +65,13 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 			if (fabricante == null)
 			{
 				//Lê fabricante
-				var iFabricante = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico((PerfisLogicos)PerfisLogicosRenlaZa.FABRICANTE_IMPRESSORA_NAO_FISCAL));
+				var iFabricante = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico((PerfisLogicos)PerfisLogicosRenlaZa.FABRICANTE_IMPRESSORA_NAO_FISCAL));
 				// The profile number is cast straight to the enum; a number matching no member
 				// reaches the default case, and the method then returns false.
 				fabricante = (FabricanteImpressoraNaoFiscal)iFabricante;
 
 				//Escreve no log
-				Util.Util.GerarLog(TiposLog.NIVEL_INFORMACOES, $"Obteve fabricante impressora não fiscal: {iFabricante} - {fabricante.ToString()}");
+				Util.GerarLog(TiposLog.NIVEL_INFORMACOES, $"Obteve fabricante impressora não fiscal: {iFabricante} - {fabricante.ToString()}");
 			}
 
 			//Para cada fabricante, instancia sua implementação dos comandos
@@ -183,7 +182,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 			}
 
 			//Verifica se o número de colunas foi chamado, caso contrário, lê do perfil
-			if (numeroColunasImpressao == null) numeroColunasImpressao = Util.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico((PerfisLogicos)PerfisLogicosRenlaZa.COLUNAS_IMPRESSAO_IMPRESSORA_NAO_FISCAL));
+			if (numeroColunasImpressao == null) numeroColunasImpressao = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico((PerfisLogicos)PerfisLogicosRenlaZa.COLUNAS_IMPRESSAO_IMPRESSORA_NAO_FISCAL));
 
 			//Retorna resultado da abertura da porta
 			return impressora.AbrirPorta(portaComunicacaoImpressoraNaoFiscal, velocidadePortaComunicacaoImpressoraNaoFiscal, numeroColunasImpressao.Value);
@@ -307,13 +306,13 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 				case FabricanteImpressoraNaoFiscal.ELGIN:
 					// The choice depends on the brand the current instance reports, so the
 					// simulator and an unset printer both take the default image.
-					imagemTexto = Files.GetImageFile(Util.Util.NomeArquivoDescricaoBeltaroRodapeElgin);
+					imagemTexto = Files.GetImageFile(Util.NomeArquivoDescricaoBeltaroRodapeElgin);
 					break;
 
 				//Impressoras em modo emulador utilizam a imagem com cor invertida
 				case FabricanteImpressoraNaoFiscal.EPSON_EMULADOR:
 					// Emulator mode gets the inverted-color image.
-					imagemTexto = Files.GetImageFile(Util.Util.NomeArquivoDescricaoBeltaroRodapeCorInvertida);
+					imagemTexto = Files.GetImageFile(Util.NomeArquivoDescricaoBeltaroRodapeCorInvertida);
 					break;
 
 				//Qualquer outro fabricante que não houver tratamento tem as mesmas configurações abaixo
@@ -322,7 +321,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 				case FabricanteImpressoraNaoFiscal.EPSON:
 				case FabricanteImpressoraNaoFiscal.SWEDA:
 				default:
-					imagemTexto = Files.GetImageFile(Util.Util.NomeArquivoDescricaoBeltaroRodape);
+					imagemTexto = Files.GetImageFile(Util.NomeArquivoDescricaoBeltaroRodape);
 					break;
 			}
 
@@ -330,7 +329,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 			if (imagemTexto == null) return null;
 
 			//Gera uma cópia de cada imagem em arquivo local
-			var caminhoImagemLocal = System.IO.Path.Combine(Util.Util.PastaExecutavel, Util.Util.NomeArquivoDescricaoBeltaroRodape);
+			var caminhoImagemLocal = System.IO.Path.Combine(Util.PastaExecutavel, Util.NomeArquivoDescricaoBeltaroRodape);
 			// Whichever image was chosen, it is written to the same file name in the executable
 			// folder. The earlier copy is deleted first, so the returned path always holds the
 			// latest image.

@@ -10,7 +10,6 @@
  */
 using System.Windows;
 using System.Windows.Input;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Business;
 
 namespace Melnorel.RenlaZa.UI

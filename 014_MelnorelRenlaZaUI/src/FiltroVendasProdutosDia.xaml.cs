@@ -16,7 +16,6 @@ using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Util;
 
 #endregion
 

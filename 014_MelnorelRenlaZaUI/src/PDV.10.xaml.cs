@@ -13,7 +13,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System;
 using Melnorel.RenlaZa.Business;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using System.Collections.Generic;

@@ -23,8 +23,6 @@ using Melnorel.RenlaZa.UI.Controls;
 using Melnorel.RenlaZa.UI.Controls.Componentes;
 using Melnorel.RenlaZa.UI.Controls.View;
 using Melnorel.RenlaZa.UI.Operacao;
-using Melnorel.RenlaZa.Util;
-using Melnorel.RenlaZa.Util.Extensoes;
 
 namespace Melnorel.RenlaZa.UI
 {

@@ -18,7 +18,6 @@ using Melnorel.RenlaZa.Data.CacheDados;
 using Melnorel.RenlaZa.SAT;
 using Melnorel.RenlaZa.UI.Classes;
 using Melnorel.RenlaZa.UI.Controls;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.UI.Processos;
 using Melnorel.RenlaZa.UI.PromocaoServico;
 using Microsoft.Win32;

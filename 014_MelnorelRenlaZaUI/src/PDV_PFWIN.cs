@@ -22,7 +22,6 @@ using Melnorel.RenlaZa.Reports.Ingenico.Cupons;
 using Melnorel.RenlaZa.SAT;
 using Melnorel.RenlaZa.UI.Printer;
 using Melnorel.RenlaZa.UI.Properties;
-using Melnorel.RenlaZa.Util;
 using NHibernate.Linq;
 using SAPBusinessObjects.WPF.Viewer;
 using System;

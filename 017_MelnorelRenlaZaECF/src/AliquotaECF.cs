@@ -1,5 +1,4 @@
 using System;
-using Melnorel.RenlaZa.Util;
 
 
 namespace Melnorel.RenlaZa.ECF {

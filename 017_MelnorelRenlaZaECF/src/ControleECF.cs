@@ -7,7 +7,6 @@ using System.IO;
 using System.Threading;
 using Melnorel.RenlaZa.ECF;
 using Melnorel.RenlaZa.ECF.API;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.ECF {
 	/// <summary>

@@ -5,7 +5,6 @@ using System.Timers;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Exception;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util.Biblioteca;
 
 namespace Melnorel.RenlaZa.ECF
 {

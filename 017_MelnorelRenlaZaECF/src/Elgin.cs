@@ -6,7 +6,6 @@ using System.IO;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Enum;
-using Melnorel.RenlaZa.Util;
 using API_BEMATECH = Melnorel.RenlaZa.ECF.API.BEMATECH;
 using API_ELGIN = Melnorel.RenlaZa.ECF.API.ELGIN;
 

@@ -23,7 +23,7 @@ namespace Melnorel.RenlaZa.MID
             {
                 // Separators or letters in the key are dropped before it goes into the query
                 // string; no request body is sent.
-                var consulta = HttpRequest.Post<dynamic>(urlMIDeClient + $"Integrador/GetRetornoConciliacaoByChaveNota?chaveAcesso={Util.Util.ObterApenasNumeros(chaveAcessoCFe)}", null, TiposLog.MFe);
+                var consulta = HttpRequest.Post<dynamic>(urlMIDeClient + $"Integrador/GetRetornoConciliacaoByChaveNota?chaveAcesso={Util.ObterApenasNumeros(chaveAcessoCFe)}", null, TiposLog.MFe);
                 // A null cStat means the service returned no error status.
                 if (consulta.cStat == null)
                 {

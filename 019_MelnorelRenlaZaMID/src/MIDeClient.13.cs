@@ -11,7 +11,6 @@ using Melnorel.RenlaZa.Data.Cupom;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.NFe;
 using Melnorel.RenlaZa.Data.NFCe;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.MID
 {

@@ -12,10 +12,6 @@ using System;
 using Melnorel.RenlaZa.Common;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
-using Melnorel.RenlaZa.Util.Base64;
-using Melnorel.RenlaZa.Util.ChainOfResponsability;
-using Melnorel.RenlaZa.Util.Extension;
 
 #endregion
 

@@ -8,7 +8,6 @@
  */
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using System;
 
 namespace Melnorel.RenlaZa.MID

@@ -1,6 +1,6 @@
 /*
  * Builds a dynamic record for the consumer invoice service from a sale receipt XML string. Most
- * scalar values are read from the raw string through Util.Util.ObterValorTagCFeSAT, scoped by tag
+ * scalar values are read from the raw string through Util.ObterValorTagCFeSAT, scoped by tag
  * name, an optional parent group and, for items, the nItem number. The parsed XDocument is used
  * only to walk the det and pgto elements and to read nested notes and payment entries directly.
  * Each det becomes one ExpandoObject, and its tax group tags are chosen first and then passed as
@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.MID
 {
@@ -28,36 +27,36 @@ namespace Melnorel.RenlaZa.MID
             // record is returned.
             var xml = XDocument.Parse(dadosVenda);
 
-            var strNumCaixa = Util.Util.ObterValorTagCFeSAT(dadosVenda, "numeroCaixa");
+            var strNumCaixa = Util.ObterValorTagCFeSAT(dadosVenda, "numeroCaixa");
             objRetorno.tipoemissao = "1";
             objRetorno.devolvexml = true;
             // The cash box number is read once as text, converted to an integer for the protocol,
             // and stored unchanged as numerocaixa.
-            objRetorno.Protocolo = GerarProtocolo(Util.Util.ToInt32(strNumCaixa));
+            objRetorno.Protocolo = GerarProtocolo(Util.ToInt32(strNumCaixa));
             objRetorno.numerocaixa = strNumCaixa;
-            objRetorno.CNPJ = Util.Util.ObterValorTagCFeSAT(dadosVenda, "CNPJ", "emit");
-            objRetorno.cRegTribISSQN = Util.Util.ObterValorTagCFeSAT(dadosVenda, "cRegTribISSQN", "emit");
-            objRetorno.indRatISSQN = Util.Util.ObterValorTagCFeSAT(dadosVenda, "indRatISSQN");
+            objRetorno.CNPJ = Util.ObterValorTagCFeSAT(dadosVenda, "CNPJ", "emit");
+            objRetorno.cRegTribISSQN = Util.ObterValorTagCFeSAT(dadosVenda, "cRegTribISSQN", "emit");
+            objRetorno.indRatISSQN = Util.ObterValorTagCFeSAT(dadosVenda, "indRatISSQN");
 
-            string strConsumidor = Util.Util.ObterValorTagCFeSAT(dadosVenda, "CPF", "dest");
+            string strConsumidor = Util.ObterValorTagCFeSAT(dadosVenda, "CPF", "dest");
             // CPF takes precedence over CNPJ. When both are empty, TipoIDCons and IDCons are never
             // added to the record.
-            if (!Util.Util.IsNullOrTrimEmpty(strConsumidor))
+            if (!Util.IsNullOrTrimEmpty(strConsumidor))
             {
                 objRetorno.TipoIDCons = 1;
                 objRetorno.IDCons = strConsumidor;
             }
             else
             {
-                strConsumidor = Util.Util.ObterValorTagCFeSAT(dadosVenda, "CNPJ", "dest");
-                if (!Util.Util.IsNullOrTrimEmpty(strConsumidor))
+                strConsumidor = Util.ObterValorTagCFeSAT(dadosVenda, "CNPJ", "dest");
+                if (!Util.IsNullOrTrimEmpty(strConsumidor))
                 {
                     objRetorno.TipoIDCons = 2;
                     objRetorno.IDCons = strConsumidor;
                 }
             }
 
-            objRetorno.xNome = Util.Util.ObterValorTagCFeSAT(dadosVenda, "xNome", "dest");
+            objRetorno.xNome = Util.ObterValorTagCFeSAT(dadosVenda, "xNome", "dest");
 
             IEnumerable<XElement> items = xml.Descendants("det");
             int num = 0;
@@ -74,21 +73,21 @@ namespace Melnorel.RenlaZa.MID
             {
                 // Attribute("nItem") returns null when the attribute is missing, and .Value then
                 // throws. Every det must carry it, because num scopes every item lookup below.
-                num = Util.Util.ToInt32(itemXML.Attribute("nItem").Value);
+                num = Util.ToInt32(itemXML.Attribute("nItem").Value);
                 item = new System.Dynamic.ExpandoObject();
                 item.nItem = num;
-                item.cProd = Util.Util.ObterValorTagCFeSAT(dadosVenda, "cProd", nItem: num);
-                item.xProd = Util.Util.ObterValorTagCFeSAT(dadosVenda, "xProd", nItem: num);
-                item.cEAN = Util.Util.ObterValorTagCFeSAT(dadosVenda, "cEAN", nItem: num);
-                item.NCM = Util.Util.ObterValorTagCFeSAT(dadosVenda, "NCM", nItem: num);
-                item.CFOP = Util.Util.ToInt32(Util.Util.ObterValorTagCFeSAT(dadosVenda, "CFOP", null, true, num));
-                item.uCom = Util.Util.ObterValorTagCFeSAT(dadosVenda, "uCom", nItem: num);
-                item.qCom = Convert.ToDouble(Util.Util.ObterValorTagCFeSAT(dadosVenda, "qCom", null, true, num), numberFormatInfo);
-                item.vUnCom = Convert.ToDouble(Util.Util.ObterValorTagCFeSAT(dadosVenda, "vUnCom", nItem: num), numberFormatInfo);
-                item.vDesc = Convert.ToDouble(Util.Util.ObterValorTagCFeSAT(dadosVenda, "vDesc", null, true, num), numberFormatInfo);
-                item.vOutro = Convert.ToDouble(Util.Util.ObterValorTagCFeSAT(dadosVenda, "vOutro", null, true, num), numberFormatInfo);
-                item.indRegra = Util.Util.ObterValorTagCFeSAT(dadosVenda, "indRegra", nItem: num);
-                item.CEST = Util.Util.ObterValorTagCFeSAT(dadosVenda, "CEST", nItem: num);
+                item.cProd = Util.ObterValorTagCFeSAT(dadosVenda, "cProd", nItem: num);
+                item.xProd = Util.ObterValorTagCFeSAT(dadosVenda, "xProd", nItem: num);
+                item.cEAN = Util.ObterValorTagCFeSAT(dadosVenda, "cEAN", nItem: num);
+                item.NCM = Util.ObterValorTagCFeSAT(dadosVenda, "NCM", nItem: num);
+                item.CFOP = Util.ToInt32(Util.ObterValorTagCFeSAT(dadosVenda, "CFOP", null, true, num));
+                item.uCom = Util.ObterValorTagCFeSAT(dadosVenda, "uCom", nItem: num);
+                item.qCom = Convert.ToDouble(Util.ObterValorTagCFeSAT(dadosVenda, "qCom", null, true, num), numberFormatInfo);
+                item.vUnCom = Convert.ToDouble(Util.ObterValorTagCFeSAT(dadosVenda, "vUnCom", nItem: num), numberFormatInfo);
+                item.vDesc = Convert.ToDouble(Util.ObterValorTagCFeSAT(dadosVenda, "vDesc", null, true, num), numberFormatInfo);
+                item.vOutro = Convert.ToDouble(Util.ObterValorTagCFeSAT(dadosVenda, "vOutro", null, true, num), numberFormatInfo);
+                item.indRegra = Util.ObterValorTagCFeSAT(dadosVenda, "indRegra", nItem: num);
+                item.CEST = Util.ObterValorTagCFeSAT(dadosVenda, "CEST", nItem: num);
 
                 obsFisco = new List<dynamic>();
                 // Each obsFiscoDet must have an xCampoDet attribute and an xTextoDet child,
@@ -116,15 +115,15 @@ namespace Melnorel.RenlaZa.MID
                 else if (itemXML.Descendants("ICMSSN900").FirstOrDefault() != null)
                     strTag = "ICMSSN900";
 
-                item.CST_CSOSN = Util.Util.ObterValorTagCFeSAT(dadosVenda, "CSOSN", strTag, false, num);
+                item.CST_CSOSN = Util.ObterValorTagCFeSAT(dadosVenda, "CSOSN", strTag, false, num);
                 
                 // An empty CSOSN falls back to the CST under the same group, so CST_CSOSN holds
                 // whichever of the two the item carries.
                 if(item.CST_CSOSN=="")
-                    item.CST_CSOSN = Util.Util.ObterValorTagCFeSAT(dadosVenda, "CST", strTag, false, num);
+                    item.CST_CSOSN = Util.ObterValorTagCFeSAT(dadosVenda, "CST", strTag, false, num);
 
-                item.orig = Util.Util.ToInt32(Util.Util.ObterValorTagCFeSAT(dadosVenda, "Orig", strTag, false, num));
-                item.pICMS = Convert.ToDouble(Util.Util.ObterValorTagCFeSAT(dadosVenda, "pICMS", strTag, true, num), numberFormatInfo);
+                item.orig = Util.ToInt32(Util.ObterValorTagCFeSAT(dadosVenda, "Orig", strTag, false, num));
+                item.pICMS = Convert.ToDouble(Util.ObterValorTagCFeSAT(dadosVenda, "pICMS", strTag, true, num), numberFormatInfo);
 
                 strTagPis = string.Empty;
                 strTagCofins = string.Empty;
@@ -156,14 +155,14 @@ namespace Melnorel.RenlaZa.MID
                     strTagCofins = "COFINSOutr";
                 }
 
-                item.CST_PIS = Util.Util.ObterValorTagCFeSAT(dadosVenda, "CST", strTagPis, false, num);
-                item.vBC_PIS = Convert.ToDouble(Util.Util.ObterValorTagCFeSAT(dadosVenda, "vBC", strTagPis, true, num), numberFormatInfo);
+                item.CST_PIS = Util.ObterValorTagCFeSAT(dadosVenda, "CST", strTagPis, false, num);
+                item.vBC_PIS = Convert.ToDouble(Util.ObterValorTagCFeSAT(dadosVenda, "vBC", strTagPis, true, num), numberFormatInfo);
                 // The rate is scaled by 100, so a pPIS of 0.0165 becomes 1.65. pCOFINS below is
                 // scaled the same way.
-                item.pPIS = Convert.ToDouble(Util.Util.ObterValorTagCFeSAT(dadosVenda, "pPIS", strTagPis, true, num), numberFormatInfo) * 100;
-                item.CST_COF = Util.Util.ObterValorTagCFeSAT(dadosVenda, "CST", strTagCofins, false, num);
-                item.vBC_COF = Convert.ToDouble(Util.Util.ObterValorTagCFeSAT(dadosVenda, "vBC", strTagCofins, true, num), numberFormatInfo);
-                item.pCOFINS = Convert.ToDouble(Util.Util.ObterValorTagCFeSAT(dadosVenda, "pCOFINS", strTagCofins, true, num), numberFormatInfo) * 100;
+                item.pPIS = Convert.ToDouble(Util.ObterValorTagCFeSAT(dadosVenda, "pPIS", strTagPis, true, num), numberFormatInfo) * 100;
+                item.CST_COF = Util.ObterValorTagCFeSAT(dadosVenda, "CST", strTagCofins, false, num);
+                item.vBC_COF = Convert.ToDouble(Util.ObterValorTagCFeSAT(dadosVenda, "vBC", strTagCofins, true, num), numberFormatInfo);
+                item.pCOFINS = Convert.ToDouble(Util.ObterValorTagCFeSAT(dadosVenda, "pCOFINS", strTagCofins, true, num), numberFormatInfo) * 100;
 
                 // When PISST is present, it overwrites the bases and rates set above, but CST_PIS
                 // and CST_COF keep the values read from the earlier group.
@@ -172,25 +171,25 @@ namespace Melnorel.RenlaZa.MID
                     strTagPis = "PISST";
                     strTagCofins = "COFINSST";
 
-                    item.vBC_PIS = Convert.ToDouble(Util.Util.ObterValorTagCFeSAT(dadosVenda, "vBC", strTagPis, true, num), numberFormatInfo);
-                    item.pPIS = Convert.ToDouble(Util.Util.ObterValorTagCFeSAT(dadosVenda, "pPIS", strTagPis, true, num), numberFormatInfo) * 100;
-                    item.vBC_COF = Convert.ToDouble(Util.Util.ObterValorTagCFeSAT(dadosVenda, "vBC", strTagCofins, true, num), numberFormatInfo);
-                    item.pCOFINS = Convert.ToDouble(Util.Util.ObterValorTagCFeSAT(dadosVenda, "pCOFINS", strTagCofins, true, num), numberFormatInfo) * 100;
+                    item.vBC_PIS = Convert.ToDouble(Util.ObterValorTagCFeSAT(dadosVenda, "vBC", strTagPis, true, num), numberFormatInfo);
+                    item.pPIS = Convert.ToDouble(Util.ObterValorTagCFeSAT(dadosVenda, "pPIS", strTagPis, true, num), numberFormatInfo) * 100;
+                    item.vBC_COF = Convert.ToDouble(Util.ObterValorTagCFeSAT(dadosVenda, "vBC", strTagCofins, true, num), numberFormatInfo);
+                    item.pCOFINS = Convert.ToDouble(Util.ObterValorTagCFeSAT(dadosVenda, "pCOFINS", strTagCofins, true, num), numberFormatInfo) * 100;
                 }
 
                 // The ISSQN members are added only for items that carry that group, so the item
                 // records do not all have the same members.
                 if (itemXML.Descendants("ISSQN").FirstOrDefault() != null)
                 {
-                    item.vDeducao_ISSQN = Convert.ToDouble(Util.Util.ObterValorTagCFeSAT(dadosVenda, "vDeducISSQN", "ISSQN", true, num), numberFormatInfo);
-                    item.vAliq_ISSQN = Convert.ToDouble(Util.Util.ObterValorTagCFeSAT(dadosVenda, "vAliq", "ISSQN", true, num), numberFormatInfo);
-                    item.cMunFG = Util.Util.ObterValorTagCFeSAT(dadosVenda, "cMunFG", "ISSQN", true, num);
-                    item.cListServ = Util.Util.ObterValorTagCFeSAT(dadosVenda, "cListServ", "ISSQN", false, num);
-                    item.cServTribMun_ISSQN = Util.Util.ObterValorTagCFeSAT(dadosVenda, "cServTribMun", "ISSQN", false, num);
-                    item.cNatOp_ISSQN = Util.Util.ObterValorTagCFeSAT(dadosVenda, "cNatOp", "ISSQN", true, num);
-                    item.indIncentivo_ISSQN = Util.Util.ObterValorTagCFeSAT(dadosVenda, "indIncFisc", "ISSQN", true, num);
+                    item.vDeducao_ISSQN = Convert.ToDouble(Util.ObterValorTagCFeSAT(dadosVenda, "vDeducISSQN", "ISSQN", true, num), numberFormatInfo);
+                    item.vAliq_ISSQN = Convert.ToDouble(Util.ObterValorTagCFeSAT(dadosVenda, "vAliq", "ISSQN", true, num), numberFormatInfo);
+                    item.cMunFG = Util.ObterValorTagCFeSAT(dadosVenda, "cMunFG", "ISSQN", true, num);
+                    item.cListServ = Util.ObterValorTagCFeSAT(dadosVenda, "cListServ", "ISSQN", false, num);
+                    item.cServTribMun_ISSQN = Util.ObterValorTagCFeSAT(dadosVenda, "cServTribMun", "ISSQN", false, num);
+                    item.cNatOp_ISSQN = Util.ObterValorTagCFeSAT(dadosVenda, "cNatOp", "ISSQN", true, num);
+                    item.indIncentivo_ISSQN = Util.ObterValorTagCFeSAT(dadosVenda, "indIncFisc", "ISSQN", true, num);
                 }
-                item.vTotTrib = Convert.ToDouble(Util.Util.ObterValorTagCFeSAT(dadosVenda, "vItem12741", null, true), numberFormatInfo);
+                item.vTotTrib = Convert.ToDouble(Util.ObterValorTagCFeSAT(dadosVenda, "vItem12741", null, true), numberFormatInfo);
                 listaItensRetorno.Add(item);
             }
             // The item list is attached only after every det has been processed.
@@ -198,9 +197,9 @@ namespace Melnorel.RenlaZa.MID
 
             // The sale-level discount and surcharge come from the subtotal tags, not from summing
             // the item values.
-            objRetorno.vDesc = Convert.ToDouble(Util.Util.ObterValorTagCFeSAT(dadosVenda, "vDescSubtot", null, true), numberFormatInfo);
-            objRetorno.vOutro = Convert.ToDouble(Util.Util.ObterValorTagCFeSAT(dadosVenda, "vAcresSubtot", null, true), numberFormatInfo);
-            objRetorno.vTotTrib = Convert.ToDouble(Util.Util.ObterValorTagCFeSAT(dadosVenda, "vCFeLei12741", null, true), numberFormatInfo);
+            objRetorno.vDesc = Convert.ToDouble(Util.ObterValorTagCFeSAT(dadosVenda, "vDescSubtot", null, true), numberFormatInfo);
+            objRetorno.vOutro = Convert.ToDouble(Util.ObterValorTagCFeSAT(dadosVenda, "vAcresSubtot", null, true), numberFormatInfo);
+            objRetorno.vTotTrib = Convert.ToDouble(Util.ObterValorTagCFeSAT(dadosVenda, "vCFeLei12741", null, true), numberFormatInfo);
 
             IEnumerable<XElement> pgtosXML = xml.Descendants("pgto");
 
@@ -223,7 +222,7 @@ namespace Melnorel.RenlaZa.MID
 
             // The extra information is read last and the finished record is returned, with
             // payments, totals and items already attached.
-            objRetorno.infCpl = Util.Util.ObterValorTagCFeSAT(dadosVenda, "infCpl", null, true);
+            objRetorno.infCpl = Util.ObterValorTagCFeSAT(dadosVenda, "infCpl", null, true);
             return objRetorno;
         }
     }

@@ -3,7 +3,6 @@
  * generated from the register number, that number as text, and the digits of the cancelled key.
  */
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Dynamic;
 using System.Xml.Linq;

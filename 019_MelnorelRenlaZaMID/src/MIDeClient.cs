@@ -12,7 +12,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.ClassesHelper;
 
-using Util = Melnorel.RenlaZa.Util.Util;
 
 namespace Melnorel.RenlaZa.MID
 {

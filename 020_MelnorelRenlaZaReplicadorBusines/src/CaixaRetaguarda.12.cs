@@ -11,7 +11,6 @@ using FirebirdSql.Data.FirebirdClient;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using NHibernate.Criterion;
 using System;
 using System.Collections.Generic;

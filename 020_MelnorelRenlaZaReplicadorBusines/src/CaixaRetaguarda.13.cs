@@ -21,7 +21,6 @@ using Melnorel.RenlaZa.Data.Enum;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Transform;
-using Melnorel.RenlaZa.Util;
 using Extensions = Melnorel.RenlaZa.Data.Extensions;
 
 #endregion

@@ -3,7 +3,6 @@ using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Misc;
-using Melnorel.RenlaZa.Util;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Transform;
@@ -350,7 +349,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
 			// The first column of the first row must convert to a positive integer. Null, zero or
 			// negative values mean there is no record to replicate.
 			var registroBD = ds.Tables[0].Rows[0].Field<object>(0);
-			if (registroBD == null || Util.Util.ToInt32(registroBD.ToString()) <= 0)
+			if (registroBD == null || Util.ToInt32(registroBD.ToString()) <= 0)
 			{
 				return;
 			}
@@ -392,7 +391,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
 				{
 					if (Sistema.GerarLogsAdicionais)
 					{
-						Util.Util.GerarLog(TiposLog.EsmaltecServer, "Não foi encontrado PDV ativo neste banco de dados");
+						Util.GerarLog(TiposLog.EsmaltecServer, "Não foi encontrado PDV ativo neste banco de dados");
 					}
 
 					return;
@@ -435,7 +434,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
 						{
 							if (Sistema.GerarLogsAdicionais)
 							{
-								Util.Util.GerarLog(TiposLog.EsmaltecServer, "O último caixa do PDV responsável pelos encerrantes não está aberto (Cobertura " + itemCobertura.Id.ToString() + ")");
+								Util.GerarLog(TiposLog.EsmaltecServer, "O último caixa do PDV responsável pelos encerrantes não está aberto (Cobertura " + itemCobertura.Id.ToString() + ")");
 							}
 							continue;
 						}
@@ -450,7 +449,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
 				}
 				else
 				{
-					Util.Util.GerarLog(TiposLog.EsmaltecServer, "Replicação dos encerrantes NÃO foi realizada pois não foram encontradas coberturas ativas neste banco de dados");
+					Util.GerarLog(TiposLog.EsmaltecServer, "Replicação dos encerrantes NÃO foi realizada pois não foram encontradas coberturas ativas neste banco de dados");
 				}
 
 				//Recolocar a cobertura atual do RETAGUARDA
@@ -464,12 +463,12 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
 				if (Sistema.GerarLogsAdicionais)
 				{
-					Util.Util.GerarLog(TiposLog.EsmaltecServer, "Atualização dos encerrantes concluída (preparação para replicação)");
+					Util.GerarLog(TiposLog.EsmaltecServer, "Atualização dos encerrantes concluída (preparação para replicação)");
 				}
 			}
 			catch (Exception e)
 			{
-				Util.Util.GerarLog(TiposLog.EsmaltecServer, "ERRO ao tratar replicação de encerrantes: " + Util.Util.GetExceptionDetails(e));
+				Util.GerarLog(TiposLog.EsmaltecServer, "ERRO ao tratar replicação de encerrantes: " + Util.GetExceptionDetails(e));
 			}
 		}
 	}

@@ -16,7 +16,6 @@ using System.ServiceProcess;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Business;
-using Melnorel.RenlaZa.Util;
 using NHibernate;
 using F = NHibernate.Criterion.Restrictions;
 using Cliente = Melnorel.RenlaZa.Data.Cliente;

@@ -15,7 +15,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Utils;
 using Melnorel.RenlaZa.RetaguardaWeb;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -6,7 +6,6 @@ using NHibernate;
 using NHibernate.Criterion;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Business;
-using Melnorel.RenlaZa.Util.Business;
 using Melnorel.RenlaZa.Business.Utils;
 using FirebirdSql.Data.FirebirdClient;
 

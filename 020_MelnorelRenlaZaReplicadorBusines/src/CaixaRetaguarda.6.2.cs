@@ -7,7 +7,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using NHibernate;
 using Melnorel.RenlaZa.Business;
-using Melnorel.RenlaZa.Util;
 
 
 namespace Melnorel.RenlaZa.Replicador.Business

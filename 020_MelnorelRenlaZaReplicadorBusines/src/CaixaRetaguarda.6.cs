@@ -15,7 +15,6 @@ namespace Melnorel.RenlaZa.Replicador.Business
     using System;
     using System.Data;
     using System.Collections.Generic;
-    using Melnorel.RenlaZa.Util;
     using Melnorel.RenlaZa.Data;
     using Melnorel.RenlaZa.Data.Enum;
     using Melnorel.RenlaZa.Business;

@@ -5,7 +5,6 @@ using NHibernate;
 using FirebirdSql.Data.FirebirdClient;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using System.Data;
 using System.Data.Common;
 using Melnorel.RenlaZa.Business;

@@ -15,7 +15,6 @@ using NHibernate;
 using NHibernate.Linq;
 using NHibernate.Criterion;
 using FirebirdSql.Data.FirebirdClient;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Business;
@@ -36,7 +35,7 @@ namespace Melnorel.RenlaZa.Replicador.Business{
         private void processarPerfilEmpresa(DataRow dadosPF, string id, TiposOperacaoReplicacao tipo) {
 
             ICriteria c = Sessao.CreateCriteria<PerfilEmpresa>();
-            c.Add(NHibernate.Criterion.Restrictions.Eq("this.PerfilId", Util.Util.ToInt32(id)));
+            c.Add(NHibernate.Criterion.Restrictions.Eq("this.PerfilId", Util.ToInt32(id)));
             PerfilEmpresa reg = c.UniqueResult<PerfilEmpresa>();
             bool registroExiste = reg != null;
 
@@ -114,7 +113,7 @@ namespace Melnorel.RenlaZa.Replicador.Business{
         private void processarPerfilRede(DataRow dadosPF, string id, TiposOperacaoReplicacao tipo) {
 
             ICriteria c = Sessao.CreateCriteria<PerfilRede>();
-            c.Add(NHibernate.Criterion.Restrictions.Eq("this.PerfilId", Util.Util.ToInt32(id)));
+            c.Add(NHibernate.Criterion.Restrictions.Eq("this.PerfilId", Util.ToInt32(id)));
             PerfilRede reg = c.UniqueResult<PerfilRede>();
             bool registroExiste = reg != null;
 
@@ -142,7 +141,7 @@ namespace Melnorel.RenlaZa.Replicador.Business{
         private void processarTipoReceita(DataRow dadosPF, string id, TiposOperacaoReplicacao tipo) {
 
             ICriteria c = Sessao.CreateCriteria<TipoReceita>();
-            c.Add(Restrictions.IdEq(Util.Util.ToInt32(id)));
+            c.Add(Restrictions.IdEq(Util.ToInt32(id)));
             TipoReceita reg = c.UniqueResult<TipoReceita>();
             bool registroExiste = reg != null;
 
@@ -179,7 +178,7 @@ namespace Melnorel.RenlaZa.Replicador.Business{
                     else if (subTipo.GetType().ToString().Contains("Int32"))
                         temp = (Int16)(subTipo as Int32?).GetValueOrDefault();
                     else
-                        temp = Util.Util.ToInt16(subTipo.ToString());
+                        temp = Util.ToInt16(subTipo.ToString());
                 }
                 // The cast to SubtipoReceita does not check that the number is a defined member,
                 // so an unknown code is stored as its raw value.
@@ -197,7 +196,7 @@ namespace Melnorel.RenlaZa.Replicador.Business{
         private void processarDespesaNivel3(DataRow dadosPF, string id, TiposOperacaoReplicacao tipo) {
 
             ICriteria c = Sessao.CreateCriteria<DespesaNivel3>();
-            c.Add(Restrictions.IdEq(Util.Util.ToInt32(id)));
+            c.Add(Restrictions.IdEq(Util.ToInt32(id)));
             DespesaNivel3 reg = c.UniqueResult<DespesaNivel3>();
             bool registroExiste = reg != null;
 
@@ -238,7 +237,7 @@ namespace Melnorel.RenlaZa.Replicador.Business{
         private void processarDespesaNivel2(DataRow dadosPF, string id, TiposOperacaoReplicacao tipo) {
 
             ICriteria c = Sessao.CreateCriteria<DespesaNivel2>();
-            c.Add(Restrictions.IdEq(Util.Util.ToInt32(id)));
+            c.Add(Restrictions.IdEq(Util.ToInt32(id)));
             DespesaNivel2 reg = c.UniqueResult<DespesaNivel2>();
             bool registroExiste = reg != null;
 
@@ -269,7 +268,7 @@ namespace Melnorel.RenlaZa.Replicador.Business{
         private void processarDespesaNivel1(DataRow dadosPF, string id, TiposOperacaoReplicacao tipo) {
 
             ICriteria c = Sessao.CreateCriteria<DespesaNivel1>();
-            c.Add(Restrictions.IdEq(Util.Util.ToInt32(id)));
+            c.Add(Restrictions.IdEq(Util.ToInt32(id)));
             DespesaNivel1 reg = c.UniqueResult<DespesaNivel1>();
             bool registroExiste = reg != null;
 
@@ -332,7 +331,7 @@ namespace Melnorel.RenlaZa.Replicador.Business{
         private void processarTipoModalidadeCaixa(DataRow dadosPF, string id, TiposOperacaoReplicacao tipo) {
 
             ICriteria c = Sessao.CreateCriteria<TipoModalidadeCaixa>();
-            c.Add(Restrictions.IdEq(Util.Util.ToInt32(id)));
+            c.Add(Restrictions.IdEq(Util.ToInt32(id)));
             TipoModalidadeCaixa reg = c.UniqueResult<TipoModalidadeCaixa>();
             bool registroExiste = reg != null;
 
@@ -366,7 +365,7 @@ namespace Melnorel.RenlaZa.Replicador.Business{
         private void processarTipoRetirada(DataRow dadosPF, string id, TiposOperacaoReplicacao tipo) {
 
             ICriteria c = Sessao.CreateCriteria<TipoRetirada>();
-            c.Add(Restrictions.IdEq(Util.Util.ToInt32(id)));
+            c.Add(Restrictions.IdEq(Util.ToInt32(id)));
             TipoRetirada reg = c.UniqueResult<TipoRetirada>();
             bool registroExiste = reg != null;
 
@@ -399,8 +398,8 @@ namespace Melnorel.RenlaZa.Replicador.Business{
             // The key has the form "empresa|cartaFrete", e.g. "3|15", which gives EmpresaId 3 and
             // PFWinId 15. A key without a pipe fails when the second part is read.
             string[] empresaIdCartaFreteId = id.Split('|');
-            c.Add(Restrictions.Eq("EmpresaId", Util.Util.ToInt32(empresaIdCartaFreteId[0])));
-            c.Add(Restrictions.Eq("PFWinId", Util.Util.ToInt32(empresaIdCartaFreteId[1])));
+            c.Add(Restrictions.Eq("EmpresaId", Util.ToInt32(empresaIdCartaFreteId[0])));
+            c.Add(Restrictions.Eq("PFWinId", Util.ToInt32(empresaIdCartaFreteId[1])));
             CartaFrete reg = DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<CartaFrete>(Sessao, c, 3);
             bool registroExiste = reg != null;
 

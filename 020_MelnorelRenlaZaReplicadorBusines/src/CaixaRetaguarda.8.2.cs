@@ -9,7 +9,6 @@ using System.Web.Services;
 using FirebirdSql.Data.FirebirdClient;
 
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Business;
 
@@ -28,8 +27,8 @@ namespace Melnorel.RenlaZa.Replicador.Business
             criteria = this.Sessao.CreateCriteria(typeof(Melnorel.RenlaZa.Data.Boleto));
             // The id parameter is "EmpresaId|PFWinId": company first, then the back-office boleto
             // id. For example, "3|1520" looks up company 3, boleto 1520.
-            criteria.Add(NHibernate.Criterion.Restrictions.Eq("EmpresaId", Util.Util.ToInt32(id.Split('|')[0])));
-            criteria.Add(NHibernate.Criterion.Restrictions.Eq("PFWinId", Util.Util.ToInt32(id.Split('|')[1])));
+            criteria.Add(NHibernate.Criterion.Restrictions.Eq("EmpresaId", Util.ToInt32(id.Split('|')[0])));
+            criteria.Add(NHibernate.Criterion.Restrictions.Eq("PFWinId", Util.ToInt32(id.Split('|')[1])));
             boleto = Melnorel.RenlaZa.Business.DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Melnorel.RenlaZa.Data.Boleto>(this.Sessao, criteria, 3);
             localEncontrado = boleto != null;
             // Capture the customer held before this change so that customer can also be
@@ -123,8 +122,8 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
             // Obter chave(EmpresaId + PFWinId) do Haver a partir do id passado como parâmetro
             criteria = this.Sessao.CreateCriteria(typeof(Melnorel.RenlaZa.Data.HaverAdiantamento));
-            criteria.Add(NHibernate.Criterion.Restrictions.Eq("EmpresaId", Util.Util.ToInt32(id.Split('|')[0])));
-            criteria.Add(NHibernate.Criterion.Restrictions.Eq("PFWinId", Util.Util.ToInt32(id.Split('|')[1])));
+            criteria.Add(NHibernate.Criterion.Restrictions.Eq("EmpresaId", Util.ToInt32(id.Split('|')[0])));
+            criteria.Add(NHibernate.Criterion.Restrictions.Eq("PFWinId", Util.ToInt32(id.Split('|')[1])));
             haver = Melnorel.RenlaZa.Business.DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Melnorel.RenlaZa.Data.HaverAdiantamento>(this.Sessao, criteria, 3);
             localEncontrado = haver != null;
 
@@ -249,7 +248,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 string numeroDocumento = Replicador.Field<string>(dadosPF, "NUM_DOCUMENTO");
                 // A value that is only whitespace is stored untrimmed as it came. Only non-blank
                 // values are trimmed.
-                if (!Util.Util.IsNullOrTrimEmpty(numeroDocumento)) numeroDocumento = numeroDocumento.Trim();
+                if (!Util.IsNullOrTrimEmpty(numeroDocumento)) numeroDocumento = numeroDocumento.Trim();
                 haver.NumeroDocumento = numeroDocumento;
 
                 // Restante
@@ -262,7 +261,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 string tipoModalidade = Replicador.Field<string>(dadosPF, "TIPO_MODALIDADE");
                 // Only "H" (credit) and "A" (advance) are accepted, in either case. Any other
                 // value, or an empty one, throws before the record is saved.
-                if (Util.Util.IsNullOrTrimEmpty(tipoModalidade) || (tipoModalidade.ToUpper() != "H" && tipoModalidade.ToUpper() != "A"))
+                if (Util.IsNullOrTrimEmpty(tipoModalidade) || (tipoModalidade.ToUpper() != "H" && tipoModalidade.ToUpper() != "A"))
                     throw new Exception("Haver/Adiantamento com tipo (modalidade) desconhecido");
                 haver.Tipo = (tipoModalidade.ToUpper() == "H") ? TiposHaverAdiantamento.HAVER : TiposHaverAdiantamento.ADIANTAMENTO;
                 // A null closing date becomes DateTime's default value.
@@ -320,8 +319,8 @@ namespace Melnorel.RenlaZa.Replicador.Business
             criteria = this.Sessao.CreateCriteria(typeof(Melnorel.RenlaZa.Data.Requisicao));
             // The id is "EmpresaId|PFWinId". The unproxy depth here is 1, lower than the 3 used
             // for boletos and credits.
-            criteria.Add(NHibernate.Criterion.Restrictions.Eq("EmpresaId", Util.Util.ToInt32(id.Split('|')[0])));
-            criteria.Add(NHibernate.Criterion.Restrictions.Eq("PFWinId", Util.Util.ToInt32(id.Split('|')[1])));
+            criteria.Add(NHibernate.Criterion.Restrictions.Eq("EmpresaId", Util.ToInt32(id.Split('|')[0])));
+            criteria.Add(NHibernate.Criterion.Restrictions.Eq("PFWinId", Util.ToInt32(id.Split('|')[1])));
             requisicao = Melnorel.RenlaZa.Business.DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Melnorel.RenlaZa.Data.Requisicao>(this.Sessao, criteria, 1);
             localEncontrado = requisicao != null;
             // Fallback for a requisition created at a local checkout, matched by local id, PDV
@@ -522,11 +521,11 @@ namespace Melnorel.RenlaZa.Replicador.Business
             // component product 45 inside parent product 10.
             criteria.Add(NHibernate.Criterion.Restrictions.Eq("ProdutoPai", new Melnorel.RenlaZa.Data.Produto()
             {
-                Id = Util.Util.ToInt32(id.Split('|')[1])
+                Id = Util.ToInt32(id.Split('|')[1])
             }));
             criteria.Add(NHibernate.Criterion.Restrictions.Eq("ProdutoComponente", new Melnorel.RenlaZa.Data.Produto()
             {
-                Id = Util.Util.ToInt32(id.Split('|')[0])
+                Id = Util.ToInt32(id.Split('|')[0])
             }));
             comp = criteria.UniqueResult<Melnorel.RenlaZa.Data.Componente>();
             localEncontrado = comp != null;
@@ -535,7 +534,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             criteria = this.Sessao.CreateCriteria(typeof(Melnorel.RenlaZa.Data.Produto));
             // The parent product is loaded by the second part of the id. Its QuantidadeComponentes
             // counter is kept in step with inserts and deletes below.
-            criteria.Add(NHibernate.Criterion.Restrictions.IdEq(Util.Util.ToInt32(id.Split('|')[1])));
+            criteria.Add(NHibernate.Criterion.Restrictions.IdEq(Util.ToInt32(id.Split('|')[1])));
             produto = criteria.UniqueResult<Melnorel.RenlaZa.Data.Produto>();
 
             if (tipo == TiposOperacaoReplicacao.DELETE)
@@ -624,7 +623,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 string responsavelFechamento = Replicador.Field<string>(dadosPF, "RESPONSAVEL_FECHAMENTO");
                 // Only "S", in either case and ignoring whitespace, enables the
                 // closing-responsible flag. Null or any other value disables it.
-                if (!Util.Util.IsNullOrTrimEmpty(responsavelFechamento) && (responsavelFechamento.ToUpper().Trim() == "S"))
+                if (!Util.IsNullOrTrimEmpty(responsavelFechamento) && (responsavelFechamento.ToUpper().Trim() == "S"))
                     pdv.ResponsavelFechamentoEncerrantes = true;
                 else
                     pdv.ResponsavelFechamentoEncerrantes = false;

@@ -22,7 +22,6 @@ namespace Melnorel.RenlaZa.Replicador.Business
   using Melnorel.RenlaZa.Business;
   using Melnorel.RenlaZa.Data;
   using Melnorel.RenlaZa.Data.Enum;
-  using Melnorel.RenlaZa.Util;
   using NHibernate;
   using NHibernate.Criterion;
   using Pessoa = Data.Pessoa;

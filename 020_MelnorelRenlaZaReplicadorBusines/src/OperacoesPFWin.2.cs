@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Replicador.Business
 {

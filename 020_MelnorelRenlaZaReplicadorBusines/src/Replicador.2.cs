@@ -22,7 +22,6 @@ using NHibernate;
 using NHibernate.Criterion;
 using FluentNHibernate.Cfg;
 using System.Net;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.Data.Enum;

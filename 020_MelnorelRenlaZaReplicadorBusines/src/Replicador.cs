@@ -20,7 +20,6 @@ using NHibernate.Criterion;
 using System.Data;
 using ServiceProcess = System.ServiceProcess;
 using Melnorel.RenlaZa.Business;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.Data.Enum;

@@ -17,9 +17,6 @@ using Melnorel.RenlaZa.Data;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.SqlCommand;
-using Melnorel.RenlaZa.Util;
-using Melnorel.RenlaZa.Util.Enum;
-using Melnorel.RenlaZa.Util.Sistema;
 
 namespace Melnorel.RenlaZa.Replicador.Business {
     public partial class RetaguardaCaixa {

@@ -1,7 +1,6 @@
 #region using...
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Linq;
 using System.Collections.Generic;

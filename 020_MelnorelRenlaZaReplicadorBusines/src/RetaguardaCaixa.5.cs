@@ -12,7 +12,6 @@ using System.Data;
 using System.Collections.Generic;
 using System.Linq;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Business;
 using NHibernate;
 using Melnorel.RenlaZa.Data.Enum;
@@ -40,7 +39,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             ref List<string> comandos,
             out Dictionary<int, int> associacaoIdsChequesEmitidosReplicados)
         {
-            if (Sistema.GerarLogsAdicionais) Util.Util.GerarLog(TiposLog.Debug, "Início do processamento dos itens de troco");
+            if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Debug, "Início do processamento dos itens de troco");
 
             // Set first because the out parameter must be assigned on every return path, including
             // the early returns below.
@@ -89,7 +88,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             // An operation without change items adds no commands and leaves the map null.
             if (listaItensTroco == null || listaItensTroco.Count == 0)
             {
-                if (Sistema.GerarLogsAdicionais) Util.Util.GerarLog(TiposLog.Debug, "Fim do processamento dos itens de troco - não existem itens de troco nesta operação");
+                if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Debug, "Fim do processamento dos itens de troco - não existem itens de troco nesta operação");
 
                 return;
             }
@@ -147,7 +146,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 {
                     //significa que a venda foi cancelada - não irá processar os cheques
 
-                    if (Sistema.GerarLogsAdicionais) Util.Util.GerarLog(TiposLog.Debug, "Fim do processamento dos itens de troco - a venda e os cheques foram cancelados");
+                    if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Debug, "Fim do processamento dos itens de troco - a venda e os cheques foram cancelados");
 
                     return;
                 }
@@ -283,7 +282,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
             // Also reached when there are no issued cheques, or when none were redeemed on an
             // operation that is not being cancelled; in those cases no cheque commands are added.
-            if (Sistema.GerarLogsAdicionais) Util.Util.GerarLog(TiposLog.Debug, "Fim do processamento dos itens de troco!");
+            if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Debug, "Fim do processamento dos itens de troco!");
         }
     }
 }

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Xml.Serialization;
-using Util = Melnorel.RenlaZa.Util.Util;
 using FirebirdSql.Data.FirebirdClient;
 using Melnorel.RenlaZa.Business;
 using System.ServiceProcess;

@@ -11,7 +11,6 @@
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util.Configuracoes;
 using NHibernate.Exceptions;
 using NHibernate.Type;
 using System;

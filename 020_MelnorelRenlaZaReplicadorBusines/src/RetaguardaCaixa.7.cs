@@ -17,7 +17,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Configuracoes;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.PAF;
-using Melnorel.RenlaZa.Util;
 
 
 
@@ -150,7 +149,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             campos.Add(new CampoInstrucaoSQL("NOMINAL", chequeEmitido.Nominal));
             // OBSERVACAO is sent only when obs has non-blank text, so the column-length lookup
             // runs only when it is needed.
-            if (!Util.Util.IsNullOrTrimEmpty(obs))
+            if (!Util.IsNullOrTrimEmpty(obs))
             {
                 // The length is queried only while the cached value is 0. If the query returns no
                 // row or a zero length, the cache stays 0 and the query runs again on the next
@@ -160,13 +159,13 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     // Reads the declared character length of CHEQUE_EMITIDO.OBSERVACAO from
                     // Firebird's RDB$RELATION_FIELDS and RDB$FIELDS.
                     DataSet dsTamanhoCampo = Replicador.ComunicacaoRetaguarda.ObterDados("SELECT f.RDB$CHARACTER_LENGTH FROM RDB$RELATION_FIELDS r LEFT JOIN RDB$FIELDS f ON r.RDB$FIELD_SOURCE = f.RDB$FIELD_NAME WHERE r.RDB$RELATION_NAME='CHEQUE_EMITIDO' AND r.RDB$FIELD_NAME = 'OBSERVACAO'");
-                    if (!Util.Util.IsEmpty(dsTamanhoCampo) && !Util.Util.IsNullOrEmpty(dsTamanhoCampo.Tables) && !Util.Util.IsEmpty(dsTamanhoCampo.Tables[0]) && !Util.Util.IsNullOrEmpty(dsTamanhoCampo.Tables[0].Rows) &&
+                    if (!Util.IsEmpty(dsTamanhoCampo) && !Util.IsNullOrEmpty(dsTamanhoCampo.Tables) && !Util.IsEmpty(dsTamanhoCampo.Tables[0]) && !Util.IsNullOrEmpty(dsTamanhoCampo.Tables[0].Rows) &&
                         dsTamanhoCampo.Tables[0].Rows[0].Field<short?>(0).GetValueOrDefault() > 0)
                         tamanhoCampoObsChequeTrocoPFWin = dsTamanhoCampo.Tables[0].Rows[0].Field<short?>(0).GetValueOrDefault();
                 }
-                // The cached length is passed to Util.Util.SubstringEx so the text is fitted to
+                // The cached length is passed to Util.SubstringEx so the text is fitted to
                 // the head-office column.
-                campos.Add(new CampoInstrucaoSQL("OBSERVACAO", Util.Util.SubstringEx(obs, tamanhoCampoObsChequeTrocoPFWin), true));
+                campos.Add(new CampoInstrucaoSQL("OBSERVACAO", Util.SubstringEx(obs, tamanhoCampoObsChequeTrocoPFWin), true));
             }
             // The profile value is trimmed and lower-cased before comparison, so " S " enables the
             // employee column. A missing profile or a null value turns into an empty string and
@@ -212,14 +211,14 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     campos.Add(new CampoInstrucaoSQL("ECF_CONSUMIDOR_ID", idECFConsumidor));
 
             }
-            if (!Util.Util.IsNullOrTrimEmpty(cartaFrete.Placa))
+            if (!Util.IsNullOrTrimEmpty(cartaFrete.Placa))
                 campos.Add(new CampoInstrucaoSQL("PLACA_ID", cartaFrete.Placa.Replace("-", ""), true));
-            if (!Util.Util.IsNullOrTrimEmpty(cartaFrete.Marca))
-                campos.Add(new CampoInstrucaoSQL("MARCA", Util.Util.SubstringEx(cartaFrete.Marca, 10), true));
+            if (!Util.IsNullOrTrimEmpty(cartaFrete.Marca))
+                campos.Add(new CampoInstrucaoSQL("MARCA", Util.SubstringEx(cartaFrete.Marca, 10), true));
             if (cartaFrete.KM > 0)
                 campos.Add(new CampoInstrucaoSQL("KM", cartaFrete.KM));
-            if (!Util.Util.IsNullOrTrimEmpty(cartaFrete.Motorista))
-                campos.Add(new CampoInstrucaoSQL("MOTORISTA", Util.Util.SubstringEx(cartaFrete.Motorista, 20), true));
+            if (!Util.IsNullOrTrimEmpty(cartaFrete.Motorista))
+                campos.Add(new CampoInstrucaoSQL("MOTORISTA", Util.SubstringEx(cartaFrete.Motorista, 20), true));
             campos.Add(new CampoInstrucaoSQL("PESO_CHEGADA", cartaFrete.PesoChegada));
             campos.Add(new CampoInstrucaoSQL("DAT_INCLUSAO", cartaFrete.DataInclusao));
             campos.Add(new CampoInstrucaoSQL("TIPO_CARTA_FRETE", cartaFrete.TipoTexto));
@@ -253,16 +252,16 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
             // Each text value passes through SubstringEx with its own length (name 40, document
             // 14, branch 5, account 8, number 8, note 40, CMC7 34).
-            campos.Add(new CampoInstrucaoSQL("NOM_TITULAR", Util.Util.SubstringEx(cheque.NomeTitular, 40), true));
+            campos.Add(new CampoInstrucaoSQL("NOM_TITULAR", Util.SubstringEx(cheque.NomeTitular, 40), true));
             // Only digits of the document are kept before the cut, e.g. "123.456.789-09" becomes
             // "12345678909", which is 11 digits and within the 14 limit.
-            campos.Add(new CampoInstrucaoSQL("NUM_CPF_CNPJ", Util.Util.SubstringEx(Util.Util.ObterApenasNumeros(cheque.CPF_CNPJ_Titular), 14), true));
-            campos.Add(new CampoInstrucaoSQL("NUM_AGENCIA", Util.Util.SubstringEx(cheque.Agencia, 5), true));
-            campos.Add(new CampoInstrucaoSQL("NUM_CONTA_CORRENTE", Util.Util.SubstringEx(cheque.ContaCorrente, 8), true));
-            campos.Add(new CampoInstrucaoSQL("NUM_CHEQUE", Util.Util.SubstringEx(cheque.NumeroCheque, 8), true));
+            campos.Add(new CampoInstrucaoSQL("NUM_CPF_CNPJ", Util.SubstringEx(Util.ObterApenasNumeros(cheque.CPF_CNPJ_Titular), 14), true));
+            campos.Add(new CampoInstrucaoSQL("NUM_AGENCIA", Util.SubstringEx(cheque.Agencia, 5), true));
+            campos.Add(new CampoInstrucaoSQL("NUM_CONTA_CORRENTE", Util.SubstringEx(cheque.ContaCorrente, 8), true));
+            campos.Add(new CampoInstrucaoSQL("NUM_CHEQUE", Util.SubstringEx(cheque.NumeroCheque, 8), true));
             campos.Add(new CampoInstrucaoSQL("VAL_CHEQUE", cheque.Valor));
             campos.Add(new CampoInstrucaoSQL("DAT_DEPOSITO", cheque.DataDeposito, true));
-            campos.Add(new CampoInstrucaoSQL("OBS", Util.Util.SubstringEx(cheque.Observacao, 40), true));
+            campos.Add(new CampoInstrucaoSQL("OBS", Util.SubstringEx(cheque.Observacao, 40), true));
 
             // The receipt columns are added whenever a positive receipt id exists and the
             // settlement is not flagged QuitacaoCheques, whether or not a sale is also given.
@@ -305,7 +304,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
             campos.Add(new CampoInstrucaoSQL("CFWIN_ID", cheque.Id));
 
-            campos.Add(new CampoInstrucaoSQL("CMC7", Util.Util.SubstringEx(cheque.CMC7, 34), true));
+            campos.Add(new CampoInstrucaoSQL("CMC7", Util.SubstringEx(cheque.CMC7, 34), true));
             if (atendenteOperacao != null && atendenteOperacao.Id > 0)
                 campos.Add(new CampoInstrucaoSQL("FUNCIONARIO_ID", atendenteOperacao.Id));
             return obterComandoSQL("CHEQUE_PRE_AVISTA", campos, TiposComandoSQL.INSERT, String.Empty);
@@ -334,7 +333,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             // A row counts as existing only when the dataset and its first table are not empty and
             // the PESSOA_ID read is positive. In that case the method returns without inserting,
             // so running it twice does not duplicate the link.
-            bool dadosJaExiste = (!Util.Util.IsEmpty(dsConsulta) && !Util.Util.IsEmpty(dsConsulta.Tables[0]) && dsConsulta.Tables[0].Rows[0].Field<int>(0) > 0);
+            bool dadosJaExiste = (!Util.IsEmpty(dsConsulta) && !Util.IsEmpty(dsConsulta.Tables[0]) && dsConsulta.Tables[0].Rows[0].Field<int>(0) > 0);
 
             if (dadosJaExiste)
             {

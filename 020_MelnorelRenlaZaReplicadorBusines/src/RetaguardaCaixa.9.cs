@@ -11,7 +11,6 @@
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using NHibernate;
 using System;
 using System.Collections.Generic;

@@ -12,7 +12,6 @@ using System;
 using System.Linq;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Replicador.Business
 {

@@ -18,7 +18,6 @@ using System.Text;
 using System.Threading;
 using System.Diagnostics;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data.Enum;
 
 namespace Melnorel.RenlaZa.TEFDiscado

@@ -64,7 +64,7 @@ namespace Melnorel.RenlaZa.Business.Programas_de_Fidelidade
             catch (Exception ex)
             {
                 // Failures are only logged, so callers go on to use the previous cached token.
-                Util.Util.GerarLog(TiposLog.Fidelidade_Unico_Online, "Programa Fidelidade Unico - Erro ao obter token : " + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Fidelidade_Unico_Online, "Programa Fidelidade Unico - Erro ao obter token : " + Util.GetExceptionDetails(ex));
             }
         }
 
@@ -172,7 +172,7 @@ namespace Melnorel.RenlaZa.Business.Programas_de_Fidelidade
             }
             catch (Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.Fidelidade_Unico_Online, "Programa Fidelidade Unico - Erro ao consultar cliente : " + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Fidelidade_Unico_Online, "Programa Fidelidade Unico - Erro ao consultar cliente : " + Util.GetExceptionDetails(ex));
             }
 
             return consultaClienteResponse;
@@ -249,7 +249,7 @@ namespace Melnorel.RenlaZa.Business.Programas_de_Fidelidade
             }
             catch (Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.Fidelidade_Unico_Online, "Programa Fidelidade Unico - Erro ao consultar campanha : " + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Fidelidade_Unico_Online, "Programa Fidelidade Unico - Erro ao consultar campanha : " + Util.GetExceptionDetails(ex));
             }
 
             return consultaCampanhaResponse;
@@ -330,7 +330,7 @@ namespace Melnorel.RenlaZa.Business.Programas_de_Fidelidade
             }
             catch (Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.Fidelidade_Unico_Online, "Programa Fidelidade Unico - Erro ao processar operação : " + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Fidelidade_Unico_Online, "Programa Fidelidade Unico - Erro ao processar operação : " + Util.GetExceptionDetails(ex));
             }
 
             return processaOperacaoResponse;
@@ -362,7 +362,7 @@ namespace Melnorel.RenlaZa.Business.Programas_de_Fidelidade
             }
             catch (Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.Fidelidade_Unico_Online, "Programa Fidelidade Unico - Erro ao confirmar operacao : " + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Fidelidade_Unico_Online, "Programa Fidelidade Unico - Erro ao confirmar operacao : " + Util.GetExceptionDetails(ex));
             }
 
             return confirmaOperacaoResponse;

@@ -10,7 +10,6 @@
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.DTO;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -33,7 +32,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
 
             // Operacao supplies the pending list, and Paginate cuts out the rows for page and
             // limit along with the NextPage and PrevPage values copied below.
-            Pagination<AbastecimentoPendente> resultado = Melnorel.RenlaZa.Util.Util.Paginate(Operacao.ObterAbastecimentosPendentes(numeroBico, out nomeVendedorAbastecimento), page, limit);
+            Pagination<AbastecimentoPendente> resultado = Melnorel.RenlaZa.Util.Paginate(Operacao.ObterAbastecimentosPendentes(numeroBico, out nomeVendedorAbastecimento), page, limit);
 
             if (resultado.List != null && resultado.List.Count() > 0)
             {

@@ -14,7 +14,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.POSWiFi.Business.Security;
 using Melnorel.RenlaZa.POSWiFi.Business.SmartPOS;
-using Melnorel.RenlaZa.Util;
 using Newtonsoft.Json;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business.Services

@@ -12,7 +12,6 @@ using System.Text;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.POSWiFi.Business.SmartPOS;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business.Services
 {
@@ -90,14 +89,14 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
 
                 cupom.AppendLine("TRANSACAO APROVADA");
                 cupom.AppendLine("\nID da transacao: " + detalhePgtoQrlinx.PaymentId);
-                if (!Util.Util.IsNullOrEmpty(detalhePgtoQrlinx.EndToEndId))
+                if (!Util.IsNullOrEmpty(detalhePgtoQrlinx.EndToEndId))
                     cupom.AppendLine("\nID end to end: " + detalhePgtoQrlinx.EndToEndId);
                 cupom.AppendLine("\nMetodo de pagamento: " + detalhePgtoQrlinx.FormaPagamento);
                 cupom.AppendLine("\nForma de pagamento: " + detalhePgtoQrlinx.FormaPagamento);
                 cupom.AppendLine("\nAutorizacao: " + detalhePgtoQrlinx.Auth);                
                 cupom.AppendLine("\nCodigo terminal: " + detalhePgtoQrlinx.CodigoTerminal);
                 cupom.AppendLine("\nCNPJ da Loja: " + detalhePgtoQrlinx.CodigoEstabelecimento);
-                if (!Util.Util.IsNullOrEmpty(detalhePgtoQrlinx.Cpf))
+                if (!Util.IsNullOrEmpty(detalhePgtoQrlinx.Cpf))
                     cupom.AppendLine("\nCPF Pagador: " + detalhePgtoQrlinx.Cpf);
                 cupom.AppendLine($"\nData Hora: {detalhePgtoQrlinx.DataHora}");
                 cupom.AppendLine("\nModulo: " + detalhePgtoQrlinx.Modalidade);
@@ -190,7 +189,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
                         case "VALOR.":
                             // The decimal point is turned into a comma before conversion, so
                             // "12.50" is passed as "12,50".
-                            detelhePgtoQrBeltaro.Valor = Util.Util.ToDouble(ObtemInfo(texto).Replace('.', ','));
+                            detelhePgtoQrBeltaro.Valor = Util.ToDouble(ObtemInfo(texto).Replace('.', ','));
                             // The value is also copied into the shared static
                             // CacheDadosSmartPos.valor, where other code can read it after this
                             // call.

@@ -12,7 +12,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.POSWiFi.Business.SmartPOS;
-using Melnorel.RenlaZa.Util;
 using Iesi.Collections.Generic;
 using NHibernate;
 using System;
@@ -142,7 +141,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
                 .Take(1).SingleOrDefault();
             
             //Pega o codigo de ativação se ele estiver adicionado na tabela maquinasmartpos
-            if (!Util.Util.IsNullOrEmpty(maquina.CodigoAtivacao)) settings.codeActive = maquina.CodigoAtivacao;
+            if (!Util.IsNullOrEmpty(maquina.CodigoAtivacao)) settings.codeActive = maquina.CodigoAtivacao;
 
             settings.Payments = new List<Payment>();
 

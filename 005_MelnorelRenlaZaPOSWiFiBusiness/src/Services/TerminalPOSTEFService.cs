@@ -3,7 +3,6 @@
  * TerminalPOSTEF and inserted when new, and its Id is returned.
  */
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Util;
 using NHibernate;
 using System;
 using System.Linq;
@@ -20,7 +19,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
 
             // Null or blank identifiers become an empty string, so they all share one row. Because
             // of trimming and uppercasing, " abc " and "ABC" map to the same terminal.
-            identificacaoTerminal = Util.Util.IsNullOrTrimEmpty(identificacaoTerminal) ? string.Empty : identificacaoTerminal.Trim().ToUpper();
+            identificacaoTerminal = Util.IsNullOrTrimEmpty(identificacaoTerminal) ? string.Empty : identificacaoTerminal.Trim().ToUpper();
 
             try
             {

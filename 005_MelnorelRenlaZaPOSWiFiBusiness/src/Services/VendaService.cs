@@ -14,7 +14,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.POSWiFi.Business.SmartPOS;
 using Melnorel.RenlaZa.SAT;
-using Melnorel.RenlaZa.Util;
 using Newtonsoft.Json;
 using NHibernate;
 using NHibernate.Criterion.Lambda;

@@ -6,7 +6,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Contrib;
 using Melnorel.RenlaZa.Data.DTO;
 using Melnorel.RenlaZa.POSWiFi.Business.Services;
-using Melnorel.RenlaZa.Util;
 using Newtonsoft.Json;
 using System;
 using System.Linq.Expressions;

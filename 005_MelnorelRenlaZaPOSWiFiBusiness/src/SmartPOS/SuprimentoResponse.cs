@@ -4,7 +4,6 @@
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Contrib;
 using Melnorel.RenlaZa.POSWiFi.Business.Services;
-using Melnorel.RenlaZa.Util;
 using Newtonsoft.Json;
 using System.Linq.Expressions;
 using System.Net.Http;

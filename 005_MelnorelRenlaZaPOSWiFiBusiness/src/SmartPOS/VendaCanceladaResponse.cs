@@ -7,7 +7,6 @@
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Contrib;
 using Melnorel.RenlaZa.POSWiFi.Business.Services;
-using Melnorel.RenlaZa.Util;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Linq.Expressions;

@@ -102,7 +102,9 @@ namespace Melnorel.RenlaZa.Ferramentas
                         criarRetanguloPDF(fatorCalculoAlturaLinhaFontePadrao, margemLateral, larguraBlocoTextoPonto, ref posicaoBlocoPonto, ref blocosPDF, ref blocoLinhasTexto, fonteAtual);
                         // Any text around the tags on a QR line becomes part of the encoded data,
                         // since only the tags themselves are removed.
-                        XImage imgLogotipo = XImage.FromGdiPlusImage(Image.FromHbitmap(Util.GerarQRCode(linha.Replace(Util.TagAtivarFormatacaoQRCode, string.Empty).Replace(Util.TagDesativarFormatacaoQRCode, string.Empty)).GetHbitmap()));
+                        MemoryStream msQRCode = new MemoryStream();
+                        Util.GerarQRCode(linha.Replace(Util.TagAtivarFormatacaoQRCode, string.Empty).Replace(Util.TagDesativarFormatacaoQRCode, string.Empty)).Save(msQRCode, System.Drawing.Imaging.ImageFormat.Bmp);
+                        XImage imgLogotipo = XImage.FromStream(msQRCode);
                         posicaoVerticalOcupadaPagina = imgLogotipo.PointHeight;
                         double larguraImagem = imgLogotipo.PointWidth;
                         //2 -> margem lateral.
@@ -127,7 +129,7 @@ namespace Melnorel.RenlaZa.Ferramentas
                         // The barcode goes through a BMP in memory because PDFsharp takes a GDI+
                         // image, not a WPF bitmap.
                         encoder.Save(ms);
-                        XImage imgLogotipo = XImage.FromGdiPlusImage(Image.FromStream(ms));
+                        XImage imgLogotipo = XImage.FromStream(ms);
 
                         posicaoVerticalOcupadaPagina = imgLogotipo.PointHeight;
                         double larguraImagem = imgLogotipo.PointWidth;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Util;
 using System.Windows.Media;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.Data.Enum;

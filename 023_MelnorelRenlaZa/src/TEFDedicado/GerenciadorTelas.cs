@@ -4,8 +4,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Definitions;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Util;
-using Melnorel.RenlaZa.Util.GestaoLog;
 using System.Media;
 using System.Windows.Media;
 

@@ -14,7 +14,6 @@ using System.Linq;
 using System.Net.Http;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Kmv_Json_Classes.Cancelamento;
-using Melnorel.RenlaZa.Util;
 #endregion
 
 namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
@@ -85,7 +84,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
                 }
                 catch (Exception ex)
                 {
-                    Util.Util.GerarLog(TiposLog.kmv, $"Falha ao executar cancelamento de resgate da venda ({resgate.CodPedido}): " + Util.Util.GetExceptionDetails(ex));
+                    Util.GerarLog(TiposLog.kmv, $"Falha ao executar cancelamento de resgate da venda ({resgate.CodPedido}): " + Util.GetExceptionDetails(ex));
                 }
             }
 
@@ -135,7 +134,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
                 // A null response and a non-success HTTP status are treated the same way.
                 if (response == null || !response.IsSuccessStatusCode)
                 {
-                    Util.Util.GerarLog(TiposLog.kmv, string.Format("Falha ao cancelar resgate da venda: {0}", ippKmvResgate.CodPedido));
+                    Util.GerarLog(TiposLog.kmv, string.Format("Falha ao cancelar resgate da venda: {0}", ippKmvResgate.CodPedido));
                     // With tentarNovamente false, as in pending runs, no prompt is shown and the
                     // loop ends after one attempt with the header left at "Q".
                     if (tentarNovamente)
@@ -146,7 +145,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
                 }
                 else
                 {
-                    Util.Util.GerarLog(TiposLog.kmv, string.Format("Cancelamento de resgate da venda ({0}) realizado com sucesso!", ippKmvResgate.CodPedido));
+                    Util.GerarLog(TiposLog.kmv, string.Format("Cancelamento de resgate da venda ({0}) realizado com sucesso!", ippKmvResgate.CodPedido));
                     // The header becomes "C" on any successful HTTP status, even if individual
                     // NSUs are later rejected; per-NSU results are kept on the items only.
                     ippKmvResgate.StatusProcessamento = "C";
@@ -156,7 +155,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
                     // RetornoCancelamentoKmv, whose CodigosNsuCancelamento entries drive the item
                     // updates.
                     string conteudoRetorno = response.Content.ReadAsStringAsync().Result;
-                    RetornoCancelamentoKmv dadosRetorno = Util.Util.ToObjectFromJson<RetornoCancelamentoKmv>(conteudoRetorno);
+                    RetornoCancelamentoKmv dadosRetorno = Util.ToObjectFromJson<RetornoCancelamentoKmv>(conteudoRetorno);
                     // If the body cannot be mapped, the items keep their previous status while the
                     // header is still queued as "C".
                     if (dadosRetorno != null)
@@ -205,18 +204,18 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
 
             // A null or empty error code means the service accepted this NSU, giving "C"; any code
             // gives "R" and stores that code together with the message.
-            if (Util.Util.IsNullOrEmpty(segmentoRetornoNsu.CodigoErro))
+            if (Util.IsNullOrEmpty(segmentoRetornoNsu.CodigoErro))
             {
                 itemResgateKmv.StatusResgate = "C";
                 itemResgateKmv.MsgKmv = segmentoRetornoNsu.MsgKmv;
-                Util.Util.GerarLog(TiposLog.kmv, $"Cancelado resgate do item Nsu: ({itemResgateKmv.NsuOrigem.ToString()})");
+                Util.GerarLog(TiposLog.kmv, $"Cancelado resgate do item Nsu: ({itemResgateKmv.NsuOrigem.ToString()})");
             }
             else
             {
                 itemResgateKmv.StatusResgate = "R";
                 itemResgateKmv.CodigoErro = segmentoRetornoNsu.CodigoErro;
                 itemResgateKmv.MsgKmv = segmentoRetornoNsu.MsgKmv;
-                Util.Util.GerarLog(TiposLog.kmv, $"Erro de cancelamento de resgate do item Nsu: ({itemResgateKmv.NsuOrigem.ToString()}). Erro: " + segmentoRetornoNsu.CodigoErro);
+                Util.GerarLog(TiposLog.kmv, $"Erro de cancelamento de resgate do item Nsu: ({itemResgateKmv.NsuOrigem.ToString()}). Erro: " + segmentoRetornoNsu.CodigoErro);
             }
 
             // Each item is committed in its own transaction, so a failure on one item does not
@@ -255,7 +254,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
                 // conversion to UTC happens here. VipCPF is null when the sale has no attendant.
                 CancelamentoKmv dadosCancelamentoKmv = new CancelamentoKmv
                 {
-                    CodigoInternoIpirangaAbadi = Util.Util.ToInt32(Sistema.LerParametroEmpresa(Enumeradores.Parametros.CodigoInternoIpirangaAbadi)),
+                    CodigoInternoIpirangaAbadi = Util.ToInt32(Sistema.LerParametroEmpresa(Enumeradores.Parametros.CodigoInternoIpirangaAbadi)),
                     CodigoPedido = ippKmvResgate.CodPedido.ToString(),
                     VipCPF = ObterCPFAtendenteVenda(ippKmvResgate.CodPedido),
                     CodigosNsu = codigosNsu,
@@ -266,7 +265,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
             }
             catch (Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.kmv, "Falha ao obter dados para cancelamento do resgate: " + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.kmv, "Falha ao obter dados para cancelamento do resgate: " + Util.GetExceptionDetails(ex));
                 return null;
             }
         } // ObterDadosCancelamentoResgateVenda(ippKmvResgate)
@@ -310,7 +309,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
                 }
                 catch (Exception ex)
                 {
-                    Util.Util.GerarLog(TiposLog.kmv, $"Falha ao executar cancelamento de acumulo da venda ({cancelamentoAcumulo.CodPedido}): " + Util.Util.GetExceptionDetails(ex));
+                    Util.GerarLog(TiposLog.kmv, $"Falha ao executar cancelamento de acumulo da venda ({cancelamentoAcumulo.CodPedido}): " + Util.GetExceptionDetails(ex));
                 }
             }
 
@@ -351,7 +350,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
                 response = _comunicacaoKmvIpiranga.CancelarKmv(segmentoKmv).GetAwaiter().GetResult();
                 if (response == null || !response.IsSuccessStatusCode)
                 {
-                    Util.Util.GerarLog(TiposLog.kmv, string.Format("Falha ao cancelar acumulo da venda: {0}", ippKmvAcumulo.CodPedido));
+                    Util.GerarLog(TiposLog.kmv, string.Format("Falha ao cancelar acumulo da venda: {0}", ippKmvAcumulo.CodPedido));
                     if (tentarNovamente)
                     {
                         tentarNovamenteCancelamento = CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao($"Não foi possível realizar o cancelamento do acúmulo de KMV e/ou do resgate do KMV. \n \n Deseja tentar novamente? \n \n" +
@@ -365,10 +364,10 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
                     // Unlike the redemption path, no status is queued here;
                     // AtualizarCancelamentoAcumuloKmv sets "C" or "R" from the reply and commits
                     // it itself.
-                    Util.Util.GerarLog(TiposLog.kmv, string.Format("Cancelamento de acumulo da venda ({0}) realizado com sucesso!", ippKmvAcumulo.CodPedido));
+                    Util.GerarLog(TiposLog.kmv, string.Format("Cancelamento de acumulo da venda ({0}) realizado com sucesso!", ippKmvAcumulo.CodPedido));
 
                     string conteudoRetorno = response.Content.ReadAsStringAsync().Result;
-                    RetornoCancelamentoKmv dadosRetorno = Util.Util.ToObjectFromJson<RetornoCancelamentoKmv>(conteudoRetorno);
+                    RetornoCancelamentoKmv dadosRetorno = Util.ToObjectFromJson<RetornoCancelamentoKmv>(conteudoRetorno);
                     AtualizarCancelamentoAcumuloKmv(ippKmvAcumulo, dadosRetorno);
                 }
             }
@@ -396,18 +395,18 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
             // An empty error code gives "C". Otherwise "R" is stored with the code, and the
             // sale-level query selects that accrual again later, because only "C" and
             // daily_transactions_exceeded are excluded there.
-            if (Util.Util.IsNullOrEmpty(segmentoRetornoNsu.CodigoErro))
+            if (Util.IsNullOrEmpty(segmentoRetornoNsu.CodigoErro))
             {
                 ippKmvAcumulo.StatusProcessamento = "C";
                 ippKmvAcumulo.Msgkmv = segmentoRetornoNsu.MsgKmv;
-                Util.Util.GerarLog(TiposLog.kmv, $"Cancelado acúmulo Nsu: ({ippKmvAcumulo.NsuOrigem.ToString()})");
+                Util.GerarLog(TiposLog.kmv, $"Cancelado acúmulo Nsu: ({ippKmvAcumulo.NsuOrigem.ToString()})");
             }
             else
             {
                 ippKmvAcumulo.StatusProcessamento = "R";
                 ippKmvAcumulo.CodErro = segmentoRetornoNsu.CodigoErro;
                 ippKmvAcumulo.Msgkmv = segmentoRetornoNsu.MsgKmv;
-                Util.Util.GerarLog(TiposLog.kmv, $"Erro de cancelamento de acúmulo Nsu: ({ippKmvAcumulo.NsuOrigem.ToString()}). Erro: " + segmentoRetornoNsu.CodigoErro);
+                Util.GerarLog(TiposLog.kmv, $"Erro de cancelamento de acúmulo Nsu: ({ippKmvAcumulo.NsuOrigem.ToString()}). Erro: " + segmentoRetornoNsu.CodigoErro);
             }
 
             comandosBanco.Add(new ComandoBD { Objeto = ippKmvAcumulo, TipoComando = TipoComandoBD.Atualizar });
@@ -436,7 +435,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
             {
                 CancelamentoKmv dadosCancelamentoKmv = new CancelamentoKmv
                 {
-                    CodigoInternoIpirangaAbadi = Util.Util.ToInt32(Sistema.LerParametroEmpresa(Enumeradores.Parametros.CodigoInternoIpirangaAbadi)),
+                    CodigoInternoIpirangaAbadi = Util.ToInt32(Sistema.LerParametroEmpresa(Enumeradores.Parametros.CodigoInternoIpirangaAbadi)),
                     CodigoPedido = ippKmvAcumulo.CodPedido.ToString(),
                     VipCPF = ObterCPFAtendenteVenda(ippKmvAcumulo.CodPedido),
                     CodigosNsu = codigosNsu,
@@ -447,7 +446,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
             }
             catch (Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.kmv, "Falha ao obter dados para cancelamento do acumulo: " + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.kmv, "Falha ao obter dados para cancelamento do acumulo: " + Util.GetExceptionDetails(ex));
                 return null;
             }
 
@@ -480,7 +479,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
             }
             catch (Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.kmv, $"Falha ao executar cancelamento de acumulo do ID ({ippKmvAcumulo.Id}): " + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.kmv, $"Falha ao executar cancelamento de acumulo do ID ({ippKmvAcumulo.Id}): " + Util.GetExceptionDetails(ex));
             }
         } // ExecutarCancelamentoAcumuloPorID(acumuloid)
 
@@ -511,7 +510,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
             }
             catch (Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.kmv, $"Falha ao executar cancelamento de resgate do item Nsu ({ippKmvItemResgate.NsuOrigem}): " + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.kmv, $"Falha ao executar cancelamento de resgate do item Nsu ({ippKmvItemResgate.NsuOrigem}): " + Util.GetExceptionDetails(ex));
             }
         } // ExecutarCancelamentoResgateItem(itemVendaId)
 
@@ -544,14 +543,14 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
 
                 if (response == null || !response.IsSuccessStatusCode)
                 {
-                    Util.Util.GerarLog(TiposLog.kmv, $"Falha ao cancelar resgate do item Nsu: ({itemResgate.NsuOrigem})");
+                    Util.GerarLog(TiposLog.kmv, $"Falha ao cancelar resgate do item Nsu: ({itemResgate.NsuOrigem})");
 
                     // On a non-success status the body is read and logged to keep the service's
                     // error detail; a null response has nothing to read.
                     if (response != null)
                     {
                         string content = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-                        Util.Util.GerarLog(TiposLog.kmv, $"Detalhes da falha ao cancelar resgate do item Nsu ({itemResgate.NsuOrigem}): " + content.ToString());
+                        Util.GerarLog(TiposLog.kmv, $"Detalhes da falha ao cancelar resgate do item Nsu ({itemResgate.NsuOrigem}): " + content.ToString());
                     }
 
                     // When tentarNovamente is true, the answer overwrites the flag on every failed
@@ -564,7 +563,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
                 }
                 else
                 {
-                    Util.Util.GerarLog(TiposLog.kmv, $"Cancelamento de resgate do item realizado com sucesso! Nsu Origem: {itemResgate.NsuOrigem}");
+                    Util.GerarLog(TiposLog.kmv, $"Cancelamento de resgate do item realizado com sucesso! Nsu Origem: {itemResgate.NsuOrigem}");
                     // The item becomes "C" on HTTP success; AtualizarCancelamentoItemResgateKmv
                     // may then change it to "R" from the error code returned for its NSU and
                     // commits that version itself.
@@ -575,7 +574,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
                     tentarCancelamentoNovamente = false;
 
                     string conteudoRetorno = response.Content.ReadAsStringAsync().Result;
-                    RetornoCancelamentoKmv dadosRetorno = Util.Util.ToObjectFromJson<RetornoCancelamentoKmv>(conteudoRetorno);
+                    RetornoCancelamentoKmv dadosRetorno = Util.ToObjectFromJson<RetornoCancelamentoKmv>(conteudoRetorno);
                     if (dadosRetorno != null)
                         AtualizarCancelamentoItemResgateKmv(itemResgate, dadosRetorno);
                 }
@@ -609,7 +608,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
             {
                 CancelamentoKmv dadosCancelamentoKmv = new CancelamentoKmv
                 {
-                    CodigoInternoIpirangaAbadi = Util.Util.ToInt32(Sistema.LerParametroEmpresa(Enumeradores.Parametros.CodigoInternoIpirangaAbadi)),
+                    CodigoInternoIpirangaAbadi = Util.ToInt32(Sistema.LerParametroEmpresa(Enumeradores.Parametros.CodigoInternoIpirangaAbadi)),
                     CodigoPedido = codigoPedido.ToString(),
                     VipCPF = ObterCPFAtendenteVenda(codigoPedido),
                     CodigosNsu = codigosNsu,
@@ -620,7 +619,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
             }
             catch (Exception ex)
             {
-                Util.Util.GerarLog(TiposLog.kmv, $"Falha ao obter dados para cancelamento de resgate do item Nsu ({itemResgate.NsuOrigem}): " + Util.Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.kmv, $"Falha ao obter dados para cancelamento de resgate do item Nsu ({itemResgate.NsuOrigem}): " + Util.GetExceptionDetails(ex));
                 return null;
             }
         } // ObterDadosCancelamentoResgateItem(codigoPedido, itemResgate)
@@ -655,7 +654,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
                 }
                 catch (Exception ex)
                 {
-                    Util.Util.GerarLog(TiposLog.kmv, $"Falha ao executar cancelamento automático de resgate da venda ({resgates.CodPedido}): " + Util.Util.GetExceptionDetails(ex));
+                    Util.GerarLog(TiposLog.kmv, $"Falha ao executar cancelamento automático de resgate da venda ({resgates.CodPedido}): " + Util.GetExceptionDetails(ex));
                     continue;
                 }                
             }
@@ -686,7 +685,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
                 }
                 catch (Exception ex)
                 {
-                    Util.Util.GerarLog(TiposLog.kmv, $"Falha ao executar cancelamento automático de acumulo da venda {cancelamentoAcumulo.CodPedido}: " + Util.Util.GetExceptionDetails(ex));
+                    Util.GerarLog(TiposLog.kmv, $"Falha ao executar cancelamento automático de acumulo da venda {cancelamentoAcumulo.CodPedido}: " + Util.GetExceptionDetails(ex));
                     continue;
                 }
             }
@@ -717,7 +716,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
                 }
                 catch (Exception ex)
                 {
-                    Util.Util.GerarLog(TiposLog.kmv, $"Falha ao executar cancelamento automático de resgate do item ({itensResgate.NsuOrigem}): " + Util.Util.GetExceptionDetails(ex));
+                    Util.GerarLog(TiposLog.kmv, $"Falha ao executar cancelamento automático de resgate do item ({itensResgate.NsuOrigem}): " + Util.GetExceptionDetails(ex));
                     continue;
                 }
             }
@@ -743,7 +742,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
             // Keeps only the digits of the attendant's CPF/CNPJ. It returns null when the sale or
             // its attendant is missing, and the request then goes out without VipCPF.
             if (cpfAtendente != null && cpfAtendente.FuncionarioAtendente != null)
-                return Util.Util.ObterApenasNumeros(cpfAtendente.FuncionarioAtendente.NumeroCPFCNPJ).ToString();
+                return Util.ObterApenasNumeros(cpfAtendente.FuncionarioAtendente.NumeroCPFCNPJ).ToString();
 
             return null;
         } // ObterCPFAtendenteVenda(CodPedido)
