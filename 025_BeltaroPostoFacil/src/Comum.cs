@@ -14,7 +14,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 
-namespace Beltaro.PostoFacil
+namespace Beltaro.PostoFacil.Servicos
 {
   public static class Comum
   {
@@ -23,7 +23,7 @@ namespace Beltaro.PostoFacil
     /// (1, 2, 50) gives 62050 ms, slept as 620 slices of 100 ms and then one of 50. A zero or
     /// negative total skips the loop.
     /// </summary>
-    public static void AguardarSemTravarSistema(int minutos, int segundos, int milisegundos)
+    public static void AguardarSemTravarSistema(int minutos, int segundos = 0, int milisegundos = 0)
     {
       //Converter minutos e segundos em milisegundos
       milisegundos += segundos * 1000 + minutos * 60000;

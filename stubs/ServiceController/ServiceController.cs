@@ -46,7 +46,7 @@ public class ServiceController : IDisposable
     return 0;
   }
 
-  public static string PastaServicos => Environment.GetEnvironmentVariable("RENLAZA_SERVICOS") ?? "/var/lib/renlaza/servicos";
+  private static string PastaServicos => Environment.GetEnvironmentVariable("RENLAZA_SERVICOS") ?? "/var/lib/renlaza/servicos";
 
   /// <summary>
   /// Fails for a service that is not installed, as the real one does.
@@ -72,7 +72,8 @@ public class ServiceController : IDisposable
   }
 
   /// <summary>
-  /// Runs the program with mono-service in its own folder and returns once its pid is in the lock file.
+  /// Runs the program with mono-service in its own folder (its base directory, as under Windows) and
+  /// returns once mono-service has made its lock file (within 30 s).
   /// </summary>
   public void Start()
   {
@@ -81,11 +82,11 @@ public class ServiceController : IDisposable
     File.Delete(ArquivoLock);
     var psi = new ProcessStartInfo("mono-service", $"-l:{ArquivoLock} -d:{Path.GetDirectoryName(programa)} {programa}") { UseShellExecute = false };
     using (var processo = Process.Start(psi)) processo.WaitForExit();
-    for (int i = 0; i < 300 && ObterPid() == 0; i++) Thread.Sleep(100);
+    for (int i = 0; i < 300 && !File.Exists(ArquivoLock); i++) Thread.Sleep(100);
   }
 
   /// <summary>
-  /// Sends SIGTERM and waits for the process to end; a process still alive 5 s after mono-service
+  /// Sends SIGTERM and waits for the process to end; a process still alive 2 s after mono-service
   /// dropped its lock (OnStop done, only the program's own threads left) or after 60 s gets SIGKILL.
   /// </summary>
   public void Stop()
@@ -93,7 +94,7 @@ public class ServiceController : IDisposable
     int pid = ObterPid();
     if (pid == 0) throw new InvalidOperationException($"O serviço {nome} não está rodando");
     kill(pid, 15);
-    int esperaAposLock = 50;
+    int esperaAposLock = 20;
     for (int i = 0; i < 600 && ProcessoVivo(pid) && esperaAposLock > 0; i++)
     {
       if (!File.Exists(ArquivoLock)) esperaAposLock--;

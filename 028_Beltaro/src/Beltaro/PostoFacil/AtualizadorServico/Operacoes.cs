@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 using System.Net;
 using System.IO.Compression;
 using Beltaro.PostoFacil;
-using Beltaro.PostoFacil.Servicos.Comum;
+using Beltaro.PostoFacil.Servicos;
 using Beltaro.PostoFacil.ClassesAPIArquivosDownload;
 
 namespace Beltaro.PostoFacil.AtualizadorServico {

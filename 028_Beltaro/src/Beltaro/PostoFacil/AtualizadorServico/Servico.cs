@@ -5,7 +5,7 @@
  * interactive session the constructor calls OnStart itself, so the work starts without the service
  * controller.
  */
-using Beltaro.PostoFacil.Servicos.Comum;
+using Beltaro.PostoFacil.Servicos;
 using System;
 using System.ServiceProcess;
 
