@@ -120,19 +120,19 @@ namespace Melnorel.RenlaZa.Business
 
                     break;
 
-                case TiposMedicaoTanque.ABERTURA_CAIXA_DIGITADA:
+                case TiposMedicaoTanque.AberturaCaixaDigitada:
 
                     tipoMedicao = "ABERTURA CAIXA (DIGITADA)";
 
                     break;
 
-                case TiposMedicaoTanque.ABERTURA_CAIXA_CAPTURADA:
+                case TiposMedicaoTanque.AberturaCaixaCapturada:
 
                     tipoMedicao = "ABERTURA CAIXA (CAPTURADA)";
 
                     break;
 
-                case TiposMedicaoTanque.ESTOQUE_ESCRITURAL:
+                case TiposMedicaoTanque.EstoqueEscritural:
 
                     tipoMedicao = "ESTOQUE ESCRITURAL";
 
@@ -252,7 +252,7 @@ namespace Melnorel.RenlaZa.Business
                     // on whether the measurement was captured from the gauge or came from stock.
                     if (!tanquesSemMedicao)
                     {
-                        if (tipoMedicao == TiposMedicaoTanque.CAPTURADA_DO_MEDIDOR || tipoMedicao == TiposMedicaoTanque.ABERTURA_CAIXA_CAPTURADA)
+                        if (tipoMedicao == TiposMedicaoTanque.CAPTURADA_DO_MEDIDOR || tipoMedicao == TiposMedicaoTanque.AberturaCaixaCapturada)
                             strMensagem += "Nenhuma medição foi encontrada para o(s) seguinte(s) tanque(s):";
                         else
                             strMensagem += "Não foi encontrado estoque para o(s) seguinte(s) tanque(s):";

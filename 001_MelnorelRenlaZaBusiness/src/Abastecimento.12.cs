@@ -35,7 +35,7 @@ namespace Melnorel.RenlaZa.Business
             var query = DAO.Query<ItemVenda>(Sistema.Sessao)
                 .Where(i => i.AbastecimentoAutomacao != null && i.AbastecimentoAutomacao.DataHora >= dataHoraPrimeiroAbastecimento &&
                             i.AbastecimentoAutomacao.DataHora <= dataHoraUltimoAbastecimento &&
-                            i.SituacaoNumerica == (int)SituacoesVenda.Ativa && i.Venda.SituacaoNumerica == (int)SituacoesVenda.Ativa)
+                            i.SituacaoNumerica == (int)SituacoesVenda.Ativo && i.Venda.SituacaoNumerica == (int)SituacoesVenda.Ativo)
                 .Select(i => new
                 {
                     i.Quantidade,

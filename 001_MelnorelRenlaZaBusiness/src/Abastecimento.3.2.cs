@@ -419,7 +419,7 @@ namespace Melnorel.RenlaZa.Business
 						// Validation runs against the temporary sale, which receives each accepted
 						// item. Later dispenses are therefore checked against the ones already
 						// chosen.
-						var entidadeValida = PDV.ValidarEntidadeItemVenda(TiposEntidadeItemVenda.Abastecimento_Automação, abastecimentoPendente, baixaAutomaticaAbastecimentos ? ModosIdentificacaoEntidadeItemVenda.IdentificacaoAutomatica : ModosIdentificacaoEntidadeItemVenda.IdentificacaoManual, out mensagemRetorno, vendaTemporaria, true, out inconsistenciaBloqueante);
+						var entidadeValida = PDV.ValidarEntidadeItemVenda(TiposEntidadeItemVenda.AbastecimentoAutomacao, abastecimentoPendente, baixaAutomaticaAbastecimentos ? ModosIdentificacaoEntidadeItemVenda.IdentificacaoAutomatica : ModosIdentificacaoEntidadeItemVenda.IdentificacaoManual, out mensagemRetorno, vendaTemporaria, true, out inconsistenciaBloqueante);
 
 						// Overwritten on every iteration, so the caller gets the message from the
 						// last validation.
@@ -634,7 +634,7 @@ namespace Melnorel.RenlaZa.Business
 			{
 				if (indForçarManutencaoBico)
 				{
-					CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Para emitir NFC-e dos abastecimentos, será necessário digitar ou conferir os encerrantes de todos os bicos na próxima tela", TiposMensagem.Informativo);
+					CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Para emitir NFC-e dos abastecimentos, será necessário digitar ou conferir os encerrantes de todos os bicos na próxima tela", TiposMensagem.Informativa);
 				}
 
 				var resultado = CacheDados.ComunicacaoUsuario.SolicitarEncerrantesTurno(encerrantesBicos, motivoSolicitacaoEncerrantes, tituloJanela);

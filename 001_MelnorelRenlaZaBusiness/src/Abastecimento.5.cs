@@ -125,7 +125,7 @@ namespace Melnorel.RenlaZa.Business
                                 // The validator sees the helper sale holding only the items
                                 // accepted so far. The identification mode is automatic or manual,
                                 // following baixaAutomaticaAbastecimentos.
-                                bool abastecimentoInvalido = !PDV.ValidarEntidadeItemVenda(TiposEntidadeItemVenda.Abastecimento, abastecimentoPendente, baixaAutomaticaAbastecimentos ? ModosIdentificacaoEntidadeItemVenda.Automatica : ModosIdentificacaoEntidadeItemVenda.Manual, out mensagemValidacao, vendaAuxiliarParaCalculoLeiDeOlhoNoImposto, true, out vendaPreenchidaPorEntidadeEspecifica, out informacaoAdicionalValidacao);
+                                bool abastecimentoInvalido = !PDV.ValidarEntidadeItemVenda(TiposEntidadeItemVenda.ABASTECIMENTO, abastecimentoPendente, baixaAutomaticaAbastecimentos ? ModosIdentificacaoEntidadeItemVenda.Automatica : ModosIdentificacaoEntidadeItemVenda.Manual, out mensagemValidacao, vendaAuxiliarParaCalculoLeiDeOlhoNoImposto, true, out vendaPreenchidaPorEntidadeEspecifica, out informacaoAdicionalValidacao);
                                 // This copy is made after every validation, whether the item is
                                 // accepted or rejected, so the output reflects the helper sale as
                                 // of the last validation.

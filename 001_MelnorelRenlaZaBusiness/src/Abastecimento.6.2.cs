@@ -415,7 +415,7 @@ namespace Melnorel.RenlaZa.Business
                         // The quantity is adjusted to the PFWin pricing calculation before
                         // printing. The adjusted value is what goes on the receipt, and the change
                         // is logged only when it differs.
-                        Double saldoRemanescenteAjustado = PDV.AcertarQuantidadeConformeCalculoPFWin(saldoRemnanescente, precoUnitario, TiposEntidadeItemVenda.Abastecimento);
+                        Double saldoRemanescenteAjustado = PDV.AcertarQuantidadeConformeCalculoPFWin(saldoRemnanescente, precoUnitario, TiposEntidadeItemVenda.ABASTECIMENTO);
                         if (saldoRemanescenteAjustado != saldoRemnanescente)
                         {
                             saldoRemnanescente = saldoRemanescenteAjustado;

@@ -399,7 +399,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         private static double acertarQtdSaldoRemanescenteConformeCalculoPFWin(double qtd, double precoUnitario, int numeroBico)
         {
-            double qtdSaldoRemanescenteAjustadaSeNecessario = PDV.AcertarQuantidadeConformeCalculoPFWin(qtd, precoUnitario, TiposEntidadeItemVenda.Abastecimento);
+            double qtdSaldoRemanescenteAjustadaSeNecessario = PDV.AcertarQuantidadeConformeCalculoPFWin(qtd, precoUnitario, TiposEntidadeItemVenda.ABASTECIMENTO);
             if (qtdSaldoRemanescenteAjustadaSeNecessario != qtd)
                 Util.GerarLog(TiposLog.Informacao, string.Format("Bico: {0} - Saldo Remanescente ajustado conforme cálculo PFWin: {1}", numeroBico, qtdSaldoRemanescenteAjustadaSeNecessario));
             return qtdSaldoRemanescenteAjustadaSeNecessario;

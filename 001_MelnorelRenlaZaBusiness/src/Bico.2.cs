@@ -695,7 +695,7 @@ namespace Melnorel.RenlaZa.Business
                                     registroInclusaoManutencaoBico.EncerranteFinal = encerranteAtualPosteriorDivergencia;
                                     registroInclusaoManutencaoBico.Quantidade = quantidadeDescontinuavel;
                                     registroInclusaoManutencaoBico.PrecoUnitario = abs.PrecoUnitario;
-                                    registroInclusaoManutencaoBico.ValorTotal = Venda.CalcularValorTotalItem(quantidadeDescontinuavel, abs.PrecoUnitario, Sistema.VerificarNecessidadeArredondarValorTotalItem(TiposEntidadeItemVenda.Abastecimento));
+                                    registroInclusaoManutencaoBico.ValorTotal = Venda.CalcularValorTotalItem(quantidadeDescontinuavel, abs.PrecoUnitario, Sistema.VerificarNecessidadeArredondarValorTotalItem(TiposEntidadeItemVenda.ABASTECIMENTO));
                                     registroInclusaoManutencaoBico.NumeroPDV = 0;
                                     registroInclusaoManutencaoBico.Situacao = SituacoesAbastecimentoPendente.Normal;
                                     registroInclusaoManutencaoBico.IdVenda = 0;

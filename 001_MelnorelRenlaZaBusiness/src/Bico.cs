@@ -333,7 +333,7 @@ namespace Melnorel.RenlaZa.Business
                     ProdutoTicket produto = new ProdutoTicket();
                     // Id is the fiscal item code derived from the fuel, and CodHost carries the
                     // ticket code, which the query filter guarantees is positive.
-                    produto.Id = Venda.ObterCodigoFiscalItem(TiposEntidadeItemVenda.COMBUSTIVEL, combustivel);
+                    produto.Id = Venda.ObterCodigoFiscalItem(TiposEntidadeItemVenda.Combustivel, combustivel);
                     produto.Descricao = combustivel.Descricao;
                     produto.CodHost = combustivel.CodigoTicketTefDedicado.GetValueOrDefault();
                     PrecoCombustivel precoVigente = Combustivel.RecuperarPrecoVigente(combustivel);
@@ -800,7 +800,7 @@ namespace Melnorel.RenlaZa.Business
                                 botoes.Add(new CaracteristicasBotao { Id = (int)VALOR_BOTOES_MENSAGENS.SEGUNDO_BOTAO, Caption = "Registrar Descont.", TeclaAtalho = Key.F2, LarguraBotao = 200 });
                                 botoes.Add(new CaracteristicasBotao { Id = (int)VALOR_BOTOES_MENSAGENS.CANCELAR, Caption = "Cancelar", TeclaAtalho = Key.Escape, LarguraBotao = 120, NomeArquivoImagem = "Cancelar48.png" });
 
-                                int opcaoEscolhida = CacheDados.ComunicacaoUsuario.ApresentarMensagemTresBotoesPersonalizados("Divergência de Encerrantes", textoMsg, Data.Enum.TiposMensagem.INTERROGACAO, false, botoes);
+                                int opcaoEscolhida = CacheDados.ComunicacaoUsuario.ApresentarMensagemTresBotoesPersonalizados("Divergência de Encerrantes", textoMsg, Data.Enum.TiposMensagem.Interrogacao, false, botoes);
                                 if (opcaoEscolhida == (int)VALOR_BOTOES_MENSAGENS.PRIMEIRO_BOTAO)
                                 {
                                     //Se houve abastecimento apenas pendência ou abastecimento que é desconsiderado devido ao fato da
@@ -823,7 +823,7 @@ namespace Melnorel.RenlaZa.Business
                                     // Created as AGUARDANDO, with IdVenda 0, PDV 0 and no
                                     // discount, on the same nozzle and fuel as the divergent
                                     // fueling.
-                                    novoAbastecimentoCriado.Situacao = Data.Enum.SituacoesAbastecimentoPendente.AGUARDANDO;
+                                    novoAbastecimentoCriado.Situacao = Data.Enum.SituacoesAbastecimentoPendente.Aguardando;
                                     novoAbastecimentoCriado.IdVenda = 0;
                                     novoAbastecimentoCriado.PercentualDescontoAcrescimo = 0;
                                     novoAbastecimentoCriado.ManutencaoBicoDetectada = TiposManutencaoBicoDetectada.NENHUMA_DETECTADA;
@@ -840,7 +840,7 @@ namespace Melnorel.RenlaZa.Business
                                     string infosNovoAbast = string.Format("Bico {0} ({1}) - {2} {3} - {4}", novoAbastecimentoCriado.Bico.Id, novoAbastecimentoCriado.Combustivel.Descricao, novoAbastecimentoCriado.Quantidade, novoAbastecimentoCriado.SiglaUnidadeMedida, novoAbastecimentoCriado.ValorTotal.ToString("c"));
                                     // A negative answer returns true before anything is queued,
                                     // keeping the nozzle blocked.
-                                    if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Confirma a criação do abastecimento abaixo?\r\n\r\n" + infosNovoAbast, Data.Enum.TiposMensagem.INTERROGACAO))
+                                    if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Confirma a criação do abastecimento abaixo?\r\n\r\n" + infosNovoAbast, Data.Enum.TiposMensagem.Interrogacao))
                                         return true;
 
                                     // The fueling is only queued here; the insert runs in the
@@ -902,7 +902,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     string mensagem = "ATENÇÃO! Houve um erro no tratamento da divergência no encerrante!\r\nPor favor, reinicie o sistema e tente novamente. Se o erro persistir, entre em contato com o suporte técnico.";
                     Util.GerarLog(TiposLog.ERRO_TI, "ERRO: " + mensagem + " - " + Util.GetExceptionDetails(ex));
-                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagem, Data.Enum.TiposMensagem.ERRO);
+                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagem, Data.Enum.TiposMensagem.Erro);
                     return true;
                 }
                 #endregion
@@ -938,7 +938,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 return 0;
             }
-            else if (caixaBase.Status == TiposStatusCaixa.ABERTO)
+            else if (caixaBase.Status == TiposStatusCaixa.Aberto)
             {
                 return sessao.QueryOver<EncerranteTurno>()
                                            .Where(e => (e.DataMovimento < caixaBase.DataMovimento || (e.DataMovimento == caixaBase.DataMovimento && e.Turno < caixaBase.Turno)) && e.Bico == bico)

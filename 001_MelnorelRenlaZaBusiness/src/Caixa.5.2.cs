@@ -1008,15 +1008,15 @@ namespace Melnorel.RenlaZa.Business
             valorTotalSaida = Math.Round( valorTotalSaida + valorChequesPredatados, 2 );
 
             double valorCartoesResumido = adicionarTextoPagamentoCartaoResumido( larguraLinhas, totaisCartoesCreditoTEF,
-                sb, prefixoSifrao, TiposTEF.TEF, TiposPagamentoTEF.CREDITO, itensInformadosFuncionarioFechamento );
+                sb, prefixoSifrao, TiposTEF.TEF, TiposPagamentoTEF.Credito, itensInformadosFuncionarioFechamento );
             valorTotalSaida = Math.Round( valorTotalSaida + valorCartoesResumido, 2 );
 
             valorCartoesResumido = adicionarTextoPagamentoCartaoResumido( larguraLinhas, totaisCartoesDebitoTEF, sb,
-                prefixoSifrao, TiposTEF.TEF, TiposPagamentoTEF.DEBITO, itensInformadosFuncionarioFechamento );
+                prefixoSifrao, TiposTEF.TEF, TiposPagamentoTEF.Debito, itensInformadosFuncionarioFechamento );
             valorTotalSaida = Math.Round( valorTotalSaida + valorCartoesResumido, 2 );
 
             valorCartoesResumido = adicionarTextoPagamentoCartaoResumido( larguraLinhas, totaisCartoesOutrosTEF, sb,
-                prefixoSifrao, TiposTEF.TEF, TiposPagamentoTEF.OUTROS, itensInformadosFuncionarioFechamento );
+                prefixoSifrao, TiposTEF.TEF, TiposPagamentoTEF.Outros, itensInformadosFuncionarioFechamento );
             valorTotalSaida = Math.Round( valorTotalSaida + valorCartoesResumido, 2 );
 
             // POS lines are printed only when the attendant typed no values, because typed card
@@ -1024,15 +1024,15 @@ namespace Melnorel.RenlaZa.Business
             if ( itensInformadosFuncionarioFechamento == null || itensInformadosFuncionarioFechamento.Count <= 0 )
             {
                 valorCartoesResumido = adicionarTextoPagamentoCartaoResumido( larguraLinhas, totaisCartoesCreditoPOS, sb,
-                    prefixoSifrao, TiposTEF.POS, TiposPagamentoTEF.CREDITO, itensInformadosFuncionarioFechamento );
+                    prefixoSifrao, TiposTEF.POS, TiposPagamentoTEF.Credito, itensInformadosFuncionarioFechamento );
                 valorTotalSaida = Math.Round( valorTotalSaida + valorCartoesResumido, 2 );
 
                 valorCartoesResumido = adicionarTextoPagamentoCartaoResumido( larguraLinhas, totaisCartoesDebitoPOS, sb,
-                    prefixoSifrao, TiposTEF.POS, TiposPagamentoTEF.DEBITO, itensInformadosFuncionarioFechamento );
+                    prefixoSifrao, TiposTEF.POS, TiposPagamentoTEF.Debito, itensInformadosFuncionarioFechamento );
                 valorTotalSaida = Math.Round( valorTotalSaida + valorCartoesResumido, 2 );
 
                 valorCartoesResumido = adicionarTextoPagamentoCartaoResumido( larguraLinhas, totaisCartoesOutrosPOS, sb,
-                    prefixoSifrao, TiposTEF.POS, TiposPagamentoTEF.OUTROS, itensInformadosFuncionarioFechamento );
+                    prefixoSifrao, TiposTEF.POS, TiposPagamentoTEF.Outros, itensInformadosFuncionarioFechamento );
                 valorTotalSaida = Math.Round( valorTotalSaida + valorCartoesResumido, 2 );
             }
 
@@ -1248,14 +1248,14 @@ namespace Melnorel.RenlaZa.Business
                         int qtde;
                         // Typed values come without counts and are all marked TEF, since the
                         // attendant does not tell TEF and POS apart.
-                        adicionarTextoPagamentoCartaoDetalhado( cartoesAdm, larguraLinhas, null, obterCartoesInformadoFuncionarioFechamentoCaixa( itensInformadosFuncionarioFechamento, TiposCartao.CREDITO ),
+                        adicionarTextoPagamentoCartaoDetalhado( cartoesAdm, larguraLinhas, null, obterCartoesInformadoFuncionarioFechamentoCaixa( itensInformadosFuncionarioFechamento, TiposCartao.Credito ),
                             sb, prefixoSifrao, "CARTAO CREDITO", TiposTEF.TEF, out totalSaida, out qtde );
 
                         valorTotalSaida = Math.Round( valorTotalSaida + totalSaida, 2 );
                         totalA = Math.Round( totalA + totalSaida, 2 );
                         totalQtd += qtde;
 
-                        adicionarTextoPagamentoCartaoDetalhado( cartoesAdm, larguraLinhas, null, obterCartoesInformadoFuncionarioFechamentoCaixa( itensInformadosFuncionarioFechamento, TiposCartao.DEBITO ),
+                        adicionarTextoPagamentoCartaoDetalhado( cartoesAdm, larguraLinhas, null, obterCartoesInformadoFuncionarioFechamentoCaixa( itensInformadosFuncionarioFechamento, TiposCartao.Debito ),
                             sb, prefixoSifrao, "CARTAO DEBITO", TiposTEF.TEF, out totalSaida, out qtde );
 
                         valorTotalSaida = Math.Round( valorTotalSaida + totalSaida, 2 );
@@ -1865,7 +1865,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 if ( descontosAcrescimos.Count > 0 )
                 {
-                    List<DadosDescontoAcrescimo> descontos = descontosAcrescimos.Where( x => x.TipoDescontoAcrescimo == TiposDescontoAcrescimo.DESCONTO ).ToList();
+                    List<DadosDescontoAcrescimo> descontos = descontosAcrescimos.Where( x => x.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Desconto ).ToList();
                     if ( !Util.IsNullOrEmpty( descontos ) )
                     {
                         if ( !iniciouBlocoMovimentacaoCaixa )
@@ -1885,8 +1885,8 @@ namespace Melnorel.RenlaZa.Business
                         foreach ( DadosDescontoAcrescimo desconto in descontos )
                         {
                             textoEsquerda = "Desconto";
-                            if ( desconto.TipoDocumentoFiscal == TiposDocumentoFiscal.CUPOM_FISCAL ||
-                                desconto.TipoDocumentoFiscal == TiposDocumentoFiscal.SAT_CFE )
+                            if ( desconto.TipoDocumentoFiscal == TiposDocumentoFiscal.CupomFiscal ||
+                                desconto.TipoDocumentoFiscal == TiposDocumentoFiscal.SAT_CF_e )
                             {
                                 // Fiscal coupons and SAT receipts are identified by COO. Other
                                 // documents are identified by their type name and number.
@@ -1903,7 +1903,7 @@ namespace Melnorel.RenlaZa.Business
                     }
 
 
-                    List<DadosDescontoAcrescimo> acrescimos = descontosAcrescimos.Where( x => x.TipoDescontoAcrescimo == TiposDescontoAcrescimo.ACRESCIMO ).ToList();
+                    List<DadosDescontoAcrescimo> acrescimos = descontosAcrescimos.Where( x => x.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Acrescimo ).ToList();
                     if ( !Util.IsNullOrEmpty( acrescimos ) )
                     {
                         if ( !iniciouBlocoMovimentacaoCaixa )
@@ -1923,8 +1923,8 @@ namespace Melnorel.RenlaZa.Business
                         foreach ( DadosDescontoAcrescimo acrescimo in acrescimos )
                         {
                             textoEsquerda = "Acrescimo";
-                            if ( acrescimo.TipoDocumentoFiscal == TiposDocumentoFiscal.CUPOM_FISCAL ||
-                                acrescimo.TipoDocumentoFiscal == TiposDocumentoFiscal.SAT_CFE )
+                            if ( acrescimo.TipoDocumentoFiscal == TiposDocumentoFiscal.CupomFiscal ||
+                                acrescimo.TipoDocumentoFiscal == TiposDocumentoFiscal.SAT_CF_e )
                             {
                                 textoDireita = string.Format( "COO: {0:000000}   {1}", acrescimo.COOCupomFiscal, acrescimo.Valor.ToString( "0.00" ).PadLeft( 12 ) );
                             }
@@ -2161,8 +2161,8 @@ namespace Melnorel.RenlaZa.Business
                         // document that carries it.
                         if ( detalhePagamentoCartao.Pagamento.Venda != null && detalhePagamentoCartao.Pagamento.Venda.Id > 0 )
                         {
-                            if ( detalhePagamentoCartao.Pagamento.Venda.TipoDocumentoFiscal == TiposDocumentoFiscal.CUPOM_FISCAL ||
-                                detalhePagamentoCartao.Pagamento.Venda.TipoDocumentoFiscal == TiposDocumentoFiscal.SAT_CFE )
+                            if ( detalhePagamentoCartao.Pagamento.Venda.TipoDocumentoFiscal == TiposDocumentoFiscal.CupomFiscal ||
+                                detalhePagamentoCartao.Pagamento.Venda.TipoDocumentoFiscal == TiposDocumentoFiscal.SAT_CF_e )
                             {
                                 if ( larguraLinhas >= 48 )
                                     textoEsquerda = String.Format( "{0} - COO: {1:000000}  Parcelas: {2}",

@@ -53,7 +53,7 @@ namespace Melnorel.RenlaZa.Business
                 // Coupon and non-fiscal sales are identified by the ECF COO rather than by the
                 // sale's document number.
                 if (pgto.Venda.TipoDocumentoFiscal == TiposDocumentoFiscal.CupomFiscal
-                    || pgto.Venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NAO_FISCAL)
+                    || pgto.Venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NaoFiscal)
                 {
                     linhaDadosPgto = string.Format("COO:{0:000000} {1}", pgto.NumeroCOODocumentoECF, Util.SubstringEx(cliente.Nome, numeroColunas - 28));
                 }
@@ -262,12 +262,12 @@ namespace Melnorel.RenlaZa.Business
             {
                 if (totPgtoCartaoPorCartao.ValorTotalPagamentos > 0)
                 {
-                    if (totPgtoCartaoPorCartao.Cartao.TipoOperacao == TiposCartao.CREDITO)
+                    if (totPgtoCartaoPorCartao.Cartao.TipoOperacao == TiposCartao.Credito)
                     {
                         alimentarDicionarioTotaisCartao(totaisPgtoCartaoPorTipoCartaoPOSCredito, totPgtoCartaoPorCartao.Cartao.Id, totPgtoCartaoPorCartao.ValorTotalPagamentos);
                         alimentarDicionarioQtdsPgtosCartao(qtdPgtosCartaoPorTipoCartaoPOSCredito, totPgtoCartaoPorCartao.Cartao.Id, totPgtoCartaoPorCartao.QuantidadePagamentos);
                     }
-                    else if (totPgtoCartaoPorCartao.Cartao.TipoOperacao == TiposCartao.DEBITO)
+                    else if (totPgtoCartaoPorCartao.Cartao.TipoOperacao == TiposCartao.Debito)
                     {
                         alimentarDicionarioTotaisCartao(totaisPgtoCartaoPorTipoCartaoPOSDebito, totPgtoCartaoPorCartao.Cartao.Id, totPgtoCartaoPorCartao.ValorTotalPagamentos);
                         alimentarDicionarioQtdsPgtosCartao(qtdPgtosCartaoPorTipoCartaoPOSDebito, totPgtoCartaoPorCartao.Cartao.Id, totPgtoCartaoPorCartao.QuantidadePagamentos);
@@ -341,15 +341,15 @@ namespace Melnorel.RenlaZa.Business
             // call below replaces it with the employee's typed value whenever a closing list was
             // supplied.
             double valorTotalPgtoCartao = Math.Round(totaisPgtoCartaoPorTipoCartao.Values.Sum(), 2);
-            if (tipoPagamento == TiposPagamentoTEF.CREDITO)
+            if (tipoPagamento == TiposPagamentoTEF.Credito)
             {
                 tipoPagamentoDescricao = "CREDITO";
-                valorTotalPgtoCartao = obterValorDigitadoFuncionario(valorTotalPgtoCartao, listaItensFechamentoCaixaFuncionario, FormasPagamentoFechamentoCaixa.CARTAO, TiposCartao.CREDITO);
+                valorTotalPgtoCartao = obterValorDigitadoFuncionario(valorTotalPgtoCartao, listaItensFechamentoCaixaFuncionario, FormasPagamentoFechamentoCaixa.CARTAO, TiposCartao.Credito);
             }
-            else if (tipoPagamento == TiposPagamentoTEF.DEBITO)
+            else if (tipoPagamento == TiposPagamentoTEF.Debito)
             {
                 tipoPagamentoDescricao = "DEBITO";
-                valorTotalPgtoCartao = obterValorDigitadoFuncionario(valorTotalPgtoCartao, listaItensFechamentoCaixaFuncionario, FormasPagamentoFechamentoCaixa.CARTAO, TiposCartao.DEBITO);
+                valorTotalPgtoCartao = obterValorDigitadoFuncionario(valorTotalPgtoCartao, listaItensFechamentoCaixaFuncionario, FormasPagamentoFechamentoCaixa.CARTAO, TiposCartao.Debito);
             }
             else
             {
@@ -566,7 +566,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 foreach (ItemVenda itemRegistroVendaPerdaConsumo in perdaConsumo.RegistroVendaRespectivo.Itens)
                 {
-                    if (itemRegistroVendaPerdaConsumo.Situacao == SituacoesItemVenda.NORMAL)
+                    if (itemRegistroVendaPerdaConsumo.Situacao == SituacoesItemVenda.Normal)
                     {
                         // A product item takes precedence. A fuel item counts only when both the
                         // fuel and the nozzle have a positive Id, and any other item is ignored.
@@ -576,7 +576,7 @@ namespace Melnorel.RenlaZa.Business
                             {
                                 listaResumoPerdasConsumosProdutos.Add(itemRegistroVendaPerdaConsumo.Produto.Id, new ResumoVendas()
                                 {
-                                    TipoEntidadeItemVenda = TiposEntidadeItemVenda.PRODUTO,
+                                    TipoEntidadeItemVenda = TiposEntidadeItemVenda.Produto,
                                     IdEntidadeItemVenda = itemRegistroVendaPerdaConsumo.Produto.Id,
                                     DescricaoEntidadeItemVenda = itemRegistroVendaPerdaConsumo.DescricaoItem,
                                     IdNivel1 = itemRegistroVendaPerdaConsumo.Produto.ProdutoNivel1 != null ? itemRegistroVendaPerdaConsumo.Produto.ProdutoNivel1.Id : 0,

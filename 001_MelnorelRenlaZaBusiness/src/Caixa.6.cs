@@ -38,7 +38,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     // Only items in the ATIVO situation count toward any total; every other
                     // situation is skipped.
-                    if(itemVenda.Situacao != SituacoesItemVenda.ATIVO) continue;
+                    if(itemVenda.Situacao != SituacoesItemVenda.Ativo) continue;
 
                     // An item with a product id above zero is always counted as a product, even if
                     // it also carries fuel data. The fuel branch needs both a fuel id and a nozzle
@@ -51,7 +51,7 @@ namespace Melnorel.RenlaZa.Business
                                 itemVenda.Produto.Id,
                                 new ResumoVendas
                                 {
-                                    TipoEntidadeItemVenda = TiposEntidadeItemVenda.PRODUTO,
+                                    TipoEntidadeItemVenda = TiposEntidadeItemVenda.Produto,
                                     IdEntidadeItemVenda = itemVenda.Produto.Id,
                                     DescricaoEntidadeItemVenda = itemVenda.DescricaoItem,
                                     IdNivel1 = (itemVenda.Produto.ProdutoNivel1 != null) ? itemVenda.Produto.ProdutoNivel1.Id : 0,
@@ -119,7 +119,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     // Only CREDITO and DEBITO get their own buckets; every other TipoOperacao goes
                     // to the Outros pair. Cartao must be non-null here.
-                    if (totalPagamentosCartaoTurno.Cartao.TipoOperacao == TiposCartao.CREDITO)
+                    if (totalPagamentosCartaoTurno.Cartao.TipoOperacao == TiposCartao.Credito)
                     {
                         // The value and count dictionaries of a bucket are always fed together
                         // with the same card id. This matters because
@@ -128,7 +128,7 @@ namespace Melnorel.RenlaZa.Business
                         alimentarDicionarioTotaisCartao(totaisPgtoCartaoPorTipoCartaoPOSCredito, totalPagamentosCartaoTurno.Cartao.Id, totalPagamentosCartaoTurno.ValorTotalPagamentos);
                         alimentarDicionarioQtdsPgtosCartao(qtdPgtosCartaoPorTipoCartaoPOSCredito, totalPagamentosCartaoTurno.Cartao.Id, totalPagamentosCartaoTurno.QuantidadePagamentos);
                     }
-                    else if (totalPagamentosCartaoTurno.Cartao.TipoOperacao == TiposCartao.DEBITO)
+                    else if (totalPagamentosCartaoTurno.Cartao.TipoOperacao == TiposCartao.Debito)
                     {
                         alimentarDicionarioTotaisCartao(totaisPgtoCartaoPorTipoCartaoPOSDebito, totalPagamentosCartaoTurno.Cartao.Id, totalPagamentosCartaoTurno.ValorTotalPagamentos);
                         alimentarDicionarioQtdsPgtosCartao(qtdPgtosCartaoPorTipoCartaoPOSDebito, totalPagamentosCartaoTurno.Cartao.Id, totalPagamentosCartaoTurno.QuantidadePagamentos);
@@ -413,15 +413,15 @@ namespace Melnorel.RenlaZa.Business
             string subTituloCartao; double subTotalValorCartao = Math.Round(totaisPgtoCartaoPorTipoCartao.Values.Sum(), 2);
 
             // Any payment type other than CREDITO or DEBITO is reported and looked up as OUTROS.
-            if (tipoPagamento == TiposPagamentoTEF.CREDITO)
+            if (tipoPagamento == TiposPagamentoTEF.Credito)
             {
                 subTituloCartao = "CREDITO";
-                subTotalValorCartao = obterValorDigitadoFuncionario(subTotalValorCartao, listaItensFechamentoCaixaFuncionario, FormasPagamentoFechamentoCaixa.CARTAO, TiposCartao.CREDITO);
+                subTotalValorCartao = obterValorDigitadoFuncionario(subTotalValorCartao, listaItensFechamentoCaixaFuncionario, FormasPagamentoFechamentoCaixa.CARTAO, TiposCartao.Credito);
             }
-            else if (tipoPagamento == TiposPagamentoTEF.DEBITO)
+            else if (tipoPagamento == TiposPagamentoTEF.Debito)
             {
                 subTituloCartao = "DEBITO";
-                subTotalValorCartao = obterValorDigitadoFuncionario(subTotalValorCartao, listaItensFechamentoCaixaFuncionario, FormasPagamentoFechamentoCaixa.CARTAO, TiposCartao.DEBITO);
+                subTotalValorCartao = obterValorDigitadoFuncionario(subTotalValorCartao, listaItensFechamentoCaixaFuncionario, FormasPagamentoFechamentoCaixa.CARTAO, TiposCartao.Debito);
             }
             else
             {

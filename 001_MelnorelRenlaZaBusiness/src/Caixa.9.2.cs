@@ -195,7 +195,7 @@ namespace Melnorel.RenlaZa.Business
 				// banking-correspondent operation.
 				if (PDV.ConjuntoTransacoesCliSiTef != null &&
 					PDV.ConjuntoTransacoesCliSiTef.Pendencia != null &&
-					PDV.ConjuntoTransacoesCliSiTef.Pendencia.TipoOperacaoCorrespondenteBancario == TipoOperacaoCorrespondenteBancario.Nenhum)
+					PDV.ConjuntoTransacoesCliSiTef.Pendencia.TipoOperacaoCorrespondenteBancario == TipoOperacaoCorrespondenteBancario.Nenhuma)
 				{
 					PDV.ConjuntoTransacoesCliSiTef.Pendencia.Receita = movCaixa as Receita;
 					comandosBD.Add(new ComandoBD() { TipoComando = TipoComandoBD.InserirOuAtualizar, Objeto = PDV.ConjuntoTransacoesCliSiTef.Pendencia });

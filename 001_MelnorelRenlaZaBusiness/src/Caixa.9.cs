@@ -91,7 +91,7 @@ namespace Melnorel.RenlaZa.Business
                             {
                                 // A payment type that is neither credit nor debit is totalled in
                                 // the matching "Outros" dictionaries, so it is never dropped.
-                                if (pgto.DetalhePgtoCartao.TipoPagamentoTEF == TiposPagamentoTEF.Crédito)
+                                if (pgto.DetalhePgtoCartao.TipoPagamentoTEF == TiposPagamentoTEF.Credito)
                                 {
                                     //Totalizadores crédito POS
                                     alimentarDicionarioTotaisCartao(totaisPgtoCartaoPorTipoCartaoPOSCredito,
@@ -99,7 +99,7 @@ namespace Melnorel.RenlaZa.Business
                                     alimentarDicionarioQtdsPgtosCartao(qtdPgtosCartaoPorTipoCartaoPOSCredito,
                                        pgto.DetalhePgtoCartao.IdCartao, 1);
                                 }
-                                else if (pgto.DetalhePgtoCartao.TipoPagamentoTEF == TiposPagamentoTEF.Débito)
+                                else if (pgto.DetalhePgtoCartao.TipoPagamentoTEF == TiposPagamentoTEF.Debito)
                                 {
                                     //Totalizadores débito POS
                                     alimentarDicionarioTotaisCartao(totaisPgtoCartaoPorTipoCartaoPOSDebito,
@@ -118,7 +118,7 @@ namespace Melnorel.RenlaZa.Business
                             }
                             else
                             {
-                                if (pgto.DetalhePgtoCartao.TipoPagamentoTEF == TiposPagamentoTEF.Crédito)
+                                if (pgto.DetalhePgtoCartao.TipoPagamentoTEF == TiposPagamentoTEF.Credito)
                                 {
                                     //Totalizadores crédito TEF
                                     alimentarDicionarioTotaisCartao(totaisPgtoCartaoPorTipoCartaoTEFCredito,
@@ -127,7 +127,7 @@ namespace Melnorel.RenlaZa.Business
                                         pgto.DetalhePgtoCartao.IdCartao, 1);
 
                                 }
-                                else if (pgto.DetalhePgtoCartao.TipoPagamentoTEF == TiposPagamentoTEF.Débito)
+                                else if (pgto.DetalhePgtoCartao.TipoPagamentoTEF == TiposPagamentoTEF.Debito)
                                 {
                                     //Totalizadores débito TEF
                                     alimentarDicionarioTotaisCartao(totaisPgtoCartaoPorTipoCartaoTEFDebito,

@@ -545,8 +545,8 @@ namespace Melnorel.RenlaZa.Business
                 PapeisUsuario papel;
                 // Permission types other than the three mapped roles return null without asking
                 // for a password.
-                if (tipoPermissaoExclusao == TiposPermissaoExclusaoDepositosCofre.GERENTE) papel = PapeisUsuario.Gerente;
-                else if (tipoPermissaoExclusao == TiposPermissaoExclusaoDepositosCofre.SUPERVISOR) papel = PapeisUsuario.Supervisor;
+                if (tipoPermissaoExclusao == TiposPermissaoExclusaoDepositosCofre.Gerente) papel = PapeisUsuario.Gerente;
+                else if (tipoPermissaoExclusao == TiposPermissaoExclusaoDepositosCofre.Supervisor) papel = PapeisUsuario.Supervisor;
                 else if (tipoPermissaoExclusao == TiposPermissaoExclusaoDepositosCofre.ENCARREGADO) papel = PapeisUsuario.Encarregado;
                 else return null;
 

@@ -57,7 +57,7 @@ namespace Melnorel.RenlaZa.Business
                     conjuncaoRestricoes.Add(Restrictions.Eq("NumeroDocumento", cartaFrete.NumeroDocumento.Trim().ToLower()));
                     conjuncaoRestricoes.Add(Restrictions.Eq("TipoTexto", cartaFrete.TipoTexto));
                     //adiciona a restrição de que elas devem ser diferentes de cancelada
-                    conjuncaoRestricoes.Add(Restrictions.Not(Restrictions.Eq("SituacaoNumerica", (short)SituacoesCartasFretes.Cancelada)));
+                    conjuncaoRestricoes.Add(Restrictions.Not(Restrictions.Eq("SituacaoNumerica", (short)SituacoesNotaPrazo.Cancelada)));
                     restricaoPorCarta.Add(conjuncaoRestricoes);
                 }
             }

@@ -1866,7 +1866,7 @@ namespace Melnorel.RenlaZa.Business
             // TiposTEF.Sitef, by the TEF system's NSU. Any other TiposTEF throws. Zero matches and
             // multiple matches both return null, so only an unambiguous payment is returned.
             ICriteria criteria = Sistema.Sessao.CreateCriteria<DetalhePagamentoCartao>().Add(Restrictions.Eq("this.BinCartao", binCartao));
-            if (tipoTEF == TiposTEF.Sitef)
+            if (tipoTEF == TiposTEF.SiTef)
                 criteria.Add(Restrictions.Eq("this.NSUSistemaTEF", codigoTransacao));
             else
                 throw new Exception("not implemented");

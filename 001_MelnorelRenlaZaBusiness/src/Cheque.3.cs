@@ -463,7 +463,7 @@ using System.Collections.Generic;
                                                                             Restrictions.Eq("CPF_CNPJ_Responsavel", cpf_cnpj)
                                                                        )
                                                     )
-                                                .Add(Restrictions.Eq("SituacaoNumerica", (Int16)NumericSituacaoCheque.EmAberto));
+                                                .Add(Restrictions.Eq("SituacaoNumerica", (Int16)SituacoesCheque.EmAberto));
 
             // Unless the setting is "1", open cheques whose deposit date has already passed are
             // left out.
@@ -533,7 +533,7 @@ using System.Collections.Generic;
             // A returned cheque with no status is treated as open.
             criteria.Add(
                             Restrictions.Or(
-                                                Restrictions.Eq("SituacaoNumerica", (short)NumericSituacaoCheque.EmAberto),
+                                                Restrictions.Eq("SituacaoNumerica", (short)SituacoesCheque.EmAberto),
                                                 Restrictions.IsNull("SituacaoNumerica")
                                             )
                         );
@@ -676,7 +676,7 @@ using System.Collections.Generic;
             // An entity with no limit, or a zero limit, falls back to the general limit setting.
             if (limiteCreditoChequePessoa <= 0)
             {
-                limiteCreditoChequePessoa = Util.ToDouble(LeituraPerfis.LerValorPerfilGenerico(Data.Enum.PerfisLogicos.LIMITE_CREDITO_CHEQUE));
+                limiteCreditoChequePessoa = Util.ToDouble(LeituraPerfis.LerValorPerfilGenerico(Data.Enum.PerfisLogicos.LimiteCreditoCheque));
             }
 
             double totalChequesDevolvidosEnderecoIp = 0;

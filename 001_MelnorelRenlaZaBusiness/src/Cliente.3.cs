@@ -173,26 +173,26 @@ namespace Melnorel.RenlaZa.Business
                 string.Format(
                     "Consultando saldo de {0} do {1}",
                     "Notas a Prazo",
-                    tipoEntidade == Enum.TiposEntidadeCredito.CLIENTE ? "cliente" : (tipoEntidade == Enum.TiposEntidadeCredito.CONVENIADO ? "conveniado" : "veículo")));
+                    tipoEntidade == Enum.TiposEntidadeCredito.Cliente ? "cliente" : (tipoEntidade == Enum.TiposEntidadeCredito.Conveniado ? "conveniado" : "veículo")));
 
             int idCliente = 0;
             int idConveniado = 0;
             string placaVeiculo = string.Empty;
 
-            if (tipoEntidade == Enum.TiposEntidadeCredito.CLIENTE)
+            if (tipoEntidade == Enum.TiposEntidadeCredito.Cliente)
             {
                 // Precondition: entidadeCredito must be of the type matching tipoEntidade;
                 // otherwise the as-cast yields null and reading Id throws NullReferenceException.
                 idCliente = (entidadeCredito as Data.Cliente).Id;
             }
-            else if (tipoEntidade == Enum.TiposEntidadeCredito.CONVENIADO)
+            else if (tipoEntidade == Enum.TiposEntidadeCredito.Conveniado)
             {
                 Data.Conveniado con = entidadeCredito as Data.Conveniado;
                 idConveniado = con.Id;
                 // A conveniado's balance is queried together with its conveniador's client id.
                 idCliente = con.Conveniador.Id;
             }
-            else if (tipoEntidade == Enum.TiposEntidadeCredito.VEICULO)
+            else if (tipoEntidade == Enum.TiposEntidadeCredito.Veiculo)
             {
                 Data.Veiculo vel = entidadeCredito as Data.Veiculo;
                 // The plate is normalised by removing hyphens and outer spaces before it is sent
@@ -218,7 +218,7 @@ namespace Melnorel.RenlaZa.Business
                 }
             }
 
-            if (tipoEntidade == Enum.TiposEntidadeCredito.CLIENTE)
+            if (tipoEntidade == Enum.TiposEntidadeCredito.Cliente)
             {
                 // The client path recomputes the whole position through the procedure with
                 // ignorarErro false, so a database error is rethrown to the caller.
@@ -324,8 +324,8 @@ namespace Melnorel.RenlaZa.Business
             {
                 saldoDisponivel = saldoCreditoDeterminante.ValorSaldo;
             }
-            else if (tipoSaldoCredito == Enum.TiposCredito.CHEQUE &&
-                     (tipoEntidade == Enum.TiposEntidadeCredito.CLIENTE || tipoEntidade == Enum.TiposEntidadeCredito.CONVENIADO))
+            else if (tipoSaldoCredito == Enum.TiposCredito.Cheque &&
+                     (tipoEntidade == Enum.TiposEntidadeCredito.Cliente || tipoEntidade == Enum.TiposEntidadeCredito.Conveniado))
             {
                 // For cheques, entidadeCredito must be a Data.Pessoa.
                 Data.Pessoa pessoa = entidadeCredito as Data.Pessoa;
@@ -359,13 +359,13 @@ namespace Melnorel.RenlaZa.Business
         {
             string tipoEntidade = string.Empty;
             string identificadorEntidade = string.Empty;
-            Enum.TiposEntidadeCredito tipoClienteVeiculo = Enum.TiposEntidadeCredito.CLIENTE;
+            Enum.TiposEntidadeCredito tipoClienteVeiculo = Enum.TiposEntidadeCredito.Cliente;
             string identificacaoParaMensagem = string.Empty;
             Data.SaldoCredito saldoCreditoDeterminante = null;
 
             // Notes use a determinant computed from the sale, while cheques use the one already
             // stored on the venda.
-            if (tipoCredito == Enum.TiposCredito.NOTA_PRAZO)
+            if (tipoCredito == Enum.TiposCredito.NotaPrazo)
                 saldoCreditoDeterminante = DefinirSaldoCreditoNotaPrazoDeterminante(venda);
             else
                 saldoCreditoDeterminante = venda.SaldoCreditoChequeDeterminante;
@@ -378,19 +378,19 @@ namespace Melnorel.RenlaZa.Business
 
                 switch (saldoCreditoDeterminante.TipoEntidadeCredito)
                 {
-                    case Enum.TiposEntidadeCredito.CLIENTE:
+                    case Enum.TiposEntidadeCredito.Cliente:
                         tipoEntidade = "cliente";
                         Data.Pessoa cliente = saldoCreditoDeterminante.EntidadeCredito as Data.Pessoa;
                         identificadorEntidade = cliente.Id.ToString();
                         identificacaoParaMensagem = cliente.Nome;
                         break;
-                    case Enum.TiposEntidadeCredito.CONVENIADO:
+                    case Enum.TiposEntidadeCredito.Conveniado:
                         tipoEntidade = "conveniado";
                         Data.Conveniado conveniado = saldoCreditoDeterminante.EntidadeCredito as Data.Conveniado;
                         identificadorEntidade = conveniado.Id.ToString();
                         identificacaoParaMensagem = conveniado.Nome;
                         break;
-                    case Enum.TiposEntidadeCredito.VEICULO:
+                    case Enum.TiposEntidadeCredito.Veiculo:
                         tipoEntidade = "veículo";
                         Data.Veiculo veiculo = saldoCreditoDeterminante.EntidadeCredito as Data.Veiculo;
                         identificadorEntidade = veiculo.Placa;
@@ -410,7 +410,7 @@ namespace Melnorel.RenlaZa.Business
                     // difference into the positive excess shown in the message.
                     double valorExcesso = Math.Abs(Math.Round(saldoCreditoDisponivel - valorTotalLiquidoI, 2));
                     string mensagem = string.Format("ATENÇÃO: Após a venda deste item, o valor da venda vai ultrapassar em {2:c} o saldo disponível de {0} do {1}.", 
-                        tipoCredito == Enum.TiposCredito.NOTA_PRAZO ? "Notas a Prazo" : "Cheques", tipoEntidade, valorExcesso);
+                        tipoCredito == Enum.TiposCredito.NotaPrazo ? "Notas a Prazo" : "Cheques", tipoEntidade, valorExcesso);
 
                     // Only the exact lowercase value "s" enables paying by another means; any
                     // other value reads as false.
@@ -424,12 +424,12 @@ namespace Melnorel.RenlaZa.Business
                     switch (acaoAoBloquearCreditoPrazo)
                     {
                         case 1: // CONTÍNUA COM APENAS UMA MENSAGEM DE AVISO
-                            if (!Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagem + "\r\n\r\nDeseja continuar?", Enum.TiposMensagem.ALERTA))
+                            if (!Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagem + "\r\n\r\nDeseja continuar?", Enum.TiposMensagem.Alerta))
                                 return false;
 
                             // Only this item's value is recorded as the amount the user
                             // authorised, not the sale total.
-                            if (tipoCredito == Enum.TiposCredito.NOTA_PRAZO)
+                            if (tipoCredito == Enum.TiposCredito.NotaPrazo)
                                 venda.ValorPagamentoNotaPrazoAutorizadoUsuario = valorSolicitado;
                             else
                                 venda.ValorPagamentoChequeAutorizadoUsuario = valorSolicitado;
@@ -444,14 +444,14 @@ namespace Melnorel.RenlaZa.Business
                                 // The alternatives listed include cheque only when the exceeded
                                 // credit is notes.
                                 if (!Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagem +
-                                    string.Format("\r\n\r\nSe continuar, será necessário realizar o pagamento da venda com outra forma de pagamento {0}.\r\n\r\nDeseja continuar?", (tipoCredito == Enum.TiposCredito.NOTA_PRAZO ? "(Dinheiro, Cartão, Cheque)" : "(Dinheiro, Cartão)")), Enum.TiposMensagem.ALERTA, false))
+                                    string.Format("\r\n\r\nSe continuar, será necessário realizar o pagamento da venda com outra forma de pagamento {0}.\r\n\r\nDeseja continuar?", (tipoCredito == Enum.TiposCredito.NotaPrazo ? "(Dinheiro, Cartão, Cheque)" : "(Dinheiro, Cartão)")), Enum.TiposMensagem.Alerta, false))
                                     return false;
 
                                 autorizado = true;
 
                                 // After this confirmation, paying this sale in notes is blocked
                                 // through the flag set further down.
-                                if (tipoCredito == Enum.TiposCredito.NOTA_PRAZO)
+                                if (tipoCredito == Enum.TiposCredito.NotaPrazo)
                                     bloquearProximoItensMesmoCliente = true;
                             }
                             else
@@ -459,9 +459,9 @@ namespace Melnorel.RenlaZa.Business
                                 // Without permission to pay by another means, the item is refused
                                 // with an error and nothing on venda changes.
                                 string mensagemErro = string.Format("ATENÇÃO: A venda desse item não está autorizada, pois o valor total da venda ultrapassaria em {2:c} o saldo disponível de {0} do {1}.", 
-                                    tipoCredito == Enum.TiposCredito.NOTA_PRAZO ? "Notas a Prazo" : "Cheques", tipoEntidade, valorExcesso);
+                                    tipoCredito == Enum.TiposCredito.NotaPrazo ? "Notas a Prazo" : "Cheques", tipoEntidade, valorExcesso);
 
-                                Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemOKApenasESC(mensagemErro, Enum.TiposMensagem.ERRO);
+                                Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemOKApenasESC(mensagemErro, Enum.TiposMensagem.Erro);
                                 return false;
                             }
 
@@ -474,21 +474,21 @@ namespace Melnorel.RenlaZa.Business
                                 // confirmation: no password, no audit entry and no authorised
                                 // amount are recorded.
                                 if (!Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagem +
-                                    "\r\n\r\nSe continuar, será necessário realizar o pagamento da venda com outra forma de pagamento (Dinheiro, Cartão), ou liberar o pagamento com " + (tipoCredito == Enum.TiposCredito.NOTA_PRAZO ? "Nota a Prazo" : "Cheques") + " através da senha de um usuário autorizado.\r\n\r\nDeseja continuar?", Enum.TiposMensagem.ALERTA, false))
+                                    "\r\n\r\nSe continuar, será necessário realizar o pagamento da venda com outra forma de pagamento (Dinheiro, Cartão), ou liberar o pagamento com " + (tipoCredito == Enum.TiposCredito.NotaPrazo ? "Nota a Prazo" : "Cheques") + " através da senha de um usuário autorizado.\r\n\r\nDeseja continuar?", Enum.TiposMensagem.Alerta, false))
                                     return false;
 
                                 autorizado = true;
                             }
                             else
                             {
-                                if (!Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagem + "\r\n\r\nDeseja liberar a venda desse item através da senha de um usuário autorizado?", Enum.TiposMensagem.ALERTA))
+                                if (!Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagem + "\r\n\r\nDeseja liberar a venda desse item através da senha de um usuário autorizado?", Enum.TiposMensagem.Alerta))
                                     return false;
 
                                 Enum.PapeisUsuario papelDestino;
                                 // The role is read from a profile and parsed with a default of -1:
                                 // 0 means operator, 1 supervisor, and anything else, including an
                                 // unreadable value, manager.
-                                int perfilOperador = Util.ToInt32(Data.LeituraPerfis.LerValorPerfilGenerico((tipoCredito == Enum.TiposCredito.NOTA_PRAZO ? Enum.PerfisLogicos.PAPEL_QUE_PODE_AUTORIZAR_VENDAS_COM_NOTAS_PRAZO : Enum.PerfisLogicos.PAPEL_QUE_PODE_AUTORIZAR_VENDAS_COM_CHEQUES)), -1);
+                                int perfilOperador = Util.ToInt32(Data.LeituraPerfis.LerValorPerfilGenerico((tipoCredito == Enum.TiposCredito.NotaPrazo ? Enum.PerfisLogicos.PAPEL_QUE_PODE_AUTORIZAR_VENDAS_COM_NOTAS_PRAZO : Enum.PerfisLogicos.PAPEL_QUE_PODE_AUTORIZAR_VENDAS_COM_CHEQUES)), -1);
                                 switch (perfilOperador)
                                 {
                                     case 0:
@@ -504,7 +504,7 @@ namespace Melnorel.RenlaZa.Business
 
                                 // A null user means the password step did not succeed, and the
                                 // item is refused with nothing recorded.
-                                Data.Usuario usuario = Data.CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Liberação de venda que ultrapassa o limite de " + (tipoCredito == Enum.TiposCredito.NOTA_PRAZO ? "Nota a Prazo" : "Cheques") + " do " + tipoEntidade, papelDestino);
+                                Data.Usuario usuario = Data.CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Liberação de venda que ultrapassa o limite de " + (tipoCredito == Enum.TiposCredito.NotaPrazo ? "Nota a Prazo" : "Cheques") + " do " + tipoEntidade, papelDestino);
 
                                 if (usuario == null)
                                     return false;
@@ -518,12 +518,12 @@ namespace Melnorel.RenlaZa.Business
                                 // balance and the item value. The entry is recorded under the
                                 // authorising user, not the operator.
                                 string mensagemAuditoria = string.Format("Liberada venda para o {1} com {2} {3}, que está com o limite de {0} excedido - saldo disponível: {4} - valor liberado: {5}",
-                                    (tipoCredito == Enum.TiposCredito.NOTA_PRAZO ? "Nota a Prazo" : "Cheques"), tipoEntidade, (tipoClienteVeiculo == Enum.TiposEntidadeCredito.VEICULO ? "placa" : "ID"), identificadorEntidade, saldoCreditoDisponivel.ToString("c"), valorSolicitado.ToString("c"));
+                                    (tipoCredito == Enum.TiposCredito.NotaPrazo ? "Nota a Prazo" : "Cheques"), tipoEntidade, (tipoClienteVeiculo == Enum.TiposEntidadeCredito.Veiculo ? "placa" : "ID"), identificadorEntidade, saldoCreditoDisponivel.ToString("c"), valorSolicitado.ToString("c"));
                                 Auditoria.Registrar(mensagemAuditoria, Enum.OperacoesTrilhaAuditoria.OUTROS, usuario.Id);
 
                                 autorizado = true;
 
-                                if (tipoCredito == Enum.TiposCredito.NOTA_PRAZO)
+                                if (tipoCredito == Enum.TiposCredito.NotaPrazo)
                                     venda.ValorPagamentoNotaPrazoAutorizadoUsuario = valorSolicitado;
                                 else
                                     venda.ValorPagamentoChequeAutorizadoUsuario = valorSolicitado;
@@ -535,7 +535,7 @@ namespace Melnorel.RenlaZa.Business
                     // exceeded.
                     if (autorizado)
                     {
-                        if (tipoCredito == Enum.TiposCredito.NOTA_PRAZO)
+                        if (tipoCredito == Enum.TiposCredito.NotaPrazo)
                             venda.UsuarioAutorizouVendaItemUltrapassaSaldoNotaPrazo = true;
                         else
                             venda.UsuarioAutorizouVendaItemUltrapassaSaldoCheque = true;
@@ -544,7 +544,7 @@ namespace Melnorel.RenlaZa.Business
                     // Blocks further payments of the same credit type on this sale.
                     if (bloquearProximoItensMesmoCliente)
                     {
-                        if (tipoCredito == Enum.TiposCredito.NOTA_PRAZO)
+                        if (tipoCredito == Enum.TiposCredito.NotaPrazo)
                             venda.BloquearPagamentoCreditoPrazo = true;
                         else
                             venda.BloquearPagamentoCreditoCheque = true;

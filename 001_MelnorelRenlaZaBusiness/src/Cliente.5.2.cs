@@ -125,7 +125,7 @@ namespace Melnorel.RenlaZa.Business
                     msgRetorno = "Não é possível efetuar a troca de cliente, pois a Requisição referente a esta venda a prazo já foi excluída.";
                     return false;
                 }
-                if (requisicao.Situacao == SituacoesNotaPrazo.Recebida)
+                if (requisicao.Situacao == SituacoesNotaPrazo.RECEBIDA)
                 {
                     msgRetorno = "Não é possível efetuar a troca de cliente, pois a Requisição referente a esta venda a prazo já foi quitada.";
                     return false;

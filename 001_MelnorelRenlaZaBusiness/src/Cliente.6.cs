@@ -208,7 +208,7 @@ namespace Melnorel.RenlaZa.Business
                 }
 
                 // verificação se a requisição foi quitada e ainda está no extrato
-                if (requisicao.Situacao == SituacoesNotaPrazo.Quitada)
+                if (requisicao.Situacao == SituacoesNotaPrazo.Quitado)
                 {
                     msgRetorno = "Não é possível efetuar a troca de cliente, pois a Requisição referente a esta venda a prazo já foi quitada.";
                     return false;

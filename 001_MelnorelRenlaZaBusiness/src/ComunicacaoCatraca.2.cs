@@ -96,7 +96,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 Util.GerarLog(TiposLog.FALHA, string.Format("ERRO ao tentar criar/mover o arquivo de comunicação com a catraca ({0}): {1}", nomeArquivoXML, Util.GetExceptionDetails(ex)));
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(string.Format("ATENÇÃO! Houve um erro na criação do arquivo de comunicação com a catraca.\r\nO {0} dessa ficha não foi informado à catraca.",
-                    evento == EventosFichaCatraca.C ? "consumo" : "pagamento"),TiposMensagem.ERRO);
+                    evento == EventosFichaCatraca.C ? "consumo" : "pagamento"),TiposMensagem.Erro);
                 // If the file could not be written, no move is attempted. The user is told the
                 // event was not reported.
                 return;
@@ -139,7 +139,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 string mensagem = string.Format("ATENÇÃO! Houve um erro no envio do arquivo de comunicação com a catraca.\r\nO {0} dessa ficha não foi informado à catraca.",
                     evento == EventosFichaCatraca.C ? "consumo" : "pagamento");
-                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagem, TiposMensagem.ERRO);
+                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagem, TiposMensagem.Erro);
             }
         }
         #endregion
@@ -206,7 +206,7 @@ namespace Melnorel.RenlaZa.Business
 
             if (fichas.IsNullOrEmpty())
             {
-                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não existem fichas cadastradas",TiposMensagem.INFORMACAO);
+                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não existem fichas cadastradas",TiposMensagem.Informacao);
                 return;
             }
 
@@ -219,7 +219,7 @@ namespace Melnorel.RenlaZa.Business
 
             if (fichasAtivas.IsNullOrEmpty())
             {
-                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não existem fichas ativas", TiposMensagem.INFORMACAO);
+                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não existem fichas ativas", TiposMensagem.Informacao);
                 return;
             }
 
@@ -291,7 +291,7 @@ namespace Melnorel.RenlaZa.Business
             catch (Exception ex)
             {
                 Util.GerarLog(TiposLog.FALHA, string.Format("ERRO ao tentar criar/mover o arquivo de comunicação com a catraca ({0}): {1}", nomeArquivoXML, Util.GetExceptionDetails(ex)));
-                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("ATENÇÃO! Houve um erro na criação do arquivo de comunicação com a catraca.\r\nA exportação das fichas não foi concluída.",TiposMensagem.ERRO);
+                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("ATENÇÃO! Houve um erro na criação do arquivo de comunicação com a catraca.\r\nA exportação das fichas não foi concluída.",TiposMensagem.Erro);
                 return;
             }
 
@@ -321,11 +321,11 @@ namespace Melnorel.RenlaZa.Business
             } while (!deuCerto && tentativas < 3);
 
             if (deuCerto)
-                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O cadastro de fichas foi exportado para as catracas",TiposMensagem.INFORMACAO);
+                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O cadastro de fichas foi exportado para as catracas",TiposMensagem.Informacao);
             else
             {
                 string mensagem = "ATENÇÃO! Houve um erro no envio do arquivo de comunicação com a catraca.\r\nA exportação das fichas não foi concluída.";
-                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagem,TiposMensagem.ERRO);
+                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagem,TiposMensagem.Erro);
             }
         }
 
@@ -345,7 +345,7 @@ namespace Melnorel.RenlaZa.Business
                 if (Util.IsNullOrTrimEmpty(pastaArquivosXML))
                 {
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O sistema está configurado para integração com catracas, mas a pasta para geração dos arquivos de comunicação não foi configurada.\r\n\r\n" +
-                        "A comunicação com as catracas ficará desativada até que a pasta seja configurada corretamente.",TiposMensagem.AVISO);
+                        "A comunicação com as catracas ficará desativada até que a pasta seja configurada corretamente.",TiposMensagem.Aviso);
                     return false;
                 }
 
@@ -353,7 +353,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O sistema está configurado para utilizar a pasta abaixo para comunicação com as catracas, mas essa pasta não existe.\r\n\r\n" +
                         pastaArquivosXML + "\r\n\r\n" +
-                        "Por favor, verifique a pasta que o sistema das catracas está utilizando, e informe essa mesma pasta aqui no parâmetro do sistema.",TiposMensagem.AVISO);
+                        "Por favor, verifique a pasta que o sistema das catracas está utilizando, e informe essa mesma pasta aqui no parâmetro do sistema.",TiposMensagem.Aviso);
                     return false;
                 }
 

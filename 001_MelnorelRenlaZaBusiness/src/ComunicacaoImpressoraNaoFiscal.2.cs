@@ -807,7 +807,7 @@ namespace Melnorel.RenlaZa.Business
                 // outside the task manager, which has no user interface.
                 if (retornoAbrirPorta.SucessoComando && !Util.IsNullOrTrimEmpty(retornoAbrirPorta.Descricao) && !CacheDados.ExecutandoAplicativoGerenciadorTarefas)
                 {
-                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(retornoAbrirPorta.Descricao, TiposMensagem.Atenção);
+                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(retornoAbrirPorta.Descricao, TiposMensagem.Atencao);
                 }
 
                 return new ResultadoMetodo(retornoAbrirPorta.SucessoComando, retornoAbrirPorta.Descricao);

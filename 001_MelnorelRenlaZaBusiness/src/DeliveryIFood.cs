@@ -555,7 +555,7 @@ namespace Melnorel.RenlaZa.Business
                     preConta.CPF_CNPJ_Consumidor = p.customer.CPFCNPJ != "" ? p.customer.CPFCNPJ : "";
                     // Links a registered client only when one matches the consumer's CPF/CNPJ.
                     preConta.Cliente = (Pessoa)Cliente.RecuperarPorCPF_CNPJ(preConta.CPF_CNPJ_Consumidor);
-                    preConta.Situacao = Data.Enum.SituacoesVenda.ABERTA;
+                    preConta.Situacao = Data.Enum.SituacoesVenda.Aberta;
                     // Items are numbered from 1 in the order they arrive.
                     short numItem = 0;
 
@@ -574,7 +574,7 @@ namespace Melnorel.RenlaZa.Business
                         // The line total is computed from quantity and unit price; the rounding
                         // choice depends on the item's entity type and reagent additive.
                         itemPreConta.ValorTotal = Venda.CalcularValorTotalItem(itemPreConta.Quantidade, itemPreConta.PrecoUnitario, Sistema.VerificarNecessidadeArredondarValorTotalItem(itemPreConta.TipoEntidade, itemPreConta.AditivoReagente));
-                        itemPreConta.Situacao = Data.Enum.SituacoesItemVenda.VENDIDO;
+                        itemPreConta.Situacao = Data.Enum.SituacoesItemVenda.Vendido;
 
                         // externalCode must carry a local product id. A value that converts to
                         // zero or less leaves Produto unset, which the next check treats as not
@@ -600,7 +600,7 @@ namespace Melnorel.RenlaZa.Business
                         // Recomputed after each added item as the rounded sum of sold lines.
                         // Example: 2 × 10.00 then 1 × 5.50 gives 20.00, then 25.50.
                         if (!preConta.Itens.IsNullOrEmpty())
-                            preConta.ValorTotalLiquido = Math.Round(preConta.Itens.Where(i => i.Situacao == SituacoesItemVenda.VENDIDO).Sum(i => i.ValorTotal), 2);
+                            preConta.ValorTotalLiquido = Math.Round(preConta.Itens.Where(i => i.Situacao == SituacoesItemVenda.Vendido).Sum(i => i.ValorTotal), 2);
 
                         // Assigns a stock location to the item only when the profile setting for
                         // stock movement on delivery sales is "s".

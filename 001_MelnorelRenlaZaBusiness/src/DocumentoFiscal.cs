@@ -199,7 +199,7 @@ namespace Melnorel.RenlaZa.Business
                 }
                 else
                 {
-                    TipoDocumentoFiscalAtual = TiposDocumentoFiscal.NFE;
+                    TipoDocumentoFiscalAtual = TiposDocumentoFiscal.NFe;
                 }
             }
 
@@ -270,7 +270,7 @@ namespace Melnorel.RenlaZa.Business
                 // was, not reset to a consumer document.
                 if ((numeroCPFCNPJ.CNPJValido() || (numeroCPFCNPJ.CPFValido() && isProdutorRural)) || interestadual)
                 {
-                    TipoDocumentoFiscalAtual = TiposDocumentoFiscal.NFE;
+                    TipoDocumentoFiscalAtual = TiposDocumentoFiscal.NFe;
                 }
             }
         }
@@ -307,9 +307,9 @@ namespace Melnorel.RenlaZa.Business
             }
 
             // Se o cliente está configurado para NF-e com CFOP 5922 e o documento desejado não é NF-e.
-            if (tipoDocumentoFiscal != TiposDocumentoFiscal.NFE && VerificarNFeCFOP5922(PDV.VendaAtual))
+            if (tipoDocumentoFiscal != TiposDocumentoFiscal.NFe && VerificarNFeCFOP5922(PDV.VendaAtual))
             {
-                resultado = new ResultadoMetodo(false, "Cliente configurado para emitir " + TiposDocumentoFiscal.NFE.GetDescription() + " com CFOP 5922.");
+                resultado = new ResultadoMetodo(false, "Cliente configurado para emitir " + TiposDocumentoFiscal.NFe.GetDescription() + " com CFOP 5922.");
                 return resultado;
             }
 
@@ -321,7 +321,7 @@ namespace Melnorel.RenlaZa.Business
                 return resultado;
             }
 
-            if (tipoDocumentoFiscal == TiposDocumentoFiscal.NFE)
+            if (tipoDocumentoFiscal == TiposDocumentoFiscal.NFe)
             {
                 // Não está configurado para emitir NFe.
                 if (!NotaFiscalEletronica.VerificarPermissaoGeracaoNFe())

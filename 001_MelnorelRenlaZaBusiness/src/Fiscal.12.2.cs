@@ -72,9 +72,9 @@ namespace Melnorel.RenlaZa.Business
             controleDocumentosFiscaisPermitidosPorUF.Add(new DefinicaoDocumentosFiscaisPermitidosPorUF()
             {
                 UF = "CE",
-                DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>() { TiposDocumentoFiscal.NFCe, TiposDocumentoFiscal.SAT_CFe, TiposDocumentoFiscal.NFe },
+                DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>() { TiposDocumentoFiscal.NFCe, TiposDocumentoFiscal.SAT_CF_e, TiposDocumentoFiscal.NFe },
                 DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>(),
-                DocumentoFiscalPadrao = TiposDocumentoFiscal.SAT_CFe,
+                DocumentoFiscalPadrao = TiposDocumentoFiscal.SAT_CF_e,
                 ImpressaoDanfeNFCeObrigatoria = true,
             });
 
@@ -201,9 +201,9 @@ namespace Melnorel.RenlaZa.Business
             controleDocumentosFiscaisPermitidosPorUF.Add(new DefinicaoDocumentosFiscaisPermitidosPorUF()
             {
                 UF = "SP",
-                DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal> { TiposDocumentoFiscal.NFCe, TiposDocumentoFiscal.SAT_CFe },
+                DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal> { TiposDocumentoFiscal.NFCe, TiposDocumentoFiscal.SAT_CF_e },
                 DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>(),
-                DocumentoFiscalPadrao = TiposDocumentoFiscal.SAT_CFe
+                DocumentoFiscalPadrao = TiposDocumentoFiscal.SAT_CF_e
             });
 
             // TO has no contingency option, and ImpressaoDanfeNFCeObrigatoria keeps its default
@@ -310,7 +310,7 @@ namespace Melnorel.RenlaZa.Business
             // no definition, yields NFC-e. The default is not checked against
             // DocumentosFiscaisPermitidos_Principal.
             if (definicaoDocumentosFiscaisPermitidosPorUF == null ||
-                definicaoDocumentosFiscaisPermitidosPorUF.DocumentoFiscalPadrao != TiposDocumentoFiscal.NFCe && definicaoDocumentosFiscaisPermitidosPorUF.DocumentoFiscalPadrao != TiposDocumentoFiscal.SAT_CFe && definicaoDocumentosFiscaisPermitidosPorUF.DocumentoFiscalPadrao != TiposDocumentoFiscal.NFe)
+                definicaoDocumentosFiscaisPermitidosPorUF.DocumentoFiscalPadrao != TiposDocumentoFiscal.NFCe && definicaoDocumentosFiscaisPermitidosPorUF.DocumentoFiscalPadrao != TiposDocumentoFiscal.SAT_CF_e && definicaoDocumentosFiscaisPermitidosPorUF.DocumentoFiscalPadrao != TiposDocumentoFiscal.NFe)
                 return TiposDocumentoFiscal.NFCe;
 
             return definicaoDocumentosFiscaisPermitidosPorUF.DocumentoFiscalPadrao;

@@ -206,7 +206,7 @@ namespace Melnorel.RenlaZa.Business
                 return Sistema.VersaoClientePadraoNacional;
             else if (!controleAtivacaoFuncionalidadeEspecialSelecionada.UFs.IsNullOrEmpty())
                 return controleAtivacaoFuncionalidadeEspecialSelecionada.UFs.Contains(ufParaVerificacao);
-            else if (controleAtivacaoFuncionalidadeEspecialSelecionada.TipoAtivacaoPadrao == TiposPadraoAtivacaoFuncionalidadesEspeciais.Desativada)
+            else if (controleAtivacaoFuncionalidadeEspecialSelecionada.TipoAtivacaoPadrao == TiposPadraoAtivacaoFuncionalidadesEspeciais.DESATIVADO)
                 return false;
             else if (controleAtivacaoFuncionalidadeEspecialSelecionada.TipoAtivacaoPadrao == TiposPadraoAtivacaoFuncionalidadesEspeciais.Decidida_No_Sistema)
                 return Sistema.VersaoClientePadraoNacional;

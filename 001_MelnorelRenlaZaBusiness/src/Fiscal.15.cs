@@ -46,13 +46,13 @@ namespace Melnorel.RenlaZa.Business
 				DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>
 				{
 					TiposDocumentoFiscalContingencia.NFC_e_OFF_LINE
 				},
-				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFC_e,
+				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFCe,
 				ImpressaoDanfeNFCeObrigatoria = false,
 				ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ = ((list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "AC") != null) ? list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "AC").Valor.ToDouble() : 0.0),
 				NivelIdentificacaoConsumidorParaNFCeAcimaValorLimiteSemDestinatario = Fiscal.NivelIdentificacao("AC", list, NivelIdentificacaoConsumidor.DadosConsumidorQueExigemDestinatario)
@@ -66,13 +66,13 @@ namespace Melnorel.RenlaZa.Business
 				DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>
 				{
 					TiposDocumentoFiscalContingencia.NFC_e_OFF_LINE
 				},
-				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFC_e,
+				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFCe,
 				ImpressaoDanfeNFCeObrigatoria = false,
 				ExigirIdentificacaoConsumidorEmissaoNFCeContingencia = true,
 				ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ = ((list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "AL") != null) ? list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "AL").Valor.ToDouble() : 0.0),
@@ -87,13 +87,13 @@ namespace Melnorel.RenlaZa.Business
 				DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>
 				{
 					TiposDocumentoFiscalContingencia.NFC_e_OFF_LINE
 				},
-				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFC_e,
+				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFCe,
 				ImpressaoDanfeNFCeObrigatoria = false,
 				ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ = ((list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "AM") != null) ? list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "AM").Valor.ToDouble() : 0.0),
 				NivelIdentificacaoConsumidorParaNFCeAcimaValorLimiteSemDestinatario = Fiscal.NivelIdentificacao("AM", list, NivelIdentificacaoConsumidor.CPFouCNPJ_NomeRazao_Endereco)
@@ -104,13 +104,13 @@ namespace Melnorel.RenlaZa.Business
 				DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>
 				{
 					TiposDocumentoFiscalContingencia.NFC_e_OFF_LINE
 				},
-				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFC_e,
+				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFCe,
 				ImpressaoDanfeNFCeObrigatoria = false,
 				ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ = ((list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "AP") != null) ? list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "AP").Valor.ToDouble() : 0.0),
 				NivelIdentificacaoConsumidorParaNFCeAcimaValorLimiteSemDestinatario = Fiscal.NivelIdentificacao("AP", list, NivelIdentificacaoConsumidor.DadosConsumidorQueExigemDestinatario)
@@ -124,13 +124,13 @@ namespace Melnorel.RenlaZa.Business
 				DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>
 				{
 					TiposDocumentoFiscalContingencia.NFC_e_OFF_LINE
 				},
-				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFC_e,
+				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFCe,
 				ImpressaoDanfeNFCeObrigatoria = false,
 				ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ = ((list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "BA") != null) ? list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "BA").Valor.ToDouble() : 0.0),
 				NivelIdentificacaoConsumidorParaNFCeAcimaValorLimiteSemDestinatario = Fiscal.NivelIdentificacao("BA", list, NivelIdentificacaoConsumidor.CPFouCNPJ_NomeRazao_Endereco)
@@ -145,7 +145,7 @@ namespace Melnorel.RenlaZa.Business
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
 					TiposDocumentoFiscal.SAT_CF_e_Contingencia,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>(),
 				DocumentoFiscalPadrao = TiposDocumentoFiscal.SAT_CF_e_Contingencia,
@@ -159,13 +159,13 @@ namespace Melnorel.RenlaZa.Business
 				DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>
 				{
 					TiposDocumentoFiscalContingencia.NFC_e_OFF_LINE
 				},
-				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFC_e,
+				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFCe,
 				ImpressaoDanfeNFCeObrigatoria = false,
 				ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ = ((list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "ES") != null) ? list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "ES").Valor.ToDouble() : 0.0),
 				NivelIdentificacaoConsumidorParaNFCeAcimaValorLimiteSemDestinatario = Fiscal.NivelIdentificacao("ES", list, NivelIdentificacaoConsumidor.DadosConsumidorQueExigemDestinatario)
@@ -176,13 +176,13 @@ namespace Melnorel.RenlaZa.Business
 				DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>
 				{
 					TiposDocumentoFiscalContingencia.NFC_e_OFF_LINE
 				},
-				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFC_e,
+				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFCe,
 				ImpressaoDanfeNFCeObrigatoria = false,
 				ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ = ((list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "GO") != null) ? list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "GO").Valor.ToDouble() : 0.0),
 				NivelIdentificacaoConsumidorParaNFCeAcimaValorLimiteSemDestinatario = Fiscal.NivelIdentificacao("GO", list, NivelIdentificacaoConsumidor.CPFouCNPJ_NomeRazao_Endereco)
@@ -195,13 +195,13 @@ namespace Melnorel.RenlaZa.Business
 				DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>
 				{
 					TiposDocumentoFiscalContingencia.NFC_e_OFF_LINE
 				},
-				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFC_e,
+				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFCe,
 				ImpressaoDanfeNFCeObrigatoria = false,
 				ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ = ((list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "MA") != null) ? list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "MA").Valor.ToDouble() : 0.0),
 				NivelIdentificacaoConsumidorParaNFCeAcimaValorLimiteSemDestinatario = Fiscal.NivelIdentificacao("MA", list, NivelIdentificacaoConsumidor.DadosConsumidorQueExigemDestinatario)
@@ -214,13 +214,13 @@ namespace Melnorel.RenlaZa.Business
 				DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>
 				{
 					TiposDocumentoFiscalContingencia.NFC_e_OFF_LINE
 				},
-				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFC_e,
+				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFCe,
 				ImpressaoDanfeNFCeObrigatoria = false,
 				ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ = ((list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "MG") != null) ? list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "MG").Valor.ToDouble() : 0.0),
 				NivelIdentificacaoConsumidorParaNFCeAcimaValorLimiteSemDestinatario = Fiscal.NivelIdentificacao("MG", list, NivelIdentificacaoConsumidor.CPFouCNPJ_Nome)
@@ -231,13 +231,13 @@ namespace Melnorel.RenlaZa.Business
 				DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>
 				{
 					TiposDocumentoFiscalContingencia.NFC_e_OFF_LINE
 				},
-				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFC_e,
+				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFCe,
 				ImpressaoDanfeNFCeObrigatoria = false,
 				ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ = ((list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "MT") != null) ? list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "MT").Valor.ToDouble() : 0.0),
 				NivelIdentificacaoConsumidorParaNFCeAcimaValorLimiteSemDestinatario = Fiscal.NivelIdentificacao("MT", list, NivelIdentificacaoConsumidor.DadosConsumidorQueExigemDestinatario)
@@ -249,7 +249,7 @@ namespace Melnorel.RenlaZa.Business
 				DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>
 				{
@@ -266,13 +266,13 @@ namespace Melnorel.RenlaZa.Business
 				DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>
 				{
 					TiposDocumentoFiscalContingencia.NFC_e_OFF_LINE
 				},
-				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFC_e,
+				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFCe,
 				ImpressaoDanfeNFCeObrigatoria = false,
 				ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ = ((list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "PA") != null) ? list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "PA").Valor.ToDouble() : 0.0),
 				NivelIdentificacaoConsumidorParaNFCeAcimaValorLimiteSemDestinatario = Fiscal.NivelIdentificacao("PA", list, NivelIdentificacaoConsumidor.DadosConsumidorQueExigemDestinatario)
@@ -286,13 +286,13 @@ namespace Melnorel.RenlaZa.Business
 				DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>
 				{
 					TiposDocumentoFiscalContingencia.NFC_e_OFF_LINE
 				},
-				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFC_e,
+				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFCe,
 				ImpressaoDanfeNFCeObrigatoria = false,
 				ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ = ((list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "PB") != null) ? list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "PB").Valor.ToDouble() : 0.0),
 				ExigirIdentificacaoConsumidorEmissaoNFCeContingencia = true,
@@ -306,13 +306,13 @@ namespace Melnorel.RenlaZa.Business
 				DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>
 				{
 					TiposDocumentoFiscalContingencia.NFC_e_OFF_LINE
 				},
-				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFC_e,
+				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFCe,
 				ImpressaoDanfeNFCeObrigatoria = false,
 				ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ = ((list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "PE") != null) ? list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "PE").Valor.ToDouble() : 0.0),
 				NivelIdentificacaoConsumidorParaNFCeAcimaValorLimiteSemDestinatario = Fiscal.NivelIdentificacao("PE", list, NivelIdentificacaoConsumidor.CPFouCNPJ_NomeRazao_Endereco)
@@ -352,13 +352,13 @@ namespace Melnorel.RenlaZa.Business
 				DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>
 				{
 					TiposDocumentoFiscalContingencia.NFC_e_OFF_LINE
 				},
-				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFC_e,
+				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFCe,
 				ImpressaoDanfeNFCeObrigatoria = false,
 				ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ = ((list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "PR") != null) ? list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "PR").Valor.ToDouble() : 0.0),
 				ExigirIdentificacaoConsumidorEmissaoNFCeContingencia = Sistema.ModoDesenvolvimento,
@@ -372,13 +372,13 @@ namespace Melnorel.RenlaZa.Business
 				DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>
 				{
 					TiposDocumentoFiscalContingencia.NFC_e_OFF_LINE
 				},
-				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFC_e,
+				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFCe,
 				ImpressaoDanfeNFCeObrigatoria = false,
 				ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ = ((list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "RJ") != null) ? list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "RJ").Valor.ToDouble() : 0.0),
 				NivelIdentificacaoConsumidorParaNFCeAcimaValorLimiteSemDestinatario = Fiscal.NivelIdentificacao("RJ", list, NivelIdentificacaoConsumidor.CPFouCNPJ_NomeRazao_Endereco)
@@ -389,13 +389,13 @@ namespace Melnorel.RenlaZa.Business
 				DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>
 				{
 					TiposDocumentoFiscalContingencia.NFC_e_OFF_LINE
 				},
-				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFC_e,
+				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFCe,
 				ImpressaoDanfeNFCeObrigatoria = false,
 				ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ = ((list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "RN") != null) ? list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "RN").Valor.ToDouble() : 0.0),
 				NivelIdentificacaoConsumidorParaNFCeAcimaValorLimiteSemDestinatario = Fiscal.NivelIdentificacao("RN", list, NivelIdentificacaoConsumidor.DadosConsumidorQueExigemDestinatario)
@@ -406,13 +406,13 @@ namespace Melnorel.RenlaZa.Business
 				DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>
 				{
 					TiposDocumentoFiscalContingencia.NFC_e_OFF_LINE
 				},
-				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFC_e,
+				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFCe,
 				ImpressaoDanfeNFCeObrigatoria = false,
 				ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ = ((list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "RO") != null) ? list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "RO").Valor.ToDouble() : 0.0),
 				NivelIdentificacaoConsumidorParaNFCeAcimaValorLimiteSemDestinatario = Fiscal.NivelIdentificacao("RO", list, NivelIdentificacaoConsumidor.DadosConsumidorQueExigemDestinatario)
@@ -423,13 +423,13 @@ namespace Melnorel.RenlaZa.Business
 				DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>
 				{
 					TiposDocumentoFiscalContingencia.NFC_e_OFF_LINE
 				},
-				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFC_e,
+				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFCe,
 				ImpressaoDanfeNFCeObrigatoria = false,
 				ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ = ((list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "RR") != null) ? list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "RR").Valor.ToDouble() : 0.0),
 				NivelIdentificacaoConsumidorParaNFCeAcimaValorLimiteSemDestinatario = Fiscal.NivelIdentificacao("RR", list, NivelIdentificacaoConsumidor.DadosConsumidorQueExigemDestinatario)
@@ -442,13 +442,13 @@ namespace Melnorel.RenlaZa.Business
 				DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>
 				{
 					TiposDocumentoFiscalContingencia.NFC_e_OFF_LINE
 				},
-				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFC_e,
+				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFCe,
 				ImpressaoDanfeNFCeObrigatoria = false,
 				ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ = ((list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "RS") != null) ? list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "RS").Valor.ToDouble() : 0.0),
 				NivelIdentificacaoConsumidorParaNFCeAcimaValorLimiteSemDestinatario = Fiscal.NivelIdentificacao("RS", list, NivelIdentificacaoConsumidor.CPFouCNPJ_Nome)
@@ -463,7 +463,7 @@ namespace Melnorel.RenlaZa.Business
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
 					TiposDocumentoFiscal.SAT_CF_e_Contingencia,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentoFiscalPadrao = TiposDocumentoFiscal.SAT_CF_e_Contingencia,
 				ImpressaoDanfeNFCeObrigatoria = false,
@@ -478,10 +478,10 @@ namespace Melnorel.RenlaZa.Business
 				DocumentosFiscaisPermitidos_Principal = new List<TiposDocumentoFiscal>
 				{
 					TiposDocumentoFiscal.SAT_CF_e,
-					TiposDocumentoFiscal.NFC_e
+					TiposDocumentoFiscal.NFCe
 				},
 				DocumentosFiscaisPermitidos_Contingencia = new List<TiposDocumentoFiscalContingencia>(),
-				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFC_e,
+				DocumentoFiscalPadrao = TiposDocumentoFiscal.NFCe,
 				ImpressaoDanfeNFCeObrigatoria = false,
 				ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ = ((list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "TO") != null) ? list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "TO").Valor.ToDouble() : 0.0),
 				NivelIdentificacaoConsumidorParaNFCeAcimaValorLimiteSemDestinatario = Fiscal.NivelIdentificacao("TO", list, NivelIdentificacaoConsumidor.DadosConsumidorQueExigemDestinatario)
@@ -494,7 +494,7 @@ namespace Melnorel.RenlaZa.Business
 				// to its principal list, and the next line sets its printing flag to false. First
 				// cannot throw here because SP was added unconditionally above, but the search
 				// runs once for each statement.
-				list2.First((DefinicaoDocumentosFiscaisPermitidosPorUF x) => x.UF == "SP").DocumentosFiscaisPermitidos_Principal.Add(TiposDocumentoFiscal.NFC_e);
+				list2.First((DefinicaoDocumentosFiscaisPermitidosPorUF x) => x.UF == "SP").DocumentosFiscaisPermitidos_Principal.Add(TiposDocumentoFiscal.NFCe);
 				list2.First((DefinicaoDocumentosFiscaisPermitidosPorUF x) => x.UF == "SP").ImpressaoDanfeNFCeObrigatoria = false;
 			}
 			// Is appended last, after every state and after the SP adjustment. The "Padrao" entry

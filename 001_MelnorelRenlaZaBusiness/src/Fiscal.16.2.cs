@@ -62,7 +62,7 @@ namespace Melnorel.RenlaZa.Business
       foreach (EstoqueCombustivelInicioDia estoque in estoquesCombustiveis)
       {
         // GNV fuel is left out of the stock file entirely.
-        if (estoque.Combustivel.Tipo.Id != (int)TiposCombustivel.Gnv)
+        if (estoque.Combustivel.Tipo.Id != (int)TiposCombustivel.GNV)
         {
           PrecoCombustivel preco = Combustivel.RecuperarPrecoVigente(estoque.Combustivel);
           // With no current price, an empty price is used, so ValorUnitario and the ICMS rate both

@@ -137,8 +137,8 @@ namespace Melnorel.RenlaZa.Business
             DefinicaoDocumentosFiscaisPermitidosPorUF criterioUF = obterDocumentosFiscaisPermitidosPorUF(Sistema.Registro.UF);
             // Only CUPOMFISCALECF, NFCE and SAT are accepted as the default type. Any other
             // configured value, or a missing definition, yields CUPOMFISCALECF.
-            if (criterioUF == null || (criterioUF.DocumentoFiscalPadrao != TiposDocumentoFiscal.CUPOMFISCALECF && criterioUF.DocumentoFiscalPadrao != TiposDocumentoFiscal.NFCE && criterioUF.DocumentoFiscalPadrao != TiposDocumentoFiscal.SAT))
-                return TiposDocumentoFiscal.CUPOMFISCALECF;
+            if (criterioUF == null || (criterioUF.DocumentoFiscalPadrao != TiposDocumentoFiscal.CupomFiscalECF && criterioUF.DocumentoFiscalPadrao != TiposDocumentoFiscal.NFCe && criterioUF.DocumentoFiscalPadrao != TiposDocumentoFiscal.SAT))
+                return TiposDocumentoFiscal.CupomFiscalECF;
             else
                 return criterioUF.DocumentoFiscalPadrao;
         }
@@ -165,7 +165,7 @@ namespace Melnorel.RenlaZa.Business
                 if (criterioUF == null || Util.IsNullOrEmpty(criterioUF.DocumentosFiscaisPermitidos_Principal))
                     return true;
                 else
-                    return !criterioUF.DocumentosFiscaisPermitidos_Principal.Any(d => d != TiposDocumentoFiscal.CUPOMFISCALECF);   // Se não possuir operação de Cupom Fiscal Eletrônico, então o emitente deve estar credenciado junto à SEFAZ
+                    return !criterioUF.DocumentosFiscaisPermitidos_Principal.Any(d => d != TiposDocumentoFiscal.CupomFiscalECF);   // Se não possuir operação de Cupom Fiscal Eletrônico, então o emitente deve estar credenciado junto à SEFAZ
             }
         }
 
@@ -322,7 +322,7 @@ namespace Melnorel.RenlaZa.Business
                     /*
                     O perfil TIPOLOCALDESTINOOPERACAONFEDESTINOUTRAUF será usado somente se a operação for feita para NFE.
                     */
-                    if (tipoDocumentoFiscal == TiposDocumentoFiscal.NFE)
+                    if (tipoDocumentoFiscal == TiposDocumentoFiscal.NFe)
                     {
                         // For NF-e, a destination of EstabelecimentoContribuinte keeps the
                         // operation internal (prefix 5) even when the customer is in another UF.
@@ -330,7 +330,7 @@ namespace Melnorel.RenlaZa.Business
                             identificouClienteOutraUF = false;
                     }
                     // Para venda de combustível para empresa de outra UF, usar o CFOP especifico (definido em perfil lógico) se a configuração para tal estiver ativa
-                    if (tipoDocumentoFiscal == TiposDocumentoFiscal.NFCE)
+                    if (tipoDocumentoFiscal == TiposDocumentoFiscal.NFCe)
                     {
                         // On NFC-e only fuel items can stay interstate, and only when the profile
                         // holds a non-zero number. Otherwise the flag is cleared and the item gets
@@ -359,7 +359,7 @@ namespace Melnorel.RenlaZa.Business
             }
 
             // Se o item de venda atual for combustivel, e a UF do cliente pertencer a outra UF, usar o CFOP específico definido no perfil
-            if (identificouClienteOutraUF && tipoDocumentoFiscal == TiposDocumentoFiscal.NFCE)
+            if (identificouClienteOutraUF && tipoDocumentoFiscal == TiposDocumentoFiscal.NFCe)
             {
                 // Reaching this point means NFC-e, interstate and fuel, so the profile CFOP
                 // becomes the whole result and the block below is skipped.

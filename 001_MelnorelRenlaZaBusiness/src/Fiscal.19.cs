@@ -502,7 +502,7 @@ namespace Melnorel.RenlaZa.Business {
             // communication at any time yesterday or today qualifies.
             DateTime DataMinimaBicosEmOfflineConsiderados = DateTime.Today.AddDays(-1);
             bool bicosComPossivelManutencaoRecente = true;
-            var verificacoesBicos = Bico.RecuperarVerificacoesBicosOffline(TiposStatusComunicacaoBico.Offline, true);
+            var verificacoesBicos = Bico.RecuperarVerificacoesBicosOffline(TiposStatusComunicacaoBico.OFFLINE, true);
             foreach (var bico in bicosOriginalmenteNaoOffline) {
                 var verificacao = verificacoesBicos.FirstOrDefault(s => s.Bico.Id == bico.Id);
                 // A nozzle with no offline record makes the whole result false, with msg left

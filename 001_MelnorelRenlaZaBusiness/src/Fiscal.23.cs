@@ -180,7 +180,7 @@ namespace Melnorel.RenlaZa.Business
                     // passes.
                     if (solicitarIdentificacaoConsumidor && Util.IsNullOrTrimEmpty(PDV.VendaAtual.CPF_CNPJ_Consumidor))
                     {
-                        CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagemDadosConsumidor, TiposMensagem.Informativo);
+                        CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagemDadosConsumidor, TiposMensagem.Informativa);
                         bool continuarLoop;
                         do
                         {

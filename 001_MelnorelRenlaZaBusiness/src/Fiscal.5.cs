@@ -1369,7 +1369,7 @@ namespace Melnorel.RenlaZa.Business
             else if (item.Combustivel != null && item.Combustivel.Id > 0)
             {
               descricao = item.Combustivel.Descricao;
-              codigo = Venda.ObterCodigoFiscalItem(TiposEntidadeItemVenda.Abastecimento, item.Combustivel);
+              codigo = Venda.ObterCodigoFiscalItem(TiposEntidadeItemVenda.ABASTECIMENTO, item.Combustivel);
             }
             #endregion Mostrar código e descrição com base no tipo de venda referente ao item
 
@@ -1502,7 +1502,7 @@ namespace Melnorel.RenlaZa.Business
               else if (item.Combustivel != null && item.Combustivel.Id > 0)
               {
                 descricao = item.Combustivel.Descricao;
-                codigo = Venda.ObterCodigoFiscalItem(TiposEntidadeItemVenda.Abastecimento, item.Combustivel);
+                codigo = Venda.ObterCodigoFiscalItem(TiposEntidadeItemVenda.ABASTECIMENTO, item.Combustivel);
                 siglaUnidade = item.Combustivel.Tipo.SiglaUnidadeMedida;
               }
               #endregion Mostrar código, descrição e unidade com base no tipo de item

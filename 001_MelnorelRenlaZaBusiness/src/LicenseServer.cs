@@ -530,7 +530,7 @@ namespace Melnorel.RenlaZa.Business {
             var responseJson = (dynamic)requisicaoApi(
                 consulta.ApiLicenseServer.URL,
                 $"{ApiReguaCobrancaEndpoints.V1}/{ApiReguaCobrancaEndpoints.DESBLOQUEIO_CONFICANCA}/{getCnpjEmpresa()}",
-                 TipoMetodoApi.Post,
+                 TipoMetodoApi.POST,
                 consulta.Token.Conteudo);
 
             if (responseJson != null)
@@ -579,7 +579,7 @@ namespace Melnorel.RenlaZa.Business {
             var responseJson = (dynamic)requisicaoApi(
                 consulta.ApiLicenseServer.URL,
                 $"{ApiReguaCobrancaEndpoints.V1}/{ApiReguaCobrancaEndpoints.VALIDAR_LICENCA}",
-                TipoMetodoApi.Post,
+                TipoMetodoApi.POST,
                 consulta.Token.Conteudo,
                 Util.ToJson(new
                 {
@@ -662,7 +662,7 @@ namespace Melnorel.RenlaZa.Business {
             var jsonResponse = (dynamic)requisicaoApi(
                 prmApi.URL,
                 $"{ApiReguaCobrancaEndpoints.V1}/{ApiReguaCobrancaEndpoints.AUTENTICACAO}",
-                TipoMetodoApi.Post,
+                TipoMetodoApi.POST,
                 null,
                 Util.ToJson(new
                 {

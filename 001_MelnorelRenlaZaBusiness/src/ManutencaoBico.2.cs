@@ -31,7 +31,7 @@ namespace Melnorel.RenlaZa.Business
                 // Only when the user answers that no fuelling happened since the event is the
                 // nozzle's last meter reading moved to the posterior value, because any later
                 // fuelling would already have advanced it.
-                if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Depois da ocorrência que causou esta descontinuidade do encerrante, já foi realizado algum abastecimento nesse bico?", TiposMensagem.PERGUNTA))
+                if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Depois da ocorrência que causou esta descontinuidade do encerrante, já foi realizado algum abastecimento nesse bico?", TiposMensagem.Pergunta))
                 {
                     perguntarSeRecalculaComandosAtualizacaoUltimoEncerranteBico = true;
                 }

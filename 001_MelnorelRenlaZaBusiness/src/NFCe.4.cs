@@ -63,7 +63,7 @@ namespace Melnorel.RenlaZa.Business
             // Under Simples Nacional the two-digit CST is mapped to a CSOSN code. For example, CST
             // 00 or 20 becomes CSOSN 102, and CST 60 becomes CSOSN 500. Any code not listed,
             // including 10, 30, 51 and 70, falls through to 900.
-            if (Sistema.RegimeTributarioEmpresa.TipoRegimeTributario == RegimesTributarios.Simples_Nacional)
+            if (Sistema.RegimeTributarioEmpresa.TipoRegimeTributario == RegimesTributarios.SimplesNacional)
             {
                 switch (cst)
                 {

@@ -203,7 +203,7 @@ namespace Melnorel.RenlaZa.Business
       }
 
       // A rejected invoice has no authorisation protocol, so it is not read.
-      if (nfce.SituacaoAutorizacaoGeracao != SituacoesAutorizacaoGeracaoNFCe.Rejeitado)
+      if (nfce.SituacaoAutorizacaoGeracao != SituacoesAutorizacaoGeracaoNFCe.Rejeitada)
       {
         if (obterDadoUltimaNFCeEnviada(TipoDadoNotaFiscal.ProtocoloAutorizacaoGeracao, out valorRetorno, out msgErro))
         {
@@ -431,7 +431,7 @@ namespace Melnorel.RenlaZa.Business
 
       // An invoice whose generation was rejected has nothing to cancel; the caller learns this
       // through nfceRejeitada and the method returns true.
-      if (nfce.SituacaoAutorizacaoGeracao == SituacoesAutorizacaoGeracaoNFCe.Rejeitado)
+      if (nfce.SituacaoAutorizacaoGeracao == SituacoesAutorizacaoGeracaoNFCe.Rejeitada)
       {
         nfceRejeitada = true;
         return true;
@@ -448,7 +448,7 @@ namespace Melnorel.RenlaZa.Business
 
         if (funcionou)
         {
-          nfce.SituacaoEnvioCancelamento = SituacoesEnvioCancelamentoNFCe.Enviado;
+          nfce.SituacaoEnvioCancelamento = SituacoesEnvioCancelamentoNFCe.Enviada;
           nfce.SituacaoAutorizacaoCancelamento = SituacoesAutorizacaoCancelamentoNFCe.Pendente;
 
           salvarNFCeAposCancelamento(nfce);
@@ -500,7 +500,7 @@ namespace Melnorel.RenlaZa.Business
           // contingency; any other accepted code means it was processed and authorised.
           if (codRetSefaz == 28)
           {
-            nfce.SituacaoEnvioCancelamento = SituacoesEnvioCancelamentoNFCe.Enviado;
+            nfce.SituacaoEnvioCancelamento = SituacoesEnvioCancelamentoNFCe.Enviada;
             nfce.SituacaoAutorizacaoCancelamento = SituacoesAutorizacaoCancelamentoNFCe.Pendente;
           }
           else if (verificarCodigoSituacaoReferenteContingenciaOnline(codRetSefaz))
@@ -544,7 +544,7 @@ namespace Melnorel.RenlaZa.Business
           nota.SituacaoAutorizacaoCancelamento == SituacoesAutorizacaoCancelamentoNFCe.Autorizado)
       {
         nota.SituacaoEnvioGeracao = SituacoesEnvioGeracaoNFCe.Autorizado;
-        nota.SituacaoAutorizacaoGeracao = SituacoesAutorizacaoGeracaoNFCe.Autorizado;
+        nota.SituacaoAutorizacaoGeracao = SituacoesAutorizacaoGeracaoNFCe.Autorizada;
         nota.SituacaoEnvioCancelamento = SituacoesEnvioCancelamentoNFCe.Processado;
         nota.SituacaoAutorizacaoCancelamento = SituacoesAutorizacaoCancelamentoNFCe.Autorizado;
         nota.ResultadoTratamentoNumero = ResultadosTratamentoNumeroNFCe.CanceladaAposNumeroReservado;

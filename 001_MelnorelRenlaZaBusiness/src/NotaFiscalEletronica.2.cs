@@ -237,7 +237,7 @@ namespace Melnorel.RenlaZa.Business
         {
             // The sale's own fiscal document (SAT, fiscal coupon, or NFC-e when covering one is
             // allowed) is referenced in the request and decides the CFOP rule for each item.
-            bool permiteEmitirNFe = (vendaEfetuada.TipoDocumentoFiscal == TiposDocumentoFiscal.CFe_SAT ||
+            bool permiteEmitirNFe = (vendaEfetuada.TipoDocumentoFiscal == TiposDocumentoFiscal.CFeSAT ||
                                                 vendaEfetuada.TipoDocumentoFiscal == TiposDocumentoFiscal.CupomFiscal ||
                                                 (vendaEfetuada.TipoDocumentoFiscal == TiposDocumentoFiscal.NFCe && NFCe.PermiteAcobertarNFCe));
 
@@ -263,7 +263,7 @@ namespace Melnorel.RenlaZa.Business
                     string numeroEcfOrigem = null;
                     string numeroCooOrigem = null;
 
-                    if (vendaEfetuada.TipoDocumentoFiscal == TiposDocumentoFiscal.CFe_SAT)
+                    if (vendaEfetuada.TipoDocumentoFiscal == TiposDocumentoFiscal.CFeSAT)
                     {
                         Melnorel.RenlaZa.Data.CFeSAT cfeSat = vendaEfetuada.DocumentoFiscal as Melnorel.RenlaZa.Data.CFeSAT;
                         // Without an access key, no source document is written, although the block
@@ -366,7 +366,7 @@ namespace Melnorel.RenlaZa.Business
             if (PDV.RegistrandoOperacaoPerdaOuConsumoProprio)
                 natOper = Sistema.IDNaturezaOperacaoPerdaOuConsumoProprio.ToString();
             else
-                natOper = vendaEfetuada.TipoDocumentoFiscal == TiposDocumentoFiscal.CupomFiscal || vendaEfetuada.TipoDocumentoFiscal == TiposDocumentoFiscal.CFe_SAT ? "2" : "1";
+                natOper = vendaEfetuada.TipoDocumentoFiscal == TiposDocumentoFiscal.CupomFiscal || vendaEfetuada.TipoDocumentoFiscal == TiposDocumentoFiscal.CFeSAT ? "2" : "1";
             gerarXMLRetorno.AppendLine("       <Natureza_operacao_id>" + natOper + "</Natureza_operacao_id>");
 
             bool saidaOperacao = true;
@@ -637,7 +637,7 @@ namespace Melnorel.RenlaZa.Business
                 }
                 else
                 {
-                    if (vendaEfetuada.TipoDocumentoFiscal == TiposDocumentoFiscal.CFe_SAT)
+                    if (vendaEfetuada.TipoDocumentoFiscal == TiposDocumentoFiscal.CFeSAT)
                     {
                         observacaoAdicional.Append("Nota Fiscal acobertada pelo CF-e-SAT:" + vendaEfetuada.DocumentoFiscal.NumeroIdentificacaoDocumento.ToString("000000") + Util.RemoverAcentos("\r"));
                     }

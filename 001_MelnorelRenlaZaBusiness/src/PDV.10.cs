@@ -141,7 +141,7 @@ namespace Melnorel.RenlaZa.Business
         {
             if (VendaAtual.Iniciada)
             {
-                if (VendaAtual.TipoDocumentoFiscal == TiposDocumentoFiscal.CUPOM_FISCAL)
+                if (VendaAtual.TipoDocumentoFiscal == TiposDocumentoFiscal.CupomFiscal)
                 {
                     // This check is case-sensitive and matches only a lowercase "s", unlike the
                     // promotion flag above.
@@ -191,7 +191,7 @@ namespace Melnorel.RenlaZa.Business
                     notaFiscalConsumidorEletronica = NFCe.GerarNFCe_MIDe(VendaAtual, out msgErroNFCe);
                     if (CacheDados.ExecutandoAplicativoPOSWiFi)
                     {
-                        if (notaFiscalConsumidorEletronica != null && notaFiscalConsumidorEletronica.SituacaoAutorizacaoGeracao != SituacoesAutorizacaoGeracaoNFCe.REJEITADA)
+                        if (notaFiscalConsumidorEletronica != null && notaFiscalConsumidorEletronica.SituacaoAutorizacaoGeracao != SituacoesAutorizacaoGeracaoNFCe.Rejeitada)
                             CacheDados.gravaLogSmartPos($"NFCE - MID-e Gerada");
                         else
                             CacheDados.gravaLogSmartPos($"NFC-e foi rejeitada. Motivo: {msgErroNFCe}");
@@ -211,7 +211,7 @@ namespace Melnorel.RenlaZa.Business
                 // callers can inspect its situation.
                 VendaAtual.DocumentoFiscal = notaFiscalConsumidorEletronica;
 
-                return notaFiscalConsumidorEletronica.SituacaoAutorizacaoGeracao != SituacoesAutorizacaoGeracaoNFCe.REJEITADA;
+                return notaFiscalConsumidorEletronica.SituacaoAutorizacaoGeracao != SituacoesAutorizacaoGeracaoNFCe.Rejeitada;
             }
             catch (Exception ex)
             {
@@ -488,7 +488,7 @@ namespace Melnorel.RenlaZa.Business
             bool statusGavetaAberta = false;
             try
             {
-                statusGavetaAberta = (TiposStatusGaveta)retornoFuncaoGaveta.Resultado == TiposStatusGaveta.ABERTA;
+                statusGavetaAberta = (TiposStatusGaveta)retornoFuncaoGaveta.Resultado == TiposStatusGaveta.Aberta;
             }
             catch
             {

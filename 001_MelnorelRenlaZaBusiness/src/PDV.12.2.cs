@@ -27,25 +27,25 @@ namespace Melnorel.RenlaZa.Business
 
             // Only the variable matching tipoEntidade is set; the other two stay null. If entidade
             // is not of the expected class, 'as' yields null and the Id read below throws.
-            Produto produto = tipoEntidade == TiposEntidadeItemVenda.PRODUTO ? entidade as Produto : null;
-            Servico servico = tipoEntidade == TiposEntidadeItemVenda.SERVICO ? entidade as Servico : null;
-            Bico bico = tipoEntidade == TiposEntidadeItemVenda.COMBUSTIVEL ? entidade as Bico : null;
+            Produto produto = tipoEntidade == TiposEntidadeItemVenda.Produto ? entidade as Produto : null;
+            Servico servico = tipoEntidade == TiposEntidadeItemVenda.Servico ? entidade as Servico : null;
+            Bico bico = tipoEntidade == TiposEntidadeItemVenda.Combustivel ? entidade as Bico : null;
 
-            if (tipoEntidade == TiposEntidadeItemVenda.PRODUTO)
+            if (tipoEntidade == TiposEntidadeItemVenda.Produto)
             {
                 identificador = produto.Id;
                 nomeEntidade = "produto";
                 descricaoEntidade = produto.Descricao;
             }
 
-            else if (tipoEntidade == TiposEntidadeItemVenda.SERVICO)
+            else if (tipoEntidade == TiposEntidadeItemVenda.Servico)
             {
                 identificador = servico.Id;
                 nomeEntidade = "serviço";
                 descricaoEntidade = servico.Descricao;
             }
 
-            else if (tipoEntidade == TiposEntidadeItemVenda.COMBUSTIVEL)
+            else if (tipoEntidade == TiposEntidadeItemVenda.Combustivel)
             {
                 // Fuel limits are keyed by the fuel reached through the nozzle's tank, not by the
                 // nozzle itself.
@@ -63,9 +63,9 @@ namespace Melnorel.RenlaZa.Business
             // Fuel has a hard per-fuel ceiling with no password release: above it the call fails,
             // and at or below it the call goes on to line 296 and returns true. The
             // product/service blocks below skip fuel.
-            if (tipoEntidade == TiposEntidadeItemVenda.COMBUSTIVEL)
+            if (tipoEntidade == TiposEntidadeItemVenda.Combustivel)
             {
-                if (tipoDescontoAcrescimo == TiposDescontoAcrescimo.DESCONTO)
+                if (tipoDescontoAcrescimo == TiposDescontoAcrescimo.Desconto)
                 {
                     double percentualMaximoDesconto = Util.ToDouble(LeituraPerfis.LerValorPerfilCombustiveis(PerfisLogicos.DESCONTO_MAXIMO_PERMITIDO, identificador));
 
@@ -76,7 +76,7 @@ namespace Melnorel.RenlaZa.Business
                     }
                 }
 
-                else if (tipoDescontoAcrescimo == TiposDescontoAcrescimo.ACRESCIMO)
+                else if (tipoDescontoAcrescimo == TiposDescontoAcrescimo.Acrescimo)
                 {
                     double percentualMaximoAcrescimo = Util.ToDouble(LeituraPerfis.LerValorPerfilCombustiveis(PerfisLogicos.ACRESCIMO_MAXIMO_PERMITIDO, identificador));
 
@@ -97,11 +97,11 @@ namespace Melnorel.RenlaZa.Business
 
             // Discount on a product or service. Which settings are read depends on whether the
             // process runs as PDV or PDA.
-            if (tipoEntidade != TiposEntidadeItemVenda.COMBUSTIVEL && tipoDescontoAcrescimo == TiposDescontoAcrescimo.DESCONTO)
+            if (tipoEntidade != TiposEntidadeItemVenda.Combustivel && tipoDescontoAcrescimo == TiposDescontoAcrescimo.Desconto)
             {
                 double percentualMaximoDesconto = 0;
 
-                if (tipoEntidade == TiposEntidadeItemVenda.PRODUTO)
+                if (tipoEntidade == TiposEntidadeItemVenda.Produto)
                 {
                     // On PDV a product discount within the limit never asks for a password. The
                     // single setting PERMISSAO_CONCEDER_DESCONTO decides only whether, and by
@@ -127,7 +127,7 @@ namespace Melnorel.RenlaZa.Business
                     }
                 }
 
-                else if (tipoEntidade == TiposEntidadeItemVenda.SERVICO)
+                else if (tipoEntidade == TiposEntidadeItemVenda.Servico)
                 {
                     if (CacheDados.ExecutandoAplicativoPDV)
                     {
@@ -168,7 +168,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     if (liberarDescontoAutomatico)
                     {
-                        if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Operação requer autorização.\r\n\r\nDeseja liberar o desconto através da senha de um usuário autorizado?", TiposMensagem.PERGUNTA) == false)
+                        if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Operação requer autorização.\r\n\r\nDeseja liberar o desconto através da senha de um usuário autorizado?", TiposMensagem.Pergunta) == false)
                         {
                             mensagemInconsistencia = string.Empty;
                             return false;
@@ -207,7 +207,7 @@ namespace Melnorel.RenlaZa.Business
                     // no audit entry, and the message set above is still returned with true.
                     if (permitirLiberarDescontoPorSenhaUsuarios)
                     {
-                        if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagemInconsistencia + "\r\n\r\nDeseja liberar o desconto através da senha de um usuário autorizado?", TiposMensagem.PERGUNTA) == false)
+                        if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagemInconsistencia + "\r\n\r\nDeseja liberar o desconto através da senha de um usuário autorizado?", TiposMensagem.Pergunta) == false)
                         {
                             mensagemInconsistencia = string.Empty;
                             return false;
@@ -228,11 +228,11 @@ namespace Melnorel.RenlaZa.Business
             // This mirrors the discount flow for surcharges on products and services. It reads the
             // ACRESCIMO limits but reuses the discount grant/release settings, and its refusal
             // message speaks of surcharges.
-            if (tipoEntidade != TiposEntidadeItemVenda.COMBUSTIVEL && tipoDescontoAcrescimo == TiposDescontoAcrescimo.ACRESCIMO)
+            if (tipoEntidade != TiposEntidadeItemVenda.Combustivel && tipoDescontoAcrescimo == TiposDescontoAcrescimo.Acrescimo)
             {
                 double percentualMaximoAcrescimo = 0;
 
-                if (tipoEntidade == TiposEntidadeItemVenda.PRODUTO)
+                if (tipoEntidade == TiposEntidadeItemVenda.Produto)
                 {
                     if (CacheDados.ExecutandoAplicativoPDV)
                     {
@@ -255,7 +255,7 @@ namespace Melnorel.RenlaZa.Business
                     }
                 }
 
-                else if (tipoEntidade == TiposEntidadeItemVenda.SERVICO)
+                else if (tipoEntidade == TiposEntidadeItemVenda.Servico)
                 {
                     if (CacheDados.ExecutandoAplicativoPDV)
                     {
@@ -294,7 +294,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     if (liberarDescontoAutomatico)
                     {
-                        if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Operação requer autorização.\r\n\r\nDeseja liberar o acréscimo através da senha de um usuário autorizado?", TiposMensagem.PERGUNTA) == false)
+                        if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Operação requer autorização.\r\n\r\nDeseja liberar o acréscimo através da senha de um usuário autorizado?", TiposMensagem.Pergunta) == false)
                         {
                             mensagemInconsistencia = string.Empty;
                             return false;
@@ -322,7 +322,7 @@ namespace Melnorel.RenlaZa.Business
 
                     if (permitirLiberarDescontoPorSenhaUsuarios)
                     {
-                        if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagemInconsistencia + "\r\n\r\nDeseja liberar o acréscimo através da senha de um usuário autorizado?", TiposMensagem.PERGUNTA) == false)
+                        if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagemInconsistencia + "\r\n\r\nDeseja liberar o acréscimo através da senha de um usuário autorizado?", TiposMensagem.Pergunta) == false)
                         {
                             mensagemInconsistencia = string.Empty;
                             return false;

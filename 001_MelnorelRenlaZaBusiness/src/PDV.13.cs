@@ -35,17 +35,17 @@ namespace Melnorel.RenlaZa.Business
             int intId = 0;
             // Each cast is taken only when tipoEntidade matches, so a mismatched object leaves
             // that variable null rather than throwing.
-            Produto produto = tipoEntidade == TiposEntidadeItemVenda.PRODUTO ? entidade as Produto : null;
-            Servico servico = tipoEntidade == TiposEntidadeItemVenda.SERVICO ? entidade as Servico : null;
-            ComboMix comboMix = tipoEntidade == TiposEntidadeItemVenda.COMBOMIX ? entidade as ComboMix : null;
-            Bico bico = tipoEntidade == TiposEntidadeItemVenda.COMBUSTIVEL ? entidade as Bico : null;
+            Produto produto = tipoEntidade == TiposEntidadeItemVenda.Produto ? entidade as Produto : null;
+            Servico servico = tipoEntidade == TiposEntidadeItemVenda.Servico ? entidade as Servico : null;
+            ComboMix comboMix = tipoEntidade == TiposEntidadeItemVenda.ComboMix ? entidade as ComboMix : null;
+            Bico bico = tipoEntidade == TiposEntidadeItemVenda.Combustivel ? entidade as Bico : null;
             Combustivel combustivel = null;
 
-            AbastecimentoPendente abastecimentoPendente = tipoEntidade == TiposEntidadeItemVenda.ABASTECIMENTO_PENDENTE ? entidade as AbastecimentoPendente : null;
+            AbastecimentoPendente abastecimentoPendente = tipoEntidade == TiposEntidadeItemVenda.AbastecimentoPendente ? entidade as AbastecimentoPendente : null;
             // A nozzle or a pending fill is reduced to the fuel or product it dispenses. Only a
             // resolved fuel goes through the cost check below, so a tank holding a product skips
             // it.
-            if (tipoEntidade == TiposEntidadeItemVenda.COMBUSTIVEL)
+            if (tipoEntidade == TiposEntidadeItemVenda.Combustivel)
             {
                 // Fuel wins over product: the tank's product is used only when there is no fuel
                 // with a positive id.
@@ -54,7 +54,7 @@ namespace Melnorel.RenlaZa.Business
                 else if (bico.Tanque.Produto != null && bico.Tanque.Produto.Id > 0)
                     produto = bico.Tanque.Produto;
             }
-            else if (tipoEntidade == TiposEntidadeItemVenda.ABASTECIMENTO_PENDENTE)
+            else if (tipoEntidade == TiposEntidadeItemVenda.AbastecimentoPendente)
             {
                 // For a pending fill, the Abastecimento helpers decide whether it carries a fuel
                 // or a product, with fuel tested first.
@@ -146,23 +146,23 @@ namespace Melnorel.RenlaZa.Business
             string textoDescricao = string.Empty;
             // Only product, service and nozzle are resolved. For any other type, intId stays 0 and
             // the description texts stay empty in messages and audit entries.
-            Produto produto = tipoEntidade == TiposEntidadeItemVenda.PRODUTO ? entidade as Produto : null;
-            Servico servico = tipoEntidade == TiposEntidadeItemVenda.SERVICO ? entidade as Servico : null;
-            Bico bico = tipoEntidade == TiposEntidadeItemVenda.COMBUSTIVEL ? entidade as Bico : null;
+            Produto produto = tipoEntidade == TiposEntidadeItemVenda.Produto ? entidade as Produto : null;
+            Servico servico = tipoEntidade == TiposEntidadeItemVenda.Servico ? entidade as Servico : null;
+            Bico bico = tipoEntidade == TiposEntidadeItemVenda.Combustivel ? entidade as Bico : null;
 
-            if (tipoEntidade == TiposEntidadeItemVenda.PRODUTO)
+            if (tipoEntidade == TiposEntidadeItemVenda.Produto)
             {
                 intId = produto.Id;
                 textoTipoEntidade = "produto";
                 textoDescricao = produto.Descricao;
             }
-            else if (tipoEntidade == TiposEntidadeItemVenda.SERVICO)
+            else if (tipoEntidade == TiposEntidadeItemVenda.Servico)
             {
                 intId = servico.Id;
                 textoTipoEntidade = "serviço";
                 textoDescricao = servico.Descricao;
             }
-            else if (tipoEntidade == TiposEntidadeItemVenda.COMBUSTIVEL)
+            else if (tipoEntidade == TiposEntidadeItemVenda.Combustivel)
             {
                 // For fuel, the id and description come from the nozzle's tank fuel, and the id
                 // selects the per-fuel profile limits below.
@@ -179,7 +179,7 @@ namespace Melnorel.RenlaZa.Business
 
             // Fuel uses only its own per-fuel limits and has no password release. It skips both
             // product/service blocks below and, if within limits, reaches the final return true.
-            if (tipoEntidade == TiposEntidadeItemVenda.COMBUSTIVEL)
+            if (tipoEntidade == TiposEntidadeItemVenda.Combustivel)
             {
                 if (tipoDescontoAcrescimo == TiposDescontoAcrescimo.PERCENTUAL_DESCONTO)
                 {
@@ -220,11 +220,11 @@ namespace Melnorel.RenlaZa.Business
             PapeisUsuario tipoUsuarioSolicitarSenhaDesconto = PapeisUsuario.ATENDENTE,
                           tipoUsuarioSolicitarSenhaAcrescimos = PapeisUsuario.ATENDENTE;
 
-            if (tipoEntidade != TiposEntidadeItemVenda.COMBUSTIVEL && tipoDescontoAcrescimo == TiposDescontoAcrescimo.PERCENTUAL_DESCONTO)
+            if (tipoEntidade != TiposEntidadeItemVenda.Combustivel && tipoDescontoAcrescimo == TiposDescontoAcrescimo.PERCENTUAL_DESCONTO)
             {
                 double percentualDescontoPermitido = 0;
 
-                if (tipoEntidade == TiposEntidadeItemVenda.PRODUTO)
+                if (tipoEntidade == TiposEntidadeItemVenda.Produto)
                 {
                     // For products on PDV, only the maximum and the over-limit behaviour come from
                     // profiles. permiteDesconto and senhaNecessaria keep their defaults, so a
@@ -254,7 +254,7 @@ namespace Melnorel.RenlaZa.Business
                         tipoUsuarioSolicitarSenhaAcrescimos = Usuario.ObterPapelUsuario(PerfisLogicos.PerfilGen361_OQueFazSeAtingirMaximoPermitidoPDAG1);
                     }
                 }
-                else if (tipoEntidade == TiposEntidadeItemVenda.SERVICO)
+                else if (tipoEntidade == TiposEntidadeItemVenda.Servico)
                 {
                     if (CacheDados.ExecutandoAplicativoPDV)
                     {
@@ -360,11 +360,11 @@ namespace Melnorel.RenlaZa.Business
             // The surcharge block mirrors the discount block with the surcharge profiles. It
             // reuses the flag values already set above, since only one of the two blocks can run
             // for a given type.
-            if (tipoEntidade != TiposEntidadeItemVenda.COMBUSTIVEL && tipoDescontoAcrescimo == TiposDescontoAcrescimo.PERCENTUAL_ACRESCIMO)
+            if (tipoEntidade != TiposEntidadeItemVenda.Combustivel && tipoDescontoAcrescimo == TiposDescontoAcrescimo.PERCENTUAL_ACRESCIMO)
             {
                 double percentualAcrescimoPermitido = 0;
 
-                if (tipoEntidade == TiposEntidadeItemVenda.PRODUTO)
+                if (tipoEntidade == TiposEntidadeItemVenda.Produto)
                 {
                     if (CacheDados.ExecutandoAplicativoPDV)
                     {
@@ -389,7 +389,7 @@ namespace Melnorel.RenlaZa.Business
                         tipoUsuarioSolicitarSenhaAcrescimos = Usuario.ObterPapelUsuario(PerfisLogicos.PerfilGen361_OQueFazSeAtingirMaximoPermitidoPDAG1);
                     }
                 }
-                else if (tipoEntidade == TiposEntidadeItemVenda.SERVICO)
+                else if (tipoEntidade == TiposEntidadeItemVenda.Servico)
                 {
                     if (CacheDados.ExecutandoAplicativoPDV)
                     {

@@ -42,10 +42,10 @@ namespace Melnorel.RenlaZa.Business
             int idEntidade = 0;
             // Each `as` cast runs only when tipoEntidade matches, so at most one of these locals
             // is non-null; an entity of the wrong runtime type also leaves its local null.
-            Produto produto = tipoEntidade == TiposEntidadeItemVenda.PRODUTO ? entidade as Produto : null;
-            Servico servico = tipoEntidade == TiposEntidadeItemVenda.SERVICO ? entidade as Servico : null;
-            Bico bico = tipoEntidade == TiposEntidadeItemVenda.COMBUSTIVEL ? entidade as Bico : null;
-            ComboMix combo = tipoEntidade == TiposEntidadeItemVenda.COMBO ? entidade as ComboMix : null;
+            Produto produto = tipoEntidade == TiposEntidadeItemVenda.Produto ? entidade as Produto : null;
+            Servico servico = tipoEntidade == TiposEntidadeItemVenda.Servico ? entidade as Servico : null;
+            Bico bico = tipoEntidade == TiposEntidadeItemVenda.Combustivel ? entidade as Bico : null;
+            ComboMix combo = tipoEntidade == TiposEntidadeItemVenda.Combo ? entidade as ComboMix : null;
             Combustivel combustivel = null;
             AbastecimentoPendente abastecimento = tipoEntidade == TiposEntidadeItemVenda.ABASTECIMENTO ? entidade as AbastecimentoPendente : null;
 
@@ -53,9 +53,9 @@ namespace Melnorel.RenlaZa.Business
             // For a nozzle, the tank's fuel takes precedence over the tank's product, so a tank
             // with both is validated as fuel. This step expects a COMBUSTIVEL entity to have a
             // non-null bico with a Tanque.
-            if (tipoEntidade == TiposEntidadeItemVenda.COMBUSTIVEL && bico.Tanque.Combustivel != null && bico.Tanque.Combustivel.Id > 0)
+            if (tipoEntidade == TiposEntidadeItemVenda.Combustivel && bico.Tanque.Combustivel != null && bico.Tanque.Combustivel.Id > 0)
                 combustivel = bico.Tanque.Combustivel;
-            else if (tipoEntidade == TiposEntidadeItemVenda.COMBUSTIVEL && bico.Tanque.Produto != null && bico.Tanque.Produto.Id > 0)
+            else if (tipoEntidade == TiposEntidadeItemVenda.Combustivel && bico.Tanque.Produto != null && bico.Tanque.Produto.Id > 0)
                 produto = bico.Tanque.Produto;
             else if (tipoEntidade == TiposEntidadeItemVenda.ABASTECIMENTO && Abastecimento.AbastecimentoPendenteContemCombustivel(abastecimento))
                 combustivel = abastecimento.Combustivel;
@@ -213,7 +213,7 @@ namespace Melnorel.RenlaZa.Business
                     }
                 }
             }
-            else if (tipoEntidade == TiposEntidadeItemVenda.SERVICO)
+            else if (tipoEntidade == TiposEntidadeItemVenda.Servico)
             {
                 #region Registrar Serviço
                 // Services never belong in a loss or own-consumption operation, so this is checked
@@ -320,7 +320,7 @@ namespace Melnorel.RenlaZa.Business
 
             // A combo is only checked for presence here; its contents are checked later in the NCM
             // and PIS/COFINS steps.
-            if (tipoEntidade == TiposEntidadeItemVenda.COMBO)
+            if (tipoEntidade == TiposEntidadeItemVenda.Combo)
             {
                 if (combo == null)
                 {
@@ -328,7 +328,7 @@ namespace Melnorel.RenlaZa.Business
                     return false;
                 }
             }
-            else if (tipoEntidade == TiposEntidadeItemVenda.COMBUSTIVEL)
+            else if (tipoEntidade == TiposEntidadeItemVenda.Combustivel)
             {
                 // The nozzle's id is taken from the tank's fuel when present, otherwise from the
                 // tank's product.
@@ -385,7 +385,7 @@ namespace Melnorel.RenlaZa.Business
                                 PapeisUsuario papelNecessarioParaLiberarFuncao = PapeisUsuario.SUPERVISOR_OU_GERENTE;
                                 // The operator is asked first; declining, or cancelling the
                                 // password prompt, refuses the item with an empty message.
-                                if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("O usuário atual não tem permissão de realizar a venda de um abastecimento informado manualmente.\r\nDeseja autorizar essa operação através da senha de um usuário autorizado?", TiposMensagem.PERGUNTA))
+                                if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("O usuário atual não tem permissão de realizar a venda de um abastecimento informado manualmente.\r\nDeseja autorizar essa operação através da senha de um usuário autorizado?", TiposMensagem.Pergunta))
                                     return false;
 
                                 FuncoesLiberadasComSenha identificadorFuncao = FuncoesLiberadasComSenha.VENDA_DE_ABASTECIMENTO_INFORMADO_MANUALMENTE;
@@ -434,7 +434,7 @@ namespace Melnorel.RenlaZa.Business
             // Pump items share the rules below, whether they come from a nozzle or a pending
             // fueling. The PDA app refuses them altogether when the manual fueling generation
             // profile is "n".
-            if (tipoEntidade == TiposEntidadeItemVenda.ABASTECIMENTO || tipoEntidade == TiposEntidadeItemVenda.COMBUSTIVEL)
+            if (tipoEntidade == TiposEntidadeItemVenda.ABASTECIMENTO || tipoEntidade == TiposEntidadeItemVenda.Combustivel)
             {
                 if (CacheDados.ExecutandoAplicativoPDA && LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PERMITIR_GERACAO_DE_ABASTECIMENTO_MANUAL) == "n")
                 {
@@ -500,7 +500,7 @@ namespace Melnorel.RenlaZa.Business
 
                             if (exibirCombustiveisAceitos_veiculo == 1)
                             {
-                                if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagemInconsistencia + "\r\n\r\n" + "\r\n" + "Deseja prosseguir com a venda desse combustível (" + combustivel.Descricao + ") ?", TiposMensagem.PERGUNTA))
+                                if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagemInconsistencia + "\r\n\r\n" + "\r\n" + "Deseja prosseguir com a venda desse combustível (" + combustivel.Descricao + ") ?", TiposMensagem.Pergunta))
                                 {
                                     // The message is cleared when the operator declines, because
                                     // the question has already shown it and the caller would
@@ -519,7 +519,7 @@ namespace Melnorel.RenlaZa.Business
                             {
                                 //Pedindo senha de supervisor para prosseguir com a venda
                                 PapeisUsuario papelNecessarioParaLiberarFuncao = PapeisUsuario.SUPERVISOR_OU_GERENTE;
-                                if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagemInconsistencia + "\r\n" + "\r\n" + "\r\n" + "Deseja liberar a venda desse combustível (" + combustivel.Descricao + ") através da senha de um usuário autorizado?", TiposMensagem.PERGUNTA))
+                                if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagemInconsistencia + "\r\n" + "\r\n" + "\r\n" + "Deseja liberar a venda desse combustível (" + combustivel.Descricao + ") através da senha de um usuário autorizado?", TiposMensagem.Pergunta))
                                 {
                                     mensagemInconsistencia = string.Empty;
                                     return false;
@@ -644,7 +644,7 @@ namespace Melnorel.RenlaZa.Business
             #region Validando Tipo de Venda sendo utilizado (Itens separados para NF-e, NFC-e ou NFS-e)
             // The sale type check receives whether the new item is a service. A failure returns
             // its own message before any of the fiscal checks below.
-            ResultadoMetodo resultValidacaoTipoVenda = validarTipoVenda(tipoEntidade == TiposEntidadeItemVenda.SERVICO);
+            ResultadoMetodo resultValidacaoTipoVenda = validarTipoVenda(tipoEntidade == TiposEntidadeItemVenda.Servico);
             if (!resultValidacaoTipoVenda.Sucesso)
             {
                 mensagemInconsistencia = resultValidacaoTipoVenda.Mensagem;
@@ -659,7 +659,7 @@ namespace Melnorel.RenlaZa.Business
                 // on one coupon.
                 if ((venda != null) && (venda.Cliente != null) && (venda.Cliente.Id > 0) && LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PERMITIR_ITENS_DE_NFE_E_NFSE_NO_MESMO_CUPOM) == "n")
                 {
-                    if (procurarTipoItemVenda((tipoEntidade != TiposEntidadeItemVenda.SERVICO)))
+                    if (procurarTipoItemVenda((tipoEntidade != TiposEntidadeItemVenda.Servico)))
                     {
                         mensagemInconsistencia = "Não é permitida a venda de produto (ou combustível) e serviço no mesmo cupom fiscal, devido à separação entre NF-e e NFS-e. Por favor, efetue as vendas em cupons fiscais separados.";
                         return false;
@@ -670,7 +670,7 @@ namespace Melnorel.RenlaZa.Business
                 #region Validar NCM para geração de documentos fiscais eletrônicos que contém itens.
                 // Every non-service item needs an NCM code. nomeEntidade is filled here only to
                 // name the item in the message.
-                if (tipoEntidade != TiposEntidadeItemVenda.SERVICO)
+                if (tipoEntidade != TiposEntidadeItemVenda.Servico)
                 {
                     string codigoNCM = string.Empty;
                     if (produto != null)
@@ -683,7 +683,7 @@ namespace Melnorel.RenlaZa.Business
                         codigoNCM = combustivel.CodigoNCM;
                         nomeEntidade = string.Format("Bico {0} - Tanque {1} - {2}", bico.Id, bico.Tanque.Id, combustivel.Descricao);
                     }
-                    else if (tipoEntidade == TiposEntidadeItemVenda.COMBO )
+                    else if (tipoEntidade == TiposEntidadeItemVenda.Combo )
                     {
                         // Each combo item without an NCM is added to one list, the header being
                         // written only for the first. codigoNCM keeps the last NCM found, so a
@@ -735,7 +735,7 @@ namespace Melnorel.RenlaZa.Business
                         CSTPisCofinsProduto = produto.CSTPisCofins;
                         nomeEntidade = produto.Id + " - " + produto.Descricao;
                     }
-                    else if (tipoEntidade == TiposEntidadeItemVenda.COMBO)
+                    else if (tipoEntidade == TiposEntidadeItemVenda.Combo)
                     {
                         foreach (ComboGrupo grupo in combo.Grupos)
                         {
@@ -854,7 +854,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     // A farm machinery fueling sale with a customer accepts only nozzle or pending
                     // fueling items; products, services and combos are refused.
-                    if (!(tipoEntidade == TiposEntidadeItemVenda.ABASTECIMENTO || tipoEntidade == TiposEntidadeItemVenda.COMBUSTIVEL))
+                    if (!(tipoEntidade == TiposEntidadeItemVenda.ABASTECIMENTO || tipoEntidade == TiposEntidadeItemVenda.Combustivel))
                     {
                         mensagemInconsistencia = "Não é permitida a inclusão de produtos ou serviços nesta venda, pois não foi informada a placa de um veículo cadastrado.";
                         return false;

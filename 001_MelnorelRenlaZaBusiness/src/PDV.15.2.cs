@@ -439,7 +439,7 @@ namespace Melnorel.RenlaZa.Business
         {
             // On SAT fiscal documents the highlight option is always shown, whatever the profiles
             // say.
-            if (iv.Venda != null && iv.Venda.TipoDocumentoFiscal == TiposDocumentoFiscal.Sat)
+            if (iv.Venda != null && iv.Venda.TipoDocumentoFiscal == TiposDocumentoFiscal.SAT)
             {
                 return true;
             }

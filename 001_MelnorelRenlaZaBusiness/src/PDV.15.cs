@@ -284,7 +284,7 @@ namespace Melnorel.RenlaZa.Business
             Bico bico = tipoEntidadeItemVenda == TiposEntidadeItemVenda.Bico ? entidade as Bico : null;
             Data.Combustivel combustivel = null;
 
-            AbastecimentoPendente abastecimento = tipoEntidadeItemVenda == TiposEntidadeItemVenda.Abastecimento ? entidade as AbastecimentoPendente : null;
+            AbastecimentoPendente abastecimento = tipoEntidadeItemVenda == TiposEntidadeItemVenda.ABASTECIMENTO ? entidade as AbastecimentoPendente : null;
 
             // For a nozzle (Bico), the tank's fuel is used, or the tank's product when the tank
             // has no fuel; a pending fuelling is resolved the same way.
@@ -295,7 +295,7 @@ namespace Melnorel.RenlaZa.Business
                 else if (bico.Tanque.Produto != null && bico.Tanque.Produto.Id > 0)
                     produto = bico.Tanque.Produto;
             }
-            else if (tipoEntidadeItemVenda == TiposEntidadeItemVenda.Abastecimento)
+            else if (tipoEntidadeItemVenda == TiposEntidadeItemVenda.ABASTECIMENTO)
             {
                 if (Abastecimento.AbastecimentoPendenteContemCombustivel(abastecimento))
                     combustivel = abastecimento.Combustivel;

@@ -548,7 +548,7 @@ namespace Melnorel.RenlaZa.Business
 				// is found.
 				if (listaPDVs == null)
 				{
-					if (!processandoReplicacao) CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("ATENÇÃO! Não existem PDVs cadastrados no PFWin.\r\nAcerte o cadastro e reinicie o sistema.", TiposMensagem.ERRO);
+					if (!processandoReplicacao) CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("ATENÇÃO! Não existem PDVs cadastrados no PFWin.\r\nAcerte o cadastro e reinicie o sistema.", TiposMensagem.Erro);
 					string msgErro = "ERRO: Não existem PDVs cadastrados no PFWin";
 					Util.GerarLog(tipoLog, msgErro);
 					throw new Exception(msgErro);
@@ -580,7 +580,7 @@ namespace Melnorel.RenlaZa.Business
 
 				if (pdvComVendaMaisRecente == null)
 				{
-					if (!processandoReplicacao) CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("ATENÇÃO! Não existem PDVs cadastrados no PFWin para esta cobertura.\r\nAcerte o cadastro e reinicie o sistema.", TiposMensagem.ERRO);
+					if (!processandoReplicacao) CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("ATENÇÃO! Não existem PDVs cadastrados no PFWin para esta cobertura.\r\nAcerte o cadastro e reinicie o sistema.", TiposMensagem.Erro);
 					string msgErro = "ERRO: Não existem PDVs cadastrados no PFWin para esta cobertura";
 					Util.GerarLog(tipoLog, msgErro);
 					throw new Exception(msgErro);

@@ -220,7 +220,7 @@ namespace Melnorel.RenlaZa.Business
             bool msgEscolhaFormasTrocoNovamente = false;
             do
             {
-                if (msgEscolhaFormasTrocoNovamente) CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Por favor, escolha novamente a forma de troco para essa operação", TiposMensagem.Atenção);
+                if (msgEscolhaFormasTrocoNovamente) CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Por favor, escolha novamente a forma de troco para essa operação", TiposMensagem.Atencao);
 
                 // Solicita o formas e valores de troco que serão usados na operação
                 RetornoComunicacaoUsuario ret1 = CacheDados.ComunicacaoUsuario.SolicitarInformeTroco(tipoOperacaoGeradoraTroco, pagamentosOperacao, valorTotalTroco);
@@ -238,7 +238,7 @@ namespace Melnorel.RenlaZa.Business
                         int qtdPagsTef = Pagamento.ObterQuantidadePagamentosTEF(pagamentosOperacao);
                         if (qtdPagsTef > 1)
                         {
-                            if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("ATENÇÃO! Nessa operação foram feitos dois ou mais pagamentos TEF (cartão de crédito ou débito). O cancelamento dessa operação fará com que todos os pagamentos sejam cancelados.\r\n\r\nDeseja realmente cancelar a operação?", TiposMensagem.Dúvida))
+                            if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("ATENÇÃO! Nessa operação foram feitos dois ou mais pagamentos TEF (cartão de crédito ou débito). O cancelamento dessa operação fará com que todos os pagamentos sejam cancelados.\r\n\r\nDeseja realmente cancelar a operação?", TiposMensagem.Duvida))
                             {
                                 msgEscolhaFormasTrocoNovamente = true;
                                 continue;
@@ -285,7 +285,7 @@ namespace Melnorel.RenlaZa.Business
                         {
                             if (chequesTerceirosTroco.Count == 0)
                             {
-                                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Nenhum cheque foi selecionado para ser usado como troco.", TiposMensagem.Atenção);
+                                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Nenhum cheque foi selecionado para ser usado como troco.", TiposMensagem.Atencao);
                                 msgEscolhaFormasTrocoNovamente = true;
                             }
                         }
@@ -340,7 +340,7 @@ namespace Melnorel.RenlaZa.Business
                                 {
                                     if (chequesProprioTroco.Count == 0)
                                     {
-                                        CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Nenhum cheque foi selecionado para ser usado como troco.", TiposMensagem.Atenção);
+                                        CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Nenhum cheque foi selecionado para ser usado como troco.", TiposMensagem.Atencao);
                                         msgEscolhaFormasTrocoNovamente = true;
                                     }
 
@@ -496,7 +496,7 @@ namespace Melnorel.RenlaZa.Business
             // The prefix test is case-sensitive. For example, "C12" gives Produto, "S7" gives
             // Servico, and "c12" or any other prefix gives Indefinido. A null code throws.
             if (codigoFiscal.StartsWith("C"))
-                return TipoItemVenda.Produto;
+                return TipoItemVenda.PRODUTO;
             else if (codigoFiscal.StartsWith("S"))
                 return TipoItemVenda.Servico;
             else

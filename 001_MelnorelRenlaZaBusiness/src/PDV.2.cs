@@ -68,7 +68,7 @@ namespace Melnorel.RenlaZa.Business
             if( info.StartsWith( "-" ) )
             {
                 if( Sistema.UtilizaAutomacaoBombas )
-                    tipoEntidade = TiposEntidadeItemVenda.Abastecimento;
+                    tipoEntidade = TiposEntidadeItemVenda.ABASTECIMENTO;
                 else
                     tipoEntidade = TiposEntidadeItemVenda.Combustivel;
 

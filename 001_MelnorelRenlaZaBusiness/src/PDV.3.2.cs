@@ -45,11 +45,11 @@ namespace Melnorel.RenlaZa.Business
 
                 // && binds tighter than ||, so this branch takes every Cupom sale, and an Outros
                 // sale only when it is a non-fiscal receipt (RecebimentoNaoFiscal).
-                if (vendaACancelar.TipoDocumentoFiscal == TiposDocumentoFiscal.Cupom || vendaACancelar.TipoDocumentoFiscal == TiposDocumentoFiscal.Outros && vendaACancelar.TipoVenda == TiposVenda.RecebimentoNaoFiscal)
+                if (vendaACancelar.TipoDocumentoFiscal == TiposDocumentoFiscal.Cupom || vendaACancelar.TipoDocumentoFiscal == TiposDocumentoFiscal.OUTROS && vendaACancelar.TipoVenda == TiposVenda.RecebimentoNaoFiscal)
                 {
                     #region Cancela cupom fiscal ou recebimento não fiscal
                     
-                    if (vendaACancelar.TipoDocumentoFiscal == TiposDocumentoFiscal.Outros && vendaACancelar.TipoVenda == TiposVenda.RecebimentoNaoFiscal)
+                    if (vendaACancelar.TipoDocumentoFiscal == TiposDocumentoFiscal.OUTROS && vendaACancelar.TipoVenda == TiposVenda.RecebimentoNaoFiscal)
                         retornoECF = ControleECF.Realizar(new CancelamentoRecebimentoNaoFiscal(), cancelamentoDevidoFalhaTEF);
                     else
                         retornoECF = ControleECF.Realizar(new CancelamentoCupom(), cancelamentoDevidoFalhaTEF);
@@ -67,7 +67,7 @@ namespace Melnorel.RenlaZa.Business
 
                     // In console mode a management report titled "CANCELAMENTO RPS" is printed as
                     // proof of the cancelled non-fiscal receipt.
-                    if (sucessoCancelamento && ComunicacaoECF.Console && vendaACancelar.TipoDocumentoFiscal == TiposDocumentoFiscal.Outros && vendaACancelar.TipoVenda == TiposVenda.RecebimentoNaoFiscal)
+                    if (sucessoCancelamento && ComunicacaoECF.Console && vendaACancelar.TipoDocumentoFiscal == TiposDocumentoFiscal.OUTROS && vendaACancelar.TipoVenda == TiposVenda.RecebimentoNaoFiscal)
                     {
                         string t_RetornoPrinter = string.Empty;
 
@@ -280,7 +280,7 @@ namespace Melnorel.RenlaZa.Business
             #endregion
 
             // Contingency control is updated only when Venda.Cancelar left the sale Cancelado.
-            if (vendaACancelar.Situacao == SituacoesVenda.Cancelado)
+            if (vendaACancelar.Situacao == SituacoesVenda.Cancelada)
             {
                 if (vendaACancelar.TipoDocumentoFiscal == TiposDocumentoFiscal.NFCe)
                     NFCe.AtualizarControleNotasContingencia((NFCe)vendaACancelar.DocumentoFiscal, vendaACancelar.Situacao);
@@ -397,7 +397,7 @@ namespace Melnorel.RenlaZa.Business
                 // With this manufacturer, a model whose digits read as 4000 or less refuses a gap
                 // above one. Example: gap 2 on such a model is blocked. The message reports the
                 // gap as the number of TEF payments.
-                if ((diferencaCOO > 1) && (ControleECF.DadosECF.IdFabricante == (int)FabricanteECF.Sweda) && (Util.ToInt32(Util.ObterApenasNumeros(ControleECF.DadosECF.Modelo)) <= 4000))
+                if ((diferencaCOO > 1) && (ControleECF.DadosECF.IdFabricante == (int)FabricantesECF.Sweda) && (Util.ToInt32(Util.ObterApenasNumeros(ControleECF.DadosECF.Modelo)) <= 4000))
                 {
                     falhaCancelamento = true;
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(string.Format("ATENÇÃO! A última venda possui {0} pagamentos em TEF, mas o modelo de ECF utilizado permite o estorno de apenas um único comprovante de pagamento TEF.\r\n\r\nPortanto não será possível cancelar esta venda.", diferencaCOO), TiposMensagem.Erro);

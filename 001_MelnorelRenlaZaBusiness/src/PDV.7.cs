@@ -353,7 +353,7 @@ namespace Melnorel.RenlaZa.Business
                 }
 
                 // Sitef gateway. The licence is checked before any transaction is attempted.
-                if (gerenciadorTEF.TipoComunicacaoTEF == TiposComunicacaoTEF.Sitef)
+                if (gerenciadorTEF.TipoComunicacaoTEF == TiposComunicacaoTEF.SiTef)
                 {
                     CacheDados.gravaLogPaa("Iniciando Pagamento Sitef");
                     if (!Sistema.ValidarLicencaUsoServico(ServicosLicencaUso.TEFSiTef))

@@ -215,15 +215,15 @@ namespace Melnorel.RenlaZa.Business
 
                         if (VendaAtual != null && VendaAtual.Iniciada)
                         {
-                            tipoOperacaoGeradoraTroco = TiposOperacaoGeradoraTroco.VENDA;
+                            tipoOperacaoGeradoraTroco = TiposOperacaoGeradoraTroco.Venda;
                         }
                         else if (ReceitaAtual != null)
                         {
-                            tipoOperacaoGeradoraTroco = TiposOperacaoGeradoraTroco.RECEITA;
+                            tipoOperacaoGeradoraTroco = TiposOperacaoGeradoraTroco.Receita;
                         }
                         else if (QuitacaoAtual != null)
                         {
-                            tipoOperacaoGeradoraTroco = TiposOperacaoGeradoraTroco.QUITACAO;
+                            tipoOperacaoGeradoraTroco = TiposOperacaoGeradoraTroco.Quitacao;
                         }
                         else
                         {
@@ -685,13 +685,13 @@ namespace Melnorel.RenlaZa.Business
                         // operation is refused.
                         if (RegistrandoOperacaoPerdaOuConsumoProprio && !emitirNFe)
                         {
-                            CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("A emissão de NF-e está desativada, portanto não será possível finalizar a operação de Consumo Próprio", TiposMensagem.AVISO);
+                            CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("A emissão de NF-e está desativada, portanto não será possível finalizar a operação de Consumo Próprio", TiposMensagem.Aviso);
                             cancelarOperacao = true;
                         }
 
                         if (!cancelarOperacao)
                         {
-                            if (!RegistrandoOperacaoPerdaOuConsumoProprio && VendaAtual.TipoDocumentoFiscal == TiposDocumentoFiscal.CF_E_SAT)
+                            if (!RegistrandoOperacaoPerdaOuConsumoProprio && VendaAtual.TipoDocumentoFiscal == TiposDocumentoFiscal.CFeSAT)
                             {
                                 Melnorel.RenlaZa.SAT.RetornoSAT resultadoSAT = ComunicacaoSAT.RealizarOperacaoSAT(OperacaoSAT.VENDER, new object[] { VendaAtual, textoTelaComplementarCupomNaoFiscal });
 
@@ -759,13 +759,13 @@ namespace Melnorel.RenlaZa.Business
                             // NFC-e is issued automatically only for AUTO sales, and only when it
                             // is active and its validation passes.
                             if (!RegistrandoOperacaoPerdaOuConsumoProprio && VendaAtual.TipoDocumentoFiscal == TiposDocumentoFiscal.AUTO && Sistema.NFCeAtiva &&
-                               DocumentoFiscal.ValidarPossibilidadeEmissaoDocumentoFiscal(TiposDocumentoFiscal.NFC_E).Sucesso)
+                               DocumentoFiscal.ValidarPossibilidadeEmissaoDocumentoFiscal(TiposDocumentoFiscal.NFCe).Sucesso)
                             {
                                 possibilidadeEmissaoNFCe = true;
 
                                 // NFC-e is generated when NF-e will not be issued, or when NF-e
                                 // may cover NFC-e, or when NFC-e is the current document type.
-                                if (!emitirNFe || (NFCe.PermiteAcobertarNFCe || DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.NFC_E))
+                                if (!emitirNFe || (NFCe.PermiteAcobertarNFCe || DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.NFCe))
                                 {
                                     documentoFiscalGeradoComDadosTemporarios = gerarNFCe(out msgNaoPossivelEmitirAutomNFCe);
 
@@ -806,9 +806,9 @@ namespace Melnorel.RenlaZa.Business
                                         {
                                             if (!Venda.VerificarSeVendaContemItensServico(VendaAtual))
                                             {
-                                                if (VendaAtual.TipoDocumentoFiscal == TiposDocumentoFiscal.OUTROS || VendaAtual.TipoDocumentoFiscal == TiposDocumentoFiscal.CF_E_SAT
+                                                if (VendaAtual.TipoDocumentoFiscal == TiposDocumentoFiscal.OUTROS || VendaAtual.TipoDocumentoFiscal == TiposDocumentoFiscal.CFeSAT
                                                     ||
-                                                    (VendaAtual.TipoDocumentoFiscal == TiposDocumentoFiscal.NFC_E && NFCe.PermiteAcobertarNFCe))
+                                                    (VendaAtual.TipoDocumentoFiscal == TiposDocumentoFiscal.NFCe && NFCe.PermiteAcobertarNFCe))
                                                 {
                                                     // Credit-term customers with parameter 7 set to "s"
                                                     // who pay with an on-account note or a freight
@@ -836,7 +836,7 @@ namespace Melnorel.RenlaZa.Business
                                                         // With NFC-e active, the customer data is checked
                                                         // automatically. When none of the conditions hold,
                                                         // the operator is asked whether to link an NF-e.
-                                                        if (Sistema.NFCeAtiva && (!NFCe.PermiteAcobertarNFCe || !possibilidadeEmissaoNFCe || DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.NF_E))
+                                                        if (Sistema.NFCeAtiva && (!NFCe.PermiteAcobertarNFCe || !possibilidadeEmissaoNFCe || DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.NFe))
                                                         {
                                                             if (!documentoFiscalGeradoComDadosTemporarios)
                                                             {
@@ -943,7 +943,7 @@ namespace Melnorel.RenlaZa.Business
 
                         CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("ATENÇÃO! Houve um problema na emissão do documento fiscal" +
                                                                            ", portanto a " + descricaoOperacao + " foi cancelada!" +
-                                                                           (Util.IsNullOrTrimEmpty(msgNaoPossivelEmitirAutomNFCe) ? string.Empty : "\r\n" + "\r\n" + msgNaoPossivelEmitirAutomNFCe), ET.TiposMensagem.AVISO);
+                                                                           (Util.IsNullOrTrimEmpty(msgNaoPossivelEmitirAutomNFCe) ? string.Empty : "\r\n" + "\r\n" + msgNaoPossivelEmitirAutomNFCe), ET.TiposMensagem.Aviso);
 
                         retornarCaixaLivreMesmoEmCasoDeErro = true;
 

@@ -62,7 +62,7 @@ namespace Melnorel.RenlaZa.Business
 
             // An NFC-e that was generated but marked not authorised is still attached to the sale,
             // yet the call reports failure. Any other authorisation state counts as success.
-            return !(nfce.SituacaoAutorizacaoGeracao == Data.Enum.SituacoesAutorizacaoGeracaoNFCe.NaoAutorizado);
+            return !(nfce.SituacaoAutorizacaoGeracao == Data.Enum.SituacoesAutorizacaoGeracaoNFCe.NaoAutorizada);
         }
 
         private static void cancelarTodosPagamentosOperacaoAtual()

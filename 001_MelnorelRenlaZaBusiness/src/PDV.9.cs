@@ -1018,7 +1018,7 @@ namespace Melnorel.RenlaZa.Business
                         // When ExecutandoAplicativoPOSWiFi is true, only SAT or NaoDefinido
                         // document types can continue; any other type cancels the sale.
                         if (Melnorel.RenlaZa.Data.CacheDados.ExecutandoAplicativoPOSWiFi
-                            && (VendaAtual.TipoDocumentoFiscal != Data.Enum.TiposDocumentoFiscal.Sat && VendaAtual.TipoDocumentoFiscal != Data.Enum.TiposDocumentoFiscal.NaoDefinido))
+                            && (VendaAtual.TipoDocumentoFiscal != Data.Enum.TiposDocumentoFiscal.SAT && VendaAtual.TipoDocumentoFiscal != Data.Enum.TiposDocumentoFiscal.NaoDefinido))
                             cancelarVenda = true;
 
                         if (!cancelarVenda)
@@ -1029,9 +1029,9 @@ namespace Melnorel.RenlaZa.Business
                             // A SAT sale is issued only when validation passes and
                             // NFVendaPDVCFeSAT is false; the flag is reset to false only on the
                             // successful end of this method.
-                            if (!RegistrandoOperacaoPerdaOuConsumoProprio && VendaAtual.TipoDocumentoFiscal == TiposDocumentoFiscal.Sat)
+                            if (!RegistrandoOperacaoPerdaOuConsumoProprio && VendaAtual.TipoDocumentoFiscal == TiposDocumentoFiscal.SAT)
                             {
-                                ResultadoMetodo resultadoValidacao = DocumentoFiscal.ValidarPossibilidadeEmissaoDocumentoFiscal(TiposDocumentoFiscal.Sat);
+                                ResultadoMetodo resultadoValidacao = DocumentoFiscal.ValidarPossibilidadeEmissaoDocumentoFiscal(TiposDocumentoFiscal.SAT);
                                 if (resultadoValidacao.Sucesso && !CacheDados.NFVendaPDVCFeSAT)
                                 {
 
@@ -1309,7 +1309,7 @@ namespace Melnorel.RenlaZa.Business
                                             // by an NF-e, a customer with a payment term and
                                             // LerParametro(7) equal to "s" paying by term note or
                                             // freight letter does not get an NF-e.
-                                            if (VendaAtual.TipoDocumentoFiscal == TiposDocumentoFiscal.CupomFiscalComum || VendaAtual.TipoDocumentoFiscal == TiposDocumentoFiscal.Sat ||
+                                            if (VendaAtual.TipoDocumentoFiscal == TiposDocumentoFiscal.CupomFiscalComum || VendaAtual.TipoDocumentoFiscal == TiposDocumentoFiscal.SAT ||
                                                 (VendaAtual.TipoDocumentoFiscal == TiposDocumentoFiscal.NotaFiscalConsumidorEletronica && NFCe.PermiteAcobertarNFCe))
                                             {
                                                 if (VendaAtual.Cliente != null && VendaAtual.Cliente.Id > 0 && !((VendaAtual.Cliente as Data.Cliente).ValidarClientePreferencialConsumidor())

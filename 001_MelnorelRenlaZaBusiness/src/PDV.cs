@@ -300,7 +300,7 @@ namespace Melnorel.RenlaZa.Business
                                 if (Util.IsNullOrTrimEmpty(usuario) || cnpj <= 0 ||
                                     Util.IsNullOrTrimEmpty(senha))
                                 {
-                                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("ATENÇÃO! O sistema foi configurado para usar a consulta de cheques 'Federal Cheque', mas os dados de acesso estão incompletos no certificado.\r\n\r\nA consulta de cheques não poderá ser utilizada. Entre em contato com a Beltaro ou um de seus credenciados.", TiposMensagem.warning);
+                                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("ATENÇÃO! O sistema foi configurado para usar a consulta de cheques 'Federal Cheque', mas os dados de acesso estão incompletos no certificado.\r\n\r\nA consulta de cheques não poderá ser utilizada. Entre em contato com a Beltaro ou um de seus credenciados.", TiposMensagem.Warning);
                                 }
                                 else
                                 {
@@ -327,7 +327,7 @@ namespace Melnorel.RenlaZa.Business
                     // ignored, and startup continues either way.
                     if (!rm.Sucesso &&
                         !Util.IsNullOrEmpty(rm.Mensagem))
-                        CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(rm.Mensagem, TiposMensagem.warning);
+                        CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(rm.Mensagem, TiposMensagem.Warning);
 
                     //Carrega o roteamento de produtos x filas de produção do PDA, sendo necessário para realizar o roteamento dos produtos no momento de inserí-los.
                     FilaProducao.CarregarRoteamentoFilaProducaoPDA();
@@ -638,7 +638,7 @@ namespace Melnorel.RenlaZa.Business
                     PDV.VendaAtual.Cliente.Prazo.Id > 0)
                 {
                     // The warning shows the customer's code and name before false is returned.
-                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK($"{PDV.VendaAtual.Cliente.Codigo} - {PDV.VendaAtual.Cliente.Nome} \n\nEsse cliente possui um prazo, portanto a única forma de pagamento permitida é 'Nota a prazo'", TiposMensagem.warning);
+                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK($"{PDV.VendaAtual.Cliente.Codigo} - {PDV.VendaAtual.Cliente.Nome} \n\nEsse cliente possui um prazo, portanto a única forma de pagamento permitida é 'Nota a prazo'", TiposMensagem.Warning);
                     return false;
                 }
             }
@@ -744,7 +744,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 string msg = "Os dados do CRMBonus não puderam ser recuperados para aplicar os descontos na venda.\nPara evitar problemas, recomenda-se cancelar a venda e reiniciar o processo para aplicação dos bônus.";
                 Util.GerarLog(TiposLog.Erro, $"{msg} - {ex}");
-                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(msg, TiposMensagem.warning);
+                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(msg, TiposMensagem.Warning);
             }
 
             // Moves past the highest attendance number found, so new items start a new attendance.

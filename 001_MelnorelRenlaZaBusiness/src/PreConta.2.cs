@@ -680,7 +680,7 @@ namespace Melnorel.RenlaZa.Business
                 // automation fueling, then nozzle, then service, and otherwise the product.
                 if (itemVenda.AbastecimentoAutomacao != null && itemVenda.AbastecimentoAutomacao.Id > 0)
                 {
-                    tipoEntidadeItemVenda = TiposEntidadeItemVenda.Abastecimento;
+                    tipoEntidadeItemVenda = TiposEntidadeItemVenda.ABASTECIMENTO;
                     entidade = new AbastecimentoPendente(itemVenda.AbastecimentoAutomacao);
                 }
                 else if (itemVenda.Bico != null && itemVenda.Bico.Id > 0)
@@ -902,7 +902,7 @@ namespace Melnorel.RenlaZa.Business
         public static void LiberarFicha(Data.FichaPreConta ficha)
         {
             List<ComandoBD> comandosBDTransf = new List<ComandoBD>();
-            ficha.Situacao = SituacoesFichaPreConta.Disponível;
+            ficha.Situacao = SituacoesFichaPreConta.Disponivel;
             ficha.NumeroTerminalEditando = 0;
             if (ficha.PreConta != null)
             {
@@ -1240,7 +1240,7 @@ namespace Melnorel.RenlaZa.Business
                 where ipc.produto_id is not null
                 and ipc.situacao = {2}
                 )",
-                (short)SituacoesVenda.EmEdicao, (short)SituacoesFichaPreConta.Disponível, (short)SituacoesItemVenda.Ativo
+                (short)SituacoesVenda.EmEdicao, (short)SituacoesFichaPreConta.Disponivel, (short)SituacoesItemVenda.Ativo
             );
 
             if (Sistema.GerarLogsAdicionais)
@@ -1272,7 +1272,7 @@ namespace Melnorel.RenlaZa.Business
                 and ipc.situacao = {2}
                 and ipc.local_estoque_id = lep.local_estoque_id
                 )",
-                    (short)SituacoesVenda.EmEdicao, (short)SituacoesFichaPreConta.Disponível, (short)SituacoesItemVenda.Ativo
+                    (short)SituacoesVenda.EmEdicao, (short)SituacoesFichaPreConta.Disponivel, (short)SituacoesItemVenda.Ativo
                 );
 
                 if (Sistema.GerarLogsAdicionais)
@@ -1697,7 +1697,7 @@ namespace Melnorel.RenlaZa.Business
 
                 foreach (ItemPreConta itemPreVenda in fichaPreConta.PreConta.Itens)
                 {
-                    if (itemPreVenda.TipoEntidade == TiposEntidadeItemVenda.Bico || itemPreVenda.TipoEntidade == TiposEntidadeItemVenda.Abastecimento)
+                    if (itemPreVenda.TipoEntidade == TiposEntidadeItemVenda.Bico || itemPreVenda.TipoEntidade == TiposEntidadeItemVenda.ABASTECIMENTO)
                     {
                         // Fuel quantities may use up to 7 characters, and other items 3. A shorter
                         // quantity gives its spare width to the description.
@@ -2209,7 +2209,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     entidade = DAO.RecuperarUnico<Bico>(itemVenda.Bico.Id);
                 }
-                else if (itemVenda.TipoEntidade == TiposEntidadeItemVenda.Abastecimento)
+                else if (itemVenda.TipoEntidade == TiposEntidadeItemVenda.ABASTECIMENTO)
                 {
                     if (itemVenda.AbastecimentoAutomacao.IdAbastecimentoPendente > 0)
                         entidade = DAO.RecuperarUnico<AbastecimentoPendente>(itemVenda.AbastecimentoAutomacao.IdAbastecimentoPendente);

@@ -423,7 +423,7 @@ namespace Melnorel.RenlaZa.Business
                         List<ComandoBD> comandosBD = new List<ComandoBD>();
                         foreach (var pont in pontuacoesProcessando)
                         {
-                            pont.SituacaoEnvio = SituacoesEnvioPontuacaoProgramaFidelidade.Enviado;
+                            pont.SituacaoEnvio = SituacoesEnvioPontuacaoProgramaFidelidade.Enviada;
                             comandosBD.Add(new ComandoBD(pont, TipoComandoBD.Atualizar));
                         }
 

@@ -220,7 +220,7 @@ namespace Melnorel.RenlaZa.Business
 
                     // Para boletos vinculados a nota, só é possivel quitar se a nota estiver autorizada
                     if (doc.BoletoVinculadoNFNaoAutorizada || (doc.Documento.Trim() == "NF" && doc.StatusNFPFWin != null &&
-                        doc.StatusNFPFWin != StatusNfPfWin.Autorizado))
+                        doc.StatusNFPFWin != StatusNfPfWin.Autorizada))
                     {
                         documentosNotBoletoAutorizada.Add(doc);
                         continue;

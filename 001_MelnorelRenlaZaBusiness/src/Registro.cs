@@ -1638,8 +1638,8 @@ namespace Melnorel.RenlaZa.Business
                     {
                         // Mostra uma janela de opções para a seleção da empresa
                         List<ColunaGridSelecao> colunas = new List<ColunaGridSelecao>();
-                        colunas.Add(new ColunaGridSelecao() { Descricao = "Número de Série", Propriedade = "NumeroSerieRegistro", TipoCampo = TiposCampoPesquisa.INTEIRO, LarguraMinima = 100 });
-                        colunas.Add(new ColunaGridSelecao() { Descricao = "Razão Social", Propriedade = "RazaoSocial", TipoCampo = TiposCampoPesquisa.TEXTO, LarguraMinima = 400 });
+                        colunas.Add(new ColunaGridSelecao() { Descricao = "Número de Série", Propriedade = "NumeroSerieRegistro", TipoCampo = TiposCampoPesquisa.Inteiro, LarguraMinima = 100 });
+                        colunas.Add(new ColunaGridSelecao() { Descricao = "Razão Social", Propriedade = "RazaoSocial", TipoCampo = TiposCampoPesquisa.Texto, LarguraMinima = 400 });
                         var retorno = CacheDados.ComunicacaoUsuario.ApresentarGridSelecao("Empresas", colunas, registro.Empresas, "Selecione a empresa :");
 
                         if (retorno.Resultado.Equals(TiposRetornoComunicacaoUsuario.CANCELADO))
@@ -1695,7 +1695,7 @@ namespace Melnorel.RenlaZa.Business
                                                                                cnpjCliente +
                                                                                (Util.IsNullOrTrimEmpty(razaoeNomeFantasiaBD) ? string.Empty : " - " + razaoeNomeFantasiaBD) +
                                                                                ") não consta no certificado informado.\nEntre em contato com o suporte técnico.",
-                                                                               Data.Enum.TiposMensagem.ERRO);
+                                                                               Data.Enum.TiposMensagem.Erro);
                             return false;
                         }
                         else

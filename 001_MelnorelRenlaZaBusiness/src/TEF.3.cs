@@ -527,7 +527,7 @@ namespace Melnorel.RenlaZa.Business
                     pagamentosOperacao = p.Venda.Pagamentos;
                     mensagemApresentar = "Transação não efetuada. Favor reter o Cupom.";
                 }
-                else if (p.TipoOperacaoCorrespondenteBancario != TipoOperacaoCorrespondenteBancario.Nenhum)
+                else if (p.TipoOperacaoCorrespondenteBancario != TipoOperacaoCorrespondenteBancario.Nenhuma)
                 {
                     IList<PagamentoConta> pagamentosCorrespondenteBancarioConfirmados = new List<PagamentoConta>();
 

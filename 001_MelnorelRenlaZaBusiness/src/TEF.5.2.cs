@@ -462,7 +462,7 @@ namespace Melnorel.RenlaZa.Business
         {
             if (CacheDados.GerenciadorTEFCliSiTef != null && CacheDados.GerenciadorTEFCliSiTef.Id > 0 && detalhePgtoCartao.GerenciadorId == CacheDados.GerenciadorTEFCliSiTef.Id)
             {
-                return SistemasTEF.SiTEF;
+                return SistemasTEF.SiTef;
             }
             else if (CacheDados.GerenciadorTEF_DTEF != null && CacheDados.GerenciadorTEF_DTEF.Id > 0 && detalhePgtoCartao.GerenciadorId == CacheDados.GerenciadorTEF_DTEF.Id)
             {

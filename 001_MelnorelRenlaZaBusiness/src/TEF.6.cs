@@ -249,7 +249,7 @@ namespace Melnorel.RenlaZa.Business
                         CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível inicializar o TEF Auttar.\r\n\r\n" + result.Mensagem, TiposMensagem.Erro, "Auttar");
                     }
                 }
-                else if (gerenciadorTEF.TipoComunicacaoTEF == TiposComunicacaoTEF.QrBeltaro)
+                else if (gerenciadorTEF.TipoComunicacaoTEF == TiposComunicacaoTEF.QRBeltaro)
                 {
                     CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Inicializando gerenciador " + gerenciadorTEFReal.NomeTela);
 

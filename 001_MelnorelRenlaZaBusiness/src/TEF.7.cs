@@ -269,7 +269,7 @@ namespace Melnorel.RenlaZa.Business
                             };
                         }
 
-                        pagamentoContaEstorno.Situacao = SituacaoPagamentoConta.Estornado;
+                        pagamentoContaEstorno.Situacao = SituacaoPagamentoConta.Estornada;
                         pagamentoContaEstorno.DataEstorno = DateTime.Today;
                         pagamentoContaEstorno.NSUTransacaoOriginal = transacaoCorrespondente.NSUTransacaoCorrespondenteBancarioOriginal;
                         pagamentoContaEstorno.NSUCorrespondenteBancarioOriginal = transacaoCorrespondente.NSUCorrespondenteBancarioOriginal;
@@ -298,7 +298,7 @@ namespace Melnorel.RenlaZa.Business
             // other state is ever written here.
             SituacaoPagamentoConta situacaoPagamentoConta = SituacaoPagamentoConta.PendeteNoPfWin;
             if (tipoOperacaoCorrespondenteBancario == TipoOperacaoCorrespondenteBancario.Estorno)
-                situacaoPagamentoConta = SituacaoPagamentoConta.Estornado;
+                situacaoPagamentoConta = SituacaoPagamentoConta.Estornada;
 
             pagamentoConta.Situacao = situacaoPagamentoConta;
             // The payment's Receita becomes the current one and is then detached, so the saved

@@ -38,7 +38,7 @@ namespace Melnorel.RenlaZa.Business
             DetachedCriteria dc = DetachedCriteria.For<ReplicacaoFalha>();
             dc.SetProjection(Data.Extensions.SetAlias("this.IdTarefaReplicacao"));
             dc.Add(Restrictions.Eq("this.Resolvida", false));
-            dc.Add(Restrictions.Eq("this.SentidoReplicacaoNumerico", (short)(Data.Enum.SentidoReplicacao.CaixaParaRetaguarda)));
+            dc.Add(Restrictions.Eq("this.SentidoReplicacaoNumerico", (short)(Data.Enum.SentidosReplicacao.CaixaParaRetaguarda)));
 
             // Takes new tasks above the last id plus older ones that still have an unresolved
             // failure, so failed tasks are retried. Results are capped at 1000 in ascending Id

@@ -31,7 +31,7 @@ namespace Melnorel.RenlaZa.Business
             subfalha.SetProjection(Extensions.SetAlias("this.IdTarefaReplicacao"));
             subfalha.Add(Restrictions.Eq("this.Resolvida", false));
             //Apenas de origem do caixa
-            subfalha.Add(Restrictions.Eq("this.SentidoReplicacaoNumerico", (Int16)SentidoReplicacao.Caixa_Para_Retaguarda));
+            subfalha.Add(Restrictions.Eq("this.SentidoReplicacaoNumerico", (Int16)SentidosReplicacao.CaixaParaRetaguarda));
 
             ICriteria resultado = obterCriteriaPesquisa(sessao)
                 .Add(Restrictions.Or(

@@ -288,7 +288,7 @@ namespace Melnorel.RenlaZa.Business
                             doc = new NFCe();
                             ((doc as NFCe)).Serie = regd[31] as string;
                             break;
-                        case TiposDocumentoFiscal.CF_eSAT:
+                        case TiposDocumentoFiscal.CFeSAT:
                             doc = new CFeSAT();
                             break;
                         case TiposDocumentoFiscal.NFe:
@@ -462,7 +462,7 @@ namespace Melnorel.RenlaZa.Business
                         case TiposDocumentoFiscal.NFe:
                             obj.DocumentoFiscal = new NFe { Id = documentoFiscalId };
                             break;
-                        case TiposDocumentoFiscal.CF_eSAT:
+                        case TiposDocumentoFiscal.CFeSAT:
                             obj.DocumentoFiscal = new CFeSAT { Id = documentoFiscalId };
                             break;
                         case TiposDocumentoFiscal.NFSe:

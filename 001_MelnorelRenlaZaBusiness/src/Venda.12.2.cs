@@ -299,7 +299,7 @@ namespace Melnorel.RenlaZa.Business
 
         public static List<ItemVenda> ObterItensValidos(Melnorel.RenlaZa.Data.Venda venda)
         {
-            return venda.Itens.Where<ItemVenda>(i => i.Situacao == SituacoesItemVenda.Efetivada).ToList<ItemVenda>();
+            return venda.Itens.Where<ItemVenda>(i => i.Situacao == SituacoesItemVenda.Efetivado).ToList<ItemVenda>();
         }
 
         /// <summary>
@@ -397,7 +397,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 foreach (ItemVenda venda2 in venda.Itens)
                 {
-                    if ((((venda2.Situacao == SituacoesItemVenda.Efetivada) && (venda2.Bico != null)) && (venda2.Bico.Id > 0)) && ((venda2.AbastecimentoAutomacao == null) || (venda2.AbastecimentoAutomacao.Id <= 0)))
+                    if ((((venda2.Situacao == SituacoesItemVenda.Efetivado) && (venda2.Bico != null)) && (venda2.Bico.Id > 0)) && ((venda2.AbastecimentoAutomacao == null) || (venda2.AbastecimentoAutomacao.Id <= 0)))
                     {
                         if ((venda2.EncerranteAbastecimentoSemAutomacao == null) || (venda2.EncerranteAbastecimentoSemAutomacao.Id <= 0))
                         {

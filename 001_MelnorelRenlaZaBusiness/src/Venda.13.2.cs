@@ -35,7 +35,7 @@ namespace Melnorel.RenlaZa.Business
             // every non-cancelled item with no share.
             if (venda.ValorDescontoSubtotal <= 0)
             {
-                return alterarItensVenda ? new List<ItemVendaSimulado>() : venda.Itens.Where(item => item.Situacao != Data.Enum.SituacoesItemVenda.Cancelada).Select(item => new ItemVendaSimulado(item)).ToList();
+                return alterarItensVenda ? new List<ItemVendaSimulado>() : venda.Itens.Where(item => item.Situacao != Data.Enum.SituacoesItemVenda.Cancelado).Select(item => new ItemVendaSimulado(item)).ToList();
             }
 
             if (alterarItensVenda)

@@ -297,7 +297,7 @@ namespace Melnorel.RenlaZa.Business
             // Adds the Pendente send situation to the same inclusive date-and-turno range as
             // above, and orders the result by ascending id.
             ICriteria criteria = obterCriteriaPontuacoesFidelidade(programa, recuperarProdutos, recuperarCodigosBarrasProdutos, recuperarPagamentosVendas, recuperarPontuacoesCaixaAberto)
-                .Add(Restrictions.Eq("this.SituacaoEnvioNumerico", (short)(ProgramasFidelidadeSituacoesEnvios.Pendente)))
+                .Add(Restrictions.Eq("this.SituacaoEnvioNumerico", (short)(SituacoesEnvioPontuacaoProgramaFidelidade.Pendente)))
                  .Add(Restrictions.Or(
                          Restrictions.Gt("Caixa.DataMovimento", dataInicial),
                          Restrictions.And(

@@ -258,7 +258,7 @@ namespace Melnorel.RenlaZa.Business
         {
             // True when the fiscal document type is NFCE or a NotaFiscal is attached, whichever
             // holds.
-            return (venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFCE) || (venda.NotaFiscal != null);
+            return (venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFCe) || (venda.NotaFiscal != null);
         }
 
         /// <summary>

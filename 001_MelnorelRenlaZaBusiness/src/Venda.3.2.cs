@@ -92,7 +92,7 @@ namespace Melnorel.RenlaZa.Business
                     string quantidade;
                     // Fuel-type items always show three decimals. Other quantities use the default
                     // format of the current culture.
-                    if (item.TipoEntidade == TiposEntidadeItemVenda.Cruzamento || item.TipoEntidade == TiposEntidadeItemVenda.Abastecimento)
+                    if (item.TipoEntidade == TiposEntidadeItemVenda.Cruzamento || item.TipoEntidade == TiposEntidadeItemVenda.ABASTECIMENTO)
                     {
                         quantidade = item.Quantidade.ToString("0.000");
                     }

@@ -455,7 +455,7 @@ namespace Melnorel.RenlaZa.Business {
             List<ComandoBD> comandos = new List<ComandoBD>();
 
             //gera notas de entregas futuras de saida
-            if (venda.TipoDocumentoFiscal == Enum.TiposDocumentoFiscal.NF_E) {
+            if (venda.TipoDocumentoFiscal == Enum.TiposDocumentoFiscal.NFe) {
                 // For an NF-e sale, a new NFe record is made only when the stored number differs
                 // from the generated invoice number, and a replication task for the document
                 // update is queued with it.

@@ -47,7 +47,7 @@ namespace Melnorel.RenlaZa.Business
                     Data.FichaPreConta ficha = FichaPreConta.RecuperarFichaPorId(preConta.IdFichaPreConta);
                     // Pre-bills whose tab is missing or not Aberto still go into the out list, but
                     // their item ids are not returned.
-                    if (ficha != null && ficha.Situacao == SituacoesFichaPreConta.Aberto)
+                    if (ficha != null && ficha.Situacao == SituacoesFichaPreConta.Aberta)
                     {
                         retorno.AddRange((from i in preConta.Itens select i.Id).ToList<int>());
                     }
@@ -347,7 +347,7 @@ namespace Melnorel.RenlaZa.Business
                     }
 
                     //Libera a ficha da PreConta
-                    fpcBaixada.Situacao = SituacoesFichaPreConta.Aberto;
+                    fpcBaixada.Situacao = SituacoesFichaPreConta.Aberta;
                     fpcBaixada.NumeroTerminalEditando = 0;
                     fpcBaixada.PreConta = null;
 

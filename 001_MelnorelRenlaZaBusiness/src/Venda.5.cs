@@ -92,7 +92,7 @@ namespace Melnorel.RenlaZa.Business
             // queued for saving at most once, further down.
             bool transferirSaldoObterAbertura = false;
 			List<ComandoBD> comandos = new List<ComandoBD>();
-            venda.Situacao = SituacoesVenda.Ativa;//postergar gravação
+            venda.Situacao = SituacoesVenda.Ativo;//postergar gravação
             //LogPaa
             if (CacheDados.ExecutandoAplicativoSmartPos) CacheDados.gravaLogSmartPos(Sistema.VersaoSmartPos + ": SmartPOS/Venda/Finalizar - Situação da venda alterada para encerrada válida");
             CacheDados.gravaLogPaa("/Venda/Finalizar - Situação da venda alterada para encerrada válida");
@@ -252,7 +252,7 @@ namespace Melnorel.RenlaZa.Business
 						}
                         // The paid pre-account is marked active and updated, which requires
                         // reading PreConta before it is detached a few lines below.
-                        fichaBaixadaNestaVenda.PreConta.Situacao = SituacoesVenda.Ativa;
+                        fichaBaixadaNestaVenda.PreConta.Situacao = SituacoesVenda.Ativo;
                         comandos.Add(new ComandoBD() { TipoComando = TipoComandoBD.Atualizar, Objeto = fichaBaixadaNestaVenda.PreConta });
                     }
 
@@ -283,7 +283,7 @@ namespace Melnorel.RenlaZa.Business
 
 
 			// For NFC-e and CF-e SAT every item is updated regardless of its situation.
-			if (venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFC_e || venda.TipoDocumentoFiscal == TiposDocumentoFiscal.CF_e_SAT)
+			if (venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFCe || venda.TipoDocumentoFiscal == TiposDocumentoFiscal.CFeSAT)
 			{
                 //LogPaa
                 if (CacheDados.ExecutandoAplicativoSmartPos) CacheDados.gravaLogSmartPos(Sistema.VersaoSmartPos + ": SmartPOS/Venda/Finalizar - Venda NFCe ou SAT");
@@ -313,7 +313,7 @@ namespace Melnorel.RenlaZa.Business
             DAO.ExecutarComandosTransacionados(comandos);
 
 			// The last NFC-e issue marker is recorded only after the sale data is stored.
-			if (venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFC_e)
+			if (venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFCe)
 			{
                 //LogPaa
                 if (CacheDados.ExecutandoAplicativoSmartPos) CacheDados.gravaLogSmartPos("Venda NFCe");
@@ -323,7 +323,7 @@ namespace Melnorel.RenlaZa.Business
 
 			// Pending card transactions are confirmed only for common sales not issued as NFS-e;
 			// DTEF takes precedence, so QR Beltaro is confirmed only when no DTEF transactions exist.
-			if (venda.TipoVenda == TiposVenda.Comum && venda.TipoDocumentoFiscal != TiposDocumentoFiscal.NFS_e)
+			if (venda.TipoVenda == TiposVenda.Comum && venda.TipoDocumentoFiscal != TiposDocumentoFiscal.NFSe)
 			{
                 //LogPaa
                 if (CacheDados.ExecutandoAplicativoSmartPos) CacheDados.gravaLogSmartPos("Venda = Venda CupomFiscal");
@@ -336,7 +336,7 @@ namespace Melnorel.RenlaZa.Business
 
             // On the POS WiFi application, delivery sales not issued as NFS-e also confirm their
             // QR Beltaro transactions.
-            if (CacheDados.ExecutandoAplicativoPOSWiFi && venda.TipoVenda == TiposVenda.Delivery && venda.TipoDocumentoFiscal != TiposDocumentoFiscal.NFS_e && 
+            if (CacheDados.ExecutandoAplicativoPOSWiFi && venda.TipoVenda == TiposVenda.Delivery && venda.TipoDocumentoFiscal != TiposDocumentoFiscal.NFSe && 
                 PDV.ConjuntoTransacoesQRBeltaro != null && !Util.IsNullOrEmpty(PDV.ConjuntoTransacoesQRBeltaro.Transacoes))
             {
                 QrBeltaro.ConfirmarConjuntoTransacoes(venda.Guid.ToString(), PDV.ConjuntoTransacoesQRBeltaro, true); 
@@ -424,7 +424,7 @@ namespace Melnorel.RenlaZa.Business
 						CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Imprimindo RPS");
 						ComunicacaoECF.ImprimirRelatorioGerencial(Fiscal.IndiceTipoRelatorioGerencialRPS, textoComplementarCupom);
 					}
-					else if (vendaUltimaVenda.TipoDocumentoFiscal == TiposDocumentoFiscal.CF_e_SAT)
+					else if (vendaUltimaVenda.TipoDocumentoFiscal == TiposDocumentoFiscal.CFeSAT)
 					{
 						ResultadoMetodo resultado = ComunicacaoSAT.ReimprimirExtratoCFeSAT(vendaUltimaVenda);
 						// A failed SAT reprint shows its message only when the message is not
@@ -434,7 +434,7 @@ namespace Melnorel.RenlaZa.Business
 							CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(resultado.Mensagem);
 						}
 					}
-					else if (vendaUltimaVenda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFC_e)
+					else if (vendaUltimaVenda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFCe)
 						NFCe.ReimprimirDanfeNFCe(vendaUltimaVenda);
 					else if (vendaUltimaVenda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFS_e_Nacional)
 						NFSe.ImprimirComprovanteNota(vendaUltimaVenda, true);

@@ -28,7 +28,7 @@ namespace Melnorel.RenlaZa.Business
                 // Looks for the highest cancellation sequence already used in this sale, so the
                 // new cancellation gets the next number. Example: if items were cancelled with 1
                 // and 2, this one gets 3. The first cancellation gets 1.
-                if (item.Situacao == SituacoesItemVenda.CANCELADO && item.SequenciaCancelamento > sequenciaCancelamentoAux)
+                if (item.Situacao == SituacoesItemVenda.Cancelado && item.SequenciaCancelamento > sequenciaCancelamentoAux)
                 {
                     sequenciaCancelamentoAux = item.SequenciaCancelamento;
                 }
@@ -46,7 +46,7 @@ namespace Melnorel.RenlaZa.Business
             itemVenda.ItemReferenciaCancelamento = venda.Itens.GetObjectInSpecifiedPosition(venda.Itens.Count - 1).NumeroItem;
             itemVenda.SequenciaCancelamento = ++sequenciaCancelamentoAux;
             itemVenda.ItemRecemInclusoOuAlterado = true;
-            itemVenda.Situacao = SituacoesItemVenda.CANCELADO;
+            itemVenda.Situacao = SituacoesItemVenda.Cancelado;
 
             // Only the net total is reduced, by the item's total, and the result is rounded to 2
             // decimals. Example: 150.00 - 49.99 = 100.01.
@@ -68,7 +68,7 @@ namespace Melnorel.RenlaZa.Business
             // the stored hash matches the updated record.
             if (itemVenda.AbastecimentoAutomacao != null && itemVenda.AbastecimentoAutomacao.Id > 0)
             {
-                itemVenda.AbastecimentoAutomacao.Situacao = SituacoesAbastecimentoAutomacao.CANCELADO;
+                itemVenda.AbastecimentoAutomacao.Situacao = SituacoesAbastecimentoAutomacao.Cancelado;
                 itemVenda.AbastecimentoAutomacao.NumeroDocumentoFiscal = 0;
                 itemVenda.AbastecimentoAutomacao.HashCodePAFECF = Fiscal.GerarHashCodePAFECF(itemVenda.AbastecimentoAutomacao);
                 comandos.Add(new ComandoBD() { Objeto = itemVenda.AbastecimentoAutomacao, TipoComando = TipoComandoBD.Atualizar });
@@ -82,7 +82,7 @@ namespace Melnorel.RenlaZa.Business
 
                 if (abastecimentoPendente != null)
                 {
-                    abastecimentoPendente.Situacao = SituacoesAbastecimentoPendente.PENDENTE;
+                    abastecimentoPendente.Situacao = SituacoesAbastecimentoPendente.Pendente;
                     abastecimentoPendente.IdVenda = 0;
                     abastecimentoPendente.NumeroPDV = 0;
 
@@ -157,8 +157,8 @@ namespace Melnorel.RenlaZa.Business
                 .CreateAlias("Venda.Caixa", "Caixa", NHibernate.SqlCommand.JoinType.InnerJoin)
                 .Add(Restrictions.Eq("Caixa.DataMovimento", Sistema.UltimoCaixa.DataMovimento))
                 .Add(Restrictions.Eq("Caixa.Turno", Sistema.UltimoCaixa.Turno))
-                .Add(Restrictions.Eq("Venda.SituacaoNumerica", (short)global::Melnorel.RenlaZa.Data.Enum.SituacoesVenda.FINALIZADA))
-                .Add(Restrictions.Eq("this.SituacaoNumerica", (short)global::Melnorel.RenlaZa.Data.Enum.SituacoesItemVenda.NORMAL))
+                .Add(Restrictions.Eq("Venda.SituacaoNumerica", (short)global::Melnorel.RenlaZa.Data.Enum.SituacoesVenda.Finalizada))
+                .Add(Restrictions.Eq("this.SituacaoNumerica", (short)global::Melnorel.RenlaZa.Data.Enum.SituacoesItemVenda.Normal))
                 .Add(Restrictions.IsNotNull("this.Bico"));
             // Without multi-nozzle management, an automated fueling counts in this shift only if
             // its pending id is above the last one that nozzle got in the previous shift. Sales
@@ -269,8 +269,8 @@ namespace Melnorel.RenlaZa.Business
                 );
             }
 
-            criteria.Add(Restrictions.Eq("Venda.SituacaoNumerica", (short)global::Melnorel.RenlaZa.Data.Enum.SituacoesVenda.FINALIZADA))
-                .Add(Restrictions.Eq("this.SituacaoNumerica", (short)global::Melnorel.RenlaZa.Data.Enum.SituacoesItemVenda.NORMAL))
+            criteria.Add(Restrictions.Eq("Venda.SituacaoNumerica", (short)global::Melnorel.RenlaZa.Data.Enum.SituacoesVenda.Finalizada))
+                .Add(Restrictions.Eq("this.SituacaoNumerica", (short)global::Melnorel.RenlaZa.Data.Enum.SituacoesItemVenda.Normal))
                 .Add(Restrictions.IsNotNull("this.Bico"));
             // For each nozzle, an automated fueling counts only if its pending id is above the
             // last pending id recorded for that nozzle. Sales with no fueling record always count.
@@ -378,10 +378,10 @@ namespace Melnorel.RenlaZa.Business
                     .CreateAlias("this.Venda", "Venda", NHibernate.SqlCommand.JoinType.InnerJoin)
                     .CreateAlias("Venda.Caixa", "Caixa", NHibernate.SqlCommand.JoinType.InnerJoin)
                     .Add(Restrictions.Or(
-                        Restrictions.Eq("Venda.SituacaoNumerica", (short)global::Melnorel.RenlaZa.Data.Enum.SituacoesVenda.FINALIZADA),
-                        Restrictions.Eq("Venda.SituacaoNumerica", (short)global::Melnorel.RenlaZa.Data.Enum.SituacoesVenda.CANCELADA)
+                        Restrictions.Eq("Venda.SituacaoNumerica", (short)global::Melnorel.RenlaZa.Data.Enum.SituacoesVenda.Finalizada),
+                        Restrictions.Eq("Venda.SituacaoNumerica", (short)global::Melnorel.RenlaZa.Data.Enum.SituacoesVenda.Cancelada)
                     ))
-                    .Add(Restrictions.Eq("this.SituacaoNumerica", (short)global::Melnorel.RenlaZa.Data.Enum.SituacoesItemVenda.NORMAL))
+                    .Add(Restrictions.Eq("this.SituacaoNumerica", (short)global::Melnorel.RenlaZa.Data.Enum.SituacoesItemVenda.Normal))
                     .Add(Restrictions.Eq("this.ItemVendaReferenteKitProdutos", false));
 
                 // With this flag, the query takes the last cash register's shift and every later
@@ -463,10 +463,10 @@ namespace Melnorel.RenlaZa.Business
                     .CreateAlias("ItemVenda.Venda", "Venda", NHibernate.SqlCommand.JoinType.InnerJoin)
                     .CreateAlias("Venda.Caixa", "Caixa", NHibernate.SqlCommand.JoinType.InnerJoin)
                     .Add(Restrictions.Or(
-                        Restrictions.Eq("Venda.SituacaoNumerica", (short)SituacoesVenda.FINALIZADA),
-                        Restrictions.Eq("Venda.SituacaoNumerica", (short)SituacoesVenda.CANCELADA)
+                        Restrictions.Eq("Venda.SituacaoNumerica", (short)SituacoesVenda.Finalizada),
+                        Restrictions.Eq("Venda.SituacaoNumerica", (short)SituacoesVenda.Cancelada)
                     ))
-                    .Add(Restrictions.Eq("ItemVenda.SituacaoNumerica", (short)global::Melnorel.RenlaZa.Data.Enum.SituacoesItemVenda.NORMAL))
+                    .Add(Restrictions.Eq("ItemVenda.SituacaoNumerica", (short)global::Melnorel.RenlaZa.Data.Enum.SituacoesItemVenda.Normal))
                     .Add(Restrictions.Eq("ItemVenda.ItemVendaReferenteKitProdutos", true));
 
                 if (considerarVendasTurnosPosteriores)
@@ -559,11 +559,11 @@ namespace Melnorel.RenlaZa.Business
             {
                 foreach (ItemVenda item in venda.Itens)
                 {
-                    if (item.Situacao == SituacoesItemVenda.NORMAL)
+                    if (item.Situacao == SituacoesItemVenda.Normal)
                     {
-                        if (tipoEntidade == TiposEntidadeItemVenda.PRODUTO && item.Produto != null && item.Produto.Id == idEntidade
-                            || tipoEntidade == TiposEntidadeItemVenda.SERVICO && item.Servico != null && item.Servico.Id == idEntidade
-                            || (tipoEntidade == TiposEntidadeItemVenda.COMBUSTIVEL || tipoEntidade == TiposEntidadeItemVenda.LUBRIFICANTE) && item.Combustivel != null && item.Combustivel.Id == idEntidade)
+                        if (tipoEntidade == TiposEntidadeItemVenda.Produto && item.Produto != null && item.Produto.Id == idEntidade
+                            || tipoEntidade == TiposEntidadeItemVenda.Servico && item.Servico != null && item.Servico.Id == idEntidade
+                            || (tipoEntidade == TiposEntidadeItemVenda.Combustivel || tipoEntidade == TiposEntidadeItemVenda.Lubrificante) && item.Combustivel != null && item.Combustivel.Id == idEntidade)
                         {
                             quantidade = quantidade + item.Quantidade;
                         }

@@ -477,7 +477,7 @@ namespace Melnorel.RenlaZa.Business
         {
             // The sale origin is fixed to Automatico, with no tax message, and the session is
             // cleared afterwards.
-            return ImprimirCupomAutomatico(itensVenda, tipoVenda, TiposOrigemVenda.Automatico, caixa, detalhePgtoCartao, executarDoEvents, retornarVendaCompleta, usarDadosVendaPreviamenteInformados, null, true);
+            return ImprimirCupomAutomatico(itensVenda, tipoVenda, TiposOrigemVenda.Automatica, caixa, detalhePgtoCartao, executarDoEvents, retornarVendaCompleta, usarDadosVendaPreviamenteInformados, null, true);
         }
 
         /// <summary>

@@ -146,7 +146,7 @@ namespace Melnorel.RenlaZa.Business
                 }
                 if (!resultado2)
                 {
-                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O sistema será encerrado devido a um problema com o ECF", TiposMensagem.WARNING);
+                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O sistema será encerrado devido a um problema com o ECF", TiposMensagem.Warning);
                     PDV.DispararEventoSolicitacaoEncerramentoPDV(false);
                     return resultado;
                 }

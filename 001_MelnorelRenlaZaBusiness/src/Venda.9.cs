@@ -61,7 +61,7 @@ namespace Melnorel.RenlaZa.Business
 
             // Only fiscal receipts (NFC-e, nota fiscal, CF-e SAT), sales holding an NF-e, or any
             // sale on the POS Wi-Fi app can produce an e-mail.
-            if ((venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NotaFiscalConsumidor || venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NotaFiscal || venda.TipoDocumentoFiscal == TiposDocumentoFiscal.CFe_SAT || tenhoNotaNFe || CacheDados.ExecutandoAplicativoPOSWiFi))
+            if ((venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NotaFiscalConsumidor || venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NotaFiscal || venda.TipoDocumentoFiscal == TiposDocumentoFiscal.CFeSAT || tenhoNotaNFe || CacheDados.ExecutandoAplicativoPOSWiFi))
             {
                 bool enviarEmail = false;
 
@@ -285,7 +285,7 @@ namespace Melnorel.RenlaZa.Business
                                 }
                             }
                         }
-                        else if (venda.TipoDocumentoFiscal == TiposDocumentoFiscal.CFe_SAT && DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.CFe_SAT)
+                        else if (venda.TipoDocumentoFiscal == TiposDocumentoFiscal.CFeSAT && DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.CFeSAT)
                         {
                             if (Util.IsNullOrTrimEmpty(textoComprovanteVenda))
                             {

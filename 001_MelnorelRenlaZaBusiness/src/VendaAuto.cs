@@ -423,7 +423,7 @@ namespace Melnorel.RenlaZa.Business
 
                 // Fiscal cancellation applies only to a sale that is still Valida; a sale in any
                 // other state skips it and is cancelled only locally.
-                if (vendaACancelar.TipoDocumentoFiscal == TiposDocumentoFiscal.NFCE)
+                if (vendaACancelar.TipoDocumentoFiscal == TiposDocumentoFiscal.NFCe)
                 {
                     CacheDados.gravaLogPaa($"Cancelando venda NFCe");
                     if (vendaACancelar.Situacao == SituacoesVenda.Valida)
@@ -483,7 +483,7 @@ namespace Melnorel.RenlaZa.Business
                 // becomes true only in the SAT branch, after the result is stored.
                 if (vendaACancelar.TipoDocumentoFiscal == TiposDocumentoFiscal.SAT)
                     ComunicacaoSAT.ImprimirExtratoCFeSAT(retornoSAT.ArquivoCFeSAT, true, vendaACancelar);
-                else if (vendaACancelar.TipoDocumentoFiscal == TiposDocumentoFiscal.NFCE)
+                else if (vendaACancelar.TipoDocumentoFiscal == TiposDocumentoFiscal.NFCe)
                     NFCe.TratarImpressaoComprovanteCancelamentoUsandoArquivoTexto(vendaACancelar.DocumentoFiscal as Data.NFCe);
             };
 
@@ -740,7 +740,7 @@ namespace Melnorel.RenlaZa.Business
 
                         preConta.IntegradorPreConta = IntegradoresPreConta.MeuAbastecimento;
                         preConta.DataHoraInicioOperacaoCPU = DateTime.Now;
-                        preConta.Situacao = SituacoesVenda.ATIVA;
+                        preConta.Situacao = SituacoesVenda.Ativo;
 
                         if (venderParaConveniado)
                         {
@@ -772,7 +772,7 @@ namespace Melnorel.RenlaZa.Business
                     // its recalculated value, so quantity times price need not equal the total
                     // exactly.
                     itemPreConta.ValorTotal = abastecimento.ValorTotalRecalculado;
-                    itemPreConta.Situacao = SituacoesItemVenda.VALIDO;
+                    itemPreConta.Situacao = SituacoesItemVenda.Valido;
 
                     // The fuelling is linked to the item only when it has a fuel or a product.
                     // With neither, the item has no pending fuelling, and the later reconciliation
@@ -803,7 +803,7 @@ namespace Melnorel.RenlaZa.Business
                     {
                         // The total counts only VALIDO items, rounded to two places with
                         // Math.Round's default ties-to-even rule, e.g. 30.10 + 45.25 = 75.35.
-                        preConta.ValorTotalLiquido = Math.Round(preConta.Itens.Where(i => i.Situacao == SituacoesItemVenda.VALIDO).Sum(p => p.ValorTotal), 2);
+                        preConta.ValorTotalLiquido = Math.Round(preConta.Itens.Where(i => i.Situacao == SituacoesItemVenda.Valido).Sum(p => p.ValorTotal), 2);
                     }
 
                     var comandos = new List<ComandoBD>();
@@ -885,7 +885,7 @@ namespace Melnorel.RenlaZa.Business
                         transacaoDTEF.TipoPagamentoTEF = Data.Enum.TiposPagamentoTEF.CREDITO_PARCELADO;
                         break;
                     case Data.Enum.FormaDePagamentoPAA.DEBITO:
-                        transacaoDTEF.TipoPagamentoTEF = Data.Enum.TiposPagamentoTEF.DEBITO;
+                        transacaoDTEF.TipoPagamentoTEF = Data.Enum.TiposPagamentoTEF.Debito;
                         break;
                     case Data.Enum.FormaDePagamentoPAA.FROTISTA:
                         transacaoDTEF.TipoPagamentoTEF = Data.Enum.TiposPagamentoTEF.CREDITO_A_VISTA;
@@ -1133,7 +1133,7 @@ namespace Melnorel.RenlaZa.Business
                         tipoPagamentoTEF = Data.Enum.TiposPagamentoTEF.CREDITO_PARCELADO;
                         break;
                     case Data.Enum.FormaDePagamentoPAA.DEBITO:
-                        tipoPagamentoTEF = Data.Enum.TiposPagamentoTEF.DEBITO;
+                        tipoPagamentoTEF = Data.Enum.TiposPagamentoTEF.Debito;
                         break;
                     case Data.Enum.FormaDePagamentoPAA.FROTISTA:
                         tipoPagamentoTEF = Data.Enum.TiposPagamentoTEF.CREDITO_A_VISTA;

@@ -146,7 +146,7 @@ namespace Melnorel.RenlaZa.UI
                 if(Util.HabilitarParticularidadesAeroporto)
                     nomeDriver = "piloto";
 
-                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("A informação do nome do " + nomeDriver + " é obrigatória.", TiposMensagem.ERROR);
+                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("A informação do nome do " + nomeDriver + " é obrigatória.", TiposMensagem.Error);
                 return false;
             }
 

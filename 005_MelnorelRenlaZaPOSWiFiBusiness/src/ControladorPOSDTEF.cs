@@ -338,7 +338,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                     // True when the type is CF_eSAT and SAT is not yet active, or the type is
                     // NFC_e and NFC-e is not yet active. Setup is therefore retried every pass
                     // until it succeeds, and never called from here for any other type.
-                    if ((!((TipoDocumentoFiscal != TiposDocumentoFiscalParametro.CF_eSAT) || (Sistema.SATAtivo))) || (TipoDocumentoFiscal == TiposDocumentoFiscalParametro.NFC_e && !Sistema.NFCeAtiva))
+                    if ((!((TipoDocumentoFiscal != TiposDocumentoFiscalParametro.CF_eSAT) || (Sistema.SATAtivo))) || (TipoDocumentoFiscal == TiposDocumentoFiscalParametro.NFCe && !Sistema.NFCeAtiva))
                         InicializarEmissaoDocumentoFiscal(TipoDocumentoFiscal);
 
                     this.finalizarPreVendasComPagamentoRegistrado();
@@ -717,7 +717,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                     Util.GerarLog(TiposLog.Evento, "SAT não ativado. Não possui licença para SAT.");
                 }
             }
-            else if (tipoDocumentoFiscal == TiposDocumentoFiscalParametro.NFC_e)
+            else if (tipoDocumentoFiscal == TiposDocumentoFiscalParametro.NFCe)
             {
                 // NFC-e is set up only when issued through the MID-e client, which profile value 1
                 // enables.

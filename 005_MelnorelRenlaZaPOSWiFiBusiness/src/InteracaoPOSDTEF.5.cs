@@ -77,7 +77,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
 
                 // Only a finished pre-sale yields OK. Any other status, including one still
                 // pending after the wait, answers ERRO and sends the customer to the till.
-                if (preVendaTEF.Situacao == StatusPreVendaTEF.Finalizado)
+                if (preVendaTEF.Situacao == StatusPreVendaTEF.Finalizada)
                 {
                     obterComprovantes2(preVendaTEF, false, ref api);
                     api.Dados.resposta = "OK";
@@ -112,7 +112,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                 // A pre-sale that is already finished or awaiting its fiscal receipt has been
                 // settled at the till, so it is not cancelled and its receipts are returned
                 // instead.
-                if (preVendaTEF.Situacao == StatusPreVendaTEF.Finalizado
+                if (preVendaTEF.Situacao == StatusPreVendaTEF.Finalizada
                     || preVendaTEF.Situacao == StatusPreVendaTEF.AguardandoComprovanteFiscal)
                 {
                     pos.GerarLog(acao + " - PrevendaTEF já baixa ou em processo de baixa", this.numeroTerminal);

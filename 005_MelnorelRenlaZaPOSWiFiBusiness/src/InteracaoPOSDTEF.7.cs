@@ -98,7 +98,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
 
                 // Only NFC-e sets the barcodes; for other types barCode1 and barCode2 keep
                 // whatever api.Dados already held.
-                if (comprovantePOS.Tipo == Data.Enum.TiposDocumentoFiscal.Nfce)
+                if (comprovantePOS.Tipo == Data.Enum.TiposDocumentoFiscal.NFCe)
                 {
                     // The access key is split at character 22, for example a 44-character key
                     // gives two 22-character halves; Substring(22) needs a key of at least 22
@@ -209,7 +209,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                 ? Util.RemoverAcentos(comprovantePOS.Principal).Trim('@').Replace("@@tipo_via@@", Util.CentralizarTexto("Via estabelecimento", numeroColunas))
                 : "";
 
-            if (comprovantePOS.Tipo == Data.Enum.TiposDocumentoFiscal.Nfce)
+            if (comprovantePOS.Tipo == Data.Enum.TiposDocumentoFiscal.NFCe)
             {
                 resposta.barCode1 = Util.SubstringEx(comprovantePOS.ChaveAcesso, 22);
                 resposta.barCode2 = comprovantePOS.ChaveAcesso.Substring(22);

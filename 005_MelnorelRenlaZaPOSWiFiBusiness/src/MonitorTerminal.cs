@@ -957,12 +957,12 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
 
             if (POS.TipoTEF == TiposTEF.POSWithTEFDiscado)
             {
-                POS.GerarLog(string.Format("Dados para identificação do cartão (TEF Discado): {0}, Nome Rede: {1}, Nome Cartão: {2}", transacaoTEF.TipoPagamentoTEF == TiposPagamentoTEF.CreditoAVista ? "Crédito" : transacaoTEF.TipoPagamentoTEF == TiposPagamentoTEF.Debito ? "Débito" : "Natureza desconhecida", transacaoTEF.NomeRede, transacaoTEF.NomeCartao), this.numeroTerminal);
+                POS.GerarLog(string.Format("Dados para identificação do cartão (TEF Discado): {0}, Nome Rede: {1}, Nome Cartão: {2}", transacaoTEF.TipoPagamentoTEF == TiposPagamentoTEF.CREDITO_A_VISTA ? "Crédito" : transacaoTEF.TipoPagamentoTEF == TiposPagamentoTEF.Debito ? "Débito" : "Natureza desconhecida", transacaoTEF.NomeRede, transacaoTEF.NomeCartao), this.numeroTerminal);
                 listaCartoesName = Business.Cartao.IdentificarCartaoUtilizadoTEFPOSWiFi(transacaoTEF, null, null, null);
             }
             else
             {
-                POS.GerarLog(string.Format("Dados para identificação do cartão (TEF Dedicado): {0}, Nome Rede: {1}, Nome Cartão: {2}", transacaoCliSiTef.TipoPagamentoTEF == TiposPagamentoTEF.CreditoAVista ? "Crédito" : transacaoCliSiTef.TipoPagamentoTEF == TiposPagamentoTEF.Debito ? "Débito" : "Natureza desconhecida", transacaoCliSiTef.CodigoRede, transacaoCliSiTef.NomeInstituicao), this.numeroTerminal);
+                POS.GerarLog(string.Format("Dados para identificação do cartão (TEF Dedicado): {0}, Nome Rede: {1}, Nome Cartão: {2}", transacaoCliSiTef.TipoPagamentoTEF == TiposPagamentoTEF.CREDITO_A_VISTA ? "Crédito" : transacaoCliSiTef.TipoPagamentoTEF == TiposPagamentoTEF.Debito ? "Débito" : "Natureza desconhecida", transacaoCliSiTef.CodigoRede, transacaoCliSiTef.NomeInstituicao), this.numeroTerminal);
                 listaCartoesName = Business.Cartao.IdentificarCartaoUtilizadoTEFPOSWiFi(null, transacaoCliSiTef, null, null);
             }
 

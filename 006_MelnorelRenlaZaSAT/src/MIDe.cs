@@ -1,7 +1,7 @@
 /*
  * Implements ISAT through the integrator client MID.MIDeClient rather than through a native
  * driver. Replies come back from the client already as strings, so no marshalling takes place.
- * Sales are sent as fiscal-authorization requests of type Cupom_MFE. An extra entry point sends a
+ * Sales are sent as fiscal-authorization requests of type SAT. An extra entry point sends a
  * sale together with card-payment details and returns one integrator reply per fiscal response.
  * Signature association is not forwarded anywhere.
  */
@@ -38,15 +38,21 @@ namespace Melnorel.RenlaZa.SAT {
             return MID.MIDeClient.ConsultarStatusOperacional(numeroSessao, codigoAtivacao);
         }
 
+        public string TesteFimAFim(int numeroSessao, string codigoAtivacao, string dadosVenda) {
+            // The client has no end-to-end test operation; like AssociarAssinatura, nothing is
+            // sent and "" is returned.
+            return string.Empty;
+        }
+
         public string EnviarDadosVenda(int numeroSessao, string codigoAtivacao, string dadosVenda) {
 
             string protocoloAutorizacao;
 
-            // The sale XML is submitted as a Cupom_MFE authorization request, and the protocol
+            // The sale XML is submitted as a SAT authorization request, and the protocol
             // text that the client writes to its out argument becomes this method's return value.
             MID.MIDeClient.SolicitarAutorizacaoDocumentoFiscal(out RetornoMIDe retornoArquivoFinal, out protocoloAutorizacao, out protocoloAutorizacao,
                                                                dadosVenda,
-                                                               TiposDocumentoFiscal.Cupom_MFE);
+                                                               TiposDocumentoFiscal.SAT);
 
             return protocoloAutorizacao;
         }

@@ -23,27 +23,27 @@ namespace Melnorel.RenlaZa.SAT
 			get
 			{
 				// The textual code is converted with Util.ToInt32 before the range checks. For
-				// example, "7004" falls in 7000 to 7999 and yields ApailVendaSAT.
+				// example, "7004" falls in 7000 to 7999 and yields CancelarUltimaVenda.
 				int codigo = Util.ToInt32(this.CodigoRetorno);
 
 				if (codigo >= 6000 && codigo <= 6999)
-					return OperacaoSAT.ApailConsultaSAT;
+					return OperacaoSAT.EnviarDadosVenda;
 				else if (codigo >= 7000 & codigo <= 7999)
-					return OperacaoSAT.ApailVendaSAT;
+					return OperacaoSAT.CancelarUltimaVenda;
 				else if (codigo >= 9000 && codigo <= 9999)
-					return OperacaoSAT.CancelarVendaSAT;
-				else if (codigo >= 10000 && codigo <= 10999)
 					return OperacaoSAT.TesteFimAFim;
+				else if (codigo >= 10000 && codigo <= 10999)
+					return OperacaoSAT.ConsultarStatusOperacional;
 				else if (codigo >= 11000 && codigo <= 11999)
-					return OperacaoSAT.ConsultarStatus;
-				else if (codigo >= 13000 && codigo <= 13999)
 					return OperacaoSAT.ConsultarNumeroSessao;
-				else if (codigo >= 14000 && codigo <= 14999)
+				else if (codigo >= 13000 && codigo <= 13999)
 					return OperacaoSAT.AssociarAssinatura;
+				else if (codigo >= 14000 && codigo <= 14999)
+					return OperacaoSAT.AtualizarSoftwareSAT;
 			
 				// Codes outside every listed range, such as 8500 or 12000, end here with
-				// OperacaoSAT.Null.
-				return OperacaoSAT.Null;
+				// OperacaoSAT.Nenhuma.
+				return OperacaoSAT.Nenhuma;
 			}
 		}
 

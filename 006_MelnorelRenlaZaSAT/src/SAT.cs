@@ -503,9 +503,9 @@ namespace Melnorel.RenlaZa.SAT
             else if (apiSAT is MIDe)
             {
                 // The only branch that asks another component at run time. The CNPJ comes from
-                // MIDeClient for the CFe_PDV document type, so building this block depends on that
+                // MIDeClient for the SAT document type, so building this block depends on that
                 // call returning.
-                string cnpjRetornoMFE = MIDeClient.ObterCNPJContribuinteParaMIDe(TiposDocumentoFiscal.CFe_PDV);
+                string cnpjRetornoMFE = MIDeClient.ObterCNPJContribuinteParaMIDe(TiposDocumentoFiscal.SAT);
 
                 return new XElement("emit"
                                        , new XElement("CNPJ", cnpjRetornoMFE)

@@ -20,14 +20,14 @@ namespace Melnorel.RenlaZa
         {
             using (var httpClient = new HttpClient())
             {
-                Util.GerarLog(tipoLog, "POST: " + requestUri, TiposLogComunicacao.Enviando);
-                Util.GerarLog(tipoLog, value != null ? Util.ToJson(value) : "null", TiposLogComunicacao.Enviando);
+                Util.GerarLog(tipoLog, "POST: " + requestUri, TiposLogComunicacao.Entrada);
+                Util.GerarLog(tipoLog, value != null ? Util.ToJson(value) : "null", TiposLogComunicacao.Entrada);
 
                 HttpResponseMessage responseMessage = httpClient.PostAsJsonAsync(requestUri, value).Result;
                 responseMessage.EnsureSuccessStatusCode();
                 T result = responseMessage.Content.ReadAsAsync<T>().Result;
 
-                Util.GerarLog(tipoLog, Util.ToJson(result), TiposLogComunicacao.Recebendo);
+                Util.GerarLog(tipoLog, Util.ToJson(result), TiposLogComunicacao.Saida);
 
                 return result;
             }
@@ -37,13 +37,13 @@ namespace Melnorel.RenlaZa
         {
             using (var httpClient = new HttpClient())
             {
-                Util.GerarLog(tipoLog, "GET: " + requestUri, TiposLogComunicacao.Enviando);
+                Util.GerarLog(tipoLog, "GET: " + requestUri, TiposLogComunicacao.Entrada);
 
                 HttpResponseMessage responseMessage = httpClient.GetAsync(requestUri).Result;
                 responseMessage.EnsureSuccessStatusCode();
                 T result = responseMessage.Content.ReadAsAsync<T>().Result;
 
-                Util.GerarLog(tipoLog, Util.ToJson(result), TiposLogComunicacao.Recebendo);
+                Util.GerarLog(tipoLog, Util.ToJson(result), TiposLogComunicacao.Saida);
 
                 return result;
             }

@@ -80,8 +80,8 @@ namespace Melnorel.RenlaZa
         {
             try
             {
-                string direcao = tipoLogComunicacao == TiposLogComunicacao.Enviando ? " >> "
-                    : tipoLogComunicacao == TiposLogComunicacao.Recebendo ? " << " : " - ";
+                string direcao = tipoLogComunicacao == TiposLogComunicacao.Entrada ? " >> "
+                    : tipoLogComunicacao == TiposLogComunicacao.Saida ? " << " : " - ";
                 lock (lockLog)
                 {
                     File.AppendAllText(Path.Combine(PastaLogs, string.Format("{0}_{1:ddMMyyyy}.log", tipoLog, DateTime.Now)),
@@ -202,19 +202,33 @@ namespace Melnorel.RenlaZa
             return (double)(Math.Truncate((decimal)valor * fator) / fator);
         }
 
-        public static long GetId(Enum valor)
+        public static int GetId(this Enum valor)
         {
-            return Convert.ToInt64(valor);
+            return Convert.ToInt32(valor);
         }
 
-        public static T ToEnum<T>(int valor) where T : struct
+        public static T ToEnum<T>(this int valor) where T : struct
         {
             return (T)System.Enum.ToObject(typeof(T), valor);
+        }
+
+        /// <summary>
+        /// O texto do atributo [Description] do membro, ou o nome do membro quando não há atributo.
+        /// </summary>
+        public static string GetDescription(this Enum valor)
+        {
+            var atributo = valor.GetType().GetField(valor.ToString())?.GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false).FirstOrDefault() as System.ComponentModel.DescriptionAttribute;
+            return atributo != null ? atributo.Description : valor.ToString();
         }
 
         public static string ToJson(object valor)
         {
             return JsonConvert.SerializeObject(valor);
+        }
+
+        public static string ToJsonSemNulos(this object valor)
+        {
+            return JsonConvert.SerializeObject(valor, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
         }
 
         public static string ObterApenasNumeros(this string valor)

@@ -168,11 +168,11 @@ namespace Melnorel.RenlaZa.DAO
             {
                 foreach (ComandoBD comando in comandos)
                 {
-                    // ComandoSQL expects Objeto to be a SQL string. Any command type not matched
+                    // ExecutarSQL expects Objeto to be a SQL string. Any command type not matched
                     // below falls through to SaveOrUpdate.
-                    if (comando.TipoComando == TipoComandoBD.ComandoSQL)
+                    if (comando.TipoComando == TipoComandoBD.ExecutarSQL)
                         sessao.CreateSQLQuery(comando.Objeto as string).ExecuteUpdate();
-                    else if (comando.TipoComando == TipoComandoBD.Remover)
+                    else if (comando.TipoComando == TipoComandoBD.Excluir)
                         sessao.Delete(comando.Objeto);
                     else if (comando.TipoComando == TipoComandoBD.Inserir)
                         sessao.Save(comando.Objeto);

@@ -20,6 +20,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 		Negrito = 2,
 		Sublinhado = 4,
 		BracoPretoInvertido = 8,
-		Comprimido = 16
+		Comprimido = 16,
+		Expandido = 32
 	}
 }

@@ -69,7 +69,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
         /// </summary>
         public void AcionarGaveta()
         {
-            // Only logs and drives no drawer, so VerificarEstadoGaveta still reports UNDEFINED
+            // Only logs and drives no drawer, so VerificarEstadoGaveta still reports Indeterminado
             // afterwards.
             Util.GerarLog(TiposLog.NIVEL_DEBUG, "Comando Acionar Gaveta");
         }
@@ -272,9 +272,9 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
         {
             Util.GerarLog(TiposLog.NIVEL_DEBUG, "Comando Obter Fabricante");
 
-            // Always HOMOLOGACAO, so DefineImagemComTextoRodape falls to its default image for
+            // Always Homologacao, so DefineImagemComTextoRodape falls to its default image for
             // this class.
-            return FabricanteImpressoraNaoFiscal.HOMOLOGACAO;
+            return FabricanteImpressoraNaoFiscal.Homologacao;
         }
 
         /// <summary>
@@ -286,7 +286,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
             Util.GerarLog(TiposLog.NIVEL_DEBUG, "Comando Verificar Estado Gaveta");
 
             // No drawer sensor exists here, so callers can never tell open from closed.
-            return TiposStatusGaveta.UNDEFINED;
+            return TiposStatusGaveta.Indeterminado;
         }
     }
 }

@@ -65,7 +65,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 			if (fabricante == null)
 			{
 				//Lê fabricante
-				var iFabricante = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico((PerfisLogicos)PerfisLogicosRenlaZa.FABRICANTE_IMPRESSORA_NAO_FISCAL));
+				var iFabricante = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PERFIL_FABRICANTE_IMPRESSORA_NAO_FISCAL));
 				// The profile number is cast straight to the enum; a number matching no member
 				// reaches the default case, and the method then returns false.
 				fabricante = (FabricanteImpressoraNaoFiscal)iFabricante;
@@ -78,7 +78,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 			switch (fabricante)
 			{
 				//Implementação sem comunicação com a impressora
-				case FabricanteImpressoraNaoFiscal.HOMOLOGACAO:
+				case FabricanteImpressoraNaoFiscal.Homologacao:
 					//Só instancia caso ainda não tenha sido feito
 					impressora = impressora ?? new Homologacao();
 
@@ -86,7 +86,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 					return true;
 
 				//Implementação específica de cada modelo de impressora
-				case FabricanteImpressoraNaoFiscal.BEMATECH:
+				case FabricanteImpressoraNaoFiscal.Bematech:
 					// Each brand case keeps the current instance only when it is already of that
 					// brand's class; otherwise a new one is created.
 					if (impressora == null || impressora is Bematech == false) impressora = new Bematech();
@@ -95,22 +95,22 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 					break;
 				// The plain and the emulator brand values share one class. The emulator value
 				// still matters later, when the footer image is chosen.
-				case FabricanteImpressoraNaoFiscal.EPSON:
-				case FabricanteImpressoraNaoFiscal.EPSON_EMULADOR:
+				case FabricanteImpressoraNaoFiscal.Epson:
+				case FabricanteImpressoraNaoFiscal.EpsonEmulador:
 					if (impressora == null || impressora is Epson == false) impressora = new Epson();
 					break;
-				case FabricanteImpressoraNaoFiscal.DARUMA:
+				case FabricanteImpressoraNaoFiscal.Daruma:
 					if (impressora == null || impressora is Daruma == false) impressora = new Daruma();
 					break;
-				case FabricanteImpressoraNaoFiscal.SWEDA:
+				case FabricanteImpressoraNaoFiscal.Sweda:
 					if (impressora == null || impressora is Sweda == false) impressora = new Sweda();
 					break;
-				case FabricanteImpressoraNaoFiscal.ELGIN:
+				case FabricanteImpressoraNaoFiscal.Elgin:
 					if (impressora == null || impressora is Elgin == false) impressora = new Elgin();
 					break;
 
 				//Nenhuma impressora configurada
-				case FabricanteImpressoraNaoFiscal.NENHUM:
+				case FabricanteImpressoraNaoFiscal.Nenhuma:
 					// No printer is a valid configuration, so this returns true. The forwarding
 					// methods would then dereference a null instance, so callers must not use
 					// them.
@@ -140,7 +140,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 			if (portaComunicacaoImpressoraNaoFiscal.IsNullOrTrimEmpty())
 			{
 				//Vê no perfil
-				portaComunicacaoImpressoraNaoFiscal = LeituraPerfis.LerValorPerfilGenerico((PerfisLogicos)PerfisLogicosRenlaZa.PORTA_COMUNICACAO_IMPRESSORA_NAO_FISCAL);
+				portaComunicacaoImpressoraNaoFiscal = LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PERFIL_PORTA_COMUNICACAO_IMPRESSORANAOFISCAL);
 
 				//Teve erro
 				if (portaComunicacaoImpressoraNaoFiscal.IsNullOrTrimEmpty()) return new RetornoImpressoraNaoFiscal(false, 0, $"A porta de comunicação com a impressora não fiscal não foi configurada");
@@ -151,7 +151,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 			if (velocidadePortaComunicacaoImpressoraNaoFiscal.IsNullOrTrimEmpty())
 			{
 				//Vê no perfil
-				velocidadePortaComunicacaoImpressoraNaoFiscal = LeituraPerfis.LerValorPerfilGenerico((PerfisLogicos)PerfisLogicosRenlaZa.VELOCIDADE_PORTA_IMPRESSORA_NAO_FISCAL);
+				velocidadePortaComunicacaoImpressoraNaoFiscal = LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PERFIL_VELOCIDADE_COMUNICAO_PORTA_IMPRESSORANAOFISCAL);
 
 				//Inicializa para padrão de acordo com Bematech
 				//Caso tenha sido chamado outro fabricante, deverá ser alterado DEPOIS desta chamada
@@ -182,7 +182,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 			}
 
 			//Verifica se o número de colunas foi chamado, caso contrário, lê do perfil
-			if (numeroColunasImpressao == null) numeroColunasImpressao = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico((PerfisLogicos)PerfisLogicosRenlaZa.COLUNAS_IMPRESSAO_IMPRESSORA_NAO_FISCAL));
+			if (numeroColunasImpressao == null) numeroColunasImpressao = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PERFIL_NUMERO_COLUNAS_IMPRESSORA));
 
 			//Retorna resultado da abertura da porta
 			return impressora.AbrirPorta(portaComunicacaoImpressoraNaoFiscal, velocidadePortaComunicacaoImpressoraNaoFiscal, numeroColunasImpressao.Value);
@@ -240,7 +240,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 			get
 			{
 				//Caso não tenha sido instanciada, retorna que não existe nenhum fabricante
-				if (impressora == null) return FabricanteImpressoraNaoFiscal.NENHUM;
+				if (impressora == null) return FabricanteImpressoraNaoFiscal.Nenhuma;
 
 				//Senão, apenas repassa a função
 				return impressora.ObterFabricante();
@@ -303,23 +303,23 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 			Image imagemTexto = null; switch (FabricanteImpressora)
 			{
 				//Elgin utiliza uma imagem específica
-				case FabricanteImpressoraNaoFiscal.ELGIN:
+				case FabricanteImpressoraNaoFiscal.Elgin:
 					// The choice depends on the brand the current instance reports, so the
 					// simulator and an unset printer both take the default image.
 					imagemTexto = Files.GetImageFile(Util.NomeArquivoDescricaoBeltaroRodapeElgin);
 					break;
 
 				//Impressoras em modo emulador utilizam a imagem com cor invertida
-				case FabricanteImpressoraNaoFiscal.EPSON_EMULADOR:
+				case FabricanteImpressoraNaoFiscal.EpsonEmulador:
 					// Emulator mode gets the inverted-color image.
 					imagemTexto = Files.GetImageFile(Util.NomeArquivoDescricaoBeltaroRodapeCorInvertida);
 					break;
 
 				//Qualquer outro fabricante que não houver tratamento tem as mesmas configurações abaixo
-				case FabricanteImpressoraNaoFiscal.DARUMA:
-				case FabricanteImpressoraNaoFiscal.BEMATECH:
-				case FabricanteImpressoraNaoFiscal.EPSON:
-				case FabricanteImpressoraNaoFiscal.SWEDA:
+				case FabricanteImpressoraNaoFiscal.Daruma:
+				case FabricanteImpressoraNaoFiscal.Bematech:
+				case FabricanteImpressoraNaoFiscal.Epson:
+				case FabricanteImpressoraNaoFiscal.Sweda:
 				default:
 					imagemTexto = Files.GetImageFile(Util.NomeArquivoDescricaoBeltaroRodape);
 					break;

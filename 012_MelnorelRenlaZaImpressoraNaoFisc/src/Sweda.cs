@@ -468,7 +468,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 
             // Blocks come from Util.DividirTextoEmBlocosParaImpressaoEmECF, with 50000 passed as
             // its size argument.
-            List<string> listaBlocoTextoImpressaoEmECF = Util.DividirTextoEmBlocosParaImpressaoEmECF(texto, 50000, false);
+            List<string> listaBlocoTextoImpressaoEmECF = Util.DividirTextoEmBlocosParaImpressaoEmECF(texto, 50000);
 
             foreach (string conteudoTextoImprimir in listaBlocoTextoImpressaoEmECF)
             {
@@ -591,7 +591,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 
         public FabricanteImpressoraNaoFiscal ObterFabricante()
         {
-            return FabricanteImpressoraNaoFiscal.SWEDA;
+            return FabricanteImpressoraNaoFiscal.Sweda;
         }
 
         /// <summary>

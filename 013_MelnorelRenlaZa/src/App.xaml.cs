@@ -374,7 +374,7 @@ namespace Melnorel.RenlaZa
                 Melnorel.RenlaZa.Data.InformacoesAplicativo informacoesAplicativo = Melnorel.RenlaZa.Business.InformacoesAplicativo.FromFile();
                 if (informacoesAplicativo == null)
                 {
-                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagemErro, Melnorel.RenlaZa.Data.Enum.TiposMensagem.ERRO);
+                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagemErro, Melnorel.RenlaZa.Data.Enum.TiposMensagem.Erro);
                     App.app.Shutdown();
                     return;
                 }
@@ -436,7 +436,7 @@ namespace Melnorel.RenlaZa
                                     + ", ou a replicação dos dados pode ser prejudicada."
                                     + (Util.IsNullOrEmpty(erroServico) ? string.Empty : ("\r\n\r\n" + erroServico));
                                 Util.GerarLog(TiposLog.ARQUIVO, msgWarning);
-                                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(msgWarning, TiposMensagem.AVISO);
+                                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(msgWarning, TiposMensagem.Aviso);
                             }
                             #endregion
 
@@ -455,7 +455,7 @@ namespace Melnorel.RenlaZa
                                     string msgWarning = "ATENÇÃO: O serviço 'TEF POS Wifi' não está sendo executado. Não será possível realizar operações no terminal (maquineta) Wifi."
                                         + (Util.IsNullOrEmpty(erroServico) ? string.Empty : ("\r\n\r\n" + erroServico));
                                     Util.GerarLog(TiposLog.ARQUIVO, msgWarning);
-                                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(msgWarning, TiposMensagem.AVISO);
+                                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(msgWarning, TiposMensagem.Aviso);
                                 }
                             }
                             #endregion
@@ -464,7 +464,7 @@ namespace Melnorel.RenlaZa
                             // The && operators bind first. The service is needed when NFC-e is
                             // emitted with permanent virtual contingency, or when NFC-e and NF-e
                             // are emitted and CacheDados.EmitirNFCePeloMIDe is set.
-                            if ((Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(Data.Enum.PerfisLogicos.TiposDocumentoFiscalEmissao)) == Util.GetId(Data.Enum.TiposDocumentoFiscalParametro.NFCE) &&
+                            if ((Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(Data.Enum.PerfisLogicos.TiposDocumentoFiscalEmissao)) == Util.GetId(Data.Enum.TiposDocumentoFiscalParametro.NFCe) &&
                                 Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(Data.Enum.PerfisLogicos.NFCeDisponibilidadeEmiscaoContingencia)) == (Int32)Data.Enum.TiposNFCeDisponibilidadeEmissaoContingencia.SEFAZ_VIRTUAL_CONTINGENCIA_PERMANENTE) ||
                                 (Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(Data.Enum.PerfisLogicos.TiposDocumentoFiscalEmissao)) == Util.GetId(Data.Enum.TiposDocumentoFiscalParametro.NFCEeNFE)) && (CacheDados.EmitirNFCePeloMIDe))
                             {
@@ -480,7 +480,7 @@ namespace Melnorel.RenlaZa
                                     string msgWarning = "ATENÇÃO: O serviço 'Beltaro Mid-e Client' não está sendo executado. Não será possível realizar vendas neste PDV."
                                         + (Util.IsNullOrEmpty(erroServico) ? string.Empty : ("\r\n\r\n" + erroServico));
                                     Util.GerarLog(TiposLog.ARQUIVO, msgWarning);
-                                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(msgWarning, TiposMensagem.AVISO);
+                                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(msgWarning, TiposMensagem.Aviso);
                                 }
                             }
                             #endregion

@@ -215,13 +215,13 @@ namespace Melnorel.RenlaZa.UI
             // If no radio button is checked, Situacao keeps its previous value, which for a new
             // object is its default.
             if (telaCadastroFichaPreConta.RadioButtonLivre.IsChecked == true)
-                ficha.Situacao = SituacoesFichaPreConta.LIVRE;
+                ficha.Situacao = SituacoesFichaPreConta.Livre;
             else if (telaCadastroFichaPreConta.RadioButtonEmEdicaoPDA.IsChecked == true)
                 ficha.Situacao = SituacoesFichaPreConta.EMEDICAOPDA;
             else if (telaCadastroFichaPreConta.RadioButtonEmBaixaPDV.IsChecked == true)
                 ficha.Situacao = SituacoesFichaPreConta.EMBAIXAPDV;
             else if (telaCadastroFichaPreConta.RadioButtonConsumoAberto.IsChecked == true)
-                ficha.Situacao = SituacoesFichaPreConta.CONSUMOABERTO;
+                ficha.Situacao = SituacoesFichaPreConta.ConsumoAberto;
 
             // When VersaoClientePadraoNacional is true, the remaining-balance reservation is
             // always stored as false, whatever the checkbox shows.
@@ -416,18 +416,18 @@ namespace Melnorel.RenlaZa.UI
                 List<ColunaResultadoPesquisa> colunas = new List<ColunaResultadoPesquisa>();
 
                 colunas.Add(new ColunaResultadoPesquisa("Id",
-                    "Número", 20, TiposCampoPesquisa.INTEIRO, null, true, true, HorizontalAlignment.Right));
+                    "Número", 20, TiposCampoPesquisa.Inteiro, null, true, true, HorizontalAlignment.Right));
                 colunas.Add(new ColunaResultadoPesquisa("CodigoBarras",
-                   "Código de barras", 100, TiposCampoPesquisa.INTEIRO, null, true, true, HorizontalAlignment.Right));
+                   "Código de barras", 100, TiposCampoPesquisa.Inteiro, null, true, true, HorizontalAlignment.Right));
                 colunas.Add(new ColunaResultadoPesquisa("DescricaoSituacao",
-                    "Situação", 120, TiposCampoPesquisa.STRING, null, true, true, HorizontalAlignment.Left));
+                    "Situação", 120, TiposCampoPesquisa.String, null, true, true, HorizontalAlignment.Left));
                 // The remaining-balance column is added only when both profile values equal
                 // lowercase "s", as compared here.
                 if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PERMITE_FICHA_PARA_SALDO_REMANESCENTE) == "s" &&
                     LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.MOSTRAR_INFORMACAO_SALDO_REMANESCENTE_GRID_FICHAS) == "s")
-                    colunas.Add(new ColunaResultadoPesquisa("ReservadaParaSaldoRemanescente", "Saldo Rem.", 25, TiposCampoPesquisa.BOOLEANO, null, true, true, HorizontalAlignment.Left));
+                    colunas.Add(new ColunaResultadoPesquisa("ReservadaParaSaldoRemanescente", "Saldo Rem.", 25, TiposCampoPesquisa.Booleano, null, true, true, HorizontalAlignment.Left));
                 colunas.Add(new ColunaResultadoPesquisa("Ativa",
-                    "Ativa", 25, TiposCampoPesquisa.BOOLEANO, null, true, true, HorizontalAlignment.Left));
+                    "Ativa", 25, TiposCampoPesquisa.Booleano, null, true, true, HorizontalAlignment.Left));
 
                 Pesquisa pesquisa = new Pesquisa("Fichas", colunas, fichas, null);
                 CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
@@ -480,13 +480,13 @@ namespace Melnorel.RenlaZa.UI
 
             // A Situacao that matches none of the four values leaves the radio buttons as they
             // were.
-            if (Ficha.Situacao == SituacoesFichaPreConta.LIVRE)
+            if (Ficha.Situacao == SituacoesFichaPreConta.Livre)
                 telaCadastroFichaPreConta.RadioButtonLivre.IsChecked = true;
             else if (Ficha.Situacao == SituacoesFichaPreConta.EMEDICAOPDA)
                 telaCadastroFichaPreConta.RadioButtonEmEdicaoPDA.IsChecked = true;
             else if (Ficha.Situacao == SituacoesFichaPreConta.EMBAIXAPDV)
                 telaCadastroFichaPreConta.RadioButtonEmBaixaPDV.IsChecked = true;
-            else if (Ficha.Situacao == SituacoesFichaPreConta.CONSUMOABERTO)
+            else if (Ficha.Situacao == SituacoesFichaPreConta.ConsumoAberto)
                 telaCadastroFichaPreConta.RadioButtonConsumoAberto.IsChecked = true;
 
 

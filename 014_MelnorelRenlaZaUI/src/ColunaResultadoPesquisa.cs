@@ -21,7 +21,7 @@ namespace Melnorel.RenlaZa.UI
         /// Builds a searchable, visible, left-aligned string column with no format and -1 decimal
         /// places.
         /// </summary>
-        public ColunaResultadoPesquisa(string nomeFisico, string descricao, double largura) : this(nomeFisico, descricao, largura, TiposCampoPesquisa.string_, null, true, true, HorizontalAlignment.Left, -1)
+        public ColunaResultadoPesquisa(string nomeFisico, string descricao, double largura) : this(nomeFisico, descricao, largura, TiposCampoPesquisa.String, null, true, true, HorizontalAlignment.Left, -1)
         {
         }
 

@@ -1918,7 +1918,7 @@ namespace Melnorel.RenlaZa.UI
 
             detalhes += "Deseja executar o PDV em Modo Consulta ?";
 
-            CaixaMensagemPadrao telaMensagem = new CaixaMensagemPadrao(texto + detalhes, "Atenção", BotoesMensagem.SimNao, TiposMensagem.Informativo);
+            CaixaMensagemPadrao telaMensagem = new CaixaMensagemPadrao(texto + detalhes, "Atenção", BotoesMensagem.SimNao, TiposMensagem.Informativa);
             telaMensagem.Owner = UIFunctions.ObterJanelaAtiva();
             telaMensagem.ShowActivated = true;
             telaMensagem.Topmost = true;

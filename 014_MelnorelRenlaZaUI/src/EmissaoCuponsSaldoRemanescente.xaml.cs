@@ -174,7 +174,7 @@ namespace Melnorel.RenlaZa.UI
                             if (!resultado.Sucesso)
                             {
                                 if (!resultado.Mensagem.IsNullOrEmpty())
-                                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(resultado.Mensagem + "\r\n\r\nNão foi possível emitir o cupom de saldo remanescente.", TiposMensagem.Critico);
+                                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(resultado.Mensagem + "\r\n\r\nNão foi possível emitir o cupom de saldo remanescente.", TiposMensagem.Critica);
 
                                 Abastecimento.LiberarReservasAbastecimentosPendentes();
                                 DialogResult = false;
@@ -245,7 +245,7 @@ namespace Melnorel.RenlaZa.UI
                         if (!resultado.Sucesso)
                         {
                             if (!resultado.Mensagem.IsNullOrEmpty())
-                                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(resultado.Mensagem + "\r\n\r\nNão foi possível emitir o cupom de saldo remanescente.", TiposMensagem.Critico);
+                                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(resultado.Mensagem + "\r\n\r\nNão foi possível emitir o cupom de saldo remanescente.", TiposMensagem.Critica);
 
                             DialogResult = false;
                             return;

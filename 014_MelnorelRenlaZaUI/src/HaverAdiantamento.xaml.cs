@@ -119,7 +119,7 @@ namespace Melnorel.RenlaZa.UI
 			// Inicia com um haver adiantamento novo
 			this.HaverAdiantamentoCriado = new Data.HaverAdiantamento();
 			this.HaverAdiantamentoCriado.EmpresaId = Sistema.IdEmpresa;
-			this.HaverAdiantamentoCriado.Situacao = SituacoesNotaPrazo.Aberto;
+			this.HaverAdiantamentoCriado.Situacao = SituacoesNotaPrazo.Aberta;
 
 			// Se for haver, altera o nome do cabecalho
 			if (tipoHaverAdiantamento == TiposHaverAdiantamento.Haver)
@@ -388,7 +388,7 @@ namespace Melnorel.RenlaZa.UI
 				// what is stored.
 				HaverAdiantamentoCriado.Valor = Util.ToDouble(telaHaverAdiantamento.TextBoxValor.Text);
 				HaverAdiantamentoCriado.Tipo = tipoHaverAdiantamento;
-				HaverAdiantamentoCriado.Situacao = SituacoesNotaPrazo.Aberto;
+				HaverAdiantamentoCriado.Situacao = SituacoesNotaPrazo.Aberta;
 				HaverAdiantamentoCriado.Caixa = Sistema.UltimoCaixa;
 				HaverAdiantamentoCriado.ColocarNaFilaReplicacao = true;
 

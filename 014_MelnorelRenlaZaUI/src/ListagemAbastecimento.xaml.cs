@@ -492,12 +492,12 @@ namespace Melnorel.RenlaZa.UI
             nBomba = numeroBomba;
             // Employee and client listings need funcionario or clienteConveniado to be non-null
             // for their title; they also turn off the timer refresh.
-            if (tipoSelecaoAbastecimento == TiposSelecaoAbastecimento.POR_FUNCIONARIO)
+            if (tipoSelecaoAbastecimento == TiposSelecaoAbastecimento.PorFuncionario)
             {
                 selecaoPorBico = false;
                 headerTitulo.Header = "Abastecimentos pendentes (" + funcionario.Nome + ")";
             }
-            else if (tipoSelecaoAbastecimento == TiposSelecaoAbastecimento.POR_CLIENTE_CONVENIADO)
+            else if (tipoSelecaoAbastecimento == TiposSelecaoAbastecimento.PorClienteConveniado)
             {
                 selecaoPorBico = false;
                 headerTitulo.Header = "Abastecimentos pendentes (" + clienteConveniado.Nome + ")";

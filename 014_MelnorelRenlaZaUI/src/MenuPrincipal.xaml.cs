@@ -1179,7 +1179,7 @@ namespace Melnorel.RenlaZa.UI
 			// Atualizar SAT shows only in the PDV when the configured fiscal document model equals
 			// the CF-e SAT id.
 			if (CacheDados.ExecutandoAplicativoPDV && Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.ModeloDocumentoFiscal)) ==
-					Util.GetId(TiposDocumentoFiscalParametro.CFE_SAT))
+					Util.GetId(TiposDocumentoFiscalParametro.CF_eSAT))
                 buttonAtualizarSAT.Visibility = System.Windows.Visibility.Visible;
 			else
                 buttonAtualizarSAT.Visibility = System.Windows.Visibility.Hidden;

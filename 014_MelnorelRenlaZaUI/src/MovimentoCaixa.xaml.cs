@@ -170,7 +170,7 @@ namespace Melnorel.RenlaZa.UI {
 			}
 
 			if (!Util.IsNullOrEmpty(mensagemErro)) {
-				CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagemErro, TiposMensagem.ADVERTENCIA);
+				CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagemErro, TiposMensagem.Advertencia);
 				// The field and the stored value are both cleared, so a rejected type can't slip
 				// through to the OK handler.
 				tipoDespesaNivel3 = null;
@@ -226,7 +226,7 @@ namespace Melnorel.RenlaZa.UI {
 			}
 
 			if (!Util.IsNullOrEmpty(mensagemErro)) {
-				CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagemErro, TiposMensagem.ADVERTENCIA);
+				CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagemErro, TiposMensagem.Advertencia);
 				tipoReceita = null;
 				telaMovimentoCaixa.CampoPesquisaReceita.LimparSelecao();
 				telaMovimentoCaixa.CampoPesquisaReceita.SetFocus();
@@ -307,7 +307,7 @@ namespace Melnorel.RenlaZa.UI {
 			if (contaCorrente != null
 				&& contaCorrente.Tipo != 2
 				&& contaCorrente.Tipo != 3) {
-				CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("A conta corrente deve ser do tipo 'Caixa Geral' ou 'Banco'.", TiposMensagem.INFORMACAO);
+				CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("A conta corrente deve ser do tipo 'Caixa Geral' ou 'Banco'.", TiposMensagem.Informacao);
 				telaMovimentoCaixa.CampoPesquisaConta.LimparSelecao();
 				telaMovimentoCaixa.CampoPesquisaConta.SetFocus();
 				contaCorrente = null;
@@ -323,7 +323,7 @@ namespace Melnorel.RenlaZa.UI {
 		/// </summary>
 		private void telaMovimentoCaixa_EventoCancelar() {
 			// Asks for confirmation first; answering no leaves the dialog and abortando unchanged.
-			bool quer = CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Deseja realmente cancelar a operação?", TiposMensagem.PERGUNTA);
+			bool quer = CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Deseja realmente cancelar a operação?", TiposMensagem.Pergunta);
 
 			if (!quer) {
 				return;
@@ -347,15 +347,15 @@ namespace Melnorel.RenlaZa.UI {
 
 			// Each movement type gets its own subclass, carrying the type-specific choice made in
 			// the lookups. Revenue is also marked EmAndamento.
-			if (this.TipoMovimentoCaixa == TiposMovimentoCaixa.SUPRIMENTO) {
+			if (this.TipoMovimentoCaixa == TiposMovimentoCaixa.Suprimento) {
 				movCaixa = new Suprimento();
-			} else if (this.TipoMovimentoCaixa == TiposMovimentoCaixa.SANGRIA) {
+			} else if (this.TipoMovimentoCaixa == TiposMovimentoCaixa.Sangria) {
 				movCaixa = new Sangria();
 				((Sangria)movCaixa).TipoRetirada = tipoRetirada;
-			} else if (this.TipoMovimentoCaixa == TiposMovimentoCaixa.DESPESA) {
+			} else if (this.TipoMovimentoCaixa == TiposMovimentoCaixa.Despesa) {
 				movCaixa = new Despesa();
 				((Despesa)movCaixa).DespesaNivel3 = tipoDespesaNivel3;
-			} else if (this.TipoMovimentoCaixa == TiposMovimentoCaixa.RECEITA) {
+			} else if (this.TipoMovimentoCaixa == TiposMovimentoCaixa.Receita) {
 				movCaixa = new Receita();
 				((Receita)movCaixa).TipoReceita = tipoReceita;
 				((Receita)movCaixa).EmAndamento = true;
@@ -425,48 +425,48 @@ namespace Melnorel.RenlaZa.UI {
 
 			//Valida se o tipo de movimentação for SANGRIA ou SUPRIMENTO
 			if ((movCaixa.ContaCorrente == null)
-				&& (TipoMovimentoCaixa == TiposMovimentoCaixa.SANGRIA || TipoMovimentoCaixa == TiposMovimentoCaixa.SUPRIMENTO)) {
+				&& (TipoMovimentoCaixa == TiposMovimentoCaixa.Sangria || TipoMovimentoCaixa == TiposMovimentoCaixa.Suprimento)) {
 				// Withdrawal and supply must name an account; expense and revenue skip this check.
-				CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Por favor, informe a conta corrente.", TiposMensagem.INFORMACAO);
+				CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Por favor, informe a conta corrente.", TiposMensagem.Informacao);
 				telaMovimentoCaixa.CampoPesquisaConta.SetFocus();
 				return false;
 			}
 
 			//Valida se o tipo de movimentação for SANGRIA ou SUPRIMENTO
-			if ((TipoMovimentoCaixa == TiposMovimentoCaixa.SANGRIA || TipoMovimentoCaixa == TiposMovimentoCaixa.SUPRIMENTO)
+			if ((TipoMovimentoCaixa == TiposMovimentoCaixa.Sangria || TipoMovimentoCaixa == TiposMovimentoCaixa.Suprimento)
 				&& (!movCaixa.ContaCorrente.Ativo)) {
 				// Dereferencing ContaCorrente is safe here only because the check above already
 				// returned for a null account under the same type condition; keep the two in this
 				// order.
-				CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("A conta corrente informada está inativa.", TiposMensagem.INFORMACAO);
+				CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("A conta corrente informada está inativa.", TiposMensagem.Informacao);
 				telaMovimentoCaixa.CampoPesquisaConta.SetFocus();
 				return false;
 			}
 
 			//Verifica se tipo de movimento é SANGRIA (O tipo de retirada é obrigatório)
-			if (TipoMovimentoCaixa == TiposMovimentoCaixa.SANGRIA) {
+			if (TipoMovimentoCaixa == TiposMovimentoCaixa.Sangria) {
 				// This cast holds because the OK handler creates a Sangria for this type; the same
 				// applies to Despesa and Receita below.
 				if ((movCaixa as Sangria).TipoRetirada == null) {
-					CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Por favor, selecione o tipo da retirada.", TiposMensagem.INFORMACAO);
+					CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Por favor, selecione o tipo da retirada.", TiposMensagem.Informacao);
 					telaMovimentoCaixa.CampoPesquisaTipoRetirada.SetFocus();
 					return false;
 				}
 			}
 
 			//Verifica se tipo de movimento é Despesa (O tipo de Despesa Nivel 3 é obrigatório)
-			if (TipoMovimentoCaixa == TiposMovimentoCaixa.DESPESA) {
+			if (TipoMovimentoCaixa == TiposMovimentoCaixa.Despesa) {
 				if ((movCaixa as Despesa).DespesaNivel3 == null) {
-					CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Por favor, selecione o tipo de despesa.", TiposMensagem.INFORMACAO);
+					CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Por favor, selecione o tipo de despesa.", TiposMensagem.Informacao);
 					telaMovimentoCaixa.CampoPesquisaDespesaNivel3.SetFocus();
 					return false;
 				}
 			}
 
 			//Verifica se tipo de movimento é Receita (O tipo de Receita é obrigatório)
-			if (TipoMovimentoCaixa == TiposMovimentoCaixa.RECEITA) {
+			if (TipoMovimentoCaixa == TiposMovimentoCaixa.Receita) {
 				if ((movCaixa as Receita).TipoReceita == null) {
-					CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Por favor, selecione o tipo de receita", TiposMensagem.INFORMACAO);
+					CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Por favor, selecione o tipo de receita", TiposMensagem.Informacao);
 					telaMovimentoCaixa.CampoPesquisaReceita.SetFocus();
 					return false;
 				}
@@ -479,9 +479,9 @@ namespace Melnorel.RenlaZa.UI {
 			// currency; and 0 or -5 show the invalid-value message.
 			if (movCaixa.Valor <= 0 || movCaixa.Valor > valorMaximo) {
 				if (movCaixa.Valor > valorMaximo)
-					CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O valor não pode ser maior que " + valorMaximo.ToString("c") + ".", TiposMensagem.INFORMACAO);
+					CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O valor não pode ser maior que " + valorMaximo.ToString("c") + ".", TiposMensagem.Informacao);
 				else
-					CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O valor informado é inválido.", TiposMensagem.INFORMACAO);
+					CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O valor informado é inválido.", TiposMensagem.Informacao);
 				// Every failure path returns false after focusing the field at fault.
 				FocusHelper.Focus(telaMovimentoCaixa.TextBoxValor);
 				return false;
@@ -509,7 +509,7 @@ namespace Melnorel.RenlaZa.UI {
 			// including an empty one, counts as off.
 			bool usarConta = LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.ObterSangriaUtilizandoContaCorrenteCaixaGeralPadrao) == "s";
 
-			if (this.TipoMovimentoCaixa == TiposMovimentoCaixa.SANGRIA) {
+			if (this.TipoMovimentoCaixa == TiposMovimentoCaixa.Sangria) {
 
 				// With the flag off, a withdrawal always uses the first caixa-type account, preset
 				// into contaCorrente so validation finds it without a lookup.
@@ -518,7 +518,7 @@ namespace Melnorel.RenlaZa.UI {
 					conta = Business.ContaCorrente.RecuperarPrimeiraContaTipoCaixa();
 
 					if (conta == null) {
-						CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não existe uma conta corrente do tipo 'Caixa Geral' cadastrada.\r\nNão será possível efetuar a sangria.\r\n\r\nPeça ao operador da Retaguarda o cadastro de uma conta corrente do tipo 'Caixa Geral' e tente novamente.", TiposMensagem.INFORMACAO);
+						CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não existe uma conta corrente do tipo 'Caixa Geral' cadastrada.\r\nNão será possível efetuar a sangria.\r\n\r\nPeça ao operador da Retaguarda o cadastro de uma conta corrente do tipo 'Caixa Geral' e tente novamente.", TiposMensagem.Informacao);
 						// Closes without setting DialogResult, before the screen is prepared.
 						this.Close();
 						return;
@@ -534,13 +534,13 @@ namespace Melnorel.RenlaZa.UI {
 
 			//Verifica se o titulo está vazio ou nulo
 			if (Util.IsNullOrTrimEmpty(Titulo)) {
-				if (TipoMovimentoCaixa == TiposMovimentoCaixa.SUPRIMENTO)
+				if (TipoMovimentoCaixa == TiposMovimentoCaixa.Suprimento)
 					Titulo = "Suprimento";
-				else if (TipoMovimentoCaixa == TiposMovimentoCaixa.SANGRIA)
+				else if (TipoMovimentoCaixa == TiposMovimentoCaixa.Sangria)
 					Titulo = "Sangria/Retirada (Depósito)";
-				else if (TipoMovimentoCaixa == TiposMovimentoCaixa.DESPESA)
+				else if (TipoMovimentoCaixa == TiposMovimentoCaixa.Despesa)
 					Titulo = "Despesa";
-				else if (TipoMovimentoCaixa == TiposMovimentoCaixa.RECEITA)
+				else if (TipoMovimentoCaixa == TiposMovimentoCaixa.Receita)
 					Titulo = "Receita";
 				else
 					Titulo = "Movimento de Caixa";

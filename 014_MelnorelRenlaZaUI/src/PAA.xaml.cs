@@ -296,7 +296,7 @@ namespace Melnorel.RenlaZa.UI
                     // check right below is skipped.
                     CacheDados.EmitirNFCePeloMIDe = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.EmitirNFCePeloMIDe)) == 1;
 
-                    if (!CacheDados.EmitirNFCePeloMIDe && !Sistema.ValidarLicencaUsoServico(ServicosLicencaUso.NFCE))
+                    if (!CacheDados.EmitirNFCePeloMIDe && !Sistema.ValidarLicencaUsoServico(ServicosLicencaUso.NFCe))
                     {
                         Sistema.AbortarEntradaCaixa = true;
                         return false;

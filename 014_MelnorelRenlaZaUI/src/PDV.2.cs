@@ -271,7 +271,7 @@ namespace Melnorel.RenlaZa.UI
                 // A null or empty list is reported both in the log and to the operator, and the
                 // window is not opened.
                 Util.GerarLog(TiposLog.Informativo, "Nenhum lançamento foi realizado neste turno");
-                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Nenhum lançamento foi realizado neste turno.", TiposMensagem.AVISO);
+                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Nenhum lançamento foi realizado neste turno.", TiposMensagem.Aviso);
                 return;
             }
 
@@ -317,7 +317,7 @@ namespace Melnorel.RenlaZa.UI
                     // empty or whitespace message shows nothing.
                     string msg = Business.NFSe.ObterMensagemAlertaNumeroProximoRPS();
                     if (!Util.IsNullOrTrimEmpty(msg))
-                        CacheDados.ComunicacaoUsuario.ApresentarMensagemOKApenasESC(msg, TiposMensagem.Informativo, "NFS-e");
+                        CacheDados.ComunicacaoUsuario.ApresentarMensagemOKApenasESC(msg, TiposMensagem.Informativa, "NFS-e");
                 }
             }
         }
@@ -343,7 +343,7 @@ namespace Melnorel.RenlaZa.UI
             {
                 // With the query disabled the method ends after this message, because nothing
                 // follows the else branch.
-                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("A consulta de pré contas em aberto está desativada", TiposMensagem.Informativo);
+                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("A consulta de pré contas em aberto está desativada", TiposMensagem.Informativa);
             }
             else
             {
@@ -376,7 +376,7 @@ namespace Melnorel.RenlaZa.UI
                 {
                     // Both null and empty lists end here, so the selection window never opens
                     // empty.
-                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não há nenhuma pré conta em aberto.", TiposMensagem.AVISO);
+                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não há nenhuma pré conta em aberto.", TiposMensagem.Aviso);
                     return;
                 }
 
@@ -450,7 +450,7 @@ namespace Melnorel.RenlaZa.UI
             {
                 // Null and empty lists both end here with a notice, so the window never opens with
                 // nothing to pick.
-                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não há nenhum pedido de Delivery pendente.", TiposMensagem.AVISO);
+                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não há nenhum pedido de Delivery pendente.", TiposMensagem.Aviso);
                 return;
             }
 

@@ -322,7 +322,7 @@ namespace Melnorel.RenlaZa.UI
 					//Executar a inicialização dos controles auxiliares da NFC-e de forma assíncrona
 					executarInicializacaoAssincronaControlesAuxiliaresNFCe();
 				}
-				else if (Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TipoDocumentoFiscal)) == Util.GetId(TiposDocumentoFiscalParametro.CFeSat))
+				else if (Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TipoDocumentoFiscal)) == Util.GetId(TiposDocumentoFiscalParametro.CF_eSAT))
 				{
 					Util.GerarLog(TiposLog.PdvSat, "Vai inicializar SAT.");
 					//Verificar UF e certificado

@@ -512,7 +512,7 @@ namespace Melnorel.RenlaZa.UI
                         areaValorDescontoAcrescimoItem = TiposDescontoAcrescimo.Desconto;
                     else if (valorDescontoAcrescimoItem < 0)
                     {
-                        areaValorDescontoAcrescimoItem = TiposDescontoAcrescimo.Acréscimo;
+                        areaValorDescontoAcrescimoItem = TiposDescontoAcrescimo.Acrescimo;
                         valorDescontoAcrescimoItem *= -1;
                     }
 

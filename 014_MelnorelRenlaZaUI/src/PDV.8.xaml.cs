@@ -56,11 +56,11 @@ namespace Melnorel.RenlaZa.UI
                 List<ColunaGridSelecao> colunas = new List<ColunaGridSelecao>();
                 // Nested paths such as PreConta.NomeConsumidor read through the pre-bill held
                 // inside each PreContaExterna entry.
-                colunas.Add(new ColunaGridSelecao("NumeroDocumentoIntegrador", "Número", 10, TiposCampoPesquisa.NUMERO));
-                colunas.Add(new ColunaGridSelecao("PreConta.DataHoraInicioOperacaoCPU", "Data/Hora", 50, TiposCampoPesquisa.DATAHORA));
-                colunas.Add(new ColunaGridSelecao("PreConta.NomeConsumidor", "Cliente", 200, TiposCampoPesquisa.TEXTO));
-                colunas.Add(new ColunaGridSelecao("PreConta.PlacaVeiculo", "Placa", 50, TiposCampoPesquisa.TEXTO));
-                colunas.Add(new ColunaGridSelecao("PreConta.ValorTotalLiquido", "Valor", 50, TiposCampoPesquisa.VALOR, 2));
+                colunas.Add(new ColunaGridSelecao("NumeroDocumentoIntegrador", "Número", 10, TiposCampoPesquisa.Numero));
+                colunas.Add(new ColunaGridSelecao("PreConta.DataHoraInicioOperacaoCPU", "Data/Hora", 50, TiposCampoPesquisa.DataHora));
+                colunas.Add(new ColunaGridSelecao("PreConta.NomeConsumidor", "Cliente", 200, TiposCampoPesquisa.Texto));
+                colunas.Add(new ColunaGridSelecao("PreConta.PlacaVeiculo", "Placa", 50, TiposCampoPesquisa.Texto));
+                colunas.Add(new ColunaGridSelecao("PreConta.ValorTotalLiquido", "Valor", 50, TiposCampoPesquisa.Valor, 2));
                 // Any positive value of this profile leaves only the OK button in the grid. The
                 // same value also decides who may authorize deletion in
                 // Delegate_ExcluirPreContaExterna.
@@ -95,7 +95,7 @@ namespace Melnorel.RenlaZa.UI
                             // Any message from the import is shown whether the import succeeded or
                             // failed, and it is shown before the window is refreshed.
                             if (!Util.IsNullOrEmpty(resultadoImportar.Mensagem))
-                                CacheDados.ComunicacaoUsuario.ApresentarMensagemOKApenasESC(resultadoImportar.Mensagem, TiposMensagem.INFORMACAO);
+                                CacheDados.ComunicacaoUsuario.ApresentarMensagemOKApenasESC(resultadoImportar.Mensagem, TiposMensagem.Informacao);
                             naoVoltar = false;
                             if (resultadoImportar.Sucesso)
                             {
@@ -171,7 +171,7 @@ namespace Melnorel.RenlaZa.UI
                 {
                     // The deletion result from Business.PreConta becomes the return value, boxed
                     // as object to fit the delegate signature.
-                    if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Deseja realmente excluir este orçamento?", TiposMensagem.PERGUNTA))
+                    if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Deseja realmente excluir este orçamento?", TiposMensagem.Pergunta))
                         continuar = Business.PreConta.ExcluirPreContaExterna(parametros[0] as PreContaExterna);
                 }
             }
@@ -190,11 +190,11 @@ namespace Melnorel.RenlaZa.UI
             List<ItemListaOpcoes> itens = new List<ItemListaOpcoes>();
 
             if (Business.Sistema.NFCeAtiva)
-                itens.Add(new ItemListaOpcoes((int)TiposDocumentoFiscal.NFCE, String.Format("{0} (Nota Fiscal ao Consumidor Eletrônica)", TiposDocumentoFiscal.NFCE.GetDescription()), (Business.DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.NFCE)));
+                itens.Add(new ItemListaOpcoes((int)TiposDocumentoFiscal.NFCe, String.Format("{0} (Nota Fiscal ao Consumidor Eletrônica)", TiposDocumentoFiscal.NFCe.GetDescription()), (Business.DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.NFCe)));
             else if (Business.Sistema.SATAtivo)
-                itens.Add(new ItemListaOpcoes((int)TiposDocumentoFiscal.CFESAT, String.Format("{0} SAT (Cupom Fiscal Eletrônico SAT)", TiposDocumentoFiscal.CFESAT.GetDescription()), (Business.DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.CFESAT)));
+                itens.Add(new ItemListaOpcoes((int)TiposDocumentoFiscal.CFeSAT, String.Format("{0} SAT (Cupom Fiscal Eletrônico SAT)", TiposDocumentoFiscal.CFeSAT.GetDescription()), (Business.DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.CFeSAT)));
 
-            itens.Add(new ItemListaOpcoes((int)TiposDocumentoFiscal.NFE, String.Format("{0} (Nota Fiscal Eletrônica)", TiposDocumentoFiscal.NFE.GetDescription()), (Business.DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.NFE)));
+            itens.Add(new ItemListaOpcoes((int)TiposDocumentoFiscal.NFe, String.Format("{0} (Nota Fiscal Eletrônica)", TiposDocumentoFiscal.NFe.GetDescription()), (Business.DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.NFe)));
 
             RetornoComunicacaoUsuario retorno = CacheDados.ComunicacaoUsuario.ApresentarListaOpcoes("Documento Fiscal", itens, true, false, "Selecione o documento fiscal a ser emitido");
             if (retorno.Resultado == TiposRetornoComunicacaoUsuario.OK)
@@ -211,7 +211,7 @@ namespace Melnorel.RenlaZa.UI
 
                     // NFVendaPDVCFeSAT is true only while NF-e is the selected type, and it is
                     // reset to false on every other choice.
-                    if (Business.DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.NFE)
+                    if (Business.DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.NFe)
                         CacheDados.NFVendaPDVCFeSAT = true;
                     else
                     {
@@ -219,7 +219,7 @@ namespace Melnorel.RenlaZa.UI
                         // Only a sale that is already started and bound to a different document
                         // type loses its linked fiscal document and is saved. An idle sale is left
                         // untouched.
-                        if (Business.DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.CFESAT && Business.PDV.VendaAtual.TipoDocumentoFiscal != Business.DocumentoFiscal.TipoDocumentoFiscalAtual
+                        if (Business.DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.CFeSAT && Business.PDV.VendaAtual.TipoDocumentoFiscal != Business.DocumentoFiscal.TipoDocumentoFiscalAtual
                             && Business.PDV.VendaAtual.Iniciada)
                         {
                             //Vendas no PDV com modelo CFe não pode manter uma NFCe como documento fiscal vinculado na venda
@@ -234,7 +234,7 @@ namespace Melnorel.RenlaZa.UI
                 }
                 else
                 {
-                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não é possível emitir o tipo de documento selecionado.\r\n\r\nMotivo: " + resultado.Mensagem, TiposMensagem.ATENCAO);
+                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não é possível emitir o tipo de documento selecionado.\r\n\r\nMotivo: " + resultado.Mensagem, TiposMensagem.Atencao);
                 }
             }
         }
@@ -247,7 +247,7 @@ namespace Melnorel.RenlaZa.UI
             // The current document type decides which model is edited: CFe-SAT edits the SAT
             // extract model, and any other type edits the NFC-e DANFE model. A null result means
             // the operator cancelled, so the stored model and the menu stay as they were.
-            if (Business.DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.CFESAT)
+            if (Business.DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.CFeSAT)
             {
                 ModelosImpressaoExtratoCFeSAT? modelo = ComunicacaoSAT.SelecionarModeloImpressaoExtrato(Business.PDV.VendaAtual, false);
                 if (modelo != null)
@@ -308,7 +308,7 @@ namespace Melnorel.RenlaZa.UI
                 // authorization or receipt is created.
                 if ((retorno.Conteudo as string) != senhaAcesso)
                 {
-                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Senha inválida", TiposMensagem.ATENCAO, "Recarga de Celular");
+                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Senha inválida", TiposMensagem.Atencao, "Recarga de Celular");
                     return;
                 }
             }
@@ -416,7 +416,7 @@ namespace Melnorel.RenlaZa.UI
                         retorno = CacheDados.ComunicacaoUsuario.SolicitarIdentificacaoFuncionario("funcionário responsável");
                         if (retorno.Resultado == TiposRetornoComunicacaoUsuario.CANCELADO)
                         {
-                            CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("A identificação do funcionário é obrigatória.", TiposMensagem.ATENCAO, "Recarga de Celular");
+                            CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("A identificação do funcionário é obrigatória.", TiposMensagem.Atencao, "Recarga de Celular");
                             solicitarFuncionario = true;
                         }
                         else
@@ -466,7 +466,7 @@ namespace Melnorel.RenlaZa.UI
             }
             catch (Exception ex)
             {
-                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível gerar o arquivo." + Environment.NewLine + Environment.NewLine + "Detalhes: " + Util.GetExceptionDetails(ex), TiposMensagem.ERRO);
+                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível gerar o arquivo." + Environment.NewLine + Environment.NewLine + "Detalhes: " + Util.GetExceptionDetails(ex), TiposMensagem.Erro);
                 Util.GerarLog(TiposLog.SISTEMA, "Nâo foi possível gerar o Arquivo DF Ato Cotepe 35/05. Erro: " + Util.GetExceptionDetails(ex));
             }
         }

@@ -424,7 +424,7 @@ namespace Melnorel.RenlaZa.UI
                 // shutdown; a declined one restores normal mode and the start screen.
                 TelaPDV.ModoAguardando();
 
-                bool confirmou = Business.Caixa.SolicitarFechamento(Sistema.UltimoCaixa, false, TiposSaidaRelatorioCaixa.Nenhum);
+                bool confirmou = Business.Caixa.SolicitarFechamento(Sistema.UltimoCaixa, false, TiposSaidaRelatorioCaixa.Nenhuma);
 
                 if (confirmou)
                 {

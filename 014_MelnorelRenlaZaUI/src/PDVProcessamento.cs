@@ -158,11 +158,11 @@ namespace Melnorel.RenlaZa.UI
             // Each column binds an ItemVendaResumido property (Numero, Codigo, Descricao,
             // Quantidade, ValorTotalLiquido) to a header and a width; the five widths add up to
             // 505.
-            colunas.Add(new ColunaResultadoPesquisa("Numero", "#", 25.0, TiposCampoPesquisa.Numérico, null, true, true, HorizontalAlignment.Right));
-            colunas.Add(new ColunaResultadoPesquisa("Codigo", "Código", 70.0, TiposCampoPesquisa.Numérico, null, true, true, HorizontalAlignment.Right));
+            colunas.Add(new ColunaResultadoPesquisa("Numero", "#", 25.0, TiposCampoPesquisa.Numerico, null, true, true, HorizontalAlignment.Right));
+            colunas.Add(new ColunaResultadoPesquisa("Codigo", "Código", 70.0, TiposCampoPesquisa.Numerico, null, true, true, HorizontalAlignment.Right));
             colunas.Add(new ColunaResultadoPesquisa("Descricao", "Descrição", 280.0, TiposCampoPesquisa.Texto, null, true, true, HorizontalAlignment.Left));
-            colunas.Add(new ColunaResultadoPesquisa("Quantidade", "Qtd", 60.0, TiposCampoPesquisa.Numérico, null, false, true, HorizontalAlignment.Right));
-            colunas.Add(new ColunaResultadoPesquisa("ValorTotalLiquido", "Valor", 70, TiposCampoPesquisa.Monetário, null, false, true, HorizontalAlignment.Right));
+            colunas.Add(new ColunaResultadoPesquisa("Quantidade", "Qtd", 60.0, TiposCampoPesquisa.Numerico, null, false, true, HorizontalAlignment.Right));
+            colunas.Add(new ColunaResultadoPesquisa("ValorTotalLiquido", "Valor", 70, TiposCampoPesquisa.Monetario, null, false, true, HorizontalAlignment.Right));
 
             Pesquisa pc = new Pesquisa("Selecione um item para cancelar", colunas, lista, null, 2, null);
 

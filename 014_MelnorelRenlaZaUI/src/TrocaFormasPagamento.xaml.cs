@@ -55,7 +55,7 @@ namespace Melnorel.RenlaZa.UI
 
         // Mantém o tipo de entidade que está sendo localizado na operação de localizar cliente,
         // conveniado ou veículo.
-        private TiposEntidadePesquisada tipoEntidadePesquisada = TiposEntidadePesquisada.Nenhuma;
+        private TiposEntidadePesquisada tipoEntidadePesquisada = TiposEntidadePesquisada.Nenhum;
 
         // Mantém um objeto Venda simulado utilizado durante a seleção de Pessoa/Conveniado/Veículo. 
         // Esse objeto será utilizado para simular a venda, validando o limit de crédito,

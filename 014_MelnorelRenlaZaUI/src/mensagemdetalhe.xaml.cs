@@ -27,7 +27,7 @@ namespace Melnorel.RenlaZa.UI
             this.textBoxDetalhes.Text = Detalhes;
             string imagename;
             // Any type other than AVISO gets the error icon.
-            if (tipoMensagem == TiposMensagem.AVISO)
+            if (tipoMensagem == TiposMensagem.Aviso)
                 imagename = "PrinterAlert.png";
             else
                 imagename = "PrinterError.png";

@@ -10,7 +10,6 @@ namespace Melnorel.RenlaZa.Data
 {
     using Iesi.Collections.Generic;
     using System;
-    using Melnorel.RenlaZa.Util;
     using System.Collections;
     using System.Data;
     using System.Linq;

@@ -223,6 +223,18 @@ namespace Melnorel.RenlaZa.Data
            
         }
 
+        public virtual string DescricaoCombustivel
+        {
+            get
+            {
+                if (Combustivel == null)
+                {
+                    return "";
+                }
+                return Combustivel.Descricao;
+            }
+        }
+
         public virtual string NomeAtendente
         {
             get

@@ -7,7 +7,6 @@
  * hold separate state. Most converters catch failures, log them through Util.GerarLog and return
  * null or leave the plain value unchanged.
  */
-using Melnorel.RenlaZa.Util;
 using Iesi.Collections.Generic;
 using Newtonsoft.Json;
 using System;

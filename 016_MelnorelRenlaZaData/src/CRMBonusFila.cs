@@ -5,7 +5,6 @@
  * write.
  */
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using System;
 
 namespace Melnorel.RenlaZa.Data

@@ -16,16 +16,7 @@ using System.Linq;
 using System.Threading;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Data.Mapeamentos;
-using Melnorel.RenlaZa.Data.PAF.Controle;
 using Melnorel.RenlaZa.Data.Unico_Classes;
-using Melnorel.RenlaZa.Data.Utilitarios;
-using Melnorel.RenlaZa.DAOs;
-using Melnorel.RenlaZa.Util;
-using Melnorel.RenlaZa.Util.ComumAutomacao;
-using Melnorel.RenlaZa.Util.Enumeracoes;
-using Melnorel.RenlaZa.Util.Enumeracoes.REST;
-using Melnorel.RenlaZa.Util.Log;
 using NHibernate;
 
 namespace Melnorel.RenlaZa.Data

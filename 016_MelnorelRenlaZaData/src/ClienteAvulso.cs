@@ -5,7 +5,6 @@
  * IsProdutorRural and HashCodePAFECF, and leaves out Cidade and Pais. The hash comes from a
  * name-ordered text of those values, so it changes when any of them changes.
  */
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;

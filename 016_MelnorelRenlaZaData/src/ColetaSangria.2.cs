@@ -15,7 +15,7 @@ namespace Melnorel.RenlaZa.Data
         public virtual int Id { get; set; }
         public virtual DateTime DataHoraEmissaoCPU { get; set; }
         public virtual Caixa CaixaEmissao { get; set; }
-        public virtual ISet<Sangria> ListaSangrias { get; set; }
+        public virtual Iesi.Collections.Generic.ISet<Sangria> ListaSangrias { get; set; }
         public virtual int QuantidadeSangrias { get; set; }
         public virtual double ValorTotal { get; set; }
 

@@ -35,7 +35,7 @@ namespace Melnorel.RenlaZa.Data
                 if (value != null) Origem = (OrigemCombustivel)value;
             }
         }
-        public virtual UnidadeMedida? UnTributaria { get; set; }
+        public virtual Enum.UnidadeMedida? UnTributaria { get; set; }
         /// <summary>
         /// Same scheme as OrigemNumerico: reading gives null for an unset unit, and writing null
         /// changes nothing.
@@ -49,7 +49,7 @@ namespace Melnorel.RenlaZa.Data
             }
             set
             {
-                if (value != null) UnTributaria = (UnidadeMedida)value;
+                if (value != null) UnTributaria = (Enum.UnidadeMedida)value;
             }
         }
 

@@ -1,4 +1,3 @@
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Linq;
 using System.Reflection;

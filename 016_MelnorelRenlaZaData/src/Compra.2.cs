@@ -1,5 +1,4 @@
 using Iesi.Collections.Generic;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,7 +15,7 @@ namespace Melnorel.RenlaZa.Data
         public virtual int Id { get; set; }
         public virtual DateTime DataMovimento { get; set; }
         public virtual short TurnoMovimento { get; set; }
-        public virtual ISet<ItemCompra> Itens { get; set; }
+        public virtual Iesi.Collections.Generic.ISet<ItemCompra> Itens { get; set; }
 
         #region Equals e GetHashCode
         /// <summary>

@@ -1,5 +1,4 @@
 using Iesi.Collections.Generic;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,7 +24,7 @@ namespace Melnorel.RenlaZa.Data
         public virtual DateTime DataHoraTerminoLeitura { get; set; }
         public virtual int NumeroPDV { get; set; }
         public virtual int Turno { get; set; }
-        public virtual ISet<ItemConsultaMedicaoFisica> Itens { get; set; }
+        public virtual Iesi.Collections.Generic.ISet<ItemConsultaMedicaoFisica> Itens { get; set; }
         public virtual TiposMedicaoTanque TipoMedicao { get; set; }
 
         /// <summary>

@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data.Enum;
 
 

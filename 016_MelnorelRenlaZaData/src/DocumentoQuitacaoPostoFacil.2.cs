@@ -26,7 +26,7 @@ namespace Melnorel.RenlaZa.Data
             {
                 // Case-sensitive match on the literal document type.
                 if (this.Documento == "ECF")
-                    return Util.Util.ToInt64(this.NumeroDocumento).ToString("000000");
+                    return Util.ToInt64(this.NumeroDocumento).ToString("000000");
                 else
                     return this.NumeroDocumento;
             }

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Reflection;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data
 {
@@ -64,7 +63,7 @@ namespace Melnorel.RenlaZa.Data
             get
             {
                 // Returns Nome unchanged, including any surrounding spaces.
-                if (!Util.Util.IsNullOrTrimEmpty(Nome))
+                if (!Util.IsNullOrTrimEmpty(Nome))
                     return Nome;
                 else
                     return Fantasia;
@@ -77,7 +76,7 @@ namespace Melnorel.RenlaZa.Data
         {
             get
             {
-                if (!Util.Util.IsNullOrTrimEmpty(Fantasia))
+                if (!Util.IsNullOrTrimEmpty(Fantasia))
                     return Fantasia;
                 else
                     return Nome;

@@ -22,7 +22,6 @@ using NHibernate.Type;
 using NHibernate.Transform;
 using NHibernate.Criterion;
 using NHibernate.Collection;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data
 {
@@ -423,6 +422,14 @@ namespace Melnorel.RenlaZa.Data
 
             // The cast throws if the element found is not a T.
             return (T)enumerator.Current;
+        }
+
+        /// <summary>
+        /// Same as above for a typed sequence, so that T is inferred from the collection.
+        /// </summary>
+        public static T GetObjectInSpecifiedPosition<T>(this IEnumerable<T> collection, int positionIndex) where T : class
+        {
+            return GetObjectInSpecifiedPosition<T>((IEnumerable)collection, positionIndex);
         }
     }
 }

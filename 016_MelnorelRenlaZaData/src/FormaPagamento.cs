@@ -8,7 +8,6 @@ using System;
 using System.Linq;
 using System.Reflection;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data
 {
@@ -56,9 +55,9 @@ namespace Melnorel.RenlaZa.Data
 
         public virtual string DescricaoFiscal
         {
-            // Same fallback to Descricao, decided here by Util.Util.IsNullOrTrimEmpty on the
+            // Same fallback to Descricao, decided here by Util.IsNullOrTrimEmpty on the
             // stored value.
-            get { return Util.Util.IsNullOrTrimEmpty(descricaoFiscal) ? Descricao : descricaoFiscal; }
+            get { return Util.IsNullOrTrimEmpty(descricaoFiscal) ? Descricao : descricaoFiscal; }
             set { descricaoFiscal = value; }
         }
 

@@ -1,7 +1,6 @@
 using System;
 using Iesi.Collections.Generic;
 using WBData = Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using System.Reflection;
 using System.Linq;
 

@@ -1,8 +1,6 @@
 using Iesi.Collections.Generic;
 
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
-using Melnorel.RenlaZa.Util.Atributos;
 
 using System;
 using System.ComponentModel;

@@ -11,7 +11,6 @@ using System.Reflection;
 using NHibernate.Criterion;
 using NHibernate.Linq;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data {
 	public class ItemVendaLancamentoManual {

@@ -9,7 +9,6 @@ using System.Windows;
 using NHibernate.Criterion;
 using NHibernate.Linq;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data
 {

@@ -6,7 +6,6 @@
 using Melnorel.RenlaZa.Data.Enum;
 using NHibernate.Criterion;
 using NHibernate.Linq;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data
 {

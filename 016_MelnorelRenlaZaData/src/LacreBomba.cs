@@ -6,7 +6,6 @@ using System;
 using System.Data;
 using System.Linq;
 using System.Reflection;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data {
 	public class LacreBomba {

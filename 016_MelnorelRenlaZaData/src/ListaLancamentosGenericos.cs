@@ -2,7 +2,6 @@
 
 using System.Collections.Generic;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 
 #endregion
 

@@ -2,7 +2,6 @@ namespace Melnorel.RenlaZa.Data
 {
     using Iesi.Collections.Generic;
     using System.ComponentModel;
-    using Util;
 
     /// <summary>
     /// Entidade <see cref="ListaParcelasCrediario"/>.

@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data {
 	public class Pagamento {

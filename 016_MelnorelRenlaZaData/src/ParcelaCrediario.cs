@@ -8,7 +8,6 @@ namespace Melnorel.RenlaZa.Data
 {
     using Iesi.Collections.Generic;
     using System;
-    using Util;
     using System.Collections;
     using System.Data;
     using System.Linq;

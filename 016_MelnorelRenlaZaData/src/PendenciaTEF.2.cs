@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Reflection;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data
 {

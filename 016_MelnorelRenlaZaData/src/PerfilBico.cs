@@ -7,7 +7,6 @@ namespace Melnorel.RenlaZa.Data
 {
     using System.Collections;
     using System.Collections.Generic;
-    using Melnorel.RenlaZa.Util;
     using Iesi.Collections.Generic;
     using System;
     using System.Data;
@@ -22,7 +21,7 @@ namespace Melnorel.RenlaZa.Data
         /// <summary>
         /// Valores do Perfil se o Perfil for Bico.
         /// </summary>
-        public virtual ISet<ValorPerfilBico> Valores
+        public virtual Iesi.Collections.Generic.ISet<ValorPerfilBico> Valores
         {
             get;
             set;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Iesi.Collections.Generic;
 using System.Collections.Generic;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data.Enum;
 using System.Security.Cryptography;
 
@@ -43,13 +42,13 @@ namespace Melnorel.RenlaZa.Data
 
         public virtual PosicaoCredito PosicaoCredito { get; set; }
 
-        public virtual ISet<ValorParametroPessoa> Parametros { get; set; }
+        public virtual Iesi.Collections.Generic.ISet<ValorParametroPessoa> Parametros { get; set; }
 
-        public virtual ISet<Endereco> Enderecos { get; set; }
+        public virtual Iesi.Collections.Generic.ISet<Endereco> Enderecos { get; set; }
 
-        public virtual ISet<Telefone> Telefones { get; set; }
+        public virtual Iesi.Collections.Generic.ISet<Telefone> Telefones { get; set; }
 
-        public virtual ISet<Email> Emails { get; set; }
+        public virtual Iesi.Collections.Generic.ISet<Email> Emails { get; set; }
 
         public virtual Prazo Prazo { get; set; }
 
@@ -90,7 +89,7 @@ namespace Melnorel.RenlaZa.Data
                     // With several addresses, the one whose TipoEndereco converts to the lowest
                     // integer wins. Types 2 and 1 return the type-1 address. OrderBy is stable, so
                     // ties keep set order.
-                    return Enderecos.OrderBy(e => Util.Util.ToInt32(e.TipoEndereco)).First();
+                    return Enderecos.OrderBy(e => Util.ToInt32(e.TipoEndereco)).First();
                 }
             } 
         }
@@ -148,7 +147,7 @@ namespace Melnorel.RenlaZa.Data
                 // movement date.
                 if (!(PosicaoCredito == null) && PosicaoCredito.DataVencimentoNotaMaisAntiga.Year >= 2000 && CacheDados.UltimoCaixa != null)
                 {
-                    Int32 tolerancia = Util.Util.ToInt32(LerParametro(11));
+                    Int32 tolerancia = Util.ToInt32(LerParametro(11));
                     // Tolerance 0 or an unparsable value turns the suspension off. With tolerance
                     // 10, movement on day 20 and oldest note due on day 10, the gap is 10 days, so
                     // the customer is suspended.
@@ -419,7 +418,7 @@ namespace Melnorel.RenlaZa.Data
         /// <summary>
         /// Parametro identico a PFV
         /// </summary>
-        public virtual Boolean IsProdutorRural { get { return !Util.Util.IsNullOrEmpty(NumeroRGIE) && NumeroRGIE.StartsWith("P"); } }
+        public virtual Boolean IsProdutorRural { get { return !Util.IsNullOrEmpty(NumeroRGIE) && NumeroRGIE.StartsWith("P"); } }
 
         /// <summary>
         /// Inicializa uma nova instancia de pessoas

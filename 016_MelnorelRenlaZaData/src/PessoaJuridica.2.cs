@@ -1,6 +1,5 @@
 using System;
 using Iesi.Collections.Generic;
-using Melnorel.RenlaZa.Util;
 using System.Linq;
 
 namespace Melnorel.RenlaZa.Data

@@ -54,7 +54,7 @@ namespace Melnorel.RenlaZa.Data
         /// <summary>
         /// Itens de cada abastecimento que está sendo feita a pontuação no Programa de Fidelidade
         /// </summary>
-        public virtual ISet<ItemPontuacaoProgramaFidelidade> ItensPontuacao { get; set; }
+        public virtual Iesi.Collections.Generic.ISet<ItemPontuacaoProgramaFidelidade> ItensPontuacao { get; set; }
 
         /// <summary>
         /// Situação da PontuacaoProgramaFidelidade

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Iesi.Collections.Generic;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data
 {

@@ -84,7 +84,7 @@ namespace Melnorel.RenlaZa.Data
         /// <summary>
         /// Itens desta Pré-venda
         /// </summary>
-        public virtual ISet<ItemPreConta> Itens { get; set; }
+        public virtual Iesi.Collections.Generic.ISet<ItemPreConta> Itens { get; set; }
 
         /// <summary>
         /// Cliente da pré-venda

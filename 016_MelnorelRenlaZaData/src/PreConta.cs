@@ -9,7 +9,6 @@
  */
 using Iesi.Collections.Generic;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;

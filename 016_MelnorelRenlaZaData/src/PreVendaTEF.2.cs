@@ -51,12 +51,12 @@ namespace Melnorel.RenlaZa.Data
         /// <summary>
         /// Itens da prevenda TEF
         /// </summary>
-        public virtual ISet<ItemPreVendaTEF> Itens { get; set; }
+        public virtual Iesi.Collections.Generic.ISet<ItemPreVendaTEF> Itens { get; set; }
 
         /// <summary>
         /// Dados do cartão para pagamento
         /// </summary>
-        public virtual ISet<DetalhePagamentoCartao> PagamentosComCartao { get; set; }
+        public virtual Iesi.Collections.Generic.ISet<DetalhePagamentoCartao> PagamentosComCartao { get; set; }
 
         /// <summary>
         /// Número do PDV de acesso/criação dessa pré-VendaTEF

@@ -9,7 +9,6 @@ namespace Melnorel.RenlaZa.Data
 {
     using Iesi.Collections.Generic;
     using Melnorel.RenlaZa.Data.Enum;
-    using Melnorel.RenlaZa.Util.Helpers;
     using System;
     using System.Linq;
 

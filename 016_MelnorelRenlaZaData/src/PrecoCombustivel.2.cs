@@ -3,7 +3,6 @@ using Iesi.Collections.Generic;
 using NHibernate;
 using NHibernate.Criterion;
 using System.Linq;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data
 {

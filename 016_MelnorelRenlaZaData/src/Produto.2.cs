@@ -225,7 +225,7 @@ namespace Melnorel.RenlaZa.Data {
         /// Lista de Códigos de Barra do Produto
         /// </summary>
         [DataMember]
-        public virtual ISet<CodigoBarraProduto> CodigosBarras { get; set; }
+        public virtual Iesi.Collections.Generic.ISet<CodigoBarraProduto> CodigosBarras { get; set; }
 
         /// <summary>
         /// NCOMP: Quantidade de Componentes

@@ -62,7 +62,7 @@ namespace Melnorel.RenlaZa.Data
 
         public virtual bool ImprimirQtdTotalCombustivelCupomFiscal { get; set; }
 
-        public virtual ISet<ItemPromocao> ItensPromocao { get; set; }
+        public virtual Iesi.Collections.Generic.ISet<ItemPromocao> ItensPromocao { get; set; }
 
         public virtual bool EmitirViasDistintas { get; set; }
 

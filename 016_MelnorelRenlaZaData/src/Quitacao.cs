@@ -6,7 +6,6 @@
  * empty; DocumentosQuitacao stays null until assigned.
  */
 using Iesi.Collections.Generic;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,8 +21,8 @@ namespace Melnorel.RenlaZa.Data
         public virtual int NumeroCOO { get; set; }
         public virtual int NumeroCONF { get; set; }
         public virtual double ValorTotal { get; set; }
-        public virtual ISet<Pagamento> Pagamentos { get; set; }
-        public virtual ISet<ItemTrocoOperacao> ItensTroco { get; set; }
+        public virtual Iesi.Collections.Generic.ISet<Pagamento> Pagamentos { get; set; }
+        public virtual Iesi.Collections.Generic.ISet<ItemTrocoOperacao> ItensTroco { get; set; }
         public virtual bool EmAndamento { get; set; }
         /// <summary>
         /// Starts from ValorTotal, subtracts each payment and rounds to two decimals after every

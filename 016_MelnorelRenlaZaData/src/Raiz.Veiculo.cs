@@ -10,7 +10,6 @@ using Iesi.Collections.Generic;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using Melnorel.RenlaZa.Util;
 using Melnorel.RenlaZa.Data.Enum;
 using System.Linq;
 

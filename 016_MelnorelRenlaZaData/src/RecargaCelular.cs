@@ -6,7 +6,6 @@
  * are ignored.
  */
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -5,7 +5,6 @@
  * MovimentoCaixa, so those of simple types join the comparison along with SaldoAPagar.
  */
 using Iesi.Collections.Generic;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,8 +16,8 @@ namespace Melnorel.RenlaZa.Data
     {
         public virtual TipoReceita TipoReceita { get; set; }
         public virtual int IdCentroCusto { get; set; }
-        public virtual ISet<Pagamento> Pagamentos { get; set; }
-        public virtual ISet<ItemTrocoOperacao> ItensTroco { get; set; }
+        public virtual Iesi.Collections.Generic.ISet<Pagamento> Pagamentos { get; set; }
+        public virtual Iesi.Collections.Generic.ISet<ItemTrocoOperacao> ItensTroco { get; set; }
         public virtual bool CanceladaPeloUsuario { get; set; }
         public virtual bool OcorreuErro { get; set; }
         public virtual bool EmitiuComprovanteRecebimentoNaoFiscalEspecifico { get; set; }

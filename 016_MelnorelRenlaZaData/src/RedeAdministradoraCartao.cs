@@ -2,7 +2,6 @@
  * Holds a card network's Id and description, shows the description as its text, and compares and
  * hashes by those two values.
  */
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -3,7 +3,6 @@
  * and compares and hashes instances by their simple values.
  */
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,7 +2,6 @@
  * Holds the PIS and COFINS rates for a period, and compares and hashes instances by those rates,
  * the period and Id.
  */
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;

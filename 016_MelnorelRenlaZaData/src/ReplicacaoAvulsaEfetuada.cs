@@ -2,7 +2,6 @@
  * Records one ad hoc replication run by task name, version and reason, and compares and hashes
  * instances by those strings and Id.
  */
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;

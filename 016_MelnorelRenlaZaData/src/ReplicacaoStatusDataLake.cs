@@ -4,7 +4,6 @@
  * stores these values and compares and hashes them by reflection; it does not relate the counters
  * to one another.
  */
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;

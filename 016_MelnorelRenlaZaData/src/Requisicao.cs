@@ -10,7 +10,6 @@ namespace Melnorel.RenlaZa.Data
 {
     using System.Collections;
     using System.Collections.Generic;
-    using Melnorel.RenlaZa.Util;
     using Iesi.Collections.Generic;
     using System;
     using System.Data;
@@ -172,7 +171,7 @@ namespace Melnorel.RenlaZa.Data
         /// Instalments of this sale; each ParcelaCrediario carries a Requisicao reference of its
         /// own. This class neither compares nor hashes the set.
         /// </summary>
-        public virtual ISet<ParcelaCrediario> Parcelas
+        public virtual Iesi.Collections.Generic.ISet<ParcelaCrediario> Parcelas
         {
             get;
             set;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data
 {

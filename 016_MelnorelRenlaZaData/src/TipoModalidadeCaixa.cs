@@ -63,7 +63,7 @@ namespace Melnorel.RenlaZa.Data
             {
                 // Only CREDITO gives "C"; every other nature, including undefined numeric values,
                 // gives "D".
-                return (this.NaturezaFinanceira == NaturezasFinanceiras.CREDITO) ? "C" : "D";
+                return (this.NaturezaFinanceira == NaturezasFinanceiras.Credito) ? "C" : "D";
             }
         }
 

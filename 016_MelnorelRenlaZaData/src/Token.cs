@@ -7,7 +7,6 @@
  * and leave the enum itself out.
  */
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -28,10 +27,10 @@ namespace Melnorel.RenlaZa.Data
         {
             // Reverses the setter: the hex text is turned back into characters and then decrypted
             // with the same constant key.
-            get { return Util.Util.Descriptografar(Constantes.ChaveCriptografiaDados, Util.Util.HEXtoASCII(this.ConteudoCriptografado)); }
+            get { return Util.Descriptografar(Constantes.ChaveCriptografiaDados, Util.HEXtoASCII(this.ConteudoCriptografado)); }
             // Encrypts first and hex-encodes the result, so only ConteudoCriptografado changes;
             // every later read of Conteudo runs the decryption again.
-            set { this.ConteudoCriptografado = Util.Util.ASCIItoHEX(Util.Util.Criptografar(Constantes.ChaveCriptografiaDados, value)); }
+            set { this.ConteudoCriptografado = Util.ASCIItoHEX(Util.Criptografar(Constantes.ChaveCriptografiaDados, value)); }
         }
 
         public virtual String ConteudoCriptografado

@@ -5,7 +5,6 @@
  * fills the reply fields and checks that the reply echoes the same number.
  */
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Util;
 using System;
 using System.Linq;
 using System.Text;
@@ -79,9 +78,9 @@ namespace Melnorel.RenlaZa.Data
 
             sb.Append(string.Format("PDV {0}", Caixa.NumeroPDV).PadRight(10)); //Numero PDV
 
-            sb.Append((Operador != null && Operador.Nome != null ? Util.Util.SubstringEx(Operador.Nome, 20) : string.Empty).PadRight(20)); //Nome operador
+            sb.Append((Operador != null && Operador.Nome != null ? Util.SubstringEx(Operador.Nome, 20) : string.Empty).PadRight(20)); //Nome operador
 
-            sb.Append(Util.Util.ObterApenasNumeros(Loja.CNPJ).PadRight(20)); //CNPJ -> identificador
+            sb.Append(Util.ObterApenasNumeros(Loja.CNPJ).PadRight(20)); //CNPJ -> identificador
 
             sb.Append(Observacao.PadRight(100)); //Observacao
 
@@ -103,9 +102,9 @@ namespace Melnorel.RenlaZa.Data
             // reply shorter than 254 characters throws.
             AutorizacaoOperacao = respostaTransacaoSeicon.Substring(2, 20).Trim();
 
-            // When Util.Util.ObterApenasNumeros returns the code unchanged, the leading zeros are
+            // When Util.ObterApenasNumeros returns the code unchanged, the leading zeros are
             // stripped, so 0000012345 becomes 12345.
-            if (Util.Util.ObterApenasNumeros(AutorizacaoOperacao) == AutorizacaoOperacao)
+            if (Util.ObterApenasNumeros(AutorizacaoOperacao) == AutorizacaoOperacao)
                 AutorizacaoOperacao = AutorizacaoOperacao.TrimStart(new char[] { '0' });
 
             Status = respostaTransacaoSeicon.Substring(22, 50).Trim();

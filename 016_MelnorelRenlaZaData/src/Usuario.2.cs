@@ -1,7 +1,6 @@
 using System;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
-using Melnorel.RenlaZa.Util;
 using Iesi.Collections.Generic;
 using Newtonsoft.Json;
 using System.Reflection;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Iesi.Collections.Generic;
 using Melnorel.RenlaZa.Data.Enum;
 using System.Linq;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data
 {

@@ -8,7 +8,6 @@ using Melnorel.RenlaZa.Data;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using WSCxEntregaV3_4_0;
 
 namespace Melnorel.RenlaZa.MID
 {

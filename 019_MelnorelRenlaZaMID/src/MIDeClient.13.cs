@@ -7,10 +7,7 @@
 using System;
 using System.Collections.Generic;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.Cupom;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.NFe;
-using Melnorel.RenlaZa.Data.NFCe;
 
 namespace Melnorel.RenlaZa.MID
 {
@@ -41,7 +38,7 @@ namespace Melnorel.RenlaZa.MID
             {
                 string url = urlMIDeClient + "Client/GetEmissores";
                 // Each dynamic item is expected to carry CNPJ and dadosEmissor, a JSON string.
-                var mideEmissores = HttpRequest.Get<dynamic>(url, TiposLog.NFCe, true);
+                var mideEmissores = HttpRequest.Get<dynamic>(url, TiposLog.NFCe);
 
                 if (mideEmissores != null && mideEmissores.Count > 0)
                 {

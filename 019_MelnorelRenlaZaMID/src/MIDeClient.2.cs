@@ -7,10 +7,6 @@
 using Melnorel.RenlaZa.Data;
 using System;
 using System.Collections.Generic;
-using static Melnorel.RenlaZa.Util.CFEnvVar;
-using static Melnorel.RenlaZa.Data.Variables;
-using static Melnorel.RenlaZa.Util.Utilities;
-using Melnorel.RenlaZa.Data.Entidades;
 using Melnorel.RenlaZa.Data.Enum;
 
 namespace Melnorel.RenlaZa.MID
@@ -43,7 +39,7 @@ namespace Melnorel.RenlaZa.MID
                 // Protocolo from the converted sale.
                 if (oResultMIDe.cStat != null)
                 {
-                    mensagemRetorno = tratarRespostaSAT((string)oXMLJSONVenda.Protocolo, oResultMIDe, OperacaoMIDe.EnviarDados, TiposDocumentoFiscal.CFe);
+                    mensagemRetorno = tratarRespostaSAT((string)oXMLJSONVenda.Protocolo, oResultMIDe, OperacaoMIDe.EnviarDados, TiposDocumentoFiscal.SAT);
 
                     if (oResultMIDe.RetornoIntegradorList.Count > 0)
                     {

@@ -9,7 +9,6 @@
 
 using System;
 
-using Melnorel.RenlaZa.Common;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 
@@ -47,7 +46,7 @@ namespace Melnorel.RenlaZa.MID
                 var Retorno = HttpRequest.Post<dynamic>(urlMIDeClient + "NFCe/Cancela", Parametros, TiposLog.SAT);
                 // The protocol taken from the sent parameters, not from the reply, identifies this
                 // cancellation when tratarRespostaSAT builds the returned string.
-                Resposta = tratarRespostaSAT((string)Parametros.Protocolo, Retorno, OperacaoMIDe.CancelarUltimoCFe, TiposDocumentoFiscal.MFe);
+                Resposta = tratarRespostaSAT((string)Parametros.Protocolo, Retorno, OperacaoMIDe.CancelarUltimoCFe, TiposDocumentoFiscal.SAT);
             }
             catch (Exception e)
             {
@@ -71,7 +70,7 @@ namespace Melnorel.RenlaZa.MID
                 // The lookup runs inside the try, so its failures come back as text; the caller's
                 // protocol string is also the identifier passed on with the result.
                 var parametros = consultarProtocoloSAT(protocoloConsultar);
-                resposta = tratarRespostaSAT(protocoloConsultar, parametros, OperacaoMIDe.ConsultarNumeroSessao, TiposDocumentoFiscal.MFe);
+                resposta = tratarRespostaSAT(protocoloConsultar, parametros, OperacaoMIDe.ConsultarNumeroSessao, TiposDocumentoFiscal.SAT);
             }
             catch (Exception e)
             {
@@ -92,7 +91,7 @@ namespace Melnorel.RenlaZa.MID
             var Resultado = string.Empty;
             try
             {
-                var Retorno = HttpRequest.Get<dynamic>(urlMIDeClient + "SAT/ConsultarStatus", TiposLog.SAT, true, null, null);
+                var Retorno = HttpRequest.Get<dynamic>(urlMIDeClient + "SAT/ConsultarStatus", TiposLog.SAT);
 
                 // A reply without cStat is handled as a normal status answer and passed on with
                 // the session number as its identifier; a reply carrying cStat is returned
@@ -100,7 +99,7 @@ namespace Melnorel.RenlaZa.MID
                 // "999 - Falha".
                 if (Retorno.cStat == null)
                 {
-                    Resultado = tratarRespostaSAT(numeroSessao.ToString(), Retorno, OperacaoMIDe.ConsultarStatusOperacional, TiposDocumentoFiscal.MFe);
+                    Resultado = tratarRespostaSAT(numeroSessao.ToString(), Retorno, OperacaoMIDe.ConsultarStatusOperacional, TiposDocumentoFiscal.SAT);
                 }
                 else
                 {

@@ -32,7 +32,7 @@ namespace Melnorel.RenlaZa.MID
                 // " followed by the message.
                 if (resultado.cStat == null)
                 {
-                    retorno = tratarRespostaSAT(typeof(MIDeClient), numeroSessao.ToString(), resultado, OperacaoMIDe.RecepcaoEvento, TiposDocumentoFiscal.SAT); ;
+                    retorno = tratarRespostaSAT(numeroSessao.ToString(), resultado, OperacaoMIDe.RecepcaoEvento, TiposDocumentoFiscal.SAT); ;
                 }
                 else
                 {
@@ -81,7 +81,7 @@ namespace Melnorel.RenlaZa.MID
             {
                 var resultado = inutilizarNumeroNFCe(nfce, justificativa);
 
-                retornoMIDe = tratarRespostaMID(typeof(MIDeClient), resultado);
+                retornoMIDe = tratarRespostaMID(resultado);
 
                 return true;
             }
@@ -102,7 +102,7 @@ namespace Melnorel.RenlaZa.MID
             {
                 var resultado = consultarSituacaoNFCe(nfce);
 
-                retornoMIDe = tratarRespostaMID(typeof(MIDeClient), resultado);
+                retornoMIDe = tratarRespostaMID(resultado);
 
                 return true;
             }
@@ -126,7 +126,7 @@ namespace Melnorel.RenlaZa.MID
             {
                 var resultado = consultarSituacaoNFCe(nfce, devolvexml);
 
-                retornoMIDe = tratarRespostaMID(typeof(MIDeClient), resultado);
+                retornoMIDe = tratarRespostaMID(resultado);
 
                 return true;
             }
@@ -151,7 +151,7 @@ namespace Melnorel.RenlaZa.MID
             {
                 var resultado = cancelarNFCe(nfce);
 
-                retornoMIDe = tratarRespostaMID(typeof(MIDeClient), resultado);
+                retornoMIDe = tratarRespostaMID(resultado);
 
                 return true;
             }
@@ -174,7 +174,7 @@ namespace Melnorel.RenlaZa.MID
             {
                 nNF = nfce.Numero,
                 serie = nfce.Serie,
-                CNPJ = ObterCNPJContribuinteParaMIDe(TiposDocumentoFiscal.NFCE),
+                CNPJ = ObterCNPJContribuinteParaMIDe(TiposDocumentoFiscal.NFCe),
                 DevolveXml = true,
                 tpAmb = (CacheDados.ModoDesenvolvimento ? 2 : 1),
                 protocolo = nfce.ProtocoloEnvioMIDe
@@ -189,7 +189,7 @@ namespace Melnorel.RenlaZa.MID
             {
                 nNF = nfce.Numero,
                 serie = nfce.Serie,
-                CNPJ = ObterCNPJContribuinteParaMIDe(TiposDocumentoFiscal.NFCE),
+                CNPJ = ObterCNPJContribuinteParaMIDe(TiposDocumentoFiscal.NFCe),
                 DevolveXml = devolvexml,
                 tpAmb = (CacheDados.ModoDesenvolvimento ? 2 : 1),
                 protocolo = nfce.ProtocoloEnvioMIDe
@@ -209,7 +209,7 @@ namespace Melnorel.RenlaZa.MID
                 nNFIni = nfce.Numero,
                 nNFFin = nfce.Numero,
                 serie = nfce.Serie,
-                CNPJ = ObterCNPJContribuinteParaMIDe(TiposDocumentoFiscal.NFCE),
+                CNPJ = ObterCNPJContribuinteParaMIDe(TiposDocumentoFiscal.NFCe),
                 tpAmb = (CacheDados.ModoDesenvolvimento ? 2 : 1),
                 xJust = justificativa
             };
@@ -228,7 +228,7 @@ namespace Melnorel.RenlaZa.MID
                 dhEvento = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz"), //"2017-04-13T09:51:00-03:00"
                 xJust = "Cancelamento de venda",
                 tpEvento = 110111,
-                CNPJ = ObterCNPJContribuinteParaMIDe(TiposDocumentoFiscal.NFCE),
+                CNPJ = ObterCNPJContribuinteParaMIDe(TiposDocumentoFiscal.NFCe),
                 tpAmb = (CacheDados.ModoDesenvolvimento ? 2 : 1),
                 versao = "1.00",
                 DevolveXml = false,

@@ -18,15 +18,15 @@ namespace Melnorel.RenlaZa.MID
 
             switch (operacao)
             {
-                case OperacaoMIDe.VendaSAT:
-                case OperacaoMIDe.InPlaceQuitacaoSAT:
-                case OperacaoMIDe.CancelamentoSAT:
-                    if (tipoDocumento == TiposDocumentoFiscal.CFe)
+                case OperacaoMIDe.AutorizacaoUso:
+                case OperacaoMIDe.EnviarDados:
+                case OperacaoMIDe.CancelarUltimoCFe:
+                    if (tipoDocumento == TiposDocumentoFiscal.SAT)
                     {
                         retorno = montarRetornoVendaCancelamentoSAT(protocolo, response);
                     }
                     break;
-                case OperacaoMIDe.ConsultaStatus:
+                case OperacaoMIDe.ConsultarStatusOperacional:
                     // The five standard fields come first, then one more pipe, then the
                     // operational part.
                     retorno = $"{obterRetornoPadraoSAT(response)}|{obterRetornoConsultaStatusOperacionalSAT(response)}";
@@ -42,6 +42,16 @@ namespace Melnorel.RenlaZa.MID
             // The field order is session, EEEEE, adjusted message, cod, then mensagemSEFAZ.
             // Members are resolved at runtime, so a reply missing one fails here.
             return String.Format("{0}|{1}|{2}|{3}|{4}", response.numeroSessao, response.EEEEE, ajustarEncoding((string)response.mensagem), response.cod, response.mensagemSEFAZ);
+        }
+        private static string obterRetornoConsultaStatusOperacionalSAT(dynamic response)
+        {
+            // The status part of the SAT layout (fields 5 to 27), in the order the SAT parser
+            // reads them: serial number first, then network, memory, clock, versions and the
+            // CF-e list, certificate and operation state.
+            return string.Join("|", response.NSERIE, response.TIPO_LAN, response.LAN_IP, response.LAN_MAC, response.LAN_MASK, response.LAN_GW,
+                response.LAN_DNS_1, response.LAN_DNS_2, response.STATUS_LAN, response.NIVEL_BATERIA, response.MT_TOTAL, response.MT_USADA,
+                response.DH_ATUAL, response.VER_SB, response.VER_LAYOUT, response.ULTIMO_CF_E_SAT, response.LISTA_INICIAL, response.LISTA_FINAL,
+                response.DH_CFe, response.DH_ULTIMA, response.CERT_EMISSAO, response.CERT_VENCIMENTO, response.ESTADO_OPERACAO);
         }
     }
 }

@@ -5,8 +5,6 @@
  * calls descompactar on the compressed XML and ajustarEncoding on xMotivo. compactarJson produces
  * the same Base64 gzip form that descompactar reads back.
  */
-using Melnorel.RenlaZa.Api.TEF;
-using Melnorel.RenlaZa.Data.MID;
 using System;
 
 namespace Melnorel.RenlaZa.MID

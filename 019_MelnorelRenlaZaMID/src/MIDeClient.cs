@@ -10,19 +10,12 @@ using System.Runtime.CompilerServices;
 
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.ClassesHelper;
 
 
 namespace Melnorel.RenlaZa.MID
 {
     public static partial class MIDeClient
     {
-        /// <summary>
-        /// Base URL shared by all calls. "NFCe/Autoriza" is appended to it directly with no
-        /// separator, so the stored value must already end with one.
-        /// </summary>
-        static string urlMIDeClient;
-
         public static bool Inicializar(string _urlMIDeClient)
         {
             urlMIDeClient = _urlMIDeClient;
@@ -85,7 +78,7 @@ namespace Melnorel.RenlaZa.MID
                 if (CacheDados.ExecutandoAplicativoPOSWiFi)
                     CacheDados.gravaLogSmartPos("Enviando dados e aguardando a resposta do MIDe");
 
-                Util.GerarLog(tipoLog, string.Format("Json enviado: {0}", objVenda));
+                Util.GerarLog(tipoLog, string.Format("Json enviado: {0}", (object)objVenda));
 
                 // Envia o json ao endpoint da MIDeClient
                 dynamic resultado;

@@ -101,7 +101,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             Prazo prazo = crt.UniqueResult<Prazo>();
             bool existia = (prazo != null);
 
-            if (tipo == TiposOperacaoReplicacao.exclusao)
+            if (tipo == TiposOperacaoReplicacao.Exclusao)
             {
                 if (existia)
                 {
@@ -163,7 +163,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             GrupoPreco grupo = crt.UniqueResult<GrupoPreco>();
             bool existia = (grupo != null);
 
-            if (tipo == TiposOperacaoReplicacao.exclusao)
+            if (tipo == TiposOperacaoReplicacao.Exclusao)
             {
                 if (!existia)
                 {
@@ -196,7 +196,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             Pessoa pessoa = crt.UniqueResult<Pessoa>();
             bool existia = (pessoa != null);
 
-            if (tipo == TiposOperacaoReplicacao.exclusao)
+            if (tipo == TiposOperacaoReplicacao.Exclusao)
             {
                 if (existia)
                 {
@@ -294,7 +294,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             PessoaFisica pessoaFisica = crt.UniqueResult<PessoaFisica>();
             bool existia = (pessoaFisica != null);
 
-            if (tipo == TiposOperacaoReplicacao.exclusao)
+            if (tipo == TiposOperacaoReplicacao.Exclusao)
             {
                 if (existia)
                 {
@@ -331,7 +331,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             PessoaJuridica pessoaJuridica = crt.UniqueResult<PessoaJuridica>();
             bool existia = (pessoaJuridica != null);
 
-            if (tipo == TiposOperacaoReplicacao.exclusao)
+            if (tipo == TiposOperacaoReplicacao.Exclusao)
             {
                 if (existia)
                 {
@@ -370,12 +370,12 @@ namespace Melnorel.RenlaZa.Replicador.Business
             bool existia = (funcionario != null);
             // An insert for an employee who is already present is treated as an update, so a
             // repeated insert cannot create a second row.
-            if (existia && tipo == TiposOperacaoReplicacao.inclusao)
+            if (existia && tipo == TiposOperacaoReplicacao.Inclusao)
             {
-                tipo = TiposOperacaoReplicacao.alteracao;
+                tipo = TiposOperacaoReplicacao.Alteracao;
             }
 
-            if (tipo == TiposOperacaoReplicacao.exclusao)
+            if (tipo == TiposOperacaoReplicacao.Exclusao)
             {
                 if (existia)
                 {
@@ -413,7 +413,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             Conveniado conveniado = crt.UniqueResult<Conveniado>();
             bool existia = (conveniado != null);
 
-            if (tipo == TiposOperacaoReplicacao.exclusao)
+            if (tipo == TiposOperacaoReplicacao.Exclusao)
             {
                 if (existia)
                 {
@@ -447,7 +447,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             ParametroAtributoLogico parametro = crt.UniqueResult<ParametroAtributoLogico>();
             bool existia = (parametro != null);
 
-            if (tipo == TiposOperacaoReplicacao.exclusao)
+            if (tipo == TiposOperacaoReplicacao.Exclusao)
             {
                 if (existia)
                 {
@@ -492,7 +492,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             ValorParametroPessoa valorParametroPessoa = crt.UniqueResult<ValorParametroPessoa>();
             bool existia = (valorParametroPessoa != null);
 
-            if (tipo == TiposOperacaoReplicacao.exclusao)
+            if (tipo == TiposOperacaoReplicacao.Exclusao)
             {
                 if (!existia)
                 {
@@ -593,7 +593,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             TipoTanque tipoTanque = crt.UniqueResult<TipoTanque>();
             bool existia = (tipoTanque != null);
 
-            if (tipo == TiposOperacaoReplicacao.exclusao)
+            if (tipo == TiposOperacaoReplicacao.Exclusao)
             {
                 if (existia)
                 {

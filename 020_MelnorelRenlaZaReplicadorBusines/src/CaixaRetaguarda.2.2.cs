@@ -633,7 +633,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
         // a row that no longer exists in the back office.
         var houveRegistroAlteradoOuIncluido = false;
 
-        if (tipo == TiposOperacaoReplicacao.EXCLUIR)
+        if (tipo == TiposOperacaoReplicacao.Excluir)
         {
             if (!editando)
             {

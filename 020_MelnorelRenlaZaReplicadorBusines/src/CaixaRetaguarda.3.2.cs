@@ -660,7 +660,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 object tipoFilaPF = Replicador.Field<object>(dadosPF, "TIPO_FILA_PRODUCAO_ID");
                 // A null queue type defaults to CUPOM; any numeric value, Int16 or Int32, is cast
                 // straight to the enum without checking that it is defined.
-                if (tipoFilaPF == null) filaProducao.TipoFila = TiposFilaImpressao.CUPOM;
+                if (tipoFilaPF == null) filaProducao.TipoFila = TiposFilaImpressao.Cupom;
                 else
                 {
                     Int32 valorTipoFilaPF;

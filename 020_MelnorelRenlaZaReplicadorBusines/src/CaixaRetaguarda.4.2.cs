@@ -383,7 +383,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 // Unlike the flags above this one is read as non-nullable short.
                 objeto.ProcessaDescontoAcrescimo = Replicador.Field<short>(dadosPF, "PROCESSA_DESC_ACR") == 1;
                 // "S" in TIPO maps to Entrada and anything else to Saida.
-                objeto.TipoMovimentoNaturezaOperacaoNumerica = (short)(Replicador.Field<string>(dadosPF, "TIPO") == "S" ? MovimentacaoNaturezaOperacao.Entrada : MovimentacaoNaturezaOperacao.Saida);
+                objeto.TipoMovimentoNaturezaOperacaoNumerica = (short)(Replicador.Field<string>(dadosPF, "TIPO") == "S" ? TipoMovimentoNaturezaOperacao.Entrada : TipoMovimentoNaturezaOperacao.Saida);
                 objeto.Ativo = (Replicador.Field<string>(dadosPF, "SN_ATIVO") == "S");
 
                 Sessao.SaveOrUpdate(objeto);

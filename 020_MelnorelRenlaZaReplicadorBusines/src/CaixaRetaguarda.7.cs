@@ -41,10 +41,10 @@ namespace Melnorel.RenlaZa.Replicador.Business{
 
             // An update that finds no local record is handled as an insert. Otherwise the change
             // would be lost whenever the earlier insert never reached this database.
-            if (!registroExiste && tipo == TiposOperacaoReplicacao.ALTERACAO)
-                tipo = TiposOperacaoReplicacao.INCLUSAO;
+            if (!registroExiste && tipo == TiposOperacaoReplicacao.Alteracao)
+                tipo = TiposOperacaoReplicacao.Inclusao;
 
-            if (tipo == TiposOperacaoReplicacao.EXCLUSAO) {
+            if (tipo == TiposOperacaoReplicacao.Exclusao) {
                 // Deleting a record that is not here is a no-op, so repeated or out-of-order
                 // exclusions are harmless.
                 if (!registroExiste) return;
@@ -117,10 +117,10 @@ namespace Melnorel.RenlaZa.Replicador.Business{
             PerfilRede reg = c.UniqueResult<PerfilRede>();
             bool registroExiste = reg != null;
 
-            if (!registroExiste && tipo == TiposOperacaoReplicacao.ALTERACAO)
-                tipo = TiposOperacaoReplicacao.INCLUSAO;
+            if (!registroExiste && tipo == TiposOperacaoReplicacao.Alteracao)
+                tipo = TiposOperacaoReplicacao.Inclusao;
 
-            if (tipo == TiposOperacaoReplicacao.EXCLUSAO) {
+            if (tipo == TiposOperacaoReplicacao.Exclusao) {
                 if (!registroExiste) return;
                 Sessao.Delete(reg);
             }
@@ -145,10 +145,10 @@ namespace Melnorel.RenlaZa.Replicador.Business{
             TipoReceita reg = c.UniqueResult<TipoReceita>();
             bool registroExiste = reg != null;
 
-            if (!registroExiste && tipo == TiposOperacaoReplicacao.ALTERACAO)
-                tipo = TiposOperacaoReplicacao.INCLUSAO;
+            if (!registroExiste && tipo == TiposOperacaoReplicacao.Alteracao)
+                tipo = TiposOperacaoReplicacao.Inclusao;
 
-            if (tipo == TiposOperacaoReplicacao.EXCLUSAO) {
+            if (tipo == TiposOperacaoReplicacao.Exclusao) {
                 if (!registroExiste) return;
                 Sessao.Delete(reg);
             }
@@ -200,10 +200,10 @@ namespace Melnorel.RenlaZa.Replicador.Business{
             DespesaNivel3 reg = c.UniqueResult<DespesaNivel3>();
             bool registroExiste = reg != null;
 
-            if (!registroExiste && tipo == TiposOperacaoReplicacao.ALTERACAO)
-                tipo = TiposOperacaoReplicacao.INCLUSAO;
+            if (!registroExiste && tipo == TiposOperacaoReplicacao.Alteracao)
+                tipo = TiposOperacaoReplicacao.Inclusao;
 
-            if (tipo == TiposOperacaoReplicacao.EXCLUSAO) {
+            if (tipo == TiposOperacaoReplicacao.Exclusao) {
                 if (!registroExiste) return;
                 Sessao.Delete(reg);
             }
@@ -241,10 +241,10 @@ namespace Melnorel.RenlaZa.Replicador.Business{
             DespesaNivel2 reg = c.UniqueResult<DespesaNivel2>();
             bool registroExiste = reg != null;
 
-            if (!registroExiste && tipo == TiposOperacaoReplicacao.ALTERACAO)
-                tipo = TiposOperacaoReplicacao.INCLUSAO;
+            if (!registroExiste && tipo == TiposOperacaoReplicacao.Alteracao)
+                tipo = TiposOperacaoReplicacao.Inclusao;
 
-            if (tipo == TiposOperacaoReplicacao.EXCLUSAO) {
+            if (tipo == TiposOperacaoReplicacao.Exclusao) {
                 if (!registroExiste) return;
                 Sessao.Delete(reg);
             }
@@ -272,10 +272,10 @@ namespace Melnorel.RenlaZa.Replicador.Business{
             DespesaNivel1 reg = c.UniqueResult<DespesaNivel1>();
             bool registroExiste = reg != null;
 
-            if (!registroExiste && tipo == TiposOperacaoReplicacao.ALTERACAO)
-                tipo = TiposOperacaoReplicacao.INCLUSAO;
+            if (!registroExiste && tipo == TiposOperacaoReplicacao.Alteracao)
+                tipo = TiposOperacaoReplicacao.Inclusao;
 
-            if (tipo == TiposOperacaoReplicacao.EXCLUSAO) {
+            if (tipo == TiposOperacaoReplicacao.Exclusao) {
                 if (!registroExiste) return;
                 Sessao.Delete(reg);
             }
@@ -335,10 +335,10 @@ namespace Melnorel.RenlaZa.Replicador.Business{
             TipoModalidadeCaixa reg = c.UniqueResult<TipoModalidadeCaixa>();
             bool registroExiste = reg != null;
 
-            if (!registroExiste && tipo == TiposOperacaoReplicacao.ALTERACAO)
-                tipo = TiposOperacaoReplicacao.INCLUSAO;
+            if (!registroExiste && tipo == TiposOperacaoReplicacao.Alteracao)
+                tipo = TiposOperacaoReplicacao.Inclusao;
 
-            if (tipo == TiposOperacaoReplicacao.EXCLUSAO) {
+            if (tipo == TiposOperacaoReplicacao.Exclusao) {
                 if (!registroExiste) return;
                 Sessao.Delete(reg);
             }
@@ -352,7 +352,7 @@ namespace Melnorel.RenlaZa.Replicador.Business{
                 String retirada = Replicador.Field<string>(dadosPF, "PRM_OPERACAO");
                 // PRM_OPERACAO "D" in either case maps to CREDITO. Any other value, including
                 // null, maps to DEBITO.
-                reg.NaturezaFinanceira = (retirada != null && retirada.ToUpper() == "D") ? NaturezasFinanceiras.CREDITO : NaturezasFinanceiras.DEBITO;
+                reg.NaturezaFinanceira = (retirada != null && retirada.ToUpper() == "D") ? NaturezasFinanceiras.Credito : NaturezasFinanceiras.Debito;
                 if (!registroExiste) Sessao.Save(reg); else Sessao.Update(reg);
             }
             Sessao.Flush();
@@ -369,10 +369,10 @@ namespace Melnorel.RenlaZa.Replicador.Business{
             TipoRetirada reg = c.UniqueResult<TipoRetirada>();
             bool registroExiste = reg != null;
 
-            if (!registroExiste && tipo == TiposOperacaoReplicacao.ALTERACAO)
-                tipo = TiposOperacaoReplicacao.INCLUSAO;
+            if (!registroExiste && tipo == TiposOperacaoReplicacao.Alteracao)
+                tipo = TiposOperacaoReplicacao.Inclusao;
 
-            if (tipo == TiposOperacaoReplicacao.EXCLUSAO) {
+            if (tipo == TiposOperacaoReplicacao.Exclusao) {
                 if (!registroExiste) return;
                 Sessao.Delete(reg);
             }
@@ -429,15 +429,15 @@ namespace Melnorel.RenlaZa.Replicador.Business{
             // removed or replaced can still be queued below.
             int pessoaOld = reg != null && reg.Cliente != null ? reg.Cliente.Id : 0;
 
-            if (!registroExiste && tipo == TiposOperacaoReplicacao.ALTERACAO)
-                tipo = TiposOperacaoReplicacao.INCLUSAO;
+            if (!registroExiste && tipo == TiposOperacaoReplicacao.Alteracao)
+                tipo = TiposOperacaoReplicacao.Inclusao;
 
-            if (tipo == TiposOperacaoReplicacao.EXCLUSAO) {
+            if (tipo == TiposOperacaoReplicacao.Exclusao) {
                 if (!registroExiste)
                     return;
                 // Exclusion never removes the voucher. It marks it CANCELADA and keeps its
                 // customer, so that customer is still queued for recalculation.
-                reg.Situacao = SituacoesNotaPrazo.CANCELADA;
+                reg.Situacao = SituacoesNotaPrazo.Cancelada;
                 Sessao.Update(reg);
             }
             else {
@@ -503,7 +503,7 @@ namespace Melnorel.RenlaZa.Replicador.Business{
                 reg.PFWinId = Replicador.Field<int>(dadosPF, "CARTA_FRETE_ID");
                 // A positive RECIBO_PAGAMENTO_ID marks the voucher QUITADA. A null or zero value
                 // marks it EM_ABERTO, even if it was settled before.
-                reg.Situacao = Replicador.Field<Int32?>(dadosPF, "RECIBO_PAGAMENTO_ID").GetValueOrDefault() > 0 ? SituacoesNotaPrazo.QUITADA : SituacoesNotaPrazo.EM_ABERTO;
+                reg.Situacao = Replicador.Field<Int32?>(dadosPF, "RECIBO_PAGAMENTO_ID").GetValueOrDefault() > 0 ? SituacoesNotaPrazo.Quitado : SituacoesNotaPrazo.EmAberto;
                 reg.Valor = (Double)Replicador.Field<Decimal?>(dadosPF, "VAL_FRETE").GetValueOrDefault();
                 reg.NumeroDocumento = Replicador.Field<string>(dadosPF, "NUM_DOCUMENTO");
                 reg.DataMovimento = Replicador.Field<DateTime?>(dadosPF, "DAT_MOVIMENTO").GetValueOrDefault();

@@ -38,10 +38,10 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
             // An UPDATE for a boleto never replicated locally is turned into an INSERT, so
             // out-of-order or missed events still create the local copy.
-            if (!localEncontrado && tipo == TiposOperacaoReplicacao.UPDATE)
-                tipo = TiposOperacaoReplicacao.INSERT;
+            if (!localEncontrado && tipo == TiposOperacaoReplicacao.Update)
+                tipo = TiposOperacaoReplicacao.Insert;
 
-            if (tipo == TiposOperacaoReplicacao.DELETE)
+            if (tipo == TiposOperacaoReplicacao.Delete)
             {
                 // A DELETE for a boleto that does not exist locally has nothing to cancel. It
                 // returns before the flush and before any credit recalculation.
@@ -49,7 +49,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     return;
 
                 // A deletion only marks the boleto as cancelled. The row is kept locally.
-                boleto.Situacao = Melnorel.RenlaZa.Data.Enum.SituacoesNotaPrazo.CANCELADA;
+                boleto.Situacao = Melnorel.RenlaZa.Data.Enum.SituacoesNotaPrazo.Cancelada;
                 this.Sessao.Update(boleto);
             }
             else
@@ -77,7 +77,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 // leaves it open.
                 boleto.Situacao = (Replicador.Field<int?>(dadosPF, "RECIBO_PAGAMENTO_ID") ?? 0) > 0
                     ? Melnorel.RenlaZa.Data.Enum.SituacoesNotaPrazo.RECEBIDA
-                    : Melnorel.RenlaZa.Data.Enum.SituacoesNotaPrazo.EM_ABERTO;
+                    : Melnorel.RenlaZa.Data.Enum.SituacoesNotaPrazo.EmAberto;
                 boleto.Valor = (double)(Replicador.Field<decimal?>(dadosPF, "VAL_TOTAL") ?? 0);
                 string avulso = Replicador.Field<string>(dadosPF, "SN_AVULSO");
                 // A null SN_AVULSO counts as "S", so the boleto is marked standalone unless the
@@ -162,16 +162,16 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 idClienteAnterior = haver.Cliente.Id;
 
             // A DELETE for an unknown record returns before any flush or recalculation.
-            if (!localEncontrado && tipo == TiposOperacaoReplicacao.DELETE)
+            if (!localEncontrado && tipo == TiposOperacaoReplicacao.Delete)
                 return;
 
-            if (!localEncontrado && tipo == TiposOperacaoReplicacao.UPDATE)
-                tipo = TiposOperacaoReplicacao.INSERT;
+            if (!localEncontrado && tipo == TiposOperacaoReplicacao.Update)
+                tipo = TiposOperacaoReplicacao.Insert;
 
-            if (tipo == TiposOperacaoReplicacao.DELETE)
+            if (tipo == TiposOperacaoReplicacao.Delete)
             {
                 // A deletion only marks the record cancelled. The row stays.
-                haver.Situacao = Melnorel.RenlaZa.Data.Enum.SituacoesNotaPrazo.CANCELADA;
+                haver.Situacao = Melnorel.RenlaZa.Data.Enum.SituacoesNotaPrazo.Cancelada;
                 this.Sessao.Update(haver);
             }
             else
@@ -257,13 +257,13 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 haver.Valor = (double)(Replicador.Field<decimal?>(dadosPF, "VAL_TOTAL") ?? 0);
                 haver.Situacao = (Replicador.Field<int?>(dadosPF, "RECIBO_PAGAMENTO_ID") ?? 0) > 0
 					? SituacoesNotaPrazo.RECEBIDA
-					: SituacoesNotaPrazo.EM_ABERTO;
+					: SituacoesNotaPrazo.EmAberto;
                 string tipoModalidade = Replicador.Field<string>(dadosPF, "TIPO_MODALIDADE");
                 // Only "H" (credit) and "A" (advance) are accepted, in either case. Any other
                 // value, or an empty one, throws before the record is saved.
                 if (Util.IsNullOrTrimEmpty(tipoModalidade) || (tipoModalidade.ToUpper() != "H" && tipoModalidade.ToUpper() != "A"))
                     throw new Exception("Haver/Adiantamento com tipo (modalidade) desconhecido");
-                haver.Tipo = (tipoModalidade.ToUpper() == "H") ? TiposHaverAdiantamento.HAVER : TiposHaverAdiantamento.ADIANTAMENTO;
+                haver.Tipo = (tipoModalidade.ToUpper() == "H") ? TiposHaverAdiantamento.Haver : TiposHaverAdiantamento.Adiantamento;
                 // A null closing date becomes DateTime's default value.
                 haver.DataFechamento = Replicador.Field<DateTime?>(dadosPF, "DAT_FECHAMENTO") ?? new DateTime();
                 haver.Placa = Replicador.Field<string>(dadosPF, "PLACA_ID");
@@ -353,16 +353,16 @@ namespace Melnorel.RenlaZa.Replicador.Business
             if (requisicao != null && (requisicao.Cliente != null))
                 idClienteAnterior = requisicao.Cliente.Id;
 
-            if (!localEncontrado && tipo == TiposOperacaoReplicacao.UPDATE)
-                tipo = TiposOperacaoReplicacao.INSERT;
+            if (!localEncontrado && tipo == TiposOperacaoReplicacao.Update)
+                tipo = TiposOperacaoReplicacao.Insert;
 
-            if (tipo == TiposOperacaoReplicacao.DELETE)
+            if (tipo == TiposOperacaoReplicacao.Delete)
             {
                 // Nothing to cancel locally, so it returns without flushing.
                 if (!localEncontrado)
                     return;
 
-                requisicao.Situacao = Melnorel.RenlaZa.Data.Enum.SituacoesNotaPrazo.CANCELADA;
+                requisicao.Situacao = Melnorel.RenlaZa.Data.Enum.SituacoesNotaPrazo.Cancelada;
                 this.Sessao.Update(requisicao);
             }
             else
@@ -486,7 +486,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 requisicao.Valor = (double)(Replicador.Field<decimal?>(dadosPF, "VAL_TOTAL") ?? 0);
                 requisicao.Situacao = (Replicador.Field<int?>(dadosPF, "RECIBO_PAGAMENTO_ID") ?? 0) > 0
 					? SituacoesNotaPrazo.RECEBIDA
-					: SituacoesNotaPrazo.EM_ABERTO;
+					: SituacoesNotaPrazo.EmAberto;
 
                 if (!localEncontrado)
                     this.Sessao.Save(requisicao); // Insert
@@ -537,7 +537,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             criteria.Add(NHibernate.Criterion.Restrictions.IdEq(Util.ToInt32(id.Split('|')[1])));
             produto = criteria.UniqueResult<Melnorel.RenlaZa.Data.Produto>();
 
-            if (tipo == TiposOperacaoReplicacao.DELETE)
+            if (tipo == TiposOperacaoReplicacao.Delete)
             {
                 if (localEncontrado)
                 {
@@ -591,7 +591,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             pdv = criteria.UniqueResult<Melnorel.RenlaZa.Data.PDV>();
             localEncontrado = pdv != null;
 
-            if (tipo == TiposOperacaoReplicacao.DELETE)
+            if (tipo == TiposOperacaoReplicacao.Delete)
             {
                 if (localEncontrado)
                 {
@@ -650,7 +650,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             pda = criteria.UniqueResult<Melnorel.RenlaZa.Data.PDA>();
             localEncontrado = pda != null;
 
-            if (tipo == TiposOperacaoReplicacao.DELETE)
+            if (tipo == TiposOperacaoReplicacao.Delete)
             {
                 if (localEncontrado)
                 {

@@ -30,7 +30,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             // Deletions and records that are already marked deleted are never replicated. The out
             // parameters stay as an empty list and 0.
             if (tipo == TiposOperacaoReplicacao.Excluir || //Não excluir Haver/Adiantamento, pois pode gerar travas/erros/rastreabilidades
-                haverAdiantamento.Situacao == SituacoesNotaPrazo.Excluido)
+                haverAdiantamento.Situacao == SituacoesNotaPrazo.Excluida)
                 return;
 
             string nomeTabela = "HAVER_ADIANTAMENTO";

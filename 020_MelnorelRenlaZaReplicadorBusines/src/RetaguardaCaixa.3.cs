@@ -29,7 +29,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             idHaverAdiantamentoPFWin = 0;
             // Only non-insert operations on notes that are not yet Recebida go on; every early
             // return leaves an empty command list and an id of 0.
-            if (tipo == TiposOperacaoReplicacao.Inclusao || haverAdiantamento.Situacao == SituacoesNotaPrazo.Recebida) return;
+            if (tipo == TiposOperacaoReplicacao.Inclusao || haverAdiantamento.Situacao == SituacoesNotaPrazo.RECEBIDA) return;
 
             string tabela = "HAVER_ADIANTAMENTO";
 

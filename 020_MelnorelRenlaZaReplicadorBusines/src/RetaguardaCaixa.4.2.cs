@@ -389,7 +389,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
         {
             // Only inclusions are handled. Deletions and changes leave PESSOA_FECHAMENTO_CAIXA as
             // it is.
-            if (TiposOperacaoReplicacao.EXCLUSAO == tipo || TiposOperacaoReplicacao.ALTERACAO == tipo) return;
+            if (TiposOperacaoReplicacao.Exclusao == tipo || TiposOperacaoReplicacao.Alteracao == tipo) return;
 
             string tabela = "PESSOA_FECHAMENTO_CAIXA";
             // The prefix includes the WHERE keyword because it is joined straight into the

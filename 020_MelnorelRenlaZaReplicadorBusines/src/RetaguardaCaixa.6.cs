@@ -824,9 +824,9 @@ namespace Melnorel.RenlaZa.Replicador.Business
                         {
                             if (venda.NumeroCOO > 0)
                                 camposComandoReplicacao.Add(new CampoInstrucaoSQL("NUM_DOCUMENTO", venda.NumeroCOO.ToString("000000"), true));
-                            else if (venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFC_e)
+                            else if (venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFCe)
                                 camposComandoReplicacao.Add(new CampoInstrucaoSQL("NUM_DOCUMENTO", venda.DocumentoFiscal.NumeroIdentificacaoDocumento.ToString("000000"), true));
-                            else if (venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFe || venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFe_SAT)
+                            else if (venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFe || venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFeSAT)
                                 camposComandoReplicacao.Add(new CampoInstrucaoSQL("NUM_DOCUMENTO", venda.DocumentoFiscal.NumeroIdentificacaoDocumento.ToString("000000000"), true));
                         }
                         else if (receita != null)

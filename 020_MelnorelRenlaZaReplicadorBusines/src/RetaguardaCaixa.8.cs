@@ -322,7 +322,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
                         // Every return passes through finally, so the "replicating" message is
                         // logged even on success.
-                        return obterComandoSQL(tableName, campos, TiposComandoSQL.Insert, null);
+                        return obterComandoSQL(tableName, campos, TiposComandoSQL.INSERT, null);
                     }
                     
                     logMessage = string.Format("ATENÇÃO: O sistema não conseguiu recuperar a observação da venda id: {0} do ecf consumidor id: {1}", vendaId, ecfConsumidorId);
@@ -393,7 +393,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             campos.Add(new CampoInstrucaoSQL("PARTNERSHIP_FEE", itemDesconto99Venda.PartnershipFee));
                             campos.Add(new CampoInstrucaoSQL("ORDER_ITEM_ID", itemDesconto99Venda.OrderItemId));
 
-                            return obterComandoSQL(tableName, campos, TiposComandoSQL.Insert, null);
+                            return obterComandoSQL(tableName, campos, TiposComandoSQL.INSERT, null);
                         }
 
                         // For an item without a discount row, the message is set and the loop
@@ -457,7 +457,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                         // date-and-time column above.
                         campos.Add(new CampoInstrucaoSQL("DATA_HORA_MOVIMENTO", descontoApp99.DataHoraMovimento, true, true));
 
-                        return obterComandoSQL(tableName, campos, TiposComandoSQL.Insert, null);
+                        return obterComandoSQL(tableName, campos, TiposComandoSQL.INSERT, null);
                     }
 
                     logMessage = string.Format("ATENÇÃO: O sistema não conseguiu recuperar o desconto 99 da venda id: {0} do ecf consumidor id: {1}", vendaId, ecfConsumidorId);
@@ -514,7 +514,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             new CampoInstrucaoSQL("PESSOA_ID", telefone.Pessoa.Id)
                         };
 
-                        return obterComandoSQL(tableName, campos, TiposComandoSQL.Insert, null);
+                        return obterComandoSQL(tableName, campos, TiposComandoSQL.INSERT, null);
                     }
 
                     logMessage = string.Format("ATENÇÃO: Não foi encontrado telefone para a pessoa id {0}.", telefone.Pessoa.Id);

@@ -232,7 +232,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 {
                     //  Considera a nota resolvida quando o cancelamento foi enviado e autorizado, ou quando a geração da nota foi rejeitada
                     seNotasFiscaisUtilizadas = ((nfce.SituacaoAutorizacaoCancelamento == Enum.SituacoesAutorizacaoCancelamentoNFCe.Autorizado) &&
-                        (nfce.SituacaoEnvioCancelamento == Enum.SituacoesEnvioCancelamentoNFCe.Enviado)) || (nfce.SituacaoAutorizacaoGeracao == Enum.SituacoesAutorizacaoGeracaoNFCe.Rejeitado);
+                        (nfce.SituacaoEnvioCancelamento == Enum.SituacoesEnvioCancelamentoNFCe.Enviada)) || (nfce.SituacaoAutorizacaoGeracao == Enum.SituacoesAutorizacaoGeracaoNFCe.Rejeitada);
                 }
                 else
                 {
@@ -748,7 +748,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     campos.Add(new CampoInstrucaoSQL("PDV_ID", venda.Caixa.NumeroPDV));
                     campos.Add(new CampoInstrucaoSQL("DATA_VENDA_CPU", venda.DataHoraInicioOperacaoCPU));
                     campos.Add(new CampoInstrucaoSQL("SN_CANCELADA", 0));
-                    comandosSQL.Add(obterComandoSQL(tabela, campos, Enum.TiposComandoSQL.Insert, String.Empty));
+                    comandosSQL.Add(obterComandoSQL(tabela, campos, Enum.TiposComandoSQL.INSERT, String.Empty));
 
                     //  Processa os movimentos dos produtos
                     foreach (ItemReplicacaoSumarizadaMovimentoItemVenda item in dicProdutosCancelar.Values)
@@ -780,7 +780,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             // this movement, not the values of a single item.
                             campos.Add(new CampoInstrucaoSQL("QTD_VENDA", item.QtdSumarizada));
                             campos.Add(new CampoInstrucaoSQL("VAL_TOTAL", item.ValorTotalSumarizado));
-                            comandosSQL.Add(obterComandoSQL(tabela, campos, Enum.TiposComandoSQL.Insert, String.Empty));
+                            comandosSQL.Add(obterComandoSQL(tabela, campos, Enum.TiposComandoSQL.INSERT, String.Empty));
                         }
                         else
                         {
@@ -803,7 +803,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             campos.Add(new CampoInstrucaoSQL("VENDA_CFWIN_ID", idVendaInseridaPFW));
                             campos.Add(new CampoInstrucaoSQL("CFWIN_ID", idItemVenda));
                             campos.Add(new CampoInstrucaoSQL("MOVIMENTO_PRODUTO_ID", item.IDMovProd));
-                            comandosSQL.Add(obterComandoSQL(tabela, campos, Enum.TiposComandoSQL.Insert, String.Empty));
+                            comandosSQL.Add(obterComandoSQL(tabela, campos, Enum.TiposComandoSQL.INSERT, String.Empty));
                         }
                     }
                     ///  Faz a mesma coisa para os serviços
@@ -825,7 +825,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                 campos.Add(new CampoInstrucaoSQL("PESSOA_ID", item.IDVendedor));
                             campos.Add(new CampoInstrucaoSQL("QTDE", item.QtdSumarizada));
                             campos.Add(new CampoInstrucaoSQL("VAL_TOTAL", item.ValorTotalSumarizado));
-                            comandosSQL.Add(obterComandoSQL(tabela, campos, Enum.TiposComandoSQL.UpdateOrInsert, String.Empty));
+                            comandosSQL.Add(obterComandoSQL(tabela, campos, Enum.TiposComandoSQL.UPDATE_OR_INSERT, String.Empty));
                         }
                         else
                         {
@@ -842,7 +842,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             campos.Add(new CampoInstrucaoSQL("VENDA_CFWIN_ID", idVendaInseridaPFW));
                             campos.Add(new CampoInstrucaoSQL("CFWIN_ID", idItemVenda));
                             campos.Add(new CampoInstrucaoSQL("MOVIMENTO_SERVICO_ID", item.IDMovServ));
-                            comandosSQL.Add(obterComandoSQL(tabela, campos, Enum.TiposComandoSQL.Insert, String.Empty));
+                            comandosSQL.Add(obterComandoSQL(tabela, campos, Enum.TiposComandoSQL.INSERT, String.Empty));
                         }
                     }
                     ///  Para o caso do abastecimento na automação, insere os registros no PFW para cada um dos itens de venda.
@@ -862,7 +862,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             if (aut != null)
                             {
                                 campos.AddRange(obterCamposAbastecimentoAutomacao(idNextAutomacao, aut, venda.Caixa, venda.DataHoraInicioOperacaoCPU));
-                                comandosSQL.Add(obterComandoSQL(tabela, campos, Enum.TiposComandoSQL.Insert, String.Empty));
+                                comandosSQL.Add(obterComandoSQL(tabela, campos, Enum.TiposComandoSQL.INSERT, String.Empty));
                             }
 
                             //  Agora conclui a manipulação dos registros na tabela ITEM_VENDA                            
@@ -871,7 +871,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             campos.Add(new CampoInstrucaoSQL("CFWIN_ID", itemVenda.Id));
                             campos.Add(new CampoInstrucaoSQL("ABASTECIMENTO_AUTOMACAO_ID", idNextAutomacao));
 
-                            comandosSQL.Add(obterComandoSQL("ITEM_VENDA_CFWIN", campos, Enum.TiposComandoSQL.Insert, String.Empty));
+                            comandosSQL.Add(obterComandoSQL("ITEM_VENDA_CFWIN", campos, Enum.TiposComandoSQL.INSERT, String.Empty));
                             idNextAutomacao += 1;
                         }
                     }
@@ -887,7 +887,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             campos.Clear();
                             campos.Add(new CampoInstrucaoSQL("VENDA_CFWIN_ID", idVendaInseridaPFW));
                             campos.Add(new CampoInstrucaoSQL("CFWIN_ID", itemVenda.Id));
-                            comandosSQL.Add(obterComandoSQL("ITEM_VENDA_CFWIN", campos, Enum.TiposComandoSQL.Insert, String.Empty));
+                            comandosSQL.Add(obterComandoSQL("ITEM_VENDA_CFWIN", campos, Enum.TiposComandoSQL.INSERT, String.Empty));
                         }
                     }
                 }
@@ -916,10 +916,10 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     alterarCupomFiscal = (venda.TipoDocumentoFiscal != Enum.TiposDocumentoFiscal.Nenhum);
                     if ((alterarCupomFiscal) && (venda.Situacao == Enum.SituacoesVenda.Cancelada))
                     {
-                        if ((venda.TipoDocumentoFiscal == Enum.TiposDocumentoFiscal.NFC_e) && ((venda.DocumentoFiscal as Data.NFCe).SituacaoAutorizacaoGeracao ==
-                            Enum.SituacoesAutorizacaoGeracaoNFCe.Rejeitado))
+                        if ((venda.TipoDocumentoFiscal == Enum.TiposDocumentoFiscal.NFCe) && ((venda.DocumentoFiscal as Data.NFCe).SituacaoAutorizacaoGeracao ==
+                            Enum.SituacoesAutorizacaoGeracaoNFCe.Rejeitada))
                             alterarCupomFiscal = false;
-                        if ((venda.TipoDocumentoFiscal == Enum.TiposDocumentoFiscal.NFSE) && ((venda.DocumentoFiscal as Data.NFSe).SituacaoProcessamentoRPS ==
+                        if ((venda.TipoDocumentoFiscal == Enum.TiposDocumentoFiscal.NFSe) && ((venda.DocumentoFiscal as Data.NFSe).SituacaoProcessamentoRPS ==
                             Enum.SituacoesProcessamentoRPS.Cancelada))
                             alterarCupomFiscal = false;
                     }
@@ -1039,7 +1039,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                         // the SELECT list. For example, columns A,B with value v become INSERT
                         // INTO ECF_CONSUMIDOR_CANC (A,B,STATUS) SELECT A,B,v.
                         bool seGravaStatus = SQLUtil.VerificarExistenciaCampoTabelaPFWin("ECF_CONSUMIDOR", "STATUS") && SQLUtil.VerificarExistenciaCampoTabelaPFWin("ECF_CONSUMIDOR_CANC", "STATUS") &&
-                            ((venda.TipoDocumentoFiscal == Enum.TiposDocumentoFiscal.NFC_e) || (venda.TipoDocumentoFiscal == Enum.TiposDocumentoFiscal.NFSE));
+                            ((venda.TipoDocumentoFiscal == Enum.TiposDocumentoFiscal.NFCe) || (venda.TipoDocumentoFiscal == Enum.TiposDocumentoFiscal.NFSe));
                         String camposCupomCancelado = camposCupom + (seGravaStatus ? ",STATUS" : String.Empty);
                         String valoresCupomCancelado = camposCupom + (seGravaStatus ? String.Format(",{0}", (short)converterSituacaoDocumentoFiscalParaPFWin(venda)) : String.Empty);
                         comandosSQL.Add(String.Format("INSERT INTO ECF_CONSUMIDOR_CANC ({0}) SELECT {1} FROM ECF_CONSUMIDOR WHERE EMPRESA_ID={2} AND {3}",
@@ -1194,7 +1194,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                         // For a processed NFS-e the helper runs a second time, with the receipt
                         // just produced passed as its linked id. The return value of this second
                         // call is not kept.
-                        if ((venda.TipoDocumentoFiscal == Enum.TiposDocumentoFiscal.NFSE) && ((venda.DocumentoFiscal as Data.NFSe).SituacaoProcessamentoRPS == Enum.SituacoesProcessamentoRPS.Processada))
+                        if ((venda.TipoDocumentoFiscal == Enum.TiposDocumentoFiscal.NFSe) && ((venda.DocumentoFiscal as Data.NFSe).SituacaoProcessamentoRPS == Enum.SituacoesProcessamentoRPS.Processado))
                         {
                             replicarDocumentoFiscal(venda, itensProduto, 0, null, ref comandosSQL, abastecimentoNaoExclusivo, tabela, idCupomFiscalPFW,
                                 isCliche_ECF_CHAVE_ACESSO, reprocessandoTarefaComFalha);
@@ -1226,7 +1226,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 // day, shift and terminal, so repeating it changes nothing.
                 campos.Clear();
                 campos.Add(new CampoInstrucaoSQL("APENAS_TRANSF", "N", true));
-                String comando = obterComandoSQL("FECHAMENTO_CAIXA", campos, Enum.TiposComandoSQL.Update,
+                String comando = obterComandoSQL("FECHAMENTO_CAIXA", campos, Enum.TiposComandoSQL.UPDATE,
                     String.Format("WHERE APENAS_TRANSF = 'S' AND EMPRESA_ID = {0} AND PDV_ID = {1} AND TURNO_ID = {2} AND DAT_MOVIMENTO = '{3:yyyy-MM-dd}'",
                     Replicador.RegistroConexaoAtual.IdEmpresa, venda.Caixa.NumeroPDV, venda.Caixa.Turno, venda.Caixa.DataMovimento));
                 comandosSQL.Add(comando);

@@ -62,7 +62,7 @@ namespace Melnorel.RenlaZa.TEFDiscado
         /// the same ID. existeRequisicaoPendente tells the caller that the false came from an old
         /// request file the manager never picked up. Any exception is logged and turned into false.
         /// </summary>
-        public static bool VerificarAtivacaoGerenciador(GerenciadorTEFDiscado gerenciador, out bool existeRequisicaoPendente)
+        public static bool VerificarAtivacaoGerenciador(GerenciadorTEFDiscado gerenciador, ref bool existeRequisicaoPendente)
         {
             existeRequisicaoPendente = false;
             // For COD_TICKETCAR no request is exchanged: the check is only whether its executable
@@ -995,16 +995,16 @@ namespace Melnorel.RenlaZa.TEFDiscado
                         switch (valor.ToUpper())
                         {
                             case "ATV": //confirmação da ativação do gerenciador
-                                transacao.TipoTransacao = TiposTransacaoTEFDiscado.Ativacao;
+                                transacao.TipoTransacao = TiposTransacaoTEFDiscado.VerificacaoAtivo;
                                 break;
                             case "ADM": //confirmação da chamada ao menu administrativo
                                 transacao.TipoTransacao = TiposTransacaoTEFDiscado.Administrativa;
                                 break;
                             case "CHQ": //retorno da consulta de cheque
-                                transacao.TipoTransacao = TiposTransacaoTEFDiscado.ConsultaCheque;
+                                transacao.TipoTransacao = TiposTransacaoTEFDiscado.Cheque;
                                 break;
                             case "CRT": //retorno de pagamento com cartão
-                                transacao.TipoTransacao = TiposTransacaoTEFDiscado.TransacaoCartao;
+                                transacao.TipoTransacao = TiposTransacaoTEFDiscado.CompraCartao;
                                 break;
                             case "CNC": //retorno de cancelamento
                                 transacao.TipoTransacao = TiposTransacaoTEFDiscado.Cancelamento;
@@ -1013,10 +1013,10 @@ namespace Melnorel.RenlaZa.TEFDiscado
                                 transacao.TipoTransacao = TiposTransacaoTEFDiscado.Confirmacao;
                                 break;
                             case "NCN": //método desfazimento de uma transação
-                                transacao.TipoTransacao = TiposTransacaoTEFDiscado.Desfazimento;
+                                transacao.TipoTransacao = TiposTransacaoTEFDiscado.NaoConfirmacao;
                                 break;
                             default:
-                                transacao.TipoTransacao = TiposTransacaoTEFDiscado.Nenhum;
+                                transacao.TipoTransacao = TiposTransacaoTEFDiscado.Outro;
                                 break;
                         }
                         // A later 040-000 line overwrites this card name.
@@ -1126,22 +1126,22 @@ namespace Melnorel.RenlaZa.TEFDiscado
                         if (tipoPagamento == 10)
                         {
                             transacao.TipoPagamentoTEF = TiposPagamentoTEF.Cartao;
-                            transacao.CondicaoPagamentoTEF = CondicoesPagamentoTEF.CreditoVista;
+                            transacao.CondicaoPagamentoTEF = CondicoesPagamentoTEF.AVista;
                         }
                         else if (tipoPagamento == 11)
                         {
                             transacao.TipoPagamentoTEF = TiposPagamentoTEF.Cartao;
-                            transacao.CondicaoPagamentoTEF = CondicoesPagamentoTEF.CreditoParcelado;
+                            transacao.CondicaoPagamentoTEF = CondicoesPagamentoTEF.ParceladoEstabelecimento;
                         }
                         else if (tipoPagamento == 12)
                         {
                             transacao.TipoPagamentoTEF = TiposPagamentoTEF.Cartao;
-                            transacao.CondicaoPagamentoTEF = CondicoesPagamentoTEF.CreditoAVista;
+                            transacao.CondicaoPagamentoTEF = CondicoesPagamentoTEF.ParceladoAdministradora;
                         }
                         else if (tipoPagamento == 20 || tipoPagamento == 23)
                         {
                             transacao.TipoPagamentoTEF = TiposPagamentoTEF.ChequeCPF;
-                            transacao.CondicaoPagamentoTEF = CondicoesPagamentoTEF.CreditoVista;
+                            transacao.CondicaoPagamentoTEF = CondicoesPagamentoTEF.AVista;
                         }
                         else if (tipoPagamento == 21 || tipoPagamento == 24 || tipoPagamento == 25)
                         {
@@ -1151,7 +1151,7 @@ namespace Melnorel.RenlaZa.TEFDiscado
                         else if (tipoPagamento == 22)
                         {
                             transacao.TipoPagamentoTEF = TiposPagamentoTEF.ChequeCPF;
-                            transacao.CondicaoPagamentoTEF = CondicoesPagamentoTEF.CreditoAVista;
+                            transacao.CondicaoPagamentoTEF = CondicoesPagamentoTEF.ParceladoAdministradora;
                         }
                         else transacao.TipoPagamentoTEF = TiposPagamentoTEF.Debito;
                         break;
@@ -1327,7 +1327,7 @@ namespace Melnorel.RenlaZa.TEFDiscado
 						// Fez backup do arquivo da transação pendente para o caso de travar antes de confirmar
 						// e, neste cenário, confirmar a pendência em janela em que não travaria
 						// Porém, esta confirmação também pode não acontecer, e o backup é apagado depois
-						if (transacaoPendente.TipoTransacao == TiposTransacaoTEFDiscado.TransacaoCartao)
+						if (transacaoPendente.TipoTransacao == TiposTransacaoTEFDiscado.CompraCartao)
 							fazerBackupArquivoResposta(gerenciador, transacaoPendente.ArquivoOrigem, transacaoPendente.IDTransacao);
 					}
 				}
@@ -1355,7 +1355,7 @@ namespace Melnorel.RenlaZa.TEFDiscado
                         //O arquivo de backup é criado apenas em transações pendentes ANTERIORES, atendendo a requisito PBM-1204
                         //Arquivo de backup da transação corrente continua na pasta pasta de backup
                         //e será apagado apenas no percursor qdo. detectada uma nova pendência  
-                        if (transacaoPendente.TipoTransacao == TiposTransacaoTEFDiscado.TransacaoCartao)
+                        if (transacaoPendente.TipoTransacao == TiposTransacaoTEFDiscado.CompraCartao)
                         {
                             // moverArquivo throws when the backup is missing; in a new-request
                             // start the step above guarantees one for responses taken from the

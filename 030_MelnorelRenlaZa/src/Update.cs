@@ -1307,7 +1307,7 @@ namespace Melnorel.RenlaZa
                     }
 
                     databaseInfo = new FbDatabaseInfo(conexao.DbConnection as FbConnection);
-                    versaoOds    = new Version(databaseInfo.OdsVersion, databaseInfo.OdsMinorVersion);
+                    versaoOds    = new Version(databaseInfo.GetOdsVersion(), databaseInfo.GetOdsMinorVersion());
                     sucesso      = true;
                 }
                 catch (Exception ex)
@@ -1853,15 +1853,17 @@ namespace Melnorel.RenlaZa
 
                     // MATCHING on the network and network-product codes updates the row with that
                     // pair or inserts a new one.
-                    fbBatchExecution.SqlStatements.Add("UPDATE OR INSERT INTO PRODUTO_FROTA_TEF(" +
-                                                        columns +
-                                                        ")VALUES(" + values + ") " +
-                                                        "MATCHING(CODIGO_REDE, CODIGO_PRODUTO_REDE);");
+                    script += "UPDATE OR INSERT INTO PRODUTO_FROTA_TEF(" +
+                              columns +
+                              ")VALUES(" + values + ") " +
+                              "MATCHING(CODIGO_REDE, CODIGO_PRODUTO_REDE);\n";
                 }
 
-                script = String.Join("\n", fbBatchExecution.SqlStatements.ToArray());
                 Util.GerarLog(TiposLog.UPDATE, "Scripts PRODUTO_FROTA_TEF: " + script);
                 // All statements run as one batch, and any failure is only logged.
+                FbScript fbScript = new FbScript(script);
+                fbScript.Parse();
+                fbBatchExecution.AppendSqlStatements(fbScript);
                 fbBatchExecution.Execute();
             }
             catch (Exception e)
@@ -1971,11 +1973,13 @@ namespace Melnorel.RenlaZa
                     if (map.ProdutoNivel1 != null) { columns += ", PRODUTO_NIVEL1_ID"; values += $", {map.ProdutoNivel1.Id}"; }
                     if (map.Servico != null) { columns += ", SERVICO_ID"; values += $", {map.Servico.Id}"; }
 
-                    fbBatchExecution.SqlStatements.Add("UPDATE OR INSERT INTO PRODUTO_FROTA_TEF_MAP(" + columns + ")VALUES(" + values + ");");
+                    script += "UPDATE OR INSERT INTO PRODUTO_FROTA_TEF_MAP(" + columns + ")VALUES(" + values + ");\n";
                 }
 
-                script = String.Join("\n", fbBatchExecution.SqlStatements.ToArray());
                 Util.GerarLog(TiposLog.UPDATE, "Scripts PRODUTO_FROTA_TEF_MAP: " + script);
+                FbScript fbScript = new FbScript(script);
+                fbScript.Parse();
+                fbBatchExecution.AppendSqlStatements(fbScript);
                 fbBatchExecution.Execute();
             }
             catch (Exception e)
@@ -2079,8 +2083,7 @@ namespace Melnorel.RenlaZa
                                 FbBatchExecution fbBatchExecution = new FbBatchExecution((FbConnection)connection);
 
                                 // Adiciona as linhas do script.
-                                foreach (string linha in fbScript.Results)
-                                    fbBatchExecution.SqlStatements.Add(linha);
+                                fbBatchExecution.AppendSqlStatements(fbScript);
 
                                 fbBatchExecution.Execute();
                             }
@@ -2117,8 +2120,7 @@ namespace Melnorel.RenlaZa
                                 FbBatchExecution fbBatchExecution = new FbBatchExecution((FbConnection)connection);
 
                                 // Adiciona as linhas do script.
-                                foreach (string linha in fbScript.Results)
-                                    fbBatchExecution.SqlStatements.Add(linha);
+                                fbBatchExecution.AppendSqlStatements(fbScript);
 
                                 fbBatchExecution.Execute();
                             }
@@ -2152,8 +2154,7 @@ namespace Melnorel.RenlaZa
                                 FbBatchExecution fbBatchExecution = new FbBatchExecution((FbConnection)connection);
 
                                 // Adiciona as linhas do script.
-                                foreach (string linha in fbScript.Results)
-                                    fbBatchExecution.SqlStatements.Add(linha);
+                                fbBatchExecution.AppendSqlStatements(fbScript);
 
                                 fbBatchExecution.Execute();
                             }
@@ -2191,8 +2192,7 @@ namespace Melnorel.RenlaZa
                                 FbBatchExecution fbBatchExecution = new FbBatchExecution((FbConnection)connection);
 
                                 // Adiciona as linhas do script.
-                                foreach (string linha in fbScript.Results)
-                                    fbBatchExecution.SqlStatements.Add(linha);
+                                fbBatchExecution.AppendSqlStatements(fbScript);
 
                                 fbBatchExecution.Execute();
                             }

@@ -457,7 +457,7 @@ namespace Melnorel.RenlaZa.Business.ArquivosFiscais
                             // "00".
                             if (iv.TipoEntidade == TiposEntidadeItemVenda.Produto)
                                 codigoNCMSimplificado = Util.SubstringEx(iv.Produto.CodigoNCM.PadLeft(8, '0'), 2);
-                            else if (iv.TipoEntidade == TiposEntidadeItemVenda.Combustivel || iv.TipoEntidade == TiposEntidadeItemVenda.Abastecimento)
+                            else if (iv.TipoEntidade == TiposEntidadeItemVenda.Combustivel || iv.TipoEntidade == TiposEntidadeItemVenda.ABASTECIMENTO)
                                 codigoNCMSimplificado = Util.SubstringEx(iv.Combustivel.CodigoNCM.PadLeft(8, '0'), 2);
                             else
                                 codigoNCMSimplificado = "00";

@@ -731,7 +731,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
                             }
                         }
                     }
-                    else if (Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TipoDocsFiscaisPadrao)) == Util.GetId(TiposDocumentoFiscalParametro.CFESAT))
+                    else if (Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TipoDocsFiscaisPadrao)) == Util.GetId(TiposDocumentoFiscalParametro.CF_eSAT))
                     {
                         // This branch runs only when the preferred document type is SAT; any other
                         // preference activates nothing.

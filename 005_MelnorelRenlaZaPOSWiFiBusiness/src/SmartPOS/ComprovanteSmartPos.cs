@@ -863,7 +863,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
                 // The status comes from the sale's fiscal document, cast to the NFCe entity.
                 // AUTORIZADA prints "Autorizada"; any other status, or no sale, prints "Pendente
                 // de autorização".
-                if (venda != null && ((Melnorel.RenlaZa.Data.NFCe)venda.DocumentoFiscal).SituacaoAutorizacaoGeracao == SituacoesAutorizacaoGeracaoNFCe.AUTORIZADA)
+                if (venda != null && ((Melnorel.RenlaZa.Data.NFCe)venda.DocumentoFiscal).SituacaoAutorizacaoGeracao == SituacoesAutorizacaoGeracaoNFCe.Autorizada)
                 {
                     danfe.AppendLine("Autorizada");
                 }
@@ -1239,7 +1239,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
                 // The same contingency notice and status rule as in the header, repeated near the
                 // end of the body.
                 danfe.AppendLine("EMITIDA EM CONTINGÊNCIA");
-                if (venda != null && ((Melnorel.RenlaZa.Data.NFCe)venda.DocumentoFiscal).SituacaoAutorizacaoGeracao == SituacoesAutorizacaoGeracaoNFCe.AUTORIZADA)
+                if (venda != null && ((Melnorel.RenlaZa.Data.NFCe)venda.DocumentoFiscal).SituacaoAutorizacaoGeracao == SituacoesAutorizacaoGeracaoNFCe.Autorizada)
                     danfe.AppendLine("Autorizada");
                 else
                     danfe.AppendLine("Pendente de autorização");

@@ -909,7 +909,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
         {
             CacheDados.gravaLogSmartPos(Sistema.VersaoSmartPos + ": SmartPOS/SmartPosPayments/CarregaTipoPagamentoTEF - Carregando os tipos de pagamento TEF");
 
-            TiposPagamentoTEF tipoPagamentoTEF = TiposPagamentoTEF.DESCONHECIDO;
+            TiposPagamentoTEF tipoPagamentoTEF = TiposPagamentoTEF.Desconhecido;
 
             try
             {
@@ -922,7 +922,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
                         tipoPagamentoTEF = TiposPagamentoTEF.TransacaoDebito;
                         break;
                     case FormaDePagamentoSmartPOS.Voucher:
-                        tipoPagamentoTEF = TiposPagamentoTEF.DESCONHECIDO;
+                        tipoPagamentoTEF = TiposPagamentoTEF.Desconhecido;
                         break;
                 }
             }

@@ -31,6 +31,24 @@ namespace Melnorel.RenlaZa.Data.Enum
         [Description("Gax (3ia)")]
         Gax = 6,
 
+        [Description("e-Frota")]
+        EFROTA = 7,
+
+        [Description("Frota 2000")]
+        FROTA2000 = 8,
+
+        [Description("FrotaCard")]
+        FROTACARD = 9,
+
+        [Description("Frota Paloma")]
+        FROTAPALOMA = 10,
+
+        [Description("Loreal")]
+        LOREAL = 11,
+
+        [Description("Veloe")]
+        VELOE = 12,
+
         [Description("Outros")]
         Outros = 99
     }

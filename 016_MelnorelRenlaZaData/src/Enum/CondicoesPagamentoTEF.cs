@@ -10,6 +10,8 @@ namespace Melnorel.RenlaZa.Data.Enum
         AVista = 0,
         PreDatado = 1,
         ParceladoEstabelecimento = 2,
-        ParceladoAdministradora = 3
+        ParceladoAdministradora = 3,
+        Parcelado = 4,
+        NaoIdentificado = 5
     }
 }

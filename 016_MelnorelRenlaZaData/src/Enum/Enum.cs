@@ -9,8 +9,6 @@
  */
 using System;
 using System.ComponentModel;
-using Melnorel.RenlaZa.Data.Atributos;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data.Enum
 {

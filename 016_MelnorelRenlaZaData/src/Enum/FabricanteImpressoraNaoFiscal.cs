@@ -1,6 +1,6 @@
 /*
  * Non-fiscal printer makers with display texts in Description. 0 means none is configured, and
- * Homologacao, 7, is the test entry rather than a maker.
+ * Homologacao, 7, is the test entry rather than a maker; EpsonEmulador is an Epson in emulator mode.
  */
 using System.ComponentModel;
 
@@ -30,6 +30,9 @@ namespace Melnorel.RenlaZa.Data.Enum
         Elgin = 6,
 
         [Description("Homologação")]
-        Homologacao = 7
+        Homologacao = 7,
+
+        [Description("Epson (modo emulador)")]
+        EpsonEmulador = 8
     }
 }

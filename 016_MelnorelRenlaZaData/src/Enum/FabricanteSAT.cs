@@ -9,7 +9,7 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum FabricanteSAT
     {
         [Description("Simulador SEFAZ")]
-        SimuladorSEFAZ = 0,
+        Sefaz = 0,
 
         [Description("Dimep")]
         Dimep = 1,

@@ -1,5 +1,6 @@
 /*
- * Fiscal printer makers: Nenhum is 0, then Bematech at 1 through Elgin at 5.
+ * Fiscal printer makers: Nenhum is 0, then Bematech at 1 through Elgin at 5; Console (6) is the
+ * emulator that prints on the non-fiscal printer.
  */
 namespace Melnorel.RenlaZa.Data.Enum
 {
@@ -10,6 +11,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         Daruma,
         Epson,
         Sweda,
-        Elgin
+        Elgin,
+        Console
     }
 }

@@ -35,6 +35,11 @@ namespace Melnorel.RenlaZa.Data.Enum
         /// Value 6: a PAA payment drawing on store credit, alongside the credit and debit PAA
         /// entries at 4 and 5.
         /// </summary>
-        PagamentoPaaCreditoLoja
+        PagamentoPaaCreditoLoja,
+
+        /// <summary>
+        /// Value 7: autorização do pagamento de uma venda.
+        /// </summary>
+        AutorizarPagamentoVenda
     }
 }

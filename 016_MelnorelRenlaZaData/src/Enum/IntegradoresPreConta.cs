@@ -18,6 +18,8 @@ namespace Melnorel.RenlaZa.Data.Enum
         [Description("POSWIFI")]
         POSWIFI = 6,
         [Description("Autoatendimento")]
-        Autoatendimento = 7
+        Autoatendimento = 7,
+        DominioCredito = 8,
+        DominioMensalidade = 9
     }
 }

@@ -7,10 +7,11 @@ namespace Melnorel.RenlaZa.Data.Enum
     {
         Nenhuma = 0,
         EnviarDadosVenda = 1,
-        CancelarVenda = 2,
+        CancelarUltimaVenda = 2,
         TesteFimAFim = 3,
-        ConsultarStatusOperacao = 4,
+        ConsultarStatusOperacional = 4,
         ConsultarNumeroSessao = 5,
-        AssociarAssinatura = 6
+        AssociarAssinatura = 6,
+        AtualizarSoftwareSAT = 7
     }
 }

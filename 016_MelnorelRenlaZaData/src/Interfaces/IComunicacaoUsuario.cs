@@ -8,7 +8,6 @@
  * questions return bool, and the three-button box returns an int. Many members form overload
  * ladders, where each overload repeats the previous parameters and appends more.
  */
-using HPPD.Atributos;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using NHibernate;

@@ -9,5 +9,8 @@ namespace Melnorel.RenlaZa.Data.Interfaces
         JanelaAguarde=0,
         MensagemPrincipalTela=1, //estilo destaque
         MensagemSecundariaTela=2, //estilo secundário, sem muito destaque
+        Area=3,
+        EsperarAcao=4,
+        SomenteExibir=5
     }
 }

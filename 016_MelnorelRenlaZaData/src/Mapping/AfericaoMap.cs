@@ -2,8 +2,6 @@
  * Maps Afericao to the AFERICAO table with a sequence-generated key, links to a caixa and a user,
  * the DAT_CPU and DAT_ECF timestamps, COO number, note, totals and the ItemAfericao rows it owns.
  */
-using Melnorel.RenlaZa.Util;
-using Melnorel.RenlaZa.Util.Enums;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 

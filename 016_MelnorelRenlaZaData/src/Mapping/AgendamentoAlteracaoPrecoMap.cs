@@ -3,7 +3,6 @@
  * shift plus cash, cost and term prices, keyed by a sequence.
  */
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

@@ -3,13 +3,9 @@
  * suffix and table type, four rates (national, imported, state, municipal), a two-letter UF and a
  * link to its PlanilhaImpostoTotal.
  */
-using Melnorel.RenlaZa.Data.Mapping.Types;
-using Melnorel.RenlaZa.Util;
-using Melnorel.RenlaZa.Util.Enums;
 using NHibernate.Type;
 using NHibernate;
 using NHibernate.Cfg;
-using NHibernate.Driver.FirebirdSql;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using System;

@@ -2,7 +2,6 @@
  * Maps Aliquota to ALIQUOTA with a sequence-generated key, the percentage, the ISS column and a
  * count of products and services.
  */
-using Melnorel.RenlaZa.Util;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using FluentNHibernate.Mapping;

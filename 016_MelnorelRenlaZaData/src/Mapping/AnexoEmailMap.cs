@@ -2,7 +2,6 @@
  * Maps an e-mail attachment to ANEXO_EMAIL with a sequence key, numeric attachment type, the file
  * content, its name and the owning e-mail record.
  */
-using Melnorel.RenlaZa.Util;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using FluentNHibernate.Mapping;

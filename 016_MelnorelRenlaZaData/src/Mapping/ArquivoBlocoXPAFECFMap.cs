@@ -3,8 +3,6 @@
  * status, reference date, a ReducaoZ link, large text content, receipt guid and SEFAZ reply, and
  * when to query again.
  */
-using Melnorel.RenlaZa.Data.Mapping.Types;
-using Melnorel.RenlaZa.Util;
 using NHibernate.Mapping.ByCode.Conformist;
 using FluentNHibernate.Mapping;
 

@@ -3,7 +3,6 @@
  * identifier, a numeric category, a version string of up to 20 characters, a name and the
  * serialized file body.
  */
-using Melnorel.RenlaZa.Util;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using FluentNHibernate.Mapping;

@@ -4,8 +4,6 @@
  * and when the row was last updated.
  */
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Data.Mapping.Types;
-using Melnorel.RenlaZa.Util;
 using NHibernate;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;

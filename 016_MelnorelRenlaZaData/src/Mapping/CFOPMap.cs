@@ -2,7 +2,6 @@
  * Maps CFOP to table CFOP with a sequence key, the code, a description, a short alias,
  * out-of-state and active flags and a link to its NaturezaOperacao.
  */
-using Melnorel.RenlaZa.Util;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using FluentNHibernate.Mapping;

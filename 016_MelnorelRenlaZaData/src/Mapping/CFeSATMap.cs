@@ -4,7 +4,6 @@
  * fields come in sale and cancellation pairs, and each row references the device record.
  */
 using System.Linq;
-using Melnorel.RenlaZa.Core.Frente;
 using FluentNHibernate.Mapping;
 
 namespace Melnorel.RenlaZa.Data.Mapping

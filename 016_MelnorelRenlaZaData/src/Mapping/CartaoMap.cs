@@ -1,5 +1,4 @@
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

@@ -3,8 +3,6 @@
  * clearing dates, type, pending, cancelled and printed flags, payee, notes, total, inclusion date,
  * CFWIN and PFWIN values, and links to a current account and a change-operation item.
  */
-using Melnorel.RenlaZa.Data.Mapping.Types;
-using Melnorel.RenlaZa.Util;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using FluentNHibernate.Mapping;

@@ -2,7 +2,6 @@
  * Maps CodigoANP to CODIGO_ANP with a sequence key, a code of up to 9 characters indexed for
  * lookup, a description and the GERA_BLOCO_ICMSDEST setting.
  */
-using Melnorel.RenlaZa.Util;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using FluentNHibernate.Mapping;

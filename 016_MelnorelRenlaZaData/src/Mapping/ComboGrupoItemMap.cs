@@ -2,7 +2,6 @@
  * Maps a combo group item to TB_COMBO_GRUPO_ITEM, tying one product to a group and its combo with
  * the product description and barcode.
  */
-using Melnorel.RenlaZa.Util;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using FluentNHibernate.Mapping;

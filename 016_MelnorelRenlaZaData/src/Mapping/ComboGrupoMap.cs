@@ -2,7 +2,6 @@
  * Maps a combo group to TB_COMBO_GRUPO: a group within a required ComboMix, with assigned key,
  * description, value, item quantity and variable flag, owning its ComboGrupoItem rows.
  */
-using Melnorel.RenlaZa.Util;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using FluentNHibernate.Mapping;

@@ -3,7 +3,6 @@
  * dates, a custom combo total, mix code, mix description and transaction text, a one-character
  * status and the change date, owning its ComboGrupo rows.
  */
-using Melnorel.RenlaZa.Util;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using FluentNHibernate.Mapping;

@@ -2,7 +2,6 @@
  * Maps a purchase to COMPRA with an assigned key, movement date and shift, and its ItemCompra
  * rows.
  */
-using Melnorel.RenlaZa.Util;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using FluentNHibernate.Mapping;

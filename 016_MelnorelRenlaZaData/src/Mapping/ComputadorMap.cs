@@ -3,7 +3,6 @@
  * PDV row and a PDA row through foreign keys.
  */
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Models;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

@@ -3,8 +3,6 @@
  * finished, the PDV, measurement type, online read error, movement date and shift, and whether it
  * is the shift-opening measurement, plus its items.
  */
-using Melnorel.RenlaZa.Data.Mapping.Types;
-using Melnorel.RenlaZa.Util;
 using NHibernate.Mapping.ByCode;
 using NHibernate.Mapping.ByCode.Conformist;
 using System;

@@ -3,7 +3,6 @@
  * a cheque print layout id, an active flag, and links to a Banco and a Cobertura.
  */
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Models;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

@@ -3,7 +3,6 @@
  * sequence type and reference. This mapping only stores the number and adds no increment logic.
  */
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

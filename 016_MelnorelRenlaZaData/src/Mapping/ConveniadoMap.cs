@@ -3,7 +3,6 @@
  * Conveniador reference in CONVENIADO, joined to the parent row on PESSOA_ID.
  */
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Models;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

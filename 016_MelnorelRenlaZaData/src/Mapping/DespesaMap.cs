@@ -3,7 +3,6 @@
  * on MOVIMENTO_CAIXA_ID, and linking each expense to a level-3 category.
  */
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Models;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

@@ -3,7 +3,6 @@
  * the caller and a required description of at most 25 characters.
  */
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Models;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

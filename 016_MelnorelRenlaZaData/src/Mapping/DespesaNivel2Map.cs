@@ -3,7 +3,6 @@
  * 25-character description, and a reference up to its DespesaNivel1 parent.
  */
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Models;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

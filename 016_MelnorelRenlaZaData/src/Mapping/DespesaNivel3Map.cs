@@ -3,7 +3,6 @@
  * with ids set by the caller and a reference up to its DespesaNivel2 parent.
  */
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Models;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

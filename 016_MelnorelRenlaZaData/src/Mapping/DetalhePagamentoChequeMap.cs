@@ -3,7 +3,6 @@
  * cheques used in that payment.
  */
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Models;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

@@ -3,7 +3,6 @@
  * credit subtype, with a one-to-one Requisicao.
  */
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Models;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

@@ -6,7 +6,6 @@
  * built mapping.
  */
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Models;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

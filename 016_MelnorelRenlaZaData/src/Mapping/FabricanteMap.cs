@@ -1,5 +1,5 @@
 /*
- * Rows whose discriminator holds (int)FormularioPessoaTipo.Fabricante load as Fabricante, so that
+ * Rows whose discriminator holds (int)Enum.ClassesPessoa.Fabricante load as Fabricante, so that
  * enum's number must stay fixed.
  */
 using FluentNHibernate.Mapping;
@@ -10,7 +10,7 @@ namespace Melnorel.RenlaZa.Data.Mapping
     {
         public FabricanteMap()
         {
-            this.DiscriminatorValue((int)FormularioPessoaTipo.Fabricante);
+            this.DiscriminatorValue((int)Enum.ClassesPessoa.Fabricante);
         }
     }
 }

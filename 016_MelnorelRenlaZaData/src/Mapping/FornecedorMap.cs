@@ -9,7 +9,7 @@ namespace Melnorel.RenlaZa.Data.Mapping
     {
         public FornecedorMap()
         {
-            DiscriminatorValue((int)EnumClassificacoesPessoa.Fornecedor);
+            DiscriminatorValue((int)Enum.ClassesPessoa.Fornecedor);
            
         }
     }

@@ -10,7 +10,7 @@ namespace Melnorel.RenlaZa.Data.Mapping
     {
         public FuncionarioMap()
         {
-            DiscriminatorValue((int)EnumClassificacoesPessoa.Funcionario);
+            DiscriminatorValue((int)Enum.ClassesPessoa.Funcionario);
             this.Join("FUNCIONARIO", j =>
             {
                 j.KeyColumn("PESSOA_ID");

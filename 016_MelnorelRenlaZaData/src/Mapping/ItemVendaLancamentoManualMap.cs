@@ -3,7 +3,6 @@
  * type and rate, and PAF-ECF hash. Each item is linked to its manual sale and to a product,
  * service, fuel, fueling record or nozzle.
  */
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

@@ -5,7 +5,6 @@
  * NHibernate configuration is assembled, so the key strategy read from CacheDados at that moment
  * holds for the whole session factory. Only the App99 discount is set to cascade here.
  */
-using Melnorel.RenlaZa.Util;
 using System.Linq;
 
 namespace Melnorel.RenlaZa.Data.Mapping

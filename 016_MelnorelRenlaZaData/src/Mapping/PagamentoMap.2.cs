@@ -1,6 +1,5 @@
 using FluentNHibernate.Mapping;
 
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

@@ -5,7 +5,6 @@
  * records hang off the payment one-to-one and are saved and deleted with it.
  */
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

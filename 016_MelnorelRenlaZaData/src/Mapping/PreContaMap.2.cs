@@ -9,7 +9,6 @@
 using System;
 using System.Linq;
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

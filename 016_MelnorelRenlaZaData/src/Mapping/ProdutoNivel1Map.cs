@@ -3,7 +3,6 @@
  * to 20 characters, optional codes and flags, and a set of coverages.
  */
 using System;
-using Melnorel.RenlaZa.Core.Posto;
 using FluentNHibernate.Mapping;
 
 namespace Melnorel.RenlaZa.Data.Mapping

@@ -4,7 +4,6 @@
  * ids are stored as plain columns.
  */
 using System;
-using Melnorel.RenlaZa.Core.Posto;
 using FluentNHibernate.Mapping;
 
 

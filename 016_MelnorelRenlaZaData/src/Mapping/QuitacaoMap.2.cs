@@ -5,7 +5,6 @@
  * Caixa, the customer, the ECF, the employee, the payments and the change items.
  */
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

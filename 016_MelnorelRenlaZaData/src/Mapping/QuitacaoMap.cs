@@ -6,7 +6,6 @@
  * settlement.
  */
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

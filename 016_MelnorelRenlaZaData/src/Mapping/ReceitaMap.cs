@@ -3,7 +3,6 @@
  * the Receita movement type take their extra columns from RECEITA, joined on MOVIMENTO_CAIXA_ID.
  */
 using System.Linq;
-using Melnorel.RenlaZa.Core.Frente;
 using FluentNHibernate.Mapping;
 
 namespace Melnorel.RenlaZa.Data.Mapping

@@ -5,7 +5,6 @@
  */
 using System;
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

@@ -3,7 +3,6 @@
  * SUPRIMENTO table whose MOVIMENTO_CAIXA_ID holds the base row's key.
  */
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

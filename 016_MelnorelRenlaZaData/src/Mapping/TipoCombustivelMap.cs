@@ -4,8 +4,6 @@
  */
 using System;
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Util;
-using Melnorel.RenlaZa.Util.Enumeracoes;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

@@ -3,8 +3,6 @@
  * total value for one caixa and card pair, with sequence-generated ids.
  */
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Util;
-using Melnorel.RenlaZa.Util.Enumeracoes;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

@@ -3,7 +3,6 @@
  * destination ficha ids, the moved item and the transfer time.
  */
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

@@ -2,7 +2,6 @@
  * Maps Transportador as the subclass with discriminator 5, adding no columns of its own.
  */
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Util;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

@@ -3,8 +3,6 @@
  * the last fueling received from automation and its time, linked to a Bico through BICO_ID.
  */
 using FluentNHibernate.Mapping;
-using Melnorel.RenlaZa.Util;
-using Melnorel.RenlaZa.Util.Enumeracoes;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {

@@ -898,7 +898,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
                             do
                             {
                                 resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.ApresentarListaOpcoes(mensagemPerguntaSimNao, itensLista, false, true, mensagemPerguntaSimNao);
-                                if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Undo)
+                                if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Voltar)
                                 {                                    
                                     bool confirmarCancelarOperacao = CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Deseja realmente cancelar a operação?", TiposMensagem.Pergunta);                                    
                                     if (confirmarCancelarOperacao)
@@ -913,7 +913,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
                                         continue;
                                     }
                                 }
-                                else if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Ok)
+                                else if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Confirmar)
                                 {                                                                        
                                     // The answer is the numeric id of the chosen option, not its
                                     // position in the list.
@@ -969,7 +969,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
                             {
                                 do
                                 {
-                                    Usuario usuario = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Operação administrativa TEF");
+                                    Usuario usuario = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Operação administrativa TEF", PapeisUsuario.Supervisor);
                                     if (usuario != null)
                                     {
                                         bufferResposta = usuario.Id + string.Empty;
@@ -1242,14 +1242,14 @@ namespace Melnorel.RenlaZa.TEFDedicado
 
                                 if (apenasSenhaNumerica)
                                 {
-                                    resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("TEF", buffer, false, 0, null, null, tamanhoMinimo, tamanhoMaximo, false, true);
+                                    resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("TEF", buffer, false, 0, null, null, tamanhoMinimo, tamanhoMaximo, false, true, null, true);
                                 }
                                 else
                                 {
-                                    resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico("TEF", buffer, tamanhoMinimo, tamanhoMaximo);
+                                    resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico("TEF", buffer, tamanhoMinimo, tamanhoMaximo, false, true, null);
                                 }
 
-                                if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Undo)
+                                if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Voltar)
                                 {
                                     bool confirmarCancelarOperacao = CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Deseja realmente cancelar a operação?", TiposMensagem.Pergunta);                                    
                                     if (confirmarCancelarOperacao)
@@ -1261,11 +1261,11 @@ namespace Melnorel.RenlaZa.TEFDedicado
                                         continue;
                                     }
                                 }
-                                else if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Cancel)
+                                else if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Cancelar)
                                 {
                                     transacaoNegada = true;
                                 }                                
-                                else if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Ok)
+                                else if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Confirmar)
                                 {
                                     //Verificar número mínimo e máximo do comando recebido
                                     bufferResposta = resultadoMetodoTemp.Conteudo.ToString().Trim();
@@ -1288,40 +1288,40 @@ namespace Melnorel.RenlaZa.TEFDedicado
                             // The cheque is entered as eight separate numeric values. Anything
                             // other than Ok on any one of them cancels the whole transaction.
                             int compensacao = 0, banco = 0, agencia = 0, separador1 = 0, contaCorrente = 0, separador2 = 0, numeroCheque = 0, separador3 = 0;
-                            resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("TEF", "Digite o número de compensação do cheque", false, 0, 0, 999, 1, 3, false, false, 0);
-                            if (resultadoMetodoTemp.Resultado != TiposRetornoComunicacaoUsuario.Ok)
+                            resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("TEF", "Digite o número de compensação do cheque", false, 0, 0, 999, 1, 3, false, false, 0, false);
+                            if (resultadoMetodoTemp.Resultado != TiposRetornoComunicacaoUsuario.Confirmar)
                             {
                                 transacaoCancelada = true;
                                 break;
                             }
                             compensacao = Util.ToInt32(resultadoMetodoTemp.Conteudo.ToString());
 
-                            resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("TEF", "Digite o número do banco", false, 0, 0, 999, 1, 3, false, false, 0);
-                            if (resultadoMetodoTemp.Resultado != TiposRetornoComunicacaoUsuario.Ok)
+                            resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("TEF", "Digite o número do banco", false, 0, 0, 999, 1, 3, false, false, 0, false);
+                            if (resultadoMetodoTemp.Resultado != TiposRetornoComunicacaoUsuario.Confirmar)
                             {
                                 transacaoCancelada = true;
                                 break;
                             }
                             banco = Util.ToInt32(resultadoMetodoTemp.Conteudo.ToString());
 
-                            resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("TEF", "Digite o número da agência", false, 0, 0, 9999999, 1, 8, false, false, 0);
-                            if (resultadoMetodoTemp.Resultado != TiposRetornoComunicacaoUsuario.Ok)
+                            resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("TEF", "Digite o número da agência", false, 0, 0, 9999999, 1, 8, false, false, 0, false);
+                            if (resultadoMetodoTemp.Resultado != TiposRetornoComunicacaoUsuario.Confirmar)
                             {
                                 transacaoCancelada = true;
                                 break;
                             }
                             agencia = Util.ToInt32(resultadoMetodoTemp.Conteudo.ToString());                            
                             
-                            resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("TEF", "Digite o C1", false, 0, 0, 9, 1, 1, false, false, 0);
-                            if (resultadoMetodoTemp.Resultado != TiposRetornoComunicacaoUsuario.Ok)
+                            resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("TEF", "Digite o C1", false, 0, 0, 9, 1, 1, false, false, 0, false);
+                            if (resultadoMetodoTemp.Resultado != TiposRetornoComunicacaoUsuario.Confirmar)
                             {
                                 transacaoCancelada = true;
                                 break;
                             }
                             separador1 = Util.ToInt32(resultadoMetodoTemp.Conteudo.ToString());
 
-                            resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("TEF", "Digite o número da conta corrente", false, 0, 0, 999999999999, 1, 12, false, false, 0);
-                            if (resultadoMetodoTemp.Resultado != TiposRetornoComunicacaoUsuario.Ok)
+                            resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("TEF", "Digite o número da conta corrente", false, 0, 0, 999999999999, 1, 12, false, false, 0, false);
+                            if (resultadoMetodoTemp.Resultado != TiposRetornoComunicacaoUsuario.Confirmar)
                             {
                                 transacaoCancelada = true;
                                 break;
@@ -1330,24 +1330,24 @@ namespace Melnorel.RenlaZa.TEFDedicado
                             // Util.ToInt32.
                             contaCorrente = Util.ToInt32(resultadoMetodoTemp.Conteudo.ToString());
 
-                            resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("TEF", "Digite o C2", false, 0, 0, 9, 1, 1, false, false, 0);
-                            if (resultadoMetodoTemp.Resultado != TiposRetornoComunicacaoUsuario.Ok)
+                            resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("TEF", "Digite o C2", false, 0, 0, 9, 1, 1, false, false, 0, false);
+                            if (resultadoMetodoTemp.Resultado != TiposRetornoComunicacaoUsuario.Confirmar)
                             {
                                 transacaoCancelada = true;
                                 break;
                             }
                             separador2 = Util.ToInt32(resultadoMetodoTemp.Conteudo.ToString());
 
-                            resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("TEF", "Digite o número do cheque", false, 0, 0, 999999, 1, 6, false, false, 0);
-                            if (resultadoMetodoTemp.Resultado != TiposRetornoComunicacaoUsuario.Ok)
+                            resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("TEF", "Digite o número do cheque", false, 0, 0, 999999, 1, 6, false, false, 0, false);
+                            if (resultadoMetodoTemp.Resultado != TiposRetornoComunicacaoUsuario.Confirmar)
                             {
                                 transacaoCancelada = true;
                                 break;
                             }
                             numeroCheque = Util.ToInt32(resultadoMetodoTemp.Conteudo.ToString());
 
-                            resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("TEF", "Digite o C3", false, 0, 0, 9, 1, 1, false, false, 0);
-                            if (resultadoMetodoTemp.Resultado != TiposRetornoComunicacaoUsuario.Ok)
+                            resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("TEF", "Digite o C3", false, 0, 0, 9, 1, 1, false, false, 0, false);
+                            if (resultadoMetodoTemp.Resultado != TiposRetornoComunicacaoUsuario.Confirmar)
                             {
                                 transacaoCancelada = true;                                
                                 break;
@@ -1385,8 +1385,8 @@ namespace Melnorel.RenlaZa.TEFDedicado
                             do
                             {   
                                 // Amounts are entered with 2 decimals between 0.01 and 99999.99.
-                                resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("TEF", buffer, true, 2, 0.01, 99999.99, tamanhoMinimo, tamanhoMaximo, false, true);
-                                if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Undo)
+                                resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("TEF", buffer, true, 2, 0.01, 99999.99, tamanhoMinimo, tamanhoMaximo, false, true, null, false);
+                                if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Voltar)
                                 {
                                     bool confirmarCancelarOperacao = CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Deseja realmente cancelar a operação?", TiposMensagem.Pergunta);                                    
                                     if (confirmarCancelarOperacao)
@@ -1398,11 +1398,11 @@ namespace Melnorel.RenlaZa.TEFDedicado
                                         continue;
                                     }
                                 }
-                                else if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Cancel)
+                                else if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Cancelar)
                                 {
                                     transacaoNegada = true;
                                 }                                
-                                else if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Ok)
+                                else if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Confirmar)
                                 {
                                     //Verificar número mínimo e máximo do comando recebido
                                     bufferResposta = resultadoMetodoTemp.Conteudo.ToString().Trim();
@@ -1450,7 +1450,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
                                 // last error message are passed back in, so a retry starts with
                                 // the earlier input on screen.
                                 resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico(buffer, CacheDados.UltimaMensagemTransacaoTEF, tamanhoMinimo, 54, true, true, codigoBarras, 1, false, true, msgInvalido);
-                                if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Undo)
+                                if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Voltar)
                                 {
                                     // "2:" goes back to the library on Undo. After a first
                                     // document has been accepted (utilizarCaptura), the operator
@@ -1471,12 +1471,12 @@ namespace Melnorel.RenlaZa.TEFDedicado
                                         transacaoCancelada = true;
                                     }                                                                     
                                 }
-                                else if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Cancel)
+                                else if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Cancelar)
                                 {
                                     transacaoNegada = true;
                                     break;
                                 }
-                                else if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Ok)
+                                else if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Confirmar)
                                 {
                                     codigoBarras = resultadoMetodoTemp.Conteudo.ToString();
                                     // Dots, commas and spaces are removed. A 44-character code is
@@ -1541,7 +1541,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
                                 // calls for numbers only. The minimum length is checked only after
                                 // the text is entered.
                                 resultadoMetodoTemp = CacheDados.ComunicacaoUsuario.SolicitarDigitacaoSenha("TEF", buffer, !apenasSenhaNumerica, tamanhoMaximo);
-                                if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Undo)
+                                if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Voltar)
                                 {
                                     bool confirmarCancelarOperacao = CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Deseja realmente cancelar a operação?", TiposMensagem.Pergunta);                                    
                                     if (confirmarCancelarOperacao)
@@ -1553,11 +1553,11 @@ namespace Melnorel.RenlaZa.TEFDedicado
                                         continue;
                                     }                                    
                                 }
-                                else if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Cancel)
+                                else if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Cancelar)
                                 {
                                     transacaoNegada = true;
                                 }                                
-                                else if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Ok)
+                                else if (resultadoMetodoTemp.Resultado == TiposRetornoComunicacaoUsuario.Confirmar)
                                 {
                                     //Verificar número mínimo e máximo do comando recebido
                                     bufferResposta = resultadoMetodoTemp.Conteudo.ToString().Trim();
@@ -1728,7 +1728,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             }
             else
             {
-                Util.GerarLog(TiposLog.Error, "Item de venda ID=" + itemVenda.Id + " com entidade de venda desconhecida.");
+                Util.GerarLog(TiposLog.Erro, "Item de venda ID=" + itemVenda.Id + " com entidade de venda desconhecida.");
                 // An item that has none of product, service or fuel throws, which stops building
                 // the list of items.
                 throw new Exception("Entidade de venda desconhecida");
@@ -2084,7 +2084,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
                                 transacao.CondicaoPagamentoTEF = CondicoesPagamentoTEF.AVista;
                                 break;
                             case 2:
-                                transacao.CondicaoPagamentoTEF = CondicoesPagamentoTEF.ParceladoLoja;
+                                transacao.CondicaoPagamentoTEF = CondicoesPagamentoTEF.ParceladoEstabelecimento;
                                 break;
                             case 3:
                                 transacao.CondicaoPagamentoTEF = CondicoesPagamentoTEF.ParceladoAdministradora;

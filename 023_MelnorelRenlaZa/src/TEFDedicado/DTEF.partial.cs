@@ -115,7 +115,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
 
         /// <summary>
         /// Debit sale entry with the same three buffers as the credit entry; the result is tagged
-        /// CartaoDebito so its confirmation goes through ConfirmaCartaoDebito.
+        /// Debito so its confirmation goes through ConfirmaCartaoDebito.
         /// </summary>
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         public delegate int _TransacaoCartaoDebito(System.Text.StringBuilder valorTransacao, System.Text.StringBuilder numeroCupom, System.Text.StringBuilder numeroControle);
@@ -1941,7 +1941,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
         /// that to pick the confirmation export, and preencherDadosTransacao uses it for the
         /// ULTIMO.PRN fallback.
         /// </summary>
-        private static Melnorel.RenlaZa.Data.Enum.FuncoesEspecificasTEF ultimaFuncaoExecutada = Melnorel.RenlaZa.Data.Enum.FuncoesEspecificasTEF.Indefinida;
+        private static Melnorel.RenlaZa.Data.Enum.FuncoesEspecificasTEF ultimaFuncaoExecutada = Melnorel.RenlaZa.Data.Enum.FuncoesEspecificasTEF.Nenhuma;
         /// <summary>
         /// Set only after the whole start-up succeeds; while it is true, Inicializar returns
         /// success at once without touching the driver.
@@ -2074,6 +2074,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
                 dllTransacaoResgatePremio = (_TransacaoResgatePremio)GetDelegateFromDLL("TransacaoResgatePremio", typeof(_TransacaoResgatePremio));
                 dllTransacaoAtualizacaoParametrosCartao = (_TransacaoAtualizacaoParametrosCartao)GetDelegateFromDLL("TransacaoAtualizacaoParametrosCartao", typeof(_TransacaoAtualizacaoParametrosCartao));
                 dllDefineRedeTransacao = (_DefineRedeTransacao)GetDelegateFromDLL("DefineRedeTransacao", typeof(_DefineRedeTransacao));
+                dllVersaoDPOS = (_VersaoDPOS)GetDelegateFromDLL("VersaoDPOS", typeof(_VersaoDPOS));
 
                 Util.GerarLog(TiposLog.Debug_TEF, "Carregou funções da DLL que serão acionadas pelo sistema");
 
@@ -2378,7 +2379,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
         /// and true only when the driver returns 0. The flag changes only the first character of
         /// the 128-character reserved buffer.
         /// </summary>
-        public static bool RealizarFuncoesAdministrativas(double valorTransacao, int numeroCupom, bool apenasTransacoesPremmia, out int numeroControle)
+        public static bool RealizarFuncoesAdministrativas(double valorTransacao, int numeroCupom, bool apenasTransacoesPremmia, ref int numeroControle)
         {
             numeroControle = 0;
 
@@ -2404,7 +2405,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             Util.ResetFloatingPoint();
 
             // Recorded even when the driver fails, so it always names the last function attempted.
-            ultimaFuncaoExecutada = FuncoesEspecificasTEF.FuncoesAdministrativas;
+            ultimaFuncaoExecutada = FuncoesEspecificasTEF.Administrativa;
             // Text that does not convert gives 0, so a failed call can still leave 0 in
             // numeroControle.
             numeroControle = Conversor.ToIntDef(pNumeroControle.ToString(), 0);
@@ -2416,9 +2417,9 @@ namespace Melnorel.RenlaZa.TEFDedicado
 
         /// <summary>
         /// Starts a debit sale; unlike the fleet path it sets no network. The result is tagged
-        /// CartaoDebito so confirmation later goes through ConfirmaCartaoDebito.
+        /// Debito so confirmation later goes through ConfirmaCartaoDebito.
         /// </summary>
-        public static bool RealizarTransacaoCartaoDebito(double valorTransacao, int numeroCupom, out int numeroControle)
+        public static bool RealizarTransacaoCartaoDebito(double valorTransacao, int numeroCupom, ref int numeroControle)
         {
             numeroControle = 0;
 
@@ -2431,7 +2432,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             var retorno = dllTransacaoCartaoDebito(pValorTransacao, pNumeroCupom, pNumeroControle);
             Util.ResetFloatingPoint();
 
-            ultimaFuncaoExecutada = FuncoesEspecificasTEF.CartaoDebito;
+            ultimaFuncaoExecutada = FuncoesEspecificasTEF.Debito;
             numeroControle = Conversor.ToIntDef(pNumeroControle.ToString(), 0);
 
             Util.GerarLog(TiposLog.Debug_TEF, String.Format("Resultado da transação de cartão de débito: Ret: {0}, NumControle: {1}", retorno, numeroControle));
@@ -2440,10 +2441,10 @@ namespace Melnorel.RenlaZa.TEFDedicado
         }
 
         /// <summary>
-        /// Starts a credit sale with the three standard buffers; tagged CartaoCredito, and
+        /// Starts a credit sale with the three standard buffers; tagged Credito, and
         /// confirmation uses ConfirmaCartaoCredito.
         /// </summary>
-        public static bool RealizarTransacaoCartaoCredito(double valorTransacao, int numeroCupom, out int numeroControle)
+        public static bool RealizarTransacaoCartaoCredito(double valorTransacao, int numeroCupom, ref int numeroControle)
         {
             numeroControle = 0;
 
@@ -2456,7 +2457,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             var retorno = dllTransacaoCartaoCredito(pValorTransacao, pNumeroCupom, pNumeroControle);
             Util.ResetFloatingPoint();
 
-            ultimaFuncaoExecutada = FuncoesEspecificasTEF.CartaoCredito;
+            ultimaFuncaoExecutada = FuncoesEspecificasTEF.Credito;
             numeroControle = Conversor.ToIntDef(pNumeroControle.ToString(), 0);
 
             Util.GerarLog(TiposLog.Debug_TEF, String.Format("Resultado da transação de cartão de crédito: Ret: {0}, NumControle: {1}", retorno, numeroControle));
@@ -2465,10 +2466,10 @@ namespace Melnorel.RenlaZa.TEFDedicado
         }
 
         /// <summary>
-        /// Starts a voucher sale with the three standard buffers; tagged CartaoVoucher so
+        /// Starts a voucher sale with the three standard buffers; tagged Voucher so
         /// confirmation uses ConfirmaCartaoVoucher.
         /// </summary>
-        public static bool RealizarTransacaoCartaoVoucher(double valorTransacao, int numeroCupom, out int numeroControle)
+        public static bool RealizarTransacaoCartaoVoucher(double valorTransacao, int numeroCupom, ref int numeroControle)
         {
             numeroControle = 0;
 
@@ -2481,7 +2482,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             var retorno = dllTransacaoCartaoVoucher(pValorTransacao, pNumeroCupom, pNumeroControle);
             Util.ResetFloatingPoint();
 
-            ultimaFuncaoExecutada = FuncoesEspecificasTEF.CartaoVoucher;
+            ultimaFuncaoExecutada = FuncoesEspecificasTEF.Voucher;
             numeroControle = Conversor.ToIntDef(pNumeroControle.ToString(), 0);
 
             Util.GerarLog(TiposLog.Debug_TEF, String.Format("Resultado da transação de cartão voucher: Ret: {0}, NumControle: {1}", retorno, numeroControle));
@@ -2493,9 +2494,9 @@ namespace Melnorel.RenlaZa.TEFDedicado
         /// Builds the extended fleet buffers, selects the network for the given card type, runs
         /// either the simple or the extended fleet export and then resets the network selection.
         /// The field widths depend on the card type, as set below; the result is tagged
-        /// CartaoFrota.
+        /// Frota.
         /// </summary>
-        public static bool RealizarTransacaoCartaoFrota(Melnorel.RenlaZa.Data.Enum.CartaoFrota cartaoFrota, double valorTransacao, int numeroCupom, string dadosServicos, out int numeroControle, int kilometragem, string placaVeiculo, string cpf, string matricula)
+        public static bool RealizarTransacaoCartaoFrota(Melnorel.RenlaZa.Data.Enum.CartaoFrota cartaoFrota, double valorTransacao, int numeroCupom, string dadosServicos, ref int numeroControle, int kilometragem, string placaVeiculo, string cpf, string matricula)
         {
             numeroControle = 0;
 
@@ -2541,7 +2542,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
 
             var retorno = -1;
             //Caso o cupom queira realizar a venda apenas com o cartão de frota
-            if (cartaoFrota == Melnorel.RenlaZa.Data.Enum.CartaoFrota.OUTROS)
+            if (cartaoFrota == Melnorel.RenlaZa.Data.Enum.CartaoFrota.Outros)
             {
                 // OUTROS uses the three-buffer export, so the driver id, odometer, services and
                 // reserved buffers built above are not sent.
@@ -2552,10 +2553,10 @@ namespace Melnorel.RenlaZa.TEFDedicado
                 retorno = dllTransacaoCartaoFrotaCompleta(pValorTransacao, pNumeroCupom, pNumeroControle, pTipoProduto, pCodigoVeiculo, pCodigoCondutor, pKilometragem, pDadosServicos, pPermiteAlteracao, pReservado);   
             }
             // Runs for both branches, after the driver call returns.
-            DefinirRedeTransacaoDTEF(CartaoFrota.NENHUM);
+            DefinirRedeTransacaoDTEF(CartaoFrota.Nenhum);
             Util.ResetFloatingPoint();
 
-            ultimaFuncaoExecutada = FuncoesEspecificasTEF.CartaoFrota;
+            ultimaFuncaoExecutada = FuncoesEspecificasTEF.Frota;
             numeroControle = Conversor.ToIntDef(pNumeroControle.ToString(), 0);
 
             Util.GerarLog(TiposLog.Debug_TEF, String.Format("Resultado da transação de cartão frota: Ret: {0}, NumControle: {1}", retorno, numeroControle));
@@ -2623,6 +2624,18 @@ namespace Melnorel.RenlaZa.TEFDedicado
             return transacao;
         }
 
+        /// <summary>
+        /// Versão do DPOS carregado por Inicializar, como o driver a informa (ex. "8.22.9.2").
+        /// </summary>
+        public static Version ObterVersaoDPOSInstalado()
+        {
+            System.Text.StringBuilder pVersao = new System.Text.StringBuilder(20);
+            dllVersaoDPOS(pVersao);
+            Util.ResetFloatingPoint();
+
+            return new Version(pVersao.ToString().Trim());
+        }
+
         #region Métodos de cancelamento de venda
 
         /// <summary>
@@ -2644,7 +2657,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             var retorno = dllTransacaoCancelamentoPagamentoCompleta(pValorTransacao, pNumeroCupom, pNumeroControle, pPermiteAlteracao, baReservado);
             Util.ResetFloatingPoint();
 
-            ultimaFuncaoExecutada = FuncoesEspecificasTEF.CancelamentoDireto;
+            ultimaFuncaoExecutada = FuncoesEspecificasTEF.Cancelamento;
             // Overwrites the caller's control number; a reply that does not convert sets it to 0.
             numeroControle = Conversor.ToIntDef(pNumeroControle.ToString(), 0);
 
@@ -2655,10 +2668,10 @@ namespace Melnorel.RenlaZa.TEFDedicado
 
         /// <summary>
         /// Sends a zero control number as six digits and returns whatever number the driver writes
-        /// back. Tagged CancelamentoDireto like the direct cancellation, so its confirmation falls
+        /// back. Tagged Cancelamento like the direct cancellation, so its confirmation falls
         /// through to ConfirmaCartaoCredito.
         /// </summary>
-        public static bool RealizarTransacaoCancelamento(out int numeroControle)
+        public static bool RealizarTransacaoCancelamento(ref int numeroControle)
         {
             numeroControle = 0;
 
@@ -2669,7 +2682,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             var retorno = dllTransacaoCancelamentoPagamento(pNumeroControle);
             Util.ResetFloatingPoint();
 
-            ultimaFuncaoExecutada = FuncoesEspecificasTEF.CancelamentoDireto;
+            ultimaFuncaoExecutada = FuncoesEspecificasTEF.Cancelamento;
             numeroControle = Conversor.ToIntDef(pNumeroControle.ToString(), 0);
 
             Util.GerarLog(TiposLog.Debug_TEF, String.Format("Resultado da transação de cancelamento (funções administrativas): Ret: {0}, NumControle: {1}", retorno, numeroControle));
@@ -2690,7 +2703,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             var retorno = dllTransacaoReimpressaoCupom();
             Util.ResetFloatingPoint();
 
-            ultimaFuncaoExecutada = FuncoesEspecificasTEF.FuncoesAdministrativas;
+            ultimaFuncaoExecutada = FuncoesEspecificasTEF.Administrativa;
 
             Util.GerarLog(TiposLog.Debug_TEF, String.Format("Resultado da transação de reimpressão: Ret: {0}", retorno));
 
@@ -2701,7 +2714,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
         /// Sends six zeros as the control number and returns what the driver writes back; tagged as
         /// an administrative function.
         /// </summary>
-        public static bool RealizarTransacaoResumoVendas(out int numeroControle)
+        public static bool RealizarTransacaoResumoVendas(ref int numeroControle)
         {
             numeroControle = 0;
 
@@ -2711,7 +2724,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             var retorno = dllTransacaoResumoVendas(pNumeroControle);
             Util.ResetFloatingPoint();
 
-            ultimaFuncaoExecutada = FuncoesEspecificasTEF.FuncoesAdministrativas;
+            ultimaFuncaoExecutada = FuncoesEspecificasTEF.Administrativa;
             numeroControle = Conversor.ToIntDef(pNumeroControle.ToString(), 0);
 
             Util.GerarLog(TiposLog.Debug_TEF, String.Format("Resultado da transação Resumo de Vendas: Ret: {0}, NumControle: {1}", retorno, numeroControle));
@@ -2723,7 +2736,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
         /// Sends the coupon as six digits and a zero control number; the number written back is
         /// returned and the call is tagged as an administrative function.
         /// </summary>
-        public static bool RealizarTransacaoConsultaSaldo(int numeroCupom, out int numeroControle)
+        public static bool RealizarTransacaoConsultaSaldo(int numeroCupom, ref int numeroControle)
         {
             numeroControle = 0;
 
@@ -2734,7 +2747,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             var retorno = dllTransacaoConsultaSaldo(pNumeroCupom, pNumeroControle);
             Util.ResetFloatingPoint();
 
-            ultimaFuncaoExecutada = FuncoesEspecificasTEF.FuncoesAdministrativas;
+            ultimaFuncaoExecutada = FuncoesEspecificasTEF.Administrativa;
             numeroControle = Conversor.ToIntDef(pNumeroControle.ToString(), 0);
 
             Util.GerarLog(TiposLog.Debug_TEF, String.Format("Resultado da transação de Consulta Saldo: Ret: {0}, NumControle: {1}", retorno, numeroControle));
@@ -2746,7 +2759,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
         /// Same buffers as the balance query: six-digit coupon in, control number back, tagged as
         /// an administrative function.
         /// </summary>
-        public static bool RealizarTransacaoResgatePremio(int numeroCupom, out int numeroControle)
+        public static bool RealizarTransacaoResgatePremio(int numeroCupom, ref int numeroControle)
         {
             numeroControle = 0;
 
@@ -2757,7 +2770,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             var retorno = dllTransacaoResgatePremio(pNumeroCupom, pNumeroControle);
             Util.ResetFloatingPoint();
 
-            ultimaFuncaoExecutada = FuncoesEspecificasTEF.FuncoesAdministrativas;
+            ultimaFuncaoExecutada = FuncoesEspecificasTEF.Administrativa;
             numeroControle = Conversor.ToIntDef(pNumeroControle.ToString(), 0);
 
             Util.GerarLog(TiposLog.Debug_TEF, String.Format("Resultado da transação de Resgate de Premio (Cielo): Ret: {0}, NumControle: {1}", retorno, numeroControle));
@@ -2769,7 +2782,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
         /// Sends only a zero control number and returns the one written back; tagged as an
         /// administrative function like the other maintenance calls.
         /// </summary>
-        public static bool RealizarTransacaoAtualizacaoParametrosCartao(out int numeroControle)
+        public static bool RealizarTransacaoAtualizacaoParametrosCartao(ref int numeroControle)
         {
             numeroControle = 0;
 
@@ -2779,7 +2792,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             var retorno = dllTransacaoAtualizacaoParametrosCartao(pNumeroControle);
             Util.ResetFloatingPoint();
 
-            ultimaFuncaoExecutada = FuncoesEspecificasTEF.FuncoesAdministrativas;
+            ultimaFuncaoExecutada = FuncoesEspecificasTEF.Administrativa;
             numeroControle = Conversor.ToIntDef(pNumeroControle.ToString(), 0);
 
             Util.GerarLog(TiposLog.Debug_TEF, String.Format("Resultado da transação Atualização Parametros Cartao: Ret: {0}, NumControle: {1}", retorno, numeroControle));
@@ -2827,7 +2840,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
                 if (formaPagamento == "AV")
                     transacao.CondicaoPagamentoTEF = CondicoesPagamentoTEF.AVista;
                 else if (formaPagamento == "FL")
-                    transacao.CondicaoPagamentoTEF = CondicoesPagamentoTEF.ParceladoLoja;
+                    transacao.CondicaoPagamentoTEF = CondicoesPagamentoTEF.ParceladoEstabelecimento;
                 else if (formaPagamento == "FA")
                     transacao.CondicaoPagamentoTEF = CondicoesPagamentoTEF.ParceladoAdministradora;
             }
@@ -2987,7 +3000,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             string caminho = Path.Combine(PastaComprovantes, String.Format("{0:000000}.{1:000}", Util.ToInt32(transacao.NSU_DTEF), numeroTerminal));
 
             //Se o arquivo não existir pelo número do DTEF, é alguma buscada reimpressão de venda, neste caso o DPOS trás o arquivo ULTIMO.PRN
-            if (!File.Exists(caminho) && ultimaFuncaoExecutada == FuncoesEspecificasTEF.FuncoesAdministrativas)
+            if (!File.Exists(caminho) && ultimaFuncaoExecutada == FuncoesEspecificasTEF.Administrativa)
                 caminho = Path.Combine(PastaComprovantes, "ULTIMO.PRN");
             
             // The receipt file name is the control number as six digits plus the terminal as three
@@ -3100,11 +3113,11 @@ namespace Melnorel.RenlaZa.TEFDedicado
             {
                 //Confirmar a transação TEF;
                 Util.GerarLog(TiposLog.Debug_TEF, String.Format("Confirmando transação {0}: NumControle: {1}", Util.GetDescription(transacao.FuncaoTEFUsada), transacao.NumeroControle));
-                if (transacao.FuncaoTEFUsada == Melnorel.RenlaZa.Data.Enum.FuncoesEspecificasTEF.CartaoDebito)
+                if (transacao.FuncaoTEFUsada == Melnorel.RenlaZa.Data.Enum.FuncoesEspecificasTEF.Debito)
                     retorno = dllConfirmaCartaoDebito(numeroControle);
-                else if (transacao.FuncaoTEFUsada == Melnorel.RenlaZa.Data.Enum.FuncoesEspecificasTEF.CartaoVoucher)
+                else if (transacao.FuncaoTEFUsada == Melnorel.RenlaZa.Data.Enum.FuncoesEspecificasTEF.Voucher)
                     retorno = dllConfirmaCartaoVoucher(numeroControle);
-                else if (transacao.FuncaoTEFUsada == Melnorel.RenlaZa.Data.Enum.FuncoesEspecificasTEF.CartaoFrota)
+                else if (transacao.FuncaoTEFUsada == Melnorel.RenlaZa.Data.Enum.FuncoesEspecificasTEF.Frota)
                     retorno = dllConfirmaCartaoFrota(numeroControle);
                 else
                     retorno = dllConfirmaCartaoCredito(numeroControle);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.Definitions;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using System.Media;
@@ -32,7 +31,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
         public void DisplayTerminal(string sMensagem)
         {
             Util.ResetFloatingPoint();
-            CacheDados.ComunicacaoUsuario.ExibirMensagemTela(sMensagem, TiposMensagemTela.EsperarAcao);
+            CacheDados.ComunicacaoUsuario.ExibirMensagemTela(sMensagem, TiposMensagemTela.EsperarAcao, true);
             CacheDados.UltimaMensagemTransacaoTEF = sMensagem;
             ultimaMsgPrincipalApresentada = sMensagem;
             Util.ResetFloatingPoint();            
@@ -41,7 +40,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
         public void DisplayErro(string sMensagem)
         {
             Util.ResetFloatingPoint();
-            CacheDados.ComunicacaoUsuario.ExibirMensagemTela(sMensagem, TiposMensagemTela.EsperarAcao);
+            CacheDados.ComunicacaoUsuario.ExibirMensagemTela(sMensagem, TiposMensagemTela.EsperarAcao, true);
             CacheDados.UltimaMensagemTransacaoTEF = sMensagem;
             ultimaMsgPrincipalApresentada = sMensagem;
             Util.ResetFloatingPoint();
@@ -52,7 +51,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             Util.ResetFloatingPoint();
             // This message is shown without waiting and recorded as the last transaction message.
             // It leaves ultimaMsgPrincipalApresentada untouched.
-            CacheDados.ComunicacaoUsuario.ExibirMensagemTela(sMensagem, TiposMensagemTela.SomenteExibir);
+            CacheDados.ComunicacaoUsuario.ExibirMensagemTela(sMensagem, TiposMensagemTela.SomenteExibir, true);
             CacheDados.UltimaMensagemTransacaoTEF = sMensagem;
             Util.ResetFloatingPoint();
         }
@@ -98,7 +97,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             this.rcu = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico(sLabel, sLabel, false, 0, null, null, null, 19, false, false, null, true);
             Util.ResetFloatingPoint();
 
-            if (this.rcu.Resultado != TiposRetornoComunicacaoUsuario.DadoInformado) 
+            if (this.rcu.Resultado != TiposRetornoComunicacaoUsuario.Confirmar) 
                 return -1;
 
             sNumeroCartao = this.rcu.Conteudo as string;
@@ -113,7 +112,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             this.rcu = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico(sLabel, sLabel, false, 0, null, null, 4, 4, false, false, null, true);
             Util.ResetFloatingPoint();
 
-            if (this.rcu.Resultado != TiposRetornoComunicacaoUsuario.DadoInformado) 
+            if (this.rcu.Resultado != TiposRetornoComunicacaoUsuario.Confirmar) 
                 return -1;
 
             sDataValidade = this.rcu.Conteudo as string;
@@ -128,7 +127,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             this.rcu = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico(sLabel, sLabel, false, 0, null, null, 0, 6, false, false, null, true);
             Util.ResetFloatingPoint();
 
-            if (this.rcu.Resultado != TiposRetornoComunicacaoUsuario.DadoInformado)
+            if (this.rcu.Resultado != TiposRetornoComunicacaoUsuario.Confirmar)
                 return -1;
 
             sDataValidade = this.rcu.Conteudo as string;
@@ -155,7 +154,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             this.rcu = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico(sLabel, sLabel, false, 0, null, null, 0, iTamanhoMax, false, false, !Util.IsNullOrTrimEmpty(sEntraCodigoSeguranca) ? Util.ToInt32(sEntraCodigoSeguranca) : (int?)null , true);
             Util.ResetFloatingPoint();
 
-            if (this.rcu.Resultado != TiposRetornoComunicacaoUsuario.DadoInformado)
+            if (this.rcu.Resultado != TiposRetornoComunicacaoUsuario.Confirmar)
                 return -1;
 
             sEntraCodigoSeguranca = this.rcu.Conteudo as string;
@@ -202,7 +201,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             this.rcu = CacheDados.ComunicacaoUsuario.ApresentarListaOpcoes(sLabel, listaOpcoes, false, false, sLabel);
             Util.ResetFloatingPoint();
 
-            if (this.rcu.Resultado != TiposRetornoComunicacaoUsuario.DadoInformado)
+            if (this.rcu.Resultado != TiposRetornoComunicacaoUsuario.Confirmar)
                 return -1;
 
             // The result is the position Id assigned above, not text from sOpcoes.
@@ -220,7 +219,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             this.rcu = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico(sLabel, sLabel, true, 2, (double)dValorMinimo, (double)dValorMaximo, null, null, false, false, (dValor > 0) ? (double?)dValor : null, false);
             Util.ResetFloatingPoint();
 
-            if (this.rcu.Resultado != TiposRetornoComunicacaoUsuario.DadoInformado)
+            if (this.rcu.Resultado != TiposRetornoComunicacaoUsuario.Confirmar)
                 return -1;
 
             dValor = (decimal)Util.ToDouble(this.rcu.Conteudo.ToString().Replace(".", ","));
@@ -236,7 +235,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             this.rcu = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico(sLabel, sLabel, true, iCasasDecimaisEntraValor, (double)dValorMinimo, (double)dValorMaximo, null, null, false, false, (dValor > 0) ? (double?)dValor : null, false);
             Util.ResetFloatingPoint();
 
-            if (this.rcu.Resultado != TiposRetornoComunicacaoUsuario.DadoInformado)
+            if (this.rcu.Resultado != TiposRetornoComunicacaoUsuario.Confirmar)
                 return -1;
 
             dValor = (decimal)Util.ToDouble(this.rcu.Conteudo.ToString().Replace(".", ","));
@@ -261,7 +260,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             this.rcu = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico(sLabel, sLabel, false, 0, (double)iNumeroMinimo, (double)iNumeroMaximo, iMinDigitos, iMaxDigitos, false, false, !Util.IsNullOrTrimEmpty(sNumero) ? (double?)Util.ToInt32(sNumero) : null, true);
             Util.ResetFloatingPoint();
 
-            if (this.rcu.Resultado != TiposRetornoComunicacaoUsuario.DadoInformado) 
+            if (this.rcu.Resultado != TiposRetornoComunicacaoUsuario.Confirmar) 
                 return -1;
 
             // ToString is used instead of an "as string" cast, so non-string content still comes
@@ -300,7 +299,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             // passed along with the request.
             this.rcu = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico(sLabel, sLabel, null, !Util.IsNullOrTrimEmpty(sTamanhoMaximo) ? Util.ToInt32(sTamanhoMaximo) : (int?)null, false, false, sString);
 
-            if (this.rcu.Resultado != TiposRetornoComunicacaoUsuario.DadoInformado) 
+            if (this.rcu.Resultado != TiposRetornoComunicacaoUsuario.Confirmar) 
                 return -1;
 
             sString = this.rcu.Conteudo as string;
@@ -322,7 +321,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
         public int MensagemAdicional(string sMensagemAdicional)
         {
             Util.ResetFloatingPoint();
-            CacheDados.ComunicacaoUsuario.ExibirMensagemTela(sMensagemAdicional, TiposMensagemTela.EsperarAcao);
+            CacheDados.ComunicacaoUsuario.ExibirMensagemTela(sMensagemAdicional, TiposMensagemTela.EsperarAcao, true);
             CacheDados.UltimaMensagemTransacaoTEF = sMensagemAdicional;
             ultimaMsgPrincipalApresentada = sMensagemAdicional;
             Util.ResetFloatingPoint();            

@@ -235,7 +235,7 @@ namespace Melnorel.RenlaZa.PDVQueuePublisher
             // row.
             if (!Util.IsNullOrEmpty(registroCert.Empresas))
             {
-                var empresaMatriz = registroCert.Empresas.FirstOrDefault(x => x.Tipo == TiposEmpresa.Matriz);
+                var empresaMatriz = registroCert.Empresas.FirstOrDefault(x => x.Tipo == TiposEmpresa.MATRIZ);
                 if (empresaMatriz != null)
                 {
                     codigoMatriz = empresaMatriz.CodigoCRM;

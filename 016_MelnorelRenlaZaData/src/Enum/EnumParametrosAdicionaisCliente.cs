@@ -1,0 +1,7 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum EnumParametrosAdicionaisCliente
+    {
+        Cliente_Tipo_Faturamento = 1
+    }
+}

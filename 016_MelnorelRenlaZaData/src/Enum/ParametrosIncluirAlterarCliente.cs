@@ -1,0 +1,7 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum ParametrosIncluirAlterarCliente
+    {
+        SenhaCliente = 1
+    }
+}

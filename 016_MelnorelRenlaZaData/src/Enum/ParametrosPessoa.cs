@@ -1,0 +1,20 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum ParametrosPessoa
+    {
+        AutorizadoUsarCredito = 1,
+        BloquearCreditoOutrasFormasCasoDiasVencidosMaiores = 2,
+        ConveniadorCheckoutSempreObrigatorio = 3,
+        DataLimiteCreditoCheques = 4,
+        DataLimiteCreditoNotasPrazo = 5,
+        DescBrindePercItemPromocaoLitro = 6,
+        ExigirUsoCartaoIdentificacaoNaVenda = 7,
+        Fenranex_NFACMD = 8,
+        ImprimirValesIdConsumidorFidelidade = 9,
+        ImprimirValesPromocoesEBrindes = 10,
+        NaoGerarMovimentacoesPDV = 11,
+        PermiteChequePessoaDiferente = 12,
+        PermitirVale = 13,
+        TipoParticipante = 14
+    }
+}

@@ -1,0 +1,7 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum ParametrosTelaCadastroConveniado
+    {
+        SenhaConveniado = 1
+    }
+}

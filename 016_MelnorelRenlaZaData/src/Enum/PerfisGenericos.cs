@@ -1,0 +1,7 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum PerfisGenericos
+    {
+        SimLetraPequena = 1
+    }
+}

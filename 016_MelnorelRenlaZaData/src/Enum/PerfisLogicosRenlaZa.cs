@@ -1,0 +1,6 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum PerfisLogicosRenlaZa
+    {
+    }
+}

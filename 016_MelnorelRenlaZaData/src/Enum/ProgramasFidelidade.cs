@@ -1,0 +1,14 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum ProgramasFidelidade
+    {
+        CRMBonus = 0,
+        Dotz = 1,
+        KMV = 2,
+        Marka = 3,
+        Premmia = 4,
+        ProgramaTimeCard = 5,
+        TimeCard = 6,
+        Unico = 7
+    }
+}

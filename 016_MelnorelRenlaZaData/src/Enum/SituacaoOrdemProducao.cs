@@ -1,0 +1,9 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum SituacaoOrdemProducao
+    {
+        Ativa = 0,
+        Cancelada = 1,
+        Pendente = 2
+    }
+}

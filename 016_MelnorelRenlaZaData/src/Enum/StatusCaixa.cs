@@ -1,0 +1,8 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum StatusCaixa
+    {
+        Aberto = 0,
+        Encerrado = 1
+    }
+}

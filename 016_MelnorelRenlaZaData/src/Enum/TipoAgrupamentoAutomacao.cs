@@ -1,0 +1,8 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum TipoAgrupamentoAutomacao
+    {
+        AutomacaoPonto = 0,
+        Bico = 1
+    }
+}

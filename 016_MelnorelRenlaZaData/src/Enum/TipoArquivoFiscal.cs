@@ -1,0 +1,11 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum TipoArquivoFiscal
+    {
+        Binario = 0,
+        MF = 1,
+        MFAdicional = 2,
+        MFD = 3,
+        TDM = 4
+    }
+}

@@ -1,0 +1,10 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum TipoLocalDestinoOperacaoNFeDestinatarioOutraUF
+    {
+        Nenhum = 0,
+        EstabelecimentoContribuinte = 1,
+        NaoSeAplica = 2,
+        OutroDestinatario = 3
+    }
+}

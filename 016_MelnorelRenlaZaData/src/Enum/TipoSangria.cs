@@ -1,0 +1,8 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum TipoSangria
+    {
+        Moeda = 0,
+        Valor = 1
+    }
+}

@@ -1,0 +1,8 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum TiposAnexosEmail
+    {
+        ArquivoPDF = 0,
+        Pdf = 1
+    }
+}

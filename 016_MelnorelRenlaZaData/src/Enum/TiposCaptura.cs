@@ -1,0 +1,7 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum TiposCaptura
+    {
+        AppNaoExistente = 0
+    }
+}

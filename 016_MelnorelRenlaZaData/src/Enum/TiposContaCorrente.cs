@@ -1,0 +1,7 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum TiposContaCorrente
+    {
+        CaixaFisico = 1
+    }
+}

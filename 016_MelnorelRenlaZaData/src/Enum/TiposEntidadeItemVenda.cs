@@ -1,0 +1,42 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum TiposEntidadeItemVenda
+    {
+        Indefinido = 0,
+        ABASTECIMENTO = 1,
+        AbastecimentoAutomacao = 2,
+        Abastecimento_Automacao_Comercial = 3,
+        AbastecimentoManual = 4,
+        AbastecimentoPendente = 5,
+        Automacao = 6,
+        Bico = 7,
+        BicoFora = 8,
+        Combo = 9,
+        ComboMix = 10,
+        Combustivel = 11,
+        CombustivelAbastecimento = 12,
+        CombustivelComprado = 13,
+        COMBUSTIVEL_VALOR_QUANTIDADE = 14,
+        COMBUSTIVEL_VALOR_QUANTIDADE_ENCERRANTE = 15,
+        Cruzamento = 16,
+        Diesel = 17,
+        Gasolina = 18,
+        ItemCombustivel = 19,
+        ItemF01 = 20,
+        ItemF02 = 21,
+        ItemPendenteBomba = 22,
+        ItemProduto = 23,
+        ItemQuantidadeReal = 24,
+        ItemVenda = 25,
+        Lubrificante = 26,
+        Normal = 27,
+        Produto = 28,
+        ProdutoAvulso = 29,
+        ProdutoPesavel = 30,
+        ProdutoVenda = 31,
+        SaldoRemanescente = 32,
+        Servico = 33,
+        ServicoOuOutraDespesa = 34,
+        tevProduto = 35
+    }
+}

@@ -1,0 +1,10 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum TiposFuncionamentoPerfilTerminal
+    {
+        ApenasCentral = 0,
+        ApenasTerminal = 1,
+        noPDA = 2,
+        noPDV = 3
+    }
+}

@@ -1,0 +1,9 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum TiposManutencaoBicoDetectada
+    {
+        Nenhum = 0,
+        NENHUMA_DETECTADA = 1,
+        Trabalhada = 2
+    }
+}

@@ -1,0 +1,7 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum TiposSubtipoReceita
+    {
+        Casa = 0
+    }
+}

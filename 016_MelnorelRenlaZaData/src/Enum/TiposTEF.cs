@@ -1,0 +1,42 @@
+namespace Melnorel.RenlaZa.Data.Enum
+{
+    public enum TiposTEF
+    {
+        Auttar = 0,
+        Cartao = 1,
+        Cartao_PinPad = 2,
+        Cartao_PinPad_Integrado_POS = 3,
+        Cartao_PinPad_PagSeguroPOS = 4,
+        Cliente = 5,
+        CliSiTef = 6,
+        ClisitefWifi = 7,
+        Debito = 8,
+        Dedicado = 9,
+        DedicadoSitef = 10,
+        DEDtef = 11,
+        Digitado = 12,
+        Discado = 13,
+        DiscadoSiTef = 14,
+        DISCtef = 15,
+        ECFtef = 16,
+        Embedded = 17,
+        ExpressPay = 18,
+        Integrado = 19,
+        InteracaoSitefWiFi = 20,
+        MFE = 21,
+        Outro = 22,
+        Point = 23,
+        POS = 24,
+        POSWiFi = 25,
+        POSWithTEFDiscado = 26,
+        ServicoIntegradoPagamento = 27,
+        SiTef = 28,
+        TEF = 29,
+        TEFDedicado = 30,
+        TEF_DIAL = 31,
+        TEFDiscado = 32,
+        TEF_INTEGRADO = 33,
+        TEFIP = 34,
+        TEF_SEM_INTEGRACAO = 35
+    }
+}

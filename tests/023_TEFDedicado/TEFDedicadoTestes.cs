@@ -1,0 +1,168 @@
+/*
+ * TEF dedicado (023) against the device stand-ins stubs/native/CliSiTef32I and stubs/native/DPOSDRV
+ * (the latter loaded through stubs/native/kernel32), with the calls in the order Business makes
+ * them: CliSiTef configured as TEF.5.cs inicializarCliSiTef does, the transaction run as
+ * TEF.10.cs RealizarTransacaoSiTef does and confirmed as the pending transaction is finished;
+ * DTEF started as TEF.6.cs InicializarDTEF does, the credit payment run and confirmed as TEF.2.cs
+ * RealizarTransacaoDTEF and TEF.4.cs FinalizarConjuntoTransacoesDTEF do. The cashier answers
+ * through ComunicacaoUsuarioTEF.
+ */
+using Melnorel.RenlaZa.Data;
+using Melnorel.RenlaZa.Data.Enum;
+using Melnorel.RenlaZa.TEFDedicado;
+using System;
+using System.IO;
+using Xunit;
+
+namespace Melnorel.RenlaZa.Tests.TEFDedicado
+{
+  /// <summary>
+  /// The stand-ins read their refusal switch from the environment and DTEF runs in the current
+  /// directory, both process-wide, so these tests run alone.
+  /// </summary>
+  [CollectionDefinition("TEFDedicado", DisableParallelization = true)]
+  public class ColecaoTEFDedicado : ICollectionFixture<AmbienteDTEF> { }
+
+  /// <summary>
+  /// The D-TEF installation DTEF.Inicializar looks for: dpos.ini (under Mono the Windows folder is
+  /// the current directory) naming the receipt folder, and the runtime library it requires
+  /// (an empty msvcr100.dll beside the program). Started once, as the program does.
+  /// </summary>
+  public class AmbienteDTEF : IDisposable
+  {
+    public readonly string Raiz = Path.Combine(Path.GetTempPath(), "tefdedicado_" + Guid.NewGuid().ToString("N"));
+    public readonly ResultadoMetodo Inicializacao;
+    private readonly string diretorioAnterior = Environment.CurrentDirectory;
+    private readonly string bibliotecaExecucao = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "msvcr100.dll");
+    private readonly bool criouBibliotecaExecucao;
+
+    public AmbienteDTEF()
+    {
+      Directory.CreateDirectory(Path.Combine(Raiz, "Cupons"));
+      File.WriteAllText(Path.Combine(Raiz, "dpos.ini"), "[DIRETORIOS]\r\nCUPONS=" + Path.Combine(Raiz, "Cupons") + "\r\n[Equipamento]\r\nNumero PDV=3\r\n");
+      criouBibliotecaExecucao = !File.Exists(bibliotecaExecucao);
+      if (criouBibliotecaExecucao)
+        File.WriteAllBytes(bibliotecaExecucao, new byte[0]);
+      Environment.CurrentDirectory = Raiz;
+      CacheDados.VersaoSistema = new Version(1, 0, 0, 0);
+      CacheDados.ComunicacaoUsuario = new ComunicacaoUsuarioTEF().Instancia;
+      Inicializacao = DTEF.Inicializar(1);
+    }
+
+    public void Dispose()
+    {
+      DTEF.Finalizar();
+      Environment.CurrentDirectory = diretorioAnterior;
+      if (criouBibliotecaExecucao)
+        File.Delete(bibliotecaExecucao);
+      Directory.Delete(Raiz, true);
+    }
+  }
+
+  [Collection("TEFDedicado")]
+  public class TEFDedicadoTestes : IDisposable
+  {
+    private readonly AmbienteDTEF ambiente;
+    private readonly ComunicacaoUsuarioTEF operador = new ComunicacaoUsuarioTEF();
+
+    public TEFDedicadoTestes(AmbienteDTEF ambiente)
+    {
+      this.ambiente = ambiente;
+      CacheDados.ComunicacaoUsuario = operador.Instancia;
+      operador.Respostas["numero do cartao"] = "4111111111111111";
+      operador.Respostas["vencimento"] = "1230";
+      operador.Respostas["seguranca"] = "123";
+      operador.Respostas["parcelas"] = "3";
+    }
+
+    public void Dispose()
+    {
+      Environment.SetEnvironmentVariable("CLISITEF_STANDIN_RECUSA", null);
+      Environment.SetEnvironmentVariable("DPOS_STANDIN_RECUSA", null);
+    }
+
+    private TransacaoCliSiTef RealizarTransacaoSiTef(ConjuntoTransacoesCliSiTef conjunto, double valor)
+    {
+      Assert.True(CliSiTef.Configurar("localhost", "00000000", "PV000001", "[[ParmsClient=1=11222333000181;2=44555666000172]]").Sucesso);
+      TransacaoCliSiTef transacao = CliSiTef.IniciarTransacao(conjunto, 0, valor, 7, string.Empty);
+      Assert.NotNull(transacao);
+      return CliSiTef.ContinuarTransacao(conjunto, transacao, null, null, FuncoesTEF.AbrirMenuTransacoesFinanceiras) ? transacao : null;
+    }
+
+    [Fact]
+    public void CliSiTef_VendaCreditoAprovadaEConfirmada()
+    {
+      operador.OpcoesEscolhidas.Add("Credito");
+      ConjuntoTransacoesCliSiTef conjunto = CliSiTef.IniciarConjuntoTransacoes(4321, new DateTime(2024, 3, 5, 10, 20, 30));
+
+      TransacaoCliSiTef transacao = RealizarTransacaoSiTef(conjunto, 57.9);
+
+      Assert.NotNull(transacao);
+      Assert.Same(transacao, Assert.Single(conjunto.Transacoes));
+      Assert.Contains(operador.Perguntas, p => p.Contains("57,90"));
+      Assert.Equal(411111, transacao.BinCartao);
+      Assert.Equal(TiposPagamentoTEF.Credito, transacao.TipoPagamentoTEF);
+      Assert.Equal(3, transacao.NumeroParcelas);
+      Assert.Matches("^[0-9]{6}$", transacao.NSUSitef);
+      Assert.Matches("^[0-9]{6}$", transacao.CodigoAutorizacao);
+      Assert.Contains("************1111", transacao.ComprovanteVia1);
+      Assert.Contains("AUTORIZACAO " + transacao.CodigoAutorizacao, transacao.ComprovanteVia2);
+      Assert.True(CliSiTef.FinalizarTransacao(conjunto, true));
+    }
+
+    [Fact]
+    public void CliSiTef_TransacaoNegadaPeloSiTef()
+    {
+      Environment.SetEnvironmentVariable("CLISITEF_STANDIN_RECUSA", "-40");
+      operador.OpcoesEscolhidas.Add("Debito");
+      ConjuntoTransacoesCliSiTef conjunto = CliSiTef.IniciarConjuntoTransacoes(4322, DateTime.Now);
+
+      Assert.Null(RealizarTransacaoSiTef(conjunto, 20));
+
+      Assert.Empty(conjunto.Transacoes);
+      Assert.Contains("Transação negada pelo SiTef", operador.Mensagens);
+    }
+
+    [Fact]
+    public void DTEF_CreditoParceladoAprovadoEConfirmado()
+    {
+      Assert.True(ambiente.Inicializacao.Sucesso, ambiente.Inicializacao.Mensagem);
+      Assert.Equal(new Version(8, 23, 1, 0), DTEF.ObterVersaoDPOSInstalado());
+      operador.OpcoesEscolhidas.Add("PARCELADO LOJA");
+      ConjuntoTransacoesDTEF conjunto = DTEF.IniciarConjuntoTransacoes(5555, DateTime.Now);
+      int numeroControle = 0;
+
+      DTEF.DefinirRedeTransacaoDTEF(CartaoFrota.Nenhum);
+      Assert.True(DTEF.RealizarTransacaoCartaoCredito(120.5, conjunto.IdentificacaoOperacao, ref numeroControle));
+      TransacaoDTEF transacao = DTEF.ObterDadosUltimaTransacao(numeroControle);
+      conjunto.Transacoes.Add(transacao);
+
+      Assert.True(numeroControle > 0);
+      Assert.Equal(numeroControle.ToString(), transacao.NSU_DTEF);
+      Assert.Equal(120.5, transacao.Valor);
+      Assert.Equal(411111, transacao.BinCartao);
+      Assert.Equal("1111", transacao.UltimosQuatroDigitosCartao);
+      Assert.Equal(TiposPagamentoTEF.Credito, transacao.TipoPagamentoTEF);
+      Assert.Equal(CondicoesPagamentoTEF.ParceladoEstabelecimento, transacao.CondicaoPagamentoTEF);
+      Assert.Equal(3, transacao.NumeroParcelas);
+      Assert.Contains("VIA ESTABELECIMENTO", transacao.ComprovanteVia1);
+      Assert.Contains("VIA CLIENTE", transacao.ComprovanteVia2);
+      Assert.Equal(FuncoesEspecificasTEF.Credito, transacao.FuncaoTEFUsada);
+      Assert.True(DTEF.FinalizarConjuntoTransacoes(conjunto, true));
+    }
+
+    [Fact]
+    public void DTEF_TransacaoNegadaPelaRede()
+    {
+      Assert.True(ambiente.Inicializacao.Sucesso, ambiente.Inicializacao.Mensagem);
+      Environment.SetEnvironmentVariable("DPOS_STANDIN_RECUSA", "1");
+      operador.OpcoesEscolhidas.Add("A VISTA");
+      int numeroControle = 0;
+
+      Assert.False(DTEF.RealizarTransacaoCartaoCredito(30, 5556, ref numeroControle));
+
+      Assert.Equal(0, numeroControle);
+      Assert.Contains("TRANSACAO NEGADA PELA REDE", operador.Mensagens);
+    }
+  }
+}

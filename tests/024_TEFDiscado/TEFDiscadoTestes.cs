@@ -1,0 +1,117 @@
+/*
+ * TEF discado (024) against the TEF manager stand-in (stubs/GerenciadorTEFDiscado), run as its own
+ * program on temporary request and response folders. The manager is set up as Business builds it
+ * from the GerenciadorTEF settings (TEF.6.cs), and the calls follow Business: activation check
+ * (TEF.5.cs VerificarAtivacaoGerenciador), card transaction (PDV.7.cs), then, once the receipt is
+ * printed, the pending transaction confirmed (TEF.5.cs tratarImpressaoComprovantesTEFDiscado).
+ */
+using Melnorel.RenlaZa.Data;
+using Melnorel.RenlaZa.Data.Enum;
+using Melnorel.RenlaZa.TEFDiscado;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Melnorel.RenlaZa.Tests.TEFDiscado
+{
+  public class TEFDiscadoTestes : IDisposable
+  {
+    private static readonly string pastaTestes = Path.GetDirectoryName(typeof(TEFDiscadoTestes).Assembly.Location);
+    private readonly string raiz = Path.Combine(Path.GetTempPath(), "tefdiscado_" + Guid.NewGuid().ToString("N"));
+    private readonly GerenciadorTEFDiscado gerenciador;
+    private Process processoGerenciador;
+
+    public TEFDiscadoTestes()
+    {
+      GerenciadorTEF gerenciadorTEFReal = new GerenciadorTEF
+      {
+        Id = 3,
+        NomeApresentacao = "TEF Discado",
+        TipoComunicacaoTEF = TiposComunicacaoTEF.RedeDiscado,
+        PastaRequisicao = Path.Combine(raiz, "Req"),
+        PastaResposta = Path.Combine(raiz, "Resp"),
+        Executavel = Path.Combine(pastaTestes, "GerenciadorTEFDiscado.exe")
+      };
+      // As TEF.6.cs fills it (the pending/confirmed folders under the temporary root instead of the program folder).
+      gerenciador = new GerenciadorTEFDiscado();
+      gerenciador.CodigoInterno = gerenciadorTEFReal.Id;
+      gerenciador.Nome = gerenciadorTEFReal.NomeTela;
+      gerenciador.PastaRequisicao = gerenciadorTEFReal.PastaRequisicao;
+      gerenciador.PastaResposta = gerenciadorTEFReal.PastaResposta;
+      gerenciador.Executavel = gerenciadorTEFReal.Executavel;
+      gerenciador.PastaTransacoesConfirmadas = Path.Combine(raiz, "TEF", "Confirmadas", "GerenciadorTEF" + gerenciadorTEFReal.Id);
+      gerenciador.PastaBackupTransacaoPendente = Path.Combine(raiz, "TEF", "Backup", "GerenciadorTEF" + gerenciadorTEFReal.Id);
+      gerenciador.PastaTransacoesPendentesAnteriores = Path.Combine(raiz, "TEF", "PendentesAnteriores", "GerenciadorTEF" + gerenciadorTEFReal.Id);
+      Directory.CreateDirectory(raiz);
+    }
+
+    [Fact]
+    public void CompraCartao_AutorizadaEConfirmada()
+    {
+      IniciarGerenciador(false);
+      bool reiniciarManualmente = false;
+      Assert.True(Funcoes.VerificarAtivacaoGerenciador(gerenciador, ref reiniciarManualmente));
+
+      TransacaoTEFDiscado transacao = Limitado(() => Funcoes.RealizarTransacaoCompraCartao(gerenciador, 57.9, 1234, null, null));
+
+      Assert.True(transacao.Autorizada);
+      Assert.Equal(57.9, transacao.Valor);
+      Assert.Equal(1234, transacao.IdentificacaoOperacao);
+      Assert.False(string.IsNullOrEmpty(transacao.NSUTransacao));
+      Assert.True(Funcoes.VerificarExistenciaComprovanteAImprimir(transacao));
+      Assert.Contains(transacao.LinhasComprovanteViaUnica, l => l.Contains("NSU " + transacao.NSUTransacao + " AUT " + transacao.CodigoAutorizacao));
+      Assert.Equal(transacao.NSUTransacao, Funcoes.ObterTransacaoPendente(gerenciador).NSUTransacao);
+
+      // Receipt printed: Business confirms the pending transaction.
+      Limitado(() => { Funcoes.TratarPendencia(gerenciador, true, false); return 0; });
+
+      Assert.Contains(File.ReadAllLines(Path.Combine(raiz, "gerenciador.jnl")), l => l.EndsWith("CNF " + transacao.IDTransacao + " NSU " + transacao.NSUTransacao));
+      Assert.Null(Funcoes.ObterTransacaoPendente(gerenciador));
+    }
+
+    [Fact]
+    public void CompraCartao_RecusadaNaoFicaPendente()
+    {
+      IniciarGerenciador(true);
+      bool reiniciarManualmente = false;
+      Assert.True(Funcoes.VerificarAtivacaoGerenciador(gerenciador, ref reiniciarManualmente));
+
+      TransacaoTEFDiscado transacao = Limitado(() => Funcoes.RealizarTransacaoCompraCartao(gerenciador, 20.0, 1235, null, null));
+
+      Assert.True(transacao.ArquivoValido);
+      Assert.False(transacao.Autorizada);
+      Assert.Equal("TRANSACAO NEGADA", transacao.MensagemOperador);
+      Assert.Null(Funcoes.ObterTransacaoPendente(gerenciador));
+    }
+
+    private void IniciarGerenciador(bool recusar)
+    {
+      var inicio = new ProcessStartInfo("mono", "\"" + gerenciador.Executavel + "\" \"" + gerenciador.PastaRequisicao + "\" \"" + gerenciador.PastaResposta + "\"")
+      {
+        UseShellExecute = false,
+        WorkingDirectory = raiz
+      };
+      if (recusar)
+        inicio.EnvironmentVariables["GERENCIADOR_TEF_RECUSAR"] = "1";
+      processoGerenciador = Process.Start(inicio);
+    }
+
+    // The wait for the manager's response has no time limit of its own.
+    private static T Limitado<T>(Func<T> funcao)
+    {
+      Task<T> tarefa = Task.Run(funcao);
+      Assert.True(tarefa.Wait(30000), "O gerenciador TEF não respondeu");
+      return tarefa.Result;
+    }
+
+    public void Dispose()
+    {
+      if (processoGerenciador != null && !processoGerenciador.HasExited)
+        processoGerenciador.Kill();
+      try { Directory.Delete(raiz, true); } catch { }
+    }
+  }
+}
