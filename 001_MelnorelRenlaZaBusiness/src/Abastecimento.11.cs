@@ -574,4 +574,31 @@ namespace Melnorel.RenlaZa.Business
 
 
     }
+
+
+
+    /// <summary>
+    /// One nozzle's balance between litres counted by meter readings and by fiscal receipts.
+    /// </summary>
+    public class ItemSaldoCupomRemanescente
+    {
+        public Melnorel.RenlaZa.Data.ItemVendaResumido ItemVendaResumido { get; set; }
+        public int NumeroBico { get; set; }
+        public double QtdVendasEncerrante { get; set; }
+        public double QtdVendasECF { get; set; }
+        public double QtdSaldo { get; set; }
+    }
+
+
+
+    /// <summary>
+    /// Outcome of asking for exclusive access to one pending dispensing; a false VendaPermitida
+    /// keeps it out of the sale.
+    /// </summary>
+    public class ResultadoSolicitacaoAcessoExclusivoAbastecimento
+    {
+        public AbastecimentoPendente Abastecimento { get; set; }
+        public bool VendaPermitida { get; set; }
+        public string MensagemAcessoNegado { get; set; }
+    }
 }

@@ -15,7 +15,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.ECF;
-using Melnorel.RenlaZa.MID.SAT;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Criterion.Lambda;

@@ -19,14 +19,10 @@ using System;
 using System.Data;
 using NHibernate.Transform;
 using Melnorel.RenlaZa.Gaveta;
-using Melnorel.RenlaZa.ImpCheques;
-using Melnorel.RenlaZa.ImpNaoFiscal;
-using Melnorel.RenlaZa.Data.Enums;
 using System.Data.SqlClient;
 using NHibernate.Type;
 using Melnorel.RenlaZa.Reports;
 using NHibernate;
-using Melnorel.RenlaZa.UI.Resources.UIPDV.BoxConversao;
 using Melnorel.RenlaZa.ECF;
 using ComunicacaoPFSOA;
 

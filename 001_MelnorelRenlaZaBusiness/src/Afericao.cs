@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.Atributos;
 using Melnorel.RenlaZa.Data.Enum;
 using NHibernate.Criterion;
 

@@ -1,5 +1,4 @@
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.Automacao;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.ECF;

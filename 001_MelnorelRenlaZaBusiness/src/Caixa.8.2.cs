@@ -4,9 +4,6 @@ using Melnorel.RenlaZa.ECF;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Melnorel.RenlaZa.Business.NotaLiberada.API.Request;
-using Melnorel.RenlaZa.Business.PreVenda.Rotinas;
-using Melnorel.RenlaZa.Data.FiscalNotaConsumidor;
 using NHibernate;
 using NHibernate.Criterion;
 

@@ -8,7 +8,6 @@
  */
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.TEF;
 using Melnorel.RenlaZa.UI.Resources;
 using NHibernate;
 using NHibernate.Criterion;

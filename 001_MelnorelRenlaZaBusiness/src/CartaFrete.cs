@@ -6,13 +6,9 @@ using NHibernate;
 using NHibernate.Criterion;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.Dao;
 using System.Windows.Controls;
 using System.Windows;
 using log4net;
-using Melnorel.RenlaZa.Data.Validations;
-using Melnorel.RenlaZa.Data.Utilitario;
-using Melnorel.RenlaZa.Data.Excecoes;
 
 namespace Melnorel.RenlaZa.Business
 {

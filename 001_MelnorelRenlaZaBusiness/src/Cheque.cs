@@ -13,7 +13,6 @@
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Business.WebServiceFederalCheque;
 using Melnorel.RenlaZa.ImpressoraCheques;
 
 using System;

@@ -8,7 +8,6 @@
  * single shared instance keeps the token, its expiry, the URLs and the payment map between cycles.
  */
 using Melnorel.RenlaZa.Business;
-using Melnorel.RenlaZa.Business.Delivery;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;

@@ -533,5 +533,419 @@ namespace Melnorel.RenlaZa.Business
             vendaEmissaoNF.Cliente = cliente;
             return vendaEmissaoNF;
         }
+
+
+        /// <summary>
+        /// Unlike CalcularValoresICMSEfetivo, the kept fraction is not rounded on its own; only the
+        /// result is rounded. Example: 200 with a reduction of 25 gives 150.00.
+        /// </summary>
+        public static double CalcularBaseCalculoICMSReduzida(double baseCalculoSemReducao, double percentualReducaoBaseCalculo)
+        {
+            return Math.Round(baseCalculoSemReducao * (100d - percentualReducaoBaseCalculo) / 100d, 2);
+        }
+
+
+        /// <summary>
+        /// The rate is converted to a fraction and rounded to two decimals before multiplying. A
+        /// rate of 12.5 therefore becomes 0.12 under Math.Round's default to-even rule, and a base
+        /// of 100 yields 12.00.
+        /// </summary>
+        public static double CalcularValorICMS(double valorBaseCalculo, double percentualICMS)
+        {
+            return Math.Round(valorBaseCalculo * Math.Round(percentualICMS / 100d, 2), 2);
+        }
+
+
+        /// <summary>
+        /// Returns null unless GerarTagsICMSDesoneradoNFCe allows the tags and the item is Normal,
+        /// has a product with a benefit code, has a saved exemption reason and has a positive
+        /// exempted ICMS rate. When a value is computed it is also stored in
+        /// itemVenda.ValorICMSDesonerado; otherwise the item is left untouched.
+        /// </summary>
+        public static double? CalcularValoresICMSDesoneradoItemVenda(ItemVenda itemVenda)
+        {
+            double? valorICMSDesonerado = null;
+
+            if (GerarTagsICMSDesoneradoNFCe())
+            {
+                if (itemVenda.Situacao == SituacoesItemVenda.Normal && itemVenda.Produto != null && !Util.IsNullOrTrimEmpty(itemVenda.Produto.CodigoBeneficioFiscal) &&
+                    itemVenda.MotivoDesoneracaoICMS != null && itemVenda.MotivoDesoneracaoICMS.Id > 0 && itemVenda.PercentualICMSDesonerado.GetValueOrDefault() > 0)
+                {
+                    TiposTributacaoItemVenda tipoTributacao = itemVenda.TipoTributacao;
+                    switch (tipoTributacao)
+                    {
+                        // Reduced-base items are computed only when the own-reduction percentage
+                        // is positive. RJ uses its own formula and every other UF uses the default
+                        // below.
+                        case TiposTributacaoItemVenda.TributadoReducaoBaseCalculo:
+                            if (itemVenda.PercentualReducaoBaseICMSDesoneradoProprio.GetValueOrDefault() > 0)
+                            {
+                                switch (Sistema.ObterUFRegistro())
+                                {
+                                    case "RJ":
+                                        // Foi necessária a criação de uma validação aqui para Rio de Janeiro, pois a fórmula para Rio de Janeiro divergia da fórmula para o resto do Brasil (Mesmo parametrizando o CST e o CSOSN igual a 20 o verificador ainda sim acusava erro nesse caso)
+                                        double baseCalculoRioDeJaneiro = itemVenda.ValorTotal;
+                                        // Example: total 100 with exempted ICMS 18 plus FCP 2
+                                        // gives 0.20, and a reduction of 50 gives 0.50. The result
+                                        // is 100 × (1 − 0.20 × 0.50) / (1 − 0.20) − 100 = 112.50 −
+                                        // 100 = 12.50.
+                                        double aliquotaDesoneradoRio = (itemVenda.PercentualICMSDesonerado.GetValueOrDefault() + itemVenda.PercentualFCPDesonerado.GetValueOrDefault()) / 100;
+                                        double aliquotaDesoneradoRioDeJaneiro = itemVenda.PercentualReducaoBaseICMSDesoneradoProprio.GetValueOrDefault() / 100;
+                                        valorICMSDesonerado = Math.Round(baseCalculoRioDeJaneiro * (1 - (aliquotaDesoneradoRio * (1 - aliquotaDesoneradoRioDeJaneiro))) / (1 - aliquotaDesoneradoRio) - baseCalculoRioDeJaneiro, 2);
+                                        break;
+                                    default:
+                                        // Default formula: full-rate ICMS on the whole total minus
+                                        // the item's own rate on the base reduced by
+                                        // PercentualReducaoICMS. Example: total 100, exempted
+                                        // ICMS+FCP 20, reduction 50 and PercentualImposto 12 give
+                                        // 20.00 − 6.00 = 14.00.
+                                        double valorBaseCalculoDesonerado = itemVenda.ValorTotal;
+                                        double baseCalculoDesonradoReduzida = CalcularBaseCalculoICMSReduzida(valorBaseCalculoDesonerado, itemVenda.PercentualReducaoICMS.GetValueOrDefault());
+                                        double ValorNormalDesonerado = CalcularValorICMS(valorBaseCalculoDesonerado, itemVenda.PercentualICMSDesonerado.GetValueOrDefault() + itemVenda.PercentualFCPDesonerado.GetValueOrDefault());
+                                        double valorDesoneradoFinal = CalcularValorICMS(baseCalculoDesonradoReduzida, itemVenda.PercentualImposto);
+                                        valorICMSDesonerado = Math.Round(ValorNormalDesonerado - valorDesoneradoFinal, 2);
+                                        break;
+                                }
+                                itemVenda.ValorICMSDesonerado = valorICMSDesonerado;
+                            }
+                            break;
+                        case TiposTributacaoItemVenda.Substituicao:
+                        case TiposTributacaoItemVenda.SubstituicaoReducaoBaseCalculo:
+                            // Plain substitution is computed only outside RJ, while substitution
+                            // with a reduced base is computed in every UF. The total is grossed up
+                            // by the rate: 100 / (1 − 0.20) × 0.20 = 25.00. Any other tributation
+                            // type returns null.
+                            if ((itemVenda.TipoTributacao == TiposTributacaoItemVenda.Substituicao && Sistema.ObterUFRegistro() != "RJ") || itemVenda.TipoTributacao == TiposTributacaoItemVenda.SubstituicaoReducaoBaseCalculo)
+                            {
+                                double baseCalculoSubstituto = itemVenda.ValorTotal;
+                                double aliquotaDesoneradoSubstituto = (itemVenda.PercentualICMSDesonerado.GetValueOrDefault() + itemVenda.PercentualFCPDesonerado.GetValueOrDefault()) / 100;
+                                valorICMSDesonerado = Math.Round(baseCalculoSubstituto / (1 - aliquotaDesoneradoSubstituto) * aliquotaDesoneradoSubstituto, 2);
+                                itemVenda.ValorICMSDesonerado = valorICMSDesonerado;
+                            }
+                            break;
+                    }
+                }
+            }
+            return valorICMSDesonerado;
+        }
+
+
+        /// <summary>
+        /// Regras de ICMS Efetivo conforme Convênio ICMS 110/2016
+        /// </summary>
+        /// <param name="iv"></param>
+        /// <returns></returns>
+        public static bool CalcularValoresICMSEfetivo(ItemVenda iv, out double percentualReducaoBaseCalculoEfetivo, out double valorBaseCalculoEfetivo, out double aliquotaICMSEfetiva, out double valorICMSEfetivo)
+        {
+            // Missing percentages count as zero. With no reduction the full ValorTotal is the
+            // base; otherwise the kept fraction is first rounded to two decimals. Example: total
+            // 200 with reduction 40 gives 200 × 0.60 = 120.00, and a rate of 18 gives 21.60.
+            // Always returns true.
+            aliquotaICMSEfetiva = iv.PercentualICMSEfetivo.GetValueOrDefault();
+            percentualReducaoBaseCalculoEfetivo = iv.PercentualReducaoICMSEfetivo.GetValueOrDefault();
+            if (percentualReducaoBaseCalculoEfetivo == 0d)
+                valorBaseCalculoEfetivo = iv.ValorTotal;
+            else
+                valorBaseCalculoEfetivo = Math.Round(iv.ValorTotal * Math.Round((100 - percentualReducaoBaseCalculoEfetivo) / 100d, 2), 2);
+            valorICMSEfetivo = Math.Round(valorBaseCalculoEfetivo * aliquotaICMSEfetiva / 100d, 2);
+
+            return true;
+        }
+
+
+        /// <summary>
+        /// Regras de Substituição Tributária por Retenção conforme Convênio ICMS 110/2016
+        /// </summary>
+        /// <param name="iv"></param>
+        /// <returns></returns>
+        internal static bool CalcularValoresICMSSTRetidosAnteriormente(ItemVenda iv, out double valorBaseCalculoICMSSTRetido, out double aliquotaConsumidorFinal, out double valorICMSSTRetido,
+            out double valorBaseCalculoFCPSTRetido, out double aliquotaFCPSTRetido, out double valorFCPSTRetido, out double valorICMSSubstituto)
+        {
+            // PTN 007: Busca todos os itens de compra com este combustível (ou produto), com data de entrada entre hoje e 40 dias atrás
+            // Faz o somatório da (quantidade comprada * preço de retenção do item de compra)
+            // Tira a media valor total comprado pela quantidade total -> gerando as variáveis "valorBaseCalculoICMSSTRetido" e "valorBaseCalculoFCPSTRetido"
+            // Pega soma do "ICMS proprio" "ICMS ST" de cada item de compra, faz média ponderada por quantidade e multipica pela quantidade de venda -> gerando variável "valorICMSSubstituto"
+            // Consumidor final = soma de "ICMS + FCP atuais de substituição tributária do ItemVenda" -> gerando variaveis "aliquotaConsumidorFinal" e "aliquotaFCPSTRetido"
+
+            Compra compraAlias = null;
+
+            IList<ItemCompra> lstComprasAnteriores;
+            double somatorioQuantidade = 0d, somatorioPrecoRetencaoVezesQuantidade = 0d, mediaPrecoRetencao = 0d, variacao = 0d;
+            double somatorioICMSProprio = 0d, somatorioICMSSubstituto = 0d, somatorioValorICMS = 0d, mediaVariacaoBCICMSST = 0d;
+            // All outputs start at zero, so when no purchases fall in the window every value is 0.
+            valorBaseCalculoICMSSTRetido = 0d; aliquotaConsumidorFinal = 0d; valorICMSSTRetido = 0d;
+            valorBaseCalculoFCPSTRetido = 0d; aliquotaFCPSTRetido = 0d; valorFCPSTRetido = 0d;
+            valorICMSSubstituto = 0d;
+
+            // The window starts 40 days before today's midnight, and purchases whose DataMovimento
+            // is at or after that point are included. Fuel items are matched by Combustivel and
+            // all others by Produto, so a non-fuel item needs a Produto.
+            DateTime dataInicialParaCalcularMedia = DateTime.Today.AddDays(-40);
+            if (iv.Combustivel != null)
+            {
+                lstComprasAnteriores = Sistema.Sessao.QueryOver<ItemCompra>()
+                                    .JoinAlias(i => i.Compra, () => compraAlias)
+                                    .Where(i => i.Combustivel.Id == iv.Combustivel.Id)
+                                    .And(() => compraAlias.DataMovimento >= dataInicialParaCalcularMedia)
+                                    .List();
+            }
+            else
+            {
+                lstComprasAnteriores = Sistema.Sessao.QueryOver<ItemCompra>()
+                                    .JoinAlias(i => i.Compra, () => compraAlias)
+                                    .Where(i => i.Produto.Id == iv.Produto.Id)
+                                    .And(() => compraAlias.DataMovimento >= dataInicialParaCalcularMedia)
+                                    .List();
+            }
+
+            #region Parcela 1: "Média Ponderada do Preço de Retenção"
+            if (!Util.IsNullOrEmpty(lstComprasAnteriores))
+            {
+                // Example: purchases of 100 units at PrecoRetencao 5.00 and 300 units at 5.40 give
+                // 2120 / 400 = 5.30 as the base. This base is a per-unit value and is not
+                // multiplied by the quantity sold.
+                somatorioQuantidade = lstComprasAnteriores.Sum(i => i.Quantidade);
+                somatorioPrecoRetencaoVezesQuantidade = lstComprasAnteriores.Sum(i => i.Quantidade * i.PrecoRetencao);
+                mediaPrecoRetencao = Math.Round(somatorioPrecoRetencaoVezesQuantidade / somatorioQuantidade, 2);
+                valorBaseCalculoICMSSTRetido = mediaPrecoRetencao;
+                // With PercentualImposto 18 and FCP 2 the final-consumer rate is 20, so the
+                // retained ICMS-ST is 5.30 × 20 / 100 = 1.06.
+                aliquotaConsumidorFinal = Math.Round(iv.PercentualImposto + iv.PercentualFCP.GetValueOrDefault(), 2);
+                valorICMSSTRetido = Math.Round((valorBaseCalculoICMSSTRetido * aliquotaConsumidorFinal / 100d), 2);
+
+                // Mesma base de calculo do ICMS ST
+                valorBaseCalculoFCPSTRetido = mediaPrecoRetencao;
+                // The FCP part uses the same base with the FCP rate alone: 5.30 × 2 / 100 = 0.106,
+                // rounded to 0.11.
+                aliquotaFCPSTRetido = iv.PercentualFCP.GetValueOrDefault();
+                valorFCPSTRetido = Math.Round((valorBaseCalculoICMSSTRetido * aliquotaFCPSTRetido / 100), 2);
+                #endregion
+
+                #region Parcela 2: "Variação entre a Parcela 1 e o Total (ICMSProprio+ICMSST) dos valores relativos ao ICMS-ST nas aquisições anteriores"
+                // Sums own ICMS and ICMS-ST over all purchases, spreads the total per purchased
+                // unit and then scales it by the quantity sold. Totals of 60 and 40 over 400 units
+                // give 0.25 per unit, and 10 units sold give 2.50.
+                somatorioICMSProprio = lstComprasAnteriores.Sum(i => i.ValorICMS);
+                somatorioICMSSubstituto = lstComprasAnteriores.Sum(i => i.ValorICMSSubstituto);
+                if (somatorioQuantidade > 0)
+                    mediaVariacaoBCICMSST = (somatorioICMSProprio + somatorioICMSSubstituto) / somatorioQuantidade;
+
+                valorICMSSubstituto = Math.Round(mediaVariacaoBCICMSST * iv.Quantidade, 2);
+                #endregion
+            }
+
+            // Always returns true, so callers get the results only through the out values.
+            return true;
+        }
+
+
+        /// <summary>
+        /// Falls back to SemIdentificacao when there is no UF definition or it lists no main
+        /// documents. Otherwise it returns the UF's configured level unchanged.
+        /// </summary>
+        public static NivelIdentificacaoConsumidor ObterNivelIdentificacaoConsumidorNFCeAcimaValorLimiteSemDestinatario()
+        {
+            NivelIdentificacaoConsumidor nivelIdentificacaoConsumidor = NivelIdentificacaoConsumidor.SemIdentificacao;
+
+            DefinicaoDocumentosFiscaisPermitidosPorUF criterioUF = obterDocumentosFiscaisPermitidosPorUF(Sistema.Registro.UF);
+            if (criterioUF == null || criterioUF.DocumentosFiscaisPermitidos_Principal == null)
+                return nivelIdentificacaoConsumidor;
+            else
+                return criterioUF.NivelIdentificacaoConsumidorParaNFCeAcimaValorLimiteSemDestinatario;
+        }
+
+
+        /// <summary>
+        /// Returns the sale amount from which CPF or CNPJ is required. The default is 10000 for SAT
+        /// and double.MaxValue for every other type, so those types never require identification
+        /// because of the amount.
+        /// </summary>
+        public static double ObterValorMinimoExigenciaIdentificacaoCPFouCNPJ(TiposDocumentoFiscal tipoDocumentoFiscal)
+        {
+            double valorMinimo = double.MaxValue;
+            if (tipoDocumentoFiscal == TiposDocumentoFiscal.SAT)
+                valorMinimo = 10000d;
+
+            DefinicaoDocumentosFiscaisPermitidosPorUF criterioUF = obterDocumentosFiscaisPermitidosPorUF(Sistema.Registro.UF);
+            // A UF definition that has a main document list and a positive minimum replaces the
+            // default for every document type, not only NFC-e. For example, a configured 200 is
+            // returned for SAT as well.
+            if (criterioUF == null || criterioUF.DocumentosFiscaisPermitidos_Principal == null)
+                return valorMinimo;
+            else if (criterioUF.ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ > 0d)
+                return criterioUF.ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ;
+            else
+                return valorMinimo;
+        }
+
+
+        /// <summary>
+        /// True only for an ST tax code whose level-1 group is flagged Lubrificante; a product
+        /// without a level-1 group gives false. ObterCFOPItemVenda uses this to give lubricants the
+        /// fuel code.
+        /// </summary>
+        public static bool VerificarCTProdutoNivel1Lubrificante(Produto produto)
+        {
+            return produto.CT.Equals(Util.GetId(TiposCodigoTributacao.SubstituicaoTributaria)) && (produto.ProdutoNivel1 != null && produto.ProdutoNivel1.Lubrificante);
+        }
+
+
+        /// <summary>
+        /// With EmitirNFCePeloMIDe set, the answer comes from ComunicacaoMID. Otherwise it comes
+        /// from the UF definition's flag, and without a definition identification is not required.
+        /// </summary>
+        public static bool VerificarObrigatoriedadeIdentificacaoConsumidorEmissaoNFCeContingencia()
+        {
+            bool exigiraIdentificacaoConsumidor = false;
+            if (Sistema.EmitirNFCePeloMIDe)
+            {
+                /*
+                       A lista de UFs que exige a identificação do consumidor na emissão de NFC-e em contingência OFFLINE, conforme estipulado no
+                       Manual de Especificações da SEFAZ A NFC-e, está listado no parametro fixo GERADFECONTIGENCIAIDTPCOMFLAG (atualmente este parametro contém AC|CE|ES|PB|RJ|RN|RS|TO), e verificado pelo MID.
+                       Se houver alteração no Manual da SEFAZ, e atualizada essa listagem de UFs, atualizar o parametro fixo no MID!
+                 */
+                exigiraIdentificacaoConsumidor = ComunicacaoMID.VerificarUFExigeIdentificacaoConsumidorEmissaoNFCeContingencia();
+            }
+            else
+            {
+                DefinicaoDocumentosFiscaisPermitidosPorUF documentosFiscaisPermitidos = obterDocumentosFiscaisPermitidosPorUF(Sistema.Registro.UF);
+                if (documentosFiscaisPermitidos != null)
+                    exigiraIdentificacaoConsumidor = documentosFiscaisPermitidos.ExigirIdentificacaoConsumidorEmissaoNFCeContingencia;
+            }
+            return exigiraIdentificacaoConsumidor;
+        }
+
+
+        public static bool VerificarSeProdutoEhGLP(Produto produto)
+        {
+            // A null ANP code is treated as empty and so never matches, and spaces around the
+            // stored code are ignored.
+            string codigoANP = (produto.CodigoANP ?? string.Empty).Trim();
+            return codigoANP == "210203001";
+        }
+
+
+
+        /// <summary>
+        /// Builds the list of UF-specific endpoints for sending PAF-ECF XMLs. Each entry has
+        /// separate production and homologation addresses, each with the date from which it
+        /// applies; only SC is listed.
+        /// </summary>
+        private static List<ConfiguracaoURLEnvioXMLsPAFECF> criarConfiguracaoURLsEnvioXMLsPAFECF()
+        {
+            List<ConfiguracaoURLEnvioXMLsPAFECF> lstURLsEnvio = new List<ConfiguracaoURLEnvioXMLsPAFECF>();
+            lstURLsEnvio.Add(new ConfiguracaoURLEnvioXMLsPAFECF()
+            {
+                UF = "SC",
+                URLWebServiceEnvioXMLs_Producao = "http://webservices.sef.sc.gov.br/wsDfeSiv/Recepcao.asmx",
+                DataInicioEnvioArquivosParaWebServiceProducao = new DateTime(2018, 1, 8),
+                URLWebServiceEnvioXMLs_Homologacao = "http://webservices.sathomologa.sef.sc.gov.br/wsDfeSiv/Recepcao.asmx",
+                DataInicioEnvioArquivosParaWebServiceHomologacao = new DateTime(2017, 9, 20)
+            }
+            );
+            return lstURLsEnvio;
+        }
+
+
+        /// <summary>
+        /// Builds the PAF-ECF credential number for each UF. The numbers are kept as strings so
+        /// that leading zeros survive, and their lengths differ from UF to UF.
+        /// </summary>
+        private static List<ControleNumeroCredenciamentoPAFECF> criarControleNumerosCredenciamentoPAFECFPorUF()
+        {
+            List<ControleNumeroCredenciamentoPAFECF> listaNumeroCredenciamento = new List<ControleNumeroCredenciamentoPAFECF>();
+            listaNumeroCredenciamento.Add(new ControleNumeroCredenciamentoPAFECF()
+            {
+                UF = "CE",
+                NumeroCredenciamentoPAFECFNaSefaz = "5398"
+            }
+            );
+            listaNumeroCredenciamento.Add(new ControleNumeroCredenciamentoPAFECF()
+            {
+                UF = "ES",
+                NumeroCredenciamentoPAFECFNaSefaz = "0132010"
+            }
+            );
+            listaNumeroCredenciamento.Add(new ControleNumeroCredenciamentoPAFECF()
+            {
+                UF = "MS",
+                NumeroCredenciamentoPAFECFNaSefaz = "28371"
+            }
+            );
+            listaNumeroCredenciamento.Add(new ControleNumeroCredenciamentoPAFECF()
+            {
+                UF = "MG",
+                NumeroCredenciamentoPAFECFNaSefaz = "004545"
+            }
+            );
+            listaNumeroCredenciamento.Add(new ControleNumeroCredenciamentoPAFECF()
+            {
+                UF = "PR",
+                NumeroCredenciamentoPAFECFNaSefaz = "73052"
+            }
+            );
+            listaNumeroCredenciamento.Add(new ControleNumeroCredenciamentoPAFECF()
+            {
+                UF = "PE",
+                NumeroCredenciamentoPAFECFNaSefaz = "3003"
+            }
+            );
+            listaNumeroCredenciamento.Add(new ControleNumeroCredenciamentoPAFECF()
+            {
+                UF = "RJ",
+                NumeroCredenciamentoPAFECFNaSefaz = "65144"
+            }
+            );
+            listaNumeroCredenciamento.Add(new ControleNumeroCredenciamentoPAFECF()
+            {
+                UF = "SC",
+                NumeroCredenciamentoPAFECFNaSefaz = "1706900008334"
+            }
+            );
+            return listaNumeroCredenciamento;
+        }
+
+
+        /// <summary>
+        /// Resolves the per-UF definition once and stores it in the cache. It first takes an entry
+        /// whose UF matches ignoring case and surrounding spaces, and otherwise the entry named
+        /// "Padrao". Once the cache holds a value, that value is returned on every later call
+        /// whatever uf is passed. If the list is missing, uf is blank or neither entry exists, the
+        /// method returns null and caches nothing, so the next call searches again.
+        /// </summary>
+        private static DefinicaoDocumentosFiscaisPermitidosPorUF obterDocumentosFiscaisPermitidosPorUF(string uf)
+        {
+            if (definicaoDocumentosFiscaisPermitidosPorUF == null)
+            {
+                if (Sistema.InformacoesAplicativo == null || Sistema.InformacoesAplicativo.ControleDocumentosFiscaisPermitidosPorUF == null || Util.IsNullOrTrimEmpty(uf))
+                    return null;
+
+                definicaoDocumentosFiscaisPermitidosPorUF = Sistema.InformacoesAplicativo.ControleDocumentosFiscaisPermitidosPorUF.FirstOrDefault(c => c.UF.ToUpper().Trim() == uf.ToUpper().Trim());
+                if (definicaoDocumentosFiscaisPermitidosPorUF == null)
+                    definicaoDocumentosFiscaisPermitidosPorUF = Sistema.InformacoesAplicativo.ControleDocumentosFiscaisPermitidosPorUF.FirstOrDefault(c => c.UF == "Padrao");
+            }
+            return definicaoDocumentosFiscaisPermitidosPorUF;
+        }
+
+
+
+        /// <summary>
+        /// Reads the profile once and caches the result in the public field. A missing profile, or
+        /// any value other than EstabelecimentoContribuinte's number, maps to OutroDestinatario, so
+        /// the cache never returns to Nenhum on its own.
+        /// </summary>
+        private static TipoLocalDestinoOperacaoNFeDestinatarioOutraUF obterTipoLocalDestinoOperacaoNFeDestinatarioOutraUF()
+        {
+            if (tipoLocalDestinoOperacaoNFeDestinarioOutraUF == TipoLocalDestinoOperacaoNFeDestinatarioOutraUF.Nenhum)
+            {
+                PerfilEmpresa perfilOperacaoEntreUFs = Sistema.Sessao.QueryOver<PerfilEmpresa>().Where(p => p.PerfilId == (int)PerfisLogicos.TipoLocalDestinoOperacaoNFeDestinoOutraUF).SingleOrDefault();
+                if (perfilOperacaoEntreUFs == null)
+                    tipoLocalDestinoOperacaoNFeDestinarioOutraUF = TipoLocalDestinoOperacaoNFeDestinatarioOutraUF.OutroDestinatario;
+                else
+                    tipoLocalDestinoOperacaoNFeDestinarioOutraUF = Util.ToInt32(perfilOperacaoEntreUFs.Valor) == (int)TipoLocalDestinoOperacaoNFeDestinatarioOutraUF.EstabelecimentoContribuinte ? TipoLocalDestinoOperacaoNFeDestinatarioOutraUF.EstabelecimentoContribuinte : TipoLocalDestinoOperacaoNFeDestinatarioOutraUF.OutroDestinatario;
+            }
+
+            return tipoLocalDestinoOperacaoNFeDestinarioOutraUF;
+        }
     }
 }

@@ -9,11 +9,9 @@
  * NivelIdentificacao maps a per-state text setting onto the consumer-identification enum.
  */
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.Configuracoes.MDFe;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.ECF.Convenio115;
 using Melnorel.RenlaZa.SAT;
-using Melnorel.RenlaZa.UI.Resources.Resources;
 using NHibernate;
 using System;
 using System.Collections.Generic;

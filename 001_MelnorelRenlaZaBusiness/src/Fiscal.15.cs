@@ -515,5 +515,88 @@ namespace Melnorel.RenlaZa.Business
 			// instance and can change it without affecting later calls.
 			return list2;
 		}
+
+
+        public static TiposDocumentoFiscal ObterTipoDocumentoFiscalPadraoUF()
+        {
+            // The default document depends on the UF registered in Sistema.Registro.
+            DefinicaoDocumentosFiscaisPermitidosPorUF definicaoDocumentosFiscaisPermitidosPorUF = obterDocumentosFiscaisPermitidosPorUF(Sistema.Registro.UF);
+
+            // The default is accepted only if it is NFC-e, SAT CF-e or NF-e. Any other value, or
+            // no definition, yields NFC-e. The default is not checked against
+            // DocumentosFiscaisPermitidos_Principal.
+            if (definicaoDocumentosFiscaisPermitidosPorUF == null ||
+                definicaoDocumentosFiscaisPermitidosPorUF.DocumentoFiscalPadrao != TiposDocumentoFiscal.NFCe && definicaoDocumentosFiscaisPermitidosPorUF.DocumentoFiscalPadrao != TiposDocumentoFiscal.SAT_CF_e && definicaoDocumentosFiscaisPermitidosPorUF.DocumentoFiscalPadrao != TiposDocumentoFiscal.NFe)
+                return TiposDocumentoFiscal.NFCe;
+
+            return definicaoDocumentosFiscaisPermitidosPorUF.DocumentoFiscalPadrao;
+        }
+
+
+        /// <summary>
+        /// RN 376 - Impressão do DANFE para NFC-e 
+        /// Obsevação: A obrigatoriedade da impressão do DANFE em papel nas UF abaixo tem validade limitada, devendo ser revista em ato específico da
+        /// UF até o prazo indicado em parênteses: AM (31/12/2016), CE (31/12/2017), PR (29/02/2017), RJ (31/12/2017) e TO (31/12/2016)
+        /// </summary>
+        public static bool VerificarObrigatoriedadeImpressaoDanfeNFCe()
+        {
+            DefinicaoDocumentosFiscaisPermitidosPorUF definicaoDocumentosFiscaisPermitidosPorUF = obterDocumentosFiscaisPermitidosPorUF(Sistema.Registro.UF);
+
+            // With no definition, printing is taken as required, which is the stricter choice.
+            if (definicaoDocumentosFiscaisPermitidosPorUF == null)
+                return true;
+
+            return definicaoDocumentosFiscaisPermitidosPorUF.ImpressaoDanfeNFCeObrigatoria;
+        }
+
+
+        public static bool VerificarPAFECFObrigatorioUF(string uf)
+        {
+            // The UF must appear in UFs_PAFECF before anything else is checked, and that test is
+            // an exact match, unlike the trimmed, case-insensitive lookup.
+            if (Sistema.InformacoesAplicativo == null || Sistema.InformacoesAplicativo.UFs_PAFECF.IsNullOrEmpty() || !Sistema.InformacoesAplicativo.UFs_PAFECF.Contains(uf))
+                return false;
+
+            // This passes the given uf, but obterDocumentosFiscaisPermitidosPorUF returns the
+            // cached definition once one exists, so the result can belong to a UF resolved
+            // earlier.
+            DefinicaoDocumentosFiscaisPermitidosPorUF DefinicaoDocumentosFiscaisPermitidosPorUF = obterDocumentosFiscaisPermitidosPorUF(uf);
+
+            // When no definition or no principal list exists for a listed UF, PAF-ECF is taken as
+            // required.
+            if (DefinicaoDocumentosFiscaisPermitidosPorUF == null || DefinicaoDocumentosFiscaisPermitidosPorUF.DocumentosFiscaisPermitidos_Principal.IsNullOrEmpty())
+                return true;
+
+            // PAF-ECF is required only when every principal document is NFC-e. For example, {NFCe}
+            // gives true and {NFCe, NFe} gives false.
+            return !DefinicaoDocumentosFiscaisPermitidosPorUF.DocumentosFiscaisPermitidos_Principal.Any(d => d != TiposDocumentoFiscal.NFCe);
+        }
+
+
+        public static bool VerificarPermissaoGeracaoDocumentoFiscal(TiposDocumentoFiscal tipoDocumentoFiscal)
+        {
+            // Uses the registered UF of the installation, so the permission follows where the
+            // system is registered.
+            DefinicaoDocumentosFiscaisPermitidosPorUF definicaoDocumentosFiscaisPermitidosPorUF = obterDocumentosFiscaisPermitidosPorUF(Sistema.Registro.UF);
+
+            // With no definition or no principal list, every document type is refused.
+            if (definicaoDocumentosFiscaisPermitidosPorUF == null || definicaoDocumentosFiscaisPermitidosPorUF.DocumentosFiscaisPermitidos_Principal == null)
+                return false;
+
+            return definicaoDocumentosFiscaisPermitidosPorUF.DocumentosFiscaisPermitidos_Principal.Contains(tipoDocumentoFiscal);
+        }
+
+
+        public static bool VerificarPermissaoGeracaoDocumentoFiscalContingencia(TiposDocumentoFiscalContingencia tipoDocumentoFiscalContingencia)
+        {
+            DefinicaoDocumentosFiscaisPermitidosPorUF definicaoDocumentosFiscaisPermitidosPorUF = obterDocumentosFiscaisPermitidosPorUF(Sistema.Registro.UF);
+
+            // With no definition or no contingency list, every contingency type is refused. An
+            // empty list, as in CE, SP and TO, also refuses them all.
+            if (definicaoDocumentosFiscaisPermitidosPorUF == null || definicaoDocumentosFiscaisPermitidosPorUF.DocumentosFiscaisPermitidos_Contingencia == null)
+                return false;
+
+            return definicaoDocumentosFiscaisPermitidosPorUF.DocumentosFiscaisPermitidos_Contingencia.Contains(tipoDocumentoFiscalContingencia);
+        }
 	}
 }

@@ -11,7 +11,6 @@
 using Melnorel.RenlaZa.Business.ArquivosFiscais;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.Exceptions;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.ECF;
 using Melnorel.RenlaZa.SAT;

@@ -12,12 +12,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 
-using Melnorel.RenlaZa.SAT.ACBrSAT;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 
-using Melnorel.RenlaZa.SAT.ACBrSAT.Implementacao;
-using Melnorel.RenlaZa.Data.Entity;
 
 namespace Melnorel.RenlaZa.Business{
     public partial class Fiscal {

@@ -9,7 +9,6 @@
  * and DAO are shared static state used by every method here.
  */
 using Melnorel.RenlaZa.Business.WSEnvioArquivosPAF;
-using Melnorel.RenlaZa.Business.WSTransmissaoNFCe;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.ImpressoraNaoFiscal;
@@ -652,6 +651,225 @@ namespace Melnorel.RenlaZa.Business
         {
             Util.EditarTagXML_MetodoSimples(caminhoArquivo, "NumeroCredenciamento",
                 obterNumeroCredenciamentoPAFECF());
+        }
+
+
+        /// <summary>
+        /// Gera o arquivo XML para o PAF-ECF
+        /// </summary>
+        /// <param name="rz">Redução Z</param>
+        private static bool gerarXMLReducaoZ_PAFECF(ReducaoZ rz)
+        {
+            string tipoItemVenda = string.Empty;
+            XElement totalizadorParcial = null;
+            string codigoAliquota = string.Empty;
+            double valorTotal = 0.0;
+
+            IList<ItemVenda> itensVenda = new List<ItemVenda>();
+            DateTime dataMovimento = rz.DataMovimento;
+
+            // Monta o XML
+
+            #region
+
+            XElement reducaoZ = new XElement("ReducaoZ", new XAttribute("Versao", "1.0"));
+
+            XElement mensagem = new XElement("Mensagem");
+
+            XElement estabelecimento = new XElement("Estabelecimento");
+            estabelecimento.Add(new XElement("Ie", Util.ObterApenasNumeros(Sistema.Empresa.InscricaoEstadual)));
+
+            XElement pafEcf = new XElement("PafEcf");
+            pafEcf.Add(new XElement("NumeroCredenciamento", obterNumeroCredenciamentoPAFECF()));
+
+            XElement ecf = new XElement("Ecf");
+            ecf.Add(new XElement("NumeroFabricacao", rz.ECF.NumeroSerie));
+
+            XElement dadosReducaoZ = new XElement("DadosReducaoZ");
+            dadosReducaoZ.Add(new XElement("DataReferencia", dataMovimento.ToString("yyyy-MM-dd")));
+            dadosReducaoZ.Add(new XElement("DataHoraEmissao", rz.DataHoraEmissao.ToString("yyyy-MM-ddTHH:mm:ss")));
+            dadosReducaoZ.Add(new XElement("CRZ", rz.ContadorReducaoZ.ToString("0000")));
+
+            // Under this mode COO is written with 9 digits, otherwise with 6. The value must fit
+            // the width, because the "0" format pads but never truncates.
+            if (ControleECF.ECFConvenio0909)
+                dadosReducaoZ.Add(new XElement("COO", rz.ContadorOrdemOperacao.ToString("000000000")));
+            else
+                dadosReducaoZ.Add(new XElement("COO", rz.ContadorOrdemOperacao.ToString("000000")));
+
+            dadosReducaoZ.Add(new XElement("CRO", rz.ContadorReinicioOperacao.ToString("000")));
+            // Amounts go out as integer cents, zero-padded with no separator. For example, 1234.56
+            // * 100 formats as 00000000123456 (14 digits), and GT uses 18 digits. The custom
+            // format rounds the double to a whole number, which absorbs float error such as
+            // 123455.99999.
+            dadosReducaoZ.Add(new XElement("VendaBrutaDiaria", (rz.TotalVendaBruta * 100.0).ToString(new String('0', 14))));
+            dadosReducaoZ.Add(new XElement("GT", (rz.TotalGeral * 100.0).ToString(new String('0', 18))));
+                        
+            XElement totalizadoresParciais = new XElement("TotalizadoresParciais");
+
+            // The same date is passed as both start and end, which limits the query to the single
+            // day being reduced.
+            IList<Data.Venda> vendas = Venda.RecuperarVendasPorPeriodoECF_ParaXMLReducaoZ(dataMovimento, dataMovimento, rz.ECF.Id);
+
+            foreach (Data.Venda v in vendas)
+            {
+                // Items from every sale are merged into one list before grouping, so the totals
+                // cover the whole day for this ECF.
+                itensVenda = itensVenda.Concat(v.Itens).ToList();
+            }
+
+            foreach (var x in itensVenda.GroupBy(i => i.TipoTributacao))
+            {
+                tipoItemVenda = string.Empty;
+
+                switch (x.Key)
+                {
+                    case TiposTributacaoItemVenda.ICMSCOD00:
+                    case TiposTributacaoItemVenda.ICMSCOD10:
+                    case TiposTributacaoItemVenda.ICMSCOD20:
+                    case TiposTributacaoItemVenda.ICMSCOD60:
+                        tipoItemVenda = "Produto";
+                        break;
+                    case TiposTributacaoItemVenda.ISSQN:
+                    case TiposTributacaoItemVenda.RetencaoISSQN:
+                    case TiposTributacaoItemVenda.ISSQNIntegral:
+                    case TiposTributacaoItemVenda.ISSQNIntragralIPI:
+                        tipoItemVenda = "Servico";
+                        break;
+                    default:
+                        // Tax types not listed here get no totalizer and no product lines at all.
+                        continue;
+                }                
+
+                // Only ICMSCOD00 and ISSQN items are split by their tax percentage. Every other
+                // type falls under key 0, so it yields one totalizer for the whole tax type.
+                foreach (var y in x.GroupBy(i => i.TipoTributacao == TiposTributacaoItemVenda.ICMSCOD00 || i.TipoTributacao == TiposTributacaoItemVenda.ISSQN ? i.PercentualImposto : 0))
+                {                    
+                    // The ECF rate index comes from the first item of the group, so all items in
+                    // one rate group are expected to share it.
+                    codigoAliquota = obterCodigoTributacaoFisco(x.Key,y.First().IndiceAliquotaECF,y.Key);
+                    // The partial total counts only finalized items inside finalized sales.
+                    // Cancelled amounts are reported per product in ValorCancelamento instead.
+                    valorTotal = y.Where(i => i.Situacao == SituacoesItemVenda.Finalizado && i.Venda.Situacao == SituacoesVenda.Finalizada).Sum(i => i.ValorTotal);
+
+                    totalizadorParcial = new XElement("TotalizadorParcial");
+                    totalizadorParcial.Add(new XElement("Nome", codigoAliquota));
+                    totalizadorParcial.Add(new XElement("Valor", Util.ToString(valorTotal, "0.00", true)));
+
+                    XElement produtosServicos = new XElement("ProdutosServicos");
+
+                    foreach (var z in y.GroupBy(i => new { i.CodigoFiscal}))
+                    {
+                        string codigoGTIN = string.Empty;
+                        string codigoCEST = string.Empty;
+                        string codigoNCM = string.Empty;
+
+                        // An item counts as cancelled if the item itself was cancelled or its sale
+                        // was cancelled or deleted. Items in any other state fall into neither
+                        // list and are left out of every sum.
+                        List<ItemVenda> itensCancelados = z.Where(i => i.Situacao == SituacoesItemVenda.Cancelado || i.Venda.Situacao == SituacoesVenda.Cancelada || i.Venda.Situacao == SituacoesVenda.Excluida).ToList();
+                        List<ItemVenda> itensNaoCancelados = z.Where(i => i.Situacao == SituacoesItemVenda.Finalizado &&  i.Venda.Situacao == SituacoesVenda.Finalizada ).ToList();
+                        double quantidadeTotal = itensNaoCancelados.Sum(i => i.Quantidade);
+                        double valorTotalLiquido = itensNaoCancelados.Sum(i => i.ValorTotal);
+
+                        double valorDesconto = itensNaoCancelados.Where(i => i.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Valor).Sum(i => i.ValorDescontoAcrescimo);
+                        double valorAcrescimo = (itensNaoCancelados.Where(i => i.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Percentual).Sum(i => i.ValorDescontoAcrescimo));
+
+                        double valorCancelado = itensCancelados.Sum(i => i.ValorTotal);
+
+                        // The first item of the group supplies the description, unit and fiscal
+                        // codes for every line sharing this CodigoFiscal.
+                        ItemVenda item = z.FirstOrDefault();
+
+                        if (item != null)
+                        {
+                            XElement produto = new XElement(tipoItemVenda);
+
+                            produto.Add(new XElement("Descricao", item.DescricaoItem));
+
+                            // Items with neither a product nor a fuel record get no CodigoGTIN,
+                            // CodigoCEST or CodigoNCMSH elements.
+                            if (item.Produto != null && item.Produto.Id > 0)
+                            {
+                                if (item.Produto.CodigosBarras != null)
+                                {
+                                    // Only a barcode flagged as GTIN is used; when there are
+                                    // several, the first one wins.
+                                    if (item.Produto.CodigosBarras.Any(c => c.PadraoGTIN))
+                                    {
+                                        codigoGTIN = item.Produto.CodigosBarras.First(c => c.PadraoGTIN).CodigoBarra;
+                                    }
+                                }
+
+                                codigoCEST = item.Produto.CodigoCEST;
+                                codigoNCM = item.Produto.CodigoNCM;
+
+                                if (Util.IsNullOrTrimEmpty(codigoNCM))
+                                {
+                                    // An empty NCM is written as "00" so that the element is never
+                                    // blank.
+                                    codigoNCM = "00";
+                                }
+
+                                produto.Add(new XElement("CodigoGTIN", codigoGTIN ?? String.Empty));
+                                produto.Add(new XElement("CodigoCEST", codigoCEST ?? String.Empty));
+                                produto.Add(new XElement("CodigoNCMSH", codigoNCM));
+                            }
+                            else if (item.Combustivel != null && item.Combustivel.Id > 0)
+                            {                       
+                                // Fuel has no barcode, so CodigoGTIN stays empty in this branch.
+                                codigoCEST = item.Combustivel.CodigoCEST;
+                                codigoNCM = item.Combustivel.CodigoNCM;
+
+                                if (Util.IsNullOrTrimEmpty(codigoNCM))
+                                {
+                                    codigoNCM = "00";
+                                }
+
+                                produto.Add(new XElement("CodigoGTIN", codigoGTIN ?? String.Empty));
+                                produto.Add(new XElement("CodigoCEST", codigoCEST ?? String.Empty));
+                                produto.Add(new XElement("CodigoNCMSH", codigoNCM));
+                            }
+
+                            produto.Add(new XElement("CodigoProprio", item.CodigoFiscal));
+                            produto.Add(new XElement("Quantidade", Util.ToString(quantidadeTotal, "0.00", true)));
+                            produto.Add(new XElement("Unidade", item.SiglaUnidadeMedida));
+                            produto.Add(new XElement("ValorDesconto", Util.ToString(valorDesconto, "0.00", true)));
+                            produto.Add(new XElement("ValorAcrescimo", Util.ToString(valorAcrescimo, "0.00", true)));
+                            produto.Add(new XElement("ValorCancelamento", Util.ToString(valorCancelado, "0.00", true)));
+                            produto.Add(new XElement("ValorTotalLiquido", Util.ToString(valorTotalLiquido, "0.00", true)));
+
+                            produtosServicos.Add(produto);
+                        }
+
+                    }
+
+                    totalizadorParcial.Add(produtosServicos);
+                    totalizadoresParciais.Add(totalizadorParcial);
+                }
+            }
+
+            dadosReducaoZ.Add(totalizadoresParciais);
+
+            ecf.Add(dadosReducaoZ);
+            mensagem.Add(estabelecimento);
+            mensagem.Add(pafEcf);
+            mensagem.Add(ecf);
+
+            reducaoZ.Add(mensagem);
+
+            XDocument xmlDoc = new XDocument(reducaoZ);
+
+            #endregion            
+
+            string conteudoXML = xmlDoc.ToString(SaveOptions.DisableFormatting);
+            // The file name is read back from the NumeroFabricacao and DataReferencia elements, so
+            // it can only be built after those elements exist in the document.
+            string nomeArquivo = obterNomeArquivoXML_PAFECF(TiposArquivoXmlPAF.PAFECFReducaoZ, xmlDoc);
+
+            // The file is first filed as pending, unsigned. Signing and transmission happen later,
+            // in tratarEnvioArquivoPAF.
+            return salvarArquivoXmlPAF(TiposArquivoXmlPAF.PAFECFReducaoZ, SituacaoTransmissaoArquivoXmlPAF.ArquivoXMLPendente, conteudoXML, false, nomeArquivo);
         }
 
         #endregion

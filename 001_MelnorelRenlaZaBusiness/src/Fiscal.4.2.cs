@@ -1,6 +1,5 @@
 using Melnorel.RenlaZa.Business.ArquivosFiscais;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.Config.Mapeamentos.Fiscal;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using NHibernate;

@@ -3,7 +3,6 @@ namespace Melnorel.RenlaZa.Business
     using Melnorel.RenlaZa.Business.ArquivosFiscais;
     using Melnorel.RenlaZa.Data;
     using Melnorel.RenlaZa.Data.Enum;
-    using Melnorel.RenlaZa.Data.TempVO;
     using Melnorel.RenlaZa.Reports;
     using log4net;
     using NHibernate.Criterion;

@@ -12,14 +12,12 @@
  */
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Driver;
 using Melnorel.RenlaZa.ECF;
 using Melnorel.RenlaZa.ImpressoraNaoFiscal;
 using Melnorel.RenlaZa.MID;
 using Melnorel.RenlaZa.Reports;
 using Melnorel.RenlaZa.SAT;
 using Melnorel.RenlaZa.TEFDedicado;
-using Melnorel.RenlaZa.TEFDedicado.HSBC;
 using Melnorel.RenlaZa.TEFDiscado;
 using NHibernate;
 using NHibernate.Criterion;

@@ -9,7 +9,7 @@
  * or the prompt is not confirmed, and it checks passwords through RecuperarPorSenha.
  */
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.CacheDados;
+using static Melnorel.RenlaZa.Data.CacheDados;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using NHibernate.Criterion;

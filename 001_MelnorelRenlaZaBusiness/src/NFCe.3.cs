@@ -1,7 +1,5 @@
-using ACBrFramework.CTe;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.DFe;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Linq;
@@ -12,7 +10,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Xml.Serialization;
-using detalheOperacao = ACBrFramework.CTe.detalheOperacao;
 using Produto = Melnorel.RenlaZa.Data.Produto;
 using TipoDocumentoTrabalho = Melnorel.RenlaZa.Data.Enum.TipoDocumentoTrabalho;
 

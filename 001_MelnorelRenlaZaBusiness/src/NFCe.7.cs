@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using Melnorel.RenlaZa.Business.XML_NFe_NFCe_2.Geracao.NFe;
-using Melnorel.RenlaZa.Business.XML_NFe_NFCe_2.Geracao.NFCe;
 using NHibernate;
 using NHibernate.Criterion;
 using Melnorel.RenlaZa.Data;

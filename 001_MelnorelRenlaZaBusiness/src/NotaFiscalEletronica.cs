@@ -21,7 +21,6 @@ using NHibernate;
 using NHibernate.Criterion;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.Dados32;
 using System.Linq;
 using System.Globalization;
 using Melnorel.RenlaZa.SAT;

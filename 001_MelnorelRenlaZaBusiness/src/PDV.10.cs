@@ -9,12 +9,8 @@
  * ObterValorRecebidoDinheiroLiquido for the net cash.
  */
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.Caixa;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Data.Response;
-using Melnorel.RenlaZa.Data.Wi_Fi;
-using Melnorel.RenlaZa.Data.Wi_Fi.MensagensIO;
 using Melnorel.RenlaZa.ECF;
 using System;
 using System.Collections.Generic;

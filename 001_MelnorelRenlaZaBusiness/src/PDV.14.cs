@@ -8,9 +8,7 @@
  * a question or for a supervisor password mid-way. The payment restrictions found along the way
  * are copied to DadosProximoItemVenda only when every check passes.
  */
-using Melnorel.RenlaZa.ACBr;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.Agendamentos;
 using Melnorel.RenlaZa.Data.Enum;
 using System;
 using System.Linq;

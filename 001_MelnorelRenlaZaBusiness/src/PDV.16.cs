@@ -14,7 +14,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.Data.Enum;
 using NHibernate.Criterion;
-using Melnorel.RenlaZa.UI.Resources.ConstResources;
 using Melnorel.RenlaZa.UI.Resources;
 using System.Net.NetworkInformation;
 using Microsoft.Win32;

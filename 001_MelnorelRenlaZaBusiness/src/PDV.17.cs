@@ -15,8 +15,6 @@ using System.Linq;
 using System.Text;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.WebService.Entidades;
-using Melnorel.RenlaZa.Data.DTO;
 using Melnorel.RenlaZa.Data.Interfaces;
 using NHibernate;
 using RestSharp;

@@ -1,43 +1,21 @@
 using System;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Business.DAO;
-using Melnorel.RenlaZa.Data.Filtro;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Data.Auxiliar;
-using Melnorel.RenlaZa.Data.ECF;
-using Melnorel.RenlaZa.Data.TEF;
 using System.Collections.Concurrent;
 using NHibernate.Linq;
 using System.Data.SqlClient;
 using System.IO.Compression;
-using Melnorel.RenlaZa.Data.Exceptions;
-using Melnorel.RenlaZa.Data.FiscalOnline;
 using FirebirdSql.Data.FirebirdClient;
-using Melnorel.RenlaZa.Business.Sincronizador;
-using Melnorel.RenlaZa.Business.Sincronizador.Mapeamento;
 using System.Security.Cryptography;
 using System.Xml.Serialization;
 using System.Xml.Xsl;
 using System.Xml.XPath;
 using Microsoft.Win32;
-using Melnorel.RenlaZa.Business.Util;
-using Melnorel.RenlaZa.Data.PreRegistro;
 using NHibernate;
 using NHibernate.Transform;
-using Melnorel.RenlaZa.Data.Auxiliar.IB;
-using Melnorel.RenlaZa.Data.PreRegistro.ResponseModels;
 using System.Security.Principal;
-using Melnorel.RenlaZa.Business.SAT;
-using Melnorel.RenlaZa.ImpressaoFiscalIES;
-using Melnorel.RenlaZa.Business.NFSe;
 using Melnorel.RenlaZa.ImpressoraNaoFiscal;
-using Melnorel.RenlaZa.Data.Netuno;
-using Melnorel.RenlaZa.Data.ConectarAuto.Propriedades;
-using Melnorel.RenlaZa.Data.ConectarAuto.Propriedades.Arquivos;
-using Melnorel.RenlaZa.Data.ConectarAuto.Propriedades.Configuracoes;
-using Melnorel.RenlaZa.Data.ConectarAuto.Propriedades.Estados;
-using Melnorel.RenlaZa.Data.ConectarAuto.Mensagens;
 
 
 namespace Melnorel.RenlaZa.Business
@@ -201,6 +179,17 @@ namespace Melnorel.RenlaZa.Business
         {
             // The cast picks the overload that takes an integrated-system payment, here with none.
             return RealizarPagamento(formaPgto, condicaoPgto, (PagamentoEfetuadoSistemaIntegrado)null, valorPgto, verificarPermissaoPagamento);
+        }
+
+
+        /// <summary>
+        /// Define o ID da conta contábil do item rando.
+        /// </summary>
+        public static Nullable<int> DefinirIdContaContabilItemVenda(ItemVenda itemVenda, Venda venda)
+        {
+            // Public entry point that hands the work to the private resolver below; it returns
+            // null when no account applies.
+            return definirIdContaContabilItemVenda(itemVenda, venda);
         }
         
     }

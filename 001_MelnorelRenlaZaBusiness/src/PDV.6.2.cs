@@ -6,11 +6,8 @@ using System.IO;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Data.Util;
 using Iesi.Collections.Generic;
-using Melnorel.RenlaZa.TEFDedicado.CliSiTEF;
 
-using Melnorel.RenlaZa.Data.DB;
 
 namespace Melnorel.RenlaZa.Business
 {

@@ -11,36 +11,20 @@
  * Pagamento.AdicionarPagamento is reached.
  */
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.AutoAtendimento;
-using Melnorel.RenlaZa.Data.Cotacoes;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Iesi.Collections.Generic;
 using Melnorel.RenlaZa.ComunicacaoPFSOA.Business;
 using Melnorel.RenlaZa.ComunicacaoPFSOA.Enum;
-using Melnorel.RenlaZa.Data.FidelidadeCLub;
-using Melnorel.RenlaZa.Data.Pedidos;
-using Melnorel.RenlaZa.Data.QROrders;
-using Melnorel.RenlaZa.NFe;
 using Melnorel.RenlaZa.SAT;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Melnorel.RenlaZa.Data.Telemedicina;
-using Melnorel.RenlaZa.Data.Campanha;
-using Melnorel.RenlaZa.Data.Limbo;
 using static Melnorel.RenlaZa.Data.CacheDados;
-using Melnorel.RenlaZa.Data.MID;
 using System.Security.Principal;
-using Melnorel.RenlaZa.Data.LimboProgramacoesPromocionais;
 using System.Web.UI.WebControls;
-using Melnorel.RenlaZa.Data.CPScanner;
-using Melnorel.RenlaZa.Data.Carregamento;
-using Melnorel.RenlaZa.Data.Enum.NotaFiscalBaixaEstoqueAutomatica;
-using Melnorel.RenlaZa.NotaRoboRe;
 using System.Data.SqlTypes;
-using Melnorel.RenlaZa.Data.Enum.Carregamento;
 
 namespace Melnorel.RenlaZa.Business
 {

@@ -14,7 +14,6 @@ using NHibernate;
 using NHibernate.Criterion;
 
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.DAO;
 using Melnorel.RenlaZa.ECF;
 using Melnorel.RenlaZa.ECF.Util;
 using Melnorel.RenlaZa.Gaveta;

@@ -781,6 +781,45 @@ namespace Melnorel.RenlaZa.Business
         {
             cancelarPagamentos(null, null, trocaFormasPagamento);
         }
+
+
+
+
+        public static bool ConsultouIntegradorFiscalVenda { get; private set; }
+
+
+        /// <summary>
+        /// Returns the sale's CRMBonus record, or null, together with the verdict. A sale with no
+        /// record, or whose bonus was not used, is always allowed. When the bonus was used, a sale
+        /// already Cancelada is allowed, a NormalComPagamento sale is allowed only if the operator
+        /// passes PIN validation, and any other state is refused.
+        /// </summary>
+        private static bool permitirCancelamentoCRMBonus(Data.Venda venda, out Data.CRMBonus crmbonus)
+        {
+            //Take(1), pois a query pode retornar mais de um item sendo que deveria ser apenas um
+            crmbonus = Sistema.Sessao.QueryOver<Data.CRMBonus>().Where(x => x.Venda.Id == venda.Id).Take(1).SingleOrDefault();
+            if (crmbonus == null)
+                return true;
+
+            if (crmbonus.UsouBonus)
+            {
+                var result = venda.Situacao == SituacoesVenda.Cancelada;
+                if (venda.Situacao == SituacoesVenda.NormalComPagamento)
+                {
+                    var telefone = crmbonus.NumeroTelefone;
+                    // Falls back to the first phone of the sale's customer when the record has no
+                    // number. If both are missing, the last argument of the PIN dialog is true.
+                    if (telefone.IsNullOrEmpty() && venda?.Cliente?.Telefones != null)
+                        telefone = venda?.Cliente?.Telefones.Select(x => x.NumeroTelefone).FirstOrDefault();
+
+                    result = CacheDados.ComunicacaoUsuario.ApresentarValidacaoPinCRMBonus(venda, telefone, telefone.IsNullOrEmpty());
+                }
+
+                return result;
+            }
+
+            return true;
+        }
         #endregion
     }
 }

@@ -502,6 +502,73 @@ namespace Melnorel.RenlaZa.Business
             }
         }
 
+
+        private static void gravarPerfilGenericoTerminal(PerfilGenerico perfil, String valor, int idTerminal)
+        {
+
+            ISession sessao = Sistema.Sessao;
+            DAO.LimparSessaoAcessoBancoDados(sessao);
+            ITransaction transaction = sessao.BeginTransaction();
+
+            try
+            {
+                ValorPerfil valorPerfil = null;
+                // A new value row is created when no value of this terminal exists yet; values of
+                // other terminals or system-wide values never match, so they are never overwritten
+                // here.
+                if (perfil.Valores == null || (CacheDados.ExecutandoAplicativoPDA && perfil.Valores.Any(delegate (ValorPerfil p) { return p.PDA != null && idTerminal.Equals(p.PDA.Id); }) == false)
+                                        || (!CacheDados.ExecutandoAplicativoPDA && perfil.Valores.Any(delegate (ValorPerfil p) { return p.PDV != null && idTerminal.Equals(p.PDV.Id); }) == false))
+                {
+                    perfil.Valores = perfil.Valores ?? new HashedSet<ValorPerfil>();
+                    valorPerfil = new ValorPerfil()
+                    {
+                        PerfilGenerico = new PerfilGenerico() { Id = perfil.Id },
+                        Valor = valor ?? String.Empty
+                    };
+                    if (CacheDados.ExecutandoAplicativoPDA)
+                    {
+                        // With idTerminal 0 the value carries no terminal and so takes the
+                        // system-wide form.
+                        valorPerfil.PDA = idTerminal != 0 ? new PDA() { Id = idTerminal } : null;
+                        valorPerfil.PDV = null;
+                    }
+                    else
+                    {
+                        valorPerfil.PDA = null;
+                        valorPerfil.PDV = idTerminal != 0 ? new PDV() { Id = idTerminal } : null;
+                    }
+                    perfil.Valores.Add(valorPerfil);
+                    sessao.Save(valorPerfil);
+                }
+                else
+                {
+                    if (CacheDados.ExecutandoAplicativoPDA)
+                    {
+                        // First is safe here because the condition above guarantees a matching
+                        // value for this terminal type.
+                        valorPerfil = perfil.Valores.First(delegate (ValorPerfil p) { return p.PDA != null && idTerminal.Equals(p.PDA.Id); });
+                        valorPerfil.PDV = null;
+                    }
+                    else
+                    {
+                        valorPerfil = perfil.Valores.First(delegate (ValorPerfil p) { return p.PDV != null && idTerminal.Equals(p.PDV.Id); });
+                        valorPerfil.PDA = null;
+                    }
+                    valorPerfil.Valor = valor ?? String.Empty;
+                    valorPerfil.PerfilGenerico = perfil;
+                    sessao.Update(valorPerfil);
+                }
+
+                transaction.Commit();
+
+            }
+            catch (Exception ex)
+            {
+                System.Console.WriteLine(Util.GetExceptionDetails(ex));
+                transaction.Rollback();
+            }
+        }
+
         #endregion
     }
 }

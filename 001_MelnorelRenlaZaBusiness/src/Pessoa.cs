@@ -15,7 +15,6 @@ using Melnorel.RenlaZa.Data;
 using System.Collections;
 using NHibernate.Criterion;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.Uteis;
 using NHibernate;
 using Melnorel.RenlaZa.Data.Interfaces;
 using NHibernate.SqlCommand;

@@ -19,7 +19,6 @@ using NHibernate;
 using System.Data;
 using NHibernate.Criterion;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Data.Exceptions;
 using NHibernate.SqlCommand;
 using NHibernate.Transform;
 using Melnorel.RenlaZa.Data.Enum;

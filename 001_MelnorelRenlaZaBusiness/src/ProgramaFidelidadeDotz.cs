@@ -1,5 +1,4 @@
 using Melnorel.RenlaZa.Business.DotzEarnManager;
-using Melnorel.RenlaZa.Business.DotzSessionManager;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;

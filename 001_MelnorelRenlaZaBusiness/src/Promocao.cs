@@ -18,7 +18,6 @@ using NHibernate;
 using NHibernate.Criterion;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Business.WebServiceMDAPromocoes;
 using System.ServiceModel;
 
 namespace Melnorel.RenlaZa.Business

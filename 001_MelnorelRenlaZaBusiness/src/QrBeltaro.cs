@@ -9,7 +9,6 @@
  * records left by a crash. Static fields carry results between calls, so flows run one at a time.
  */
 using Melnorel.RenlaZa.Business;
-using Melnorel.RenlaZa.Business.Interfaces;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;

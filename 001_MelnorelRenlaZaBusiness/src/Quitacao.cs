@@ -17,7 +17,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using Melnorel.RenlaZa.Data.Custom;
 using System.Windows.Input;
 using PF = Melnorel.RenlaZa.Data.Enum.PerfisLogicos;
 

@@ -13,11 +13,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Data;
 using System.IO;
-using Melnorel.RenlaZa.Data.Excecoes;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Data.Retornos;
 
 namespace Melnorel.RenlaZa.Business
 {

@@ -1053,6 +1053,41 @@ namespace Melnorel.RenlaZa.Business
             transacoesTEFDiscado.Add(transacaoTEFDiscado);
             return imprimirComprovantesTEFDiscado(transacoesTEFDiscado, relatorioGerencial);
         }
+
+
+        /// <summary>
+        /// Método que recupera todas as pendências de um determinado sistema TEF
+        /// </summary>
+        /// <param name="sistemaTEF">Sistema TEF do qual deve-se recuperar as pendências</param>
+        /// <returns>Retorna a lista de pendências encontrada</returns>
+        private static List<PendenciaTEF> recuperarPendencias(SistemasTEF sistemaTEF)
+        {
+            // The session is cleared before the query so the pending records are read fresh from
+            // the database and not from entities cached in the session.
+            DAO.LimparSessaoAcessoBancoDados(Sistema.Sessao);
+
+            NHibernate.ICriteria criteria = Sistema.Sessao.CreateCriteria(typeof(PendenciaTEF))
+                .Add(Restrictions.Eq("IdPDV", (int)Sistema.NumeroTerminal));
+
+            // For PGWeb, records with a null SistemaTEFNumerico are also treated as its own.
+            if (sistemaTEF == SistemasTEF.PGWeb)
+            {
+                        criteria.Add(Restrictions.Or(
+                         Restrictions.Eq("SistemaTEFNumerico", (short)sistemaTEF),
+                         Restrictions.IsNull("SistemaTEFNumerico")));
+            }
+            else
+            {
+                criteria.Add(Restrictions.Eq("SistemaTEFNumerico", (short)sistemaTEF));
+            }
+
+            // One level deeper than ComInfoVendaPagamentos, so the payments of the linked
+            // operations are loaded along with the pending records.
+            const int nivelDetalhe = DAO.ComInfoVendaPagamentos+1;
+
+            return DAO.RecuperarListaObjetosComCriteriaEUnproxyTree<PendenciaTEF>(Sistema.Sessao,
+                                                                        criteria, nivelDetalhe);
+        }
         #endregion
     }
 }

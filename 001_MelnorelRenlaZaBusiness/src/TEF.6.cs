@@ -11,15 +11,10 @@
 using System;
 using System.Collections.Generic;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.Cupom;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.TEF;
 using System.Linq;
 using Error = Melnorel.RenlaZa.Data.TEF.Errors;
 using System.IO;
-using Melnorel.RenlaZa.Data.Exceptions;
-using Melnorel.RenlaZa.TEFSeicon;
-using Melnorel.RenlaZa.Data.Enum.TEF;
 using PaymentStatus = Melnorel.RenlaZa.Data.Enum.PaymentStatus;
 using Veloe = Melnorel.RenlaZa.TEFDedicado.Veloe;
 using QrBeltaro = Melnorel.RenlaZa.TEFDedicado.QrBeltaro;

@@ -24,14 +24,8 @@ using Melnorel.RenlaZa.ECF;
 using System.Windows;
 using System.Net.Http;
 using Enum = System.Enum;
-using Melnorel.RenlaZa.Business.Rest;
-using Melnorel.RenlaZa.Business.Rest.Entities;
 using Melnorel.RenlaZa.Reports;
 using Melnorel.RenlaZa.UI.Resources;
-using Melnorel.RenlaZa.Business.WSProMod;
-using Melnorel.RenlaZa.UI.Resources.Cliente.UpdateCadastro.Views;
-using Melnorel.RenlaZa.Business.Resource;
-using Melnorel.RenlaZa.Business.Rest.Entities.Output.Text;
 
 namespace Melnorel.RenlaZa.Business
 {

@@ -21,9 +21,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.TEFDiscado;
-using Melnorel.RenlaZa.TEFDiscado.Enum;
-using Melnorel.RenlaZa.TEFDiscado.Interfaces;
-using Melnorel.RenlaZa.TEFDiscado.Resources;
 
 namespace Melnorel.RenlaZa.Business
 {

@@ -17,13 +17,11 @@ using NHibernate.Criterion;
 using Melnorel.RenlaZa.TEFDedicado;
 using Melnorel.RenlaZa.TEFDiscado;
 using Melnorel.RenlaZa.MID;
-using Melnorel.RenlaZa.Data.MID;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using NHibernate;
 using System.Collections;
-using Melnorel.RenlaZa.Data.Nominacao;
 
 namespace Melnorel.RenlaZa.Business
 {
@@ -246,6 +244,13 @@ namespace Melnorel.RenlaZa.Business
         public static bool RealizarTransacaoDTEF(ConjuntoTransacoesDTEF conjuntoTransacoesDTEF, double valorPgto, FuncoesTEF funcao, ref TransacaoDTEF transacaoRealizada, Venda vendaAtual, int numeroControleTransacaoOriginal)
         {
             return RealizarTransacaoDTEF(conjuntoTransacoesDTEF, valorPgto, funcao, ref transacaoRealizada, vendaAtual, numeroControleTransacaoOriginal, null);
+        }
+
+
+
+        public static bool VerificarExistenciaComprovanteAImprimir(Melnorel.RenlaZa.Data.TransacaoTEFDiscado transacao)
+        {
+            return Melnorel.RenlaZa.TEFDiscado.Funcoes.VerificarExistenciaComprovanteAImprimir(transacao);
         }
     }
 }

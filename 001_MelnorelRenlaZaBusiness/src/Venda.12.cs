@@ -10,8 +10,6 @@
 namespace Melnorel.RenlaZa.Business
 {
     using Melnorel.RenlaZa.Business.ServicosIpiranga;
-    using Melnorel.RenlaZa.Business.WebSockets;
-    using Melnorel.RenlaZa.Business.WebSockets.Clients;
     using Melnorel.RenlaZa.Data;
     using Melnorel.RenlaZa.Data.Enum;
     using System;

@@ -7,13 +7,11 @@ using System.Linq;
 
 using FirebirdSql.Data.FirebirdClient;
 
-using Melnorel.RenlaZa.Business.Auxiliar;
 using Melnorel.RenlaZa.ComunicacaoPFSOA;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.ECF;
 using Melnorel.RenlaZa.ECF.Instrucoes;
-using Melnorel.RenlaZa.Fonte;
 using Melnorel.RenlaZa.Reports;
 
 using NHibernate;

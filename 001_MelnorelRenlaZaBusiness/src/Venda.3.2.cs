@@ -887,6 +887,31 @@ namespace Melnorel.RenlaZa.Business
 
             return result;
         }
+
+
+
+
+        /// <summary>
+        /// Returns a marker line and a signature line of 36 underscores when the sale has a
+        /// SmartPos customer signature, otherwise an empty string.
+        /// </summary>
+        public static string AdicionarAssinaturaDanfe(Data.Venda venda)
+        {
+            StringBuilder textoComplDanfe = new StringBuilder();
+
+            if (!Util.IsNullOrTrimEmpty(venda.assinaturaClienteSmartPos))
+            {
+                // The literal marker text is written here, not the signature content itself.
+                string blocoAssinaturaClienteSmartPos = "@AssinaturaClienteSmartPos@";
+                textoComplDanfe.AppendLine(blocoAssinaturaClienteSmartPos);
+
+                //Adiciona linha "Assinatura:" com os underlines abaixo da imagem
+                string blocoAssinatura = "ASSINATURA: " + new string('_', 36);
+                textoComplDanfe.AppendLine(blocoAssinatura);
+            }
+
+            return textoComplDanfe.ToString();
+        }
         #endregion
     }
 }

@@ -7,7 +7,6 @@ using Melnorel.RenlaZa.Data.Enum;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.SqlCommand;
-using Melnorel.RenlaZa.Data.VO;
 
 namespace Melnorel.RenlaZa.Business
 {
@@ -679,6 +678,17 @@ namespace Melnorel.RenlaZa.Business
                 .SetProjection(Projections.Max("Id"))
                 .UniqueResult<int>();
         }
+
+		/// <summary>
+		/// Returns true when at least one active item's product belongs to a level-1 group flagged
+		/// Lubrificante.
+		/// </summary>
+		public static bool VerificarSeVendaContemItensLubrificante(Data.Venda venda)
+		{
+			// Items with no Produto or no ProdutoNivel1 are skipped by the null checks instead of
+			// throwing, and inactive items never count.
+			return venda.Itens.Any(i => i.Produto != null && i.Produto.ProdutoNivel1 != null && i.Produto.ProdutoNivel1.Lubrificante && i.Situacao == SituacoesItemVenda.Ativo);
+		}
 
         #endregion RecuperarPor
 

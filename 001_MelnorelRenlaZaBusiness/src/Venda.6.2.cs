@@ -6,7 +6,6 @@ namespace Melnorel.RenlaZa.Business
 {
     using global::Melnorel.RenlaZa.Data;
     using global::Melnorel.RenlaZa.Data.Enum;
-    using global::Melnorel.RenlaZa.Util;
     using NHibernate;
     using NHibernate.Criterion;
     using System.Linq;

@@ -49,7 +49,7 @@ namespace Melnorel.RenlaZa.Data
     }
 
     /// <summary>
-    /// Values run without gaps from 1 to 19, so 0 matches no member.
+    /// Values run without gaps from 1 to 26, so 0 matches no member.
     /// </summary>
     public enum TiposTotalizadorParcialReducaoZ
     {
@@ -71,7 +71,15 @@ namespace Melnorel.RenlaZa.Data
         TotalCancelamentosICMS = 16,
         TotalCancelamentosISSQN = 17,
         TotalCancelamentosOperacoesNaoFiscais = 18,
-        TotalIOF = 19
+        TotalIOF = 19,
+        // Totalizadores que só os drivers de ECF (017) distinguem ao ler a redução Z
+        DT1703Nao_Tributado = 20,
+        DT1706Diferenca_IDEnt_ISS = 21,
+        DT1707Servicos = 22,
+        DT1710ArredondamentoDeISS = 23,
+        ValoresAcrescimoItemInternoICMS = 24,
+        ValoresCancelamentoItemInternoICMS = 25,
+        ValoresDescontoItemInternoICMS = 26
     }
 
     /// <summary>

@@ -736,7 +736,7 @@ namespace Melnorel.RenlaZa.ECF
 		{
 			// The drawer status is always reported as a check error, never as open or closed.
 			// Drawer-dependent flows therefore take their error path.
-			return TiposStatusGaveta.ErroVerificacaoEstadoGaveta;
+			return TiposStatusGaveta.Indeterminado;
 		}
 
 		/// <summary>

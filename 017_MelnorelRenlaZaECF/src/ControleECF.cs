@@ -241,7 +241,7 @@ namespace Melnorel.RenlaZa.ECF {
 				string log = acao.ToString().Replace("Melnorel.RenlaZa.ECF.", string.Empty);
 				log = log + "(" + Util.LerPropriedadesObjeto(acao) + ")";
 				log += tentativaAtual > 0 ? (" - Tentativa " + (tentativaAtual + 1).ToString()) : string.Empty;
-				Util.GerarLog(TiposLog.Desenvolvimento, log, TiposLogComunicacao.Recebimento);
+				Util.GerarLog(TiposLog.Desenvolvimento, log, TiposLogComunicacao.Entrada);
 
 				ControleECF.UltimoRetornoECF = new RetornoECF();
 				ControleECF.UltimoRetornoECF.SucessoComando = true;
@@ -279,7 +279,7 @@ namespace Melnorel.RenlaZa.ECF {
 					if (retornoDetalhado != null && retornoDetalhado.EndsWith("\r\n"))
 						retornoDetalhado = retornoDetalhado.Substring(0, retornoDetalhado.Length - 2);
 					log = log + "Retorno: " + (retornoDetalhado ?? "Nenhum");
-					Util.GerarLog(TiposLog.Desenvolvimento, log, TiposLogComunicacao.Envio);
+					Util.GerarLog(TiposLog.Desenvolvimento, log, TiposLogComunicacao.Saida);
 				}
 
 				#region Aguardar Tentativa
@@ -304,7 +304,7 @@ namespace Melnorel.RenlaZa.ECF {
 						acao.Executar(ecf);
 						return UltimoRetornoECF;
 					}
-				} else if (acao.TipoRetornoComando == TipoRetornoComandoECF.ComandoRetornoNaoNumericoPossivel) { //Caso possivel, aceitar o sucesso do comando sem retorno se informado em nivel de app
+				} else if (acao.TipoRetornoComando == TipoRetornoComandoECF.ComandoSemRetorno || acao.TipoRetornoComando == TipoRetornoComandoECF.ComandoRetornoNaoNumericoPossivel) { //Caso possivel, aceitar o sucesso do comando sem retorno se informado em nivel de app
 					comandoSucesso = true;
 				} else if (acao.Resultado != null) {
 					string resultado = acao.Resultado.ToString();

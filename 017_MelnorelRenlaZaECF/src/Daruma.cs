@@ -235,45 +235,45 @@ namespace Melnorel.RenlaZa.ECF
 
 			totalOperacoes = Math.Round(Util.ToDouble(sResultado[7]) / 100.0, 2);
 			if (totalOperacoes > 0)
-				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.AcrescimoICMS, ValorTotalizador = totalOperacoes });
+				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalAcrescimosICMS, ValorTotalizador = totalOperacoes });
 
 			totalOperacoes = Math.Round(Util.ToDouble(sResultado[8]) / 100.0, 2);
 			if (totalOperacoes > 0)
-				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.AcrescimoISSQN, ValorTotalizador = totalOperacoes });
+				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalAcrescimosISSQN, ValorTotalizador = totalOperacoes });
 
 			totalOperacoes = Math.Round(Util.ToDouble(sResultado[5]) / 100.0, 2);
 			if (totalOperacoes > 0)
-				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.CancelamentoICMS, ValorTotalizador = totalOperacoes });
+				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalCancelamentosICMS, ValorTotalizador = totalOperacoes });
 
 			totalOperacoes = Math.Round(Util.ToDouble(sResultado[6]) / 100.0, 2);
 			if (totalOperacoes > 0)
-				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.CancelamentoISSQN, ValorTotalizador = totalOperacoes });
+				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalCancelamentosISSQN, ValorTotalizador = totalOperacoes });
 
 			totalOperacoes = Math.Round(Util.ToDouble(sResultado[3]) / 100.0, 2);
 			if (totalOperacoes > 0)
-				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.DescontoICMS, ValorTotalizador = totalOperacoes });
+				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalDescontosICMS, ValorTotalizador = totalOperacoes });
 
 			totalOperacoes = Math.Round(Util.ToDouble(sResultado[4]) / 100.0, 2);
 			if (totalOperacoes > 0)
-				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.DescontoISSQN, ValorTotalizador = totalOperacoes });
+				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalDescontosISSQN, ValorTotalizador = totalOperacoes });
 
 			// Isenção, não incidência and substituição each have two raw fields that are summed
 			// after each is rounded separately.
 			totalOperacoes = Math.Round(Util.ToDouble(sResultado[12]) / 100.0, 2) + Math.Round(Util.ToDouble(sResultado[13]) / 100.0, 2);
 			if (totalOperacoes > 0)
-				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.IsencaoICMS, ValorTotalizador = totalOperacoes });
+				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.IsentoICMS, ValorTotalizador = totalOperacoes });
 
 			totalOperacoes = Math.Round(Util.ToDouble(sResultado[18]) / 100.0, 2) + Math.Round(Util.ToDouble(sResultado[19]) / 100.0, 2);
 			if (totalOperacoes > 0)
-				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.IsencaoISSQN, ValorTotalizador = totalOperacoes });
+				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.IsentoISSQN, ValorTotalizador = totalOperacoes });
 
 			totalOperacoes = Math.Round(Util.ToDouble(sResultado[14]) / 100.0, 2) + Math.Round(Util.ToDouble(sResultado[15]) / 100.0, 2);
 			if (totalOperacoes > 0)
-				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.NaoIncidenciaICMS, ValorTotalizador = totalOperacoes });
+				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.NaoIncidenteICMS, ValorTotalizador = totalOperacoes });
 
 			totalOperacoes = Math.Round(Util.ToDouble(sResultado[20]) / 100.0, 2) + Math.Round(Util.ToDouble(sResultado[21]) / 100.0, 2);
 			if (totalOperacoes > 0)
-				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.NaoIncidenciaISSQN, ValorTotalizador = totalOperacoes });
+				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.NaoIncidenteISSQN, ValorTotalizador = totalOperacoes });
 
 			totalOperacoes = Math.Round(Util.ToDouble(sResultado[10]) / 100.0, 2) + Math.Round(Util.ToDouble(sResultado[11]) / 100.0, 2);
 			if (totalOperacoes > 0)
@@ -285,20 +285,20 @@ namespace Melnorel.RenlaZa.ECF
 
 			totalOperacoes = Math.Round(Util.ToDouble(sResultado[24]) / 100.0, 2);
 			if (totalOperacoes > 0)
-				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.CancelamentoNaoFiscal, ValorTotalizador = totalOperacoes });
+				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalCancelamentosOperacoesNaoFiscais, ValorTotalizador = totalOperacoes });
 
 			totalOperacoes = Math.Round(Util.ToDouble(sResultado[23]) / 100.0, 2);
 			if (totalOperacoes > 0)
-				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.DescontoNaoFiscal, ValorTotalizador = totalOperacoes });
+				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalDescontosOperacoesNaoFiscais, ValorTotalizador = totalOperacoes });
 
 			totalOperacoes = Math.Round(Util.ToDouble(sResultado[25]) / 100.0, 2);
 			if (totalOperacoes > 0)
-				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.AcrescimoNaoFiscal, ValorTotalizador = totalOperacoes });
+				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalAcrescimosOperacoesNaoFiscais, ValorTotalizador = totalOperacoes });
 
 			// TotalNFNV is the sum of only those non-fiscal totalizers that were actually added
 			// above, not of field 22 as a whole.
 			if (total > 0)
-				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalNFNV, ValorTotalizador = total });
+				reducaoZ.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ { ReducaoZ = reducaoZ, TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalOperacoesNaoFiscais, ValorTotalizador = total });
 
 			#endregion
 
@@ -330,9 +330,9 @@ namespace Melnorel.RenlaZa.ECF
 					// 189.9 / 100 = 1.89.
 					totalAliq.ValorTotalizador = (Math.Truncate(valorTotalizador * totalAliq.Percentual) / 100);
 					if (tiposAliquota.StartsWith("2"))
-						totalAliq.TipoTotalizador = TiposTotalizadorParcialReducaoZ.ISSQN;
+						totalAliq.TipoTotalizador = TiposTotalizadorParcialReducaoZ.TributadoISSQN;
 					else
-						totalAliq.TipoTotalizador = TiposTotalizadorParcialReducaoZ.ICMS;
+						totalAliq.TipoTotalizador = TiposTotalizadorParcialReducaoZ.TributadoICMS;
 					totalAliq.ReducaoZ = reducaoZ;
 					reducaoZ.TotalizadoresParciais.Add(totalAliq);
 				}
@@ -454,7 +454,7 @@ namespace Melnorel.RenlaZa.ECF
 
 					totZmain.IndiceECF = (short)i;
 					totZmain.BaseCalculo = base_calculo;
-					totZmain.TipoTotalizador = TiposTotalizadorParcialReducaoZ.ICMS;
+					totZmain.TipoTotalizador = TiposTotalizadorParcialReducaoZ.TributadoICMS;
 
 					// The rate list can be shorter than 16 entries. In that case the totalizer
 					// stays ICMS with a zero percentage.
@@ -463,7 +463,7 @@ namespace Melnorel.RenlaZa.ECF
 						totZmain.Percentual = Math.Round((Util.ToDouble(Util.ObterApenasNumeros(sAliquota[i - 1])) / 100.0), 2);
 
 						if (!Util.IsNullOrTrimEmpty(sAliquota[i - 1]) && sAliquota[i - 1].ToUpper().StartsWith("S"))
-							totZmain.TipoTotalizador = TiposTotalizadorParcialReducaoZ.ISSQN;
+							totZmain.TipoTotalizador = TiposTotalizadorParcialReducaoZ.TributadoISSQN;
 					}
 
 					totalizadores.Add(totZmain);
@@ -479,11 +479,11 @@ namespace Melnorel.RenlaZa.ECF
 							break;
 						case 19:
 						case 20:
-							tipoTotalizador = TiposTotalizadorParcialReducaoZ.IsencaoICMS;
+							tipoTotalizador = TiposTotalizadorParcialReducaoZ.IsentoICMS;
 							break;
 						case 21:
 						case 22:
-							tipoTotalizador = TiposTotalizadorParcialReducaoZ.NaoIncidenciaICMS;
+							tipoTotalizador = TiposTotalizadorParcialReducaoZ.NaoIncidenteICMS;
 							break;
 						case 23:
 						case 24:
@@ -491,13 +491,13 @@ namespace Melnorel.RenlaZa.ECF
 							break;
 						case 25:
 						case 26:
-							tipoTotalizador = TiposTotalizadorParcialReducaoZ.IsencaoISSQN;
+							tipoTotalizador = TiposTotalizadorParcialReducaoZ.IsentoISSQN;
 							break;
 						case 27:
-							tipoTotalizador = TiposTotalizadorParcialReducaoZ.NaoIncidenciaISSQN;
+							tipoTotalizador = TiposTotalizadorParcialReducaoZ.NaoIncidenteISSQN;
 							break;
 						default:
-							tipoTotalizador = TiposTotalizadorParcialReducaoZ.NaoIncidenciaISSQN;
+							tipoTotalizador = TiposTotalizadorParcialReducaoZ.NaoIncidenteISSQN;
 							break;
 					}
 
@@ -519,39 +519,39 @@ namespace Melnorel.RenlaZa.ECF
 			// variable names do not describe the types they produce.
 			double total_nao_isencoes = Math.Round(Util.ToDouble(auxiliar[1]) / 100.0, 2);
 			if (total_nao_isencoes > 0)
-				totalizadores.Add(new TotalizadorParcialReducaoZ { TipoTotalizador = TiposTotalizadorParcialReducaoZ.DescontoICMS, BaseCalculo = total_nao_isencoes });
+				totalizadores.Add(new TotalizadorParcialReducaoZ { TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalDescontosICMS, BaseCalculo = total_nao_isencoes });
 
 			double total_isencoes = Math.Round(Util.ToDouble(auxiliar[2]) / 100.0, 2);
 			if (total_isencoes > 0)
-				totalizadores.Add(new TotalizadorParcialReducaoZ { TipoTotalizador = TiposTotalizadorParcialReducaoZ.AcrescimoICMS, BaseCalculo = total_isencoes });
+				totalizadores.Add(new TotalizadorParcialReducaoZ { TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalAcrescimosICMS, BaseCalculo = total_isencoes });
 
 			double total_subst_tribut = Math.Round(Util.ToDouble(auxiliar[3]) / 100.0, 2);
 			if (total_subst_tribut > 0)
-				totalizadores.Add(new TotalizadorParcialReducaoZ { TipoTotalizador = TiposTotalizadorParcialReducaoZ.CancelamentoICMS, BaseCalculo = total_subst_tribut });
+				totalizadores.Add(new TotalizadorParcialReducaoZ { TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalCancelamentosICMS, BaseCalculo = total_subst_tribut });
 
 			double total_cancel = Math.Round(Util.ToDouble(auxiliar[4]) / 100.0, 2);
 			if (total_cancel > 0)
-				totalizadores.Add(new TotalizadorParcialReducaoZ { TipoTotalizador = TiposTotalizadorParcialReducaoZ.DescontoISSQN, BaseCalculo = total_cancel });
+				totalizadores.Add(new TotalizadorParcialReducaoZ { TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalDescontosISSQN, BaseCalculo = total_cancel });
 
 			double total_descontos = Math.Round(Util.ToDouble(auxiliar[5]) / 100.0, 2);
 			if (total_descontos > 0)
-				totalizadores.Add(new TotalizadorParcialReducaoZ { TipoTotalizador = TiposTotalizadorParcialReducaoZ.AcrescimoISSQN, BaseCalculo = total_descontos });
+				totalizadores.Add(new TotalizadorParcialReducaoZ { TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalAcrescimosISSQN, BaseCalculo = total_descontos });
 
 			double total_acrescimos = Math.Round(Util.ToDouble(auxiliar[6]) / 100.0, 2);
 			if (total_acrescimos > 0)
-				totalizadores.Add(new TotalizadorParcialReducaoZ { TipoTotalizador = TiposTotalizadorParcialReducaoZ.CancelamentoISSQN, BaseCalculo = total_acrescimos });
+				totalizadores.Add(new TotalizadorParcialReducaoZ { TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalCancelamentosISSQN, BaseCalculo = total_acrescimos });
 
 			double total_trib_icms_iss = Math.Round(Util.ToDouble(auxiliar[7]) / 100.0, 2);
 			if (total_trib_icms_iss > 0)
-				totalizadores.Add(new TotalizadorParcialReducaoZ { TipoTotalizador = TiposTotalizadorParcialReducaoZ.DescontoNaoFiscal, BaseCalculo = total_trib_icms_iss });
+				totalizadores.Add(new TotalizadorParcialReducaoZ { TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalDescontosOperacoesNaoFiscais, BaseCalculo = total_trib_icms_iss });
 
 			double total_subst_tributaria = Math.Round(Util.ToDouble(auxiliar[8]) / 100.0, 2);
 			if (total_subst_tributaria > 0)
-				totalizadores.Add(new TotalizadorParcialReducaoZ { TipoTotalizador = TiposTotalizadorParcialReducaoZ.AcrescimoNaoFiscal, BaseCalculo = total_subst_tributaria });
+				totalizadores.Add(new TotalizadorParcialReducaoZ { TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalAcrescimosOperacoesNaoFiscais, BaseCalculo = total_subst_tributaria });
 
 			double total_descontos0709 = Math.Round(Util.ToDouble(auxiliar[9]) / 100.0, 2);
 			if (total_descontos0709 > 0)
-				totalizadores.Add(new TotalizadorParcialReducaoZ { TipoTotalizador = TiposTotalizadorParcialReducaoZ.CancelamentoNaoFiscal, BaseCalculo = total_descontos0709 });
+				totalizadores.Add(new TotalizadorParcialReducaoZ { TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalCancelamentosOperacoesNaoFiscais, BaseCalculo = total_descontos0709 });
 
 			return totalizadores;
 		}
@@ -887,7 +887,7 @@ namespace Melnorel.RenlaZa.ECF
 
 						if (percentualAliquota > 0)
 						{
-							aliquotas.Add(new AliquotaECF { IndiceECF = (short)(i + 1), Percentual = percentualAliquota, TipoAliquota = (tipoAliquota == "T" ? TipoImpostoECF.ICMS : TipoImpostoECF.ISSQN) });
+							aliquotas.Add(new AliquotaECF { IndiceECF = (short)(i + 1), Percentual = percentualAliquota, TipoAliquota = (tipoAliquota == "T" ? TipoImpostoECF.ICMS : TipoImpostoECF.ISS) });
 						}
 					}
 				}
@@ -1022,7 +1022,7 @@ namespace Melnorel.RenlaZa.ECF
 				if (dados.TipoOperacao == TipoOperacao.Desconto)
 					descontoAcrescimo = "D";
 
-				if (dados.TipoAcrescimoDesconto == TipoValorAcrescimoDesconto.Porcentagem)
+				if (dados.TipoAcrescimoDesconto == TipoAcrescimoDesconto.Percentual)
 					acrescimoDesconto = "%";
 
 				string valorAcrescimoDesconto = dados.ValorAcresDesc.ToString("0.00");
@@ -1167,7 +1167,7 @@ namespace Melnorel.RenlaZa.ECF
 					estadoGaveta = TiposStatusGaveta.Fechada;
 					break;
 				default:
-					estadoGaveta = TiposStatusGaveta.Desconhecida;
+					estadoGaveta = TiposStatusGaveta.Indeterminado;
 					break;
 			}
 
@@ -2200,5 +2200,63 @@ namespace Melnorel.RenlaZa.ECF
                 File.Move(destinoFinal, arquivoDestino);
 		}
 
+		#region MFD, inscrições e contadores
+
+		public void RealizarDownloadMFD(string Arquivo, string TipoDownload, string DadoInicial, string DadoFinal, string Usuario)
+		{
+			ControleECF.UltimoRetornoECF = DARUMA.AnalisarRetornoECF(DARUMA.rEfetuarDownloadMFD_ECF_Daruma(TipoDownload, DadoInicial, DadoFinal, Path.GetFileName(Arquivo)));
+		}
+
+		public void EfetuarDownloadMFD(DownloadMFDData dados)
+		{
+			RealizarDownloadMFD(dados.Path, "D", dados.Inicial.ToString("ddMMyy"), dados.Final.ToString("ddMMyy"), dados.Usuario.ToString());
+		}
+
+		public void EfetuarDownloadMFD(DownloadMFDCOO dados)
+		{
+			RealizarDownloadMFD(dados.Path, "C", dados.Inicial.ToString("000000"), dados.Final.ToString("000000"), dados.Usuario.ToString());
+		}
+
+		/// <summary>
+		/// Gera o texto a partir da MFD já baixada em ArquivoOrigem, como GerarArquivoMFDTexto.
+		/// </summary>
+		public void FormatarDadosMFD(string ArquivoOrigem, string ArquivoDestino, string FormatoDados, string TipoDownload, string DadoInicial, string DadoFinal, string Usuario)
+		{
+			ControleECF.UltimoRetornoECF = DARUMA.AnalisarRetornoECF(DARUMA.rGerarRelatorioOffline_ECF_Daruma("MFD", TipoDownload, DadoInicial, DadoFinal, "", ArquivoOrigem, ""));
+		}
+
+		/// <summary>
+		/// Informações que a DarumaFrameWork não fornece: o comando falha com a mensagem abaixo.
+		/// </summary>
+		private void informacaoIndisponivel(string informacao)
+		{
+			ControleECF.UltimoRetornoECF = new RetornoECF() { SucessoComando = false, TipoMensagem = TiposMensagemRetornoECF.ErroFatal, Mensagem = "A impressora Daruma não informa " + informacao + "." };
+		}
+
+		public string ObterInscricaoEstadual()
+		{
+			informacaoIndisponivel("a inscrição estadual");
+			return string.Empty;
+		}
+
+		public string ObterInscricaoMunicipal()
+		{
+			informacaoIndisponivel("a inscrição municipal");
+			return string.Empty;
+		}
+
+		public short ObterNumeroLoja()
+		{
+			informacaoIndisponivel("o número da loja");
+			return 0;
+		}
+
+		public List<int> ObterCOOsInicialFinalDia()
+		{
+			informacaoIndisponivel("os COOs inicial e final do dia");
+			return null;
+		}
+
+		#endregion
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Timers;
 
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.Exception;
 using Melnorel.RenlaZa.Data.Enum;
 
 namespace Melnorel.RenlaZa.ECF
@@ -271,7 +270,7 @@ namespace Melnorel.RenlaZa.ECF
         /// Starts at 1 so a default 0 is never mistaken for a real tax type.
         /// </summary>
         ICMS = 1,
-        ISSQN,
+        ISS,
     }
 
     public enum TipoOperacao
@@ -314,6 +313,14 @@ namespace Melnorel.RenlaZa.ECF
         ComprovanteCreditoDebito = 2,
         RelatorioGerencial = 3,
         ComprovanteOperacaoNaoFiscal = 4
+    }
+
+    /// <summary>
+    /// Tipo do equipamento gravado nos dados do ECF.
+    /// </summary>
+    public static class TipoEquipamentos
+    {
+        public const string ECFIF = "ECF-IF";
     }
 
     public enum TipoRetornoComandoECF

@@ -5,7 +5,6 @@ using System.IO;
 
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Enum;
 using API_BEMATECH = Melnorel.RenlaZa.ECF.API.BEMATECH;
 using API_ELGIN = Melnorel.RenlaZa.ECF.API.ELGIN;
 
@@ -1161,5 +1160,465 @@ namespace Melnorel.RenlaZa.ECF
         {
             return 48;
         }
+
+        #region Cupom fiscal
+
+        public void AbrirCupom(AberturaCupom dados)
+        {
+            try
+            {
+                ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_AbreCupomMFD((dados.CPFCliente ?? "").SubstringEx(29), (dados.NomeCliente ?? "").SubstringEx(30), (dados.EnderecoCliente ?? "").SubstringEx(79)));
+            }
+            catch (Exception ex)
+            {
+                throw new ECFException<AberturaCupom>(ex.Message, ex);
+            }
+        }
+
+        public void VenderItem(VendaItem dados)
+        {
+            try
+            {
+                bool icms = dados.TipoImposto != TipoImpostoECF.ISS;
+                string aliquota;
+                switch (dados.TipoTributacao)
+                {
+                    case TipoTributacaoECF.Isento: aliquota = icms ? "II" : "SI"; break;
+                    case TipoTributacaoECF.NaoIncidente: aliquota = icms ? "NN" : "SN"; break;
+                    case TipoTributacaoECF.SubstituicaoTributaria: aliquota = icms ? "FF" : "SF"; break;
+                    default: aliquota = dados.IndiceAliquotaECF > 0 ? dados.IndiceAliquotaECF.ToString("00") : (dados.PercentualAliquota * 100).ToString("0000"); break;
+                }
+                string valor = dados.DescontoAcrescimo.ToString("0.00");
+
+                ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_VendeItemDepartamento(dados.Codigo, dados.Descricao, aliquota,
+                    dados.ValorUnitario.ToString("0.000"), dados.Quantidade.ToString("0.000"),
+                    dados.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Acrescimo ? valor : "0,00",
+                    dados.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Desconto ? valor : "0,00", "01", (dados.UnidadeMedida ?? "").SubstringEx(2)));
+            }
+            catch (Exception ex)
+            {
+                throw new ECFException<VendaItem>(ex.Message, ex);
+            }
+        }
+
+        public void CancelarItem(CancelamentoItem dados)
+        {
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_CancelaItemGenerico(dados.Numero.ToString("000")));
+        }
+
+        public void IniciarFechamento(InicioFechamento dados)
+        {
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_IniciaFechamentoCupom(dados.TipoOperacao == TipoOperacao.Desconto ? "D" : "A",
+                dados.TipoAcrescimoDesconto == TipoAcrescimoDesconto.Percentual ? "%" : "$", dados.ValorAcresDesc.ToString("0.00")));
+        }
+
+        public void InformarPagamento(InformacaoPagamento dados)
+        {
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_EfetuaFormaPagamentoMFD((dados.IdentificacaoFormaPagamento ?? "").SubstringEx(16),
+                dados.Valor.ToString("0.00"), "1", dados.InformacaoAdicional ?? string.Empty));
+        }
+
+        public void InformarPagamentoNaoFiscal(InformacaoPagamento dados)
+        {
+            InformarPagamento(dados);
+        }
+
+        public void TerminarFechamento(TerminoFechamento dados)
+        {
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_TerminaFechamentoCupom(Sweda.tratarTextoComplementarCupom(dados.TextoComplementarCupom) ?? string.Empty));
+        }
+
+        public string VerificarSituacaoCupomFiscal()
+        {
+            short flag = 0;
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_FlagsFiscais(ref flag));
+            string retorno = string.Empty;
+            if (ControleECF.UltimoRetornoECF.SucessoComando)
+            {
+                if ((flag & 1) == 1) retorno += "|ABERTO|";
+                if ((flag & 2) == 2) retorno += "|SUBTOTALIZADO|";
+            }
+            return retorno;
+        }
+
+        public double ObterSubtotalCupomAberto()
+        {
+            string dado = new string(' ', 14);
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_SubTotal(ref dado));
+            return Util.ToDouble(dado.Replace('\0', ' ').Trim()) / 100;
+        }
+
+        public double ObterGT()
+        {
+            string dado = new string(' ', 18);
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_GrandeTotal(ref dado));
+            return Util.ToDouble(dado.Replace('\0', ' ').Trim()) / 100;
+        }
+
+        #endregion
+
+        #region Relatórios, leituras e comprovantes
+
+        public void EmitirLeituraX()
+        {
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_LeituraX());
+        }
+
+        /// <summary>
+        /// A leitura pela serial grava Retorno.txt na pasta dos arquivos fiscais (Path do Elgin.ini).
+        /// </summary>
+        private string executarLeituraSerial(Func<int> comando)
+        {
+            string caminhoArq = Path.Combine(Util.PastaArquivosFiscais, "Retorno.txt");
+            if (File.Exists(caminhoArq))
+                try { File.Delete(caminhoArq); }
+                catch { }
+
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(comando());
+            return ControleECF.UltimoRetornoECF.SucessoComando && File.Exists(caminhoArq) ? caminhoArq : string.Empty;
+        }
+
+        public string EmitirLeituraXSerial()
+        {
+            return executarLeituraSerial(() => API_ELGIN.Elgin_LeituraXSerial());
+        }
+
+        public void EmitirLeituraMemoriaFiscal(EmissaoLeituraMemoriaFiscalImpressaPorData dados)
+        {
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_LeituraMemoriaFiscalData(dados.Inicio.ToString("dd/MM/yy"), dados.Fim.ToString("dd/MM/yy"), dados.Completa ? "c" : "s"));
+        }
+
+        public void EmitirLeituraMemoriaFiscal(EmissaoLeituraMemoriaFiscalImpressaPorReducaoZ dados)
+        {
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_LeituraMemoriaFiscalReducao(dados.Inicio.ToString("0000"), dados.Fim.ToString("0000"), dados.Completa ? "c" : "s"));
+        }
+
+        public string EmitirLeituraMemoriaFiscal(EmissaoLeituraMemoriaFiscalSerialPorData dados)
+        {
+            return executarLeituraSerial(() => API_ELGIN.Elgin_LeituraMemoriaFiscalSerialData(dados.Inicio.ToString("dd/MM/yy"), dados.Fim.ToString("dd/MM/yy"), dados.Completa ? "c" : "s"));
+        }
+
+        public string EmitirLeituraMemoriaFiscal(EmissaoLeituraMemoriaFiscalSerialPorReducaoZ dados)
+        {
+            return executarLeituraSerial(() => API_ELGIN.Elgin_LeituraMemoriaFiscalSerialReducao(dados.Inicio.ToString("0000"), dados.Fim.ToString("0000"), dados.Completa ? "c" : "s"));
+        }
+
+        public double ObterTotalVendaBrutaReducaoZ(short crz, int coo)
+        {
+            string arquivoRetorno = EmitirLeituraMemoriaFiscal(new EmissaoLeituraMemoriaFiscalSerialPorReducaoZ(crz, crz, true, false));
+            if (Util.IsNullOrEmpty(arquivoRetorno)) return -1;
+
+            bool proxLinha = false;
+            foreach (var linha in File.ReadAllLines(arquivoRetorno))
+            {
+                if (proxLinha)
+                    return Util.ToDouble(linha.Replace("R$", "").Trim().Replace(".", ""));
+                if (linha.IndexOf(crz.ToString("0000")) > -1 && linha.IndexOf(coo.ToString("000000")) > -1)
+                    proxLinha = true;
+            }
+            return 0;
+        }
+
+        public void EmitirSuprimento(EmissaoSuprimento dados)
+        {
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_Suprimento(dados.Valor.ToString("0.00"), dados.FormaPagamento));
+        }
+
+        public void EmitirSangria(EmissaoSangria dados)
+        {
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_Sangria(dados.Valor.ToString("0.00")));
+        }
+
+        public void AbrirRelatorioGerencial(AberturaRelatorioGerencial dados)
+        {
+            int indice = dados.IndiceTipoRelatorioGerencial;
+            if (indice < 1 || indice > LimiteQuantidadeTiposRelatoriosGerenciais) indice = 1;
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_AbreRelatorioGerencialMFD(indice.ToString("00")));
+        }
+
+        /// <summary>
+        /// O texto vai em blocos de até 618 caracteres; para no primeiro bloco recusado.
+        /// </summary>
+        private void imprimirEmBlocos(string texto, Func<string, int> comando)
+        {
+            foreach (string bloco in Util.DividirTextoEmBlocosParaImpressaoEmECF(texto, 618))
+            {
+                ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(comando(bloco));
+                if (!ControleECF.UltimoRetornoECF.SucessoComando) break;
+            }
+        }
+
+        public void ImprimirEmRelatorioGerencial(ImpressaoEmRelatorioGerencial dados)
+        {
+            imprimirEmBlocos(dados.Texto, t => API_ELGIN.Elgin_UsaRelatorioGerencialMFD(t));
+        }
+
+        public void AbrirComprovanteCreditoDebito(AberturaComprovanteCreditoDebito dados)
+        {
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_AbreComprovanteNaoFiscalVinculado(dados.DescricaoFormaPagamento, dados.Valor.ToString("0.00"), dados.Coo.ToString("000000")));
+        }
+
+        public void ImprimirEmComprovanteCreditoDebito(ImpressaoComprovanteCreditoDebito dados)
+        {
+            imprimirEmBlocos(dados.Texto, t => API_ELGIN.Elgin_UsaComprovanteNaoFiscalVinculado(t));
+        }
+
+        public void EstornarUltimoComprovanteCreditoDebito(EstornoUltimoComprovanteCreditoDebito dados)
+        {
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_EstornoNaoFiscalVinculadoMFD(string.Empty, string.Empty, string.Empty));
+            if (ControleECF.UltimoRetornoECF.SucessoComando) FecharComprovanteCreditoDebito(null);
+        }
+
+        public void EstornarComprovanteCreditoDebitoEspecifico(EstornoComprovanteCreditoDebitoEspecifico dados)
+        {
+            EstornarUltimoComprovanteCreditoDebito(null);
+        }
+
+        #endregion
+
+        #region Recebimento não fiscal
+
+        public void AbrirRecebimentoNaoFiscal(AberturaRecebimentoNaoFiscal dados)
+        {
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_AbreRecebimentoNaoFiscalMFD((dados.CPFCliente ?? "").SubstringEx(29), (dados.NomeCliente ?? "").SubstringEx(30), (dados.EnderecoCliente ?? "").SubstringEx(80)));
+        }
+
+        public void RegistrarRecebimentoNaoFiscal(RegistroItemRecebimentoNaoFiscal dados)
+        {
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_EfetuaRecebimentoNaoFiscalMFD(dados.IndiceTotalizador.ToString("00"), dados.Valor.ToString("0.00")));
+        }
+
+        public void IniciarFechamentoRecebimentoNaoFiscal(InicioFechamentoRecebimentoNaoFiscal dados)
+        {
+            string operacao = dados.TipoOperacao == TipoOperacao.Desconto ? "D" : "A";
+            string valor = dados.ValorAcresDesc.ToString("0.00");
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_IniciaFechamentoRecebimentoNaoFiscalMFD(operacao,
+                dados.TipoAcrescimoDesconto == TipoAcrescimoDesconto.Percentual ? "%" : "$", operacao == "A" ? valor : "0,00", operacao == "D" ? valor : "0,00"));
+        }
+
+        /// <summary>
+        /// Sem acréscimo nem desconto: inicia o fechamento do recebimento, que o subtotaliza.
+        /// </summary>
+        public void SubtotalizarRecebimentoNaoFiscal()
+        {
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_IniciaFechamentoRecebimentoNaoFiscalMFD("A", "$", "0,00", "0,00"));
+        }
+
+        public void TotalizarRecebimentoNaoFiscal()
+        {
+            // O Elgin totaliza o recebimento ao iniciar o fechamento (SubtotalizarRecebimentoNaoFiscal); não há comando próprio.
+        }
+
+        public void TerminarFechamentoRecebimentoNaoFiscal(TerminoFechamentoRecebimentoNaoFiscal dados)
+        {
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_FechaRecebimentoNaoFiscalMFD(Sweda.tratarTextoComplementarCupom(dados.TextoComplementarCupom) ?? string.Empty));
+        }
+
+        #endregion
+
+        #region Dados do ECF
+
+        public List<TotalizadorParcialReducaoZ> LerTotalizadoresParciaisTributados()
+        {
+            string retorno = new string(' ', 889);
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_VerificaTotalizadoresParciaisMFD(ref retorno));
+            if (!ControleECF.UltimoRetornoECF.SucessoComando) return null;
+
+            var lista = new List<TotalizadorParcialReducaoZ>();
+            string bases = retorno.Replace('\0', ' ').Trim().Split(',')[0];
+            for (int j = 0; (j + 1) * 14 <= bases.Length; j++)
+            {
+                double baseCalculo = Util.ToDouble(bases.Substring(j * 14, 14)) / 100;
+                if (baseCalculo <= 0) continue;
+                var totalizador = new TotalizadorParcialReducaoZ() { IndiceECF = (short)(j + 1), BaseCalculo = baseCalculo, TipoTotalizador = TiposTotalizadorParcialReducaoZ.TributadoICMS };
+                foreach (var aliquota in ControleECF.Aliquotas ?? new List<AliquotaECF>())
+                    if (aliquota.IndiceECF == totalizador.IndiceECF) totalizador.Percentual = aliquota.Percentual;
+                lista.Add(totalizador);
+            }
+            return lista;
+        }
+
+        public Dictionary<int, string> ObterFormasPagamento()
+        {
+            string retorno = new string(' ', 3016);
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_VerificaFormasPagamentoMFD(ref retorno));
+            var formas = new Dictionary<int, string>();
+            if (!ControleECF.UltimoRetornoECF.SucessoComando) return formas;
+
+            int i = 0;
+            foreach (var linha in retorno.Replace('\0', ' ').Trim().Split(','))
+            {
+                string forma = linha.SubstringEx(16).Trim();
+                if (forma.Length > 0) formas.Add(++i, forma);
+            }
+            return formas;
+        }
+
+        public void CadastrarFormasPagamento(List<string> nomesFormasPagamento)
+        {
+            var formas = ObterFormasPagamento();
+            foreach (string forma in nomesFormasPagamento)
+            {
+                if (!ControleECF.UltimoRetornoECF.SucessoComando) return;
+                if (!formas.ContainsValue(forma.SubstringEx(16).Trim()))
+                    ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_ProgramaFormaPagamentoMFD(forma.SubstringEx(16), "1"));
+            }
+        }
+
+        public string ObterCNPJ()
+        {
+            string dado = new string(' ', 20);
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_CNPJMFD(ref dado));
+            return dado.Replace('\0', ' ').Trim();
+        }
+
+        public string ObterInscricaoEstadual()
+        {
+            string dado = new string(' ', 18);
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_InscricaoEstadualMFD(ref dado));
+            return dado.Replace('\0', ' ').Trim();
+        }
+
+        public string ObterInscricaoMunicipal()
+        {
+            string dado = new string(' ', 18);
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_InscricaoMunicipalMFD(ref dado));
+            return dado.Replace('\0', ' ').Trim();
+        }
+
+        public DateTime VerificarDataUltimoMovimento()
+        {
+            string dado = new string(' ', 6);
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_DataMovimento(ref dado));
+            DateTime dt;
+            if (!DateTime.TryParseExact(dado.Trim(), "ddMMyy", null, DateTimeStyles.None, out dt))
+                dt = DateTime.Now;
+            return dt;
+        }
+
+        public DateTime VerificarDataHoraUltimoDocumentoMFD(LeituraDataHoraUltimoDocumentoMFD dados)
+        {
+            string dado = new string(' ', 12);
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_DataHoraUltimoDocumentoMFD(ref dado));
+            DateTime dt;
+            if (!DateTime.TryParseExact(dado.Trim(), "ddMMyyHHmmss", null, DateTimeStyles.None, out dt))
+                dt = DateTime.Now;
+            return dt;
+        }
+
+        public bool VerificarHorarioVerao()
+        {
+            short flag = 0;
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_FlagsFiscais(ref flag));
+            return (flag & 4) == 4;
+        }
+
+        public void AjustarHorarioVerao(AjusteHorarioVerao dados)
+        {
+            if (VerificarHorarioVerao() != dados.HorarioVerao && ControleECF.UltimoRetornoECF.SucessoComando)
+                ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_ProgramaHorarioVerao());
+        }
+
+        #endregion
+
+        #region Gaveta, guilhotina e formatação
+
+        /// <summary>
+        /// 0 = aberta, 1 = fechada.
+        /// </summary>
+        public TiposStatusGaveta VerificarEstadoGaveta()
+        {
+            short estado = -1;
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_VerificaEstadoGaveta(ref estado));
+            return estado == 0 ? TiposStatusGaveta.Aberta : estado == 1 ? TiposStatusGaveta.Fechada : TiposStatusGaveta.Indeterminado;
+        }
+
+        public void AcionarGaveta()
+        {
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_AcionaGaveta());
+        }
+
+        public void AcionarGuilhotina(bool total)
+        {
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_AcionaGuilhotinaMFD(total ? 1 : 0));
+        }
+
+        public List<int> CodigosCaracteresEspeciaisUsadosFormatacaoTexto
+        {
+            get { return new List<int> { 27, 52, 53, 69, 70, 87, 1, 48 }; }
+        }
+
+        /// <summary>
+        /// Negrito ESC E/F, itálico ESC 4/5, expandido ESC W 1/0.
+        /// </summary>
+        public string ConverterTagsCFWinParaTagsImpressoraFormatacaoTexto(string texto)
+        {
+            if (texto == null) return null;
+            return texto.Replace(Util.TagAtivarFormatacaoNegrito, "\u001bE").Replace(Util.TagDesativarFormatacaoNegrito, "\u001bF")
+                .Replace(Util.TagAtivarFormatacaoItalico, "\u001b4").Replace(Util.TagDesativarFormatacaoItalico, "\u001b5")
+                .Replace(Util.TagAtivarFormatacaoExpandido, "\u001bW\u0001").Replace(Util.TagDesativarFormatacaoExpandido, "\u001bW0")
+                .Replace(Util.TagQuebraLinha, "\n");
+        }
+
+        #endregion
+
+        #region Arquivos fiscais (MF / MFD)
+
+        public void GerarArquivoMF(string NomeArquivo, object DadoInicial, object DadoFinal, string TipoDownload, string Usuario, string ChavePublica, string ChavePrivada, bool UnicoArquivo)
+        {
+            string dadoInicial, dadoFinal, tdm;
+            prepararParametrosGerarMFDeMF(DadoInicial, DadoFinal, TipoDownload, out dadoInicial, out dadoFinal, out tdm);
+            API_ELGIN.Elgin_LeMemoriasBinario(tdm, this.ObterNumeroSerie(), true);
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_GeraArquivoATO17Binario(tdm, NomeArquivo, dadoInicial, dadoFinal, TipoDownload[0], Usuario, "MF"));
+        }
+
+        public void GerarArquivoAtoCotepe1704(string arquivoOrigem, string arquivoDestino, string dadoInicial, string dadoFinal, string tipoDownload, string usuario, TipoArquivoFiscal tipoArquivo, string chavePublica, string chavePrivada, bool unicoArquivo)
+        {
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_GeraArquivoATO17Binario(arquivoOrigem, arquivoDestino, dadoInicial, dadoFinal, tipoDownload[0], usuario, tipoArquivo == TipoArquivoFiscal.MF ? "MF" : "MFD"));
+        }
+
+        public void GerarArquivoMFBinario(GeracaoArquivoMFBinario geracaoArquivoMFBinario)
+        {
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_LeMemoriasBinario(geracaoArquivoMFBinario.ArquivoDestino, this.ObterNumeroSerie(), true));
+        }
+
+        public void GerarArquivoMFTexto(GeracaoArquivoMFTexto geracaoArquivoMFTexto)
+        {
+            GerarArquivoAtoCotepe1704(geracaoArquivoMFTexto.ArquivoBinarioOrigem, Path.ChangeExtension(geracaoArquivoMFTexto.ArquivoBinarioOrigem, ".txt"),
+                geracaoArquivoMFTexto.DataInicial.ToString("yyyyMMdd"), geracaoArquivoMFTexto.DataFinal.ToString("yyyyMMdd"), "D", "1", TipoArquivoFiscal.MF, null, null, true);
+        }
+
+        public void GerarArquivoMFDBinario(GeracaoArquivoMFDBinario geracaoArquivoMFDBinario)
+        {
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_LeMemoriasBinario(geracaoArquivoMFDBinario.ArquivoDestino, this.ObterNumeroSerie(), true));
+        }
+
+        public void GerarArquivoMFDTexto(GeracaoArquivoMFDTexto geracaoArquivoMFDTexto)
+        {
+            GerarArquivoAtoCotepe1704(geracaoArquivoMFDTexto.ArquivoBinarioOrigem, Path.ChangeExtension(geracaoArquivoMFDTexto.ArquivoBinarioOrigem, ".txt"),
+                geracaoArquivoMFDTexto.DataInicial.ToString("yyyyMMdd"), geracaoArquivoMFDTexto.DataFinal.ToString("yyyyMMdd"), "D", geracaoArquivoMFDTexto.NumeroUsuarioECF.ToString(), TipoArquivoFiscal.MFD, null, null, true);
+        }
+
+        public void RealizarDownloadMFD(string Arquivo, string TipoDownload, string DadoInicial, string DadoFinal, string Usuario)
+        {
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_DownloadMFD(Arquivo, TipoDownload, DadoInicial, DadoFinal, Usuario));
+        }
+
+        public void EfetuarDownloadMFD(DownloadMFDData dados)
+        {
+            RealizarDownloadMFD(dados.Path, "1", dados.Inicial.ToString("dd/MM/yyyy"), dados.Final.ToString("dd/MM/yyyy"), dados.Usuario.ToString());
+        }
+
+        public void EfetuarDownloadMFD(DownloadMFDCOO dados)
+        {
+            RealizarDownloadMFD(dados.Path, "2", dados.Inicial.ToString("000000"), dados.Final.ToString("000000"), dados.Usuario.ToString());
+        }
+
+        public void FormatarDadosMFD(string ArquivoOrigem, string ArquivoDestino, string FormatoDados, string TipoDownload, string DadoInicial, string DadoFinal, string Usuario)
+        {
+            ControleECF.UltimoRetornoECF = API_ELGIN.AnalisarRetornoECF(API_ELGIN.Elgin_FormatoDadosMFD(ArquivoOrigem, ArquivoDestino, FormatoDados, TipoDownload, DadoInicial, DadoFinal, Usuario));
+        }
+
+        #endregion
     }
 }

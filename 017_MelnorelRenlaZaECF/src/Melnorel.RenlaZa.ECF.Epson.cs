@@ -278,7 +278,7 @@ namespace Melnorel.RenlaZa.ECF
                 rzObtida.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ()
                 {
                     ReducaoZ = rzObtida,
-                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.CancelamentoICMS,
+                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalCancelamentosICMS,
                     ValorTotalizador = valorTemp
                 });
 
@@ -287,7 +287,7 @@ namespace Melnorel.RenlaZa.ECF
                 rzObtida.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ()
                 {
                     ReducaoZ = rzObtida,
-                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.CancelamentoISS,
+                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalCancelamentosISSQN,
                     ValorTotalizador = valorTemp
                 });
 
@@ -296,7 +296,7 @@ namespace Melnorel.RenlaZa.ECF
                 rzObtida.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ()
                 {
                     ReducaoZ = rzObtida,
-                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.DescontoICMS,
+                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalDescontosICMS,
                     ValorTotalizador = valorTemp
                 });
 
@@ -305,7 +305,7 @@ namespace Melnorel.RenlaZa.ECF
                 rzObtida.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ()
                 {
                     ReducaoZ = rzObtida,
-                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.DescontoISS,
+                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalDescontosISSQN,
                     ValorTotalizador = valorTemp
                 });
 
@@ -314,7 +314,7 @@ namespace Melnorel.RenlaZa.ECF
                 rzObtida.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ()
                 {
                     ReducaoZ = rzObtida,
-                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.AcrescimoICMS,
+                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalAcrescimosICMS,
                     ValorTotalizador = valorTemp
                 });
 
@@ -323,7 +323,7 @@ namespace Melnorel.RenlaZa.ECF
                 rzObtida.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ()
                 {
                     ReducaoZ = rzObtida,
-                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.AcrescimoISS,
+                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalAcrescimosISSQN,
                     ValorTotalizador = valorTemp
                 });
             #endregion
@@ -342,7 +342,7 @@ namespace Melnorel.RenlaZa.ECF
                 rzObtida.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ()
                 {
                     ReducaoZ = rzObtida,
-                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.SubstituicaoTributaria,
+                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.SubstituicaoTributariaICMS,
                     ValorTotalizador = valorTemp
                 });
             valorTemp = Math.Round(Util.ToDouble(tattsI.Substring(0, 17)) / 100, 2);
@@ -351,7 +351,7 @@ namespace Melnorel.RenlaZa.ECF
                 rzObtida.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ()
                 {
                     ReducaoZ = rzObtida,
-                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.Isento,
+                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.IsentoICMS,
                     ValorTotalizador = valorTemp
                 });
             valorTemp = Math.Round(Util.ToDouble(tattsN.Substring(0, 17)) / 100, 2);
@@ -360,7 +360,7 @@ namespace Melnorel.RenlaZa.ECF
                 rzObtida.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ()
                 {
                     ReducaoZ = rzObtida,
-                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.NaoIncidente,
+                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.NaoIncidenteICMS,
                     ValorTotalizador = valorTemp
                 });
             valorTemp = Math.Round(Util.ToDouble(tattsFS.Substring(0, 17)) / 100, 2);
@@ -369,7 +369,7 @@ namespace Melnorel.RenlaZa.ECF
                 rzObtida.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ()
                 {
                     ReducaoZ = rzObtida,
-                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.SubstituicaotributariaISS,
+                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.SubstituicaoTributariaISSQN,
                     ValorTotalizador = valorTemp
                 });
             valorTemp = Math.Round(Util.ToDouble(tattsIS.Substring(0, 17)) / 100, 2);
@@ -378,7 +378,7 @@ namespace Melnorel.RenlaZa.ECF
                 rzObtida.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ()
                 {
                     ReducaoZ = rzObtida,
-                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.IsentoISS,
+                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.IsentoISSQN,
                     ValorTotalizador = valorTemp
                 });
             valorTemp = Math.Round(Util.ToDouble(tattsNS.Substring(0, 17)) / 100, 2);
@@ -386,7 +386,7 @@ namespace Melnorel.RenlaZa.ECF
                 rzObtida.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ()
                 {
                     ReducaoZ = rzObtida,
-                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.NaoIncidenteISS,
+                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.NaoIncidenteISSQN,
                     ValorTotalizador = valorTemp
                 });
 
@@ -423,7 +423,7 @@ namespace Melnorel.RenlaZa.ECF
                 rzObtida.TotalizadoresParciais.Add(new TotalizadorParcialReducaoZ()
                 {
                     ReducaoZ = rzObtida,
-                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalizacaoNaoFiscal,
+                    TipoTotalizador = TiposTotalizadorParcialReducaoZ.TotalOperacoesNaoFiscais,
                     ValorTotalizador = valorTemp
                 });
 
@@ -472,10 +472,10 @@ namespace Melnorel.RenlaZa.ECF
                     // Only S (ISS) and T (ICMS) codes become tax totalizers. Any other letter is
                     // skipped without being added.
                     if (codigoTotalizadorTributado.ToUpper().StartsWith("S"))
-                        totalizadorTributado.TipoTotalizador = TiposTotalizadorParcialReducaoZ.ISS;
+                        totalizadorTributado.TipoTotalizador = TiposTotalizadorParcialReducaoZ.TributadoISSQN;
                     else
                         if (codigoTotalizadorTributado.ToUpper().StartsWith("T"))
-                            totalizadorTributado.TipoTotalizador = TiposTotalizadorParcialReducaoZ.ICMS;
+                            totalizadorTributado.TipoTotalizador = TiposTotalizadorParcialReducaoZ.TributadoICMS;
                         else
                             continue;
 
@@ -646,22 +646,22 @@ namespace Melnorel.RenlaZa.ECF
                     switch (tipoAliquota.ToUpper().Trim())
                     {
                         case "I":
-                            totalizadorEpson.TipoTotalizador = TiposTotalizadorParcialReducaoZ.Isento;
+                            totalizadorEpson.TipoTotalizador = TiposTotalizadorParcialReducaoZ.IsentoICMS;
                             break;
                         case "F":
-                            totalizadorEpson.TipoTotalizador = TiposTotalizadorParcialReducaoZ.SubstituicaoTributaria;
+                            totalizadorEpson.TipoTotalizador = TiposTotalizadorParcialReducaoZ.SubstituicaoTributariaICMS;
                             break;
                         case "N":
-                            totalizadorEpson.TipoTotalizador = TiposTotalizadorParcialReducaoZ.NaoIncidente;
+                            totalizadorEpson.TipoTotalizador = TiposTotalizadorParcialReducaoZ.NaoIncidenteICMS;
                             break;
                         case "FS":
-                            totalizadorEpson.TipoTotalizador = TiposTotalizadorParcialReducaoZ.SubstituicaotributariaISS;
+                            totalizadorEpson.TipoTotalizador = TiposTotalizadorParcialReducaoZ.SubstituicaoTributariaISSQN;
                             break;
                         case "IS":
-                            totalizadorEpson.TipoTotalizador = TiposTotalizadorParcialReducaoZ.IsentoISS;
+                            totalizadorEpson.TipoTotalizador = TiposTotalizadorParcialReducaoZ.IsentoISSQN;
                             break;
                         case "NS":
-                            totalizadorEpson.TipoTotalizador = TiposTotalizadorParcialReducaoZ.NaoIncidenteISS;
+                            totalizadorEpson.TipoTotalizador = TiposTotalizadorParcialReducaoZ.NaoIncidenteISSQN;
                             break;
                         // Anything not listed is a taxed rate. A leading S means ISS and any other
                         // letter means ICMS.
@@ -671,9 +671,9 @@ namespace Melnorel.RenlaZa.ECF
                             totalizadorEpson.IndiceECF = (short)(i + 1);
                             totalizadorEpson.Percentual = percentualAliquota;
                             if (tipoAliquota.Substring(0, 1).ToUpper().Trim() == "S") //se for preenche como ISS, senão ICMS
-                                totalizadorEpson.TipoTotalizador = TiposTotalizadorParcialReducaoZ.ISS;
+                                totalizadorEpson.TipoTotalizador = TiposTotalizadorParcialReducaoZ.TributadoISSQN;
                             else
-                                totalizadorEpson.TipoTotalizador = TiposTotalizadorParcialReducaoZ.ICMS;
+                                totalizadorEpson.TipoTotalizador = TiposTotalizadorParcialReducaoZ.TributadoICMS;
                             break;
                     }
                     retLerTotalizadoresParciaisTributados.Add(totalizadorEpson);
@@ -1461,7 +1461,7 @@ namespace Melnorel.RenlaZa.ECF
                     tipoOperacao = true;
 
                 //Valor
-                if (dados.TipoAcrescimoDesconto == TiposDescontoAcrescimo.Valor)
+                if (dados.TipoAcrescimoDesconto == TipoAcrescimoDesconto.Valor)
                     percentual = true;
 
                 ControleECF.UltimoRetornoECF = API.EPSON.AnalisarRetornoECF(API.EPSON.EPSON_Fiscal_Desconto_Acrescimo_Subtotal(
@@ -3174,6 +3174,81 @@ namespace Melnorel.RenlaZa.ECF
             if (ControleECF.UltimoRetornoECF.SucessoComando && File.Exists(arquivoDestino + "_CTP.txt"))
                 File.Move(arquivoDestino + "_CTP.txt", arquivoDestino);
 
+        }
+
+        #endregion
+
+        #region MFD, inscrições e contadores
+
+        /// <summary>
+        /// A Epson gera a MFD pelo intervalo (EPSON_Obter_Arquivos_Binarios); não há download avulso.
+        /// </summary>
+        public void EfetuarDownloadMFD(DownloadMFDData dados)
+        {
+            ControleECF.UltimoRetornoECF = API.EPSON.AnalisarRetornoECF(API.EPSON.EPSON_Obter_Arquivos_Binarios(
+                dados.Inicial.ToString("ddMMyyyy"), dados.Final.ToString("ddMMyyyy"), 0, "", dados.Path));
+        }
+
+        public void EfetuarDownloadMFD(DownloadMFDCOO dados)
+        {
+            ControleECF.UltimoRetornoECF = API.EPSON.AnalisarRetornoECF(API.EPSON.EPSON_Obter_Arquivos_Binarios(
+                dados.Inicial.ToString(), dados.Final.ToString(), 2, "", dados.Path));
+        }
+
+        /// <summary>
+        /// Texto da MFD a partir do binário em ArquivoOrigem, como GerarArquivoMFDTexto.
+        /// </summary>
+        public void FormatarDadosMFD(string ArquivoOrigem, string ArquivoDestino, string FormatoDados, string TipoDownload, string DadoInicial, string DadoFinal, string Usuario)
+        {
+            ControleECF.UltimoRetornoECF = API.EPSON.AnalisarRetornoECF(API.EPSON.EPSON_Obter_Dados_Arquivos_MF_MFD(
+                DadoInicial, DadoFinal, TipoDownload == "C" ? 2 : 0, 0, 2, 0, ArquivoDestino, string.Empty, ArquivoOrigem));
+        }
+
+        /// <summary>
+        /// Dados do usuário: CNPJ (18), inscrição estadual (15) e inscrição municipal (15).
+        /// </summary>
+        private string lerDadoUsuario(int inicio, int tamanho)
+        {
+            string dadosUsuario = new string(' ', 48);
+            ControleECF.UltimoRetornoECF = API.EPSON.AnalisarRetornoECF(API.EPSON.EPSON_Obter_Dados_Usuario(ref dadosUsuario));
+            return dadosUsuario.PadRight(48).Substring(inicio, tamanho).Replace('\0', ' ').Trim();
+        }
+
+        public string ObterInscricaoEstadual()
+        {
+            return lerDadoUsuario(18, 15);
+        }
+
+        public string ObterInscricaoMunicipal()
+        {
+            return lerDadoUsuario(33, 15);
+        }
+
+        /// <summary>
+        /// Número do ECF (3 dígitos) seguido do número da loja (4 dígitos).
+        /// </summary>
+        public short ObterNumeroLoja()
+        {
+            string dados = new string(' ', 7);
+            ControleECF.UltimoRetornoECF = API.EPSON.AnalisarRetornoECF(API.EPSON.EPSON_Obter_Numero_ECF_Loja(ref dados));
+            return Util.ToInt16(dados.PadRight(7).Substring(3, 4));
+        }
+
+        /// <summary>
+        /// Reduções restantes nos caracteres 46 a 51 dos dados da jornada; -1 se a leitura falhar.
+        /// </summary>
+        public short ObterNumeroReducoesRestantes()
+        {
+            string dadosJornada = new string(' ', 67);
+            ControleECF.UltimoRetornoECF = API.EPSON.AnalisarRetornoECF(API.EPSON.EPSON_Obter_Dados_Jornada(ref dadosJornada));
+            if (!ControleECF.UltimoRetornoECF.SucessoComando || dadosJornada.Length < 52) return -1;
+            return Util.ToInt16(dadosJornada.Substring(46, 6));
+        }
+
+        public List<int> ObterCOOsInicialFinalDia()
+        {
+            ControleECF.UltimoRetornoECF = new RetornoECF() { SucessoComando = false, TipoMensagem = TiposMensagemRetornoECF.ErroFatal, Mensagem = "A impressora Epson não informa os COOs inicial e final do dia." };
+            return null;
         }
 
         #endregion

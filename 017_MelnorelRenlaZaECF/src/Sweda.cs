@@ -190,23 +190,23 @@ namespace Melnorel.RenlaZa.ECF
             // entries never reach the fiscal record.
             totalizador = Math.Round(Util.ToDouble(dados[25]) / 100, 2);
             if (totalizador > 0)
-                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.DT1708Cancelamento_CancelamentoCupom, ValorTotalizador = totalizador });
+                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.TotalCancelamentosICMS, ValorTotalizador = totalizador });
 
             totalizador = Math.Round(Util.ToDouble(dados[26]) / 100, 2);
             if (totalizador > 0)
-                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.DT1708Cancelamento_CancelamentoItem, ValorTotalizador = totalizador });
+                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.TotalCancelamentosICMS, ValorTotalizador = totalizador });
 
             totalizador = Math.Round(Util.ToDouble(dados[27]) / 100, 2);
             if (totalizador > 0)
-                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.DT1709Desconto_SubTotal_ICMS, ValorTotalizador = totalizador });
+                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.TotalDescontosICMS, ValorTotalizador = totalizador });
 
             totalizador = Math.Round(Util.ToDouble(dados[28]) / 100, 2);
             if (totalizador > 0)
-                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.DT1709Desconto_SubTotal_ISS, ValorTotalizador = totalizador });
+                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.TotalDescontosISSQN, ValorTotalizador = totalizador });
 
             totalizador = Math.Round(Util.ToDouble(dados[23]) / 100, 2);
             if (totalizador > 0)
-                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.DT1702SubsituicaoTributario, ValorTotalizador = totalizador });
+                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.SubstituicaoTributariaICMS, ValorTotalizador = totalizador });
 
             totalizador = Math.Round(Util.ToDouble(dados[24]) / 100, 2);
             if (totalizador > 0)
@@ -214,15 +214,15 @@ namespace Melnorel.RenlaZa.ECF
 
             totalizador = Math.Round(Util.ToDouble(dados[17]) / 100, 2);
             if (totalizador > 0)
-                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.DT1704Isento, ValorTotalizador = totalizador });
+                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.IsentoICMS, ValorTotalizador = totalizador });
 
             totalizador = Math.Round(Util.ToDouble(dados[20]) / 100, 2);
             if (totalizador > 0)
-                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.DT1709Iof, ValorTotalizador = totalizador });
+                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.TotalIOF, ValorTotalizador = totalizador });
 
             totalizador = Math.Round(Util.ToDouble(dados[18]) / 100, 2);
             if (totalizador > 0)
-                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.DT1705Nao_Incidencia, ValorTotalizador = totalizador });
+                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.NaoIncidenteICMS, ValorTotalizador = totalizador });
 
             totalizador = Math.Round(Util.ToDouble(dados[21]) / 100, 2);
             if (totalizador > 0)
@@ -238,18 +238,18 @@ namespace Melnorel.RenlaZa.ECF
 
             totalizador = Math.Round(Util.ToDouble(dados[32]) / 100, 2);
             if (totalizador > 0)
-                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.DT1711Exencao_ICMS, ValorTotalizador = totalizador });
+                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.IsentoICMS, ValorTotalizador = totalizador });
 
             totalizador = Math.Round(Util.ToDouble(dados[33]) / 100, 2);
             if (totalizador > 0)
-                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.DT1708Cancelamento_ISS, ValorTotalizador = totalizador });
+                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.TotalCancelamentosISSQN, ValorTotalizador = totalizador });
 
             totalizador = Math.Round(Util.ToDouble(dados[34]) / 100, 2);
             if (totalizador > 0)
-                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.DT1711Exencao_ISS, ValorTotalizador = totalizador });
+                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.IsentoISSQN, ValorTotalizador = totalizador });
 
             if (totalizadorAcumulado > 0)
-                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.NFCEVOperacaoNaoFiscal, ValorTotalizador = totalizadorAcumulado });
+                reducaoZ.TotalizadoresParciais.Add(new Data.TotalizadorParcialReducaoZ() { ReducaoZ = reducaoZ, TipoTotalizador = Melnorel.RenlaZa.Data.TiposTotalizadorParcialReducaoZ.TotalOperacoesNaoFiscais, ValorTotalizador = totalizadorAcumulado });
 
             string totalizadoresICMS = dados[35].Trim();
             string basesCalculoICMS = dados[16].Trim();
@@ -267,9 +267,9 @@ namespace Melnorel.RenlaZa.ECF
             for (int i = 39; i <= 68; i++)
             {
                 if (dados[i].StartsWith("1"))
-                    tiposIssIcms.Add(Data.TiposTotalizadorParcialReducaoZ.Issqn);
+                    tiposIssIcms.Add(Data.TiposTotalizadorParcialReducaoZ.TributadoISSQN);
                 else
-                    tiposIssIcms.Add(Data.TiposTotalizadorParcialReducaoZ.ICMS);
+                    tiposIssIcms.Add(Data.TiposTotalizadorParcialReducaoZ.TributadoICMS);
             }
 
             short indiceEcf = 0;
@@ -296,7 +296,7 @@ namespace Melnorel.RenlaZa.ECF
                     if (tiposIssIcms.Count >= indiceEcf)
                         totalizadorParcial.TipoTotalizador = tiposIssIcms[indiceEcf - 1];
                     else
-                        totalizadorParcial.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.ICMS;
+                        totalizadorParcial.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.TributadoICMS;
                     totalizadorParcial.ReducaoZ = reducaoZ;
                     reducaoZ.TotalizadoresParciais.Add(totalizadorParcial);
                 }
@@ -453,9 +453,9 @@ namespace Melnorel.RenlaZa.ECF
                             // ISS indexes arrive two-digit padded, for example "03", so the index
                             // is formatted the same way before the comparison.
                             if (aliquotasIss.Contains(totalizador.IndiceECF.ToString("00")))
-                                totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.Issqn;
+                                totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.TributadoISSQN;
                             else
-                                totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.ICMS;
+                                totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.TributadoICMS;
                             listaRet.Add(totalizador);
                         }
                         // Field 0 adds its own entries, so the generic add after the switch is
@@ -463,10 +463,10 @@ namespace Melnorel.RenlaZa.ECF
                         sair = true;
                         break;
                     case 1:
-                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.DT1704Isento;
+                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.IsentoICMS;
                         break;
                     case 2:
-                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.DT1705Nao_Incidencia;
+                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.NaoIncidenteICMS;
                         break;
                     case 3:
                         totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.DT1706Diferenca_IDEnt_ISS;
@@ -481,34 +481,34 @@ namespace Melnorel.RenlaZa.ECF
                         totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.DT1707Servicos;
                         break;
                     case 7:
-                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.DT1702SubsituicaoTributario;
+                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.SubstituicaoTributariaICMS;
                         break;
                     case 8:
-                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.DT1708Cancelamento_CancelamentoCupom;
+                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.TotalCancelamentosICMS;
                         break;
                     case 9:
-                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.DT1709Desconto_SubTotal_ICMS;
+                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.TotalDescontosICMS;
                         break;
                     case 10:
                         totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.DT1703Nao_Tributado;
                         break;
                     case 11:
-                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.DT1708Cancelamento_CancelamentoItem;
+                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.TotalCancelamentosICMS;
                         break;
                     case 12:
-                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.DT1709Desconto_SubTotal_ISS;
+                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.TotalDescontosISSQN;
                         break;
                     case 13:
-                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.NFCEVOperacaoNaoFiscal;
+                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.TotalOperacoesNaoFiscais;
                         break;
                     case 14:
-                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.DT1708Cancelamento_ISS;
+                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.TotalCancelamentosISSQN;
                         break;
                     case 15:
-                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.DT1711Exencao_ISS;
+                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.IsentoISSQN;
                         break;
                     case 16:
-                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.DT1711Exencao_ICMS;
+                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.IsentoICMS;
                         break;
                 }
                 
@@ -1096,7 +1096,7 @@ namespace Melnorel.RenlaZa.ECF
             {
                 case 0: status = Data.Enum.TiposStatusGaveta.Aberta; break;
                 case 1: status = Data.Enum.TiposStatusGaveta.Fechada; break;
-                default: status = Data.Enum.TiposStatusGaveta.Erro; break;
+                default: status = Data.Enum.TiposStatusGaveta.Indeterminado; break;
             }
             return status;
         }
@@ -1262,6 +1262,32 @@ namespace Melnorel.RenlaZa.ECF
             }
 
             ControleECF.UltimoRetornoECF = API.SWEDA.AnalisarRetornoECF(API.SWEDA.ECF_ReproduzirMemoriaFiscalMFD("2", Inicio, Fim, NomeArquivo, Path.Combine(Util.PastaArquivosFiscais, "mf.bin")));
+        }
+
+        /// <summary>
+        /// Tipo de download "1" = intervalo de datas, "2" = intervalo de COO.
+        /// </summary>
+        public void RealizarDownloadMFD(string Arquivo, string TipoDownload, string DadoInicial, string DadoFinal, string Usuario)
+        {
+            ControleECF.UltimoRetornoECF = API.SWEDA.AnalisarRetornoECF(API.SWEDA.ECF_DownloadMFD(Arquivo, TipoDownload, DadoInicial, DadoFinal, Usuario));
+        }
+
+        public void EfetuarDownloadMFD(DownloadMFDData dados)
+        {
+            RealizarDownloadMFD(dados.Path, "1", dados.Inicial.ToString("dd/MM/yyyy"), dados.Final.ToString("dd/MM/yyyy"), dados.Usuario.ToString());
+        }
+
+        public void EfetuarDownloadMFD(DownloadMFDCOO dados)
+        {
+            RealizarDownloadMFD(dados.Path, "2", dados.Inicial.ToString(), dados.Final.ToString(), dados.Usuario.ToString());
+        }
+
+        /// <summary>
+        /// Gera o texto a partir do arquivo MFD já baixado, como em GerarArquivoMFTexto.
+        /// </summary>
+        public void FormatarDadosMFD(string ArquivoOrigem, string ArquivoDestino, string FormatoDados, string TipoDownload, string DadoInicial, string DadoFinal, string Usuario)
+        {
+            ControleECF.UltimoRetornoECF = API.SWEDA.AnalisarRetornoECF(API.SWEDA.ECF_ReproduzirMemoriaFiscalMFD("3", DadoInicial, DadoFinal, ArquivoDestino, ArquivoOrigem));
         }
 
         #endregion
@@ -1677,6 +1703,27 @@ namespace Melnorel.RenlaZa.ECF
             string ret = new string(' ', 4);
             ControleECF.UltimoRetornoECF = API.SWEDA.AnalisarRetornoECF(API.SWEDA.ECF_NumeroCaixa(ref ret));
             return Util.ToInt16(ret.ToString());
+        }
+
+        public short ObterNumeroLoja()
+        {
+            string ret = new string(' ', 4);
+            ControleECF.UltimoRetornoECF = API.SWEDA.AnalisarRetornoECF(API.SWEDA.ECF_NumeroLoja(ref ret));
+            return Util.ToInt16(ret.Trim());
+        }
+
+        public string ObterInscricaoEstadual()
+        {
+            string ret = new string(' ', 18);
+            ControleECF.UltimoRetornoECF = API.SWEDA.AnalisarRetornoECF(API.SWEDA.ECF_InscricaoEstadualMFD(ref ret));
+            return ret.Replace('\0', ' ').Trim();
+        }
+
+        public string ObterInscricaoMunicipal()
+        {
+            string ret = new string(' ', 18);
+            ControleECF.UltimoRetornoECF = API.SWEDA.AnalisarRetornoECF(API.SWEDA.ECF_InscricaoMunicipalMFD(ref ret));
+            return ret.Replace('\0', ' ').Trim();
         }
 
         public string ObterCNPJ()

@@ -45,7 +45,6 @@ namespace Melnorel.RenlaZa.Tests.TEFDedicado
         File.WriteAllBytes(bibliotecaExecucao, new byte[0]);
       Environment.CurrentDirectory = Raiz;
       CacheDados.VersaoSistema = new Version(1, 0, 0, 0);
-      CacheDados.ComunicacaoUsuario = new ComunicacaoUsuarioTEF().Instancia;
       Inicializacao = DTEF.Inicializar(1);
     }
 
@@ -79,6 +78,7 @@ namespace Melnorel.RenlaZa.Tests.TEFDedicado
     {
       Environment.SetEnvironmentVariable("CLISITEF_STANDIN_RECUSA", null);
       Environment.SetEnvironmentVariable("DPOS_STANDIN_RECUSA", null);
+      CacheDados.ComunicacaoUsuario = null;
     }
 
     private TransacaoCliSiTef RealizarTransacaoSiTef(ConjuntoTransacoesCliSiTef conjunto, double valor)

@@ -1,12 +1,16 @@
+/*
+ * Item states. PreConta.cs filters ITEM_PRE_CONTA with SITUACAO = 1 where its twin PreConta.2.cs passes
+ * (short)Ativo, so Ativo is 1.
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum SituacoesItemVenda
     {
         Aberta = 0,
-        Aceito = 1,
+        Aceito = 4,
         Aprovado = 2,
         Ativado = 3,
-        Ativo = 4,
+        Ativo = 1,
         Cancelado = 5,
         COMPLETO = 6,
         Concluido = 7,

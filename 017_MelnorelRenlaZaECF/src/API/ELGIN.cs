@@ -85,7 +85,7 @@ namespace Melnorel.RenlaZa.ECF.API
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_CNPJ_IE", SetLastError = true)]
         public static extern short Elgin_CNPJ_IE(string CNPJ, string IE);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_CNPJMFD", SetLastError = true)]
-        public static extern short Elgin_CNPJMFD(string CNPJ);
+        public static extern short Elgin_CNPJMFD([MarshalAs(UnmanagedType.VBByRefStr)] ref string CNPJ);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_CodigoBarrasCODABARMFD", SetLastError = true)]
         public static extern short Elgin_CodigoBarrasCODABARMFD(string Codigo);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_CodigoBarrasCODE128MFD", SetLastError = true)]
@@ -143,7 +143,7 @@ namespace Melnorel.RenlaZa.ECF.API
         [DllImport("Elgin.dll", EntryPoint = "Elgin_DataHoraSoftwareBasico")]
         public static extern Int32 Elgin_DataHoraSoftwareBasico([MarshalAs(UnmanagedType.VBByRefStr)] ref string DataSW, [MarshalAs(UnmanagedType.VBByRefStr)] ref string HoraSW);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_DataHoraUltimoDocumentoMFD", SetLastError = true)]
-        public static extern short Elgin_DataHoraUltimoDocumentoMFD(string cDataHora);
+        public static extern short Elgin_DataHoraUltimoDocumentoMFD([MarshalAs(UnmanagedType.VBByRefStr)] ref string cDataHora);
         [DllImport("Elgin.dll", EntryPoint = "Elgin_DataMovimento")]
         public static extern Int32 Elgin_DataMovimento([MarshalAs(UnmanagedType.VBByRefStr)] ref string Data);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_DataMovimentoUltimaReducaoMFD", SetLastError = true)]
@@ -193,7 +193,7 @@ namespace Melnorel.RenlaZa.ECF.API
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_FormatoDadosMFD", SetLastError = true)]
         public static extern short Elgin_FormatoDadosMFD(string ArquivoOrigem, string ArquivoDestino, string TipoFormato, string TipoDownload, string ParametroInicial, string ParametroFinal, string UsuarioECF);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_GrandeTotal", SetLastError = true)]
-        public static extern short Elgin_GrandeTotal(string GrandeTotal);
+        public static extern short Elgin_GrandeTotal([MarshalAs(UnmanagedType.VBByRefStr)] ref string GrandeTotal);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_GrandeTotalUltimaReducaoMFD", SetLastError = true)]
         public static extern short Elgin_GrandeTotalUltimaReducaoMFD(string cGT);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_HabilitaDesabilitaRetornoEstendidoMFD", SetLastError = true)]
@@ -223,9 +223,9 @@ namespace Melnorel.RenlaZa.ECF.API
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_InicioFimGTsMFD", SetLastError = true)]
         public static extern short Elgin_InicioFimGTsMFD(object cGTIni, string cGTFim);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_InscricaoEstadualMFD", SetLastError = true)]
-        public static extern short Elgin_InscricaoEstadualMFD(string InscricaoEstadual);
+        public static extern short Elgin_InscricaoEstadualMFD([MarshalAs(UnmanagedType.VBByRefStr)] ref string InscricaoEstadual);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_InscricaoMunicipalMFD", SetLastError = true)]
-        public static extern short Elgin_InscricaoMunicipalMFD(string InscricaoMunicipal);
+        public static extern short Elgin_InscricaoMunicipalMFD([MarshalAs(UnmanagedType.VBByRefStr)] ref string InscricaoMunicipal);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_LeArquivoRetorno", SetLastError = true)]
         public static extern short Elgin_LeArquivoRetorno(string sCupom);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_LeIndicadores", SetLastError = true)]
@@ -355,7 +355,7 @@ namespace Melnorel.RenlaZa.ECF.API
         [DllImport("Elgin.dll", EntryPoint = "Elgin_StatusEstendidoMFD")]
         public static extern Int32 Elgin_StatusEstendidoMFD(ref int iStatus);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_SubTotal", SetLastError = true)]
-        public static extern short Elgin_SubTotal(string SubTotal);
+        public static extern short Elgin_SubTotal([MarshalAs(UnmanagedType.VBByRefStr)] ref string SubTotal);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_SubTotalComprovanteNaoFiscalMFD", SetLastError = true)]
         public static extern short Elgin_SubTotalComprovanteNaoFiscalMFD(string cSubTotal);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_Suprimento", SetLastError = true)]
@@ -424,7 +424,7 @@ namespace Melnorel.RenlaZa.ECF.API
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_VerificaFormasPagamento", SetLastError = true)]
         public static extern short Elgin_VerificaFormasPagamento(string Formas);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_VerificaFormasPagamentoMFD", SetLastError = true)]
-        public static extern short Elgin_VerificaFormasPagamentoMFD(string FormasPagamento);
+        public static extern short Elgin_VerificaFormasPagamentoMFD([MarshalAs(UnmanagedType.VBByRefStr)] ref string FormasPagamento);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_VerificaImpressoraLigada", SetLastError = true)]
         public static extern short Elgin_VerificaImpressoraLigada();
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_VerificaIndiceAliquotasICMS", SetLastError = true)]
@@ -456,7 +456,7 @@ namespace Melnorel.RenlaZa.ECF.API
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_VerificaTotalizadoresParciais", SetLastError = true)]
         public static extern short Elgin_VerificaTotalizadoresParciais(string Totalizadores);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_VerificaTotalizadoresParciaisMFD", SetLastError = true)]
-        public static extern short Elgin_VerificaTotalizadoresParciaisMFD(string Totalizadores);
+        public static extern short Elgin_VerificaTotalizadoresParciaisMFD([MarshalAs(UnmanagedType.VBByRefStr)] ref string Totalizadores);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_VerificaTruncamento", SetLastError = true)]
         public static extern short Elgin_VerificaTruncamento(string Flag);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_VerificaZPendente", SetLastError = true)]

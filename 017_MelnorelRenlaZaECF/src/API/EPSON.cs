@@ -604,7 +604,7 @@ namespace Melnorel.RenlaZa.ECF.API
 
             // Logs the raw status after cleaning, so a failed sale can be traced back to the exact
             // flags and code the printer sent.
-            Util.GerarLog(Data.Enum.TiposLog.Interno, "szEstadoImpressora=" + szEstadoImpressora + ", szEstadoFiscal=" + szEstadoFiscal + ", szRetornoComando=" + szRetornoComando + ", szMsgErro=" + szMsgErro);
+            Util.GerarLog(TiposLog.Interno, "szEstadoImpressora=" + szEstadoImpressora + ", szEstadoFiscal=" + szEstadoFiscal + ", szRetornoComando=" + szRetornoComando + ", szMsgErro=" + szMsgErro);
 
             #region Tratamento de Erros de Comando
             // A blank return code is not treated as a command error here. That case is handled by
@@ -622,7 +622,7 @@ namespace Melnorel.RenlaZa.ECF.API
                     {
                         // The printer's own text is logged before being replaced, so it is not
                         // lost.
-                        Util.GerarLog(Data.Enum.TiposLog.Interno, "Adaptando mensagem de retorno do ECF. Msg Original: " + szMsgErro);
+                        Util.GerarLog(TiposLog.Interno, "Adaptando mensagem de retorno do ECF. Msg Original: " + szMsgErro);
                         szMsgErro = "Necessário emitir a Redução Z";
                     }
                     // On failure, the library's error text becomes the message shown to the user.
@@ -678,7 +678,7 @@ namespace Melnorel.RenlaZa.ECF.API
                 ? possuiErroDeImpressao ? Data.Enum.TiposMensagemRetornoECF.Alerta : Data.Enum.TiposMensagemRetornoECF.Informacao
                 : Data.Enum.TiposMensagemRetornoECF.Erro;
             
-            Util.GerarLog(Data.Enum.TiposLog.Interno, "retornoECF.TipoMensagem = " + retornoECF.TipoMensagem);
+            Util.GerarLog(TiposLog.Interno, "retornoECF.TipoMensagem = " + retornoECF.TipoMensagem);
 
             // Shortens the library's "no error" wording for the detail line only. Mensagem is not
             // touched.

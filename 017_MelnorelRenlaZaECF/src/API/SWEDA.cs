@@ -223,6 +223,12 @@ namespace Melnorel.RenlaZa.ECF.API
 
         [DllImport("Convecf.dll")] public static extern int ECF_CNPJMFD([MarshalAs(UnmanagedType.VBByRefStr)]ref string Cnpj);
 
+        [DllImport("Convecf.dll")] public static extern int ECF_InscricaoEstadualMFD([MarshalAs(UnmanagedType.VBByRefStr)]ref string InscricaoEstadual);
+
+        [DllImport("Convecf.dll")] public static extern int ECF_InscricaoMunicipalMFD([MarshalAs(UnmanagedType.VBByRefStr)]ref string InscricaoMunicipal);
+
+        [DllImport("Convecf.dll")] public static extern int ECF_NumeroLoja([MarshalAs(UnmanagedType.VBByRefStr)]ref string NumeroLoja);
+
         [DllImport("Convecf.dll")] public static extern int ECF_RegistrosTipo60();
 
         [DllImport("Convecf.dll")] public static extern int ECF_RelatorioTipo60Mestre();
@@ -701,7 +707,7 @@ namespace Melnorel.RenlaZa.ECF.API
             if (!retornoECF.SucessoComando)
             {
                 retornoECF.RetornoDetalhadoECF = "\r\n\r\nErro " + respostaECF.ToString() + ": " + retornoECF.Mensagem;
-                Util.GerarLog(TiposLog.Comando, retornoECFAnalisado);
+                Util.GerarLog(TiposLog.ECF, retornoECFAnalisado);
             }
 
             return retornoECF;

@@ -195,7 +195,18 @@ static double numero(const char *s)
         t[j++] = s[i] == ',' ? '.' : s[i];
     }
     t[j] = 0;
-    return strtod(t, NULL);
+    /* parsed by hand: strtod follows the process locale, where the decimal mark may be a comma */
+    double v = 0, escala = 1;
+    int fracao = 0, negativo = 0;
+    for (const char *c = t; *c; c++) {
+        if (*c == '-') negativo = 1;
+        else if (*c == '.') fracao = 1;
+        else if (isdigit((unsigned char)*c)) {
+            if (fracao) { escala /= 10; v += (*c - '0') * escala; }
+            else v = v * 10 + (*c - '0');
+        }
+    }
+    return negativo ? -v : v;
 }
 
 static long long arredondar(double v) { return (long long)(v >= 0 ? v + 0.5 : v - 0.5); }

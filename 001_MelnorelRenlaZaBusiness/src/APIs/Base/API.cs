@@ -19,7 +19,7 @@ using System.Text;
 
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.CacheDados;
+using static Melnorel.RenlaZa.Data.CacheDados;
 
 using NHibernate.Linq;
 

@@ -15,7 +15,6 @@ using Melnorel.RenlaZa.Business.APIs.Base;
 using Melnorel.RenlaZa.Business.APIs.CRMBonus.Contratos;
 using Melnorel.RenlaZa.Business.APIs.CRMBonus.Contratos.Base;
 using Melnorel.RenlaZa.Business.APIs.CRMBonus.Contratos.Requisicoes;
-using Melnorel.RenlaZa.Business.APIs.CRMBonus.Enums;
 using Melnorel.RenlaZa.Data;
 using Newtonsoft.Json;
 using System;

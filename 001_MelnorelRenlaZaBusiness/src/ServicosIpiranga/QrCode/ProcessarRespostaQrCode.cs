@@ -2,8 +2,6 @@
  * Turns the HTTP reply of the QR code request into a ConsultaQRCodeIpirangaResponse, or into null
  * when the request failed or the body could not be parsed.
  */
-using Melnorel.RenlaZa.Business.Enum;
-using Melnorel.RenlaZa.Data.IpirangaJsonClasses;
 using System.Net.Http;
 
 namespace Melnorel.RenlaZa.Business.ServicosIpiranga.QrCode

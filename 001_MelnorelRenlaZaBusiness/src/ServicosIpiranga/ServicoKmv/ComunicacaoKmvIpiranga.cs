@@ -7,9 +7,7 @@
  * cancellation builds its own client with an explicit Bearer Authorization header. Responses are
  * returned as soon as their headers arrive, leaving status checks and body reading to the caller.
  */
-using Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv.Interfaces;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.Kmv_Json_Classes.Acumulo;
 using Melnorel.RenlaZa.Data.Kmv_Json_Classes.Cancelamento;
 using Melnorel.RenlaZa.Data.Kmv_Json_Classes.Resgate;
 using System;

@@ -10,7 +10,6 @@
 using Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv.Utils;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.Kmv_Json_Classes.Acumulo;
 using System;
 using System.Collections.Generic;
 using System.Linq;

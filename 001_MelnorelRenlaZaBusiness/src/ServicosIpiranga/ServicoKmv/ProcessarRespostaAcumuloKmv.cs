@@ -6,11 +6,8 @@
  * answer is left in RetentarEnviarAcumuloKmv for the caller to read after the call, and the class
  * runs no database command of its own.
  */
-using Melnorel.RenlaZa.Business.Enum;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.Kmv_Json_Classes.Acumulo;
-using Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv.Interfaces;
 using Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv.Utils;
 using System.Net.Http;
 

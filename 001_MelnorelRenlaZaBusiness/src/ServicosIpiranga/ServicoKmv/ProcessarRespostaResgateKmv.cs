@@ -7,12 +7,10 @@
  * operator's retry answer, and SolicitarSenhaNovamente turns true when the service reports an
  * invalid password.
  */
-using Melnorel.RenlaZa.Business.Enum;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Kmv_Json_Classes;
 using Melnorel.RenlaZa.Data.Kmv_Json_Classes.Resgate;
-using Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv.Interfaces;
 using Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv.Utils;
 using System.Net.Http;
 
