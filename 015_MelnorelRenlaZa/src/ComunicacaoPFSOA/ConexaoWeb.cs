@@ -37,8 +37,9 @@ namespace Melnorel.RenlaZa.ComunicacaoPFSOA
         /// <summary>
         /// Recupera informação do site/API chamada.
         /// </summary>
+        /// <param name="segundosTimeout">Segundos de espera pela resposta; 0 usa o tempo configurado para o PFSOA.</param>
         /// <returns>Retorno da chamada.</returns>
-        public string GetResponse()
+        public string GetResponse(int segundosTimeout = 0)
         {
             theRequest.ContentType = @"application/x-www-form-urlencoded";
 
@@ -47,7 +48,7 @@ namespace Melnorel.RenlaZa.ComunicacaoPFSOA
 
             // Write the query to the webrequest.
             theRequest.ContentLength = new UTF8Encoding(false).GetByteCount(query);
-            theRequest.Timeout = CacheDados.SegundosTimeoutMetodos_PFSOA * 1000;
+            theRequest.Timeout = (segundosTimeout > 0 ? segundosTimeout : CacheDados.SegundosTimeoutMetodos_PFSOA) * 1000;
             StreamWriter sw = new StreamWriter(theRequest.GetRequestStream());
             sw.Write(query);
             sw.Close();

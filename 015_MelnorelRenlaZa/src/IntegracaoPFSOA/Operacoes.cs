@@ -59,7 +59,7 @@ namespace Melnorel.RenlaZa.IntegracaoPFSOA
             catch (Exception ex)
             {
                 string msg = "Não foi possível abrir a conexão com o PFSOA\r\n\r\nDetalhes: " + Util.GetExceptionDetails(ex);
-                Util.GerarLog(TiposLog.erro, "ERRO: " + msg);
+                Util.GerarLog(TiposLog.Erro, "ERRO: " + msg);
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(msg, Data.Enum.TiposMensagem.Warning);
             }
         }
@@ -106,13 +106,13 @@ namespace Melnorel.RenlaZa.IntegracaoPFSOA
             {
                 CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                 string msg = "Erro ao conectar PFSOA:\r\n\r\n" + Util.GetExceptionDetails(ex);
-                Util.GerarLog(TiposLog.erro, msg);
+                Util.GerarLog(TiposLog.Erro, msg);
                 return new ResultadoMetodo(false, msg);
             }
 
             if (!loginOK)
             {
-                Util.GerarLog(TiposLog.erro, "Falha na tentativa de Login no PFSOA");
+                Util.GerarLog(TiposLog.Erro, "Falha na tentativa de Login no PFSOA");
                 return new ResultadoMetodo(false, "Não foi possível estabelecer comunicação com o PFSOA");
             }
 
@@ -142,14 +142,14 @@ namespace Melnorel.RenlaZa.IntegracaoPFSOA
                     con.WebPostRequest(url);
                     con.Add(xmlNFe, xmlNFe);
                     result = con.GetResponse();
-                    Util.GerarLog(TiposLog.erro, "XML retorno PFSOA (geração NF-e): " + (result ?? "NULO"));
+                    Util.GerarLog(TiposLog.Erro, "XML retorno PFSOA (geração NF-e): " + (result ?? "NULO"));
 
                     doc.LoadXml(result);
                 }
                 catch (Exception ex)
                 {
                     string msg = "Não foi possível gerar a NF-e.\r\n\r\nMotivo:\n" + Util.GetExceptionDetails(ex);
-                    Util.GerarLog(TiposLog.erro, "ERRO: " + msg);
+                    Util.GerarLog(TiposLog.Erro, "ERRO: " + msg);
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(msg, Data.Enum.TiposMensagem.Information);
                     return null;
                 }
@@ -157,7 +157,7 @@ namespace Melnorel.RenlaZa.IntegracaoPFSOA
                 if (doc.ChildNodes[1].Name == "Exception")
                 {
                     string msg = "Não foi possível gerar a NF-e.\r\n\r\nMotivo:\n" + doc.DocumentElement.Attributes[1].InnerText;
-                    Util.GerarLog(TiposLog.erro, msg);
+                    Util.GerarLog(TiposLog.Erro, msg);
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(msg, Data.Enum.TiposMensagem.Information);
                     return null;
                 }
@@ -173,8 +173,9 @@ namespace Melnorel.RenlaZa.IntegracaoPFSOA
         /// </summary>
         /// <param name="xmlNFe">XML da NF-e</param>
         /// <param name="parametro">Comando do sistema a ser executado</param>
+        /// <param name="timeout">Segundos de espera pela resposta; 0 usa o tempo configurado para o PFSOA</param>
         /// <returns>XML da resposta do PFSOA em relação ao comando solicitado</returns>
-        public static string RealizarOperacaoNfe(string xmlNFe, string parametro)
+        public static string RealizarOperacaoNfe(string xmlNFe, string parametro, int timeout = 0)
         {
             if (Util.IsNullOrEmpty(sessionIdPFSOA))
             {
@@ -191,12 +192,12 @@ namespace Melnorel.RenlaZa.IntegracaoPFSOA
                     var con = new ConexaoWeb();
                     con.WebPostRequest(url);
                     con.Add(xmlNFe, xmlNFe);
-                    result = con.GetResponse();
+                    result = con.GetResponse(timeout);
                 }
                 catch (Exception ex)
                 {
                     string msg = "Não foi possível executar a operação com NF-e.\r\n\r\nMotivo:\n" + Util.GetExceptionDetails(ex);
-                    Util.GerarLog(TiposLog.erro, "ERRO: " + msg);
+                    Util.GerarLog(TiposLog.Erro, "ERRO: " + msg);
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(msg, Data.Enum.TiposMensagem.Information);
                     result = null;
                 }
@@ -228,7 +229,7 @@ namespace Melnorel.RenlaZa.IntegracaoPFSOA
             if (linhasRetorno == null)
             {
                 var mensagemErro = "Validação do retorno do PFSOA não retornou resultados";
-                Util.GerarLog(TiposLog.erro, mensagemErro);
+                Util.GerarLog(TiposLog.Erro, mensagemErro);
                 return new ResultadoMetodo(false, mensagemErro);
             }
 
@@ -260,7 +261,7 @@ namespace Melnorel.RenlaZa.IntegracaoPFSOA
             catch (Exception ex)
             {
                 var mensagemDetalhada = Util.GetExceptionDetails(ex);
-                Util.GerarLog(TiposLog.erro, "Erro no acesso ao PFSOA: " + mensagemDetalhada);
+                Util.GerarLog(TiposLog.Erro, "Erro no acesso ao PFSOA: " + mensagemDetalhada);
                 return new ResultadoMetodo(false, mensagemDetalhada);
             }
 
@@ -363,7 +364,7 @@ namespace Melnorel.RenlaZa.IntegracaoPFSOA
             {
                 CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                 string msg = "Erro ao desconectar PFSOA:\r\n\r\n" + Util.GetExceptionDetails(ex);
-                Util.GerarLog(TiposLog.erro, msg);
+                Util.GerarLog(TiposLog.Erro, msg);
             }
         }
 
@@ -384,13 +385,13 @@ namespace Melnorel.RenlaZa.IntegracaoPFSOA
                     var con = new ConexaoWeb();
                     con.WebPostRequest(url);
                     result = con.GetResponse(arquivoXml, true);
-                    Util.GerarLog(TiposLog.erro, "XML retorno PFSOA (assinatura XML): " + (result ?? "NULO"));
+                    Util.GerarLog(TiposLog.Erro, "XML retorno PFSOA (assinatura XML): " + (result ?? "NULO"));
                     doc.LoadXml(result);
                 }
                 catch (Exception ex)
                 {
                     var msg = "Não foi possível assinar o arquivo XML.\r\n\r\nMotivo:\n" + Util.GetExceptionDetails(ex);
-                    Util.GerarLog(TiposLog.erro, "ERRO: " + msg);
+                    Util.GerarLog(TiposLog.Erro, "ERRO: " + msg);
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(msg, TiposMensagem.Information);
                     return null;
                 }
@@ -398,7 +399,7 @@ namespace Melnorel.RenlaZa.IntegracaoPFSOA
                 if (doc.ChildNodes[0].Name == "Exception")
                 {
                     var msg = "Não foi possível assinar o XML.\r\n\r\nMotivo:\n" + doc.DocumentElement.Attributes[1].InnerText;
-                    Util.GerarLog(TiposLog.erro, msg);
+                    Util.GerarLog(TiposLog.Erro, msg);
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(msg, TiposMensagem.Information);
                     return null;
                 }

@@ -96,9 +96,8 @@ namespace Melnorel.RenlaZa.Data.Enum
         /// </summary>
         IncluirDadosGrupoEncerranteAbastecimentoNaTagObsContENosDadosAdicionais_NFCe = 26,
 
-        /// <summary>
-        /// This is the last member, so the next free value is 28.
-        /// </summary>
-        ImpedirEmissaoNFeCombustivelLubrificante = 27
+        ImpedirEmissaoNFeCombustivelLubrificante = 27,
+
+        SefazAutorizandoNFCeAbastecimentoSemTagsGrupoEncerrante = 28
     }
 }

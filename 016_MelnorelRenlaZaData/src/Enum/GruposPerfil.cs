@@ -30,6 +30,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         Cobertura_RFID = 1004,
 
         Cobertura_CartaoCreditoDebito_TefPos = 1005,
+        Cobertura_CartaoCreditoDebito_TefPos_Seicon = 100501,
 
         Cobertura_Cheque = 1006,
         Cobertura_Gaveta = 1007,

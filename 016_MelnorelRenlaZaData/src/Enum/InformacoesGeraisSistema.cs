@@ -297,5 +297,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         /// CBS IBS CA NFC-e Simples Nacional
         /// </summary>
         DestacarCBSIBSNFCESimplesNacional,
+
+        DataMovimentoUltimoRelatorioControleEncerrantesImpresso,
     }
 }
