@@ -11,7 +11,6 @@ using Melnorel.RenlaZa.Business.Programas_de_Fidelidade;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Sistema;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2060,7 +2060,7 @@ namespace Melnorel.RenlaZa.Business
             _ExtratoNotasPrazo.Emitente = Sistema.Registro.RazaoSocial;
             _ExtratoNotasPrazo.Endereco = Sistema.Registro.Endereco;
             _ExtratoNotasPrazo.Bairro = Sistema.Registro.Bairro;
-            Empresa empresa = Sistema.ObterEmpresaAtual();
+            Data.Empresa empresa = Sistema.ObterEmpresaAtual();
             _ExtratoNotasPrazo.CNPJ = empresa.CNPJ;
             _ExtratoNotasPrazo.InscricaoEstadual = empresa.InscricaoEstadual;
             _ExtratoNotasPrazo.Telefone = empresa.TelefoneContato;
