@@ -336,8 +336,11 @@ namespace Melnorel.RenlaZa.Tests.Dados
         [Fact]
         public void CriarBancoDeNovoNaoMudaOEsquema()
         {
+            // As when 030 updates with the programs closed: no connection holds the procedures.
             DBManager.FecharConexao(conexao);
             List<string> antes = lerEsquema();
+            Assert.Contains(antes, s => s.StartsWith("TRIGGER REQUISICAO_BI REQUISICAO"));
+            FbConnection.ClearAllPools();
 
             CriarBanco.Executar(conexao);
 
