@@ -541,7 +541,7 @@ namespace Melnorel.RenlaZa.Business
                             // Only an Id obtained from the procedure can set
                             // abastecimentoIncluido, so the forced range hash update happens only
                             // on that path.
-                            ComandoBD cmdAtualizaHashCode = new ComandoBD(retorno, TipoComandoBD.UPDATE);
+                            ComandoBD cmdAtualizaHashCode = new ComandoBD(retorno, TipoComandoBD.Update);
                             if (abastecimentoIncluido)
                             {
                                 cmdAtualizaHashCode.ForcarAtualizacaoHashCodeFaixaTabela = true;

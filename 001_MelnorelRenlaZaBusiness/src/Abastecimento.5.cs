@@ -233,7 +233,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         public static List<EncerranteTurno> AtualizarEncerrantesBicosTurno(Caixa caixaAtual, MotivosSolicitacaoEncerrantes motivoSolicitacaoEncerrantes, string tituloJanela, bool apresentarTelas, bool processandoReplicacao)
         {
-            TiposLog tipoLogEncerrante = processandoReplicacao ? TiposLog.ReplicacaoDados : TiposLog.Encerrantes;
+            TiposLog tipoLogEncerrante = processandoReplicacao ? TiposLog.Replicacao : TiposLog.Encerrantes;
             if (Sistema.GerarLogsAdicionais) Util.GerarLog(tipoLogEncerrante, "Atualizando encerrantes");
             if (apresentarTelas) CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Obtendo encerrantes");
 
@@ -520,7 +520,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         private static void salvarEncerrantesParciaisTurnoAtual(Caixa caixa, List<EncerranteTurno> encerrantesTurno, bool processandoReplicacao, bool atualizarUltimoEncerranteTodosBicos)
         {
-            TiposLog tipoLogEncerrante = processandoReplicacao ? TiposLog.ReplicacaoDados : TiposLog.Encerrantes;
+            TiposLog tipoLogEncerrante = processandoReplicacao ? TiposLog.Replicacao : TiposLog.Encerrantes;
 
             // Executar o processo em loop somente caso ocorra uma FK exception (ADO.NET)
             bool tentarNovamente = false;
@@ -604,7 +604,7 @@ namespace Melnorel.RenlaZa.Business
                         else
                         {
                             if (CacheDados.ModoDesenvolvimento && CacheDados.GerarLogsAdicionais)
-                                Util.GerarLog(TiposLog.ReplicacaoDados, "Não foram encontrados os encerrantes do caixa/turno atual no BD");
+                                Util.GerarLog(TiposLog.Replicacao, "Não foram encontrados os encerrantes do caixa/turno atual no BD");
                         }
 
                         // A nozzle with no stored row gets an insert. During replication the

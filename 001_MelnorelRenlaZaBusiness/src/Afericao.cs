@@ -44,7 +44,7 @@ namespace Melnorel.RenlaZa.Business
 
                     // The per-nozzle counter rises only for national-standard clients with
                     // ER0204PAFECF on, and only when the fill's purpose is calibration.
-                    if (Sistema.VersaoClientePadraoNacional && Fiscal.ER0204PAFECF && itemAfericao.AbastecimentoAutomacao.Finalidade == FinalidadesAbastecimento.Aferição)
+                    if (Sistema.VersaoClientePadraoNacional && Fiscal.ER0204PAFECF && itemAfericao.AbastecimentoAutomacao.Finalidade == FinalidadesAbastecimento.Afericao)
                     {
                         // COALESCE lets a null return timestamp pass the date filter, so nozzles
                         // with no return recorded are counted. A null counter starts from zero,

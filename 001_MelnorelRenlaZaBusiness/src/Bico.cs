@@ -776,7 +776,7 @@ namespace Melnorel.RenlaZa.Business
                             if (!verificarManutencaoCriada(retornoCricaoDivergencia))
                                 return true; // Aborta a tentativa de venda de combustível
 
-                            Util.GerarLog(TiposLog.ERRO_TI, string.Format("Registrar descontinuidade de encerrante do bico {0} devido à divergência de {1} litros", abastecimentoPersistido.Bico.Id, novaQuantidadeDoEncerrante));
+                            Util.GerarLog(TiposLog.Erro, string.Format("Registrar descontinuidade de encerrante do bico {0} devido à divergência de {1} litros", abastecimentoPersistido.Bico.Id, novaQuantidadeDoEncerrante));
                         }
                         else
                         {
@@ -847,7 +847,7 @@ namespace Melnorel.RenlaZa.Business
                                     // batch after the loop. novoAbastecimentoCriado keeps the
                                     // latest fueling created here, so with several divergent
                                     // fuelings only that one drives the update after the batch.
-                                    comandos.Add(new ComandoBD(novoAbastecimentoCriado, TipoComandoBD.INSERT));
+                                    comandos.Add(new ComandoBD(novoAbastecimentoCriado, TipoComandoBD.Insert));
                                 }
                                 else if (opcaoEscolhida == (int)VALOR_BOTOES_MENSAGENS.SEGUNDO_BOTAO)
                                 {
@@ -868,7 +868,7 @@ namespace Melnorel.RenlaZa.Business
                     // Every divergent fueling that gets past the prompts is queued for update with
                     // the flag cleared. An early return anywhere in the loop discards the whole
                     // queue, including fuelings accepted in earlier iterations.
-                    comandos.Add(new ComandoBD(abastecimentoPersistido, TipoComandoBD.UPDATE));
+                    comandos.Add(new ComandoBD(abastecimentoPersistido, TipoComandoBD.Update));
                 }
 
                 #region Recuepra o ultimo encerrante do bico baseado no último abastecimento recebido do bico nos comandos executados acima
@@ -901,7 +901,7 @@ namespace Melnorel.RenlaZa.Business
                 catch (Exception ex)
                 {
                     string mensagem = "ATENÇÃO! Houve um erro no tratamento da divergência no encerrante!\r\nPor favor, reinicie o sistema e tente novamente. Se o erro persistir, entre em contato com o suporte técnico.";
-                    Util.GerarLog(TiposLog.ERRO_TI, "ERRO: " + mensagem + " - " + Util.GetExceptionDetails(ex));
+                    Util.GerarLog(TiposLog.Erro, "ERRO: " + mensagem + " - " + Util.GetExceptionDetails(ex));
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagem, Data.Enum.TiposMensagem.Erro);
                     return true;
                 }
@@ -1011,7 +1011,7 @@ namespace Melnorel.RenlaZa.Business
             // A null result or a cancelled screen aborts. Success needs Conteudo to be a non-empty
             // object array whose first element reads "MANUTENCAO CRIADA"; any other content also
             // aborts.
-            if (retornoCricaoDivergencia == null || retornoCricaoDivergencia.Resultado == TiposRetornoComunicacaoUsuario.CANCELADO)
+            if (retornoCricaoDivergencia == null || retornoCricaoDivergencia.Resultado == TiposRetornoComunicacaoUsuario.Cancelado)
                 return false; // Aborta a tentativa de venda de combustível
             else if (retornoCricaoDivergencia.Conteudo is object[] && !Util.IsNullOrEmpty((retornoCricaoDivergencia.Conteudo as object[])) && (retornoCricaoDivergencia.Conteudo as object[])[0].ToString() == "MANUTENCAO CRIADA")
                 return true;
@@ -1257,7 +1257,7 @@ namespace Melnorel.RenlaZa.Business
                 // controls their Ids.
                 TarefaReplicacao tarefaReplicacao;
                 Replicacao.AdicionarTarefaFilaReplicacao(controleEncerrante.Id.ToString(), TabelaConfiguracao.CONTR_ENCERRANTES_PAF.ToString(), false, out tarefaReplicacao);
-                comandos.Add(new ComandoBD(tarefaReplicacao, TipoComandoBD.INSERT));
+                comandos.Add(new ComandoBD(tarefaReplicacao, TipoComandoBD.Insert));
             }
 
             // The replication tasks are inserted in a second batch, separate from the controls

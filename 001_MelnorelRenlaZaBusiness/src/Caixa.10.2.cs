@@ -456,7 +456,7 @@ namespace Melnorel.RenlaZa.Business
                     retornoMotivo = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico(Util.ApplicationName, "Motivo da exclusão", null, 100, true, false, "");
                     // Any result other than Ok, such as cancel, asks whether to abort; answering
                     // no reopens selection instead of the reason prompt.
-                    if (retornoMotivo.Resultado != TiposRetornoComunicacaoUsuario.Ok)
+                    if (retornoMotivo.Resultado != TiposRetornoComunicacaoUsuario.OK)
                     {
                         if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Deseja cancelar a operação?", TiposMensagem.Question))
                             return;

@@ -208,8 +208,8 @@ namespace Melnorel.RenlaZa.Business
                         textoImpressao.AppendLine(("Valor em Dinheiro R$ " + trocos[FormasTroco.Dinheiro].ToString("0.00").PadLeft(10)).PadLeft(numeroColunasFitaDetalheImpressora));
                     if (trocos.ContainsKey(FormasTroco.Cheque_Emitido))
                         textoImpressao.AppendLine(("Valor em Cheque Proprio R$ " + trocos[FormasTroco.Cheque_Emitido].ToString("0.00").PadLeft(10)).PadLeft(numeroColunasFitaDetalheImpressora));
-                    if (trocos.ContainsKey(FormasTroco.Cheque_Terceiros))
-                        textoImpressao.AppendLine(("Valor em Cheque Terceiros R$ " + trocos[FormasTroco.Cheque_Terceiros].ToString("0.00").PadLeft(10)).PadLeft(numeroColunasFitaDetalheImpressora));
+                    if (trocos.ContainsKey(FormasTroco.ChequeTerceiro))
+                        textoImpressao.AppendLine(("Valor em Cheque Terceiros R$ " + trocos[FormasTroco.ChequeTerceiro].ToString("0.00").PadLeft(10)).PadLeft(numeroColunasFitaDetalheImpressora));
                 }
 
                 textoImpressao.AppendLine();

@@ -995,7 +995,7 @@ namespace Melnorel.RenlaZa.Business
                 // Troco given as third-party cheque is shown as an entry, and 0 when no such troco
                 // exists. The ContainsKey check keeps the indexer from throwing for a missing
                 // form.
-                double valorTotalTrocoGeradoEmChequeTerceiros = ((!Util.IsNullOrEmpty(totalTrocoPorForma) && totalTrocoPorForma.ContainsKey(FormasTroco.ChequeTerceiros)) ? totalTrocoPorForma[FormasTroco.ChequeTerceiros] : 0D);
+                double valorTotalTrocoGeradoEmChequeTerceiros = ((!Util.IsNullOrEmpty(totalTrocoPorForma) && totalTrocoPorForma.ContainsKey(FormasTroco.ChequeTerceiro)) ? totalTrocoPorForma[FormasTroco.ChequeTerceiro] : 0D);
                 valorFormatado = simboloMoeda + valorTotalTrocoGeradoEmChequeTerceiros.ToString("0.00").PadLeft(colunasImpressaoECF - 34) + " (-)";
                 sb.AppendLine(String.Format("{0}{1}{2}", buffer, new string(' ', colunasImpressaoECF - buffer.Length - valorFormatado.Length), valorFormatado));
                 totalEntradasRelatorio = Math.Round(totalEntradasRelatorio + valorTotalTrocoGeradoEmChequeTerceiros, 2);
@@ -1172,7 +1172,7 @@ namespace Melnorel.RenlaZa.Business
             totalSaidasRelatorio = Math.Round(totalSaidasRelatorio - suprimetoForcos, 2);
 
             // Saídas Permitidas pelo PDV (B3)
-            double valorTotalChequeAVista = obterValorDigitadoFuncionario(valorTotalChequesAVista, valoresItemFechamentoCaixaFuncionario, FormasPagamentoFechamentoCaixa.ChequeAvista, null);
+            double valorTotalChequeAVista = obterValorDigitadoFuncionario(valorTotalChequesAVista, valoresItemFechamentoCaixaFuncionario, FormasPagamentoFechamentoCaixa.ChequeAVista, null);
             buffer = "CHEQUE A VISTA";
             valorFormatado = simboloMoeda + valorTotalChequeAVista.ToString("0.00").PadLeft(colunasImpressaoECF - 34) + " (+)";
             sb.AppendLine(String.Format("{0}{1}{2}", buffer, new string(' ', colunasImpressaoECF - buffer.Length - valorFormatado.Length), valorFormatado));

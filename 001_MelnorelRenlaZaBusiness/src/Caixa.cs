@@ -501,7 +501,7 @@ namespace Melnorel.RenlaZa.Business
                 // the caller.
                 string msgEx = Util.GetExceptionDetails(ex);
                 Console.WriteLine(msgEx);
-                Util.GerarLog(TiposLog.BUG, msgEx);
+                Util.GerarLog(TiposLog.Debug, msgEx);
                 throw ex;
             }
         }

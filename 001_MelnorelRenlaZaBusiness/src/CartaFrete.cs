@@ -266,14 +266,14 @@ namespace Melnorel.RenlaZa.Business
             }
 
             //verifica se é preciso solicitar a seleção de algum cheque de terceiros.
-            if (itensTrocoPorForma.ContainsKey(FormasTroco.ChequeTerceiros))
+            if (itensTrocoPorForma.ContainsKey(FormasTroco.ChequeTerceiro))
             {
-                if (itensTrocoPorForma[FormasTroco.ChequeTerceiros].Valor > 0)
+                if (itensTrocoPorForma[FormasTroco.ChequeTerceiro].Valor > 0)
                 {
                     bool cancelado = false;
                     // The dialog is asked for cheques that cover the whole third-party cheque
                     // change.
-                    chequesTerceirosTroco = Cheque.SolicitarSelecaoChequesTerceirosParaQuitacao(itensTrocoPorForma[FormasTroco.ChequeTerceiros].Valor, "Selecione os cheques para serem quitados (usados como troco)", out cancelado);
+                    chequesTerceirosTroco = Cheque.SolicitarSelecaoChequesTerceirosParaQuitacao(itensTrocoPorForma[FormasTroco.ChequeTerceiro].Valor, "Selecione os cheques para serem quitados (usados como troco)", out cancelado);
 
                     //se cancelado ou nenhum cheque retornado, refazer o processo.
                     if (cancelado || Util.IsNullOrEmpty(chequesTerceirosTroco))

@@ -1562,7 +1562,7 @@ namespace Melnorel.RenlaZa.Business
                                                                                                                            pagamentoCartaoPOS);
 
 					//Se o usuário não selecionou um cartao válido, repete a mensagem
-					if (!permitirCancelarIdentificacaoCartao && (!(retorno.Resultado == TiposRetornoComunicacaoUsuario.Ok &&
+					if (!permitirCancelarIdentificacaoCartao && (!(retorno.Resultado == TiposRetornoComunicacaoUsuario.OK &&
                         retorno.Conteudo is List<object> && (retorno.Conteudo as List<object>).Count >= 3 && (retorno.Conteudo as List<object>)[0] is Data.Cartao) ||
                         ((retorno.Conteudo as List<object>)[0] as Data.Cartao).Id <= 0))
 					{
@@ -1577,7 +1577,7 @@ namespace Melnorel.RenlaZa.Business
 						// Reached either when cancelling is allowed, where any non-Ok result gives
 						// null, or with a valid Ok result. Items 1 and 2 are read as the
 						// authorisation code and NSU, and become null if they are not strings.
-						if (retorno.Resultado != TiposRetornoComunicacaoUsuario.Ok)
+						if (retorno.Resultado != TiposRetornoComunicacaoUsuario.OK)
 							return null;
 						else
 						{
@@ -1628,7 +1628,7 @@ namespace Melnorel.RenlaZa.Business
                     string.Format("Por favor, indique o tipo do cartão {0}utilizado no pagamento de {1:c}", (binCartao > 0 ? "iniciado por " + binCartao.ToString() + " e " : string.Empty), valorPago));
 
 				//Se nao identificou o cartao, e nao pode cancelar a identificacao sem selecionar um cartao, refaz a janela de selecao
-				if (!permitirCancelarIdentificacaoCartao && (retornoTela.Resultado != TiposRetornoComunicacaoUsuario.Ok || !(retornoTela.Conteudo is DadosCartaoDataDeposito) ||
+				if (!permitirCancelarIdentificacaoCartao && (retornoTela.Resultado != TiposRetornoComunicacaoUsuario.OK || !(retornoTela.Conteudo is DadosCartaoDataDeposito) ||
 					(retornoTela.Conteudo as DadosCartaoDataDeposito).Cartao == null || (retornoTela.Conteudo as DadosCartaoDataDeposito).Cartao.Id <= 0))
 				//"obriga" o usuario a selecionar um cartao (nao pode cancelar a selecao de cartoes)
 				//Se cancelou seleção, repete a tela do jeito que está: afinal, a transação já foi feita e o pagamento com cartão já foi aprovado! Não pode cancelar!
@@ -1652,7 +1652,7 @@ namespace Melnorel.RenlaZa.Business
 				}
 			} while (refazerMenssagemONeeded);
 
-			if (retornoTela.Resultado != TiposRetornoComunicacaoUsuario.Ok)
+			if (retornoTela.Resultado != TiposRetornoComunicacaoUsuario.OK)
 				return null;
 
 			Util.GerarLog(TiposLog.Debug, "Fim do método de seleção manual de cartão");
@@ -2132,7 +2132,7 @@ namespace Melnorel.RenlaZa.Business
 					colunasTela, pagamentosCartaoCaixa);
 
 				//Se o usuário não confirmou a tela, pergunta se deseja realmente cancelar
-				if (retornoTela.Resultado != TiposRetornoComunicacaoUsuario.Ok)
+				if (retornoTela.Resultado != TiposRetornoComunicacaoUsuario.OK)
 				{
 					// Leaving the grid asks msgConfirmacaoCancelamento. No reopens it; yes ends
 					// the loop with nothing saved.

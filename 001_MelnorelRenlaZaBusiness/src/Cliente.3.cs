@@ -299,7 +299,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 // The failing command text is logged before deciding whether to rethrow. With
                 // ignorarErro true, callers receive null as if the client had no position.
-                Util.GerarLog(TiposLog.ERROR, "ERRO no recálculo da posição de crédito de cliente. Comando: " + command);
+                Util.GerarLog(TiposLog.Erro, "ERRO no recálculo da posição de crédito de cliente. Comando: " + command);
 
                 if (!ignorarErro)
                     throw ex;
@@ -492,13 +492,13 @@ namespace Melnorel.RenlaZa.Business
                                 switch (perfilOperador)
                                 {
                                     case 0:
-                                        papelDestino = Enum.PapeisUsuario.OPERADOR;
+                                        papelDestino = Enum.PapeisUsuario.Operador;
                                         break;
                                     case 1:
-                                        papelDestino = Enum.PapeisUsuario.SUPERVISOR;
+                                        papelDestino = Enum.PapeisUsuario.Supervisor;
                                         break;
                                     default:
-                                        papelDestino = Enum.PapeisUsuario.GERENTE;
+                                        papelDestino = Enum.PapeisUsuario.Gerente;
                                         break;
                                 }
 

@@ -651,7 +651,7 @@ namespace Melnorel.RenlaZa.Business
                     // The prompt shows the person's code and name. The comparison below is exact
                     // and case-sensitive against the stored text.
                     var retorno = CacheDados.ComunicacaoUsuario.SolicitarDigitacaoSenha(Util.ApplicationName, $"{pessoaUtilizada.Codigo} - {pessoaUtilizada.Nome}\r\n\r\n{descBoxSolicitarSenha}", false, 15);
-                    if (retorno.Resultado == Data.Interfaces.TiposRetornoComunicacaoUsuario.Ok)
+                    if (retorno.Resultado == Data.Interfaces.TiposRetornoComunicacaoUsuario.OK)
                     {
                         senhaCorreta = retorno.Conteudo.ToString().Equals(senhaGravada);
                         if (!senhaCorreta)
@@ -686,7 +686,7 @@ namespace Melnorel.RenlaZa.Business
                         var retorno =
                             CacheDados.ComunicacaoUsuario.ApresentarListaOpcoes(
                                 "Terceira tentativa com senha inválida. Escolha uma opção:", mensagens, true, false);
-                        if (retorno.Resultado != Data.Interfaces.TiposRetornoComunicacaoUsuario.Ok)
+                        if (retorno.Resultado != Data.Interfaces.TiposRetornoComunicacaoUsuario.OK)
                         {
                             return false;
                         }

@@ -151,7 +151,7 @@ namespace Melnorel.RenlaZa.Business
                         // later test is skipped while it is true.
                         LC_EntidadeNaoEncontrada = (e.Pessoa != null);
 
-                        modoIdentificacaoPessoa = ModosIdentificacaoPessoa.CartaoMagnético;
+                        modoIdentificacaoPessoa = ModosIdentificacaoPessoa.CartaoMagnetico;
                     }
 
                     // Testa se  uma placa neste veículo (usa validação para evitar consulta demorada de placas inválidas, ex: código de cliente)
@@ -457,7 +457,7 @@ namespace Melnorel.RenlaZa.Business
                     e.Pessoa = null;
                     e.Veiculo = null;
 
-                    Util.GerarLog(TiposLog.Inicio, "Começou carregamento da tela de pesquisa de clientes");
+                    Util.GerarLog(TiposLog.Inicializacao, "Começou carregamento da tela de pesquisa de clientes");
 
                     // With the large-client-base mode on, the lists are dropped on every pass, so
                     // each switch of search kind queries again. Otherwise a list already loaded is
@@ -497,7 +497,7 @@ namespace Melnorel.RenlaZa.Business
                         if (Util.IsNullOrEmpty(Conveniados))
                         {
                             abortarFrente = true;
-                            Util.GerarLog(TiposLog.Inicio, "Não encontrou dados para preencher a tela");
+                            Util.GerarLog(TiposLog.Inicializacao, "Não encontrou dados para preencher a tela");
                             CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                             CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi encontrado nenhum " + tituloSingularEntidade + " com um Nome Fantasia.");
                             // This break leaves the loop with e.Pessoa and e.Veiculo null, so the
@@ -556,7 +556,7 @@ namespace Melnorel.RenlaZa.Business
                         if (Util.IsNullOrEmpty(Veiculos))
                         {
                             abortarFrente = true;
-                            Util.GerarLog(TiposLog.Inicio, "Não encontrou dados para preencher a tela");
+                            Util.GerarLog(TiposLog.Inicializacao, "Não encontrou dados para preencher a tela");
                             CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                             if (e.TipoEntidade == TiposEntidadePesquisada.Cliente)
                                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não existem veículos cadastrados.");
@@ -654,7 +654,7 @@ namespace Melnorel.RenlaZa.Business
                         if (Util.IsNullOrEmpty(Entidades))
                         {
                             abortarFrente = true;
-                            Util.GerarLog(TiposLog.Inicio, "Não encontrou dados para preencher a tela");
+                            Util.GerarLog(TiposLog.Inicializacao, "Não encontrou dados para preencher a tela");
                             CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                             if (e.TipoEntidade == TiposEntidadePesquisada.Cliente)
                                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Cliente não encontrado");

@@ -309,8 +309,8 @@ namespace Melnorel.RenlaZa.Business
                 // Conversion failures are logged together with the raw parameter text, and the
                 // method then returns null instead of throwing, so callers see null for unreadable
                 // content.
-                Util.GerarLog(TiposLog.Erros, "ERRO na conversão do conteúdo do parâmetro remoto 'NumCasasDecimaisCombustivel': " + Util.GetExceptionDetails(e));
-                Util.GerarLog(TiposLog.Erros, "O conteúdo do parametro é: " + conteudoParametro);
+                Util.GerarLog(TiposLog.Erro, "ERRO na conversão do conteúdo do parâmetro remoto 'NumCasasDecimaisCombustivel': " + Util.GetExceptionDetails(e));
+                Util.GerarLog(TiposLog.Erro, "O conteúdo do parametro é: " + conteudoParametro);
             }
             return listaNumCasasDecimaisCombustivel;
         }
@@ -328,7 +328,7 @@ namespace Melnorel.RenlaZa.Business
             if (Util.IsNullOrEmpty(conteudoParametro))
             {
                 //Mensagem que número de casas decimais não foi registrado
-                Util.GerarLog(TiposLog.Erros, "Conteúdo do parametro 'NumCasasDecimaisCombustivel' não registrado nas informações do sistema");
+                Util.GerarLog(TiposLog.Erro, "Conteúdo do parametro 'NumCasasDecimaisCombustivel' não registrado nas informações do sistema");
                 return null;
             }
 
@@ -339,7 +339,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception e)
             {
-                Util.GerarLog(TiposLog.Erros, "Conversão do conteúdo do parâmetro  'NumCasasDecimaisCombustivel' retornou erro " + e.Message);
+                Util.GerarLog(TiposLog.Erro, "Conversão do conteúdo do parâmetro  'NumCasasDecimaisCombustivel' retornou erro " + e.Message);
             }
             return listaNumCasasDecimaisCombustivel;
         }
@@ -373,7 +373,7 @@ namespace Melnorel.RenlaZa.Business
                 // A blank remote answer leaves the stored value untouched.
                 if (Util.IsNullOrTrimEmpty(numCasasDecimaisCombustivel))
                 {
-                    Util.GerarLog(TiposLog.Erros, "Consulta do parâmetro 'NumCasasDecimaisCombustivel' na área restrita não retornou dados. ");
+                    Util.GerarLog(TiposLog.Erro, "Consulta do parâmetro 'NumCasasDecimaisCombustivel' na área restrita não retornou dados. ");
                     return;
                 }
 
@@ -385,7 +385,7 @@ namespace Melnorel.RenlaZa.Business
                 }
                 catch (Exception e)
                 {
-                    Util.GerarLog(TiposLog.Erros, "Conversão do conteúdo do parâmetro  'NumCasasDecimaisCombustivel' retornou erro " + e.Message);
+                    Util.GerarLog(TiposLog.Erro, "Conversão do conteúdo do parâmetro  'NumCasasDecimaisCombustivel' retornou erro " + e.Message);
                 }
 
                 // The raw JSON text is what gets stored, not the parsed list, so it is parsed
@@ -394,7 +394,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception e)
             {
-                Util.GerarLog(TiposLog.Erros, "Erro ao registrar parâmetro 'NumCasasDecimaisCombustivel' nas informações do sistema: " + e.Message);
+                Util.GerarLog(TiposLog.Erro, "Erro ao registrar parâmetro 'NumCasasDecimaisCombustivel' nas informações do sistema: " + e.Message);
             }
         }
 
@@ -446,7 +446,7 @@ namespace Melnorel.RenlaZa.Business
             string portaPFCBI = LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PortaPFCBIOpcional);
             if (Util.IsNullOrTrimEmpty(enderecoPFCBI))
             {
-                Util.GerarLog(TiposLog.Erros, "Erro ao consultar a medição de tanques no PFCBI: O endereço do PFCBI não foi configurado");
+                Util.GerarLog(TiposLog.Erro, "Erro ao consultar a medição de tanques no PFCBI: O endereço do PFCBI não foi configurado");
                 mensagemFalha = "O endereço do PFCBI não foi configurado.";
                 if(mostrarMsgFalha)
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível consultar a medição dos tanques." + Environment.NewLine +
@@ -474,7 +474,7 @@ namespace Melnorel.RenlaZa.Business
                 if (Sistema.ModoDesenvolvimento && File.Exists("C:\\medicoes_tanques.xml"))
                 {
                     xmlConsulta.Load("C:\\medicoes_tanques.xml");
-                    Util.GerarLog(TiposLog.Informacoes, "Dados lidos do arquivo C:\\medicoes_tanques.xml:\\r\\n" + 
+                    Util.GerarLog(TiposLog.Informacao, "Dados lidos do arquivo C:\\medicoes_tanques.xml:\\r\\n" + 
                         (xmlConsulta.InnerXml ?? "NULO"));
                 }
                 else
@@ -486,7 +486,7 @@ namespace Melnorel.RenlaZa.Business
                     int timeout = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TimeoutArquivoRespostaOpcional));
                     if (timeout > 0)
                         wb.TimeoutInSeconds = timeout;
-                    Util.GerarLog(TiposLog.Informacoes, string.Format("Iniciando consulta da medição dos tanques através do PFCBI - time-out configurado: {0} segundos", 
+                    Util.GerarLog(TiposLog.Informacao, string.Format("Iniciando consulta da medição dos tanques através do PFCBI - time-out configurado: {0} segundos", 
                             wb.TimeoutInSeconds));
 
                     wb.UseDefaultCredentials = true;
@@ -495,7 +495,7 @@ namespace Melnorel.RenlaZa.Business
                     // raw text is logged before parsing so that unreadable replies can still be
                     // inspected.
                     conteudo = wb.DownloadString(url);
-                    Util.GerarLog(TiposLog.Informacoes, "Dados recebidos do PFCBI ref. Medição Tanques:\r\n" + 
+                    Util.GerarLog(TiposLog.Informacao, "Dados recebidos do PFCBI ref. Medição Tanques:\r\n" + 
                         (conteudo ?? "NULO"));
 
                     xmlConsulta.LoadXml(conteudo);
@@ -544,7 +544,7 @@ namespace Melnorel.RenlaZa.Business
                     itemConsultaMedicaoTanque.Tanque = encontrarTanquePorCodigoAutomacao(tanquesPassiveisMedicao, itemConsultaMedicaoTanque.CodigoAutomacao);
                     if (itemConsultaMedicaoTanque.Tanque == null)
                     {
-                        Util.GerarLog(TiposLog.Informacoes, "Não encontrou tanque cadastrado ativo com o código de automação: " + itemConsultaMedicaoTanque.CodigoAutomacao);
+                        Util.GerarLog(TiposLog.Informacao, "Não encontrou tanque cadastrado ativo com o código de automação: " + itemConsultaMedicaoTanque.CodigoAutomacao);
                         continue;
                     }
                     // The fuel is taken from the matched tank, not from the reply.
@@ -562,8 +562,8 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception e) 
             {
-                Util.GerarLog(TiposLog.Informacoes, "Erro ao consultar a medição de tanques no PFCBI: " + Util.GetExceptionDetails(e));
-                Util.GerarLog(TiposLog.Erros, "Erro ao consultar a medição de tanques no PFCBI: " + Util.GetExceptionDetails(e));
+                Util.GerarLog(TiposLog.Informacao, "Erro ao consultar a medição de tanques no PFCBI: " + Util.GetExceptionDetails(e));
+                Util.GerarLog(TiposLog.Erro, "Erro ao consultar a medição de tanques no PFCBI: " + Util.GetExceptionDetails(e));
                 mensagemFalha = Util.GetExceptionDetails(e);
                 if (mostrarMsgFalha)
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível consultar a medição dos tanques." + Environment.NewLine +
@@ -1184,7 +1184,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception e)
             {
-                Util.GerarLog(TiposLog.Avisos, "Erro ao verificar o número de casas decimais do preço de combustível:" + Util.GetExceptionDetails(e));
+                Util.GerarLog(TiposLog.AVISO, "Erro ao verificar o número de casas decimais do preço de combustível:" + Util.GetExceptionDetails(e));
             }
 
             if (!Util.IsNullOrEmpty(listaNumCasasDecimaisCombustivel))

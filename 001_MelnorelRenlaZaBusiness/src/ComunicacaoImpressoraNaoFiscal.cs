@@ -932,7 +932,7 @@ namespace Melnorel.RenlaZa.Business
                 numeroColunasImpressao = Sistema.FilaImpressoesDocumentosPDV.NumeroColunasImpressao;
                 if (numeroColunasImpressao < 42)
                     numeroColunasImpressao = 48;
-                Util.GerarLog(TiposLog.ImpressaoNaoFiscal, "Configurada a fila de impressão " + Sistema.FilaImpressoesDocumentosPDV.ToString() + " - " + Sistema.FilaImpressoesDocumentosPDV.Descricao);
+                Util.GerarLog(TiposLog.Impressora, "Configurada a fila de impressão " + Sistema.FilaImpressoesDocumentosPDV.ToString() + " - " + Sistema.FilaImpressoesDocumentosPDV.Descricao);
 
                 // Both flags are set only after all checks pass; ImpressoraConfigurada must be
                 // true too, or the print methods would return before reaching the queue branch.

@@ -159,14 +159,14 @@ namespace Melnorel.RenlaZa.Business
                     itemNfCombSujTribMono.UF = (short)Estado.GetEstadoPorSigla(combustivelImportadorProdutor.UF).Codigo;
 
                     itemNfCombSujTribMono.ItemVenda = itemVenda;
-                    commandList.Add(new ComandoBD(itemNfCombSujTribMono, TipoComandoBD.INSERT));
+                    commandList.Add(new ComandoBD(itemNfCombSujTribMono, TipoComandoBD.Insert));
 
                     // Keeps the item's in-memory collection in step with the rows being inserted.
                     itemVenda.ItensNfCombSujTribMono.Add(itemNfCombSujTribMono);
                 }
 
                 //itemVenda
-                commandList.Add(new ComandoBD(itemVenda, TipoComandoBD.UPDATE));
+                commandList.Add(new ComandoBD(itemVenda, TipoComandoBD.Update));
 
                 if (commandList.Count > 0)
                     DAO.ExecutarComandosTransacionados(commandList);
@@ -355,7 +355,7 @@ namespace Melnorel.RenlaZa.Business
 
 
 
-            Util.GerarLog(TiposLog.LOG_SISTEMA_MIDE, string.Format("Incluindo dados do combustível (ou lubrificante) => Cod.ANP:{0},Desc.ANP:{1},UFConsumo:{2},Bico:{3},Bomba:{4},Tanque:{5},EncIni:{6},EncFin:{7}",
+            Util.GerarLog(TiposLog.MIDe, string.Format("Incluindo dados do combustível (ou lubrificante) => Cod.ANP:{0},Desc.ANP:{1},UFConsumo:{2},Bico:{3},Bomba:{4},Tanque:{5},EncIni:{6},EncFin:{7}",
                 cProdANP, descANP, UFConsumo, nBico, nBomba, nTanque, vEncIni, vEncFin), TiposLogComunicacao.MIDe);
 
             // Each field is set on the dynamic item only when it is non-blank, so absent values
@@ -719,7 +719,7 @@ namespace Melnorel.RenlaZa.Business
                 catch (Exception exc)
                 {
                     var mensErro = $"ERRO ao tentar fazer o backup do arquivo referente a esta NFC-e (Chave Acesso={retornoMIDe.chNFe}): {Util.GetExceptionDetails(exc)}";
-                    Util.GerarLog(TiposLog.LOG_SISTEMA_MIDE, mensErro);
+                    Util.GerarLog(TiposLog.MIDe, mensErro);
                     funcionou = false;
                 }
             }

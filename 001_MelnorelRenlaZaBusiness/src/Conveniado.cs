@@ -112,7 +112,7 @@ namespace Melnorel.RenlaZa.Business
                 condicoes += " and UPPER(conv.nome) like :nomeParaFiltrar";
             }
 
-            Util.GerarLog(TiposLog.Info,"Pesquisa de conveniados - CP1");
+            Util.GerarLog(TiposLog.Informacao,"Pesquisa de conveniados - CP1");
 
             // Montar query direta para alta performance
             NHibernate.ISQLQuery query;
@@ -170,17 +170,17 @@ left outer join pessoa_pj pj on pj.pessoa_id = conv.pessoa_id" : string.Empty, c
 
             s += condicoes + orderBy;
 
-            Util.GerarLog(TiposLog.Info, "Pesquisa de conveniados - CP2");
+            Util.GerarLog(TiposLog.Informacao, "Pesquisa de conveniados - CP2");
 
             query = Sistema.Sessao.CreateSQLQuery(s);
             if (!Util.IsNullOrEmpty(nomeParaFiltrar))
                 query.SetString("nomeParaFiltrar", "%" + nomeParaFiltrar.ToUpper() + "%");
 
-            Util.GerarLog(TiposLog.Info, "Pesquisa de conveniados - CP3");
+            Util.GerarLog(TiposLog.Informacao, "Pesquisa de conveniados - CP3");
             IList resultado = query.List();
             query = null;
 
-            Util.GerarLog(TiposLog.Info, "Pesquisa de conveniados - CP4");
+            Util.GerarLog(TiposLog.Informacao, "Pesquisa de conveniados - CP4");
             // Criar lista de conveniados
             Dictionary<int, Data.Conveniado> dicConveniados = new Dictionary<int, Data.Conveniado>();
             // A null result gives null, but an empty result gives an empty list.
@@ -298,15 +298,15 @@ left outer join pessoa_pj pj on pj.pessoa_id = conv.pessoa_id" : string.Empty, c
                 resultado.Clear();
                 resultado = null;
 
-                Util.GerarLog(TiposLog.Info, "Pesquisa de conveniados - CP5");
+                Util.GerarLog(TiposLog.Informacao, "Pesquisa de conveniados - CP5");
                 // One entry per person, taken from the dictionary values.
                 List<Data.Conveniado> conveniados = new List<Data.Conveniado>(dicConveniados.Values);
 
-                Util.GerarLog(TiposLog.Info, "Pesquisa de conveniados - CP6");
+                Util.GerarLog(TiposLog.Informacao, "Pesquisa de conveniados - CP6");
                 dicConveniados.Clear();
                 dicConveniados = null;
 
-                Util.GerarLog(TiposLog.Info, "Pesquisa de conveniados - CP7");
+                Util.GerarLog(TiposLog.Informacao, "Pesquisa de conveniados - CP7");
                 return conveniados;
             }
 

@@ -231,7 +231,7 @@ namespace Melnorel.RenlaZa.Business
 
                 RestRequest requisicao = new RestRequest(Method.GET);
 
-                Util.GerarLog(TiposLog.Integracao, "GET: " + urlMerchants, TiposLogComunicacao.Request);
+                Util.GerarLog(TiposLog.Integracao, "GET: " + urlMerchants, TiposLogComunicacao.RequestScope);
 
                 requisicao.AddHeader("Content-Type", "application/json");
                 requisicao.AddHeader("Authorization", "Bearer " + token);
@@ -244,7 +244,7 @@ namespace Melnorel.RenlaZa.Business
 
                     if (response != null && !response.IsNullOrEmpty())
                     {
-                        Util.GerarLog(TiposLog.Integracao, "Retorno convertido: " + (response != null ? Util.ToJson(response) : "NULO"), TiposLogComunicacao.Response);
+                        Util.GerarLog(TiposLog.Integracao, "Retorno convertido: " + (response != null ? Util.ToJson(response) : "NULO"), TiposLogComunicacao.ResponseScope);
 
                         string mensagem = "Lista merchants obtida com sucesso.";
                         resultado = new ResultadoMetodo(true, mensagem, response);
@@ -357,7 +357,7 @@ namespace Melnorel.RenlaZa.Business
 
                 RestRequest requisicao = new RestRequest(Method.POST);
 
-                Util.GerarLog(TiposLog.Integracao, "POST: " + urlToken, TiposLogComunicacao.Request);
+                Util.GerarLog(TiposLog.Integracao, "POST: " + urlToken, TiposLogComunicacao.RequestScope);
 
                 requisicao.AddParameter("application/x-www-form-urlencoded", conteudo, ParameterType.RequestBody);
 
@@ -370,8 +370,8 @@ namespace Melnorel.RenlaZa.Business
 
                 // The password and client secret are masked before the sent fields are logged.
                 // Only the expiry and the error fields of the reply are logged, never the token.
-                Util.GerarLog(TiposLog.Integracao, "Conteúdo enviado: " + (dados != null ? Util.ToJson(dados.ToDictionary(x => x.Key, x => x.Key == "password" || x.Key == "client_secret" ? "***" : x.Value)) : "null"), TiposLogComunicacao.Request);
-                Util.GerarLog(TiposLog.Integracao, "Retorno convertido: " + (response != null ? Util.ToJson(new { response.ExpiresIn, response.Error, response.Message }) : "NULO"), TiposLogComunicacao.Response);
+                Util.GerarLog(TiposLog.Integracao, "Conteúdo enviado: " + (dados != null ? Util.ToJson(dados.ToDictionary(x => x.Key, x => x.Key == "password" || x.Key == "client_secret" ? "***" : x.Value)) : "null"), TiposLogComunicacao.RequestScope);
+                Util.GerarLog(TiposLog.Integracao, "Retorno convertido: " + (response != null ? Util.ToJson(new { response.ExpiresIn, response.Error, response.Message }) : "NULO"), TiposLogComunicacao.ResponseScope);
 
                 if (response != null && !response.AccessToken.IsNullOrTrimEmpty())
                 {

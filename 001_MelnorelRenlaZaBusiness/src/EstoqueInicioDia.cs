@@ -128,7 +128,7 @@ namespace Melnorel.RenlaZa.Business
 					estoqueCombustivelInicioDiaRegistrado.ReplicarParaPFWin = true;
 
 					//adiciona o registro na lista de comandos dos estoques dos registros de início do dia - EstoqueCombustivelInicioDia
-					comandosBDParaExecutarComandosTransacionados.Add(new ComandoBD(estoqueCombustivelInicioDiaRegistrado, TipoComandoBD.INSERT));
+					comandosBDParaExecutarComandosTransacionados.Add(new ComandoBD(estoqueCombustivelInicioDiaRegistrado, TipoComandoBD.Insert));
 
 					//se a lista de ComandoBD alcançou 50 comandos é feita uma execução no BD - os comandos inseridos dentro dele são executados (Estoque Nos Tanques de Combustivel)
 					if (comandosBDParaExecutarComandosTransacionados.Count >= 50)
@@ -189,7 +189,7 @@ namespace Melnorel.RenlaZa.Business
 					estoqueProdutoInicioDia.ReplicarParaPFWin = true;
 
 					// Existing and new records both go through the same INSERT command type.
-					comandosBDParaExecutarComandosTransacionados.Add(new ComandoBD(estoqueProdutoInicioDia, TipoComandoBD.INSERT));
+					comandosBDParaExecutarComandosTransacionados.Add(new ComandoBD(estoqueProdutoInicioDia, TipoComandoBD.Insert));
 					// Same batching as for fuels: with 120 products needing a write, two calls of
 					// 50 run here and the remaining 20 run in the flush below.
 					if (comandosBDParaExecutarComandosTransacionados.Count >= 50)

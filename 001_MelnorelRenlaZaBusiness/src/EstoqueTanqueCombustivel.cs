@@ -170,7 +170,7 @@ namespace Melnorel.RenlaZa.Business
                 }
                 catch (Exception ex)
                 {
-                    Util.GerarLog(TiposLog.ErroDesconhecido, "ERRO ao forçar replicação de dados antes de gravar os estoques iniciais do dia (PAF_ECF): " + Util.GetExceptionDetails(ex));
+                    Util.GerarLog(TiposLog.Erro, "ERRO ao forçar replicação de dados antes de gravar os estoques iniciais do dia (PAF_ECF): " + Util.GetExceptionDetails(ex));
                 }
             }
         }
@@ -380,7 +380,7 @@ namespace Melnorel.RenlaZa.Business
                 }
                 catch (Exception ex)
                 {
-                    Util.GerarLog(TiposLog.ErroDesconhecido, string.Format("ERRO no tratamento dos movimentos de combustível por bico, por ocasião da abertura de caixa (tentativa {0}): {1}", tentativasRestantes, Util.GetExceptionDetails(ex)));
+                    Util.GerarLog(TiposLog.Erro, string.Format("ERRO no tratamento dos movimentos de combustível por bico, por ocasião da abertura de caixa (tentativa {0}): {1}", tentativasRestantes, Util.GetExceptionDetails(ex)));
 
                     if (tentativasRestantes < 2)
                     {
@@ -528,8 +528,8 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         public static void RecalcularBaseCalculoEstoqueTanque(Caixa ultimoCaixa, DateTime dataMovimentoEvento, short turnoMovimentoEvento, Tanque tanque, Melnorel.RenlaZa.Data.Enum.TiposMotivoRecalculoEstoqueTanque motivoRecalculo, bool processandoReplicacao)
         {
-            var tipoLog = TiposLog.ErroDesconhecido;
-            if (processandoReplicacao) tipoLog = TiposLog.ProcessamentoReplicacaoDados;
+            var tipoLog = TiposLog.Erro;
+            if (processandoReplicacao) tipoLog = TiposLog.Replicacao;
 
             Util.GerarLog(tipoLog, "Formação de base de cálculo de estoque de combustíveis - passo 1 - " + (tanque == null ? "Todos os tanques" : "tanque " + tanque.Id) + " - motivo: " + motivoRecalculo.ToString());
 

@@ -335,7 +335,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 // On the SmartPos app the null code is written to its log; otherwise it is logged
                 // as an error with the current stack trace.
-                Util.GerarLog(CacheDados.ExecutandoAplicativoPOSWiFi ? TiposLog.LogSmartPos : TiposLog.Erro, "Erro ao recuperar ficha da pré-conta. Código é nulo. " + Environment.StackTrace);
+                Util.GerarLog(CacheDados.ExecutandoAplicativoPOSWiFi ? TiposLog.SmartPos : TiposLog.Erro, "Erro ao recuperar ficha da pré-conta. Código é nulo. " + Environment.StackTrace);
                 return null;
             }
             

@@ -499,7 +499,7 @@ namespace Melnorel.RenlaZa.Business
 					retorno = CacheDados.ComunicacaoUsuario.ApresentarGridSelecao("Observação/Preferência", lstcolSelecao, itensValidos, "Selecione um item para incluir uma observação", false);
 
 					// Closing the grid without choosing ends the operation with no change.
-					if (retorno.Resultado != TiposRetornoComunicacaoUsuario.Ok)
+					if (retorno.Resultado != TiposRetornoComunicacaoUsuario.OK)
 						return;
 
 					itemVenda = retorno.Conteudo as ItemVenda;
@@ -511,7 +511,7 @@ namespace Melnorel.RenlaZa.Business
 				// accepts 0 to 50 characters.
 				retorno = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico("Observação/Preferência", string.Format("{0} {1} {2}\r\n\r\nDigite a observação/preferência para esse item", itemVenda.Quantidade, itemVenda.SiglaUnidadeMedida, itemVenda.DescricaoItem), minimo: 0, maximo: 50, ignorarTeclado: true, validarAlfa: false, valor: itemVenda.Observacao ?? string.Empty); 
 
-				if (retorno.Resultado == TiposRetornoComunicacaoUsuario.Ok)
+				if (retorno.Resultado == TiposRetornoComunicacaoUsuario.OK)
 				{
 					var observacao = retorno.Conteudo as string ?? string.Empty;
 
@@ -675,7 +675,7 @@ namespace Melnorel.RenlaZa.Business
 			var retorno = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico(caption,
 				label, minimo: 0, maximo: 35, ignorarTeclado: true, validarAlfa: false, valor: PDV.VendaAtual.ObservacaoPreConta ?? string.Empty);
 
-			if (retorno.Resultado == TiposRetornoComunicacaoUsuario.Ok)
+			if (retorno.Resultado == TiposRetornoComunicacaoUsuario.OK)
 			{
 				var obs = retorno.Conteudo as string ?? string.Empty;
 

@@ -340,7 +340,7 @@ namespace Melnorel.RenlaZa.Business
 				}
 				// Writes the resulting level to the DEBUG log; a blank setting, for example,
 				// produces "Nivel identificação consumidor = 1".
-				Util.GerarLog(TiposLog.DEBUG, "Nivel identificação consumidor = " + nivel);
+				Util.GerarLog(TiposLog.Debug, "Nivel identificação consumidor = " + nivel);
 			}
 			// Ties ExigirIdentificacaoConsumidorEmissaoNFCeContingencia to
 			// Sistema.ModoDesenvolvimento, so the flag is true only in development mode, and

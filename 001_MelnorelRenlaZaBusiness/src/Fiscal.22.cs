@@ -591,11 +591,11 @@ namespace Melnorel.RenlaZa.Business
                 case ClassesFormaPagamento.MoedasNacionais:
                     resultado = FormaPagamentoDocumentoFiscal.DinheiroEspecie;
                     break;
-                case ClassesFormaPagamento.Cheques:
+                case ClassesFormaPagamento.Cheque:
                     resultado = FormaPagamentoDocumentoFiscal.Cheque;
                     break;
                 case ClassesFormaPagamento.CCCD: // Cartão de Crédito/Cartão de Débito
-                case ClassesFormaPagamento.CartoesPOS:
+                case ClassesFormaPagamento.CartaoPOS:
                     #region Cartão de Crédito/Crédito
 
                     if( pagamento.DetalhePgtoCartao != null )

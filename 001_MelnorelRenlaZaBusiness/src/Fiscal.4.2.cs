@@ -17,6 +17,10 @@ namespace Melnorel.RenlaZa.Business
     /// </summary>
     public partial class Fiscal
     {
+        // Complemento normal dos campos alfanuméricos e o caractere fora da tabela ASCII que marca falha na verificação de integridade (CRC).
+        private const char CARACTERE_VALIDO = ' ';
+        private const char CARACTERE_NAO_ASCII = '\u00FF';
+
         #region Métodos Estáticos
 
         #region GerarArquivoRegistrosPAFECF

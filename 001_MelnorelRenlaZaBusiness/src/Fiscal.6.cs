@@ -21,6 +21,7 @@ using Identifier = System.Int32;
 
 using DataImpl = Melnorel.RenlaZa.Data;
 using DataEnum = Melnorel.RenlaZa.Data.Enum;
+using Melnorel.RenlaZa.Data.Enum;
 
 namespace Melnorel.RenlaZa.Business
 {

@@ -161,7 +161,7 @@ namespace Melnorel.RenlaZa.Business
                     }
                     else
                     {
-                        Util.GerarLog(TiposLog.Sistemas, "Iniciando cálculo do hash code dos totais da tabela " + infoTabela.NomeTabela);
+                        Util.GerarLog(TiposLog.Sistema, "Iniciando cálculo do hash code dos totais da tabela " + infoTabela.NomeTabela);
 
                         // Each explicit case below saves its own groups and then resets this to
                         // null. Only the shared helper path for the listed numeric ids can leave
@@ -1073,7 +1073,7 @@ namespace Melnorel.RenlaZa.Business
                 // higher, so the run ends.
                 if (idTabela > informacoesControleAlteracaoDadosTabela.Max(v => v.Value.IdTabela))
                 {
-                    Util.GerarLog(TiposLog.Sistemas, "Atualização gradual de hash codes individuais concluída!");
+                    Util.GerarLog(TiposLog.Sistema, "Atualização gradual de hash codes individuais concluída!");
                     
                     // The id is stepped back so that the caller keeps a valid table id even after
                     // the run has ended.
@@ -1082,7 +1082,7 @@ namespace Melnorel.RenlaZa.Business
                 }
                 else
                 {
-                    Util.GerarLog(TiposLog.Sistemas, "Atualização gradual de hash codes individuais: Avançando para a tabela " + idTabela);
+                    Util.GerarLog(TiposLog.Sistema, "Atualização gradual de hash codes individuais: Avançando para a tabela " + idTabela);
 
                     // A new table starts from its first row, so the row cursor is reset whenever
                     // the table id moves on.

@@ -66,7 +66,7 @@ namespace Melnorel.RenlaZa.Business
                         // The check uses the row's stored Classe, not the loop value. The ECF card
                         // description is taken from the database row, because existing rows never
                         // have DescricaoECF overwritten by the defaults.
-                        if (fp.Classe == ClassesFormaPagamento.CARTAO_TEF)
+                        if (fp.Classe == ClassesFormaPagamento.CartaoTEF)
                         {
                             // A null, empty or whitespace-only description falls back to the fixed
                             // text so the card description is never blank.
@@ -97,8 +97,8 @@ namespace Melnorel.RenlaZa.Business
             // Each default gets Id equal to its enum value, so Id and Classe agree, and the lookup
             // by Id in prepararComandoAtualizacaoFormaPgto finds the same row on every start-up.
             Data.FormaPagamento fp = new Data.FormaPagamento();
-            fp.Id = (int)ClassesFormaPagamento.DINHEIRO;
-            fp.Classe = ClassesFormaPagamento.DINHEIRO;
+            fp.Id = (int)ClassesFormaPagamento.Dinheiro;
+            fp.Classe = ClassesFormaPagamento.Dinheiro;
             fp.Descricao = "Dinheiro";
             fp.DescricaoECF = "Dinheiro";
             fp.DescricaoFiscal = "Dinheiro";
@@ -108,8 +108,8 @@ namespace Melnorel.RenlaZa.Business
             prepararComandoAtualizacaoFormaPgto(formasPgto, fp, ref comandosBD);
 
             fp = new Data.FormaPagamento();
-            fp.Id = (int)ClassesFormaPagamento.CHEQUE;
-            fp.Classe = ClassesFormaPagamento.CHEQUE;
+            fp.Id = (int)ClassesFormaPagamento.Cheque;
+            fp.Classe = ClassesFormaPagamento.Cheque;
             fp.Descricao = "Cheque";
             fp.DescricaoECF = "CHEQUE";
             fp.DescricaoFiscal = "Cheque";
@@ -117,8 +117,8 @@ namespace Melnorel.RenlaZa.Business
             prepararComandoAtualizacaoFormaPgto(formasPgto, fp, ref comandosBD);
 
             fp = new Data.FormaPagamento();
-            fp.Id = (int)ClassesFormaPagamento.CARTAO_TEF;
-            fp.Classe = ClassesFormaPagamento.CARTAO_TEF;
+            fp.Id = (int)ClassesFormaPagamento.CartaoTEF;
+            fp.Classe = ClassesFormaPagamento.CartaoTEF;
             fp.Descricao = "Cartão TEF";
             fp.DescricaoECF = "CARTAO";
             fp.DescricaoFiscal = "Cartão de Crédito";
@@ -126,8 +126,8 @@ namespace Melnorel.RenlaZa.Business
             prepararComandoAtualizacaoFormaPgto(formasPgto, fp, ref comandosBD);
 
             fp = new Data.FormaPagamento();
-            fp.Id = (int)ClassesFormaPagamento.CARTAO_POS;
-            fp.Classe = ClassesFormaPagamento.CARTAO_POS;
+            fp.Id = (int)ClassesFormaPagamento.CartaoPOS;
+            fp.Classe = ClassesFormaPagamento.CartaoPOS;
             fp.Descricao = "Cartão POS";
             fp.DescricaoECF = "CARTAO";
             fp.DescricaoFiscal = "Cartão de Crédito";
@@ -135,8 +135,8 @@ namespace Melnorel.RenlaZa.Business
             prepararComandoAtualizacaoFormaPgto(formasPgto, fp, ref comandosBD);
 
             fp = new Data.FormaPagamento();
-            fp.Id = (int)ClassesFormaPagamento.NOTA_PRAZO;
-            fp.Classe = ClassesFormaPagamento.NOTA_PRAZO;
+            fp.Id = (int)ClassesFormaPagamento.NotaPrazo;
+            fp.Classe = ClassesFormaPagamento.NotaPrazo;
             fp.Descricao = "Nota Prazo";
             fp.DescricaoECF = "PRAZO";
             fp.DescricaoFiscal = "Crédito Loja";
@@ -144,8 +144,8 @@ namespace Melnorel.RenlaZa.Business
             prepararComandoAtualizacaoFormaPgto(formasPgto, fp, ref comandosBD);
 
             fp = new Data.FormaPagamento();
-            fp.Id = (int)ClassesFormaPagamento.CARTA_FRETE;
-            fp.Classe = ClassesFormaPagamento.CARTA_FRETE;
+            fp.Id = (int)ClassesFormaPagamento.CartaFrete;
+            fp.Classe = ClassesFormaPagamento.CartaFrete;
             fp.Descricao = "Carta Frete";
             fp.DescricaoECF = "FRETE";
             fp.DescricaoFiscal = "Crédito Loja";
@@ -153,8 +153,8 @@ namespace Melnorel.RenlaZa.Business
             prepararComandoAtualizacaoFormaPgto(formasPgto, fp, ref comandosBD);
 
             fp = new Data.FormaPagamento();
-            fp.Id = (int)ClassesFormaPagamento.CREDIARIO;
-            fp.Classe = ClassesFormaPagamento.CREDIARIO;
+            fp.Id = (int)ClassesFormaPagamento.Crediario;
+            fp.Classe = ClassesFormaPagamento.Crediario;
             fp.Descricao = "Crediário";
             fp.DescricaoECF = "PRAZO";
             fp.DescricaoFiscal = "Crédito Loja";
@@ -203,13 +203,13 @@ namespace Melnorel.RenlaZa.Business
                     fpAtual.Classe = fp.Classe;
                     fpAtual.DescricaoFiscal = fp.DescricaoFiscal;
                     fpAtual.Ordem = fp.Ordem;
-                    comandosBD.Add(new ComandoBD(fpAtual, TipoComandoBD.UPDATE));
+                    comandosBD.Add(new ComandoBD(fpAtual, TipoComandoBD.Update));
                 }
             }
             else
             {
                 // The default object itself is queued for INSERT, with the Id set above.
-                comandosBD.Add(new ComandoBD(fp, TipoComandoBD.INSERT));
+                comandosBD.Add(new ComandoBD(fp, TipoComandoBD.Insert));
             }
         }
 
@@ -329,8 +329,8 @@ namespace Melnorel.RenlaZa.Business
             // For term-sale and store-credit classes only the last payment is compared with the
             // net total. For example, total 100.00 and a last payment of 120.00 give 20.00 of
             // change, so the payment is refused.
-            if (classeUltimaFormaPagamento == ClassesFormaPagamento.NOTA_PRAZO ||
-                    classeUltimaFormaPagamento == ClassesFormaPagamento.CREDIARIO)
+            if (classeUltimaFormaPagamento == ClassesFormaPagamento.NotaPrazo ||
+                    classeUltimaFormaPagamento == ClassesFormaPagamento.Crediario)
             {
                 valorTroco = Math.Round(valorUltimoPgto - valorTotalLiquidoOperacao, 2);
                 if (valorTroco > 0)
@@ -352,17 +352,17 @@ namespace Melnorel.RenlaZa.Business
                     {
                         switch (pgto.FormaPagamento.Classe)
                         {
-                            case ClassesFormaPagamento.DINHEIRO:
+                            case ClassesFormaPagamento.Dinheiro:
                                 valorTrocoDinheiro = Math.Round(valorTrocoDinheiro + pgto.Valor, 2);
                                 break;
-                            case ClassesFormaPagamento.CHEQUE:
+                            case ClassesFormaPagamento.Cheque:
                                 valorTrocoCheque = Math.Round(valorTrocoCheque + pgto.Valor, 2);
                                 break;
-                            case ClassesFormaPagamento.CARTAO_TEF:
-                            case ClassesFormaPagamento.CARTAO_POS:
+                            case ClassesFormaPagamento.CartaoTEF:
+                            case ClassesFormaPagamento.CartaoPOS:
                                 valorTrocoCartao = Math.Round(valorTrocoCartao + pgto.Valor, 2);
                                 break;
-                            case ClassesFormaPagamento.CARTA_FRETE:
+                            case ClassesFormaPagamento.CartaFrete:
                                 valorTrocoCarteiraFidelidade = Math.Round(valorTrocoCarteiraFidelidade + pgto.Valor, 2);
                                 break;
                         }
@@ -375,17 +375,17 @@ namespace Melnorel.RenlaZa.Business
                 // class total separately.
                 switch (classeUltimaFormaPagamento)
                 {
-                    case ClassesFormaPagamento.DINHEIRO:
+                    case ClassesFormaPagamento.Dinheiro:
                         valorTrocoDinheiro = Math.Round(valorTrocoDinheiro + valorUltimoPgto, 2);
                         break;
-                    case ClassesFormaPagamento.CHEQUE:
+                    case ClassesFormaPagamento.Cheque:
                         valorTrocoCheque = Math.Round(valorTrocoCheque + valorUltimoPgto, 2);
                         break;
-                    case ClassesFormaPagamento.CARTAO_TEF:
-                    case ClassesFormaPagamento.CARTAO_POS:
+                    case ClassesFormaPagamento.CartaoTEF:
+                    case ClassesFormaPagamento.CartaoPOS:
                         valorTrocoCartao = Math.Round(valorTrocoCartao + valorUltimoPgto, 2);
                         break;
-                    case ClassesFormaPagamento.CARTA_FRETE:
+                    case ClassesFormaPagamento.CartaFrete:
                         valorTrocoCarteiraFidelidade = Math.Round(valorTrocoCarteiraFidelidade + valorUltimoPgto, 2);
                         break;
                 }
@@ -406,7 +406,7 @@ namespace Melnorel.RenlaZa.Business
                 // Each call returns the class's full total when it is within its limit, the limit
                 // itself when it is over, or 0 when change is barred. The two flags and the limit
                 // come back through the ref parameters.
-                double valorTrocoDinheiroNecessario = VerificarLimiteTrocoPagamento(ClassesFormaPagamento.DINHEIRO, valorTrocoDinheiro,
+                double valorTrocoDinheiroNecessario = VerificarLimiteTrocoPagamento(ClassesFormaPagamento.Dinheiro, valorTrocoDinheiro,
                         ref trocoDinheiroAcimaLimite, ref trocoDinheiroNaoPermitido, ref limiteMaximoTrocoDinheiro);
 
                 bool trocoCartaoAcimaLimite = false;
@@ -414,13 +414,13 @@ namespace Melnorel.RenlaZa.Business
                 double limiteMaximoTrocoCartao = 0;
                 // CARTAO_POS stands for both card classes, whose limit and bar read the same
                 // settings, so POS and TEF totals are checked together.
-                double valorTrocoCartaoNecessario = VerificarLimiteTrocoPagamento(ClassesFormaPagamento.CARTAO_POS, valorTrocoCartao,
+                double valorTrocoCartaoNecessario = VerificarLimiteTrocoPagamento(ClassesFormaPagamento.CartaoPOS, valorTrocoCartao,
                         ref trocoCartaoAcimaLimite, ref trocoCartaoNaoPermitido, ref limiteMaximoTrocoCartao);
 
                 bool trocoChequeAcimaLimite = false;
                 bool trocoChequeNaoPermitido = false;
                 double limiteMaximoTrocoCheque = 0;
-                double valorTrocoChequeNecessario = VerificarLimiteTrocoPagamento(ClassesFormaPagamento.CHEQUE, valorTrocoCheque,
+                double valorTrocoChequeNecessario = VerificarLimiteTrocoPagamento(ClassesFormaPagamento.Cheque, valorTrocoCheque,
                         ref trocoChequeAcimaLimite, ref trocoChequeNaoPermitido, ref limiteMaximoTrocoCheque);
 
                 // Freight-letter payments have no limit and need no password, so their whole total
@@ -477,7 +477,7 @@ namespace Melnorel.RenlaZa.Business
                         // The POS Wi-Fi app has no dialog to show, so the refusal is logged
                         // instead.
                         if (CacheDados.ExecutandoAplicativoPOSWiFi)
-                            Util.GerarLog(TiposLog.ERRO, mensagem);
+                            Util.GerarLog(TiposLog.Erro, mensagem);
                         else
                             CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagem);
 
@@ -498,7 +498,7 @@ namespace Melnorel.RenlaZa.Business
                                 limiteMaximoTrocoCartao.ToString("c") + ")";
 
                     if (CacheDados.ExecutandoAplicativoPOSWiFi)
-                        Util.GerarLog(TiposLog.ERRO, mensagem);
+                        Util.GerarLog(TiposLog.Erro, mensagem);
                     else
                         CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagem);
 
@@ -514,7 +514,7 @@ namespace Melnorel.RenlaZa.Business
                                 limiteMaximoTrocoCheque.ToString("c") + ")";
 
                     if (CacheDados.ExecutandoAplicativoPOSWiFi)
-                        Util.GerarLog(TiposLog.ERRO, mensagem);
+                        Util.GerarLog(TiposLog.Erro, mensagem);
                     else
                         CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagem);
 
@@ -644,8 +644,8 @@ namespace Melnorel.RenlaZa.Business
                     // new payment is a card. Otherwise the cheque message is shown if cheques are
                     // barred, and in any other case the method returns false without a message.
                     if (trocoCartaoNaoPermitido &&
-                            (classeUltimaFormaPagamento == ClassesFormaPagamento.CARTAO_POS ||
-                            classeUltimaFormaPagamento == ClassesFormaPagamento.CARTAO_TEF))
+                            (classeUltimaFormaPagamento == ClassesFormaPagamento.CartaoPOS ||
+                            classeUltimaFormaPagamento == ClassesFormaPagamento.CartaoTEF))
                     {
                         CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(
                             "Não é permitido devolver troco para cartão");
@@ -816,14 +816,14 @@ namespace Melnorel.RenlaZa.Business
                 double valorPermitidoTroco = 0;
                 switch (p.FormaPagamento.Classe)
                 {
-                    case ClassesFormaPagamento.DINHEIRO:
+                    case ClassesFormaPagamento.Dinheiro:
                         valorPermitidoTroco = valorTrocoDinheiroAutorizado;
                         break;
-                    case ClassesFormaPagamento.CHEQUE:
+                    case ClassesFormaPagamento.Cheque:
                         valorPermitidoTroco = valorTrocoChequeAutorizado;
                         break;
-                    case ClassesFormaPagamento.CARTAO_POS:
-                    case ClassesFormaPagamento.CARTAO_TEF:
+                    case ClassesFormaPagamento.CartaoPOS:
+                    case ClassesFormaPagamento.CartaoTEF:
                         valorPermitidoTroco = valorTrocoCartaoAutorizado;
                         break;
                 }
@@ -833,7 +833,7 @@ namespace Melnorel.RenlaZa.Business
 
                 // Atribui troco máximo de acordo com o limite liberado para o pagamento
                 // Caso o valor do pagamento seja excedido, não haverá devolução de troco via cartão pois este já realizou devolução via TEF
-                if (p.FormaPagamento.Classe != ClassesFormaPagamento.CARTA_FRETE &&
+                if (p.FormaPagamento.Classe != ClassesFormaPagamento.CartaFrete &&
                         !Pagamento.VerificarSePagamentoEfetuadoEmSistemaIntegrado(p) && !trocoCartaoViaTEFRealizado)
                 {
                     if (valorTrocoNecessario > valorPermitidoTroco)
@@ -853,14 +853,14 @@ namespace Melnorel.RenlaZa.Business
                 // Atribuição/deduzir do valor liberado de troco e verificar próximo pgto
                 switch (p.FormaPagamento.Classe)
                 {
-                    case ClassesFormaPagamento.DINHEIRO:
+                    case ClassesFormaPagamento.Dinheiro:
                         valorTrocoDinheiroAutorizado = Math.Round(valorTrocoDinheiroAutorizado - p.ValorTroco, 2);
                         break;
-                    case ClassesFormaPagamento.CHEQUE:
+                    case ClassesFormaPagamento.Cheque:
                         valorTrocoChequeAutorizado = Math.Round(valorTrocoChequeAutorizado - p.ValorTroco, 2);
                         break;
-                    case ClassesFormaPagamento.CARTAO_POS:
-                    case ClassesFormaPagamento.CARTAO_TEF:
+                    case ClassesFormaPagamento.CartaoPOS:
+                    case ClassesFormaPagamento.CartaoTEF:
                         valorTrocoCartaoAutorizado = Math.Round(valorTrocoCartaoAutorizado - p.ValorTroco, 2);
                         break;
                 }
@@ -940,9 +940,9 @@ namespace Melnorel.RenlaZa.Business
             // Cash and every other class are never barred here. Cheque and both card classes are
             // barred only when CacheDados.PafEcfGeral is true.
             return CacheDados.PafEcfGeral &&
-                    (classeFormaPgto == ClassesFormaPagamento.CHEQUE ||
-                    classeFormaPgto == ClassesFormaPagamento.CARTAO_POS ||
-                    classeFormaPgto == ClassesFormaPagamento.CARTAO_TEF);
+                    (classeFormaPgto == ClassesFormaPagamento.Cheque ||
+                    classeFormaPgto == ClassesFormaPagamento.CartaoPOS ||
+                    classeFormaPgto == ClassesFormaPagamento.CartaoTEF);
         }
 
         /// <summary>
@@ -955,14 +955,14 @@ namespace Melnorel.RenlaZa.Business
             double limiteMaximoTroco = 0;
             switch (classeFormaPgto)
             {
-                case ClassesFormaPagamento.DINHEIRO:
+                case ClassesFormaPagamento.Dinheiro:
                     limiteMaximoTroco = Sistema.ValorLimiteTrocoDinheiro;
                     break;
-                case ClassesFormaPagamento.CHEQUE:
+                case ClassesFormaPagamento.Cheque:
                     limiteMaximoTroco = Util.ToDouble(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.OPER_TROCO_VALOR_MAX_CHEQUE));
                     break;
-                case ClassesFormaPagamento.CARTAO_POS:
-                case ClassesFormaPagamento.CARTAO_TEF:
+                case ClassesFormaPagamento.CartaoPOS:
+                case ClassesFormaPagamento.CartaoTEF:
                     limiteMaximoTroco = Util.ToDouble(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.OPER_TROCO_VALOR_MAX_CARTAO));
                     break;
                 default:
@@ -982,17 +982,17 @@ namespace Melnorel.RenlaZa.Business
             List<Data.Pagamento> pgtosTrocoOrdenado = new List<Data.Pagamento>();
 
             // Cash is used first and freight letters second, each with the largest payment first.
-            pgtosTrocoOrdenado.AddRange(pgtos.Where(p => p.FormaPagamento.Classe == ClassesFormaPagamento.DINHEIRO).OrderByDescending(
+            pgtosTrocoOrdenado.AddRange(pgtos.Where(p => p.FormaPagamento.Classe == ClassesFormaPagamento.Dinheiro).OrderByDescending(
                     p => p.Valor));
-            pgtosTrocoOrdenado.AddRange(pgtos.Where(p => p.FormaPagamento.Classe == ClassesFormaPagamento.CARTA_FRETE).OrderByDescending(
+            pgtosTrocoOrdenado.AddRange(pgtos.Where(p => p.FormaPagamento.Classe == ClassesFormaPagamento.CartaFrete).OrderByDescending(
                     p => p.Valor));
 
             // Payment classes not listed here, such as term sale or store credit, are left out of
             // the result and so never get change assigned.
-            List<Data.Pagamento> pgtosCartao = pgtos.Where(p => p.FormaPagamento.Classe == ClassesFormaPagamento.CARTAO_POS ||
-                    p.FormaPagamento.Classe == ClassesFormaPagamento.CARTAO_TEF).OrderByDescending(p => p.Valor).ToList();
+            List<Data.Pagamento> pgtosCartao = pgtos.Where(p => p.FormaPagamento.Classe == ClassesFormaPagamento.CartaoPOS ||
+                    p.FormaPagamento.Classe == ClassesFormaPagamento.CartaoTEF).OrderByDescending(p => p.Valor).ToList();
 
-            List<Data.Pagamento> pgtosCheque = pgtos.Where(p => p.FormaPagamento.Classe == ClassesFormaPagamento.CHEQUE).OrderByDescending(p =>
+            List<Data.Pagamento> pgtosCheque = pgtos.Where(p => p.FormaPagamento.Classe == ClassesFormaPagamento.Cheque).OrderByDescending(p =>
                     p.Valor).ToList();
 
             double totalCartao = pgtosCartao.Sum(p => p.Valor);

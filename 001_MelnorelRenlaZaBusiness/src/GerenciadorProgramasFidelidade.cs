@@ -289,7 +289,7 @@ namespace Melnorel.RenlaZa.Business
                 // reason. Any record this programme already holds on the sale is left in place.
                 if (!permissoesPontuacao.Sucesso)
                 {
-                    Util.GerarLog(TiposLog.Txt, String.Format("A venda não poderá ser pontuada no programa '{0}'. Motivo: {1}", programaFidelidade.ObterNomeFantasia(), (permissoesPontuacao.Mensagem ?? "Desconhecido")));
+                    Util.GerarLog(TiposLog.ArquivoTXT, String.Format("A venda não poderá ser pontuada no programa '{0}'. Motivo: {1}", programaFidelidade.ObterNomeFantasia(), (permissoesPontuacao.Mensagem ?? "Desconhecido")));
                     continue;
                 }
 
@@ -352,7 +352,7 @@ namespace Melnorel.RenlaZa.Business
 
                     if (!permissoesPontuacao.Sucesso)
                     {
-                        Util.GerarLog(TiposLog.Txt, String.Format("A venda com ID={0} não pôde ser pontuada no programa '{1}'. Motivo: {2}", venda.Id, programaFidelidade.ObterNomeFantasia(), (permissoesPontuacao.Mensagem ?? "Desconhecido")));
+                        Util.GerarLog(TiposLog.ArquivoTXT, String.Format("A venda com ID={0} não pôde ser pontuada no programa '{1}'. Motivo: {2}", venda.Id, programaFidelidade.ObterNomeFantasia(), (permissoesPontuacao.Mensagem ?? "Desconhecido")));
                         // The operator is told only when the programme had a pending record that
                         // is now removed. Without one, the refusal is only logged.
                         if (dadosPontuacao != null)

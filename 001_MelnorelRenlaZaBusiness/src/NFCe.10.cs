@@ -15,7 +15,9 @@ namespace Melnorel.RenlaZa.Business
             EnviandoNotaGeradaContingenciaOffline,
             EnviandoCancelamentoContingenciaOffline,
             AtualizacaoSituacaoNotaAtravesConsultaInvoiCy,
-            TratamentoNumeroNaoUtilizado
+            TratamentoNumeroNaoUtilizado,
+            Cancelamento,
+            Geracao
         }
     }
 }

@@ -309,17 +309,17 @@ namespace Melnorel.RenlaZa.Business
             // number. Otherwise the device assigns the numbering.
             if (numeroNota > 0 && !Util.IsNullOrTrimEmpty(serieNota))
             {
-                Util.GerarLog(TiposLog.NFCe, string.Format("Abrindo NFCe (reenvio) => NumNota:{9},SerieNota:{10},CPF/CNPJ:{0},Nome:{1},Log:{2},Núm:{3},Bairro:{4},Cód.Mun:{5},Mun:{6},UF:{7},CEP:{8}", cpfCnpj, nomeCliente, logradouroCliente, numeroLogradouroCliente, bairroCliente, codigoIBGECidadeCliente, nomeCidadeCliente, ufCliente, cepCliente, numeroNota, serieNota), TiposLogComunicacao.Requisicao);
+                Util.GerarLog(TiposLog.NFCe, string.Format("Abrindo NFCe (reenvio) => NumNota:{9},SerieNota:{10},CPF/CNPJ:{0},Nome:{1},Log:{2},Núm:{3},Bairro:{4},Cód.Mun:{5},Mun:{6},UF:{7},CEP:{8}", cpfCnpj, nomeCliente, logradouroCliente, numeroLogradouroCliente, bairroCliente, codigoIBGECidadeCliente, nomeCidadeCliente, ufCliente, cepCliente, numeroNota, serieNota), TiposLogComunicacao.RequestScope);
                 ret = API_NFCe.aCFAbrirNumSerie_NFCe_Daruma(numeroNota.ToString(), serieNota, cpfCnpj, nomeCliente, logradouroCliente, numeroLogradouroCliente, bairroCliente, codigoIBGECidadeClienteStr, nomeCidadeCliente, ufCliente, cepCliente);
             }
             else
             {
-                Util.GerarLog(TiposLog.NFCe, string.Format("Abrindo NFCe => CPF/CNPJ:{0},Nome:{1},Log:{2},Núm:{3},Bairro:{4},Cód.Mun:{5},Mun:{6},UF:{7},CEP:{8}", cpfCnpj, nomeCliente, logradouroCliente, numeroLogradouroCliente, bairroCliente, codigoIBGECidadeCliente, nomeCidadeCliente, ufCliente, cepCliente), TiposLogComunicacao.Requisicao);
+                Util.GerarLog(TiposLog.NFCe, string.Format("Abrindo NFCe => CPF/CNPJ:{0},Nome:{1},Log:{2},Núm:{3},Bairro:{4},Cód.Mun:{5},Mun:{6},UF:{7},CEP:{8}", cpfCnpj, nomeCliente, logradouroCliente, numeroLogradouroCliente, bairroCliente, codigoIBGECidadeCliente, nomeCidadeCliente, ufCliente, cepCliente), TiposLogComunicacao.RequestScope);
                 ret = API_NFCe.aCFAbrir_NFCe_Daruma(cpfCnpj, nomeCliente, logradouroCliente, numeroLogradouroCliente, bairroCliente, codigoIBGECidadeClienteStr, nomeCidadeCliente, ufCliente, cepCliente);
             }
 
             bool ok = API_NFCe.TratarRetorno(ret, out msgErro);
-            Util.GerarLog(TiposLog.NFCe, string.Format("Ret:{0},Msg:{1}", ret, msgErro ?? "Nenhuma"), TiposLogComunicacao.Resposta);
+            Util.GerarLog(TiposLog.NFCe, string.Format("Ret:{0},Msg:{1}", ret, msgErro ?? "Nenhuma"), TiposLogComunicacao.ResponseScope);
 
             // This is set even when the open call fails. Item CFOP selection relies on it.
             informouUFCliente = !Util.IsNullOrTrimEmpty(ufCliente);
@@ -484,13 +484,13 @@ namespace Melnorel.RenlaZa.Business
                     nfceUsoFuturoVenda += string.Format("cEAN={0};cEANTrib={0};", codigoBarraTrib);
                 }
 
-                Util.GerarLog(TiposLog.NFCe, string.Format("Incluindo item => Alíq:{0},Qtd:{1},Preço:{2},Tipo D/A:{3},Valor D/A:{4},Cód.Item:{5},NCM:{6},CFOP:{7},Unid:{8},Descr:{9},UsoFuturo:{10}", aliq, quantidade, precoUnitario, tipoDescAcresItem, valorDescAcres, codigoProduto, codigoNCM, cfop, unidade, descricaoItem, nfceUsoFuturoVenda), TiposLogComunicacao.Requisicao);
+                Util.GerarLog(TiposLog.NFCe, string.Format("Incluindo item => Alíq:{0},Qtd:{1},Preço:{2},Tipo D/A:{3},Valor D/A:{4},Cód.Item:{5},NCM:{6},CFOP:{7},Unid:{8},Descr:{9},UsoFuturo:{10}", aliq, quantidade, precoUnitario, tipoDescAcresItem, valorDescAcres, codigoProduto, codigoNCM, cfop, unidade, descricaoItem, nfceUsoFuturoVenda), TiposLogComunicacao.RequestScope);
                 int itemVendido = API_NFCe.aCFVenderCompleto_NFCe_Daruma(aliq, quantidade, precoUnitario, tipoDescAcresItem, valorDescAcres, codigoProduto, codigoNCM, cfop, unidade, descricaoItem, nfceUsoFuturoVenda);
                 // Each returned code overwrites msgErro and the error flag, so only the last
                 // call's result survives. The loop stops on the first failure, and items after it
                 // are never sent.
                 incluirItemComErro = !API_NFCe.TratarRetorno(itemVendido, out msgErro);
-                Util.GerarLog(TiposLog.NFCe, string.Format("Ret:{0},Msg:{1}", itemVendido, msgErro ?? "Nenhuma"), TiposLogComunicacao.Resposta);
+                Util.GerarLog(TiposLog.NFCe, string.Format("Ret:{0},Msg:{1}", itemVendido, msgErro ?? "Nenhuma"), TiposLogComunicacao.ResponseScope);
                 if (incluirItemComErro)
                 {
                     break;
@@ -620,13 +620,13 @@ namespace Melnorel.RenlaZa.Business
                 }
             }
 
-            Util.GerarLog(TiposLog.NFCe, string.Format("Incluindo dados do combustível (ou lubrificante) => Cod.ANP:{0},UFConsumo:{1},Bico:{2},Bomba:{3},Tanque:{4},EncIni:{5},EncFin:{6}", codigoANP, ufConsumoNFCe, codigoBico, codigoBomba, codigoTanque, encInicial, encFinal), TiposLogComunicacao.Requisicao);
+            Util.GerarLog(TiposLog.NFCe, string.Format("Incluindo dados do combustível (ou lubrificante) => Cod.ANP:{0},UFConsumo:{1},Bico:{2},Bomba:{3},Tanque:{4},EncIni:{5},EncFin:{6}", codigoANP, ufConsumoNFCe, codigoBico, codigoBomba, codigoTanque, encInicial, encFinal), TiposLogComunicacao.RequestScope);
             // Positional arguments matter here. The empty strings fill slots this code never uses
             // and must keep their places.
             int ret = API_NFCe.aCFConfCombustivel_NFCe_Daruma(codigoANP, string.Empty, string.Empty, string.Empty, ufConsumoNFCe, string.Empty, string.Empty, string.Empty,
                                                               codigoBico, codigoBomba, codigoTanque, encInicial, encFinal, string.Empty);
             bool erroIncluirCombustivel = !API_NFCe.TratarRetorno(ret, out msgErro);
-            Util.GerarLog(TiposLog.NFCe, string.Format("Ret:{0},Msg:{1}", ret, msgErro ?? "Nenhuma"), TiposLogComunicacao.Resposta);
+            Util.GerarLog(TiposLog.NFCe, string.Format("Ret:{0},Msg:{1}", ret, msgErro ?? "Nenhuma"), TiposLogComunicacao.ResponseScope);
 
             return !erroIncluirCombustivel;
         }

@@ -167,7 +167,7 @@ namespace Melnorel.RenlaZa.Business
 
     static bool obterAvisoErro(out string msgErro, out int codErroWS)
     {
-      Util.GerarLog(TiposLog.NFCe, "Obtendo Aviso/Erro WS", TiposLogComunicacao.ParametrosComunicacao);
+      Util.GerarLog(TiposLog.NFCe, "Obtendo Aviso/Erro WS", TiposLogComunicacao.Parametro);
       // Buffers of 4 and 600 characters are passed for the library to fill; padding and NULs are
       // trimmed afterwards.
       string codErroWSStr = new string(' ', 4);
@@ -176,7 +176,7 @@ namespace Melnorel.RenlaZa.Business
       codErroWSStr = codErroWSStr.TrimEnd(' ', '\0');
       msgErroWS = msgErroWS.TrimEnd(' ', '\0');
       bool funcionou = API_NFCe.TratarRetorno(ret, out msgErro);
-      Util.GerarLog(TiposLog.NFCe, string.Format("Ret:{0},Msg:{1}-CódWS:{2},MsgWS:{3}", ret, msgErro ?? "Nenhuma", codErroWSStr, msgErroWS), TiposLogComunicacao.RetornoComunicacao);
+      Util.GerarLog(TiposLog.NFCe, string.Format("Ret:{0},Msg:{1}-CódWS:{2},MsgWS:{3}", ret, msgErro ?? "Nenhuma", codErroWSStr, msgErroWS), TiposLogComunicacao.Retorno);
 
       // On success msgErro is replaced with "code-message" from the web service, e.g. "28-…".
       if (funcionou)
@@ -294,14 +294,14 @@ namespace Melnorel.RenlaZa.Business
         return false;
       }
 
-      Util.GerarLog(TiposLog.NFCe, string.Format("Obtendo dado NFCe => Índice:{0}", tag), TiposLogComunicacao.DadosComunicacao);
+      Util.GerarLog(TiposLog.NFCe, string.Format("Obtendo dado NFCe => Índice:{0}", tag), TiposLogComunicacao.Parametro);
 
       // The buffer holds 44 characters, the length of an access key.
       string strRet = new string(' ', 44);
       int ret = API_NFCe.rInfoEstendida_NFCe_Daruma(tag, ref strRet);
       bool funcionou = API_NFCe.TratarRetorno(ret, out msgErro);
 
-      Util.GerarLog(TiposLog.NFCe, string.Format("Ret:{0},Msg:{1},Conteúdo:{2}", ret, msgErro ?? "Nenhuma", strRet.Trim()), TiposLogComunicacao.RetornoComunicacao);
+      Util.GerarLog(TiposLog.NFCe, string.Format("Ret:{0},Msg:{1},Conteúdo:{2}", ret, msgErro ?? "Nenhuma", strRet.Trim()), TiposLogComunicacao.Retorno);
 
       if (funcionou)
       {
@@ -441,10 +441,10 @@ namespace Melnorel.RenlaZa.Business
       {
         #region Cancelar Nota em Contingência
 
-        Util.GerarLog(TiposLog.NFCe, string.Format("Cancelando NFCe em contingência offline => NumNF:{0},Série:{1},Chave:{2},Just:{3}", strNumeroNF, strSerie, strChaveAcesso, strJustificativa), TiposLogComunicacao.ParametrosComunicacao);
+        Util.GerarLog(TiposLog.NFCe, string.Format("Cancelando NFCe em contingência offline => NumNF:{0},Série:{1},Chave:{2},Just:{3}", strNumeroNF, strSerie, strChaveAcesso, strJustificativa), TiposLogComunicacao.Parametro);
         ret = API_NFCe.tCFCancelarOffline_NFCe_Daruma(strNumeroNF, strSerie, strChaveAcesso, strJustificativa);
         funcionou = API_NFCe.TratarRetorno(ret, out msgErro);
-        Util.GerarLog(TiposLog.NFCe, string.Format("Ret:{0},Msg:{1}", ret, msgErro ?? "Nenhuma"), TiposLogComunicacao.RetornoComunicacao);
+        Util.GerarLog(TiposLog.NFCe, string.Format("Ret:{0},Msg:{1}", ret, msgErro ?? "Nenhuma"), TiposLogComunicacao.Retorno);
 
         if (funcionou)
         {
@@ -462,10 +462,10 @@ namespace Melnorel.RenlaZa.Business
 
         #region Cancelar Nota
 
-        Util.GerarLog(TiposLog.NFCe, string.Format("Cancelando NFCe => NumNF:{0},Série:{1},Chave:{2},Prot:{3},Just:{4}", strNumeroNF, strSerie, strChaveAcesso, protAutorizacao, strJustificativa), TiposLogComunicacao.ParametrosComunicacao);
+        Util.GerarLog(TiposLog.NFCe, string.Format("Cancelando NFCe => NumNF:{0},Série:{1},Chave:{2},Prot:{3},Just:{4}", strNumeroNF, strSerie, strChaveAcesso, protAutorizacao, strJustificativa), TiposLogComunicacao.Parametro);
         ret = API_NFCe.tCFCancelar_NFCe_Daruma(strNumeroNF, strSerie, strChaveAcesso, protAutorizacao, strJustificativa);
         funcionou = API_NFCe.TratarRetorno(ret, out msgErro);
-        Util.GerarLog(TiposLog.NFCe, string.Format("Ret:{0},Msg:{1}", ret, msgErro ?? "Nenhuma"), TiposLogComunicacao.RetornoComunicacao);
+        Util.GerarLog(TiposLog.NFCe, string.Format("Ret:{0},Msg:{1}", ret, msgErro ?? "Nenhuma"), TiposLogComunicacao.Retorno);
 
         int codRetSefaz;
         // Called even when the cancel call succeeded, because the web service code read here
@@ -778,12 +778,12 @@ namespace Melnorel.RenlaZa.Business
         strNumeroNFCe = nfce.Numero.ToString(),
         strSerie = nfce.Serie;
 
-      Util.GerarLog(TiposLog.NFCe, string.Format("Solicitando regeração de Danfe => Num:{0},Série:{1},Chave:{2}", strNumeroNFCe, strSerie, chaveAcesso), TiposLogComunicacao.ParametrosComunicacao);
+      Util.GerarLog(TiposLog.NFCe, string.Format("Solicitando regeração de Danfe => Num:{0},Série:{1},Chave:{2}", strNumeroNFCe, strSerie, chaveAcesso), TiposLogComunicacao.Parametro);
       int ret = API_NFCe.iCFReImprimir_NFCe_Daruma(strNumeroNFCe, strSerie, chaveAcesso);
 
       string msgErro;
       bool funcionou = API_NFCe.TratarRetorno(ret, out msgErro);
-      Util.GerarLog(TiposLog.NFCe, string.Format("Ret:{0},Msg:{1}", ret, msgErro ?? "Nenhuma"), TiposLogComunicacao.RetornoComunicacao);
+      Util.GerarLog(TiposLog.NFCe, string.Format("Ret:{0},Msg:{1}", ret, msgErro ?? "Nenhuma"), TiposLogComunicacao.Retorno);
 
       // Only return 1 counts as success. A web service code of 100, or a code with no message,
       // gives an empty description.

@@ -178,14 +178,14 @@ namespace Melnorel.RenlaZa.Business
 
         private static bool testarComunicacaoComInvoicy()
         {
-            Util.GerarLog(TiposLog.LogDFW, "Verificando conectividade com o servidor (InvoiCy)", TiposLogComunicacao.Requisicao);
+            Util.GerarLog(TiposLog.LogDFW, "Verificando conectividade com o servidor (InvoiCy)", TiposLogComunicacao.RequestScope);
 
             int ret = API_NFCe.rStatusWS_NFCe_Daruma();
 
             string msg;
             bool conexaoEstabelecida = API_NFCe.TratarRetorno(ret, out msg);
 
-            Util.GerarLog(TiposLog.LogDFW, string.Format("Ret:{0},Msg:{1}", ret, msg ?? "Nenhuma"), TiposLogComunicacao.Resposta);
+            Util.GerarLog(TiposLog.LogDFW, string.Format("Ret:{0},Msg:{1}", ret, msg ?? "Nenhuma"), TiposLogComunicacao.ResponseScope);
 
             return conexaoEstabelecida;
         }
@@ -239,7 +239,7 @@ namespace Melnorel.RenlaZa.Business
             string msg;
             API_NFCe.TratarRetorno(ret, out msg);
 
-            Util.GerarLog(TiposLog.LogDFW, string.Format("Ret:{0},Msg:{1}", ret, msg ?? "Nenhuma"), TiposLogComunicacao.Resposta);
+            Util.GerarLog(TiposLog.LogDFW, string.Format("Ret:{0},Msg:{1}", ret, msg ?? "Nenhuma"), TiposLogComunicacao.ResponseScope);
 
             string msgErro = null;
             int codigoRetornoSefaz;

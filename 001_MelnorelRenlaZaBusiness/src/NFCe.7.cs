@@ -253,7 +253,7 @@ namespace Melnorel.RenlaZa.Business
             // preallocated string; the result is trimmed before use.
             string dadosConsultados = new string(' ', 550);
 
-            Util.GerarLog(TiposLog.NFCe, string.Format("Consultando nota {0} série {1} (chave de acesso {2}) no InvoiCy", nota.Numero, nota.Serie, nota.ChaveAcesso), TiposLogComunicacao.EntradaDados);
+            Util.GerarLog(TiposLog.NFCe, string.Format("Consultando nota {0} série {1} (chave de acesso {2}) no InvoiCy", nota.Numero, nota.Serie, nota.ChaveAcesso), TiposLogComunicacao.Entrada);
 
             int rRetornarInformacao_NFCe_Daruma = 0;
             bool consultarPorNumero = false;
@@ -291,7 +291,7 @@ namespace Melnorel.RenlaZa.Business
 
             // This checks the return of the last query made, whichever of the two it was.
             bool retornoConsultaOK = API_NFCe.TratarRetorno(rRetornarInformacao_NFCe_Daruma, out msgErro);
-            Util.GerarLog(TiposLog.NFCe, string.Format("Ret:{0},Msg:{1}", rRetornarInformacao_NFCe_Daruma, msgErro ?? "Nenhuma"), TiposLogComunicacao.SaidaDados);
+            Util.GerarLog(TiposLog.NFCe, string.Format("Ret:{0},Msg:{1}", rRetornarInformacao_NFCe_Daruma, msgErro ?? "Nenhuma"), TiposLogComunicacao.Saida);
             if (retornoConsultaOK)
             {
                 //ex:
@@ -384,7 +384,7 @@ namespace Melnorel.RenlaZa.Business
             string msgErro = null;
             int rRetornarInformacao_NFCe_Daruma = 0;
 
-            Util.GerarLog(TiposLog.NFCe, string.Format("Consultando nota {0} série {1} (chave de acesso {2}) no InvoiCy", numero, serie, chaveAcesso), TiposLogComunicacao.EntradaDados);
+            Util.GerarLog(TiposLog.NFCe, string.Format("Consultando nota {0} série {1} (chave de acesso {2}) no InvoiCy", numero, serie, chaveAcesso), TiposLogComunicacao.Entrada);
 
             dadosConsultados = new string(' ', 550);
             if (chaveAcesso.IsNullOrTrimEmpty()) //caso não tenha chave de acesso, tentar a busca pelo número da nota e a série
@@ -411,12 +411,12 @@ namespace Melnorel.RenlaZa.Business
 
             //verificar o resultado do retorno da operação...
             bool retornoConsultaOK = API_NFCe.TratarRetorno(rRetornarInformacao_NFCe_Daruma, out msgErro);
-            Util.GerarLog(TiposLog.NFCe, string.Format("Ret:{0},Msg:{1}", rRetornarInformacao_NFCe_Daruma, msgErro ?? "Nenhuma"), TiposLogComunicacao.SaidaDados);
+            Util.GerarLog(TiposLog.NFCe, string.Format("Ret:{0},Msg:{1}", rRetornarInformacao_NFCe_Daruma, msgErro ?? "Nenhuma"), TiposLogComunicacao.Saida);
             if (retornoConsultaOK)
             {
                 dadosConsultados = (dadosConsultados ?? string.Empty).Trim();
 
-                Util.GerarLog(TiposLog.NFCe, string.Format("Dados consultados NFCe: {0}", dadosConsultados), TiposLogComunicacao.SaidaDados);
+                Util.GerarLog(TiposLog.NFCe, string.Format("Dados consultados NFCe: {0}", dadosConsultados), TiposLogComunicacao.Saida);
             }
 
             return retornoConsultaOK;

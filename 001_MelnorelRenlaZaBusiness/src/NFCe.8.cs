@@ -169,7 +169,7 @@ namespace Melnorel.RenlaZa.Business
             catch (Exception ex)
             {
                 houveErro = true;
-                Util.GerarLog(TiposLog.ErroSistema,
+                Util.GerarLog(TiposLog.Erro,
                               "ERRO ao migrar os valores do campo referente ao número do terminal emissor das NFCes: " + Util.GetExceptionDetails(ex));
             }
             
@@ -204,7 +204,7 @@ namespace Melnorel.RenlaZa.Business
             catch (Exception ex)
             {
                 houveErro = true;
-                Util.GerarLog(TiposLog.ErroSistema,
+                Util.GerarLog(TiposLog.Erro,
                               "ERRO ao migrar os valores do campo referente ao tipo de utilização dos números das NFCes: " + Util.GetExceptionDetails(ex));
             }
 

@@ -367,7 +367,7 @@ namespace Melnorel.RenlaZa.Business
             dataVenc = (dataVenc ?? string.Empty).TrimEnd(' ', '\0');
             diasRestantes = (diasRestantes ?? string.Empty).TrimEnd(' ', '\0');
 
-            Util.GerarLog(TiposLog.Extra, string.Format("Ret:{0},DtVenc:{1},DiasRest:{2}", ret, dataVenc, diasRestantes), TiposLogComunicacao.NFCeRetorno);
+            Util.GerarLog(TiposLog.Extra, string.Format("Ret:{0},DtVenc:{1},DiasRest:{2}", ret, dataVenc, diasRestantes), TiposLogComunicacao.Retorno);
 
             // Only a return value of 1 with an 8-character ddMMyyyy date updates the stored date.
             // For example, "31122025" is stored as "31/12/2025".

@@ -149,14 +149,14 @@ namespace Melnorel.RenlaZa.Business
         private static bool configurarTagXML(ConfiguracaoNFCe.ArquivosXML arquivoXML, string caminhoTag, string valorTag, out string msgErro, bool informacaoSigilosa)
         {
             int ret = 0;
-            Util.GerarLog(TiposLog.ECFContingencia, String.Format("Config XML {0} => Tag: {1} - Valor: {2}", arquivoXML == ConfiguracaoNFCe.ArquivosXML.DarumaFramework ? "Daruma" : "GNE", caminhoTag, informacaoSigilosa ? String.Format("Valor omitido por medida de segurança, contendo {0} caracteres", valorTag.Length) : valorTag), TiposLogComunicacao.ConteudoMensagemEnviada, true);
+            Util.GerarLog(TiposLog.ECFContingencia, String.Format("Config XML {0} => Tag: {1} - Valor: {2}", arquivoXML == ConfiguracaoNFCe.ArquivosXML.DarumaFramework ? "Daruma" : "GNE", caminhoTag, informacaoSigilosa ? String.Format("Valor omitido por medida de segurança, contendo {0} caracteres", valorTag.Length) : valorTag), TiposLogComunicacao.Saida, true);
             // DarumaFramework settings go through regAlterarValor_Daruma; every other file goes
             // through the NFC-e variant.
             if (arquivoXML == ConfiguracaoNFCe.ArquivosXML.DarumaFramework)
                 ret = API_NFCe.regAlterarValor_Daruma(caminhoTag, valorTag);
             else
                 ret = API_NFCe.regAlterarValor_NFCe_Daruma(caminhoTag, valorTag);
-            Util.GerarLog(TiposLog.ECFContingencia, String.Format("Ret: {0}", ret), TiposLogComunicacao.ConteudoMensagemInterceptada, true);
+            Util.GerarLog(TiposLog.ECFContingencia, String.Format("Ret: {0}", ret), TiposLogComunicacao.Entrada, true);
             // TratarRetorno turns the library's return code into success or failure and fills
             // msgErro.
             return API_NFCe.TratarRetorno(ret, out msgErro);

@@ -89,7 +89,7 @@ namespace Melnorel.RenlaZa.Business
             // error.
             if (!Sistema.EnvioEmailConfigurado) return;
 
-            List<Pagamento> pagamentosCartaFrete = pagamentos.Where(p => p.FormaPagamento.Classe == ClassesFormaPagamento.CARTA_FRETE).ToList();
+            List<Pagamento> pagamentosCartaFrete = pagamentos.Where(p => p.FormaPagamento.Classe == ClassesFormaPagamento.CartaFrete).ToList();
 
             string corpoTexto = Venda.GerarTextoReferentePgtoCartasFretesParaEnvioEmail(venda, pagamentosCartaFrete);
 
@@ -107,7 +107,7 @@ namespace Melnorel.RenlaZa.Business
         {
             if (!Sistema.EnvioEmailConfigurado) return;
 
-            IList<Pagamento> pagamentosCrediario = pagamentos.Where(p => p.FormaPagamento.Classe == ClassesFormaPagamento.CREDIARIO).ToList();
+            IList<Pagamento> pagamentosCrediario = pagamentos.Where(p => p.FormaPagamento.Classe == ClassesFormaPagamento.Crediario).ToList();
 
             // Precisa criar um e-mail por pagamento de crediário, pois pode haver parcelamentos
             foreach (Pagamento p in pagamentosCrediario)
@@ -330,15 +330,15 @@ namespace Melnorel.RenlaZa.Business
                 // adiantamento. Each must have Id > 0 and a change-item set, and only one of them
                 // is used.
                 if(venda != null && venda.Id > 0 && venda.ItensTroco != null)
-                    itensTroco = venda.ItensTroco.Where(i => i.FormaTroco == FormasTroco.HAVER).ToList();
+                    itensTroco = venda.ItensTroco.Where(i => i.FormaTroco == FormasTroco.Haver).ToList();
                 else if(quitacao != null && quitacao.Id > 0 && quitacao.ItensTroco != null)
-                    itensTroco = quitacao.ItensTroco.Where(i => i.FormaTroco == FormasTroco.HAVER).ToList();
+                    itensTroco = quitacao.ItensTroco.Where(i => i.FormaTroco == FormasTroco.Haver).ToList();
                 else if(receita != null && receita.Id > 0 && receita.ItensTroco != null)
-                    itensTroco = receita.ItensTroco.Where(i => i.FormaTroco == FormasTroco.HAVER).ToList();
+                    itensTroco = receita.ItensTroco.Where(i => i.FormaTroco == FormasTroco.Haver).ToList();
                 else if(trocaFormasPgto != null && trocaFormasPgto.Id > 0 && trocaFormasPgto.ItensTroco != null)
-                    itensTroco = trocaFormasPgto.ItensTroco.Where(i => i.FormaTroco == FormasTroco.HAVER).ToList();
+                    itensTroco = trocaFormasPgto.ItensTroco.Where(i => i.FormaTroco == FormasTroco.Haver).ToList();
                 else if(adiantamento != null && adiantamento.Id > 0 && adiantamento.ItensTroco != null)
-                    itensTroco = adiantamento.ItensTroco.Where(i => i.FormaTroco == FormasTroco.HAVER).ToList();
+                    itensTroco = adiantamento.ItensTroco.Where(i => i.FormaTroco == FormasTroco.Haver).ToList();
 
                 // No matching operation or no haver items means nothing is written.
                 if(itensTroco == null || itensTroco.Count == 0)
@@ -374,12 +374,12 @@ namespace Melnorel.RenlaZa.Business
 
         public static bool ContemPagamentoCartaFrete(List<Pagamento> pagamentos)
         {
-            return pagamentos.Any(p => p.FormaPagamento.Classe == ClassesFormaPagamento.CARTA_FRETE);
+            return pagamentos.Any(p => p.FormaPagamento.Classe == ClassesFormaPagamento.CartaFrete);
         }
 
         public static bool ContemPagamentoCrediario(List<Pagamento> pagamentos)
         {
-            return pagamentos.Any(p => p.FormaPagamento.Classe == ClassesFormaPagamento.CREDIARIO);
+            return pagamentos.Any(p => p.FormaPagamento.Classe == ClassesFormaPagamento.Crediario);
         }
 
         /// <summary>
@@ -397,7 +397,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     // Only DINHEIRO payments add to the total. With R$ 50 cash and R$ 30 card, the
                     // running sum is 50.
-                    if (pagto.FormaPagamento.Classe == ClassesFormaPagamento.DINHEIRO)
+                    if (pagto.FormaPagamento.Classe == ClassesFormaPagamento.Dinheiro)
                         result = Math.Round(result + pagto.Valor, 2);
 
                     // Without change items, every payment's ValorTroco is subtracted, whatever its
@@ -416,7 +416,7 @@ namespace Melnorel.RenlaZa.Business
                 double valorTroco = 0;
                 foreach (ItemTrocoOperacao iTroco in itensTrocoOperacao)
                 {
-                    if (iTroco.FormaTroco == FormasTroco.DINHEIRO || iTroco.FormaTroco == FormasTroco.CHEQUE_COMUM)
+                    if (iTroco.FormaTroco == FormasTroco.Dinheiro || iTroco.FormaTroco == FormasTroco.CHEQUE_COMUM)
                         valorTroco = Math.Round(valorTroco + iTroco.Valor, 2);
                 }
                 result = Math.Round(result - valorTroco, 2);

@@ -247,7 +247,7 @@ namespace Melnorel.RenlaZa.Business
                         mensagemInconsistencia = "Não é possível registrar serviços, pois não foi informado o regime especial de tributação do ISSQN para a empresa.";
                         return false;
                     }
-                    else if (servico.NaturezaOperacaoISSQN == NaturezaOperacaoISSQN.NENHUM)
+                    else if (servico.NaturezaOperacaoISSQN == NaturezaOperacaoISSQN.Nenhum)
                     {
                         mensagemInconsistencia = servico.Id + " - " + servico.Descricao + "\r\n\r\nEsse serviço não pode ser vendido, pois não possui uma natureza de operação de ISSQN cadastrada.\r\nPor favor, informe a natureza de operação de ISSQN no cadastro do serviço.";
                         return false;

@@ -270,14 +270,14 @@ namespace Melnorel.RenlaZa.Business
                     }
 
                     // Caso tenha sido informado troco em cheque de terceiro, os cheques serão quitados
-                    if (itensTrocoPorForma.ContainsKey(Data.Enum.FormasTroco.ChequesTerceiros) && itensTrocoPorForma[Data.Enum.FormasTroco.ChequesTerceiros].Valor > 0)
+                    if (itensTrocoPorForma.ContainsKey(Data.Enum.FormasTroco.ChequeTerceiro) && itensTrocoPorForma[Data.Enum.FormasTroco.ChequeTerceiro].Valor > 0)
                     {                        
                         // Third-party cheques are needed only for a positive amount in that form.
                         // Cancelling the selection or returning no cheques asks for the change
                         // forms again.
                         bool cancelado = false;
                         // Cheques que serão registrados como troco em caixa
-                        chequesTerceirosTroco = Cheque.SolicitarSelecaoChequesTerceirosParaQuitacao(itensTrocoPorForma[Data.Enum.FormasTroco.ChequesTerceiros].Valor, "Selecione os cheques para serem quitados (usados como troco)", out cancelado);
+                        chequesTerceirosTroco = Cheque.SolicitarSelecaoChequesTerceirosParaQuitacao(itensTrocoPorForma[Data.Enum.FormasTroco.ChequeTerceiro].Valor, "Selecione os cheques para serem quitados (usados como troco)", out cancelado);
                         if (cancelado || Util.IsNullOrEmpty(chequesTerceirosTroco)) msgEscolhaFormasTrocoNovamente = true;
                         else
                         {
@@ -290,7 +290,7 @@ namespace Melnorel.RenlaZa.Business
                     }
 
                     // Caso tenha sido informado troco em cheque próprio, os dados do cheque serão informados
-                    if (itensTrocoPorForma.ContainsKey(Data.Enum.FormasTroco.ChequesProprios) && itensTrocoPorForma[Data.Enum.FormasTroco.ChequesProprios].Valor > 0)
+                    if (itensTrocoPorForma.ContainsKey(Data.Enum.FormasTroco.ChequeProprio) && itensTrocoPorForma[Data.Enum.FormasTroco.ChequeProprio].Valor > 0)
                     {                        
                         // When automatic own-cheque filling is not set to "s", the operator types
                         // the cheque data. A null result means the dialog was abandoned, which
@@ -298,7 +298,7 @@ namespace Melnorel.RenlaZa.Business
                         if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PreenchimentoChequesProprioAutomatico) != "s")
                         {                       
                             // Solicita os dados dos cheques que serão cadastrados como causa do troco
-                            RetornoComunicacaoUsuario ret2 = CacheDados.ComunicacaoUsuario.SolicitarDadosChequeTroco(itensTrocoPorForma[Data.Enum.FormasTroco.ChequesProprios].Valor, false, null);
+                            RetornoComunicacaoUsuario ret2 = CacheDados.ComunicacaoUsuario.SolicitarDadosChequeTroco(itensTrocoPorForma[Data.Enum.FormasTroco.ChequeProprio].Valor, false, null);
                             if (ret2.Conteudo == null)
                                 msgEscolhaFormasTrocoNovamente = true;
                             else
@@ -316,7 +316,7 @@ namespace Melnorel.RenlaZa.Business
                                     c.Tipo = "T";
                                     c.PreenchidoCFWIN = true;     
                                     c.DataInclusao =  DateTime.Now;
-                                    itensTrocoPorForma[Data.Enum.FormasTroco.ChequesProprios].ChequesEmitidos.Add(c);
+                                    itensTrocoPorForma[Data.Enum.FormasTroco.ChequeProprio].ChequesEmitidos.Add(c);
                                 }
                             }
                         }
@@ -331,7 +331,7 @@ namespace Melnorel.RenlaZa.Business
                                 // existing own-cheque documents are selected. Each one is
                                 // converted into a ChequeEmitido built from its account, number,
                                 // value and dates.
-                                chequesProprioTroco = Cheque.SolicitarSelecaoChequesPropriosParaQuitacao(itensTrocoPorForma[Data.Enum.FormasTroco.ChequesProprios].Valor, "Selecione os cheques para serem quitados (usados como troco)", out cancelado);
+                                chequesProprioTroco = Cheque.SolicitarSelecaoChequesPropriosParaQuitacao(itensTrocoPorForma[Data.Enum.FormasTroco.ChequeProprio].Valor, "Selecione os cheques para serem quitados (usados como troco)", out cancelado);
                                 if (cancelado || Util.IsNullOrEmpty(chequesProprioTroco))
                                     msgEscolhaFormasTrocoNovamente = true;
                                 else
@@ -378,7 +378,7 @@ namespace Melnorel.RenlaZa.Business
                                         chequeEmitido.Nominal = docQuitPosto.NomeFavorecido;
                                         chequeEmitido.Tipo = "T";
                                         chequeEmitido.PreenchidoCFWIN = false;
-                                        itensTrocoPorForma[Data.Enum.FormasTroco.ChequesProprios].ChequesEmitidos.Add(chequeEmitido);
+                                        itensTrocoPorForma[Data.Enum.FormasTroco.ChequeProprio].ChequesEmitidos.Add(chequeEmitido);
                                     }
                                 }
                             }
@@ -393,7 +393,7 @@ namespace Melnorel.RenlaZa.Business
                                 if (!cancelado)
                                 {
                                     // Solicita os dados dos cheques que serão cadastrados como causa do troco
-                                    RetornoComunicacaoUsuario ret2 = CacheDados.ComunicacaoUsuario.SolicitarDadosChequeTroco(itensTrocoPorForma[Data.Enum.FormasTroco.ChequesProprios].Valor, true, chequesPropriosPFWin);
+                                    RetornoComunicacaoUsuario ret2 = CacheDados.ComunicacaoUsuario.SolicitarDadosChequeTroco(itensTrocoPorForma[Data.Enum.FormasTroco.ChequeProprio].Valor, true, chequesPropriosPFWin);
                                     if (ret2.Conteudo == null) msgEscolhaFormasTrocoNovamente = true;
                                     else
                                     {
@@ -432,7 +432,7 @@ namespace Melnorel.RenlaZa.Business
                                                 cheque.DataInclusao =  cpf.DataInclusao;
                                                 cheque.Tipo = "T";
                                                 cheque.PreenchidoCFWIN = false;
-                                                itensTrocoPorForma[Data.Enum.FormasTroco.ChequesProprios].ChequesEmitidos.Add(cheque);
+                                                itensTrocoPorForma[Data.Enum.FormasTroco.ChequeProprio].ChequesEmitidos.Add(cheque);
                                             }
                                         }
                                     }

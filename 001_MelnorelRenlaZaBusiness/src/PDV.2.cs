@@ -272,7 +272,7 @@ namespace Melnorel.RenlaZa.Business
                     classesPessoa.Add( ClassesPessoa.Conveniado );
 
                     pessoa = Pessoa.RecuperarPorCPF_CNPJ( cpf_cnpj, out clienteCancelou, classesPessoa, false );
-                    if( pessoa != null ) pessoa.ModoIdentificacaoPessoa = ModosIdentificacaoPessoa.CpfCnpj;
+                    if( pessoa != null ) pessoa.ModoIdentificacaoPessoa = ModosIdentificacaoPessoa.CPF_CNPJ;
                 }
             }
         }

@@ -62,15 +62,15 @@ namespace Melnorel.RenlaZa.Business
 
                     // Under RPS, a started sale is locked to its type: NFSE sales take only
                     // services, other types take none.
-                    if ((VendaAtual != null) && VendaAtual.Iniciada && VendaAtual.TipoVenda == TiposVenda.NFSE && !vendendoItemServico)
+                    if ((VendaAtual != null) && VendaAtual.Iniciada && VendaAtual.TipoVenda == TiposVenda.NFSe && !vendendoItemServico)
                         return new ResultadoMetodo(false,
                             "Uma venda RPS está em andamento, portanto apenas serviços podem ser vendidos.");
-                    else if ((VendaAtual != null) && VendaAtual.Iniciada && VendaAtual.TipoVenda != TiposVenda.NFSE && vendendoItemServico)
+                    else if ((VendaAtual != null) && VendaAtual.Iniciada && VendaAtual.TipoVenda != TiposVenda.NFSe && vendendoItemServico)
                         return new ResultadoMetodo(false,
                             "Existe uma venda de produtos em andamento, portanto não é possível realizar uma venda de serviços (RPS) agora.");
 
-                    else if (tipoVenda == TiposVenda.VENDA && vendendoItemServico)
-                        tipoVenda = TiposVenda.NFSE;
+                    else if (tipoVenda == TiposVenda.Venda && vendendoItemServico)
+                        tipoVenda = TiposVenda.NFSe;
                     #endregion
                 }
                 else if (vendendoItemServico && (Sistema.NFCeAtiva || (Sistema.SATAtivo && !Sistema.EmitirCFeSATParaVendaServicos)))

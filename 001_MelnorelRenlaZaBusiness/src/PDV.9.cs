@@ -60,7 +60,7 @@ namespace Melnorel.RenlaZa.Business
             // whether GerarLogTodosProcessos ships the accumulated logs once the sale is timed at
             // the end of the sale branch.
             if (Sistema.GerarLogsAdicionais)
-                Util.GerarLog(TiposLog.Info, "Iniciando método 'FinalizarOperacao'");
+                Util.GerarLog(TiposLog.Informacao, "Iniciando método 'FinalizarOperacao'");
 
             if (Melnorel.RenlaZa.Data.CacheDados.ExecutandoAplicativoPOSWiFi)
             {
@@ -566,7 +566,7 @@ namespace Melnorel.RenlaZa.Business
                     // as a failure, unlike the campaign paths that cancel the sale.
                     var falhaSolicitacoesCrmBonus = "Ocorreu algum erro nas requisições ao CRMBonus.\nSe persistir, entre em contato com o suporte do Postofácil.\n\nDetalhes: " + ex.Message;
 
-                    Util.GerarLog(Util.TiposLog.Info, $"{falhaSolicitacoesCrmBonus} - {ex.ToString()}");
+                    Util.GerarLog(Util.TiposLog.Informacao, $"{falhaSolicitacoesCrmBonus} - {ex.ToString()}");
 
                     Melnorel.RenlaZa.Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(falhaSolicitacoesCrmBonus,
                         Data.Enum.TiposMensagem.Error);
@@ -1460,7 +1460,7 @@ namespace Melnorel.RenlaZa.Business
                                         // Logged and kept; thrown after the sale is finalized and
                                         // cheques are settled.
                                         excecaoTratamentoNFe = ex;
-                                        Util.GerarLog(Util.TiposLog.Info, "ERRO no tratamento de NFe: " + Util.GetExceptionDetails(ex));
+                                        Util.GerarLog(Util.TiposLog.Informacao, "ERRO no tratamento de NFe: " + Util.GetExceptionDetails(ex));
                                     }
                                 }
                             }
@@ -2093,19 +2093,19 @@ namespace Melnorel.RenlaZa.Business
                 //Loga o tempo total da venda, pois pode haver tempo gigante por conta de múltiplas operações
                 //no memorial (onde ele muda o horário da venda pra ficar de acordo com o momento do registro)
                 if (Sistema.HoraInicioVenda == DateTime.MinValue)
-                    Util.GerarLog(Util.TiposLog.Info, "Essa venda foi recuperada após queda do sistema, portanto não foi analisado o tempo total dela");
+                    Util.GerarLog(Util.TiposLog.Informacao, "Essa venda foi recuperada após queda do sistema, portanto não foi analisado o tempo total dela");
                 else
                 {
                     // Sale time is measured from HoraInicioVenda; a value of DateTime.MinValue
                     // marks a sale recovered after a crash and is skipped above.
                     TimeSpan tempoTotalVenda = DateTime.Now.Subtract(Sistema.HoraInicioVenda);
-                    Util.GerarLog(Util.TiposLog.Info, "Tempo total da venda: " + tempoTotalVenda.TotalMinutes.ToString("0.0") + " minutos");
+                    Util.GerarLog(Util.TiposLog.Informacao, "Tempo total da venda: " + tempoTotalVenda.TotalMinutes.ToString("0.0") + " minutos");
                     bool enviar = false;
                     // Over two minutes is flagged; for example a 2.5-minute sale sets enviar so
                     // that all process logs are shipped when extra logging is on.
                     if (tempoTotalVenda.TotalMinutes > 2)
                     {
-                        Util.GerarLog(Util.TiposLog.Info, "ATENÇÃO! Tempo total da venda possivelmente alto");
+                        Util.GerarLog(Util.TiposLog.Informacao, "ATENÇÃO! Tempo total da venda possivelmente alto");
                         enviar = true;
                     }
 
@@ -2118,7 +2118,7 @@ namespace Melnorel.RenlaZa.Business
             else if (ReceitaAtual != null)
             {
                 // Only a PIN recharge, judged by the first recharge, prints its own receipt.
-                if (ReceitaAtual.RecargasCelular.IsNullOrEmpty() == false && ReceitaAtual.RecargasCelular[0].Modalidade == Data.Enum.ModalidadesRecargaCelular.PIN)
+                if (ReceitaAtual.RecargasCelular.IsNullOrEmpty() == false && ReceitaAtual.RecargasCelular[0].Modalidade == Data.Enum.ModalidadesRecargaCelular.Pin)
                     RecargaCelular.TratarImpressaoComprovanteRecargaPIN(ReceitaAtual);
             }
             else if (QuitacaoAtual != null)

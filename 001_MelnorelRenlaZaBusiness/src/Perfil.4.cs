@@ -154,7 +154,7 @@ namespace Melnorel.RenlaZa.Business
 
                         // Only Ok records a mapping; on cancel the import still runs and the
                         // unmapped PDVs keep their current configuration, as the message warns.
-                        if (retornoComunicacaoUsuario.Resultado == TiposRetornoComunicacaoUsuario.Ok)
+                        if (retornoComunicacaoUsuario.Resultado == TiposRetornoComunicacaoUsuario.OK)
                             mapeamentoPDS.Add(((ItemListaOpcoes)retornoComunicacaoUsuario.Conteudo).Id, pdvsNaoExistentes);
                     }
                 }
@@ -198,7 +198,7 @@ namespace Melnorel.RenlaZa.Business
 
                         // The chosen PDA id becomes the key, and all PDAs missing from the file
                         // share that one source configuration.
-                        if (retornoComunicacaoUsuario.Resultado == TiposRetornoComunicacaoUsuario.Ok)
+                        if (retornoComunicacaoUsuario.Resultado == TiposRetornoComunicacaoUsuario.OK)
                             mapeamentoPDA.Add(((ItemListaOpcoes)retornoComunicacaoUsuario.Conteudo).Id, pdasNaoExistentes);
                     }
                 }

@@ -2916,7 +2916,7 @@ namespace Melnorel.RenlaZa.Business
                 bool temPrecoCompra;
                 // The check stops at the first failing item and returns its message. No item has
                 // been changed at that point.
-                if (!PDV.ValidarEntidadeItemVenda(item.TipoEntidade, entidade, ModosIdentificacaoEntidadeItemVenda.Codigo_Barras, out msgErro, venda, out temPrecoCompra))
+                if (!PDV.ValidarEntidadeItemVenda(item.TipoEntidade, entidade, ModosIdentificacaoEntidadeItemVenda.CodigoBarras, out msgErro, venda, out temPrecoCompra))
                 {
                     deuErro = true;
                     break;

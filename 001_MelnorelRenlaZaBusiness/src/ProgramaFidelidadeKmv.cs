@@ -513,7 +513,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception ex)
             {
-                Util.GerarLog(Data.Enum.TiposLog.Erros, "Falha ao obter dados de pontuação para impressão do cupom: " + Util.GetExceptionDetails(ex));
+                Util.GerarLog(Data.Enum.TiposLog.Erro, "Falha ao obter dados de pontuação para impressão do cupom: " + Util.GetExceptionDetails(ex));
                 return null;
             }
 

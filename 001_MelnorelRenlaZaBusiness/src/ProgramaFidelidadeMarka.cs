@@ -170,7 +170,7 @@ namespace Melnorel.RenlaZa.Business
                 }
                 catch (Exception ex)
                 {
-                    Util.GerarLog(TiposLog.ERRO, $"ERRO na leitura do arquivo de retorno do Marka (tentativa {tentativaLeituraArquivoRetorno}): {Util.GetExceptionDetails(ex)}");
+                    Util.GerarLog(TiposLog.Erro, $"ERRO na leitura do arquivo de retorno do Marka (tentativa {tentativaLeituraArquivoRetorno}): {Util.GetExceptionDetails(ex)}");
                 }
 
             } while (!leuArquivoRetorno && tentativaLeituraArquivoRetorno < 2);
@@ -280,7 +280,7 @@ namespace Melnorel.RenlaZa.Business
                 catch (Exception ex)
                 {
                     string msgErro = $"ERRO ao tentar excluir o arquivo de retorno antigo do programa 'Linker' ({arquivoRetornoMarka}): {Util.GetExceptionDetails(ex)}";
-                    Util.GerarLog(TiposLog.ERRO, msgErro);
+                    Util.GerarLog(TiposLog.Erro, msgErro);
                     return new ResultadoMetodo(false, $"ATENÇÃO! Não foi possível excluir o arquivo de retorno do programa 'Linker' ({arquivoRetornoMarka}).\r\n\r\n{(cancelamentoPontuacao ? "O estorno da pontuação dessa venda NÃO foi realizado" : "A pontuação dessa venda NÃO foi realizada")} no programa '{nomeFantasiaPrograma}'!");
                 }
             }
@@ -303,7 +303,7 @@ namespace Melnorel.RenlaZa.Business
             catch (Exception ex)
             {
                 string msgErro = $"ERRO ao tentar acessar/criar a pasta do programa 'Linker' ({caminhoPasta}): {Util.GetExceptionDetails(ex)}";
-                Util.GerarLog(TiposLog.ERRO, msgErro);
+                Util.GerarLog(TiposLog.Erro, msgErro);
                 return new ResultadoMetodo(false, $"ATENÇÃO! Não foi possível acessar a pasta do programa 'Linker' ({caminhoPasta}).\r\n\r\n{(cancelamentoPontuacao ? "O estorno da pontuação dessa venda NÃO foi realizado" : "A pontuação dessa venda NÃO foi realizada")} no programa '{nomeFantasiaPrograma}'!");
             }
 
@@ -333,7 +333,7 @@ namespace Melnorel.RenlaZa.Business
                         }
                         catch (Exception ex)
                         {
-                            Util.GerarLog(TiposLog.ERRO, "ERRO ao tentar mover o arquivo de vendas Marka para a pasta de arquivos não processados: " + Util.GetExceptionDetails(ex));
+                            Util.GerarLog(TiposLog.Erro, "ERRO ao tentar mover o arquivo de vendas Marka para a pasta de arquivos não processados: " + Util.GetExceptionDetails(ex));
                             // A failed move returns before writing, so the pending request is left
                             // in place and not overwritten.
                             return new ResultadoMetodo(false, $"ATENÇÃO! Não foi possível mover o arquivo da pontuação anterior para a pasta de arquivos não processados do programa 'Linker'.\r\n\r\n{(cancelamentoPontuacao ? "O estorno da pontuação dessa venda NÃO foi realizado" : "A pontuação dessa venda NÃO foi realizada")} no programa '{nomeFantasiaPrograma}'!");

@@ -43,7 +43,7 @@ namespace Melnorel.RenlaZa.Business
                 // Double-size text takes twice the width, so the caption is centred on half the
                 // columns: 48 columns gives 24, and 47 gives 23 by integer division.
                 main.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto("ESCANEIE AQUI!",Convert.ToInt32(chars/2)),FormatacoesTextoImpressao.TAMANHO_DUPLO | 
-                                                                                                                              FormatacoesTextoImpressao.NEGRITO | 
+                                                                                                                              FormatacoesTextoImpressao.Negrito | 
                                                                                                                               FormatacoesTextoImpressao.CENTRALIZADO));
                 main.AppendLine(fimLinha);
 

@@ -76,7 +76,7 @@ namespace Melnorel.RenlaZa.Business
             // null.
             RetornoComunicacaoUsuario retorno = CacheDados.ComunicacaoUsuario.ApresentarListaOpcoes("Quitação", listaItens, true, false, "Selecione o tipo de quitação");
 
-            if (retorno.Resultado != TiposRetornoComunicacaoUsuario.Ok)
+            if (retorno.Resultado != TiposRetornoComunicacaoUsuario.OK)
             {
                 return null;
             }
@@ -433,7 +433,7 @@ namespace Melnorel.RenlaZa.Business
                         // Conteudo is converted to the amount the operator entered.
                         RetornoComunicacaoUsuario retornoQuitacao = CacheDados.ComunicacaoUsuario.SolicitarInformacoesQuitacao(valorHaverDocumentos, valorExtrato, permitirInformarValor);
 
-                        if (retornoQuitacao.Resultado != TiposRetornoComunicacaoUsuario.Ok)
+                        if (retornoQuitacao.Resultado != TiposRetornoComunicacaoUsuario.OK)
                             return null;
 
                         var valorInformadoUsuario = Convert.ToDecimal(retornoQuitacao.Conteudo);
@@ -735,13 +735,13 @@ namespace Melnorel.RenlaZa.Business
                 confirmarObservacao = false;
                 retornoObservacao = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico(Util.ApplicationName, "Observação da quitação", null, null, true, false, string.Empty);
 
-                if (retornoObservacao.Resultado != TiposRetornoComunicacaoUsuario.Ok)
+                if (retornoObservacao.Resultado != TiposRetornoComunicacaoUsuario.OK)
                 {
                     confirmarObservacao = !CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Deseja realmente cancelar a operação de quitação?", TiposMensagem.Pergunta);
                 }
             } while (confirmarObservacao);
 
-            if (retornoObservacao.Resultado != TiposRetornoComunicacaoUsuario.Ok)
+            if (retornoObservacao.Resultado != TiposRetornoComunicacaoUsuario.OK)
             {
                 return null;
             }

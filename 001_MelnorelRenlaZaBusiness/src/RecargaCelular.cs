@@ -247,7 +247,7 @@ namespace Melnorel.RenlaZa.Business
                         string modeloRecarga = elemProduto.Element("modeloRecarga").Value.ToUpper();
                         // The comparison ignores case. "ONLINE" maps to RecargaOnline, "PIN" maps
                         // to PIN, and any other value, empty included, maps to AmbasModalidades.
-                        produto.Modalidade = modeloRecarga == "ONLINE" ? ModalidadesRecargaCelular.RecargaOnline : (modeloRecarga == "PIN" ? ModalidadesRecargaCelular.PIN : ModalidadesRecargaCelular.AmbasModalidades);
+                        produto.Modalidade = modeloRecarga == "ONLINE" ? ModalidadesRecargaCelular.RecargaOnline : (modeloRecarga == "PIN" ? ModalidadesRecargaCelular.Pin : ModalidadesRecargaCelular.AmbasModalidades);
 
                         //Analisando os estados do caixa para ver se o produto pode ser vendido neles, filtrando produtos na modalidade PIN.
                         bool produtoPermitidoParaEstadoCaixaCorrente = false;
@@ -278,7 +278,7 @@ namespace Melnorel.RenlaZa.Business
                             produtoPermitidoParaEstadoCaixaCorrente = true;
 
                         //Pulando o produto caso a sua modalidade seja PIN e ele não esteja liberado para o estado corrente.
-                        if (produto.Modalidade == ModalidadesRecargaCelular.PIN && !produtoPermitidoParaEstadoCaixaCorrente)
+                        if (produto.Modalidade == ModalidadesRecargaCelular.Pin && !produtoPermitidoParaEstadoCaixaCorrente)
                             continue;
 
                         //Obtendo todos os DDDs permitidos para o produto de RECARGA ONLINE.
@@ -371,7 +371,7 @@ namespace Melnorel.RenlaZa.Business
 
                     // Option 1 selects PIN and option 2 selects online.
                     if ((resultado.Conteudo as ItemListaOpcoes).Id == 1)
-                        modalidadeSolicitada = ModalidadesRecargaCelular.PIN;
+                        modalidadeSolicitada = ModalidadesRecargaCelular.Pin;
                     else
                         modalidadeSolicitada = ModalidadesRecargaCelular.RecargaOnline;
                 }
@@ -380,7 +380,7 @@ namespace Melnorel.RenlaZa.Business
             }
 
             //Buscando operadoras que possuem produtos na modalidade escolhida.
-            tituloOperacao = modalidadeSolicitada == ModalidadesRecargaCelular.PIN ? "Venda de PIN" : "Recarga online";
+            tituloOperacao = modalidadeSolicitada == ModalidadesRecargaCelular.Pin ? "Venda de PIN" : "Recarga online";
             // A carrier qualifies when it has at least one product of the chosen modality or of
             // AmbasModalidades.
             List<OperadoraTelefonia> operadorasParaModalidadeSelecionada = encontrarOperadorasComProdutosModalidadeSelecionada(operadorasDisponiveis, modalidadeSolicitada.Value);

@@ -1642,7 +1642,7 @@ namespace Melnorel.RenlaZa.Business
                         colunas.Add(new ColunaGridSelecao() { Descricao = "Razão Social", Propriedade = "RazaoSocial", TipoCampo = TiposCampoPesquisa.Texto, LarguraMinima = 400 });
                         var retorno = CacheDados.ComunicacaoUsuario.ApresentarGridSelecao("Empresas", colunas, registro.Empresas, "Selecione a empresa :");
 
-                        if (retorno.Resultado.Equals(TiposRetornoComunicacaoUsuario.CANCELADO))
+                        if (retorno.Resultado.Equals(TiposRetornoComunicacaoUsuario.Cancelado))
                             return false;
                         empresa = retorno.Conteudo as Empresa;
                     }

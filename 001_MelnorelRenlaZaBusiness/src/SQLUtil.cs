@@ -423,7 +423,7 @@ namespace Melnorel.RenlaZa.Business
             String comando = String.Empty;
             switch (triggerCFWinPFWin)
             {
-                case TriggerCFWinPFWin.ALIQUOTAS_IBPT:
+                case TriggerCFWinPFWin.AliquotaIBPT:
                     comando =
                         String.Format(
                         @"
@@ -442,9 +442,9 @@ namespace Melnorel.RenlaZa.Business
                             IF (DELETING AND COALESCE(OLD.ALIQUOTAS_IBPT_ID, 0) > 0) THEN
                                 INSERT INTO REPLICACAO_CFWIN (EMPRESA_ID, COBERTURA_ID, TABELA, OPERACAO, CHAVE_PRIMARIA, DAT_INCLUSAO)
                                 SELECT emp.EMPRESA_ID, NULL, 'ALIQUOTAS_IBPT', 'D', OLD.ALIQUOTAS_IBPT_ID, CURRENT_TIMESTAMP from EMPRESA emp inner join perfil_ibpt pi on emp.uf = pi.uf where pi.perfil_ibpt_id = OLD.PERFIL_IBPT_ID and COALESCE(emp.CF_WINDOWS, 0) <> 0;
-                        END", TriggerCFWinPFWin.ALIQUOTAS_IBPT.GetDescription());
+                        END", TriggerCFWinPFWin.AliquotaIBPT.GetDescription());
                     break;
-                case TriggerCFWinPFWin.PERFIL_IBPT:
+                case TriggerCFWinPFWin.PerfilIBPT:
                     comando =
                         String.Format(
                         @"
@@ -469,7 +469,7 @@ namespace Melnorel.RenlaZa.Business
                             IF (DELETING AND COALESCE(OLD.PERFIL_IBPT_ID, 0) > 0) THEN
                                 INSERT INTO REPLICACAO_CFWIN (EMPRESA_ID, COBERTURA_ID, TABELA, OPERACAO, CHAVE_PRIMARIA, DAT_INCLUSAO)
                                 SELECT EMPRESA_ID, NULL, 'PERFIL_IBPT', 'D', OLD.PERFIL_IBPT_ID, CURRENT_TIMESTAMP FROM EMPRESA WHERE UF = OLD.UF AND COALESCE(CF_WINDOWS, 0) <> 0;
-                        END", TriggerCFWinPFWin.PERFIL_IBPT.GetDescription());
+                        END", TriggerCFWinPFWin.PerfilIBPT.GetDescription());
                     break;
             }
             if (!String.IsNullOrEmpty(comando))

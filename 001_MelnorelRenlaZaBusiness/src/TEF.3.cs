@@ -570,7 +570,7 @@ namespace Melnorel.RenlaZa.Business
 
                     if (!Util.IsNullOrEmpty(mensagemApresentar))
                     {
-                        Util.GerarLog(TiposLog.TEFSiTef, "Apresentou mensagem: " + mensagemApresentar);
+                        Util.GerarLog(TiposLog.CliSiTef, "Apresentou mensagem: " + mensagemApresentar);
                         
                         // A confirmed result shows the normal OK dialog; an undone one uses
                         // ApresentarMensagemOKApenasESC.
@@ -593,7 +593,7 @@ namespace Melnorel.RenlaZa.Business
                 string msgErro = string.Format("ATENÇÃO: Não foi possível finalizar a(s) pendência(s) do TEF. Será feita uma nova tentativa quando" +
                     " o sistema for reiniciado.\r\n\r\nQuantidade de pendências: {0}", contadorErroFinalizar);
 
-                Util.GerarLog(TiposLog.TEFSiTef, "ERRO: " + msgErro);
+                Util.GerarLog(TiposLog.CliSiTef, "ERRO: " + msgErro);
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(msgErro, TiposMensagem.Erro);
             }
         }

@@ -476,12 +476,12 @@ namespace Melnorel.RenlaZa.Business
                             "está ligada, com papel, e com os cabos conectados corretamente.\r\n\r\nDeseja tentar novamente?";
                         if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagem, TiposMensagem.Atencao))
                         {
-                            Util.GerarLog(TiposLog.ERROSDIVERSOS, "ERRO na impressão do comprovante TEF. Apresentou mensagem: " + mensagem + " - Usuário respondeu SIM");
+                            Util.GerarLog(TiposLog.Erro, "ERRO na impressão do comprovante TEF. Apresentou mensagem: " + mensagem + " - Usuário respondeu SIM");
                             repetirImpressao = true;
                             relatorioGerencial = true;
                         }
                         else
-                            Util.GerarLog(TiposLog.ERROSDIVERSOS, "ERRO na impressão do comprovante TEF. Apresentou mensagem: " + mensagem + " - Usuário respondeu NÃO");
+                            Util.GerarLog(TiposLog.Erro, "ERRO na impressão do comprovante TEF. Apresentou mensagem: " + mensagem + " - Usuário respondeu NÃO");
                     }
                 } while (repetirImpressao);
 
@@ -704,7 +704,7 @@ namespace Melnorel.RenlaZa.Business
                 // notice.
                 if (mostrarMsgsStatusProcessamento)
                     CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Verificando gerenciador " + gerenciador.Nome);
-                Util.GerarLog(TiposLog.TEFDISCADO, "Inicializando Gerenciador " + gerenciador.Nome);
+                Util.GerarLog(TiposLog.TEFDiscado, "Inicializando Gerenciador " + gerenciador.Nome);
                 // If the process cannot be started there is no recheck, and ativo stays false.
                 if (InicializarGerenciador(gerenciador))
                 {
@@ -712,7 +712,7 @@ namespace Melnorel.RenlaZa.Business
                     System.Threading.Thread.Sleep(5000);
 
                     // Verifica novamente se o gerenciador está ativo
-                    Util.GerarLog(TiposLog.TEFDISCADO, "Verificando ativação do Gerenciador " + gerenciador.Nome);
+                    Util.GerarLog(TiposLog.TEFDiscado, "Verificando ativação do Gerenciador " + gerenciador.Nome);
                     // Launching only starts the process without confirming it is ready, so
                     // activity is checked again after each wait.
                     ativo = Funcoes.VerificarAtivacaoGerenciador(gerenciador, ref reiniciarManualmente);
@@ -720,13 +720,13 @@ namespace Melnorel.RenlaZa.Business
                     {
                         // Tenta novamente, depois de mais 3 segundos
                         System.Threading.Thread.Sleep(3000);
-                        Util.GerarLog(TiposLog.TEFDISCADO, "Verificando ativação do Gerenciador " + gerenciador.Nome + " (2)");
+                        Util.GerarLog(TiposLog.TEFDiscado, "Verificando ativação do Gerenciador " + gerenciador.Nome + " (2)");
                         ativo = Funcoes.VerificarAtivacaoGerenciador(gerenciador, ref reiniciarManualmente);
                         if (!ativo)
                         {
                             // Tenta uma última vez, depois de mais 3 segundos
                             System.Threading.Thread.Sleep(3000);
-                            Util.GerarLog(TiposLog.TEFDISCADO, "Verificando ativação do Gerenciador " + gerenciador.Nome + " (3)");
+                            Util.GerarLog(TiposLog.TEFDiscado, "Verificando ativação do Gerenciador " + gerenciador.Nome + " (3)");
                             ativo = Funcoes.VerificarAtivacaoGerenciador(gerenciador, ref reiniciarManualmente);
                         }
                     }
@@ -780,7 +780,7 @@ namespace Melnorel.RenlaZa.Business
             catch (Exception e)
             {
                 string msgErro = Util.GetExceptionDetails(e);
-                Util.GerarLog(TiposLog.ERROS, "Erro na inicialização do Gerenciador " + gerenciador.Nome + " : " + msgErro);
+                Util.GerarLog(TiposLog.Erro, "Erro na inicialização do Gerenciador " + gerenciador.Nome + " : " + msgErro);
                 return false;
             }
         }

@@ -423,7 +423,7 @@ namespace Melnorel.RenlaZa.Business
             int parcelas = 1;
             RetornoComunicacaoUsuario retorno = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("Seicon", "Informe o número do cartão", false, 0, null, null, 13, 16, false, false, null, true);
 
-            if (retorno.Resultado != TiposRetornoComunicacaoUsuario.Ok)
+            if (retorno.Resultado != TiposRetornoComunicacaoUsuario.OK)
                 return null;
 
             numeroCartao = retorno.Conteudo.ToString();
@@ -465,7 +465,7 @@ namespace Melnorel.RenlaZa.Business
                     {
                         retorno = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("Seicon", "Informe o número de parcelas", false, 0, 1, validadeMaximaSeicon, null, null, false, false, 1, false);
 
-                        if (retorno.Resultado != TiposRetornoComunicacaoUsuario.Ok)
+                        if (retorno.Resultado != TiposRetornoComunicacaoUsuario.OK)
                         {
                             // Cancelling any prompt returns null, which tells the caller that
                             // nothing was sent or that the user gave up.
@@ -482,7 +482,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     retorno = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("Seicon", "Informe o código de autorização da venda a ser cancelada", false, 0, null, null, 1, 10, false, false, null, true);
 
-                    if (retorno.Resultado != TiposRetornoComunicacaoUsuario.Ok)
+                    if (retorno.Resultado != TiposRetornoComunicacaoUsuario.OK)
                     {
                         transacaoSeicon = null;
                         break;
@@ -514,7 +514,7 @@ namespace Melnorel.RenlaZa.Business
                         {
                             retorno = CacheDados.ComunicacaoUsuario.SolicitarDigitacaoSenha("Seicon", "Informe a senha do cartão", false, 10);
 
-                            if (retorno.Resultado != TiposRetornoComunicacaoUsuario.Ok)
+                            if (retorno.Resultado != TiposRetornoComunicacaoUsuario.OK)
                             {
                                 transacaoSeicon = null;
                                 break;

@@ -539,12 +539,12 @@ namespace Melnorel.RenlaZa.Business
                     return validaFormaPagamentoArquivoCFG(logTagDaFuncao, transacaoDTEF.NomeInstituicao);
                 }
 
-                Util.GerarLog(TiposLog.AplicacaoInfo, "[" + logTagDaFuncao + "] Não foi possível identificar o tipo de TEF para alterar descrição do cartão no cupom");
+                Util.GerarLog(TiposLog.Aplicacao, "[" + logTagDaFuncao + "] Não foi possível identificar o tipo de TEF para alterar descrição do cartão no cupom");
                 return null;
             }
             catch (Exception ex)
             {
-                Util.GerarLog(TiposLog.AplicacaoInfo, "[" + logTagDaFuncao + "] Erro na validação. " + ex.Message);
+                Util.GerarLog(TiposLog.Aplicacao, "[" + logTagDaFuncao + "] Erro na validação. " + ex.Message);
                 return null;
             }
         }
@@ -570,7 +570,7 @@ namespace Melnorel.RenlaZa.Business
                 // remaining pieces.
                 if (nomeECodCartao == null || nomeECodCartao.Length < 2)
                 {
-                    Util.GerarLog(TiposLog.AplicacaoInfo, "[" + chave + "] Não foi possível identificar o código do cartão para impressão no cupom. Esperado: NomeOuCodCartao|FormaPgtoCupom Encontrado: " + linha);
+                    Util.GerarLog(TiposLog.Aplicacao, "[" + chave + "] Não foi possível identificar o código do cartão para impressão no cupom. Esperado: NomeOuCodCartao|FormaPgtoCupom Encontrado: " + linha);
                 }
                 else
                 {

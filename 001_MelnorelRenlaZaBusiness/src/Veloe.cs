@@ -303,7 +303,7 @@ namespace Melnorel.RenlaZa.Business
 
             if (Util.IsNullOrTrimEmpty(parametroRemotoMonitoriaVeloe))
             {
-                parametroRemotoMonitoriaVeloe = Sistema.ObterInformacaoGeralSistema(Data.Enum.InformacoesGeraisSistema.ParametroMonitoriaVeloe);
+                parametroRemotoMonitoriaVeloe = Sistema.ObterInformacaoGeralSistema(Data.Enum.InformacoesGeraisSistema.ParametrosMonitoriaVeloe);
             }
 
             if (Util.IsNullOrTrimEmpty(parametroRemotoMonitoriaVeloe))
@@ -343,7 +343,7 @@ namespace Melnorel.RenlaZa.Business
                     Util.GerarLog(TiposLog.Divisao, "Monitoria Veloe - Gravando parâmetro remoto na integração Monitoria Veloe após a consulta.");
                     // The raw text is written back, so the next time the remote read comes back
                     // blank, the fallback is this latest value.
-                    Sistema.RegistrarValorInformacaoGeralSistema(Data.Enum.InformacoesGeraisSistema.ParametroMonitoriaVeloe, parametroRemotoMonitoriaVeloe);
+                    Sistema.RegistrarValorInformacaoGeralSistema(Data.Enum.InformacoesGeraisSistema.ParametrosMonitoriaVeloe, parametroRemotoMonitoriaVeloe);
 
                     return true;
                 }
@@ -376,7 +376,7 @@ namespace Melnorel.RenlaZa.Business
                 var client = new RestClient(urlTokenMonitoriaVeloe);
                 var request = new RestRequest(Method.POST);
 
-                Util.GerarLog(TiposLog.Divisao, $"POST: {urlTokenMonitoriaVeloe}", TiposLogComunicacao.EnvioRequest);
+                Util.GerarLog(TiposLog.Divisao, $"POST: {urlTokenMonitoriaVeloe}", TiposLogComunicacao.RequestScope);
 
                 // Client-credentials request: the stored Authorization value is sent as a header
                 // as-is, and scope and grant_type are sent as parameters, which RestSharp puts in
@@ -387,7 +387,7 @@ namespace Melnorel.RenlaZa.Business
 
                 IRestResponse response = client.Execute(request);
 
-                Util.GerarLog(TiposLog.Divisao, "Conteúdo recebido: " + (responseTokenMonitoriaVeloe != null ? Util.ToJson(responseTokenMonitoriaVeloe) : "NULO"), TiposLogComunicacao.RecebimentoResponse);
+                Util.GerarLog(TiposLog.Divisao, "Conteúdo recebido: " + (responseTokenMonitoriaVeloe != null ? Util.ToJson(responseTokenMonitoriaVeloe) : "NULO"), TiposLogComunicacao.ResponseScope);
                 // The body is parsed only for a successful HTTP status. Otherwise the response
                 // object stays null and the generic error branch below is taken.
                 if (response.IsSuccessful)
@@ -456,7 +456,7 @@ namespace Melnorel.RenlaZa.Business
                 var client = new RestClient(urlPingMonitoria);
                 var request = new RestRequest(Method.POST);
 
-                Util.GerarLog(TiposLog.Divisao, $"POST: {urlPingMonitoria}", TiposLogComunicacao.EnvioRequest);
+                Util.GerarLog(TiposLog.Divisao, $"POST: {urlPingMonitoria}", TiposLogComunicacao.RequestScope);
 
                 request.AddHeader("Authorization", authorizationMonitoriaVeloe);
                 // Each ping carries both the stored Authorization value and the access token from
@@ -474,8 +474,8 @@ namespace Melnorel.RenlaZa.Business
 
                 IRestResponse response = client.Execute(request);
 
-                Util.GerarLog(TiposLog.Divisao, "Conteúdo enviado: " + (requestPingMonitoriaVeloe != null ? Util.ToJson(requestPingMonitoriaVeloe) : "NULO"), TiposLogComunicacao.EnvioRequest);
-                Util.GerarLog(TiposLog.Divisao, "Conteúdo recebido: " + (responsePingMonitoriaVeloe != null ? Util.ToJson(responsePingMonitoriaVeloe) : "NULO"), TiposLogComunicacao.RecebimentoResponse);
+                Util.GerarLog(TiposLog.Divisao, "Conteúdo enviado: " + (requestPingMonitoriaVeloe != null ? Util.ToJson(requestPingMonitoriaVeloe) : "NULO"), TiposLogComunicacao.RequestScope);
+                Util.GerarLog(TiposLog.Divisao, "Conteúdo recebido: " + (responsePingMonitoriaVeloe != null ? Util.ToJson(responsePingMonitoriaVeloe) : "NULO"), TiposLogComunicacao.ResponseScope);
                 // Success means only a successful HTTP status. Any other status returns false
                 // without a message.
                 if (response.IsSuccessful)
@@ -484,7 +484,7 @@ namespace Melnorel.RenlaZa.Business
                     mensagem = "Ping Monitoria Veloe realizado com sucesso.";
                     resultado = new ResultadoMetodo(true, mensagem);
 
-                    Util.GerarLog(TiposLog.Divisao, $"StatusCode= {(short)response.StatusCode} Sucesso", TiposLogComunicacao.RecebimentoResponse);
+                    Util.GerarLog(TiposLog.Divisao, $"StatusCode= {(short)response.StatusCode} Sucesso", TiposLogComunicacao.ResponseScope);
                 }
                 else
                 {

@@ -226,7 +226,7 @@ namespace Melnorel.RenlaZa.Business
                     retorno = TiposTributacaoItemVenda.ISS;
                     break;
                 case TiposTotalizadorParcialReducaoZ.F:
-                    retorno = TiposTributacaoItemVenda.Substituicaotributaria;
+                    retorno = TiposTributacaoItemVenda.SubstituicaoTributaria;
                     break;
                 case TiposTotalizadorParcialReducaoZ.II:
                     retorno = TiposTributacaoItemVenda.Semtributacao;

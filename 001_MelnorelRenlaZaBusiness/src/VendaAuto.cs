@@ -878,10 +878,10 @@ namespace Melnorel.RenlaZa.Business
                 // CREDITO_A_VISTA; any other id leaves the TEF type at its default.
                 switch ((Data.Enum.FormaDePagamentoPAA)payment.Id)
                 {
-                    case Data.Enum.FormaDePagamentoPAA.CREDITO:
+                    case Data.Enum.FormaDePagamentoPAA.Credito:
                         transacaoDTEF.TipoPagamentoTEF = Data.Enum.TiposPagamentoTEF.CREDITO_PARCELADO;
                         break;
-                    case Data.Enum.FormaDePagamentoPAA.DEBITO:
+                    case Data.Enum.FormaDePagamentoPAA.Debito:
                         transacaoDTEF.TipoPagamentoTEF = Data.Enum.TiposPagamentoTEF.Debito;
                         break;
                     case Data.Enum.FormaDePagamentoPAA.FROTISTA:
@@ -913,7 +913,7 @@ namespace Melnorel.RenlaZa.Business
 
                 var pagamentoCartao = AdicionarPagamentoPreConta(transacaoDTEF, numeroTerminal);
 
-                var formaPagamento = FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CARTAO);
+                var formaPagamento = FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.Cartao);
 
                 Pagamento.AdicionarPagamento(preConta, formaPagamento, null, payment.Value, null, pagamentoCartao, null, null);
             }
@@ -1103,7 +1103,7 @@ namespace Melnorel.RenlaZa.Business
 
                 var pagamentoCartao = AdicionarPagamentoPreConta(transacaoDTEF, numeroTerminal);
 
-                var formaPagamento = FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CARTAO);
+                var formaPagamento = FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.Cartao);
 
                 Pagamento.AdicionarPagamento(preConta, formaPagamento, null, payment.Value, null, pagamentoCartao, null, null);
 
@@ -1126,10 +1126,10 @@ namespace Melnorel.RenlaZa.Business
             {
                 switch ((Data.Enum.FormaDePagamentoPAA)payment.Id)
                 {
-                    case Data.Enum.FormaDePagamentoPAA.CREDITO:
+                    case Data.Enum.FormaDePagamentoPAA.Credito:
                         tipoPagamentoTEF = Data.Enum.TiposPagamentoTEF.CREDITO_PARCELADO;
                         break;
-                    case Data.Enum.FormaDePagamentoPAA.DEBITO:
+                    case Data.Enum.FormaDePagamentoPAA.Debito:
                         tipoPagamentoTEF = Data.Enum.TiposPagamentoTEF.Debito;
                         break;
                     case Data.Enum.FormaDePagamentoPAA.FROTISTA:

@@ -58,7 +58,29 @@ namespace Melnorel.RenlaZa
         Parametro = 4,
         Dpos = 5,
         Sistema = 6,
-        Solicitacao = 7
+        Solicitacao = 7,
+        BloquearValoresLog = 8,
+        ConteudoMensagemEnviada = 9,
+        ConteudoMensagemInterceptada = 10,
+        DadosComunicacao = 11,
+        ECFNET = 12,
+        EntradaDados = 13,
+        EnvioRequest = 14,
+        HTTP = 15,
+        LogServidor = 16,
+        MIDe = 17,
+        NFCe = 18,
+        NFCeRetorno = 19,
+        ParametrosComunicacao = 20,
+        RecebimentoResponse = 21,
+        Request = 22,
+        RequestScope = 23,
+        Requisicao = 24,
+        Response = 25,
+        ResponseScope = 26,
+        Resposta = 27,
+        RetornoComunicacao = 28,
+        SaidaDados = 29
     }
 
     /// <summary>
@@ -74,6 +96,16 @@ namespace Melnorel.RenlaZa
         Sublinhado = 32,
         CodeBar128 = 64,
         QRCode = 128,
-        ChaveAcessoSAT = 256
+        ChaveAcessoSAT = 256,
+        AnchoDuplo = 512,
+        Bold = 1024,
+        CENTRALIZADO = 2048,
+        CODIGO_BARRAS_QRCODE = 4096,
+        EnfatizacaoAtivada = 8192,
+        NegritoSublinhado = 16384,
+        TAMANHO_DUPLO = 32768,
+        TamanhoFonteGrande = 65536,
+        TamanhoFonteGrandeNegrito = 131072,
+        TamanhoFonteMedioNegrito = 262144
     }
 }

@@ -10,7 +10,10 @@ namespace Melnorel.RenlaZa.Data
         CodCliente,
         Numero,
         Peso,
-        Valor
+        Valor,
+        Cliente,
+        NumeroCartaFrete,
+        PesoChegada
     }
     /// <summary>
     /// Both members are plain strings, so how DataAtivacao is formatted and parsed is left to each
@@ -27,7 +30,41 @@ namespace Melnorel.RenlaZa.Data
         Atualizar,
         Excluir,
         InserirOuAtualizar,
-        ExecutarSQL
+        ExecutarSQL,
+        Adicionar,
+        Alteracao,
+        Alterar,
+        Atualizacao,
+        AtualizarObjeto,
+        CMD_BD_Delete,
+        CMD_BD_Execute,
+        CMD_BD_Save,
+        ComandoNaoParametrizado,
+        Criar,
+        Delecao,
+        DeletarSemEventsMinimo,
+        Delete,
+        Exclusao,
+        ExclusaoDefinitiva,
+        Gravacao,
+        INCLUIR_OU_ATUALIZAR,
+        Incluir,
+        IncluirObjeto,
+        IncluirOuAlterar,
+        Insercao,
+        InserirPropsIgnore,
+        Insert,
+        Query,
+        SAVEORUPDATE,
+        SQL,
+        Salvar,
+        SalvarOuAtualizar,
+        Update,
+        UpdateEInsertSeNaoAfetouRegistro,
+        ctbdAlterar,
+        ctbdExcluir,
+        ctbdInserir,
+        ctbdRegistrarNaFilaReplicacao
     }
     /// <summary>
     /// Real is 0 and DolarAmericano is 1; Outra jumps to 99, leaving 2 to 98 unassigned.
@@ -45,7 +82,19 @@ namespace Melnorel.RenlaZa.Data
         Receita,
         Quitacao,
         TrocaFormasPgto,
-        Outra
+        Outra,
+        Nenhuma,
+        Outro,
+        POSIntegrado,
+        PagamentoQuitacao,
+        PagamentoReceita,
+        PagamentoTrocaFormasPgto,
+        PagamentoVenda,
+        QuitacaoCrediarioCliente,
+        RecebimentoCliente,
+        TrocaFormasPagamento,
+        TrocaFormasPagto,
+        VendaCartao
     }
 
     /// <summary>
@@ -79,7 +128,39 @@ namespace Melnorel.RenlaZa.Data
         DT1710ArredondamentoDeISS = 23,
         ValoresAcrescimoItemInternoICMS = 24,
         ValoresCancelamentoItemInternoICMS = 25,
-        ValoresDescontoItemInternoICMS = 26
+        ValoresDescontoItemInternoICMS = 26,
+        Acrescimo_ICMS = 27,
+        Acrescimo_ISS = 28,
+        Acrescimo_ND = 29,
+        CANCELAMENTO = 30,
+        Cancelamento_ICMS = 31,
+        Cancelamento_ISS = 32,
+        Cancelamento_ND = 33,
+        DESCONTO = 34,
+        DF = 35,
+        Desconto_ICMS = 36,
+        Desconto_ISS = 37,
+        Desconto_ND = 38,
+        F = 39,
+        FF = 40,
+        FS = 41,
+        I = 42,
+        ICMS = 43,
+        ICMSAliquota = 44,
+        ICMSSubstituicaoTributaria = 45,
+        II = 46,
+        IOF = 47,
+        IS = 48,
+        ISS = 49,
+        ISSQN = 50,
+        ISSSubstituicaoTributaria = 51,
+        N = 52,
+        NN = 53,
+        NP = 54,
+        NS = 55,
+        Nao_Fiscal_Nominal = 56,
+        RR = 57,
+        S = 58
     }
 
     /// <summary>

@@ -54,7 +54,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub
             // The null check only adds a log line; the caller still receives null.
             if (credenciais == null)
             {
-                Util.GerarLog(TiposLog.ArquivoTexto, "APP 99 - HEARTBEAT " + "[ERRO: Falha ao obter credenciais da API.]");
+                Util.GerarLog(TiposLog.ArquivoTXT, "APP 99 - HEARTBEAT " + "[ERRO: Falha ao obter credenciais da API.]");
                 return null;
             }
 
@@ -80,7 +80,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub
 
                     if (credenciais == null)
                     {
-                        Util.GerarLog(TiposLog.ArquivoTexto, "APP 99 - HEARTBEAT " + "[ERRO: Credenciais não encontradas.]");
+                        Util.GerarLog(TiposLog.ArquivoTXT, "APP 99 - HEARTBEAT " + "[ERRO: Credenciais não encontradas.]");
 
                         // Missing credentials end the loop at once, with no retry and no sleep.
                         return false;
@@ -117,13 +117,13 @@ namespace Melnorel.RenlaZa.Business.PostosHub
                     if (response?.StatusCode == System.Net.HttpStatusCode.OK)
                         return true;
 
-                    Util.GerarLog(TiposLog.ArquivoTexto, $"APP 99 - HEARTBEAT " + $"[AVISO: Tentativa {tentativa} de {limiteTentativas} falhou. StatusCode: {response.StatusCode}]");
+                    Util.GerarLog(TiposLog.ArquivoTXT, $"APP 99 - HEARTBEAT " + $"[AVISO: Tentativa {tentativa} de {limiteTentativas} falhou. StatusCode: {response.StatusCode}]");
                 }
                 catch (Exception ex)
                 {
                     // Network, URI and database exceptions are logged and use up an attempt
                     // instead of propagating.
-                    Util.GerarLog(TiposLog.ArquivoTexto, $"APP 99 - HEARTBEAT " + $"[ERRO: Erro durante a tentativa {tentativa} de {limiteTentativas}: {ex.Message}]");
+                    Util.GerarLog(TiposLog.ArquivoTXT, $"APP 99 - HEARTBEAT " + $"[ERRO: Erro durante a tentativa {tentativa} de {limiteTentativas}: {ex.Message}]");
                 }
 
                 // The sleep also runs after the last failed attempt, so a full failure blocks the
@@ -131,7 +131,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub
                 Thread.Sleep(5000);
             }
 
-            Util.GerarLog(TiposLog.ArquivoTexto, "APP 99 - HEARTBEAT " + "[ERRO: Falha ao enviar a requisição após 3 tentativas.]");
+            Util.GerarLog(TiposLog.ArquivoTXT, "APP 99 - HEARTBEAT " + "[ERRO: Falha ao enviar a requisição após 3 tentativas.]");
 
             return false;
         }
@@ -321,7 +321,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub
 
                 // The log records the full URL, the body with the CNPJ and the status, but not the
                 // Authorization header.
-                Util.GerarLog(TiposLog.ArquivoTexto, "APP 99 - HEARTBEAT " + $"[POST - {ENDPOINT}] URL: {prm.URL}{ENDPOINT} " +
+                Util.GerarLog(TiposLog.ArquivoTXT, "APP 99 - HEARTBEAT " + $"[POST - {ENDPOINT}] URL: {prm.URL}{ENDPOINT} " +
                                                                              $"Body: {corpoSolicitacaoJson} " +
                                                                              $"StatusCode: {response.StatusCode}");
 

@@ -38,7 +38,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub
 
 			if (apiPostosHub == null)
 			{
-				Util.GerarLog(TiposLog.APP, $"POSTOS HUB [ERRO: Falha ao obter credenciais da API]");
+				Util.GerarLog(TiposLog.Aplicacao, $"POSTOS HUB [ERRO: Falha ao obter credenciais da API]");
 				return null;
 			}
 
@@ -99,7 +99,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub
 			}
 			catch (Exception ex)
 			{
-				Util.GerarLog(TiposLog.APP, $"POSTOS HUB [ERRO: Falha ao obter o Token: {Util.GetExceptionDetails(ex)}]");
+				Util.GerarLog(TiposLog.Aplicacao, $"POSTOS HUB [ERRO: Falha ao obter o Token: {Util.GetExceptionDetails(ex)}]");
 				return null;
 			}
 		}
@@ -129,7 +129,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub
 			}
 			catch (WebException e)
 			{
-				Util.GerarLog(TiposLog.APP, $"POSTOS HUB [ERRO: {endpoint}]: {e.Message}]");
+				Util.GerarLog(TiposLog.Aplicacao, $"POSTOS HUB [ERRO: {endpoint}]: {e.Message}]");
 				// With no response at all, such as when the host cannot be reached, callers get an
 				// object holding only the InternalServerError status code and no body fields.
 				if (e.Response == null)
@@ -148,7 +148,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub
 			{
 				// Any other failure, including a body that cannot be parsed, yields null, which is
 				// why callers check for null before reading StatusCode.
-				Util.GerarLog(TiposLog.APP, $"POSTOS HUB [ERRO: {endpoint}]: {Util.GetExceptionDetails(ex)}]");
+				Util.GerarLog(TiposLog.Aplicacao, $"POSTOS HUB [ERRO: {endpoint}]: {Util.GetExceptionDetails(ex)}]");
 				return null;
 			}
 		}
@@ -252,7 +252,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub
 		{
 			// Outside development mode the request body is replaced with "Ocultado" in the log,
 			// hiding credentials sent to the auth endpoint.
-			Util.GerarLog(TiposLog.APP, $"POSTOS HUB [{response.Method} - {endpoint}] - URL: {url}, Body: {(!Sistema.ModoDesenvolvimento ? "Ocultado" : $"{bodyJson}")}]");
+			Util.GerarLog(TiposLog.Aplicacao, $"POSTOS HUB [{response.Method} - {endpoint}] - URL: {url}, Body: {(!Sistema.ModoDesenvolvimento ? "Ocultado" : $"{bodyJson}")}]");
 
 			using (var reader = new StreamReader(response.GetResponseStream()))
 			{
@@ -261,7 +261,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub
 				// ObterToken can compare it without access to the HttpWebResponse.
 				responseObj.StatusCode = Util.GetId(response.StatusCode);
 
-				Util.GerarLog(TiposLog.APP, $"POSTOS HUB [{response.Method} - {endpoint}] - URL: {url}, Response: {(!Sistema.ModoDesenvolvimento ? "Ocultado" : $"{responseObj}")}]");
+				Util.GerarLog(TiposLog.Aplicacao, $"POSTOS HUB [{response.Method} - {endpoint}] - URL: {url}, Response: {(!Sistema.ModoDesenvolvimento ? "Ocultado" : $"{responseObj}")}]");
 
 				return responseObj;
 			}

@@ -150,7 +150,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga
             {
                 // The full details and stack trace go to the log, while callers only get a generic
                 // message.
-                Util.GerarLog(TiposLog.Kmv, "Erro ao tentar gerar token ipiranga: " + ex.GetExceptionDetails() + "\r\nStackTrace: " + (ex.StackTrace ?? "NULO"), false);
+                Util.GerarLog(TiposLog.kmv, "Erro ao tentar gerar token ipiranga: " + ex.GetExceptionDetails() + "\r\nStackTrace: " + (ex.StackTrace ?? "NULO"), false);
                 throw new Exception($"Erro ao tentar gerar token Ipiranga!");
             }
         }
@@ -179,7 +179,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga
 
             if (_sessionTokenClient.Access_Token.IsNullOrEmpty())
             {
-                Util.GerarLog(TiposLog.Kmv, "Erro ao tentar gerar token Ipiranga");
+                Util.GerarLog(TiposLog.kmv, "Erro ao tentar gerar token Ipiranga");
                 throw new Exception($"Erro ao tentar gerar token Ipiranga!");
             }
 
@@ -219,7 +219,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga
                 }
                 else
                 {
-                    Util.GerarLog(TiposLog.Kmv, "Erro ao tentar logar em SignUp Ipiranga: " + resposta);
+                    Util.GerarLog(TiposLog.kmv, "Erro ao tentar logar em SignUp Ipiranga: " + resposta);
                 }
             }
         }
@@ -234,7 +234,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga
 
             if (tokenTemp.IsNullOrEmpty())
             {
-                Util.GerarLog(TiposLog.Kmv, "Erro ao tentar gerar token Ipiranga");
+                Util.GerarLog(TiposLog.kmv, "Erro ao tentar gerar token Ipiranga");
                 throw new Exception($"Erro ao tentar gerar token Ipiranga!");
             }
 
@@ -271,7 +271,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga
 
             if (parametro.IsNullOrTrimEmpty())
             {
-                Util.GerarLog(TiposLog.Kmv, "ATENÇÃO: Parametrização de integração não foi definida!");
+                Util.GerarLog(TiposLog.kmv, "ATENÇÃO: Parametrização de integração não foi definida!");
                 // A null result makes ObterToken refuse to run.
                 return null;
             }
@@ -285,8 +285,8 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga
             }
             catch (Exception ex)
             {
-                Util.GerarLog(TiposLog.Kmv, "ERRO na conversão do conteúdo do parâmetro remoto 'IntegracaoIpirangaKmv': " + ex.GetExceptionDetails());
-                Util.GerarLog(TiposLog.Kmv, "O conteúdo do parâmetro possui " + parametro.Length + " caracteres");
+                Util.GerarLog(TiposLog.kmv, "ERRO na conversão do conteúdo do parâmetro remoto 'IntegracaoIpirangaKmv': " + ex.GetExceptionDetails());
+                Util.GerarLog(TiposLog.kmv, "O conteúdo do parâmetro possui " + parametro.Length + " caracteres");
             }
 
             if (salvarParametroLocal)

@@ -10,7 +10,8 @@ namespace Melnorel.RenlaZa.Data.Enum
     {
         Indefinido = 0,
         Confirmar = 1,
-        Desfazer = 2
+        Desfazer = 2,
+        NPerguntar = 3
     }
 
     public enum AplicativosPostoFacil
@@ -31,6 +32,11 @@ namespace Melnorel.RenlaZa.Data.Enum
         GerenciadorFilasTarefas = 4,
 
         [Description("SmartPOS")]
-        SmartPOS = 5
+        SmartPOS = 5,
+        GerenciadorTarefas = 6,
+        POSWiFi = 7,
+        PontoDeAbastecimento = 8,
+        PontoDeVenda = 9,
+        Replicador = 10
     }
 }

@@ -14,6 +14,8 @@ namespace Melnorel.RenlaZa.Data.Enum
         CancelamentoBonus = 1,
 
         [Description("Cancelamento da venda")]
-        CancelamentoVenda = 2
+        CancelamentoVenda = 2,
+        CancelamentoRegistroVenda = 3,
+        EnvioRegistroVenda = 4
     }
 }

@@ -15,6 +15,10 @@ namespace Melnorel.RenlaZa.Data.Enum
         OperacaoIsentaDaContribuicao = 7,
         OperacaoSemIncidenciaDaContribuicao = 8,
         OutrasOperacoesSaida = 49,
-        OutrasOperacoes = 99
+        OutrasOperacoes = 99,
+        Aliquota = 100,
+        NENHUM = 101,
+        ST = 102,
+        SemCST = 103
     }
 }

@@ -50,6 +50,23 @@ namespace Melnorel.RenlaZa.Data.Enum
         VELOE = 12,
 
         [Description("Outros")]
-        Outros = 99
+        Outros = 99,
+        AbastecaAi = 100,
+        Avanti = 101,
+        CFP_Desconto = 102,
+        CabalCash = 103,
+        FrotaCCI = 104,
+        FrotaCentralAF = 105,
+        FrotaGNV = 106,
+        FrotaGPL = 107,
+        FrotaGoodCard = 108,
+        FrotaRodo = 109,
+        FrotaVeloe = 110,
+        GetCard = 111,
+        NAO_FROTA = 112,
+        NaoUtilizado = 113,
+        Pitlens = 114,
+        Shell = 115,
+        Ticket = 116
     }
 }

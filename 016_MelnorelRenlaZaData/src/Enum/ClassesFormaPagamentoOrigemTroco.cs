@@ -8,6 +8,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         Dinheiro = 1,
         ChequeAVista = 2,
         ChequePre = 3,
-        Cartao = 4
+        Cartao = 4,
+        Cheque = 5
     }
 }

@@ -11,6 +11,8 @@ namespace Melnorel.RenlaZa.Data.Enum
         Revenda = 0,
         MaterialConsumo = 1,
         AtivoImobilizado = 2,
-        CestaBasica = 3
+        CestaBasica = 3,
+        Ativo = 4,
+        Consumo = 5
     }
 }

@@ -14,6 +14,13 @@ namespace Melnorel.RenlaZa.Data.Enum
         DispensarCartao,
         ColetarCartao,
         ReterCartaoPosicaoLeitura,
-        LiberarCartaoPosicaoLeitura
+        LiberarCartaoPosicaoLeitura,
+        BotaoLiberarCartao,
+        BotaoTravarCartao,
+        LerNumeroCartao,
+        LiberarCartao,
+        ReterCartao,
+        StatusColetora,
+        Versao
     }
 }

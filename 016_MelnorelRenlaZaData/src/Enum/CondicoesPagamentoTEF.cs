@@ -12,6 +12,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         ParceladoEstabelecimento = 2,
         ParceladoAdministradora = 3,
         Parcelado = 4,
-        NaoIdentificado = 5
+        NaoIdentificado = 5,
+        Normal = 6
     }
 }

@@ -71,7 +71,10 @@ namespace Melnorel.RenlaZa.Data.Enum
         /// <summary>
         /// Cancelamento de pagamento pós-pago.
         /// </summary>
-        CancelamentoPagamento = 2
+        CancelamentoPagamento = 2,
+        Cancelamento,
+        Consulta,
+        Venda
     }
 
     /// <summary>
@@ -103,7 +106,9 @@ namespace Melnorel.RenlaZa.Data.Enum
     {
         AguardandoDecisaoUsuario,
         RepetirExecucao,
-        DesistirExecucao
+        DesistirExecucao,
+        Abortar,
+        Repetir
     }
 
     /// <summary>
@@ -172,7 +177,84 @@ namespace Melnorel.RenlaZa.Data.Enum
         /// Highest member, at 11. It is Desconhecido (0), not Outros, that
         /// default(TiposTributacaoItemVenda) yields.
         /// </summary>
-        Outros = 11
+        Outros = 11,
+        CombustivelSubstituicao,
+        DF,
+        ExcentoServico,
+        FF,
+        FS,
+        ICMS,
+        ICMSCOD00,
+        ICMSCOD10,
+        ICMSCOD20,
+        ICMSCOD60,
+        ICMSSTcestaBasicaQuantidade,
+        ICMSSTprodServPadrao,
+        ICMS_ISENTO,
+        ICMS_NAO_TRIBUTADO,
+        ICMS_T1,
+        ICMS_T2,
+        ICMS_T3,
+        ICMS_TAB_A,
+        ICMS_TAB_A_COM_SUB_TRIB,
+        ICMS_TAB_FCI,
+        ICMS_TAB_FCI_COM_SUB_TRIB,
+        II,
+        IOF,
+        IS,
+        ISS,
+        ISSQN,
+        ISSQNIntegral,
+        ISSQNIntragralIPI,
+        ISSQN_R,
+        ISSQN_V,
+        ISSQN_VR,
+        ITVICMSNaoTributado,
+        ITVISSQN,
+        ITVIcmsExterno,
+        ITVIcmsInternoTodoDispositivo,
+        ITVIcmsIsento,
+        ITVIcmsSubstituicaoTributaria,
+        ITVNaoTributado,
+        IndexadorSLM,
+        Isencao,
+        IsencaoServico,
+        IsencoesNaoIncid,
+        Isento,
+        IsentoNaoTributado,
+        LancamentoManual,
+        NN,
+        NP,
+        NS,
+        NaoTributado,
+        NaoTributadoServico,
+        Naoincidente,
+        Normal,
+        Produto,
+        RR,
+        ReducaoICMSporCargaTrib,
+        RetencaoISSQN,
+        Semtributacao,
+        Substituicao,
+        SubstituicaoReducaoBaseCalculo,
+        SubstituicaoTributaria,
+        SubstituicaoTributaria_COMBUSTIVEL,
+        SubstituicaoTributaria_COMBUSTIVEL_COM_SUB_TRIB,
+        SubstituicaoTributaria_OUTROS_PRODUTOS_COM_CEST,
+        T,
+        T00,
+        T40,
+        T41,
+        T50,
+        T51,
+        TITV_ICMS,
+        TITV_ISSQN,
+        TITV_IsentoNaoIncidenteDiferenciado,
+        TITV_ST,
+        TRIBUTADO_INTEGRALMENTE,
+        Tributado,
+        TributadoReducaoBaseCalculo,
+        TributadoServico
     }
 
     /// <summary>
@@ -188,7 +270,21 @@ namespace Melnorel.RenlaZa.Data.Enum
         NotaRejeitadaSubstituida = 3,
         SaltoNumeracaoDetectado = 4,
         EmissaoInterrompidaPorQuedaSistema = 5,
-        SemRetornoAguardandoConfirmacao = 6
+        SemRetornoAguardandoConfirmacao = 6,
+        CanceladoNaoAutorizado = 7,
+        JulgadoPelaValidade = 8,
+        LiberadoParaTratamentoDescartavelSequencia = 9,
+        LiberadoParaTratamentoDoisOuDescartavelIndependente = 10,
+        LiberadoParaTratamentoUm = 11,
+        NumeroAlocadoNaSefaz = 12,
+        NumeroDescartadoAbortadoAntesUtilizacao = 13,
+        NumeroNaoUtilizado_ContenhoNumeroNoTagCertaCabeDFeAceitarRejeitar = 14,
+        NumeroNaoUtilizado_JaUtilizadoPelaRetaguarda = 15,
+        NumeroUtilizado = 16,
+        ProcessingWithRejectionNumberNotInformed = 17,
+        PuladoEModeloTres = 18,
+        SaltoNumeracao = 19,
+        Used = 20
     }
 
     /// <summary>
@@ -206,7 +302,9 @@ namespace Melnorel.RenlaZa.Data.Enum
         /// Trigger relacionado com Perfil de IBPT
         /// </summary>
         [Description("CFWIN_PERFIL_IBPT_AIUD0")]
-        PerfilIBPT
+        PerfilIBPT,
+        AliquotaImpostoTotalInserted,
+        AliquotaImpostoTotalUpdated
     }
 
     /// <summary>
@@ -224,7 +322,9 @@ namespace Melnorel.RenlaZa.Data.Enum
 
         ValeBrinde = 1,
 
-        ValeLavagem = 2
+        ValeLavagem = 2,
+        DescontoPorLitrosVendidos,
+        Vale
     }
 
     /// <summary>
@@ -250,6 +350,9 @@ namespace Melnorel.RenlaZa.Data.Enum
         /// named member.
         /// </summary>
         ValeLavagemVeiculosPesados = 0x08,
+        ValeCreditoCliente = 16,
+        ValeFidelidade = 32,
+        ValePontos = 64
     }
 
     /// <summary>
@@ -299,7 +402,10 @@ namespace Melnorel.RenlaZa.Data.Enum
 
         Aprazo,
 
-        Promocional
+        Promocional,
+        Prazo,
+        VendaLoja,
+        Vista
     }
 
     /// <summary>
@@ -363,6 +469,69 @@ namespace Melnorel.RenlaZa.Data.Enum
         /// would continue at 11.
         /// </summary>
         BaixaPreContaPaga,
+        AbastecimentoPendente,
+        AbastecimentoSemAutomacao,
+        AcobertamentoNotaFiscalPendente,
+        Afericao,
+        AfericaoComRetorno,
+        AfericaoSemRetorno,
+        Baixa,
+        BaixaAutomaticaPendenciaAbastecimento,
+        BaixaManualPendenciaAbastecimento,
+        CompraCliente,
+        CompraConsignacao,
+        CompraFormaPagamento,
+        Compras,
+        Comum,
+        ConsumoProprio,
+        Contingencia,
+        Cupom,
+        CupomFiscal,
+        Desconto,
+        Devolucao,
+        DevolucaoVasilhame,
+        ECF,
+        Faturamento,
+        Interna,
+        Manual,
+        NFConsumidorEletronica,
+        NFPaulista,
+        NFPaulistaDesconto,
+        NFSe,
+        NaoFiscal,
+        NaoFiscalEntregaFutura,
+        Normal,
+        NotaFiscalPrazo,
+        OperacaoNFCE,
+        OperacaoPerdaConsumoProprio,
+        Oramento,
+        Orcamento,
+        OrcamentoPosto,
+        Perda,
+        PerdaConsumoProprio,
+        PerdaOuConsumoProprio,
+        Preparo,
+        RPS,
+        RPSNotaFiscalServicosEletronica,
+        RecebimentoNaoFiscal,
+        RegistroDevolucao,
+        RemanescenteEncerranteComputado,
+        RemanescenteEncerranteSemImpacto,
+        Revenda,
+        SaldoRemanescentePAFECF,
+        SemConsumidorIdentificadoComSubstIcms,
+        SemPreco,
+        SmartOIL,
+        Treinamento,
+        Troca,
+        TrocaDeFormaDePagamento,
+        Venda,
+        VendaAvulsa,
+        VendaCupom,
+        VendaNFiscal,
+        VendaPdv,
+        VendaSAT,
+        VendaServicoRPS
     }
 
     #endregion Enum's de classes de Regras de Negócio

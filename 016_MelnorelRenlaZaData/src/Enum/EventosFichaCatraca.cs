@@ -6,6 +6,8 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum EventosFichaCatraca
     {
         Consumo = 0,
-        Liberacao = 1
+        Liberacao = 1,
+        ConsumoFicha = 2,
+        PagamentoFicha = 3
     }
 }

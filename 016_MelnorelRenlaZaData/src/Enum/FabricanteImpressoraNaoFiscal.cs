@@ -33,6 +33,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         Homologacao = 7,
 
         [Description("Epson (modo emulador)")]
-        EpsonEmulador = 8
+        EpsonEmulador = 8,
+        NenhumaConfigurada = 9
     }
 }

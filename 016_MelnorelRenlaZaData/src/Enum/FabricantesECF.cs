@@ -12,6 +12,8 @@ namespace Melnorel.RenlaZa.Data.Enum
         Epson,
         Sweda,
         Elgin,
-        Console
+        Console,
+        Nao_Identificado = 7,
+        Quanta = 8
     }
 }

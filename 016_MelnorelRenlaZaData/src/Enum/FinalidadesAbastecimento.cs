@@ -9,6 +9,12 @@ namespace Melnorel.RenlaZa.Data.Enum
         Comum = 0,
         SaldoRemanescentePAFECF_ProcessoEmAndamento = 1,
         SaldoRemanescentePAFECF_ProcessoConcluido = 2,
-        AbastecimentoInformadoManualmente = 3
+        AbastecimentoInformadoManualmente = 3,
+        Afericao = 4,
+        Completa = 5,
+        Consumidor = 6,
+        FluxoTesteCalibracao = 7,
+        Identificada = 8,
+        Normal = 9
     }
 }

@@ -14,6 +14,20 @@ namespace Melnorel.RenlaZa.Data.Enum
         EnvioAvisoCancelamentoVendaParaCliente,
         AvisoGerencialVendaPrazo,
         AvisoGerencialCancelamentoVendaPrazo,
-        AvisoGerencialMedicaoFisica
+        AvisoGerencialMedicaoFisica,
+        AVISO_VENDA_PRAZO_CARTA_FRETE = 10,
+        AvisoMedicaoFisicaTanque = 11,
+        CancelamentoVenda = 12,
+        ComprovanteCancelamentoVenda = 13,
+        ComprovanteDevolucaoParaGerencial = 14,
+        ComprovanteVenda = 15,
+        EmailNotificacaoVendaAPrazo = 16,
+        NFCeAutorizada = 17,
+        RelatorioFechamentoCaixa = 18,
+        RelatorioGerencial = 19,
+        Sangria = 20,
+        VendaAPrazo = 21,
+        VendaComCfSAT_CF_NFCe = 22,
+        VendaPrazo = 23
     }
 }

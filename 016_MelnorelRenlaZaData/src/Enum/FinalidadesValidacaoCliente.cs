@@ -11,6 +11,13 @@ namespace Melnorel.RenlaZa.Data.Enum
         TrocaClienteVenda = 2,
         Adiantamento_Vale = 3,
         CartaFrete = 4,
-        TrocaFormasPagamento = 5
+        TrocaFormasPagamento = 5,
+        ApenasSelecionarCliente = 6,
+        BuscaHaver = 7,
+        IdentificarBeneficiarioVale = 8,
+        IdentificarComprador = 9,
+        IdentificarPessoaPossivelUsarNotaPrazo = 10,
+        NenhumaFinalidadeEspecifica = 11,
+        UtilizarCartaFrete = 12
     }
 }

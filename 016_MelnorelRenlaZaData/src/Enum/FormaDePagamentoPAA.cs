@@ -9,6 +9,8 @@ namespace Melnorel.RenlaZa.Data.Enum
         Debito = 3,
         Voucher = 6,
         QRBeltaro = 7,
-        CreditoLoja = 8
+        CreditoLoja = 8,
+        FROTISTA = 9,
+        PeixeVivo = 10
     }
 }

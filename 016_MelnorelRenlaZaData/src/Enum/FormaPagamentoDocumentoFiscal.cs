@@ -53,6 +53,14 @@ namespace Melnorel.RenlaZa.Data.Enum
         [Description("Sem pagamento")]
         SemPagamento = 90,
 
-        Outros = 99
+        Outros = 99,
+        Boleto = 100,
+        CartaoCreditoOperadora = 101,
+        CartaoDebitoOperadora = 102,
+        ChequeAVista = 103,
+        DigitalWallet = 104,
+        DinheiroEspecie = 105,
+        Pix = 106,
+        Prazo = 107
     }
 }

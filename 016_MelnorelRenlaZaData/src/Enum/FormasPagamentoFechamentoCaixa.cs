@@ -11,6 +11,12 @@ namespace Melnorel.RenlaZa.Data.Enum
         NotaPrazo = 3,
         CartaoCreditoDebito = 4,
         CartaFrete = 5,
-        Despesa = 6
+        Despesa = 6,
+        CARTAO = 7,
+        CartaoCredito = 8,
+        CartaoDebito = 9,
+        Cheques = 10,
+        Contabil = 11,
+        Outros = 12
     }
 }

@@ -17,6 +17,8 @@ namespace Melnorel.RenlaZa.Data.Enum
         CartaoDebito = 4,
         CartaoCredito = 8,
         ChequePre = 16,
-        ChequeAVista = 32
+        ChequeAVista = 32,
+        Cheque = 64,
+        ChequeBoaVista = 128
     }
 }

@@ -5,6 +5,8 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum FormatoArquivoFiscal
     {
-        SPED = 0
+        SPED = 0,
+        Default = 1,
+        Texto_ASCII_Iso_8859_1 = 2
     }
 }

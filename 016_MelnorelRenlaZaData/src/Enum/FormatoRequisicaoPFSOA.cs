@@ -6,6 +6,8 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum FormatoRequisicaoPFSOA
     {
         String = 0,
-        ByteArray
+        ByteArray,
+        JSON = 2,
+        XML = 3
     }
 }

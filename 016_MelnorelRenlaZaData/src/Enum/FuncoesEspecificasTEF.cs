@@ -17,6 +17,22 @@ namespace Melnorel.RenlaZa.Data.Enum
         Cancelamento = 6,
         Saldo = 7,
         Pix = 8,
-        CarteiraDigital = 9
+        CarteiraDigital = 9,
+        CFP_Win = 10,
+        CancelamentoPagamentoQRBeltaro = 11,
+        CreditoAVistaLojista = 12,
+        DebitoAVista = 13,
+        FE_ADM_VENDA_CREDITO = 14,
+        FE_ADM_VENDA_DEBITO_CDC = 15,
+        FE_DESCONHECIDA = 16,
+        NenhumaFuncao = 17,
+        PagamentoParcelado = 18,
+        PixQrBeltaro = 19,
+        PreAutorizacaoChequeGarantido = 20,
+        Presente = 21,
+        SaldoQrBeltaro = 22,
+        TransacaoDelivery = 23,
+        ValeCombustivel = 24,
+        ValeRefeicao = 25
     }
 }

@@ -51,6 +51,13 @@ namespace Melnorel.RenlaZa.Data.Enum
 
         TrocoParaCartaoAcimaLimite = 256,
 
-        TrocoParaChequeAcimaLimite = 512
+        TrocoParaChequeAcimaLimite = 512,
+        AutorizadoClienteCreditoBloqueado = 1024,
+        DESCONTOACRESCIMO = 2048,
+        EXCECAO = 4096,
+        PERMITE_VENDA_COM_LIMITE_CREDITO_PRAZO_OU_CHEQUES_EXCEDIDO = 8192,
+        VENDA_DE_ABASTECIMENTO_INFORMADO_MANUALMENTE = 16384,
+        VENDA_DE_COMBUSTIVEL_DIFERENTE_DO_QUE_O_VEICULO_ACEITA = 32768,
+        VendaCarteiraOutroCliente = 65536
     }
 }

@@ -40,6 +40,19 @@ namespace Melnorel.RenlaZa.Data.Enum
         /// <summary>
         /// Value 7: autorização do pagamento de uma venda.
         /// </summary>
-        AutorizarPagamentoVenda
+        AutorizarPagamentoVenda,
+        Adminstrativa,
+        Cancelamento,
+        CancelamentoDireto,
+        CancelamentoPagamentoCartao,
+        CartaoCredito,
+        CartaoDebito,
+        CartaoGenerico,
+        Desconhecida,
+        PagamentoCartao,
+        PagamentoCreditoLoja,
+        PagamentoCreditoPre,
+        PagamentoDebito,
+        Venda
     }
 }

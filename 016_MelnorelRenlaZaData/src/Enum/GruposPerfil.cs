@@ -161,6 +161,8 @@ namespace Melnorel.RenlaZa.Data.Enum
         Terminal_CancelaSanvitron = 20039,
         Terminal_ModoOperacao = 20040,
         Terminal_ColetoraCartao = 20041
-        #endregion
+        #endregion,
+        ParametrosEnvioEmailGerencial = 200290203,
+        ParametrosEnvioEmails = 200290204
     }
 }

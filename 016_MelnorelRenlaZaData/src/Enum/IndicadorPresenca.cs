@@ -12,6 +12,8 @@ namespace Melnorel.RenlaZa.Data.Enum
         OperacaoNaoPresencialTeleAtendimento = 3,
         OperacaoEntregaDomicilioNFCe = 4,
         OperacaoPresencialForaEstabelecimento = 5,
-        OperacaoNaoPresencial = 9
+        OperacaoNaoPresencial = 9,
+        Presencial = 10,
+        VENDA_PRESENCIAL = 11
     }
 }

@@ -20,6 +20,17 @@ namespace Melnorel.RenlaZa.Data.Enum
         [Description("Autoatendimento")]
         Autoatendimento = 7,
         DominioCredito = 8,
-        DominioMensalidade = 9
+        DominioMensalidade = 9,
+        Car360 = 10,
+        DELIVERY = 11,
+        GestaoPatio = 12,
+        GestaoPatioDelivery = 13,
+        ImeioDelivery = 14,
+        IntegradorValeAlimentacao = 15,
+        MeuAbastecimento = 16,
+        Nenhum = 17,
+        ON91Delivery = 18,
+        SmartOIL = 19,
+        itpcAutonomo = 20
     }
 }

@@ -17,7 +17,11 @@ namespace Melnorel.RenlaZa.Data.Enum
         [Description("liberacao")]
         Liberacao = 3,
         [Description("erro_api")]
-        ErroApi = 4
+        ErroApi = 4,
+        DesbloqueioConfianca = 5,
+        EmAtraso = 6,
+        Erro = 7,
+        PontoDeAtencao = 8
     }
 
     public enum LicenseServerErroCodigo
@@ -25,7 +29,8 @@ namespace Melnorel.RenlaZa.Data.Enum
         NaoPossui = 0,
 
         [Description("bloqueio_inexistente")]
-        BloqueioInexistente = 1
+        BloqueioInexistente = 1,
+        NãoForEncontradoFaturaVinculadaAoCnpj = 2
     }
 
     public enum LicenseServerMetaChave
@@ -34,7 +39,8 @@ namespace Melnorel.RenlaZa.Data.Enum
         [Description("link_fatura")]
         LinkFatura = 1,
         [Description("qtde_dias_desbloqueio")]
-        QtdDiasBloqueio = 2
+        QtdDiasBloqueio = 2,
+        FimCarenciaOffline = 3
     }
 
     public enum LicenseServerStatusChave
@@ -46,6 +52,9 @@ namespace Melnorel.RenlaZa.Data.Enum
         /// <summary>
         /// Status uses only 1 and 4; 2 and 3 are unassigned.
         /// </summary>
-        Bloqueado = 4
+        Bloqueado = 4,
+        Ativo = 5,
+        ContratoALiberar = 6,
+        Encerrado = 7
     }
 }

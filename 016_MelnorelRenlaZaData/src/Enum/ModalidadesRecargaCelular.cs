@@ -7,6 +7,9 @@ namespace Melnorel.RenlaZa.Data.Enum
     {
         Pin = 1,
         Online = 2,
-        Ambos = 3
+        Ambos = 3,
+        AmbasModalidades = 4,
+        RecargaOnline = 5,
+        TRANST = 6
     }
 }

@@ -14,5 +14,13 @@ namespace Melnorel.RenlaZa.Data.Enum
 
         [Description("Completo")]
         Completo = 2,
+        Daruma = 3,
+        FortesReport = 4,
+        MensagemEmail = 5,
+        ModeloDanfeRenvivia = 6,
+        NaoFiscal = 7,
+        NetPdv = 8,
+        SemDanfe = 9,
+        TextoSimplificado = 10
     }
 }

@@ -13,7 +13,9 @@ namespace Melnorel.RenlaZa.Data.Enum
         Resumido = 1,
 
         [Description("Completo")]
-        Completo = 2
-
+        Completo = 2,
+        NaoFiscal = 3,
+        SemImpressao = 4,
+        TextoSimplificado = 5
     }
 }

@@ -14,6 +14,18 @@ namespace Melnorel.RenlaZa.Data.Enum
         SelecaoBicoCombustivel = 6,
         InclusaoAbastecimentoManual = 7,        
         SelecaoAbastecimentoAutomacao = 8,
-        BaixaAutomaticaAbastecimentoPendente = 9
+        BaixaAutomaticaAbastecimentoPendente = 9,
+        AbastecimentoAutomacao = 10,
+        Automatica = 11,
+        CodigoBalanca = 12,
+        CodigoInterno = 13,
+        CodigoOuBarras = 14,
+        DescricaoParcial = 15,
+        ID = 16,
+        INFORMACAO_MANUAL_DADOS = 17,
+        LEITURA_CODIGO_BARRAS = 18,
+        Manual = 19,
+        NumeroBico = 20,
+        PrecoUnitarioTecladoInformado = 21
     }
 }

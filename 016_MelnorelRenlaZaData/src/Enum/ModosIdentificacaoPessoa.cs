@@ -20,6 +20,19 @@ namespace Melnorel.RenlaZa.Data.Enum
         InformacaoDadosClienteAvulso = 1024,
         CPF_CNPJ = 2048,
         LeituraBiometrica = 4096,
-        IdentificadoNoAbastecimentoRecebidoAutomacao = 8192
+        IdentificadoNoAbastecimentoRecebidoAutomacao = 8192,
+        CNPJ = 16384,
+        CPF = 32768,
+        CartaoCodigoBarras = 65536,
+        CartaoMagnetico = 131072,
+        CodigoCliente = 262144,
+        CodigoProprietario = 524288,
+        EscolhaNoGrid = 1048576,
+        FormaPagametnoNoGrid = 2097152,
+        Nenhum = 4194304,
+        Oculto = 8388608,
+        PorCodigo = 16777216,
+        SenhaCorreta = 33554432,
+        Veiculo = 67108864
     }
 }

@@ -6,6 +6,8 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum ModosOperacaoTelaEmissaoCuponsSaldoRemanescente
     {
         SaldoRemanescenteCombustiveis = 0,
-        SaldoRemanescenteProdutos = 1
+        SaldoRemanescenteProdutos = 1,
+        Normal = 2,
+        mosrOperadorCaixa = 3
     }
 }

@@ -10,6 +10,10 @@ namespace Melnorel.RenlaZa.Data.Enum
         FechamentoCaixaParcial,
         FechamentoCaixaDefinitivo,
         EmissaoCupomRemanescenteIndependente,
-        ReplicacaoPeriodicaDosEncerrantes
+        ReplicacaoPeriodicaDosEncerrantes,
+        FechamentoCaixa,
+        FechamentoParcialCaixa,
+        Normal,
+        PreecherValoresAnteriores_AbetraturaCaixa
     }
 }

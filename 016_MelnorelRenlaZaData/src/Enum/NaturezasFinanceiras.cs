@@ -6,6 +6,9 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum NaturezasFinanceiras
     {
         Credito = 0,
-        Debito = 1
+        Debito = 1,
+        CARTACREDITO = 2,
+        Moeda = 3,
+        Troco = 4
     }
 }

@@ -12,6 +12,13 @@ namespace Melnorel.RenlaZa.Data.Enum
         ConsultarStatusOperacional = 4,
         ConsultarNumeroSessao = 5,
         AssociarAssinatura = 6,
-        AtualizarSoftwareSAT = 7
+        AtualizarSoftwareSAT = 7,
+        CANCELAR_CFE_SAT = 8,
+        Cancelamento = 9,
+        CancelamentoCFe = 10,
+        CancelarVendaSAT = 11,
+        EmissaoCFe = 12,
+        EmissaoVendaCFe = 13,
+        EmitirVendaNormal = 14
     }
 }

@@ -25,6 +25,11 @@ namespace Melnorel.RenlaZa.Data.Enum
         /// <summary>
         /// Padrão ISSWEB - Fiorilli
         /// </summary>
-        ISSWEB_Fiorilli = 4
+        ISSWEB_Fiorilli = 4,
+        CampinasLocalWeb,
+        CampinasSoftplan,
+        GovDigital,
+        MogiGuacu,
+        NaoDefinido
     }
 }

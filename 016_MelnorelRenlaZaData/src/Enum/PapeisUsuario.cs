@@ -10,7 +10,20 @@ namespace Melnorel.RenlaZa.Data.Enum
         /// </summary>
         Operador = 0,
         Supervisor = 1,
-        Administrador = 2
+        Administrador = 2,
+        ATENDENTE,
+        Contador,
+        DESCONTINUIDADE_DO_ENCERRANTE,
+        Encarregado,
+        Gerencial,
+        Gerente,
+        PapelAdministrador,
+        PapelAtendente,
+        PapelSupervisor,
+        SUPERVISOR_OU_GERENTE,
+        atendenteAutorizador,
+        caixa,
+        gerenteDePDV
     }
     
 }

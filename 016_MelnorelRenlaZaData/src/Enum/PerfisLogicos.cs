@@ -1026,6 +1026,16 @@ namespace Melnorel.RenlaZa.Data.Enum
         VisaoLancamentosPDV = 1023,
         VoucherEmpresaComExigenciaPlacaMotorista = 1024,
         PerfilGenComb2001_DescontoMaximo = 2001,
-        PerfilGenComb2002_AcrescimoMaximo = 2002
+        PerfilGenComb2002_AcrescimoMaximo = 2002,
+        Parametro124_DescontoMaximoQuitacaoPercentual = 2003,
+        Parametro125_DescontoMaximoQuitacaoValor = 2004,
+        Parametro380_DescontoQuitacaoFuncConv = 2005,
+        Parametro381_DescontoQuitacaoFuncConv = 2006,
+        Perfil127_QtdeComprovantesQuitacao = 2007,
+        Perfil128_ImprimirExtratoNotasQuitadas = 2008,
+        Perfil129_QtdeComprovantesHaver = 2009,
+        Perfil217_ContaCorrenteSangriasAutomaticasQuitDinheiro = 2010,
+        Perfil259_GravarIdentificacaoPosResolverProblemasDispenserAB = 2011,
+        Perfil456_QuitarBoletoPelaRetaguardaPFWin = 2012
     }
 }

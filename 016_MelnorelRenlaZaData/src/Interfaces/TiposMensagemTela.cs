@@ -11,6 +11,12 @@ namespace Melnorel.RenlaZa.Data.Interfaces
         MensagemSecundariaTela=2, //estilo secundário, sem muito destaque
         Area=3,
         EsperarAcao=4,
-        SomenteExibir=5
+        SomenteExibir=5,
+        Aguardando = 6,
+        Aguarde = 7,
+        EmCapturaEntradaDados = 8,
+        Informacao = 9,
+        Push = 10,
+        TipoMensagem2 = 11
     }
 }

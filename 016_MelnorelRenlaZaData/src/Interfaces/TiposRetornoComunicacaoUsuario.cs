@@ -7,6 +7,23 @@ namespace Melnorel.RenlaZa.Data.Interfaces
     {
         Confirmar,
         Cancelar,
-        Voltar //utilizado ao clicar em anterior em tela do fluxo de desdobramento crediario
+        Voltar, //utilizado ao clicar em anterior em tela do fluxo de desdobramento crediario
+        Aceitar,
+        Atras,
+        BotaoOk,
+        Cancel,
+        Cancelada,
+        Cancelado,
+        CanceladoPeloUsuario,
+        ComUsuario_Confirmado,
+        Confirmado,
+        Confirmou,
+        OK,
+        OperacaoSucesso,
+        RetornoNormal,
+        Sim,
+        Sucesso,
+        SucessoOk,
+        ValorRetornado
     }
 }
