@@ -44,7 +44,7 @@ namespace Melnorel.RenlaZa.Business
         /// Matches by nozzle Id, not by reference. Returns null when the nozzle has no control in
         /// the list, and the first match when several controls share the nozzle.
         /// </summary>
-        private static ControleCupomRemanescentePAFECF obterControleCupomRemanescentePAFECFBico(List<ControleCupomRemanescentePAFECF> controlesCupomRemanescentePAFECF, Bico bico)
+        private static ControleCupomRemanescentePAFECF obterControleCupomRemanescentePAFECFBico(List<ControleCupomRemanescentePAFECF> controlesCupomRemanescentePAFECF, Data.Bico bico)
         {
             return controlesCupomRemanescentePAFECF.FirstOrDefault(c => c.Bico.Id == bico.Id);
         }
@@ -53,7 +53,7 @@ namespace Melnorel.RenlaZa.Business
         /// Looks up the last meter reading by nozzle Id in the same way, and returns null when
         /// there is none.
         /// </summary>
-        private static UltimoEncerranteBico obterUltimoEncerranteBico(List<UltimoEncerranteBico> ultimosEncerrantesBico, Bico bico)
+        private static UltimoEncerranteBico obterUltimoEncerranteBico(List<UltimoEncerranteBico> ultimosEncerrantesBico, Data.Bico bico)
         {
             return ultimosEncerrantesBico.FirstOrDefault(c => c.Bico.Id == bico.Id);
         }
@@ -518,7 +518,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Always returns a new list. When nothing is blocked it holds every input nozzle.
         /// </summary>
-        public static List<Bico> FiltrarBicosSemDivergenciaEncerrante(List<Bico> bicos)
+        public static List<Data.Bico> FiltrarBicosSemDivergenciaEncerrante(List<Data.Bico> bicos)
         {
             List<int> idsBicosBloqueados = ObterNumerosBicosBloqueadosPorDivergenciaEncerrante();
 
@@ -548,9 +548,9 @@ namespace Melnorel.RenlaZa.Business
         /// this attendant, is pending. Returns false when the user declines, automatic settling is
         /// running, preparation leaves nothing, or settling fails.
         /// </summary>
-        internal static bool BaixarAbastecimentosPendentesFuncionario(Funcionario funcionario, out List<Venda> vendasCriadas, bool limparSessao)
+        internal static bool BaixarAbastecimentosPendentesFuncionario(Data.Funcionario funcionario, out List<Data.Venda> vendasCriadas, bool limparSessao)
         {
-            vendasCriadas = new List<Venda>();
+            vendasCriadas = new List<Data.Venda>();
 
             bool resultBool = false;
             bool avisadoUsuario = false;
@@ -625,8 +625,8 @@ namespace Melnorel.RenlaZa.Business
                     {
                         // Only a Venda result is collected. A successful pass with any other
                         // result still continues the loop.
-                        if (resultteste.Resultado != null && resultteste.Resultado is Venda)
-                            vendasCriadas.Add(resultteste.Resultado as Venda);
+                        if (resultteste.Resultado != null && resultteste.Resultado is Data.Venda)
+                            vendasCriadas.Add(resultteste.Resultado as Data.Venda);
 
                         resultBool = true;
                     }

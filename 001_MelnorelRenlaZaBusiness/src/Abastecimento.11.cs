@@ -294,7 +294,7 @@ namespace Melnorel.RenlaZa.Business
         /// the current time for both timestamps, and stores them in one transaction. Reserved
         /// records carry this terminal's number; the others wait for settlement.
         /// </summary>
-        public static AbastecimentoAutomacao CriarAbastecimentoAutomacao(Bico bico, Combustivel combustivel, double quantidade, double precoUnitario, double valorTotal, double encerranteInicial, double encerranteFinal, bool reservarAbastecimentoParaVenda, FinalidadesAbastecimento finalidade, bool atualizarUltimoEncerranteBico)
+        public static AbastecimentoAutomacao CriarAbastecimentoAutomacao(Data.Bico bico, Data.Combustivel combustivel, double quantidade, double precoUnitario, double valorTotal, double encerranteInicial, double encerranteFinal, bool reservarAbastecimentoParaVenda, FinalidadesAbastecimento finalidade, bool atualizarUltimoEncerranteBico)
         {
             AbastecimentoPendente abastecimentoPendente = new AbastecimentoPendente();
             abastecimentoPendente.Id = DAO.ObterProximoIdTabela(Sistema.Sessao, "GEN_ABASTECIMENTO_PENDENTE_ID", 1);
@@ -396,7 +396,7 @@ namespace Melnorel.RenlaZa.Business
         {
             if (AbastecimentoPendenteContemProduto(ap))
             {
-                ap.Produto = DAO.RecuperarUnico<Produto>(Sistema.Sessao, ap.Produto.Id);
+                ap.Produto = DAO.RecuperarUnico<Data.Produto>(Sistema.Sessao, ap.Produto.Id);
                 ap.Produto.PrecoVendaVista = ap.PrecoUnitario;
                 ap.Combustivel = null;
             }

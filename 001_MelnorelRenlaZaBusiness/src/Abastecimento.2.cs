@@ -55,8 +55,8 @@ namespace Melnorel.RenlaZa.Business
                 .Where(i => i.AbastecimentoAutomacao != null
                             && i.AbastecimentoAutomacao.DataHora >= dataHoraPrimeiroAbastecimento
                             && i.AbastecimentoAutomacao.DataHora <= dataHoraUltimoAbastecimento
-                            && i.SituacaoNumerica == (int)CacheDados.Enum.SituacaoItemVendaAtivaIncluirPosDevolvido.Ativo
-                            && i.Venda.SituacaoNumerica == (int)CacheDados.Enum.SituacaoVendaAtivaCancelada.Ativa)
+                            && i.SituacaoNumerica == (int)SituacoesItemVenda.Ativo
+                            && i.Venda.SituacaoNumerica == (int)SituacoesVenda.Ativo)
                 .Select(i => new
                 {
                     i.Quantidade,
@@ -86,13 +86,13 @@ namespace Melnorel.RenlaZa.Business
                 item.Bico = item.AbastecimentoAutomacao.Bico;
                 item.Quantidade = itemVendaSelecionado.Quantidade;
 
-                item.Venda = new Venda();
+                item.Venda = new Data.Venda();
                 item.Venda.Id = itemVendaSelecionado.idVenda;
                 item.Venda.TipoVendaNumerico = itemVendaSelecionado.TipoVenda;
                 item.Venda.DataHoraInicioOperacaoECF = itemVendaSelecionado.DataHoraInicioOperacaoECF;
                 item.Venda.DadosNFManualVinculada = itemVendaSelecionado.DadosNFManualVinculada;
                 // ECF is always created, even when the sale had none, in which case its Id is 0.
-                item.Venda.ECF = new ECF();
+                item.Venda.ECF = new Data.ECF();
                 item.Venda.ECF.Id = itemVendaSelecionado.idECF;
                 item.Venda.ECF.NumeroSerie = itemVendaSelecionado.numSerieECF;
 

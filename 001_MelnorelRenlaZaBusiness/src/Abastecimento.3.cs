@@ -157,14 +157,14 @@ namespace Melnorel.RenlaZa.Business
 		/// nenhum abastecimento pendente do turno anterior foi deixado de ser vendido pelo caixa que era o responsável as
 		/// fechar os encerrantes do turno anterior
 		/// </summary>
-		public static bool VerificarAbastecimentoFeitoTurnoFechado(Bico bico, int idAbastecimentoPendente)
+		public static bool VerificarAbastecimentoFeitoTurnoFechado(Data.Bico bico, int idAbastecimentoPendente)
 		{
 			// The method picks the cash session whose shift closed the nozzle readings and asks
 			// Bico for the id of the nozzle's last dispensing in the previous shift. The sale is
 			// allowed only when the pending id is not above that id. For example, with a cut-off
 			// of 500, dispensing 498 or 500 returns true and 501 returns false.
 			int idAbastecimentoPendenteTurnoAnterior = 0;
-			Caixa ultimoCaixa = null;
+			Data.Caixa ultimoCaixa = null;
 
 			// A PDV application that is itself marked responsible for closing the readings uses
 			// the last cash session known to the system, without any further lookup.
@@ -183,7 +183,7 @@ namespace Melnorel.RenlaZa.Business
 					{
 						// A nozzle passed in without its coverage is reloaded by id from the
 						// session, so that its Cobertura can be read.
-						bico = Sistema.Sessao.QueryOver<Bico>().Where(b => b.Id == bico.Id).SingleOrDefault();
+						bico = Sistema.Sessao.QueryOver<Data.Bico>().Where(b => b.Id == bico.Id).SingleOrDefault();
 					}
 					
 					// Without a coverage no responsible PDV can be found. ultimoCaixa then stays
@@ -194,11 +194,11 @@ namespace Melnorel.RenlaZa.Business
 						int idCoberturaBico = bico.Cobertura.Id;
 						// Every PDV of the nozzle's coverage is a candidate. An empty list leaves
 						// ultimoCaixa null as well.
-						var listaPDVsDaCobertura = Sistema.Sessao.QueryOver< PDV>().Where(p => p.Cobertura.Id == idCoberturaBico).List().ToList();
+						var listaPDVsDaCobertura = Sistema.Sessao.QueryOver< Data.PDV>().Where(p => p.Cobertura.Id == idCoberturaBico).List().ToList();
 						if (!Util.IsNullOrEmpty(listaPDVsDaCobertura))
 						{
 							//Recupera qual é o id do PDV responsável por essa cobertura, no aplicativo de PDA
-							PDV pdvResponsavelPelaCobertura = listaPDVsDaCobertura.FirstOrDefault(p => p.ResponsavelFechamentoEncerrantes);
+							Data.PDV pdvResponsavelPelaCobertura = listaPDVsDaCobertura.FirstOrDefault(p => p.ResponsavelFechamentoEncerrantes);
 
 							//Se não localizou nenhum com uma marcação de PDV responsável, busca pelo PDV que obteve a última venda da lista: ordena por Data da última venda decrescente
 							if (pdvResponsavelPelaCobertura == null)

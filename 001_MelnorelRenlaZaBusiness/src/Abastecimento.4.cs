@@ -474,7 +474,7 @@ namespace Melnorel.RenlaZa.Business
         /// in-memory instance), then the Id already on the pending fueling, then the stored
         /// procedure. It returns null when none of these yields an Id.
         /// </summary>
-        public static AbastecimentoAutomacao ObterAbastecimentoAutomacaoAPartirAbastecimentoPendente(AbastecimentoPendente ap, Venda venda)
+        public static AbastecimentoAutomacao ObterAbastecimentoAutomacaoAPartirAbastecimentoPendente(AbastecimentoPendente ap, Data.Venda venda)
         {
             AbastecimentoAutomacao retorno = null;
             bool abastecimentoIncluido = false;
@@ -565,7 +565,7 @@ namespace Melnorel.RenlaZa.Business
         /// PastaLogs and its name is built from the movement date, the two-digit turn (turn 1 gives
         /// "TN01") and the terminal number, overwriting any earlier file with the same name.
         /// </summary>
-        internal static void GerarArquivoTextoRelatorioAbastecimentosPendentesFechamentoCaixa(Caixa caixaFechado, ref int qtdeAbastecimentos, ref double valorTotalAbastecimentos)
+        internal static void GerarArquivoTextoRelatorioAbastecimentosPendentesFechamentoCaixa(Data.Caixa caixaFechado, ref int qtdeAbastecimentos, ref double valorTotalAbastecimentos)
         {
             valorTotalAbastecimentos = 0;
             qtdeAbastecimentos = 0;

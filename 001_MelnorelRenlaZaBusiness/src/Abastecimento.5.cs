@@ -231,7 +231,7 @@ namespace Melnorel.RenlaZa.Business
         /// list that was passed on for saving. apresentarTelas controls every screen and message.
         /// processandoReplicacao picks the log category here and is also passed on to saving.
         /// </summary>
-        public static List<EncerranteTurno> AtualizarEncerrantesBicosTurno(Caixa caixaAtual, MotivosSolicitacaoEncerrantes motivoSolicitacaoEncerrantes, string tituloJanela, bool apresentarTelas, bool processandoReplicacao)
+        public static List<EncerranteTurno> AtualizarEncerrantesBicosTurno(Data.Caixa caixaAtual, MotivosSolicitacaoEncerrantes motivoSolicitacaoEncerrantes, string tituloJanela, bool apresentarTelas, bool processandoReplicacao)
         {
             TiposLog tipoLogEncerrante = processandoReplicacao ? TiposLog.Replicacao : TiposLog.Encerrantes;
             if (Sistema.GerarLogsAdicionais) Util.GerarLog(tipoLogEncerrante, "Atualizando encerrantes");
@@ -425,7 +425,7 @@ namespace Melnorel.RenlaZa.Business
         /// tratarEncerrantesFinalTurnoAtual assigns the closing values. Both paths then apply the
         /// Afericao, perda/consumo and ManutencaoBico adjustments, in that order, on every call.
         /// </summary>
-        private static List<EncerranteTurno> obterEncerrantesAberturaFechamento(Caixa caixa, List<UltimoEncerranteBico> ultimosEncerrantesAutomacao)
+        private static List<EncerranteTurno> obterEncerrantesAberturaFechamento(Data.Caixa caixa, List<UltimoEncerranteBico> ultimosEncerrantesAutomacao)
         {
             List<EncerranteTurno> encerrantesTurno = null;
 
@@ -470,7 +470,7 @@ namespace Melnorel.RenlaZa.Business
         /// Matches rows on the caixa's DataMovimento and Turno, not on the caixa itself, so rows
         /// with no Caixa set are also found. Returns an empty list when there are none.
         /// </summary>
-        private static List<EncerranteTurno> recuperarEncerrantesTurnoAtual(Caixa caixa)
+        private static List<EncerranteTurno> recuperarEncerrantesTurnoAtual(Data.Caixa caixa)
         {
             ICriteria crit = Sistema.Sessao.CreateCriteria<EncerranteTurno>();
             crit.Add(Restrictions.Eq("DataMovimento", caixa.DataMovimento));
@@ -494,7 +494,7 @@ namespace Melnorel.RenlaZa.Business
 
             // Notificar o usuário caso tenha ocorrido abastecimentos do bico após a última manutenção do dia
             // Obter a última data e hora da manutenção do bico
-            DateTime dataUltimaManutencao = et.ManutencoesBico.ElementAt(((ICollection<ManutencaoBico>)et.ManutencoesBico).Count - 1).DataHora;
+            DateTime dataUltimaManutencao = et.ManutencoesBico.ElementAt(((ICollection<Data.ManutencaoBico>)et.ManutencoesBico).Count - 1).DataHora;
 
             // Caso o último encerrante atualizado seja anterior a última manutenção do bico (registro temporal)
             if (ultimoEncerranteBico == null || ultimoEncerranteBico.DataHoraUltimoEncerrante < dataUltimaManutencao)
@@ -508,7 +508,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     // Writes into the shared EncerranteTurno object, so the caller's list sees the
                     // new final reading without anything being returned.
-                    et.EncerranteFinal = et.ManutencoesBico.ElementAt(((ICollection<ManutencaoBico>)et.ManutencoesBico).Count - 1).EncerrantePosterior;
+                    et.EncerranteFinal = et.ManutencoesBico.ElementAt(((ICollection<Data.ManutencaoBico>)et.ManutencoesBico).Count - 1).EncerrantePosterior;
                 }
             }
         }
@@ -518,7 +518,7 @@ namespace Melnorel.RenlaZa.Business
         /// replication. During replication such an error is logged and ignored, and any other error
         /// is rethrown.
         /// </summary>
-        private static void salvarEncerrantesParciaisTurnoAtual(Caixa caixa, List<EncerranteTurno> encerrantesTurno, bool processandoReplicacao, bool atualizarUltimoEncerranteTodosBicos)
+        private static void salvarEncerrantesParciaisTurnoAtual(Data.Caixa caixa, List<EncerranteTurno> encerrantesTurno, bool processandoReplicacao, bool atualizarUltimoEncerranteTodosBicos)
         {
             TiposLog tipoLogEncerrante = processandoReplicacao ? TiposLog.Replicacao : TiposLog.Encerrantes;
 

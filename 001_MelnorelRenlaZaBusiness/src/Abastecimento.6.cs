@@ -24,7 +24,6 @@ using NHibernate.Type;
 using Melnorel.RenlaZa.Reports;
 using NHibernate;
 using Melnorel.RenlaZa.ECF;
-using ComunicacaoPFSOA;
 
 namespace Melnorel.RenlaZa.Business
 {
@@ -39,7 +38,7 @@ namespace Melnorel.RenlaZa.Business
         private static List<EncerranteTurno> recuperarEncerrantesTurnoAnterior(Data.Caixa caixa)
         {
             ICriteria caixaTurnoAnteriorCriteria = Sistema.Sessao.CreateCriteria<Data.Caixa>();
-            caixaTurnoAnteriorCriteria.Add(Restrictions.Eq("StatusNumerico", (short)Status.Finalizado));
+            caixaTurnoAnteriorCriteria.Add(Restrictions.Eq("StatusNumerico", (short)TiposStatusCaixa.Finalizado));
             caixaTurnoAnteriorCriteria.CreateAlias("PDV", "PDV");
             caixaTurnoAnteriorCriteria.Add(Restrictions.Eq("PDV.Cobertura.Id", Sistema.NumeroCobertura));
             caixaTurnoAnteriorCriteria.Add(Restrictions.And(
@@ -116,7 +115,7 @@ namespace Melnorel.RenlaZa.Business
                                                    .CreateAlias("this.Caixa", "Caixa",NHibernate.SqlCommand.JoinType.LeftOuterJoin)
                                                    .Add(Restrictions.Or(
                                                        Restrictions.IsNull("Caixa.Id"),
-                                                       Restrictions.Eq("Caixa.StatusNumerico", (short)Status.Finalizado))
+                                                       Restrictions.Eq("Caixa.StatusNumerico", (short)TiposStatusCaixa.Finalizado))
                                                        )
                                                    .Add(Restrictions.Or(
                                                                            Restrictions.And(
@@ -241,7 +240,7 @@ namespace Melnorel.RenlaZa.Business
             ICriteria criteria = Sistema.Sessao.CreateCriteria<Data.PerdaConsumoProprio>()
                                                .CreateAlias("RegistroVendaRespectivo", "Venda")
                                                .CreateAlias("Venda.Caixa", "Caixa")
-                                               .Add(Restrictions.Eq("SituacaoNumerica", (short)Status.Liberada))
+                                               .Add(Restrictions.Eq("SituacaoNumerica", (short)SituacoesVenda.Liberada))
                                                .Add(Restrictions.Eq("Caixa.Turno", caixa.Turno))
                                                .Add(Restrictions.Eq("Caixa.DataMovimento", caixa.DataMovimento));
 
@@ -262,11 +261,11 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         private static List<EncerranteTurno> tratarManutencaoBicoEncerranteTurno(List<EncerranteTurno> listaEncerrantesTurno)
         {
-            List<ManutencaoBico> manutencaoBicoTurno = Bico.RecuperarManutencoesBicoTurno();
+            List<Data.ManutencaoBico> manutencaoBicoTurno = Bico.RecuperarManutencoesBicoTurno();
             foreach (EncerranteTurno eTurno in listaEncerrantesTurno)
             {
                 eTurno.ManutencoesBico.Clear();
-                eTurno.ManutencoesBico.AddAll(manutencaoBicoTurno.Where(m => m.Bico.Id == eTurno.Bico.Id).ToList<ManutencaoBico>());
+                eTurno.ManutencoesBico.AddAll(manutencaoBicoTurno.Where(m => m.Bico.Id == eTurno.Bico.Id).ToList<Data.ManutencaoBico>());
                 if (!Bico.VerificarAtivacaoCalculoEncerranteAbastecimentoSemAutomacaoBicoEspecifico(eTurno.Bico))
                 {
                     // Example: closing 1040.000 with a variation of 3 becomes 1037.000. A negative

@@ -240,7 +240,7 @@ namespace Melnorel.RenlaZa.Business
 							BotoesMensagem.SimNao, apresentarSaldosRemanescentesOriginaisBicos);
 						saldosRemanescentesOriginaisBicos = null;
 
-						if (retornoGrid.Resultado != ResultadosMensagem.Sim)
+						if (retornoGrid.Resultado != TiposRetornoComunicacaoUsuario.Sim)
 						{
 							// Declining is not an error, so nothing is printed and the caller
 							// still sees success.
@@ -251,7 +251,7 @@ namespace Melnorel.RenlaZa.Business
 					existeSaldoCupomRemanescenteNoPDV = true;
 					// Receipts are grouped per register, so each register's tracking screen prints
 					// only its own nozzles.
-					Dictionary<Caixa, List<ItemVendaResumido>> itensSaldoCupomRemanescentePorCaixa = new Dictionary<Caixa, List<ItemVendaResumido>>();
+					Dictionary<Data.Caixa, List<ItemVendaResumido>> itensSaldoCupomRemanescentePorCaixa = new Dictionary<Data.Caixa, List<ItemVendaResumido>>();
                     List<int> idsBicosPDV = CacheDados.ListaBicosDisponiveisParaVendaNestePDV.Select(b => b.Id).ToList();
                     // Loaded lazily on the first nozzle that is not sold on this terminal, then
                     // reused for the rest.
@@ -260,7 +260,7 @@ namespace Melnorel.RenlaZa.Business
 					{
 						// A nozzle sold on this terminal prints on the current register; only
 						// other nozzles replace this value with another terminal's register.
-						Caixa caixa = Sistema.UltimoCaixa; // Sempre pega na intenção e caso não imprimir, pega no bico
+						Data.Caixa caixa = Sistema.UltimoCaixa; // Sempre pega na intenção e caso não imprimir, pega no bico
 						short idPDV = 0;
 
 						if (idsBicosPDV.Contains(itemSaldoCupom.NumeroBico))
@@ -314,7 +314,7 @@ namespace Melnorel.RenlaZa.Business
 
 					// Each register is processed in turn; a failure on one returns at once, and
 					// registers handled earlier are not revisited.
-					foreach (KeyValuePair<Caixa, List<ItemVendaResumido>> itens in itensSaldoCupomRemanescentePorCaixa)
+					foreach (KeyValuePair<Data.Caixa, List<ItemVendaResumido>> itens in itensSaldoCupomRemanescentePorCaixa)
 					{
 						List<GrupoItensSaldoRemanescente> gruposItensSaldoCupomRemanescente = new List<GrupoItensSaldoRemanescente>();
 
@@ -370,7 +370,7 @@ namespace Melnorel.RenlaZa.Business
 						RetornoComunicacaoUsuario retorno2 = CacheDados.ComunicacaoUsuario.ApresentarTelaAcompanhamentoEmissaoCuponsSaldoRemanescente(gruposItensSaldoCupomRemanescente, itens.Key, ModosOperacaoTelaEmissaoCuponsSaldoRemanescente.Normal, null, encerranteTurno);
 
 						// Verifica se tem alguma outra situação na combo de múltipla venda (ex: cancelar, erro, etc), porém verifica apenas a finalizada, pois caso aconteça mais algum tipo de situação sinalizar isso no 'Aberto'.
-						if (retorno2.Resultado != ResultadosAplicacao.Finalizado)
+						if (retorno2.Resultado != TiposRetornoComunicacaoUsuario.Finalizado)
 						{
 							// Any outcome other than Finalizado (cancelled, error and so on) ends
 							// the whole issue as a failure.
@@ -567,7 +567,7 @@ namespace Melnorel.RenlaZa.Business
 		/// <param name="caixaAtual">Caixa atual</param>
 		/// <param name="motivoSolicitacaoEncerrantes">Motivo da Solicitação</param>
 		/// <param name="tituloJanela">Título da Janela</param>
-		public static void ConsultarEncerrantesEImprimirCupomRemanescente(Caixa caixaAtual, MotivosSolicitacaoEncerrantes motivoSolicitacaoEncerrantes, string tituloJanela)
+		public static void ConsultarEncerrantesEImprimirCupomRemanescente(Data.Caixa caixaAtual, MotivosSolicitacaoEncerrantes motivoSolicitacaoEncerrantes, string tituloJanela)
 		{
 			// Reads the current meter readings for the shift; an empty result, for example when
 			// reading did not succeed, ends the call without calculating.

@@ -151,8 +151,8 @@ namespace Melnorel.RenlaZa.Business
             List<ItemVenda> itensVendidosCombustivelDesdeCupomRemanescenteAnterior;
             List<ItemVendaLancamentoManual> itensVendidosLancamentoManualCombustivelDesdeCupomRemanescenteAnterior;
             List<ItemAfericao> afericoesDesdeCupomRemanescenteAnterior;
-            List<ManutencaoBico> variacaoManutencoesPorBicoDesdeCupomRemanescenteAnterior;
-            List<Bico> bicosASeremConsiderados = CacheDados.ListaBicosDisponiveisParaVendaNestePDV;
+            List<Data.ManutencaoBico> variacaoManutencoesPorBicoDesdeCupomRemanescenteAnterior;
+            List<Data.Bico> bicosASeremConsiderados = CacheDados.ListaBicosDisponiveisParaVendaNestePDV;
             // With this special feature active, nozzles are first filtered through
             // FiltrarBicosSemDivergenciaEncerrante. If every nozzle is filtered out, the check
             // below aborts.
@@ -173,7 +173,7 @@ namespace Melnorel.RenlaZa.Business
                 itensVendidosCombustivelDesdeCupomRemanescenteAnterior = new List<ItemVenda>();
                 itensVendidosLancamentoManualCombustivelDesdeCupomRemanescenteAnterior = new List<ItemVendaLancamentoManual>();
                 afericoesDesdeCupomRemanescenteAnterior = new List<ItemAfericao>();
-                variacaoManutencoesPorBicoDesdeCupomRemanescenteAnterior = new List<ManutencaoBico>();
+                variacaoManutencoesPorBicoDesdeCupomRemanescenteAnterior = new List<Data.ManutencaoBico>();
             }
             else
             {
@@ -201,7 +201,7 @@ namespace Melnorel.RenlaZa.Business
                 idUltimaVendaAConsiderar, idUltimaVendaLancamentoManualAConsiderar, idUltimaAfericaoAConsiderar, idUltimaManutencaoBicoAConsiderar);
             Util.GerarLog(TiposLog.Apresentacao, logCriteriosUsadosCalculo);
 
-            foreach (Bico bico in bicosASeremConsiderados)
+            foreach (Data.Bico bico in bicosASeremConsiderados)
             {
                 // A nozzle with no meter reading yet is skipped, and no control is created for it.
                 UltimoEncerranteBico ultimoEncerranteBico = obterUltimoEncerranteBico(ultimosEncerrantesBicos, bico);
@@ -360,13 +360,13 @@ namespace Melnorel.RenlaZa.Business
                     // Automation and pending dispensing records of this nozzle above the previous
                     // last received id that are still pending are marked as remainder. The sales
                     // query then excludes items linked to them from later sales totals.
-                    comandos.Add(new ComandoBD("UPDATE ABASTECIMENTO_AUTOMACAO SET FINALIDADE = " + Convert.ToInt16(FinalidadeAbastecimento.SaldoRemanescente).ToString() + " WHERE " +
+                    comandos.Add(new ComandoBD("UPDATE ABASTECIMENTO_AUTOMACAO SET FINALIDADE = " + Convert.ToInt16(FinalidadesAbastecimento.SaldoRemanescente).ToString() + " WHERE " +
                                                      "BICO_ID = " + bico.Id.ToString() + " AND ABAST_PENDENTE_ID > " + controleCupomRemanescente.IdUltimoAbastecimentoRecebidoAutomacao.ToString() + " AND " +
-                                                     "FINALIDADE = " + Convert.ToInt16(FinalidadeAbastecimento.PendenteProcessar).ToString(), TipoComandoBD.SQL));
+                                                     "FINALIDADE = " + Convert.ToInt16(FinalidadesAbastecimento.PendenteProcessar).ToString(), TipoComandoBD.SQL));
 
-                    comandos.Add(new ComandoBD("UPDATE ABASTECIMENTO_PENDENTE SET FINALIDADE = " + Convert.ToInt16(FinalidadeAbastecimento.SaldoRemanescente).ToString() + " WHERE " +
+                    comandos.Add(new ComandoBD("UPDATE ABASTECIMENTO_PENDENTE SET FINALIDADE = " + Convert.ToInt16(FinalidadesAbastecimento.SaldoRemanescente).ToString() + " WHERE " +
                                                      "BICO_ID = " + bico.Id.ToString() + " AND ABASTECIMENTO_PENDENTE_ID > " + controleCupomRemanescente.IdUltimoAbastecimentoRecebidoAutomacao.ToString() + " AND " +
-                                                     "FINALIDADE = " + Convert.ToInt16(FinalidadeAbastecimento.PendenteProcessar).ToString(), TipoComandoBD.SQL));
+                                                     "FINALIDADE = " + Convert.ToInt16(FinalidadesAbastecimento.PendenteProcessar).ToString(), TipoComandoBD.SQL));
                 }
                                                              
                 // The control moves to the current reading and to the upper limits of this run.
@@ -396,7 +396,7 @@ namespace Melnorel.RenlaZa.Business
         /// its id, sale id, nozzle id and quantity, and per-nozzle filtering by each control's own
         /// sale bound is left to the summing code.
         /// </summary>
-        private static List<ItemVenda> obterItensVendidosCombustivelDesdeCupomRemanescenteAnterior(List<Bico> bicos,
+        private static List<ItemVenda> obterItensVendidosCombustivelDesdeCupomRemanescenteAnterior(List<Data.Bico> bicos,
             List<UltimoEncerranteBico> ultimosEncerrantes, int idVendaCupomFiscalMaisAntigaASerRecuperada, int idUltimaVendaAConsiderar,
             List<ControleCupomRemanescentePAFECF> controlesCupomRemanescente, List<int> idsVendasGeradasBaixaAbastecimentosPendentes)
         {
@@ -431,7 +431,7 @@ namespace Melnorel.RenlaZa.Business
             // last received id]. Each bound is applied only when it is above zero.
             Disjunction disjunctionParaTraVendasReferenteAbastecimentos = Restrictions.Disjunction();
 
-            foreach (Bico bico in bicos)
+            foreach (Data.Bico bico in bicos)
             {
                 Conjunction conjunctionParaTraVendasReferenteAbastecimentos = Restrictions.Conjunction();
                 conjunctionParaTraVendasReferenteAbastecimentos.Add(Restrictions.Eq("this.Bico.Id", bico.Id));                
@@ -461,7 +461,7 @@ namespace Melnorel.RenlaZa.Business
                 sqlGetVendas.Add(
                     Restrictions.Or(Restrictions.IsNull("this.AbastecimentoAutomacao.Id"),
                         Restrictions.And(Restrictions.Or(Restrictions.IsNull("AbastecimentoAutomacao.FinalidadeNumerica"), 
-                                Restrictions.Not(Restrictions.Eq("AbastecimentoAutomacao.FinalidadeNumerica", (short) FinalidadeAbastecimento.SaldoRemanescente))), 
+                                Restrictions.Not(Restrictions.Eq("AbastecimentoAutomacao.FinalidadeNumerica", (short) FinalidadesAbastecimento.SaldoRemanescente))), 
                             disjunctionParaTraVendasReferenteAbastecimentos)
                         )
                     );

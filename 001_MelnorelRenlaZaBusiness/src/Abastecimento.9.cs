@@ -68,7 +68,7 @@ namespace Melnorel.RenlaZa.Business
             // purpose is null.
             if (Fiscal.ER0204PAFECF)
             {
-                criteria.Add(Restrictions.Or(Restrictions.IsNull("this.Abastecimento.Id"), Restrictions.And(Restrictions.Or(Restrictions.IsNull("Abastecimento.FinalidadeNumerica"), Restrictions.Not(Restrictions.Eq("Abastecimento.FinalidadeNumerica", (short)FinalidadeAbastecimento.Teste))), disjunction)));
+                criteria.Add(Restrictions.Or(Restrictions.IsNull("this.Abastecimento.Id"), Restrictions.And(Restrictions.Or(Restrictions.IsNull("Abastecimento.FinalidadeNumerica"), Restrictions.Not(Restrictions.Eq("Abastecimento.FinalidadeNumerica", (short)Data.Enum.FinalidadesAbastecimento.Teste))), disjunction)));
             }
             else
             {
@@ -121,7 +121,7 @@ namespace Melnorel.RenlaZa.Business
             }
             if (Fiscal.ER0204PAFECF)
             {
-                criteria.Add(Restrictions.Or(Restrictions.IsNull("this.AbastecimentoAutomacao.Id"), Restrictions.And(Restrictions.Or(Restrictions.IsNull("AbastecimentoAutomacao.FinalidadeNumerica"), Restrictions.Not(Restrictions.Eq("AbastecimentoAutomacao.FinalidadeNumerica", (short)FinalidadeAbastecimento.Teste))), disjunction)));
+                criteria.Add(Restrictions.Or(Restrictions.IsNull("this.AbastecimentoAutomacao.Id"), Restrictions.And(Restrictions.Or(Restrictions.IsNull("AbastecimentoAutomacao.FinalidadeNumerica"), Restrictions.Not(Restrictions.Eq("AbastecimentoAutomacao.FinalidadeNumerica", (short)Data.Enum.FinalidadesAbastecimento.Teste))), disjunction)));
             }
             else
             {
@@ -141,11 +141,11 @@ namespace Melnorel.RenlaZa.Business
         /// with no nozzle. Only id, nozzle id and the before and after meter readings are
         /// projected, which is all the per-nozzle variation sum uses.
         /// </summary>
-        private static List<ManutencaoBico> obterVariacaoManutencoesPorBicoDesdeCupomRemanescenteAnterior(int idManutencaoBicoMaisAntigaASerRecuperada, int idUltimaManutencaoBicoAConsiderar)
+        private static List<Data.ManutencaoBico> obterVariacaoManutencoesPorBicoDesdeCupomRemanescenteAnterior(int idManutencaoBicoMaisAntigaASerRecuperada, int idUltimaManutencaoBicoAConsiderar)
         {
-            var criteria = Sistema.Sessao.CreateCriteria<ManutencaoBico>().Add(Restrictions.Ge("this.Id", idManutencaoBicoMaisAntigaASerRecuperada)).Add(Restrictions.Le("this.Id", idUltimaManutencaoBicoAConsiderar)).Add(Restrictions.IsNotNull("this.Bico")).SetProjection(new IProjection[] { Data.Extensions.SetAlias("this.Id"), Data.Extensions.SetAlias("this.Bico.Id"), Data.Extensions.SetAlias("this.EncerranteAnterior"), Data.Extensions.SetAlias("this.EncerrantePosterior") }).SetResultTransformer(new FullAliasToBeanResultTransformer(typeof(ManutencaoBico)));
+            var criteria = Sistema.Sessao.CreateCriteria<Data.ManutencaoBico>().Add(Restrictions.Ge("this.Id", idManutencaoBicoMaisAntigaASerRecuperada)).Add(Restrictions.Le("this.Id", idUltimaManutencaoBicoAConsiderar)).Add(Restrictions.IsNotNull("this.Bico")).SetProjection(new IProjection[] { Data.Extensions.SetAlias("this.Id"), Data.Extensions.SetAlias("this.Bico.Id"), Data.Extensions.SetAlias("this.EncerranteAnterior"), Data.Extensions.SetAlias("this.EncerrantePosterior") }).SetResultTransformer(new FullAliasToBeanResultTransformer(typeof(Data.ManutencaoBico)));
 
-            var manutencoes = criteria.List<ManutencaoBico>();
+            var manutencoes = criteria.List<Data.ManutencaoBico>();
 
             var manutencoesRetorno = manutencoes.ToList();
 
@@ -297,7 +297,7 @@ namespace Melnorel.RenlaZa.Business
         /// Each maintenance contributes the meter advance it caused, rounded first, and the total
         /// is rounded again. For example, readings 1000.250 then 1003.750 add 3.5 liters.
         /// </summary>
-        private static double obterVariacaoManutencoesBicoDesdeUltimoCupomRemanescente(List<ManutencaoBico> manutencoes, Data.Bico bico, int idUltimaManutencaoBicoConsideradaNoCupomRemanescenteAnterior)
+        private static double obterVariacaoManutencoesBicoDesdeUltimoCupomRemanescente(List<Data.ManutencaoBico> manutencoes, Data.Bico bico, int idUltimaManutencaoBicoConsideradaNoCupomRemanescenteAnterior)
         {
             return Math.Round(manutencoes.Where(m => m.Bico.Id == bico.Id && m.Id > idUltimaManutencaoBicoConsideradaNoCupomRemanescenteAnterior).Sum(m => Math.Round(m.EncerrantePosterior - m.EncerranteAnterior, 3)), 3);
         }
@@ -310,7 +310,7 @@ namespace Melnorel.RenlaZa.Business
         private static double obterTotalAbastecimentosPendentesPorBicoEPeriodo(List<AbastecimentoPendente> abastecimentosPendentes, Data.Bico bico, int idAbastecimentoPendenteInicial, int idAbastecimentoPendenteFinal)
         {
             if (Fiscal.ER0204PAFECF)
-                return Math.Round(abastecimentosPendentes.Where(a => a.Bico.Id == bico.Id && a.Id > idAbastecimentoPendenteInicial && a.Id <= idAbastecimentoPendenteFinal && a.FinalidadeNumerica != (short)FinalidadeAbastecimento.Teste).Sum(a => a.Quantidade), 3);
+                return Math.Round(abastecimentosPendentes.Where(a => a.Bico.Id == bico.Id && a.Id > idAbastecimentoPendenteInicial && a.Id <= idAbastecimentoPendenteFinal && a.FinalidadeNumerica != (short)Data.Enum.FinalidadesAbastecimento.Teste).Sum(a => a.Quantidade), 3);
             else
                 return Math.Round(abastecimentosPendentes.Where(a => a.Bico.Id == bico.Id && a.Id > idAbastecimentoPendenteInicial && a.Id <= idAbastecimentoPendenteFinal).Sum(a => a.Quantidade), 3);
         }

@@ -12,6 +12,7 @@ using System.Linq;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using NHibernate.Criterion;
+using NHibernate;
 
 namespace Melnorel.RenlaZa.Business
 {

@@ -49,7 +49,7 @@ namespace Melnorel.RenlaZa.Business {
         /// a sale whose taxes sum to zero. Otherwise all four keys are always present, starting at
         /// 0.0.
         /// </summary>
-        public static IDictionary<TipoAliquotaImpostoTotal, double> ObterAliquotasTotaisPorTipoDeImposto(Venda venda) {
+        public static IDictionary<TipoAliquotaImpostoTotal, double> ObterAliquotasTotaisPorTipoDeImposto(Data.Venda venda) {
             PlanilhaImpostoTotal planilhaImpostoTotal = ObterPlanilhaImpostoTotalVigente();
             if (planilhaImpostoTotal != null) {
                 IDictionary<TipoAliquotaImpostoTotal, double> valoresTotaisAproximados = new Dictionary<TipoAliquotaImpostoTotal, double>();
@@ -80,7 +80,7 @@ namespace Melnorel.RenlaZa.Business {
         /// force. Otherwise it returns two lines ending in newlines: the tax values, then the
         /// table's source and key.
         /// </summary>
-        public static string ObterAliquotasImpostoTotalVenda(Venda venda) {
+        public static string ObterAliquotasImpostoTotalVenda(Data.Venda venda) {
             if (Sistema.ImpressaoAliquotasCupomAtivada) {
                 string aliquotasImpostoVenda = string.Empty;
                 PlanilhaImpostoTotal planilhaImpostoTotal = ObterPlanilhaImpostoTotalVigente();
@@ -338,13 +338,13 @@ namespace Melnorel.RenlaZa.Business {
         /// and there is either no sale or an ordinary sale that did not come from the self-service
         /// totem.
         /// </summary>
-        public static void ExibirMensagemAlertaVigencia(Venda venda) {
+        public static void ExibirMensagemAlertaVigencia(Data.Venda venda) {
             if (!
                     Util.IsNullOrEmpty(MensagemAlertaLeiDeOlhoNoImposto)
                     && !CacheDados.ImprimindoCupomFiscalAutomaticoPAFECF
                     && (
                         venda == null || (
-                             venda.TipoVenda == TipoVenda.Venda
+                             venda.TipoVenda == TiposVenda.VendaComum
                              && venda.TipoOrigemVenda != TiposOrigemVenda.TotemAutoAtendimento
                         )
                     )

@@ -99,7 +99,7 @@ namespace Melnorel.RenlaZa.Business
                     Login = login,
                     Papel = papel,
                     Operacao = obterLetraOperacao(operacao),
-                    PDV = (Sistema.NumeroTerminal > 0) ? new PDV { Id = (int)Sistema.NumeroTerminal } : null,
+                    PDV = (Sistema.NumeroTerminal > 0) ? new Data.PDV { Id = (int)Sistema.NumeroTerminal } : null,
                     PermissaoAcesso = permissaoAcesso,
                     PK1 = pk1,
                     PK2 = pk2,

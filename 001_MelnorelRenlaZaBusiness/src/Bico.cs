@@ -503,65 +503,65 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Método responsável por recuperar as manutenções de bico do turno atual.
         /// </summary>
-        public static List<ManutencaoBico> RecuperarManutencoesBicoTurno(NHibernate.ISession sessao, DateTime dataMovimento, short turno)
+        public static List<Data.ManutencaoBico> RecuperarManutencoesBicoTurno(NHibernate.ISession sessao, DateTime dataMovimento, short turno)
         {
             // Only maintenance records of the COMPLETO type for exactly this business date and
             // shift are returned. dataMovimento must equal the stored value exactly, time part
             // included.
-            ICriteria pesq = sessao.CreateCriteria<ManutencaoBico>()
+            ICriteria pesq = sessao.CreateCriteria<Data.ManutencaoBico>()
                 .Add(Restrictions.Eq("Turno", turno))
                 .Add(Restrictions.Eq("DataMovimento", dataMovimento))
                 .Add(Restrictions.Eq("TipoRegistroManutencaoBicoNumerico", (short)TiposRegistroManutencaoBico.COMPLETO));
-            List<ManutencaoBico> manutencoes = DAO.RecuperarListaObjetosComCriteriaEUnproxyTree<ManutencaoBico>(sessao, pesq, 3);
+            List<Data.ManutencaoBico> manutencoes = DAO.RecuperarListaObjetosComCriteriaEUnproxyTree<Data.ManutencaoBico>(sessao, pesq, 3);
             return manutencoes;
         }
 
         /// <summary>
         /// Método responsável por recuperar as manutenções de bico do turno atual.
         /// </summary>
-        public static List<ManutencaoBico> RecuperarManutencoesBicoTurno(NHibernate.ISession sessao, DateTime dataMovimento, short turno, int bicoId)
+        public static List<Data.ManutencaoBico> RecuperarManutencoesBicoTurno(NHibernate.ISession sessao, DateTime dataMovimento, short turno, int bicoId)
         {
             // Same as the overload above, narrowed to one nozzle by Bico.Id.
-            ICriteria pesq = sessao.CreateCriteria<ManutencaoBico>()
+            ICriteria pesq = sessao.CreateCriteria<Data.ManutencaoBico>()
                 .Add(Restrictions.Eq("Turno", turno))
                 .Add(Restrictions.Eq("DataMovimento", dataMovimento))
                 .Add(Restrictions.Eq("Bico.Id", bicoId))
                 .Add(Restrictions.Eq("TipoRegistroManutencaoBicoNumerico", (short)TiposRegistroManutencaoBico.COMPLETO));
-            List<ManutencaoBico> manutencoes = DAO.RecuperarListaObjetosComCriteriaEUnproxyTree<ManutencaoBico>(sessao, pesq, 3);
+            List<Data.ManutencaoBico> manutencoes = DAO.RecuperarListaObjetosComCriteriaEUnproxyTree<Data.ManutencaoBico>(sessao, pesq, 3);
             return manutencoes;
         }
 
         /// <summary>
         /// Método responsável por recuperar as sugestões de manutenção do bico informado.
         /// </summary>
-        public static List<ManutencaoBico> RecuperarSugestoesManutencaoBico(NHibernate.ISession sessao, int bicoId)
+        public static List<Data.ManutencaoBico> RecuperarSugestoesManutencaoBico(NHibernate.ISession sessao, int bicoId)
         {
             // Suggestions are records of type APENAS_PENDENCIA or VALOR_INCOMPLETO for the nozzle,
             // regardless of date or shift.
-            ICriteria pesq = sessao.CreateCriteria<ManutencaoBico>()
+            ICriteria pesq = sessao.CreateCriteria<Data.ManutencaoBico>()
                 .Add(Restrictions.Eq("Bico.Id", bicoId))
                 .Add(Restrictions.Or(Restrictions.Eq("TipoRegistroManutencaoBicoNumerico", (short)TiposRegistroManutencaoBico.APENAS_PENDENCIA),
                 Restrictions.Eq("TipoRegistroManutencaoBicoNumerico", (short)TiposRegistroManutencaoBico.VALOR_INCOMPLETO)));
-            List<ManutencaoBico> manutencoes = DAO.RecuperarListaObjetosComCriteriaEUnproxyTree<ManutencaoBico>(sessao, pesq, 3);
+            List<Data.ManutencaoBico> manutencoes = DAO.RecuperarListaObjetosComCriteriaEUnproxyTree<Data.ManutencaoBico>(sessao, pesq, 3);
             return manutencoes;
         }
 
         /// <summary>
         /// Método responsável por recuperar as sugestões de manutenção de bico.
         /// </summary>
-        public static List<ManutencaoBico> RecuperarSugestoesManutencaoBico(NHibernate.ISession sessao)
+        public static List<Data.ManutencaoBico> RecuperarSugestoesManutencaoBico(NHibernate.ISession sessao)
         {
-            ICriteria pesq = sessao.CreateCriteria<ManutencaoBico>()
+            ICriteria pesq = sessao.CreateCriteria<Data.ManutencaoBico>()
                 .Add(Restrictions.Or(Restrictions.Eq("TipoRegistroManutencaoBicoNumerico", (short)TiposRegistroManutencaoBico.APENAS_PENDENCIA),
                 Restrictions.Eq("TipoRegistroManutencaoBicoNumerico", (short)TiposRegistroManutencaoBico.VALOR_INCOMPLETO)));
-            List<ManutencaoBico> manutencoes = DAO.RecuperarListaObjetosComCriteriaEUnproxyTree<ManutencaoBico>(sessao, pesq, 3);
+            List<Data.ManutencaoBico> manutencoes = DAO.RecuperarListaObjetosComCriteriaEUnproxyTree<Data.ManutencaoBico>(sessao, pesq, 3);
             return manutencoes;
         }
 
         /// <summary>
         /// Método responsável por recuperar as manutenções de bico do turno atual.
         /// </summary>
-        public static List<ManutencaoBico> RecuperarManutencoesBicoTurno()
+        public static List<Data.ManutencaoBico> RecuperarManutencoesBicoTurno()
         {
             // Requires Sistema.UltimoCaixa to be set, since it is dereferenced without a check.
             return RecuperarManutencoesBicoTurno(Sistema.Sessao, Sistema.UltimoCaixa.DataMovimento, Sistema.UltimoCaixa.Turno);
@@ -1255,8 +1255,8 @@ namespace Melnorel.RenlaZa.Business
                 // Each changed control gets its own replication task keyed by its Id in
                 // CONTR_ENCERRANTES_PAF, which is why the controls batch runs first and gives new
                 // controls their Ids.
-                TarefaReplicacao tarefaReplicacao;
-                Replicacao.AdicionarTarefaFilaReplicacao(controleEncerrante.Id.ToString(), TabelaConfiguracao.CONTR_ENCERRANTES_PAF.ToString(), false, out tarefaReplicacao);
+                Data.TarefaReplicacao tarefaReplicacao;
+                Replicacao.AdicionarTarefaFilaReplicacao(controleEncerrante.Id.ToString(), "CONTR_ENCERRANTES_PAF", false, out tarefaReplicacao);
                 comandos.Add(new ComandoBD(tarefaReplicacao, TipoComandoBD.Insert));
             }
 

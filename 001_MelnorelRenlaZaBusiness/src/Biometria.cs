@@ -12,6 +12,7 @@ using System;
 using System.Linq;
 using NHibernate.Linq;
 using System.IO;
+using Melnorel.RenlaZa.DAO;
 
 namespace Melnorel.RenlaZa.Business
 {

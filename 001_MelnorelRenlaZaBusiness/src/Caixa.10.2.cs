@@ -136,7 +136,7 @@ namespace Melnorel.RenlaZa.Business
                 int funcionarioID = (objectArray[8] as int?) ?? 0;
                 if (funcionarioID > 0)
                 {
-                    movimentoInterno.Funcionario = new Funcionario()
+                    movimentoInterno.Funcionario = new Data.Funcionario()
                     {
                         Id = funcionarioID,
                         Nome = objectArray[9] as string,
@@ -164,7 +164,7 @@ namespace Melnorel.RenlaZa.Business
                 int contaCorrenteID = (objectArray[13] as int?) ?? 0;
                 if (contaCorrenteID > 0)
                 {
-                    movimentoInterno.ContaCorrente = new ContaCorrente()
+                    movimentoInterno.ContaCorrente = new Data.ContaCorrente()
                     {
                         Id = contaCorrenteID,
                         Descricao = objectArray[14] as string
@@ -203,7 +203,7 @@ namespace Melnorel.RenlaZa.Business
                 int eCFID = (objectArray[20] as int?) ?? 0;
                 if (eCFID > 0)
                 {
-                    movimentoInterno.ECF = new ECF() { Id = eCFID };
+                    movimentoInterno.ECF = new Data.ECF() { Id = eCFID };
                 }
 
                 movimentosCaixa.Add(movimentoInterno);
@@ -267,7 +267,7 @@ namespace Melnorel.RenlaZa.Business
             bool cupomAberto;
 
             //instancia pagamento
-            Pagamento pagamento = new Pagamento()
+            Data.Pagamento pagamento = new Data.Pagamento()
             {
                 Valor = haver.Valor,
                 FormaPagamento = FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.Dinheiro),
@@ -276,7 +276,7 @@ namespace Melnorel.RenlaZa.Business
             //imprime comprovante não-fiscal
             if (ComunicacaoECF.ImprimirRecebimentoNaoFiscal(
                                     haver.Valor,
-                                    new List<Pagamento>()
+                                    new List<Data.Pagamento>()
                                     {
                                         pagamento
                                     },
@@ -426,9 +426,9 @@ namespace Melnorel.RenlaZa.Business
         {
             // The outer loop restarts deposit selection when the user declines to cancel after
             // leaving the reason prompt, so a new selection and authorization are requested.
-            Funcionario funcionario;
-            Usuario usuarioAutorizador = null;
-            List<DepositoCofre> depositosSelecionados = null;
+            Data.Funcionario funcionario;
+            Data.Usuario usuarioAutorizador = null;
+            List<Data.DepositoCofre> depositosSelecionados = null;
             RetornoComunicacaoUsuario retornoMotivo = null;
 
             //guarda o estado atual da operação
@@ -515,7 +515,7 @@ namespace Melnorel.RenlaZa.Business
             //atualiza as informações dos depositos
             int tamanhoCampoFuncionario = totalColunas - 35;
             detalhesConfirmacaoExclusao.AppendLine("Data     Hora  Tn Recibo " + "Funcionario".PadRight(tamanhoCampoFuncionario) + " Valor(R$)");
-            foreach (DepositoCofre depositoCofre in depositosSelecionados)
+            foreach (Data.DepositoCofre depositoCofre in depositosSelecionados)
             {
                 detalhesConfirmacaoExclusao.AppendLine($"{depositoCofre.DataHoraDeposito.ToString("dd/MM/yy HH:mm")} {depositoCofre.Turno.ToString().PadLeft(2, ' ')} {Util.SubstringEx(depositoCofre.NumeroRecibo.ToString(), 6).PadLeft(6)} {Util.SubstringEx(depositoCofre.NomeFuncionario, tamanhoCampoFuncionario).PadRight(tamanhoCampoFuncionario)} {depositoCofre.Valor.ToString("0.00").PadLeft(9, ' ')}");
                 // The deposits are linked to the exclusion before confirmation, but nothing is

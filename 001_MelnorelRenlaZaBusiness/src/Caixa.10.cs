@@ -30,7 +30,7 @@ namespace Melnorel.RenlaZa.Business
         /// e ajusta o saldo do Caixa.
         /// </summary>
         /// <param name="movCaixa">Movimento do Caixa</param>
-        public static void SalvarMovimentoCaixa(MovimentoCaixa movCaixa, bool tratarTransferenciaPDV, DepositoCofre deposito)
+        public static void SalvarMovimentoCaixa(MovimentoCaixa movCaixa, bool tratarTransferenciaPDV, Data.DepositoCofre deposito)
         {
             // Only the four movement kinds handled below are accepted; any other MovimentoCaixa
             // subtype returns silently, without saving, printing or touching the balance.
@@ -176,7 +176,7 @@ namespace Melnorel.RenlaZa.Business
 
                 // Payments are queued as they are. Change items follow, each one queued before its
                 // issued cheques, which are pointed back at it.
-                foreach (Pagamento formaPagto in ((Receita)movCaixa).Pagamentos)
+                foreach (Data.Pagamento formaPagto in ((Receita)movCaixa).Pagamentos)
                 {
                     oComandosBD.Add(new ComandoBD { TipoComando = TipoComandoBD.Incluir, Objeto = formaPagto });
                 }
@@ -199,7 +199,7 @@ namespace Melnorel.RenlaZa.Business
                 // how many phones were topped up.
                 if (!Util.IsNullOrEmpty(((Receita)movCaixa).RecargasCelular))
                 {
-                    foreach (RecargaCelular recCel in ((Receita)movCaixa).RecargasCelular)
+                    foreach (Data.RecargaCelular recCel in ((Receita)movCaixa).RecargasCelular)
                     {
                         oComandosBD.Add(new ComandoBD { TipoComando = TipoComandoBD.Incluir, Objeto = recCel });
                     }
@@ -208,7 +208,7 @@ namespace Melnorel.RenlaZa.Business
                         // A missing or blank name becomes empty. For example, a product named Y
                         // with no operator gives " - Y", and the joined text is cut to 30
                         // characters.
-                        RecargaCelular recargaCel = ((Receita)movCaixa).RecargasCelular[0];
+                        Data.RecargaCelular recargaCel = ((Receita)movCaixa).RecargasCelular[0];
                         ((MovimentoCaixa)((Receita)movCaixa)).Observacao = (Util.SubstringEx(string.Format("{0} - {1}",
                             (recargaCel.Operadora != null && !Util.IsNullOrTrimEmpty(recargaCel.Operadora.Nome) ? recargaCel.Operadora.Nome : string.Empty),
                             (recargaCel.Produto != null && !Util.IsNullOrTrimEmpty(recargaCel.Produto.Nome) ? recargaCel.Produto.Nome : string.Empty)), 30));
@@ -321,7 +321,7 @@ namespace Melnorel.RenlaZa.Business
             // null check.
             if(haverAdiantamento.Cheques != null)
             {
-                foreach (Cheque cheque in haverAdiantamento.Cheques)
+                foreach (Data.Cheque cheque in haverAdiantamento.Cheques)
                 {
                     cheque.HaverAdiantamento = haverAdiantamento;
                     oComandosBD.Add(new ComandoBD { TipoComando = TipoComandoBD.Incluir, Objeto = cheque });
@@ -349,7 +349,7 @@ namespace Melnorel.RenlaZa.Business
         /// responsible from now, and saves it only when salvarCaixaAberto is true. A found session
         /// is returned whatever its status, so callers must check Status themselves.
         /// </summary>
-        public static Data.Caixa VerificarAberturaCaixaParaTransferenciaMovimento(DateTime dataMovimento, short turno, short numeroPDV, Funcionario responsavelCaixa, bool salvarCaixaAberto)
+        public static Data.Caixa VerificarAberturaCaixaParaTransferenciaMovimento(DateTime dataMovimento, short turno, short numeroPDV, Data.Funcionario responsavelCaixa, bool salvarCaixaAberto)
         {
             ICriteria criteriaCaixaPdvTransferencia = Sistema.Sessao.CreateCriteria<Data.Caixa>()
                                                                     .Add(Restrictions.Eq("DataMovimento", dataMovimento.Date))
@@ -361,7 +361,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 caixaPDVTransferencia = new Data.Caixa
                     {
-                        PDV = new PDV { Id = (int)numeroPDV },
+                        PDV = new Data.PDV { Id = (int)numeroPDV },
                         DataMovimento = dataMovimento.Date,
                         Turno = turno,
                         Status = Data.Enum.TiposStatusCaixa.Aberto,

@@ -9,7 +9,6 @@ using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.SqlCommand;
 using NHibernate.Transform;
-using Parametros = Melnorel.RenlaZa.Data.Parametros;
 
 namespace Melnorel.RenlaZa.Business
 {

@@ -28,7 +28,7 @@ namespace Melnorel.RenlaZa.Business
         /// funcionarioFechamento skips the pump meter reading, the tank measurement and the card
         /// terminal totals.
         /// </summary>
-        public static bool SolicitarFechamento(Data.Caixa caixa, bool fechamentoParcial, TiposSaidaRelatorioCaixa tipoSaidaRelatorioFechamentoParcialCaixa, Funcionario funcionarioFechamento)
+        public static bool SolicitarFechamento(Data.Caixa caixa, bool fechamentoParcial, TiposSaidaRelatorioCaixa tipoSaidaRelatorioFechamentoParcialCaixa, Data.Funcionario funcionarioFechamento)
         //O parametro funcionarioFechamento é passado quando o funcionario está fechando o caixa de outro PDV
         {
             // Clears the session first so the reads below come from the database rather than from
@@ -88,7 +88,7 @@ namespace Melnorel.RenlaZa.Business
                 // value, including empty, counts as off.
                 if (perguntarAntesDeFechar)
                 {
-                    Usuario usuarioAutorizacao = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Fechamento de Caixa", PapeisUsuario.Gerente);
+                    Data.Usuario usuarioAutorizacao = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Fechamento de Caixa", PapeisUsuario.Gerente);
                     // A null user means the manager authorization was not given, so the close
                     // stops without changes.
                     if (usuarioAutorizacao == null)

@@ -61,7 +61,7 @@ namespace Melnorel.RenlaZa.Business
                 // The document, address and city lines describe the conveniado when one with a
                 // positive Id is set, and otherwise the client. The CLIENTE line and the PRAZO
                 // line always use the client, so a slip for a conveniado shows both parties.
-                Pessoa pessoaCPFCNPJImpressao = haverAdiantamento.Cliente;
+                Data.Pessoa pessoaCPFCNPJImpressao = haverAdiantamento.Cliente;
                 if (haverAdiantamento.Conveniado != null && haverAdiantamento.Conveniado.Id > 0)
                 {
                     pessoaCPFCNPJImpressao = haverAdiantamento.Conveniado;

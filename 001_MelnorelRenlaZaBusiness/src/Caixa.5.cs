@@ -39,7 +39,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="cancelouRelatorio">Se algo no fechamento de caixa fez o relatório ser cancelado.</param>
         /// <returns>string</returns>
         public static string GerarRelatorioCaixa(Melnorel.RenlaZa.Data.Caixa caixa, List<EncerranteTurno> encerrantesTurno,
-            bool fechamentoParcial, Funcionario funcionarioFechamento, List<TotalPagamentosCartaoTurno> totaisPgtosPOSCaixaDigitados,
+            bool fechamentoParcial, Data.Funcionario funcionarioFechamento, List<TotalPagamentosCartaoTurno> totaisPgtosPOSCaixaDigitados,
             out bool cancelouRelatorio)
         {
             #region Variáveis locais
@@ -134,9 +134,9 @@ namespace Melnorel.RenlaZa.Business
             List<Melnorel.RenlaZa.Data.Cheque> chequesAVista = new List<Melnorel.RenlaZa.Data.Cheque>();
             List<Melnorel.RenlaZa.Data.Cheque> chequesPreData = new List<Melnorel.RenlaZa.Data.Cheque>();
             List<DetalhePagamentoCartao> infoTodosPgtoCartoes = new List<DetalhePagamentoCartao>();
-            List<Requisicao> notasPrazo = new List<Requisicao>();
-            List<CartaFrete> cartasFrete = new List<CartaFrete>();
-            List<Requisicao> listaCrediarios = new List<Requisicao>(); // Casos especiais de listar crediários
+            List<Data.Requisicao> notasPrazo = new List<Data.Requisicao>();
+            List<Data.CartaFrete> cartasFrete = new List<Data.CartaFrete>();
+            List<Data.Requisicao> listaCrediarios = new List<Data.Requisicao>(); // Casos especiais de listar crediários
             // Card totals and counts keyed by card Id. They are split by channel (TEF or POS) and
             // by kind (credit, debit, other). The summary exit lines and the optional per-card
             // detail both read them. The POS ones may be wholesale replaced by values typed at the
@@ -195,7 +195,7 @@ namespace Melnorel.RenlaZa.Business
             // Perfil260 screen ran. Later code tests it for null or zero count to choose between
             // computed and typed card figures, and passes it to obterValorDigitadoFuncionario for
             // the other exit lines.
-            List<ItemFechamentoCaixaFuncionario> valoresItemFechamentoCaixaFuncionario = new List<ItemFechamentoCaixaFuncionario>();
+            List<Data.ItemFechamentoCaixaFuncionario> valoresItemFechamentoCaixaFuncionario = new List<Data.ItemFechamentoCaixaFuncionario>();
 
             // Pre-fills every class with zero. The INFORME DE TROCO block reads four classes with
             // the indexer, which would throw KeyNotFoundException for a missing key.
@@ -310,7 +310,7 @@ namespace Melnorel.RenlaZa.Business
                 // The "as" cast yields null when Conteudo is not a
                 // List<ItemFechamentoCaixaFuncionario>. Later checks treat null the same as an
                 // empty list, so the computed figures are used in that case.
-                valoresItemFechamentoCaixaFuncionario = retorno.Conteudo as List<ItemFechamentoCaixaFuncionario>;
+                valoresItemFechamentoCaixaFuncionario = retorno.Conteudo as List<Data.ItemFechamentoCaixaFuncionario>;
 
                 Util.GerarLog(TiposLog.Comum, "Relatório de Caixa - Tratando abastecimentos pendentes do funcionário");
                 List<Melnorel.RenlaZa.Data.Venda> vendasPgtoAbastPend;
@@ -385,7 +385,7 @@ namespace Melnorel.RenlaZa.Business
                 receitas = movAtuais.Where(m => m is Receita).Cast<Receita>().ToList();
 
                 // Recuperar pagamentos das receitas
-                List<Pagamento> listaPgtosReceitas = receitas.Select(r => r.Pagamentos).SelectMany(p => p).ToList();
+                List<Data.Pagamento> listaPgtosReceitas = receitas.Select(r => r.Pagamentos).SelectMany(p => p).ToList();
                 // The dictionaries and lists are passed without ref, but they are reference types,
                 // so the helper fills the same instances used by the exit lines. Scalar totals and
                 // count dictionaries go by ref so their new values come back.
@@ -487,7 +487,7 @@ namespace Melnorel.RenlaZa.Business
 
             Util.GerarLog(TiposLog.Comum, "Relatório de Caixa - Iniciando recuperação das quitações");
 
-            List<Quitacao> listaQuitacoes = new List<Quitacao>();
+            List<Data.Quitacao> listaQuitacoes = new List<Data.Quitacao>();
             if (fechadoCaixaPorFuncionario)
             {
                 if (paramPerfil88)
@@ -508,7 +508,7 @@ namespace Melnorel.RenlaZa.Business
             if (!Util.IsNullOrEmpty(listaQuitacoes))
             {
                 // Recuperar pagamentos das quitacoes
-                List<Pagamento> listaPgtosQuitacoes = listaQuitacoes.Select(q => q.Pagamentos).SelectMany(p => p).ToList();
+                List<Data.Pagamento> listaPgtosQuitacoes = listaQuitacoes.Select(q => q.Pagamentos).SelectMany(p => p).ToList();
                 if (!Util.IsNullOrEmpty(listaPgtosQuitacoes))
                     obterDetalhesPagamentos(trocosEmDinheiroPorClasse, ref valorTotalChequesAVista, ref valorTotalChequesPre, ref valorTotalNotasPrazo, ref valorTotalCartasFrete,
                         totalPgtosTEFDebitoPorCartao, totalPgtosTEFCreditoPorCartao, totalPgtosTEFOutrosPorCartao,
@@ -528,7 +528,7 @@ namespace Melnorel.RenlaZa.Business
                     // by the troco left as haver. A negative ValorTotal marks a customer credit
                     // being paid out and reduces the cash. Example: net cash 100.00, haver troco 0
                     // and total −20.00 gives +100.00 − 20.00.
-                    foreach (Quitacao quitacao in listaQuitacoes)
+                    foreach (Data.Quitacao quitacao in listaQuitacoes)
                     {
                         // Vendas: Adicionar ao total de vendas os dinheiros recebidos (com e sem troco em haver)
                         valorTotalItensVendas = Math.Round(valorTotalItensVendas + PDV.ObterValorRecebidoDinheiroLiquido(quitacao.Pagamentos, quitacao.ItensTroco), 2);
@@ -558,7 +558,7 @@ namespace Melnorel.RenlaZa.Business
                 if (!Util.IsNullOrEmpty(listaTrocasFormasPagamento))
                 {
                     // Recuperar pagamentos das trocas de formas de pagamento
-                    List<Pagamento> listaPgtosTrocasFormasPagamento = listaTrocasFormasPagamento.Select(r => r.Pagamentos).SelectMany(p => p).ToList();
+                    List<Data.Pagamento> listaPgtosTrocasFormasPagamento = listaTrocasFormasPagamento.Select(r => r.Pagamentos).SelectMany(p => p).ToList();
                     if (!Util.IsNullOrEmpty(listaPgtosTrocasFormasPagamento))
                         obterDetalhesPagamentos(trocosEmDinheiroPorClasse, ref valorTotalChequesAVista, ref valorTotalChequesPre, ref valorTotalNotasPrazo, ref valorTotalCartasFrete,
                             totalPgtosTEFDebitoPorCartao, totalPgtosTEFCreditoPorCartao, totalPgtosTEFOutrosPorCartao,
@@ -2283,7 +2283,7 @@ namespace Melnorel.RenlaZa.Business
 
                     sb.AppendLine(new string('-', colunasImpressaoECF));
 
-                    foreach (Quitacao quita in listaQuitacoes)
+                    foreach (Data.Quitacao quita in listaQuitacoes)
                     {
                         buffer = string.Empty;
                         // A linked client with a positive Id shows its name. Otherwise the
@@ -2558,7 +2558,7 @@ namespace Melnorel.RenlaZa.Business
 
                                 sb.AppendLine(new string('-', colunasImpressaoECF));
 
-                                foreach (Requisicao req in subTipoPrazo.NotasPrazo)
+                                foreach (Data.Requisicao req in subTipoPrazo.NotasPrazo)
                                 {
                                     // Each row's label comes from montarLinhaDadosPgto using the
                                     // note's payment and client. The amount is padded to 11.
@@ -2590,7 +2590,7 @@ namespace Melnorel.RenlaZa.Business
 
                         sb.AppendLine(new string('-', colunasImpressaoECF));
 
-                        foreach (Requisicao req in notasPrazo)
+                        foreach (Data.Requisicao req in notasPrazo)
                         {
                             buffer = montarLinhaDadosPgto(req.DetalhePagamentoNotaPrazo.Pagamento, req.Cliente, colunasImpressaoECF);
 
@@ -2622,7 +2622,7 @@ namespace Melnorel.RenlaZa.Business
 
                     sb.AppendLine(new string('-', colunasImpressaoECF));
 
-                    foreach (CartaFrete cf in cartasFrete)
+                    foreach (Data.CartaFrete cf in cartasFrete)
                     {
                         // Cartas frete rows use the same label builder with their own payment and
                         // client.
@@ -2653,7 +2653,7 @@ namespace Melnorel.RenlaZa.Business
 
                     sb.AppendLine(new string('-', colunasImpressaoECF));
 
-                    foreach (Requisicao c in listaCrediarios)
+                    foreach (Data.Requisicao c in listaCrediarios)
                     {
                         buffer = montarLinhaDadosPgto(c.DetalhePagamentoNotaPrazo.Pagamento, c.Cliente, colunasImpressaoECF);
 

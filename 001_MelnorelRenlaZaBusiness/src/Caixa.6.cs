@@ -189,7 +189,7 @@ namespace Melnorel.RenlaZa.Business
         /// Builds the text naming the document behind a payment, followed by the customer name.
         /// cliente must be non-null in every branch, because cliente.Nome is always read.
         /// </summary>
-        private static string montarLinhaDadosPgto(Pagamento pgto, Pessoa cliente, int numeroColunas)
+        private static string montarLinhaDadosPgto(Data.Pagamento pgto, Data.Pessoa cliente, int numeroColunas)
         {
             string strPgtoOuDocExtraFiscal = string.Empty;
             if (pgto.Venda != null && pgto.Venda.Id > 0) // PAGTO VINCULADO A VENDA
@@ -277,12 +277,12 @@ namespace Melnorel.RenlaZa.Business
         /// has any item. This holds even when none of the items match, in which case the result is
         /// 0 rather than the default.
         /// </summary>
-        private static double obterValorDigitadoFuncionario(double valorDefault, List<ItemFechamentoCaixaFuncionario> itensFechamentoCaixaFuncionario, FormasPagamentoFechamentoCaixa formaPagamentoFechamentoCaixa, TiposCartao? operacaoCartao)
+        private static double obterValorDigitadoFuncionario(double valorDefault, List<Data.ItemFechamentoCaixaFuncionario> itensFechamentoCaixaFuncionario, FormasPagamentoFechamentoCaixa formaPagamentoFechamentoCaixa, TiposCartao? operacaoCartao)
         {
             if (itensFechamentoCaixaFuncionario != null && itensFechamentoCaixaFuncionario.Count > 0)
             {
                 double retorno = 0;
-                foreach (ItemFechamentoCaixaFuncionario itemFechamentoCaixaFuncionario in itensFechamentoCaixaFuncionario)
+                foreach (Data.ItemFechamentoCaixaFuncionario itemFechamentoCaixaFuncionario in itensFechamentoCaixaFuncionario)
                 {
                     if (itemFechamentoCaixaFuncionario.FormaPagamentoFechamentoCaixa == formaPagamentoFechamentoCaixa)
                     {
@@ -318,10 +318,10 @@ namespace Melnorel.RenlaZa.Business
         /// must be non-null, and every CARTAO item needs a Cartao. Two items for the same card id
         /// make Dictionary.Add throw.
         /// </summary>
-        private static Dictionary<int, double> obterCartoesInformadoFuncionarioFechamentoCaixa(List<ItemFechamentoCaixaFuncionario> listaItensFechamentoCaixaFuncionario, TiposCartao tipoCartao)
+        private static Dictionary<int, double> obterCartoesInformadoFuncionarioFechamentoCaixa(List<Data.ItemFechamentoCaixaFuncionario> listaItensFechamentoCaixaFuncionario, TiposCartao tipoCartao)
         {
             Dictionary<int, double> retorno = new Dictionary<int, double>();
-            foreach (ItemFechamentoCaixaFuncionario item in listaItensFechamentoCaixaFuncionario)
+            foreach (Data.ItemFechamentoCaixaFuncionario item in listaItensFechamentoCaixaFuncionario)
             {
                 if (item.FormaPagamentoFechamentoCaixa == FormasPagamentoFechamentoCaixa.CARTAO)
                 {
@@ -338,7 +338,7 @@ namespace Melnorel.RenlaZa.Business
         /// Each value is rounded before it is summed. Both out totals are set even when nothing is
         /// printed. The block is written only when the value subtotal is above zero.
         /// </summary>
-        private static void adicionarTextoPagamentoCartaoDetalhado(List<Cartao> cartoes, int numeroColunas,
+        private static void adicionarTextoPagamentoCartaoDetalhado(List<Data.Cartao> cartoes, int numeroColunas,
                                                                    Dictionary<int, int> qtdPgtosCartaoPorTipoCartao, Dictionary<int, double> totaisPgtoCartaoPorTipoCartao, StringBuilder sb,
                                                                    string sinalMoeda, string subTituloCartao, TiposTEF tipoTEF,
                                                                    out double subTotalValorCartao, out int subTotalQtdCartao)
@@ -391,7 +391,7 @@ namespace Melnorel.RenlaZa.Business
         /// total is above zero. The returned value is rounded even when nothing is printed, so the
         /// caller can add it to a grand total.
         /// </summary>
-        private static double adicionarTextoPagamentoCartaoResumido(int numeroColunas, Dictionary<int, double> totaisPgtoCartaoPorTipoCartao, StringBuilder sb, string sinalMoeda, TiposTEF tipoTEF, TiposPagamentoTEF tipoPagamento, List<ItemFechamentoCaixaFuncionario> listaItensFechamentoCaixaFuncionario)
+        private static double adicionarTextoPagamentoCartaoResumido(int numeroColunas, Dictionary<int, double> totaisPgtoCartaoPorTipoCartao, StringBuilder sb, string sinalMoeda, TiposTEF tipoTEF, TiposPagamentoTEF tipoPagamento, List<Data.ItemFechamentoCaixaFuncionario> listaItensFechamentoCaixaFuncionario)
         {
             string prefixoTexto = string.Empty;
 
@@ -443,7 +443,7 @@ namespace Melnorel.RenlaZa.Business
             return Math.Round(subTotalValorCartao, 2);
         }
 
-        private static void adicionarTextoPagamentoCartaoPorCartao(List<Cartao> cartoes, int numeroColunas, Dictionary<int, int> qtdPgtosCartaoPorTipoCartao, Dictionary<int, double> totaisPgtoCartaoPorTipoCartao, StringBuilder sb, TiposTEF tipoTEF)
+        private static void adicionarTextoPagamentoCartaoPorCartao(List<Data.Cartao> cartoes, int numeroColunas, Dictionary<int, int> qtdPgtosCartaoPorTipoCartao, Dictionary<int, double> totaisPgtoCartaoPorTipoCartao, StringBuilder sb, TiposTEF tipoTEF)
         {
             // One line is written per card in the value dictionary. The order is the dictionary's
             // enumeration order.
@@ -454,7 +454,7 @@ namespace Melnorel.RenlaZa.Business
                 string descricaoCartao = "Desconhecido";
                 if (!Util.IsNullOrEmpty(cartoes))
                 {
-                    Cartao cartao = cartoes.Where(c => c.Id == tipoCartao.Key).FirstOrDefault();
+                    Data.Cartao cartao = cartoes.Where(c => c.Id == tipoCartao.Key).FirstOrDefault();
 
                     if (cartao != null && !Util.IsNullOrTrimEmpty(cartao.Descricao)) descricaoCartao = cartao.Descricao;
                 }
@@ -525,7 +525,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="afericoesGerais"></param>
         /// <returns></returns>
-        private static Dictionary<int, double> obterTotaisAfericaoPorBico(List<Afericao> afericoesGerais)
+        private static Dictionary<int, double> obterTotaisAfericaoPorBico(List<Data.Afericao> afericoesGerais)
         {
             // Keys are nozzle ids. An empty or null input returns an empty dictionary rather than
             // null. Every calibration needs ItensAfericao, and every item needs a Bico.
@@ -533,7 +533,7 @@ namespace Melnorel.RenlaZa.Business
 
             if (Util.IsNullOrEmpty(afericoesGerais)) return totaisAfericoesBico;
 
-            foreach (Afericao afericao in afericoesGerais)
+            foreach (Data.Afericao afericao in afericoesGerais)
             {
                 foreach (ItemAfericao itemAfericao in afericao.ItensAfericao)
                 {

@@ -137,7 +137,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="dataMovimento">Data do turno dos caixas.</param>
         /// <param name="turno">Número do turno.</param>
         /// <returns>Lista de quitações de duplicatas e convênios de caixa dos caixas consolidados pelo turno.</returns>
-        private static List<Quitacao> RecuperarQuitacoesTurnoPDVsConsolidados(DateTime dataMovimento, short turno)
+        private static List<Data.Quitacao> RecuperarQuitacoesTurnoPDVsConsolidados(DateTime dataMovimento, short turno)
         {
             return RecuperarQuitacoesTurnoPDVsConsolidados(dataMovimento, turno, 0);
         }
@@ -149,9 +149,9 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="turno">Número do turno.</param>
         /// <param name="idFuncionario">Id do funcionário</param>
         /// <returns>Lista de quitações de duplicatas e convênios de caixa dos caixas consolidados pelo turno.</returns>
-        private static List<Quitacao> RecuperarQuitacoesTurnoPDVsConsolidados(DateTime dataMovimento, short turno, Int32 idFuncionario)
+        private static List<Data.Quitacao> RecuperarQuitacoesTurnoPDVsConsolidados(DateTime dataMovimento, short turno, Int32 idFuncionario)
         {
-            ICriteria criteria = Sistema.Sessao.CreateCriteria(typeof(Quitacao)).
+            ICriteria criteria = Sistema.Sessao.CreateCriteria(typeof(Data.Quitacao)).
                 CreateAlias("Caixa", "Caixa").Add(Restrictions.Eq("Caixa.DataMovimento", dataMovimento)).
                 Add(Restrictions.Eq("Caixa.Turno", turno)).
                 CreateAlias("Caixa.PDV", "PDV").Add(Restrictions.Eq("PDV.Cobertura.Id", Sistema.NumeroCobertura));
@@ -161,7 +161,7 @@ namespace Melnorel.RenlaZa.Business
                 criteria.Add(Restrictions.Eq("Funcionario.Id", idFuncionario));
             }
 
-            return DAO.RecuperarListaObjetosComCriteriaEUnproxyTree<Quitacao>(Sistema.Sessao, criteria, 5);
+            return DAO.RecuperarListaObjetosComCriteriaEUnproxyTree<Data.Quitacao>(Sistema.Sessao, criteria, 5);
         }
 
         /// <summary>
@@ -169,7 +169,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="caixa">Caixa a partir do qual recuperar as quitações.</param>
         /// <returns>Lista de quitações de duplicatas e convênios do caixa informado.</returns>
-        internal static List<Quitacao> RecuperarQuitacoesCaixa(Data.Caixa caixa)
+        internal static List<Data.Quitacao> RecuperarQuitacoesCaixa(Data.Caixa caixa)
         {
             return RecuperarQuitacoesCaixa(caixa, 0);
         }
@@ -180,16 +180,16 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="caixa">Caixa a partir do qual recuperar as quitações.</param>
         /// <param name="idFuncionario">Id do funcionário</param>
         /// <returns>Lista de quitações de duplicatas e convênios do caixa informado.</returns>
-        internal static List<Quitacao> RecuperarQuitacoesCaixa(Data.Caixa caixa, Int32 idFuncionario)
+        internal static List<Data.Quitacao> RecuperarQuitacoesCaixa(Data.Caixa caixa, Int32 idFuncionario)
         {
-            ICriteria criteria = Sistema.Sessao.CreateCriteria(typeof(Quitacao)).Add(Restrictions.Eq("Caixa", caixa));
+            ICriteria criteria = Sistema.Sessao.CreateCriteria(typeof(Data.Quitacao)).Add(Restrictions.Eq("Caixa", caixa));
 
             if (idFuncionario > 0)
             {
                 criteria.Add(Restrictions.Eq("Funcionario.Id", idFuncionario));
             }
 
-            return DAO.RecuperarListaObjetosComCriteriaEUnproxyTree<Quitacao>(Sistema.Sessao, criteria, 5);
+            return DAO.RecuperarListaObjetosComCriteriaEUnproxyTree<Data.Quitacao>(Sistema.Sessao, criteria, 5);
         }
 
         /// <summary>

@@ -393,12 +393,12 @@ namespace Melnorel.RenlaZa.Business
         #endregion
 
         #region QUITAÇÃO DE CAIXA
-        public static void SalvarQuitacaoCaixa(Quitacao quitacao)
+        public static void SalvarQuitacaoCaixa(Data.Quitacao quitacao)
         {
             // Takes the ECF data and its movement date at save time, so both must be readable
             // before anything is persisted.
             quitacao.ECF = Melnorel.RenlaZa.ECF.ControleECF.DadosECF;
-            quitacao.DataMovimentoECF = Melnorel.RenlaZa.ECF.ComunicacaoECF.ObterDataMovimento();
+            quitacao.DataMovimentoECF = ComunicacaoECF.ObterDataMovimento();
 
             // Every command below runs in one transaction. Order matters: the register comes
             // first, then the settlement, then the pending SiTef record that references it, then
@@ -432,7 +432,7 @@ namespace Melnorel.RenlaZa.Business
             }
 
             //Salvar pagamentos.
-            foreach (Pagamento pgto in quitacao.Pagamentos)
+            foreach (Data.Pagamento pgto in quitacao.Pagamentos)
                 comandosTransacao.Add(new ComandoBD() { TipoComando = TipoComandoBD.InserirOuAtualizar, Objeto = pgto });
 
             //Salvar troco.

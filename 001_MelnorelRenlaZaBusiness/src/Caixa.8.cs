@@ -18,7 +18,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Windows.Forms;
-using Turno = Melnorel.RenlaZa.Data.Turno;
 
 namespace Melnorel.RenlaZa.Business
 {
@@ -76,7 +75,7 @@ namespace Melnorel.RenlaZa.Business
         /// Both out values are set to zero before the empty check, so a null or empty list returns
         /// 0 and 0 instead of leaving them unassigned.
         /// </summary>
-        private static void obterDetalhesAfericoes(List<Afericao> afericoesCaixa, out int qtdItensAfericao, out double valorTotalAfericoes)
+        private static void obterDetalhesAfericoes(List<Data.Afericao> afericoesCaixa, out int qtdItensAfericao, out double valorTotalAfericoes)
         {
             qtdItensAfericao = 0;
             valorTotalAfericoes = 0;
@@ -108,9 +107,9 @@ namespace Melnorel.RenlaZa.Business
                                                ref Dictionary<int, int> qtdPgtosCartaoPorTipoCartaoTEFDebito, ref Dictionary<int, int> qtdPgtosCartaoPorTipoCartaoTEFCredito, ref Dictionary<int, int> qtdPgtosCartaoPorTipoCartaoTEFOutros,
                                                ref Dictionary<int, int> qtdPgtosCartaoPorTipoCartaoPOSDebito, ref Dictionary<int, int> qtdPgtosCartaoPorTipoCartaoPOSCredito, ref Dictionary<int, int> qtdPgtosCartaoPorTipoCartaoPOSOutros,
                                                ref Dictionary<int, ResumoVendas> listaResumoVendasProdutos, ref Dictionary<int, ResumoVendas> listaResumoVendasServicos,
-                                               ref List<Cheque> chequesAVista, ref List<Cheque> chequesPre, ref List<DetalhePagamentoCartao> pgtosCartao, ref List<Requisicao> notasPrazo, ref List<CartaFrete> cartasFrete,
+                                               ref List<Data.Cheque> chequesAVista, ref List<Data.Cheque> chequesPre, ref List<DetalhePagamentoCartao> pgtosCartao, ref List<Data.Requisicao> notasPrazo, ref List<Data.CartaFrete> cartasFrete,
                                                ref Dictionary<string, ResumoVendaCombustiveisPorCombustivelBicoPreco> resumoVendaCombustiveis, ref Dictionary<int, double> totaisQtdVendaCombustivelPorBico, ref Dictionary<int, ResumoVendaCombustiveisPorAtendente> dicResumoVendaCombustiveisPorAtendente,
-                                               ref List<DadosDescontoAcrescimo> listaDadosDescontosAcrescimos, ref Dictionary<int, double> ultimoPrecoPraticadoPorBico, ref Dictionary<FormasTroco, double> totaisTrocoPorForma, ref double valorDinheiroContabil, ref double valorTotalPgtoCrediario, ref List<Requisicao> crediarios, ref double valorImpostoRetido)
+                                               ref List<DadosDescontoAcrescimo> listaDadosDescontosAcrescimos, ref Dictionary<int, double> ultimoPrecoPraticadoPorBico, ref Dictionary<FormasTroco, double> totaisTrocoPorForma, ref double valorDinheiroContabil, ref double valorTotalPgtoCrediario, ref List<Data.Requisicao> crediarios, ref double valorImpostoRetido)
         {
             // A null or empty list leaves every accumulator exactly as the caller passed it.
             if(Util.IsNullOrEmpty(vendas))

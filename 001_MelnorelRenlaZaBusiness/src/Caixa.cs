@@ -325,7 +325,7 @@ namespace Melnorel.RenlaZa.Business
         /// Computes the next free turn for the date and opens it. The PAA flag goes into the static
         /// field because Abrir has no parameter for it.
         /// </summary>
-        public static Data.Caixa AbrirProximoTurno(short numeroPDV, DateTime data, Funcionario responsavel, Data.Caixa caixaAnterior, bool aberturaCaixaPaa = false)
+        public static Data.Caixa AbrirProximoTurno(short numeroPDV, DateTime data, Data.Funcionario responsavel, Data.Caixa caixaAnterior, bool aberturaCaixaPaa = false)
         {
             caixaAbertoPeloPaa = aberturaCaixaPaa;
             return Caixa.Abrir(numeroPDV, data, RecuperaProximoTurno(numeroPDV, data), responsavel, caixaAnterior);
@@ -336,7 +336,7 @@ namespace Melnorel.RenlaZa.Business
         /// carries balances over from the previous shift, handles tank measurements and runs module
         /// start-up checks. Any exception is logged with its details and rethrown.
         /// </summary>
-        public static Data.Caixa Abrir(short numeroPDV, DateTime data, short turno, Funcionario responsavel, Data.Caixa caixaAnterior)
+        public static Data.Caixa Abrir(short numeroPDV, DateTime data, short turno, Data.Funcionario responsavel, Data.Caixa caixaAnterior)
         {
             try
             {
@@ -535,7 +535,7 @@ namespace Melnorel.RenlaZa.Business
         /// only needs an employee to identify themselves. Both out parameters start as null, and
         /// only the one for the chosen path is filled.
         /// </summary>
-        private static List<Data.DepositoCofre> obterDepositosSelecionadosBrinks(out Funcionario funcionarioAutorizador, out Usuario usuarioAutorizador, TiposPermissaoExclusaoDepositosCofre tipoPermissaoExclusao, bool exclusaoDepositos)
+        private static List<Data.DepositoCofre> obterDepositosSelecionadosBrinks(out Data.Funcionario funcionarioAutorizador, out Data.Usuario usuarioAutorizador, TiposPermissaoExclusaoDepositosCofre tipoPermissaoExclusao, bool exclusaoDepositos)
         {
             funcionarioAutorizador = null;
             usuarioAutorizador = null;
@@ -560,7 +560,7 @@ namespace Melnorel.RenlaZa.Business
                 RetornoComunicacaoUsuario retorno = CacheDados.ComunicacaoUsuario.SolicitarIdentificacaoFuncionario("funcionário responsável");
                 if ((int)retorno.Resultado != (int)TiposRetornoComunicacaoUsuario.OK) return null;
 
-                funcionarioAutorizador = (Funcionario)retorno.Conteudo;
+                funcionarioAutorizador = (Data.Funcionario)retorno.Conteudo;
             }
 
             // The access user and password for the deposit service must both be configured before

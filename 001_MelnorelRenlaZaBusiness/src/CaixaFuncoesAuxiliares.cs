@@ -119,7 +119,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="deposito"></param>
         /// <returns></returns>
-        private static List<string> obterObservacaoDepositoPorSangria(DepositoCofre deposito)
+        private static List<string> obterObservacaoDepositoPorSangria(Data.DepositoCofre deposito)
         {
             // A null deposit yields an empty list, so callers can iterate over the result without
             // a null check.
@@ -153,7 +153,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="sangria"></param>
         /// <param name="deposito"></param>
-        private static void gerarComprovanteDetalhadoSangria(Sangria sangria, DepositoCofre deposito)
+        private static void gerarComprovanteDetalhadoSangria(Sangria sangria, Data.DepositoCofre deposito)
         {
             CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Gerando comprovante com os detalhes da Sangria");
 
@@ -378,7 +378,7 @@ namespace Melnorel.RenlaZa.Business
         /// Imprime o RelatorioGerencial do fechamento do quitação (Recibo de quitação)
         /// </summary>
         /// <param name="quitacao"></param>
-        public static void ImprimirRelatorioGerencialQuitacao(Quitacao quitacao)
+        public static void ImprimirRelatorioGerencialQuitacao(Data.Quitacao quitacao)
         {
             // Obtem a quantidade de colunas de impressão no ECF
             int colunas = ComunicacaoECF.ObterNumeroColunasImpressao();

@@ -112,7 +112,7 @@ namespace Melnorel.RenlaZa.Business
 
             double valorMaximoPermitido = Util.ToDouble(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PermitirCriacaoCreditoComCartaFreteValorMaximo));
 
-            Dictionary<Pessoa, double> dictClienteComValorCartas = new Dictionary<Pessoa, double>();
+            Dictionary<Data.Pessoa, double> dictClienteComValorCartas = new Dictionary<Data.Pessoa, double>();
 
             int linha = 0;
 
@@ -216,7 +216,7 @@ namespace Melnorel.RenlaZa.Business
                 venda = PDV.VendaAtual;
             
             //verifica, por cliente, a autorização de utilização de crédito com o valor total das cartas
-            foreach (KeyValuePair<Pessoa, double> item in dictClienteComValorCartas)
+            foreach (KeyValuePair<Data.Pessoa, double> item in dictClienteComValorCartas)
             {
                 // The credit check returns no row, so the error is reported on the first line.
                 if (!Cliente.VerificarAutorizacaoUtilizacaoCreditoComCartaFrete(item.Value, item.Key, venda))

@@ -1689,7 +1689,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="dataMovimento">Data a partir da qual será feito o cálculo</param>
         /// <param name="vendaBase">Venda em questão. Ela é usada apenas para verificar a hora da emissão do cupom fiscal final, caso configurado para isso</param>
         /// <returns>Data de depósito</returns>
-        public static DateTime CalcularDataDepositoCartao(Data.Cartao cartao, DateTime dataMovimento, Venda vendaBase)
+        public static DateTime CalcularDataDepositoCartao(Data.Cartao cartao, DateTime dataMovimento, Data.Venda vendaBase)
 		{
 			DateTime dataBaseCalculo;
 			// The ECF start time is used only when the flag is on, a sale is given, and that time

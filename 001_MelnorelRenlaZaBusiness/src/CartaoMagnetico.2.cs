@@ -12,7 +12,7 @@ namespace Melnorel.RenlaZa.Business
 {
     public class CartaoMagnetico
     {
-        public static Pessoa RecuperarPessoaPorCartaoMagnetico(string cartao)
+        public static Data.Pessoa RecuperarPessoaPorCartaoMagnetico(string cartao)
         {
             // Clears the session first so the blocked flags below are read fresh from the database
             // rather than from cached entities.
@@ -31,7 +31,7 @@ namespace Melnorel.RenlaZa.Business
             // An affiliated customer is also refused when the entity it is linked through
             // (Conveniador) is blocked. That check is made in memory after unproxying, not in the
             // query.
-            if (item != null && item.Pessoa is Conveniado && ((Conveniado)item.Pessoa).Conveniador.Restricao)
+            if (item != null && item.Pessoa is Data.Conveniado && ((Data.Conveniado)item.Pessoa).Conveniador.Restricao)
                 return null;
 
             return item.Pessoa;

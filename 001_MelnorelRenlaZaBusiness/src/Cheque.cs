@@ -54,7 +54,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="cheque">Cheque</param>        
         /// <param name="venda">Venda</param>
         /// <returns>Cliente</returns>
-        public static Pessoa ObterClienteResponsavelCheque(Data.Cheque cheque, Data.Venda venda)
+        public static Data.Pessoa ObterClienteResponsavelCheque(Data.Cheque cheque, Data.Venda venda)
         {
             // The responsible client is resolved by a fixed priority, and the first hit wins: the
             // sale's client when it has a positive Id, then a lookup by the cheque's responsible
@@ -62,7 +62,7 @@ namespace Melnorel.RenlaZa.Business
             // by the titular CPF/CNPJ. The venda argument may be null, but cheque is dereferenced
             // and must not be. If every step finds nothing the result is null, so callers must
             // handle a missing client.
-            Pessoa cliente = null;
+            Data.Pessoa cliente = null;
             
             // A sale client whose Id is zero or negative is ignored, and resolution falls through
             // to the cheque's own data.
@@ -452,7 +452,7 @@ namespace Melnorel.RenlaZa.Business
         /// Solicita os dados dos cheques a serem preenchidos pelo usuário.        
         /// </summary>
         /// <returns>Lista com os dados solicitados</returns>
-        internal static List<Data.Cheque> SolicitarDadosCheques(CondicaoPagamento condicaoPgto, double valorTotalCheques)
+        internal static List<Data.Cheque> SolicitarDadosCheques(Data.CondicaoPagamento condicaoPgto, double valorTotalCheques)
         {                                    
             // The user-interface call fills in and returns the cheque list. Every branch either
             // sets retorno or returns early, and a null retorno is handled as a cancel.
@@ -678,7 +678,7 @@ namespace Melnorel.RenlaZa.Business
         /// Recupera os cheques pendentes e saldo de cheques do cliente informado.
         /// </summary>
         /// <param name="pessoa">Cliente</param>
-        public static void RecuperarChequesPendentesESaldo(ref Pessoa pessoa)
+        public static void RecuperarChequesPendentesESaldo(ref Data.Pessoa pessoa)
         {
             // Nothing is loaded for a person without a CPF/CNPJ, and SaldoCreditoChequeConsultado
             // then keeps its previous value.
@@ -708,7 +708,7 @@ namespace Melnorel.RenlaZa.Business
         /// Realiza a consulta do cheque nas bases internas e, opcionalmente, em bases externas.
         /// </summary>
         /// <param name="pessoaTitularCheque">Pessoa titular do cheque</param>
-        public static RetornoConsultaCheque ConsultarCheque(Pessoa pessoaTitularCheque, string cpf_cnpj_TitularCheque, Pessoa pessoaVenda, Funcionario funcionario, DateTime dataDepositoCheque, double valorCheque, string cmc7)
+        public static RetornoConsultaCheque ConsultarCheque(Data.Pessoa pessoaTitularCheque, string cpf_cnpj_TitularCheque, Data.Pessoa pessoaVenda, Data.Funcionario funcionario, DateTime dataDepositoCheque, double valorCheque, string cmc7)
         {
             // The check runs in stages. It picks the person and CPF/CNPJ to query, then gathers
             // open and returned cheques from the current sale, the person's cached data or the
@@ -717,7 +717,7 @@ namespace Melnorel.RenlaZa.Business
             // consultation. The level moves from SemOcorrencia to ComOcorrenciaAlerta to
             // ComOcorrenciaRegente and never back, because the alert is assigned before any
             // regente check.
-            Pessoa pessoa = null;
+            Data.Pessoa pessoa = null;
             string cpf_cnpj = string.Empty;
 
             #region Determina pessoa (desta consulta) e CPF/CNPJ para consulta dos cheques
@@ -833,7 +833,7 @@ namespace Melnorel.RenlaZa.Business
                 // omitted from the limit messages.
                 if (PDV.VendaAtual.SaldoCreditoChequeDeterminante != null && 
                     PDV.VendaAtual.SaldoCreditoChequeDeterminante.TipoEntidadeCredito == TiposEntidadeCredito.Cliente &&
-                    pessoaVenda != null && pessoaVenda is Conveniado)
+                    pessoaVenda != null && pessoaVenda is Data.Conveniado)
                     exibirLimitePerfil = false;
             }
             else if (pessoaTitularCheque != null && pessoaTitularCheque.Id > 0)
@@ -2105,7 +2105,7 @@ namespace Melnorel.RenlaZa.Business
                     // payments are left out.
                     if (pgto.DetalhePgtoCartasFrete != null && !pgto.DetalhePgtoCartasFrete.CartasFrete.IsNullOrEmpty())
                     {
-                        foreach (CartaFrete cf in pgto.DetalhePgtoCartasFrete.CartasFrete)
+                        foreach (Data.CartaFrete cf in pgto.DetalhePgtoCartasFrete.CartasFrete)
                             descrPgtosRec.Add(string.Format("CARTA FRETE CLI:{0}-{1} NUM:{2:000000} {3} {4:c}",
                                               cf.Cliente.Codigo, Util.SubstringEx(cf.Cliente.Nome, 20), Util.ToInt64(cf.NumeroDocumento), 
                                               cf.Tipo == TiposCartaFrete.Adiantamento ? "Adiant" : "Saldo", 
@@ -2173,7 +2173,7 @@ namespace Melnorel.RenlaZa.Business
         /// Loads the account's print layout by id from the shared session; an id that is not
         /// positive, or no matching row, gives null, which the caller reports.
         /// </summary>
-        private static LayoutImpressaoCheque recuperarLayoutImpressaoCheque(ContaCorrente contaCorrente)
+        private static LayoutImpressaoCheque recuperarLayoutImpressaoCheque(Data.ContaCorrente contaCorrente)
         {
             if (contaCorrente.IdLayoutImpressaoCheques <= 0)
                 return null;

@@ -28,7 +28,7 @@ namespace Melnorel.RenlaZa.Business
         /// the customer parameter ConveniadorCheckoutSempreObrigatorio, and a true value skips the
         /// final password check.
         /// </summary>
-        public static bool ValidarSelecaoClienteConveniadoVeiculo(Data.Cliente cliente, Conveniado conveniado, Veiculo veiculo, TiposEntidadePesquisada tipoEntidadeLocalizada, bool identificacaoAtravesAutomacaoBombas, out bool bloquearPagamentoPrazo, out bool bloquearPagamentoCheque, out bool conveniadorIdentificado, FinalidadesValidacaoCliente finalidadeValidacao)
+        public static bool ValidarSelecaoClienteConveniadoVeiculo(Data.Cliente cliente, Data.Conveniado conveniado, Data.Veiculo veiculo, TiposEntidadePesquisada tipoEntidadeLocalizada, bool identificacaoAtravesAutomacaoBombas, out bool bloquearPagamentoPrazo, out bool bloquearPagamentoCheque, out bool conveniadorIdentificado, FinalidadesValidacaoCliente finalidadeValidacao)
         {
             // Out parameters must be assigned before any return. Starting every flag at false
             // means a refusal returns them false unless an earlier step already set them.
@@ -36,7 +36,7 @@ namespace Melnorel.RenlaZa.Business
             bloquearPagamentoCheque = false;
             conveniadorIdentificado = false;
 
-            Pessoa pessoa = null;
+            Data.Pessoa pessoa = null;
             // Text inserted into the operator messages, for example "Esse cliente não está
             // autorizado...". It is overwritten below to match the entity that was searched.
             string tipoPessoa = "cliente";
@@ -544,7 +544,7 @@ namespace Melnorel.RenlaZa.Business
                 string codigoPessoaPertence = "";
                 // Uses the exact runtime type of the owner to word the message as "conveniado" or
                 // "cliente".
-                string tipoPessoaVeiculo = (veiculo.Pessoa.GetType() == typeof(Conveniado)) ? "conveniado" : "cliente";
+                string tipoPessoaVeiculo = (veiculo.Pessoa.GetType() == typeof(Data.Conveniado)) ? "conveniado" : "cliente";
 
                 // The display label becomes "<placa> - <marca>" when a brand is registered, and it
                 // is reused in every vehicle message below.

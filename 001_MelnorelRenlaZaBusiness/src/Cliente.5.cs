@@ -26,7 +26,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="pessoaValidacao">Pessoa que está sendo validada</param>
         /// <param name="cnpj">CNPJ informado para a venda</param>
         /// <returns></returns>
-        public static bool ClientePJNFEObrigatoriaNaoConfigurada(Pessoa pessoaValidacao, string cnpj = null)
+        public static bool ClientePJNFEObrigatoriaNaoConfigurada(Data.Pessoa pessoaValidacao, string cnpj = null)
         {
             // A sale counts as company-to-company either from the buyer's person type "J" or from
             // any non-empty CNPJ typed for the sale, so a null buyer with a CNPJ still qualifies.
@@ -65,7 +65,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="pessoaValidacao">Pessoa que está sendo validada. Pode ser um cliente, um conveniado ou um veículo</param>
         /// <returns></returns>
-        private static bool verificarAutorizacaoUtilizacaoCreditoComNotasVencidas(Pessoa pessoaValidacao, int diasAtraso, bool liberarVendaAVistaClienteCreditoNaoAutorizado, FinalidadesValidacaoCliente finalidadeValidacao, Venda venda, ref bool bloquearPagamentoPrazo)
+        private static bool verificarAutorizacaoUtilizacaoCreditoComNotasVencidas(Data.Pessoa pessoaValidacao, int diasAtraso, bool liberarVendaAVistaClienteCreditoNaoAutorizado, FinalidadesValidacaoCliente finalidadeValidacao, Data.Venda venda, ref bool bloquearPagamentoPrazo)
         {
             // Advance/voucher lookups follow their own branches in every action below, and in
             // those branches a refusal always returns false.
@@ -209,7 +209,7 @@ namespace Melnorel.RenlaZa.Business
                             PapeisUsuario.Supervisor;
                     // The prompt text differs by purpose so that the releasing user sees what is
                     // being authorized.
-                    Usuario usuarioLiberacao = null;
+                    Data.Usuario usuarioLiberacao = null;
 
                     if (buscandoHaver)
                         usuarioLiberacao = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Liberação de adiantamento/vale para cliente com notas vencidas", papelSenha);
@@ -279,7 +279,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="tipoCredito">O tipo de pagamento: cheque ou nota a prazo</param>
         /// <param name="venda">A venda</param>
-        public static bool VerificarAutorizacaoUtilizacaoCredito(TiposCredito tipoCredito, int acaoAoBloquearCreditoPrazo, double valorSolicitado, Venda venda, HaverAdiantamento haverAdiantamento, Pessoa pessoaResponsavelCheque, List<Pagamento> pagamentosOperacao)
+        public static bool VerificarAutorizacaoUtilizacaoCredito(TiposCredito tipoCredito, int acaoAoBloquearCreditoPrazo, double valorSolicitado, Data.Venda venda, HaverAdiantamento haverAdiantamento, Data.Pessoa pessoaResponsavelCheque, List<Data.Pagamento> pagamentosOperacao)
         {
             // Convenience overload for the ordinary case: it passes realizandoTrocaCliente as
             // false and leads to the full version with no freight-letter client.
@@ -293,7 +293,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="tipoCredito">O tipo de pagamento: cheque ou nota a prazo</param>
         /// <param name="venda">A venda</param>
-        public static bool VerificarAutorizacaoUtilizacaoCredito(TiposCredito tipoCredito, int acaoAoBloquearCreditoPrazo, double valorSolicitado, Venda venda, HaverAdiantamento haverAdiantamento, Pessoa pessoaResponsavelCheque, List<Pagamento> pagamentosOperacao, bool realizandoTrocaCliente)
+        public static bool VerificarAutorizacaoUtilizacaoCredito(TiposCredito tipoCredito, int acaoAoBloquearCreditoPrazo, double valorSolicitado, Data.Venda venda, HaverAdiantamento haverAdiantamento, Data.Pessoa pessoaResponsavelCheque, List<Data.Pagamento> pagamentosOperacao, bool realizandoTrocaCliente)
         {
             // Completes the chain by passing a null freight-letter client, so the balance is taken
             // from the sale, the advance or the cheque owner.
@@ -308,7 +308,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="valorSolicitado">Valor que está sendo solicitado para uso de Carta Frete</param>
         /// /// <param name="clienteCartaFrete">Cliente que possui o saldo de Carta Frete</param>
         /// <param name="venda">A venda</param>
-        public static bool VerificarAutorizacaoUtilizacaoCreditoComCartaFrete(double valorSolicitado, Pessoa clienteCartaFrete, Venda venda)
+        public static bool VerificarAutorizacaoUtilizacaoCreditoComCartaFrete(double valorSolicitado, Data.Pessoa clienteCartaFrete, Data.Venda venda)
         {
             // Freight letter reuses the action code of the overdue-notes profile rather than a
             // limit-specific one, so both checks behave alike.
@@ -325,7 +325,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="tipoCredito">O tipo de pagamento: cheque ou nota a prazo</param>
         /// <param name="venda">A venda</param>
-        public static bool VerificarAutorizacaoUtilizacaoCredito(TiposCredito tipoCredito, int acaoAoBloquearCreditoPrazo, double valorSolicitado, Venda venda, HaverAdiantamento haverAdiantamento, Pessoa pessoaResponsavelCheque, List<Pagamento> pagamentosOperacao, bool realizandoTrocaCliente, Pessoa clienteCartaFrete)
+        public static bool VerificarAutorizacaoUtilizacaoCredito(TiposCredito tipoCredito, int acaoAoBloquearCreditoPrazo, double valorSolicitado, Data.Venda venda, HaverAdiantamento haverAdiantamento, Data.Pessoa pessoaResponsavelCheque, List<Data.Pagamento> pagamentosOperacao, bool realizandoTrocaCliente, Data.Pessoa clienteCartaFrete)
         {
             bool isHaver = haverAdiantamento != null;
             // Before any balance lookup, an amount already authorized by a user on the sale
@@ -407,10 +407,10 @@ namespace Melnorel.RenlaZa.Business
                 entidadeValidacaoCheque = pessoaResponsavelCheque;
                 // A Conveniado is reported as a covenant member, and anyone else as a client. The
                 // identifier is the person's Id.
-                nomeEntidadeCredito = entidadeValidacaoCheque is Conveniado ? "conveniado" : "cliente";
+                nomeEntidadeCredito = entidadeValidacaoCheque is Data.Conveniado ? "conveniado" : "cliente";
                 identificadorEntidadeCredito = pessoaResponsavelCheque.Id.ToString();
                 nomeParaMostrar = pessoaResponsavelCheque.Nome;
-                tipoEntidadeCredito = entidadeValidacaoCheque is Conveniado ? TiposEntidadeCredito.Conveniado : TiposEntidadeCredito.ClienteIndividual;
+                tipoEntidadeCredito = entidadeValidacaoCheque is Data.Conveniado ? TiposEntidadeCredito.Conveniado : TiposEntidadeCredito.ClienteIndividual;
             }
             else // retorna o tipo de entidade que será usado na validação e traz informações de identificação da mesma
             {
@@ -422,7 +422,7 @@ namespace Melnorel.RenlaZa.Business
                     // them.
                     case TiposEntidadeCredito.ClienteIndividual:
                         nomeEntidadeCredito = "cliente";
-                        var cli = saldoCredito.EntidadeCredito as Pessoa;
+                        var cli = saldoCredito.EntidadeCredito as Data.Pessoa;
                         identificadorEntidadeCredito = cli.Id.ToString();
                         nomeParaMostrar = cli.Nome;
                         entidadeValidacaoCheque = saldoCredito.EntidadeCredito;
@@ -430,7 +430,7 @@ namespace Melnorel.RenlaZa.Business
                         break;
                     case TiposEntidadeCredito.Conveniado:
                         nomeEntidadeCredito = "conveniado";
-                        var con = saldoCredito.EntidadeCredito as Conveniado;
+                        var con = saldoCredito.EntidadeCredito as Data.Conveniado;
                         identificadorEntidadeCredito = con.Id.ToString();
                         nomeParaMostrar = con.Nome;
                         entidadeValidacaoCheque = saldoCredito.EntidadeCredito;
@@ -438,7 +438,7 @@ namespace Melnorel.RenlaZa.Business
                         break;
                     case TiposEntidadeCredito.Veiculo:
                         nomeEntidadeCredito = "veículo";
-                        var vei = saldoCredito.EntidadeCredito as Veiculo;
+                        var vei = saldoCredito.EntidadeCredito as Data.Veiculo;
                         identificadorEntidadeCredito = vei.Placa;
                         // The brand is appended only when present. For example, "ABC1234 - Ford",
                         // or the plate alone when the brand is blank.
@@ -564,7 +564,7 @@ namespace Melnorel.RenlaZa.Business
                                 PapeisUsuario.Contador :
                                 PapeisUsuario.Supervisor;
 
-                        Usuario usuarioLiberacao = null;
+                        Data.Usuario usuarioLiberacao = null;
                         if (isHaver)
                             usuarioLiberacao = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Liberação de adiantamento/vale com limite excedido (" + nomeEntidadeCredito + ")", papelSenha);
                         else if (isCartaFrete)
@@ -609,7 +609,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="cliente">Cliente que está sendo validado</param>
         /// <param name="conveniado">Conveniado que está sendo validado</param>
         /// <returns></returns>
-        private static bool verificarSenhaClienteConveniado(Data.Cliente cliente, Conveniado conveniado)
+        private static bool verificarSenhaClienteConveniado(Data.Cliente cliente, Data.Conveniado conveniado)
         {
             // The covenant member's password takes priority over the client's. Whichever of the
             // two has a non-blank stored password supplies the text, the label and the person
@@ -617,7 +617,7 @@ namespace Melnorel.RenlaZa.Business
             string senhaGravada = string.Empty;
             string descBoxSolicitarSenha = string.Empty;
             string descricaoConveniado = "cliente";
-            Pessoa pessoaUtilizada = null;
+            Data.Pessoa pessoaUtilizada = null;
 
             // The stored parameter is read twice: first to test it for blank and then to copy it.
             if (conveniado != null && !Util.IsNullOrTrimEmpty(conveniado.LerParametro((int)ParametrosTelaCadastroConveniado.SenhaConveniado)))

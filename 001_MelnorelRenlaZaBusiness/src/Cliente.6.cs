@@ -58,7 +58,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="conveniado">Conveniado</param>
         /// <param name="veiculo">Veiculo</param>
         /// <returns>SaldoCredito</returns>
-        private static SaldoCredito definirSaldoCreditoNotaPrazoDeterminante(Data.Cliente cliente, Conveniado conveniado, Veiculo veiculo)
+        private static SaldoCredito definirSaldoCreditoNotaPrazoDeterminante(Data.Cliente cliente, Data.Conveniado conveniado, Data.Veiculo veiculo)
         {
             // Both public overloads end here; the balance comes entirely from CacheDados, with no
             // rule applied in this class.
@@ -112,7 +112,7 @@ namespace Melnorel.RenlaZa.Business
 
             // Any result other than OK, such as closing the grid, makes the method return null.
             Data.Interfaces.RetornoComunicacaoUsuario ret = CacheDados.ComunicacaoUsuario.ApresentarGridPesquisa(titulo, lstColunas, listaCliente, instrucao, numeroFoto:1, corFundoCabecalhoGridIgualELinhasImpares:false, exibirImagensLinhasImpares:true, classeCssLinhasPares:"dataGridRowStyleClientes");
-            if (ret.Resultado != TipoRetornoComunicacaoUsuario.OK) return null;
+            if (ret.Resultado != Data.Interfaces.TiposRetornoComunicacaoUsuario.OK) return null;
 
             // The chosen row is reloaded by Id, so the caller receives the instance from
             // RecuperarPorId rather than the object held in the grid list.
@@ -131,11 +131,11 @@ namespace Melnorel.RenlaZa.Business
             // Every false return except a refused password approval fills msgRetorno; when
             // approval is refused the method returns false with msgRetorno still empty.
             msgRetorno = string.Empty;
-            Requisicao requisicao = null;
+            Data.Requisicao requisicao = null;
             // Only the first payment with a saved DetalhePgtoNotaPrazo (Id > 0) is looked up; the
             // loop breaks after that query even if it finds no requisition, so later payments are
             // never tried.
-            foreach (Pagamento pagamento in venda.Pagamentos)
+            foreach (Data.Pagamento pagamento in venda.Pagamentos)
             {
                 // identificando a requisicao correspondente a venda (pelo ID da DetalhePagamentoNotaPrazo que relaciona o pagamento a requisição)
                 if (!(pagamento.DetalhePgtoNotaPrazo == null) && pagamento.DetalhePgtoNotaPrazo.Id > 0)
@@ -143,8 +143,8 @@ namespace Melnorel.RenlaZa.Business
                     // The requisition is found by its DetalhePagamentoNotaPrazo Id in the current
                     // NHibernate session; SetMaxResults(1) keeps UniqueResult to at most one row,
                     // and it returns null when none exists.
-                    NHibernate.ICriteria criteria = Sistema.Sessao.CreateCriteria(typeof(Requisicao)).Add(Restrictions.Eq("this.DetalhePagamentoNotaPrazo.Id", pagamento.DetalhePgtoNotaPrazo.Id)).SetMaxResults(1);
-                    requisicao = criteria.UniqueResult<Requisicao>();
+                    NHibernate.ICriteria criteria = Sistema.Sessao.CreateCriteria(typeof(Data.Requisicao)).Add(Restrictions.Eq("this.DetalhePagamentoNotaPrazo.Id", pagamento.DetalhePgtoNotaPrazo.Id)).SetMaxResults(1);
+                    requisicao = criteria.UniqueResult<Data.Requisicao>();
                     break;
                 }
             }
@@ -155,7 +155,7 @@ namespace Melnorel.RenlaZa.Business
             }
 
             // verificação se a requisição foi quitada ou encerrada (mesmo se a requisição estiver CANCELADA no SVRSINCFACIL, pode ter sido gerada uma NF ou as requisições quitadas podem ter sido apagadas, de acordo com o expurgo)
-            DataSet dados = null;
+            System.Data.DataSet dados = null;
             // Becomes true only when the back-office query finishes without an exception, even if
             // it returns no row; when true, the local Situacao checks below are skipped and the
             // back-office data alone decides.
@@ -233,7 +233,7 @@ namespace Melnorel.RenlaZa.Business
                 if (parametroAutorizarTrocaClientePrazo == 2) papelUsuarioDesejadoAutorizacao = PapeisUsuario.Supervisor;
                 else if (parametroAutorizarTrocaClientePrazo == 3) papelUsuarioDesejadoAutorizacao = PapeisUsuario.Gerente;
 
-                Usuario usuarioAutorizacao = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Troca de cliente da venda a prazo", papelUsuarioDesejadoAutorizacao);
+                Data.Usuario usuarioAutorizacao = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Troca de cliente da venda a prazo", papelUsuarioDesejadoAutorizacao);
 
                 // A null approver ends the check with false and no message; the audit entry under
                 // the approver's Id is written only when approval is granted.
@@ -252,7 +252,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="vendaAlterada">Venda Alterada</param>
         /// <param name="requisicao">Requisição</param>
         /// <returns>Indica se os dados são válidos</returns>
-        public static bool ValidarTrocaClienteVenda(Data.Venda vendaOriginal, Data.Venda vendaAlterada, out Requisicao requisicao)
+        public static bool ValidarTrocaClienteVenda(Data.Venda vendaOriginal, Data.Venda vendaAlterada, out Data.Requisicao requisicao)
         {
             // The out requisicao stays null on the early failures; it is set before the credit
             // check, so a false from that check still leaves it filled.
@@ -277,7 +277,7 @@ namespace Melnorel.RenlaZa.Business
             if (!VerificarSeVendaPossuiClientePrazo(vendaAlterada, true)) return false;
 
             // identificando a requisicao correspondente a venda (pelo ID da DetalhePagamentoNotaPrazo que relaciona o pagamento a requisição)
-            foreach (Pagamento pagamento in vendaOriginal.Pagamentos)
+            foreach (Data.Pagamento pagamento in vendaOriginal.Pagamentos)
             {
                 // Here the requisition comes from the payment's mapped Requisicao object, with no
                 // database query; the first payment holding a saved one wins.
@@ -320,7 +320,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="funcionario">Funcionario</param>
         /// <param name="requisicao">Requisição</param>
         /// <returns>Venda Alterada</returns>
-        public static Data.Venda EfetivarTrocaClienteVenda(Data.Venda vendaOriginal, Data.Venda vendaAlterada, Funcionario funcionario, Requisicao requisicao)
+        public static Data.Venda EfetivarTrocaClienteVenda(Data.Venda vendaOriginal, Data.Venda vendaAlterada, Data.Funcionario funcionario, Data.Requisicao requisicao)
         {
             CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Efetivando troca de cliente");
             // The slip text and the audit string are built before vendaOriginal is overwritten
@@ -374,7 +374,7 @@ namespace Melnorel.RenlaZa.Business
             comandos.Add(new ComandoBD(requisicao, TipoComandoBD.Atualizar));
 
             // Inserindo Registro de Replicação
-            TarefaReplicacao replicacao = new TarefaReplicacao();
+            Data.TarefaReplicacao replicacao = new Data.TarefaReplicacao();
             // The replication task is keyed by the sale Id, with operation "U" on table
             // TROCA_CLIENTE_VENDA, and stamped with local DateTime.Now.
             replicacao.ChavePrimaria = vendaOriginal.Id.ToString();
@@ -421,7 +421,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="vendaAlterada">Venda Alterada</param>
         /// <param name="funcionario">Funcionario</param>
         /// <returns>Texto do Comprovante</returns>
-        private static string gerarTextoRelatorioGerencialTrocaClienteVenda(Data.Venda vendaOriginal, Data.Venda vendaAlterada, Funcionario funcionario)
+        private static string gerarTextoRelatorioGerencialTrocaClienteVenda(Data.Venda vendaOriginal, Data.Venda vendaAlterada, Data.Funcionario funcionario)
         {
             // Every line except the two customer blocks is centered to the printer's column count;
             // the fixed texts are space-padded to 40 characters so their lines keep a common left
@@ -445,12 +445,12 @@ namespace Melnorel.RenlaZa.Business
                 string seriesDocumentoFiscal = null;
                 if (vendaOriginal.TipoDocumentoFiscal == TiposDocumentoFiscal.NFCe)
                 {
-                    NFCe nfce = vendaOriginal.DocumentoFiscal as NFCe;
+                    Data.NFCe nfce = vendaOriginal.DocumentoFiscal as Data.NFCe;
                     seriesDocumentoFiscal = nfce.Serie;
                 }
                 else if (vendaOriginal.TipoDocumentoFiscal == TiposDocumentoFiscal.NFSe)
                 {
-                    NFSe nfse = vendaOriginal.DocumentoFiscal as NFSe;
+                    Data.NFSe nfse = vendaOriginal.DocumentoFiscal as Data.NFSe;
                     seriesDocumentoFiscal = nfse.Serie;
                 }
                 else if (vendaOriginal.TipoDocumentoFiscal == TiposDocumentoFiscal.NFe)
@@ -517,7 +517,7 @@ namespace Melnorel.RenlaZa.Business
         /// Apresenta as mensagens de aviso do Cliente ou Conveniado, caso tenha.
         /// </summary>
         /// <param name="pessoa">Pessoa</param>
-        public static void ApresentarMensagensCliente(Pessoa pessoa)
+        public static void ApresentarMensagensCliente(Data.Pessoa pessoa)
         {
             // Holds at most one entry, the operator message; entries would be joined with line
             // breaks.
@@ -531,7 +531,7 @@ namespace Melnorel.RenlaZa.Business
                 string tipoPessoa = "cliente";
                 // The heading says conveniado only for a Conveniado instance; every other Pessoa
                 // is called cliente.
-                if (pessoa is Conveniado)
+                if (pessoa is Data.Conveniado)
                     tipoPessoa = "conveniado";
 
                 string mensagem = string.Join("\r\n", lstMensagens);
@@ -598,7 +598,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="pagamentos">Lista de Pagamentos</param>
         /// <param name="venda">Venda</param>
-        public static void RecalcularPosicaoCreditoClientesPagamentosEstornados(List<Pagamento> pagamentos, Data.Venda venda)
+        public static void RecalcularPosicaoCreditoClientesPagamentosEstornados(List<Data.Pagamento> pagamentos, Data.Venda venda)
         {
             // gerando a lista de clientes que tinham pagamentos estornados...
             List<int> listaIdsClientesEstornados = new List<int>();
@@ -607,7 +607,7 @@ namespace Melnorel.RenlaZa.Business
             // cartas-frete, then cheques. Each customer Id is collected once, and each collected
             // customer's credit position is then refreshed in first-seen order. An empty list, or
             // payments with none of these details, refresh nothing.
-            foreach (Pagamento pagamento in pagamentos)
+            foreach (Data.Pagamento pagamento in pagamentos)
             {
                 // se o cliente não estiver na lista, adiciona
                 if (pagamento.DetalhePgtoNotaPrazo != null && pagamento.DetalhePgtoNotaPrazo.Requisicao != null && pagamento.DetalhePgtoNotaPrazo.Requisicao.Cliente != null && pagamento.DetalhePgtoNotaPrazo.Requisicao.Cliente.Id > 0)
@@ -617,7 +617,7 @@ namespace Melnorel.RenlaZa.Business
                 }
                 else if (pagamento.DetalhePgtoCartasFrete != null && pagamento.DetalhePgtoCartasFrete.CartasFrete != null)
                 {
-                    foreach (CartaFrete cartaFrete in pagamento.DetalhePgtoCartasFrete.CartasFrete)
+                    foreach (Data.CartaFrete cartaFrete in pagamento.DetalhePgtoCartasFrete.CartasFrete)
                     {
                         // se o cliente não estiver na lista, adiciona
                         if (cartaFrete.Cliente != null && cartaFrete.Cliente.Id > 0)
@@ -634,7 +634,7 @@ namespace Melnorel.RenlaZa.Business
                         // For cheques the responsible person is resolved by
                         // Business.Cheque.ObterClienteResponsavelCheque together with the sale,
                         // and only a saved person (Id > 0) is counted.
-                        Pessoa pessoa = Business.Cheque.ObterClienteResponsavelCheque(cheque, venda);
+                        Data.Pessoa pessoa = Business.Cheque.ObterClienteResponsavelCheque(cheque, venda);
 
                         // se o cliente não estiver na lista, adiciona
                         if (pessoa != null && pessoa.Id > 0)

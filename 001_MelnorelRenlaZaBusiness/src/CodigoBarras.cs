@@ -31,10 +31,10 @@ namespace Melnorel.RenlaZa.Business
 			var iListCodBarras = oCriteria.List<CodigoBarra>();
 			if (iListCodBarras == null || iListCodBarras.Count == 0) return null;
 			// When several records share the code, only the first one returned is used.
-			CodigoBarra oObjetoRetornado = iListCodBarras[0].UnproxyTree<CodigoBarra>();
-			if (oObjetoRetornado != null && oObjetoRetornado.Pessoa is Conveniado)
+			CodigoBarra oObjetoRetornado = DAO.UnproxyTree<CodigoBarra>(iListCodBarras[0]);
+			if (oObjetoRetornado != null && oObjetoRetornado.Pessoa is Data.Conveniado)
 			{
-				var oConveniado = (Conveniado)(oObjetoRetornado.Pessoa);
+				var oConveniado = (Data.Conveniado)(oObjetoRetornado.Pessoa);
 				if (oConveniado.Conveniador.Restricao) return null;
 			}
 			// A vehicle takes precedence over the person, and the object cast gives both operands
@@ -57,10 +57,10 @@ namespace Melnorel.RenlaZa.Business
 			var listRetorno = new List<CodigoBarra>();
 			foreach (var cb in iListCodBarras)
 			{
-				var objCodBarras = cb.UnproxyTree<CodigoBarra>();
-				if (objCodBarras != null && objCodBarras.Pessoa is Conveniado)
+				var objCodBarras = DAO.UnproxyTree<CodigoBarra>(cb);
+				if (objCodBarras != null && objCodBarras.Pessoa is Data.Conveniado)
 				{
-					var oConveniado = (Conveniado)(objCodBarras.Pessoa);
+					var oConveniado = (Data.Conveniado)(objCodBarras.Pessoa);
 					if (oConveniado.Conveniador.Restricao) return null;
 				}
 				var objRetorno = objCodBarras.Veiculo ?? (object)objCodBarras.Pessoa;

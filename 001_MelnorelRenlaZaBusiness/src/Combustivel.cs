@@ -39,7 +39,7 @@ namespace Melnorel.RenlaZa.Business
         /// it is waiting for the shift to open; the discard routine further down uses it when a
         /// register closes.
         /// </summary>
-        public static List<MedicaoFisica> RecuperarMedicoesFisicasAguardandoAberturaTurnoParaReplicacao(Caixa caixa)
+        public static List<MedicaoFisica> RecuperarMedicoesFisicasAguardandoAberturaTurnoParaReplicacao(Data.Caixa caixa)
         {
             ICriteria consulta = Sistema.Sessao.CreateCriteria<MedicaoFisica>();
             // The register is joined under the alias Caixa so the next restriction can compare its
@@ -61,7 +61,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="caixaAtual">Registro de caixa atual.</param>
         /// <param name="medicoes">lista de objetos de medição física.</param>
-        public static void FinalizarRegistroMedicoesFisicasTurno(Caixa caixaAtual, List<MedicaoFisica> medicoes)
+        public static void FinalizarRegistroMedicoesFisicasTurno(Data.Caixa caixaAtual, List<MedicaoFisica> medicoes)
         {
             // A null or empty list ends the call before any query, save, e-mail or printout; the
             // code below relies on medicoes[0] existing.
@@ -758,7 +758,7 @@ namespace Melnorel.RenlaZa.Business
 
             //Caso o parâmetro PDVResponsavelFechamento esteja habilitado, irá capturar a última Data/Turno no qual
             //o PDV Responsável pelo Fechamento foi fechado para calcular o Preço Combustível.
-            Caixa caixaFechado;
+            Data.Caixa caixaFechado;
             // When the flag is set, the date and shift come from the last closing of the PDV
             // responsible for closing; if no such closing is found, the last register is used
             // instead.
@@ -1207,7 +1207,7 @@ namespace Melnorel.RenlaZa.Business
         /// caso algum evento enviado pelo POS tenha enviado medição física (Evento POSWiFiLimitePagamentosEmDispositivoExcedido)
         /// </summary>
         /// <param name="caixaAnterior"></param>
-        internal static void DescartarMedicoesFisicasAguardandoAberturaTurnoParaReplicacao(Caixa caixaAnterior)
+        internal static void DescartarMedicoesFisicasAguardandoAberturaTurnoParaReplicacao(Data.Caixa caixaAnterior)
         {
             // Deletes, in one transaction, every measurement of the given register that is still
             // waiting for shift opening; when none is found, nothing is executed.

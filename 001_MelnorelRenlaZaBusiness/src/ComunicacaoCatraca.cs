@@ -33,7 +33,7 @@ namespace Melnorel.RenlaZa.Business
         /// Informa que uma ficha foi consumida
         /// </summary>
         /// <param name="ficha">Ficha</param>
-        private static void informarConsumoFicha(FichaPreConta ficha)
+        private static void informarConsumoFicha(Data.FichaPreConta ficha)
         {
             // Consumption start maps to event code "C" in informarEventoFicha.
             informarEventoFicha(ficha, EventosFichaCatraca.ConsumoFicha);
@@ -43,7 +43,7 @@ namespace Melnorel.RenlaZa.Business
         /// Informa que foram consumidos todos os itens informados na ficha
         /// </summary>
         /// <param name="ficha">Ficha</param>
-        private static void informarEncerramentoConsumoFicha(FichaPreConta ficha)
+        private static void informarEncerramentoConsumoFicha(Data.FichaPreConta ficha)
         {
             // Any event other than ConsumoFicha is written as "L", so this sends the closing code.
             informarEventoFicha(ficha, EventosFichaCatraca.PagamentoFicha);
@@ -54,7 +54,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="ficha">Ficha</param>
         /// <param name="evento">Evento</param>
-        private static void informarEventoFicha(FichaPreConta ficha, EventosFichaCatraca evento)
+        private static void informarEventoFicha(Data.FichaPreConta ficha, EventosFichaCatraca evento)
         {
             string tipoEvento = evento == EventosFichaCatraca.ConsumoFicha ? "C" : "L";
             // With the UsarIdFicha setting equal to 1, the tab's numeric Id is padded to at least
@@ -150,7 +150,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="ficha">Ficha</param>
         /// <param name="venda">Venda</param>
         /// <param name="qtdItensValidosPreContaAntesEdicao">Quantidade de itens da venda que possuem situação atual de itens válidos, antes da edição dos itens</param>
-        public static void InformarAlteracaoConsumoItemFicha(FichaPreConta ficha, Venda venda, int qtdItensValidosPreContaAntesEdicao)
+        public static void InformarAlteracaoConsumoItemFicha(Data.FichaPreConta ficha, Data.Venda venda, int qtdItensValidosPreContaAntesEdicao)
         {
             // Returns silently when the integration is off; see verificarUtilizacaoCatraca for
             // when the settings are reread.
@@ -169,7 +169,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="ficha">Ficha</param>
         /// <param name="venda">Venda</param>
-        public static void InformarEncerramentoConsumoFicha(FichaPreConta ficha, Venda venda)
+        public static void InformarEncerramentoConsumoFicha(Data.FichaPreConta ficha, Data.Venda venda)
         {
             if (!verificarUtilizacaoCatraca()) return;
             // Closing is sent only if some item is still in the PreConta situation, so a tab with
@@ -209,7 +209,7 @@ namespace Melnorel.RenlaZa.Business
             if (!Inicializar()) return;
 
             // Recupera todas as fichas
-            List<FichaPreConta> todasFichas = FichaPreConta.RecuperarTodasFichas();
+            List<Data.FichaPreConta> todasFichas = FichaPreConta.RecuperarTodasFichas();
             // With no tabs at all, the export stops with a notice and writes no file.
             if (Util.IsNullOrEmpty(todasFichas))
             {
@@ -222,7 +222,7 @@ namespace Melnorel.RenlaZa.Business
             int proximoAutoinc = todasFichas.Last().Id + 1;
 
             // Seleciona apenas as fichas que estão ativas atualmente
-            List<FichaPreConta> fichas = todasFichas.Where(f => f.Ativa).ToList();
+            List<Data.FichaPreConta> fichas = todasFichas.Where(f => f.Ativa).ToList();
             // AUTOINCVALUE comes from all tabs, inactive ones included, as the highest Id plus one
             // after sorting: Ids 3, 8 and 15 give 16. Only active tabs are exported, and if none
             // is active the export stops with a notice.
@@ -255,7 +255,7 @@ namespace Melnorel.RenlaZa.Business
 
                 XElement rowdata = new XElement("ROWDATA");
                 bool usarBarraInicial = LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.UsarBarraInicialFicha) == "s";
-                foreach (FichaPreConta fichaLoop in fichas)
+                foreach (Data.FichaPreConta fichaLoop in fichas)
                 {
                     // Unlike event files, the export always uses the barcode and never the padded
                     // Id, with the same exact-"s" slash rule.

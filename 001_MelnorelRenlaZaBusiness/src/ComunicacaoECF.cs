@@ -762,7 +762,7 @@ namespace Melnorel.RenlaZa.Business
 			return true;
 		}
 
-		private static void tratarAjusteHorarioVerao(ReducaoZ ultimaRZ)
+		private static void tratarAjusteHorarioVerao(Data.ReducaoZ ultimaRZ)
 		{
 			// Brings the printer's daylight-saving state in line with
 			// Sistema.VerificarVigenciaHorarioVerao for the printer's current date. It acts only
@@ -941,7 +941,7 @@ namespace Melnorel.RenlaZa.Business
 		///Verifica se o último documento emitido foi uma Redução Z
 		///</summary>
 		///<param name="ultimaRZ">Última RZ no sistema.</param>
-		private static bool verificarSeUltimoDocumentoEmitidoFoiReducaoZ(ReducaoZ ultimaRZ)
+		private static bool verificarSeUltimoDocumentoEmitidoFoiReducaoZ(Data.ReducaoZ ultimaRZ)
 		{
 			int ultimoCOO = 0;
 			// A failed COO read or a COO of 0 counts as "not a closing", so the daylight-saving
@@ -1441,7 +1441,7 @@ namespace Melnorel.RenlaZa.Business
 		/// </summary>
 		/// <param name="valor">Valor do recebimento</param>
 		/// <param name="pagamentos">Informações do pagamento eleito pelo cliente</param>
-		public static RetornoECF ImprimirRecebimentoNaoFiscal(double valor, List<Pagamento> pagamentos, int indiceTotalizadorNaoFiscal, string descricaoTotalizadorNaoFiscal, out bool emitiuComprovanteRecebimentoNaoFiscalEspecifico)
+		public static RetornoECF ImprimirRecebimentoNaoFiscal(double valor, List<Data.Pagamento> pagamentos, int indiceTotalizadorNaoFiscal, string descricaoTotalizadorNaoFiscal, out bool emitiuComprovanteRecebimentoNaoFiscalEspecifico)
 		{
 			return ImprimirRecebimentoNaoFiscal(valor, pagamentos, indiceTotalizadorNaoFiscal, descricaoTotalizadorNaoFiscal, out emitiuComprovanteRecebimentoNaoFiscalEspecifico, false);
 		}
@@ -1451,7 +1451,7 @@ namespace Melnorel.RenlaZa.Business
 		/// </summary>
 		/// <param name="valor">Valor do recebimento</param>
 		/// <param name="pagamentos">Informações do pagamento eleito pelo cliente</param>
-		public static RetornoECF ImprimirRecebimentoNaoFiscal(double valor, List<Pagamento> pagamentos, int indiceTotalizadorNaoFiscal, string descricaoTotalizadorNaoFiscal, out bool emitiuComprovanteRecebimentoNaoFiscalEspecifico, bool comprovanteJaAberto)
+		public static RetornoECF ImprimirRecebimentoNaoFiscal(double valor, List<Data.Pagamento> pagamentos, int indiceTotalizadorNaoFiscal, string descricaoTotalizadorNaoFiscal, out bool emitiuComprovanteRecebimentoNaoFiscalEspecifico, bool comprovanteJaAberto)
 		{
 			// With a totalizer index, prints a non-fiscal receipt through open, item, subtotal,
 			// total, payments and close; a failing step cancels it. Whenever that receipt was not
@@ -1493,7 +1493,7 @@ namespace Melnorel.RenlaZa.Business
 				                bool erroLancamentoPagamentos = false;
 				                // The first payment that fails stops the loop; the payments
 				                // already sent stay on the receipt until it is cancelled below.
-				                foreach (Pagamento pgto in pagamentos)
+				                foreach (Data.Pagamento pgto in pagamentos)
 				                {
 				                    retornoECF = RegistrarFormaPagamento(pgto, true);
 				                    if (!retornoECF.SucessoComando)
@@ -2189,7 +2189,7 @@ namespace Melnorel.RenlaZa.Business
 			return ret;
 		}
 
-		public static RetornoECF RegistrarFormaPagamento(Pagamento pgto, bool naoFiscal)
+		public static RetornoECF RegistrarFormaPagamento(Data.Pagamento pgto, bool naoFiscal)
 		{
 			InformacaoPagamento informacaoPagamento = new InformacaoPagamento();
 			informacaoPagamento.IdentificacaoFormaPagamento = pgto.FormaPagamento.DescricaoECF;

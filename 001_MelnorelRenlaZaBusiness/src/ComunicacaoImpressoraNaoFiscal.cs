@@ -691,7 +691,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="pagamentos"></param>
         /// <param name="msgErro"></param>
-        public static bool ImprimirComprovanteOperacaoNaoFiscal(string descricaoTotalizadorNaoFiscal, double valor, List<Pagamento> pagamentos, out string msgErro)
+        public static bool ImprimirComprovanteOperacaoNaoFiscal(string descricaoTotalizadorNaoFiscal, double valor, List<Data.Pagamento> pagamentos, out string msgErro)
         {
             // The width is read before the configured check, so it is looked up even when the
             // method then returns early.
@@ -725,7 +725,7 @@ namespace Melnorel.RenlaZa.Business
                 textoComandoImpressao += string.Format("{0}{1}\r\n", new string(' ', numeroColunasImpressao - linhaTracos.Length), linhaTracos);
 
                 double totROT = 0;
-                foreach (Pagamento pgto in pagamentos)
+                foreach (Data.Pagamento pgto in pagamentos)
                 {
                     // Each payment line is 39 chars: a 30-char description (padded or shortened),
                     // two spaces and a 7-char amount padded on the left. It is pushed right by the

@@ -44,7 +44,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Enviar Pagamento para Integrador Fiscal MFE
         /// </summary>
-        public static ResultadoMetodo EnviarPagamentoMFE(Venda venda, ref double valorPgto, ClassesFormaPagamento classeFormaPagamento)
+        public static ResultadoMetodo EnviarPagamentoMFE(Data.Venda venda, ref double valorPgto, ClassesFormaPagamento classeFormaPagamento)
         {
             // Starts as a success, and each cancelled or failed step below sets Sucesso to false;
             // later steps check Sucesso before running, so the message of the first failure is the
@@ -364,7 +364,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Obter a base de cálculo do ICMS, somando o valor total dos itens vendidos com tributação que compõe a base.
         /// </summary>
-        private static double obterBaseCalculoICMSProporcionalValorPagamento(Venda venda, double valorPgto)
+        private static double obterBaseCalculoICMSProporcionalValorPagamento(Data.Venda venda, double valorPgto)
         {
             double resultado = 0;
 
@@ -432,13 +432,13 @@ namespace Melnorel.RenlaZa.Business
                 Util.GerarLog(TiposLog.TratarIntegradorFiscal, "Tratar Resposta Fiscal Venda MFE - DetalhePgtoCartao Id: " + detalheCartaoSemRespostaFiscal.FirstOrDefault().Id);
 
                 // Recuperar as vendas sem resposta fiscal
-                IList<Venda> listaVendasSemRespostaFiscal = detalheCartaoSemRespostaFiscal.Select(d => d.Pagamento.Venda).Distinct().ToList();
+                IList<Data.Venda> listaVendasSemRespostaFiscal = detalheCartaoSemRespostaFiscal.Select(d => d.Pagamento.Venda).Distinct().ToList();
                 
                 // With Take(1) the sale list holds a single sale, and this list collects the
                 // details to save for it.
                 List<object> listaDetalheCartaoAtualizar = new List<object>();
 
-                foreach (Venda vendaSemRespostaFiscal in listaVendasSemRespostaFiscal)
+                foreach (Data.Venda vendaSemRespostaFiscal in listaVendasSemRespostaFiscal)
                 {
                     // Marking "0" makes RespostaFiscalMFE non-empty, so the query above never
                     // selects these details again.
@@ -472,7 +472,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Consultar Resposta Fiscal de venda do Integrador Fiscal MFE.
         /// </summary>
-        private static void obterRespostaFiscalVendaMFE(Venda venda)
+        private static void obterRespostaFiscalVendaMFE(Data.Venda venda)
         {
             // Reads only the access key, looking up the sale's fiscal document as a CFeSAT with
             // the same Id; SingleOrDefault gives null when no such row exists.
@@ -489,7 +489,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Realiza o preenchimento da RespostaFiscalMFE do Detalhe de Pagamento da Venda.
         /// </summary>
-        public static void PreencherRespostaFiscalMFE(Venda venda, IList<RetornoIntegradorFiscal> listaRetornoIntegrador)
+        public static void PreencherRespostaFiscalMFE(Data.Venda venda, IList<RetornoIntegradorFiscal> listaRetornoIntegrador)
         {
             // With the fiscal integrator off, nothing is matched, saved or rescheduled.
             if (!Sistema.IntegradorFiscalAtivo) return;
@@ -559,11 +559,11 @@ namespace Melnorel.RenlaZa.Business
         /// started 16 days ago is given up, while one started 2 days ago is retried after 10
         /// minutes, also subject to the 2-minute throttle.
         /// </summary>
-        private static void adiarNovaTentativaObterRespostaFiscal(Venda venda)
+        private static void adiarNovaTentativaObterRespostaFiscal(Data.Venda venda)
         {
             List<object> detalhesCartaoAtualizar = new List<object>();
 
-            foreach (Pagamento pagamento in venda.Pagamentos)
+            foreach (Data.Pagamento pagamento in venda.Pagamentos)
             {
                 if (pagamento.DetalhePgtoCartao == null) continue;
 

@@ -88,7 +88,7 @@ namespace Melnorel.RenlaZa.Business
         /// zero, contingency is off, the send protocol is discarded and the emission time is the
         /// current moment.
         /// </summary>
-        public static string GerarJsonMIDe(Venda venda, ref string textoComplementar, ref string textoFisco, TiposDocumentoFiscal tipoDocumentoFiscal)
+        public static string GerarJsonMIDe(Data.Venda venda, ref string textoComplementar, ref string textoFisco, TiposDocumentoFiscal tipoDocumentoFiscal)
         {
             string protocoloEnvio;
             return gerarJsonMIDe(venda, ref textoComplementar, ref textoFisco, 0, 0, tipoDocumentoFiscal, false, out protocoloEnvio, DateTime.Now);
@@ -471,7 +471,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Gera arquivo Json da nota e envia ao servidor MIDe. A resposta desse servidor, caso exista, retorna um objeto NFCe contendo os dados referentes ao retorno desse servidor.
         /// </summary>
-        public static Data.NFCe SolicitarAutorizacaoNFCe(Venda venda, ref string textoComplementar, ref string textoFisco, short serieNota, long numeroNota, bool emitirNFCeEmContingencia, out string msgErro, TiposDocumentoFiscal tipoDocumento, DateTime dataHoraEmissao)
+        public static Data.NFCe SolicitarAutorizacaoNFCe(Data.Venda venda, ref string textoComplementar, ref string textoFisco, short serieNota, long numeroNota, bool emitirNFCeEmContingencia, out string msgErro, TiposDocumentoFiscal tipoDocumento, DateTime dataHoraEmissao)
         {
             // These log lines run only when ExecutandoAplicativoPOSWiFi is set and do not affect
             // the result.

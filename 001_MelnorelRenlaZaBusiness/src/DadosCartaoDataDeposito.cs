@@ -9,7 +9,7 @@ namespace Melnorel.RenlaZa.Business
 
     public class DadosCartaoDataDeposito
     { 
-        public Cartao Cartao { get; set; }
+        public Data.Cartao Cartao { get; set; }
 
         public DateTime DataDepositoCalculada { get; set; }
     }

@@ -15,7 +15,7 @@ namespace Melnorel.RenlaZa.Business
     /// </summary>
     public class DadosChequeImpressao
     {
-        public Banco Banco { get; set; }
+        public Data.Banco Banco { get; set; }
         public string Numero { get; set; }
         public double Valor { get; set; }
         public DateTime DataDeposito { get; set; }
@@ -32,7 +32,7 @@ namespace Melnorel.RenlaZa.Business
         /// construtor para instanciar de um cheque comun
         /// </summary>
         /// <param name="cheque"></param>
-        public DadosChequeImpressao(Cheque cheque)
+        public DadosChequeImpressao(Data.Cheque cheque)
         {
             Banco = cheque.Banco;
             Numero = cheque.NumeroCheque;

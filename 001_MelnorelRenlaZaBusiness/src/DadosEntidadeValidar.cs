@@ -30,12 +30,12 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// These backing fields start null; at most one of them is filled by the main constructor.
         /// </summary>
-        private Produto produto = null;
-        public Produto Produto { get => produto; set => produto = value; }
-        private Servico servico = null;
-        public Servico Servico { get => servico; set => servico = value; }
-        private Bico bico = null;
-        public Bico Bico { get => bico; set => bico = value; }
+        private Data.Produto produto = null;
+        public Data.Produto Produto { get => produto; set => produto = value; }
+        private Data.Servico servico = null;
+        public Data.Servico Servico { get => servico; set => servico = value; }
+        private Data.Bico bico = null;
+        public Data.Bico Bico { get => bico; set => bico = value; }
         private AbastecimentoPendente abastecimentoPendente = null;
         public AbastecimentoPendente AbastecimentoPendente { get => abastecimentoPendente; set => abastecimentoPendente = value; }
 
@@ -65,11 +65,11 @@ namespace Melnorel.RenlaZa.Business
             // Produto with a Bico object leaves every typed property null, and types outside these
             // four also leave all of them null.
             if (tipoEntidade == TiposEntidadeItemVenda.Produto)
-                this.Produto = entidade as Produto;
+                this.Produto = entidade as Data.Produto;
             else if (tipoEntidade == TiposEntidadeItemVenda.Servico)
-                this.Servico = entidade as Servico;
+                this.Servico = entidade as Data.Servico;
             else if (tipoEntidade == TiposEntidadeItemVenda.Bico)
-                this.Bico = entidade as Bico;
+                this.Bico = entidade as Data.Bico;
             else if (tipoEntidade == TiposEntidadeItemVenda.AbastecimentoPendente)
                 this.AbastecimentoPendente = entidade as AbastecimentoPendente;
         }

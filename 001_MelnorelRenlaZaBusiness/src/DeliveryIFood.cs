@@ -315,7 +315,7 @@ namespace Melnorel.RenlaZa.Business
             else
             {
                 // At least one card must be linked to that manager.
-                IList<Cartao> listaCartoes = Cartao.RecuperarListaCartoes(gTEF.Id);
+                IList<Data.Cartao> listaCartoes = Cartao.RecuperarListaCartoes(gTEF.Id);
 
                 if (listaCartoes.IsNullOrEmpty())
                 {
@@ -452,7 +452,7 @@ namespace Melnorel.RenlaZa.Business
         {
             IList<PedidoIFood> response = new List<PedidoIFood>();
 
-            FichaPreConta preConta;
+            Data.FichaPreConta preConta;
 
             Util.GerarLog(TiposLog.Integracao, "IFood - vai buscar pedidos");
 
@@ -471,7 +471,7 @@ namespace Melnorel.RenlaZa.Business
                     {
                         string codigoPedido = e.CorrelationID.Length > 0 ? e.CorrelationID : "";
                         // busca se o código de pedido já foi inserido no BD do CF Win ...
-                        preConta = Sistema.Sessao.QueryOver<FichaPreConta>().Where(f => f.CodigoBarras == codigoPedido && f.ReservadaParaIntegradorExterno).SingleOrDefault();
+                        preConta = Sistema.Sessao.QueryOver<Data.FichaPreConta>().Where(f => f.CodigoBarras == codigoPedido && f.ReservadaParaIntegradorExterno).SingleOrDefault();
 
                         // caso o código do pedido já tenha sido inserido ou o código do pedido está incorreto, pula
                         if (preConta != null || codigoPedido.IsNullOrEmpty())
@@ -514,8 +514,8 @@ namespace Melnorel.RenlaZa.Business
             if (pedidos.IsNullOrEmpty())
                 return refPedidos;
 
-            FichaPreConta ficha = null;
-            PreConta preConta = null;
+            Data.FichaPreConta ficha = null;
+            Data.PreConta preConta = null;
             List<ComandoBD> comandos = new List<ComandoBD>();
 
             // caso tenha pedido inicia processamento para fazer a inserção ...
@@ -545,7 +545,7 @@ namespace Melnorel.RenlaZa.Business
                     // New pre-bill marked as coming from the delivery integrator, with the full
                     // order reference as document number and the consumer data copied from the
                     // order.
-                    preConta = new PreConta();
+                    preConta = new Data.PreConta();
                     preConta.IntegradorPreConta = IntegradoresPreConta.DELIVERY;
                     preConta.NumeroDocumentoIntegrador = p.reference;
                     preConta.DataHoraInicioOperacaoCPU = p.createdAt;
@@ -553,7 +553,7 @@ namespace Melnorel.RenlaZa.Business
                     preConta.Endereco_Consumidor = p.deliveryAddress != null ? p.deliveryAddress.ToString() : "";
                     preConta.CPF_CNPJ_Consumidor = p.customer.CPFCNPJ != "" ? p.customer.CPFCNPJ : "";
                     // Links a registered client only when one matches the consumer's CPF/CNPJ.
-                    preConta.Cliente = (Pessoa)Cliente.RecuperarPorCPF_CNPJ(preConta.CPF_CNPJ_Consumidor);
+                    preConta.Cliente = (Data.Pessoa)Cliente.RecuperarPorCPF_CNPJ(preConta.CPF_CNPJ_Consumidor);
                     preConta.Situacao = Data.Enum.SituacoesVenda.Aberta;
                     // Items are numbered from 1 in the order they arrive.
                     short numItem = 0;
@@ -648,7 +648,7 @@ namespace Melnorel.RenlaZa.Business
                         // The ticket is reserved for the external integrator and closed with this
                         // pre-bill. Its bar code holds the order reference that buscarPedidos
                         // checks on later cycles.
-                        ficha = new FichaPreConta();
+                        ficha = new Data.FichaPreConta();
                         ficha.Id = Util.ToInt32(p.shortReference);
                         ficha.CodigoBarras = p.reference;
                         ficha.Ativa = true;
@@ -679,7 +679,7 @@ namespace Melnorel.RenlaZa.Business
                                 detalhe.TipoPagamentoTEF = TiposPagamentoTEF.tpDEBIT_CARD_PAYMENT;
 
                             // Every payment uses the default delivery-card payment method.
-                            FormaPagamento fp = FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CARTAO_DELIVERY);
+                            Data.FormaPagamento fp = FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CARTAO_DELIVERY);
 
                             Pagamento.AdicionarPagamento(preConta, fp, null, preConta.ValorTotalLiquido, null, detalhe);
                         }

@@ -320,7 +320,7 @@ namespace Melnorel.RenlaZa.Business
             if (Util.IsNullOrEmpty(pedidos)) return;
 
             Data.FichaPreConta fichaPreConta = null;
-            PreConta preContaGerada = null;
+            Data.PreConta preContaGerada = null;
             List<ComandoBD> comandos = new List<ComandoBD>();
 
             if (!Util.IsNullOrEmpty(pedidos))
@@ -338,7 +338,7 @@ namespace Melnorel.RenlaZa.Business
                         continue;
                     }
 
-                    preContaGerada = new PreConta();
+                    preContaGerada = new Data.PreConta();
                     preContaGerada.IntegradorPreConta = IntegradoresPreConta.IFoodMercado;
 
                     // Dados principais preconta

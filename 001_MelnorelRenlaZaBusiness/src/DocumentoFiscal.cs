@@ -241,9 +241,9 @@ namespace Melnorel.RenlaZa.Business
 
                 // Only Cliente and ClienteAvulso are read; any other object leaves the document,
                 // UF and rural-producer flag empty, so only the defaults below apply.
-                if (cliente is Cliente)
+                if (cliente is Data.Cliente)
                 {
-                    Cliente clienteRec = (Cliente)cliente;
+                    Data.Cliente clienteRec = (Data.Cliente)cliente;
                     numeroCPFCNPJ = clienteRec.NumeroCPFCNPJ;
                     isProdutorRural = clienteRec.IsProdutorRural;
                     if (clienteRec.EnderecoPrincipal != null && clienteRec.EnderecoPrincipal.Cidade != null)
@@ -251,9 +251,9 @@ namespace Melnorel.RenlaZa.Business
                         dadosClienteUF = clienteRec.EnderecoPrincipal.Cidade.UF;
                     }
                 }
-                else if (cliente is ClienteAvulso)
+                else if (cliente is Data.ClienteAvulso)
                 {
-                    ClienteAvulso clienteAvulso = (ClienteAvulso)cliente;
+                    Data.ClienteAvulso clienteAvulso = (Data.ClienteAvulso)cliente;
                     numeroCPFCNPJ = clienteAvulso.NumeroCPFCNPJ;
                     isProdutorRural = clienteAvulso.IsProdutorRural;
                     if (clienteAvulso.Cidade != null)
@@ -331,7 +331,7 @@ namespace Melnorel.RenlaZa.Business
                 }
 
                 // Não identificou o cliente.
-                if (cliente == null || (cliente is Cliente && ((Cliente)cliente).ValidarClientePreferencialConsumidor()))
+                if (cliente == null || (cliente is Data.Cliente && ((Data.Cliente)cliente).ValidarClientePreferencialConsumidor()))
                 {
                     // Unlike the earlier failures, these set the result and fall through to the
                     // final return; there is nothing after them, so the outcome is the same.
@@ -379,11 +379,11 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="venda">Venda para verificar o cliente.</param>
         /// <returns>Se deve deve usar a CFOP 5922 na NF-e.</returns>
-        public static bool VerificarNFeCFOP5922(Venda venda)
+        public static bool VerificarNFeCFOP5922(Data.Venda venda)
         {
             bool temPermissao = false;
 
-            Cliente clienteNfe = venda.Cliente as Cliente;
+            Data.Cliente clienteNfe = venda.Cliente as Data.Cliente;
             // Only a saved registered customer (Id > 0) can be on the list; walk-in customers
             // never qualify.
             if (clienteNfe != null && clienteNfe.Id > 0)

@@ -110,7 +110,7 @@ namespace Melnorel.RenlaZa.Business
 						estoqueCombustivelInicioDiaRegistrado = new EstoqueCombustivelInicioDia();
 						// Only the Id is set, giving the new record a reference to the fuel
 						// without loading it.
-						estoqueCombustivelInicioDiaRegistrado.Combustivel = new Combustivel { Id = estoquesTanqueCombustivel.First().IdCombustivel };
+						estoqueCombustivelInicioDiaRegistrado.Combustivel = new Data.Combustivel { Id = estoquesTanqueCombustivel.First().IdCombustivel };
 					}
 					else if (estoqueCombustivelInicioDiaRegistrado.DataHoraPrimeiroDocumentoECFEstabelecimento.Date == dataHoraEmissaoDocumentoECF.Date
 						//caso já exista, verifico se a data é a mesma do documento atual E se a data do registro é menor que do documento atual.

@@ -206,7 +206,7 @@ namespace Melnorel.RenlaZa.Business
         /// passed, the recalculation skips the age and not-yet-open checks that only apply when it
         /// has to look up the last cash shift itself.
         /// </summary>
-        public static void ExecutarTratamentosEstoqueCombustivel_AberturaCaixa(Caixa caixa, bool entrandoEmCaixaJaAberto)
+        public static void ExecutarTratamentosEstoqueCombustivel_AberturaCaixa(Data.Caixa caixa, bool entrandoEmCaixaJaAberto)
         {
             //Se o caixa já estiver aberto (ex: outro PDV já haviam aberto antes) e já houver movimento dos bicos,
             //Então sai do método
@@ -526,7 +526,7 @@ namespace Melnorel.RenlaZa.Business
         /// during replication. The age and not-yet-open checks below run only when no caixa is
         /// passed in.
         /// </summary>
-        public static void RecalcularBaseCalculoEstoqueTanque(Caixa ultimoCaixa, DateTime dataMovimentoEvento, short turnoMovimentoEvento, Tanque tanque, Melnorel.RenlaZa.Data.Enum.TiposMotivoRecalculoEstoqueTanque motivoRecalculo, bool processandoReplicacao)
+        public static void RecalcularBaseCalculoEstoqueTanque(Data.Caixa ultimoCaixa, DateTime dataMovimentoEvento, short turnoMovimentoEvento, Tanque tanque, Melnorel.RenlaZa.Data.Enum.TiposMotivoRecalculoEstoqueTanque motivoRecalculo, bool processandoReplicacao)
         {
             var tipoLog = TiposLog.Erro;
             if (processandoReplicacao) tipoLog = TiposLog.Replicacao;
@@ -739,7 +739,7 @@ namespace Melnorel.RenlaZa.Business
                                             Util.ToString(et.EncerranteFinal, "0.000", '.'), DateTime.Now, et.DataMovimento, et.Turno, et.Bico.Id), TipoComandoBD.Atualizar));
         }
 
-        internal static void PrepararComandoAtualizacaoMovimentoCombustivel_VendaSemAutomacao(ref List<ComandoBD> comandos, Venda venda, ItemVenda itemVenda, bool cancelamentoVenda)
+        internal static void PrepararComandoAtualizacaoMovimentoCombustivel_VendaSemAutomacao(ref List<ComandoBD> comandos, Data.Venda venda, ItemVenda itemVenda, bool cancelamentoVenda)
         {
             // Adds the item's quantity to the hand-counted sales of the sale's cash date and
             // shift, negated on cancellation: 30.5 adds 30.500 and its cancellation adds -30.500.

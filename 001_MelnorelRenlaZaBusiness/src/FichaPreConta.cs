@@ -122,7 +122,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="conveniado"></param>
         /// <param name="placaVeiculo"></param>
         /// <returns></returns>
-        public static List<Data.FichaPreConta> RecuperarFichasDeClienteConveniadoPlaca(Cliente cliente, Conveniado conveniado, string placaVeiculo)
+        public static List<Data.FichaPreConta> RecuperarFichasDeClienteConveniadoPlaca(Data.Cliente cliente, Data.Conveniado conveniado, string placaVeiculo)
         {
             // The outer join exposes the pre-bill's fields under the alias PreConta. The optional
             // filters below are combined with OR, and the result is then limited to tickets in the

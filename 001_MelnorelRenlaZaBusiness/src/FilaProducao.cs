@@ -27,7 +27,7 @@ namespace Melnorel.RenlaZa.Business
 		/// in three stages: group new items by queue, rewrite still-pending orders that hold
 		/// changed items, then hand off to delivery control.
 		/// </summary>
-		public static void EnviarOrdemProducao(FichaPreConta fichaPreConta, ref List<ComandoBD> comandosBD)
+		public static void EnviarOrdemProducao(Data.FichaPreConta fichaPreConta, ref List<ComandoBD> comandosBD)
 		{
 			FilaImpressao filaImpressao = null;
 			IDictionary<FilaImpressao, ISet<ItemPreConta>> dicionarioFilasOrdemProducao = new Dictionary<FilaImpressao, ISet<ItemPreConta>>();
@@ -196,7 +196,7 @@ namespace Melnorel.RenlaZa.Business
 		/// Adds delivery-control slips: one consolidated slip for changed items of the current
 		/// service round, and a full reprint of every earlier round that had a changed item.
 		/// </summary>
-		private static void enviarControleEntrega(FichaPreConta fichaPreConta, ref List<ComandoBD> comandosBD)
+		private static void enviarControleEntrega(Data.FichaPreConta fichaPreConta, ref List<ComandoBD> comandosBD)
 		{
 			FilaImpressao filaImpressao = null, filaControleEntrega = null;
 			OrdemProducao ordemProducao = new OrdemProducao();
@@ -313,7 +313,7 @@ namespace Melnorel.RenlaZa.Business
 		/// Renders an order as fixed-width text with the tab header, terminal line, timestamp, a
 		/// column header, active items with their notes, and then a separate cancelled-items block.
 		/// </summary>
-		private static string formatarTextoOrdemProducao(OrdemProducao ordemProducao, FichaPreConta fichaPreConta, bool alteracao, int numeroColunasImpressao, bool controleEntrega)
+		private static string formatarTextoOrdemProducao(OrdemProducao ordemProducao, Data.FichaPreConta fichaPreConta, bool alteracao, int numeroColunasImpressao, bool controleEntrega)
 		{
 			var sb = new StringBuilder();
 			var sbItemInvalido = new StringBuilder();
@@ -404,7 +404,7 @@ namespace Melnorel.RenlaZa.Business
 					// Inclui a observação referente ao item
 					sb.Append("".PadLeft(5))
 						.AppendLine(Util.FormatarTextoImpressao("OBS: " + item.Observacao.Trim().Trim(new char[] {'\r', '\n'}),
-							FormatacoesTextoImpressao.TamanhoFonteGrande));
+							FormatacoesTextoImpressao.Expandido));
 				}
 
 				// Inclui o espaçamento ao final das informações do item
@@ -434,7 +434,7 @@ namespace Melnorel.RenlaZa.Business
 					sbItemInvalido.Append(item.Quantidade.ToString().PadLeft(6)).Append("  ");
 					sbItemInvalido.Append(item.DescricaoItem);
 
-					sb.AppendLine(Util.FormatarTextoImpressao(sbItemInvalido.ToString(), FormatacoesTextoImpressao.TamanhoFonteGrande));
+					sb.AppendLine(Util.FormatarTextoImpressao(sbItemInvalido.ToString(), FormatacoesTextoImpressao.Expandido));
 				}
 			}
 
@@ -490,11 +490,11 @@ namespace Melnorel.RenlaZa.Business
 					List<ColunaGridSelecao> lstcolSelecao = new List<ColunaGridSelecao>();
 
 					lstcolSelecao.Clear();
-					lstcolSelecao.Add(new ColunaGridSelecao("NumeroItem", "#", 25, TiposCampoPesquisa.Numerico, (int)Alinhamento.Esquerda));
-					lstcolSelecao.Add(new ColunaGridSelecao("CodigoFiscal", "Código", 70, TiposCampoPesquisa.Numerico, (int)Alinhamento.Esquerda));
-					lstcolSelecao.Add(new ColunaGridSelecao("DescricaoItem", "Descrição", 280, TiposCampoPesquisa.Texto, (int)Alinhamento.Esquerda));
-					lstcolSelecao.Add(new ColunaGridSelecao("Quantidade", "Qtd", 60, TiposCampoPesquisa.Numerico, (int)Alinhamento.Justificado));
-					lstcolSelecao.Add(new ColunaGridSelecao("ValorTotal", "Valor", 70, TiposCampoPesquisa.Monetario, (int)Alinhamento.Centro));
+					lstcolSelecao.Add(new ColunaGridSelecao("NumeroItem", "#", 25, TiposCampoPesquisa.Numerico, (int)AlinhamentoTexto.Esquerda));
+					lstcolSelecao.Add(new ColunaGridSelecao("CodigoFiscal", "Código", 70, TiposCampoPesquisa.Numerico, (int)AlinhamentoTexto.Esquerda));
+					lstcolSelecao.Add(new ColunaGridSelecao("DescricaoItem", "Descrição", 280, TiposCampoPesquisa.Texto, (int)AlinhamentoTexto.Esquerda));
+					lstcolSelecao.Add(new ColunaGridSelecao("Quantidade", "Qtd", 60, TiposCampoPesquisa.Numerico, (int)AlinhamentoTexto.Justificado));
+					lstcolSelecao.Add(new ColunaGridSelecao("ValorTotal", "Valor", 70, TiposCampoPesquisa.Monetario, (int)AlinhamentoTexto.Centralizado));
 
 					retorno = CacheDados.ComunicacaoUsuario.ApresentarGridSelecao("Observação/Preferência", lstcolSelecao, itensValidos, "Selecione um item para incluir uma observação", false);
 
@@ -538,7 +538,7 @@ namespace Melnorel.RenlaZa.Business
 		/// route for its level-2 group, the product's own queue, then the level-2 group's queue,
 		/// reloaded from the database when it is missing or has Id zero or less.
 		/// </summary>
-		public static FilaImpressao ObterFilaImpressaoProduto(Produto produto)
+		public static FilaImpressao ObterFilaImpressaoProduto(Data.Produto produto)
 		{
 			FilaImpressao filaImpressao = null;
 
@@ -688,7 +688,7 @@ namespace Melnorel.RenlaZa.Business
 
 					// Creates the tab's PreConta when missing so the note is available to
 					// formatarTextoOrdemProducao, which reads it from there.
-					if(PDV.FichaEmEdicao.PreConta == null) PDV.FichaEmEdicao.PreConta = new PreConta();
+					if(PDV.FichaEmEdicao.PreConta == null) PDV.FichaEmEdicao.PreConta = new Data.PreConta();
 					PDV.FichaEmEdicao.PreConta.ObservacaoPreConta = obs;
 				}
 			}

@@ -1167,7 +1167,7 @@ namespace Melnorel.RenlaZa.Business
 				{
 					if (itemNaoTratado.Bico.Tanque == null)
 					{
-						var bico = Sistema.Sessao.QueryOver<Bico>().Where(b => b.Id == itemNaoTratado.Bico.Id).Take(1).SingleOrDefault();
+						var bico = Sistema.Sessao.QueryOver<Data.Bico>().Where(b => b.Id == itemNaoTratado.Bico.Id).Take(1).SingleOrDefault();
 						itemNaoTratado.Bico = bico;
 					}
                     vtiposIdentificador = TiposEntidadeItemVenda.Bico;
@@ -1457,11 +1457,11 @@ namespace Melnorel.RenlaZa.Business
 			// can be non-null on entry.
 			Data.Produto produto = tipoEntidade == TiposEntidadeItemVenda.Produto ? entidade as Data.Produto : null;
 
-			Servico servico = tipoEntidade == TiposEntidadeItemVenda.Servico ? entidade as Servico : null;
+			Data.Servico servico = tipoEntidade == TiposEntidadeItemVenda.Servico ? entidade as Data.Servico : null;
 
-			Bico bico = tipoEntidade == TiposEntidadeItemVenda.Bico ? entidade as Bico : null;
+			Data.Bico bico = tipoEntidade == TiposEntidadeItemVenda.Bico ? entidade as Data.Bico : null;
 
-			ComboMix comboMix = tipoEntidade == TiposEntidadeItemVenda.ComboMix ? entidade as ComboMix : null;
+			Data.ComboMix comboMix = tipoEntidade == TiposEntidadeItemVenda.ComboMix ? entidade as Data.ComboMix : null;
 
 			Data.Combustivel combustivel = null;
 			AbastecimentoPendente abastPendente = tipoEntidade == TiposEntidadeItemVenda.AbastecimentoPendente ? entidade as AbastecimentoPendente : null;
@@ -1531,7 +1531,7 @@ namespace Melnorel.RenlaZa.Business
 				// returns false, without a message.
 				if((produto.ProdutoNivel1 != null && produto.ProdutoNivel1.Tipo == "L") && venda != null)
 				{
-					Pessoa pessoa = venda.Conveniado;
+					Data.Pessoa pessoa = venda.Conveniado;
                     string nomePessoa = "conveniado";
                     if (pessoa == null) { pessoa = venda.Cliente; nomePessoa = "cliente"; }
                     
@@ -1982,7 +1982,7 @@ namespace Melnorel.RenlaZa.Business
 					try
 					{
 						abastPendente = Sistema.Sessao.QueryOver<AbastecimentoPendente>().Where(a => a.Id == itemPreConta.AbastecimentoPendente.Id).Take(1).SingleOrDefault();
-						abastPendente.Funcionario = Sistema.Sessao.QueryOver<Funcionario>().Where(f => f.Id == abastPendente.Funcionario.Id).Take(1).SingleOrDefault();
+						abastPendente.Funcionario = Sistema.Sessao.QueryOver<Data.Funcionario>().Where(f => f.Id == abastPendente.Funcionario.Id).Take(1).SingleOrDefault();
 					}
 					catch
 					{
@@ -2186,7 +2186,7 @@ namespace Melnorel.RenlaZa.Business
 			itemVenda.BloquearPagamentoCreditoCheque = PDV.DadosProximoItemVenda.BloquearPagamentoCreditoCheque;
 			itemVenda.PrecoFaturamento = itemVendido.ItemVenda.PrecoFaturamento;
 			itemVenda.NumeroTerminal = itemVendido.ItemVenda.NumeroTerminal;
-			Funcionario funcionario = PDV.DadosProximoItemVenda.Atendente;
+			Data.Funcionario funcionario = PDV.DadosProximoItemVenda.Atendente;
 			// The attendant comes from the pending fueling first, then from the ticket item for
 			// ticket-origin items, and last from the next-item defaults.
 			if (abastPendente != null && abastPendente.Funcionario != null && abastPendente.Funcionario.Id > 0)

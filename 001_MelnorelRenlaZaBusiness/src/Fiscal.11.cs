@@ -43,7 +43,7 @@ namespace Melnorel.RenlaZa.Business
                 // Product rows have twenty-one hashed fields, from Id through
                 // TipoKitProdutosNumerico. No date or ECF property is set, so this entry has only
                 // the Id and hash links.
-                tipoClasse = typeof(Produto);
+                tipoClasse = typeof(Data.Produto);
                 // Every entry in this method shares these values: IdIndicadorInsercao 0,
                 // CalcularHashCodeLinhaTabela true and CalcularHashCodeFaixaTabela true.
                 // Type.GetProperty looks up a public property by exact, case-sensitive name. It
@@ -95,7 +95,7 @@ namespace Melnorel.RenlaZa.Business
                 // Service rows hash eleven fields. The promotional price is named
                 // PrecoVendaPromocao here but PrecoVendaPromocional in the product list. Each list
                 // must match its own class's property names exactly, not a neighbouring list.
-                tipoClasse = typeof(Servico);
+                tipoClasse = typeof(Data.Servico);
                 // IdTabela stores the int value of one member of TipoPrincipalDadosRelacionados.
                 // Every entry in this method uses a different member, so the stored ids differ as
                 // long as those members have different values. The cast runs once, when the record
@@ -133,7 +133,7 @@ namespace Melnorel.RenlaZa.Business
 
                 // Fuel rows hash twelve fields, among them ServicoNivel1, IAT, CT, CTO and Tipo.
                 // Like the product and service entries, this one sets no date or ECF property.
-                tipoClasse = typeof(Combustivel);
+                tipoClasse = typeof(Data.Combustivel);
                 // The initializer assigns members in the order written. Apart from naming,
                 // NomeObjetoPlural is the only member whose text changes from entry to entry. Here
                 // it carries an accented character, so anything comparing it must handle non-ASCII
@@ -240,7 +240,7 @@ namespace Melnorel.RenlaZa.Business
                 // DataMovimentoECF, and PropriedadeECF, pointing at ECF. Both properties are also
                 // in the hashed list, so changing a sale's movement date or its ECF changes the
                 // row hash too.
-                tipoClasse = typeof(Venda);
+                tipoClasse = typeof(Data.Venda);
                 // Sixteen fields are hashed, including the NumeroCRO, NumeroCCF and NumeroCOO
                 // counters and three consumer fields. Cliente and ClienteAvulso are both listed,
                 // so the hash covers both of those properties whichever one a sale uses.
@@ -331,7 +331,7 @@ namespace Melnorel.RenlaZa.Business
 
                 // Company rows hash thirteen fields, covering identity, tax registrations,
                 // address, phone and NumeroEstabelecimento. There is no date or ECF link.
-                tipoClasse = typeof(Empresa);
+                tipoClasse = typeof(Data.Empresa);
                 // NomeTabela is written out as a literal, not derived from the class. Each entry's
                 // string must match the stored table name on its own, whatever the class is
                 // called.
@@ -465,7 +465,7 @@ namespace Melnorel.RenlaZa.Business
                 // used by sales, and link the device through ECF. Both names are in the eighteen
                 // hashed fields, alongside the firmware data, totals and the COOInicial and
                 // COOFinal counters.
-                tipoClasse = typeof(ReducaoZ);
+                tipoClasse = typeof(Data.ReducaoZ);
                 // Each date link names the property its own class actually exposes, so the date
                 // links of different tables can refer to differently named properties.
                 infoControleAlteracaoDadosTabela = new InfoControleAlteracaoDadosTabela
@@ -652,7 +652,7 @@ namespace Melnorel.RenlaZa.Business
                 // Payment rows set the date and ECF links, but neither property is in the eight
                 // hashed fields. The hash covers the Venda, Receita and Quitacao links, so every
                 // one of the three properties takes part whatever a given row holds.
-                tipoClasse = typeof(Pagamento);
+                tipoClasse = typeof(Data.Pagamento);
                 // IdCondicaoPagamento is listed as a field name, which makes it part of the
                 // payment hash next to Valor, ValorTroco and FormaPagamento.
                 infoControleAlteracaoDadosTabela = new InfoControleAlteracaoDadosTabela
@@ -686,7 +686,7 @@ namespace Melnorel.RenlaZa.Business
 
                 // Payment-method rows hash five fields: Id, Ordem, Descricao, ClasseNumerica and
                 // DescricaoECF. There is no date or ECF link.
-                tipoClasse = typeof(FormaPagamento);
+                tipoClasse = typeof(Data.FormaPagamento);
                 // The record is built from the FormaPagamento type, so its Id and HashCodePAFECF
                 // lookups are independent of those on Pagamento.
                 infoControleAlteracaoDadosTabela = new InfoControleAlteracaoDadosTabela
@@ -714,7 +714,7 @@ namespace Melnorel.RenlaZa.Business
 
                 // Person rows hash six identity fields, from Codigo and Nome to the CPF/CNPJ and
                 // RG/IE numbers. There is no date or ECF link.
-                tipoClasse = typeof(Pessoa);
+                tipoClasse = typeof(Data.Pessoa);
                 // The person list holds six names. The walk-in customer list that follows covers
                 // similar identity names plus full address and contact data.
                 infoControleAlteracaoDadosTabela = new InfoControleAlteracaoDadosTabela
@@ -744,7 +744,7 @@ namespace Melnorel.RenlaZa.Business
 
                 // Walk-in customer rows hash eighteen fields, including address parts, two phone
                 // type/number pairs and Email. There is no date or ECF link.
-                tipoClasse = typeof(ClienteAvulso);
+                tipoClasse = typeof(Data.ClienteAvulso);
                 // Although ClienteAvulso appears as a hashed name in the sale list, this entry
                 // describes the walk-in customer table itself, keyed by its own class.
                 infoControleAlteracaoDadosTabela = new InfoControleAlteracaoDadosTabela
@@ -821,7 +821,7 @@ namespace Melnorel.RenlaZa.Business
                 // Settlement rows set date and ECF links without a NomeGeneratorID. Both linked
                 // properties are among the twelve hashed fields, which also include NumeroCOO,
                 // NumeroCONF, IdRecibo and ValorHaverGerado.
-                tipoClasse = typeof(Quitacao);
+                tipoClasse = typeof(Data.Quitacao);
                 // Cliente is hashed as a link, and NumeroCPFCNPJ is hashed as a separate field.
                 // Both properties feed the settlement hash.
                 infoControleAlteracaoDadosTabela = new InfoControleAlteracaoDadosTabela
@@ -1025,7 +1025,7 @@ namespace Melnorel.RenlaZa.Business
                 // Nozzle rows hash twelve fields, including DataMovimentoDesativacao and
                 // TurnoDesativacao. No date link is set, so the deactivation date is protected by
                 // the hash but is not the entry's date link.
-                tipoClasse = typeof(Bico);
+                tipoClasse = typeof(Data.Bico);
                 // The hashed names include Tanque and Bomba, so a nozzle's hash covers the tank
                 // and pump it is linked to.
                 infoControleAlteracaoDadosTabela = new InfoControleAlteracaoDadosTabela
@@ -1062,7 +1062,7 @@ namespace Melnorel.RenlaZa.Business
                 // Nozzle maintenance rows use DataMovimento as their date link and set no ECF
                 // link. DataMovimento is among the seventeen hashed fields, which also cover the
                 // technician and seal data and the meter readings before and after.
-                tipoClasse = typeof(ManutencaoBico);
+                tipoClasse = typeof(Data.ManutencaoBico);
                 // NumeroPDV is a hashed field here, but it is not registered as an ECF link. Only
                 // PropriedadeECF supplies one.
                 infoControleAlteracaoDadosTabela = new InfoControleAlteracaoDadosTabela
@@ -1104,7 +1104,7 @@ namespace Melnorel.RenlaZa.Business
                 // Customer-account rows use DataHoraInicioOperacaoCPU as their date link. That
                 // property is also hashed, along with SituacaoNumerica, the consumer fields and
                 // RelatorioConferenciaPreConta, eight names in all.
-                tipoClasse = typeof(PreConta);
+                tipoClasse = typeof(Data.PreConta);
                 // No ECF link is set, unlike the sale entry that shares several of these hashed
                 // names.
                 infoControleAlteracaoDadosTabela = new InfoControleAlteracaoDadosTabela
@@ -1180,7 +1180,7 @@ namespace Melnorel.RenlaZa.Business
 
                 // Slip rows hash five fields: Id, CodigoBarras, Situacao, PreConta and Ativa.
                 // There is no date or ECF link.
-                tipoClasse = typeof(FichaPreConta);
+                tipoClasse = typeof(Data.FichaPreConta);
                 // The PreConta name links each slip to its customer account within the hash, as
                 // the item entry above does.
                 infoControleAlteracaoDadosTabela = new InfoControleAlteracaoDadosTabela

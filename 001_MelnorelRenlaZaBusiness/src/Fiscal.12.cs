@@ -22,9 +22,6 @@ using Melnorel.RenlaZa.DAO;
 using System.Threading;
 using Melnorel.RenlaZa.ECF;
 using System.Transactions;
-using Melnorel.RenlaZa.ECF.Enum;
-using Melnorel.RenlaZa.Reports.DataSources;
-using Escopos = Melnorel.RenlaZa.Data.Enum.Escopos;
 using System.IO;
 
 namespace Melnorel.RenlaZa.Business
@@ -587,7 +584,7 @@ namespace Melnorel.RenlaZa.Business
             foreach (string nSerie in numerosSerie)
                 _identificacaoPAFECF.AppendLine(nSerie);
 
-            Melnorel.RenlaZa.ECF.ComunicacaoECF.ImprimirRelatorioGerencial(IndiceTipoRelatorioGerencialIdentificacaoPAFECF, _identificacaoPAFECF.ToString());
+            ComunicacaoECF.ImprimirRelatorioGerencial(IndiceTipoRelatorioGerencialIdentificacaoPAFECF, _identificacaoPAFECF.ToString());
 
             CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
         }
@@ -743,7 +740,7 @@ namespace Melnorel.RenlaZa.Business
                     }
                     catch (Exception ex)
                     {
-                        Util.GerarLog(Data.Enum.TiposLog.Erro, string.Format("ERRO ao tentar copiar o arquivo {0} da pasta Config para a Bin: {1}", arq, Util.GetExceptionDetails(ex)));
+                        Util.GerarLog(TiposLog.Erro, string.Format("ERRO ao tentar copiar o arquivo {0} da pasta Config para a Bin: {1}", arq, Util.GetExceptionDetails(ex)));
                     }
                 }
                 #endregion
@@ -814,7 +811,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         public static void GerarArquivoIndiceTecnicoProducao()
         {
-            List<Produto> _produtosComComponentes = Produto.RecuperarProdutosComComponentes();
+            List<Data.Produto> _produtosComComponentes = Produto.RecuperarProdutosComComponentes();
 
             // An empty or missing list only informs the user. No file is written.
             if (Util.IsNullOrEmpty(_produtosComComponentes))
@@ -830,7 +827,7 @@ namespace Melnorel.RenlaZa.Business
             RetornoComunicacaoUsuario _retornoSelecao = CacheDados.ComunicacaoUsuario.ApresentarGridSelecao("Índice Téc. Produção", _colunasGrid, _produtosComComponentes, "Selecione os produtos para a geração do arquivo", true);
             // Any result other than OK, such as a cancelled selection, returns before anything is
             // written.
-            if (_retornoSelecao.Resultado != OperacaoComunicacaoUsuario.OK)
+            if (_retornoSelecao.Resultado != TiposRetornoComunicacaoUsuario.OK)
                 return;
 
             int _tamanhoLinha = 80;
@@ -844,9 +841,9 @@ namespace Melnorel.RenlaZa.Business
 
             // Relies on Conteudo being a List<object> of Produto. With any other type, "as" yields
             // null and Cast throws.
-            List<Produto> _produtosSelecionados = (_retornoSelecao.Conteudo as List<object>).Cast<Produto>().ToList();
+            List<Data.Produto> _produtosSelecionados = (_retornoSelecao.Conteudo as List<object>).Cast<Data.Produto>().ToList();
 
-            foreach (Produto _produto in _produtosSelecionados)
+            foreach (Data.Produto _produto in _produtosSelecionados)
             {
                 double _qtdEstoque = Produto.ConsultarEstoqueAtual(_produto.Id);
 
@@ -909,7 +906,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Forwards with utilizarNumeroBicoReferenteABomba set to false.
         /// </summary>
-        public static string ObterTextoReferenciaAbastecimento(Bico bico, double quantidade, double encerranteInicial, double encerranteFinal, TiposVenda? tipoCupom)
+        public static string ObterTextoReferenciaAbastecimento(Data.Bico bico, double quantidade, double encerranteInicial, double encerranteFinal, TiposVenda? tipoCupom)
         {
             return ObterTextoReferenciaAbastecimento(bico, quantidade, encerranteInicial, encerranteFinal, false, tipoCupom);
         }
@@ -918,12 +915,12 @@ namespace Melnorel.RenlaZa.Business
         /// Same as the previous overload but keeps the fuelling purpose, with the pump-nozzle
         /// numbering flag set to false.
         /// </summary>
-        public static string ObterTextoReferenciaAbastecimento(Bico bico, double quantidade, double encerranteInicial, double encerranteFinal, TiposVenda? tipoCupom, FinalidadesAbastecimento? finalidadeAbastecimento)
+        public static string ObterTextoReferenciaAbastecimento(Data.Bico bico, double quantidade, double encerranteInicial, double encerranteFinal, TiposVenda? tipoCupom, FinalidadesAbastecimento? finalidadeAbastecimento)
         {
             return ObterTextoReferenciaAbastecimento(bico, quantidade, encerranteInicial, encerranteFinal, false, tipoCupom, finalidadeAbastecimento);
         }
 
-        public static string ObterTextoReferenciaAbastecimento(Bico bico, double quantidade, double encerranteInicial, double encerranteFinal, bool utilizarNumeroBicoReferenteABomba, TiposVenda? tipoCupom)
+        public static string ObterTextoReferenciaAbastecimento(Data.Bico bico, double quantidade, double encerranteInicial, double encerranteFinal, bool utilizarNumeroBicoReferenteABomba, TiposVenda? tipoCupom)
         {
             // Passes an extra false to the wider overload that takes one more boolean.
             return ObterTextoReferenciaAbastecimento(bico, quantidade, encerranteInicial, encerranteFinal, utilizarNumeroBicoReferenteABomba, tipoCupom, false);

@@ -19,7 +19,7 @@ namespace Melnorel.RenlaZa.Business
                 // Only a registered, non-preferential-consumer client with a city on its main
                 // address supplies the state; otherwise a walk-in client's city is used. When
                 // neither has a city, the state stays empty and the sale is treated as intrastate.
-                if (itemVenda.Venda.Cliente != null && itemVenda.Venda.Cliente.Id > 0 && !((Cliente)itemVenda.Venda.Cliente).ValidarClientePreferencialConsumidor() && itemVenda.Venda.Cliente.EnderecoPrincipal != null && itemVenda.Venda.Cliente.EnderecoPrincipal.Cidade != null)
+                if (itemVenda.Venda.Cliente != null && itemVenda.Venda.Cliente.Id > 0 && !((Data.Cliente)itemVenda.Venda.Cliente).ValidarClientePreferencialConsumidor() && itemVenda.Venda.Cliente.EnderecoPrincipal != null && itemVenda.Venda.Cliente.EnderecoPrincipal.Cidade != null)
                 {
                     ufCliente = itemVenda.Venda.Cliente.EnderecoPrincipal.Cidade.UF;
                 }
@@ -94,7 +94,7 @@ namespace Melnorel.RenlaZa.Business
         /// Método criado para a versão 6.2.1 com o objetivo de centralizar o tratamento para o CFOP de óleos lubrificantes
         /// Esse método verifica se o produto necessita do CFOP 656
         /// </summary>
-        public static bool VerificarSeProdutoEhOleoLubrificanteComSubstituicaoTributaria(Produto produto)
+        public static bool VerificarSeProdutoEhOleoLubrificanteComSubstituicaoTributaria(Data.Produto produto)
         {
             // Lubricant is read from the first-level product group; a product without that group
             // is never treated as lubricant.
@@ -271,10 +271,10 @@ namespace Melnorel.RenlaZa.Business
 
             // One millisecond before the Z-reduction date picks up tabs opened up to the end of
             // the previous day.
-            List<FichaPreConta> fichasPreContaAberto = FichaPreConta.RecuperarFichasConsumoAberto(dataMovimentoRZ.AddMilliseconds(-1));
+            List<Data.FichaPreConta> fichasPreContaAberto = FichaPreConta.RecuperarFichasConsumoAberto(dataMovimentoRZ.AddMilliseconds(-1));
             if (!Util.IsNullOrEmpty(fichasPreContaAberto))
             {
-                foreach (FichaPreConta ficha in fichasPreContaAberto)
+                foreach (Data.FichaPreConta ficha in fichasPreContaAberto)
                 {
                     // Each tab becomes a sale, is paid in cash and is finalized. The first failure
                     // stops the remaining tabs, but only a failure to convert the tab changes the
@@ -340,9 +340,9 @@ namespace Melnorel.RenlaZa.Business
             var itensFilaLancamentoManual = new List<ItemVendaLancamentoManual>();
             // The maximum IDs are read before the items, so sales made while this runs are left
             // for the next issue, and the saved IDs match the range actually used.
-            if (DAO.Query<Venda>(Sistema.Sessao).Count() > 0)
+            if (DAO.Query<Data.Venda>(Sistema.Sessao).Count() > 0)
             {
-                idUltimaVendaBD = DAO.Query<Venda>(Sistema.Sessao).Max(v => v.Id);
+                idUltimaVendaBD = DAO.Query<Data.Venda>(Sistema.Sessao).Max(v => v.Id);
             }
 
             if (DAO.Query<VendaLancamentoManual>(Sistema.Sessao).Count() > 0)
@@ -430,10 +430,10 @@ namespace Melnorel.RenlaZa.Business
                                 return;
                             }
 
-                            Cliente cliente = retorno.Conteudo as Cliente;
+                            Data.Cliente cliente = retorno.Conteudo as Data.Cliente;
 
                             //Emissão da NF 1 (simples remessa): para cada componente
-                            var venda1 = new Venda();
+                            var venda1 = new Data.Venda();
                             venda1.Caixa = Sistema.UltimoCaixa;
                             venda1.Cliente = cliente;
 
@@ -467,7 +467,7 @@ namespace Melnorel.RenlaZa.Business
                             }
 
                             //Emissão da NF 2 (venda): para cada produto e depois salvar o ID de controle de emissão
-                            var venda2 = new Venda();
+                            var venda2 = new Data.Venda();
                             venda2.Caixa = Sistema.UltimoCaixa;
                             venda2.Cliente = cliente;
 
@@ -517,9 +517,9 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Método para criar uma venda para emitir uma NF de agregação de insumos
         /// </summary>
-        private static Venda criarVendaEmissaoNFAgregacaoInsumos()
+        private static Data.Venda criarVendaEmissaoNFAgregacaoInsumos()
         {
-            Venda vendaEmissaoNF = new Venda();
+            Data.Venda vendaEmissaoNF = new Data.Venda();
             vendaEmissaoNF.Caixa = Sistema.UltimoCaixa;
             //Verificamos o cliente que será o destinatário da nota, pois será diferente dependendo da rotina de negócio das lojas
             var retorno = CacheDados.ComunicacaoUsuario.SolicitarIdentificacaoCliente("Cliente", "Cliente2");
@@ -528,7 +528,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 return null;
             }
-            Cliente cliente = retorno.Conteudo as Cliente;
+            Data.Cliente cliente = retorno.Conteudo as Data.Cliente;
 
             vendaEmissaoNF.Cliente = cliente;
             return vendaEmissaoNF;
@@ -667,7 +667,7 @@ namespace Melnorel.RenlaZa.Business
             // Pega soma do "ICMS proprio" "ICMS ST" de cada item de compra, faz média ponderada por quantidade e multipica pela quantidade de venda -> gerando variável "valorICMSSubstituto"
             // Consumidor final = soma de "ICMS + FCP atuais de substituição tributária do ItemVenda" -> gerando variaveis "aliquotaConsumidorFinal" e "aliquotaFCPSTRetido"
 
-            Compra compraAlias = null;
+            Data.Compra compraAlias = null;
 
             IList<ItemCompra> lstComprasAnteriores;
             double somatorioQuantidade = 0d, somatorioPrecoRetencaoVezesQuantidade = 0d, mediaPrecoRetencao = 0d, variacao = 0d;
@@ -784,7 +784,7 @@ namespace Melnorel.RenlaZa.Business
         /// without a level-1 group gives false. ObterCFOPItemVenda uses this to give lubricants the
         /// fuel code.
         /// </summary>
-        public static bool VerificarCTProdutoNivel1Lubrificante(Produto produto)
+        public static bool VerificarCTProdutoNivel1Lubrificante(Data.Produto produto)
         {
             return produto.CT.Equals(Util.GetId(TiposCodigoTributacao.SubstituicaoTributaria)) && (produto.ProdutoNivel1 != null && produto.ProdutoNivel1.Lubrificante);
         }
@@ -816,7 +816,7 @@ namespace Melnorel.RenlaZa.Business
         }
 
 
-        public static bool VerificarSeProdutoEhGLP(Produto produto)
+        public static bool VerificarSeProdutoEhGLP(Data.Produto produto)
         {
             // A null ANP code is treated as empty and so never matches, and spaces around the
             // stored code are ignored.

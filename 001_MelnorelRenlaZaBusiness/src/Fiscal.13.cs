@@ -36,7 +36,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="tipoCupom">Tipo do cupom</param>
         /// <param name="finalidadeAbastecimento">Finalidade do abastecimento</param>
         /// <returns>String que pode ser utilizado como texto de referência do abastecimento</returns>
-        public static string ObterTextoReferenciaAbastecimento(Bico bico, double quantidade, double encerranteInicial, double encerranteFinal, bool utilizarNumeroBicoReferenteABomba, TiposVenda? tipoCupom, FinalidadesAbastecimento? finalidadeAbastecimento)
+        public static string ObterTextoReferenciaAbastecimento(Data.Bico bico, double quantidade, double encerranteInicial, double encerranteFinal, bool utilizarNumeroBicoReferenteABomba, TiposVenda? tipoCupom, FinalidadesAbastecimento? finalidadeAbastecimento)
         {
             // Overload that forwards the fueling purpose and passes false for
             // manterEncerranteInicialZerado, so a zero or negative starting reading is always
@@ -55,7 +55,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="tipoCupom">Tipo do cupom</param>
         /// <param name="manterEncerranteInicialZerado">Indica se o encerrante inicial deve ficar zerado caso seja zero</param>
         /// <returns>String que pode ser utilizado como texto de referência do abastecimento</returns>
-        public static string ObterTextoReferenciaAbastecimento(Bico bico, double quantidade, double encerranteInicial, double encerranteFinal, bool utilizarNumeroBicoReferenteABomba, TiposVenda? tipoCupom, bool manterEncerranteInicialZerado)
+        public static string ObterTextoReferenciaAbastecimento(Data.Bico bico, double quantidade, double encerranteInicial, double encerranteFinal, bool utilizarNumeroBicoReferenteABomba, TiposVenda? tipoCupom, bool manterEncerranteInicialZerado)
         {
             // Overload without a fueling purpose; passing null means the "M" suffix is never
             // added, so only the sale type can add an "A".
@@ -74,7 +74,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="manterEncerranteInicialZerado">Indica se o encerrante inicial deve ficar zerado caso seja zero</param>
         /// <param name="finalidadeAbastecimento">Finalidade do abastecimento</param>
         /// <returns>String que pode ser utilizado como texto de referência do abastecimento</returns>
-        public static string ObterTextoReferenciaAbastecimento(Bico bico, double quantidade, double encerranteInicial, double encerranteFinal, bool utilizarNumeroBicoReferenteABomba, TiposVenda? tipoCupom, bool manterEncerranteInicialZerado, FinalidadesAbastecimento? finalidadeAbastecimento)
+        public static string ObterTextoReferenciaAbastecimento(Data.Bico bico, double quantidade, double encerranteInicial, double encerranteFinal, bool utilizarNumeroBicoReferenteABomba, TiposVenda? tipoCupom, bool manterEncerranteInicialZerado, FinalidadesAbastecimento? finalidadeAbastecimento)
         {
             // The mask has one digit before the point and as many decimals as the nozzle's meter
             // precision. With 3 decimals it is "0.000", so 1234.5 formats as "1234.500", using the
@@ -127,7 +127,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="encerranteInicial">Encerrante inicial da produção do item</param>
         /// <param name="encerranteFinal">Encerrante final da produção do item</param>
         /// <returns></returns>
-        public static string ObterTextoReferenciaBicoEncerrantes(Bico bico, double encerranteInicial, double encerranteFinal)
+        public static string ObterTextoReferenciaBicoEncerrantes(Data.Bico bico, double encerranteInicial, double encerranteFinal)
         {
             // Uses the same mask and padding as the sale reference, but always uses Id and has no
             // quantity or suffix. Only a negative start reading is changed, to 0; a zero reading
@@ -230,7 +230,7 @@ namespace Melnorel.RenlaZa.Business
         /// Verifica se a versão do aplicativo definida no InformacoesAplicativo é diferente da versão do sistema pela porque houve uma atualização e as informacoes do aplicativo atualizado devem ser recriadas com base no que foi definido na configuracao do InformacoesAplicativo oficial.
         /// </summary>
         /// <returns></returns>
-        public static InformacoesAplicativo VerificarVersaoSistemaInformacoesAplicativo(InformacoesAplicativo pInformacoesAplicativo)
+        public static Data.InformacoesAplicativo VerificarVersaoSistemaInformacoesAplicativo(Data.InformacoesAplicativo pInformacoesAplicativo)
         {
             //Verifica se a versão do aplicativo definida no InformacoesAplicativo é diferente da versão do sistema pela porque houve uma atualização e as informacoes do aplicativo atualizado deve ser recriadas com base no que foi definido na configuracao do InformacoesAplicativo oficial.
             if (pInformacoesAplicativo.VersaoSistema != Fiscal.ObterVersaoSistema().ToString())
@@ -246,11 +246,11 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Cria um arquivo de InformacoesAplicativo com as definições oficiais, esteja ele com ou sem o sujo.
         /// </summary>
-        public static InformacoesAplicativo CriarArquivoInformacoesAplicativo()
+        public static Data.InformacoesAplicativo CriarArquivoInformacoesAplicativo()
         {
             // The official definitions are written to file exactly as obtained, and the object
             // returned is the same one that was saved.
-            InformacoesAplicativo info = ObterInformacoesAplicativoOficial();
+            Data.InformacoesAplicativo info = ObterInformacoesAplicativoOficial();
             
             //Gerar o arquivo do InformacoesAplicativo a partir das definições do InformacoesAplicativoInicializacao pré compilado
             InformacoesAplicativo.ToFile(info);

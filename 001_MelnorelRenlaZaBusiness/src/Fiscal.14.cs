@@ -10,7 +10,6 @@
  */
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.ECF.Convenio115;
 using Melnorel.RenlaZa.SAT;
 using NHibernate;
 using System;
@@ -26,12 +25,12 @@ namespace Melnorel.RenlaZa.Business
         /// gets its own lists, so the development-mode RS addition below happens once per returned
         /// object and does not accumulate across calls.
         /// </summary>
-        public static InformacoesAplicativo ObterInformacoesAplicativoOficial()
+        public static Data.InformacoesAplicativo ObterInformacoesAplicativoOficial()
         {
             // The initializer sets only the raw data. The _PAFECF identity fields and the
             // requirement version strings are filled by the statements after it, so returning
             // before them or moving them ahead of the initializer would leave those fields unset.
-            var informacoesAplicativo = new InformacoesAplicativo()
+            var informacoesAplicativo = new Data.InformacoesAplicativo()
             {
                 // usa ER0206 do PAFECF
                 UsarER0206_PAFECF = true,

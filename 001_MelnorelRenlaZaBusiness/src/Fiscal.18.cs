@@ -557,7 +557,7 @@ namespace Melnorel.RenlaZa.Business
         /// Example: maximum 8 lines, complementary text taking 3 leaves 5. With the profile set to
         /// "s" and a tax message taking 2 lines, the result is 7. A negative result becomes 0.
         /// </summary>
-        public static int ObterQtdLinhasDisponiveisCupomParaImpressaoDadosAbastecimentos_PAFECF(Venda venda)
+        public static int ObterQtdLinhasDisponiveisCupomParaImpressaoDadosAbastecimentos_PAFECF(Data.Venda venda)
         {
             int maximoLinhasImpressaoCupom = ControleECF.NumeroMaximoLinhasMsgsPromocionaisCupom;
 

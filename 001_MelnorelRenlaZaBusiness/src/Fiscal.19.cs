@@ -31,7 +31,7 @@ namespace Melnorel.RenlaZa.Business {
 
         // Notas fiscais eletrônicas emitidas conforme Ajuste SINIEF 09 de 2007 = o que corresponde no caixa fácil à certificação das notas fiscais eletrônicas. 
         // Ou seja, clientes de ambiente homologado. 
-        public static bool VerificarPossibilidadeVenderAbastecimentoSegundoLegislacao(Venda venda, out string mensagem) {
+        public static bool VerificarPossibilidadeVenderAbastecimentoSegundoLegislacao(Data.Venda venda, out string mensagem) {
             // mensagem starts empty, so a true result always comes back with an empty string
             // rather than null.
             mensagem = string.Empty;
@@ -67,7 +67,7 @@ namespace Melnorel.RenlaZa.Business {
         /// 3 with meters 1234.567 and 1250.9 gives ##B3#EI1234#EF1250##. A sale with no fuel items
         /// gives an empty string.
         /// </summary>
-        public static string ObterTextoDadosAbastecimentos_DadosAdicionaisNotasFiscais(Venda venda) {
+        public static string ObterTextoDadosAbastecimentos_DadosAdicionaisNotasFiscais(Data.Venda venda) {
 
             List<string> abastecimentosObsCont = new List<string>();
 
@@ -156,9 +156,9 @@ namespace Melnorel.RenlaZa.Business {
         /// <summary>
         /// Overload with no candidate entity, which checks only the items already on the sale.
         /// </summary>
-        internal static bool ValidarRegraCFOPsConflitantesNFe(Venda venda, out string mensagemInconsistencia) => ValidarRegraCFOPsConflitantesNFe(venda, null, null, out mensagemInconsistencia);
+        internal static bool ValidarRegraCFOPsConflitantesNFe(Data.Venda venda, out string mensagemInconsistencia) => ValidarRegraCFOPsConflitantesNFe(venda, null, null, out mensagemInconsistencia);
 
-        internal static bool ValidarRegraCFOPsConflitantesNFe(Venda venda, TiposEntidadeItemVenda? tipoEntidade, object entidade, out string mensagemInconsistencia) {
+        internal static bool ValidarRegraCFOPsConflitantesNFe(Data.Venda venda, TiposEntidadeItemVenda? tipoEntidade, object entidade, out string mensagemInconsistencia) {
             // valida regra de cfop nota fiscal multi-estado: O contribuinte saber qual CFOP é o correto para a venda nota fiscal eletrônica, perante as NOVAS NORMAS, é preciso, antes de efetuar a venda, informar a UF (Unidade Federativa) do cliente: "Estadual" ou "Interestadual". Pois os CFOP's para essas duas localidades são diferentes para uma mesma mercadoria, e caso o contribuinte confunda não poderá emitir a NFe, e ocorre um erro cujo código é 639: "Consumo incompatível CFOP".
             //Dessa forma o cliente terá que saber de antemão qual é a localidade do cliente (ou pelo menos ter uma margem de erro: caso seja nota fiscal eletrônica modelo 65, ou seja nota fiscal para consumidor final, a maioria será "Estadual")
 
@@ -185,13 +185,13 @@ namespace Melnorel.RenlaZa.Business {
                 // AbastecimentoPendente, AbastecimentoAutomacao. An entity of any other type
                 // leaves the simulated item with no product, service or fuel.
                 if (tipoEntidade.Value == TiposEntidadeItemVenda.Produto) {
-                    itemVendaSimulado.Produto = (entidade as Produto);
+                    itemVendaSimulado.Produto = (entidade as Data.Produto);
                 } else if (tipoEntidade.Value == TiposEntidadeItemVenda.Servico) {
-                    itemVendaSimulado.Servico = (entidade as Servico);
+                    itemVendaSimulado.Servico = (entidade as Data.Servico);
                 } else {
                     // aqui fazemos a verificação de vários itens que podem ser combustíveis ou conter a entidade combustível (como o bico, por exemplo) ou os produtos que contém o combustível (tipo o tanque)
-                    if (entidade is Combustivel) {
-                        itemVendaSimulado.Combustivel = (entidade as Combustivel);
+                    if (entidade is Data.Combustivel) {
+                        itemVendaSimulado.Combustivel = (entidade as Data.Combustivel);
                     } else if (entidade is Data.Bico) { // quando é abastecimento pré determinado
                         // For a nozzle, the tank's fuel is used when it has one; otherwise the
                         // tank's product is used.
@@ -241,7 +241,7 @@ namespace Melnorel.RenlaZa.Business {
         /// Only ECF receipts are restricted; every other document type returns true at once with an
         /// empty message.
         /// </summary>
-        internal static bool ValidarCFOPItemVendaPorTipoDocumentoFiscal(TiposDocumentoFiscal tipoDocumentoFiscal, Venda venda, TiposEntidadeItemVenda? tipoEntidade, object entidade, out string mensagemInconsistencia) {
+        internal static bool ValidarCFOPItemVendaPorTipoDocumentoFiscal(TiposDocumentoFiscal tipoDocumentoFiscal, Data.Venda venda, TiposEntidadeItemVenda? tipoEntidade, object entidade, out string mensagemInconsistencia) {
 
             bool retorno = true;
             mensagemInconsistencia = string.Empty;
@@ -290,16 +290,16 @@ namespace Melnorel.RenlaZa.Business {
         /// ValidarRegraCFOPsConflitantesNFe. tipoEntidade.Value is read, so the caller must pass a
         /// non-null type, as the guard at the call site ensures.
         /// </summary>
-        private static ItemVenda simularItemVenda(Venda venda, TiposEntidadeItemVenda? tipoEntidade, object entidade) {
+        private static ItemVenda simularItemVenda(Data.Venda venda, TiposEntidadeItemVenda? tipoEntidade, object entidade) {
             ItemVenda itemVendaSimulado = new ItemVenda() { Venda = venda };
             if (tipoEntidade.Value == TiposEntidadeItemVenda.Produto) {
-                itemVendaSimulado.Produto = (entidade as Produto);
+                itemVendaSimulado.Produto = (entidade as Data.Produto);
             } else if (tipoEntidade.Value == TiposEntidadeItemVenda.Servico) {
-                itemVendaSimulado.Servico = (entidade as Servico);
+                itemVendaSimulado.Servico = (entidade as Data.Servico);
             } else {
                 // aqui fazemos a verificação de vários itens que podem ser combustíveis ou conter a entidade combustível (como o bico, por exemplo) ou os produtos que contém o combustível (tipo o tanque)
-                if (entidade is Combustivel) {
-                    itemVendaSimulado.Combustivel = (entidade as Combustivel);
+                if (entidade is Data.Combustivel) {
+                    itemVendaSimulado.Combustivel = (entidade as Data.Combustivel);
                 } else if (entidade is Data.Bico) { // quando é abastecimento pré determinado
                     if (((entidade as Data.Bico).Tanque.Combustivel != null))
                         itemVendaSimulado.Combustivel = (entidade as Data.Bico).Tanque.Combustivel;
@@ -326,12 +326,12 @@ namespace Melnorel.RenlaZa.Business {
         /// Returns null when neither gives a non-blank UF, and callers read that as an in-state or
         /// unknown customer.
         /// </summary>
-        internal static string ObterUFClienteVenda(Venda venda) {
+        internal static string ObterUFClienteVenda(Data.Venda venda) {
             if (venda != null) {
                 // The registered customer must be persisted (Id > 0), must not be the preferential
                 // consumer customer, and must have a main address with a city and UF. If any part
                 // is missing, the walk-in customer is tried next.
-                if (venda.Cliente != default && venda.Cliente.Id > 0 && !(venda.Cliente as Cliente).ValidarClientePreferencialConsumidor()
+                if (venda.Cliente != default && venda.Cliente.Id > 0 && !(venda.Cliente as Data.Cliente).ValidarClientePreferencialConsumidor()
                     && venda.Cliente.EnderecoPrincipal != default && venda.Cliente.EnderecoPrincipal.Cidade != default && !Util.IsNullOrTrimEmpty(venda.Cliente.EnderecoPrincipal.Cidade.UF)) {
                     return venda.Cliente.EnderecoPrincipal.Cidade.UF;
                 }
@@ -360,7 +360,7 @@ namespace Melnorel.RenlaZa.Business {
         /// version, when PDV.VinculoNFManual has a number above zero, ER0204PAFECF is on and the
         /// sale is an electronic consumer invoice.
         /// </summary>
-        internal static void IncluirReferenciaNotaFiscalManualVendaCombustivelSemAutomacao(ref string texto, Venda venda) {
+        internal static void IncluirReferenciaNotaFiscalManualVendaCombustivelSemAutomacao(ref string texto, Data.Venda venda) {
             // Nota Fiscal Emitida anteriormente
             // Referência ao número sequencial da NFe anteriormente emitida ao consumidor(CF-e SAT ou NFC-e), que é encaminhado ao fisco apenas para contabilização do valor dos abastecimentos,
             if (Sistema.VersaoClientePadraoNacional && PDV.VinculoNFManual != default && PDV.VinculoNFManual.Numero > 0) {
@@ -393,9 +393,9 @@ namespace Melnorel.RenlaZa.Business {
         /// encerranteFinalPeriodo that no recorded dispense or maintenance already covers. The list
         /// of created dispenses is returned.
         /// </summary>
-        internal static List<AbastecimentoAutomacao> CriarAbastecimentosSaldoRemanescentePAFECF(Data.Bico bico, Combustivel combustivel, double precoUnitario, int idMinimoAConsiderar_AbastecimentoPendente
+        internal static List<AbastecimentoAutomacao> CriarAbastecimentosSaldoRemanescentePAFECF(Data.Bico bico, Data.Combustivel combustivel, double precoUnitario, int idMinimoAConsiderar_AbastecimentoPendente
             , int idMaximoAConsiderar_AbastecimentoPendente, double encerranteInicialPeriodo, double encerranteFinalPeriodo, double saldoRemanescenteRestante
-            , List<ManutencaoBico> manutencoesBicosPeriodo) {
+            , List<Data.ManutencaoBico> manutencoesBicosPeriodo) {
             /*Buscar abastecimentos que interseccionam o intervalo  considerando somente abastecimentos não descartados, 
             este intervalo de ids é calculado em amostrarAbastecimentosSaldoRemanescente e gera uma lista de 2 encerrantes ordenados*/
                         DateTime dataHoraMinima = DateTime.Now.AddDays(-5);
@@ -410,7 +410,7 @@ namespace Melnorel.RenlaZa.Business {
             // Maintenance records on this nozzle that moved the meter forward and overlap the
             // period also count as occupied. Overlap means the record starts before the period
             // ends and ends after it starts.
-            List<ManutencaoBico> manutencoesBicosAEvitarConsiderar = manutencoesBicosPeriodo.
+            List<Data.ManutencaoBico> manutencoesBicosAEvitarConsiderar = manutencoesBicosPeriodo.
                 Where(m => m.Bico.Id == bico.Id && m.EncerrantePosterior > m.EncerranteAnterior && m.EncerranteAnterior < encerranteFinalPeriodo && m.EncerrantePosterior > encerranteInicialPeriodo).ToList();
 
             List<IntervaloEncerrantes> intervalosEncerrantesPreenchidos = new List<IntervaloEncerrantes>();

@@ -25,7 +25,6 @@ using Melnorel.RenlaZa.SAT;
 
 using NHibernate.Linq;
 
-using EnumPerfilLoja = Melnorel.RenlaZa.Data.Enum.PerfilLoja;
 using Melnorel.RenlaZa.ImpressoraCheques;
 using Melnorel.RenlaZa.ComunicacaoPFSOA;
 
@@ -364,7 +363,7 @@ namespace Melnorel.RenlaZa.Business
 
         internal static void ObterDadosPgtoCartaoParaDocumentoFiscal(
                                 TiposDocumentoFiscal tipoDoc,
-                                Pagamento pagamento,
+                                Data.Pagamento pagamento,
                                 out string tipoIntegracaoCartao,
                                 out string bandeiraCartao,
                                 out string cnpjCredenciadoraCartao,
@@ -383,7 +382,7 @@ namespace Melnorel.RenlaZa.Business
 
             //Se o cartão nao tiver  a descrição preenche com dados no banco.
             if (pagamento.DetalhePgtoCartao.Cartao != null && pagamento.DetalhePgtoCartao.Cartao.Id > 0 && Util.IsNullOrTrimEmpty(pagamento.DetalhePgtoCartao.Cartao.Descricao))
-                pagamento.DetalhePgtoCartao.Cartao = Sistema.Sessao.QueryOver<Cartao>().Where(c => c.Id == pagamento.DetalhePgtoCartao.Cartao.Id).SingleOrDefault();
+                pagamento.DetalhePgtoCartao.Cartao = Sistema.Sessao.QueryOver<Data.Cartao>().Where(c => c.Id == pagamento.DetalhePgtoCartao.Cartao.Id).SingleOrDefault();
 
             // Dedicated TEF gives "2" and every other TiposTEF value gives "1".
             tipoIntegracaoCartao = pagamento.DetalhePgtoCartao.TipoTEF == TiposTEF.TEFDedicado ? "2" : "1"; //conforme manual de integração (Pag. 15 - item 4.1.7): 1-PPC / 2-CliSiTef
@@ -400,7 +399,7 @@ namespace Melnorel.RenlaZa.Business
             if (NFCe.NT2020006v120Ativa && codigoFp > 0)
             {
                 //CARTAO RELOAD
-                pagamento.DetalhePgtoCartao.Cartao = Sistema.Sessao.QueryOver<Cartao>()
+                pagamento.DetalhePgtoCartao.Cartao = Sistema.Sessao.QueryOver<Data.Cartao>()
                                                     .Where(c => c.Id == pagamento.DetalhePgtoCartao.Cartao.Id).SingleOrDefault();
 
                 // A positive codigoFp can only come from a brand matched to a non-null card, so
@@ -453,7 +452,7 @@ namespace Melnorel.RenlaZa.Business
         /// three digits (Id 7 gives "007"), "999" when no row has the card's CNPJ, and an empty
         /// string when there is no payment detail or no card.
         /// </summary>
-        public static string ObterCodigoCredenciadoraCartao(Pagamento pagamento)
+        public static string ObterCodigoCredenciadoraCartao(Data.Pagamento pagamento)
         {
             string codigoAdmCadastradoCNPJCartao = string.Empty;
 
@@ -463,7 +462,7 @@ namespace Melnorel.RenlaZa.Business
 
             //Se o cartão nao tiver  a descrição preenche com dados no banco.
             if (pagamento.DetalhePgtoCartao.Cartao != null && pagamento.DetalhePgtoCartao.Cartao.Id > 0 && Util.IsNullOrTrimEmpty(pagamento.DetalhePgtoCartao.Cartao.Descricao))
-                pagamento.DetalhePgtoCartao.Cartao = Sistema.Sessao.QueryOver<Cartao>().Where(c => c.Id == pagamento.DetalhePgtoCartao.Cartao.Id).SingleOrDefault();
+                pagamento.DetalhePgtoCartao.Cartao = Sistema.Sessao.QueryOver<Data.Cartao>().Where(c => c.Id == pagamento.DetalhePgtoCartao.Cartao.Id).SingleOrDefault();
 
             if (pagamento.DetalhePgtoCartao.Cartao != null)
             {

@@ -37,7 +37,7 @@ namespace Melnorel.RenlaZa.Business
         /// persisted.
         /// </summary>
         public static bool GerarXMLReducaoZ_PAFECF(
-            ReducaoZ rz)
+            Data.ReducaoZ rz)
         {
             string tagDestino = string.Empty;
             XElement elementoTotalizadorParcial = null;
@@ -90,7 +90,7 @@ namespace Melnorel.RenlaZa.Business
             // Start and end are both dataMovimento, so only that day's sales of this printer are
             // read. Items from every sale are gathered whatever their status, and the status
             // filters come later.
-            foreach (Venda venda in Venda.RecuperarVendasPorPeriodoECF_ParaXMLReducaoZ(dataMovimento, dataMovimento, rz.ECF.Id))
+            foreach (Data.Venda venda in Venda.RecuperarVendasPorPeriodoECF_ParaXMLReducaoZ(dataMovimento, dataMovimento, rz.ECF.Id))
                 itensVenda = itensVenda.Concat(venda.Itens).ToList();
 
             // Each tax-type group becomes one or more TotalizadorParcial elements, and its items
@@ -447,7 +447,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception ex)
             {
-                Util.GerarLog(Data.Trace.TiposLog.ECF, "ERRO ao salvar arquivo xml PAF (2): " + Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.ECF, "ERRO ao salvar arquivo xml PAF (2): " + Util.GetExceptionDetails(ex));
                 return false;
             }
 
@@ -473,7 +473,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception ex)
             {
-                Util.GerarLog(Data.Trace.TiposLog.ECF, "ERRO ao criar pastas para os XMLs PAF (1): " + Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.ECF, "ERRO ao criar pastas para os XMLs PAF (1): " + Util.GetExceptionDetails(ex));
                 return false;
             }
         }
@@ -658,7 +658,7 @@ namespace Melnorel.RenlaZa.Business
         /// Gera o arquivo XML para o PAF-ECF
         /// </summary>
         /// <param name="rz">Redução Z</param>
-        private static bool gerarXMLReducaoZ_PAFECF(ReducaoZ rz)
+        private static bool gerarXMLReducaoZ_PAFECF(Data.ReducaoZ rz)
         {
             string tipoItemVenda = string.Empty;
             XElement totalizadorParcial = null;
@@ -692,7 +692,7 @@ namespace Melnorel.RenlaZa.Business
 
             // Under this mode COO is written with 9 digits, otherwise with 6. The value must fit
             // the width, because the "0" format pads but never truncates.
-            if (ControleECF.ECFConvenio0909)
+            if (Melnorel.RenlaZa.ECF.ControleECF.ECFConvenio0909)
                 dadosReducaoZ.Add(new XElement("COO", rz.ContadorOrdemOperacao.ToString("000000000")));
             else
                 dadosReducaoZ.Add(new XElement("COO", rz.ContadorOrdemOperacao.ToString("000000")));

@@ -582,7 +582,7 @@ namespace Melnorel.RenlaZa.Business
         /// Maps a payment to its fiscal payment code, starting from Outros. Classes without a case,
         /// and card payments without card detail, keep Outros.
         /// </summary>
-        public static FormaPagamentoDocumentoFiscal ObterCodigoFormaPagamentoParaDocumentoFiscal( Pagamento pagamento )
+        public static FormaPagamentoDocumentoFiscal ObterCodigoFormaPagamentoParaDocumentoFiscal( Data.Pagamento pagamento )
         {
             FormaPagamentoDocumentoFiscal resultado = FormaPagamentoDocumentoFiscal.Outros;
 

@@ -7,7 +7,6 @@
  * partial class also holds fiscal-file names and folders, a wrapper that gives one read-only view
  * over two kinds of fuel-dispensing record, and static state shared by the whole process.
  */
-using CustomDialogController;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
@@ -417,7 +416,7 @@ namespace Melnorel.RenlaZa.Business
                 }
             }
 
-            public Combustivel Combustivel
+            public Data.Combustivel Combustivel
             {
                 get
                 {

@@ -7,7 +7,6 @@ using Melnorel.RenlaZa.ECF;
 using System;
 using System.Collections.Generic;
 using Melnorel.RenlaZa.Data;
-using Line = Melnorel.RenlaZa.ECF.Line;
 using System.Security.Cryptography;
 using System.Reflection;
 

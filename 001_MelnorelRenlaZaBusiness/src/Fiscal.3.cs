@@ -401,7 +401,7 @@ namespace Melnorel.RenlaZa.Business
                 // A ficha settled in this sale is preferred; the one being edited is used only
                 // when none was settled, and the enclosing condition ensures one of the two
                 // exists.
-                FichaPreConta fichaPreConta = venda.FichasBaixadasNestaVenda.FirstOrDefault();
+                Data.FichaPreConta fichaPreConta = venda.FichasBaixadasNestaVenda.FirstOrDefault();
                 if (fichaPreConta == null)
                     fichaPreConta = PDV.FichaEmEdicao;
 
@@ -546,7 +546,7 @@ namespace Melnorel.RenlaZa.Business
         /// ISS, the others to ICMS, each running total rounded to 2 decimals. An item of 10.00 at
         /// 18 percent adds 1.80 to ICMS, and the results add to the values passed in.
         /// </summary>
-        private static void obterValorTributosCupom(Venda venda, ref double icms, ref double iss)
+        private static void obterValorTributosCupom(Data.Venda venda, ref double icms, ref double iss)
         {
             if (venda.Itens != null)
             {

@@ -92,7 +92,7 @@ namespace Melnorel.RenlaZa.Business
             CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Gerando arquivo 'Registros do PAF-ECF'");
 
             //---Recupera a EMPRESA
-            var empresa = DAO.RecuperarUnico<Empresa>(Sistema.Sessao, Sistema.Registro.IdEmpresa);
+            var empresa = DAO.RecuperarUnico<Data.Empresa>(Sistema.Sessao, (int)Sistema.Registro.IdEmpresa);
 
             bool uniArquivoGerado = false;
             var caminhosArquivosGerados = new List<string>();
@@ -101,7 +101,7 @@ namespace Melnorel.RenlaZa.Business
             List<ItemEstoqueParcial> listaProdutosComERegistroPAFECFGerado = null;
             List<Data.Venda> listaVendasNFeNFCe = null;
             List<Data.Produto> produtos = null;
-            List<Servico> servicos = null;
+            List<Data.Servico> servicos = null;
             List<EstoqueProduto> estoqueProdutos = null;
             List<Data.EstoqueTanqueCombustivel> estoquesTanqueCombustiveis = null;
             List<EstoqueProdutoInicioDia> estoqueProdutosInicioDia = null;
@@ -158,7 +158,7 @@ namespace Melnorel.RenlaZa.Business
                     produtos = Produto.RecuperarTodosPropriedadesCompletas("Id", false);
 
                     //---Recupera a lista de serviços
-                    servicos = DAO.RecuperarLista<Servico>("Id", null);
+                    servicos = DAO.RecuperarLista<Data.Servico>("Id", null);
 
                     //---Recupera as manutenções realizadas dos bicos
                     manutencoes = ManutencaoBico.RecuperarManutencoesBicoFiscal(dataInicial, dataFinal);
@@ -424,7 +424,7 @@ namespace Melnorel.RenlaZa.Business
                         Data.Pagamento pagamento = new Data.Pagamento()
                         {
                             DataMovimentoECF = vendaLancamentoManual.DataEmissao,
-                            FormaPagamento = new FormaPagamento()
+                            FormaPagamento = new Data.FormaPagamento()
                             {
                                 Classe = ClassesFormaPagamento.Dinheiro,
                                 Descricao = "Dinheiro",

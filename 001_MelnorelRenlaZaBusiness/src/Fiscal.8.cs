@@ -39,7 +39,7 @@ namespace Melnorel.RenlaZa.Business
         /// balance, meter report, then monthly files. A null reading list is treated as empty. The
         /// output list collects the sale ids generated across all cycles.
         /// </summary>
-        private static void executarProcedimentosVinculadosEmissaoRZ(ReducaoZ rz, out List<int> idsVendasGeradasBaixaAbastecimentosPendentes, List<UltimoEncerranteBico> ultimosEncerrantesBicos)
+        private static void executarProcedimentosVinculadosEmissaoRZ(Data.ReducaoZ rz, out List<int> idsVendasGeradasBaixaAbastecimentosPendentes, List<UltimoEncerranteBico> ultimosEncerrantesBicos)
         {
             // Stays null, not empty, unless some cycle reports generated sale ids, so callers must
             // handle null.
@@ -66,7 +66,7 @@ namespace Melnorel.RenlaZa.Business
                 Util.GerarLog(TiposLog.Detalhe, "Vai iniciar baixa automática dos abastecimentos pendentes - RZ - PAF-ECF - Último ID de abastecimento considerado (de todos os bicos): " + maxId_UltimoAbastecimentoRecebidoAutomacao_BD.ToString());
 
                 Int32 maxVendaId = 0, maxVendaManualId = 0, maxAfericaoId = 0, maxManutencaoBicoId = 0;
-                List<Bico> bicos = null;
+                List<Data.Bico> bicos = null;
 
                 List<AbastecimentoPendente> abastecimentosPendentes = null;
                 Int32 ciclo = 0;
@@ -174,7 +174,7 @@ namespace Melnorel.RenlaZa.Business
             return Util.IsNullOrEmpty(ultimosEncerrantesBicos) ? 0 : ultimosEncerrantesBicos.Max(u => u.IdUltimoAbastecimentoRecebidoAutomacao);
         }
 
-        private static void gerarArquivosMensaisMFeMFD_PAFECF(ReducaoZ rz)
+        private static void gerarArquivosMensaisMFeMFD_PAFECF(Data.ReducaoZ rz)
         {
             // When ER0206PAFECF is set, no monthly files are written at all.
             if (ER0206PAFECF) return;
@@ -205,7 +205,7 @@ namespace Melnorel.RenlaZa.Business
                     // closing of the month and the files are generated again, even for an ECF
                     // already in the list.
                     Boolean existemRzsNoMesAtualSalvasNoMes = Sistema.Sessao
-                                        .QueryOver<ReducaoZ>()
+                                        .QueryOver<Data.ReducaoZ>()
                                         .Where(r => r.ECF == rz.ECF &&
                                                     r.DataMovimento >= primeiroDiaMesAtual &&
                                                     r.DataMovimento <= ultimoDiaMesAtual &&
@@ -293,10 +293,10 @@ namespace Melnorel.RenlaZa.Business
         /// limit of 200 and pending ids 198 and 205, only 198 stays. The result is sorted by id
         /// across nozzles. Both lists must be non-null.
         /// </summary>
-        private static List<AbastecimentoPendente> removerAbastecimentosRecebidosAposUltimoEncerranteConsiderado(List<AbastecimentoPendente> abastecimentosPendentes, List<UltimoEncerranteBico> ultimosEncerrantesBicos, List<Bico> bicos)
+        private static List<AbastecimentoPendente> removerAbastecimentosRecebidosAposUltimoEncerranteConsiderado(List<AbastecimentoPendente> abastecimentosPendentes, List<UltimoEncerranteBico> ultimosEncerrantesBicos, List<Data.Bico> bicos)
         {
             List<AbastecimentoPendente> abastecimentosPendentesAvaliados = new List<AbastecimentoPendente>();
-            foreach (Bico bico in bicos)
+            foreach (Data.Bico bico in bicos)
             {
                 UltimoEncerranteBico ultimoEncerranteBico = ultimosEncerrantesBicos.FirstOrDefault(e => e.Bico.Id == bico.Id);
                 IEnumerable<AbastecimentoPendente> abastecimentosPendentesAvaliados_BicoAtual;
@@ -341,7 +341,7 @@ namespace Melnorel.RenlaZa.Business
             List<UltimoEncerranteBico> ultimosEncerrantesBicos = DAO.RecuperarLista<UltimoEncerranteBico>(null, null);
             if (ultimosEncerrantesBicos == null) ultimosEncerrantesBicos = new List<UltimoEncerranteBico>();
 
-            List<Bico> bicos = Bico.RecuperarTodos(false, false, false, false, true);
+            List<Data.Bico> bicos = Bico.RecuperarTodos(false, false, false, false, true);
             List<ControleEncerrantesPAF> controlesEncerrantes;
             imprimirRelatorioGerencialControleEncerrantes(bicos, out controlesEncerrantes, ultimosEncerrantesBicos, false);
         }
@@ -351,7 +351,7 @@ namespace Melnorel.RenlaZa.Business
         /// current values as the new last-closing baseline. The out list holds the deduplicated
         /// rows, or stays empty when the report is skipped.
         /// </summary>
-        private static void imprimirRelatorioGerencialControleEncerrantes(List<Bico> bicos, out List<ControleEncerrantesPAF> controlesEncerrantes, List<UltimoEncerranteBico> ultimosEncerrantesBicos, Boolean atualizarControleEncerrantes_EmitiuRZ)
+        private static void imprimirRelatorioGerencialControleEncerrantes(List<Data.Bico> bicos, out List<ControleEncerrantesPAF> controlesEncerrantes, List<UltimoEncerranteBico> ultimosEncerrantesBicos, Boolean atualizarControleEncerrantes_EmitiuRZ)
         {
             controlesEncerrantes = new List<ControleEncerrantesPAF>();
 
@@ -397,7 +397,7 @@ namespace Melnorel.RenlaZa.Business
                 // Rows are handled in nozzle id order, which fixes the printed order.
                 foreach (ControleEncerrantesPAF controleEnc in controlesEncerrantes.OrderBy(c => c.Bico.Id))
                 {
-                    Bico bico = bicos.FirstOrDefault(b => b.Id == controleEnc.Bico.Id);
+                    Data.Bico bico = bicos.FirstOrDefault(b => b.Id == controleEnc.Bico.Id);
                     // A row whose nozzle is not in the list prints nothing and gets no reading. At
                     // closing it is still updated below with its own current values.
                     Boolean bicoEncontradoBD = bico != null && bico.Id > 0;
@@ -492,7 +492,7 @@ namespace Melnorel.RenlaZa.Business
                         controleEnc.EncerranteAtual = encerranteAtual;
                         controleEnc.QuantidadeTotalAbastecidaPeriodo = 0;
 
-                        TarefaReplicacao tr;
+                        Data.TarefaReplicacao tr;
                         Replicacao.AdicionarTarefaFilaReplicacao(controleEnc.Id.ToString(), "CONTR_ENCERRANTES_PAF", false, out tr);
 
                         comandosBD.Add(new ComandoBD(controleEnc, TipoComandoBD.Update));

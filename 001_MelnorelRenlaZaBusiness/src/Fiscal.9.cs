@@ -118,10 +118,10 @@ namespace Melnorel.RenlaZa.Business
                 // (Venda, ReducaoZ, VendaLancamentoManual, PreConta) fills them, and a later child
                 // case in this same call reads them. When a child table runs alone, its list
                 // starts null, is replaced by an empty list, and no group is written.
-                List<Venda> lstVendasTabela = null;
-                List<ReducaoZ> lstReducoesZTabela = null;
+                List<Data.Venda> lstVendasTabela = null;
+                List<Data.ReducaoZ> lstReducoesZTabela = null;
                 List<VendaLancamentoManual> lstVendasLancManualTabela = null;
-                List<PreConta> lstPreContasTabela = null;
+                List<Data.PreConta> lstPreContasTabela = null;
 
                 // In gradual mode with idTabela > 0 this loop runs at most once. With idTabela 0
                 // it walks every tracked table in the cache's order, and ultimoIDProcessado is
@@ -204,28 +204,28 @@ namespace Melnorel.RenlaZa.Business
                                 // A null result is turned into an empty list just below, so
                                 // grouping and the later child cases never see null.
                                 lstVendasTabela = recuperarVendasParaCalculoHashCodeTotaisTabelas();
-                                if (lstVendasTabela == null) lstVendasTabela = new List<Venda>();
+                                if (lstVendasTabela == null) lstVendasTabela = new List<Data.Venda>();
 
                                 // One group per movement date and fiscal printer id. For example,
                                 // printer 1 on day A and printer 2 on day A form two groups with
                                 // two control rows. Every sale here needs a non-null ECF because
                                 // ECF.Id is read.
-                                List<List<Venda>> lstGruposVendasDataMovimentoECF = lstVendasTabela.GroupBy(v => new { v.DataMovimentoECF, v.ECF.Id }).Select(v => v.ToList()).ToList();
+                                List<List<Data.Venda>> lstGruposVendasDataMovimentoECF = lstVendasTabela.GroupBy(v => new { v.DataMovimentoECF, v.ECF.Id }).Select(v => v.ToList()).ToList();
                                 // The sales are already materialised in memory at this point. The
                                 // session is cleared before the upserts start, so the saves run on
                                 // an emptied session.
                                 DAO.ForcarLimpezaSessaoAcessoBancoDados();
-                                foreach (List<Venda> lstVendas in lstGruposVendasDataMovimentoECF)
+                                foreach (List<Data.Venda> lstVendas in lstGruposVendasDataMovimentoECF)
                                 {
                                     // The hashed pair is the number of sales in the group and the
-                                    // sum of their ValorTotalNaoFiscal.
+                                    // sum of their ValorTotalLiquido.
                                     qtdRegistrosGrupo = lstVendas.Count;
-                                    somaOposicaoColunaGrupo = lstVendas.Sum(x => x.ValorTotalNaoFiscal);
+                                    somaOposicaoColunaGrupo = (long)lstVendas.Sum(x => x.ValorTotalLiquido);
 
                                     // An existing row for the same type, date and printer is
                                     // reused, so INCLUIR_OU_ATUALIZAR updates it and no duplicate
                                     // row is created for that group.
-                                    controleAlteracaoDados = encontrarControleAlteracaoDadosEmLista(lstControleAlteracaoDadosEmBD, typeof(Venda), lstVendas.First().DataMovimentoECF, lstVendas.First().ECF);
+                                    controleAlteracaoDados = encontrarControleAlteracaoDadosEmLista(lstControleAlteracaoDadosEmBD, typeof(Data.Venda), lstVendas.First().DataMovimentoECF, lstVendas.First().ECF);
                                     if (controleAlteracaoDados == null)
                                     {
                                         // A new control row takes its table id, date and printer
@@ -264,10 +264,10 @@ namespace Melnorel.RenlaZa.Business
                             // this same call. This case must also run before Pagamento, which
                             // clears that list.
                             case (int)NomeEntidades.ItemVenda:
-                                if (lstVendasTabela == null) lstVendasTabela = new List<Venda>();
+                                if (lstVendasTabela == null) lstVendasTabela = new List<Data.Venda>();
                                 // The items are flattened from every loaded sale, so the count
                                 // covers every item of every sale, across all days and printers.
-                                List<ItemVenda> lstItensVenda = lstVendasTabela.SelectMany(x => x.ItensVenda).ToList();
+                                List<ItemVenda> lstItensVenda = lstVendasTabela.SelectMany(x => x.Itens).ToList();
                                 if (lstItensVenda == null) lstItensVenda = new List<ItemVenda>();
 
                                 // Items are grouped by their own DataMovimentoECF and printer id,
@@ -278,8 +278,8 @@ namespace Melnorel.RenlaZa.Business
                                 {
                                     qtdRegistrosGrupo = lstItensVendaData.Count;
                                     // The item group hash uses the item count and the sum of
-                                    // ValorTotalItem.
-                                    somaOposicaoColunaGrupo = lstItensVendaData.Sum(x => x.ValorTotalItem);
+                                    // ValorTotal.
+                                    somaOposicaoColunaGrupo = (long)lstItensVendaData.Sum(x => x.ValorTotal);
 
                                     // The lookup key is the ItemVenda type, so item rows never
                                     // collide with the sale rows that share the same date and
@@ -316,23 +316,23 @@ namespace Melnorel.RenlaZa.Business
                             // case, which releases it.
                             case (int)NomeEntidades.ReducaoZ:
                                 lstReducoesZTabela = recuperarReducoesZParaCalculoHashCodeTotaisTabelas();
-                                if (lstReducoesZTabela == null) lstReducoesZTabela = new List<ReducaoZ>();
+                                if (lstReducoesZTabela == null) lstReducoesZTabela = new List<Data.ReducaoZ>();
 
                                 // Reductions are grouped by DataMovimento and printer id, because
                                 // this type carries DataMovimento rather than DataMovimentoECF.
-                                List<List<ReducaoZ>> lstGruposReducoesZDataMovimentoECF = lstReducoesZTabela.GroupBy(v => new { v.DataMovimento, v.ECF.Id }).Select(v => v.ToList()).ToList();
+                                List<List<Data.ReducaoZ>> lstGruposReducoesZDataMovimentoECF = lstReducoesZTabela.GroupBy(v => new { v.DataMovimento, v.ECF.Id }).Select(v => v.ToList()).ToList();
 
                                 DAO.ForcarLimpezaSessaoAcessoBancoDados();
-                                foreach (List<ReducaoZ> lstReducoesZ in lstGruposReducoesZDataMovimentoECF)
+                                foreach (List<Data.ReducaoZ> lstReducoesZ in lstGruposReducoesZDataMovimentoECF)
                                 {
                                     qtdRegistrosGrupo = lstReducoesZ.Count;
                                     // The reduction group hash uses the reduction count and the
-                                    // sum of VendaBrutaDiaria.
-                                    somaOposicaoColunaGrupo = lstReducoesZ.Sum(x => x.VendaBrutaDiaria);
+                                    // sum of TotalVendaBruta.
+                                    somaOposicaoColunaGrupo = (long)lstReducoesZ.Sum(x => x.TotalVendaBruta);
 
                                     // The match is made on the ReducaoZ type together with the
                                     // reduction's own movement date and printer.
-                                    controleAlteracaoDados = encontrarControleAlteracaoDadosEmLista(lstControleAlteracaoDadosEmBD, typeof(ReducaoZ), lstReducoesZ.First().DataMovimento, lstReducoesZ.First().ECF);
+                                    controleAlteracaoDados = encontrarControleAlteracaoDadosEmLista(lstControleAlteracaoDadosEmBD, typeof(Data.ReducaoZ), lstReducoesZ.First().DataMovimento, lstReducoesZ.First().ECF);
                                     if (controleAlteracaoDados == null)
                                     {
                                         controleAlteracaoDados = new ControleAlteracaoDados();
@@ -360,8 +360,8 @@ namespace Melnorel.RenlaZa.Business
                             // case loaded earlier in this call. When run alone, the list is empty
                             // and nothing is written.
                             case (int)NomeEntidades.TotalizadorParcialReducaoZ:
-                                if (lstReducoesZTabela == null) lstReducoesZTabela = new List<ReducaoZ>();
-                                List<TotalizadorParcialReducaoZ> lstTotalizadoresParciais = lstReducoesZTabela.SelectMany(v => v.TotalizadoresParciaisReducaoZ).ToList();
+                                if (lstReducoesZTabela == null) lstReducoesZTabela = new List<Data.ReducaoZ>();
+                                List<TotalizadorParcialReducaoZ> lstTotalizadoresParciais = lstReducoesZTabela.SelectMany(v => v.TotalizadoresParciais).ToList();
                                 if (lstTotalizadoresParciais == null) lstTotalizadoresParciais = new List<TotalizadorParcialReducaoZ>();
 
                                 // Partial totals are grouped by their own movement date and
@@ -374,7 +374,7 @@ namespace Melnorel.RenlaZa.Business
                                     qtdRegistrosGrupo = lstTotalizadoresParciaisReduçõesZ.Count;
                                     // The partial-total group hash uses the count of partial
                                     // totals and the sum of their Valor.
-                                    somaOposicaoColunaGrupo = lstTotalizadoresParciaisReduçõesZ.Sum(x => x.Valor);
+                                    somaOposicaoColunaGrupo = (long)lstTotalizadoresParciaisReduçõesZ.Sum(x => x.ValorTotalizador);
 
                                     controleAlteracaoDados = encontrarControleAlteracaoDadosEmLista(lstControleAlteracaoDadosEmBD, typeof(TotalizadorParcialReducaoZ), lstTotalizadoresParciaisReduçõesZ.First().DataMovimento, lstTotalizadoresParciaisReduçõesZ.First().ECF);
                                     if (controleAlteracaoDados == null)
@@ -422,7 +422,7 @@ namespace Melnorel.RenlaZa.Business
                                     qtdRegistrosGrupo = lstVendasLM.Count;
                                     // The manual sale group hash uses the count of manual sales
                                     // and the sum of ValorTotal.
-                                    somaOposicaoColunaGrupo = lstVendasLM.Sum(x => x.ValorTotal);
+                                    somaOposicaoColunaGrupo = (long)lstVendasLM.Sum(x => x.ValorTotal);
 
                                     // The lookup overload without a printer is used, and new rows
                                     // get a null ECF, because these records are keyed by date
@@ -466,8 +466,8 @@ namespace Melnorel.RenlaZa.Business
                                 {
                                     qtdRegistrosGrupo = lstItensVendaLancManualData.Count;
                                     // The manual item group hash uses the item count and the sum
-                                    // of ValorTotalItem.
-                                    somaOposicaoColunaGrupo = lstItensVendaLancManualData.Sum(x => x.ValorTotalItem);
+                                    // of ValorTotal.
+                                    somaOposicaoColunaGrupo = (long)lstItensVendaLancManualData.Sum(x => x.ValorTotal);
 
                                     controleAlteracaoDados = encontrarControleAlteracaoDadosEmLista(lstControleAlteracaoDadosEmBD, typeof(ItemVendaLancamentoManual), lstItensVendaLancManualData.First().DataEmissao.Date);
                                     if (controleAlteracaoDados == null)
@@ -510,10 +510,10 @@ namespace Melnorel.RenlaZa.Business
                                 foreach (List<DocumentoECF> lstDocsECF in lstGruposDocumentosECF)
                                 {
                                     qtdRegistrosGrupo = lstDocsECF.Count;
-                                    // The second value is the sum of NumeroReducao over the group.
-                                    // For example, three documents with reduction numbers 12, 12
+                                    // The second value is the sum of ContadorOrdemOperacao over the group.
+                                    // For example, three documents with COO numbers 12, 12
                                     // and 13 give 3 and 37, so the hashed text is "3|37".
-                                    somaOposicaoColunaGrupo = lstDocsECF.Sum(x => x.NumeroReducao);
+                                    somaOposicaoColunaGrupo = lstDocsECF.Sum(x => x.ContadorOrdemOperacao);
 
                                     controleAlteracaoDados = encontrarControleAlteracaoDadosEmLista(lstControleAlteracaoDadosEmBD, typeof(DocumentoECF), lstDocsECF.First().DataMovimentoECF, lstDocsECF.First().ECF);
                                     if (controleAlteracaoDados == null)
@@ -546,18 +546,18 @@ namespace Melnorel.RenlaZa.Business
                             // case. This needs both of those cases to have run earlier in the same
                             // call.
                             case (int)NomeEntidades.Pagamento:
-                                List<Pagamento> lstPagamentosECF = DAO.RecuperarLista<Pagamento>("Id", null);
-                                if (lstPagamentosECF == null) lstPagamentosECF = new List<Pagamento>();
+                                List<Data.Pagamento> lstPagamentosECF = DAO.RecuperarLista<Data.Pagamento>("Id", null);
+                                if (lstPagamentosECF == null) lstPagamentosECF = new List<Data.Pagamento>();
 
                                 // When Payment runs without the sale cases, both lists become
                                 // empty. The dictionaries below are then empty and no reference is
                                 // swapped.
-                                if (lstVendasTabela == null) lstVendasTabela = new List<Venda>();
+                                if (lstVendasTabela == null) lstVendasTabela = new List<Data.Venda>();
                                 if (lstVendasLancManualTabela == null) lstVendasLancManualTabela = new List<VendaLancamentoManual>();
 
                                 // Both dictionaries are indexed by sale id. Dictionary.Add throws
                                 // if two loaded sales share an id.
-                                Dictionary<int, Venda> dicVendas = new Dictionary<int, Venda>();
+                                Dictionary<int, Data.Venda> dicVendas = new Dictionary<int, Data.Venda>();
                                 lstVendasTabela.ForEach(v => dicVendas.Add(v.Id, v));
 
                                 Dictionary<int, VendaLancamentoManual> dicVendasLM = new Dictionary<int, VendaLancamentoManual>();
@@ -572,7 +572,7 @@ namespace Melnorel.RenlaZa.Business
                                 // dictionary entry is dropped once no following payment needs it.
                                 for(int i = 0; i <= lstPagamentosECF.Count - 1; i++)
                                 {
-                                    Pagamento pagamento = lstPagamentosECF[i];
+                                    Data.Pagamento pagamento = lstPagamentosECF[i];
 
                                     // The ContainsKey check skips payments whose sale is not in
                                     // the loaded list, or whose sale was already removed after its
@@ -603,18 +603,18 @@ namespace Melnorel.RenlaZa.Business
 
                                 // After the swap, payments are grouped by their own movement date
                                 // and printer id.
-                                List<List<Pagamento>> lstGruposPagamentos = lstPagamentosECF.GroupBy(v => new { v.DataMovimentoECF, v.ECF.Id }).Select(v => v.ToList()).ToList();
+                                List<List<Data.Pagamento>> lstGruposPagamentos = lstPagamentosECF.GroupBy(v => new { v.DataMovimentoECF, v.ECF.Id }).Select(v => v.ToList()).ToList();
                                 DAO.ForcarLimpezaSessaoAcessoBancoDados();
-                                foreach (List<Pagamento> lstPag in lstGruposPagamentos)
+                                foreach (List<Data.Pagamento> lstPag in lstGruposPagamentos)
                                 {
                                     qtdRegistrosGrupo = lstPag.Count;
                                     // The payment group hash uses the payment count and the sum of
                                     // Valor.
-                                    somaOposicaoColunaGrupo = lstPag.Sum(x => x.Valor);
+                                    somaOposicaoColunaGrupo = (long)lstPag.Sum(x => x.Valor);
 
                                     // The lookup key is the Pagamento type together with the
                                     // payment's date and printer.
-                                    controleAlteracaoDados = encontrarControleAlteracaoDadosEmLista(lstControleAlteracaoDadosEmBD, typeof(Pagamento), lstPag.First().DataMovimentoECF, lstPag.First().ECF);
+                                    controleAlteracaoDados = encontrarControleAlteracaoDadosEmLista(lstControleAlteracaoDadosEmBD, typeof(Data.Pagamento), lstPag.First().DataMovimentoECF, lstPag.First().ECF);
                                     if (controleAlteracaoDados == null)
                                     {
                                         controleAlteracaoDados = new ControleAlteracaoDados();
@@ -657,7 +657,7 @@ namespace Melnorel.RenlaZa.Business
                                 foreach (List<Receita> lstRec in lstGruposReceitas)
                                 {
                                     qtdRegistrosGrupo = lstRec.Count;
-                                    somaOposicaoColunaGrupo = lstRec.Sum(x => x.Valor);
+                                    somaOposicaoColunaGrupo = (long)lstRec.Sum(x => x.Valor);
 
                                     controleAlteracaoDados = encontrarControleAlteracaoDadosEmLista(lstControleAlteracaoDadosEmBD, typeof(Receita), lstRec.First().DataMovimentoECF, lstRec.First().ECF);
                                     if (controleAlteracaoDados == null)
@@ -686,19 +686,19 @@ namespace Melnorel.RenlaZa.Business
                             // by movement date and printer, and hashed from their count and the
                             // sum of Valor.
                             case (int)NomeEntidades.Quitacao:
-                                List<Quitacao> lstQuitacoes = DAO.RecuperarLista<Quitacao>("Id", null);
-                                if (lstQuitacoes == null) lstQuitacoes = new List<Quitacao>();
+                                List<Data.Quitacao> lstQuitacoes = DAO.RecuperarLista<Data.Quitacao>("Id", null);
+                                if (lstQuitacoes == null) lstQuitacoes = new List<Data.Quitacao>();
 
                                 // Grouping by printer id means every settlement record needs an
                                 // ECF.
-                                List<List<Quitacao>> lstGruposQuitacoes = lstQuitacoes.GroupBy(v => new { v.DataMovimentoECF, v.ECF.Id }).Select(v => v.ToList()).ToList();
+                                List<List<Data.Quitacao>> lstGruposQuitacoes = lstQuitacoes.GroupBy(v => new { v.DataMovimentoECF, v.ECF.Id }).Select(v => v.ToList()).ToList();
                                 DAO.ForcarLimpezaSessaoAcessoBancoDados();
-                                foreach (List<Quitacao> lstQuits in lstGruposQuitacoes)
+                                foreach (List<Data.Quitacao> lstQuits in lstGruposQuitacoes)
                                 {
                                     qtdRegistrosGrupo = lstQuits.Count;
-                                    somaOposicaoColunaGrupo = lstQuits.Sum(x => x.Valor);
+                                    somaOposicaoColunaGrupo = (long)lstQuits.Sum(x => x.ValorTotal);
 
-                                    controleAlteracaoDados = encontrarControleAlteracaoDadosEmLista(lstControleAlteracaoDadosEmBD, typeof(Quitacao), lstQuits.First().DataMovimentoECF, lstQuits.First().ECF);
+                                    controleAlteracaoDados = encontrarControleAlteracaoDadosEmLista(lstControleAlteracaoDadosEmBD, typeof(Data.Quitacao), lstQuits.First().DataMovimentoECF, lstQuits.First().ECF);
                                     if (controleAlteracaoDados == null)
                                     {
                                         controleAlteracaoDados = new ControleAlteracaoDados();
@@ -723,7 +723,7 @@ namespace Melnorel.RenlaZa.Business
 
                             // Automation fuel records have no printer, so they are grouped by the
                             // calendar day of DataHoraAutomacao and hashed from their count and
-                            // total Volume.
+                            // total Quantidade.
                             case (int)NomeEntidades.AbastecimentoAutomacao:
                                 List<AbastecimentoAutomacao> lstAbastecimentos = DAO.RecuperarLista<AbastecimentoAutomacao>("Id", null);
                                 if (lstAbastecimentos == null) lstAbastecimentos = new List<AbastecimentoAutomacao>();
@@ -735,7 +735,7 @@ namespace Melnorel.RenlaZa.Business
                                 foreach (List<AbastecimentoAutomacao> lstAbast in lstGruposAbastecimentos)
                                 {
                                     qtdRegistrosGrupo = lstAbast.Count;
-                                    somaOposicaoColunaGrupo = lstAbast.Sum(x => x.Volume);
+                                    somaOposicaoColunaGrupo = (long)lstAbast.Sum(x => x.Quantidade);
 
                                     // The lookup is made by type and day only, and new rows get a
                                     // null ECF.
@@ -762,7 +762,7 @@ namespace Melnorel.RenlaZa.Business
                                 controleAlteracaoDados = null;
                                 break;
 
-                            // Pending fuel records use the same day-only grouping and Volume sum
+                            // Pending fuel records use the same day-only grouping and Quantidade sum
                             // as the automation records, but under their own type, so the two
                             // never share a control row.
                             case (int)NomeEntidades.AbastecimentoPendente:
@@ -774,7 +774,7 @@ namespace Melnorel.RenlaZa.Business
                                 foreach (List<AbastecimentoPendente> lstAbast in lstGruposAbastecimentosPendentes)
                                 {
                                     qtdRegistrosGrupo = lstAbast.Count;
-                                    somaOposicaoColunaGrupo = lstAbast.Sum(x => x.Volume);
+                                    somaOposicaoColunaGrupo = (long)lstAbast.Sum(x => x.Quantidade);
 
                                     // The lookup without a printer matches the day-only grouping
                                     // above.
@@ -814,7 +814,7 @@ namespace Melnorel.RenlaZa.Business
                                 foreach (List<Sangria> lstSang in lstGruposSangrias)
                                 {
                                     qtdRegistrosGrupo = lstSang.Count;
-                                    somaOposicaoColunaGrupo = lstSang.Sum(x => x.Valor);
+                                    somaOposicaoColunaGrupo = (long)lstSang.Sum(x => x.Valor);
 
                                     controleAlteracaoDados = encontrarControleAlteracaoDadosEmLista(lstControleAlteracaoDadosEmBD, typeof(Sangria), lstSang.First().DataMovimentoECF, lstSang.First().ECF);
                                     if (controleAlteracaoDados == null)
@@ -852,7 +852,7 @@ namespace Melnorel.RenlaZa.Business
                                 foreach (List<Suprimento> lstSuprim in lstGruposSuprimentos)
                                 {
                                     qtdRegistrosGrupo = lstSuprim.Count;
-                                    somaOposicaoColunaGrupo = lstSuprim.Sum(x => x.Valor);
+                                    somaOposicaoColunaGrupo = (long)lstSuprim.Sum(x => x.Valor);
 
                                     controleAlteracaoDados = encontrarControleAlteracaoDadosEmLista(lstControleAlteracaoDadosEmBD, typeof(Suprimento), lstSuprim.First().DataMovimentoECF, lstSuprim.First().ECF);
                                     if (controleAlteracaoDados == null)
@@ -890,7 +890,7 @@ namespace Melnorel.RenlaZa.Business
                                 foreach (List<Despesa> lstDespesa in lstGruposDespesas)
                                 {
                                     qtdRegistrosGrupo = lstDespesa.Count;
-                                    somaOposicaoColunaGrupo = lstDespesa.Sum(x => x.Valor);
+                                    somaOposicaoColunaGrupo = (long)lstDespesa.Sum(x => x.Valor);
 
                                     controleAlteracaoDados = encontrarControleAlteracaoDadosEmLista(lstControleAlteracaoDadosEmBD, typeof(Despesa), lstDespesa.First().DataMovimentoECF, lstDespesa.First().ECF);
                                     if (controleAlteracaoDados == null)
@@ -917,21 +917,21 @@ namespace Melnorel.RenlaZa.Business
 
                             // Nozzle maintenance records have no printer, so they are grouped by
                             // the calendar day of DataMovimento and hashed from their count and
-                            // the sum of VolumeBico.
+                            // the sum of EncerrantePosterior.
                             case (int)NomeEntidades.ManutencaoBico:
-                                List<ManutencaoBico> lstManutBicos = DAO.RecuperarLista<ManutencaoBico>("Id", null);
-                                if (lstManutBicos == null) lstManutBicos = new List<ManutencaoBico>();
+                                List<Data.ManutencaoBico> lstManutBicos = DAO.RecuperarLista<Data.ManutencaoBico>("Id", null);
+                                if (lstManutBicos == null) lstManutBicos = new List<Data.ManutencaoBico>();
 
-                                List<List<ManutencaoBico>> lstGruposManutBicos = lstManutBicos.GroupBy(v => new { v.DataMovimento.Date }).Select(v => v.ToList()).ToList();
+                                List<List<Data.ManutencaoBico>> lstGruposManutBicos = lstManutBicos.GroupBy(v => new { v.DataMovimento.Date }).Select(v => v.ToList()).ToList();
                                 DAO.ForcarLimpezaSessaoAcessoBancoDados();
-                                foreach (List<ManutencaoBico> lstManutBico in lstGruposManutBicos)
+                                foreach (List<Data.ManutencaoBico> lstManutBico in lstGruposManutBicos)
                                 {
                                     qtdRegistrosGrupo = lstManutBico.Count;
-                                    somaOposicaoColunaGrupo = lstManutBico.Sum(x => x.VolumeBico);
+                                    somaOposicaoColunaGrupo = (long)lstManutBico.Sum(x => x.EncerrantePosterior);
 
                                     // The lookup is made by type and day only, and new rows get a
                                     // null ECF.
-                                    controleAlteracaoDados = encontrarControleAlteracaoDadosEmLista(lstControleAlteracaoDadosEmBD, typeof(ManutencaoBico), lstManutBico.First().DataMovimento.Date);
+                                    controleAlteracaoDados = encontrarControleAlteracaoDadosEmLista(lstControleAlteracaoDadosEmBD, typeof(Data.ManutencaoBico), lstManutBico.First().DataMovimento.Date);
                                     if (controleAlteracaoDados == null)
                                     {
                                         controleAlteracaoDados = new ControleAlteracaoDados();
@@ -958,20 +958,20 @@ namespace Melnorel.RenlaZa.Business
                             // ItemPreConta case, and that case is the only reader after this one.
                             case (int)NomeEntidades.PreConta:
                                 lstPreContasTabela = recuperarPreContasParaCalculoHashCodeTotaisTabelas();
-                                if (lstPreContasTabela == null) lstPreContasTabela = new List<PreConta>();
+                                if (lstPreContasTabela == null) lstPreContasTabela = new List<Data.PreConta>();
 
                                 // Pre-bills are grouped by the calendar day on which the operation
                                 // started, with no printer in the key.
-                                List<List<PreConta>> lstGruposPreContasDataHoraInicioOperacaoCPU = lstPreContasTabela.GroupBy(v => new { v.DataHoraInicioOperacaoCPU.Date }).Select(v => v.ToList()).ToList();
+                                List<List<Data.PreConta>> lstGruposPreContasDataHoraInicioOperacaoCPU = lstPreContasTabela.GroupBy(v => new { v.DataHoraInicioOperacaoCPU.Date }).Select(v => v.ToList()).ToList();
                                 DAO.ForcarLimpezaSessaoAcessoBancoDados();
-                                foreach (List<PreConta> lstPreContas in lstGruposPreContasDataHoraInicioOperacaoCPU)
+                                foreach (List<Data.PreConta> lstPreContas in lstGruposPreContasDataHoraInicioOperacaoCPU)
                                 {
                                     qtdRegistrosGrupo = lstPreContas.Count;
                                     // The pre-bill group hash uses the pre-bill count and the sum
-                                    // of ValorTotalPreConta.
-                                    somaOposicaoColunaGrupo = lstPreContas.Sum(x => x.ValorTotalPreConta);
+                                    // of ValorTotalLiquido.
+                                    somaOposicaoColunaGrupo = (long)lstPreContas.Sum(x => x.ValorTotalLiquido);
 
-                                    controleAlteracaoDados = encontrarControleAlteracaoDadosEmLista(lstControleAlteracaoDadosEmBD, typeof(PreConta), lstPreContas.First().DataHoraInicioOperacaoCPU);
+                                    controleAlteracaoDados = encontrarControleAlteracaoDadosEmLista(lstControleAlteracaoDadosEmBD, typeof(Data.PreConta), lstPreContas.First().DataHoraInicioOperacaoCPU);
                                     if (controleAlteracaoDados == null)
                                     {
                                         controleAlteracaoDados = new ControleAlteracaoDados();
@@ -999,8 +999,8 @@ namespace Melnorel.RenlaZa.Business
                             // earlier in this call. When run alone, the list is empty and nothing
                             // is written.
                             case (int)NomeEntidades.ItemPreConta:
-                                if (lstPreContasTabela == null) lstPreContasTabela = new List<PreConta>();
-                                List<ItemPreConta> lstItensPreConta = lstPreContasTabela.SelectMany(x => x.ItensPreConta).ToList();
+                                if (lstPreContasTabela == null) lstPreContasTabela = new List<Data.PreConta>();
+                                List<ItemPreConta> lstItensPreConta = lstPreContasTabela.SelectMany(x => x.Itens).ToList();
                                 if (lstItensPreConta == null) lstItensPreConta = new List<ItemPreConta>();
 
                                 // Items are grouped by the calendar day on which their pre-bill
@@ -1011,8 +1011,8 @@ namespace Melnorel.RenlaZa.Business
                                 {
                                     qtdRegistrosGrupo = lstItensPreContaData.Count;
                                     // The pre-bill item group hash uses the item count and the sum
-                                    // of ValorTotalItem.
-                                    somaOposicaoColunaGrupo = lstItensPreContaData.Sum(x => x.ValorTotalItem);
+                                    // of ValorTotal.
+                                    somaOposicaoColunaGrupo = (long)lstItensPreContaData.Sum(x => x.ValorTotal);
 
                                     controleAlteracaoDados = encontrarControleAlteracaoDadosEmLista(lstControleAlteracaoDadosEmBD, typeof(ItemPreConta), lstItensPreContaData.First().DataHoraAberturaPreConta);
                                     if (controleAlteracaoDados == null)

@@ -350,7 +350,7 @@ namespace Melnorel.RenlaZa.Business
         /// sales get an empty string. Each fiscal code appears at most once even when the sale has
         /// several lines for it, and cancelled items are ignored.
         /// </summary>
-        internal static string ObterTextoProdutosEscalaNaoRelevante(Venda venda)
+        internal static string ObterTextoProdutosEscalaNaoRelevante(Data.Venda venda)
         {
             if (venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFCe)
                 return String.Empty;
@@ -427,7 +427,7 @@ namespace Melnorel.RenlaZa.Business
         private static string gerarArquivoVendasIdentificadasCPFCNPJ()
         {
             var retornoComunicacao = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico("Vendas Identificadas pelo CPF/CNPJ", "Informe o mês no formato MM/AAAA", 7, 7, true, false, null, 1, false, false, null, true, false);
-            if (retornoComunicacao.Resultado != TiposRetornoMetodo.Sucesso)
+            if (retornoComunicacao.Resultado != TiposRetornoComunicacaoUsuario.Sucesso)
                 return null;
 
             DateTime dataInicioMes;
@@ -438,7 +438,7 @@ namespace Melnorel.RenlaZa.Business
                 return "O mês informado é inválido";
 
             retornoComunicacao = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico("Vendas Identificadas pelo CPF/CNPJ", "CPF/CNPJ (deixe em branco para trazer todos)", null, 14, true, false, null, 1, false);
-            if (retornoComunicacao.Resultado != TiposRetornoMetodo.Sucesso)
+            if (retornoComunicacao.Resultado != TiposRetornoComunicacaoUsuario.Sucesso)
                 return null;
 
             string cpfCnpj = null;
@@ -455,13 +455,13 @@ namespace Melnorel.RenlaZa.Business
             // time on the last day. For a 30-day month it ends on day 30 at 23:59:59.999.
             DateTime dataFimMes = dataInicioMes.AddMonths(1).AddMilliseconds(-1);
 
-            List<Venda> vendas;
+            List<Data.Venda> vendas;
             // With an ID, only that consumer's sales are fetched. Without one, every sale with a
             // non-empty consumer ID is taken. In both cases SituacaoNumerica must be 1.
             if (cpfCnpj != null)
-                vendas = Sistema.Sessao.QueryOver<Venda>().Where(v => v.DataMovimentoECF >= dataInicioMes && v.DataMovimentoECF <= dataFimMes && v.CPF_CNPJ_Consumidor == cpfCnpj && v.SituacaoNumerica == 1).List().ToList();
+                vendas = Sistema.Sessao.QueryOver<Data.Venda>().Where(v => v.DataMovimentoECF >= dataInicioMes && v.DataMovimentoECF <= dataFimMes && v.CPF_CNPJ_Consumidor == cpfCnpj && v.SituacaoNumerica == 1).List().ToList();
             else
-                vendas = Sistema.Sessao.QueryOver<Venda>().Where(v => v.DataMovimentoECF >= dataInicioMes && v.DataMovimentoECF <= dataFimMes && v.CPF_CNPJ_Consumidor != null && v.CPF_CNPJ_Consumidor != String.Empty && v.SituacaoNumerica == 1).List().ToList();
+                vendas = Sistema.Sessao.QueryOver<Data.Venda>().Where(v => v.DataMovimentoECF >= dataInicioMes && v.DataMovimentoECF <= dataFimMes && v.CPF_CNPJ_Consumidor != null && v.CPF_CNPJ_Consumidor != String.Empty && v.SituacaoNumerica == 1).List().ToList();
 
             if (Util.IsNullOrEmpty(vendas))
                 return "Não há vendas identificadas pelo CPF/CNPJ no mês escolhido";
@@ -471,7 +471,7 @@ namespace Melnorel.RenlaZa.Business
 
             // Sistema.Registro.IdEmpresa is cast to int, so it must hold a value or the cast
             // throws.
-            Empresa empresa = DAO.RecuperarUnico<Empresa>(Sistema.Sessao, (int)Sistema.Registro.IdEmpresa);
+            Data.Empresa empresa = DAO.RecuperarUnico<Data.Empresa>(Sistema.Sessao, (int)Sistema.Registro.IdEmpresa);
             DateTime dataHoraAtual = DateTime.Now;
             int totalVendasEnviadas = 0;
 
@@ -514,7 +514,7 @@ namespace Melnorel.RenlaZa.Business
             #region Z4 - Registro tipo 4: dados da venda
             // Sales are grouped by consumer ID, so a consumer with several sales in the month gets
             // one Z4 line carrying their total.
-            IEnumerable<IGrouping<string, Venda>> gruposCPFCNPJ = vendas.GroupBy(v => v.CPF_CNPJ_Consumidor);
+            IEnumerable<IGrouping<string, Data.Venda>> gruposCPFCNPJ = vendas.GroupBy(v => v.CPF_CNPJ_Consumidor);
             foreach (var grupoCPFCNPJ in gruposCPFCNPJ)
             {
                 linha = new LinhaArquivoFiscal();

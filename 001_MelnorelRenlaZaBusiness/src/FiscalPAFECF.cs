@@ -168,7 +168,7 @@ namespace Melnorel.RenlaZa.Business
 		/// Filters by table id, and by date and ECF only when the table's control info defines
 		/// those properties; with no ECF or ECF Id 0 it matches rows whose ECF is null or has Id 0.
 		/// </summary>
-		private static ControleAlteracaoDados RecuperarControleAlteracaoDados(ISession sessao, Type tipo, DateTime data, ECF ecf)
+		private static ControleAlteracaoDados RecuperarControleAlteracaoDados(ISession sessao, Type tipo, DateTime data, Data.ECF ecf)
 		{
 			var infoCADT = ObterInformacoesControleAlteracaoDadosTabela(tipo);
 			if (infoCADT == null)
@@ -195,7 +195,7 @@ namespace Melnorel.RenlaZa.Business
 		/// Applies the same matching rules as the query to a list already in memory and returns the
 		/// first match, or null for an empty list or no match.
 		/// </summary>
-		private static ControleAlteracaoDados encontrarControleAlteracaoDadosEmLista(List<ControleAlteracaoDados> controlesAlteracaoDados, Type tipo, DateTime data, ECF ecf)
+		private static ControleAlteracaoDados encontrarControleAlteracaoDadosEmLista(List<ControleAlteracaoDados> controlesAlteracaoDados, Type tipo, DateTime data, Data.ECF ecf)
 		{
 			if (controlesAlteracaoDados.IsNullOrEmpty())
 				return null;
@@ -216,7 +216,7 @@ namespace Melnorel.RenlaZa.Business
 			return lRetorno.First();
 		}
 		// Métodos para Controlar Inclusões e Exclusões em transação
-		public static void AdicionarOperacaoAControleInclusoesExclusoesNaTransacaoPorThread(Type tipoDado, int idTabela, DateTime data, ECF ecf,
+		public static void AdicionarOperacaoAControleInclusoesExclusoesNaTransacaoPorThread(Type tipoDado, int idTabela, DateTime data, Data.ECF ecf,
 			TiposControleAlteracaoDados tipoOperacao, int id)
 		{
 			// Records are kept per managed thread id, then per table|date|ECF key, so concurrent

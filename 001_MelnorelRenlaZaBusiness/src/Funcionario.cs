@@ -109,7 +109,7 @@ namespace Melnorel.RenlaZa.Business
             var criteria = Sistema.Sessao.CreateCriteria<Data.Funcionario>()
                 .Add(Restrictions.IdEq(id));
 
-            return criteria.UniqueResult<Data.Funcionario>().UnproxyTree();
+            return DAO.UnproxyTree<Data.Funcionario>(criteria.UniqueResult<Data.Funcionario>());
         }
 
         public static Data.Funcionario RecuperarPorCPF(string cpf)
@@ -119,7 +119,7 @@ namespace Melnorel.RenlaZa.Business
                 .Add(Restrictions.Eq("NumeroCPFCNPJ", cpf))
                 .SetMaxResults(1);
 
-            return criteria.UniqueResult<Data.Funcionario>().UnproxyTree();
+            return DAO.UnproxyTree<Data.Funcionario>(criteria.UniqueResult<Data.Funcionario>());
         }
 
         public static Data.Funcionario RecuperarPorCodigo(int codigo)
@@ -128,7 +128,7 @@ namespace Melnorel.RenlaZa.Business
                 .Add(Restrictions.Eq("Codigo", codigo))
                 .SetMaxResults(1);
 
-            return criteria.UniqueResult<Data.Funcionario>().UnproxyTree();
+            return DAO.UnproxyTree<Data.Funcionario>(criteria.UniqueResult<Data.Funcionario>());
         }
 
         /// <summary>

@@ -120,7 +120,7 @@ namespace Melnorel.RenlaZa.Business
         /// Sale-level variant. It forwards the sale to every started programme through the KMV
         /// interface whenever the list is not empty.
         /// </summary>
-        public static void ExecutarOperacoesDuranteVenda(Venda venda)
+        public static void ExecutarOperacoesDuranteVenda(Data.Venda venda)
         {
             if (Util.IsNullOrEmpty(listaProgramasFidelidadeAtivos))
                 return;
@@ -132,7 +132,7 @@ namespace Melnorel.RenlaZa.Business
         /// Gives every started programme the sale so it can restore its KMV data; this happens only
         /// when a KMV programme is among them.
         /// </summary>
-        public static void RecuperarDadosProgramaFidelidadeKmv(Venda venda)
+        public static void RecuperarDadosProgramaFidelidadeKmv(Data.Venda venda)
         {
             if (Util.IsNullOrEmpty(listaProgramasFidelidadeAtivos))
                 return;
@@ -187,7 +187,7 @@ namespace Melnorel.RenlaZa.Business
         /// Returns null when no KMV programme is active. Otherwise the loop returns on its first
         /// pass, so only the lines from the first programme in the active list are used.
         /// </summary>
-        public static List<string> ObterInformacoesImpressaoCupomFiscal(Venda venda)
+        public static List<string> ObterInformacoesImpressaoCupomFiscal(Data.Venda venda)
         {
             if (Util.IsNullOrEmpty(listaProgramasFidelidadeAtivos))
                 return null;
@@ -267,7 +267,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Executa todas as operações referentes aos programas de fidelidade no início da venda.
         /// </summary>
-        public static void ExecutarOperacoesInicioVenda(Venda venda)
+        public static void ExecutarOperacoesInicioVenda(Data.Venda venda)
         {
             // Runs at sale start. For each programme that allows scoring at this stage (the true
             // flag), it asks the programme for an initial scoring record for the consumer's
@@ -324,7 +324,7 @@ namespace Melnorel.RenlaZa.Business
         /// still allows scoring (false flag, end stage) complete its record. All resulting records
         /// are saved through one batch of database commands.
         /// </summary>
-        public static void ExecutarOperacoesFimVenda(Venda venda)
+        public static void ExecutarOperacoesFimVenda(Data.Venda venda)
         {
             if (listaProgramasFidelidadeAtivos == null)
                 return;
@@ -401,7 +401,7 @@ namespace Melnorel.RenlaZa.Business
         /// Does nothing when the sale has no control object, has an empty dictionary, or has no
         /// entry for this type.
         /// </summary>
-        private static void removerDadosPontuacaoVenda(ProgramasFidelidade tipoProgramaFidelidade, Venda venda)
+        private static void removerDadosPontuacaoVenda(ProgramasFidelidade tipoProgramaFidelidade, Data.Venda venda)
         {
             if (venda.ControlePontuacaoProgramasFidelidade != null && !Util.IsNullOrEmpty(venda.ControlePontuacaoProgramasFidelidade.DadosPontuacaoProgramasFidelidade) && venda.ControlePontuacaoProgramasFidelidade.DadosPontuacaoProgramasFidelidade.ContainsKey(tipoProgramaFidelidade))
                 venda.ControlePontuacaoProgramasFidelidade.DadosPontuacaoProgramasFidelidade.Remove(tipoProgramaFidelidade);
@@ -414,7 +414,7 @@ namespace Melnorel.RenlaZa.Business
         /// limit of 30 and a fuelling 45 minutes old, 45 &gt; 30, so the item is excluded. At
         /// exactly 30 minutes it still counts, because the test is strictly greater.
         /// </summary>
-        private static List<ItemVenda> obterItensPassiveisPontuacao(Venda venda, out List<AbastecimentoAutomacao> abastecimentosAntigosPontuacaoNaoPermitida)
+        private static List<ItemVenda> obterItensPassiveisPontuacao(Data.Venda venda, out List<AbastecimentoAutomacao> abastecimentosAntigosPontuacaoNaoPermitida)
         {
             // A limit of zero or less turns the age check off, so every active item counts.
             int tempoExpiracaoLeituraAutomacao = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PerfisProgramasFidelidade.TempoLimiteAbastecimentoAntigoPontuacao));
@@ -448,7 +448,7 @@ namespace Melnorel.RenlaZa.Business
         /// Returns the record stored on the sale for this type. It returns null when the sale has
         /// no control object, no records, or none for this type.
         /// </summary>
-        private static PontuacaoProgramaFidelidade obterDadosPontuacaoEmAndamento(ProgramasFidelidade tipoProgramaFidelidade, Venda venda)
+        private static PontuacaoProgramaFidelidade obterDadosPontuacaoEmAndamento(ProgramasFidelidade tipoProgramaFidelidade, Data.Venda venda)
         {
             if (venda.ControlePontuacaoProgramasFidelidade != null && !Util.IsNullOrEmpty(venda.ControlePontuacaoProgramasFidelidade.DadosPontuacaoProgramasFidelidade) && venda.ControlePontuacaoProgramasFidelidade.DadosPontuacaoProgramasFidelidade.ContainsKey(tipoProgramaFidelidade))
                 return venda.ControlePontuacaoProgramasFidelidade.DadosPontuacaoProgramasFidelidade[tipoProgramaFidelidade];
@@ -474,11 +474,11 @@ namespace Melnorel.RenlaZa.Business
         /// consumer field holding a valid CPF gives that CPF; if both are invalid, the result is
         /// null.
         /// </summary>
-        private static string obterCPFCNPJVenda(Venda venda)
+        private static string obterCPFCNPJVenda(Data.Venda venda)
         {
             string cpfcnpj = null;
 
-            Pessoa pessoaVenda = venda.ObterPessoaVenda;
+            Data.Pessoa pessoaVenda = venda.ObterPessoaVenda;
 
             if (pessoaVenda != null && (Util.CPFValido(pessoaVenda.NumeroCPFCNPJ) || Util.CNPJValido(pessoaVenda.NumeroCPFCNPJ)))
                 cpfcnpj = pessoaVenda.NumeroCPFCNPJ;
@@ -495,7 +495,7 @@ namespace Melnorel.RenlaZa.Business
         /// its error status. Messages are collected while the status banner is showing and are
         /// displayed only after it is hidden.
         /// </summary>
-        internal static void EnviarPontuacao(Venda venda)
+        internal static void EnviarPontuacao(Data.Venda venda)
         {
 
             if (listaProgramasFidelidadeAtivos == null)
@@ -597,7 +597,7 @@ namespace Melnorel.RenlaZa.Business
         /// Reverses the points that the database holds as Ativado for this sale, rather than the
         /// records held in the sale's memory.
         /// </summary>
-        internal static void CancelarPontuacao(Venda venda)
+        internal static void CancelarPontuacao(Data.Venda venda)
         {
             if (listaProgramasFidelidadeAtivos == null)
                 return;
@@ -660,9 +660,9 @@ namespace Melnorel.RenlaZa.Business
         /// NHibernate criteria query on the session. It returns the records for this sale whose
         /// stored numeric status equals Ativado converted to a short.
         /// </summary>
-        private static List<PontuacaoProgramaFidelidade> recuperarPontuacoesVinculadas(Venda venda)
+        private static List<PontuacaoProgramaFidelidade> recuperarPontuacoesVinculadas(Data.Venda venda)
         {
-            var criteria = Sessao.CreateCriteria<PontuacaoProgramaFidelidade>()
+            var criteria = Sistema.Sessao.CreateCriteria<PontuacaoProgramaFidelidade>()
                 .Add(NHibernate.Criterion.Restrictions.Eq("this.Venda", venda))
                 .Add(NHibernate.Criterion.Restrictions.Eq("this.SituacaoNumerico", Convert.ToInt16(SituacoesPontuacaoProgramaFidelidade.Ativado)));
 
@@ -674,7 +674,7 @@ namespace Melnorel.RenlaZa.Business
         /// null when no programme started or the sale has no records, and an empty list when
         /// records exist but no programme supplies text.
         /// </summary>
-        internal static List<string> ObterTextoImpressaoCupom(Venda venda)
+        internal static List<string> ObterTextoImpressaoCupom(Data.Venda venda)
         {
             if (listaProgramasFidelidadeAtivos == null)
                 return null;
@@ -727,7 +727,7 @@ namespace Melnorel.RenlaZa.Business
         /// failure, returning that result; programmes after it are not tried. It returns success
         /// when nothing has started, and otherwise the result of the last programme reached.
         /// </summary>
-        public static ResultadoMetodo EnviarPontuacaoEmLote(Caixa caixa)
+        public static ResultadoMetodo EnviarPontuacaoEmLote(Data.Caixa caixa)
         {
             ResultadoMetodo retorno = new ResultadoMetodo(true);
             if (listaProgramasFidelidadeAtivos == null)

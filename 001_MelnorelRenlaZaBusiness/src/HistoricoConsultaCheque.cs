@@ -23,7 +23,7 @@ namespace Melnorel.RenlaZa.Business
         /// Sistema.UltimoCaixa must be set, because the movement date and shift are read from it.
         /// DataHoraConsulta is taken from the local clock at save time.
         /// </summary>
-        public static void RegistrarConsultaRealizada(RetornoConsultaCheque consulta, Funcionario funcionario)
+        public static void RegistrarConsultaRealizada(RetornoConsultaCheque consulta, Data.Funcionario funcionario)
         {
             Data.HistoricoConsultaCheque historicoConsulta = new Data.HistoricoConsultaCheque();
 

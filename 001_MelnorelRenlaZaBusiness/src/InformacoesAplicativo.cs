@@ -8,6 +8,7 @@ using System;
 using System.IO;
 using Melnorel.RenlaZa.Data;
 using System.Diagnostics;
+using Melnorel.RenlaZa.DAO;
 
 namespace Melnorel.RenlaZa.Business
 {

@@ -553,7 +553,7 @@ namespace Melnorel.RenlaZa.Business {
         private static string getCnpjEmpresa()
         {
             string cnpj = Sistema.Sessao
-                .QueryOver<Empresa>()
+                .QueryOver<Data.Empresa>()
                 .Take(1).SingleOrDefault()
                 ?.CNPJ;
 

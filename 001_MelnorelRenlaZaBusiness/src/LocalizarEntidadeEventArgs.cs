@@ -17,12 +17,12 @@ namespace Melnorel.RenlaZa.Business
 		public Key Tecla { get; set; }
 		public bool EntidadeInvalida { get; set; }
 		public TiposRetornoLocalizarEntidade TipoRetorno { get; set; }
-		public Pessoa Pessoa { get; set; }
-		public Conveniado Conveniado { get; set; }
-		public Veiculo Veiculo { get; set; }
+		public Data.Pessoa Pessoa { get; set; }
+		public Data.Conveniado Conveniado { get; set; }
+		public Data.Veiculo Veiculo { get; set; }
 		public string CPF_CNPJ_Informado { get; set; }
 		public TiposEntidadePesquisada TipoEntidadeValidacao { get; set; }
-		public Venda Venda { get; set; }
+		public Data.Venda Venda { get; set; }
 		public bool RealizandoTrocaClienteVenda { get; set; }
 		public bool RealizandoTrocaFormasPagamento { get; set; }
 		public bool RealizandoImpressaoPreVendaTEF { get; set; }

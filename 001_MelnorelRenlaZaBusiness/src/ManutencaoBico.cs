@@ -94,7 +94,7 @@ namespace Melnorel.RenlaZa.Business
                     (
                         m => 
                             m.DataMovimento >= dataInicial && m.DataMovimento <= dataFinal
-                        &&  m.TipoRegistroManutencaoBicoNumerico == (int)DataMapper.Data.TipoManutencaoBico.DescontinuidadeDoEncerrante
+                        &&  m.TipoRegistroManutencaoBicoNumerico == (int)Data.Enum.TipoManutencaoBico.DescontinuidadeDoEncerrante
                     )
                     .Select
                     (

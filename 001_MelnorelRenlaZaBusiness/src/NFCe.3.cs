@@ -11,7 +11,6 @@ using System.Linq;
 using System.Threading;
 using System.Xml.Serialization;
 using Produto = Melnorel.RenlaZa.Data.Produto;
-using TipoDocumentoTrabalho = Melnorel.RenlaZa.Data.Enum.TipoDocumentoTrabalho;
 
 namespace Melnorel.RenlaZa.Business
 {
@@ -21,7 +20,7 @@ namespace Melnorel.RenlaZa.Business
         /// The discarded contingency number, the invoice and the replication task are written in a
         /// single transaction. The contingency controls are updated only after that commit.
         /// </summary>
-        private static void salvarNFCe(Melnorel.RenlaZa.Data.NFCe nota, Melnorel.RenlaZa.Data.NFCe nfceNumeroDescartadoPeloProcessoContingencia, Venda venda, bool replicarAtualizacaoSituacaoParaPFWin)
+        private static void salvarNFCe(Melnorel.RenlaZa.Data.NFCe nota, Melnorel.RenlaZa.Data.NFCe nfceNumeroDescartadoPeloProcessoContingencia, Data.Venda venda, bool replicarAtualizacaoSituacaoParaPFWin)
         {
             List<ComandoBD> comandos = new List<ComandoBD>();
 
@@ -40,7 +39,7 @@ namespace Melnorel.RenlaZa.Business
 
             if (replicarAtualizacaoSituacaoParaPFWin)
             {
-                TarefaReplicacao trAtualizarDocumentoFiscalNoPFWin = null;
+                Data.TarefaReplicacao trAtualizarDocumentoFiscalNoPFWin = null;
                 // Only TxaPermanecerNumero replicates the sale's fiscal document, keyed by the
                 // origin sale Id. Every other result replicates the skipped-number status, keyed
                 // by the invoice Id.
@@ -88,13 +87,13 @@ namespace Melnorel.RenlaZa.Business
 
         private static SituacoesVenda? obterSituacaoVendaReferenteNota(int idNFCe)
         {
-            short? situacaoNumericaVenda = Sistema.Sessao.QueryOver<Venda>().Where(v => v.DocumentoFiscal.Id == idNFCe).Select(v => v.SituacaoNumerica).SingleOrDefault<short?>();
+            short? situacaoNumericaVenda = Sistema.Sessao.QueryOver<Data.Venda>().Where(v => v.DocumentoFiscal.Id == idNFCe).Select(v => v.SituacaoNumerica).SingleOrDefault<short?>();
             // When no sale references the invoice, this returns null instead of a default enum
             // value.
             return situacaoNumericaVenda.HasValue ? (SituacoesVenda)situacaoNumericaVenda.GetValueOrDefault() : (Melnorel.RenlaZa.Data.Enum.SituacoesVenda?)null;
         }
 
-        private static void fazerBackupsXML(Venda venda, Melnorel.RenlaZa.Data.NFCe nfce)
+        private static void fazerBackupsXML(Data.Venda venda, Melnorel.RenlaZa.Data.NFCe nfce)
         {
             // Without the generated XML there is nothing to copy, so every backup folder is
             // skipped.
@@ -109,7 +108,7 @@ namespace Melnorel.RenlaZa.Business
             }
         }
 
-        private static void fazerBackupsXML(Venda venda, Melnorel.RenlaZa.Data.NFCe nfce, string pastaRaizBackup)
+        private static void fazerBackupsXML(Data.Venda venda, Melnorel.RenlaZa.Data.NFCe nfce, string pastaRaizBackup)
         {
             if (Util.IsNullOrTrimEmpty(pastaRaizBackup))
             {
@@ -201,7 +200,7 @@ namespace Melnorel.RenlaZa.Business
             }
         }
 
-        private static bool abrirNFCe(Venda venda, long numeroNota, string serieNota, out bool informouUFCliente, out string msgErro)
+        private static bool abrirNFCe(Data.Venda venda, long numeroNota, string serieNota, out bool informouUFCliente, out string msgErro)
         {
             informouUFCliente = false;
 
@@ -326,7 +325,7 @@ namespace Melnorel.RenlaZa.Business
             return ok;
         }
 
-        private static bool incluirItensNFCe(Venda venda, bool informouUFCliente, out string msgErro)
+        private static bool incluirItensNFCe(Data.Venda venda, bool informouUFCliente, out string msgErro)
         {
             bool incluirItemComErro = false;
 

@@ -440,7 +440,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="venda">Objeto que representa uma venda.</param>
         /// <param name="msgErro">Mensagem de erro caso exista.</param>
         /// <returns>True caso totalização seja bem sucedida; False caso negativo.</returns>
-        private static bool totalizarNFCe(Venda venda, out string msgErro)
+        private static bool totalizarNFCe(Data.Venda venda, out string msgErro)
         {
             // The totalization sends a money discount ("D$") of 0.00, so the invoice total is not
             // changed.
@@ -463,7 +463,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="venda">Objeto que representa uma venda.</param>
         /// <param name="msgErro">Mensagem de erro caso exista.</param>
         /// <returns>True caso inclusão dos pagamentos seja bem sucedida; False caso negativo.</returns>
-        private static bool incluirPgtosNFCe(Venda venda, out string msgErro)
+        private static bool incluirPgtosNFCe(Data.Venda venda, out string msgErro)
         {
             #region "Variáveis"
 
@@ -474,7 +474,7 @@ namespace Melnorel.RenlaZa.Business
 
             // Payments are sent in the order chosen by OrdenarPagamentosPorValorTroco, and the
             // loop stops at the first payment the library rejects.
-            foreach (Pagamento pgto in Pagamento.OrdenarPagamentosPorValorTroco(venda.Pagamentos))
+            foreach (Data.Pagamento pgto in Pagamento.OrdenarPagamentosPorValorTroco(venda.Pagamentos))
             {
                 string descrPagtoNFCe = pgto.FormaPagamento.DescricaoFiscal;
                 string valorPgtoNFCe = Util.ToString(pgto.Valor, "0.00", '.');
@@ -580,7 +580,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="venda">Objeto que representa uma venda.</param>
         /// <param name="msgErro">Mensagem de erro caso exista.</param>
         /// <returns>True caso informação dos dados da transportadora seja bem sucedida; False caso negativo.</returns>
-        private static bool informarDadosTransportadoraNFCe(Venda venda, out string msgErro)
+        private static bool informarDadosTransportadoraNFCe(Data.Venda venda, out string msgErro)
         {
             msgErro = null;
 
@@ -618,7 +618,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="venda">Objeto que representa uma venda.</param>
         /// <param name="msgErro">Mensagem de erro caso exista.</param>
         /// <returns>Dados da geração da NFCe; null caso a nota não tenha sido gerada.</returns>
-        private static Data.NFCe encerrarNFCe(Venda venda, int numNFConfiguradoXMLAntesEmissaoNFCe,
+        private static Data.NFCe encerrarNFCe(Data.Venda venda, int numNFConfiguradoXMLAntesEmissaoNFCe,
             out int numNFConfiguradoXMLAposEmissaoNFCe, out string msgErro)
         {
             numNFConfiguradoXMLAposEmissaoNFCe = 0;
@@ -756,7 +756,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="venda">Objeto que representa uma venda.</param>
         /// <param name="textoComplementar">Texto Complementar de uma Nota de Consumidor Eletrônica.</param>
-        private static void incluirDadosMotoristaVeiculo(Venda venda, ref string textoComplementar)
+        private static void incluirDadosMotoristaVeiculo(Data.Venda venda, ref string textoComplementar)
         {
             if (Sistema.IncluirDadosMotoristaVeiculoNaNFCe)
             {

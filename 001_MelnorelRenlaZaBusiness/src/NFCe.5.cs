@@ -187,7 +187,7 @@ namespace Melnorel.RenlaZa.Business
       return funcionou;
     }
 
-    static bool obterDadosUltimaNFCeEnviada(Venda venda, ref NFCeDados nfce, out string msgErro)
+    static bool obterDadosUltimaNFCeEnviada(Data.Venda venda, ref NFCeDados nfce, out string msgErro)
     {
       msgErro = null;
       object valorRetorno;
@@ -347,7 +347,7 @@ namespace Melnorel.RenlaZa.Business
 
     #region Tratamentos Cancelamento de Nota
 
-    public static bool CancelarNFCe(Venda venda, bool reenvioCancelamentoRejeitado, out bool nfceRejeitada, out string msgErro)
+    public static bool CancelarNFCe(Data.Venda venda, bool reenvioCancelamentoRejeitado, out bool nfceRejeitada, out string msgErro)
     {
       msgErro = null;
       nfceRejeitada = false;
@@ -730,7 +730,7 @@ namespace Melnorel.RenlaZa.Business
 
     #region Impressão Danfe
 
-    internal static void ReimprimirDanfeNFCe(Venda venda)
+    internal static void ReimprimirDanfeNFCe(Data.Venda venda)
     {
       ModelosImpressaoDanfeNFCe? modeloDanfe = SelecionarModeloImpressaoDanfe(venda, true);
 
@@ -755,7 +755,7 @@ namespace Melnorel.RenlaZa.Business
       }
     }
 
-    public static bool SolicitarRegeracaoTextoDanfe(Venda venda, ModelosImpressaoDanfeNFCe modeloDanfe, out string descricaoErro)
+    public static bool SolicitarRegeracaoTextoDanfe(Data.Venda venda, ModelosImpressaoDanfeNFCe modeloDanfe, out string descricaoErro)
     {
       descricaoErro = string.Empty;
 

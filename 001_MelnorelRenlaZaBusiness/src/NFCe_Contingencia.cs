@@ -166,7 +166,7 @@ namespace Melnorel.RenlaZa.Business
         /// Returns the Danfe layout to print, or null when the cashier does not confirm the list.
         /// Sales with deferred payment always get the complete layout, without asking.
         /// </summary>
-        public static ModelosImpressaoDanfeNFCe? SelecionarModeloImpressaoDanfe(Venda venda, bool reimpressao)
+        public static ModelosImpressaoDanfeNFCe? SelecionarModeloImpressaoDanfe(Data.Venda venda, bool reimpressao)
         {
             if ((venda != null) && PDV.ContemPagamentoAPrazo(venda.Pagamentos.ToList()))
             {

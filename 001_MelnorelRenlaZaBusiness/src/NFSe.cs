@@ -1445,7 +1445,7 @@ namespace Melnorel.RenlaZa.Business
          RegimeTributario rt = Sistema.ObterRegimeTributarioAtual();
 
          // Dados do serviço                  
-         Servico servico = null;
+         Data.Servico servico = null;
 
          // Dados para a tag "Item" e totais do serviço
          Double valorTotalItem = 0;
@@ -1501,7 +1501,7 @@ namespace Melnorel.RenlaZa.Business
          
          if (venda.Cliente != null && venda.Cliente.Id > 0)
          {
-            Cliente cliente = venda.Cliente as Cliente;
+            Data.Cliente cliente = venda.Cliente as Data.Cliente;
             
             if (cliente.Juridica != null && !Util.IsNullOrTrimEmpty(cliente.Juridica.NumeroIM))
             {
@@ -1562,7 +1562,7 @@ namespace Melnorel.RenlaZa.Business
          }
          else if (venda.ClienteAvulso != null && venda.ClienteAvulso.Id > 0)
          {
-            ClienteAvulso cliente = venda.ClienteAvulso;
+            Data.ClienteAvulso cliente = venda.ClienteAvulso;
 
             tomaIE = cliente.NumeroRGIE;
             tomaRazaoSocial = cliente.Nome;
@@ -2013,7 +2013,7 @@ namespace Melnorel.RenlaZa.Business
                recibo.AppendLine(venda.ValorTotalLiquido.ToString("0.00").PadLeft(12, ' '));
             }
             Double totalTroco = Math.Round(venda.Pagamentos.Sum(p => p.ValorTroco), 2);
-            foreach (Pagamento pag in venda.Pagamentos.ToList())
+            foreach (Data.Pagamento pag in venda.Pagamentos.ToList())
             {
                recibo.Append((pag.FormaPagamento.Descricao + " R$").PadLeft(tamanhoLinha - 12, ' ').ToUpper());
                recibo.AppendLine(pag.Valor.ToString("0.00").PadLeft(12, ' '));
@@ -2442,7 +2442,7 @@ namespace Melnorel.RenlaZa.Business
             {
                if (venda.Cliente != null && venda.Cliente.Id > 0)
                {
-                  Cliente pessoaJuridica = venda.Cliente as Cliente;
+                  Data.Cliente pessoaJuridica = venda.Cliente as Data.Cliente;
                   if (Util.CNPJValido(pessoaJuridica.NumeroCPFCNPJ))
                   {
                      tomaCPFCNPJ = pessoaJuridica.NumeroCPFCNPJ;
@@ -2458,7 +2458,7 @@ namespace Melnorel.RenlaZa.Business
                }
                else if (venda.ClienteAvulso != null && venda.ClienteAvulso.Id > 0)
                {
-                  ClienteAvulso clienteAvulso = venda.ClienteAvulso;
+                  Data.ClienteAvulso clienteAvulso = venda.ClienteAvulso;
                   if (Util.CNPJValido(clienteAvulso.NumeroCPFCNPJ))
                   {
                      tomaCPFCNPJ = clienteAvulso.NumeroCPFCNPJ;
@@ -2492,7 +2492,7 @@ namespace Melnorel.RenlaZa.Business
          comandosBD.Add(new ComandoBD(nota, TipoComandoBD.InserirOuAtualizar));
          if (replicarAtualizacaoDocumentoParaPFWin && venda != null && venda.Id > 0)
          {
-            TarefaReplicacao tarefa;
+            Data.TarefaReplicacao tarefa;
             Replicacao.AdicionarTarefaFilaReplicacao(venda.Id.ToString(), "ATUALIZACAO_DOC_FISCAL", false, out tarefa);
             if (tarefa != null)
             {

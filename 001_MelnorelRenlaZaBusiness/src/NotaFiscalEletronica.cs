@@ -1208,9 +1208,9 @@ namespace Melnorel.RenlaZa.Business
                 if (Util.IsNullOrTrimEmpty(rcliente.EnderecoPrincipal.Bairro))
                     return false;
             }
-            else if (cliente is ClienteAvulso)
+            else if (cliente is Data.ClienteAvulso)
             {
-                ClienteAvulso ravulso = (ClienteAvulso)cliente;
+                Data.ClienteAvulso ravulso = (Data.ClienteAvulso)cliente;
 
                 // Walk-in clients need name, street, bairro, a city with id above zero and a
                 // positive CEP; e-mail is required except when
@@ -1609,7 +1609,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="cliente"></param>
         /// <returns></returns>
-        public static bool ValidarClientePreparadoNotaFiscalEletronica(ClienteAvulso cliente)
+        public static bool ValidarClientePreparadoNotaFiscalEletronica(Data.ClienteAvulso cliente)
         {
             // Walk-in version of the check above; only a null client skips it.
             if (cliente == null)

@@ -12,6 +12,7 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.ECF;
+using Melnorel.RenlaZa.Gaveta;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -83,13 +84,13 @@ namespace Melnorel.RenlaZa.Business
         /// Queues a single e-mail covering every carta-frete payment of the sale, sent to the
         /// address held in the EMAIL_VENDA_PRAZO profile.
         /// </summary>
-        private static void enviarEmailPagamentosCartaFrete(Data.Venda venda, List<Pagamento> pagamentos)
+        private static void enviarEmailPagamentosCartaFrete(Data.Venda venda, List<Data.Pagamento> pagamentos)
         {
             // Without e-mail configured nothing is built or queued, and the method returns without
             // error.
             if (!Sistema.EnvioEmailConfigurado) return;
 
-            List<Pagamento> pagamentosCartaFrete = pagamentos.Where(p => p.FormaPagamento.Classe == ClassesFormaPagamento.CartaFrete).ToList();
+            List<Data.Pagamento> pagamentosCartaFrete = pagamentos.Where(p => p.FormaPagamento.Classe == ClassesFormaPagamento.CartaFrete).ToList();
 
             string corpoTexto = Venda.GerarTextoReferentePgtoCartasFretesParaEnvioEmail(venda, pagamentosCartaFrete);
 
@@ -103,14 +104,14 @@ namespace Melnorel.RenlaZa.Business
         /// Unlike the carta-frete notice, this queues one task per crediário payment. With two such
         /// payments, two separate e-mails are created.
         /// </summary>
-        private static void enviarEmailPagamentosCrediario(Data.Venda venda, List<Pagamento> pagamentos)
+        private static void enviarEmailPagamentosCrediario(Data.Venda venda, List<Data.Pagamento> pagamentos)
         {
             if (!Sistema.EnvioEmailConfigurado) return;
 
-            IList<Pagamento> pagamentosCrediario = pagamentos.Where(p => p.FormaPagamento.Classe == ClassesFormaPagamento.Crediario).ToList();
+            IList<Data.Pagamento> pagamentosCrediario = pagamentos.Where(p => p.FormaPagamento.Classe == ClassesFormaPagamento.Crediario).ToList();
 
             // Precisa criar um e-mail por pagamento de crediário, pois pode haver parcelamentos
-            foreach (Pagamento p in pagamentosCrediario)
+            foreach (Data.Pagamento p in pagamentosCrediario)
             {
                 string corpoTexto = Venda.GerarTextoReferentePgtoCrediarioParaEnvioEmail(venda, p);
 
@@ -358,7 +359,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// True when any payment belongs to the nota-a-prazo class; an empty list gives false.
         /// </summary>
-        public static bool ContemPagamentoNotaPrazo(List<Pagamento> pagamentos)
+        public static bool ContemPagamentoNotaPrazo(List<Data.Pagamento> pagamentos)
         {
             return pagamentos.Where(p => p.FormaPagamento.Classe == ClassesFormaPagamento.NOTA_A_PRAZO).Count() > 0;
         }
@@ -367,17 +368,17 @@ namespace Melnorel.RenlaZa.Business
         /// Veloe payments are recognised by the card detail's TEF manager id; payments without card
         /// details never match.
         /// </summary>
-        public static bool ContemPagamentoVeloe(List<Pagamento> pagamentos)
+        public static bool ContemPagamentoVeloe(List<Data.Pagamento> pagamentos)
         {
             return pagamentos.Where(p => p.DetalhePgtoCartao != null && p.DetalhePgtoCartao.GerenciadorId ==  Veloe.IdGerenciadorTefIntegracaoVeloe).Count() > 0;
         }
 
-        public static bool ContemPagamentoCartaFrete(List<Pagamento> pagamentos)
+        public static bool ContemPagamentoCartaFrete(List<Data.Pagamento> pagamentos)
         {
             return pagamentos.Any(p => p.FormaPagamento.Classe == ClassesFormaPagamento.CartaFrete);
         }
 
-        public static bool ContemPagamentoCrediario(List<Pagamento> pagamentos)
+        public static bool ContemPagamentoCrediario(List<Data.Pagamento> pagamentos)
         {
             return pagamentos.Any(p => p.FormaPagamento.Classe == ClassesFormaPagamento.Crediario);
         }
@@ -387,13 +388,13 @@ namespace Melnorel.RenlaZa.Business
         /// Change comes either from the payments' own ValorTroco or, when change items exist, from
         /// those items instead, so it is never counted twice.
         /// </summary>
-        public static double ObterValorRecebidoDinheiroLiquido(Iesi.Collections.Generic.ISet<Pagamento> pagamentos, Iesi.Collections.Generic.ISet<ItemTrocoOperacao> itensTrocoOperacao)
+        public static double ObterValorRecebidoDinheiroLiquido(Iesi.Collections.Generic.ISet<Data.Pagamento> pagamentos, Iesi.Collections.Generic.ISet<ItemTrocoOperacao> itensTrocoOperacao)
         {
             double result = 0;
 
             if (!pagamentos.IsNullOrEmpty())
             {
-                foreach(Pagamento pagto in pagamentos)
+                foreach(Data.Pagamento pagto in pagamentos)
                 {
                     // Only DINHEIRO payments add to the total. With R$ 50 cash and R$ 30 card, the
                     // running sum is 50.

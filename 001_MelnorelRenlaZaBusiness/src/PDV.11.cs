@@ -199,7 +199,7 @@ namespace Melnorel.RenlaZa.Business
             mensagemValidacao = string.Empty;
             // If an earlier call cleared the attendant, the cached flag returns false at once
             // without any query or prompt.
-            Funcionario funcionario = null;
+            Data.Funcionario funcionario = null;
 
             //Atendente ja foi indentificado e essa forma de pagamento não esta bloqueada para o mesmo, pular etapa seguinte e retornar falso
             if (Sistema.IdentificouAtendenteSemBloqueioFormaPagamentoSelecionada)
@@ -252,7 +252,7 @@ namespace Melnorel.RenlaZa.Business
 
                     if (retornoFuncionario.Resultado == TiposRetornoComunicacaoUsuario.Sucesso)
                     {
-                        funcionario = retornoFuncionario.Conteudo as Funcionario;
+                        funcionario = retornoFuncionario.Conteudo as Data.Funcionario;
                     }
                     else
                     {
@@ -433,7 +433,7 @@ namespace Melnorel.RenlaZa.Business
         /// cheque, and when there is no saved client while the profile reads exactly "n". A saved
         /// client then goes through the credit limit check.
         /// </summary>
-        private static bool tratarSelecaoFormaPgtoCheque(Venda venda, double valorPgto)
+        private static bool tratarSelecaoFormaPgtoCheque(Data.Venda venda, double valorPgto)
         {
             if (!VendaAtual.Iniciada)
                 return true;
@@ -484,7 +484,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="venda">Venda em que o pagamento será realizado</param>
         /// <param name="valor">Valor do Pagamento</param>
         /// <param name="transacaoRealizada">Transacao realizada</param>
-        private static bool realizarTransacaoCliSiTef(int cooCupom, DateTime dataHoraOperacao, Venda venda, double valor, ref TransacaoCliSiTef transacaoRealizada)
+        private static bool realizarTransacaoCliSiTef(int cooCupom, DateTime dataHoraOperacao, Data.Venda venda, double valor, ref TransacaoCliSiTef transacaoRealizada)
         {
             // The ref output is reset before the attempt; TEF.RealizarTransacaoSiTef may fill it.
             transacaoRealizada = null;
@@ -510,7 +510,7 @@ namespace Melnorel.RenlaZa.Business
         /// Variant used by the PAA flow. The TEF function is chosen from formaPagamentoPaa, and
         /// each step is logged through gravaLogPaa.
         /// </summary>
-        private static bool realizarTransacaoCliSiTef(int cooCupom, DateTime dataHoraOperacao, Venda venda, double valor, ref TransacaoCliSiTef transacaoRealizada, FormaDePagamentoPAA? formaPagamentoPaa, int? qtdParcelasCartaoPaa)
+        private static bool realizarTransacaoCliSiTef(int cooCupom, DateTime dataHoraOperacao, Data.Venda venda, double valor, ref TransacaoCliSiTef transacaoRealizada, FormaDePagamentoPAA? formaPagamentoPaa, int? qtdParcelasCartaoPaa)
         {
             CacheDados.gravaLogPaa("Realizando transação CliSitef");
             transacaoRealizada = null;
@@ -559,7 +559,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="venda">Venda em que o pagamento será realizado</param>
         /// <param name="valor">Valor do Pagamento</param>
         /// <param name="transacaoRealizada">Transacao realizada</param>
-        private static bool realizarTransacaoDTEF(int cooCupom, DateTime dataHoraOperacao, Venda venda, double valor, ref TransacaoDTEF transacaoRealizada)
+        private static bool realizarTransacaoDTEF(int cooCupom, DateTime dataHoraOperacao, Data.Venda venda, double valor, ref TransacaoDTEF transacaoRealizada)
         {
             // Forwards with no preselected TEF manager.
             return realizarTransacaoDTEF(cooCupom, dataHoraOperacao, venda, valor, ref transacaoRealizada, null);
@@ -569,7 +569,7 @@ namespace Melnorel.RenlaZa.Business
         /// DTEF counterpart. The shared DTEF set is created on first use with the first call's
         /// coupon data, and the screen message is cleared afterwards.
         /// </summary>
-        private static bool realizarTransacaoDTEF(int cooCupom, DateTime dataHoraOperacao, Venda venda, double valor, ref TransacaoDTEF transacaoRealizada, GerenciadorTEF gerenciadorPreSelecionadoTEF)
+        private static bool realizarTransacaoDTEF(int cooCupom, DateTime dataHoraOperacao, Data.Venda venda, double valor, ref TransacaoDTEF transacaoRealizada, GerenciadorTEF gerenciadorPreSelecionadoTEF)
         {
             transacaoRealizada = null;
 
@@ -590,7 +590,7 @@ namespace Melnorel.RenlaZa.Business
         /// PAA variant for DTEF. The function is chosen from formaDePagamentoPAA, and the screen is
         /// not cleared afterwards.
         /// </summary>
-        private static bool realizarTransacaoDTEF(int cooCupom, DateTime dataHoraOperacao, Venda venda, double valor, ref TransacaoDTEF transacaoRealizada, GerenciadorTEF gerenciadorPreSelecionadoTEF, FormaDePagamentoPAA? formaDePagamentoPAA)
+        private static bool realizarTransacaoDTEF(int cooCupom, DateTime dataHoraOperacao, Data.Venda venda, double valor, ref TransacaoDTEF transacaoRealizada, GerenciadorTEF gerenciadorPreSelecionadoTEF, FormaDePagamentoPAA? formaDePagamentoPAA)
         {
             transacaoRealizada = null;
             bool success = false;
@@ -621,7 +621,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="venda">Venda em que o pagamento será realizado</param>
         /// <param name="valor">Valor do Pagamento</param>
         /// <param name="transacaoRealizada">Transacao realizada</param>
-        private static bool realizarTransacaoAuttar(int cooCupom, DateTime dataHoraOperacao, Venda venda, double valor, ref TransacaoAuttar transacaoRealizada)
+        private static bool realizarTransacaoAuttar(int cooCupom, DateTime dataHoraOperacao, Data.Venda venda, double valor, ref TransacaoAuttar transacaoRealizada)
         {
             // The ref output is reset before the attempt.
             transacaoRealizada = null;

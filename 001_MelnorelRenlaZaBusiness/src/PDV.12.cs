@@ -39,7 +39,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="valor">Valor da venda</param>
         /// <param name="transacaoRealizada"></param>
         /// <returns></returns>
-        private static bool realizarTransacaoQRBeltaro(int cooCupom, DateTime dataHoraOperacao, Venda venda, double valor, ref TransacaoQRBeltaro transacaoRealizada)
+        private static bool realizarTransacaoQRBeltaro(int cooCupom, DateTime dataHoraOperacao, Data.Venda venda, double valor, ref TransacaoQRBeltaro transacaoRealizada)
         {
             // Cleared first so that a failed transaction leaves the caller's ref argument null
             // rather than holding a value from an earlier call.
@@ -98,7 +98,7 @@ namespace Melnorel.RenlaZa.Business
 
             // A fresh Venda and ItemVenda are created so that no data from the previous sale
             // carries over, and the attendance number restarts at 1.
-            VendaAtual = new Venda();
+            VendaAtual = new Data.Venda();
             ReceitaAtual = null;
             QuitacaoAtual = null;
             TrocaFormasPgtoAtual = null;
@@ -120,7 +120,7 @@ namespace Melnorel.RenlaZa.Business
 
             if (ConjuntoTransacoesCliSiTef != null && !Util.IsNullOrEmpty(ConjuntoTransacoesCliSiTef.Transacoes))
             {
-                if (ConjuntoTransacoesCliSiTef.Transacoes.Last().TipoTransacao == (Int32)TiposTransacoesCliSiTef.CancelarTodasTransacoes)
+                if (ConjuntoTransacoesCliSiTef.Transacoes.Last().TipoTransacao == (Int32)TiposTransacaoCliSiTef.CancelarTodasTransacoes)
                     nulificarConjuntoCliSiTef = false;
             }
 
@@ -132,7 +132,7 @@ namespace Melnorel.RenlaZa.Business
             // only dropped.
             if (CacheDados.ExecutandoAplicativoPDA)
             {
-                FichaPreConta ficha = FichaEmEdicao;
+                Data.FichaPreConta ficha = FichaEmEdicao;
                 if (ficha != null && ficha.PreConta == null)
                     PreConta.LiberarFicha(ficha);
             }
@@ -209,7 +209,7 @@ namespace Melnorel.RenlaZa.Business
             // Each call builds a new list and a new Afericao, so any gauging in progress is
             // discarded.
             ListaAfericaoGrid = new List<ItemAfericaoGrid>();
-            AfericaoAtual = new Afericao();
+            AfericaoAtual = new Data.Afericao();
             ListaAfericaoGrid.Clear();
         }
 
@@ -229,7 +229,7 @@ namespace Melnorel.RenlaZa.Business
         {
             // When no sale exists yet, one is created so the vehicle data has somewhere to live.
             if (VendaAtual == null)
-                VendaAtual = new Venda();
+                VendaAtual = new Data.Venda();
 
             VendaAtual.PlacaVeiculo = placa;
             VendaAtual.MarcaVeiculo = marca;
@@ -256,7 +256,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Valida a quantidade conforme o tipo do autorizador.
         /// </summary>
-        public static Boolean ValidarQuantidadeItemVenda(TiposEntidadeItemVenda tipoEntidade, Object entidade, Double quantidade, Boolean itemEstoqueJaReservado, out String mensagemInconsistencia, Venda venda)
+        public static Boolean ValidarQuantidadeItemVenda(TiposEntidadeItemVenda tipoEntidade, Object entidade, Double quantidade, Boolean itemEstoqueJaReservado, out String mensagemInconsistencia, Data.Venda venda)
         {
             // These defaults stay in effect for the fuel branches unless overwritten.
             // tipoGenericoItemVenda only appears in the trace log written when a quantity above
@@ -269,12 +269,12 @@ namespace Melnorel.RenlaZa.Business
 
             // Each typed variable receives the entity only when tipoEntidade matches it, so at
             // most one of them starts out non-null.
-            Produto produto = (tipoEntidade == TiposEntidadeItemVenda.ProdutoAvulso ? entidade as Produto : null);
-            ComboMix combo = (tipoEntidade == TiposEntidadeItemVenda.ComboMix ? entidade as ComboMix : null);
-            Servico servico = (tipoEntidade == TiposEntidadeItemVenda.Servico ? entidade as Servico : null);
-            Bico bico = (tipoEntidade == TiposEntidadeItemVenda.Bico ? entidade as Bico : null);
+            Data.Produto produto = (tipoEntidade == TiposEntidadeItemVenda.ProdutoAvulso ? entidade as Data.Produto : null);
+            Data.ComboMix combo = (tipoEntidade == TiposEntidadeItemVenda.ComboMix ? entidade as Data.ComboMix : null);
+            Data.Servico servico = (tipoEntidade == TiposEntidadeItemVenda.Servico ? entidade as Data.Servico : null);
+            Data.Bico bico = (tipoEntidade == TiposEntidadeItemVenda.Bico ? entidade as Data.Bico : null);
             AbastecimentoPendente abastecimentoPendente = (tipoEntidade == TiposEntidadeItemVenda.AbastecimentoPendente ? entidade as AbastecimentoPendente : null);
-            Combustivel combustivel = null;
+            Data.Combustivel combustivel = null;
 
             // For a nozzle, the tank's fuel takes priority. A tank holding a product instead sets
             // produto, so validation follows the product rules; pending fuelings are resolved the
@@ -310,7 +310,7 @@ namespace Melnorel.RenlaZa.Business
                 // units of that component are checked, while the kit itself is never added.
                 if (produto.TipoKitProdutos != TiposKitProdutos.NaoUtilizado && produto.QuantidadeComponentes > 0)
                 {
-                    List<Componente> lstComponente = Produto.RecuperarComponentes(entidade as Produto);
+                    List<Componente> lstComponente = Produto.RecuperarComponentes(entidade as Data.Produto);
 
                     if (!Util.IsNullOrEmpty(lstComponente))
                     {
@@ -325,15 +325,15 @@ namespace Melnorel.RenlaZa.Business
             else if (tipoEntidade == TiposEntidadeItemVenda.Servico)
             {
                 tipoGenericoItemVenda = "serviço";
-                descricaoItemVenda = (entidade as Servico).Descricao;
-                codigoItemVenda = (entidade as Servico).Id;
+                descricaoItemVenda = (entidade as Data.Servico).Descricao;
+                codigoItemVenda = (entidade as Data.Servico).Id;
             }
             else if (tipoEntidade == TiposEntidadeItemVenda.Bico)
             {
                 // Description, ID and unit for a nozzle come from the tank's fuel and its type.
-                descricaoItemVenda = (entidade as Bico).Tanque.Combustivel.Descricao;
-                codigoItemVenda = (entidade as Bico).Tanque.Combustivel.Id;
-                siglaUnidadeMedida = (entidade as Bico).Tanque.Combustivel.Tipo.SiglaUnidadeMedida;
+                descricaoItemVenda = (entidade as Data.Bico).Tanque.Combustivel.Descricao;
+                codigoItemVenda = (entidade as Data.Bico).Tanque.Combustivel.Id;
+                siglaUnidadeMedida = (entidade as Data.Bico).Tanque.Combustivel.Tipo.SiglaUnidadeMedida;
             }
             else if (tipoEntidade == TiposEntidadeItemVenda.AbastecimentoPendente)
             {
@@ -522,7 +522,7 @@ namespace Melnorel.RenlaZa.Business
                     continue; //Não verifica o estoque desse combustível, pois ele está desagrupado do mix e é um combustível "vendido mais caro" que os outros simplesmente
 
                 //Validação do estoque do tanque de combustível dentro da sua capacidade
-                Bico bicoAtual = (d.Bico ?? (d.AbastecimentoPendente != null ? d.AbastecimentoPendente.Bico : null));
+                Data.Bico bicoAtual = (d.Bico ?? (d.AbastecimentoPendente != null ? d.AbastecimentoPendente.Bico : null));
 
                 // The nozzle comes from the entry itself or from the pending fueling. The tank
                 // capacity check runs only for UF "MS" or PafEcfGeral, reloading the nozzle by id
@@ -610,7 +610,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Valida o preço conforme o tipo do autorizador.
         /// </summary>
-        public static Boolean ValidarPrecoUnitarioItemVenda(TiposEntidadeItemVenda tipoEntidade, Object entidade, Double precoUnitario, Double precoCustoCombustivel, out String mensagemInconsistencia, Venda venda)
+        public static Boolean ValidarPrecoUnitarioItemVenda(TiposEntidadeItemVenda tipoEntidade, Object entidade, Double precoUnitario, Double precoCustoCombustivel, out String mensagemInconsistencia, Data.Venda venda)
         {
             // The out argument overwrites this initial value, and the resulting type is discarded;
             // only the flag and the message reach the caller.

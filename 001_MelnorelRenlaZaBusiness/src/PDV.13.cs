@@ -24,7 +24,7 @@ namespace Melnorel.RenlaZa.Business
         /// The venda argument is not read here.
         /// </summary>
         public static bool ValidarPrecoUnitarioItemVenda(TiposEntidadeItemVenda tipoEntidade, object entidade, double precoUnitario,
-            double precoCustoCombustivel, out string mensagemInconsistencia, Venda venda, out TipoInconsistencia tipoInconsistencia)
+            double precoCustoCombustivel, out string mensagemInconsistencia, Data.Venda venda, out TipoInconsistencia tipoInconsistencia)
         {
             mensagemInconsistencia = string.Empty;
             // Critica is the default, so every false result except the "cost above price, ask to
@@ -35,11 +35,11 @@ namespace Melnorel.RenlaZa.Business
             int intId = 0;
             // Each cast is taken only when tipoEntidade matches, so a mismatched object leaves
             // that variable null rather than throwing.
-            Produto produto = tipoEntidade == TiposEntidadeItemVenda.Produto ? entidade as Produto : null;
-            Servico servico = tipoEntidade == TiposEntidadeItemVenda.Servico ? entidade as Servico : null;
-            ComboMix comboMix = tipoEntidade == TiposEntidadeItemVenda.ComboMix ? entidade as ComboMix : null;
-            Bico bico = tipoEntidade == TiposEntidadeItemVenda.Combustivel ? entidade as Bico : null;
-            Combustivel combustivel = null;
+            Data.Produto produto = tipoEntidade == TiposEntidadeItemVenda.Produto ? entidade as Data.Produto : null;
+            Data.Servico servico = tipoEntidade == TiposEntidadeItemVenda.Servico ? entidade as Data.Servico : null;
+            Data.ComboMix comboMix = tipoEntidade == TiposEntidadeItemVenda.ComboMix ? entidade as Data.ComboMix : null;
+            Data.Bico bico = tipoEntidade == TiposEntidadeItemVenda.Combustivel ? entidade as Data.Bico : null;
+            Data.Combustivel combustivel = null;
 
             AbastecimentoPendente abastecimentoPendente = tipoEntidade == TiposEntidadeItemVenda.AbastecimentoPendente ? entidade as AbastecimentoPendente : null;
             // A nozzle or a pending fill is reduced to the fuel or product it dispenses. Only a
@@ -146,9 +146,9 @@ namespace Melnorel.RenlaZa.Business
             string textoDescricao = string.Empty;
             // Only product, service and nozzle are resolved. For any other type, intId stays 0 and
             // the description texts stay empty in messages and audit entries.
-            Produto produto = tipoEntidade == TiposEntidadeItemVenda.Produto ? entidade as Produto : null;
-            Servico servico = tipoEntidade == TiposEntidadeItemVenda.Servico ? entidade as Servico : null;
-            Bico bico = tipoEntidade == TiposEntidadeItemVenda.Combustivel ? entidade as Bico : null;
+            Data.Produto produto = tipoEntidade == TiposEntidadeItemVenda.Produto ? entidade as Data.Produto : null;
+            Data.Servico servico = tipoEntidade == TiposEntidadeItemVenda.Servico ? entidade as Data.Servico : null;
+            Data.Bico bico = tipoEntidade == TiposEntidadeItemVenda.Combustivel ? entidade as Data.Bico : null;
 
             if (tipoEntidade == TiposEntidadeItemVenda.Produto)
             {
@@ -490,14 +490,14 @@ namespace Melnorel.RenlaZa.Business
             return ValidarEntidadeItemVenda(tipoEntidade, entidade, modoIdentificacao, out mensagemInconsistencia, VendaAtual, out vendaClienteItemLoja);
         }
 
-        public static bool ValidarEntidadeItemVenda(TiposEntidadeItemVenda tipoEntidade, object entidade, ModosIdentificacaoEntidadeItemVenda modoIdentificacao, out string mensagemInconsistencia, Venda venda, out bool vendaClienteItemLoja)
+        public static bool ValidarEntidadeItemVenda(TiposEntidadeItemVenda tipoEntidade, object entidade, ModosIdentificacaoEntidadeItemVenda modoIdentificacao, out string mensagemInconsistencia, Data.Venda venda, out bool vendaClienteItemLoja)
         {
             // Treats the call as an operator-entered item rather than automatic sale generation,
             // and discards the per-sale fill-limit result.
             return ValidarEntidadeItemVenda(tipoEntidade, entidade, modoIdentificacao, out mensagemInconsistencia, venda, false, out _, out vendaClienteItemLoja);
         }
 
-        public static bool ValidarEntidadeItemVenda(TiposEntidadeItemVenda tipoEntidade, object entidade, ModosIdentificacaoEntidadeItemVenda modoIdentificacao, out string mensagemInconsistencia, Venda venda, out bool validacaoAbastecimentoCartaoRFID, out bool vendaClienteItemLoja)
+        public static bool ValidarEntidadeItemVenda(TiposEntidadeItemVenda tipoEntidade, object entidade, ModosIdentificacaoEntidadeItemVenda modoIdentificacao, out string mensagemInconsistencia, Data.Venda venda, out bool validacaoAbastecimentoCartaoRFID, out bool vendaClienteItemLoja)
         {
             // Same as the overload above, but also returns whether validation was for a fill
             // identified by RFID card.
@@ -509,7 +509,7 @@ namespace Melnorel.RenlaZa.Business
         /// was reached. The RFID result is discarded.
         /// </summary>
         public static bool ValidarEntidadeItemVenda(TiposEntidadeItemVenda tipoEntidade, object entidade, ModosIdentificacaoEntidadeItemVenda modoIdentificacao,
-            out string mensagemInconsistencia, Venda venda, bool validacaoParaGeracaoVendaAutomatica, out bool limiteAbastecimentosPorVendaAtingido, out bool vendaClienteItemLoja)
+            out string mensagemInconsistencia, Data.Venda venda, bool validacaoParaGeracaoVendaAutomatica, out bool limiteAbastecimentosPorVendaAtingido, out bool vendaClienteItemLoja)
         {
             return ValidarEntidadeItemVenda(tipoEntidade, entidade, modoIdentificacao, out mensagemInconsistencia, venda, validacaoParaGeracaoVendaAutomatica, out limiteAbastecimentosPorVendaAtingido, out _, out vendaClienteItemLoja);
         }

@@ -25,7 +25,7 @@ namespace Melnorel.RenlaZa.Business
         /// validacaoParaGeracaoVendaAutomatica to skip the interactive and per-sale limit checks
         /// when sales are generated automatically.
         /// </summary>
-        public static bool ValidarEntidadeItemVenda(TiposEntidadeItemVenda tipoEntidade, object entidade, ModosIdentificacaoEntidadeItemVenda modoIdentificacao, out string mensagemInconsistencia, Venda venda, bool validacaoParaGeracaoVendaAutomatica, out bool limiteAbastecimentosPorVendaAtingido, out bool validacaoAbastecimentoCartaoRFID, out bool vendaClienteItemLoja)
+        public static bool ValidarEntidadeItemVenda(TiposEntidadeItemVenda tipoEntidade, object entidade, ModosIdentificacaoEntidadeItemVenda modoIdentificacao, out string mensagemInconsistencia, Data.Venda venda, bool validacaoParaGeracaoVendaAutomatica, out bool limiteAbastecimentosPorVendaAtingido, out bool validacaoAbastecimentoCartaoRFID, out bool vendaClienteItemLoja)
         {
             // All out parameters get their defaults first, because C# requires them to be set on
             // every early return and callers read them even when the result is false.
@@ -40,11 +40,11 @@ namespace Melnorel.RenlaZa.Business
             int idEntidade = 0;
             // Each `as` cast runs only when tipoEntidade matches, so at most one of these locals
             // is non-null; an entity of the wrong runtime type also leaves its local null.
-            Produto produto = tipoEntidade == TiposEntidadeItemVenda.Produto ? entidade as Produto : null;
-            Servico servico = tipoEntidade == TiposEntidadeItemVenda.Servico ? entidade as Servico : null;
-            Bico bico = tipoEntidade == TiposEntidadeItemVenda.Combustivel ? entidade as Bico : null;
-            ComboMix combo = tipoEntidade == TiposEntidadeItemVenda.Combo ? entidade as ComboMix : null;
-            Combustivel combustivel = null;
+            Data.Produto produto = tipoEntidade == TiposEntidadeItemVenda.Produto ? entidade as Data.Produto : null;
+            Data.Servico servico = tipoEntidade == TiposEntidadeItemVenda.Servico ? entidade as Data.Servico : null;
+            Data.Bico bico = tipoEntidade == TiposEntidadeItemVenda.Combustivel ? entidade as Data.Bico : null;
+            Data.ComboMix combo = tipoEntidade == TiposEntidadeItemVenda.Combo ? entidade as Data.ComboMix : null;
+            Data.Combustivel combustivel = null;
             AbastecimentoPendente abastecimento = tipoEntidade == TiposEntidadeItemVenda.ABASTECIMENTO ? entidade as AbastecimentoPendente : null;
 
             #region Buscando produto ou combustível, para verificar se "EXIGIR LEITURA DE CÓDIGO DE BARRAS NA VENDA"
@@ -151,7 +151,7 @@ namespace Melnorel.RenlaZa.Business
                 // picks the matching word for the message.
                 if (produto.ProdutoNivel1 != null && produto.ProdutoNivel1.Tipo == "L" && venda != null) //Venda a prazo apenas para "LOJA" (produtos de loja)
                 {
-                    Pessoa conv = venda.Conveniado ?? venda.Cliente;
+                    Data.Pessoa conv = venda.Conveniado ?? venda.Cliente;
                     string contexto = venda.Conveniado == null ? "cliente" : "conveniado";
                     // Parameter 21 of that person must be "s" for store items on credit; any other
                     // value, including empty, takes this path. With no customer or convention
@@ -168,7 +168,7 @@ namespace Melnorel.RenlaZa.Business
                             if (CacheDados.ExecutandoAplicativoPOSWiFi)
                             {
                                 // Conferindo se a forma de pagamento da venda é CRED. PRAZO.
-                                foreach (Pagamento pagto in FichaEmEdicao.PreConta.Pagamentos)
+                                foreach (Data.Pagamento pagto in FichaEmEdicao.PreConta.Pagamentos)
                                 {
                                     // In the POS app the operator cannot be asked, so a payment
                                     // already using form id 5 refuses the item outright.
@@ -389,7 +389,7 @@ namespace Melnorel.RenlaZa.Business
                                 FuncoesLiberadasComSenha identificadorFuncao = FuncoesLiberadasComSenha.VENDA_DE_ABASTECIMENTO_INFORMADO_MANUALMENTE;
                                 string textoFuncaoFormatado = "Venda de abastecimento informado manualmente";
 
-                                Usuario usuarioAutorizado = ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha(textoFuncaoFormatado, papelNecessarioParaLiberarFuncao);
+                                Data.Usuario usuarioAutorizado = ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha(textoFuncaoFormatado, papelNecessarioParaLiberarFuncao);
                                 if (usuarioAutorizado == null)
                                     return false;
 
@@ -526,7 +526,7 @@ namespace Melnorel.RenlaZa.Business
                                 FuncoesLiberadasComSenha identificadorFuncao = FuncoesLiberadasComSenha.VENDA_DE_COMBUSTIVEL_DIFERENTE_DO_QUE_O_VEICULO_ACEITA;
                                 string textoFuncaoFormatado = "Venda de combustível diferente do que o veículo aceita";
 
-                                Usuario usuarioAutorizado = ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha(textoFuncaoFormatado, papelNecessarioParaLiberarFuncao);
+                                Data.Usuario usuarioAutorizado = ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha(textoFuncaoFormatado, papelNecessarioParaLiberarFuncao);
                                 if (usuarioAutorizado == null)
                                 {
                                     mensagemInconsistencia = string.Empty;
@@ -796,7 +796,7 @@ namespace Melnorel.RenlaZa.Business
 
                     // The sale's state is taken from the main address of a registered, non-default
                     // customer, or otherwise from the walk-in customer's city.
-                    if (venda.Cliente != null && venda.Cliente.Id > 0 && !(venda.Cliente as Cliente).ValidarClientePreferencialConsumidor() && venda.Cliente.EnderecoPrincipal != null && venda.Cliente.EnderecoPrincipal.Cidade != null)
+                    if (venda.Cliente != null && venda.Cliente.Id > 0 && !(venda.Cliente as Data.Cliente).ValidarClientePreferencialConsumidor() && venda.Cliente.EnderecoPrincipal != null && venda.Cliente.EnderecoPrincipal.Cidade != null)
                         UFVenda = venda.Cliente.EnderecoPrincipal.Cidade.UF;
                     else if (venda.ClienteAvulso != null && venda.ClienteAvulso.Cidade != null)
                         UFVenda = venda.ClienteAvulso.Cidade.UF;

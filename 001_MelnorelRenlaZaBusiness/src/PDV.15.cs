@@ -28,7 +28,7 @@ namespace Melnorel.RenlaZa.Business
         /// A special-price customer already set on the sale with a positive Id always wins over the
         /// person passed in; otherwise the passed person is returned unchanged.
         /// </summary>
-        public static Pessoa ObterClientePrecoEspecial(Data.Venda vendaAtual, Pessoa pessoa)
+        public static Data.Pessoa ObterClientePrecoEspecial(Data.Venda vendaAtual, Data.Pessoa pessoa)
         {
             if (vendaAtual.ClientePrecoEspecial != null && vendaAtual.ClientePrecoEspecial.Id > 0)
                 pessoa = vendaAtual.ClientePrecoEspecial;
@@ -39,7 +39,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Verifica se o cliente informado possui Preco Especial cadastrado em alguma fonte de preco
         /// </summary>
-        public static bool VerificarClientePossuiPrecoEspecial(Pessoa pessoa)
+        public static bool VerificarClientePossuiPrecoEspecial(Data.Pessoa pessoa)
         {
             // Only the Id is projected and one row is fetched, so the query works as an existence
             // test: any matching row with a positive Id makes the result true.
@@ -58,12 +58,12 @@ namespace Melnorel.RenlaZa.Business
             return criteria.UniqueResult<int>() > 0;
         }
 
-        public static double ValidarPrecoEspecial(Pessoa pessoa, Produto produto, Servico servico, Data.Combustivel combustivel, double precoUnitario, out TiposDescontoAcrescimo tipoDescAcresc, bool retornarDesconto, ref bool faturamento)
+        public static double ValidarPrecoEspecial(Data.Pessoa pessoa, Data.Produto produto, Data.Servico servico, Data.Combustivel combustivel, double precoUnitario, out TiposDescontoAcrescimo tipoDescAcresc, bool retornarDesconto, ref bool faturamento)
         {
             // Same calculation without flushing the session first.
             return ValidarPrecoEspecial(pessoa, produto, servico, combustivel, precoUnitario, out tipoDescAcresc, retornarDesconto, ref faturamento, false);
         }
-        public static double ValidarPrecoEspecial(Pessoa pessoa, Produto produto, Servico servico, Data.Combustivel combustivel, double precoUnitario, out TiposDescontoAcrescimo tipoDescAcresc, bool retornarDesconto, ref bool faturamento, bool limparSessao)
+        public static double ValidarPrecoEspecial(Data.Pessoa pessoa, Data.Produto produto, Data.Servico servico, Data.Combustivel combustivel, double precoUnitario, out TiposDescontoAcrescimo tipoDescAcresc, bool retornarDesconto, ref bool faturamento, bool limparSessao)
         {
             // Set to Nenhum first so every early return below leaves the out parameter defined.
             tipoDescAcresc = TiposDescontoAcrescimo.Nenhum;
@@ -250,7 +250,7 @@ namespace Melnorel.RenlaZa.Business
         }
         public static bool ValidarValorTotalItemVenda(TiposEntidadeItemVenda tipoEntidadeItemVenda, object entidade, double quantidade, double precoUnitario, out string mensagemInconsistencia, Data.Venda venda)
         {
-            Produto produto = tipoEntidadeItemVenda == TiposEntidadeItemVenda.Produto ? entidade as Produto : null;
+            Data.Produto produto = tipoEntidadeItemVenda == TiposEntidadeItemVenda.Produto ? entidade as Data.Produto : null;
             // The item total is computed first; the rounding flag depends on the entity type and,
             // for products, on the AditivoReagente flag of the level-1 group (false when there is
             // none).
@@ -278,10 +278,10 @@ namespace Melnorel.RenlaZa.Business
             mensagemInconsistencia = string.Empty;
             int idSegmentacao = 0; //Utilizados para verificar os perfis de identificacao de item
 
-            Produto produto = tipoEntidadeItemVenda == TiposEntidadeItemVenda.Produto ? entidade as Produto : null;
-            Servico servico = tipoEntidadeItemVenda == TiposEntidadeItemVenda.Servico ? entidade as Servico : null;
+            Data.Produto produto = tipoEntidadeItemVenda == TiposEntidadeItemVenda.Produto ? entidade as Data.Produto : null;
+            Data.Servico servico = tipoEntidadeItemVenda == TiposEntidadeItemVenda.Servico ? entidade as Data.Servico : null;
 
-            Bico bico = tipoEntidadeItemVenda == TiposEntidadeItemVenda.Bico ? entidade as Bico : null;
+            Data.Bico bico = tipoEntidadeItemVenda == TiposEntidadeItemVenda.Bico ? entidade as Data.Bico : null;
             Data.Combustivel combustivel = null;
 
             AbastecimentoPendente abastecimento = tipoEntidadeItemVenda == TiposEntidadeItemVenda.ABASTECIMENTO ? entidade as AbastecimentoPendente : null;
@@ -465,7 +465,7 @@ namespace Melnorel.RenlaZa.Business
             int tipoValidacaoAberturaGaveta = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.BOTipoValidacaoParaAberturaDaGaveta));
             if (tipoValidacaoAberturaGaveta == 2)
             {
-                Usuario usuario = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Abertura da Gaveta", PapeisUsuario.Gerencial);
+                Data.Usuario usuario = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Abertura da Gaveta", PapeisUsuario.Gerencial);
                 if (usuario == null)
                     return;
                 Auditoria.Registrar("Abertura da gaveta autorizada através de senha de Supervisor", OperacoesTrilhaAuditoria.CaixaAbrirGaveta, usuario.Id);
@@ -481,7 +481,7 @@ namespace Melnorel.RenlaZa.Business
                         // The identified employee is compared by Id with the responsible of the
                         // last cash register; a mismatch shows "Senha inválida." and the drawer
                         // stays closed.
-                        if ((respostaFuncionario.Conteudo as Funcionario).Id != Sistema.UltimoCaixa.ResponsavelAtual.Id)
+                        if ((respostaFuncionario.Conteudo as Data.Funcionario).Id != Sistema.UltimoCaixa.ResponsavelAtual.Id)
                         {
                             CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Senha inválida.");
                             return;
@@ -643,7 +643,7 @@ namespace Melnorel.RenlaZa.Business
 
         #region Pagamentos
 
-        public static bool ValidarValorPagamento(FormaPagamento formaPgto, GerenciadorTEF gerenciadorTEFVinculadoServicoPagamentoIntegrado, double valorPgto)
+        public static bool ValidarValorPagamento(Data.FormaPagamento formaPgto, GerenciadorTEF gerenciadorTEFVinculadoServicoPagamentoIntegrado, double valorPgto)
         {
             // Only cheque payments are checked, and only on a started sale with a determining
             // cheque credit balance and a positive payment-form Id in the profile. The payments

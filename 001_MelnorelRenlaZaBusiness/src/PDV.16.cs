@@ -58,7 +58,7 @@ namespace Melnorel.RenlaZa.Business
 			List<HaverAdiantamento> haVeridos = Caixa.RecuperarHaveresAdiantamentosCaixa(caixa);
 
 			// Quitações de Haveres e Devoluções
-			List<Quitacao> quitacoes = Caixa.RecuperarQuitacoesCaixa(caixa);
+			List<Data.Quitacao> quitacoes = Caixa.RecuperarQuitacoesCaixa(caixa);
 
 			// Trocas de Formas de Pagamento
 			List<TrocaFormasPagamento> trocasPg = Pagamento.RecuperarTrocasFormasPagamentoCaixaTelaUltimosLancamentos(caixa);

@@ -19,7 +19,6 @@ using Melnorel.RenlaZa.Data.Interfaces;
 using NHibernate;
 using RestSharp;
 using Melnorel.RenlaZa.Data.Usuario.Classes;
-using RenlaZa.Util;
 using System.Data;
 
 
@@ -72,7 +71,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Recupera o último caixa do PDV responsável pelo fechamento dos encerrantes.
         /// </summary>       
-        public static Caixa RecuperarUltimoCaixaPDVResponsavelFechamentoEncerrantes(bool processandoReplicacao, bool recuperarApenasPropriedadesPrincipais)
+        public static Data.Caixa RecuperarUltimoCaixaPDVResponsavelFechamentoEncerrantes(bool processandoReplicacao, bool recuperarApenasPropriedadesPrincipais)
         {
             int pdvRealizandoFechamentoEncerrantes = RecuperarIdPDVResponsavelFechamentoEncerrantes(processandoReplicacao);
 
@@ -84,7 +83,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Cancela as informações de uma quitação
         /// </summary>
-        public static void CancelarQuitacao(Quitacao quitacao)
+        public static void CancelarQuitacao(Data.Quitacao quitacao)
         {
             // Payments are undone before the settlement is deleted. A settlement that was never
             // saved (Id 0) only has its payments undone and nothing is deleted.
@@ -106,7 +105,7 @@ namespace Melnorel.RenlaZa.Business
             // command is issued for it.
             if (receita.Id > 0)
             {
-                List<RecargaCelular> recargasAtualizadasCancelamento = null;
+                List<Data.RecargaCelular> recargasAtualizadasCancelamento = null;
 
                 // Every database change below is queued as a command and executed in a single
                 // transaction at the end, so the top-up changes, the receipt delete and the till
@@ -119,8 +118,8 @@ namespace Melnorel.RenlaZa.Business
                 // receipt.
                 if (!Util.IsNullOrEmpty(receita.RecargasCelular))
                 {
-                    recargasAtualizadasCancelamento = new List<RecargaCelular>();
-                    foreach (RecargaCelular r in receita.RecargasCelular)
+                    recargasAtualizadasCancelamento = new List<Data.RecargaCelular>();
+                    foreach (Data.RecargaCelular r in receita.RecargasCelular)
                     {
                         // TRANST top-ups are kept as records: they are marked cancelled, detached
                         // from the receipt and remembered for reversal after the commit. Top-ups
@@ -204,7 +203,7 @@ namespace Melnorel.RenlaZa.Business
         /// Solicita e trata as formas de troco que serão usadas em uma operação qualquer - venda, quitação ou recebimento. 
         /// _Retorna true caso todo o processo tenha sido realizado com sucesso e false caso tenha sido cancelado.
         /// </summary>                    
-        public static bool TratarFormasTrocoOperacao(TiposOperacaoGeradoraTroco tipoOperacaoGeradoraTroco, List<Pagamento> pagamentosOperacao, 
+        public static bool TratarFormasTrocoOperacao(TiposOperacaoGeradoraTroco tipoOperacaoGeradoraTroco, List<Data.Pagamento> pagamentosOperacao, 
                                                     ref List<ValorFormaTroco> formasTrocoOperacao, double valorTotalTroco, 
                                                     ref List<DocumentoQuitacaoPostoFacil> chequesTerceirosTroco, 
                                                     ref List<DocumentoQuitacaoPostoFacil> chequesProprioTroco, ref HaverAdiantamento haverTroco,
@@ -224,7 +223,7 @@ namespace Melnorel.RenlaZa.Business
                 RetornoComunicacaoUsuario ret1 = CacheDados.ComunicacaoUsuario.SolicitarInformeTroco(tipoOperacaoGeradoraTroco, pagamentosOperacao, valorTotalTroco);
                 // When the operator cancels, the whole operation is abandoned with false. The one
                 // exception is the confirmation path below.
-                if (ret1.Resultado == ResultadosRetornoComunicacaoUsuario.Cancelado)
+                if (ret1.Resultado == TiposRetornoComunicacaoUsuario.Cancelado)
                 {
                     // Caso o usuário esteja cancelando a operação atual e o último pagamento da operação seja um TEF, deverá ser emitida msg de confirmação criada no CF
                     if (!Util.IsNullOrEmpty(pagamentosOperacao) && pagamentosOperacao.Last().FormaPagamento.Classe == ClassesFormaPagamento.CartaoCreditoDebito)
@@ -350,7 +349,7 @@ namespace Melnorel.RenlaZa.Business
                                             chequesProprioTroco = new List<DocumentoQuitacaoPostoFacil>();
 
                                         // Recupera dados complementares do cheque
-                                        ContaCorrente conta = ContaCorrente.RecuperarPorId(docQuitPosto.IdContaCorrente);
+                                        Data.ContaCorrente conta = ContaCorrente.RecuperarPorId(docQuitPosto.IdContaCorrente);
                                         // A document whose account cannot be found stops the
                                         // conversion with a notice and asks again. Cheques already
                                         // converted in this pass are dropped when the dictionary
@@ -505,7 +504,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Obtém os dados básicos da operação em andamento (nome, id e número do documento)
         /// </summary>
-        public static void obterDadosBasicosOperacao(Venda venda, Receita receita, Quitacao quitacao, TrocaFormasPagamento trocaFormasPgto, out string nomeOperacao, out int idOperacao, out long numeroDocumento)
+        public static void obterDadosBasicosOperacao(Data.Venda venda, Receita receita, Data.Quitacao quitacao, TrocaFormasPagamento trocaFormasPgto, out string nomeOperacao, out int idOperacao, out long numeroDocumento)
         {
             // The arguments are checked in the order sale, receipt, settlement, swap, and the
             // first non-null one wins. Only a sale supplies a document number, so numeroDocumento
@@ -563,7 +562,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Obtém dados da operação em andamento
         /// </summary>
-        public static void ObterDadosOperacaoAtual(out List<Pagamento> pagamentos, out Cliente cliente, out Conveniado conveniado, out string placaVeiculo, out string marcaVeiculo, out string nomeMotorista, out int km, out int horimetro)
+        public static void ObterDadosOperacaoAtual(out List<Data.Pagamento> pagamentos, out Data.Cliente cliente, out Data.Conveniado conveniado, out string placaVeiculo, out string marcaVeiculo, out string nomeMotorista, out int km, out int horimetro)
         {
             // Outputs start empty and are filled from the first active operation, in the order
             // sale, receipt, settlement, swap. VendaAtual must not be null, since Iniciada is read
@@ -578,9 +577,9 @@ namespace Melnorel.RenlaZa.Business
             horimetro = 0;
             if (VendaAtual.Iniciada)
             {
-                pagamentos = VendaAtual.Pagamentos.ToList<Pagamento>();
+                pagamentos = VendaAtual.Pagamentos.ToList<Data.Pagamento>();
                 // The cast yields null when the sale's customer is not a Cliente.
-                cliente = VendaAtual.Cliente as Cliente;
+                cliente = VendaAtual.Cliente as Data.Cliente;
                 conveniado = VendaAtual.Conveniado;
                 placaVeiculo = VendaAtual.PlacaVeiculo;
                 marcaVeiculo = VendaAtual.MarcaVeiculo;
@@ -591,17 +590,17 @@ namespace Melnorel.RenlaZa.Business
             else if (ReceitaAtual != null)
             {
                 // A receipt supplies only its payments; every other output stays null or 0.
-                pagamentos = ReceitaAtual.Pagamentos.ToList<Pagamento>();
+                pagamentos = ReceitaAtual.Pagamentos.ToList<Data.Pagamento>();
             }
             else if (QuitacaoAtual != null)
             {
-                pagamentos = QuitacaoAtual.Pagamentos.ToList<Pagamento>();
+                pagamentos = QuitacaoAtual.Pagamentos.ToList<Data.Pagamento>();
                 cliente = QuitacaoAtual.Cliente;
             }
             else if (TrocaFormasPgtoAtual != null)
             {
                 // A swap supplies everything a sale does except the hour meter, which stays 0.
-                pagamentos = TrocaFormasPgtoAtual.Pagamentos.ToList<Pagamento>();
+                pagamentos = TrocaFormasPgtoAtual.Pagamentos.ToList<Data.Pagamento>();
                 cliente = TrocaFormasPgtoAtual.Cliente;
                 conveniado = TrocaFormasPgtoAtual.Conveniado;
                 placaVeiculo = TrocaFormasPgtoAtual.PlacaVeiculo;
@@ -619,7 +618,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Varifica se uma lista de pagamentos contém pagamentos em Nota a Prazo
         /// </summary>       
-        internal static bool ContemPagamentoAPrazo(List<Pagamento> pagamentos)
+        internal static bool ContemPagamentoAPrazo(List<Data.Pagamento> pagamentos)
         {
             // True if any of the three deferred payment kinds is present. The checks short-circuit
             // in the order shown.
@@ -682,7 +681,7 @@ namespace Melnorel.RenlaZa.Business
             return itemDisponivelParaDesconto;
         }
 
-        public static void ImprimirComprovantesOperacaoPerdaOuConsumoProprio(Venda venda, PerdaConsumoProprio perdaConsumo)
+        public static void ImprimirComprovantesOperacaoPerdaOuConsumoProprio(Data.Venda venda, PerdaConsumoProprio perdaConsumo)
         {
             // The number of copies comes from a profile. Any value below 1 prints nothing and
             // shows no status message.

@@ -99,7 +99,7 @@ namespace Melnorel.RenlaZa.Business
 
                 // The checks below allow for a null nozzle, and in that case the returned list
                 // holds one null entry rather than being null itself.
-                Bico bico = Bico.RecuperarPorId( idBico, true );
+                Data.Bico bico = Bico.RecuperarPorId( idBico, true );
 
                 // Outside the national standard version, a nozzle flagged BicoFora under pump
                 // automation is sold as fuel with a keyed price, even though its number was typed
@@ -110,7 +110,7 @@ namespace Melnorel.RenlaZa.Business
                     tipoEntidade = TiposEntidadeItemVenda.Combustivel;
                 }
 
-                return new List< Bico >() { bico };
+                return new List< Data.Bico >() { bico };
             }
             else if( info.ToLower().StartsWith( "s" ) && info.Length > 1 && info.Remove( 0, 1 ).ObterApenasNumeros() == info.Remove( 0, 1 ) )
             {
@@ -126,7 +126,7 @@ namespace Melnorel.RenlaZa.Business
                 if( !int.TryParse( info.Remove( 0, 1 ), out idServico ) || idServico < 0 )
                     return null;
 
-                return new List< Servico >() { Servico.RecuperarPorId( idServico ) };
+                return new List< Data.Servico >() { Servico.RecuperarPorId( idServico ) };
             }
             else if( info.ToLower().StartsWith( "c" ) && info.Length > 1 && info.Remove( 0, 1 ).ObterApenasNumeros() == info.Remove( 0, 1 ) )
             {
@@ -141,7 +141,7 @@ namespace Melnorel.RenlaZa.Business
                 // Combos are always sold one at a time, so this overrides any quantity taken from
                 // a "n*" prefix.
                 quantidade = 1;
-                return new List< ComboMix >() { ComboMix.RecuperarPorId( idCombo ) };
+                return new List< Data.ComboMix >() { ComboMix.RecuperarPorId( idCombo ) };
             }
             else
             {
@@ -213,7 +213,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="cpf_cnpj">Identificação do consumidor no cupom</param>
         /// <param name="pessoa">Cliente informado, se este for identificado no banco de dados da loja</param>
         /// <param name="clienteCancelou">Indica que o cliente cancelou a identificação digitando ESC</param>
-        public static void VerificarIdentificacaoConsumidorCupom( out string cpf_cnpj, out Pessoa pessoa, out bool clienteCancelou )
+        public static void VerificarIdentificacaoConsumidorCupom( out string cpf_cnpj, out Data.Pessoa pessoa, out bool clienteCancelou )
         {
             // Outputs are cleared first, so every early return leaves an empty CPF/CNPJ, a null
             // pessoa and clienteCancelou false.
@@ -284,7 +284,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="conveniado">Conveniado da venda</param>
         /// <param name="veiculo">Veículo utilizado pelo cliente na venda</param>
         /// <param name="atribuiuClientePrecoEspecial">Indica que o cliente foi atribuído como cliente de preço especial, quando função retornar como true</param>
-        public static void AtribuirCliente( Cliente cliente, Conveniado conveniado, Veiculo veiculo, ref bool atribuiuClientePrecoEspecial )
+        public static void AtribuirCliente( Data.Cliente cliente, Data.Conveniado conveniado, Data.Veiculo veiculo, ref bool atribuiuClientePrecoEspecial )
         {
             // The flag arrives by ref and is reset here, so it is true only when this call
             // assigned the special-price customer.
@@ -318,10 +318,10 @@ namespace Melnorel.RenlaZa.Business
                 // The receipt is identified with the conveniado when there is one, otherwise with
                 // the client. A preferential-consumer client leaves the receipt fields as they
                 // are, and so does a call where both are null.
-                Pessoa pessoaAtual = conveniado ?? (Pessoa)cliente;
+                Data.Pessoa pessoaAtual = conveniado ?? (Data.Pessoa)cliente;
 
-                var ehCliente = pessoaAtual != null && pessoaAtual is Cliente;
-                var clientePreferencialConsumidor = ehCliente && ( pessoaAtual as Cliente ).ValidarClientePreferencialConsumidor();
+                var ehCliente = pessoaAtual != null && pessoaAtual is Data.Cliente;
+                var clientePreferencialConsumidor = ehCliente && ( pessoaAtual as Data.Cliente ).ValidarClientePreferencialConsumidor();
 
                 if( (pessoaAtual != null) && !clientePreferencialConsumidor )
                     AtribuirIdentificacaoConsumidorCupom( pessoaAtual.NumeroCPFCNPJ, pessoaAtual.Nome, pessoaAtual.EnderecoPrincipal );
@@ -341,7 +341,7 @@ namespace Melnorel.RenlaZa.Business
         /// Atribui os dados do operador como o responsável pela próxima venda
         /// </summary>
         /// <param name="atendente">O consumidor cujo vendedor será atribuído como funcionário responsável pela venda da próxima venda</param>
-        public static void AtribuirAtendente( Funcionario atendente )
+        public static void AtribuirAtendente( Data.Funcionario atendente )
         {
             // The attendant is stored for the next sale item. Its identification mode is copied
             // only while still 0.
@@ -386,7 +386,7 @@ namespace Melnorel.RenlaZa.Business
         /// Atribui os dados de identificação do consumidor no cupom fiscal
         /// </summary>
         /// <param name="clienteAvulso">Objeto de Cliente Avulso preenchido <see cref="ClienteAvulso"/></param>
-        public static void AtribuirIdentificacaoConsumidorCupom( ClienteAvulso clienteAvulso )
+        public static void AtribuirIdentificacaoConsumidorCupom( Data.ClienteAvulso clienteAvulso )
         {
             // A null walk-in client changes nothing on the sale.
             if( clienteAvulso != null )
@@ -416,7 +416,7 @@ namespace Melnorel.RenlaZa.Business
         /// Atribui os dados do integrador à venda, pegando a informação do objeto de pré-conta
         /// </summary>
         /// <param name="ficha">Ficha atual</param>
-        public static void AtribuirDadosPreContaIntegradorExterno( FichaPreConta ficha )
+        public static void AtribuirDadosPreContaIntegradorExterno( Data.FichaPreConta ficha )
         {
             // Integrator data is copied only for fichas reserved for an external integrator. The
             // ficha itself must not be null, because it is read before any check.
@@ -431,7 +431,7 @@ namespace Melnorel.RenlaZa.Business
         /// Executa as principais ações do cancelamento da venda atual
         /// </summary>
         /// <param name="vendaACancelar">A venda a ser cancelada</param>
-        public static bool CancelarVenda( Venda vendaACancelar )
+        public static bool CancelarVenda( Data.Venda vendaACancelar )
         {
             // Uses the fuller CancelarVenda overload with these fixed flags.
             return CancelarVenda( vendaACancelar, false, false, true );
@@ -472,13 +472,13 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="receita">Receita cujos pagamentos serão cancelados</param>
         /// <param name="quitacao">Quitação cujos pagamentos serão cancelados</param>
         /// <param name="trocaFormasPgto">Troca de formas de pagamento cujos pagamentos serão cancelados</param>
-        private static void cancelarPagamentos( Receita receita, Quitacao quitacao, TrocaFormasPagamento trocaFormasPgto )
+        private static void cancelarPagamentos( Receita receita, Data.Quitacao quitacao, TrocaFormasPagamento trocaFormasPgto )
         {
             // Only the first non-null operation is handled, in the order receita, quitação, troca.
             // Each branch snapshots its lists with ToList before clearing the collections, so the
             // delete commands still refer to the removed objects.
             List< ComandoBD > comandos = new List< ComandoBD >();
-            List< Pagamento > pagamentos = null;
+            List< Data.Pagamento > pagamentos = null;
             string descricaoOperacao = string.Empty;
             int idOperacao = 0;
 
@@ -486,7 +486,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 pagamentos = receita.Pagamentos.ToList();
                 excluirPagamentosEItensTroco( pagamentos, receita.ItensTroco.ToList(), ref comandos );
-                ( (ICollection< Pagamento >)receita.Pagamentos ).Clear();
+                ( (ICollection< Data.Pagamento >)receita.Pagamentos ).Clear();
                 ( (ICollection< ItemTrocoOperacao >)receita.ItensTroco ).Clear();
                 descricaoOperacao = "RECEITA";
                 // The receita id is read through its MovimentoCaixa base.
@@ -496,7 +496,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 pagamentos = quitacao.Pagamentos.ToList();
                 excluirPagamentosEItensTroco( pagamentos, quitacao.ItensTroco.ToList(), ref comandos );
-                ( (ICollection< Pagamento >)quitacao.Pagamentos ).Clear();
+                ( (ICollection< Data.Pagamento >)quitacao.Pagamentos ).Clear();
                 ( (ICollection< ItemTrocoOperacao >)quitacao.ItensTroco ).Clear();
                 descricaoOperacao = "QUITAÇÃO";
                 idOperacao = quitacao.Id;
@@ -505,7 +505,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 pagamentos = trocaFormasPgto.Pagamentos.ToList();
                 excluirPagamentosEItensTroco( pagamentos, trocaFormasPgto.ItensTroco.ToList(), ref comandos );
-                ( (ICollection< Pagamento >)trocaFormasPgto.Pagamentos ).Clear();
+                ( (ICollection< Data.Pagamento >)trocaFormasPgto.Pagamentos ).Clear();
                 ( (ICollection< ItemTrocoOperacao >)trocaFormasPgto.ItensTroco ).Clear();
                 descricaoOperacao = "TROCA FORMAS PGTO";
                 idOperacao = trocaFormasPgto.Id;
@@ -565,11 +565,11 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="pagamentos">Pagamentos a serem excluídos</param>
         /// <param name="itensTroco">Itens de troco a serem excluídos</param>
         /// <param name="comandos">Lista de comandos onde serão adicionadas as exclusões</param>
-        private static void excluirPagamentosEItensTroco( List< Pagamento > pagamentos, List< ItemTrocoOperacao > itensTroco, ref List< ComandoBD > comandos )
+        private static void excluirPagamentosEItensTroco( List< Data.Pagamento > pagamentos, List< ItemTrocoOperacao > itensTroco, ref List< ComandoBD > comandos )
         {
             // Only payments and change items with an Id above zero get a delete command; the rest
             // exist only in memory and disappear when the caller clears the collections.
-            foreach( Pagamento pagamento in pagamentos )
+            foreach( Data.Pagamento pagamento in pagamentos )
             {
                 if( pagamento.Id > 0 )
                     comandos.Add( new ComandoBD() { Objeto = pagamento, TipoComando = TipoComandoBD.Excluir } );
@@ -590,23 +590,23 @@ namespace Melnorel.RenlaZa.Business
         {
             // The remaining payments are computed from a snapshot before the collection is cleared
             // and refilled, so the receita ends up holding every payment except the last.
-            List< Pagamento > pagamentosRestantes = CancelarUltimoPagamento( receita.Pagamentos.ToList() );
+            List< Data.Pagamento > pagamentosRestantes = CancelarUltimoPagamento( receita.Pagamentos.ToList() );
 
-            ( (ICollection< Pagamento >)receita.Pagamentos ).Clear();
-            receita.Pagamentos.AddAll( (ICollection< Pagamento >)pagamentosRestantes );
+            ( (ICollection< Data.Pagamento >)receita.Pagamentos ).Clear();
+            receita.Pagamentos.AddAll( (ICollection< Data.Pagamento >)pagamentosRestantes );
         }
 
         /// <summary>
         /// Cancela o último pagamento da quitação
         /// </summary>
         /// <param name="quitacao">Quitação cujo último pagamento será cancelado</param>
-        public static void CancelarUltimoPagamento( Quitacao quitacao )
+        public static void CancelarUltimoPagamento( Data.Quitacao quitacao )
         {
             // Same clear-and-refill as for a receita, applied to the quitação's payments.
-            List< Pagamento > pagamentosRestantes = CancelarUltimoPagamento( quitacao.Pagamentos.ToList() );
+            List< Data.Pagamento > pagamentosRestantes = CancelarUltimoPagamento( quitacao.Pagamentos.ToList() );
 
-            ( (ICollection< Pagamento >)quitacao.Pagamentos ).Clear();
-            quitacao.Pagamentos.AddAll( (ICollection< Pagamento >)pagamentosRestantes );
+            ( (ICollection< Data.Pagamento >)quitacao.Pagamentos ).Clear();
+            quitacao.Pagamentos.AddAll( (ICollection< Data.Pagamento >)pagamentosRestantes );
         }
 
         /// <summary>
@@ -616,10 +616,10 @@ namespace Melnorel.RenlaZa.Business
         public static void CancelarUltimoPagamento( TrocaFormasPagamento trocaFormasPgto )
         {
             // Same clear-and-refill as for a receita, applied to the payment-form exchange.
-            List< Pagamento > pagamentosRestantes = CancelarUltimoPagamento( trocaFormasPgto.Pagamentos.ToList() );
+            List< Data.Pagamento > pagamentosRestantes = CancelarUltimoPagamento( trocaFormasPgto.Pagamentos.ToList() );
 
-            ( (ICollection< Pagamento >)trocaFormasPgto.Pagamentos ).Clear();
-            trocaFormasPgto.Pagamentos.AddAll( (ICollection< Pagamento >)pagamentosRestantes );
+            ( (ICollection< Data.Pagamento >)trocaFormasPgto.Pagamentos ).Clear();
+            trocaFormasPgto.Pagamentos.AddAll( (ICollection< Data.Pagamento >)pagamentosRestantes );
         }
 
         /// <summary>
@@ -627,11 +627,11 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="pagamentos">Pagamentos da operação</param>
         /// <returns>Os pagamentos restantes, sem o último</returns>
-        public static List< Pagamento > CancelarUltimoPagamento( List< Pagamento > pagamentos )
+        public static List< Data.Pagamento > CancelarUltimoPagamento( List< Data.Pagamento > pagamentos )
         {
             // The last payment in list order is cancelled. The list must hold at least one
             // payment, because the checks below read the element without a null test.
-            Pagamento ultimoPagamento = pagamentos.ElementAtOrDefault( pagamentos.Count - 1 );
+            Data.Pagamento ultimoPagamento = pagamentos.ElementAtOrDefault( pagamentos.Count - 1 );
 
             // The dial-up TEF manager is captured only when the card detail, its type, the
             // transaction and the manager are all present. It is kept for undoing the transaction
@@ -644,7 +644,7 @@ namespace Melnorel.RenlaZa.Business
             if( pagamentoTEFDiscado )
                 gerenciador = ultimoPagamento.DetalhePgtoCartao.TransacaoTEFDiscado.Gerenciador;
 
-            List< Pagamento > pagamentosRestantes = new List< Pagamento >();
+            List< Data.Pagamento > pagamentosRestantes = new List< Data.Pagamento >();
 
             // Copies every payment but the last into a new list; the list passed in is not
             // changed.
@@ -658,7 +658,7 @@ namespace Melnorel.RenlaZa.Business
             // payment that is already gone from the database.
             DAO.ExecutarComandosTransacionados( comandos );
 
-            Cliente.RecalcularPosicaoCreditoClientesPagamentosEstornados( new List< Pagamento >() { ultimoPagamento }, null );
+            Cliente.RecalcularPosicaoCreditoClientesPagamentosEstornados( new List< Data.Pagamento >() { ultimoPagamento }, null );
 
             if( pagamentoTEFDiscado )
                 TEF.DesfazerTransacoesTEFDiscado( gerenciador, false );

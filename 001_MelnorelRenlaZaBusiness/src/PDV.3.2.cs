@@ -30,7 +30,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="cancelamentoDevidoFalhaTEF">Indica se essa chamada na tela de PDV para cancelar a última venda foi motivada pela falha de uma venda cuja comunicação com o TEF falhou</param>
         /// <param name="imprimirComprovantesCancelamentoPgtosTEF">Indica se devem ser impressos os comprovantes dos pagamentos em CliSiTef e DTEF desfeitos caso a venda não seja cancelada</param>
         /// <returns>True caso o cancelamento tenha sido finalizado ou False caso haja alguma falha.</returns>
-        public static bool CancelarVenda(Venda vendaACancelar, bool cancelamentoDevidoFalhaTEF, bool imprimirComprovantesCancelamentoPgtosTEF, bool cancelarPendenciasTEF)
+        public static bool CancelarVenda(Data.Venda vendaACancelar, bool cancelamentoDevidoFalhaTEF, bool imprimirComprovantesCancelamentoPgtosTEF, bool cancelarPendenciasTEF)
         {
             #region Cancelamento ECF - Estorna GT e obtém novo GT
 
@@ -233,7 +233,7 @@ namespace Melnorel.RenlaZa.Business
                 if (vendaACancelar.TipoDocumentoFiscal == TiposDocumentoFiscal.SAT)
                     ComunicacaoSAT.ImprimirExtratoCFeSAT(retSAT.ArquivoCFeSAT, true, vendaACancelar);
                 else if (vendaACancelar.TipoDocumentoFiscal == TiposDocumentoFiscal.NFCe)
-                    NFCe.TratarImpressaoComprovanteCancelamentoUsandoArquivoTexto((NFCe)vendaACancelar.DocumentoFiscal);
+                    NFCe.TratarImpressaoComprovanteCancelamentoUsandoArquivoTexto((Data.NFCe)vendaACancelar.DocumentoFiscal);
                 else if (vendaACancelar.TipoDocumentoFiscal == TiposDocumentoFiscal.NFSe)
                     NFSe.ImprimirComprovanteNota(vendaACancelar, false);
             }
@@ -283,9 +283,9 @@ namespace Melnorel.RenlaZa.Business
             if (vendaACancelar.Situacao == SituacoesVenda.Cancelada)
             {
                 if (vendaACancelar.TipoDocumentoFiscal == TiposDocumentoFiscal.NFCe)
-                    NFCe.AtualizarControleNotasContingencia((NFCe)vendaACancelar.DocumentoFiscal, vendaACancelar.Situacao);
+                    NFCe.AtualizarControleNotasContingencia((Data.NFCe)vendaACancelar.DocumentoFiscal, vendaACancelar.Situacao);
                 else if (vendaACancelar.TipoDocumentoFiscal == TiposDocumentoFiscal.NFSe)
-                    NFSe.AtualizarControleNotasContingencia((NFSe)vendaACancelar.DocumentoFiscal, vendaACancelar.Situacao);
+                    NFSe.AtualizarControleNotasContingencia((Data.NFSe)vendaACancelar.DocumentoFiscal, vendaACancelar.Situacao);
             }
 
             // The new sale starts only after all receipts are printed, so the screen is not reset
@@ -304,7 +304,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="falhaCancelamento">Indica se houve alguma falha na verificação e por isso o cancelamento da venda deve ser interrompido</param>
         /// <param name="ultimoCOO">Último COO obtido da ECF</param>
         /// <returns>Indica se os pagamentos em TEF da venda sendo cancelada precisam ser estornados para ela ser cancelada</returns>
-        public static bool VerificarNecessidadeEstornarPgtosTEFParaCancelarVenda(Venda vendaACancelar, out bool falhaCancelamento, out int ultimoCOO)
+        public static bool VerificarNecessidadeEstornarPgtosTEFParaCancelarVenda(Data.Venda vendaACancelar, out bool falhaCancelamento, out int ultimoCOO)
         {
             // -1 means the COO was never read. Callers see this value on every early return before
             // the ECF reading.
@@ -316,9 +316,9 @@ namespace Melnorel.RenlaZa.Business
             if (PDV.VendaAtual.Iniciada || (vendaACancelar.Situacao != SituacoesVenda.Ativo))
                 return false;
 
-            List<Pagamento> pagamentosTEFVenda = new List<Pagamento>();
+            List<Data.Pagamento> pagamentosTEFVenda = new List<Data.Pagamento>();
 
-            foreach (Pagamento pag in vendaACancelar.Pagamentos)
+            foreach (Data.Pagamento pag in vendaACancelar.Pagamentos)
             {
                 if (pag.FormaPagamento.Classe == ClassesFormaPagamento.CartaoTEF)
                     pagamentosTEFVenda.Add(pag);
@@ -417,11 +417,11 @@ namespace Melnorel.RenlaZa.Business
         /// detail are skipped, and so are payments whose GerenciadorId matches a valid Seicon
         /// manager. A dial-up payment with GerenciadorId 0 or less is never checked.
         /// </summary>
-        private static bool verificarGerenciadoresTEFIniciados(List<Pagamento> pagamentosTEFVenda)
+        private static bool verificarGerenciadoresTEFIniciados(List<Data.Pagamento> pagamentosTEFVenda)
         {
             bool algumGerTEFDesativado = false;
 
-            foreach (Pagamento pag in pagamentosTEFVenda)
+            foreach (Data.Pagamento pag in pagamentosTEFVenda)
             {
                 if (pag.DetalhePgtoCartao != null
                     && (CacheDados.GerenciadorTEFSeicon == null 

@@ -20,7 +20,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="itemVendido">Dados do item a ser registrado na venda.</param>
         /// <returns>Indica se o método foi executado com sucesso ou não.</returns>        
-        public static ResultadoMetodo VenderItem(ItemVendaResumido itemVendido, bool apresentarGridItensVendidos, TiposVenda tipoVenda, TiposOrigemVenda tipoOrigemVenda, Caixa caixa)
+        public static ResultadoMetodo VenderItem(ItemVendaResumido itemVendido, bool apresentarGridItensVendidos, TiposVenda tipoVenda, TiposOrigemVenda tipoOrigemVenda, Data.Caixa caixa)
         {
             if (Sistema.ModoConsulta == true)
             {
@@ -66,7 +66,7 @@ namespace Melnorel.RenlaZa.Business
 
             if (VendaAtual == null)
             {
-                VendaAtual = new Venda();
+                VendaAtual = new Data.Venda();
             }
 
             //Verificar necessidade de definir o tipo de documento fiscal da venda como NFS-e
@@ -518,7 +518,7 @@ namespace Melnorel.RenlaZa.Business
 
             // The pending attendant is stored before it is used, so it carries over to the next
             // item.
-            Funcionario funcionario = DadosProximoItemVenda.Atendente;
+            Data.Funcionario funcionario = DadosProximoItemVenda.Atendente;
             // The attendant is chosen in this order: the one who did the fueling, then the
             // pre-bill attendant, then the pending one.
             if (abastecimentoPendente != null && abastecimentoPendente.Funcionario != null && abastecimentoPendente.Funcionario.Id > 0)
@@ -574,7 +574,7 @@ namespace Melnorel.RenlaZa.Business
         /// The account is chosen by item kind, in the order service, fuel, product. Own consumption
         /// uses the consumption account. A product whose classification has no case gets null.
         /// </summary>
-        private static int? definirIdContaContabilItemVenda(ItemVenda itemVenda, Venda venda)
+        private static int? definirIdContaContabilItemVenda(ItemVenda itemVenda, Data.Venda venda)
         {
             int? retorno = null;
 

@@ -43,11 +43,11 @@ namespace Melnorel.RenlaZa.Business
 
 			// Card payments go in one list and gift-card payments in the other; both lists keep
 			// the sale's payment order.
-			var pagamentosCartao = new List<Pagamento>();
-			var fichasPresenteCartao = new List<Pagamento>();
+			var pagamentosCartao = new List<Data.Pagamento>();
+			var fichasPresenteCartao = new List<Data.Pagamento>();
 			int qtdePagamentos = 0;
 
-			foreach (Pagamento pgto in vendaACancelar.Pagamentos)
+			foreach (Data.Pagamento pgto in vendaACancelar.Pagamentos)
 			{
 				// A card payment is only collected when it has card details; dialed-terminal
 				// payments are also counted for the multi-payment warning below.
@@ -67,7 +67,7 @@ namespace Melnorel.RenlaZa.Business
 			if (!estornarApenasCCDs && pagamentosCartao.Count > 0)
 			{
 				bool todoTEFInativoParaPagtos = false;
-				foreach (Pagamento pgto in pagamentosCartao)
+				foreach (Data.Pagamento pgto in pagamentosCartao)
 				{
 					// Payments of the Seicon manager are skipped here; they are handled separately
 					// in the reversal loop.
@@ -130,9 +130,9 @@ namespace Melnorel.RenlaZa.Business
 					ConjuntoTransacoesDTEF = null;
 					ConjuntoTransacoesAuttar = null;
 					ConjuntoTransacoesQRBeltaro = null;
-					IList<Pagamento> pagtosACancelarManualmente = new List<Pagamento>();
+					IList<Data.Pagamento> pagtosACancelarManualmente = new List<Data.Pagamento>();
 
-					foreach (Pagamento pgto in pagamentosCartao)
+					foreach (Data.Pagamento pgto in pagamentosCartao)
 					{
 						if (CacheDados.GerenciadorTEFSeicon?.Id > 0 && CacheDados.GerenciadorTEFSeicon.Id == pgto.DetalhePgtoCartao.GerenciadorId)
 						{
@@ -276,12 +276,12 @@ namespace Melnorel.RenlaZa.Business
 									// card details.
 									if (resultado.Sucesso && pgto.DetalhePgtoCartao != null && pgto.DetalhePgtoCartao.GerenciadorId == 19)
 									{
-										QRBeltaro_Json_Classes.ConsultaSituacaoPgtoQRBeltaroResponse consultaSituacaoPgtoQRBeltaroResponse = null;
+										Data.QRBeltaro_Json_Classes.ConsultaSituacaoPgtoQRBeltaroResponse consultaSituacaoPgtoQRBeltaroResponse = null;
 										var resultadoConsultaSituacaoPgtoQRBeltaro = QrBeltaro.ConsultaSituacaoPagamentoQRBeltaro(pgto.DetalhePgtoCartao.NSUHost);
 
 										if (resultadoConsultaSituacaoPgtoQRBeltaro.Sucesso)
 										{
-											consultaSituacaoPgtoQRBeltaroResponse = resultadoConsultaSituacaoPgtoQRBeltaro.Resultado as QRBeltaro_Json_Classes.ConsultaSituacaoPgtoQRBeltaroResponse;
+											consultaSituacaoPgtoQRBeltaroResponse = resultadoConsultaSituacaoPgtoQRBeltaro.Resultado as Data.QRBeltaro_Json_Classes.ConsultaSituacaoPgtoQRBeltaroResponse;
 											pgto.DetalhePgtoCartao.SituacaoPgtoQRBeltaro = consultaSituacaoPgtoQRBeltaroResponse.Dados.PaymentStatus.Name;
 											DAO.Salvar(pgto.DetalhePgtoCartao);
 										}
@@ -379,7 +379,7 @@ namespace Melnorel.RenlaZa.Business
 
 					// SiTef payments come first and dialed payments second, each group ordered by
 					// Id; payments of other terminal types are left out of this list.
-					List<Pagamento> pagamentosCartaoOrdenados = pagamentosCartao
+					List<Data.Pagamento> pagamentosCartaoOrdenados = pagamentosCartao
 																   .Where(p => p.DetalhePgtoCartao.TipoTEF == TiposTEF.SiTef)
 																   .OrderBy(p => p.Id).ToList();
 					pagamentosCartaoOrdenados.AddRange(pagamentosCartao
@@ -393,7 +393,7 @@ namespace Melnorel.RenlaZa.Business
 					for (int coo = ultimoCOO; coo > vendaACancelar.NumeroCOO; coo--)
 					{
 						indice++;
-						Pagamento pgto = pagamentosCartaoOrdenados[pagamentosCartao.Count - indice];
+						Data.Pagamento pgto = pagamentosCartaoOrdenados[pagamentosCartao.Count - indice];
 
 						// The newest document is reversed with the last-receipt command; older
 						// ones need the specific-receipt command with their own COO.
@@ -442,7 +442,7 @@ namespace Melnorel.RenlaZa.Business
 					for (int i = 0, coo = ultimoCOO; coo > vendaACancelar.NumeroCOO; coo--)
 					{
 						i++;
-						Pagamento pgto = fichasPresenteCartao[fichasPresenteCartao.Count - i];
+						Data.Pagamento pgto = fichasPresenteCartao[fichasPresenteCartao.Count - i];
 
 						if (coo == ultimoCOO)
 						{
@@ -504,13 +504,13 @@ namespace Melnorel.RenlaZa.Business
 
 		#region Abertura e Registro da venda
 
-		public static bool AbrirCupom(TiposVenda tipoVenda, TiposOrigemVenda tipoOrigemVenda, Caixa caixa)
+		public static bool AbrirCupom(TiposVenda tipoVenda, TiposOrigemVenda tipoOrigemVenda, Data.Caixa caixa)
 		{
 			// Public entry point that delegates directly to the private implementation.
 			return abrirCupom(tipoVenda, tipoOrigemVenda, caixa);
 		}
 
-		private static bool abrirCupom(TiposVenda tipoVenda, TiposOrigemVenda tipoOrigemVenda, Caixa caixa)
+		private static bool abrirCupom(TiposVenda tipoVenda, TiposOrigemVenda tipoOrigemVenda, Data.Caixa caixa)
 		{
 			// The sale start time is taken before any printer work, so it also covers the time
 			// spent waiting on the printer.

@@ -175,7 +175,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="formaPgto">Forma de pagamento do cliente.</param>
         /// <param name="condicaoPgto">Condição de pagamento do cliente.</param>
         /// <param name="valorPgto">Valor pago pelo cliente.</param>
-        public static bool RealizarPagamento(FormaPagamento formaPgto, CondicaoPagamento condicaoPgto, double valorPgto, bool verificarPermissaoPagamento)
+        public static bool RealizarPagamento(Data.FormaPagamento formaPgto, Data.CondicaoPagamento condicaoPgto, double valorPgto, bool verificarPermissaoPagamento)
         {
             // The cast picks the overload that takes an integrated-system payment, here with none.
             return RealizarPagamento(formaPgto, condicaoPgto, (PagamentoEfetuadoSistemaIntegrado)null, valorPgto, verificarPermissaoPagamento);
@@ -185,7 +185,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Define o ID da conta contábil do item rando.
         /// </summary>
-        public static Nullable<int> DefinirIdContaContabilItemVenda(ItemVenda itemVenda, Venda venda)
+        public static Nullable<int> DefinirIdContaContabilItemVenda(ItemVenda itemVenda, Data.Venda venda)
         {
             // Public entry point that hands the work to the private resolver below; it returns
             // null when no account applies.

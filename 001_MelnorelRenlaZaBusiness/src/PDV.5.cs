@@ -44,7 +44,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="tipoOrigemVenda">Origem da venda.</param>
         /// <param name="caixa">Caixa da venda atual.</param>
         /// <returns>Resultado da operação.</returns>
-        public static ResultadoMetodo VenderItem(ItemVendaResumido itemVendido, bool apresentarGridItensVendidos, TiposVenda tipoVenda, TiposOrigemVenda tipoOrigemVenda, Caixa caixa, bool vendaSmartPos = false)
+        public static ResultadoMetodo VenderItem(ItemVendaResumido itemVendido, bool apresentarGridItensVendidos, TiposVenda tipoVenda, TiposOrigemVenda tipoOrigemVenda, Data.Caixa caixa, bool vendaSmartPos = false)
         {
             // Trace entry used by the SmartPOS log; it is written for every call, not only
             // SmartPOS sales.
@@ -99,7 +99,7 @@ namespace Melnorel.RenlaZa.Business
             // The sale is created lazily on the first item; later calls reuse the same static
             // instance until it is cleared elsewhere.
             if (VendaAtual == null)
-                VendaAtual = new Venda();
+                VendaAtual = new Data.Venda();
 
             // With NFS-e active, a service sale switches the fiscal document to NFS-e and turns
             // the printer off for this sale. This happens before the printer validation below.
@@ -198,7 +198,7 @@ namespace Melnorel.RenlaZa.Business
                         // The attendant is reloaded by Id from the session, so its Codigo and
                         // identification mode are available when the description and attendant are
                         // set below.
-                        abastPendente.Funcionario = (from f in Sistema.Sessao.QueryOver<Funcionario>()
+                        abastPendente.Funcionario = (from f in Sistema.Sessao.QueryOver<Data.Funcionario>()
                                                      where f.Id == abastPendente.Funcionario.Id
                                                      select f).Take(1).SingleOrDefault();
                     }
@@ -605,7 +605,7 @@ namespace Melnorel.RenlaZa.Business
 
             // The default attendant is saved before the override below, so it carries over to the
             // next item.
-            Funcionario atendentePadraoAtual = DadosProximoItemVenda.Atendente;
+            Data.Funcionario atendentePadraoAtual = DadosProximoItemVenda.Atendente;
 
             // Attendant priority: the fueling's attendant, then the attendant of an item that came
             // from a pre-account, then the default attendant.

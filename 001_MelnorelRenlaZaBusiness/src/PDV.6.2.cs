@@ -21,7 +21,7 @@ namespace Melnorel.RenlaZa.Business
         /// when any check fails or the operator cancels; true only after the payment is attached.
         /// An unknown TEF communication type throws instead of returning false.
         /// </summary>
-        public static bool RealizarPagamento(FormaPagamento formaPgto, CondicaoPagamento condicaoPgto, PagamentoEfetuadoSistemaIntegrado pgtoSistemaIntegrado, Double valorPgto, bool verificarPermissaoPagamento)
+        public static bool RealizarPagamento(Data.FormaPagamento formaPgto, Data.CondicaoPagamento condicaoPgto, PagamentoEfetuadoSistemaIntegrado pgtoSistemaIntegrado, Double valorPgto, bool verificarPermissaoPagamento)
         {
             // Only a payment that covers the whole remaining balance of a sale closes it, so only
             // then is the employee responsible for finishing the sale identified.
@@ -50,9 +50,9 @@ namespace Melnorel.RenlaZa.Business
             }
 
             DetalhePagamentoCartao detalhePgtoCartao = null;
-            List<Cheque> cheques = null;
-            Requisicao requisicao = null;
-            List<CartaFrete> cartas = null;
+            List<Data.Cheque> cheques = null;
+            Data.Requisicao requisicao = null;
+            List<Data.CartaFrete> cartas = null;
 
             // Stays empty unless the instalment plan step fills it; an ordered set keeps the
             // instalments in the order the split returned them.
@@ -113,7 +113,7 @@ namespace Melnorel.RenlaZa.Business
                 if(TrocaFormasPgtoAtual != null && !Pagamento.VerificarPossibilidadeTrocaFormaPagamentoCartao())
                     return false;
 
-                Cartao cartao = null;
+                Data.Cartao cartao = null;
                 string codigoAutorizacao = null;
                 string nsuHost = null;
                 Int16 parcelas = 1;
@@ -364,7 +364,7 @@ namespace Melnorel.RenlaZa.Business
                     bool precisouTentarNovamente = false;
                     bool tentarNovamente = false;
                     bool cancelar = false;
-                    Cartao cartaoIdentificado = null;
+                    Data.Cartao cartaoIdentificado = null;
                     // Repeats only when the swap rejects the identified card and the lookup
                     // reports that it can try again.
                     do
@@ -403,7 +403,7 @@ namespace Melnorel.RenlaZa.Business
                     if(!Sistema.ValidarLicencaUsoServico(ServicosLicencaUso.TEFDiscado))
                         return false;
 
-                    List<Pagamento> pagamentosOperacao = null;
+                    List<Data.Pagamento> pagamentosOperacao = null;
                     if(VendaAtual.Iniciada)
                         pagamentosOperacao = VendaAtual.Pagamentos.ToList();
                     else if(ReceitaAtual != null)
@@ -471,7 +471,7 @@ namespace Melnorel.RenlaZa.Business
                         }
                     }
 
-                    Cartao cartaoIdentificado = null;
+                    Data.Cartao cartaoIdentificado = null;
                     // Never set to false in this path, so the card is always treated as
                     // definitive.
                     bool cartaoDefinitivoIdentificado = true;
@@ -567,7 +567,7 @@ namespace Melnorel.RenlaZa.Business
                         return false;
                     }
 
-                    Cartao cartaoIdentificado = Cartao.RecuperarCartaoVinculadoSistemaPagamentoIntegrado(CacheDados.GerenciadorTEFSeicon.Id);
+                    Data.Cartao cartaoIdentificado = Cartao.RecuperarCartaoVinculadoSistemaPagamentoIntegrado(CacheDados.GerenciadorTEFSeicon.Id);
                     if(cartaoIdentificado == null)
                     {
                         CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi encontrado nenhum cartão cadastrado ativo vinculado ao gerenciador Seicon.\r\nPor favor, revise o cadastro de cartões no PFWin.", TiposMensagem.Alerta);
@@ -644,7 +644,7 @@ namespace Melnorel.RenlaZa.Business
                     bool precisouTentarNovamente = false;
                     bool tentarNovamente = false;
                     bool cancelar = false;
-                    Cartao cartaoIdentificado = null;
+                    Data.Cartao cartaoIdentificado = null;
                     do
                     {
                         cartaoDefinitivoIdentificado = false;
@@ -706,7 +706,7 @@ namespace Melnorel.RenlaZa.Business
                     bool existiuPgtoComCartaoIdentificado = false;
                     bool existiuPgtoComChequeIdentificado = false;
 
-                    List<Pagamento> pagamentosOperacao = null;
+                    List<Data.Pagamento> pagamentosOperacao = null;
                     if(VendaAtual.Iniciada)
                         pagamentosOperacao = VendaAtual.Pagamentos.ToList();
                     else if(ReceitaAtual != null)
@@ -779,7 +779,7 @@ namespace Melnorel.RenlaZa.Business
 
                     // The bank number returned by the terminal must match a registered bank, or
                     // the lookup is undone.
-                    Banco banco = Banco.RecuperarPorId(transacao.Banco.ToInt32());
+                    Data.Banco banco = Banco.RecuperarPorId(transacao.Banco.ToInt32());
                     if(banco == null)
                     {
                         CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(String.Format("Banco desconhecido: {0}", transacao.Banco), TiposMensagem.Informacao);
@@ -787,7 +787,7 @@ namespace Melnorel.RenlaZa.Business
                         return false;
                     }
 
-                    Cheque cheque = new Cheque();
+                    Data.Cheque cheque = new Data.Cheque();
                     cheque.ConsultadoAtravesTEF = true;
                     cheque.Banco = banco;
                     // Numbers are parsed and re-printed to drop leading zeros, then cut to 6, 10
@@ -808,7 +808,7 @@ namespace Melnorel.RenlaZa.Business
                         cheque.CPF_CNPJ_Responsavel = VendaAtual.ObterPessoaVenda.NumeroCPFCNPJ;
 
 
-                    cheques = new List<Cheque>();
+                    cheques = new List<Data.Cheque>();
                     cheques.Add(cheque);
                 }
                 else
@@ -842,7 +842,7 @@ namespace Melnorel.RenlaZa.Business
                     return false;
 
                 bool clientePodeComprarPrazo;
-                if(!Cliente.ValidarSubtipoPagamentoPrazo(VendaAtual.Cliente as Cliente, out clientePodeComprarPrazo))
+                if(!Cliente.ValidarSubtipoPagamentoPrazo(VendaAtual.Cliente as Data.Cliente, out clientePodeComprarPrazo))
                     return false;
 
                 if(formaPgto.Classe == ClassesFormaPagamento.Crediario)
@@ -958,7 +958,7 @@ namespace Melnorel.RenlaZa.Business
                 requisicao.NumeroPDV = VendaAtual.Caixa.NumeroPDV;
                 requisicao.Valor = valorPgto;
                 requisicao.Situacao = SituacoesNotaPrazo.Aberta;
-                requisicao.Cliente = VendaAtual.Cliente as Cliente;
+                requisicao.Cliente = VendaAtual.Cliente as Data.Cliente;
                 requisicao.Conveniado = VendaAtual.Conveniado;
 
                 if(!VendaAtual.PlacaVeiculo.IsNullOrTrimEmpty())
@@ -981,9 +981,9 @@ namespace Melnorel.RenlaZa.Business
                 if(retornoCartasFrete.Resultado != TiposRetornoComunicacaoUsuario.Sucesso)
                     return false;
 
-                cartas = new List<CartaFrete>();
+                cartas = new List<Data.CartaFrete>();
 
-                foreach(var carta in retornoCartasFrete.Conteudo as List<CartaFrete>)
+                foreach(var carta in retornoCartasFrete.Conteudo as List<Data.CartaFrete>)
                 {
                     carta.DataMovimento = Sistema.UltimoCaixa.DataMovimento;
                     carta.Turno = (int)Sistema.UltimoCaixa.Turno;

@@ -14,8 +14,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Iesi.Collections.Generic;
-using Melnorel.RenlaZa.ComunicacaoPFSOA.Business;
-using Melnorel.RenlaZa.ComunicacaoPFSOA.Enum;
 using Melnorel.RenlaZa.SAT;
 using System;
 using System.Collections.Generic;
@@ -38,7 +36,7 @@ namespace Melnorel.RenlaZa.Business
         /// gerenciadorTEFPreSelecionado skips gateway selection. A non-null formaDePagamentoPAA
         /// marks a self-service sale, and qtdParcelasCartaoPAA reaches only the CliSiTef call.
         /// </summary>
-        public static bool RealizarPagamento(Data.FormaPagamento formaPgto, CondicaoPagamento condicaoPgto, PagamentoEfetuadoSistemaIntegrado pgtoSistemaIntegrado, double valorPgto, bool verificarPermissaoPagamento, Data.GerenciadorTEF gerenciadorTEFPreSelecionado, FormaDePagamentoPAA? formaDePagamentoPAA, int qtdParcelasCartaoPAA = 1)
+        public static bool RealizarPagamento(Data.FormaPagamento formaPgto, Data.CondicaoPagamento condicaoPgto, PagamentoEfetuadoSistemaIntegrado pgtoSistemaIntegrado, double valorPgto, bool verificarPermissaoPagamento, Data.GerenciadorTEF gerenciadorTEFPreSelecionado, FormaDePagamentoPAA? formaDePagamentoPAA, int qtdParcelasCartaoPAA = 1)
         {
             CacheDados.gravaLogPaa("Iniciando método RealizarPagamento");
             // The closing employee is identified only when this payment covers the rest of an
@@ -83,8 +81,8 @@ namespace Melnorel.RenlaZa.Business
             // instalments in the order the split dialog returned them.
             DetalhePagamentoCartao detPgtoCartao = null;
             List<Data.Cheque> listCheques = null;
-            Requisicao requisicao = null;
-            List<CartaFrete> cartasFrete = null;
+            Data.Requisicao requisicao = null;
+            List<Data.CartaFrete> cartasFrete = null;
             ISet<ParcelaCrediario> parcelas = new OrderedSet<ParcelaCrediario>();
 
 
@@ -1290,7 +1288,7 @@ namespace Melnorel.RenlaZa.Business
                 // The requisição records the on-account debt against the sale's caixa and client,
                 // with today's date and the possibly adjusted amount. The plate is stored without
                 // hyphens, so "ABC-1234" becomes "ABC1234".
-                requisicao = new Requisicao();
+                requisicao = new Data.Requisicao();
                 requisicao.EmpresaId = Sistema.IdEmpresa;
                 requisicao.DataMovimento = VendaAtual.Caixa.DataMovimento;
                 requisicao.DataInclusao = DateTime.Today;
@@ -1315,8 +1313,8 @@ namespace Melnorel.RenlaZa.Business
                 if (retorno.Resultado != TiposRetornoComunicacaoUsuario.OK)
                     return false;
 
-                cartasFrete = new List<CartaFrete>();
-                foreach (CartaFrete cf in retorno.Conteudo as List<CartaFrete>)
+                cartasFrete = new List<Data.CartaFrete>();
+                foreach (Data.CartaFrete cf in retorno.Conteudo as List<Data.CartaFrete>)
                 {
                     cf.DataMovimento = Sistema.UltimoCaixa.DataMovimento;
                     cf.Turno = (int)Sistema.UltimoCaixa.Turno;

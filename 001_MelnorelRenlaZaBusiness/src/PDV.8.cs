@@ -15,7 +15,6 @@ using NHibernate.Criterion;
 
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.ECF;
-using Melnorel.RenlaZa.ECF.Util;
 using Melnorel.RenlaZa.Gaveta;
 using System.Windows;
 using Melnorel.RenlaZa.SAT;
@@ -24,7 +23,7 @@ namespace Melnorel.RenlaZa.Business
 {
 	public static partial class PDV
 	{
-		internal static void FinalizarOperacaoPerdaConsumoProprio(Venda venda
+		internal static void FinalizarOperacaoPerdaConsumoProprio(Data.Venda venda
 			, ref List<ComandoBD> comandosBD)
 		{
 			// Reuses the pending record if there is one, so repeated calls queue the same instance
@@ -53,11 +52,11 @@ namespace Melnorel.RenlaZa.Business
 				if (VendaAtual.Iniciada)
 					Venda.CancelarPagamentos(VendaAtual);
 				else if (ReceitaAtual != null)
-					Receita.CancelarPagamentos(ReceitaAtual);
+					CancelarPagamentos(ReceitaAtual);
 				else if (QuitacaoAtual != null)
-					Quitacao.CancelarPagamentos(QuitacaoAtual);
+					CancelarPagamentos(QuitacaoAtual);
 				else if (TrocaFormasPgtoAtual != null)
-					TrocaFormasPagamento.CancelarPagamentos(TrocaFormasPgtoAtual);
+					CancelarPagamentos(TrocaFormasPgtoAtual);
 			}
 			else
 			{
@@ -74,11 +73,11 @@ namespace Melnorel.RenlaZa.Business
 				if (VendaAtual.Iniciada)
 					Venda.CancelarPagamentos(VendaAtual);
 				else if (ReceitaAtual != null)
-					Receita.CancelarPagamentos(ReceitaAtual);
+					CancelarPagamentos(ReceitaAtual);
 				else if (QuitacaoAtual != null)
-					Quitacao.CancelarPagamentos(QuitacaoAtual);
+					CancelarPagamentos(QuitacaoAtual);
 				else if (TrocaFormasPgtoAtual != null)
-					TrocaFormasPagamento.CancelarPagamentos(TrocaFormasPgtoAtual);
+					CancelarPagamentos(TrocaFormasPgtoAtual);
 			}
 			else
 			{
@@ -95,11 +94,11 @@ namespace Melnorel.RenlaZa.Business
 				if (VendaAtual.Iniciada)
 					Venda.CancelarPagamentos(VendaAtual);
 				else if (ReceitaAtual != null)
-					Receita.CancelarPagamentos(ReceitaAtual);
+					CancelarPagamentos(ReceitaAtual);
 				else if (QuitacaoAtual != null)
-					Quitacao.CancelarPagamentos(QuitacaoAtual);
+					CancelarPagamentos(QuitacaoAtual);
 				else if (TrocaFormasPgtoAtual != null)
-					TrocaFormasPagamento.CancelarPagamentos(TrocaFormasPgtoAtual);
+					CancelarPagamentos(TrocaFormasPgtoAtual);
 			}
 			else
 			{
@@ -115,11 +114,11 @@ namespace Melnorel.RenlaZa.Business
 				if (VendaAtual.Iniciada)
 					Venda.CancelarPagamentos(VendaAtual);
 				else if (ReceitaAtual != null)
-					Receita.CancelarPagamentos(ReceitaAtual);
+					CancelarPagamentos(ReceitaAtual);
 				else if (QuitacaoAtual != null)
-					Quitacao.CancelarPagamentos(QuitacaoAtual);
+					CancelarPagamentos(QuitacaoAtual);
 				else if (TrocaFormasPgtoAtual != null)
-					TrocaFormasPagamento.CancelarPagamentos(TrocaFormasPgtoAtual);
+					CancelarPagamentos(TrocaFormasPgtoAtual);
 			}
 			else
 			{
@@ -130,7 +129,7 @@ namespace Melnorel.RenlaZa.Business
 				ConjuntoTransacoesQRBeltaro = null;
 			}
 		}
-		private static bool efetivarPagamentoECF(FormaPagamento formaPgto, double valor)
+		private static bool efetivarPagamentoECF(Data.FormaPagamento formaPgto, double valor)
 		{
 			// Training sales never reach the printer and count as paid.
 			if (VendaAtual.TipoVenda == Data.Enum.TiposVenda.Treinamento) return true;
@@ -152,7 +151,7 @@ namespace Melnorel.RenlaZa.Business
 			return retornoECF.SucessoComando;
 		}
 
-		private static bool tratarAberturaGaveta(double valorTroco, List<Pagamento> pagamentosOperacao)
+		private static bool tratarAberturaGaveta(double valorTroco, List<Data.Pagamento> pagamentosOperacao)
 		{
 			#region Acionar gaveta 
 
@@ -172,11 +171,11 @@ namespace Melnorel.RenlaZa.Business
 					// payment has a class other than TEFDebito or TEFCredito. For example, a
 					// single TEFCredito payment of 50 with change 0 sends no command and returns
 					// false, while adding a payment of any other class sends the command.
-					if ((valorTroco <= 0) && LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.AcionarGavetaDeDinheiroQuitacaoDocumentosApenasSeForDinheiro) == "n")
+					if ((valorTroco <= 0) && LeituraPerfis.LerValorPerfilGenerico(Data.Enum.PerfisLogicos.AcionarGavetaDeDinheiroQuitacaoDocumentosApenasSeForDinheiro) == "n")
 					{
 						bool todoPagtoDinheiro = false;
 
-						foreach (Pagamento pagtoTotal in pagamentosOperacao)
+						foreach (Data.Pagamento pagtoTotal in pagamentosOperacao)
 						{
 							if (pagtoTotal.FormaPagamento.Classe != Data.Enum.ClassesFormaPagamento.TEFDebito &&
 								pagtoTotal.FormaPagamento.Classe != Data.Enum.ClassesFormaPagamento.TEFCredito)

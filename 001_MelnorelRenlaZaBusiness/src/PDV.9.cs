@@ -21,15 +21,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.ECF;
-using Melnorel.RenlaZa.ECF.Impressoras;
-using Melnorel.RenlaZa.ECF.Impressoras.ImpressoraECF;
-using Melnorel.RenlaZa.ECF.Interfaces;
-using Melnorel.RenlaZa.ECF.Interfaces.ImpressoraCheques;
-using Melnorel.RenlaZa.ECF.Interfaces.ImpressoraCheques.Estruturas;
-using Melnorel.RenlaZa.ECF.Interfaces.ImpressoraECF;
-using Melnorel.RenlaZa.ECF.Interfaces.ImpressoraNaoFiscal.Estruturas;
-using Melnorel.RenlaZa.ECF.Op.Comunicacao;
-using Melnorel.RenlaZa.ECF.Op.Estruturas;
 using Melnorel.RenlaZa.ImpressoraNaoFiscal;
 using Melnorel.RenlaZa.SAT;
 using Melnorel.RenlaZa.TEFDedicado;
@@ -566,7 +557,7 @@ namespace Melnorel.RenlaZa.Business
                     // as a failure, unlike the campaign paths that cancel the sale.
                     var falhaSolicitacoesCrmBonus = "Ocorreu algum erro nas requisições ao CRMBonus.\nSe persistir, entre em contato com o suporte do Postofácil.\n\nDetalhes: " + ex.Message;
 
-                    Util.GerarLog(Util.TiposLog.Informacao, $"{falhaSolicitacoesCrmBonus} - {ex.ToString()}");
+                    Util.GerarLog(TiposLog.Informacao, $"{falhaSolicitacoesCrmBonus} - {ex.ToString()}");
 
                     Melnorel.RenlaZa.Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(falhaSolicitacoesCrmBonus,
                         Data.Enum.TiposMensagem.Error);
@@ -1460,7 +1451,7 @@ namespace Melnorel.RenlaZa.Business
                                         // Logged and kept; thrown after the sale is finalized and
                                         // cheques are settled.
                                         excecaoTratamentoNFe = ex;
-                                        Util.GerarLog(Util.TiposLog.Informacao, "ERRO no tratamento de NFe: " + Util.GetExceptionDetails(ex));
+                                        Util.GerarLog(TiposLog.Informacao, "ERRO no tratamento de NFe: " + Util.GetExceptionDetails(ex));
                                     }
                                 }
                             }
@@ -1908,7 +1899,7 @@ namespace Melnorel.RenlaZa.Business
                         for (int i = 0; i < viasImprimirPagEmCrediario; i++)
                             foreach (Data.Pagamento p in pagamentosCrediario)
                             {
-                                Requisicao requisicao = p.DetalhePgtoNotaPrazo.Requisicao;
+                                Data.Requisicao requisicao = p.DetalhePgtoNotaPrazo.Requisicao;
                                 foreach (ParcelaCrediario parcelaCrediario in requisicao.Parcelas)
                                 {
                                     ComunicacaoECF.ImprimirRelatorioGerencial(Fiscal.IndiceTipoRelatorioGerencialVendaPrazo,
@@ -2093,19 +2084,19 @@ namespace Melnorel.RenlaZa.Business
                 //Loga o tempo total da venda, pois pode haver tempo gigante por conta de múltiplas operações
                 //no memorial (onde ele muda o horário da venda pra ficar de acordo com o momento do registro)
                 if (Sistema.HoraInicioVenda == DateTime.MinValue)
-                    Util.GerarLog(Util.TiposLog.Informacao, "Essa venda foi recuperada após queda do sistema, portanto não foi analisado o tempo total dela");
+                    Util.GerarLog(TiposLog.Informacao, "Essa venda foi recuperada após queda do sistema, portanto não foi analisado o tempo total dela");
                 else
                 {
                     // Sale time is measured from HoraInicioVenda; a value of DateTime.MinValue
                     // marks a sale recovered after a crash and is skipped above.
                     TimeSpan tempoTotalVenda = DateTime.Now.Subtract(Sistema.HoraInicioVenda);
-                    Util.GerarLog(Util.TiposLog.Informacao, "Tempo total da venda: " + tempoTotalVenda.TotalMinutes.ToString("0.0") + " minutos");
+                    Util.GerarLog(TiposLog.Informacao, "Tempo total da venda: " + tempoTotalVenda.TotalMinutes.ToString("0.0") + " minutos");
                     bool enviar = false;
                     // Over two minutes is flagged; for example a 2.5-minute sale sets enviar so
                     // that all process logs are shipped when extra logging is on.
                     if (tempoTotalVenda.TotalMinutes > 2)
                     {
-                        Util.GerarLog(Util.TiposLog.Informacao, "ATENÇÃO! Tempo total da venda possivelmente alto");
+                        Util.GerarLog(TiposLog.Informacao, "ATENÇÃO! Tempo total da venda possivelmente alto");
                         enviar = true;
                     }
 

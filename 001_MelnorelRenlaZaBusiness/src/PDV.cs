@@ -36,7 +36,7 @@ namespace Melnorel.RenlaZa.Business
 
         #region Variáveis de instância
 
-        private static ECF.RetornoECF retornoECF;
+        private static Data.ECF.RetornoECF retornoECF;
 
         /// <summary>
         /// Informa a ficha em edição nesse momento. É utilizada para controle de dados ao salvar após a finalização da venda e
@@ -69,7 +69,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Armazena a quitação que está em andamento.
         /// </summary>
-        public static Quitacao QuitacaoAtual { get; set; }
+        public static Data.Quitacao QuitacaoAtual { get; set; }
 
         /// <summary>
         /// Armazena a troca de formas de pagamento que está em andamento.
@@ -94,7 +94,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Abstrai a aferição em andamento.
         /// </summary>
-        public static Afericao AfericaoAtual { get; set; }
+        public static Data.Afericao AfericaoAtual { get; set; }
 
         /// <summary>
         /// Lista de itens de aferição resumidos que serão mostrados na grid da tela de vendas.
@@ -501,7 +501,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         private static void CancelarQuitacaoNaoFinalizada()
         {
-            Quitacao quitacao = RecuperarUltimaQuitacaoNaoFinalizada();
+            Data.Quitacao quitacao = RecuperarUltimaQuitacaoNaoFinalizada();
             if (quitacao != null)
                 CancelarQuitacao(quitacao);
         }
@@ -549,10 +549,10 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Recupera a última quitação não finalizada.
         /// </summary>
-        public static Quitacao RecuperarUltimaQuitacaoNaoFinalizada()
+        public static Data.Quitacao RecuperarUltimaQuitacaoNaoFinalizada()
         {
             // Same latest-Id-per-terminal query as for receitas, applied to Quitacao.
-            DetachedCriteria subCriteria = DetachedCriteria.For<Quitacao>()
+            DetachedCriteria subCriteria = DetachedCriteria.For<Data.Quitacao>()
                 .Add(Expression.Eq("Caixa.PDV.Id", (int)Sistema.NumeroTerminal))
                 .SetProjection(Projections.Max("Id"));
 
@@ -560,11 +560,11 @@ namespace Melnorel.RenlaZa.Business
 
             DAO.LimparSessaoAcessoBancoDados(Sistema.Sessao);
 
-            var criteria = Sistema.Sessao.CreateCriteria<Quitacao>()
+            var criteria = Sistema.Sessao.CreateCriteria<Data.Quitacao>()
                 .Add(Subqueries.PropertyEq("Id", subCriteria))
                 .Add(Restrictions.Eq("EmAndamento", true));
 
-            return DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Quitacao>(Sistema.Sessao, criteria, 5);
+            return DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Data.Quitacao>(Sistema.Sessao, criteria, 5);
         }
 
         /// <summary>
@@ -680,11 +680,11 @@ namespace Melnorel.RenlaZa.Business
                 // whose attendant is identified by code. The last matching item wins, and
                 // PDV.DadosProximoItemVenda must already exist here.
                 if ((item.AbastecimentoAutomacao == null || item.AbastecimentoAutomacao.Id <= 0) &&
-                    item.Atendente != null && ((Pessoa)item.Atendente).Id > 0 && ((Pessoa)item.Atendente).ModoIdentificacaoPessoa == ModosIdentificacaoPessoa.PorCodigo)
+                    item.Atendente != null && ((Data.Pessoa)item.Atendente).Id > 0 && ((Data.Pessoa)item.Atendente).ModoIdentificacaoPessoa == ModosIdentificacaoPessoa.PorCodigo)
                 {
                     PDV.DadosProximoItemVenda.Atendente = item.Atendente;
-                    if (item.Atendente != null && ((Pessoa)item.Atendente).Id > 0)
-                        PDV.DadosProximoItemVenda.ModoIdentificacaoAtendente = ((Pessoa)item.Atendente).ModoIdentificacaoPessoa;
+                    if (item.Atendente != null && ((Data.Pessoa)item.Atendente).Id > 0)
+                        PDV.DadosProximoItemVenda.ModoIdentificacaoAtendente = ((Data.Pessoa)item.Atendente).ModoIdentificacaoPessoa;
                     else
                         PDV.DadosProximoItemVenda.ModoIdentificacaoAtendente = ModosIdentificacaoPessoa.Nenhum;
                 }
@@ -772,7 +772,7 @@ namespace Melnorel.RenlaZa.Business
             cancelarPagamentos(receita, null, null);
         }
 
-        public static void CancelarPagamentos(Quitacao quitacao)
+        public static void CancelarPagamentos(Data.Quitacao quitacao)
         {
             cancelarPagamentos(null, quitacao, null);
         }

@@ -36,7 +36,7 @@ namespace Melnorel.RenlaZa.Business
         /// Sale overload that also takes freight letters. It passes null for every other owner, so
         /// the sale branch of adicionarPagamento is always taken when venda is not null.
         /// </summary>
-        public static void AdicionarPagamento(Data.Venda venda, FormaPagamento formaPgto, CondicaoPagamento condicaoPgto, double valor, List<Data.Cheque> cheques, DetalhePagamentoCartao detalhePgtoCartao, Requisicao notaPrazo, List<Data.CartaFrete> cartasFretes)
+        public static void AdicionarPagamento(Data.Venda venda, Data.FormaPagamento formaPgto, Data.CondicaoPagamento condicaoPgto, double valor, List<Data.Cheque> cheques, DetalhePagamentoCartao detalhePgtoCartao, Data.Requisicao notaPrazo, List<Data.CartaFrete> cartasFretes)
         {
             adicionarPagamento(venda, formaPgto, condicaoPgto, valor, cheques, detalhePgtoCartao, notaPrazo, null, null, cartasFretes, null, null);
         }
@@ -45,7 +45,7 @@ namespace Melnorel.RenlaZa.Business
         /// Same as the sale overload above, but with cartasFretes null, so no freight-letter detail
         /// is created.
         /// </summary>
-        public static void AdicionarPagamento(Data.Venda venda, FormaPagamento formaPgto, CondicaoPagamento condicaoPgto, double valor, List<Data.Cheque> cheques, DetalhePagamentoCartao detalhePgtoCartao, Requisicao notaPrazo)
+        public static void AdicionarPagamento(Data.Venda venda, Data.FormaPagamento formaPgto, Data.CondicaoPagamento condicaoPgto, double valor, List<Data.Cheque> cheques, DetalhePagamentoCartao detalhePgtoCartao, Data.Requisicao notaPrazo)
         {
             adicionarPagamento(venda, formaPgto, condicaoPgto, valor, cheques, detalhePgtoCartao, notaPrazo, null, null, null, null, null);
         }
@@ -54,7 +54,7 @@ namespace Melnorel.RenlaZa.Business
         /// Receipt overload. Because venda is null, the payment is attached and saved only when
         /// receita.Valor is above zero; otherwise no owner branch matches and nothing is persisted.
         /// </summary>
-        public static void AdicionarPagamento(Receita receita, FormaPagamento formaPgto, CondicaoPagamento condicaoPgto, double valor, List<Data.Cheque> cheques, DetalhePagamentoCartao detalhePgtoCartao, Requisicao notaPrazo, List<Data.CartaFrete> cartasFretes)
+        public static void AdicionarPagamento(Receita receita, Data.FormaPagamento formaPgto, Data.CondicaoPagamento condicaoPgto, double valor, List<Data.Cheque> cheques, DetalhePagamentoCartao detalhePgtoCartao, Data.Requisicao notaPrazo, List<Data.CartaFrete> cartasFretes)
         {
             adicionarPagamento(null, formaPgto, condicaoPgto, valor, cheques, detalhePgtoCartao, notaPrazo, receita, null, cartasFretes, null, null);
         }
@@ -62,7 +62,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Settlement overload. The payment is saved only when quitacao.ValorTotal is above zero.
         /// </summary>
-        public static void AdicionarPagamento(Quitacao quitacao, FormaPagamento formaPgto, CondicaoPagamento condicaoPgto, double valor, List<Data.Cheque> cheques, DetalhePagamentoCartao detalhePgtoCartao, Requisicao notaPrazo, List<Data.CartaFrete> cartasFretes)
+        public static void AdicionarPagamento(Data.Quitacao quitacao, Data.FormaPagamento formaPgto, Data.CondicaoPagamento condicaoPgto, double valor, List<Data.Cheque> cheques, DetalhePagamentoCartao detalhePgtoCartao, Data.Requisicao notaPrazo, List<Data.CartaFrete> cartasFretes)
         {
             adicionarPagamento(null, formaPgto, condicaoPgto, valor, cheques, detalhePgtoCartao, notaPrazo, null, quitacao, cartasFretes, null, null);
         }
@@ -71,7 +71,7 @@ namespace Melnorel.RenlaZa.Business
         /// Payment-exchange overload. The payment is saved only when trocaFormasPgto.ValorTotal is
         /// above zero.
         /// </summary>
-        internal static void AdicionarPagamento(TrocaFormasPagamento trocaFormasPgto, FormaPagamento formaPgto, CondicaoPagamento condicaoPgto, double valorPgto, List<Data.Cheque> detalhesCheques, DetalhePagamentoCartao detalhesCartao, Requisicao notaPrazo, List<Data.CartaFrete> cartasFretes)
+        internal static void AdicionarPagamento(TrocaFormasPagamento trocaFormasPgto, Data.FormaPagamento formaPgto, Data.CondicaoPagamento condicaoPgto, double valorPgto, List<Data.Cheque> detalhesCheques, DetalhePagamentoCartao detalhesCartao, Data.Requisicao notaPrazo, List<Data.CartaFrete> cartasFretes)
         {
             adicionarPagamento(null, formaPgto, condicaoPgto, valorPgto, detalhesCheques, detalhesCartao, notaPrazo, null, null, cartasFretes, trocaFormasPgto, null);
         }
@@ -80,7 +80,7 @@ namespace Melnorel.RenlaZa.Business
         /// Pre-bill overload. The pre-bill branch is the only owner branch without a value check,
         /// so any non-null preConta receives the payment.
         /// </summary>
-        public static void AdicionarPagamento(PreConta preConta, FormaPagamento formaPgto, CondicaoPagamento condicaoPgto, double valorPgto, List<Data.Cheque> detalhesCheques, DetalhePagamentoCartao detalhesCartao, Requisicao notaPrazo, List<Data.CartaFrete> cartasFretes)
+        public static void AdicionarPagamento(Data.PreConta preConta, Data.FormaPagamento formaPgto, Data.CondicaoPagamento condicaoPgto, double valorPgto, List<Data.Cheque> detalhesCheques, DetalhePagamentoCartao detalhesCartao, Data.Requisicao notaPrazo, List<Data.CartaFrete> cartasFretes)
         {
             adicionarPagamento(null, formaPgto, condicaoPgto, valorPgto, detalhesCheques, detalhesCartao, notaPrazo, null, null, cartasFretes, null, preConta);
         }
@@ -89,7 +89,7 @@ namespace Melnorel.RenlaZa.Business
         /// Passes both a sale and a pre-bill. The sale branch is tested first, so whenever venda is
         /// not null the payment goes to the sale only, and preConta is neither linked nor inserted.
         /// </summary>
-        public static void AdicionarPagamento(Data.Venda venda, PreConta preConta, FormaPagamento formaPgto, CondicaoPagamento condicaoPgto, double valorPgto, List<Data.Cheque> detalhesCheques, DetalhePagamentoCartao detalhesCartao, Requisicao notaPrazo, List<Data.CartaFrete> cartasFretes)
+        public static void AdicionarPagamento(Data.Venda venda, Data.PreConta preConta, Data.FormaPagamento formaPgto, Data.CondicaoPagamento condicaoPgto, double valorPgto, List<Data.Cheque> detalhesCheques, DetalhePagamentoCartao detalhesCartao, Data.Requisicao notaPrazo, List<Data.CartaFrete> cartasFretes)
         {
             adicionarPagamento(venda, formaPgto, condicaoPgto, valorPgto, detalhesCheques, detalhesCartao, notaPrazo, null, null, cartasFretes, null, preConta);
         }
@@ -101,7 +101,7 @@ namespace Melnorel.RenlaZa.Business
         /// position is refreshed. The closing-date reads and the log entry still run, and the
         /// detail objects built below are then never persisted.
         /// </summary>
-        private static void adicionarPagamento(Data.Venda venda, FormaPagamento formaPgto, CondicaoPagamento condicaoPgto, double valor, List<Data.Cheque> cheques, DetalhePagamentoCartao detalhePgtoCartao, Requisicao notaPrazo, Receita receita, Quitacao quitacao, List<Data.CartaFrete> cartasFretes, TrocaFormasPagamento trocaFormasPgto, PreConta preConta)
+        private static void adicionarPagamento(Data.Venda venda, Data.FormaPagamento formaPgto, Data.CondicaoPagamento condicaoPgto, double valor, List<Data.Cheque> cheques, DetalhePagamentoCartao detalhePgtoCartao, Data.Requisicao notaPrazo, Receita receita, Data.Quitacao quitacao, List<Data.CartaFrete> cartasFretes, TrocaFormasPagamento trocaFormasPgto, Data.PreConta preConta)
         {
             CacheDados.gravaLogPaa("Business/Pagamento - Iniciando método AdicionarPagamento");
 
@@ -163,7 +163,7 @@ namespace Melnorel.RenlaZa.Business
                     // Cheque.ObterClienteResponsavelCheque picks the client behind the cheque,
                     // with the sale as context when there is one. Only results with a positive Id
                     // are collected, and each id only once.
-                    Pessoa clienteRespCheque = Cheque.ObterClienteResponsavelCheque(cheque, venda);
+                    Data.Pessoa clienteRespCheque = Cheque.ObterClienteResponsavelCheque(cheque, venda);
                     if (clienteRespCheque != null && clienteRespCheque.Id > 0)
                     {
                         if (!idsClientes.Contains(clienteRespCheque.Id))
@@ -472,7 +472,7 @@ namespace Melnorel.RenlaZa.Business
         /// and freight letters that paid it. The first non-null of sale, receipt, settlement,
         /// exchange or advance decides the header. When all are null the result is an empty string.
         /// </summary>
-        public static string ObterTextoObservacaoChequeTroco(Data.Venda venda, Receita receita, Quitacao quitacao, TrocaFormasPagamento trocaFormasPgto, HaverAdiantamento adiantamento)
+        public static string ObterTextoObservacaoChequeTroco(Data.Venda venda, Receita receita, Data.Quitacao quitacao, TrocaFormasPagamento trocaFormasPgto, HaverAdiantamento adiantamento)
         {
             List<Data.Pagamento> listaPagamentos = null;
             string texto = string.Empty;
@@ -1039,7 +1039,7 @@ namespace Melnorel.RenlaZa.Business
         /// holding only the fields needed for listing. Related client, agreement member and ECF
         /// objects carry just their ids and the few columns read.
         /// </summary>
-        public static List<TrocaFormasPagamento> RecuperarTrocasFormasPagamentoCaixaTelaUltimosLancamentos(Caixa caixa)
+        public static List<TrocaFormasPagamento> RecuperarTrocasFormasPagamentoCaixaTelaUltimosLancamentos(Data.Caixa caixa)
         {
             // precisa usar select direto por conta da performance
             string sSql = string.Format(
@@ -1094,7 +1094,7 @@ namespace Melnorel.RenlaZa.Business
                 int idConveniado = (linha[11] as int?).GetValueOrDefault();
                 if (idConveniado > 0)
                 {
-                    t.Conveniado = new Conveniado { Id = idConveniado };
+                    t.Conveniado = new Data.Conveniado { Id = idConveniado };
                     t.Conveniado.Codigo = (linha[5] as int?).GetValueOrDefault();
                     t.Conveniado.Nome = linha[6] as string;
                 }
@@ -1178,7 +1178,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 Data.Pagamento p = new Data.Pagamento();
                 p.Id = (linha[0] as int?).GetValueOrDefault();
-                p.FormaPagamento = new FormaPagamento { Id = (linha[1] as int?).GetValueOrDefault(), Descricao = linha[2] as string, ClasseNumerica = (linha[8] as short?).GetValueOrDefault() };
+                p.FormaPagamento = new Data.FormaPagamento { Id = (linha[1] as int?).GetValueOrDefault(), Descricao = linha[2] as string, ClasseNumerica = (linha[8] as short?).GetValueOrDefault() };
                 p.Valor = (linha[3] as double?).GetValueOrDefault();
                 p.ValorTroco = (linha[4] as double?).GetValueOrDefault();
 
@@ -1419,7 +1419,7 @@ namespace Melnorel.RenlaZa.Business
                 RetornoComunicacaoUsuario retornoApresentacaoComunicacao = CacheDados.ComunicacaoUsuario.ApresentarGridSelecao(string.Format("Pagamento com '{0}'", gerenciadorTEFVinculadoServicoPagamentoIntegrado.NomeApresentacao), listaColunas, listaItensAbastecimento,
                     string.Format("Selecione o(s) abastecimento(s) para ser(em) pago(s) com '{0}'", gerenciadorTEFVinculadoServicoPagamentoIntegrado.NomeApresentacao), true);
                 // Any answer other than the first button is treated as a cancel.
-                if (retornoApresentacaoComunicacao.Resultado != ResultadosExibicaoMensagem.PrimeiroBotao)
+                if (retornoApresentacaoComunicacao.Resultado != TiposRetornoComunicacaoUsuario.PrimeiroBotao)
                     return false;
 
                 // With no exact match the operator may pick several items. Picking both 50.00 and

@@ -458,7 +458,7 @@ namespace Melnorel.RenlaZa.Business
 				}
 				else
 				{
-					valorPerfil.PDV = numeroTerminal > 0 ? new PDV { Id = numeroTerminal } : null;
+					valorPerfil.PDV = numeroTerminal > 0 ? new Data.PDV { Id = numeroTerminal } : null;
 					valorPerfil.PDA = null;
 				}
 				valorPerfil.PerfilGenerico = new PerfilGenerico { Id = (int)perfilLogico };

@@ -49,7 +49,7 @@ namespace Melnorel.RenlaZa.Business
             // Sistema.ImportarConfiguracao reports, even when the user cancelled every mapping
             // dialog.
             ConfiguracaoCFWin configuracao;
-            IDictionary<int, IList<PDV>> mapeamentoPDS;
+            IDictionary<int, IList<Data.PDV>> mapeamentoPDS;
             IDictionary<int, IList<PDA>> mapeamentoPDA;
             string arquivoDescriptografado;
 
@@ -81,14 +81,14 @@ namespace Melnorel.RenlaZa.Business
             // Each key is the id of a terminal configured in the file, and its value is the list
             // of current terminals that should receive that configuration. Empty dictionaries mean
             // no remapping.
-            mapeamentoPDS = new Dictionary<int, IList<PDV>>();
+            mapeamentoPDS = new Dictionary<int, IList<Data.PDV>>();
             mapeamentoPDA = new Dictionary<int, IList<PDA>>();
 
             #region Coleta do PDS e do PDA para o mapeamento
             //Verifica of PDVs e PDAs correspondentes entre os dois ambientes.
             if (!Util.IsNullOrEmpty(configuracao.ValoresPerfilGenerico))
             {
-                IList<PDV> pdvsAmbienteAtual = DAO.RecuperarLista<PDV>();
+                IList<Data.PDV> pdvsAmbienteAtual = DAO.RecuperarLista<Data.PDV>();
                 IList<PDA> pdasAmbienteAtual = DAO.RecuperarLista<PDA>();
 
                 // Grouping by terminal id yields the distinct ids that have values in the file.
@@ -111,12 +111,12 @@ namespace Melnorel.RenlaZa.Business
                 {
                     // Collects the current PDVs whose id has no values in the file; these are the
                     // ones the user must map.
-                    IList<PDV> pdvsNaoExistentes = new List<PDV>();
+                    IList<Data.PDV> pdvsNaoExistentes = new List<Data.PDV>();
 
                     if (!Util.IsNullOrEmpty(pdvsAmbienteAtual))
                     {
                         //Loop para cada PDV encontrado na lista atual.
-                        foreach (PDV pdvAmbienteAtual in pdvsAmbienteAtual)
+                        foreach (Data.PDV pdvAmbienteAtual in pdvsAmbienteAtual)
                         {
                             //Verifica se o PDV do loop atual se insere na lista do arquivo importado.
                             if (idsPDVsUtilizados.Contains(pdvAmbienteAtual.Id))
@@ -137,7 +137,7 @@ namespace Melnorel.RenlaZa.Business
                             listaOpcoes.Add(new ItemListaOpcoes(idPDSUtilizadoArquivoImportado, "PDV " + idPDSUtilizadoArquivoImportado));
 
                         IList<string> descricoesPDVsNaoExistentes = new List<string>();
-                        foreach (PDV pdv in pdvsNaoExistentes)
+                        foreach (Data.PDV pdv in pdvsNaoExistentes)
                             descricoesPDVsNaoExistentes.Add(pdv.Descricao);
 
                         // A single dialog covers all unmapped PDVs, so one chosen configuration is
@@ -329,7 +329,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     // Terminal-bound migrations run for every registered PDV, each with its own
                     // stored value.
-                    foreach (PDV pdv in PDV.RecuperarTodos())
+                    foreach (Data.PDV pdv in PDV.RecuperarTodos())
                     {
                         switch ((PerfisLogicos)perfil.Id)
                         {
@@ -568,10 +568,10 @@ namespace Melnorel.RenlaZa.Business
         private static string definirTipoDocumentoFiscalPadrao()
         {
             //Inicialmente, verificará se há alguma venda realizada para o último tipo emitido.
-            int qtdeVendas = DAO.ObterMaiorIdExistenteTabela<Venda>();
+            int qtdeVendas = DAO.ObterMaiorIdExistenteTabela<Data.Venda>();
             // Nenhum marks that nothing has been decided yet and keeps the backward search going.
             TiposDocumentoFiscal tipoDocumentoFiscalPadrao = TiposDocumentoFiscal.Nenhum;
-            Venda vendaTemp = null;
+            Data.Venda vendaTemp = null;
 
             if (qtdeVendas > 0)
             {
@@ -582,7 +582,7 @@ namespace Melnorel.RenlaZa.Business
                 // "2".
                 do
                 {
-                    vendaTemp = DAO.RecuperarUnico<Venda>(qtdeVendas);
+                    vendaTemp = DAO.RecuperarUnico<Data.Venda>(qtdeVendas);
 
                     if (vendaTemp != null)
                     {

@@ -20,7 +20,6 @@ using NHibernate.Transform;
 
 using Melnorel.RenlaZa.Data;
 using Enum = Melnorel.RenlaZa.Data.Enum;
-using Comum = Melnorel.RenlaZa.Data.Constantes.Comum;
 using System.Linq;
 
 namespace Melnorel.RenlaZa.Business
@@ -213,10 +212,10 @@ namespace Melnorel.RenlaZa.Business
                     // `objetoPai` must be a `Combustivel` here and a `Bico` below, or the cast
                     // throws `InvalidCastException`.
                     gravarPerfilCombustivel((PerfilCombustivel)perfilLogico, valor,
-                        (Combustivel)objetoPai);
+                        (Data.Combustivel)objetoPai);
                     break;
                 case Enum.TipoPerfil.Bico:
-                    gravarPerfilBico((PerfilBico)perfilLogico, valor, (Bico)objetoPai);
+                    gravarPerfilBico((PerfilBico)perfilLogico, valor, (Data.Bico)objetoPai);
                     break;
             }
         }
@@ -254,7 +253,7 @@ namespace Melnorel.RenlaZa.Business
         /// Upserts the value for one fuel inside its own transaction on the shared session.
         /// </summary>
         private static void gravarPerfilCombustivel(PerfilCombustivel perfilCombustivel,
-            String valor, Combustivel combustivel)
+            String valor, Data.Combustivel combustivel)
         {
             ISession sessao = Sistema.Sessao;
             DAO.LimparSessaoAcessoBancoDados(sessao);
@@ -300,7 +299,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Same upsert as the fuel writer, keyed by nozzle Id instead of fuel Id.
         /// </summary>
-        private static void gravarPerfilBico(PerfilBico perfilBico, String valor, Bico bico)
+        private static void gravarPerfilBico(PerfilBico perfilBico, String valor, Data.Bico bico)
         {
             ISession sessao = Sistema.Sessao;
             DAO.LimparSessaoAcessoBancoDados(sessao);
@@ -396,7 +395,7 @@ namespace Melnorel.RenlaZa.Business
                                 },
                                 Valor = valor ?? string.Empty,
                                 PDA = null,
-                                PDV = (idTerminal != 0) ? new PDV { Id = idTerminal } : null
+                                PDV = (idTerminal != 0) ? new Data.PDV { Id = idTerminal } : null
                             };
                             perfil.Valores.Add(valorPerfilTemp);
                             sessao.Save(valorPerfilTemp);
@@ -424,7 +423,7 @@ namespace Melnorel.RenlaZa.Business
                         },
                         Valor = valor ?? string.Empty,
                         PDA = Data.CacheDados.ExecutandoAplicativoPDA ? ((idTerminal != 0) ? new PDA { Id = idTerminal } : null) : null,
-                        PDV = !(Data.CacheDados.ExecutandoAplicativoPDA) ? ((idTerminal != 0) ? new PDV { Id = idTerminal } : null) : null
+                        PDV = !(Data.CacheDados.ExecutandoAplicativoPDA) ? ((idTerminal != 0) ? new Data.PDV { Id = idTerminal } : null) : null
                     };
                     perfil.Valores.Add(valorPerfilTemp);
                     sessao.Save(valorPerfilTemp);
@@ -519,7 +518,7 @@ namespace Melnorel.RenlaZa.Business
                 if (perfil.Valores == null || (CacheDados.ExecutandoAplicativoPDA && perfil.Valores.Any(delegate (ValorPerfil p) { return p.PDA != null && idTerminal.Equals(p.PDA.Id); }) == false)
                                         || (!CacheDados.ExecutandoAplicativoPDA && perfil.Valores.Any(delegate (ValorPerfil p) { return p.PDV != null && idTerminal.Equals(p.PDV.Id); }) == false))
                 {
-                    perfil.Valores = perfil.Valores ?? new HashedSet<ValorPerfil>();
+                    perfil.Valores = perfil.Valores ?? new Iesi.Collections.Generic.HashedSet<ValorPerfil>();
                     valorPerfil = new ValorPerfil()
                     {
                         PerfilGenerico = new PerfilGenerico() { Id = perfil.Id },
@@ -535,7 +534,7 @@ namespace Melnorel.RenlaZa.Business
                     else
                     {
                         valorPerfil.PDA = null;
-                        valorPerfil.PDV = idTerminal != 0 ? new PDV() { Id = idTerminal } : null;
+                        valorPerfil.PDV = idTerminal != 0 ? new Data.PDV() { Id = idTerminal } : null;
                     }
                     perfil.Valores.Add(valorPerfil);
                     sessao.Save(valorPerfil);

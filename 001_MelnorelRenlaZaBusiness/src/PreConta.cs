@@ -1461,7 +1461,7 @@ namespace Melnorel.RenlaZa.Business
                 int codigoConveniado = (linha[11] as int?).GetValueOrDefault();
                 if (codigoConveniado > 0)
                 {
-                    preConta.Conveniado = new Conveniado { Id = codigoConveniado };
+                    preConta.Conveniado = new Data.Conveniado { Id = codigoConveniado };
                     preConta.Conveniado.Codigo = (linha[5] as int?).GetValueOrDefault();
                     preConta.Conveniado.Nome = linha[6] as string;
                 }
@@ -1479,7 +1479,7 @@ namespace Melnorel.RenlaZa.Business
                 int codigoClienteAvulso = (linha[12] as int?).GetValueOrDefault();
                 if (codigoClienteAvulso > 0)
                 {
-                    preConta.ClienteAvulso = new ClienteAvulso { Id = codigoClienteAvulso };
+                    preConta.ClienteAvulso = new Data.ClienteAvulso { Id = codigoClienteAvulso };
                     preConta.ClienteAvulso.Nome = linha[13] as string;
                 }
 
@@ -1567,7 +1567,7 @@ namespace Melnorel.RenlaZa.Business
                 int codigoServico = (linha[4] as int?).GetValueOrDefault();
                 if (codigoServico > 0)
                 {
-                    itemPreConta.Servico = new Servico { Id = codigoServico };
+                    itemPreConta.Servico = new Data.Servico { Id = codigoServico };
                     itemPreConta.Servico.Descricao = linha[5] as string;
                 }
 
@@ -2175,7 +2175,7 @@ namespace Melnorel.RenlaZa.Business
                 
                 if (textoParaRelatorioContasAbertas)
                 {
-                    sb.AppendLine(Util.FormatarTextoImpressao("Conta: " + fichaPreConta.Id, FormatacoesTextoImpressao.AnchoDuplo));
+                    sb.AppendLine(Util.FormatarTextoImpressao("Conta: " + fichaPreConta.Id, FormatacoesTextoImpressao.Expandido));
                     sb.AppendLine(fichaPreConta.PreConta.DataHoraInicioOperacaoCPU.ToString("dd/MM/yyyy HH:mm  "));
                 }
                 else
@@ -2186,7 +2186,7 @@ namespace Melnorel.RenlaZa.Business
                     Data.Funcionario funcionarioResponsavel = ObterAtendenteResponsavelPreConta(fichaPreConta.PreConta);
                     if (funcionarioResponsavel != null)
                         sb.AppendLine((("Atendente: " + funcionarioResponsavel.Codigo + "-" + funcionarioResponsavel.Nome).SubstringEx(numeroColunas)));
-                    sb.AppendLine(Util.FormatarTextoImpressao("Conta: " + fichaPreConta.Id, FormatacoesTextoImpressao.AnchoDuplo));
+                    sb.AppendLine(Util.FormatarTextoImpressao("Conta: " + fichaPreConta.Id, FormatacoesTextoImpressao.Expandido));
                     if (!fichaPreConta.PreConta.ObservacaoPreConta.IsNullOrTrimEmpty())
                         sb.AppendLine("Obs: " + fichaPreConta.PreConta.ObservacaoPreConta);
                     // Start time, terminal and tab id share one line. The PDA app prints the PDA
@@ -2899,7 +2899,7 @@ namespace Melnorel.RenlaZa.Business
                 // Each item's entity is reloaded from the database by id. For a pending fuelling
                 // with no stored record, one is built from the automation fuelling.
                 if (item.TipoEntidade == TiposEntidadeItemVenda.Bico)
-                    entidade = DAO.RecuperarUnico<Bico>(item.Bico.Id);
+                    entidade = DAO.RecuperarUnico<Data.Bico>(item.Bico.Id);
                 else if (item.TipoEntidade == TiposEntidadeItemVenda.Abastecimento_Automacao_Comercial)
                 {
                     if (item.AbastecimentoAutomacao.IdAbastecimentoPendente > 0)
@@ -2910,7 +2910,7 @@ namespace Melnorel.RenlaZa.Business
                 else if (item.TipoEntidade == TiposEntidadeItemVenda.Produto)
                     entidade = DAO.RecuperarUnico<Data.Produto>(item.Produto.Id);
                 else if (item.TipoEntidade == TiposEntidadeItemVenda.Servico)
-                    entidade = DAO.RecuperarUnico<Servico>(item.Servico.Id);
+                    entidade = DAO.RecuperarUnico<Data.Servico>(item.Servico.Id);
 
                 //Por fim faz as validações
                 bool temPrecoCompra;
@@ -2978,7 +2978,7 @@ namespace Melnorel.RenlaZa.Business
                 else
                 {
                     //Remove o preço especial que o cliente anterior possuía
-                    Pessoa clientePrecoEspecialAnterior = PDV.ObterClientePrecoEspecial(PDV.VendaAtual, PDV.VendaAtual.Cliente);
+                    Data.Pessoa clientePrecoEspecialAnterior = PDV.ObterClientePrecoEspecial(PDV.VendaAtual, PDV.VendaAtual.Cliente);
                     // This runs before VendaAtual's customer fields are replaced below, so
                     // ObterClientePrecoEspecial still sees the previous customer. Its special
                     // price, if it had one, is removed and the total goes back to the normal unit

@@ -581,14 +581,14 @@ namespace Melnorel.RenlaZa.Business {
     /// Shorthand for a plain stock change: no sale item, not a kit component and not a
     /// cancellation, so no kit movement record can be written.
     /// </summary>
-    public static void AlterarEstoqueProduto(Data.Produto produto, double quantidadeAlteradaEstoqueTotal, double quantidadeAlteradaEstoqueReservado, EstoqueProdutoLocal estoqueProdutoLocal, List<Componente> componentesKit, Funcionario atendente) {
+    public static void AlterarEstoqueProduto(Data.Produto produto, double quantidadeAlteradaEstoqueTotal, double quantidadeAlteradaEstoqueReservado, EstoqueProdutoLocal estoqueProdutoLocal, List<Componente> componentesKit, Data.Funcionario atendente) {
 			AlterarEstoqueProduto(produto, quantidadeAlteradaEstoqueTotal, quantidadeAlteradaEstoqueReservado, estoqueProdutoLocal, componentesKit, atendente, null, false, false);
 		}
 
     /// <summary>
     /// Adiciona ou subtrai quantidade no estoque atual do produto (conforme parametro informado) no banco de dados
     /// </summary>
-    public static void AlterarEstoqueProduto(Data.Produto produto, double quantidadeAlteradaEstoqueTotal, double quantidadeAlteradaEstoqueReservado, EstoqueProdutoLocal estoqueProdutoLocal, List<Componente> componentesKit, Funcionario atendente, ItemVenda itemVenda, bool alterandoEstoqueComponenteKit, bool cancelandoVendaProduto) {
+    public static void AlterarEstoqueProduto(Data.Produto produto, double quantidadeAlteradaEstoqueTotal, double quantidadeAlteradaEstoqueReservado, EstoqueProdutoLocal estoqueProdutoLocal, List<Componente> componentesKit, Data.Funcionario atendente, ItemVenda itemVenda, bool alterandoEstoqueComponenteKit, bool cancelandoVendaProduto) {
 
       //Faz um tratamento para caso a lista de componentes do kit esteja nula, dar lazy load na lista de componentes do kit (para poder atualizar o estoque dos componentes)
       if (Util.IsNullOrEmpty(componentesKit) && produto.TipoKitProdutos != TiposKitProdutos.ktpNaoEKit && produto.QuantidadeComponentes > 0) 
@@ -808,7 +808,7 @@ namespace Melnorel.RenlaZa.Business {
     public static EstoqueProdutoLocal ConsultarEstoqueAtualReferenteCoberturaPDVEspecifico(int idProduto, int numeroPDV) {
       // Subquery giving the coverage of the PDV with the given ID, compared with each location's
       // coverage in the join.
-      DetachedCriteria dcRecuperarCoberturaComNumYRej = DetachedCriteria.For<PDV>()
+      DetachedCriteria dcRecuperarCoberturaComNumYRej = DetachedCriteria.For<Data.PDV>()
          .Add(Restrictions.IdEq(numeroPDV))
          .SetProjection(Projections.Alias(Projections.Property("Cobertura.Id"), "Cobertura.Id"));
 
@@ -1383,7 +1383,7 @@ namespace Melnorel.RenlaZa.Business {
 
 			RetornoComunicacaoUsuario retorno = CacheDados.ComunicacaoUsuario.ApresentarTelaTransferenciasLocalEstoque(fechandoCaixa, tratarSaldoRemanescente, produtosLocalEstoqueCoberturaAtual);
 
-			if (retorno.Resultado!=ResultadoComunicacaoUsuario.ctcuOk){
+			if (retorno.Resultado!=TiposRetornoComunicacaoUsuario.OK){
 				canceladoPeloUsuario = true;
 				return;
 			}
@@ -1438,7 +1438,7 @@ namespace Melnorel.RenlaZa.Business {
 					opcoes.Add(new ItemListaOpcoes(2, "Gerar pré contas"));
 
 					retorno = CacheDados.ComunicacaoUsuario.ApresentarListaOpcoes("Saldo Remanescente", opcoes, true, false, "Escolha o destino dos saldos remanescentes");
-					if(retorno.Resultado!=ResultadoComunicacaoUsuario.ctcuOk){
+					if(retorno.Resultado!=TiposRetornoComunicacaoUsuario.OK){
 						canceladoPeloUsuario = true;
 						return;
 					}
@@ -1620,7 +1620,7 @@ namespace Melnorel.RenlaZa.Business {
 					// counts as done.
 					RetornoComunicacaoUsuario retornoAcompanhamentoEmissao = CacheDados.ComunicacaoUsuario.ApresentarTelaAcompanhamentoEmissaoCuponsSaldoRemanescente( gruposItensSaldo, Sistema.UltimoCaixa, ModosOperacaoTelaEmissaoCuponsSaldoRemanescente.mosrOperadorCaixa, gruposItens );
 
-					if (retornoAcompanhamentoEmissao.Resultado == ResultadoComunicacaoUsuario.ctcuOk){
+					if (retornoAcompanhamentoEmissao.Resultado == TiposRetornoComunicacaoUsuario.OK){
 						//Parece que tudo foi impresso corretamente
 						//Neste caso não é necessário incluir comandos no BD de wBST para a redução de estoque do local da prateleira, pois isso já acontece no backoffice.
 					} else {//Opção principal não foi efetivada (impressão dos comprovantes de venda)
@@ -1662,7 +1662,7 @@ namespace Melnorel.RenlaZa.Business {
 					papel = PapeisUsuario.gerenteDePDV;
 
 
-				Usuario usuarioLicencaLiberada = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Transferência de Estoque", papel );
+				Data.Usuario usuarioLicencaLiberada = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Transferência de Estoque", papel );
 				if (usuarioLicencaLiberada == null)
 					return false;
 
@@ -1942,7 +1942,7 @@ namespace Melnorel.RenlaZa.Business {
 		/// </summary>
 		/// <param name="produto">Produto a ser recuperado o local de estoque</param>
 		/// <param name="atendente">Atendente para recuperar apenas o saldo de estoque na sua cobertura, exceto quando a transf. seja para um PDV (caixa) específico</param>
-		public static EstoqueProdutoLocal RecuperarLocalEstoqueReferenteProdutoAtendente(Data.Produto produto, Funcionario atendente) {
+		public static EstoqueProdutoLocal RecuperarLocalEstoqueReferenteProdutoAtendente(Data.Produto produto, Data.Funcionario atendente) {
 			//Recupera o local do estoque referente à cobertura do PDV
 			//Acontece aqui pois é realmente o produto nivel 2 os que estão localizados nas prateleiras
 			if (atendente != null && atendente.NumeroPDVTransferencia.GetValueOrDefault() > 0)

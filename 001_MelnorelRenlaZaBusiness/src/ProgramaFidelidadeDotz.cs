@@ -67,7 +67,7 @@ namespace Melnorel.RenlaZa.Business
                         return new ResultadoMetodo(false, "Esta venda não pode ser pontuada no programa '" + this.nomeFantasiaPrograma + "', pois contém pagamento a prazo");
                 }
                 
-                Funcionario atendente = obterFuncionarioResponsavelPontuacaoDotz(venda);
+                Data.Funcionario atendente = obterFuncionarioResponsavelPontuacaoDotz(venda);
                 if (atendente == null)
                     return new ResultadoMetodo(false, "Esta venda não pode ser pontuada no programa '" + this.nomeFantasiaPrograma + "', pois não possui um funcionário responsável");
                 else
@@ -210,7 +210,7 @@ namespace Melnorel.RenlaZa.Business
 
         private void recuperarParametrosPontuacaoItemDotz(ItemVenda item, out int codigoPromocaoDotz, out double fatorConversaoPontosDotz)
         {
-            ICriteria consultaParams = Sistema.Sessao.CreateCriteria<ValorParametroIntegracaoSistema>()
+            NHibernate.ICriteria consultaParams = Sistema.Sessao.CreateCriteria<Data.ValorParametroIntegracaoSistema>()
                 .Add(Restrictions.Or(Restrictions.Eq("Parametro.Id", ParametrosIntegracaoSistema.Dotz_FatorConversaoPontuacao),
                                      Restrictions.Eq("Parametro.Id", ParametrosIntegracaoSistema.Dotz_IdentificadorCampanha)));
 
@@ -234,7 +234,7 @@ namespace Melnorel.RenlaZa.Business
             }
             consultaParams.Add(dctCriterios);
 
-            List<ValorParametroIntegracaoSistema> valoresParametrosEncontrados = consultaParams.List<ValorParametroIntegracaoSistema>().ToList();
+            List<Data.ValorParametroIntegracaoSistema> valoresParametrosEncontrados = consultaParams.List<Data.ValorParametroIntegracaoSistema>().ToList();
 
             string valorRetorno = obterValorParametroSegundoOrdemPrecedencia(valoresParametrosEncontrados, ParametrosIntegracaoSistema.Dotz_FatorConversaoPontuacao);
             fatorConversaoPontosDotz = Util.ToDouble((valorRetorno ?? string.Empty));
@@ -244,7 +244,7 @@ namespace Melnorel.RenlaZa.Business
             codigoPromocaoDotz = Util.ToInt32(Util.ObterApenasNumeros((valorRetorno ?? string.Empty)));
         }
 
-        private string obterValorParametroSegundoOrdemPrecedencia(List<ValorParametroIntegracaoSistema> valoresParametrosEncontrados, int idParametro)
+        private string obterValorParametroSegundoOrdemPrecedencia(List<Data.ValorParametroIntegracaoSistema> valoresParametrosEncontrados, int idParametro)
         {
             //Ordem de precedência
             //1ª C - Produto
@@ -256,7 +256,7 @@ namespace Melnorel.RenlaZa.Business
             //7ª   - geral
             //Se não encontrar nada, retorna o valor default do parâmetro informado
 
-            ValorParametroIntegracaoSistema valorParametroProduto = valoresParametrosEncontrados.Where(
+            Data.ValorParametroIntegracaoSistema valorParametroProduto = valoresParametrosEncontrados.Where(
                 v => v.Parametro.Id == idParametro &&
                     !Util.IsNullOrTrimEmpty(v.Valor))
                 .OrderByDescending(v => v.ProdutoId)
@@ -295,7 +295,7 @@ namespace Melnorel.RenlaZa.Business
             return resultado;
         }
 
-        public ResultadoMetodo EnviarPontuacaoEmLote(Caixa caixa)
+        public ResultadoMetodo EnviarPontuacaoEmLote(Data.Caixa caixa)
         {
             DateTime dataHoraInicial = caixa.DataMovimento.AddDays(-10);
             int turnoInicial = caixa.Turno;
@@ -493,7 +493,7 @@ namespace Melnorel.RenlaZa.Business
         private IList<CreditTransactionRequest> prepararDadosPontuacao(PontuacaoProgramaFidelidade dadosPontuacao, IList<CreditTransactionRequest> creditTransactionList, int numeroLoteEnvio)
         {
             bool documentoIdentificacaoClienteEhNumeroCartao = Util.CPFValido(dadosPontuacao.NumeroCartao) || Util.CNPJValido(dadosPontuacao.NumeroCartao);
-            Funcionario atendente = obterFuncionarioResponsavelPontuacaoDotz(dadosPontuacao.Venda);
+            Data.Funcionario atendente = obterFuncionarioResponsavelPontuacaoDotz(dadosPontuacao.Venda);
 
             //Separando por campanha
             var itensAgrupados = dadosPontuacao.ItensPontuacao.GroupBy(i => i.CodigoPromocao);
@@ -534,9 +534,9 @@ namespace Melnorel.RenlaZa.Business
             return creditTransactionList;
         }
 
-        private static Funcionario obterFuncionarioResponsavelPontuacaoDotz(Data.Venda venda)
+        private static Data.Funcionario obterFuncionarioResponsavelPontuacaoDotz(Data.Venda venda)
         {
-            Funcionario atendente = Venda.ObterAtendenteResponsavelAberturaVenda(venda, false);
+            Data.Funcionario atendente = Venda.ObterAtendenteResponsavelAberturaVenda(venda, false);
             if (atendente == null)
                 atendente = venda.FuncionarioResponsavel;
             return atendente;

@@ -61,7 +61,7 @@ namespace Melnorel.RenlaZa.Business
         /// Always returns a successful result and ignores its arguments. The same holds for the
         /// estorno, EnviarPontuacao and batch or background sending methods that follow.
         /// </summary>
-        public Data.ResultadoMetodo AnalisarPermissaoPontuacao(Venda venda, bool inicioVenda)
+        public Data.ResultadoMetodo AnalisarPermissaoPontuacao(Data.Venda venda, bool inicioVenda)
         {
             return new Data.ResultadoMetodo(true);
         }
@@ -100,7 +100,7 @@ namespace Melnorel.RenlaZa.Business
          /// sale. It ignores the item list and the in-progress scoring argument and always returns
          /// null.
          /// </summary>
-         public PontuacaoProgramaFidelidade ExecutarOperacoesFimVenda(Venda venda, List<ItemVenda> itensPassiveisPontuacao, Data.PontuacaoProgramaFidelidade dadosPontuacaoEmAndamento)
+         public PontuacaoProgramaFidelidade ExecutarOperacoesFimVenda(Data.Venda venda, List<ItemVenda> itensPassiveisPontuacao, Data.PontuacaoProgramaFidelidade dadosPontuacaoEmAndamento)
         {
 
             // The controller is disposed as soon as the request has been processed. Nothing from
@@ -119,7 +119,7 @@ namespace Melnorel.RenlaZa.Business
         /// Recupera os dados necessários para execução do programa de fidelidade para vendas recuperadas por interrupção
         /// </summary>
         /// <param name="venda"></param>
-        public void RecuperarDadosProgramaFidelidadeKmv(Venda venda)
+        public void RecuperarDadosProgramaFidelidadeKmv(Data.Venda venda)
         {
             // A null sale or one with no items leaves every field untouched, including any CPF
             // from an earlier sale.
@@ -174,7 +174,7 @@ namespace Melnorel.RenlaZa.Business
         /// Recupera o CPF utilizado na última comunicação da venda
         /// </summary>
         /// <param name="venda"></param>
-        private void RecuperarCpfKmVantagens(Venda venda)
+        private void RecuperarCpfKmVantagens(Data.Venda venda)
         {
 
             // Only the first accrual record with status "P" for this sale is used. Its CPF becomes
@@ -315,7 +315,7 @@ namespace Melnorel.RenlaZa.Business
             DefinirCpfProgramaFidelidade();
         }
 
-        public void ExecutarOperacoesDuranteVenda(Venda venda)
+        public void ExecutarOperacoesDuranteVenda(Data.Venda venda)
         {
             //Caso a venda tenha sido interrompida e o CPF ainda não foi localizado e se não for regra continuar, solicita o CPF do cliente
             if (_vendaRecuperadaPorInterrupcao && Util.IsNullOrEmpty(_cpfKmVantagens))
@@ -404,7 +404,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 Data.Interfaces.RetornoComunicacaoUsuario retorno = Data.CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("Km de vantagens", "Quilômetros de vantagens!\r\nDigite o CPF do cliente:", false, 0, null, null, 1, 11, true, false, null, true);
                 //Caso tenha respondido sim a solicitação para cancelar esta operação
-                if (retorno.Resultado != Data.Enum.RetornosComunicacaoUsuario.Confirmar)
+                if (retorno.Resultado != Data.Interfaces.TiposRetornoComunicacaoUsuario.Confirmar)
                 {
                     //Verifica se deseja cancelar todo o processo
                     solictarCpfNovamente = !Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Deseja realmente cancelar a operação?", Data.Enum.TiposMensagem.Informacao);
@@ -488,7 +488,7 @@ namespace Melnorel.RenlaZa.Business
         /// Redemption lines are printed before accrual lines. The result is null, never an empty
         /// list, when neither exists or when reading them fails; failures are logged.
         /// </summary>
-        public List<string> ObterInformacoesImpressaoCupomFiscal(Venda venda)
+        public List<string> ObterInformacoesImpressaoCupomFiscal(Data.Venda venda)
         {
             if (venda == null)
                 return null;
@@ -513,7 +513,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception ex)
             {
-                Util.GerarLog(Data.Enum.TiposLog.Erro, "Falha ao obter dados de pontuação para impressão do cupom: " + Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Erro, "Falha ao obter dados de pontuação para impressão do cupom: " + Util.GetExceptionDetails(ex));
                 return null;
             }
 
@@ -524,7 +524,7 @@ namespace Melnorel.RenlaZa.Business
         /// Uses the first accrual record with status "P" for the sale and produces two lines: the
         /// kilometres accrued, then the balances in kilometres and reais.
         /// </summary>
-        private List<string> ObterDadosImpressaoAcumuloKmv(Venda venda)
+        private List<string> ObterDadosImpressaoAcumuloKmv(Data.Venda venda)
         {
             IppKmvAcumulo ippKmvAcumulo = Sistema.Sessao.QueryOver<IppKmvAcumulo>()
                 .Where(p => p.CodPedido == venda.Id && p.StatusProcessamento == "P").List().FirstOrDefault();
@@ -546,7 +546,7 @@ namespace Melnorel.RenlaZa.Business
         /// 10, null and 5 give 15. The balances come from the last such item that has SaldoKmv, in
         /// collection order.
         /// </summary>
-        private List<string> ObterDadosImpressaoResgateKmv(Venda venda)
+        private List<string> ObterDadosImpressaoResgateKmv(Data.Venda venda)
         {
             IppKmvResgate ippKmvResgate = Sistema.Sessao.QueryOver<IppKmvResgate>()
             .Where(p => p.CodPedido == venda.Id && p.StatusProcessamento == "P" ).List().FirstOrDefault();

@@ -366,7 +366,7 @@ namespace Melnorel.RenlaZa.Business
             List<string> linhasArquivoMarka = new List<string>();
             List<string> itensLinha = new List<string>();
 
-            Venda venda = dadosPontuacao.Venda;
+            Data.Venda venda = dadosPontuacao.Venda;
             // The extra trailing fields are added only when the setting is exactly lowercase 's'.
             bool usarPadraoCamposAdicionaisMarka = LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Programa_Fidelidade_Usar_Campos_Adicionais_Padrao_Markapos) == "s";
 
@@ -374,7 +374,7 @@ namespace Melnorel.RenlaZa.Business
             // payments match, 'Diversos' as soon as two differ, or empty when there are no
             // payments. Example: cash plus card gives 'Diversos'.
             string formaPagamento = string.Empty;
-            foreach (Pagamento pagto in dadosPontuacao.Venda.Pagamentos)
+            foreach (Data.Pagamento pagto in dadosPontuacao.Venda.Pagamentos)
             {
                 if (Util.IsNullOrTrimEmpty(formaPagamento))
                     formaPagamento = pagto.FormaPagamento.Descricao;
@@ -455,13 +455,13 @@ namespace Melnorel.RenlaZa.Business
 
                     itensLinha.Add(numeroPDV.ToString()); //"CAIXA_ID"						
 
-                    Funcionario atendente = dadosPontuacao.Venda.Caixa.ResponsavelAtual;
+                    Data.Funcionario atendente = dadosPontuacao.Venda.Caixa.ResponsavelAtual;
                     // A cashier loaded without its code is fetched from the database. Copying the
                     // code back onto ResponsavelAtual means that, when the stored code is
                     // non-zero, later items in this loop skip the lookup.
                     if (atendente.Codigo == 0 && atendente.Id > 0)
                     {
-                        atendente = DAO.RecuperarUnico<Funcionario>(atendente.Id);
+                        atendente = DAO.RecuperarUnico<Data.Funcionario>(atendente.Id);
                         dadosPontuacao.Venda.Caixa.ResponsavelAtual.Codigo = atendente.Codigo;
                     }
 
@@ -549,7 +549,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="itensPassiveisPontuacao">Lista com os itens que podem ser pontuados para o programa de fidelidade</param>
         /// <param name="dadosPontuacaoEmAndamento">Dados da pontuação da venda que está sendo processada</param>
         /// <returns>Dados da pontuação para lançar na venda</returns>
-        public PontuacaoProgramaFidelidade ExecutarOperacoesFimVenda(Venda venda, List<ItemVenda> itensPassiveisPontuacao, PontuacaoProgramaFidelidade dadosPontuacaoEmAndamento)
+        public PontuacaoProgramaFidelidade ExecutarOperacoesFimVenda(Data.Venda venda, List<ItemVenda> itensPassiveisPontuacao, PontuacaoProgramaFidelidade dadosPontuacaoEmAndamento)
         {
             // Null, as returned by ExecutarOperacoesInicioVenda when no card was entered, is
             // passed straight through and no items are scored.
@@ -604,7 +604,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="venda">Venda a ser analisada</param>
         /// <param name="inicioVenda">Define se é o inicio ou fim de uma venda</param>
-        public ResultadoMetodo AnalisarPermissaoPontuacao(Venda venda, bool inicioVenda)
+        public ResultadoMetodo AnalisarPermissaoPontuacao(Data.Venda venda, bool inicioVenda)
         {
             // At sale start only coupon sales and returns qualify, and the refusal carries no
             // message.
@@ -668,7 +668,7 @@ namespace Melnorel.RenlaZa.Business
         	return new ResultadoMetodo(true);
         }
 
-        public ResultadoMetodo EnviarPontuacaoEmLote(Caixa caixa)
+        public ResultadoMetodo EnviarPontuacaoEmLote(Data.Caixa caixa)
         {
             return new ResultadoMetodo(true);
         }

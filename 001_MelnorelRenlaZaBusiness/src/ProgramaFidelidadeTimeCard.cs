@@ -193,7 +193,7 @@ namespace Melnorel.RenlaZa.Business
 
             // This is computed once for the whole sale, so every item line gets the same payment
             // field.
-            foreach (Pagamento pag in dadosPontuacao.Venda.Pagamentos)
+            foreach (Data.Pagamento pag in dadosPontuacao.Venda.Pagamentos)
             {
                 // The first payment sets the value. The loop stops at the first payment whose
                 // description differs, because the result cannot change after that.
@@ -523,7 +523,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="ultimoIDEnviado_EnvioPeriodico">Variável 'ExecutarEnvioPeriodicoPontuacaoEmBackground'</param>
         /// <param name="qtdPontuacoesLote_EnvioPeriodico">Variável 'ExecutarEnvioPeriodicoPontuacaoEmBackground'</param>
         /// <returns></returns>
-        private ResultadoMetodo enviarPontuacaoEmLote(RetornoSelecaoPeriodo periodo, int numeroPDV, Caixa caixa, int ultimoIDEnviado_EnvioPeriodico, int qtdPontuacoesLote_EnvioPeriodico)
+        private ResultadoMetodo enviarPontuacaoEmLote(RetornoSelecaoPeriodo periodo, int numeroPDV, Data.Caixa caixa, int ultimoIDEnviado_EnvioPeriodico, int qtdPontuacoesLote_EnvioPeriodico)
         {
             // A positive batch size means a background run, which shows no status windows on
             // screen. Manual runs pass 0.
@@ -749,7 +749,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="caixa"></param>
         /// <returns></returns>
-        public ResultadoMetodo EnviarPontuacaoEmLote(Caixa caixa)
+        public ResultadoMetodo EnviarPontuacaoEmLote(Data.Caixa caixa)
         {
             //Como o Time Card envia apenas pontuações de caixas já fechados, isto aqui não é necessário
 
@@ -825,7 +825,7 @@ namespace Melnorel.RenlaZa.Business
             int ultimoCaixaFechado = Sistema.UltimoCaixa.Status == TiposStatusCaixa.Fechado ? Sistema.UltimoCaixa.Id : Sistema.UltimoCaixa.Id - 1;
 
             Data.Venda vendaAlias = null;
-            Caixa caixaAlias = null;
+            Data.Caixa caixaAlias = null;
 
             // Returns the highest scoring id among sales whose register belongs to the PDV with
             // this Id and whose register id is at or below that limit. When there is no such
@@ -849,7 +849,7 @@ namespace Melnorel.RenlaZa.Business
         private int obterIdUltimaPontuacaoDoPDV_CaixaFechado(int numeroPDV)
         {
             Data.Venda vendaAlias = null;
-            Caixa caixaAlias = null;
+            Data.Caixa caixaAlias = null;
 
             // Same newest-id query as obterIdUltimaPontuacaoCaixaAnterior, but the filter is
             // register status Fechado instead of an id limit. When this PDV has no such scoring,

@@ -419,7 +419,7 @@ namespace Melnorel.RenlaZa.Business
                                 // message, and optionally the litre total.
                                 StringBuilder sbImpressaoValePontos = new StringBuilder();
                                 sbImpressaoValePontos.AppendLine("ESSE DOCUMENTO NÃO POSSUI VALOR FISCAL.");
-                                sbImpressaoValePontos.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto(promocaoPontosVendaAtual.TituloValeImpresso, numColunasImpressao / 2), FormatacoesTextoImpressao.Bold));
+                                sbImpressaoValePontos.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto(promocaoPontosVendaAtual.TituloValeImpresso, numColunasImpressao / 2), FormatacoesTextoImpressao.Negrito));
                                 sbImpressaoValePontos.AppendLine();
                                 sbImpressaoValePontos.AppendLine(textoNovo);
                                 // ECF sales show printer number and COO zero-padded to 3 and 6
@@ -435,7 +435,7 @@ namespace Melnorel.RenlaZa.Business
                                 // The placeholder in either case is replaced by the formatted
                                 // points. The uppercase rewrite just above is written into
                                 // DescricaoPontuacao on the loaded promotion object itself.
-                                sbImpressaoValePontos.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto(promocaoPontosVendaAtual.DescricaoPontuacao.Replace("<N>", valePontos), numColunasImpressao / 2), FormatacoesTextoImpressao.Bold));
+                                sbImpressaoValePontos.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto(promocaoPontosVendaAtual.DescricaoPontuacao.Replace("<N>", valePontos), numColunasImpressao / 2), FormatacoesTextoImpressao.Negrito));
                                 sbImpressaoValePontos.AppendLine();
                                 // Promotion tags are converted to the target printer's tags,
                                 // passing whether vouchers go to the non-fiscal printer.
@@ -585,7 +585,7 @@ namespace Melnorel.RenlaZa.Business
 
                                 StringBuilder sbImpressaoValeBrinde = new StringBuilder();
                                 sbImpressaoValeBrinde.AppendLine("ESSE DOCUMENTO NÃO POSSUI VALOR FISCAL.");
-                                sbImpressaoValeBrinde.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto(promocaoBrindeVendaAtual.TituloValeImpresso, numColunasImpressao / 2), FormatacoesTextoImpressao.Bold));
+                                sbImpressaoValeBrinde.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto(promocaoBrindeVendaAtual.TituloValeImpresso, numColunasImpressao / 2), FormatacoesTextoImpressao.Negrito));
                                 sbImpressaoValeBrinde.AppendLine();
                                 sbImpressaoValeBrinde.AppendLine(textoNovo);
                                 if (venda.TipoDocumentoFiscal == TiposDocumentoFiscal.ECF)
@@ -596,7 +596,7 @@ namespace Melnorel.RenlaZa.Business
                                 // The placeholder is normalized on the loaded discount promotion
                                 // before the formatted discount is substituted.
                                 promocaoBrindeVendaAtual.DescricaoPontuacao = promocaoBrindeVendaAtual.DescricaoPontuacao.Replace("<n>", "<N>");
-                                sbImpressaoValeBrinde.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto(promocaoBrindeVendaAtual.DescricaoPontuacao.Replace("<N>", valeBrinde), numColunasImpressao / 2), FormatacoesTextoImpressao.Bold));
+                                sbImpressaoValeBrinde.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto(promocaoBrindeVendaAtual.DescricaoPontuacao.Replace("<N>", valeBrinde), numColunasImpressao / 2), FormatacoesTextoImpressao.Negrito));
                                 // When a points text exists and the discount does not use separate
                                 // slips, the points line is appended here. The print stage then
                                 // sends points only through this slip and flags both kinds
@@ -605,7 +605,7 @@ namespace Melnorel.RenlaZa.Business
                                 {
                                     sbImpressaoValeBrinde.AppendLine();
                                     promocaoPontosVendaAtual.DescricaoPontuacao = promocaoPontosVendaAtual.DescricaoPontuacao.Replace("<n>", "<N>");
-                                    sbImpressaoValeBrinde.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto(promocaoPontosVendaAtual.DescricaoPontuacao.Replace("<N>", valePontos), numColunasImpressao / 2), FormatacoesTextoImpressao.Bold));
+                                    sbImpressaoValeBrinde.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto(promocaoPontosVendaAtual.DescricaoPontuacao.Replace("<N>", valePontos), numColunasImpressao / 2), FormatacoesTextoImpressao.Negrito));
                                 }
                                 sbImpressaoValeBrinde.AppendLine();
                                 // Here the tag conversion is called without the non-fiscal printer
@@ -734,7 +734,7 @@ namespace Melnorel.RenlaZa.Business
 
                                     StringBuilder sbImpressaoValeFidelidade = new StringBuilder();
                                     sbImpressaoValeFidelidade.AppendLine("ESSE DOCUMENTO NÃO POSSUI VALOR FISCAL.");
-                                    sbImpressaoValeFidelidade.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto(promocaoLavagemVendaAtual.TituloValeImpresso, numColunasImpressao / 2), FormatacoesTextoImpressao.Bold));
+                                    sbImpressaoValeFidelidade.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto(promocaoLavagemVendaAtual.TituloValeImpresso, numColunasImpressao / 2), FormatacoesTextoImpressao.Negrito));
                                     sbImpressaoValeFidelidade.AppendLine();
                                     sbImpressaoValeFidelidade.AppendLine(textoNovo);
                                     if (venda.TipoDocumentoFiscal == TiposDocumentoFiscal.ECF)
@@ -754,7 +754,7 @@ namespace Melnorel.RenlaZa.Business
                                     descricaoPontuacao = descricaoPontuacao.Replace("\r", "\n");
                                     string[] linhas = descricaoPontuacao.Split('\n');
                                     foreach (string linha in linhas)
-                                        sbImpressaoValeFidelidade.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto(linha, numColunasImpressao / 2), FormatacoesTextoImpressao.Bold));
+                                        sbImpressaoValeFidelidade.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto(linha, numColunasImpressao / 2), FormatacoesTextoImpressao.Negrito));
                                     sbImpressaoValeFidelidade.AppendLine();
                                     // The light slip uses MensagemImpressao1; the heavy slip uses
                                     // MensagemImpressao2.
@@ -804,7 +804,7 @@ namespace Melnorel.RenlaZa.Business
 
                                     StringBuilder sbImpressaoValeCreditoCliente = new StringBuilder();
                                     sbImpressaoValeCreditoCliente.AppendLine("ESSE DOCUMENTO NÃO POSSUI VALOR FISCAL.");
-                                    sbImpressaoValeCreditoCliente.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto(promocaoLavagemVendaAtual.TituloValeImpresso, numColunasImpressao / 2), FormatacoesTextoImpressao.Bold));
+                                    sbImpressaoValeCreditoCliente.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto(promocaoLavagemVendaAtual.TituloValeImpresso, numColunasImpressao / 2), FormatacoesTextoImpressao.Negrito));
                                     sbImpressaoValeCreditoCliente.AppendLine();
                                     sbImpressaoValeCreditoCliente.AppendLine(textoNovo);
                                     if (venda.TipoDocumentoFiscal == TiposDocumentoFiscal.ECF)
@@ -819,7 +819,7 @@ namespace Melnorel.RenlaZa.Business
                                     descricaoPontuacao = descricaoPontuacao.Replace("\r", "\n");
                                     string[] linhas = descricaoPontuacao.Split('\n');
                                     foreach (string linha in linhas)
-                                        sbImpressaoValeCreditoCliente.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto(linha, numColunasImpressao / 2), FormatacoesTextoImpressao.Bold));
+                                        sbImpressaoValeCreditoCliente.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto(linha, numColunasImpressao / 2), FormatacoesTextoImpressao.Negrito));
                                     sbImpressaoValeCreditoCliente.AppendLine();
                                     // The second message distinguishes the heavy-vehicle slip from
                                     // the light one.
@@ -1193,11 +1193,11 @@ namespace Melnorel.RenlaZa.Business
             vg.TipoDocumentoFiscal = venda.TipoDocumentoFiscal;
             //Atribui as informações de série do documento fiscal
             if (venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFCe)
-                vg.SerieDocumentoFiscal = (venda.DocumentoFiscal as NFCe).Serie;
+                vg.SerieDocumentoFiscal = (venda.DocumentoFiscal as Data.NFCe).Serie;
             else if (venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFe)
                 vg.SerieDocumentoFiscal = (venda.DocumentoFiscal as NFe).Serie;
             else if (venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFSe)
-                vg.SerieDocumentoFiscal = (venda.DocumentoFiscal as NFSe).Serie;
+                vg.SerieDocumentoFiscal = (venda.DocumentoFiscal as Data.NFSe).Serie;
             // Only NFC-e, NF-e and NFS-e documents carry a series; ECF and other documents leave
             // it unset.
             vg.NumeroDocumentoFiscal = venda.NumeroDocumentoFiscal;

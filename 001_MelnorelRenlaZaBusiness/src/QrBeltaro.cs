@@ -651,7 +651,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="venda"></param>
         /// <param name="valorPagamentoQRBeltaro"></param>
         /// <returns></returns>
-        public static ResultadoMetodo IniciarPagamentoQrBeltaro(Venda venda, double valorPagamentoQRBeltaro)
+        public static ResultadoMetodo IniciarPagamentoQrBeltaro(Data.Venda venda, double valorPagamentoQRBeltaro)
         {
             // Defaults to failure with no message; each exit below replaces it.
             ResultadoMetodo resultado = new ResultadoMetodo(false);
@@ -1800,7 +1800,7 @@ namespace Melnorel.RenlaZa.Business
             }
             else
             {
-                IList<Cartao> cartoesQrBeltaro = Cartao.RecuperarListaCartoes(gerenciadorTEF.Id, false);
+                IList<Data.Cartao> cartoesQrBeltaro = Cartao.RecuperarListaCartoes(gerenciadorTEF.Id, false);
                 if (cartoesQrBeltaro.IsNullOrEmpty())
                 {
                     Mensagem = string.Format("Não foi possível iniciar a integração com {0}.\r\n\r\nÉ necessário cadastrar um cartão vinculado ao Gerenciador TEF {0}.", gerenciadorTEF.NomeTela);
@@ -1903,7 +1903,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="venda"></param>
         /// <returns></returns>
-        private static bool imprimirComprovantePagamento(Venda venda)
+        private static bool imprimirComprovantePagamento(Data.Venda venda)
         {
             // Prints one management report with the sale time, the NSU, transaction and
             // authorisation ids of every payment of the sale, and the net total. It reads
@@ -1924,7 +1924,7 @@ namespace Melnorel.RenlaZa.Business
             textoVia.AppendLine(linha);
 
             textoVia.AppendLine("Data Hora: " + venda.DataHoraInicioOperacaoCPU);
-            foreach (Pagamento pgto in venda.Pagamentos)
+            foreach (Data.Pagamento pgto in venda.Pagamentos)
             {
                 textoVia.AppendLine("NSU: " + pgto.DetalhePgtoCartao.NSUHost);
                 textoVia.AppendLine("ID Transação: " + pgto.DetalhePgtoCartao.NSUSistemaTEF);
@@ -2024,7 +2024,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="venda"></param>
         /// <param name="paymentIdTransacaoOriginal"></param>
         /// <returns></returns>
-        public static ResultadoMetodo RealizarTransacaoQRBeltaro(ConjuntoTransacoesQRBeltaro conjuntoTransacoesQRBeltaro, double valor, FuncoesTEF funcao, Venda venda, string paymentIdTransacaoOriginal)
+        public static ResultadoMetodo RealizarTransacaoQRBeltaro(ConjuntoTransacoesQRBeltaro conjuntoTransacoesQRBeltaro, double valor, FuncoesTEF funcao, Data.Venda venda, string paymentIdTransacaoOriginal)
         {
             // Defaults to failure. A function other than payment or cancellation keeps it, so the
             // pending record saved below is deleted again.
@@ -2209,7 +2209,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="identificacaoOperacao"></param>
         /// <param name="pendencia"></param>
         /// <returns></returns>
-        private static ResultadoMetodo realizarPagamentoQRBeltaro(Venda venda, DateTime dataHoraOperacao, double valor, int identificacaoOperacao, PendenciaTEF pendencia)
+        private static ResultadoMetodo realizarPagamentoQRBeltaro(Data.Venda venda, DateTime dataHoraOperacao, double valor, int identificacaoOperacao, PendenciaTEF pendencia)
         {
             #region Início
             // Clears any end-to-end id left by an earlier payment, so this receipt shows only an
@@ -2688,7 +2688,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="pagamentosOperacao"></param>
         /// <param name="confirmouTransacoes"></param>
         /// <param name="operacaoTrocaFormasPgto"></param>
-        private static void finalizarDetalhesConjuntoTransacoes(ConjuntoTransacoesQRBeltaro conjuntoTransacoes, Iesi.Collections.Generic.ISet<Pagamento> pagamentosOperacao, bool confirmouTransacoes, bool operacaoTrocaFormasPgto)
+        private static void finalizarDetalhesConjuntoTransacoes(ConjuntoTransacoesQRBeltaro conjuntoTransacoes, Iesi.Collections.Generic.ISet<Data.Pagamento> pagamentosOperacao, bool confirmouTransacoes, bool operacaoTrocaFormasPgto)
         {
             Util.GerarLog(TiposLog.Externo, "Finalizando detalhes da transação QR Beltaro");
 
@@ -2698,7 +2698,7 @@ namespace Melnorel.RenlaZa.Business
             if (!Util.IsNullOrEmpty(pagamentosOperacao))
             {
                 // Marca os pagamentos com cartão cujas transações foram desfeitas
-                foreach (Pagamento pgto in pagamentosOperacao)
+                foreach (Data.Pagamento pgto in pagamentosOperacao)
                 {
                     // A payment qualifies when it has a saved card detail of TEF type Cartao
                     // processed by this hub and its NSUSistemaTEF matches a PaymentId in the set.
@@ -2830,7 +2830,7 @@ namespace Melnorel.RenlaZa.Business
                 TiposOperacaoOrigemPendenciaTEF tipoOperacaoOrigem = TiposOperacaoOrigemPendenciaTEF.POSIntegrado;
                 int idOperacaoOrigem = 0;
                 bool confirmar = true;
-                Iesi.Collections.Generic.ISet<Pagamento> pagamentosOperacao = null;
+                Iesi.Collections.Generic.ISet<Data.Pagamento> pagamentosOperacao = null;
 
                 // Decision rules: a receipt is confirmed only if saved and not in progress, and a
                 // settlement or payment-method exchange only if saved. A sale is confirmed if
@@ -3552,13 +3552,13 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="pagamentosVenda"></param>
         /// <returns>retorna true se pelo menos um pagamento da venda foi feito com QRBeltaro e false se não. </returns>
-        public static bool VendaContemPagamentoQRBeltaro(List<Pagamento> pagamentosVenda)
+        public static bool VendaContemPagamentoQRBeltaro(List<Data.Pagamento> pagamentosVenda)
         {
             bool vendaContemPagamentoQRBeltaro = false;
 
             // Stops at the first card-type TEF payment processed by this hub; payments without a
             // card detail are skipped.
-            foreach (Pagamento pagamento in pagamentosVenda)
+            foreach (Data.Pagamento pagamento in pagamentosVenda)
             {
                 if (pagamento.DetalhePgtoCartao == null)
                     continue;

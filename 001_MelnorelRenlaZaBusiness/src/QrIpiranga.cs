@@ -38,13 +38,13 @@ namespace Melnorel.RenlaZa.Business
                 }
 
                 main.AppendLine(Util.FormatarTextoImpressao(qrCode,
-                    FormatacoesTextoImpressao.CODIGO_BARRAS_QRCODE));
+                    FormatacoesTextoImpressao.QRCode));
                 main.AppendLine(fimLinha);
                 // Double-size text takes twice the width, so the caption is centred on half the
                 // columns: 48 columns gives 24, and 47 gives 23 by integer division.
-                main.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto("ESCANEIE AQUI!",Convert.ToInt32(chars/2)),FormatacoesTextoImpressao.TAMANHO_DUPLO | 
+                main.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto("ESCANEIE AQUI!",Convert.ToInt32(chars/2)),FormatacoesTextoImpressao.Expandido | 
                                                                                                                               FormatacoesTextoImpressao.Negrito | 
-                                                                                                                              FormatacoesTextoImpressao.CENTRALIZADO));
+                                                                                                                              FormatacoesTextoImpressao.Centralizado));
                 main.AppendLine(fimLinha);
 
             }

@@ -108,7 +108,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 //recupera o CPF/CNPJ
                 string cpfCliente = string.Empty;
-                Pessoa cliFide = null;
+                Data.Pessoa cliFide = null;
                 bool pedirEmitirNotaFiliacaoClienteOuDependente = false;
                 // Only the CPF/CNPJ is used here. The other out values from the consumer
                 // identification are ignored.
@@ -1099,7 +1099,7 @@ namespace Melnorel.RenlaZa.Business
             // documents, because only CHEQUE_EMITIDO updates use it.
             bool temChequeDevolvido = chequesUsadosTroco.Any(c => c.Documento == "CHQ_EMIT");
 
-            Funcionario atendente = null;
+            Data.Funcionario atendente = null;
 
             if (venda != null)
             {
@@ -2391,7 +2391,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 if (LeituraPerfis.LerValorPerfilGenerico(PF.Perfil259_GravarIdentificacaoPosResolverProblemasDispenserAB) == "s")
                 {
-                    Funcionario funcionario = null;
+                    Data.Funcionario funcionario = null;
                     bool erro = false;
 
                     do
@@ -2404,7 +2404,7 @@ namespace Melnorel.RenlaZa.Business
                             erro = true;
                         }
                         else
-                            funcionario = retorno.Conteudo as Funcionario;
+                            funcionario = retorno.Conteudo as Data.Funcionario;
                     } while (erro);
 
                     quitacao.Funcionario = funcionario;

@@ -83,7 +83,7 @@ namespace Melnorel.RenlaZa.Business
             reducaoZ.DataHoraGravacaoCPU = DateTime.Now;
             // The recording time is taken twice: once from the local clock and once from the
             // printer.
-            reducaoZ.DataHoraGravacaoECF = Comunicacao.ComunicacaoECF.ObterDataHoraECF();
+            reducaoZ.DataHoraGravacaoECF = ComunicacaoECF.ObterDataHoraECF();
 
             List<ComandoBD> listaComandos = new List<ComandoBD>();
 

@@ -535,7 +535,7 @@ namespace Melnorel.RenlaZa.Business
                     // of the certificate is parsed.
                     NumeroSerieRegistroPdv = Sistema.DescriptografarRegistro(certificadoPDV.Empresa);
                     if (Sistema.GerarLogsAdicionais)
-                        Util.GerarLog(Data.Enum.TiposLog.INFORMACAO, "Encontrou número de série registrado no BD: " + NumeroSerieRegistroPdv);
+                        Util.GerarLog(TiposLog.INFORMACAO, "Encontrou número de série registrado no BD: " + NumeroSerieRegistroPdv);
                     // Both decryptions share one catch. If the certificate text fails after the
                     // serial succeeded, NumeroSerieRegistroPdv keeps the newly decrypted serial
                     // while Situacao reports ErroCriptografia.
@@ -581,7 +581,7 @@ namespace Melnorel.RenlaZa.Business
             // A failed write is only logged, with NULO standing in when no error text came back.
             // It does not change Situacao and does not stop the load.
             if (!Util.GravarCNPJClienteArquivoAuxiliar(cnpj, out erro))
-                Util.GerarLog(Data.Enum.TiposLog.INFORMACAO, "ERRO ao tentar atualizar o arquivo RegCliente.sys: " + (erro ?? "NULO"));
+                Util.GerarLog(TiposLog.INFORMACAO, "ERRO ao tentar atualizar o arquivo RegCliente.sys: " + (erro ?? "NULO"));
         }
 
         /// <summary>
@@ -701,18 +701,18 @@ namespace Melnorel.RenlaZa.Business
                             if (Util.ObterApenasNumeros(serie) == serie && (Util.CNPJValido(serie) || Util.CPFValido(serie)))
                             {
                                 if (Sistema.GerarLogsAdicionais) 
-                                    Util.GerarLog(Data.Enum.TiposLog.INFORMACAO, "Encontrou número de série: " + serie + (servicos_ ? " - SERVIÇOS": string.Empty));
+                                    Util.GerarLog(TiposLog.INFORMACAO, "Encontrou número de série: " + serie + (servicos_ ? " - SERVIÇOS": string.Empty));
                                 if (serie.Equals(NumeroSerieRegistroPdv))
                                 {
                                     secao = SecaoRegistro.Empresa;
                                     if (Sistema.GerarLogsAdicionais)
-                                        Util.GerarLog(Data.Enum.TiposLog.INFORMACAO, "Encontrou seção EMPRESA" + (servicos_ ? " - SERVIÇOS" : string.Empty));
+                                        Util.GerarLog(TiposLog.INFORMACAO, "Encontrou seção EMPRESA" + (servicos_ ? " - SERVIÇOS" : string.Empty));
                                 }
                             }
                         }
 
                         if(secao == SecaoRegistro.Ignorada && Sistema.GerarLogsAdicionais)
-                            Util.GerarLog(Data.Enum.TiposLog.INFORMACAO, "Encontrou seção ignorada: " + linha);
+                            Util.GerarLog(TiposLog.INFORMACAO, "Encontrou seção ignorada: " + linha);
                     }
                     else
                     {
@@ -751,7 +751,7 @@ namespace Melnorel.RenlaZa.Business
                                 else if (chave == "DATA_BAIXA_CNPJ_MELNOREL")
                                 {
                                     if (Sistema.GerarLogsAdicionais)
-                                        Util.GerarLog(Data.Enum.TiposLog.INFORMACAO, "Encontrou data prevista baixa CNPJ Melnorel: " + valor);
+                                        Util.GerarLog(TiposLog.INFORMACAO, "Encontrou data prevista baixa CNPJ Melnorel: " + valor);
                                     DateTime dataEncontradaBaixaCNPJ;
                                     // Parsed strictly as two-digit day, two-digit month and
                                     // four-digit year separated by slashes, in the invariant
@@ -761,12 +761,12 @@ namespace Melnorel.RenlaZa.Business
                                     {
                                         DataPrevistaBaixaCNPJMelnorel = dataEncontradaBaixaCNPJ;
                                         if (Sistema.GerarLogsAdicionais)
-                                            Util.GerarLog(Data.Enum.TiposLog.INFORMACAO, "Conseguiu converter data prevista baixa CNPJ Beltaro: " + dataEncontradaBaixaCNPJ.ToString("dd/MM/yyyy"));
+                                            Util.GerarLog(TiposLog.INFORMACAO, "Conseguiu converter data prevista baixa CNPJ Beltaro: " + dataEncontradaBaixaCNPJ.ToString("dd/MM/yyyy"));
                                     }
                                     else
                                     {
                                         if (Sistema.GerarLogsAdicionais)
-                                            Util.GerarLog(Data.Enum.TiposLog.INFORMACAO, "Não conseguiu converter data prevista baixa CNPJ Beltaro: " + dataEncontradaBaixaCNPJ.ToString("dd/MM/yyyy"));
+                                            Util.GerarLog(TiposLog.INFORMACAO, "Não conseguiu converter data prevista baixa CNPJ Beltaro: " + dataEncontradaBaixaCNPJ.ToString("dd/MM/yyyy"));
                                     }
                                 }
                                 break;
@@ -806,7 +806,7 @@ namespace Melnorel.RenlaZa.Business
                                 else if (chave == "DATA_EXPIRACAO_ALUGUEL")
                                 {
                                     if (Sistema.GerarLogsAdicionais)
-                                        Util.GerarLog(Data.Enum.TiposLog.INFORMACAO, "Encontrou data expiração aluguel: " + valor);
+                                        Util.GerarLog(TiposLog.INFORMACAO, "Encontrou data expiração aluguel: " + valor);
                                     DateTime dataEncontrada;
                                     // Same strict day/month/year parse. If it fails,
                                     // DataExpiracaoAluguel stays at MinValue and Validar reports
@@ -815,18 +815,18 @@ namespace Melnorel.RenlaZa.Business
                                     {
                                         DataExpiracaoAluguel = dataEncontrada;
                                         if (Sistema.GerarLogsAdicionais)
-                                            Util.GerarLog(Data.Enum.TiposLog.INFORMACAO, "Conseguiu converter data de expiração aluguel: " + dataEncontrada.ToString("dd/MM/yyyy"));
+                                            Util.GerarLog(TiposLog.INFORMACAO, "Conseguiu converter data de expiração aluguel: " + dataEncontrada.ToString("dd/MM/yyyy"));
                                     }
                                     else
                                     {
                                         if (Sistema.GerarLogsAdicionais)
-                                            Util.GerarLog(Data.Enum.TiposLog.INFORMACAO, "Não conseguiu converter data de expiração aluguel: " + dataEncontrada.ToString("dd/MM/yyyy"));
+                                            Util.GerarLog(TiposLog.INFORMACAO, "Não conseguiu converter data de expiração aluguel: " + dataEncontrada.ToString("dd/MM/yyyy"));
                                     }
                                 }
                                 else if (chave == "DATA_ULTIMA_LIBERACAO")
                                 {
                                     if (Sistema.GerarLogsAdicionais)
-                                        Util.GerarLog(Data.Enum.TiposLog.INFORMACAO, "Encontrou data última liberação: " + valor);
+                                        Util.GerarLog(TiposLog.INFORMACAO, "Encontrou data última liberação: " + valor);
                                     DateTime dataEncontrada;
                                     // DATA_ULTIMA_LIBERACAO feeds DataGeracaoCertificado. A failed
                                     // parse leaves MinValue, which Validar reports as
@@ -835,12 +835,12 @@ namespace Melnorel.RenlaZa.Business
                                     {
                                         DataGeracaoCertificado = dataEncontrada;
                                         if (Sistema.GerarLogsAdicionais)
-                                            Util.GerarLog(Data.Enum.TiposLog.INFORMACAO, "Conseguiu converter data última liberação: " + dataEncontrada.ToString("dd/MM/yyyy"));
+                                            Util.GerarLog(TiposLog.INFORMACAO, "Conseguiu converter data última liberação: " + dataEncontrada.ToString("dd/MM/yyyy"));
                                     }
                                     else
                                     {
                                         if (Sistema.GerarLogsAdicionais)
-                                            Util.GerarLog(Data.Enum.TiposLog.INFORMACAO, "Não conseguiu converter data última liberação: " + dataEncontrada.ToString("dd/MM/yyyy"));
+                                            Util.GerarLog(TiposLog.INFORMACAO, "Não conseguiu converter data última liberação: " + dataEncontrada.ToString("dd/MM/yyyy"));
                                     }
                                 }
                                 else if (chave == "NOME_ARQUIVO_BACKUP")
@@ -1395,7 +1395,7 @@ namespace Melnorel.RenlaZa.Business
                 Situacao = SituacaoRegistro.DataLicencaExpirada;
                 // The log is skipped while data replication runs, but Situacao is set either way.
                 if (!CacheDados.ProcessandoReplicacaoDados)
-                    Util.GerarLog(Data.Enum.TiposLog.INFORMACAO, "Erro no certificado - Data de licença expirada: " + (CacheDados.ExecutandoAplicativoPDA ? Sistema.ObterDiaUtil(DataExpiracaoAluguel.AddDays(30)) : Sistema.ObterDiaUtil(DataExpiracaoAluguel)).ToString("dd/MM/yyyy"));
+                    Util.GerarLog(TiposLog.INFORMACAO, "Erro no certificado - Data de licença expirada: " + (CacheDados.ExecutandoAplicativoPDA ? Sistema.ObterDiaUtil(DataExpiracaoAluguel.AddDays(30)) : Sistema.ObterDiaUtil(DataExpiracaoAluguel)).ToString("dd/MM/yyyy"));
             }
             else if (Sistema.ObterDataExpiracaoCertificado(DataGeracaoCertificado) < DateTime.Today)
             {
@@ -1404,7 +1404,7 @@ namespace Melnorel.RenlaZa.Business
                 // today.
                 Situacao = SituacaoRegistro.DataLiberacaoInvalida;
                 if (!CacheDados.ProcessandoReplicacaoDados)
-                    Util.GerarLog(Data.Enum.TiposLog.INFORMACAO, "Erro no certificado - Data de validade expirada. Gerado em " + DataGeracaoCertificado.ToString("dd/MM/yyyy"));
+                    Util.GerarLog(TiposLog.INFORMACAO, "Erro no certificado - Data de validade expirada. Gerado em " + DataGeracaoCertificado.ToString("dd/MM/yyyy"));
             }
             else if (CacheDados.ExecutandoAplicativoPDV && !PossuiLicencaCFWinPDV)
             {

@@ -100,7 +100,7 @@ namespace Melnorel.RenlaZa.Business
                     .SetProjection(Extensions.SetAlias("this.Id"),
                         Extensions.SetAlias("this.Codigo"),
                         Extensions.SetAlias("this.Nome"))
-                       .SetResultTransformer(new FullAliasToBeanResultTransformer(typeof(Funcionario)))
+                       .SetResultTransformer(new FullAliasToBeanResultTransformer(typeof(Data.Funcionario)))
                    .Add(Restrictions.Eq("Ativo", true));
             }
 
@@ -171,7 +171,7 @@ namespace Melnorel.RenlaZa.Business
                 iCriteria = Sistema.Sessao.CreateCriteria<T>()
                     .SetProjection(Extensions.SetAlias("this.Id"),
                         Extensions.SetAlias("this.Nome"))
-                       .SetResultTransformer(new FullAliasToBeanResultTransformer(typeof(Funcionario)));
+                       .SetResultTransformer(new FullAliasToBeanResultTransformer(typeof(Data.Funcionario)));
             }
 
             iCriteria.Add(Restrictions.In("Id", retorno.Keys));

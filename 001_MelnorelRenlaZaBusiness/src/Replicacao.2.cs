@@ -520,10 +520,10 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="listaValores">Valores da tabela</param>
         public static void ProcessarLinhaBicoTXT(string tipoOperacao, List<string> listaCampos, List<string> listaValores)
         {
-            ICriteria queryExistencia = Sistema.Sessao.CreateCriteria<Bico>();
+            ICriteria queryExistencia = Sistema.Sessao.CreateCriteria<Data.Bico>();
             // The ID comes from position 1, which ObterStringRow always fills with idDestino.
             queryExistencia.Add(Restrictions.IdEq(listaValores[1].ToInt32()));
-            Bico bico = DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Bico>(Sistema.Sessao, queryExistencia, 2);
+            Data.Bico bico = DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Data.Bico>(Sistema.Sessao, queryExistencia, 2);
 
             //É inserido se não for encontrado, se for encontrado atualiza ou deleta dependendo do tipo de operação
             bool encontrado = bico != null;
@@ -534,7 +534,7 @@ namespace Melnorel.RenlaZa.Business
             }
             else
             {
-                bico = bico ?? new Bico();
+                bico = bico ?? new Data.Bico();
                 //Iterando sobre as listas de campos e valores
                 for (int i = 0; i < listaValores.Count; i++)
                 {
@@ -618,7 +618,7 @@ namespace Melnorel.RenlaZa.Business
                             }
                             else if (!(bico.Bomba != null && bico.Bomba.Id == idBomba))
                             {
-                                bico.Bomba = new Bomba() { Id = idBomba };
+                                bico.Bomba = new Data.Bomba() { Id = idBomba };
                             }
                             break;
                         case "DAT_MOVIMENTO_EXCL":
@@ -794,7 +794,7 @@ namespace Melnorel.RenlaZa.Business
                             tanque.Tipo = new TipoTanque() { Id = Util.ToInt32(listaValores[i]) };
                             break;
                         case "COMBUSTIVEL_ID":
-                            tanque.Combustivel = new Combustivel() { Id = Util.ToInt32(listaValores[i]) };
+                            tanque.Combustivel = new Data.Combustivel() { Id = Util.ToInt32(listaValores[i]) };
                             break;
                         case "DAT_MOVIMENTO_VIG":
                             tanque.DataInstalacao = listaValores[i] == "null" ? DateTime.MinValue : listaValores[i].ToDateTime();
@@ -834,9 +834,9 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="listaValores">Lista de valores</param>
         public static void ProcessarLinhaCombustivelTXT(string tipoOperacao, List<string> listaCampos, List<string> listaValores)
         {
-            ICriteria queryExistencia = Sistema.Sessao.CreateCriteria<Combustivel>();
+            ICriteria queryExistencia = Sistema.Sessao.CreateCriteria<Data.Combustivel>();
             queryExistencia.Add(Restrictions.IdEq(listaValores[1]));
-            Combustivel combustivel = queryExistencia.UniqueResult<Combustivel>();
+            Data.Combustivel combustivel = queryExistencia.UniqueResult<Data.Combustivel>();
 
             //É inserido se não for encontrado, se for encontrado atualiza ou deleta dependendo do tipo de operação
             bool encontrado = combustivel != null;
@@ -847,7 +847,7 @@ namespace Melnorel.RenlaZa.Business
             }
             else
             {
-                combustivel = combustivel ?? new Combustivel();
+                combustivel = combustivel ?? new Data.Combustivel();
                 //Iterando sobre as listas de campos e valores
                 for (int i = 0; i < listaValores.Count; i++)
                 {
@@ -949,9 +949,9 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="listaValores">Lista de valores</param>
         public static void ProcessarLinhaBombaTXT(string tipoOperacao, List<string> listaCampos, List<string> listaValores)
         {
-            ICriteria queryExistencia = Sistema.Sessao.CreateCriteria<Bomba>();
+            ICriteria queryExistencia = Sistema.Sessao.CreateCriteria<Data.Bomba>();
             queryExistencia.Add(Restrictions.IdEq(listaValores[1]));
-            Bomba bomba = DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Bomba>(Sistema.Sessao, queryExistencia, 1);
+            Data.Bomba bomba = DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Data.Bomba>(Sistema.Sessao, queryExistencia, 1);
 
             //É inserido se não for encontrado, se for encontrado atualiza ou deleta dependendo do tipo de operação
             bool encontrado = bomba != null;
@@ -966,7 +966,7 @@ namespace Melnorel.RenlaZa.Business
             }
             else
             {
-                bomba = bomba ?? new Bomba();
+                bomba = bomba ?? new Data.Bomba();
                 //Iterando sobre as listas de campos e valores
                 for (int i = 0; i < listaValores.Count; i++)
                 {
@@ -1123,10 +1123,10 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="nomeTabela">Nome da tabela que o registro pertence</param>
         /// <param name="salvarTarefa">Informa se deseja salvar a tarefa no banco de dados</param>
         /// <param name="tarefaReplicacao">Retorna a tarefa criada</param>
-        public static void AdicionarTarefaFilaReplicacao(string chavePrimaria, string nomeTabela, bool salvarTarefa, out TarefaReplicacao tarefaReplicacao)
+        public static void AdicionarTarefaFilaReplicacao(string chavePrimaria, string nomeTabela, bool salvarTarefa, out Data.TarefaReplicacao tarefaReplicacao)
         {
             // The task is only built here. It reaches the database only when salvarTarefa is true.
-            tarefaReplicacao = new TarefaReplicacao();
+            tarefaReplicacao = new Data.TarefaReplicacao();
             tarefaReplicacao.ChavePrimaria = chavePrimaria;
             tarefaReplicacao.DataHoraInclusao = DateTime.Now;
             tarefaReplicacao.Operacao = "U";// sempre update pois o banco realiza o insert automaticamente
@@ -1145,7 +1145,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="nomeTabela">Nome da tabela que o registro pertence</param>
         public static void AdicionarTarefaFilaReplicacao(string chavePrimaria, string nomeTabela)
         {
-            TarefaReplicacao tarefaReplicacao;
+            Data.TarefaReplicacao tarefaReplicacao;
             // The caller gets no handle to the task. It is always saved.
             Replicacao.AdicionarTarefaFilaReplicacao(chavePrimaria, nomeTabela, true, out tarefaReplicacao);
         }

@@ -20,6 +20,7 @@ using NHibernate.Transform;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Melnorel.RenlaZa.DAO;
 
 namespace Melnorel.RenlaZa.Business
 {

@@ -59,13 +59,13 @@ namespace Melnorel.RenlaZa.Business
                 // The eager fetch modes load the user's own permissions, restrictions, groups and
                 // each group's permissions together with the user, so the loops below work on
                 // loaded collections.
-                Usuario user = s.CreateCriteria<Usuario>()
+                Data.Usuario user = s.CreateCriteria<Data.Usuario>()
                                  .SetFetchMode("Permissoes", FetchMode.Eager)
                                  .SetFetchMode("Restricoes", FetchMode.Eager)
                                  .SetFetchMode("Grupos", FetchMode.Eager)
 								 .SetFetchMode("Grupos.Permissoes", FetchMode.Eager)
                                  .Add(Restrictions.IdEq(idUsuario))
-                                 .UniqueResult<Usuario>();
+                                 .UniqueResult<Data.Usuario>();
 
                 // Direct grants come first, followed by every group's grants, so the same code may
                 // appear several times in this list.

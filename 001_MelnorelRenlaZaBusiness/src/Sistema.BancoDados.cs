@@ -144,7 +144,7 @@ namespace Melnorel.RenlaZa.Business
                             .Database(new FirebirdConfiguration()
                                 .QuerySubstitutions("true 1, false 0, True 1, False 0")  // Problema com Boolean no Firebird
                                 .ConnectionString(conexao.ObterStringConexaoFirebird()))
-                            .Mappings(x => x.FluentMappings.AddFromAssemblyOf<Venda>().Conventions.AddFromAssemblyOf<ForeignKey>());
+                            .Mappings(x => x.FluentMappings.AddFromAssemblyOf<Data.Venda>().Conventions.AddFromAssemblyOf<ForeignKey>());
             if (UsarControleSessaoThreadSafe)
                 fluentConfig.ExposeConfiguration(cfg => cfg.SetProperty("current_session_context_class", "thread_static"));
 

@@ -48,7 +48,7 @@ namespace Melnorel.RenlaZa.Business
                 int idOperacaoOrigem = 0;
                 bool confirmar = true;
 
-                Iesi.Collections.Generic.ISet<Pagamento> pagamentosOperacao = null;
+                Iesi.Collections.Generic.ISet<Data.Pagamento> pagamentosOperacao = null;
 
                 // A receivable payment is confirmed only if its receipt exists, has a positive id
                 // and is no longer in progress. Otherwise the group is cancelled with id 0.

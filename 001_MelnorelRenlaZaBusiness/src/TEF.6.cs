@@ -13,12 +13,7 @@ using System.Collections.Generic;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using System.Linq;
-using Error = Melnorel.RenlaZa.Data.TEF.Errors;
 using System.IO;
-using PaymentStatus = Melnorel.RenlaZa.Data.Enum.PaymentStatus;
-using Veloe = Melnorel.RenlaZa.TEFDedicado.Veloe;
-using QrBeltaro = Melnorel.RenlaZa.TEFDedicado.QrBeltaro;
-using PaymentType = Melnorel.RenlaZa.Data.Enum.PaymentType;
 
 namespace Melnorel.RenlaZa.Business
 {
@@ -334,7 +329,7 @@ namespace Melnorel.RenlaZa.Business
 		/// With SaldoAPagar 50, paying 30 is rejected and paying 50 or 60 passes. Without a started
 		/// sale, the payment is accepted only for a receita with a positive value.
 		/// </summary>
-		internal static bool VerificarPossibilidadeUtilizacaoGerenciador(GerenciadorTEFDiscado gerenciador, double valorPgto, Venda venda, Receita receita, out string mensagemInconsistenciaGerenciadorTEF)
+		internal static bool VerificarPossibilidadeUtilizacaoGerenciador(GerenciadorTEFDiscado gerenciador, double valorPgto, Data.Venda venda, Receita receita, out string mensagemInconsistenciaGerenciadorTEF)
 		{
 			mensagemInconsistenciaGerenciadorTEF = string.Empty;
 
@@ -383,7 +378,7 @@ namespace Melnorel.RenlaZa.Business
 							// When the code is missing in memory it is re-read from the database
 							// and copied onto the item's fuel, so later checks on this item do not
 							// hit the database again.
-							Combustivel combustivel = DAO.RecuperarUnico<Combustivel>(item2.Combustivel.Id);
+							Data.Combustivel combustivel = DAO.RecuperarUnico<Data.Combustivel>(item2.Combustivel.Id);
 							item2.Combustivel.CodigoTicketTefDiscado = combustivel.CodigoTicketTefDiscado;
 
 							if (!(item2.Combustivel.CodigoTicketTefDiscado > 0))

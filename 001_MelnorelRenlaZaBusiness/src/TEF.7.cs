@@ -47,7 +47,7 @@ namespace Melnorel.RenlaZa.Business
                 return;
             }
 
-            Funcionario funcionario = null;
+            Data.Funcionario funcionario = null;
             // The employee chosen here is stamped on every Receita created below; cancelling the
             // prompt ends the flow before any transaction is opened.
             retorno = CacheDados.ComunicacaoUsuario.SolicitarIdentificacaoFuncionario("funcionário responsável");
@@ -57,7 +57,7 @@ namespace Melnorel.RenlaZa.Business
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("A identificação do funcionário é obrigatória.", TiposMensagem.Aviso, "Correspondente Bancário");
                 return;
             }
-            funcionario = retorno.Conteudo as Funcionario;
+            funcionario = retorno.Conteudo as Data.Funcionario;
 
             DateTime dataLancamento = DateTime.Now;
             // The operation id joins the two-digit second and the four-digit millisecond of the
@@ -415,7 +415,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Realiza uma transação da Seicon
         /// </summary>
-        public static TransacaoSeicon RealizarTransacaoSeicon(TiposTransacaoSeicon tipoTransacao, double valorPagamento, int identificadorOperacao, Funcionario funcionarioOperacao)
+        public static TransacaoSeicon RealizarTransacaoSeicon(TiposTransacaoSeicon tipoTransacao, double valorPagamento, int identificadorOperacao, Data.Funcionario funcionarioOperacao)
         {
             // These values live outside the loop so that a second pass, made after a password
             // request, reuses the card number, instalments and authorisation from the first.
@@ -657,9 +657,9 @@ namespace Melnorel.RenlaZa.Business
             if (gerenciadorId <= 0)
                 return;
 
-            List<Pagamento> pagamentosOperacao;
-            Cliente clienteOperacao;
-            Conveniado conveniadoOperacao;
+            List<Data.Pagamento> pagamentosOperacao;
+            Data.Cliente clienteOperacao;
+            Data.Conveniado conveniadoOperacao;
             string cpfCnpjOperacao, identificacaoSetor, identificacaoAreaCaixa;
             int identificacaoSessao, identificacaoOperacao;
 
@@ -669,7 +669,7 @@ namespace Melnorel.RenlaZa.Business
                 return;
 
             // A Conveniado takes precedence over the Cliente as the person on the receipt.
-            Pessoa pessoaPrincipal = conveniadoOperacao ?? (Pessoa)clienteOperacao;
+            Data.Pessoa pessoaPrincipal = conveniadoOperacao ?? (Data.Pessoa)clienteOperacao;
 
             bool imprimirSaldoCartao = false;
             bool perguntar = false;
@@ -683,7 +683,7 @@ namespace Melnorel.RenlaZa.Business
             else if (respostaOpcaoImprimirSaldo == 0)
                 imprimirSaldoCartao = true;
 
-            foreach (Pagamento pagamento in pagamentosOperacao)
+            foreach (Data.Pagamento pagamento in pagamentosOperacao)
             {
                 // Only card payments from this manager that carry a TransacaoSeicon are printed.
                 if (pagamento.DetalhePgtoCartao != null && pagamento.DetalhePgtoCartao.GerenciadorId == gerenciadorId && pagamento.DetalhePgtoCartao.DadosTransacaoTEF is TransacaoSeicon)

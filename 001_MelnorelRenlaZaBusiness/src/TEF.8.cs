@@ -40,7 +40,7 @@ namespace Melnorel.RenlaZa.Business
         /// lines, and Venda also adds the signature block. Returns the printing result, which is
         /// also true when no printer is connected.
         /// </summary>
-        public static bool ImprimirComprovanteSeicon(TransacaoSeicon transacaoSeicon, Pessoa pessoa, String placaVeiculo, String marcaVeiculo, String nomeMotorista, Int32 km, Boolean imprimirSaldo, Pagamento pgto, Int32 horimetro)
+        public static bool ImprimirComprovanteSeicon(TransacaoSeicon transacaoSeicon, Data.Pessoa pessoa, String placaVeiculo, String marcaVeiculo, String nomeMotorista, Int32 km, Boolean imprimirSaldo, Data.Pagamento pgto, Int32 horimetro)
         {
             // The printer's column count drives centring and the length of the signature rule.
             Int32 colunas = ComunicacaoECF.ObterNumeroColunasImpressao();
@@ -189,7 +189,7 @@ namespace Melnorel.RenlaZa.Business
         /// cached Seicon gerenciador and shows a single message if there are any. A null or empty
         /// list, or a missing or unsaved gerenciador (Id 0 or less), returns without a message.
         /// </summary>
-        internal static void TratarCancelamentoPagamentosSeicon(List<Pagamento> pagamentosOperacao)
+        internal static void TratarCancelamentoPagamentosSeicon(List<Data.Pagamento> pagamentosOperacao)
         {
             if (Util.IsNullOrEmpty(pagamentosOperacao))
                 return;
@@ -200,7 +200,7 @@ namespace Melnorel.RenlaZa.Business
 
             // Verificar se na operação tem algum pagamento de cartão Seicon
             Int32 qtdPgtos = 0;
-            foreach (Pagamento pgto in pagamentosOperacao)
+            foreach (Data.Pagamento pgto in pagamentosOperacao)
             {
             	// A payment counts only if it has card details and was processed by the Seicon
             	// gerenciador; other card integrations are ignored.
@@ -225,7 +225,7 @@ namespace Melnorel.RenlaZa.Business
         /// payment was already cancelled in the system. It only shows the warning and cancels
         /// nothing itself.
         /// </summary>
-        internal static void TratarCancelamentoPagamentoSeicon(Pagamento pgto)
+        internal static void TratarCancelamentoPagamentoSeicon(Data.Pagamento pgto)
         {
             // Se não tem Seicon criado/parametrizado, sai fora
             if (CacheDados.GerenciadorTEFSeicon == null || CacheDados.GerenciadorTEFSeicon.Id <= 0)
@@ -247,7 +247,7 @@ namespace Melnorel.RenlaZa.Business
         /// Otherwise the ECF is driven directly: it opens a managerial report or a credit/debit
         /// voucher, sends the text three lines at a time and cuts the paper between copies.
         /// </summary>
-        private static bool imprimirComprovanteTEFSeicon(TransacaoSeicon transacaoSeicon, string texto, Pagamento pgto, bool relatorioGerencial)
+        private static bool imprimirComprovanteTEFSeicon(TransacaoSeicon transacaoSeicon, string texto, Data.Pagamento pgto, bool relatorioGerencial)
         {
             // With no connected printer nothing is printed and success is returned, so callers
             // carry on as if the receipt had been printed.

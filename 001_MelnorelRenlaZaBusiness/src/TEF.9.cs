@@ -15,7 +15,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 
-using SoftwareExpress.SiTef;
 
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
@@ -594,7 +593,7 @@ namespace Melnorel.RenlaZa.Business
         /// when either the sale id or the number is not positive. Worked example: with document
         /// number 1234 and sale id 10, "CUPOM 999999" becomes "CUPOM 1234".
         /// </summary>
-        private static string preencherNumCupom(Venda venda, string textoComprovante)
+        private static string preencherNumCupom(Data.Venda venda, string textoComprovante)
         {
             int numDFNFV = 0;
             int vendaID = 0;

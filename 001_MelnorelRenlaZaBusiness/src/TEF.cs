@@ -68,7 +68,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         private static List<Melnorel.RenlaZa.Data.GerenciadorTEF> recuperarGerenciadoresTEFUtilizados()
         {
-            NHibernate.Criterion.DetachedCriteria detachedCriteria = DetachedCriteria.For<Cartao>().Add((ICriterion)Restrictions.Eq("Ativo", (object)true)).SetProjection(Extensions.SetAlias("GerenciadorTEF.Id"));
+            NHibernate.Criterion.DetachedCriteria detachedCriteria = DetachedCriteria.For<Data.Cartao>().Add((ICriterion)Restrictions.Eq("Ativo", (object)true)).SetProjection(Extensions.SetAlias("GerenciadorTEF.Id"));
             return ((ICriteria)Sistema.Sessao.CreateCriteria<Melnorel.RenlaZa.Data.GerenciadorTEF>().Add((ICriterion)Restrictions.Not((ICriterion)Restrictions.Eq("TipoComunicacaoTEFNumerico", (object)(short)3))).Add((ICriterion)Subqueries.PropertyIn("Id", (DetachedCriteria)detachedCriteria))).List<Melnorel.RenlaZa.Data.GerenciadorTEF>().ToList<Melnorel.RenlaZa.Data.GerenciadorTEF>();
         }
 
@@ -88,14 +88,14 @@ namespace Melnorel.RenlaZa.Business
         public static bool RealizarTransacaoAuttar(ConjuntoTransacoesAuttar conjuntoTransacoesAuttar, double valorPgto, FuncoesTEF funcao)
         {
             TransacaoAuttar transacaoRealizada = null;
-            return RealizarTransacaoAuttar(conjuntoTransacoesAuttar, valorPgto, funcao, ref transacaoRealizada, (Venda)null);
+            return RealizarTransacaoAuttar(conjuntoTransacoesAuttar, valorPgto, funcao, ref transacaoRealizada, (Data.Venda)null);
         }
 
         /// <summary>
         /// Fills in 0 as the original NSU, which the full method passes only to the reversal-style
         /// branch where funcao is 2.
         /// </summary>
-        public static bool RealizarTransacaoAuttar(ConjuntoTransacoesAuttar conjuntoTransacoesAuttar, double valorPgto, FuncoesTEF funcao, ref TransacaoAuttar transacaoRealizada, Venda vendaAtual)
+        public static bool RealizarTransacaoAuttar(ConjuntoTransacoesAuttar conjuntoTransacoesAuttar, double valorPgto, FuncoesTEF funcao, ref TransacaoAuttar transacaoRealizada, Data.Venda vendaAtual)
         {
             return RealizarTransacaoAuttar(conjuntoTransacoesAuttar, valorPgto, funcao, ref transacaoRealizada, vendaAtual, 0);
         }
@@ -105,7 +105,7 @@ namespace Melnorel.RenlaZa.Business
         /// set, carries its pending record, and has been added to the set. On any failure or
         /// cancellation it returns false and leaves transacaoRealizada null.
         /// </summary>
-        public static bool RealizarTransacaoAuttar(ConjuntoTransacoesAuttar conjuntoTransacoesAuttar, double valorPgto, FuncoesTEF funcao, ref TransacaoAuttar transacaoRealizada, Venda vendaAtual, int nsuCTFTransacaoOriginal)
+        public static bool RealizarTransacaoAuttar(ConjuntoTransacoesAuttar conjuntoTransacoesAuttar, double valorPgto, FuncoesTEF funcao, ref TransacaoAuttar transacaoRealizada, Data.Venda vendaAtual, int nsuCTFTransacaoOriginal)
         {
             transacaoRealizada = null;
             TransacaoAuttar transacaoAuttar = null;
@@ -233,7 +233,7 @@ namespace Melnorel.RenlaZa.Business
             return RealizarTransacaoDTEF(conjuntoTransacoesDTEF, valorPgto, funcao, ref transacaoRealizada, null, numeroControleTransacaoOriginal);
         }
 
-        public static bool RealizarTransacaoDTEF(ConjuntoTransacoesDTEF conjuntoTransacoesDTEF, double valorPgto, FuncoesTEF funcao, ref TransacaoDTEF transacaoRealizada, Venda vendaAtual)
+        public static bool RealizarTransacaoDTEF(ConjuntoTransacoesDTEF conjuntoTransacoesDTEF, double valorPgto, FuncoesTEF funcao, ref TransacaoDTEF transacaoRealizada, Data.Venda vendaAtual)
         {
             return RealizarTransacaoDTEF(conjuntoTransacoesDTEF, valorPgto, funcao, ref transacaoRealizada, vendaAtual, 0);
         }
@@ -241,7 +241,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Completes the chain by passing null as the seventh argument of the full DTEF overload.
         /// </summary>
-        public static bool RealizarTransacaoDTEF(ConjuntoTransacoesDTEF conjuntoTransacoesDTEF, double valorPgto, FuncoesTEF funcao, ref TransacaoDTEF transacaoRealizada, Venda vendaAtual, int numeroControleTransacaoOriginal)
+        public static bool RealizarTransacaoDTEF(ConjuntoTransacoesDTEF conjuntoTransacoesDTEF, double valorPgto, FuncoesTEF funcao, ref TransacaoDTEF transacaoRealizada, Data.Venda vendaAtual, int numeroControleTransacaoOriginal)
         {
             return RealizarTransacaoDTEF(conjuntoTransacoesDTEF, valorPgto, funcao, ref transacaoRealizada, vendaAtual, numeroControleTransacaoOriginal, null);
         }

@@ -27,7 +27,7 @@ namespace Melnorel.RenlaZa.Business
 
         public static List<Data.TarefaReplicacao> RecuperarReplicacoesPendentesEComFalha_OrigemCaixa(ISession sessao, Int32 ultimoIdReplicado)
         {
-            var subfalha = DetachedCriteria.For<ReplicacaoFalha>();
+            var subfalha = DetachedCriteria.For<Data.ReplicacaoFalha>();
             subfalha.SetProjection(Extensions.SetAlias("this.IdTarefaReplicacao"));
             subfalha.Add(Restrictions.Eq("this.Resolvida", false));
             //Apenas de origem do caixa

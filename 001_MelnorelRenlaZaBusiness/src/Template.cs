@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using NHibernate.Criterion;
+using Melnorel.RenlaZa.DAO;
 
 namespace Melnorel.RenlaZa.Business
 {

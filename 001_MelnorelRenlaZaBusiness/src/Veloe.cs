@@ -151,7 +151,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 // A null or empty card list for this manager fails the check. Because of the else,
                 // only the first failing condition is reported.
-                IList<Cartao> listaCartoes = Cartao.RecuperarListaCartoes(gerenciadorTef.Id.ToNullInt());
+                IList<Data.Cartao> listaCartoes = Cartao.RecuperarListaCartoes(gerenciadorTef.Id.ToNullInt());
                 if (Util.IsNullOrEmpty(listaCartoes))
                 {
                     mensagem = string.Format("É necessário cadastrar um cartão vinculado ao Gerenciador TEF {0}.", gerenciadorTef.NomeTela);
@@ -270,7 +270,7 @@ namespace Melnorel.RenlaZa.Business
             }
         }
 
-        public static void SalvaFilaEnvioVendaVeloe(Venda venda)
+        public static void SalvaFilaEnvioVendaVeloe(Data.Venda venda)
         {
             // Only finished sales with at least one provider payment are queued; any other sale
             // returns without writing anything.

@@ -241,11 +241,11 @@ namespace Melnorel.RenlaZa.Business
                 if (caixaId > 0)
                 {
                     var num = (regd[25] as short?).GetValueOrDefault();
-                    obj.Caixa = new Caixa { Id = caixaId, DataMovimento = dataMovimento, Turno = num };
+                    obj.Caixa = new Data.Caixa { Id = caixaId, DataMovimento = dataMovimento, Turno = num };
                     var pdvId = (regd[33] as int?).GetValueOrDefault();
                     if (pdvId > 0)
                     {
-                        PDV pdv = new PDV { Id = pdvId };
+                        Data.PDV pdv = new Data.PDV { Id = pdvId };
                         obj.Caixa.PDV = pdv;
                     }
                 }
@@ -265,7 +265,7 @@ namespace Melnorel.RenlaZa.Business
                 var cliAvulsoId = (regd[19] as int?).GetValueOrDefault();
                 if (cliAvulsoId > 0)
                 {
-                    obj.ClienteAvulso = new ClienteAvulso { Id = cliAvulsoId };
+                    obj.ClienteAvulso = new Data.ClienteAvulso { Id = cliAvulsoId };
                     obj.ClienteAvulso.Nome = regd[20] as string;
                 }
 
@@ -277,7 +277,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     var tipoDoc = (TiposDocumentoFiscal)(regd[28] as int?).GetValueOrDefault();
 
-                    DocumentoFiscal doc = null;
+                    Data.DocumentoFiscal doc = null;
 
                     switch (tipoDoc)
                     {
@@ -285,8 +285,8 @@ namespace Melnorel.RenlaZa.Business
                             doc = new CupomFiscal();
                             break;
                         case TiposDocumentoFiscal.NFCe:
-                            doc = new NFCe();
-                            ((doc as NFCe)).Serie = regd[31] as string;
+                            doc = new Data.NFCe();
+                            ((doc as Data.NFCe)).Serie = regd[31] as string;
                             break;
                         case TiposDocumentoFiscal.CFeSAT:
                             doc = new CFeSAT();
@@ -296,8 +296,8 @@ namespace Melnorel.RenlaZa.Business
                             ((doc as NFe)).Serie = regd[30] as string;
                             break;
                         case TiposDocumentoFiscal.NFSe:
-                            doc = new NFSe();
-                            ((doc as NFSe)).Serie = regd[32] as string;
+                            doc = new Data.NFSe();
+                            ((doc as Data.NFSe)).Serie = regd[32] as string;
                             break;
                         default:
                             doc = null;
@@ -441,7 +441,7 @@ namespace Melnorel.RenlaZa.Business
                 var cliAvulsoId = (regd[18] as int?).GetValueOrDefault();
                 if (cliAvulsoId > 0)
                 {
-                    obj.ClienteAvulso = new ClienteAvulso { Id = cliAvulsoId };
+                    obj.ClienteAvulso = new Data.ClienteAvulso { Id = cliAvulsoId };
                     obj.ClienteAvulso.Nome = regd[19] as string;
                 }
 
@@ -457,7 +457,7 @@ namespace Melnorel.RenlaZa.Business
                             obj.DocumentoFiscal = new CupomFiscal { Id = documentoFiscalId };
                             break;
                         case TiposDocumentoFiscal.NFCe:
-                            obj.DocumentoFiscal = new NFCe { Id = documentoFiscalId };
+                            obj.DocumentoFiscal = new Data.NFCe { Id = documentoFiscalId };
                             break;
                         case TiposDocumentoFiscal.NFe:
                             obj.DocumentoFiscal = new NFe { Id = documentoFiscalId };
@@ -466,7 +466,7 @@ namespace Melnorel.RenlaZa.Business
                             obj.DocumentoFiscal = new CFeSAT { Id = documentoFiscalId };
                             break;
                         case TiposDocumentoFiscal.NFSe:
-                            obj.DocumentoFiscal = new NFSe { Id = documentoFiscalId };
+                            obj.DocumentoFiscal = new Data.NFSe { Id = documentoFiscalId };
                             break;
 
                     }
@@ -558,7 +558,7 @@ namespace Melnorel.RenlaZa.Business
                 var produtoId = (regd[1] as int?).GetValueOrDefault();
                 if (produtoId > 0)
                 {
-                    obj.Produto = new Produto { Id = produtoId };
+                    obj.Produto = new Data.Produto { Id = produtoId };
                     obj.Produto.Descricao = regd[2] as string;
                     // UnidadeVenda stays nullable, so a product with no sale unit keeps null
                     // instead of zero.
@@ -568,14 +568,14 @@ namespace Melnorel.RenlaZa.Business
                 var servicoId = (regd[4] as int?).GetValueOrDefault();
                 if (servicoId > 0)
                 {
-                    obj.Servico = new Servico { Id = servicoId };
+                    obj.Servico = new Data.Servico { Id = servicoId };
                     obj.Servico.Descricao = regd[5] as string;
                 }
 
                 var combustivelId = (regd[6] as int?).GetValueOrDefault();
                 if (combustivelId > 0)
                 {
-                    obj.Combustivel = new Combustivel { Id = combustivelId };
+                    obj.Combustivel = new Data.Combustivel { Id = combustivelId };
                     obj.Combustivel.Descricao = regd[7] as string;
 
                     var tipoCombId = (regd[8] as int?).GetValueOrDefault();
@@ -628,7 +628,7 @@ namespace Melnorel.RenlaZa.Business
                     // The projection reads only the requisition's DataFechamento by id and writes
                     // it into the object already held by the sale, without loading the whole
                     // entity.
-                    var criteriaReqFPag = Sistema.Sessao.CreateCriteria<Requisicao>()
+                    var criteriaReqFPag = Sistema.Sessao.CreateCriteria<Data.Requisicao>()
                         .Add(Restrictions.IdEq(pag.DetalhePgtoNotaPrazo.Requisicao.Id));
                     criteriaReqFPag.SetProjection(Data.Extensions.SetAlias("DataFechamento"));
                     pag.DetalhePgtoNotaPrazo.Requisicao.DataFechamento = criteriaReqFPag.UniqueResult<DateTime>();
@@ -641,7 +641,7 @@ namespace Melnorel.RenlaZa.Business
                         // a payment with several letters issues one query per letter.
                         if (cf.Id > 0 && cf.DataFechamento == DateTime.MinValue)
                         {
-                            var criteriaCFretePag = Sistema.Sessao.CreateCriteria<CartaFrete>()
+                            var criteriaCFretePag = Sistema.Sessao.CreateCriteria<Data.CartaFrete>()
                                 .Add(Restrictions.IdEq(cf.Id));
                             criteriaCFretePag.SetProjection(Data.Extensions.SetAlias("DataFechamento"));
                             // The date read from the database replaces MinValue in the letter the

@@ -27,7 +27,7 @@ namespace Melnorel.RenlaZa.Business
         /// person has a price group, only the group's prices are read and prices tied directly to
         /// the person are ignored. Without a group, only the person's own prices are read.
         /// </summary>
-        public static List<PrecoEspecial> ObterPrecosEspeciaisPorPessoa(Pessoa pessoa)
+        public static List<PrecoEspecial> ObterPrecosEspeciaisPorPessoa(Data.Pessoa pessoa)
         {
             // When true, only entries that carry a service are kept.
             bool modoNFSe = false;
@@ -114,7 +114,7 @@ namespace Melnorel.RenlaZa.Business
         /// Obtém o preço de um produto ou serviço para um cliente. O preço a prazo só é retornado para clientes com prazo
         /// cadastrado, conforme o perfil e o parâmetro do cliente; nos demais casos retorna o preço à vista
         /// </summary>
-        public static double ObterPrecoProdutoServicoParaCliente(Pessoa pessoa, Produto produto, Servico servico)
+        public static double ObterPrecoProdutoServicoParaCliente(Data.Pessoa pessoa, Data.Produto produto, Data.Servico servico)
         {
             // Product wins over service when both are given. With neither, both prices stay 0, so
             // 0 is returned.
@@ -184,7 +184,7 @@ namespace Melnorel.RenlaZa.Business
         /// an Id of 0 or less counts as absent. Absent on both sides matches; present on one side
         /// only, or two different Ids, returns false.
         /// </summary>
-        public static bool CompararClienteConveniadoVeiculoVendaPreConta(Data.Venda venda, PreConta preConta)
+        public static bool CompararClienteConveniadoVeiculoVendaPreConta(Data.Venda venda, Data.PreConta preConta)
         {
             // Clientes com preço especial
             if ((venda.ClientePrecoEspecial == null || venda.ClientePrecoEspecial.Id <= 0) && (preConta.ClientePrecoEspecial != null && preConta.ClientePrecoEspecial.Id > 0))
@@ -307,7 +307,7 @@ namespace Melnorel.RenlaZa.Business
         /// Converts the pre-bill and its items into a Data.Venda bound to the latest cashier shift,
         /// Sistema.UltimoCaixa.
         /// </summary>
-        public static Data.Venda RecuperarVendaFromPreConta(FichaPreConta ficha)
+        public static Data.Venda RecuperarVendaFromPreConta(Data.FichaPreConta ficha)
         {
             var novaVenda = Util.ConverterTipoObjeto<Data.Venda>(ficha.PreConta);
 
@@ -323,7 +323,7 @@ namespace Melnorel.RenlaZa.Business
             // A client that converted as a plain Pessoa rather than Data.Cliente is reloaded by
             // Id, so the sale holds a full Cliente record.
             if (novaVenda.Cliente != null && novaVenda.Cliente.Id > 0 && (novaVenda.Cliente is Data.Cliente) == false)
-                novaVenda.Cliente = (Pessoa)Cliente.RecuperarPorId(novaVenda.Cliente.Id);
+                novaVenda.Cliente = (Data.Pessoa)Cliente.RecuperarPorId(novaVenda.Cliente.Id);
 
             return novaVenda;
         }

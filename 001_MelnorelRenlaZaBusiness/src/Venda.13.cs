@@ -376,7 +376,7 @@ namespace Melnorel.RenlaZa.Business
             // By default only registers with status Fechado count; passing true also includes open
             // registers.
             if (!recuperarPontuacoesCaixaAberto)
-                criteria.Add(Restrictions.Eq("Caixa.StatusNumerico", (short)CaixaStatus.Fechado));
+                criteria.Add(Restrictions.Eq("Caixa.StatusNumerico", (short)TiposStatusCaixa.Fechado));
 
             return criteria;
         }
@@ -645,7 +645,7 @@ namespace Melnorel.RenlaZa.Business
         {
             // Builds the pré-conta from the sale with ConverterTipoObjeto; the items are then
             // converted one by one below.
-            Data.PreConta preConta = venda.ConverterTipoObjeto<Data.PreConta>();
+            Data.PreConta preConta = Util.ConverterTipoObjeto<Data.PreConta>(venda);
 
             // Após converter, copiar os itens da venda atual.
             foreach (ItemVenda itemVenda in venda.Itens)
@@ -653,7 +653,7 @@ namespace Melnorel.RenlaZa.Business
                 // Each item's PreConta back-reference is set to the new pré-conta before it is
                 // added, so both sides of the relation point at the same new object.
                 // preConta.Itens must already exist after the conversion.
-                ItemPreConta itemPreConta = itemVenda.ConverterTipoObjeto<ItemPreConta>();
+                ItemPreConta itemPreConta = Util.ConverterTipoObjeto<ItemPreConta>(itemVenda);
                 itemPreConta.PreConta = preConta;
                 preConta.Itens.Add(itemPreConta);
 

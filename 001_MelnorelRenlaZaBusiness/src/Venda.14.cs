@@ -265,7 +265,7 @@ namespace Melnorel.RenlaZa.Business
         /// Libera a reserva dos abastecimentos pendentes no banco de dados
         /// </summary>
         /// <param name="preConta">pre conta</param>
-        private static void liberarAbastecimentosReservadosPorPreConta(PreConta preConta)
+        private static void liberarAbastecimentosReservadosPorPreConta(Data.PreConta preConta)
         {
             // All saves are collected here and committed together at the end, so either every
             // reservation is released or none is.

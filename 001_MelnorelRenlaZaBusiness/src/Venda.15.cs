@@ -11,7 +11,6 @@ using Melnorel.RenlaZa.ComunicacaoPFSOA;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.ECF;
-using Melnorel.RenlaZa.ECF.Instrucoes;
 using Melnorel.RenlaZa.Reports;
 
 using NHibernate;
@@ -559,7 +558,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     // Centred over half the columns, which presumes emphasised text prints at
                     // double width.
-                    linhaTextoComplementarCupom = Util.FormatarTextoImpressao(Util.CentralizarTexto("CREDIARIO", numeroColunasImpressao / 2), FormatacoesTextoImpressao.EnfatizacaoAtivada);
+                    linhaTextoComplementarCupom = Util.FormatarTextoImpressao(Util.CentralizarTexto("CREDIARIO", numeroColunasImpressao / 2), FormatacoesTextoImpressao.Negrito);
                     adicionarLinhaTextoComplementarCupom(ref textoVenda, linhaTextoComplementarCupom, true);
                 }
 

@@ -648,7 +648,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     // Half the width is used for centring because expanded print doubles the width
                     // of each character.
-                    buffer = Util.FormatarTextoImpressao(Util.CentralizarTexto("**DADOS DA PARCELA**", numeroColunasImpressao / 2), Business.FormatacoesTextoImpressao.Expandido);
+                    buffer = Util.FormatarTextoImpressao(Util.CentralizarTexto("**DADOS DA PARCELA**", numeroColunasImpressao / 2), FormatacoesTextoImpressao.Expandido);
                     adicionarLinhaTextoComplementarCupom(ref textoBuffer, buffer, true);
 
                     buffer = String.Format("VALOR BENS(R$)   QT.PARC  PARC.  No.{0}", Util.SubstringEx(venda.NomeTipoDocumentoFiscal, 5).PadLeft(5));

@@ -4,6 +4,7 @@ using System.Linq;
 
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
+using System.Text;
 
 namespace Melnorel.RenlaZa.Business
 {

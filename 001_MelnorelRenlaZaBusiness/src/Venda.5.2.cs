@@ -70,7 +70,7 @@ namespace Melnorel.RenlaZa.Business
         {
             List<ComandoBD> comandosBD = new List<ComandoBD>();
 
-            TarefaReplicacao tarefaReplicacao;
+            Data.TarefaReplicacao tarefaReplicacao;
 
             //Se a venda emitia NFC-e, mas a NF-e foi gerada, precisa sobrescrever o tipo do documento fiscal, inserir o novo documento
             //e atualizar o vínculo no terminal Caixa
@@ -83,7 +83,7 @@ namespace Melnorel.RenlaZa.Business
                 // that references it.
                 comandosBD.Add(new ComandoBD { Objeto = novoDocumentoFiscal, TipoComando = TipoComandoBD.Inserir });
 
-                TarefaReplicacao tarefaConversaoDocFiscal;
+                Data.TarefaReplicacao tarefaConversaoDocFiscal;
                 Replicacao.AdicionarTarefaFilaReplicacao(venda.Id.ToString(), "ATUALIZACAO_DOC_FISCAL", false, out tarefaConversaoDocFiscal);
                 // A null task means no replication entry was created, and nothing is queued for
                 // it.

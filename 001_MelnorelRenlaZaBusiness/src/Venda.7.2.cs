@@ -6,7 +6,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.ECF;
-using Melnorel.RenlaZa.ECF.BematechMP2100;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -19,31 +18,19 @@ using System.Runtime.Serialization.Json;
 using Melnorel.RenlaZa.ComunicacaoPFSOA;
 using Task = System.Threading.Tasks.Task;
 using System.Timers;
-using AcrescimoDescontoPorColaborador = Melnorel.RenlaZa.Data.AcrescimoDescontoPorColaborador;
 using System.Windows.Threading;
 using System.Windows;
 using Melnorel.RenlaZa.ImpressoraNaoFiscal;
-using Melnorel.RenlaZa.ECF.SwEcfAc;
 using System.Diagnostics;
 using Melnorel.RenlaZa.ECF.Daruma;
 using Melnorel.RenlaZa.ECF.Bematech;
 using Melnorel.RenlaZa.ECF.Epson;
-using Melnorel.RenlaZa.ECF.SwEcfFs;
-using Melnorel.RenlaZa.ECF.SwEcfR2;
-using Melnorel.RenlaZa.ECF.SwEcfF3;
-using Melnorel.RenlaZa.ECF.SwEcfF2;
-using Melnorel.RenlaZa.ECF.SwEcfF1;
-using Melnorel.RenlaZa.ECF.Urano;
-using SERVICOPRESTADO = Melnorel.RenlaZa.Data.NotaFiscalNFSeClass.SERVICOPRESTADO;
 using Microsoft.VisualBasic;
 using System.Net.Http;
 using Newtonsoft.Json;
-using Melnorel.RenlaZa.ECF.Bematech2300;
-using static Melnorel.RenlaZa.Util.Enumeracoes;
 using AMS.Profile;
 using Microsoft.Win32;
 using NHibernate.Util;
-using Melnorel.RenlaZa.ECF.SweDaPrintersLibrary;
 using System.ServiceModel;
 #endregion
 namespace Melnorel.RenlaZa.Business
@@ -262,7 +249,7 @@ namespace Melnorel.RenlaZa.Business
             int idEntidade,
             double quantidadeSolicitada,
             Data.Venda venda,
-            Bico bico,
+            Data.Bico bico,
             AbastecimentoPendente abastecimentoPendente,
             bool itemEstoqueJaReservado,
             Data.EstoqueProdutoLocal estoqueProdutoLocal,
@@ -571,7 +558,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Imprime o cupom automaticamente quando a configuração da impressão for abrir e fechar o cupom vinculado ao cadastro de preferência de usuário
         /// </summary>
-        public static ResultadoMetodo ImprimirCupomAutomatico(List<ItemVendaResumido> itensVenda, TiposVenda tipoVenda, Caixa caixa)
+        public static ResultadoMetodo ImprimirCupomAutomatico(List<ItemVendaResumido> itensVenda, TiposVenda tipoVenda, Data.Caixa caixa)
         {
             return ImprimirCupomAutomatico(itensVenda, tipoVenda, caixa, null, false);
         }
@@ -579,7 +566,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Imprime o cupom automaticamente quando a configuração da impressão for abrir e fechar o cupom vinculado ao cadastro de preferência de usuário
         /// </summary>
-        public static ResultadoMetodo ImprimirCupomAutomatico(List<ItemVendaResumido> itensVenda, TiposVenda tipoVenda, Caixa caixa, DetalhePagamentoCartao detalhePgtoCartao, bool executarDoEvents)
+        public static ResultadoMetodo ImprimirCupomAutomatico(List<ItemVendaResumido> itensVenda, TiposVenda tipoVenda, Data.Caixa caixa, DetalhePagamentoCartao detalhePgtoCartao, bool executarDoEvents)
         {
             return ImprimirCupomAutomatico(itensVenda, tipoVenda, caixa, detalhePgtoCartao, executarDoEvents, false, false);
         }
@@ -587,7 +574,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Imprime o cupom automaticamente quando a configuração da impressão for abrir e fechar o cupom vinculado ao cadastro de preferência de usuário
         /// </summary>
-        public static ResultadoMetodo ImprimirCupomAutomatico(List<ItemVendaResumido> itensVenda, TiposVenda tipoVenda, Caixa caixa, DetalhePagamentoCartao detalhePgtoCartao, bool executarDoEvents, bool retornarVendaCompleta, bool usarDadosVendaPreviamenteInformados)
+        public static ResultadoMetodo ImprimirCupomAutomatico(List<ItemVendaResumido> itensVenda, TiposVenda tipoVenda, Data.Caixa caixa, DetalhePagamentoCartao detalhePgtoCartao, bool executarDoEvents, bool retornarVendaCompleta, bool usarDadosVendaPreviamenteInformados)
         {
             // Sales printed through this overload are always recorded with origin PDV, and the
             // last flag is passed as true.

@@ -34,7 +34,7 @@ namespace Melnorel.RenlaZa.Business
         /// Utilizado nas telas de cupons automaticos (ECF, PFSOA ou ACBr).
         /// Processa a venda e imprime o cupom se for o caso (coop PFSOA e ACBr).
         /// </summary>
-        public static ResultadoMetodo ImprimirCupomAutomatico(List<ItemVendaResumido> itensVenda, TiposVenda tipoVenda, TiposOrigemVenda tipoOrigemVenda, Caixa caixa, DetalhePagamentoCartao detalhePgtoCartao, bool executarDoEvents, bool retornarVendaCompleta, bool usarDadosVendaPreviamenteInformados, string mensagemLeiDeOlhoNoImposto, bool limparSessao, double valorPgto)
+        public static ResultadoMetodo ImprimirCupomAutomatico(List<ItemVendaResumido> itensVenda, TiposVenda tipoVenda, TiposOrigemVenda tipoOrigemVenda, Data.Caixa caixa, DetalhePagamentoCartao detalhePgtoCartao, bool executarDoEvents, bool retornarVendaCompleta, bool usarDadosVendaPreviamenteInformados, string mensagemLeiDeOlhoNoImposto, bool limparSessao, double valorPgto)
         {
             // In development mode the gross total is summed item by item, rounding to two decimals
             // at each step, and the sale is refused before any PDV state changes if the total
@@ -204,7 +204,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="venda">Venda para verificar a origem do atendente</param>
         /// <param name="considerarAtendenteSelecionadoAntesAbrirVenda">True/False para verificar na propriedade PDV.DadosProximoItemVenda se há um atendente selecionado antes da venda ser aberta</param>
         /// <returns>Instância do atendente se este existe, null se não há atendente</returns>
-        public static Funcionario ObterAtendenteResponsavelAberturaVenda(Data.Venda venda, bool considerarAtendenteSelecionadoAntesAbrirVenda)
+        public static Data.Funcionario ObterAtendenteResponsavelAberturaVenda(Data.Venda venda, bool considerarAtendenteSelecionadoAntesAbrirVenda)
         {
             // A sale counts as open when it has started or its Situacao is nonzero. Its attendant
             // is taken from the item with the lowest NumeroItem that has an attendant with a
@@ -235,7 +235,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="venda">Venda para verificar a origem do atendente</param>
         /// <returns>Instância do atendente se este existe, null se não há atendente</returns>
-        public static Funcionario ObterAtendenteReferentePrimeiroItemVenda(Data.Venda venda)
+        public static Data.Funcionario ObterAtendenteReferentePrimeiroItemVenda(Data.Venda venda)
         {
             if (venda == null || Util.IsNullOrEmpty(venda.Itens))
                 return null;
@@ -297,7 +297,7 @@ namespace Melnorel.RenlaZa.Business
 
         #region - Tela de Caixa -
 
-        public static List<Data.Venda> RecuperarVendasCaixaTelaUltimosLancamentos(Caixa caixa, bool dadosCompletos)
+        public static List<Data.Venda> RecuperarVendasCaixaTelaUltimosLancamentos(Data.Caixa caixa, bool dadosCompletos)
         {
             // Only the cash register's id is passed on, so caixa must not be null.
             return RecuperarVendasSelectDireto(caixa.Id);
@@ -407,13 +407,13 @@ namespace Melnorel.RenlaZa.Business
 
         #region - CartaFrete -
 
-        internal static Requisicao RecuperarRequisicao(int idRequisicao)
+        internal static Data.Requisicao RecuperarRequisicao(int idRequisicao)
         {
             // Loads the whole Requisicao by id. UniqueResult gives null when no row matches.
             DAO.LimparSessaoAcessoBancoDados(Sistema.Sessao);
-            var criteria = Sistema.Sessao.CreateCriteria<Requisicao>()
+            var criteria = Sistema.Sessao.CreateCriteria<Data.Requisicao>()
                                     .Add(Restrictions.IdEq(idRequisicao));
-            var itemCarregado = criteria.UniqueResult<Requisicao>();
+            var itemCarregado = criteria.UniqueResult<Data.Requisicao>();
             return itemCarregado;
         }
 
@@ -421,7 +421,7 @@ namespace Melnorel.RenlaZa.Business
         {
             DAO.LimparSessaoAcessoBancoDados(Sistema.Sessao);
             // Only the closing date is projected, so no entity is loaded.
-            var criteria = Sistema.Sessao.CreateCriteria<Requisicao>()
+            var criteria = Sistema.Sessao.CreateCriteria<Data.Requisicao>()
                 .SetProjection("this.DataFechamento".SetAlias())
                 .Add(Restrictions.IdEq(idRequisicao));
             var data = criteria.UniqueResult<DateTime>();
@@ -432,7 +432,7 @@ namespace Melnorel.RenlaZa.Business
         {
             DAO.LimparSessaoAcessoBancoDados(Sistema.Sessao);
             // Same projection as for requisitions, applied to CartaFrete by its id.
-            var criteria = Sistema.Sessao.CreateCriteria<CartaFrete>()
+            var criteria = Sistema.Sessao.CreateCriteria<Data.CartaFrete>()
                 .SetProjection("this.DataFechamento".SetAlias())
                 .Add(Restrictions.IdEq(idCartaFrete));
             var data = criteria.UniqueResult<DateTime>();
@@ -539,10 +539,10 @@ namespace Melnorel.RenlaZa.Business
                 itemVenda.Id = (((object[])row)[1] as int?) ?? 0;
                 itemVenda.Venda = new Data.Venda();
                 itemVenda.Venda.Id = (((object[])row)[0] as int?) ?? 0;
-                itemVenda.Venda.Caixa = new Caixa();
+                itemVenda.Venda.Caixa = new Data.Caixa();
                 itemVenda.Venda.Caixa.Id = (((object[])row)[13] as int?) ?? 0;
                 itemVenda.Venda.Caixa.Turno = (((object[])row)[14] as short?) ?? 0;
-                itemVenda.Produto = new Produto();
+                itemVenda.Produto = new Data.Produto();
                 itemVenda.Produto.Id = (((object[])row)[2] as int?) ?? 0;
                 itemVenda.Produto.Descricao = (((object[])row)[3] as string);
                 itemVenda.Produto.ProdutoNivel1 = new ProdutoNivel1();
@@ -570,7 +570,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Envia e-mail de comprovante de Venda padrão
         /// </summary>
-        public static EnvioEmail EnviarEmailComprovanteVenda(Data.Venda venda, string textoComprovanteVenda, bool imprimiuComprovanteVenda, bool envioPosteriorSolicitadoPeloUsuario)
+        public static Data.EnvioEmail EnviarEmailComprovanteVenda(Data.Venda venda, string textoComprovanteVenda, bool imprimiuComprovanteVenda, bool envioPosteriorSolicitadoPeloUsuario)
         {
             // Forwards to the five-argument overload with null as the last argument.
             return EnviarEmailComprovanteVenda(venda, textoComprovanteVenda, imprimiuComprovanteVenda, envioPosteriorSolicitadoPeloUsuario, null);

@@ -20,8 +20,6 @@ using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.ECF;
 using Melnorel.RenlaZa.SAT;
 using NHibernate.Hql.Ast.ANTLR.Util;
-using Prescricao = Melnorel.RenlaZa.Data.PlugApps.Prescricao;
-using StatusProcessamento = Melnorel.RenlaZa.Data.Enum.StatusProcessamento;
 using Venda = Melnorel.RenlaZa.Data.Venda;
 
 namespace Melnorel.RenlaZa.Business

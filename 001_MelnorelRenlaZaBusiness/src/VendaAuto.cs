@@ -15,7 +15,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.ECF;
-using Melnorel.RenlaZa.ECF.Paginas;
 using Melnorel.RenlaZa.ImpressoraNaoFiscal;
 using Melnorel.RenlaZa.SAT;
 using NHibernate.Criterion;
@@ -36,7 +35,7 @@ namespace Melnorel.RenlaZa.Business
         /// item's pending fuelling with this instance's PDV id, which the log line calls reserving
         /// them, and flushes those changes at once.
         /// </summary>
-        public static PreConta LeituraRFID(string numeroCartao)
+        public static Data.PreConta LeituraRFID(string numeroCartao)
         {
             Util.GerarLog(TiposLog.Debug, "Buscando a ficha_pre_conta vinculada ao cartão " + numeroCartao);
             // Done before the query so the card and its pre-bill are read for this call, not taken
@@ -44,7 +43,7 @@ namespace Melnorel.RenlaZa.Business
             DAO.LimparSessaoAcessoBancoDados();
             // Take(1) before SingleOrDefault stops duplicate barcodes from throwing; with
             // duplicates, one unordered row comes back.
-            var fichaCartao = Sistema.Sessao.QueryOver<FichaPreConta>().Where(x => x.CodigoBarras == numeroCartao ).Take(1).SingleOrDefault();
+            var fichaCartao = Sistema.Sessao.QueryOver<Data.FichaPreConta>().Where(x => x.CodigoBarras == numeroCartao ).Take(1).SingleOrDefault();
 
             if (fichaCartao == null || fichaCartao.PreConta == null) return null;
 
@@ -83,7 +82,7 @@ namespace Melnorel.RenlaZa.Business
                 mensagemErroVenda = "";
                 mensagemErroCancelamento = "";
 
-                PreConta preConta = null;
+                Data.PreConta preConta = null;
                 foreach (var item in sale.Items)
                 {
                     // Only items with a positive fuelling id are looked up; the others add nothing
@@ -113,7 +112,7 @@ namespace Melnorel.RenlaZa.Business
                 // The card record is found through its pre-bill id. Its numeric id then becomes
                 // the lookup code, e.g. id 42 turns into '/42' inside tratarBaixaFichaPreConta
                 // because consultaPorNumero is true.
-                var fichaPreConta = Sistema.Sessao.QueryOver<FichaPreConta>().Where(i => i.PreConta.Id == preConta.Id).Take(1).SingleOrDefault();
+                var fichaPreConta = Sistema.Sessao.QueryOver<Data.FichaPreConta>().Where(i => i.PreConta.Id == preConta.Id).Take(1).SingleOrDefault();
 
                 tratarBaixaFichaPreConta(fichaPreConta.Id.ToString(), true);
 
@@ -152,7 +151,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="extratoSatAutoatendimento"></param>
         /// <param name="vendaFinalizadaPagamentoOK"></param>
         /// <returns></returns>
-        public static bool VendaPagamento(int numeroTerminal, out string mensagemErroVenda, ref PreConta preConta, out string extratoSatAutoatendimento, out bool vendaFinalizadaPagamentoOK)
+        public static bool VendaPagamento(int numeroTerminal, out string mensagemErroVenda, ref Data.PreConta preConta, out string extratoSatAutoatendimento, out bool vendaFinalizadaPagamentoOK)
         {
             // The outs are set first so that every return path, including the outer catch, leaves
             // them defined.
@@ -187,7 +186,7 @@ namespace Melnorel.RenlaZa.Business
 
                     // A new ordered set replaces the null or empty collection so that
                     // Pagamento.AdicionarPagamento has a collection to add to.
-                    preConta.Pagamentos = new Iesi.Collections.Generic.OrderedSet<Pagamento>();
+                    preConta.Pagamentos = new Iesi.Collections.Generic.OrderedSet<Data.Pagamento>();
                     AdicionarPagamento(sale, preConta, numeroTerminal);
                 }
                 else
@@ -270,7 +269,7 @@ namespace Melnorel.RenlaZa.Business
         /// Returns null when no fuelling matches or passes validation, or on an exception.
         /// mensagemErroVenda keeps the message of the last processed item.
         /// </summary>
-        public static PreConta PrecontaTotem(SaleRequestAutoAtendimento sale, int numeroTerminal, out string mensagemErroVenda)
+        public static Data.PreConta PrecontaTotem(SaleRequestAutoAtendimento sale, int numeroTerminal, out string mensagemErroVenda)
         {
             string mensagemInconsistencia;
 
@@ -279,7 +278,7 @@ namespace Melnorel.RenlaZa.Business
                 mensagemErroVenda = "";
                 mensagemInconsistencia = "";
 
-                PreConta preConta = null;
+                Data.PreConta preConta = null;
                 foreach (var item in sale.Items)
                 {
                     if (item.FuellingId <= 0) continue;
@@ -308,7 +307,7 @@ namespace Melnorel.RenlaZa.Business
         /// as one command batch. It skips rows with numeric situation 2, the value the
         /// reconciliation log labels Vendido. The pre-bill itself is not changed.
         /// </summary>
-        public static void LiberarAbastecimentos(PreConta preConta)
+        public static void LiberarAbastecimentos(Data.PreConta preConta)
         {
             var abastecimentosPendentes = Sistema.Sessao.QueryOver<AbastecimentoPendente>()
                     .Where(ap => ap.NumeroCartaoClientePAA == preConta.NumCartaoClientePaa && ap.SituacaoNumerica != 2).List();
@@ -337,14 +336,14 @@ namespace Melnorel.RenlaZa.Business
         /// cancelling 10 gives false. With no card number, or no sale or card record found, the
         /// result is true.
         /// </summary>
-        public static bool ValidarCancelamentoUltimaVendaFichaPAA(Venda vendaACancelar)
+        public static bool ValidarCancelamentoUltimaVendaFichaPAA(Data.Venda vendaACancelar)
         {
             if (!string.IsNullOrEmpty(vendaACancelar.NumCartaoClientePaa))
             {
-                var venda = Sistema.Sessao.QueryOver<Venda>().Where(v => v.NumCartaoClientePaa == vendaACancelar.NumCartaoClientePaa).OrderBy(x => x.Id).Desc.Take(1).SingleOrDefault();
+                var venda = Sistema.Sessao.QueryOver<Data.Venda>().Where(v => v.NumCartaoClientePaa == vendaACancelar.NumCartaoClientePaa).OrderBy(x => x.Id).Desc.Take(1).SingleOrDefault();
                 if (venda != null)
                 {
-                    var ficha = Sistema.Sessao.QueryOver<FichaPreConta>().Where(f => f.CodigoBarras == vendaACancelar.NumCartaoClientePaa).Take(1).SingleOrDefault();
+                    var ficha = Sistema.Sessao.QueryOver<Data.FichaPreConta>().Where(f => f.CodigoBarras == vendaACancelar.NumCartaoClientePaa).Take(1).SingleOrDefault();
                     if (ficha != null)
                     {
                         if (vendaACancelar.Id != venda.Id)
@@ -363,7 +362,7 @@ namespace Melnorel.RenlaZa.Business
         /// PDV operation and returns the sale id, state and card payments. Returns null with
         /// mensagemErro when fiscal rules or the fiscal cancellation refuse.
         /// </summary>
-        public static VendaCanceladaResponseAutoAtendimento CancelarVenda(Venda vendaACancelar, bool imprimirComprovantesCancelamentoPgtosTEF, bool cancelarPendenciasTEF, int numeroTerminal, out string mensagemErro)
+        public static VendaCanceladaResponseAutoAtendimento CancelarVenda(Data.Venda vendaACancelar, bool imprimirComprovantesCancelamentoPgtosTEF, bool cancelarPendenciasTEF, int numeroTerminal, out string mensagemErro)
         {
             Util.GerarLog(TiposLog.Debug, "Iniciando cancelar venda");
             bool cancelarVendaOK = true;
@@ -530,7 +529,7 @@ namespace Melnorel.RenlaZa.Business
         /// mensagemInconsistencia with the fuelling id plus a short mensagemParaTerminal. Without
         /// pump automation it returns false with both messages empty and a quantity of 0.
         /// </summary>
-        public static bool ValidarAbastecimentoSelecionadoPOSTEF(int numeroTerminal, AbastecimentoPendente abastecimentoSelecionado, Venda venda, out double quantidadeCalculada, out string mensagemParaTerminal, out string mensagemInconsistencia)
+        public static bool ValidarAbastecimentoSelecionadoPOSTEF(int numeroTerminal, AbastecimentoPendente abastecimentoSelecionado, Data.Venda venda, out double quantidadeCalculada, out string mensagemParaTerminal, out string mensagemInconsistencia)
         {
             mensagemParaTerminal = string.Empty;
             mensagemInconsistencia = string.Empty;
@@ -634,11 +633,11 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="sale"></param>
         /// <param name="preConta"></param>
         /// <param name="isVendaPAA"></param>
-        public static void PreencherVendaAtual(SaleRequestAutoAtendimento sale, PreConta preConta, bool isVendaPAA = false)
+        public static void PreencherVendaAtual(SaleRequestAutoAtendimento sale, Data.PreConta preConta, bool isVendaPAA = false)
         {
             if (PDV.VendaAtual == null)
             {
-                PDV.VendaAtual = new Venda();
+                PDV.VendaAtual = new Data.Venda();
             }
 
             Util.GerarLog(TiposLog.Debug, "Preenchendo a venda atual");
@@ -661,7 +660,7 @@ namespace Melnorel.RenlaZa.Business
             // Without a positive salesman id, the current responsible person of the last cash
             // register is used.
             if (sale.SalesmanId > 0)
-                PDV.VendaAtual.FuncionarioResponsavel = Sistema.Sessao.QueryOver<Funcionario>().Where(d => d.Id == sale.SalesmanId).Take(1).SingleOrDefault();
+                PDV.VendaAtual.FuncionarioResponsavel = Sistema.Sessao.QueryOver<Data.Funcionario>().Where(d => d.Id == sale.SalesmanId).Take(1).SingleOrDefault();
             else
                 PDV.VendaAtual.FuncionarioResponsavel = Sistema.UltimoCaixa.ResponsavelAtual;
 
@@ -682,7 +681,7 @@ namespace Melnorel.RenlaZa.Business
             // Looks up the register for this instance's PDV with numeric status 0. SingleOrDefault
             // throws when more than one matches and gives null when none does, and either way the
             // register chosen above is replaced.
-            PDV.VendaAtual.Caixa = Sistema.Sessao.QueryOver<Caixa>().Where(i => i.PDV.Id == identificacao && i.StatusNumerico == 0).SingleOrDefault();
+            PDV.VendaAtual.Caixa = Sistema.Sessao.QueryOver<Data.Caixa>().Where(i => i.PDV.Id == identificacao && i.StatusNumerico == 0).SingleOrDefault();
 
             Venda.Salvar(PDV.VendaAtual);
 
@@ -697,7 +696,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="identificacaoTerminal"></param>
         /// <param name="mensagemDeErro"></param>
         /// <returns></returns>
-        public static PreConta AdicionarItemPreConta(PreConta preConta, AbastecimentoPendente abastecimento, int identificacaoTerminal, out string mensagemDeErro)
+        public static Data.PreConta AdicionarItemPreConta(Data.PreConta preConta, AbastecimentoPendente abastecimento, int identificacaoTerminal, out string mensagemDeErro)
         {
             mensagemDeErro = "";
 
@@ -716,7 +715,7 @@ namespace Melnorel.RenlaZa.Business
                 }
 
                 // Criando objeto venda para utilizar na trativa de validação dos itens da venda
-                var vendaTemporariaValidacaoItens = new Venda(TiposOrigemVenda.PontoDeVenda3G, documentoFiscalCliente);
+                var vendaTemporariaValidacaoItens = new Data.Venda(TiposOrigemVenda.PontoDeVenda3G, documentoFiscalCliente);
 
                 // Validando se o abastecimento é permitido a venda
                 double quantidadeCalculada;
@@ -733,7 +732,7 @@ namespace Melnorel.RenlaZa.Business
                     {
                         // A new pre-bill is marked ATIVA with the current time; its Itens
                         // collection must already exist for the Count and Add below.
-                        preConta = new PreConta();
+                        preConta = new Data.PreConta();
 
                         preConta.IntegradorPreConta = IntegradoresPreConta.MeuAbastecimento;
                         preConta.DataHoraInicioOperacaoCPU = DateTime.Now;
@@ -828,10 +827,10 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="transacaoAuttar"></param>
         /// <param name="transacaoDTEF"></param>
         /// <returns>Cartão identificado</returns>
-        private static Cartao IdentificarCartaoSemSelecao(TransacaoAuttar transacaoAuttar,
+        private static Data.Cartao IdentificarCartaoSemSelecao(TransacaoAuttar transacaoAuttar,
             TransacaoDTEF transacaoDTEF)
         {
-            Cartao cartao = null;
+            Data.Cartao cartao = null;
 
             var cartoes
                 = Cartao.IdentificarCartaoUtilizadoTEFPOSWiFi(null, null, transacaoDTEF, transacaoAuttar);
@@ -864,7 +863,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="sale"></param>
         /// <param name="numeroTerminal"></param>
-        public static void AdicionarPagamento(SaleRequestAutoAtendimento sale, PreConta preConta, int numeroTerminal)
+        public static void AdicionarPagamento(SaleRequestAutoAtendimento sale, Data.PreConta preConta, int numeroTerminal)
         {
             foreach (var payment in sale.Payments)
             {
@@ -924,13 +923,13 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="codigoFicha"></param>
         /// <param name="consultaPorNumero"></param>
-        public static FichaPreConta tratarBaixaFichaPreConta(string codigoFicha, bool consultaPorNumero)
+        public static Data.FichaPreConta tratarBaixaFichaPreConta(string codigoFicha, bool consultaPorNumero)
         {
             CacheDados.gravaLogPaa("Iniciando o tratamento da baixa da ficha da preConta");
 
             var retornarSituacaoFicha = false;
 
-            FichaPreConta ficha;
+            Data.FichaPreConta ficha;
             SituacoesFichaPreConta situacaoAnteriorFicha;
 
             string mensagemErro = "";
@@ -960,7 +959,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="situacaoAnteriorFicha"></param>
         /// <param name="mensagemErro"></param>
         /// <returns></returns>
-        private static void ProcurarBaixarFichaPreConta(string codigo, bool consultaPorNumero, out FichaPreConta ficha,
+        private static void ProcurarBaixarFichaPreConta(string codigo, bool consultaPorNumero, out Data.FichaPreConta ficha,
            out bool retornarSituacaoFicha, out SituacoesFichaPreConta situacaoAnteriorFicha, out string mensagemErro)
         {
             CacheDados.gravaLogPaa($"Iniciando Baixa da ficha da preConta");
@@ -1029,7 +1028,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Registra os pagamentos pré-efetuados da preConta
         /// </summary>
-        private static void RegistrarPagamentosPreEfetuadosPreConta(List<Pagamento> pagamentosPreEfetuados)
+        private static void RegistrarPagamentosPreEfetuadosPreConta(List<Data.Pagamento> pagamentosPreEfetuados)
         {
 
             bool arquivoCFeSAT = false;
@@ -1052,12 +1051,12 @@ namespace Melnorel.RenlaZa.Business
         /// Adiciona pagamento para pay off da preconta
         /// </summary>
         /// <param name="preConta"></param>
-        public static void AddPayment(SaleRequestAutoAtendimento sale, int numeroTerminal, ref PreConta preConta)
+        public static void AddPayment(SaleRequestAutoAtendimento sale, int numeroTerminal, ref Data.PreConta preConta)
         {
 
             Util.GerarLog(TiposLog.Debug, $"Adicionando pagamento na venda {sale.Uid}");
 
-            preConta.Pagamentos = new Iesi.Collections.Generic.OrderedSet<Pagamento>();
+            preConta.Pagamentos = new Iesi.Collections.Generic.OrderedSet<Data.Pagamento>();
 
             DAO.Salvar(preConta);
 
@@ -1070,7 +1069,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="payment"></param>
         /// <param name="preConta"></param>
         /// <param name="numeroTerminal"></param>
-        public static void AddCardPaymentDtef(Payments payment, PreConta preConta, int numeroTerminal)
+        public static void AddCardPaymentDtef(Payments payment, Data.PreConta preConta, int numeroTerminal)
         {
             try
             {
@@ -1242,7 +1241,7 @@ namespace Melnorel.RenlaZa.Business
         /// fuelling already Vendido with a non-zero sale id is left alone, even when that id
         /// belongs to another sale; a Vendido fuelling with sale id 0 gets this sale's id.
         /// </summary>
-        public static void VerificarAtualizacaoAbastecimentosPendenteVendaAtual(PreConta preConta, Venda venda)
+        public static void VerificarAtualizacaoAbastecimentosPendenteVendaAtual(Data.PreConta preConta, Data.Venda venda)
         {
             try
             {
@@ -1310,7 +1309,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         public static int RetornaNumeroPdv()
         {
-            var listaAtiva = DAO.RecuperarLista<PDV>().Where(x => x.Ativo == true).ToList(); 
+            var listaAtiva = DAO.RecuperarLista<Data.PDV>().Where(x => x.Ativo == true).ToList(); 
             var numeroInstancia = LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.NUMERO_INSTANCIA_VENDA);
 
             return listaAtiva[int.Parse(numeroInstancia)].Id;

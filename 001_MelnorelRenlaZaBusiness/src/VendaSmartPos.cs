@@ -65,11 +65,11 @@ namespace Melnorel.RenlaZa.Business
                 DAO.LimparSessaoAcessoBancoDados(Sistema.Sessao);
             try
             {
-                Caixa caixaAlias = null;
+                Data.Caixa caixaAlias = null;
                 var r = Sistema.Sessao.QueryOver<Data.Venda>()
                     .Where(s => s.IdVendaSmart != null && s.IdVendaSmart != string.Empty && s.DocumentoFiscal != null && s.DataHoraInicioOperacaoCPU != null && s.IdSmartPos == numeroTerminal)
                     .OrderBy(v => v.DataHoraInicioOperacaoCPU).Desc
-                    .JoinQueryOver<Caixa>(v => v.Caixa, () => caixaAlias)
+                    .JoinQueryOver<Data.Caixa>(v => v.Caixa, () => caixaAlias)
                     .Where(c => c.StatusNumerico == 0);
                 return r
                 .List();

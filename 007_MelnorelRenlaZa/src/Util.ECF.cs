@@ -24,7 +24,7 @@ namespace Melnorel.RenlaZa
             CodigosCaracteresEspeciaisUsadosFormatacaoTextoECF = codigos ?? new List<int>();
         }
 
-        public static short ToInt16(object valor)
+        public static short ToInt16(this object valor)
         {
             return (short)ToInt64(valor);
         }
@@ -32,7 +32,7 @@ namespace Melnorel.RenlaZa
         /// <summary>
         /// Texto vazio ou não numérico dá o valor padrão.
         /// </summary>
-        public static short ToInt16(object valor, short padrao)
+        public static short ToInt16(this object valor, short padrao)
         {
             string texto = Convert.ToString(valor, CultureInfo.InvariantCulture)?.Trim();
             short numero;
@@ -45,6 +45,14 @@ namespace Melnorel.RenlaZa
         public static string ToString(double valor, string formato, bool separadorVirgula)
         {
             return valor.ToString(formato, CultureInfo.InvariantCulture).Replace(".", separadorVirgula ? "," : ".");
+        }
+
+        /// <summary>
+        /// Formata o número com o separador decimal dado (ex.: '.' para os arquivos fiscais e XML).
+        /// </summary>
+        public static string ToString(double valor, string formato, char separadorDecimal)
+        {
+            return valor.ToString(formato, CultureInfo.InvariantCulture).Replace('.', separadorDecimal);
         }
 
         /// <summary>

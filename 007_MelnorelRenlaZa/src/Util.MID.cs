@@ -20,7 +20,7 @@ namespace Melnorel.RenlaZa
             return destino.GetString(origem.GetBytes(texto));
         }
 
-        public static T ToObjectFromJson<T>(string json)
+        public static T ToObjectFromJson<T>(this string json)
         {
             return JsonConvert.DeserializeObject<T>(json);
         }

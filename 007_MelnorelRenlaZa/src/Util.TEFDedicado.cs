@@ -78,7 +78,7 @@ namespace Melnorel.RenlaZa
         /// CPF com 11 dígitos (a máscara é ignorada) e os dois dígitos verificadores corretos.
         /// Sequências de um só dígito repetido não são aceitas.
         /// </summary>
-        public static bool CPFValido(string cpf)
+        public static bool CPFValido(this string cpf)
         {
             string numeros = ObterApenasNumeros(cpf ?? string.Empty);
             if (numeros.Length != 11 || numeros.Distinct().Count() == 1)

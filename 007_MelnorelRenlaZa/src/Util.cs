@@ -80,8 +80,8 @@ namespace Melnorel.RenlaZa
         {
             try
             {
-                string direcao = tipoLogComunicacao == TiposLogComunicacao.Entrada ? " >> "
-                    : tipoLogComunicacao == TiposLogComunicacao.Saida ? " << " : " - ";
+                string direcao = tipoLogComunicacao == TiposLogComunicacao.Entrada || tipoLogComunicacao == TiposLogComunicacao.ResponseScope ? " >> "
+                    : tipoLogComunicacao == TiposLogComunicacao.Saida || tipoLogComunicacao == TiposLogComunicacao.RequestScope ? " << " : " - ";
                 lock (lockLog)
                 {
                     File.AppendAllText(Path.Combine(PastaLogs, string.Format("{0}_{1:ddMMyyyy}.log", tipoLog, DateTime.Now)),
@@ -94,7 +94,21 @@ namespace Melnorel.RenlaZa
             }
         }
 
-        public static string GetExceptionDetails(Exception ex)
+        /// <summary>
+        /// Com somenteLogsAdicionais a mensagem só é gravada quando GerarLogsAdicionais está ligado.
+        /// </summary>
+        public static void GerarLog(TiposLog tipoLog, string mensagem, bool somenteLogsAdicionais)
+        {
+            GerarLog(tipoLog, mensagem, TiposLogComunicacao.Nenhum, somenteLogsAdicionais);
+        }
+
+        public static void GerarLog(TiposLog tipoLog, string mensagem, TiposLogComunicacao tipoLogComunicacao, bool somenteLogsAdicionais)
+        {
+            if (!somenteLogsAdicionais || GerarLogsAdicionais)
+                GerarLog(tipoLog, mensagem, tipoLogComunicacao);
+        }
+
+        public static string GetExceptionDetails(this Exception ex)
         {
             if (ex == null)
                 return string.Empty;
@@ -111,7 +125,15 @@ namespace Melnorel.RenlaZa
         {
             if (!File.Exists(arquivo))
                 return null;
-            foreach (string linha in File.ReadAllLines(arquivo, Encoding.Default))
+            return LerCFG(File.ReadAllLines(arquivo, Encoding.Default), chave);
+        }
+
+        /// <summary>
+        /// Lê o valor de uma chave (CHAVE=valor) entre as linhas já lidas; null se a chave não existe.
+        /// </summary>
+        public static string LerCFG(string[] linhas, string chave)
+        {
+            foreach (string linha in linhas ?? new string[0])
             {
                 int pos = linha.IndexOf('=');
                 if (pos > 0 && linha.Substring(0, pos).Trim().Equals(chave, StringComparison.OrdinalIgnoreCase))
@@ -154,12 +176,12 @@ namespace Melnorel.RenlaZa
 
         #region Conversões
 
-        public static int ToInt32(object valor)
+        public static int ToInt32(this object valor)
         {
             return (int)ToInt64(valor);
         }
 
-        public static long ToInt64(object valor)
+        public static long ToInt64(this object valor)
         {
             if (valor == null || valor is DBNull)
                 return 0;
@@ -174,9 +196,31 @@ namespace Melnorel.RenlaZa
         }
 
         /// <summary>
+        /// Texto vazio ou não numérico dá o valor padrão.
+        /// </summary>
+        public static int ToInt32(this object valor, int valorPadrao)
+        {
+            string texto = Convert.ToString(valor, CultureInfo.InvariantCulture)?.Trim();
+            int numero;
+            return int.TryParse(texto, NumberStyles.Integer, CultureInfo.InvariantCulture, out numero) ? numero : valorPadrao;
+        }
+
+        /// <summary>
+        /// Texto vazio ou não numérico dá o valor padrão; aceita vírgula ou ponto decimal.
+        /// </summary>
+        public static double ToDouble(this object valor, double valorPadrao)
+        {
+            string texto = (Convert.ToString(valor, CultureInfo.InvariantCulture) ?? string.Empty).Trim();
+            if (texto.Contains(",") && texto.Contains("."))
+                texto = texto.Replace(".", string.Empty);
+            double numero;
+            return double.TryParse(texto.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out numero) ? numero : valorPadrao;
+        }
+
+        /// <summary>
         /// Converte texto com vírgula ou ponto decimal; texto inválido ou nulo dá 0.
         /// </summary>
-        public static double ToDouble(object valor)
+        public static double ToDouble(this object valor)
         {
             if (valor == null || valor is DBNull)
                 return 0;
@@ -221,7 +265,7 @@ namespace Melnorel.RenlaZa
             return atributo != null ? atributo.Description : valor.ToString();
         }
 
-        public static string ToJson(object valor)
+        public static string ToJson(this object valor)
         {
             return JsonConvert.SerializeObject(valor);
         }
@@ -229,6 +273,11 @@ namespace Melnorel.RenlaZa
         public static string ToJsonSemNulos(this object valor)
         {
             return JsonConvert.SerializeObject(valor, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+        }
+
+        public static string FormatStr(this string formato, params object[] valores)
+        {
+            return string.Format(formato, valores);
         }
 
         public static string ObterApenasNumeros(this string valor)
@@ -249,6 +298,15 @@ namespace Melnorel.RenlaZa
             if (valor == null || inicio >= valor.Length || tamanho <= 0)
                 return string.Empty;
             return valor.Substring(inicio, Math.Min(tamanho, valor.Length - inicio));
+        }
+
+        /// <summary>
+        /// SubstringEx no tamanho; com removerEspacosFinais os espaços que sobram no fim são retirados.
+        /// </summary>
+        public static string SubstringEx(this string valor, int tamanho, bool removerEspacosFinais)
+        {
+            string resultado = SubstringEx(valor, 0, tamanho);
+            return removerEspacosFinais ? resultado.TrimEnd() : resultado;
         }
 
         public static string ASCIItoHEX(string valor)
@@ -336,12 +394,23 @@ namespace Melnorel.RenlaZa
         public const string TagAcionarGuilhotinaCorteTotal = "<gut>";
         public const string TagQuebraLinha = "<br>";
 
-        public static string CentralizarTexto(string texto, int numeroColunas)
+        public static string CentralizarTexto(this string texto, int numeroColunas)
         {
             texto = (texto ?? string.Empty).Trim();
             if (texto.Length >= numeroColunas)
                 return texto;
             return texto.PadLeft(texto.Length + (numeroColunas - texto.Length) / 2);
+        }
+
+        /// <summary>
+        /// Centraliza o texto na largura, preenchendo os dois lados com o caractere dado.
+        /// </summary>
+        public static string CentralizarTexto(this string texto, int numeroColunas, char caracterePreenchimento)
+        {
+            texto = texto ?? string.Empty;
+            if (texto.Length >= numeroColunas)
+                return texto;
+            return texto.PadLeft(texto.Length + (numeroColunas - texto.Length) / 2, caracterePreenchimento).PadRight(numeroColunas, caracterePreenchimento);
         }
 
         public static Bitmap GerarQRCode(string conteudo)

@@ -43,6 +43,9 @@ namespace Melnorel.RenlaZa.Data
         /// </summary>
         public virtual double QuantidadeTotalAbastecidaPeriodo { get; set; }
 
+        /// <summary>Id do último AbastecimentoPendente já considerado para o bico.</summary>
+        public virtual int IdUltimoAbastecimentoPendente { get; set; }
+
         #region Implementação da comparação por propriedades da classe.
 
         /// <summary>

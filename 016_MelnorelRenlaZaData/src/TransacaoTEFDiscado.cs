@@ -25,6 +25,11 @@ namespace Melnorel.RenlaZa.Data
         public List<string> LinhasComprovanteViaCliente { get; set; }
         public List<string> LinhasComprovanteViaEstabelecimento { get; set; }
         public List<string> LinhasComprovanteCupomReduzido { get; set; }
+        /// <summary>
+        /// Whether the receipt copies are to be shown and printed. Starts true; a caller that must
+        /// not print them sets it to false.
+        /// </summary>
+        public bool ViasApresentar { get; set; } = true;
         public long IDTransacao { get; set; }
         public string MensagemOperador { get; set; }
         public string MensagemCliente { get; set; }

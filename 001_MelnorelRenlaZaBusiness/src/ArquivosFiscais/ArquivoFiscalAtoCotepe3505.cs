@@ -52,7 +52,7 @@ namespace Melnorel.RenlaZa.Business.ArquivosFiscais
         /// when the constructor derives codigoMunicipioEmpresa from it. It is read through DAO with
         /// the current Sistema.Sessao and Sistema.Registro.IdEmpresa.
         /// </summary>
-        private Empresa empresa = DAO.RecuperarUnico<Empresa>(Sistema.Sessao, Sistema.Registro.IdEmpresa);
+        private Data.Empresa empresa = DAO.RecuperarUnico<Data.Empresa>(Sistema.Sessao, (int)Sistema.Registro.IdEmpresa);
         /// <summary>
         /// Maps CodigoFiscal to the sequential item code that GerarRegistro0200 assigns from 1 in
         /// first-seen order. GerarRegistroC300 reads it for every item row, so 0200 must run first.
@@ -334,7 +334,7 @@ namespace Melnorel.RenlaZa.Business.ArquivosFiscais
 
             int quantidadeLinhas = 0;
 
-            Pessoa pessoa;
+            Data.Pessoa pessoa;
             string tipoPessoa, numeroDocumento;
             Cidade cidade;
             string codigoMunicipioCliente;
@@ -358,7 +358,7 @@ namespace Melnorel.RenlaZa.Business.ArquivosFiscais
                 }
                 else
                 {
-                    pessoa = Util.ConverterTipoObjeto<Pessoa>(venda.ClienteAvulso);
+                    pessoa = Util.ConverterTipoObjeto<Data.Pessoa>(venda.ClienteAvulso);
                     cidade = venda.ClienteAvulso.Cidade;
                 }
 

@@ -84,11 +84,11 @@ namespace Melnorel.RenlaZa.Business.PostosHub {
             return ExecutarOperacao(tipoOperacao, isTrocaTurno, false, null);
         }
 
-        public static ResultadoMetodo ExecutarOperacao(TipoOperacaoApp99 tipoOperacao, Venda venda) {
+        public static ResultadoMetodo ExecutarOperacao(TipoOperacaoApp99 tipoOperacao, Data.Venda venda) {
             return ExecutarOperacao(tipoOperacao, false, false, venda);
         }
 
-        public static ResultadoMetodo ExecutarOperacao(TipoOperacaoApp99 tipoOperacao, bool isTrocaCodigo, Venda venda) {
+        public static ResultadoMetodo ExecutarOperacao(TipoOperacaoApp99 tipoOperacao, bool isTrocaCodigo, Data.Venda venda) {
             return ExecutarOperacao(tipoOperacao, false, isTrocaCodigo, venda);
         }
 
@@ -97,7 +97,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub {
         /// success flag and a user-facing message, and any exception is turned into a failed result
         /// instead of being thrown.
         /// </summary>
-        public static ResultadoMetodo ExecutarOperacao(TipoOperacaoApp99 tipoOperacao, bool isTrocaTurno, bool isTrocaCodigo, Venda venda) {
+        public static ResultadoMetodo ExecutarOperacao(TipoOperacaoApp99 tipoOperacao, bool isTrocaTurno, bool isTrocaCodigo, Data.Venda venda) {
             try {
                 // The token is requested up front for every operation, StatusApi included. If
                 // getting credentials or the token throws, control goes to the catch block and the
@@ -186,7 +186,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub {
         /// so all three must be changed together.
         /// </summary>
         public static bool ExisteItemIntegradoCom99() {
-            IList<ValorParametroIntegracaoSistema> parametros = ValorParametroIntegracaoSistema.ObterParametros(TipoParametroIntegracao.CombustivelPosto, TipoParametroIntegracao.CategoriaCombustivelApp99);
+            IList<Data.ValorParametroIntegracaoSistema> parametros = ValorParametroIntegracaoSistema.ObterParametros(TipoParametroIntegracao.CombustivelPosto, TipoParametroIntegracao.CategoriaCombustivelApp99);
             return PDV.VendaAtual.Itens.Any(
                 item =>
                     item.Combustivel != null && item.Situacao == SituacoesItemVenda.Ok &&
@@ -208,7 +208,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub {
         /// </summary>
         public static void AplicarCodigoDesconto(string codigo) {
             DescontoApp99 desconto = ObterDesconto(PDV.VendaAtual);
-            IList<ValorParametroIntegracaoSistema> parametros = ValorParametroIntegracaoSistema.ObterParametros(TipoParametroIntegracao.CombustivelPosto, TipoParametroIntegracao.CategoriaCombustivelApp99);
+            IList<Data.ValorParametroIntegracaoSistema> parametros = ValorParametroIntegracaoSistema.ObterParametros(TipoParametroIntegracao.CombustivelPosto, TipoParametroIntegracao.CategoriaCombustivelApp99);
             // An existing DescontoApp99 is reused, so entering a new code overwrites Codigo and no
             // second row is created. DataHoraMovimento is set only on creation, from the sale
             // start, and is later sent as orderTime for payment and cancellation.
@@ -252,7 +252,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub {
         /// Only this operation gets the three-attempt retry in EnviarRequisicao.
         /// </summary>
         private static bool AjustarPrecosEmLote(ApiPostosHub apiPostosHub, Token token, bool isTrocaTurno) {
-            IList<ValorParametroIntegracaoSistema> parametros = ValorParametroIntegracaoSistema.ObterParametros(TipoParametroIntegracao.CombustivelPosto, TipoParametroIntegracao.CategoriaCombustivelApp99);
+            IList<Data.ValorParametroIntegracaoSistema> parametros = ValorParametroIntegracaoSistema.ObterParametros(TipoParametroIntegracao.CombustivelPosto, TipoParametroIntegracao.CategoriaCombustivelApp99);
             // Without any integration parameters nothing is sent, and the operation is reported as
             // failed with the current mensagemErro.
             if (!parametros.Any()) {
@@ -322,7 +322,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub {
 
                     // The sale is reloaded by id through the stored DescontoApp99, because the
                     // failed sale is usually not PDV.VendaAtual anymore.
-                    Venda vendaReenvio = Venda.RecuperarVenda(falhaOperacao.DescontoApp99.Venda.Id);
+                    Data.Venda vendaReenvio = Venda.RecuperarVenda(falhaOperacao.DescontoApp99.Venda.Id);
 
                     // A failure row whose sale cannot be found stops the whole pass, and the
                     // remaining rows are left for a later run.
@@ -371,7 +371,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub {
         /// AplicarCodigoDesconto. PDV.VendaAtual.DescontoApp99 must already exist when this runs.
         /// </summary>
         private static bool EnviarDesconto(ApiPostosHub apiPostosHub, Token token) {
-            IList<ValorParametroIntegracaoSistema> parametros = ValorParametroIntegracaoSistema.ObterParametros(TipoParametroIntegracao.CombustivelPosto, TipoParametroIntegracao.CategoriaCombustivelApp99);
+            IList<Data.ValorParametroIntegracaoSistema> parametros = ValorParametroIntegracaoSistema.ObterParametros(TipoParametroIntegracao.CombustivelPosto, TipoParametroIntegracao.CategoriaCombustivelApp99);
             List<OrderItem> itens = new List<OrderItem>();
             foreach (ItemVenda item in PDV.VendaAtual.Itens) {
                 if (item.Combustivel != null && item.Situacao == SituacoesItemVenda.Ok &&
@@ -419,7 +419,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub {
         /// Works on the sale it is given, which is either the current sale or one reloaded by
         /// ReenvioOperacao. The discount is read back from the database.
         /// </summary>
-        private static bool EnviarPagamento(ApiPostosHub apiPostosHub, Token token, Venda venda) {
+        private static bool EnviarPagamento(ApiPostosHub apiPostosHub, Token token, Data.Venda venda) {
             DescontoApp99 descontoApp = ObterDesconto(venda);
             if (descontoApp == null) {
                 Util.GerarLog(TiposLog.Normal,
@@ -490,7 +490,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub {
         /// without calling the server; no code and no OrderId gives false; otherwise the
         /// cancellation is sent.
         /// </summary>
-        private static bool EnviarCancelamento(ApiPostosHub apiPostosHub, Token token, Venda venda, bool isTrocaCodigo) {
+        private static bool EnviarCancelamento(ApiPostosHub apiPostosHub, Token token, Data.Venda venda, bool isTrocaCodigo) {
             DescontoApp99 descontoApp = ObterDesconto(venda);
 
             if (descontoApp == null) {
@@ -551,7 +551,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub {
         /// ItemDescontoApp99 link. RecalcularItens then resets prices on PDV.VendaAtual, not on the
         /// venda argument.
         /// </summary>
-        private static void RemoverDesconto(DescontoApp99 desconto, Venda venda) {
+        private static void RemoverDesconto(DescontoApp99 desconto, Data.Venda venda) {
             Sistema.Sessao.Delete(desconto);
             Sistema.Sessao.Flush();
 
@@ -710,15 +710,15 @@ namespace Melnorel.RenlaZa.Business.PostosHub {
         /// parametros holds only the category rows of one fuel, already filtered by the caller, so
         /// First() always has a row.
         /// </summary>
-        private static Item ObterDadosItem(IList<ValorParametroIntegracaoSistema> parametros, bool trocaTurno) {
-            Combustivel combustivel = Combustivel.RecuperarPorId(parametros.First().CombustivelId.GetValueOrDefault());
+        private static Item ObterDadosItem(IList<Data.ValorParametroIntegracaoSistema> parametros, bool trocaTurno) {
+            Data.Combustivel combustivel = Combustivel.RecuperarPorId(parametros.First().CombustivelId.GetValueOrDefault());
             int tipo = combustivel.Tipo.Id;
             PrecoCombustivel precoVigente = Combustivel.RecuperarPrecoVigente(combustivel);
             // On a shift change, a price whose movement date or shift differs from
             // Sistema.UltimoCaixa is skipped. This way only prices in force for the current shift
             // are pushed.
             if (trocaTurno || precoVigente == null) {
-                Caixa caixa = Sistema.UltimoCaixa;
+                Data.Caixa caixa = Sistema.UltimoCaixa;
                 if (caixa.DataMovimento != precoVigente?.DataMovimento || caixa.Turno != precoVigente?.Turno) {
                     Util.GerarLog(TiposLog.Normal, $"APP 99 [AVISO: [{combustivel.Id} - {combustivel.Descricao}] - Data de movimento ou turno do caixa não correspondem ao preço vigente]");
                     return null;
@@ -750,7 +750,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub {
         /// classifications, compared as text. Example: a fuel whose only category row holds the
         /// Lubrificante id is sent with fuel false.
         /// </summary>
-        private static bool isCombustivel(IList<ValorParametroIntegracaoSistema> parametros) {
+        private static bool isCombustivel(IList<Data.ValorParametroIntegracaoSistema> parametros) {
             return parametros.Any(p => p.Parametro.Id == Util.GetId(TipoParametroIntegracao.CategoriaCombustivelApp99) &&
                                        p.Valor != Util.GetId(TipoClassificacaoItemApp99.Esfrecante).ToString() &&
                                        p.Valor != Util.GetId(TipoClassificacaoItemApp99.Lubrificante).ToString() &&
@@ -803,7 +803,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub {
         /// stored operation. Example: a failed payment followed by a failed cancellation leaves a
         /// row that resends the cancellation. venda.DescontoApp99 must not be null.
         /// </summary>
-        private static void GravarFalhaOperacao(TipoOperacaoApp99 tipoOperacao, Venda venda) {
+        private static void GravarFalhaOperacao(TipoOperacaoApp99 tipoOperacao, Data.Venda venda) {
 
             FalhaOperacaoApp99 falhaEnvio = ObterFalhaOperacao(venda.DescontoApp99);
 
@@ -855,7 +855,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub {
         /// Reads the discount from the database by sale id instead of trusting venda.DescontoApp99,
         /// so the persisted state decides.
         /// </summary>
-        private static DescontoApp99 ObterDesconto(Venda venda) {
+        private static DescontoApp99 ObterDesconto(Data.Venda venda) {
             if (Sistema.Sessao == null)
                 return null;
 
@@ -1028,7 +1028,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub {
         /// Maps the fiscal payment form onto the enum. Any unlisted form becomes Dinheiro, so Pix
         /// is never returned here.
         /// </summary>
-        private static MetodosPagamento ObterMetodoPagamento(Pagamento pagamento) {
+        private static MetodosPagamento ObterMetodoPagamento(Data.Pagamento pagamento) {
             switch (Fiscal.ObterCodigoFormaPagamentoParaDocumentoFiscal(pagamento)) {
                 case Data.Enum.FormaPagamentoDocumentoFiscal.CartaoCredito:
                     return MetodosPagamento.CartaoDeCredito;

@@ -84,7 +84,7 @@ namespace Melnorel.RenlaZa.Business.Programas_de_Fidelidade
             return new ResultadoMetodo(false);
         }
 
-        public ResultadoMetodo AnalisarPermissaoPontuacao(Venda venda, bool inicioVenda)
+        public ResultadoMetodo AnalisarPermissaoPontuacao(Data.Venda venda, bool inicioVenda)
         {
             return new ResultadoMetodo(true);
         }
@@ -94,7 +94,7 @@ namespace Melnorel.RenlaZa.Business.Programas_de_Fidelidade
             return new PontuacaoProgramaFidelidade();
         }
 
-        public PontuacaoProgramaFidelidade ExecutarOperacoesFimVenda(Venda venda, List<ItemVenda> itensPassiveisPontuacao, PontuacaoProgramaFidelidade dadosPontuacaoEmAndamento)
+        public PontuacaoProgramaFidelidade ExecutarOperacoesFimVenda(Data.Venda venda, List<ItemVenda> itensPassiveisPontuacao, PontuacaoProgramaFidelidade dadosPontuacaoEmAndamento)
         {
             return new PontuacaoProgramaFidelidade();
         }
@@ -114,7 +114,7 @@ namespace Melnorel.RenlaZa.Business.Programas_de_Fidelidade
             return new ResultadoMetodo(true);
         }
 
-        public ResultadoMetodo EnviarPontuacaoEmLote(Caixa caixa)
+        public ResultadoMetodo EnviarPontuacaoEmLote(Data.Caixa caixa)
         {
             return new ResultadoMetodo(true);
         }
@@ -154,7 +154,7 @@ namespace Melnorel.RenlaZa.Business.Programas_de_Fidelidade
         /// throws, the caller gets the freshly constructed, unfilled response object instead of
         /// null.
         /// </summary>
-        public static ConsultaClienteResponse ConsultarCliente(Cliente cliente)
+        public static ConsultaClienteResponse ConsultarCliente(Data.Cliente cliente)
         {
             ConsultaCliente payLoadConsultaCliente = new ConsultaCliente();
             ConsultaClienteResponse consultaClienteResponse = new ConsultaClienteResponse();
@@ -183,7 +183,7 @@ namespace Melnorel.RenlaZa.Business.Programas_de_Fidelidade
         /// CacheDados for the later process and confirm calls. Returns null without any request
         /// when there is no customer or the customer Id is 0.
         /// </summary>
-        public static ConsultaCampanhaResponse ConsultarCampanha(Venda venda)
+        public static ConsultaCampanhaResponse ConsultarCampanha(Data.Venda venda)
         {
             if (venda.Cliente == null || venda.Cliente.Id == 0)
                 return null;
@@ -261,7 +261,7 @@ namespace Melnorel.RenlaZa.Business.Programas_de_Fidelidade
         /// for this sale, because the NSU it sends comes from the cache. Unlike ConsultarCampanha,
         /// it only rejects a null customer; an Id of 0 still goes through.
         /// </summary>
-        public static ProcessaOperacaoResponse ProcessarOperacao(Venda venda, TipoOperacaoUnico tipoOperacao, double valorResgate = 0)
+        public static ProcessaOperacaoResponse ProcessarOperacao(Data.Venda venda, TipoOperacaoUnico tipoOperacao, double valorResgate = 0)
         {
             if (venda.Cliente == null)
                 return null;

@@ -160,8 +160,8 @@ namespace Melnorel.RenlaZa.Data.Enum
         Terminal_QR_AbasteceAi = 20038,
         Terminal_CancelaSanvitron = 20039,
         Terminal_ModoOperacao = 20040,
-        Terminal_ColetoraCartao = 20041
-        #endregion,
+        Terminal_ColetoraCartao = 20041,
+        #endregion
         ParametrosEnvioEmailGerencial = 200290203,
         ParametrosEnvioEmails = 200290204
     }

@@ -26,6 +26,7 @@ namespace Melnorel.RenlaZa.Data.Mapping
             Map(x => x.IdUltimoAbastecimentoAtual, "ID_ABASTEC_MAIS_RECENTE");
             Map(x => x.EncerranteAtual, "ENCERRANTE_MAIS_RECENTE");
             Map(x => x.QuantidadeTotalAbastecidaPeriodo, "QTD_TOTAL_ABASTEC_PERIODO");
+            Map(x => x.IdUltimoAbastecimentoPendente, "ULTIMO_ABAST_PENDENTE_ID");
 
         }
     }

@@ -724,6 +724,7 @@ namespace Melnorel.RenlaZa.Business.APIs.Base
         {
             // Variável responsável em realizar a requisição.
             Resultado<TResposta, TErro> resultado = null;
+            bool requerReautenticacao = false;
 
             // The reference id is kept in a field so that gerarTrilhaAuditoria, called from
             // finally, can attach it. It stays set until the next call overwrites it.
@@ -735,7 +736,6 @@ namespace Melnorel.RenlaZa.Business.APIs.Base
 
                 // requerReautenticacao and resultado are captured by the local function executar,
                 // which sets them after each attempt.
-                bool requerReautenticacao = false;
                 executar();
 
                 // Verificar se está requerendo reautenticação.

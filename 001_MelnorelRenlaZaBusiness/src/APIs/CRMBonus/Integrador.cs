@@ -402,7 +402,7 @@ namespace Melnorel.RenlaZa.Business.APIs.CRMBonus
         /// </summary>
         /// <param name="venda">Venda</param>
         /// <returns>Itens de bonus</returns>
-        private List<ItemBonus> mapearItemVendaParaItemBonus(Venda venda) => venda.Itens.Where(x => x.Situacao == Enum.SituacoesItemVenda.Aprovado).Select(itemVenda => this.mapearItemVendaParaItem<ItemBonus>(itemVenda)).ToList();
+        private List<ItemBonus> mapearItemVendaParaItemBonus(Data.Venda venda) => venda.Itens.Where(x => x.Situacao == Enum.SituacoesItemVenda.Aprovado).Select(itemVenda => this.mapearItemVendaParaItem<ItemBonus>(itemVenda)).ToList();
 
         /// <summary>
         /// Mapeia um item da venda para TItem informado, TItem representa um produto,
@@ -432,7 +432,7 @@ namespace Melnorel.RenlaZa.Business.APIs.CRMBonus
         /// <param name="venda">Venda</param>
         /// <param name="telefone">Telefone do cliente</param>
         /// <returns>Cliente do CRMBonus aonde os dados foram preenchidos com base na venda</returns>
-        private Cliente mapearVendaParaCliente(Venda venda, string telefone = "")
+        private Cliente mapearVendaParaCliente(Data.Venda venda, string telefone = "")
         {
             // Returns null only when the sale has neither a registered client nor a phone, in
             // which case the request goes out without a customer block.
@@ -483,7 +483,7 @@ namespace Melnorel.RenlaZa.Business.APIs.CRMBonus
         /// Payments with zero or negative value are dropped. Each remaining payment keeps its local
         /// id and carries both the description and the numeric id of the mapped CRMBonus method.
         /// </summary>
-        private List<Pagamento> mapearVendaParaPagamento(Venda venda) => venda.Pagamentos.Where(x => x.Valor > 0).Select(pagamentoVenda =>
+        private List<Pagamento> mapearVendaParaPagamento(Data.Venda venda) => venda.Pagamentos.Where(x => x.Valor > 0).Select(pagamentoVenda =>
         {
             Pagamento pagamento = new Pagamento();
             MetodosPagamento metodosPagamento = mapearPgtoVendaParaMetodoPgto(pagamentoVenda);
@@ -574,7 +574,7 @@ namespace Melnorel.RenlaZa.Business.APIs.CRMBonus
         /// </summary>
         /// <param name="venda">Venda</param>
         /// <returns>Totais mapeados com base na venda</returns>
-        private Totais mapearVendaParaTotais(Venda venda)
+        private Totais mapearVendaParaTotais(Data.Venda venda)
         {
             // DescontosCrm uses the available bonus that ConsultarDisponibilidadeBonus stored, or
             // 0 when there is none.
@@ -674,7 +674,7 @@ namespace Melnorel.RenlaZa.Business.APIs.CRMBonus
             return resultado;
         }
 
-        public bool EnviarCodigoPin(string numeroTelefone, Venda venda)
+        public bool EnviarCodigoPin(string numeroTelefone, Data.Venda venda)
         {
             if (venda == null)
             {
@@ -799,7 +799,7 @@ namespace Melnorel.RenlaZa.Business.APIs.CRMBonus
             return false;
         }
 
-        public Respostas.DisponibilidadeBonus ConsultarDisponibilidadeBonus(Venda venda)
+        public Respostas.DisponibilidadeBonus ConsultarDisponibilidadeBonus(Data.Venda venda)
         {
             if (venda == null)
             {
@@ -841,7 +841,7 @@ namespace Melnorel.RenlaZa.Business.APIs.CRMBonus
             return null;
         }
 
-        public List<Respostas.CampanhasBonusDados> ObterCampanhas(Venda venda)
+        public List<Respostas.CampanhasBonusDados> ObterCampanhas(Data.Venda venda)
         {
             if (venda == null)
             {
@@ -882,7 +882,7 @@ namespace Melnorel.RenlaZa.Business.APIs.CRMBonus
             return null;
         }
 
-        public Respostas.SubmeterBonusDados SubmeterBonus(Venda venda, string idCampanha)
+        public Respostas.SubmeterBonusDados SubmeterBonus(Data.Venda venda, string idCampanha)
         {
             if (venda == null)
             {
@@ -957,7 +957,7 @@ namespace Melnorel.RenlaZa.Business.APIs.CRMBonus
             return null;
         }
 
-        public string EnviarRegistroVenda(Venda venda)
+        public string EnviarRegistroVenda(Data.Venda venda)
         {
             if (venda == null)
             {
@@ -1100,7 +1100,7 @@ namespace Melnorel.RenlaZa.Business.APIs.CRMBonus
             return false;
         }
 
-        public bool CancelarVenda(Venda venda)
+        public bool CancelarVenda(Data.Venda venda)
         {
             if (venda == null)
             {
@@ -1297,7 +1297,7 @@ namespace Melnorel.RenlaZa.Business.APIs.CRMBonus
         /// "|" and the time as HH:mm:ss. SubmeterBonus, EnviarRegistroVenda and CancelarVenda must
         /// produce the same value, and since it depends only on the sale, they do.
         /// </summary>
-        private string obterIdPedidoInterno(Venda venda) => $"{venda.Caixa.NumeroPDV}|{venda.Id}|{venda.DataHoraInicioOperacaoCPU.ToString("dd/MM/yyyy")}|{venda.DataHoraInicioOperacaoCPU.ToString("HH:mm:ss")}";
+        private string obterIdPedidoInterno(Data.Venda venda) => $"{venda.Caixa.NumeroPDV}|{venda.Id}|{venda.DataHoraInicioOperacaoCPU.ToString("dd/MM/yyyy")}|{venda.DataHoraInicioOperacaoCPU.ToString("HH:mm:ss")}";
 
         /// <summary>
         /// Returns one CRMBonus row for the sale, or null; no ordering is applied.

@@ -15,6 +15,8 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
+using Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv.Interfaces;
+using Melnorel.RenlaZa.Data.Kmv_Json_Classes.Acumulo;
 
 namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
 {

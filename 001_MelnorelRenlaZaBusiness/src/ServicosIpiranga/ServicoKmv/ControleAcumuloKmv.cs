@@ -14,6 +14,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using Melnorel.RenlaZa.Data.Kmv_Json_Classes.Acumulo;
 
 namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
 {
@@ -43,7 +44,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
 
         #region Metodos
 
-        public void ProcessarRequisicaoAcumuloKMV(Venda venda)
+        public void ProcessarRequisicaoAcumuloKMV(Data.Venda venda)
         {
             // Must run first, because PermiteExecutarAcumulo reads the flag that this call sets.
             DefinirAcumuloItens(venda);
@@ -104,7 +105,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
         /// Produto 789. Cancelled items still count at this stage and are filtered out later in
         /// ObterItensAcumuloKmv.
         /// </summary>
-        public void DefinirAcumuloItens(Venda venda)
+        public void DefinirAcumuloItens(Data.Venda venda)
         {
             var codBarras = new List<string>();
 
@@ -129,7 +130,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
             _vendaPossuiItemParaAcumulo = ProdutosParticipantesKmv.Any(p => codBarras.Contains(p.Produto) && p.Tipo == 1 && p.Empresa_Id == Sistema.IdEmpresa);
         }
 
-        public bool VendaPossuiItensParaAcumulo(Venda venda)
+        public bool VendaPossuiItensParaAcumulo(Data.Venda venda)
         {
             DefinirAcumuloItens(venda);
             return _vendaPossuiItemParaAcumulo;
@@ -146,7 +147,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
             dadosIppKmvAcumulo.NsuOrigem = dadosAcumuloKmv.Acumulo.NsuOrigem;
         }
 
-        private IppKmvAcumulo GravarDadosKmvAcumulo(Venda venda, AcumuloKmv dadosAcumuloKmv)
+        private IppKmvAcumulo GravarDadosKmvAcumulo(Data.Venda venda, AcumuloKmv dadosAcumuloKmv)
         {
             // Looks for a record with the same order and PDV whose status is none of C, Q or A. A
             // match is reused as it is, and nothing new is queued.
@@ -183,7 +184,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
             return _vendaPossuiItemParaAcumulo && !Util.IsNullOrTrimEmpty(_cpfKmVantagens);
         }
 
-        private AcumuloKmv ObterDadosAcumulo(Venda venda)
+        private AcumuloKmv ObterDadosAcumulo(Data.Venda venda)
         {
             // The value read here becomes CodigoInternoIpirangaAbadi. When it is empty,
             // accumulation is skipped with a log entry.
@@ -202,7 +203,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
 
                 if (Util.IsNullOrEmpty(cpfFuncionario))
                 {
-                    var funcionario = Sistema.Sessao.QueryOver<Funcionario>().Where(p => p.Codigo ==venda.FuncionarioAtendente.Codigo).List().FirstOrDefault();
+                    var funcionario = Sistema.Sessao.QueryOver<Data.Funcionario>().Where(p => p.Codigo ==venda.FuncionarioAtendente.Codigo).List().FirstOrDefault();
                     cpfFuncionario = Util.ObterApenasNumeros(funcionario.NumeroCPFCNPJ).ToString();
                 }
 
@@ -237,7 +238,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
         /// 2, otherwise any P gives 1, otherwise any J gives 3, and otherwise the result is 1. For
         /// example, items with Negocio P and L yield 2.
         /// </summary>
-        private int ObterTipoAcumulo(Venda venda)
+        private int ObterTipoAcumulo(Data.Venda venda)
         {
             List<Kmv> itensAcumuloKmv = ObterListaItensAcumuloKmv(venda);
 
@@ -250,7 +251,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
             else return 1;
         }
 
-        private List<Kmv> ObterListaItensAcumuloKmv(Venda venda)
+        private List<Kmv> ObterListaItensAcumuloKmv(Data.Venda venda)
         {
             var itensParaAcumulo = new List<Kmv>();
             foreach (ItemVenda itemVenda in venda.Itens)
@@ -265,7 +266,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
             return itensParaAcumulo;
         }
 
-        private AcumuloCarrinho ObterDadosCarrinhoAcumulo(Venda venda)
+        private AcumuloCarrinho ObterDadosCarrinhoAcumulo(Data.Venda venda)
         {
             string numeroTelefoneCliente = null;
             if (venda.Cliente != null)
@@ -310,7 +311,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
         }
 
 
-        private List<AcumuloItens> ObterItensAcumuloKmv(Venda venda)
+        private List<AcumuloItens> ObterItensAcumuloKmv(Data.Venda venda)
         {
             var listaItensAcumulo = new List<AcumuloItens>();
 

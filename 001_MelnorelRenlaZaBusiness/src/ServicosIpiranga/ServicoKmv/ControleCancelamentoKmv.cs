@@ -254,7 +254,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
                 // conversion to UTC happens here. VipCPF is null when the sale has no attendant.
                 CancelamentoKmv dadosCancelamentoKmv = new CancelamentoKmv
                 {
-                    CodigoInternoIpirangaAbadi = Util.ToInt32(Sistema.LerParametroEmpresa(Enumeradores.Parametros.CodigoInternoIpirangaAbadi)),
+                    CodigoInternoIpirangaAbadi = Util.ToInt32(Sistema.LerParametroEmpresa(286)),
                     CodigoPedido = ippKmvResgate.CodPedido.ToString(),
                     VipCPF = ObterCPFAtendenteVenda(ippKmvResgate.CodPedido),
                     CodigosNsu = codigosNsu,
@@ -435,7 +435,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
             {
                 CancelamentoKmv dadosCancelamentoKmv = new CancelamentoKmv
                 {
-                    CodigoInternoIpirangaAbadi = Util.ToInt32(Sistema.LerParametroEmpresa(Enumeradores.Parametros.CodigoInternoIpirangaAbadi)),
+                    CodigoInternoIpirangaAbadi = Util.ToInt32(Sistema.LerParametroEmpresa(286)),
                     CodigoPedido = ippKmvAcumulo.CodPedido.ToString(),
                     VipCPF = ObterCPFAtendenteVenda(ippKmvAcumulo.CodPedido),
                     CodigosNsu = codigosNsu,
@@ -608,7 +608,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
             {
                 CancelamentoKmv dadosCancelamentoKmv = new CancelamentoKmv
                 {
-                    CodigoInternoIpirangaAbadi = Util.ToInt32(Sistema.LerParametroEmpresa(Enumeradores.Parametros.CodigoInternoIpirangaAbadi)),
+                    CodigoInternoIpirangaAbadi = Util.ToInt32(Sistema.LerParametroEmpresa(286)),
                     CodigoPedido = codigoPedido.ToString(),
                     VipCPF = ObterCPFAtendenteVenda(codigoPedido),
                     CodigosNsu = codigosNsu,
@@ -735,7 +735,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
         {
             // The order code is used as the sale's Id, so the lookup relies on the two having the
             // same value.
-            var cpfAtendente = Sistema.Sessao.QueryOver<Venda>()
+            var cpfAtendente = Sistema.Sessao.QueryOver<Data.Venda>()
                 .Where(p => p.Id == CodPedido)
                 .SingleOrDefault();
 

@@ -52,7 +52,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
 			_cpfKmVantagens = cpfKmVantagens;
 		}
 
-		public void ProcessarRequisicaoResgateKmv ( Venda venda )
+		public void ProcessarRequisicaoResgateKmv ( Data.Venda venda )
 		{
 			// Broad barcode check only; the stricter per-item filter in ObterDadosItensKmv can
 			// still produce an empty cart, which the count check further down handles.
@@ -142,7 +142,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
 		/// participating entry of Tipo 2 for the current company matches one of these codes. For
 		/// example, a product with two barcodes and one fuel line give three candidate codes.
 		/// </summary>
-		public void DefinirResgateItens ( Venda venda )
+		public void DefinirResgateItens ( Data.Venda venda )
 		{
 			List<string> codBarras = new List<string> ();
 			foreach (ItemVenda item in venda.Itens)
@@ -170,7 +170,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
 		/// Returns the same flag that DefinirResgateItens computes and also updates the shared
 		/// field that ObterDadosResgateKmv later checks.
 		/// </summary>
-		public bool VendaPossuiItensParaResgate ( Venda venda )
+		public bool VendaPossuiItensParaResgate ( Data.Venda venda )
 		{
 			DefinirResgateItens ( venda );
 			return _vendaPossuiItemParaResgate;
@@ -181,7 +181,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
 		/// 286 is empty, or when building the payload throws; the caller logs null as a failure to
 		/// build the request.
 		/// </summary>
-		public Data.Kmv_Json_Classes.Resgate.ResgateKmv ObterDadosResgateKmv ( Venda venda)
+		public Data.Kmv_Json_Classes.Resgate.ResgateKmv ObterDadosResgateKmv ( Data.Venda venda)
 		{
 			if ( ! PermiteExecutarResgate () ) return null;
 			string codigoPontoVendaAbadi = Sistema.LerParametroEmpresa ( 286 );
@@ -199,7 +199,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
 				string cpfFuncionario = Util.ObterApenasNumeros ( venda.FuncionarioAtendente.NumeroCPFCNPJ ).ToString ();
 				if ( Util.IsNullOrEmpty ( cpfFuncionario ) )
 				{
-					Funcionario funcionario = Sistema.Sessao.QueryOver<Funcionario> ().Where ( p => p.Codigo == venda.FuncionarioAtendente.Codigo ).List ().FirstOrDefault ();
+					Data.Funcionario funcionario = Sistema.Sessao.QueryOver<Data.Funcionario> ().Where ( p => p.Codigo == venda.FuncionarioAtendente.Codigo ).List ().FirstOrDefault ();
 					cpfFuncionario = Util.ObterApenasNumeros ( funcionario.NumeroCPFCNPJ ).ToString ();
 				}
 
@@ -249,7 +249,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
 			{
 				RetornoComunicacaoUsuario retorno = CacheDados.ComunicacaoUsuario.SolicitarDigitacaoSenha ( "Km de vantagens" ,
 					"Resgatar quilômetros de vantagens?\r\nInforme a senha do cliente:" , false , 11 , false );
-				if ( retorno.Resultado != TipoRetornoComunicacaoUsuario.OK )
+				if ( retorno.Resultado != TiposRetornoComunicacaoUsuario.OK )
 				{
 					repetirProcesso = ! CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao ( "Deseja realmente cancelar a operação?" ,
 						TiposMensagem.Pergunta );
@@ -289,7 +289,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
 			return true;
 		}
 
-		private IppKmvResgate GravarDadosKmvResgate (Venda venda, Data.Kmv_Json_Classes.Resgate.ResgateKmv dadosResgateKmv )
+		private IppKmvResgate GravarDadosKmvResgate (Data.Venda venda, Data.Kmv_Json_Classes.Resgate.ResgateKmv dadosResgateKmv )
 		{
 			IppKmvResgate ippKmvResgateLocalizar  = Sistema.Sessao.QueryOver<IppKmvResgate> ()
 				.Where ( p => p.CodPedido == venda.Id && p.PdvId == venda.Caixa.PDV.Id).SingleOrDefault ();
@@ -328,7 +328,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
 		/// queues an insert for each row added. Each row copies the item's current NSU, which
 		/// AtualizarNsuItens later uses to find it.
 		/// </summary>
-		private Iesi.Collections.Generic.ISet<Data.IppKmvResgateItens> CarregarDadosIppKmvResgateItens ( Venda venda , Data.Kmv_Json_Classes.Resgate.ResgateKmv dadosResgateKmv ,
+		private Iesi.Collections.Generic.ISet<Data.IppKmvResgateItens> CarregarDadosIppKmvResgateItens ( Data.Venda venda , Data.Kmv_Json_Classes.Resgate.ResgateKmv dadosResgateKmv ,
 			IppKmvResgate ippKmvResgate )
 		{
 			Iesi.Collections.Generic.ISet<Data.IppKmvResgateItens> ippKmvResgateItens = null;
@@ -366,7 +366,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
 			return ippKmvResgateItens;
 		}
 
-		public Data.Kmv_Json_Classes.Resgate.Carrinho ObterDadosCarrinho ( Venda venda)
+		public Data.Kmv_Json_Classes.Resgate.Carrinho ObterDadosCarrinho ( Data.Venda venda)
 		{
 			// The consumer block takes the CPF passed to the constructor and whatever password the
 			// field holds at this moment.
@@ -389,7 +389,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
 		/// ItemJaResgatado returns false, and the item isn't cancelled. Each included item gets its
 		/// own new NSU and its total rounded to two decimals.
 		/// </summary>
-		public List<ResgateItens> ObterDadosItensKmv (Venda venda )
+		public List<ResgateItens> ObterDadosItensKmv (Data.Venda venda )
 		{
 			List<ResgateItens> itensKmv = new List<ResgateItens> ();
 			foreach (ItemVenda itemVenda in venda.Itens)
@@ -441,7 +441,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
 		/// Runs only with a payload, a success status and a sale; a failure while reading or
 		/// applying is logged, and the remaining returned items are skipped.
 		/// </summary>
-		private void ProcessarResgateItensKmv ( Data.Kmv_Json_Classes.Resgate.ResgateKmv dadosResgateKmv , HttpResponseMessage dadosResposta , Venda venda )
+		private void ProcessarResgateItensKmv ( Data.Kmv_Json_Classes.Resgate.ResgateKmv dadosResgateKmv , HttpResponseMessage dadosResposta , Data.Venda venda )
 		{
 			if ( !( dadosResgateKmv != null && dadosResposta.IsSuccessStatusCode) || venda==null )
 				return;
@@ -485,7 +485,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
 		/// A missing id or amount leaves the sale unchanged; items with a surcharge take the
 		/// surcharge path, and every other type, including none, takes the discount path.
 		/// </summary>
-		private void ProcessarResgateItem ( Venda venda , int? itemVendaID, double? valorDescontoKmv )
+		private void ProcessarResgateItem ( Data.Venda venda , int? itemVendaID, double? valorDescontoKmv )
 		{
 			if ( ! itemVendaID .HasValue) return;
 			if ( ! valorDescontoKmv.HasValue) return;

@@ -10,6 +10,8 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv.Utils;
 using System.Net.Http;
+using Melnorel.RenlaZa.Data.Kmv_Json_Classes.Acumulo;
+using Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv.Interfaces;
 
 namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
 {

@@ -13,6 +13,7 @@ using Melnorel.RenlaZa.Data.Kmv_Json_Classes;
 using Melnorel.RenlaZa.Data.Kmv_Json_Classes.Resgate;
 using Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv.Utils;
 using System.Net.Http;
+using Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv.Interfaces;
 
 namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
 {

@@ -94,7 +94,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv.Utils
         /// Metodo para recalcular o valor total liquido da venda sem os itens cancelados
         /// </summary>
         /// <param name="venda">Venda</param>
-        public void RecalcularValorTotalVenda(Venda venda)
+        public void RecalcularValorTotalVenda(Data.Venda venda)
         {
             double novoValorTotalVenda = 0.0;
             foreach (ItemVenda iVenda in venda.Itens)

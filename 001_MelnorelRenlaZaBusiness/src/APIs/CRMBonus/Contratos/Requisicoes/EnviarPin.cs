@@ -12,13 +12,13 @@ namespace Melnorel.RenlaZa.Business.APIs.CRMBonus.Contratos.Requisicoes
 	{
 		public EnviarPin()
 		{
-			this.Cliente = new Cliente();
+			this.Cliente = new Data.Cliente();
 			ValorBruto = 0;
 			this.Itens = new List<Item>();
 		}
 
 		[JsonProperty("customer")]
-		public Cliente Cliente { get; set; }
+		public Data.Cliente Cliente { get; set; }
 
 		[JsonProperty("gross_value")]
 		public double ValorBruto { get; set; }

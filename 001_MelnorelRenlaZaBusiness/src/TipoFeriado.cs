@@ -1,0 +1,9 @@
+namespace Melnorel.RenlaZa.Business
+{
+    /// <summary>
+    /// Tipo do feriado (Feriado.Tipo). Nenhum código usa ainda um valor específico.
+    /// </summary>
+    public enum TipoFeriado
+    {
+    }
+}
