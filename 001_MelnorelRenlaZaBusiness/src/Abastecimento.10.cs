@@ -594,7 +594,7 @@ namespace Melnorel.RenlaZa.Business
                 if (!avisadoUsuario)
                 {
                     bool plural = abastecimentos.Count > 1;
-                    if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(String.Format("ATENÇÃO! Existe{2} {0} abastecimento{1} pendente{1} vinculado{1} a este funcionário. Para emitir o relatório, ele{1} ser{3} baixado{1} (vendido{1}) agora.\r\n\r\nDeseja realmente baixar esse{1} abastecimento{1} agora e emitir o relatório?", abastecimentos.Count, plural ? "s" : string.Empty, plural ? "m" : string.Empty, plural ? "ão" : "á")))
+                    if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(String.Format("ATENÇÃO! Existe{2} {0} abastecimento{1} pendente{1} vinculado{1} a este funcionário. Para emitir o relatório, ele{1} ser{3} baixado{1} (vendido{1}) agora.\r\n\r\nDeseja realmente baixar esse{1} abastecimento{1} agora e emitir o relatório?", abastecimentos.Count, plural ? "s" : string.Empty, plural ? "m" : string.Empty, plural ? "ão" : "á"), TiposMensagem.Pergunta))
                     {
                         ocorreuErrosNoProcesso = false;
                         break;

@@ -158,7 +158,7 @@ namespace Melnorel.RenlaZa.Business
 
                 if (podeCriarVenda)
                 {
-                    resultadoMetodo = Venda.ImprimirCupomAutomatico(itensVendaRealizar, TiposVenda.Orcamento, TiposOrigemVenda.EmitidaRenlaZa, Sistema.UltimoCaixa, detPagamentoCartao, false, true, false, mensagemLeiDeOlhoNoImposto);
+                    resultadoMetodo = Venda.ImprimirCupomAutomatico(itensVendaRealizar, TiposVenda.Orcamento, TiposOrigemVenda.EmitidaRenlaZa, Sistema.UltimoCaixa, detPagamentoCartao, false, true, false, mensagemLeiDeOlhoNoImposto, false);
                     if (!resultadoMetodo.Sucesso && !Util.IsNullOrTrimEmpty(resultadoMetodo.Mensagem))
                         Util.GerarLog(TiposLog.Informacao, "Ocorreu um erro ao realizar a baixa automatica dos abastecimentos pendentes: " + resultadoMetodo.Mensagem);
                 }

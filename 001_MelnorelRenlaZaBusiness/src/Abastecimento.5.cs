@@ -438,7 +438,7 @@ namespace Melnorel.RenlaZa.Business
                 encerrantesTurno = recuperarEncerrantesTurnoAtual(caixa);
 
                 // Caso não exista os encerrantes do turno atual, repetir o encerrante final do turno anterior. Ou caso exista, atualizar o último encerrante (caso seja necessário)
-                encerrantesTurno = tratarUltimoEncerranteTurno(encerrantesTurnoAnterior, encerrantesTurno, Bico.RecuperarTodos(), caixa, ultimosEncerrantesAutomacao);
+                encerrantesTurno = tratarUltimoEncerranteTurno(encerrantesTurnoAnterior, encerrantesTurno, Bico.RecuperarTodos(false, false), caixa, ultimosEncerrantesAutomacao);
 
                 // Rotina com ajustes que devem ser considerados, mesmo com o turno atual já salvo no BD
                 // Feita dessa forma para evitar que valores errados ficassem em cache (caso fosse utilizado os objetos com os valores corretos)
@@ -452,7 +452,7 @@ namespace Melnorel.RenlaZa.Business
                 encerrantesTurno = recuperarEncerrantesTurnoAnterior(caixa);
 
                 // Caso não exista os encerrantes do turno atual, repetir o encerrante final do turno anterior. Ou caso exista, atualizar o último encerrante (caso seja necessário)
-                encerrantesTurno = tratarUltimoEncerranteTurno(encerrantesTurno, null, Bico.RecuperarTodos(), caixa, ultimosEncerrantesAutomacao);
+                encerrantesTurno = tratarUltimoEncerranteTurno(encerrantesTurno, null, Bico.RecuperarTodos(false, false), caixa, ultimosEncerrantesAutomacao);
 
                 // Atribuir encerrante de fechamento de turno e utilizar a lista do turno atual
                 encerrantesTurno = tratarEncerrantesFinalTurnoAtual(caixa, encerrantesTurno);

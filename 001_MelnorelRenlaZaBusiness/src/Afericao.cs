@@ -112,9 +112,9 @@ namespace Melnorel.RenlaZa.Business
                 if (itemAfericao.AbastecimentoAutomacao != null && itemAfericao.AbastecimentoAutomacao.Id > 0)
                     msgPoupDados += "#AB:" + Fiscal.ObterTextoReferenciaAbastecimento(itemAfericao.Bico,
                         itemAfericao.Quantidade, itemAfericao.AbastecimentoAutomacao.EncerranteInicial, itemAfericao.AbastecimentoAutomacao.EncerranteFinal,
-                        finalidadeAbastecimento: itemAfericao.AbastecimentoAutomacao.Finalidade) + "\n";
+                        tipoCupom: null, finalidadeAbastecimento: itemAfericao.AbastecimentoAutomacao.Finalidade) + "\n";
                 else
-                    msgPoupDados += "#AB:" + Fiscal.ObterTextoReferenciaAbastecimento(itemAfericao.Bico, itemAfericao.Quantidade, 0, 0) + "\n";
+                    msgPoupDados += "#AB:" + Fiscal.ObterTextoReferenciaAbastecimento(itemAfericao.Bico, itemAfericao.Quantidade, 0, 0, null) + "\n";
             }
             // Drops the newline after the last item, so the report does not end in a blank line.
             msgPoupDados = msgPoupDados.TrimEnd('\n');

@@ -71,7 +71,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         /// <param name="historico">Campo obrigatório</param>
         /// <param name="operacao">Campo obrigatório</param>
-        public static void Registrar(string historico, int? idFuncionario, OperacoesTrilhaAuditoria operacao, int? pk1, int? pk2, int? pk3, int? pk4)
+        public static void Registrar(string historico, int? idFuncionario, OperacoesTrilhaAuditoria operacao, int? pk1, int? pk2 = null, int? pk3 = null, int? pk4 = null)
         {
             //Se os valores do login e papel forem obtidos da variavel Sistema.UsuarioAtual, então INUTIL passar $login e $papel!
             Auditoria.Registrar(historico, idFuncionario, Sistema.UsuarioAtual != null ? Sistema.UsuarioAtual.Login : string.Empty, Sistema.UsuarioAtual != null ? Sistema.UsuarioAtual.Papel : string.Empty, operacao, null, pk1, pk2, pk3, pk4);

@@ -763,7 +763,7 @@ namespace Melnorel.RenlaZa.Business
 
                             // Declining returns true, which blocks the sale; nothing queued in the
                             // batch has been saved at this point.
-                            if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("ATENÇÃO! Foi detectada uma divergência (descontinuidade) no encerrante do bico " + abastecimentoPersistido.Bico.Id + ". De acordo com a legislação vigente, não será permitida a venda de nenhum abastecimento desse bico até que seja feito o registro que justifique essa divergência.\r\n\r\nDeseja fazer esse registro agora?"))
+                            if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("ATENÇÃO! Foi detectada uma divergência (descontinuidade) no encerrante do bico " + abastecimentoPersistido.Bico.Id + ". De acordo com a legislação vigente, não será permitida a venda de nenhum abastecimento desse bico até que seja feito o registro que justifique essa divergência.\r\n\r\nDeseja fazer esse registro agora?", TiposMensagem.Pergunta))
                                 return true;
 
                             // Passes the previous final and the current initial readings as the
@@ -1112,7 +1112,7 @@ namespace Melnorel.RenlaZa.Business
                 // opens.
                 if (!Util.IsNullOrEmpty(abastecimentosPendentesParaimprimir))
                 {
-                    if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("ATENÇÃO! Para registrar a descontinuidade do encerrante, todos os abastecimentos pendentes serão baixados (todos os cupons fiscais serão impressos).\r\n\r\nTem certeza que deseja fazer isso agora?"))
+                    if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("ATENÇÃO! Para registrar a descontinuidade do encerrante, todos os abastecimentos pendentes serão baixados (todos os cupons fiscais serão impressos).\r\n\r\nTem certeza que deseja fazer isso agora?", TiposMensagem.Pergunta))
                         return null;
                     else if (!Abastecimento.ImprimirCuponsAbastecimentosPendentesPAFECF(abastecimentosPendentesParaimprimir, true))
                         return null;

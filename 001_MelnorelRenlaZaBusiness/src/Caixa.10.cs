@@ -355,7 +355,7 @@ namespace Melnorel.RenlaZa.Business
                                                                     .Add(Restrictions.Eq("DataMovimento", dataMovimento.Date))
                                                                     .Add(Restrictions.Eq("Turno", turno))
                                                                     .Add(Restrictions.Eq("PDV.Id", (int)numeroPDV));
-            Data.Caixa caixaPDVTransferencia = DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Data.Caixa>(Sistema.Sessao, criteriaCaixaPdvTransferencia, TiposExpansaoPesquisa.ColecoesEObjetosEntidadePrincipalComLazyLoadingAtivado);
+            Data.Caixa caixaPDVTransferencia = DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Data.Caixa>(Sistema.Sessao, criteriaCaixaPdvTransferencia, (int)TiposExpansaoPesquisa.ColecoesEObjetosEntidadePrincipalComLazyLoadingAtivado);
 
             if (caixaPDVTransferencia == null)
             {
@@ -501,7 +501,7 @@ namespace Melnorel.RenlaZa.Business
             ICriteria criteria = Sistema.Sessao.CreateCriteria<DespesaNivel3>()
                 .Add(Restrictions.IdEq(id));
 
-            return DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<DespesaNivel3>(Sistema.Sessao, criteria, TiposExpansaoPesquisa.ColecoesEObjetosEntidadePrincipalComLazyLoadingAtivado);
+            return DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<DespesaNivel3>(Sistema.Sessao, criteria, (int)TiposExpansaoPesquisa.ColecoesEObjetosEntidadePrincipalComLazyLoadingAtivado);
         }
 
         /// <summary>
@@ -535,7 +535,7 @@ namespace Melnorel.RenlaZa.Business
             ICriteria criteria = Sistema.Sessao.CreateCriteria<TipoReceita>()
                 .Add(Restrictions.IdEq(id));
 
-            return DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<TipoReceita>(Sistema.Sessao, criteria, TiposExpansaoPesquisa.ColecoesEObjetosEntidadePrincipalComLazyLoadingAtivado);
+            return DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<TipoReceita>(Sistema.Sessao, criteria, (int)TiposExpansaoPesquisa.ColecoesEObjetosEntidadePrincipalComLazyLoadingAtivado);
         }
     }
 }

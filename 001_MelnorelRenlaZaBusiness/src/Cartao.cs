@@ -88,7 +88,7 @@ namespace Melnorel.RenlaZa.Business
         /// The third flag only matters when an id is given. Passing false here means a given id
         /// matches only cards of that manager.
         /// </summary>
-        public static List<Data.Cartao> RecuperarListaCartoes(int? idGerenciadorTEF, bool recuperarInativos)
+        public static List<Data.Cartao> RecuperarListaCartoes(int? idGerenciadorTEF, bool recuperarInativos = false)
         {
             return RecuperarListaCartoes(idGerenciadorTEF, recuperarInativos, false);
         }
@@ -250,15 +250,15 @@ namespace Melnorel.RenlaZa.Business
 			// field, such as Bins or BandeiraCartaoId.
 			ICriteria criteria = Sistema.Sessao.CreateCriteria<Data.Cartao>().
 				SetProjection(
-					Extensions.SetAlias("this.Id"),
-					Extensions.SetAlias("this.Descricao"),
-					Extensions.SetAlias("this.Ativo"),
-					Extensions.SetAlias("this.NumeroDiasReceber"),
-					Extensions.SetAlias("this.TipoOperacaoNumerico"),
-					Extensions.SetAlias("this.GerenciadorTEF"),
-					Extensions.SetAlias("this.IdPrazo"),
-					Extensions.SetAlias("this.NumeroDiasCarenciaVencimentoLote"),
-					Extensions.SetAlias("this.TipoCalculoDataDepositoNumerico")
+					Data.Extensions.SetAlias("this.Id"),
+					Data.Extensions.SetAlias("this.Descricao"),
+					Data.Extensions.SetAlias("this.Ativo"),
+					Data.Extensions.SetAlias("this.NumeroDiasReceber"),
+					Data.Extensions.SetAlias("this.TipoOperacaoNumerico"),
+					Data.Extensions.SetAlias("this.GerenciadorTEF"),
+					Data.Extensions.SetAlias("this.IdPrazo"),
+					Data.Extensions.SetAlias("this.NumeroDiasCarenciaVencimentoLote"),
+					Data.Extensions.SetAlias("this.TipoCalculoDataDepositoNumerico")
 				);
 			return criteria;
 		}
@@ -1256,7 +1256,7 @@ namespace Melnorel.RenlaZa.Business
 
                 string buffer;
 
-                bool usuarioQuerVincularProximos =  CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Deseja vincular o cartão selecionado nas próximas vendas que forem pagas com um cartão do mesmo tipo?");
+                bool usuarioQuerVincularProximos =  CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Deseja vincular o cartão selecionado nas próximas vendas que forem pagas com um cartão do mesmo tipo?", TiposMensagem.Pergunta);
 
                 // The section name comes from the payment type. walletQRBeltaro matters only when the
                 // type is neither credit nor debit, and an empty section name selects the
@@ -1646,7 +1646,7 @@ namespace Melnorel.RenlaZa.Business
 					// non-Ok results also end in null, without that question.
 					if (retornoTela.Resultado == TiposRetornoComunicacaoUsuario.Cancelar)
 					{
-						if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagemCancelamento))
+						if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagemCancelamento, TiposMensagem.Pergunta))
 							refazerMenssagemONeeded = true;
 					}
 				}
@@ -1963,7 +1963,7 @@ namespace Melnorel.RenlaZa.Business
 			// null PermitirTrocoCartaoFrete counts as false. For example, five active cards with
 			// two flagged give 2 and 3. With no active cards both outputs stay 0.
 			ICriteria criteria = Sistema.Sessao.CreateCriteria<Data.Cartao>().
-				SetProjection(Extensions.SetAlias("this.Id"), Extensions.SetAlias("this.PermitirTrocoCartaoFrete")).
+				SetProjection(Data.Extensions.SetAlias("this.Id"), Data.Extensions.SetAlias("this.PermitirTrocoCartaoFrete")).
 				SetResultTransformer(new NHibernate.Transform.AliasToBeanResultTransformer(typeof(Data.Cartao)));
 			criteria.Add(Restrictions.Eq("Ativo", true));
 
@@ -2049,7 +2049,7 @@ namespace Melnorel.RenlaZa.Business
 				return string.Empty;
 
 			return Sistema.Sessao.CreateCriteria<Fornecedor>().Add(Restrictions.IdEq(cartao.IdFornecedorRedeAdministradora)).
-				SetProjection(Extensions.SetAlias("this.NumeroCPFCNPJ")).UniqueResult<string>();
+				SetProjection(Data.Extensions.SetAlias("this.NumeroCPFCNPJ")).UniqueResult<string>();
 		}
 
         /// <summary>
@@ -2136,7 +2136,7 @@ namespace Melnorel.RenlaZa.Business
 				{
 					// Leaving the grid asks msgConfirmacaoCancelamento. No reopens it; yes ends
 					// the loop with nothing saved.
-					if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(msgConfirmacaoCancelamento))
+					if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(msgConfirmacaoCancelamento, TiposMensagem.Pergunta))
 						refazerMenssagemONeeded = true;
 					else
 					{
@@ -2176,7 +2176,7 @@ namespace Melnorel.RenlaZa.Business
                         // msgConfirmacaoValoresZerados; declining reopens the grid.
                         if (quantidadePagamentosTotal == 0)
                         {
-                            if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(msgConfirmacaoValoresZerados))
+                            if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(msgConfirmacaoValoresZerados, TiposMensagem.Pergunta))
                                 refazerMenssagemONeeded = true;
                         }
                     }

@@ -188,7 +188,7 @@ namespace Melnorel.RenlaZa.Business
                                 {
                                     if (pessoa.Prazo != null && pessoa.Prazo.Id > 0)
                                     {
-                                        if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(pessoa.Codigo.ToString() + " - " + pessoa.Nome + "\r\n\r\nEsse " + tipoPessoa + " não está autorizado a utilizar Notas a Prazo, devido à sua situação de crédito.\r\nApenas outras formas de pagamento serão aceitas (Dinheiro, Cheque ou Cartão).\r\n\r\nDeseja continuar?"))
+                                        if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(pessoa.Codigo.ToString() + " - " + pessoa.Nome + "\r\n\r\nEsse " + tipoPessoa + " não está autorizado a utilizar Notas a Prazo, devido à sua situação de crédito.\r\nApenas outras formas de pagamento serão aceitas (Dinheiro, Cheque ou Cartão).\r\n\r\nDeseja continuar?", TiposMensagem.Pergunta))
                                         {
                                             return false;
                                         }
@@ -266,7 +266,7 @@ namespace Melnorel.RenlaZa.Business
                                 {
                                     if (pessoa.Prazo != null && pessoa.Prazo.Id > 0)
                                     {
-                                        if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(pessoa.Codigo.ToString() + " - " + pessoa.Nome + "\r\n\r\nEsse " + tipoPessoa + " não está autorizado a utilizar Notas a Prazo, devido à sua situação de crédito.\r\nApenas outras formas de pagamento serão aceitas (Dinheiro, Cheque ou Cartão).\r\n\r\nDeseja continuar?"))
+                                        if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(pessoa.Codigo.ToString() + " - " + pessoa.Nome + "\r\n\r\nEsse " + tipoPessoa + " não está autorizado a utilizar Notas a Prazo, devido à sua situação de crédito.\r\nApenas outras formas de pagamento serão aceitas (Dinheiro, Cheque ou Cartão).\r\n\r\nDeseja continuar?", TiposMensagem.Pergunta))
                                         {
                                             return false;
                                         }
@@ -364,7 +364,7 @@ namespace Melnorel.RenlaZa.Business
                                                     pessoa.Codigo.ToString() + " - " + pessoa.Nome +
                                                     "\r\n\r\nA data limite de crédito de Notas a Prazo desse " + tipoPessoa +
                                                     " expirou em " + dtBloq.ToShortDateString() +
-                                                    ".\r\nNão será permitido realizar o pagamento com Nota a Prazo.\r\n\r\nDeseja continuar?"))
+                                                    ".\r\nNão será permitido realizar o pagamento com Nota a Prazo.\r\n\r\nDeseja continuar?", TiposMensagem.Pergunta))
                                             {
                                                 return false;
                                             }
@@ -504,7 +504,7 @@ namespace Melnorel.RenlaZa.Business
                                             "\r\n\r\nA data limite de crédito de cheques desse " + tipoPessoa +
                                             " expirou em " + dtBloq.ToShortDateString() +
                                             ".\r\nFavor entrar em contato com o escritório para atualizar o cadastro do " +
-                                            tipoPessoa + ".\r\nNão está autorizado o pagamento com cheques.\r\n\r\nDeseja continuar?"))
+                                            tipoPessoa + ".\r\nNão está autorizado o pagamento com cheques.\r\n\r\nDeseja continuar?", TiposMensagem.Pergunta))
                                         {
                                             return false;
                                         }
@@ -615,7 +615,7 @@ namespace Melnorel.RenlaZa.Business
                     {
                         if (clienteExigeCarteiraAVista)
                         {
-                            if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(placa + "\r\n\r\nEsse veículo não está autorizado a utilizar Notas a Prazo, devido à sua situação de crédito.\r\nApenas outras formas de pagamento serão aceitas (Dinheiro, Cheque ou Cartão).\r\n\r\nDeseja continuar?"))
+                            if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(placa + "\r\n\r\nEsse veículo não está autorizado a utilizar Notas a Prazo, devido à sua situação de crédito.\r\nApenas outras formas de pagamento serão aceitas (Dinheiro, Cheque ou Cartão).\r\n\r\nDeseja continuar?", TiposMensagem.Pergunta))
                             {
                                 return false;
                             }
@@ -661,7 +661,7 @@ namespace Melnorel.RenlaZa.Business
                                 {
                                     if (clienteExigeCarteiraAVista)
                                     {
-                                        if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(placa + "\r\n\r\nA data limite de crédito de Notas a Prazo desse veículo expirou em " + dtBloq.ToShortDateString() + ".\r\nNão será permitido realizar o pagamento a prazo.\r\n\r\nDeseja continuar?"))
+                                        if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(placa + "\r\n\r\nA data limite de crédito de Notas a Prazo desse veículo expirou em " + dtBloq.ToShortDateString() + ".\r\nNão será permitido realizar o pagamento a prazo.\r\n\r\nDeseja continuar?", TiposMensagem.Pergunta))
                                         {
                                             return false;
                                         }

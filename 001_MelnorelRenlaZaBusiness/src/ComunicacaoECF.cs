@@ -273,7 +273,7 @@ namespace Melnorel.RenlaZa.Business
 
 			// ControleECF may set the ref flag when it finds a situation that requires restarting
 			// the application; the flag reaches the caller through the out parameter.
-			return ControleECF.Inicializar(ref requerReinicializacaoSistema);
+			return ControleECF.Inicializar(out requerReinicializacaoSistema);
 		}
 
 		///<summary>

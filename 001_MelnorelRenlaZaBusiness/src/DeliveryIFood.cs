@@ -726,7 +726,7 @@ namespace Melnorel.RenlaZa.Business
                     listaAcks.Add(ack);
                 }
 
-                HttpRequest.Post<TokenResponse>(urlAck, listaAcks, TiposLog.Integracao, true, null, headerInfos, false);
+                HttpRequest.Post<TokenResponse>(urlAck, listaAcks, TiposLog.Integracao, true, null, headerInfos);
             }
         }
 

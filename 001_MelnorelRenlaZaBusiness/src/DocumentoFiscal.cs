@@ -423,5 +423,16 @@ namespace Melnorel.RenlaZa.Business
 
             return TiposDocumentoFiscal.ECF;
         }
+
+        /// <summary>
+        /// Obtém o XML do documento fiscal eletrônico da venda (gravado no documento fiscal); vazio se a venda não tiver documento fiscal.
+        /// </summary>
+        public static string ObterArquivoXmlDocumentoFiscal(Data.Venda venda)
+        {
+            if (venda == null || venda.DocumentoFiscal == null)
+                return string.Empty;
+
+            return venda.DocumentoFiscal.XML;
+        }
     }
 }

@@ -110,7 +110,7 @@ namespace Melnorel.RenlaZa.Business
                 .Add(Restrictions.IdEq(id));
 
             // Loads the ticket together with the next level of related objects.
-            Data.FichaPreConta ficha = DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Data.FichaPreConta>(Sistema.Sessao, criteria, NiveisCarregamentoEmLote.CarregarProximoNivel);
+            Data.FichaPreConta ficha = DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Data.FichaPreConta>(Sistema.Sessao, criteria, (int)NiveisCarregamentoEmLote.CarregarProximoNivel);
 
             return ficha;
         }
@@ -216,7 +216,7 @@ namespace Melnorel.RenlaZa.Business
             // Only one row is fetched, even when several candidate forms match different tickets.
             criteria.SetMaxResults(1);
 
-            Data.FichaPreConta ficha = DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Data.FichaPreConta>(Sistema.Sessao, criteria, NiveisCarregamentoEmLote.CarregarProximoNivel);
+            Data.FichaPreConta ficha = DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Data.FichaPreConta>(Sistema.Sessao, criteria, (int)NiveisCarregamentoEmLote.CarregarProximoNivel);
 
             return ficha;
         }
@@ -473,7 +473,7 @@ namespace Melnorel.RenlaZa.Business
                 .SetMaxResults(1);
 
             return DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Data.FichaPreConta>(Sistema.Sessao,
-                criteria, NiveisCarregamentoEmLote.CarregarApenasObjetosPrincipal);
+                criteria, (int)NiveisCarregamentoEmLote.CarregarApenasObjetosPrincipal);
         }
 
         /// <summary>
@@ -495,7 +495,7 @@ namespace Melnorel.RenlaZa.Business
                 .SetMaxResults(1);
 
             return DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Data.FichaPreConta>(Sistema.Sessao,
-                criteria, NiveisCarregamentoEmLote.CarregarApenasObjetosPrincipal);
+                criteria, (int)NiveisCarregamentoEmLote.CarregarApenasObjetosPrincipal);
         }
 
         /// <summary>

@@ -30,7 +30,7 @@ namespace Melnorel.RenlaZa.Business
 		public static void EnviarOrdemProducao(Data.FichaPreConta fichaPreConta, ref List<ComandoBD> comandosBD)
 		{
 			FilaImpressao filaImpressao = null;
-			IDictionary<FilaImpressao, ISet<ItemPreConta>> dicionarioFilasOrdemProducao = new Dictionary<FilaImpressao, ISet<ItemPreConta>>();
+			IDictionary<FilaImpressao, Iesi.Collections.Generic.ISet<ItemPreConta>> dicionarioFilasOrdemProducao = new Dictionary<FilaImpressao, Iesi.Collections.Generic.ISet<ItemPreConta>>();
 			IList<OrdemProducao> listaNovasOrdensProducao = new List<OrdemProducao>();
 
 			int numeroOrdemProducao = 0;
@@ -509,7 +509,7 @@ namespace Melnorel.RenlaZa.Business
 
 				// The prompt shows quantity, unit and description, pre-fills the current note and
 				// accepts 0 to 50 characters.
-				retorno = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico("Observação/Preferência", string.Format("{0} {1} {2}\r\n\r\nDigite a observação/preferência para esse item", itemVenda.Quantidade, itemVenda.SiglaUnidadeMedida, itemVenda.DescricaoItem), minimo: 0, maximo: 50, ignorarTeclado: true, validarAlfa: false, valor: itemVenda.Observacao ?? string.Empty); 
+				retorno = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico("Observação/Preferência", string.Format("{0} {1} {2}\r\n\r\nDigite a observação/preferência para esse item", itemVenda.Quantidade, itemVenda.SiglaUnidadeMedida, itemVenda.DescricaoItem), numeroMinimoDigitos: 0, numeroMaximoDigitos: 50, apresentarJanela: true, permitirVoltarPasso: false, conteudoSugerido: itemVenda.Observacao ?? string.Empty); 
 
 				if (retorno.Resultado == TiposRetornoComunicacaoUsuario.OK)
 				{
@@ -673,7 +673,7 @@ namespace Melnorel.RenlaZa.Business
 			string label = isModoMesa ? "Informe o número da mesa referente a essa pré-conta" : "Digite a observação para essa pré-conta";
 			// Accepts 0 to 35 characters, pre-filled with the current note.
 			var retorno = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico(caption,
-				label, minimo: 0, maximo: 35, ignorarTeclado: true, validarAlfa: false, valor: PDV.VendaAtual.ObservacaoPreConta ?? string.Empty);
+				label, numeroMinimoDigitos: 0, numeroMaximoDigitos: 35, apresentarJanela: true, permitirVoltarPasso: false, conteudoSugerido: PDV.VendaAtual.ObservacaoPreConta ?? string.Empty);
 
 			if (retorno.Resultado == TiposRetornoComunicacaoUsuario.OK)
 			{

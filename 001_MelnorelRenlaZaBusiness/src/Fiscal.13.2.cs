@@ -279,7 +279,7 @@ namespace Melnorel.RenlaZa.Business
                     // Each tab becomes a sale, is paid in cash and is finalized. The first failure
                     // stops the remaining tabs, but only a failure to convert the tab changes the
                     // return value.
-                    finalizarVendaPreContasOk = PreConta.EfetivarVendaPreConta(ficha);
+                    finalizarVendaPreContasOk = PreConta.EfetivarVendaPreConta(ficha, out _, out _);
 
                     if (!finalizarVendaPreContasOk)
                     {

@@ -80,6 +80,25 @@ namespace Melnorel.RenlaZa.Business
             return null;
         }
 
+        private static string obterNomeArquivoXML_PAFECF(TiposArquivoXmlPAF tipoArquivoXmlPAF, XDocument xmlDoc)
+        {
+            if (tipoArquivoXmlPAF == TiposArquivoXmlPAF.PAFECFEstoqueMensal)
+            {
+                // The document must contain a DataReferencia element; if it is absent,
+                // FirstOrDefault returns null and reading Value throws.
+                return string.Format("EstoqueMensal-{0}.xml", xmlDoc.Descendants("DataReferencia").FirstOrDefault().Value);
+            }
+            else if (tipoArquivoXmlPAF == TiposArquivoXmlPAF.PAFECFReducaoZ)
+            {
+                return string.Format("ReducaoZ-{0}-{1}.xml", xmlDoc.Descendants("NumeroFabricacao").FirstOrDefault().Value, xmlDoc.Descendants("DataReferencia").FirstOrDefault().Value);
+            }
+            else
+            {
+                // Unknown types yield no name.
+                return null;
+            }
+        }
+
         /// <summary>
         /// Chooses the endpoint. An empty result means nothing is transmitted, and enviarArquivoPAF
         /// then reports success without sending anything.

@@ -69,6 +69,45 @@ namespace Melnorel.RenlaZa.Business
         public int IdIndicadorInsercao { get; set; }
         public string NomeGeneratorID { get; set; }
         public string NomeObjetoPlural { get; set; }
+
+        /// <summary>
+        /// Tabelas controladas; o valor é gravado em IdTabela (TabelaId) e percorrido de 1 em 1 pela atualização gradual dos hash codes.
+        /// </summary>
+        public enum TipoPrincipalDadosRelacionados
+        {
+            Produtos = 1,
+            Servicos = 2,
+            Combustiveis = 3,
+            TiposCombustiveis = 4,
+            PrecosCombustiveis = 5,
+            Vendas = 6,
+            ItensVendas = 7,
+            Empresas = 8,
+            ECFs = 9,
+            EstoqueDiarioProdutos = 10,
+            EstoqueDiarioCombustiveis = 11,
+            ReducoesZ = 12,
+            TotalizadoresParciaisReducaoZ = 13,
+            NotasFiscaisManuais = 14,
+            ItensNotasFiscaisManuais = 15,
+            DocumentosEmitidosECF = 16,
+            Pagamentos = 17,
+            FormasPagamento = 18,
+            Pessoas = 19,
+            ClientesAvulsos = 20,
+            Receitas = 21,
+            Quitacoes = 22,
+            Abastecimentos = 23,
+            Sangrias = 24,
+            Suprimentos = 25,
+            Despesas = 26,
+            EstoqueProdutos = 27,
+            BicosAbastecimento = 28,
+            ManutencaoBicoBomba = 29,
+            ContasClientes = 30,
+            ItensContasClientes = 31,
+            FichasComandasPreContas = 32,
+        }
     }
 
     public class ControleInclusoesExclusoesTransacao

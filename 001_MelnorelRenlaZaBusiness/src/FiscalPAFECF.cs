@@ -195,7 +195,7 @@ namespace Melnorel.RenlaZa.Business
 		/// Applies the same matching rules as the query to a list already in memory and returns the
 		/// first match, or null for an empty list or no match.
 		/// </summary>
-		private static ControleAlteracaoDados encontrarControleAlteracaoDadosEmLista(List<ControleAlteracaoDados> controlesAlteracaoDados, Type tipo, DateTime data, Data.ECF ecf)
+		private static ControleAlteracaoDados encontrarControleAlteracaoDadosEmLista(List<ControleAlteracaoDados> controlesAlteracaoDados, Type tipo, DateTime data, Data.ECF ecf = null)
 		{
 			if (controlesAlteracaoDados.IsNullOrEmpty())
 				return null;

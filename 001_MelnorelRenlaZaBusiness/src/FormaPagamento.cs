@@ -35,12 +35,12 @@ namespace Melnorel.RenlaZa.Business
         {
             // The rows are read ordered by the "Ordem" column, which is the order the cached
             // defaults keep.
-            List<Data.FormaPagamento> formasPgto = DAO.RecuperarLista<Data.FormaPagamento>("Ordem");
+            List<Data.FormaPagamento> formasPgto = DAO.RecuperarLista<Data.FormaPagamento>("Ordem", null);
 
             // Rows that were just inserted are not in the first list, so the list is read again
             // only when at least one insert or update ran.
             if (atualizarFormasPagamento(formasPgto))
-                formasPgto = DAO.RecuperarLista<Data.FormaPagamento>("Ordem");
+                formasPgto = DAO.RecuperarLista<Data.FormaPagamento>("Ordem", null);
 
             // The cache is rebuilt from scratch on each call. A row enters it only when its Id
             // equals the integer value of some ClassesFormaPagamento member, which holds for the
@@ -690,7 +690,7 @@ namespace Melnorel.RenlaZa.Business
             // The operator must agree before the password prompt opens; declining refuses the
             // change.
             if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("O valor do troco (" + valorShowCartao.ToString("c") + ") ultrapassa o valor máximo permitido de troco para cartão (" +
-                    limiteMaximoTrocoCartao.ToString("c") + ")\r\n\r\nDeseja obter a liberação desse troco através da senha de um usuário autorizado?"))
+                    limiteMaximoTrocoCartao.ToString("c") + ")\r\n\r\nDeseja obter a liberação desse troco através da senha de um usuário autorizado?", TiposMensagem.Pergunta))
             {
                 return false;
             }
@@ -737,7 +737,7 @@ namespace Melnorel.RenlaZa.Business
             }
 
             if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("O valor do troco (" + valorShowCheque.ToString("c") + ") ultrapassa o valor máximo permitido de troco para cheques (" +
-                    limiteMaximoTrocoCheque.ToString("c") + ")" + "\r\n\r\nDeseja obter a liberação desse troco através da senha de um usuário autorizado?"))
+                    limiteMaximoTrocoCheque.ToString("c") + ")" + "\r\n\r\nDeseja obter a liberação desse troco através da senha de um usuário autorizado?", TiposMensagem.Pergunta))
             {
                 return false;
             }

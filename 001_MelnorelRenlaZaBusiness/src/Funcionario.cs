@@ -162,7 +162,7 @@ namespace Melnorel.RenlaZa.Business
             var colunas = new List<ColunaGridSelecao>();
             colunas.Add(new ColunaGridSelecao() { Propriedade = "Codigo", Descricao = "Código", LarguraMinima = 45, TipoCampo = TiposCampoPesquisa.NumeroInteiro });
             colunas.Add(new ColunaGridSelecao() { Propriedade = "Nome", Descricao = "Nome", LarguraMinima = 300, TipoCampo = TiposCampoPesquisa.Texto });
-            var retornoComunicacaoUsuario = CacheDados.ComunicacaoUsuario.ApresentarGridSelecao(titulo, colunas, funcs, instrucao, true, 1);
+            var retornoComunicacaoUsuario = CacheDados.ComunicacaoUsuario.ApresentarGridSelecao(titulo, colunas, funcs, instrucao, true, 1, null);
 
             if (retornoComunicacaoUsuario.Resultado != TiposRetornoComunicacaoUsuario.Confirmar)
                 return null;

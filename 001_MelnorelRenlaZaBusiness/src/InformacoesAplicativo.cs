@@ -61,7 +61,7 @@ namespace Melnorel.RenlaZa.Business
                 Criptografia s = new Criptografia();
                 Byte[] buffer = c.CompactarObjeto(softwareHouse);
                 Byte[] buffer2 = null;
-                s.Criptografar(Constantes.ChaveCriptografiaRegistro, buffer, ref buffer2);
+                s.Criptografar(Constantes.ChaveCriptografiaRegistro, buffer, out buffer2);
                 // FileMode.Create replaces any existing file.
                 using (FileStream arq = new FileStream(arquivo, FileMode.Create, FileAccess.Write))
                 {

@@ -425,7 +425,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     codigoNCM = Util.SubstringEx(iv.Combustivel.CodigoNCM, 8);
                 }
-                string cfop = Util.SubstringEx(Fiscal.ObterCFOPItemVenda(iv, informouUFCliente), 4);
+                string cfop = Util.SubstringEx(Fiscal.ObterCFOPItemVenda(iv, informouUFCliente, false, false), 4);
                 string unidade = Util.RemoverAcentos(Util.SubstringEx(iv.SiglaUnidadeMedida, 6));
 
                 string descricaoItem = Util.RemoverAcentos(Util.SubstringEx(iv.DescricaoItem, 120));

@@ -39,7 +39,7 @@ namespace Melnorel.RenlaZa.Business
 
             // The CST text returned here must have at least three characters. Only positions 1 and
             // 2 are kept as the tax situation code, so "000" becomes "00" and "060" becomes "60".
-            string cst = Fiscal.ObterCSTItemNF(isProduto ? iv.Produto.CT : iv.Combustivel.CT);
+            string cst = Fiscal.ObterCSTItemNF(isProduto ? iv.Produto.CT : iv.Combustivel.CT, isProduto ? iv.Produto.CTO : iv.Combustivel.CTO);
 
             cst = cst.Substring(1, 2);
 

@@ -459,6 +459,34 @@ namespace Melnorel.RenlaZa.Business
             return string.Empty;
         }
 
+        internal static List<int> ObterIDsNotasEmSituacaoAlerta()
+        {
+            List<int> idsEmSituacaoAlerta = new List<int>();
+
+            if (notasContingenciaOffline != null)
+                idsEmSituacaoAlerta.AddRange(notasContingenciaOffline.Values.Where(n => n.SituacaoAlertaContingenciaOffline).Select(n => n.Id));
+            if (notasContingenciaOnline != null)
+                idsEmSituacaoAlerta.AddRange(notasContingenciaOnline.Values.Where(n => n.SituacaoAlertaContingenciaOnline).Select(n => n.Id));
+            if (!Util.IsNullOrEmpty(idsNotasEventosContingenciaRejeitados))
+                idsEmSituacaoAlerta.AddRange(idsNotasEventosContingenciaRejeitados);
+
+            idsEmSituacaoAlerta = idsEmSituacaoAlerta.Distinct().ToList();
+            idsEmSituacaoAlerta.Sort();
+
+            return idsEmSituacaoAlerta;
+        }
+
+        public static void AtualizarListaPublicaIDsNotasEmSituacaoAlerta()
+        {
+            CacheDados.IDsNotasEventosContingenciaRejeitados_NFCe = idsNotasEventosContingenciaRejeitados;
+
+            CacheDados.IDsNotasAlertaTempoContingencia_NFCe = new List<int>();
+            if (notasContingenciaOffline != null)
+                CacheDados.IDsNotasAlertaTempoContingencia_NFCe.AddRange(notasContingenciaOffline.Values.Where(n => n.SituacaoAlertaContingenciaOffline).Select(n => n.Id));
+            if (notasContingenciaOnline != null)
+                CacheDados.IDsNotasAlertaTempoContingencia_NFCe.AddRange(notasContingenciaOnline.Values.Where(n => n.SituacaoAlertaContingenciaOnline).Select(n => n.Id));
+        }
+
         private static void verificarExistenciaSituacaoAlerta(out bool existemNotasEmSituacaoAlertaContingenciaOffline, out bool existemNotasEmSituacaoAlertaContingenciaOnline, out bool existemNotasContendoEventosEmContingenciaRejeitados)
         {
             existemNotasEmSituacaoAlertaContingenciaOffline = notasContingenciaOffline.Values.Any(n => n.SituacaoAlertaContingenciaOffline);

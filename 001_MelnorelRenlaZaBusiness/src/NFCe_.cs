@@ -19,6 +19,9 @@ namespace Melnorel.RenlaZa.Business
     {
         public static bool PermiteAcobertarNFCe { get; set; }
         public static ModelosImpressaoDanfeNFCe ModeloImpressaoDanfeSelecionado { get; set; }
+        public static bool NT2020006Ativa { get; set; }
+        public static bool NT2020006v120Ativa { get; set; }
+        public static bool NT2023004V111Ativa { get; set; }
 
         public static ResultadoMetodo Inicializar(out bool requerReinicializacaoSistema)
         {

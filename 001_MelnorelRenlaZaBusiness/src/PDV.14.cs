@@ -182,7 +182,7 @@ namespace Melnorel.RenlaZa.Business
 
                                 flagCreditoPrazo = false;
                             }
-                            else if (!ComunicacaoUsuario.ApresentarMensagemSimNao(String.Format("{0} - {1}", produto.Id, produto.Descricao) + "\r\n" + "\r\n" + "Esse " + contexto + " não está autorizado a comprar produtos da loja a prazo." + "\r\n" + "Se confirmar a venda desse produto, só serão aceitas outras formas de pagamento para esta venda (Dinheiro, Cheque e Cartão)." + "\r\n" + "\r\n" + "Deseja continuar?"))
+                            else if (!ComunicacaoUsuario.ApresentarMensagemSimNao(String.Format("{0} - {1}", produto.Id, produto.Descricao) + "\r\n" + "\r\n" + "Esse " + contexto + " não está autorizado a comprar produtos da loja a prazo." + "\r\n" + "Se confirmar a venda desse produto, só serão aceitas outras formas de pagamento para esta venda (Dinheiro, Cheque e Cartão)." + "\r\n" + "\r\n" + "Deseja continuar?", TiposMensagem.Pergunta))
                                 return false;
                         }
                         catch (Exception EX)
@@ -603,7 +603,7 @@ namespace Melnorel.RenlaZa.Business
                     {
                         if (!validacaoParaGeracaoVendaAutomatica)
                         {
-                            if (!ComunicacaoUsuario.ApresentarMensagemSimNao(venda.Cliente.Nome + "\r\n\r\nEsse cliente está autorizado a abastecer apenas em bicos com preço a prazo.\r\nSe continuar, só serão aceitas outras formas de pagamento para esta venda (Dinheiro, Cheque ou Cartão).\r\n\r\nDeseja continuar?"))
+                            if (!ComunicacaoUsuario.ApresentarMensagemSimNao(venda.Cliente.Nome + "\r\n\r\nEsse cliente está autorizado a abastecer apenas em bicos com preço a prazo.\r\nSe continuar, só serão aceitas outras formas de pagamento para esta venda (Dinheiro, Cheque ou Cartão).\r\n\r\nDeseja continuar?", TiposMensagem.Pergunta))
                                 return false;
 
                             flagCreditoPrazo = true;

@@ -124,7 +124,7 @@ namespace Melnorel.RenlaZa.Business
             }
             else
             {
-                if (pessoa.LerParametro(EnumParametrosAdicionaisCliente.Cliente_Tipo_Faturamento) == "2")
+                if (pessoa.LerParametro((int)EnumParametrosAdicionaisCliente.Cliente_Tipo_Faturamento) == "2")
                     faturamento = true;
             }
 

@@ -329,7 +329,7 @@ namespace Melnorel.RenlaZa.Business
                 // Changes are saved only for a started sale. The save is skipped when a client is
                 // given with no conveniado and the client's NaoGerarMovimentacoesPDV parameter
                 // reads "s" after trimming and lower-casing.
-                if( VendaAtual.Iniciada && ( cliente == null || conveniado != null || cliente.LerParametro( ParametrosPessoa.NaoGerarMovimentacoesPDV ).ToLower().Trim() != "s" ) )
+                if( VendaAtual.Iniciada && ( cliente == null || conveniado != null || cliente.LerParametro( (int)ParametrosPessoa.NaoGerarMovimentacoesPDV ).ToLower().Trim() != "s" ) )
                 {
                     // Caso a venda esteja iniciada, atualiza as informações no banco de dados
                     DAO.Salvar( VendaAtual );

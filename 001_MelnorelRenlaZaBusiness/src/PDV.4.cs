@@ -156,7 +156,7 @@ namespace Melnorel.RenlaZa.Business
 
 								// A failed SiTef cancellation undoes pending CliSiTef transactions
 								// and refuses to cancel the sale.
-								if (!TEF.RealizarTransacaoSiTef(ConjuntoTransacoesCliSiTef, 0.0d, FuncoesTEF.Cancelamento))
+								if (!TEF.RealizarTransacaoSiTef(ConjuntoTransacoesCliSiTef, 0.0d, FuncoesTEF.Cancelamento, null))
 								{
 									CancelarPendenciasCliSiTef();
 									CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível estornar o pagamento TEF, portanto não é permitido cancelar a venda", TiposMensagem.Atencao);

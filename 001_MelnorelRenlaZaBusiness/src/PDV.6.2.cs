@@ -871,7 +871,7 @@ namespace Melnorel.RenlaZa.Business
                     {
                         if(stage == 1)
                         {
-                            resultado = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("Crediário", "Número de parcelas", false, 0, 1, 12, 1, 2, false, false, numeroParcelas);
+                            resultado = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("Crediário", "Número de parcelas", false, 0, 1, 12, 1, 2, false, false, numeroParcelas, false);
 
                             if(resultado.Resultado == TiposRetornoComunicacaoUsuario.Sucesso)
                             {
@@ -891,7 +891,7 @@ namespace Melnorel.RenlaZa.Business
 
                         if(stage == 2)
                         {
-                            resultado = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("Crediário", "Dias entre as parcelas", false, 0, 1, 30, 1, 2, false, true, periodicidade);
+                            resultado = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("Crediário", "Dias entre as parcelas", false, 0, 1, 30, 1, 2, false, true, periodicidade, false);
                             if(resultado.Resultado == TiposRetornoComunicacaoUsuario.Sucesso)
                             {
                                 periodicidade = Convert.ToInt32((resultado.Conteudo));

@@ -83,7 +83,7 @@ namespace Melnorel.RenlaZa.Business
             List<Data.Cheque> listCheques = null;
             Data.Requisicao requisicao = null;
             List<Data.CartaFrete> cartasFrete = null;
-            ISet<ParcelaCrediario> parcelas = new OrderedSet<ParcelaCrediario>();
+            Iesi.Collections.Generic.ISet<ParcelaCrediario> parcelas = new OrderedSet<ParcelaCrediario>();
 
 
             // Callers pass false here to skip the operation-level check on the payment class.
@@ -194,7 +194,7 @@ namespace Melnorel.RenlaZa.Business
                             repetirSolicitacaoParcelas = false;
 
                             // The prompt accepts 1 to 24 instalments and defaults to 1.
-                            retornoComunicacao = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("Pagamento com Cartão POS", "Informe o número de parcelas", false, 0, 1, 24, 1, 2, true, false, 1);
+                            retornoComunicacao = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("Pagamento com Cartão POS", "Informe o número de parcelas", false, 0, 1, 24, 1, 2, true, false, 1, false);
                             if (retornoComunicacao.Resultado != TiposRetornoComunicacaoUsuario.OK)
                             {
                                 if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Deseja realmente cancelar o pagamento com cartão?", TiposMensagem.Pergunta))
@@ -1201,7 +1201,7 @@ namespace Melnorel.RenlaZa.Business
                             // The prompt allows 1 to 12, and the profile limits are applied after
                             // it. For example, a fuel sale with a fuel maximum of 3 and an entry
                             // of 5 shows the warning and stays on step 1.
-                            retornoInformarPlacaVeiculo = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("Crediário", "Número de parcelas", false, 0, 1, 12, 1, 2, false, false, numeroParcelasCrediario);
+                            retornoInformarPlacaVeiculo = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("Crediário", "Número de parcelas", false, 0, 1, 12, 1, 2, false, false, numeroParcelasCrediario, false);
                             if (retornoInformarPlacaVeiculo.Resultado == TiposRetornoComunicacaoUsuario.OK)
                             {
                                 numeroParcelasCrediario = Convert.ToInt32(retornoInformarPlacaVeiculo.Conteudo);
@@ -1220,7 +1220,7 @@ namespace Melnorel.RenlaZa.Business
                         {
                             // The interval is limited to 1 to 30 days both by the prompt and by
                             // the check below.
-                            retornoInformarPlacaVeiculo = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("Crediário", "Dias entre as parcelas", false, 0, 1, 30, 1, 2, false, true, prazoParcelasCrediario);
+                            retornoInformarPlacaVeiculo = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("Crediário", "Dias entre as parcelas", false, 0, 1, 30, 1, 2, false, true, prazoParcelasCrediario, false);
                             if (retornoInformarPlacaVeiculo.Resultado == TiposRetornoComunicacaoUsuario.OK)
                             {
                                 prazoParcelasCrediario = Convert.ToInt32(retornoInformarPlacaVeiculo.Conteudo);

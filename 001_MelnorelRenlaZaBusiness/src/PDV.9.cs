@@ -1751,9 +1751,9 @@ namespace Melnorel.RenlaZa.Business
             if (ConjuntoTransacoesDTEF != null && !ConjuntoTransacoesDTEF.Transacoes.IsNullOrEmpty())
             {
                 if (QuitacaoAtual != null && QuitacaoAtual.OcorreuErroImpressaoComprovante)
-                    TEF.FinalizarConjuntoTransacoesDTEF(ConjuntoTransacoesDTEF);
+                    TEF.FinalizarConjuntoTransacoesDTEF(ConjuntoTransacoesDTEF, false);
                 else
-                    TEF.TratarImpressaoComprovantesDTEF(ConjuntoTransacoesDTEF);
+                    TEF.TratarImpressaoComprovantesDTEF(ConjuntoTransacoesDTEF, false);
 
                 ConjuntoTransacoesDTEF = null;
             }
@@ -1761,9 +1761,9 @@ namespace Melnorel.RenlaZa.Business
             if (ConjuntoTransacoesAuttar != null && !ConjuntoTransacoesAuttar.Transacoes.IsNullOrEmpty())
             {
                 if (QuitacaoAtual != null && QuitacaoAtual.OcorreuErroImpressaoComprovante)
-                    TEF.FinalizarConjuntoTransacoesAuttar(ConjuntoTransacoesAuttar);
+                    TEF.FinalizarConjuntoTransacoesAuttar(ConjuntoTransacoesAuttar, false);
                 else
-                    TEF.TratarImpressaoComprovantesAuttar(ConjuntoTransacoesAuttar);
+                    TEF.TratarImpressaoComprovantesAuttar(ConjuntoTransacoesAuttar, false);
 
                 ConjuntoTransacoesAuttar = null;
             }
@@ -1771,9 +1771,9 @@ namespace Melnorel.RenlaZa.Business
             if (ConjuntoTransacoesQRBeltaro != null && !ConjuntoTransacoesQRBeltaro.Transacoes.IsNullOrEmpty())
             {
                 if (QuitacaoAtual != null && QuitacaoAtual.OcorreuErroImpressaoComprovante)
-                    QrBeltaro.FinalizarConjuntoTransacoesQRBeltaro(VendaAtual.Guid.ToString(), ConjuntoTransacoesQRBeltaro);
+                    QrBeltaro.FinalizarConjuntoTransacoesQRBeltaro(VendaAtual.Guid.ToString(), ConjuntoTransacoesQRBeltaro, false);
                 else
-                    QrBeltaro.TratarImpressaoComprovantes(VendaAtual.Guid.ToString(), ConjuntoTransacoesQRBeltaro);
+                    QrBeltaro.TratarImpressaoComprovantes(VendaAtual.Guid.ToString(), ConjuntoTransacoesQRBeltaro, false);
 
                 ConjuntoTransacoesQRBeltaro = null;
             }
@@ -1782,7 +1782,7 @@ namespace Melnorel.RenlaZa.Business
             if (!(VendaAtual.Iniciada && VendaAtual.TipoOrigemVenda == TiposOrigemVenda.Autoatendimento))
             {
                 if(houvePagamentoTEF)
-                    TEF.TratarImpressaoComprovantesTEFDiscado();
+                    TEF.TratarImpressaoComprovantesTEFDiscado(false);
             }
 
             TEF.TratarImpressaoComprovantesSeiconOperacaoAtual();
@@ -1824,7 +1824,7 @@ namespace Melnorel.RenlaZa.Business
                         string textoSemRodape = Venda.DefinirTextoComplementarCupom(VendaAtual, false, true, false, false, false, false, true);
                         EnvioEmail.CriarTarefaEnvioEmail(false, "Venda a Prazo", "Aviso de Venda a Prazo", true, null, textoSemRodape,
                             LeituraPerfis.LerValorPerfilGenerico(Data.Enum.PerfisLogicos.EnderecoEmailVendaPrazo), VendaAtual.DataHoraInicioOperacaoCPU, VendaAtual.Caixa.NumeroPDV, (int)VendaAtual.NumeroDocumentoFiscal,
-                            venda: VendaAtual, finalidade: Data.Enum.FinalidadesEnvioEmail.VendaPrazo);
+                            textoParaPDFAnexo: null, nomeArquivoPDFAnexo: null, venda: VendaAtual, finalidade: Data.Enum.FinalidadesEnvioEmail.VendaPrazo, envioPosteriorSolicitadoPeloUsuario: false);
                     }
 
                     // ViasImprimirPagAPrazo only switches the extra copies on;
@@ -1863,7 +1863,7 @@ namespace Melnorel.RenlaZa.Business
                                     Coo = (int)VendaAtual.DocumentoFiscal.NumeroIdentificacaoDocumento,
                                     DescricaoFormaPagamento = FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.Cheque).DescricaoECF,
                                     Valor = VendaAtual.ValorTotalLiquido
-                                }))
+                                }, false))
                                 {
                                     ComunicacaoECF.ImprimirTextoEmComprovanteCreditoDebito(textoCompletoCupom);
                                     ComunicacaoECF.FecharComprovanteCreditoDebito();

@@ -383,7 +383,7 @@ namespace Melnorel.RenlaZa.Business
             // Id and Sigla columns are fetched.
             ConversorSiglaUnidadeMedida.UnidadesMedidaProduto = new Dictionary<int, string>();
             var unidadesMedida =
-                DAO.RecuperarLista<UnidadeMedida>(null, new List<string> {"Id", "Sigla"});
+                DAO.RecuperarLista<Data.UnidadeMedida>(null, new List<string> {"Id", "Sigla"});
             // A null or empty result leaves an empty dictionary; a repeated Id would make
             // Dictionary.Add throw.
             if (!Util.IsNullOrEmpty(unidadesMedida))

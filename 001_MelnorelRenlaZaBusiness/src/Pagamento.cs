@@ -711,7 +711,7 @@ namespace Melnorel.RenlaZa.Business
                         cf = cartasFreteTroca[iComprovante - 1];
 
                     if (cf != null)
-                        textoClienteVeiculo = Business.Venda.ObterTextoComprovante(cf.Cliente, cf.Motorista, cf.Placa, cf.KM, cf.Marca, true, cf.Horimetro);
+                        textoClienteVeiculo = Business.Venda.ObterTextoComprovante((Data.Cliente)cf.Cliente, cf.Motorista, cf.Placa, cf.KM, cf.Marca, true, cf.Horimetro);
                 }
 
                 if (!Util.IsNullOrTrimEmpty(textoClienteVeiculo))

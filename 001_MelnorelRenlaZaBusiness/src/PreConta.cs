@@ -1778,7 +1778,7 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         public static void TransferirItensEntrePreContas()
         {
-            RetornoComunicacaoUsuario ret = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico("Transferência de Itens Entre Contas", "Número da conta (ficha) de origem", 1, 20, true, false);
+            RetornoComunicacaoUsuario ret = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico("Transferência de Itens Entre Contas", "Número da conta (ficha) de origem", 1, 20, true, false, null);
 
             if (ret.Resultado != TiposRetornoComunicacaoUsuario.OK)
                 return;
@@ -1853,7 +1853,7 @@ namespace Melnorel.RenlaZa.Business
 
             if (continuar)
             {
-                ret = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico("Transferência de Itens Entre Contas", "Número da conta (ficha) de destino", 1, 20, true, false);
+                ret = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico("Transferência de Itens Entre Contas", "Número da conta (ficha) de destino", 1, 20, true, false, null);
                 if (ret.Resultado == TiposRetornoComunicacaoUsuario.OK)
                 {
                     // The destination is checked and taken the same way as the origin. Choosing

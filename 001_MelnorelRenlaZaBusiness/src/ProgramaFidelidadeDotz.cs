@@ -236,11 +236,11 @@ namespace Melnorel.RenlaZa.Business
 
             List<Data.ValorParametroIntegracaoSistema> valoresParametrosEncontrados = consultaParams.List<Data.ValorParametroIntegracaoSistema>().ToList();
 
-            string valorRetorno = obterValorParametroSegundoOrdemPrecedencia(valoresParametrosEncontrados, ParametrosIntegracaoSistema.Dotz_FatorConversaoPontuacao);
+            string valorRetorno = obterValorParametroSegundoOrdemPrecedencia(valoresParametrosEncontrados, (int)ParametrosIntegracaoSistema.Dotz_FatorConversaoPontuacao);
             fatorConversaoPontosDotz = Util.ToDouble((valorRetorno ?? string.Empty));
 
             //Obtendo o código da campanha, seguindo a hierarquia Produto/Grupo/Complexo x Combustíveis x Serviços x Empresa
-            valorRetorno = obterValorParametroSegundoOrdemPrecedencia(valoresParametrosEncontrados, ParametrosIntegracaoSistema.Dotz_IdentificadorCampanha);
+            valorRetorno = obterValorParametroSegundoOrdemPrecedencia(valoresParametrosEncontrados, (int)ParametrosIntegracaoSistema.Dotz_IdentificadorCampanha);
             codigoPromocaoDotz = Util.ToInt32(Util.ObterApenasNumeros((valorRetorno ?? string.Empty)));
         }
 

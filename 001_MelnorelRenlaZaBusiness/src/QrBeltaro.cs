@@ -2224,7 +2224,7 @@ namespace Melnorel.RenlaZa.Business
             ConsultaSituacaoPgtoQRBeltaroResponse consultaSituacaoPgtoQRBeltaroResponse = null;
             string mensagem = string.Empty;
             //Caso seja uma venda é um pagamento se não é uma quitação.
-            CacheDados.ComunicacaoUsuario.ExibirMensagemTela("Criando pagamento QR Beltaro", TiposMensagemTela.TipoMensagem2);
+            CacheDados.ComunicacaoUsuario.ExibirMensagemTela("Criando pagamento QR Beltaro", TiposMensagemTela.TipoMensagem2, false);
             //1)Inicia o pagamento com QR Beltaro
             ResultadoMetodo resultInicializacao = IniciarPagamentoQrBeltaro(venda, valor);
 
@@ -2239,7 +2239,7 @@ namespace Melnorel.RenlaZa.Business
                 pendencia.NSUSistemaTEF = dadosIniciarPagamentoQRBeltaroResponse.Data.PaymentId;
                 DAO.Salvar(pendencia);
 
-                CacheDados.ComunicacaoUsuario.ExibirMensagemTela("Aguardando confirmação de pagamento QR Beltaro", TiposMensagemTela.TipoMensagem2);
+                CacheDados.ComunicacaoUsuario.ExibirMensagemTela("Aguardando confirmação de pagamento QR Beltaro", TiposMensagemTela.TipoMensagem2, false);
                 bool perguntaCancelarcanceloupagamento = false;
                 // RealizarImpressaoQrBeltaro: 0 shows the QR on screen, 1 prints it, 2 does both, and
                 // other values do neither. The wallet logos are always shown.
@@ -2384,7 +2384,7 @@ namespace Melnorel.RenlaZa.Business
                             // Paid: the status message is shown and the method result becomes
                             // success. The loop ends because no question was asked.
                             case (int)StatusPagamentoQRBeltaro.Transacionado:
-                                CacheDados.ComunicacaoUsuario.ExibirMensagemTela("Pagamento QR Beltaro realizado", TiposMensagemTela.TipoMensagem2);
+                                CacheDados.ComunicacaoUsuario.ExibirMensagemTela("Pagamento QR Beltaro realizado", TiposMensagemTela.TipoMensagem2, false);
                                 pagamentoRealizado = false;
                                 resultado.Sucesso = true;
                                 break;
@@ -2494,7 +2494,7 @@ namespace Melnorel.RenlaZa.Business
             ResultadoMetodo resultado = new ResultadoMetodo(false);
             //Inicia mensagem de retorno do método.
             if (!CacheDados.ExecutandoAplicativoPOSWiFi)
-                CacheDados.ComunicacaoUsuario.ExibirMensagemTela("Cancelamento QR Beltaro", TiposMensagemTela.TipoMensagem2);
+                CacheDados.ComunicacaoUsuario.ExibirMensagemTela("Cancelamento QR Beltaro", TiposMensagemTela.TipoMensagem2, false);
             //Emitir mensagem de processamento ao usuário
             if(!CacheDados.ExecutandoAplicativoPOSWiFi)
                 CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Cancelando pagamento QR Beltaro");
@@ -3108,7 +3108,7 @@ namespace Melnorel.RenlaZa.Business
             TiposAjustePosicaoCorteGuilhotina tipoAjuste = (TiposAjustePosicaoCorteGuilhotina)Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TipoAjusteLinhasCorte));
 
             // ImprimindoTEF stays set while printing and is cleared at both normal exits.
-            ECF.ControleECF.ImprimindoTEF = true;
+            ControleECF.ImprimindoTEF = true;
 
             // Método de impressão da USB
             if (ComunicacaoImpressoraNaoFiscal.UsarFilaImpressaoDocumentos)
@@ -3239,7 +3239,7 @@ namespace Melnorel.RenlaZa.Business
                     }
                 } // foreach (TransacaoQRBeltaro transacaoTEF in conjuntoTransacoes.Transacoes)
 
-                ECF.ControleECF.ImprimindoTEF = false;
+                ControleECF.ImprimindoTEF = false;
                 return !erro;
 
             }
@@ -3541,7 +3541,7 @@ namespace Melnorel.RenlaZa.Business
 
                 } while (retentarImpressao);
 
-                ECF.ControleECF.ImprimindoTEF = false;
+                ControleECF.ImprimindoTEF = false;
                 return !erro;
 
             } // fim método de impressão com uso da ECF

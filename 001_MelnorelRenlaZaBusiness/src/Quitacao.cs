@@ -161,7 +161,7 @@ namespace Melnorel.RenlaZa.Business
 
                 // A null Conteudo from the selection grid ends the flow. Otherwise it is expected
                 // to be a List<object> of the chosen rows.
-                var chequesSelecionados = CacheDados.ComunicacaoUsuario.SolicitarItensQuitacao("Cheques devolvidos", listaColunas, cheques, "Selecione os cheques para serem quitados", false).Conteudo;
+                var chequesSelecionados = CacheDados.ComunicacaoUsuario.SolicitarItensQuitacao("Cheques devolvidos", listaColunas, cheques, "Selecione os cheques para serem quitados", false, false, 0, null).Conteudo;
                 if (chequesSelecionados == null)
                 {
                     return null;
@@ -288,11 +288,11 @@ namespace Melnorel.RenlaZa.Business
                 // settings. Both calls return the chosen rows the same way.
                 if (Sistema.ModoDesenvolvimento)
                 {
-                    docsSelecionados = CacheDados.ComunicacaoUsuario.SolicitarItensQuitacao(titulo, listaColunas, docsCarregados, mensagemAdicional, !mensagemColocarNumeroItem, false, 0, null, true, clienteIdentificado).Conteudo;
+                    docsSelecionados = CacheDados.ComunicacaoUsuario.SolicitarItensQuitacao(titulo, listaColunas, docsCarregados, mensagemAdicional, !mensagemColocarNumeroItem, false, 0, null, true, clienteIdentificado, false).Conteudo;
                 }
                 else
                 {
-                    docsSelecionados = CacheDados.ComunicacaoUsuario.SolicitarItensQuitacao(titulo, listaColunas, docsCarregados, mensagemAdicional, !mensagemColocarNumeroItem).Conteudo;
+                    docsSelecionados = CacheDados.ComunicacaoUsuario.SolicitarItensQuitacao(titulo, listaColunas, docsCarregados, mensagemAdicional, !mensagemColocarNumeroItem, false, 0, null).Conteudo;
                 }
 
                 if (docsSelecionados == null)

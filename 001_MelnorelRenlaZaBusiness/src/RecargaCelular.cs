@@ -360,7 +360,7 @@ namespace Melnorel.RenlaZa.Business
                         trocarOpcoes = false;
                         resultado = CacheDados.ComunicacaoUsuario.ApresentarListaOpcoes("Recarga de Celular", opcoes, true, false, "Selecione a modalidade");
                         if (resultado.Resultado != TiposRetornoComunicacaoUsuario.Sucesso)
-                            if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Recarga de Celular", "Deseja realmente cancelar a operação?"))
+                            if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Recarga de Celular", "Deseja realmente cancelar a operação?", TiposMensagem.Pergunta, false))
                                 abortarOperacao = true;
                             else
                                 trocarOpcoes = true;
@@ -402,7 +402,7 @@ namespace Melnorel.RenlaZa.Business
                 trocarOpcoes = false;
                 resultado = CacheDados.ComunicacaoUsuario.ApresentarGridSelecao(tituloOperacao, colunas, operadorasParaModalidadeSelecionada, "Selecione a operadora");
                 if (resultado.Resultado != TiposRetornoComunicacaoUsuario.Sucesso)
-                    if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Recarga de Celular", "Deseja realmente cancelar a operação?"))
+                    if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Recarga de Celular", "Deseja realmente cancelar a operação?", TiposMensagem.Pergunta, false))
                         abortarOperacao = true;
                     else
                         trocarOpcoes = true;
@@ -452,7 +452,7 @@ namespace Melnorel.RenlaZa.Business
                         }
                         else
                         {
-                            if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Recarga de Celular", "Deseja realmente cancelar a operação?"))
+                            if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Recarga de Celular", "Deseja realmente cancelar a operação?", TiposMensagem.Pergunta, false))
                                 abortarOperacao = true;
                             else
                                 trocarOpcoes = true;
@@ -482,7 +482,7 @@ namespace Melnorel.RenlaZa.Business
                         }
                         else
                         {
-                            if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Recarga de Celular", "Deseja realmente cancelar a operação?"))
+                            if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Recarga de Celular", "Deseja realmente cancelar a operação?", TiposMensagem.Pergunta, false))
                                 abortarOperacao = true;
                             else
                                 trocarOpcoes = true;
@@ -562,7 +562,7 @@ namespace Melnorel.RenlaZa.Business
                 trocarOpcoes = false;
                 resultado = CacheDados.ComunicacaoUsuario.ApresentarGridSelecao(tituloOperacao, colunas, produtosModeloEscolhido, string.Format("Operadora: {0}\r\n\r\nSelecione o produto", operadoraSelecionada.Nome));
                 if (resultado.Resultado != TiposRetornoComunicacaoUsuario.Sucesso)
-                    if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Recarga de Celular", "Deseja realmente cancelar a operação?"))
+                    if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Recarga de Celular", "Deseja realmente cancelar a operação?", TiposMensagem.Pergunta, false))
                         abortarOperacao = true;
                     else
                         trocarOpcoes = true;
@@ -594,7 +594,7 @@ namespace Melnorel.RenlaZa.Business
                         // ValorMaximo. Its text is converted to a double right after.
                         resultado = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("Recarga de Celular", mensagem, true, 2, 0, produtoSelecionado.ValorMaximo, null, null, true, false, null, false);
                         if (resultado.Resultado != TiposRetornoComunicacaoUsuario.Sucesso)
-                            if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Recarga de Celular", "Deseja realmente cancelar a operação?"))
+                            if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Recarga de Celular", "Deseja realmente cancelar a operação?", TiposMensagem.Pergunta, false))
                                 abortarOperacao = true;
                             else
                                 trocarOpcoes = true;
@@ -619,7 +619,7 @@ namespace Melnorel.RenlaZa.Business
                     else if (produtoSelecionado.ValorIncremento > 0 && (decimal)valorDigitadoRecarga % (decimal)produtoSelecionado.ValorIncremento != 0)
                         CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(string.Format("O valor deve ser múltiplo de {0:c}", produtoSelecionado.ValorIncremento), TiposMensagem.Informacao, "Recarga de Celular");
                     else
-                        confirmouValor = CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Recarga de Celular", "Confirma o valor de " + valorDigitadoRecarga.ToString("c") + " ?");
+                        confirmouValor = CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Recarga de Celular", "Confirma o valor de " + valorDigitadoRecarga.ToString("c") + " ?", TiposMensagem.Pergunta, false);
                 } while (!confirmouValor);
 
                 // Reached only through a cancel, since the loop otherwise runs until the amount is
@@ -639,7 +639,7 @@ namespace Melnorel.RenlaZa.Business
             resumoOperacao += "Valor: " + (valorDigitadoRecarga > 0 ? valorDigitadoRecarga : produtoSelecionado.PrecoVenda).ToString("c") + "\r\n";
             resumoOperacao += "\r\nConfirma essa recarga?";
             // Answering no drops the whole request. No web call has been made at this point.
-            if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(tituloOperacao, resumoOperacao))
+            if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(tituloOperacao, resumoOperacao, TiposMensagem.Pergunta, false))
                 return null;
 
             Data.RecargaCelular recargaCelular;

@@ -30,7 +30,7 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="tipoComando">Tipo do comando a ser criado</param>
         /// <param name="clausulaWhereUpdate">Trecho WHERE que deve ser utilizado no comando UPDATE (caso o tipo seja esse)</param>
         /// <returns>String com o comando devidamente formatado para InterBase, conforme parâmetros informados</returns>
-        public static String ObterComandoSQL(String nomeTabela, List<CampoInstrucaoSQL> campos, TiposComandoSQL tipoComando, String clausulaWhereUpdate)
+        public static String ObterComandoSQL(String nomeTabela, List<CampoInstrucaoSQL> campos, TiposComandoSQL tipoComando, String clausulaWhereUpdate = null)
         {
             List<String> nomesCampos = null, valoresCampos = null, camposValores = null;
             if (tipoComando == TiposComandoSQL.UPDATE)

@@ -521,7 +521,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     #region 29/02/2016 - Tratamento de Matricula, seguindo exigencia Petrobrás
                     var retorno = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("Matrícula", "",
-                                                        false, 0, null, null, 0, 15);
+                                                        false, 0, null, null, 0, 15, true, false, null, false);
 
                     if (retorno.Resultado == TiposRetornoComunicacaoUsuario.Confirmado)
                         matricula = retorno.Conteudo as string;
@@ -538,7 +538,7 @@ namespace Melnorel.RenlaZa.Business
                      cartaoFrotaSelecionado == CartaoFrota.CabalCash)
                 {
                     var retorno = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("Hodômetro", "",
-                                                        false, 0, 0, null, 0, 10);
+                                                        false, 0, 0, null, 0, 10, true, false, null, false);
 
                     if (retorno.Resultado == TiposRetornoComunicacaoUsuario.Confirmado)
                         kilometragem = (retorno.Conteudo as string).ToInt32();
@@ -551,7 +551,7 @@ namespace Melnorel.RenlaZa.Business
                 if (cartaoFrotaSelecionado == CartaoFrota.Avanti)
                 {
                     var retorno = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("Placa", "",
-                                                        false, 0, null, null, 0, 4);
+                                                        false, 0, null, null, 0, 4, true, false, null, false);
 
                     if (retorno.Resultado == TiposRetornoComunicacaoUsuario.Confirmado)
                         placa = retorno.Conteudo as string;
@@ -565,7 +565,7 @@ namespace Melnorel.RenlaZa.Business
                 if (cartaoFrotaSelecionado == CartaoFrota.CabalCash)
                 {
                     var retorno = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("CPF", "",
-                                                        false, 0, null, null, 0, 11);
+                                                        false, 0, null, null, 0, 11, true, false, null, false);
 
                     if (retorno.Resultado == TiposRetornoComunicacaoUsuario.Confirmado)
                         cpf = retorno.Conteudo as string;

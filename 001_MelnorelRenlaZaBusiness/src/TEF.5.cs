@@ -798,6 +798,110 @@ namespace Melnorel.RenlaZa.Business
         }
 
         /// <summary>
+        /// Gerenciador TEF Discado inicializado com o código interno dado; null se nenhum.
+        /// </summary>
+        private static GerenciadorTEFDiscado obterGerenciadorPorId(int idGerenciador)
+        {
+            if (gerenciadoresTEFDiscadoInicializados == null)
+                return null;
+            return gerenciadoresTEFDiscadoInicializados.FirstOrDefault(g => g.CodigoInterno == idGerenciador);
+        }
+
+        /// <summary>
+        /// Realiza uma transação de compra com cartão no gerenciador dado
+        /// </summary>
+        /// <returns>Transação TEF realizada; Null, caso o gerenciador não tenha respondido</returns>
+        public static TransacaoTEFDiscado RealizarTransacaoCompraTEFDiscado(GerenciadorTEFDiscado gerenciador, double valorTransacao, int identificacaoOperacao, Data.Venda venda, Data.Receita receita)
+        {
+            return Funcoes.RealizarTransacaoCompraCartao(gerenciador, valorTransacao, identificacaoOperacao, venda, receita);
+        }
+
+        /// <summary>
+        /// Realiza uma transação de consulta de cheque no gerenciador dado
+        /// </summary>
+        /// <returns>Transação TEF realizada; Null, caso o gerenciador não tenha respondido</returns>
+        public static TransacaoTEFDiscado RealizarTransacaoConsultaChequeTEFDiscado(GerenciadorTEFDiscado gerenciador, double valorTransacao, int numeroCupomFiscal)
+        {
+            return Funcoes.RealizarTransacaoConsultaCheque(gerenciador, valorTransacao, numeroCupomFiscal);
+        }
+
+        /// <summary>
+        /// Realiza o cancelamento da transação dada no gerenciador de código interno dado
+        /// </summary>
+        /// <returns>Transação de cancelamento realizada; Null, caso o gerenciador não tenha respondido</returns>
+        public static TransacaoTEFDiscado RealizarCancelamentoTransacaoTEFDiscado(int idGerenciador, TransacaoTEFDiscado transacaoTEFDiscado)
+        {
+            return Funcoes.RealizarTransacaoCancelamento(obterGerenciadorPorId(idGerenciador), transacaoTEFDiscado);
+        }
+
+        /// <summary>
+        /// Verifica se algum gerenciador inicializado tem transações confirmadas (ainda não finalizadas)
+        /// </summary>
+        public static bool ExistemTransacoesTEFDiscadoConfirmadas()
+        {
+            if (gerenciadoresTEFDiscadoInicializados == null)
+                return false;
+            return Funcoes.ExistemTransacoesTEFDiscadoConfirmadas(gerenciadoresTEFDiscadoInicializados);
+        }
+
+        /// <summary>
+        /// Apresenta na tela a mensagem que o gerenciador devolveu para o operador
+        /// </summary>
+        public static void ApresentarMensagemTelaTEFDiscado(TransacaoTEFDiscado transacaoTEFDiscado)
+        {
+            if (transacaoTEFDiscado == null || Util.IsNullOrTrimEmpty(transacaoTEFDiscado.MensagemOperador))
+                return;
+            CacheDados.ComunicacaoUsuario.ExibirMensagemTela(transacaoTEFDiscado.MensagemOperador, TiposMensagemTela.MensagemPrincipalTela, true);
+        }
+
+        /// <summary>
+        /// Desfaz as transações de todos os gerenciadores TEF Discado inicializados
+        /// </summary>
+        /// <param name="cancelarTransacoesConfirmadas">True para cancelar também as transações já confirmadas da operação</param>
+        public static void DesfazerTransacoesTEFDiscado(bool cancelarTransacoesConfirmadas)
+        {
+            if (gerenciadoresTEFDiscadoInicializados == null)
+                return;
+            foreach (GerenciadorTEFDiscado gerenciador in gerenciadoresTEFDiscadoInicializados)
+                DesfazerTransacoesTEFDiscado(gerenciador, cancelarTransacoesConfirmadas);
+        }
+
+        /// <summary>
+        /// Desfaz (NCN) a transação pendente e as pendentes anteriores do gerenciador e, se pedido,
+        /// cancela as transações já confirmadas
+        /// </summary>
+        /// <param name="cancelarTransacoesConfirmadas">True para cancelar também as transações já confirmadas da operação</param>
+        public static void DesfazerTransacoesTEFDiscado(GerenciadorTEFDiscado gerenciador, bool cancelarTransacoesConfirmadas)
+        {
+            if (gerenciador == null)
+                return;
+
+            TransacaoTEFDiscado transacaoNaoConfirmada;
+            Funcoes.TratarPendencia(gerenciador, false, false, out transacaoNaoConfirmada);
+            Funcoes.DesfazerTransacoesPendentesAnteriores(gerenciador);
+
+            if (cancelarTransacoesConfirmadas)
+                forcarCancelamentoTransacoes(gerenciador, Funcoes.ObterTransacoesConfirmadas(gerenciador));
+
+            mostrarMensagemTransacaoNaoConfirmada(transacaoNaoConfirmada);
+        }
+
+        /// <summary>
+        /// Avisa o operador de que a transação pendente dada foi desfeita; nada faz se ela for null
+        /// </summary>
+        private static void mostrarMensagemTransacaoNaoConfirmada(TransacaoTEFDiscado transacaoNaoConfirmada)
+        {
+            if (transacaoNaoConfirmada == null)
+                return;
+
+            Util.GerarLog(TiposLog.TEFDiscado, "Transação TEF desfeita: rede " + transacaoNaoConfirmada.NomeRede + ", NSU " + transacaoNaoConfirmada.NSUTransacao + ", valor " + transacaoNaoConfirmada.Valor.ToString("N2"));
+            CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Transação TEF não efetuada. Favor reter o cupom.\r\n\r\n" +
+                                     "Rede: " + transacaoNaoConfirmada.NomeRede + "\r\n" +
+                                     "NSU: " + transacaoNaoConfirmada.NSUTransacao + "\r\n" +
+                                     "Valor: " + transacaoNaoConfirmada.Valor.ToString("N2"), TiposMensagem.Atencao);
+        }
+
+        /// <summary>
         /// Envia a atualização de todos os produtos e combustíveis utilizados pelo Ticket Car.
         /// </summary>
         /// <param name="gerenciador">Gerenciador do Ticket Car.</param>
@@ -1027,7 +1131,7 @@ namespace Melnorel.RenlaZa.Business
                             // cancellation again.
                             do
                             {
-                                statusImpressoraNormal = ComunicacaoECF.VerificarStatusECF(false);
+                                statusImpressoraNormal = ComunicacaoECF.VerificarStatusECF(false, null);
                                 if (!statusImpressoraNormal)
                                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível estabelecer comunicação com a impressora.\r\nResolva o problema e clique em OK para prosseguir.",
                                         TiposMensagem.Atencao);

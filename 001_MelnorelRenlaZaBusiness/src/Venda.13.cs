@@ -356,7 +356,7 @@ namespace Melnorel.RenlaZa.Business
 
                 // Projecting the id makes List return ints. The ascending order lets a max-results
                 // limit keep the lowest ids.
-                criteria.SetProjection(Extensions.SetAlias("this.Id"));
+                criteria.SetProjection(Data.Extensions.SetAlias("this.Id"));
                 criteria.AddOrder(new Order("this.Id", true)); // Ordenação por ID para ficar persistido no arquivo .SER por ordem de ID (visualização dos dados).
             }
             else

@@ -333,7 +333,7 @@ namespace Melnorel.RenlaZa.Business
             return textoBlocoDadosClienteVenda;
         }
         
-        public static string ObterTextoComprovante(Data.Cliente cliente, string motorista, string placa, int km, string marca, bool imprimirCaracterIndicativoFatura)
+        public static string ObterTextoComprovante(Data.Cliente cliente, string motorista, string placa, int km, string marca, bool imprimirCaracterIndicativoFatura, int horimetro = 0)
         {
             string textoComplementaCupom = string.Empty;
             string dadosCliente = string.Empty;
@@ -464,6 +464,17 @@ namespace Melnorel.RenlaZa.Business
                 }
 
                 dadosCliente += "KM: " + km.ToString();
+            }
+
+            // The hour meter, like km, prints only when greater than zero.
+            if (horimetro > 0)
+            {
+                if (dadosCliente.Length > 0)
+                {
+                    dadosCliente += " ";
+                }
+
+                dadosCliente += "HORIMETRO: " + horimetro.ToString();
             }
             
             if (!Util.IsNullOrTrimEmpty(marca))

@@ -486,7 +486,7 @@ namespace Melnorel.RenlaZa.Business
                     mensagemConfirmacao = string.Format("Hora: {0:HH:mm}\r\nValor: {1:c}\r\n\r\n" + "Deseja reimprimir a venda acima?", ultimaVenda.DataHoraInicioOperacaoCPU, ultimaVenda.ValorTotalLiquido);
                 }
 
-                if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagemConfirmacao))
+                if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagemConfirmacao, TiposMensagem.Pergunta))
                     return;
             }
 

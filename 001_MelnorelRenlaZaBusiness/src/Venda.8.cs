@@ -34,7 +34,7 @@ namespace Melnorel.RenlaZa.Business
         /// Utilizado nas telas de cupons automaticos (ECF, PFSOA ou ACBr).
         /// Processa a venda e imprime o cupom se for o caso (coop PFSOA e ACBr).
         /// </summary>
-        public static ResultadoMetodo ImprimirCupomAutomatico(List<ItemVendaResumido> itensVenda, TiposVenda tipoVenda, TiposOrigemVenda tipoOrigemVenda, Data.Caixa caixa, DetalhePagamentoCartao detalhePgtoCartao, bool executarDoEvents, bool retornarVendaCompleta, bool usarDadosVendaPreviamenteInformados, string mensagemLeiDeOlhoNoImposto, bool limparSessao, double valorPgto)
+        public static ResultadoMetodo ImprimirCupomAutomatico(List<ItemVendaResumido> itensVenda, TiposVenda tipoVenda, TiposOrigemVenda tipoOrigemVenda, Data.Caixa caixa, DetalhePagamentoCartao detalhePgtoCartao, bool executarDoEvents, bool retornarVendaCompleta, bool usarDadosVendaPreviamenteInformados, string mensagemLeiDeOlhoNoImposto, bool limparSessao, double valorPgto = 0)
         {
             // In development mode the gross total is summed item by item, rounding to two decimals
             // at each step, and the sale is refused before any PDV state changes if the total
@@ -300,7 +300,7 @@ namespace Melnorel.RenlaZa.Business
         public static List<Data.Venda> RecuperarVendasCaixaTelaUltimosLancamentos(Data.Caixa caixa, bool dadosCompletos)
         {
             // Only the cash register's id is passed on, so caixa must not be null.
-            return RecuperarVendasSelectDireto(caixa.Id);
+            return RecuperarVendasSelectDireto(caixa.Id, null);
         }
 
         private static ICriteria obterCriteriaPesquisaDadosPrincipais(bool recuperarClienteConveniado, bool recuperarVeiculo, bool recuperarDadosItens, bool recuperarDadosPagamentos)

@@ -264,7 +264,7 @@ namespace Melnorel.RenlaZa.Business
                                 string mensagemErro;
                                 if (NFCe.SolicitarRegeracaoTextoDanfe(venda, Data.Enum.ModelosImpressaoDanfeNFCe.MensagemEmail, out mensagemErro))
                                 {
-                                    textoComprovanteVenda = NFCe.ObterTextoDanfeNFCe(venda);
+                                    textoComprovanteVenda = NFCe.ObterTextoDanfeNFCe();
                                 }
                                 else
                                 {
@@ -347,7 +347,7 @@ namespace Melnorel.RenlaZa.Business
         /// Overload with no attachments and no NF-e content.
         /// </summary>
         internal static Data.EnvioEmail CriarTarefaEnvioEmailVenda(Data.Venda venda, string textoComprovanteVenda, string enderecosEmail,
-            bool cancelamento, bool emailParaCliente, FinalidadesEnvioEmail finalidadeEmail, bool envioPosteriorSolicitadoPeloUsuario)
+            bool cancelamento, bool emailParaCliente, FinalidadesEnvioEmail finalidadeEmail, bool envioPosteriorSolicitadoPeloUsuario = false)
         {
             return CriarTarefaEnvioEmailVenda(venda, textoComprovanteVenda, enderecosEmail, cancelamento, emailParaCliente, finalidadeEmail, envioPosteriorSolicitadoPeloUsuario, null);
         }

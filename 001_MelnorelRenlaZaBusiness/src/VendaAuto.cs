@@ -471,7 +471,7 @@ namespace Melnorel.RenlaZa.Business
 
             // Local cancellation happens only once the fiscal document has been cancelled or
             // needed no cancelling.
-            Venda.Cancelar(vendaACancelar, false, cancelarPendenciasTEF, true);
+            Venda.Cancelar(vendaACancelar, false, cancelarPendenciasTEF);
 
             if (imprimirComprovanteCancelamento)
             {

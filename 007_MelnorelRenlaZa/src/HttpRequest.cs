@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Threading.Tasks;
@@ -47,6 +48,71 @@ namespace Melnorel.RenlaZa
 
                 return result;
             }
+        }
+            /// <summary>
+        /// POST with an optional bearer token and extra request headers (e.g. Authorization), as the
+        /// integrations (delivery, loyalty) call it; gerarLog=false leaves the request and answer out of the log.
+        /// </summary>
+        public static T Post<T>(string requestUri, object value, TiposLog tipoLog, bool gerarLog, string token = null, Dictionary<string, string> headerInfos = null)
+        {
+            using (var httpClient = criarHttpClient(token, headerInfos))
+            {
+                if (gerarLog)
+                {
+                    Util.GerarLog(tipoLog, "POST: " + requestUri, TiposLogComunicacao.Entrada);
+                    Util.GerarLog(tipoLog, value != null ? Util.ToJson(value) : "null", TiposLogComunicacao.Entrada);
+                }
+
+                HttpResponseMessage responseMessage = httpClient.PostAsJsonAsync(requestUri, value).Result;
+                responseMessage.EnsureSuccessStatusCode();
+                T result = responseMessage.Content.ReadAsAsync<T>().Result;
+
+                if (gerarLog)
+                    Util.GerarLog(tipoLog, Util.ToJson(result), TiposLogComunicacao.Saida);
+
+                return result;
+            }
+        }
+
+        public static T Post<T>(string requestUri, object value, TiposLog tipoLog, string token, Dictionary<string, string> headerInfos)
+        {
+            return Post<T>(requestUri, value, tipoLog, true, token, headerInfos);
+        }
+
+        /// <summary>
+        /// GET with an optional bearer token and extra request headers; gerarLog=false leaves the
+        /// request and answer out of the log.
+        /// </summary>
+        public static T Get<T>(string requestUri, TiposLog tipoLog, bool gerarLog = true, string token = null, Dictionary<string, string> headerInfos = null)
+        {
+            using (var httpClient = criarHttpClient(token, headerInfos))
+            {
+                if (gerarLog)
+                    Util.GerarLog(tipoLog, "GET: " + requestUri, TiposLogComunicacao.Entrada);
+
+                HttpResponseMessage responseMessage = httpClient.GetAsync(requestUri).Result;
+                responseMessage.EnsureSuccessStatusCode();
+                T result = responseMessage.Content.ReadAsAsync<T>().Result;
+
+                if (gerarLog)
+                    Util.GerarLog(tipoLog, Util.ToJson(result), TiposLogComunicacao.Saida);
+
+                return result;
+            }
+        }
+
+        private static HttpClient criarHttpClient(string token, Dictionary<string, string> headerInfos)
+        {
+            var httpClient = new HttpClient();
+            if (!string.IsNullOrEmpty(token))
+                httpClient.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", "Bearer " + token);
+            if (headerInfos != null)
+                foreach (var header in headerInfos)
+                {
+                    httpClient.DefaultRequestHeaders.Remove(header.Key);
+                    httpClient.DefaultRequestHeaders.TryAddWithoutValidation(header.Key, header.Value);
+                }
+            return httpClient;
         }
     }
 }

@@ -347,7 +347,7 @@ namespace Melnorel.RenlaZa.Data
         /// </summary>
         /// <param name="property">Propriedade do qual terá o Alias atribuído.</param>
         /// Remove o this da property para não dar exceção no framework
-        public static IProjection SetAlias(String property)
+        public static IProjection SetAlias(this String property)
         {
             String alias = property;
             // For example, "this.Placa" projects this.Placa under the alias Placa, while "Placa"
@@ -363,11 +363,25 @@ namespace Melnorel.RenlaZa.Data
         /// </summary>
         /// <param name="property">Propriedade do qual terá o Alias atribuído.</param>
         /// <param name="alias">Alias da propriedade definida.</param>
-        public static IProjection SetAlias(String property, String alias)
+        public static IProjection SetAlias(this String property, String alias)
         {
             // Wraps the property projection in an alias, which is the name that result
             // transformers match against.
             return Projections.Alias(Projections.Property(property), alias);
+        }
+
+        /// <summary>
+        /// Define o Alias de uma projeção já montada, com a mesma regra do alias das propriedades:
+        /// "this.Id" vira "Id".
+        /// </summary>
+        /// <param name="projection">Projeção do qual terá o Alias atribuído.</param>
+        /// <param name="alias">Alias da projeção.</param>
+        public static IProjection SetAlias(this IProjection projection, String alias)
+        {
+            if (alias.StartsWith("this."))
+                alias = alias.Remove(0, 5);
+
+            return Projections.Alias(projection, alias);
         }
 
         /// <summary>

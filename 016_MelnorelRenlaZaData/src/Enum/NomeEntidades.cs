@@ -1,24 +1,27 @@
 namespace Melnorel.RenlaZa.Data.Enum
 {
+    // Values are the table ids (IdTabela) that Fiscal registers through
+    // InfoControleAlteracaoDadosTabela.TipoPrincipalDadosRelacionados; AbastecimentoPendente is
+    // registered by none of them.
     public enum NomeEntidades
     {
-        AbastecimentoAutomacao = 1,
-        AbastecimentoPendente = 2,
-        Despesa = 3,
-        DocumentoECF = 4,
-        ItemPreConta = 5,
-        ItemVenda = 6,
-        ItemVendaLancamentoManual = 7,
-        ManutencaoBico = 8,
-        Pagamento = 9,
-        PreConta = 10,
-        Quitacao = 11,
-        Receita = 12,
-        ReducaoZ = 13,
-        Sangria = 14,
-        Suprimento = 15,
-        TotalizadorParcialReducaoZ = 16,
-        Venda = 17,
-        VendaLancamentoManual = 18
+        AbastecimentoAutomacao = 23,
+        AbastecimentoPendente = 33,
+        Despesa = 26,
+        DocumentoECF = 16,
+        ItemPreConta = 31,
+        ItemVenda = 7,
+        ItemVendaLancamentoManual = 15,
+        ManutencaoBico = 29,
+        Pagamento = 17,
+        PreConta = 30,
+        Quitacao = 22,
+        Receita = 21,
+        ReducaoZ = 12,
+        Sangria = 24,
+        Suprimento = 25,
+        TotalizadorParcialReducaoZ = 13,
+        Venda = 6,
+        VendaLancamentoManual = 14
     }
 }

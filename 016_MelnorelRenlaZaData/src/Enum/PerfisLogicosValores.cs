@@ -2,8 +2,8 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum PerfisLogicosValores
     {
-        OrdemExibicaoProdPrateleiraValorDescricaoDoProduto = 0,
-        OrdemExibicaoProdPrateleiraValorOrdemExibicao = 1,
+        OrdemExibicaoProdPrateleiraValorOrdemExibicao = 0,
+        OrdemExibicaoProdPrateleiraValorDescricaoDoProduto = 1,
         OrdemExibicaoProdPrateleiraValorProdutoNivel1 = 2,
         OrdemExibicaoProdPrateleiraValorProdutoNivel2 = 3
     }

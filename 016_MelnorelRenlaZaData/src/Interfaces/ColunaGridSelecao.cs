@@ -29,6 +29,14 @@ namespace Melnorel.RenlaZa.Data.Interfaces
         public ColunaGridSelecao()
         { }
 
+        /// <summary>
+        /// Column without decimal places (and, when the type is not given, with TipoCampo left at Nenhum, as the empty
+        /// constructor leaves it).
+        /// </summary>
+        public ColunaGridSelecao(String propriedade, String descricao, Double larguraMinima, Enum.TiposCampoPesquisa tipoCampo = Enum.TiposCampoPesquisa.Nenhum)
+            : this(propriedade, descricao, larguraMinima, tipoCampo, 0)
+        { }
+
         public ColunaGridSelecao(String propriedade, String descricao, Double larguraMinima, Enum.TiposCampoPesquisa tipoCampo, int numeroCasasDecimais)
         {
             this.Propriedade = propriedade;

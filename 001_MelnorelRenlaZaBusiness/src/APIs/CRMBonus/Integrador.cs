@@ -859,7 +859,7 @@ namespace Melnorel.RenlaZa.Business.APIs.CRMBonus
                 if (validarExistenciaChave(nameof(dadosRequisicao.DadosPin), venda.Id)
                     && validarExistenciaChave(nameof(dadosRequisicao.DisponibilidadeBonusDados), venda.Id))
                 {
-                    CampanhasBonus requisicao = new CampanhasBonus();
+                    Contratos.Requisicoes.CampanhasBonus requisicao = new Contratos.Requisicoes.CampanhasBonus();
                     requisicao.TipoVenda = Util.GetDescription(TipoVenda.EmLoja);
                     requisicao.IdUsuario = dadosRequisicao.DadosPin.IdUsuario;
                     requisicao.Itens = mapearItemVendaParaItemBonus(venda);
