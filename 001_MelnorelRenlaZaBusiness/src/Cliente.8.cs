@@ -320,7 +320,7 @@ namespace Melnorel.RenlaZa.Business
                         // Então a venda é identificado por CPF/CNPJ para evitar que a venda seja feita para o consumidor final
                         if (!Util.IsNullOrTrimEmpty(e.CPF_CNPJ_Informado))
                         {
-                            PDV.AtribuirIdentificacaoConsumidorCupom(e.CPF_CNPJ_Informado);
+                            PDV.AtribuirIdentificacaoConsumidorCupom(e.CPF_CNPJ_Informado, null, null);
                             e.TipoRetorno = TiposRetornoLocalizarEntidade.IdentificouVendaApenasCPF;
                             return;
                         }
@@ -377,7 +377,7 @@ namespace Melnorel.RenlaZa.Business
                                 // CNPJ validity decides the label shown. Any document that is not
                                 // a valid CNPJ is called a CPF.
                                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(string.Format("{0} - {1}\n\nO {2} informado pertence a um cliente inativo e será utilizado apenas para impressão no documento fiscal ", e.Pessoa.Codigo, e.Pessoa.Nome, Util.CNPJValido(e.CPF_CNPJ_Informado) ? "CNPJ" : "CPF"));
-                                PDV.AtribuirIdentificacaoConsumidorCupom(e.CPF_CNPJ_Informado);
+                                PDV.AtribuirIdentificacaoConsumidorCupom(e.CPF_CNPJ_Informado, null, null);
                                 e.TipoRetorno = TiposRetornoLocalizarEntidade.IdentificouVendaApenasCPF;
                                 return;
                             }

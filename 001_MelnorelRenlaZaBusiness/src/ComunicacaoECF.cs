@@ -1002,7 +1002,7 @@ namespace Melnorel.RenlaZa.Business
 
 			if (Sistema.ModoConsulta) return false;
 
-			if (Sistema.UltimoCaixa == null || Sistema.UltimoCaixa.Status != SituacaoCaixa.Operacao)
+			if (Sistema.UltimoCaixa == null || Sistema.UltimoCaixa.Status != TiposStatusCaixa.Aberto)
 				return false;
             
             acaoECF = new LeituraCRZ();

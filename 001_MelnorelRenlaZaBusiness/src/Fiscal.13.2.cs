@@ -10,7 +10,7 @@ namespace Melnorel.RenlaZa.Business
 {
     public partial class Fiscal
     {
-        public static string ObterCFOPItemVenda(ItemVenda itemVenda, bool informouUFClienteNF, bool notaAcobertamento, bool incluirPonto)
+        public static string ObterCFOPItemVenda(ItemVenda itemVenda, bool informouUFClienteNF, bool notaAcobertamento, bool incluirPonto, TiposDocumentoFiscal tipoDocumentoFiscal = TiposDocumentoFiscal.Nenhum)
         {
             bool operacaoInterestadual = false;
             if (informouUFClienteNF)
@@ -31,6 +31,11 @@ namespace Melnorel.RenlaZa.Business
                 // and differ after trimming and lowercasing, so "sp " and "SP" count as the same
                 // state.
                 operacaoInterestadual = (!Util.IsNullOrTrimEmpty(Sistema.Registro.UF) && !Util.IsNullOrTrimEmpty(ufCliente) && Sistema.Registro.UF.ToLower().Trim() != ufCliente.ToLower().Trim());
+                // On NF-e, a destination of EstabelecimentoContribuinte (TIPOLOCALDESTINOOPERACAONFEDESTINOUTRAUF profile)
+                // keeps the operation internal even when the customer is in another UF.
+                if (operacaoInterestadual && tipoDocumentoFiscal == TiposDocumentoFiscal.NFe
+                    && obterTipoLocalDestinoOperacaoNFeDestinatarioOutraUF() == TipoLocalDestinoOperacaoNFeDestinatarioOutraUF.EstabelecimentoContribuinte)
+                    operacaoInterestadual = false;
             }
 
             // Holds the three trailing digits of the code; the leading digit is chosen after it,

@@ -602,6 +602,132 @@ namespace Melnorel.RenlaZa.Business
             return RealizarTransacaoSiTef(conjuntoTransacoesCliSiTef, valorPgto, funcao, ref transacaoRealizada, null, stringProdutoTicket, 1);
         }
 
+        /// <summary>
+        /// Realiza uma transação CliSiTef e devolve a transação concluída em transacaoRealizada.
+        /// </summary>
+        public static bool RealizarTransacaoSiTef(ConjuntoTransacoesCliSiTef conjuntoTransacoesCliSiTef, Double valorPgto, FuncoesTEF funcao, ref TransacaoCliSiTef transacaoRealizada, Data.Venda vendaAtual, delegateProdutosTicket stringProdutoTicket = null)
+        {
+            // Cleared first, so a false result never leaves an old transaction in the ref
+            // argument.
+            transacaoRealizada = null;
+
+            int identificadorTipoTransacao = 0;
+            // The type code is 0 for all other functions, including sales.
+            if (funcao == FuncoesTEF.SiTef_SaldoVoucher)
+                identificadorTipoTransacao = 110;
+            else if (funcao == FuncoesTEF.SiTef_Cancelamento)
+                identificadorTipoTransacao = 200;
+            else if (funcao == FuncoesTEF.SiTef_AdministrativoDesligarPOS)
+                identificadorTipoTransacao = 310;
+
+            string retornoParametrizaoSiTEF = string.Empty;
+
+            // The disabled-parameter string is the base of the parameters. Local rules are
+            // appended after it inside braces.
+            if (!Sistema.ParametrosDesabilitadosTefDedicado.IsNullOrEmpty())
+                retornoParametrizaoSiTEF = Sistema.ParametrosDesabilitadosTefDedicado;
+
+            List<string> regrasLocaisSiTef = new List<string>();
+
+            bool valeHabilitado = false;
+            if (utilizaTicketCarSiTef)
+            {
+                // The older Ticket Car module uses one sale mode. The newer one also sets 3-digit
+                // exponents for unit value and quantity, to match the 3-decimal prices built
+                // above.
+                if (CacheDados.UtilizarModuloTicketCarSiTefAntigo)
+                {
+                    regrasLocaisSiTef.Add("VendaNPTC=1");
+                }
+                else
+                {
+                    regrasLocaisSiTef.Add("VendaNPTC=3");
+                    regrasLocaisSiTef.Add("vu.exp=3");
+                    regrasLocaisSiTef.Add("q.exp=3");
+                }
+            }
+
+            if (utilizaValeCardSiTef)
+            {
+                valeHabilitado = true;
+            }
+
+            if (valeHabilitado)
+            {
+                regrasLocaisSiTef.Add("VendaValorDiferenteHabilitada=1");
+            }
+
+            if (Sistema.HabilitarProgramaCieloPremia)
+            {
+                regrasLocaisSiTef.Add("TipoTratamento=4");
+            }
+
+            // Rules are joined with ';' in one brace group, for example
+            // "{VendaNPTC=1;TipoTratamento=4}". Nothing is added when there are no rules.
+            if (regrasLocaisSiTef.Count > 0)
+            {
+                retornoParametrizaoSiTEF += ("{" + string.Join(";", regrasLocaisSiTef) + "}");
+            }
+
+            TransacaoCliSiTef transacao = Melnorel.RenlaZa.TEFDedicado.CliSiTef.IniciarTransacao(conjuntoTransacoesCliSiTef, identificadorTipoTransacao, valorPgto, Sistema.UsuarioAtual.Id, retornoParametrizaoSiTEF);
+
+            // A failure to start returns before any pending record is created.
+            if (transacao == null)
+                return false;
+
+            // One pending record serves the whole set. It is created before the transaction goes
+            // on, so a failure later in the flow still leaves a record of it.
+            if (conjuntoTransacoesCliSiTef.Pendencia == null)
+            {
+                PendenciaTEF pendencia = null;
+                if (PDV.VendaAtual.Iniciada)
+                {
+                    pendencia = new PendenciaTEF(conjuntoTransacoesCliSiTef.IdentificacaoOperacao, conjuntoTransacoesCliSiTef.DataHoraOperacao, (int)Sistema.NumeroTerminal, PDV.VendaAtual, SistemasTEF.SiTef);
+                }
+                else if (PDV.ReceitaAtual != null)
+                {
+                    pendencia = new PendenciaTEF(conjuntoTransacoesCliSiTef.IdentificacaoOperacao, conjuntoTransacoesCliSiTef.DataHoraOperacao, (int)Sistema.NumeroTerminal, true, false, false, SistemasTEF.SiTef);
+                }
+                else if (PDV.QuitacaoAtual != null)
+                {
+                    pendencia = new PendenciaTEF(conjuntoTransacoesCliSiTef.IdentificacaoOperacao, conjuntoTransacoesCliSiTef.DataHoraOperacao, (int)Sistema.NumeroTerminal, false, true, false, SistemasTEF.SiTef);
+                }
+                else if (PDV.TrocaFormasPgtoAtual != null)
+                {
+                    pendencia = new PendenciaTEF(conjuntoTransacoesCliSiTef.IdentificacaoOperacao, conjuntoTransacoesCliSiTef.DataHoraOperacao, (int)Sistema.NumeroTerminal, false, false, true, SistemasTEF.SiTef);
+                }
+                else if (funcao == FuncoesTEF.SiTef_AdministrativoDesligarPOS)
+                {
+                    pendencia = new PendenciaTEF(conjuntoTransacoesCliSiTef.IdentificacaoOperacao, conjuntoTransacoesCliSiTef.DataHoraOperacao, (int)Sistema.NumeroTerminal, true, SistemasTEF.SiTef);
+                }
+                else
+                {
+                    pendencia = new PendenciaTEF(conjuntoTransacoesCliSiTef.IdentificacaoOperacao, conjuntoTransacoesCliSiTef.DataHoraOperacao, (int)Sistema.NumeroTerminal, false, false, false, SistemasTEF.SiTef);
+                }
+                DAO.Salvar(pendencia);
+                conjuntoTransacoesCliSiTef.Pendencia = pendencia;
+            }
+
+            bool transacaoConcluida = Melnorel.RenlaZa.TEFDedicado.CliSiTef.ContinuarTransacao(conjuntoTransacoesCliSiTef, transacao, vendaAtual, stringProdutoTicket, funcao);
+
+            if (transacaoConcluida)
+            {
+                // The correspondent-banking type is copied only when the pending record already
+                // has a type other than Nenhuma.
+                transacaoRealizada = transacao;
+                //Atualiza Tipo Operacao CorrespondenteBancario
+                if (conjuntoTransacoesCliSiTef.Pendencia.TipoOperacaoCorrespondenteBancario != TipoOperacaoCorrespondenteBancario.Nenhuma)
+                    conjuntoTransacoesCliSiTef.Pendencia.TipoOperacaoCorrespondenteBancario = transacaoRealizada.TipoOperacaoCorrespondenteBancario;
+            }
+            else if (!transacaoConcluida && conjuntoTransacoesCliSiTef.Transacoes.Count == 0)
+            {
+                DAO.Excluir(conjuntoTransacoesCliSiTef.Pendencia);
+                conjuntoTransacoesCliSiTef.Pendencia = null;
+            }
+
+            return transacaoConcluida;
+        }
+
         #endregion
 
 

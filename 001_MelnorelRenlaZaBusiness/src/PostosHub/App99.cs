@@ -988,7 +988,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub {
 
             for (int tentativa = 1; tentativa <= maxTentativas; tentativa++) {
                 try {
-                    dynamic resultadoReq = PostosHub.RequisicaoApi(url, endpoint, metodoApi, TipoToken.AutenticacaoApp99, CriarCabecalho(token), data: json);
+                    dynamic resultadoReq = PostosHub.RequisicaoApi(url, endpoint, metodoApi, TipoToken.AutenticacaoApp99, CriarCabecalho(token), bodyJson: json);
 
                     // Anything other than status code 200, including a null result, counts as a
                     // failed attempt.

@@ -53,6 +53,9 @@ namespace Melnorel.RenlaZa.Data.Enum
         PagamentoCreditoLoja,
         PagamentoCreditoPre,
         PagamentoDebito,
-        Venda
+        Venda,
+        SiTef_SaldoVoucher,
+        SiTef_Cancelamento,
+        SiTef_AdministrativoDesligarPOS
     }
 }

@@ -371,7 +371,7 @@ namespace Melnorel.RenlaZa.Business.APIs.CRMBonus
 
             if (Iniciado && itemSelecionado != null)
             {
-                SubmeterBonus submitResponse = Integrador.SubmeterBonus(PDV.VendaAtual, itemSelecionado.IdCampanha);
+                SubmeterBonusDados submitResponse = Integrador.SubmeterBonus(PDV.VendaAtual, itemSelecionado.IdCampanha);
                 if (submitResponse != null)
                 {
                     CacheDados.ComunicacaoUsuario.ExibirMensagemTela("CRMBonus - " + "Campanha registrada com sucesso", TiposMensagemTela.Informacao, false);

@@ -12,13 +12,13 @@ namespace Melnorel.RenlaZa.Business.APIs.CRMBonus.Contratos.Requisicoes
 	{
 		public EnviarPin()
 		{
-			this.Cliente = new Data.Cliente();
+			this.Cliente = new Base.Cliente();
 			ValorBruto = 0;
 			this.Itens = new List<Item>();
 		}
 
 		[JsonProperty("customer")]
-		public Data.Cliente Cliente { get; set; }
+		public Base.Cliente Cliente { get; set; }
 
 		[JsonProperty("gross_value")]
 		public double ValorBruto { get; set; }

@@ -28,7 +28,7 @@ namespace Melnorel.RenlaZa.Business.APIs.CRMBonus.Contratos.Requisicoes
         public string IdPedidoReferencial { get; set; }
 
         [JsonProperty("customer")]
-        public Data.Cliente Cliente { get; set; }
+        public Base.Cliente Cliente { get; set; }
 
         [JsonProperty("invoice")]
         public string NotaFiscal { get; set; }
@@ -40,7 +40,7 @@ namespace Melnorel.RenlaZa.Business.APIs.CRMBonus.Contratos.Requisicoes
         public List<ItemBonus> Itens { get; set; }
 
         [JsonProperty("payments")]
-        public List<Data.Pagamento> Pagamentos { get; set; }
+        public List<Base.Pagamento> Pagamentos { get; set; }
 
         [JsonProperty("totals")]
         public Totais Totais { get; set; }
@@ -52,11 +52,11 @@ namespace Melnorel.RenlaZa.Business.APIs.CRMBonus.Contratos.Requisicoes
             IdsBonusGerados = new List<string>();
             IdPedidoInterno = "";
             IdPedidoReferencial = "";
-            Cliente = new Data.Cliente();
+            Cliente = new Base.Cliente();
             NotaFiscal = "";
             Terminal = "";
             Itens = new List<ItemBonus>();
-            Pagamentos = new List<Data.Pagamento>();
+            Pagamentos = new List<Base.Pagamento>();
             Totais = new Totais();
         }
     }
