@@ -79,7 +79,7 @@ namespace Melnorel.RenlaZa.Business
         {
             // Only income whose subtype is Casa gets a receipt. Any other subtype returns before
             // the status is shown, so nothing is displayed or printed.
-            if (receita.TipoReceita.Subtipo != TiposSubtipoReceita.Casa)
+            if (receita.TipoReceita.Subtipo != SubtipoReceita.Casa)
                 return;
 
             CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Imprimindo relatório gerencial com os detalhes da Receita");

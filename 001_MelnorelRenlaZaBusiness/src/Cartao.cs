@@ -183,12 +183,12 @@ namespace Melnorel.RenlaZa.Business
                     // type. For example, a credit sale with brand code 2 keeps only credit cards
                     // whose BandeiraCartaoId is 2.
                     criteria.Add(Restrictions.Eq("BandeiraCartaoId", transacaoRealizada.CodigoBandeira));
-                    criteria.Add(Restrictions.Eq("TipoOperacaoNumerico", (short)TipoOperacao.Credito));
+                    criteria.Add(Restrictions.Eq("TipoOperacaoNumerico", (short)TiposCartao.Credito));
                 }
                 else if (transacaoRealizada.TipoPagamentoTEF == TiposPagamentoTEF.Debito)
                 {
                     criteria.Add(Restrictions.Eq("RedeAdministradoraId", transacaoRealizada.CodigoRede));
-                    criteria.Add(Restrictions.Eq("TipoOperacaoNumerico", (short)TipoOperacao.Debito));
+                    criteria.Add(Restrictions.Eq("TipoOperacaoNumerico", (short)TiposCartao.Debito));
                 }
             }
             return DAO.RecuperarListaObjetosComCriteriaEUnproxyTree<Data.Cartao>(Sistema.Sessao, criteria, 2);
@@ -213,7 +213,7 @@ namespace Melnorel.RenlaZa.Business
 				if (band == null)
 					return null;
 				criteria.Add(Restrictions.Eq("BandeiraCartaoId", band.Id));
-				criteria.Add(Restrictions.Eq("TipoOperacaoNumerico", (short)TipoOperacao.Credito));
+				criteria.Add(Restrictions.Eq("TipoOperacaoNumerico", (short)TiposCartao.Credito));
 			}
 			else if(transacaoRealizada.TipoPagamentoTEF == TiposPagamentoTEF.Debito)
 			{
@@ -221,7 +221,7 @@ namespace Melnorel.RenlaZa.Business
 				if (r == null)
 					return null;
 				criteria.Add(Restrictions.Eq("RedeAdministradoraId", r.Id));
-				criteria.Add(Restrictions.Eq("TipoOperacaoNumerico", (short)TipoOperacao.Debito));
+				criteria.Add(Restrictions.Eq("TipoOperacaoNumerico", (short)TiposCartao.Debito));
 			}
 			return DAO.RecuperarListaObjetosComCriteriaEUnproxyTree<Data.Cartao>(Sistema.Sessao, criteria, 2);
 		}

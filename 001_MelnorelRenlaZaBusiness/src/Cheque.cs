@@ -13,6 +13,7 @@
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
+using Melnorel.RenlaZa.Business.WebServiceFederalCheque;
 using Melnorel.RenlaZa.ImpressoraCheques;
 
 using System;
@@ -2115,10 +2116,10 @@ namespace Melnorel.RenlaZa.Business
                     {
                         // The document label is CPF when CPF_CNPJ_Titular passes CPFValido, and
                         // CNPJ otherwise.
-                        foreach (Data.Cheque chq in pgto.DetalhePgtoCheques.Cheques)
+                        foreach (Data.Cheque chqPgto in pgto.DetalhePgtoCheques.Cheques)
                             descrPgtosRec.Add(string.Format("CHEQUE CLI:{0} NUM:{1:000000} {2}:{3} {4:c}",
-                                              chq.NomeTitular ?? string.Empty, Util.ToInt64(chq.NumeroCheque), chq.CPF_CNPJ_Titular.CPFValido() ? "CPF" : "CNPJ",
-                                              chq.CPF_CNPJ_Titular, chq.Valor));
+                                              chqPgto.NomeTitular ?? string.Empty, Util.ToInt64(chqPgto.NumeroCheque), chqPgto.CPF_CNPJ_Titular.CPFValido() ? "CPF" : "CNPJ",
+                                              chqPgto.CPF_CNPJ_Titular, chqPgto.Valor));
                     }
                     else if (pgto.DetalhePgtoCartao != null && pgto.DetalhePgtoCartao.Cartao != null && pgto.DetalhePgtoCartao.Cartao.PermitirTrocoCartaoFrete.GetValueOrDefault())
                         descrPgtosRec.Add(string.Format("CARTAO {0}-{1} DEPOSITO: {2:dd/MM/yyyy} {3:c}",

@@ -290,10 +290,10 @@ namespace Melnorel.RenlaZa.Business
             // must tell apart from an empty result.
             if (Util.IsNullOrTrimEmpty(nomeParaFiltrar) && Sistema.AtivarTratamentoEspecialGrandeQuantidadeClientes)
             {
-                Data.Interfaces.RetornoComunicacaoUsuario retorno = Data.CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico("Consulta de Clientes", "Digite parte do nome do cliente desejado",
+                Data.Interfaces.RetornoComunicacaoUsuario retornoEntrada = Data.CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico("Consulta de Clientes", "Digite parte do nome do cliente desejado",
                     3, 20, true, false, string.Empty);
 
-                if (retorno.Resultado != Data.Interfaces.TiposRetornoComunicacaoUsuario.OK)
+                if (retornoEntrada.Resultado != Data.Interfaces.TiposRetornoComunicacaoUsuario.OK)
                 {
                     consultaCancelada = true;
                     return null;
@@ -301,7 +301,7 @@ namespace Melnorel.RenlaZa.Business
 
                 Data.CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Pesquisando clientes");
 
-                nomeParaFiltrar = ((object)retorno.Conteudo).ToString();
+                nomeParaFiltrar = ((object)retornoEntrada.Conteudo).ToString();
                 nomeFiltrado = nomeParaFiltrar;
             }
 

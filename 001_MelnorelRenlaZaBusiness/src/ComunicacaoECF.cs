@@ -462,14 +462,14 @@ namespace Melnorel.RenlaZa.Business
 					if (!ret.SucessoComando)
 						falhaComunicacao = true;
 				}
-				else if (tipoDocumentoAberto == TipoDocumentoECF.ComprovanteDeCreditoOuDebito)
+				else if (tipoDocumentoAberto == TipoDocumentoECF.ComprovanteCreditoDebito)
 				{
 					numeroTratamentoDocumentosAbertos++;
 					ret = ControleECF.Realizar(new FechamentoComprovanteCreditoDebito());
 					if (!ret.SucessoComando)
 						falhaComunicacao = true;
 				}
-				else if (tipoDocumentoAberto == TipoDocumentoECF.ComprovanteNaoFiscal)
+				else if (tipoDocumentoAberto == TipoDocumentoECF.ComprovanteOperacaoNaoFiscal)
 				{
 					// An open non-fiscal receipt is cancelled, not closed, unlike gerencial
 					// reports and credit/debit slips.
@@ -1526,7 +1526,7 @@ namespace Melnorel.RenlaZa.Business
 				AcaoECF verificacaoDocumentoAberto = new VerificacaoDocumentoAberto();
 				retornoECF = ControleECF.Realizar(verificacaoDocumentoAberto);
 
-				if (retornoECF != null && retornoECF.SucessoComando && (verificacaoDocumentoAberto.Resultado as TipoDocumentoECF?) == TipoDocumentoECF.ComprovanteNaoFiscal)
+				if (retornoECF != null && retornoECF.SucessoComando && (verificacaoDocumentoAberto.Resultado as TipoDocumentoECF?) == TipoDocumentoECF.ComprovanteOperacaoNaoFiscal)
 					CancelarRecebimentoNaoFiscal("", "", "");
 			}
 

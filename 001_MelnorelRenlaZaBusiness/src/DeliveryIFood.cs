@@ -681,7 +681,7 @@ namespace Melnorel.RenlaZa.Business
                             // Every payment uses the default delivery-card payment method.
                             Data.FormaPagamento fp = FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CARTAO_DELIVERY);
 
-                            Pagamento.AdicionarPagamento(preConta, fp, null, preConta.ValorTotalLiquido, null, detalhe);
+                            Pagamento.AdicionarPagamento(preConta, fp, null, preConta.ValorTotalLiquido, null, detalhe, null, null);
                         }
 
                         // The ticket goes last in the same transaction as the pre-bill and its

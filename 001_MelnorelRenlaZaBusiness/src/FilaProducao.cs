@@ -54,7 +54,7 @@ namespace Melnorel.RenlaZa.Business
 
 			foreach (var item in fichaPreConta.PreConta.Itens)
 			{
-				if (item.TipoEntidade != TiposEntidadeVenda.ItemVenda) continue;
+				if (item.TipoEntidade != TiposEntidadeItemVenda.ItemVenda) continue;
 
 				#region Recupera o último número de ordem de produção
 
@@ -219,7 +219,7 @@ namespace Melnorel.RenlaZa.Business
 
 				foreach(var itemPreConta in fichaPreConta.PreConta.Itens)
 				{
-					if (itemPreConta.TipoEntidade != TiposEntidadeVenda.ItemVenda)
+					if (itemPreConta.TipoEntidade != TiposEntidadeItemVenda.ItemVenda)
 						continue;
 
 					if(itemPreConta.ItemRecemInclusoOuAlterado)
@@ -278,7 +278,7 @@ namespace Melnorel.RenlaZa.Business
 						// not, under the alteration banner.
 						foreach(var itemPreConta in fichaPreConta.PreConta.Itens.Where(i => i.NumeroAtendimento == numeroAtendimento).ToList())
 						{
-							if (itemPreConta.TipoEntidade != TiposEntidadeVenda.ItemVenda)
+							if (itemPreConta.TipoEntidade != TiposEntidadeItemVenda.ItemVenda)
 								continue;
 
 							filaImpressao = ObterFilaImpressaoProduto(itemPreConta.Produto);

@@ -77,21 +77,21 @@ namespace Melnorel.RenlaZa.Business
             if (programasAtivos != null)
                 programasAtivos.Clear();
 
-            if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PerfisProgramasFidelidade.FidelidadeMarka) == "s")
+            if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.FidelidadeMarka) == "s")
                 iniciarProgramaFidelidade(ProgramasFidelidade.Marka);
 
-            if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PerfisProgramasFidelidade.FidelidadeTimeCard) == "s")
+            if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.FidelidadeTimeCard) == "s")
                 iniciarProgramaFidelidade(ProgramasFidelidade.TimeCard);
 
-            if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PerfisProgramasFidelidade.FidelidadeDotz) == "s")
+            if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.FidelidadeDotz) == "s")
                 iniciarProgramaFidelidade(ProgramasFidelidade.Dotz);
 
-            if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PerfisProgramasFidelidade.FidelidadeUnico) == "s")
+            if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.FidelidadeUnico) == "s")
                 iniciarProgramaFidelidade(ProgramasFidelidade.Unico);
 
             // Besides its own switch, KMV needs both registry flags; if either one is false, KMV
             // stays off even when switched on.
-            if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PerfisProgramasFidelidade.FidelidadeKMV) == "s" && Registro.PossuiIntegracaoIpiranga && Registro.PossuiPlanoMarketing)
+            if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.FidelidadeKMV) == "s" && Sistema.Registro.PossuiIntegracaoIpiranga && Sistema.Registro.PossuiPlanoMarketing)
                 iniciarProgramaFidelidade(ProgramasFidelidade.KMV);
 
             CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
@@ -417,7 +417,7 @@ namespace Melnorel.RenlaZa.Business
         private static List<ItemVenda> obterItensPassiveisPontuacao(Data.Venda venda, out List<AbastecimentoAutomacao> abastecimentosAntigosPontuacaoNaoPermitida)
         {
             // A limit of zero or less turns the age check off, so every active item counts.
-            int tempoExpiracaoLeituraAutomacao = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PerfisProgramasFidelidade.TempoLimiteAbastecimentoAntigoPontuacao));
+            int tempoExpiracaoLeituraAutomacao = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TempoLimiteAbastecimentoAntigoPontuacao));
             List<ItemVenda> itensPassiveisPontuacao = new List<ItemVenda>();
             abastecimentosAntigosPontuacaoNaoPermitida = new List<AbastecimentoAutomacao>();
 
@@ -569,7 +569,7 @@ namespace Melnorel.RenlaZa.Business
                     plural ? "aram" : "ou",
                     (venda.ControlePontuacaoProgramasFidelidade.DadosPontuacaoProgramasFidelidade.Count == 1 ? String.Format("no programa '{0}'", obterNomeFantasiaPrograma(venda.ControlePontuacaoProgramasFidelidade.DadosPontuacaoProgramasFidelidade.Keys.ElementAt(0))) : "nos programas de fidelidade"),
                     plural ? "ram" : "i",
-                    Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PerfisProgramasFidelidade.TempoLimiteAbastecimentoAntigoPontuacao)),
+                    Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TempoLimiteAbastecimentoAntigoPontuacao)),
                     String.Join(Environment.NewLine, descricoesAbastecimentosNaoPontuados),
                     plural ? "ram" : "u"),
                     TiposMensagem.Atencao);

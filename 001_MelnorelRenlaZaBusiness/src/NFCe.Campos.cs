@@ -108,6 +108,24 @@ namespace Melnorel.RenlaZa.Business
 
         #endregion
 
+        #region Parâmetros remotos
+
+        /// <summary>
+        /// Lê o parâmetro remoto com, por UF, o valor a partir do qual a identificação do consumidor é obrigatória
+        /// na NFC-e. Sem o parâmetro (ou vazio) devolve null, e quem chama usa a sua lista padrão.
+        /// </summary>
+        public static List<Data.ValorIdentificacaoObrigatoriaNFCE> VerificarValorIdentificacaoObrigatoriaNFCe()
+        {
+            string json = AdministracaoRemota.LerParametroRemoto(Util.GetDescription(InformacoesGeraisSistema.ValorIdentificacaoObrigatoriaNFCE));
+
+            if (Util.IsNullOrTrimEmpty(json))
+                return null;
+
+            return Util.ToObjectFromJson<List<Data.ValorIdentificacaoObrigatoriaNFCE>>(json);
+        }
+
+        #endregion
+
         /// <summary>
         /// Quando a biblioteca já não tem notas em contingência aguardando envio, devolve à pasta de envio
         /// (até o limite) os arquivos reservados para envio posterior, e soma-os à quantidade informada.

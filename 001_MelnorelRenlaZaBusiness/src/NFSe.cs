@@ -2677,7 +2677,7 @@ namespace Melnorel.RenlaZa.Business
                       )
                   )
             )
-            .OrderBy(n => n.Id)
+            .OrderBy(n => n.Id).Asc
             .Take(300)
             .List()
             .ToList();

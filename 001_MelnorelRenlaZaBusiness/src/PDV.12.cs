@@ -113,14 +113,14 @@ namespace Melnorel.RenlaZa.Business
             ConjuntoTransacoesQRBeltaro = null;
             RegistrandoOperacaoPerdaOuConsumoProprio = false;
             PerdaConsumoProprioAtual = null;
-            // The CliSiTef set is kept only when its last transaction is CancelarTodasTransacoes,
-            // so that pending request survives the reset. With transactions [sale, cancel all] it
+            // The CliSiTef set is kept only when its last transaction is a bank-agent one (5501),
+            // so that pending request survives the reset. With transactions [sale, bank agent] it
             // is kept; with [sale], an empty list or a null set it ends up null.
             bool nulificarConjuntoCliSiTef = true;
 
             if (ConjuntoTransacoesCliSiTef != null && !Util.IsNullOrEmpty(ConjuntoTransacoesCliSiTef.Transacoes))
             {
-                if (ConjuntoTransacoesCliSiTef.Transacoes.Last().TipoTransacao == (Int32)TiposTransacaoCliSiTef.CancelarTodasTransacoes)
+                if ((int)ConjuntoTransacoesCliSiTef.Transacoes.Last().TipoTransacao == tipoTransacaoCorrespondenteBancarioCliSiTef)
                     nulificarConjuntoCliSiTef = false;
             }
 

@@ -18,7 +18,6 @@ using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using NHibernate;
 using RestSharp;
-using Melnorel.RenlaZa.Data.Usuario.Classes;
 using System.Data;
 
 

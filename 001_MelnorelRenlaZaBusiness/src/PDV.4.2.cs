@@ -144,13 +144,13 @@ namespace Melnorel.RenlaZa.Business
                 {
                     // Fuel always goes to the printer as tax substitution and keeps the percentage
                     // carried by the item.
-                    tipoTributacao = TipoTributacaoECF.Substituicao;
+                    tipoTributacao = TipoTributacaoECF.SubstituicaoTributaria;
                     item.TipoTributacao = TiposTributacaoItemVenda.CombustivelSubstituicao;
                     item.PercentualImposto = itemVendido.ItemVenda.PercentualImposto;
                 }
                 else if (itemVendido.ItemVenda.Servico != null)
                 {
-                    tipoImposto = TipoImpostoECF.ISSQN;
+                    tipoImposto = TipoImpostoECF.ISS;
                     item.TipoTributacao = TiposTributacaoItemVenda.Substituicao;
                     item.PercentualImposto = itemVendido.ItemVenda.Servico.PercentualISSQNAplicavel;
 
@@ -162,11 +162,11 @@ namespace Melnorel.RenlaZa.Business
                             break;
                         case TiposTributacaoItemVenda.ICMSSTcestaBasicaQuantidade:
                             item.TipoTributacao = TiposTributacaoItemVenda.ICMSSTcestaBasicaQuantidade;
-                            tipoTributacao = TipoTributacaoECF.NaoTributado;
+                            tipoTributacao = TipoTributacaoECF.NaoIncidente;
                             break;
                         case TiposTributacaoItemVenda.ICMSSTprodServPadrao:
                             item.TipoTributacao = TiposTributacaoItemVenda.ICMSSTprodServPadrao;
-                            tipoTributacao = TipoTributacaoECF.Substituicao;
+                            tipoTributacao = TipoTributacaoECF.SubstituicaoTributaria;
                             break;
                         case TiposTributacaoItemVenda.Substituicao:
                             item.TipoTributacao = TiposTributacaoItemVenda.Substituicao;
@@ -217,7 +217,7 @@ namespace Melnorel.RenlaZa.Business
                     if (!Sistema.SATAtivo && !Sistema.NFCeAtiva && itemVendido.ItemVenda.Produto.PercentualReducaoICMS > 0)
                     {
                         item.TipoTributacao = TiposTributacaoItemVenda.ReducaoICMSporCargaTrib;
-                        tipoTributacao = TipoTributacaoECF.NaoTributado;
+                        tipoTributacao = TipoTributacaoECF.NaoIncidente;
                     }
                     else
                     {
@@ -233,11 +233,11 @@ namespace Melnorel.RenlaZa.Business
                                 break;
                             case 2: //Substituicao
                                 item.TipoTributacao = TiposTributacaoItemVenda.CombustivelSubstituicao;
-                                tipoTributacao = TipoTributacaoECF.Substituicao;
+                                tipoTributacao = TipoTributacaoECF.SubstituicaoTributaria;
                                 break;
                             case 4: //Não incidência ICMS
                                 item.TipoTributacao = TiposTributacaoItemVenda.ReducaoICMSporCargaTrib;
-                                tipoTributacao = TipoTributacaoECF.NaoTributado;
+                                tipoTributacao = TipoTributacaoECF.NaoIncidente;
                                 break;
                             case 5: //Isento
                                 if (Sistema.SATAtivo || Sistema.NFCeAtiva)
@@ -248,7 +248,7 @@ namespace Melnorel.RenlaZa.Business
                                 {
                                     item.TipoTributacao = TiposTributacaoItemVenda.ReducaoICMSporCargaTrib;
                                 }
-                                tipoTributacao = TipoTributacaoECF.NaoTributado;
+                                tipoTributacao = TipoTributacaoECF.NaoIncidente;
                                 break;
                             default:
                                 break;

@@ -19,7 +19,6 @@ using System.Reactive.Subjects;
 using System.Reactive;
 using System.Xml.Serialization;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Data.Servico.Anp;
 using System.Reactive.Linq;
 using Melnorel.RenlaZa.SAT;
 
@@ -128,7 +127,7 @@ namespace Melnorel.RenlaZa.Business
                     return new ResultadoMetodo();
             }
 
-            // ICMS is the default tax kind; only the service branch switches it to ISSQN.
+            // ICMS is the default tax kind; only the service branch switches it to ISS.
             TipoImpostoECF tipoImposto;
                 tipoImposto = TipoImpostoECF.ICMS;
             
@@ -136,7 +135,7 @@ namespace Melnorel.RenlaZa.Business
             // meaning no printer rate was looked up. For RPS service sales the whole tax section
             // below is skipped, so these defaults are what reach the printer call.
             ItemVenda itemVenda = new ItemVenda();
-            TipoTributacaoECF tipoTributacao = TipoTributacaoECF.NaoTributado;
+            TipoTributacaoECF tipoTributacao = TipoTributacaoECF.NaoIncidente;
             short indiceAliquotaECF = -1;
             AbastecimentoPendente abastPendente = null;
 
@@ -211,7 +210,7 @@ namespace Melnorel.RenlaZa.Business
                     // Fuel never gets a printer rate index: it is sent as non-incidence, and its
                     // tax percentages are stored only on the ItemVenda for the fiscal documents.
                     // Null fuel percentages become 0.
-                    tipoTributacao = TipoTributacaoECF.NaoIncidencia;
+                    tipoTributacao = TipoTributacaoECF.NaoIncidente;
                     itemVenda.TipoTributacao = Sistema.GetTipoTributacaoItemVenda(itemVendido.ItemVenda.Combustivel.CT);
                     itemVenda.PercentualImposto = itemVendido.ItemVenda.PercentualImposto;
                     itemVenda.PercentualFCP = itemVendido.ItemVenda.Combustivel.PercentualICMSFCP ?? 0;
@@ -249,7 +248,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     // Services use ISSQN and the service's applicable ISS rate. The service's tax
                     // type is then mapped to both the item type and the printer type.
-                    tipoImposto = TipoImpostoECF.ISSQN;
+                    tipoImposto = TipoImpostoECF.ISS;
                     itemVenda.TipoTributacao = TiposTributacaoItemVenda.IOF;
                     itemVenda.PercentualImposto = itemVendido.ItemVenda.Servico.PercentualISSQNAplicavel;
 
@@ -261,18 +260,18 @@ namespace Melnorel.RenlaZa.Business
                             break;
                         case TiposTributacaoItemVenda.NN:
                             itemVenda.TipoTributacao = TiposTributacaoItemVenda.NN;
-                            tipoTributacao = TipoTributacaoECF.NaoIncidencia;
+                            tipoTributacao = TipoTributacaoECF.NaoIncidente;
                             break;
                         case TiposTributacaoItemVenda.IOF:
                             itemVenda.TipoTributacao = TiposTributacaoItemVenda.IOF;
-                            tipoTributacao = TipoTributacaoECF.NaoTributado;
+                            tipoTributacao = TipoTributacaoECF.NaoIncidente;
                             break;
                         case TiposTributacaoItemVenda.T:
                             itemVenda.TipoTributacao = TiposTributacaoItemVenda.T;
                             tipoTributacao = TipoTributacaoECF.Tributado;
                             break;
                         // An unknown tax type is decided by the rate. For example, 5% ISS becomes
-                        // taxed (T/Tributado), while 0% becomes IOF/NaoTributado.
+                        // taxed (T/Tributado), while 0% becomes IOF/NaoIncidente.
                         default:
                             if (itemVenda.PercentualImposto > 0)
                             {
@@ -282,7 +281,7 @@ namespace Melnorel.RenlaZa.Business
                             else
                             {
                                 itemVenda.TipoTributacao = TiposTributacaoItemVenda.IOF;
-                                tipoTributacao = TipoTributacaoECF.NaoTributado;
+                                tipoTributacao = TipoTributacaoECF.NaoIncidente;
                             }
                             break;
                     }

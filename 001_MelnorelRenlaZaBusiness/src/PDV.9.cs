@@ -487,7 +487,7 @@ namespace Melnorel.RenlaZa.Business
                                     $"continuar, entre em contato com a equipe de suporte.",
                                     Data.Enum.TiposMensagem.Information);
 
-                                CancelarVenda(ref retornarCaixaLivreMesmoEmCasoDeErro);
+                                CancelarPagamentosVenda(ref retornarCaixaLivreMesmoEmCasoDeErro);
                                 return false;
                             }
 
@@ -505,7 +505,7 @@ namespace Melnorel.RenlaZa.Business
 
                                 if (!Melnorel.RenlaZa.Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(continuarTentativas, Data.Enum.TiposMensagem.Warning))
                                 {
-                                    CancelarVenda(ref retornarCaixaLivreMesmoEmCasoDeErro);
+                                    CancelarPagamentosVenda(ref retornarCaixaLivreMesmoEmCasoDeErro);
                                     return false;
                                 }
 
@@ -531,7 +531,7 @@ namespace Melnorel.RenlaZa.Business
 
                                     if (!Melnorel.RenlaZa.Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(continuarTentativasConfirmacaoCRMBonus, Data.Enum.TiposMensagem.Warning))
                                     {
-                                        CancelarVenda(ref retornarCaixaLivreMesmoEmCasoDeErro);
+                                        CancelarPagamentosVenda(ref retornarCaixaLivreMesmoEmCasoDeErro);
                                         return false;
                                     }
 
@@ -619,7 +619,7 @@ namespace Melnorel.RenlaZa.Business
                         inicioFechamento.ValorAcresDesc = VendaAtual.ValorDescontoSubtotal;
                         // The discount is sent as a monetary amount, not a percentage.
                         inicioFechamento.TipoOperacao = TipoOperacao.Desconto;
-                        inicioFechamento.TipoAcrescimoDesconto = TipoAcrescimoDesconto.ValorMonetario;
+                        inicioFechamento.TipoAcrescimoDesconto = TipoAcrescimoDesconto.Valor;
                     }
 
                     // When ExecutandoAplicativoPOSWiFi is true there is no fiscal printer, so the
@@ -868,7 +868,7 @@ namespace Melnorel.RenlaZa.Business
                     }
                     else
                     {
-                        if (!ComunicacaoECF.TratarRetornoECF(retornoECF, "Não foi possível concluir o fechamento do cupom na impressora fiscal."))
+                        if (!ComunicacaoECF.TratarRetornoECF(retornoECF, "Não foi possível concluir o fechamento do cupom na impressora fiscal.", false))
                         {
                             ocorreuFalha = true;
                             return false;
@@ -1595,7 +1595,7 @@ namespace Melnorel.RenlaZa.Business
                     }
                     else
                     {
-                        if (!ComunicacaoECF.TratarRetornoECF(retornoECF, "Não foi possível efetuar a operação na impressora fiscal."))
+                        if (!ComunicacaoECF.TratarRetornoECF(retornoECF, "Não foi possível efetuar a operação na impressora fiscal.", false))
                         {
                             ReceitaAtual.OcorreuErro = true;
                             ocorreuFalha = true;
@@ -1662,7 +1662,7 @@ namespace Melnorel.RenlaZa.Business
                 }
                 else
                 {
-                    if (!ComunicacaoECF.TratarRetornoECF(retornoECF, "Não foi possível efetuar a operação na impressora fiscal."))
+                    if (!ComunicacaoECF.TratarRetornoECF(retornoECF, "Não foi possível efetuar a operação na impressora fiscal.", false))
                     {
                         TrocaFormasPgtoAtual.OcorreuErro = true;
                         ocorreuFalha = true;
@@ -1737,13 +1737,13 @@ namespace Melnorel.RenlaZa.Business
             // Each card-integration transaction set is handled the same way: receipts are printed,
             // or after a failed settlement receipt only finalized. The set is then cleared so the
             // next operation starts empty. The first set also skips handling when its last
-            // transaction was cancelled.
-            if ((ConjuntoTransacoesCliSiTef != null && !ConjuntoTransacoesCliSiTef.Transacoes.IsNullOrEmpty() && (int)ConjuntoTransacoesCliSiTef.Transacoes.Last().TipoTransacao != (int)eTipoRespostaTransacaoCliSiTef.TRANSACAO_CANCELADA))
+            // transaction is a bank-agent one (type 5501).
+            if ((ConjuntoTransacoesCliSiTef != null && !ConjuntoTransacoesCliSiTef.Transacoes.IsNullOrEmpty() && (int)ConjuntoTransacoesCliSiTef.Transacoes.Last().TipoTransacao != tipoTransacaoCorrespondenteBancarioCliSiTef))
             {
                 if (QuitacaoAtual != null && QuitacaoAtual.OcorreuErroImpressaoComprovante)
-                    TEF.FinalizarConjuntoTransacoesSiTef(ConjuntoTransacoesCliSiTef);
+                    TEF.FinalizarConjuntoTransacoesSiTef(ConjuntoTransacoesCliSiTef, false);
                 else
-                    TEF.TratarImpressaoComprovantesCliSiTef(ConjuntoTransacoesCliSiTef);
+                    TEF.TratarImpressaoComprovantesCliSiTef(ConjuntoTransacoesCliSiTef, false);
 
                 ConjuntoTransacoesCliSiTef = null;
             }

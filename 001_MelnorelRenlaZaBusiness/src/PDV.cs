@@ -36,7 +36,7 @@ namespace Melnorel.RenlaZa.Business
 
         #region Variáveis de instância
 
-        private static Data.ECF.RetornoECF retornoECF;
+        private static Melnorel.RenlaZa.ECF.RetornoECF retornoECF;
 
         /// <summary>
         /// Informa a ficha em edição nesse momento. É utilizada para controle de dados ao salvar após a finalização da venda e

@@ -1,4 +1,5 @@
 using Melnorel.RenlaZa.Business.DotzEarnManager;
+using Melnorel.RenlaZa.Business.DotzSessionManager;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;

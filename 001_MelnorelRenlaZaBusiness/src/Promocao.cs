@@ -18,6 +18,7 @@ using NHibernate;
 using NHibernate.Criterion;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
+using Melnorel.RenlaZa.Business.WebServiceMDAPromocoes;
 using System.ServiceModel;
 
 namespace Melnorel.RenlaZa.Business

@@ -39,7 +39,7 @@ namespace Melnorel.RenlaZa.Business
 
             if (registroSelecao != null)
             {
-                registroSelecao = DAO.UnproxyTree(registroSelecao);
+                registroSelecao = DAO.UnproxyTree<RegistroSelecao>(registroSelecao);
             }
             else
             {

@@ -93,7 +93,7 @@ namespace Melnorel.RenlaZa.Business
             if (funcao == FuncoesTEF.CartaoDebito)
                 res = Melnorel.RenlaZa.TEFDedicado.DTEF.RealizarTransacaoCartaoDebito(valorPgto, conjuntoTransacoesDTEF.IdentificacaoOperacao, ref identificacaoOperacao);
             else if (funcao == FuncoesTEF.CartaoCredito)
-                res = Melnorel.RenlaZa.TEFDedicado.DTEF.RealizarTransacaoCartaoCredito(valorPgto, conjuntoTransacoesDTEF.IdentificacaoOperacao, ref identificacaoOperacao, false, "");
+                res = Melnorel.RenlaZa.TEFDedicado.DTEF.RealizarTransacaoCartaoCredito(valorPgto, conjuntoTransacoesDTEF.IdentificacaoOperacao, ref identificacaoOperacao);
             else if (funcao == FuncoesTEF.CartaoGenerico)
             {
                 #region Selecao tipo transacao (CartaoGenerico)

@@ -189,6 +189,98 @@ namespace Melnorel.RenlaZa.Business
             }
         }
         /// <summary>
+        /// CliSiTef version of finalizarDetalhesConjuntoTransacoesDTEF. CliSiTef finishes a whole
+        /// operation at once, so the set carries one pendency, which is deleted in the same batch
+        /// as the payment updates.
+        /// </summary>
+        private static void finalizarDetalhesTransacaoCliSiTef(PendenciaTEF pendencia, Iesi.Collections.Generic.ISet<Data.Pagamento> pagamentosOperacao, bool confirmouTransacoes
+            , bool operacaoTrocaFormasPgto)
+        {
+            Util.GerarLog(TiposLog.CliSiTef, "Finalizando detalhes da transação TEF");
+
+            List<ComandoBD> comandosBD = new List<ComandoBD>();
+            if (!Util.IsNullOrEmpty(pagamentosOperacao))
+            {
+                foreach (Data.Pagamento pagamento in pagamentosOperacao)
+                {
+                    if (pagamento.DetalhePgtoCartao != null && pagamento.DetalhePgtoCartao.Id > 0 &&
+                        pagamento.DetalhePgtoCartao.TipoTEF == Data.Enum.TiposTEF.SiTef &&
+                        ObterSistemaTEFUsadoPagamentoCartao(pagamento.DetalhePgtoCartao) == SistemasTEF.SiTef)
+                    {
+                        bool incluidoComandoBD = false;
+                        if (!confirmouTransacoes)
+                        {
+                            pagamento.DetalhePgtoCartao.TransacaoTEFDesfeita = true;
+                            incluidoComandoBD = true;
+
+                            Util.GerarLog(TiposLog.CliSiTef, "Marcando como desfeito no sistema o pagamento com cartão com ID = " + pagamento.Id.ToString() +
+                                " - Cupom ou ID: " + (pendencia != null ? pendencia.IdentificacaoOperacao.ToString("000000") : string.Empty));
+                        }
+                        else if (!pagamento.DetalhePgtoCartao.CartaoDefinitivoIdentificado)
+                        {
+                            TransacaoCliSiTef resultadoUltimaTransacao = new TransacaoCliSiTef();
+                            resultadoUltimaTransacao.BinCartao = pagamento.DetalhePgtoCartao.BinCartao;
+                            resultadoUltimaTransacao.TipoPagamentoTEF = pagamento.DetalhePgtoCartao.TipoPagamentoTEF;
+                            resultadoUltimaTransacao.CodigoBandeira = pagamento.DetalhePgtoCartao.CodigoBandeira;
+                            resultadoUltimaTransacao.CodigoRede = pagamento.DetalhePgtoCartao.CodigoRede;
+                            resultadoUltimaTransacao.NomeInstituicao = pagamento.DetalhePgtoCartao.NomeCartao;
+                            resultadoUltimaTransacao.CodigoEstabelecimento = pagamento.DetalhePgtoCartao.NomeRede;
+                            resultadoUltimaTransacao.Valor = pagamento.Valor;
+
+                            bool cartaoDefinitivoIdentificado = false;
+                            bool continuarIdentificandoOutroCartao = false;
+                            Data.Cartao cartaoIdentificado = null;
+
+                            do
+                            {
+                                continuarIdentificandoOutroCartao = false;
+                                bool ignorouIdentificadorComCodigoBarras = false;
+
+                                cartaoIdentificado = Cartao.IdentificarCartaoUtilizadoTEF(resultadoUltimaTransacao, true,
+                                    out cartaoDefinitivoIdentificado, out ignorouIdentificadorComCodigoBarras);
+
+                                if (operacaoTrocaFormasPgto && cartaoIdentificado != null && cartaoDefinitivoIdentificado)
+                                {
+                                    if (Pagamento.ValidarTrocaFormaPagamentoCartao(cartaoIdentificado) == false)
+                                        continuarIdentificandoOutroCartao = ignorouIdentificadorComCodigoBarras;
+                                }
+                            }
+                            while (continuarIdentificandoOutroCartao);
+
+                            if (cartaoIdentificado != null && (pagamento.DetalhePgtoCartao.Cartao == null ||
+                                cartaoIdentificado.Id != pagamento.DetalhePgtoCartao.Cartao.Id))
+                            {
+                                pagamento.DetalhePgtoCartao.Cartao = cartaoIdentificado;
+                                pagamento.DetalhePgtoCartao.CartaoDefinitivoIdentificado = cartaoDefinitivoIdentificado;
+
+                                incluidoComandoBD = true;
+
+                                Util.GerarLog(TiposLog.CliSiTef, "Identificado o cartão do pagamento com ID = " + pagamento.Id.ToString() +
+                                    " - Cartão: " + cartaoIdentificado.Descricao);
+                            }
+                            else
+                            {
+                                Util.GerarLog(TiposLog.CliSiTef, "Cancelada a identificação do cartão do pagamento com ID = " + pagamento.Id.ToString() +
+                                    " - Cartão Padrão assumido: " + pagamento.DetalhePgtoCartao.DescricaoCartao);
+                            }
+                        }
+
+                        if (incluidoComandoBD)
+                            comandosBD.Add(new ComandoBD(pagamento, TipoComandoBD.Alterar));
+                    }
+                }
+            }
+            else
+                Util.GerarLog(TiposLog.CliSiTef, "NÃO encontrou os pagamentos da operação!");
+
+            if (pendencia != null && pendencia.Id > 0)
+                comandosBD.Add(new ComandoBD(pendencia, TipoComandoBD.Excluir));
+
+            DAO.ExecutarComandosTransacionados(comandosBD);
+
+            Util.GerarLog(TiposLog.CliSiTef, "Concluiu detalhes da transação TEF");
+        }
+        /// <summary>
         /// Same flow as finalizarDetalhesConjuntoTransacoesDTEF for this provider, with two
         /// differences. The stored card fields are mapped onto this provider's acquirer and
         /// authorizer properties. The pendency deletions are queued inline and executed only when

@@ -838,6 +838,78 @@ namespace Melnorel.RenlaZa.Business
 
         #endregion
 
+        #region CliSiTef
+
+        /// <summary>
+        /// Same check as the DTEF version, for CliSiTef transactions.
+        /// </summary>
+        public static bool VerificarExistenciaComprovanteAImprimir_SiTef(ConjuntoTransacoesCliSiTef conjuntoTransacoesCliSiTef)
+        {
+            bool retorno = false;
+
+            foreach (TransacaoCliSiTef transacaoCliSiTef in conjuntoTransacoesCliSiTef.Transacoes)
+            {
+                if (!Util.IsNullOrTrimEmpty(transacaoCliSiTef.ComprovanteVia1) || !Util.IsNullOrTrimEmpty(transacaoCliSiTef.ComprovanteVia2))
+                {
+                    retorno = true;
+                    break;
+                }
+            }
+
+            return retorno;
+        }
+
+        /// <summary>
+        /// CliSiTef version of the print-then-finalize flow: the set is confirmed when printing
+        /// succeeded and cancelled otherwise.
+        /// </summary>
+        public static bool TratarImpressaoComprovantesCliSiTef(ConjuntoTransacoesCliSiTef conjuntoTransacoesCliSiTef, bool relatorioGerencial)
+        {
+            if (conjuntoTransacoesCliSiTef == null)
+                return false;
+
+            if (!VerificarExistenciaComprovanteAImprimir_SiTef(conjuntoTransacoesCliSiTef))
+                return false;
+
+            bool terminouImpressao = imprimirComprovantesCliSiTef(conjuntoTransacoesCliSiTef, relatorioGerencial);
+
+            FinalizarConjuntoTransacoesSiTef(conjuntoTransacoesCliSiTef, terminouImpressao);
+
+            return terminouImpressao;
+        }
+
+        /// <summary>
+        /// Confirms or cancels the CliSiTef operation, records the details against the linked
+        /// payments, and warns about each cancelled transaction.
+        /// </summary>
+        public static void FinalizarConjuntoTransacoesSiTef(ConjuntoTransacoesCliSiTef conjuntoTransacoesCliSiTef, bool confirmarTransacoes)
+        {
+            bool finalizouConjuntoTransacoes = CliSiTef.FinalizarTransacao(conjuntoTransacoesCliSiTef, confirmarTransacoes);
+
+            if (finalizouConjuntoTransacoes)
+            {
+                finalizarDetalhesTransacaoCliSiTef(conjuntoTransacoesCliSiTef.Pendencia, conjuntoTransacoesCliSiTef.PagamentosOperacaoVinculada, confirmarTransacoes, PDV.TrocaFormasPgtoAtual != null);
+
+                conjuntoTransacoesCliSiTef.Pendencia = null;
+            }
+            else
+                Util.GerarLog(TiposLog.CliSiTef, "Finalização da transação NÃO foi bem sucedida!");
+
+            if (!confirmarTransacoes)
+            {
+                foreach (TransacaoCliSiTef transacaoCliSiTef in conjuntoTransacoesCliSiTef.Transacoes)
+                {
+                    string mensagem = string.Format("A T E N Ç Ã O !\r\nA transação TEF mencionada abaixo não foi concluída com sucesso!\r\nFavor reter o cupom.\r\nNSU da Transação: {0}\r\nValor(R$): {1}",
+                        Convert.ToString(transacaoCliSiTef.NSUSitef).PadLeft(6, '0'), transacaoCliSiTef.Valor.ToString("0.00"));
+
+                    Util.GerarLog(TiposLog.CliSiTef, "Apresentou mensagem: " + mensagem);
+                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOKApenasESC(mensagem, TiposMensagem.Advertencia, "TEF");
+                }
+            }
+        }
+
+        #endregion
+
         #endregion
     }
 }

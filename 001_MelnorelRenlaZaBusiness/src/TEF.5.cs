@@ -491,6 +491,464 @@ namespace Melnorel.RenlaZa.Business
         }
 
         /// <summary>
+        /// Imprime os comprovantes das transações CliSiTef contidas no conjunto informado
+        /// </summary>
+        /// <param name="conjuntoTransacoesCliSiTef">Conjunto de transações CliSiTef a serem impressas</param>
+        /// <param name="relatorioGerencial">True se desejar que os comprovantes sejam impressos como relatório gerencial; False, caso contrário</param>
+        /// <returns>True caso a impressão tenha sido bem sucedida; False caso contrário.</returns>
+        private static bool imprimirComprovantesCliSiTef(ConjuntoTransacoesCliSiTef conjuntoTransacoesCliSiTef, bool relatorioGerencial)
+        {
+            // With no printer connected there is nothing to print, so the method reports success
+            // and leaves ControleECF.ImprimindoTEF untouched.
+            if (!Sistema.ExisteImpressoraConectada)
+                return true;
+
+            // The profile number is cast straight to TiposCorteGuilhotina and chooses between no
+            // cut (blank lines only), a partial cut or a total cut between the two copies.
+            int modoTicotador = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TPP_IMPEX_MODO_TICOTADOR));
+            TiposCorteGuilhotina tipoCorteGuilhotina = (TiposCorteGuilhotina)modoTicotador;
+
+            // The adjustment moves the cut point: EsquerdaMuito gives posCorte 0, EsquerdaPouco 2,
+            // EsquerdaMedio 3, and any other value keeps the default 1 set per copy below.
+            int tipoAjustePosicaoTicotador = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TPP_IMPEX_TIPO_AJUSTE_CORTE));
+            TiposAjustePosicaoCorteGuilhotina tipoAjustePosicaoCorteGuilhotina = (TiposAjustePosicaoCorteGuilhotina)tipoAjustePosicaoTicotador;
+
+            // Set before either print path and cleared before both returns, so other code can tell
+            // that a card receipt is being printed.
+            ControleECF.ImprimindoTEF = true;
+
+            // In the queue path each transaction's copies are joined into one text and sent in a
+            // single call, with cuts written as tags inside the text rather than as separate
+            // printer commands.
+            if (ComunicacaoImpressoraNaoFiscal.UsarFilaImpressaoDocumentos)
+            {
+                bool houveErroImpressao = false;
+                string texto = string.Empty;
+
+                foreach (TransacaoCliSiTef transacaoCliSiTef in conjuntoTransacoesCliSiTef.Transacoes)
+                {
+                    // A transaction with neither copy is skipped and produces no print call.
+                    if (Util.IsNullOrTrimEmpty(transacaoCliSiTef.ComprovanteVia1) && Util.IsNullOrTrimEmpty(transacaoCliSiTef.ComprovanteVia2))
+                        continue;
+
+                    // texto is reset per transaction but not per copy, so copy 1 and copy 2 go out
+                    // together in the same call.
+                    texto = string.Empty;
+
+                    // The withdrawal is folded into Valor so the printed amount covers purchase
+                    // plus cash; e.g. 50.00 with a 20.00 withdrawal becomes 70.00, rounded to two
+                    // places.
+                    if (transacaoCliSiTef.ValorSaque > 0d)
+                        transacaoCliSiTef.Valor = Math.Round(transacaoCliSiTef.Valor + transacaoCliSiTef.ValorSaque, 2);
+
+                    for (int via = 1; via <= 2; via++)
+                    {
+                        string comprovante = null;
+                        if (via == 1)
+                            comprovante = transacaoCliSiTef.ComprovanteVia1;
+                        else if (via == 2)
+                            comprovante = transacaoCliSiTef.ComprovanteVia2;
+
+                        if (Util.IsNullOrTrimEmpty(comprovante))
+                            continue;
+
+                        bool acionarCorte = false;
+                        int posCorte = 1;
+
+                        #region Ajusta o espaçamento antes da via
+
+                        // Only the second copy gets leading spacing; the first copy starts at
+                        // once.
+                        List<string> linhas = new List<string>();
+                        if (via > 1)
+                        {
+                            // With no cutter, six blank lines separate the copies so they can be
+                            // torn apart by hand.
+                            if (tipoCorteGuilhotina == TiposCorteGuilhotina.Nenhum)
+                            {
+                                for (int k = 1; k <= 6; k++)
+                                {
+                                    linhas.Add(" ");
+                                }
+                            }
+                            else
+                            {
+                                // With a cutter only five blank lines are added, and the cut lands
+                                // inside or just after them according to posCorte.
+                                acionarCorte = true;
+
+                                if (tipoAjustePosicaoCorteGuilhotina == TiposAjustePosicaoCorteGuilhotina.EsquerdaMuito)
+                                {
+                                    posCorte = 0;
+                                }
+                                else if (tipoAjustePosicaoCorteGuilhotina == TiposAjustePosicaoCorteGuilhotina.EsquerdaPouco)
+                                {
+                                    posCorte = 2;
+                                }
+                                else if (tipoAjustePosicaoCorteGuilhotina == TiposAjustePosicaoCorteGuilhotina.EsquerdaMedio)
+                                {
+                                    posCorte = 3;
+                                }
+
+                                for (int k = 1; k <= 5; k++)
+                                {
+                                    linhas.Add(" ");
+                                }
+                            }
+                        }
+
+                        #endregion
+
+                        // CRLF is turned into LF before splitting, so both line-ending styles
+                        // yield one entry per line with no stray carriage return.
+                        comprovante = comprovante.Replace("\r\n", "\n");
+                        linhas.AddRange(comprovante.Split('\n'));
+                        var linhasVia = linhas.ToArray();
+
+                        #region Insere o corte da guilhotina
+
+                        if (acionarCorte)
+                        {
+                            for (int i = 1; i <= linhasVia.Length; i++)
+                            {
+                                if (i > 1)
+                                {
+                                    // The CRLF goes before every line except the first, so a cut
+                                    // tag always ends the line it follows.
+                                    texto += "\r\n";
+                                }
+
+                                texto += linhasVia[i - 1];
+
+                                if (acionarCorte && i >= 3 * (posCorte + 1))
+                                {
+                                    if (tipoCorteGuilhotina == TiposCorteGuilhotina.Parcial)
+                                    {
+                                        texto += Util.TagAcionarGuilhotinaCorteParcial;
+                                    }
+                                    else if (tipoCorteGuilhotina == TiposCorteGuilhotina.Total)
+                                    {
+                                        texto += Util.TagAcionarGuilhotinaCorteTotal;
+                                    }
+                                    // Clearing the flag limits each copy to a single cut.
+                                    acionarCorte = false;
+                                }
+                            }
+                        }
+                        else
+                            texto += string.Join("\r\n", linhasVia);
+
+                        #endregion
+                    }
+
+                    if (texto.Length > 0)
+                    {
+                        // The combined text is sent with the card payment description and the
+                        // possibly withdrawal-adjusted Valor.
+                        if (!ComunicacaoImpressoraNaoFiscal.ImprimirComprovanteCreditoDebito(CacheDados.DescricaoFormaPgtoCartaoECF,
+                                                                         transacaoCliSiTef.Valor,
+                                                                         texto,
+                                                                         true))
+                        {
+                            // The first failed send stops the loop; later transactions are not
+                            // printed and the method returns false without asking to retry.
+                            houveErroImpressao = true;
+                            break;
+                        }
+                    }
+                }
+
+                ControleECF.ImprimindoTEF = false;
+                return !houveErroImpressao;
+            }
+            else
+            {
+                // In the fiscal path the copies go either into one management report that holds
+                // every transaction, or into one credit/debit voucher per transaction; a failure
+                // can restart the whole set.
+                bool repetirImpressao = false;
+                bool houveErroImpressao = false;
+                bool houveErroAberturaComprovante = false;
+                // These two flags record which fiscal document is still open, so a retry can close
+                // it before starting over.
+                bool relatorioPrepostoAberto = false;
+                bool comprovanteCreditoDebitoAberto = false;
+                bool retorno = false;
+
+                do
+                {
+                    // Error flags are reset on each pass; the open-document flags are not, because
+                    // they describe printer state left behind by the failed pass.
+                    repetirImpressao = false;
+                    houveErroImpressao = false;
+                    houveErroAberturaComprovante = false;
+
+                    // On a retry the document left open is closed first; the report is checked
+                    // before the voucher, so at most one of them is closed per pass.
+                    if (relatorioPrepostoAberto)
+                    {
+                        retorno = ComunicacaoECF.FecharRelatorioGerencial();
+                        if (retorno)
+                            relatorioPrepostoAberto = false;
+                    }
+                    else if (comprovanteCreditoDebitoAberto)
+                    {
+                        retorno = ComunicacaoECF.FecharComprovanteCreditoDebito();
+                        if (retorno)
+                            comprovanteCreditoDebitoAberto = false;
+                    }
+
+                    // In report mode, set initially or forced by a retry, a single report titled
+                    // "TEF" is opened up front; failing to open it counts as a print error and
+                    // skips all printing for this pass.
+                    if (relatorioGerencial)
+                    {
+                        retorno = ComunicacaoECF.AbrirRelatorioGerencial(Fiscal.IndiceTipoRelatorioGerencialTEF, "TEF");
+                        if (retorno)
+                        {
+                            relatorioPrepostoAberto = true;
+                        }
+                        else
+                            houveErroImpressao = true;
+                    }
+
+                    if (!houveErroImpressao)
+                    {
+                        // Counts every transaction reached, including those later skipped for
+                        // having no copies; it is used to add spacing before copy 1 of the second
+                        // and later transactions in a shared report.
+                        int qtdTransacoesImpressas = 0;
+                        foreach (TransacaoCliSiTef transacaoCliSiTef in conjuntoTransacoesCliSiTef.Transacoes)
+                        {
+                            qtdTransacoesImpressas++;
+
+                            if (Util.IsNullOrTrimEmpty(transacaoCliSiTef.ComprovanteVia1) && Util.IsNullOrTrimEmpty(transacaoCliSiTef.ComprovanteVia2))
+                                continue;
+
+                            // In voucher mode the summed amount also becomes the voucher value
+                            // passed when the voucher is opened.
+                            if (transacaoCliSiTef.ValorSaque > 0d)
+                                transacaoCliSiTef.Valor = Math.Round(transacaoCliSiTef.Valor + transacaoCliSiTef.ValorSaque, 2);
+
+                            if (!relatorioGerencial)
+                            {
+                                // Each transaction opens its own voucher, tied to the operation
+                                // identifier and its Valor.
+                                retorno = ComunicacaoECF.AbrirComprovanteCreditoDebito(new AberturaComprovanteCreditoDebito() { Coo = conjuntoTransacoesCliSiTef.IdentificacaoOperacao, DescricaoFormaPagamento = CacheDados.DescricaoFormaPgtoCartaoECF, Valor = transacaoCliSiTef.Valor }, false);
+                                if (retorno)
+                                    comprovanteCreditoDebitoAberto = true;
+                                else
+                                {
+                                    // An opening failure is kept apart from a print error: it ends
+                                    // this pass and triggers an automatic retry as a management
+                                    // report, without asking the operator.
+                                    houveErroAberturaComprovante = true;
+                                    break;
+                                }
+                            }
+
+                            #region Formata texto
+
+                            // Copy 1 and then copy 2 are printed into the document that is
+                            // currently open.
+                            for (int i = 1; i <= 2; i++)
+                            {
+                                string comprovante = null;
+                                bool acionarCorte = false;
+                                int posCorte = 1;
+
+                                #region Ajusta o espaçamento antes da via
+
+                                List<string> linhas = new List<string>();
+                                // Spacing goes before copy 2, and also before copy 1 when several
+                                // transactions share one report, so consecutive receipts are
+                                // separated the same way as copies.
+                                if (i > 1 || (relatorioGerencial && qtdTransacoesImpressas > 1))
+                                {
+                                    if (tipoCorteGuilhotina == TiposCorteGuilhotina.Nenhum)
+                                    {
+                                        for (int k = 1; k <= 6; k++)
+                                        {
+                                            linhas.Add(" ");
+                                        }
+                                    }
+                                    else
+                                    {
+                                        acionarCorte = true;
+
+                                        if (tipoAjustePosicaoCorteGuilhotina == TiposAjustePosicaoCorteGuilhotina.EsquerdaMuito)
+                                        {
+                                            posCorte = 0;
+                                        }
+                                        else if (tipoAjustePosicaoCorteGuilhotina == TiposAjustePosicaoCorteGuilhotina.EsquerdaPouco)
+                                        {
+                                            posCorte = 2;
+                                        }
+                                        else if (tipoAjustePosicaoCorteGuilhotina == TiposAjustePosicaoCorteGuilhotina.EsquerdaMedio)
+                                        {
+                                            posCorte = 3;
+                                        }
+
+                                        for (int k = 1; k <= 5; k++)
+                                        {
+                                            linhas.Add(" ");
+                                        }
+                                    }
+                                }
+
+                                #endregion
+
+                                if (i == 1)
+                                    comprovante = transacaoCliSiTef.ComprovanteVia1;
+                                else if (i == 2)
+                                    comprovante = transacaoCliSiTef.ComprovanteVia2;
+
+                                // Checked after the spacing list is built, so an empty copy adds
+                                // nothing to the printout, not even its blank lines.
+                                if (Util.IsNullOrTrimEmpty(comprovante))
+                                    continue;
+                                // Uses the same line-ending normalization as the queue path.
+                                linhas.AddRange(comprovante.Replace("\r\n", "\n").Split('\n'));
+                                var linhasVia = linhas.ToArray();
+
+                                string texto = string.Empty;
+
+                                #region Imprime a via em blocos de 3 linhas
+                                int cpCount = 0;
+                                for (int j = 1; j <= linhasVia.Length; j++)
+                                {
+                                    if (j > 1)
+                                    {
+                                        texto += "\r\n";
+                                    }
+
+                                    texto += linhasVia[j - 1];
+
+                                    if (j % 3 == 0)
+                                    {
+                                        cpCount++;
+                                        if (relatorioGerencial)
+                                            retorno = ComunicacaoECF.ImprimirTextoEmRelatorioGerencial(texto);
+                                        else
+                                            retorno = ComunicacaoECF.ImprimirTextoEmComprovanteCreditoDebito(texto);
+
+                                        if (!retorno)
+                                        {
+                                            houveErroImpressao = true;
+                                            break;
+                                        }
+
+                                        // The cut is a separate printer command issued after the
+                                        // block is printed; the first argument asks for a total
+                                        // cut when TiposCorteGuilhotina.Total is configured and a
+                                        // partial cut otherwise.
+                                        if (acionarCorte && cpCount > posCorte)
+                                        {
+                                            ComunicacaoECF.AcionarGuilhotina(tipoCorteGuilhotina == TiposCorteGuilhotina.Total, false);
+                                            acionarCorte = false;
+                                        }
+                                        // The next block starts empty, so it begins with the CRLF
+                                        // added before its first line.
+                                        texto = string.Empty;
+                                    }
+                                }
+                                // Carries a block failure out of the copy loop; the transaction
+                                // loop checks the same flag right after.
+                                if (houveErroImpressao)
+                                {
+                                    break;
+                                }
+                                // Flushes the last one or two lines when the copy length is not a
+                                // multiple of three.
+                                if (texto.Length > 0)
+                                {
+                                    if (relatorioGerencial)
+                                        retorno = ComunicacaoECF.ImprimirTextoEmRelatorioGerencial(texto);
+                                    else
+                                        retorno = ComunicacaoECF.ImprimirTextoEmComprovanteCreditoDebito(texto);
+
+                                    if (!retorno)
+                                    {
+                                        houveErroImpressao = true;
+                                        break;
+                                    }
+                                }
+                                #endregion
+                            }
+
+                            #endregion
+
+                            if (houveErroImpressao)
+                            {
+                                break;
+                            }
+
+                            #region Finaliza abertura de CDC
+
+                            // Each voucher is closed right after its copies so the next
+                            // transaction can open its own; a close failure leaves
+                            // comprovanteCreditoDebitoAberto true for the retry to close.
+                            if (!relatorioGerencial)
+                            {
+                                retorno = ComunicacaoECF.FecharComprovanteCreditoDebito();
+                                if (retorno)
+                                    comprovanteCreditoDebitoAberto = false;
+                                else
+                                {
+                                    houveErroImpressao = true;
+                                    break;
+                                }
+                            }
+
+                            #endregion
+                        }
+
+                        // A failed voucher opening switches the retry to report mode, which opens
+                        // no further vouchers.
+                        if (houveErroAberturaComprovante)
+                        {
+                            repetirImpressao = true;
+                            relatorioGerencial = true;
+                        }
+                        else
+                        {
+                            // In report mode the report is closed once, after all transactions; a
+                            // close failure leaves relatorioPrepostoAberto true for the next pass.
+                            if (relatorioGerencial)
+                            {
+                                retorno = ComunicacaoECF.FecharRelatorioGerencial();
+                                if (retorno)
+                                    relatorioPrepostoAberto = false;
+                                else
+                                    houveErroImpressao = true;
+                            }
+                        }
+                    }
+
+                    // Any print error asks the operator whether to retry. A yes restarts the whole
+                    // set as a management report, and a no leaves houveErroImpressao true so the
+                    // method returns false. Both answers are logged with the message text.
+                    if (houveErroImpressao)
+                    {
+                        string mensagem = "Houve um problema na impressão do comprovante TEF. Verifique se a impressora " +
+                            "está ligada, com papel, e com os cabos conectados corretamente.\r\n\r\nDeseja tentar novamente?";
+                        if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagem, TiposMensagem.Atencao))
+                        {
+                            Util.GerarLog(TiposLog.Erro, "ERRO na impressão do comprovante TEF. Apresentou mensagem: " + mensagem + " - Usuário respondeu SIM");
+                            repetirImpressao = true;
+                            relatorioGerencial = true;
+                        }
+                        else
+                            Util.GerarLog(TiposLog.Erro, "ERRO na impressão do comprovante TEF. Apresentou mensagem: " + mensagem + " - Usuário respondeu NÃO");
+                    }
+                } while (repetirImpressao);
+
+                ControleECF.ImprimindoTEF = false;
+                return !houveErroImpressao;
+            }
+        }
+
+        /// <summary>
         /// Reads this terminal's pending transaction records for the given system, clearing the
         /// shared session through DAO.LimparSessaoAcessoBancoDados before building the query, and
         /// filtering on IdPDV and SistemaTEFNumerico.

@@ -17,6 +17,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
+using IpirangaJsonClasses = Melnorel.RenlaZa.Data.IpirangaJsonClasses;
 using HttpMethod = System.Net.Http.HttpMethod;
 
 namespace Melnorel.RenlaZa.Business.ServicosIpiranga

@@ -1036,6 +1036,10 @@ namespace Melnorel.RenlaZa.Data.Enum
         Perfil129_QtdeComprovantesHaver = 2009,
         Perfil217_ContaCorrenteSangriasAutomaticasQuitDinheiro = 2010,
         Perfil259_GravarIdentificacaoPosResolverProblemasDispenserAB = 2011,
-        Perfil456_QuitarBoletoPelaRetaguardaPFWin = 2012
+        Perfil456_QuitarBoletoPelaRetaguardaPFWin = 2012,
+        FidelidadeMarka = 2013,
+        FidelidadeUnico = 2014,
+        FidelidadeKMV = 2015,
+        TempoLimiteAbastecimentoAntigoPontuacao = 2016
     }
 }

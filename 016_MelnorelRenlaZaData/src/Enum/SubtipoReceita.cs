@@ -7,6 +7,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         CorrespondenteBancario = 2,
         RECARGA_CELULAR = 3,
         RECEITAOUTRAS = 4,
-        TaxaServicoConsumoItemCardapio = 5
+        TaxaServicoConsumoItemCardapio = 5,
+        Casa = 6
     }
 }

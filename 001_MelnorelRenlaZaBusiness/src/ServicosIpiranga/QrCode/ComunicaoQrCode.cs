@@ -6,6 +6,7 @@
  * login step throws, ObterQrCodeAsync returns null without posting.
  */
 using Melnorel.RenlaZa.Data;
+using Melnorel.RenlaZa.Data.IpirangaJsonClasses;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -3,6 +3,7 @@
  * when the request failed or the body could not be parsed.
  */
 using System.Net.Http;
+using Melnorel.RenlaZa.Data.IpirangaJsonClasses;
 
 namespace Melnorel.RenlaZa.Business.ServicosIpiranga.QrCode
 {
