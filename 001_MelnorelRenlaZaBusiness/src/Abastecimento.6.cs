@@ -240,7 +240,7 @@ namespace Melnorel.RenlaZa.Business
             ICriteria criteria = Sistema.Sessao.CreateCriteria<Data.PerdaConsumoProprio>()
                                                .CreateAlias("RegistroVendaRespectivo", "Venda")
                                                .CreateAlias("Venda.Caixa", "Caixa")
-                                               .Add(Restrictions.Eq("SituacaoNumerica", (short)SituacoesVenda.Liberada))
+                                               .Add(Restrictions.Eq("SituacaoNumerica", (short)SituacoesVenda.Finalizada))
                                                .Add(Restrictions.Eq("Caixa.Turno", caixa.Turno))
                                                .Add(Restrictions.Eq("Caixa.DataMovimento", caixa.DataMovimento));
 

@@ -360,13 +360,13 @@ namespace Melnorel.RenlaZa.Business
                     // Automation and pending dispensing records of this nozzle above the previous
                     // last received id that are still pending are marked as remainder. The sales
                     // query then excludes items linked to them from later sales totals.
-                    comandos.Add(new ComandoBD("UPDATE ABASTECIMENTO_AUTOMACAO SET FINALIDADE = " + Convert.ToInt16(FinalidadesAbastecimento.SaldoRemanescente).ToString() + " WHERE " +
+                    comandos.Add(new ComandoBD("UPDATE ABASTECIMENTO_AUTOMACAO SET FINALIDADE = " + Convert.ToInt16(FinalidadesAbastecimento.SaldoRemanescentePAFECF_ProcessoEmAndamento).ToString() + " WHERE " +
                                                      "BICO_ID = " + bico.Id.ToString() + " AND ABAST_PENDENTE_ID > " + controleCupomRemanescente.IdUltimoAbastecimentoRecebidoAutomacao.ToString() + " AND " +
-                                                     "FINALIDADE = " + Convert.ToInt16(FinalidadesAbastecimento.PendenteProcessar).ToString(), TipoComandoBD.SQL));
+                                                     "FINALIDADE = " + Convert.ToInt16(FinalidadesAbastecimento.Comum).ToString(), TipoComandoBD.SQL));
 
-                    comandos.Add(new ComandoBD("UPDATE ABASTECIMENTO_PENDENTE SET FINALIDADE = " + Convert.ToInt16(FinalidadesAbastecimento.SaldoRemanescente).ToString() + " WHERE " +
+                    comandos.Add(new ComandoBD("UPDATE ABASTECIMENTO_PENDENTE SET FINALIDADE = " + Convert.ToInt16(FinalidadesAbastecimento.SaldoRemanescentePAFECF_ProcessoEmAndamento).ToString() + " WHERE " +
                                                      "BICO_ID = " + bico.Id.ToString() + " AND ABASTECIMENTO_PENDENTE_ID > " + controleCupomRemanescente.IdUltimoAbastecimentoRecebidoAutomacao.ToString() + " AND " +
-                                                     "FINALIDADE = " + Convert.ToInt16(FinalidadesAbastecimento.PendenteProcessar).ToString(), TipoComandoBD.SQL));
+                                                     "FINALIDADE = " + Convert.ToInt16(FinalidadesAbastecimento.Comum).ToString(), TipoComandoBD.SQL));
                 }
                                                              
                 // The control moves to the current reading and to the upper limits of this run.
@@ -461,7 +461,7 @@ namespace Melnorel.RenlaZa.Business
                 sqlGetVendas.Add(
                     Restrictions.Or(Restrictions.IsNull("this.AbastecimentoAutomacao.Id"),
                         Restrictions.And(Restrictions.Or(Restrictions.IsNull("AbastecimentoAutomacao.FinalidadeNumerica"), 
-                                Restrictions.Not(Restrictions.Eq("AbastecimentoAutomacao.FinalidadeNumerica", (short) FinalidadesAbastecimento.SaldoRemanescente))), 
+                                Restrictions.Not(Restrictions.Eq("AbastecimentoAutomacao.FinalidadeNumerica", (short) FinalidadesAbastecimento.SaldoRemanescentePAFECF_ProcessoEmAndamento))), 
                             disjunctionParaTraVendasReferenteAbastecimentos)
                         )
                     );

@@ -68,7 +68,7 @@ namespace Melnorel.RenlaZa.Business
             // purpose is null.
             if (Fiscal.ER0204PAFECF)
             {
-                criteria.Add(Restrictions.Or(Restrictions.IsNull("this.Abastecimento.Id"), Restrictions.And(Restrictions.Or(Restrictions.IsNull("Abastecimento.FinalidadeNumerica"), Restrictions.Not(Restrictions.Eq("Abastecimento.FinalidadeNumerica", (short)Data.Enum.FinalidadesAbastecimento.Teste))), disjunction)));
+                criteria.Add(Restrictions.Or(Restrictions.IsNull("this.Abastecimento.Id"), Restrictions.And(Restrictions.Or(Restrictions.IsNull("Abastecimento.FinalidadeNumerica"), Restrictions.Not(Restrictions.Eq("Abastecimento.FinalidadeNumerica", (short)Data.Enum.FinalidadesAbastecimento.FluxoTesteCalibracao))), disjunction)));
             }
             else
             {
@@ -121,7 +121,7 @@ namespace Melnorel.RenlaZa.Business
             }
             if (Fiscal.ER0204PAFECF)
             {
-                criteria.Add(Restrictions.Or(Restrictions.IsNull("this.AbastecimentoAutomacao.Id"), Restrictions.And(Restrictions.Or(Restrictions.IsNull("AbastecimentoAutomacao.FinalidadeNumerica"), Restrictions.Not(Restrictions.Eq("AbastecimentoAutomacao.FinalidadeNumerica", (short)Data.Enum.FinalidadesAbastecimento.Teste))), disjunction)));
+                criteria.Add(Restrictions.Or(Restrictions.IsNull("this.AbastecimentoAutomacao.Id"), Restrictions.And(Restrictions.Or(Restrictions.IsNull("AbastecimentoAutomacao.FinalidadeNumerica"), Restrictions.Not(Restrictions.Eq("AbastecimentoAutomacao.FinalidadeNumerica", (short)Data.Enum.FinalidadesAbastecimento.FluxoTesteCalibracao))), disjunction)));
             }
             else
             {
@@ -310,7 +310,7 @@ namespace Melnorel.RenlaZa.Business
         private static double obterTotalAbastecimentosPendentesPorBicoEPeriodo(List<AbastecimentoPendente> abastecimentosPendentes, Data.Bico bico, int idAbastecimentoPendenteInicial, int idAbastecimentoPendenteFinal)
         {
             if (Fiscal.ER0204PAFECF)
-                return Math.Round(abastecimentosPendentes.Where(a => a.Bico.Id == bico.Id && a.Id > idAbastecimentoPendenteInicial && a.Id <= idAbastecimentoPendenteFinal && a.FinalidadeNumerica != (short)Data.Enum.FinalidadesAbastecimento.Teste).Sum(a => a.Quantidade), 3);
+                return Math.Round(abastecimentosPendentes.Where(a => a.Bico.Id == bico.Id && a.Id > idAbastecimentoPendenteInicial && a.Id <= idAbastecimentoPendenteFinal && a.FinalidadeNumerica != (short)Data.Enum.FinalidadesAbastecimento.FluxoTesteCalibracao).Sum(a => a.Quantidade), 3);
             else
                 return Math.Round(abastecimentosPendentes.Where(a => a.Bico.Id == bico.Id && a.Id > idAbastecimentoPendenteInicial && a.Id <= idAbastecimentoPendenteFinal).Sum(a => a.Quantidade), 3);
         }

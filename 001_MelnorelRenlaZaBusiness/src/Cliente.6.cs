@@ -111,7 +111,7 @@ namespace Melnorel.RenlaZa.Business
             instrucao += Util.IsNullOrTrimEmpty(termoPesquisaTecladoReduzido) ? string.Empty : "Clientes encontrados (pesquisa pelo termo '" + termoPesquisaTecladoReduzido + "')";
 
             // Any result other than OK, such as closing the grid, makes the method return null.
-            Data.Interfaces.RetornoComunicacaoUsuario ret = CacheDados.ComunicacaoUsuario.ApresentarGridPesquisa(titulo, lstColunas, listaCliente, instrucao, numeroFoto:1, corFundoCabecalhoGridIgualELinhasImpares:false, exibirImagensLinhasImpares:true, classeCssLinhasPares:"dataGridRowStyleClientes");
+            Data.Interfaces.RetornoComunicacaoUsuario ret = CacheDados.ComunicacaoUsuario.ApresentarGridPesquisa(titulo, lstColunas, listaCliente, instrucao, 1, false, null, true, "dataGridRowStyleClientes");
             if (ret.Resultado != Data.Interfaces.TiposRetornoComunicacaoUsuario.OK) return null;
 
             // The chosen row is reloaded by Id, so the caller receives the instance from

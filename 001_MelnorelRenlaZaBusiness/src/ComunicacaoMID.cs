@@ -30,7 +30,7 @@ namespace Melnorel.RenlaZa.Business
         /// InformarUsoVersaoLayout400. While it is true, GLP products get their gas percentages and
         /// starting value, and Inicializar skips registering the DANFE query URL.
         /// </summary>
-        private static bool versaoLayout400 = true;
+        internal static bool versaoLayout400 = true;
         /// <summary>
         /// Cache for ObterURLConsultaDanfePorChaveAcesso. It stays empty until an emitter returns a
         /// non-blank URL, so the middleware is asked again on every call until then.
@@ -92,6 +92,120 @@ namespace Melnorel.RenlaZa.Business
         {
             string protocoloEnvio;
             return gerarJsonMIDe(venda, ref textoComplementar, ref textoFisco, 0, 0, tipoDocumentoFiscal, false, out protocoloEnvio, DateTime.Now);
+        }
+
+        /// <summary>
+        /// Monta o JSON da NFC-e que o MID-e Client recebe em NFCe/Autoriza (mesmos nomes do JSON que a parte MID monta
+        /// para o SAT: ItemNFCeList, PagNFCeList, IDCons, infCpl...), a partir dos itens ativos e dos pagamentos da venda.
+        /// Os dados de abastecimento (e a mensagem montada com eles) e o ICMS monofásico (CST 61) entram por item; o texto
+        /// complementar e o do fisco recebem o que for acrescentado. Devolve em protocoloEnvio o protocolo do envio.
+        /// </summary>
+        private static string gerarJsonMIDe(Data.Venda venda, ref string textoComplementar, ref string textoFisco, long numeroNota, short serieNota, TiposDocumentoFiscal tipoDocumentoFiscal, bool emitirEmContingencia, out string protocoloEnvio, DateTime dataHoraEmissao)
+        {
+            protocoloEnvio = MIDeClient.GerarProtocolo(Sistema.NumeroTerminal);
+
+            dynamic json = new System.Dynamic.ExpandoObject();
+            json.Protocolo = protocoloEnvio;
+            json.tipoemissao = emitirEmContingencia ? "9" : "1";
+            json.devolvexml = true;
+            json.numerocaixa = Sistema.NumeroTerminal.ToString();
+            json.CNPJ = MIDeClient.ObterCNPJContribuinteParaMIDe(tipoDocumentoFiscal);
+            json.cUF = Estado.GetEstadoPorSigla(Sistema.Registro.UF).Codigo.ToString();
+            json.tpAmb = Sistema.AmbienteNFCe == TiposAmbienteNFCe.Producao ? "1" : "2";
+            json.nNF = numeroNota;
+            json.serie = serieNota;
+            json.dhEmi = dataHoraEmissao.ToString("yyyy-MM-ddTHH:mm:sszzz");
+
+            // CPF (11 dígitos) ou CNPJ (14 dígitos) do consumidor, como no JSON do SAT: TipoIDCons 1 ou 2.
+            string documentoConsumidor = Util.ObterApenasNumeros(venda.CPF_CNPJ_Consumidor ?? string.Empty);
+            if (documentoConsumidor.Length == 11 || documentoConsumidor.Length == 14)
+            {
+                json.TipoIDCons = documentoConsumidor.Length == 11 ? 1 : 2;
+                json.IDCons = documentoConsumidor;
+            }
+            if (!Util.IsNullOrTrimEmpty(venda.NomeConsumidor))
+                json.xNome = venda.NomeConsumidor;
+
+            venda.MensagemInformacoesAbastecimentos = null;
+            IList<object> obsContList = new List<object>();
+            var itens = new List<object>();
+            bool contemMonofasico = false;
+            int nItem = 0;
+            foreach (ItemVenda iv in venda.Itens.Where(i => i.Situacao == SituacoesItemVenda.Ativo).OrderBy(i => i.NumeroItem))
+            {
+                nItem++;
+                dynamic objItem = new System.Dynamic.ExpandoObject();
+                bool combustivel = iv.Combustivel != null && iv.Combustivel.Id > 0;
+                double descontoAcrescimo = iv.ValorDescontoAcrescimo + iv.ValorRateadoDescontoAcrescimoSubtotal;
+
+                objItem.nItem = nItem;
+                objItem.cProd = iv.CodigoFiscal;
+                objItem.xProd = Util.RemoverAcentos(Util.SubstringEx((combustivel && !Util.IsNullOrTrimEmpty(iv.Combustivel.DescricaoANP)) ? iv.Combustivel.DescricaoANP : iv.DescricaoItem, 120));
+                objItem.NCM = Util.SubstringEx(Util.ObterApenasNumeros((combustivel ? iv.Combustivel.CodigoNCM : iv.Produto?.CodigoNCM) ?? string.Empty), 8);
+                objItem.CFOP = Util.ToInt32(Util.SubstringEx(Fiscal.ObterCFOPItemVenda(iv, documentoConsumidor.Length > 0, false, false), 4));
+                objItem.uCom = Util.RemoverAcentos(Util.SubstringEx(iv.SiglaUnidadeMedida, 6));
+                objItem.qCom = iv.Quantidade;
+                objItem.vUnCom = iv.PrecoUnitario;
+                objItem.vDesc = descontoAcrescimo < 0 ? Math.Round(-descontoAcrescimo, 2) : 0d;
+                objItem.vOutro = descontoAcrescimo > 0 ? Math.Round(descontoAcrescimo, 2) : 0d;
+                objItem.CST_CSOSN = Util.IsNullOrTrimEmpty(iv.CST) ? "00" : iv.CST;
+                objItem.pICMS = iv.PercentualImposto;
+
+                string cest = combustivel ? iv.Combustivel.CodigoCEST : iv.Produto?.CodigoCEST;
+                if (!Util.IsNullOrTrimEmpty(cest))
+                    objItem.CEST = cest;
+
+                preencherInformacoesEspecificasCombustivel_JsonNFCe(ref objItem, iv, ref obsContList);
+
+                // ICMS monofásico sobre combustíveis (CST 61): valores retidos conforme o cadastro do código ANP.
+                if (((string)objItem.CST_CSOSN).EndsWith("61") && !Util.IsNullOrTrimEmpty(iv.CodigoANP))
+                {
+                    CombustivelSujeitoTribMonofasica combTribMonofasica = Sistema.Sessao.QueryOver<CombustivelSujeitoTribMonofasica>().Where(c => c.CodigoANP == iv.CodigoANP).Take(1).SingleOrDefault();
+                    if (combTribMonofasica != null)
+                    {
+                        PreencheImpostoCst61ObjItem(objItem, iv, combTribMonofasica);
+                        contemMonofasico = true;
+                    }
+                }
+
+                itens.Add(objItem);
+            }
+            json.ItemNFCeList = itens;
+            json.vDesc = 0d;
+            json.vOutro = 0d;
+
+            if (obsContList.Count > 0)
+                json.ObsContList = obsContList;
+
+            json.PagNFCeList = venda.Pagamentos.Select(p => (object)new { tPag = codigoMeioPagamento(p.FormaPagamento?.Classe), vPag = Math.Round(p.Valor, 2) }).ToList();
+
+            if (contemMonofasico && !(textoFisco ?? string.Empty).Contains(mensagemNt2023))
+                textoFisco = (Util.IsNullOrTrimEmpty(textoFisco) ? string.Empty : textoFisco + " ") + mensagemNt2023;
+
+            if (!Util.IsNullOrTrimEmpty(venda.MensagemInformacoesAbastecimentos))
+                textoComplementar = (Util.IsNullOrTrimEmpty(textoComplementar) ? string.Empty : textoComplementar + "\r\n") + venda.MensagemInformacoesAbastecimentos;
+
+            if (!Util.IsNullOrTrimEmpty(textoComplementar))
+                json.infCpl = Util.SubstringEx(textoComplementar, 5000);
+            if (!Util.IsNullOrTrimEmpty(textoFisco))
+                json.infAdFisco = Util.SubstringEx(textoFisco, 2000);
+
+            return Util.ToJson((object)json);
+        }
+
+        /// <summary>Meio de pagamento (tPag) conforme a classe da forma de pagamento, com os códigos usados para o SAT.</summary>
+        private static string codigoMeioPagamento(ClassesFormaPagamento? classe)
+        {
+            switch (classe)
+            {
+                case ClassesFormaPagamento.Dinheiro: return "01";
+                case ClassesFormaPagamento.Cheque: return "02";
+                case ClassesFormaPagamento.CartaoTEF:
+                case ClassesFormaPagamento.CartaoPOS: return "03";
+                case ClassesFormaPagamento.NotaPrazo:
+                case ClassesFormaPagamento.Crediario: return "05";
+                default: return "99";
+            }
         }
 
         /// <summary>

@@ -978,9 +978,9 @@ namespace Melnorel.RenlaZa.Business
 					if (itemVenda.IdLocalEstoque > 0)
 						estoqueLocal = Produto.ConsultarEstoqueAtualPorLocalEstoque(itemVenda.Produto.Id, itemVenda.IdLocalEstoque);
 
-					// The stock change joins the NHibernate transaction (incluirNaTransacao true),
+					// The stock change is made as the cancellation of the sold product,
 					// and the item's local stock location is used when it has one.
-					Produto.AlterarEstoqueProduto(itemVenda.Produto, qtdDebito, qtdEstorno, estoqueLocal, null, itemVenda.Atendente, itemVenda, manterSessaoNhAberta: false, incluirNaTransacao: true);
+					Produto.AlterarEstoqueProduto(itemVenda.Produto, qtdDebito, qtdEstorno, estoqueLocal, null, itemVenda.Atendente, itemVenda, false, true);
 				}
 			}
 
@@ -1959,9 +1959,9 @@ namespace Melnorel.RenlaZa.Business
 					if (!Fiscal.ExecutarValidacoesAntesAberturaCupomFiscal())
 						return new ResultadoMetodo(); //retorna fale técnico			
 
-			TipoImpostoECF tipoTotalizador = TipoImpostoECF.TotalizadorNaoFiscal;
+			TipoImpostoECF tipoTotalizador = TipoImpostoECF.ICMS;
 			var itemVenda = new ItemVenda();
-			TipoTributacaoECF tipoTributacao = TipoTributacaoECF.NaoTributavel;
+			TipoTributacaoECF tipoTributacao = TipoTributacaoECF.NaoIncidente;
 			// -1 means no ECF rate index; it is copied to the item only when a valid index is
 			// found.
 			short indiceAliquotaECF = -1;
@@ -1993,7 +1993,7 @@ namespace Melnorel.RenlaZa.Business
 				// non-zero, otherwise from the current fuel price.
 				if (itemVendido.ItemVenda.Combustivel != null)
 				{
-					tipoTributacao = TipoTributacaoECF.TributadoSubstituicaoTributaria;
+					tipoTributacao = TipoTributacaoECF.SubstituicaoTributaria;
 					itemVenda.TipoTributacao = Sistema.GetTipoTributacaoItemVenda(itemVendido.ItemVenda.Combustivel.CT);
 					if (itemVendido.ItemVenda.PercentualImposto == 0)
 					{
@@ -2074,7 +2074,7 @@ namespace Melnorel.RenlaZa.Business
 					if ((!Sistema.SATAtivo && !Sistema.NFCeAtiva) && itemVendido.ItemVenda.Produto.PercentualReducaoICMS > 0)
 					{
 						itemVenda.TipoTributacao = TiposTributacaoItemVenda.IsentoNaoTributado;
-						tipoTributacao = TipoTributacaoECF.NaoTributavel_Isento;
+						tipoTributacao = TipoTributacaoECF.Isento;
 					}
 					else
 					{
@@ -2087,7 +2087,7 @@ namespace Melnorel.RenlaZa.Business
 
 					if (!ControleECF.Console)
 					{
-						if (tipoTributacao == TipoTributacaoECF.Desconhecido)
+						if (tipoTributacao == TipoTributacaoECF.Tributado)
 						{
 							if (itemVenda.PercentualImposto > 0)
 							{
@@ -2319,7 +2319,7 @@ namespace Melnorel.RenlaZa.Business
                     if (itemVenda.IdItemPreContaOrigem > 0 && !itemVenda.ItemCanceladoNaPreConta)
                         qtdEstorno = qtdDebito;
                 }
-                Produto.AlterarEstoqueProduto(itemVenda.Produto, qtdDebito, qtdEstorno, estoqueLocal, componentes, itemVenda.Atendente, itemVenda, manterSessaoNhAberta: false, incluirNaTransacao: false);
+                Produto.AlterarEstoqueProduto(itemVenda.Produto, qtdDebito, qtdEstorno, estoqueLocal, componentes, itemVenda.Atendente, itemVenda, false, false);
             }
 		}
 

@@ -174,7 +174,7 @@ namespace Melnorel.RenlaZa.Business
                     }
 
                     //---Recupera os combustíveis vigentes
-                    listaCombustiveisVigentes = Combustivel.RecuperarCombustiveisVigentes(Bico.RecuperarTodos(exibirItensInativos: false, iniciarItemPorZero: false, incluirCombustiveisSemBico: false, incluirBicosInativos: true, incluirBicosSemPropriedadeNaTela: true), true);
+                    listaCombustiveisVigentes = Combustivel.RecuperarCombustiveisVigentes(Bico.RecuperarTodos(false, false, false, true, true), true);
 
                     //---Recupera a lista de abastecimentos de automacao inexistentes dos abastecimentos pendentes
                     listaAbastecimentosPendentes = Abastecimento.RecuperarListaAbastecimentosPendentesSemAbastecimentoAutomacaoCorrespondentePorPeriodo(dataInicial, dataFinal);

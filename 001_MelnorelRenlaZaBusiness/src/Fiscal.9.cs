@@ -188,8 +188,6 @@ namespace Melnorel.RenlaZa.Business
                             case 19:
                             case 20:
                             case 28:
-                            case 29:
-                            case 30:
                             case 34:
                                 // The helper returns through the ref parameters the control row
                                 // and the count and sum of the last group it built. The block

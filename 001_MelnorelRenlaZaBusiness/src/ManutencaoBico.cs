@@ -94,7 +94,7 @@ namespace Melnorel.RenlaZa.Business
                     (
                         m => 
                             m.DataMovimento >= dataInicial && m.DataMovimento <= dataFinal
-                        &&  m.TipoRegistroManutencaoBicoNumerico == (int)Data.Enum.TipoManutencaoBico.DescontinuidadeDoEncerrante
+                        &&  m.TipoRegistroManutencaoBicoNumerico == (int)Data.Enum.TipoManutencaoBico.MANUTENCAO
                     )
                     .Select
                     (

@@ -745,7 +745,7 @@ namespace Melnorel.RenlaZa.Business
 
       if (SolicitarRegeracaoTextoDanfe(venda, modeloDanfe.Value, out mensagemErro))
       {
-        TratarImpressaoDanfeNFCeUsandoArquivoTexto(bloquearPDVTodoTempoImprimir: true);
+        TratarImpressaoDanfeNFCeUsandoArquivoTexto(reimpressao: true);
         CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
       }
       else

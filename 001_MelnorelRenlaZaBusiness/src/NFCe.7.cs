@@ -219,7 +219,7 @@ namespace Melnorel.RenlaZa.Business
                 // flag.
                 bool foiGerada = ((situacaoAutorizacaoGeracaoOriginal == SituacoesAutorizacaoGeracaoNFCe.EmContigenciaOnline && nota.SituacaoAutorizacaoGeracao != situacaoAutorizacaoGeracaoOriginal) || (resultadoTratamentoNumeroOriginal == ResultadosTratamentoNumeroNFCe.AguardandoTratamentoDescarteNumero && nota.ResultadoTratamentoNumero != resultadoTratamentoNumeroOriginal)) && nota.ResultadoTratamentoNumero != ResultadosTratamentoNumeroNFCe.NumeroNaoGerado;
 
-                Business.NFCe.salvarNFCe(nota, foiGerada: foiGerada);
+                Business.NFCe.salvarNFCe(nota, null, null, foiGerada);
             }
 
             return nota;

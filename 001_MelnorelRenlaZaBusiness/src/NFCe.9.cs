@@ -31,6 +31,19 @@ namespace Melnorel.RenlaZa.Business
       /// </summary>
       private class API_NFCe
       {
+         /// <summary>
+         /// Modes of the library's CONFIGURACAO\ImpressaoCompleta setting (one digit). The library's
+         /// own table is not in the repository; the digits follow the order the modes are listed in.
+         /// </summary>
+         public enum ImpressaoCompleta_ModosGerarAreaCliente
+         {
+            LayoutEcfPadrao = 0,
+            MesmoTextoViaEstabelecimento = 1,
+            OutroTexto = 2,
+            NaoImprimirEspacoAssinaturaCliente = 3,
+            NaoImprimirAreaCliente = 4
+         }
+
          // Métodos 
          [DllImport("DarumaFrameWork.dll", CallingConvention = CallingConvention.StdCall)]
          public static extern int rStatusWS_NFCe_Daruma();

@@ -106,9 +106,186 @@ namespace Melnorel.RenlaZa.Business
             return codigoSituacao == 102;
         }
 
+        /// <summary>
+        /// Códigos de situação que indicam nota (ou cancelamento) em contingência on-line. O projeto não traz esses
+        /// códigos em nenhum ponto (nem enum, nem constante, nem comentário); enquanto não forem informados aqui,
+        /// nenhum código é tratado como contingência on-line.
+        /// </summary>
+        private static readonly int[] codigosSituacaoContingenciaOnline = new int[0];
+
+        private static bool verificarCodigoSituacaoReferenteContingenciaOnline(int codigoSituacao)
+        {
+            return codigosSituacaoContingenciaOnline.Contains(codigoSituacao);
+        }
+
+        #endregion
+
+        #region Emissão pelo MID-e, série e Danfe
+
+        /// <summary>
+        /// Emite a NFC-e da venda pelo MID-e: série do terminal (NFCeSerie, senão o perfil NumeroSerieNFCe), número do
+        /// perfil da próxima NFC-e, em contingência quando a central do MID-e estiver em contingência. A nota devolvida
+        /// é gravada e o perfil passa a conter o número seguinte. Sem resposta do MID-e devolve null.
+        /// </summary>
+        public static Data.NFCe GerarNFCe_MIDe(Data.Venda venda, out string msgErroNFCe)
+        {
+            msgErroNFCe = null;
+
+            short serieNota = obterSerieNFCeTerminal(TipoTerminal.PDV, (int)Sistema.NumeroTerminal);
+            long numeroNota = Util.ToInt64(Data.LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.NFCe_NumeroUltimaNFCeEmitida));
+            if (numeroNota <= 0)
+                numeroNota = 1;
+
+            string textoComplementar = string.Empty, textoFisco = string.Empty;
+            bool emitirEmContingencia = ComunicacaoMID.ObterTipoEmissaoNFCeMID() == TipoEmissaoNFCe.OffLine;
+
+            Data.NFCe nfce = ComunicacaoMID.SolicitarAutorizacaoNFCe(venda, ref textoComplementar, ref textoFisco, serieNota, numeroNota, emitirEmContingencia, out msgErroNFCe, TiposDocumentoFiscal.NFCe, DateTime.Now);
+            if (nfce == null)
+            {
+                msgErroNFCe = msgErroNFCe ?? "Motivo desconhecido";
+                return null;
+            }
+
+            salvarNFCe(nfce, null, venda, false);
+            Perfil.AtualizarValorPerfil(PerfisLogicos.NFCe_NumeroUltimaNFCeEmitida, (int)Sistema.NumeroTerminal, (numeroNota + 1).ToString());
+
+            if (!Util.IsNullOrTrimEmpty(nfce.DescricaoMotivoRejeicao))
+                msgErroNFCe = nfce.DescricaoMotivoRejeicao;
+
+            return nfce;
+        }
+
+        /// <summary>Série da NFC-e do terminal (tabela NFC_E_SERIE); sem registro, a do perfil NumeroSerieNFCe.</summary>
+        private static short obterSerieNFCeTerminal(TipoTerminal tipoTerminal, int numeroTerminal)
+        {
+            Data.NFCeSerie nfceSerie = Sistema.Sessao.QueryOver<Data.NFCeSerie>().Where(s => s.TipoTerminalNumerico == (short)tipoTerminal && s.NumeroTerminal == numeroTerminal).Take(1).SingleOrDefault();
+            return nfceSerie != null ? nfceSerie.Serie : (short)Util.ToInt32(Data.LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.NumeroSerieNFCe));
+        }
+
+        public static bool AtualizarSerieNFCe(TipoTerminal tipoTerminal, int numeroTerminal, short serie, bool salvar)
+        {
+            return AtualizarSerieNFCe(tipoTerminal, numeroTerminal, serie, out short serieAnterior, out string terminalQueUsaSerie, salvar);
+        }
+
+        /// <summary>
+        /// Associa a série ao terminal (tabela NFC_E_SERIE). Devolve false quando o terminal já usa essa série. Informa a
+        /// série anterior do terminal e, quando outro terminal já usa a série, qual ("PDV n"). Com salvar false nada é
+        /// gravado (apenas a simulação para avisar o usuário).
+        /// </summary>
+        public static bool AtualizarSerieNFCe(TipoTerminal tipoTerminal, int numeroTerminal, short serie, out short serieAnterior, out string terminalQueUsaSerie, bool salvar)
+        {
+            Data.NFCeSerie nfceSerie = Sistema.Sessao.QueryOver<Data.NFCeSerie>().Where(s => s.TipoTerminalNumerico == (short)tipoTerminal && s.NumeroTerminal == numeroTerminal).Take(1).SingleOrDefault();
+            serieAnterior = nfceSerie != null ? nfceSerie.Serie : (short)0;
+
+            Data.NFCeSerie outroTerminal = Sistema.Sessao.QueryOver<Data.NFCeSerie>().Where(s => s.Serie == serie && !(s.TipoTerminalNumerico == (short)tipoTerminal && s.NumeroTerminal == numeroTerminal)).Take(1).SingleOrDefault();
+            terminalQueUsaSerie = outroTerminal != null ? string.Format("{0} {1}", outroTerminal.TipoTerminal, outroTerminal.NumeroTerminal) : string.Empty;
+
+            if (nfceSerie != null && nfceSerie.Serie == serie)
+                return false;
+
+            if (salvar)
+            {
+                if (nfceSerie == null)
+                    nfceSerie = new Data.NFCeSerie() { TipoTerminal = tipoTerminal, NumeroTerminal = numeroTerminal };
+                nfceSerie.Serie = serie;
+                DAO.Salvar(nfceSerie);
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// Acrescenta à mensagem de informações dos abastecimentos da venda (levada às informações complementares da
+        /// NFC-e) os dados do abastecimento de um item: bico, bomba, tanque e encerrantes.
+        /// </summary>
+        public static void MontarMensagemInformacoesAbastecimento(Data.Venda venda, string nBico, string nBomba, string nTanque, string vEncIni, string vEncFin)
+        {
+            string linha = string.Format("Bico:{0} Bomba:{1} Tanque:{2} EncIni:{3} EncFin:{4}", nBico, nBomba, nTanque, vEncIni, vEncFin);
+            venda.MensagemInformacoesAbastecimentos = Util.IsNullOrTrimEmpty(venda.MensagemInformacoesAbastecimentos) ? linha : venda.MensagemInformacoesAbastecimentos + "\r\n" + linha;
+        }
+
+        /// <summary>Apresenta a mensagem que a SEFAZ devolveu na autorização da NFC-e da venda, caso exista.</summary>
+        public static void ExibirMensagemSEFAZ(Data.Venda venda)
+        {
+            Data.NFCe nfce = venda?.DocumentoFiscal as Data.NFCe;
+            if (nfce == null || Util.IsNullOrTrimEmpty(nfce.MensagemSEFAZ))
+                return;
+
+            Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(string.Format("Mensagem da SEFAZ para a NFC-e {0}:\r\n\r\n{1} - {2}", nfce.Numero, nfce.CodigoMensagemSEFAZ, nfce.MensagemSEFAZ), TiposMensagem.Informacao);
+        }
+
+        /// <summary>
+        /// Para a NFC-e, solicita ao operador o modelo do Danfe a imprimir e o guarda como modelo selecionado (sem
+        /// confirmação, o modelo selecionado não muda).
+        /// </summary>
+        public static void VerificarSolicitacaoModeloDanfe(Data.Venda venda, TiposDocumentoFiscal tipoDocumentoFiscal)
+        {
+            if (!Sistema.NFCeAtiva || (tipoDocumentoFiscal != TiposDocumentoFiscal.NFCe && tipoDocumentoFiscal != TiposDocumentoFiscal.NotaFiscalConsumidorEletronica))
+                return;
+
+            ModelosImpressaoDanfeNFCe? modeloDanfe = SelecionarModeloImpressaoDanfe(venda, false);
+            if (modeloDanfe.HasValue)
+                ModeloImpressaoDanfeSelecionado = modeloDanfe.Value;
+        }
+
+        /// <summary>
+        /// Imprime o Danfe da NFC-e da venda (texto gerado pela biblioteca) e devolve o texto em textoDanfe. Com
+        /// somenteObterTexto, o texto é só devolvido, para ser impresso/apresentado por outro meio (POS, autoatendimento).
+        /// </summary>
+        public static bool TratarImpressaoDanfeNFCe(Data.Venda venda, out string textoDanfe, bool reimpressao = false, bool somenteObterTexto = false)
+        {
+            if (somenteObterTexto)
+            {
+                textoDanfe = ObterTextoDanfeNFCe();
+                return !Util.IsNullOrTrimEmpty(textoDanfe);
+            }
+
+            return TratarImpressaoDanfeNFCeUsandoArquivoTexto(out textoDanfe, reimpressao);
+        }
+
         #endregion
 
         #region Parâmetros remotos
+
+        /// <summary>
+        /// Chaves de parceiro InvoiCy (tag EmpPK): guardadas fora do código-fonte, lidas do cfwin.ini (seção NFCE);
+        /// sem a configuração ficam vazias.
+        /// </summary>
+        private static string chaveParceiroInvoicyMelnorel => Configuracao.IniProfile.GetValue("NFCE", "ChaveParceiroInvoicyMelnorel", string.Empty);
+        private static string chaveParceiroInvoicyBeltaro => Configuracao.IniProfile.GetValue("NFCE", "ChaveParceiroInvoicyBeltaro", string.Empty);
+
+        /// <summary>
+        /// Prazo limite de cancelamento da NFC-e da UF do estabelecimento, lido do parâmetro remoto
+        /// PrazoLimiteCancelamentoNFCe (lista por UF). Sem o parâmetro para a UF, TempoLimite fica vazio (0 minutos).
+        /// </summary>
+        public static Data.PrazoLimiteCancelamentoNFCe prazoLimiteCancelamentoNFCe
+        {
+            get
+            {
+                string json = AdministracaoRemota.LerParametroRemoto(Util.GetDescription(InformacoesGeraisSistema.PrazoLimiteCancelamentoNFCe));
+                string uf = (Sistema.Registro.UF ?? string.Empty).Trim().ToUpper();
+                List<Data.PrazoLimiteCancelamentoNFCe> prazos = Util.IsNullOrTrimEmpty(json) ? null : Util.ToObjectFromJson<List<Data.PrazoLimiteCancelamentoNFCe>>(json);
+
+                return (prazos ?? new List<Data.PrazoLimiteCancelamentoNFCe>()).FirstOrDefault(p => (p.UF ?? string.Empty).Trim().ToUpper() == uf)
+                       ?? new Data.PrazoLimiteCancelamentoNFCe() { UF = uf };
+            }
+        }
+
+        /// <summary>
+        /// Verdadeiro quando a NFC-e está sendo emitida em contingência (central do MID-e em contingência) e a UF
+        /// exige a identificação do consumidor nesse caso.
+        /// </summary>
+        public static bool ExigirIdentificacaoConsumidorEmissaoNFCeContingencia()
+        {
+            return Sistema.EmitirNFCePeloMIDe && ComunicacaoMID.ObterTipoEmissaoNFCeMID() == TipoEmissaoNFCe.OffLine
+                   && Fiscal.VerificarObrigatoriedadeIdentificacaoConsumidorEmissaoNFCeContingencia();
+        }
+
+        /// <summary>Indica se a NFC-e usa o leiaute 4.00 (perfil UsarVersaoLayout400MID, lido em ComunicacaoMID.Inicializar).</summary>
+        public static bool VerificarUtilizacaoLayout400()
+        {
+            return ComunicacaoMID.versaoLayout400;
+        }
 
         /// <summary>
         /// Lê o parâmetro remoto com, por UF, o valor a partir do qual a identificação do consumidor é obrigatória

@@ -196,7 +196,7 @@ namespace Melnorel.RenlaZa.Business
                 }
                 else
                 {
-                    notaFiscalConsumidorEletronica = NFCe.GerarNFCeNumeroAutomatico_Daruma(VendaAtual, out msgErroNFCe);
+                    notaFiscalConsumidorEletronica = NFCe.GerarNFCeNumeroAutomatico(VendaAtual, out msgErroNFCe);
                 }
 
                 // A null note means generation failed outright; DocumentoFiscal is left untouched

@@ -520,7 +520,7 @@ namespace Melnorel.RenlaZa.Business
                 RetornoComunicacaoUsuario retornoDialogos = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico(this.nomeFantasiaPrograma,
                         "Informe o número do cartão '" + this.nomeFantasiaPrograma + "'\r\nou o CPF/CNPJ do cliente",
                         false, 0, null, null, 1, 20,
-                        isDialogoSistemaEntradaDados: true, isCampoSenha: false, valorDefault: Util.ToDouble(cpfCnpj_jaInformado), manterDialogoAbertoEmMemoria: true);
+                        true, false, Util.ToDouble(cpfCnpj_jaInformado), true);
                 if (retornoDialogos.Resultado == TiposRetornoComunicacaoUsuario.OK)
                 {
                     if (Util.IsNullOrTrimEmpty((retornoDialogos.Conteudo).ToString()))

@@ -136,11 +136,11 @@ namespace Melnorel.RenlaZa.Business
                             // terminal call is made then, and res stays false.
                             placaInformada = solicitarPlacaVeloe(vendaAtual);
                             if (!placaInformada.IsNullOrTrimEmpty())//Caso nÃ£o seja informado placa nÃ£o presseguimos com a transaÃ§Ã£o
-                                res = Melnorel.RenlaZa.TEFDedicado.DTEF.RealizarTransacaoCartaoCredito(valorPgto, conjuntoTransacoesDTEF.IdentificacaoOperacao, ref identificacaoOperacao, isTransacaoVeloe, placaInformada);
+                                res = Melnorel.RenlaZa.TEFDedicado.DTEF.RealizarTransacaoCartaoFrota(CartaoFrota.VELOE, valorPgto, conjuntoTransacoesDTEF.IdentificacaoOperacao, string.Empty, ref identificacaoOperacao, 0, placaInformada, string.Empty, string.Empty);
                         }
                         else
                         {
-                            res = Melnorel.RenlaZa.TEFDedicado.DTEF.RealizarTransacaoCartaoCredito(valorPgto, conjuntoTransacoesDTEF.IdentificacaoOperacao, ref identificacaoOperacao, isTransacaoVeloe, placaInformada);
+                            res = Melnorel.RenlaZa.TEFDedicado.DTEF.RealizarTransacaoCartaoCredito(valorPgto, conjuntoTransacoesDTEF.IdentificacaoOperacao, ref identificacaoOperacao);
                         }
                         #endregion
                     }
@@ -371,7 +371,7 @@ namespace Melnorel.RenlaZa.Business
             else
             {
                 //Amarra a pendencia a ultima transacao realizada
-                transacaoTEF = Melnorel.RenlaZa.TEFDedicado.DTEF.ObterDadosUltimaTransacao(identificacaoOperacao, Util.ObterApenasNumeros(Sistema.Empresa.CNPJ));
+                transacaoTEF = Melnorel.RenlaZa.TEFDedicado.DTEF.ObterDadosUltimaTransacao(identificacaoOperacao);
                 Util.ResetFloatingPoint();
 
                 // The flag set in the admin branches overrides what the terminal data says, and it
@@ -605,7 +605,8 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Realiza uma transação CliSiTef e devolve a transação concluída em transacaoRealizada.
         /// </summary>
-        public static bool RealizarTransacaoSiTef(ConjuntoTransacoesCliSiTef conjuntoTransacoesCliSiTef, Double valorPgto, FuncoesTEF funcao, ref TransacaoCliSiTef transacaoRealizada, Data.Venda vendaAtual, delegateProdutosTicket stringProdutoTicket = null)
+        /// <param name="quantidadeParcelas">Above 0, answers the instalment-count prompt in place of the operator.</param>
+        public static bool RealizarTransacaoSiTef(ConjuntoTransacoesCliSiTef conjuntoTransacoesCliSiTef, Double valorPgto, FuncoesTEF funcao, ref TransacaoCliSiTef transacaoRealizada, Data.Venda vendaAtual, delegateProdutosTicket stringProdutoTicket = null, int quantidadeParcelas = 0)
         {
             // Cleared first, so a false result never leaves an old transaction in the ref
             // argument.
@@ -708,7 +709,7 @@ namespace Melnorel.RenlaZa.Business
                 conjuntoTransacoesCliSiTef.Pendencia = pendencia;
             }
 
-            bool transacaoConcluida = Melnorel.RenlaZa.TEFDedicado.CliSiTef.ContinuarTransacao(conjuntoTransacoesCliSiTef, transacao, vendaAtual, stringProdutoTicket, funcao);
+            bool transacaoConcluida = Melnorel.RenlaZa.TEFDedicado.CliSiTef.ContinuarTransacao(conjuntoTransacoesCliSiTef, transacao, vendaAtual, stringProdutoTicket, funcao, quantidadeParcelas);
 
             if (transacaoConcluida)
             {

@@ -691,6 +691,19 @@ namespace Melnorel.RenlaZa.Business
             }
         }
 
+        /// <summary>
+        /// Text of the receipt via numbered via (1 or 2), as the Auttar and CliSiTef prints pick it. Any other
+        /// number gives null, which the callers skip.
+        /// </summary>
+        private static string RetornaTextoViaComprovanteTef(ref int via, string comprovanteVia1, string comprovanteVia2, TiposComprovanteTransacaoTef tipoComprovante, Data.Venda venda)
+        {
+            if (via == 1)
+                return comprovanteVia1;
+            else if (via == 2)
+                return comprovanteVia2;
+            return null;
+        }
+
         #endregion
 
         /// <summary>

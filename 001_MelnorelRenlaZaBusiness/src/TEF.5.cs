@@ -1616,6 +1616,72 @@ namespace Melnorel.RenlaZa.Business
             return imprimirComprovantesTEFDiscado(transacoesTEFDiscado, relatorioGerencial);
         }
 
+        /// <summary>
+        /// Prints each transaction's first and second via (Funcoes.DefinirPrimeiraViaComprovante/Segunda), six blank
+        /// lines apart: through the print queue as a credit/debit voucher, or on the ECF in one management report
+        /// for all of them (relatorioGerencial) or one credit/debit voucher each. Stops at the first failure.
+        /// </summary>
+        private static bool imprimirComprovantesTEFDiscado(List<TransacaoTEFDiscado> transacoesTEFDiscado,
+                                                      bool relatorioGerencial)
+        {
+            if (!Sistema.ExisteImpressoraConectada)
+                return true;
+
+            ControleECF.ImprimindoTEF = true;
+            bool sucesso = true;
+            bool relatorioAberto = false;
+            foreach (TransacaoTEFDiscado transacao in transacoesTEFDiscado)
+            {
+                if (!Funcoes.VerificarExistenciaComprovanteAImprimir(transacao))
+                    continue;
+
+                List<string> linhas = new List<string>();
+                List<string> primeiraVia = Funcoes.DefinirPrimeiraViaComprovante(transacao);
+                List<string> segundaVia = Funcoes.DefinirSegundaViaComprovante(transacao);
+                if (primeiraVia != null)
+                    linhas.AddRange(primeiraVia);
+                if (segundaVia != null)
+                {
+                    if (linhas.Count > 0)
+                        linhas.AddRange(Enumerable.Repeat(" ", 6));
+                    linhas.AddRange(segundaVia);
+                }
+
+                if (ComunicacaoImpressoraNaoFiscal.UsarFilaImpressaoDocumentos)
+                    sucesso = ComunicacaoImpressoraNaoFiscal.ImprimirComprovanteCreditoDebito(CacheDados.DescricaoFormaPgtoCartaoECF, transacao.Valor, string.Join("\r\n", linhas), true);
+                else
+                {
+                    bool comprovanteAberto = false;
+                    if (relatorioGerencial)
+                    {
+                        if (!relatorioAberto)
+                            relatorioAberto = sucesso = ComunicacaoECF.AbrirRelatorioGerencial(Fiscal.IndiceTipoRelatorioGerencialTEF, "TEF");
+                    }
+                    else
+                        comprovanteAberto = sucesso = ComunicacaoECF.AbrirComprovanteCreditoDebito(new AberturaComprovanteCreditoDebito() { Coo = transacao.IdentificacaoOperacao, DescricaoFormaPagamento = CacheDados.DescricaoFormaPgtoCartaoECF, Valor = transacao.Valor }, false);
+
+                    // Em blocos de 3 linhas, como nas demais impressões no ECF
+                    for (int i = 0; sucesso && i < linhas.Count; i += 3)
+                    {
+                        string texto = string.Join("\r\n", linhas.Skip(i).Take(3));
+                        sucesso = relatorioGerencial ? ComunicacaoECF.ImprimirTextoEmRelatorioGerencial(texto) : ComunicacaoECF.ImprimirTextoEmComprovanteCreditoDebito(texto);
+                    }
+
+                    if (comprovanteAberto && !ComunicacaoECF.FecharComprovanteCreditoDebito())
+                        sucesso = false;
+                }
+
+                if (!sucesso)
+                    break;
+            }
+
+            if (relatorioAberto && !ComunicacaoECF.FecharRelatorioGerencial())
+                sucesso = false;
+
+            ControleECF.ImprimindoTEF = false;
+            return sucesso;
+        }
+
 
         /// <summary>
         /// Método que recupera todas as pendências de um determinado sistema TEF
@@ -1643,9 +1709,9 @@ namespace Melnorel.RenlaZa.Business
                 criteria.Add(Restrictions.Eq("SistemaTEFNumerico", (short)sistemaTEF));
             }
 
-            // One level deeper than ComInfoVendaPagamentos, so the payments of the linked
-            // operations are loaded along with the pending records.
-            const int nivelDetalhe = DAO.ComInfoVendaPagamentos+1;
+            // Pending record (3), linked operation (2), its payments (1) and each payment's own
+            // references (0) are loaded along with the pending records.
+            const int nivelDetalhe = 3;
 
             return DAO.RecuperarListaObjetosComCriteriaEUnproxyTree<PendenciaTEF>(Sistema.Sessao,
                                                                         criteria, nivelDetalhe);

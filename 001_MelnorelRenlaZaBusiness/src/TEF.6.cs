@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
+using Melnorel.RenlaZa.Data.Interfaces;
 using System.Linq;
 using System.IO;
 
@@ -321,6 +322,64 @@ namespace Melnorel.RenlaZa.Business
 		{
 			// False before the first initialization as well as when no dial-up manager activated.
 			return !gerenciadoresTEFDiscadoInicializados.IsNullOrEmpty();
+		}
+
+		/// <summary>
+		/// Card managers the operator can pay through: those with active cards whose manager (or the real manager it
+		/// stands for) was initialized, except the ones used as payment methods of their own (QR Beltaro, Veloe). A
+		/// dial-up one gets its GerenciadorTEFDiscadoCorrespondente. With one, it is used; with several, the operator
+		/// picks; with none or no pick, null. validarIdCartaoPeixeVivo (PAA PeixeVivo) is accepted and does not
+		/// change the choice here.
+		/// </summary>
+		public static GerenciadorTEF SelecionarGerenciadorTEF(bool validarIdCartaoPeixeVivo = false)
+		{
+			List<int> idsInicializados = new List<GerenciadorTEF>() { CacheDados.GerenciadorTEFCliSiTef, CacheDados.GerenciadorTEFSeicon, CacheDados.GerenciadorTEF_DTEF, CacheDados.GerenciadorTEF_Auttar }
+				.Where(g => g != null).Select(g => g.Id).ToList();
+			List<GerenciadorTEF> gerenciadores = new List<GerenciadorTEF>();
+			foreach (GerenciadorTEF gerenciador in recuperarGerenciadoresTEFUtilizados())
+			{
+				if (CacheDados.GerenciadoresTEFUsadosComoFormaPagamento != null && CacheDados.GerenciadoresTEFUsadosComoFormaPagamento.Any(g => g.Id == gerenciador.Id))
+					continue;
+				int idReal = gerenciador.IdGerenciadorUtilizado > 0 ? gerenciador.IdGerenciadorUtilizado : gerenciador.Id;
+				gerenciador.GerenciadorTEFDiscadoCorrespondente = obterGerenciadorPorId(idReal);
+				if (gerenciador.GerenciadorTEFDiscadoCorrespondente != null || idsInicializados.Contains(gerenciador.Id) || idsInicializados.Contains(idReal))
+					gerenciadores.Add(gerenciador);
+			}
+
+			if (gerenciadores.Count == 0)
+			{
+				CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Nenhum gerenciador TEF foi inicializado.", TiposMensagem.Informacao, "TEF");
+				return null;
+			}
+			if (gerenciadores.Count == 1)
+				return gerenciadores[0];
+
+			List<ItemListaOpcoes> opcoes = gerenciadores.Select(g => new ItemListaOpcoes(g.Id, g.NomeTela, false)).ToList();
+			RetornoComunicacaoUsuario retorno = CacheDados.ComunicacaoUsuario.ApresentarListaOpcoes("TEF", opcoes, false, false, "Selecione o gerenciador TEF");
+			if (retorno.Resultado != TiposRetornoComunicacaoUsuario.Confirmado || !(retorno.Conteudo is ItemListaOpcoes))
+				return null;
+			return gerenciadores.First(g => g.Id == (retorno.Conteudo as ItemListaOpcoes).Id);
+		}
+
+		/// <summary>
+		/// Dial-up manager for a cheque consultation: the only one initialized, or the one the operator picks among
+		/// several; null when none is initialized or none is picked.
+		/// </summary>
+		public static GerenciadorTEFDiscado DefinirGerenciadorTEFDiscadoUtilizado()
+		{
+			if (gerenciadoresTEFDiscadoInicializados.IsNullOrEmpty())
+			{
+				CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Nenhum gerenciador TEF discado foi inicializado.", TiposMensagem.Informacao, "TEF");
+				return null;
+			}
+			if (gerenciadoresTEFDiscadoInicializados.Count == 1)
+				return gerenciadoresTEFDiscadoInicializados[0];
+
+			List<ItemListaOpcoes> opcoes = gerenciadoresTEFDiscadoInicializados.Select(g => new ItemListaOpcoes(g.CodigoInterno, g.Nome, false)).ToList();
+			RetornoComunicacaoUsuario retorno = CacheDados.ComunicacaoUsuario.ApresentarListaOpcoes("TEF", opcoes, false, false, "Selecione o gerenciador TEF");
+			if (retorno.Resultado != TiposRetornoComunicacaoUsuario.Confirmado || !(retorno.Conteudo is ItemListaOpcoes))
+				return null;
+			return obterGerenciadorPorId((retorno.Conteudo as ItemListaOpcoes).Id);
 		}
 
 		/// <summary>

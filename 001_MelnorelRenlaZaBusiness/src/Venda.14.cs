@@ -23,6 +23,33 @@ namespace Melnorel.RenlaZa.Business
     public partial class Venda
     {
         /// <summary>
+        /// Spreads the subtotal discount the ECF applied over the sale's active items: each taxed
+        /// totalizer's drop between the two readings goes to the items sold under that rate index,
+        /// in proportion to their totals, with the rounding remainder on the largest item.
+        /// </summary>
+        public static void RatearDescontoSubtotalEntreItens(Data.Venda venda, List<Data.TotalizadorParcialReducaoZ> totalizadoresAntesSubtotal, List<Data.TotalizadorParcialReducaoZ> totalizadoresDepoisSubtotal)
+        {
+            foreach (Data.TotalizadorParcialReducaoZ depois in totalizadoresDepoisSubtotal)
+            {
+                Data.TotalizadorParcialReducaoZ antes = totalizadoresAntesSubtotal.FirstOrDefault(t => t.IndiceECF == depois.IndiceECF && t.TipoTotalizador == depois.TipoTotalizador);
+                if (antes == null) continue;
+                Double descontoTotalizador = Math.Round(Math.Abs(antes.ValorTotalizador - depois.ValorTotalizador), 2);
+                List<ItemVenda> itens = venda.Itens.Where(i => i.Situacao == SituacoesItemVenda.Ativo && i.IndiceAliquotaECF == depois.IndiceECF).ToList();
+                Double totalItens = itens.Sum(i => i.ValorTotal);
+                if (descontoTotalizador == 0 || totalItens == 0) continue;
+
+                Double totalRateado = 0;
+                foreach (ItemVenda itemVenda in itens)
+                {
+                    itemVenda.ValorRateadoDescontoAcrescimoSubtotal = Math.Round(descontoTotalizador * itemVenda.ValorTotal / totalItens, 2);
+                    totalRateado = Math.Round(totalRateado + itemVenda.ValorRateadoDescontoAcrescimoSubtotal, 2);
+                }
+                ItemVenda itemMaiorValor = itens.OrderByDescending(i => i.ValorTotal).First();
+                itemMaiorValor.ValorRateadoDescontoAcrescimoSubtotal = Math.Round(itemMaiorValor.ValorRateadoDescontoAcrescimoSubtotal + descontoTotalizador - totalRateado, 2);
+            }
+        }
+
+        /// <summary>
         /// With alterarItensVenda true, the sale's items are changed in place and an empty list is
         /// returned; with it false, the items are left alone and the results are in the returned
         /// wrappers. Only items whose Situacao is Ativo take part in the split.

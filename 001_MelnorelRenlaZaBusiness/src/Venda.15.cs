@@ -707,6 +707,14 @@ namespace Melnorel.RenlaZa.Business
             adicionarBlocoLinhasTextoComplementarCupom(ref texto, textoVenda);
         }
 
+        /// <summary>
+        /// This overload forwards with all five flags false.
+        /// </summary>
+        public static void adicionarTextoCupomBlocoDadosClienteVenda(ref string texto, Data.Venda venda)
+        {
+            adicionarTextoCupomBlocoDadosClienteVenda(ref texto, venda, false, false, false, false, false);
+        }
+
         private static void adicionarTextoCupomBlocoDadosClienteVenda(ref string texto, Data.Venda venda, bool reimpressao, bool imprimirBlocoDadosVeiculos, bool segundaVia)
         {
             adicionarTextoCupomBlocoDadosClienteVenda(ref texto, venda, reimpressao, false, false, imprimirBlocoDadosVeiculos, segundaVia);

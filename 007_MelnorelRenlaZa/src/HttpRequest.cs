@@ -80,6 +80,14 @@ namespace Melnorel.RenlaZa
         }
 
         /// <summary>
+        /// POST whose answer the caller does not use (the data lake's posts); it only has to succeed.
+        /// </summary>
+        public static void Post(string requestUri, bool gerarLog, object value, TiposLog tipoLog, string token = null, Dictionary<string, string> headerInfos = null)
+        {
+            Post<object>(requestUri, value, tipoLog, gerarLog, token, headerInfos);
+        }
+
+        /// <summary>
         /// GET with an optional bearer token and extra request headers; gerarLog=false leaves the
         /// request and answer out of the log.
         /// </summary>

@@ -14,8 +14,8 @@ namespace Melnorel.RenlaZa
         SAT = 9,
         Impressora = 10,
         GerenciadorTarefas = 11,
-        QueuePublisher = 12,
-        QueueConsumer = 13,
+        Servico_QueuePublisher = 12,
+        Servico_QueueConsumer = 13,
         DTEF = 14,
         Replicador = 15,
         Erro = 16,
@@ -108,7 +108,9 @@ namespace Melnorel.RenlaZa
         Sincronizacao = 103,
         PagamentoTEF = 104,
         PRODUTO_FROTA_TEF = 105,
-        INFORMACAO = 106
+        INFORMACAO = 106,
+        DataLake = 107,
+        ConsultaURLsDataLake = 108
     }
 
     public enum TiposLogComunicacao

@@ -85,7 +85,7 @@ namespace Melnorel.RenlaZa
                 lock (lockLog)
                 {
                     File.AppendAllText(Path.Combine(PastaLogs, string.Format("{0}_{1:ddMMyyyy}.log", tipoLog, DateTime.Now)),
-                        string.Format("{0:dd/MM/yyyy HH:mm:ss.fff}{1}{2}{3}", DateTime.Now, direcao, mensagem, Environment.NewLine), Encoding.Default);
+                        string.Format("{0:dd/MM/yyyy HH:mm:ss.fff}{1}{2}{3}", DateTime.Now, direcao, PrefixoLogThread + mensagem, Environment.NewLine), Encoding.Default);
                 }
             }
             catch

@@ -22,6 +22,16 @@ namespace Melnorel.RenlaZa.Ferramentas
         public static bool GerarPDF(string conteudo, string titulo, int numeroColunas, out MemoryStream stream)
         {
             stream = null;
+            return GerarPDF(conteudo, null, titulo, numeroColunas, ref stream);
+        }
+
+        /// <summary>
+        /// Same as above; the customer's signature (a Base64 image) is drawn where the text holds
+        /// the @AssinaturaClienteSmartPos@ marker line.
+        /// </summary>
+        public static bool GerarPDF(string conteudo, string assinatura, string titulo, int numeroColunas, ref MemoryStream stream)
+        {
+            stream = null;
             try
             {
                 //Ajusta margem lateral da página.
@@ -95,6 +105,17 @@ namespace Melnorel.RenlaZa.Ferramentas
                                 blocosPDF.Add(new BlocoConteudoPDF() { Retangulo = retanguloFormatado, Conteudo = imgLogotipo });
                             }
                         }
+                    }
+                    //Assinatura do cliente no cupom.
+                    else if (!Util.IsNullOrTrimEmpty(assinatura) && linha.Contains("@AssinaturaClienteSmartPos@"))
+                    {
+                        criarRetanguloPDF(fatorCalculoAlturaLinhaFontePadrao, margemLateral, larguraBlocoTextoPonto, ref posicaoBlocoPonto, ref blocosPDF, ref blocoLinhasTexto, fonteAtual);
+                        XImage imgAssinatura = XImage.FromStream(new MemoryStream(Convert.FromBase64String(assinatura)));
+                        double larguraImagem = Math.Min(imgAssinatura.PointWidth, larguraBlocoTextoPonto);
+                        posicaoVerticalOcupadaPagina = imgAssinatura.PointHeight * larguraImagem / imgAssinatura.PointWidth;
+                        XRect retanguloFormatado = new XRect(((larguraBlocoTextoPonto + (margemLateral * 2)) / 2) - (larguraImagem / 2), posicaoBlocoPonto, larguraImagem, posicaoVerticalOcupadaPagina);
+                        posicaoBlocoPonto += posicaoVerticalOcupadaPagina;
+                        blocosPDF.Add(new BlocoConteudoPDF() { Retangulo = retanguloFormatado, Conteudo = imgAssinatura });
                     }
                     //Formatação QRCode no cupom.
                     else if (linha.Contains(Util.TagAtivarFormatacaoQRCode))

@@ -316,7 +316,7 @@ namespace Melnorel.RenlaZa.PDVQueueConsumer
             var signin = new { username = userName, password = passWord };
 
             var headers = new Dictionary<string, string>();
-            dynamic jsonReturned = HttpRequest.Post<object>(url, signin, TiposLog.DataLake, CacheDados.LogarDataLake, null, headers, true);
+            dynamic jsonReturned = HttpRequest.Post<object>(url, signin, TiposLog.DataLake, CacheDados.LogarDataLake, null, headers);
 
             // The token is read through dynamic binding, so the member name token is resolved only
             // at run time against whatever Post returned.

@@ -24,6 +24,8 @@ namespace Melnorel.RenlaZa.Data.Interfaces
         Sim,
         Sucesso,
         SucessoOk,
-        ValorRetornado
+        ValorRetornado,
+        Finalizado,
+        PrimeiroBotao
     }
 }

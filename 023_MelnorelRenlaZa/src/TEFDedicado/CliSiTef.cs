@@ -473,9 +473,17 @@ namespace Melnorel.RenlaZa.TEFDedicado
 
         public static bool ContinuarTransacao(ConjuntoTransacoesCliSiTef conjunto, TransacaoCliSiTef transacao, Venda vendaAtual, delegateProdutosTicket stringProdutoTicket, FuncoesTEF funcaoTEF)
         {
+            return ContinuarTransacao(conjunto, transacao, vendaAtual, stringProdutoTicket, funcaoTEF, 0);
+        }
+
+        /// <summary>
+        /// quantidadeParcelas above 0 answers the instalment-count prompt without asking the operator.
+        /// </summary>
+        public static bool ContinuarTransacao(ConjuntoTransacoesCliSiTef conjunto, TransacaoCliSiTef transacao, Venda vendaAtual, delegateProdutosTicket stringProdutoTicket, FuncoesTEF funcaoTEF, int quantidadeParcelas)
+        {
             // The transaction is added to the set only after the interactive loop has finished
             // with code 0. Refused or cancelled transactions never go into the set.
-            bool transacaoConfirmada = continuarTransacaoCicloAutomatico(transacao, vendaAtual, stringProdutoTicket, funcaoTEF);
+            bool transacaoConfirmada = continuarTransacaoCicloAutomatico(transacao, vendaAtual, stringProdutoTicket, funcaoTEF, quantidadeParcelas);
             if (!transacaoConfirmada){
                 return false;
             }
@@ -707,7 +715,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             return tratarRetornoSiTef(resultadoMetodo);            
         }
 
-        private static bool continuarTransacaoCicloAutomatico(TransacaoCliSiTef transacao, Venda venda, delegateProdutosTicket stringProdutoTicket, FuncoesTEF funcaoTEF)
+        private static bool continuarTransacaoCicloAutomatico(TransacaoCliSiTef transacao, Venda venda, delegateProdutosTicket stringProdutoTicket, FuncoesTEF funcaoTEF, int quantidadeParcelas)
         {
             int comando = 0;
             int tipoCampo = 0;
@@ -997,6 +1005,11 @@ namespace Melnorel.RenlaZa.TEFDedicado
                                 // Field 1029 is answered with today's date as ddMMyyyy, for
                                 // example 05032024, with no prompt.
                                 bufferResposta = DateTime.Today.ToString("ddMMyyyy");
+                                break;
+                            }
+                            else if (tipoCampo == (int)TiposCamposCliSiTef.NumeroParcelas && quantidadeParcelas > 0)
+                            {
+                                bufferResposta = quantidadeParcelas.ToString();
                                 break;
                             }
                             else if (tipoCampo == 1123)

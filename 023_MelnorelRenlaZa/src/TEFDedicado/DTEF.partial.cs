@@ -3100,6 +3100,32 @@ namespace Melnorel.RenlaZa.TEFDedicado
         }
 
         /// <summary>
+        /// With prosseguirAposFalha, used for pendencies recorded before the terminal was called (undo modes other
+        /// than NoCancelamento), a pendency the driver cannot resolve (no transaction behind it) is logged and the
+        /// others are still resolved, and FinalizaTransacao is called anyway; without it, as the two-argument form.
+        /// </summary>
+        public static bool FinalizarConjuntoTransacoes(Melnorel.RenlaZa.Data.ConjuntoTransacoesDTEF conjuntoTransacoes, bool confirmar, bool prosseguirAposFalha)
+        {
+            if (!prosseguirAposFalha)
+                return FinalizarConjuntoTransacoes(conjuntoTransacoes, confirmar);
+
+            if (conjuntoTransacoes.Transacoes != null)
+            {
+                foreach (var trans in conjuntoTransacoes.Transacoes)
+                {
+                    if (!resolverPendenciaTransacao(trans, confirmar))
+                        Util.GerarLog(TiposLog.Debug_TEF, String.Format("Transação não resolvida: NumControle: {0}", trans.NumeroControle));
+                }
+            }
+
+            var retorno = dllFinalizaTransacao();
+            Util.ResetFloatingPoint();
+            Util.GerarLog(TiposLog.Debug_TEF, string.Format("Finalizou operação: Ret: {0}", retorno));
+
+            return retorno == 0;
+        }
+
+        /// <summary>
         /// Confirms with the export that matches FuncaoTEFUsada, or undoes with DesfazCartao, using
         /// the stored control number as six digits. Credit, administrative functions and both
         /// cancellation paths all fall to ConfirmaCartaoCredito.
