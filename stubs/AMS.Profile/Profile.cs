@@ -270,8 +270,30 @@ namespace AMS.Profile
     public class Ini : Profile
     {
         public Ini(string fileName)
-            : base(fileName)
+            : base(caminhoLocal(fileName))
         {
+        }
+
+        /// <summary>
+        /// The programs name their INI with Windows paths (..\config\cfwin.ini); on Linux the
+        /// separators become '/' and each existing folder or file is matched whatever its case.
+        /// </summary>
+        private static string caminhoLocal(string caminho)
+        {
+            if (Path.DirectorySeparatorChar == '\\' || caminho == null)
+                return caminho;
+            string[] partes = caminho.Replace('\\', '/').Split('/');
+            string atual = partes[0].Length == 0 ? "/" : partes[0];
+            for (int i = 1; i < partes.Length; i++)
+            {
+                string proximo = Path.Combine(atual, partes[i]);
+                if (!File.Exists(proximo) && !Directory.Exists(proximo) && Directory.Exists(atual) && partes[i] != ".." && partes[i] != ".")
+                    foreach (string existente in Directory.GetFileSystemEntries(atual))
+                        if (string.Equals(Path.GetFileName(existente), partes[i], StringComparison.OrdinalIgnoreCase))
+                            proximo = existente;
+                atual = proximo;
+            }
+            return atual;
         }
     }
 }

@@ -6,7 +6,6 @@
  */
 using AMS.Profile;
 using Melnorel.RenlaZa.DAO;
-using Melnorel.RenlaZa.Utilidades;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -64,7 +63,7 @@ namespace Melnorel.RenlaZa.PDVQueuePublisher {
         private static string AppPath = null;
 
         private static void criarProfiles() {
-            if (Melnorel.RenlaZa.Utilidades.Util.IsNullOrTrimEmpty(AppPath)) configurarPaths();
+            if (Util.IsNullOrTrimEmpty(AppPath)) configurarPaths();
 
             // Creates the Config folder so the INI file below has a directory.
             if (!Directory.Exists(Path.Combine(AppPath, @"..\Config")))

@@ -24,6 +24,16 @@ using System.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using System.Configuration;
 using System.Diagnostics;
+using Cliente = Melnorel.RenlaZa.Data.Cliente;
+using Empresa = Melnorel.RenlaZa.Data.Empresa;
+using Estado = Melnorel.RenlaZa.Data.Estado;
+using Funcionario = Melnorel.RenlaZa.Data.Funcionario;
+using NFCe = Melnorel.RenlaZa.Data.NFCe;
+using Produto = Melnorel.RenlaZa.Data.Produto;
+using TarefaReplicacao = Melnorel.RenlaZa.Data.TarefaReplicacao;
+using Venda = Melnorel.RenlaZa.Data.Venda;
+using ConexaoBancoDados = Melnorel.RenlaZa.DAO.ConexaoBancoDados;
+using Beltaro.PostoFacil.Servicos;
 
 namespace Melnorel.RenlaZa.PDVQueuePublisher
 {
@@ -123,7 +133,7 @@ namespace Melnorel.RenlaZa.PDVQueuePublisher
                             // is dropped and the 30-minute pause follows.
                             if (qtdTentativasAbrirBD < 3)
                             {
-                                Util.AguardarSemTravarSistema(0, 6);
+                                Comum.AguardarSemTravarSistema(0, 6);
                                 erroAbrirBD = true;
                             }
                             else
@@ -154,7 +164,7 @@ namespace Melnorel.RenlaZa.PDVQueuePublisher
                 // argument of AguardarSemTravarSistema counts minutes.
                 int minutosReiniciar = 30;
                 Util.GerarLog(TiposLog.Servico_QueuePublisher, string.Format("Vai aguardar {0} minutos e tentar reiniciar o processo", minutosReiniciar));
-                Util.AguardarSemTravarSistema(minutosReiniciar);
+                Comum.AguardarSemTravarSistema(minutosReiniciar);
                 Util.GerarLog(TiposLog.Servico_QueuePublisher, "Tentando reiniciar o processo");
             }
         }
@@ -178,7 +188,7 @@ namespace Melnorel.RenlaZa.PDVQueuePublisher
                 if (!cargaInicialPFWinConcluida)
                 {
                     Util.GerarLog(TiposLog.Servico_QueueConsumer, "Não pode iniciar a análise dos dados pois a carga inicial de dados (do PFWin para o CFWin) não foi concluída. Vai aguardar 2 minutos e verificar novamente.");
-                    Util.AguardarSemTravarSistema(2);
+                    Comum.AguardarSemTravarSistema(2);
                 }
             }
             while (!cargaInicialPFWinConcluida);
@@ -331,7 +341,7 @@ namespace Melnorel.RenlaZa.PDVQueuePublisher
                                 verificarExecucaoServicoConsumer();
 
                                 Util.GerarLog(TiposLog.Servico_QueuePublisher, "Vai aguardar 5 minutos para verificar novamente a qtd de tarefas na fila");
-                                Util.AguardarSemTravarSistema(5);
+                                Comum.AguardarSemTravarSistema(5);
                                 break;
                             }
 
@@ -485,10 +495,10 @@ namespace Melnorel.RenlaZa.PDVQueuePublisher
                             // minutes argument is 0 and the second argument is 5.
                             if (CacheDados.ModoDesenvolvimento)
                                 //TESTES
-                                Util.AguardarSemTravarSistema(0, 5);
+                                Comum.AguardarSemTravarSistema(0, 5);
                             else
                                 //PRODUÇÃO
-                                Util.AguardarSemTravarSistema(1);
+                                Comum.AguardarSemTravarSistema(1);
                         }
                     }
                 }
@@ -543,7 +553,7 @@ namespace Melnorel.RenlaZa.PDVQueuePublisher
                     if (retorno.erro == 0 && retorno.mensagem != null && !retorno.mensagem.envioLiberado)
                     {
                         Util.GerarLog(TiposLog.Servico_QueuePublisher, "Envio de dados desativado. [cnpj = " + cnpjEmpresa + "]");
-                        Util.AguardarSemTravarSistema(24 * 60);
+                        Comum.AguardarSemTravarSistema(24 * 60);
                     }
                     else
                     {
@@ -560,7 +570,7 @@ namespace Melnorel.RenlaZa.PDVQueuePublisher
                 if (ocorreuErro)
                 {
                     // Shared delay for both kinds of failure before the next attempt.
-                    Util.AguardarSemTravarSistema(60 * 6);
+                    Comum.AguardarSemTravarSistema(60 * 6);
                 }
             }
         }
@@ -618,7 +628,7 @@ namespace Melnorel.RenlaZa.PDVQueuePublisher
 
                 // Serialized to JSON, encrypted with Constantes.ChaveCriptografiaDados, then UTF-8
                 // encoded, so the consumer must decrypt before parsing.
-                var messageSerialized = Util.ToJson(mensagem, true);
+                var messageSerialized = Util.ToJsonSemNulos(mensagem);
                 messageSerialized = Util.Criptografar(Constantes.ChaveCriptografiaDados, messageSerialized);
                 var messageBytes = Encoding.UTF8.GetBytes(messageSerialized);
                 // An empty exchange name is the AMQP default exchange, which routes by queue name,
@@ -1500,7 +1510,7 @@ namespace Melnorel.RenlaZa.PDVQueuePublisher
                         pag.paymentType = "Cheque";
                     else if (pagto.FormaPagamento.Classe == ClassesFormaPagamento.CartaFrete)
                         pag.paymentType = "Carta Frete";
-                    else if (pagto.FormaPagamento.Classe == ClassesFormaPagamento.Aprazo)
+                    else if (pagto.FormaPagamento.Classe == ClassesFormaPagamento.NotaPrazo)
                         pag.paymentType = "Nota a Prazo";
                     else if (pagto.FormaPagamento.Classe == ClassesFormaPagamento.Crediario)
                         pag.paymentType = "Crediario";
