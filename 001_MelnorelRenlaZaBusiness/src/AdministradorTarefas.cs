@@ -6,7 +6,7 @@ using Melnorel.RenlaZa.Data;
 
 namespace Melnorel.RenlaZa.Business
 {
-    public static class AdministradorTarefas
+    public static partial class AdministradorTarefas
     {
         /// <summary>
         /// True when the sale holds a CF-e SAT that the SAT has numbered or keyed, so the sale must

@@ -16,7 +16,7 @@ using System.Xml.Linq;
 
 namespace Melnorel.RenlaZa.Business
 {
-    public static class ComunicacaoSAT
+    public static partial class ComunicacaoSAT
     {
         static readonly Random geradorSessao = new Random();
         static DateTime dataUltimaAtualizacaoSATSEFAZ = DateTime.MinValue;

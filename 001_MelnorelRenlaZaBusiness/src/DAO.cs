@@ -26,7 +26,7 @@ namespace Melnorel.RenlaZa.Business
     /// Static, so every caller in the process shares the transaction state held in the fields
     /// below.
     /// </summary>
-    public static class DAO
+    public static partial class DAO
     {
         /// <summary>
         /// Per-thread transactions keyed by ManagedThreadId, used only in per-thread mode. The

@@ -7,7 +7,7 @@ using System.IO;
 
 namespace Melnorel.RenlaZa.Business
 {
-    public static class DocumentoFiscal
+    public static partial class DocumentoFiscal
     {
         /// <summary>
         /// Define qual tipo de documento fiscal está em uso.

@@ -84,7 +84,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Empresa carregada por ObterDadosEmpresa.
         /// </summary>
-        public static Data.Empresa Empresa { get; private set; }
+        public static Data.Empresa Empresa { get; set; }
 
         public static int IdEmpresa => Empresa != null ? Empresa.Id : (Registro != null ? (int)Registro.IdEmpresa : 0);
 

@@ -8,7 +8,6 @@ using IoPath = System.IO.Path;
 using Diag = System.Diagnostics;
 using Melnorel.RenlaZa.Data.Enum;
 using DevExpress.Xpf.Grid;
-using DevExpress.Xpf.Core;
 
 namespace Melnorel.RenlaZa.UI
 {
@@ -30,7 +29,7 @@ namespace Melnorel.RenlaZa.UI
                     // A result other than Yes ends the loop.
                     tentarNovamente = false;
                     RetornoComunicacaoUsuario retorno = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("Visita Virtual", "Digite o código (PIN) fornecido pelo técnico.", false, 0, null, null, 1, 6, true, false, null, true);
-                    if (retorno.Resultado == TiposRetornoComunicacaoUsuario.Yes)
+                    if (retorno.Resultado == TiposRetornoComunicacaoUsuario.Sim)
                     {
                         // Valida o número PIN
                         if (Util.ToInt32(retorno.Conteudo as string) == 0)

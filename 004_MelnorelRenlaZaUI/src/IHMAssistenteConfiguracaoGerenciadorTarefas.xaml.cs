@@ -23,7 +23,8 @@ namespace Melnorel.RenlaZa.UI
     {
         Primeiro,
         Intermediario,
-        Ultimo
+        Ultimo,
+        IntermediarioUltimo
     }
 
     /// <summary>

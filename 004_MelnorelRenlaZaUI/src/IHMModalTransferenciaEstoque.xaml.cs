@@ -1,7 +1,4 @@
-using Melnorel.RenlaZa.Data.CacheDados;
-using Melnorel.RenlaZa.Data.Modelo;
-using Melnorel.RenlaZa.Business.RegrasDeNegocio;
-using Melnorel.RenlaZa.Replicador.Business;
+using static Melnorel.RenlaZa.Data.CacheDados;
 
 namespace Melnorel.RenlaZa.UI
 {

@@ -1,8 +1,6 @@
 #nullable enable
 using System.Windows;
-using Melnorel.RenlaZa.Data.CacheDados;
-using Melnorel.RenlaZa.Data.Modelo;
-using Melnorel.RenlaZa.Business.RegrasDeNegocio;
+using static Melnorel.RenlaZa.Data.CacheDados;
 
 namespace Melnorel.RenlaZa.UI
 {

@@ -1,8 +1,6 @@
 using System.Windows;
 
-using Melnorel.RenlaZa.Business.RegrasDeNegocio;
-using Melnorel.RenlaZa.Data.CacheDados;
-using Melnorel.RenlaZa.Data.Modelo;
+using static Melnorel.RenlaZa.Data.CacheDados;
 
 namespace Melnorel.RenlaZa.UI
 {

@@ -3,11 +3,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 
-using Melnorel.RenlaZa.Business.RegrasDeNegocio;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.APIs.CRMBonus;
-using Melnorel.RenlaZa.Data.CacheDados;
-using Melnorel.RenlaZa.Data.Modelo;
+using static Melnorel.RenlaZa.Data.CacheDados;
 
 using Ookii.Dialogs.Wpf;
 

@@ -10,6 +10,7 @@ using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.UI;
 using Melnorel.RenlaZa.Data.Interfaces;
+using Funcionario = Melnorel.RenlaZa.Data.Funcionario;
 
 namespace Melnorel.RenlaZa.UI {
     public partial class PainelAbastecimentos : UserControl {
@@ -31,7 +32,7 @@ namespace Melnorel.RenlaZa.UI {
                 return tipoAgrupamento;
             }
             set {
-                if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Externa, string.Format("Atualizando painel abastecimentos (Tipo Status (1) = {0}) - Fase 0", value));
+                if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Externo, string.Format("Atualizando painel abastecimentos (Tipo Status (1) = {0}) - Fase 0", value));
 
                 int tempoMaximoSleep = 3000;
                 int tempoIncrementalSleep = 200;
@@ -39,33 +40,33 @@ namespace Melnorel.RenlaZa.UI {
                 // Waits at most 3000 ms in 200 ms steps (15 sleeps) on the calling thread for any
                 // other panel task to finish. If the flag is still set after that, the new value
                 // is dropped and tipoAgrupamento keeps its old value.
-                while (PDV.TarefaEmAndamento != TiposTarefaParalela.Nenhum && tempoUtilizadoSleep < tempoMaximoSleep) {
+                while (Business.PDV.TarefaEmAndamento != TiposTarefaParalela.Nenhum && tempoUtilizadoSleep < tempoMaximoSleep) {
                     System.Threading.Thread.Sleep(tempoIncrementalSleep);
                     tempoUtilizadoSleep += tempoIncrementalSleep;
                 }
                 if (tempoUtilizadoSleep >= tempoMaximoSleep) {
-                    if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Externa, "Abortou atualização da opção de visualização do painel de abastecimentos, pois atingiu o tempo máximo de espera pelo término de outro processamento");
+                    if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Externo, "Abortou atualização da opção de visualização do painel de abastecimentos, pois atingiu o tempo máximo de espera pelo término de outro processamento");
                 } else {
                     // Claims the shared task flag so that AtualizarAbastecimentos and the other
                     // setter back off while the controls are rebuilt. It must be reset to Nenhum
                     // on every path, or later updates will keep waiting or aborting.
-                    PDV.TarefaEmAndamento = TiposTarefaParalela.AtualizarStatusPainelAbastecimentos;
+                    Business.PDV.TarefaEmAndamento = TiposTarefaParalela.AtualizarStatusPainelAbastecimentos;
 
-                    if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Externa, string.Format("Atualizando painel abastecimentos (Tipo Status (1) = {0}) - Fase 1", value));
+                    if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Externo, string.Format("Atualizando painel abastecimentos (Tipo Status (1) = {0}) - Fase 1", value));
                     // Assign before rebuilding, because atualizarPainelBicos branches on
                     // tipoAgrupamento to choose nozzle or pump controls.
                     tipoAgrupamento = value;
 
-                    if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Externa, "Fase 2");
+                    if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Externo, "Fase 2");
                     // The rebuild clears Abastecimentos and recreates the controls with zero
                     // counts, so the assignment in the next step is required to show the pending
                     // fuelings again.
                     atualizarPainelBicos();
-                    if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Externa, "Fase 3");
+                    if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Externo, "Fase 3");
                     atribuirAbastecimentosAControleBicoOuBomba();
 
-                    PDV.TarefaEmAndamento = TiposTarefaParalela.Nenhum;
-                    if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Externa, "Fase 4 - Concluido");
+                    Business.PDV.TarefaEmAndamento = TiposTarefaParalela.Nenhum;
+                    if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Externo, "Fase 4 - Concluido");
                 }
             }
         }
@@ -75,30 +76,30 @@ namespace Melnorel.RenlaZa.UI {
                 return tipoStatusAgrupamento;
             }
             set {
-                if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Externa, string.Format("Atualizando painel abastecimentos (Tipo Status (2) = {0}) - Fase 0", value));
+                if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Externo, string.Format("Atualizando painel abastecimentos (Tipo Status (2) = {0}) - Fase 0", value));
 
                 int tempoMaximoSleep = 3000;
                 int tempoIncrementalSleep = 200;
                 int tempoUtilizadoSleep = 0;
                 // Same wait-then-abort rule as TipoAgrupamento. Only visibility changes here, so
                 // the controls and their counts are kept.
-                while (PDV.TarefaEmAndamento != TiposTarefaParalela.Nenhum && tempoUtilizadoSleep < tempoMaximoSleep) {
+                while (Business.PDV.TarefaEmAndamento != TiposTarefaParalela.Nenhum && tempoUtilizadoSleep < tempoMaximoSleep) {
                     System.Threading.Thread.Sleep(tempoIncrementalSleep);
                     tempoUtilizadoSleep += tempoIncrementalSleep;
                 }
                 if (tempoUtilizadoSleep >= tempoMaximoSleep) {
-                    if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Externa, "Abortou atualização da opção de visualização do painel de abastecimentos, pois atingiu o tempo máximo de espera pelo término de outro processamento");
+                    if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Externo, "Abortou atualização da opção de visualização do painel de abastecimentos, pois atingiu o tempo máximo de espera pelo término de outro processamento");
                 } else {
-                    PDV.TarefaEmAndamento = TiposTarefaParalela.AtualizarStatusPainelAbastecimentos;
+                    Business.PDV.TarefaEmAndamento = TiposTarefaParalela.AtualizarStatusPainelAbastecimentos;
 
-                    if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Externa, string.Format("Atualizando painel abastecimentos (Tipo Status (2) = {0}) - Fase 1", value));
+                    if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Externo, string.Format("Atualizando painel abastecimentos (Tipo Status (2) = {0}) - Fase 1", value));
                     tipoStatusAgrupamento = value;
 
-                    if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Externa, "Fase 2");
+                    if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Externo, "Fase 2");
                     acertarVisibilidadeControlesBicoOuBomba();
 
-                    PDV.TarefaEmAndamento = TiposTarefaParalela.Nenhum;
-                    if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Externa, "Fase 3 - Concluido");
+                    Business.PDV.TarefaEmAndamento = TiposTarefaParalela.Nenhum;
+                    if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Externo, "Fase 3 - Concluido");
                 }
             }
         }
@@ -256,7 +257,7 @@ namespace Melnorel.RenlaZa.UI {
             // When another task holds the flag, this round is skipped. If a screen refresh is
             // currently waiting on the dispatcher, only the pending list is reloaded; otherwise
             // the caller waits 300 ms and returns without refreshing.
-            if (PDV.TarefaEmAndamento != TiposTarefaParalela.Nenhum) {
+            if (Business.PDV.TarefaEmAndamento != TiposTarefaParalela.Nenhum) {
                 if (aguardandoLiberacaoThreadParaAtualizarAbastecimentosTela)
                     recuperarAbastecimentosPendentes();
                 else
@@ -266,7 +267,7 @@ namespace Melnorel.RenlaZa.UI {
 
             // Held for the whole loop, including the pauses between repeated automatic
             // settlements.
-            PDV.TarefaEmAndamento = TiposTarefaParalela.AtualizarAbastecimentos;
+            Business.PDV.TarefaEmAndamento = TiposTarefaParalela.AtualizarAbastecimentos;
 
             bool repetirOperacao;
             bool repetindoBaixaAutomatica = false;
@@ -290,17 +291,17 @@ namespace Melnorel.RenlaZa.UI {
                 }
             } while (repetirOperacao);
 
-            PDV.TarefaEmAndamento = TiposTarefaParalela.Nenhum;
+            Business.PDV.TarefaEmAndamento = TiposTarefaParalela.Nenhum;
         }
 
         private static void recuperarAbastecimentosPendentes() {
-            List<AbastecimentoPendente> listaAbastecimentosPendentes = Abastecimento.RecuperarListaAbastecimentosPendentes();
+            List<AbastecimentoPendente> listaAbastecimentosPendentes = Abastecimento.RecuperarListaAbastecimentosPendentes(true);
             // Replaces the cached list as a whole, so any earlier reference to
             // CacheDados.ListaAbastecimentos no longer sees the new data.
             CacheDados.ListaAbastecimentos = Fiscal.AcertarHashCodeAbastecimentos(listaAbastecimentosPendentes);
             // While a loss or own-consumption operation is being recorded, the cache holds the
             // list as prepared for that operation rather than the raw pending list.
-            if (PDV.RegistrandoOperacaoPerdaOuConsumoProprio && !Util.IsNullOrEmpty(CacheDados.ListaAbastecimentos)) CacheDados.ListaAbastecimentos = Abastecimento.PrepararListaAbastecimentosParaOperacaoPerdaConsumo(CacheDados.ListaAbastecimentos).ToList();
+            if (Business.PDV.RegistrandoOperacaoPerdaOuConsumoProprio && !Util.IsNullOrEmpty(CacheDados.ListaAbastecimentos)) CacheDados.ListaAbastecimentos = Abastecimento.PrepararListaAbastecimentosParaOperacaoPerdaConsumo(CacheDados.ListaAbastecimentos).ToList();
         }
 
         private void tratarRedimensionamentoListaAbastecimentos() {
@@ -308,16 +309,16 @@ namespace Melnorel.RenlaZa.UI {
             // its capacity can be released; the next line that reloads the list fills a fresh one.
             if ((DateTime.Now.Subtract(dataHoraUltimoRedimensionamentoListaAbastecimentos).TotalMinutes < 60)) return;
 
-            Util.GerarLog(TiposLog.Externa, "Vai redimensionar lista de abastecimentos");
+            Util.GerarLog(TiposLog.Externo, "Vai redimensionar lista de abastecimentos");
             if (CacheDados.ListaAbastecimentos != null) {
-                Util.GerarLog(TiposLog.Externa, string.Format("Antes: Elementos={0},Capacidade={1}", CacheDados.ListaAbastecimentos.Count, CacheDados.ListaAbastecimentos.Capacity));
+                Util.GerarLog(TiposLog.Externo, string.Format("Antes: Elementos={0},Capacidade={1}", CacheDados.ListaAbastecimentos.Count, CacheDados.ListaAbastecimentos.Capacity));
                 CacheDados.ListaAbastecimentos.Clear();
                 CacheDados.ListaAbastecimentos.TrimExcess();
                 CacheDados.ListaAbastecimentos = null;
                 CacheDados.ListaAbastecimentos = new List<AbastecimentoPendente>();
-                Util.GerarLog(TiposLog.Externa, string.Format("Depois: Elementos={0},Capacidade={1}", CacheDados.ListaAbastecimentos.Count, CacheDados.ListaAbastecimentos.Capacity));
+                Util.GerarLog(TiposLog.Externo, string.Format("Depois: Elementos={0},Capacidade={1}", CacheDados.ListaAbastecimentos.Count, CacheDados.ListaAbastecimentos.Capacity));
             } else {
-                Util.GerarLog(TiposLog.Externa, "Lista de abastecimentos = NULL");
+                Util.GerarLog(TiposLog.Externo, "Lista de abastecimentos = NULL");
             }
 
             // Set even when the list was null, so the 60-minute interval restarts either way.
@@ -374,7 +375,7 @@ namespace Melnorel.RenlaZa.UI {
 
                 aguardandoLiberacaoThreadParaAtualizarAbastecimentosTela = false;
             } catch (Exception ex) {
-                Util.GerarLog(TiposLog.Externa, "ERRO no tratamento dos abastecimentos recebidos da automação: " + Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Externo, "ERRO no tratamento dos abastecimentos recebidos da automação: " + Util.GetExceptionDetails(ex));
                 // After any exception, no repeat pass is requested and the waiting flag is not
                 // reset here.
                 repetirBaixaAutomatica = false;
@@ -389,9 +390,9 @@ namespace Melnorel.RenlaZa.UI {
                     CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Verificando manutenções de bico detectadas");
                     bool avisarPosteriormente = false;
                     // Each nozzle id in the list produces its own query and save.
-                    DAO.LimparSessaoAcessoBancoDados(); // Importante para podermos trazer os dados em outra sessão Openbase
+                    Business.DAO.LimparSessaoAcessoBancoDados(); // Importante para podermos trazer os dados em outra sessão Openbase
                     foreach (int idAbast in idsAbastecimentosManutencaoDetectada) {
-                        AbastecimentoPendente ap = DAO.RecuperarUnico<AbastecimentoPendente>(idAbast);
+                        AbastecimentoPendente ap = Business.DAO.RecuperarUnico<AbastecimentoPendente>(idAbast);
                         var manutencoes = Business.Bico.RecuperarManutencoesBicoTurno(Sistema.Sessao, Sistema.UltimoCaixa.DataMovimento, Sistema.UltimoCaixa.Turno, ap.Bico.Id);
                         if (Util.IsNullOrEmpty(manutencoes)) {
                             if (!telaPDV.VerificarEstadoInicioOperacao()) {
@@ -399,18 +400,18 @@ namespace Melnorel.RenlaZa.UI {
                                 // of an operation. The remaining fuelings keep their current
                                 // state.
                                 break;
-                            } else if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(string.Format("{0} - {1}\r\n\r\nFoi detectada uma inconsistência no encerrante desse bico. Caso tenha sido realizada manutenção no bico, você pode registrar agora os dados da manutenção.\r\n\r\nDeseja registrar agora?", ap.NomeBico, ap.Bico.Tanque.Combustivel.Descricao))) {
-                                Util.GerarLog(TiposLog.Externa, string.Format("Aviso de manutenção de bico detectada (bico {0}): usuário optou por registrar a manutenção agora", ap.Bico.Id));
+                            } else if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(string.Format("{0} - {1}\r\n\r\nFoi detectada uma inconsistência no encerrante desse bico. Caso tenha sido realizada manutenção no bico, você pode registrar agora os dados da manutenção.\r\n\r\nDeseja registrar agora?", ap.NomeBico, ap.Bico.Tanque.Combustivel.Descricao), TiposMensagem.Pergunta)) {
+                                Util.GerarLog(TiposLog.Externo, string.Format("Aviso de manutenção de bico detectada (bico {0}): usuário optou por registrar a manutenção agora", ap.Bico.Id));
                                 CacheDados.ComunicacaoUsuario.ApresentarTelaManutencaoBico(ap.Bico, -1, -1);
                             } else {
-                                Util.GerarLog(TiposLog.Externa, string.Format("Aviso de manutenção de bico detectada (bico {0}): usuário optou por NÃO registrar a manutenção agora", ap.Bico.Id));
+                                Util.GerarLog(TiposLog.Externo, string.Format("Aviso de manutenção de bico detectada (bico {0}): usuário optou por NÃO registrar a manutenção agora", ap.Bico.Id));
                                 avisarPosteriormente = true;
                             }
                         }
                         // Marked as handled whether the cashier registered the maintenance,
                         // declined it, or a maintenance already existed for the shift.
                         ap.ManutencaoBicoDetectada = TiposManutencaoBicoDetectada.Trabalhada;
-                        DAO.Salvar(ap);
+                        Business.DAO.Salvar(ap);
                     }
                     CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
 
@@ -532,7 +533,7 @@ namespace Melnorel.RenlaZa.UI {
         private bool executarBaixaAutomaticaAbastecimentos(List<AbastecimentoPendente> abastecimentosPendentes) {
             // Settles nothing while a sale or other operation is in progress, or unless the main
             // POS window is active and idle.
-            if (PDV.VerificarExistenciaOperacaoEmAndamento()) return false;
+            if (Business.PDV.VerificarExistenciaOperacaoEmAndamento()) return false;
 
             Window windowParent = UIFunctions.ObterJanelaAtiva();
             if ((windowParent == null) || (windowParent.GetType() != CacheDados.TipoTelaPrincipal))
@@ -620,7 +621,7 @@ namespace Melnorel.RenlaZa.UI {
                     }
                 }
             } catch (Exception ex) {
-                Util.GerarLog(TiposLog.Externa, "Erro ao tentar atualizar situação dos bicos na tela: " + Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Externo, "Erro ao tentar atualizar situação dos bicos na tela: " + Util.GetExceptionDetails(ex));
                 // Resets the reentry flag before returning, so one failure does not block later
                 // updates.
                 atualizandoSituacaoBicos = false;
@@ -738,7 +739,7 @@ namespace Melnorel.RenlaZa.UI {
                 return;
             }
 
-            Funcionario funcionarioAtual = Venda.ObterAtendenteResponsavelAberturaVenda(PDV.VendaAtual, true);
+            Funcionario funcionarioAtual = Business.Venda.ObterAtendenteResponsavelAberturaVenda(Business.PDV.VendaAtual, true);
             // With this profile set to "s" and an attendant responsible for the current sale, the
             // grid is skipped and that attendant's fuelings are shown directly.
             if (funcionarioAtual != null && LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.ApresentarBuscaFuncionarioAutomaticamente) == "s") {
@@ -759,7 +760,7 @@ namespace Melnorel.RenlaZa.UI {
             RetornoComunicacaoUsuario retorno = CacheDados.ComunicacaoUsuario.ApresentarGridSelecao("Funcionários", colunas, abastecimentosFuncionarios, "Selecione um funcionário para visualizar seus abastecimentos pendentes." + strLeitor);
             TelaPDV.EventoInformarLeituraCartaoMagnetico -= handlerEventoCartaoMagnetico_SelecaoFuncionario;
             abastecimentosFuncionarios = null;
-            if (retorno.Resultado != RetornosComunicacaoUsuario.Sim) return;
+            if (retorno.Resultado != TiposRetornoComunicacaoUsuario.Sim) return;
 
             SolicitarSelecaoAbastecimentosFuncionario((retorno.Conteudo as AbastecimentosFuncionario).Funcionario);
         }
@@ -767,7 +768,7 @@ namespace Melnorel.RenlaZa.UI {
         private void TelaPDV_EventoInformarLeituraCartaoMagnetico_SelecaoFuncionario(string cartao) {
             // Reacts only while the employee grid is open.
             if (abastecimentosFuncionarios == null) return;
-            var pessoa = CartaoMagnetico.RecuperarPessoaPorCartaoMagnetico(cartao);
+            var pessoa = Business.CartaoMagnetico.RecuperarPessoaPorCartaoMagnetico(cartao);
             if (pessoa == null) {
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Funcionário não encontrado.", TiposMensagem.Atencao);
                 return;
@@ -803,12 +804,12 @@ namespace Melnorel.RenlaZa.UI {
             do {
                 numeroTentativas++;
                 ocorreuErro = false;
-                Util.GerarLog(TiposLog.Externa, string.Format("Vai filtrar abastecimentos do funcionário com ID {0} - Qtd abast: {1} - Tentativa {2}", funcionario != null ? funcionario.Id.ToString() : "NULL", CacheDados.ListaAbastecimentos != null ? CacheDados.ListaAbastecimentos.Count.ToString() : "NULL", numeroTentativas));
+                Util.GerarLog(TiposLog.Externo, string.Format("Vai filtrar abastecimentos do funcionário com ID {0} - Qtd abast: {1} - Tentativa {2}", funcionario != null ? funcionario.Id.ToString() : "NULL", CacheDados.ListaAbastecimentos != null ? CacheDados.ListaAbastecimentos.Count.ToString() : "NULL", numeroTentativas));
                 try {
                     a.AbastecimentosPendentes = CacheDados.ListaAbastecimentos.Where(abast => abast.Funcionario != null && abast.Funcionario.Id == funcionario.Id).ToList();
                 } catch (Exception ex) {
                     ocorreuErro = true;
-                    Util.GerarLog(TiposLog.Externa, string.Format("ERRO ao filtrar abastecimentos do funcionário com ID {0} - Qtd abast: {1} - Erro: {2}", funcionario != null ? funcionario.Id.ToString() : "NULL", CacheDados.ListaAbastecimentos != null ? CacheDados.ListaAbastecimentos.Count.ToString() : "NULL", Util.GetExceptionDetails(ex)));
+                    Util.GerarLog(TiposLog.Externo, string.Format("ERRO ao filtrar abastecimentos do funcionário com ID {0} - Qtd abast: {1} - Erro: {2}", funcionario != null ? funcionario.Id.ToString() : "NULL", CacheDados.ListaAbastecimentos != null ? CacheDados.ListaAbastecimentos.Count.ToString() : "NULL", Util.GetExceptionDetails(ex)));
                 }
             } while (ocorreuErro && numeroTentativas < 3);
 
@@ -836,7 +837,7 @@ namespace Melnorel.RenlaZa.UI {
             Data.Pessoa clienteConsumidor = null;
             // An identified client on the current sale, other than the preferential consumer
             // client, is used directly without showing the grid.
-            if (PDV.VendaAtual != null && PDV.VendaAtual.Cliente != null && PDV.VendaAtual.Cliente.Id > 0 && !((Data.Cliente)PDV.VendaAtual.Cliente).ValidarClientePreferencialConsumidor()) clienteConsumidor = (Data.Pessoa)PDV.VendaAtual.Cliente;
+            if (Business.PDV.VendaAtual != null && Business.PDV.VendaAtual.Cliente != null && Business.PDV.VendaAtual.Cliente.Id > 0 && !((Data.Cliente)Business.PDV.VendaAtual.Cliente).ValidarClientePreferencialConsumidor()) clienteConsumidor = (Data.Pessoa)Business.PDV.VendaAtual.Cliente;
             if (clienteConsumidor == null) {
                 List<ColunaGridSelecao> colunas = new List<ColunaGridSelecao>();
                 colunas.Add(new ColunaGridSelecao() { Propriedade = "Pessoa.Codigo", Descricao = "Código", LarguraMinima = 50, TipoCampo = TiposCampoPesquisa.NumericoInt });
@@ -850,7 +851,7 @@ namespace Melnorel.RenlaZa.UI {
                 RetornoComunicacaoUsuario retorno = CacheDados.ComunicacaoUsuario.ApresentarGridSelecao("Clientes", colunas, abastecimentosClienteConveniado, "Selecione um cliente para visualizar seus abastecimentos pendentes." + strLeitor);
                 TelaPDV.EventoInformarLeituraCartaoMagnetico -= handlerEventoCartaoMagnetico_SelecaoClienteConveniado;
                 abastecimentosClienteConveniado = null;
-                if (retorno.Resultado != RetornosComunicacaoUsuario.Sim) return;
+                if (retorno.Resultado != TiposRetornoComunicacaoUsuario.Sim) return;
 
                 SolicitarSelecaoAbastecimentosClienteConveniado((retorno.Conteudo as AbastecimentosClienteConveniado).Pessoa);
             } else {
@@ -862,7 +863,7 @@ namespace Melnorel.RenlaZa.UI {
             // Reacts only while the client grid is open.
             if (abastecimentosClienteConveniado == null) return;
 
-            var pessoa = CartaoMagnetico.RecuperarPessoaPorCartaoMagnetico(cartao);
+            var pessoa = Business.CartaoMagnetico.RecuperarPessoaPorCartaoMagnetico(cartao);
             if (pessoa == null) {
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Cliente/Conveniado não encontrado.", TiposMensagem.Atencao);
                 return;

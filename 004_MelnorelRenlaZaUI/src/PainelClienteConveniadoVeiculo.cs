@@ -1,4 +1,3 @@
-using DevExpress.Xpf.Core;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
@@ -11,6 +10,8 @@ using System.Windows.Media.Animation;
 using System.Windows.Resources;
 using Cliente = Melnorel.RenlaZa.Data.Cliente;
 using Veiculo = Melnorel.RenlaZa.Data.Veiculo;
+using Conveniado = Melnorel.RenlaZa.Data.Conveniado;
+using Venda = Melnorel.RenlaZa.Data.Venda;
 
 namespace Melnorel.RenlaZa.UI
 {
@@ -101,7 +102,7 @@ namespace Melnorel.RenlaZa.UI
 				{
 					return vendaAtribuida;
 				}
-				return PDV.VendaAtual;
+				return Business.PDV.VendaAtual;
 			}
 		}
 
@@ -293,7 +294,7 @@ namespace Melnorel.RenlaZa.UI
 
 		public void Atribuir(Cliente cliente, Conveniado conveniado, Veiculo veiculo, string nomeCondutor, bool limparCPFCNPJNaoCadastrado, int kmVendaRecuperada, bool recuperandoVenda, int horimetroVendaRecuperada)
 		{
-			if (PDV.RegistrandoOperacaoPerdaOuConsumoProprio)
+			if (Business.PDV.RegistrandoOperacaoPerdaOuConsumoProprio)
 			{
 				groupPrincipal.Header = "Lançamento de Consumo Próprio";
 			}
@@ -459,7 +460,7 @@ namespace Melnorel.RenlaZa.UI
 				// Frequency is looked up from vehicle, then partner, then customer, and the first
 				// positive count wins. For example, if the vehicle returns 0 and the partner
 				// returns 3, 3 is shown and the customer is not queried.
-				if (frequencia <= 0 && conveniado != null && ((Pessoa)conveniado).Id > 0)
+				if (frequencia <= 0 && conveniado != null && ((Data.Pessoa)conveniado).Id > 0)
 				{
 					frequencia = Business.Cliente.ObterFrequenciaVendasPeriodo(conveniado, null, diasFrequencia);
 				}
@@ -489,7 +490,7 @@ namespace Melnorel.RenlaZa.UI
 			// The time-credit balance is shown only if at least one of customer, partner or
 			// vehicle has a positive time-credit limit. The customer also needs a term with a
 			// positive Id. PDA mode or a blocked time payment always hides it.
-			if (CacheDados.ExecutandoAplicativoPDA || VendaOperacao.BloquearPagamentoCreditoPrazo || (cliente == null || cliente.Id <= 0 || cliente.Prazo == null || cliente.Prazo.Id <= 0 || !(cliente.ParametroLimiteCreditoPrazo > 0.0)) && (conveniado == null || ((Pessoa)conveniado).Id <= 0 || !(conveniado.ParametroLimiteCreditoPrazo > 0.0)) && (veiculo == null || Util.IsNullOrTrimEmpty(veiculo.Placa) || !(veiculo.ParametroLimiteCreditoPrazo > 0.0)))
+			if (CacheDados.ExecutandoAplicativoPDA || VendaOperacao.BloquearPagamentoCreditoPrazo || (cliente == null || cliente.Id <= 0 || cliente.Prazo == null || cliente.Prazo.Id <= 0 || !(cliente.ParametroLimiteCreditoPrazo > 0.0)) && (conveniado == null || ((Data.Pessoa)conveniado).Id <= 0 || !(conveniado.ParametroLimiteCreditoPrazo > 0.0)) && (veiculo == null || Util.IsNullOrTrimEmpty(veiculo.Placa) || !(veiculo.ParametroLimiteCreditoPrazo > 0.0)))
 			{
 				ocultarSaldoPrazo = true;
 			}
@@ -514,7 +515,7 @@ namespace Melnorel.RenlaZa.UI
 			bool ocultarSaldoCheque = false;
 			// The check balance only considers customer and partner; the vehicle limit does not
 			// count here.
-			if (CacheDados.ExecutandoAplicativoPDA || VendaOperacao.BloquearPagamentoCreditoCheque || ((cliente == null || cliente.Id <= 0 || !(cliente.ParametroLimiteCreditoCheque > 0.0)) && (conveniado == null || ((Pessoa)conveniado).Id <= 0 || !(conveniado.ParametroLimiteCreditoCheque > 0.0))))
+			if (CacheDados.ExecutandoAplicativoPDA || VendaOperacao.BloquearPagamentoCreditoCheque || ((cliente == null || cliente.Id <= 0 || !(cliente.ParametroLimiteCreditoCheque > 0.0)) && (conveniado == null || ((Data.Pessoa)conveniado).Id <= 0 || !(conveniado.ParametroLimiteCreditoCheque > 0.0))))
 			{
 				ocultarSaldoCheque = true;
 			}
@@ -784,7 +785,7 @@ namespace Melnorel.RenlaZa.UI
 			// customer's.
 			if (Util.ToInt32(textBoxKMVeiculo.Text) <= 0)
 			{
-				Pessoa pessoa = VendaOperacao.Conveniado;
+				Data.Pessoa pessoa = VendaOperacao.Conveniado;
 				string descricaoEntidade = "conveniado";
 				if (pessoa == null)
 				{
@@ -1016,7 +1017,7 @@ namespace Melnorel.RenlaZa.UI
 		{
 			// Focusing the plate always resets the agricultural-machine flag on the current sale,
 			// not on an assigned sale.
-			PDV.VendaAtual.AbastecendoMaquinaAgricola = false;
+			Business.PDV.VendaAtual.AbastecendoMaquinaAgricola = false;
 			if (Util.IsNullOrTrimEmpty(textBoxPlacaVeiculo.Text.Replace("-", "")))
 			{
 				acertarMascaraPlaca();

@@ -6,8 +6,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Timers;
-using Melnorel.RenlaZa.Data.CacheObjetos;
 using Ookii.Dialogs.Wpf;
+using Funcionario = Melnorel.RenlaZa.Data.Funcionario;
 
 namespace Melnorel.RenlaZa.UI
 {

@@ -8,8 +8,8 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Melnorel.RenlaZa.Data.CacheObjetos;
 using Ookii.Dialogs.Wpf;
+using FichaPreConta = Melnorel.RenlaZa.Data.FichaPreConta;
 
 namespace Melnorel.RenlaZa.UI
 {
@@ -299,14 +299,14 @@ namespace Melnorel.RenlaZa.UI
       {
         textBlockNumeroFicha.Text = "Ficha " + fichaPreConta.Id.ToString();
         textBlockNumeroFicha.Visibility = Visibility.Visible;
-        if (!Util.IsNullOrTrimEmpty(PDV.VendaAtual.ObservacaoPreConta))
+        if (!Util.IsNullOrTrimEmpty(Business.PDV.VendaAtual.ObservacaoPreConta))
         {
           // A profile value of 1 labels the note as a table number; any other value labels it as a
           // plain note.
           if (Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.MostrarNumeroMesaRecuperarFicha)) == 1)
-            textObservacao.Text = "Mesa: " + PDV.VendaAtual.ObservacaoPreConta;
+            textObservacao.Text = "Mesa: " + Business.PDV.VendaAtual.ObservacaoPreConta;
           else
-            textObservacao.Text = "Obs: " + PDV.VendaAtual.ObservacaoPreConta;
+            textObservacao.Text = "Obs: " + Business.PDV.VendaAtual.ObservacaoPreConta;
           textObservacao.Visibility = Visibility.Visible;
         }
         else

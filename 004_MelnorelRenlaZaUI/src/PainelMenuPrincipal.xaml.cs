@@ -204,10 +204,10 @@ namespace Melnorel.RenlaZa.UI
 
 			// The labels are rebuilt on every call so they show the document type and print model
 			// currently selected.
-			listaMenus[Menus.DocumentoFiscal].Descricao = string.Format("Doc. Fiscal {0}", DocumentoFiscal.TipoDocumentoFiscalAtual.GetDescription());
+			listaMenus[Menus.DocumentoFiscal].Descricao = string.Format("Doc. Fiscal {0}", Business.DocumentoFiscal.TipoDocumentoFiscalAtual.GetDescription());
 
-			if (Sistema.SATAtivo && DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.SAT) listaMenus[Menus.ModeloDanfe].Descricao = string.Format("Extrato {0}", ComunicacaoSAT.ModeloImpressaoExtratoCFeSATSelecionado.GetDescription());
-			else listaMenus[Menus.ModeloDanfe].Descricao = string.Format("Mod. Danfe {0}", NFCe.ModeloImpressaoDanfeSelecionado.GetDescription());
+			if (Sistema.SATAtivo && Business.DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.SAT) listaMenus[Menus.ModeloDanfe].Descricao = string.Format("Extrato {0}", ComunicacaoSAT.ModeloImpressaoExtratoCFeSATSelecionado.GetDescription());
+			else listaMenus[Menus.ModeloDanfe].Descricao = string.Format("Mod. Danfe {0}", Business.NFCe.ModeloImpressaoDanfeSelecionado.GetDescription());
 
 			Visibility = Visibility.Visible;
             // The panel is rebuilt from scratch on every call. The order of the Add calls is the
@@ -216,7 +216,7 @@ namespace Melnorel.RenlaZa.UI
 
             // The loss or own-consumption mode takes precedence over both the PDA application and
             // the normal flow. It shows only fuel, item-cancel, confirm and cancel options.
-            if (PDV.RegistrandoOperacaoPerdaOuConsumoProprio)
+            if (Business.PDV.RegistrandoOperacaoPerdaOuConsumoProprio)
             {
                 if (Sistema.UtilizaAutomacaoBombas)
                 {
@@ -230,11 +230,11 @@ namespace Melnorel.RenlaZa.UI
 						painelMenu.Children.Add(listaMenus[Menus.SeparacaoAbastecimento]);
 				}
 
-                if (PDV.VendaAtual.Iniciada)
+                if (Business.PDV.VendaAtual.Iniciada)
                 {
                     // CancelarItem is shown only when the sale has at least one item; an empty or
                     // null item list hides it.
-                    if (!Util.IsNullOrEmpty(PDV.VendaAtual.Itens)) painelMenu.Children.Add(listaMenus[Menus.CancelarItem]);
+                    if (!Util.IsNullOrEmpty(Business.PDV.VendaAtual.Itens)) painelMenu.Children.Add(listaMenus[Menus.CancelarItem]);
                     painelMenu.Children.Add(listaMenus[Menus.ConfirmarConsumoAtendente]);
                     listaMenus[Menus.ConfirmarConsumoAtendente].TextMargin = new Thickness(0, 6, 0, 0);
                     listaMenus[Menus.ConfirmarConsumoAtendente].Descricao = "Confirmar Consumo";
@@ -246,18 +246,18 @@ namespace Melnorel.RenlaZa.UI
             }
             else if (CacheDados.ExecutandoAplicativoPDA)
 			{
-				if(PDV.VendaAtual.Iniciada)
+				if(Business.PDV.VendaAtual.Iniciada)
 				{
 					painelMenu.Children.Add(listaMenus[Menus.CancelarItem]);
                     if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.FinalizarVendaPodeAlterarObservacoesPreferencia) == "s")
                     {
-                        if (!Util.IsNullOrEmpty(PDV.VendaAtual.Itens)) painelMenu.Children.Add(listaMenus[Menus.ObservacoesPreferenciaProduto]);
+                        if (!Util.IsNullOrEmpty(Business.PDV.VendaAtual.Itens)) painelMenu.Children.Add(listaMenus[Menus.ObservacoesPreferenciaProduto]);
                     }
                     if (Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.EdicaoClienteFechamentoVendaPDV)) > 0) painelMenu.Children.Add(listaMenus[Menus.AlterarCliente]);
 				}
                 // A sale that has not started still gets the close and cancel ticket options if it
                 // already carries client, agreement or vehicle data.
-                if (PDV.VendaAtual.Iniciada || Business.Venda.VerificarSeVendaPossuiAlgumDadoDeClienteConveniadoVeiculo(PDV.VendaAtual))
+                if (Business.PDV.VendaAtual.Iniciada || Business.Venda.VerificarSeVendaPossuiAlgumDadoDeClienteConveniadoVeiculo(Business.PDV.VendaAtual))
 				{
 					listaMenus[Menus.FechaFicha].Descricao = "Fechar Ficha";
 					painelMenu.Children.Add(listaMenus[Menus.FechaFicha]);
@@ -289,7 +289,7 @@ namespace Melnorel.RenlaZa.UI
 					if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.FinalizarVendaPodeAlterarObservacoesPreferencia) == "s" || LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.GerenciamentoPrecontaHabilitado) == "s")
 						painelMenu.Children.Add(listaMenus[Menus.ObservacoesPreConta]);
 				}
-				if (!(PDV.VendaAtual.Iniciada) & modoInicioOperacao)
+				if (!(Business.PDV.VendaAtual.Iniciada) & modoInicioOperacao)
 				{
 					painelMenu.Children.Add(listaMenus[Menus.TransferirItensTodasContas]);
 					if (verificarDisponibilidadeOperacao(PerfisLogicos.EdicaoPosPagamentoVenda)) painelMenu.Children.Add(listaMenus[Menus.HistoricoVendas]);
@@ -368,14 +368,14 @@ namespace Melnorel.RenlaZa.UI
 				}
 				else if (situacaoTela == SituacoesTelaPDV.FimVenda)
 				{
-					if (PDV.VendaAtual.Iniciada)
+					if (Business.PDV.VendaAtual.Iniciada)
 					{
-						if (DocumentoFiscal.VerificarPermissaoAlternarDocumentoFiscal()) painelMenu.Children.Add(listaMenus[Menus.DocumentoFiscal]);
-						if (Sistema.NFCeAtiva && DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.NFC || Sistema.SATAtivo && DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.SAT)
+						if (Business.DocumentoFiscal.VerificarPermissaoAlternarDocumentoFiscal()) painelMenu.Children.Add(listaMenus[Menus.DocumentoFiscal]);
+						if (Sistema.NFCeAtiva && Business.DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.NFC || Sistema.SATAtivo && Business.DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.SAT)
 							painelMenu.Children.Add(listaMenus[Menus.ModeloDanfe]);
-						if (PDV.VendaAtual.ValorDescontoSubtotal > 0)
+						if (Business.PDV.VendaAtual.ValorDescontoSubtotal > 0)
 							painelMenu.Children.Add(listaMenus[Menus.CancelarDesconto]);
-						else if (PDV.VendaAtual.TipoVenda != TiposVenda.VendaConsumidor && Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.DescontoEmSubtotal)) > 0 && (!Sistema.NFSeAtiva || !NFSe.VerificarNecessidadeReterISS(PDV.VendaAtual)))
+						else if (Business.PDV.VendaAtual.TipoVenda != TiposVenda.VendaConsumidor && Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.DescontoEmSubtotal)) > 0 && (!Sistema.NFSeAtiva || !Business.NFSe.VerificarNecessidadeReterISS(Business.PDV.VendaAtual)))
 							painelMenu.Children.Add(listaMenus[Menus.DescontoSubTotal]);
 						// At the end of a sale CancelarVenda is drawn red. Every other place where
 						// it is added resets it to blue.
@@ -388,7 +388,7 @@ namespace Melnorel.RenlaZa.UI
 					// started. An operation that is null does not block. If any of them blocks,
 					// the button instead reads "Voltar p/ Venda" or "Cancelar" with the larger top
 					// margin.
-					if ((!(PDV.VendaAtual.Iniciada) || !(Util.IsNullOrEmpty(PDV.VendaAtual.Pagamentos))) && (PDV.ReceitaAtual == null || !(Util.IsNullOrEmpty(PDV.ReceitaAtual.Pagamentos))) && (PDV.QuitacaoAtual == null || !(Util.IsNullOrEmpty(PDV.QuitacaoAtual.Pagamentos))) && (PDV.TrocaFormasPgtoAtual == null || !(Util.IsNullOrEmpty(PDV.TrocaFormasPgtoAtual.Pagamentos))))
+					if ((!(Business.PDV.VendaAtual.Iniciada) || !(Util.IsNullOrEmpty(Business.PDV.VendaAtual.Pagamentos))) && (Business.PDV.ReceitaAtual == null || !(Util.IsNullOrEmpty(Business.PDV.ReceitaAtual.Pagamentos))) && (Business.PDV.QuitacaoAtual == null || !(Util.IsNullOrEmpty(Business.PDV.QuitacaoAtual.Pagamentos))) && (Business.PDV.TrocaFormasPgtoAtual == null || !(Util.IsNullOrEmpty(Business.PDV.TrocaFormasPgtoAtual.Pagamentos))))
 					{
 						listaMenus[Menus.Cancelar].Descricao = "Cancelar Pgtos";
 						listaMenus[Menus.Cancelar].BackgroundBrush = backgroundBrushRed;
@@ -396,7 +396,7 @@ namespace Melnorel.RenlaZa.UI
 					}
 					else
 					{
-						if (PDV.VendaAtual.Iniciada) listaMenus[Menus.Cancelar].Descricao = "Voltar p/ Venda";
+						if (Business.PDV.VendaAtual.Iniciada) listaMenus[Menus.Cancelar].Descricao = "Voltar p/ Venda";
 						else listaMenus[Menus.Cancelar].Descricao = "Cancelar";
 						listaMenus[Menus.Cancelar].BackgroundBrush = backgroundBrushRed;
 						listaMenus[Menus.Cancelar].TextMargin = new Thickness(0, 16, 0, 0);
@@ -408,11 +408,11 @@ namespace Melnorel.RenlaZa.UI
                 {
                     // Closing the cash register is offered only while no sale is in progress and
                     // the caller flags the start of an operation.
-                    if (!(PDV.VendaAtual.Iniciada) & modoInicioOperacao)
+                    if (!(Business.PDV.VendaAtual.Iniciada) & modoInicioOperacao)
                     {
                         painelMenu.Children.Add(listaMenus[Menus.FecharCaixa]);
                     }
-                    if (PDV.VendaAtual.Iniciada && situacaoTela != SituacoesTelaPDV.Troco)
+                    if (Business.PDV.VendaAtual.Iniciada && situacaoTela != SituacoesTelaPDV.Troco)
                         painelMenu.Children.Add(listaMenus[Menus.CancelarItem]);
                     if (Sistema.UtilizaAutomacaoBombas)
 					{
@@ -433,7 +433,7 @@ namespace Melnorel.RenlaZa.UI
 						}
 					}
 
-					if (PDV.VendaAtual.Iniciada)
+					if (Business.PDV.VendaAtual.Iniciada)
 					{
 
 						if (!(Sistema.Registro.PostoGaragem))
@@ -463,7 +463,7 @@ namespace Melnorel.RenlaZa.UI
 							var possuiCondProxima = false;
 							if (!Util.IsNullOrEmpty(CacheDados.CondicoesPagamento))
 							{
-								foreach (CondicaoPagamento cond in CacheDados.CondicoesPagamento)
+								foreach (Data.CondicaoPagamento cond in CacheDados.CondicoesPagamento)
 								{
 									if (cond.TipoCondicaoPagamento == TiposCondicaoPagamento.FormaPagamento)
 									{
@@ -478,7 +478,7 @@ namespace Melnorel.RenlaZa.UI
 
 						if (QrBeltaro.Iniciado) painelMenu.Children.Add(listaMenus[Menus.QRBeltaro]);
 						if (Veloe.Iniciado) painelMenu.Children.Add(listaMenus[Menus.Veloe]);
-						if (PDV.VendaAtual.Cliente != null && !PDV.VendaAtual.BloquearPagamentoCreditoPrazo) painelMenu.Children.Add(listaMenus[Menus.NotaPrazo]);
+						if (Business.PDV.VendaAtual.Cliente != null && !Business.PDV.VendaAtual.BloquearPagamentoCreditoPrazo) painelMenu.Children.Add(listaMenus[Menus.NotaPrazo]);
 						painelMenu.Children.Add(listaMenus[Menus.FechaFicha]);
 
                         if(Business.PostosHub.App99.VerificarLicencaApp99() && Business.PostosHub.App99.ObterStatusConsultas(new TipoOperacaoApp99[] { TipoOperacaoApp99.ConsultarSaldoApp99Pay, TipoOperacaoApp99.ConsultarTransacoesApp99Pay }) )
@@ -492,7 +492,7 @@ namespace Melnorel.RenlaZa.UI
 					// The | operator evaluates both sides, but the result is the same as ||.
 					// CancelarVenda appears if either the sale has started or the operation is
 					// starting.
-					if (PDV.VendaAtual.Iniciada | modoInicioOperacao)
+					if (Business.PDV.VendaAtual.Iniciada | modoInicioOperacao)
 					{
 						listaMenus[Menus.CancelarVenda].BackgroundBrush = backgroundBrushBlue;
 						painelMenu.Children.Add(listaMenus[Menus.CancelarVenda]);
@@ -518,7 +518,7 @@ namespace Melnorel.RenlaZa.UI
 						if (CacheDados.ExecutandoAplicativoPDV && GerenciadorDelivery.SistemasDeliveryInicializados)
 							painelMenu.Children.Add(listaMenus[Menus.DeliveryFormasPagamento]);
 					}
-					if (!(PDV.VendaAtual.Iniciada) & modoInicioOperacao)
+					if (!(Business.PDV.VendaAtual.Iniciada) & modoInicioOperacao)
 					{
 						if (Sistema.VersaoClientePadraoNacional || verificarDisponibilidadeOperacao(PerfisLogicos.HabilitaSangria))
 							painelMenu.Children.Add(listaMenus[Menus.Sangria]);
@@ -540,7 +540,7 @@ namespace Melnorel.RenlaZa.UI
 							painelMenu.Children.Add(listaMenus[Menus.Quitacao]);
 						// Tank measurement per shift is shown only for real-time monitoring mode 2
 						// on the register responsible for the physical measurement at closing.
-						if (Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.MonitoramentoRealTimeHabilitado)) == 2 && PDV.VerificarPDVResponsavelMedicaoFisicaFechamento())
+						if (Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.MonitoramentoRealTimeHabilitado)) == 2 && Business.PDV.VerificarPDVResponsavelMedicaoFisicaFechamento())
 							painelMenu.Children.Add(listaMenus[Menus.MedicaoTanqueTurno]);
 						if (verificarDisponibilidadeOperacao(PerfisLogicos.HistoricoVendasAberturaCaixaInfoExibida))
 							painelMenu.Children.Add(listaMenus[Menus.UltimosLancamentos]);
@@ -564,7 +564,7 @@ namespace Melnorel.RenlaZa.UI
 							painelMenu.Children.Add(listaMenus[Menus.AdministrativoTEF]);
 						if (Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TipoEstabelecimento)) == 0
 								&& LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.AutorizacaoAberturaEncerrantes) == "s"
-								&& PDV.VerificarPDVResponsavelFechamentoEncerrantes()
+								&& Business.PDV.VerificarPDVResponsavelFechamentoEncerrantes()
 								&& !(Sistema.Registro.PostoGaragem))
 						{
 							painelMenu.Children.Add(listaMenus[Menus.SaldoRemoteCombustivel]);
@@ -606,10 +606,10 @@ namespace Melnorel.RenlaZa.UI
 					// already has the attendant who opened it.
 					if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.AtendenteAberturaCaixaOperadorVenda) == "s")
 					{
-						if (Business.Venda.ObterAtendenteResponsavelAberturaVenda(PDV.VendaAtual, false) != null) exibirObservacoesEspeciaisVenda = false;
+						if (Business.Venda.ObterAtendenteResponsavelAberturaVenda(Business.PDV.VendaAtual, false) != null) exibirObservacoesEspeciaisVenda = false;
 					}
 					if (exibirObservacoesEspeciaisVenda) painelMenu.Children.Add(listaMenus[Menus.Atendente]);
-					if (PDV.VendaAtual.Cliente == null && !PDV.VendaAtual.Iniciada)
+					if (Business.PDV.VendaAtual.Cliente == null && !Business.PDV.VendaAtual.Iniciada)
 					{
 						if (situacaoTela != SituacoesTelaPDV.InformarCliente
 						   && situacaoTela != SituacoesTelaPDV.InformarCPFCNPJ
@@ -643,7 +643,7 @@ namespace Melnorel.RenlaZa.UI
 									painelMenu.Children.Add(listaMenus[Menus.RelatorioEncerrantes]);
 							}
 
-							if (PDV.AfericaoAtual.Iniciada)
+							if (Business.PDV.AfericaoAtual.Iniciada)
 							{
 								painelMenu.Children.Add(listaMenus[Menus.ConfirmarConsumoAtendente]);
 								listaMenus[Menus.ConfirmarConsumoAtendente].TextMargin = new Thickness(0, 6, 0, 0);
@@ -674,8 +674,8 @@ namespace Melnorel.RenlaZa.UI
 						}
 					}
 
-					if (DocumentoFiscal.VerificarPermissaoAlternarDocumentoFiscal()) painelMenu.Children.Add(listaMenus[Menus.DocumentoFiscal]);
-					if (Sistema.NFCeAtiva && DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.NFC || Sistema.SATAtivo && DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.SAT)
+					if (Business.DocumentoFiscal.VerificarPermissaoAlternarDocumentoFiscal()) painelMenu.Children.Add(listaMenus[Menus.DocumentoFiscal]);
+					if (Sistema.NFCeAtiva && Business.DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.NFC || Sistema.SATAtivo && Business.DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.SAT)
 						painelMenu.Children.Add(listaMenus[Menus.ModeloDanfe]);
 
 					if (situacaoTela == SituacoesTelaPDV.Desconto)
@@ -692,6 +692,15 @@ namespace Melnorel.RenlaZa.UI
 				}
             }
 		}
+
+        /// <summary>
+        /// Fora do início de uma operação (venda ou outro passo em andamento) o menu traz a opção Cancelar.
+        /// </summary>
+        private void AcertarBotaoCancelar(SituacoesTelaPDV situacaoTela, bool modoInicioOperacao)
+        {
+            if (!modoInicioOperacao && !painelMenu.Children.Contains(listaMenus[Menus.Cancelar]))
+                painelMenu.Children.Add(listaMenus[Menus.Cancelar]);
+        }
 
         /// <summary>
         /// Verifica se deve mostrar a opção Divisão de Abastecimento no menu do caixa.

@@ -480,7 +480,7 @@ namespace Melnorel.RenlaZa.UI
             // 0.001, and 0 decimals gives 1.
             double valorMinimoPermitido = numeroCasasDecimais > 0 ? 1.0 / System.Math.Pow(10, numeroCasasDecimais) : 1;
             
-            TextBoxMask.SetMask(textBox, numeroCasasDecimais > 0 ? MaskType.Decimal : MaskType.Numeric);
+            TextBoxMask.SetMask(textBox, numeroCasasDecimais > 0 ? MaskType.Decimal : MaskType.Integer);
             TextBoxMask.SetMinimumValue(textBox, valorMinimoPermitido);
             TextBoxMask.SetMaximumValue(textBox, valorMaximoPermitido);
             TextBoxMask.SetMaxDecimalDigits(textBox, numeroCasasDecimais);
@@ -550,7 +550,7 @@ namespace Melnorel.RenlaZa.UI
                         
                         if (milisegundosDesdeUltimoEnterPressionadoCampoCodigoProdutoPreenchido <= 10000)
                         {
-                            Util.GerarLog(TiposLog.Info, string.Format("Código de produto {0} digitado/lido em duplicidade após {1:0.000} milisegundos", codigoProdutoInformado, milisegundosDesdeUltimoEnterPressionadoCampoCodigoProdutoPreenchido));
+                            Util.GerarLog(TiposLog.Informacao, string.Format("Código de produto {0} digitado/lido em duplicidade após {1:0.000} milisegundos", codigoProdutoInformado, milisegundosDesdeUltimoEnterPressionadoCampoCodigoProdutoPreenchido));
                             
                             if (milisegundosDesdeUltimoEnterPressionadoCampoCodigoProdutoPreenchido <= Business.Sistema.TempoMinimoEntreLeituraCodigoProdutosEmMilisegundos)
                             {                            
@@ -558,7 +558,7 @@ namespace Melnorel.RenlaZa.UI
                                 // reads keeps being dropped.
                                 this.dataHoraUltimoEnterPressionadoCampoCodigoProdutoPreenchido = dataHoraAtual;
                                 this.textBoxIdentificacaoItem.Clear();
-                                Util.GerarLog(TiposLog.Info, "Descartando código de produto " + codigoProdutoInformado + ", digitado/lido em duplicidade");
+                                Util.GerarLog(TiposLog.Informacao, "Descartando código de produto " + codigoProdutoInformado + ", digitado/lido em duplicidade");
                                 this.desconsiderarTeclaPressionada = false;
                                 return;
                             }

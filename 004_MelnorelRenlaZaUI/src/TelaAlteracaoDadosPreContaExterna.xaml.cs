@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
+using Produto = Melnorel.RenlaZa.Data.Produto;
 
 namespace Melnorel.RenlaZa.UI
 {

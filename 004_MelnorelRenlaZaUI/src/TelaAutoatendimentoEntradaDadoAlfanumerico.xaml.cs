@@ -156,7 +156,7 @@ namespace Melnorel.RenlaZa.UI
             // Disabling the grid stops further key presses once the value has been taken.
             this.ControlesHabilitados = false;
 
-            return new RetornoComunicacaoUsuario() { Conteudo = ValorDigitado, Resultado = TiposRetornoComunicacaoUsuario.Ok };
+            return new RetornoComunicacaoUsuario() { Conteudo = ValorDigitado, Resultado = TiposRetornoComunicacaoUsuario.OK };
         }
     }
 }

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using PreConta = Melnorel.RenlaZa.Data.PreConta;
 
 namespace Melnorel.RenlaZa.UI
 {
@@ -261,7 +262,7 @@ namespace Melnorel.RenlaZa.UI
                         // The quantity is recalculated from total and unit price and saved back to
                         // each bill item. Shown and stored quantities therefore stay equal, and
                         // every refill writes to the database.
-                        var calcularQuantidadeUsandoTruncamentoValores = PDV.CalcularQuantidadeUsandoTruncamentoValores(x.ValorTotal, x.PrecoUnitario);
+                        var calcularQuantidadeUsandoTruncamentoValores = Business.PDV.CalcularQuantidadeUsandoTruncamentoValores(x.ValorTotal, x.PrecoUnitario);
                         var itemPreContaPreenchido = new Consumo
                         {
                             NumeroItem = x.NumeroItem,
@@ -274,7 +275,7 @@ namespace Melnorel.RenlaZa.UI
                         };
 
                         x.Quantidade = calcularQuantidadeUsandoTruncamentoValores;
-                        DAO.Salvar(x);
+                        Business.DAO.Salvar(x);
 
                         return itemPreContaPreenchido;
                     })

@@ -5,7 +5,6 @@ using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using System.Timers;
-using Melnorel.RenlaZa.UI.CompPDV;
 
 
 using System.Windows.Media;
@@ -13,7 +12,6 @@ using System.Windows.Media.Imaging;
 using System;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using Melnorel.RenlaZa.UI.TransacaoQRBeltaro;
 
 namespace Melnorel.RenlaZa.UI
 {

@@ -6,7 +6,6 @@ using DevExpress.Xpf.Editors.Settings;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.UI.PDVSA;
 
 namespace Melnorel.RenlaZa.UI
 {
@@ -135,8 +134,8 @@ namespace Melnorel.RenlaZa.UI
                 this.checkBoxReservadaSaldoRemanescente.Visibility = Visibility.Hidden;
             else
             {
-                if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.UsaCartaoPreContaNoAutoServicoPosto) != PerfisGenericos.SimLetraPequena
-                    || LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PermitirUtilizarCartaoPreContaSaldoRemanescente) != PerfisGenericos.SimLetraPequena)
+                if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.UsaCartaoPreContaNoAutoServicoPosto) != "s"
+                    || LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PermitirUtilizarCartaoPreContaSaldoRemanescente) != "s")
                     this.checkBoxReservadaSaldoRemanescente.Visibility = Visibility.Hidden;
             }
 

@@ -7,6 +7,7 @@ using System.Windows.Input;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
+using Cliente = Melnorel.RenlaZa.Data.Cliente;
 
 namespace Melnorel.RenlaZa.UI
 {
@@ -176,7 +177,7 @@ namespace Melnorel.RenlaZa.UI
             linhasRelatorio.AppendLine(Util.CentralizarTexto("** CALCULO AUTOMATICO DE FRETE **", colunasImpressao));
 
             linhasRelatorio.Append(
-                Venda.ObterTextoComprovante(
+                Business.Venda.ObterTextoComprovante(
                     this.ClienteSelecionado,
                     string.Empty,
                     this.textBoxPlaca.Text,
@@ -259,8 +260,8 @@ namespace Melnorel.RenlaZa.UI
             linhasRelatorio.AppendLine();
             // Double-wide text uses two columns per character, so it is centred in half the
             // printer width.
-            linhasRelatorio.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto("Saldo Frete", colunasImpressao / 2), FormatacoesTextoImpressao.DOUBLE_WIDE));
-            linhasRelatorio.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto(string.Format("{0:c}", saldoFrete), colunasImpressao / 2), FormatacoesTextoImpressao.DOUBLE_WIDE));
+            linhasRelatorio.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto("Saldo Frete", colunasImpressao / 2), FormatacoesTextoImpressao.Expandido));
+            linhasRelatorio.AppendLine(Util.FormatarTextoImpressao(Util.CentralizarTexto(string.Format("{0:c}", saldoFrete), colunasImpressao / 2), FormatacoesTextoImpressao.Expandido));
             
             CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Imprimindo relatório de cálculo de frete");
             ComunicacaoECF.ImprimirRelatorioGerencial(linhasRelatorio.ToString());
@@ -323,7 +324,7 @@ namespace Melnorel.RenlaZa.UI
 
                     // A shortfall percentage above 0 in the customer's parameters is fixed and
                     // locks the field. Otherwise the user must type it in.
-                    double quebraDefault = Util.ToDouble(this.ClienteSelecionado.LerParametro(Parametro.QUEBRA_MAXIMA_CARTA_DE_FRETE_PERC));
+                    double quebraDefault = Util.ToDouble(this.ClienteSelecionado.LerParametro(Parametros.QUEBRA_MAXIMA_CARTA_DE_FRETE_PERC));
                     if (quebraDefault > 0)
                     {
                         this.textBoxQuebraMaxima.Text = quebraDefault.ToString("0.00");
@@ -625,7 +626,7 @@ namespace Melnorel.RenlaZa.UI
             {
                 if ((ComboBox)sender == this.comboBoxTipoPeso)
                 {
-                    string paramTipoPesoCalculoFrete = this.ClienteSelecionado.LerParametro(Parametro.TIPO_PESO_CALCULO_FRETE);
+                    string paramTipoPesoCalculoFrete = this.ClienteSelecionado.LerParametro(Parametros.TIPO_PESO_CALCULO_FRETE);
 
                     // Parameter value "2" preselects "Saída". Any other value falls through to
                     // "Chegada".

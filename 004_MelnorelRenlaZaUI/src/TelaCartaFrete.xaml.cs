@@ -9,15 +9,12 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 
-using DevExpress.Data.Filtering;
 using DevExpress.Xpf.Editors;
-using DevExpress.Xpf.Editors.Popups;
 using DevExpress.Xpf.Grid;
 
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Data.Fachadas;
 
 namespace Melnorel.RenlaZa.UI
 {
@@ -439,9 +436,9 @@ namespace Melnorel.RenlaZa.UI
             colunasCliente.Add(new ColunaGridSelecao { Propriedade = "ParametroCartaFrete", Descricao = "Frete", LarguraMinima = 40, TipoCampo = TiposCampoPesquisa.CheckBox });
             var estiloRow = "dataGridRowStyleClientes";
             var descrProcessamento = Util.IsNullOrTrimEmpty(mensagemErro) ? String.Empty : "Clientes encontrados (pesquisa pelo termo '" + mensagemErro + "')";
-            RetornoComunicacaoUsuario retornoTelaPesquisa = CacheDados.ComunicacaoUsuario.ApresentarGridPesquisa("Clientes", colunasCliente, clientes, descrProcessamento, NivelCamadaPadrao.Todos, false, null, true, estiloRow);
+            RetornoComunicacaoUsuario retornoTelaPesquisa = CacheDados.ComunicacaoUsuario.ApresentarGridPesquisa("Clientes", colunasCliente, clientes, descrProcessamento, (int)NivelCamadaPadrao.Todos, false, null, true, estiloRow);
 
-            if (retornoTelaPesquisa.Resultado != ResultadoPesquisaEntidade.EntidadeSelecionada)
+            if (retornoTelaPesquisa.Resultado != TiposRetornoComunicacaoUsuario.EntidadeSelecionada)
                 return;
 
            var cliente = (retornoTelaPesquisa.Conteudo as Cliente);

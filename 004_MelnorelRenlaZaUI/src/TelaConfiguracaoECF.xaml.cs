@@ -6,7 +6,7 @@ using System.Windows.Input;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.CacheDados;
+using static Melnorel.RenlaZa.Data.CacheDados;
 
 namespace Melnorel.RenlaZa.UI
 {
@@ -125,10 +125,10 @@ namespace Melnorel.RenlaZa.UI
 			}
 
 			// salva perfil tipo de porta e número da porta
-			Perfil.AtualizarValorPerfil((PerfisLogicos)PerfilGenerico.portaTipoECF, this.NumeroPDV, comboBoxTipoPorta.SelectedIndex.ToString());
+			Perfil.AtualizarValorPerfil(PerfisLogicos.TipoPortaSerialUSB, this.NumeroPDV, comboBoxTipoPorta.SelectedIndex.ToString());
 			// Port type and the agreement flag are stored even if the serial port check below
 			// fails. The flag is stored as "S" or "N".
-			Perfil.AtualizarValorPerfil((PerfisLogicos) PerfilGenerico.usarConvenio0909, this.NumeroPDV, chkConvenio0909.IsChecked.GetValueOrDefault() ? "S" : "N");
+			Perfil.AtualizarValorPerfil(PerfisLogicos.ECFConvenio0909, this.NumeroPDV, chkConvenio0909.IsChecked.GetValueOrDefault() ? "S" : "N");
 			// Index 0 is Serial. For USB no port number is written and any earlier stored number
 			// is kept.
 			if (comboBoxTipoPorta.SelectedIndex == 0)
@@ -137,7 +137,7 @@ namespace Melnorel.RenlaZa.UI
 				// is saved as "3".
 				if (!Util.IsNullOrEmpty(textboxPortaECF.Text) && Util.ToInt32(textboxPortaECF.Text) > 0)
 				{
-					Perfil.AtualizarValorPerfil((PerfisLogicos)PerfilGenerico.portaNumeroECF, this.NumeroPDV, Util.ToInt32(textboxPortaECF.Text).ToString());
+					Perfil.AtualizarValorPerfil(PerfisLogicos.ECF_PORTA_ECF, this.NumeroPDV, Util.ToInt32(textboxPortaECF.Text).ToString());
 				}
 				else 
 				{
@@ -198,14 +198,14 @@ namespace Melnorel.RenlaZa.UI
 		private void UserControl_Loaded(object sender, RoutedEventArgs e)
 		{
 			// Settings that were never stored leave the control at its XAML default.
-			ValorPerfil valorPerfil = Perfil.RecuperarValorPerfil((PerfisLogicos)PerfilGenerico.portaNumeroECF, this.NumeroPDV);
+			ValorPerfil valorPerfil = Perfil.RecuperarValorPerfil(PerfisLogicos.ECF_PORTA_ECF, this.NumeroPDV);
 			if (valorPerfil != null) textboxPortaECF.Text = valorPerfil.Valor;
 
-			valorPerfil = Perfil.RecuperarValorPerfil((PerfisLogicos)PerfilGenerico.portaTipoECF, this.NumeroPDV);
+			valorPerfil = Perfil.RecuperarValorPerfil(PerfisLogicos.TipoPortaSerialUSB, this.NumeroPDV);
 			// The stored value is the port type index written by ButtonLerDadoECF_Click.
 			if (valorPerfil != null) comboBoxTipoPorta.SelectedIndex = Util.ToInt32(valorPerfil.Valor);
 
-			valorPerfil = Perfil.RecuperarValorPerfil((PerfisLogicos)PerfilGenerico.usarConvenio0909, this.NumeroPDV);
+			valorPerfil = Perfil.RecuperarValorPerfil(PerfisLogicos.ECFConvenio0909, this.NumeroPDV);
 			// A null value counts as unchecked.
 			if (valorPerfil != null) chkConvenio0909.IsChecked = (valorPerfil.Valor ?? string.Empty).ToUpper() == "S";
 

@@ -9,6 +9,8 @@ using DevExpress.Xpf.Grid;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
+using Combustivel = Melnorel.RenlaZa.Data.Combustivel;
+using Promocao = Melnorel.RenlaZa.Data.Promocao;
 
 namespace Melnorel.RenlaZa.UI
 {

@@ -8,6 +8,7 @@ using System.Windows.Input;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
+using Caixa = Melnorel.RenlaZa.Data.Caixa;
 
 namespace Melnorel.RenlaZa.UI
 {

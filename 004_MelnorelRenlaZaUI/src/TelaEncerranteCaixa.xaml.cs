@@ -3,8 +3,6 @@ using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.UI.Controles.AcessoWEB;
-using Melnorel.RenlaZa.UI.Dialogos;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -140,7 +138,7 @@ namespace Melnorel.RenlaZa.UI
                     }
                 }
 
-                RetornoComunicacaoUsuario retornoMensagem =
+                bool retornoMensagem =
                         CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("ATENÇÃO: De acordo com os encerrantes informados, não houve nenhuma venda de combustível nesse turno.\n\nConfirma essa informação?", TiposMensagem.Interrogacao);
 
                 if (!retornoMensagem)
@@ -153,7 +151,7 @@ namespace Melnorel.RenlaZa.UI
 
             foreach (EncerranteTurno encerrante in encerranteTurnoGrid)
             {
-                if (!Bico.ValidarVendaMaximaBicoTurno(encerrante))
+                if (!Business.Bico.ValidarVendaMaximaBicoTurno(encerrante))
                 {
                     if (encerrante.EncerranteFinalEditavel)
                     {

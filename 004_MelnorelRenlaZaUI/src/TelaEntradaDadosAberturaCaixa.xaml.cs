@@ -1,9 +1,6 @@
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.Extensions;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Data.Utils;
-using Melnorel.RenlaZa.Data.ViewModels;
 using Data = Melnorel.RenlaZa.Data;
 using System;
 using System.Collections.Generic;

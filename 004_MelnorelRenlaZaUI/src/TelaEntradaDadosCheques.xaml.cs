@@ -9,6 +9,7 @@ using System.Windows.Media;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
+using Cheque = Melnorel.RenlaZa.Data.Cheque;
 
 namespace Melnorel.RenlaZa.UI {
     /// <summary>
@@ -74,7 +75,7 @@ namespace Melnorel.RenlaZa.UI {
             bool dataOk = true;
 
             if(!validarDataDeposito(ref motivoRecusa)) {
-                if(!Data.Util.IsNullOrTrimEmpty(motivoRecusa))
+                if(!Util.IsNullOrTrimEmpty(motivoRecusa))
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(motivoRecusa, Data.Enum.TiposMensagem.Atencao);
                 desativarValidacaoData = true;
                 // Reverting the date re-raises SelectedDateChanged. The flag makes that nested
@@ -160,14 +161,14 @@ namespace Melnorel.RenlaZa.UI {
             bool compraComPrecoEspecial = false;
 
             // Quando a tela é aberta durante uma venda
-            if(PDV.VendaAtual.Iniciada) {
-                pessoaResponsavelOperacao = PDV.VendaAtual.ObterPessoaVenda;
+            if(Business.PDV.VendaAtual.Iniciada) {
+                pessoaResponsavelOperacao = Business.PDV.VendaAtual.ObterPessoaVenda;
 
                 // A sale with a special-price client skips pre-filling the holder from the sale,
                 // so the cashier must type the CPF/CNPJ.
-                compraComPrecoEspecial = (PDV.VendaAtual.ClientePrecoEspecial != null && PDV.VendaAtual.ClientePrecoEspecial.Id > 0);
-            } else if(PDV.TrocaFormasPgtoAtual != null)
-                pessoaResponsavelOperacao = PDV.TrocaFormasPgtoAtual.ObterPessoaResponsavelOperacao;
+                compraComPrecoEspecial = (Business.PDV.VendaAtual.ClientePrecoEspecial != null && Business.PDV.VendaAtual.ClientePrecoEspecial.Id > 0);
+            } else if(Business.PDV.TrocaFormasPgtoAtual != null)
+                pessoaResponsavelOperacao = Business.PDV.TrocaFormasPgtoAtual.ObterPessoaResponsavelOperacao;
             
             if(!compraComPrecoEspecial) {
                 bool cpfCNPJ_OK = false;
@@ -186,10 +187,10 @@ namespace Melnorel.RenlaZa.UI {
                 // The sale's or exchange's loose consumer CPF/CNPJ is used only when no registered
                 // responsible person gave a valid number. The holder name stays editable in that
                 // case.
-                if(!cpfCNPJ_OK && PDV.VendaAtual.Iniciada && !Util.IsNullOrTrimEmpty(PDV.VendaAtual.CPF_CNPJ_Consumidor))
-                    acatarCPF_CNPJ_Venda(PDV.VendaAtual.CPF_CNPJ_Consumidor);
-                else if(!cpfCNPJ_OK && PDV.TrocaFormasPgtoAtual != null && !Util.IsNullOrTrimEmpty(PDV.TrocaFormasPgtoAtual.CPF_CNPJ_Cliente))
-                    acatarCPF_CNPJ_Venda(PDV.TrocaFormasPgtoAtual.CPF_CNPJ_Cliente);
+                if(!cpfCNPJ_OK && Business.PDV.VendaAtual.Iniciada && !Util.IsNullOrTrimEmpty(Business.PDV.VendaAtual.CPF_CNPJ_Consumidor))
+                    acatarCPF_CNPJ_Venda(Business.PDV.VendaAtual.CPF_CNPJ_Consumidor);
+                else if(!cpfCNPJ_OK && Business.PDV.TrocaFormasPgtoAtual != null && !Util.IsNullOrTrimEmpty(Business.PDV.TrocaFormasPgtoAtual.CPF_CNPJ_Cliente))
+                    acatarCPF_CNPJ_Venda(Business.PDV.TrocaFormasPgtoAtual.CPF_CNPJ_Cliente);
             }
 
             if(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.CHEQUES_OBRIGARLEITURACMC7) == "s")
@@ -290,7 +291,7 @@ namespace Melnorel.RenlaZa.UI {
 
         private void textBoxValorCheque_PreviewLostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) {
             // Evita o erro de cursor missing devido a focar seguidas vezes o textBoxValorCheque quando o Valor é inválido
-            double valor = Data.Util.ToDouble(textBoxValorCheque.Text);
+            double valor = Util.ToDouble(textBoxValorCheque.Text);
             textBoxValorCheque.Text = valor.ToString("0.00");
 
             // This returns before the credit check and before the value is saved to the cheque.
@@ -412,7 +413,7 @@ namespace Melnorel.RenlaZa.UI {
         private void textBoxDiasDeposito_PreviewLostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) {
             // Day counts that are not numeric become 0 through ToInt32, which gives the movement
             // date itself.
-            DateTime dataPrevista = Sistema.UltimoCaixa.DataMovimento.AddDays(Data.Util.ToInt32(textBoxDiasDeposito.Text));
+            DateTime dataPrevista = Sistema.UltimoCaixa.DataMovimento.AddDays(Util.ToInt32(textBoxDiasDeposito.Text));
 
             if(datePickerDataDeposito.SelectedDate.GetValueOrDefault() != dataPrevista)
                 datePickerDataDeposito.SelectedDate = dataPrevista;
@@ -423,14 +424,14 @@ namespace Melnorel.RenlaZa.UI {
             cheque.Agencia = textBoxAgencia.Text;
             cheque.CMC7 = textBoxCMC7.Text;
             if(campoPesquisaBanco.ObjetoSelecionado != null)
-                cheque.Banco = campoPesquisaBanco.ObjetoSelecionado as Banco;
+                cheque.Banco = campoPesquisaBanco.ObjetoSelecionado as Data.Banco;
             else
                 cheque.Banco = null;
 
             // The responsible person and current holder are written only when the typed CPF/CNPJ
             // differs from the responsible person's, which marks a third-party cheque. When they
             // match, the fields keep their earlier values.
-            if(pessoaResponsavelOperacao != null && pessoaResponsavelOperacao.Id > 0 && pessoaResponsavelOperacao.NumeroCPFCNPJ != Data.Util.ObterApenasNumeros(maskedBoxCPF_CNPJ_Titular.Text)) {
+            if(pessoaResponsavelOperacao != null && pessoaResponsavelOperacao.Id > 0 && pessoaResponsavelOperacao.NumeroCPFCNPJ != Util.ObterApenasNumeros(maskedBoxCPF_CNPJ_Titular.Text)) {
                 cheque.CPF_CNPJ_Responsavel = pessoaResponsavelOperacao.NumeroCPFCNPJ;
                 cheque.PessoaTitular = pessoaTitularCheque;
             }
@@ -446,7 +447,7 @@ namespace Melnorel.RenlaZa.UI {
             cheque.Observacao = textBoxObservacao.Text;
             // Valor is taken again from the text, so a value typed but not yet confirmed by losing
             // focus is still kept.
-            cheque.Valor = Data.Util.ToDouble(textBoxValorCheque.Text);
+            cheque.Valor = Util.ToDouble(textBoxValorCheque.Text);
             cheque.ImprimirCheque = checkBoxImprimirEsteCheque.IsChecked.GetValueOrDefault();
             cheque.Turno = (int)Sistema.UltimoCaixa.Turno;
             cheque.Situacao = SituacoesCheque.EmAberto;
@@ -490,8 +491,8 @@ namespace Melnorel.RenlaZa.UI {
                 chequesIncluido.Agencia = ChequesEsperados[numeroChequeApresentado - 2].Agencia;
                 chequesIncluido.ContaCorrente = ChequesEsperados[numeroChequeApresentado - 2].ContaCorrente;
 
-                if(Data.Util.ToInt32(ChequesEsperados[numeroChequeApresentado - 2].NumeroCheque) > 0)
-                    chequesIncluido.NumeroCheque = (Data.Util.ToInt32(ChequesEsperados[numeroChequeApresentado - 2].NumeroCheque) + 1).ToString();
+                if(Util.ToInt32(ChequesEsperados[numeroChequeApresentado - 2].NumeroCheque) > 0)
+                    chequesIncluido.NumeroCheque = (Util.ToInt32(ChequesEsperados[numeroChequeApresentado - 2].NumeroCheque) + 1).ToString();
             }
 
             // The holder is always carried over from the previous cheque, overwriting any holder
@@ -539,14 +540,14 @@ namespace Melnorel.RenlaZa.UI {
             
             string motivoRecusa = string.Empty;
             if(!validarDataDeposito(ref motivoRecusa)) {
-                if(!Data.Util.IsNullOrTrimEmpty(motivoRecusa))
+                if(!Util.IsNullOrTrimEmpty(motivoRecusa))
                     inconsistencias.Add(motivoRecusa);
                 if(controleFocar == null)
                     controleFocar = datePickerDataDeposito;
             }
 
             // The same range is enforced here as in capturing the value: 0.01 to 99,999.99.
-            if(Data.Util.ToDouble(textBoxValorCheque.Text) < 0.01 || Data.Util.ToDouble(textBoxValorCheque.Text) > 99999.99) {
+            if(Util.ToDouble(textBoxValorCheque.Text) < 0.01 || Util.ToDouble(textBoxValorCheque.Text) > 99999.99) {
                 inconsistencias.Add("O valor do cheque informado é inválido");
                 if(controleFocar == null)
                     controleFocar = textBoxValorCheque;
@@ -598,7 +599,7 @@ namespace Melnorel.RenlaZa.UI {
                     Util.ExtrairDadosCMC7(textBoxCMC7.Text, ref codigoBanco, ref numeroAgencia, ref numeroConta, ref numeroCheque);
                     // Bank, branch and account are checked together; the cheque number is checked
                     // on its own. Any one mismatch with the CMC7 rejects the cheque.
-                    if(!(campoPesquisaBanco.ObjetoSelecionado != null && (campoPesquisaBanco.ObjetoSelecionado as Banco).Id == codigoBanco && Data.Util.ToInt32(textBoxAgencia.Text) == numeroAgencia && Data.Util.ToInt32(textBoxContaCorrente.Text) == numeroConta) || !(Data.Util.ToInt32(textBoxNumeroCheque.Text) == numeroCheque)) {
+                    if(!(campoPesquisaBanco.ObjetoSelecionado != null && (campoPesquisaBanco.ObjetoSelecionado as Data.Banco).Id == codigoBanco && Util.ToInt32(textBoxAgencia.Text) == numeroAgencia && Util.ToInt32(textBoxContaCorrente.Text) == numeroConta) || !(Util.ToInt32(textBoxNumeroCheque.Text) == numeroCheque)) {
                         inconsistencias.Add("Os dados de banco, agência, conta corrente e número do cheque não correspondem ao CMC7 informado");
 
                         if(controleFocar == null)
@@ -624,7 +625,7 @@ namespace Melnorel.RenlaZa.UI {
                         controleFocar = campoPesquisaBanco;
                 }
 
-                if(Data.Util.ToInt32(textBoxAgencia.Text) < 1 || Data.Util.ToInt32(textBoxAgencia.Text) > 9999) {
+                if(Util.ToInt32(textBoxAgencia.Text) < 1 || Util.ToInt32(textBoxAgencia.Text) > 9999) {
                     inconsistencias.Add("O número da agência informado é inválido");
 
                     if(controleFocar == null)
@@ -633,14 +634,14 @@ namespace Melnorel.RenlaZa.UI {
 
                 // The lower bound goes through ToInt32 and the upper through ToInt64. Accounts up
                 // to 10 digits exceed Int32, and 9999999999 is the largest 10-digit value.
-                if(Data.Util.ToInt32(textBoxContaCorrente.Text) < 1 || Data.Util.ToInt64(textBoxContaCorrente.Text) > 9999999999) {
+                if(Util.ToInt32(textBoxContaCorrente.Text) < 1 || Util.ToInt64(textBoxContaCorrente.Text) > 9999999999) {
                     inconsistencias.Add("O número da conta corrente informado é inválido");
 
                     if(controleFocar == null)
                         controleFocar = textBoxContaCorrente;
                 }
 
-                if(Data.Util.ToInt32(textBoxNumeroCheque.Text) < 1 || Data.Util.ToInt32(textBoxNumeroCheque.Text) > 999999) {
+                if(Util.ToInt32(textBoxNumeroCheque.Text) < 1 || Util.ToInt32(textBoxNumeroCheque.Text) > 999999) {
                     inconsistencias.Add("O número do cheque informado é inválido");
 
                     if(controleFocar == null)
@@ -680,14 +681,14 @@ namespace Melnorel.RenlaZa.UI {
                 // Verifica se devido aos cheques errados relacionados, será necessário colocar em modo de bloqueio quando a venda for efetivada
                 int idVenda = 0;
 
-                if(PDV.VendaAtual.Iniciada)
-                    idVenda = PDV.VendaAtual.Id;
-                else if(PDV.ReceitaAtual != null)
-                    idVenda = PDV.ReceitaAtual.Id;
-                else if(PDV.QuitacaoAtual != null)
-                    idVenda = PDV.QuitacaoAtual.Id;
-                else if(PDV.TrocaFormasPgtoAtual != null)
-                    idVenda = PDV.TrocaFormasPgtoAtual.Id;
+                if(Business.PDV.VendaAtual.Iniciada)
+                    idVenda = Business.PDV.VendaAtual.Id;
+                else if(Business.PDV.ReceitaAtual != null)
+                    idVenda = Business.PDV.ReceitaAtual.Id;
+                else if(Business.PDV.QuitacaoAtual != null)
+                    idVenda = Business.PDV.QuitacaoAtual.Id;
+                else if(Business.PDV.TrocaFormasPgtoAtual != null)
+                    idVenda = Business.PDV.TrocaFormasPgtoAtual.Id;
 
                 List<string> listaCPF_CNPJ_ConsultasRetornaramOcorrencia = new List<string>();
                 foreach(Cheque chequeVerificacao in ChequesEsperados) {
@@ -701,7 +702,7 @@ namespace Melnorel.RenlaZa.UI {
                 if(listaCPF_CNPJ_ConsultasRetornaramOcorrencia.Count > 0) {
                     string mensagemApresentarOperador = string.Join("\r\n", listaCPF_CNPJ_ConsultasRetornaramOcorrencia);
                     mensagemApresentarOperador += string.Format("\r\n\r\nConsta ocorrência para este{0} CPF{0} ou CNPJ{0}.", listaCPF_CNPJ_ConsultasRetornaramOcorrencia.Count > 1 ? "s" : string.Empty);
-                    int perfilPermitirRecebimentoChequeConformeConsulta = Data.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.CHEQUES_ACEITARRECEBIMENTOCHEQUECONFORMECONSULTA));
+                    int perfilPermitirRecebimentoChequeConformeConsulta = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.CHEQUES_ACEITARRECEBIMENTOCHEQUECONFORMECONSULTA));
                     // Profile 0 refuses with no override. 1 requires an administrator, 3 a
                     // supervisor, and any other value the cheque-release role.
                     if(perfilPermitirRecebimentoChequeConformeConsulta == 0) {
@@ -719,7 +720,7 @@ namespace Melnorel.RenlaZa.UI {
                         papelUsuarioSolicitarLiberacao = PapeisUsuario.Administrador;
                     else if(perfilPermitirRecebimentoChequeConformeConsulta == 3)
                         papelUsuarioSolicitarLiberacao = PapeisUsuario.Supervisor;
-                    Usuario usuarioLiberou = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Recebimento de cheque de cliente com restrição (consta ocorrência)", papelUsuarioSolicitarLiberacao);
+                    Data.Usuario usuarioLiberou = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Recebimento de cheque de cliente com restrição (consta ocorrência)", papelUsuarioSolicitarLiberacao);
                     if(usuarioLiberou == null) {
                         FocusHelper.Focus(maskedBoxCPF_CNPJ_Titular);
                         return false;
@@ -729,8 +730,8 @@ namespace Melnorel.RenlaZa.UI {
                     string detalheRegistroAuditoriaLiberacaoUsuario = "Autorizado recebimento de cheque de cliente com restrição (consta ocorrência) - (CPF/CNPJ: " + string.Join(", ", listaCPF_CNPJ_ConsultasRetornaramOcorrencia);
                     Auditoria.Registrar(detalheRegistroAuditoriaLiberacaoUsuario, usuarioLiberou.Id, OperacoesTrilhaAuditoria.AutorizacaoPapelesUsuario, idVenda);
                     Util.GerarLog(TiposLog.LOG_ALERTA, detalheRegistroAuditoriaLiberacaoUsuario + " - mais detalhes na trilha de auditoria");
-                    if(PDV.VendaAtual.Iniciada)
-                        PDV.VendaAtual.FuncoesLiberadasComSenha |= Data.Enum.FuncoesLiberadasComSenha.LiberacaoCPF_CNPJ_ComOcorrenciaCheque;
+                    if(Business.PDV.VendaAtual.Iniciada)
+                        Business.PDV.VendaAtual.FuncoesLiberadasComSenha |= Data.Enum.FuncoesLiberadasComSenha.ChequeCPFCNPJComOcorrencia;
                 }
 
                 // Caso tenha ainda "erro no serviço de consulta", colocar registro de liberação no LOG de ALERTA
@@ -746,7 +747,7 @@ namespace Melnorel.RenlaZa.UI {
                 if(listaCPF_CNPJ_ErroNaConsultaCheque.Count > 0) {
                     string mensagemApresentarOperador = string.Join("\r\n", listaCPF_CNPJ_ErroNaConsultaCheque);
                     mensagemApresentarOperador += string.Format("\r\n\r\nNão foi possível consultar a situação do{0} CPF{0}/CNPJ{0} acima, provavelmente devido a falhas de conexão.", listaCPF_CNPJ_ErroNaConsultaCheque.Count > 1 ? "s" : string.Empty);
-                    int perfilPermitirRecebimentoChequeConformeConsulta = Data.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.CHEQUES_PERMITIRRECEBIMENTOCHEQUE_ERRONACONSULTA));
+                    int perfilPermitirRecebimentoChequeConformeConsulta = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.CHEQUES_PERMITIRRECEBIMENTOCHEQUE_ERRONACONSULTA));
                     if(perfilPermitirRecebimentoChequeConformeConsulta == 0) {
                         CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(mensagemApresentarOperador, TiposMensagem.Atencao);
                         FocusHelper.Focus(maskedBoxCPF_CNPJ_Titular);
@@ -764,7 +765,7 @@ namespace Melnorel.RenlaZa.UI {
                     else if(perfilPermitirRecebimentoChequeConformeConsulta == 3)
                         papelUsuarioSolicitarLiberacao = PapeisUsuario.Supervisor;
 
-                    Usuario usuarioLiberou = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Recebimento de cheque sem consulta (houve erro na consulta)", papelUsuarioSolicitarLiberacao);
+                    Data.Usuario usuarioLiberou = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Recebimento de cheque sem consulta (houve erro na consulta)", papelUsuarioSolicitarLiberacao);
 
                     if(usuarioLiberou == null) {
                         FocusHelper.Focus(maskedBoxCPF_CNPJ_Titular);
@@ -773,8 +774,8 @@ namespace Melnorel.RenlaZa.UI {
                     string detalheRegistroAuditoriaLiberacaoUsuario = "Autorizado recebimento de cheque sem consulta (ocorreu erro na consulta) - (CPF/CNPJ: " + string.Join(", ", listaCPF_CNPJ_ErroNaConsultaCheque);
                     Auditoria.Registrar(detalheRegistroAuditoriaLiberacaoUsuario, usuarioLiberou.Id, OperacoesTrilhaAuditoria.AutorizacaoPapelesUsuario, idVenda);
                     Util.GerarLog(TiposLog.LOG_ALERTA, detalheRegistroAuditoriaLiberacaoUsuario + " - mais detalhes na trilha de auditoria");
-                    if(PDV.VendaAtual.Iniciada)
-                        PDV.VendaAtual.FuncoesLiberadasComSenha |= Data.Enum.FuncoesLiberadasComSenha.LiberacaoCPF_CNPJ_ComOcorrenciaCheque;
+                    if(Business.PDV.VendaAtual.Iniciada)
+                        Business.PDV.VendaAtual.FuncoesLiberadasComSenha |= Data.Enum.FuncoesLiberadasComSenha.ChequeCPFCNPJComOcorrencia;
                 }
 
                 // The credit limit is checked last, after any authorizations, and can still refuse
@@ -814,7 +815,7 @@ namespace Melnorel.RenlaZa.UI {
 
                     // The value on screen is written to the current cheque before summing, so an
                     // unconfirmed edit is counted.
-                    ChequesEsperados[numeroChequeApresentado - 1].Valor = Data.Util.ToDouble(textBoxValorCheque.Text);
+                    ChequesEsperados[numeroChequeApresentado - 1].Valor = Util.ToDouble(textBoxValorCheque.Text);
 
                     int qtdeChequesCalculados = 0;
                     foreach(Cheque cheque in ChequesEsperados) {
@@ -833,21 +834,21 @@ namespace Melnorel.RenlaZa.UI {
                         }
                     }
 
-                    List<Pagamento> pagamentosJaRegistrados = null;
+                    List<Data.Pagamento> pagamentosJaRegistrados = null;
 
-                    if(PDV.VendaAtual.Iniciada)
-                        pagamentosJaRegistrados = PDV.VendaAtual.Pagamentos.ToList();
-                    else if(PDV.ReceitaAtual != null)
-                        pagamentosJaRegistrados = PDV.ReceitaAtual.Pagamentos.ToList();
-                    else if(PDV.QuitacaoAtual != null)
-                        pagamentosJaRegistrados = PDV.QuitacaoAtual.Pagamentos.ToList();
-                    else if(PDV.TrocaFormasPgtoAtual != null)
-                        pagamentosJaRegistrados = PDV.TrocaFormasPgtoAtual.Pagamentos.ToList();
+                    if(Business.PDV.VendaAtual.Iniciada)
+                        pagamentosJaRegistrados = Business.PDV.VendaAtual.Pagamentos.ToList();
+                    else if(Business.PDV.ReceitaAtual != null)
+                        pagamentosJaRegistrados = Business.PDV.ReceitaAtual.Pagamentos.ToList();
+                    else if(Business.PDV.QuitacaoAtual != null)
+                        pagamentosJaRegistrados = Business.PDV.QuitacaoAtual.Pagamentos.ToList();
+                    else if(Business.PDV.TrocaFormasPgtoAtual != null)
+                        pagamentosJaRegistrados = Business.PDV.TrocaFormasPgtoAtual.Pagamentos.ToList();
 
                     // The total of this holder's cheques in the list, together with the payments
                     // already recorded on the sale, receipt, settlement or exchange, goes to the
                     // credit authorization.
-                    if(!Cliente.VerificarAutorizacaoUtilizacaoCredito(TiposCredito.Cheque, Data.Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.CREDITO_LIMITECHEQUEEXCEDIDO)), totalValorAVencer, PDV.VendaAtual.Iniciada ? PDV.VendaAtual : null, null, pessoaTitular, pagamentosJaRegistrados))
+                    if(!Business.Cliente.VerificarAutorizacaoUtilizacaoCredito(TiposCredito.Cheque, Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.CREDITO_LIMITECHEQUEEXCEDIDO)), totalValorAVencer, Business.PDV.VendaAtual.Iniciada ? Business.PDV.VendaAtual : null, null, pessoaTitular, pagamentosJaRegistrados))
                         return false;
                 }
             }
@@ -861,8 +862,8 @@ namespace Melnorel.RenlaZa.UI {
             // The later of the picker date and movement date plus "Dias" is the one validated. The
             // day box can therefore push the date forward even if the picker has not caught up
             // yet, because SelectedDateChanged runs before the text box's lost-focus handler.
-            if(Sistema.UltimoCaixa.DataMovimento.AddDays(Data.Util.ToInt32(textBoxDiasDeposito.Text)) > dataDeposito)
-                dataDeposito = Sistema.UltimoCaixa.DataMovimento.AddDays(Data.Util.ToInt32(textBoxDiasDeposito.Text));
+            if(Sistema.UltimoCaixa.DataMovimento.AddDays(Util.ToInt32(textBoxDiasDeposito.Text)) > dataDeposito)
+                dataDeposito = Sistema.UltimoCaixa.DataMovimento.AddDays(Util.ToInt32(textBoxDiasDeposito.Text));
             
             Cheque cheque = ChequesEsperados[numeroChequeApresentado - 1];
             // A date already approved for this cheque is approved again without asking, as long as
@@ -911,7 +912,7 @@ namespace Melnorel.RenlaZa.UI {
                     return false;
                 }
                 
-                Usuario usuarioLiberou = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Cheque com data posterior ao limite definido", PapeisUsuario.LiberarConsultaCheque);
+                Data.Usuario usuarioLiberou = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Cheque com data posterior ao limite definido", PapeisUsuario.LiberarConsultaCheque);
 
                 if(usuarioLiberou == null) {
                     motivoRecusa = string.Empty;
@@ -920,19 +921,19 @@ namespace Melnorel.RenlaZa.UI {
                 
                 int idVenda = 0;
 
-                if(PDV.VendaAtual.Iniciada)
-                    idVenda = PDV.VendaAtual.Id;
-                else if(PDV.ReceitaAtual != null)
-                    idVenda = PDV.ReceitaAtual.Id;
-                else if(PDV.QuitacaoAtual != null)
-                    idVenda = PDV.QuitacaoAtual.Id;
-                else if(PDV.TrocaFormasPgtoAtual != null)
-                    idVenda = PDV.TrocaFormasPgtoAtual.Id;
+                if(Business.PDV.VendaAtual.Iniciada)
+                    idVenda = Business.PDV.VendaAtual.Id;
+                else if(Business.PDV.ReceitaAtual != null)
+                    idVenda = Business.PDV.ReceitaAtual.Id;
+                else if(Business.PDV.QuitacaoAtual != null)
+                    idVenda = Business.PDV.QuitacaoAtual.Id;
+                else if(Business.PDV.TrocaFormasPgtoAtual != null)
+                    idVenda = Business.PDV.TrocaFormasPgtoAtual.Id;
 
                 Auditoria.Registrar("Liberado cheque com data para " + dataDeposito.ToString("dd/MM/yyyy"), usuarioLiberou.Id, OperacoesTrilhaAuditoria.AutorizacaoPapelesUsuario, idVenda);
 
-                if(PDV.VendaAtual.Iniciada)
-                    PDV.VendaAtual.FuncoesLiberadasComSenha |= Data.Enum.FuncoesLiberadasComSenha.LiberacaoDataChequeForaDoLimitePermitido;
+                if(Business.PDV.VendaAtual.Iniciada)
+                    Business.PDV.VendaAtual.FuncoesLiberadasComSenha |= Data.Enum.FuncoesLiberadasComSenha.ChequeComDataPosteriorAoLimite;
             }
 
             // The released or accepted date is remembered on the cheque, so the shortcut above can
@@ -953,7 +954,7 @@ namespace Melnorel.RenlaZa.UI {
             // The current cheque's date is validated first, so a date released by password is
             // approved before the full screen check.
             if(!validarDataDeposito(ref motivoRecusa)) {
-                if(!Data.Util.IsNullOrTrimEmpty(motivoRecusa))
+                if(!Util.IsNullOrTrimEmpty(motivoRecusa))
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(motivoRecusa, TiposMensagem.Atencao);
                 return;
             }
@@ -1051,7 +1052,7 @@ namespace Melnorel.RenlaZa.UI {
 
                         Util.ExtrairDadosCMC7(CMC7Cheque, ref codigoBanco, ref numeroAgencia, ref numeroConta, ref numeroCheque);
 
-                        Banco banco = Banco.RecuperarPorId(codigoBanco);
+                        Data.Banco banco = Business.Banco.RecuperarPorId(codigoBanco);
 
                         // banco
                         if(banco == null) {
@@ -1226,13 +1227,13 @@ namespace Melnorel.RenlaZa.UI {
                     pessoaTitularCheque = Business.Pessoa.RecuperarPorCPF_CNPJ(cpfCnpj, out pj, classesPessoaIgnorar, false);
 
                     if(pessoaTitularCheque != null && pessoaTitularCheque.Id > 0) {
-                        Cliente clienteValidarSituacao = null;
-                        Conveniado conveniadoValidarSituacao = null;
-                        if(pessoaTitularCheque is Cliente)
-                            clienteValidarSituacao = pessoaTitularCheque as Cliente;
-                        else if(pessoaTitularCheque is Conveniado) {
-                            conveniadoValidarSituacao = pessoaTitularCheque as Conveniado;
-                            clienteValidarSituacao = conveniadoValidarSituacao.Conveniador as Cliente;
+                        Data.Cliente clienteValidarSituacao = null;
+                        Data.Conveniado conveniadoValidarSituacao = null;
+                        if(pessoaTitularCheque is Data.Cliente)
+                            clienteValidarSituacao = pessoaTitularCheque as Data.Cliente;
+                        else if(pessoaTitularCheque is Data.Conveniado) {
+                            conveniadoValidarSituacao = pessoaTitularCheque as Data.Conveniado;
+                            clienteValidarSituacao = conveniadoValidarSituacao.Conveniador as Data.Cliente;
                         }
 
                         if(clienteValidarSituacao != null) {
@@ -1240,7 +1241,7 @@ namespace Melnorel.RenlaZa.UI {
                             bool bloqueado = false;
                             bool bloqueadoTravado = false;
 
-                            if(!Cliente.ValidarSelecaoClienteConveniadoVeiculo(clienteValidarSituacao, conveniadoValidarSituacao, null, conveniadoValidarSituacao != null ? TiposEntidadePesquisada.Conveniado : TiposEntidadePesquisada.Cliente, false, out exibirSenhaClienteBloqueadoTravado, out bloqueado, out bloqueadoTravado, FinalidadesValidacaoCliente.RecebimentoPagamento) || bloqueado)
+                            if(!Business.Cliente.ValidarSelecaoClienteConveniadoVeiculo(clienteValidarSituacao, conveniadoValidarSituacao, null, conveniadoValidarSituacao != null ? TiposEntidadePesquisada.Conveniado : TiposEntidadePesquisada.Cliente, false, out exibirSenhaClienteBloqueadoTravado, out bloqueado, out bloqueadoTravado, FinalidadesValidacaoCliente.RecebimentoPagamento) || bloqueado)
                                 return false;
                         }
                     }
@@ -1278,7 +1279,7 @@ namespace Melnorel.RenlaZa.UI {
             if((pessoaTitularCheque == null || pessoaTitularCheque.LerParametro((int)ParametrosPessoa.PermiteChequePessoaDiferente) != "s") && LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.CHEQUES_PERMITIR_CHEQUE_CPFDIFERENTECADASTRADO) == "n") {
                 // A special-price client without a CPF/CNPJ exempts the sale from the same-holder
                 // rule.
-                bool venda = PDV.VendaAtual != null && PDV.VendaAtual.Iniciada && PDV.VendaAtual.ClientePrecoEspecial != null && PDV.VendaAtual.ClientePrecoEspecial.Id > 0 && Data.Util.IsNullOrTrimEmpty(PDV.VendaAtual.ClientePrecoEspecial.NumeroCPFCNPJ);
+                bool venda = Business.PDV.VendaAtual != null && Business.PDV.VendaAtual.Iniciada && Business.PDV.VendaAtual.ClientePrecoEspecial != null && Business.PDV.VendaAtual.ClientePrecoEspecial.Id > 0 && Util.IsNullOrTrimEmpty(Business.PDV.VendaAtual.ClientePrecoEspecial.NumeroCPFCNPJ);
                 if(!venda) {
                     if(pessoaResponsavelOperacao != null && pessoaResponsavelOperacao.Id > 0) {
                         // A third-party cheque is refused when the typed CPF/CNPJ or the resolved
@@ -1297,7 +1298,7 @@ namespace Melnorel.RenlaZa.UI {
         }
 
         private void consultarSituacaoCheque() {
-            string cpf_cnpj = Data.Util.ObterApenasNumeros(maskedBoxCPF_CNPJ_Titular.Text);
+            string cpf_cnpj = Util.ObterApenasNumeros(maskedBoxCPF_CNPJ_Titular.Text);
 
             if(Util.IsNullOrTrimEmpty(cpf_cnpj)) {
                 acertarVisualizacaoResultadoConsulta(null);
@@ -1335,7 +1336,7 @@ namespace Melnorel.RenlaZa.UI {
                     }
 
                     if(mensagensOperador.Count > 0) {
-                        List<Interfaces.ColunaGridSelecao> colunasCheques = new List<Data.Interfaces.ColunaGridSelecao>();
+                        List<Data.Interfaces.ColunaGridSelecao> colunasCheques = new List<Data.Interfaces.ColunaGridSelecao>();
                         colunasCheques.Add(new Data.Interfaces.ColunaGridSelecao() { Descricao = "Número", Propriedade = "NumeroCheque", TipoCampo = Data.Enum.TiposCampoPesquisa.Texto, LarguraMinima = 60 });
                         colunasCheques.Add(new Data.Interfaces.ColunaGridSelecao() { Descricao = "Mensagem ao Operador", Propriedade = "MensagemOperador", TipoCampo = Data.Enum.TiposCampoPesquisa.Nenhum, LarguraMinima = 170 });
                         colunasCheques.Add(new Data.Interfaces.ColunaGridSelecao() { Descricao = "Valor (R$)", Propriedade = "Valor", TipoCampo = Data.Enum.TiposCampoPesquisa.NumeroDouble, LarguraMinima = 70 });
@@ -1343,7 +1344,7 @@ namespace Melnorel.RenlaZa.UI {
 
                         string labelLista = string.Format("Cheque{0} Devolvido{0} - Mensage{1} ao Operador", mensagensOperador.Count > 1 ? "s" : string.Empty, mensagensOperador.Count > 1 ? "ns" : "m");
 
-                        CacheDados.ComunicacaoUsuario.ApresentarGridInformativo(labelLista, colunasCheques, mensagensOperador);
+                        CacheDados.ComunicacaoUsuario.ApresentarGridInformativo(labelLista, colunasCheques, mensagensOperador, null);
                     }
                 }
             }

@@ -9,6 +9,7 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Business;
 using System.Windows.Threading;
+using Venda = Melnorel.RenlaZa.Data.Venda;
 
 namespace Melnorel.RenlaZa.UI
 {

@@ -61,7 +61,7 @@ namespace Melnorel.RenlaZa.UI
                 if (campo.TipoCampo == TiposCampoPesquisa.Inteiro || campo.TipoCampo == TiposCampoPesquisa.Inteiro64Bits)
                 {
                     TextEditSettings numeroSettings 
-                        = new TextEditSettings() { MaskType = MaskType.Numeric, HorizontalContentAlignment = EditSettingsHorizontalAlignment.Right };
+                        = new TextEditSettings() { MaskType = DevExpress.Xpf.Editors.MaskType.Numeric, HorizontalContentAlignment = EditSettingsHorizontalAlignment.Right };
 
                     // Only integer fields get a numeric mask. For example, NumeroCasasDecimais = 2
                     // builds "###,##0.00;", shown with pt-BR separators as 1.234,56.

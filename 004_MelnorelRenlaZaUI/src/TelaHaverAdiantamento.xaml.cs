@@ -5,9 +5,7 @@ using System.Windows.Input;
 
 using Melnorel.RenlaZa.UI;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.Wrappers;
 using Melnorel.RenlaZa.Business;
-using Melnorel.RenlaZa.Business.Negociador;
 using Melnorel.RenlaZa.Data.Enum;
 
 using TiposDocumentoHaver = Melnorel.RenlaZa.Data.Enum.TiposDocumentoHaver;

@@ -6,6 +6,7 @@ using System.Windows.Input;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Business;
+using Pessoa = Melnorel.RenlaZa.Data.Pessoa;
 
 
 namespace Melnorel.RenlaZa.UI

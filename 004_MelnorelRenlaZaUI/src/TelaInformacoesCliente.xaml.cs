@@ -49,7 +49,7 @@ namespace Melnorel.RenlaZa.UI
             else
                 tabItemDadosCreditoCheques.Visibility = Visibility.Collapsed;
 
-            precosEspeciais = Venda.ObterPrecosEspeciaisPorPessoa(cliente);
+            precosEspeciais = Business.Venda.ObterPrecosEspeciaisPorPessoa(cliente);
             if (Util.IsNullOrEmpty(precosEspeciais))
                 tabItemPrecosEspeciais.Visibility = Visibility.Collapsed;
             else

@@ -1,6 +1,6 @@
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.CacheDados;
+using static Melnorel.RenlaZa.Data.CacheDados;
 using Melnorel.RenlaZa.Data.Enum;
 using System;
 using System.Collections.Generic;
@@ -264,7 +264,7 @@ namespace Melnorel.RenlaZa.UI
             buttonTrocoDinheiro.IsEnabled = false;
             // The typed amount is added to the split. Zero or negative amounts are ignored by
             // atualizarValores.
-            atualizarValores(FormasTroco.Dinheiro, Melnorel.RenlaZa.Data.Util.ToDouble(tecladoNumerico.ValorInformado));
+            atualizarValores(FormasTroco.Dinheiro, Util.ToDouble(tecladoNumerico.ValorInformado));
 
             emProcessamento = false;
             buttonTrocoDinheiro.IsEnabled = true;
@@ -296,7 +296,7 @@ namespace Melnorel.RenlaZa.UI
                     if (perfilLiberacaoCheque == 1) papelUsuarioAutorizado = PapeisUsuario.Caixa;
                     else if (perfilLiberacaoCheque == 3) papelUsuarioAutorizado = PapeisUsuario.Financeiro;
 
-                    Usuario usuarioAutorizado = ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Troca de dinheiro por Cheque Troco (próprio)", papelUsuarioAutorizado);
+                    Data.Usuario usuarioAutorizado = ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Troca de dinheiro por Cheque Troco (próprio)", papelUsuarioAutorizado);
                     // A null result means no authorization was given. Nothing is added and the
                     // button is restored.
                     if (usuarioAutorizado == null)
@@ -310,7 +310,7 @@ namespace Melnorel.RenlaZa.UI
                 }
             }
 
-            atualizarValores(FormasTroco.ChequePropio, Melnorel.RenlaZa.Data.Util.ToDouble(tecladoNumerico.ValorInformado));
+            atualizarValores(FormasTroco.ChequeProprio, Util.ToDouble(tecladoNumerico.ValorInformado));
 
             emProcessamento = false;
             buttonTrocoChequeProprio.IsEnabled = true;
@@ -323,7 +323,7 @@ namespace Melnorel.RenlaZa.UI
             emProcessamento = true;
 
             buttonTrocoChequeTerceiros.IsEnabled = false;
-            atualizarValores(FormasTroco.ChequeTerceiro, Melnorel.RenlaZa.Data.Util.ToDouble(tecladoNumerico.ValorInformado));
+            atualizarValores(FormasTroco.ChequeTerceiro, Util.ToDouble(tecladoNumerico.ValorInformado));
 
             emProcessamento = false;
             buttonTrocoChequeTerceiros.IsEnabled = true;
@@ -340,7 +340,7 @@ namespace Melnorel.RenlaZa.UI
             // Haver requires an ongoing sale or a payment-form exchange, an identified customer
             // (Id > 0), and, when the exchange included cash, permission from the profile. The
             // checks run in that order and the first failing one is reported.
-            if ((PDV.VendaAtual == null || !PDV.VendaAtual.Iniciada) && (PDV.TrocaFormasPgtoAtual == null))
+            if ((Business.PDV.VendaAtual == null || !Business.PDV.VendaAtual.Iniciada) && (Business.PDV.TrocaFormasPgtoAtual == null))
             {
                 ComunicacaoUsuario.ApresentarMensagemOK("O troco em Haver só pode ser usado em vendas e em trocas de formas de pagamento", TiposMensagem.Aviso);
                 emProcessamento = false;
@@ -348,7 +348,7 @@ namespace Melnorel.RenlaZa.UI
                 return;
             }
 
-            if ((PDV.VendaAtual != null && PDV.VendaAtual.Iniciada) && (PDV.VendaAtual.Cliente == null || !(PDV.VendaAtual.Cliente.Id > 0)))
+            if ((Business.PDV.VendaAtual != null && Business.PDV.VendaAtual.Iniciada) && (Business.PDV.VendaAtual.Cliente == null || !(Business.PDV.VendaAtual.Cliente.Id > 0)))
             {
                 ComunicacaoUsuario.ApresentarMensagemOK("O troco em Haver não poderá ser usado, pois o cliente não foi identificado no início da venda", TiposMensagem.Aviso);
                 emProcessamento = false;
@@ -356,7 +356,7 @@ namespace Melnorel.RenlaZa.UI
                 return;
             }
 
-            if ((PDV.TrocaFormasPgtoAtual != null) && (PDV.TrocaFormasPgtoAtual.Cliente == null || !(PDV.TrocaFormasPgtoAtual.Cliente.Id > 0)))
+            if ((Business.PDV.TrocaFormasPgtoAtual != null) && (Business.PDV.TrocaFormasPgtoAtual.Cliente == null || !(Business.PDV.TrocaFormasPgtoAtual.Cliente.Id > 0)))
             {
                 ComunicacaoUsuario.ApresentarMensagemOK("O troco em Haver não poderá ser usado, pois o cliente não foi identificado no início da operação", TiposMensagem.Aviso);
                 emProcessamento = false;
@@ -364,7 +364,7 @@ namespace Melnorel.RenlaZa.UI
                 return;
             }
 
-            if (PDV.TrocaFormasPgtoAtual != null && operacaoPossuiPgtoDinheiro && LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PermitirTrocaDinheiroHaver) != "s")
+            if (Business.PDV.TrocaFormasPgtoAtual != null && operacaoPossuiPgtoDinheiro && LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PermitirTrocaDinheiroHaver) != "s")
             {
                 ComunicacaoUsuario.ApresentarMensagemOK("A troca de dinheiro por 'Haver' não está autorizada", TiposMensagem.Aviso);
                 emProcessamento = false;
@@ -372,7 +372,7 @@ namespace Melnorel.RenlaZa.UI
                 return;
             }
 
-            atualizarValores(FormasTroco.Haver, Melnorel.RenlaZa.Data.Util.ToDouble(tecladoNumerico.ValorInformado));
+            atualizarValores(FormasTroco.Haver, Util.ToDouble(tecladoNumerico.ValorInformado));
 
             emProcessamento = false;
             buttonTrocoHaver.IsEnabled = true;

@@ -4,9 +4,6 @@ using System.Windows.Input;
 
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.UI.Base;
-using Melnorel.RenlaZa.UI.Controls.Dialog;
-using Melnorel.RenlaZa.UI.Dialog;
 
 namespace Melnorel.RenlaZa.UI
 {

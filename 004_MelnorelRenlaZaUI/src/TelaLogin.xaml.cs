@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using Melnorel.RenlaZa.UI.DataGridDevExpressUtil;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 

@@ -78,7 +78,7 @@ namespace Melnorel.RenlaZa.UI
             medicaoFisicaMensalPAFECF = _medicaoFisicaMensalPAFECF;
 
             var medicoesMontar = new List<MedicaoFisica>();
-            var tanquesHabilitados = Combustivel.RecuperarTodosTanques(habilitados: true, simuladoresEtanqueIdentificadosPfWin: true, naoMedeVolumeGasoso: true);
+            var tanquesHabilitados = Business.Combustivel.RecuperarTodosTanques(true, true, true);
 
             if (tanquesHabilitados == null || tanquesHabilitados.Count == 0)
             {
@@ -96,7 +96,7 @@ namespace Melnorel.RenlaZa.UI
             {
                 CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Obtendo estoque físico online");
                 string detalhesErro;
-                var itensConsultaMedicaoPfc = Combustivel.ObterMedicaoTanquesPFCBI(tanquesHabilitados, somenteCabecaTanque: false, detalhesErro: out detalhesErro);
+                var itensConsultaMedicaoPfc = Business.Combustivel.ObterMedicaoTanquesPFCBI(tanquesHabilitados, false, out detalhesErro);
                 CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
 
                 // The online read counts as failed when the result is null, has no items, or is
@@ -123,7 +123,7 @@ namespace Melnorel.RenlaZa.UI
 
                     var mensagem = "Não foi possível consultar a medição dos tanques online (veja detalhes abaixo).\r\nDeseja digitar os dados da medição (será exigida a senha de um usuário Supervisor) ?\r\n\r\nDetalhes: "
                         + detalhesErro;
-                    if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagem, TiposMensagem.Warning, somenteUmaVez: true))
+                    if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(mensagem, TiposMensagem.Warning))
                     {
                         var usuarioSupervisor =
                             CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Digitação das medições físicas dos tanques", PapeisUsuario.Supervisor);

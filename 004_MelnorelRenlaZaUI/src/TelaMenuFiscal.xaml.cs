@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using Melnorel.RenlaZa.UI.DataGridDevExpressUtil;
 
 namespace Melnorel.RenlaZa.UI
 {

@@ -6,8 +6,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Melnorel.RenlaZa.Data.Enum;
 using NHibernate;
-using Melnorel.RenlaZa.Data.NHibernate;
 using System.Windows.Resources;
+using ContaCorrente = Melnorel.RenlaZa.Data.ContaCorrente;
 
 namespace Melnorel.RenlaZa.UI
 {

@@ -1,4 +1,4 @@
-using Melnorel.RenlaZa.Data.CacheDados;
+using static Melnorel.RenlaZa.Data.CacheDados;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -85,12 +85,12 @@ namespace Melnorel.RenlaZa.UI
 
         public void FocusTextPesquisar()
         {
-            Melnorel.RenlaZa.UI.FocusHelper.Focus(this.textPesquisar);
+            FocusHelper.Focus(this.textPesquisar);
         }
 
         public void FocusDataGrid()
         {
-            Melnorel.RenlaZa.UI.FocusHelper.Focus(this.dataGridPesquisa);
+            FocusHelper.Focus(this.dataGridPesquisa);
         }
 
         private void textPesquisar_PreviewKeyDown(object sender, KeyEventArgs e)

@@ -3,7 +3,6 @@
 using DevExpress.Xpf.Grid;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.UI.Controls;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -317,7 +316,7 @@ namespace Melnorel.RenlaZa.UI
 
             // An empty return means the back office answered. In that case prices must be changed
             // there, and this screen closes.
-            String retorno = PDV.ComunicacaoRetaguarda.Testar(false);
+            String retorno = Business.PDV.ComunicacaoRetaguarda.Testar(false);
 
             CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
 

@@ -1,4 +1,3 @@
-using DevExpress.Data.Filtering;
 using DevExpress.Xpf.Grid;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;

@@ -7,6 +7,7 @@ using System.Windows.Input;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Business;
 using ComboBox = System.Windows.Controls.ComboBox;
+using Produto = Melnorel.RenlaZa.Data.Produto;
 
 namespace Melnorel.RenlaZa.UI
 {

@@ -8,7 +8,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.CacheDados;
+using static Melnorel.RenlaZa.Data.CacheDados;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using System.Timers;
@@ -353,8 +353,8 @@ namespace Melnorel.RenlaZa.UI
                 // client Id is above zero. Otherwise it stays empty.
                 if (ultimoNomeFavorecidoInformado.IsNullOrTrimEmpty())
                 {
-                    if (PDV.VendaAtual != null && PDV.VendaAtual.Iniciada && PDV.VendaAtual.Cliente != null && PDV.VendaAtual.Cliente.Id > 0)
-                        nomeFavorecido = PDV.VendaAtual.Cliente.Nome;
+                    if (Business.PDV.VendaAtual != null && Business.PDV.VendaAtual.Iniciada && Business.PDV.VendaAtual.Cliente != null && Business.PDV.VendaAtual.Cliente.Id > 0)
+                        nomeFavorecido = Business.PDV.VendaAtual.Cliente.Nome;
                 }
                 else
                     nomeFavorecido = ultimoNomeFavorecidoInformado;
@@ -472,8 +472,8 @@ namespace Melnorel.RenlaZa.UI
         {
             // Asks for a numeric cheque number of at most 8 digits. A cancelled dialog ends the
             // search.
-            var retorno = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico("Pesquisa de Cheque Troco", "Informe o número do cheque", apenasNumericosMin: 0, apenasNumericosMax: 8);
-            if (retorno.Resultado != ResultadoCaixaDialog.OK)
+            var retorno = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico("Pesquisa de Cheque Troco", "Informe o número do cheque", 0, 8, true, false, null);
+            if (retorno.Resultado != TiposRetornoComunicacaoUsuario.OK)
                 return;
 
             int numeroCheque = ((Object)retorno.Conteudo).ToString().ToInt32();
@@ -521,7 +521,7 @@ namespace Melnorel.RenlaZa.UI
                 listaColunasGrid.Add(new ColunaGridSelecao { Descricao = "Valor (R$)", Propriedade = "ValorTotal", LarguraMinima = 50, TipoCampo = TiposCampoPesquisa.Decimal });
 
                 retorno = CacheDados.ComunicacaoUsuario.ApresentarGridSelecao("Pesquisa de Cheques Troco", listaColunasGrid, docsEncontrados, "Foram encontrados alguns cheques com o número informado. Selecione o cheque desejado");
-                if (retorno.Resultado != ResultadoCaixaDialog.OK)
+                if (retorno.Resultado != TiposRetornoComunicacaoUsuario.OK)
                     return;
 
                 // Converts the cheque chosen in the selection grid back to its row index in this

@@ -135,7 +135,7 @@ namespace Melnorel.RenlaZa.UI
             // The stock query runs only when there are changed rows. With none, the list stays
             // null and the storeroom check below is skipped for every row.
             if (!Util.IsNullOrEmpty(listaTransferenciaItens))
-                listaEstoqueProdutos = Produto.ConsultarEstoqueAtual((from i in listaTransferenciaItens select i.Produto.Id).ToList());
+                listaEstoqueProdutos = Business.Produto.ConsultarEstoqueAtual((from i in listaTransferenciaItens select i.Produto.Id).ToList());
 
             //Checa as validações de todas as linhas com alterações lançadas na tela
             foreach (EstoqueProdutoLocalResumoTurno itemEstoqueProdutoLocalResumo in listaTransferenciaItens)
@@ -399,7 +399,7 @@ namespace Melnorel.RenlaZa.UI
             {
                 // The confirmations run only after the limit checks pass. Answering "No" to either
                 // confirmation keeps the operator on the screen without moving focus.
-                if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(string.Format("ATENÇÃO! A contagem de {0} produto{1} está zerada.\r\n\r\nConfirma realmente essas contagens?", zerados, zerados > 1 ? "s" : string.Empty)))
+                if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(string.Format("ATENÇÃO! A contagem de {0} produto{1} está zerada.\r\n\r\nConfirma realmente essas contagens?", zerados, zerados > 1 ? "s" : string.Empty), TiposMensagem.Pergunta))
                     return false;
             }
 
@@ -408,7 +408,7 @@ namespace Melnorel.RenlaZa.UI
             //
             if (negativos > 0)
             {
-                if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(string.Format("ATENÇÃO! O saldo remanescente de {0} produto{1} está negativo.\r\n\r\nConfirma realmente essas contagens?", negativos, negativos > 1 ? "s" : string.Empty)))
+                if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(string.Format("ATENÇÃO! O saldo remanescente de {0} produto{1} está negativo.\r\n\r\nConfirma realmente essas contagens?", negativos, negativos > 1 ? "s" : string.Empty), TiposMensagem.Pergunta))
                     return false;
             }
 
@@ -426,7 +426,7 @@ namespace Melnorel.RenlaZa.UI
             //Apresenta a mensagem de aviso e pergunta se o operador deseja obter autorização de um supervisor
             if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(string.Format("O valor total dos saldos remanescentes dos produtos ({0:c}) ultrapassa o valor máximo permitido ({1:c}).\r\n\r\n" +
                                                                                       "Deseja obter autorização de um usuário supervisor para confirmar esse saldo?",
-                                                                                      somaValoresSaldoRemanescenteCalculados, valorMaximoSaldoRemanescenteTotal)))
+                                                                                      somaValoresSaldoRemanescenteCalculados, valorMaximoSaldoRemanescenteTotal), TiposMensagem.Pergunta))
                 return false;
             else
             {

@@ -9,7 +9,6 @@ using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Data.PMC;
 using Melnorel.RenlaZa.Data.QRBeltaro_Json_Classes;
 using Ookii.Dialogs.Wpf;
 
@@ -293,7 +292,7 @@ namespace Melnorel.RenlaZa.UI
 
                         //Venda de NF: se for NFCe precisa da hora para cancelar. Se for NFe tem que ser chamado na abertura do caixa
                         if (lancamentoSelecionado.Venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFe && lancamentoSelecionado.Venda.Situacao == SituacoesVenda.Finalizada &&
-                            PDV.ContemPagamentoNotaPrazo(lancamentoSelecionado.Venda.Pagamentos.ToList()) && !Sistema.ModoConsulta && lancamentoSelecionado.Venda.TipoVenda != TiposVenda.VendaDeFuncionario)
+                            Business.PDV.ContemPagamentoNotaPrazo(lancamentoSelecionado.Venda.Pagamentos.ToList()) && !Sistema.ModoConsulta && lancamentoSelecionado.Venda.TipoVenda != TiposVenda.VendaDeFuncionario)
                         {
                             // The customer switch applies only to finalized NF-e sales paid with
                             // an on-credit note. Employee operations are excluded.
@@ -312,7 +311,7 @@ namespace Melnorel.RenlaZa.UI
                                 // While a loss/own-consumption operation is being registered,
                                 // docEmissao takes the nature-of-operation Id as a string. It then
                                 // reaches the "2" branch only if that Id prints as "2".
-                                if (PDV.RegistrandoOperacaoPerdaOuConsumoProprio)
+                                if (Business.PDV.RegistrandoOperacaoPerdaOuConsumoProprio)
                                     docEmissao = Sistema.IDNaturezaOperacaoPerdaOuConsumoProprio.ToString();
                                 else
                                     docEmissao = lancamentoSelecionado.Venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFe || lancamentoSelecionado.Venda.TipoDocumentoFiscal == TiposDocumentoFiscal.CF || lancamentoSelecionado.Venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFCe ? "2" : "1";
@@ -341,7 +340,7 @@ namespace Melnorel.RenlaZa.UI
                             // are not seen until the flags are reset.
                             if (!verificouPromocoesAtivas)
                             {
-                                existemPromocoesAtivas = Promocao.VerificarExistenciaPromocaoAtiva();
+                                existemPromocoesAtivas = Business.Promocao.VerificarExistenciaPromocaoAtiva();
                                 verificouPromocoesAtivas = true;
                             }
 
@@ -364,7 +363,7 @@ namespace Melnorel.RenlaZa.UI
                 if (Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.IntegracaoRecargaCelular)) > 0)
                 {
                     CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Recuperando detalhes da receita");
-                    lancamentoSelecionado.Receita.RecargasCelular = RecargaCelular.RecuperarRecargasCelularVinculadasReceita(lancamentoSelecionado.Receita);
+                    lancamentoSelecionado.Receita.RecargasCelular = Business.RecargaCelular.RecuperarRecargasCelularVinculadasReceita(lancamentoSelecionado.Receita);
                     CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
 
                     if (!Util.IsNullOrEmpty(lancamentoSelecionado.Receita.RecargasCelular))
@@ -423,7 +422,7 @@ namespace Melnorel.RenlaZa.UI
                                                                 .OrderBy(p => p.Id).Desc
                                                                 .Take(1).SingleOrDefault();
 
-                                PDV.ImprimirComprovantesOperacaoPerdaOuConsumoProprio(venda, crit);
+                                Business.PDV.ImprimirComprovantesOperacaoPerdaOuConsumoProprio(venda, crit);
                             }
                             else
                             {
@@ -440,7 +439,7 @@ namespace Melnorel.RenlaZa.UI
                         }
                         else if (lancamentoSelecionado != null && lancamentoSelecionado.Receita != null && !Util.IsNullOrEmpty(lancamentoSelecionado.Receita.RecargasCelular))
                         {
-                            RecargaCelular.ImprimirRelatoriosGerenciaisRecargasCelulares(lancamentoSelecionado.Receita);
+                            Business.RecargaCelular.ImprimirRelatoriosGerenciaisRecargasCelulares(lancamentoSelecionado.Receita);
                         }
 
                         //Dá continuidade a mesma tela, caso o operador tenha escolhido esse item do menu
@@ -546,18 +545,18 @@ namespace Melnorel.RenlaZa.UI
 
                         ret = CacheDados.ComunicacaoUsuario.ApresentarTelaTrocaCliente(venda);
 
-                        if (ret.Resultado == TiposRetornoComunicacaoUsuario.Ok)
+                        if (ret.Resultado == TiposRetornoComunicacaoUsuario.OK)
                         {
                             lancamentoSelecionado.Venda = ret.Conteudo as Data.Venda;
                             ultimaLinhaDetalhesApresentados = -1;
-                            atualizarDadosLancamentoTela();
+                            atualizarDadosLancamentoTela(false);
                         }
                         break;
                     }
                     case 7:
                     {
                         Data.Venda venda = Business.Venda.RecuperarVenda(lancamentoSelecionado.Venda.Id);
-                        Promocao.TratarImpressaoValesPromocoes(venda, true);
+                        Business.Promocao.TratarImpressaoValesPromocoes(venda, true);
                         break;
                     }
                     case 8:
@@ -589,7 +588,7 @@ namespace Melnorel.RenlaZa.UI
                             //Entra aqui caso esteja escondendo o grid para poder-se visualizar a nota através da atualização da situação
                             //que existem opções de configuração que impossibilitam isso com a tela aberta
                             EventoSairClick.Invoke();
-                            CancelouVenda = Business.Venda.EfetuarCancelamentoVenda(lancamentoSelecionado.Venda, true);
+                            CancelouVenda = Business.Venda.EfetuarCancelamentoVenda(lancamentoSelecionado.Venda, true, null);
                         }
 
                         // This runs even when the sale was not cancelled above. A note denied by
@@ -624,7 +623,7 @@ namespace Melnorel.RenlaZa.UI
                             if (CacheDados.EmitirNFCePeloMIDe)
                                 lancamentoSelecionado.Venda.DocumentoFiscal = Business.NFCe.AtualizarSituacaoNotaAtravesConsultaMIDe(lancamentoSelecionado.Venda.DocumentoFiscal as Data.NFCe, true, out houveErro, out retornoConsultaMIDe);
                             else
-                                lancamentoSelecionado.Venda.DocumentoFiscal = Business.NFCe.AtualizarSituacaoNotaAtravesConsultaInvoicy(lancamentoSelecionado.Venda.DocumentoFiscal as Data.NFCe, out houveErro, out retornoConsultaMIDe, recarregarLancamentoVenda: true);
+                                lancamentoSelecionado.Venda.DocumentoFiscal = Business.NFCe.AtualizarSituacaoNotaAtravesConsultaInvoicy(lancamentoSelecionado.Venda.DocumentoFiscal as Data.NFCe, out houveErro, out retornoConsultaMIDe, atualizacaoAtravesTelaUltimosLancamentos: true);
 
                             if (!houveErro && nota.SituacaoAutorizacaoGeracao == situacaoOriginalAutorizacaoGeracao)
                                 situacaoNaoModificada = true;
@@ -779,7 +778,7 @@ namespace Melnorel.RenlaZa.UI
                         // lookup.
                         lancamentoSelecionado.Venda = Business.Venda.RecuperarPorId(lancamentoSelecionado.Venda.Id);
 
-                        EnvioEmail email = Business.Venda.EnviarEmailComprovanteVenda(lancamentoSelecionado.Venda, reenvio: true);
+                        Data.EnvioEmail email = Business.Venda.EnviarEmailComprovanteVenda(lancamentoSelecionado.Venda, null, false, true);
                         lancamentoSelecionado.Venda.DadosBasicosUltimoEnvioEmailComprovante = email;
                         atualizarTextoSituacaoUltimoEmailEnviado(lancamentoSelecionado);
 

@@ -463,7 +463,7 @@ namespace Melnorel.RenlaZa.UI
                             // Later code casts it to NFSe or NFCe and reads their status fields.
                             // An Id of 0 or less leaves the reference as it is.
                             if (lancamentoSelecionado.Venda.DocumentoFiscal != null && lancamentoSelecionado.Venda.DocumentoFiscal.Id > 0)
-                                lancamentoSelecionado.Venda.DocumentoFiscal = DAO.RecuperarUnico<DocumentoFiscal>(lancamentoSelecionado.Venda.DocumentoFiscal.Id);
+                                lancamentoSelecionado.Venda.DocumentoFiscal = Business.DAO.RecuperarUnico<Data.DocumentoFiscal>(lancamentoSelecionado.Venda.DocumentoFiscal.Id);
 
                             //Recuperando situação do último email da venda
                             if (Sistema.EnvioEmailConfigurado)
@@ -553,8 +553,8 @@ namespace Melnorel.RenlaZa.UI
                             //Cancelada, se for nota fiscal habilita opção de clonagem
                             if ((lancamentoSelecionado.Venda.NotaFiscal != null && lancamentoSelecionado.Venda.NotaFiscal.Situacao == SituacoesNotaFiscal.NFeCancelada) ||
                                 (lancamentoSelecionado.Venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFSe &&
-                                 ((lancamentoSelecionado.Venda.DocumentoFiscal as NFSe).SituacaoCancelamentoNFSe == SituacoesCancelamentoNFSe.InutilizadoExterno ||
-                                  (lancamentoSelecionado.Venda.DocumentoFiscal as NFSe).SituacaoCancelamentoNFSe == SituacoesCancelamentoNFSe.InutilizadoInterno)))
+                                 ((lancamentoSelecionado.Venda.DocumentoFiscal as Data.NFSe).SituacaoCancelamentoNFSe == SituacoesCancelamentoNFSe.InutilizadoExterno ||
+                                  (lancamentoSelecionado.Venda.DocumentoFiscal as Data.NFSe).SituacaoCancelamentoNFSe == SituacoesCancelamentoNFSe.InutilizadoInterno)))
                             {
                                 buttonOpcoes.IsEnabled = true;
                             }
@@ -562,7 +562,7 @@ namespace Melnorel.RenlaZa.UI
                             {
                                 //NFC-e, só habilita opção de clonagem caso ocorrido problema com contigência na autorização ou cancelamento
                                 if (lancamentoSelecionado.Venda.TipoDocumentoFiscal == TiposDocumentoFiscal.NFCe &&
-                                    (lancamentoSelecionado.Venda.DocumentoFiscal as NFCe).SituacaoAutorizacaoCancelamento == SituacoesAutorizacaoCancelamentoNFCe.CanceladaContigencia)
+                                    (lancamentoSelecionado.Venda.DocumentoFiscal as Data.NFCe).SituacaoAutorizacaoCancelamento == SituacoesAutorizacaoCancelamentoNFCe.CanceladaContigencia)
                                 {
                                     buttonOpcoes.IsEnabled = true;
                                 }

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.UI.Controls.Dialog;
 
 using Ookii.Dialogs.Wpf;
 

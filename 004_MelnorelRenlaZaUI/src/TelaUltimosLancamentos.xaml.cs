@@ -196,8 +196,6 @@ namespace Melnorel.RenlaZa.UI
             EventoSairClick();
         }
 
-        public delegate System.Collections.Generic.List<Melnorel.RenlaZa.Data.LancamentoGenerico>
-            DelegateEventoAbrirTelaClienteAvulso(Melnorel.RenlaZa.Data.ContaReceber contaParaNChqRotativo);
         public event DelegateEventoAbrirTelaClienteAvulso EventoAbrirTelaClienteAvulso;
 
         private const int CONSULTAR_SIT_NFE_RECUSADA = 1;

@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 
-using Melnorel.RenlaZa.UI.Base;
-using Melnorel.RenlaZa.UI.Controls.Dialog;
 
 namespace Melnorel.RenlaZa.UI
 {

@@ -49,12 +49,12 @@ namespace Melnorel.RenlaZa.UI
                 // não faz absolutamente nada, atualiza na faixa normal de processamento
             }
             else if (Sistema.ModoAtualizacaoParalelaTela == 3)
-                Util.DoEvents(Sistema.GerarLogsAdicionais);
+                Util.DoEvents();
             else if (Sistema.ModoAtualizacaoParalelaTela == 2)
             {
                 ui.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => { }));
                 System.Threading.Thread.Sleep(80); // fundamental mesmo, apenas no modo de teste do DevExpress funcionou sem isso
-                Util.DoEvents(Sistema.GerarLogsAdicionais);
+                Util.DoEvents();
             }
             else
             {
@@ -62,7 +62,7 @@ namespace Melnorel.RenlaZa.UI
                 // processed.
                 ui.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new Action(() => { }));
                 System.Threading.Thread.Sleep(80); // fundamental mesmo, apenas no modo de teste do DevExpress funcionou sem isso
-                Util.DoEvents(Sistema.GerarLogsAdicionais);
+                Util.DoEvents();
             }
 
             if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Normal, string.Format("Terminou atualização do componente {0} (modo {1})", nomeComponente, Sistema.ModoAtualizacaoParalelaTela));

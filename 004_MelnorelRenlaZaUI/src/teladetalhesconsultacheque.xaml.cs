@@ -9,6 +9,7 @@ using System.Windows.Threading;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
+using Pessoa = Melnorel.RenlaZa.Data.Pessoa;
 
 
 namespace Melnorel.RenlaZa.UI

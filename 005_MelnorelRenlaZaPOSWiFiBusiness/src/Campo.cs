@@ -7,7 +7,6 @@
  */
 using System;
 using System.Text;
-using Melnorel.RenlaZa.TEF;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business
 {

@@ -20,6 +20,10 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using PDV = Melnorel.RenlaZa.Data.PDV;
+using Cartao = Melnorel.RenlaZa.Business.Cartao;
+using Bico = Melnorel.RenlaZa.Business.Bico;
+using Funcionario = Melnorel.RenlaZa.Business.Funcionario;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business
 {
@@ -550,7 +554,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
 
             TransacaoAuttar transacao = ControladorPOSAuttar.ObterDadosTransacaoTEF(pagamentoAuttar);
 
-            bool sucesso = Operacao.AdicionarPagamentoPreVendaTEF(preVendaTEF, transacao);
+            bool sucesso = Operacao.AdicionarPagamentoPreVendaTEF(preVendaTEF, transacao, null);
 
             return sucesso;
         }

@@ -14,7 +14,6 @@ using System.Linq;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Business.Ende;
 using Microsoft.Azure.ServiceBus;
 using Microsoft.ServiceBus;
 using Microsoft.ServiceBus.Messaging;
@@ -22,6 +21,10 @@ using System.Threading.Tasks;
 using System.IO;
 using System.Threading;
 using Melnorel.RenlaZa.POSWiFi.Business.DTEF;
+using PDV = Melnorel.RenlaZa.Data.PDV;
+using Cartao = Melnorel.RenlaZa.Business.Cartao;
+using Bico = Melnorel.RenlaZa.Business.Bico;
+using NFCe = Melnorel.RenlaZa.Business.NFCe;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business
 {
@@ -187,7 +190,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                 info = Fiscal.VerificarVersaoSistemaInformacoesAplicativo(info);
 
                 Sistema.InicializarRegistro();
-                Data.Registro registro = Melnorel.RenlaZa.Business.Registro.ObterRegistroBancoDados();
+                Data.Certificado registro = Melnorel.RenlaZa.Business.Registro.ObterRegistroBancoDados();
                 Sistema.Registro.CarregarDadosCertificado(registro);
 
                 Sistema.ObterDadosEmpresa(Sistema.IdEmpresa);

@@ -16,6 +16,8 @@ using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 
 using Ini = AMS.Profile.Ini;
+using PDV = Melnorel.RenlaZa.Data.PDV;
+using Cartao = Melnorel.RenlaZa.Business.Cartao;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business
 {

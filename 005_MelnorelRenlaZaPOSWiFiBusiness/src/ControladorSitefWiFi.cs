@@ -20,6 +20,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using RegistroBusiness = Melnorel.RenlaZa.Business.Registro;
+using PDV = Melnorel.RenlaZa.Data.PDV;
+using InformacoesAplicativo = Melnorel.RenlaZa.Business.InformacoesAplicativo;
+using Bico = Melnorel.RenlaZa.Business.Bico;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business {
     public class ControladorSitefWiFi {

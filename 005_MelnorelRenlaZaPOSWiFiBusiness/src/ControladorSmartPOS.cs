@@ -14,10 +14,14 @@ using AMS.Profile;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Business.APIs.CRMBonus;
 using Melnorel.RenlaZa.Data;
+using Servico = Melnorel.RenlaZa.Business.APIs.CRMBonus.Servico;
 
 using Microsoft.Owin.Hosting;
 using NHibernate.Linq;
 using Melnorel.RenlaZa.Data.Enum;
+using Caixa = Melnorel.RenlaZa.Data.Caixa;
+using Cartao = Melnorel.RenlaZa.Business.Cartao;
+using Bico = Melnorel.RenlaZa.Business.Bico;
 namespace Melnorel.RenlaZa.POSWiFi.Business
 {
     class ControladorSmartPOS

@@ -13,6 +13,10 @@ using Melnorel.RenlaZa.Data.Enum;
 using System;
 using System.Net.Http;
 using System.Windows.Input;
+using Produto = Melnorel.RenlaZa.Data.Produto;
+using Cliente = Melnorel.RenlaZa.Business.Cliente;
+using Pessoa = Melnorel.RenlaZa.Data.Pessoa;
+using PDV = Melnorel.RenlaZa.Business.PDV;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business
 {
@@ -139,7 +143,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                 if (pessoa != null)
                 {
                     // -- caso o cliente não permita consulta no formulário de venda
-                    if (pessoa.LerParametro(ParametrosCliente.CONSULTANDO_EM_PDV) == "s")
+                    if (pessoa.LerParametro((int)ParametrosCliente.CONSULTANDO_EM_PDV) == "s")
                     {
                         // A located customer whose CONSULTANDO_EM_PDV parameter equals exactly
                         // lowercase "s" ends the lookup with false at once. This happens before
@@ -253,7 +257,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                 if (pessoa != null)
                 {
                     // -- caso o cliente não permita consulta no formulário de venda
-                    if (pessoa.LerParametro(ParametrosCliente.CONSULTANDO_EM_PDV) == "s")
+                    if (pessoa.LerParametro((int)ParametrosCliente.CONSULTANDO_EM_PDV) == "s")
                     {
                         // As in the product overload, a CONSULTANDO_EM_PDV value of "s" stops the
                         // calculation before any conveniador can be substituted for the customer.

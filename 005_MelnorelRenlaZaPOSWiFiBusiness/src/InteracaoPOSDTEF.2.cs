@@ -9,8 +9,6 @@ using Newtonsoft.Json;
 using System;
 using System.Text;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.POSWiFi.Business.Api;
-using Melnorel.RenlaZa.POSWiFi.Util.Data;
 using Melnorel.RenlaZa.POSWiFi.Business.DTEF;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business

@@ -10,6 +10,7 @@ using Melnorel.RenlaZa.POSWiFi.Business.DTEF;
 using System;
 using System.Web.Http;
 using System.Web.Http.Results;
+using Funcionario = Melnorel.RenlaZa.Business.Funcionario;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business
 {

@@ -13,6 +13,7 @@ using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.POSWiFi.Business.DTEF;
+using Funcionario = Melnorel.RenlaZa.Business.Funcionario;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business
 {

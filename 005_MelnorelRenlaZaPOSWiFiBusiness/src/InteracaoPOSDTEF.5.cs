@@ -12,6 +12,7 @@ using System.Linq;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
+using Caixa = Melnorel.RenlaZa.Business.Caixa;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business
 {

@@ -10,7 +10,7 @@ using System.Linq;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Business;
-using Melnorel.RenlaZa.Business.Sistema;
+using static Melnorel.RenlaZa.Business.Sistema;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business
 {

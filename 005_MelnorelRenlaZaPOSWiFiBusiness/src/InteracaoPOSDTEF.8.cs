@@ -6,9 +6,7 @@
  * object with the text and the same total as a 12-digit string for the payment transaction.
  */
 using Melnorel.RenlaZa.Business;
-using Melnorel.RenlaZa.Business.Concrete.Services;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.Business;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.SAT;
 using Newtonsoft.Json;

@@ -9,9 +9,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.Enumeradores;
 using Melnorel.RenlaZa.POSWiFi.Business.DTEF;
-using static Melnorel.RenlaZa.Data.Enumeradores.Operacao;
+using static Melnorel.RenlaZa.POSWiFi.Business.Operacao;
 using ApiInterna = Melnorel.RenlaZa.POSWiFi.Business.DTEF.Api;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business
@@ -40,9 +39,9 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
 
             ControladorPOSDTEF.TratarPreVendasPendentes(numeroTerminal);
 
-            // The in-progress pre-sale is marked PENDENTE_RECEBIMENTO before the start check, so
+            // The terminal's in-progress pre-sale is cleared (0 = none) before the start check, so
             // this happens even when the reply ends as an error.
-            atualizarPreVendaTEFEmAndamentoPorTerminal(Situacao.PENDENTE_RECEBIMENTO, numeroTerminal);
+            atualizarPreVendaTEFEmAndamentoPorTerminal(0, numeroTerminal);
 
             if (validarInicioOperacao(out erro))
             {

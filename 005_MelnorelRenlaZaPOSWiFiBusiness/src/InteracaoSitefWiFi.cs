@@ -134,6 +134,58 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
         #region Métodos herdados
 
         /// <summary>
+        /// Os terminais Sitef WiFi se conectam ao servidor aberto pelo ControladorSitefWiFi; aqui só
+        /// vale o tempo de espera informado.
+        /// </summary>
+        public override bool IniciarComunicacao(string nomeEmpresa, string nomeVersaoAplicativo, string pastaLogs, int primeiraPortaTCP, int numeroTerminais, int _timeOutSeconds)
+        {
+            this.timeOutSegundos = (short)_timeOutSeconds;
+
+            return true;
+        }
+
+        public override bool DispararAlertaSonoro(int numeroTerminal, TiposAlertaSonoro tipoAlerta)
+        {
+            bool sucessoComando = false;
+            int NID = NIDTransacao;
+
+            enviarMensagemPOS(numeroTerminal, Comandos.ExibeMsg("", NID, 1, (tipoAlerta != TiposAlertaSonoro.Nenhum)), NID, out sucessoComando);
+
+            return sucessoComando;
+        }
+
+        public override bool AguardarPressionamentoTecla(int numeroTerminal, out short teclaPressionada)
+        {
+            return this.AguardarPressionamentoTecla(numeroTerminal, this.timeOutSegundos, true, out teclaPressionada);
+        }
+
+        public override bool AguardarPressionamentoTecla(int numeroTerminal, short _timeOutSeconds, bool apresentarMensagemTempoExcedido, out short teclaPressionada)
+        {
+            bool sucessoComando = false;
+            teclaPressionada = 0;
+            int NID = NIDTransacao;
+
+            enviarMensagemPOS(numeroTerminal, Comandos.ExibeMsgAguardaTecla("", NID, false, _timeOutSeconds), NID, out sucessoComando);
+
+            if (sucessoComando)
+                teclaPressionada = (short)(CapturaCampoEspecifico(mensagemRecebida[numeroTerminal].Campos, 0x1009).ToInt32());
+            else if (apresentarMensagemTempoExcedido)
+                this.ApresentarMensagemVisor(numeroTerminal, "Tempo excedido", TiposMensagemVisor.AguardarTempoVisualizacao, TiposAlertaSonoro.Erro);
+
+            return sucessoComando;
+        }
+
+        /// <summary>
+        /// O protocolo Sitef WiFi (Comandos) não tem operação administrativa.
+        /// </summary>
+        public override bool ExecutarOperacaoAdministrativa(int numeroTerminal, out TransacaoTEFDiscado dadosTransacao)
+        {
+            dadosTransacao = null;
+
+            return false;
+        }
+
+        /// <summary>
         /// Shortcut for the full overload that discards the pressed key.
         /// </summary>
         public override bool ApresentarMensagemVisor(int numeroTerminal, string mensagem, TiposMensagemVisor tipoMensagemVisor, TiposAlertaSonoro tipoAlertaSonoro)
@@ -873,7 +925,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                         if (tamanhoMsg < 0 || tamanhoMsg > br.BaseStream.Length - br.BaseStream.Position)
                         {
                             System.Console.WriteLine("Tamanho inválido!!!");
-                            Util.GerarLog(Data.Enum.TiposLog.Funcional, "PFPOSWifi - Mensagem com tamanho inválido.");
+                            Util.GerarLog(TiposLog.Funcional, "PFPOSWifi - Mensagem com tamanho inválido.");
                             break;
                         }
 
@@ -884,7 +936,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                         if (br.Read(campos, 0, tamanhoMsg) != tamanhoMsg || tamanhoMsg < inicio.Length)
                         {
                             System.Console.WriteLine("Tamanho inválido!!!");
-                            Util.GerarLog(Data.Enum.TiposLog.Funcional, "PFPOSWifi - Mensagem com tamanho inválido.");
+                            Util.GerarLog(TiposLog.Funcional, "PFPOSWifi - Mensagem com tamanho inválido.");
                         }
                         else
                         {

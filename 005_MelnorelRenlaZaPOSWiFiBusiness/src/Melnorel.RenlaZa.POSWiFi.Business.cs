@@ -15,7 +15,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using Melnorel.RenlaZa.Business;
-using Melnorel.RenlaZa.Business.Caixa;
+using static Melnorel.RenlaZa.Business.Caixa;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.POSWiFi.Business.DTEF;

@@ -5,7 +5,6 @@
  * 4-byte length, a 10-byte header and the field bodies. The factories only build objects and share
  * no state except the visor width used to pad titles.
  */
-using Melnorel.RenlaZa.TEF;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -16,6 +16,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Linq;
 using System.IO;
+using PDV = Melnorel.RenlaZa.Business.PDV;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business
 {
@@ -442,7 +443,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
 
             // A sale needs at least one registered card (counted with the argument true).
             // Otherwise the attendant sees a message and the flow ends.
-            int nCartoes = Business.Cartao.RecuperarQuantidadeCartoes(true);
+            int nCartoes = Business.Cartao.RecuperarQuantidadeCartoes(true, false);
             if (nCartoes <= 0)
             {
                 POS.ApresentarMensagemVisor(numeroTerminal, "Não existem cartões\rcadastrados!", TiposMensagemVisor.AguardarPressionamentoTecla, TiposAlertaSonoro.Alerta);
@@ -969,7 +970,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             // No match offers the full card list (argument false) for manual choice. Exactly one
             // match is returned without asking. Several matches are offered in a menu.
             if (listaCartoesName == null || listaCartoesName.Count == 0)
-                listaCartoesName = Business.Cartao.RecuperarListaCartoes(false);
+                listaCartoesName = Business.Cartao.RecuperarListaCartoes(false, false);
             else if (listaCartoesName.Count == 1)
                 return listaCartoesName[0];
 
@@ -1022,7 +1023,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
 
             // Checks run in this order: entity, unit price, quantity, item total. Only a rejected
             // quantity asks again. Every other rejection logs the reason and returns null.
-            if (!PDV.ValidarEntidadeItemVenda(Data.Enum.TiposEntidadeItemVenda.Servico, servico,  ModosIdentificacaoEntidadeItemVenda.Servico, ref msgInvalido, venda, ref possuiPrioridadeNaImpressaoFiscal))
+            if (!PDV.ValidarEntidadeItemVenda(Data.Enum.TiposEntidadeItemVenda.Servico, servico,  ModosIdentificacaoEntidadeItemVenda.Servico, out msgInvalido, venda, out possuiPrioridadeNaImpressaoFiscal))
             {
                 POS.GerarLog(string.Format("Venda do serviço ID={0} não permitida. Motivo: {1}", servico.Id, msgInvalido), numeroTerminal);
                 POS.ApresentarMensagemVisor(numeroTerminal, "Serv. indisponível", TiposMensagemVisor.AguardarPressionamentoTecla, TiposAlertaSonoro.Alerta);
@@ -1034,7 +1035,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             // Services are always priced at their cash price.
             newItem.PrecoUnitario = (double)servico.PrecoVendaVista;
 
-            if (!PDV.ValidarPrecoUnitarioItemVenda(TiposEntidadeItemVenda.Servico, servico, newItem.PrecoUnitario, 0, ref msgInvalido, venda))
+            if (!PDV.ValidarPrecoUnitarioItemVenda(TiposEntidadeItemVenda.Servico, servico, newItem.PrecoUnitario, 0, out msgInvalido, venda))
             {
                 POS.GerarLog(string.Format("Preço do serviço ID={0} inválido. Motivo: {1}", servico.Id, msgInvalido), numeroTerminal);
                 POS.ApresentarMensagemVisor(numeroTerminal, "Preço inválido", TiposMensagemVisor.AguardarPressionamentoTecla, TiposAlertaSonoro.Alerta);
@@ -1065,7 +1066,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                     // the quantity is then derived from 9.99 and the price.
                     if (!Business.Sistema.VerificarNecessidadeArredondarValorTotalItem(Data.Enum.TiposEntidadeItemVenda.Servico, false)) qtdItem = PDV.CalcularQuantidadeUsandoTruncamentoValores(Util.TruncarValor(qtdItem * newItem.PrecoUnitario, 2), newItem.PrecoUnitario);
 
-                    if (!PDV.ValidarQuantidadeItemVenda(TiposEntidadeItemVenda.Servico, servico, qtdItem, false, ref msgInvalido, venda))
+                    if (!PDV.ValidarQuantidadeItemVenda(TiposEntidadeItemVenda.Servico, servico, qtdItem, false, out msgInvalido, venda))
                     {
                         POS.GerarLog(string.Format("Qtd do serviço ID={0} inválida. Motivo: {1}", servico.Id, msgInvalido), numeroTerminal);
                         POS.ApresentarMensagemVisor(numeroTerminal, "Qtde inválida", TiposMensagemVisor.AguardarPressionamentoTecla, TiposAlertaSonoro.Alerta);
@@ -1079,7 +1080,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             // agree.
             newItem.ValorTotal = Business.Venda.CalcularValorTotalItem(newItem.Quantidade, newItem.PrecoUnitario, Business.Sistema.VerificarNecessidadeArredondarValorTotalItem(Data.Enum.TiposEntidadeItemVenda.Servico, false));
 
-            if (!PDV.ValidarValorTotalItemVenda(TiposEntidadeItemVenda.Servico, servico, newItem.ValorTotal, ref msgInvalido, venda))
+            if (!PDV.ValidarValorTotalItemVenda(TiposEntidadeItemVenda.Servico, servico, newItem.ValorTotal, out msgInvalido, venda))
             {
                 POS.GerarLog(string.Format("Valor do serviço ID={0} inválido. Motivo: {1}", servico.Id, msgInvalido), numeroTerminal);
                 POS.ApresentarMensagemVisor(numeroTerminal, "Valor item inválido", TiposMensagemVisor.AguardarPressionamentoTecla, TiposAlertaSonoro.Alerta);
@@ -1119,7 +1120,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             string msgInvalido = null;
             bool possuiPrioridadeImpressaoFiscal = false;
 
-            if (!PDV.ValidarEntidadeItemVenda(TiposEntidadeItemVenda.Produto, produto, retornoModoIdentificacaoProduto, ref msgInvalido, venda, ref possuiPrioridadeImpressaoFiscal))
+            if (!PDV.ValidarEntidadeItemVenda(TiposEntidadeItemVenda.Produto, produto, retornoModoIdentificacaoProduto, out msgInvalido, venda, out possuiPrioridadeImpressaoFiscal))
             {
                 POS.GerarLog(string.Format("Venda do produto ID={0} não permitida. Motivo: {1}", produto.Id, msgInvalido), numeroTerminal);
                 POS.ApresentarMensagemVisor(numeroTerminal, "Prod. indisponível", TiposMensagemVisor.AguardarPressionamentoTecla, TiposAlertaSonoro.Alerta);
@@ -1132,7 +1133,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             // validation.
             newItem.PrecoUnitario = (double)(produto.PrecoVendaVista ?? 0);
 
-            if (!PDV.ValidarPrecoUnitarioItemVenda(TiposEntidadeItemVenda.Produto, produto, newItem.PrecoUnitario, 0, ref msgInvalido, venda))
+            if (!PDV.ValidarPrecoUnitarioItemVenda(TiposEntidadeItemVenda.Produto, produto, newItem.PrecoUnitario, 0, out msgInvalido, venda))
             {
                 POS.GerarLog(string.Format("Preço do produto ID={0} inválido. Motivo: {1}", produto.Id, msgInvalido), numeroTerminal);
                 POS.ApresentarMensagemVisor(numeroTerminal, "Preço inválido", TiposMensagemVisor.AguardarPressionamentoTecla, TiposAlertaSonoro.Alerta);
@@ -1168,7 +1169,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                     // to choose whether the total is rounded.
                     if (!Business.Sistema.VerificarNecessidadeArredondarValorTotalItem(Data.Enum.TiposEntidadeItemVenda.Produto, newItem.AditivoReagente)) qtdItem = PDV.CalcularQuantidadeUsandoTruncamentoValores(Util.TruncarValor(qtdItem * newItem.PrecoUnitario, 2), newItem.PrecoUnitario);
 
-                    if (!PDV.ValidarQuantidadeItemVenda(TiposEntidadeItemVenda.Produto, produto, qtdItem, false, ref msgInvalido, venda))
+                    if (!PDV.ValidarQuantidadeItemVenda(TiposEntidadeItemVenda.Produto, produto, qtdItem, false, out msgInvalido, venda))
                     {
                         POS.GerarLog(string.Format("Qtd do produto ID={0} inválida. Motivo: {1}", produto.Id, msgInvalido), numeroTerminal);
                         POS.ApresentarMensagemVisor(numeroTerminal, "Qtde inválida", TiposMensagemVisor.AguardarPressionamentoTecla, TiposAlertaSonoro.Alerta);
@@ -1182,7 +1183,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             // the quantity step.
             newItem.ValorTotal = Business.Venda.CalcularValorTotalItem(newItem.Quantidade, newItem.PrecoUnitario, Business.Sistema.VerificarNecessidadeArredondarValorTotalItem(Data.Enum.TiposEntidadeItemVenda.Produto, newItem.AditivoReagente));
 
-            if (!PDV.ValidarValorTotalItemVenda(TiposEntidadeItemVenda.Produto, produto, newItem.ValorTotal, ref msgInvalido, venda))
+            if (!PDV.ValidarValorTotalItemVenda(TiposEntidadeItemVenda.Produto, produto, newItem.ValorTotal, out msgInvalido, venda))
             {
                 POS.GerarLog(string.Format("Valor do produto ID={0} inválido. Motivo: {1}", produto.Id, msgInvalido), numeroTerminal);
                 POS.ApresentarMensagemVisor(numeroTerminal, "Valor item inválido", TiposMensagemVisor.AguardarPressionamentoTecla, TiposAlertaSonoro.Alerta);
@@ -1507,7 +1508,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                 // reaches it.
                 string msgInvalido = string.Empty;
                 bool possuiPrioridadeImpressaoFiscal = false;
-                if (!PDV.ValidarEntidadeItemVenda(Data.Enum.TiposEntidadeItemVenda.Combustivel, bico, ModosIdentificacaoEntidadeItemVenda.Abastecimento, ref msgInvalido, venda, ref possuiPrioridadeImpressaoFiscal))
+                if (!PDV.ValidarEntidadeItemVenda(Data.Enum.TiposEntidadeItemVenda.Combustivel, bico, ModosIdentificacaoEntidadeItemVenda.Abastecimento, out msgInvalido, venda, out possuiPrioridadeImpressaoFiscal))
                 {
                     POS.GerarLog(string.Format("Venda de combust. do bico {0} não permitida. Motivo: {1}", bico.Id, msgInvalido), numeroTerminal);
                     POS.ApresentarMensagemVisor(numeroTerminal, "Bico indisponível", TiposMensagemVisor.AguardarPressionamentoTecla, TiposAlertaSonoro.Alerta);
@@ -1548,7 +1549,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                         }
                         else
                         {
-                            if (!PDV.ValidarQuantidadeItemVenda(TiposEntidadeItemVenda.Combustivel, bico, qtdAbastec, false, ref msgInvalido, venda))
+                            if (!PDV.ValidarQuantidadeItemVenda(TiposEntidadeItemVenda.Combustivel, bico, qtdAbastec, false, out msgInvalido, venda))
                             {
                                 POS.GerarLog(string.Format("Qtd de combust. do bico {0} inválida. Motivo: {1}", bico.Id, msgInvalido), numeroTerminal);
                                 POS.ApresentarMensagemVisor(numeroTerminal, "Qtde inválida", TiposMensagemVisor.AguardarPressionamentoTecla, TiposAlertaSonoro.Alerta);
@@ -1558,7 +1559,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                     }
                     else
                     {
-                        if (!PDV.ValidarValorTotalItemVenda(TiposEntidadeItemVenda.Combustivel, bico, valorAbastec, ref msgInvalido, venda))
+                        if (!PDV.ValidarValorTotalItemVenda(TiposEntidadeItemVenda.Combustivel, bico, valorAbastec, out msgInvalido, venda))
                         {
                             POS.GerarLog(string.Format("Valor de combust. do bico {0} inválido. Motivo: {1}", bico.Id, msgInvalido), numeroTerminal);
                             POS.ApresentarMensagemVisor(numeroTerminal, "Valor abast inválido", TiposMensagemVisor.AguardarPressionamentoTecla, TiposAlertaSonoro.Alerta);
@@ -1585,7 +1586,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                 // against the price's cost, or 0 when there is no cost.
                 newItem.PrecoUnitario = bico.ObterPrecoUnitario(precobomba);
 
-                if (!PDV.ValidarPrecoUnitarioItemVenda(TiposEntidadeItemVenda.Combustivel, bico, newItem.PrecoUnitario, precobomba.PrecoCusto ?? 0, ref msgInvalido, venda))
+                if (!PDV.ValidarPrecoUnitarioItemVenda(TiposEntidadeItemVenda.Combustivel, bico, newItem.PrecoUnitario, precobomba.PrecoCusto ?? 0, out msgInvalido, venda))
                 {
                     POS.GerarLog(string.Format("Preço do bico {0} inválido. Motivo: {1}", bico.Id, msgInvalido), numeroTerminal);
                     POS.ApresentarMensagemVisor(numeroTerminal, "Preço inválido", TiposMensagemVisor.AguardarPressionamentoTecla, TiposAlertaSonoro.Alerta);
@@ -1598,7 +1599,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                     // and the value itself stays as typed.
                     qtdAbastec = PDV.CalcularQuantidadeUsandoTruncamentoValores(valorAbastec, newItem.PrecoUnitario);
 
-                    if (!PDV.ValidarQuantidadeItemVenda(TiposEntidadeItemVenda.Combustivel, bico, qtdAbastec, false, ref msgInvalido, venda))
+                    if (!PDV.ValidarQuantidadeItemVenda(TiposEntidadeItemVenda.Combustivel, bico, qtdAbastec, false, out msgInvalido, venda))
                     {
                         POS.GerarLog(string.Format("Qtd do combust. do bico {0} inválida. Motivo: {1}", bico.Id, msgInvalido), numeroTerminal);
                         POS.ApresentarMensagemVisor(numeroTerminal, "Qtde inválida", TiposMensagemVisor.AguardarPressionamentoTecla, TiposAlertaSonoro.Alerta);
@@ -1610,7 +1611,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                     //Se veio valor zerado, compensar arredondamento do item a partir da quantidade
                     valorAbastec = Business.Venda.CalcularValorTotalItem(qtdAbastec, newItem.PrecoUnitario, Business.Sistema.VerificarNecessidadeArredondarValorTotalItem(Data.Enum.TiposEntidadeItemVenda.Combustivel, false));
 
-                    if (!PDV.ValidarValorTotalItemVenda(TiposEntidadeItemVenda.Combustivel, bico, valorAbastec, ref msgInvalido, venda))
+                    if (!PDV.ValidarValorTotalItemVenda(TiposEntidadeItemVenda.Combustivel, bico, valorAbastec, out msgInvalido, venda))
                     {
                         POS.GerarLog(string.Format("Valor do combust. do bico {0} inválido. Motivo: {1}", bico.Id, msgInvalido), numeroTerminal);
                         POS.ApresentarMensagemVisor(numeroTerminal, "Valor abast inválido", TiposMensagemVisor.AguardarPressionamentoTecla, TiposAlertaSonoro.Alerta);

@@ -18,6 +18,14 @@ using System.Collections.Generic;
 using Melnorel.RenlaZa.SAT;
 using System.Xml.Linq;
 using System.Linq;
+using Cartao = Melnorel.RenlaZa.Data.Cartao;
+using Produto = Melnorel.RenlaZa.Data.Produto;
+using Venda = Melnorel.RenlaZa.Data.Venda;
+using PDV = Melnorel.RenlaZa.Business.PDV;
+using Caixa = Melnorel.RenlaZa.Business.Caixa;
+using Bico = Melnorel.RenlaZa.Business.Bico;
+using Combustivel = Melnorel.RenlaZa.Business.Combustivel;
+using NFCe = Melnorel.RenlaZa.Business.NFCe;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business
 {
@@ -262,7 +270,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             // callers must read the message to tell the two empty cases apart.
             List<AbastecimentoPendente> listaAbastecimentos = new List<AbastecimentoPendente>();
 
-            Bico bico = null;
+            Data.Bico bico = null;
             mensagemInconsistencia = string.Empty;
             if (numeroBico > 0)
             {
@@ -584,7 +592,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             // applies, the total is computed from PrecoEspecial instead of PrecoUnitario. Whether
             // the total is rounded depends on the product's AditivoReagente flag.
             ItemPreVendaTEF itemPreVenda = new ItemPreVendaTEF();
-            itemPreVenda.Id = Venda.RecuperarIdUltimaVendaEfetuadaNestePDV();
+            itemPreVenda.Id = Melnorel.RenlaZa.Business.Venda.RecuperarIdUltimaVendaEfetuadaNestePDV();
             itemPreVenda.Produto = produto;
             itemPreVenda.PrecoUnitario = preco;
             itemPreVenda.Quantidade = quantidade;
@@ -605,10 +613,10 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                 itemPreVenda.TipoDescontoAcrescimoNumerico = (short)tipoDescontoAcrescimoEspecial;
                 itemPreVenda.PrecoEspecial = precoEspecial;
 
-                itemPreVenda.ValorTotal = Venda.CalcularValorTotalItem(itemPreVenda.Quantidade, itemPreVenda.PrecoEspecial, Sistema.VerificarNecessidadeArredondarValorTotalItem(TiposEntidadeItemVenda.ItemProduto, itemPreVenda.Produto.ProdutoNivel1.AditivoReagente));
+                itemPreVenda.ValorTotal = Melnorel.RenlaZa.Business.Venda.CalcularValorTotalItem(itemPreVenda.Quantidade, itemPreVenda.PrecoEspecial, Sistema.VerificarNecessidadeArredondarValorTotalItem(TiposEntidadeItemVenda.ItemProduto, itemPreVenda.Produto.ProdutoNivel1.AditivoReagente));
             }
             else
-                itemPreVenda.ValorTotal = Venda.CalcularValorTotalItem(itemPreVenda.Quantidade, itemPreVenda.PrecoUnitario, Sistema.VerificarNecessidadeArredondarValorTotalItem(TiposEntidadeItemVenda.ItemProduto, itemPreVenda.Produto.ProdutoNivel1.AditivoReagente));
+                itemPreVenda.ValorTotal = Melnorel.RenlaZa.Business.Venda.CalcularValorTotalItem(itemPreVenda.Quantidade, itemPreVenda.PrecoUnitario, Sistema.VerificarNecessidadeArredondarValorTotalItem(TiposEntidadeItemVenda.ItemProduto, itemPreVenda.Produto.ProdutoNivel1.AditivoReagente));
 
             return itemPreVenda;
         }
@@ -649,10 +657,10 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                 itemPreVenda.TipoDescontoAcrescimoNumerico = (short)tipoDescontoAcrescimoEspecial;
                 itemPreVenda.PrecoEspecial = precoEspecial;
 
-                itemPreVenda.ValorTotal = Venda.CalcularValorTotalItem(itemPreVenda.Quantidade, itemPreVenda.PrecoEspecial, Sistema.VerificarNecessidadeArredondarValorTotalItem(TiposEntidadeItemVenda.ItemPendenteBomba, false));
+                itemPreVenda.ValorTotal = Melnorel.RenlaZa.Business.Venda.CalcularValorTotalItem(itemPreVenda.Quantidade, itemPreVenda.PrecoEspecial, Sistema.VerificarNecessidadeArredondarValorTotalItem(TiposEntidadeItemVenda.ItemPendenteBomba, false));
             }
             else
-                itemPreVenda.ValorTotal = Venda.CalcularValorTotalItem(itemPreVenda.Quantidade, itemPreVenda.PrecoUnitario, Sistema.VerificarNecessidadeArredondarValorTotalItem(TiposEntidadeItemVenda.ItemPendenteBomba, false));
+                itemPreVenda.ValorTotal = Melnorel.RenlaZa.Business.Venda.CalcularValorTotalItem(itemPreVenda.Quantidade, itemPreVenda.PrecoUnitario, Sistema.VerificarNecessidadeArredondarValorTotalItem(TiposEntidadeItemVenda.ItemPendenteBomba, false));
 
             return itemPreVenda;
         }
@@ -779,7 +787,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             // Takes the first card identified for the transaction, or null when there is none; no
             // card-selection setting is consulted.
             Cartao cartao = null;
-            IList<Cartao> possiveisCartoesVendaTEF = Cartao.IdentificarCartaoUtilizadoTEFPOSWiFi(null, null, transacaoDTEF, transacaoAuttar);
+            IList<Cartao> possiveisCartoesVendaTEF = Melnorel.RenlaZa.Business.Cartao.IdentificarCartaoUtilizadoTEFPOSWiFi(null, null, transacaoDTEF, transacaoAuttar);
             if (!Util.IsNullOrEmpty(possiveisCartoesVendaTEF))
                 cartao = possiveisCartoesVendaTEF.FirstOrDefault();
             return cartao;

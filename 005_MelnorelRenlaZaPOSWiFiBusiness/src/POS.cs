@@ -9,12 +9,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Melnorel.RenlaZa.AMS.Business.Model;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.DAOs;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.Helpers;
-using Melnorel.RenlaZa.TEF;
 using System.IO;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business

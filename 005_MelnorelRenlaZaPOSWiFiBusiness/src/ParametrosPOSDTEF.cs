@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using System;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Business.APIs.PayGo;
 using Melnorel.RenlaZa.SAT;
 using Melnorel.RenlaZa.POSWiFi.Business;
 

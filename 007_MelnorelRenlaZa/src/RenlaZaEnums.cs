@@ -110,7 +110,52 @@ namespace Melnorel.RenlaZa
         PRODUTO_FROTA_TEF = 105,
         INFORMACAO = 106,
         DataLake = 107,
-        ConsultaURLsDataLake = 108
+        ConsultaURLsDataLake = 108,
+        GerenciadorFilas = 109,
+        // Grafias do POS WiFi (005) para os mesmos logs
+        SmartPOS = SmartPos,
+        Evento = Eventos,
+        Transacao = 110,
+        Supervisor = 111,
+        GetNet = 112,
+        LogImportacao = 113,
+        Controle = 114,
+        Funcional = 115,
+        Warning = 116,
+        Emergencia = 117,
+        ErroDependencia = 118,
+        LOG_ALERTA = 119,
+        Pdv = 120,
+        TipoConsole = 121,
+        // log da replicação (020)
+        ReplicadorNFPaulista = 122,
+        ReplicacaoPDV = 123,
+        DIAGNOSTICOS = 124,
+        EncerranteBico = 125,
+        Captura = 126,
+        NotaFiscal = 127,
+        InformacaoDepuracao = 128,
+        // interface do PDV (014)
+        Erros = Erro,
+        Interacao = 129,
+        AutoatendimentoPagamentos = 130,
+        ChamadoMetodoEnvioImpressao = 131,
+        Caixa = 132,
+        AplicativoPrincipal = 133,
+        PdvSat = 134,
+        Liberacao = 135,
+        InicializacaoSistema = 136,
+        Info = 137,
+        EcfSat = 138,
+        Acesso = 139,
+        Depuracao = 140,
+        WARN = 141,
+        Operacoes_Sac = 142,
+        Identificacao = 143,
+        ErroPDV = 144,
+        Consultas = 145,
+        ConsultaRequisicoesRemotas = 146,
+        ConfiguracaoGerenciadorFilas = 147
     }
 
     public enum TiposLogComunicacao
@@ -130,7 +175,8 @@ namespace Melnorel.RenlaZa
         ECFNET = 12,
         MIDe = 13,
         NFCe = 14,
-        BloquearValoresLog = 15
+        BloquearValoresLog = 15,
+        REST = 16
     }
 
     /// <summary>
@@ -150,6 +196,10 @@ namespace Melnorel.RenlaZa
         Centralizado = 512,
         TamanhoFonteGrandeNegrito = Negrito | Expandido,
         TamanhoFonteMedioNegrito = Negrito | AlturaDupla,
-        NegritoSublinhado = Negrito | Sublinhado
+        NegritoSublinhado = Negrito | Sublinhado,
+        // usados pelo POS WiFi (005)
+        Comprimida = Comprimido,
+        SemFormatacao = 0,
+        ImpressaoPOS = 1024
     }
 }

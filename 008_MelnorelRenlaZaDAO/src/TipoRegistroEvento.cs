@@ -7,6 +7,7 @@ namespace Melnorel.RenlaZa.DAO
     {
         Informacao,
         Aviso,
-        Erro
+        Erro,
+        Excecao
     }
 }

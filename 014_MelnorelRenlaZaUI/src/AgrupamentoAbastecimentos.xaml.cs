@@ -16,9 +16,15 @@ using System.Windows.Input;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
+using Combustivel = Melnorel.RenlaZa.Data.Combustivel;
+using Funcionario = Melnorel.RenlaZa.Data.Funcionario;
+using Pessoa = Melnorel.RenlaZa.Data.Pessoa;
+using Produto = Melnorel.RenlaZa.Data.Produto;
+using Venda = Melnorel.RenlaZa.Data.Venda;
 
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
     /// <summary>
     /// Janela para agrupamento de abastecimentos pendentes com base no bico informado.
     /// </summary>
@@ -164,7 +170,7 @@ namespace Melnorel.RenlaZa.UI
             {
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Os abastecimentos selecionados devem ser do mesmo bico, combustível, cliente, funcionário, e com o mesmo preço unitário.", TiposMensagem.Informacao);
                 telaAgrupamentoAbastecimentoPendente.CampoPesquisaBico.SetFocus();
-                Venda.DesfazerReservaAbastecimentoParaVenda(listaAbastecimentosPendentesSelecionados);
+                Business.Venda.DesfazerReservaAbastecimentoParaVenda(listaAbastecimentosPendentesSelecionados);
                 return;
             }
 
@@ -175,7 +181,7 @@ namespace Melnorel.RenlaZa.UI
                 // so it is released.
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("É necessário selecionar dois ou mais abastecimentos pendentes", TiposMensagem.Informacao);
                 telaAgrupamentoAbastecimentoPendente.CampoPesquisaBico.SetFocus();
-                Venda.DesfazerReservaAbastecimentoParaVenda(listaAbastecimentosPendentesSelecionados);
+                Business.Venda.DesfazerReservaAbastecimentoParaVenda(listaAbastecimentosPendentesSelecionados);
                 return;
             }
 
@@ -226,7 +232,7 @@ namespace Melnorel.RenlaZa.UI
                 abastecimento.NaoAtualizarUltimoEncerrante = true;
 
                 //Calcula a quantidade com base específica caso seja agrupado a quantidade.
-                abastecimento.Quantidade = PDV.CalcularQuantidadeUsandoTruncamentoValores(abastecimento.ValorTotal, abastecimento.PrecoUnitario);
+                abastecimento.Quantidade = Business.PDV.CalcularQuantidadeUsandoTruncamentoValores(abastecimento.ValorTotal, abastecimento.PrecoUnitario);
 
                 //Prepara o abastecimento novo
                 Abastecimento.PrepararAbastecimentoPendenteParaBaixa(abastecimento);
@@ -294,7 +300,7 @@ namespace Melnorel.RenlaZa.UI
             // picked records are released.
             if (listaAbastecimentosPendentesSelecionados != null && listaAbastecimentosPendentesSelecionados.Count > 0)
             {
-                Venda.DesfazerReservaAbastecimentoParaVenda(listaAbastecimentosPendentesSelecionados);
+                Business.Venda.DesfazerReservaAbastecimentoParaVenda(listaAbastecimentosPendentesSelecionados);
             }
         }
 

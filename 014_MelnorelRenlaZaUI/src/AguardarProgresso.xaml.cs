@@ -235,7 +235,7 @@ namespace Melnorel.RenlaZa.UI
             bool iniciadaExecucao = false;
 
             if (Sistema.GerarLogsAdicionais)
-                Util.GerarLog(TiposLog.interno, "AguardarProgresso: Apresentando tela - início (MSG: " + msg + ")");
+                Util.GerarLog(TiposLog.Interno, "AguardarProgresso: Apresentando tela - início (MSG: " + msg + ")");
 
             // Re-checks for null under its own lock, so a thread that finds an instance already
             // present exits without showing anything.
@@ -252,39 +252,39 @@ namespace Melnorel.RenlaZa.UI
                     iniciadaExecucao = true;
 
                     if (Sistema.GerarLogsAdicionais)
-                        Util.GerarLog(TiposLog.interno, "AguardarProgresso: (MSG: " + msg + ") - Criou instância janela");
+                        Util.GerarLog(TiposLog.Interno, "AguardarProgresso: (MSG: " + msg + ") - Criou instância janela");
                 }
             }
 
             if (iniciadaExecucao)
             {
                 if (Sistema.GerarLogsAdicionais)
-                    Util.GerarLog(TiposLog.interno, "AguardarProgresso: (MSG: " + msg + ") - CP 1");
+                    Util.GerarLog(TiposLog.Interno, "AguardarProgresso: (MSG: " + msg + ") - CP 1");
 
                 // Topmost keeps the wait window above the application's other windows.
                 AguardarProgresso.aguardarProgresso.Topmost = true;
                 if (Sistema.GerarLogsAdicionais)
-                    Util.GerarLog(TiposLog.interno, "AguardarProgresso: (MSG: " + msg + ") - CP 2");
+                    Util.GerarLog(TiposLog.Interno, "AguardarProgresso: (MSG: " + msg + ") - CP 2");
 
                 AguardarProgresso.aguardarProgresso.Show();
                 if (Sistema.GerarLogsAdicionais)
-                    Util.GerarLog(TiposLog.interno, "AguardarProgresso: (MSG: " + msg + ") - CP 3");
+                    Util.GerarLog(TiposLog.Interno, "AguardarProgresso: (MSG: " + msg + ") - CP 3");
                 // Blocks this thread while it processes the window's messages; it returns only
                 // when Ocultar calls InvokeShutdown, and only then do the closing log lines run.
                 Dispatcher.Run();
 
                 if (Sistema.GerarLogsAdicionais)
-                    Util.GerarLog(TiposLog.interno, "AguardarProgresso: (MSG: " + msg + ") - CP 4");
+                    Util.GerarLog(TiposLog.Interno, "AguardarProgresso: (MSG: " + msg + ") - CP 4");
             }
             else
             {
                 // Another thread already owns a window, so this thread simply ends.
                 if (Sistema.GerarLogsAdicionais)
-                    Util.GerarLog(TiposLog.interno, "AguardarProgresso: tela já existente (MSG: " + msg + ")");
+                    Util.GerarLog(TiposLog.Interno, "AguardarProgresso: tela já existente (MSG: " + msg + ")");
             }
 
             if (Sistema.GerarLogsAdicionais)
-                Util.GerarLog(TiposLog.interno, "AguardarProgresso: Apresentando tela - fim (MSG: " + msg + ")");
+                Util.GerarLog(TiposLog.Interno, "AguardarProgresso: Apresentando tela - fim (MSG: " + msg + ")");
         }
 
         /// <summary>
@@ -316,7 +316,7 @@ namespace Melnorel.RenlaZa.UI
                 {
                     contador++;
                     if (Sistema.GerarLogsAdicionais)
-                        Util.GerarLog(TiposLog.interno, "AguardarProgresso: Encontrou NULL no método Ocultar() - Tentativa " + contador.ToString());
+                        Util.GerarLog(TiposLog.Interno, "AguardarProgresso: Encontrou NULL no método Ocultar() - Tentativa " + contador.ToString());
                     Thread.Sleep(5);
                 }
 
@@ -336,7 +336,7 @@ namespace Melnorel.RenlaZa.UI
                                     catch (Exception e)
                                     {
                                         if (Sistema.GerarLogsAdicionais)
-                                            Util.GerarLog(TiposLog.interno, "AguardarProgresso: Exception no método Ocultar(): " + Util.GetExceptionDetails(e));
+                                            Util.GerarLog(TiposLog.Interno, "AguardarProgresso: Exception no método Ocultar(): " + Util.GetExceptionDetails(e));
                                     }
                                 }
                             ), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
@@ -353,7 +353,7 @@ namespace Melnorel.RenlaZa.UI
                 else
                 {
                     if (Sistema.GerarLogsAdicionais)
-                        Util.GerarLog(TiposLog.interno, "AguardarProgresso: Encontrou NULL no método Ocultar() - Tentativa final");
+                        Util.GerarLog(TiposLog.Interno, "AguardarProgresso: Encontrou NULL no método Ocultar() - Tentativa final");
                 }
 
                 // Cleared on both paths, so the next Exibir always creates a fresh window and

@@ -62,7 +62,7 @@ namespace Melnorel.RenlaZa.UI
         /// </summary>
         List<TiposTelaAssistenteConfiguracaoGerenciadorTarefas> telas = null;
         int indiceTipoTelaAtual = 0;
-        TiposTelaAssistenteConfiguracaoGerenciadorTarefas tipoTelaAtual = TiposTelaAssistenteConfiguracaoGerenciadorTarefas.ConfiguracoesBancoDados;
+        TiposTelaAssistenteConfiguracaoGerenciadorTarefas tipoTelaAtual = TiposTelaAssistenteConfiguracaoGerenciadorTarefas.ConfiguracaoBancosDados;
         /// <summary>
         /// Position inside filasImpressao of the queue shown on the non-fiscal screen. Moving to
         /// another screen type leaves it unchanged, so going Back from the SAT screen returns to
@@ -87,9 +87,9 @@ namespace Melnorel.RenlaZa.UI
             // Monta lista de telas que o assistente deve apresentar:
             this.telas = new List<TiposTelaAssistenteConfiguracaoGerenciadorTarefas>()
             {
-                TiposTelaAssistenteConfiguracaoGerenciadorTarefas.ConfiguracoesBancoDados,
-                TiposTelaAssistenteConfiguracaoGerenciadorTarefas.FilasImpressao,
-                TiposTelaAssistenteConfiguracaoGerenciadorTarefas.NaoFiscal,
+                TiposTelaAssistenteConfiguracaoGerenciadorTarefas.ConfiguracaoBancosDados,
+                TiposTelaAssistenteConfiguracaoGerenciadorTarefas.SelecaoFilasImpressao,
+                TiposTelaAssistenteConfiguracaoGerenciadorTarefas.RoteamentoFilaImpressao,
             };
 
             // SAT is deliberately absent from the initial list; the database commit appends it
@@ -107,7 +107,7 @@ namespace Melnorel.RenlaZa.UI
             {
                 // On the non-fiscal screen, Back moves to the previous queue. Only at queue 0 does
                 // it leave for the previous screen type.
-                if ((tipoTelaAtual == TiposTelaAssistenteConfiguracaoGerenciadorTarefas.NaoFiscal) &&
+                if ((tipoTelaAtual == TiposTelaAssistenteConfiguracaoGerenciadorTarefas.RoteamentoFilaImpressao) &&
                     (this.indiceFilaImpressaoSendoConfigurada > 0))
                     this.indiceFilaImpressaoSendoConfigurada--;
                 else
@@ -130,7 +130,7 @@ namespace Melnorel.RenlaZa.UI
                 // Stays on the non-fiscal screen while queues remain after the current one.
                 // Otherwise it moves to the next screen type, and prepararTela may then skip it or
                 // save.
-                if ((tipoTelaAtual == TiposTelaAssistenteConfiguracaoGerenciadorTarefas.NaoFiscal) &&
+                if ((tipoTelaAtual == TiposTelaAssistenteConfiguracaoGerenciadorTarefas.RoteamentoFilaImpressao) &&
                     (!Util.IsNullOrEmpty(this.filasImpressao)) &&
                     (this.indiceFilaImpressaoSendoConfigurada < this.filasImpressao.Count - 1))
                     this.indiceFilaImpressaoSendoConfigurada++;
@@ -144,7 +144,7 @@ namespace Melnorel.RenlaZa.UI
         /// </summary>
         private bool efetivarConfiguracoesTelaAtual()
         {
-            if (tipoTelaAtual == TiposTelaAssistenteConfiguracaoGerenciadorTarefas.ConfiguracoesBancoDados)
+            if (tipoTelaAtual == TiposTelaAssistenteConfiguracaoGerenciadorTarefas.ConfiguracaoBancosDados)
             {
                 // Efetiva configurações da tela de configuração do banco de dados
                 if (!telaAssistenteConfiguracaoGerenciadorTarefas.ValidarConexoesBancosDados())
@@ -193,7 +193,7 @@ namespace Melnorel.RenlaZa.UI
                         return false;
 
                     // Montar configurações específicas de acordo com os papéis e permissões dos usuários:
-                    if (!telas.Contains(TiposTelaAssistenteConfiguracaoGerenciadorTarefas.SAT))
+                    if (!telas.Contains(TiposTelaAssistenteConfiguracaoGerenciadorTarefas.ConfiguracaoFilaSAT))
                     {
                         // The registry is loaded only for this check and unloaded right after, so
                         // the fiscal permission is evaluated against the certificate data of the
@@ -202,7 +202,7 @@ namespace Melnorel.RenlaZa.UI
                         Sistema.Registro.CarregarDadosCertificado(Registro.ObterRegistroBancoDados(conexaoBanco.Sessao));
                         Fiscal.CarregarInformacoesAplicativo();
                         if (Fiscal.VerificarPermissaoGeracaoDocumentoFiscal(Data.Enum.TiposDocumentoFiscal.CupomFiscal))
-                            telas.Add(TiposTelaAssistenteConfiguracaoGerenciadorTarefas.SAT);
+                            telas.Add(TiposTelaAssistenteConfiguracaoGerenciadorTarefas.ConfiguracaoFilaSAT);
                         // Descarregar dados do registro utilizado para carregamento de informações do sistema:
                         Sistema.DescarregarRegistro();
                     }
@@ -231,7 +231,7 @@ namespace Melnorel.RenlaZa.UI
                             roteamentosImpressao.Add(fila.Id, null);
                     }
 
-                    if (telas.Contains(TiposTelaAssistenteConfiguracaoGerenciadorTarefas.SAT))
+                    if (telas.Contains(TiposTelaAssistenteConfiguracaoGerenciadorTarefas.ConfiguracaoFilaSAT))
                     {
                         Data.CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Recuperando filas de comandos SAT");
                         obterFilasSATCadastradas(conexaoBanco.Sessao);
@@ -243,7 +243,7 @@ namespace Melnorel.RenlaZa.UI
                 // and the non-fiscal screen.
                 if (todasFilasImpressaoEncontradasBDs.Count == 0)
                 {
-                    if (telas.Contains(TiposTelaAssistenteConfiguracaoGerenciadorTarefas.SAT))
+                    if (telas.Contains(TiposTelaAssistenteConfiguracaoGerenciadorTarefas.ConfiguracaoFilaSAT))
                     {
                         Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(
                             "Não existem filas de impressão cadastradas no(s) banco(s) de dados informados.\r\nProsseguindo diretamente para a configuração da fila de envio de comandos para o equipamento SAT.",
@@ -258,13 +258,13 @@ namespace Melnorel.RenlaZa.UI
                     }
                 }
             }
-            else if (tipoTelaAtual == TiposTelaAssistenteConfiguracaoGerenciadorTarefas.FilasImpressao)
+            else if (tipoTelaAtual == TiposTelaAssistenteConfiguracaoGerenciadorTarefas.SelecaoFilasImpressao)
             {
                 // Efetiva configurações da tela de seleção das filas de impressão que serão gerenciadas por este computador:
                 telaAssistenteConfiguracaoGerenciadorTarefas.EfetivarSelecaoFilasImpressao();
                 // An empty selection is allowed only when the SAT screen follows, because then the
                 // non-fiscal screens are skipped and the SAT queue can still be configured.
-                if (Util.IsNullOrEmpty(telaAssistenteConfiguracaoGerenciadorTarefas.FilasImpressaoSelecionadas) && !telas.Contains(TiposTelaAssistenteConfiguracaoGerenciadorTarefas.SAT))
+                if (Util.IsNullOrEmpty(telaAssistenteConfiguracaoGerenciadorTarefas.FilasImpressaoSelecionadas) && !telas.Contains(TiposTelaAssistenteConfiguracaoGerenciadorTarefas.ConfiguracaoFilaSAT))
                 {
                     Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(
                         "Selecione ao menos uma fila de impressão para ser monitorada por este gerenciador",
@@ -277,7 +277,7 @@ namespace Melnorel.RenlaZa.UI
                 foreach (var fila in telaAssistenteConfiguracaoGerenciadorTarefas.FilasImpressaoSelecionadas)
                     filasImpressao.Add(fila.Id, fila);
             }
-            else if (tipoTelaAtual == TiposTelaAssistenteConfiguracaoGerenciadorTarefas.NaoFiscal)
+            else if (tipoTelaAtual == TiposTelaAssistenteConfiguracaoGerenciadorTarefas.RoteamentoFilaImpressao)
             {
                 // Efetiva configurações da tela de conexão com a impressora
                 if (!this.telaAssistenteConfiguracaoGerenciadorTarefas.ValidarRoteamentoImpressora(this.roteamentosImpressao.Values.ToList()))
@@ -303,7 +303,7 @@ namespace Melnorel.RenlaZa.UI
                 roteamentoImpressoraSelecionada.ConfiguracaoConfirmada = true;
                 this.roteamentosImpressao[roteamentoImpressoraSelecionada.IdFila] = roteamentoImpressoraSelecionada;
             }
-            else if (tipoTelaAtual == TiposTelaAssistenteConfiguracaoGerenciadorTarefas.SAT)
+            else if (tipoTelaAtual == TiposTelaAssistenteConfiguracaoGerenciadorTarefas.ConfiguracaoFilaSAT)
             {
                 // Efetiva configurações da tela de configuração da fila para envio de comandos SAT
                 if (!telaAssistenteConfiguracaoGerenciadorTarefas.ValidarRoteamentoFilaSAT(todasFilasComandosSATEncontradasBDs))
@@ -391,12 +391,12 @@ namespace Melnorel.RenlaZa.UI
                 return true;
             }
             tipoTelaAtual = telas[indiceTipoTelaAtual];
-            if (tipoTelaAtual == TiposTelaAssistenteConfiguracaoGerenciadorTarefas.ConfiguracoesBancoDados)
+            if (tipoTelaAtual == TiposTelaAssistenteConfiguracaoGerenciadorTarefas.ConfiguracaoBancosDados)
             {
                 telaAssistenteConfiguracaoGerenciadorTarefas.PrepararTela(this.conexoesBancoDados);
                 return true;
             }
-            else if (tipoTelaAtual == TiposTelaAssistenteConfiguracaoGerenciadorTarefas.FilasImpressao)
+            else if (tipoTelaAtual == TiposTelaAssistenteConfiguracaoGerenciadorTarefas.SelecaoFilasImpressao)
             {
                 // Skipped when no print queues were found, which happens only when the SAT screen
                 // follows.
@@ -417,7 +417,7 @@ namespace Melnorel.RenlaZa.UI
                 telaAssistenteConfiguracaoGerenciadorTarefas.PrepararTela(this.filasImpressao, this.roteamentosImpressao);
                 return true;
             }
-            else if (tipoTelaAtual == TiposTelaAssistenteConfiguracaoGerenciadorTarefas.NaoFiscal)
+            else if (tipoTelaAtual == TiposTelaAssistenteConfiguracaoGerenciadorTarefas.RoteamentoFilaImpressao)
             {
                 if (Util.IsNullOrEmpty(this.filasImpressao))
                     return false;
@@ -427,7 +427,7 @@ namespace Melnorel.RenlaZa.UI
                 telaAssistenteConfiguracaoGerenciadorTarefas.PrepararTela(filaImpressao, this.roteamentosImpressao[filaImpressao.Id], verificarUltimaTela());
                 return true;
             }
-            else if (tipoTelaAtual == TiposTelaAssistenteConfiguracaoGerenciadorTarefas.SAT)
+            else if (tipoTelaAtual == TiposTelaAssistenteConfiguracaoGerenciadorTarefas.ConfiguracaoFilaSAT)
             {
                 // The last argument tells the screen whether Next will finish the wizard.
                 telaAssistenteConfiguracaoGerenciadorTarefas.PrepararTela(this.roteamentoFilaSAT, this.obterFilasSATNaoGerenciadas(this.todasFilasComandosSATEncontradasBDs), verificarUltimaTela());

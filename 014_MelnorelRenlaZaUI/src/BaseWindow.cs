@@ -7,7 +7,6 @@
  * check asks for it, the content is wrapped once with a MensagemMenuFiscalNaoAcessivel below it.
  */
 using System;
-using Melnorel.RenlaZa.UI.Controls;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -18,6 +18,7 @@ using CondicaoPagamento = Melnorel.RenlaZa.Data.CondicaoPagamento;
 
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
     public partial class CadastroCondicoesPagamentoCheque : UserControl
     {
         /// <summary>

@@ -19,9 +19,12 @@ using System.Windows.Input;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
+using Pessoa = Melnorel.RenlaZa.Data.Pessoa;
+using Veiculo = Melnorel.RenlaZa.Data.Veiculo;
 
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
     /// <summary>
     /// Interaction logic for CadastroFichaPreConta.xaml
     /// </summary>

@@ -8,6 +8,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Iesi.Collections.Generic;
+using Usuario = Melnorel.RenlaZa.Data.Usuario;
+using FormaPagamento = Melnorel.RenlaZa.Data.FormaPagamento;
 
 namespace Melnorel.RenlaZa.UI
 {
@@ -101,7 +103,7 @@ namespace Melnorel.RenlaZa.UI
     {
       if (Util.IsNullOrEmpty(CacheDados.FormasPagamentoPadrao))
       {
-        FormaPagamento.DefinirFormasPagamentoPadrao();
+        Business.FormaPagamento.DefinirFormasPagamentoPadrao();
         if (Util.IsNullOrEmpty(CacheDados.FormasPagamentoPadrao))
           return;
       }
@@ -114,12 +116,12 @@ namespace Melnorel.RenlaZa.UI
       formasPgtoPermitidasUsuario = new List<PermissaoUsuarioOperacao>();
       if (Util.IsNullOrEmpty(CacheDados.FormasPagamentoPadrao))
       {
-        FormaPagamento.DefinirFormasPagamentoPadrao();
+        Business.FormaPagamento.DefinirFormasPagamentoPadrao();
         if(Util.IsNullOrEmpty(CacheDados.FormasPagamentoPadrao))
           return;
       }
 
-      formasPgtoPermitidasUsuario = Usuario.RecuperarFormasPagamentoPermitidas(usuario);
+      formasPgtoPermitidasUsuario = Business.Usuario.RecuperarFormasPagamentoPermitidas(usuario);
 
       foreach (CheckBox chk in telaCadastroUsuario.ListBoxFormasPagamento.Items)
       {
@@ -286,9 +288,9 @@ namespace Melnorel.RenlaZa.UI
         .Select(p => p.PermissaoAcesso)
         .ToList());
       if (grupo.Id == 0)
-        Usuario.IncluirGrupo(grupo);
+        Business.Usuario.IncluirGrupo(grupo);
       else
-        Usuario.AlterarGrupo(grupo);
+        Business.Usuario.AlterarGrupo(grupo);
     }
 
     private void carregarUsuario()
@@ -333,9 +335,9 @@ namespace Melnorel.RenlaZa.UI
           lst.Add(c.Tag as FormaPagamentoPadrao);
       }
       if (usuario.Id == 0)
-        Usuario.Incluir(usuario, lst);
+        Business.Usuario.Incluir(usuario, lst);
       else
-        Usuario.Alterar(usuario, lst);
+        Business.Usuario.Alterar(usuario, lst);
     }
 
     private void limparCampos(bool limparSearchTextBox)
@@ -369,7 +371,7 @@ namespace Melnorel.RenlaZa.UI
       if (tipo == Tipo.Usuario)
       {
         List<Usuario> usuarios = new List<Usuario>();
-        usuarios.AddRange(Usuario.RecuperarUsuariosPorLogin(texto).ToList());
+        usuarios.AddRange(Business.Usuario.RecuperarUsuariosPorLogin(texto).ToList());
         if (!Util.IsNullOrEmpty(usuarios))
         {
           try
@@ -391,7 +393,7 @@ namespace Melnorel.RenlaZa.UI
       else if (tipo == Tipo.Grupo)
       {
         List<Grupo> grupos = new List<Grupo>();
-        grupos.AddRange(Usuario.RecuperarGruposPorLogin(texto).ToList());
+        grupos.AddRange(Business.Usuario.RecuperarGruposPorLogin(texto).ToList());
         if (!Util.IsNullOrEmpty(grupos))
         {
           colunas.Add(new ColunaResultadoPesquisa(
@@ -406,13 +408,13 @@ namespace Melnorel.RenlaZa.UI
       {
         if (tipo == Tipo.Usuario)
         {
-          usuario = Usuario.Recuperar(((Usuario)pesquisa.ItemSelecionado).Id);
+          usuario = Business.Usuario.Recuperar(((Usuario)pesquisa.ItemSelecionado).Id);
           carregarUsuario();
         }
         else
           if (tipo == Tipo.Grupo)
           {
-            grupo = Usuario.RecuperarGrupo(((Grupo)pesquisa.ItemSelecionado).Id);
+            grupo = Business.Usuario.RecuperarGrupo(((Grupo)pesquisa.ItemSelecionado).Id);
             carregarGrupo();
           }
 
@@ -498,9 +500,9 @@ namespace Melnorel.RenlaZa.UI
       grupo = tipo == Tipo.Grupo ? new Grupo() : null;
       bool existe = false;
       if (tipo == Tipo.Usuario)
-        existe = Usuario.VerificarSeUsuarioExiste(telaCadastroUsuario.SearchTextBox.Text);
+        existe = Business.Usuario.VerificarSeUsuarioExiste(telaCadastroUsuario.SearchTextBox.Text);
       else
-        existe = Usuario.VerificarSeGrupoExiste(telaCadastroUsuario.SearchTextBox.Text);
+        existe = Business.Usuario.VerificarSeGrupoExiste(telaCadastroUsuario.SearchTextBox.Text);
       if (existe)
       {
         MessageBox.Show(String.Format("Atenção! O {0} informado já existe.", tipo == Tipo.Usuario ? "Login" : "Nome"),
@@ -529,12 +531,12 @@ namespace Melnorel.RenlaZa.UI
           if (Util.IsNullOrTrimEmpty(telaCadastroUsuario.Papel))
             mensagens.Add("O Papel do Usuário deve ser informado corretamente.");
 
-          if (usuario.Id == 0 && (Usuario.RecuperarPorLogin(telaCadastroUsuario.SearchTextBox.Text) != null))
+          if (usuario.Id == 0 && (Business.Usuario.RecuperarPorLogin(telaCadastroUsuario.SearchTextBox.Text) != null))
             mensagens.Add("O Login informado já existe.");
         }
         else
         {
-          if (grupo.Id == 0 && (Usuario.PesquisarGrupoPorNome(telaCadastroUsuario.SearchTextBox.Text) != null))
+          if (grupo.Id == 0 && (Business.Usuario.PesquisarGrupoPorNome(telaCadastroUsuario.SearchTextBox.Text) != null))
             mensagens.Add("O Nome informado já existe.");
         }
         if (mensagens.Count == 0)
@@ -597,13 +599,13 @@ namespace Melnorel.RenlaZa.UI
             }
             string mensagem = string.Empty;
 
-            if (!Usuario.VerificarPossibilidadeExcluirUsuario(usuario, out mensagem))
+            if (!Business.Usuario.VerificarPossibilidadeExcluirUsuario(usuario, out mensagem))
             {
               MessageBox.Show(mensagem,
                 headerTitulo.Header.ToString(), MessageBoxButton.OK, MessageBoxImage.Information);
               return;
             }
-            Usuario.Excluir(usuario);
+            Business.Usuario.Excluir(usuario);
             telaCadastroUsuario.ModoPesquisa();
             limparCampos(true);
           }
@@ -617,7 +619,7 @@ namespace Melnorel.RenlaZa.UI
         {
           try
           {
-            Usuario.ExcluirGrupo(grupo);
+            Business.Usuario.ExcluirGrupo(grupo);
             telaCadastroUsuario.ModoPesquisa();
             limparCampos(true);
           }
@@ -675,7 +677,7 @@ namespace Melnorel.RenlaZa.UI
         .ToList());
       foreach (var grupoTela in hashGrupos.Values.Cast<GrupoViewModel>().Where(p => p.IsChecked ?? true).Select(p => p.Grupo).ToList())
       {
-        var grupo = Usuario.RecuperarGrupo(grupoTela.Id);
+        var grupo = Business.Usuario.RecuperarGrupo(grupoTela.Id);
         if (grupo != null)
           listaPermissoes.AddRange(grupo.Permissoes);
       }

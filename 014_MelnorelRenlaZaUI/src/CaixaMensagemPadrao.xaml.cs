@@ -10,7 +10,6 @@
  */
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.Entidades;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using System;
@@ -155,7 +154,7 @@ namespace Melnorel.RenlaZa.UI
 					} // if (botoes == BotoesMensagem.OK)
 
 					break;
-				case BotoesMensagem.Sim_Nao:
+				case BotoesMensagem.SimNao:
 					this.dockPanelBotoesOKCancelar.Visibility = Visibility.Collapsed;
 					this.dockPanelBotoesSimNao.Visibility = Visibility.Visible;
 					this.dockPanelBotoes123.Visibility = Visibility.Collapsed;

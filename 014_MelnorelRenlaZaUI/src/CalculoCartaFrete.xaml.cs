@@ -121,7 +121,7 @@ namespace Melnorel.RenlaZa.UI
                 // the selection unset.
                 RetornoComunicacaoUsuario retorno = CacheDados.ComunicacaoUsuario.ApresentarGridPesquisa("Clientes", listaColunasGrid, listaPesquisa, mensagem, 1, false, null, true, "dataGridRowStyleClientes");
 
-                if (retorno.Resultado == TiposRetornoComunicacaoUsuario.Ok)
+                if (retorno.Resultado == TiposRetornoComunicacaoUsuario.OK)
                 {
                     // The grid row is used only for its Id; the customer is loaded again through
                     // RecuperarPorId with true and passed through UnproxyTree as a Data.Cliente

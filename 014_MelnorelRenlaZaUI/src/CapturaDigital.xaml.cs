@@ -7,7 +7,6 @@
  */
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.UI.Controls;
 using System;
 using System.Linq;
 using System.ServiceProcess;

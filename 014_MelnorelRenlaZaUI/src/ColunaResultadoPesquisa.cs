@@ -25,7 +25,7 @@ namespace Melnorel.RenlaZa.UI
         {
         }
 
-        public ColunaResultadoPesquisa(string nomeFisico, string descricao, double largura, TiposCampoPesquisa tipo, string formato, bool pesquisa, bool exibirNaLista, HorizontalAlignment alinhamento) :
+        public ColunaResultadoPesquisa(string nomeFisico, string descricao, double largura, TiposCampoPesquisa tipo, string formato = null, bool pesquisa = true, bool exibirNaLista = true, HorizontalAlignment alinhamento = HorizontalAlignment.Left) :
             this(nomeFisico, descricao, largura, tipo, formato, pesquisa, exibirNaLista, alinhamento, -1)
         {
         }

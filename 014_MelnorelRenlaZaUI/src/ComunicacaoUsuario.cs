@@ -15,7 +15,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.APIs.CRMBonus;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.UI.Controls;
 using Melnorel.RenlaZa.UI.Pages;
 using Melnorel.RenlaZa.UI.Pages.CRMBonus;
 using NHibernate;
@@ -26,6 +25,14 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
+using Bico = Melnorel.RenlaZa.Data.Bico;
+using Caixa = Melnorel.RenlaZa.Data.Caixa;
+using Cheque = Melnorel.RenlaZa.Data.Cheque;
+using CondicaoPagamento = Melnorel.RenlaZa.Data.CondicaoPagamento;
+using Pagamento = Melnorel.RenlaZa.Data.Pagamento;
+using Usuario = Melnorel.RenlaZa.Data.Usuario;
+using Venda = Melnorel.RenlaZa.Data.Venda;
+using Servico = Melnorel.RenlaZa.Business.APIs.CRMBonus.Servico;
 
 namespace Melnorel.RenlaZa.UI
 {
@@ -294,7 +301,7 @@ namespace Melnorel.RenlaZa.UI
             }
 
             OcultarStatusProcessamento();
-            CaixaMensagemPadrao telaMensagem = new CaixaMensagemPadrao(texto, titulo, BotoesMensagem.OkCancelar, icon);
+            CaixaMensagemPadrao telaMensagem = new CaixaMensagemPadrao(texto, titulo, BotoesMensagem.OKCancelar, icon);
             telaMensagem.Owner = UIFunctions.ObterJanelaAtiva();
             telaMensagem.ShowActivated = true;
             telaMensagem.Topmost = true;
@@ -355,7 +362,7 @@ namespace Melnorel.RenlaZa.UI
                 Util.GerarLog(TiposLog.Interacao, "Apresentando mensagem 'OK': " + texto);
 
             OcultarStatusProcessamento();
-            CaixaMensagemPadrao telaMensagem = new CaixaMensagemPadrao(texto, titulo, BotoesMensagem.Ok, icon, false, null, fonte, mensagemDetalheTextoAlinhado);
+            CaixaMensagemPadrao telaMensagem = new CaixaMensagemPadrao(texto, titulo, BotoesMensagem.OK, icon, false, null, fonte, mensagemDetalheTextoAlinhado);
             telaMensagem.Owner = UIFunctions.ObterJanelaAtiva();
             telaMensagem.ShowActivated = true;
             telaMensagem.Topmost = true;
@@ -383,9 +390,9 @@ namespace Melnorel.RenlaZa.UI
             // can switch away while it is open, for example to a browser opened from the link.
             Window janelaAtiva = UIFunctions.ObterJanelaAtiva();
 
-            // BotoesMensagem.OkApenasEsc with the link and the true flag selects the
+            // BotoesMensagem.OKApenasESC with the link and the true flag selects the
             // read-confirmation layout of CaixaMensagemPadrao.
-            CaixaMensagemPadrao telaMensagem = new CaixaMensagemPadrao(texto, titulo, BotoesMensagem.OkApenasEsc, urlMaisInfo, true);
+            CaixaMensagemPadrao telaMensagem = new CaixaMensagemPadrao(texto, titulo, BotoesMensagem.OKApenasESC, urlMaisInfo, true);
             telaMensagem.Owner = janelaAtiva;
             telaMensagem.ShowActivated = true;
             telaMensagem.Topmost = false;
@@ -414,7 +421,7 @@ namespace Melnorel.RenlaZa.UI
 
             // A null complementary text becomes an empty string before reaching the window, so the
             // window always receives a string for that argument.
-            CaixaMensagemPadrao telaMensagem = new CaixaMensagemPadrao(texto, titulo, BotoesMensagem.OkApenasEsc, tipoMensagem, urlCliqueAqui, textoComplementarCliqueAqui == null ? string.Empty : textoComplementarCliqueAqui);
+            CaixaMensagemPadrao telaMensagem = new CaixaMensagemPadrao(texto, titulo, BotoesMensagem.OKApenasESC, tipoMensagem, urlCliqueAqui, textoComplementarCliqueAqui == null ? string.Empty : textoComplementarCliqueAqui);
             telaMensagem.Owner = janelaAtiva;
             telaMensagem.ShowActivated = true;
             telaMensagem.Topmost = false;
@@ -767,7 +774,7 @@ namespace Melnorel.RenlaZa.UI
 
         public RetornoComunicacaoUsuario ApresentarGridSelecao(string titulo, List<ColunaGridSelecao> colunas, IList listaObjetos, string textoInstrucao, string resourceRowStyle)
         {
-            return this.apresentarGrid(titulo, colunas, listaObjetos, textoInstrucao, true, BotoesMensagem.OkCancelar, false, null, resourceRowStyle, null, Key.None);
+            return this.apresentarGrid(titulo, colunas, listaObjetos, textoInstrucao, true, BotoesMensagem.OKCancelar, false, null, resourceRowStyle, null, Key.None);
         }
 
         public RetornoComunicacaoUsuario ApresentarGridSelecao(string titulo, List<ColunaGridSelecao> colunas, IList listaObjetos, string textoInstrucao, BotoesMensagem botoes)
@@ -777,7 +784,7 @@ namespace Melnorel.RenlaZa.UI
 
         public RetornoComunicacaoUsuario ApresentarGridSelecao(string titulo, List<ColunaGridSelecao> colunas, IList listaObjetos, string textoInstrucao, bool permitirMultiplaSelecao)
         {
-            return this.apresentarGrid(titulo, colunas, listaObjetos, textoInstrucao, true, BotoesMensagem.OkCancelar, permitirMultiplaSelecao, null, null, null, Key.None);
+            return this.apresentarGrid(titulo, colunas, listaObjetos, textoInstrucao, true, BotoesMensagem.OKCancelar, permitirMultiplaSelecao, null, null, null, Key.None);
         }
 
         public RetornoComunicacaoUsuario ApresentarGridSelecao(string titulo, List<ColunaGridSelecao> colunas, IList listaObjetos, string textoInstrucao, BotoesMensagem botoes, string resourceRowStyle)
@@ -791,10 +798,10 @@ namespace Melnorel.RenlaZa.UI
         /// </summary>
         public RetornoComunicacaoUsuario ApresentarGridInformativo(string titulo, List<ColunaGridSelecao> colunas, IList listaObjetos, string textoInstrucao)
         {
-            return this.apresentarGrid(titulo, colunas, listaObjetos, textoInstrucao, false, BotoesMensagem.Ok, false, null, null, null, Key.None);
+            return this.apresentarGrid(titulo, colunas, listaObjetos, textoInstrucao, false, BotoesMensagem.OK, false, null, null, null, Key.None);
         }
 
-        public RetornoComunicacaoUsuario ApresentarGridInformativo(string titulo, List<ColunaGridSelecao> colunas, IList listaObjetos, String textoInstrucao, bool permitirSelecao, DelegateMetodoBotao3TelaListagem metodoBotao3, BotoesMensagem botoes = BotoesMensagem.Ok)
+        public RetornoComunicacaoUsuario ApresentarGridInformativo(string titulo, List<ColunaGridSelecao> colunas, IList listaObjetos, String textoInstrucao, bool permitirSelecao, DelegateMetodoBotao3TelaListagem metodoBotao3, BotoesMensagem botoes = BotoesMensagem.OK)
         {
             return this.apresentarGrid(titulo, colunas, listaObjetos, textoInstrucao, permitirSelecao, botoes, false, metodoBotao3, null, null, Key.None);
         }
@@ -1072,7 +1079,7 @@ namespace Melnorel.RenlaZa.UI
                 Util.GerarLog(TiposLog.Interacao, "MENSAGEM: " + texto);
 
             OcultarStatusProcessamento();
-            CaixaMensagemPadrao telaMensagem = new CaixaMensagemPadrao(texto, titulo, BotoesMensagem.OkApenasEsc, icon);
+            CaixaMensagemPadrao telaMensagem = new CaixaMensagemPadrao(texto, titulo, BotoesMensagem.OKApenasESC, icon);
             telaMensagem.Owner = UIFunctions.ObterJanelaAtiva();
             telaMensagem.ShowActivated = true;
             telaMensagem.ShowDialog();
@@ -2251,7 +2258,7 @@ namespace Melnorel.RenlaZa.UI
 
             TransferenciaLocalEstoque telaTransferenciaLocalEstoque = new TransferenciaLocalEstoque();
             // tratarSaldoRemanescente picks between the counting mode and plain transfer mode.
-            telaTransferenciaLocalEstoque.ModoOperacaoTela = tratarSaldoRemanescente ? ModosOperacaoTelaTransferenciaEstoque.ContagemEstoqueSaldoRemanescente : ModosOperacaoTelaTransferenciaEstoque.TransferenciaEstoque;
+            telaTransferenciaLocalEstoque.ModoOperacaoTela = tratarSaldoRemanescente ? ModosOperacaoTelaTransferenciaEstoque.TransferenciaESaldoRemanescente : ModosOperacaoTelaTransferenciaEstoque.ApenasTransferencia;
             telaTransferenciaLocalEstoque.ProdutosLocalEstoqueCoberturaAtual = estoquesReferentesCoberturaAtual;
             telaTransferenciaLocalEstoque.TelaChamadaDuranteFechamentoCaixa = fechandoCaixa;
             telaTransferenciaLocalEstoque.Owner = UIFunctions.ObterJanelaAtiva();

@@ -19,6 +19,7 @@ using System.Windows.Shapes;
 using System.ServiceProcess;
 using Melnorel.RenlaZa.Business;
 using AMS.Profile;
+using TipoRegistroEvento = Melnorel.RenlaZa.DAO.TipoRegistroEvento;
 
 namespace Melnorel.RenlaZa.UI
 {

@@ -5,7 +5,6 @@
  * message is shown and the dialog closes with true; Cancel just closes with false.
  */
 using Melnorel.RenlaZa.Business;
-using Melnorel.RenlaZa.Business.Sistema;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using System.Collections.Generic;

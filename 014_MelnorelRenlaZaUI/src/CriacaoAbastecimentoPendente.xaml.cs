@@ -159,7 +159,7 @@ namespace Melnorel.RenlaZa.UI
             {
                 this.bicoSelecionado = (Bico)objetoSelecionado;
 
-                PrecoCombustivel precoVigente = null;
+                Data.PrecoCombustivel precoVigente = null;
                 string nomeCombustivelProduto = string.Empty;
 
                 // A nozzle's tank holds either a fuel or a product, and fuel is checked first. For
@@ -233,7 +233,7 @@ namespace Melnorel.RenlaZa.UI
             if (!this.validarCamposTela())
                 return;
 
-            if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Confirma a inclusão do abastecimento ?"))
+            if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Confirma a inclusão do abastecimento ?", TiposMensagem.Pergunta))
             {
                 AbastecimentoPendente abastecimentoPendente = new AbastecimentoPendente();
                 // The Id is drawn from the named sequence only after the cashier confirms;

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Input;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Business;
+using Pessoa = Melnorel.RenlaZa.Data.Pessoa;
 
 namespace Melnorel.RenlaZa.UI
 {

@@ -13,6 +13,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Business;
+using Funcionario = Melnorel.RenlaZa.Data.Funcionario;
 
 namespace Melnorel.RenlaZa.UI
 {

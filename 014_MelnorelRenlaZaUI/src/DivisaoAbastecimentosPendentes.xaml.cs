@@ -20,6 +20,7 @@ using Melnorel.RenlaZa.Data.Enum;
 
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
 	/// <summary>
 	/// Interaction logic for Divisao de Abastecimentos Pendentes
 	/// </summary>
@@ -121,7 +122,7 @@ namespace Melnorel.RenlaZa.UI
 				Boolean qtdeInvalida = false;
 				Double qtdeCalculada;
 
-				qtdeCalculada = PDV.CalcularQuantidadeUsandoTruncamentoValores(novoValor, abastecimentoPendente.PrecoUnitario);
+				qtdeCalculada = Business.PDV.CalcularQuantidadeUsandoTruncamentoValores(novoValor, abastecimentoPendente.PrecoUnitario);
 				
 				if (qtdeCalculada <= 0.003)
 					qtdeInvalida = true;
@@ -131,7 +132,7 @@ namespace Melnorel.RenlaZa.UI
 					// result always leaves the proposed second value on screen for the
 					// confirmation and for `dividirAbastecimento`.
 					this.calcularValorComplementoAbastecimento();
-					qtdeCalculada = PDV.CalcularQuantidadeUsandoTruncamentoValores(this.telaDivisaoAbastecimentoPendentes.TextBoxComplemento.Text.ToDouble(), abastecimentoPendente.PrecoUnitario);
+					qtdeCalculada = Business.PDV.CalcularQuantidadeUsandoTruncamentoValores(this.telaDivisaoAbastecimentoPendentes.TextBoxComplemento.Text.ToDouble(), abastecimentoPendente.PrecoUnitario);
 					if (qtdeCalculada <= 0.003)
 						qtdeInvalida = true;
 				}
@@ -311,7 +312,7 @@ namespace Melnorel.RenlaZa.UI
 				novoAbastecimento.PrecoUnitario = abastecimentoPendente.PrecoUnitario;
 				// Each part's litres are worked out from its own value and the original unit
 				// price, in the same way validation does.
-				novoAbastecimento.Quantidade = PDV.CalcularQuantidadeUsandoTruncamentoValores(novoAbastecimento.ValorTotal, novoAbastecimento.PrecoUnitario);
+				novoAbastecimento.Quantidade = Business.PDV.CalcularQuantidadeUsandoTruncamentoValores(novoAbastecimento.ValorTotal, novoAbastecimento.PrecoUnitario);
 
 				if (i == 1)
 				{

@@ -18,6 +18,8 @@ using System.Windows.Input;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data.Enum;
+using Caixa = Melnorel.RenlaZa.Data.Caixa;
+using Venda = Melnorel.RenlaZa.Data.Venda;
 
 namespace Melnorel.RenlaZa.UI
 {
@@ -167,7 +169,7 @@ namespace Melnorel.RenlaZa.UI
                                 item.ItemVenda.AbastecimentoAutomacao = abastecimentoAutomacao;
                             }
 
-                            ResultadoMetodo resultado = Venda.ImprimirCupomAutomatico(new List<ItemVendaResumido>() { item }, tipoVenda, Caixa);
+                            ResultadoMetodo resultado = Business.Venda.ImprimirCupomAutomatico(new List<ItemVendaResumido>() { item }, tipoVenda, Caixa);
                             // On failure, coupons already printed stay counted, pending fill-up
                             // reservations are released and the dialog closes with false; the
                             // message is shown only when the result carries one.
@@ -241,7 +243,7 @@ namespace Melnorel.RenlaZa.UI
 
                         // Each inner list is printed as one coupon; on failure any message is
                         // shown and the dialog closes with false.
-                        ResultadoMetodo resultado = Venda.ImprimirCupomAutomatico(itensVenda, tipoVenda, Caixa);
+                        ResultadoMetodo resultado = Business.Venda.ImprimirCupomAutomatico(itensVenda, tipoVenda, Caixa);
                         if (!resultado.Sucesso)
                         {
                             if (!resultado.Mensagem.IsNullOrEmpty())

@@ -14,6 +14,8 @@ using System.Linq;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Business;
+using Bico = Melnorel.RenlaZa.Data.Bico;
+using Venda = Melnorel.RenlaZa.Data.Venda;
 
 namespace Melnorel.RenlaZa.UI
 {
@@ -39,7 +41,7 @@ namespace Melnorel.RenlaZa.UI
             telaExclusaoAbastecimentoPendente.CampoPesquisaBico.eventoObjetoSelecionado += new CampoPesquisa.EventoObjetoSelecionado(CampoPesquisaBico_eventoObjetoSelecionado);
             // The search field resolves a typed code through Bico.RecuperarPorId and shows the
             // nozzle's Id and DescricaoCombustivel properties.
-            telaExclusaoAbastecimentoPendente.CampoPesquisaBico.MetodoPesquisa = new CampoPesquisa.DelegateMetodoPesquisa(Bico.RecuperarPorId);
+            telaExclusaoAbastecimentoPendente.CampoPesquisaBico.MetodoPesquisa = new CampoPesquisa.DelegateMetodoPesquisa(Business.Bico.RecuperarPorId);
             telaExclusaoAbastecimentoPendente.CampoPesquisaBico.NomePropriedadeCodigo = "Id";
             telaExclusaoAbastecimentoPendente.CampoPesquisaBico.NomePropriedadeDescricao = "DescricaoCombustivel";
             telaExclusaoAbastecimentoPendente.CampoPesquisaBico.MensagemObjetoNaoEncontrado = "Bico não encontrado.";
@@ -70,7 +72,7 @@ namespace Melnorel.RenlaZa.UI
             // Reservations are undone only for a selection still held; a deleted selection was
             // already set to null.
             if (abastecimentosPendentesSelecionados != null && abastecimentosPendentesSelecionados.Count > 0)
-                Venda.DesfazerReservaAbastecimentoParaVenda(abastecimentosPendentesSelecionados);
+                Business.Venda.DesfazerReservaAbastecimentoParaVenda(abastecimentosPendentesSelecionados);
 
             DialogResult = false;
             this.Close();
@@ -91,7 +93,7 @@ namespace Melnorel.RenlaZa.UI
         {
             // The nozzle list for this PDV is loaded only when the cache is still empty.
             if (CacheDados.ListaBicosDisponiveisParaVendaNestePDV == null)
-                Bico.CarregarListaBicosDisponiveisParaVendaNestePDV();
+                Business.Bico.CarregarListaBicosDisponiveisParaVendaNestePDV();
 
             List<AbastecimentoPendente> listaAbastecimentoPendente = null;
             ListagemAbastecimento telaListagemAbastecimento = new ListagemAbastecimento();
@@ -147,7 +149,7 @@ namespace Melnorel.RenlaZa.UI
                 else
                 {
                     // desfazer a reserva dos abastecimentos pendentes selecionados
-                    Venda.DesfazerReservaAbastecimentoParaVenda(abastecimentosPendentesSelecionados);
+                    Business.Venda.DesfazerReservaAbastecimentoParaVenda(abastecimentosPendentesSelecionados);
                 }
             }
             else
@@ -165,7 +167,7 @@ namespace Melnorel.RenlaZa.UI
         {
             CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Pesquisando bicos");            
             // Only nozzles not flagged BicoFora are offered in the search.
-            List<Bico> listaBicos = Bico.RecuperarTodos(true).Where(b => !b.BicoFora).ToList();
+            List<Bico> listaBicos = Business.Bico.RecuperarTodos(true).Where(b => !b.BicoFora).ToList();
 
             List<ColunaResultadoPesquisa> colunas = new List<ColunaResultadoPesquisa>();
             colunas.Clear();

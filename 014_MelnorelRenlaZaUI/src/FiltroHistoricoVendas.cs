@@ -14,6 +14,7 @@ using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using System.Windows.Controls;
 using Melnorel.RenlaZa.Business;
+using Pessoa = Melnorel.RenlaZa.Data.Pessoa;
 
 namespace Melnorel.RenlaZa.UI
 {

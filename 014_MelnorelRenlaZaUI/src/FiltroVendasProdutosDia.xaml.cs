@@ -16,6 +16,9 @@ using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
+using Produto = Melnorel.RenlaZa.Data.Produto;
+using Servico = Melnorel.RenlaZa.Data.Servico;
+using Venda = Melnorel.RenlaZa.Data.Venda;
 
 #endregion
 
@@ -100,7 +103,7 @@ namespace Melnorel.RenlaZa.UI
             CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Obtendo dados das vendas");
 
             // obtém
-            var vendasProdutos = Venda.RecuperarItensVendasPorDiaCaixaSelectDireto(telaFiltroVendasProdutosDia.DatePickerDataVenda.SelectedDate.Value.Date, TurnosSelecionados, TipoProdutoSelecionados, TipoServicoSelecionados);
+            var vendasProdutos = Business.Venda.RecuperarItensVendasPorDiaCaixaSelectDireto(telaFiltroVendasProdutosDia.DatePickerDataVenda.SelectedDate.Value.Date, TurnosSelecionados, TipoProdutoSelecionados, TipoServicoSelecionados);
             if (vendasProdutos == null || vendasProdutos.Count == 0)
             {
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Nenhuma venda foi encontrada");
@@ -108,7 +111,7 @@ namespace Melnorel.RenlaZa.UI
             }
 
             // gera relatório
-            var relatorio = Venda.GerarRelatorioVendasProdutosDia(vendasProdutos, telaFiltroVendasProdutosDia.DatePickerDataVenda.SelectedDate.Value.Date, TurnosSelecionados, telaFiltroVendasProdutosDia.ExibirQtdeFracionada);
+            var relatorio = Business.Venda.GerarRelatorioVendasProdutosDia(vendasProdutos, telaFiltroVendasProdutosDia.DatePickerDataVenda.SelectedDate.Value.Date, TurnosSelecionados, telaFiltroVendasProdutosDia.ExibirQtdeFracionada);
 
             CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
 
@@ -176,7 +179,7 @@ namespace Melnorel.RenlaZa.UI
         /// </summary>
         private void CarregarTiposProdutosNivel1()
         {
-            var t = Produto.RecuperarTodosProdutoNivel1(true);
+            var t = Business.Produto.RecuperarTodosProdutoNivel1(true);
             ListaProdutosNivel1 = new List<ItemListaSelecao>();
             foreach (var p in t)
             {
@@ -219,7 +222,7 @@ namespace Melnorel.RenlaZa.UI
         /// </summary>
         private void CarregarTiposProdutosNivel2()
         {
-            var t = Produto.RecuperarTodosProdutoNivel2(true);
+            var t = Business.Produto.RecuperarTodosProdutoNivel2(true);
             ListaProdutosNivel2 = new List<ItemListaSelecao>();
             foreach (var p in t)
             {
@@ -278,7 +281,7 @@ namespace Melnorel.RenlaZa.UI
         /// </summary>
         private void CarregasTiposServicosNivel1()
         {
-            var t = Servico.RecuperarTodosServicoNivel1();
+            var t = Business.Servico.RecuperarTodosServicoNivel1();
             ListaServicosNivel1 = new List<ItemListaSelecao>();
             foreach (var s in t) ListaServicosNivel1.Add(new ItemListaSelecao() { Descricao = s.Descricao, Objeto = s, Selecionado = true, });
             telaFiltroVendasProdutosDia.ListBoxTiposServicoNivel1.ItemsSource = ListaServicosNivel1;

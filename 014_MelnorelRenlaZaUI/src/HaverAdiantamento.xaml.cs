@@ -18,9 +18,11 @@ using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data.Enum;
 using Iesi.Collections.Generic;
+using Cheque = Melnorel.RenlaZa.Data.Cheque;
 
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
 	/// <summary>
 	/// Interaction logic for HaverAdiantamento.xaml
 	/// </summary>

@@ -25,9 +25,12 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 
 using Cliente = Melnorel.RenlaZa.Data.Cliente;
+using ClienteAvulso = Melnorel.RenlaZa.Data.ClienteAvulso;
+using ApiCep = Melnorel.RenlaZa.Data.ApiCep;
 
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
     /// <summary>
     /// Lógica interna para IdentificacaoClienteAvulso.xaml
     /// </summary>
@@ -1428,7 +1431,7 @@ namespace Melnorel.RenlaZa.UI
                         if (result != null && new[] { HttpStatusCode.NotFound, HttpStatusCode.BadRequest }.Contains(result.StatusRetCode))
                         {
                             limparCampos(true, false);
-                            CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O CNPJ " + cnpjInformado.FormatarCNPJ() + " não foi encontrado, valide os dados e tente novamente.");
+                            CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O CNPJ " + Util.FormatarCNPJ(cnpjInformado) + " não foi encontrado, valide os dados e tente novamente.");
                         }
                         else
                         {
@@ -1463,7 +1466,7 @@ namespace Melnorel.RenlaZa.UI
                 AguardarProgresso.Exibir(this, "Pesquisando o CEP");
                 try
                 {
-                    var result = ApiCep.ConsultarCep(cepInformado);
+                    var result = Business.ApiCep.ConsultarCep(cepInformado);
                     if (result != null && result.Status == HttpStatusCode.OK)
                     {
                         Cidade cidade = CidadePais.RecuperarCidadePorCodigoIBGE(result.BeltaroCep.Ibge.Substring(2).ToInt32(), result.BeltaroCep.Uf);
@@ -1483,7 +1486,7 @@ namespace Melnorel.RenlaZa.UI
                         if (result != null && new[] { HttpStatusCode.NotFound, HttpStatusCode.BadRequest }.Contains(result.Status))
                         {
                             limparCamposCep();
-                            CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O CEP " + cepInformado.FormatarCEP() + " não foi encontrado, valide os dados e tente novamente.");
+                            CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O CEP " + Util.FormatarCEP(cepInformado) + " não foi encontrado, valide os dados e tente novamente.");
                         }
                         else
                         {

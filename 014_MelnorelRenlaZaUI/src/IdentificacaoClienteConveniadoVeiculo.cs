@@ -21,6 +21,7 @@ using Melnorel.RenlaZa.Business;
 
 using Melnorel.RenlaZa.Data.Enum;
 using System.Windows.Interop;
+using Venda = Melnorel.RenlaZa.Data.Venda;
 
 namespace Melnorel.RenlaZa.UI
 {

@@ -8,6 +8,7 @@ using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using System;
+using Cheque = Melnorel.RenlaZa.Data.Cheque;
 
 namespace Melnorel.RenlaZa.UI
 {
@@ -42,9 +43,9 @@ namespace Melnorel.RenlaZa.UI
         {
             // The date is checked before the payee, so only the first failing field gets focus.
             // The dialog then stays open with no result set.
-            if (!Cheque.ValidarDataDepositoChequeTrocoProprio(DataInformada, true))
+            if (!Business.Cheque.ValidarDataDepositoChequeTrocoProprio(DataInformada, true))
                 telaInformacoesAdicionaisChequeTroco.AcertarFocoCampoDataDeposito();
-            else if (!Cheque.ValidarNomeFavorecidoChequeTrocoProprio(NomeFavorecido, true))
+            else if (!Business.Cheque.ValidarNomeFavorecidoChequeTrocoProprio(NomeFavorecido, true))
                 telaInformacoesAdicionaisChequeTroco.AcertarFocoCampoNomeFavorecido();
             else
                 DialogResult = true;
@@ -53,7 +54,7 @@ namespace Melnorel.RenlaZa.UI
         private void BotoesOKCancelar_eventoCancelarClick()
         {
             // Cancel needs a yes to the confirmation. A no leaves the dialog open.
-            if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Deseja realmente cancelar a seleção desse Cheque Troco?"))
+            if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Deseja realmente cancelar a seleção desse Cheque Troco?", TiposMensagem.Pergunta))
             {
                 DialogResult = false;
             }

@@ -8,7 +8,7 @@
 #region Melnorel
 
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.CacheDados;
+using static Melnorel.RenlaZa.Data.CacheDados;
 using System.Windows;
 using System.Windows.Input;
 
@@ -32,11 +32,11 @@ namespace Melnorel.RenlaZa.UI
         {
             InitializeComponent();
 
-            ComunicacaoUsuario.ExibirStatusProcessamento("Obtendo informações do cliente");
+            CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Obtendo informações do cliente");
             // Loading runs inside the constructor on the UI thread, so the window is built only
             // after the data for clienteId has been read.
             telaInformacoesCliente.SetCamposCliente(clienteId);
-            ComunicacaoUsuario.OcultarStatusProcessamento();
+            CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
 
             telaInformacoesCliente.EventoFechar += telaInformacoesCliente_EventoFechar;
         }

@@ -46,7 +46,7 @@ namespace Melnorel.RenlaZa.UI
 
                 // Uses the pumping's own ValorTotal and PrecoUnitario, not this item's
                 // PrecoUnitario or ValorTotalAbastecimento properties.
-                return PDV.CalcularQuantidadeUsandoTruncamentoValores(this.Abastecimento.ValorTotal, this.Abastecimento.PrecoUnitario);
+                return Business.PDV.CalcularQuantidadeUsandoTruncamentoValores(this.Abastecimento.ValorTotal, this.Abastecimento.PrecoUnitario);
             }
         }
 

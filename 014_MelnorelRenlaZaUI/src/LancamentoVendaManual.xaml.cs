@@ -282,7 +282,7 @@ namespace Melnorel.RenlaZa.UI
 
                         // The unit price is the fuel's current cash price. A missing
                         // PrecoVendaVista becomes 0 through GetValueOrDefault.
-                        PrecoCombustivel precoCombustivel = Business.Combustivel.RecuperarPrecoVigente(itemPendente.Combustivel);
+                        Data.PrecoCombustivel precoCombustivel = Business.Combustivel.RecuperarPrecoVigente(itemPendente.Combustivel);
 
                         // Numbered from the current count; for example with two items already
                         // listed this becomes item 3.
@@ -304,7 +304,7 @@ namespace Melnorel.RenlaZa.UI
                         // the dispensing panel handler.
                         itemVenda.TipoTributacao = TiposTributacaoItemVenda.ICMC;
 
-                        PrecoCombustivel precoCombustivel = Business.Combustivel.RecuperarPrecoVigente(itemVenda.Combustivel);
+                        Data.PrecoCombustivel precoCombustivel = Business.Combustivel.RecuperarPrecoVigente(itemVenda.Combustivel);
 
                         itemVenda.NumeroItem = itensVendaManual.Count + 1;
                         itemVenda.PrecoUnitario = precoCombustivel.PrecoVendaVista.GetValueOrDefault();
@@ -361,7 +361,7 @@ namespace Melnorel.RenlaZa.UI
                 itemPendente.Combustivel = bico.Tanque.Combustivel;
                 itemPendente.Bico = bico;
 
-                PrecoCombustivel precoCombustivel = Business.Combustivel.RecuperarPrecoVigente(itemPendente.Combustivel);
+                Data.PrecoCombustivel precoCombustivel = Business.Combustivel.RecuperarPrecoVigente(itemPendente.Combustivel);
 
                 itemPendente.NumeroItem = itensNotaFiscalCupomPendente.Count + 1;
                 itemPendente.PrecoUnitario = precoCombustivel.PrecoVendaVista.GetValueOrDefault();
@@ -957,7 +957,7 @@ namespace Melnorel.RenlaZa.UI
                 {
                     // The current cost price is 0 when the fuel has no price record. It is passed
                     // to the unit-price validation.
-                    PrecoCombustivel prcCombus = Business.Combustivel.RecuperarPrecoVigente(abastecimentoSelecionado.Combustivel);
+                    Data.PrecoCombustivel prcCombus = Business.Combustivel.RecuperarPrecoVigente(abastecimentoSelecionado.Combustivel);
                     double precoCustoAtual = 0;
 
                     if (prcCombus != null)
@@ -1086,7 +1086,7 @@ namespace Melnorel.RenlaZa.UI
                     // For a nozzle the row shows the fuel description and its current cash price.
                     // The item is then entered as an amount.
                     telaLancamentoVendaManual.TextBoxDescricaoItem.Text = ((List<Bico>)itemSelecionadoVenda).FirstOrDefault().DescricaoCombustivel;
-                    PrecoCombustivel precoVista = Business.Combustivel.RecuperarPrecoVigente(((List<Bico>)itemSelecionadoVenda).FirstOrDefault().Tanque.Combustivel);
+                    Data.PrecoCombustivel precoVista = Business.Combustivel.RecuperarPrecoVigente(((List<Bico>)itemSelecionadoVenda).FirstOrDefault().Tanque.Combustivel);
 
                     this.telaLancamentoVendaManual.TextBoxPrecoUnitario.Text = precoVista.PrecoVendaVista.Value.ToString("0.00");
                     telaLancamentoVendaManual.TextBoxQuantidadeItem.IsEnabled = false;

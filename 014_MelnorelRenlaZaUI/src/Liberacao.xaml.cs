@@ -13,6 +13,7 @@ namespace Melnorel.RenlaZa.UI
     using System;
     using System.Windows;
     using Melnorel.RenlaZa.Business;
+    using TipoRegistroEvento = Melnorel.RenlaZa.DAO.TipoRegistroEvento;
     using NHibernate;
     using Microsoft.Win32;
     using System.Windows.Controls;
@@ -313,7 +314,7 @@ namespace Melnorel.RenlaZa.UI
         {
             // Records this window's screen bounds in the shared Sistema state once the window has
             // loaded.
-            Sistema.LimitesTelaUtilizada = this.ObterLimitesTela();
+            Sistema.LimitesTelaUtilizada = UIFunctions.ObterLimitesTela(this);
         }
 
         private void buttonRenovar_Click(object sender, RoutedEventArgs e)

@@ -13,7 +13,7 @@ namespace Melnorel.RenlaZa.UI
     using System.Windows;
     using System.Windows.Input;
     using Melnorel.RenlaZa.Business;
-    using Melnorel.RenlaZa.Data.CacheDados;
+    using static Melnorel.RenlaZa.Data.CacheDados;
     using Melnorel.RenlaZa.Data.Enum;
     using NHibernate;
     #endregion
@@ -70,7 +70,7 @@ namespace Melnorel.RenlaZa.UI
             // The header names the required role: ADMINISTRADOR and SUPERVISOR map to their own
             // titles, and any other role shows "Operador".
             telaLiberacaoSenha.NomeFuncao = nomeFuncao;
-            headerTitulo.Header = String.Format("Liberação do {0}", papelMinimoRequerido == PapeisUsuario.ADMINISTRADOR ? "Administrador" : papelMinimoRequerido == PapeisUsuario.SUPERVISOR ? "Supervisor" : "Operador");
+            headerTitulo.Header = String.Format("Liberação do {0}", papelMinimoRequerido == PapeisUsuario.Administrador ? "Administrador" : papelMinimoRequerido == PapeisUsuario.Supervisor ? "Supervisor" : "Operador");
 
             // Delegates
             telaLiberacaoSenha.BarraBotoesOKCancelar.EventoOKClick += new BotoesOKCancelar.DelegateEventoOKClick(BarraBotoesOKCancelar_eventoOKClick);
@@ -103,7 +103,7 @@ namespace Melnorel.RenlaZa.UI
             {
                 // Empty or blank fields show a message and move focus without calling the
                 // validation, so no attempt is counted.
-                ComunicacaoUsuario.ApresentarMensagemOK("Informe o nome do usuário");
+                Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Informe o nome do usuário");
                 telaLiberacaoSenha.NomeUsuarioSetFocus();
                 return;
             }
@@ -111,7 +111,7 @@ namespace Melnorel.RenlaZa.UI
             // Validar preenchimento da senha
             if (telaLiberacaoSenha.SenhaUsuario.IsNullOrTrimEmpty())
             {
-                ComunicacaoUsuario.ApresentarMensagemOK("Informe a senha do usuário");
+                Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Informe a senha do usuário");
                 telaLiberacaoSenha.SenhaUsuarioSetFocus();
                 return;
             }
@@ -138,7 +138,7 @@ namespace Melnorel.RenlaZa.UI
 
                     ultimoNomeUsuario = telaLiberacaoSenha.NomeUsuario;
 
-                    ComunicacaoUsuario.ApresentarMensagemOK("Senha inválida");
+                    Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Senha inválida");
 
                     // Pode tentar mais uma ?
                     if (tentativasSenhaInvalida < 3)
@@ -157,7 +157,7 @@ namespace Melnorel.RenlaZa.UI
                 else
                 {
                     // An unknown name neither counts an attempt nor resets the counter.
-                    ComunicacaoUsuario.ApresentarMensagemOK("Usuário não encontrado");
+                    Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Usuário não encontrado");
                     telaLiberacaoSenha.NomeUsuarioSetFocus();
                 }
                 return;
@@ -169,7 +169,7 @@ namespace Melnorel.RenlaZa.UI
                 // When no current user is set, any user with the required role is accepted.
                 if (Sistema.UsuarioAtual != null && usuario.Id == Sistema.UsuarioAtual.Id)
                 {
-                    ComunicacaoUsuario.ApresentarMensagemOK("O usuário autorizador não pode ser o mesmo que está operando o sistema.", TiposMensagem.Informacao);
+                    Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O usuário autorizador não pode ser o mesmo que está operando o sistema.", TiposMensagem.Informacao);
                     telaLiberacaoSenha.NomeUsuarioSetFocus();
                     return;
                 }
@@ -185,7 +185,7 @@ namespace Melnorel.RenlaZa.UI
             {
                 // The user exists but ValidarPermissaoPapel refused the role; the window stays
                 // open for another user.
-                ComunicacaoUsuario.ApresentarMensagemOK("Esse usuário não tem permissão para autorizar essa operação", TiposMensagem.Informacao);
+                Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Esse usuário não tem permissão para autorizar essa operação", TiposMensagem.Informacao);
                 telaLiberacaoSenha.NomeUsuarioSetFocus();
             }
         }

@@ -158,7 +158,7 @@ namespace Melnorel.RenlaZa.UI
         /// <param name="somenteLeitura">Somente leitura na listagem.</param>
         /// <param name="textoInstrucao">Texto do cabeçalho da listagem.</param>
         /// <param name="botoes">Tipo de botões a serem exibidos na listagem.</param>
-        public Listagem(string titulo, bool somenteLeitura, string textoInstrucao, BotoesMensagem botoes)
+        public Listagem(string titulo, bool somenteLeitura, string textoInstrucao = null, BotoesMensagem botoes = BotoesMensagem.ApenasOK)
         {
             // InitializeComponent must come first, because headerTitulo and telaListagem are
             // created by it and are used on every following line.

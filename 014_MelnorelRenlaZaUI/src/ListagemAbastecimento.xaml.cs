@@ -18,9 +18,13 @@ using System.Windows.Input;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
+using Funcionario = Melnorel.RenlaZa.Data.Funcionario;
+using Pessoa = Melnorel.RenlaZa.Data.Pessoa;
+using Usuario = Melnorel.RenlaZa.Data.Usuario;
 
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
     /// <summary>
     /// Interaction logic for ListagemAbastecimento.xaml
     /// </summary>
@@ -125,7 +129,7 @@ namespace Melnorel.RenlaZa.UI
             //
             // Se não tiver privilégio, não vai poder ter acesso a essa opção
             //
-            if (privilegioAlteracaoAbastecimento == "0" || PDV.RegistrandoOperacaoPerdaOuConsumoProprio)
+            if (privilegioAlteracaoAbastecimento == "0" || Business.PDV.RegistrandoOperacaoPerdaOuConsumoProprio)
                 return;
 
             // Acts on the highlighted row, not on the checked rows.
@@ -177,13 +181,13 @@ namespace Melnorel.RenlaZa.UI
             //
             // Se o cliente selecionado for cliente preço especial, não vai deixar alterar o desconto e o acréscimo
             //
-            if (PDV.VendaAtual != null && PDV.VendaAtual.Cliente != null && PDV.VendaAtual.Cliente.Id > 0)
+            if (Business.PDV.VendaAtual != null && Business.PDV.VendaAtual.Cliente != null && Business.PDV.VendaAtual.Cliente.Id > 0)
             {
                 // Passed by ref and filled by ValidarPrecoEspecial together with the returned
                 // price.
                 bool existePrecoEspecifico = false;
                 TiposDescontoAcrescimo tipoPrecoEspecial;
-                double precoEspecial = PDV.ValidarPrecoEspecial(PDV.VendaAtual.Cliente, abastecimentoPendente.Produto, null,
+                double precoEspecial = Business.PDV.ValidarPrecoEspecial(Business.PDV.VendaAtual.Cliente, abastecimentoPendente.Produto, null,
                     abastecimentoPendente.Combustivel, abastecimentoPendente.PrecoUnitario, out tipoPrecoEspecial, true, ref existePrecoEspecifico);
                 // Blocked only when a special price is returned (non-zero) and
                 // existePrecoEspecifico stays false; with no client on the current sale this check
@@ -191,8 +195,8 @@ namespace Melnorel.RenlaZa.UI
                 if (precoEspecial != 0 && !existePrecoEspecifico)
                 {
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(String.Format("{0} - {1}\r\n\r\nO cliente selecionado possui um preço especial para esse combustível, portanto não poderá ser concedido desconto ou acréscimo neste abastecimento",
-                        PDV.VendaAtual.Cliente.Codigo,
-                        PDV.VendaAtual.Cliente.Nome));
+                        Business.PDV.VendaAtual.Cliente.Codigo,
+                        Business.PDV.VendaAtual.Cliente.Nome));
                     return;
                 }
             }
@@ -450,7 +454,7 @@ namespace Melnorel.RenlaZa.UI
             // loss/own-consumption preparation below.
             this.listaAbastecimentos = abastecimentos;
 
-            if (PDV.RegistrandoOperacaoPerdaOuConsumoProprio)
+            if (Business.PDV.RegistrandoOperacaoPerdaOuConsumoProprio)
                 abastecimentos = Abastecimento.PrepararListaAbastecimentosParaOperacaoPerdaConsumo(abastecimentos);
 
             // Se tiver algum abastecimento com funcionário >>

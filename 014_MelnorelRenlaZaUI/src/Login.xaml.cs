@@ -29,7 +29,16 @@ using NHibernate.Criterion;
 
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
     using Replicador = Melnorel.RenlaZa.Replicador.Business.Replicador;
+using InformacoesAplicativo = Melnorel.RenlaZa.Data.InformacoesAplicativo;
+using Caixa = Melnorel.RenlaZa.Data.Caixa;
+using Cliente = Melnorel.RenlaZa.Data.Cliente;
+using Combustivel = Melnorel.RenlaZa.Data.Combustivel;
+using DocumentoFiscal = Melnorel.RenlaZa.Data.DocumentoFiscal;
+using FichaPreConta = Melnorel.RenlaZa.Data.FichaPreConta;
+using NFCe = Melnorel.RenlaZa.Data.NFCe;
+using PreConta = Melnorel.RenlaZa.Data.PreConta;
 
     public partial class Login : BaseWindow
     {
@@ -479,7 +488,7 @@ namespace Melnorel.RenlaZa.UI
                     if (CacheDados.ExecutandoAplicativoPDA)
                     {
                         // Recupera o PDA
-                        PDA pda = PreConta.RecuperarPDAPorId((int)Sistema.NumeroTerminal);
+                        PDA pda = Business.PreConta.RecuperarPDAPorId((int)Sistema.NumeroTerminal);
 
                         // A missing or inactive PDA gets one chance: when the replication status
                         // is "0", Coberturas and PDAs are replicated and the PDA is read again
@@ -494,7 +503,7 @@ namespace Melnorel.RenlaZa.UI
                                 Replicador.ReplicarTabelaPFWin("Coberturas", "COBERTURA", ref c, false);
                                 Replicador.ReplicarTabelaPFWin("PDAs", "PDA", ref c, false);
 
-                                pda = PreConta.RecuperarPDAPorId((int)Sistema.NumeroTerminal);
+                                pda = Business.PreConta.RecuperarPDAPorId((int)Sistema.NumeroTerminal);
                             }
 
                             if (pda == null || !pda.Ativo)
@@ -576,10 +585,10 @@ namespace Melnorel.RenlaZa.UI
                     Perfil.RecarregarConteudoPerfisMemoria();
 
                     // Atualiza informações dos níveis da tabela Combustivel e Tipo_Combustivel caso necessite baseado na nova flag PFCBI-Medições de tanques
-                    Combustivel.AcertarConfiguracaoPFCBIMedicaoTanques();
+                    Business.Combustivel.AcertarConfiguracaoPFCBIMedicaoTanques();
 
                     // Registra o número de casas decimais de mostragem de quantidade de combustível nas configurações de controle de acesso restrita
-                    Combustivel.RegistrarNumeroCasasDecimaisCombustivelAdmRestrita();
+                    Business.Combustivel.RegistrarNumeroCasasDecimaisCombustivelAdmRestrita();
 
                     // Valida se a rejeição de documento fiscal está ativa. Somente nesse caso processa a consulta e atualiza o cache.
                     CacheDados.ObrigarNFeClientePJ = DocumentoFiscal.verificarAtivacaoProibicaoNFCECNPJ();
@@ -615,7 +624,7 @@ namespace Melnorel.RenlaZa.UI
                 Replicador.VerificarTarefasReplicacaoAvulsas(Sistema.Sessao, Sistema.Conexao, fezReplicacaoInicialCompleta);
 
                 // Após efetuar a replicação inicial de dados, podem ter vindo preços e/ou limites de crédito diferentes dos valores presentes no BD local, por isso chama o recálculo da posição de crédito aqui
-                Cliente.RecalcularPosicaoCreditoTodosClientes();
+                Business.Cliente.RecalcularPosicaoCreditoTodosClientes();
 
                 // The status message is hidden before the handler is removed; a handler attached
                 // by verificarCargaInicial stays attached.
@@ -786,7 +795,7 @@ namespace Melnorel.RenlaZa.UI
                     Data.PDV pdv = Business.PDV.RecuperarPorId(numeroPDVouPDAPadrao);
                     if (pdv != null)
                         Sistema.RegistrarPDV(pdv);
-                    Sistema.UltimoCaixa = Caixa.RecuperarUltimoCaixa(numeroPDVouPDAPadrao, false);
+                    Sistema.UltimoCaixa = Business.Caixa.RecuperarUltimoCaixa(numeroPDVouPDAPadrao, false);
                     Sistema.Registro.CarregarDadosCertificado(Registro.ObterRegistroBancoDados());
                     Sistema.ObterDadosEmpresa((Int32)Sistema.Registro.IdEmpresa);
 
@@ -804,8 +813,8 @@ namespace Melnorel.RenlaZa.UI
                     else
                     {
                         Fiscal.TratarPreenchimentoHashCodesTotaisTabelasPAFECF();
-                        Sistema.ExistemFichasCadastradas = FichaPreConta.VerificarExistenciaFichasCadastradas();
-                        Sistema.VerificarAtivacaoAutomacaoBombas();
+                        Sistema.ExistemFichasCadastradas = Business.FichaPreConta.VerificarExistenciaFichasCadastradas();
+                        Business.Sistema.VerificarAtivacaoAutomacaoBombas();
 
                         CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
 

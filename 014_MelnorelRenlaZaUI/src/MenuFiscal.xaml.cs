@@ -17,9 +17,12 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.Business;
+using Bico = Melnorel.RenlaZa.Data.Bico;
+using PreConta = Melnorel.RenlaZa.Data.PreConta;
 
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
     public partial class MenuFiscal : Melnorel.RenlaZa.UI.BaseWindow
     {
         /// <summary>
@@ -48,11 +51,11 @@ namespace Melnorel.RenlaZa.UI
             listaMenuFiscal = new List<TelaMenuFiscal.ItemMenuFiscal>();
             #region Leitura X
             // LX and LMF are added unconditionally, ahead of every conditional entry.
-            listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.LeituraX, "LX", "Comandar a Leitura X"));
+            listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.LX, "LX", "Comandar a Leitura X"));
             #endregion
 
             #region Leitura da Memória Fiscal
-            listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.LeituraMemoriaFiscal, "LMF", "Comandar a leitura da Memória Fiscal"));
+            listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.LMF, "LMF", "Comandar a leitura da Memória Fiscal"));
             #endregion
 
             #region Arquivos PAF-ECF
@@ -61,18 +64,18 @@ namespace Melnorel.RenlaZa.UI
             {
                 // Queried once and reused by both nozzle-dependent entries below (Encerrantes and
                 // Abastecimentos Pendentes), so the count is read only once for this menu.
-                int bicos = Bico.ObterQuantidadeBicos(false);
+                int bicos = Business.Bico.ObterQuantidadeBicos(false);
 
                 #region Arq. MF
-                listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.GerarArquivoMF, "Arq. MF", "Gerar arquivo eletrônico no formato binário com dados extraídos da MF do ECF"));
+                listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.ArqMF, "Arq. MF", "Gerar arquivo eletrônico no formato binário com dados extraídos da MF do ECF"));
                 #endregion
 
                 #region Arq. MFD
-                listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.GerarArquivoMFD, "Arq. MFD", "Gerar arquivo eletrônico no formato binário com dados extraídos da MFD do ECF"));
+                listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.ArqMFD, "Arq. MFD", "Gerar arquivo eletrônico no formato binário com dados extraídos da MFD do ECF"));
                 #endregion
 
                 #region Arq. AC 17/04
-                listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.GerarArquivoAtoCotepe1704, "Arq. AC 17/04", "Gerar arquivo eletrônico da MF e MFD (TDM) conforme estabelecido no Ato COTEPE/ICMS 17/04 (item 5.1.2.3.2)"));
+                listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.ArqAC1704, "Arq. AC 17/04", "Gerar arquivo eletrônico da MF e MFD (TDM) conforme estabelecido no Ato COTEPE/ICMS 17/04 (item 5.1.2.3.2)"));
                 #endregion
 
                 #region Relatório de Encerrantes
@@ -85,11 +88,11 @@ namespace Melnorel.RenlaZa.UI
                 // Requires registered customer records; without them the transfer report is not
                 // offered.
                 if (Sistema.ExistemFichasCadastradas)
-                    listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.TransferenciaContasCliente, "Transf. Contas de Clientes", "Comandar impressão do Relatório Gerencial de transferências de itens entre as Contas de Clientes"));
+                    listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.RelatorioTransferenciaConta, "Transf. Contas de Clientes", "Comandar impressão do Relatório Gerencial de transferências de itens entre as Contas de Clientes"));
                 #endregion
 
                 #region Impressão do Relatório gerencial de Identificação do PAF-ECF
-                listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.IdentificacaoPAFECF, "Identificação do PAF-ECF", "Comandar impressão do Relatório Gerencial de Identificação do PAF-ECF"));
+                listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.IdentificacaoDoPAFECF, "Identificação do PAF-ECF", "Comandar impressão do Relatório Gerencial de Identificação do PAF-ECF"));
                 #endregion
 
                 #region Impressão do Relatório Gerencial de Abastecimento Pendentes
@@ -99,7 +102,7 @@ namespace Melnorel.RenlaZa.UI
                 #endregion
 
                 #region Geração do Arquivo Técnico de Produção
-                listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.ArquivoTecnicoProducao, "Tab. Índice Técnico Produção", "Geração de arquivo eletrônico descrevendo os insumos que compõe determinados produtos"));
+                listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.IndiceTecnicoProducao, "Tab. Índice Técnico Produção", "Geração de arquivo eletrônico descrevendo os insumos que compõe determinados produtos"));
                 #endregion
 
                 #region Impressão dos Parâmetros de Configuração PAF-ECF
@@ -107,14 +110,14 @@ namespace Melnorel.RenlaZa.UI
                 #endregion
 
                 #region Geração do Arquivo de Registros do PAF-ECF
-                listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.RegistrosPAFECF, "Registros do PAF-ECF", "Gerar arquivo eletrônico contendo as informações previstas no Anexo IV do Ato Cotepe 09/13"));
+                listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.RegistrosDoPAFECF, "Registros do PAF-ECF", "Gerar arquivo eletrônico contendo as informações previstas no Anexo IV do Ato Cotepe 09/13"));
                 #endregion
 
                 #region Impressão do Relatório Gerencial de Contas de Clientes Abertas
                 // Needs both the Fiscal.ER0204PAFECF flag and registered customer records, on top
                 // of the national version check around this block.
                 if (Melnorel.RenlaZa.Business.Fiscal.ER0204PAFECF && Sistema.ExistemFichasCadastradas)
-                    listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.ImprimirContasCliente, "Contas de Clientes Abertas", "Imprimir Relatório Gerencial com os dados das Contas de Clientes atualmente abertas"));
+                    listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.ContasClientesAbertas, "Contas de Clientes Abertas", "Imprimir Relatório Gerencial com os dados das Contas de Clientes atualmente abertas"));
                 #endregion
             }
             #endregion
@@ -128,10 +131,10 @@ namespace Melnorel.RenlaZa.UI
             if (Sistema.VersaoClientePadraoNacional)
             {
                 // ER0201
-                listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.EnvioFiscoReducaoZ, "Envio ao FISCO-REDUÇÃO Z", "Enviar ao fisco o 'Arquivo com Informações da Redução Z do PAF-ECF', previsto no item 1 do Requisito LVIII"));
+                listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.ArquivoXmlPAFReducaoZ, "Envio ao FISCO-REDUÇÃO Z", "Enviar ao fisco o 'Arquivo com Informações da Redução Z do PAF-ECF', previsto no item 1 do Requisito LVIII"));
                 
                 // ER0202
-                listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.EnvioFiscoEstoque, "Envio ao FISCO-ESTOQUE", "Enviar ao fisco o 'Arquivo com Informações do Estoque Mensal do Estabelecimento', previsto no item 1 do Requisito LIX"));
+                listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.ArquivoXmlPAFEstoqueMensal, "Envio ao FISCO-ESTOQUE", "Enviar ao fisco o 'Arquivo com Informações do Estoque Mensal do Estabelecimento', previsto no item 1 do Requisito LIX"));
             }
             #endregion
 
@@ -141,7 +144,7 @@ namespace Melnorel.RenlaZa.UI
             if (Fiscal.ER0206PAFECF)
             {
                 // ER0206
-                listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.VendasIdentificadasCPFCNPJ, "Vendas Identificadas pelo CPF/CNPJ", "Gerar arquivo eletrônico contendo as informações previstas no leiaute estabelecido no Anexo VI do Ato Cotepe 09/13"));
+                listaMenuFiscal.Add(new TelaMenuFiscal.ItemMenuFiscal(TelaMenuFiscal.OperacaoFiscal.ArquivoVendasIdentificadasPAFECF, "Vendas Identificadas pelo CPF/CNPJ", "Gerar arquivo eletrônico contendo as informações previstas no leiaute estabelecido no Anexo VI do Ato Cotepe 09/13"));
             }
             #endregion
 
@@ -172,7 +175,7 @@ namespace Melnorel.RenlaZa.UI
             switch (((TelaMenuFiscal.ItemMenuFiscal)e.OriginalSource).Operacao)
             {
                 #region Leitura X
-                case TelaMenuFiscal.OperacaoFiscal.LeituraX:
+                case TelaMenuFiscal.OperacaoFiscal.LX:
                     // The first printer-bound case after startup does the full connect and
                     // validate; later calls return true at once because DadosECFAtual is already
                     // set.
@@ -201,7 +204,7 @@ namespace Melnorel.RenlaZa.UI
                         // After a successful printed reading, the Encerrantes report is printed
                         // too, but only under the same national-version and nozzle-count
                         // conditions that control its own menu entry.
-                        if (retorno && Sistema.VersaoClientePadraoNacional && Bico.ObterQuantidadeBicos(false) > 0) Fiscal.ImprimirRelatorioGerencialControleEncerrantes();
+                        if (retorno && Sistema.VersaoClientePadraoNacional && Business.Bico.ObterQuantidadeBicos(false) > 0) Fiscal.ImprimirRelatorioGerencialControleEncerrantes();
                     }
 
                     // Hides the status overlay shown by whichever branch ran.
@@ -210,7 +213,7 @@ namespace Melnorel.RenlaZa.UI
                 #endregion
 
                 #region Leitura da Memória Fiscal
-                case TelaMenuFiscal.OperacaoFiscal.LeituraMemoriaFiscal:
+                case TelaMenuFiscal.OperacaoFiscal.LMF:
                     if (!prepararConexaoECFParaMenuFiscal(true))
                         return;
                     // Complete versus simplified is asked first; emitirLeituraMemoriaFiscal then
@@ -246,19 +249,19 @@ namespace Melnorel.RenlaZa.UI
                 #endregion
 
                 #region Contas de Clientes Abertas
-                case TelaMenuFiscal.OperacaoFiscal.ImprimirContasCliente:
+                case TelaMenuFiscal.OperacaoFiscal.ContasClientesAbertas:
                     // No printer connection is needed for this report. The data-access session is
                     // cleared and lazy loading is forced only for the duration of the call, then
                     // switched back off.
                     DAO.ForcarLimpezaSessaoAcessoBancoDados();
                     CacheDados.ForcarLazyLoad = true;
-                    PreConta.ImprimirRelatorioGerencialContasAbertas();
+                    Business.PreConta.ImprimirRelatorioGerencialContasAbertas();
                     CacheDados.ForcarLazyLoad = false;
                     break;
                 #endregion
 
                 #region Arquivo MFD
-                case TelaMenuFiscal.OperacaoFiscal.GerarArquivoMFD:
+                case TelaMenuFiscal.OperacaoFiscal.ArqMFD:
                     if (!prepararConexaoECFParaMenuFiscal(true))
                         return;
                     // Only a date period is offered here; the COO range choice exists for the
@@ -275,7 +278,7 @@ namespace Melnorel.RenlaZa.UI
                 #endregion
 
                 #region Arquivo MF
-                case TelaMenuFiscal.OperacaoFiscal.GerarArquivoMF:
+                case TelaMenuFiscal.OperacaoFiscal.ArqMF:
                     if (!prepararConexaoECFParaMenuFiscal(true))
                         return;
                     // Takes no period from the user; the whole MF is requested.
@@ -300,7 +303,7 @@ namespace Melnorel.RenlaZa.UI
                 #endregion
 
                 #region PAF-ECF - Impressão do Relatório gerencial de Identificação do PAF-ECF
-                case TelaMenuFiscal.OperacaoFiscal.IdentificacaoPAFECF:
+                case TelaMenuFiscal.OperacaoFiscal.IdentificacaoDoPAFECF:
                     if (!prepararConexaoECFParaMenuFiscal(true))
                         return;
                     Fiscal.ImprimirRelatorioGerencialIdentificacaoPAFECF();
@@ -308,14 +311,14 @@ namespace Melnorel.RenlaZa.UI
                 #endregion
 
                 #region PAF-ECF - Geração do Arquivo Técnico de Produção
-                case TelaMenuFiscal.OperacaoFiscal.ArquivoTecnicoProducao:
+                case TelaMenuFiscal.OperacaoFiscal.IndiceTecnicoProducao:
                     // Generated from local data without preparing the printer connection.
                     Fiscal.GerarArquivoIndiceTecnicoProducao();
                     break;
                 #endregion
 
                 #region PAF-ECF - Geração do Arquivo de Registros do PAF-ECF
-                case TelaMenuFiscal.OperacaoFiscal.RegistrosPAFECF:
+                case TelaMenuFiscal.OperacaoFiscal.RegistrosDoPAFECF:
                     // Same session clear and lazy-load bracket as the open customer accounts
                     // report, here around file generation.
                     DAO.ForcarLimpezaSessaoAcessoBancoDados();
@@ -334,15 +337,15 @@ namespace Melnorel.RenlaZa.UI
                 #endregion
 
                 #region Transferência de Itens de Contas de Clientes
-                case TelaMenuFiscal.OperacaoFiscal.TransferenciaContasCliente:
+                case TelaMenuFiscal.OperacaoFiscal.RelatorioTransferenciaConta:
                     if (!prepararConexaoECFParaMenuFiscal(true))
                         return;
-                    PreConta.ImprimirRelatorioGerencialTransferenciasItensEntreContas();
+                    Business.PreConta.ImprimirRelatorioGerencialTransferenciasItensEntreContas();
                     break;
                 #endregion
 
                 #region Arquivo AC 17/04
-                case TelaMenuFiscal.OperacaoFiscal.GerarArquivoAtoCotepe1704:
+                case TelaMenuFiscal.OperacaoFiscal.ArqAC1704:
                     if (!prepararConexaoECFParaMenuFiscal(true))
                         return;
 
@@ -366,7 +369,7 @@ namespace Melnorel.RenlaZa.UI
                 #endregion
 
                 #region Arquivo de Redução Z no Fisco
-                case TelaMenuFiscal.OperacaoFiscal.EnvioFiscoReducaoZ:
+                case TelaMenuFiscal.OperacaoFiscal.ArquivoXmlPAFReducaoZ:
                     // Handled entirely by Fiscal.TratarPendenciaEnvioArquivoPAF without a printer
                     // connection; the estoque case below differs only in the XML file type.
                     Fiscal.TratarPendenciaEnvioArquivoPAF(true, true, TiposArquivoXmlPAF.ReducaoZPAF);
@@ -374,13 +377,13 @@ namespace Melnorel.RenlaZa.UI
                 #endregion
 
                 #region Arquivo de Estoque no Fisco
-                case TelaMenuFiscal.OperacaoFiscal.EnvioFiscoEstoque:
+                case TelaMenuFiscal.OperacaoFiscal.ArquivoXmlPAFEstoqueMensal:
                     Fiscal.TratarPendenciaEnvioArquivoPAF(true, true, TiposArquivoXmlPAF.EstoqueMensalPAF);
                     break;
                 #endregion
 
                 #region Vendas Identificadas CPF/CNPJ
-                case TelaMenuFiscal.OperacaoFiscal.VendasIdentificadasCPFCNPJ:
+                case TelaMenuFiscal.OperacaoFiscal.ArquivoVendasIdentificadasPAFECF:
                     // Runs without a printer connection and without prompting here for a period.
                     Fiscal.GerarArquivoVendasIdentificadasCPFCNPJ();
                     break;

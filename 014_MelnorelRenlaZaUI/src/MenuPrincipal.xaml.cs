@@ -34,9 +34,13 @@ using System.Windows.Media.Media3D;
 using Melnorel.RenlaZa.Data.IpirangaJsonClasses;
 using Melnorel.RenlaZa.Business.ServicosIpiranga.QrCode;
 using Melnorel.RenlaZa.Business.PostosHub;
+using DocumentoFiscal = Melnorel.RenlaZa.Data.DocumentoFiscal;
+using PreConta = Melnorel.RenlaZa.Data.PreConta;
+using Usuario = Melnorel.RenlaZa.Data.Usuario;
 
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
 	public partial class MenuPrincipal : RibbonWindow
     {
         #region [ TABS ]
@@ -197,7 +201,7 @@ namespace Melnorel.RenlaZa.UI
 			// of this terminal in Sistema.UltimoCaixa, which the loyalty resend buttons later use
 			// as their default period.
 			if (CacheDados.ExecutandoAplicativoPDA)
-				PreConta.AtualizarDadosUltimoCaixaAberto();
+				Business.PreConta.AtualizarDadosUltimoCaixaAberto();
 			else
 				Sistema.UltimoCaixa = Business.Caixa.RecuperarUltimoCaixa(Sistema.NumeroTerminal, false);
 
@@ -778,8 +782,8 @@ namespace Melnorel.RenlaZa.UI
 			acertarOpcoesMenuVisiveis();
 
 			string arquivoXML;
-			Sistema.ExportarConfiguracao(OpcoesExportacao.TodoPfwin, true, out arquivoXML);
-			Replicador.Business.Replicador.ExportarArquivoParametrizacaoParaRetaguarda(arquivoXML, OpcoesExportacao.TodoPfwin);
+			Sistema.ExportarConfiguracao(OpcoesExportacao.ExportacaoCompleta, true, out arquivoXML);
+			Replicador.Business.Replicador.ExportarArquivoParametrizacaoParaRetaguarda(arquivoXML, OpcoesExportacao.ExportacaoCompleta);
 		}
 
 		private void buttonForcarReplicacao_Click(object sender, RoutedEventArgs e)
@@ -887,7 +891,7 @@ namespace Melnorel.RenlaZa.UI
 		private void buttonEnviarPrecosApp99_Click(object sender, RoutedEventArgs e)
 		{
 			CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Enviando preços para a 99");
-			ResultadoMetodo resultado = App99.ExecutarOperacao(TipoOperacaoApp99.RecuperarEnviarPrecos);
+			ResultadoMetodo resultado = Business.PostosHub.App99.ExecutarOperacao(TipoOperacaoApp99.RecuperarEnviarPrecos);
 
 			if (!resultado.Sucesso)
 			{
@@ -895,7 +899,7 @@ namespace Melnorel.RenlaZa.UI
 				return;
 			}
 
-			resultado = App99.ExecutarOperacao(TipoOperacaoApp99.AtualizarPrecos, false);
+			resultado = Business.PostosHub.App99.ExecutarOperacao(TipoOperacaoApp99.AtualizarPrecos, false);
 			if (!resultado.Sucesso)
 			{
 				CacheDados.ComunicacaoUsuario.ApresentarMensagemOKApenasESC(resultado.Mensagem, TiposMensagem.Negacao);
@@ -1083,7 +1087,7 @@ namespace Melnorel.RenlaZa.UI
 
 			// This only ever enables the button. Without a licence it keeps its disabled default
 			// from XAML, or whatever an earlier pass gave it.
-			if (App99.VerificarLicencaApp99())
+			if (Business.PostosHub.App99.VerificarLicencaApp99())
 				this.buttonEnviarPrecosApp99.IsEnabled = true;
 			
 			this.buttonForcarReplicacao.Visibility = Sistema.ModoDesenvolvimento ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
@@ -1127,7 +1131,7 @@ namespace Melnorel.RenlaZa.UI
 			// integrator's name. A name "X" gives "Exportar Produtos p/ X" and a matching tooltip.
 			if (CacheDados.ExecutandoAplicativoPDA && Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.ServicoPreContas)) > 0)
 			{
-				string nomeIntegrador = PreConta.ObterNomeServicoIntegradorExterno();
+				string nomeIntegrador = Business.PreConta.ObterNomeServicoIntegradorExterno();
 				buttonExportarProdutosIntegradorExternoPreContas.Text = "Exportar Produtos p/ " + nomeIntegrador;
 				buttonExportarClientesIntegradorExternoPreContas.Text = "Exportar Clientes p/ " + nomeIntegrador;
 				buttonExportarProdutosIntegradorExternoPreContas.ToolTip = "Exportar produtos para o sistema " + nomeIntegrador + ".";
@@ -1392,14 +1396,14 @@ namespace Melnorel.RenlaZa.UI
 
 		private void buttonExportarProdutosServicoPreContas_Click(object sender, RoutedEventArgs e)
 		{
-			PreConta.ExportarProdutosParaServicoPreContas();
+			Business.PreConta.ExportarProdutosParaServicoPreContas();
 
 			Util.CarregarTemaAntigo();
 		}
 
 		private void buttonExportarClientesServicoPreContas_Click(object sender, RoutedEventArgs e)
 		{
-			PreConta.ExportarClientesParaServicoPreContas();
+			Business.PreConta.ExportarClientesParaServicoPreContas();
 
 			Util.CarregarTemaAntigo();
 		}
@@ -1676,7 +1680,7 @@ namespace Melnorel.RenlaZa.UI
 
 			foreach (OpcoesExportacao tipo in Enum.GetValues(typeof(OpcoesExportacao)))
 			{
-				opcoes.Add(new ItemListaOpcoes((int)tipo, Util.GetDescription(tipo), tipo == OpcoesExportacao.TodoPfwin));
+				opcoes.Add(new ItemListaOpcoes((int)tipo, Util.GetDescription(tipo), tipo == OpcoesExportacao.ExportacaoCompleta));
 			}
 
 			RetornoComunicacaoUsuario retornoFormaExportacao = CacheDados.ComunicacaoUsuario.ApresentarListaOpcoes("Exportação", opcoes, true);
@@ -2149,7 +2153,7 @@ namespace Melnorel.RenlaZa.UI
         /// </summary>
         private static bool ObtemDadosEquipamentoSat(string codAtivacao)
         {
-            if (!DocumentoFiscal.VerificarConfiguracaoDiretoriosBackupXML())
+            if (!Business.DocumentoFiscal.VerificarConfiguracaoDiretoriosBackupXML())
             {
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foram configurados os diretórios para backup dos documentos eletrônicos (XMLs) referentes aos documentos fiscais das vendas.", TiposMensagem.Negacao);
                 return false;

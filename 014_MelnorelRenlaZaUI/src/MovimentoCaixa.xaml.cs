@@ -16,6 +16,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Input;
+using Funcionario = Melnorel.RenlaZa.Data.Funcionario;
 
 namespace Melnorel.RenlaZa.UI {
 	/// <summary>
@@ -391,7 +392,7 @@ namespace Melnorel.RenlaZa.UI {
 			{
 				solicitarFuncionario = false;
 				RetornoComunicacaoUsuario retUs = CacheDados.ComunicacaoUsuario.SolicitarIdentificacaoFuncionario("funcionário responsável");
-				if (retUs.Resultado == TiposRetornoComunicacaoUsuario.CANCELAR)
+				if (retUs.Resultado == TiposRetornoComunicacaoUsuario.Cancelar)
 				{
 					telaMovimentoCaixa_EventoCancelar();
 					solicitarFuncionario = !abortando;

@@ -12,9 +12,9 @@
  */
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
     using Melnorel.RenlaZa.Data;
     using Melnorel.RenlaZa.Data.Enum;
-    using Melnorel.RenlaZa.Data.Impressoras;
     using Melnorel.RenlaZa.Data.Interfaces;
     using Melnorel.RenlaZa.Business;
     using NHibernate;
@@ -31,6 +31,18 @@ namespace Melnorel.RenlaZa.UI
     using System.Windows.Threading;
     using System.Drawing;
     using static Business.AliquotasImpostoTotal;
+using PreConta = Melnorel.RenlaZa.Data.PreConta;
+using Caixa = Melnorel.RenlaZa.Data.Caixa;
+using Cartao = Melnorel.RenlaZa.Data.Cartao;
+using Cheque = Melnorel.RenlaZa.Data.Cheque;
+using CondicaoPagamento = Melnorel.RenlaZa.Data.CondicaoPagamento;
+using EnvioEmail = Melnorel.RenlaZa.Data.EnvioEmail;
+using Funcionario = Melnorel.RenlaZa.Data.Funcionario;
+using NFCe = Melnorel.RenlaZa.Data.NFCe;
+using NFSe = Melnorel.RenlaZa.Data.NFSe;
+using Pagamento = Melnorel.RenlaZa.Data.Pagamento;
+using Pessoa = Melnorel.RenlaZa.Data.Pessoa;
+using Usuario = Melnorel.RenlaZa.Data.Usuario;
 
     /// <summary>
     /// Interaction logic for PAA.xaml
@@ -247,8 +259,8 @@ namespace Melnorel.RenlaZa.UI
             Sistema.ExistemFichasCadastradas = Business.FichaPreConta.VerificarExistenciaFichasCadastradas();
             Business.FormaPagamento.DefinirFormasPagamentoPadrao();
             TEF.CarregarGerenciadoresTEF();
-            Pagamento.CarregarServicosPagamentoIntegradoAtivos();
-            Cartao.LerParametroDataBaseCalculoDepositoCartao();
+            Business.Pagamento.CarregarServicosPagamentoIntegradoAtivos();
+            Business.Cartao.LerParametroDataBaseCalculoDepositoCartao();
             carregarConfiguracoesPAA();
             verificarRetaguardaPreparadaDeOlhoNoImposto();
 
@@ -306,7 +318,7 @@ namespace Melnorel.RenlaZa.UI
                     bool reiniciarSistema;
                     // The status text stays up only around the call. reiniciarSistema can come
                     // back true even when the result is a success.
-                    ResultadoMetodo resultadoNFCe = NFCe.Inicializar(out reiniciarSistema);
+                    ResultadoMetodo resultadoNFCe = Business.NFCe.Inicializar(out reiniciarSistema);
                     CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
 
                     if (!resultadoNFCe.Sucesso)
@@ -536,9 +548,9 @@ namespace Melnorel.RenlaZa.UI
 
                 // The cheque printer counts as in use only if both initialization and opening its
                 // port succeed.
-                if (Cheque.InicializarImpressoraCheques())
+                if (Business.Cheque.InicializarImpressoraCheques())
                 {
-                    if (Cheque.AbrirPorta())
+                    if (Business.Cheque.AbrirPorta())
                         Sistema.UtilizaImpressoraCheques = true;
                 }
             }
@@ -560,7 +572,7 @@ namespace Melnorel.RenlaZa.UI
                     string mensagemNFSe;
                     // NFSeAtiva takes the result directly. mensagemNFSe is shown whenever it is
                     // not blank, whether or not initialization succeeded.
-                    Sistema.NFSeAtiva = NFSe.Inicializar(out mensagemNFSe);
+                    Sistema.NFSeAtiva = Business.NFSe.Inicializar(out mensagemNFSe);
 
                     if (Sistema.NFSeAtiva)
                         executarInicializacaoAssincronaControlesAuxiliaresNFSe();
@@ -869,7 +881,7 @@ namespace Melnorel.RenlaZa.UI
                     // reading pessoa.Id throws, and the catch shows the message.
                     Funcionario usuario = Sistema.Sessao.QueryOver<Funcionario>().Where(f => f.Id == pessoa.Id).SingleOrDefault();
 
-                    Caixa.AbrirProximoTurno((short)(numero), DateTime.Now.Date, usuario, Sistema.UltimoCaixa, true);
+                    Business.Caixa.AbrirProximoTurno((short)(numero), DateTime.Now.Date, usuario, Sistema.UltimoCaixa, true);
                 }
                 catch (Exception ex)
                 {
@@ -1873,7 +1885,7 @@ namespace Melnorel.RenlaZa.UI
                 {
                     try
                     {
-                        List<PermissaoAcesso> permissoesUsuarioPAA = Usuario.ObterPermissoesEfetivas(Sistema.UsuarioAtual);
+                        List<PermissaoAcesso> permissoesUsuarioPAA = Business.Usuario.ObterPermissoesEfetivas(Sistema.UsuarioAtual);
                         finalizarSistema = !permissoesUsuarioPAA.Exists(p => p.Codigo.Equals("1") == false && p.Codigo.Equals("1.1") == false && p.Codigo.Equals("1.1.1") == false);
                     }
                     catch (Exception e)
@@ -1883,7 +1895,7 @@ namespace Melnorel.RenlaZa.UI
                 }
 
                 if (Sistema.UtilizaImpressoraCheques)
-                    Cheque.FecharPorta(false);
+                    Business.Cheque.FecharPorta(false);
 
                 // Screens are detached before Business.PDV.Finalizar so no control stays in a
                 // Viewbox.
@@ -1955,7 +1967,7 @@ namespace Melnorel.RenlaZa.UI
             try
             {
                 //Cria os controles auxiliares utilizados no sistema de NFC-e
-                NFCe.IniciarControlesAuxiliares();
+                Business.NFCe.IniciarControlesAuxiliares();
 
                 atualizarMensagemAlertaSituacaoNFCe();
                 atualizarMensagemAlertaValidadeCertificadoDigitalInvoiCy();
@@ -1977,7 +1989,7 @@ namespace Melnorel.RenlaZa.UI
         {
             // Fetches the current NFC-e contingency alert and stores it only when it differs from
             // the last one.
-            string msgAlertaSituacaoNFCe = NFCe.ObterMensagemAlertaContingencia();
+            string msgAlertaSituacaoNFCe = Business.NFCe.ObterMensagemAlertaContingencia();
 
             // Somente notifica o controle para reapresentar SE a mensagem de alerta mudou em relação à anterior. Evita acesso 
             //indevido ao controle de objetos UI originados em threads diferentes da Main Thread
@@ -1993,7 +2005,7 @@ namespace Melnorel.RenlaZa.UI
             // apply then.
             if (CacheDados.EmitirNFCePeloMIDe) return;
 
-            string msgAlertaValidadeCertificado = NFCe.ObterMensagemValidadeCertificadoDigitalInvoiCy();
+            string msgAlertaValidadeCertificado = Business.NFCe.ObterMensagemValidadeCertificadoDigitalInvoiCy();
 
             // Somente notifica o controle para reapresentar SE a mensagem de alerta mudou em relação à anterior. Evita acesso 
             //indevido ao controle de objetos UI originados em threads diferentes da Main Thread
@@ -2019,7 +2031,7 @@ namespace Melnorel.RenlaZa.UI
             try
             {
                 //Cria os controles auxiliares utilizados no sistema de NFS-e
-                NFSe.IniciarControlesAuxiliares();
+                Business.NFSe.IniciarControlesAuxiliares();
 
                 atualizarMensagemAlertaSituacaoRPS();
             }
@@ -2039,7 +2051,7 @@ namespace Melnorel.RenlaZa.UI
 
         private void atualizarMensagemAlertaSituacaoRPS()
         {
-            string msgAlertaSituacaoRPS = NFSe.ObterMensagemAlertaContingencia();
+            string msgAlertaSituacaoRPS = Business.NFSe.ObterMensagemAlertaContingencia();
 
             // Somente notifica o controle para reapresentar SE a mensagem de alerta mudou em relação à anterior. Evita acesso 
             //indevido ao controle de objetos UI originados em threads diferentes da Main Thread
@@ -2375,13 +2387,13 @@ namespace Melnorel.RenlaZa.UI
                 try
                 {
                     //Realiza um tratamento de documentos emitidos em contingência
-                    NFCe.ExecutarTratamentosPeriodicos(false);
+                    Business.NFCe.ExecutarTratamentosPeriodicos(false);
                     atualizarMensagemAlertaSituacaoNFCe();
                 }
                 catch (Exception ex)
                 {
                     // A contingency failure is also reported to NFCe before it is logged.
-                    NFCe.InformarErroTratamentoEventosContingencia();
+                    Business.NFCe.InformarErroTratamentoEventosContingencia();
                     Util.GerarLog(TiposLog.Erros, "ERRO no tratamento das NFC-e's emitidas em contingência: " + ex.GetExceptionDetails());
                 }
 
@@ -2403,7 +2415,7 @@ namespace Melnorel.RenlaZa.UI
 
                 try
                 {
-                    NFCe.MonitorarSaltosNumeracao();
+                    Business.NFCe.MonitorarSaltosNumeracao();
                 }
                 catch (Exception ex)
                 {
@@ -2418,7 +2430,7 @@ namespace Melnorel.RenlaZa.UI
                 try
                 {
                     // RPS contingency handling with argument 1, followed by an RPS alert refresh.
-                    NFSe.TratarRPSsContingencia(1);
+                    Business.NFSe.TratarRPSsContingencia(1);
                     atualizarMensagemAlertaSituacaoRPS();
                 }
                 catch (Exception ex)
@@ -2476,8 +2488,8 @@ namespace Melnorel.RenlaZa.UI
                 {
                     // Emails waiting for a fiscal document are handled first, then the next emails
                     // in the queue are sent.
-                    EnvioEmail.TratarEmailsPendentesAguardandoDocumentoFiscal();
-                    EnvioEmail.EnviarProximosEmailsFila();
+                    Business.EnvioEmail.TratarEmailsPendentesAguardandoDocumentoFiscal();
+                    Business.EnvioEmail.EnviarProximosEmailsFila();
                 }
                 catch (Exception ex)
                 {
@@ -2881,7 +2893,7 @@ namespace Melnorel.RenlaZa.UI
                 //lógica para considerar os novos bits ativados
 
                 //Verifica se o valor passado é igual ou maior que o mínimo exigido e igual ou menor que o máximo permitido ao transacionar através do sistema integrado
-                if (!Pagamento.ValidarValorPagamentoAtravesServicoIntegrado(eventArgs.Valor, eventArgs.GerenciadorTEFVinculadoServicoPagamentoIntegrado,
+                if (!Business.Pagamento.ValidarValorPagamentoAtravesServicoIntegrado(eventArgs.Valor, eventArgs.GerenciadorTEFVinculadoServicoPagamentoIntegrado,
                              out double valorValidado, out codigosSistemasIntegradosPagamentosBloqueados))
                 {
                     sucesso = false;

@@ -17,19 +17,16 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using System.Collections.Generic;
 using System.Windows.Automation.Peers;
-using Melnorel.RenlaZa.Report.UI;
-using Melnorel.RenlaZa.UI.Utils;
 using System.Linq;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Data.Impressao;
-using Melnorel.RenlaZa.Business.ComandoECF;
 using Microsoft.Win32;
-using Melnorel.RenlaZa.Data.Impressao.PDV;
-using Melnorel.RenlaZa.Replicador.Data;
-using Melnorel.RenlaZa.Data.Enum.Fiscal;
+using Funcionario = Melnorel.RenlaZa.Data.Funcionario;
+using Pagamento = Melnorel.RenlaZa.Data.Pagamento;
+using Usuario = Melnorel.RenlaZa.Data.Usuario;
 
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
     /// <summary>
     /// Lógica interna para PDV.xaml
     /// </summary>
@@ -196,7 +193,7 @@ namespace Melnorel.RenlaZa.UI
 
                     // Any result other than Ok ends the operation; each early return calls
                     // RetornarCaixaLivre itself because the final call is skipped.
-                    if (opcaoSelecionada.Resultado != TiposRetornoComunicacaoUsuario.Ok)
+                    if (opcaoSelecionada.Resultado != TiposRetornoComunicacaoUsuario.OK)
                     {
                         RetornarCaixaLivre();
                         return;
@@ -312,7 +309,7 @@ namespace Melnorel.RenlaZa.UI
                 CacheDados.ComunicacaoUsuario.ApresentarListaOpcoes("Opções - Seicon",
                     new List<ItemListaOpcoes>() { new ItemListaOpcoes(1, "Consulta de saldo") }, false, false, "Selecione uma opção");
 
-            if (opcaoSelecionada.Resultado == TiposRetornoComunicacaoUsuario.Ok)
+            if (opcaoSelecionada.Resultado == TiposRetornoComunicacaoUsuario.OK)
             {
                 int idOpcaoSelecionada = (opcaoSelecionada.Conteudo as ItemListaOpcoes).Id;
 
@@ -334,7 +331,7 @@ namespace Melnorel.RenlaZa.UI
                             opcaoSelecionada = CacheDados.ComunicacaoUsuario.ApresentarListaOpcoes("Consulta de Saldo - Seicon",
                                 new List<ItemListaOpcoes>() { new ItemListaOpcoes(1, "Mostrar na tela"), new ItemListaOpcoes(2, "Imprimir") }, false, false, "Selecione uma opção");
 
-                            if (opcaoSelecionada.Resultado == TiposRetornoComunicacaoUsuario.Ok)
+                            if (opcaoSelecionada.Resultado == TiposRetornoComunicacaoUsuario.OK)
                                 imprimirResultado = (opcaoSelecionada.Conteudo as ItemListaOpcoes).Id == 2;
                             else
                                 mostrarResultado = true;

@@ -10,10 +10,10 @@ using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.UI.Controls;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
+using Usuario = Melnorel.RenlaZa.Data.Usuario;
 
 namespace Melnorel.RenlaZa.UI
 {

@@ -16,13 +16,7 @@ using System.Windows.Input;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.Extensions;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Substituicao;
-using Melnorel.RenlaZa.UI.Controls;
-using Melnorel.RenlaZa.UI.Controls.Componentes;
-using Melnorel.RenlaZa.UI.Controls.View;
-using Melnorel.RenlaZa.UI.Operacao;
 
 namespace Melnorel.RenlaZa.UI
 {
@@ -147,7 +141,7 @@ namespace Melnorel.RenlaZa.UI
             // Asks for an account number of 1 to 20 characters.
             var retornoComunicacao = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico("Conferência de Conta", "Número da conta", 1, 20, true, false, null, 1);
 
-            if (retornoComunicacao.Resultado == TiposRetornoComunicacaoUsuario.Ok)
+            if (retornoComunicacao.Resultado == TiposRetornoComunicacaoUsuario.OK)
             {
                 string numeroConta = Convert.ToString(retornoComunicacao.Conteudo);
 

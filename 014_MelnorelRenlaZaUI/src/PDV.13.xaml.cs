@@ -12,7 +12,6 @@ using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.SAT;
-using Melnorel.RenlaZa.UI.Controls.ItemVenda;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -21,9 +20,14 @@ using System.ServiceProcess;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
+using Bico = Melnorel.RenlaZa.Data.Bico;
+using Cliente = Melnorel.RenlaZa.Data.Cliente;
+using Combustivel = Melnorel.RenlaZa.Data.Combustivel;
+using Venda = Melnorel.RenlaZa.Data.Venda;
 
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
     /// <summary>
     /// Lógica interna para PDV.xaml
     /// </summary>
@@ -68,7 +72,7 @@ namespace Melnorel.RenlaZa.UI
                 // Attendant who opened the current sale. When it is null, every same-attendant
                 // rule below is skipped. It is also reused later as the attendant of items whose
                 // dispensing has none.
-                Data.Funcionario funcionarioResponsavelVenda = Venda.ObterAtendenteResponsavelAberturaVenda(Business.PDV.VendaAtual, true);
+                Data.Funcionario funcionarioResponsavelVenda = Business.Venda.ObterAtendenteResponsavelAberturaVenda(Business.PDV.VendaAtual, true);
 
                 // Stored in a field rather than a local, so the listing object of the latest pick
                 // stays reachable from the rest of the window after this handler returns.
@@ -177,7 +181,7 @@ namespace Melnorel.RenlaZa.UI
                     // dispensing's nozzle gets blocked for a break in its counter reading, all
                     // reservations of this terminal are released, the panel is refreshed and the
                     // whole pick is abandoned.
-                    bool temBicoBloqueado = Bico.BloquearBicoComDescontinuidadeEncerrante(e.AbastecimentosSelecionados, Sistema.Sessao);
+                    bool temBicoBloqueado = Business.Bico.BloquearBicoComDescontinuidadeEncerrante(e.AbastecimentosSelecionados, Sistema.Sessao);
                     if (temBicoBloqueado)
                     {
                         Abastecimento.LiberarReservasAbastecimentosPendentes(Sistema.NumeroTerminal);
@@ -520,7 +524,7 @@ namespace Melnorel.RenlaZa.UI
                             {
                                 // Current price of the dispensed fuel. When none exists, the costs
                                 // stay 0 and the unit price is not recomputed.
-                                PrecoCombustivel precoComb = Combustivel.RecuperarPrecoVigente(abastecimentoSelecionado.Combustivel);
+                                Data.PrecoCombustivel precoComb = Business.Combustivel.RecuperarPrecoVigente(abastecimentoSelecionado.Combustivel);
 
                                 if (precoComb != null)
                                 {
@@ -535,7 +539,7 @@ namespace Melnorel.RenlaZa.UI
                                         // and the total is rebuilt from the quantity and that
                                         // price.
                                         precoUnit = abastecimentoSelecionado.Bico.ObterPrecoUnitario(precoComb);
-                                        totalAbastecido = Venda.CalcularValorTotalItem(qtde, precoUnit,
+                                        totalAbastecido = Business.Venda.CalcularValorTotalItem(qtde, precoUnit,
                                             Sistema.VerificarNecessidadeArredondarValorTotalItem(TiposEntidadeItemVenda.Combustivel, false));
                                     }
                                 }
@@ -644,7 +648,7 @@ namespace Melnorel.RenlaZa.UI
                                         // 116.00. The adjustment type comes from the lookup.
                                         if (precoEspecial > 0)
                                         {
-                                            double valorComVlrCliPrecEspecialAplicado = Venda.CalcularValorTotalItem(qtde, precoEspecial,
+                                            double valorComVlrCliPrecEspecialAplicado = Business.Venda.CalcularValorTotalItem(qtde, precoEspecial,
                                                 Sistema.VerificarNecessidadeArredondarValorTotalItem(TiposEntidadeItemVenda.Combustivel, false));
 
                                             descontoAcrescimo = Math.Round(totalAbastecido - valorComVlrCliPrecEspecialAplicado, 2);
@@ -755,7 +759,7 @@ namespace Melnorel.RenlaZa.UI
                                         LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.ProgramaFidelidade) == "1")
                                         verificarIdentificacaoConsumidorCupom();
 
-                                    Venda.TratarProgramaFidelidadeInicioVenda();
+                                    Business.Venda.TratarProgramaFidelidadeInicioVenda();
 
                                     // When the split helper returns parts, each part is registered
                                     // as its own item with its own quantity, sharing the prices

@@ -22,7 +22,6 @@ using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Reports;
 using Melnorel.RenlaZa.SAT;
 using Melnorel.RenlaZa.UI;
-using Melnorel.RenlaZa.UI.Controls;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,8 +30,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
+using FichaPreConta = Melnorel.RenlaZa.Data.FichaPreConta;
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
     /// <summary>
     /// Janela do PDV - Ponto de Venda.
     /// </summary>
@@ -549,7 +550,7 @@ namespace Melnorel.RenlaZa.UI
                             //Atualizar os preços dos bicos da listagem para o preço vigente.
                             if (bicoListagem.Tanque != null)
                             {
-                                PrecoCombustivel precoVigente = Business.Combustivel.RecuperarPrecoVigente(bicoListagem.Tanque.Combustivel);
+                                Data.PrecoCombustivel precoVigente = Business.Combustivel.RecuperarPrecoVigente(bicoListagem.Tanque.Combustivel);
                                 // Uses the same ObterPrecoUnitario call as the pricing step
                                 // further down, so the price listed for a nozzle matches its unit
                                 // price before any special price. A nozzle without a tank keeps
@@ -800,7 +801,7 @@ namespace Melnorel.RenlaZa.UI
                 if (bico != null && bico.Tanque.Combustivel != null)
                 {
                     int idCombustivel = bico.Tanque.Combustivel.Id;
-                    PrecoCombustivel precoVigente = Business.Combustivel.RecuperarPrecoVigente(bico.Tanque.Combustivel);
+                    Data.PrecoCombustivel precoVigente = Business.Combustivel.RecuperarPrecoVigente(bico.Tanque.Combustivel);
                     if (precoVigente == null || precoVigente.PrecoVendaVista.GetValueOrDefault() <= 0)
                     {
                         CacheDados.ComunicacaoUsuario.ApresentarMensagemOKApenasESC(bico.Tanque.Combustivel.Descricao + "\r\n\r\nNão há um preço de venda vigente para esse combustível, portanto ele não pode ser vendido.", TiposMensagem.Nenhuma);

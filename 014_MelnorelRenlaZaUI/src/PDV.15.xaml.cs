@@ -13,30 +13,15 @@ using System.Windows;
 using System.Windows.Input;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.Entidades.VendaTipos;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.Excessao;
-using Melnorel.RenlaZa.Data.Financeiro;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.UI.Controls;
-using Melnorel.RenlaZa.UI.Controls.Widgets;
-using Melnorel.RenlaZa.UI.Financeiro;
 using System.ComponentModel;
-using Melnorel.RenlaZa.Data.Entidades.Financeiro;
-using Melnorel.RenlaZa.Data.Entidades.Registro;
-using Melnorel.RenlaZa.Data.Entidades.Venda;
-using Melnorel.RenlaZa.Data.Entidades.Vendas;
 using Path = System.IO.Path;
 using System.Windows.Controls;
 using System.IO;
-using Melnorel.RenlaZa.Data.Entidades.Afericao;
-using Melnorel.RenlaZa.Business.Afericao;
 using System.Data.OleDb;
-using Melnorel.RenlaZa.UI.Administracao;
-using Melnorel.RenlaZa.UI.Controls.Endereco;
-using Melnorel.RenlaZa.UI.Fidelizacao;
-using Melnorel.RenlaZa.UI.Vendas;
 using NegocioPDV = Melnorel.RenlaZa.Business.PDV;
+using Funcionario = Melnorel.RenlaZa.Data.Funcionario;
 
 namespace Melnorel.RenlaZa.UI
 {
@@ -86,7 +71,7 @@ namespace Melnorel.RenlaZa.UI
             RetornoComunicacaoUsuario trc = CacheDados.ComunicacaoUsuario.SolicitarIdentificacaoFuncionario("atendente");
             // The attendant is applied only on an Ok reply. The 'as' cast gives null if Conteudo
             // is not a Funcionario.
-            if ( trc.Resultado == TiposRetornoComunicacaoUsuario.Ok )
+            if ( trc.Resultado == TiposRetornoComunicacaoUsuario.OK )
                 concluirSelecaoAtendente( trc.Conteudo as Funcionario );
         }
 
@@ -194,7 +179,7 @@ namespace Melnorel.RenlaZa.UI
             {
                 // Days overdue are Today minus the release date, cut to whole days by TruncarValor
                 // and the cast. Negative values, meaning not yet due, are clamped to 0.
-                diasPassadosAposExpiracao = ( int ) DateTime.Today.Subtract( dataDiaLiberacaoAluguel ).TotalDays.TruncarValor( 0 );
+                diasPassadosAposExpiracao = ( int ) Util.TruncarValor( DateTime.Today.Subtract( dataDiaLiberacaoAluguel ).TotalDays, 0 );
                 if ( diasPassadosAposExpiracao < 0 )
                     diasPassadosAposExpiracao = 0;
 
@@ -223,7 +208,7 @@ namespace Melnorel.RenlaZa.UI
             }
 
 			// Verificar Certificado Digital
-			diasPassadosAposExpiracao = ( int ) DateTime.Today.Subtract( dataDiaExpiracaoCertificado.Date ).TotalDays.TruncarValor( 0 );
+			diasPassadosAposExpiracao = ( int ) Util.TruncarValor( DateTime.Today.Subtract( dataDiaExpiracaoCertificado.Date ).TotalDays, 0 );
 			if ( diasPassadosAposExpiracao < 0 )
 				diasPassadosAposExpiracao = 0;
 

@@ -20,11 +20,14 @@ using System.Windows.Threading;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.UI.Controls;
 using Melnorel.RenlaZa.Business;
+using Combustivel = Melnorel.RenlaZa.Data.Combustivel;
+using PreConta = Melnorel.RenlaZa.Data.PreConta;
+using Usuario = Melnorel.RenlaZa.Data.Usuario;
 
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
     public partial class PDV : BaseWindow
     {
 
@@ -106,7 +109,7 @@ namespace Melnorel.RenlaZa.UI
                     CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Obtendo medições anteriores");
                     // Asks the fuel layer for the latest stored readings, passing 100 as the
                     // argument.
-                    List<ConsultaMedicaoFisica> listaMedicoes = Combustivel.ObterUltimasConsultas(100);
+                    List<ConsultaMedicaoFisica> listaMedicoes = Business.Combustivel.ObterUltimasConsultas(100);
 
                     // Both a null and an empty list end here with a message, so the selection grid
                     // is never shown empty.
@@ -369,7 +372,7 @@ namespace Melnorel.RenlaZa.UI
                 }
 
                 // Pega as pré contas em aberto
-                List<LancamentoGenerico> l_preContasAbertas = PreConta.RecuperarFichasPreContaAbertas();
+                List<LancamentoGenerico> l_preContasAbertas = Business.PreConta.RecuperarFichasPreContaAbertas();
 
                 // Verificar se há pré contas abertas
                 if (Util.IsNullOrEmpty(l_preContasAbertas))
@@ -419,7 +422,7 @@ namespace Melnorel.RenlaZa.UI
                         // set while the panel was open.
                         if (dadosFichaEncontrada.RetornarSituacaoAnteriorFicha)
                             // retorna a ficha para a situação original
-                            PreConta.RetornarSituacaoFicha(dadosFichaEncontrada.Ficha, dadosFichaEncontrada.SituacaoFichaEncontrada);
+                            Business.PreConta.RetornarSituacaoFicha(dadosFichaEncontrada.Ficha, dadosFichaEncontrada.SituacaoFichaEncontrada);
                     }
                     else
                     {
@@ -443,7 +446,7 @@ namespace Melnorel.RenlaZa.UI
         private void consultarPedidosDeliveryPendentes()
         {
             // Pega as pré contas em aberto
-            List<LancamentoGenerico> l_preContasAbertas = PreConta.RecuperarFichasPreContaAbertas(true);
+            List<LancamentoGenerico> l_preContasAbertas = Business.PreConta.RecuperarFichasPreContaAbertas(true);
 
             // Verificar se há pré contas abertas
             if (Util.IsNullOrEmpty(l_preContasAbertas))
@@ -572,7 +575,7 @@ namespace Melnorel.RenlaZa.UI
                                     detalhePagtoTEF.TransacaoTEFDesfeita = true;
 
                                     // Preparar o UPDATE
-                                    cmdDB.Add(new ComandoBD(detalhePagtoTEF, TipoComandoBD.UPDATE));
+                                    cmdDB.Add(new ComandoBD(detalhePagtoTEF, TipoComandoBD.Atualizar));
 
                                     // Reached only when the payment was found by card BIN and
                                     // authorization code, and its shift has the same DataMovimento
@@ -731,7 +734,7 @@ namespace Melnorel.RenlaZa.UI
                                     detalhePagtoTEF.TransacaoTEFDesfeita = true;
 
                                     // Preparar o UPDATE
-                                    cmdDB.Add(new ComandoBD(detalhePagtoTEF, TipoComandoBD.UPDATE));
+                                    cmdDB.Add(new ComandoBD(detalhePagtoTEF, TipoComandoBD.Atualizar));
 
                                     // Reached only for payments found by BIN and authorization
                                     // code that were taken in the current shift's date and turn.

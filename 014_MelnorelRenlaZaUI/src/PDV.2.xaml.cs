@@ -10,15 +10,8 @@
  */
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Business.APIs.CRMBonus;
-using Melnorel.RenlaZa.Business.Logs;
-using Melnorel.RenlaZa.Business.TefDotNet;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.Exceptions;
-using Melnorel.RenlaZa.Data.Extensoes;
-using Melnorel.RenlaZa.Data.ValueObjects;
-using Melnorel.RenlaZa.SAT.Retornos.EnvioDadosVenda;
-using Melnorel.RenlaZa.UI.Controls;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -26,6 +19,14 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using Cartao = Melnorel.RenlaZa.Data.Cartao;
+using Cheque = Melnorel.RenlaZa.Data.Cheque;
+using FichaPreConta = Melnorel.RenlaZa.Data.FichaPreConta;
+using FormaPagamento = Melnorel.RenlaZa.Data.FormaPagamento;
+using NFSe = Melnorel.RenlaZa.Data.NFSe;
+using Pagamento = Melnorel.RenlaZa.Data.Pagamento;
+using Usuario = Melnorel.RenlaZa.Data.Usuario;
+using Servico = Melnorel.RenlaZa.Business.APIs.CRMBonus.Servico;
 namespace Melnorel.RenlaZa.UI
 {
 	/// <summary>
@@ -33,7 +34,7 @@ namespace Melnorel.RenlaZa.UI
 	/// </summary>
 	public partial class PDV : BaseWindow
 	{
-		private List<Business.Abastecimento> listagemAbastecimento;
+		ListagemAbastecimento listagemAbastecimento;
 		/// <summary>
 		/// Set to true just before the first call to invocarMetodoAtualizarAbastecimentos, and
 		/// stays false when pump automation is off.
@@ -87,14 +88,28 @@ namespace Melnorel.RenlaZa.UI
 		private bool solicitarCliente;
 		private bool identificacaoAtendentePorSenha;
 		private bool solicitarDadosVeiculo;
-		private List<Data.Bico> ultimaListaSituacaoBicos;
-		private Action metodoVerificarEstadoInicioOperacao = null;
+		private List<BicoSituacao> ultimaListaSituacaoBicos = null;
+		private CacheDados.DelegateMetodoVerificarEstadoInicioOperacao metodoVerificarEstadoInicioOperacao;
 		private DateTime dataHoraUltimaAtualizacaoAbastecimentos_BaixaAutomatica = DateTime.MinValue;
 		private DateTime dataHoraUltimaVerificacaoComunicacaoBicos = DateTime.MinValue;
 		private string ultimaMsgAlertaSituacaoRPS = null;
 		private string ultimaMsgAlertaSituacaoNFCe = null;
 		private string ultimaMsgAlertaSituacaoNFe = null;
 		private string ultimaMsgAlertaValidadeCertificado = null;
+
+		/// <summary>
+		/// Static, so one value is shared by every PDV instance instead of being held per window.
+		/// </summary>
+		static ResultadoMetodo resultado;
+
+		/// <summary>
+		/// Public field of a delegate type, so code outside this class can assign it or invoke it.
+		/// </summary>
+		public Melnorel.RenlaZa.Data.delegateProdutosTicket stringProdutoTicket;
+
+		private Thread threadInicializacaoAssincronaControlesAuxiliaresNFCe;
+		private Thread threadInicializacaoAssincronaControlesAuxiliaresNFSe;
+
 
 		/// <summary>
 		/// Runs the whole startup in a fixed order: profiles and licences, fiscal document, fiscal
@@ -198,17 +213,17 @@ namespace Melnorel.RenlaZa.UI
 					Perfil.AtualizarValorPerfil(PerfisLogicos.IMPRIMIR_CONTROLE_ENTREGA_ECF, (int)Business.Sistema.NumeroTerminal, "n");
 				}
 
-			Business.Sistema.ExistemFichasCadastradas = FichaPreConta.VerificarExistenciaFichasCadastradas();
+			Business.Sistema.ExistemFichasCadastradas = Business.FichaPreConta.VerificarExistenciaFichasCadastradas();
 
 			//Definir as formas de pagamento utilizadas: Dinheiro e Cartão por padrão
-			FormaPagamento.DefinirFormasPagamentoPadrao();
+			Business.FormaPagamento.DefinirFormasPagamentoPadrao();
 			//Carregar todos os gerenciadores TEF existentes
 			TEF.CarregarGerenciadoresTEF();
 			//Carregar os gerenciadores de pagamento integrado ativos
-			Pagamento.CarregarServicosPagamentoIntegradoAtivos();
+			Business.Pagamento.CarregarServicosPagamentoIntegradoAtivos();
 
 			//Compatibilidade com perfil antigo de parâmetro de data-base para cálculo do depósito à vista de cartões
-			Cartao.LerParametroDataBaseCalculoDepositoCartao();
+			Business.Cartao.LerParametroDataBaseCalculoDepositoCartao();
 
 			// Active nozzle numbers are cached only for nozzle model 0, the same value that
 			// triggers the automation requirement above.
@@ -329,7 +344,7 @@ namespace Melnorel.RenlaZa.UI
 					if (!Business.Fiscal.VerificarPermissaoGeracaoDocumentoFiscal(TiposDocumentoFiscal.SAT))
 					{
 						// Same guard as in the NFC-e branch, but for the SAT document type.
-						Util.GerarLog(TiposLog.Sat, "Uso de SAT não permitido para o estado " + (Business.Sistema.Registro.UF ?? "NULL"));
+						Util.GerarLog(TiposLog.SAT, "Uso de SAT não permitido para o estado " + (Business.Sistema.Registro.UF ?? "NULL"));
 						CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("ATENÇÃO! A emissão de CF-e-SAT não está autorizado no seu estado (" + (Business.Sistema.Registro.UF ?? string.Empty) + ").\r\n" +
 																		   "Configure o sistema para trabalhar com um documento fiscal autorizado.",
 																		   TiposMensagem.Critica);
@@ -379,7 +394,7 @@ namespace Melnorel.RenlaZa.UI
 					else
 					{
 						Util.GerarLog(TiposLog.PdvSat, "SAT não ativado.");
-						Util.GerarLog(TiposLog.Sat, "ERRO na inicialização do SAT: " + (resultado.Mensagem ?? "NULL"));
+						Util.GerarLog(TiposLog.SAT, "ERRO na inicialização do SAT: " + (resultado.Mensagem ?? "NULL"));
 
 						bool modoConsulta = false;
 						// The numeric result is read as a TipoFalhaInicializacao only to choose
@@ -556,9 +571,9 @@ namespace Melnorel.RenlaZa.UI
 				Business.Sistema.UtilizaImpressoraCheques = false;
 				// The cheque printer counts as in use only when both its initialisation and the
 				// opening of its port succeed.
-				if (Cheque.InicializarImpressoraCheques())
+				if (Business.Cheque.InicializarImpressoraCheques())
 				{
-					if (Cheque.AbrirPorta())
+					if (Business.Cheque.AbrirPorta())
 						Business.Sistema.UtilizaImpressoraCheques = true;
 				}
 			}
@@ -579,7 +594,7 @@ namespace Melnorel.RenlaZa.UI
 					string mensagem;
 					// A failed NFS-e start does not abort entry. The returned message is shown
 					// whenever it is non-blank, whether or not the start succeeded.
-					Business.Sistema.NFSeAtiva = NFSe.Inicializar(out mensagem);
+					Business.Sistema.NFSeAtiva = Business.NFSe.Inicializar(out mensagem);
 					if (Business.Sistema.NFSeAtiva)
 						//Executar a inicialização dos controles auxiliares da NFSe de forma assíncrona
 						executarInicializacaoAssincronaControlesAuxiliaresNFSe();
@@ -728,7 +743,7 @@ namespace Melnorel.RenlaZa.UI
 				// Automatic settlement records cash payments, so it is switched off when the user
 				// lacks cash permission. For example, a profile value of 10 becomes 0, and the
 				// warning names the user's login.
-				if (Business.Sistema.MinutosEsperaParaBaixaAutomaticaAbastecimentoPendente > 0 && !Usuario.ValidarPermissaoUsuarioAtual_FormaPagamento(ClassesFormaPagamento.Dinheiro))
+				if (Business.Sistema.MinutosEsperaParaBaixaAutomaticaAbastecimentoPendente > 0 && !Business.Usuario.ValidarPermissaoUsuarioAtual_FormaPagamento(ClassesFormaPagamento.Dinheiro))
 				{
 					Business.Sistema.MinutosEsperaParaBaixaAutomaticaAbastecimentoPendente = 0;
 					CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(String.Format("A baixa automática de abastecimentos não poderá ser efetuada, pois o usuário atual do sistema ({0}) não tem permissão para registrar pagamentos em Dinheiro.", Business.Sistema.UsuarioAtual.Login), TiposMensagem.Aviso);

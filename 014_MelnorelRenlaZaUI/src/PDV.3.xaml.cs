@@ -20,14 +20,17 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Business;
-using Melnorel.RenlaZa.UI.Controls;
 
 using CrystalDecisions.CrystalReports.Engine;
 using System.Windows.Media;
+using Bico = Melnorel.RenlaZa.Data.Bico;
+using NFCe = Melnorel.RenlaZa.Data.NFCe;
+using NFSe = Melnorel.RenlaZa.Data.NFSe;
 #endregion
 
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
     public partial class PDV : BaseWindow
     {
         #region Métodos de Iniciação Assíncrona
@@ -58,7 +61,7 @@ namespace Melnorel.RenlaZa.UI
             // the connection cleanup below always runs.
             try
             {
-                NFCe.IniciarControlesAuxiliares();
+                Business.NFCe.IniciarControlesAuxiliares();
                 atualizarMensagemAlertaSituacaoNFCe();
                 atualizarMensagemAlertaValidadeCertificadoDigitalInvoiCy();
             }
@@ -97,7 +100,7 @@ namespace Melnorel.RenlaZa.UI
 
             try
             {
-                NFSe.IniciarControlesAuxiliares();
+                Business.NFSe.IniciarControlesAuxiliares();
                 atualizarMensagemAlertaSituacaoRPS();
             }
             catch (Exception ex)

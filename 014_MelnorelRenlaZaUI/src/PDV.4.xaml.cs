@@ -19,13 +19,12 @@ using System.Windows.Documents;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Business;
-using Melnorel.RenlaZa.Data.CustomCollections;
-using Melnorel.RenlaZa.Data.CustomCollections.Fiscal;
-using Melnorel.RenlaZa.Data.Exceptions;
 using Melnorel.RenlaZa.SAT;
-using Melnorel.RenlaZa.Data.Util;
-using Melnorel.RenlaZa.UI.Controls;
 using Melnorel.RenlaZa.Data.Interfaces;
+using Cartao = Melnorel.RenlaZa.Data.Cartao;
+using Cheque = Melnorel.RenlaZa.Data.Cheque;
+using Conveniado = Melnorel.RenlaZa.Data.Conveniado;
+using Pessoa = Melnorel.RenlaZa.Data.Pessoa;
 
 
 namespace Melnorel.RenlaZa.UI
@@ -524,7 +523,7 @@ namespace Melnorel.RenlaZa.UI
                 if (cancelarVenda)
                 {
                     //Carregar os itens da venda no PDV, se tiver algum cancelado remover.
-                    if (vendaSalva.IsPAA.GetValueOrDefault(false) && !CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("ATENÇÃO! O PDV pode afetar uma venda pendente no Autoatendimento.\n\nSe a mesma venda for iniciada no PDV e depois cancelada enquanto ainda estiver em processamento no Autoatendimento, o abastecimento continuará vinculado ao cartão do cliente, podendo causar cobrança indevida.\n\nDeseja continuar e abrir a venda pendente neste PDV?"))
+                    if (vendaSalva.IsPAA.GetValueOrDefault(false) && !CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("ATENÇÃO! O PDV pode afetar uma venda pendente no Autoatendimento.\n\nSe a mesma venda for iniciada no PDV e depois cancelada enquanto ainda estiver em processamento no Autoatendimento, o abastecimento continuará vinculado ao cartão do cliente, podendo causar cobrança indevida.\n\nDeseja continuar e abrir a venda pendente neste PDV?", TiposMensagem.Pergunta))
                     {
                         return false;
                     }
@@ -561,13 +560,13 @@ namespace Melnorel.RenlaZa.UI
                             // RecuperarChequesPendentesESaldo takes a ref Pessoa, so a local is
                             // passed and written back. For the conveniado it is cast back with
                             // "as".
-                            Cheque.RecuperarChequesPendentesESaldo(ref pessoa);
+                            Business.Cheque.RecuperarChequesPendentesESaldo(ref pessoa);
                             vendaSalva.Cliente = pessoa;
                         }
                         if (vendaSalva.Conveniado != null && vendaSalva.Conveniado.Id > 0)
                         {
                             Pessoa pessoa = vendaSalva.Conveniado;
-                            Cheque.RecuperarChequesPendentesESaldo(ref pessoa);
+                            Business.Cheque.RecuperarChequesPendentesESaldo(ref pessoa);
                             vendaSalva.Conveniado = pessoa as Conveniado;
                         }
                     }
@@ -687,7 +686,7 @@ namespace Melnorel.RenlaZa.UI
                 {
                     // Only the PDV application checks how POS cards are identified. A failure
                     // closes the till before the dialog opens.
-                    if (!Cartao.VerificarFormaIdentificacaoCartoesPOS())
+                    if (!Business.Cartao.VerificarFormaIdentificacaoCartoesPOS())
                     {
                         this.TelaPDV.ModoFechado();
                         return;

@@ -15,9 +15,11 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using static Melnorel.RenlaZa.Util;
 using PDVBS = Melnorel.RenlaZa.Business.PDV;
+using NFSe = Melnorel.RenlaZa.Data.NFSe;
 
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
 	#region ***********************************     *************************************
 	/// <summary>
 	/// Interaction logic for PDV.xaml
@@ -48,7 +50,7 @@ namespace Melnorel.RenlaZa.UI
 
 		private void atualizarMensagemAlertaSituacaoRPS()
 		{
-			String mensagem = NFSe.ObterMensagemAlertaContingencia();
+			String mensagem = Business.NFSe.ObterMensagemAlertaContingencia();
 
 			// String != compares by value, so an unchanged text, including null followed by null,
 			// skips the UI call entirely.
@@ -148,7 +150,7 @@ namespace Melnorel.RenlaZa.UI
 				{
 					// The exception is logged and swallowed so that one failed send does not end
 					// the thread; the next attempt comes after another full wait.
-					GerarLog(TiposLog.Erro, "ERRO na thread de envio periódico de pontuações de programas de fidelidade: " + GetExceptionDetails(ex));
+					GerarLog(TiposLog.Erro, "ERRO na thread de envio periódico de pontuações de programas de fidelidade: " + Util.GetExceptionDetails(ex));
 				}
 			}
 
@@ -282,7 +284,7 @@ namespace Melnorel.RenlaZa.UI
 			{
 				// The flag stays set, so after the next 10-second sleep the thread retries from
 				// whatever control was last saved.
-				GerarLog(TiposLog.Erro, "ERRO na atualização gradual dos hash codes: " + GetExceptionDetails(ex));
+				GerarLog(TiposLog.Erro, "ERRO na atualização gradual dos hash codes: " + Util.GetExceptionDetails(ex));
 			}
 		}
 

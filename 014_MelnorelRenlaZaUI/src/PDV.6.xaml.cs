@@ -18,16 +18,14 @@ using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.UI.Controls;
 using FirebirdSql.Data.FirebirdClient;
-using Melnorel.RenlaZa.Data.ViewModels;
 using System.Windows.Threading;
-using Melnorel.RenlaZa.UI.Sistema;
-using Melnorel.RenlaZa.Data.Exceptions;
-using Melnorel.RenlaZa.Data.Extensions;
+using Funcionario = Melnorel.RenlaZa.Data.Funcionario;
+using Usuario = Melnorel.RenlaZa.Data.Usuario;
 
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
 	/// <summary>
 	/// Interação lógica para PDV.xaml
 	/// </summary>
@@ -173,7 +171,7 @@ namespace Melnorel.RenlaZa.UI
 							origem.Add(new ItemListaOpcoes(2, "Encerrar o sistema"));
 							RetornoComunicacaoUsuario resultado = CacheDados.ComunicacaoUsuario.ApresentarListaOpcoes("Saída do " + (CacheDados.ExecutandoAplicativoPDA ? "PDA" : "PDV"), origem, true, false);
 
-							if (resultado.Resultado == TiposRetornoComunicacaoUsuario.Ok)
+							if (resultado.Resultado == TiposRetornoComunicacaoUsuario.OK)
 							{
 								// Only Id 2 means shutting down. Option 1 passes false to
 								// encerrarPDV, and cancelling the list does nothing at all.
@@ -338,7 +336,7 @@ namespace Melnorel.RenlaZa.UI
 
 					break;
 
-				case Menus.AplicarDescontoSubtotal:
+				case Menus.DescontoSubTotal:
 					// The totals and the options menu are refreshed only when the discount was
 					// applied. A rejected or abandoned discount leaves the screen as it is.
 					if (Business.Venda.InformarDescontoSubtotal(Business.PDV.VendaAtual))
@@ -364,15 +362,15 @@ namespace Melnorel.RenlaZa.UI
 					abrirMenuFiscal();
 					break;
 
-				case Menus.SelecionarAbastecimentosTodos:
+				case Menus.AbastecPendente:
 					this.TelaPDV.SolicitarSelecaoAbastecimentosTodos();
 					break;
 
-				case Menus.SelecionarAbastecimentosPorFuncionario:
+				case Menus.AbastecFuncionario:
 					this.TelaPDV.SolicitarSelecaoAbastecimentosPorFuncionario();
 					break;
 
-				case Menus.SelecionarAbastecimentosPorClienteConveniado:
+				case Menus.AbastecCliente:
 					this.TelaPDV.SolicitarSelecaoAbastecimentosPorClienteConveniado();
 					break;
 
@@ -384,7 +382,7 @@ namespace Melnorel.RenlaZa.UI
 					FecharCaixa();
 					break;
 
-				case Menus.CancelarUltimaVenda:
+				case Menus.CancelarVenda:
 					CancelarUltimaVenda();
 					break;
 
@@ -392,15 +390,15 @@ namespace Melnorel.RenlaZa.UI
 					CancelarItem();
 					break;
 
-				case Menus.ResgateKmv:
+				case Menus.ResgateKMV:
 					ExecutarResgateKmvIpiranga();
 					break;
 
-				case Menus.RapidoDinheiro:
+				case Menus.PagamentoRapidoDinheiro:
 					realizarPagamentoRapidoDinheiro();
 					break;
 
-				case Menus.OpcoesTelaPagamento:
+				case Menus.FechaFicha:
 					// In PDA mode this key finalises the changes to the pre-account instead of
 					// starting payment.
 					if (CacheDados.ExecutandoAplicativoPDA)
@@ -409,32 +407,32 @@ namespace Melnorel.RenlaZa.UI
 						iniciarPagamento();
 					break;
 
-				case Menus.RapidoTEF:
+				case Menus.PagamentoRapidoTEF:
 					// The plain quick card payment passes no terminal manager. The QR and toll-tag
 					// variants pass a specific manager held in CacheDados.
 					RealizarPagamentoRapidoTEF();
 					break;
 
-				case Menus.RapidoPOS:
+				case Menus.PagamentoRapidoPOS:
 					RealizarPagamentoRapidoPOS();
 					break;
 
-				case Menus.RapidoQrBeltaro:
+				case Menus.QRBeltaro:
 					RealizarPagamentoRapidoTEF(CacheDados.GerenciadorTEF_QRBeltaro);
 					break;
 
-				case Menus.RapidoNotaPrazo:
+				case Menus.NotaPrazo:
 					RealizarPagamentoRapidoNotaPrazo(true);
 					break;
 
-				case Menus.RapidoVeloe:
+				case Menus.Veloe:
 					RealizarPagamentoRapidoTEF(CacheDados.GerenciadorTEF_Veloe);
 					break;
-				case Menus.RapidoCheque:
+				case Menus.PagamentoRapidoCheque:
 					RealizarPagamentoRapidoCheque();
 					break;
 
-				case Menus.TransacoesAdministrativas:
+				case Menus.AdministrativoTEF:
 					// A null result starts nothing. Each communication type maps to its own
 					// administrative-transaction routine, and a type not listed here also starts
 					// nothing.
@@ -456,7 +454,7 @@ namespace Melnorel.RenlaZa.UI
 
 					break;
 
-				case Menus.IdentificarClienteAvulso:
+				case Menus.ClienteAvulso:
 					// A sale that already has a customer skips the dialog, and the menu counts as
 					// handled.
 					if (Business.PDV.VendaAtual.Cliente != null)
@@ -486,15 +484,15 @@ namespace Melnorel.RenlaZa.UI
 					}
 
 					break;
-				case Menus.SelecionarCliente:
+				case Menus.Cliente:
 					// Customer selection is offered only while the sale has no customer.
 					if (Business.PDV.VendaAtual.Cliente == null)
 						this.TelaPDV.ModoSelecaoCliente();
 					break;
-				case Menus.IdentificarConsumidorCupom:
+				case Menus.CPFCNPJ:
 					verificarIdentificacaoConsumidorCupom();
 					break;
-				case Menus.IdentificarAtendente:
+				case Menus.Atendente:
 					solicitarIdentificacaoAtendente();
 					break;
 				case Menus.Suprimento:
@@ -515,13 +513,13 @@ namespace Melnorel.RenlaZa.UI
 				case Menus.Receita:
 					receita();
 					break;
-				case Menus.Aferição:
+				case Menus.Afericao:
 					registrarAfericao();
 					break;
-				case Menus.PerdaConsumoProprio:
+				case Menus.ConsumoProprio:
 					registrarPerdaOuConsumoProprio();
 					break;
-				case Menus.DividirAbastecimentoPendente:
+				case Menus.SeparacaoAbastecimento:
 					dividirAbastecimentoPendente();
 					break;
 				case Menus.FinalizarAfericao:
@@ -537,7 +535,7 @@ namespace Melnorel.RenlaZa.UI
 
 						RetornoComunicacaoUsuario retornoComunicacaoUsuarioObservacaoConsumoProprio = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico(Util.ApplicationName, "Observação do Consumo Próprio", null, null, true, false, observacao);
 
-						if (retornoComunicacaoUsuarioObservacaoConsumoProprio.Resultado == TiposRetornoComunicacaoUsuario.Ok)
+						if (retornoComunicacaoUsuarioObservacaoConsumoProprio.Resultado == TiposRetornoComunicacaoUsuario.OK)
 						{
 							// The record is created here if it does not exist yet, since the
 							// observation and the responsible employee are stored on it.
@@ -558,7 +556,7 @@ namespace Melnorel.RenlaZa.UI
 							{
 								retornoComunicacaoUsuarioObservacaoConsumoProprio = CacheDados.ComunicacaoUsuario.SolicitarIdentificacaoFuncionario("funcionário responsável");
 
-								if (retornoComunicacaoUsuarioObservacaoConsumoProprio.Resultado == TiposRetornoComunicacaoUsuario.Ok)
+								if (retornoComunicacaoUsuarioObservacaoConsumoProprio.Resultado == TiposRetornoComunicacaoUsuario.OK)
 								{
 									funcionario = retornoComunicacaoUsuarioObservacaoConsumoProprio.Conteudo as Funcionario;
 								}
@@ -588,7 +586,7 @@ namespace Melnorel.RenlaZa.UI
 
 						// For a calibration the observation starts empty and is stored without a
 						// length limit. Cancelling the prompt keeps the calibration open.
-						if (retornoComunicacaoUsuarioObservacaoAfericao.Resultado == TiposRetornoComunicacaoUsuario.Ok)
+						if (retornoComunicacaoUsuarioObservacaoAfericao.Resultado == TiposRetornoComunicacaoUsuario.OK)
 						{
 							Business.PDV.AfericaoAtual.Observacao = ((object)retornoComunicacaoUsuarioObservacaoAfericao.Conteudo).ToString();
 
@@ -612,7 +610,7 @@ namespace Melnorel.RenlaZa.UI
 					RetornarCaixaLivre();
 					break;
 
-				case Menus.ConsultarMovimentacaoCaixaAtualUltimosLancamentos:
+				case Menus.UltimosLancamentos:
 					if (DAO.LazyLoad)
 						Business.Sistema.Sessao.Clear();
 					// The same session clearing applies before the recent cash entries are listed.
@@ -631,7 +629,7 @@ namespace Melnorel.RenlaZa.UI
 
 					break;
 
-				case Menus.ReimprimirCupom:
+				case Menus.Reimpressao:
 					Business.Venda.ReimprimirCupom();
 					RetornarCaixaLivre();
 
@@ -666,17 +664,17 @@ namespace Melnorel.RenlaZa.UI
 					quitacao();
 					break;
 
-				case Menus.RegistrarDescontinuidadeLogica:
+				case Menus.DescontinuidadeEncerrante:
 					Business.Bico.RegistrarDescontinuidadeEncerrante();
 					break;
 
-				case Menus.ConsultarTanques:
+				case Menus.ConsultaMedicao:
 					consultarMedicaoTanques();
 					break;
-				case Menus.Frete:
+				case Menus.CalculadoraFrete:
 					calcularFrete();
 					break;
-				case Menus.TrocarFormasPgto:
+				case Menus.TrocaFormaPagamento:
 					trocarFormasPgto();
 					break;
 				case Menus.HistoricoVendas:
@@ -685,10 +683,10 @@ namespace Melnorel.RenlaZa.UI
 				case Menus.ConsultarCPFCNPJ:
 					consultarCPFCNPJ();
 					break;
-				case Menus.AlternarPDVPDA:
+				case Menus.AlternarPDV:
 					alternarEntrePDVePDA();
 					break;
-				case Menus.ConsultarFichasPreContasAbertas:
+				case Menus.PreContasAbertas:
 					consultarFichasPreContasAbertas();
 					break;
 				case Menus.TransferenciaLocalEstoque:
@@ -708,19 +706,19 @@ namespace Melnorel.RenlaZa.UI
 						Business.Produto.ApresentarTelaTransferenciasLocalEstoque(false, true, out reservaTecnica);
 					}
 					break;
-				case Menus.MedirTanquesDuranteTurno:
+				case Menus.MedicaoTanqueTurno:
 					Business.Combustivel.RegistrarMedicaoTanquesDuranteTurno();
 					break;
 				case Menus.VincularNotaFiscalManual:
 					vincularNotaFiscalManual();
 					break;
-				case Menus.TransferenciaItensPreContas:
+				case Menus.TransferenciaItensEntreContas:
 					Business.PreConta.TransferirItensEntrePreContas();
 					break;
-				case Menus.ReimprimirRelatorioConferenciaPreConta:
+				case Menus.ImprimirConferenciaConta:
 					imprimirRelatorioConferenciaPreConta();
 					break;
-				case Menus.EmissorFiscalAtoCotepe:
+				case Menus.GerarArquivoDFAC35e05:
 					{
 						// Limpa o estado do cache de dados para forçar a regarregar do banco de dados. Por padrao o cache é salvo em sessao.
 						CacheDados.ForcarLazyLoad = true;
@@ -742,13 +740,13 @@ namespace Melnorel.RenlaZa.UI
 					correspondenteBancario();
 					CacheDados.ForcarLazyLoad = false;
 					break;
-				case Menus.AlterarTipoDocumentoFiscalEmissao:
+				case Menus.DocumentoFiscal:
 					alternarDocumentoFiscal();
 					break;
-				case Menus.AlterarModeloDocumentoFiscal:
+				case Menus.ModeloDanfe:
 					alternarModeloDocumentoFiscal();
 					break;
-				case Menus.IncluirObservacaoItemCozinha:
+				case Menus.IncluirObservacaoItem:
 					Business.FilaProducao.IncluirObservacaoItem();
 					break;
 
@@ -764,10 +762,10 @@ namespace Melnorel.RenlaZa.UI
 				case Menus.AlterarClientePreConta:
 					alterarClientePreConta();
 					break;
-				case Menus.ApresentarTelaGerenciamentoDocumentosFiscaisEmSituacaoAlerta:
+				case Menus.DocumentoFiscalComFalha:
 					abrirTelaGerenciamentoDocumentosFiscaisEmSituacaoAlerta();
 					break;
-				case Menus.AbrirOpcaoAcessoRemotoLogMeIn:
+				case Menus.AcessoRemoto:
 					Funcoes.AcionarOpcaoAcessoRemotoLogMeIn();
 					break;
 				case Menus.AlterarPrecoBomba:
@@ -794,10 +792,10 @@ namespace Melnorel.RenlaZa.UI
 				case Menus.AberturaCancelas:
 					Business.VendaAuto.AberturaCancelas();
 					break;
-				case Menus.AplicarDescontoApp99:
+				case Menus.App99:
 					AplicarDescontoApp99();
 					break;
-				case Menus.AplicarCRMBonus:
+				case Menus.RegraDeBonus:
 					AplicarCRMBonus();
 					break;
 				default:

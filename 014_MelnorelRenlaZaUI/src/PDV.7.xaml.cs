@@ -20,24 +20,17 @@ using System.Windows.Threading;
 using Melnorel.RenlaZa.Business;
 using SAPBusinessObjects.WPF.Viewer;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.Attributes;
-using Melnorel.RenlaZa.Data.Constants;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Business.EscritaNuvem;
 using Melnorel.RenlaZa.Business.APIs.CRMBonus;
-using Melnorel.RenlaZa.Data.ExportaEscritaNuvem;
 using StyleMessageBox = Melnorel.RenlaZa.Data.Enum.TiposMensagem;
 using System.Windows.Controls.Primitives;
-using Melnorel.RenlaZa.Data.Log;
-using Melnorel.RenlaZa.Business.ConcentradorPDV.Client.Enum;
-using Melnorel.RenlaZa.Business.ConcentradorPDV.Client.DTO;
-using Melnorel.RenlaZa.Data.DocFiscalEletronico;
-using Melnorel.RenlaZa.Data.DataServices.Attributes;
-using Melnorel.RenlaZa.Business.IntegracaoSintegra;
+using PreConta = Melnorel.RenlaZa.Data.PreConta;
+using Servico = Melnorel.RenlaZa.Business.APIs.CRMBonus.Servico;
 
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
     public partial class PDV : BaseWindow
     {
         #region ComboMix
@@ -132,7 +125,7 @@ namespace Melnorel.RenlaZa.UI
                 // Takes the last registered phone that has no letters, or null when there is no
                 // customer or no phones. For example, from "1133334444", "ramal A12" and
                 // "11999990000" it picks "11999990000".
-                string telefone = Business.PDV.VendaAtual?.Cliente?.Telefones?.Where(x => !x.NumeroTelefone.ContemLetras()).Select(x => x.NumeroTelefone).LastOrDefault();
+                string telefone = Business.PDV.VendaAtual?.Cliente?.Telefones?.Where(x => !Util.ContemLetras(x.NumeroTelefone)).Select(x => x.NumeroTelefone).LastOrDefault();
 
                 Boolean exibirConfirmacaoVenda = true;
 
@@ -336,7 +329,7 @@ namespace Melnorel.RenlaZa.UI
             {
                 // Asked only while the sale has no 99 discount yet; once one exists, the
                 // replacement question below applies instead.
-                if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao($"Outro método de desconto ou acréscimo já foi aplicado nesta venda.\nDeseja substituir pelo desconto da 99?"))
+                if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao($"Outro método de desconto ou acréscimo já foi aplicado nesta venda.\nDeseja substituir pelo desconto da 99?", TiposMensagem.Pergunta))
                 {
                     return false;
                 }
@@ -346,7 +339,7 @@ namespace Melnorel.RenlaZa.UI
             // false.
             if ((Business.PDV.VendaAtual.DescontoApp99 != null) && !Business.PDV.VendaAtual.DescontoApp99.Codigo.IsNullOrEmpty())
             {
-                if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao($"O código de desconto \"{ Business.PDV.VendaAtual.DescontoApp99.Codigo }\" já foi aplicado na venda.\n\nSerá necessário informar um novo código de desconto da 99 para incluir os novos itens.\nDeseja prosseguir?"))
+                if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao($"O código de desconto \"{ Business.PDV.VendaAtual.DescontoApp99.Codigo }\" já foi aplicado na venda.\n\nSerá necessário informar um novo código de desconto da 99 para incluir os novos itens.\nDeseja prosseguir?", TiposMensagem.Pergunta))
                 {
                     return false;
                 }
@@ -559,11 +552,11 @@ namespace Melnorel.RenlaZa.UI
       if (clienteNovo != null)
         mensagemClienteNovoInformado = $"{clienteNovo.Codigo} - {clienteNovo.Nome}";
 
-      if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao($"Deseja realmente alterar o cliente desta pré-conta?\r\n\r\nCliente atual: {mensagemClienteAtualInformado}\r\n\r\nCliente novo: {mensagemClienteNovoInformado}"))
+      if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao($"Deseja realmente alterar o cliente desta pré-conta?\r\n\r\nCliente atual: {mensagemClienteAtualInformado}\r\n\r\nCliente novo: {mensagemClienteNovoInformado}", TiposMensagem.Pergunta))
       {
         // The whole identification, including agreement holder, vehicle, driver and KM, is handed
         // over, not only the customer.
-        Data.ResultadoMetodo result = PreConta.AlterarClientePreConta(dadosIdentificacaoClienteConveniadoVeiculo);
+        Data.ResultadoMetodo result = Business.PreConta.AlterarClientePreConta(dadosIdentificacaoClienteConveniadoVeiculo);
 
         if (result.Sucesso)
         {

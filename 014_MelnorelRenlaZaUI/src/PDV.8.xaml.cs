@@ -16,7 +16,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.Reports;
-using Melnorel.RenlaZa.UI.Controls;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -25,6 +24,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
+using Funcionario = Melnorel.RenlaZa.Data.Funcionario;
+using NFCe = Melnorel.RenlaZa.Data.NFCe;
+using Usuario = Melnorel.RenlaZa.Data.Usuario;
 
 namespace Melnorel.RenlaZa.UI
 {
@@ -65,7 +67,7 @@ namespace Melnorel.RenlaZa.UI
                 // same value also decides who may authorize deletion in
                 // Delegate_ExcluirPreContaExterna.
                 bool bloqueouExclusao = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.BLOQUEAR_EXCLUSAO_ORCAMENTO)) > 0;
-                BotoesMensagem botoes = BotoesMensagem.OKCANCELAR;
+                BotoesMensagem botoes = BotoesMensagem.OKCancelar;
                 if (bloqueouExclusao)
                     botoes = BotoesMensagem.OK;
 
@@ -141,22 +143,22 @@ namespace Melnorel.RenlaZa.UI
                     solicitaSenha = true;
                 else
                 {
-                    PapeisUsuario papelLiberacao = PapeisUsuario.SUPERVISOR;
+                    PapeisUsuario papelLiberacao = PapeisUsuario.Supervisor;
                     // The mapping is: 1 asks for a manager, 2 for a supervisor and 3 for a
                     // cashier. Any other positive value except 4 falls back to supervisor.
                     switch (senha)
                     {
                         case 1:
-                            papelLiberacao = PapeisUsuario.GERENTE;
+                            papelLiberacao = PapeisUsuario.Gerente;
                             break;
                         case 3:
-                            papelLiberacao = PapeisUsuario.CAIXA;
+                            papelLiberacao = PapeisUsuario.Caixa;
                             break;
                         case 2:
-                            papelLiberacao = PapeisUsuario.SUPERVISOR;
+                            papelLiberacao = PapeisUsuario.Supervisor;
                             break;
                         default:
-                            papelLiberacao = PapeisUsuario.SUPERVISOR;
+                            papelLiberacao = PapeisUsuario.Supervisor;
                             break;
                     }
 
@@ -258,10 +260,10 @@ namespace Melnorel.RenlaZa.UI
             }
             else
             {
-                ModelosImpressaoDanfeNFCe? modelo = NFCe.SelecionarModeloImpressaoDanfe(Business.PDV.VendaAtual, false);
+                ModelosImpressaoDanfeNFCe? modelo = Business.NFCe.SelecionarModeloImpressaoDanfe(Business.PDV.VendaAtual, false);
                 if (modelo != null)
                 {
-                    NFCe.ModeloImpressaoDanfeSelecionado = modelo.Value;
+                    Business.NFCe.ModeloImpressaoDanfeSelecionado = modelo.Value;
                     TelaPDV.AcertarMenuOpcoes();
                 }
             }
@@ -319,11 +321,11 @@ namespace Melnorel.RenlaZa.UI
             int exibirTela = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.EXIBIR_TELA_RECARGA_CEL));
             if (exibirTela < 3)
             {
-                PapeisUsuario papelUsuario = PapeisUsuario.SUPERVISOR;
+                PapeisUsuario papelUsuario = PapeisUsuario.Supervisor;
                 if (exibirTela == 0)
-                    papelUsuario = PapeisUsuario.GERENTE;
+                    papelUsuario = PapeisUsuario.Gerente;
                 else if (exibirTela == 2)
-                    papelUsuario = PapeisUsuario.CAIXA;
+                    papelUsuario = PapeisUsuario.Caixa;
 
                 Usuario u = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Recarga de Celular", papelUsuario);
                 if (u == null)
@@ -381,20 +383,20 @@ namespace Melnorel.RenlaZa.UI
                         // only updated. The total before this was rounded to two decimals after
                         // each addition; for example, 10.00 plus 15.50 gives 25.50.
                         comandos.Add(new ComandoBD(Business.PDV.ReceitaAtual, TipoComandoBD.SAVEORUPDATE));
-                        comandos.Add(new ComandoBD(rc, TipoComandoBD.UPDATE));
+                        comandos.Add(new ComandoBD(rc, TipoComandoBD.Atualizar));
 
                         //Adiciona os comandos da operação a transação
                         Business.DAO.ExecutarComandosTransacionados(comandos);
                     }
 
                     //Caso a transação seja online, pedimos se deseja efetuar mais alguma outra operação desta mesma forma.
-                    if (Business.PDV.ReceitaAtual != null && !Util.IsNullOrEmpty(Business.PDV.ReceitaAtual.RecargasCelular) && Business.PDV.ReceitaAtual.RecargasCelular[0].Modalidade == ModalidadesRecargaCelular.ONLINE)
+                    if (Business.PDV.ReceitaAtual != null && !Util.IsNullOrEmpty(Business.PDV.ReceitaAtual.RecargasCelular) && Business.PDV.ReceitaAtual.RecargasCelular[0].Modalidade == ModalidadesRecargaCelular.Online)
                     {
                         // Only the first top-up's modality decides whether another is offered, so
                         // a physical first top-up ends the loop after one pass. Once an online
                         // top-up exists, the question is asked again even when
                         // SolicitarRecargaCelular returned null.
-                        selecionarMesmaModalidade = ModalidadesRecargaCelular.ONLINE;
+                        selecionarMesmaModalidade = ModalidadesRecargaCelular.Online;
                         realizouNovaPesquisa = CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Recarga de Celular", "Deseja efetuar mais alguma recarga online nesta mesma operação?");
                     }
                 } while (realizouNovaPesquisa);
@@ -414,7 +416,7 @@ namespace Melnorel.RenlaZa.UI
                     {
                         solicitarFuncionario = false;
                         retorno = CacheDados.ComunicacaoUsuario.SolicitarIdentificacaoFuncionario("funcionário responsável");
-                        if (retorno.Resultado == TiposRetornoComunicacaoUsuario.CANCELADO)
+                        if (retorno.Resultado == TiposRetornoComunicacaoUsuario.Cancelado)
                         {
                             CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("A identificação do funcionário é obrigatória.", TiposMensagem.Atencao, "Recarga de Celular");
                             solicitarFuncionario = true;
@@ -441,7 +443,7 @@ namespace Melnorel.RenlaZa.UI
             RetornoComunicacaoUsuario retorno = CacheDados.ComunicacaoUsuario.SolicitarPeriodoData("Arquivo DF Ato Cotepe 35/05", "Informe o período:");
             // Only an explicit cancel returns early; any other result is read as a
             // RetornoSelecaoPeriodo.
-            if (retorno.Resultado == TiposRetornoComunicacaoUsuario.CANCELADO)
+            if (retorno.Resultado == TiposRetornoComunicacaoUsuario.Cancelado)
                 return;
 
             DateTime dataInicial = (retorno.Conteudo as RetornoSelecaoPeriodo).DataInicial;
@@ -467,7 +469,7 @@ namespace Melnorel.RenlaZa.UI
             catch (Exception ex)
             {
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível gerar o arquivo." + Environment.NewLine + Environment.NewLine + "Detalhes: " + Util.GetExceptionDetails(ex), TiposMensagem.Erro);
-                Util.GerarLog(TiposLog.SISTEMA, "Nâo foi possível gerar o Arquivo DF Ato Cotepe 35/05. Erro: " + Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Sistema, "Nâo foi possível gerar o Arquivo DF Ato Cotepe 35/05. Erro: " + Util.GetExceptionDetails(ex));
             }
         }
 

@@ -30,9 +30,16 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.Reports;
+using Cheque = Melnorel.RenlaZa.Data.Cheque;
+using Cliente = Melnorel.RenlaZa.Data.Cliente;
+using Funcionario = Melnorel.RenlaZa.Data.Funcionario;
+using Pessoa = Melnorel.RenlaZa.Data.Pessoa;
+using Produto = Melnorel.RenlaZa.Data.Produto;
+using Usuario = Melnorel.RenlaZa.Data.Usuario;
 
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
     partial class PDV
     {
         //------------------------------------------------------------------------------------//
@@ -58,7 +65,7 @@ namespace Melnorel.RenlaZa.UI
 
             // Stocks are looked up only for the level-2 products picked in the filter. An empty or
             // null list ends the operation with a warning before the report type is asked.
-            List<EstoqueProdutoLocal> listaEstoques = Produto.RecuperarEstoquesReferentesCoberturaAtual(wFiltro.ProdutosNivel2Selecionados);
+            List<EstoqueProdutoLocal> listaEstoques = Business.Produto.RecuperarEstoquesReferentesCoberturaAtual(wFiltro.ProdutosNivel2Selecionados);
             if (listaEstoques.IsNullOrEmpty())
             {
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não existe nenhum produto vinculado a este local de estoque (cobertura/prateleira)", TiposMensagem.Atencao);
@@ -90,8 +97,8 @@ namespace Melnorel.RenlaZa.UI
             if (!planilha) exibirInterferenciasSaidas = LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.EstoqueExibirInterferenciasSaidas02) == "s";
             // The list is reordered by the configured parameter before it is passed to the
             // shift-movement query.
-            listaEstoques = Produto.OrdenarProdutosPrateleiraConformeParametro(listaEstoques);
-            List<EstoqueProdutoLocalResumoTurno> listaVendasEntradasSaidasAjustes = Produto.RecuperarMovimentacaoEstoquesPrateleiraNesteTurno(listaEstoques, exibirInterferenciasSaidas);
+            listaEstoques = Business.Produto.OrdenarProdutosPrateleiraConformeParametro(listaEstoques);
+            List<EstoqueProdutoLocalResumoTurno> listaVendasEntradasSaidasAjustes = Business.Produto.RecuperarMovimentacaoEstoquesPrateleiraNesteTurno(listaEstoques, exibirInterferenciasSaidas);
             if (listaVendasEntradasSaidasAjustes.IsNullOrEmpty())
             {
                 // The status indicator shown at the start of the query is hidden before the
@@ -157,7 +164,7 @@ namespace Melnorel.RenlaZa.UI
             else //IMPRIMIR (tela ou no ECF)
             {
                 //Preparar conteúdo em formato texto puro
-                string conteudo = Produto.GerarRelatorioEstoquePrateleiraImpressaoECF(listaVendasEntradasSaidasAjustes, planilha);
+                string conteudo = Business.Produto.GerarRelatorioEstoquePrateleiraImpressaoECF(listaVendasEntradasSaidasAjustes, planilha);
                 //Exibir resultado na tela OU no ECF
                 if (tipoRelatorio == 1) //Tela
                 {
@@ -317,8 +324,8 @@ namespace Melnorel.RenlaZa.UI
             // The customer lookup may find no one. The check query still runs with the document,
             // the last register's current responsible person and movement date, a zero value and
             // an empty string.
-            Pessoa cliente = Cliente.RecuperarPorCPF_CNPJ(cgc);
-            RetornoConsultaCheque resultadoConsultaCPFCNPJ = Cheque.ConsultarCheque(cliente, cgc, null, Sistema.UltimoCaixa.ResponsavelAtual, Sistema.UltimoCaixa.DataMovimento, 0, String.Empty);
+            Pessoa cliente = Business.Cliente.RecuperarPorCPF_CNPJ(cgc);
+            RetornoConsultaCheque resultadoConsultaCPFCNPJ = Business.Cheque.ConsultarCheque(cliente, cgc, null, Sistema.UltimoCaixa.ResponsavelAtual, Sistema.UltimoCaixa.DataMovimento, 0, String.Empty);
 
             // A null result means the query could not be done, which is different from a clean
             // result.

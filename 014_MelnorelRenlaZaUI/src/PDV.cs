@@ -16,7 +16,6 @@ using Melnorel.RenlaZa.Business.PostosHub;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.UI.Controls;
 using NHibernate;
 
 namespace Melnorel.RenlaZa.UI
@@ -198,18 +197,18 @@ namespace Melnorel.RenlaZa.UI
                 // The ride-app update needs both the licence and both token parameters. A failed
                 // StationLookup is shown as a warning but does not stop the PriceUpdate call that
                 // follows.
-                if (abertura && App99.VerificarLicencaApp99())
+                if (abertura && Business.PostosHub.App99.VerificarLicencaApp99())
                 {
                     if (Business.ValorParametroIntegracaoSistema.ExisteParametros(TipoParametroIntegracao.App99TokenEstacaoID, TipoParametroIntegracao.App99TokenPista))
                     {
                         CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Enviando preços para a 99");
 
-                        var ret99 = App99.ExecutarOperacao(TipoOperacaoApp99.StationLookup);
+                        var ret99 = Business.PostosHub.App99.ExecutarOperacao(TipoOperacaoApp99.StationLookup);
 
                         if (!ret99.Sucesso)
                             CacheDados.ComunicacaoUsuario.ApresentarMensagemOKApenasESC(ret99.Mensagem, TiposMensagem.Advertencia);
 
-                        ret99 = App99.ExecutarOperacao(TipoOperacaoApp99.PriceUpdate, true);
+                        ret99 = Business.PostosHub.App99.ExecutarOperacao(TipoOperacaoApp99.PriceUpdate, true);
 
                         if (!ret99.Sucesso)
                             CacheDados.ComunicacaoUsuario.ApresentarMensagemOKApenasESC(ret99.Mensagem, TiposMensagem.Advertencia);

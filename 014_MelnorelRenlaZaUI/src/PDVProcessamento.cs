@@ -22,13 +22,16 @@ using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Business.PostosHub;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.TransferenciaDadosPorPen;
 using Melnorel.RenlaZa.Replicador.Business;
 using Melnorel.RenlaZa.Reports;
-using Melnorel.RenlaZa.UI.Controls;
+using EnvioEmail = Melnorel.RenlaZa.Data.EnvioEmail;
+using NFCe = Melnorel.RenlaZa.Data.NFCe;
+using NFSe = Melnorel.RenlaZa.Data.NFSe;
+using Usuario = Melnorel.RenlaZa.Data.Usuario;
 
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
     /// <summary>
     /// Interaction logic for PDV.xaml
     /// </summary>
@@ -227,7 +230,7 @@ namespace Melnorel.RenlaZa.UI
 
                         // The cancel operation is applied to Business.PDV.VendaAtual as a whole,
                         // not to the single item.
-                        ResultadoMetodo OR = App99.ExecutarOperacao(TipoOperacaoApp99.Cancelar, true, Business.PDV.VendaAtual);
+                        ResultadoMetodo OR = Business.PostosHub.App99.ExecutarOperacao(TipoOperacaoApp99.Cancelar, true, Business.PDV.VendaAtual);
 
                         if (!OR.Sucesso)
                         {
@@ -615,12 +618,12 @@ namespace Melnorel.RenlaZa.UI
                 {
                     // Handles NFC-e contingency and then refreshes the alert. On failure, NFCe is
                     // told of the error before the error is logged.
-                    NFCe.ExecutarTratamentosPeriodicos(false);
+                    Business.NFCe.ExecutarTratamentosPeriodicos(false);
                     atualizarMensagemAlertaSituacaoNFCe();
                 }
                 catch (Exception ex)
                 {
-                    NFCe.InformarErroTratamentoEventosContingencia();
+                    Business.NFCe.InformarErroTratamentoEventosContingencia();
                     Util.GerarLog(TiposLog.Comunicacao, "ERRO no tratamento das NFC-e's emitidas em contingência: " + Util.GetExceptionDetails(ex));
                 }
 
@@ -648,7 +651,7 @@ namespace Melnorel.RenlaZa.UI
                 {
                     // NFC-e numbering gaps are monitored in a separate try, so a failure there
                     // does not hide the contingency handling above.
-                    NFCe.MonitorarSaltosNumeracao();
+                    Business.NFCe.MonitorarSaltosNumeracao();
                 }
                 catch (Exception ex)
                 {
@@ -683,7 +686,7 @@ namespace Melnorel.RenlaZa.UI
                 try
                 {
                     // RPS contingency handling, followed by the RPS alert refresh.
-                    NFSe.TratarRPSsContingencia(1);
+                    Business.NFSe.TratarRPSsContingencia(1);
                     atualizarMensagemAlertaSituacaoRPS();
                 }
                 catch (Exception ex)
@@ -743,8 +746,8 @@ namespace Melnorel.RenlaZa.UI
                 {
                     // E-mails waiting for their fiscal document are handled before the next queued
                     // e-mails are sent.
-                    EnvioEmail.TratarEmailsPendentesAguardandoDocumentoFiscal();
-                    EnvioEmail.EnviarProximosEmailsFila();
+                    Business.EnvioEmail.TratarEmailsPendentesAguardandoDocumentoFiscal();
+                    Business.EnvioEmail.EnviarProximosEmailsFila();
                 }
                 catch (Exception ex)
                 {

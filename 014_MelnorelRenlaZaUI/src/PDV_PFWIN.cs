@@ -10,17 +10,13 @@
  * CNPJ can be forced onto NF-e, with the till sent back to idle when NF-e cannot be issued.
  */
 using AMS.Profile;
-using CrystalDecisions.CrystalReports.ViewerObjectModel;
 using Fluent;
 using FirebirdSql.Data.FirebirdClient;
 using Hardcodet.Wpf.TaskbarNotification;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.Custom;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Reports.Ingenico.Cupons;
 using Melnorel.RenlaZa.SAT;
-using Melnorel.RenlaZa.UI.Printer;
 using Melnorel.RenlaZa.UI.Properties;
 using NHibernate.Linq;
 using SAPBusinessObjects.WPF.Viewer;
@@ -31,6 +27,11 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms.Design;
+using ClienteAvulso = Melnorel.RenlaZa.Data.ClienteAvulso;
+using Conveniado = Melnorel.RenlaZa.Data.Conveniado;
+using Funcionario = Melnorel.RenlaZa.Data.Funcionario;
+using DocumentoFiscal = Melnorel.RenlaZa.Data.DocumentoFiscal;
+using Pessoa = Melnorel.RenlaZa.Data.Pessoa;
 
 namespace Melnorel.RenlaZa.UI
 {
@@ -176,7 +177,7 @@ namespace Melnorel.RenlaZa.UI
 
                             // The NF-e check runs after the customer is attached, so a failure
                             // still returns the till to idle.
-                            ResultadoMetodo rmNFeCFePJ = DocumentoFiscal.ValidarPossibilidadeEmissaoDocumentoFiscal(TiposDocumentoFiscal.NFe);
+                            ResultadoMetodo rmNFeCFePJ = Business.DocumentoFiscal.ValidarPossibilidadeEmissaoDocumentoFiscal(TiposDocumentoFiscal.NFe);
 
                             if (!rmNFeCFePJ.Sucesso)
                             {
@@ -188,7 +189,7 @@ namespace Melnorel.RenlaZa.UI
                             {
                                 // Setting both the document type and the flag makes this sale
                                 // close with an NF-e.
-                                DocumentoFiscal.TipoDocumentoFiscalAtual = TiposDocumentoFiscal.NFe;
+                                Business.DocumentoFiscal.TipoDocumentoFiscalAtual = TiposDocumentoFiscal.NFe;
                                 CacheDados.NFVendaPDVCFeSAT = true;
                             }
                         }
@@ -220,7 +221,7 @@ namespace Melnorel.RenlaZa.UI
                     {
                         // This company check runs whether or not the attach above succeeded, for
                         // any customer whose TipoPessoa is "J" while NF-e is forced.
-                        ResultadoMetodo rmNFeCFePJ = DocumentoFiscal.ValidarPossibilidadeEmissaoDocumentoFiscal(TiposDocumentoFiscal.NFe);
+                        ResultadoMetodo rmNFeCFePJ = Business.DocumentoFiscal.ValidarPossibilidadeEmissaoDocumentoFiscal(TiposDocumentoFiscal.NFe);
 
                         if (!rmNFeCFePJ.Sucesso)
                         {
@@ -233,7 +234,7 @@ namespace Melnorel.RenlaZa.UI
                         {
                             // On success the sale is switched to NF-e exactly as in the CPF/CNPJ
                             // branch.
-                            DocumentoFiscal.TipoDocumentoFiscalAtual = TiposDocumentoFiscal.NFe;
+                            Business.DocumentoFiscal.TipoDocumentoFiscalAtual = TiposDocumentoFiscal.NFe;
                             CacheDados.NFVendaPDVCFeSAT = true;
                         }
                     }
@@ -677,7 +678,7 @@ namespace Melnorel.RenlaZa.UI
                     }
 
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Para realizar vendas para Pessoas Jurídicas é obrigatória emissão de NF-e.");
-                    ResultadoMetodo rmNFeCFePJ = DocumentoFiscal.ValidarPossibilidadeEmissaoDocumentoFiscal(TiposDocumentoFiscal.NFe);
+                    ResultadoMetodo rmNFeCFePJ = Business.DocumentoFiscal.ValidarPossibilidadeEmissaoDocumentoFiscal(TiposDocumentoFiscal.NFe);
 
                     if (!rmNFeCFePJ.Sucesso)
                     {

@@ -11,7 +11,6 @@ using System.Windows.Input;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 
-using Melnorel.RenlaZa.Data.Entidades.ClientesFornecedores;
 namespace Melnorel.RenlaZa.UI
 {
     /// <summary>

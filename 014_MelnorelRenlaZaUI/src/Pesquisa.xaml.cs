@@ -91,7 +91,7 @@ namespace Melnorel.RenlaZa.UI
         /// </summary>
         /// <param name="listaCampos">Lista de Campos a serem exibidos na pesquisa, Type: List of ColunaResultadoPesquisa</param>
         /// <remarks>O campo que será pesquisado é o primeiro campo exibido na lista</remarks>
-        public Pesquisa(string titulo, IList<ColunaResultadoPesquisa> listaCampos, IList listaPreCarregada, string ordem) : this(titulo, listaCampos, listaPreCarregada, ordem, 0, null)
+        public Pesquisa(string titulo, IList<ColunaResultadoPesquisa> listaCampos, IList listaPreCarregada, string ordem = null) : this(titulo, listaCampos, listaPreCarregada, ordem, 0, null)
         {
 
         }
@@ -102,7 +102,7 @@ namespace Melnorel.RenlaZa.UI
         /// <param name="listaCampos">Lista de Campos a serem exibidos na pesquisa, Type: List of ColunaResultadoPesquisa</param>
         /// <param name="indiceColunaPesquisa">Indicar o índice da coluna que será realizada a pesquisar</param>
         /// <param name="opcoesPesquisarPor">Lista de opções de pesquisa por outro campos/coluna, Type: List of String</param>
-        public Pesquisa(string titulo, IList<ColunaResultadoPesquisa> listaCampos, IList listaPreCarregada, string ordem, int indiceColunaPesquisa, List<string> opcoesPesquisarPor) :
+        public Pesquisa(string titulo, IList<ColunaResultadoPesquisa> listaCampos, IList listaPreCarregada, string ordem, int indiceColunaPesquisa, List<string> opcoesPesquisarPor = null) :
             this(titulo, listaCampos, listaPreCarregada, ordem, indiceColunaPesquisa, opcoesPesquisarPor, null)
         {
         }
@@ -467,7 +467,7 @@ namespace Melnorel.RenlaZa.UI
         /// <summary>
         /// The overloads fill in defaults: no last-item selection and no row style.
         /// </summary>
-        public new bool Executar(string filtro)
+        public new bool Executar(string filtro = "")
         {
             return Executar(filtro, false);
         }

@@ -28,6 +28,7 @@ using DataGrid = System.Windows.Controls.DataGrid;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using TextBox = System.Windows.Controls.TextBox;
 using VerticalAlignment = System.Windows.VerticalAlignment;
+using ComboMix = Melnorel.RenlaZa.Data.ComboMix;
 
 namespace Melnorel.RenlaZa.UI
 {
@@ -576,7 +577,7 @@ namespace Melnorel.RenlaZa.UI
 			var msg = comboMix.Descricao + "\r\n\r\n" +
 				"Ao cancelar, todas informações já preenchidas do combo serão perdidas!\r\n\r\nDeseja realmente cancelar?";
 
-			if (quantidade != 0 && !CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(msg))
+			if (quantidade != 0 && !CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(msg, TiposMensagem.Pergunta))
 			{
 				return;
 			}
@@ -814,7 +815,7 @@ namespace Melnorel.RenlaZa.UI
 		/// </summary>
 		private void Window_Loaded(object sender, RoutedEventArgs e)
 		{
-			Util.GerarLog(TiposLog.Aviso, "Terminou carregamento da tela de pesquisa");
+			Util.GerarLog(TiposLog.AVISO, "Terminou carregamento da tela de pesquisa");
 			AguardarProgresso.Ocultar();
 			if (this.TelaPesquisa.DataGrid.Items.Count > 0)
 			{

@@ -15,6 +15,7 @@ using System.Windows.Input;
 
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
     /// <summary>
     /// Lógica interna para RoteamentoFilaProducao.xaml
     /// </summary>

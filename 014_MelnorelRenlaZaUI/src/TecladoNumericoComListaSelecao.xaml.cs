@@ -12,9 +12,12 @@ using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Business;
 using System.Collections.Generic;
 using System.Linq;
+using CartaoMagnetico = Melnorel.RenlaZa.Data.CartaoMagnetico;
+using Pessoa = Melnorel.RenlaZa.Data.Pessoa;
 
 namespace Melnorel.RenlaZa.UI
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
     /// <summary>
     /// Interação lógica para TecladoNumerico.xaml
     /// </summary>
@@ -131,7 +134,7 @@ namespace Melnorel.RenlaZa.UI
                         //CARTOES MAGNETICOS COMECARAM A SER PERMITIDOS TAMBEM PARA ATENDENTES
                         if (!Util.IsNullOrTrimEmpty(cartaoMagnetico))
                         {
-                            Pessoa pessoa = CartaoMagnetico.RecuperarPessoaPorCartaoMagnetico(cartaoMagnetico);
+                            Pessoa pessoa = Business.CartaoMagnetico.RecuperarPessoaPorCartaoMagnetico(cartaoMagnetico);
                             // The card must resolve to exactly Data.Funcionario. Any other Pessoa,
                             // or none, shows a message and returns without closing, so the user
                             // can try again.

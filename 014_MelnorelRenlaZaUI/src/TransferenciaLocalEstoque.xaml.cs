@@ -15,6 +15,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
+using Venda = Melnorel.RenlaZa.Data.Venda;
 
 namespace Melnorel.RenlaZa.UI
 {
@@ -174,7 +175,7 @@ namespace Melnorel.RenlaZa.UI
                 // The total sums CalcularValorTotalItem for each leftover quantity at the cash
                 // price, with a missing price counted as 0. It is rounded to 2 decimals and shown
                 // in currency format.
-                if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(string.Format("ATENÇÃO! A contagem dos produtos gerou um saldo remanescente de {0:c}.\r\n\r\nConfirma {1} nesse valor?", Math.Round(ItensSaldoRemanescentePositivo.Sum(i => Venda.CalcularValorTotalItem(i.QtdSaldoRemanescente, i.Produto.PrecoVendaVista.GetValueOrDefault(), Sistema.VerificarNecessidadeArredondarValorTotalItem(TiposEntidadeItemVenda.ItemVenda))), 2), mensagemValorRemanescente), TiposMensagem.Informacao))
+                if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(string.Format("ATENÇÃO! A contagem dos produtos gerou um saldo remanescente de {0:c}.\r\n\r\nConfirma {1} nesse valor?", Math.Round(ItensSaldoRemanescentePositivo.Sum(i => Business.Venda.CalcularValorTotalItem(i.QtdSaldoRemanescente, i.Produto.PrecoVendaVista.GetValueOrDefault(), Sistema.VerificarNecessidadeArredondarValorTotalItem(TiposEntidadeItemVenda.ItemVenda))), 2), mensagemValorRemanescente), TiposMensagem.Informacao))
                     return;
             }
 

@@ -15,6 +15,9 @@ using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
+using Venda = Melnorel.RenlaZa.Data.Venda;
+using Funcionario = Melnorel.RenlaZa.Data.Funcionario;
+using Requisicao = Melnorel.RenlaZa.Data.Requisicao;
 
 namespace Melnorel.RenlaZa.UI
 {

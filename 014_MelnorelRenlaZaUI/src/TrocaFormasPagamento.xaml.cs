@@ -10,7 +10,7 @@
  */
 #region Importações de Bibliotecas/Pacotes
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.CacheDados;
+using static Melnorel.RenlaZa.Data.CacheDados;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.UI;
 using System.Windows;
@@ -129,7 +129,7 @@ namespace Melnorel.RenlaZa.UI
             else
             {
                 // Se o usuário confirmar o cancelamento, retorna com DialogResult = false.
-                if (ComunicacaoUsuario.ApresentarMensagemSimNao("Deseja realmente cancelar a operação de troca de formas de pagamento?"))
+                if (ComunicacaoUsuario.ApresentarMensagemSimNao("Deseja realmente cancelar a operação de troca de formas de pagamento?", TiposMensagem.Pergunta))
                 {
                     // Setting DialogResult closes the modal window. finalizarOperacaoTela is not
                     // called, so the public properties keep their defaults.

@@ -70,7 +70,7 @@ namespace Melnorel.RenlaZa.UI
         /// </summary>
         public void HabilitarGerenciamentoDocumentosFiscaisEmSituacaoAlerta(string instrucoes)
         {
-            this.telaUltimosLancamentos.ModoFuncionamentoTela = ModosFuncionamentoTelaLancamentos.GerenciamentoDocsFiscaisEmAlertaRejeitados;
+            this.telaUltimosLancamentos.ModoFuncionamentoTela = ModosFuncionamentoTelaLancamentos.GerenciamentoDocumentosFiscaisEmSituacaoAlerta;
 
             Title = "Gerenciamento de Documentos Rejeitados (ou em Alerta de Contingência)";
             this.headerTitulo.Header = Title;
@@ -122,7 +122,7 @@ namespace Melnorel.RenlaZa.UI
 
         public void HabilitarVisualizacaoConsultaFichasPreContasAbertas()
         {
-            this.telaUltimosLancamentos.ModoFuncionamentoTela = ModosFuncionamentoTelaLancamentos.PreContasEmAberto;
+            this.telaUltimosLancamentos.ModoFuncionamentoTela = ModosFuncionamentoTelaLancamentos.ConsultaFichasPreContasAbertas;
 
             Title = "Consulta de Pré Contas em Aberto";
             this.headerTitulo.Header = Title;
@@ -136,7 +136,7 @@ namespace Melnorel.RenlaZa.UI
         {
             // Pending delivery orders reuse the open-tab mode. They differ only in the titles and
             // the extra true argument passed to the preparation call.
-            this.telaUltimosLancamentos.ModoFuncionamentoTela = ModosFuncionamentoTelaLancamentos.PreContasEmAberto;
+            this.telaUltimosLancamentos.ModoFuncionamentoTela = ModosFuncionamentoTelaLancamentos.ConsultaFichasPreContasAbertas;
 
             Title = "Consulta de Pedidos Delivery Pendentes";
             this.headerTitulo.Header = Title;

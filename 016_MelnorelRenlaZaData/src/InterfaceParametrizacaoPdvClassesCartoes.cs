@@ -13,7 +13,8 @@ namespace Melnorel.RenlaZa.Data
         Valor,
         Cliente,
         NumeroCartaFrete,
-        PesoChegada
+        PesoChegada,
+        CodigoCliente
     }
     /// <summary>
     /// Both members are plain strings, so how DataAtivacao is formatted and parsed is left to each
@@ -64,7 +65,12 @@ namespace Melnorel.RenlaZa.Data
         ctbdAlterar,
         ctbdExcluir,
         ctbdInserir,
-        ctbdRegistrarNaFilaReplicacao
+        ctbdRegistrarNaFilaReplicacao,
+        SalvarNovoObjeto = Salvar,
+        Inclusao = Salvar,
+        AlterarObjeto = Atualizar,
+        SalvarOuAlterar = SalvarOuAtualizar,
+        InclusaoOuAtualizacao = SalvarOuAtualizar
     }
     /// <summary>
     /// Real is 0 and DolarAmericano is 1; Outra jumps to 99, leaving 2 to 98 unassigned.
@@ -160,7 +166,22 @@ namespace Melnorel.RenlaZa.Data
         NS = 55,
         Nao_Fiscal_Nominal = 56,
         RR = 57,
-        S = 58
+        S = 58,
+        // usados pela replicação (020)
+        Cancelamentos = 59,
+        Desconto = 60,
+        Isenção = 61,
+        Substituição = 62,
+        NãoIncidência = 63,
+        Acréscimo = 64,
+        AliquotaIcms = 65,
+        CancelamentoICms = 66,
+        TotalServicoIss = 67,
+        CancelamentoAcrescimoICms = 68,
+        CancelamentoAcrescimoISS = 69,
+        IsençãoIss = 70,
+        NãoIncidênciaIss = 71,
+        TotalizadorIss = 72
     }
 
     /// <summary>

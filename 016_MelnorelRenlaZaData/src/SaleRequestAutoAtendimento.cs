@@ -147,6 +147,10 @@ namespace Melnorel.RenlaZa.Data
         public string TransactionCode { get; set; }
         [Newtonsoft.Json.JsonProperty("responseCode")]
         public string ResponseCode { get; set; }
+        [Newtonsoft.Json.JsonProperty("transactionId")]
+        public string TransactionId { get; set; }
+        [Newtonsoft.Json.JsonProperty("transactionAcquirerCode")]
+        public string TransactionAcquirerCode { get; set; }
         [Newtonsoft.Json.JsonProperty("nsuNumber")]
         public string NsuNumber { get; set; }
         [Newtonsoft.Json.JsonProperty("nsuAuthorizer")]

@@ -10,11 +10,8 @@
  */
 using FirebirdSql.Data.FirebirdClient;
 using Melnorel.RenlaZa.Business;
-using Melnorel.RenlaZa.Business.Comunicacao;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.Notas;
-using Melnorel.RenlaZa.Data.NotasRadar;
 using NHibernate;
 using NHibernate.Criterion;
 using System;
@@ -135,7 +132,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
 			if (tipo == TiposOperacaoReplicacao.Exclusao)
 			{
 			    // A missing company on Exclusao is ignored rather than reported.
-			    if (existeBase) Melnorel.RenlaZa.Business.DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(empresa, TipoComandoBD.Deletar));
+			    if (existeBase) Melnorel.RenlaZa.Business.DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(empresa, TipoComandoBD.Excluir));
 			}
 			else
 			{
@@ -273,7 +270,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
 			if (tipo == TiposOperacaoReplicacao.Exclusao)
 			{
-				if (existeBase) Melnorel.RenlaZa.Business.DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(servico, TipoComandoBD.Deletar));
+				if (existeBase) Melnorel.RenlaZa.Business.DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(servico, TipoComandoBD.Excluir));
 			}
 			else
 			{
@@ -353,7 +350,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
 			if (tipo == TiposOperacaoReplicacao.Exclusao)
 			{
-				if (existeBase) Melnorel.RenlaZa.Business.DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(tipoCombustivel, TipoComandoBD.Deletar));
+				if (existeBase) Melnorel.RenlaZa.Business.DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(tipoCombustivel, TipoComandoBD.Excluir));
 			}
 			else
 			{
@@ -398,7 +395,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
 			if (tipo == TiposOperacaoReplicacao.Exclusao)
 			{
-				if (existeBase) Melnorel.RenlaZa.Business.DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(combustivel, TipoComandoBD.Deletar));
+				if (existeBase) Melnorel.RenlaZa.Business.DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(combustivel, TipoComandoBD.Excluir));
 			}
 			else
 			{

@@ -19,7 +19,6 @@ using System.Linq;
 using Aliquota = Melnorel.RenlaZa.Data.Aliquota;
 using Caixa = Melnorel.RenlaZa.Business.Caixa;
 using Fabricante = Melnorel.RenlaZa.Data.Fabricante;
-using Produto = Melnorel.RenlaZa.Data.Produto;
 
 namespace Melnorel.RenlaZa.Replicador.Business
 {
@@ -82,7 +81,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 {
                     // Deletes go through the DAO helper, as the insert and update commands below
                     // do.
-                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(p, TipoComandoBD.Delete));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(p, TipoComandoBD.Excluir));
                     existeAlteracao = true;
 
                     // Only a positive ICMS percentage is counted as an in-use tax rate, so only
@@ -254,7 +253,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     if (Enum.IsDefined(typeof(ClassificacoesProdutosPFWin), Util.ToInt32(categoriaProduto)))
                         p.Classificacao = (ClassificacoesProdutosPFWin)Util.ToInt32(categoriaProduto);
                     else
-                        p.Classificacao = ClassificacoesProdutosPFWin.ProdutoParaRevenda;
+                        p.Classificacao = ClassificacoesProdutosPFWin.Revenda;
                 }
                 else
                 {
@@ -263,9 +262,9 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     string snMaterialConsumo = dadosPF.Field<string>("SN_MATERIAL_CONSUMO");
                     p.MaterialConsumo = !Util.IsNullOrTrimEmpty(snMaterialConsumo) && snMaterialConsumo.Trim() == "S";
                     if (p.MaterialConsumo)
-                        p.Classificacao = ClassificacoesProdutosPFWin.MaterialDeConsumo;
+                        p.Classificacao = ClassificacoesProdutosPFWin.MaterialConsumo;
                     else
-                        p.Classificacao = ClassificacoesProdutosPFWin.ProdutoParaRevenda;
+                        p.Classificacao = ClassificacoesProdutosPFWin.Revenda;
                 }
 
                 p.VerificarEstoqueInsuficiente = dadosPF.Field<string>("SN_VERIF_ESTOQUE_INSUFICIENTE") == "S" ? true : false;
@@ -331,7 +330,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 {
                     // The product is inserted before the stock entry and the schedule are saved,
                     // since both refer to it.
-                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(p, TipoComandoBD.Insert));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(p, TipoComandoBD.Salvar));
                     existeAlteracao = true;
 
                     if (p.PercentualICMS > 0)
@@ -353,11 +352,11 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     // replication.
                     estProds.Quantidade = 0;
 
-                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(estProds, TipoComandoBD.Insert));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(estProds, TipoComandoBD.Salvar));
                 }
                 else
                 {
-                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(p, TipoComandoBD.Update));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(p, TipoComandoBD.Atualizar));
                     existeAlteracao = true;
 
                     // The registry gets both the previous and the new rate so it can move the
@@ -397,7 +396,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
         private CSTPisCofins obterCSTPisCofins(int codigoCSTPISCofinsPFWin)
         {
             // Codes outside 1 to 9, including 0 for a missing value, return NA.
-            CSTPisCofins cstPisCofinsEnum = CSTPisCofins.NA;
+            CSTPisCofins cstPisCofinsEnum = CSTPisCofins.Nenhuma;
 
             //A Ordem de enumeração do CST Pis cofins da Melnorel é obdecendo a tabela da Receita Federal, utilizada pela PNTS, portanto não pode ser modificada.
             //Já na PFWin o CST tem sua enumeração de acordo com a Tabela que usaram sendo esta modificada.
@@ -412,19 +411,19 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     cstPisCofinsEnum = CSTPisCofins.OperacoesDeExportacao;
                     break;
                 case 3:
-                    cstPisCofinsEnum = CSTPisCofins.OperacoesComAliquotasDiferenciadas;
+                    cstPisCofinsEnum = CSTPisCofins.OperacaoTributavelComAliquotaDiferenciada;
                     break;
                 case 4:
                     cstPisCofinsEnum = CSTPisCofins.OperacoesComAliquotasPorUnidadeDeMedidaDeProduto;
                     break;
                 case 5:
-                    cstPisCofinsEnum = CSTPisCofins.OperacoesComrevendaAliquotaMonofasica;
+                    cstPisCofinsEnum = CSTPisCofins.OperacaoTributavelMonofasicaRevendaAliquotaZero;
                     break;
                 case 6:
-                    cstPisCofinsEnum = CSTPisCofins.OperacoesTributadasApenasComSubstituicaoTributaria;
+                    cstPisCofinsEnum = CSTPisCofins.OperacaoTributavelPorSubstituicaoTributaria;
                     break;
                 case 7:
-                    cstPisCofinsEnum = CSTPisCofins.OutrasOperacoesDeSaida;
+                    cstPisCofinsEnum = CSTPisCofins.OutrasOperacoesSaida;
                     break;
                 case 8:
                     cstPisCofinsEnum = CSTPisCofins.OutrasOperacoes;

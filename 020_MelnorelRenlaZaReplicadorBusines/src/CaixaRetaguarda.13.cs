@@ -87,9 +87,9 @@ namespace Melnorel.RenlaZa.Replicador.Business
             // Insert or alter is chosen from the lookup result, not from `tipo`, so a repeated
             // insertion becomes an update.
             if (!bOEstoqueProdutoNaoNulo)
-                Sessao.ExecutarComandoComTratamentoHashCodesPAFECF(new ComandoBD(oEstoqueProduto, TipoComandoBD.Inserir));
+                DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(oEstoqueProduto, TipoComandoBD.Salvar));
             else
-                Sessao.ExecutarComandoComTratamentoHashCodesPAFECF(new ComandoBD(oEstoqueProduto, TipoComandoBD.Alterar));
+                DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(oEstoqueProduto, TipoComandoBD.Atualizar));
 
             // Writes the stock change right away.
             Sessao.Flush();
@@ -368,7 +368,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             if (tipo == TiposOperacaoReplicacao.Exclusao)
             {
                 if (bOCBSIBSDiferidoNaoNulo)
-                    Sessao.ExecutarComandoComTratamentoHashCodesPAFECF(
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao,
                         new ComandoBD(oCBSIBSDiferido, TipoComandoBD.Excluir));
             }
             else
@@ -379,7 +379,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 oCBSIBSDiferido.Id = dadosPF.Field<int>("ALIQUOTA_CBS_IBS_UF_DIF_ID");
                 oCBSIBSDiferido.UF = dadosPF.Field<string>("UF");
                 oCBSIBSDiferido.CST = dadosPF.Field<string>("CST");
-                oCBSIBSDiferido.ClassificaoTributaria = dadosPF.Field<string>("CLASS_TRIB");
+                oCBSIBSDiferido.ClassificacaoTributaria = dadosPF.Field<string>("CLASS_TRIB");
                 // The nullable read tests for a database null first; only a present value is read
                 // as int and wrapped in an id-only stub. Product and fuel links may both be null.
                 oCBSIBSDiferido.Produto =
@@ -402,11 +402,11 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
                 // Insert or alter by lookup result, as in the other command-based methods.
                 if (!bOCBSIBSDiferidoNaoNulo)
-                    Sessao.ExecutarComandoComTratamentoHashCodesPAFECF(
-                        new ComandoBD(oCBSIBSDiferido, TipoComandoBD.Inserir));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao,
+                        new ComandoBD(oCBSIBSDiferido, TipoComandoBD.Salvar));
                 else
-                    Sessao.ExecutarComandoComTratamentoHashCodesPAFECF(
-                        new ComandoBD(oCBSIBSDiferido, TipoComandoBD.Alterar));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao,
+                        new ComandoBD(oCBSIBSDiferido, TipoComandoBD.Atualizar));
             }
 
             Sessao.Flush();
@@ -434,7 +434,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             if (tipo == TiposOperacaoReplicacao.Exclusao)
             {
                 if (bOCBSIBSNaoNulo)
-                    Sessao.ExecutarComandoComTratamentoHashCodesPAFECF(
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao,
                         new ComandoBD(oCBSIBS, TipoComandoBD.Excluir));
             }
             else
@@ -462,11 +462,11 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 oCBSIBS.PerIBSMunicipal = (double)(dadosPF.Field<decimal>("P_IBS_MUNICIPAL"));
 
                 if (!bOCBSIBSNaoNulo)
-                    Sessao.ExecutarComandoComTratamentoHashCodesPAFECF(
-                        new ComandoBD(oCBSIBS, TipoComandoBD.Inserir));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao,
+                        new ComandoBD(oCBSIBS, TipoComandoBD.Salvar));
                 else
-                    Sessao.ExecutarComandoComTratamentoHashCodesPAFECF(
-                        new ComandoBD(oCBSIBS, TipoComandoBD.Alterar));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao,
+                        new ComandoBD(oCBSIBS, TipoComandoBD.Atualizar));
             }
 
             Sessao.Flush();
@@ -495,7 +495,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             if (tipo == TiposOperacaoReplicacao.Exclusao)
             {
                 if (bOPessoaNaoNulo)
-                    Sessao.ExecutarComandoComTratamentoHashCodesPAFECF(
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao,
                         new ComandoBD(oPessoa, TipoComandoBD.Excluir));
             }
             else
@@ -576,11 +576,11 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 // The command is chosen by lookup result, so an insertion for an existing person
                 // updates it.
                 if (!bOPessoaNaoNulo)
-                    Sessao.ExecutarComandoComTratamentoHashCodesPAFECF(
-                        new ComandoBD(oPessoa, TipoComandoBD.Inserir));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao,
+                        new ComandoBD(oPessoa, TipoComandoBD.Salvar));
                 else
-                    Sessao.ExecutarComandoComTratamentoHashCodesPAFECF(
-                        new ComandoBD(oPessoa, TipoComandoBD.Alterar));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao,
+                        new ComandoBD(oPessoa, TipoComandoBD.Atualizar));
             }
 
             Sessao.Flush();
@@ -604,7 +604,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             if (tipo == TiposOperacaoReplicacao.Exclusao)
             {
                 if (bOPessoaFisicaNaoNulo)
-                    Sessao.ExecutarComandoComTratamentoHashCodesPAFECF(
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao,
                         new ComandoBD(oPessoaFisica, TipoComandoBD.Excluir));
             }
             else
@@ -622,11 +622,11 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 oPessoaFisica.Foto = dadosPF.Field<byte[]>("FOTO");
 
                 if (!bOPessoaFisicaNaoNulo)
-                    Sessao.ExecutarComandoComTratamentoHashCodesPAFECF(
-                        new ComandoBD(oPessoaFisica, TipoComandoBD.Inserir));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao,
+                        new ComandoBD(oPessoaFisica, TipoComandoBD.Salvar));
                 else
-                    Sessao.ExecutarComandoComTratamentoHashCodesPAFECF(
-                        new ComandoBD(oPessoaFisica, TipoComandoBD.Alterar));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao,
+                        new ComandoBD(oPessoaFisica, TipoComandoBD.Atualizar));
             }
 
             Sessao.Flush();
@@ -650,7 +650,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             if (tipo == TiposOperacaoReplicacao.Exclusao)
             {
                 if (bOPessoaJuridicaNaoNulo)
-                    Sessao.ExecutarComandoComTratamentoHashCodesPAFECF(
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao,
                         new ComandoBD(oPessoaJuridica, TipoComandoBD.Excluir));
             }
             else
@@ -666,11 +666,11 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 oPessoaJuridica.Porte = dadosPF.Field<string>("PORTE");
 
                 if (!bOPessoaJuridicaNaoNulo)
-                    Sessao.ExecutarComandoComTratamentoHashCodesPAFECF(
-                        new ComandoBD(oPessoaJuridica, TipoComandoBD.Inserir));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao,
+                        new ComandoBD(oPessoaJuridica, TipoComandoBD.Salvar));
                 else
-                    Sessao.ExecutarComandoComTratamentoHashCodesPAFECF(
-                        new ComandoBD(oPessoaJuridica, TipoComandoBD.Alterar));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao,
+                        new ComandoBD(oPessoaJuridica, TipoComandoBD.Atualizar));
             }
 
             Sessao.Flush();
@@ -699,7 +699,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             if (tipo == TiposOperacaoReplicacao.Exclusao)
             {
                 if (bOFuncionarioNaoNulo)
-                    Sessao.ExecutarComandoComTratamentoHashCodesPAFECF(new ComandoBD(oFuncionario, TipoComandoBD.Excluir));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(oFuncionario, TipoComandoBD.Excluir));
             }
             else
             {
@@ -722,7 +722,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     oFuncionario.NivelAcesso = dadosPF.Field<string>("NIVEL_ACESSO");
 
                     // Always an alteration, because this branch runs only for a loaded employee.
-                    Sessao.ExecutarComandoComTratamentoHashCodesPAFECF(new ComandoBD(oFuncionario, TipoComandoBD.Alterar));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(oFuncionario, TipoComandoBD.Atualizar));
                 }
             }
 

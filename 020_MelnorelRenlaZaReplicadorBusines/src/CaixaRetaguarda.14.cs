@@ -44,7 +44,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 // Delete changes nothing.
                 if (existeObjeto)//Se não existir nenhum objeto pra deletar, não precisa fazer nada
                 {
-                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(objAlterar, TipoComandoBD.Delete));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(objAlterar, TipoComandoBD.Excluir));
                 }
             }
             else
@@ -57,9 +57,9 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 objAlterar.Conveniador = new Pessoa() { Id = Replicador.Field<int>(dadosPF, "CONVENIADOR_PESSOA_ID") };
                 objAlterar.Matricula = Replicador.Field<string>(dadosPF, "MATRICULA");
                 if (!existeObjeto)
-                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(objAlterar, TipoComandoBD.Save));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(objAlterar, TipoComandoBD.Salvar));
                 else
-                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(objAlterar, TipoComandoBD.Update));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(objAlterar, TipoComandoBD.Atualizar));
             }
             // Flush sends the pending insert, update or delete to the database now, so a database
             // error is raised while this row is still the one being processed.
@@ -343,7 +343,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             {
                 if (existeObjeto)//Se não existir nenhum objeto pra deletar, não precisa fazer nada
                 {
-                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(objAlterar, TipoComandoBD.Delete));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(objAlterar, TipoComandoBD.Excluir));
                 }
             }
             else
@@ -415,9 +415,9 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 objAlterar.AutomacaoBomba = Replicador.Field<string>(dadosPF, "ATM_BOMBA");
 
                 if (!existeObjeto)
-                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(objAlterar, TipoComandoBD.Save));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(objAlterar, TipoComandoBD.Salvar));
                 else
-                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(objAlterar, TipoComandoBD.Update));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(Sessao, new ComandoBD(objAlterar, TipoComandoBD.Atualizar));
             }
             Sessao.Flush();
         }

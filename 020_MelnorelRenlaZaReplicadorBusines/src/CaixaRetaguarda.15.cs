@@ -153,7 +153,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     // Insert or update depends on whether the lookup found a record, not on tdb,
                     // which is never null here.
                     if (!existePreco)
-                        DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(tdb, TipoComandoBD.Inserir));
+                        DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(tdb, TipoComandoBD.Salvar));
                     else
                         DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(tdb, TipoComandoBD.Atualizar));
                 }
@@ -218,7 +218,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 tdb.PFWinId = dadosPF.Field<int>("PRECO_COMB_BICO_ID");
 
                 if (!existePreco)
-                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(tdb, TipoComandoBD.Inserir));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(tdb, TipoComandoBD.Salvar));
                 else
                     DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(tdb, TipoComandoBD.Atualizar));
             }

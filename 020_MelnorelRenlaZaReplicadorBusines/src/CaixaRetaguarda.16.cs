@@ -18,7 +18,6 @@ using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Business;
 using NHibernate;
 using F = NHibernate.Criterion.Restrictions;
-using Cliente = Melnorel.RenlaZa.Data.Cliente;
 using ClienteNegocio = Melnorel.RenlaZa.Business.Cliente;
 
 namespace Melnorel.RenlaZa.Replicador.Business

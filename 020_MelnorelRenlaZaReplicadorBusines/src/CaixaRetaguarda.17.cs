@@ -418,7 +418,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 e.Pessoa = Replicador.Field<int?>(dadosPF, "PESSOA_ID") == null ? null : new Pessoa { Id = Replicador.Field<int>(dadosPF, "PESSOA_ID") };
                 // A null TIPO_TELEFONE falls back to the Normal type. Any other value is stored as
                 // given, without checking it against the known types.
-                e.TipoTelefone = Replicador.Field<int?>(dadosPF, "TIPO_TELEFONE") == null ? (int)Telefone.TiposTelefone.Normal : Replicador.Field<int>(dadosPF, "TIPO_TELEFONE");
+                e.TipoTelefone = Replicador.Field<int?>(dadosPF, "TIPO_TELEFONE") == null ? (int)TipoTelefoneFone.Fixo : Replicador.Field<int>(dadosPF, "TIPO_TELEFONE");
                 e.NumeroTelefone = Replicador.Field<string>(dadosPF, "NUM_TELEFONE");
                 e.Observacao = Replicador.Field<string>(dadosPF, "OBSERVACAO");
 

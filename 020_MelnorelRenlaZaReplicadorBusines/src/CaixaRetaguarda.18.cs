@@ -17,6 +17,7 @@ using NHibernate;
 using NHibernate.Criterion;
 using Melnorel.RenlaZa.Business;
 using System.Collections;
+using Caixa = Melnorel.RenlaZa.Data.Caixa;
 
 namespace Melnorel.RenlaZa.Replicador.Business
 {
@@ -261,7 +262,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
                                 // Sessions whose date and shift have no maintenance records are
                                 // left as loaded.
-                                List<ManutencaoBico> manutencoes = Bico.RecuperarManutencoesBicoTurno(Sessao, item.DataMovimento, item.Turno);
+                                List<ManutencaoBico> manutencoes = RenlaZa.Business.Bico.RecuperarManutencoesBicoTurno(Sessao, item.DataMovimento, item.Turno);
                                 if (Util.IsNullOrEmpty(manutencoes))
                                     continue;
 

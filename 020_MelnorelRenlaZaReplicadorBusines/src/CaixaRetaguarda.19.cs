@@ -9,7 +9,6 @@
 using FirebirdSql.Data.FirebirdClient;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.ComunicacaoPacoteFInanceiroWin;
 using Melnorel.RenlaZa.Data.Enum;
 using NHibernate;
 using NHibernate.Criterion;
@@ -89,10 +88,10 @@ namespace Melnorel.RenlaZa.Replicador.Business
 			// Together with the next restriction, Normal sales are excluded and Finalizado sales
 			// are kept only when their sale type is PDVVinculado, while every other status passes.
 			// For example, a Finalizado sale of another type fails the Or and is skipped.
-			instrucao.Add(Restrictions.Not(Restrictions.Eq("this.SituacaoNumerica", (short)Situacao.Normal)));
+			instrucao.Add(Restrictions.Not(Restrictions.Eq("this.SituacaoNumerica", (short)SituacoesVenda.Normal)));
 			instrucao.Add(Restrictions.Or(Restrictions.Not(Restrictions.Eq("this.SituacaoNumerica", 
-				(short)Situacao.Finalizado)),
-				Restrictions.And(Restrictions.Eq("this.SituacaoNumerica", (short)Situacao.Finalizado), Restrictions.Eq("this.TipoVendaNumerico", (short)TipoVenda.PDVVinculado))
+				(short)SituacoesVenda.Finalizada)),
+				Restrictions.And(Restrictions.Eq("this.SituacaoNumerica", (short)SituacoesVenda.Finalizada), Restrictions.Eq("this.TipoVendaNumerico", (short)TiposVenda.PDVVinculado))
 			));
 			return instrucao;
 		}
@@ -103,7 +102,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
 		/// </summary>
 		private void replicarItemAvulsoDeRetaguardaParaCaixa(string nomeTabelaPFWin, string id)
 		{
-			string instrucao = Melnorel.RenlaZa.Replicador.Retaguarda.ObterInstrucao(nomeTabelaPFWin, new string[] { id });
+			string instrucao = Replicador.Retaguarda.ObterInstrucao(nomeTabelaPFWin, new string[] { id });
 			DataSet dados = ComunicacaoRetaguarda.ObterDados(instrucao);
 			if ((dados != null) && (!dados.IsEmpty()) && (!dados.Tables.IsNullOrEmpty()) && (!dados.Tables[0].Rows.IsNullOrEmpty()) && (!dados.Tables[0].Rows[0].ItemArray.IsNullOrEmpty())) {
 				object stringIdDados = dados.Tables[0].Rows[0].Field<Object>(0);
@@ -154,22 +153,22 @@ namespace Melnorel.RenlaZa.Replicador.Business
 				this.dataHoraUltimaReplicacaoEncerrantes[CacheDados.IdConexaoBancoDadosExecutandoReplicacao] = DateTime.Now;
 
 				if (Sistema.GerarLogsAdicionais)
-					Util.GerarLog(Data.TiposLog.Replicacao, "Verificando necessidade de replicação dos encerrantes (sentido C->R)");
+					Util.GerarLog(TiposLog.Replicacao, "Verificando necessidade de replicação dos encerrantes (sentido C->R)");
 				// Refreshes the automation flag for this connection before it is read below.
 				Sistema.VerificarAtivacaoAutomacaoBombas(Replicador.IdConexaoBancoDadosExecutandoReplicacao);
 				if (!Sistema.UtilizaAutomacaoBombas)
 				{
 					if (Sistema.GerarLogsAdicionais)
-						Util.GerarLog(Data.TiposLog.Replicacao, "Não vai replicar encerrantes pois a automação de bombas não está ativa");
+						Util.GerarLog(TiposLog.Replicacao, "Não vai replicar encerrantes pois a automação de bombas não está ativa");
 					return;
 				}
 
 				// Obtem os PDVs ativos que utilizam este banco de dados
-				var pdvsAtivos = PDV.RecuperarPDVsAtivosUsandoEsteBancoDados();
+				var pdvsAtivos = RenlaZa.Business.PDV.RecuperarPDVsAtivosUsandoEsteBancoDados();
 				if (Util.IsNullOrEmpty(pdvsAtivos))
 				{
 					if (Sistema.GerarLogsAdicionais)
-						Util.GerarLog(Data.TiposLog.Replicacao, "Não foi encontrado PDV ativo neste banco de dados");
+						Util.GerarLog(TiposLog.Replicacao, "Não foi encontrado PDV ativo neste banco de dados");
 					return;
 				}
 
@@ -199,25 +198,25 @@ namespace Melnorel.RenlaZa.Replicador.Business
 						// among this cover's participants.
 						Sistema.RegistrarCobertura(cobertura);
 						// Pega o PDV com último caixa aberto entre os participantes da cobertura.
-						var ultimoCaixaPDVResponsavelFechamentoEncerrantes = PDV.RecuperarUltimoCaixaPDVResponsavelFechamentoEncerrantes(true, false);
+						var ultimoCaixaPDVResponsavelFechamentoEncerrantes = RenlaZa.Business.PDV.RecuperarUltimoCaixaPDVResponsavelFechamentoEncerrantes(true, false);
 						// A cover whose responsible till is missing or not open is skipped, and
 						// its meters are left unchanged.
-						if (ultimoCaixaPDVResponsavelFechamentoEncerrantes == null || ultimoCaixaPDVResponsavelFechamentoEncerrantes.Status != Data.CaixaStatus.Aberto)
+						if (ultimoCaixaPDVResponsavelFechamentoEncerrantes == null || ultimoCaixaPDVResponsavelFechamentoEncerrantes.Status != TiposStatusCaixa.Aberto)
 						{
 							if (Sistema.GerarLogsAdicionais)
-								Util.GerarLog(Data.TiposLog.Replicacao, "O último caixa do PDV responsável pelos encerrantes não está aberto (Cobertura " + cobertura.Id.ToString() + ")");
+								Util.GerarLog(TiposLog.Replicacao, "O último caixa do PDV responsável pelos encerrantes não está aberto (Cobertura " + cobertura.Id.ToString() + ")");
 							continue;
 						}
 						// Points the global last till at this cover's till before the meter update
 						// runs.
 						Sistema.UltimoCaixa = ultimoCaixaPDVResponsavelFechamentoEncerrantes;
-						Abastecimento.AtualizarEncerrantesBicosTurno(ultimoCaixaPDVResponsavelFechamentoEncerrantes, MotivosSolicitacaoEncerrantes.ReplicacaoAutomatica, String.Empty, false, true);
+						Abastecimento.AtualizarEncerrantesBicosTurno(ultimoCaixaPDVResponsavelFechamentoEncerrantes, MotivosSolicitacaoEncerrantes.ReplicacaoPeriodicaDosEncerrantes, String.Empty, false, true);
 					}
 				}
 				else
 				{
 					// This is logged even when additional logging is off.
-					Util.GerarLog(Data.TiposLog.Replicacao, "Replicação dos encerrantes NÃO foi realizada pois não foram encontradas coberturas ativas neste banco de dados");
+					Util.GerarLog(TiposLog.Replicacao, "Replicação dos encerrantes NÃO foi realizada pois não foram encontradas coberturas ativas neste banco de dados");
 				}
 
 				// Restaura último caixa e a cobertura originais.
@@ -225,13 +224,13 @@ namespace Melnorel.RenlaZa.Replicador.Business
 				Sistema.UltimoCaixa = caixaOriginal;
 
 				if (Sistema.GerarLogsAdicionais)
-					Util.GerarLog(Data.TiposLog.Replicacao, "Atualização dos encerrantes concluída (preparação para replicação)");
+					Util.GerarLog(TiposLog.Replicacao, "Atualização dos encerrantes concluída (preparação para replicação)");
 			}
 			catch (Exception e)
 			{
 				// Every exception ends here and is only logged, so the caller never receives a
 				// failure from this method.
-				Util.GerarLog(Data.TiposLog.Replicacao, "ERRO ao tratar replicação de encerrantes: " + Util.GetExceptionDetails(e));
+				Util.GerarLog(TiposLog.Replicacao, "ERRO ao tratar replicação de encerrantes: " + Util.GetExceptionDetails(e));
 			}
 		}
 

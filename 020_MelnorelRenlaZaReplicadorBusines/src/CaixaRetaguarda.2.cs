@@ -1227,7 +1227,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 // The caller cannot tell from Processar alone that no handler ran.
                 default:
                     {
-                        Util.GerarLog(Melnorel.RenlaZa.Util.Enum.TiposLog.ERRO, string.Format("ERRO: Tabela desconhecida: {0}", nomeTabela));
+                        Util.GerarLog(TiposLog.Erro, string.Format("ERRO: Tabela desconhecida: {0}", nomeTabela));
                         break;
                     }
             }

@@ -215,7 +215,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     // Writes here go through DAO.ExecutarComandoComTratamentoHashCodesPAFECF
                     // instead of the session's Delete, Save and Update used elsewhere in this
                     // file.
-                    RenlaZa.Business.DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(itemBD, TipoComandoBD.Delete));
+                    RenlaZa.Business.DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(itemBD, TipoComandoBD.Excluir));
                 }
                 else //EDITAR OR INSERIR
                 {
@@ -235,9 +235,9 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     itemBD.ReplicarParaPFWin = false;
 
                     if (!existeNoBD)
-                        RenlaZa.Business.DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(itemBD, TipoComandoBD.Insert));
+                        RenlaZa.Business.DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(itemBD, TipoComandoBD.Salvar));
                     else
-                        RenlaZa.Business.DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(itemBD, TipoComandoBD.Update));
+                        RenlaZa.Business.DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(itemBD, TipoComandoBD.Atualizar));
                 }
             }
             else if (Util.ToInt32(dadosIDs[2]) > 0) //GRAVAR DADOS DO COMBUSTIVEL
@@ -256,7 +256,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     if (!existeNoBD)
                         return;
 
-                    RenlaZa.Business.DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(itemBD, TipoComandoBD.Delete));
+                    RenlaZa.Business.DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(itemBD, TipoComandoBD.Excluir));
                 }
                 else //EDITAR OR INSERIR
                 {
@@ -273,9 +273,9 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     itemBD.ReplicarParaPFWin = false;
 
                     if (!existeNoBD)
-                        RenlaZa.Business.DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(itemBD, TipoComandoBD.Insert));
+                        RenlaZa.Business.DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(itemBD, TipoComandoBD.Salvar));
                     else
-                        RenlaZa.Business.DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(itemBD, TipoComandoBD.Update));
+                        RenlaZa.Business.DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(itemBD, TipoComandoBD.Atualizar));
                 }
             }
 

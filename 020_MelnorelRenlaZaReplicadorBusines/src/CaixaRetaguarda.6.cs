@@ -10,6 +10,7 @@
  * Replicador.RecalculosEstoqueTanquePendentes list unless Replicador.ProcessandoReplicacaoInicial
  * is set.
  */
+using Melnorel.RenlaZa.Business;
 namespace Melnorel.RenlaZa.Replicador.Business
 {
     using System;
@@ -17,7 +18,6 @@ namespace Melnorel.RenlaZa.Replicador.Business
     using System.Collections.Generic;
     using Melnorel.RenlaZa.Data;
     using Melnorel.RenlaZa.Data.Enum;
-    using Melnorel.RenlaZa.Business;
     using NHibernate;
     using NHibernate.Criterion;
     using Sistema = Melnorel.RenlaZa.Business.Sistema;

@@ -23,12 +23,6 @@ using System.Collections.Concurrent;
 namespace Melnorel.RenlaZa.Replicador.Business{
     public partial class CaixaRetaguarda {
         /// <summary>
-        /// Session shared by every method in this class. It must be assigned before any method
-        /// runs, because each one queries, saves and flushes through it.
-        /// </summary>
-        public NHibernate.ISession Sessao { get; set; }
-
-        /// <summary>
         /// The key string is parsed to an int and matched against the PerfilId property. If a row
         /// with that PerfilId exists, its Valor is replaced; if not, a new one is created.
         /// </summary>

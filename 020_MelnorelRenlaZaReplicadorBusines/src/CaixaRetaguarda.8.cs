@@ -8,6 +8,7 @@
  * Replicador.ListaIdsClientesRecalcularPosicaoCredito, which is skipped during the initial
  * replication.
  */
+using Melnorel.RenlaZa.Business;
 namespace Melnorel.RenlaZa.Replicador.Business
 {
 
@@ -19,7 +20,6 @@ namespace Melnorel.RenlaZa.Replicador.Business
   using System.Linq;
   using System.Threading;
   using System.Xml;
-  using Melnorel.RenlaZa.Business;
   using Melnorel.RenlaZa.Data;
   using Melnorel.RenlaZa.Data.Enum;
   using NHibernate;

@@ -21,7 +21,6 @@ using NHibernate.SqlCommand;
 using NHibernate.Criterion;
 using System.Linq.Expressions;
 
-using ReplicacaoFalha = Melnorel.RenlaZa.Data.ReplicacaoFalha;
 using ReplicacaoFalhaNegocio = Melnorel.RenlaZa.Business.ReplicacaoFalha;
 
 namespace Melnorel.RenlaZa.Replicador.Business

@@ -12,7 +12,6 @@
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Interfaces;
-using Melnorel.RenlaZa.Replicador.Data.Utilidades;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -27,7 +26,7 @@ using FbTransactionBehavior = global::FirebirdSql.Data.FirebirdClient.FbTransact
 using FbTransactionOptions = global::FirebirdSql.Data.FirebirdClient.FbTransactionOptions;
 using FbException = global::FirebirdSql.Data.FirebirdClient.FbException;
 using FbBatchExecution = global::FirebirdSql.Data.Isql.FbBatchExecution;
-using CommandExecutingEventHandler = global::FirebirdSql.Data.Isql.CommandExecutingEventHandler;
+using CommandExecutingEventHandler = System.EventHandler<global::FirebirdSql.Data.Isql.CommandExecutingEventArgs>;
 using CommandExecutingEventArgs = global::FirebirdSql.Data.Isql.CommandExecutingEventArgs;
 using FbScript = global::FirebirdSql.Data.Isql.FbScript;
 
@@ -840,7 +839,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
                             using (var transacao = conexao.BeginTransaction(transacOpt))
                             {
-                                var x = new FbBatchExecution(conexao, script);
+                                var x = new FbBatchExecution(conexao); x.AppendSqlStatements(script);
                                 // Attaches every batch command to the transaction opened above,
                                 // since FbBatchExecution builds its own commands.
                                 x.CommandExecuting += new CommandExecutingEventHandler((object sender, CommandExecutingEventArgs args) =>
@@ -905,7 +904,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
             // Refreshes the external parameters before the Sistema timeout values are copied into
             // the fields.
-            PDV.EfetuarLeituraParametrosExternos();
+            RenlaZa.Business.PDV.EfetuarLeituraParametrosExternos();
 
             jaVerificouParametrosArquivoCfg = true;
 

@@ -237,7 +237,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
                             using (FbTransaction transaction = connection.BeginTransaction(fbTransactionOptions))
                             {
-                                FbBatchExecution fbBatch = new FbBatchExecution(connection, script);
+                                FbBatchExecution fbBatch = new FbBatchExecution(connection); fbBatch.AppendSqlStatements(script);
 
                                 fbBatch.CommandExecuting += (sender, args) =>
                                 {

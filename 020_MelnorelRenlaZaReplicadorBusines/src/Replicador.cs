@@ -749,7 +749,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                         // Profiles and permissions are rebuilt from the data just loaded. A
                         // default user is created when the till has no users, so someone can log
                         // in.
-                        Perfil.AtualizarPerfis();
+                        Perfil.RecarregarConteudoPerfisMemoria();
                         Seguranca.AtualizarPermissoes();
 
                         if (!Melnorel.RenlaZa.Business.Usuario.ExistemUsuarios())
@@ -1558,7 +1558,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 ITransaction transaction = sessao.BeginTransaction();
                 foreach (int pessoaId in ListaIdsClientesRecalcularPosicaoCredito)
                 {
-                    Cliente.AtualizarPosicaoCreditoCliente(pessoaId, true);
+                    RenlaZa.Business.Cliente.AtualizarPosicaoCreditoCliente(pessoaId, true);
                 }
                 transaction.Commit();
 
@@ -2121,7 +2121,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                         {
                             foreach (int pessoaId in ListaIdsClientesRecalcularPosicaoCredito)
                             {
-                                Cliente.AtualizarPosicaoCreditoCliente(pessoaId, true);
+                                RenlaZa.Business.Cliente.AtualizarPosicaoCreditoCliente(pessoaId, true);
                             }
                         }
 
@@ -2138,7 +2138,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             {
                                 // Each recalculation runs on its own. A failure is logged with the
                                 // tank ID, or NULL, and the others still run.
-                                EstoqueTanqueCombustivel.RecalcularBaseCalculoEstoqueTanque(null, param.DataMovimento, param.Turno, param.Tanque, param.Motivo, true);
+                                RenlaZa.Business.EstoqueTanqueCombustivel.RecalcularBaseCalculoEstoqueTanque(null, param.DataMovimento, param.Turno, param.Tanque, param.Motivo, true);
                             }
                             catch (Exception e)
                             {
@@ -3153,7 +3153,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Replicador, "Ignorando campo " + columnName + " da tabela " + (row.Table.TableName ?? "**SEM NOME**") + ", inexistente no PFWin (versão desatualizada)");
                 return default(T);
             }
-            else return row.Field<T>(columnName);
+            else return System.Data.DataRowExtensions.Field<T>(row, columnName);
         }
 
         /// <summary>

@@ -10,9 +10,8 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using Melnorel.RenlaZa.Business.Sistema;
+using static Melnorel.RenlaZa.Business.Sistema;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.Sistema;
 using Melnorel.RenlaZa.Data;
 using NHibernate;
 using NHibernate.Criterion;
@@ -34,7 +33,7 @@ namespace Melnorel.RenlaZa.Replicador.Business {
                 foreach(var pg in venda.Pagamentos) {
                     // Only credit and debit classes count, and payments with no form of payment
                     // are skipped. A sale with no card payments is left untouched.
-                    if(pg.FormaPagamento != null && (pg.FormaPagamento.Classe == ClassesFormaPagamento.CARTAO_CREDITO || pg.FormaPagamento.Classe == ClassesFormaPagamento.CARTAO_DEBITO))
+                    if(pg.FormaPagamento != null && (pg.FormaPagamento.Classe == ClassesFormaPagamento.CartaoCredito || pg.FormaPagamento.Classe == ClassesFormaPagamento.CartaoDebito))
                         pagamentosCartoes.Add(pg);
                 }
 

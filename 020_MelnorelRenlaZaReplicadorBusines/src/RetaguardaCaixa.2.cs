@@ -8,6 +8,7 @@
  * All tasks share Replicador.Caixa.Sessao, which is cleared before each task, the QuantidadeErros
  * counter and the Replicador.ErroConexaoWebService flag.
  */
+using Melnorel.RenlaZa.Business;
 namespace Melnorel.RenlaZa.Replicador.Business
 {
     using System;
@@ -17,7 +18,6 @@ namespace Melnorel.RenlaZa.Replicador.Business
     using System.Net;
     using System.Reflection;
     using System.Web.Services.Protocols;
-    using Melnorel.RenlaZa.Business;
     using Melnorel.RenlaZa.Data;
     using Melnorel.RenlaZa.Data.Enum;
     using NHibernate;
@@ -613,10 +613,10 @@ select A.ID_GRUPO_MIX
             switch (tipo)
             {
                 case TiposOperacaoReplicacao.Inclusao:
-                    instrucaoSQL = obterComandoSQL("SAT", valoresAtualizacao, TiposComandoSQL.Insercao, where);
+                    instrucaoSQL = SQLUtil.ObterComandoSQL("SAT", valoresAtualizacao, TiposComandoSQL.Insercao, where);
                     break;
                 case TiposOperacaoReplicacao.Alteracao:
-                    instrucaoSQL = obterComandoSQL("SAT", valoresAtualizacao, TiposComandoSQL.Alteracao, where);
+                    instrucaoSQL = SQLUtil.ObterComandoSQL("SAT", valoresAtualizacao, TiposComandoSQL.UPDATE, where);
                     break;
             }
 

@@ -133,7 +133,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
             // The header insert goes first in the list, so within the transaction it runs before
             // the cheque and change-item commands that follow it.
-            comandosSQL.Add(obterComandoSQL(tabela, ltCampoValor, TiposComandoSQL.Inclusao, null));
+            comandosSQL.Add(SQLUtil.ObterComandoSQL(tabela, ltCampoValor, TiposComandoSQL.INSERT, null));
 
             var HaverChequeId_ChequePFWinId = new Dictionary<int, int>();
             if (haverAdiantamento.Tipo == TiposHaverAdiantamento.Haver && !Util.IsNullOrEmpty(haverAdiantamento.Cheques))
@@ -267,10 +267,10 @@ namespace Melnorel.RenlaZa.Replicador.Business
             if (registroExiste)
             {
                 string filtro = string.Format("WHERE EMPRESA_ID={0} AND ECF_ID={1}", Replicador.RegistroConexaoAtual.IdEmpresa, idECF);
-                sqlECF = obterComandoSQL("ECF", ltCampoValor, TiposComandoSQL.Alteracao, filtro);
+                sqlECF = SQLUtil.ObterComandoSQL("ECF", ltCampoValor, TiposComandoSQL.UPDATE, filtro);
             }
             else
-                sqlECF = obterComandoSQL("ECF", ltCampoValor, TiposComandoSQL.Inclusao, string.Empty);
+                sqlECF = SQLUtil.ObterComandoSQL("ECF", ltCampoValor, TiposComandoSQL.INSERT, string.Empty);
 
             // The ECF command runs at once, on its own, outside any transactional batch.
             Replicador.ComunicacaoRetaguarda.ExecutarComando(sqlECF);

@@ -17,6 +17,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using Caixa = Melnorel.RenlaZa.Data.Caixa;
 
 namespace Melnorel.RenlaZa.Replicador.Business
 {
@@ -211,9 +212,9 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 campos.Add(new CampoInstrucaoSQL("OBS", Util.SubstringEx(caixa.Observacao, 20), true));
 
                 if (caixaJaExisteNoPFWin)
-                    sa.Add(obterComandoSQL(nomeTabela, campos, TiposComandoSQL.Atualizar, where));
+                    sa.Add(SQLUtil.ObterComandoSQL(nomeTabela, campos, TiposComandoSQL.UPDATE, where));
                 else
-                    sa.Add(obterComandoSQL(nomeTabela, campos, TiposComandoSQL.Inserir, null));
+                    sa.Add(SQLUtil.ObterComandoSQL(nomeTabela, campos, TiposComandoSQL.INSERT, null));
             }
 
             // Collects the control entries for the readings sent in this run. They go into the
@@ -353,9 +354,9 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                 campos.Add(new CampoInstrucaoSQL("CPF_TECNICO", Util.ObterApenasNumeros(manut.CPF_Tecnico), true));
 
                             if (manutBicoJaExisteNoPFWin)
-                                sa.Add(obterComandoSQL(nomeTabela, campos, TiposComandoSQL.Atualizar, where));
+                                sa.Add(SQLUtil.ObterComandoSQL(nomeTabela, campos, TiposComandoSQL.UPDATE, where));
                             else
-                                sa.Add(obterComandoSQL(nomeTabela, campos, TiposComandoSQL.Inserir, null));
+                                sa.Add(SQLUtil.ObterComandoSQL(nomeTabela, campos, TiposComandoSQL.INSERT, null));
 
                             // A seal is recorded only when a seal number is given and the nozzle's
                             // pump is known (Bomba not null and its Id above 0).
@@ -385,7 +386,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                     campos.Add(new CampoInstrucaoSQL("BOMBA_ID", manut.Bico.Bomba.Id));
                                     campos.Add(new CampoInstrucaoSQL("TURNO_ID", manut.Turno));
                                     campos.Add(new CampoInstrucaoSQL("NUM_LACRE", manut.NumeroLacreAplicado));
-                                    sa.Add(obterComandoSQL(nomeTabela, campos, TiposComandoSQL.Inserir, null));
+                                    sa.Add(SQLUtil.ObterComandoSQL(nomeTabela, campos, TiposComandoSQL.INSERT, null));
                                 }
                             }
 
@@ -459,9 +460,9 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
                     string s;
                     if (caixaJaExisteNoPFWin)
-                        s = obterComandoSQL(nomeTabela, campos, TiposComandoSQL.Atualizar, where);
+                        s = SQLUtil.ObterComandoSQL(nomeTabela, campos, TiposComandoSQL.UPDATE, where);
                     else
-                        s = obterComandoSQL(nomeTabela, campos, TiposComandoSQL.Inserir, null);
+                        s = SQLUtil.ObterComandoSQL(nomeTabela, campos, TiposComandoSQL.INSERT, null);
 
 
                     if (atualizarCaixaPFWin || Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Replicacao, "Comando de atualização do encerrante: " + s);
@@ -627,9 +628,76 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
             // The row is keyed by company and nozzle, and AtualizarOuInserir is used because the
             // row may not exist yet in PFWin.
-            comandosSQL.Add(obterComandoSQL("CONTR_ENCERRANTES_PAF", campos, TiposComandoSQL.AtualizarOuInserir, "WHERE EMPRESA_ID=" + Replicador.RegistroConexaoAtual.IdEmpresa.ToString() +
+            comandosSQL.Add(SQLUtil.ObterComandoSQL("CONTR_ENCERRANTES_PAF", campos, TiposComandoSQL.UPDATE_OR_INSERT, "WHERE EMPRESA_ID=" + Replicador.RegistroConexaoAtual.IdEmpresa.ToString() +
                 " AND BICO_ID=" + controleEnc.Bico.Id.ToString()));
             return;
+        }
+
+        /// <summary>
+        /// Replica os totais de pagamentos em cartão POS utilizados no caixa
+        /// </summary>
+        private void replicarTotaisPgtosPOSCaixaConsolidados(Caixa caixa, ref List<string> comandosSQL)
+        {
+            // Only totals with a positive amount are sent. With none, no ID block is reserved.
+            IList<TotalPagamentosCartaoTurno> listaTotalPagamentosCartaoTurno = Replicador.Caixa.Sessao.QueryOver<TotalPagamentosCartaoTurno>().Where(x => x.Caixa.Id == caixa.Id && x.ValorTotalPagamentos > 0).List();
+            if (Util.IsNullOrEmpty(listaTotalPagamentosCartaoTurno))
+            {
+                return;
+            }
+
+            string nomeTabela = "MOVIMENTO_CARTAO";
+            int idRegistro = Replicador.ComunicacaoRetaguarda.ObterProximoIdTabela(nomeTabela, listaTotalPagamentosCartaoTurno.Count);
+            // ObterProximoIdTabela reserves a block of IDs and returns the last one, so this steps
+            // back to the first. For example, with 3 totals and a return of 110, the IDs used are
+            // 108, 109 and 110.
+            idRegistro -= listaTotalPagamentosCartaoTurno.Count - 1;
+            List<CampoInstrucaoSQL> campos = new List<CampoInstrucaoSQL>();
+            foreach (TotalPagamentosCartaoTurno totalPagamentosCartao in listaTotalPagamentosCartaoTurno)
+            {
+                campos.Clear();
+                campos.Add(new CampoInstrucaoSQL("EMPRESA_ID", Replicador.RegistroConexaoAtual.IdEmpresa));
+                // Each total takes the next ID from the reserved block.
+                campos.Add(new CampoInstrucaoSQL("MOVIMENTO_CARTAO_ID", idRegistro++));
+                campos.Add(new CampoInstrucaoSQL("DAT_MOVIMENTO", caixa.DataMovimento, true));
+                campos.Add(new CampoInstrucaoSQL("TURNO_ID", (int)caixa.Turno));
+                campos.Add(new CampoInstrucaoSQL("PDV_ID", (int)caixa.NumeroPDV));
+                campos.Add(new CampoInstrucaoSQL("DATAEMISSAO", caixa.DataMovimento, true));
+                // Every consolidated POS total row is written with TIPO '2'.
+                campos.Add(new CampoInstrucaoSQL("TIPO", "2"));
+                campos.Add(new CampoInstrucaoSQL("CARTAO_ID", totalPagamentosCartao.Cartao.Id));
+                campos.Add(new CampoInstrucaoSQL("QTD", totalPagamentosCartao.QuantidadePagamentos));
+                campos.Add(new CampoInstrucaoSQL("VAL_CARTAO", totalPagamentosCartao.ValorTotalPagamentos));
+                // The observation holds the payment count, cut to 50 characters.
+                campos.Add(new CampoInstrucaoSQL("OBS", Util.SubstringEx(String.Format("Movimento POS consolidado - Qtde: {0}", totalPagamentosCartao.QuantidadePagamentos), 50)));
+
+                // replica ligação do registro de pagamento POS consolidado com a Bandeira e a Rede Administradora, caso exista na entidade de Cartão (do CFWin)
+                if (totalPagamentosCartao.Cartao.BandeiraCartaoId.HasValue)
+                {
+                    campos.Add(new CampoInstrucaoSQL("BANDEIRA_ID", totalPagamentosCartao.Cartao.BandeiraCartaoId.Value));
+                }
+                if (totalPagamentosCartao.Cartao.RedeAdministradoraId.HasValue)
+                {
+                    campos.Add(new CampoInstrucaoSQL("REDE_ID", totalPagamentosCartao.Cartao.RedeAdministradoraId.Value));
+                }
+
+                comandosSQL.Add(SQLUtil.ObterComandoSQL(nomeTabela, campos, TiposComandoSQL.INSERT));
+            }
+        }
+
+        /// <summary>
+        /// Returns DateTime.MinValue when the set is null or empty. The comparison in the skip test
+        /// then matches a stored MinValue for readings that had no maintenance.
+        /// </summary>
+        private DateTime obterDataHoraUltimaAlteracaoManutencoesBico(Iesi.Collections.Generic.ISet<ManutencaoBico> manutencoes)
+        {
+            DateTime dataHoraUltimaAlteracao = DateTime.MinValue;
+            if (!Util.IsNullOrEmpty(manutencoes))
+            {
+                // Takes the latest DataHoraUltimaAlteracao among the nozzle's maintenances. Any
+                // edit to any of them changes the result and forces the reading to be sent again.
+                dataHoraUltimaAlteracao = manutencoes.OrderByDescending(m => m.DataHoraUltimaAlteracao).Select(m => m.DataHoraUltimaAlteracao).FirstOrDefault();
+            }
+            return dataHoraUltimaAlteracao;
         }
     }
 }

@@ -17,8 +17,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using T = Melnorel.RenlaZa.Data.EntidadeBase;
-using Venda = Melnorel.RenlaZa.Data.Venda;
+using Caixa = Melnorel.RenlaZa.Data.Caixa;
 
 namespace Melnorel.RenlaZa.Replicador.Business
 {
@@ -199,7 +198,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             // point.
             if (erroASerRegistrado != null)
             {
-                Sistema.RegistrarEvento(TipoRegistroEvento.ErroInesperado, erroASerRegistrado);
+                Sistema.RegistrarEvento(TipoRegistroEvento.Erro, erroASerRegistrado);
                 throw new Exception("A soma das formas de pagamento não confere com o valor total da operação");
             }
 
@@ -728,7 +727,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                 camposComandoReplicacao.Add(new CampoInstrucaoSQL("MAQUINA_CARTAO_ID", pagamento.DetalhePgtoCartao.MaquinaCartao.Id));
                             // Card rows are written as UPDATE_OR_INSERT, unlike the plain INSERT
                             // used for credit notes.
-                            comandos.Add(obterComandoSQL(tabela, camposComandoReplicacao, TiposComandoSQL.UPDATE_OR_INSERT, string.Empty));
+                            comandos.Add(SQLUtil.ObterComandoSQL(tabela, camposComandoReplicacao, TiposComandoSQL.UPDATE_OR_INSERT, string.Empty));
                         }
                     }
                 }
@@ -856,7 +855,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                         // CFWIN_ID keeps the local requisition id. The cancellation path later
                         // uses it to find this row.
                         camposComandoReplicacao.Add(new CampoInstrucaoSQL("CFWIN_ID", pagamento.DetalhePgtoNotaPrazo.Requisicao.Id));
-                        comandos.Add(obterComandoSQL(tabela, camposComandoReplicacao, TiposComandoSQL.INSERT, string.Empty));
+                        comandos.Add(SQLUtil.ObterComandoSQL(tabela, camposComandoReplicacao, TiposComandoSQL.INSERT, string.Empty));
 
 
                         // Instalments are written only for sales. All of them share the note's
@@ -874,7 +873,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                 camposComandoReplicacao.Add(new CampoInstrucaoSQL("NUM_DOCUMENTO", parcela.NumeroDocumento));
                                 camposComandoReplicacao.Add(new CampoInstrucaoSQL("VAL_TOTAL", Math.Round(parcela.Valor, 2)));
 
-                                comandos.Add(obterComandoSQL(tabela, camposComandoReplicacao, TiposComandoSQL.INSERT, string.Empty));
+                                comandos.Add(SQLUtil.ObterComandoSQL(tabela, camposComandoReplicacao, TiposComandoSQL.INSERT, string.Empty));
                             }
                         }
 
@@ -931,7 +930,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                     camposComandoReplicacao.Add(new CampoInstrucaoSQL("VAL_BRUTO", (item.ValorTotal - valorDescontoAcrescimo)));
                                 }
 
-                                comandos.Add(obterComandoSQL(tabela, camposComandoReplicacao, TiposComandoSQL.INSERT, string.Empty));
+                                comandos.Add(SQLUtil.ObterComandoSQL(tabela, camposComandoReplicacao, TiposComandoSQL.INSERT, string.Empty));
                             }
                         }
                         // The local-to-back-office mapping is recorded once per note, and Add

@@ -14,9 +14,7 @@ using System.Data;
 using FB = FirebirdSql.Data.FirebirdClient;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.Configuracoes;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.PAF;
 
 
 
@@ -180,7 +178,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             campos.Add(new CampoInstrucaoSQL("VAL_TOTAL", chequeEmitido.ValorTotal));
             campos.Add(new CampoInstrucaoSQL("DAT_INCLUSAO", chequeEmitido.DataInclusao, true, true)); 
             campos.Add(new CampoInstrucaoSQL("CFWIN_ID", chequeEmitido.Id));
-            return obterComandoSQL("CHEQUE_EMITIDO", campos, TiposComandoSQL.INSERT, String.Empty);
+            return SQLUtil.ObterComandoSQL("CHEQUE_EMITIDO", campos, TiposComandoSQL.INSERT, String.Empty);
         }
 
         /// <summary>
@@ -230,7 +228,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             if (atendenteOperacao != null && atendenteOperacao.Id > 0)
                 campos.Add(new CampoInstrucaoSQL("FUNCIONARIO_ID", atendenteOperacao.Id));
 
-            return obterComandoSQL("CARTA_FRETE", campos, TiposComandoSQL.INSERT, String.Empty);
+            return SQLUtil.ObterComandoSQL("CARTA_FRETE", campos, TiposComandoSQL.INSERT, String.Empty);
         }
 
         /// <summary>
@@ -307,7 +305,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             campos.Add(new CampoInstrucaoSQL("CMC7", Util.SubstringEx(cheque.CMC7, 34), true));
             if (atendenteOperacao != null && atendenteOperacao.Id > 0)
                 campos.Add(new CampoInstrucaoSQL("FUNCIONARIO_ID", atendenteOperacao.Id));
-            return obterComandoSQL("CHEQUE_PRE_AVISTA", campos, TiposComandoSQL.INSERT, String.Empty);
+            return SQLUtil.ObterComandoSQL("CHEQUE_PRE_AVISTA", campos, TiposComandoSQL.INSERT, String.Empty);
         }
 
 
@@ -350,7 +348,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 campos.Add(new CampoInstrucaoSQL("PESSOA_ID", caixaResponsavel.Funcionario.Id));
 
             // A null WHERE is passed because an INSERT has no filter.
-            Replicador.ComunicacaoRetaguarda.ExecutarComando(obterComandoSQL(tabelaPFWin, campos, TiposComandoSQL.INSERT, null));
+            Replicador.ComunicacaoRetaguarda.ExecutarComando(SQLUtil.ObterComandoSQL(tabelaPFWin, campos, TiposComandoSQL.INSERT, null));
         }
     }
 }

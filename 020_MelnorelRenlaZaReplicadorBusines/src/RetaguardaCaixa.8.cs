@@ -15,6 +15,7 @@ using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using NHibernate;
+using Caixa = Melnorel.RenlaZa.Data.Caixa;
 
 namespace Melnorel.RenlaZa.Replicador.Business
 {
@@ -37,7 +38,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             // the duplicate key and of the inserted row.
             if (rz.ECF == null || !(rz.ECF.Id > 0))
             {
-                registrarAviso(TipoRegistroEvento.ProblemaQuery, "Cancelada tentativa de replicar Redução Z sem ECF vinculado. Id = " +
+                registrarAviso(TipoRegistroEvento.Erro, "Cancelada tentativa de replicar Redução Z sem ECF vinculado. Id = " +
                                                                  rz.Id);
                 return;
             }
@@ -60,7 +61,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
             if (existente)
             {
-                registrarAviso(TipoRegistroEvento.ProblemaQuery,
+                registrarAviso(TipoRegistroEvento.Erro,
                                "Cancelada tentativa de incluir linha em duplicidade na tabela " +
                                tableName +
                                " - Critério: " + where);
@@ -175,7 +176,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             campos.Add(new CampoInstrucaoSQL("CFWIN_ID", rz.Id));
 
             var comandos = new List<string>();
-            comandos.Add(obterComandoSQL(tableName, campos));
+            comandos.Add(SQLUtil.ObterComandoSQL(tableName, campos, TiposComandoSQL.INSERT));
 
             // Rate rows are written only when at least one AliquotaIcms entry was counted in the
             // first pass.
@@ -203,7 +204,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     campos.Add(new CampoInstrucaoSQL("PER_ICMS", tot.Percentual));
                     campos.Add(new CampoInstrucaoSQL("VAL_ICMS", tot.BaseCalculo));
                     campos.Add(new CampoInstrucaoSQL("CFWIN_ID", tot.Id));
-                    comandos.Add(obterComandoSQL(tableName, campos));
+                    comandos.Add(SQLUtil.ObterComandoSQL(tableName, campos, TiposComandoSQL.INSERT));
                 }
             }
         
@@ -322,7 +323,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
                         // Every return passes through finally, so the "replicating" message is
                         // logged even on success.
-                        return obterComandoSQL(tableName, campos, TiposComandoSQL.INSERT, null);
+                        return SQLUtil.ObterComandoSQL(tableName, campos, TiposComandoSQL.INSERT, null);
                     }
                     
                     logMessage = string.Format("ATENÇÃO: O sistema não conseguiu recuperar a observação da venda id: {0} do ecf consumidor id: {1}", vendaId, ecfConsumidorId);
@@ -393,7 +394,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             campos.Add(new CampoInstrucaoSQL("PARTNERSHIP_FEE", itemDesconto99Venda.PartnershipFee));
                             campos.Add(new CampoInstrucaoSQL("ORDER_ITEM_ID", itemDesconto99Venda.OrderItemId));
 
-                            return obterComandoSQL(tableName, campos, TiposComandoSQL.INSERT, null);
+                            return SQLUtil.ObterComandoSQL(tableName, campos, TiposComandoSQL.INSERT, null);
                         }
 
                         // For an item without a discount row, the message is set and the loop
@@ -457,7 +458,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                         // date-and-time column above.
                         campos.Add(new CampoInstrucaoSQL("DATA_HORA_MOVIMENTO", descontoApp99.DataHoraMovimento, true, true));
 
-                        return obterComandoSQL(tableName, campos, TiposComandoSQL.INSERT, null);
+                        return SQLUtil.ObterComandoSQL(tableName, campos, TiposComandoSQL.INSERT, null);
                     }
 
                     logMessage = string.Format("ATENÇÃO: O sistema não conseguiu recuperar o desconto 99 da venda id: {0} do ecf consumidor id: {1}", vendaId, ecfConsumidorId);
@@ -514,7 +515,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             new CampoInstrucaoSQL("PESSOA_ID", telefone.Pessoa.Id)
                         };
 
-                        return obterComandoSQL(tableName, campos, TiposComandoSQL.INSERT, null);
+                        return SQLUtil.ObterComandoSQL(tableName, campos, TiposComandoSQL.INSERT, null);
                     }
 
                     logMessage = string.Format("ATENÇÃO: Não foi encontrado telefone para a pessoa id {0}.", telefone.Pessoa.Id);

@@ -80,7 +80,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     String mensagemProc = String.Format("Abortando replicação da venda com ID {0}, pois ela refere-se a uma operação de Consumo Próprio " +
                         "que foi cancelada antes de sua finalização", venda.Id);
                     Util.GerarLog(TiposLog.Captura, mensagemProc);
-                    Sistema.RegistrarEvento(TipoRegistroEvento.ExceptionGeral, mensagemProc);
+                    Sistema.RegistrarEvento(TipoRegistroEvento.Erro, mensagemProc);
                     return;
                 }
             }
@@ -164,7 +164,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             // its receipt and payments.
             if ((itensProduto.Count <= 0) && (venda.Situacao == Enum.SituacoesVenda.Finalizada))
             {
-                Sistema.RegistrarEvento(TipoRegistroEvento.ExceptionGeral,
+                Sistema.RegistrarEvento(TipoRegistroEvento.Erro,
                     String.Format("Abortando replicação de venda sem itens válidos (Id = {0})", venda.Id));
                 return;
             }
@@ -265,7 +265,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     String mensagem = String.Format("Abortando replicação redundante desta venda (Id = {0}) - venda já existe no banco de dados do PFWin",
                         venda.Id);
                     Util.GerarLog(TiposLog.Captura, mensagem);
-                    Sistema.RegistrarEvento(TipoRegistroEvento.ExceptionGeral, mensagem);
+                    Sistema.RegistrarEvento(TipoRegistroEvento.Erro, mensagem);
                     return;
                 }
 
@@ -748,7 +748,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     campos.Add(new CampoInstrucaoSQL("PDV_ID", venda.Caixa.NumeroPDV));
                     campos.Add(new CampoInstrucaoSQL("DATA_VENDA_CPU", venda.DataHoraInicioOperacaoCPU));
                     campos.Add(new CampoInstrucaoSQL("SN_CANCELADA", 0));
-                    comandosSQL.Add(obterComandoSQL(tabela, campos, Enum.TiposComandoSQL.INSERT, String.Empty));
+                    comandosSQL.Add(SQLUtil.ObterComandoSQL(tabela, campos, Enum.TiposComandoSQL.INSERT, String.Empty));
 
                     //  Processa os movimentos dos produtos
                     foreach (ItemReplicacaoSumarizadaMovimentoItemVenda item in dicProdutosCancelar.Values)
@@ -780,7 +780,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             // this movement, not the values of a single item.
                             campos.Add(new CampoInstrucaoSQL("QTD_VENDA", item.QtdSumarizada));
                             campos.Add(new CampoInstrucaoSQL("VAL_TOTAL", item.ValorTotalSumarizado));
-                            comandosSQL.Add(obterComandoSQL(tabela, campos, Enum.TiposComandoSQL.INSERT, String.Empty));
+                            comandosSQL.Add(SQLUtil.ObterComandoSQL(tabela, campos, Enum.TiposComandoSQL.INSERT, String.Empty));
                         }
                         else
                         {
@@ -803,7 +803,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             campos.Add(new CampoInstrucaoSQL("VENDA_CFWIN_ID", idVendaInseridaPFW));
                             campos.Add(new CampoInstrucaoSQL("CFWIN_ID", idItemVenda));
                             campos.Add(new CampoInstrucaoSQL("MOVIMENTO_PRODUTO_ID", item.IDMovProd));
-                            comandosSQL.Add(obterComandoSQL(tabela, campos, Enum.TiposComandoSQL.INSERT, String.Empty));
+                            comandosSQL.Add(SQLUtil.ObterComandoSQL(tabela, campos, Enum.TiposComandoSQL.INSERT, String.Empty));
                         }
                     }
                     ///  Faz a mesma coisa para os serviços
@@ -825,7 +825,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                 campos.Add(new CampoInstrucaoSQL("PESSOA_ID", item.IDVendedor));
                             campos.Add(new CampoInstrucaoSQL("QTDE", item.QtdSumarizada));
                             campos.Add(new CampoInstrucaoSQL("VAL_TOTAL", item.ValorTotalSumarizado));
-                            comandosSQL.Add(obterComandoSQL(tabela, campos, Enum.TiposComandoSQL.UPDATE_OR_INSERT, String.Empty));
+                            comandosSQL.Add(SQLUtil.ObterComandoSQL(tabela, campos, Enum.TiposComandoSQL.UPDATE_OR_INSERT, String.Empty));
                         }
                         else
                         {
@@ -842,7 +842,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             campos.Add(new CampoInstrucaoSQL("VENDA_CFWIN_ID", idVendaInseridaPFW));
                             campos.Add(new CampoInstrucaoSQL("CFWIN_ID", idItemVenda));
                             campos.Add(new CampoInstrucaoSQL("MOVIMENTO_SERVICO_ID", item.IDMovServ));
-                            comandosSQL.Add(obterComandoSQL(tabela, campos, Enum.TiposComandoSQL.INSERT, String.Empty));
+                            comandosSQL.Add(SQLUtil.ObterComandoSQL(tabela, campos, Enum.TiposComandoSQL.INSERT, String.Empty));
                         }
                     }
                     ///  Para o caso do abastecimento na automação, insere os registros no PFW para cada um dos itens de venda.
@@ -862,7 +862,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             if (aut != null)
                             {
                                 campos.AddRange(obterCamposAbastecimentoAutomacao(idNextAutomacao, aut, venda.Caixa, venda.DataHoraInicioOperacaoCPU));
-                                comandosSQL.Add(obterComandoSQL(tabela, campos, Enum.TiposComandoSQL.INSERT, String.Empty));
+                                comandosSQL.Add(SQLUtil.ObterComandoSQL(tabela, campos, Enum.TiposComandoSQL.INSERT, String.Empty));
                             }
 
                             //  Agora conclui a manipulação dos registros na tabela ITEM_VENDA                            
@@ -871,7 +871,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             campos.Add(new CampoInstrucaoSQL("CFWIN_ID", itemVenda.Id));
                             campos.Add(new CampoInstrucaoSQL("ABASTECIMENTO_AUTOMACAO_ID", idNextAutomacao));
 
-                            comandosSQL.Add(obterComandoSQL("ITEM_VENDA_CFWIN", campos, Enum.TiposComandoSQL.INSERT, String.Empty));
+                            comandosSQL.Add(SQLUtil.ObterComandoSQL("ITEM_VENDA_CFWIN", campos, Enum.TiposComandoSQL.INSERT, String.Empty));
                             idNextAutomacao += 1;
                         }
                     }
@@ -887,7 +887,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             campos.Clear();
                             campos.Add(new CampoInstrucaoSQL("VENDA_CFWIN_ID", idVendaInseridaPFW));
                             campos.Add(new CampoInstrucaoSQL("CFWIN_ID", itemVenda.Id));
-                            comandosSQL.Add(obterComandoSQL("ITEM_VENDA_CFWIN", campos, Enum.TiposComandoSQL.INSERT, String.Empty));
+                            comandosSQL.Add(SQLUtil.ObterComandoSQL("ITEM_VENDA_CFWIN", campos, Enum.TiposComandoSQL.INSERT, String.Empty));
                         }
                     }
                 }
@@ -1133,7 +1133,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                         // When no receipt is found, the method returns without executing anything.
                         // The movement subtractions, fuelling deletes and SN_CANCELADA update
                         // queued earlier are discarded along with it.
-                        Sistema.RegistrarEvento(TipoRegistroEvento.ExceptionGeral,
+                        Sistema.RegistrarEvento(TipoRegistroEvento.Erro,
                             "Tentando excluir registro inexistente na tabela ECF_CONSUMIDOR. Id da venda no CFWin: " + venda.Id.ToString());
                         return;
                     }
@@ -1226,7 +1226,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 // day, shift and terminal, so repeating it changes nothing.
                 campos.Clear();
                 campos.Add(new CampoInstrucaoSQL("APENAS_TRANSF", "N", true));
-                String comando = obterComandoSQL("FECHAMENTO_CAIXA", campos, Enum.TiposComandoSQL.UPDATE,
+                String comando = SQLUtil.ObterComandoSQL("FECHAMENTO_CAIXA", campos, Enum.TiposComandoSQL.UPDATE,
                     String.Format("WHERE APENAS_TRANSF = 'S' AND EMPRESA_ID = {0} AND PDV_ID = {1} AND TURNO_ID = {2} AND DAT_MOVIMENTO = '{3:yyyy-MM-dd}'",
                     Replicador.RegistroConexaoAtual.IdEmpresa, venda.Caixa.NumeroPDV, venda.Caixa.Turno, venda.Caixa.DataMovimento));
                 comandosSQL.Add(comando);

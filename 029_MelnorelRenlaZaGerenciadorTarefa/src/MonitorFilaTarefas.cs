@@ -21,6 +21,9 @@ using System.Threading;
 
 namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
 {
+    using DAO = Melnorel.RenlaZa.Business.DAO;
+    using GerenciadorTarefas = Melnorel.RenlaZa.Business.GerenciadorTarefas;
+
     /// <summary>
     /// Inicializar blocks its calling thread for the whole session and raises all three events on
     /// that thread. Encerrar only sets a flag, so it takes effect at the next shutdown check, after
@@ -65,7 +68,7 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
         /// <summary>
         /// Overload for SAT queues: the routing supplies the queue id, description, manufacturer
         /// and activation code. The code reads roteamentoFilaSAT only when tipoTarefas is
-        /// TarefaSAT, so the two arguments must agree.
+        /// ComandosSAT, so the two arguments must agree.
         /// </summary>
         public MonitorFilaTarefas(RoteamentoFilaSAT _roteamentoFilaSAT, TiposTarefa tipoTarefas, List<ConexaoBancoDados> conexoesBD) :
             this(tipoTarefas, conexoesBD)
@@ -74,7 +77,7 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
         }
         /// <summary>
         /// Overload for printer queues. The routing supplies the queue id, description, printer
-        /// address and cut settings, and it is read only when tipoTarefas is TarefaImpressao.
+        /// address and cut settings, and it is read only when tipoTarefas is Impressao.
         /// </summary>
         public MonitorFilaTarefas(RoteamentoFilaImpressao _roteamentoFilaImpressao, TiposTarefa tipoTarefas, List<ConexaoBancoDados> conexoesBD) :
             this(tipoTarefas, conexoesBD)
@@ -150,9 +153,9 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
         {
             get
             {
-                if (this.tipoTarefasFila == TiposTarefa.TarefaImpressao && this.roteamentoFilaImpressao != null)
+                if (this.tipoTarefasFila == TiposTarefa.Impressao && this.roteamentoFilaImpressao != null)
                     return this.roteamentoFilaImpressao.DescricaoFilaTarefas;
-                else if (this.tipoTarefasFila == TiposTarefa.TarefaSAT && this.roteamentoFilaSAT != null)
+                else if (this.tipoTarefasFila == TiposTarefa.ComandosSAT && this.roteamentoFilaSAT != null)
                     return this.roteamentoFilaSAT.DescricaoFila;
                 else
                     return string.Empty;
@@ -166,9 +169,9 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
         {
             get
             {
-                if (this.tipoTarefasFila == TiposTarefa.TarefaImpressao && this.roteamentoFilaImpressao != null)
+                if (this.tipoTarefasFila == TiposTarefa.Impressao && this.roteamentoFilaImpressao != null)
                     return this.roteamentoFilaImpressao.IdFila;
-                else if (this.tipoTarefasFila == TiposTarefa.TarefaSAT && this.roteamentoFilaSAT != null)
+                else if (this.tipoTarefasFila == TiposTarefa.ComandosSAT && this.roteamentoFilaSAT != null)
                     return this.roteamentoFilaSAT.IdFila;
                 else
                     return 0;
@@ -247,7 +250,7 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
                 //verifica se foi solicitado o encerramento do aplicativo sairGT.txt
                 if (!this.verificarExistenciaSolicitacaoEncerramento())
                 { 
-                    if (tipoTarefasFila == TiposTarefa.TarefaImpressao)
+                    if (tipoTarefasFila == TiposTarefa.Impressao)
                     {
                         gerarLog("Vai abrir comunicação com a impressora configurada no endereço " + (this.roteamentoFilaImpressao.EnderecoImpressora ?? "null"));
 
@@ -287,7 +290,7 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
 
                         } while (tentarNovamente);
                     }
-                    else if (tipoTarefasFila == TiposTarefa.TarefaSAT)
+                    else if (tipoTarefasFila == TiposTarefa.ComandosSAT)
                     {
                         gerarLog("Vai consultar status operacional do SAT " + Util.GetDescription(this.roteamentoFilaSAT.FabricanteSAT));
 
@@ -418,7 +421,7 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
 
                     // se estiver iniciando monitoramento de uma fila de impressão, vai preferir atualizar o atributo DescricaoFilaTarefas a partir do banco de dados
                     // (pois ao iniciar uma nova fila para outro pdv, vai ser atualizado na tabela FilaImpressao do banco de dados central)
-                    if (this.tipoTarefasFila == TiposTarefa.TarefaImpressao && Util.IsNullOrTrimEmpty(this.DescricaoFilaTarefas))
+                    if (this.tipoTarefasFila == TiposTarefa.Impressao && Util.IsNullOrTrimEmpty(this.DescricaoFilaTarefas))
                     {
                         // Loaded with the session that has just been opened. If no row has this
                         // id, the description stays empty and is looked up again on the next
@@ -517,11 +520,11 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
         {
             switch (tipoTarefa)
             {
-                case TiposTarefa.TarefaImpressao:
+                case TiposTarefa.Impressao:
                     if (Util.IsNullOrTrimEmpty(descricaoErro))
                         descricaoErro = "Falha de comunicação com a impressora";
                     break;
-                case TiposTarefa.TarefaSAT:
+                case TiposTarefa.ComandosSAT:
                     if (Util.IsNullOrTrimEmpty(descricaoErro))
                         descricaoErro = "Falha de comunicação com o SAT";
                     break;
@@ -565,7 +568,7 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
 
             do
             {
-                if (tipoTarefasFila == TiposTarefa.TarefaImpressao)
+                if (tipoTarefasFila == TiposTarefa.Impressao)
                 {
                     if (gerarLogsAdicionais)
                         gerarLog("Lendo status da impressora");
@@ -638,9 +641,9 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
                     DAO.ForcarLimpezaSessaoAcessoBancoDados(conexao.Sessao);
                     FilaImpressao fila = null;
                     FilaSAT filaSAT = null;
-                    if (tipoTarefasFila == TiposTarefa.TarefaImpressao)
+                    if (tipoTarefasFila == TiposTarefa.Impressao)
                         fila = DAO.RecuperarUnico<FilaImpressao>(conexao.Sessao, this.IdFilaTarefas);
-                    else if (tipoTarefasFila == TiposTarefa.TarefaSAT)
+                    else if (tipoTarefasFila == TiposTarefa.ComandosSAT)
                         filaSAT = DAO.RecuperarUnico<FilaSAT>(conexao.Sessao, this.IdFilaTarefas);
 
                     List<Tarefa> listaTarefas = GerenciadorTarefas.RecuperarTarefasAguardandoExecucao(conexao, this.IdFilaTarefas, this.tipoTarefasFila, 5); //recupera 5 tarefas por vez
@@ -655,7 +658,7 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
 
                     // Placed after the fetch, so it runs even when no task is pending;
                     // logotipoImpressao is never reset inside this loop.
-                    if (tipoTarefasFila == TiposTarefa.TarefaImpressao && !logotipoImpressao)
+                    if (tipoTarefasFila == TiposTarefa.Impressao && !logotipoImpressao)
                     {
                         ComunicacaoImpressoraNaoFiscal.DefinirLogotipo(conexao.Sessao, true);
                         logotipoImpressao = true;
@@ -670,7 +673,7 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
                         Tarefa tarefaAtivaFila = tarefa;
 
                         //se o tratamento para erros de execução de tarefas tiver sido definido permanentemente para ignorar a tarefa com problemas, então vai apenas marcar a tarefa em questão como "concluída"
-                        if (tarefa.TipoTratamentoErroExecucaoTarefa == TiposTratamentoErroExecucaoTarefa.ErroIgnorarPermanentementeTarefa)
+                        if (tarefa.TipoTratamentoErroExecucaoTarefa == TiposTratamentoErroExecucaoTarefa.Abortar)
                         {
                             tarefaAtivaFila.Situacao = SituacoesTarefa.Concluida;
                             DAO.Salvar(conexao.Sessao, tarefaAtivaFila);
@@ -680,11 +683,11 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
                             // The task's own type picks the executor. fila or filaSAT is null when
                             // the row was not found, and both executors check for that before
                             // using it.
-                            if (tarefaAtivaFila.TipoTarefa == TiposTarefa.TarefaImpressao)
+                            if (tarefaAtivaFila.TipoTarefa == TiposTarefa.Impressao)
                             {
                                 executarTarefaImpressao(ref retornoLeituraStatusImpressora, conexao, fila, ref tarefaAtivaFila);
                             }
-                            else if (tarefaAtivaFila.TipoTarefa == TiposTarefa.TarefaSAT)
+                            else if (tarefaAtivaFila.TipoTarefa == TiposTarefa.ComandosSAT)
                             {
                                 executarTarefaComandoSAT(conexao, filaSAT, ref tarefaAtivaFila);
                             }
@@ -741,7 +744,7 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
             // With the offline emulator, a sale above
             // Sistema.ValorMaximoVendaEmModoDesenvolvimento only gets a refusal text. The device
             // is not called and the task is not marked as running.
-            if (this.roteamentoFilaSAT.FabricanteSAT == FabricanteSAT.EmuladorOff && dadosTarefa.OperacaoSAT == OperacaoSAT.EnviarDadosVenda && dadosTarefa.ValorTotalVenda > Sistema.ValorMaximoVendaEmModoDesenvolvimento)
+            if (this.roteamentoFilaSAT.FabricanteSAT == FabricanteSAT.Sefaz && dadosTarefa.OperacaoSAT == OperacaoSAT.EnviarDadosVenda && dadosTarefa.ValorTotalVenda > Sistema.ValorMaximoVendaEmModoDesenvolvimento)
                 retorno.DescricaoRetorno = string.Format("Operação não permitida. Motivo: venda com valor superior a R$ {0:0.00} utilizando emulador do SAT off line.", Sistema.ValorMaximoVendaEmModoDesenvolvimento);
             else
             {
@@ -777,13 +780,13 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
 
                 msgLog = "Marcou tarefa com ID " + tarefa.Id.ToString() + " como 'com erro'";
             }
-            comandosBD.Add(new ComandoBD(tarefa, TipoComandoBD.Salvar));
+            comandosBD.Add(new ComandoBD(tarefa, TipoComandoBD.SalvarOuAtualizar));
             // The queue's warning is cleared whenever it holds text, whether this task succeeded
             // or not.
             if (filaSAT != null && !Util.IsNullOrTrimEmpty(filaSAT.MensagemAvisoErro))
             {
                 filaSAT.MensagemAvisoErro = null;
-                comandosBD.Add(new ComandoBD(filaSAT, TipoComandoBD.Salvar));
+                comandosBD.Add(new ComandoBD(filaSAT, TipoComandoBD.SalvarOuAtualizar));
             }
             DAO.ExecutarComandosTransacionados(comandosBD, conexao.Sessao, false);
 
@@ -915,7 +918,7 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
                             }
 
                             if (dispararExcecao)
-                                dispararExcecaoErroComunicacao(TiposTarefa.TarefaImpressao, resultado.Mensagem);
+                                dispararExcecaoErroComunicacao(TiposTarefa.Impressao, resultado.Mensagem);
 
                         }
                     }
@@ -947,13 +950,13 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
                     // The description from EncerrarImpressaoDocumento, possibly blank, becomes the
                     // task message.
                     tarefa.MensagemResultadoExecucao = Util.SubstringEx(retornoImpressora.Descricao, 200); //útil para exibir aviso caso defina a propriedade mensagem
-                    comandosBD.Add(new ComandoBD(tarefa, TipoComandoBD.Salvar));
+                    comandosBD.Add(new ComandoBD(tarefa, TipoComandoBD.SalvarOuAtualizar));
                     // The queue warning takes the same text, which clears it when blank. It is
                     // saved only when it differs, and in the same transaction as the task.
                     if (fila != null && fila.MensagemAvisoErro != Util.SubstringEx(retornoImpressora.Descricao, 200))
                     {
                         fila.MensagemAvisoErro = Util.SubstringEx(retornoImpressora.Descricao, 200);
-                        comandosBD.Add(new ComandoBD(fila, TipoComandoBD.Salvar));
+                        comandosBD.Add(new ComandoBD(fila, TipoComandoBD.SalvarOuAtualizar));
                     }
                     DAO.ExecutarComandosTransacionados(comandosBD, conexao.Sessao, false);
 
@@ -1017,7 +1020,7 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
                         }
 
                         if (dispararExcecao)
-                            dispararExcecaoErroComunicacao(TiposTarefa.TarefaImpressao, "Falha na impressão" + (Util.IsNullOrTrimEmpty(tarefa.MensagemResultadoExecucao) ? string.Empty : "\r\n" + tarefa.MensagemResultadoExecucao));
+                            dispararExcecaoErroComunicacao(TiposTarefa.Impressao, "Falha na impressão" + (Util.IsNullOrTrimEmpty(tarefa.MensagemResultadoExecucao) ? string.Empty : "\r\n" + tarefa.MensagemResultadoExecucao));
                     }
 
                     gerarLog("Vai aguardar alguns segundos para tentar executar a tarefa novamente");
@@ -1047,19 +1050,19 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
             // false, without waiting. Otherwise the task is saved with the error flag set and the
             // choice reset, then reloaded until the operator sets one of those two values.
             estourouTempoLimiteEspera = false;
-            if (tarefa.TipoTratamentoErroExecucaoTarefa == TiposTratamentoErroExecucaoTarefa.ErroRepetirUmaVezTarefa) //caso já esteja na situação de repetir, repete
+            if (tarefa.TipoTratamentoErroExecucaoTarefa == TiposTratamentoErroExecucaoTarefa.Repetir) //caso já esteja na situação de repetir, repete
             {
                 return true;
             }
-            else if (tarefa.TipoTratamentoErroExecucaoTarefa == TiposTratamentoErroExecucaoTarefa.ErroIgnorarPermanentementeTarefa) // caso já tenha sido definido para ignorar permanente, apenaes ignora
+            else if (tarefa.TipoTratamentoErroExecucaoTarefa == TiposTratamentoErroExecucaoTarefa.Abortar) // caso já tenha sido definido para ignorar permanente, apenaes ignora
             {
                 return false;
             }
             else
             {
-                // With Nenhum stored, any value other than the two choices keeps the polling
+                // With AguardandoDecisaoUsuario stored, any value other than the two choices keeps the polling
                 // going.
-                tarefa.TipoTratamentoErroExecucaoTarefa = TiposTratamentoErroExecucaoTarefa.Nenhum;
+                tarefa.TipoTratamentoErroExecucaoTarefa = TiposTratamentoErroExecucaoTarefa.AguardandoDecisaoUsuario;
                 tarefa.ErroExecucao = true;
                 DAO.Salvar(conexao.Sessao, tarefa);
 
@@ -1086,12 +1089,12 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
                     // later saves write this instance.
                     tarefa = DAO.RecuperarUnicoSemUnproxy<Tarefa>(conexao.Sessao, tarefa.Id);
 
-                    if (tarefa.TipoTratamentoErroExecucaoTarefa == TiposTratamentoErroExecucaoTarefa.ErroRepetirUmaVezTarefa)
+                    if (tarefa.TipoTratamentoErroExecucaoTarefa == TiposTratamentoErroExecucaoTarefa.Repetir)
                     {
                         gerarLog("Usuário optou por repetir a execução da tarefa com ID=" + tarefa.Id.ToString());
                         repetirSolicitacaoTipoTratamento = true;
                     }
-                    else if (tarefa.TipoTratamentoErroExecucaoTarefa == TiposTratamentoErroExecucaoTarefa.ErroIgnorarPermanentementeTarefa)
+                    else if (tarefa.TipoTratamentoErroExecucaoTarefa == TiposTratamentoErroExecucaoTarefa.Abortar)
                     {
                         gerarLog("Usuário optou por desistir da execução da tarefa com ID=" + tarefa.Id.ToString());
                         repetirSolicitacaoTipoTratamento = false;
@@ -1155,7 +1158,7 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
                             // changed.
                             DAO.ForcarLimpezaSessaoAcessoBancoDados(conexao.Sessao);
 
-                            if (tipoTarefasFila == TiposTarefa.TarefaImpressao)
+                            if (tipoTarefasFila == TiposTarefa.Impressao)
                             {
                                 FilaImpressao fila = DAO.RecuperarUnico<FilaImpressao>(conexao.Sessao, this.IdFilaTarefas);
                                 if (fila != null)
@@ -1166,7 +1169,7 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
                                     DAO.Salvar(conexao.Sessao, fila);
                                 }
                             }
-                            else if (tipoTarefasFila == TiposTarefa.TarefaSAT)
+                            else if (tipoTarefasFila == TiposTarefa.ComandosSAT)
                             {
                                 FilaSAT filaSAT = DAO.RecuperarUnico<FilaSAT>(conexao.Sessao, this.IdFilaTarefas);
                                 if (filaSAT != null)
@@ -1250,7 +1253,7 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
             {
                 encerrarMonitoramento = File.Exists(Path.Combine(Util.PastaExecutavel, "sairGT.txt"));
                 if (encerrarMonitoramento)
-                    Util.GerarLog(TiposLog.Depuracao, "Foi solicitado o encerramento do aplicativo através da criação do arquivo sairGT.txt");
+                    Util.GerarLog(TiposLog.Debug, "Foi solicitado o encerramento do aplicativo através da criação do arquivo sairGT.txt");
             }
             return encerrarMonitoramento;
         }
@@ -1262,7 +1265,7 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
             // text.
             string descricaoFila = Util.RemoverAcentos(Util.GetDescription(this.tipoTarefasFila)).Replace(" ", "");
 
-            Util.GerarLog(TiposLog.gerenciadorTarefas, string.Format("{0}_{1} - {2}", descricaoFila, this.IdFilaTarefas, texto));
+            Util.GerarLog(TiposLog.GerenciadorTarefas, string.Format("{0}_{1} - {2}", descricaoFila, this.IdFilaTarefas, texto));
         }
         #endregion
     }

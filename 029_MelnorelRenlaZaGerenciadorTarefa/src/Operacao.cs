@@ -17,6 +17,8 @@ using System.Threading;
 
 namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
 {
+    using ImpressoraNaoFiscal = Melnorel.RenlaZa.ImpressoraNaoFiscal.ImpressoraNaoFiscal;
+
     public static class Operacao
     {
         /// <summary>
@@ -76,7 +78,7 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
 
             if (roteamentoFilaSAT != null && roteamentoFilaSAT.MonitoramentoAtivo)
             {
-                MonitorFilaTarefas monitorFilaSAT = iniciarThreadMonitorFilaTarefas(roteamentoFilaSAT, TiposTarefa.ComandoSAT, conexoesBD);
+                MonitorFilaTarefas monitorFilaSAT = iniciarThreadMonitorFilaTarefas(roteamentoFilaSAT, TiposTarefa.ComandosSAT, conexoesBD);
                 monitoresFilaTarefas.Add(monitorFilaSAT);
 
                 Util.GerarLog(TiposLog.GerenciadorFilas, "Gerenciador de Filas - Iniciado monitoramento da fila ID = " + roteamentoFilaSAT.IdFila.ToString() + " (Fila de comandos SAT)");
@@ -92,7 +94,7 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
         {
             if (monitor.TipoTarefas == TiposTarefa.Impressao)
                 return iniciarThreadMonitorFilaTarefas(monitor.RoteamentoFilaImpressao, monitor.TipoTarefas, monitor.ConexoesBancoDados);
-            else if (monitor.TipoTarefas == TiposTarefa.ComandoSAT)
+            else if (monitor.TipoTarefas == TiposTarefa.ComandosSAT)
                 return iniciarThreadMonitorFilaTarefas(monitor.RoteamentoFilaSAT, monitor.TipoTarefas, monitor.ConexoesBancoDados);
             else
                 throw new Exception("Tipo de tarefa desconhecida!");

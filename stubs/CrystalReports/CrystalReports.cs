@@ -6,9 +6,81 @@ using System.ComponentModel;
 
 namespace CrystalDecisions.CrystalReports.Engine
 {
-    /// <summary>A report: a component that can be sited in a designer container.</summary>
+    /// <summary>A report: a component that can be sited in a designer container. It keeps the layout file it
+    /// was loaded from, its parameter values and the data given to its tables and subreports.</summary>
     public class ReportDocument : Component
     {
+        private readonly Database database = new Database();
+        private readonly SubreportCollection subreports = new SubreportCollection();
+        private readonly System.Collections.Generic.Dictionary<string, object> parametros = new System.Collections.Generic.Dictionary<string, object>();
+
+        public string FileName { get; set; }
+        public Database Database { get { return database; } }
+        public SubreportCollection Subreports { get { return subreports; } }
+
+        /// <summary>Parameter values set so far, by name.</summary>
+        public System.Collections.Generic.IDictionary<string, object> ValoresParametros { get { return parametros; } }
+
+        /// <summary>Loads the layout file; the file must exist.</summary>
+        public virtual void Load(string filename)
+        {
+            if (!System.IO.File.Exists(filename))
+                throw new System.IO.FileNotFoundException("Report file not found", filename);
+            FileName = filename;
+        }
+
+        public void SetParameterValue(string name, object val)
+        {
+            parametros[name] = val;
+        }
+    }
+
+    /// <summary>The tables of a report, addressed by position; a table is made the first time it is named.</summary>
+    public class Database
+    {
+        private readonly Tables tables = new Tables();
+        public Tables Tables { get { return tables; } }
+    }
+
+    public class Tables
+    {
+        private readonly System.Collections.Generic.List<Table> lista = new System.Collections.Generic.List<Table>();
+        public Table this[int index]
+        {
+            get
+            {
+                while (lista.Count <= index)
+                    lista.Add(new Table());
+                return lista[index];
+            }
+        }
+        public int Count { get { return lista.Count; } }
+    }
+
+    /// <summary>A report table: keeps the data source it is given.</summary>
+    public class Table
+    {
+        public object DataSource { get; private set; }
+        public void SetDataSource(object val)
+        {
+            DataSource = val;
+        }
+    }
+
+    /// <summary>The subreports of a report, addressed by position.</summary>
+    public class SubreportCollection
+    {
+        private readonly System.Collections.Generic.List<ReportDocument> lista = new System.Collections.Generic.List<ReportDocument>();
+        public ReportDocument this[int index]
+        {
+            get
+            {
+                while (lista.Count <= index)
+                    lista.Add(new ReportDocument());
+                return lista[index];
+            }
+        }
+        public int Count { get { return lista.Count; } }
     }
 
     /// <summary>A report typed after one report layout file, named by ResourceName.</summary>

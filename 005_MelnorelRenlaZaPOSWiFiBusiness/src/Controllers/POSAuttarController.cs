@@ -23,6 +23,7 @@ using System.Net.Http;
 using System.Text;
 using System.Web.Http;
 using System.Xml.Linq;
+using NFCe = Melnorel.RenlaZa.Business.NFCe;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business.Controllers
 {

@@ -83,7 +83,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.DTEF
         [JsonProperty("api")]        
         public string NomeApi { get; set; }
         [JsonProperty("dados")]        
-        public object Dados { get; set; }
+        public dynamic Dados { get; set; }
 
         public Api(string nomeApi)
         {

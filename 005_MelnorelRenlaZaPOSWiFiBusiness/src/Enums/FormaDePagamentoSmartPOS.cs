@@ -23,5 +23,9 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Enums
         Voucher = 6,
 
         QrBeltaro_Pix = 7,
+        // nomes usados pelo SmartPOSService para as mesmas formas
+        AVista = Faturamento,
+        Ticket = Voucher,
+        QRBeltaro = QrBeltaro_Pix,
     }
 }

@@ -12,6 +12,7 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http.Controllers;
 using System.Web.Http.Filters;
+using Empresa = Melnorel.RenlaZa.Data.Empresa;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business.Filters
 {

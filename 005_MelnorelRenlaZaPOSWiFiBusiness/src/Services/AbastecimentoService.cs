@@ -9,10 +9,10 @@
  */
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.DTO;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using PreConta = Melnorel.RenlaZa.Data.PreConta;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business.Services
 {
@@ -67,7 +67,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
                     
                     fuelling.Product = new SmartPOS.ProductFuelling();
                     // Looked up again for every fuelling using the terminal serial.
-                    fuelling.Product.RequestSalesman = POSWiFi.Business.SmartPOS.SmartPOSService.isPrmSmartSolicitaAtendenteAtivo(serial);
+                    fuelling.Product.RequestSalesman = SmartPOSService.isPrmSmartSolicitaAtendenteAtivo(serial);
 
                     fuelling.Product.Unit = abast.SiglaUnidadeMedida;
                     fuelling.Product.UnitPrice = abast.PrecoUnitario;

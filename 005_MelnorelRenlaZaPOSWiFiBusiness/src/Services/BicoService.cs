@@ -13,6 +13,7 @@ using Melnorel.RenlaZa.POSWiFi.Business.SmartPOS;
 using Sistema = Melnorel.RenlaZa.Business.Sistema;
 using Caixa = Melnorel.RenlaZa.Business.Caixa;
 using Combustivel = Melnorel.RenlaZa.Business.Combustivel;
+using Bico = Melnorel.RenlaZa.Data.Bico;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business.Services
 {

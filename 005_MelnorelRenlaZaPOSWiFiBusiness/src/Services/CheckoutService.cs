@@ -18,6 +18,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Melnorel.RenlaZa.SAT;
+using DocumentoFiscal = Melnorel.RenlaZa.Business.DocumentoFiscal;
+using NFCe = Melnorel.RenlaZa.Business.NFCe;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business.Services
 {
@@ -905,7 +907,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
                     CacheDados.gravaLogSmartPos(Sistema.VersaoSmartPos + ": SmartPOS/CheckoutService/VerificaTipoDocFiscal - venda sem cliente cadastrado");
 
                     // venda identificada com CNPJ
-                    if (sale.Customers.Cpf != null && sale.Customers.Cpf.ExtraiNumericos().Length > 11 && CacheDados.ObrigarNFeClientePJ)
+                    if (sale.Customers.Cpf != null && Util.ExtraiNumericos(sale.Customers.Cpf).Length > 11 && CacheDados.ObrigarNFeClientePJ)
                     {
                         // The tax number counts as a company one when it has more than 11 digits
                         // after non-digits are removed; for example a 14-digit number qualifies,

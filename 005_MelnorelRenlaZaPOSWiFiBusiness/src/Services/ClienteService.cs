@@ -12,7 +12,6 @@ using AMS.Profile;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.POSWiFi.Business.Controllers;
 using Melnorel.RenlaZa.POSWiFi.Business.SmartPOS;
-using Melnorel.RenlaZa.POSWiFi.Business.SmartPOS.Models;
 using Newtonsoft.Json;
 using NHibernate.Criterion;
 using NHibernate.Type;
@@ -79,7 +78,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
                             // that case only NumeroCPFCNPJ is filled.
                             clienteAvulso = new ClienteAvulso();
 
-                            ApiCNPJ_Json_Classes.ApiCNPJResponse apiCNPJResponse = Business.ApiCNPJ.ConsultaCNPJ(pesquisa);
+                            Data.ApiCNPJ_Json_Classes.ApiCNPJResponse apiCNPJResponse = Business.ApiCNPJ.ConsultaCNPJ(pesquisa);
                             if (apiCNPJResponse != null && apiCNPJResponse.StatusRetCode == System.Net.HttpStatusCode.OK)
                             {
                                 // Each text field is cut to a fixed maximum: name 50, street 70,

@@ -16,6 +16,7 @@ using Funcionario = Melnorel.RenlaZa.Data.Funcionario;
 using FuncionarioBusiness = Melnorel.RenlaZa.Business.Funcionario;
 using Caixa = Melnorel.RenlaZa.Business.Caixa;
 using ContaCorrente = Melnorel.RenlaZa.Business.ContaCorrente;
+using CartaoMagnetico = Melnorel.RenlaZa.Data.CartaoMagnetico;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business.Services
 {

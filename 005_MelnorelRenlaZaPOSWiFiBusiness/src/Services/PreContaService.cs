@@ -382,7 +382,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
 
                     try
                     {
-                        if (Melnorel.RenlaZa.Business.FinalizarOperacao.EfetivarVendaPreConta(ficha, ref mensagemErroBD, ref erroValidarEntidadeItemVenda))
+                        if (Melnorel.RenlaZa.Business.FinalizarOperacao.EfetivarVendaPreConta(ficha, out mensagemErroBD, out erroValidarEntidadeItemVenda))
                         {
                             String idVendaSmart = ficha.PreConta.IdVendaSmart;
 

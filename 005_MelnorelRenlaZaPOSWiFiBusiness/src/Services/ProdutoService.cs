@@ -18,6 +18,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Produto = Melnorel.RenlaZa.Data.Produto;
+using ComboMix = Melnorel.RenlaZa.Data.ComboMix;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business.Services
 {

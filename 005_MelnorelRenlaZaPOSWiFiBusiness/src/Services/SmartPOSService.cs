@@ -17,6 +17,8 @@ using NHibernate;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using FormaPagamento = Melnorel.RenlaZa.POSWiFi.Business.Enums.FormaDePagamentoSmartPOS;
+using DocumentoFiscal = Melnorel.RenlaZa.Business.DocumentoFiscal;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business.Services
 {

@@ -39,6 +39,20 @@ using PreConta = Melnorel.RenlaZa.Data.PreConta;
 using Usuario = Melnorel.RenlaZa.Data.Usuario;
 using NFCe = Melnorel.RenlaZa.Data.NFCe;
 using Produto = Melnorel.RenlaZa.Data.Produto;
+using Payments = Melnorel.RenlaZa.POSWiFi.Business.SmartPOS.Payments;
+using Receipts = Melnorel.RenlaZa.POSWiFi.Business.SmartPOS.CupomFiscalResponse.Receipts;
+using Commands = Melnorel.RenlaZa.POSWiFi.Business.SmartPOS.CupomFiscalResponse.Commands;
+using FormaPagamento = Melnorel.RenlaZa.Data.FormaPagamento;
+using CondicaoPagamento = Melnorel.RenlaZa.Data.CondicaoPagamento;
+using DocumentoFiscal = Melnorel.RenlaZa.Business.DocumentoFiscal;
+using PDV = Melnorel.RenlaZa.Business.PDV;
+using Cheque = Melnorel.RenlaZa.Data.Cheque;
+using Requisicao = Melnorel.RenlaZa.Data.Requisicao;
+using CartaFrete = Melnorel.RenlaZa.Data.CartaFrete;
+using Cartao = Melnorel.RenlaZa.Data.Cartao;
+using FichaPreConta = Melnorel.RenlaZa.Data.FichaPreConta;
+using Funcionario = Melnorel.RenlaZa.Data.Funcionario;
+using EnvioEmail = Melnorel.RenlaZa.Business.EnvioEmail;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business.Services
 {

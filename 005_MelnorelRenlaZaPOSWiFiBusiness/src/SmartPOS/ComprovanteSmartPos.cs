@@ -7,12 +7,8 @@
  * Every separator depends on the sale's acquirer string, and every numeric XML value is parsed
  * with a dot decimal separator.
  */
-using Melnorel.RenlaZa.Business.Fidelidade;
-using Melnorel.RenlaZa.Common.DataBaseOperation.SearchClasses;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.GUI;
-using Melnorel.RenlaZa.Data.Query;
 using NHibernate;
 using System;
 using System.Collections.Generic;
@@ -23,6 +19,10 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Melnorel.RenlaZa.Business;
+using Venda = Melnorel.RenlaZa.Data.Venda;
+using PDV = Melnorel.RenlaZa.Business.PDV;
+using Cliente = Melnorel.RenlaZa.Data.Cliente;
+using Veiculo = Melnorel.RenlaZa.Data.Veiculo;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
 {

@@ -10,10 +10,8 @@
  * signature, append it as an image.
  */
 using Melnorel.RenlaZa.Business;
-using Melnorel.RenlaZa.Business.DAL;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
-using Melnorel.RenlaZa.Data.Relatorios;
 using NHibernate;
 using System;
 using System.Collections.Generic;
@@ -21,6 +19,10 @@ using System.Linq;
 using System.Text;
 using System.Xml.Linq;
 using System.Text.RegularExpressions;
+using Venda = Melnorel.RenlaZa.Data.Venda;
+using PDV = Melnorel.RenlaZa.Business.PDV;
+using Cliente = Melnorel.RenlaZa.Data.Cliente;
+using Veiculo = Melnorel.RenlaZa.Data.Veiculo;
 
 
 namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS

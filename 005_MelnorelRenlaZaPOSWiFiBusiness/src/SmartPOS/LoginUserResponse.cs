@@ -5,7 +5,6 @@
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.POSWiFi.Business.Security;
 using Newtonsoft.Json;
-using static Melnorel.RenlaZa.Data.DTO.ItemVendaImprimir;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
 {

@@ -18,6 +18,13 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using Cartao = Melnorel.RenlaZa.Data.Cartao;
+using PreConta = Melnorel.RenlaZa.Data.PreConta;
+using FormaPagamento = Melnorel.RenlaZa.Data.FormaPagamento;
+using Pagamento = Melnorel.RenlaZa.Business.Pagamento;
+using PDV = Melnorel.RenlaZa.Business.PDV;
+using Requisicao = Melnorel.RenlaZa.Data.Requisicao;
+using Cliente = Melnorel.RenlaZa.Data.Cliente;
 
 namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
 {
@@ -48,7 +55,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
                 // sum of Value over the payments whose builder got past adding its Pagamento. For
                 // example, card 30 and cash 20 give 50; if the card builder throws before adding,
                 // the total is 20.
-                preConta.Pagamentos = new OrderedSet<Pagamento>();
+                preConta.Pagamentos = new OrderedSet<Data.Pagamento>();
                 preConta.ValorTotalLiquido = 0;
 
                 // Index 0 throws ArgumentOutOfRangeException on an empty list, and the catch below
@@ -235,7 +242,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
                 detalhePagamentoCartao.AuthorizationCode = payment.Tefs.AuthorizationCode;
                 detalhePagamentoCartao.TransactionId = payment.Tefs.TransactionId;
 
-                FormaPagamento formaPagamento = FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CartaoCreditoDebito);
+                FormaPagamento formaPagamento = Melnorel.RenlaZa.Business.FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CartaoCreditoDebito);
 
                 Pagamento.AdicionarPagamento(preConta, formaPagamento, null, payment.Value, null, detalhePagamentoCartao, null, null);
 
@@ -317,7 +324,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
 
                 detalhePagamentoCartao.AuthorizationCode = payment.Tefs.AuthorizationCode;
                 detalhePagamentoCartao.TransactionId = payment.Tefs.TransactionId;
-                FormaPagamento formaPagamento = FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CartaoCreditoDebito);
+                FormaPagamento formaPagamento = Melnorel.RenlaZa.Business.FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CartaoCreditoDebito);
 
                 Pagamento.AdicionarPagamento(preConta, formaPagamento, null, payment.Value, null, detalhePagamentoCartao, null, null);
 
@@ -388,7 +395,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
                 detalhePagamentoCartao.AuthorizationCode = payment.Tefs.AuthorizationCode;
                 detalhePagamentoCartao.TransactionId = payment.Tefs.TransactionId;
 
-                FormaPagamento formaPagamento = FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CartaoCreditoDebito);
+                FormaPagamento formaPagamento = Melnorel.RenlaZa.Business.FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CartaoCreditoDebito);
 
                 Pagamento.AdicionarPagamento(preConta, formaPagamento, null, payment.Value, null, detalhePagamentoCartao, null, null);
 
@@ -459,7 +466,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
                 detalhePagamentoCartao.AuthorizationCode = payment.Tefs.AuthorizationCode;
                 detalhePagamentoCartao.TransactionId = payment.Tefs.TransactionId;
 
-                FormaPagamento formaPagamento = FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CartaoCreditoDebito);
+                FormaPagamento formaPagamento = Melnorel.RenlaZa.Business.FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CartaoCreditoDebito);
 
                 Pagamento.AdicionarPagamento(preConta, formaPagamento, null, payment.Value, null, detalhePagamentoCartao, null, null);
 
@@ -535,7 +542,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
                 detalhePagamentoCartao.DataHoraTransacao = transacaoTEF.DataHora;
                 detalhePagamentoCartao.CodigoAdquirenteTransacao = payment.Tefs.TransactionAcquirerCode;
 
-                FormaPagamento formaPagamento = FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CartaoCreditoDebito);
+                FormaPagamento formaPagamento = Melnorel.RenlaZa.Business.FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CartaoCreditoDebito);
 
                 Pagamento.AdicionarPagamento(preConta, formaPagamento, null, payment.Value, null, detalhePagamentoCartao, null, null);
 
@@ -607,7 +614,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
                 detalhePagamentoCartao.TransactionId = payment.Tefs.TransactionId;
                 detalhePagamentoCartao.CodigoAdquirenteTransacao = payment.Tefs.TransactionAcquirerCode;
 
-                FormaPagamento formaPagamento = FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CartaoCreditoDebito);
+                FormaPagamento formaPagamento = Melnorel.RenlaZa.Business.FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CartaoCreditoDebito);
 
                 Pagamento.AdicionarPagamento(preConta, formaPagamento, null, payment.Value, null, detalhePagamentoCartao, null, null);
 
@@ -677,7 +684,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
                 detalhePagamentoCartao.AuthorizationCode = payment.Tefs.AuthorizationCode;
                 detalhePagamentoCartao.TransactionId = payment.Tefs.TransactionId;
 
-                FormaPagamento formaPagamento = FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CartaoCreditoDebito);
+                FormaPagamento formaPagamento = Melnorel.RenlaZa.Business.FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CartaoCreditoDebito);
 
                 Pagamento.AdicionarPagamento(preConta, formaPagamento, null, payment.Value, null, detalhePagamentoCartao, null, null);
 
@@ -760,7 +767,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
                     // there.
                     PDV.ConjuntoTransacoesQRBeltaro = conjuntoTransacoesQRBeltaro;
 
-                    FormaPagamento formaPagamento = FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CartaoCreditoDebito);
+                    FormaPagamento formaPagamento = Melnorel.RenlaZa.Business.FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CartaoCreditoDebito);
 
                     // This call also saves the QR record with the card and TEF function it
                     // resolves. It returns null when it fails internally. The assignment to
@@ -840,7 +847,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
 
                 DetalhePagamentoNotaPrazo detalhePagamentoNotaPrazo = new DetalhePagamentoNotaPrazo();
 
-                FormaPagamento formaPagamento = FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.NotaPrazo);
+                FormaPagamento formaPagamento = Melnorel.RenlaZa.Business.FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.NotaPrazo);
 
                 // This overload takes the sale first and the Requisicao in its own slot. The card
                 // detail slots stay null.
@@ -882,7 +889,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
 
                 double valor = payment.Value + payment.Troco;
 
-                FormaPagamento formaPagamento = FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.Dinheiro);
+                FormaPagamento formaPagamento = Melnorel.RenlaZa.Business.FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.Dinheiro);
 
                 Pagamento.AdicionarPagamento(preConta, formaPagamento, null, valor, null, null, null, null);
 
@@ -1014,7 +1021,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
             {
                 bool Alterado, Existente;
 
-                return Cartao.IdentificarCartaoUtilizadoQRBeltaro(transacaoQRlinx, false, out Alterado, out Existente);
+                return Melnorel.RenlaZa.Business.Cartao.IdentificarCartaoUtilizadoQRBeltaro(transacaoQRlinx, false, out Alterado, out Existente);
             }
             catch (Exception e)
             {

@@ -3,8 +3,6 @@
  * layoutColumns; the amount is a Double, so cents are subject to binary floating-point rounding.
  */
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.Contrib;
-using Melnorel.RenlaZa.Data.DTO;
 using Melnorel.RenlaZa.POSWiFi.Business.Services;
 using Newtonsoft.Json;
 using System;

@@ -2,7 +2,6 @@
  * Reply to a cash top-up, carrying only the receipt text as a string under the JSON key receipt.
  */
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.Contrib;
 using Melnorel.RenlaZa.POSWiFi.Business.Services;
 using Newtonsoft.Json;
 using System.Linq.Expressions;

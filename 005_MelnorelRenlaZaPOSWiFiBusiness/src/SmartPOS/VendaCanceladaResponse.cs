@@ -5,7 +5,6 @@
  * arguments.
  */
 using Melnorel.RenlaZa.Data;
-using Melnorel.RenlaZa.Data.Contrib;
 using Melnorel.RenlaZa.POSWiFi.Business.Services;
 using Newtonsoft.Json;
 using System.Collections.Generic;

@@ -38,6 +38,13 @@ namespace Melnorel.RenlaZa.Data.Enum
         /// <summary>
         /// Nenhum botão, durante processamento
         /// </summary>
-        Nenhum
+        Nenhum,
+        OK,
+        SimNaoVoltar,
+        VoltarEntrar,
+        Esperar,
+        OKEsc,
+        Opcoes123,
+        TresBotoesPersonalizados
     }
 }

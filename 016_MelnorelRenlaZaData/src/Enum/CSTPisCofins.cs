@@ -19,6 +19,11 @@ namespace Melnorel.RenlaZa.Data.Enum
         Aliquota = 100,
         NENHUM = 101,
         ST = 102,
-        SemCST = 103
+        SemCST = 103,
+        // usados pela replicação (020)
+        VendaDeMercadoriaDeRevendaOuTributadoMonofasicamenteEAliquotaZero = 104,
+        OperacoesDeExportacao = 105,
+        OperacoesComAliquotasPorUnidadeDeMedidaDeProduto = 106,
+        PisCofinsOutrasOperacoesComAliquotaDefinidaPelaReceitaBruta = 107
     }
 }

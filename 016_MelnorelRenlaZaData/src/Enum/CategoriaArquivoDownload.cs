@@ -6,6 +6,9 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum CategoriaArquivoDownload
     {
         Indefinida = 0,
-        InstaladorCFWin = 1        
+        InstaladorCFWin = 1,
+        // usados pela replicação (020)
+        RenlaZaWin = 2,
+        RenlaZaAdmin = 3        
     }
 }

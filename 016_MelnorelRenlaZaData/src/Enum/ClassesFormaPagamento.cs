@@ -60,6 +60,14 @@ namespace Melnorel.RenlaZa.Data.Enum
         RecebaNoCartaoConveniada = 39,
         TEFCredito = 40,
         TEFDebito = 41,
-        Tef = 42
+        Tef = 42,
+        ValorEmDinheiro = Dinheiro,
+        CLASSE_CARTAO = Cartao,
+        DTEF = 43,
+        DinheiroOutros = 44,
+        CupomNaoFiscal = 45,
+        CreditoPrazo = 46,
+        OUTROS = 47,
+        SistemaIntegrado = 48
     }
 }

@@ -11,6 +11,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         Funcionario,
         Conveniado,
         Transportador,
-        Fabricante
+        Fabricante,
+        Pessoa = 7
     }
 }

@@ -13,6 +13,14 @@ namespace Melnorel.RenlaZa.Data.Enum
         ParceladoAdministradora = 3,
         Parcelado = 4,
         NaoIdentificado = 5,
-        Normal = 6
+        Normal = 6,
+        ParceladoSemJuros = ParceladoEstabelecimento,
+        Loja = ParceladoEstabelecimento,
+        ALojista = ParceladoEstabelecimento,
+        ParceladoComJuros = ParceladoAdministradora,
+        ParceladoEmissor = ParceladoAdministradora,
+        Parc_Adm = ParceladoAdministradora,
+        AVistaComJurosEstabelecimento = 7,
+        AVistaComJurosComprador = 8
     }
 }

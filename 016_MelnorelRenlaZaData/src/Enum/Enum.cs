@@ -33,7 +33,9 @@ namespace Melnorel.RenlaZa.Data.Enum
         /// <summary>
         /// Operação de cancelamento de transações financeiras
         /// </summary>
-        Cancelamento = 40
+        Cancelamento = 40,
+        TransacaoCartao = 5503,
+        SaqueViaEstabelecimento = 5504
     }
 
     /// <summary>
@@ -95,7 +97,8 @@ namespace Melnorel.RenlaZa.Data.Enum
         Cancelamento = 4,
         Confirmacao = 5,
         NaoConfirmacao = 6,
-        Outro = 7
+        Outro = 7,
+        Venda = CompraCartao
     }
 
     /// <summary>
@@ -254,7 +257,20 @@ namespace Melnorel.RenlaZa.Data.Enum
         TRIBUTADO_INTEGRALMENTE,
         Tributado,
         TributadoReducaoBaseCalculo,
-        TributadoServico
+        TributadoServico,
+        // usados pela replicação (020)
+        Tributavel = 89,
+        Imune = 90,
+        Retencao = 91,
+        RetencaoDedutora = 92,
+        RetencaoSubstituicao = 93,
+        F = 94,
+        I = 95,
+        ICMC = 96,
+        Na = 97,
+        Nao = 98,
+        S = 99,
+        St = 100
     }
 
     /// <summary>
@@ -324,7 +340,9 @@ namespace Melnorel.RenlaZa.Data.Enum
 
         ValeLavagem = 2,
         DescontoPorLitrosVendidos,
-        Vale
+        Vale,
+        ValePontos = 5,
+        Combustivel = 6
     }
 
     /// <summary>
@@ -531,7 +549,19 @@ namespace Melnorel.RenlaZa.Data.Enum
         VendaNFiscal,
         VendaPdv,
         VendaSAT,
-        VendaServicoRPS
+        VendaServicoRPS,
+        VendaConsumidor = 74,
+        VendaDeFuncionario = 75,
+        // usados pela replicação (020)
+        CTrocaProdutoEntregueERP = 76,
+        CTrocaProdutoPendEntregueERP = 77,
+        SemDocumentoFiscal = 78,
+        // usados pela replicação (020)
+        PDVVinculado = 79,
+        AutomaticaFechamentoTurno = 80,
+        CompraReposicaoEstoque = 81,
+        Desconhecida = 82,
+        Provimento = 83
     }
 
     #endregion Enum's de classes de Regras de Negócio

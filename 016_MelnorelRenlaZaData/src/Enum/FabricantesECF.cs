@@ -14,6 +14,11 @@ namespace Melnorel.RenlaZa.Data.Enum
         Elgin,
         Console,
         Nao_Identificado = 7,
-        Quanta = 8
+        Quanta = 8,
+        fabricanteECFNenhum = 9,
+        fabricanteECFBematech = 10,
+        fabricanteECFDaruma = 11,
+        fabricanteECFDasa = 12,
+        fabricanteECFVeriFone = 13
     }
 }

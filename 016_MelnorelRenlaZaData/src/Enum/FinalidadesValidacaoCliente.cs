@@ -18,6 +18,13 @@ namespace Melnorel.RenlaZa.Data.Enum
         IdentificarComprador = 9,
         IdentificarPessoaPossivelUsarNotaPrazo = 10,
         NenhumaFinalidadeEspecifica = 11,
-        UtilizarCartaFrete = 12
+        UtilizarCartaFrete = 12,
+        LancamentoTelaCartaFrete = 13,
+        RecebimentoPagamento = 14,
+        HaverAdiantamento = 15,
+        IdentificacaoVenda = 16,
+        PDV = 17,
+        TrocaCliente = 18,
+        Venda = 19
     }
 }

@@ -11,6 +11,11 @@ namespace Melnorel.RenlaZa.Data.Enum
         QRBeltaro = 7,
         CreditoLoja = 8,
         FROTISTA = 9,
-        PeixeVivo = 10
+        PeixeVivo = 10,
+        CartaoCreditoLoja = 11,
+        CartaoCreditoVista = 12,
+        CreditCard = 13,
+        DebitCard = 14,
+        QRBeltaroWallet = 15
     }
 }

@@ -15,6 +15,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         ChequeTroco = 8,
         Cheque_Emitido = 9,
         GeracaoHaverAdiantamento = 10,
-        Haver = 11
+        Haver = 11,
+        ContaCorrentePDV = 12
     }
 }

@@ -159,6 +159,20 @@ namespace Melnorel.RenlaZa.Data.Enum
         USA_SETOR_NO_CONCILIAR,
         UsarLimiteAbastecimentosPorNFCe,
         UtilizarECFVirtualPAFECF,
-        VestigioER0204PAFECF
+        VestigioER0204PAFECF,
+        AlertaEncerranteBicoAbastOutroTipoTela = 90,
+        DocumentoCortesiaEmDini = 91,
+        GeracaoArquivoDF_AC_35_05_e_SAT_GO_04_15 = 92,
+        CategorizarCliente = 93,
+        BlocoXPAFECF = 94,
+        CondicionarRetornoBaixaComunicacaoControlePortasUSB = 95,
+        CondicionarRetornoBaixaComunicacaoESC_POS = 96,
+        CupomPARTodoCombustivelPAFECF = 97,
+        DADOS_AUTOMACAO = 98,
+        DADOS_FISCAIS_SOFTWARE_EDIT_BICOS = 99,
+        DocumentosFiscaisEmitidosManualmente = 100,
+        EmiteSAT = 101,
+        ImpRelMedTanquesEncapsMan = 102,
+        ImprimirOrdemProducaoECFPresente = 103
     }
 }

@@ -33,6 +33,16 @@ namespace Melnorel.RenlaZa.Data.Enum
         SaldoQrBeltaro = 22,
         TransacaoDelivery = 23,
         ValeCombustivel = 24,
-        ValeRefeicao = 25
+        ValeRefeicao = 25,
+        CC_CanceladaVendaCredito = 26,
+        CD_CanceladaVendaDebito = 27,
+        CV_CanceladaVendaVoucher = 28,
+        CX_CanceladaPix = 29,
+        PAGAMENTO_QRLINX_CREDITO = 30,
+        PAGAMENTO_QRLINX_DEBITO = 31,
+        PAGAMENTO_QRLINX_PIX = 32,
+        PAGAMENTO_QRLINX_SALDO = 33,
+        DTEFTransacaoAdministrativa = 34,
+        FuncaoCancelamento = 35
     }
 }

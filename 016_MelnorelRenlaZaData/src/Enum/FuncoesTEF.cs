@@ -56,6 +56,10 @@ namespace Melnorel.RenlaZa.Data.Enum
         Venda,
         SiTef_SaldoVoucher,
         SiTef_Cancelamento,
-        SiTef_AdministrativoDesligarPOS
+        SiTef_AdministrativoDesligarPOS,
+        Administrativa,
+        Financiado,
+        RealizarTransacaoTEFCredito,
+        RealizarTransacaoTEFDebito
     }
 }

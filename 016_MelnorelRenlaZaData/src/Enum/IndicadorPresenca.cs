@@ -14,6 +14,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         OperacaoPresencialForaEstabelecimento = 5,
         OperacaoNaoPresencial = 9,
         Presencial = 10,
-        VENDA_PRESENCIAL = 11
+        VENDA_PRESENCIAL = 11,
+        Presente = OperacaoPresencial
     }
 }

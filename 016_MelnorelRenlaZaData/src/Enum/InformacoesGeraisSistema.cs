@@ -353,6 +353,21 @@ namespace Melnorel.RenlaZa.Data.Enum
         Versao_AtualizacaoHashCodesPAFECF = 129,
         Versao_AtualizacaoHashCodesTotaisTabelasPAFECF = 130,
         VersoesDLLsEXEUltimaInicializacaoNFCe = 131,
-        VersoesDLLsXMLsNFCe = 132
+        VersoesDLLsXMLsNFCe = 132,
+        UrlConsultaQRCodeNFCe = 133,
+        IndicadorAlteracaoPerfil = 134,
+        DataLeituraParametrosMaquinaSmart = 135,
+        DataHoraUltimoAjustePerfil = 136,
+        DataHoraUltimaAlteracaoParametro = 137,
+        DataHoraParametrosAlterados = 138,
+        // usados pela replicação (020)
+        MigracaoAliquotasIBPT = 139,
+        UltimaAtualizacaoParametro = 140,
+        DataHoraUltimaReplicacaoCaixaDiferenteDataHoraFirebird = 141,
+        ControleAtualizacaoHashCodesIndividuaisLote = 142,
+        ControleRespostaAtualizacaoHashCodes_LinhasTabelas = 143,
+        DataHoraUltimaAtualizacaoHashCodesIndividuaisConcluida = 144,
+        GridPOSEnviaValoresConsolidados = 145,
+        VersaoAtualizacaoHashCodesIndividualConcluida = 146
     }
 }

@@ -31,6 +31,11 @@ namespace Melnorel.RenlaZa.Data.Enum
         Nenhum = 17,
         ON91Delivery = 18,
         SmartOIL = 19,
-        itpcAutonomo = 20
+        itpcAutonomo = 20,
+        GProtek = 21,
+        WinThor = 22,
+        POS_WiFi = POSWIFI,
+        PORT8_Client = 23,
+        SistemaRegrasPontuacao = 24
     }
 }

@@ -21,6 +21,12 @@ namespace Melnorel.RenlaZa.Data.Enum
         NaoFiscal = 7,
         NetPdv = 8,
         SemDanfe = 9,
-        TextoSimplificado = 10
+        TextoSimplificado = 10,
+        Indefinido = Nenhum,
+        DETALHADO = Completo,
+        Normal80Colunas = Completo,
+        ModeloMFe = 11,
+        Bobina58mm = 12,
+        SemRecibo128 = 13
     }
 }

@@ -16,6 +16,10 @@ namespace Melnorel.RenlaZa.Data.Enum
         Completo = 2,
         NaoFiscal = 3,
         SemImpressao = 4,
-        TextoSimplificado = 5
+        TextoSimplificado = 5,
+        Indefinido = Nenhum,
+        Simplificado = TextoSimplificado,
+        Normal80Colunas = Completo,
+        MFe = 6
     }
 }

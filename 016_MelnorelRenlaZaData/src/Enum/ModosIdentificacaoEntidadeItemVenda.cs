@@ -26,6 +26,20 @@ namespace Melnorel.RenlaZa.Data.Enum
         LEITURA_CODIGO_BARRAS = 18,
         Manual = 19,
         NumeroBico = 20,
-        PrecoUnitarioTecladoInformado = 21
+        PrecoUnitarioTecladoInformado = 21,
+        SemDado = Desconhecido,
+        CodigoBarra = CodigoBarras,
+        Tag = 22,
+        Servico = 23,
+        GTINEAN8 = 24,
+        GTINEAN13 = 25,
+        Abastecimento = 26,
+        CodigoCEmissaoSelecao = 27,
+        CodigoEtiqueta2 = 28,
+        DescricaoProduto = 29,
+        IdentificadorCombo = 30,
+        ProdutoCombustivelServico = 31,
+        TelaPesquisaGenerica = 32,
+        ValorConfirmado = 33
     }
 }

@@ -33,6 +33,12 @@ namespace Melnorel.RenlaZa.Data.Enum
         Oculto = 8388608,
         PorCodigo = 16777216,
         SenhaCorreta = 33554432,
-        Veiculo = 67108864
+        Veiculo = 67108864,
+        Identificacao_Codigo = Codigo,
+        Identificacao_POS = 67108864,
+        CardMagnetico = 67108865,
+        CodigoPessoa = 67108866,
+        PreferenciaisNoGrid = 67108867,
+        TitularAtivo = 67108868
     }
 }

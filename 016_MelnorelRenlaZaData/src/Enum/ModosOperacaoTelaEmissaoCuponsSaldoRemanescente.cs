@@ -8,6 +8,9 @@ namespace Melnorel.RenlaZa.Data.Enum
         SaldoRemanescenteCombustiveis = 0,
         SaldoRemanescenteProdutos = 1,
         Normal = 2,
-        mosrOperadorCaixa = 3
+        mosrOperadorCaixa = 3,
+        CuponsCombustiveis = 4,
+        CuponsProdutosPrateleira = 5,
+        CuponsAutomaticosOriginadosPorAberturaTurno = 6
     }
 }

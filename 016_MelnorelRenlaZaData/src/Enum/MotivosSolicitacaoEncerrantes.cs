@@ -14,6 +14,9 @@ namespace Melnorel.RenlaZa.Data.Enum
         FechamentoCaixa,
         FechamentoParcialCaixa,
         Normal,
-        PreecherValoresAnteriores_AbetraturaCaixa
+        PreecherValoresAnteriores_AbetraturaCaixa,
+        FechamentoTurno,
+        EncerrantesNaoDisponiveisWebService,
+        Nenhum
     }
 }

@@ -9,6 +9,8 @@ namespace Melnorel.RenlaZa.Data.Enum
         Debito = 1,
         CARTACREDITO = 2,
         Moeda = 3,
-        Troco = 4
+        Troco = 4,
+        Entrada = 5,
+        Saida = 6
     }
 }

@@ -42,6 +42,25 @@ namespace Melnorel.RenlaZa.Data.Enum
         Troco = 33,
         VendaOperacoesComSenha = 34,
         Visita = 35,
-        ctaLiberacaoGerenteSupervisor = 36
+        ctaLiberacaoGerenteSupervisor = 36,
+        AlterarRegistro = 37,
+        AutorizacaoGerente = 38,
+        AutorizacaoPapelesUsuario = 39,
+        TrocaConclusaoFormasPagtoSangriaQuitacaoCr = 40,
+        AcoesPessoal = 41,
+        AlteracaoAbastecimentoPendente = 42,
+        AlteracaoPermissaoAcesso = 43,
+        AutorizacaoNecessaria = 44,
+        AutorizacaoOperacaoAtravesSenha = 45,
+        Executar = 46,
+        FormaPagamentoAutorizacaoLiberadaDescontoCreditoDebito = 47,
+        LiberacaoAtravesSenha = 48,
+        LiberacaoFuncionalidadeProibida = 49,
+        OutrasAcoesSistema = 50,
+        PreenchimentoCampos = 51,
+        RECARGA_CEL = 52,
+        RegistroManualNFEmitida = 53,
+        TentativaAutorizacao = 54,
+        UsuarioLiberouSenha = 55
     }
 }

@@ -23,7 +23,17 @@ namespace Melnorel.RenlaZa.Data.Enum
         SUPERVISOR_OU_GERENTE,
         atendenteAutorizador,
         caixa,
-        gerenteDePDV
+        gerenteDePDV,
+        Caixa = 16,
+        Financeiro = 17,
+        LiberarConsultaCheque = 18,
+        Comum = Operador,
+        Vendedor = 19,
+        Supervisao = 20,
+        OperadorLaje = 21,
+        NaoDefinido = 22,
+        Gerencia = 23,
+        Dono = 24
     }
     
 }

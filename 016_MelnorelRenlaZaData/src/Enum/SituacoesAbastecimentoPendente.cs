@@ -28,6 +28,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         Utilizado = 23,
         Valido = 24,
         VendaRegistrada = 25,
-        Vendido = 26
+        Vendido = 26,
+        EfetivadoEmVenda = 27
     }
 }

@@ -30,6 +30,8 @@ namespace Melnorel.RenlaZa.Data.Enum
         Livre = 25,
         OK = 26,
         sfcOcupada = 27,
-        Vazia = 28
+        Vazia = 28,
+        Normal = 29,
+        Processando = 30
     }
 }

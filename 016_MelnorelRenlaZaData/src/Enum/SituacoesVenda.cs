@@ -68,6 +68,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         Valida = 63,
         Vendida = 64,
         Vinculada = 65,
-        vndIniciada = 66
+        vndIniciada = 66,
+        Erro = 67
     }
 }

@@ -17,6 +17,14 @@ namespace Melnorel.RenlaZa.Data.Interfaces
         EmCapturaEntradaDados = 8,
         Informacao = 9,
         Push = 10,
-        TipoMensagem2 = 11
+        TipoMensagem2 = 11,
+        Alerta = 12,
+        AvisoCritico = 13,
+        AvisoNormal = 14,
+        INICIALIZANDO = 15,
+        Processando = 16,
+        ProcessandoPagto = 17,
+        Progresso = 18,
+        TEF = 19
     }
 }

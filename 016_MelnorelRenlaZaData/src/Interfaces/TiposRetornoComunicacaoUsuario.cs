@@ -26,6 +26,14 @@ namespace Melnorel.RenlaZa.Data.Interfaces
         SucessoOk,
         ValorRetornado,
         Finalizado,
-        PrimeiroBotao
+        PrimeiroBotao,
+        Nenhum,
+        DadoInformado,
+        EntidadeSelecionada,
+        VoltarPasso,
+        ReceberDados,
+        Cancelamento,
+        CancelarOperacao,
+        ConteudoPreenchido
     }
 }

@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
 using Melnorel.RenlaZa.Data.APIs.CRMBonus;
-using Melnorel.RenlaZa.Data.CacheDados;
+using static Melnorel.RenlaZa.Data.CacheDados;
 
 namespace Melnorel.RenlaZa.UI.Pages.CRMBonus
 {

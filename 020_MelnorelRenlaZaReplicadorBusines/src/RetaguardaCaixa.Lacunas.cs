@@ -1,0 +1,262 @@
+/*
+ * Members of RetaguardaCaixa that its pieces call and that no piece in the repository holds, written
+ * from their callers: the error count and warnings of a batch, the back-office query of a table
+ * (ObterInstrucao, dispatching on the same table names as CaixaRetaguarda.Processar) and of a task
+ * list (ObterInstrucoes, one query per table, named with Replicador.SeparadorNomeTabela), the id
+ * generator command, the caches of back-office ECFs and coverage count. The writers of the tables
+ * below (sending a till record to the back office) are not in the repository and the back-office
+ * layout they would write is not known here: each refuses with NotSupportedException, which the
+ * batch loop records as a failed task (ReplicacaoFalha) and goes on.
+ */
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using Melnorel.RenlaZa.Business;
+using Melnorel.RenlaZa.Data;
+using Melnorel.RenlaZa.Data.Enum;
+using Caixa = Melnorel.RenlaZa.Data.Caixa;
+
+namespace Melnorel.RenlaZa.Replicador.Business
+{
+    public partial class RetaguardaCaixa
+    {
+        /// <summary>Tarefas que falharam desde que o contador foi zerado por quem processa o lote.</summary>
+        public int QuantidadeErros { get; set; }
+
+        /// <summary>ECFs já identificados no PFWin (cache de obterIdECF_PFWin).</summary>
+        private List<ECF_PFWin> ecfs_PFWin = null;
+
+        /// <summary>Tamanho da coluna OBSERVACAO dos cheques de troco no PFWin, lido uma vez.</summary>
+        private int tamanhoCampoObsChequeTrocoPFWin = 0;
+
+        /// <summary>Quantidade de coberturas e hora da última contagem, por conexão de banco de dados.</summary>
+        private static Dictionary<int, int> qtdCoberturasPosto = null;
+        private static Dictionary<int, DateTime> dataHoraUltimaContagemCoberturas = null;
+
+        private class ECF_PFWin
+        {
+            public int IdECF { get; set; }
+            public long IdEmpresa { get; set; }
+            public string NumeroSerie { get; set; }
+        }
+
+        /// <summary>
+        /// Registra o evento e o grava no log da replicação.
+        /// </summary>
+        private void registrarAviso(TipoRegistroEvento tipo, string mensagem)
+        {
+            Sistema.RegistrarEvento(tipo, mensagem);
+            Util.GerarLog(TiposLog.Replicacao, mensagem);
+        }
+
+        /// <summary>
+        /// Consulta da retaguarda (PFWin) que traz os registros da tabela; sem ids, a tabela inteira.
+        /// Null para tabela que não é replicada da retaguarda para o caixa.
+        /// </summary>
+        public string ObterInstrucao(string tabela, string[] ids)
+        {
+            switch (tabela)
+            {
+                case "COMBUSTIVEL": return obterInstrucaoCombustivel(ids);
+                case "PRODUTO_NIVEL1": return obterInstrucaoProdutoNivel1(ids);
+                case "SERVICO_NIVEL1": return obterInstrucaoServicoNivel1(ids);
+                case "PRODUTO_NIVEL2": return obterInstrucaoProdutoNivel2(ids);
+                case "PRODUTO": return obterInstrucaoProduto(ids);
+                case "PRAZO": return obterInstrucaoPrazo(ids);
+                case "GRUPO_PRECO": return obterInstrucaoGrupoPreco(ids);
+                case "PESSOA": return obterInstrucaoPessoa(ids);
+                case "PESSOA_PF": return obterInstrucaoPessoaFisica(ids);
+                case "PESSOA_PJ": return obterInstrucaoPessoaJuridica(ids);
+                case "FUNCIONARIO": return obterInstrucaoFuncionario(ids);
+                case "CONVENIADO": return obterInstrucaoConveniado(ids);
+                case "PRM_ATR_LOGICO": return obterInstrucaoParametroAtributoLogico(ids);
+                case "PRM_ATR_LOGICO_PESSOA": return obterInstrucaoValorParametroPessoa(ids);
+                case "TIPO_TANQUE": return obterInstrucaoTipoTanque(ids);
+                case "LEITURA_TIPO_TANQUE": return obterInstrucaoLeituraTipoTanque(ids);
+                case "TANQUE": return obterInstrucaoTanque(ids);
+                case "LEITURA_TANQUE": return obterInstrucaoLeituraTanque(ids);
+                case "COBERTURA": return obterInstrucaoCobertura(ids);
+                case "BICO": return obterInstrucaoBico(ids);
+                case "VEICULO": return obterInstrucaoVeiculo(ids);
+                case "VEICULO_TIPO_COM": return obterInstrucaoVeiculoTipoCombustivel(ids);
+                case "PRM_ATR_LOGICO_VEICULO": return obterInstrucaoValorParametroVeiculo(ids);
+                case "COD_BARRA": return obterInstrucaoCodigoBarra(ids);
+                case "PRECO_COMB": return obterInstrucaoPrecoCombustivel(ids);
+                case "PRECO_ESPECIAL": return obterInstrucaoPrecoEspecial(ids);
+                case "BANCO": return obterInstrucaoBanco(ids);
+                case "CONTA_CORRENTE": return obterInstrucaoContaCorrente(ids);
+                case "GERENCIADOR_TEF": return obterInstrucaoGerenciadorTEF(ids);
+                case "CARTAO": return obterInstrucaoCartao(ids);
+                case "CARTAO_MAGNETICO": return obterInstrucaoCartaoMagnetico(ids);
+                case "ENDERECO": return obterInstrucaoEndereco(ids);
+                case "TB_COMBO_GRUPO": return obterInstrucaoComboGrupo(ids);
+                case "TB_COMBO_GRUPO_ITEM": return obterInstrucaoComboGrupoItem(ids);
+                default: return null;
+            }
+        }
+
+        /// <summary>
+        /// Consultas que trazem os registros das tarefas (colunas TABELA e CHAVE_PRIMARIA), uma por tabela,
+        /// cada uma precedida do nome da tabela, para que ObterDados nomeie a tabela do DataSet.
+        /// </summary>
+        public string ObterInstrucoes(DataTable tarefas)
+        {
+            if (tarefas == null)
+                return string.Empty;
+
+            List<string> instrucoes = new List<string>();
+            foreach (var grupo in tarefas.Rows.Cast<DataRow>().GroupBy(r => r.Field<string>("TABELA")))
+            {
+                string[] ids = grupo.Select(r => r.Field<string>("CHAVE_PRIMARIA")).Where(id => !Util.IsNullOrTrimEmpty(id)).Distinct().ToArray();
+                string instrucao = ids.Length > 0 ? ObterInstrucao(grupo.Key, ids) : null;
+                if (!Util.IsNullOrTrimEmpty(instrucao))
+                    instrucoes.Add(grupo.Key + Replicador.SeparadorNomeTabela + instrucao);
+            }
+            return string.Join(Replicador.ComunicacaoRetaguarda.SeparadorComandos, instrucoes);
+        }
+
+        /// <summary>
+        /// Comando que reserva a quantidade de ids no generator da tabela no PFWin e devolve o último.
+        /// </summary>
+        private string criarComandoObterProximoIdTabela(string tabela, int quantidade = 1)
+        {
+            return string.Format("SELECT GEN_ID(GEN_{0}_ID, {1}) FROM RDB$DATABASE", tabela, quantidade);
+        }
+
+        /// <summary>
+        /// Condição final das consultas de pessoas (alias da tabela PESSOA): todas as pessoas.
+        /// </summary>
+        private string obterClausulaWherePessoa(string alias)
+        {
+            return alias + ".PESSOA_ID IS NOT NULL";
+        }
+
+        /// <summary>
+        /// Condição final da consulta de contas correntes (alias da tabela): todas as contas.
+        /// </summary>
+        private string obterClausulaWhereContaCorrente(string alias)
+        {
+            return alias + ".CONTA_CORRENTE_ID IS NOT NULL";
+        }
+
+        private static void semReplicacaoNoRepositorio(string tabela)
+        {
+            throw new NotSupportedException("Replicação caixa -> retaguarda da tabela " + tabela + " não disponível nesta versão.");
+        }
+
+        private void processarMovimentoCaixa(MovimentoCaixa movimento, TiposOperacaoReplicacao tipo, string chavePrimaria)
+        {
+            semReplicacaoNoRepositorio("MOVIMENTO_CAIXA");
+        }
+
+        private void processarAfericao(Afericao afericao, TiposOperacaoReplicacao tipo)
+        {
+            semReplicacaoNoRepositorio("AFERICAO");
+        }
+
+        private void processarQuitacao(Quitacao quitacao, TiposOperacaoReplicacao tipo)
+        {
+            semReplicacaoNoRepositorio("QUITACAO");
+        }
+
+        private void processarTrocaClienteVenda(Venda venda, TiposOperacaoReplicacao tipo)
+        {
+            semReplicacaoNoRepositorio("TROCA_CLIENTE_VENDA");
+        }
+
+        private void processarMedicaoFisica(MedicaoFisica medicao, TiposOperacaoReplicacao tipo)
+        {
+            semReplicacaoNoRepositorio("MEDICAO_FISICA");
+        }
+
+        private void processarDetalhePgtoCartao(DetalhePagamentoCartao detalhe, TiposOperacaoReplicacao tipo)
+        {
+            semReplicacaoNoRepositorio("DETALHE_PGTO_CARTAO");
+        }
+
+        private void processarTransferenciaEstoque(TransferenciaLocalEstoque transferencia, TiposOperacaoReplicacao tipo, string chavePrimaria)
+        {
+            semReplicacaoNoRepositorio("TRANSFERENCIA_ESTOQUE");
+        }
+
+        private void processarLocalEstoqueProduto(EstoqueProdutoLocal estoque, TiposOperacaoReplicacao tipo)
+        {
+            semReplicacaoNoRepositorio("LOCAL_ESTOQUE_PRODUTO");
+        }
+
+        private void processarTrocaFormasPgto(TrocaFormasPagamento troca, TiposOperacaoReplicacao tipo)
+        {
+            semReplicacaoNoRepositorio("TROCA_FORMAS_PGTO");
+        }
+
+        private void processarAtualizacaoDocumentoFiscal(Venda venda, bool reprocessandoTarefaComFalha)
+        {
+            semReplicacaoNoRepositorio("ATUALIZACAO_DOC_FISCAL");
+        }
+
+        private void processarSituacaoNumeroPuladoNFCe(NFCe nfce)
+        {
+            semReplicacaoNoRepositorio("SITUACAO_NUMERO_PULADO_NFCE");
+        }
+
+        private void processarValeGerado(ValeGerado vale)
+        {
+            semReplicacaoNoRepositorio("VALE_GERADO");
+        }
+
+        private void processarPrecoCombustivel(PrecoCombustivel preco, TiposOperacaoReplicacao tipo)
+        {
+            semReplicacaoNoRepositorio("PRECO_COMBUSTIVEL");
+        }
+
+        private void processarVinculoVendaNF(Venda venda, TiposOperacaoReplicacao tipo)
+        {
+            semReplicacaoNoRepositorio("VINCULO_VENDA_NF");
+        }
+
+        private void processarEstoqueProdutoInicialDia(EstoqueProdutoInicioDia estoque, TiposOperacaoReplicacao tipo)
+        {
+            semReplicacaoNoRepositorio("ESTOQUE_PROD_INI_DIA");
+        }
+
+        private void processarEstoqueCombustivelInicialDia(EstoqueCombustivelInicioDia estoque, TiposOperacaoReplicacao tipo)
+        {
+            semReplicacaoNoRepositorio("ESTOQUE_COMB_INI_DIA");
+        }
+
+        private void processarPrimeiroDocumentoECFDia(InformacoesSistema informacao, TiposOperacaoReplicacao tipo)
+        {
+            semReplicacaoNoRepositorio("PRIMEIRO_DOC_ECF_DIA");
+        }
+
+        private void processarPedidoLeituraTanques(PedidoLeituraTanques pedido, TiposOperacaoReplicacao tipo)
+        {
+            semReplicacaoNoRepositorio("PEDIDO_LEITURA_TANQUES");
+        }
+
+        private int replicarDocumentoFiscal(Venda venda, List<ItemVenda> itensProduto, long numero, string serie, ref List<string> comandosSQL,
+            bool abastecimentoNaoExclusivo, string tabela, int idCupomVinculado, bool isCliche_ECF_CHAVE_ACESSO, bool reprocessandoTarefaComFalha)
+        {
+            semReplicacaoNoRepositorio(tabela);
+            return 0;
+        }
+
+        private void tratarReplicacaoMovimentoLocalEstoque(Venda venda, List<ItemVenda> itensProduto, bool vendaCancelada, ref List<string> comandosSQL)
+        {
+            semReplicacaoNoRepositorio("MOVIMENTO_LOCAL_ESTOQUE");
+        }
+
+        private List<CampoInstrucaoSQL> obterCamposAbastecimentoAutomacao(int idRegistro, AbastecimentoAutomacao abastecimento, Caixa caixa, DateTime dataHora)
+        {
+            semReplicacaoNoRepositorio("ABASTECIMENTO_AUTOMACAO");
+            return null;
+        }
+
+        private int converterSituacaoDocumentoFiscalParaPFWin(Venda venda)
+        {
+            semReplicacaoNoRepositorio("ECF_CONSUMIDOR_CANC");
+            return 0;
+        }
+    }
+}
