@@ -12,7 +12,7 @@ using System.Text;
 
 namespace Melnorel.RenlaZa.Business
 {
-    public static class AdministracaoRemota
+    public static partial class AdministracaoRemota
     {
         /// <summary>
         /// Devolve o conteúdo do parâmetro remoto (o texto, ou o JSON do conteúdo quando ele é um objeto),

@@ -8,6 +8,7 @@ namespace Melnorel.RenlaZa.UI
 	public enum ModosOperacaoTelaTransferenciaEstoque
 	{
 		ApenasTransferencia,
-		TransferenciaESaldoRemanescente
+		TransferenciaESaldoRemanescente,
+		TransferenciaEntreCoberturaEPrateleiraNaAberturaFechamentoCaixa
 	}
 }

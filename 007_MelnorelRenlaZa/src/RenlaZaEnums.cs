@@ -155,7 +155,9 @@ namespace Melnorel.RenlaZa
         ErroPDV = 144,
         Consultas = 145,
         ConsultaRequisicoesRemotas = 146,
-        ConfiguracaoGerenciadorFilas = 147
+        ConfiguracaoGerenciadorFilas = 147,
+        // serviço ReplicadorCF (009)
+        msgReplicador = 148
     }
 
     public enum TiposLogComunicacao

@@ -52,5 +52,55 @@ namespace Melnorel.RenlaZa
             else
                 aplicativo.Resources.MergedDictionaries.Add(tema);
         }
+
+        /// <summary>
+        /// Inscrição estadual: as regras de cada UF (dígitos verificadores, tamanhos) não estão no
+        /// repositório, então só é verificado que o valor é ISENTO ou formado por dígitos (pontos, traços,
+        /// barras e espaços desconsiderados). A UF é recebida para quando as regras existirem.
+        /// </summary>
+        public static bool ValidarIE(string inscricaoEstadual, string uf)
+        {
+            if (IsNullOrTrimEmpty(inscricaoEstadual))
+                return false;
+            string valor = inscricaoEstadual.Trim().ToUpper();
+            if (valor == "ISENTO")
+                return true;
+            valor = valor.Replace(".", string.Empty).Replace("-", string.Empty).Replace("/", string.Empty).Replace(" ", string.Empty);
+            if (valor.Length == 0)
+                return false;
+            foreach (char c in valor)
+                if (!char.IsDigit(c))
+                    return false;
+            return true;
+        }
+
+        /// <summary>
+        /// Antes da primeira conexão: registra no log quando a biblioteca cliente do Firebird (fbclient)
+        /// não é encontrada. O provedor FirebirdClient conecta ao servidor sem ela; o aviso serve a
+        /// quem precise de recursos que a usam.
+        /// </summary>
+        public static void VerificarExistenciaArquivosNecessariosFirebird()
+        {
+            if (!FirebirdUtil.TryLoadClientLibrary())
+                GerarLog(TiposLog.BancoInicializacao, "Biblioteca cliente do Firebird (" + FirebirdUtil.FB_CLIENT_DLL + ") não encontrada.");
+        }
+
+        /// <summary>
+        /// Nome do módulo em execução definido pelo aplicativo (PDV ou PDA), inclusive quando o PDV
+        /// alterna para o modo PDA no mesmo processo; null até um dos métodos abaixo ser chamado.
+        /// </summary>
+        public static string NomeModuloDefinido { get; private set; }
+
+        /// <summary>O aplicativo em execução é o PDV (CFWin).</summary>
+        public static void DefinirNomesModuloPDV()
+        {
+            NomeModuloDefinido = "CFWin";
+        }
+
+        /// <summary>O aplicativo em execução é o PDA (PDADesktop).</summary>
+        public static void DefinirNomesModuloPDA()
+        {
+            NomeModuloDefinido = "PDADesktop";
+        }
     }
 }

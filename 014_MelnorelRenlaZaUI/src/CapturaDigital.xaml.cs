@@ -87,6 +87,17 @@ namespace Melnorel.RenlaZa.UI
             
         }
         private ServiceController sc;
+
+        private void Window_Activated(object sender, EventArgs e)
+        {
+            // Counterpart of Window_Deactivated: the reader is started while the window has focus.
+            if (Leitor != null)
+            {
+                int retorno = Leitor.Inicializa();
+                lblMensagem.Content = retorno < 0 ? "Falha ao iniciar o leitor biométrico (" + retorno + ")" : "Posicione o dedo no leitor";
+            }
+        }
+
         private void Window_Deactivated(object sender, EventArgs e)
         {
             if( Leitor != null)

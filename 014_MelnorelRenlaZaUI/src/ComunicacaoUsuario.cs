@@ -2200,7 +2200,8 @@ namespace Melnorel.RenlaZa.UI
 
         /// <summary>
         /// Countdown box for the seasonal time-change block. It has no lock handling and no
-        /// progress hiding, and the dialog result maps to ReceberDados or VoltarPasso with no data.
+        /// progress hiding, and the dialog result maps to Confirmar (the value 0 the ECF caller
+        /// checks) or VoltarPasso with no data.
         /// </summary>
         public RetornoComunicacaoUsuario ApresentarMensagemBloqueioHorarioVerao(int minutosEsperaNecessarios)
         {
@@ -2212,7 +2213,7 @@ namespace Melnorel.RenlaZa.UI
             bool retornaResultado = telaMensagem.ShowDialog().GetValueOrDefault();
 
             if (retornaResultado)
-                return new RetornoComunicacaoUsuario(TiposRetornoComunicacaoUsuario.ReceberDados, null);
+                return new RetornoComunicacaoUsuario(TiposRetornoComunicacaoUsuario.Confirmar, null);
 
             return new RetornoComunicacaoUsuario(TiposRetornoComunicacaoUsuario.VoltarPasso, null);
         }

@@ -59,7 +59,7 @@ namespace Melnorel.RenlaZa.UI
             Fiscal.GravarArquivoCriptografadoPAF(string.Join("\n", partesDados));
 
             //fabricante
-            File.WriteAllText(Path.Combine(Util.PastaExecutavel, Fiscal.NomeArquivoCriptografadoConfiguracaoFabricanteECFPAF), Criptografia.Criptografar_e_Confirmar(Constantes.ChaveCriptografiaDados, telaConfiguracaoECF.Fabricante));
+            File.WriteAllText(Path.Combine(Util.PastaExecutavel, Fiscal.NomeArquivoCriptografadoConfiguracaoFabricanteECFPAF), Sistema.Criptografia.Criptografar_e_Confirmar(Constantes.ChaveCriptografiaDados, telaConfiguracaoECF.Fabricante));
 
             #endregion
 

@@ -238,7 +238,7 @@ namespace Melnorel.RenlaZa.UI
                 AbastecimentoPendente abastecimentoPendente = new AbastecimentoPendente();
                 // The Id is drawn from the named sequence only after the cashier confirms;
                 // declining draws none.
-                abastecimentoPendente.Id = Business.DAO.ObterProximoIdTabela(Business.Sistema.Sessao, "GEN_ABASTECIMENTO_PENDENTE_ID");
+                abastecimentoPendente.Id = Business.DAO.ObterProximoIdTabela(Business.Sistema.Sessao, "GEN_ABASTECIMENTO_PENDENTE_ID", 1);
                 abastecimentoPendente.Bico = this.bicoSelecionado;
 
                 // Mirrors the selection handler: the record carries the fuel when the tank has

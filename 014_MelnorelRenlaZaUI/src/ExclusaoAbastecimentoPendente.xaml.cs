@@ -100,7 +100,7 @@ namespace Melnorel.RenlaZa.UI
 
             if (filtrarBicoSelecionado)
             {
-                listaAbastecimentoPendente = Abastecimento.RecuperarListaAbastecimentosPendentes(true, bicoSelecionado.Id);
+                listaAbastecimentoPendente = Abastecimento.RecuperarListaAbastecimentosPendentes(true, bicoSelecionado.Id, 0, false, false);
 
                 // With nothing pending, the operator is warned and sent back to the nozzle field;
                 // the previous selection is left as it was.
@@ -111,7 +111,7 @@ namespace Melnorel.RenlaZa.UI
                     return;
                 }
 
-                abastecimentosPendentesSelecionados = telaListagemAbastecimento.Selecionar(listaAbastecimentoPendente, bicoSelecionado.Id, 0);
+                abastecimentosPendentesSelecionados = telaListagemAbastecimento.Selecionar(listaAbastecimentoPendente, bicoSelecionado.Id, 0, null, null, TiposSelecaoAbastecimento.Exclusao);
             }
             else
             {
@@ -124,7 +124,7 @@ namespace Melnorel.RenlaZa.UI
                     return;
                 }
 
-                abastecimentosPendentesSelecionados = telaListagemAbastecimento.Selecionar(listaAbastecimentoPendente, 0, 0);
+                abastecimentosPendentesSelecionados = telaListagemAbastecimento.Selecionar(listaAbastecimentoPendente, 0, 0, null, null, TiposSelecaoAbastecimento.Exclusao);
             }
 
             // A non-empty choice goes to confirmation. The total is the sum of ValorTotal in the

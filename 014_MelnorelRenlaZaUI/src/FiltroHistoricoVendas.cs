@@ -218,7 +218,7 @@ namespace Melnorel.RenlaZa.UI
                 string textoResultado = termoPesquisado.IsNullOrTrimEmpty() ? string.Empty : "Clientes encontrados (pesquisa pelo termo '" + termoPesquisado + "')";
 
                 RetornoComunicacaoUsuario Retorno = CacheDados.ComunicacaoUsuario.ApresentarGridPesquisa("Clientes", Colunas, clientes, textoResultado, 1, false, null, true, "dataGridRowStyleClientes");
-                if (Retorno.Resultado != BotaoRetorno.OK)
+                if (Retorno.Resultado != Data.Interfaces.TiposRetornoComunicacaoUsuario.ReceberDados)
                     return;
 
                 // The grid row is reloaded by Id, so the field receives the object returned by

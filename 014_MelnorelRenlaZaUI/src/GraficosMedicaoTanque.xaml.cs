@@ -239,7 +239,7 @@ namespace Melnorel.RenlaZa.UI
             RetornoComunicacaoUsuario ret = CacheDados.ComunicacaoUsuario.ApresentarListaOpcoes("Medição de Tanques", itensMenu, true, false);
             // Any result other than OK, such as closing the menu, returns null and the caller
             // stops.
-            if (ret.Resultado != RetornosComunicacaoUsuario.OK) return null;
+            if (ret.Resultado != Data.Interfaces.TiposRetornoComunicacaoUsuario.ReceberDados) return null;
 
             int itemSelecionado = (ret.Conteudo as ItemListaOpcoes).Id;
 

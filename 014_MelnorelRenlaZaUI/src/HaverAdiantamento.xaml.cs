@@ -288,12 +288,12 @@ namespace Melnorel.RenlaZa.UI
 				
 				var retorno = CacheDados.ComunicacaoUsuario.ApresentarGridPesquisa("Clientes", colunas,
 
-					listaClientes, titulo, TiposPesquisa.Selecao, false, null, true, "dataGridRowStyleClientes");
+					listaClientes, titulo, 1, false, null, true, "dataGridRowStyleClientes");
 
 				// Any result other than confirmation leaves the field without a selection. On
 				// confirmation, the chosen row is read as Data.Pessoa and the full customer is
 				// reloaded by its Id.
-				if (retorno.Resultado != ResultadosComunicacaoUsuario.Confirmacao)
+				if (retorno.Resultado != Data.Interfaces.TiposRetornoComunicacaoUsuario.ReceberDados)
 					return;
 
 				pesquisaEventArgs.ObjetoSelecionado = Business.Cliente.RecuperarPorId((retorno.Conteudo as Data.Pessoa).Id, true);
@@ -363,7 +363,7 @@ namespace Melnorel.RenlaZa.UI
 							CacheDados.ComunicacaoUsuario.SolicitarDadosCheques(
 								Data.Enum.TiposPagamentoCheque.PosDatado, cheques, Util.ToDouble(telaHaverAdiantamento.TextBoxValor.Text), null);
 
-						if (retorno.Resultado != ResultadosComunicacaoUsuario.Confirmacao)
+						if (retorno.Resultado != Data.Interfaces.TiposRetornoComunicacaoUsuario.ReceberDados)
 							return;
 
 						var chequesGerados = (List<Cheque>)retorno.Conteudo;
@@ -647,7 +647,7 @@ namespace Melnorel.RenlaZa.UI
 				{
 					var autorizacao = Business.Cliente.VerificarAutorizacaoUtilizacaoCredito(TiposCredito.Cliente, idUltimaVendaImediata,
 						Util.ToDouble(telaHaverAdiantamento.TextBoxValor.Text),
-						null, HaverAdiantamentoCriado, null);
+						null, HaverAdiantamentoCriado, null, null);
 
 					if (!autorizacao)
 					{

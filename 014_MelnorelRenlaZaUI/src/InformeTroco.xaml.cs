@@ -102,7 +102,7 @@ namespace Melnorel.RenlaZa.UI
             desconsiderarTeclaPressionada = true;
 
             bool tratarTecla = false;
-            if (telaInformeTroco.TratarTeclaPressionada(e, e.KeyboardDevice.ActiveSource, out tratarTecla))
+            if (telaInformeTroco.TratarTeclaPressionada(e, e.KeyboardDevice.ActiveSource, ref tratarTecla))
             {
                 // Handled is changed only when the screen reports the key as recognised, and then
                 // takes the screen's own decision.

@@ -577,7 +577,7 @@ using PreConta = Melnorel.RenlaZa.Data.PreConta;
 
                 // The NFC-e series control is checked only on stations allowed to issue NFC-e.
                 if (Fiscal.VerificarPermissaoGeracaoDocumentoFiscal(TiposDocumentoFiscal.NFCe))
-                    NFCe.VerificarControleSeriesNFCe();
+                    Business.NFCe.VerificarControleSeriesNFCe();
 
 			        // Na hora do login, sempre recarrega a memória de perfis, evitando ir ao banco de dados.
 			        // Durante o uso do aplicativo, os perfis podem ser alterados (ex: mudança de preço, por isso a necessidade de recarregar
@@ -591,13 +591,13 @@ using PreConta = Melnorel.RenlaZa.Data.PreConta;
                     Business.Combustivel.RegistrarNumeroCasasDecimaisCombustivelAdmRestrita();
 
                     // Valida se a rejeição de documento fiscal está ativa. Somente nesse caso processa a consulta e atualiza o cache.
-                    CacheDados.ObrigarNFeClientePJ = DocumentoFiscal.verificarAtivacaoProibicaoNFCECNPJ();
+                    CacheDados.ObrigarNFeClientePJ = Business.DocumentoFiscal.verificarAtivacaoProibicaoNFCECNPJ();
 
                     // Valida se a rejeição de documento fiscal está ativa. Somente nesse caso processa a consulta e atualiza o cache.
-                    CacheDados.BloquearNFeAcobertamento = DocumentoFiscal.verificarAtivacaoBloqueioNFAcobertamento();
+                    CacheDados.BloquearNFeAcobertamento = Business.DocumentoFiscal.verificarAtivacaoBloqueioNFAcobertamento();
 
                     // Obrigar o destaque do CBS/IBS na NFC-e
-                    if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.DESTACA_CBSIBS_NFCE) == "n" && DocumentoFiscal.verificaAtivacaoObrigacaoDestaqueCBSIBSNFCe())
+                    if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.DESTACA_CBSIBS_NFCE) == "n" && Business.DocumentoFiscal.verificaAtivacaoObrigacaoDestaqueCBSIBSNFCe())
                     {
                         // Writes "S" for this terminal only when the profile currently reads "n"
                         // and the CBS/IBS highlight is mandatory, so an existing setting of "S" is

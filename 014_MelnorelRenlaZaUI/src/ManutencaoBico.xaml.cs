@@ -296,11 +296,11 @@ namespace Melnorel.RenlaZa.UI
             List<ColunaResultadoPesquisa> colunas = new List<ColunaResultadoPesquisa>();
 
             colunas.Clear();
-            colunas.Add(new ColunaResultadoPesquisa("BicoFormatado", "Bico", 50, TiposCampoPesquisa.DropDownList, colunaSelecionada: true, alinhamento: System.Windows.HorizontalAlignment.Left));
-            colunas.Add(new ColunaResultadoPesquisa("Tanque.Combustivel.Descricao", "Combustível", 300, TiposCampoPesquisa.DropDownList, colunaSelecionada: true, alinhamento: System.Windows.HorizontalAlignment.Left));
+            colunas.Add(new ColunaResultadoPesquisa("BicoFormatado", "Bico", 50, TiposCampoPesquisa.DropDownList, alinhamento: System.Windows.HorizontalAlignment.Left));
+            colunas.Add(new ColunaResultadoPesquisa("Tanque.Combustivel.Descricao", "Combustível", 300, TiposCampoPesquisa.DropDownList, alinhamento: System.Windows.HorizontalAlignment.Left));
             // The list shows each nozzle's formatted code and the fuel description reached through
             // its tank.
-            Pesquisa pesquisar = new Pesquisa("Bicos", colunas, bicos, colunaFiltroId: 1);
+            Pesquisa pesquisar = new Pesquisa("Bicos", colunas, bicos, null, 1);
             // Executar exibição resultado pesquisa baseado nas colunas e no primeiro filtro.
             if (pesquisar.Executar(String.Empty))
             {

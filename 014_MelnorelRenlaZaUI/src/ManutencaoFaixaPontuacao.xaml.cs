@@ -120,7 +120,7 @@ namespace Melnorel.RenlaZa.UI
 
                 // Any answer other than Sim leaves the event args untouched, so no fuel gets
                 // selected.
-                if (retorno.Resultado != TiposRetornoMensagem.Sim)
+                if (retorno.Resultado != Data.Interfaces.TiposRetornoComunicacaoUsuario.ReceberDados)
                     return;
 
                 // The chosen row is reloaded by its Id through the same lookup used for typed

@@ -37,6 +37,7 @@ using Melnorel.RenlaZa.Business.PostosHub;
 using DocumentoFiscal = Melnorel.RenlaZa.Data.DocumentoFiscal;
 using PreConta = Melnorel.RenlaZa.Data.PreConta;
 using Usuario = Melnorel.RenlaZa.Data.Usuario;
+using QRBeltaro_Json_Classes = Melnorel.RenlaZa.Data.QRBeltaro_Json_Classes;
 
 namespace Melnorel.RenlaZa.UI
 {
@@ -1328,7 +1329,7 @@ namespace Melnorel.RenlaZa.UI
 
 			// A null user means the password release was cancelled or failed. Otherwise that
 			// user's id is recorded in the audit trail before the manual-sale screen opens.
-			Usuario usuario = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Registro de Nota Fiscal emitida manualmente");
+			Usuario usuario = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Registro de Nota Fiscal emitida manualmente", PapeisUsuario.Operador);
 			
 			if (usuario == null)
 			{
@@ -1683,8 +1684,8 @@ namespace Melnorel.RenlaZa.UI
 				opcoes.Add(new ItemListaOpcoes((int)tipo, Util.GetDescription(tipo), tipo == OpcoesExportacao.ExportacaoCompleta));
 			}
 
-			RetornoComunicacaoUsuario retornoFormaExportacao = CacheDados.ComunicacaoUsuario.ApresentarListaOpcoes("Exportação", opcoes, true);
-			if(retornoFormaExportacao.Resultado == TiposRetornoComunicacaoUsuario.Sucesso)
+			RetornoComunicacaoUsuario retornoFormaExportacao = CacheDados.ComunicacaoUsuario.ApresentarListaOpcoes("Exportação", opcoes, true, false);
+			if(retornoFormaExportacao.Resultado == TiposRetornoComunicacaoUsuario.ReceberDados)
 			{
 				if (!Directory.Exists(Path.Combine(Util.PastaConfig, "Exportacao")))
 					Directory.CreateDirectory(Path.Combine(Util.PastaConfig, "Exportacao"));
@@ -1715,8 +1716,8 @@ namespace Melnorel.RenlaZa.UI
 			// values are overwritten.
 			List<ItemListaOpcoes> opcoes = new List<ItemListaOpcoes>() { new ItemListaOpcoes(1, "Importar do retaguarda"), new ItemListaOpcoes(2, "Importar do computador local") };
 
-			RetornoComunicacaoUsuario retornoFormaExportacao = CacheDados.ComunicacaoUsuario.ApresentarListaOpcoes("Importação", opcoes, true);
-			if (retornoFormaExportacao.Resultado == TiposRetornoComunicacaoUsuario.Sucesso)
+			RetornoComunicacaoUsuario retornoFormaExportacao = CacheDados.ComunicacaoUsuario.ApresentarListaOpcoes("Importação", opcoes, true, false);
+			if (retornoFormaExportacao.Resultado == TiposRetornoComunicacaoUsuario.ReceberDados)
 			{
 				if ((retornoFormaExportacao.Conteudo as ItemListaOpcoes).Id == 1)
 				{
@@ -1753,7 +1754,7 @@ namespace Melnorel.RenlaZa.UI
 		private void buttonAtualizarSAT_Click(object sender, RoutedEventArgs e)
 		{
 			// Runs the SAT update routine, then restores the theme.
-			ComunicacaoSAT.TratarAtualizacaoSATSEFAZ();
+			ComunicacaoSAT.TratarAtualizacaoSATSEFAZ(true);
 			Util.CarregarTemaAntigo();
 		}
 

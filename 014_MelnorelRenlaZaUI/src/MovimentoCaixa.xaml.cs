@@ -185,7 +185,7 @@ namespace Melnorel.RenlaZa.UI {
 		/// GerarResultadoOperacionalFormatado.
 		/// </summary>
 		private void CampoPesquisaReceita_eventoPesquisaAcionada(PesquisaEventArgs pesquisaEventArgs) {
-			List<TipoReceita> tiposReceita = Business.Caixa.RecuperarListaTiposReceita("Descricao", true);
+			List<TipoReceita> tiposReceita = Business.Caixa.RecuperarListaTiposReceita("Descricao", true, SubtipoReceita.RECEITAOUTRAS);
 
 			if (tiposReceita.IsNullOrEmpty()) {
 				CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não existem tipos de receita cadastrados que permitem lançamento no Caixa.\r\nVerifique o campo 'Permitir lançamento desta receita no caixa' do cadastro de Tipos de Receita no " + Util.RetaguardaNome + ".");

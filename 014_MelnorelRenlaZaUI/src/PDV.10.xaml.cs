@@ -258,7 +258,7 @@ namespace Melnorel.RenlaZa.UI
                                         {
                                             haPagtoTEF = true;
 
-                                            HistoricoLogMethods.GerarLog(TiposLog.TEFDiscado, "Comparando NSU da transação cancelada => NSU Canc: " + (resultado.NSUTransacaoCancelada ?? "NULL") +
+                                            Util.GerarLog(TiposLog.TEFDiscado, "Comparando NSU da transação cancelada => NSU Canc: " + (resultado.NSUTransacaoCancelada ?? "NULL") +
                                                 " / NSU Pgto: " + (item.DetalhePgtoCartao.NSUHost ?? "NULL"));
 
                                             bool nsuEncontrado = false;
@@ -315,7 +315,7 @@ namespace Melnorel.RenlaZa.UI
 
                 if (idOpcaoSelecionada == 1)
                 {
-                    var resultado = TEF.RealizarTransacaoSeicon(TiposTransacaoSeicon.ConsultaSaldo);
+                    var resultado = TEF.RealizarTransacaoSeicon(TiposTransacaoSeicon.ConsultaSaldo, 0, 0, null);
 
                     // Nothing is shown when the query returns null or is not approved.
                     if (resultado != null && resultado.TransacaoAprovada)
@@ -365,7 +365,7 @@ namespace Melnorel.RenlaZa.UI
 
             if (autorizacaoAfericao)
             {
-                usuarioAutorizacao = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Aferição");
+                usuarioAutorizacao = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Aferição", PapeisUsuario.Operador);
 
                 // A null user means the password step gave no authorization, so calibration does
                 // not start.
@@ -406,7 +406,7 @@ namespace Melnorel.RenlaZa.UI
             bool configPermitirSemCartao, configPermitirSemVeiculo, configPermitirSemConveniado;
 
             bool clienteValido = Business.Cliente.ValidarSelecaoClienteConveniadoVeiculo(cliente, null, null, TiposEntidadePesquisada.Cliente, false,
-                out configPermitirSemCartao, out configPermitirSemVeiculo, out configPermitirSemConveniado);
+                out configPermitirSemCartao, out configPermitirSemVeiculo, out configPermitirSemConveniado, FinalidadesValidacaoCliente.PDV);
 
             // An unconfigured listed option or a failed validation ends the method without a
             // message, before the null check below.

@@ -434,7 +434,7 @@ namespace Melnorel.RenlaZa.UI
                             if (continuarBaixa && Business.PDV.VendaAtual.ObterPessoaVenda == null)
                             {
                                 Data.Pessoa pessoaEncontrada = DAO.RecuperarUnico<Data.Pessoa>(abastecimentoSelecionado.ClienteConveniado.Id);
-                                Cliente clienteEncontrado = pessoaEncontrada is Data.Conveniado ? (pessoaEncontrada as Data.Conveniado).Conveniador : (pessoaEncontrada as Cliente);
+                                Cliente clienteEncontrado = pessoaEncontrada is Data.Conveniado ? (pessoaEncontrada as Data.Conveniado).Conveniador as Cliente : (pessoaEncontrada as Cliente);
                                 Data.Conveniado conveniadoEncontrado = pessoaEncontrada is Data.Conveniado ? (pessoaEncontrada as Data.Conveniado) : null;
 
                                 if (clienteEncontrado != null && clienteEncontrado.Id > 0)

@@ -443,7 +443,7 @@ namespace Melnorel.RenlaZa.UI
                 List<string> camposPesquisa = new List<string>() {"Nome Produto (Preço à vista)",
                                                                             "Descrição abreviada",
                                                                             "Serviços"};
-                if (Business.Bico.ObterQuantidadeBicos(apenasJanelaPrincipal:true) > 0)
+                if (Business.Bico.ObterQuantidadeBicos(true) > 0)
                     camposPesquisa.Add("Bicos / Preços Combustíveis");
 
 
@@ -543,7 +543,7 @@ namespace Melnorel.RenlaZa.UI
                     {
                         AguardarProgresso.Exibir(this, "Pesquisando bicos");
                         // Only active nozzles shown in the main window are listed.
-                        List<Data.Bico> listaBicos = Business.Bico.RecuperarTodos(incluirBicoInativo: false, apenasBicosJanelaPrincipal: true);
+                        List<Data.Bico> listaBicos = Business.Bico.RecuperarTodos(false, true);
 
                         foreach (Data.Bico bicoListagem in listaBicos)
                         {
@@ -650,7 +650,7 @@ namespace Melnorel.RenlaZa.UI
                 // obterDataHoraServidorPFWin. A missing start date becomes DateTime.MinValue and
                 // never blocks the combo. A missing end date also becomes MinValue, which is
                 // earlier than now, so the combo is reported as not located.
-                DateTime agora = this.obterDataHoraServidorPFWin();
+                DateTime agora = obterDataHoraServidorPFWin();
                 if (combo.DataInicioPromocao.GetValueOrDefault() > agora ||
                     combo.DataFinalPromocao.GetValueOrDefault() < agora)
                 {

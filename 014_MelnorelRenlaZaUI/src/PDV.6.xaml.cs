@@ -232,7 +232,7 @@ namespace Melnorel.RenlaZa.UI
 								// When integrated fuellings were paid, the subtotal discount is
 								// dropped and the screen returns to the sale instead of the
 								// payment screen.
-								Business.Venda.CancelarDescontoSubtotal(suprimirComandoAtualizarProdutosServicosGridForcaBruta: false);
+								Business.Venda.CancelarDescontoSubtotal(false);
 
 								this.TelaPDV.ApresentarTelaVenda();
 								this.TelaPDV.ModoAguardandoItemVenda(true);
@@ -284,7 +284,7 @@ namespace Melnorel.RenlaZa.UI
 							// ask first, are undone, and end in idle.
 							if (Business.PDV.VendaAtual.Iniciada)
 							{
-								Business.Venda.CancelarDescontoSubtotal(suprimirComandoAtualizarProdutosServicosGridForcaBruta: false);
+								Business.Venda.CancelarDescontoSubtotal(false);
 
 								this.TelaPDV.ApresentarTelaVenda();
 								this.TelaPDV.ModoAguardandoItemVenda(true);
@@ -410,7 +410,7 @@ namespace Melnorel.RenlaZa.UI
 				case Menus.PagamentoRapidoTEF:
 					// The plain quick card payment passes no terminal manager. The QR and toll-tag
 					// variants pass a specific manager held in CacheDados.
-					RealizarPagamentoRapidoTEF();
+					RealizarPagamentoRapidoTEF(null);
 					break;
 
 				case Menus.PagamentoRapidoPOS:
@@ -550,7 +550,7 @@ namespace Melnorel.RenlaZa.UI
 							// attendant who opened the sale is reused. When the profile is off, or
 							// no attendant is found, the employee is asked for.
 							if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.ExigirIdentificacaoConsumoPropioAfericao) == "s")
-								funcionario = Business.Venda.ObterAtendenteResponsavelAberturaVenda(Business.PDV.VendaAtual);
+								funcionario = Business.Venda.ObterAtendenteResponsavelAberturaVenda(Business.PDV.VendaAtual, false);
 
 							if (funcionario == null)
 							{
@@ -787,7 +787,7 @@ namespace Melnorel.RenlaZa.UI
 					consultarPedidosDeliveryPendentes();
 					break;
 				case Menus.FormasPagamentosQrBeltaro:
-					Business.QrBeltaro.ImprimirQRCodeBeltaro(Business.QrBeltaro.QRCodePagamentoEmExecucao);
+					Business.QrBeltaro.ImprimirQRCodeBeltaro(Business.QrBeltaro.QRCodePagamentoEmExecucao, new List<string>());
 					break;
 				case Menus.AberturaCancelas:
 					Business.VendaAuto.AberturaCancelas();

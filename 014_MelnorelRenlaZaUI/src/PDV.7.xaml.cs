@@ -47,10 +47,10 @@ namespace Melnorel.RenlaZa.UI
             IList<ColunaResultadoPesquisa> columns = new List<ColunaResultadoPesquisa>() 
             {
                 new ColunaResultadoPesquisa("Id", "Código", 60, TiposCampoPesquisa.Numerico, null, true, true, System.Windows.HorizontalAlignment.Right),
-                new ColunaResultadoPesquisa("Descricao", "Descrição Combo", 200, TiposCampoPesquisa.Texto, null, true, resizable:true),
-                new ColunaResultadoPesquisa("DataInicioPromocao", "Data Início", 100, TiposCampoPesquisa.DataHora, null, resizable:true),
-                new ColunaResultadoPesquisa("DataFinalPromocao", "Data Fim", 100, TiposCampoPesquisa.DataHora, null, resizable:true),
-                new ColunaResultadoPesquisa("ValorTotalComboCustomizado", "Preço", 60, TiposCampoPesquisa.Moeda, null, resizable:true),
+                new ColunaResultadoPesquisa("Descricao", "Descrição Combo", 200, TiposCampoPesquisa.Texto, null, true),
+                new ColunaResultadoPesquisa("DataInicioPromocao", "Data Início", 100, TiposCampoPesquisa.DataHora, null),
+                new ColunaResultadoPesquisa("DataFinalPromocao", "Data Fim", 100, TiposCampoPesquisa.DataHora, null),
+                new ColunaResultadoPesquisa("ValorTotalComboCustomizado", "Preço", 60, TiposCampoPesquisa.Moeda, null),
             };
 
             // Loaded once before the loop, so reopening the dialog shows the same list without
@@ -65,7 +65,7 @@ namespace Melnorel.RenlaZa.UI
                 // Reset on every pass so that a plain cancel ends the loop; only the
                 // other-criterion button sets it again.
                 abrirPesquisaClientesPorOutroCriterio = false;
-                Pesquisa pesquisa = new Pesquisa(title: title, colunmsResultado: columns, list: list);
+                Pesquisa pesquisa = new Pesquisa(title, columns, list);
                 pesquisa.PermitirLarguraMaximaTela = true;
                 // A true result means an item was chosen, and the cast assumes every list entry is
                 // a Data.ComboMix.
@@ -140,7 +140,7 @@ namespace Melnorel.RenlaZa.UI
                         // Passing true also redraws the subtotal panel with the sale's
                         // ValorDescontoSubtotal.
                         AjustarValoresItensCarrinho(true);
-                        AtualizarItensVenda();
+                        TelaPDV.AtualizarPainelItensVendidos();
                     }
                     else
                     {
@@ -155,7 +155,7 @@ namespace Melnorel.RenlaZa.UI
                 Util.GerarLog(TiposLog.Info, string.Format("{0} - {1}", msgShow, ex));
 
                 
-                if (existiaBloqueioVendaDescontoOferecido) AtualizarItensVenda();
+                if (existiaBloqueioVendaDescontoOferecido) TelaPDV.AtualizarPainelItensVendidos();
                 
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(msgShow, StyleMessageBox.Advertencia);
             }
@@ -182,7 +182,7 @@ namespace Melnorel.RenlaZa.UI
                 // any result is shown.
                 AguardarProgresso.Exibir(this, "Atualizando preços nas bombas");
 
-                resultado = Abastecimento.AlterarPrecosNasBombas();
+                resultado = Abastecimento.AlterarPrecosNasBombas(true, false);
 
                 AguardarProgresso.Ocultar();
 
@@ -375,14 +375,14 @@ namespace Melnorel.RenlaZa.UI
                 // Net line value = gross − ValorDescontoAcrescimo, truncated, and it is written to
                 // both the sale item and the grid line. For example, a gross of 100.00 with 10.00
                 // gives 90.00, and a negative value raises the total instead.
-                double novoPreco = (item.ValorTotalBruto - item.ItemVenda.ValorDescontoAcrescimo).TruncarValor();
+                double novoPreco = Util.TruncarValor(item.ValorTotalBruto - item.ItemVenda.ValorDescontoAcrescimo, 2);
                 item.ItemVenda.ValorTotal = novoPreco;
                 item.ValorTotalLiquido = novoPreco;
             }
 
             // Only active items count toward the total. For example, active lines of 90.00 and
             // 30.00 plus a cancelled line of 20.00 give 120.00.
-            novoValor = Business.PDV.ListaItensGrid.Where(x => x.ItemVenda.Situacao == SituacoesItemVenda.Ativado).Sum(x => x.ValorTotalLiquido).TruncarValor();
+            novoValor = Util.TruncarValor(Business.PDV.ListaItensGrid.Where(x => x.ItemVenda.Situacao == SituacoesItemVenda.Ativado).Sum(x => x.ValorTotalLiquido), 2);
             
             // The grid list is assigned back before Atualizar, so the panel redraws from the
             // recomputed lines.
@@ -563,7 +563,7 @@ namespace Melnorel.RenlaZa.UI
           // The panel switches to preferred-customer mode only when a special-price customer was
           // identified, then shows the new data and refreshes the sold items.
           this.TelaPDV.PainelClienteConveniadoVeiculo.ModoSelecaoClientePreferencial(dadosIdentificacaoClienteConveniadoVeiculo.ClientePrecoEspecial!= null);
-          this.TelaPDV.PainelClienteConveniadoVeiculo.Atribuir(dadosIdentificacaoClienteConveniadoVeiculo.Cliente, dadosIdentificacaoClienteConveniadoVeiculo.Conveniado, dadosIdentificacaoClienteConveniadoVeiculo.Veiculo, dadosIdentificacaoClienteConveniadoVeiculo.Motorista, false, dadosIdentificacaoClienteConveniadoVeiculo.KM);
+          this.TelaPDV.PainelClienteConveniadoVeiculo.Atribuir(dadosIdentificacaoClienteConveniadoVeiculo.Cliente, dadosIdentificacaoClienteConveniadoVeiculo.Conveniado, dadosIdentificacaoClienteConveniadoVeiculo.Veiculo, dadosIdentificacaoClienteConveniadoVeiculo.Motorista, false, dadosIdentificacaoClienteConveniadoVeiculo.KM, false, 0);
           this.TelaPDV.AtualizarPainelItensVendidos();
         }
         else

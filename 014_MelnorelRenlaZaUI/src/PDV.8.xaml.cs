@@ -397,7 +397,7 @@ namespace Melnorel.RenlaZa.UI
                         // top-up exists, the question is asked again even when
                         // SolicitarRecargaCelular returned null.
                         selecionarMesmaModalidade = ModalidadesRecargaCelular.Online;
-                        realizouNovaPesquisa = CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Recarga de Celular", "Deseja efetuar mais alguma recarga online nesta mesma operação?");
+                        realizouNovaPesquisa = CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Recarga de Celular", "Deseja efetuar mais alguma recarga online nesta mesma operação?", TiposMensagem.Pergunta, true);
                     }
                 } while (realizouNovaPesquisa);
 

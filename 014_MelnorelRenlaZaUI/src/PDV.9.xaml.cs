@@ -355,7 +355,7 @@ namespace Melnorel.RenlaZa.UI
                 mensagem += "\r\n\r\nDeseja ver os detalhes da consulta?";
                 // The details window opens only if the operator answers yes. The message type set
                 // above decides how the question is shown.
-                if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Consulta de CPF/CNPJ", mensagem, tipoMensagem)) return;
+                if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Consulta de CPF/CNPJ", mensagem, tipoMensagem, true)) return;
 
                 DetalhesConsultaCheque consulta = new DetalhesConsultaCheque(resultadoConsultaCPFCNPJ, null, cgc);
                 consulta.Owner = UIFunctions.ObterJanelaAtiva();

@@ -427,7 +427,7 @@ namespace Melnorel.RenlaZa.UI
                                 ficha.PreConta.CPF_CNPJ_Consumidor != Business.PDV.VendaAtual.CPF_CNPJ_Consumidor)
                             {
                                 TelaPDV.AtribuirCPFCNPJNaoCadastrado(ficha.PreConta.CPF_CNPJ_Consumidor, string.Empty, false);
-                                Business.PDV.AtribuirIdentificacaoConsumidorCupom(ficha.PreConta.CPF_CNPJ_Consumidor);
+                                Business.PDV.AtribuirIdentificacaoConsumidorCupom(ficha.PreConta.CPF_CNPJ_Consumidor, string.Empty, null);
                             }
                         }
 
@@ -516,14 +516,14 @@ namespace Melnorel.RenlaZa.UI
             // A person found by CPF/CNPJ can be used with full registration benefits or only as
             // the document identification. Answering No returns true without running any
             // validation.
-            if (pessoaLocalizada != null && pessoaLocalizada.ModoIdentificacaoPessoa == ModoIdentificacaoPessoa.ConsumidorIdentificadoByCPF_CNPJ)
+            if (pessoaLocalizada != null && pessoaLocalizada.ModoIdentificacaoPessoa == ModosIdentificacaoPessoa.CPF_CNPJ)
             {
                 // The message names the document as "CNPJ" when the number is a valid CNPJ,
                 // otherwise as "CPF".
                 string msgSelecaoPessoa = string.Format("{0} - {1}\r\n\r\nO {2} informado pertence a um cliente cadastrado. Deseja utilizar os recursos do cadastro do cliente nesta venda (preços especiais, limite de nota a prazo, limite de cheques, etc.) ?\r\n\r\nEm caso negativo, o {2} informado será utilizado apenas para identificação no documento fiscal.", pessoaLocalizada.Codigo, pessoaLocalizada.Nome, Util.CNPJValido(pessoaLocalizada.NumeroCPFCNPJ) ? "CNPJ" : "CPF");
                 if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao(msgSelecaoPessoa, TiposMensagem.Advertencia, true))
                 {
-                    Business.PDV.AtribuirIdentificacaoConsumidorCupom(pessoaLocalizada.NumeroCPFCNPJ, pessoaLocalizada.Nome);
+                    Business.PDV.AtribuirIdentificacaoConsumidorCupom(pessoaLocalizada.NumeroCPFCNPJ, pessoaLocalizada.Nome, null);
                     TelaPDV.AtribuirCPFCNPJNaoCadastrado(pessoaLocalizada.NumeroCPFCNPJ, pessoaLocalizada.Nome);
                     proximoPassoAposClienteConveniado();
                     return true;
@@ -659,7 +659,7 @@ namespace Melnorel.RenlaZa.UI
         {
             if (cliente == null)
             {
-                Business.PDV.AtribuirIdentificacaoConsumidorCupom(string.Empty, string.Empty);
+                Business.PDV.AtribuirIdentificacaoConsumidorCupom(string.Empty, string.Empty, null);
             }
             else
             {

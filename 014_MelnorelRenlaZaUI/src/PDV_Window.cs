@@ -197,7 +197,7 @@ namespace Melnorel.RenlaZa.UI
                 double encerranteFinal = Math.Round(encerranteInicial + TelaPDV.PainelVenda.Quantidade, 3);
                 abastecimentoAutomacao = Business.Abastecimento.CriarAbastecimentoAutomacao(bico, bico.Tanque.Combustivel,
                     TelaPDV.PainelVenda.Quantidade, TelaPDV.PainelVenda.PrecoUnitarioOriginal, valorItemOriginal,
-                    encerranteInicial, encerranteFinal, true, FinalidadesAbastecimento.FechamentoTurno);
+                    encerranteInicial, encerranteFinal, true, FinalidadesAbastecimento.FechamentoTurno, true);
             }
 
             // In calibration mode the item records the original price only, so any typed price
@@ -359,7 +359,7 @@ namespace Melnorel.RenlaZa.UI
                 return;
 
             TelaPDV.PainelItensVendidos.Itens = Business.PDV.ListaAfericaoGrid;
-            TelaPDV.PainelItensVendidos.Atualizar(Business.PDV.AfericaoAtual.ValorTotal, Business.PDV.AfericaoAtual.ValorTotalQuantidade);
+            TelaPDV.PainelItensVendidos.Atualizar(Business.PDV.AfericaoAtual.ValorTotal, Business.PDV.AfericaoAtual.ValorTotalQuantidade, true);
 
             // The fuelling list is refreshed only when pump automation is on and the item came
             // with an automation record.
@@ -583,7 +583,7 @@ namespace Melnorel.RenlaZa.UI
                 TelaPDV.EventoInformarLeituraCartaoMagnetico -= TelaPDV_EventoInformarLeituraCartaoMagnetico;
 
             if (Business.Sistema.UtilizaImpressoraCheques)
-                Business.Cheque.FecharPorta();
+                Business.Cheque.FecharPorta(false);
 
             Business.PDV.Finalizar(finalizarSistema);
 

@@ -69,7 +69,7 @@ namespace Melnorel.RenlaZa.UI
             {
                 // Direct mode labels the row with the database name and any other mode with the
                 // URL. testarConexaoPFWin switches the button to the back-office test.
-                string apelidoAdicionar = conexaoPFWin.ModoComunicacao.Equals(ModoComunicacaoPostoFacil.Direto) ? conexaoPFWin.Banco : conexaoPFWin.Url;
+                string apelidoAdicionar = conexaoPFWin.ModoComunicacao.Equals(ModoComunicacaoPostoFacil.ConexaoDireta) ? conexaoPFWin.Banco : conexaoPFWin.Url;
                 listaTesteConexao.Add(new TesteConexaoBancoDados() { Apelido = apelidoAdicionar });
                 testarConexaoPFWin = true;
                 dadosConexaoPFWin = conexaoPFWin;
@@ -90,7 +90,7 @@ namespace Melnorel.RenlaZa.UI
                 // fails. Finalizar runs only after a successful Inicializar.
                 if (Replicador.Business.Replicador.Inicializar(false, dadosConexaoPFWin, false))
                 {
-                    if (Replicador.Business.Replicador.TestarComunicacaoRetaguarda(true, ref erroConexao))
+                    if (Replicador.Business.Replicador.TestarComunicacaoRetaguarda(true, out erroConexao))
                     {
                         erroConexao = "OK";
                     }

@@ -129,7 +129,7 @@ namespace Melnorel.RenlaZa.UI
             else
             {
                 // Se o usuário confirmar o cancelamento, retorna com DialogResult = false.
-                if (ComunicacaoUsuario.ApresentarMensagemSimNao("Deseja realmente cancelar a operação de troca de formas de pagamento?", TiposMensagem.Pergunta))
+                if (CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Deseja realmente cancelar a operação de troca de formas de pagamento?", TiposMensagem.Pergunta))
                 {
                     // Setting DialogResult closes the modal window. finalizarOperacaoTela is not
                     // called, so the public properties keep their defaults.
@@ -253,7 +253,7 @@ namespace Melnorel.RenlaZa.UI
                         // event, the vehicle's results win over the account holder's, and the
                         // account holder's win over the customer's.
                         validacaoFinalCliente = Business.Cliente.ValidarSelecaoClienteConveniadoVeiculo(
-                               e.Pessoa as Cliente, null, null, TiposEntidadePesquisada.Cliente, exibirSenhaSempre: false,
+                               e.Pessoa as Cliente, null, null, TiposEntidadePesquisada.Cliente, false,
                                out resultadoValidacao, out limiteCreditoZerado, out intervaloEscalaPagamentoCreditoFinalizado,
                                FinalidadesValidacaoCliente.Venda);
 
@@ -278,7 +278,7 @@ namespace Melnorel.RenlaZa.UI
                         // The account holder is validated together with the located customer, cast
                         // with as, so a Pessoa that is not a Cliente is passed as null.
                         validacaoFinalCliente = Business.Cliente.ValidarSelecaoClienteConveniadoVeiculo(
-                                e.Pessoa as Cliente, e.Conveniado, null, TiposEntidadePesquisada.Conveniado, exibirSenhaSempre: false,
+                                e.Pessoa as Cliente, e.Conveniado, null, TiposEntidadePesquisada.Conveniado, false,
                                 out resultadoValidacao, out limiteCreditoZerado,
                                 out intervaloEscalaPagamentoCreditoFinalizado, FinalidadesValidacaoCliente.Venda);
 
@@ -302,7 +302,7 @@ namespace Melnorel.RenlaZa.UI
                         // comparison is an ordinal string comparison, so a plate differing only in
                         // case counts as a new vehicle.
                         validacaoFinalCliente = Business.Cliente.ValidarSelecaoClienteConveniadoVeiculo(
-                                null, null, e.Veiculo, TiposEntidadePesquisada.Veiculo, exibirSenhaSempre: false,
+                                null, null, e.Veiculo, TiposEntidadePesquisada.Veiculo, false,
                                 out resultadoValidacao, out limiteCreditoZerado,
                                 out intervaloEscalaPagamentoCreditoFinalizado, FinalidadesValidacaoCliente.Venda);
 

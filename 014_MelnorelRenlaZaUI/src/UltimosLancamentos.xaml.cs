@@ -129,7 +129,7 @@ namespace Melnorel.RenlaZa.UI
 
             this.telaUltimosLancamentos.AlterarTituloDetalhesLancamento("Detalhes da pré conta selecionada");
 
-            this.telaUltimosLancamentos.PrepararTelaParaConsultaFichas("Pré contas atualmente em aberto:");
+            this.telaUltimosLancamentos.PrepararTelaParaConsultaFichas("Pré contas atualmente em aberto:", false);
         }
 
         public void HabilitarVisualizacaoConsultaPedidosDeliveryPendentes()

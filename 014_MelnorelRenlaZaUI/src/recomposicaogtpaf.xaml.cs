@@ -30,9 +30,9 @@ namespace Melnorel.RenlaZa.UI
                 if (ok)
                 {
                     double novogt = Util.ToDouble(telaRecomposicaoGTPAF.TextboxNovoValorGt.Text);
-                    // ValorAtualGt is passed by ref, so this call can update the current total
+                    // ValorAtualGt is passed as out, so this call sets the current total
                     // held by the inner control.
-                    Business.Fiscal.AtualizarControleTotalizadorGeralECF(false, ref telaRecomposicaoGTPAF.ValorAtualGt, novogt);
+                    Business.Fiscal.AtualizarControleTotalizadorGeralECF(false, out telaRecomposicaoGTPAF.ValorAtualGt, novogt);
 
                     // Setting DialogResult closes the dialog; answering No to the confirmation
                     // leaves it open for correction.

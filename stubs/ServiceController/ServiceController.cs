@@ -7,7 +7,8 @@
  * lines Nome=/caminho/Programa.exe, in the folder named by the RENLAZA_SERVICOS environment
  * variable (default /var/lib/renlaza/servicos). Start runs the program with mono-service, whose
  * lock file Nome.lock in that folder holds the pid; Status is Running while that pid lives; Stop
- * sends SIGTERM (mono-service calls OnStop) and ends the process if it lingers afterwards.
+ * sends SIGTERM (mono-service calls OnStop) and ends the process if it lingers afterwards; while
+ * that stop is under way (file Nome.parando) Status is StopPending, as the service sees it in OnStop.
  * Run as a program it is the command line of that manager, like Windows' sc:
  *   mono ServiceController.exe start|stop|status [Nome]
  */
@@ -60,7 +61,7 @@ public class ServiceController : IDisposable
     }
   }
 
-  public ServiceControllerStatus Status => ObterPid() > 0 ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
+  public ServiceControllerStatus Status => ObterPid() > 0 ? (File.Exists(ArquivoParando) ? ServiceControllerStatus.StopPending : ServiceControllerStatus.Running) : ServiceControllerStatus.Stopped;
 
   public static ServiceController[] GetServices()
   {
@@ -80,6 +81,7 @@ public class ServiceController : IDisposable
     string programa = ServicosInstalados().TryGetValue(nome, out string p) ? p : throw new InvalidOperationException($"O serviço {nome} não está instalado");
     if (Status == ServiceControllerStatus.Running) throw new InvalidOperationException($"O serviço {nome} já está rodando");
     File.Delete(ArquivoLock);
+    File.Delete(ArquivoParando);
     var psi = new ProcessStartInfo("mono-service", $"-l:{ArquivoLock} -d:{Path.GetDirectoryName(programa)} {programa}") { UseShellExecute = false };
     using (var processo = Process.Start(psi)) processo.WaitForExit();
     for (int i = 0; i < 300 && !File.Exists(ArquivoLock); i++) Thread.Sleep(100);
@@ -93,6 +95,7 @@ public class ServiceController : IDisposable
   {
     int pid = ObterPid();
     if (pid == 0) throw new InvalidOperationException($"O serviço {nome} não está rodando");
+    File.WriteAllText(ArquivoParando, pid.ToString());
     kill(pid, 15);
     int esperaAposLock = 20;
     for (int i = 0; i < 600 && ProcessoVivo(pid) && esperaAposLock > 0; i++)
@@ -103,6 +106,7 @@ public class ServiceController : IDisposable
     if (ProcessoVivo(pid)) kill(pid, 9);
     for (int i = 0; i < 50 && ProcessoVivo(pid); i++) Thread.Sleep(100);
     File.Delete(ArquivoLock);
+    File.Delete(ArquivoParando);
   }
 
   public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
@@ -120,6 +124,8 @@ public class ServiceController : IDisposable
   }
 
   private string ArquivoLock => Path.Combine(PastaServicos, nome + ".lock");
+
+  private string ArquivoParando => Path.Combine(PastaServicos, nome + ".parando");
 
   private static Dictionary<string, string> ServicosInstalados()
   {

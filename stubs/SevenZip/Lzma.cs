@@ -33,7 +33,15 @@ namespace SevenZip.Compression.LZMA
 
         public void Code(Stream inStream, Stream outStream, long inSize, long outSize, ICodeProgress progress)
         {
-            using (var lzma = new LzmaStream(properties, inStream, inSize, outSize))
+            // The SDK's decoder stops once outSize bytes are out and reads past the end of the input without failing;
+            // SharpCompress checks that the input ends where the data ends. Data that lost its trailing zero bytes on
+            // the way (the replication web service's replies, decrypted with zero padding) is given back its zeros and
+            // no input size, so it decodes as with the SDK.
+            var entrada = new MemoryStream();
+            inStream.CopyTo(entrada);
+            entrada.Write(new byte[8], 0, 8);
+            entrada.Position = 0;
+            using (var lzma = new LzmaStream(properties, entrada, -1, outSize))
                 lzma.CopyTo(outStream);
         }
     }

@@ -372,7 +372,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
                 if (ficha.PreConta != null && !Util.IsNullOrTrimEmpty(ficha.PreConta.Observacao))
                     mensagemErro = ficha.PreConta.Observacao;
                     
-                if (ficha.Situacao == Fj.Enum.SituacoesFichaPreConta.Normal && ficha.PreConta != null && !Util.IsNullOrEmpty(ficha.PreConta.Itens))
+                if (situacaoAnteriorFicha == Fj.Enum.SituacoesFichaPreConta.Normal && ficha.PreConta != null && !Util.IsNullOrEmpty(ficha.PreConta.Itens))
                 {
                     Fj.CacheDados.gravaLogSmartPos(Business.Sistema.VersaoSmartPos + ": SmartPOS/PreContaService/ProcurarBaixarFichaPreConta - Atribuindo dados preConta integrador externo");
                     if (ficha.ReservadaParaIntegradorExterno)

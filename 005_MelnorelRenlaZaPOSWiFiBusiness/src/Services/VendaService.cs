@@ -2431,7 +2431,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
                     else if (item.FuellingId == 0 && item.ProductId > 0)
                     {
                         //Carrega a última Preconta aberta no terminal.
-                        preConta = ((IQueryOver<PreConta, PreConta>)Sistema.Sessao.QueryOver<PreConta>().OrderBy(x => x.Id).Desc.Where(pc => pc.SituacaoNumerica == 0 && pc.IdSmartPos == numeroTerminal)).Take(1).SingleOrDefault();
+                        preConta = ((IQueryOver<PreConta, PreConta>)Sistema.Sessao.QueryOver<PreConta>().OrderBy(x => x.Id).Desc.Where(pc => pc.SituacaoNumerica == (int)SituacoesVenda.Iniciada && pc.IdSmartPos == numeroTerminal)).Take(1).SingleOrDefault();
                         // With no open pre-conta on this terminal preConta is null, this line
                         // throws, and the catch below leaves preConta null.
                         int idPreConta = preConta.Id;

@@ -1,6 +1,8 @@
 /*
  * Item states. PreConta.cs filters ITEM_PRE_CONTA with SITUACAO = 1 where its twin PreConta.2.cs passes
- * (short)Ativo, so Ativo is 1.
+ * (short)Ativo, so Ativo is 1. An item is either active or cancelled (PreConta.cs imports 'c' as Cancelado,
+ * anything else as Ativo): the SmartPOS pre-account items written Normal are counted as Concretizado and sold
+ * as Efetivado, so these name the active state too.
  */
 namespace Melnorel.RenlaZa.Data.Enum
 {
@@ -14,9 +16,9 @@ namespace Melnorel.RenlaZa.Data.Enum
         Cancelado = 5,
         COMPLETO = 6,
         Concluido = 7,
-        Concretizado = 8,
+        Concretizado = Ativo,
         Confirmado = 9,
-        Efetivado = 10,
+        Efetivado = Ativo,
         Efetuado = 11,
         EmAberto = 12,
         Excluido = 13,
@@ -25,7 +27,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         Invalido = 16,
         Lancado = 17,
         Liberado = 18,
-        Normal = 19,
+        Normal = Ativo,
         Ok = 20,
         PreConta = 21,
         Registrado = 22,

@@ -60,7 +60,7 @@ namespace Melnorel.RenlaZa.Replicador.WebService
 
             //Criptografar se o comando veio criptografado
             if (comandoCriptografado)
-                retornoFinal = Util.Criptografar(Constantes.ChaveCriptografiaDados, retornoFinal);
+                new Criptografia().Criptografar(Constantes.ChaveCriptografiaDados, retornoFinal, out retornoFinal);
 
             return retornoFinal;
         }
@@ -94,7 +94,9 @@ namespace Melnorel.RenlaZa.Replicador.WebService
             }
 
             //Criptografar
-            return Util.Criptografar(Constantes.ChaveCriptografiaDados, retorno.ToArray());
+            byte[] retornoCriptografado;
+            new Criptografia().Criptografar(Constantes.ChaveCriptografiaDados, retorno.ToArray(), out retornoCriptografado);
+            return retornoCriptografado;
         }
 
         [WebMethod]
@@ -144,7 +146,9 @@ namespace Melnorel.RenlaZa.Replicador.WebService
             }
 
             //Criptografar
-            return Util.Criptografar(Constantes.ChaveCriptografiaDados, retorno.ToArray());
+            byte[] retornoCriptografado;
+            new Criptografia().Criptografar(Constantes.ChaveCriptografiaDados, retorno.ToArray(), out retornoCriptografado);
+            return retornoCriptografado;
         }
 
         private DataSet obterDados(out string descricaoErro, string comando, bool commit, bool readCommitted, bool wait)
