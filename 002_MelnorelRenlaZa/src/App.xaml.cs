@@ -12,7 +12,6 @@ using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Replicador.Business;
 using Melnorel.RenlaZa.UI;
-using Melnorel.RenlaZa.UI.Controls;
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -244,7 +243,7 @@ namespace Melnorel.RenlaZa
             }
 
             //Efetua leitura dos parametros externos
-            PDV.EfetuarLeituraParametrosExternos();
+            Business.PDV.EfetuarLeituraParametrosExternos();
 
             // The login dialog receives infoAplicativo as returned by
             // Fiscal.VerificarVersaoSistemaInformacoesAplicativo.
@@ -426,7 +425,7 @@ namespace Melnorel.RenlaZa
             Util.GerarLog(TiposLog.Erro, "ERRO CAUSANDO A INTERRUPÇÃO DO SISTEMA: " + errMesage + "\r\nStackTrace:\r\n" + (e.StackTrace != null ? e.StackTrace : "NULL"));
 
             //Detecta erro de manutenção / conexão com o banco de dados
-            if (DAO.IsDatabaseError(e))
+            if (Business.DAO.IsDatabaseError(e))
                 errMesage = "Não foi possível manter a conexão com o banco de dados. Verifique o serviço do Firebird e as configurações de acesso ao banco.";
             MessageBox.Show("Ocorreu uma falha na execução do sistema, causando a sua interrupção.\r\nPor favor, entre em contato com o suporte técnico.\r\n\r\nDetalhes:\r\n" + errMesage,
                 "Posto Fácil - Falha",

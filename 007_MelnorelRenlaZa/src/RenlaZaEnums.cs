@@ -157,7 +157,11 @@ namespace Melnorel.RenlaZa
         ConsultaRequisicoesRemotas = 146,
         ConfiguracaoGerenciadorFilas = 147,
         // serviço ReplicadorCF (009)
-        msgReplicador = 148
+        msgReplicador = 148,
+        // aplicativo PDV (013): erro que interrompe o sistema
+        QUALQUER = 149,
+        // atualização do banco de dados e instalação (030)
+        UPDATE = 150
     }
 
     public enum TiposLogComunicacao

@@ -290,7 +290,7 @@ namespace Melnorel.RenlaZa
         {
             try
             {
-                Melnorel.RenlaZa.UI.SplashScreen.Ocultar();
+                Melnorel.RenlaZa.SplashScreen.Ocultar();
                 if (CacheDados.ComunicacaoUsuario != null)
                     CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
             }
@@ -301,7 +301,7 @@ namespace Melnorel.RenlaZa
             // fixed text instead.
             Util.GerarLog(TiposLog.QUALQUER, "ERRO CAUSANDO A INTERRUPÇÃO DO SISTEMA: " + error + "\r\nStackTrace:\r\n" + (e.StackTrace != null ? e.StackTrace : "NULL"));
 
-            if (DAO.IsDatabaseError(e))
+            if (Business.DAO.IsDatabaseError(e))
                 error = "Não foi possível manter a conexão com o banco de dados. Verifique o serviço do Firebird e as configurações de acesso ao banco.";
 
             string versao = string.Empty;
@@ -435,7 +435,7 @@ namespace Melnorel.RenlaZa
                                     + ". Se o " + Util.RetaguardaNome + " estiver em outra máquina, verifique as condições da rede"
                                     + ", ou a replicação dos dados pode ser prejudicada."
                                     + (Util.IsNullOrEmpty(erroServico) ? string.Empty : ("\r\n\r\n" + erroServico));
-                                Util.GerarLog(TiposLog.ARQUIVO, msgWarning);
+                                Util.GerarLog(TiposLog.Arquivo, msgWarning);
                                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(msgWarning, TiposMensagem.Aviso);
                             }
                             #endregion
@@ -454,7 +454,7 @@ namespace Melnorel.RenlaZa
                                 {
                                     string msgWarning = "ATENÇÃO: O serviço 'TEF POS Wifi' não está sendo executado. Não será possível realizar operações no terminal (maquineta) Wifi."
                                         + (Util.IsNullOrEmpty(erroServico) ? string.Empty : ("\r\n\r\n" + erroServico));
-                                    Util.GerarLog(TiposLog.ARQUIVO, msgWarning);
+                                    Util.GerarLog(TiposLog.Arquivo, msgWarning);
                                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(msgWarning, TiposMensagem.Aviso);
                                 }
                             }
@@ -479,7 +479,7 @@ namespace Melnorel.RenlaZa
                                     // on to the menu.
                                     string msgWarning = "ATENÇÃO: O serviço 'Beltaro Mid-e Client' não está sendo executado. Não será possível realizar vendas neste PDV."
                                         + (Util.IsNullOrEmpty(erroServico) ? string.Empty : ("\r\n\r\n" + erroServico));
-                                    Util.GerarLog(TiposLog.ARQUIVO, msgWarning);
+                                    Util.GerarLog(TiposLog.Arquivo, msgWarning);
                                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(msgWarning, TiposMensagem.Aviso);
                                 }
                             }

@@ -59,6 +59,7 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorWebService
             if (!servidor.HasExited)
                 servidor.Kill();
             servidor.WaitForExit();
+            File.Delete(Path.Combine(site, "bin")); // the link only
             Directory.Delete(site, true);
         }
 
