@@ -28,6 +28,8 @@ using NHibernate.Context;
 using NHibernate.Tool.hbm2ddl;
 using Directory = System.IO.Directory;
 using File = System.IO.File;
+using Servico = Melnorel.RenlaZa.Data.Servico;
+using Venda = Melnorel.RenlaZa.Data.Venda;
 
 namespace Melnorel.RenlaZa
 {
