@@ -186,6 +186,26 @@ namespace Melnorel.RenlaZa.Tests.GerenciadorTarefa
         }
 
         [Fact]
+        public void TarefaImpressao_FilaSemGuilhotina_NaoCorta()
+        {
+            // A queue configured with no cut (the combo's first item, Nenhum) prints without cutting.
+            var fila = new FilaImpressao { Id = 3, Descricao = "Documentos PDV 3", NumeroColunasImpressao = 48, Ativa = true, TipoFila = TiposFilaImpressao.Documentos };
+            var conexao = prepararBanco(fila);
+            Tarefa tarefa = enfileirarImpressao(fila, "VALE\r\n" + Util.TagAcionarGuilhotinaCorteParcial);
+            RoteamentoFilaImpressao roteamento = roteamentoSI300(fila);
+            roteamento.TipoCorteGuilhotina = TiposCorteGuilhotina.Nenhum;
+
+            iniciar(conexao, new List<RoteamentoFilaImpressao> { roteamento }, null);
+            tarefa = aguardarTarefa(tarefa.Id, t => t.Situacao == SituacoesTarefa.Concluida);
+            encerrar();
+
+            Assert.Equal(SituacoesTarefa.Concluida, tarefa.Situacao);
+            string papel = File.ReadAllText(saida, Encoding.Default);
+            Assert.Contains("VALE", papel);
+            Assert.DoesNotContain("[CORTE", papel);
+        }
+
+        [Fact]
         public void TarefaSAT_VendaEnviadaAoSATERespostaGravadaNaTarefa()
         {
             var fila = new FilaSAT { Id = 1, Descricao = "SAT caixa 1", MonitoramentoAtivo = true };
