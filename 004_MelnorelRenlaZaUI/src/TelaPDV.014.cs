@@ -761,7 +761,7 @@ namespace Melnorel.RenlaZa.UI
         public void VoltarPassoSiTef()
         {
             if (permitirVoltarPasso)
-                encerrarEntrada(TiposRetornoComunicacaoUsuario.VoltarPasso, null);
+                encerrarEntrada(TiposRetornoComunicacaoUsuario.Voltar, null);
         }
 
         public RetornoComunicacaoUsuario AguardarDigitacaoDadoNumerico(string instrucao, bool monetario, int numeroCasasDecimais, double? valorMinimo, double? valorMaximo,

@@ -4,7 +4,7 @@
  * every method repeats one pattern: note whether keyboard and mouse are locked, unlock them, hide
  * the progress overlay, create the window owned by the active window, show it modally, then
  * re-lock and wrap the outcome. A successful dialog becomes ReceberDados with the data read from
- * the window. A cancelled one becomes VoltarPasso with no data, so callers can step back. Prompts
+ * the window. A cancelled one becomes VoltarPasso (the cancel outcome) with no data. Prompts
  * that skip the window are forwarded to screen delegates registered once through
  * DefinirMetodosMensagemTela, and when CacheDados.ExecutandoAplicativoPAA is set some prompts go
  * to static events handled by whoever subscribed.
