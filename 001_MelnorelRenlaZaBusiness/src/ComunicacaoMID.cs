@@ -177,7 +177,7 @@ namespace Melnorel.RenlaZa.Business
             if (obsContList.Count > 0)
                 json.ObsContList = obsContList;
 
-            json.PagNFCeList = venda.Pagamentos.Select(p => (object)new { tPag = codigoMeioPagamento(p.FormaPagamento?.Classe), vPag = Math.Round(p.Valor, 2) }).ToList();
+            json.PagNFCeList = venda.Pagamentos.Select(p => (object)new { tPag = ComunicacaoSAT.CodigoMeioPagamento(p.FormaPagamento?.Classe), vPag = Math.Round(p.Valor, 2) }).ToList();
 
             if (contemMonofasico && !(textoFisco ?? string.Empty).Contains(mensagemNt2023))
                 textoFisco = (Util.IsNullOrTrimEmpty(textoFisco) ? string.Empty : textoFisco + " ") + mensagemNt2023;
@@ -191,21 +191,6 @@ namespace Melnorel.RenlaZa.Business
                 json.infAdFisco = Util.SubstringEx(textoFisco, 2000);
 
             return Util.ToJson((object)json);
-        }
-
-        /// <summary>Meio de pagamento (tPag) conforme a classe da forma de pagamento, com os códigos usados para o SAT.</summary>
-        private static string codigoMeioPagamento(ClassesFormaPagamento? classe)
-        {
-            switch (classe)
-            {
-                case ClassesFormaPagamento.Dinheiro: return "01";
-                case ClassesFormaPagamento.Cheque: return "02";
-                case ClassesFormaPagamento.CartaoTEF:
-                case ClassesFormaPagamento.CartaoPOS: return "03";
-                case ClassesFormaPagamento.NotaPrazo:
-                case ClassesFormaPagamento.Crediario: return "05";
-                default: return "99";
-            }
         }
 
         /// <summary>

@@ -223,7 +223,7 @@ namespace Melnorel.RenlaZa.Business
 
             XElement pgto = new XElement("pgto");
             foreach (Data.Pagamento pagamento in venda.Pagamentos)
-                pgto.Add(new XElement("MP", new XElement("cMP", codigoMeioPagamento(pagamento.FormaPagamento?.Classe)), new XElement("vMP", pagamento.Valor.ToString("0.00", ci))));
+                pgto.Add(new XElement("MP", new XElement("cMP", CodigoMeioPagamento(pagamento.FormaPagamento?.Classe)), new XElement("vMP", pagamento.Valor.ToString("0.00", ci))));
             infCFe.Add(pgto);
 
             if (!Util.IsNullOrTrimEmpty(textoComplementar))
@@ -267,7 +267,7 @@ namespace Melnorel.RenlaZa.Business
                 new XElement("indRatISSQN", "N"));
         }
 
-        static string codigoMeioPagamento(ClassesFormaPagamento? classe)
+        internal static string CodigoMeioPagamento(ClassesFormaPagamento? classe)
         {
             switch (classe)
             {
