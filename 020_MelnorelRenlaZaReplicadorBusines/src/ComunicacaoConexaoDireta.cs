@@ -829,25 +829,10 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             // The connection is reopened if closed, before each script.
                             if (conexao.State == ConnectionState.Closed) conexao.Open();
 
-                            // Waits up to 10 seconds on locks, unlike the NoWait writes elsewhere
-                            // in this file.
-                            var transacOpt = new FbTransactionOptions
-                            {
-                                WaitTimeout = new TimeSpan(0, 0, 10),
-                                TransactionBehavior = FbTransactionBehavior.Shared | FbTransactionBehavior.Wait | FbTransactionBehavior.Write | FbTransactionBehavior.ReadCommitted | FbTransactionBehavior.Autocommit
-                            };
-
-                            using (var transacao = conexao.BeginTransaction(transacOpt))
-                            {
-                                var x = new FbBatchExecution(conexao); x.AppendSqlStatements(script);
-                                // Attaches every batch command to the transaction opened above,
-                                // since FbBatchExecution builds its own commands.
-                                x.CommandExecuting += new CommandExecutingEventHandler((object sender, CommandExecutingEventArgs args) =>
-                                {
-                                    args.SqlCommand.Transaction = transacao;
-                                });
-                                x.Execute(true);
-                            }
+                            // FirebirdClient 10's batch opens its own transaction on the connection (committed
+                            // after each DDL statement and at the end) and refuses a second one opened beside it.
+                            var x = new FbBatchExecution(conexao); x.AppendSqlStatements(script);
+                            x.Execute(true);
 
                             Util.GerarLog(TiposLog.Replicador, "Executou o Script de ID " + scriptPFWin.Id);
                         }

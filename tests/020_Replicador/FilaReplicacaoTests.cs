@@ -1,0 +1,143 @@
+/*
+ * The queued tasks of the replication service's two passes (Replicador.replicarDeRetaguardaParaCaixa and
+ * replicarDeCaixaParaRetaguarda), taken from the point after the till's registration check that each pass
+ * makes first: the same members called in the same order. The back office is a database with the PFWin
+ * stand-in schema (stubs/RetaguardaPFWin) and the replicator's own scripts, run as the replicator runs them.
+ */
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using FirebirdSql.Data.FirebirdClient;
+using Melnorel.RenlaZa.Business;
+using Melnorel.RenlaZa.Data;
+using Melnorel.RenlaZa.Data.Enum;
+using Xunit;
+using ServicoReplicador = Melnorel.RenlaZa.Replicador.Business.Replicador;
+using ConexaoBancoDados = Melnorel.RenlaZa.Business.ConexaoBancoDados;
+using DAONegocio = Melnorel.RenlaZa.Business.DAO;
+using ReplicacaoFalhaNegocio = Melnorel.RenlaZa.Business.ReplicacaoFalha;
+using TarefaReplicacaoNegocio = Melnorel.RenlaZa.Business.TarefaReplicacao;
+using Banco = Melnorel.RenlaZa.Data.Banco;
+
+namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
+{
+    public class FilaReplicacaoTests
+    {
+        private string retaguarda;
+        private string caixa;
+
+        // Each test has databases of its own: the replicator keeps its back-office connection open.
+        private ConexaoBancoDados prepararBancos(string nome)
+        {
+            string arquivoRetaguarda = "/var/lib/renlaza/e1_replic_retaguarda_" + nome + ".fdb";
+            retaguarda = BancoRetaguardaTeste.CriarBanco(arquivoRetaguarda);
+            var bdCaixa = BancoTeste.CriarBanco("e1_replic_caixa_" + nome);
+            caixa = bdCaixa.ObterStringConexaoFirebird();
+            // The back-office login from cfwin.cfg beside the binaries, as ReplicadorTests writes it.
+            File.WriteAllLines(Path.Combine(Util.PastaExecutavel, "cfwin.cfg"), new[] { "NomeUsuarioAdmBD=" + cifrado("SYSDBA"), "SenhaUsuarioAdmBD=" + cifrado("masterkey") });
+            Assert.True(ServicoReplicador.Inicializar(false, new ConexaoBancoDados { ModoComunicacao = ModoComunicacaoPostoFacil.ConexaoDireta, Servidor = "localhost", Porta = "3050", Banco = arquivoRetaguarda }), ServicoReplicador.MensagemReplicador);
+
+            // Replicador.verificarNecessidadeExecutarScriptsPFWin: the scripts go to the back office as JSON.
+            var scripts = new List<ScriptPFWin> { scriptPFWin(1, "Script 001 - Criação da tabela SCRIPT_CFWIN.sql"), scriptPFWin(2, "Script 002 - Replicação.sql") };
+            string erro;
+            Assert.True(ServicoReplicador.ComunicacaoRetaguarda.ExecutarComandosComplexos(Util.ToJson(scripts), out erro) && erro == string.Empty, erro);
+
+            var conexao = new ConexaoBancoDados { Apelido = "CAIXA", DadosConexao = bdCaixa.DadosConexao, Senha = "masterkey" };
+            Sistema.ConfigurarSessao(conexao);
+            ServicoReplicador.Caixa.Sessao = Sistema.Sessao;
+            // The status row the initial load leaves in the till.
+            DAONegocio.Salvar(new ReplicacaoStatus { Id = 1, Status = "0" });
+            return conexao;
+        }
+
+        private static ScriptPFWin scriptPFWin(int id, string arquivo)
+        {
+            using (var leitor = new StreamReader(typeof(ServicoReplicador).Assembly.GetManifestResourceStream("Melnorel.RenlaZa.Replicador.Business.ScriptsPFWin." + arquivo)))
+                return new ScriptPFWin { Id = id, Finalidade = arquivo, Script = leitor.ReadToEnd() };
+        }
+
+        private static string cifrado(string valor)
+        {
+            return Util.ASCIItoHEX(Util.Criptografar(Constantes.ChaveCriptografiaDados, valor));
+        }
+
+        private static object consultar(string banco, string sql)
+        {
+            using (var conexao = new FbConnection(banco))
+            {
+                conexao.Open();
+                return new FbCommand(sql, conexao).ExecuteScalar();
+            }
+        }
+
+        private static ReplicacaoStatus status()
+        {
+            Sistema.Sessao.Clear();
+            return Sistema.Sessao.CreateCriteria<ReplicacaoStatus>().SetMaxResults(1).UniqueResult<ReplicacaoStatus>();
+        }
+
+        // replicarDeRetaguardaParaCaixa after the check, for company 1 (without its 2-minute wait between failure retries).
+        private static void passarRetaguardaParaCaixa(ConexaoBancoDados conexao)
+        {
+            ServicoReplicador.TarefasReplicacaoDelecaoPendentes = null;
+            ReplicacaoStatus situacao = status();
+            List<int> comFalha, deadlock, deadlockAntigas, recuperadasComFalha, naoRetornadas;
+            List<Data.ReplicacaoFalha> deadlockParaPreencher;
+            ReplicacaoFalhaNegocio.RecuperarIdsTarefasReplicacaoComFalhas(ServicoReplicador.Caixa.Sessao, SentidosReplicacao.Retaguarda_Caixa, 500, out comFalha, out deadlock, out deadlockAntigas);
+            DataSet controle = ServicoReplicador.ComunicacaoRetaguarda.ObterItensReplicacao("SELECT replicacao_cfwin_id, tabela, operacao, chave_primaria FROM replicacao_cfwin", "(empresa_id=1)",
+                1000, situacao.UltimoIdReplicadoOrigemPF, comFalha, deadlock, deadlockAntigas, out recuperadasComFalha, out naoRetornadas, out deadlockParaPreencher);
+            if (Util.IsEmpty(controle.Tables[0]))
+                return;
+            DataSet dados = ServicoReplicador.ComunicacaoRetaguarda.ObterDados(ServicoReplicador.Retaguarda.ObterInstrucoes(controle.Tables[0]));
+            ServicoReplicador.Caixa.Processar(conexao, dados, controle.Tables[0], situacao);
+        }
+
+        [Fact]
+        public void ExclusaoNaRetaguardaRemoveORegistroDoCaixa()
+        {
+            var conexao = prepararBancos("exclusao");
+            DAONegocio.Salvar(new Banco { Id = 341, NomeBanco = "BANCO DO TESTE" });
+            // The back office deleted bank 341; its queue holds the deletion for the company.
+            consultar(retaguarda, "INSERT INTO REPLICACAO_CFWIN (REPLICACAO_CFWIN_ID, EMPRESA_ID, TABELA, OPERACAO, CHAVE_PRIMARIA) VALUES (1, 1, 'BANCO', 'D', '341')");
+
+            passarRetaguardaParaCaixa(conexao);
+
+            Assert.Equal(0, ServicoReplicador.Caixa.QuantidadeErros);
+            Assert.Null(consultar(caixa, "SELECT NOM_BANCO FROM BANCO WHERE BANCO_ID = 341"));
+        }
+
+        [Fact]
+        public void TarefaQueFalhouEhRefeitaNaPassagemSeguinte()
+        {
+            var conexao = prepararBancos("falha");
+            // The inclusion of bank 237 is queued before its row can be read in the back office.
+            consultar(retaguarda, "INSERT INTO REPLICACAO_CFWIN (REPLICACAO_CFWIN_ID, EMPRESA_ID, TABELA, OPERACAO, CHAVE_PRIMARIA) VALUES (1, 1, 'BANCO', 'I', '237')");
+            passarRetaguardaParaCaixa(conexao);
+            Assert.Equal(1, ServicoReplicador.Caixa.QuantidadeErros);
+
+            consultar(retaguarda, "INSERT INTO BANCO (BANCO_ID, NOM_BANCO) VALUES (237, 'BANCO BRADESCO')");
+            passarRetaguardaParaCaixa(conexao);
+
+            Assert.Equal("BANCO BRADESCO", consultar(caixa, "SELECT NOM_BANCO FROM BANCO WHERE BANCO_ID = 237"));
+        }
+
+        [Fact]
+        public void PassagemDoCaixaParaARetaguardaAvancaOMarcador()
+        {
+            prepararBancos("marcador");
+            var telefone = new Telefone { TipoTelefone = 1, NumeroTelefone = "1133334444" };
+            DAONegocio.Salvar(telefone);
+            // A change of a phone: the back office takes only inclusions, so the task needs no back-office table.
+            Replicacao.AdicionarTarefaFilaReplicacao(telefone.Id.ToString(), "TELEFONE");
+
+            // replicarDeCaixaParaRetaguarda after the check.
+            ReplicacaoStatus situacao = status();
+            List<Data.TarefaReplicacao> tarefas = TarefaReplicacaoNegocio.RecuperarReplicacoesPendentesEComFalha_OrigemCaixa(Sistema.Sessao, situacao.UltimoIdReplicadoOrigemCF);
+            Assert.Single(tarefas);
+            ServicoReplicador.Retaguarda.Processar(ServicoReplicador.Caixa.ObterDados(ServicoReplicador.Caixa.ObterInstrucoes(tarefas)), tarefas, situacao);
+
+            // The next pass starts after the task.
+            Assert.Empty(TarefaReplicacaoNegocio.RecuperarReplicacoesPendentesEComFalha_OrigemCaixa(Sistema.Sessao, status().UltimoIdReplicadoOrigemCF));
+        }
+    }
+}
