@@ -33,10 +33,16 @@ namespace Melnorel.RenlaZa.Data.Enum
 
         [Description("SmartPOS")]
         SmartPOS = 5,
-        GerenciadorTarefas = 6,
+        // names other files give the applications above (their description too, so that
+        // GetDescription reads the same whichever name the value prints as)
+        [Description("Serviço Gerenciador de Filas de Tarefas")]
+        GerenciadorTarefas = GerenciadorFilasTarefas,
         POSWiFi = 7,
-        PontoDeAbastecimento = 8,
-        PontoDeVenda = 9,
-        Replicador = 10
+        [Description("PDA")]
+        PontoDeAbastecimento = PDA,
+        [Description("PDV")]
+        PontoDeVenda = PDV,
+        [Description("Serviço Replicador")]
+        Replicador = ServicoReplicador
     }
 }

@@ -7,8 +7,8 @@ namespace Melnorel.RenlaZa.Data.Enum
     {
         Indefinida = 0,
         InstaladorCFWin = 1,
-        // usados pela replicação (020)
-        RenlaZaWin = 2,
+        // usados pela replicação (020); os arquivos "cfwin" são o instalador
+        RenlaZaWin = InstaladorCFWin,
         RenlaZaAdmin = 3        
     }
 }

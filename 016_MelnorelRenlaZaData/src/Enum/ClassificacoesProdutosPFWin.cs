@@ -12,7 +12,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         MaterialConsumo = 1,
         AtivoImobilizado = 2,
         CestaBasica = 3,
-        Ativo = 4,
-        Consumo = 5
+        Ativo = AtivoImobilizado,
+        Consumo = MaterialConsumo
     }
 }

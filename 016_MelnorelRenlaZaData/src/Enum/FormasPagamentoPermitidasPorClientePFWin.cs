@@ -18,7 +18,8 @@ namespace Melnorel.RenlaZa.Data.Enum
         CartaoCredito = 8,
         ChequePre = 16,
         ChequeAVista = 32,
-        Cheque = 64,
-        ChequeBoaVista = 128
+        // the cheque subtypes Cliente tests: at sight, and the other (pre-dated) kind
+        Cheque = ChequeAVista,
+        ChequeBoaVista = ChequePre
     }
 }

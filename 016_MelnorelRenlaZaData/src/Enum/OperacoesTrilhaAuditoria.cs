@@ -30,7 +30,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         LIBERACAO_FUNCIONALIDADE = 21,
         Liberacao = 22,
         LiberacaoDevolucaoTrocoAcimaLimite = 23,
-        Liberada = 24,
+        Liberada = Liberacao,
         OUTROS = 25,
         PDV = 26,
         PagamentoTEF = 27,

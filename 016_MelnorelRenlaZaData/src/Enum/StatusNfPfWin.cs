@@ -1,11 +1,13 @@
 namespace Melnorel.RenlaZa.Data.Enum
 {
+    // EmitidaCorretamente is the other screen version's name of Autorizada (the return message is
+    // shown while the note is not authorised).
     public enum StatusNfPfWin
     {
         Autorizada = 0,
         Cancelada = 1,
         DenegadaUsoIndevido = 2,
-        EmitidaCorretamente = 3,
+        EmitidaCorretamente = Autorizada,
         NaoImpressa = 4,
         Negada = 5,
         Pendente = 6,

@@ -1,19 +1,23 @@
+/*
+ * The SQL statement SQLUtil.ObterComandoSQL builds: UPDATE, DELETE, UPDATE OR INSERT, and INSERT
+ * for the rest. The other spellings the callers pass share the value of the statement they mean.
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TiposComandoSQL
     {
-        Alteracao = 0,
-        Alterar = 1,
-        Atualizar = 2,
-        AtualizarOuInserir = 3,
-        Cadastrar = 4,
+        Alteracao = UPDATE,
+        Alterar = UPDATE,
+        Atualizar = UPDATE,
+        AtualizarOuInserir = UPDATE_OR_INSERT,
+        Cadastrar = INSERT,
         DELETE = 5,
-        Inclusao = 6,
-        Insercao = 7,
-        Inserir = 8,
+        Inclusao = INSERT,
+        Insercao = INSERT,
+        Inserir = INSERT,
         INSERT = 9,
         UPDATE = 10,
         UPDATE_OR_INSERT = 11,
-        UPDATE_SE_EXISTIR = 12
+        UPDATE_SE_EXISTIR = UPDATE_OR_INSERT
     }
 }

@@ -1,9 +1,10 @@
 namespace Melnorel.RenlaZa.Data.Enum
 {
+    // DAO records inclusions as Inclusao, Fiscal tests them as Insercao: one value.
     public enum TiposControleAlteracaoDados
     {
         Exclusao = 0,
         Inclusao = 1,
-        Insercao = 2
+        Insercao = Inclusao
     }
 }

@@ -1,37 +1,45 @@
+/*
+ * The operation of a replication task. The queues hold "I", "U" and "D" (CaixaRetaguarda and
+ * RetaguardaCaixa turn them into Insert/Update/Delete and Inclusao/Alteracao/Exclusao) and the
+ * handlers of both directions test other spellings, so the spellings of one operation share its value:
+ * inclusion (Inclusao), alteration (Alteracao; Replicacao and Alterado are the whole barcode-set
+ * rewrite that processarCodigoBarraProduto does for an update) and exclusion (Exclusao; the older
+ * handlers delete on Cancelar).
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TiposOperacaoReplicacao
     {
         Alteracao = 0,
-        Alterado = 1,
-        Alterar = 2,
-        Apagar = 3,
-        Atualizacao = 4,
-        Atualizar = 5,
-        Cancelamento = 6,
-        Cancelar = 7,
-        DEL = 8,
-        Deletar = 9,
-        Delete = 10,
-        Deleted = 11,
-        Excluido = 12,
-        Excluir = 13,
-        ExcluirEntidade = 14,
-        ExcluirTudo = 15,
+        Alterado = Alteracao,
+        Alterar = Alteracao,
+        Apagar = Exclusao,
+        Atualizacao = Alteracao,
+        Atualizar = Alteracao,
+        Cancelamento = Exclusao,
+        Cancelar = Exclusao,
+        DEL = Exclusao,
+        Deletar = Exclusao,
+        Delete = Exclusao,
+        Deleted = Exclusao,
+        Excluido = Exclusao,
+        Excluir = Exclusao,
+        ExcluirEntidade = Exclusao,
+        ExcluirTudo = Exclusao,
         Exclusao = 16,
-        ExclusaoRegistro = 17,
-        Inc = 18,
-        Incluir = 19,
+        ExclusaoRegistro = Exclusao,
+        Inc = Inclusao,
+        Incluir = Inclusao,
         Inclusao = 20,
-        INS = 21,
-        Insercao = 22,
-        Inserir = 23,
-        Insert = 24,
-        Inserted = 25,
-        ManutencaoRegistro = 26,
-        REMOVE = 27,
-        Replicacao = 28,
-        UPD = 29,
-        Update = 30
+        INS = Inclusao,
+        Insercao = Inclusao,
+        Inserir = Inclusao,
+        Insert = Inclusao,
+        Inserted = Inclusao,
+        ManutencaoRegistro = Alteracao,
+        REMOVE = Exclusao,
+        Replicacao = Alteracao,
+        UPD = Alteracao,
+        Update = Alteracao
     }
 }
