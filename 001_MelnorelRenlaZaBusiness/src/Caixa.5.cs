@@ -200,7 +200,7 @@ namespace Melnorel.RenlaZa.Business
             // Pre-fills every class with zero. The INFORME DE TROCO block reads four classes with
             // the indexer, which would throw KeyNotFoundException for a missing key.
             foreach (ClassesFormaPagamentoOrigemTroco classe in Enum.GetValues(typeof(ClassesFormaPagamentoOrigemTroco)))
-                trocosEmDinheiroPorClasse.Add(classe, 0D);
+                trocosEmDinheiroPorClasse[classe] = 0D;
 
             bool paramPerfil267 = (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Perfil267) == "s");     // Agrupar as notas a prazo por subtipo de prazo nos relatórios
 

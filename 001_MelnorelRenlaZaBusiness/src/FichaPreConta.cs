@@ -126,7 +126,7 @@ namespace Melnorel.RenlaZa.Business
         {
             // The outer join exposes the pre-bill's fields under the alias PreConta. The optional
             // filters below are combined with OR, and the result is then limited to tickets in the
-            // Livre state.
+            // Aberta state.
             ICriteria criteria = Sistema.Sessao.CreateCriteria(typeof(Data.FichaPreConta))
                 .CreateAlias("PreConta", "PreConta", NHibernate.SqlCommand.JoinType.LeftOuterJoin);
 
@@ -146,7 +146,7 @@ namespace Melnorel.RenlaZa.Business
             if (conveniado != null && conveniado.Id > 0)
                 disjunction.Add(Restrictions.Eq("PreConta.Conveniado.Id", conveniado.Id));
 
-            criteria.Add(disjunction).Add(Restrictions.Eq("SituacaoNumerica", (short)Data.Enum.SituacoesFichaPreConta.Livre));
+            criteria.Add(disjunction).Add(Restrictions.Eq("SituacaoNumerica", (short)Data.Enum.SituacoesFichaPreConta.Aberta));
 
             List<Data.FichaPreConta> listaFichas = criteria.List<Data.FichaPreConta>().ToList();
             return listaFichas;
@@ -517,9 +517,9 @@ namespace Melnorel.RenlaZa.Business
             foreach (Data.FichaPreConta ficha in fichas)
             {
                 // A ticket whose pre-bill is still Livre keeps that pre-bill and simply goes back
-                // to Livre.
+                // to Aberta.
                 if ((ficha.PreConta != null) && (ficha.PreConta.Situacao == SituacoesVenda.Livre))
-                    ficha.Situacao = SituacoesFichaPreConta.Livre;
+                    ficha.Situacao = SituacoesFichaPreConta.Aberta;
                 else
                 {
                     // Otherwise an attached pre-bill is closed as finished without payment, using

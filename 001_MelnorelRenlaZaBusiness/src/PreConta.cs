@@ -764,7 +764,7 @@ namespace Melnorel.RenlaZa.Business
 
         /// <summary>
         /// Sells the active items of a ficha's tab one by one into PDV.VendaAtual. The ficha is
-        /// first saved as Editando by this terminal and set as PDV.FichaEmEdicao. Each item is
+        /// first saved as Baixando by this terminal and set as PDV.FichaEmEdicao. Each item is
         /// converted to ItemVenda, repriced for the customer's special price, and checked for
         /// entity, unit price, quantity and total before PDV.VenderItem. Under PAA a failed check
         /// with a message returns false at once, with mensagemErro set; otherwise the message is
@@ -793,7 +793,7 @@ namespace Melnorel.RenlaZa.Business
                 Util.GerarLog(TiposLog.Erro, "Vai iniciar baixa da ficha " + ficha.Id);
 
             //Marca a ficha como estando sendo usada por VenderPreConta
-            ficha.Situacao = SituacoesFichaPreConta.Editando;
+            ficha.Situacao = SituacoesFichaPreConta.Baixando;
             // The terminal number stored here is what RetornarSituacaoFicha compares with
             // Sistema.NumeroTerminal to tell that this terminal holds the ficha.
             ficha.NumeroTerminalEditando = (int)Sistema.NumeroTerminal;
@@ -944,7 +944,7 @@ namespace Melnorel.RenlaZa.Business
                     if (!mensagemErroValidacao.IsNullOrTrimEmpty())
                     {
                         // Under PAA the whole call returns at the first failing check that has a
-                        // message. Remaining items are not tried, and the ficha keeps the Editando
+                        // message. Remaining items are not tried, and the ficha keeps the Baixando
                         // state set above.
                         if(CacheDados.ExecutandoAplicativoPAA)
                         {
@@ -1114,7 +1114,7 @@ namespace Melnorel.RenlaZa.Business
             }
 
             // The editing marker is cleared on both outcomes. After a success the ficha itself is
-            // left in the Editando state.
+            // left in the Baixando state.
             PDV.FichaEmEdicao = null;
             // The status panel is hidden in every application except the POS WiFi one.
             if (!CacheDados.ExecutandoAplicativoPOSWiFi)
@@ -1310,11 +1310,11 @@ namespace Melnorel.RenlaZa.Business
         public static void RetornarSituacaoFicha(Data.FichaPreConta ficha, SituacoesFichaPreConta situacaoAnteriorFicha)
         {
             // Restores a ficha's previous state only while this terminal still holds it. Under the
-            // PDA app the ficha must be Aberta_Em_Edicao; elsewhere it must be Editando. In both
+            // PDA app the ficha must be Aberta_Em_Edicao; elsewhere it must be Baixando. In both
             // cases NumeroTerminalEditando must equal this terminal. A ficha that another terminal
             // took, or that has already changed state, is left as it is.
             if ((CacheDados.ExecutandoAplicativoPDA && ficha.Situacao == SituacoesFichaPreConta.Aberta_Em_Edicao && ficha.NumeroTerminalEditando == Sistema.NumeroTerminal) ||
-                (!CacheDados.ExecutandoAplicativoPDA && ficha.Situacao == SituacoesFichaPreConta.Editando && ficha.NumeroTerminalEditando == Sistema.NumeroTerminal))
+                (!CacheDados.ExecutandoAplicativoPDA && ficha.Situacao == SituacoesFichaPreConta.Baixando && ficha.NumeroTerminalEditando == Sistema.NumeroTerminal))
             {
                 ficha.Situacao = situacaoAnteriorFicha;
                 // The terminal number is written back unchanged, so the restored ficha still names

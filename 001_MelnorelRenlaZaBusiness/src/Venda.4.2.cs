@@ -313,7 +313,7 @@ namespace Melnorel.RenlaZa.Business {
                     // must already exist.
                     PDV.FichaEmEdicao.PreConta = null;
                     PDV.FichaEmEdicao.NumeroTerminalEditando = 0;
-                    PDV.FichaEmEdicao.Situacao = SituacoesFichaPreConta.Aberta; //Libera a ficha
+                    PDV.FichaEmEdicao.Situacao = SituacoesFichaPreConta.Livre; //Libera a ficha
                     comandos.Add(new ComandoBD(PDV.FichaEmEdicao, TipoComandoBD.Atualizar));
                     PreConta.PrepararExclusaoTransferenciasItensParaFicha(PDV.FichaEmEdicao, ref comandos);
                     ComunicacaoCatraca.InformarEncerramentoConsumoFicha(PDV.FichaEmEdicao, venda);
@@ -378,7 +378,7 @@ namespace Melnorel.RenlaZa.Business {
                                     // A tab already reused by another customer keeps its state;
                                     // its id is gathered and shown to the user after the database
                                     // work.
-                                    if(fichaPreConta.Situacao == SituacoesFichaPreConta.Aberta) { // Caso a ficha esteja em uso por outro cliente, não reabrir a pré-conta
+                                    if(fichaPreConta.Situacao == SituacoesFichaPreConta.Livre) { // Caso a ficha esteja em uso por outro cliente, não reabrir a pré-conta
                                         fichaPreConta.PreConta = preConta;
                                         fichaPreConta.Situacao = SituacoesFichaPreConta.EmUso;
                                         fichaPreConta.NumeroTerminalEditando = 0;

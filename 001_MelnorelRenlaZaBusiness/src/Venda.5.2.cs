@@ -44,9 +44,9 @@ namespace Melnorel.RenlaZa.Business
                 foreach (Data.PreConta preConta in preContasBaixadasNestaVenda)
                 {
                     Data.FichaPreConta ficha = FichaPreConta.RecuperarFichaPorId(preConta.IdFichaPreConta);
-                    // Pre-bills whose tab is missing or not Aberto still go into the out list, but
+                    // Pre-bills whose tab is missing or not Livre still go into the out list, but
                     // their item ids are not returned.
-                    if (ficha != null && ficha.Situacao == SituacoesFichaPreConta.Aberta)
+                    if (ficha != null && ficha.Situacao == SituacoesFichaPreConta.Livre)
                     {
                         retorno.AddRange((from i in preConta.Itens select i.Id).ToList<int>());
                     }
@@ -332,7 +332,7 @@ namespace Melnorel.RenlaZa.Business
 
             #region Ficha de Pré-conta
 
-            // Each settled tab is set back to Aberto, unbound from its terminal and pre-bill, and
+            // Each settled tab is set back to Livre, unbound from its terminal and pre-bill, and
             // its item transfers are queued for deletion.
             if (!CacheDados.ExecutandoAplicativoPDA && !Util.IsNullOrEmpty(venda.FichasBaixadasNestaVenda))
             {
@@ -346,7 +346,7 @@ namespace Melnorel.RenlaZa.Business
                     }
 
                     //Libera a ficha da PreConta
-                    fpcBaixada.Situacao = SituacoesFichaPreConta.Aberta;
+                    fpcBaixada.Situacao = SituacoesFichaPreConta.Livre;
                     fpcBaixada.NumeroTerminalEditando = 0;
                     fpcBaixada.PreConta = null;
 

@@ -9,6 +9,6 @@ namespace Melnorel.RenlaZa.Data.Enum
         ChequeAVista = 2,
         ChequePre = 3,
         Cartao = 4,
-        Cheque = 5
+        Cheque = ChequeAVista
     }
 }

@@ -2,8 +2,8 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum CodigosTipoDerivadoCombustivel
     {
-        Etanol = 1,
-        Gasolina = 2,
-        GNV = 3
+        Etanol = 2,
+        Gasolina = 3,
+        GNV = 5
     }
 }

@@ -15,7 +15,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         Consumidor = 6,
         FluxoTesteCalibracao = 7,
         Identificada = 8,
-        Normal = 9,
+        Normal = Comum,
         FechamentoTurno = 10
     }
 }

@@ -12,11 +12,11 @@ namespace Melnorel.RenlaZa.Data.Enum
         CartaoCreditoDebito = 4,
         CartaFrete = 5,
         Despesa = 6,
-        CARTAO = 7,
-        CartaoCredito = 8,
+        CARTAO = CartaoCreditoDebito,
+        CartaoCredito = CartaoCreditoDebito,
         CartaoDebito = 9,
         Cheques = 10,
-        Contabil = 11,
+        Contabil = Despesa,
         Outros = 12
     }
 }

@@ -9,13 +9,13 @@ namespace Melnorel.RenlaZa.Data.Enum
         ChequeProprio = 2,
         ChequeTerceiro = 3,
         HaverCliente = 4,
-        CHEQUE_COMUM = 5,
+        CHEQUE_COMUM = HaverCliente,
         Cartao = 6,
-        Cheque = 7,
-        ChequeTroco = 8,
-        Cheque_Emitido = 9,
-        GeracaoHaverAdiantamento = 10,
-        Haver = 11,
+        Cheque = ChequeProprio,
+        ChequeTroco = ChequeProprio,
+        Cheque_Emitido = ChequeProprio,
+        GeracaoHaverAdiantamento = HaverCliente,
+        Haver = HaverCliente,
         ContaCorrentePDV = 12
     }
 }

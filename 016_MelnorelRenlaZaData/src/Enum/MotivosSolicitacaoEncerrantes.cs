@@ -11,12 +11,12 @@ namespace Melnorel.RenlaZa.Data.Enum
         FechamentoCaixaDefinitivo,
         EmissaoCupomRemanescenteIndependente,
         ReplicacaoPeriodicaDosEncerrantes,
-        FechamentoCaixa,
-        FechamentoParcialCaixa,
-        Normal,
-        PreecherValoresAnteriores_AbetraturaCaixa,
-        FechamentoTurno,
-        EncerrantesNaoDisponiveisWebService,
-        Nenhum
+        FechamentoCaixa = FechamentoCaixaDefinitivo,
+        FechamentoParcialCaixa = FechamentoCaixaParcial,
+        Normal = 7,
+        PreecherValoresAnteriores_AbetraturaCaixa = AberturaOuEntradaCaixa,
+        FechamentoTurno = 9,
+        EncerrantesNaoDisponiveisWebService = 10,
+        Nenhum = 11
     }
 }

@@ -4,6 +4,6 @@ namespace Melnorel.RenlaZa.Data.Enum
     {
         Ativa = 0,
         Cancelada = 1,
-        Pendente = 2
+        Pendente = Ativa
     }
 }

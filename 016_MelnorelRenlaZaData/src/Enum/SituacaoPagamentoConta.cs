@@ -7,12 +7,12 @@ namespace Melnorel.RenlaZa.Data.Enum
         EmAndamento = 2,
         EmEstornoConcluido = 3,
         Estornada = 4,
-        EstornoPendente = 5,
-        Finalizada = 6,
-        Inativo = 7,
-        Normal = 8,
-        PAGO = 9,
-        Pendente = 10,
-        PendeteNoPfWin = 11
+        EstornoPendente = EmEstornoConcluido,
+        Finalizada = Concluido,
+        Inativo = EmEstornoConcluido,
+        Normal = Concluido,
+        PAGO = Concluido,
+        Pendente = EmAndamento,
+        PendeteNoPfWin = ConfirmacaoCancelada
     }
 }

@@ -2,7 +2,7 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum SituacoesLeituraTanques
     {
-        AguardandoExecucaoCaixa = 0,
-        Pendente = 1
+        AguardandoExecucaoCaixa = 1,
+        Pendente = AguardandoExecucaoCaixa
     }
 }

@@ -2,6 +2,6 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TipoManutencaoBico
     {
-        MANUTENCAO = 0
+        MANUTENCAO = 2
     }
 }

@@ -3,6 +3,6 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum TipoSangria
     {
         Moeda = 0,
-        Valor = 1
+        Valor = Moeda
     }
 }

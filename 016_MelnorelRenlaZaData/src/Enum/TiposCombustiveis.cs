@@ -2,6 +2,6 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TiposCombustiveis
     {
-        Outros = 1
+        Outros = 4
     }
 }

@@ -5,11 +5,11 @@ namespace Melnorel.RenlaZa.Data.Enum
         Diesel = 1,
         Etanol = 2,
         Gasolina = 3,
-        GNV = 4,
-        OleoLubrificante = 5,
-        TipoCombustivelDiesel = 6,
-        TipoCombustivelEtanol = 7,
-        TipoCombustivelGasolina = 8,
-        TipoCombustivelGNV = 9
+        GNV = 5,
+        OleoLubrificante = 4,
+        TipoCombustivelDiesel = Diesel,
+        TipoCombustivelEtanol = Etanol,
+        TipoCombustivelGasolina = Gasolina,
+        TipoCombustivelGNV = GNV
     }
 }

@@ -2,6 +2,6 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TiposContaCorrente
     {
-        CaixaFisico = 1
+        CaixaFisico = 3
     }
 }

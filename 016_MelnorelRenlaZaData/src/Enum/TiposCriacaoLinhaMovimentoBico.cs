@@ -3,12 +3,12 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum TiposCriacaoLinhaMovimentoBico
     {
         Abertura_DataObjeto = 0,
-        AbrirTurno = 1,
+        AbrirTurno = Abertura_DataObjeto,
         EncerramentoTurno = 2,
-        ENCERRANTE = 3,
-        FLUXO_CAIXA = 4,
-        RebicarInicial = 5,
-        REPLICACA = 6,
+        ENCERRANTE = EncerramentoTurno,
+        FLUXO_CAIXA = Abertura_DataObjeto,
+        RebicarInicial = Abertura_DataObjeto,
+        REPLICACA = Replicacao,
         Replicacao = 7
     }
 }

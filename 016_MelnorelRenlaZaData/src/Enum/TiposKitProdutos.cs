@@ -4,11 +4,11 @@ namespace Melnorel.RenlaZa.Data.Enum
     {
         Nenhum = 0,
         Kit = 1,
-        ktpNaoEKit = 2,
-        NAO_E_KIT = 3,
-        NaoKit = 4,
-        NaoUtilizado = 5,
-        Producao = 6,
-        Promocao = 7
+        ktpNaoEKit = Nenhum,
+        NAO_E_KIT = Nenhum,
+        NaoKit = Nenhum,
+        NaoUtilizado = Nenhum,
+        Producao = 2,
+        Promocao = Producao
     }
 }

@@ -3,7 +3,7 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum TiposManutencaoBicoDetectada
     {
         Nenhum = 0,
-        NENHUMA_DETECTADA = 1,
+        NENHUMA_DETECTADA = Nenhum,
         Trabalhada = 2
     }
 }

@@ -2,11 +2,11 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TiposMedicaoBomba
     {
-        Continua = 0,
+        Continua = Eletronica,
         Eletronica = 1,
-        Litros = 2,
-        Mecanica = 3,
-        PulseAFIP = 4,
-        Valor = 5
+        Litros = Eletronica,
+        Mecanica = 0,
+        PulseAFIP = Mecanica,
+        Valor = Mecanica
     }
 }

@@ -4,12 +4,12 @@ namespace Melnorel.RenlaZa.Data.Enum
     {
         NaoDefinido = 0,
         AberturaDeCaixa = 1,
-        AbrirTurno = 2,
-        AdicionarExcluirCompra = 3,
+        AbrirTurno = AberturaDeCaixa,
+        AdicionarExcluirCompra = CompraCombustivel,
         CompraCombustivel = 4,
-        LeituraEletronica = 5,
-        ManutencaoEstoqueDataRetroativa = 6,
+        LeituraEletronica = MedicaoFisica,
+        ManutencaoEstoqueDataRetroativa = MedicaoFisica,
         MedicaoFisica = 7,
-        ReceberCombustivel = 8
+        ReceberCombustivel = CompraCombustivel
     }
 }

@@ -2,13 +2,13 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TiposMovimentoCaixa
     {
-        DepositoBanco = 0,
-        Despesa = 1,
-        OutrasDespesas = 2,
-        OutrasReceitas = 3,
+        DepositoBanco = Suprimento,
+        Despesa = 3,
+        OutrasDespesas = Despesa,
+        OutrasReceitas = Receita,
         Receita = 4,
-        Retirada = 5,
-        Sangria = 6,
-        Suprimento = 7
+        Retirada = Sangria,
+        Sangria = 2,
+        Suprimento = 1
     }
 }

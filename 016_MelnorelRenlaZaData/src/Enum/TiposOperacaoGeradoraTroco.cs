@@ -2,14 +2,14 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TiposOperacaoGeradoraTroco
     {
-        NaoIdentificada = 0,
+        NaoIdentificada = TrocaFormaPagamento,
         AdiantamentoVale = 1,
         Devolucao = 2,
         Quitacao = 3,
         Receita = 4,
         Sangria = 5,
         TrocaFormaPagamento = 6,
-        TROCA_FORMAS_PGTO = 7,
+        TROCA_FORMAS_PGTO = TrocaFormaPagamento,
         Venda = 8
     }
 }

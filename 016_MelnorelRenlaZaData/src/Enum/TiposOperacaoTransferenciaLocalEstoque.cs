@@ -2,7 +2,7 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TiposOperacaoTransferenciaLocalEstoque
     {
-        Entrada = 0,
+        Entrada = EntradaNaPrateleira,
         EntradaNaPrateleira = 1,
         SaidaDaPrateleira = 2
     }

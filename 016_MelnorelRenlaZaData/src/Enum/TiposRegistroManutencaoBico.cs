@@ -3,11 +3,11 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum TiposRegistroManutencaoBico
     {
         APENAS_PENDENCIA = 0,
-        Bloqueio = 1,
+        Bloqueio = VALOR_INCOMPLETO,
         COMPLETO = 2,
-        Manutencao = 3,
-        OutraManutencao = 4,
-        SugestaoRestricaoFiscal = 5,
+        Manutencao = COMPLETO,
+        OutraManutencao = COMPLETO,
+        SugestaoRestricaoFiscal = APENAS_PENDENCIA,
         VALOR_INCOMPLETO = 6
     }
 }

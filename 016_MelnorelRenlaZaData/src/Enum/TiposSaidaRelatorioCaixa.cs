@@ -3,14 +3,14 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum TiposSaidaRelatorioCaixa
     {
         Nenhuma = 0,
-        ApresentarNaImpressora = 1,
-        ApresentarNaTela = 2,
-        ApresentarNaTelaEImprimir = 3,
+        ApresentarNaImpressora = Impressora,
+        ApresentarNaTela = ApresentarTela,
+        ApresentarNaTelaEImprimir = ApresentarTelaImprimir,
         ApresentarTela = 4,
         ApresentarTelaImprimir = 5,
-        Impressao = 6,
+        Impressao = Impressora,
         Impressora = 7,
-        NaoApresentarImpressao = 8,
-        Visualizar = 9
+        NaoApresentarImpressao = Nenhuma,
+        Visualizar = ApresentarTela
     }
 }

@@ -3,13 +3,13 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum TiposSelecaoAbastecimento
     {
         Cliente = 0,
-        ClienteConveniado = 1,
+        ClienteConveniado = Cliente,
         Exclusao = 2,
         Funcionario = 3,
         Pendente = 4,
         PorBico = 5,
-        PorClienteConveniado = 6,
-        PorFuncionario = 7,
+        PorClienteConveniado = Cliente,
+        PorFuncionario = Funcionario,
         Todos = 8
     }
 }

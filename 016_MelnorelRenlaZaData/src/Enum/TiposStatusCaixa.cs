@@ -3,10 +3,10 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum TiposStatusCaixa
     {
         Aberto = 0,
-        EmAndamento = 1,
-        Fechado = 2,
-        Finalizado = 3,
-        Terminado = 4,
-        TurnoFechado = 5
+        EmAndamento = Aberto,
+        Fechado = 1,
+        Finalizado = Fechado,
+        Terminado = Fechado,
+        TurnoFechado = Fechado
     }
 }

@@ -3,17 +3,17 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum TiposStatusComunicacaoBico
     {
         Indefinido = 0,
-        ComunicacaoBicoInativa = 1,
-        ComunicacaoBicoOffline = 2,
-        ComunicacaoBicoOk = 3,
-        ComunicacaoBicoPendenciaRetornoComunicacao = 4,
-        ComunicacaoBicoRetornada = 5,
-        OFFLINE = 6,
-        ONLINE = 7,
-        PerdaComunicacaoDetectada = 8,
-        PerdaComunicacaoImpresso = 9,
-        PerdaComunicacaoPendenteImpressao = 10,
-        RELATORIO_IMPRESSO = 11,
-        RetornoComunicacaoImpresso = 12
+        ComunicacaoBicoInativa = Indefinido,
+        ComunicacaoBicoOffline = RetornoComunicacaoImpresso,
+        ComunicacaoBicoOk = RetornoComunicacaoImpresso,
+        ComunicacaoBicoPendenciaRetornoComunicacao = PerdaComunicacaoImpresso,
+        ComunicacaoBicoRetornada = PerdaComunicacaoDetectada,
+        OFFLINE = Indefinido,
+        ONLINE = PerdaComunicacaoDetectada,
+        PerdaComunicacaoDetectada = 1,
+        PerdaComunicacaoImpresso = 2,
+        PerdaComunicacaoPendenteImpressao = PerdaComunicacaoDetectada,
+        RELATORIO_IMPRESSO = RetornoComunicacaoImpresso,
+        RetornoComunicacaoImpresso = 3
     }
 }
