@@ -96,7 +96,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                 {
                     // For debit, "PS" and "PC" both map to ParceladoComJuros and "PD" maps to
                     // PreDatado.
-                    dados.TipoPagamentoTEF = TiposPagamentoTEF.Parcelado;
+                    dados.TipoPagamentoTEF = TiposPagamentoTEF.Debito;
                     if (tipoFinanciamento == "AV")
                         dados.CondicaoPagamentoTEF = CondicoesPagamentoTEF.AVista;
                     else if (tipoFinanciamento == "PS" || tipoFinanciamento == "PC")

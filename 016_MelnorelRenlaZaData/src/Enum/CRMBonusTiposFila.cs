@@ -1,5 +1,7 @@
 /*
  * Queue entry kinds for the bonus integration, numbered 0 to 2, with display texts in Description.
+ * The integrator queues and replays them as EnvioRegistroVenda (the final record of the sale) and
+ * CancelamentoRegistroVenda, the same entries as EnvioVendaTotal and CancelamentoVenda.
  */
 using System.ComponentModel;
 
@@ -15,7 +17,7 @@ namespace Melnorel.RenlaZa.Data.Enum
 
         [Description("Cancelamento da venda")]
         CancelamentoVenda = 2,
-        CancelamentoRegistroVenda = 3,
-        EnvioRegistroVenda = 4
+        CancelamentoRegistroVenda = CancelamentoVenda,
+        EnvioRegistroVenda = EnvioVendaTotal
     }
 }

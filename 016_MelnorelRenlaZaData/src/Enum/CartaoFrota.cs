@@ -1,6 +1,8 @@
 /*
  * Fleet-card brands with display texts. Values are explicit and do not follow declaration order,
  * so the first listed member is 88 while Outros is 99.
+ * No fleet card is Nenhum, also written NaoUtilizado (the value left out of the card menu) and
+ * NAO_FROTA.
  */
 using System.ComponentModel;
 
@@ -63,8 +65,8 @@ namespace Melnorel.RenlaZa.Data.Enum
         FrotaRodo = 109,
         FrotaVeloe = 110,
         GetCard = 111,
-        NAO_FROTA = 112,
-        NaoUtilizado = 113,
+        NAO_FROTA = Nenhum,
+        NaoUtilizado = Nenhum,
         Pitlens = 114,
         Shell = 115,
         Ticket = 116

@@ -1,6 +1,8 @@
 /*
  * Commands for the card dispensing and collecting device, implicitly numbered from 0
  * (VersaoModeloHardware) to 8 (LiberarCartaoPosicaoLeitura).
+ * The device driver (ColetoraMT163) names five of them Versao, StatusColetora, LerNumeroCartao,
+ * ReterCartao and LiberarCartao; the buttons that move the card are 9 and 10.
  */
 namespace Melnorel.RenlaZa.Data.Enum
 {
@@ -17,10 +19,10 @@ namespace Melnorel.RenlaZa.Data.Enum
         LiberarCartaoPosicaoLeitura,
         BotaoLiberarCartao,
         BotaoTravarCartao,
-        LerNumeroCartao,
-        LiberarCartao,
-        ReterCartao,
-        StatusColetora,
-        Versao
+        LerNumeroCartao = ObterNumeroCartao,
+        LiberarCartao = LiberarCartaoPosicaoLeitura,
+        ReterCartao = ReterCartaoPosicaoLeitura,
+        StatusColetora = Status,
+        Versao = VersaoModeloHardware
     }
 }

@@ -1,6 +1,9 @@
 /*
  * TEF payment terms: cash is 0, post-dated is 1, and instalments are 2 when set by the merchant or
  * 3 when set by the card administrator.
+ * The TEF readers name the same terms differently (Normal is cash; Auttar's Parcelado Loja and
+ * PayGo's financing with interest paid by the merchant are merchant instalments, PayGo's interest
+ * paid by the buyer administrator instalments), so those names share the number.
  */
 namespace Melnorel.RenlaZa.Data.Enum
 {
@@ -11,16 +14,16 @@ namespace Melnorel.RenlaZa.Data.Enum
         PreDatado = 1,
         ParceladoEstabelecimento = 2,
         ParceladoAdministradora = 3,
-        Parcelado = 4,
+        Parcelado = ParceladoEstabelecimento,
         NaoIdentificado = 5,
-        Normal = 6,
+        Normal = AVista,
         ParceladoSemJuros = ParceladoEstabelecimento,
         Loja = ParceladoEstabelecimento,
         ALojista = ParceladoEstabelecimento,
         ParceladoComJuros = ParceladoAdministradora,
         ParceladoEmissor = ParceladoAdministradora,
         Parc_Adm = ParceladoAdministradora,
-        AVistaComJurosEstabelecimento = 7,
-        AVistaComJurosComprador = 8
+        AVistaComJurosEstabelecimento = ParceladoEstabelecimento,
+        AVistaComJurosComprador = ParceladoAdministradora
     }
 }

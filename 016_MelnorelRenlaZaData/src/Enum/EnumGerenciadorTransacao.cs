@@ -1,7 +1,11 @@
+/*
+ * Manager of a card transaction, compared with DetalhePagamentoCartao.GerenciadorId: the same Ids
+ * as GerenciadoresTEF.
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum EnumGerenciadorTransacao
     {
-        QRBeltaro = 1
+        QRBeltaro = (int)GerenciadoresTEF.QRBeltaro
     }
 }

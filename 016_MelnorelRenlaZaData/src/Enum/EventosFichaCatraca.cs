@@ -1,5 +1,7 @@
 /*
  * Turnstile token events: 0 when a token is consumed, 1 when it is released.
+ * The turnstile link writes them as ConsumoFicha ("C") and PagamentoFicha ("L"), the same two
+ * events.
  */
 namespace Melnorel.RenlaZa.Data.Enum
 {
@@ -7,7 +9,7 @@ namespace Melnorel.RenlaZa.Data.Enum
     {
         Consumo = 0,
         Liberacao = 1,
-        ConsumoFicha = 2,
-        PagamentoFicha = 3
+        ConsumoFicha = Consumo,
+        PagamentoFicha = Liberacao
     }
 }

@@ -1,6 +1,10 @@
 /*
  * Specific TEF functions: 0 means none, and 1 to 9 cover card, administrative, cancellation,
  * balance, Pix and wallet operations. Keep this list in step with the classes the note names.
+ * The same function is written under other names: NenhumaFuncao is Nenhuma, the cancellation and
+ * administrative functions the drivers record are read back as FuncaoCancelamento and
+ * DTEFTransacaoAdministrativa, and the QR payments of the SmartPOS (PAGAMENTO_QRLINX_*) are the QR
+ * Beltaro functions of the till.
  */
 namespace Melnorel.RenlaZa.Data.Enum
 {
@@ -25,7 +29,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         FE_ADM_VENDA_CREDITO = 14,
         FE_ADM_VENDA_DEBITO_CDC = 15,
         FE_DESCONHECIDA = 16,
-        NenhumaFuncao = 17,
+        NenhumaFuncao = Nenhuma,
         PagamentoParcelado = 18,
         PixQrBeltaro = 19,
         PreAutorizacaoChequeGarantido = 20,
@@ -38,11 +42,11 @@ namespace Melnorel.RenlaZa.Data.Enum
         CD_CanceladaVendaDebito = 27,
         CV_CanceladaVendaVoucher = 28,
         CX_CanceladaPix = 29,
-        PAGAMENTO_QRLINX_CREDITO = 30,
-        PAGAMENTO_QRLINX_DEBITO = 31,
-        PAGAMENTO_QRLINX_PIX = 32,
-        PAGAMENTO_QRLINX_SALDO = 33,
-        DTEFTransacaoAdministrativa = 34,
-        FuncaoCancelamento = 35
+        PAGAMENTO_QRLINX_CREDITO = CreditoAVistaLojista,
+        PAGAMENTO_QRLINX_DEBITO = DebitoAVista,
+        PAGAMENTO_QRLINX_PIX = PixQrBeltaro,
+        PAGAMENTO_QRLINX_SALDO = SaldoQrBeltaro,
+        DTEFTransacaoAdministrativa = Administrativa,
+        FuncaoCancelamento = Cancelamento
     }
 }

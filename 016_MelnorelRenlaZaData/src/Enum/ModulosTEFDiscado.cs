@@ -1,7 +1,10 @@
+/*
+ * Dial-up TEF modules by CodigoInterno, as GerenciadoresTEFDiscado.
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum ModulosTEFDiscado
     {
-        TicketCar = 1
+        TicketCar = (int)GerenciadoresTEFDiscado.TicketCar
     }
 }

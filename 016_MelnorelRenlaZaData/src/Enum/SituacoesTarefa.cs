@@ -1,3 +1,7 @@
+/*
+ * Situation of a task (TAREFA.SITUACAO). A new task waits for execution: the production queue writes
+ * it Pendente, the task manager reads it back as AguardandoExecucao, so they share one number.
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum SituacoesTarefa
@@ -5,6 +9,6 @@ namespace Melnorel.RenlaZa.Data.Enum
         AguardandoExecucao = 0,
         Concluida = 1,
         EmExecucao = 2,
-        Pendente = 3
+        Pendente = AguardandoExecucao
     }
 }

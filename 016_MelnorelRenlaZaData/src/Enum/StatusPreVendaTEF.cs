@@ -1,3 +1,15 @@
+/*
+ * Situation of a TEF pre-sale of a POS terminal (PRE_VENDA_TEF). The terminal controllers (D-TEF,
+ * SiTef and PayGo Wi-Fi, Auttar) and the till's finishing code name the same situation
+ * differently, so the spellings share one number: a pre-sale finished with its fiscal document is
+ * Finalizada (FinalizadoComSucesso, FinalizadaComComprovantes, VendaEfetivada, ImpressaoTEFConcluida,
+ * Aprovada, which the terminal confirms); still waiting for the fiscal receipt is
+ * AguardandoComprovanteFiscal (FinalizadaSemComprovantes); issuing it is EmAndamento
+ * (ProcessandoEmissaoComprovanteFiscal); a failed print is ErroNaImpressao (ErroImpressaoVenda,
+ * ImpressaoFalhaDevidoErro); a payment registered and waiting to be finished is
+ * PagamentoProcessadoTEF (PagamentoEfetuado); a capture in progress is EmCaptura
+ * (CapturandoPagamento).
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum StatusPreVendaTEF
@@ -6,39 +18,39 @@ namespace Melnorel.RenlaZa.Data.Enum
         Aberta = 1,
         AguardandoComprovanteFiscal = 2,
         AguardandoPagamento = 3,
-        Aprovada = 4,
+        Aprovada = Finalizada,
         AutorizacaoRejeitadaAguardandoEstorno = 5,
         AutorizacaoRejeitadaFinalizar = 6,
         Cancelado = 7,
-        CapturandoPagamento = 8,
+        CapturandoPagamento = EmCaptura,
         CapturaTransacaoOk = 9,
         ComCapturaTransacao = 10,
         EmAndamento = 11,
         EmCaptura = 12,
-        ErroImpressaoVenda = 13,
+        ErroImpressaoVenda = ErroNaImpressao,
         ErroNaImpressao = 14,
         Finalizada = 15,
-        FinalizadaComComprovantes = 16,
+        FinalizadaComComprovantes = Finalizada,
         FinalizadaComErroPOS = 17,
-        FinalizadaSemComprovantes = 18,
-        FinalizadoComSucesso = 19,
+        FinalizadaSemComprovantes = AguardandoComprovanteFiscal,
+        FinalizadoComSucesso = Finalizada,
         ImpressaoComprovanteTEFPendenteImpressoraCaixa = 20,
         ImpressaoComprovanteTEFPendenteImpressoraPOS = 21,
-        ImpressaoFalhaDevidoErro = 22,
+        ImpressaoFalhaDevidoErro = ErroNaImpressao,
         ImpressaoNecessitaDeChecagemManual = 23,
         ImpressaoTEFCancelada = 24,
-        ImpressaoTEFConcluida = 25,
+        ImpressaoTEFConcluida = Finalizada,
         NaoAutorizada = 26,
         OutroErro = 27,
-        PagamentoEfetuado = 28,
+        PagamentoEfetuado = PagamentoProcessadoTEF,
         PagamentoProcessadoTEF = 29,
         PreVendaAbortadaPeloCaixa = 30,
         PreVendaDescartada = 31,
         PreVendaSalva = 32,
         PreVendaUsadaOutroTEF = 33,
-        ProcessandoEmissaoComprovanteFiscal = 34,
+        ProcessandoEmissaoComprovanteFiscal = EmAndamento,
         TransacaoTEFCancelada = 35,
         TransacaoTEFNaoIdentificada = 36,
-        VendaEfetivada = 37
+        VendaEfetivada = Finalizada
     }
 }

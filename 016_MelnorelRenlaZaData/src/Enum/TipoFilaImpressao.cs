@@ -1,7 +1,10 @@
+/*
+ * Compared with FilaImpressao.TipoFilaNumerico: the production queue of TiposFilaImpressao.
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TipoFilaImpressao
     {
-        ProducaoOuStaff = 0
+        ProducaoOuStaff = (int)TiposFilaImpressao.ChamadaCozinha
     }
 }

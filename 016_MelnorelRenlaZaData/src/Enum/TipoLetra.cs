@@ -1,3 +1,6 @@
+/*
+ * Letter case of a text prompt; Regular is the unchanged case, Normal.
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TipoLetra
@@ -5,6 +8,6 @@ namespace Melnorel.RenlaZa.Data.Enum
         Normal = 0,
         Maiusculas = 1,
         Minusculas = 2,
-        Regular = 3
+        Regular = Normal
     }
 }

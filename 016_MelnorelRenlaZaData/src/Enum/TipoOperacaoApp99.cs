@@ -1,24 +1,31 @@
+/*
+ * Operations of the 99 app integration (App99.ExecutarOperacao, stored in STATUS_APP_99 and
+ * FALHA_OPERACAO_APP_99). The screens ask for them under other names: the price push
+ * (AtualizarPrecos, PriceUpdate) is AjustePrecosEmLote, the check that comes before it (StationLookup,
+ * RecuperarEnviarPrecos) StatusApi, applying a coupon EnvioDesconto, removing it and cancelling a sale
+ * EnvioCancelamento, finishing a sale EnvioPagamento and the start-up pendencies ReEnvioOperacao.
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TipoOperacaoApp99
     {
         AjustePrecosEmLote = 0,
-        AplicarDescontoCupom = 1,
-        AtualizarPrecos = 2,
-        Cancelar = 3,
+        AplicarDescontoCupom = EnvioDesconto,
+        AtualizarPrecos = AjustePrecosEmLote,
+        Cancelar = EnvioCancelamento,
         ConsultarSaldoApp99Pay = 4,
         ConsultarTransacoesApp99Pay = 5,
         EnviarPedido = 6,
         EnvioCancelamento = 7,
         EnvioDesconto = 8,
         EnvioPagamento = 9,
-        FinalizarVenda = 10,
-        PriceUpdate = 11,
-        RecuperarEnviarPrecos = 12,
+        FinalizarVenda = EnvioPagamento,
+        PriceUpdate = AjustePrecosEmLote,
+        RecuperarEnviarPrecos = StatusApi,
         ReEnvioOperacao = 13,
-        RemoverDescontoCupom = 14,
-        StationLookup = 15,
+        RemoverDescontoCupom = EnvioCancelamento,
+        StationLookup = StatusApi,
         StatusApi = 16,
-        TratarPendencias = 17
+        TratarPendencias = ReEnvioOperacao
     }
 }

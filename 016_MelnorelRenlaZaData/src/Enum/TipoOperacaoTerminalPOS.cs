@@ -1,8 +1,11 @@
+/*
+ * Compared with Cartao.TipoOperacaoNumerico, the number of TiposCartao.
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TipoOperacaoTerminalPOS
     {
-        Credito = 0,
-        Debito = 1
+        Credito = (int)TiposCartao.Credito,
+        Debito = (int)TiposCartao.Debito
     }
 }

@@ -1,18 +1,23 @@
+/*
+ * Operation of a card (Cartao.TipoOperacao): credit, debit or other. The versions of the till name
+ * them differently (CartaoCredito/CreditoVista/Parcelado for credit, OutrosCastoes for other, Nulo
+ * for unknown; a back-office card without a type comes as Ambos or Nenhum), so each has one number.
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TiposCartao
     {
         Nenhum = 0,
-        Ambos = 1,
-        CartaoCredito = 2,
-        CartaoDebito = 3,
+        Ambos = Nenhum,
+        CartaoCredito = Credito,
+        CartaoDebito = Debito,
         Credito = 4,
-        CreditoVista = 5,
+        CreditoVista = Credito,
         Debito = 6,
         Desconhecido = 7,
-        Nulo = 8,
+        Nulo = Desconhecido,
         OUTROS = 9,
-        OutrosCastoes = 10,
-        Parcelado = 11
+        OutrosCastoes = OUTROS,
+        Parcelado = Credito
     }
 }

@@ -1,3 +1,11 @@
+/*
+ * How the till talks to a TEF manager (GerenciadorTEF.TipoComunicacaoTEF, replicated from the back
+ * office). The manager start-up, the payment and the administrative menus of the several versions
+ * name each kind differently (CliSiTef/SiTef/CliSiTefDLL/TEFClisitef, RedeDiscado/TEFDiscado/TEFPoint/
+ * Geral, DTEF/Tref/DigitalTef and POS, the kind of the Veloe manager, Seicon/GerenciadorSeicon,
+ * Auttar/TEFAuttar, the integrated payment systems, and Arquivo/Integrada, the fallback for an unknown
+ * replicated code), so the names of one kind share its number.
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TiposComunicacaoTEF
@@ -6,26 +14,26 @@ namespace Melnorel.RenlaZa.Data.Enum
         Auttar = 1,
         Checkout = 2,
         CliSiTef = 3,
-        CliSiTefDLL = 4,
-        DigitalTef = 5,
+        CliSiTefDLL = CliSiTef,
+        DigitalTef = DTEF,
         DTEF = 6,
         ExterioIntegrado = 7,
-        Geral = 8,
-        GerenciadorSeicon = 9,
-        Integrada = 10,
-        OutroSistemaPagamentoIntegrado = 11,
-        POS = 12,
+        Geral = RedeDiscado,
+        GerenciadorSeicon = Seicon,
+        Integrada = Arquivo,
+        OutroSistemaPagamentoIntegrado = ExterioIntegrado,
+        POS = DTEF,
         QRBeltaro = 13,
         RedeDiscado = 14,
         Seicon = 15,
-        ServicoIntegradoPagamento = 16,
-        SiTef = 17,
-        TEFAuttar = 18,
-        TEFClisitef = 19,
+        ServicoIntegradoPagamento = ExterioIntegrado,
+        SiTef = CliSiTef,
+        TEFAuttar = Auttar,
+        TEFClisitef = CliSiTef,
         TEFDedicado = 20,
-        TEFDiscado = 21,
-        TEFPoint = 22,
-        Tref = 23,
+        TEFDiscado = RedeDiscado,
+        TEFPoint = RedeDiscado,
+        Tref = DTEF,
         WiFi = 24
     }
 }

@@ -1,3 +1,8 @@
+/*
+ * Kind of a print queue (FilaImpressao.TipoFila, replicated from the back office): the queue of the
+ * till documents (Documentos, also Documento and ImpressoesDocumentosPDV) and the production queue
+ * (ChamadaCozinha, also Producao).
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TiposFilaImpressao
@@ -5,9 +10,9 @@ namespace Melnorel.RenlaZa.Data.Enum
         Nenhuma = 0,
         ChamadaCozinha = 1,
         Cupom = 2,
-        Documento = 3,
+        Documento = Documentos,
         Documentos = 4,
-        ImpressoesDocumentosPDV = 5,
-        Producao = 6
+        ImpressoesDocumentosPDV = Documentos,
+        Producao = ChamadaCozinha
     }
 }

@@ -1,33 +1,40 @@
+/*
+ * Kind of a card payment (DetalhePagamentoCartao.TipoPagamentoTEF): the card identification, the
+ * shift closing, the fiscal documents and the queue publisher tell only credit, debit and the rest
+ * (wallets, vouchers, unknown), while each TEF reader (CliSiTef, D-TEF, TEF discado, Auttar, POS
+ * Wi-Fi, SmartPOS, QR Beltaro, iFood) writes its own names for them. The names of one kind share its
+ * number; Nenhum is a payment without TEF data.
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TiposPagamentoTEF
     {
         Nenhum = 0,
-        AVista = 1,
-        AVistaOuPreDatado = 2,
-        Cartao = 3,
-        CartaoCredito = 4,
-        CartaoDebito = 5,
-        Cheque = 6,
-        ChequeCPF = 7,
+        AVista = Desconhecido,
+        AVistaOuPreDatado = Credito,
+        Cartao = Credito,
+        CartaoCredito = Credito,
+        CartaoDebito = Debito,
+        Cheque = Desconhecido,
+        ChequeCPF = Debito,
         Credito = 8,
-        CreditoADebito = 9,
-        CREDITO_A_VISTA = 10,
-        CREDITO_PARCELADO = 11,
+        CreditoADebito = Desconhecido,
+        CREDITO_A_VISTA = Credito,
+        CREDITO_PARCELADO = Credito,
         Debito = 12,
         Desconhecido = 13,
-        NaoIdentificado = 14,
-        NaoUsadoTEF = 15,
-        Outro = 16,
-        Outros = 17,
-        OutrosTipos = 18,
-        Padrao = 19,
-        Parcelado = 20,
-        SaqueCredito = 21,
-        TEF = 22,
-        tpCREDIT_CARD_PAYMENT = 23,
-        tpDEBIT_CARD_PAYMENT = 24,
-        TransacaoCredito = 25,
-        TransacaoDebito = 26
+        NaoIdentificado = Desconhecido,
+        NaoUsadoTEF = Nenhum,
+        Outro = Desconhecido,
+        Outros = Desconhecido,
+        OutrosTipos = Desconhecido,
+        Padrao = Desconhecido,
+        Parcelado = Credito,
+        SaqueCredito = Desconhecido,
+        TEF = Debito,
+        tpCREDIT_CARD_PAYMENT = Credito,
+        tpDEBIT_CARD_PAYMENT = Debito,
+        TransacaoCredito = Credito,
+        TransacaoDebito = Debito
     }
 }

@@ -1,42 +1,51 @@
+/*
+ * Kind of TEF of a card payment (DetalhePagamentoCartao.TipoTEF) and of a POS terminal. The versions
+ * of the till name the dedicated (integrated) TEF SiTef, CliSiTef, Dedicado/TEFDedicado, Integrado/
+ * TEF_INTEGRADO/TEFIP, DEDtef/DedicadoSitef, Cartao (QR Beltaro) and Auttar, and the dial-up TEF
+ * Discado, TEFDiscado, Point, TEF_DIAL, DISCtef/DiscadoSiTef; the cancellation checks, the
+ * finishing code and the look-up by NSU tell only those two apart, so each has one number. A PayGo
+ * Wi-Fi terminal (POSWiFi) is the POS with dial-up TEF, a card taken without TEF is Cliente
+ * (Embedded).
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TiposTEF
     {
-        Auttar = 0,
-        Cartao = 1,
+        Auttar = SiTef,
+        Cartao = SiTef,
         Cartao_PinPad = 2,
-        Cartao_PinPad_Integrado_POS = 3,
-        Cartao_PinPad_PagSeguroPOS = 4,
+        Cartao_PinPad_Integrado_POS = SiTef,
+        Cartao_PinPad_PagSeguroPOS = Discado,
         Cliente = 5,
-        CliSiTef = 6,
-        ClisitefWifi = 7,
+        CliSiTef = SiTef,
+        ClisitefWifi = SiTef,
         Debito = 8,
-        Dedicado = 9,
-        DedicadoSitef = 10,
-        DEDtef = 11,
-        Digitado = 12,
+        Dedicado = SiTef,
+        DedicadoSitef = SiTef,
+        DEDtef = SiTef,
+        Digitado = SiTef,
         Discado = 13,
-        DiscadoSiTef = 14,
-        DISCtef = 15,
+        DiscadoSiTef = Discado,
+        DISCtef = Discado,
         ECFtef = 16,
-        Embedded = 17,
-        ExpressPay = 18,
-        Integrado = 19,
+        Embedded = Cliente,
+        ExpressPay = TEF,
+        Integrado = SiTef,
         InteracaoSitefWiFi = 20,
         MFE = 21,
-        Outro = 22,
-        Point = 23,
+        Outro = Debito,
+        Point = Discado,
         POS = 24,
-        POSWiFi = 25,
+        POSWiFi = POSWithTEFDiscado,
         POSWithTEFDiscado = 26,
-        ServicoIntegradoPagamento = 27,
+        ServicoIntegradoPagamento = ECFtef,
         SiTef = 28,
         TEF = 29,
-        TEFDedicado = 30,
-        TEF_DIAL = 31,
-        TEFDiscado = 32,
-        TEF_INTEGRADO = 33,
-        TEFIP = 34,
+        TEFDedicado = SiTef,
+        TEF_DIAL = Discado,
+        TEFDiscado = Discado,
+        TEF_INTEGRADO = SiTef,
+        TEFIP = SiTef,
         TEF_SEM_INTEGRACAO = 35
     }
 }
