@@ -85,13 +85,13 @@ namespace Melnorel.RenlaZa.Replicador.Business
 		{
 			ICriteria instrucao = Sessao.CreateCriteria<Venda>();
 			instrucao.Add(Restrictions.In("this.Id", ids));
-			// Together with the next restriction, Normal sales are excluded and Finalizado sales
-			// are kept only when their sale type is PDVVinculado, while every other status passes.
-			// For example, a Finalizado sale of another type fails the Or and is skipped.
+			// Together with the next restriction, Normal sales are excluded and sales still being
+			// finalized (EmFinalizacao) are kept only when their sale type is PDVVinculado, while
+			// every other status passes, the finished sale (Finalizada) included.
 			instrucao.Add(Restrictions.Not(Restrictions.Eq("this.SituacaoNumerica", (short)SituacoesVenda.Normal)));
 			instrucao.Add(Restrictions.Or(Restrictions.Not(Restrictions.Eq("this.SituacaoNumerica", 
-				(short)SituacoesVenda.Finalizada)),
-				Restrictions.And(Restrictions.Eq("this.SituacaoNumerica", (short)SituacoesVenda.Finalizada), Restrictions.Eq("this.TipoVendaNumerico", (short)TiposVenda.PDVVinculado))
+				(short)SituacoesVenda.EmFinalizacao)),
+				Restrictions.And(Restrictions.Eq("this.SituacaoNumerica", (short)SituacoesVenda.EmFinalizacao), Restrictions.Eq("this.TipoVendaNumerico", (short)TiposVenda.PDVVinculado))
 			));
 			return instrucao;
 		}

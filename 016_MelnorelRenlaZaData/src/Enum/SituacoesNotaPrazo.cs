@@ -5,14 +5,14 @@ namespace Melnorel.RenlaZa.Data.Enum
         Aberta = 0,
         Baixada = 1,
         Cancelada = 2,
-        Cancelado_Abatido = 3,
-        EmAberto = 4,
-        Excluida = 5,
-        Liberada = 6,
-        Liquidada = 7,
-        Paga = 8,
-        Pendente = 9,
-        Quitado = 10,
-        RECEBIDA = 11
+        Cancelado_Abatido = Cancelada,
+        EmAberto = Aberta,
+        Excluida = Cancelada,
+        Liberada = Aberta,
+        Liquidada = Baixada,
+        Paga = Baixada,
+        Pendente = Aberta,
+        Quitado = Baixada,
+        RECEBIDA = Baixada
     }
 }

@@ -2,6 +2,6 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum SituacoesRegistroVenda
     {
-        Confirmado = 0
+        Confirmado = 1 // SITUACAO of a finished sale or loss record (SituacoesVenda.Finalizada)
     }
 }

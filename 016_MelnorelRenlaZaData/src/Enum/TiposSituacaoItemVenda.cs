@@ -2,6 +2,6 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TiposSituacaoItemVenda
     {
-        Registrado = 0
+        Registrado = 1 // ITEM_VENDA.SITUACAO of a valid item (SituacoesItemVenda.Ativo)
     }
 }
