@@ -14,17 +14,17 @@ namespace Melnorel.RenlaZa.Data.Enum
         TrocaFormasPagamento = 5,
         ApenasSelecionarCliente = 6,
         BuscaHaver = 7,
-        IdentificarBeneficiarioVale = 8,
-        IdentificarComprador = 9,
+        IdentificarBeneficiarioVale = Adiantamento_Vale,
+        IdentificarComprador = IdentificacaoClienteInicioVenda,
         IdentificarPessoaPossivelUsarNotaPrazo = 10,
         NenhumaFinalidadeEspecifica = 11,
-        UtilizarCartaFrete = 12,
-        LancamentoTelaCartaFrete = 13,
-        RecebimentoPagamento = 14,
-        HaverAdiantamento = 15,
-        IdentificacaoVenda = 16,
+        UtilizarCartaFrete = CartaFrete,
+        LancamentoTelaCartaFrete = CartaFrete,
+        RecebimentoPagamento = IdentificacaoTitularCheque,
+        HaverAdiantamento = Adiantamento_Vale,
+        IdentificacaoVenda = IdentificacaoClienteInicioVenda,
         PDV = 17,
-        TrocaCliente = 18,
-        Venda = 19
+        TrocaCliente = TrocaClienteVenda,
+        Venda = TrocaFormasPagamento
     }
 }

@@ -12,10 +12,10 @@ namespace Melnorel.RenlaZa.Data.Enum
         CreditoLoja = 8,
         FROTISTA = 9,
         PeixeVivo = 10,
-        CartaoCreditoLoja = 11,
-        CartaoCreditoVista = 12,
-        CreditCard = 13,
-        DebitCard = 14,
-        QRBeltaroWallet = 15
+        CartaoCreditoLoja = CreditoLoja,
+        CartaoCreditoVista = Credito,
+        CreditCard = Credito,
+        DebitCard = Debito,
+        QRBeltaroWallet = QRBeltaro
     }
 }

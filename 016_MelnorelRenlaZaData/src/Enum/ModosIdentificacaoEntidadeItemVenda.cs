@@ -18,12 +18,12 @@ namespace Melnorel.RenlaZa.Data.Enum
         AbastecimentoAutomacao = 10,
         Automatica = 11,
         CodigoBalanca = 12,
-        CodigoInterno = 13,
+        CodigoInterno = Codigo,
         CodigoOuBarras = 14,
-        DescricaoParcial = 15,
+        DescricaoParcial = Descricao,
         ID = 16,
         INFORMACAO_MANUAL_DADOS = 17,
-        LEITURA_CODIGO_BARRAS = 18,
+        LEITURA_CODIGO_BARRAS = CodigoBarras,
         Manual = 19,
         NumeroBico = 20,
         PrecoUnitarioTecladoInformado = 21,
@@ -36,10 +36,10 @@ namespace Melnorel.RenlaZa.Data.Enum
         Abastecimento = 26,
         CodigoCEmissaoSelecao = 27,
         CodigoEtiqueta2 = 28,
-        DescricaoProduto = 29,
+        DescricaoProduto = Descricao,
         IdentificadorCombo = 30,
         ProdutoCombustivelServico = 31,
-        TelaPesquisaGenerica = 32,
+        TelaPesquisaGenerica = PesquisaGeral,
         ValorConfirmado = 33
     }
 }

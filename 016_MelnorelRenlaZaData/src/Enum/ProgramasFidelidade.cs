@@ -7,7 +7,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         KMV = 2,
         Marka = 3,
         Premmia = 4,
-        ProgramaTimeCard = 5,
+        ProgramaTimeCard = TimeCard,
         TimeCard = 6,
         Unico = 7
     }

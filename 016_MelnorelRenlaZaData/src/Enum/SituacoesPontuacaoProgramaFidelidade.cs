@@ -4,11 +4,11 @@ namespace Melnorel.RenlaZa.Data.Enum
     {
         Ativado = 0,
         ComErro = 1,
-        Concluida = 2,
-        Estornada = 3,
+        Concluida = Ativado,
+        Estornada = EstornadoPelaEmpresa,
         EstornadoPelaEmpresa = 4,
-        Falha = 5,
-        Iniciada = 6,
+        Falha = ComErro,
+        Iniciada = Pendente,
         Pendente = 7
     }
 }

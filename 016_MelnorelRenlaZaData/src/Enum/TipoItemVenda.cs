@@ -4,10 +4,10 @@ namespace Melnorel.RenlaZa.Data.Enum
     {
         Indefinido = 0,
         Combustivel = 1,
-        Loja = 2,
-        NaoDefinido = 3,
-        PRODUTO = 4,
+        Loja = Servico,
+        NaoDefinido = Indefinido,
+        PRODUTO = Combustivel,
         Servico = 5,
-        TipoItem = 6
+        TipoItem = Combustivel
     }
 }

@@ -4,16 +4,16 @@ namespace Melnorel.RenlaZa.Data.Enum
     {
         Cheque = 0,
         ChequeDevBase = 1,
-        Cheques = 2,
-        ChequesRestritoCliente = 3,
+        Cheques = Cheque,
+        ChequesRestritoCliente = Cheque,
         Cliente = 4,
         Consignacao = 5,
         NotaPrazo = 6,
-        NotasPrazo = 7,
-        Prazo = 8,
-        PrazoRestritoCliente = 9,
-        TipoCheque = 10,
-        TipoNotasPrazo = 11,
+        NotasPrazo = NotaPrazo,
+        Prazo = NotaPrazo,
+        PrazoRestritoCliente = NotaPrazo,
+        TipoCheque = Cheque,
+        TipoNotasPrazo = NotaPrazo,
         TodosInternos = 12
     }
 }

@@ -4,16 +4,16 @@ namespace Melnorel.RenlaZa.Data.Enum
     {
         Caixa = 0,
         Cheque = 1,
-        ChequeCliente = 2,
+        ChequeCliente = Cheque,
         DevolucaoMercadoria = 3,
         Dinheiro = 4,
-        EM_CHEQUE = 5,
-        EM_DINHEIRO = 6,
-        Nota = 7,
-        QUITACAO = 8,
-        RECEITA = 9,
+        EM_CHEQUE = Cheque,
+        EM_DINHEIRO = Dinheiro,
+        Nota = Troco,
+        QUITACAO = Cheque,
+        RECEITA = VendaMerc,
         Troco = 10,
-        VendaAPrazo = 11,
+        VendaAPrazo = Caixa,
         VendaMerc = 12
     }
 }

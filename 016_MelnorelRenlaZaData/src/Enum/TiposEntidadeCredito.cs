@@ -3,13 +3,13 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum TiposEntidadeCredito
     {
         Cliente = 0,
-        ClienteIndividual = 1,
+        ClienteIndividual = Cliente,
         Consignante = 2,
-        ContaConveniado = 3,
-        ContaVeiculo = 4,
+        ContaConveniado = Conveniado,
+        ContaVeiculo = Veiculo,
         Conveniado = 5,
-        Pessoa = 6,
-        PlacaVeiculo = 7,
+        Pessoa = Consignante,
+        PlacaVeiculo = Veiculo,
         Veiculo = 8
     }
 }

@@ -3,23 +3,23 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum TiposOrigemVenda
     {
         Autoatendimento = 0,
-        Automacao = 1,
+        Automacao = Automatica,
         Automatica = 2,
         ECF = 3,
-        EmitidaRenlaZa = 4,
+        EmitidaRenlaZa = Automatica,
         LivreComercio = 5,
-        PDV = 6,
+        PDV = Automatica,
         Pedido = 7,
-        PedidoAguardandoFinalizacao = 8,
+        PedidoAguardandoFinalizacao = Autoatendimento,
         PontoDeVenda3G = 9,
         PreConta = 10,
         PreContaExterna = 11,
-        Prescricao = 12,
+        Prescricao = Pedido,
         PreVenda = 13,
         PreVendaTEF = 14,
         RPS = 15,
-        TEF = 16,
+        TEF = PreVendaTEF,
         TotalBalanca = 17,
-        TotemAutoAtendimento = 18
+        TotemAutoAtendimento = Autoatendimento
     }
 }
