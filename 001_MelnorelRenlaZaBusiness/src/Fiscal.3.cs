@@ -628,7 +628,6 @@ namespace Melnorel.RenlaZa.Business
                 case TiposTributacaoItemVenda.SubstituicaoTributaria: return "F";
                 case TiposTributacaoItemVenda.Isento: return "I";
                 case TiposTributacaoItemVenda.NaoTributado: return "N";
-                case TiposTributacaoItemVenda.ISS:
                 case TiposTributacaoItemVenda.LancamentoManual:
                 case TiposTributacaoItemVenda.TributadoISS:
                 case TiposTributacaoItemVenda.IndexadorSLM: return "ISS";

@@ -116,13 +116,10 @@ namespace Melnorel.RenlaZa.Business
                 case ServicosLicencaUso.DTEF: licenciado = Registro.PossuiLicencaTEFDTEF; break;
                 case ServicosLicencaUso.TEF_POS: licenciado = Registro.PossuiLicensaPOSDTEF; break;
                 case ServicosLicencaUso.TEFDiscado: licenciado = Registro.PossuiLicencaTEFDiscado; break;
-                case ServicosLicencaUso.TEFSiTef:
-                case ServicosLicencaUso.ExecucaoMetodosDLLCliSiTef: licenciado = Registro.PossuiLicencaTEFSitef; break;
+                case ServicosLicencaUso.TEFSiTef: licenciado = Registro.PossuiLicencaTEFSitef; break;
                 case ServicosLicencaUso.SAT: licenciado = Registro.PossuiLicencaSAT; break;
-                case ServicosLicencaUso.NFCe:
-                case ServicosLicencaUso.GeracaoNFCe: licenciado = Registro.PossuiLicencaNFCeNuvem || Registro.PossuiLicencaNFCeLocal; break;
-                case ServicosLicencaUso.NFeHabilitada:
-                case ServicosLicencaUso.ModuloNFeHabilitado: licenciado = Registro.PossuiLicencaNotaFiscalEletronica; break;
+                case ServicosLicencaUso.NFCe: licenciado = Registro.PossuiLicencaNFCeNuvem || Registro.PossuiLicencaNFCeLocal; break;
+                case ServicosLicencaUso.NFeHabilitada: licenciado = Registro.PossuiLicencaNotaFiscalEletronica; break;
                 case ServicosLicencaUso.SmartPOS: licenciado = Registro.PossuiLicencaSmartPos; break;
                 case ServicosLicencaUso.DeliveryVirtual: licenciado = Registro.PossuiLicencaIfood || Registro.PossuiLicencaIFoodMercado; break;
                 case ServicosLicencaUso.PDV: licenciado = Registro.PossuiLicencaCFWinPDV; break;

@@ -39,12 +39,12 @@ namespace Melnorel.RenlaZa.Data.Enum
         /// Nenhum botão, durante processamento
         /// </summary>
         Nenhum,
-        OK,
-        SimNaoVoltar,
-        VoltarEntrar,
-        Esperar,
-        OKEsc,
-        Opcoes123,
-        TresBotoesPersonalizados
+        OK = ApenasOK,
+        SimNaoVoltar = 8,
+        VoltarEntrar = 9,
+        Esperar = 10,
+        OKEsc = OKApenasESC,
+        Opcoes123 = 12,
+        TresBotoesPersonalizados = Opcoes123
     }
 }

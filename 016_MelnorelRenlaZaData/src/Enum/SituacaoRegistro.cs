@@ -1,8 +1,12 @@
 namespace Melnorel.RenlaZa.Data.Enum
 {
+    /// <summary>
+    /// No member is 0: the replicator accepts (SituacaoRegistro)SituacaoRegistroAnterior.Liberado,
+    /// which is 0, so a refusal there would pass. OK is the replicator's name for the valid
+    /// certificate that Registro sets as SemErro.
+    /// </summary>
     public enum SituacaoRegistro
     {
-        BairroEmpresaVazio = 0,
         CEPEmpresaVazio = 1,
         CertificadoAvisoEmpresaInativa = 2,
         CertificadoAvisoTempoRestante = 3,
@@ -29,9 +33,10 @@ namespace Melnorel.RenlaZa.Data.Enum
         NomeEmpresaVazio = 24,
         NumeroSerieInvalido = 25,
         NumeroSerieVazio = 26,
-        OK = 27,
+        BairroEmpresaVazio = 27,
         PagamentoAtrasado = 28,
         SemErro = 29,
+        OK = SemErro,
         StringInvalida = 30,
         StringVazia = 31
     }

@@ -4,14 +4,14 @@ namespace Melnorel.RenlaZa.Data.Enum
     {
         AguardandoConfirmacaoAutorizacaoDocumentoFiscal = 0,
         Cancelado = 1,
-        CancelamentoNotaFiscal = 2,
-        EnvioPendente = 3,
+        CancelamentoNotaFiscal = Cancelado,
+        EnvioPendente = ParaProcessar,
         ErroProcessamento = 4,
-        FinalizadoComErro = 5,
-        FinalizadoComSucesso = 6,
+        FinalizadoComErro = ErroProcessamento,
+        FinalizadoComSucesso = Processado,
         ParaProcessar = 7,
-        PendenciaAutorizacao = 8,
+        PendenciaAutorizacao = AguardandoConfirmacaoAutorizacaoDocumentoFiscal,
         Processado = 9,
-        Sucesso = 10
+        Sucesso = ParaProcessar
     }
 }

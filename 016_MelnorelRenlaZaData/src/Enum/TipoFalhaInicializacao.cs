@@ -2,7 +2,7 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TipoFalhaInicializacao
     {
-        FalhaInicializacaoImpressoraNaoFiscal = 0,
+        FalhaInicializacaoImpressoraNaoFiscal = ImpressoraNaoFiscal,
         ImpressoraNaoFiscal = 1
     }
 }

@@ -1,6 +1,6 @@
 /*
- * HTTP verb of an API call. The request method is the Description text, and the PostosHub
- * signature writes the member name, so the member is spelled POST.
+ * HTTP verb of an API call. The request method is the Description text; AdRequest names the
+ * same POST.
  */
 using System.ComponentModel;
 
@@ -9,9 +9,9 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum TipoMetodoApi
     {
         [Description("POST")]
-        AdRequest = 0,
+        POST = 1,
 
         [Description("POST")]
-        POST = 1
+        AdRequest = POST
     }
 }

@@ -3,6 +3,6 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum TiposAnexosEmail
     {
         ArquivoPDF = 0,
-        Pdf = 1
+        Pdf = ArquivoPDF
     }
 }

@@ -4,10 +4,10 @@ namespace Melnorel.RenlaZa.Data.Enum
     {
         SemPadraoDefinido = 0,
         ATIVADO = 1,
-        Ativo = 2,
+        Ativo = ATIVADO,
         Decidida_No_Sistema = 3,
         DESATIVADO = 4,
-        Inativo = 5,
+        Inativo = DESATIVADO,
         SomenteSeEstaoErradas = 6
     }
 }

@@ -6,12 +6,12 @@ namespace Melnorel.RenlaZa.Data.Enum
         ChequeImpresso = 1,
         ConveniadoAbastecimento = 2,
         DetalheCheque = 3,
-        filialFuncionario = 4,
+        filialFuncionario = Funcionario,
         Funcionario = 5,
-        Funcionarios = 6,
-        NaoInformado = 7,
-        nenhum = 8,
+        Funcionarios = Funcionario,
+        NaoInformado = Indefinido,
+        nenhum = Indefinido,
         Todos = 9,
-        Ultimos = 10
+        Ultimos = Funcionario
     }
 }
