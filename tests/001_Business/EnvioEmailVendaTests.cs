@@ -13,6 +13,7 @@ namespace Melnorel.RenlaZa.Tests.Business
         {
             Sistema.EnvioEmailConfigurado = false;
             Util.ExecutandoAplicativoPDV = false;
+            Sistema.Empresa = null;
         }
 
         [Fact]
