@@ -251,10 +251,16 @@ namespace Melnorel.RenlaZa.Business
         {
             // Loads the generic profiles for the given terminal together with the fuel and nozzle
             // profiles. Migrations run only after the load, so they see the freshly loaded values
-            // through LeituraPerfis.
-            LeituraPerfis.CarregarPerfis(ObterListaPerfilGenerico(numeroTerminal), ObterListaPerfilCombustivel(), ObterListaPerfilBico(), idConexaoBancoDados);
-            compatibilizarPerfis();
+            // through LeituraPerfis. The profile cache is one for the whole process, so threads
+            // that reload it at the same moment (the POS Wi-Fi terminal controllers) take turns.
+            lock (lockRecarregarPerfis)
+            {
+                LeituraPerfis.CarregarPerfis(ObterListaPerfilGenerico(numeroTerminal), ObterListaPerfilCombustivel(), ObterListaPerfilBico(), idConexaoBancoDados);
+                compatibilizarPerfis();
+            }
         }
+
+        private static readonly object lockRecarregarPerfis = new object();
 
         /// <summary>
         /// Adiciona o perfil informado à lista de perfis a compatibilizar, quando for o caso.

@@ -281,7 +281,6 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             CodigoPDVAuttar = codigoPDVAuttar;
             SegundosEsperaImpressaoDocumentoFiscal = segundosEsperaImpressaoDocumentoFiscal;
             ImprimirDocumentoFiscalPOS = imprimirDocumentoFiscalPOS;
-            encerrarServico = false;
             // Created before any step below can fail, so once startup gets this far
             // EncerrarOperacoesServico always finds it.
             POS = new InteracaoPOSAuttar();

@@ -48,6 +48,12 @@ namespace Melnorel.RenlaZa.POSWiFi.Business {
         /// loaded yet.
         /// </summary>
         private DateTime dataHoraAtualizacaoParametrosLidos { get; set; }
+        /// <summary>
+        /// Socket that accepts the terminals; EncerrarOperacoesServico closes it, which ends the
+        /// accept loop and frees the port.
+        /// </summary>
+        private Socket listener;
+        private bool encerrarServico = false;
 
         #region "Métodos Privados"
 
@@ -195,8 +201,8 @@ namespace Melnorel.RenlaZa.POSWiFi.Business {
         }
 
         /// <summary>
-        /// Binds to the local IP, keeps a backlog of 10 pending connections, and then accepts
-        /// forever. For each connection, the first message is read on this thread before the next
+        /// Binds to the local IP, keeps a backlog of 10 pending connections, and then accepts until
+        /// the service ends. For each connection, the first message is read on this thread before the next
         /// Accept, which routes the socket by its terminal number.
         /// </summary>
         private void inicializarSitefWiFi(int pdvId, int portaoComunicacaoPOSWebServer, int segundosEsperaTerminal, int segundosEsperaImpressaoCupom, bool solicitarCPFCliente, bool identificarAtendente, bool permitirOperacoesAdm, bool imprimirDocumentoFiscalPOS) {
@@ -211,18 +217,24 @@ namespace Melnorel.RenlaZa.POSWiFi.Business {
 
             // Associar Socket ao Endereco Local
             IPEndPoint localEndPoint = new IPEndPoint(ip, porta);
-            Socket listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
             try {
                 listener.Bind(localEndPoint);
                 listener.Listen(10);
 
-                while (true) {
+                while (!encerrarServico) {
                     Socket handler = listener.Accept();
 
                     //Recebe mensagem
                     var interFace = (this.pos as InteracaoSitefWiFi);
                     mensagem = interFace.ObterMensagem(handler);
+                    // A connection that brings no whole message is dropped and the next one is
+                    // awaited.
+                    if (mensagem == null) {
+                        handler.Close();
+                        continue;
+                    }
 
                     // The terminal number is parsed from each message, so one terminal
                     // reconnecting reuses its existing monitor.
@@ -244,16 +256,21 @@ namespace Melnorel.RenlaZa.POSWiFi.Business {
                 }
             } catch (Exception ex) {
                 // Errors here go only to the console, not to the log file, and they end the accept
-                // loop.
-                Console.WriteLine(ex.ToString());
+                // loop; the closing of the listener by EncerrarOperacoesServico ends it this way.
+                if (!encerrarServico)
+                    Console.WriteLine(ex.ToString());
+            } finally {
+                listener.Close();
             }
         }
 
         /// <summary>
-        /// The monitors are notified first, and then the shared pos communication is closed. pos is
-        /// null when startup failed before the listener, so the close is skipped.
+        /// The monitors are notified first, and then the shared pos communication and the listener
+        /// are closed. pos is null when startup failed before the listener, so the close is skipped;
+        /// a listener opened after this call is closed at once by the accept loop.
         /// </summary>
         public void EncerrarOperacoesServico() {
+            encerrarServico = true;
             //INFORMA PARA OS TERMINAIS QUE O SERVIÇO FOI ENCERRADO
             if (!Util.IsNullOrEmpty(monitoresTerminal))
                 foreach (MonitorTerminal monitor in monitoresTerminal) {
@@ -261,6 +278,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business {
                     Util.GerarLog(TiposLog.Arquivo, "PFPOSWiFi - Encerrado monitoramento do terminal " + monitor.NumeroTerminal);
                 }
             if (pos != null) pos.EncerrarComunicacao();
+            if (listener != null) listener.Close();
             Util.GerarLog(TiposLog.Arquivo, "PFPOSWiFi - Encerrando o serviço");
         }
 

@@ -355,9 +355,6 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             SenhaUsuarioSmartPos = senhaUsuarioSmartPos;
             NumeroProximaNFCEGeradaPOS = numeroProximaNFCEGeradaPOS;
             SerieNFCE = serieNFCE;
-            // Reset here, so a stop requested before this line is discarded and only a later one
-            // ends the loop.
-            encerrarServico = false;                       
             // Created before the parameter check, so EncerrarOperacoesServico can close its log
             // even when the check fails.
             POS = new InteracaoSmartPOS();

@@ -35,16 +35,18 @@ namespace Melnorel.RenlaZa
         /// <summary>
         /// Verifica se o serviço está rodando e, caso não esteja, tenta iniciá-lo.
         /// </summary>
-        /// <returns>True se o serviço está em execução (ou não está instalado), False caso contrário.</returns>
+        /// <returns>True se o serviço está em execução, False caso contrário (também quando não está instalado).</returns>
         public static bool IniciarServico(string nomeServico, bool verificarSeServicoEstaInstalado, out string mensagemFalha)
         {
             mensagemFalha = string.Empty;
             try
             {
-                if (verificarSeServicoEstaInstalado && !ServiceController.GetServices().Any(s => s.ServiceName == nomeServico))
+                // Service names compare ignoring case, as Windows compares them.
+                if (verificarSeServicoEstaInstalado && !ServiceController.GetServices().Any(s => string.Equals(s.ServiceName, nomeServico, StringComparison.OrdinalIgnoreCase)))
                 {
-                    GerarLog(TiposLog.Geral, "O serviço " + nomeServico + " não está instalado nesta máquina");
-                    return true;
+                    mensagemFalha = "O serviço " + nomeServico + " não está instalado nesta máquina";
+                    GerarLog(TiposLog.Geral, mensagemFalha);
+                    return false;
                 }
 
                 using (ServiceController sc = new ServiceController(nomeServico))

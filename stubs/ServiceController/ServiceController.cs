@@ -5,8 +5,11 @@
  * System.ServiceProcess, binds to it unchanged (global types are found before imported ones).
  * The services it knows are the project's own ServiceBase programs, listed in servicos.cfg as
  * lines Nome=/caminho/Programa.exe, in the folder named by the RENLAZA_SERVICOS environment
- * variable (default /var/lib/renlaza/servicos). Start runs the program with mono-service, whose
- * lock file Nome.lock in that folder holds the pid; Status is Running while that pid lives; Stop
+ * variable (default /var/lib/renlaza/servicos); names compare ignoring case, as Windows compares
+ * them. Start runs the program with mono-service, whose lock file Nome.lock in that folder holds
+ * the pid; while that pid lives, Status is StartPending until mono-service has run the service's
+ * OnStart (it then takes the stop signal, SIGTERM) and Running afterwards (an OnStart that fails
+ * ends mono-service, and the service is Stopped); Stop
  * sends SIGTERM (mono-service calls OnStop) and ends the process if it lingers afterwards; while
  * that stop is under way (file Nome.parando) Status is StopPending, as the service sees it in OnStop.
  * Run as a program it is the command line of that manager, like Windows' sc:
@@ -50,18 +53,20 @@ public class ServiceController : IDisposable
   private static string PastaServicos => Environment.GetEnvironmentVariable("RENLAZA_SERVICOS") ?? "/var/lib/renlaza/servicos";
 
   /// <summary>
-  /// Fails for a service that is not installed, as the real one does.
+  /// The name as installed; fails for a service that is not installed, as the real one does.
   /// </summary>
-  public string ServiceName
+  public string ServiceName => ServicosInstalados().ContainsKey(nome) ? NomeInstalado : throw new InvalidOperationException($"O serviço {nome} não está instalado");
+
+  public ServiceControllerStatus Status
   {
     get
     {
-      if (!ServicosInstalados().ContainsKey(nome)) throw new InvalidOperationException($"O serviço {nome} não está instalado");
-      return nome;
+      int pid = ObterPid();
+      if (pid == 0) return ServiceControllerStatus.Stopped;
+      if (File.Exists(ArquivoParando)) return ServiceControllerStatus.StopPending;
+      return TrataSinalParada(pid) ? ServiceControllerStatus.Running : ServiceControllerStatus.StartPending;
     }
   }
-
-  public ServiceControllerStatus Status => ObterPid() > 0 ? (File.Exists(ArquivoParando) ? ServiceControllerStatus.StopPending : ServiceControllerStatus.Running) : ServiceControllerStatus.Stopped;
 
   public static ServiceController[] GetServices()
   {
@@ -74,7 +79,8 @@ public class ServiceController : IDisposable
 
   /// <summary>
   /// Runs the program with mono-service in its own folder (its base directory, as under Windows) and
-  /// returns once mono-service has made its lock file (within 30 s).
+  /// returns once mono-service has made its lock file and the service's OnStart has ended (within
+  /// 30 s each).
   /// </summary>
   public void Start()
   {
@@ -85,6 +91,7 @@ public class ServiceController : IDisposable
     var psi = new ProcessStartInfo("mono-service", $"-l:{ArquivoLock} -d:{Path.GetDirectoryName(programa)} {programa}") { UseShellExecute = false };
     using (var processo = Process.Start(psi)) processo.WaitForExit();
     for (int i = 0; i < 300 && !File.Exists(ArquivoLock); i++) Thread.Sleep(100);
+    for (int i = 0; i < 300 && Status == ServiceControllerStatus.StartPending; i++) Thread.Sleep(100);
   }
 
   /// <summary>
@@ -123,16 +130,18 @@ public class ServiceController : IDisposable
   {
   }
 
-  private string ArquivoLock => Path.Combine(PastaServicos, nome + ".lock");
+  private string NomeInstalado => ServicosInstalados().Keys.FirstOrDefault(n => string.Equals(n, nome, StringComparison.OrdinalIgnoreCase)) ?? nome;
 
-  private string ArquivoParando => Path.Combine(PastaServicos, nome + ".parando");
+  private string ArquivoLock => Path.Combine(PastaServicos, NomeInstalado + ".lock");
+
+  private string ArquivoParando => Path.Combine(PastaServicos, NomeInstalado + ".parando");
 
   private static Dictionary<string, string> ServicosInstalados()
   {
     string arquivo = Path.Combine(PastaServicos, "servicos.cfg");
     if (!File.Exists(arquivo)) return new Dictionary<string, string>();
     return File.ReadAllLines(arquivo).Select(l => l.Split(new[] { '=' }, 2)).Where(l => l.Length == 2)
-      .ToDictionary(l => l[0].Trim(), l => Path.GetFullPath(l[1].Trim()));
+      .ToDictionary(l => l[0].Trim(), l => Path.GetFullPath(l[1].Trim()), StringComparer.OrdinalIgnoreCase);
   }
 
   /// <summary>
@@ -159,6 +168,23 @@ public class ServiceController : IDisposable
     {
       string stat = File.ReadAllText($"/proc/{pid}/stat");
       return stat.Substring(stat.LastIndexOf(')') + 2, 1) != "Z";
+    }
+    catch (IOException)
+    {
+      return false;
+    }
+  }
+
+  /// <summary>
+  /// Whether the process catches SIGTERM (SigCgt of /proc/pid/status): mono-service sets its
+  /// handler for it right after the service's OnStart returns.
+  /// </summary>
+  private static bool TrataSinalParada(int pid)
+  {
+    try
+    {
+      string linha = File.ReadAllLines($"/proc/{pid}/status").FirstOrDefault(l => l.StartsWith("SigCgt:"));
+      return linha != null && (Convert.ToUInt64(linha.Substring(7).Trim(), 16) & (1UL << 14)) != 0;
     }
     catch (IOException)
     {
