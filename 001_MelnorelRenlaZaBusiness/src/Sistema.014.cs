@@ -13,7 +13,7 @@ namespace Melnorel.RenlaZa.Business
     {
         /// <summary>
         /// Inicialização do sistema antes do login: informações do aplicativo, configuração (cfwin.ini),
-        /// sessão com a conexão padrão, versão e certificado de licença. Falso com UltimaMensagemErro
+        /// número do terminal ([RENLAZA] PDV ou PDA) e modo touch screen, sessão com a conexão padrão, versão e certificado de licença. Falso com UltimaMensagemErro
         /// preenchida quando algum passo falha; abortarInicializacao fica falso (nenhuma mensagem foi
         /// apresentada aqui).
         /// </summary>
@@ -29,6 +29,10 @@ namespace Melnorel.RenlaZa.Business
                     UltimaMensagemErro = "Nenhuma conexão com o banco de dados foi configurada.";
                     return false;
                 }
+
+                Configuracao.ObterConfiguracoesBasicasRenlaZa(out short numeroPDA, out short numeroPDV, out int numeroCobertura, out ConexaoBancoDados conexao, out bool logAviso, out bool logErro, out bool logInformacao, out bool modoTouchScreen);
+                NumeroTerminal = CacheDados.ExecutandoAplicativoPDA ? numeroPDA : numeroPDV;
+                ModoTouchScreen = modoTouchScreen;
 
                 ConfigurarSessao(Configuracao.ConexaoPadrao);
                 CarregarNumeroVersaoSistema();

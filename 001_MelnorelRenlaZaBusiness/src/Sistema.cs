@@ -124,9 +124,13 @@ namespace Melnorel.RenlaZa.Business
         public static Data.Usuario UsuarioAtual { get; private set; }
         public static Data.Usuario UltimoUsuarioAutorizador { get; set; }
 
+        /// <summary>
+        /// Registra o usuário que entrou no sistema e carrega as suas permissões (Seguranca.TemPermissao).
+        /// </summary>
         public static void RegistrarUsuarioAtual(Data.Usuario usuario)
         {
             UsuarioAtual = usuario;
+            Seguranca.Inicializar(usuario.Id);
         }
 
         /// <summary>

@@ -3189,8 +3189,8 @@ namespace Melnorel.RenlaZa.Replicador.Business
             // it. The installed flag is only ever set to true here.
             Sistema.VerificouSeExisteServicoReplicadorInstaladoNaMaquina = true;
 
-            ServiceProcess.ServiceController[] services = ServiceProcess.ServiceController.GetServices();
-            foreach (ServiceProcess.ServiceController sc in services)
+            ServiceController[] services = ServiceController.GetServices();
+            foreach (ServiceController sc in services)
                 if (sc.ServiceName.ToLower().Trim() == nomeServico.ToLower().Trim())
                 {
                     Sistema.ExisteServicoReplicadorInstaladoNaMaquina = true;
@@ -3208,7 +3208,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
         {
             // ServiceController.Status throws InvalidOperationException when no service with this
             // name exists, so callers must handle that.
-            ServiceProcess.ServiceController sc = new ServiceProcess.ServiceController(nomeServico);
+            ServiceController sc = new ServiceController(nomeServico);
             return sc.Status;
         }
 
@@ -3236,7 +3236,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             {
                 bool continuarConsulta = false;
                 int numeroDeConsultasPendentes = 0;
-                ServiceProcess.ServiceController sc = new ServiceProcess.ServiceController(nomeServico);
+                ServiceController sc = new ServiceController(nomeServico);
 
                 // Pending states are polled every 4 seconds, at most three times. Example:
                 // StartPending, StartPending, Running returns true after about 8 seconds. Three
@@ -3325,7 +3325,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
             try
             {
-                ServiceProcess.ServiceController sc = new ServiceProcess.ServiceController(nomeServico);
+                ServiceController sc = new ServiceController(nomeServico);
                 sc.Stop();
             }
             catch (Exception ex)
@@ -3379,7 +3379,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 // StartPending to report the real result.
                 try
                 {
-                    ServiceProcess.ServiceController sc = new ServiceProcess.ServiceController(nomeServico);
+                    ServiceController sc = new ServiceController(nomeServico);
                     sc.Start();
 
                     Util.GerarLog(TiposLog.Geral, "O serviço Replicador não estava rodando e foi iniciado agora");

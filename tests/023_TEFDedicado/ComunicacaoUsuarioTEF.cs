@@ -2,7 +2,8 @@
  * The cashier of the TEF tests: an IComunicacaoUsuario that answers the prompts of the TEF
  * flows (typed data by prompt text, menus by option text, yes/no always yes) and keeps every
  * message shown. Built as a transparent proxy, so only the members the TEF flows call answer;
- * any other member fails the test.
+ * the till's other jobs (tests/001_Business/PostoTeste.cs) add theirs by name in Metodos; any
+ * other member fails the test.
  */
 using Melnorel.RenlaZa.Data.Interfaces;
 using System;
@@ -21,6 +22,8 @@ namespace Melnorel.RenlaZa.Tests.TEFDedicado
     public readonly List<string> OpcoesEscolhidas = new List<string>();
     public readonly List<string> Mensagens = new List<string>();
     public readonly List<string> Perguntas = new List<string>();
+    /// <summary>Answers of other flows by member name (the till's jobs); tried before the TEF answers.</summary>
+    public readonly Dictionary<string, Func<object[], object>> Metodos = new Dictionary<string, Func<object[], object>>();
 
     public ComunicacaoUsuarioTEF() : base(typeof(IComunicacaoUsuario)) { }
 
@@ -35,6 +38,8 @@ namespace Melnorel.RenlaZa.Tests.TEFDedicado
 
     private object Responder(string metodo, object[] a)
     {
+      if (Metodos.TryGetValue(metodo, out var resposta0))
+        return resposta0(a);
       switch (metodo)
       {
         case "ExibirMensagemTela":

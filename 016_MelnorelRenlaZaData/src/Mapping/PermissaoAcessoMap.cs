@@ -13,7 +13,7 @@ namespace Melnorel.RenlaZa.Data.Mapping
             Table("PERMISSAO_ACESSO");
             Id(x => x.Codigo, "CODIGO").Length(40).GeneratedBy.Assigned();
 
-            Map(x => x.Descricao, "DESCRICAO").Length(40).Not.Nullable();
+            Map(x => x.Descricao, "DESCRICAO").Length(50).Not.Nullable();
             Map(x => x.Ativo, "ATIVO");
         }
     }

@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using Melnorel.RenlaZa.Business;
+using Xunit;
+
+namespace Melnorel.RenlaZa.Tests.Business
+{
+    using Replicador = Melnorel.RenlaZa.Replicador.Business.Replicador;
+
+    /// <summary>
+    /// The till's start and login (013 App, 014 Login), on a database filled as the back office fills it.
+    /// </summary>
+    public class LoginTestes
+    {
+        [Fact]
+        public void LoginAceitaSenhaCertaComPDVCadastradoERecusaSenhaErradaEUsuarioVazio() => PostoTeste.NoPrograma(() =>
+        {
+            var posto = new PostoTeste("t1_login");
+
+            Assert.True(posto.Iniciar());
+            Assert.Equal(1, Sistema.NumeroTerminal);
+
+            Assert.Equal("Digite um nome de usuário", posto.Entrar(" ", "4321"));
+            Assert.Equal("Usuário e/ou senha inválido(s).", posto.Entrar("CAIXA", "1234"));
+            Assert.Null(posto.Entrar("CAIXA", "4321"));
+            Assert.Equal("CAIXA", Sistema.UsuarioAtual.Login);
+            Assert.Equal(1, Sistema.PDV.Id);
+            Assert.Equal(1, Sistema.NumeroCobertura);
+            // The menu's buttons follow the user's permissions: start the till (1.1.1), not the user register (2.1.1).
+            Assert.True(Seguranca.TemPermissao("1.1.1"));
+            Assert.False(Seguranca.TemPermissao("2.1.1"));
+
+            // After the login the program starts the replication service (not installed on this machine).
+            string pastaServicos = Path.Combine(Path.GetTempPath(), "t1_login_servicos");
+            Directory.CreateDirectory(pastaServicos);
+            Environment.SetEnvironmentVariable("RENLAZA_SERVICOS", pastaServicos);
+            Assert.True(Replicador.IniciarServico(true, out string erro), erro);
+        });
+    }
+}
