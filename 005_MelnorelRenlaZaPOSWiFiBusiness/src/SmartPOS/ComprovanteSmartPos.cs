@@ -585,9 +585,9 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
             // Desenha linha separadora final
             escreveLinhaSeparadora();
 
-            // Prints the enum name of TipoDocumentoFiscal, such as SAT or NFCe, together with the
-            // document number.
-            extrato.AppendLine(string.Format("REFERENTE A VENDA A PRAZO ({0} {1})", venda.TipoDocumentoFiscal.ToString(), venda.NumeroDocumentoFiscal));
+            // Prints the description of TipoDocumentoFiscal, such as CF-e SAT or NFC-e, together
+            // with the document number.
+            extrato.AppendLine(string.Format("REFERENTE A VENDA A PRAZO ({0} {1})", venda.TipoDocumentoFiscal.GetDescription(), venda.NumeroDocumentoFiscal));
             extrato.AppendLine(string.Format("ILMO SR: ({0}) {1}", venda.Cliente.Id, venda.Cliente.Nome));
 
             // The address line is printed only when the client has a main address, as street,

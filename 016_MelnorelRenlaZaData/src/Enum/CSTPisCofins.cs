@@ -1,6 +1,6 @@
 /*
- * PIS/COFINS tax situation codes whose numeric values are the codes themselves; 3 and 9 to 48 have
- * no member, and Nenhuma, 0, means none is set.
+ * PIS/COFINS tax situation codes whose numeric values are the codes themselves; 9 to 48 have no
+ * member, and Nenhuma, 0, means none is set (NENHUM and SemCST spell it too).
  */
 namespace Melnorel.RenlaZa.Data.Enum
 {
@@ -16,14 +16,14 @@ namespace Melnorel.RenlaZa.Data.Enum
         OperacaoSemIncidenciaDaContribuicao = 8,
         OutrasOperacoesSaida = 49,
         OutrasOperacoes = 99,
-        Aliquota = 100,
-        NENHUM = 101,
-        ST = 102,
-        SemCST = 103,
+        Aliquota = OperacaoTributavelComAliquotaBasica,
+        NENHUM = Nenhuma,
+        ST = OperacaoTributavelPorSubstituicaoTributaria,
+        SemCST = Nenhuma,
         // usados pela replicação (020)
         VendaDeMercadoriaDeRevendaOuTributadoMonofasicamenteEAliquotaZero = 104,
         OperacoesDeExportacao = 105,
-        OperacoesComAliquotasPorUnidadeDeMedidaDeProduto = 106,
+        OperacoesComAliquotasPorUnidadeDeMedidaDeProduto = 3,
         PisCofinsOutrasOperacoesComAliquotaDefinidaPelaReceitaBruta = 107
     }
 }

@@ -34,6 +34,8 @@ namespace Melnorel.RenlaZa.Data.Enum
 
         [Description("Epson (modo emulador)")]
         EpsonEmulador = 8,
-        NenhumaConfigurada = 9
+
+        [Description("Nenhuma")]
+        NenhumaConfigurada = Nenhuma
     }
 }

@@ -13,11 +13,11 @@ namespace Melnorel.RenlaZa.Data.Enum
         Sweda,
         Elgin,
         Console,
-        Nao_Identificado = 7,
+        Nao_Identificado = Nenhum,
         Quanta = 8,
-        fabricanteECFNenhum = 9,
-        fabricanteECFBematech = 10,
-        fabricanteECFDaruma = 11,
+        fabricanteECFNenhum = Nenhum,
+        fabricanteECFBematech = Bematech,
+        fabricanteECFDaruma = Daruma,
         fabricanteECFDasa = 12,
         fabricanteECFVeriFone = 13
     }

@@ -54,13 +54,23 @@ namespace Melnorel.RenlaZa.Data.Enum
         SemPagamento = 90,
 
         Outros = 99,
-        Boleto = 100,
-        CartaoCreditoOperadora = 101,
-        CartaoDebitoOperadora = 102,
-        ChequeAVista = 103,
-        DigitalWallet = 104,
-        DinheiroEspecie = 105,
-        Pix = 106,
+
+        [Description("Boleto Bancário")]
+        Boleto = BoletoBancario,
+
+        [Description("Cartão de Crédito")]
+        CartaoCreditoOperadora = CartaoCredito,
+
+        [Description("Cartão de Débito")]
+        CartaoDebitoOperadora = CartaoDebito,
+        ChequeAVista = Cheque,
+
+        [Description("Transferência bancária, Carteira Digital")]
+        DigitalWallet = CarteiraDigital,
+        DinheiroEspecie = Dinheiro,
+
+        [Description("Pagamento Instantâneo (PIX)")]
+        Pix = PagamentoInstantaneo,
         Prazo = 107
     }
 }

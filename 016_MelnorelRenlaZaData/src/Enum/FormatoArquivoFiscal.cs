@@ -6,7 +6,7 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum FormatoArquivoFiscal
     {
         SPED = 0,
-        Default = 1,
-        Texto_ASCII_Iso_8859_1 = 2
+        Default = SPED,
+        Texto_ASCII_Iso_8859_1 = SPED
     }
 }

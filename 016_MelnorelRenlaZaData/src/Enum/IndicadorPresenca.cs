@@ -13,8 +13,8 @@ namespace Melnorel.RenlaZa.Data.Enum
         OperacaoEntregaDomicilioNFCe = 4,
         OperacaoPresencialForaEstabelecimento = 5,
         OperacaoNaoPresencial = 9,
-        Presencial = 10,
-        VENDA_PRESENCIAL = 11,
+        Presencial = OperacaoPresencial,
+        VENDA_PRESENCIAL = OperacaoPresencial,
         Presente = OperacaoPresencial
     }
 }

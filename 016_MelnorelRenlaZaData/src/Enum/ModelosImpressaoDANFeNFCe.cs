@@ -20,10 +20,18 @@ namespace Melnorel.RenlaZa.Data.Enum
         ModeloDanfeRenvivia = 6,
         NaoFiscal = 7,
         NetPdv = 8,
-        SemDanfe = 9,
+
+        [Description("Nenhum")]
+        SemDanfe = Nenhum,
         TextoSimplificado = 10,
+
+        [Description("Nenhum")]
         Indefinido = Nenhum,
+
+        [Description("Completo")]
         DETALHADO = Completo,
+
+        [Description("Completo")]
         Normal80Colunas = Completo,
         ModeloMFe = 11,
         Bobina58mm = 12,

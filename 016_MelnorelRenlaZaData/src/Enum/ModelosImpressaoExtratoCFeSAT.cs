@@ -15,10 +15,16 @@ namespace Melnorel.RenlaZa.Data.Enum
         [Description("Completo")]
         Completo = 2,
         NaoFiscal = 3,
-        SemImpressao = 4,
+
+        [Description("Nenhum")]
+        SemImpressao = Nenhum,
         TextoSimplificado = 5,
+
+        [Description("Nenhum")]
         Indefinido = Nenhum,
         Simplificado = TextoSimplificado,
+
+        [Description("Completo")]
         Normal80Colunas = Completo,
         MFe = 6
     }

@@ -13,12 +13,12 @@ namespace Melnorel.RenlaZa.Data.Enum
         ConsultarNumeroSessao = 5,
         AssociarAssinatura = 6,
         AtualizarSoftwareSAT = 7,
-        CANCELAR_CFE_SAT = 8,
-        Cancelamento = 9,
-        CancelamentoCFe = 10,
-        CancelarVendaSAT = 11,
-        EmissaoCFe = 12,
-        EmissaoVendaCFe = 13,
-        EmitirVendaNormal = 14
+        CANCELAR_CFE_SAT = CancelarUltimaVenda,
+        Cancelamento = CancelarUltimaVenda,
+        CancelamentoCFe = CancelarUltimaVenda,
+        CancelarVendaSAT = CancelarUltimaVenda,
+        EmissaoCFe = EnviarDadosVenda,
+        EmissaoVendaCFe = EnviarDadosVenda,
+        EmitirVendaNormal = EnviarDadosVenda
     }
 }

@@ -30,6 +30,6 @@ namespace Melnorel.RenlaZa.Data.Enum
         CampinasSoftplan,
         GovDigital,
         MogiGuacu,
-        NaoDefinido
+        NaoDefinido = Desconhecido
     }
 }

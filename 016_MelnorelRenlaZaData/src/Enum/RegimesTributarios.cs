@@ -5,7 +5,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         Isenta = 0,
         LucroPresumido = 1,
         LucroReal = 2,
-        MicroEmpresaPequenoPorte = 3,
+        MicroEmpresaPequenoPorte = SimplesNacional,
         RegimeNormal = 4,
         SimplesNacional = 5,
         SimplesNacionalExcessoSublimite = 6,

@@ -1,3 +1,8 @@
+/*
+ * What became of an NFC-e number (NFC_E.SITUACAO_NUMERO_PULADO). 0 is a number used normally and
+ * not yet treated (NFCe.9 reads 0 as "not voided"); the spellings of the discarded number share
+ * one number.
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum ResultadosTratamentoNumeroNFCe
@@ -5,18 +10,18 @@ namespace Melnorel.RenlaZa.Data.Enum
         AguardandoTratamento = 0,
         AguardandoTratamentoDescarteNumero = 1,
         CanceladaAposNumeroReservado = 2,
-        Descartado = 3,
+        Descartado = NumeroDescartado,
         Devolvido = 4,
         Erro = 5,
-        InutilizacaoGravadaAposRejeicaoPeloServidorSefaz = 6,
+        InutilizacaoGravadaAposRejeicaoPeloServidorSefaz = NumeroDescartado,
         InutilizacaoImplicita = 7,
         JulgadoNaFaixaValida = 8,
-        NaoTratado = 9,
+        NaoTratado = AguardandoTratamento,
         NumberAllocated = 10,
         NumeroAcusadoNoArquivoEhCorreto = 11,
         NumeroDenegado = 12,
         NumeroDescartado = 13,
-        NumeroGerado = 14,
+        NumeroGerado = AguardandoTratamento,
         NumeroInutilizado = 15,
         NumeroNaoGerado = 16,
         NumeroNaoTratadoIndevidamente = 17,

@@ -1,12 +1,16 @@
+/*
+ * Whether a saved PAF-ECF XML file was transmitted; the spellings of pending and of transmitted
+ * share one number each.
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum SituacaoTransmissaoArquivoXmlPAF
     {
-        ArquivoXMLPendente = 0,
-        ArquivoXMLTransmitido = 1,
-        NaoTransmitido = 2,
+        ArquivoXMLPendente = Pendente,
+        ArquivoXMLTransmitido = Transmitido,
+        NaoTransmitido = Pendente,
         Pendente = 3,
         Transmitido = 4,
-        WaitingForTransmission = 5
+        WaitingForTransmission = Pendente
     }
 }

@@ -1,15 +1,19 @@
+/*
+ * State of a Bloco X file (ARQ_BLOCO_X_PAF.SITUACAO): generated and waiting to be sent, sent and being
+ * processed, processed, rejected, transmission error; the spellings of one state share its number.
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum SituacoesArquivoBlocoXPAFECF
     {
-        EmProcessamento = 0,
+        EmProcessamento = Enviado,
         Enviado = 1,
         EnvioPendente = 2,
         ErroTransmissao = 3,
-        Gerado = 4,
+        Gerado = EnvioPendente,
         Processado = 5,
         Rejeitado = 6,
-        RetornoDocumentoRejeitado = 7,
-        WaitingForTransmission = 8
+        RetornoDocumentoRejeitado = Rejeitado,
+        WaitingForTransmission = EnvioPendente
     }
 }

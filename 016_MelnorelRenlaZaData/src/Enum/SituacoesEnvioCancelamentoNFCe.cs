@@ -1,19 +1,23 @@
+/*
+ * Sending state of an NFC-e cancellation (NFC_E.SITUACAO_ENVIO_CANC); the spellings of sent, of
+ * waiting to be sent off-line and of on-line contingency share one number each.
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum SituacoesEnvioCancelamentoNFCe
     {
         Inicial = 0,
         AguardandoEnvioContingenciaOffline = 1,
-        AguardandoEnvioContingenciaOnline = 2,
+        AguardandoEnvioContingenciaOnline = ProcessandoOnLine,
         AguardandoRetorno = 3,
-        AguardandoTransmissaoContingencia = 4,
-        AUTORIZACAO_OFFLINE = 5,
+        AguardandoTransmissaoContingencia = AguardandoEnvioContingenciaOffline,
+        AUTORIZACAO_OFFLINE = AguardandoEnvioContingenciaOffline,
         Autorizado = 6,
-        Enviada = 7,
-        EnviadoEmContingencia = 8,
+        Enviada = Autorizado,
+        EnviadoEmContingencia = ProcessandoOnLine,
         IgnoradoSefaz = 9,
-        NaoEnviada = 10,
-        Processado = 11,
+        NaoEnviada = Inicial,
+        Processado = Autorizado,
         ProcessandoOnLine = 12,
         Rejeitado = 13,
         Transmitida_ErroTransmissao = 14

@@ -1,3 +1,8 @@
+/*
+ * State of a model 1/NF-e invoice (NF_MODELO1.SITUACAO); the spellings of one state in the
+ * versions of the replication, the NF-e issue and the screens share its number (open, settled,
+ * deleted, issued, denied, cancelled).
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum SituacoesNotaFiscal
@@ -9,23 +14,23 @@ namespace Melnorel.RenlaZa.Data.Enum
         CanceladaIPI = 4,
         CanceladaSemUsoPosterior = 5,
         Concluida = 6,
-        Contabilizada = 7,
-        Deletada = 8,
+        Contabilizada = Quitada,
+        Deletada = Excluida,
         Denegada = 9,
-        EmAberto = 10,
+        EmAberto = Aberta,
         Emitida = 11,
         Excluida = 12,
         Inutilizada = 13,
         InutilizadaHeadOffice = 14,
-        Negada = 15,
-        NFeCancelada = 16,
-        Normal = 17,
-        Paga = 18,
+        Negada = Denegada,
+        NFeCancelada = Cancelada,
+        Normal = Aberta,
+        Paga = Quitada,
         Quitada = 19,
         Regular = 20,
         SalvaPermitePosteriorEmissao = 21,
         SalvaSemEmissao = 22,
         Transmitida = 23,
-        Valida = 24
+        Valida = Emitida
     }
 }

@@ -1,28 +1,32 @@
+/*
+ * Z reading state the ECF drivers report and ComunicacaoECF tests: pending (the Z must be issued),
+ * issued today, or nothing pending. Each driver's spelling of these shares their number.
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum SituacoesReducaoZ
     {
-        Bloqueada = 0,
-        Corrente = 1,
-        Disponivel = 2,
-        Efetuada = 3,
+        Bloqueada = Pendente,
+        Corrente = NaoEmitida,
+        Disponivel = NaoEmitida,
+        Efetuada = Emitida,
         Emitida = 4,
-        EmitirReducaoZ = 5,
-        JaEmitida = 6,
-        MovimentoAberto = 7,
+        EmitirReducaoZ = Pendente,
+        JaEmitida = Emitida,
+        MovimentoAberto = NaoEmitida,
         NaoDisponivel = 8,
-        NaoEfetuada = 9,
+        NaoEfetuada = NaoEmitida,
         NaoEmitida = 10,
-        Normal = 11,
-        OperacoesPermitidas = 12,
-        OperacoesRealizadas = 13,
+        Normal = NaoEmitida,
+        OperacoesPermitidas = NaoEmitida,
+        OperacoesRealizadas = Emitida,
         Pendente = 14,
-        Processada = 15,
-        ReducaoAtrasadaOuAberta = 16,
-        ReducaoZDiaMovimentoEmAberto = 17,
-        ReducaoZEmitida = 18,
-        RzEmitida = 19,
-        RzPendente = 20,
-        SemPendencia = 21
+        Processada = Emitida,
+        ReducaoAtrasadaOuAberta = Pendente,
+        ReducaoZDiaMovimentoEmAberto = NaoEmitida,
+        ReducaoZEmitida = Emitida,
+        RzEmitida = Emitida,
+        RzPendente = Pendente,
+        SemPendencia = NaoEmitida
     }
 }

@@ -3,11 +3,11 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum TipoAliquotaImpostoTotal
     {
         Estadual = 0,
-        Federal = 1,
-        Iva = 2,
+        Federal = Nacional,
+        Iva = Todos,
         Municipal = 3,
         Nacional = 4,
-        SemImposto = 5,
+        SemImposto = Todos,
         Todos = 6
     }
 }

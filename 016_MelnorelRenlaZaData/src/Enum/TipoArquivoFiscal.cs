@@ -2,7 +2,7 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TipoArquivoFiscal
     {
-        Binario = 0,
+        Binario = MFD,
         MF = 1,
         MFAdicional = 2,
         MFD = 3,

@@ -5,7 +5,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         ChaveAcesso = 0,
         DataHoraAutenticacao = 1,
         NumeroNFe = 2,
-        NumeroNota = 3,
+        NumeroNota = NumeroNFe,
         ProtocoloAutorizacaoGeracao = 4,
         QRCode = 5,
         Serie = 6,

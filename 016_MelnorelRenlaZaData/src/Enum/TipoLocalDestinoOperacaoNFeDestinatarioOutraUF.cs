@@ -4,7 +4,7 @@ namespace Melnorel.RenlaZa.Data.Enum
     {
         Nenhum = 0,
         EstabelecimentoContribuinte = 1,
-        NaoSeAplica = 2,
+        NaoSeAplica = Nenhum,
         OutroDestinatario = 3
     }
 }

@@ -1,6 +1,7 @@
 /*
- * PAF-ECF XML file kinds. Callers combine them with | and test them with HasFlag, so each is a bit
- * and Todos holds them all.
+ * PAF-ECF XML file kinds (Bloco X): the monthly stock file and the Z reading file. Callers combine
+ * them with | and test them with HasFlag, so each is a bit and Todos holds both; the spellings of
+ * each kind share its bit.
  */
 using System;
 
@@ -10,14 +11,14 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum TiposArquivoXmlPAF
     {
         Estoque = 1,
-        EstoqueMensal = 2,
-        EstoqueMensalPAF = 4,
-        EstoqueMensalPAFECF = 8,
-        EstoquePeriodoMensal = 16,
-        PAFECFEstoqueMensal = 32,
-        PAFECFReducaoZ = 64,
-        ReducaoZ = 128,
-        ReducaoZPAF = 256,
-        Todos = 511
+        EstoqueMensal = Estoque,
+        EstoqueMensalPAF = Estoque,
+        EstoqueMensalPAFECF = Estoque,
+        EstoquePeriodoMensal = Estoque,
+        PAFECFEstoqueMensal = Estoque,
+        PAFECFReducaoZ = ReducaoZ,
+        ReducaoZ = 2,
+        ReducaoZPAF = ReducaoZ,
+        Todos = Estoque | ReducaoZ
     }
 }

@@ -1,26 +1,31 @@
+/*
+ * The product's CT code read as a tax kind (Fiscal casts Produto.CT / Combustivel.CT to it): 1
+ * taxed, 2 tax substitution, 3 exempt, 4 not taxed; the other versions' spellings of these share
+ * their codes.
+ */
 namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TiposCT
     {
         Vazio = 0,
-        CTTributacaoStrExterno = 1,
-        CTTributacaoStrIcmsNaoTributado = 2,
-        CTTributacaoStrInternoTodosDispositivos = 3,
-        CTTributacaoStrIsento = 4,
-        CTTributacaoStrISSQN = 5,
-        CTTributacaoStrNaoTributado = 6,
-        CTTributacaoStrSubstituicaoTributaria = 7,
-        ICMS = 8,
-        IcmsNormal = 9,
-        ICMSSubstituicaoTributaria = 10,
+        CTTributacaoStrExterno = 12,
+        CTTributacaoStrIcmsNaoTributado = 13,
+        CTTributacaoStrInternoTodosDispositivos = TributadoIntegral,
+        CTTributacaoStrIsento = IsentoDeICMS,
+        CTTributacaoStrISSQN = ISSQN,
+        CTTributacaoStrNaoTributado = NaoTributavel,
+        CTTributacaoStrSubstituicaoTributaria = ICMSSubstituicaoTributaria,
+        ICMS = TributadoIntegral,
+        IcmsNormal = TributadoIntegral,
+        ICMSSubstituicaoTributaria = 2,
         ImunesDeImpostos = 11,
-        InexistenciaDeOperacoes = 12,
-        Isento = 13,
-        IsentoDeICMS = 14,
+        InexistenciaDeOperacoes = NaoTributavel,
+        Isento = IsentoDeICMS,
+        IsentoDeICMS = 3,
         ISSQN = 15,
-        NaoTributavel = 16,
-        NTributado = 17,
-        Substituicao = 18,
-        TributadoIntegral = 19
+        NaoTributavel = 4,
+        NTributado = NaoTributavel,
+        Substituicao = ICMSSubstituicaoTributaria,
+        TributadoIntegral = 1
     }
 }

@@ -3,13 +3,13 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum TiposDocumentoECF
     {
         ComprovanteCreditoDebito = 0,
-        ComprovanteDeCreditoOuDebito = 1,
+        ComprovanteDeCreditoOuDebito = ComprovanteCreditoDebito,
         ComprovanteNaoFiscal = 2,
-        CupomNaoFiscal = 3,
-        DocumentoNaoFiscal = 4,
-        NaoFiscal = 5,
+        CupomNaoFiscal = ComprovanteNaoFiscal,
+        DocumentoNaoFiscal = ComprovanteNaoFiscal,
+        NaoFiscal = ComprovanteNaoFiscal,
         OUTROS = 6,
-        QuitacaoChequeTerceiros = 7,
+        QuitacaoChequeTerceiros = ComprovanteNaoFiscal,
         RelatorioGerencial = 8
     }
 }

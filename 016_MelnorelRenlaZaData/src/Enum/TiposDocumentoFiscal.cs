@@ -1,3 +1,9 @@
+/*
+ * Kinds of fiscal document. 1 to 5 are the DOCUMENTO_FISCAL.TIPO_DOCUMENTO discriminators of the
+ * mapped document classes (NFC-e 1, NF-e 2, cupom fiscal 3, CF-e SAT 4, NFS-e 5), which
+ * Venda.RecuperarVendasSelectDireto casts to this enum and Venda.TipoDocumentoFiscal returns; the
+ * spellings of those kinds (and of "no document" at 0) share their number and description.
+ */
 using System.ComponentModel;
 
 namespace Melnorel.RenlaZa.Data.Enum
@@ -6,86 +12,115 @@ namespace Melnorel.RenlaZa.Data.Enum
     {
         [Description("Nenhum")]
         Nenhum = 0,
-        AUTO = 1,
-        CarneBalconista = 2,
-        CF = 3,
-        CFe = 4,
-        CFeDeSAT = 5,
-        CFEletronico = 6,
-        CFe_PDV = 7,
-
-        [Description("CF-e SAT")]
-        CFeSAT = 8,
-        CFeTrocaDeSAT = 9,
-        Cupom = 10,
-
-        [Description("Cupom Fiscal")]
-        CupomFiscal = 11,
-        CupomFiscalComum = 12,
-        CupomFiscalECF = 13,
-        CupomFiscalEletronico = 14,
-        CupomFiscalSAT = 15,
-        CupomFiscalSatEletronico = 16,
-        CupomFiscalSatEletronicoContingencia = 17,
-        Cupom_MFE = 18,
-        CupomModeloECF = 19,
-        CupomNaoFiscal = 20,
-        Desconhecido = 21,
-        DocFiscalNFCe = 22,
-        DocFiscalNFe = 23,
-
-        [Description("ECF")]
-        ECF = 24,
-        EmissaoOrcamento = 25,
-
-        [Description("MF-e")]
-        MFe = 26,
-        NaoDefinido = 27,
-        NaoEmitir = 28,
-        NaoFiscal = 29,
-        NaoInformado = 30,
-        NaoUsarDocumentoFiscal = 31,
-        NenhumRelacionado = 32,
-        NFC = 33,
+        [Description("Nenhum")]
+        AUTO = Nenhum,
+        [Description("Nenhum")]
+        Desconhecido = Nenhum,
+        [Description("Nenhum")]
+        NaoDefinido = Nenhum,
+        [Description("Nenhum")]
+        NaoUsarDocumentoFiscal = Nenhum,
+        [Description("Nenhum")]
+        NenhumRelacionado = Nenhum,
+        [Description("Nenhum")]
+        Nullable = Nenhum,
+        [Description("Nenhum")]
+        OUTROS = Nenhum,
 
         [Description("NFC-e")]
-        NFCe = 34,
-        NFCeContingenciaOffline = 35,
-        NfceNormal = 36,
-        NF_CONSUMIDOR = 37,
+        NFCe = 1,
+        [Description("NFC-e")]
+        DocFiscalNFCe = NFCe,
+        [Description("NFC-e")]
+        NFC = NFCe,
+        [Description("NFC-e")]
+        NfceNormal = NFCe,
+        [Description("NFC-e")]
+        NF_CONSUMIDOR = NFCe,
+        [Description("NFC-e")]
+        NotaFiscalConsumidor = NFCe,
+        [Description("NFC-e")]
+        NotaFiscalConsumidorEletronica = NFCe,
 
         [Description("NF-e")]
-        NFe = 38,
-        NFeAvulsa = 39,
-        NFeEnvioEletronico = 40,
-        NFeSAT = 41,
+        NFe = 2,
+        [Description("NF-e")]
+        CupomFiscalEletronico = NFe,
+        [Description("NF-e")]
+        DocFiscalNFe = NFe,
+        [Description("NF-e")]
+        NFeEnvioEletronico = NFe,
+        [Description("NF-e")]
+        NotaFiscalEletronica = NFe,
 
-        [Description("NFS-e")]
-        NFS = 42,
-
-        [Description("NFS-e")]
-        NFSe = 43,
-        NFSEModelo57 = 44,
-        NFS_e_Nacional = 45,
-        NotaFiscal = 46,
-        NotaFiscalConsumidor = 47,
-        NotaFiscalConsumidorEletronica = 48,
-        NotaFiscalEletronica = 49,
-        NotaFiscalModelo1_1A = 50,
-        NotaSimplesRemarcadoDestacado = 51,
-        Nullable = 52,
-        OUTROS = 53,
-        PDV = 54,
-        RFD = 55,
-        RPS = 56,
+        [Description("Cupom Fiscal")]
+        CupomFiscal = 3,
+        [Description("Cupom Fiscal")]
+        CF = CupomFiscal,
+        [Description("Cupom Fiscal")]
+        Cupom = CupomFiscal,
+        [Description("Cupom Fiscal")]
+        CupomFiscalComum = CupomFiscal,
+        [Description("Cupom Fiscal")]
+        CupomFiscalECF = CupomFiscal,
+        [Description("Cupom Fiscal")]
+        CupomModeloECF = CupomFiscal,
+        [Description("Cupom Fiscal")]
+        ECF = CupomFiscal,
 
         [Description("CF-e SAT")]
-        SAT = 57,
-        SAT_CF_e = 58,
-        SAT_CF_e_Contingencia = 59,
-        SemDocumentoFiscal = 60,
-        UltimaVenda = 61,
-        UsoInterno_SemDocumentoFiscal = 62,
-        VendaAVista = 63
+        CFeSAT = 4,
+        [Description("CF-e SAT")]
+        CFe = CFeSAT,
+        [Description("CF-e SAT")]
+        CFeDeSAT = CFeSAT,
+        [Description("CF-e SAT")]
+        CFEletronico = CFeSAT,
+        [Description("CF-e SAT")]
+        CupomFiscalSAT = CFeSAT,
+        [Description("CF-e SAT")]
+        CupomFiscalSatEletronico = CFeSAT,
+        [Description("CF-e SAT")]
+        CupomFiscalSatEletronicoContingencia = CFeSAT,
+        [Description("CF-e SAT")]
+        SAT = CFeSAT,
+        [Description("CF-e SAT")]
+        SAT_CF_e = CFeSAT,
+        [Description("CF-e SAT")]
+        SAT_CF_e_Contingencia = CFeSAT,
+
+        [Description("NFS-e")]
+        NFSe = 5,
+        [Description("NFS-e")]
+        NFS = NFSe,
+        [Description("NFS-e")]
+        NFSEModelo57 = NFSe,
+        [Description("NFS-e")]
+        RPS = NFSe,
+
+        CarneBalconista = 6,
+        CFe_PDV = 7,
+        CFeTrocaDeSAT = 8,
+        Cupom_MFE = 9,
+        CupomNaoFiscal = 10,
+        EmissaoOrcamento = 11,
+        [Description("MF-e")]
+        MFe = 12,
+        NaoEmitir = 13,
+        NaoFiscal = 14,
+        NaoInformado = 15,
+        NFCeContingenciaOffline = 16,
+        NFeAvulsa = 17,
+        NFeSAT = 18,
+        NFS_e_Nacional = 19,
+        NotaFiscal = 20,
+        NotaFiscalModelo1_1A = 21,
+        NotaSimplesRemarcadoDestacado = 22,
+        PDV = 23,
+        RFD = 24,
+        SemDocumentoFiscal = 25,
+        UltimaVenda = 26,
+        UsoInterno_SemDocumentoFiscal = 27,
+        VendaAVista = 28
     }
 }

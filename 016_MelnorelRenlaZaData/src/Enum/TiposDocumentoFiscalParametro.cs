@@ -2,11 +2,11 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TiposDocumentoFiscalParametro
     {
-        CF_eSAT = 0,
+        CF_eSAT = SAT,
         CupomFiscal = 1,
         NFCe = 2,
         NFCEeNFE = 3,
-        NFCePreferencial = 4,
+        NFCePreferencial = NFCe,
         SAT = 5
     }
 }

@@ -2,7 +2,7 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TiposDocumentosFiscaisAlternativosPAFECF
     {
-        CF = 0,
+        CF = NotaFiscalManual,
         NFCe = 1,
         NFe = 2,
         NotaFiscalManual = 3

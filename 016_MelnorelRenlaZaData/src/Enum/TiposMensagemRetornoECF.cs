@@ -3,15 +3,15 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum TiposMensagemRetornoECF
     {
         Nenhuma = 0,
-        Advertencia = 1,
-        Alerta = 2,
+        Advertencia = Aviso,
+        Alerta = Aviso,
         Aviso = 3,
         Erro = 4,
         ErroFatal = 5,
         ERRO_OPERADOR = 6,
-        Info = 7,
+        Info = Informacao,
         Informacao = 8,
-        SemErro = 9,
-        Sucesso = 10
+        SemErro = Informacao,
+        Sucesso = Informacao
     }
 }

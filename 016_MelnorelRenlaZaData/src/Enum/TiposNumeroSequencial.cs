@@ -3,7 +3,7 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum TiposNumeroSequencial
     {
         DocumentoImpressaoNaoFiscal = 0,
-        DocumentosImpressos = 1,
+        DocumentosImpressos = DocumentoImpressaoNaoFiscal,
         ValePromocao = 2
     }
 }

@@ -3,7 +3,7 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum TiposSaidaLeituraMemoriaFiscal
     {
         Arquivo = 0,
-        Impressa = 1,
+        Impressa = Impressora,
         Impressora = 2
     }
 }

@@ -34,6 +34,7 @@ namespace Melnorel.RenlaZa.Data.Mapping
             this.Map(x => x.CFOP, "CFOP");
             this.Map(x => x.NotaAvulsa, "NOTA_AVULSA");
             this.Map(x => x.StatusPFWinNumerico, "STATUS_PFWIN");
+            this.Map(x => x.MsgRetornoNfPFWin, "MSG_RETORNO_PFWIN");
 
             // Customer and situation share IDX_NF_CLIENTE_SITUACAO, serving queries for a
             // customer's invoices in a given state.
