@@ -9,7 +9,10 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum FabricanteSAT
     {
         [Description("Simulador SEFAZ")]
-        Sefaz = 0,
+        SimuladorSEFAZ = 0,
+
+        [Description("Simulador SEFAZ")]
+        Sefaz = SimuladorSEFAZ,
 
         [Description("Dimep")]
         Dimep = 1,
