@@ -280,9 +280,12 @@ namespace Melnorel.RenlaZa
             return string.Format(formato, valores);
         }
 
+        /// <summary>
+        /// Apenas os dígitos do texto; vazio para texto nulo (os chamadores seguem com o texto, ex.: telefone não informado).
+        /// </summary>
         public static string ObterApenasNumeros(this string valor)
         {
-            return valor == null ? null : new string(valor.Where(char.IsDigit).ToArray());
+            return valor == null ? string.Empty : new string(valor.Where(char.IsDigit).ToArray());
         }
 
         /// <summary>

@@ -14,6 +14,9 @@ namespace Melnorel.RenlaZa.PDVQueueConsumer
 		{
 			get
 			{
+				// The installation's CRM address (setting ServidorCRM.Url), when given, takes the place of the fixed ones.
+				if (!Util.IsNullOrTrimEmpty(Parametros.UrlCRM))
+					return Parametros.UrlCRM + (Parametros.ModoDesenvolvimento ? "?config=3" : "?config=2");
 				if (Parametros.ModoDesenvolvimento)
 					return "http://crm-hml.example/admin/GerenciaServicoLiberacao.php?config=3";
 				else
