@@ -169,7 +169,7 @@ namespace Melnorel.RenlaZa.Tests.GerenciadorTarefa
             var fila = new FilaImpressao { Id = 1, Descricao = "Documentos PDV 1", NumeroColunasImpressao = 48, Ativa = true, TipoFila = TiposFilaImpressao.Documentos };
             var conexao = prepararBanco(fila);
             string texto = Util.TagAtivarFormatacaoNegrito + Util.CentralizarTexto("SANGRIA", 48) + Util.TagDesativarFormatacaoNegrito + "\r\n"
-                + "Valor: R$ 150,00\r\n" + new string('-', 48) + "\r\n" + Util.TagAcionarGuilhotinaCorteParcial;
+                + "Operação: R$ 150,00\r\n" + new string('-', 48) + "\r\n" + Util.TagAcionarGuilhotinaCorteParcial;
             Tarefa tarefa = enfileirarImpressao(fila, texto);
 
             iniciar(conexao, new List<RoteamentoFilaImpressao> { roteamentoSI300(fila) }, null);
@@ -178,10 +178,10 @@ namespace Melnorel.RenlaZa.Tests.GerenciadorTarefa
 
             Assert.Equal(SituacoesTarefa.Concluida, tarefa.Situacao);
             Assert.False(tarefa.ErroExecucao, tarefa.MensagemResultadoExecucao);
-            // The text as the printer puts it on paper, then the routing's 3 lines fed and its partial cut
-            // (the cut tag the task ends with is dropped: the routing decides the cut).
+            // The text as the printer puts it on paper, accents included, then the routing's 3 lines fed and
+            // its partial cut (the cut tag the task ends with is dropped: the routing decides the cut).
             string papel = File.ReadAllText(saida, Encoding.Default);
-            Assert.EndsWith(Util.CentralizarTexto("SANGRIA", 48) + "\nValor: R$ 150,00\n" + new string('-', 48) + "\n\n\n\n\n[CORTE PARCIAL]\n", papel);
+            Assert.EndsWith(Util.CentralizarTexto("SANGRIA", 48) + "\nOperação: R$ 150,00\n" + new string('-', 48) + "\n\n\n\n\n[CORTE PARCIAL]\n", papel);
             Assert.Empty(errosMonitoramento);
         }
 

@@ -8,8 +8,10 @@
  *  - SI300_iImprimirTexto interprets the SI-300 tags and appends what the paper would show to the output
  *    file: text, line breaks (<l></l>, <sl>NN</sl>), [QRCODE data], [CODE128 data], [IMAGEM file],
  *    [LOGOTIPO file], [CORTE TOTAL]/[CORTE PARCIAL] (<gui>T</gui>/<gui></gui>); formatting tags (<b>, <e>,
- *    <c>, <s>, <ce>, <cespl>, <altbarras>, <largbarras>) leave no text. A length that differs from the text
- *    gives -99; a missing image gives -8.
+ *    <c>, <s>, <ce>, <cespl>, <altbarras>, <largbarras>) leave no text. The text comes as the code sends it:
+ *    Mono passes it in UTF-8, with the length in characters (the real library gets one byte a character in
+ *    the Windows code page); a length that differs from the text's characters gives -99; a missing image
+ *    gives -8. The paper is written in ISO-8859-1 (the code page the programs run with; '?' outside it).
  *  - SI300_rConsultaStatusImpressora answers status types 1..6 ("1"/"0" written into the caller's buffer)
  *    from the printer's flags; SI300_iCarregarBMPMemoria/SI300_iImprimirBMPMemoria keep the logo file.
  * Files and flags (environment, read on every call):
@@ -132,6 +134,25 @@ static const char *conteudo(const char *p, const char *fechamento, char *destino
     return *fim ? fim + strlen(fechamento) : fim;
 }
 
+/* Characters of a UTF-8 text: every byte that does not continue a sequence. */
+static size_t caracteres(const char *s)
+{
+    size_t n = 0;
+    for (; *s; s++) if (((unsigned char)*s & 0xC0) != 0x80) n++;
+    return n;
+}
+
+/* Writes the UTF-8 character at p in ISO-8859-1; returns the next one. */
+static const char *gravarCaractere(const char *p, FILE *saida)
+{
+    unsigned char c = (unsigned char)*p++;
+    if (c < 0x80) { fputc(c, saida); return p; }
+    if ((c == 0xC2 || c == 0xC3) && ((unsigned char)*p & 0xC0) == 0x80) { fputc(((c & 0x03) << 6) | ((unsigned char)*p & 0x3F), saida); return p + 1; }
+    fputc('?', saida);
+    while (((unsigned char)*p & 0xC0) == 0x80) p++;
+    return p;
+}
+
 static int comeca(const char *p, const char *prefixo)
 {
     return strncmp(p, prefixo, strlen(prefixo)) == 0;
@@ -145,7 +166,7 @@ int SI300_iImprimirTexto(const char *texto, int tamanho)
     FILE *saida;
 
     if (!portaAberta || impressoraParada()) return 0;
-    if (texto == NULL || tamanho <= 0 || (size_t)tamanho != strlen(texto)) return -99;
+    if (texto == NULL || tamanho <= 0 || (size_t)tamanho != caracteres(texto)) return -99;
 
     /* images must exist before anything of this text is printed */
     for (p = strstr(texto, "<ibmp>"); p; p = strstr(p, "<ibmp>")) {
@@ -170,7 +191,7 @@ int SI300_iImprimirTexto(const char *texto, int tamanho)
         else if (comeca(p, "<altbarras>")) p = conteudo(p + 11, "</altbarras>", valor, sizeof valor);
         else if (comeca(p, "<largbarras>")) p = conteudo(p + 12, "</largbarras>", valor, sizeof valor);
         else if (*p == '\r') p++;
-        else fputc(*p++, saida);
+        else p = gravarCaractere(p, saida);
     }
     fclose(saida);
     return 1;
