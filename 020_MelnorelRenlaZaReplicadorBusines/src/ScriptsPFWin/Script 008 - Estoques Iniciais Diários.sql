@@ -1,0 +1,2 @@
+/* Estoques iniciais diarios (PAF-ECF) para o CFWin: chave empresa|produto|combustivel */
+EXECUTE PROCEDURE SP_CRIAR_TRIGGER_CFWIN('ESTOQUE_INICIO_DIA', 'ESTOQUE_INICIO_DIA', 'EMPRESA_ID|PRODUTO_ID|COMBUSTIVEL_ID', 'EMPRESA_ID', NULL, NULL);

@@ -1,0 +1,2 @@
+/* Arquivos baixados via LiveUpdate (tabela ARQUIVO do PFWin) para o CFWin, tarefa EXECUTAVEIS */
+EXECUTE PROCEDURE SP_CRIAR_TRIGGER_CFWIN('ARQUIVO', 'EXECUTAVEIS', 'ARQUIVO_ID', NULL, NULL, NULL);

@@ -1,0 +1,2 @@
+/* Modelo de documento fiscal de acobertamento da empresa (chave: a empresa) */
+EXECUTE PROCEDURE SP_CRIAR_TRIGGER_CFWIN('MODELO_DOC_FISCAL_ACOBERTAMENTO', 'MODELO_DOC_FISCAL_ACOBERTAMENTO', 'EMPRESA_ID', 'EMPRESA_ID', NULL, NULL);
