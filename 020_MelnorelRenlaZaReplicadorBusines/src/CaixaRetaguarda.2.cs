@@ -1177,13 +1177,13 @@ namespace Melnorel.RenlaZa.Replicador.Business
                         break;
                     }
 
-                // Unlike the PRM_ATR_LOGICO_ link tables for PESSOA, VEICULO and MAQ_SMART_POS,
-                // which join two columns, this one takes only column 0 as its key.
+                // Like the PRM_ATR_LOGICO_ link tables for PESSOA, VEICULO and MAQ_SMART_POS, the
+                // key joins two columns (company|parameter), the form the handler splits.
                 case "PRM_ATR_LOGICO_CONFIG_AUTOATEND":
                     {
                         if (Util.IsNullOrTrimEmpty(id))
                             if (dadosPF != null)
-                                id = dadosPF[0].ToString();
+                                id = string.Format("{0}|{1}", dadosPF[0], dadosPF[1]);
 
                         this.processarParametroAtributoLogicoConfiguracaoAutoatendimento(dadosPF, id, tipo);
                         break;

@@ -1,7 +1,8 @@
 /*
  * Members of RetaguardaCaixa that its pieces call and that no piece in the repository holds, written
  * from their callers: the error count and warnings of a batch, the back-office query of a table
- * (ObterInstrucao, dispatching on the same table names as CaixaRetaguarda.Processar) and of a task
+ * (ObterInstrucao, dispatching on the same table names as CaixaRetaguarda.Processar; the builders
+ * of the 83 tables that had none in the repository are in RetaguardaCaixa.Consultas.cs) and of a task
  * list (ObterInstrucoes, one query per table, named with Replicador.SeparadorNomeTabela), the id
  * generator command, the caches of back-office ECFs and coverage count. The writers of the tables
  * below (sending a till record to the back office) are not in the repository and the back-office
@@ -92,6 +93,89 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 case "ENDERECO": return obterInstrucaoEndereco(ids);
                 case "TB_COMBO_GRUPO": return obterInstrucaoComboGrupo(ids);
                 case "TB_COMBO_GRUPO_ITEM": return obterInstrucaoComboGrupoItem(ids);
+                case "TIPO_COMBUSTIVEL": return obterInstrucaoTipoCombustivel(ids);
+                case "COD_BARRA_PRODUTO": return obterInstrucaoCodigoBarraProduto(ids);
+                case "PRECO_COMB_BICO": return obterInstrucaoPrecoCombustivelBico(ids);
+                case "CIDADE": return obterInstrucaoCidade(ids);
+                case "PAIS": return obterInstrucaoPais(ids);
+                case "TELEFONE": return obterInstrucaoTelefone(ids);
+                case "EMAIL": return obterInstrucaoEmail(ids);
+                case "SERVICO": return obterInstrucaoServico(ids);
+                case "EMPRESA": return obterInstrucaoEmpresa(ids);
+                case "PDV": return obterInstrucaoPDV(ids);
+                case "PDA": return obterInstrucaoPDA(ids);
+                case "COMPONENTE": return obterInstrucaoComponente(ids);
+                case "CHEQUE_PRE_AVISTA": return obterInstrucaoCheque(ids);
+                case "CHEQUE_SEMFUNDO": return obterInstrucaoChequeDevolvido(ids);
+                case "ALINEAS": return obterInstrucaoAlineas(ids);
+                case "REQUISICAO": return obterInstrucaoRequisicao(ids);
+                case "HAVER_ADIANTAMENTO": return obterInstrucaoHaverAdiantamento(ids);
+                case "BOLETO": return obterInstrucaoBoleto(ids);
+                case "EXTRATO": return obterInstrucaoExtrato(ids);
+                case "NF_ELETRONICA": return obterInstrucaoNFEletronica(ids);
+                case "NF_MODELO1": return obterInstrucaoNFModelo1(ids);
+                case "PARCELA_CREDIARIO": return obterInstrucaoParcelaCrediario(ids);
+                case "CARTA_FRETE": return obterInstrucaoCartaFrete(ids);
+                case "RETIRADA_TIPO": return obterInstrucaoTipoRetirada(ids);
+                case "TIPO_MODALIDADE_CAIXA": return obterInstrucaoTipoModalidadeCaixa(ids);
+                case "MOVIMENTO_ENC": return obterInstrucaoMovimentoEncerrantes(ids);
+                case "DESPESA_NIVEL1": return obterInstrucaoDespesaNivel1(ids);
+                case "DESPESA_NIVEL2": return obterInstrucaoDespesaNivel2(ids);
+                case "DESPESA_NIVEL3": return obterInstrucaoDespesaNivel3(ids);
+                case "RECEITA": return obterInstrucaoTipoReceita(ids);
+                case "PERFIL_EMPRESA_EMPRESA": return obterInstrucaoPerfilEmpresa(ids);
+                case "PERFIL_REDE": return obterInstrucaoPerfilRede(ids);
+                case "RESTR_CLIENTE_ABAST": return obterInstrucaoRestricaoPessoa(ids);
+                case "REDE_ADMINISTRADORA_CARTAO": return obterInstrucaoRedeAdministradoraCartao(ids);
+                case "BANDEIRA_CARTAO": return obterInstrucaoBandeiraCartao(ids);
+                case "ESTOQUE_PRODUTO": return obterInstrucaoEstoqueProduto(ids);
+                case "PRODUTO_NIVEL1_COBERTURA": return obterInstrucaoProdutoNivel1Cobertura(ids);
+                case "BOMBA": return obterInstrucaoBomba(ids);
+                case "GRUPO_PRECO_PESSOA": return obterInstrucaoGrupoPrecoPessoa(ids);
+                case "MEDICAO_FISICA": return obterInstrucaoMedicaoFisica(ids);
+                case "DISTRIBUICAO_TANQUE": return obterInstrucaoDistribuicaoTanque(ids);
+                case "SUB_TIPO_PRAZO": return obterInstrucaoSubtipoPrazo(ids);
+                case "LACRE_BOMBA": return obterInstrucaoLacreBomba(ids);
+                case "LOCAL_ESTOQUE": return obterInstrucaoLocalEstoque(ids);
+                case "LOCAL_ESTOQUE_PRODUTO": return obterInstrucaoLocalEstoqueProduto(ids);
+                case "TRANSFERENCIA_ESTOQUE": return obterInstrucaoTransferenciaEstoque(ids);
+                case "REGIME_TRIBUTARIO": return obterInstrucaoRegimeTributario(ids);
+                case "REGIME_TRIBUTARIO_ALIQUOTA": return obterInstrucaoRegimeTributarioAliquota(ids);
+                case "CFOP": return obterInstrucaoCFOP(ids);
+                case "NATUREZA_OPERACAO": return obterInstrucaoNaturezaOperacao(ids);
+                case "PERFIL_IBPT": return obterInstrucaoPerfilIBPT(ids);
+                case "ALIQUOTAS_IBPT": return obterInstrucaoAliquotasIBPT(ids);
+                case "MODELO_DOC_FISCAL_ACOBERTAMENTO": return obterInstrucaoModeloDocumentoFiscalAcobertamento(ids);
+                case "PRM_INTEGRACAO": return obterInstrucaoParametroIntegracaoSistema(ids);
+                case "PRM_INTEGRACAO_VALOR": return obterInstrucaoValorParametroIntegracaoSistema(ids);
+                case "CHEQUE_MODELO_IMPRESSAO": return obterInstrucaoChequeModeloImpressao(ids);
+                case "FILA_PRODUCAO": return obterInstrucaoFilaProducao(ids);
+                case "LISTA_SERVICOS": return obterInstrucaoListaServicos(ids);
+                case "ENCERRANTE_BICO": return obterInstrucaoEncerranteBico(ids);
+                case "MAQUINA_CARTAO": return obterInstrucaoMaquinaCartao(ids);
+                case "ESTOQUE_INICIO_DIA": return obterInstrucaoEstoqueInicialDia(ids);
+                case "PRIMEIRO_DOC_ECF_DIA": return obterInstrucaoPrimeiroDocumentoECFDia(ids);
+                case "COMPRA": return obterInstrucaoCompra(ids);
+                case "ITEM_COMPRA": return obterInstrucaoItemCompra(ids);
+                case "PEDIDO_LEITURA_TANQUES": return obterInstrucaoPedidoLeituraTanques(ids);
+                case "CODIGO_ANP": return obterInstrucaoCodigoANP(ids);
+                case "CONTR_ENCERRANTES_PAF": return obterInstrucaoControleEncerrantesPAF(ids);
+                case "EXECUTAVEIS": return obterInstrucaoArquivoDownload(ids);
+                case "MOTIVOS_DESONERACAO_ICMS": return obterInstrucaoMotivoDesoneracaoICMS(ids);
+                case "TB_COMBO_MIX": return obterInstrucaoComboMix(ids);
+                case "DELIVERY": return obterInstrucaoDelivery(ids);
+                case "IPP_KMV": return obterInstrucaoKMV(ids);
+                case "IPP_COMBUSTIVEL": return obterInstrucaoIppCombustivel(ids);
+                case "COMB_SUJ_TRIB_MONOFASICA": return obterInstrucaoCombSujTribMonofasica(ids);
+                case "COMBUSTIVEL_EMPRESA": return obterInstrucaoCombustivelEmpresa(ids);
+                case "COMBUSTIVEL_IMPORTADOR_PRODUTOR": return obterInstrucaoCombustivelImportadorProdutor(ids);
+                case "MAQUINA_SMART_POS": return obterInstrucaoMaquinaSmartPOS(ids);
+                case "PRM_ATR_LOGICO_MAQ_SMART_POS": return obterInstrucaoValorParametroMaquinaSmartPOS(ids);
+                case "CONFIG_AUTOATENDIMENTO": return obterInstrucaoConfigAutoatendimento(ids);
+                case "PRM_ATR_LOGICO_CONFIG_AUTOATEND": return obterInstrucaoParametroAtributoLogicoConfiguracaoAutoatendimento(ids);
+                case "SAT": return obterInstrucaoSAT(ids);
+                case "ALIQUOTA_CBS_IBS_UF": return obterInstrucaoCBSIBS(ids);
+                case "ALIQUOTA_CBS_IBS_UF_DIF": return obterInstrucaoCBSIBSDiferido(ids);
                 default: return null;
             }
         }
