@@ -160,8 +160,8 @@ namespace Melnorel.RenlaZa.UI
             }
             else
             {
-                descontoPerc = Util.ToDouble(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PerfilPercentualAcrescimoPermitido));
-                acrescimoPerc = Util.ToDouble(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PerfilPercentualDescontoPermitido));
+                descontoPerc = Util.ToDouble(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PerfilPercentualDescontoPermitido));
+                acrescimoPerc = Util.ToDouble(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PerfilPercentualAcrescimoPermitido));
 
                 descProduto = "produto";
             }

@@ -162,7 +162,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         Terminal_ModoOperacao = 20040,
         Terminal_ColetoraCartao = 20041,
         #endregion
-        ParametrosEnvioEmailGerencial = 200290203,
-        ParametrosEnvioEmails = 200290204
+        ParametrosEnvioEmailGerencial = Cobertura_EnvioEmails_Operacoes,
+        ParametrosEnvioEmails = Cobertura_EnvioEmails
     }
 }

@@ -1,6 +1,6 @@
 /*
  * Stock-transfer permission read from a profile: opNao blocks, values below opLivre ask for a
- * password (attendant or manager), opLivre lets it through.
+ * password (attendant 1, cashier 2, manager 3), opLivre (4) lets it through.
  */
 namespace Melnorel.RenlaZa.Data.Enum
 {
@@ -8,7 +8,7 @@ namespace Melnorel.RenlaZa.Data.Enum
     {
         opNao = 0,
         opSolicitarAutorizacaoAtendente = 1,
-        opSolicitarAutorizacaoGerente = 2,
-        opLivre = 3
+        opSolicitarAutorizacaoGerente = 3,
+        opLivre = 4
     }
 }

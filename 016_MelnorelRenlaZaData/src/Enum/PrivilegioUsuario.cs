@@ -2,10 +2,10 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum PrivilegioUsuario
     {
-        NAO_NECESSITA = 0,
+        NAO_NECESSITA = 4,
         OPERADOR = 1,
-        PROIBIDO = 2,
-        SUPERVISOR = 3,
-        SUPERVISOR_ADMINISTRADOR = 4
+        PROIBIDO = 0,
+        SUPERVISOR = 2,
+        SUPERVISOR_ADMINISTRADOR = 3
     }
 }

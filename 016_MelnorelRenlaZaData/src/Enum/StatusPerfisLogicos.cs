@@ -2,7 +2,7 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum StatusPerfisLogicos
     {
-        Omitir_ItensVCBNotaPrazo = 0,
-        Omitir_ItensVCNotaPrazo = 1
+        Omitir_ItensVCBNotaPrazo = 1,
+        Omitir_ItensVCNotaPrazo = 2
     }
 }

@@ -2,8 +2,8 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TipoPerfil
     {
-        Bico = 0,
-        Combustivel = 1,
-        Generico = 2
+        Bico = 3,
+        Combustivel = 2,
+        Generico = 1
     }
 }

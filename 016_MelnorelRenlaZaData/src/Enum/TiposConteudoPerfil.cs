@@ -3,8 +3,8 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum TiposConteudoPerfil
     {
         Imagem = 0,
-        ImagemLotes = 1,
+        ImagemLotes = Imagem,
         NumeroPorta = 2,
-        PortaSerial = 3
+        PortaSerial = NumeroPorta
     }
 }

@@ -4,7 +4,7 @@ namespace Melnorel.RenlaZa.Data.Enum
     {
         ApenasCentral = 0,
         ApenasTerminal = 1,
-        noPDA = 2,
-        noPDV = 3
+        noPDA = ApenasCentral,
+        noPDV = ApenasTerminal
     }
 }

@@ -2,7 +2,7 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TiposOperacaoPermissaoUsuario
     {
-        FormaPagamento = 0,
-        Pagamento = 1
+        FormaPagamento = 1,
+        Pagamento = FormaPagamento
     }
 }

@@ -4,10 +4,10 @@ namespace Melnorel.RenlaZa.Data.Enum
     {
         Nenhum = 0,
         ENCARREGADO = 1,
-        Gerente = 2,
-        NaoExigirValidacaoPermissao = 3,
-        Promotor = 4,
-        Supervisor = 5,
-        Todos = 6
+        Gerente = 3,
+        NaoExigirValidacaoPermissao = 4,
+        Promotor = ENCARREGADO,
+        Supervisor = 2,
+        Todos = NaoExigirValidacaoPermissao
     }
 }

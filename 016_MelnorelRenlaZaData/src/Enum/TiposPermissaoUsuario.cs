@@ -2,7 +2,7 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TiposPermissaoUsuario
     {
-        Responsavel = 0,
-        Supervisor = 1
+        Responsavel = 3,
+        Supervisor = 2
     }
 }
