@@ -229,23 +229,10 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                 connection.Open();
                             }
 
-                            FbTransactionOptions fbTransactionOptions = new FbTransactionOptions
-                            {
-                                WaitTimeout = new TimeSpan(0, 0, 10),
-                                TransactionBehavior = FbTransactionBehavior.Shared | FbTransactionBehavior.Wait | FbTransactionBehavior.Write | FbTransactionBehavior.ReadCommitted | FbTransactionBehavior.Autocommit
-                            };
-
-                            using (FbTransaction transaction = connection.BeginTransaction(fbTransactionOptions))
-                            {
-                                FbBatchExecution fbBatch = new FbBatchExecution(connection); fbBatch.AppendSqlStatements(script);
-
-                                fbBatch.CommandExecuting += (sender, args) =>
-                                {
-                                    args.SqlCommand.Transaction = transaction;
-                                };
-
-                                fbBatch.Execute(true);
-                            }
+                            // FirebirdClient 10's batch opens its own transaction on the connection (committed
+                            // after each DDL statement and at the end) and refuses a second one opened beside it.
+                            FbBatchExecution fbBatch = new FbBatchExecution(connection); fbBatch.AppendSqlStatements(script);
+                            fbBatch.Execute(true);
 
                             gerarLog(string.Format("Executou o Script de ID {0} - processo {1}", itemScript.Id, idRequisicao));
                         }

@@ -5,7 +5,9 @@
  * own channel, 020's ComunicacaoInternet, chosen by Replicador.Inicializar with ModoComunicacao URL.
  */
 using System;
+using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -13,6 +15,7 @@ using System.Net.Sockets;
 using System.Threading;
 using FirebirdSql.Data.FirebirdClient;
 using Melnorel.RenlaZa.Business;
+using Melnorel.RenlaZa.Data;
 using Xunit;
 using ServicoReplicador = Melnorel.RenlaZa.Replicador.Business.Replicador;
 
@@ -116,6 +119,23 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorWebService
             {
                 conexao.Open();
                 Assert.Equal("BANCO DO TESTE", new FbCommand("SELECT NOM_BANCO FROM BANCO WHERE BANCO_ID = 341", conexao).ExecuteScalar());
+            }
+        }
+
+        [Fact]
+        public void ScriptDoReplicadorRodaNaRetaguardaPeloWebService()
+        {
+            // The first of the replicator's own scripts (it creates SCRIPT_CFWIN), sent as Replicador sends them.
+            var assembly = typeof(ServicoReplicador).Assembly;
+            string recurso = assembly.GetManifestResourceNames().First(n => n.Contains("ScriptsPFWin.Script 001"));
+            var script = new ScriptPFWin { Id = 1, Finalidade = recurso, Script = new StreamReader(assembly.GetManifestResourceStream(recurso)).ReadToEnd() };
+
+            string erro;
+            Assert.True(ServicoReplicador.ComunicacaoRetaguarda.ExecutarComandosComplexos(Util.ToJson(new List<ScriptPFWin> { script }), out erro), erro);
+            using (var conexao = new FbConnection(site.Banco.ObterStringConexaoFirebird()))
+            {
+                conexao.Open();
+                Assert.Equal(1, Convert.ToInt32(new FbCommand("SELECT COUNT(*) FROM SCRIPT_CFWIN WHERE SCRIPT_CFWIN_ID = 1 AND STATUS = 1", conexao).ExecuteScalar()));
             }
         }
 
