@@ -706,7 +706,7 @@ namespace Melnorel.RenlaZa.Business
 
             // Queued after the deletes: marks every still-open movement row of this Cobertura as
             // closed, whatever its date or shift.
-            comandosBD.Add(new ComandoBD(string.Format("UPDATE mov_combust_bico mov SET mov.caixa_aberto = 0 WHERE mov.bico_id in (select bico_id from bico where cobertura_id = {0}) and mov.caixa_aberto = 1", Sistema.NumeroCobertura), TipoComandoBD.Atualizar));
+            comandosBD.Add(new ComandoBD(string.Format("UPDATE mov_combust_bico mov SET mov.caixa_aberto = 0 WHERE mov.bico_id in (select bico_id from bico where cobertura_id = {0}) and mov.caixa_aberto = 1", Sistema.NumeroCobertura), TipoComandoBD.ExecutarSQL));
         }
 
         public static MovimentoCombustivelPorBico RecuperarMovimentoBicoTurnoImediatamentePosterior(MovimentoCombustivelPorBico movBico, NHibernate.ISession sessao)
@@ -736,7 +736,7 @@ namespace Melnorel.RenlaZa.Business
             // that already hold the value: a stored 1234.5678 rounds to 1234.568, so a new
             // 1234.568 changes nothing, timestamp included.
             comandos.Add(new ComandoBD(string.Format("UPDATE MOV_COMBUST_BICO mcb SET mcb.ENCERRANTE_FINAL = {0}, mcb.QTD_VENDIDA_SEM_AUTOMACAO = 0, DAT_HORA_ULT_ATUALIZACAO = '{1:yyyy-MM-dd HH:mm:ss}' WHERE mcb.DATA_MOV = '{2:yyyy-MM-dd}' AND mcb.TURNO_MOV = {3} AND mcb.BICO_ID = {4} AND ROUND(mcb.ENCERRANTE_FINAL,3) <> {0}",
-                                            Util.ToString(et.EncerranteFinal, "0.000", '.'), DateTime.Now, et.DataMovimento, et.Turno, et.Bico.Id), TipoComandoBD.Atualizar));
+                                            Util.ToString(et.EncerranteFinal, "0.000", '.'), DateTime.Now, et.DataMovimento, et.Turno, et.Bico.Id), TipoComandoBD.ExecutarSQL));
         }
 
         internal static void PrepararComandoAtualizacaoMovimentoCombustivel_VendaSemAutomacao(ref List<ComandoBD> comandos, Data.Venda venda, ItemVenda itemVenda, bool cancelamentoVenda)
@@ -746,7 +746,7 @@ namespace Melnorel.RenlaZa.Business
             // The parentheses keep "+ (-30.500)" valid SQL. The value arrives as already formatted
             // text, so the ":0.000" format has no effect on it.
             comandos.Add(new ComandoBD(string.Format("UPDATE MOV_COMBUST_BICO mcb SET mcb.QTD_VENDIDA_SEM_AUTOMACAO = COALESCE(QTD_VENDIDA_SEM_AUTOMACAO,0) + ({0:0.000}), DAT_HORA_ULT_ATUALIZACAO = '{1:yyyy-MM-dd HH:mm:ss}' WHERE mcb.DATA_MOV = '{2:yyyy-MM-dd}' AND mcb.TURNO_MOV = {3} AND mcb.BICO_ID = {4}",
-                                            Util.ToString(cancelamentoVenda ? itemVenda.Quantidade * -1 : itemVenda.Quantidade, "0.000", '.'), DateTime.Now, venda.Caixa.DataMovimento, venda.Caixa.Turno, itemVenda.Bico.Id), TipoComandoBD.Atualizar));
+                                            Util.ToString(cancelamentoVenda ? itemVenda.Quantidade * -1 : itemVenda.Quantidade, "0.000", '.'), DateTime.Now, venda.Caixa.DataMovimento, venda.Caixa.Turno, itemVenda.Bico.Id), TipoComandoBD.ExecutarSQL));
         }
 
         #endregion MÉTODOS EVENTOS ENCERRANTES POR BICO

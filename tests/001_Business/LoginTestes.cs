@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using Melnorel.RenlaZa.Business;
+using Melnorel.RenlaZa.Data.Enum;
 using Xunit;
 
 namespace Melnorel.RenlaZa.Tests.Business
@@ -8,7 +10,8 @@ namespace Melnorel.RenlaZa.Tests.Business
     using Replicador = Melnorel.RenlaZa.Replicador.Business.Replicador;
 
     /// <summary>
-    /// The till's start and login (013 App, 014 Login), on a database filled as the back office fills it.
+    /// The till's start and login (013 App, 014 Login) and the permission checks the screens make, on a
+    /// database filled as the back office fills it.
     /// </summary>
     public class LoginTestes
     {
@@ -26,15 +29,33 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.Equal("CAIXA", Sistema.UsuarioAtual.Login);
             Assert.Equal(1, Sistema.PDV.Id);
             Assert.Equal(1, Sistema.NumeroCobertura);
-            // The menu's buttons follow the user's permissions: start the till (1.1.1), not the user register (2.1.1).
-            Assert.True(Seguranca.TemPermissao("1.1.1"));
-            Assert.False(Seguranca.TemPermissao("2.1.1"));
 
             // After the login the program starts the replication service (not installed on this machine).
             string pastaServicos = Path.Combine(Path.GetTempPath(), "t1_login_servicos");
             Directory.CreateDirectory(pastaServicos);
             Environment.SetEnvironmentVariable("RENLAZA_SERVICOS", pastaServicos);
             Assert.True(Replicador.IniciarServico(true, out string erro), erro);
+        });
+
+        [Fact]
+        public void UsuarioSemAPermissaoDaFuncaoERecusado() => PostoTeste.NoPrograma(() =>
+        {
+            var posto = new PostoTeste("t1_permissoes");
+            posto.Iniciar();
+
+            // The operator: the menu (MenuPrincipal.aplicarPermissoes) opens the till (1.1.1) but not the user
+            // register (2.1.1); own consumption (PDV.registrarPerdaOuConsumoProprio) wants the profile's minimum
+            // role, a supervisor.
+            Assert.Null(posto.Entrar("CAIXA", "4321"));
+            Assert.True(Seguranca.TemPermissao("1.1.1"));
+            Assert.False(Seguranca.TemPermissao("2.1.1"));
+            Assert.False(Sistema.VerificarPermissaoAcessoFuncionalidadeUsandoPadraoParametroPrivilegioMinimo(PerfisLogicos.PERMITIR_LANC_CONSUMO_PROPRIO, "Consumo Próprio", "O lançamento de Consumo Próprio não é permitido"));
+            Assert.Equal("Consumo Próprio: O lançamento de Consumo Próprio não é permitido", posto.Operador.Mensagens.Last());
+
+            // The manager, with both.
+            Assert.Null(posto.Entrar("GERENTE", "1234"));
+            Assert.True(Seguranca.TemPermissao("2.1.1"));
+            Assert.True(Sistema.VerificarPermissaoAcessoFuncionalidadeUsandoPadraoParametroPrivilegioMinimo(PerfisLogicos.PERMITIR_LANC_CONSUMO_PROPRIO, "Consumo Próprio", "O lançamento de Consumo Próprio não é permitido"));
         });
     }
 }

@@ -1,9 +1,10 @@
 /*
  * The till of the tests: a database made by db/CriarBanco and filled as the back office fills it
  * (company, coverage, the till PDV 1, users with password and profile, employees, accounts,
- * payment methods, products and fuels with prices, the profile values the jobs read), the
- * settings file the configuration program writes, the start the program makes (013 App, 014
- * Login.inicializarSistema) and the login as 014 Login.telaLogin_OKClick runs it. The operator's
+ * products and fuels with prices, the profile values the jobs read), the settings file the
+ * configuration program writes, the start the program makes (013 App, 014 Login.inicializarSistema),
+ * the login as 014 Login.telaLogin_OKClick runs it, the till window's start (EntrarNoPDV, where
+ * the till defines its payment methods) and the shift's opening (AbrirCaixa). The operator's
  * answers come from Operador (tests/023_TEFDedicado/ComunicacaoUsuarioTEF). The registration and
  * licence checks stay in force: the login goes on from the point after them (validarLogin).
  * Each test class makes its own database: new PostoTeste("<area>_<what>", extra profile values).
@@ -41,6 +42,8 @@ namespace Melnorel.RenlaZa.Tests.Business
         public static readonly Dictionary<PerfisLogicos, string> PerfisPadrao = new Dictionary<PerfisLogicos, string>
         {
             { PerfisLogicos.DefinicaoTipoPDV, ((int)TiposPDV.PDV).ToString() },
+            { PerfisLogicos.CF_NFE_FabricanteECF, ((int)FabricantesECF.Console - 1).ToString() },
+            { PerfisLogicos.NumeroColunasImpressao, "48" },
             { PerfisLogicos.ApresentarTelaConferenciaDinheiroNaoDepositadoFechamento, "s" },
             { PerfisLogicos.ApresentarRelatorioFechamentoCaixa, "0" },
             { PerfisLogicos.PERMITIR_LANC_CONSUMO_PROPRIO, "2" },
@@ -82,10 +85,7 @@ namespace Melnorel.RenlaZa.Tests.Business
                 new TipoRetirada { Id = 1, Descricao = "DEPOSITO", DescricaoAbreviada = "DEP" },
                 new TipoModalidadeCaixa { Id = 1, Descricao = "TROCO INICIAL", NaturezaFinanceira = NaturezasFinanceiras.Entrada, Utilizado = true },
                 new TipoModalidadeCaixa { Id = 2, Descricao = "TROCO FINAL", NaturezaFinanceira = NaturezasFinanceiras.Troco, Utilizado = true },
-                new Data.FormaPagamento { Id = 1, Ordem = 1, Descricao = "DINHEIRO", Classe = ClassesFormaPagamento.Dinheiro },
-                new Data.FormaPagamento { Id = 2, Ordem = 2, Descricao = "CHEQUE", Classe = ClassesFormaPagamento.Cheque },
-                new Data.FormaPagamento { Id = 3, Ordem = 3, Descricao = "CARTAO TEF", Classe = ClassesFormaPagamento.CartaoTEF },
-                new Data.FormaPagamento { Id = 4, Ordem = 4, Descricao = "NOTA A PRAZO", Classe = ClassesFormaPagamento.NotaPrazo },
+                new TipoModalidadeCaixa { Id = 3, Descricao = "DINHEIRO", NaturezaFinanceira = NaturezasFinanceiras.Moeda, Utilizado = true },
                 new Data.Produto { Id = 1, Descricao = "OLEO LUBRIFICANTE 1L", DescricaoAbreviada = "OLEO 1L", PrecoVendaVista = 30, PrecoVendaPrazo = 32, Ativo = true, PermitirVenda = true, ConcederDescontoVenda = true, CodigoNCM = "27101932" },
                 new Data.Produto { Id = 2, Descricao = "AGUA MINERAL 500ML", DescricaoAbreviada = "AGUA 500ML", PrecoVendaVista = 3.5, PrecoVendaPrazo = 3.5, Ativo = true, PermitirVenda = true, ConcederDescontoVenda = true, CodigoNCM = "22011000" },
                 tipoGasolina,
@@ -100,10 +100,23 @@ namespace Melnorel.RenlaZa.Tests.Business
                 Permissoes = new HashedSet<PermissaoAcesso>(u.Permissoes.Select(c => permissoes[c]).ToList()),
                 Grupos = new HashedSet<Grupo>(), Restricoes = new HashedSet<PermissaoAcesso>(),
             }));
-            cadastros.AddRange(valoresPerfis.Select(p => (object)new PerfilGenerico { Id = (int)p.Key, Descricao = p.Key.ToString(), TipoDado = "T", OrdemDentroGrupo = (int)p.Key, Ativo = true, GrupoPerfil = grupoPerfil }));
-            cadastros.AddRange(valoresPerfis.Select(p => (object)new ValorPerfil { Valor = p.Value, PerfilGenerico = new PerfilGenerico { Id = (int)p.Key } }));
-            foreach (object cadastro in cadastros)
-                Melnorel.RenlaZa.Business.DAO.Salvar(cadastro);
+            // The profile catalogue the back office replicates, one record for every profile the code reads
+            // (numeric, 0 unless given), shown on the till and hidden only on the PDA
+            // (Perfil.extrairApenasValoresTerminalSolicitado), with the values given.
+            foreach (int id in Enum.GetValues(typeof(PerfisLogicos)).Cast<int>().Distinct())
+            {
+                bool comValor = valoresPerfis.TryGetValue((PerfisLogicos)id, out string valor);
+                var perfil = new PerfilGenerico { Id = id, Descricao = ((PerfisLogicos)id).ToString(), TipoDado = comValor ? "T" : "I", ValorMaximo = int.MaxValue, OrdemDentroGrupo = id, Ativo = true, GrupoPerfil = grupoPerfil, VisibilidadePorTipoTerminal = TiposFuncionamentoPerfilTerminal.ApenasTerminal };
+                cadastros.Add(perfil);
+                if (comValor)
+                    cadastros.Add(new ValorPerfil { Valor = valor, PerfilGenerico = perfil });
+            }
+            using (var transacao = Sistema.Sessao.BeginTransaction())
+            {
+                foreach (object cadastro in cadastros)
+                    Sistema.Sessao.Save(cadastro);
+                transacao.Commit();
+            }
             Sistema.Sessao.Clear();
         }
 
@@ -118,16 +131,9 @@ namespace Melnorel.RenlaZa.Tests.Business
             setup.ApplicationBase = Path.GetDirectoryName(typeof(PostoTeste).Assembly.Location);
             setup.ConfigurationFile = typeof(PostoTeste).Assembly.Location + ".config";
             AppDomain dominio = AppDomain.CreateDomain("PDV", null, setup);
-            try
-            {
-                dominio.DoCallBack(new Execucao { Corpo = corpo }.Executar);
-                if (dominio.GetData("falha") is string falha)
-                    throw new Xunit.Sdk.XunitException(falha);
-            }
-            finally
-            {
-                AppDomain.Unload(dominio);
-            }
+            dominio.DoCallBack(new Execucao { Corpo = corpo }.Executar);
+            if (dominio.GetData("falha") is string falha)
+                throw new Xunit.Sdk.XunitException(falha);
         }
 
         [Serializable]
@@ -223,8 +229,9 @@ namespace Melnorel.RenlaZa.Tests.Business
             Replicador.VerificarTarefasReplicacaoAvulsas(Sistema.Sessao, Sistema.Conexao, false);
             Melnorel.RenlaZa.Business.Cliente.RecalcularPosicaoCreditoTodosClientes();
 
-            var computador = new Computador { SerialHD = Sistema.NumeroSerieHD.SubstringEx(20), PDV = new Data.PDV { Id = Sistema.NumeroTerminal } };
-            Melnorel.RenlaZa.Business.DAO.Salvar(computador);
+            var computador = Sistema.Sessao.QueryOver<Computador>().Where(c => c.SerialHD == Sistema.NumeroSerieHD.SubstringEx(20)).List().FirstOrDefault();
+            if (computador == null)
+                Melnorel.RenlaZa.Business.DAO.Salvar(computador = new Computador { SerialHD = Sistema.NumeroSerieHD.SubstringEx(20), PDV = new Data.PDV { Id = Sistema.NumeroTerminal } });
             Configuracao.GravarUltimoUsuario(login);
             Sistema.RegistrarComputadorAtual(computador);
 
@@ -232,6 +239,70 @@ namespace Melnorel.RenlaZa.Tests.Business
             Sistema.ObterDadosEmpresa(1);
             Sistema.UltimoCaixa = Melnorel.RenlaZa.Business.Caixa.RecuperarUltimoCaixa(Sistema.NumeroTerminal, false);
             return null;
+        }
+
+        /// <summary>
+        /// The till window's start (014 PDV.2.xaml.cs constructor) behind its licence checks: the
+        /// profiles, the payment methods the till defines, the TEF managers, the fiscal printer
+        /// the profiles name (the fiscal document's start, NFC-e or SAT, goes before it), the
+        /// devices and the till's state (Business.PDV.Inicializar). Refused entry fails the test.
+        /// </summary>
+        public void EntrarNoPDV()
+        {
+            Sistema.ModoConsulta = false;
+            Sistema.AbortarEntradaCaixa = false;
+            Perfil.RecarregarConteudoPerfisMemoria();
+            Sistema.UtilizaAutomacaoBombas = LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TIPO_PONTO_VENDA) == "s";
+            Sistema.ExistemFichasCadastradas = Melnorel.RenlaZa.Business.FichaPreConta.VerificarExistenciaFichasCadastradas();
+            Melnorel.RenlaZa.Business.FormaPagamento.DefinirFormasPagamentoPadrao();
+            TEF.CarregarGerenciadoresTEF();
+            Melnorel.RenlaZa.Business.Pagamento.CarregarServicosPagamentoIntegradoAtivos();
+            Melnorel.RenlaZa.Business.Cartao.LerParametroDataBaseCalculoDepositoCartao();
+            if (Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TipoModeloBico)) == 0)
+                CacheDados.NumerosBicosAtivos = Melnorel.RenlaZa.Business.Bico.RecuperarNumerosBicosAtivos();
+            Sistema.NFCeAtiva = false;
+            Sistema.SATAtivo = false;
+            if (!ComunicacaoECF.DefinirFabricanteECF(out string falhaECF))
+                throw new InvalidOperationException(falhaECF);
+            TEF.InicializarGerenciadoresTEFUtilizados();
+            Sistema.UtilizaGaveta = Melnorel.RenlaZa.Business.PDV.InicializarGaveta();
+            Melnorel.RenlaZa.Business.PDV.Inicializar();
+            if (Sistema.AbortarEntradaCaixa)
+                throw new InvalidOperationException("Entrada no PDV recusada: " + string.Join("\r\n", Operador.Mensagens));
+            Melnorel.RenlaZa.Business.PDV.ComunicacaoUsuario = CacheDados.ComunicacaoUsuario;
+        }
+
+        /// <summary>
+        /// Opens the shift as the till does behind its licence check (PDV.AbrirCaixa): the opening
+        /// window (EntradaDadosAberturaCaixa) with the suggested date and shift and the responsible
+        /// identified by his code, then PDV.entradaDadosCaixa_Closed. With the last shift open the
+        /// window only enters it, under the responsible given.
+        /// </summary>
+        public Data.Caixa AbrirCaixa(string codigoResponsavel)
+        {
+            Data.Caixa ultimoCaixa = Sistema.UltimoCaixa;
+            bool abertura = ultimoCaixa == null || ultimoCaixa.Status == TiposStatusCaixa.Fechado;
+            DateTime dataMovimento = abertura ? DateTime.Today : ultimoCaixa.DataMovimento;
+            short turno = abertura ? Melnorel.RenlaZa.Business.Caixa.ObterProximoTurno(dataMovimento, Sistema.NumeroTerminal) : ultimoCaixa.Turno;
+            var responsavel = (Data.Funcionario)Melnorel.RenlaZa.Business.Pessoa.Recuperar(codigoResponsavel, ClassesPessoa.Funcionario);
+
+            Data.Caixa caixa;
+            if (abertura)
+            {
+                caixa = Melnorel.RenlaZa.Business.Caixa.Abrir(Sistema.NumeroTerminal, dataMovimento, turno, responsavel, ultimoCaixa);
+                Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.GridPOSEnviaValoresConsolidados, Sistema.InformarValoresConsolidadosPagamentosPOS ? "1" : "0", true);
+                Melnorel.RenlaZa.Business.Produto.RealizarAlteracaoPrecos(dataMovimento, turno);
+            }
+            else
+                caixa = Melnorel.RenlaZa.Business.Caixa.Atualizar(ultimoCaixa, responsavel);
+            Sistema.UltimoCaixa = caixa;
+            if (Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.IdPDVPai)) == 0 && Melnorel.RenlaZa.Business.PDV.VerificarPDVResponsavelFechamentoEncerrantes())
+            {
+                Melnorel.RenlaZa.Business.EstoqueTanqueCombustivel.ExecutarTratamentosEstoqueCombustivel_AberturaCaixa(caixa, !abertura);
+                Melnorel.RenlaZa.Business.Abastecimento.AtualizarEncerrantesBicosTurno(caixa, MotivosSolicitacaoEncerrantes.Nenhum, string.Empty, false, false);
+            }
+            ComunicacaoECF.GravarDadosUltimaReducaoZ();
+            return caixa;
         }
     }
 }

@@ -44,6 +44,7 @@ namespace Melnorel.RenlaZa.Tests.TEFDedicado
       {
         case "ExibirMensagemTela":
         case "ApresentarMensagemOK":
+        case "ApresentarMensagemOKApenasESC":
         case "AguardarQualquerTeclaParaContinuar":
           Mensagens.Add((string)a[0]);
           return null;
