@@ -7,7 +7,8 @@
  * the till defines its payment methods) and the shift's opening (AbrirCaixa). The operator's
  * answers come from Operador (tests/023_TEFDedicado/ComunicacaoUsuarioTEF). The registration and
  * licence checks stay in force: the login goes on from the point after them (validarLogin).
- * Each test class makes its own database: new PostoTeste("<area>_<what>", extra profile values).
+ * A test runs its body with PostoTeste.NoPrograma(() => { ... }) and makes its own database there:
+ * new PostoTeste("<area>_<what>", extra profile values), then Iniciar, Entrar, EntrarNoPDV, AbrirCaixa.
  */
 using System;
 using System.Collections.Generic;
