@@ -105,7 +105,7 @@ namespace Melnorel.RenlaZa.Tests.Business
             Sistema.Sessao.Clear();
             Data.Caixa fechado = Sistema.Sessao.Get<Data.Caixa>(caixa.Id);
             Assert.Equal(TiposStatusCaixa.Fechado, fechado.Status);
-            foreach (string linha in new[] { @"DINHEIRO\s+R\$\s+57,00", @"TROCO FINAL\s+R\$\s+20,00", @"SANGRIA DEPOSITO\s+R\$\s+30,00", @"SUPRIMENTO/REFORCO DH\s+R\$\s+100,00" })
+            foreach (string linha in new[] { @"Total de pessoas atendidas\s+1\r?\n", @"Ticket medio geral de vendas\s+R\$ 7,00", @"DINHEIRO\s+R\$\s+57,00", @"TROCO FINAL\s+R\$\s+20,00", @"SANGRIA DEPOSITO\s+R\$\s+30,00", @"SUPRIMENTO/REFORCO DH\s+R\$\s+100,00" })
                 Assert.Matches(linha, fechado.RelatorioFechamento);
             // The counted cash leaves the drawer as the closing's withdrawal.
             Assert.Contains(Melnorel.RenlaZa.Business.Caixa.RecuperarMovimentosCaixa(fechado, true), m => m is Sangria && m.Valor == 57);

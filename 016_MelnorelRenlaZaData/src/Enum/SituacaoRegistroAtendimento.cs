@@ -2,6 +2,6 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum SituacaoRegistroAtendimento
     {
-        OperacaoFinalizada = 0
+        OperacaoFinalizada = 1
     }
 }
