@@ -16,13 +16,23 @@ namespace Melnorel.RenlaZa.Business
     public static partial class ComunicacaoSAT
     {
         /// <summary>
-        /// Consulta o status operacional do SAT com o código de ativação do equipamento; sucesso
-        /// quando o SAT responde.
+        /// Define o fabricante do SAT (perfil FabricanteSAT) e o equipamento do PDV, e consulta o status
+        /// operacional do SAT com o código de ativação do equipamento; sucesso quando o SAT responde.
         /// </summary>
         public static ResultadoMetodo Inicializar()
         {
             try
             {
+                // The till's SAT without the task queue: the maker the profile names and the device the
+                // replication brought for this till (activation code stored encrypted, as CaixaRetaguarda writes it).
+                DefinirFabricanteSAT((FabricanteSAT)Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.FabricanteSAT)));
+                ResultadoMetodo fabricante = Melnorel.RenlaZa.SAT.SAT.DefinirFabricanteSAT(FabricanteSAT);
+                if (!fabricante.Sucesso)
+                    return fabricante;
+                int pdv = (int)Sistema.NumeroTerminal;
+                DadosEquipamentoSAT = Sistema.Sessao.QueryOver<Data.SAT>().Where(s => s.PDV == pdv).Take(1).SingleOrDefault();
+                if (DadosEquipamentoSAT != null)
+                    DadosEquipamentoSAT.CodigoAtivacao = Sistema.Criptografia.Descriptografar(Constantes.ChaveCriptografiaDados, DadosEquipamentoSAT.CodigoAtivacaoCriptografado);
                 RetornoSAT retorno = RealizarOperacaoSAT(OperacaoSAT.ConsultarStatusOperacional, DadosEquipamentoSAT?.CodigoAtivacao);
                 if (retorno != null && retorno.SucessoOperacao)
                     return new ResultadoMetodo(true);

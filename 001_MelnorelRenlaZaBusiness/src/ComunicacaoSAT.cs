@@ -90,8 +90,43 @@ namespace Melnorel.RenlaZa.Business
 
             if (retorno != null && retorno.SucessoOperacao && !Util.IsNullOrTrimEmpty(retorno.ArquivoCFeSAT) && !Util.IsNullOrTrimEmpty(retorno.ChaveAcessoCFe))
                 guardarArquivoCFeSAT(retorno.ChaveAcessoCFe, retorno.ArquivoCFeSAT);
+            if (retorno != null && retorno.SucessoOperacao && primeiro is Data.Venda vendaDocumento)
+                registrarCFeSAT(vendaDocumento, novaTarefa.OperacaoSAT, retorno);
 
             return retorno;
+        }
+
+        /// <summary>
+        /// Saves the sale's CF-e-SAT as the SAT gave it (the sale, saved next by Venda.Finalizar,
+        /// refers to it), or its cancellation on the CF-e already saved.
+        /// </summary>
+        static void registrarCFeSAT(Data.Venda venda, OperacaoSAT operacaoSAT, RetornoSAT retorno)
+        {
+            if (operacaoSAT == OperacaoSAT.EnviarDadosVenda)
+            {
+                XElement ide = XDocument.Parse(retorno.ArquivoCFeSAT).Root.Element("infCFe").Element("ide");
+                venda.DocumentoFiscal = new CFeSAT
+                {
+                    NumeroIdentificacaoDocumento = Util.ToInt64((string)ide.Element("nCFe")),
+                    DataHoraCPUEncerramento = DateTime.Now,
+                    XML = retorno.ArquivoCFeSAT,
+                    ChaveAcessoVenda = retorno.ChaveAcessoCFe,
+                    CodigoRetornoVenda = Util.ToInt32(retorno.CodigoRetorno),
+                    CodigoErroAlertaVenda = Util.ToInt32(retorno.CodigoErroAlerta),
+                    DataHoraVenda = retorno.DataHoraEmissao,
+                    AssinaturaQRCodeVenda = retorno.AssinaturaQRCode,
+                    DadosSAT = DadosEquipamentoSAT != null && DadosEquipamentoSAT.Id > 0 ? DadosEquipamentoSAT : null,
+                };
+                DAO.Salvar(venda.DocumentoFiscal);
+            }
+            else if (operacaoSAT == OperacaoSAT.CancelarUltimaVenda && venda.DocumentoFiscal is CFeSAT cfe)
+            {
+                cfe.ChaveAcessoCancelamento = retorno.ChaveAcessoCFe;
+                cfe.CodigoRetornoCancelamento = Util.ToInt32(retorno.CodigoRetorno);
+                cfe.CodigoErroAlertaCancelamento = Util.ToInt32(retorno.CodigoErroAlerta);
+                cfe.DataHoraCancelamento = retorno.DataHoraEmissao;
+                DAO.Salvar(cfe);
+            }
         }
 
         static RetornoSAT executarNoEquipamento(OperacaoSAT operacaoSAT, TarefaSAT tarefa, string codigoAtivacao)
@@ -195,7 +230,8 @@ namespace Melnorel.RenlaZa.Business
                 string codigo = combustivel ? item.Combustivel.Id.ToString() : item.Produto?.Id.ToString();
                 string descricao = combustivel ? item.Combustivel.Descricao : item.Produto?.Descricao;
                 string ncm = combustivel ? item.Combustivel.CodigoNCM : item.Produto?.CodigoNCM;
-                double desconto = item.ValorDescontoAcrescimo + item.ValorRateadoDescontoAcrescimoSubtotal;
+                // The item's discount is kept as a positive value of type Desconto (venderItem), a surcharge as Acrescimo.
+                double desconto = (item.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Desconto ? -item.ValorDescontoAcrescimo : item.ValorDescontoAcrescimo) + item.ValorRateadoDescontoAcrescimoSubtotal;
 
                 XElement prod = new XElement("prod",
                     new XElement("cProd", codigo),
@@ -253,8 +289,9 @@ namespace Melnorel.RenlaZa.Business
 
         static XElement gerarBlocoIde()
         {
+            // ide names the software house (the AC), emit the establishment (as the AC signature joins them).
             return new XElement("ide",
-                new XElement("CNPJ", Util.ObterApenasNumeros(Sistema.ObterCNPJEmpresaCertificado(Sistema.Sessao) ?? string.Empty)),
+                new XElement("CNPJ", Util.ObterApenasNumeros(Sistema.InformacoesAplicativo?.CNPJ_SoftwareHouse_Melnorel ?? string.Empty)),
                 new XElement("signAC", DadosEquipamentoSAT?.CodigoVinculacaoACSAT ?? string.Empty),
                 new XElement("numeroCaixa", Sistema.NumeroTerminalPDV.ToString("000")));
         }
@@ -262,7 +299,7 @@ namespace Melnorel.RenlaZa.Business
         static XElement gerarBlocoEmit()
         {
             return new XElement("emit",
-                new XElement("CNPJ", Util.ObterApenasNumeros(Sistema.ObterCNPJEmpresaCertificado(Sistema.Sessao) ?? string.Empty)),
+                new XElement("CNPJ", Util.ObterApenasNumeros(Sistema.CNPJEmpresa ?? string.Empty)),
                 new XElement("IE", Util.ObterApenasLetrasENumeros(Sistema.Registro?.InscricaoEstadual ?? string.Empty)),
                 new XElement("indRatISSQN", "N"));
         }

@@ -263,6 +263,7 @@ namespace Melnorel.RenlaZa.Tests.Business
                 CacheDados.NumerosBicosAtivos = Melnorel.RenlaZa.Business.Bico.RecuperarNumerosBicosAtivos();
             Sistema.NFCeAtiva = false;
             Sistema.SATAtivo = false;
+            IniciarDocumentoFiscal();
             if (!ComunicacaoECF.DefinirFabricanteECF(out string falhaECF))
                 throw new InvalidOperationException(falhaECF);
             TEF.InicializarGerenciadoresTEFUtilizados();
@@ -304,6 +305,33 @@ namespace Melnorel.RenlaZa.Tests.Business
             }
             ComunicacaoECF.GravarDadosUltimaReducaoZ();
             return caixa;
+        }
+
+        /// <summary>
+        /// The fiscal document the profile TipoDocumentoFiscal names, started as the till window does
+        /// (PDV.2.xaml.cs) behind its checks (the state's permission from the licence certificate, the
+        /// back office's version, the service licence): NFC-e (through the MID-e client when
+        /// EMISSAO_SAT_NFCE_POR_MIDE is 1) or SAT (the device of the profile FabricanteSAT).
+        /// </summary>
+        void IniciarDocumentoFiscal()
+        {
+            int tipo = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TipoDocumentoFiscal));
+            if (tipo == Util.GetId(TiposDocumentoFiscalParametro.NFCePreferencial))
+            {
+                CacheDados.EmitirNFCePeloMIDe = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.EMISSAO_SAT_NFCE_POR_MIDE)) == 1;
+                ResultadoMetodo resposta = Melnorel.RenlaZa.Business.NFCe.Inicializar(out bool faltouCopiarOsPlugins);
+                if (!resposta.Sucesso || faltouCopiarOsPlugins)
+                    throw new InvalidOperationException("NFC-e não inicializada: " + resposta.Mensagem);
+                Sistema.NFCeAtiva = true;
+                Melnorel.RenlaZa.Business.NFCe.IniciarControlesAuxiliares();
+            }
+            else if (tipo == Util.GetId(TiposDocumentoFiscalParametro.CF_eSAT))
+            {
+                ResultadoMetodo resultado = ComunicacaoSAT.Inicializar();
+                if (!resultado.Sucesso)
+                    throw new InvalidOperationException("SAT não inicializado: " + resultado.Mensagem);
+                Sistema.SATAtivo = true;
+            }
         }
     }
 }

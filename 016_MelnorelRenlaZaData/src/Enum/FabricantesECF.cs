@@ -1,6 +1,7 @@
 /*
- * Fiscal printer makers: Nenhum is 0, then Bematech at 1 through Elgin at 5; Console (6) is the
- * emulator that prints on the non-fiscal printer.
+ * Fiscal printer makers: Nenhum is 0, then Bematech at 1 through Elgin at 5. Console, the
+ * emulator that prints on the non-fiscal printer, is the till without a fiscal printer (Nenhum:
+ * what Fiscal.ObterFabricanteECFConfigurado gives an NFC-e, SAT or PDA till).
  */
 namespace Melnorel.RenlaZa.Data.Enum
 {
@@ -12,7 +13,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         Epson,
         Sweda,
         Elgin,
-        Console,
+        Console = Nenhum,
         Nao_Identificado = Nenhum,
         Quanta = 8,
         fabricanteECFNenhum = Nenhum,

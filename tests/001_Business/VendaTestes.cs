@@ -1,0 +1,117 @@
+using System;
+using System.IO;
+using System.Linq;
+using Melnorel.RenlaZa.Business;
+using Melnorel.RenlaZa.Data;
+using Melnorel.RenlaZa.Data.Enum;
+using Xunit;
+
+namespace Melnorel.RenlaZa.Tests.Business
+{
+    /// <summary>
+    /// The till's sale (014 PDV_Window.venderItem, PDV_Eventos payment and finishing) with its fiscal
+    /// document through the device the profiles configure: SAT CF-e (the SAT library stand-in) and
+    /// NFC-e through the MID-e client stand-in.
+    /// </summary>
+    public class VendaTestes
+    {
+        /// <summary>
+        /// What 013 App reads before the login beside the program (cfwin.cfg, as the installation leaves
+        /// it): the change and rounding limits the payments are checked against.
+        /// </summary>
+        internal static void LerParametrosExternos()
+        {
+            string cfg = Path.Combine(Util.PastaExecutavel, "cfwin.cfg");
+            if (!File.Exists(cfg))
+                File.WriteAllText(cfg, string.Empty);
+            Melnorel.RenlaZa.Business.PDV.EfetuarLeituraParametrosExternos();
+        }
+
+        /// <summary>
+        /// The products' group, which the till's product lookups join (the back office files every product in one).
+        /// </summary>
+        internal static void CadastrarGrupoProdutos()
+        {
+            var grupo = new ProdutoNivel1 { Id = 1, Descricao = "CONVENIENCIA", Tipo = "P" };
+            using (var transacao = Sistema.Sessao.BeginTransaction())
+            {
+                Sistema.Sessao.Save(grupo);
+                foreach (Data.Produto produto in Sistema.Sessao.QueryOver<Data.Produto>().List())
+                    produto.ProdutoNivel1 = grupo;
+                transacao.Commit();
+            }
+            Sistema.Sessao.Clear();
+        }
+
+        /// <summary>
+        /// Two bottles of water (7.00) and one oil whose price the cashier typed as 27.00 instead of
+        /// 30.00 (a 3.00 item discount, as venderItem turns it), paid with 50.00 in cash: change 16.00.
+        /// Returns the sale as saved.
+        /// </summary>
+        internal static Data.Venda VenderDoisProdutosEmDinheiro(PostoTeste posto)
+        {
+            // The till window listens for the shutdown request (the executable's expiry stays in force).
+            Melnorel.RenlaZa.Business.PDV.EventoSolicitacaoEncerramento += finalizarSistema => { };
+            Melnorel.RenlaZa.Business.PDV.VendaAtual = new Data.Venda();
+            var agua = new ItemVenda { Quantidade = 2, Produto = Melnorel.RenlaZa.Business.Produto.RecuperarPorId(2), PrecoUnitario = 3.5, ModoIdentificacaoEntidadeItemVenda = ModosIdentificacaoEntidadeItemVenda.Codigo };
+            ResultadoMetodo resultado = Melnorel.RenlaZa.Business.PDV.VenderItem(new ItemVendaResumido(agua));
+            Assert.True(resultado.Sucesso, resultado.Mensagem);
+            var oleo = new ItemVenda { Quantidade = 1, Produto = Melnorel.RenlaZa.Business.Produto.RecuperarPorId(1), PrecoUnitario = 30, TipoDescontoAcrescimo = TiposDescontoAcrescimo.Desconto, ValorDescontoAcrescimo = 3, PrecoEspecial = 27, ModoIdentificacaoEntidadeItemVenda = ModosIdentificacaoEntidadeItemVenda.Codigo };
+            resultado = Melnorel.RenlaZa.Business.PDV.VenderItem(new ItemVendaResumido(oleo));
+            Assert.True(resultado.Sucesso, resultado.Mensagem);
+
+            Data.FormaPagamento dinheiro = Melnorel.RenlaZa.Business.FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.Dinheiro);
+            // The payment area takes 50.00 in cash and checks the change it allows (FormaPagamento.VerificarPermissaoTrocoVenda
+            // "runs when a payment is entered"), then PDV_Eventos.TelaPDV_EventoValorPagamentoInformado: validated, paid, finished.
+            Data.Venda aberta = Melnorel.RenlaZa.Business.PDV.VendaAtual;
+            Assert.True(Melnorel.RenlaZa.Business.FormaPagamento.VerificarPermissaoTrocoVenda(ClassesFormaPagamento.Dinheiro, 50, aberta.Pagamentos.ToList(), aberta.ValorTotalLiquido, aberta.Id, out _, out _));
+            Assert.True(Melnorel.RenlaZa.Business.PDV.ValidarValorPagamento(dinheiro, null, 50), string.Join("|", posto.Operador.Mensagens));
+            Assert.True(Melnorel.RenlaZa.Business.PDV.RealizarPagamento(dinheiro, null, null, 50, true, null, null, 1), string.Join("|", posto.Operador.Mensagens));
+            bool encerrar = false, cupomCancelado = false, efetivou = false;
+            Assert.True(Melnorel.RenlaZa.Business.PDV.FinalizarOperacao(ref encerrar, ref cupomCancelado, ref efetivou), string.Join("|", posto.Operador.Mensagens));
+            Assert.Contains("Confirma o troco de R$ 16,00?", posto.Operador.Perguntas);
+
+            int id = (int)Melnorel.RenlaZa.Business.Venda.RecuperarUltimaVenda().Id;
+            Sistema.Sessao.Clear();
+            Data.Venda venda = Sistema.Sessao.Get<Data.Venda>(id);
+            Assert.Equal(SituacoesVenda.Finalizada, venda.Situacao);
+            Assert.Equal(34, venda.ValorTotalLiquido, 2);
+            var itens = venda.Itens.OrderBy(i => i.NumeroItem).ToList();
+            Assert.Equal(new[] { 2d, 1d }, itens.Select(i => i.Quantidade));
+            Assert.Equal(new[] { 7d, 27d }, itens.Select(i => Math.Round(i.ValorTotal, 2)));
+            Assert.Equal(3, itens[1].ValorDescontoAcrescimo, 2);
+            Data.Pagamento pagamento = venda.Pagamentos.Single();
+            Assert.Equal(ClassesFormaPagamento.Dinheiro, pagamento.FormaPagamento.Classe);
+            Assert.Equal(50, pagamento.Valor, 2);
+            Assert.Equal(16, pagamento.ValorTroco, 2);
+            return venda;
+        }
+
+        [Fact]
+        public void VendaComDescontoEmDinheiroComTrocoEmiteOCFeSAT() => PostoTeste.NoPrograma(() =>
+        {
+            // The maker's library as the installation leaves it beside the program (SAT.DefinirFabricanteSAT checks it).
+            string arquivoFabricante = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SAT_Tanca.dll");
+            if (!File.Exists(arquivoFabricante))
+                File.WriteAllBytes(arquivoFabricante, new byte[0]);
+            var posto = new PostoTeste("t4_venda_sat", (PerfisLogicos.TipoDocumentoFiscal, Util.GetId(TiposDocumentoFiscalParametro.CF_eSAT).ToString()),
+                (PerfisLogicos.FabricanteSAT, ((int)FabricanteSAT.Tanca).ToString()));
+            // The till's SAT device as the replication writes it (activation code of the stand-in device).
+            CadastrarGrupoProdutos();
+            Melnorel.RenlaZa.Business.DAO.Salvar(new Data.SAT { NumeroSerie = "900000001", PDV = 1, CodigoAtivacaoCriptografado = Sistema.Criptografia.Criptografar(Constantes.ChaveCriptografiaDados, "12345678") });
+            LerParametrosExternos();
+            posto.Iniciar();
+            Assert.Null(posto.Entrar("CAIXA", "4321"));
+            // Behind the licence: the state the till's certificate names (Registro.CarregarDadosCertificado keeps it here).
+            CacheDados.UFRegistroCliente = "SP";
+            posto.EntrarNoPDV();
+            Assert.True(Sistema.SATAtivo);
+            posto.AbrirCaixa("1");
+
+            Data.Venda venda = VenderDoisProdutosEmDinheiro(posto);
+
+            var cfe = Sistema.Sessao.Get<CFeSAT>(venda.DocumentoFiscal.Id);
+            Assert.Matches(@"^CFe\d{44}$", cfe.ChaveAcessoVenda);
+        });
+    }
+}
