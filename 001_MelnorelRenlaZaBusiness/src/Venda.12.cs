@@ -339,7 +339,7 @@ namespace Melnorel.RenlaZa.Business
             #region Validar cancelamento
 
             // These checks run only outside the PDA app. They allow current-shift sales only,
-            // reject cancelled or finished sales, allow RPS sales only in console mode, and block
+            // reject sales already cancelled (before or after the fiscal document), allow RPS sales only in console mode, and block
             // sales with open consumption on the customer card.
             if (CacheDados.ExecutandoAplicativoPDA == false)
             {
@@ -349,7 +349,7 @@ namespace Melnorel.RenlaZa.Business
                     return false;
                 }
 
-                if (vendaACancelar.Situacao == SituacoesVenda.Cancelada || vendaACancelar.Situacao == SituacoesVenda.Finalizada)
+                if (vendaACancelar.Situacao == SituacoesVenda.Cancelada || vendaACancelar.Situacao == SituacoesVenda.CanceladaAposECF)
                 {
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Essa venda já foi cancelada");
                     return false;

@@ -50,8 +50,6 @@ namespace Melnorel.RenlaZa.Tests.Business
         /// </summary>
         internal static Data.Venda VenderDoisProdutosEmDinheiro(PostoTeste posto)
         {
-            // The till window listens for the shutdown request (the executable's expiry stays in force).
-            Melnorel.RenlaZa.Business.PDV.EventoSolicitacaoEncerramento += finalizarSistema => { };
             Melnorel.RenlaZa.Business.PDV.VendaAtual = new Data.Venda();
             var agua = new ItemVenda { Quantidade = 2, Produto = Melnorel.RenlaZa.Business.Produto.RecuperarPorId(2), PrecoUnitario = 3.5, ModoIdentificacaoEntidadeItemVenda = ModosIdentificacaoEntidadeItemVenda.Codigo };
             ResultadoMetodo resultado = Melnorel.RenlaZa.Business.PDV.VenderItem(new ItemVendaResumido(agua));
@@ -87,17 +85,20 @@ namespace Melnorel.RenlaZa.Tests.Business
             return venda;
         }
 
-        [Fact]
-        public void VendaComDescontoEmDinheiroComTrocoEmiteOCFeSAT() => PostoTeste.NoPrograma(() =>
+        /// <summary>
+        /// A SAT till (profiles TipoDocumentoFiscal CF-e-SAT, FabricanteSAT Tanca, the till's device as the
+        /// replication writes it) after the login, in the till window with its shift open.
+        /// </summary>
+        internal static PostoTeste AbrirPostoSAT(string nome)
         {
             // The maker's library as the installation leaves it beside the program (SAT.DefinirFabricanteSAT checks it).
             string arquivoFabricante = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SAT_Tanca.dll");
             if (!File.Exists(arquivoFabricante))
                 File.WriteAllBytes(arquivoFabricante, new byte[0]);
-            var posto = new PostoTeste("t4_venda_sat", (PerfisLogicos.TipoDocumentoFiscal, Util.GetId(TiposDocumentoFiscalParametro.CF_eSAT).ToString()),
+            var posto = new PostoTeste(nome, (PerfisLogicos.TipoDocumentoFiscal, Util.GetId(TiposDocumentoFiscalParametro.CF_eSAT).ToString()),
                 (PerfisLogicos.FabricanteSAT, ((int)FabricanteSAT.Tanca).ToString()));
-            // The till's SAT device as the replication writes it (activation code of the stand-in device).
             CadastrarGrupoProdutos();
+            // The till's SAT device as the replication writes it (activation code of the stand-in device).
             Melnorel.RenlaZa.Business.DAO.Salvar(new Data.SAT { NumeroSerie = "900000001", PDV = 1, CodigoAtivacaoCriptografado = Sistema.Criptografia.Criptografar(Constantes.ChaveCriptografiaDados, "12345678") });
             LerParametrosExternos();
             posto.Iniciar();
@@ -107,6 +108,15 @@ namespace Melnorel.RenlaZa.Tests.Business
             posto.EntrarNoPDV();
             Assert.True(Sistema.SATAtivo);
             posto.AbrirCaixa("1");
+            // The till window listens for the shutdown request (the executable's expiry stays in force).
+            Melnorel.RenlaZa.Business.PDV.EventoSolicitacaoEncerramento += finalizarSistema => { };
+            return posto;
+        }
+
+        [Fact]
+        public void VendaComDescontoEmDinheiroComTrocoEmiteOCFeSAT() => PostoTeste.NoPrograma(() =>
+        {
+            PostoTeste posto = AbrirPostoSAT("t4_venda_sat");
 
             Data.Venda venda = VenderDoisProdutosEmDinheiro(posto);
 
