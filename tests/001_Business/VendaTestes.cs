@@ -122,6 +122,8 @@ namespace Melnorel.RenlaZa.Tests.Business
 
             var cfe = Sistema.Sessao.Get<CFeSAT>(venda.DocumentoFiscal.Id);
             Assert.Matches(@"^CFe\d{44}$", cfe.ChaveAcessoVenda);
+            // The oil's item discount goes to the device as a discount (vDesc), not as a surcharge.
+            Assert.Contains("<vDesc>3.00</vDesc>", cfe.XML);
         });
     }
 }
