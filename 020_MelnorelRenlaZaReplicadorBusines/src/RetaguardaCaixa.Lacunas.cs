@@ -244,19 +244,9 @@ namespace Melnorel.RenlaZa.Replicador.Business
             semReplicacaoNoRepositorio("QUITACAO");
         }
 
-        private void processarTrocaClienteVenda(Venda venda, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("TROCA_CLIENTE_VENDA");
-        }
-
         private void processarMedicaoFisica(MedicaoFisica medicao, TiposOperacaoReplicacao tipo)
         {
             semReplicacaoNoRepositorio("MEDICAO_FISICA");
-        }
-
-        private void processarDetalhePgtoCartao(DetalhePagamentoCartao detalhe, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("DETALHE_PGTO_CARTAO");
         }
 
         private void processarTransferenciaEstoque(TransferenciaLocalEstoque transferencia, TiposOperacaoReplicacao tipo, string chavePrimaria)
@@ -269,34 +259,9 @@ namespace Melnorel.RenlaZa.Replicador.Business
             semReplicacaoNoRepositorio("LOCAL_ESTOQUE_PRODUTO");
         }
 
-        private void processarTrocaFormasPgto(TrocaFormasPagamento troca, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("TROCA_FORMAS_PGTO");
-        }
-
-        private void processarAtualizacaoDocumentoFiscal(Venda venda, bool reprocessandoTarefaComFalha)
-        {
-            semReplicacaoNoRepositorio("ATUALIZACAO_DOC_FISCAL");
-        }
-
-        private void processarSituacaoNumeroPuladoNFCe(NFCe nfce)
-        {
-            semReplicacaoNoRepositorio("SITUACAO_NUMERO_PULADO_NFCE");
-        }
-
-        private void processarValeGerado(ValeGerado vale)
-        {
-            semReplicacaoNoRepositorio("VALE_GERADO");
-        }
-
         private void processarPrecoCombustivel(PrecoCombustivel preco, TiposOperacaoReplicacao tipo)
         {
             semReplicacaoNoRepositorio("PRECO_COMBUSTIVEL");
-        }
-
-        private void processarVinculoVendaNF(Venda venda, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("VINCULO_VENDA_NF");
         }
 
         private void processarEstoqueProdutoInicialDia(EstoqueProdutoInicioDia estoque, TiposOperacaoReplicacao tipo)
@@ -317,30 +282,6 @@ namespace Melnorel.RenlaZa.Replicador.Business
         private void processarPedidoLeituraTanques(PedidoLeituraTanques pedido, TiposOperacaoReplicacao tipo)
         {
             semReplicacaoNoRepositorio("PEDIDO_LEITURA_TANQUES");
-        }
-
-        private int replicarDocumentoFiscal(Venda venda, List<ItemVenda> itensProduto, long numero, string serie, ref List<string> comandosSQL,
-            bool abastecimentoNaoExclusivo, string tabela, int idCupomVinculado, bool isCliche_ECF_CHAVE_ACESSO, bool reprocessandoTarefaComFalha)
-        {
-            semReplicacaoNoRepositorio(tabela);
-            return 0;
-        }
-
-        private void tratarReplicacaoMovimentoLocalEstoque(Venda venda, List<ItemVenda> itensProduto, bool vendaCancelada, ref List<string> comandosSQL)
-        {
-            semReplicacaoNoRepositorio("MOVIMENTO_LOCAL_ESTOQUE");
-        }
-
-        private List<CampoInstrucaoSQL> obterCamposAbastecimentoAutomacao(int idRegistro, AbastecimentoAutomacao abastecimento, Caixa caixa, DateTime dataHora)
-        {
-            semReplicacaoNoRepositorio("ABASTECIMENTO_AUTOMACAO");
-            return null;
-        }
-
-        private int converterSituacaoDocumentoFiscalParaPFWin(Venda venda)
-        {
-            semReplicacaoNoRepositorio("ECF_CONSUMIDOR_CANC");
-            return 0;
         }
     }
 }

@@ -556,8 +556,8 @@ CREATE TABLE FECHAMENTO_CAIXA (
     DAT_HOR_CRIACAO                TIMESTAMP,
     APENAS_TRANSF                  CHAR(1),
     CFWIN_ID                       INTEGER,
-    HORA_ABERTURA                  TIMESTAMP,
-    HORA_FECHAMENTO                TIMESTAMP,
+    HORA_ABERTURA                  VARCHAR(30),
+    HORA_FECHAMENTO                VARCHAR(30),
     DATA_HORA_FECHADO_NO_CAIXA     TIMESTAMP,
     STATUS                         SMALLINT,
     OBS                            VARCHAR(100)
@@ -897,6 +897,210 @@ CREATE TABLE ITEM_VENDA_CFWIN (
     ABASTECIMENTO_AUTOMACAO_ID     INTEGER
 );
 
+/* Documento fiscal da venda do caixa, seus itens e pagamentos (RetaguardaCaixa.EscritoresVenda.cs), e as tabelas
+   _CANC para onde o cancelamento os move com as mesmas colunas (RetaguardaCaixa.9.cs) */
+CREATE TABLE ECF_CONSUMIDOR (
+    EMPRESA_ID                     INTEGER,
+    ECF_CONSUMIDOR_ID              INTEGER,
+    DAT_MOVIMENTO                  TIMESTAMP,
+    TURNO_ID                       SMALLINT,
+    PDV_ID                         SMALLINT,
+    DAT_EMISSAO                    TIMESTAMP,
+    DAT_REDUCAO                    TIMESTAMP,
+    ECF_ID                         INTEGER,
+    NUM_SERIE                      VARCHAR(20),
+    NUM_ECF                        VARCHAR(3),
+    NUM_NF                         VARCHAR(20),
+    NUM_COO                        VARCHAR(6),
+    FUNCIONARIO_ID                 INTEGER,
+    EMPRESA_PESSOA_ID              INTEGER,
+    PESSOA_ID                      INTEGER,
+    NUM_CPF_CNPJ                   VARCHAR(14),
+    CONVENIADO_ID                  INTEGER,
+    NF_MODELO1_ID                  INTEGER,
+    PLACA_ID                       VARCHAR(7),
+    MARCA                          VARCHAR(10),
+    KM                             INTEGER,
+    MOTORISTA                      VARCHAR(20),
+    VAL_TOTAL                      NUMERIC(15,4),
+    VENDA_ID                       INTEGER,
+    CFWIN_ID                       INTEGER,
+    MODELO                         VARCHAR(2),
+    SERIE                          VARCHAR(5),
+    NUM_CCF                        VARCHAR(6),
+    NUM_SERIE_SAT                  VARCHAR(20),
+    CHAVE_ACESSO                   VARCHAR(44),
+    ECF_CONSUMIDOR_ID_ACOBERTADO   INTEGER,
+    STATUS                         SMALLINT);
+
+CREATE TABLE ECF_CONSUMIDOR_CANC (
+    EMPRESA_ID                     INTEGER,
+    ECF_CONSUMIDOR_ID              INTEGER,
+    DAT_MOVIMENTO                  TIMESTAMP,
+    TURNO_ID                       SMALLINT,
+    PDV_ID                         SMALLINT,
+    DAT_EMISSAO                    TIMESTAMP,
+    DAT_REDUCAO                    TIMESTAMP,
+    ECF_ID                         INTEGER,
+    NUM_SERIE                      VARCHAR(20),
+    NUM_ECF                        VARCHAR(3),
+    NUM_NF                         VARCHAR(20),
+    NUM_COO                        VARCHAR(6),
+    FUNCIONARIO_ID                 INTEGER,
+    EMPRESA_PESSOA_ID              INTEGER,
+    PESSOA_ID                      INTEGER,
+    NUM_CPF_CNPJ                   VARCHAR(14),
+    CONVENIADO_ID                  INTEGER,
+    NF_MODELO1_ID                  INTEGER,
+    PLACA_ID                       VARCHAR(7),
+    MARCA                          VARCHAR(10),
+    KM                             INTEGER,
+    MOTORISTA                      VARCHAR(20),
+    VAL_TOTAL                      NUMERIC(15,4),
+    VENDA_ID                       INTEGER,
+    CFWIN_ID                       INTEGER,
+    MODELO                         VARCHAR(2),
+    SERIE                          VARCHAR(5),
+    NUM_CCF                        VARCHAR(6),
+    NUM_SERIE_SAT                  VARCHAR(20),
+    CHAVE_ACESSO                   VARCHAR(44),
+    ECF_CONSUMIDOR_ID_ACOBERTADO   INTEGER,
+    STATUS                         SMALLINT);
+
+CREATE TABLE ITEM_ECF_CONSUMIDOR (
+    EMPRESA_ID                     INTEGER,
+    ECF_CONSUMIDOR_ID              INTEGER,
+    ITEM_ECF_CONSUMIDOR_ID         INTEGER,
+    PRODUTO_ID                     INTEGER,
+    SERVICO_ID                     INTEGER,
+    COMBUSTIVEL_ID                 INTEGER,
+    CT                             INTEGER,
+    CTO                            INTEGER,
+    SN_LUBRIFICANTE                SMALLINT,
+    PER_ICMS                       NUMERIC(15,4),
+    PER_RED_ICMS                   NUMERIC(15,4),
+    QTDE                           NUMERIC(15,4),
+    PRC_UNITARIO                   NUMERIC(15,4),
+    PRC_ESPECIAL                   NUMERIC(15,4),
+    VAL_ITEM                       NUMERIC(15,4),
+    VAL_DESC_ACRES                 NUMERIC(15,4),
+    VAL_COMISSAO                   NUMERIC(15,4),
+    PER_COMISSAO                   NUMERIC(15,4),
+    CFWIN_ID                       INTEGER,
+    FUNCIONARIO_ID                 INTEGER,
+    CFOP                           VARCHAR(5));
+
+CREATE TABLE ITEM_ECF_CONSUMIDOR_CANC (
+    EMPRESA_ID                     INTEGER,
+    ECF_CONSUMIDOR_ID              INTEGER,
+    ITEM_ECF_CONSUMIDOR_ID         INTEGER,
+    PRODUTO_ID                     INTEGER,
+    SERVICO_ID                     INTEGER,
+    COMBUSTIVEL_ID                 INTEGER,
+    CT                             INTEGER,
+    CTO                            INTEGER,
+    SN_LUBRIFICANTE                SMALLINT,
+    PER_ICMS                       NUMERIC(15,4),
+    PER_RED_ICMS                   NUMERIC(15,4),
+    QTDE                           NUMERIC(15,4),
+    PRC_UNITARIO                   NUMERIC(15,4),
+    PRC_ESPECIAL                   NUMERIC(15,4),
+    VAL_ITEM                       NUMERIC(15,4),
+    VAL_DESC_ACRES                 NUMERIC(15,4),
+    VAL_COMISSAO                   NUMERIC(15,4),
+    PER_COMISSAO                   NUMERIC(15,4),
+    CFWIN_ID                       INTEGER,
+    FUNCIONARIO_ID                 INTEGER,
+    CFOP                           VARCHAR(5));
+
+CREATE TABLE PAGAMENTO_ECF_CONSUMIDOR (
+    EMPRESA_ID                     INTEGER,
+    ECF_CONSUMIDOR_ID              INTEGER,
+    PGTO_ECF_CONSUMIDOR_ID         INTEGER,
+    CFWIN_ID                       INTEGER,
+    FORMA_PAGAMENTO_VENDA_ID       INTEGER,
+    VALOR                          NUMERIC(15,4),
+    VALOR_TROCO                    NUMERIC(15,4));
+
+CREATE TABLE PAGAMENTO_ECF_CONSUMIDOR_CANC (
+    EMPRESA_ID                     INTEGER,
+    ECF_CONSUMIDOR_ID              INTEGER,
+    PGTO_ECF_CONSUMIDOR_ID         INTEGER,
+    CFWIN_ID                       INTEGER,
+    FORMA_PAGAMENTO_VENDA_ID       INTEGER,
+    VALOR                          NUMERIC(15,4),
+    VALOR_TROCO                    NUMERIC(15,4));
+
+/* Tabelas que nenhum leitor nomeia: as colunas do registro no caixa (abastecimento da automação, baixa do local de
+   estoque pelo item vendido, número de NFC-e pulado, vale gerado) */
+CREATE TABLE ABASTECIMENTO_AUTOMACAO (
+    EMPRESA_ID                     INTEGER,
+    ABASTECIMENTO_AUTOMACAO_ID     INTEGER,
+    DAT_MOVIMENTO                  TIMESTAMP,
+    TURNO_ID                       SMALLINT,
+    PDV_ID                         SMALLINT,
+    DAT_HORA                       TIMESTAMP,
+    DAT_HORA_VENDA                 TIMESTAMP,
+    BICO_ID                        INTEGER,
+    COMBUSTIVEL_ID                 INTEGER,
+    FUNCIONARIO_ID                 INTEGER,
+    ENCERRANTE_INICIAL             NUMERIC(15,3),
+    ENCERRANTE                     NUMERIC(15,3),
+    QTDE                           NUMERIC(15,3),
+    PRC_UNITARIO                   NUMERIC(15,4),
+    VAL_TOTAL                      NUMERIC(15,4),
+    ABASTECIMENTO_ID               INTEGER,
+    CFWIN_ID                       INTEGER
+);
+
+CREATE TABLE MOVIMENTO_LOCAL_ESTOQUE (
+    EMPRESA_ID                     INTEGER,
+    MOVIMENTO_LOCAL_ESTOQUE_ID     INTEGER,
+    LOCAL_ESTOQUE_ID               INTEGER,
+    PRODUTO_ID                     INTEGER,
+    DAT_MOVIMENTO                  TIMESTAMP,
+    TURNO_ID                       SMALLINT,
+    PDV_ID                         SMALLINT,
+    PESSOA_ID                      INTEGER,
+    QTDE                           NUMERIC(15,3),
+    CFWIN_ID                       INTEGER
+);
+
+CREATE TABLE SITUACAO_NUMERO_PULADO_NFCE (
+    EMPRESA_ID                     INTEGER NOT NULL,
+    CFWIN_ID                       INTEGER NOT NULL,
+    NUM_TERMINAL                   SMALLINT,
+    NUMERO                         BIGINT,
+    SERIE                          VARCHAR(5),
+    CHAVE_ACESSO                   VARCHAR(44),
+    ID_VENDA_ORIGEM                INTEGER,
+    TIPO_UTILIZACAO_NUMERO         SMALLINT,
+    SITUACAO_NUMERO_PULADO         SMALLINT,
+    SITUACAO_AUTORIZACAO_GERACAO   SMALLINT,
+    SITUACAO_AUTORIZACAO_CANC      SMALLINT,
+    PRIMARY KEY (EMPRESA_ID, CFWIN_ID)
+);
+
+CREATE TABLE VALE_GERADO (
+    EMPRESA_ID                     INTEGER NOT NULL,
+    CFWIN_ID                       INTEGER NOT NULL,
+    DATA_HORA                      TIMESTAMP,
+    PDV                            INTEGER,
+    TIPO_DOC_FISCAL                SMALLINT,
+    SERIE_DOC_FISCAL               VARCHAR(5),
+    NUMERO_DOC_FISCAL              BIGINT,
+    CLIENTE_ID                     INTEGER,
+    CLIENTE_AVULSO_ID              INTEGER,
+    CPF_CNPJ_CONSUMIDOR            VARCHAR(14),
+    VALOR_VENDA                    NUMERIC(15,4),
+    TIPO_VALE                      SMALLINT,
+    NUMERO_VALE                    INTEGER,
+    QTDE_TOTAL_ABASTECIDA          NUMERIC(15,3),
+    VALOR_VALE                     NUMERIC(15,4),
+    PONTOS_GERADOS                 NUMERIC(15,4),
+    PRIMARY KEY (EMPRESA_ID, CFWIN_ID)
+);
+
 CREATE TABLE MOVIMENTO_SERVICO (
     EMPRESA_ID                     INTEGER,
     MOVIMENTO_SERVICO_ID           INTEGER,
@@ -949,6 +1153,11 @@ CREATE SEQUENCE GEN_TELEFONE_ID;
 CREATE SEQUENCE GEN_VENDA_CFWIN_ID;
 CREATE SEQUENCE GEN_MOVIMENTO_PRODUTO_ID;
 CREATE SEQUENCE GEN_MOVIMENTO_SERVICO_ID;
+CREATE SEQUENCE GEN_ECF_CONSUMIDOR_ID;
+CREATE SEQUENCE GEN_ITEM_ECF_CONSUMIDOR_ID;
+CREATE SEQUENCE GEN_PGTO_ECF_CONSUMIDOR_ID;
+CREATE SEQUENCE GEN_ABASTECIMENTO_AUTOMACAO_ID;
+CREATE SEQUENCE GEN_MOVIMENTO_LOCAL_ESTOQUE_ID;
 CREATE SEQUENCE GEN_DESC_ITEM_CONSUMIDOR_99_ID;
 -- tables read by the back-office queries of issue 12 item 2
 -- (RetaguardaCaixa.Consultas.cs): the columns each reader processarXxx (CaixaRetaguarda.*.cs) reads,

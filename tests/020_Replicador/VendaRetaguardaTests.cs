@@ -1,0 +1,98 @@
+/*
+ * A sale finished on the till reaches the back office through the queue: the till's triggers record the
+ * sale's REPLICACAO_FILA tasks when Venda.Finalizar writes it, and the pass Replicador.replicarDeCaixaParaRetaguarda
+ * (from the point after the till's registration check, with the company that check loads) writes the sale
+ * into the back office with the PFWin stand-in schema (stubs/RetaguardaPFWin).
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using FirebirdSql.Data.FirebirdClient;
+using Iesi.Collections.Generic;
+using Melnorel.RenlaZa.Business;
+using Melnorel.RenlaZa.Data;
+using Melnorel.RenlaZa.Data.Enum;
+using Xunit;
+using ServicoReplicador = Melnorel.RenlaZa.Replicador.Business.Replicador;
+using ConexaoBancoDados = Melnorel.RenlaZa.Business.ConexaoBancoDados;
+using DAONegocio = Melnorel.RenlaZa.Business.DAO;
+using TarefaReplicacaoNegocio = Melnorel.RenlaZa.Business.TarefaReplicacao;
+
+namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
+{
+    public class VendaRetaguardaTests
+    {
+        private static string cifrado(string valor)
+        {
+            return Util.ASCIItoHEX(Util.Criptografar(Constantes.ChaveCriptografiaDados, valor));
+        }
+
+        private static object consultar(string banco, string sql)
+        {
+            using (var conexao = new FbConnection(banco))
+            {
+                conexao.Open();
+                return new FbCommand(sql, conexao).ExecuteScalar();
+            }
+        }
+
+        [Fact]
+        public void VendaComProdutoECombustivelPagaEmDinheiroChegaARetaguarda()
+        {
+            string arquivoRetaguarda = "/var/lib/renlaza/r3a_replic_retaguarda_venda.fdb";
+            string retaguarda = BancoRetaguardaTeste.CriarBanco(arquivoRetaguarda);
+            var bdCaixa = BancoTeste.CriarBanco("r3a_replic_caixa_venda");
+            File.WriteAllLines(Path.Combine(Util.PastaExecutavel, "cfwin.cfg"), new[] { "NomeUsuarioAdmBD=" + cifrado("SYSDBA"), "SenhaUsuarioAdmBD=" + cifrado("masterkey") });
+            Assert.True(ServicoReplicador.Inicializar(false, new ConexaoBancoDados { ModoComunicacao = ModoComunicacaoPostoFacil.ConexaoDireta, Servidor = "localhost", Porta = "3050", Banco = arquivoRetaguarda }), ServicoReplicador.MensagemReplicador);
+            // The back office's tables are read afresh, as after the replicator's scripts.
+            SQLUtil.ResetarListasEstruturaBancoPFWin();
+            typeof(ServicoReplicador).GetField("registroConexaoAtual", BindingFlags.NonPublic | BindingFlags.Static)
+                .SetValue(null, new Registro { IdEmpresa = 1, UF = "SP", IdEmpresaClientes = 1, IdEmpresaContasCorrentes = 1 });
+            Sistema.ConfigurarSessao(new ConexaoBancoDados { Apelido = "CAIXA", DadosConexao = bdCaixa.DadosConexao, Senha = "masterkey" });
+            ServicoReplicador.Caixa.Sessao = Sistema.Sessao;
+            DAONegocio.Salvar(new ReplicacaoStatus { Id = 1, Status = "0" });
+
+            // The till: its shift, a product, a fuel dispensed by the pump automation, cash.
+            var terminal = new Data.PDV { Id = 1, Descricao = "PDV 1", Ativo = true };
+            var caixa = new Data.Caixa { PDV = terminal, DataMovimento = DateTime.Today, Turno = 1, Status = TiposStatusCaixa.Aberto, DataHoraAberturaCPU = DateTime.Now };
+            var oleo = new Data.Produto { Id = 10, Descricao = "OLEO 20W50", DescricaoAbreviada = "OLEO", Ativo = true, PermitirVenda = true };
+            var tipoGasolina = new TipoCombustivel { Id = 1, Descricao = "GASOLINA", Codinome = "GAS", Ordem = 1, UnidadeMedida = 1, Combustivel = true };
+            var gasolina = new Data.Combustivel { Id = 3, Descricao = "GASOLINA COMUM", Abreviacao = "GC", Codinome = "GC", Ordem = 1, Tipo = tipoGasolina };
+            var dinheiro = new Data.FormaPagamento { Id = 1, Descricao = "DINHEIRO", Classe = ClassesFormaPagamento.Dinheiro };
+            var abastecimento = new AbastecimentoAutomacao { Combustivel = gasolina, DataHora = DateTime.Now, EncerranteInicial = 1000, EncerranteFinal = 1010, Quantidade = 10, PrecoUnitario = 5.99, ValorTotal = 59.9, IdAbastecimentoNaAutomacao = 77 };
+            var nfce = new Data.NFCe { Numero = 321, NumeroIdentificacaoDocumento = 321, Serie = "1", DataHoraCPUEncerramento = DateTime.Now, SituacaoAutorizacaoGeracao = SituacoesAutorizacaoGeracaoNFCe.Autorizada };
+            foreach (object cadastro in new object[] { terminal, caixa, oleo, tipoGasolina, gasolina, dinheiro, abastecimento, nfce })
+                DAONegocio.Salvar(cadastro);
+
+            // The sale, with its items and payment as the till writes them, finished as PDV.FinalizarOperacao finishes it.
+            var venda = new Data.Venda { Caixa = caixa, DocumentoFiscal = nfce, DataHoraInicioOperacaoCPU = DateTime.Now, ValorTotalLiquido = 89.9 };
+            DAONegocio.Salvar(venda);
+            var itemOleo = new ItemVenda { Venda = venda, Produto = oleo, Quantidade = 1, PrecoUnitario = 30, ValorTotal = 30, Situacao = SituacoesItemVenda.Ativo, IdLocalEstoque = 2 };
+            var itemGasolina = new ItemVenda { Venda = venda, Combustivel = gasolina, AbastecimentoAutomacao = abastecimento, Quantidade = 10, PrecoUnitario = 5.99, ValorTotal = 59.9, Situacao = SituacoesItemVenda.Ativo };
+            var pagamento = new Data.Pagamento { Venda = venda, FormaPagamento = dinheiro, Valor = 100, ValorTroco = 10.1 };
+            foreach (object registro in new object[] { itemOleo, itemGasolina, pagamento })
+                DAONegocio.Salvar(registro);
+            venda.Itens = new HashedSet<ItemVenda>(new List<ItemVenda> { itemOleo, itemGasolina });
+            venda.Pagamentos = new HashedSet<Data.Pagamento>(new List<Data.Pagamento> { pagamento });
+            Melnorel.RenlaZa.Business.PDV.VendaAtual = venda;
+            Melnorel.RenlaZa.Business.Venda.Finalizar(venda);
+            Sistema.Sessao.Clear();
+
+            // replicarDeCaixaParaRetaguarda after the check.
+            ReplicacaoStatus situacao = Sistema.Sessao.CreateCriteria<ReplicacaoStatus>().SetMaxResults(1).UniqueResult<ReplicacaoStatus>();
+            List<Data.TarefaReplicacao> tarefas = TarefaReplicacaoNegocio.RecuperarReplicacoesPendentesEComFalha_OrigemCaixa(Sistema.Sessao, situacao.UltimoIdReplicadoOrigemCF);
+            Assert.Contains(tarefas, t => t.Tabela == "VENDA");
+            ServicoReplicador.Retaguarda.Processar(ServicoReplicador.Caixa.ObterDados(ServicoReplicador.Caixa.ObterInstrucoes(tarefas)), tarefas, situacao);
+
+            string cupom = string.Format("(SELECT ECF_CONSUMIDOR_ID FROM ECF_CONSUMIDOR WHERE EMPRESA_ID = 1 AND PDV_ID = 1 AND CFWIN_ID = {0})", venda.Id);
+            Assert.Equal("65|321|89.9000", consultar(retaguarda, "SELECT MODELO || '|' || NUM_NF || '|' || VAL_TOTAL FROM ECF_CONSUMIDOR WHERE ECF_CONSUMIDOR_ID = " + cupom));
+            Assert.Equal("10:1.0000|C3:10.0000", consultar(retaguarda, "SELECT LIST(IIF(PRODUTO_ID IS NULL, 'C' || COMBUSTIVEL_ID, PRODUTO_ID) || ':' || QTDE, '|') FROM (SELECT * FROM ITEM_ECF_CONSUMIDOR WHERE ECF_CONSUMIDOR_ID = " + cupom + " ORDER BY COMBUSTIVEL_ID NULLS FIRST)"));
+            Assert.Equal("1|100.0000|10.1000", consultar(retaguarda, "SELECT FORMA_PAGAMENTO_VENDA_ID || '|' || VALOR || '|' || VALOR_TROCO FROM PAGAMENTO_ECF_CONSUMIDOR WHERE ECF_CONSUMIDOR_ID = " + cupom));
+            Assert.Equal(1m, consultar(retaguarda, "SELECT QTD_VENDA FROM MOVIMENTO_PRODUTO WHERE PRODUTO_ID = 10 AND LOCAL_ESTOQUE_ID = 2"));
+            Assert.Equal(1m, consultar(retaguarda, "SELECT QTDE FROM MOVIMENTO_LOCAL_ESTOQUE WHERE PRODUTO_ID = 10 AND LOCAL_ESTOQUE_ID = 2 AND CFWIN_ID = " + itemOleo.Id));
+            Assert.Equal(10m, consultar(retaguarda, "SELECT A.QTDE FROM ABASTECIMENTO_AUTOMACAO A JOIN ITEM_VENDA_CFWIN I ON I.ABASTECIMENTO_AUTOMACAO_ID = A.ABASTECIMENTO_AUTOMACAO_ID " +
+                "WHERE A.COMBUSTIVEL_ID = 3 AND A.ABASTECIMENTO_ID = 77 AND I.CFWIN_ID = " + itemGasolina.Id));
+        }
+    }
+}
