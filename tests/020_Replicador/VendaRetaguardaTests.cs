@@ -37,12 +37,27 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
             }
         }
 
-        [Fact]
-        public void VendaComProdutoECombustivelPagaEmDinheiroChegaARetaguarda()
+        private string retaguarda;
+        private Data.Venda venda;
+        private ItemVenda itemOleo, itemGasolina;
+
+        // replicarDeCaixaParaRetaguarda after the check.
+        private static void passarCaixaParaRetaguarda()
         {
-            string arquivoRetaguarda = "/var/lib/renlaza/r3a_replic_retaguarda_venda.fdb";
-            string retaguarda = BancoRetaguardaTeste.CriarBanco(arquivoRetaguarda);
-            var bdCaixa = BancoTeste.CriarBanco("r3a_replic_caixa_venda");
+            Sistema.Sessao.Clear();
+            ReplicacaoStatus situacao = Sistema.Sessao.CreateCriteria<ReplicacaoStatus>().SetMaxResults(1).UniqueResult<ReplicacaoStatus>();
+            List<Data.TarefaReplicacao> tarefas = TarefaReplicacaoNegocio.RecuperarReplicacoesPendentesEComFalha_OrigemCaixa(Sistema.Sessao, situacao.UltimoIdReplicadoOrigemCF);
+            Assert.Contains(tarefas, t => t.Tabela == "VENDA");
+            ServicoReplicador.Retaguarda.Processar(ServicoReplicador.Caixa.ObterDados(ServicoReplicador.Caixa.ObterInstrucoes(tarefas)), tarefas, situacao);
+        }
+
+        // The back office and the till of a test, and the sale with a product and a fuel item paid in cash that
+        // the till finishes and the pass brings to the back office.
+        private void replicarVendaFinalizada(string nome)
+        {
+            string arquivoRetaguarda = "/var/lib/renlaza/r3a_replic_retaguarda_" + nome + ".fdb";
+            retaguarda = BancoRetaguardaTeste.CriarBanco(arquivoRetaguarda);
+            var bdCaixa = BancoTeste.CriarBanco("r3a_replic_caixa_" + nome);
             File.WriteAllLines(Path.Combine(Util.PastaExecutavel, "cfwin.cfg"), new[] { "NomeUsuarioAdmBD=" + cifrado("SYSDBA"), "SenhaUsuarioAdmBD=" + cifrado("masterkey") });
             Assert.True(ServicoReplicador.Inicializar(false, new ConexaoBancoDados { ModoComunicacao = ModoComunicacaoPostoFacil.ConexaoDireta, Servidor = "localhost", Porta = "3050", Banco = arquivoRetaguarda }), ServicoReplicador.MensagemReplicador);
             // The back office's tables are read afresh, as after the replicator's scripts.
@@ -66,10 +81,10 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
                 DAONegocio.Salvar(cadastro);
 
             // The sale, with its items and payment as the till writes them, finished as PDV.FinalizarOperacao finishes it.
-            var venda = new Data.Venda { Caixa = caixa, DocumentoFiscal = nfce, DataHoraInicioOperacaoCPU = DateTime.Now, ValorTotalLiquido = 89.9 };
+            venda = new Data.Venda { Caixa = caixa, DocumentoFiscal = nfce, DataHoraInicioOperacaoCPU = DateTime.Now, ValorTotalLiquido = 89.9 };
             DAONegocio.Salvar(venda);
-            var itemOleo = new ItemVenda { Venda = venda, Produto = oleo, Quantidade = 1, PrecoUnitario = 30, ValorTotal = 30, Situacao = SituacoesItemVenda.Ativo, IdLocalEstoque = 2 };
-            var itemGasolina = new ItemVenda { Venda = venda, Combustivel = gasolina, AbastecimentoAutomacao = abastecimento, Quantidade = 10, PrecoUnitario = 5.99, ValorTotal = 59.9, Situacao = SituacoesItemVenda.Ativo };
+            itemOleo = new ItemVenda { Venda = venda, Produto = oleo, Quantidade = 1, PrecoUnitario = 30, ValorTotal = 30, Situacao = SituacoesItemVenda.Ativo, IdLocalEstoque = 2 };
+            itemGasolina = new ItemVenda { Venda = venda, Combustivel = gasolina, AbastecimentoAutomacao = abastecimento, Quantidade = 10, PrecoUnitario = 5.99, ValorTotal = 59.9, Situacao = SituacoesItemVenda.Ativo };
             var pagamento = new Data.Pagamento { Venda = venda, FormaPagamento = dinheiro, Valor = 100, ValorTroco = 10.1 };
             foreach (object registro in new object[] { itemOleo, itemGasolina, pagamento })
                 DAONegocio.Salvar(registro);
@@ -77,13 +92,13 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
             venda.Pagamentos = new HashedSet<Data.Pagamento>(new List<Data.Pagamento> { pagamento });
             Melnorel.RenlaZa.Business.PDV.VendaAtual = venda;
             Melnorel.RenlaZa.Business.Venda.Finalizar(venda);
-            Sistema.Sessao.Clear();
+            passarCaixaParaRetaguarda();
+        }
 
-            // replicarDeCaixaParaRetaguarda after the check.
-            ReplicacaoStatus situacao = Sistema.Sessao.CreateCriteria<ReplicacaoStatus>().SetMaxResults(1).UniqueResult<ReplicacaoStatus>();
-            List<Data.TarefaReplicacao> tarefas = TarefaReplicacaoNegocio.RecuperarReplicacoesPendentesEComFalha_OrigemCaixa(Sistema.Sessao, situacao.UltimoIdReplicadoOrigemCF);
-            Assert.Contains(tarefas, t => t.Tabela == "VENDA");
-            ServicoReplicador.Retaguarda.Processar(ServicoReplicador.Caixa.ObterDados(ServicoReplicador.Caixa.ObterInstrucoes(tarefas)), tarefas, situacao);
+        [Fact]
+        public void VendaComProdutoECombustivelPagaEmDinheiroChegaARetaguarda()
+        {
+            replicarVendaFinalizada("venda");
 
             string cupom = string.Format("(SELECT ECF_CONSUMIDOR_ID FROM ECF_CONSUMIDOR WHERE EMPRESA_ID = 1 AND PDV_ID = 1 AND CFWIN_ID = {0})", venda.Id);
             Assert.Equal("65|321|89.9000", consultar(retaguarda, "SELECT MODELO || '|' || NUM_NF || '|' || VAL_TOTAL FROM ECF_CONSUMIDOR WHERE ECF_CONSUMIDOR_ID = " + cupom));
@@ -93,6 +108,30 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
             Assert.Equal(1m, consultar(retaguarda, "SELECT QTDE FROM MOVIMENTO_LOCAL_ESTOQUE WHERE PRODUTO_ID = 10 AND LOCAL_ESTOQUE_ID = 2 AND CFWIN_ID = " + itemOleo.Id));
             Assert.Equal(10m, consultar(retaguarda, "SELECT A.QTDE FROM ABASTECIMENTO_AUTOMACAO A JOIN ITEM_VENDA_CFWIN I ON I.ABASTECIMENTO_AUTOMACAO_ID = A.ABASTECIMENTO_AUTOMACAO_ID " +
                 "WHERE A.COMBUSTIVEL_ID = 3 AND A.ABASTECIMENTO_ID = 77 AND I.CFWIN_ID = " + itemGasolina.Id));
+        }
+
+        [Fact]
+        public void VendaCanceladaAposOEncerramentoVaiParaAsTabelasDeCancelamento()
+        {
+            replicarVendaFinalizada("venda_cancelada");
+
+            // The sale cancelled after closing, with its NFC-e's cancellation authorized, as the till's NFC-e cancellation leaves them.
+            var nfce = (Data.NFCe)venda.DocumentoFiscal;
+            nfce.SituacaoAutorizacaoCancelamento = SituacoesAutorizacaoCancelamentoNFCe.Autorizado;
+            nfce.SituacaoEnvioCancelamento = SituacoesEnvioCancelamentoNFCe.Enviada;
+            venda.Situacao = SituacoesVenda.CanceladaAposEncerramento;
+            DAONegocio.Salvar(nfce);
+            DAONegocio.Salvar(venda);
+            passarCaixaParaRetaguarda();
+
+            string filtro = " WHERE EMPRESA_ID = 1 AND PDV_ID = 1 AND CFWIN_ID = " + venda.Id;
+            Assert.Equal(0, System.Convert.ToInt32(consultar(retaguarda, "SELECT COUNT(*) FROM ECF_CONSUMIDOR" + filtro)));
+            Assert.Equal((short)StatusNfPfWin.Cancelada, consultar(retaguarda, "SELECT STATUS FROM ECF_CONSUMIDOR_CANC" + filtro));
+            string cupom = "(SELECT ECF_CONSUMIDOR_ID FROM ECF_CONSUMIDOR_CANC" + filtro + ")";
+            Assert.Equal(2, System.Convert.ToInt32(consultar(retaguarda, "SELECT COUNT(*) FROM ITEM_ECF_CONSUMIDOR_CANC WHERE ECF_CONSUMIDOR_ID = " + cupom)));
+            Assert.Equal(100m, consultar(retaguarda, "SELECT VALOR FROM PAGAMENTO_ECF_CONSUMIDOR_CANC WHERE ECF_CONSUMIDOR_ID = " + cupom));
+            Assert.Equal(0, System.Convert.ToInt32(consultar(retaguarda, "SELECT (SELECT COUNT(*) FROM MOVIMENTO_PRODUTO) + (SELECT COUNT(*) FROM MOVIMENTO_LOCAL_ESTOQUE) + " +
+                "(SELECT COUNT(*) FROM ABASTECIMENTO_AUTOMACAO) + (SELECT COUNT(*) FROM ITEM_ECF_CONSUMIDOR) + (SELECT COUNT(*) FROM PAGAMENTO_ECF_CONSUMIDOR) FROM RDB$DATABASE")));
         }
     }
 }
