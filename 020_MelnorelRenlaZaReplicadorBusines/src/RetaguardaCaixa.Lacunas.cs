@@ -229,44 +229,14 @@ namespace Melnorel.RenlaZa.Replicador.Business
             throw new NotSupportedException("Replicação caixa -> retaguarda da tabela " + tabela + " não disponível nesta versão.");
         }
 
-        private void processarMovimentoCaixa(MovimentoCaixa movimento, TiposOperacaoReplicacao tipo, string chavePrimaria)
-        {
-            semReplicacaoNoRepositorio("MOVIMENTO_CAIXA");
-        }
-
-        private void processarAfericao(Afericao afericao, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("AFERICAO");
-        }
-
-        private void processarQuitacao(Quitacao quitacao, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("QUITACAO");
-        }
-
         private void processarTrocaClienteVenda(Venda venda, TiposOperacaoReplicacao tipo)
         {
             semReplicacaoNoRepositorio("TROCA_CLIENTE_VENDA");
         }
 
-        private void processarMedicaoFisica(MedicaoFisica medicao, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("MEDICAO_FISICA");
-        }
-
         private void processarDetalhePgtoCartao(DetalhePagamentoCartao detalhe, TiposOperacaoReplicacao tipo)
         {
             semReplicacaoNoRepositorio("DETALHE_PGTO_CARTAO");
-        }
-
-        private void processarTransferenciaEstoque(TransferenciaLocalEstoque transferencia, TiposOperacaoReplicacao tipo, string chavePrimaria)
-        {
-            semReplicacaoNoRepositorio("TRANSFERENCIA_ESTOQUE");
-        }
-
-        private void processarLocalEstoqueProduto(EstoqueProdutoLocal estoque, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("LOCAL_ESTOQUE_PRODUTO");
         }
 
         private void processarTrocaFormasPgto(TrocaFormasPagamento troca, TiposOperacaoReplicacao tipo)
@@ -289,34 +259,9 @@ namespace Melnorel.RenlaZa.Replicador.Business
             semReplicacaoNoRepositorio("VALE_GERADO");
         }
 
-        private void processarPrecoCombustivel(PrecoCombustivel preco, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("PRECO_COMBUSTIVEL");
-        }
-
         private void processarVinculoVendaNF(Venda venda, TiposOperacaoReplicacao tipo)
         {
             semReplicacaoNoRepositorio("VINCULO_VENDA_NF");
-        }
-
-        private void processarEstoqueProdutoInicialDia(EstoqueProdutoInicioDia estoque, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("ESTOQUE_PROD_INI_DIA");
-        }
-
-        private void processarEstoqueCombustivelInicialDia(EstoqueCombustivelInicioDia estoque, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("ESTOQUE_COMB_INI_DIA");
-        }
-
-        private void processarPrimeiroDocumentoECFDia(InformacoesSistema informacao, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("PRIMEIRO_DOC_ECF_DIA");
-        }
-
-        private void processarPedidoLeituraTanques(PedidoLeituraTanques pedido, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("PEDIDO_LEITURA_TANQUES");
         }
 
         private int replicarDocumentoFiscal(Venda venda, List<ItemVenda> itensProduto, long numero, string serie, ref List<string> comandosSQL,

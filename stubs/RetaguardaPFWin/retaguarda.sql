@@ -405,6 +405,7 @@ CREATE TABLE PRECO_COMB (
     PER_COMISSAO                   NUMERIC(15,4),
     PER_ICMS                       NUMERIC(15,4)
 );
+CREATE SEQUENCE GEN_PRECO_COMB_ID;
 
 CREATE TABLE PRECO_ESPECIAL (
     PRODUTO_ID                     INTEGER,
@@ -562,6 +563,51 @@ CREATE TABLE FECHAMENTO_CAIXA (
     STATUS                         SMALLINT,
     OBS                            VARCHAR(100)
 );
+
+/* Movimentos de caixa e afericoes do caixa (RetaguardaCaixa.EscritoresMovimentos.cs): nenhum arquivo nomeia a
+   tabela da retaguarda, entao vao as colunas do proprio caixa para a tabela de mesmo nome */
+CREATE TABLE MOVIMENTO_CAIXA (
+    EMPRESA_ID                     INTEGER NOT NULL,
+    MOVIMENTO_CAIXA_ID             INTEGER NOT NULL,
+    CFWIN_ID                       INTEGER,
+    PDV_ID                         SMALLINT,
+    DAT_MOVIMENTO                  DATE,
+    TURNO_ID                       SMALLINT,
+    TIPO_MOVIMENTO_CAIXA           SMALLINT,
+    DAT_MOVIMENTO_ECF              DATE,
+    DAT_HORA_CPU                   TIMESTAMP,
+    NUM_COO                        INTEGER,
+    NUM_CONF                       INTEGER,
+    VALOR                          NUMERIC(15,2),
+    OBSERVACAO                     VARCHAR(100),
+    PDV_ID_ORIGEM                  SMALLINT,
+    FUNCIONARIO_ID                 INTEGER,
+    CONTA_CORRENTE_ID              INTEGER,
+    TIPO_RETIRADA_ID               SMALLINT,
+    TIPO_SANGRIA                   SMALLINT,
+    DESPESA_NIVEL3_ID              INTEGER,
+    TIPO_RECEITA_ID                INTEGER,
+    PRIMARY KEY (EMPRESA_ID, MOVIMENTO_CAIXA_ID)
+);
+CREATE SEQUENCE GEN_MOVIMENTO_CAIXA_ID;
+
+CREATE TABLE AFERICAO (
+    EMPRESA_ID                     INTEGER NOT NULL,
+    AFERICAO_ID                    INTEGER NOT NULL,
+    CFWIN_ID                       INTEGER,
+    PDV_ID                         SMALLINT,
+    DAT_MOVIMENTO                  DATE,
+    TURNO_ID                       SMALLINT,
+    DAT_CPU                        TIMESTAMP,
+    DAT_ECF                        TIMESTAMP,
+    NUM_COO                        INTEGER,
+    OBSERVACAO                     VARCHAR(96),
+    VAL_TOTAL                      NUMERIC(15,2),
+    QTDE_COMBUST                   NUMERIC(15,3),
+    USUARIO_ID                     INTEGER,
+    PRIMARY KEY (EMPRESA_ID, AFERICAO_ID)
+);
+CREATE SEQUENCE GEN_AFERICAO_ID;
 
 CREATE TABLE MANUT_BICO (
     EMPRESA_ID                     INTEGER,
@@ -1231,8 +1277,11 @@ CREATE TABLE TRANSFERENCIA_ESTOQUE (
     TURNO_ID                 SMALLINT,
     QTDE                     NUMERIC(15,3),
     OPERACAO                 SMALLINT,
+    CFWIN_ID                 INTEGER,
+    PDV_ID                   SMALLINT,
     PRIMARY KEY (EMPRESA_ID, TRANSFERENCIA_ESTOQUE_ID)
 );
+CREATE SEQUENCE GEN_TRANSFERENCIA_ESTOQUE_ID;
 CREATE TABLE ESTOQUE_INICIO_DIA (
     EMPRESA_ID          INTEGER NOT NULL,
     PRODUTO_ID          INTEGER DEFAULT 0 NOT NULL,
@@ -1291,6 +1340,7 @@ CREATE TABLE MEDICAO_FISICA (
     LEITURA_CM        NUMERIC(15,2),
     DAT_INCLUSAO      TIMESTAMP
 );
+CREATE SEQUENCE GEN_MEDICAO_FISICA_ID;
 CREATE TABLE DISTRIBUICAO_TANQUE (
     DISTRIBUICAO_TANQUE_ID INTEGER NOT NULL PRIMARY KEY,
     EMPRESA_ID             INTEGER NOT NULL,
@@ -1308,6 +1358,7 @@ CREATE TABLE PEDIDO_LEITURA_TANQUES (
     CODIGO_TANQUE INTEGER,
     STATUS        SMALLINT
 );
+CREATE SEQUENCE GEN_PEDIDO_LEITURA_TANQUES_ID;
 CREATE TABLE IPP_KMV (
     EMPRESA_ID   INTEGER NOT NULL,
     PRODUTO      VARCHAR(20) NOT NULL,
