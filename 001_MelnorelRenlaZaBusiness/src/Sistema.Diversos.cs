@@ -246,9 +246,9 @@ namespace Melnorel.RenlaZa.Business
         public static void VerificarComunicacaoImpressora()
         {
             bool semComunicacao = false, semPapel = false, erroImpedeInicializacao = false;
-            if (InicializacaoECF)
+            if (InicializacaoECF || ComunicacaoECF.Console)
                 ComunicacaoECF.VerificarStatusECF(ref semComunicacao, ref semPapel, ref erroImpedeInicializacao);
-            impressoraSemComunicacao = !InicializacaoECF || semComunicacao;
+            impressoraSemComunicacao = !(InicializacaoECF || ComunicacaoECF.Console) || semComunicacao;
         }
 
         public static void ForcarReplicacaoDados()

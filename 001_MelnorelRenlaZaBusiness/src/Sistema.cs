@@ -230,14 +230,15 @@ namespace Melnorel.RenlaZa.Business
         public static bool InicializacaoECF { get; set; }
         private static bool impressoraSemComunicacao;
         /// <summary>
-        /// ECF inicializado e respondendo na última VerificarComunicacaoImpressora.
+        /// ECF inicializado (ou o console, que imprime na impressora não fiscal) e respondendo na última VerificarComunicacaoImpressora.
         /// </summary>
-        public static bool ExisteImpressoraConectada => InicializacaoECF && !impressoraSemComunicacao;
-        public static bool SiTefInicializado { get; set; }
-        public static bool TEFDiscadoInicializado { get; set; }
-        public static bool DTEFInicializado { get; set; }
-        public static bool AuttarInicializado { get; set; }
-        public static bool QRBeltaroInicializado { get; set; }
+        public static bool ExisteImpressoraConectada => (InicializacaoECF || ComunicacaoECF.Console) && !impressoraSemComunicacao;
+        // The TEF managers TEF.InicializarGerenciadoresTEFUtilizados started (it records them in CacheDados).
+        public static bool SiTefInicializado => CacheDados.GerenciadorTEFCliSiTef != null;
+        public static bool TEFDiscadoInicializado => TEF.VerificarExistenciaGerenciadorTEFDiscadoInicializado();
+        public static bool DTEFInicializado => CacheDados.GerenciadorTEF_DTEF != null;
+        public static bool AuttarInicializado => CacheDados.GerenciadorTEF_Auttar != null;
+        public static bool QRBeltaroInicializado => CacheDados.GerenciadorTEF_QRBeltaro != null;
         public static bool ComunicacaoPFSOAInicializada { get; set; }
 
         public static DateTime DataHoraUltimaVerificacaoServicoReplicador { get; set; }

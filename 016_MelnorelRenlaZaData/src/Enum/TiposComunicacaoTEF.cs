@@ -4,7 +4,8 @@
  * name each kind differently (CliSiTef/SiTef/CliSiTefDLL/TEFClisitef, RedeDiscado/TEFDiscado/TEFPoint/
  * Geral, DTEF/Tref/DigitalTef and POS, the kind of the Veloe manager, Seicon/GerenciadorSeicon,
  * Auttar/TEFAuttar, the integrated payment systems, and Arquivo/Integrada, the fallback for an unknown
- * replicated code), so the names of one kind share its number.
+ * replicated code), so the names of one kind share its number. 3 is no communication (the till's list
+ * of the managers in use leaves it out, TEF.recuperarGerenciadoresTEFUtilizados), so CliSiTef is 4.
  */
 namespace Melnorel.RenlaZa.Data.Enum
 {
@@ -13,7 +14,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         Arquivo = 0,
         Auttar = 1,
         Checkout = 2,
-        CliSiTef = 3,
+        CliSiTef = 4,
         CliSiTefDLL = CliSiTef,
         DigitalTef = DTEF,
         DTEF = 6,
