@@ -478,7 +478,7 @@ namespace Melnorel.RenlaZa.UI
                         if (continuarBaixa)
                         {
                             //Verifica se o item é válido para a venda
-                            if (!Business.PDV.ValidarEntidadeItemVenda(TiposEntidadeItemVenda.Combustivel, abastecimentoSelecionado, ModosIdentificacaoEntidadeItemVenda.ProdutoCombustivelServico,
+                            if (!Business.PDV.ValidarEntidadeItemVenda(TiposEntidadeItemVenda.AbastecimentoPendente, abastecimentoSelecionado, ModosIdentificacaoEntidadeItemVenda.ProdutoCombustivelServico,
                                 out msgValidacao, out resultadoComplementarValidacao))
                             {
                                 // A failed validation with an empty message blocks the dispensing
@@ -503,7 +503,7 @@ namespace Melnorel.RenlaZa.UI
 
                         //Verifica se a quantidade é válida para o item
                         if (continuarBaixa && 
-                            !Business.PDV.ValidarQuantidadeItemVenda(TiposEntidadeItemVenda.Combustivel, abastecimentoSelecionado, qtde, false, out msgValidacao))
+                            !Business.PDV.ValidarQuantidadeItemVenda(TiposEntidadeItemVenda.AbastecimentoPendente, abastecimentoSelecionado, qtde, false, out msgValidacao))
                         {
                             if (!Util.IsNullOrTrimEmpty(msgValidacao))
                                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOKApenasESC(msgValidacao, TiposMensagem.Error);
@@ -555,7 +555,7 @@ namespace Melnorel.RenlaZa.UI
                             // operator accept the price by answering Yes. Error, an empty message
                             // or No blocks the dispensing.
                             tipoInconsist = TipoInconsistencia.Error;
-                            if (!Business.PDV.ValidarPrecoUnitarioItemVenda(TiposEntidadeItemVenda.Combustivel, abastecimentoSelecionado,
+                            if (!Business.PDV.ValidarPrecoUnitarioItemVenda(TiposEntidadeItemVenda.AbastecimentoPendente, abastecimentoSelecionado,
                                 precoUnit, precoCusto, out msgValidacao, out tipoInconsist))
                             {
                                 bool continuarAposMensagem = false;
@@ -690,7 +690,7 @@ namespace Melnorel.RenlaZa.UI
 
                             // The total check runs for every dispensing still going, including
                             // those with an App99 discount or a card adjustment.
-                            if (!Business.PDV.ValidarValorTotalItemVenda(TiposEntidadeItemVenda.Combustivel, abastecimentoSelecionado, totalAbastecido,
+                            if (!Business.PDV.ValidarValorTotalItemVenda(TiposEntidadeItemVenda.AbastecimentoPendente, abastecimentoSelecionado, totalAbastecido,
                                 out msgValidacao))
                             {
                                 if (!Util.IsNullOrTrimEmpty(msgValidacao))

@@ -3,7 +3,7 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum TiposEntidadeItemVenda
     {
         Indefinido = 0,
-        ABASTECIMENTO = 1,
+        ABASTECIMENTO = AbastecimentoPendente,
         AbastecimentoAutomacao = 2,
         Abastecimento_Automacao_Comercial = 3,
         AbastecimentoManual = 4,

@@ -35,6 +35,10 @@ namespace Melnorel.RenlaZa.Data.Mapping
             // checks them.
             Map(x => x.IdContaContabilCreditoRevenda, "CONTA_ID_CREDITO_REVENDA");
             Map(x => x.IdContaContabilCreditoConsumo, "CONTA_ID_CREDITO_CONSUMO");
+            Map(x => x.PercentualICMSFCP, "PER_ALIQUOTA_FCP_DESTINO");
+            Map(x => x.PercentualICMSEfetivo, "PER_ALIQUOTA_EFETIVA");
+            Map(x => x.PercentualReducaoICMSEfetivo, "PER_REDUCAO_BASE_CALCULO");
+            Map(x => x.CodigoBeneficioFiscal, "CODIGO_BENEFICIO").Length(10);
             References(x => x.Tipo ,"TIPO_COMBUSTIVEL_ID").ForeignKey("FK_COMBUSTIVEL_TIPO_COMB");
         }
     }
