@@ -11,7 +11,8 @@ namespace Melnorel.RenlaZa.Tests.Business
     /// <summary>
     /// The fuel sale of the till with pump automation (014 PDV: PainelAbastecimentos,
     /// ListagemAbastecimento, PDV.13 PainelAbastecimentos_SelecionarAbastecimento, the quick cash
-    /// payment): a dispensing the automation left pending becomes the sale's item and the sale is paid.
+    /// payment): a dispensing the automation left pending (its automation record made by the till,
+    /// USP_OBTEM_ABAST_AUTOMACAO) becomes the sale's item and the sale is paid.
     /// </summary>
     public class VendaCombustivelTestes
     {
@@ -97,8 +98,10 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.Equal(20.031, combustivel.Quantidade, 3);
             Assert.Equal(119.98, combustivel.ValorTotal, 2);
             Assert.Equal(abastecimento.Id, combustivel.AbastecimentoAutomacao.IdAbastecimentoPendente);
+            Assert.Equal(SituacoesAbastecimentoAutomacao.Baixado, combustivel.AbastecimentoAutomacao.Situacao);
             Assert.Equal(119.98, Assert.Single(gravada.Pagamentos).Valor, 2);
-            // The dispensing is no longer pending: not listed, and no till may sell it again.
+            // The dispensing is no longer pending: sold in this sale, not listed, and no till may sell it again.
+            Assert.Equal(venda.Id, Sistema.Sessao.Get<AbastecimentoPendente>(abastecimento.Id).IdVenda);
             Assert.Empty(Abastecimento.RecuperarListaAbastecimentosPendentes(true));
             Assert.False(Abastecimento.ConsultarSituacaoAbastecimentoPendente(abastecimento.Id, Sistema.NumeroTerminal).VendaPermitida);
         });
