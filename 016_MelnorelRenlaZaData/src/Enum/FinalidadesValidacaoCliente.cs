@@ -23,7 +23,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         RecebimentoPagamento = IdentificacaoTitularCheque,
         HaverAdiantamento = Adiantamento_Vale,
         IdentificacaoVenda = IdentificacaoClienteInicioVenda,
-        PDV = 17,
+        PDV = NenhumaFinalidadeEspecifica,
         TrocaCliente = TrocaClienteVenda,
         Venda = TrocaFormasPagamento
     }

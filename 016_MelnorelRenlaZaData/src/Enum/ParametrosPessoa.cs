@@ -2,11 +2,11 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum ParametrosPessoa
     {
-        AutorizadoUsarCredito = 1,
+        AutorizadoUsarCredito = 5,
         BloquearCreditoOutrasFormasCasoDiasVencidosMaiores = 2,
         ConveniadorCheckoutSempreObrigatorio = 3,
-        DataLimiteCreditoCheques = 4,
-        DataLimiteCreditoNotasPrazo = 5,
+        DataLimiteCreditoCheques = 71,
+        DataLimiteCreditoNotasPrazo = 67,
         DescBrindePercItemPromocaoLitro = 6,
         ExigirUsoCartaoIdentificacaoNaVenda = 7,
         Fenranex_NFACMD = 8,

@@ -7,7 +7,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         Cheques = Cheque,
         ChequesRestritoCliente = Cheque,
         Cliente = 4,
-        Consignacao = 5,
+        Consignacao = NotaPrazo,
         NotaPrazo = 6,
         NotasPrazo = NotaPrazo,
         Prazo = NotaPrazo,

@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Iesi.Collections.Generic;
+using Melnorel.RenlaZa.Business;
+using Melnorel.RenlaZa.Data;
+using Melnorel.RenlaZa.Data.Enum;
+using Melnorel.RenlaZa.Data.Interfaces;
+using Xunit;
+
+namespace Melnorel.RenlaZa.Tests.Business
+{
+    /// <summary>
+    /// Credit sales (nota a prazo) and their settlement (quitação) on the till: the customer identified at the
+    /// sale's start (PDV_PFWIN.concluirSelecaoClienteVenda), the payment screen's payment with the credit form
+    /// (PDV_Eventos.TelaPDV_EventoValorPagamentoInformado), and the settlement screen (PDV.quitacao).
+    /// </summary>
+    public class VendaPrazoTestes
+    {
+        // A customer of the back office allowed to buy on credit (a Prazo, person parameter 5 "1":
+        // Pessoa.SituacaoCreditoAutorizado), with a credit limit of 100.00 (parameter 8: Pessoa.ParametroLimiteCreditoPrazo).
+        private static void CadastrarClientePrazo()
+        {
+            var prazo = new Data.Prazo { Id = 1, Descricao = "30 DIAS", TipoFechamento = 0, Dia1 = 30, Fechamento = false };
+            var autorizado = new ParametroAtributoLogico { Id = 5, Descricao = "AUTORIZADO A USAR CREDITO", TipoEntidade = 0, TipoClassePessoa = 1, TipoDado = "T", Ordem = 5 };
+            var limite = new ParametroAtributoLogico { Id = 8, Descricao = "LIMITE DE CREDITO NOTAS A PRAZO", TipoEntidade = 0, TipoClassePessoa = 1, TipoDado = "V", Ordem = 8 };
+            var cliente = new Data.Cliente { Id = 2, Codigo = 10, Nome = "CLIENTE PRAZO", TipoPessoa = "F", NumeroCPFCNPJ = "52998224725", Ativo = true, Prazo = prazo, DataIncluido = DateTime.Today };
+            using (var transacao = Sistema.Sessao.BeginTransaction())
+            {
+                foreach (object cadastro in new object[] { prazo, autorizado, limite, cliente, new ValorParametroPessoa { Valor = "1", ParametroAtributoLogico = autorizado, Pessoa = cliente }, new ValorParametroPessoa { Valor = "100", ParametroAtributoLogico = limite, Pessoa = cliente } })
+                    Sistema.Sessao.Save(cadastro);
+                transacao.Commit();
+            }
+            Sistema.Sessao.Clear();
+        }
+
+        // A sale to the customer as the till makes it, paid with the credit form as the payment screen pays it:
+        // true when the payment was accepted and the sale finished.
+        private static bool VenderAPrazo(PostoTeste posto, int quantidade)
+        {
+            Melnorel.RenlaZa.Business.PDV.VendaAtual = new Data.Venda();
+            Data.Cliente cliente = Melnorel.RenlaZa.Business.Cliente.RecuperarPorCodigo(10);
+            Assert.True(Melnorel.RenlaZa.Business.Cliente.ValidarSelecaoClienteConveniadoVeiculo(cliente, null, null, TiposEntidadePesquisada.Cliente, false, out bool bloquearPrazo, out bool bloquearCheque, out bool obrigarVeiculo, FinalidadesValidacaoCliente.PDV), string.Join("|", posto.Operador.Mensagens));
+            bool precoEspecial = false;
+            Melnorel.RenlaZa.Business.PDV.AtribuirCliente(cliente, null, null, ref precoEspecial);
+            Melnorel.RenlaZa.Business.PDV.VendaAtual.BloquearPagamentoCreditoPrazo = bloquearPrazo;
+
+            Assert.True(Melnorel.RenlaZa.Business.PDV.AbrirCupom(TiposVenda.VendaComum, TiposOrigemVenda.PDV, Sistema.UltimoCaixa));
+            Data.Venda venda = Melnorel.RenlaZa.Business.PDV.VendaAtual;
+            var atendente = (Data.Funcionario)Melnorel.RenlaZa.Business.Pessoa.Recuperar("1", ClassesPessoa.Funcionario);
+            Melnorel.RenlaZa.Business.Venda.AdicionarItem(venda, new ItemVenda { Produto = Melnorel.RenlaZa.Business.Produto.RecuperarPorId(1), NumeroItem = 1, Quantidade = quantidade, PrecoUnitario = 30, ValorTotal = 30 * quantidade, Situacao = SituacoesItemVenda.Valido, Atendente = atendente }, null);
+
+            Data.FormaPagamento notaPrazo = Melnorel.RenlaZa.Business.FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.NotaPrazo);
+            if (!Melnorel.RenlaZa.Business.PDV.ValidarValorPagamento(notaPrazo, null, venda.SaldoAPagar)
+                || !Melnorel.RenlaZa.Business.PDV.RealizarPagamento(notaPrazo, null, null, venda.SaldoAPagar, true, null, null, 1))
+                return false;
+            // The sale's finishing after its fiscal document (PDV.FinalizarOperacao), as the shift's closing test finishes it.
+            Melnorel.RenlaZa.Business.Venda.Finalizar(venda);
+            return true;
+        }
+
+        [Fact]
+        public void VendaAPrazoDentroDoLimiteGravaANotaEAcimaDoLimiteERecusada() => PostoTeste.NoPrograma(() =>
+        {
+            // The over-limit action of the payment (1 warn, 2 refuse, 3 password): refuse; the NF-e settings the
+            // customer's identification reads (Cliente.ClientePJNFEObrigatoriaNaoConfigurada).
+            var posto = new PostoTeste("t89_prazo", (PerfisLogicos.VALOR_LIMITE_CONSIGNADO, "2"), (PerfisLogicos.NFeHabilitado, "N"), (PerfisLogicos.SerieNfeUtilizada, "1"), (PerfisLogicos.NumeroNfeUtilizado, "0"));
+            posto.Iniciar();
+            Assert.Null(posto.Entrar("CAIXA", "4321"));
+            posto.EntrarNoPDV();
+            posto.AbrirCaixa("1");
+            // The state the registration gives behind its check (Registro.UF), read by the receipt's mandatory texts.
+            CacheDados.UFRegistroCliente = "SP";
+            CadastrarClientePrazo();
+
+            // Within the limit: 2 x 30.00 = 60.00 of 100.00, the debt recorded.
+            Assert.True(VenderAPrazo(posto, 2), string.Join("|", posto.Operador.Mensagens));
+            Sistema.Sessao.Clear();
+            Data.Requisicao nota = Sistema.Sessao.QueryOver<Data.Requisicao>().List().Single();
+            Assert.Equal(60, nota.Valor);
+            Assert.True(SituacoesNotaPrazo.EmAberto == nota.Situacao, string.Join("|", posto.Operador.Mensagens.Concat(posto.Operador.Perguntas)));
+            Assert.Equal(2, nota.Cliente.Id);
+            Assert.Equal(40, Melnorel.RenlaZa.Business.Cliente.ConsultarSaldoAtualCreditoNotasPrazo(TiposEntidadeCredito.Cliente, nota.Cliente));
+
+            // Over the limit: another 60.00 with 40.00 left is refused, no debt recorded.
+            int mensagens = posto.Operador.Mensagens.Count;
+            Assert.False(VenderAPrazo(posto, 2));
+            Assert.Contains(posto.Operador.Mensagens.Skip(mensagens), m => m.Contains("ultrapassa o saldo disponível de Notas a Prazo"));
+            Sistema.Sessao.Clear();
+            Assert.Single(Sistema.Sessao.QueryOver<Data.Requisicao>().List());
+        });
+    }
+}
