@@ -60,7 +60,7 @@ namespace Melnorel.RenlaZa.Tests.Business
         }
 
         [Fact]
-        public void VendaAPrazoDentroDoLimiteGravaANotaEAcimaDoLimiteERecusada() => PostoTeste.NoPrograma(() =>
+        public void VendaAPrazoDentroDoLimiteGravaANotaAcimaDoLimiteERecusadaEAQuitacaoRecebeANota() => PostoTeste.NoPrograma(() =>
         {
             // The over-limit action of the payment (1 warn, 2 refuse, 3 password): refuse; the NF-e settings the
             // customer's identification reads (Cliente.ClientePJNFEObrigatoriaNaoConfigurada).
@@ -69,8 +69,10 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.Null(posto.Entrar("CAIXA", "4321"));
             posto.EntrarNoPDV();
             posto.AbrirCaixa("1");
-            // The state the registration gives behind its check (Registro.UF), read by the receipt's mandatory texts.
+            // What the registration gives behind its check: the state (Registro.UF), read by the receipt's mandatory
+            // texts, and the company (Registro.IdEmpresa), whose notes the settlement looks for.
             CacheDados.UFRegistroCliente = "SP";
+            Sistema.Registro.IdEmpresa = 1;
             CadastrarClientePrazo();
 
             // Within the limit: 2 x 30.00 = 60.00 of 100.00, the debt recorded.
@@ -86,8 +88,30 @@ namespace Melnorel.RenlaZa.Tests.Business
             int mensagens = posto.Operador.Mensagens.Count;
             Assert.False(VenderAPrazo(posto, 2));
             Assert.Contains(posto.Operador.Mensagens.Skip(mensagens), m => m.Contains("ultrapassa o saldo disponível de Notas a Prazo"));
+            // The operator cancels the refused sale.
+            Assert.True(Melnorel.RenlaZa.Business.PDV.CancelarVenda(Melnorel.RenlaZa.Business.PDV.VendaAtual), string.Join("|", posto.Operador.Mensagens));
             Sistema.Sessao.Clear();
             Assert.Single(Sistema.Sessao.QueryOver<Data.Requisicao>().List());
+
+            // The settlement (PDV.quitacao): the customer's receipt of his open notes, the note chosen and its value
+            // paid, then the payment screen's cash payment (its efetivation in the back office, FinalizarOperacao, is
+            // not reached here: see the README). The back office's open documents come from its procedure
+            // through the replication's channel, here on the till's database (the back office's tables the till holds).
+            // The back office's login the installation's cfwin.cfg gives (as the replication tests write it).
+            System.IO.File.WriteAllLines(System.IO.Path.Combine(Util.PastaExecutavel, "cfwin.cfg"), new[] { "NomeUsuarioAdmBD=" + Util.ASCIItoHEX(Util.Criptografar(Constantes.ChaveCriptografiaDados, "SYSDBA")), "SenhaUsuarioAdmBD=" + Util.ASCIItoHEX(Util.Criptografar(Constantes.ChaveCriptografiaDados, "masterkey")) });
+            Melnorel.RenlaZa.Replicador.Business.Replicador.Inicializar(false, new Melnorel.RenlaZa.Business.ConexaoBancoDados { ModoComunicacao = ModoComunicacaoPostoFacil.ConexaoDireta, Servidor = "localhost", Porta = "3050", Banco = "/var/lib/renlaza/t89_prazo.fdb" });
+            posto.Operador.OpcoesEscolhidas.Add("Recebimento de clientes");
+            posto.Operador.Metodos["SolicitarIdentificacaoCliente"] = a => new RetornoComunicacaoUsuario(TiposRetornoComunicacaoUsuario.OK, Melnorel.RenlaZa.Business.Cliente.RecuperarPorCodigo(10));
+            posto.Operador.Metodos["SolicitarItensQuitacao"] = a => new RetornoComunicacaoUsuario(TiposRetornoComunicacaoUsuario.OK, ((System.Collections.IList)a[2]).Cast<object>().ToList());
+            posto.Operador.Metodos["SolicitarInformacoesQuitacao"] = a => new RetornoComunicacaoUsuario(TiposRetornoComunicacaoUsuario.OK, (decimal)a[1]);
+            posto.Operador.Respostas["Observação da quitação"] = "PAGO EM DINHEIRO";
+            Data.Quitacao quitacao = Melnorel.RenlaZa.Business.Quitacao.IdentificarFuncionarioResponsavel(Melnorel.RenlaZa.Business.Quitacao.SolicitarQuitacao());
+            Assert.True(quitacao != null, string.Join("|", posto.Operador.Mensagens));
+            Assert.Equal(60, quitacao.ValorTotal);
+            Assert.True(Melnorel.RenlaZa.Business.PDV.RealizarPagamento(Sistema.Sessao.Get<Data.FormaPagamento>(1), null, null, 60, true, null, null, 1), string.Join("|", posto.Operador.Mensagens));
+            Assert.Equal("REQ", quitacao.DocumentosQuitacao.Single().Documento);
+            Assert.Same(quitacao, Melnorel.RenlaZa.Business.PDV.QuitacaoAtual);
+            Assert.Equal(0, quitacao.SaldoAPagar);
         });
     }
 }
