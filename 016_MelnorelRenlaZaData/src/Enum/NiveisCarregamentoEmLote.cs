@@ -2,7 +2,7 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum NiveisCarregamentoEmLote
     {
-        CarregarApenasObjetosPrincipal = 0,
-        CarregarProximoNivel = 1
+        CarregarApenasObjetosPrincipal = 3,
+        CarregarProximoNivel = 6
     }
 }

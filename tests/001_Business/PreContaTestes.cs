@@ -1,0 +1,99 @@
+using System;
+using System.Linq;
+using Melnorel.RenlaZa.Business;
+using Melnorel.RenlaZa.Data;
+using Melnorel.RenlaZa.Data.Enum;
+using Melnorel.RenlaZa.Data.Interfaces;
+using Xunit;
+
+namespace Melnorel.RenlaZa.Tests.Business
+{
+    /// <summary>
+    /// A tab (pré-conta) on the till: the till window switched to the order-ticket mode (PDV.alternarEntrePDVePDA),
+    /// the tab card taken (PainelPreConta, PDV.PainelPreConta_RecuperarFicha), its items sold into it and its edition
+    /// finished (PDV.finalizarAlteracoesPreConta); back in the till mode the card read into a sale
+    /// (PDV_PFWIN.procurarBaixarFichaPreConta), paid in cash and finished.
+    /// </summary>
+    public class PreContaTestes
+    {
+        [Fact]
+        public void PreContaAbertaComItensViraVenda() => PostoTeste.NoPrograma(() =>
+        {
+            var posto = new PostoTeste("t89_preconta");
+            posto.Iniciar();
+            Assert.Null(posto.Entrar("CAIXA", "4321"));
+            using (var transacao = Sistema.Sessao.BeginTransaction())
+            {
+                // The back office's order-ticket terminal of this till, a free tab card, and the products' group
+                // (Produto.RecuperarPorId reads the products through it), the products sent to the tills.
+                var grupo = new ProdutoNivel1 { Id = 1, Descricao = "CONVENIENCIA" };
+                Sistema.Sessao.Save(grupo);
+                foreach (var produto in Sistema.Sessao.QueryOver<Data.Produto>().List())
+                {
+                    produto.ProdutoNivel1 = grupo;
+                    produto.ReplicarParaCaixa = true;
+                }
+                Sistema.Sessao.Save(new PDA { Id = 1, Descricao = "PDA 1", Ativo = true, Cobertura = Sistema.Sessao.Get<Cobertura>(1) });
+                Sistema.Sessao.Save(new Data.FichaPreConta { Id = 5, CodigoBarras = "5", Ativa = true, Situacao = SituacoesFichaPreConta.Livre });
+                transacao.Commit();
+            }
+            Sistema.Sessao.Clear();
+            posto.EntrarNoPDV();
+            posto.AbrirCaixa("1");
+            var atendente = (Data.Funcionario)Melnorel.RenlaZa.Business.Pessoa.Recuperar("1", ClassesPessoa.Funcionario);
+
+            // The order-ticket mode (alternarEntrePDVePDA).
+            Sistema.RegistrarPDA(Melnorel.RenlaZa.Business.PreConta.RecuperarPDAPorId(Sistema.NumeroTerminal));
+            ComunicacaoECF.DesativarECF();
+            CacheDados.ExecutandoAplicativoPDA = true;
+            CacheDados.ExecutandoAplicativoPDV = false;
+            Util.DefinirNomesModuloPDA();
+
+            // The tab card typed (PainelPreConta) and taken for edition with its attendant.
+            Data.FichaPreConta ficha = Melnorel.RenlaZa.Business.FichaPreConta.RecuperarValidarFicha("5", true, out SituacoesFichaPreConta situacao);
+            Assert.True(ficha != null, string.Join("|", posto.Operador.Mensagens));
+            Melnorel.RenlaZa.Business.PDV.AtribuirAtendente(atendente);
+            Melnorel.RenlaZa.Business.PDV.FichaEmEdicao = ficha;
+            Melnorel.RenlaZa.Business.PDV.QtdItensValidosPreContaAntesEdicao = Melnorel.RenlaZa.Business.FichaPreConta.ObterQuantidadeItensValidosPreConta(ficha);
+
+            // Two items sold into the tab.
+            Melnorel.RenlaZa.Business.PDV.VendaAtual = new Data.Venda();
+            Assert.True(Melnorel.RenlaZa.Business.PDV.AbrirCupom(TiposVenda.VendaComum, TiposOrigemVenda.PDV, Sistema.UltimoCaixa), string.Join("|", posto.Operador.Mensagens));
+            Data.Venda venda = Melnorel.RenlaZa.Business.PDV.VendaAtual;
+            Melnorel.RenlaZa.Business.Venda.AdicionarItem(venda, new ItemVenda { Produto = Melnorel.RenlaZa.Business.Produto.RecuperarPorId(2), NumeroItem = 1, Quantidade = 2, PrecoUnitario = 3.5, ValorTotal = 7, Situacao = SituacoesItemVenda.Valido, Atendente = atendente }, null);
+            Melnorel.RenlaZa.Business.Venda.AdicionarItem(venda, new ItemVenda { Produto = Melnorel.RenlaZa.Business.Produto.RecuperarPorId(1), NumeroItem = 2, Quantidade = 1, PrecoUnitario = 30, ValorTotal = 30, Situacao = SituacoesItemVenda.Valido, Atendente = atendente }, null);
+
+            // finalizarAlteracoesPreConta: the card released with its tab.
+            Melnorel.RenlaZa.Business.PDV.FichaEmEdicao.Situacao = SituacoesFichaPreConta.Liberada;
+            Melnorel.RenlaZa.Business.PDV.FichaEmEdicao.NumeroTerminalEditando = 0;
+            Melnorel.RenlaZa.Business.DAO.ExecutarComandosTransacionados(new System.Collections.Generic.List<ComandoBD> { new ComandoBD(Melnorel.RenlaZa.Business.PDV.FichaEmEdicao, TipoComandoBD.Atualizar) });
+            Melnorel.RenlaZa.Business.PDV.FichaEmEdicao = null;
+            Melnorel.RenlaZa.Business.PDV.QtdItensValidosPreContaAntesEdicao = 0;
+
+            Sistema.Sessao.Clear();
+            Data.PreConta preConta = Sistema.Sessao.QueryOver<Data.PreConta>().List().Single();
+            Assert.Equal(2, preConta.Itens.Count);
+            Assert.Equal(preConta.Id, Sistema.Sessao.Get<Data.FichaPreConta>(5).PreConta.Id);
+
+            // Back to the till mode, a new sale: the card read into it, paid in cash and finished.
+            ComunicacaoECF.ReativarECF();
+            CacheDados.ExecutandoAplicativoPDA = false;
+            CacheDados.ExecutandoAplicativoPDV = true;
+            Util.DefinirNomesModuloPDV();
+            Melnorel.RenlaZa.Business.PDV.VendaAtual = new Data.Venda();
+            ficha = Melnorel.RenlaZa.Business.FichaPreConta.RecuperarValidarFicha("5", true, out situacao);
+            Assert.True(ficha != null && ficha.PreConta != null, string.Join("|", posto.Operador.Mensagens));
+            Assert.True(Melnorel.RenlaZa.Business.PreConta.EfetivarVendaPreConta(ficha, out string mensagem, out bool solicitarCliente), mensagem + "|" + string.Join("|", posto.Operador.Mensagens));
+            venda = Melnorel.RenlaZa.Business.PDV.VendaAtual;
+            Assert.Equal(37, venda.ValorTotalLiquido);
+            Assert.True(Melnorel.RenlaZa.Business.PDV.RealizarPagamento(Sistema.Sessao.Get<Data.FormaPagamento>(1), null, null, 40, true, null, null, 1), string.Join("|", posto.Operador.Mensagens));
+            Melnorel.RenlaZa.Business.Venda.Finalizar(venda);
+
+            Sistema.Sessao.Clear();
+            Data.Venda vendida = Sistema.Sessao.Get<Data.Venda>(venda.Id);
+            Assert.Equal(SituacoesVenda.Finalizada, vendida.Situacao);
+            Assert.Equal(2, vendida.Itens.Count(i => i.Situacao == SituacoesItemVenda.Valido));
+            Assert.Equal(SituacoesFichaPreConta.Livre, Sistema.Sessao.Get<Data.FichaPreConta>(5).Situacao);
+        });
+    }
+}
