@@ -4,10 +4,9 @@
  * (ObterInstrucao, dispatching on the same table names as CaixaRetaguarda.Processar; the builders
  * of the 83 tables that had none in the repository are in RetaguardaCaixa.Consultas.cs) and of a task
  * list (ObterInstrucoes, one query per table, named with Replicador.SeparadorNomeTabela), the id
- * generator command, the caches of back-office ECFs and coverage count. The writers of the tables
- * below (sending a till record to the back office) are not in the repository and the back-office
- * layout they would write is not known here: each refuses with NotSupportedException, which the
- * batch loop records as a failed task (ReplicacaoFalha) and goes on.
+ * generator command, the caches of back-office ECFs and coverage count. The writers of the till's
+ * records (sending them to the back office) are in RetaguardaCaixa.EscritoresVenda.cs and
+ * RetaguardaCaixa.EscritoresMovimentos.cs.
  */
 using System;
 using System.Collections.Generic;
@@ -222,125 +221,6 @@ namespace Melnorel.RenlaZa.Replicador.Business
         private string obterClausulaWhereContaCorrente(string alias)
         {
             return alias + ".CONTA_CORRENTE_ID IS NOT NULL";
-        }
-
-        private static void semReplicacaoNoRepositorio(string tabela)
-        {
-            throw new NotSupportedException("Replicação caixa -> retaguarda da tabela " + tabela + " não disponível nesta versão.");
-        }
-
-        private void processarMovimentoCaixa(MovimentoCaixa movimento, TiposOperacaoReplicacao tipo, string chavePrimaria)
-        {
-            semReplicacaoNoRepositorio("MOVIMENTO_CAIXA");
-        }
-
-        private void processarAfericao(Afericao afericao, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("AFERICAO");
-        }
-
-        private void processarQuitacao(Quitacao quitacao, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("QUITACAO");
-        }
-
-        private void processarTrocaClienteVenda(Venda venda, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("TROCA_CLIENTE_VENDA");
-        }
-
-        private void processarMedicaoFisica(MedicaoFisica medicao, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("MEDICAO_FISICA");
-        }
-
-        private void processarDetalhePgtoCartao(DetalhePagamentoCartao detalhe, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("DETALHE_PGTO_CARTAO");
-        }
-
-        private void processarTransferenciaEstoque(TransferenciaLocalEstoque transferencia, TiposOperacaoReplicacao tipo, string chavePrimaria)
-        {
-            semReplicacaoNoRepositorio("TRANSFERENCIA_ESTOQUE");
-        }
-
-        private void processarLocalEstoqueProduto(EstoqueProdutoLocal estoque, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("LOCAL_ESTOQUE_PRODUTO");
-        }
-
-        private void processarTrocaFormasPgto(TrocaFormasPagamento troca, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("TROCA_FORMAS_PGTO");
-        }
-
-        private void processarAtualizacaoDocumentoFiscal(Venda venda, bool reprocessandoTarefaComFalha)
-        {
-            semReplicacaoNoRepositorio("ATUALIZACAO_DOC_FISCAL");
-        }
-
-        private void processarSituacaoNumeroPuladoNFCe(NFCe nfce)
-        {
-            semReplicacaoNoRepositorio("SITUACAO_NUMERO_PULADO_NFCE");
-        }
-
-        private void processarValeGerado(ValeGerado vale)
-        {
-            semReplicacaoNoRepositorio("VALE_GERADO");
-        }
-
-        private void processarPrecoCombustivel(PrecoCombustivel preco, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("PRECO_COMBUSTIVEL");
-        }
-
-        private void processarVinculoVendaNF(Venda venda, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("VINCULO_VENDA_NF");
-        }
-
-        private void processarEstoqueProdutoInicialDia(EstoqueProdutoInicioDia estoque, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("ESTOQUE_PROD_INI_DIA");
-        }
-
-        private void processarEstoqueCombustivelInicialDia(EstoqueCombustivelInicioDia estoque, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("ESTOQUE_COMB_INI_DIA");
-        }
-
-        private void processarPrimeiroDocumentoECFDia(InformacoesSistema informacao, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("PRIMEIRO_DOC_ECF_DIA");
-        }
-
-        private void processarPedidoLeituraTanques(PedidoLeituraTanques pedido, TiposOperacaoReplicacao tipo)
-        {
-            semReplicacaoNoRepositorio("PEDIDO_LEITURA_TANQUES");
-        }
-
-        private int replicarDocumentoFiscal(Venda venda, List<ItemVenda> itensProduto, long numero, string serie, ref List<string> comandosSQL,
-            bool abastecimentoNaoExclusivo, string tabela, int idCupomVinculado, bool isCliche_ECF_CHAVE_ACESSO, bool reprocessandoTarefaComFalha)
-        {
-            semReplicacaoNoRepositorio(tabela);
-            return 0;
-        }
-
-        private void tratarReplicacaoMovimentoLocalEstoque(Venda venda, List<ItemVenda> itensProduto, bool vendaCancelada, ref List<string> comandosSQL)
-        {
-            semReplicacaoNoRepositorio("MOVIMENTO_LOCAL_ESTOQUE");
-        }
-
-        private List<CampoInstrucaoSQL> obterCamposAbastecimentoAutomacao(int idRegistro, AbastecimentoAutomacao abastecimento, Caixa caixa, DateTime dataHora)
-        {
-            semReplicacaoNoRepositorio("ABASTECIMENTO_AUTOMACAO");
-            return null;
-        }
-
-        private int converterSituacaoDocumentoFiscalParaPFWin(Venda venda)
-        {
-            semReplicacaoNoRepositorio("ECF_CONSUMIDOR_CANC");
-            return 0;
         }
     }
 }

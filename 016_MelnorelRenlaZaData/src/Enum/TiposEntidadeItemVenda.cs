@@ -3,7 +3,7 @@ namespace Melnorel.RenlaZa.Data.Enum
     public enum TiposEntidadeItemVenda
     {
         Indefinido = 0,
-        ABASTECIMENTO = 1,
+        ABASTECIMENTO = AbastecimentoPendente,
         AbastecimentoAutomacao = 2,
         Abastecimento_Automacao_Comercial = 3,
         AbastecimentoManual = 4,
@@ -24,7 +24,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         ItemCombustivel = 19,
         ItemF01 = AbastecimentoManual,
         ItemF02 = AbastecimentoAutomacao,
-        ItemPendenteBomba = 22,
+        ItemPendenteBomba = AbastecimentoPendente,
         ItemProduto = 23,
         ItemQuantidadeReal = 24,
         ItemVenda = 25,
