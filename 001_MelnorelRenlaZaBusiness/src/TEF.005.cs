@@ -1,6 +1,6 @@
 /*
- * TEF members the POS WiFi terminal monitor (part 005) calls for the card pre-sales (PreVendaTEF)
- * of a terminal.
+ * TEF members the POS WiFi terminal monitor (part 005) and the till (part 014) call for the card
+ * pre-sales (PreVendaTEF) of a terminal.
  */
 using System;
 using System.Collections.Generic;
@@ -25,9 +25,12 @@ namespace Melnorel.RenlaZa.Business
         }
 
         /// <summary>
-        /// Efetivação da pré-venda TEF como venda no PDV: o código dessa efetivação não está no
-        /// repositório, então a pré-venda fica como erro de impressão da venda (e seus
-        /// abastecimentos são liberados por quem chama).
+        /// Efetivação da pré-venda TEF como venda no PDV, como a tela do PDV faz a venda: os itens
+        /// vendidos (o cupom aberto no primeiro, os abastecimentos reservados ao terminal do POS
+        /// pela pré-venda), os pagamentos com cartão já autorizados no POS e a finalização com o
+        /// documento fiscal, cujo texto vai para a pré-venda quando ela é impressa no POS. Sem a
+        /// venda finalizada, a pré-venda fica com erro de impressão da venda (e seus abastecimentos
+        /// são liberados por quem chama).
         /// </summary>
         public static void ImprimirPreVendaTEF(int idPreVendaTEF, IComunicacaoUsuario comunicacaoUsuario)
         {
@@ -35,8 +38,44 @@ namespace Melnorel.RenlaZa.Business
             if (preVendaTEF == null)
                 return;
 
-            Util.GerarLog(TiposLog.TEF, "Pré-venda TEF " + idPreVendaTEF + " não efetivada: efetivação no PDV não disponível.");
-            preVendaTEF.Situacao = StatusPreVendaTEF.ErroImpressaoVenda;
+            // Left in this state by a till that stops halfway (TratarPreVendasTEFImpressaoIncompleta).
+            preVendaTEF.Situacao = StatusPreVendaTEF.ProcessandoEmissaoComprovanteFiscal;
+            DAO.Salvar(preVendaTEF);
+
+            bool efetivou = false;
+            Data.Venda venda = PDV.VendaAtual = new Data.Venda { CPF_CNPJ_Consumidor = preVendaTEF.CPFCNPJCliente };
+            PDV.PreVendaTEFAtual = preVendaTEF;
+            try
+            {
+                ResultadoMetodo resultado = new ResultadoMetodo(true);
+                foreach (ItemPreVendaTEF item in preVendaTEF.Itens.OrderBy(i => i.NumeroItem))
+                {
+                    resultado = PDV.VenderItem(new ItemVendaResumido(new ItemVenda { AbastecimentoAutomacao = item.AbastecimentoAutomacao, Bico = item.Bico, Combustivel = item.Combustivel, Produto = item.Produto, Servico = item.Servico, Quantidade = item.Quantidade, PrecoUnitario = item.PrecoUnitario, PrecoEspecial = item.PrecoEspecial, ValorDescontoAcrescimo = item.ValorDescontoAcrescimento, TipoDescontoAcrescimo = item.TipoDescontoAcrescimo, ValorTotal = item.ValorTotal }),
+                        false, TiposVenda.Venda, TiposOrigemVenda.TEF, Sistema.UltimoCaixa);
+                    if (!resultado.Sucesso)
+                        break;
+                }
+
+                if (resultado.Sucesso)
+                {
+                    // The POS authorises one card transaction for what is due.
+                    foreach (DetalhePagamentoCartao pagamentoCartao in preVendaTEF.PagamentosComCartao)
+                        Pagamento.AdicionarPagamento(venda, FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.Cartao), null, Math.Round(venda.ValorTotalLiquido - venda.Pagamentos.Sum(p => p.Valor), 2), null, pagamentoCartao, null);
+
+                    bool encerrarPDV = false, cupomCancelado = false, efetivouOperacao = false;
+                    efetivou = (PDV.FinalizarOperacao(ref encerrarPDV, ref cupomCancelado, ref efetivouOperacao) || efetivouOperacao) && venda.Situacao == SituacoesVenda.Finalizada;
+                }
+                else
+                    Util.GerarLog(TiposLog.TEF, "Pré-venda TEF " + idPreVendaTEF + " não efetivada: " + resultado.Mensagem);
+            }
+            finally
+            {
+                PDV.PreVendaTEFAtual = null;
+            }
+
+            preVendaTEF.NumeroPDVImpressao = Sistema.NumeroTerminal;
+            preVendaTEF.NumeroDocImpresso = (int)venda.NumeroDocumentoFiscal;
+            preVendaTEF.Situacao = efetivou ? StatusPreVendaTEF.VendaEfetivada : StatusPreVendaTEF.ErroImpressaoVenda;
             DAO.Salvar(preVendaTEF);
         }
     }

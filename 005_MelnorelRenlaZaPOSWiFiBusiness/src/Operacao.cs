@@ -233,8 +233,8 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             foreach (ItemPreVendaTEF itemPreVenda in preVendaTEF.Itens)
             {
                 // Each fueling is re-read from the database by the pending id stored on the item;
-                // a record that is not found is skipped.
-                var abastecimento = DAO.RecuperarUnico<AbastecimentoPendente>(itemPreVenda.AbastecimentoAutomacao.IdAbastecimentoPendente);
+                // a record that is not found, or an item without a fueling (product, service), is skipped.
+                var abastecimento = itemPreVenda.AbastecimentoAutomacao == null ? null : DAO.RecuperarUnico<AbastecimentoPendente>(itemPreVenda.AbastecimentoAutomacao.IdAbastecimentoPendente);
                 if (abastecimento != null)
                 {
                     // Finalized fuelings keep their state. Any other state goes back to
