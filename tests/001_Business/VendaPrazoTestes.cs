@@ -17,6 +17,19 @@ namespace Melnorel.RenlaZa.Tests.Business
     /// </summary>
     public class VendaPrazoTestes
     {
+        // One command on the back office's database, its parameters @p0, @p1, ...: the first value it gives.
+        private static object Consultar(string banco, string sql, params object[] valores)
+        {
+            using (var conexao = new FirebirdSql.Data.FirebirdClient.FbConnection(banco))
+            {
+                conexao.Open();
+                var comando = new FirebirdSql.Data.FirebirdClient.FbCommand(sql, conexao);
+                for (int i = 0; i < valores.Length; i++)
+                    comando.Parameters.AddWithValue("@p" + i, valores[i]);
+                return comando.ExecuteScalar();
+            }
+        }
+
         // A customer of the back office allowed to buy on credit (a Prazo, person parameter 5 "1":
         // Pessoa.SituacaoCreditoAutorizado), with a credit limit of 100.00 (parameter 8: Pessoa.ParametroLimiteCreditoPrazo).
         private static void CadastrarClientePrazo()
@@ -64,7 +77,7 @@ namespace Melnorel.RenlaZa.Tests.Business
         {
             // The over-limit action of the payment (1 warn, 2 refuse, 3 password): refuse; the NF-e settings the
             // customer's identification reads (Cliente.ClientePJNFEObrigatoriaNaoConfigurada).
-            var posto = new PostoTeste("t89_prazo", (PerfisLogicos.VALOR_LIMITE_CONSIGNADO, "2"), (PerfisLogicos.NFeHabilitado, "N"), (PerfisLogicos.SerieNfeUtilizada, "1"), (PerfisLogicos.NumeroNfeUtilizado, "0"));
+            var posto = new PostoTeste("t89b_prazo", (PerfisLogicos.VALOR_LIMITE_CONSIGNADO, "2"), (PerfisLogicos.NFeHabilitado, "N"), (PerfisLogicos.SerieNfeUtilizada, "1"), (PerfisLogicos.NumeroNfeUtilizado, "0"));
             posto.Iniciar();
             Assert.Null(posto.Entrar("CAIXA", "4321"));
             posto.EntrarNoPDV();
@@ -93,13 +106,16 @@ namespace Melnorel.RenlaZa.Tests.Business
             Sistema.Sessao.Clear();
             Assert.Single(Sistema.Sessao.QueryOver<Data.Requisicao>().List());
 
-            // The settlement (PDV.quitacao): the customer's receipt of his open notes, the note chosen and its value
-            // paid, then the payment screen's cash payment (its efetivation in the back office, FinalizarOperacao, is
-            // not reached here: see the README). The back office's open documents come from its procedure
-            // through the replication's channel, here on the till's database (the back office's tables the till holds).
-            // The back office's login the installation's cfwin.cfg gives (as the replication tests write it).
+            // The settlement (PDV.quitacao) after the screen's return to a free till (PDV.IniciarNovaOperacao): the
+            // customer's receipt of his open notes in the back office, the note chosen and its value paid with the
+            // payment screen's cash payment, then its finishing (PDV_Eventos.finalizarOperacao), which settles the note
+            // there. The back office (its stand-in database) holds the customer's open note; the till reaches it through
+            // the replication's channel, with the back office's login of the installation's cfwin.cfg.
+            Melnorel.RenlaZa.Business.PDV.IniciarNovaOperacao();
+            string retaguarda = BancoRetaguardaTeste.CriarBanco("/var/lib/renlaza/t89b_prazo_retaguarda.fdb");
+            Consultar(retaguarda, "INSERT INTO REQUISICAO (EMPRESA_ID, REQUISICAO_ID, DAT_MOVIMENTO, EMPRESA_PESSOA_ID, PESSOA_ID, VAL_TOTAL, CFWIN_ID) VALUES (1, @p0, @p1, 1, 2, @p2, @p0)", nota.Id, nota.DataMovimento, (decimal)nota.Valor);
             System.IO.File.WriteAllLines(System.IO.Path.Combine(Util.PastaExecutavel, "cfwin.cfg"), new[] { "NomeUsuarioAdmBD=" + Util.ASCIItoHEX(Util.Criptografar(Constantes.ChaveCriptografiaDados, "SYSDBA")), "SenhaUsuarioAdmBD=" + Util.ASCIItoHEX(Util.Criptografar(Constantes.ChaveCriptografiaDados, "masterkey")) });
-            Melnorel.RenlaZa.Replicador.Business.Replicador.Inicializar(false, new Melnorel.RenlaZa.Business.ConexaoBancoDados { ModoComunicacao = ModoComunicacaoPostoFacil.ConexaoDireta, Servidor = "localhost", Porta = "3050", Banco = "/var/lib/renlaza/t89_prazo.fdb" });
+            Melnorel.RenlaZa.Replicador.Business.Replicador.Inicializar(false, new Melnorel.RenlaZa.Business.ConexaoBancoDados { ModoComunicacao = ModoComunicacaoPostoFacil.ConexaoDireta, Servidor = "localhost", Porta = "3050", Banco = "/var/lib/renlaza/t89b_prazo_retaguarda.fdb" });
             posto.Operador.OpcoesEscolhidas.Add("Recebimento de clientes");
             posto.Operador.Metodos["SolicitarIdentificacaoCliente"] = a => new RetornoComunicacaoUsuario(TiposRetornoComunicacaoUsuario.OK, Melnorel.RenlaZa.Business.Cliente.RecuperarPorCodigo(10));
             posto.Operador.Metodos["SolicitarItensQuitacao"] = a => new RetornoComunicacaoUsuario(TiposRetornoComunicacaoUsuario.OK, ((System.Collections.IList)a[2]).Cast<object>().ToList());
@@ -108,10 +124,21 @@ namespace Melnorel.RenlaZa.Tests.Business
             Data.Quitacao quitacao = Melnorel.RenlaZa.Business.Quitacao.IdentificarFuncionarioResponsavel(Melnorel.RenlaZa.Business.Quitacao.SolicitarQuitacao());
             Assert.True(quitacao != null, string.Join("|", posto.Operador.Mensagens));
             Assert.Equal(60, quitacao.ValorTotal);
-            Assert.True(Melnorel.RenlaZa.Business.PDV.RealizarPagamento(Sistema.Sessao.Get<Data.FormaPagamento>(1), null, null, 60, true, null, null, 1), string.Join("|", posto.Operador.Mensagens));
             Assert.Equal("REQ", quitacao.DocumentosQuitacao.Single().Documento);
-            Assert.Same(quitacao, Melnorel.RenlaZa.Business.PDV.QuitacaoAtual);
+            Assert.True(Melnorel.RenlaZa.Business.PDV.RealizarPagamento(Sistema.Sessao.Get<Data.FormaPagamento>(1), null, null, 60, true, null, null, 1), string.Join("|", posto.Operador.Mensagens));
             Assert.Equal(0, quitacao.SaldoAPagar);
+            bool encerrarPDV = false, cupomCancelado = false, efetivou = false;
+            Assert.True(Melnorel.RenlaZa.Business.PDV.FinalizarOperacao(ref encerrarPDV, ref cupomCancelado, ref efetivou), string.Join("|", posto.Operador.Mensagens));
+
+            // The back office's receipt of the note's 60.00 paid, the note settled by it (no longer open), and the
+            // till's record of the settlement with that receipt.
+            Assert.True(quitacao.Efetivada && quitacao.IdRecibo > 0);
+            Assert.Equal(quitacao.IdRecibo + "|2|1|60.00|60.00", Consultar(retaguarda, "SELECT RECIBO_PAGAMENTO_ID || '|' || PESSOA_ID || '|' || QTD_NOTA_SELEC || '|' || VAL_NOTA_SELEC || '|' || VAL_PAGO FROM RECIBO_PAGAMENTO"));
+            Assert.Equal(quitacao.IdRecibo, Consultar(retaguarda, "SELECT RECIBO_PAGAMENTO_ID FROM REQUISICAO WHERE REQUISICAO_ID = @p0", nota.Id));
+            Assert.Empty(Melnorel.RenlaZa.Business.Quitacao.RecuperarNotasAbertoCliente(2, out bool erro));
+            Sistema.Sessao.Clear();
+            Data.Quitacao gravada = Sistema.Sessao.QueryOver<Data.Quitacao>().List().Single();
+            Assert.Equal(quitacao.IdRecibo + "|60|" + Sistema.UltimoCaixa.Id, gravada.IdRecibo + "|" + gravada.ValorTotal + "|" + gravada.Caixa.Id);
         });
     }
 }
