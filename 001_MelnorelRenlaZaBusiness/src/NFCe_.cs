@@ -26,6 +26,8 @@ namespace Melnorel.RenlaZa.Business
         public static ResultadoMetodo Inicializar(out bool requerReinicializacaoSistema)
         {
             Util.GerarLog(TiposLog.Extra, "Inicializando NFC-e -> Versão CFWin: " + Sistema.Versao.ToString(4));
+            if (Sistema.EmitirNFCePeloMIDe)
+                ComunicacaoMID.Inicializar();
 
             // This waits for contingency handling to stop before paths and state are reset.
             // inicializandoNFCe stays true until every return path below sets it back to false.

@@ -95,18 +95,28 @@ namespace Melnorel.RenlaZa.Tests.Business
             string arquivoFabricante = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SAT_Tanca.dll");
             if (!File.Exists(arquivoFabricante))
                 File.WriteAllBytes(arquivoFabricante, new byte[0]);
-            var posto = new PostoTeste(nome, (PerfisLogicos.TipoDocumentoFiscal, Util.GetId(TiposDocumentoFiscalParametro.CF_eSAT).ToString()),
+            return AbrirPosto(nome, () =>
+                // The till's SAT device as the replication writes it (activation code of the stand-in device).
+                Melnorel.RenlaZa.Business.DAO.Salvar(new Data.SAT { NumeroSerie = "900000001", PDV = 1, CodigoAtivacaoCriptografado = Sistema.Criptografia.Criptografar(Constantes.ChaveCriptografiaDados, "12345678") }),
+                (PerfisLogicos.TipoDocumentoFiscal, Util.GetId(TiposDocumentoFiscalParametro.CF_eSAT).ToString()),
                 (PerfisLogicos.FabricanteSAT, ((int)FabricanteSAT.Tanca).ToString()));
+        }
+
+        /// <summary>
+        /// The till with the profiles given after the login, with the data of its fiscal document (cadastrar),
+        /// in the till window with its shift open.
+        /// </summary>
+        static PostoTeste AbrirPosto(string nome, Action cadastrar, params (PerfisLogicos Perfil, string Valor)[] perfis)
+        {
+            var posto = new PostoTeste(nome, perfis);
             CadastrarGrupoProdutos();
-            // The till's SAT device as the replication writes it (activation code of the stand-in device).
-            Melnorel.RenlaZa.Business.DAO.Salvar(new Data.SAT { NumeroSerie = "900000001", PDV = 1, CodigoAtivacaoCriptografado = Sistema.Criptografia.Criptografar(Constantes.ChaveCriptografiaDados, "12345678") });
             LerParametrosExternos();
             posto.Iniciar();
             Assert.Null(posto.Entrar("CAIXA", "4321"));
             // Behind the licence: the state the till's certificate names (Registro.CarregarDadosCertificado keeps it here).
             CacheDados.UFRegistroCliente = "SP";
+            cadastrar();
             posto.EntrarNoPDV();
-            Assert.True(Sistema.SATAtivo);
             posto.AbrirCaixa("1");
             // The till window listens for the shutdown request (the executable's expiry stays in force).
             Melnorel.RenlaZa.Business.PDV.EventoSolicitacaoEncerramento += finalizarSistema => { };
@@ -117,6 +127,7 @@ namespace Melnorel.RenlaZa.Tests.Business
         public void VendaComDescontoEmDinheiroComTrocoEmiteOCFeSAT() => PostoTeste.NoPrograma(() =>
         {
             PostoTeste posto = AbrirPostoSAT("t4_venda_sat");
+            Assert.True(Sistema.SATAtivo);
 
             Data.Venda venda = VenderDoisProdutosEmDinheiro(posto);
 
@@ -124,6 +135,55 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.Matches(@"^CFe\d{44}$", cfe.ChaveAcessoVenda);
             // The oil's item discount goes to the device as a discount (vDesc), not as a surcharge.
             Assert.Contains("<vDesc>3.00</vDesc>", cfe.XML);
+        });
+
+        [Fact]
+        public void VendaComDescontoEmDinheiroComTrocoEmiteANFCePeloMIDe() => PostoTeste.NoPrograma(() =>
+        {
+            var mide = new MIDeClient.ServidorMIDe("http://localhost:8189/");
+            mide.Iniciar();
+            try
+            {
+                // The NFC-e library's files as the installation leaves them in ..\Config (NFCe.Inicializar copies them beside the program).
+                string pastaConfig = Path.Combine(Directory.GetParent(Util.PastaExecutavel).FullName, "Config");
+                foreach (string arquivo in new[] { "DarumaFrameWork.dll", "GNE_Framework.dll", "hwinterface.sys", "lebin.dll", "LeituraMFDBin.dll", "QrCode_DarumaFramework.dll", "WS_Framework.dll" })
+                    if (!File.Exists(Path.Combine(pastaConfig, arquivo)))
+                        File.WriteAllBytes(Path.Combine(pastaConfig, arquivo), new byte[0]);
+                // The library (stand-in) keeps its settings files beside the program.
+                Environment.SetEnvironmentVariable("DARUMA_PASTA", Util.PastaExecutavel);
+                string pastaXML = Path.Combine(Path.GetTempPath(), "t4_venda_nfce_mide");
+                Directory.CreateDirectory(pastaXML);
+                // An NFC-e till emitting through the MID-e client at its address, the XML backup folders, a receipt printer.
+                PostoTeste posto = AbrirPosto("t4_venda_nfce_mide", () =>
+                {
+                    Melnorel.RenlaZa.Business.DAO.Salvar(new RegimeTributario { Ano = DateTime.Today.Year, TipoRegimeTributario = RegimesTributarios.RegimeNormal });
+                    // Behind the licence: the emitter the till's certificate names (Registro.CarregarDadosCertificado).
+                    Sistema.Registro.UF = "SP";
+                    Sistema.Registro.NumeroSerieRegistroPdv = "11222333000181";
+                    Sistema.Registro.RazaoSocial = "POSTO TESTE LTDA";
+                    // The first NFC-e start after the installation has the library write its settings files and asks
+                    // for the program to start again; started again, the files are checked anew (a new process).
+                    Assert.True(Melnorel.RenlaZa.Business.NFCe.Inicializar(out bool reiniciar).Sucesso && reiniciar);
+                    CacheDados.ArquivosNFCeCopiados = false;
+                },
+                    (PerfisLogicos.TipoDocumentoFiscal, Util.GetId(TiposDocumentoFiscalParametro.NFCePreferencial).ToString()),
+                    (PerfisLogicos.EMISSAO_SAT_NFCE_POR_MIDE, "1"), (PerfisLogicos.URLMID, "localhost:8189"),
+                    (PerfisLogicos.DiretorioXMLNFeComplemento, pastaXML), (PerfisLogicos.DiretorioXMLNFeContribuicao, pastaXML),
+                    (PerfisLogicos.TipoImpressora, ((int)FabricanteImpressoraNaoFiscal.Homologacao).ToString()),
+                    (PerfisLogicos.PERFIL_FABRICANTE_IMPRESSORA_NAO_FISCAL, ((int)FabricanteImpressoraNaoFiscal.Homologacao).ToString()),
+                    (PerfisLogicos.ImpressoraCuponsNaoFiscais_NumeroColunasImpressao, "48"));
+                Assert.True(Sistema.NFCeAtiva);
+
+                Data.Venda venda = VenderDoisProdutosEmDinheiro(posto);
+
+                var nfce = Sistema.Sessao.Get<Data.NFCe>(venda.DocumentoFiscal.Id);
+                Assert.Matches(@"^\d{44}$", nfce.ChaveAcesso);
+                Assert.Equal(SituacoesAutorizacaoGeracaoNFCe.Autorizada, nfce.SituacaoAutorizacaoGeracao);
+            }
+            finally
+            {
+                mide.Parar();
+            }
         });
     }
 }

@@ -358,7 +358,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         Versao_AtualizacaoHashCodesPAFECF = 129,
         Versao_AtualizacaoHashCodesTotaisTabelasPAFECF = 130,
         VersoesDLLsEXEUltimaInicializacaoNFCe = 131,
-        VersoesDLLsXMLsNFCe = VersoesDLLsCompativeisArquivosXMLsBase_NFCe,
+        VersoesDLLsXMLsNFCe = VersoesDLLsEXEUltimaInicializacaoNFCe,
         UrlConsultaQRCodeNFCe = URLConsultaDanfePorChaveAcesso,
         IndicadorAlteracaoPerfil = DataHoraUltimaAlteracaoParametrosPerfil,
         DataLeituraParametrosMaquinaSmart = DataHoraUltimaAlteracaoParametrosPerfil,
