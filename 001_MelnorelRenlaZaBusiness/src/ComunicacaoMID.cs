@@ -136,7 +136,7 @@ namespace Melnorel.RenlaZa.Business
                 nItem++;
                 dynamic objItem = new System.Dynamic.ExpandoObject();
                 bool combustivel = iv.Combustivel != null && iv.Combustivel.Id > 0;
-                double descontoAcrescimo = iv.ValorDescontoAcrescimo + iv.ValorRateadoDescontoAcrescimoSubtotal;
+                double descontoAcrescimo = (iv.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Desconto ? -iv.ValorDescontoAcrescimo : iv.ValorDescontoAcrescimo) + iv.ValorRateadoDescontoAcrescimoSubtotal;
 
                 objItem.nItem = nItem;
                 objItem.cProd = iv.CodigoFiscal;

@@ -179,6 +179,9 @@ namespace Melnorel.RenlaZa.Tests.Business
                 var nfce = Sistema.Sessao.Get<Data.NFCe>(venda.DocumentoFiscal.Id);
                 Assert.Matches(@"^\d{44}$", nfce.ChaveAcesso);
                 Assert.Equal(SituacoesAutorizacaoGeracaoNFCe.Autorizada, nfce.SituacaoAutorizacaoGeracao);
+                // The oil's item discount goes to the MID-e as a discount (vDesc), not as a surcharge: the note is the sale's 34.00.
+                Assert.Contains("<vDesc>3.00</vDesc>", nfce.XML);
+                Assert.Contains("<vNF>34.00</vNF>", nfce.XML);
             }
             finally
             {
