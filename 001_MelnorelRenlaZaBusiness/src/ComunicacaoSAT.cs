@@ -182,13 +182,22 @@ namespace Melnorel.RenlaZa.Business
 
         /// <summary>
         /// Pede ao SAT a atualização do software básico (uma vez ao dia, ou sempre quando forçada).
+        /// Com o SAT ainda não inicializado (o menu principal antes da tela do PDV), ele é
+        /// inicializado antes, como na entrada no PDV.
         /// </summary>
         public static void TratarAtualizacaoSATSEFAZ(bool forcarAtualizacao)
         {
             if (!forcarAtualizacao && dataUltimaAtualizacaoSATSEFAZ.Date == DateTime.Today)
                 return;
             if (DadosEquipamentoSAT == null)
-                return;
+            {
+                ResultadoMetodo inicializacao = Inicializar();
+                if (!inicializacao.Sucesso || DadosEquipamentoSAT == null)
+                {
+                    Util.GerarLog(TiposLog.Apenas_Comunicacao_SAT, "Atualização do SAT junto à SEFAZ: SAT não inicializado. " + inicializacao.Mensagem, TiposLogComunicacao.Saida);
+                    return;
+                }
+            }
 
             RetornoSAT retorno = RealizarOperacaoSAT(OperacaoSAT.AtualizarSoftwareSAT, DadosEquipamentoSAT.CodigoAtivacao);
             if (retorno != null && retorno.IsValido)

@@ -91,15 +91,23 @@ namespace Melnorel.RenlaZa.Tests.Business
         /// </summary>
         internal static PostoTeste AbrirPostoSAT(string nome)
         {
+            return AbrirPosto(nome, CadastrarSAT, PerfisSAT);
+        }
+
+        static readonly (PerfisLogicos Perfil, string Valor)[] PerfisSAT =
+        {
+            (PerfisLogicos.TipoDocumentoFiscal, Util.GetId(TiposDocumentoFiscalParametro.CF_eSAT).ToString()),
+            (PerfisLogicos.FabricanteSAT, ((int)FabricanteSAT.Tanca).ToString()),
+        };
+
+        static void CadastrarSAT()
+        {
             // The maker's library as the installation leaves it beside the program (SAT.DefinirFabricanteSAT checks it).
             string arquivoFabricante = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SAT_Tanca.dll");
             if (!File.Exists(arquivoFabricante))
                 File.WriteAllBytes(arquivoFabricante, new byte[0]);
-            return AbrirPosto(nome, () =>
-                // The till's SAT device as the replication writes it (activation code of the stand-in device).
-                Melnorel.RenlaZa.Business.DAO.Salvar(new Data.SAT { NumeroSerie = "900000001", PDV = 1, CodigoAtivacaoCriptografado = Sistema.Criptografia.Criptografar(Constantes.ChaveCriptografiaDados, "12345678") }),
-                (PerfisLogicos.TipoDocumentoFiscal, Util.GetId(TiposDocumentoFiscalParametro.CF_eSAT).ToString()),
-                (PerfisLogicos.FabricanteSAT, ((int)FabricanteSAT.Tanca).ToString()));
+            // The till's SAT device as the replication writes it (activation code of the stand-in device).
+            Melnorel.RenlaZa.Business.DAO.Salvar(new Data.SAT { NumeroSerie = "900000001", PDV = 1, CodigoAtivacaoCriptografado = Sistema.Criptografia.Criptografar(Constantes.ChaveCriptografiaDados, "12345678") });
         }
 
         /// <summary>
@@ -135,6 +143,26 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.Matches(@"^CFe\d{44}$", cfe.ChaveAcessoVenda);
             // The oil's item discount goes to the device as a discount (vDesc), not as a surcharge.
             Assert.Contains("<vDesc>3.00</vDesc>", cfe.XML);
+        });
+
+        /// <summary>
+        /// Atualizar SAT of the main menu (MenuPrincipal.buttonAtualizarSAT_Click) right after the login,
+        /// before the till window started the SAT: the update starts it and the device updates its software.
+        /// </summary>
+        [Fact]
+        public void AtualizarSATAntesDaTelaDoPDVIniciaOSAT() => PostoTeste.NoPrograma(() =>
+        {
+            var posto = new PostoTeste("i20_atualizar_sat", PerfisSAT);
+            posto.Iniciar();
+            Assert.Null(posto.Entrar("GERENTE", "1234"));
+            CadastrarSAT();
+            string log = Path.Combine(Util.PastaLogs, string.Format("{0}_{1:ddMMyyyy}.log", TiposLog.Apenas_Comunicacao_SAT, DateTime.Now));
+            int inicio = File.Exists(log) ? File.ReadAllText(log, System.Text.Encoding.Default).Length : 0;
+
+            ComunicacaoSAT.TratarAtualizacaoSATSEFAZ(true);
+
+            Assert.Equal("900000001", ComunicacaoSAT.DadosEquipamentoSAT?.NumeroSerie);
+            Assert.Contains("Software atualizado com sucesso.", File.ReadAllText(log, System.Text.Encoding.Default).Substring(inicio));
         });
 
         [Fact]
