@@ -353,7 +353,7 @@ namespace Melnorel.RenlaZa.UI
 			{
 				Ribbon ribbon = (Ribbon)elemento;
 
-				for (int i = 0; i < ribbon.BackstageItems.Count; i++)
+				for (int i = 0; i < ribbon.Tabs.Count; i++)
 				{
 					retorno = EncontrarElementoTela(ribbon.Tabs[i], tag);
 
