@@ -155,7 +155,7 @@ namespace Melnorel.RenlaZa.Business
 					// as already sent.
 					var itemPreconta = fichaPreConta.PreConta.Itens.Single(i => i.NumeroItem == item.NumeroItem);
 					itemPreconta.OrdemProducao = ordemProducao;
-					comandosBD.Add(new ComandoBD(itemPreconta, TipoComandoBD.Salvar));
+					comandosBD.Add(new ComandoBD(itemPreconta, TipoComandoBD.SalvarOuAtualizar));
 				}
 			}
 

@@ -12,26 +12,31 @@ namespace Melnorel.RenlaZa.Tests.Business
     /// A tab (pré-conta) on the till: the till window switched to the order-ticket mode (PDV.alternarEntrePDVePDA),
     /// the tab card taken (PainelPreConta, PDV.PainelPreConta_RecuperarFicha), its items sold into it and its edition
     /// finished (PDV.finalizarAlteracoesPreConta); back in the till mode the card read into a sale
-    /// (PDV_PFWIN.procurarBaixarFichaPreConta), paid in cash and finished.
+    /// (PDV_PFWIN.procurarBaixarFichaPreConta), paid in cash and finished. With the profile EnviarOrdemProducao the
+    /// finished edition sends the tab's products to their production queue (FilaProducao.EnviarOrdemProducao).
     /// </summary>
     public class PreContaTestes
     {
         [Fact]
         public void PreContaAbertaComItensViraVenda() => PostoTeste.NoPrograma(() =>
         {
-            var posto = new PostoTeste("t89_preconta");
+            var posto = new PostoTeste("t89_preconta", (PerfisLogicos.EnviarOrdemProducao, "s"));
             posto.Iniciar();
             Assert.Null(posto.Entrar("CAIXA", "4321"));
             using (var transacao = Sistema.Sessao.BeginTransaction())
             {
                 // The back office's order-ticket terminal of this till, a free tab card, and the products' group
-                // (Produto.RecuperarPorId reads the products through it), the products sent to the tills.
+                // (Produto.RecuperarPorId reads the products through it), the products sent to the tills and printed
+                // in the kitchen's production queue.
                 var grupo = new ProdutoNivel1 { Id = 1, Descricao = "CONVENIENCIA" };
                 Sistema.Sessao.Save(grupo);
+                var cozinha = new FilaImpressao { Id = 1, Descricao = "COZINHA", NumeroColunasImpressao = 42, Ativa = true };
+                Sistema.Sessao.Save(cozinha);
                 foreach (var produto in Sistema.Sessao.QueryOver<Data.Produto>().List())
                 {
                     produto.ProdutoNivel1 = grupo;
                     produto.ReplicarParaCaixa = true;
+                    produto.FilaImpressao = cozinha;
                 }
                 Sistema.Sessao.Save(new PDA { Id = 1, Descricao = "PDA 1", Ativo = true, Cobertura = Sistema.Sessao.Get<Cobertura>(1) });
                 Sistema.Sessao.Save(new Data.FichaPreConta { Id = 5, CodigoBarras = "5", Ativa = true, Situacao = SituacoesFichaPreConta.Livre });
@@ -63,10 +68,14 @@ namespace Melnorel.RenlaZa.Tests.Business
             Melnorel.RenlaZa.Business.Venda.AdicionarItem(venda, new ItemVenda { Produto = Melnorel.RenlaZa.Business.Produto.RecuperarPorId(2), NumeroItem = 1, Quantidade = 2, PrecoUnitario = 3.5, ValorTotal = 7, Situacao = SituacoesItemVenda.Valido, Atendente = atendente }, null);
             Melnorel.RenlaZa.Business.Venda.AdicionarItem(venda, new ItemVenda { Produto = Melnorel.RenlaZa.Business.Produto.RecuperarPorId(1), NumeroItem = 2, Quantidade = 1, PrecoUnitario = 30, ValorTotal = 30, Situacao = SituacoesItemVenda.Valido, Atendente = atendente }, null);
 
-            // finalizarAlteracoesPreConta: the card released with its tab.
+            // finalizarAlteracoesPreConta: the production order sent, the card released with its tab.
+            var comandos = new System.Collections.Generic.List<ComandoBD>();
+            if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.EnviarOrdemProducao) == "s")
+                FilaProducao.EnviarOrdemProducao(Melnorel.RenlaZa.Business.PDV.FichaEmEdicao, ref comandos);
             Melnorel.RenlaZa.Business.PDV.FichaEmEdicao.Situacao = SituacoesFichaPreConta.Liberada;
             Melnorel.RenlaZa.Business.PDV.FichaEmEdicao.NumeroTerminalEditando = 0;
-            Melnorel.RenlaZa.Business.DAO.ExecutarComandosTransacionados(new System.Collections.Generic.List<ComandoBD> { new ComandoBD(Melnorel.RenlaZa.Business.PDV.FichaEmEdicao, TipoComandoBD.Atualizar) });
+            comandos.Add(new ComandoBD(Melnorel.RenlaZa.Business.PDV.FichaEmEdicao, TipoComandoBD.Atualizar));
+            Melnorel.RenlaZa.Business.DAO.ExecutarComandosTransacionados(comandos);
             Melnorel.RenlaZa.Business.PDV.FichaEmEdicao = null;
             Melnorel.RenlaZa.Business.PDV.QtdItensValidosPreContaAntesEdicao = 0;
 
@@ -74,6 +83,13 @@ namespace Melnorel.RenlaZa.Tests.Business
             Data.PreConta preConta = Sistema.Sessao.QueryOver<Data.PreConta>().List().Single();
             Assert.Equal(2, preConta.Itens.Count);
             Assert.Equal(preConta.Id, Sistema.Sessao.Get<Data.FichaPreConta>(5).PreConta.Id);
+            // One production order holding both items, its print task queued for the kitchen (029 prints it).
+            OrdemProducao ordem = Sistema.Sessao.QueryOver<OrdemProducao>().List().Single();
+            Assert.All(preConta.Itens, i => Assert.Equal(ordem.Id, i.OrdemProducao.Id));
+            Assert.Equal(SituacoesTarefa.Pendente, ordem.Tarefa.Situacao);
+            Assert.Equal(TiposTarefa.Impressao, ordem.Tarefa.TipoTarefa);
+            Assert.Equal(1, ordem.Tarefa.IdentificadorFila);
+            Assert.Contains("AGUA", ordem.Tarefa.Conteudo);
 
             // Back to the till mode, a new sale: the card read into it, paid in cash and finished.
             ComunicacaoECF.ReativarECF();

@@ -27,7 +27,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         ItemPendenteBomba = AbastecimentoPendente,
         ItemProduto = 23,
         ItemQuantidadeReal = 24,
-        ItemVenda = 25,
+        ItemVenda = Produto,
         Lubrificante = 26,
         Normal = AbastecimentoManual,
         Produto = 28,
