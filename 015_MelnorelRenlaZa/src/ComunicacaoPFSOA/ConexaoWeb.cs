@@ -59,6 +59,7 @@ namespace Melnorel.RenlaZa.ComunicacaoPFSOA
 
             // Take everything from the page and stuff it into a string.
             string strResponse = rdrResponse.ReadToEnd();
+            theResponse.Close();
 
             return strResponse;
         }
@@ -104,6 +105,7 @@ namespace Melnorel.RenlaZa.ComunicacaoPFSOA
             {
                 StreamReader rdrResponse = new StreamReader(response.GetResponseStream());
                 var resultadoTexto = rdrResponse.ReadToEnd();
+                response.Close();
 
                 return resultadoTexto;
             }
