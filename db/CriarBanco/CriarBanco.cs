@@ -2,7 +2,8 @@
  * Creates a Firebird database when it is missing and brings it to the schema the way part 030's
  * Update does (030 shows WPF windows, so it cannot run here): the embedded prescript.sql, then
  * FluentNHibernate SchemaUpdate over the maps of part 016 with their conventions, then
- * procedures.sql and triggers.sql. Running it again leaves the schema as it is.
+ * procedures.sql, triggers.sql and postscript.sql (which records the version of the data assembly as
+ * the database's version). Running it again leaves the schema as it is.
  *   mono CriarBanco.exe "localhost:3050;/var/lib/renlaza/renlaza.fdb;SYSDBA" masterkey
  */
 using System;
@@ -64,6 +65,7 @@ namespace Melnorel.RenlaZa
 
                 executarScript(conexaoFb, "procedures");
                 executarScript(conexaoFb, "triggers");
+                executarScript(conexaoFb, "postscript");
             }
         }
 
@@ -71,7 +73,10 @@ namespace Melnorel.RenlaZa
         {
             using (var reader = new StreamReader(typeof(CriarBanco).Assembly.GetManifestResourceStream("Melnorel.RenlaZa.Scripts." + nome + ".sql")))
             {
-                FbScript fbScript = new FbScript(reader.ReadToEnd());
+                // The placeholders Update.preencherNumeroVersaoBD fills in the postscript.
+                FbScript fbScript = new FbScript(reader.ReadToEnd()
+                    .Replace("{VersaoBD}", typeof(Venda).Assembly.GetName().Version.ToString(4))
+                    .Replace("{IdInfoVersaoBD}", ((int)Data.Enum.InformacoesGeraisSistema.VersaoBancoDados).ToString()));
                 fbScript.Parse();
                 FbBatchExecution fbBatchExecution = new FbBatchExecution(conexao);
                 fbBatchExecution.AppendSqlStatements(fbScript);

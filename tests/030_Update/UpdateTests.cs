@@ -21,6 +21,8 @@ namespace Melnorel.RenlaZa.Tests.Atualizacao
     {
         private static int executarScripts(FbConnection conexao, bool antesDeAtualizarEstruturaBanco)
         {
+            // The version Update.Executar reads from Melnorel.RenlaZa.Data.dll before the scripts run.
+            typeof(Melnorel.RenlaZa.Update).GetField("versaoSistema", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, typeof(Venda).Assembly.GetName().Version);
             MethodInfo metodo = typeof(Melnorel.RenlaZa.Update).GetMethod("executarScripts", BindingFlags.NonPublic | BindingFlags.Static);
             return (int)metodo.Invoke(null, new object[] { conexao, antesDeAtualizarEstruturaBanco });
         }
@@ -78,6 +80,9 @@ namespace Melnorel.RenlaZa.Tests.Atualizacao
                 Assert.True(existe(conexaoFb, procedure, "SP_OBTEM_PROX_NUM_DOC"));
                 Assert.True(existe(conexaoFb, trigger, "REQUISICAO_BI"));
                 Assert.True(existe(conexaoFb, trigger, "ULT_ENCERRANTE_BICO_BI"));
+                // The postscript records the database's version (InformacoesGeraisSistema.VersaoBancoDados).
+                using (var comando = new FbCommand("SELECT VALOR FROM INFO_SISTEMA WHERE INFO_SISTEMA_ID = 46", conexaoFb))
+                    Assert.Equal(typeof(Venda).Assembly.GetName().Version.ToString(4), comando.ExecuteScalar());
 
                 // Every run of the installer applies the scripts again to the updated database.
                 Assert.Equal(0, executarScripts(conexaoFb, true));
@@ -88,13 +93,13 @@ namespace Melnorel.RenlaZa.Tests.Atualizacao
         [Fact]
         public void ScriptsPosEstruturaSemAsTabelasContamUmErroPorScript()
         {
-            // Without the tables, procedures.sql and triggers.sql each fail once; the missing
-            // postscript resource is skipped without counting; nothing is thrown.
+            // Without the tables, procedures.sql, triggers.sql and postscript.sql each fail once;
+            // nothing is thrown.
             var conexao = criarBancoVazio("update030_erro");
             using (var conexaoFb = new FbConnection(conexao.ObterStringConexaoFirebird()))
             {
                 conexaoFb.Open();
-                Assert.Equal(2, executarScripts(conexaoFb, false));
+                Assert.Equal(3, executarScripts(conexaoFb, false));
             }
         }
     }
