@@ -77,7 +77,7 @@ namespace Melnorel.RenlaZa.Tests.Business
         {
             // The over-limit action of the payment (1 warn, 2 refuse, 3 password): refuse; the NF-e settings the
             // customer's identification reads (Cliente.ClientePJNFEObrigatoriaNaoConfigurada).
-            var posto = new PostoTeste("t89b_prazo", (PerfisLogicos.VALOR_LIMITE_CONSIGNADO, "2"), (PerfisLogicos.NFeHabilitado, "N"), (PerfisLogicos.SerieNfeUtilizada, "1"), (PerfisLogicos.NumeroNfeUtilizado, "0"));
+            var posto = new PostoTeste("t89b_prazo", (PerfisLogicos.VALOR_LIMITE_CONSIGNADO, "2"), (PerfisLogicos.NFeHabilitado, "N"), (PerfisLogicos.SerieNfeUtilizada, "1"), (PerfisLogicos.NumeroNfeUtilizado, "0"), (PerfisLogicos.Perfil128_ImprimirExtratoNotasQuitadas, "s"));
             posto.Iniciar();
             Assert.Null(posto.Entrar("CAIXA", "4321"));
             posto.EntrarNoPDV();
@@ -114,6 +114,8 @@ namespace Melnorel.RenlaZa.Tests.Business
             Melnorel.RenlaZa.Business.PDV.IniciarNovaOperacao();
             string retaguarda = BancoRetaguardaTeste.CriarBanco("/var/lib/renlaza/t89b_prazo_retaguarda.fdb");
             Consultar(retaguarda, "INSERT INTO REQUISICAO (EMPRESA_ID, REQUISICAO_ID, DAT_MOVIMENTO, EMPRESA_PESSOA_ID, PESSOA_ID, VAL_TOTAL, CFWIN_ID) VALUES (1, @p0, @p1, 1, 2, @p2, @p0)", nota.Id, nota.DataMovimento, (decimal)nota.Valor);
+            Consultar(retaguarda, "INSERT INTO ITEM_REQUISICAO (EMPRESA_ID, REQUISICAO_ID, PRODUTO_ID, QTDE, VAL_ITEM) VALUES (1, @p0, 1, 2, 60)", nota.Id);
+            Consultar(retaguarda, "INSERT INTO PRODUTO (PRODUTO_ID, DESCRICAO) VALUES (1, 'OLEO LUBRIFICANTE 1L')");
             System.IO.File.WriteAllLines(System.IO.Path.Combine(Util.PastaExecutavel, "cfwin.cfg"), new[] { "NomeUsuarioAdmBD=" + Util.ASCIItoHEX(Util.Criptografar(Constantes.ChaveCriptografiaDados, "SYSDBA")), "SenhaUsuarioAdmBD=" + Util.ASCIItoHEX(Util.Criptografar(Constantes.ChaveCriptografiaDados, "masterkey")) });
             Melnorel.RenlaZa.Replicador.Business.Replicador.Inicializar(false, new Melnorel.RenlaZa.Business.ConexaoBancoDados { ModoComunicacao = ModoComunicacaoPostoFacil.ConexaoDireta, Servidor = "localhost", Porta = "3050", Banco = "/var/lib/renlaza/t89b_prazo_retaguarda.fdb" });
             posto.Operador.OpcoesEscolhidas.Add("Recebimento de clientes");
@@ -121,6 +123,15 @@ namespace Melnorel.RenlaZa.Tests.Business
             posto.Operador.Metodos["SolicitarItensQuitacao"] = a => new RetornoComunicacaoUsuario(TiposRetornoComunicacaoUsuario.OK, ((System.Collections.IList)a[2]).Cast<object>().ToList());
             posto.Operador.Metodos["SolicitarInformacoesQuitacao"] = a => new RetornoComunicacaoUsuario(TiposRetornoComunicacaoUsuario.OK, (decimal)a[1]);
             posto.Operador.Respostas["Observação da quitação"] = "PAGO EM DINHEIRO";
+            // The statement of the settled notes (profile 128), as ComunicacaoUsuario shows it: its layout loaded from the
+            // program's folder (VisualizacaoRelatorioNotasPrazoQuitadas), its data from the back office.
+            global::RenlaZa.Reports.Data.ExtratoNotasPrazoQuitadas extrato = null;
+            posto.Operador.Metodos["ApresentarRelatorioNotasPrazoQuitadas"] = a =>
+            {
+                new CrystalDecisions.CrystalReports.Engine.ReportDocument().Load(System.IO.Path.Combine(Util.PastaExecutavel, "RelatorioExtratoNotasPrazoQuitadas.rpt"));
+                extrato = Melnorel.RenlaZa.Business.Quitacao.ObterDadosRequisicoes((Data.Quitacao)a[0]);
+                return null;
+            };
             Data.Quitacao quitacao = Melnorel.RenlaZa.Business.Quitacao.IdentificarFuncionarioResponsavel(Melnorel.RenlaZa.Business.Quitacao.SolicitarQuitacao());
             Assert.True(quitacao != null, string.Join("|", posto.Operador.Mensagens));
             Assert.Equal(60, quitacao.ValorTotal);
@@ -136,6 +147,9 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.Equal(quitacao.IdRecibo + "|2|1|60.00|60.00", Consultar(retaguarda, "SELECT RECIBO_PAGAMENTO_ID || '|' || PESSOA_ID || '|' || QTD_NOTA_SELEC || '|' || VAL_NOTA_SELEC || '|' || VAL_PAGO FROM RECIBO_PAGAMENTO"));
             Assert.Equal(quitacao.IdRecibo, Consultar(retaguarda, "SELECT RECIBO_PAGAMENTO_ID FROM REQUISICAO WHERE REQUISICAO_ID = @p0", nota.Id));
             Assert.Empty(Melnorel.RenlaZa.Business.Quitacao.RecuperarNotasAbertoCliente(2, out bool erro));
+            Assert.True(extrato != null, string.Join("|", posto.Operador.Mensagens));
+            var produto = extrato.ProdutosRequisicoesQuitacao.Single();
+            Assert.Equal(nota.Id + "|OLEO LUBRIFICANTE 1L|2|60", extrato.NotasPrazoQuitacao.Single().Nota_ID + "|" + produto.Descricao + "|" + (double)produto.Qtde + "|" + (double)produto.Valor);
             Sistema.Sessao.Clear();
             Data.Quitacao gravada = Sistema.Sessao.QueryOver<Data.Quitacao>().List().Single();
             Assert.Equal(quitacao.IdRecibo + "|60|" + Sistema.UltimoCaixa.Id, gravada.IdRecibo + "|" + gravada.ValorTotal + "|" + gravada.Caixa.Id);
