@@ -645,9 +645,9 @@ namespace Melnorel.RenlaZa.Business
 
         public static bool ValidarValorPagamento(Data.FormaPagamento formaPgto, GerenciadorTEF gerenciadorTEFVinculadoServicoPagamentoIntegrado, double valorPgto)
         {
-            // Only cheque payments are checked, and only on a started sale with a determining
-            // cheque credit balance and a positive payment-form Id in the profile. The payments
-            // already on the sale are passed along; every other payment class always returns true.
+            // Cheque payments are checked against the cheque credit only on a started sale with a
+            // determining cheque credit balance and a positive payment-form Id in the profile. The
+            // payments already on the sale are passed along.
             if (formaPgto.Classe == ClassesFormaPagamento.Cheque)
             {
                 //Verificando possibilidade de ultrapassar crédito a cheque
@@ -661,6 +661,18 @@ namespace Melnorel.RenlaZa.Business
                     }
                 }
             }
+
+            // The change the entered payment may give is checked on the operation being paid, and the
+            // amounts allowed are kept for AtribuirTrocoPorFormasPagamento (as Venda.8 does).
+            bool trocoCartaoAutorizado, trocoChequeAutorizado;
+            if (VendaAtual.Iniciada)
+                return FormaPagamento.VerificarPermissaoTrocoVenda(formaPgto.Classe, valorPgto, VendaAtual.Pagamentos.ToList(), VendaAtual.ValorTotalLiquido, VendaAtual.Id, out trocoCartaoAutorizado, out trocoChequeAutorizado);
+            if (ReceitaAtual != null)
+                return FormaPagamento.VerificarPermissaoTrocoVenda(formaPgto.Classe, valorPgto, ReceitaAtual.Pagamentos.ToList(), ReceitaAtual.Valor, ReceitaAtual.Id, out trocoCartaoAutorizado, out trocoChequeAutorizado);
+            if (QuitacaoAtual != null)
+                return FormaPagamento.VerificarPermissaoTrocoVenda(formaPgto.Classe, valorPgto, QuitacaoAtual.Pagamentos.ToList(), QuitacaoAtual.ValorTotal, QuitacaoAtual.Id, out trocoCartaoAutorizado, out trocoChequeAutorizado);
+            if (TrocaFormasPgtoAtual != null)
+                return FormaPagamento.VerificarPermissaoTrocoVenda(formaPgto.Classe, valorPgto, TrocaFormasPgtoAtual.Pagamentos.ToList(), TrocaFormasPgtoAtual.ValorTotal, TrocaFormasPgtoAtual.Id, out trocoCartaoAutorizado, out trocoChequeAutorizado);
 
             return true;
         }

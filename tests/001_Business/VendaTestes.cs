@@ -59,10 +59,7 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.True(resultado.Sucesso, resultado.Mensagem);
 
             Data.FormaPagamento dinheiro = Melnorel.RenlaZa.Business.FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.Dinheiro);
-            // The payment area takes 50.00 in cash and checks the change it allows (FormaPagamento.VerificarPermissaoTrocoVenda
-            // "runs when a payment is entered"), then PDV_Eventos.TelaPDV_EventoValorPagamentoInformado: validated, paid, finished.
-            Data.Venda aberta = Melnorel.RenlaZa.Business.PDV.VendaAtual;
-            Assert.True(Melnorel.RenlaZa.Business.FormaPagamento.VerificarPermissaoTrocoVenda(ClassesFormaPagamento.Dinheiro, 50, aberta.Pagamentos.ToList(), aberta.ValorTotalLiquido, aberta.Id, out _, out _));
+            // The payment area takes 50.00 in cash, then PDV_Eventos.TelaPDV_EventoValorPagamentoInformado: validated, paid, finished.
             Assert.True(Melnorel.RenlaZa.Business.PDV.ValidarValorPagamento(dinheiro, null, 50), string.Join("|", posto.Operador.Mensagens));
             Assert.True(Melnorel.RenlaZa.Business.PDV.RealizarPagamento(dinheiro, null, null, 50, true, null, null, 1), string.Join("|", posto.Operador.Mensagens));
             bool encerrar = false, cupomCancelado = false, efetivou = false;
@@ -82,6 +79,8 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.Equal(ClassesFormaPagamento.Dinheiro, pagamento.FormaPagamento.Classe);
             Assert.Equal(50, pagamento.Valor, 2);
             Assert.Equal(16, pagamento.ValorTroco, 2);
+            // The drawer keeps the 50.00 received less the 16.00 given back.
+            Assert.Equal(34, Sistema.Sessao.Get<Data.Caixa>(Sistema.UltimoCaixa.Id).DinheiroContabil, 2);
             return venda;
         }
 
