@@ -1,7 +1,8 @@
 /*
  * TelaPDV: members that the PDV window (part 014) uses. The screen is built here in code from the
  * panels of this assembly (menu, caixa information, cliente/conveniado/veículo, venda, itens
- * vendidos, pré-conta, abastecimentos) plus a payment area. The Modo* methods set the screen
+ * vendidos, pré-conta, abastecimentos) plus a payment area (the amount and one of the till's
+ * payment methods, handed on in EventoValorPagamentoInformado). The Modo* methods set the screen
  * situation and show or enable the panels that each mode uses; the panels keep their own logic.
  * Prompts the business layer asks through ComunicacaoUsuario (menus, numeric/text entry, wait for a
  * key) are answered in the payment area and wait in a nested dispatcher frame until the operator
@@ -61,6 +62,7 @@ namespace Melnorel.RenlaZa.UI
         private TextBlock textBlockInstrucao = new TextBlock { FontSize = 16, TextWrapping = TextWrapping.Wrap };
         private TextBox textBoxEntrada = new TextBox { FontSize = 18 };
         private ListBox listBoxOpcoes = new ListBox { Visibility = Visibility.Collapsed };
+        private ListBox listBoxFormasPagamento = new ListBox { Visibility = Visibility.Collapsed, MaxHeight = 200 };
         private Image imagemPagamento = new Image { Visibility = Visibility.Collapsed, MaxHeight = 300 };
         private WrapPanel painelLogotiposWallets = new WrapPanel();
         private Button buttonCancelarEspera = new Button { Content = "Cancelar", Visibility = Visibility.Collapsed, Margin = new Thickness(4) };
@@ -127,6 +129,7 @@ namespace Melnorel.RenlaZa.UI
 
             buttonCancelarEspera.Click += (s, e) => CacheDados.UsuarioCancelouEsperaPeriferico = true;
             textBoxEntrada.KeyDown += textBoxEntrada_KeyDown;
+            listBoxFormasPagamento.KeyDown += textBoxEntrada_KeyDown;
             listBoxOpcoes.DisplayMemberPath = "Descricao";
             listBoxOpcoes.MouseDoubleClick += (s, e) => confirmarOpcaoSelecionada();
             listBoxOpcoes.KeyDown += (s, e) => { if (e.Key == Key.Return) { confirmarOpcaoSelecionada(); e.Handled = true; } };
@@ -136,6 +139,7 @@ namespace Melnorel.RenlaZa.UI
             conteudoPagamento.Children.Add(textBlockValoresPagamento);
             conteudoPagamento.Children.Add(textBlockInstrucao);
             conteudoPagamento.Children.Add(textBoxEntrada);
+            conteudoPagamento.Children.Add(listBoxFormasPagamento);
             conteudoPagamento.Children.Add(listBoxOpcoes);
             conteudoPagamento.Children.Add(imagemPagamento);
             conteudoPagamento.Children.Add(painelLogotiposWallets);
@@ -585,6 +589,9 @@ namespace Melnorel.RenlaZa.UI
             this.listBoxOpcoes.Visibility = Visibility.Collapsed;
             this.textBoxEntrada.Text = aguardarPagamento && valorPagamento > 0 ? valorPagamento.ToString("0.00") : string.Empty;
             this.textBoxEntrada.Visibility = aguardarPagamento && !finalizandoOperacao ? Visibility.Visible : Visibility.Collapsed;
+            this.listBoxFormasPagamento.Visibility = this.textBoxEntrada.Visibility;
+            if (this.listBoxFormasPagamento.Visibility == Visibility.Visible)
+                carregarFormasPagamento();
             this.textBlockValoresPagamento.Text = "Total: " + valorPagamento.ToString("c");
 
             if (venda != null)
@@ -634,16 +641,59 @@ namespace Melnorel.RenlaZa.UI
             this.painelLogotiposWallets.Children.Clear();
         }
 
-        /// <summary>Valor confirmado na tela de pagamento: pago em dinheiro através da janela.</summary>
+        /// <summary>Forma de pagamento oferecida na tela de pagamento, com a condição ou o gerenciador TEF que a acompanha.</summary>
+        private class OpcaoFormaPagamento
+        {
+            public string Descricao;
+            public FormaPagamento FormaPagamento;
+            public CondicaoPagamento CondicaoPagamento;
+            public GerenciadorTEF GerenciadorTEF;
+
+            public override string ToString()
+            {
+                return Descricao;
+            }
+        }
+
+        /// <summary>
+        /// Apresenta as formas de pagamento do PDV (as formas padrão em cache; o cheque também com cada
+        /// condição de pagamento de cheque; os gerenciadores TEF usados como forma de pagamento), com o
+        /// dinheiro selecionado.
+        /// </summary>
+        private void carregarFormasPagamento()
+        {
+            if (CacheDados.FormasPagamentoPadrao == null)
+                Business.FormaPagamento.DefinirFormasPagamentoPadrao();
+
+            List<OpcaoFormaPagamento> opcoes = new List<OpcaoFormaPagamento>();
+            foreach (FormaPagamentoPadrao padrao in CacheDados.FormasPagamentoPadrao)
+            {
+                opcoes.Add(new OpcaoFormaPagamento { Descricao = padrao.FormaPagamento.Descricao, FormaPagamento = padrao.FormaPagamento });
+                if (padrao.Classe == ClassesFormaPagamento.Cheque)
+                    foreach (CondicaoPagamento condicao in Business.CondicaoPagamento.RecuperarListaCondicoesPagamento(TiposCondicaoPagamento.Cheque))
+                        opcoes.Add(new OpcaoFormaPagamento { Descricao = padrao.FormaPagamento.Descricao + " - " + condicao.Descricao, FormaPagamento = padrao.FormaPagamento, CondicaoPagamento = condicao });
+            }
+            if (CacheDados.GerenciadoresTEFUsadosComoFormaPagamento != null)
+                foreach (GerenciadorTEF gerenciador in CacheDados.GerenciadoresTEFUsadosComoFormaPagamento)
+                    opcoes.Add(new OpcaoFormaPagamento { Descricao = gerenciador.Descricao, FormaPagamento = Business.FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.Cartao), GerenciadorTEF = gerenciador });
+
+            this.listBoxFormasPagamento.ItemsSource = opcoes;
+            this.listBoxFormasPagamento.SelectedIndex = opcoes.FindIndex(o => o.FormaPagamento.Classe == ClassesFormaPagamento.Dinheiro);
+        }
+
+        /// <summary>Valor confirmado na tela de pagamento: pago na forma de pagamento selecionada (dinheiro quando nenhuma).</summary>
         private void informarValorPagamento()
         {
             double valor = Util.ToDouble(this.textBoxEntrada.Text.Replace("R$", string.Empty).Trim(), 0);
             if (valor <= 0 || EventoValorPagamentoInformado == null)
                 return;
 
+            OpcaoFormaPagamento opcao = this.listBoxFormasPagamento.SelectedItem as OpcaoFormaPagamento;
             EventArgsValorPagamentoInformado eventArgs = new EventArgsValorPagamentoInformado();
             eventArgs.Valor = valor;
-            eventArgs.FormaPagamento = Business.FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.Dinheiro);
+            eventArgs.FormaPagamento = opcao != null ? opcao.FormaPagamento : Business.FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.Dinheiro);
+            eventArgs.CondicaoPagamento = opcao != null ? opcao.CondicaoPagamento : null;
+            eventArgs.GerenciadorTEFPreSelecionado = opcao != null ? opcao.GerenciadorTEF : null;
             eventArgs.Venda = this.vendaPagamento;
             eventArgs.Receita = this.receitaPagamento;
             eventArgs.Quitacao = this.quitacaoPagamento;
