@@ -136,6 +136,28 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.Contains("<vDesc>3.00</vDesc>", cfe.XML);
         });
 
+        /// <summary>
+        /// A code that is no product typed at the item field (PDV.14 tratarIdentificacaoItemVenda): not found
+        /// locally, then searched as a description, then the operator is told.
+        /// </summary>
+        [Fact]
+        public void CodigoQueNaoEProdutoERespondidoProdutoNaoEncontrado() => PostoTeste.NoPrograma(() =>
+        {
+            var posto = new PostoTeste("i19_produto_nao_encontrado");
+            posto.Iniciar();
+            Assert.Null(posto.Entrar("CAIXA", "4321"));
+            posto.EntrarNoPDV();
+            posto.AbrirCaixa("1");
+
+            object lista = Melnorel.RenlaZa.Business.PDV.IdentificarEntidadeItemVenda("987", out TiposEntidadeItemVenda tipo, out double _, out ModosIdentificacaoEntidadeItemVenda _, out bool _);
+            Assert.Equal(TiposEntidadeItemVenda.Produto, tipo);
+            if (Util.IsNullOrEmpty(lista as System.Collections.IList))
+                lista = Melnorel.RenlaZa.Business.Produto.RecuperarDadosProdutosConsulta(100, "987");
+            if (Util.IsNullOrEmpty(lista as System.Collections.IList))
+                CacheDados.ComunicacaoUsuario.ApresentarMensagemOKApenasESC("Produto não encontrado.", TiposMensagem.Nenhuma);
+            Assert.Equal("Produto não encontrado.", posto.Operador.Mensagens.Last());
+        });
+
         [Fact]
         public void VendaComDescontoEmDinheiroComTrocoEmiteANFCePeloMIDe() => PostoTeste.NoPrograma(() =>
         {

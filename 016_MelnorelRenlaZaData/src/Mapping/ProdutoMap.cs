@@ -1,8 +1,9 @@
 /*
- * Maps Produto to PRODUTO. The column names are the ones the replication from the back office
- * reads for the same fields (PRODUTO_ID, DESCRICAO, DESC_ABREVIADO, PRC_VEN_VISTA, ...). The key is
- * assigned, as products come from the back office with their ids. Derived and cached properties
- * (IAT, IPPT, siglas, ListaComponentes, ...) are not mapped.
+ * Maps Produto to PRODUTO. The column names are the ones the till's own SQL reads
+ * (Produto.RecuperarDadosProdutosConsulta: DESCRICAO_ABREVIADA, PER_ICMS, PER_REDUCAO_ICMS,
+ * QTD_COMPONENTES, REPLICAR_CAIXA, ...); the replication fills the fields from the back office's
+ * columns. The key is assigned, as products come from the back office with their ids. Derived and
+ * cached properties (IAT, IPPT, siglas, ListaComponentes, ...) are not mapped.
  */
 using FluentNHibernate.Mapping;
 
@@ -15,15 +16,15 @@ namespace Melnorel.RenlaZa.Data.Mapping
             Table("PRODUTO");
             Id(x => x.Id, "PRODUTO_ID").UnsavedValue(0).GeneratedBy.Assigned();
             Map(x => x.Descricao, "DESCRICAO").Length(100);
-            Map(x => x.DescricaoAbreviada, "DESC_ABREVIADO").Length(40);
+            Map(x => x.DescricaoAbreviada, "DESCRICAO_ABREVIADA").Length(40);
             Map(x => x.UnidadeVenda, "UND_VENDA");
             Map(x => x.UnidadeMedida, "UND_MEDIDA");
             Map(x => x.QuantidadeEmbalagem, "QTD_EMBALAGEM");
             Map(x => x.QuantidadeCaixa, "QTD_CAIXA");
             Map(x => x.CT, "CT");
             Map(x => x.CTO, "CTO");
-            Map(x => x.PercentualICMS, "PER_ALIQUOTA");
-            Map(x => x.PercentualReducaoICMS, "RED_ICMS");
+            Map(x => x.PercentualICMS, "PER_ICMS");
+            Map(x => x.PercentualReducaoICMS, "PER_REDUCAO_ICMS");
             Map(x => x.PercentualICMSFCP, "PER_ALIQUOTA_FCP_DESTINO");
             Map(x => x.PercentualICMSEfetivo, "PER_ALIQUOTA_EFETIVA");
             Map(x => x.PercentualReducaoICMSEfetivo, "PER_REDUCAO_BASE_CALCULO");
@@ -61,7 +62,8 @@ namespace Melnorel.RenlaZa.Data.Mapping
             Map(x => x.CodigoANP, "CODIGO_ANP").Length(9);
             Map(x => x.CodigoCEST, "CODIGO_CEST").Length(7);
             Map(x => x.ClassificacaoNumerica, "CLASSIFICACAO");
-            Map(x => x.ReplicarParaCaixa, "SN_REPLICAR_PARA_CAIXA");
+            Map(x => x.ReplicarParaCaixa, "REPLICAR_CAIXA");
+            Map(x => x.QuantidadeComponentes, "QTD_COMPONENTES");
             Map(x => x.HashCodePAFECF, "HASH_CODE_PAF_ECF");
             References(x => x.FilaImpressao, "FILA_IMPRESSAO_ID").ForeignKey("FK_PRODUTO_FILA_IMPRESSAO");
             Map(x => x.PercentualGLP_pGLP, "PER_GLP");
