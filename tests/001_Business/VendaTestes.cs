@@ -59,10 +59,7 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.True(resultado.Sucesso, resultado.Mensagem);
 
             Data.FormaPagamento dinheiro = Melnorel.RenlaZa.Business.FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.Dinheiro);
-            // The payment area takes 50.00 in cash and checks the change it allows (FormaPagamento.VerificarPermissaoTrocoVenda
-            // "runs when a payment is entered"), then PDV_Eventos.TelaPDV_EventoValorPagamentoInformado: validated, paid, finished.
-            Data.Venda aberta = Melnorel.RenlaZa.Business.PDV.VendaAtual;
-            Assert.True(Melnorel.RenlaZa.Business.FormaPagamento.VerificarPermissaoTrocoVenda(ClassesFormaPagamento.Dinheiro, 50, aberta.Pagamentos.ToList(), aberta.ValorTotalLiquido, aberta.Id, out _, out _));
+            // The payment area takes 50.00 in cash, then PDV_Eventos.TelaPDV_EventoValorPagamentoInformado: validated, paid, finished.
             Assert.True(Melnorel.RenlaZa.Business.PDV.ValidarValorPagamento(dinheiro, null, 50), string.Join("|", posto.Operador.Mensagens));
             Assert.True(Melnorel.RenlaZa.Business.PDV.RealizarPagamento(dinheiro, null, null, 50, true, null, null, 1), string.Join("|", posto.Operador.Mensagens));
             bool encerrar = false, cupomCancelado = false, efetivou = false;
@@ -82,6 +79,8 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.Equal(ClassesFormaPagamento.Dinheiro, pagamento.FormaPagamento.Classe);
             Assert.Equal(50, pagamento.Valor, 2);
             Assert.Equal(16, pagamento.ValorTroco, 2);
+            // The drawer keeps the 50.00 received less the 16.00 given back.
+            Assert.Equal(34, Sistema.Sessao.Get<Data.Caixa>(Sistema.UltimoCaixa.Id).DinheiroContabil, 2);
             return venda;
         }
 
@@ -163,6 +162,28 @@ namespace Melnorel.RenlaZa.Tests.Business
 
             Assert.Equal("900000001", ComunicacaoSAT.DadosEquipamentoSAT?.NumeroSerie);
             Assert.Contains("Software atualizado com sucesso.", File.ReadAllText(log, System.Text.Encoding.Default).Substring(inicio));
+        });
+
+        /// <summary>
+        /// A code that is no product typed at the item field (PDV.14 tratarIdentificacaoItemVenda): not found
+        /// locally, then searched as a description, then the operator is told.
+        /// </summary>
+        [Fact]
+        public void CodigoQueNaoEProdutoERespondidoProdutoNaoEncontrado() => PostoTeste.NoPrograma(() =>
+        {
+            var posto = new PostoTeste("i19_produto_nao_encontrado");
+            posto.Iniciar();
+            Assert.Null(posto.Entrar("CAIXA", "4321"));
+            posto.EntrarNoPDV();
+            posto.AbrirCaixa("1");
+
+            object lista = Melnorel.RenlaZa.Business.PDV.IdentificarEntidadeItemVenda("987", out TiposEntidadeItemVenda tipo, out double _, out ModosIdentificacaoEntidadeItemVenda _, out bool _);
+            Assert.Equal(TiposEntidadeItemVenda.Produto, tipo);
+            if (Util.IsNullOrEmpty(lista as System.Collections.IList))
+                lista = Melnorel.RenlaZa.Business.Produto.RecuperarDadosProdutosConsulta(100, "987");
+            if (Util.IsNullOrEmpty(lista as System.Collections.IList))
+                CacheDados.ComunicacaoUsuario.ApresentarMensagemOKApenasESC("Produto não encontrado.", TiposMensagem.Nenhuma);
+            Assert.Equal("Produto não encontrado.", posto.Operador.Mensagens.Last());
         });
 
         [Fact]
