@@ -57,6 +57,11 @@ CREATE TABLE EMPRESA (
     DAT_ALTERADO                   TIMESTAMP
 );
 
+/* Usuarios do PFWin; o teste de conexao do Replicador le o primeiro (SELECT FIRST 1 USUARIO_ID FROM USUARIO) */
+CREATE TABLE USUARIO (
+    USUARIO_ID                     INTEGER NOT NULL PRIMARY KEY
+);
+
 /* Cadastros que o Replicador le (RetaguardaCaixa.ObterInstrucao) e grava no caixa */
 CREATE TABLE BANCO (
     BANCO_ID  INTEGER NOT NULL PRIMARY KEY,

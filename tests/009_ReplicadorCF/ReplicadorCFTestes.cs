@@ -2,14 +2,16 @@
  * ReplicadorCF (part 009) runs as it runs here: under mono-service, started and stopped through the
  * service manager stand-in (stubs/ServiceController), in a temporary install tree raiz/bin,
  * raiz/Config/cfwin.ini, raiz/Logs, listed in raiz/servicos/servicos.cfg (RENLAZA_SERVICOS). The
- * till database is a fresh one; the back office it replicates with is named in cfwin.ini on a port
- * of this machine where nothing answers, so each cycle finds it away and the service keeps cycling.
+ * till database is a fresh one; the back office it replicates with is a fresh database of the
+ * back-office stand-in (stubs/RetaguardaPFWin/retaguarda.sql) holding the station's company, as the
+ * README's start makes it.
  */
 using System;
 using System.Globalization;
 using System.IO;
 using System.ServiceProcess;
 using System.Threading;
+using FirebirdSql.Data.FirebirdClient;
 using Melnorel.RenlaZa.Business;
 using Xunit;
 
@@ -34,10 +36,13 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorCF
     }
 
     [Fact]
-    public void ServicoMarcaAtividadeDaReplicacaoEParaPeloOnStop()
+    public void CicloExecutaOsScriptsNaRetaguardaEParaNoRegistro()
     {
-      var caixa = BancoTeste.CriarBanco("replicadorcf_caixa");
-      instalar(caixa);
+      var caixa = BancoTeste.CriarBanco("i21_replicadorcf_caixa");
+      string arquivoRetaguarda = "/var/lib/renlaza/i21_replicadorcf_retaguarda.fdb";
+      string retaguarda = BancoRetaguardaTeste.CriarBanco(arquivoRetaguarda);
+      Executar(retaguarda, "INSERT INTO EMPRESA (EMPRESA_ID, NOM_EMPRESA, UF) VALUES (1, 'POSTO', 'SP')");
+      instalar(caixa, arquivoRetaguarda);
       var servico = new ServiceController("ReplicadorCF");
       DateTime inicio = DateTime.Now.AddSeconds(-1);
 
@@ -49,20 +54,19 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorCF
       DateTime atividade;
       Assert.True(DateTime.TryParseExact(File.ReadAllText(arquivoAtividade), "dd/MM/yyyy HH:mm:ss", null, DateTimeStyles.None, out atividade));
       Assert.InRange(atividade, inicio, DateTime.Now);
-      // One cycle has run: the back office was tried and found away.
-      Esperar(() => Log("Replicador").Contains("Falha no teste de conexão com a Retaguarda"), 60);
-      Assert.Equal(ServiceControllerStatus.Running, servico.Status);
-
-      DateTime pedidoParada = DateTime.Now;
-      servico.Stop();
-
-      Assert.Equal(ServiceControllerStatus.Stopped, servico.Status);
-      Assert.InRange(DateTime.Now - pedidoParada, TimeSpan.Zero, TimeSpan.FromSeconds(10));
-      string logServico = Log("msgReplicador");
-      Assert.Contains("O serviço Replicador está sendo iniciado", logServico);
-      Assert.Contains("O serviço Replicador está sendo encerrado", logServico);
-      // OnStop's own stop request finds the service already stopping.
-      Assert.Contains("O serviço replicador já está parado", logServico);
+      // The cycle reaches the back office, runs the replicator's scripts there and stops at the
+      // till's registration check (no key is made): the service stops itself.
+      Esperar(() => { servico.Refresh(); return servico.Status == ServiceControllerStatus.Stopped; }, 120);
+      string log = Log("Replicador");
+      Assert.DoesNotContain("Falha no teste de conexão com a Retaguarda", log);
+      Assert.Contains("Situação do certificado", log);
+      Assert.Contains("Executando STOP no serviço", Log("msgReplicador"));
+      // Every script the replicator lists ran (STATUS 1), 030 and 031 among them.
+      Assert.Equal(23, Convert.ToInt32(Executar(retaguarda, "SELECT COUNT(*) FROM SCRIPT_CFWIN WHERE STATUS = 1")));
+      Assert.Equal(0, Convert.ToInt32(Executar(retaguarda, "SELECT COUNT(*) FROM SCRIPT_CFWIN WHERE STATUS <> 1")));
+      Assert.Equal(0, Convert.ToInt32(Executar(retaguarda, "SELECT COUNT(*) FROM REPLICACAO_CFWIN")));
+      Assert.Equal(1, Convert.ToInt32(Executar(retaguarda, "SELECT COUNT(*) FROM RDB$TRIGGERS WHERE RDB$TRIGGER_NAME = 'CFWIN_DELIVERY'")));
+      Assert.Equal(7, Convert.ToInt32(Executar(retaguarda, "SELECT TIPO_COMUNICACAO FROM GERENCIADOR_TEF WHERE GERENCIADOR_TEF_ID = 17")));
     }
 
     /// <summary>
@@ -70,7 +74,7 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorCF
     /// settings in ..\Config\cfwin.ini (the till database to replicate, the back office) and the
     /// application information file cfwin_paf.bin.
     /// </summary>
-    private void instalar(Melnorel.RenlaZa.DAO.ConexaoBancoDados caixa)
+    private void instalar(Melnorel.RenlaZa.DAO.ConexaoBancoDados caixa, string retaguarda)
     {
       foreach (string arquivo in Directory.GetFiles(pastaTestes))
         if (arquivo.EndsWith(".dll") || arquivo.EndsWith("ReplicadorCF.exe") || arquivo.EndsWith("ServiceController.exe"))
@@ -79,7 +83,11 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorCF
         "[BANCODADOS_REPLICADOR]", "CAIXA=" + caixa.DadosConexao,
         "[BD_REPLICADOR_SENHAS]", "CAIXA=" + Util.ASCIItoHEX(Util.Criptografar(Constantes.ChaveCriptografiaDados, caixa.Senha)),
         "[REPLICADOR]", "Intervalo=5",
-        "[POSTOFACIL]", "ModoComunicacao=0", "Servidor=localhost:3059", "Banco=/var/lib/renlaza/replicadorcf_retaguarda.fdb" });
+        "[POSTOFACIL]", "ModoComunicacao=0", "Servidor=localhost:3050", "Banco=" + retaguarda });
+      // The back-office login beside the binaries.
+      File.WriteAllLines(Path.Combine(bin, "cfwin.cfg"), new[] {
+        "NomeUsuarioAdmBD=" + Util.ASCIItoHEX(Util.Criptografar(Constantes.ChaveCriptografiaDados, "SYSDBA")),
+        "SenhaUsuarioAdmBD=" + Util.ASCIItoHEX(Util.Criptografar(Constantes.ChaveCriptografiaDados, "masterkey")) });
       // Made as the till makes it, in the folder of the running program beside the Business assembly
       // (whose version it records); both are removed again when they were not there.
       string[] arquivosPastaPrograma = { Path.Combine(Util.PastaExecutavel, "cfwin_paf.bin"), Path.Combine(Util.PastaExecutavel, "Melnorel.RenlaZa.Business.dll") };
@@ -98,6 +106,15 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorCF
       if (!File.Exists(arquivo)) return "";
       using (var leitor = new StreamReader(new FileStream(arquivo, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), System.Text.Encoding.Default))
         return leitor.ReadToEnd();
+    }
+
+    private static object Executar(string banco, string sql)
+    {
+      using (var conexao = new FbConnection(banco))
+      {
+        conexao.Open();
+        return new FbCommand(sql, conexao).ExecuteScalar();
+      }
     }
 
     private static void Esperar(Func<bool> condicao, int segundos)
