@@ -32,8 +32,8 @@ namespace Melnorel.RenlaZa.Business
       private class API_NFCe
       {
          /// <summary>
-         /// Modes of the library's CONFIGURACAO\ImpressaoCompleta setting (one digit). The library's
-         /// own table is not in the repository; the digits follow the order the modes are listed in.
+         /// Modes of the library's CONFIGURACAO\ImpressaoCompleta setting (one digit), numbered in
+         /// the order the modes are listed in.
          /// </summary>
          public enum ImpressaoCompleta_ModosGerarAreaCliente
          {

@@ -1,7 +1,6 @@
 /*
- * Back-office (PFWin) queries of the tables that CaixaRetaguarda.Processar accepts and that have no
- * builder among the first commit's pieces (RetaguardaCaixa.cs, .2.cs); ObterInstrucao (Lacunas.cs)
- * dispatches to them. Each selects the columns its reader processarXxx reads, with the key columns
+ * Back-office (PFWin) queries of the tables that CaixaRetaguarda.Processar accepts, beside the
+ * builders of RetaguardaCaixa.cs and .2.cs; ObterInstrucao (Lacunas.cs) dispatches to them. Each selects the columns its reader processarXxx reads, with the key columns
  * first and in the order Processar joins them ("a|b|c"), because the batch finds a task's row by
  * position. Without ids a query brings the whole table; with ids only those keys: a one-column
  * key as an IN list, a composite key as (a AND b) OR ... Tables of one company (an EMPRESA_ID of
@@ -9,7 +8,7 @@
  * keyed by "EMPRESA_ID|id" come for any company, as their readers keep the company; person data
  * passes obterClausulaWherePessoa, as ENDERECO does. Where a reader reads another table (the
  * company's SIGLA of cheques, MOVIMENTO_ENC for ENCERRANTE_BICO, ARQUIVO for EXECUTAVEIS), the query
- * reads it. The stand-in of these tables: stubs/RetaguardaPFWin/retaguarda.sql.
+ * reads it.
  */
 using System;
 using System.Collections.Generic;

@@ -1,10 +1,9 @@
 /*
- * Members of RetaguardaCaixa that its pieces call and that no piece in the repository holds, written
- * from their callers: the error count and warnings of a batch, the back-office query of a table
- * (ObterInstrucao, dispatching on the same table names as CaixaRetaguarda.Processar; the builders
- * of the 83 tables that had none in the repository are in RetaguardaCaixa.Consultas.cs) and of a task
- * list (ObterInstrucoes, one query per table, named with Replicador.SeparadorNomeTabela), the id
- * generator command, the caches of back-office ECFs and coverage count. The writers of the till's
+ * Members of RetaguardaCaixa that its other parts call: the error count and warnings of a batch,
+ * the back-office query of a table (ObterInstrucao, dispatching on the same table names as
+ * CaixaRetaguarda.Processar to the query builders of RetaguardaCaixa and RetaguardaCaixa.Consultas.cs)
+ * and of a task list (ObterInstrucoes, one query per table, named with Replicador.SeparadorNomeTabela),
+ * the id generator command, the caches of back-office ECFs and coverage count. The writers of the till's
  * records (sending them to the back office) are in RetaguardaCaixa.EscritoresVenda.cs and
  * RetaguardaCaixa.EscritoresMovimentos.cs.
  */

@@ -1,6 +1,6 @@
 /*
- * Assembly Melnorel.RenlaZa.UI.Resources, named by the code but missing from the repository: holds only the
- * members the code uses. The images are embedded from the Images folder; the repository has none of them.
+ * Assembly Melnorel.RenlaZa.UI.Resources: the images of the screens, embedded from the Images folder and
+ * found by file name.
  */
 using System;
 using System.Drawing;

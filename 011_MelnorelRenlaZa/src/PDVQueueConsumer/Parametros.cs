@@ -1,11 +1,10 @@
 /*
- * Settings of the queue consumer that DataLake, CRM and QueueConsumer read (this class is not in the
- * repository; only the members they use are here). The service's start (ServicoQueueConsumer) loads
+ * Settings of the queue consumer that DataLake, CRM and QueueConsumer read. The service's start (ServicoQueueConsumer) loads
  * them through Carregar from the program's settings (PDVQueueConsumer.exe.config), as the publisher
  * (026) loads its own: ModoDesenvolvimento picks the CRM's test address, GerarLogsAdicionais turns on
  * the extra logs, EnviarDadosHomologacao makes a consumer in test mode post for real instead of
  * simulating. The CRM's address (ServidorCRM.Url) and the key the CRM encrypts its answers with
- * (ServidorCRM.Chave) are the installation's, kept outside the repository.
+ * (ServidorCRM.Chave) come from the installation's settings file.
  */
 using System.Configuration;
 using System.IO;

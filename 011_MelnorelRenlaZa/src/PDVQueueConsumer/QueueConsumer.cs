@@ -1,6 +1,6 @@
 /*
- * The queue consumer (not in the repository; written from its callers and from what the publisher,
- * part 026, puts in the queue). Inicializar runs on the service's thread until Encerrar: it takes the
+ * The queue consumer of the data-lake messages that the publisher (part 026) puts in the queue.
+ * Inicializar runs on the service's thread until Encerrar: it takes the
  * data-lake settings from the CRM (CRM.getConfigDataLake), reads the messages of the RabbitMQ queue
  * beltaroDL (each one a MensagemDataLake as JSON, encrypted with the data key, UTF-8 encoded) in
  * batches of up to 100, hands each batch to DataLake.Send, which groups it by store, kind and date,

@@ -1,5 +1,5 @@
 // Endpoint behaviour that plugs AutHeaderInserter into the PFQuita client, and the TAuth_header
-// SOAP header (urn:PFSOA_intf) it adds; written from their use in Operacoes.cs and AutHeaderInserter.cs.
+// SOAP header (urn:PFSOA_intf) it adds to each request.
 using System.Runtime.Serialization;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;

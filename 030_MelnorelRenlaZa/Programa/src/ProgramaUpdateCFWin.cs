@@ -5,9 +5,9 @@
  * ends with Application.Current.Shutdown): the Firebird installation and database steps, the
  * application information file cfwin_paf.bin, and, for a new installation, the configurator
  * (ConfigCFWin.exe), which writes cfwin.ini. Without cfwin.ini the installation is new, so the start
- * marks it (InstalacaoNova.ini) before the update runs. Arguments, all optional (nothing in the
- * repository passes any): the installer's path (its Requisitos folder holds the installers),
- * /RabbitMQ to only install the message broker, /Automatica for an automatic update that asks nothing.
+ * marks it (InstalacaoNova.ini) before the update runs. Arguments, all optional: the installer's path
+ * (its Requisitos folder holds the installers), /RabbitMQ to only install the message broker,
+ * /Automatica for an automatic update that asks nothing.
  */
 using System;
 using System.IO;

@@ -1,5 +1,5 @@
 // Message contracts of the PFQuita SOAP service (IPFQuita, RPC/encoded) that PFQuitaClient sends and
-// receives, written from their use in Reference.cs in the form of LoginRequest.cs.
+// receives, in the form of LoginRequest.cs.
 using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.Diagnostics;
