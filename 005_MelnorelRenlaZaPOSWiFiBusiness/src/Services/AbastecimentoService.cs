@@ -170,7 +170,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
 
                         itemPreContacombustivel.Situacao = Data.Enum.SituacoesItemVenda.Cancelado;
                         itemPreContacombustivel.PreConta = null;
-                        comandos.Add(new ComandoBD(itemPreContacombustivel, TipoComandoBD.Salvar));
+                        comandos.Add(new ComandoBD(itemPreContacombustivel, TipoComandoBD.Atualizar));
                     }
 
                     liberarReservaAbastecimento(itemPreContacombustivel.AbastecimentoPendente.Id, terminal, ref comandos);
@@ -185,12 +185,12 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
                 if (verificarTodosItensCancelados(preConta.Itens.Where(x => (x.Id != itemPreContacombustivel.Id) && (x.Combustivel != null)).ToList()))
                 {
                     preConta.Situacao = Data.Enum.SituacoesVenda.CarrinhoCancelado;
-                    comandos.Add(new ComandoBD(preConta, TipoComandoBD.Salvar));
+                    comandos.Add(new ComandoBD(preConta, TipoComandoBD.Atualizar));
                 }
                 else
                 {
                     preConta.ValorTotalLiquido = valorTotalItensValidos(preConta);
-                    comandos.Add(new ComandoBD(preConta, TipoComandoBD.Salvar));
+                    comandos.Add(new ComandoBD(preConta, TipoComandoBD.Atualizar));
                 }
 
 
@@ -252,7 +252,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
             abastecimento.NumeroPDV = 0;
             abastecimento.IdVenda = 0;
 
-            comandos.Add(new ComandoBD(abastecimento, TipoComandoBD.Salvar));
+            comandos.Add(new ComandoBD(abastecimento, TipoComandoBD.Atualizar));
         }
 
         /// <summary>

@@ -126,7 +126,8 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
                     }
 
                     List<Fj.ComandoBD> comandosTransacionados = new List<Fj.ComandoBD>();
-                    comandosTransacionados.Add(new Fj.ComandoBD(preConta, Fj.TipoComandoBD.Salvar));
+                    // The batch clears the session first: a pre-account already saved is updated, a new one saved.
+                    comandosTransacionados.Add(new Fj.ComandoBD(preConta, preConta.Id > 0 ? Fj.TipoComandoBD.Atualizar : Fj.TipoComandoBD.Salvar));
                     comandosTransacionados.Add(new Fj.ComandoBD(itemPreConta, Fj.TipoComandoBD.Salvar));
 
                     Melnorel.RenlaZa.Business.DAO.ExecutarComandosTransacionados(comandosTransacionados);
