@@ -1,6 +1,6 @@
 /*
  * Queries a company registration number on a public service that needs no authentication.
- * ConsultaCNPJ builds the URL from the fixed address, the office action and the number as given.
+ * ConsultaCNPJ builds the URL from the service's address (cfwin.ini [APICNPJ] Url), the office action and the number as given.
  * It sends a GET through requestApi and deserializes the JSON into ApiCNPJResponse. requestApi
  * follows the same rules as its twin in ApiCep: the HTTP status is added to the body as
  * StatusCode, and error statuses give a body with only StatusCode. Unreachable servers give 500,
@@ -17,7 +17,10 @@ namespace Melnorel.RenlaZa.Business
 {
     public class ApiCNPJ  
     {
-        private const string API_URL = "https://open.cnpja.com/";
+        /// <summary>
+        /// cfwin.ini [APICNPJ] Url, by default the public service's address.
+        /// </summary>
+        private static string API_URL => Configuracao.IniProfile.GetValue("APICNPJ", "Url", "https://open.cnpja.com/");
         private const string ACTION_GET_CNPJ = "office";
 
         /// <summary>

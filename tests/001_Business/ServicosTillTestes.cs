@@ -64,5 +64,44 @@ namespace Melnorel.RenlaZa.Tests.Business
                 administracao.Parar();
             }
         });
+
+        /// <summary>
+        /// The walk-in customer's screen (014 IdentificacaoClienteAvulso.ConsultarCNPJ): the company of the CNPJ typed,
+        /// looked up at the service [APICNPJ] Url names, fills name, address, city, e-mail and phone.
+        /// </summary>
+        [Fact]
+        public void CnpjConsultadoPreencheOsDadosDaEmpresa() => PostoTeste.NoPrograma(() =>
+        {
+            var servidor = new ServicoApiCnpj.ServidorApiCnpj("http://localhost:8213/", PastaDados("apicnpj", ("empresas.cfg",
+                "11444777000161=AUTO POSTO ESTRELA LTDA;POSTO ESTRELA;Avenida Paulista;1000;Loja 1;Bela Vista;3550308;São Paulo;SP;01310-100;(11) 3333-4444;contato@estrela.com.br\n")));
+            servidor.Iniciar();
+            try
+            {
+                var posto = new PostoTeste("t26_apicnpj");
+                posto.Iniciar();
+                Assert.Null(posto.Entrar("CAIXA", "4321"));
+                Configuracao.IniProfile.SetValue("APICNPJ", "Url", "http://localhost:8213/");
+                var pais = new Pais { Id = 1058, Nome = "BRASIL" };
+                Melnorel.RenlaZa.Business.DAO.Salvar(pais);
+                Melnorel.RenlaZa.Business.DAO.Salvar(new Cidade { Id = 3550308, Codigo = 50308, Nome = "SAO PAULO", UF = "SP", Pais = pais });
+
+                Data.ApiCNPJ_Json_Classes.ApiCNPJResponse resposta = ApiCNPJ.ConsultaCNPJ("11444777000161");
+
+                Assert.Equal(System.Net.HttpStatusCode.OK, resposta?.StatusRetCode);
+                Assert.Equal("AUTO POSTO ESTRELA LTDA", resposta.Company.Name);
+                Assert.Equal(("Avenida Paulista", "1000", "Bela Vista", "01310-100"), (resposta.Address.Street, resposta.Address.Number, resposta.Address.District, resposta.Address.Zip));
+                Assert.Equal("SAO PAULO", CidadePais.RecuperarCidadePorCodigoIBGE(Util.ToInt32(resposta.Address.Municipality.Substring(2)), resposta.Address.State)?.Nome);
+                Assert.Equal("contato@estrela.com.br", resposta.Emails[0].Address);
+                Assert.Equal("LANDLINE", resposta.Phones[0].Type);
+                Assert.Equal("1133334444", resposta.Phones[0].Area + resposta.Phones[0].Number);
+                // A CNPJ it does not hold.
+                Assert.Equal(System.Net.HttpStatusCode.NotFound, ApiCNPJ.ConsultaCNPJ("11222333000181").StatusRetCode);
+            }
+            finally
+            {
+                Configuracao.IniProfile.RemoveEntry("APICNPJ", "Url");
+                servidor.Parar();
+            }
+        });
     }
 }
