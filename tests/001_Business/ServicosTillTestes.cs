@@ -103,5 +103,57 @@ namespace Melnorel.RenlaZa.Tests.Business
                 servidor.Parar();
             }
         });
+
+        /// <summary>
+        /// The till window's start with the pump automation on (014 PDV.2.xaml.cs): behind the automation's licence
+        /// check, the link test with the PFCBI at profile 724 passes; then the online tank reading
+        /// (GraficosMedicaoTanque, Medição online) brings the gauge's volumes to the tanks and is saved.
+        /// </summary>
+        [Fact]
+        public void AutomacaoBombasComunicaComOPFCBIEMedeOsTanques() => PostoTeste.NoPrograma(() =>
+        {
+            string agora = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
+            var servidor = new ServicoPFCBI.ServidorPFCBI("http://localhost:8214/", PastaDados("pfcbi",
+                ("estados_bicos.xml", "<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?>\n<estados><bicos><bico numero=\"1\" estado=\"1\"/></bicos></estados>\n"),
+                ("medicoes_tanques.xml", "<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?>\n<!-- PFCBI -->\n<medicoes date_finished=\"" + agora + "\" erro_leitura_online=\"0\">" +
+                    "<medicao tanque_id=\"01\" volume=\"12345,6\" volume_complementar=\"150,2\" data_hora=\"" + agora + "\"/>" +
+                    "<medicao tanque_id=\"09\" volume=\"1\" volume_complementar=\"0\" data_hora=\"" + agora + "\"/></medicoes>\n")));
+            servidor.Iniciar();
+            try
+            {
+                var posto = new PostoTeste("t26_pfcbi", (PerfisLogicos.TIPO_PONTO_VENDA, "s"), (PerfisLogicos.PFCBI_EnderecoServidor, "localhost:8214"));
+                using (var transacao = Sistema.Sessao.BeginTransaction())
+                {
+                    var tipo = new TipoTanque { Id = 1, Descricao = "15000 L", Capacidade = 15000 };
+                    Sistema.Sessao.Save(tipo);
+                    Sistema.Sessao.Save(new Tanque { Id = 1, CodigoAutomacao = "1", Tipo = tipo, Cobertura = Sistema.Sessao.Get<Cobertura>(1), Combustivel = Sistema.Sessao.Get<Data.Combustivel>(1), DataInstalacao = DateTime.Today.AddYears(-1), TurnoInstalacao = 1 });
+                    transacao.Commit();
+                }
+                Sistema.Sessao.Clear();
+                posto.Iniciar();
+                Assert.Null(posto.Entrar("CAIXA", "4321"));
+                posto.EntrarNoPDV();
+                posto.AbrirCaixa("1");
+                // The window's check: the certificate holds no pump-automation licence.
+                Assert.True(Sistema.UtilizaAutomacaoBombas);
+                Assert.False(Sistema.ValidarLicencaUsoServico(ServicosLicencaUso.AutomacaoBombas));
+
+                // Behind it: the link test.
+                Assert.True(Abastecimento.TestarConexaoHTTP_PFCBI());
+
+                ConsultaMedicaoFisica medicao = Melnorel.RenlaZa.Business.Combustivel.ObterMedicaoTanquesPFCBI(Melnorel.RenlaZa.Business.Combustivel.RecuperarTodosTanques(true, true, true));
+                Assert.NotNull(medicao);
+                medicao.TipoMedicao = TiposMedicaoTanque.MedicaoOnline;
+                Melnorel.RenlaZa.Business.Combustivel.SalvarConsultaMedicao(medicao);
+
+                Sistema.Sessao.Clear();
+                ItemConsultaMedicaoFisica item = Assert.Single(Sistema.Sessao.QueryOver<ItemConsultaMedicaoFisica>().List());
+                Assert.Equal((1, 12345.6, 150.2), (item.Tanque.Id, item.Volume, item.VolumeComplementar));
+            }
+            finally
+            {
+                servidor.Parar();
+            }
+        });
     }
 }
