@@ -155,5 +155,47 @@ namespace Melnorel.RenlaZa.Tests.Business
                 servidor.Parar();
             }
         });
+
+        /// <summary>
+        /// E-mail from the till (profiles 669/666: the SMTP server .ci/run starts): entering the till checks the
+        /// e-mail settings, the receipt of a sale to a customer with an e-mail address is queued and the till's
+        /// queue (EnviarProximosEmailsFila) sends it; the mail arrives in the customer's mailbox.
+        /// </summary>
+        [Fact]
+        public void ComprovanteDaVendaChegaPorEmailAoCliente() => PostoTeste.NoPrograma(() =>
+        {
+            const string caixaPostal = "/var/mail/posto";
+            long tamanhoAntes = File.Exists(caixaPostal) ? new FileInfo(caixaPostal).Length : 0;
+            var posto = new PostoTeste("t26_email", (PerfisLogicos.PerfilHabilitarEnvioEmail, "s"), (PerfisLogicos.PerfilServidorSMTP, "localhost"),
+                (PerfisLogicos.PerfilPortaSMTP, "25"), (PerfisLogicos.PerfilServidorSMTPHabilitarTLS, "n"), (PerfisLogicos.PerfilContaEnviarEmails, "posto@renlaza.local"),
+                (PerfisLogicos.PerfilSenhaEnviarEmails, Sistema.CriptografarSenha("senha-smtp")), (PerfisLogicos.PerfilEmailRemetente, "posto@renlaza.local"));
+            posto.Iniciar();
+            Assert.Null(posto.Entrar("CAIXA", "4321"));
+            posto.EntrarNoPDV();
+            Assert.True(Sistema.EnvioEmailConfigurado, string.Join("|", posto.Operador.Mensagens));
+            posto.AbrirCaixa("1");
+
+            var cliente = new Data.Cliente();
+            cliente.Emails.Add(new Email { EnderecoEmail = "posto@renlaza.local", EmailUsadoParaEnvioCupomFiscal = true });
+            var venda = new Data.Venda { TipoVenda = TiposVenda.Venda, Cliente = cliente, DocumentoFiscal = new Data.CFeSAT { NumeroIdentificacaoDocumento = 4567 }, DataHoraInicioOperacaoCPU = DateTime.Now };
+            Data.EnvioEmail tarefa = Melnorel.RenlaZa.Business.Venda.EnviarEmailComprovanteVenda(venda, "EXTRATO DO CUPOM", true, false, null);
+            Assert.NotNull(tarefa);
+
+            Melnorel.RenlaZa.Business.EnvioEmail.EnviarProximosEmailsFila();
+
+            Sistema.Sessao.Clear();
+            Data.EnvioEmail enviado = Sistema.Sessao.Get<Data.EnvioEmail>(tarefa.Id);
+            Assert.True(enviado.Situacao == SituacoesEnvioEmail.Processado, enviado.DescricaoErro);
+            string recebido = string.Empty;
+            for (int i = 0; i < 50 && recebido.Length == 0; i++, System.Threading.Thread.Sleep(200))
+                if (File.Exists(caixaPostal) && new FileInfo(caixaPostal).Length > tamanhoAntes)
+                    using (var leitor = new FileStream(caixaPostal, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    {
+                        leitor.Position = tamanhoAntes;
+                        recebido = new StreamReader(leitor).ReadToEnd();
+                    }
+            Assert.Contains("To: posto@renlaza.local", recebido);
+            Assert.Contains("Segue o comprovante da compra efetuada em POSTO TESTE", recebido);
+        });
     }
 }
