@@ -248,8 +248,9 @@ namespace Melnorel.RenlaZa.Business
                         else if (tipoPagamentoCheque.HasValue && tipoPagamentoCheque.Value == TiposPagamentoCheque.ChequeBoaVista) isValida = formasPgtoPermitidas.HasFlag(FormasPagamentoPermitidasPorClientePFWin.ChequeBoaVista);
                         else isValida = formasPgtoPermitidas.HasFlag(FormasPagamentoPermitidasPorClientePFWin.Cheque) || formasPgtoPermitidas.HasFlag(FormasPagamentoPermitidasPorClientePFWin.ChequeBoaVista);
                         break;
+                    case ClassesFormaPagamento.CartaoDebito:
                     case ClassesFormaPagamento.CartaoCredito:
-                        // For the card class (CartaoDebito is the same value) the card type picks the flag, not the
+                        // For both card classes the card type argument picks the flag, not the
                         // payment class, so CartaoDebito with TiposCartao.CartaoCredito is checked
                         // against the credit flag; with no card type either card flag is enough.
                         if (tipoPagamentoCartao.HasValue && tipoPagamentoCartao.Value == TiposCartao.CartaoCredito) isValida = formasPgtoPermitidas.HasFlag(FormasPagamentoPermitidasPorClientePFWin.CartaoCredito);
