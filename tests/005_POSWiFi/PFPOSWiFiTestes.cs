@@ -13,7 +13,11 @@ using System.ServiceProcess;
 using System.Text;
 using System.Threading;
 using Melnorel.RenlaZa.Business;
+using Iesi.Collections.Generic;
 using Melnorel.RenlaZa.Data.Enum;
+using Melnorel.RenlaZa.POSWiFi.Business.Security;
+using Melnorel.RenlaZa.POSWiFi.Business.Services;
+using Melnorel.RenlaZa.POSWiFi.Business.SmartPOS;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -56,6 +60,20 @@ namespace Melnorel.RenlaZa.Tests.POSWiFi
         var token = JObject.Parse(resposta.Content.ReadAsStringAsync().Result);
         Assert.Equal(3, ((string)token["token"]).Split('.').Length);
         Assert.Equal(7 * 86400, (int)token["expiresIn"]);
+
+        // A cashier signs in on the terminal (AutenticacaoService.LoginUsuario, the login route's work behind
+        // its store-CNPJ check, which reads the company of the licence certificate) and calls a route with
+        // its token: the token is accepted and the request goes on to that store check.
+        string mensagem;
+        var login = (LoginUserResponse)new AutenticacaoService(new POSWiFiTokenProvider()).LoginUsuario(new LoginUserRequest { Username = "CAIXA", Password = "4321" }, out mensagem);
+        Assert.NotNull(login);
+        var pedido = new HttpRequestMessage(HttpMethod.Get, $"http://localhost:{PortaSmartPOS}/api/smartpos/fuelpump");
+        pedido.Headers.Add("device-number", "1");
+        pedido.Headers.Add("store-cnpj", "11222333000181");
+        pedido.Headers.Add("pos-token", login.Token);
+        var rota = cliente.SendAsync(pedido).Result;
+        Assert.DoesNotContain("POS-Token", rota.Content.ReadAsStringAsync().Result);
+        Assert.Equal("Store-CNPJ difere do CNPJ da empresa.", rota.ReasonPhrase);
       }
 
       new ServiceController("PFPOSWiFi").Stop();
@@ -76,6 +94,7 @@ namespace Melnorel.RenlaZa.Tests.POSWiFi
       var pdv = new Data.PDV { Id = 1, Descricao = "PDV 1", Ativo = true };
       Melnorel.RenlaZa.Business.DAO.Salvar(pdv);
       Melnorel.RenlaZa.Business.DAO.Salvar(new Data.Caixa { PDV = pdv, DataMovimento = DateTime.Today, Turno = 1, Status = TiposStatusCaixa.Aberto });
+      Melnorel.RenlaZa.Business.DAO.Salvar(new Data.Usuario { Login = "CAIXA", Senha = Sistema.CriptografarSenha("4321"), Papel = "O", DataInclusao = DateTime.Today, Permissoes = new HashedSet<Data.PermissaoAcesso>(), Grupos = new HashedSet<Data.Grupo>(), Restricoes = new HashedSet<Data.PermissaoAcesso>() });
       Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.ParametrosIntegracaoSmartPOS, "{\"Parceiros\":[{\"Usuario\":\"parceiro\",\"Senha\":\"segredo\"}]}");
 
       foreach (string arquivo in Directory.GetFiles(pastaTestes))
