@@ -131,7 +131,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         Cliente = InformarCliente,
         ClienteAvulso = IdentificacaoClienteAvulso,
         ComboMix = 84,
-        ConfigurarContasAbertas = 85,
+        ConfigurarContasAbertas = ImprimirConferenciaConta,
         Confirmar = 86,
         ConfirmarConsumoAtendente = FinalizarAfericao,
         ConsumoProprio = 88,
@@ -166,14 +166,14 @@ namespace Melnorel.RenlaZa.Data.Enum
         Voltar = VoltarPasso,
         // opções tratadas pela tela do PDV (014)
         DefinirClienteVenda = 118,
-        AdiantamentoCredito = 119,
-        AdiantamentoDebito = 120,
-        FinalizarAfericao = 121,
-        ConsultarEncerrantesIpiranga = 122,
+        AdiantamentoCredito = AdiantamentoVale,
+        AdiantamentoDebito = Haver,
+        FinalizarAfericao = PerdaOuConsumoProprio,
+        ConsultarEncerrantesIpiranga = ImprimirCupomRemanescente,
         TransferenciaLocalEstoqueTecnicaComCTe = 123,
         ConsultaRapidaProduto = 124,
-        verPedidosDeliveryPendentes = 125,
+        verPedidosDeliveryPendentes = DeliveryFormasPagamento,
         FormasPagamentosQrBeltaro = 126,
-        RegistrarVenda = 127
+        RegistrarVenda = FormasPagamento
     }
 }
