@@ -87,9 +87,9 @@ namespace Melnorel.RenlaZa.Tests.Business
 
         /// <summary>
         /// A SAT till (profiles TipoDocumentoFiscal CF-e-SAT, FabricanteSAT Tanca, the till's device as the
-        /// replication writes it) after the login, in the till window with its shift open.
+        /// replication writes it) and the profiles given after the login, in the till window with its shift open.
         /// </summary>
-        internal static PostoTeste AbrirPostoSAT(string nome)
+        internal static PostoTeste AbrirPostoSAT(string nome, params (PerfisLogicos Perfil, string Valor)[] perfis)
         {
             // The maker's library as the installation leaves it beside the program (SAT.DefinirFabricanteSAT checks it).
             string arquivoFabricante = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SAT_Tanca.dll");
@@ -98,8 +98,8 @@ namespace Melnorel.RenlaZa.Tests.Business
             return AbrirPosto(nome, () =>
                 // The till's SAT device as the replication writes it (activation code of the stand-in device).
                 Melnorel.RenlaZa.Business.DAO.Salvar(new Data.SAT { NumeroSerie = "900000001", PDV = 1, CodigoAtivacaoCriptografado = Sistema.Criptografia.Criptografar(Constantes.ChaveCriptografiaDados, "12345678") }),
-                (PerfisLogicos.TipoDocumentoFiscal, Util.GetId(TiposDocumentoFiscalParametro.CF_eSAT).ToString()),
-                (PerfisLogicos.FabricanteSAT, ((int)FabricanteSAT.Tanca).ToString()));
+                perfis.Concat(new[] { (PerfisLogicos.TipoDocumentoFiscal, Util.GetId(TiposDocumentoFiscalParametro.CF_eSAT).ToString()),
+                (PerfisLogicos.FabricanteSAT, ((int)FabricanteSAT.Tanca).ToString()) }).ToArray());
         }
 
         /// <summary>
