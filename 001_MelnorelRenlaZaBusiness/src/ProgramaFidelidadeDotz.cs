@@ -212,8 +212,8 @@ namespace Melnorel.RenlaZa.Business
         private void recuperarParametrosPontuacaoItemDotz(ItemVenda item, out int codigoPromocaoDotz, out double fatorConversaoPontosDotz)
         {
             NHibernate.ICriteria consultaParams = Sistema.Sessao.CreateCriteria<Data.ValorParametroIntegracaoSistema>()
-                .Add(Restrictions.Or(Restrictions.Eq("Parametro.Id", ParametrosIntegracaoSistema.Dotz_FatorConversaoPontuacao),
-                                     Restrictions.Eq("Parametro.Id", ParametrosIntegracaoSistema.Dotz_IdentificadorCampanha)));
+                .Add(Restrictions.Or(Restrictions.Eq("Parametro.Id", (int)ParametrosIntegracaoSistema.Dotz_FatorConversaoPontuacao),
+                                     Restrictions.Eq("Parametro.Id", (int)ParametrosIntegracaoSistema.Dotz_IdentificadorCampanha)));
 
             Disjunction dctCriterios = new Disjunction();
             //Valores específicos a produtos sempre têm prioridade, enquanto os gerais são usados apenas como summand 

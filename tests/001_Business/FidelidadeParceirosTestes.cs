@@ -95,6 +95,69 @@ namespace Melnorel.RenlaZa.Tests.Business
             }
         });
 
+        /// <summary>
+        /// Dotz: a sale scored with the customer's CPF (the campaign and the points factor the back office gives the
+        /// company, the attendant's CPF), then the menu's send of the period's points (MenuPrincipal, Dotz) logs the
+        /// partner in and credits the points in the Dotz stand-in; the scoring is marked sent.
+        /// </summary>
+        [Fact]
+        public void DotzCreditaOsPontosDaVendaAoCliente() => PostoTeste.NoPrograma(() =>
+        {
+            string pasta = Path.Combine(Path.GetTempPath(), "t25b_dotz");
+            if (Directory.Exists(pasta))
+                Directory.Delete(pasta, true);
+            Directory.CreateDirectory(pasta);
+            File.WriteAllText(Path.Combine(pasta, "parceiros.cfg"), "posto-dotz=senha-dotz;77\n");
+            var servidor = new Dotz.ServidorDotz("http://localhost:8206/dotz/", pasta);
+            servidor.Iniciar();
+            string cfg = Path.Combine(Util.PastaExecutavel, "cfwin.cfg");
+            string cfgOriginal = File.Exists(cfg) ? File.ReadAllText(cfg) : string.Empty;
+            try
+            {
+                // The services' addresses on this machine, in the till's external settings.
+                File.WriteAllText(cfg, cfgOriginal + "\r\nURL WS Dotz SessionManager=http://localhost:8206/dotz/SessionManager.asmx\r\nURL WS Dotz EarnManager=http://localhost:8206/dotz/EarnManager.asmx\r\n");
+                PostoTeste posto = VendaTestes.AbrirPostoSAT("t25b_dotz", (PerfisLogicos.FidelidadeDotz, "s"), (PerfisLogicos.Dotz_LoginName, "posto-dotz"),
+                    (PerfisLogicos.Dotz_EncryptedPassword, Sistema.CriptografarSenha("senha-dotz")), (PerfisLogicos.Dotz_PartnerId, "77"), (PerfisLogicos.Dotz_LocationId, "5"));
+                Assert.True(GerenciadorProgramasFidelidade.VerificarInicializacaoPrograma(ProgramasFidelidade.Dotz));
+                // The back office's Dotz parameters for the company (campaign 123, one point a real) and the attendant's CPF.
+                using (var transacao = Sistema.Sessao.BeginTransaction())
+                {
+                    var fator = new ParametroIntegracaoSistema { Id = (int)ParametrosIntegracaoSistema.Dotz_FatorConversaoPontuacao, Descricao = "Fator" };
+                    var campanha = new ParametroIntegracaoSistema { Id = (int)ParametrosIntegracaoSistema.Dotz_IdentificadorCampanha, Descricao = "Campanha" };
+                    Sistema.Sessao.Save(fator);
+                    Sistema.Sessao.Save(campanha);
+                    Sistema.Sessao.Save(new Data.ValorParametroIntegracaoSistema { Id = 1, Parametro = fator, EmpresaId = Sistema.IdEmpresa, Valor = "1" });
+                    Sistema.Sessao.Save(new Data.ValorParametroIntegracaoSistema { Id = 2, Parametro = campanha, EmpresaId = Sistema.IdEmpresa, Valor = "123" });
+                    Sistema.Sessao.Get<Data.Funcionario>(1).NumeroCPFCNPJ = "52998224725";
+                    transacao.Commit();
+                }
+                Sistema.UltimoCaixa.ResponsavelAtual.NumeroCPFCNPJ = "52998224725";
+
+                VenderAguaComCartao(posto, "11144477735");
+
+                // The menu: the shift's period, the programmes started again, the period's points sent.
+                Data.Caixa caixa = Sistema.UltimoCaixa;
+                var periodo = new RetornoSelecaoPeriodo { DataInicial = caixa.DataMovimento, DataFinal = caixa.DataMovimento, TurnoInicial = caixa.Turno, TurnoFinal = caixa.Turno };
+                GerenciadorProgramasFidelidade.IniciarProgramasFidelidade();
+                Assert.True(GerenciadorProgramasFidelidade.VerificarInicializacaoPrograma(ProgramasFidelidade.Dotz));
+                ResultadoMetodo envio = GerenciadorProgramasFidelidade.EnviarPontuacaoPeriodo(periodo, 0, ProgramasFidelidade.Dotz);
+                Assert.True(envio.Sucesso, envio.Mensagem);
+                Assert.Equal(1, envio.Resultado);
+
+                // 7.00 of water in campaign 123: 7 points to the customer, from partner 77 at location 5.
+                string[] credito = Assert.Single(File.ReadAllLines(Path.Combine(pasta, "creditos.txt"))).Split(';');
+                Assert.Equal(new[] { "11144477735", "77", "5" }, credito.Take(3));
+                Assert.Equal(new[] { "123", "7.00", "7", "7" }, credito.Skip(4));
+                Sistema.Sessao.Clear();
+                Assert.Equal(SituacoesEnvioPontuacaoProgramaFidelidade.Enviada, Sistema.Sessao.QueryOver<PontuacaoProgramaFidelidade>().SingleOrDefault().SituacaoEnvio);
+            }
+            finally
+            {
+                File.WriteAllText(cfg, cfgOriginal);
+                servidor.Parar();
+            }
+        });
+
         static bool aceitaConexao(int porta)
         {
             try { using (new TcpClient("127.0.0.1", porta)) return true; }
