@@ -158,6 +158,23 @@ namespace Melnorel.RenlaZa.Tests.Business
             }
         });
 
+        /// <summary>
+        /// "Único" loyalty: the till window's start (PDV.Inicializar, GerenciadorProgramasFidelidade.IniciarProgramasFidelidade)
+        /// with the programme switched on. Its Iniciar refuses, so it never becomes active; no screen or sale step calls
+        /// its service operations (ConsultarCliente, ConsultarCampanha, ProcessarOperacao, ConfirmarOperacao) either.
+        /// </summary>
+        [Fact]
+        public void UnicoNaoIniciaNoCaixa() => PostoTeste.NoPrograma(() =>
+        {
+            var posto = new PostoTeste("t25b_unico", (PerfisLogicos.FidelidadeUnico, "s"));
+            posto.Iniciar();
+            Assert.Null(posto.Entrar("CAIXA", "4321"));
+            posto.EntrarNoPDV();
+
+            Assert.True(GerenciadorProgramasFidelidade.ProgramasInicializados);
+            Assert.False(GerenciadorProgramasFidelidade.VerificarInicializacaoPrograma(ProgramasFidelidade.Unico));
+        });
+
         static bool aceitaConexao(int porta)
         {
             try { using (new TcpClient("127.0.0.1", porta)) return true; }
