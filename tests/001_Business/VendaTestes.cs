@@ -86,11 +86,11 @@ namespace Melnorel.RenlaZa.Tests.Business
 
         /// <summary>
         /// A SAT till (profiles TipoDocumentoFiscal CF-e-SAT, FabricanteSAT Tanca, the till's device as the
-        /// replication writes it) after the login, in the till window with its shift open.
+        /// replication writes it) and the profiles given after the login, in the till window with its shift open.
         /// </summary>
-        internal static PostoTeste AbrirPostoSAT(string nome)
+        internal static PostoTeste AbrirPostoSAT(string nome, params (PerfisLogicos Perfil, string Valor)[] perfis)
         {
-            return AbrirPosto(nome, CadastrarSAT, PerfisSAT);
+            return AbrirPosto(nome, CadastrarSAT, perfis.Concat(PerfisSAT).ToArray());
         }
 
         static readonly (PerfisLogicos Perfil, string Valor)[] PerfisSAT =
