@@ -166,8 +166,8 @@ namespace Melnorel.RenlaZa.Business
             else
                 throw new Exception("Tentativa de finalizar operação desconhecida");
 
-            // houvePagamentoTEF marks typed card payments or third-party cheques checked through
-            // TEF. The two totals and houvePagamentoCartaoFrete decide whether change must be
+            // houvePagamentoTEF marks dial-up TEF card payments or third-party cheques checked
+            // through TEF. The two totals and houvePagamentoCartaoFrete decide whether change must be
             // split into forms instead of just confirmed.
             bool houvePagamentoTEF = false;
             bool houvePagamentoCartaoFrete = false;
@@ -189,8 +189,9 @@ namespace Melnorel.RenlaZa.Business
                 classeFormaPagto = pagamento.FormaPagamento.Classe;
                 ultimoPagamento = pagamento;
 
-                // A card payment counts as TEF only when typed in (TipoTEF.Digitado); a
-                // third-party cheque counts when its first cheque was checked through TEF. Because
+                // A card payment counts as TEF when stored with the dial-up kind (TipoTEF.Digitado,
+                // the number of the Point the dial-up branch stores); a third-party cheque counts
+                // when its first cheque was checked through TEF. Because
                 // of the else-if chain, a TEF-checked cheque is not added to
                 // valorTotalRecebidoChequesTerceiros.
                 if ((pagamento.FormaPagamento.Classe == ClassesFormaPagamento.CartaoCreditoDebito && pagamento.DetalhePgtoCartao != null && pagamento.DetalhePgtoCartao.TipoTEF == TiposTEF.Digitado) ||

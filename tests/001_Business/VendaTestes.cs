@@ -89,17 +89,20 @@ namespace Melnorel.RenlaZa.Tests.Business
         /// A SAT till (profiles TipoDocumentoFiscal CF-e-SAT, FabricanteSAT Tanca, the till's device as the
         /// replication writes it) after the login, in the till window with its shift open.
         /// </summary>
-        internal static PostoTeste AbrirPostoSAT(string nome)
+        internal static PostoTeste AbrirPostoSAT(string nome, Action cadastrar = null, params (PerfisLogicos Perfil, string Valor)[] perfis)
         {
             // The maker's library as the installation leaves it beside the program (SAT.DefinirFabricanteSAT checks it).
             string arquivoFabricante = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SAT_Tanca.dll");
             if (!File.Exists(arquivoFabricante))
                 File.WriteAllBytes(arquivoFabricante, new byte[0]);
             return AbrirPosto(nome, () =>
+            {
                 // The till's SAT device as the replication writes it (activation code of the stand-in device).
-                Melnorel.RenlaZa.Business.DAO.Salvar(new Data.SAT { NumeroSerie = "900000001", PDV = 1, CodigoAtivacaoCriptografado = Sistema.Criptografia.Criptografar(Constantes.ChaveCriptografiaDados, "12345678") }),
-                (PerfisLogicos.TipoDocumentoFiscal, Util.GetId(TiposDocumentoFiscalParametro.CF_eSAT).ToString()),
-                (PerfisLogicos.FabricanteSAT, ((int)FabricanteSAT.Tanca).ToString()));
+                Melnorel.RenlaZa.Business.DAO.Salvar(new Data.SAT { NumeroSerie = "900000001", PDV = 1, CodigoAtivacaoCriptografado = Sistema.Criptografia.Criptografar(Constantes.ChaveCriptografiaDados, "12345678") });
+                cadastrar?.Invoke();
+            },
+                new[] { (PerfisLogicos.TipoDocumentoFiscal, Util.GetId(TiposDocumentoFiscalParametro.CF_eSAT).ToString()),
+                (PerfisLogicos.FabricanteSAT, ((int)FabricanteSAT.Tanca).ToString()) }.Concat(perfis).ToArray());
         }
 
         /// <summary>

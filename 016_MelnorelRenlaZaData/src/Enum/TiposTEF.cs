@@ -2,10 +2,11 @@
  * Kind of TEF of a card payment (DetalhePagamentoCartao.TipoTEF) and of a POS terminal. The versions
  * of the till name the dedicated (integrated) TEF SiTef, CliSiTef, Dedicado/TEFDedicado, Integrado/
  * TEF_INTEGRADO/TEFIP, DEDtef/DedicadoSitef, Cartao (QR Beltaro) and Auttar, and the dial-up TEF
- * Discado, TEFDiscado, Point, TEF_DIAL, DISCtef/DiscadoSiTef; the cancellation checks, the
- * finishing code and the look-up by NSU tell only those two apart, so each has one number. A PayGo
- * Wi-Fi terminal (POSWiFi) is the POS with dial-up TEF, a card taken without TEF is Cliente
- * (Embedded).
+ * Discado, TEFDiscado, Point, TEF_DIAL, DISCtef/DiscadoSiTef and Digitado (the till's dial-up branch
+ * stores Point, which the sale's finishing counts as Digitado to confirm and print it); the
+ * cancellation checks, the finishing code and the look-up by NSU tell only those two apart, so each
+ * has one number. A PayGo Wi-Fi terminal (POSWiFi) is the POS with dial-up TEF, a card taken
+ * without TEF is Cliente (Embedded).
  */
 namespace Melnorel.RenlaZa.Data.Enum
 {
@@ -23,7 +24,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         Dedicado = SiTef,
         DedicadoSitef = SiTef,
         DEDtef = SiTef,
-        Digitado = SiTef,
+        Digitado = Discado,
         Discado = 13,
         DiscadoSiTef = Discado,
         DISCtef = Discado,
