@@ -299,15 +299,16 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                 if (Util.IsNullOrTrimEmpty(testeCNPJ))
                     testeCNPJ = "11222333000181";
 
-                ServiceBusConnectionString = "Endpoint=sb://pos-dev.example/;SharedAccessKeyName=RootManageSharedAccessKey;SharedAccessKey=<SHARED_ACCESS_KEY_DEV>";
+                ServiceBusConnectionString = arq.GetValue("POSDTEF", "ServiceBus", "Endpoint=sb://pos-dev.example/;SharedAccessKeyName=RootManageSharedAccessKey;SharedAccessKey=<SHARED_ACCESS_KEY_DEV>");
                 // Keeps only the digits of the identifier and left-pads them with zeros to 14. For
                 // example, digits "123" give the queue name "smartposreq-00000000000123".
                 QueueNameReqPOS = "smartposreq-" + Util.ObterApenasNumeros(testeCNPJ).PadLeft(14, '0');
             }
             else
             {
-                // Connection string do Service Bus.
-                ServiceBusConnectionString = "Endpoint=sb://pos-prod.example/;SharedAccessKeyName=RootManageSharedAccessKey;SharedAccessKey=<SHARED_ACCESS_KEY>";
+                // Connection string do Service Bus: the [POSDTEF] ServiceBus setting, or the production namespace.
+                AMS.Profile.Ini arq = new AMS.Profile.Ini(Path.Combine(Util.PastaExecutavel, @"..\Config\cfwin.ini"));
+                ServiceBusConnectionString = arq.GetValue("POSDTEF", "ServiceBus", "Endpoint=sb://pos-prod.example/;SharedAccessKeyName=RootManageSharedAccessKey;SharedAccessKey=<SHARED_ACCESS_KEY>");
 
                 // Each till listens on its own request queue, named from the digits of its
                 // registration serial number, while all tills reply on the shared response queue.
