@@ -8,7 +8,13 @@
  * date/time, a finalisation token and receipt lines (029-xxx). Authorised card transactions stay
  * pending until a CNF (confirm) or NCN (undo) names the same NSU and finalisation token; a new CRT
  * undoes a transaction still pending, as a manager does. Each step is appended to the journal
- * gerenciador.jnl in the working folder. Only CRT is authorised; other operations are refused.
+ * gerenciador.jnl in the working folder. CRT is authorised; ADM opens the manager's administrative
+ * menu in its own window (this console: the menu and prompts on the output, the operator's answers
+ * read from the input): 1 cancels a confirmed sale named by its NSU (025-000 = the NSU cancelled,
+ * the sale's amount, a cancellation receipt), 2 reprints the last receipt; either result stays
+ * pending until CNF/NCN like a sale, and a confirmed cancellation takes the sale off the confirmed
+ * ones. No answer, or an unknown option or NSU, refuses the ADM (OPERACAO CANCELADA / TRANSACAO NAO
+ * ENCONTRADA). Other operations are refused.
  *   mono GerenciadorTEFDiscado.exe <pasta requisição> <pasta resposta>
  * Refusal for tests: with the environment variable GERENCIADOR_TEF_RECUSAR set (not empty) every
  * CRT is refused (009-000 = 1, 030-000 = TRANSACAO NEGADA). Runs until the process is ended.
@@ -27,6 +33,7 @@ namespace Melnorel.RenlaZa.Stubs
         public string NSU;
         public string Finalizacao;
         public string Valor;
+        public string NSUCancelado;
     }
 
     internal static class Program
@@ -36,6 +43,9 @@ namespace Melnorel.RenlaZa.Stubs
         private static int ultimoNSU = 0;
         private static readonly Random sorteio = new Random();
         private static TransacaoPendente transacaoPendente;
+        // Confirmed sales by NSU (the administrative cancellation's choices) and the last receipt given.
+        private static readonly Dictionary<string, TransacaoPendente> transacoesConfirmadas = new Dictionary<string, TransacaoPendente>();
+        private static List<string> ultimoComprovante;
 
         public static int Main(string[] args)
         {
@@ -107,6 +117,13 @@ namespace Melnorel.RenlaZa.Stubs
                 string nsu = campo(requisicao, "012-000");
                 bool confere = transacaoPendente != null && transacaoPendente.NSU == nsu && transacaoPendente.Finalizacao == campo(requisicao, "027-000");
                 registrar(operacao + " " + id + " NSU " + nsu + (confere ? string.Empty : " sem transação pendente"));
+                if (confere && operacao == "CNF")
+                {
+                    if (transacaoPendente.NSUCancelado != null)
+                        transacoesConfirmadas.Remove(transacaoPendente.NSUCancelado);
+                    else if (transacaoPendente.Valor != null)
+                        transacoesConfirmadas[transacaoPendente.NSU] = transacaoPendente;
+                }
                 if (confere)
                     transacaoPendente = null;
                 return;
@@ -121,6 +138,40 @@ namespace Melnorel.RenlaZa.Stubs
 
             string valor = campo(requisicao, "003-000") ?? "0";
             bool autorizada = operacao == "CRT" && !recusar && long.Parse(valor) > 0;
+            string mensagemRecusa = operacao == "CRT" ? "TRANSACAO NEGADA" : "OPERACAO NAO DISPONIVEL";
+            string titulo = "REDE SIMULADA - CREDITO A VISTA", nsuCancelado = null;
+            List<string> reimpressao = null;
+            if (operacao == "ADM")
+            {
+                // The manager's own window: the menu and the operator's answers.
+                Console.WriteLine("OPERACOES ADMINISTRATIVAS");
+                Console.WriteLine("1 - CANCELAMENTO DE VENDA");
+                Console.WriteLine("2 - REIMPRESSAO DO ULTIMO COMPROVANTE");
+                Console.Write("Opcao: ");
+                string opcao = (Console.ReadLine() ?? string.Empty).Trim();
+                mensagemRecusa = "OPERACAO CANCELADA";
+                if (opcao == "1")
+                {
+                    Console.Write("NSU da venda: ");
+                    string nsu = (Console.ReadLine() ?? string.Empty).Trim();
+                    TransacaoPendente venda;
+                    if (transacoesConfirmadas.TryGetValue(nsu, out venda))
+                    {
+                        autorizada = true;
+                        valor = venda.Valor;
+                        nsuCancelado = nsu;
+                        titulo = "REDE SIMULADA - CANCELAMENTO DE VENDA";
+                    }
+                    else
+                        mensagemRecusa = "TRANSACAO NAO ENCONTRADA";
+                }
+                else if (opcao == "2" && ultimoComprovante != null)
+                {
+                    autorizada = true;
+                    reimpressao = new List<string> { "REIMPRESSAO" };
+                    reimpressao.AddRange(ultimoComprovante);
+                }
+            }
             DateTime agora = DateTime.Now;
             List<string> resposta = new List<string>();
             resposta.Add("000-000 = " + operacao);
@@ -137,16 +188,24 @@ namespace Melnorel.RenlaZa.Stubs
                 TransacaoPendente transacao = new TransacaoPendente();
                 transacao.NSU = ultimoNSU.ToString("000000");
                 transacao.Finalizacao = agora.ToString("yyyyMMdd") + transacao.NSU;
-                transacao.Valor = valor;
+                transacao.Valor = operacao == "CRT" ? valor : null;
+                transacao.NSUCancelado = nsuCancelado;
                 string autorizacao = sorteio.Next(100000, 1000000).ToString();
                 string valorFormatado = (long.Parse(valor) / 100).ToString() + "," + (long.Parse(valor) % 100).ToString("00");
-                List<string> comprovante = new List<string>
+                List<string> comprovante = reimpressao ?? new List<string>
                 {
-                    "REDE SIMULADA - CREDITO A VISTA",
+                    titulo,
                     "DATA " + agora.ToString("dd/MM/yyyy HH:mm:ss"),
                     "VALOR R$ " + valorFormatado,
                     "NSU " + transacao.NSU + " AUT " + autorizacao
                 };
+                if (nsuCancelado != null)
+                {
+                    comprovante.Add("NSU CANCELADO " + nsuCancelado);
+                    resposta.Add("025-000 = " + nsuCancelado);
+                }
+                else if (reimpressao == null)
+                    ultimoComprovante = comprovante;
 
                 resposta.Add("011-000 = 10");
                 resposta.Add("012-000 = " + transacao.NSU);
@@ -164,7 +223,7 @@ namespace Melnorel.RenlaZa.Stubs
             }
             else
             {
-                resposta.Add("030-000 = " + (operacao == "CRT" ? "TRANSACAO NEGADA" : "OPERACAO NAO DISPONIVEL"));
+                resposta.Add("030-000 = " + mensagemRecusa);
                 registrar(operacao + " " + id + " valor " + valor + " negada");
             }
             resposta.Add("999-999 = 0");

@@ -87,11 +87,43 @@ namespace Melnorel.RenlaZa.Tests.TEFDiscado
       Assert.Null(Funcoes.ObterTransacaoPendente(gerenciador));
     }
 
+    [Fact]
+    public void OpcoesAdministrativas_CancelamentoDaVendaConfirmada()
+    {
+      IniciarGerenciador(false);
+      bool reiniciarManualmente = false;
+      Assert.True(Funcoes.VerificarAtivacaoGerenciador(gerenciador, ref reiniciarManualmente));
+      TransacaoTEFDiscado venda = Limitado(() => Funcoes.RealizarTransacaoCompraCartao(gerenciador, 57.9, 1234, null, null));
+      Limitado(() => { Funcoes.TratarPendencia(gerenciador, true, false); return 0; });
+
+      // In the manager's window the operator picks the cancellation and types the sale's NSU.
+      processoGerenciador.StandardInput.WriteLine("1");
+      processoGerenciador.StandardInput.WriteLine(venda.NSUTransacao);
+      TransacaoTEFDiscado cancelamento = Limitado(() => Funcoes.AbrirOpcoesAdministrativas(gerenciador));
+
+      Assert.True(cancelamento.Autorizada);
+      Assert.Equal(venda.NSUTransacao, cancelamento.NSUTransacaoCancelada);
+      Assert.Equal(57.9, cancelamento.Valor);
+      Assert.Contains(cancelamento.LinhasComprovanteViaUnica, l => l.Contains("CANCELAMENTO DE VENDA"));
+      // Its receipt printed, Business confirms it as it confirms a sale.
+      Limitado(() => { Funcoes.TratarPendencia(gerenciador, true, false); return 0; });
+      Assert.Contains(File.ReadAllLines(Path.Combine(raiz, "gerenciador.jnl")), l => l.EndsWith("CNF " + cancelamento.IDTransacao + " NSU " + cancelamento.NSUTransacao));
+
+      // The cancelled sale is no longer there to cancel.
+      processoGerenciador.StandardInput.WriteLine("1");
+      processoGerenciador.StandardInput.WriteLine(venda.NSUTransacao);
+      TransacaoTEFDiscado repetido = Limitado(() => Funcoes.AbrirOpcoesAdministrativas(gerenciador));
+      Assert.False(repetido.Autorizada);
+      Assert.Equal("TRANSACAO NAO ENCONTRADA", repetido.MensagemOperador);
+    }
+
     private void IniciarGerenciador(bool recusar)
     {
       var inicio = new ProcessStartInfo("mono", "\"" + gerenciador.Executavel + "\" \"" + gerenciador.PastaRequisicao + "\" \"" + gerenciador.PastaResposta + "\"")
       {
         UseShellExecute = false,
+        // The manager's window: its administrative menu is answered on its input.
+        RedirectStandardInput = true,
         WorkingDirectory = raiz
       };
       if (recusar)
