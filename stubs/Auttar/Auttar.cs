@@ -5,7 +5,11 @@
  * authorises a credit or debit sale (or a reversal naming the original NSU) and fills the TransacaoAuttar from its
  * inputs: NSU from a counter, authorisation code from the NSU, value and time, and both receipt copies built from
  * these values. Authorised transactions stay pending until FinalizarConjuntoTransacoes confirms or undoes them.
- * MenuOperacoesPagamento shows the client's operation menu through CacheDados.ComunicacaoUsuario.
+ * MenuOperacoesPagamento shows the client's operation menu through CacheDados.ComunicacaoUsuario. An operation
+ * without an amount (the till's administrative call) opens the client's administrative menu the same way:
+ * cancellation of a confirmed transaction whose NSU the operator types (a cancellation transaction of its amount,
+ * naming that NSU, with its receipts) or reprint of the last receipts; either stays pending until it is finalised,
+ * and a confirmed cancellation takes the original off the confirmed ones.
  * Refusal for tests: with the environment variable AUTTAR_RECUSAR set (not empty) Inicializar fails and every
  * transaction is refused; without Inicializar every transaction is refused too.
  */
@@ -35,7 +39,8 @@ namespace Melnorel.RenlaZa
         private static int ultimoNSU = 0;
         // Authorised and not yet finalised, by NSU; confirmed ones, by NSU, with their value.
         private static readonly Dictionary<string, TransacaoAuttar> transacoesPendentes = new Dictionary<string, TransacaoAuttar>();
-        private static readonly Dictionary<string, double> transacoesConfirmadas = new Dictionary<string, double>();
+        private static readonly Dictionary<string, TransacaoAuttar> transacoesConfirmadas = new Dictionary<string, TransacaoAuttar>();
+        private static TransacaoAuttar ultimaTransacao;
 
         private static bool recusar
         {
@@ -77,8 +82,10 @@ namespace Melnorel.RenlaZa
         public static bool RealizarTransacao(ref TransacaoAuttar transacao, TiposOperacaoAuttar tipo, DateTime dataHora, double valor, int identificacaoOperacao, int numeroTransacao, int nsuCTFTransacaoOriginal)
         {
             transacao = null;
-            if (recusar || idPDVInicializado <= 0 || tipo == TiposOperacaoAuttar.NaoSelecionada || valor <= 0d)
+            if (recusar || idPDVInicializado <= 0 || tipo == TiposOperacaoAuttar.NaoSelecionada || valor < 0d)
                 return false;
+            if (valor == 0d)
+                return realizarTransacaoAdministrativa(ref transacao, dataHora, identificacaoOperacao, numeroTransacao);
 
             string nsu = (++ultimoNSU).ToString("000000");
             bool credito = tipo == TiposOperacaoAuttar.VendaCredito;
@@ -104,6 +111,38 @@ namespace Melnorel.RenlaZa
             transacao.ComprovanteVia2 = montarComprovante("VIA CLIENTE", operacao, transacao, identificacaoOperacao);
 
             transacoesPendentes[nsu] = transacao;
+            ultimaTransacao = transacao;
+            return true;
+        }
+
+        /// <summary>
+        /// The client's administrative menu: a cancellation of a confirmed transaction named by its NSU, or the reprint
+        /// of the last receipts. Nothing chosen, or an NSU not confirmed here, gives no transaction.
+        /// </summary>
+        private static bool realizarTransacaoAdministrativa(ref TransacaoAuttar transacao, DateTime dataHora, int identificacaoOperacao, int numeroTransacao)
+        {
+            List<ItemListaOpcoes> opcoes = new List<ItemListaOpcoes> { new ItemListaOpcoes(1, "Cancelamento", false), new ItemListaOpcoes(2, "Reimpressão", false) };
+            RetornoComunicacaoUsuario retorno = CacheDados.ComunicacaoUsuario.ApresentarListaOpcoes("Auttar - Funções administrativas", opcoes, false, false);
+            if (retorno == null || retorno.Resultado != TiposRetornoComunicacaoUsuario.Confirmado || !(retorno.Conteudo is ItemListaOpcoes))
+                return false;
+            if ((retorno.Conteudo as ItemListaOpcoes).Id == 2)
+            {
+                if (ultimaTransacao == null)
+                    return false;
+                transacao = new TransacaoAuttar { DataHora = dataHora, NSU_CTF = ultimaTransacao.NSU_CTF, NumeroTransacao = numeroTransacao, FuncaoTEFUsada = FuncoesEspecificasTEF.Administrativa,
+                    ComprovanteVia1 = "REIMPRESSAO\r\n" + ultimaTransacao.ComprovanteVia1, ComprovanteVia2 = "REIMPRESSAO\r\n" + ultimaTransacao.ComprovanteVia2 };
+                return true;
+            }
+
+            retorno = CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoNumerico("Auttar", "NSU da transação a cancelar", false, 0, null, null, 1, 6, false, false, null, true);
+            TransacaoAuttar original;
+            if (retorno == null || retorno.Resultado != TiposRetornoComunicacaoUsuario.Confirmado || retorno.Conteudo == null ||
+                !transacoesConfirmadas.TryGetValue(Convert.ToInt64(retorno.Conteudo).ToString("000000"), out original))
+                return false;
+            TiposOperacaoAuttar tipoOriginal = original.TipoPagamentoTEF == TiposPagamentoTEF.CartaoCredito ? TiposOperacaoAuttar.VendaCredito : TiposOperacaoAuttar.VendaDebito;
+            if (!RealizarTransacao(ref transacao, tipoOriginal, dataHora, original.Valor, identificacaoOperacao, numeroTransacao, Convert.ToInt32(original.NSU_CTF)))
+                return false;
+            transacao.BinCartao = original.BinCartao;
             return true;
         }
 
@@ -126,8 +165,8 @@ namespace Melnorel.RenlaZa
                 {
                     if (transacao.FuncaoTEFUsada == FuncoesEspecificasTEF.Cancelamento && transacao.NSU_CTF_TransacaoACancelar != null)
                         transacoesConfirmadas.Remove(transacao.NSU_CTF_TransacaoACancelar);
-                    else if (nsu.Length > 0)
-                        transacoesConfirmadas[nsu] = transacao.Valor;
+                    else if (nsu.Length > 0 && transacao.FuncaoTEFUsada != FuncoesEspecificasTEF.Administrativa)
+                        transacoesConfirmadas[nsu] = transacao;
                 }
                 transacao.Confirmada = confirmar;
             }
