@@ -110,6 +110,39 @@ namespace Melnorel.RenlaZa.Tests.TEFDedicado
       Assert.True(CliSiTef.FinalizarTransacao(conjunto, true));
     }
 
+    // Administr. TEF (014 PDV.2 iniciarTransacaoAdministrativaClisitef): TEF.RealizarTransacaoSiTef with no amount and
+    // the debit|credit|financed functions starts the client's function 0 without an amount.
+    private TransacaoCliSiTef RealizarTransacaoAdministrativa(ConjuntoTransacoesCliSiTef conjunto)
+    {
+      TransacaoCliSiTef transacao = CliSiTef.IniciarTransacao(conjunto, 0, 0, 7, string.Empty);
+      Assert.NotNull(transacao);
+      return CliSiTef.ContinuarTransacao(conjunto, transacao, null, null, FuncoesTEF.RealizarTransacaoTEFDebito | FuncoesTEF.RealizarTransacaoTEFCredito | FuncoesTEF.Financiado) ? transacao : null;
+    }
+
+    [Fact]
+    public void CliSiTef_AdministrativaCancelaAVendaConfirmada()
+    {
+      operador.OpcoesEscolhidas.Add("Credito");
+      ConjuntoTransacoesCliSiTef conjuntoVenda = CliSiTef.IniciarConjuntoTransacoes(4323, new DateTime(2024, 3, 5, 11, 0, 0));
+      TransacaoCliSiTef venda = RealizarTransacaoSiTef(conjuntoVenda, 42.5);
+      Assert.True(CliSiTef.FinalizarTransacao(conjuntoVenda, true));
+
+      // In the client's administrative menu the operator picks the cancellation and types the sale's NSU.
+      operador.OpcoesEscolhidas.Add("Cancelamento");
+      operador.Respostas["a cancelar"] = venda.NSUSitef;
+      ConjuntoTransacoesCliSiTef conjuntoAdministrativo = CliSiTef.IniciarConjuntoTransacoes(4324, new DateTime(2024, 3, 5, 11, 5, 0));
+      TransacaoCliSiTef cancelamento = RealizarTransacaoAdministrativa(conjuntoAdministrativo);
+
+      Assert.NotNull(cancelamento);
+      Assert.Equal(TiposTransacaoCliSiTef.Cancelamento, cancelamento.TipoTransacao);
+      Assert.Equal(42.5, cancelamento.Valor);
+      Assert.Contains("NSU CANCELADO " + venda.NSUSitef, cancelamento.ComprovanteVia1);
+      Assert.True(CliSiTef.FinalizarTransacao(conjuntoAdministrativo, true));
+
+      // Cancelled, the sale is not there to cancel again.
+      Assert.Null(RealizarTransacaoAdministrativa(CliSiTef.IniciarConjuntoTransacoes(4325, new DateTime(2024, 3, 5, 11, 10, 0))));
+    }
+
     [Fact]
     public void CliSiTef_TransacaoNegadaPeloSiTef()
     {

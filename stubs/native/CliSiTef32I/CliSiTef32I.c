@@ -10,6 +10,12 @@
  * 10000 (go on), 0 (done) or a negative error code. Functions: 0 (sale, debit or credit chosen
  * from a menu), 2 (debit) and 3 (credit); any other gives -3. The approval fields (NSU,
  * authorisation, BIN, brand, receipts) are built from the card number, amount and NSU.
+ * Function 0 without an amount is the till's administrative call: the client's administrative
+ * menu (1 cancels a confirmed transaction whose NSU the operator types: a cancellation of its
+ * amount with field 40, the cancelled amount in 146 and cancellation receipts; 2 reprints the last
+ * approved transaction's receipts); an NSU not confirmed here is refused (-40). Transactions wait
+ * for FinalizaTransacaoSiTefInterativo; a confirmed sale joins the confirmed ones, a confirmed
+ * cancellation takes its sale off them.
  *
  * Refusal: with the environment variable CLISITEF_STANDIN_RECUSA set, the SiTef side refuses
  * the transaction at the authorisation step and the continuation returns that number (for
@@ -24,23 +30,25 @@
 
 #define MAX_PENDENTES 64
 
-enum Passo { CABECALHO, MENU, CARTAO, VALIDADE, CODIGO, PARCELAS, CONFIRMACAO, PROCESSANDO,
-             AUTORIZACAO, CAMPOS, FIM };
+enum Passo { CABECALHO, MENU, CARTAO, VALIDADE, CODIGO, PARCELAS, ADM_MENU, ADM_NSU, CONFIRMACAO,
+             PROCESSANDO, AUTORIZACAO, CAMPOS, FIM };
 
 static int configurado = 0;
 static char servidor[128], loja[64], terminal[64];
 
-static struct
+struct Funcao
 {
-    int ativa, passo, aguardando, debito, parcelas, campo;
+    int ativa, passo, aguardando, debito, parcelas, campo, administrativa, opcao;
     long centavos;
     char valor[32], cupom[16], data[16], hora[16];
-    char cartao[24], validade[8], nsu[8], nsuHost[8], autorizacao[8];
-} f;
+    char cartao[24], validade[8], nsu[8], nsuHost[8], autorizacao[8], nsuCancelado[8];
+};
+static struct Funcao f, ultima;
+static int haUltima = 0;
 
 static long ultimoNsu = 0;
-static struct { char cupom[16], data[16], hora[16]; } pendentes[MAX_PENDENTES];
-static int quantidadePendentes = 0;
+static struct Funcao pendentes[MAX_PENDENTES], confirmadas[MAX_PENDENTES];
+static int quantidadePendentes = 0, quantidadeConfirmadas = 0;
 
 static int apenasDigitos(const char *s, size_t minimo, size_t maximo)
 {
@@ -75,13 +83,16 @@ static void responder(intptr_t *comando, intptr_t *tipoCampo, intptr_t *minimo, 
 static void comprovante(char *saida, size_t tamanho, const char *via)
 {
     size_t n = strlen(f.cartao);
-    snprintf(saida, tamanho,
-             "SITEF - COMPROVANTE DE PAGAMENTO\n%s\nLOJA %s TERMINAL %s\n%s %s\n"
+    int n2 = snprintf(saida, tamanho,
+             "%sSITEF - %s\n%s\nLOJA %s TERMINAL %s\n%s %s\n"
              "CARTAO ************%s\nVALOR R$ %s\nPARCELAS %02d\nDATA %s HORA %s\n"
              "NSU SITEF %s NSU HOST %s\nAUTORIZACAO %s\n",
+             f.opcao == 2 ? "REIMPRESSAO\n" : "", f.nsuCancelado[0] ? "CANCELAMENTO DE VENDA" : "COMPROVANTE DE PAGAMENTO",
              via, loja, terminal, f.debito ? "DEBITO" : "CREDITO",
              f.parcelas > 1 ? "PARCELADO" : "A VISTA", n >= 4 ? f.cartao + n - 4 : f.cartao,
              f.valor, f.parcelas, f.data, f.hora, f.nsu, f.nsuHost, f.autorizacao);
+    if (f.nsuCancelado[0] && n2 > 0 && (size_t)n2 < tamanho)
+        snprintf(saida + n2, tamanho - (size_t)n2, "NSU CANCELADO %s\n", f.nsuCancelado);
 }
 
 intptr_t ConfiguraIntSiTefInterativoEx(const char *enderecoSiTef, const char *identificacaoLoja,
@@ -125,7 +136,8 @@ intptr_t IniciaFuncaoSiTefInterativo(intptr_t funcao, const char *valor, const c
             digitos[n++] = valor[i];
     digitos[n] = '\0';
     f.centavos = atol(digitos);
-    if (f.centavos <= 0)
+    f.administrativa = (funcao == 0 && f.centavos <= 0);
+    if (f.centavos <= 0 && !f.administrativa)
         return -41;
     snprintf(f.valor, sizeof(f.valor), "%ld,%02ld", f.centavos / 100, f.centavos % 100);
     snprintf(f.cupom, sizeof(f.cupom), "%s", cupom);
@@ -133,7 +145,7 @@ intptr_t IniciaFuncaoSiTefInterativo(intptr_t funcao, const char *valor, const c
     snprintf(f.hora, sizeof(f.hora), "%s", hora);
     f.debito = (funcao == 2);
     f.parcelas = 1;
-    f.passo = (funcao == 0) ? CABECALHO : CARTAO;
+    f.passo = f.administrativa ? ADM_MENU : (funcao == 0) ? CABECALHO : CARTAO;
     f.aguardando = -1;
     f.ativa = 1;
     return 10000;
@@ -144,6 +156,10 @@ intptr_t ContinuaFuncaoSiTefInterativo(intptr_t *comando, intptr_t *tipoCampo, i
                                        intptr_t continua)
 {
     static const int campos[] = { 100, 105, 131, 132, 133, 134, 135, 136, 505, 121, 122 };
+    static const int camposCancelamento[] = { 40, 146, 105, 133, 134, 135, 136, 121, 122 };
+    static const int camposReimpressao[] = { 121, 122 };
+    const int *lista = campos;
+    int quantidadeCampos = (int)(sizeof(campos) / sizeof(campos[0])), i;
     char resposta[64], texto[2048];
     const char *recusa;
     int valido = 1;
@@ -179,6 +195,36 @@ intptr_t ContinuaFuncaoSiTefInterativo(intptr_t *comando, intptr_t *tipoCampo, i
         f.parcelas = atoi(resposta);
         valido = apenasDigitos(resposta, 1, 2) && f.parcelas >= 1 && f.parcelas <= 12;
         break;
+    case ADM_MENU:
+        f.opcao = atoi(resposta);
+        valido = (f.opcao == 1 || (f.opcao == 2 && haUltima));
+        if (valido && f.opcao == 2)
+        {
+            /* The reprint gives the last approved transaction's receipts again. */
+            char cupom[16], data[16], hora[16];
+            memcpy(cupom, f.cupom, sizeof(cupom)); memcpy(data, f.data, sizeof(data)); memcpy(hora, f.hora, sizeof(hora));
+            f = ultima;
+            memcpy(f.cupom, cupom, sizeof(cupom)); memcpy(f.data, data, sizeof(data)); memcpy(f.hora, hora, sizeof(hora));
+            f.ativa = 1; f.administrativa = 1; f.opcao = 2; f.campo = 0; f.passo = CAMPOS;
+        }
+        break;
+    case ADM_NSU:
+        for (i = 0; i < quantidadeConfirmadas && atol(confirmadas[i].nsu) != atol(resposta); i++)
+            ;
+        if (!apenasDigitos(resposta, 1, 6) || i == quantidadeConfirmadas)
+        {
+            f.ativa = 0;
+            return -40;
+        }
+        /* The cancellation is of the sale's amount, card and kind. */
+        f.centavos = confirmadas[i].centavos;
+        f.debito = confirmadas[i].debito;
+        f.parcelas = confirmadas[i].parcelas;
+        memcpy(f.valor, confirmadas[i].valor, sizeof(f.valor));
+        memcpy(f.cartao, confirmadas[i].cartao, sizeof(f.cartao));
+        memcpy(f.nsuCancelado, confirmadas[i].nsu, sizeof(f.nsuCancelado));
+        f.passo = CONFIRMACAO;
+        break;
     case CONFIRMACAO:
         if (strcmp(resposta, "0") != 0)
         {
@@ -195,6 +241,18 @@ intptr_t ContinuaFuncaoSiTefInterativo(intptr_t *comando, intptr_t *tipoCampo, i
     }
     if (f.passo == PARCELAS && f.debito)
         f.passo = CONFIRMACAO;
+    if ((f.passo == ADM_MENU || f.passo == ADM_NSU) && !f.administrativa)
+        f.passo = CONFIRMACAO;
+    if (f.nsuCancelado[0])
+    {
+        lista = camposCancelamento;
+        quantidadeCampos = (int)(sizeof(camposCancelamento) / sizeof(camposCancelamento[0]));
+    }
+    else if (f.opcao == 2)
+    {
+        lista = camposReimpressao;
+        quantidadeCampos = (int)(sizeof(camposReimpressao) / sizeof(camposReimpressao[0]));
+    }
 
     switch (f.passo)
     {
@@ -216,8 +274,14 @@ intptr_t ContinuaFuncaoSiTefInterativo(intptr_t *comando, intptr_t *tipoCampo, i
     case PARCELAS:
         responder(comando, tipoCampo, tamMinimo, tamMaximo, buffer, tamBuffer, 30, 505, 1, 2, "Numero de parcelas");
         break;
+    case ADM_MENU:
+        responder(comando, tipoCampo, tamMinimo, tamMaximo, buffer, tamBuffer, 21, -1, 1, 1, "1:Cancelamento de transacao;2:Reimpressao do ultimo comprovante;");
+        break;
+    case ADM_NSU:
+        responder(comando, tipoCampo, tamMinimo, tamMaximo, buffer, tamBuffer, 30, -1, 1, 6, "NSU SiTef da transacao a cancelar");
+        break;
     case CONFIRMACAO:
-        snprintf(texto, sizeof(texto), "Confirma o valor de R$ %s?", f.valor);
+        snprintf(texto, sizeof(texto), f.nsuCancelado[0] ? "Confirma o cancelamento de R$ %s?" : "Confirma o valor de R$ %s?", f.valor);
         responder(comando, tipoCampo, tamMinimo, tamMaximo, buffer, tamBuffer, 20, -1, 0, 0, texto);
         break;
     case PROCESSANDO:
@@ -239,13 +303,15 @@ intptr_t ContinuaFuncaoSiTefInterativo(intptr_t *comando, intptr_t *tipoCampo, i
         f.passo = CAMPOS;
         /* fall through */
     case CAMPOS:
-        if (f.campo < (int)(sizeof(campos) / sizeof(campos[0])))
+        if (f.campo < quantidadeCampos)
         {
-            int campo = campos[f.campo++];
+            int campo = lista[f.campo++];
             if (campo == 505 && f.debito)
-                campo = campos[f.campo++];
+                campo = lista[f.campo++];
             switch (campo)
             {
+            case 40: snprintf(texto, sizeof(texto), "%s", f.nsuCancelado); break;
+            case 146: snprintf(texto, sizeof(texto), "%ld", f.centavos); break;
             case 100: snprintf(texto, sizeof(texto), "%s", f.debito ? "0101" : (f.parcelas > 1 ? "0202" : "0201")); break;
             case 105: snprintf(texto, sizeof(texto), "%.8s%.6s", f.data, f.hora); break;
             case 131: snprintf(texto, sizeof(texto), "%05d", 5); break;
@@ -261,17 +327,17 @@ intptr_t ContinuaFuncaoSiTefInterativo(intptr_t *comando, intptr_t *tipoCampo, i
             responder(comando, tipoCampo, tamMinimo, tamMaximo, buffer, tamBuffer, 0, campo, 0, 0, texto);
             return 10000;
         }
-        responder(comando, tipoCampo, tamMinimo, tamMaximo, buffer, tamBuffer, 1, -1, 0, 0, "Transacao aprovada");
+        responder(comando, tipoCampo, tamMinimo, tamMaximo, buffer, tamBuffer, 1, -1, 0, 0, f.opcao == 2 ? "Reimpressao efetuada" : "Transacao aprovada");
         f.passo = FIM;
         return 10000;
     default:
         /* FIM: the approved transaction waits for FinalizaTransacaoSiTefInterativo. */
         if (quantidadePendentes < MAX_PENDENTES)
+            pendentes[quantidadePendentes++] = f;
+        if (!f.administrativa)
         {
-            snprintf(pendentes[quantidadePendentes].cupom, sizeof(pendentes[0].cupom), "%s", f.cupom);
-            snprintf(pendentes[quantidadePendentes].data, sizeof(pendentes[0].data), "%s", f.data);
-            snprintf(pendentes[quantidadePendentes].hora, sizeof(pendentes[0].hora), "%s", f.hora);
-            quantidadePendentes++;
+            ultima = f;
+            haUltima = 1;
         }
         f.ativa = 0;
         responder(comando, tipoCampo, tamMinimo, tamMaximo, buffer, tamBuffer, 0, 0, 0, 0, "");
@@ -289,7 +355,20 @@ intptr_t FinalizaTransacaoSiTefInterativo(short confirma, const char *cupom, con
         if (strcmp(pendentes[i].cupom, cupom) == 0 && strcmp(pendentes[i].data, data) == 0 &&
             strcmp(pendentes[i].hora, hora) == 0)
         {
-            /* Confirmed or undone, the transaction leaves the pending list. */
+            /* Confirmed or undone, the transaction leaves the pending list; a confirmed sale joins
+               the confirmed ones, a confirmed cancellation takes its sale off them. */
+            if (confirma == 1 && pendentes[i].nsuCancelado[0])
+            {
+                int j;
+                for (j = 0; j < quantidadeConfirmadas; j++)
+                    if (strcmp(confirmadas[j].nsu, pendentes[i].nsuCancelado) == 0)
+                    {
+                        confirmadas[j] = confirmadas[--quantidadeConfirmadas];
+                        break;
+                    }
+            }
+            else if (confirma == 1 && !pendentes[i].administrativa && quantidadeConfirmadas < MAX_PENDENTES)
+                confirmadas[quantidadeConfirmadas++] = pendentes[i];
             pendentes[i] = pendentes[--quantidadePendentes];
             encontradas++;
         }
