@@ -90,7 +90,13 @@ namespace Melnorel.RenlaZa.Tests.Business
         /// </summary>
         internal static PostoTeste AbrirPostoSAT(string nome, params (PerfisLogicos Perfil, string Valor)[] perfis)
         {
-            return AbrirPosto(nome, CadastrarSAT, perfis.Concat(PerfisSAT).ToArray());
+            return AbrirPostoSAT(nome, null, perfis);
+        }
+
+        /// <summary>A SAT till as above, with what cadastrar saves at the back office's registration.</summary>
+        internal static PostoTeste AbrirPostoSAT(string nome, Action cadastrar, params (PerfisLogicos Perfil, string Valor)[] perfis)
+        {
+            return AbrirPosto(nome, () => { CadastrarSAT(); cadastrar?.Invoke(); }, PerfisSAT.Concat(perfis).ToArray());
         }
 
         static readonly (PerfisLogicos Perfil, string Valor)[] PerfisSAT =
