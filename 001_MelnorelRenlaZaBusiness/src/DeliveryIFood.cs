@@ -67,9 +67,10 @@ namespace Melnorel.RenlaZa.Business
         private string usuario = "<USUARIO>";
         private string senha = "<SENHA>";
         /// <summary>
-        /// Base address; Iniciar appends each endpoint path to it.
+        /// Base address; Iniciar appends each endpoint path to it. cfwin.ini [IFOOD] Url, by default
+        /// the iFood order service's address.
         /// </summary>
-        private string url = "https://pos-api.ifood.com.br";
+        private string url => Configuracao.IniProfile.GetValue("IFOOD", "Url", "https://pos-api.ifood.com.br");
 
         /// <summary>
         /// These stay empty until Iniciar builds them, so no request may be made before Iniciar has
@@ -660,8 +661,9 @@ namespace Melnorel.RenlaZa.Business
                         // order's commands out of the next order's transaction.
                         comandos.Clear();
                         // The pre-bill is saved first, ahead of its items and the ticket that
-                        // refer to it.
-                        comandos.Add(new ComandoBD(preConta, TipoComandoBD.Salvar));
+                        // refer to it; adding a payment below inserts it already, so it is saved
+                        // or updated, never inserted a second time.
+                        comandos.Add(new ComandoBD(preConta, TipoComandoBD.SalvarOuAtualizar));
 
                         foreach (ItemPreConta item in preConta.Itens)
                             comandos.Add(new ComandoBD(item, TipoComandoBD.Criar));

@@ -32,6 +32,29 @@ namespace Melnorel.RenlaZa.Tests.Business
         }
 
         /// <summary>
+        /// What the back office registers for a delivery integration: the products' group (Produto.RecuperarPorId
+        /// reads the products through it), the delivery's payment system (GerenciadorDelivery's code) with the
+        /// card paid through it, and the payment method the orders are paid with (a default one of the till: its
+        /// id is its class).
+        /// </summary>
+        static void CadastrosDoDelivery(string nome, ClassesFormaPagamento classe)
+        {
+            using (var transacao = Sistema.Sessao.BeginTransaction())
+            {
+                var grupo = new ProdutoNivel1 { Id = 1, Descricao = "CONVENIENCIA" };
+                Sistema.Sessao.Save(grupo);
+                foreach (var produto in Sistema.Sessao.QueryOver<Data.Produto>().List())
+                    produto.ProdutoNivel1 = grupo;
+                var gerenciador = new GerenciadorTEF { Id = GerenciadorDelivery.ObterCodigoSistemaPagamentoIntegrado(IntegradoresPreConta.IFood), Descricao = nome, TipoComunicacaoTEF = TiposComunicacaoTEF.ServicoIntegradoPagamento };
+                Sistema.Sessao.Save(gerenciador);
+                Sistema.Sessao.Save(new Data.Cartao { Id = 1, Descricao = nome, Ativo = true, GerenciadorTEF = gerenciador, TipoOperacao = TiposCartao.Credito });
+                Sistema.Sessao.Save(new Data.FormaPagamento { Id = (int)classe, Classe = classe, Descricao = "CARTAO " + nome, DescricaoECF = "CARTAO", DescricaoFiscal = "Cartao " + nome, Ordem = (int)classe });
+                transacao.Commit();
+            }
+            Sistema.Sessao.Clear();
+        }
+
+        /// <summary>
         /// The Veloe monitoring the till's background tasks run once Veloe has started
         /// (PDVProcessamento: Veloe.RealizarPingMonitoriaVeloe): the token for the monitoring
         /// parameter's client, then the ping naming the station, which the monitoring records.
@@ -67,6 +90,63 @@ namespace Melnorel.RenlaZa.Tests.Business
             finally
             {
                 Configuracao.IniProfile.RemoveEntry("VELOE", "UrlMonitoria");
+                servidor.Parar();
+            }
+        });
+
+        /// <summary>
+        /// iFood delivery: the till's background tasks poll the iFood orders once the integration has
+        /// started (GerenciadorDelivery: DeliveryIFood.Iniciar, then BuscarPedidos): the confirmed
+        /// order of the station's merchant becomes an open pre-account on its ticket, with its items,
+        /// total and card payment, and the order is acknowledged to the iFood.
+        /// </summary>
+        [Fact]
+        public void PedidoDoIFoodViraPreContaNaFicha() => PostoTeste.NoPrograma(() =>
+        {
+            string pasta = PastaDados("ifood", ("usuarios.cfg", "posto=senha-ifood;m-123;77;POSTO TESTE\n"),
+                ("pedidos/m-123/4321.json", "{\"customer\":{\"name\":\"MARIA CLIENTE\",\"taxPayerIdentificationNumber\":\"\"}," +
+                    "\"items\":[{\"name\":\"AGUA\",\"quantity\":2,\"price\":3.5,\"externalCode\":\"2\"},{\"name\":\"OLEO\",\"quantity\":1,\"price\":30,\"externalCode\":\"1\"}]," +
+                    "\"payments\":[{\"name\":\"VISA\",\"code\":\"VIS\",\"prepaid\":true}]," +
+                    "\"deliveryAddress\":{\"streetName\":\"RUA A\",\"streetNumber\":\"10\",\"city\":\"SAO PAULO\"}}"));
+            var servidor = new ServicoIFood.ServidorIFood("http://localhost:8210/", pasta);
+            servidor.Iniciar();
+            try
+            {
+                var posto = new PostoTeste("t25c_ifood", (PerfisLogicos.CaixaAutoAtentIfoodAtivo, "s"));
+                CadastrosDoDelivery("IFOOD", ClassesFormaPagamento.CARTAO_DELIVERY);
+                posto.Iniciar();
+                Assert.Null(posto.Entrar("CAIXA", "4321"));
+                // The till's start (PDV.Inicializar -> GerenciadorDelivery.IniciarIntegracaoDelivery) checks the
+                // licence: without a valid certificate the iFood integration does not start.
+                posto.EntrarNoPDV();
+                Assert.False(GerenciadorDelivery.SistemasDeliveryInicializados);
+                ResultadoMetodo validacao = DeliveryIFood.Instance.ValidarConfiguracao();
+                Assert.False(validacao.Sucesso);
+                Assert.Equal(string.Empty, validacao.Mensagem);
+
+                // Behind it: the iFood's address on this machine and the station's iFood login.
+                Configuracao.IniProfile.SetValue("IFOOD", "Url", "http://localhost:8210");
+                Melnorel.RenlaZa.Business.DAO.Salvar(new Delivery { Id = DeliveryIFood.Instance.ObterDeliveryID(), Usuario = "posto", Senha = "senha-ifood" });
+
+                ResultadoMetodo inicio = DeliveryIFood.Instance.Iniciar();
+                Assert.True(inicio.Sucesso, inicio.Mensagem);
+                Assert.Equal("m-123", DeliveryIFood.Instance.ObterIdEmpresaDelivery());
+                DeliveryIFood.Instance.BuscarPedidos();
+
+                Sistema.Sessao.Clear();
+                Data.FichaPreConta ficha = Melnorel.RenlaZa.Business.FichaPreConta.RecuperarFichaPorId(4321);
+                Assert.True(ficha != null && ficha.ReservadaParaIntegradorExterno);
+                Data.PreConta preConta = ficha.PreConta;
+                Assert.Equal(IntegradoresPreConta.DELIVERY, preConta.IntegradorPreConta);
+                Assert.Equal("MARIA CLIENTE", preConta.NomeConsumidor);
+                Assert.Equal(37.0, preConta.ValorTotalLiquido);
+                Assert.Equal(new[] { 2, 1 }, preConta.Itens.OrderBy(i => i.NumeroItem).Select(i => i.Produto.Id));
+                Assert.Equal(37.0, preConta.Pagamentos.Single().Valor);
+                Assert.Equal(new[] { ficha.CodigoBarras }, File.ReadAllLines(Path.Combine(pasta, "reconhecidos.txt")));
+            }
+            finally
+            {
+                Configuracao.IniProfile.RemoveEntry("IFOOD", "Url");
                 servidor.Parar();
             }
         });
