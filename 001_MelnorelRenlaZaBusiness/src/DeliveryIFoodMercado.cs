@@ -50,7 +50,11 @@ namespace Melnorel.RenlaZa.Business
         private string nomeDelivery = "iFood Mercado";
         private string cnpjDeliveryIfoodMercado = "";
         private string idEmpresaIfoodMercado = "";
-        private string url = "https://service.sitemercado.com.br/api/v1";
+        /// <summary>
+        /// Base address; Iniciar appends each endpoint path to it. cfwin.ini [IFOODMERCADO] Url, by
+        /// default the order service's address.
+        /// </summary>
+        private string url => Configuracao.IniProfile.GetValue("IFOODMERCADO", "Url", "https://service.sitemercado.com.br/api/v1");
         private string urlToken = string.Empty;
         private string urlEventos = string.Empty;
         private string urlPedidos = string.Empty;

@@ -150,5 +150,60 @@ namespace Melnorel.RenlaZa.Tests.Business
                 servidor.Parar();
             }
         });
+
+        /// <summary>
+        /// iFood Mercado (SiteMercado) delivery: the till's background tasks poll the store's orders once the
+        /// integration has started (GerenciadorDelivery: DeliveryIFoodMercado.Iniciar, then BuscarPedidos): the
+        /// pending order becomes an open pre-account on the ticket of its number, with the items kept (the one
+        /// the customer withdrew left out), its total and card payment.
+        /// </summary>
+        [Fact]
+        public void PedidoDoSiteMercadoViraPreContaNaFicha() => PostoTeste.NoPrograma(() =>
+        {
+            string pasta = PastaDados("sitemercado", ("clientes.cfg", "cliente-posto=segredo-sm;555\n"),
+                ("pedidos/555/812.json", "{\"cliente\":{\"nome\":\"JOSE CLIENTE\",\"cpf\":\"\"},\"cpfNaNota\":false," +
+                    "\"items\":[{\"produto\":\"AGUA\",\"codigoBarra\":\"7890000000002\",\"plu\":\"2\",\"quantidade\":3,\"valor\":3.5}," +
+                    "{\"produto\":\"OLEO\",\"codigoBarra\":\"7890000000001\",\"plu\":\"1\",\"quantidade\":1,\"valor\":30,\"desistencia\":true}]," +
+                    "\"pagamentos\":[{\"nome\":\"CREDITO\",\"tipo\":\"ONLINE\"}],\"enderecoEntrega\":{\"logradouro\":\"RUA B\",\"numero\":\"20\"}}"));
+            var servidor = new ServicoSiteMercado.ServidorSiteMercado("http://localhost:8211/api/v1/", pasta);
+            servidor.Iniciar();
+            try
+            {
+                var posto = new PostoTeste("t25c_sitemercado", (PerfisLogicos.CaixaAutoAtentIfoodMercadoAtivo, "s"));
+                CadastrosDoDelivery("IFOOD MERCADO", ClassesFormaPagamento.CartaoCreditoRedeAdministradora);
+                posto.Iniciar();
+                Assert.Null(posto.Entrar("CAIXA", "4321"));
+                // The till's start (PDV.Inicializar -> GerenciadorDelivery.IniciarIntegracaoDelivery) checks the
+                // licence: the certificate holds no iFood licence, so the integration does not start.
+                posto.EntrarNoPDV();
+                Assert.False(GerenciadorDelivery.SistemasDeliveryInicializados);
+                ResultadoMetodo validacao = DeliveryIFoodMercado.Instance.ValidarConfiguracao();
+                Assert.False(validacao.Sucesso);
+                Assert.Equal(string.Empty, validacao.Mensagem);
+
+                // Behind it: the service's address on this machine and the store's client.
+                Configuracao.IniProfile.SetValue("IFOODMERCADO", "Url", "http://localhost:8211/api/v1");
+                Melnorel.RenlaZa.Business.DAO.Salvar(new Delivery { Id = DeliveryIFoodMercado.Instance.ObterDeliveryID(), ClientId = "cliente-posto", ClientSecret = "segredo-sm", IdLoja = "555" });
+
+                ResultadoMetodo inicio = DeliveryIFoodMercado.Instance.Iniciar();
+                Assert.True(inicio.Sucesso, inicio.Mensagem);
+                DeliveryIFoodMercado.Instance.BuscarPedidos();
+
+                Sistema.Sessao.Clear();
+                Data.FichaPreConta ficha = Melnorel.RenlaZa.Business.FichaPreConta.RecuperarFichaPorId(812);
+                Assert.True(ficha != null && ficha.ReservadaParaIntegradorExterno);
+                Data.PreConta preConta = ficha.PreConta;
+                Assert.Equal(IntegradoresPreConta.IFoodMercado, preConta.IntegradorPreConta);
+                Assert.Equal("JOSE CLIENTE", preConta.NomeConsumidor);
+                Assert.Equal(10.5, preConta.ValorTotalLiquido);
+                Assert.Equal(new[] { 2 }, preConta.Itens.Select(i => i.Produto.Id));
+                Assert.Equal(10.5, preConta.Pagamentos.Single().Valor);
+            }
+            finally
+            {
+                Configuracao.IniProfile.RemoveEntry("IFOODMERCADO", "Url");
+                servidor.Parar();
+            }
+        });
     }
 }
