@@ -4,10 +4,13 @@
  * stubs/, behind the licence check (which stays in force: no key is made).
  */
 using System;
+using System.Collections;
 using System.IO;
+using System.Linq;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
+using Melnorel.RenlaZa.Data.Interfaces;
 using Xunit;
 
 namespace Melnorel.RenlaZa.Tests.Business
@@ -60,6 +63,50 @@ namespace Melnorel.RenlaZa.Tests.Business
                 Assert.True(saldo.TransacaoAprovada, saldo.Status);
                 Assert.Equal(84.50, saldo.Saldo);
                 Assert.Contains("1=6062825000000001;15.50;S", File.ReadAllText(Path.Combine(pasta, "transacoes.cfg")));
+            }
+            finally
+            {
+                servidor.Parar();
+            }
+        });
+
+        /// <summary>
+        /// Safe deposits (till menu "Sangria de depósitos do cofre", Caixa.GerarSangriasDepositosBrinks): the safe's
+        /// deposit the service lists becomes a withdrawal (sangria) of the shift, and its receipt is confirmed.
+        /// </summary>
+        [Fact]
+        public void DepositoDoCofreViraSangriaDoCaixa() => PostoTeste.NoPrograma(() =>
+        {
+            string pasta = PastaDados("cofres", ("usuarios.cfg", "posto=cofre123\n"),
+                ("depositos.txt", "CF01;501;MARIA CAIXA;150.00;1;DINHEIRO;" + DateTime.Today.ToString("dd/MM/yyyy") + ";10:15:00;7;0\n"
+                    + "CF02;502;JOSE;80.00;1;DINHEIRO;" + DateTime.Today.ToString("dd/MM/yyyy") + ";10:20:00;8;0\n"));
+            var servidor = new Cofres.ServidorCofres("http://localhost:8217/LatamWsCompusafeReceive/", pasta);
+            servidor.Iniciar();
+            try
+            {
+                var posto = new PostoTeste("t26b_cofres", (PerfisLogicos.BRINKS_USUARIO_ACESSO, "posto"), (PerfisLogicos.BRINKS_SENHA_ACESSO, "cofre123"),
+                    (PerfisLogicos.UsuarioCofre, "posto"), (PerfisLogicos.SenhaCofre, Sistema.CriptografarSenha("cofre123")),
+                    (PerfisLogicos.NumeroSerialCofre, "cf01"), (PerfisLogicos.DiasDepositoCofre, "1"));
+                posto.Iniciar();
+                Assert.Null(posto.Entrar("CAIXA", "4321"));
+                posto.EntrarNoPDV();
+                posto.AbrirCaixa("1");
+                // The program's setting (CFWin.exe.config, applicationSettings): under Mono only the entry program's
+                // config file is read, here the test runner's, so the test gives the value as that file would.
+                var ajustes = (System.Configuration.ApplicationSettingsBase)typeof(Melnorel.RenlaZa.Business.Caixa).Assembly
+                    .GetType("Melnorel.RenlaZa.Business.Properties.Settings").GetProperty("Default").GetValue(null);
+                ajustes["Melnorel_RenlaZa_Business_WebServiceCofresBrinks_Service"] = "http://localhost:8217/LatamWsCompusafeReceive/Service.asmx";
+                posto.Operador.Metodos["SolicitarIdentificacaoFuncionario"] = a => new RetornoComunicacaoUsuario(TiposRetornoComunicacaoUsuario.OK, posto.Frentista);
+                posto.Operador.Metodos["ApresentarGridSelecao"] = a => new RetornoComunicacaoUsuario(TiposRetornoComunicacaoUsuario.OK, ((IList)a[2]).Cast<object>().ToList());
+
+                Melnorel.RenlaZa.Business.Caixa.GerarSangriasDepositosBrinks();
+
+                Sistema.Sessao.Clear();
+                Assert.True(Sistema.Sessao.QueryOver<Sangria>().RowCount() == 1, string.Join(" | ", posto.Operador.Mensagens));
+                Sangria sangria = Sistema.Sessao.QueryOver<Sangria>().List().Single();
+                Assert.Equal(150.00, sangria.Valor);
+                Assert.StartsWith("Depósito cofre Brinks - Recibo 501", sangria.Observacao);
+                Assert.Equal("CF01;501", File.ReadAllText(Path.Combine(pasta, "enviados.txt")).Trim());
             }
             finally
             {
