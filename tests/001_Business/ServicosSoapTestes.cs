@@ -113,5 +113,34 @@ namespace Melnorel.RenlaZa.Tests.Business
                 servidor.Parar();
             }
         });
+
+        /// <summary>
+        /// Promotions: on opening the till window (014 PDV, Promocao.ObterConfiguracaoPromocaoServicoRemoto) the
+        /// service's minimum sale value for this station is stored in the profile ValorValidoVenda.
+        /// </summary>
+        [Fact]
+        public void ValorMinimoDaPromocaoVemDoServico() => PostoTeste.NoPrograma(() =>
+        {
+            var servidor = new Promocoes.ServidorPromocoes("http://localhost:8218/promocoes/",
+                PastaDados("promocoes", ("postos.cfg", "1=35,00;31/12/2099 23:59:59;PROMOCAO DE NATAL\n")));
+            servidor.Iniciar();
+            try
+            {
+                var posto = new PostoTeste("t26b_promocoes", (PerfisLogicos.UrlWebServicePromocoes, "http://localhost:8218/promocoes/wsEnviarDados.asmx"),
+                    (PerfisLogicos.ValorValidoVenda, "0,00"));
+                posto.Iniciar();
+                Assert.Null(posto.Entrar("CAIXA", "4321"));
+                posto.EntrarNoPDV();
+                posto.AbrirCaixa("1");
+
+                Melnorel.RenlaZa.Business.Promocao.ObterConfiguracaoPromocaoServicoRemoto();
+
+                Assert.Equal("35,00", LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.ValorValidoVenda));
+            }
+            finally
+            {
+                servidor.Parar();
+            }
+        });
     }
 }
