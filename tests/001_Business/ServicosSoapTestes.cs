@@ -142,5 +142,28 @@ namespace Melnorel.RenlaZa.Tests.Business
                 servidor.Parar();
             }
         });
+
+        /// <summary>
+        /// Cheque check (Federal Cheque, SOAP): entering the till with the check switched on (profile 158 = 1), the
+        /// licence refuses it (and its access data would come from the certificate), so a cheque's consultation
+        /// (Cheque.ConsultarCheque) answers from the till's own records and never calls the service.
+        /// </summary>
+        [Fact]
+        public void ConsultaChequeFederalChequeRecusadaPelaLicenca() => PostoTeste.NoPrograma(() =>
+        {
+            var posto = new PostoTeste("t26b_cheque", (PerfisLogicos.ConsultaChequesFederalCheque, "1"));
+            posto.Iniciar();
+            Assert.Null(posto.Entrar("CAIXA", "4321"));
+            posto.EntrarNoPDV();
+            posto.AbrirCaixa("1");
+            Assert.False(Sistema.ValidarLicencaUsoServico(ServicosLicencaUso.ConsultaCheques));
+            Assert.False(Sistema.ConsultaChequesFederalChequeAtiva);
+
+            RetornoConsultaCheque consulta = Melnorel.RenlaZa.Business.Cheque.ConsultarCheque(null, "52998224725", null, posto.Frentista, DateTime.Today, 120.00, null);
+
+            Assert.True(string.IsNullOrEmpty(consulta.NomeServicoExterno), consulta.NomeServicoExterno);
+            Assert.Null(consulta.CodigoProtocoloConsultaServicoExterno);
+            Assert.False(consulta.ErroConsultaServicoExterno);
+        });
     }
 }
