@@ -165,5 +165,22 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.Null(consulta.CodigoProtocoloConsultaServicoExterno);
             Assert.False(consulta.ErroConsultaServicoExterno);
         });
+
+        /// <summary>
+        /// NFS-e (InvoiCy, SOAP): the till window refuses to enter with NFS-e switched on (014 PDV, profile UtilizaNFSe)
+        /// when the licence holds no GeracaoNFSe, and the NFS-e start (NFSe.Inicializar) takes the town and the InvoiCy
+        /// key from the certificate, so no RPS is ever sent to the service here.
+        /// </summary>
+        [Fact]
+        public void NFSeRecusadaPelaLicencaEPeloCertificado() => PostoTeste.NoPrograma(() =>
+        {
+            var posto = new PostoTeste("t26b_nfse", (PerfisLogicos.UtilizaNFSe, "s"));
+            posto.Iniciar();
+            Assert.Null(posto.Entrar("CAIXA", "4321"));
+            Assert.False(Sistema.ValidarLicencaUsoServico(ServicosLicencaUso.GeracaoNFSe));
+
+            Assert.False(Melnorel.RenlaZa.Business.NFSe.Inicializar(out string mensagem));
+            Assert.Contains("NFS-e", mensagem);
+        });
     }
 }
