@@ -96,10 +96,11 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                 if (!Directory.Exists(Util.PastaLogs))
                     Directory.CreateDirectory(Util.PastaLogs);
 
-                // One file per terminal and day in Util.PastaLogs, e.g. terminal 3 writes to
-                // POSWiFi_Terminal_3_ plus the ddMMyyyy date plus .log; append mode keeps earlier
-                // lines when the same file is reopened after FecharArquivoLog.
-                logWriter = new StreamWriter(Path.Combine(Util.PastaLogs, "POSWiFi_Terminal_" + identificacaoTerminal + "_" + dataAtual.Date.ToString("ddMMyyyy") + ".log"), true);
+                // One file per kind of terminal, terminal and day in Util.PastaLogs, e.g. PayGo
+                // terminal 3 writes to POSWiFi_InteracaoPayGoWiFi_Terminal_3_ plus the ddMMyyyy date
+                // plus .log, so a Sitef terminal of the same number writes to a file of its own;
+                // append mode keeps earlier lines when the same file is reopened after FecharArquivoLog.
+                logWriter = new StreamWriter(Path.Combine(Util.PastaLogs, "POSWiFi_" + GetType().Name + "_Terminal_" + identificacaoTerminal + "_" + dataAtual.Date.ToString("ddMMyyyy") + ".log"), true);
                 logsPorTerminal[identificacaoTerminal] = logWriter;
                 dataUltimoArquivoLogCriadoPorTerminal[identificacaoTerminal] = dataAtual.Date;
             }
