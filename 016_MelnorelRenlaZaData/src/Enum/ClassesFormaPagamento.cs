@@ -1,6 +1,8 @@
 /*
  * Payment method classes. After Cheque = 2 the rest are implicit, so CartaoTEF is 3, CartaoPOS is
- * 4, and so on up to the QR code class at 8.
+ * 4, and so on up to the QR code class at 8. The self-service (PAA) card payment (OUTROS), which
+ * PDV.RealizarPagamento charges in its TEF branch, and the payment made in an integrated system
+ * (SistemaIntegrado), recorded with its card detail, are the TEF class.
  */
 using System.ComponentModel;
 
@@ -67,7 +69,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         DinheiroOutros = 44,
         CupomNaoFiscal = 45,
         CreditoPrazo = 46,
-        OUTROS = 47,
-        SistemaIntegrado = 48
+        OUTROS = Tef,
+        SistemaIntegrado = Tef
     }
 }

@@ -947,7 +947,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         UsuarioPerfilId = 944,
         UsuarioPodeVenderParaOutroCliente = 945,
         UsuarioSmtp = PerfilContaEnviarEmails,
-        UtilizaAutomacaoBombas = 947,
+        UtilizaAutomacaoBombas = TIPO_PONTO_VENDA,
         UtilizaBalancaNaIdentificacaoDaQuantidadeDeProdutos = 948,
         UtilizacaoImpressoraOuFilaImpressaoDocumentos = 949,
         UtilizaCatraca = 950,
