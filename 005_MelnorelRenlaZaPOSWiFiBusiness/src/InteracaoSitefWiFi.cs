@@ -744,11 +744,11 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                 {
                     bool tempoTimeOutExcedido = false;
 
-                    // Busy-waits, with no sleep, until InformarMensagemRecebida has stored both a
-                    // socket and a reply for this terminal. This loop holds the calling thread, so
-                    // the reply has to be stored by another thread.
+                    // Waits until InformarMensagemRecebida, on the listener's thread, has stored both
+                    // a socket and a reply for this terminal, reading both again after each pause.
                     while (socketHandle[numeroTerminal] == null || mensagemRecebida[numeroTerminal] == null)
                     {
+                        System.Threading.Thread.Sleep(10);
                     }
 
                     if (this.GerarLogsAdicionais)
