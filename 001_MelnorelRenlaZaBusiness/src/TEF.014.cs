@@ -14,14 +14,15 @@ namespace Melnorel.RenlaZa.Business
     public partial class TEF
     {
         /// <summary>
-        /// Pré-vendas TEF deste terminal aguardando o comprovante fiscal: cada uma é efetivada
+        /// Pré-vendas TEF que os terminais POS (PayGo e Sitef WiFi, MonitorTerminal) deixaram para a
+        /// impressão neste PDV (NumeroPDVImpressao) e aguardam: cada uma é efetivada
         /// (ImprimirPreVendaTEF) na thread da tela, quando a tela principal está livre para iniciar uma
         /// operação.
         /// </summary>
         public static void VerificarPreVendasTEFImpressaoPendente(Dispatcher dispatcherThreadPrincipal, CacheDados.DelegateMetodoVerificarEstadoInicioOperacao metodoVerificarEstadoInicioOperacao)
         {
             List<PreVendaTEF> pendentes = Sistema.Sessao.QueryOver<PreVendaTEF>()
-                .Where(p => p.NumeroTerminal == (int)Sistema.NumeroTerminal && !p.Finalizado && p.SituacaoNumerica == (short)StatusPreVendaTEF.AguardandoComprovanteFiscal)
+                .Where(p => p.NumeroPDVImpressao == (int)Sistema.NumeroTerminal && !p.Finalizado && p.SituacaoNumerica == (short)StatusPreVendaTEF.ImpressaoComprovanteTEFPendenteImpressoraCaixa)
                 .OrderBy(p => p.Id).Asc
                 .List().ToList();
 
@@ -37,13 +38,13 @@ namespace Melnorel.RenlaZa.Business
         }
 
         /// <summary>
-        /// Na inicialização: pré-vendas TEF deste terminal que estavam com a emissão do comprovante fiscal
-        /// em andamento quando o PDV parou ficam marcadas para checagem manual da impressão.
+        /// Na inicialização: pré-vendas TEF deixadas para este PDV que estavam com a emissão do comprovante
+        /// fiscal em andamento quando o PDV parou ficam marcadas para checagem manual da impressão.
         /// </summary>
         public static void TratarPreVendasTEFImpressaoIncompleta()
         {
             List<PreVendaTEF> incompletas = Sistema.Sessao.QueryOver<PreVendaTEF>()
-                .Where(p => p.NumeroTerminal == (int)Sistema.NumeroTerminal && !p.Finalizado && p.SituacaoNumerica == (short)StatusPreVendaTEF.ProcessandoEmissaoComprovanteFiscal)
+                .Where(p => p.NumeroPDVImpressao == (int)Sistema.NumeroTerminal && !p.Finalizado && p.SituacaoNumerica == (short)StatusPreVendaTEF.ProcessandoEmissaoComprovanteFiscal)
                 .List().ToList();
 
             foreach (PreVendaTEF preVendaTEF in incompletas)

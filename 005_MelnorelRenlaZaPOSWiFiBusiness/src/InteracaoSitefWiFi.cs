@@ -1,7 +1,7 @@
 /*
  * Drives Wi-Fi card terminals with one reply per connection. Each command method builds a Mensagem
  * through Comandos, tags it with a random NID and hands it to enviarMensagemPOS. That method
- * writes it to the socket the terminal last opened, closes it, and spins until
+ * writes it to the socket the terminal last opened, closes it, and waits until
  * InformarMensagemRecebida stores the terminal's next socket and parsed reply. Incoming bytes are
  * framed by ObterMensagem, and reply values are read as length-prefixed fields through
  * CapturaCampos and CapturaCampoEspecifico. Per-terminal state sits in dictionaries keyed by

@@ -1248,10 +1248,12 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                             msgView = string.Format("Aguardando impressão\r          {0}", (tempoMaximoAguardoMS - tempoAguardadoMS) / 1000);
                             tipoViewMsgMonitoramentoImpressao = TiposMensagemVisor.NaoAguardar;
                             break;
-                        // The terminal-printer state only shows the message. The one-second sleep
-                        // happens only in the cashier-printer state, so this state is reread again
-                        // right away.
+                        // The terminal-printer state, and the till issuing the fiscal document
+                        // (TEF.ImprimirPreVendaTEF), only show the message. The one-second sleep
+                        // happens only in the cashier-printer state, so these states are reread
+                        // again right away.
                         case StatusPreVendaTEF.ImpressaoComprovanteTEFPendenteImpressoraPOS:
+                        case StatusPreVendaTEF.ProcessandoEmissaoComprovanteFiscal:
                             msgView = "Imprimindo...";
                             break;
                         // Concluded printing leaves the loop silently. The caller shows the
