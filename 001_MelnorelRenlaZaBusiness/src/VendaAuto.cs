@@ -667,9 +667,8 @@ namespace Melnorel.RenlaZa.Business
             PDV.VendaAtual.Guid = Guid.NewGuid();
             PDV.VendaAtual.NumCartaoClientePaa = preConta.NumCartaoClientePaa;
             PDV.VendaAtual.CPF_CNPJ_Consumidor = preConta.CPF_CNPJ_Consumidor;
-            // The net total is the item totals truncated to two places, e.g. 10.456 + 20.333 =
-            // 30.789 becomes 30.78; the pre-bill's values and payments play no part here.
-            PDV.VendaAtual.ValorTotalLiquido = Util.TruncarValor(sale.Items.Sum(x => x.Total), 2);
+            // The net total is left to the items the write-off of the ficha sells into the sale
+            // (tratarBaixaFichaPreConta), each adding its total.
             PDV.VendaAtual.DataHoraInicioOperacaoCPU = DateTime.Now;
             PDV.VendaAtual.DataHoraInicioOperacaoECF = DateTime.Now;
 

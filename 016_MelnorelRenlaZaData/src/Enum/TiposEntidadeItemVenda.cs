@@ -5,7 +5,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         Indefinido = 0,
         ABASTECIMENTO = AbastecimentoPendente,
         AbastecimentoAutomacao = 2,
-        Abastecimento_Automacao_Comercial = 3,
+        Abastecimento_Automacao_Comercial = AbastecimentoPendente,
         AbastecimentoManual = 4,
         AbastecimentoPendente = 5,
         Automacao = AbastecimentoAutomacao,

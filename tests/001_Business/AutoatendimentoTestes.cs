@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Melnorel.RenlaZa.Business;
+using Melnorel.RenlaZa.Data;
+using Melnorel.RenlaZa.Data.Enum;
+using Xunit;
+
+namespace Melnorel.RenlaZa.Tests.Business
+{
+    /// <summary>
+    /// The self-service (PAA, 014 PAA.xaml.cs) sale of a fuelling on a SAT till: the kiosk's pre-account of the
+    /// customer's card (VendaAuto.PrecontaTotem), read from the card (LeituraRFID) and written off into the sale
+    /// as PAA's payment step does it (AddPayment, PreencherVendaAtual, tratarBaixaFichaPreConta).
+    /// </summary>
+    public class AutoatendimentoTestes
+    {
+        [Fact]
+        public void AbastecimentoDaPreContaDoCartaoViraItemDaVendaDoAutoatendimento() => PostoTeste.NoPrograma(() =>
+        {
+            string arquivoFabricante = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SAT_Tanca.dll");
+            if (!File.Exists(arquivoFabricante))
+                File.WriteAllBytes(arquivoFabricante, new byte[0]);
+            var posto = new PostoTeste("i24_paa", (PerfisLogicos.DefinicaoTipoPDV, "0"), (PerfisLogicos.TIPO_PONTO_VENDA, "s"),
+                (PerfisLogicos.TipoDocumentoFiscal, Util.GetId(TiposDocumentoFiscalParametro.CF_eSAT).ToString()), (PerfisLogicos.FabricanteSAT, ((int)FabricanteSAT.Tanca).ToString()));
+            VendaTestes.CadastrarGrupoProdutos();
+            const string cartao = "7001";
+            int idAbastecimento;
+            using (var transacao = Sistema.Sessao.BeginTransaction())
+            {
+                var cobertura = Sistema.Sessao.Get<Cobertura>(1);
+                var tanque = new Tanque { Id = 1, Cobertura = cobertura, Combustivel = Sistema.Sessao.Get<Data.Combustivel>(1), DataInstalacao = DateTime.Today.AddYears(-1), TurnoInstalacao = 1 };
+                var bomba = new Data.Bomba { Id = 1, Ativa = true };
+                Sistema.Sessao.Save(tanque);
+                Sistema.Sessao.Save(bomba);
+                // The fuel's PIS/COFINS, which the CF-e needs (monophasic, resale at rate zero).
+                tanque.Combustivel.CSTPisCofins = CSTPisCofins.OperacaoTributavelMonofasicaRevendaAliquotaZero;
+                Sistema.Sessao.Save(new Data.Bico { Id = 1, Cobertura = cobertura, Tanque = tanque, Bomba = bomba, PrecisaoEncerrante = "6,3", AutomacaoBico = 1, TipoVenda = 1 });
+                Sistema.Sessao.CreateSQLQuery("UPDATE PERFIL_LOGICO SET TIPO_PERFIL = 2, VALOR_PADRAO = :valor WHERE PERFIL_LOGICO_ID = :id")
+                    .SetParameter("valor", "1000").SetParameter("id", (int)PerfisLogicos.ValorMaximosAceitosAbastecimentosAutomacao).ExecuteUpdate();
+                Sistema.Sessao.Save(new Data.SAT { NumeroSerie = "900000001", PDV = 1, CodigoAtivacaoCriptografado = Sistema.Criptografia.Criptografar(Constantes.ChaveCriptografiaDados, "12345678") });
+                transacao.Commit();
+            }
+            Sistema.Sessao.Clear();
+            VendaTestes.LerParametrosExternos();
+            posto.Iniciar();
+            Assert.Null(posto.Entrar("CAIXA", "4321"));
+            CacheDados.UFRegistroCliente = "SP";
+            posto.EntrarNoPDV();
+            posto.AbrirCaixa("1");
+            CacheDados.ExecutandoAplicativoPAA = true;
+
+            // The automation records the customer's fuelling on nozzle 1 with his card.
+            using (var transacao = Sistema.Sessao.BeginTransaction())
+            {
+                var abastecimento = new AbastecimentoPendente
+                {
+                    Id = Melnorel.RenlaZa.Business.DAO.ObterProximoIdTabela(Sistema.Sessao, "GEN_ABASTECIMENTO_PENDENTE_ID", 1),
+                    DataHora = DateTime.Now, DataHoraAutomacao = DateTime.Now, EncerranteInicial = 1000, EncerranteFinal = 1020.031,
+                    Quantidade = 20.031, PrecoUnitario = 5.99, ValorTotal = 119.98, NumeroCartaoClientePAA = cartao,
+                    Bico = Sistema.Sessao.Get<Data.Bico>(1), Combustivel = Sistema.Sessao.Get<Data.Combustivel>(1), Situacao = SituacoesAbastecimentoPendente.Pendente,
+                };
+                Sistema.Sessao.Save(abastecimento);
+                idAbastecimento = abastecimento.Id;
+                transacao.Commit();
+            }
+
+            // The kiosk's request for the card's fuelling makes the pre-account, held by the card's ficha.
+            var pedido = new SaleRequestAutoAtendimento { Uid = Guid.NewGuid(), Customers = new Customers { Id = -1 }, Items = new List<Items> { new Items { Id = 1, FuellingId = idAbastecimento } }, Payments = new List<Payments>() };
+            Data.PreConta preConta = VendaAuto.PrecontaTotem(pedido, (int)Sistema.NumeroTerminal, out string erro);
+            Assert.True(preConta != null, erro);
+            Melnorel.RenlaZa.Business.DAO.Salvar(new Data.FichaPreConta { Id = 9, CodigoBarras = cartao, Ativa = true, Situacao = SituacoesFichaPreConta.ConsumoAberto, PreConta = preConta });
+            Sistema.Sessao.Clear();
+
+            // PAA: the card read, then the payment step up to the write-off of the ficha.
+            preConta = VendaAuto.LeituraRFID(cartao);
+            Assert.NotNull(preConta);
+            var venda = new SaleRequestAutoAtendimento
+            {
+                Uid = Guid.NewGuid(),
+                Payments = new List<Payments> { new Payments { Id = 2, Value = preConta.ValorTotalLiquido } },
+                Items = preConta.Itens.Select(i => new Items { Id = i.NumeroItem, Quantity = i.Quantidade, UnitPrice = i.PrecoUnitario, Subtotal = i.ValorTotal, Total = i.ValorTotal, FuellingId = i.Id, FuelPumpId = i.Bico.Id }).ToList(),
+                Total = Util.TruncarValor(preConta.ValorTotalLiquido, 2),
+            };
+            VendaAuto.AddPayment(venda, (int)Sistema.NumeroTerminal, ref preConta);
+            VendaAuto.PreencherVendaAtual(venda, preConta, true);
+            Data.FichaPreConta ficha = Sistema.Sessao.QueryOver<Data.FichaPreConta>().Where(i => i.PreConta.Id == preConta.Id).Take(1).SingleOrDefault();
+            VendaAuto.tratarBaixaFichaPreConta(ficha.Id.ToString(), true);
+
+            // The fuelling is the sale's item (PreConta.EfetivarVendaPreConta validates it as the pending fuelling).
+
+            ItemVenda item = Assert.Single(Melnorel.RenlaZa.Business.PDV.VendaAtual.Itens.Where(i => i.Situacao != SituacoesItemVenda.Cancelado));
+            Assert.Equal(20.031, item.Quantidade, 3);
+            Assert.Equal(119.98, Melnorel.RenlaZa.Business.PDV.VendaAtual.ValorTotalLiquido, 2);
+            Assert.Equal(1, item.Bico.Id);
+        });
+    }
+}
