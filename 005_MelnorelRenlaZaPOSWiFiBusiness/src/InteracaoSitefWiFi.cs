@@ -1,7 +1,7 @@
 /*
  * Drives Wi-Fi card terminals with one reply per connection. Each command method builds a Mensagem
  * through Comandos, tags it with a random NID and hands it to enviarMensagemPOS. That method
- * writes it to the socket the terminal last opened, closes it, and spins until
+ * writes it to the socket the terminal last opened, closes it, and waits until
  * InformarMensagemRecebida stores the terminal's next socket and parsed reply. Incoming bytes are
  * framed by ObterMensagem, and reply values are read as length-prefixed fields through
  * CapturaCampos and CapturaCampoEspecifico. Per-terminal state sits in dictionaries keyed by
@@ -744,11 +744,11 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                 {
                     bool tempoTimeOutExcedido = false;
 
-                    // Busy-waits, with no sleep, until InformarMensagemRecebida has stored both a
-                    // socket and a reply for this terminal. This loop holds the calling thread, so
-                    // the reply has to be stored by another thread.
+                    // Waits until InformarMensagemRecebida, on the listener's thread, has stored both
+                    // a socket and a reply for this terminal, reading both again after each pause.
                     while (socketHandle[numeroTerminal] == null || mensagemRecebida[numeroTerminal] == null)
                     {
+                        System.Threading.Thread.Sleep(10);
                     }
 
                     if (this.GerarLogsAdicionais)
