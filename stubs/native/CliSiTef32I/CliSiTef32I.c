@@ -21,6 +21,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <ctype.h>
+#include <time.h>
 
 #define MAX_PENDENTES 64
 
@@ -107,6 +108,187 @@ intptr_t ConfiguraIntSiTefInterativo(const char *enderecoSiTef, const char *iden
     return ConfiguraIntSiTefInterativoEx(enderecoSiTef, identificacaoLoja, identificacaoTerminal, reservado, "");
 }
 
+/*
+ * Banking correspondent (bill payment): function 0 started with a zero amount opens the SiTef's
+ * correspondent menu. The operator picks the payment, reads or types the document's code (command
+ * 35, answered "1:" + the 44-digit bar code or "0:" + the typed line) and confirms the amount the
+ * code carries; the approval hands out field 5501 (correspondent transaction), 50 (payment), then
+ * the document's fields (607 index, 612 type, 624 code as captured, 600 due date, 602/603/604/601
+ * amounts, 611/614 NSUs, 623 number to reverse), 605 accounting date, 609 total, the SiTef NSU,
+ * authorisation and the receipts. The payment waits for FinalizaTransacaoSiTefInterativo.
+ */
+enum PassoCB { CB_MENU, CB_MENSAGEM, CB_CODIGO, CB_CONFIRMACAO, CB_PROCESSANDO, CB_CAMPOS, CB_FIM };
+
+static struct
+{
+    int ativa, passo, aguardando, campo, concessionaria;
+    long centavos;
+    char cupom[16], data[16], hora[16], captura[64], codigo[48], vencimento[12], valor[32];
+    char nsu[8], nsuCorrespondente[8], autorizacao[8];
+} cb;
+
+static int correspondenteBancario(intptr_t funcao, const char *valor, const char *cupom, const char *data, const char *hora)
+{
+    size_t i;
+    memset(&cb, 0, sizeof(cb));
+    if (funcao != 0)
+        return 0;
+    for (i = 0; valor[i]; i++)
+        if (isdigit((unsigned char)valor[i]) && valor[i] != '0')
+            return 0;
+    snprintf(cb.cupom, sizeof(cb.cupom), "%s", cupom);
+    snprintf(cb.data, sizeof(cb.data), "%s", data);
+    snprintf(cb.hora, sizeof(cb.hora), "%s", hora);
+    cb.aguardando = -1;
+    cb.ativa = 1;
+    return 1;
+}
+
+intptr_t ValidaCampoCodigoEmBarras(const char *dados, short *tipoDocumento);
+
+/* Reads the captured code into the 44-digit bar code, its type, amount and due date. */
+static int lerDocumento(const char *captura)
+{
+    const char *d = captura + 2;
+    size_t n = strlen(d);
+    char valor[16];
+    int fator;
+
+    if (strncmp(captura, "1:", 2) == 0 && apenasDigitos(d, 44, 44))
+        snprintf(cb.codigo, sizeof(cb.codigo), "%s", d);
+    else if (strncmp(captura, "0:", 2) == 0 && n == 47 && ValidaCampoCodigoEmBarras(d, &(short){ 0 }) == 0)
+        snprintf(cb.codigo, sizeof(cb.codigo), "%.4s%.1s%.14s%.5s%.10s%.10s", d, d + 32, d + 33, d + 4, d + 10, d + 21);
+    else if (strncmp(captura, "0:", 2) == 0 && n == 48 && ValidaCampoCodigoEmBarras(d, &(short){ 0 }) == 0)
+        snprintf(cb.codigo, sizeof(cb.codigo), "%.11s%.11s%.11s%.11s", d, d + 12, d + 24, d + 36);
+    else
+        return 0;
+    cb.concessionaria = (cb.codigo[0] == '8');
+    snprintf(valor, sizeof(valor), "%.*s", cb.concessionaria ? 11 : 10, cb.codigo + (cb.concessionaria ? 4 : 9));
+    cb.centavos = atol(valor);
+    snprintf(cb.valor, sizeof(cb.valor), "%ld,%02ld", cb.centavos / 100, cb.centavos % 100);
+    fator = cb.concessionaria ? 0 : atoi((char[5]){ cb.codigo[5], cb.codigo[6], cb.codigo[7], cb.codigo[8], 0 });
+    if (fator > 0)
+    {
+        /* The due-date factor counts days from 07/10/1997. */
+        struct tm t = { 0 };
+        t.tm_year = 97; t.tm_mon = 9; t.tm_mday = 7 + fator; t.tm_hour = 12;
+        mktime(&t);
+        strftime(cb.vencimento, sizeof(cb.vencimento), "%d%m%Y", &t);
+    }
+    else
+        snprintf(cb.vencimento, sizeof(cb.vencimento), "00000000");
+    snprintf(cb.captura, sizeof(cb.captura), "%s", captura);
+    return cb.centavos > 0;
+}
+
+static intptr_t continuarCorrespondenteBancario(intptr_t *comando, intptr_t *tipoCampo, intptr_t *minimo, intptr_t *maximo,
+                                                char *buffer, intptr_t tamanho, intptr_t continua)
+{
+    static const int campos[] = { 5501, 50, 607, 612, 624, 600, 602, 603, 604, 601, 611, 614, 623, 605, 609, 133, 135, 121, 122 };
+    char resposta[64], texto[2048];
+    int valido = 1;
+
+    if (continua == -1 || continua == 1)
+    {
+        cb.ativa = 0;
+        return continua == -1 ? -2 : -6;
+    }
+    snprintf(resposta, sizeof(resposta), "%s", buffer);
+    switch (cb.aguardando)
+    {
+    case CB_MENU:
+        valido = strcmp(resposta, "1") == 0;
+        break;
+    case CB_CODIGO:
+        valido = lerDocumento(resposta);
+        break;
+    case CB_CONFIRMACAO:
+        if (strcmp(resposta, "0") != 0)
+        {
+            cb.ativa = 0;
+            return -2;
+        }
+        break;
+    }
+    cb.aguardando = -1;
+    if (!valido)
+    {
+        cb.ativa = 0;
+        return -41;
+    }
+
+    switch (cb.passo)
+    {
+    case CB_MENU:
+        responder(comando, tipoCampo, minimo, maximo, buffer, tamanho, 21, -1, 1, 1, "1:Pagamento de contas;");
+        break;
+    case CB_MENSAGEM:
+        responder(comando, tipoCampo, minimo, maximo, buffer, tamanho, 3, -1, 0, 0, "Leia ou digite o codigo de barras");
+        break;
+    case CB_CODIGO:
+        responder(comando, tipoCampo, minimo, maximo, buffer, tamanho, 35, -1, 44, 48, "Pagamento de contas");
+        break;
+    case CB_CONFIRMACAO:
+        snprintf(texto, sizeof(texto), "Confirma o pagamento de R$ %s?", cb.valor);
+        responder(comando, tipoCampo, minimo, maximo, buffer, tamanho, 20, -1, 0, 0, texto);
+        break;
+    case CB_PROCESSANDO:
+        ultimoNsu++;
+        snprintf(cb.nsu, sizeof(cb.nsu), "%06ld", ultimoNsu % 1000000);
+        snprintf(cb.nsuCorrespondente, sizeof(cb.nsuCorrespondente), "%06lu", espalhar(cb.nsu, espalhar(cb.codigo, 2166136261UL)) % 1000000);
+        snprintf(cb.autorizacao, sizeof(cb.autorizacao), "%06lu", espalhar(cb.nsu, espalhar(servidor, espalhar(cb.codigo, 2166136261UL))) % 1000000);
+        cb.campo = 0;
+        cb.passo = CB_CAMPOS;
+        responder(comando, tipoCampo, minimo, maximo, buffer, tamanho, 3, -1, 0, 0, "Aguarde, consultando o SiTef...");
+        return 10000;
+    case CB_CAMPOS:
+        if (cb.campo < (int)(sizeof(campos) / sizeof(campos[0])))
+        {
+            int campo = campos[cb.campo++];
+            switch (campo)
+            {
+            case 607: snprintf(texto, sizeof(texto), "1"); break;
+            case 612: snprintf(texto, sizeof(texto), "%d", cb.concessionaria); break;
+            case 624: snprintf(texto, sizeof(texto), "%s", cb.captura); break;
+            case 600: snprintf(texto, sizeof(texto), "%s", cb.vencimento); break;
+            case 602: case 601: case 609: snprintf(texto, sizeof(texto), "%ld", cb.centavos); break;
+            case 603: case 604: snprintf(texto, sizeof(texto), "0"); break;
+            case 611: snprintf(texto, sizeof(texto), "%s", cb.nsuCorrespondente); break;
+            case 614: case 133: snprintf(texto, sizeof(texto), "%s", cb.nsu); break;
+            case 623: case 135: snprintf(texto, sizeof(texto), "%s", cb.autorizacao); break;
+            case 605: snprintf(texto, sizeof(texto), "%.8s", cb.data); break;
+            case 121: case 122:
+                snprintf(texto, sizeof(texto),
+                         "SITEF - CORRESPONDENTE BANCARIO\n%s\nLOJA %s TERMINAL %s\nPAGAMENTO DE %s\n%s\n"
+                         "VENCIMENTO %s\nVALOR PAGO R$ %s\nDATA %s HORA %s\nNSU SITEF %s NSU CORRESP %s\nAUTENTICACAO %s\n",
+                         campo == 121 ? "VIA ESTABELECIMENTO" : "VIA CLIENTE", loja, terminal,
+                         cb.concessionaria ? "CONTA DE CONSUMO" : "BOLETO", cb.codigo, cb.vencimento, cb.valor,
+                         cb.data, cb.hora, cb.nsu, cb.nsuCorrespondente, cb.autorizacao);
+                break;
+            default: texto[0] = '\0'; break;
+            }
+            responder(comando, tipoCampo, minimo, maximo, buffer, tamanho, 0, campo, 0, 0, texto);
+            return 10000;
+        }
+        responder(comando, tipoCampo, minimo, maximo, buffer, tamanho, 1, -1, 0, 0, "Pagamento realizado");
+        cb.passo = CB_FIM;
+        return 10000;
+    default:
+        if (quantidadePendentes < MAX_PENDENTES)
+        {
+            snprintf(pendentes[quantidadePendentes].cupom, sizeof(pendentes[0].cupom), "%s", cb.cupom);
+            snprintf(pendentes[quantidadePendentes].data, sizeof(pendentes[0].data), "%s", cb.data);
+            snprintf(pendentes[quantidadePendentes].hora, sizeof(pendentes[0].hora), "%s", cb.hora);
+            quantidadePendentes++;
+        }
+        cb.ativa = 0;
+        responder(comando, tipoCampo, minimo, maximo, buffer, tamanho, 0, 0, 0, 0, "");
+        return 0;
+    }
+    cb.aguardando = cb.passo++;
+    return 10000;
+}
+
 intptr_t IniciaFuncaoSiTefInterativo(intptr_t funcao, const char *valor, const char *cupom,
                                      const char *data, const char *hora, const char *operador,
                                      const char *parametrosAdicionais)
@@ -116,6 +298,8 @@ intptr_t IniciaFuncaoSiTefInterativo(intptr_t funcao, const char *valor, const c
 
     if (!configurado)
         return -1;
+    if (correspondenteBancario(funcao, valor, cupom, data, hora))
+        return 10000;
     if (funcao != 0 && funcao != 2 && funcao != 3)
         return -3;
     memset(&f, 0, sizeof(f));
@@ -148,6 +332,8 @@ intptr_t ContinuaFuncaoSiTefInterativo(intptr_t *comando, intptr_t *tipoCampo, i
     const char *recusa;
     int valido = 1;
 
+    if (cb.ativa)
+        return continuarCorrespondenteBancario(comando, tipoCampo, tamMinimo, tamMaximo, buffer, tamBuffer, continua);
     if (!f.ativa)
         return -1;
     if (continua == -1 || continua == 1)
