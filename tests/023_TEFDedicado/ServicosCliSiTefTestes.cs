@@ -53,7 +53,6 @@ namespace Melnorel.RenlaZa.Tests.TEFDedicado
 
             posto.Operador.Metodos["SolicitarIdentificacaoFuncionario"] = a => new RetornoComunicacaoUsuario(TiposRetornoComunicacaoUsuario.Confirmar, posto.Frentista);
             posto.Operador.OpcoesEscolhidas.Add("Pagamento de contas");
-            Melnorel.RenlaZa.Business.PDV.VendaAtual = Melnorel.RenlaZa.Business.PDV.VendaAtual ?? new Data.Venda();
             // A bank slip's typed line: R$ 123,45, due 21/02/2025.
             posto.Operador.Respostas["codigo de barras"] = "34191.75090 00000.000000 00000.000000 7 99990000012345";
 

@@ -8,8 +8,10 @@
  * ContinuaFuncaoSiTefInterativo hands out one command at a time (display, menu, data fields)
  * and reads the answer to the previous one from the buffer, as the client does; returns are
  * 10000 (go on), 0 (done) or a negative error code. Functions: 0 (sale, debit or credit chosen
- * from a menu), 2 (debit) and 3 (credit); any other gives -3. The approval fields (NSU,
- * authorisation, BIN, brand, receipts) are built from the card number, amount and NSU.
+ * from a menu), 2 (debit) and 3 (credit); function 0 with a zero amount is the banking
+ * correspondent's bill payment (described at its functions below); any other gives -3. The
+ * approval fields (NSU, authorisation, BIN, brand, receipts) are built from the card number,
+ * amount and NSU.
  *
  * Refusal: with the environment variable CLISITEF_STANDIN_RECUSA set, the SiTef side refuses
  * the transaction at the authorisation step and the continuation returns that number (for
