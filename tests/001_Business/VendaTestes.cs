@@ -86,11 +86,17 @@ namespace Melnorel.RenlaZa.Tests.Business
 
         /// <summary>
         /// A SAT till (profiles TipoDocumentoFiscal CF-e-SAT, FabricanteSAT Tanca, the till's device as the
-        /// replication writes it) after the login, in the till window with its shift open.
+        /// replication writes it) and the profiles given after the login, in the till window with its shift open.
         /// </summary>
-        internal static PostoTeste AbrirPostoSAT(string nome)
+        internal static PostoTeste AbrirPostoSAT(string nome, params (PerfisLogicos Perfil, string Valor)[] perfis)
         {
-            return AbrirPosto(nome, CadastrarSAT, PerfisSAT);
+            return AbrirPostoSAT(nome, null, perfis);
+        }
+
+        /// <summary>A SAT till as above, with what cadastrar saves at the back office's registration.</summary>
+        internal static PostoTeste AbrirPostoSAT(string nome, Action cadastrar, params (PerfisLogicos Perfil, string Valor)[] perfis)
+        {
+            return AbrirPosto(nome, () => { CadastrarSAT(); cadastrar?.Invoke(); }, PerfisSAT.Concat(perfis).ToArray());
         }
 
         static readonly (PerfisLogicos Perfil, string Valor)[] PerfisSAT =
