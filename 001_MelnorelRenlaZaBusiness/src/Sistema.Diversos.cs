@@ -38,6 +38,34 @@ namespace Melnorel.RenlaZa.Business
             return Util.Descriptografar(Constantes.ChaveCriptografiaDados, Util.HEXtoASCII(senha));
         }
 
+        [DllImport("DLLCrypto.dll", CallingConvention = CallingConvention.StdCall, EntryPoint = "Criptografar")]
+        private static extern IntPtr criptografarPFWin(IntPtr valor);
+
+        [DllImport("DLLCrypto.dll", CallingConvention = CallingConvention.StdCall, EntryPoint = "Descriptografar")]
+        private static extern IntPtr descriptografarPFWin(IntPtr valor);
+
+        /// <summary>
+        /// The DLLCrypto functions take an ANSI BSTR (Criptografia's MarshalAs AnsiBStr), a conversion
+        /// Mono does not implement; the BSTR is built here as that conversion builds it: the byte
+        /// length, the ANSI bytes and a terminating zero, passed by the address of the first byte.
+        /// </summary>
+        private static string chamarDLLCrypto(Func<IntPtr, IntPtr> funcao, string valor)
+        {
+            byte[] bytes = System.Text.Encoding.Default.GetBytes(valor);
+            IntPtr bstr = Marshal.AllocHGlobal(bytes.Length + 6);
+            try
+            {
+                Marshal.WriteInt32(bstr, bytes.Length);
+                Marshal.Copy(bytes, 0, bstr + 4, bytes.Length);
+                Marshal.WriteInt16(bstr + 4 + bytes.Length, 0);
+                return Marshal.PtrToStringAnsi(funcao(bstr + 4));
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(bstr);
+            }
+        }
+
         /// <summary>
         /// Criptografia do PFWin, feita pela DLLCrypto.
         /// </summary>
@@ -45,7 +73,7 @@ namespace Melnorel.RenlaZa.Business
         {
             if (Util.IsNullOrTrimEmpty(valor))
                 return string.Empty;
-            return Marshal.PtrToStringAnsi(Criptografia.Criptografar(valor));
+            return chamarDLLCrypto(criptografarPFWin, valor);
         }
 
         /// <summary>
@@ -58,7 +86,7 @@ namespace Melnorel.RenlaZa.Business
                 return string.Empty;
             try
             {
-                return Marshal.PtrToStringAnsi(Criptografia.Descriptografar(valor));
+                return chamarDLLCrypto(descriptografarPFWin, valor);
             }
             catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException || ex is BadImageFormatException)
             {
