@@ -79,6 +79,9 @@ namespace Melnorel.RenlaZa.Business
                 {
                     string textoComplementar = parametros.Length > 1 ? parametros[1] as string : null;
                     novaTarefa.OperacaoSAT = OperacaoSAT.EnviarDadosVenda;
+                    // The subtotal discount is spread across the items first (as the NFC-e does), so
+                    // the items add up to the total paid.
+                    Venda.RatearDescontoSubtotalEntreItensCFWin(ref venda);
                     novaTarefa.XmlVenda = gerarXmlVenda(venda, textoComplementar);
                     novaTarefa.ValorTotalVenda = venda.Itens.Where(i => i.Situacao != SituacoesItemVenda.Cancelado).Sum(i => i.ValorTotal);
                 }
@@ -239,8 +242,9 @@ namespace Melnorel.RenlaZa.Business
                 string codigo = combustivel ? item.Combustivel.Id.ToString() : item.Produto?.Id.ToString();
                 string descricao = combustivel ? item.Combustivel.Descricao : item.Produto?.Descricao;
                 string ncm = combustivel ? item.Combustivel.CodigoNCM : item.Produto?.CodigoNCM;
-                // The item's discount is kept as a positive value of type Desconto (venderItem), a surcharge as Acrescimo.
-                double desconto = (item.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Desconto ? -item.ValorDescontoAcrescimo : item.ValorDescontoAcrescimo) + item.ValorRateadoDescontoAcrescimoSubtotal;
+                // The item's discount is kept as a positive value of type Desconto (venderItem), a surcharge as Acrescimo;
+                // its share of the subtotal discount is already in it.
+                double desconto = item.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Desconto ? -item.ValorDescontoAcrescimo : item.ValorDescontoAcrescimo;
 
                 XElement prod = new XElement("prod",
                     new XElement("cProd", codigo),
