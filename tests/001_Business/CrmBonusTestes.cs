@@ -1,0 +1,97 @@
+/*
+ * The till's CRM Bonus loyalty programme run as its screens run it against the CRM Bonus stand-in
+ * (stubs/CrmBonus), behind the loyalty licence check of the till window, which stays in force.
+ */
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Melnorel.RenlaZa.Business;
+using Melnorel.RenlaZa.Data;
+using Melnorel.RenlaZa.Data.APIs.CRMBonus;
+using Melnorel.RenlaZa.Data.Enum;
+using Xunit;
+using Servico = Melnorel.RenlaZa.Business.APIs.CRMBonus.Servico;
+
+namespace Melnorel.RenlaZa.Tests.Business
+{
+    public class CrmBonusTestes
+    {
+        /// <summary>
+        /// The till window's start of CRM Bonus (PDV.2.xaml.cs: Servico.Inicializar) signs the station in with the
+        /// back office's user and encrypted password; in a sale of 7.00 the CRM Bonus key (PDV.7.xaml.cs) sends the
+        /// customer's PIN to his phone, validates it and takes his bonus balance (2.50) off the sale; the sale paid
+        /// in cash registers the campaign chosen and the sale with the service.
+        /// </summary>
+        [Fact]
+        public void BonusDoClienteDescontadoDaVendaERegistradoNoCRMBonus() => PostoTeste.NoPrograma(() =>
+        {
+            string pasta = Path.Combine(Path.GetTempPath(), "t25d_crmbonus");
+            if (Directory.Exists(pasta))
+                Directory.Delete(pasta, true);
+            Directory.CreateDirectory(pasta);
+            File.WriteAllText(Path.Combine(pasta, "usuarios.cfg"), "posto-crm=senha-crm\n");
+            File.WriteAllText(Path.Combine(pasta, "clientes.cfg"), "11999990000=2.50\n");
+            File.WriteAllText(Path.Combine(pasta, "campanhas.cfg"), "7;Ganhe 5% de volta;0.35\n;Bônus do posto;1.00\n");
+            var servidor = new ServicoCrmBonus.ServidorCrmBonus("http://localhost:8222/", pasta);
+            servidor.Iniciar();
+            try
+            {
+                PostoTeste posto = VendaTestes.AbrirPostoSAT("t25d_crmbonus", (PerfisLogicos.UtilizaProgramaFidelidade_CrmBonus, "s"));
+                // The till window's check: the certificate holds no loyalty programmes' licence.
+                Assert.False(Sistema.ValidarLicencaUsoServico(ServicosLicencaUso.ProgramasFidelidade));
+
+                // Behind it: the back office's CRM Bonus switch, user and password (encrypted through its DLLCrypto), and
+                // the stored copy of the remote parameter User_CRMBonus with the service's addresses.
+                Melnorel.RenlaZa.Business.DAO.Salvar(new PerfilEmpresa { PerfilId = (int)PerfilEmpresaRetaguarda.HabilitarIntegracaoCRMBonus, Valor = "S" });
+                Melnorel.RenlaZa.Business.DAO.Salvar(new PerfilEmpresa { PerfilId = (int)PerfilEmpresaRetaguarda.TokenAcessoCRMBonus, Valor = "posto-crm" });
+                Melnorel.RenlaZa.Business.DAO.Salvar(new PerfilEmpresa { PerfilId = (int)PerfilEmpresaRetaguarda.TokenRenovacaoCRMBonus, Valor = Sistema.CriptografarSenhaPFWin("senha-crm") });
+                Melnorel.RenlaZa.Business.DAO.Salvar(new ApiDadosAcesso { Url1 = "http://localhost:8222/crmbonus", Url2 = "http://localhost:8222/crmbonus", Tipo = TiposApi.Fidelidade, Ambiente = TiposAmbiente.Producao });
+                Servico.Inicializar(true, true);
+                Assert.True(Servico.Integrador.Iniciado, string.Join("|", posto.Operador.Mensagens));
+
+                // The PIN window (ComunicacaoUsuario.ApresentarValidacaoPinCRMBonus): the phone typed, the PIN the
+                // customer reads on it typed.
+                posto.Operador.Metodos["ApresentarValidacaoPinCRMBonus"] = a =>
+                {
+                    var venda = (Data.Venda)a[0];
+                    Assert.True(Servico.EnviarPin("11999990000", venda), string.Join("|", posto.Operador.Mensagens));
+                    Assert.True(Servico.ValidarSolicitacaoPin(venda));
+                    string pin = File.ReadAllLines(Path.Combine(pasta, "sms.txt")).Last().Split(';')[1];
+                    return Servico.ValidarPin(pin, venda);
+                };
+                posto.Operador.Metodos["ApresentarCampanhasCRMBonus"] = a => ((IEnumerable<CampanhasItem>)a[0]).First();
+
+                // A sale of two bottles of water (7.00), then the CRM Bonus key.
+                Melnorel.RenlaZa.Business.PDV.VendaAtual = new Data.Venda();
+                ResultadoMetodo item = Melnorel.RenlaZa.Business.PDV.VenderItem(new ItemVendaResumido(new ItemVenda
+                {
+                    Quantidade = 2, Produto = Melnorel.RenlaZa.Business.Produto.RecuperarPorId(2), PrecoUnitario = 3.5, ModoIdentificacaoEntidadeItemVenda = ModosIdentificacaoEntidadeItemVenda.Codigo,
+                }));
+                Assert.True(item.Sucesso, item.Mensagem);
+                Assert.True(posto.Operador.Instancia.ApresentarValidacaoPinCRMBonus(Melnorel.RenlaZa.Business.PDV.VendaAtual, null, true));
+                Assert.True(Servico.AplicarDesconto(null), string.Join("|", posto.Operador.Mensagens));
+                Data.Venda vendaAtual = Melnorel.RenlaZa.Business.PDV.VendaAtual;
+                Assert.Equal(2.5, vendaAtual.ValorDescontoSubtotal, 2);
+                Assert.Equal(4.5, vendaAtual.ValorTotalLiquido, 2);
+
+                // Paid in cash and finished: the campaign chosen and the sale registered with CRM Bonus.
+                Data.FormaPagamento dinheiro = Melnorel.RenlaZa.Business.FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.Dinheiro);
+                Assert.True(Melnorel.RenlaZa.Business.PDV.RealizarPagamento(dinheiro, null, null, 4.5, true, null, null, 1), string.Join("|", posto.Operador.Mensagens));
+                bool encerrar = false, cupomCancelado = false, efetivou = false;
+                Assert.True(Melnorel.RenlaZa.Business.PDV.FinalizarOperacao(ref encerrar, ref cupomCancelado, ref efetivou), string.Join("|", posto.Operador.Mensagens));
+
+                Sistema.Sessao.Clear();
+                Data.CRMBonus bonus = Sistema.Sessao.QueryOver<Data.CRMBonus>().SingleOrDefault();
+                Assert.True(bonus.UsouBonus);
+                Assert.Equal("7", bonus.IdCampanha);
+                string[] registro = Assert.Single(File.ReadAllLines(Path.Combine(pasta, "vendas.txt"))).Split(';');
+                Assert.Equal(bonus.IdVendaCRMBonus, registro[0]);
+                Assert.Equal(new[] { "11999990000", "4.50", "2.50", bonus.IdBonus }, registro.Skip(2));
+            }
+            finally
+            {
+                servidor.Parar();
+            }
+        });
+    }
+}
