@@ -105,18 +105,20 @@ namespace Melnorel.RenlaZa.Business
                     return false;
                 }
 
-            // A port setting greater than zero is appended as ":port" after the host. With zero or
-            // less, the default port of the scheme is used.
-            url = "https://www.cellcard.com.br";
+            // The host comes from the cfwin.cfg key "Host WS Recarga Celular RV" (default the RV
+            // host). A port setting greater than zero is appended as ":port" after the host. With
+            // zero or less, the default port of the scheme is used.
+            string hostRV = Util.LerCFG(System.IO.Path.Combine(Util.PastaExecutavel, "cfwin.cfg"), "Host WS Recarga Celular RV");
+            url = Util.IsNullOrTrimEmpty(hostRV) ? "https://www.cellcard.com.br" : hostRV.TrimEnd('/');
             int porta = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PortaRV));
             if (porta > 0)
                 url += ":" + porta.ToString();
 
-            // Development mode replaces the endpoint and all three credentials. Because the store
+            // Development mode replaces the endpoint (when no host is set) and all three credentials. Because the store
             // login becomes "teste", ambienteTestes is set true a few lines below.
             if (CacheDados.ModoDesenvolvimento)
             {
-                url = "https://teste.cellcard.com.br";
+                url = Util.IsNullOrTrimEmpty(hostRV) ? "https://teste.cellcard.com.br" : url;
                 loginLoja = "teste";
                 loginUsuario = "teste";
                 senhaUsuario = "SENHA_TESTE_PLACEHOLDER";
@@ -677,6 +679,9 @@ namespace Melnorel.RenlaZa.Business
                 recargaCelular.Situacao = SituacoesRecargaTelefone.Autorizada;
             }
 
+            // The top-up is stored here; the caller ties it to its revenue entry and updates it.
+            if (recargaCelular != null)
+                DAO.Salvar(recargaCelular);
             return recargaCelular;
         }
 
