@@ -254,7 +254,8 @@ namespace Melnorel.RenlaZa.Business
                     prod.Add(new XElement("vDesc", (-desconto).ToString("0.00", ci)));
                 else if (desconto > 0)
                     prod.Add(new XElement("vOutro", desconto.ToString("0.00", ci)));
-                prod.Add(new XElement("indRegra", "A"));
+                // T: the item's value is the truncation of quantity times price (as fuel pumps charge), A: rounded.
+                prod.Add(new XElement("indRegra", item.ValorTotal < Math.Round(item.Quantidade * item.PrecoUnitario, 2) ? "T" : "A"));
 
                 string cst = Util.IsNullOrTrimEmpty(item.CST) ? "00" : item.CST;
                 XElement icms = (cst == "00" || cst == "20" || cst == "90")

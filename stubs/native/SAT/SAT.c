@@ -313,12 +313,15 @@ static int emitirVenda(const char *dadosVenda, int teste, cfe *c, char *erro)
     }
     for (p = dadosVenda; (p = trecho(p, "det", &det)); p = strstr(p, "</det>") + 6) {
         long long vProd, vItem;
-        double qCom;
+        double qCom, vBruto;
         char a[24], b[24];
         valor(det, "prod", "qCom", v, sizeof v);
         qCom = numero(v);
         valor(det, "prod", "vUnCom", v, sizeof v);
-        vProd = centavos(qCom * numero(v));
+        vBruto = qCom * numero(v);
+        /* indRegra T: the item's value truncated to the cent (as fuel pumps charge), else rounded. */
+        valor(det, "prod", "indRegra", v, sizeof v);
+        vProd = strcmp(v, "T") == 0 ? (long long)(vBruto * 100 + 1e-6) : centavos(vBruto);
         valor(det, "prod", "vDesc", v, sizeof v);
         vItem = vProd - centavos(numero(v));
         valor(det, "prod", "vOutro", v, sizeof v);
