@@ -111,7 +111,7 @@ namespace Melnorel.RenlaZa.Business
 
                 // Null-conditional access makes a credit payment without card details count as
                 // non-TEF instead of throwing.
-                bool contemPagamentoTEF = pgto.FormaPagamento.Classe == ClassesFormaPagamento.CartaoCredito && pgto.DetalhePgtoCartao?.TipoTEF == TiposTEF.Discado;
+                bool contemPagamentoTEF = pgto.FormaPagamento.Classe == ClassesFormaPagamento.CartaoCredito && pgto.DetalhePgtoCartao?.TipoTEF == TiposTEF.Digitado;
                 // Only the first cheque in the detail decides whether the whole cheque payment was
                 // consulted through TEF.
                 bool contemPagamentoChequeComConsulta = pgto.FormaPagamento.Classe == ClassesFormaPagamento.Cheque && (pgto.DetalhePgtoCheques != null && !Util.IsNullOrEmpty(pgto.DetalhePgtoCheques.Cheques) && pgto.DetalhePgtoCheques.Cheques.ElementAt(0).ConsultadoAtravesTEF);   

@@ -55,7 +55,7 @@ namespace Melnorel.RenlaZa.Business
 				{
 					pagamentosCartao.Add(pgto);
 
-					if (pgto.DetalhePgtoCartao.TipoTEF == TiposTEF.Discado)
+					if (pgto.DetalhePgtoCartao.TipoTEF == TiposTEF.TEFDiscado)
 						qtdePagamentos++;
 				}
 				else if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.CONTROLA_CONJUNTO_DE_FICHAS) == "s" && pgto.FormaPagamento.Classe == ClassesFormaPagamento.FichaPresente)
@@ -87,7 +87,7 @@ namespace Melnorel.RenlaZa.Business
 							break;
 						}
 					}
-					else if (pgto.DetalhePgtoCartao.TipoTEF == TiposTEF.Discado && pgto.DetalhePgtoCartao.GerenciadorId > 0)
+					else if (pgto.DetalhePgtoCartao.TipoTEF == TiposTEF.TEFDiscado && pgto.DetalhePgtoCartao.GerenciadorId > 0)
 					{
 						// For dialed payments with a manager, one uninitialized manager is enough
 						// to block the cancellation.
@@ -302,7 +302,7 @@ namespace Melnorel.RenlaZa.Business
 								}
 							}
 						}
-						else if (pgto.DetalhePgtoCartao.TipoTEF == TiposTEF.Discado)
+						else if (pgto.DetalhePgtoCartao.TipoTEF == TiposTEF.TEFDiscado)
 						{
 							if (pgto.DetalhePgtoCartao.GerenciadorId == 6) // Ticket Car
 							{
@@ -383,7 +383,7 @@ namespace Melnorel.RenlaZa.Business
 																   .Where(p => p.DetalhePgtoCartao.TipoTEF == TiposTEF.SiTef)
 																   .OrderBy(p => p.Id).ToList();
 					pagamentosCartaoOrdenados.AddRange(pagamentosCartao
-																   .Where(p => p.DetalhePgtoCartao.TipoTEF == TiposTEF.Discado)
+																   .Where(p => p.DetalhePgtoCartao.TipoTEF == TiposTEF.TEFDiscado)
 																   .OrderBy(p => p.Id).ToList());
 
 					// Walks from the newest document back to just after the sale's coupon, pairing

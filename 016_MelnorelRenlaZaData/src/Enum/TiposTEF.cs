@@ -1,12 +1,14 @@
 /*
  * Kind of TEF of a card payment (DetalhePagamentoCartao.TipoTEF) and of a POS terminal. The versions
- * of the till name the dedicated (integrated) TEF SiTef, CliSiTef, Dedicado/TEFDedicado, Integrado/
- * TEF_INTEGRADO/TEFIP, DEDtef/DedicadoSitef, Cartao (QR Beltaro) and Auttar, and the dial-up TEF
- * Discado, TEFDiscado, Point, TEF_DIAL, DISCtef/DiscadoSiTef and Digitado (the till's dial-up branch
- * stores Point, which the sale's finishing counts as Digitado to confirm and print it); the
- * cancellation checks, the finishing code and the look-up by NSU tell only those two apart, so each
- * has one number. A PayGo Wi-Fi terminal (POSWiFi) is the POS with dial-up TEF, a card taken
- * without TEF is Cliente (Embedded).
+ * of the till name the integrated TEF (CliSiTef, D-TEF, Auttar, QR) SiTef, CliSiTef, Dedicado/
+ * TEFDedicado, Integrado/TEF_INTEGRADO/TEFIP, DEDtef/DedicadoSitef, Cartao (QR Beltaro), Auttar and
+ * Discado (the till's payment branches store and the finishing of its TEF sets compares Discado for
+ * them), number 3 as the POS's QR payment stores it; and the dial-up TEF (file exchange with a manager)
+ * Point, Digitado, TEFDiscado, TEF_DIAL, DISCtef/DiscadoSiTef (the dial-up branch stores Point, the
+ * sale's finishing counts Digitado to confirm and print it, the cancellation and the look-ups compare
+ * TEFDiscado). The cancellation checks, the finishing code and the back office's replication tell only
+ * those two apart, so each has one number. A PayGo Wi-Fi terminal (POSWiFi) is the POS with dial-up
+ * TEF, a card taken without TEF is Cliente (Embedded).
  */
 namespace Melnorel.RenlaZa.Data.Enum
 {
@@ -16,7 +18,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         Cartao = SiTef,
         Cartao_PinPad = 2,
         Cartao_PinPad_Integrado_POS = SiTef,
-        Cartao_PinPad_PagSeguroPOS = Discado,
+        Cartao_PinPad_PagSeguroPOS = Point,
         Cliente = 5,
         CliSiTef = SiTef,
         ClisitefWifi = SiTef,
@@ -24,10 +26,10 @@ namespace Melnorel.RenlaZa.Data.Enum
         Dedicado = SiTef,
         DedicadoSitef = SiTef,
         DEDtef = SiTef,
-        Digitado = Discado,
-        Discado = 13,
-        DiscadoSiTef = Discado,
-        DISCtef = Discado,
+        Digitado = Point,
+        Discado = SiTef,
+        DiscadoSiTef = Point,
+        DISCtef = Point,
         ECFtef = 16,
         Embedded = Cliente,
         ExpressPay = TEF,
@@ -35,16 +37,16 @@ namespace Melnorel.RenlaZa.Data.Enum
         InteracaoSitefWiFi = 20,
         MFE = 21,
         Outro = Debito,
-        Point = Discado,
+        Point = 13,
         POS = 24,
         POSWiFi = POSWithTEFDiscado,
         POSWithTEFDiscado = 26,
         ServicoIntegradoPagamento = ECFtef,
-        SiTef = 28,
+        SiTef = 3,
         TEF = 29,
         TEFDedicado = SiTef,
-        TEF_DIAL = Discado,
-        TEFDiscado = Discado,
+        TEF_DIAL = Point,
+        TEFDiscado = Point,
         TEF_INTEGRADO = SiTef,
         TEFIP = SiTef,
         TEF_SEM_INTEGRACAO = 35
