@@ -297,6 +297,9 @@ namespace DevExpress.Xpf.Grid
     {
         public NewItemRowPosition NewItemRowPosition { get; set; }
 
+        public event GridRowValidationEventHandler ValidateRow;
+        public event InvalidRowExceptionEventHandler InvalidRowException;
+
         public TableViewHitInfo CalcHitInfo(DependencyObject d) { return new TableViewHitInfo(); }
     }
 
