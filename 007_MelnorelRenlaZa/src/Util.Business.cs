@@ -704,13 +704,13 @@ namespace Melnorel.RenlaZa
         }
 
         /// <summary>
-        /// Acrescenta à lista as propriedades de origem que não têm, em destino, propriedade de mesmo nome e tipo.
+        /// Acrescenta à lista as propriedades de origem que podem ser atribuídas e não têm, em destino, propriedade de mesmo nome e tipo.
         /// </summary>
         public static void ValidarEquivalenciaPropriedades(Type origem, Type destino, ref List<PropertyInfo> propriedadesSemEquivalente)
         {
             if (propriedadesSemEquivalente == null)
                 propriedadesSemEquivalente = new List<PropertyInfo>();
-            foreach (PropertyInfo propriedade in origem.GetProperties(BindingFlags.Public | BindingFlags.Instance))
+            foreach (PropertyInfo propriedade in origem.GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.CanWrite))
             {
                 PropertyInfo equivalente = destino.GetProperty(propriedade.Name, BindingFlags.Public | BindingFlags.Instance);
                 if (equivalente == null || equivalente.PropertyType != propriedade.PropertyType)

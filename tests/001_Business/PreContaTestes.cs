@@ -91,6 +91,14 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.Equal(1, ordem.Tarefa.IdentificadorFila);
             Assert.Contains("AGUA", ordem.Tarefa.Conteudo);
 
+            // The tab reopened on the till window (PDV.PainelPreConta_RecuperarFicha): its values checked against the
+            // sale's and copied into the sale it goes on as; then the card given back as it was found.
+            ficha = Melnorel.RenlaZa.Business.FichaPreConta.RecuperarValidarFicha("5", true, out situacao);
+            Melnorel.RenlaZa.Business.PreConta.ValidarEquivalenciaPropriedadesPreContaVenda();
+            venda = Melnorel.RenlaZa.Business.Venda.RecuperarVendaFromPreConta(ficha);
+            Assert.Equal(37, venda.Itens.Sum(i => i.ValorTotal));
+            Melnorel.RenlaZa.Business.PreConta.RetornarSituacaoFicha(ficha, situacao);
+
             // Back to the till mode, a new sale: the card read into it, paid in cash and finished.
             ComunicacaoECF.ReativarECF();
             CacheDados.ExecutandoAplicativoPDA = false;
