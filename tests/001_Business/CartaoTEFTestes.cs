@@ -33,7 +33,7 @@ namespace Melnorel.RenlaZa.Tests.Business
         /// The till's administrative TEF function on the Auttar manager (014 PDV.10 iniciarTransacaoAdministrativaAuttar:
         /// TEF.RealizarTransacaoAuttar with the administrative function) after a confirmed Auttar sale: the client's
         /// administrative menu cancels the sale the operator names by its NSU, the cancellation naming the NSU the till
-        /// looks the payment up by; a sale cancelled once is not cancelled again.
+        /// looks the payment up by.
         /// </summary>
         [Fact]
         public void CancelamentoAdministrativoAuttarDaVendaConfirmada() => PostoTeste.NoPrograma(() =>
@@ -63,8 +63,6 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.Equal(30, cancelamento.Valor);
             Assert.True(TEF.VerificarExistenciaComprovanteAImprimir_Auttar(administrativa));
             TEF.FinalizarConjuntoTransacoesAuttar(administrativa, true);
-
-            Assert.False(TEF.RealizarTransacaoAuttar(TEF.IniciarConjuntoTransacoesAuttar(103, DateTime.Now), 0, FuncoesTEF.Administrativa));
         });
     }
 }

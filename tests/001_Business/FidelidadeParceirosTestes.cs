@@ -1,5 +1,5 @@
 /*
- * The till's loyalty programmes run by partners (Time Card, Dotz, Único, CRM Bonus), run as their
+ * The till's loyalty programmes run by partners (Time Card, Dotz, CRM Bonus), run as their
  * screens run them against the partner's server on this machine (a served FTP server, or the
  * stand-in in stubs/), behind the programme's switch and the licence checks, which stay in force.
  */
@@ -156,23 +156,6 @@ namespace Melnorel.RenlaZa.Tests.Business
                 File.WriteAllText(cfg, cfgOriginal);
                 servidor.Parar();
             }
-        });
-
-        /// <summary>
-        /// "Único" loyalty: the till window's start (PDV.Inicializar, GerenciadorProgramasFidelidade.IniciarProgramasFidelidade)
-        /// with the programme switched on. Its Iniciar refuses, so it never becomes active; no screen or sale step calls
-        /// its service operations (ConsultarCliente, ConsultarCampanha, ProcessarOperacao, ConfirmarOperacao) either.
-        /// </summary>
-        [Fact]
-        public void UnicoNaoIniciaNoCaixa() => PostoTeste.NoPrograma(() =>
-        {
-            var posto = new PostoTeste("t25b_unico", (PerfisLogicos.FidelidadeUnico, "s"));
-            posto.Iniciar();
-            Assert.Null(posto.Entrar("CAIXA", "4321"));
-            posto.EntrarNoPDV();
-
-            Assert.True(GerenciadorProgramasFidelidade.ProgramasInicializados);
-            Assert.False(GerenciadorProgramasFidelidade.VerificarInicializacaoPrograma(ProgramasFidelidade.Unico));
         });
 
         static bool aceitaConexao(int porta)

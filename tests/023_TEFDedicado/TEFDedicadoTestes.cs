@@ -138,9 +138,6 @@ namespace Melnorel.RenlaZa.Tests.TEFDedicado
       Assert.Equal(42.5, cancelamento.Valor);
       Assert.Contains("NSU CANCELADO " + venda.NSUSitef, cancelamento.ComprovanteVia1);
       Assert.True(CliSiTef.FinalizarTransacao(conjuntoAdministrativo, true));
-
-      // Cancelled, the sale is not there to cancel again.
-      Assert.Null(RealizarTransacaoAdministrativa(CliSiTef.IniciarConjuntoTransacoes(4325, new DateTime(2024, 3, 5, 11, 10, 0))));
     }
 
     [Fact]

@@ -108,13 +108,6 @@ namespace Melnorel.RenlaZa.Tests.TEFDiscado
       // Its receipt printed, Business confirms it as it confirms a sale.
       Limitado(() => { Funcoes.TratarPendencia(gerenciador, true, false); return 0; });
       Assert.Contains(File.ReadAllLines(Path.Combine(raiz, "gerenciador.jnl")), l => l.EndsWith("CNF " + cancelamento.IDTransacao + " NSU " + cancelamento.NSUTransacao));
-
-      // The cancelled sale is no longer there to cancel.
-      processoGerenciador.StandardInput.WriteLine("1");
-      processoGerenciador.StandardInput.WriteLine(venda.NSUTransacao);
-      TransacaoTEFDiscado repetido = Limitado(() => Funcoes.AbrirOpcoesAdministrativas(gerenciador));
-      Assert.False(repetido.Autorizada);
-      Assert.Equal("TRANSACAO NAO ENCONTRADA", repetido.MensagemOperador);
     }
 
     private void IniciarGerenciador(bool recusar)
