@@ -46,9 +46,8 @@ namespace Melnorel.RenlaZa.Business
         private static string url => Configuracao.IniProfile.GetValue("QRBELTARO", "Url", "https://api.linxpayhub.com.br/wallet-hub-qrlinx/v1/");
         /// <summary>
         /// Second API version, used only by estornarPagamento to build the payment/cancel address.
-        /// cfwin.ini [QRBELTARO] UrlV2, by default the hub's address.
         /// </summary>
-        private static string urlV2 => Configuracao.IniProfile.GetValue("QRBELTARO", "UrlV2", "https://api.linxpayhub.com.br/wallet-hub-qrlinx/v2/");
+        private static string urlV2 = "https://api.linxpayhub.com.br/wallet-hub-qrlinx/v2/";
         /// <summary>
         /// Holds the QR string of the payment realizarPagamentoQRBeltaro is polling. It is set after
         /// the QR is shown and reset to empty when polling ends, so it is empty whenever no QR

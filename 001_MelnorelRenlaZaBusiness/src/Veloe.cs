@@ -109,11 +109,11 @@ namespace Melnorel.RenlaZa.Business
 
         /// <summary>
         /// Base URLs, chosen per call by Sistema.ModoDesenvolvimento; each call appends its own
-        /// endpoint path. cfwin.ini [VELOE] UrlMonitoria and UrlMonitoriaHomologacao, by default
-        /// the monitoring's own addresses.
+        /// endpoint path. cfwin.ini [VELOE] UrlMonitoria gives the production one, by default the
+        /// monitoring's own address.
         /// </summary>
         private static string urlProducaoMonitoriaVeloe => Configuracao.IniProfile.GetValue("VELOE", "UrlMonitoria", @"https://api.veloe.com.br/");
-        private static string urlHomologacaoMonitoriaVeloe => Configuracao.IniProfile.GetValue("VELOE", "UrlMonitoriaHomologacao", @"https://hml.api.veloe.com.br/");
+        private static string urlHomologacaoMonitoriaVeloe = @"https://hml.api.veloe.com.br/";
 
         /// <summary>
         /// All three start at MinValue, so the time elapsed since them is huge. The first token
