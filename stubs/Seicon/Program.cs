@@ -3,7 +3,7 @@
  * (001 TEF.RealizarTransacaoSeicon / enviarRequisicaoSeicon, at the address and port of profiles
  * 831 and 832). One request a connection, code page 1252, each way a four-digit length and then
  * the text. The request is the fixed-width record of 016 TransacaoSeicon.ToString: type (S1 balance,
- * S2 sale, S3 cancellation), card number (20), "00", value (12, decimal comma), instalments (2),
+ * S2 sale; the till sends no other), card number (20), "00", value (12, decimal comma), instalments (2),
  * password (10), PDV (10), operator (20), store CNPJ (20), note (100), operation (10), query number
  * (20), authorisation to cancel (10). The reply is the 254-character record TransacaoSeicon
  * .ExtrairDadosRespostaSeicon reads: type, authorisation (20), status (50, "OK" when approved),
@@ -11,8 +11,7 @@
  * echoed (20) at 234.
  * Its data is the folder named by RENLAZA_SEICON (default /var/lib/renlaza/seicon): cartoes.cfg,
  * one card a line (number=password;balance, an empty password asks for none), whose balances the
- * sales and cancellations rewrite, and transacoes.cfg, where each approved sale is written
- * (authorisation=card;value;S, the S becoming C when it is cancelled).
+ * sales rewrite, and transacoes.cfg, where each approved sale is written (authorisation=card;value).
  *   mono Seicon.exe [porta]     (default 8116, on 127.0.0.1)
  */
 using System;
@@ -97,7 +96,7 @@ namespace Seicon
         {
             string tipo = pedido.Substring(0, 2), cartao = pedido.Substring(2, 20).TrimStart('0');
             double valor = double.Parse(pedido.Substring(24, 12), virgula);
-            string senha = pedido.Substring(38, 10).Trim(), autorizacaoCancelar = pedido.Substring(228, 10).TrimStart('0');
+            string senha = pedido.Substring(38, 10).Trim();
 
             var cartoes = lerArquivo("cartoes.cfg");
             var transacoes = lerArquivo("transacoes.cfg");
@@ -128,23 +127,7 @@ namespace Seicon
                     {
                         saldo -= valor;
                         autorizacao = (transacoes.Count + 1).ToString();
-                        transacoes[autorizacao] = string.Format(CultureInfo.InvariantCulture, "{0};{1:0.00};S", cartao, valor);
-                        status = "OK";
-                    }
-                }
-                else if (tipo == "S3")
-                {
-                    string[] venda = transacoes.TryGetValue(autorizacaoCancelar, out string t) ? t.Split(';') : null;
-                    if (venda == null || venda[0] != cartao)
-                        status = "VENDA NAO ENCONTRADA";
-                    else if (venda[2] == "C")
-                        status = "VENDA JA CANCELADA";
-                    else
-                    {
-                        valor = double.Parse(venda[1], CultureInfo.InvariantCulture);
-                        saldo += valor;
-                        autorizacao = autorizacaoCancelar;
-                        transacoes[autorizacao] = venda[0] + ";" + venda[1] + ";C";
+                        transacoes[autorizacao] = string.Format(CultureInfo.InvariantCulture, "{0};{1:0.00}", cartao, valor);
                         status = "OK";
                     }
                 }

@@ -62,7 +62,7 @@ namespace Melnorel.RenlaZa.Tests.Business
                 TransacaoSeicon saldo = TEF.RealizarTransacaoSeicon(TiposTransacaoSeicon.ConsultaSaldo, 0, 0, null);
                 Assert.True(saldo.TransacaoAprovada, saldo.Status);
                 Assert.Equal(84.50, saldo.Saldo);
-                Assert.Contains("1=6062825000000001;15.50;S", File.ReadAllText(Path.Combine(pasta, "transacoes.cfg")));
+                Assert.Contains("1=6062825000000001;15.50", File.ReadAllText(Path.Combine(pasta, "transacoes.cfg")));
             }
             finally
             {
