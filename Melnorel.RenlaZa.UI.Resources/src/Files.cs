@@ -1,6 +1,6 @@
 /*
- * Assembly Melnorel.RenlaZa.UI.Resources: the images of the screens, embedded from the Images folder and
- * found by file name.
+ * Assembly Melnorel.RenlaZa.UI.Resources: GetImageFile looks an image up by file name among the resources
+ * embedded in this assembly. The repository has none of the images, so nothing is embedded and it returns null.
  */
 using System;
 using System.Drawing;
