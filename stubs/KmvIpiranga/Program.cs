@@ -6,10 +6,10 @@
  *                           {"access_token","token_type","expires_in"} for a known client, 401 otherwise
  *   POST <prefixo>signup    with the bearer of an integration client: for a station of postos.cfg, 201 with
  *                           one client id and secret a PDV ({"pdvsCredentials":{"credentialsPdvs":[..]}})
- *   POST <prefixo>checkout  accrual, with a PDV bearer: the participant (vipCPF) earns, for each item of a
- *                           product of produtos.cfg, quantity x value x its km a real; 200 {msg_kmv,nsu_origem,
- *                           saldo_km,valor_acumulado}; 422 {code,message,details:{..,codigo_erro}} for a CPF
- *                           that is no participant or no earning item
+ *   POST <prefixo>checkout  accrual, with a PDV bearer: the participant (carrinho.consumidor.cpf; vipCPF is the
+ *                           attendant's) earns, for each item of a product of produtos.cfg, quantity x value x
+ *                           its km a real; 200 {msg_kmv,nsu_origem,saldo_km,valor_acumulado}; 422 {code,message,
+ *                           details:{..,codigo_erro}} for a CPF that is no participant or no earning item
  *   POST <prefixo>checkin   redemption, with a PDV bearer: with the participant's password, each item marked
  *                           resgate.resgatar costs quantity x value x its km a real redeemed; 200 {produtos:[{
  *                           codigo_produto,nsu_origem,nsu_destino,msg_kmv,saldo_km,saldo_reais,valor_resgatado,
@@ -173,7 +173,7 @@ namespace ServicoKmvIpiranga
 
         (int, object) acumular(JObject pedido)
         {
-            string cpf = (string)pedido["vipCPF"] ?? (string)pedido["carrinho"]?["consumidor"]?["cpf"];
+            string cpf = (string)pedido["carrinho"]?["consumidor"]?["cpf"];
             string nsu = (string)pedido["acumulo"]?["nsuOrigem"] ?? Guid.NewGuid().ToString("N");
             var produtos = ler("produtos.cfg");
             double reais = 0, km = 0;
@@ -194,7 +194,7 @@ namespace ServicoKmvIpiranga
 
         (int, object) resgatar(JObject pedido)
         {
-            string cpf = (string)pedido["vipCPF"] ?? (string)pedido["carrinho"]?["consumidor"]?["cpf"];
+            string cpf = (string)pedido["carrinho"]?["consumidor"]?["cpf"];
             double? atual = saldo(cpf, out string senha);
             bool senhaValida = atual != null && senha == (string)pedido["carrinho"]?["consumidor"]?["senhaKmv"];
             var produtos = ler("produtos.cfg");
