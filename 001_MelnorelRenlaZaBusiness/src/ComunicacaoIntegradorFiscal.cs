@@ -62,7 +62,7 @@ namespace Melnorel.RenlaZa.Business
             MaquinaCartao maquina = null;
 
             // Cartão
-            if (classeFormaPagamento == ClassesFormaPagamento.Cartao)
+            if (classeFormaPagamento == ClassesFormaPagamento.CartaoPOS)
             {
                 // Only active terminals whose GerenciadorTEFId is null or 0 are offered to the
                 // cashier.
@@ -172,12 +172,12 @@ namespace Melnorel.RenlaZa.Business
                     DetalhePagamentoCartao dadosCartao = new DetalhePagamentoCartao();
                     // Card payments are marked MFE; every other class of payment is marked
                     // TEFDiscado.
-                    dadosCartao.TipoTEF = classeFormaPagamento == ClassesFormaPagamento.Cartao ? TiposTEF.MFE : TiposTEF.TEFDiscado;
+                    dadosCartao.TipoTEF = classeFormaPagamento == ClassesFormaPagamento.CartaoPOS ? TiposTEF.MFE : TiposTEF.TEFDiscado;
                     dadosCartao.IDPagamentoSefazMFE = retornoIntegrador.IDPagamentoSefaz;
                     dadosCartao.IDReferenciaClientMIDe = retornoIntegrador.IDReferenciaClientMIDe;
                     resultado.Resultado = dadosCartao;
 
-                    if (classeFormaPagamento == ClassesFormaPagamento.Cartao)
+                    if (classeFormaPagamento == ClassesFormaPagamento.CartaoPOS)
                     {
                         bool statusPOS;
 

@@ -75,7 +75,7 @@ namespace Melnorel.RenlaZa.Business
                     {
                         int idParametroTiposPagtoPermitidos = Util.ToInt32(cliente.LerParametro(91)); //Tipos de pagamento aceitáveis
 
-                        // Parameter 91 value 2 allows only cash, 3 only cheque and 4 only CartaoTEF
+                        // Parameter 91 value 2 allows only cash, 3 only cheque and 4 only Cartao
                         // or CartaoPOS. A value of 1 or less, or above 4, imposes nothing.
                         // Example: with value 3 and Dinheiro chosen, the cheque-only message is
                         // shown and false is returned.
@@ -91,7 +91,7 @@ namespace Melnorel.RenlaZa.Business
                                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(string.Format("{0} - {1}\r\n\r\nEsse cliente não permite a utilização desta forma de pagamento.\r\nSerá aceito apenas pagamento em Cheque.", cliente.Codigo, cliente.Nome), TiposMensagem.Critica); //Apenas cheque
                                 return false;
                             }
-                            else if (idParametroTiposPagtoPermitidos == 4 && !(classeFormaPgto == ClassesFormaPagamento.CartaoTEF || classeFormaPgto == ClassesFormaPagamento.CartaoPOS))
+                            else if (idParametroTiposPagtoPermitidos == 4 && !(classeFormaPgto == ClassesFormaPagamento.Cartao || classeFormaPgto == ClassesFormaPagamento.CartaoPOS))
                             {
                                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(string.Format("{0} - {1}\r\n\r\nEsse cliente não permite a utilização desta forma de pagamento.\r\nSerá aceito apenas pagamento em Cartão de Crédito ou Débito.", cliente.Codigo, cliente.Nome), TiposMensagem.Critica); //Apenas cartão débito/crédito
                                 return false;

@@ -108,7 +108,7 @@ namespace Melnorel.RenlaZa.Business
                     return false;
                 }
             }
-            else if(formaPgto.Classe == ClassesFormaPagamento.Cartao)
+            else if(formaPgto.Classe == ClassesFormaPagamento.CartaoPOS)
             {
                 if(TrocaFormasPgtoAtual != null && !Pagamento.VerificarPossibilidadeTrocaFormaPagamentoCartao())
                     return false;

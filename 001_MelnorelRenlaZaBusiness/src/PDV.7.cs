@@ -131,7 +131,7 @@ namespace Melnorel.RenlaZa.Business
                     }
                 }
             }
-            else if (formaPgto.Classe == ClassesFormaPagamento.Cartao)
+            else if (formaPgto.Classe == ClassesFormaPagamento.CartaoPOS)
             {
                 // Card class, typed in from a standalone POS reader. In a swap, the swap must
                 // first allow card payments at all.

@@ -32,7 +32,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         AssinaturaDoCliente = 9,
         CARTAO_DELIVERY = 10,
         CCCD = 11,
-        Cartao = CartaoPOS,
+        Cartao = CartaoTEF,
         CartaoCredito = CartaoTEF,
         CartaoCreditoDebito = CartaoTEF,
         CartaoCreditoRedeAdministradora = 15,
