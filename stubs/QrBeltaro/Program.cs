@@ -1,20 +1,30 @@
 /*
  * Stand-in for the QR Beltaro wallet payment hub as the till reaches it (001 QrBeltaro.cs) at the
- * address of cfwin.ini [QRBELTARO] Url, for the calls the till makes before a payment: the
- * terminal's activation and deactivation and the search of its QR code.
+ * address of cfwin.ini [QRBELTARO] Url: the terminal's activation and deactivation, the search of
+ * its QR code, and a payment's start, status and confirmation.
  *   PATCH <prefixo>pos/status        {status:"active"|"desactive", store_cnpj, pos_description,
  *                                    external_code, formatqr}: activates the store's POS of that
  *                                    external code (a new pos_id) or deactivates it;
  *                                    {success,message,data:{pos_id,store_cnpj,pos_description,date_active}}
  *   GET   <prefixo>qrcode/search?store_cnpj=..&pos_id=..   the active POS's QR code and the
  *                                    store's wallets {success,message,data:{store_cnpj,qrcode,wallets}}
- * Every call needs the headers Ocp-Apim-Subscription-Key and Apim-Company-Channel of a line of
- * chaves.cfg; refusals answer 401/404/409 with {error:{code,type,message,languages:[{tag:"pt-br",..}]}}.
- * The payment calls (pos/payment...) are not stood in: the till makes them only after
- * QrBeltaro.Inicializar, which its licence check stops here.
+ *   POST  <prefixo>payment           {order_numberext, pos_id, amount, payments:[{value}], items}: a charge
+ *                                    of the payments' value on an active POS, waiting (status 6) for a
+ *                                    wallet; {success,message,data:{payment_id,order_id,payment_status,
+ *                                    date_time,qrcode,wallets}}
+ *   GET   <prefixo>payment/check/<payment_id>   the charge's status (6 waiting, 7 paid) with the paying
+ *                                    wallet, method, transaction and end-to-end ids once paid
+ *   POST  <prefixo>payment/order/confirm  {pos_id, payments:[{payment_id,value}]}: confirms the POS's paid
+ *                                    charges, each written to confirmados.txt (payment id;order;value;wallet)
+ *   POST  <prefixo>wallet/payment    the customer's wallet, not the till: {qrcode, wallet, payment_method}
+ *                                    pays the waiting charge of the QR code it scanned, with a wallet the
+ *                                    store accepts
+ * Every call of the till needs the headers Ocp-Apim-Subscription-Key and Apim-Company-Channel of a line
+ * of chaves.cfg; refusals answer 401/404/409 with {error:{code,type,message,languages:[{tag:"pt-br",..}]}}.
+ * The refund (the second version's payment/cancel) is not stood in: the till sends it to the hub's own address.
  * Its data is the folder named by RENLAZA_QRBELTARO (default /var/lib/renlaza/qrbeltaro), read at
  * each request: chaves.cfg (subscription key=channel) and lojas.cfg (store CNPJ=wallet;wallet...,
- * the wallets that pay the store's QR codes). The POS activated live while it runs.
+ * the wallets that pay the store's QR codes). The POS activated and the charges live while it runs.
  *   mono QrBeltaro.exe [prefixo]     (default http://localhost:8102/wallet-hub-qrlinx/v1/)
  */
 using System;
@@ -35,6 +45,15 @@ namespace ServicoQrBeltaro
         readonly string pasta;
         // pos_id -> (store, external code, description, active).
         readonly Dictionary<string, (string Loja, string Codigo, string Descricao, bool Ativo)> terminais = new Dictionary<string, (string, string, string, bool)>();
+        // payment_id -> the charge.
+        readonly Dictionary<string, Cobranca> cobrancas = new Dictionary<string, Cobranca>();
+
+        class Cobranca
+        {
+            public string Id, Pedido, Terminal, QrCode, Carteira, Metodo, Transacao, FimAFim;
+            public double Valor;
+            public DateTime DataHora;
+        }
 
         public ServidorQrBeltaro(string prefixo, string pasta = null)
         {
@@ -69,12 +88,20 @@ namespace ServicoQrBeltaro
                 lock (this)
                 {
                     string rota = pedido.Url.AbsolutePath.TrimEnd('/');
-                    if (!ler("chaves.cfg").TryGetValue(pedido.Headers["Ocp-Apim-Subscription-Key"] ?? string.Empty, out string canal) || canal != pedido.Headers["Apim-Company-Channel"])
+                    if (pedido.HttpMethod == "POST" && rota.EndsWith("/wallet/payment"))
+                        resultado = pagar(JObject.Parse(corpo));
+                    else if (!ler("chaves.cfg").TryGetValue(pedido.Headers["Ocp-Apim-Subscription-Key"] ?? string.Empty, out string canal) || canal != pedido.Headers["Apim-Company-Channel"])
                         resultado = erro(401, "Chave de assinatura ou canal inválido");
                     else if (pedido.HttpMethod == "PATCH" && rota.EndsWith("/pos/status"))
                         resultado = status(JObject.Parse(corpo));
                     else if (pedido.HttpMethod == "GET" && rota.EndsWith("/qrcode/search"))
                         resultado = qrCode(pedido.QueryString["store_cnpj"], pedido.QueryString["pos_id"]);
+                    else if (pedido.HttpMethod == "POST" && rota.EndsWith("/payment/order/confirm"))
+                        resultado = confirmar(JObject.Parse(corpo));
+                    else if (pedido.HttpMethod == "POST" && rota.EndsWith("/payment"))
+                        resultado = cobrar(JObject.Parse(corpo));
+                    else if (pedido.HttpMethod == "GET" && rota.Contains("/payment/check/"))
+                        resultado = situacao(rota.Substring(rota.LastIndexOf('/') + 1));
                     else
                         resultado = erro(404, "Operação não encontrada");
                 }
@@ -128,9 +155,69 @@ namespace ServicoQrBeltaro
         {
             if (id == null || !terminais.TryGetValue(id, out var terminal) || !terminal.Ativo || terminal.Loja != loja)
                 return erro(404, "PDV não ativo nesta loja");
-            var carteiras = ler("lojas.cfg")[loja].Split(';').Where(c => c.Trim().Length > 0)
-                .Select(c => new { cnpj = string.Empty, name = c.Trim(), trading_name = c.Trim(), logo_link = string.Empty, logo_link_download = string.Empty });
-            return (200, new { success = true, message = "ok", data = new { store_cnpj = loja, qrcode = "https://qrbeltaro.com.br/pagar/" + loja + "/" + id, wallets = carteiras } });
+            return (200, new { success = true, message = "ok", data = new { store_cnpj = loja, qrcode = "https://qrbeltaro.com.br/pagar/" + loja + "/" + id, wallets = carteiras(loja) } });
+        }
+
+        IEnumerable<object> carteiras(string loja) => ler("lojas.cfg")[loja].Split(';').Where(c => c.Trim().Length > 0)
+            .Select(c => new { cnpj = string.Empty, name = c.Trim(), trading_name = c.Trim(), logo_link = string.Empty, logo_link_download = string.Empty });
+
+        (int, object) cobrar(JObject pedido)
+        {
+            string id = (string)pedido["pos_id"];
+            if (id == null || !terminais.TryGetValue(id, out var terminal) || !terminal.Ativo)
+                return erro(404, "PDV não ativo");
+            double valor = (pedido["payments"] ?? new JArray()).Sum(p => (double?)p["value"] ?? 0);
+            if (valor <= 0)
+                return erro(400, "Valor do pagamento inválido");
+            var cobranca = new Cobranca { Id = Guid.NewGuid().ToString(), Pedido = (string)pedido["order_numberext"], Terminal = id, Valor = Math.Round(valor, 2), DataHora = DateTime.Now };
+            cobranca.QrCode = "https://qrbeltaro.com.br/pagar/" + terminal.Loja + "/" + id + "/" + cobranca.Id;
+            cobrancas[cobranca.Id] = cobranca;
+            return (200, new { success = true, message = "ok", data = new { payment_id = cobranca.Id, order_id = cobranca.Pedido, payment_status = new { id = "6", name = "Aguardando pagamento" },
+                date_time = cobranca.DataHora.ToString("s"), qrcode = cobranca.QrCode, wallets = carteiras(terminal.Loja) } });
+        }
+
+        (int, object) situacao(string idPagamento)
+        {
+            if (!cobrancas.TryGetValue(idPagamento, out var c))
+                return erro(404, "Pagamento não encontrado");
+            bool pago = c.Carteira != null;
+            return (200, new { success = true, message = "ok", data = new
+            {
+                payment_id = c.Id, order_id = c.Pedido, transaction_id = c.Transacao, discount_value = 0.0, value = c.Valor, id_end_to_end = c.FimAFim,
+                date_time = c.DataHora, payment_method = c.Metodo ?? string.Empty, remaining_amount = pago ? 0 : c.Valor,
+                payment_status = new { id = pago ? 7 : 6, name = pago ? "Transacionado" : "Aguardando pagamento" },
+                wallet = pago ? new { cnpj = string.Empty, name = c.Carteira, trading_name = c.Carteira, logo_link = string.Empty, logo_link_download = string.Empty } : null,
+                client_payer_payments = new object[0],
+            } });
+        }
+
+        (int, object) pagar(JObject pedido)
+        {
+            var c = cobrancas.Values.FirstOrDefault(p => p.QrCode == (string)pedido["qrcode"]);
+            string carteira = (string)pedido["wallet"];
+            if (c == null)
+                return erro(404, "QR code sem cobrança");
+            if (c.Carteira != null)
+                return erro(409, "Cobrança já paga");
+            if (!ler("lojas.cfg")[terminais[c.Terminal].Loja].Split(';').Select(w => w.Trim()).Contains(carteira))
+                return erro(409, "Carteira não aceita pela loja");
+            c.Carteira = carteira;
+            c.Metodo = (string)pedido["payment_method"] ?? "PIX";
+            c.Transacao = (cobrancas.Values.Count(p => p.Carteira != null)).ToString("000000");
+            c.FimAFim = "E" + Guid.NewGuid().ToString("N").Substring(0, 20).ToUpper();
+            return (200, new { success = true, message = "ok", data = new { payment_id = c.Id, value = c.Valor, transaction_id = c.Transacao } });
+        }
+
+        (int, object) confirmar(JObject pedido)
+        {
+            string id = (string)pedido["pos_id"];
+            var pagos = (pedido["payments"] ?? new JArray()).Select(p => (string)p["payment_id"]).ToList();
+            if (pagos.Count == 0 || pagos.Any(p => p == null || !cobrancas.TryGetValue(p, out var c) || c.Terminal != id || c.Carteira == null))
+                return erro(409, "Pagamento não pago neste PDV");
+            File.AppendAllLines(Path.Combine(pasta, "confirmados.txt"), pagos.Select(p => string.Join(";", p, cobrancas[p].Pedido,
+                cobrancas[p].Valor.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture), cobrancas[p].Carteira)));
+            return (200, new { success = true, message = "ok", data = new { pos_id = id, date_time = DateTime.Now, date_confirm = DateTime.Now,
+                payments = pagos.Select(p => new { payment_id = p, payment_methods = cobrancas[p].Metodo, report = string.Empty }) } });
         }
     }
 
