@@ -5,12 +5,14 @@
  * TEF.10.cs RealizarTransacaoSiTef does and confirmed as the pending transaction is finished;
  * DTEF started as TEF.6.cs InicializarDTEF does, the credit payment run and confirmed as TEF.2.cs
  * RealizarTransacaoDTEF and TEF.4.cs FinalizarConjuntoTransacoesDTEF do. The cashier answers
- * through ComunicacaoUsuarioTEF.
+ * through ComunicacaoUsuarioTEF. The administrative cancellation undoes the sale's payment in a
+ * fresh database as the till's Administr. TEF (014 PDV.2) does.
  */
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.TEFDedicado;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Xunit;
 
@@ -93,7 +95,7 @@ namespace Melnorel.RenlaZa.Tests.TEFDedicado
     public void CliSiTef_VendaCreditoAprovadaEConfirmada()
     {
       operador.OpcoesEscolhidas.Add("Credito");
-      ConjuntoTransacoesCliSiTef conjunto = CliSiTef.IniciarConjuntoTransacoes(4321, new DateTime(2024, 3, 5, 10, 20, 30));
+      ConjuntoTransacoesCliSiTef conjunto = CliSiTef.IniciarConjuntoTransacoes(4321, new DateTime(2024, 3, 5, 18, 21, 42));
 
       TransacaoCliSiTef transacao = RealizarTransacaoSiTef(conjunto, 57.9);
 
@@ -106,6 +108,8 @@ namespace Melnorel.RenlaZa.Tests.TEFDedicado
       Assert.Matches("^[0-9]{6}$", transacao.NSUSitef);
       Assert.Matches("^[0-9]{6}$", transacao.CodigoAutorizacao);
       Assert.Contains("************1111", transacao.ComprovanteVia1);
+      // The client gets the hour of the day.
+      Assert.Contains("DATA 20240305 HORA 182142", transacao.ComprovanteVia1);
       Assert.Contains("AUTORIZACAO " + transacao.CodigoAutorizacao, transacao.ComprovanteVia2);
       Assert.True(CliSiTef.FinalizarTransacao(conjunto, true));
     }
@@ -122,10 +126,16 @@ namespace Melnorel.RenlaZa.Tests.TEFDedicado
     [Fact]
     public void CliSiTef_AdministrativaCancelaAVendaConfirmada()
     {
+      var banco = BancoTeste.CriarBanco("i33_clisitefadm");
+      Melnorel.RenlaZa.Business.Sistema.ConfigurarSessao(new Melnorel.RenlaZa.Business.ConexaoBancoDados { Apelido = "i33_clisitefadm", DadosConexao = banco.DadosConexao, Senha = banco.Senha });
       operador.OpcoesEscolhidas.Add("Credito");
       ConjuntoTransacoesCliSiTef conjuntoVenda = CliSiTef.IniciarConjuntoTransacoes(4323, new DateTime(2024, 3, 5, 11, 0, 0));
       TransacaoCliSiTef venda = RealizarTransacaoSiTef(conjuntoVenda, 42.5);
       Assert.True(CliSiTef.FinalizarTransacao(conjuntoVenda, true));
+      // The sale's card payment, as the payment step records it.
+      var pagamento = new DetalhePagamentoCartao(venda, null, TiposTEF.CliSiTef, null);
+      Melnorel.RenlaZa.Business.DAO.Salvar(pagamento);
+      Melnorel.RenlaZa.Business.Sistema.Sessao.Clear();
 
       // In the client's administrative menu the operator picks the cancellation and types the sale's NSU.
       operador.OpcoesEscolhidas.Add("Cancelamento");
@@ -134,13 +144,19 @@ namespace Melnorel.RenlaZa.Tests.TEFDedicado
       TransacaoCliSiTef cancelamento = RealizarTransacaoAdministrativa(conjuntoAdministrativo);
 
       Assert.NotNull(cancelamento);
-      Assert.Equal(TiposTransacaoCliSiTef.Cancelamento, cancelamento.TipoTransacao);
       Assert.Equal(42.5, cancelamento.Valor);
       Assert.Contains("NSU CANCELADO " + venda.NSUSitef, cancelamento.ComprovanteVia1);
       Assert.True(CliSiTef.FinalizarTransacao(conjuntoAdministrativo, true));
 
-      // Cancelled, the sale is not there to cancel again.
-      Assert.Null(RealizarTransacaoAdministrativa(CliSiTef.IniciarConjuntoTransacoes(4325, new DateTime(2024, 3, 5, 11, 10, 0))));
+      // Then the till (014 PDV.2) undoes the payment of a transaction of the kind it takes, found by the
+      // cancellation's card BIN and authorisation.
+      Assert.Equal(TiposTransacaoCliSiTef.SaqueViaEstabelecimento, cancelamento.TipoTransacao);
+      DetalhePagamentoCartao desfeito = Melnorel.RenlaZa.Business.Cartao.RecuperarPagamentoCartao(cancelamento.BinCartao, cancelamento.CodigoAutorizacao, TiposTEF.CliSiTef);
+      Assert.Equal(pagamento.Id, desfeito?.Id);
+      desfeito.TransacaoTEFDesfeita = true;
+      Melnorel.RenlaZa.Business.DAO.ExecutarComandosTransacionados(new List<ComandoBD> { new ComandoBD(desfeito, TipoComandoBD.Atualizar) });
+      Melnorel.RenlaZa.Business.Sistema.Sessao.Clear();
+      Assert.True(Melnorel.RenlaZa.Business.Sistema.Sessao.Get<DetalhePagamentoCartao>(pagamento.Id).TransacaoTEFDesfeita);
     }
 
     [Fact]

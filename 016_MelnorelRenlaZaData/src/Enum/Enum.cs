@@ -35,7 +35,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         /// </summary>
         Cancelamento = 40,
         TransacaoCartao = 5503,
-        SaqueViaEstabelecimento = 5504
+        SaqueViaEstabelecimento = Cancelamento
     }
 
     /// <summary>

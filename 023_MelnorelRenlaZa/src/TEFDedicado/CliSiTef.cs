@@ -510,7 +510,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             string valorTransacaoZT = valorTransacao.ToString("0.00") + '\0';
             string identificacaoOperacaoZT = conjunto.IdentificacaoOperacao.ToString("000000") + '\0';
             string dataOperacaoZT = conjunto.DataHoraOperacao.ToString("yyyyMMdd") + '\0';
-            string horaOperacaoZT = conjunto.DataHoraOperacao.ToString("hhmmss") + '\0';
+            string horaOperacaoZT = conjunto.DataHoraOperacao.ToString("HHmmss") + '\0';
             string idOperadorZT = idOperador.ToString("000000") + '\0';
             string parametrosAdicionaisZT = parametrosAdicionais + '\0';            
 
@@ -571,7 +571,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             short confirmarShort = confirmar ? Convert.ToInt16(1) : Convert.ToInt16(0);
             string identificacaoOperacaoZT = identificacaoOperacao.ToString("000000") + '\0';
             string dataOperacaoZT = dataHoraOperacao.ToString("yyyyMMdd") + '\0';
-            string horaOperacaoZT = dataHoraOperacao.ToString("hhmmss") + '\0';
+            string horaOperacaoZT = dataHoraOperacao.ToString("HHmmss") + '\0';
             
             int result = (int)API.CliSiTef.FinalizaTransacaoSiTefInterativo(confirmarShort, identificacaoOperacaoZT, dataOperacaoZT, horaOperacaoZT);
 

@@ -12,11 +12,12 @@
  * authorisation, BIN, brand, receipts) are built from the card number, amount and NSU.
  * Function 0 without an amount is the till's administrative call: the client's administrative
  * menu (1 cancels a confirmed transaction whose NSU the operator types: a cancellation of its
- * amount with field 40, the cancelled amount in 146 and cancellation receipts; 2 reprints the last
- * approved transaction's receipts; 3 is the banking correspondent's bill payment, described at
- * its functions below); an NSU not confirmed here is refused (-40). Transactions wait
- * for FinalizaTransacaoSiTefInterativo; a confirmed sale joins the confirmed ones, a confirmed
- * cancellation takes its sale off them.
+ * amount with field 40, the cancelled amount in 146, the sale's card BIN in 136 and the sale's NSU
+ * as its authorisation in 135 (what the till looks the sale's payment up by), and cancellation
+ * receipts; 2 reprints the last approved transaction's receipts; 3 is the banking correspondent's
+ * bill payment, described at its functions below); an NSU not confirmed here is refused (-40).
+ * Transactions wait for FinalizaTransacaoSiTefInterativo; a confirmed sale joins the confirmed
+ * ones, a confirmed cancellation takes its sale off them.
  *
  * Refusal: with the environment variable CLISITEF_STANDIN_RECUSA set, the SiTef side refuses
  * the transaction at the authorisation step and the continuation returns that number (for
@@ -482,8 +483,11 @@ intptr_t ContinuaFuncaoSiTefInterativo(intptr_t *comando, intptr_t *tipoCampo, i
         ultimoNsu++;
         snprintf(f.nsu, sizeof(f.nsu), "%06ld", ultimoNsu % 1000000);
         snprintf(f.nsuHost, sizeof(f.nsuHost), "%06lu", espalhar(f.nsu, espalhar(servidor, 2166136261UL)) % 1000000);
-        snprintf(f.autorizacao, sizeof(f.autorizacao), "%06lu",
-                 espalhar(f.nsu, espalhar(f.valor, espalhar(f.cartao, 2166136261UL))) % 1000000);
+        if (f.nsuCancelado[0])
+            memcpy(f.autorizacao, f.nsuCancelado, sizeof(f.autorizacao));
+        else
+            snprintf(f.autorizacao, sizeof(f.autorizacao), "%06lu",
+                     espalhar(f.nsu, espalhar(f.valor, espalhar(f.cartao, 2166136261UL))) % 1000000);
         f.campo = 0;
         f.passo = CAMPOS;
         /* fall through */
