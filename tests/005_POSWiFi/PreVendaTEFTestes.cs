@@ -28,7 +28,7 @@ namespace Melnorel.RenlaZa.Tests.POSWiFi
         /// refuses: inicializarPOSDTEF (the point after the check) with the Service Bus namespace the
         /// [POSDTEF] ServiceBus setting names, the stand-in on the local RabbitMQ broker. A terminal's request
         /// put on the till's request queue is answered on the response queue by tratarRequisicaoPorTerminal,
-        /// under the session the request named.
+        /// under the session the request named; a malformed one ends in the queue's dead-letter queue.
         /// </summary>
         [Fact]
         public void RequisicaoDoPOSNaFilaDoPDVERespondidaNaFilaDeRespostas() => PostoTeste.NoPrograma(() =>
@@ -43,7 +43,7 @@ namespace Melnorel.RenlaZa.Tests.POSWiFi
             Assert.False(Sistema.ValidarLicencaUsoServico(ServicosLicencaUso.TEF_POS, 0, false));
             // Behind the licence: the till's registration serial, which names its request queue.
             Sistema.Registro.NumeroSerieRegistroPdv = "11222333000181";
-            string filaRequisicao = "smartposreq-11222333000181", filaResposta = "smartposresp";
+            string filaRequisicao = "smartposreq-11222333000181", filaResposta = "smartposresp", filaMortas = filaRequisicao + "/$DeadLetterQueue";
             var ini = new AMS.Profile.Ini(Path.Combine(Util.PastaExecutavel, @"..\Config\cfwin.ini"));
             ini.SetValue("POSDTEF", "ServiceBus", "Endpoint=sb://localhost:5672/;SharedAccessKeyName=guest;SharedAccessKey=guest");
 
@@ -55,6 +55,7 @@ namespace Melnorel.RenlaZa.Tests.POSWiFi
                 canal.QueueDeclare(filaResposta, true, false, false, null);
                 canal.QueuePurge(filaResposta);
                 canal.QueueDelete(filaRequisicao);
+                canal.QueueDelete(filaMortas);
 
                 var controlador = new ControladorPOSDTEF();
                 var servico = new Thread(() => typeof(ControladorPOSDTEF).GetMethod("inicializarPOSDTEF", BindingFlags.NonPublic | BindingFlags.Instance)
@@ -78,6 +79,13 @@ namespace Melnorel.RenlaZa.Tests.POSWiFi
                     Assert.NotNull(json["dados"]["parametros"]["versao"]);
                     // The request was taken from the till's queue (completed by the handler).
                     Assert.Equal(0u, canal.MessageCount(filaRequisicao));
+
+                    // A malformed request fails the handler: delivered again up to the queue's maximum delivery
+                    // count, then dead-lettered.
+                    canal.BasicPublish(string.Empty, filaRequisicao, propriedades, Encoding.UTF8.GetBytes("{\"cabecalho\":"));
+                    Esperar(() => filaExiste(conexao, filaMortas));
+                    Esperar(() => (resposta = canal.BasicGet(filaMortas, true)) != null);
+                    Assert.Equal("{\"cabecalho\":", Encoding.UTF8.GetString(resposta.Body.ToArray()));
                 }
                 finally
                 {

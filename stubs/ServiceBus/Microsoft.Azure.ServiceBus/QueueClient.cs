@@ -7,7 +7,10 @@
  * ids as headers; RegisterMessageHandler consumes the queue, handing each message to the handler
  * with at most MaxConcurrentCalls at once, its delivery tag as lock token and sequence number;
  * CompleteAsync acknowledges it (or AutoComplete after the handler returns); a handler that throws
- * is reported to the exception handler and its message goes back to the queue.
+ * is reported to the exception handler and its message abandoned, as the client's pump does
+ * whatever AutoComplete says: back in the queue at once with its delivery count (a header) one
+ * higher, and at the queue's default maximum of 10 deliveries moved instead to its dead-letter
+ * queue, the RabbitMQ queue <name>/$DeadLetterQueue.
  */
 using System;
 using System.Collections.Generic;
@@ -29,7 +32,8 @@ namespace Microsoft.Azure.ServiceBus
 
     public class QueueClient : IQueueClient
     {
-        private const string CabecalhoSessionId = "SessionId", CabecalhoReplyToSessionId = "ReplyToSessionId";
+        private const string CabecalhoSessionId = "SessionId", CabecalhoReplyToSessionId = "ReplyToSessionId", CabecalhoDeliveryCount = "DeliveryCount";
+        private const int MaxDeliveryCount = 10;
         private readonly ConnectionFactory fabrica;
         private readonly object travaCanal = new object();
         private IConnection conexao;
@@ -83,7 +87,8 @@ namespace Microsoft.Azure.ServiceBus
                 EventingBasicConsumer consumidor = new EventingBasicConsumer(modelo);
                 consumidor.Received += (origem, entrega) =>
                 {
-                    Message mensagem = new Message(entrega.Body.ToArray());
+                    byte[] corpo = entrega.Body.ToArray();
+                    Message mensagem = new Message(corpo);
                     mensagem.SessionId = lerCabecalho(entrega.BasicProperties, CabecalhoSessionId);
                     mensagem.ReplyToSessionId = lerCabecalho(entrega.BasicProperties, CabecalhoReplyToSessionId);
                     mensagem.SystemProperties.SequenceNumber = (long)entrega.DeliveryTag;
@@ -99,9 +104,19 @@ namespace Microsoft.Azure.ServiceBus
                         }
                         catch (Exception ex)
                         {
-                            lock (travaCanal)
-                                modelo.BasicNack(entrega.DeliveryTag, false, true);
                             await messageHandlerOptions.ExceptionReceivedHandler(new ExceptionReceivedEventArgs(ex));
+                            lock (travaCanal)
+                            {
+                                IBasicProperties propriedades = entrega.BasicProperties;
+                                propriedades.Headers = propriedades.Headers ?? new Dictionary<string, object>();
+                                int entregas = Convert.ToInt32(lerCabecalho(propriedades, CabecalhoDeliveryCount) ?? "0") + 1;
+                                propriedades.Headers[CabecalhoDeliveryCount] = entregas;
+                                string destino = QueueName;
+                                if (entregas >= MaxDeliveryCount)
+                                    modelo.QueueDeclare(destino = QueueName + "/$DeadLetterQueue", true, false, false, null);
+                                modelo.BasicPublish(string.Empty, destino, propriedades, corpo);
+                                modelo.BasicAck(entrega.DeliveryTag, false);
+                            }
                         }
                         finally
                         {
