@@ -14,14 +14,17 @@ namespace Melnorel.RenlaZa.Business
     public partial class TEF
     {
         /// <summary>
-        /// Pré-vendas TEF do terminal ainda não finalizadas, da mais antiga para a mais nova.
+        /// Pré-vendas TEF do terminal ainda não finalizadas, da mais antiga para a mais nova, do tipo de
+        /// TEF do terminal: as que têm pagamento com cartão desse tipo, como o MonitorTerminal o grava
+        /// (POSWithTEFDiscado no POS PayGo, CliSiTef no Sitef WiFi).
         /// </summary>
         public static List<PreVendaTEF> RecuperarPreVendasTEFPendentesTerminal(TiposTEF tipoTEF, int numeroTerminal)
         {
+            TiposTEF tipoPagamento = tipoTEF == TiposTEF.POSWithTEFDiscado ? TiposTEF.POSWithTEFDiscado : TiposTEF.CliSiTef;
             return Sistema.Sessao.QueryOver<PreVendaTEF>()
                 .Where(p => p.NumeroTerminal == numeroTerminal && !p.Finalizado)
                 .OrderBy(p => p.Id).Asc
-                .List().ToList();
+                .List().Where(p => p.PagamentosComCartao.Any(d => d.TipoTEF == tipoPagamento)).ToList();
         }
 
         /// <summary>

@@ -28,7 +28,8 @@ namespace Melnorel.RenlaZa.Data
     /// <summary>
     /// The spellings of a deletion, of an SQL text and of save-or-update share those numbers; the insert and
     /// update spellings keep their own, since the files of each version pass them for new and for saved
-    /// objects alike (Incluir saves the open shift again), so they reach SaveOrUpdate.
+    /// objects alike (Incluir saves the open shift again), so they reach SaveOrUpdate. SalvarNovoObjeto is
+    /// save-or-update: the POS saves its pre-sale with it again once paid (Operacao.SalvarPreVendaTEF).
     /// </summary>
     public enum TipoComandoBD
     {
@@ -71,7 +72,7 @@ namespace Melnorel.RenlaZa.Data
         ctbdExcluir = Excluir,
         ctbdInserir = 37,
         ctbdRegistrarNaFilaReplicacao = 38,
-        SalvarNovoObjeto = Salvar,
+        SalvarNovoObjeto = SalvarOuAtualizar,
         Inclusao = Salvar,
         AlterarObjeto = Atualizar,
         SalvarOuAlterar = InserirOuAtualizar,

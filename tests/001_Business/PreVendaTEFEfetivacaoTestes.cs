@@ -16,19 +16,33 @@ namespace Melnorel.RenlaZa.Tests.Business
     public class PreVendaTEFEfetivacaoTestes
     {
         /// <summary>
-        /// The pre-sale as the POS leaves it (Operacao.IniciarPreVendaTEF, SalvarPreVendaTEF): two bottles
-        /// of water (7.00) paid by a debit card authorised on the POS (AdicionarPagamentoPreVendaTEF),
-        /// awaiting the fiscal receipt, which the POS prints (its XML).
+        /// The pre-sale as the POS leaves it, saved as the terminal saves it (MonitorTerminal; Operacao.
+        /// RegistrarAbastecimentoSelecionadoPOSTEF and AdicionarPagamentoPreVendaTEF): with its two bottles
+        /// of water (7.00) while the card is charged, then again once paid by a debit card authorised on
+        /// the POS, awaiting the fiscal receipt, which the POS prints (its XML).
         /// </summary>
         static int SalvarPreVendaAguardandoComprovante()
         {
-            var preVenda = new PreVendaTEF { NumeroTerminal = 5, NumeroPDVImpressao = 1, DataHoraCPU = DateTime.Now, Situacao = StatusPreVendaTEF.AguardandoComprovanteFiscal, NIDTransacaoTEF = "77", ImpressaoViaPOS = true, RequerXmlDocumentoFiscal = true };
+            var preVenda = new PreVendaTEF { NumeroTerminal = 5, NumeroPDVImpressao = 1, DataHoraCPU = DateTime.Now, Situacao = StatusPreVendaTEF.Aberta, NIDTransacaoTEF = "77", ImpressaoViaPOS = true, RequerXmlDocumentoFiscal = true };
             preVenda.Itens.Add(new ItemPreVendaTEF { NumeroItem = 1, PreVendaTEF = preVenda, Produto = Melnorel.RenlaZa.Business.Produto.RecuperarPorId(2), Quantidade = 2, PrecoUnitario = 3.5, ValorTotal = 7 });
+            Operacao.SalvarPreVendaTEF(preVenda, true, false);
             var transacao = new TransacaoDTEF { NSU_DTEF = "123456", CodigoAutorizacao = "A1B2C3", TipoPagamentoTEF = TiposPagamentoTEF.Debito, DataHora = DateTime.Now, Valor = 7, ComprovanteVia1 = "VIA CLIENTE", ComprovanteVia2 = "VIA LOJA" };
             preVenda.PagamentosComCartao.Add(new DetalhePagamentoCartao(transacao, null) { NumeroTerminal = 5, GerenciadorId = 16, PreVendaTEF = preVenda });
-            Operacao.SalvarPreVendaTEF(preVenda, true, true);
+            preVenda.Situacao = StatusPreVendaTEF.AguardandoComprovanteFiscal;
+            Operacao.SalvarPreVendaTEF(preVenda, false, true);
             Sistema.Sessao.Clear();
-            return preVenda.Id;
+
+            // One pre-sale, the paid one with its item.
+            PreVendaTEF salva = Sistema.Sessao.QueryOver<PreVendaTEF>().List().Single();
+            Assert.Equal(preVenda.Id, salva.Id);
+            Assert.Equal(StatusPreVendaTEF.AguardandoComprovanteFiscal, salva.Situacao);
+            Assert.Single(salva.Itens);
+            Assert.Single(salva.PagamentosComCartao);
+            // Pending for its terminal number, but not for a PayGo terminal of that number (the card was
+            // taken by another kind of TEF): MonitorTerminal.tratarPreVendasPendentes would finish it.
+            Assert.Empty(TEF.RecuperarPreVendasTEFPendentesTerminal(TiposTEF.POSWiFi, 5));
+            Sistema.Sessao.Clear();
+            return salva.Id;
         }
 
         /// <summary>
