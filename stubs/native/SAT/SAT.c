@@ -169,7 +169,17 @@ static double numero(const char *s)
             v += (*s++ - '0') * f;
     return neg ? -v : v;
 }
-static long long centavos(double v) { return (long long)(v * 100 + (v < 0 ? -0.5 : 0.5)); }
+/* ao centavo como a ABNT NBR 5891 (o SAT e o caixa): meio centavo exato vai ao centavo par (66.045 -> 66.04);
+ * a folga de um milionésimo de centavo absorve o erro do double */
+static long long centavos(double v)
+{
+    double c = (v < 0 ? -v : v) * 100, r;
+    long long i = (long long)c;
+    r = c - i;
+    if (r > 0.5 + 1e-6 || (r > 0.5 - 1e-6 && i % 2))
+        i++;
+    return v < 0 ? -i : i;
+}
 static void moeda(long long c, char *out)
 {
     sprintf(out, "%s%lld.%02lld", c < 0 ? "-" : "", llabs(c) / 100, llabs(c) % 100);
