@@ -50,7 +50,7 @@ namespace Melnorel.RenlaZa.Business
             // Each boxed enum value is read back as int in the inner loop, which works only while
             // the enum's underlying type is int; any other underlying type would make the cast
             // throw.
-            Array classesFormaPgto = Enum.GetValues(typeof(ClassesFormaPagamento));
+            Array classesFormaPgto = Enum.GetValues(typeof(ClassesFormaPagamento)).Cast<int>().Distinct().ToArray();
             foreach (Data.FormaPagamento fp in formasPgto)
             {
                 foreach (int classe in classesFormaPgto)
