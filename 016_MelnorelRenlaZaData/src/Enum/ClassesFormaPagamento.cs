@@ -58,7 +58,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         Nenhuma = 35,
         Prazo = 36,
         PrazoCrediado = 37,
-        QR_COB_AGORA = 38,
+        QR_COB_AGORA = QrCodeAbasteceAi,
         RecebaNoCartaoConveniada = 39,
         TEFCredito = CartaoTEF,
         TEFDebito = CartaoTEF,
