@@ -116,26 +116,29 @@ namespace Melnorel.RenlaZa.Tests.Business
 
         /// <summary>
         /// Promotions: on opening the till window (014 PDV, Promocao.ObterConfiguracaoPromocaoServicoRemoto) the
-        /// service's minimum sale value for this station is stored in the profile ValorValidoVenda.
+        /// service's minimum sale value for this station is stored in the profile ValorValidoVenda; a till sale
+        /// above it, once finished (PDV.FinalizarOperacao, Promocao.VerificarParticipacaoVendaPromocaoServicoRemoto),
+        /// is entered in the promotion by the service.
         /// </summary>
         [Fact]
         public void ValorMinimoDaPromocaoVemDoServico() => PostoTeste.NoPrograma(() =>
         {
-            var servidor = new Promocoes.ServidorPromocoes("http://localhost:8218/promocoes/",
-                PastaDados("promocoes", ("postos.cfg", "1=35,00;31/12/2099 23:59:59;PROMOCAO DE NATAL\n")));
+            string pasta = PastaDados("promocoes", ("postos.cfg", "1=30,00;31/12/2099 23:59:59;PROMOCAO DE NATAL\n"));
+            var servidor = new Promocoes.ServidorPromocoes("http://localhost:8218/promocoes/", pasta);
             servidor.Iniciar();
             try
             {
-                var posto = new PostoTeste("t26b_promocoes", (PerfisLogicos.UrlWebServicePromocoes, "http://localhost:8218/promocoes/wsEnviarDados.asmx"),
+                PostoTeste posto = VendaTestes.AbrirPostoSAT("t26b_promocoes", (PerfisLogicos.UrlWebServicePromocoes, "http://localhost:8218/promocoes/wsEnviarDados.asmx"),
                     (PerfisLogicos.ValorValidoVenda, "0,00"));
-                posto.Iniciar();
-                Assert.Null(posto.Entrar("CAIXA", "4321"));
-                posto.EntrarNoPDV();
-                posto.AbrirCaixa("1");
 
                 Melnorel.RenlaZa.Business.Promocao.ObterConfiguracaoPromocaoServicoRemoto();
 
-                Assert.Equal("35,00", LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.ValorValidoVenda));
+                Assert.Equal("30,00", LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.ValorValidoVenda));
+
+                // A till sale of 34.00 paid in cash and finished.
+                Data.Venda venda = VendaTestes.VenderDoisProdutosEmDinheiro(posto);
+                string[] participacao = Assert.Single(File.ReadAllLines(Path.Combine(pasta, "vendas.txt"))).Split(';');
+                Assert.Equal(new[] { "1", "1", venda.NumeroCOO.ToString(), "34,00" }, participacao.Take(4));
             }
             finally
             {
