@@ -258,8 +258,8 @@ namespace Melnorel.RenlaZa.Business
                     prod.Add(new XElement("vDesc", (-desconto).ToString("0.00", ci)));
                 else if (desconto > 0)
                     prod.Add(new XElement("vOutro", desconto.ToString("0.00", ci)));
-                // T: the item's value is the truncation of quantity times price (as fuel pumps charge), A: rounded.
-                prod.Add(new XElement("indRegra", item.ValorTotal < Math.Round(item.Quantidade * item.PrecoUnitario, 2) ? "T" : "A"));
+                // The rule the till computes the item's total with: A rounded, T truncated (as fuel pumps charge).
+                prod.Add(new XElement("indRegra", Sistema.VerificarNecessidadeArredondarValorTotalItem(item.TipoEntidade, item.AditivoReagente) ? "A" : "T"));
 
                 string cst = Util.IsNullOrTrimEmpty(item.CST) ? "00" : item.CST;
                 XElement icms = (cst == "00" || cst == "20" || cst == "90")
