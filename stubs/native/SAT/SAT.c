@@ -265,10 +265,10 @@ static char *montarXml(const char *entrada, const char *raiz, const char *atribu
             adds(&t, vItens[item++]);
             adds(&t, "</prod>");
             p += 7;
-        } else if (!strncmp(p, "<total/>", 8) || !strncmp(p, "</total>", 8)) {
+        } else if (!strncmp(p, "<total/>", 8) || !strncmp(p, "<total />", 9) || !strncmp(p, "</total>", 8)) {
             adds(&t, p[1] == '/' ? "" : "<total>");
             adds(&t, "<vCFe>"); adds(&t, vCFe); adds(&t, "</vCFe></total>");
-            p += 8;
+            p += p[6] == ' ' ? 9 : 8;
         } else if (vTroco && !strncmp(p, "</pgto>", 7)) {
             adds(&t, "<vTroco>"); adds(&t, vTroco); adds(&t, "</vTroco></pgto>");
             p += 7;
