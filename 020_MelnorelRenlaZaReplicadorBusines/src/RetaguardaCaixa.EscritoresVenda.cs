@@ -158,7 +158,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     break;
                 case TiposDocumentoFiscal.CFeSAT:
                     modelo = "59";
-                    chaveAcesso = (venda.DocumentoFiscal as CFeSAT).ChaveAcessoVenda;
+                    chaveAcesso = (venda.DocumentoFiscal as CFeSAT).ChaveAcessoVenda?.Replace("CFe", "");
                     if ((venda.DocumentoFiscal as CFeSAT).DadosSAT != null)
                         campos.Add(new CampoInstrucaoSQL("NUM_SERIE_SAT", (venda.DocumentoFiscal as CFeSAT).DadosSAT.NumeroSerie, true));
                     break;

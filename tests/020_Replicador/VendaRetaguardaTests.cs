@@ -52,8 +52,8 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
         }
 
         // The back office and the till of a test, and the sale with a product and a fuel item paid in cash that
-        // the till finishes and the pass brings to the back office.
-        private void replicarVendaFinalizada(string nome)
+        // the till finishes (with an authorized NFC-e unless another fiscal document is given) and the pass brings to the back office.
+        private void replicarVendaFinalizada(string nome, Data.DocumentoFiscal documentoFiscal = null)
         {
             string arquivoRetaguarda = "/var/lib/renlaza/r3a_replic_retaguarda_" + nome + ".fdb";
             retaguarda = BancoRetaguardaTeste.CriarBanco(arquivoRetaguarda);
@@ -76,12 +76,12 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
             var gasolina = new Data.Combustivel { Id = 3, Descricao = "GASOLINA COMUM", Abreviacao = "GC", Codinome = "GC", Ordem = 1, Tipo = tipoGasolina };
             var dinheiro = new Data.FormaPagamento { Id = 1, Descricao = "DINHEIRO", Classe = ClassesFormaPagamento.Dinheiro };
             var abastecimento = new AbastecimentoAutomacao { Combustivel = gasolina, DataHora = DateTime.Now, EncerranteInicial = 1000, EncerranteFinal = 1010, Quantidade = 10, PrecoUnitario = 5.99, ValorTotal = 59.9, IdAbastecimentoNaAutomacao = 77 };
-            var nfce = new Data.NFCe { Numero = 321, NumeroIdentificacaoDocumento = 321, Serie = "1", DataHoraCPUEncerramento = DateTime.Now, SituacaoAutorizacaoGeracao = SituacoesAutorizacaoGeracaoNFCe.Autorizada };
-            foreach (object cadastro in new object[] { terminal, caixa, oleo, tipoGasolina, gasolina, dinheiro, abastecimento, nfce })
+            documentoFiscal = documentoFiscal ?? new Data.NFCe { Numero = 321, NumeroIdentificacaoDocumento = 321, Serie = "1", DataHoraCPUEncerramento = DateTime.Now, SituacaoAutorizacaoGeracao = SituacoesAutorizacaoGeracaoNFCe.Autorizada };
+            foreach (object cadastro in new object[] { terminal, caixa, oleo, tipoGasolina, gasolina, dinheiro, abastecimento, documentoFiscal })
                 DAONegocio.Salvar(cadastro);
 
             // The sale, with its items and payment as the till writes them, finished as PDV.FinalizarOperacao finishes it.
-            venda = new Data.Venda { Caixa = caixa, DocumentoFiscal = nfce, DataHoraInicioOperacaoCPU = DateTime.Now, ValorTotalLiquido = 89.9 };
+            venda = new Data.Venda { Caixa = caixa, DocumentoFiscal = documentoFiscal, DataHoraInicioOperacaoCPU = DateTime.Now, ValorTotalLiquido = 89.9 };
             DAONegocio.Salvar(venda);
             itemOleo = new ItemVenda { Venda = venda, Produto = oleo, Quantidade = 1, PrecoUnitario = 30, ValorTotal = 30, Situacao = SituacoesItemVenda.Ativo, IdLocalEstoque = 2 };
             itemGasolina = new ItemVenda { Venda = venda, Combustivel = gasolina, AbastecimentoAutomacao = abastecimento, Quantidade = 10, PrecoUnitario = 5.99, ValorTotal = 59.9, Situacao = SituacoesItemVenda.Ativo };
@@ -108,6 +108,16 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
             Assert.Equal(1m, consultar(retaguarda, "SELECT QTDE FROM MOVIMENTO_LOCAL_ESTOQUE WHERE PRODUTO_ID = 10 AND LOCAL_ESTOQUE_ID = 2 AND CFWIN_ID = " + itemOleo.Id));
             Assert.Equal(10m, consultar(retaguarda, "SELECT A.QTDE FROM ABASTECIMENTO_AUTOMACAO A JOIN ITEM_VENDA_CFWIN I ON I.ABASTECIMENTO_AUTOMACAO_ID = A.ABASTECIMENTO_AUTOMACAO_ID " +
                 "WHERE A.COMBUSTIVEL_ID = 3 AND A.ABASTECIMENTO_ID = 77 AND I.CFWIN_ID = " + itemGasolina.Id));
+        }
+
+        [Fact]
+        public void VendaComCFeSATChegaARetaguardaComOs44DigitosDaChave()
+        {
+            // The till keeps the CF-e key as the SAT's infCFe Id: "CFe" and the 44 digits.
+            string chave = "35240112345678000199590001234560001234567890";
+            replicarVendaFinalizada("venda_sat", new Data.CFeSAT { NumeroIdentificacaoDocumento = 654, ChaveAcessoVenda = "CFe" + chave, DataHoraVenda = DateTime.Now });
+
+            Assert.Equal("59|654|" + chave, consultar(retaguarda, "SELECT MODELO || '|' || NUM_NF || '|' || CHAVE_ACESSO FROM ECF_CONSUMIDOR WHERE EMPRESA_ID = 1 AND PDV_ID = 1 AND CFWIN_ID = " + venda.Id));
         }
 
         [Fact]
