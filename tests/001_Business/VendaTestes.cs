@@ -144,6 +144,8 @@ namespace Melnorel.RenlaZa.Tests.Business
 
             Data.Venda venda = VenderDoisProdutosEmDinheiro(posto);
 
+            // The payment area (004 TelaPDV carregarFormasPagamento) lists the cached default methods: each once.
+            Assert.Equal(CacheDados.FormasPagamentoPadrao.Count, CacheDados.FormasPagamentoPadrao.Select(p => p.FormaPagamento.Id).Distinct().Count());
             var cfe = Sistema.Sessao.Get<CFeSAT>(venda.DocumentoFiscal.Id);
             Assert.Matches(@"^CFe\d{44}$", cfe.ChaveAcessoVenda);
             // The oil's item discount goes to the device as a discount (vDesc), not as a surcharge.

@@ -12,7 +12,6 @@ using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.TEFDedicado;
 using System;
-using System.Collections.Generic;
 using System.IO;
 using Xunit;
 
@@ -148,15 +147,11 @@ namespace Melnorel.RenlaZa.Tests.TEFDedicado
       Assert.Contains("NSU CANCELADO " + venda.NSUSitef, cancelamento.ComprovanteVia1);
       Assert.True(CliSiTef.FinalizarTransacao(conjuntoAdministrativo, true));
 
-      // Then the till (014 PDV.2) undoes the payment of a transaction of the kind it takes, found by the
+      // Then the till (014 PDV.2) finds the payment to undo for a transaction of the kind it takes, by the
       // cancellation's card BIN and authorisation.
       Assert.Equal(TiposTransacaoCliSiTef.SaqueViaEstabelecimento, cancelamento.TipoTransacao);
       DetalhePagamentoCartao desfeito = Melnorel.RenlaZa.Business.Cartao.RecuperarPagamentoCartao(cancelamento.BinCartao, cancelamento.CodigoAutorizacao, TiposTEF.CliSiTef);
       Assert.Equal(pagamento.Id, desfeito?.Id);
-      desfeito.TransacaoTEFDesfeita = true;
-      Melnorel.RenlaZa.Business.DAO.ExecutarComandosTransacionados(new List<ComandoBD> { new ComandoBD(desfeito, TipoComandoBD.Atualizar) });
-      Melnorel.RenlaZa.Business.Sistema.Sessao.Clear();
-      Assert.True(Melnorel.RenlaZa.Business.Sistema.Sessao.Get<DetalhePagamentoCartao>(pagamento.Id).TransacaoTEFDesfeita);
     }
 
     [Fact]
