@@ -47,9 +47,8 @@ namespace Melnorel.RenlaZa.Business
             // defaults because each one is created with Id = (int)Classe. Rows with any other Id
             // are left out.
             CacheDados.FormasPagamentoPadrao = new List<FormaPagamentoPadrao>();
-            // Each boxed enum value is read back as int in the inner loop, which works only while
-            // the enum's underlying type is int; any other underlying type would make the cast
-            // throw.
+            // Each enum value is read back as int (which works only while the enum's underlying
+            // type is int), and each number is taken once: the aliases share their numbers.
             Array classesFormaPgto = Enum.GetValues(typeof(ClassesFormaPagamento)).Cast<int>().Distinct().ToArray();
             foreach (Data.FormaPagamento fp in formasPgto)
             {
