@@ -18,9 +18,9 @@
  *                        SALDO-<user_id> among bonus_ids it takes totals.crm_discounts from the balance
  *                        (422 above it); its bonus_id and order_id
  *   .../bonus/cancel/    {user_id,bonus_id}: gives back what the bonus took
- *   .../sales/total/     {internal_order_id,customer,totals,generated_bonus_ids}: the sale registered,
- *                        a line sale_id;internal_order_id;phone;total;crm_discounts;bonus ids appended
- *                        to vendas.txt; its sale_id
+ *   .../sales/total/     {internal_order_id,customer,totals,generated_bonus_ids,payments}: the sale
+ *                        registered, a line sale_id;internal_order_id;phone;total;crm_discounts;bonus
+ *                        ids;payment types appended to vendas.txt; its sale_id
  *   .../sales/cancel/    {internal_order_id}: the sale cancelled, what its bonuses took given back
  * Its data is the folder named by RENLAZA_CRMBONUS (default /var/lib/renlaza/crmbonus), read at each
  * request: usuarios.cfg (username=password), clientes.cfg (phone=bonus balance), campanhas.cfg.
@@ -258,7 +258,8 @@ namespace ServicoCrmBonus
                 JToken totais = pedido["totals"];
                 File.AppendAllText(Path.Combine(pasta, "vendas.txt"), string.Join(";", venda.Id, pedidoInterno, (string)pedido["customer"]?["phone"],
                     ((double?)totais?["total"] ?? 0).ToString("0.00", CultureInfo.InvariantCulture),
-                    ((double?)totais?["crm_discounts"] ?? 0).ToString("0.00", CultureInfo.InvariantCulture), string.Join(",", idsBonus)) + "\n");
+                    ((double?)totais?["crm_discounts"] ?? 0).ToString("0.00", CultureInfo.InvariantCulture), string.Join(",", idsBonus),
+                    string.Join(",", (pedido["payments"] as JArray ?? new JArray()).Select(p => (string)p["type"]))) + "\n");
             }
             return ok(new { sale_id = venda.Id });
         }

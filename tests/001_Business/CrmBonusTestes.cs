@@ -2,7 +2,9 @@
  * The till's CRM Bonus loyalty programme run as its screens run it against the CRM Bonus stand-in
  * (stubs/CrmBonus), behind the loyalty licence check of the till window, which stays in force.
  */
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Melnorel.RenlaZa.Business;
@@ -20,7 +22,8 @@ namespace Melnorel.RenlaZa.Tests.Business
         /// The till window's start of CRM Bonus (PDV.2.xaml.cs: Servico.Inicializar) signs the station in with the
         /// back office's user and encrypted password; in a sale of 7.00 the CRM Bonus key (PDV.7.xaml.cs) sends the
         /// customer's PIN to his phone, validates it and takes his bonus balance (2.50) off the sale; the sale paid
-        /// in cash registers the campaign chosen and the sale with the service.
+        /// by credit card through the dial-up TEF (as PagamentoCartaoTestes) and in cash registers the campaign
+        /// chosen and the sale, with its payments' methods, with the service.
         /// </summary>
         [Fact]
         public void BonusDoClienteDescontadoDaVendaERegistradoNoCRMBonus() => PostoTeste.NoPrograma(() =>
@@ -34,9 +37,16 @@ namespace Melnorel.RenlaZa.Tests.Business
             File.WriteAllText(Path.Combine(pasta, "campanhas.cfg"), "7;Ganhe 5% de volta;0.35\n;Bônus do posto;1.00\n");
             var servidor = new ServicoCrmBonus.ServidorCrmBonus("http://localhost:8222/", pasta);
             servidor.Iniciar();
+            var discado = new GerenciadorTEF { Id = 3, Descricao = "TEF DISCADO", TipoComunicacaoTEF = TiposComunicacaoTEF.RedeDiscado, PastaRequisicao = Path.Combine(pasta, "Req"), PastaResposta = Path.Combine(pasta, "Resp"), Executavel = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GerenciadorTEFDiscado.exe") };
+            var cartao = new Data.Cartao { Id = 1, Descricao = "CARTAO SIMULADO", Ativo = true, GerenciadorTEF = discado, TipoOperacao = TiposCartao.Credito };
+            Process gerenciador = Process.Start(new ProcessStartInfo("mono", "\"" + discado.Executavel + "\" \"" + discado.PastaRequisicao + "\" \"" + discado.PastaResposta + "\"") { UseShellExecute = false, WorkingDirectory = pasta });
             try
             {
-                PostoTeste posto = VendaTestes.AbrirPostoSAT("t25d_crmbonus", (PerfisLogicos.UtilizaProgramaFidelidade_CrmBonus, "s"));
+                PostoTeste posto = VendaTestes.AbrirPostoSAT("t25d_crmbonus", () =>
+                {
+                    Melnorel.RenlaZa.Business.DAO.Salvar(discado);
+                    Melnorel.RenlaZa.Business.DAO.Salvar(cartao);
+                }, (PerfisLogicos.UtilizaProgramaFidelidade_CrmBonus, "s"), (PerfisLogicos.UtilizarTEFHeHs, "s"));
                 // The till window's check: the certificate holds no loyalty programmes' licence.
                 Assert.False(Sistema.ValidarLicencaUsoServico(ServicosLicencaUso.ProgramasFidelidade));
 
@@ -74,9 +84,18 @@ namespace Melnorel.RenlaZa.Tests.Business
                 Assert.Equal(2.5, vendaAtual.ValorDescontoSubtotal, 2);
                 Assert.Equal(4.5, vendaAtual.ValorTotalLiquido, 2);
 
-                // Paid in cash and finished: the campaign chosen and the sale registered with CRM Bonus.
+                // 2.50 by credit card through the dial-up TEF, behind its licence check, the rest in cash, and finished:
+                // the campaign chosen and the sale registered with CRM Bonus.
+                Data.FormaPagamento cartaoTEF = Melnorel.RenlaZa.Business.FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CartaoTEF);
+                Assert.True(Melnorel.RenlaZa.Business.PDV.ValidarValorPagamento(cartaoTEF, null, 2.5), string.Join("|", posto.Operador.Mensagens));
+                Assert.False(Sistema.ValidarLicencaUsoServico(ServicosLicencaUso.TEFDiscado));
+                GerenciadorTEFDiscado selecionado = TEF.SelecionarGerenciadorTEF().GerenciadorTEFDiscadoCorrespondente;
+                Assert.True(TEF.VerificarAtivacaoGerenciador(selecionado, true));
+                TransacaoTEFDiscado transacao = TEF.RealizarTransacaoCompraTEFDiscado(selecionado, 2.5, vendaAtual.NumeroCOO > 0 ? vendaAtual.NumeroCOO : 999999, vendaAtual, null);
+                Assert.True(transacao.Autorizada);
+                Melnorel.RenlaZa.Business.Pagamento.AdicionarPagamento(vendaAtual, cartaoTEF, null, 2.5, null, new DetalhePagamentoCartao(null, cartao, TiposTEF.Point, transacao) { CartaoDefinitivoIdentificado = true }, null, null);
                 Data.FormaPagamento dinheiro = Melnorel.RenlaZa.Business.FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.Dinheiro);
-                Assert.True(Melnorel.RenlaZa.Business.PDV.RealizarPagamento(dinheiro, null, null, 4.5, true, null, null, 1), string.Join("|", posto.Operador.Mensagens));
+                Assert.True(Melnorel.RenlaZa.Business.PDV.RealizarPagamento(dinheiro, null, null, 2, true, null, null, 1), string.Join("|", posto.Operador.Mensagens));
                 bool encerrar = false, cupomCancelado = false, efetivou = false;
                 Assert.True(Melnorel.RenlaZa.Business.PDV.FinalizarOperacao(ref encerrar, ref cupomCancelado, ref efetivou), string.Join("|", posto.Operador.Mensagens));
 
@@ -86,10 +105,13 @@ namespace Melnorel.RenlaZa.Tests.Business
                 Assert.Equal("7", bonus.IdCampanha);
                 string[] registro = Assert.Single(File.ReadAllLines(Path.Combine(pasta, "vendas.txt"))).Split(';');
                 Assert.Equal(bonus.IdVendaCRMBonus, registro[0]);
-                Assert.Equal(new[] { "11999990000", "4.50", "2.50", bonus.IdBonus }, registro.Skip(2));
+                // The payments' methods by their fiscal payment codes: the credit card and the cash, not "Outros".
+                Assert.Equal(new[] { "11999990000", "4.50", "2.50", bonus.IdBonus, "Cartão de Crédito,Dinheiro" }, registro.Skip(2));
             }
             finally
             {
+                if (!gerenciador.HasExited)
+                    gerenciador.Kill();
                 servidor.Parar();
             }
         });

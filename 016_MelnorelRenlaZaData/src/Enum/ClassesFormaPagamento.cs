@@ -2,7 +2,9 @@
  * Payment method classes. After Cheque = 2 the rest are implicit, so CartaoTEF is 3, CartaoPOS is
  * 4, and so on up to the QR code class at 8. The self-service (PAA) card payment (OUTROS), which
  * PDV.RealizarPagamento charges in its TEF branch, and the payment made in an integrated system
- * (SistemaIntegrado), recorded with its card detail, are the TEF class.
+ * (SistemaIntegrado), recorded with its card detail, are the TEF class. The fiscal payment code
+ * (Fiscal.ObterCodigoFormaPagamentoParaDocumentoFiscal) names cash MoedasNacionais and the TEF card
+ * CCCD (credit/debit card), so these are the Dinheiro and TEF classes too.
  */
 using System.ComponentModel;
 
@@ -31,7 +33,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         QrCodeAbasteceAi,
         AssinaturaDoCliente = 9,
         CARTAO_DELIVERY = 10,
-        CCCD = 11,
+        CCCD = CartaoTEF,
         Cartao = CartaoTEF,
         CartaoCredito = CartaoTEF,
         CartaoCreditoDebito = CartaoTEF,
@@ -53,7 +55,7 @@ namespace Melnorel.RenlaZa.Data.Enum
         FormaPagamentoEspecificoDevolucaoVenda = 30,
         FormaPagamentoEspecificoEfetivacaoOrcamento = 31,
         InstituicaoPagamentoInstantaneo = 32,
-        MoedasNacionais = 33,
+        MoedasNacionais = Dinheiro,
         NOTA_A_PRAZO = NotaPrazo,
         Nenhuma = 35,
         Prazo = 36,
