@@ -15,8 +15,9 @@ namespace Melnorel.RenlaZa.Business
     {
         /// <summary>
         /// Pré-vendas TEF do terminal ainda não finalizadas, da mais antiga para a mais nova, do tipo de
-        /// TEF do terminal: as que têm pagamento com cartão desse tipo, como o MonitorTerminal o grava
-        /// (POSWithTEFDiscado no POS PayGo, CliSiTef no Sitef WiFi).
+        /// TEF do terminal: as que não têm pagamento com cartão de outro tipo que o que o MonitorTerminal
+        /// grava (POSWithTEFDiscado no POS PayGo, CliSiTef no Sitef WiFi), inclusive a gravada aberta
+        /// antes da cobrança do cartão, ainda sem pagamento.
         /// </summary>
         public static List<PreVendaTEF> RecuperarPreVendasTEFPendentesTerminal(TiposTEF tipoTEF, int numeroTerminal)
         {
@@ -24,7 +25,7 @@ namespace Melnorel.RenlaZa.Business
             return Sistema.Sessao.QueryOver<PreVendaTEF>()
                 .Where(p => p.NumeroTerminal == numeroTerminal && !p.Finalizado)
                 .OrderBy(p => p.Id).Asc
-                .List().Where(p => p.PagamentosComCartao.Any(d => d.TipoTEF == tipoPagamento)).ToList();
+                .List().Where(p => p.PagamentosComCartao.All(d => d.TipoTEF == tipoPagamento)).ToList();
         }
 
         /// <summary>

@@ -26,6 +26,9 @@ namespace Melnorel.RenlaZa.Tests.Business
             var preVenda = new PreVendaTEF { NumeroTerminal = 5, NumeroPDVImpressao = 1, DataHoraCPU = DateTime.Now, Situacao = StatusPreVendaTEF.Aberta, NIDTransacaoTEF = "77", ImpressaoViaPOS = true, RequerXmlDocumentoFiscal = true };
             preVenda.Itens.Add(new ItemPreVendaTEF { NumeroItem = 1, PreVendaTEF = preVenda, Produto = Melnorel.RenlaZa.Business.Produto.RecuperarPorId(2), Quantidade = 2, PrecoUnitario = 3.5, ValorTotal = 7 });
             Operacao.SalvarPreVendaTEF(preVenda, true, false);
+            // Open, with no payment yet: pending for a PayGo terminal of its number, whose restart
+            // (MonitorTerminal.tratarPreVendasPendentes) finishes it and undoes a pending charge.
+            Assert.Equal(preVenda.Id, TEF.RecuperarPreVendasTEFPendentesTerminal(TiposTEF.POSWiFi, 5).Single().Id);
             var transacao = new TransacaoDTEF { NSU_DTEF = "123456", CodigoAutorizacao = "A1B2C3", TipoPagamentoTEF = TiposPagamentoTEF.Debito, DataHora = DateTime.Now, Valor = 7, ComprovanteVia1 = "VIA CLIENTE", ComprovanteVia2 = "VIA LOJA" };
             preVenda.PagamentosComCartao.Add(new DetalhePagamentoCartao(transacao, null) { NumeroTerminal = 5, GerenciadorId = 16, PreVendaTEF = preVenda });
             preVenda.Situacao = StatusPreVendaTEF.AguardandoComprovanteFiscal;
@@ -38,8 +41,8 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.Equal(StatusPreVendaTEF.AguardandoComprovanteFiscal, salva.Situacao);
             Assert.Single(salva.Itens);
             Assert.Single(salva.PagamentosComCartao);
-            // Pending for its terminal number, but not for a PayGo terminal of that number (the card was
-            // taken by another kind of TEF): MonitorTerminal.tratarPreVendasPendentes would finish it.
+            // Once paid, no longer pending for a PayGo terminal of that number: the card was taken by
+            // another kind of TEF.
             Assert.Empty(TEF.RecuperarPreVendasTEFPendentesTerminal(TiposTEF.POSWiFi, 5));
             Sistema.Sessao.Clear();
             return salva.Id;
