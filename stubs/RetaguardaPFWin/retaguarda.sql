@@ -657,8 +657,8 @@ CREATE TABLE MOVIMENTO_ENC (
 );
 
 CREATE TABLE MOVIMENTO_CARTAO (
-    EMPRESA_ID                     INTEGER,
-    MOVIMENTO_CARTAO_ID            INTEGER,
+    EMPRESA_ID                     INTEGER NOT NULL,
+    MOVIMENTO_CARTAO_ID            INTEGER NOT NULL,
     DAT_MOVIMENTO                  TIMESTAMP,
     TURNO_ID                       SMALLINT,
     PDV_ID                         SMALLINT,
@@ -683,7 +683,8 @@ CREATE TABLE MOVIMENTO_CARTAO (
     ECF_CONSUMIDOR_ID              INTEGER,
     QUITACAO_EMPRESA_REC_PGTO_ID   INTEGER,
     QUITACAO_REC_PGTO_ID           INTEGER,
-    MAQUINA_CARTAO_ID              INTEGER
+    MAQUINA_CARTAO_ID              INTEGER,
+    PRIMARY KEY (EMPRESA_ID, MOVIMENTO_CARTAO_ID)
 );
 
 CREATE TABLE REQUISICAO (
@@ -1153,8 +1154,8 @@ CREATE TABLE VALE_GERADO (
 );
 
 CREATE TABLE MOVIMENTO_SERVICO (
-    EMPRESA_ID                     INTEGER,
-    MOVIMENTO_SERVICO_ID           INTEGER,
+    EMPRESA_ID                     INTEGER NOT NULL,
+    MOVIMENTO_SERVICO_ID           INTEGER NOT NULL,
     PRC_VENDA                      NUMERIC(15,4),
     SERVICO_ID                     INTEGER,
     TIPO_VENDA_ID                  INTEGER,
@@ -1163,7 +1164,8 @@ CREATE TABLE MOVIMENTO_SERVICO (
     PDV_ID                         SMALLINT,
     PESSOA_ID                      INTEGER,
     QTDE                           NUMERIC(15,4),
-    VAL_TOTAL                      NUMERIC(15,4)
+    VAL_TOTAL                      NUMERIC(15,4),
+    PRIMARY KEY (EMPRESA_ID, MOVIMENTO_SERVICO_ID)
 );
 
 CREATE TABLE HISTORICO_MOVIMENTO_CARTAO (

@@ -7,6 +7,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using FirebirdSql.Data.FirebirdClient;
 using Iesi.Collections.Generic;
@@ -51,9 +52,10 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
             ServicoReplicador.Retaguarda.Processar(ServicoReplicador.Caixa.ObterDados(ServicoReplicador.Caixa.ObterInstrucoes(tarefas)), tarefas, situacao);
         }
 
-        // The back office and the till of a test, and the sale with a product and a fuel item paid in cash that
-        // the till finishes (with an authorized NFC-e unless another fiscal document is given) and the pass brings to the back office.
-        private void replicarVendaFinalizada(string nome, Data.DocumentoFiscal documentoFiscal = null)
+        // The back office and the till of a test, and the sale with a product and a fuel item paid in cash (40.00 of it
+        // by Cartão POS when asked) that the till finishes (with an authorized NFC-e unless another fiscal document is given)
+        // and the pass brings to the back office.
+        private void replicarVendaFinalizada(string nome, Data.DocumentoFiscal documentoFiscal = null, bool parteEmCartaoPOS = false)
         {
             string arquivoRetaguarda = "/var/lib/renlaza/r3a_replic_retaguarda_" + nome + ".fdb";
             retaguarda = BancoRetaguardaTeste.CriarBanco(arquivoRetaguarda);
@@ -75,9 +77,11 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
             var tipoGasolina = new TipoCombustivel { Id = 1, Descricao = "GASOLINA", Codinome = "GAS", Ordem = 1, UnidadeMedida = 1, Combustivel = true };
             var gasolina = new Data.Combustivel { Id = 3, Descricao = "GASOLINA COMUM", Abreviacao = "GC", Codinome = "GC", Ordem = 1, Tipo = tipoGasolina };
             var dinheiro = new Data.FormaPagamento { Id = 1, Descricao = "DINHEIRO", Classe = ClassesFormaPagamento.Dinheiro };
+            var pos = new Data.FormaPagamento { Id = 4, Descricao = "Cartão POS", Classe = ClassesFormaPagamento.CartaoPOS };
+            var cartao = new Data.Cartao { Id = 7, Descricao = "VISA CREDITO", Ativo = true, TipoOperacao = TiposCartao.Credito };
             var abastecimento = new AbastecimentoAutomacao { Combustivel = gasolina, DataHora = DateTime.Now, EncerranteInicial = 1000, EncerranteFinal = 1010, Quantidade = 10, PrecoUnitario = 5.99, ValorTotal = 59.9, IdAbastecimentoNaAutomacao = 77 };
             documentoFiscal = documentoFiscal ?? new Data.NFCe { Numero = 321, NumeroIdentificacaoDocumento = 321, Serie = "1", DataHoraCPUEncerramento = DateTime.Now, SituacaoAutorizacaoGeracao = SituacoesAutorizacaoGeracaoNFCe.Autorizada };
-            foreach (object cadastro in new object[] { terminal, caixa, oleo, tipoGasolina, gasolina, dinheiro, abastecimento, documentoFiscal })
+            foreach (object cadastro in new object[] { terminal, caixa, oleo, tipoGasolina, gasolina, dinheiro, pos, cartao, abastecimento, documentoFiscal })
                 DAONegocio.Salvar(cadastro);
 
             // The sale, with its items and payment as the till writes them, finished as PDV.FinalizarOperacao finishes it.
@@ -85,11 +89,18 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
             DAONegocio.Salvar(venda);
             itemOleo = new ItemVenda { Venda = venda, Produto = oleo, Quantidade = 1, PrecoUnitario = 30, ValorTotal = 30, Situacao = SituacoesItemVenda.Ativo, IdLocalEstoque = 2 };
             itemGasolina = new ItemVenda { Venda = venda, Combustivel = gasolina, AbastecimentoAutomacao = abastecimento, Quantidade = 10, PrecoUnitario = 5.99, ValorTotal = 59.9, Situacao = SituacoesItemVenda.Ativo };
-            var pagamento = new Data.Pagamento { Venda = venda, FormaPagamento = dinheiro, Valor = 100, ValorTroco = 10.1 };
-            foreach (object registro in new object[] { itemOleo, itemGasolina, pagamento })
+            var pagamentos = new List<Data.Pagamento> { new Data.Pagamento { Venda = venda, FormaPagamento = dinheiro, Valor = parteEmCartaoPOS ? 60 : 100, ValorTroco = 10.1 } };
+            if (parteEmCartaoPOS)
+            {
+                // The POS payment as PDV.RealizarPagamento keeps it: the card, kind Cliente, one instalment, the typed authorisation and NSU.
+                var pagamentoPOS = new Data.Pagamento { Venda = venda, FormaPagamento = pos, Valor = 40 };
+                pagamentoPOS.DetalhePgtoCartao = new DetalhePagamentoCartao { Pagamento = pagamentoPOS, Cartao = cartao, TipoTEF = TiposTEF.Cliente, NumeroParcelas = 1, CodigoAutorizacao = "A12345", NSUHost = "000987" };
+                pagamentos.Add(pagamentoPOS);
+            }
+            foreach (object registro in new List<object> { itemOleo, itemGasolina }.Concat(pagamentos))
                 DAONegocio.Salvar(registro);
             venda.Itens = new HashedSet<ItemVenda>(new List<ItemVenda> { itemOleo, itemGasolina });
-            venda.Pagamentos = new HashedSet<Data.Pagamento>(new List<Data.Pagamento> { pagamento });
+            venda.Pagamentos = new HashedSet<Data.Pagamento>(pagamentos);
             Melnorel.RenlaZa.Business.PDV.VendaAtual = venda;
             Melnorel.RenlaZa.Business.Venda.Finalizar(venda);
             passarCaixaParaRetaguarda();
@@ -115,9 +126,12 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
         {
             // The till keeps the CF-e key as the SAT's infCFe Id: "CFe" and the 44 digits.
             string chave = "35240112345678000199590001234560001234567890";
-            replicarVendaFinalizada("venda_sat", new Data.CFeSAT { NumeroIdentificacaoDocumento = 654, ChaveAcessoVenda = "CFe" + chave, DataHoraVenda = DateTime.Now });
+            replicarVendaFinalizada("venda_sat", new Data.CFeSAT { NumeroIdentificacaoDocumento = 654, ChaveAcessoVenda = "CFe" + chave, DataHoraVenda = DateTime.Now }, true);
 
             Assert.Equal("59|654|" + chave, consultar(retaguarda, "SELECT MODELO || '|' || NUM_NF || '|' || CHAVE_ACESSO FROM ECF_CONSUMIDOR WHERE EMPRESA_ID = 1 AND PDV_ID = 1 AND CFWIN_ID = " + venda.Id));
+            // The 40.00 by Cartão POS is the sale's card movement, with its card, authorisation and NSU.
+            Assert.Equal("7|40.0000|A12345|000987", consultar(retaguarda, "SELECT CARTAO_ID || '|' || VAL_CARTAO || '|' || AUTORIZACAO || '|' || NSU FROM MOVIMENTO_CARTAO M JOIN ECF_CONSUMIDOR E " +
+                "ON E.ECF_CONSUMIDOR_ID = M.ECF_CONSUMIDOR_ID WHERE E.CFWIN_ID = " + venda.Id));
         }
 
         [Fact]
