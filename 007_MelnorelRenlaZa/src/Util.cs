@@ -257,12 +257,15 @@ namespace Melnorel.RenlaZa
         }
 
         /// <summary>
-        /// O texto do atributo [Description] do membro, ou o nome do membro quando não há atributo.
+        /// O texto do atributo [Description] do primeiro membro declarado com o valor que o tenha, senão o nome do primeiro
+        /// membro declarado com o valor (ToString() de um valor de vários nomes dá qualquer um deles); valor sem membro
+        /// (ex.: flags combinadas): ToString().
         /// </summary>
         public static string GetDescription(this Enum valor)
         {
-            var atributo = valor.GetType().GetField(valor.ToString())?.GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false).FirstOrDefault() as System.ComponentModel.DescriptionAttribute;
-            return atributo != null ? atributo.Description : valor.ToString();
+            var membros = valor.GetType().GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static).Where(m => m.GetValue(null).Equals(valor)).OrderBy(m => m.MetadataToken).ToList();
+            var atributo = membros.Select(m => m.GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false).FirstOrDefault()).FirstOrDefault(a => a != null) as System.ComponentModel.DescriptionAttribute;
+            return atributo != null ? atributo.Description : membros.Count > 0 ? membros[0].Name : valor.ToString();
         }
 
         public static string ToJson(this object valor)
