@@ -8,6 +8,7 @@ using System.Linq;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
 using Melnorel.RenlaZa.Data.Interfaces;
+using NHibernate.Transform;
 
 namespace Melnorel.RenlaZa.Business
 {
@@ -17,14 +18,17 @@ namespace Melnorel.RenlaZa.Business
         /// Pré-vendas TEF do terminal ainda não finalizadas, da mais antiga para a mais nova, do tipo de
         /// TEF do terminal: as que não têm pagamento com cartão de outro tipo que o que o MonitorTerminal
         /// grava (POSWithTEFDiscado no POS PayGo, CliSiTef no Sitef WiFi), inclusive a gravada aberta
-        /// antes da cobrança do cartão, ainda sem pagamento.
+        /// antes da cobrança do cartão, ainda sem pagamento. Vêm com os itens e os pagamentos carregados:
+        /// o MonitorTerminal lê o ValorTotal depois que a gravação limpa a sessão.
         /// </summary>
         public static List<PreVendaTEF> RecuperarPreVendasTEFPendentesTerminal(TiposTEF tipoTEF, int numeroTerminal)
         {
             TiposTEF tipoPagamento = tipoTEF == TiposTEF.POSWithTEFDiscado ? TiposTEF.POSWithTEFDiscado : TiposTEF.CliSiTef;
             return Sistema.Sessao.QueryOver<PreVendaTEF>()
                 .Where(p => p.NumeroTerminal == numeroTerminal && !p.Finalizado)
+                .Fetch(p => p.Itens).Eager
                 .OrderBy(p => p.Id).Asc
+                .TransformUsing(Transformers.DistinctRootEntity)
                 .List().Where(p => p.PagamentosComCartao.All(d => d.TipoTEF == tipoPagamento)).ToList();
         }
 

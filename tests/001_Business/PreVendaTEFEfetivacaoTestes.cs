@@ -28,7 +28,11 @@ namespace Melnorel.RenlaZa.Tests.Business
             Operacao.SalvarPreVendaTEF(preVenda, true, false);
             // Open, with no payment yet: pending for a PayGo terminal of its number, whose restart
             // (MonitorTerminal.tratarPreVendasPendentes) finishes it and undoes a pending charge.
-            Assert.Equal(preVenda.Id, TEF.RecuperarPreVendasTEFPendentesTerminal(TiposTEF.POSWiFi, 5).Single().Id);
+            // Its total is read there after a save has cleared the session (finalizarOperacao).
+            PreVendaTEF pendente = TEF.RecuperarPreVendasTEFPendentesTerminal(TiposTEF.POSWiFi, 5).Single();
+            Sistema.Sessao.Clear();
+            Assert.Equal(preVenda.Id, pendente.Id);
+            Assert.Equal(7, pendente.ValorTotal, 2);
             var transacao = new TransacaoDTEF { NSU_DTEF = "123456", CodigoAutorizacao = "A1B2C3", TipoPagamentoTEF = TiposPagamentoTEF.Debito, DataHora = DateTime.Now, Valor = 7, ComprovanteVia1 = "VIA CLIENTE", ComprovanteVia2 = "VIA LOJA" };
             preVenda.PagamentosComCartao.Add(new DetalhePagamentoCartao(transacao, null) { NumeroTerminal = 5, GerenciadorId = 16, PreVendaTEF = preVenda });
             preVenda.Situacao = StatusPreVendaTEF.AguardandoComprovanteFiscal;
