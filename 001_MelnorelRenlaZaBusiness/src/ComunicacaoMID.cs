@@ -177,7 +177,7 @@ namespace Melnorel.RenlaZa.Business
             if (obsContList.Count > 0)
                 json.ObsContList = obsContList;
 
-            json.PagNFCeList = venda.Pagamentos.Select(p => (object)new { tPag = ComunicacaoSAT.CodigoMeioPagamento(p.FormaPagamento?.Classe), vPag = Math.Round(p.Valor, 2) }).ToList();
+            json.PagNFCeList = venda.Pagamentos.Select(p => (object)new { tPag = ((int)Fiscal.ObterCodigoFormaPagamentoParaDocumentoFiscal(p)).ToString("00"), vPag = Math.Round(p.Valor, 2) }).ToList();
 
             if (contemMonofasico && !(textoFisco ?? string.Empty).Contains(mensagemNt2023))
                 textoFisco = (Util.IsNullOrTrimEmpty(textoFisco) ? string.Empty : textoFisco + " ") + mensagemNt2023;

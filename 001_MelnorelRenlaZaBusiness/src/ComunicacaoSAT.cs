@@ -273,7 +273,7 @@ namespace Melnorel.RenlaZa.Business
 
             XElement pgto = new XElement("pgto");
             foreach (Data.Pagamento pagamento in venda.Pagamentos)
-                pgto.Add(new XElement("MP", new XElement("cMP", CodigoMeioPagamento(pagamento.FormaPagamento?.Classe)), new XElement("vMP", pagamento.Valor.ToString("0.00", ci))));
+                pgto.Add(new XElement("MP", new XElement("cMP", ((int)Fiscal.ObterCodigoFormaPagamentoParaDocumentoFiscal(pagamento)).ToString("00")), new XElement("vMP", pagamento.Valor.ToString("0.00", ci))));
             infCFe.Add(pgto);
 
             if (!Util.IsNullOrTrimEmpty(textoComplementar))
@@ -316,20 +316,6 @@ namespace Melnorel.RenlaZa.Business
                 new XElement("CNPJ", Util.ObterApenasNumeros(Sistema.CNPJEmpresa ?? string.Empty)),
                 new XElement("IE", Util.ObterApenasLetrasENumeros(Sistema.Registro?.InscricaoEstadual ?? string.Empty)),
                 new XElement("indRatISSQN", "N"));
-        }
-
-        internal static string CodigoMeioPagamento(ClassesFormaPagamento? classe)
-        {
-            switch (classe)
-            {
-                case ClassesFormaPagamento.Dinheiro: return "01";
-                case ClassesFormaPagamento.Cheque: return "02";
-                case ClassesFormaPagamento.CartaoTEF:
-                case ClassesFormaPagamento.CartaoPOS: return "03";
-                case ClassesFormaPagamento.NotaPrazo:
-                case ClassesFormaPagamento.Crediario: return "05";
-                default: return "99";
-            }
         }
 
         static void guardarArquivoCFeSAT(string chaveAcesso, string xml)

@@ -100,6 +100,8 @@ namespace Melnorel.RenlaZa.Tests.Business
             var cfe = Assert.IsAssignableFrom<CFeSAT>(venda.DocumentoFiscal);
             Assert.Equal(cfe.XML, preVenda.TextoDocumentoFiscal);
             Assert.Equal(cfe.NumeroIdentificacaoDocumento, preVenda.NumeroDocImpresso);
+            // The POS's debit card is a debit card on the CF-e.
+            Assert.Contains("<cMP>04</cMP>", cfe.XML);
         });
 
         [Fact]
