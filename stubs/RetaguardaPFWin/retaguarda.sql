@@ -1886,6 +1886,26 @@ BEGIN
   SUSPEND;
 END^
 
+/* A profile's value for the company (PERFIL_EMPRESA_EMPRESA), else the network's (PERFIL_REDE); VALOR_INTEGER is the
+   value as an integer when it is numeric (as the till's 030 procedures.sql gives it). */
+CREATE PROCEDURE SP_PERFIL_EMPRESA_REDE (
+  EMPRESA_ID INTEGER,
+  PERFIL_ID INTEGER)
+RETURNS (
+  VALOR VARCHAR(100),
+  VALOR_INTEGER INTEGER)
+AS
+BEGIN
+  SELECT VALOR FROM PERFIL_EMPRESA_EMPRESA WHERE EMPRESA_ID = :EMPRESA_ID AND PERFIL_EMPRESA_ID = :PERFIL_ID INTO :VALOR;
+  IF (VALOR IS NULL) THEN
+    SELECT VALOR FROM PERFIL_REDE WHERE PERFIL_REDE_ID = :PERFIL_ID INTO :VALOR;
+
+  IF (TRIM(VALOR) SIMILAR TO '[0-9]{1,9}') THEN
+    VALOR_INTEGER = CAST(TRIM(VALOR) AS INTEGER);
+
+  SUSPEND;
+END^
+
 /* The statement of the notes a customer's receipts settled (001 Quitacao.ObterDadosRequisicoes, shown after the
    settlement when profile 128 is "s"): for each receipt of the customer (RECIBO_PAGAMENTO) moved between DATA_INICIAL
    and DATA_FINAL, the notes it settled, directly or through the statement holding them, one row per item of the

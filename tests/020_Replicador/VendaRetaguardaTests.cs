@@ -92,9 +92,9 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
             var pagamentos = new List<Data.Pagamento> { new Data.Pagamento { Venda = venda, FormaPagamento = dinheiro, Valor = parteEmCartaoPOS ? 60 : 100, ValorTroco = 10.1 } };
             if (parteEmCartaoPOS)
             {
-                // The POS payment as PDV.RealizarPagamento keeps it: the card, kind Cliente, one instalment, the typed authorisation and NSU.
+                // The POS payment as PDV.RealizarPagamento keeps it: the card, kind Cliente, the 2 instalments typed for a credit card, the typed authorisation and NSU.
                 var pagamentoPOS = new Data.Pagamento { Venda = venda, FormaPagamento = pos, Valor = 40 };
-                pagamentoPOS.DetalhePgtoCartao = new DetalhePagamentoCartao { Pagamento = pagamentoPOS, Cartao = cartao, TipoTEF = TiposTEF.Cliente, NumeroParcelas = 1, CodigoAutorizacao = "A12345", NSUHost = "000987" };
+                pagamentoPOS.DetalhePgtoCartao = new DetalhePagamentoCartao { Pagamento = pagamentoPOS, Cartao = cartao, TipoTEF = TiposTEF.Cliente, NumeroParcelas = 2, CodigoAutorizacao = "A12345", NSUHost = "000987" };
                 pagamentos.Add(pagamentoPOS);
             }
             foreach (object registro in new List<object> { itemOleo, itemGasolina }.Concat(pagamentos))
@@ -129,9 +129,12 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
             replicarVendaFinalizada("venda_sat", new Data.CFeSAT { NumeroIdentificacaoDocumento = 654, ChaveAcessoVenda = "CFe" + chave, DataHoraVenda = DateTime.Now }, true);
 
             Assert.Equal("59|654|" + chave, consultar(retaguarda, "SELECT MODELO || '|' || NUM_NF || '|' || CHAVE_ACESSO FROM ECF_CONSUMIDOR WHERE EMPRESA_ID = 1 AND PDV_ID = 1 AND CFWIN_ID = " + venda.Id));
-            // The 40.00 by Cartão POS is the sale's card movement, with its card, authorisation and NSU.
-            Assert.Equal("7|40.0000|A12345|000987", consultar(retaguarda, "SELECT CARTAO_ID || '|' || VAL_CARTAO || '|' || AUTORIZACAO || '|' || NSU FROM MOVIMENTO_CARTAO M JOIN ECF_CONSUMIDOR E " +
-                "ON E.ECF_CONSUMIDOR_ID = M.ECF_CONSUMIDOR_ID WHERE E.CFWIN_ID = " + venda.Id));
+            // The 40.00 by Cartão POS in 2 is the sale's card movement, one row an instalment with half the value, its card, authorisation
+            // and NSU; deposits by term (the card has none, so each date is its base: the cash register's day, since a SAT sale has no
+            // ECF start time for profile 126 to take, and the day after for the second).
+            Assert.Equal(string.Format("1/2|7|20.0000|A12345|000987|{0:yyyy-MM-dd} 2/2|7|20.0000|A12345|000987|{1:yyyy-MM-dd}", DateTime.Today, DateTime.Today.AddDays(1)),
+                consultar(retaguarda, "SELECT LIST(NUM_PARCELAS || '/' || TOT_PARCELAS || '|' || CARTAO_ID || '|' || VAL_CARTAO || '|' || AUTORIZACAO || '|' || NSU || '|' || CAST(DAT_DEPOSITO AS DATE), ' ') " +
+                "FROM (SELECT M.* FROM MOVIMENTO_CARTAO M JOIN ECF_CONSUMIDOR E ON E.ECF_CONSUMIDOR_ID = M.ECF_CONSUMIDOR_ID WHERE E.CFWIN_ID = " + venda.Id + " ORDER BY M.NUM_PARCELAS)"));
         }
 
         [Fact]
