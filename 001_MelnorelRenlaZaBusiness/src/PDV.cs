@@ -263,6 +263,11 @@ namespace Melnorel.RenlaZa.Business
                     Sistema.ValorDinheiroCaixaAtivaAvisoNecessidadeSangria = Util.ToDouble(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.ValorDinheiroCaixaAvisoNecessidadeSangria));
                     //Atualiza os indicadores das funcionalidades PAF-ECF e PFC-BI.
                     atualizarIndicadoresFuncionalidadesPAFECF_PFCBI();
+                    //Atualiza os indicadores das notas técnicas ativas na UF da empresa.
+                    NFCe.NT2020006Ativa = verificarAtivacaoNotaTecnica(InformacoesGeraisSistema.DataAtivacaoNFCeNT2020006);
+                    NFCe.NT2020006v120Ativa = verificarAtivacaoNotaTecnica(InformacoesGeraisSistema.DataAtivacaoNFceNT2020006v120);
+                    NFCe.NT2023004V111Ativa = verificarAtivacaoNotaTecnica(InformacoesGeraisSistema.DataAtivacaoNT2023004V111);
+                    ComunicacaoSAT.AtivacaoAtoCotepeCFEv22805 = verificarAtivacaoNotaTecnica(InformacoesGeraisSistema.DataAtivacaoCFEv22805);
                     Promocao.ExcluirConfiguracoesAntigasValePontos();
                     Bico.VerificarPreenchimentoControleEncerrantesPAFECF();
                     // The migration of allowed payment forms runs before the current user's list
@@ -455,6 +460,32 @@ namespace Melnorel.RenlaZa.Business
                 dataAssociacaoViabilizadaVestigioER0204 = Sistema.VersaoClientePadraoNacional && Fiscal.ER0204PAFECF &&
                                                           Fiscal.VerificarAtivacaoFuncionalidadeEspecial(FuncionalidadesEspeciais.VestigioER0204PAFECF);
             Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.DataAssociacaoViabilizadaVestigioER0204PAFECF, dataAssociacaoViabilizadaVestigioER0204 ? 1 : 0);
+        }
+
+        /// <summary>
+        /// Verifica se a nota técnica está ativa: o parâmetro remoto de mesmo nome (ou, sem ele, o registrado nas
+        /// informações do sistema) lista as UFs com as datas de ativação, e a nota está ativa quando a UF da empresa
+        /// tem data de ativação até hoje.
+        /// </summary>
+        private static bool verificarAtivacaoNotaTecnica(InformacoesGeraisSistema informacao)
+        {
+            string nomeParametro = Util.GetDescription(informacao);
+            string conteudo = AdministracaoRemota.LerParametroRemoto(nomeParametro);
+            if (Util.IsNullOrTrimEmpty(conteudo))
+                conteudo = Sistema.ObterInformacaoGeralSistema(informacao);
+            if (Util.IsNullOrTrimEmpty(conteudo))
+                return false;
+
+            try
+            {
+                return Util.ToObjectFromJson<List<ValorParametroDataAtivacaoPorUF>>(conteudo)
+                           .Any(p => p.UF == Sistema.Empresa.UF && DateTime.TryParse(p.DataAtivacao, out DateTime dataAtivacao) && dataAtivacao.Date <= DateTime.Today);
+            }
+            catch (Exception ex)
+            {
+                Util.GerarLog(TiposLog.Erro, "ERRO na conversão do conteúdo do parâmetro '" + nomeParametro + "': " + Util.GetExceptionDetails(ex));
+                return false;
+            }
         }
 
         /// <summary>
