@@ -264,10 +264,10 @@ namespace Melnorel.RenlaZa.Business
                     //Atualiza os indicadores das funcionalidades PAF-ECF e PFC-BI.
                     atualizarIndicadoresFuncionalidadesPAFECF_PFCBI();
                     //Atualiza os indicadores das notas técnicas ativas na UF da empresa.
-                    NFCe.NT2020006Ativa = verificarAtivacaoNotaTecnica(InformacoesGeraisSistema.DataAtivacaoNFCeNT2020006);
-                    NFCe.NT2020006v120Ativa = verificarAtivacaoNotaTecnica(InformacoesGeraisSistema.DataAtivacaoNFceNT2020006v120);
-                    NFCe.NT2023004V111Ativa = verificarAtivacaoNotaTecnica(InformacoesGeraisSistema.DataAtivacaoNT2023004V111);
-                    ComunicacaoSAT.AtivacaoAtoCotepeCFEv22805 = verificarAtivacaoNotaTecnica(InformacoesGeraisSistema.DataAtivacaoCFEv22805);
+                    NFCe.NT2020006Ativa = verificarAtivacaoNotaTecnica<ValorParametroDataAtivacaoNFCeNT2020006>(InformacoesGeraisSistema.DataAtivacaoNFCeNT2020006);
+                    NFCe.NT2020006v120Ativa = verificarAtivacaoNotaTecnica<ValorParametroDataAtivacaoNFCeNT2020006v120>(InformacoesGeraisSistema.DataAtivacaoNFceNT2020006v120);
+                    NFCe.NT2023004V111Ativa = verificarAtivacaoNotaTecnica<ValorParametroDataAtivacaoPorUF>(InformacoesGeraisSistema.DataAtivacaoNT2023004V111);
+                    ComunicacaoSAT.AtivacaoAtoCotepeCFEv22805 = verificarAtivacaoNotaTecnica<ValorParametroDataAtivacaoCFEv22805>(InformacoesGeraisSistema.DataAtivacaoCFEv22805);
                     Promocao.ExcluirConfiguracoesAntigasValePontos();
                     Bico.VerificarPreenchimentoControleEncerrantesPAFECF();
                     // The migration of allowed payment forms runs before the current user's list
@@ -467,7 +467,7 @@ namespace Melnorel.RenlaZa.Business
         /// informações do sistema) lista as UFs com as datas de ativação, e a nota está ativa quando a UF da empresa
         /// tem data de ativação até hoje.
         /// </summary>
-        private static bool verificarAtivacaoNotaTecnica(InformacoesGeraisSistema informacao)
+        private static bool verificarAtivacaoNotaTecnica<T>(InformacoesGeraisSistema informacao) where T : IParametroDataAtivacaoPorUF
         {
             string nomeParametro = Util.GetDescription(informacao);
             string conteudo = AdministracaoRemota.LerParametroRemoto(nomeParametro);
@@ -478,7 +478,7 @@ namespace Melnorel.RenlaZa.Business
 
             try
             {
-                return Util.ToObjectFromJson<List<ValorParametroDataAtivacaoPorUF>>(conteudo)
+                return Util.ToObjectFromJson<List<T>>(conteudo)
                            .Any(p => p.UF == Sistema.Empresa.UF && DateTime.TryParse(p.DataAtivacao, out DateTime dataAtivacao) && dataAtivacao.Date <= DateTime.Today);
             }
             catch (Exception ex)

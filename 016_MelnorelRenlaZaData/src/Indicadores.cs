@@ -19,7 +19,7 @@ namespace Melnorel.RenlaZa.Data
         public string DataAtivacao { get; set; }
     }
 
-    public class ValorParametroDataAtivacaoNFCeNT2020006v120
+    public class ValorParametroDataAtivacaoNFCeNT2020006v120 : IParametroDataAtivacaoPorUF
     {
         public string UF { get; set; }
         public string DataAtivacao { get; set; }
@@ -31,7 +31,7 @@ namespace Melnorel.RenlaZa.Data
         public string DataAtivacao { get; set; }
     }
 
-    public class ValorParametroDataAtivacaoCFEv22805
+    public class ValorParametroDataAtivacaoCFEv22805 : IParametroDataAtivacaoPorUF
     {
         public string UF { get; set; }
         public string DataAtivacao { get; set; }

@@ -4,7 +4,7 @@
  */
 namespace Melnorel.RenlaZa.Data
 {
-    public class ValorParametroDataAtivacaoNFCeNT2020006
+    public class ValorParametroDataAtivacaoNFCeNT2020006 : IParametroDataAtivacaoPorUF
     {
         /// <summary>
         /// Campo relacionado a relação de UFs que estão relacionados a mudanças na tag infAdFisco para a identificação de aproximação por contingência na NFCe
