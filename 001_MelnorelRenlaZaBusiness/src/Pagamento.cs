@@ -185,7 +185,7 @@ namespace Melnorel.RenlaZa.Business
                 notaPrazo.DetalhePagamentoNotaPrazo = pagamento.DetalhePgtoNotaPrazo;
 
                 // Each instalment is pointed back at its requisition, so it carries that link when
-                // the Atualizar commands queued further down run.
+                // the InserirOuAtualizar commands queued further down save it.
                 if (!Util.IsNullOrEmpty(pagamento.DetalhePgtoNotaPrazo.Requisicao.Parcelas))
                 {
                     foreach (ParcelaCrediario parcelaCred in pagamento.DetalhePgtoNotaPrazo.Requisicao.Parcelas)
@@ -335,12 +335,12 @@ namespace Melnorel.RenlaZa.Business
                 listaComandos.Add(new ComandoBD(pagamento, TipoComandoBD.Inserir));
             }
 
-            // Instalments are queued for Atualizar after the payment insert, so each update runs
-            // once the payment and its credit-note detail are in the command list.
+            // Instalments are queued for InserirOuAtualizar after the payment insert: a new one (Id 0,
+            // as the Crediário split gives it) is inserted once its requisition is saved with the payment.
             if (pagamento.DetalhePgtoNotaPrazo != null && !Util.IsNullOrEmpty(pagamento.DetalhePgtoNotaPrazo.Requisicao.Parcelas) && pagamento.DetalhePgtoNotaPrazo.Requisicao.Parcelas.Count > 0)
             {
                 foreach (ParcelaCrediario parcelaCred in pagamento.DetalhePgtoNotaPrazo.Requisicao.Parcelas)
-                    listaComandos.Add(new ComandoBD(parcelaCred, TipoComandoBD.Atualizar));
+                    listaComandos.Add(new ComandoBD(parcelaCred, TipoComandoBD.InserirOuAtualizar));
             }
 
             // Runs only when an owner branch queued at least the payment insert. All commands go

@@ -47,9 +47,9 @@ namespace Melnorel.RenlaZa.Tests.Business
             Sistema.Sessao.Clear();
         }
 
-        // A sale to the customer as the till makes it, paid with the credit form as the payment screen pays it:
-        // true when the payment was accepted and the sale finished.
-        private static bool VenderAPrazo(PostoTeste posto, int quantidade)
+        // A sale to the customer as the till makes it, paid with the credit form (a note, or Crediário) as the payment
+        // screen pays it: true when the payment was accepted and the sale finished.
+        private static bool VenderAPrazo(PostoTeste posto, int quantidade, ClassesFormaPagamento classe = ClassesFormaPagamento.NotaPrazo)
         {
             Melnorel.RenlaZa.Business.PDV.VendaAtual = new Data.Venda();
             Data.Cliente cliente = Melnorel.RenlaZa.Business.Cliente.RecuperarPorCodigo(10);
@@ -63,7 +63,7 @@ namespace Melnorel.RenlaZa.Tests.Business
             var atendente = (Data.Funcionario)Melnorel.RenlaZa.Business.Pessoa.Recuperar("1", ClassesPessoa.Funcionario);
             Melnorel.RenlaZa.Business.Venda.AdicionarItem(venda, new ItemVenda { Produto = Melnorel.RenlaZa.Business.Produto.RecuperarPorId(1), NumeroItem = 1, Quantidade = quantidade, PrecoUnitario = 30, ValorTotal = 30 * quantidade, Situacao = SituacoesItemVenda.Valido, Atendente = atendente }, null);
 
-            Data.FormaPagamento notaPrazo = Melnorel.RenlaZa.Business.FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.NotaPrazo);
+            Data.FormaPagamento notaPrazo = Melnorel.RenlaZa.Business.FormaPagamento.ObterFormaPagamentoPadrao(classe);
             if (!Melnorel.RenlaZa.Business.PDV.ValidarValorPagamento(notaPrazo, null, venda.SaldoAPagar)
                 || !Melnorel.RenlaZa.Business.PDV.RealizarPagamento(notaPrazo, null, null, venda.SaldoAPagar, true, null, null, 1))
                 return false;
@@ -76,8 +76,8 @@ namespace Melnorel.RenlaZa.Tests.Business
         public void VendaAPrazoDentroDoLimiteGravaANotaAcimaDoLimiteERecusadaEAQuitacaoRecebeANota() => PostoTeste.NoPrograma(() =>
         {
             // The over-limit action of the payment (1 warn, 2 refuse, 3 password): refuse; the NF-e settings the
-            // customer's identification reads (Cliente.ClientePJNFEObrigatoriaNaoConfigurada).
-            var posto = new PostoTeste("t89b_prazo", (PerfisLogicos.VALOR_LIMITE_CONSIGNADO, "2"), (PerfisLogicos.NFeHabilitado, "N"), (PerfisLogicos.SerieNfeUtilizada, "1"), (PerfisLogicos.NumeroNfeUtilizado, "0"), (PerfisLogicos.Perfil128_ImprimirExtratoNotasQuitadas, "s"));
+            // customer's identification reads (Cliente.ClientePJNFEObrigatoriaNaoConfigurada); Crediário in at most 6 instalments.
+            var posto = new PostoTeste("t89b_prazo", (PerfisLogicos.VALOR_LIMITE_CONSIGNADO, "2"), (PerfisLogicos.MAX_PARCELAS_CREDIARIO, "6"), (PerfisLogicos.NFeHabilitado, "N"), (PerfisLogicos.SerieNfeUtilizada, "1"), (PerfisLogicos.NumeroNfeUtilizado, "0"), (PerfisLogicos.Perfil128_ImprimirExtratoNotasQuitadas, "s"));
             posto.Iniciar();
             Assert.Null(posto.Entrar("CAIXA", "4321"));
             posto.EntrarNoPDV();
@@ -105,6 +105,19 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.True(Melnorel.RenlaZa.Business.PDV.CancelarVenda(Melnorel.RenlaZa.Business.PDV.VendaAtual), string.Join("|", posto.Operador.Mensagens));
             Sistema.Sessao.Clear();
             Assert.Single(Sistema.Sessao.QueryOver<Data.Requisicao>().List());
+
+            // Within the 40.00 left: 30.00 by Crediário in 3 instalments 30 days apart (PDV.RealizarPagamento's steps), as the
+            // instalment screen (004 TelaCrediario.AtribuirValorTotalEsperado) hands them over: new, the first due on the
+            // shift's date. The note and its 3 instalments are recorded, the sale finished.
+            posto.Operador.Respostas["Número de parcelas"] = "3";
+            posto.Operador.Respostas["Dias entre as parcelas"] = "30";
+            posto.Operador.Metodos["SolicitarDesdobramentoParcelasCrediario"] = a => new RetornoComunicacaoUsuario(TiposRetornoComunicacaoUsuario.ReceberDados, Enumerable.Range(0, (int)a[1]).Select(i =>
+                new ParcelaCrediario { NumeroParcela = i + 1, DataVencimento = Sistema.UltimoCaixa.DataMovimento.AddDays((int)a[2] * i), DiasParaVencimento = (int)a[2] * i, Valor = (double)a[0] / (int)a[1], PorcentagemValorTotalCrediario = 100.0 / (int)a[1] }).ToList());
+            Assert.True(VenderAPrazo(posto, 1, ClassesFormaPagamento.Crediario), string.Join("|", posto.Operador.Mensagens));
+            Sistema.Sessao.Clear();
+            Data.Requisicao crediario = Sistema.Sessao.QueryOver<Data.Requisicao>().Where(r => r.Id != nota.Id).List().Single();
+            Assert.Equal("30|2|" + SituacoesVenda.Finalizada, crediario.Valor + "|" + crediario.Cliente.Id + "|" + crediario.DetalhePagamentoNotaPrazo.Pagamento.Venda.Situacao);
+            Assert.Equal(new[] { "1|10|0", "2|10|30", "3|10|60" }, crediario.Parcelas.OrderBy(p => p.NumeroParcela).Select(p => p.NumeroParcela + "|" + p.Valor + "|" + (p.DataVencimento - crediario.DataMovimento.Date).Days));
 
             // The settlement (PDV.quitacao) after the screen's return to a free till (PDV.IniciarNovaOperacao): the
             // customer's receipt of his open notes in the back office, the note chosen and its value paid with the
