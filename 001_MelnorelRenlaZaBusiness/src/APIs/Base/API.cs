@@ -517,8 +517,8 @@ namespace Melnorel.RenlaZa.Business.APIs.Base
         protected virtual string MontarEndereco(TBaseEndpointEnum baseEndpoint, TActionEndpointEnum actionEndpoint, string versaoUrl,
             params KeyValuePair<string, Parametro>[] parametro)
         {
-            // consulta starts from Url as given. Scheme repair happens only once, at the end, on
-            // the whole assembled string.
+            // consulta starts from Url as given, or, with a port, from montarUrl's validated Url
+            // plus the port. The whole assembled string is checked and repaired again at the end.
             string consulta = Url;
 
             // ValidaPath decides whether this base and action pair may be combined.
@@ -542,7 +542,8 @@ namespace Melnorel.RenlaZa.Business.APIs.Base
                 if(Porta > 0)
                 {
                     // Montar o endereço da API.
-                    consulta = string.Join(":", endereco, Porta.ToString());
+                    montarUrl();
+                    consulta = endereco;
                 }
 
                 // A version is placed between the base address and the path, so versaoUrl v1 gives
@@ -555,16 +556,17 @@ namespace Melnorel.RenlaZa.Business.APIs.Base
 
                 // Without parameters the result is Url/path/ with a trailing slash. With
                 // parameters, the branch depends on whether any pair with both a key and a value
-                // is a query parameter.
+                // is a query parameter and no pair is a path parameter.
                 if(parametro != null && parametro.Length > 0)
                 {
                     // Verificar se há algum parametro sendo tratado como a querystring.
-                    if(parametro.Any(x => x.Key != null && x.Value != null && !x.Value.IsPath))
+                    if(parametro.Any(x => x.Key != null && x.Value != null && !x.Value.IsPath) &&
+                       !parametro.Any(x => x.Value != null && x.Value.IsPath))
                     {
                         // Montar o endereço com :path/?param1=value1&param2=value2
                         consulta = string.Join("/", consulta, path, string.Empty);
-                        // Once such a query parameter exists, every pair with a non-null key and
-                        // value goes into the query string, including pairs marked IsPath. Names
+                        // Here every pair with a non-null key and value is a query parameter and
+                        // goes into the query string. Names
                         // and values are escaped with EscapeDataString, so keys a and b with
                         // values 1 and "x y" give path/?a=1&b=x%20y.
                         consulta += "?" + string.Join("&", parametro
@@ -579,8 +581,8 @@ namespace Melnorel.RenlaZa.Business.APIs.Base
                         // Montar endereço inicial.
                         consulta = consulta + '/' + obterDescricaoEnum(baseEndpoint);
 
-                        // Reached only when no keyed, valued query parameter exists, and
-                        // descriptions keep their case here. Path values follow the base
+                        // Reached when a path parameter exists or no keyed, valued query parameter
+                        // exists, and descriptions keep their case here. Path values follow the base
                         // description in array order, then come the action description and a
                         // trailing slash: base B, action A and path values P1 and P2 give
                         // Url/B/P1/P2/A/.
@@ -799,11 +801,11 @@ namespace Melnorel.RenlaZa.Business.APIs.Base
             {
                 // A new request message is built for each attempt by obterRequisicaoHttp, since an
                 // HttpRequestMessage cannot be sent twice.
-                HttpRequestMessage requisicaoHttp = obterRequisicaoHttp(metodoHttp, urlRequisicao, corpo);
-                // Result waits on SendAsync and on ReadAsStringAsync, so the calling thread blocks
+                using HttpRequestMessage requisicaoHttp = obterRequisicaoHttp(metodoHttp, urlRequisicao, corpo);
+                // GetResult waits on SendAsync and on ReadAsStringAsync, so the calling thread blocks
                 // until the whole body has been read.
-                HttpResponseMessage respostaRequisicao = clienteHttp.SendAsync(requisicaoHttp).Result;
-                string conteudoRequisicao = respostaRequisicao.Content.ReadAsStringAsync().Result;
+                using HttpResponseMessage respostaRequisicao = clienteHttp.SendAsync(requisicaoHttp).GetAwaiter().GetResult();
+                string conteudoRequisicao = respostaRequisicao.Content.ReadAsStringAsync().GetAwaiter().GetResult();
 
                 // Gerar log do acesso e requisição.
                 log(requisicaoHttp, corpo ?? string.Empty, respostaRequisicao, conteudoRequisicao);
