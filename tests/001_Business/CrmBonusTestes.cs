@@ -115,5 +115,52 @@ namespace Melnorel.RenlaZa.Tests.Business
                 servidor.Parar();
             }
         });
+
+        /// <summary>
+        /// With CRM Bonus signed in at the till window's start and the service down afterwards, a sale paid in cash
+        /// is not registered and its registration is queued once; the queue's run (Integrador.TratarPendencias, as
+        /// Servico.Inicializar runs it) with the service still down counts one attempt on that entry and queues no
+        /// other.
+        /// </summary>
+        [Fact]
+        public void RegistroDeVendaSemServicoFicaUmaVezNaFila() => PostoTeste.NoPrograma(() =>
+        {
+            string pasta = Path.Combine(Path.GetTempPath(), "t25d_crmbonus_fila");
+            if (Directory.Exists(pasta))
+                Directory.Delete(pasta, true);
+            Directory.CreateDirectory(pasta);
+            File.WriteAllText(Path.Combine(pasta, "usuarios.cfg"), "posto-crm=senha-crm\n");
+            PostoTeste posto = VendaTestes.AbrirPostoSAT("t25d_crmbonus_fila", (PerfisLogicos.UtilizaProgramaFidelidade_CrmBonus, "s"));
+            Melnorel.RenlaZa.Business.DAO.Salvar(new PerfilEmpresa { PerfilId = (int)PerfilEmpresaRetaguarda.HabilitarIntegracaoCRMBonus, Valor = "S" });
+            Melnorel.RenlaZa.Business.DAO.Salvar(new PerfilEmpresa { PerfilId = (int)PerfilEmpresaRetaguarda.TokenAcessoCRMBonus, Valor = "posto-crm" });
+            Melnorel.RenlaZa.Business.DAO.Salvar(new PerfilEmpresa { PerfilId = (int)PerfilEmpresaRetaguarda.TokenRenovacaoCRMBonus, Valor = Sistema.CriptografarSenhaPFWin("senha-crm") });
+            Melnorel.RenlaZa.Business.DAO.Salvar(new ApiDadosAcesso { Url1 = "http://localhost:8222/crmbonus", Url2 = "http://localhost:8222/crmbonus", Tipo = TiposApi.Fidelidade, Ambiente = TiposAmbiente.Producao });
+            var servidor = new ServicoCrmBonus.ServidorCrmBonus("http://localhost:8222/", pasta);
+            servidor.Iniciar();
+            try
+            {
+                Servico.Inicializar(true, true);
+            }
+            finally
+            {
+                servidor.Parar();
+            }
+            Assert.True(Servico.Integrador.Iniciado, string.Join("|", posto.Operador.Mensagens));
+
+            // The service down: the sale is finished, its registration queued.
+            Data.Venda venda = VendaTestes.VenderDoisProdutosEmDinheiro(posto);
+            Sistema.Sessao.Clear();
+            CRMBonusFila fila = Assert.Single(Sistema.Sessao.QueryOver<CRMBonusFila>().List());
+            Assert.Equal(venda.Id, fila.CRMBonus.Venda.Id);
+            Assert.Equal(CRMBonusTiposFila.EnvioRegistroVenda, fila.Tipo);
+            Assert.Equal(0, fila.Tentativas);
+
+            // The queue's run, the service still down: the same entry, one attempt more, still pending.
+            Servico.Integrador.TratarPendencias(true);
+            Sistema.Sessao.Clear();
+            fila = Assert.Single(Sistema.Sessao.QueryOver<CRMBonusFila>().List());
+            Assert.Equal(1, fila.Tentativas);
+            Assert.Equal(SituacaoFilaGenerica.Pendente, fila.Situacao);
+        });
     }
 }

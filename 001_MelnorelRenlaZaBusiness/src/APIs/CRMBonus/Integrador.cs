@@ -68,10 +68,10 @@ namespace Melnorel.RenlaZa.Business.APIs.CRMBonus
         #region Variaveis de Instancia
 
         /// <summary>
-        /// When true, tratarResultado and validarExistenciaChave stay silent, and CancelarBonus and
-        /// CancelarVenda no longer enqueue a retry on failure. ObterCampanhas, SubmeterBonus,
-        /// EnviarRegistroVenda and TratarPendencias set it and put it back to false in a finally
-        /// block.
+        /// When true, tratarResultado and validarExistenciaChave stay silent, and CancelarBonus,
+        /// CancelarVenda and EnviarRegistroVenda no longer enqueue a retry on failure.
+        /// ObterCampanhas, SubmeterBonus, EnviarRegistroVenda and TratarPendencias set it and put
+        /// it back to false in a finally block.
         /// </summary>
         private bool naoExibirMensagens = false;
         /// <summary>
@@ -967,7 +967,9 @@ namespace Melnorel.RenlaZa.Business.APIs.CRMBonus
 
             try
             {
-                // Messages stay muted until the finally block, so a failure only queues a retry.
+                // Messages stay muted until the finally block, so a failure only queues a retry,
+                // and none when this call is itself a retry from TratarPendencias.
+                bool emFila = naoExibirMensagens;
                 naoExibirMensagens = true;
                 var atendente = venda.FuncionarioAtendente ?? venda.FuncionarioResponsavel;
                 var nomeAtendente = !(atendente is null) && !(atendente.Nome is null) ? atendente.Nome.Split(' ')[0] : string.Empty;
@@ -1021,10 +1023,10 @@ namespace Melnorel.RenlaZa.Business.APIs.CRMBonus
 
                     return resultado.Valor.Dados.IdVenda;
                 }
-                else
+                else if (!emFila)
                 {
-                    // The failed registration is queued as EnvioRegistroVenda and the method
-                    // returns an empty string.
+                    // Outside a queue retry, the failed registration is queued as
+                    // EnvioRegistroVenda and the method returns an empty string.
                     persitirFilaPendencias(venda.Id, Enum.CRMBonusTiposFila.EnvioRegistroVenda);
                 }
             }
@@ -1160,7 +1162,8 @@ namespace Melnorel.RenlaZa.Business.APIs.CRMBonus
                     {
                         // Set again inside the loop because EnviarRegistroVenda resets it to false
                         // in its own finally. Without this, later entries would show messages, and
-                        // CancelarBonus or CancelarVenda would enqueue new entries on failure.
+                        // CancelarBonus, CancelarVenda or EnviarRegistroVenda would enqueue new
+                        // entries on failure.
                         naoExibirMensagens = true;
 
                         // Entries already tried three times are skipped and raise one alert after
