@@ -82,7 +82,7 @@ namespace Melnorel.RenlaZa.Business
                     {
                         // Adds up the pending quantities whose nozzle feeds this item's tank and
                         // whose fuel matches the item's fuel, rounded to 3 decimals.
-                        double quantidadeAbastecimentosPendentes = Math.Round(abastecimentosPendentes.Where(ap => ap.Bico.Tanque.Id == icmf.Tanque.Id && ap.Combustivel.Id == icmf.Combustivel.Id).Sum(ap => ap.Quantidade), 3);
+                        double quantidadeAbastecimentosPendentes = Math.Round(abastecimentosPendentes.Where(ap => icmf.Tanque != null && ap.Bico.Tanque.Id == icmf.Tanque.Id && ap.Combustivel.Id == icmf.Combustivel.Id).Sum(ap => ap.Quantidade), 3);
 
                         if (quantidadeAbastecimentosPendentes > 0)
                         {
@@ -378,15 +378,14 @@ namespace Melnorel.RenlaZa.Business
                     // The value is truncated to cents, not rounded.
                     double valorGerarCupomPassoAtual = Util.TruncarValor(quantidadeGerarCupomPassoAtual * itemSaldoRemanescente.PrecoUnitario, 2);
 
-                    // Receipts are added to the list only in this branch, after the quantity is
-                    // worked out again from the truncated value.
+                    // When VerificarNecessidadeArredondarValorTotalItem returns false, the quantity
+                    // is first worked out again from the truncated value.
                     if (!Sistema.VerificarNecessidadeArredondarValorTotalItem(TiposEntidadeItemVenda.ABASTECIMENTO))
-                    {
                         quantidadeGerarCupomPassoAtual = PDV.CalcularQuantidadeUsandoTruncamentoValores(valorGerarCupomPassoAtual, itemSaldoRemanescente.PrecoUnitario);
-                        vetorQuantidadesCuponsEmissaoDesmembrada.Add(quantidadeGerarCupomPassoAtual);
-                        indiceUltimoCupom = vetorQuantidadesCuponsEmissaoDesmembrada.Count - 1;
-                        vetorQuantidadesCuponsEmissaoDesmembrada[indiceUltimoCupom] = quantidadeGerarCupomPassoAtual;
-                    }
+
+                    vetorQuantidadesCuponsEmissaoDesmembrada.Add(quantidadeGerarCupomPassoAtual);
+                    indiceUltimoCupom = vetorQuantidadesCuponsEmissaoDesmembrada.Count - 1;
+                    vetorQuantidadesCuponsEmissaoDesmembrada[indiceUltimoCupom] = quantidadeGerarCupomPassoAtual;
                 }
 
                 if (quebrarLoop)
