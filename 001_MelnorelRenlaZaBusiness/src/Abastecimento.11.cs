@@ -82,23 +82,25 @@ namespace Melnorel.RenlaZa.Business
             }
 
             // Raised only after the guards pass, so an early return never leaves the flag set; it
-            // is lowered again just before the final return.
+            // is lowered again in the finally below, also when an exception escapes.
             BaixandoAutomaticamenteAbastecimento = true;
 
             //Realiza a baixa automática...
             ResultadoMetodo resultadoMetodo = new ResultadoMetodo() { Sucesso = false };
             List<ItemVendaResumido> itensVendaRealizar = new List<ItemVendaResumido>();
+            try
+            {
 
             //Verifica se existem abastecimentos que precisarão ser divididos
-            List<AbastecimentoPendente> lstAbastecimentosPendentesDivididos = abastecimentosPendentes;
+            List<AbastecimentoPendente> lstAbastecimentosPendentesDivididos = new List<AbastecimentoPendente>();
             foreach (AbastecimentoPendente ap in abastecimentosPendentes)
             {
                 // With mostraMensagem false no alert is shown; a split here already inserts the
                 // two parts and deletes the original in the database before any receipt is
                 // attempted.
                 List<AbastecimentoPendente> lstAPDivisao = DividirAbastecimentoPendenteEncerranteInicialMaiorQueEncerranteFinal(ap, false); //Divide abastecimento pendente caso este possuir encerrante inicial maior que o encerrante final.
-                if (!Util.IsNullOrEmpty(lstAPDivisao))
-                    lstAbastecimentosPendentesDivididos = new List<AbastecimentoPendente>(); //Reinicia a lista quando a lista vier de parte de uma divisão.
+                if (Util.IsNullOrEmpty(lstAPDivisao))
+                    lstAbastecimentosPendentesDivididos.Add(ap); //Mantém o abastecimento original quando não houver divisão.
 
                 foreach (AbastecimentoPendente apDdd in lstAPDivisao)
                     lstAbastecimentosPendentesDivididos.Add(apDdd);
@@ -170,7 +172,11 @@ namespace Melnorel.RenlaZa.Business
             }
 
 
-            BaixandoAutomaticamenteAbastecimento = false;
+            }
+            finally
+            {
+                BaixandoAutomaticamenteAbastecimento = false;
+            }
             return resultadoMetodo;
         }
 

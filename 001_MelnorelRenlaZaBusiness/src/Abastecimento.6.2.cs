@@ -150,6 +150,8 @@ namespace Melnorel.RenlaZa.Business
 
             // Emitir os cupons fiscais dos abastecimentos pendentes
             Boolean venda_Em_Execucao = false;
+            try
+            {
             foreach (ResultadoSolicitacaoAcessoExclusivoAbastecimento resultadoBaixaAbastecimentoPendente in resultadoBaixaAbastecimentosPendentes)
             {
                 if (resultadoBaixaAbastecimentoPendente.VendaPermitida)
@@ -192,6 +194,11 @@ namespace Melnorel.RenlaZa.Business
                     }
                 }
             }
+            }
+            finally
+            {
+                BaixandoAutomaticamenteAbastecimento = false;
+            }
 
             // After a failure the panel has already been hidden before the error message, so it is
             // not hidden again.
@@ -199,8 +206,6 @@ namespace Melnorel.RenlaZa.Business
             {
                 CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
             }
-
-            BaixandoAutomaticamenteAbastecimento = false;
 
             return !venda_Em_Execucao;
         }

@@ -51,10 +51,12 @@ namespace Melnorel.RenlaZa.Business
             // VendaPermitida flag of each result decides whether its receipt is printed.
             List<ResultadoSolicitacaoAcessoExclusivoAbastecimento> situacaoAbastecimentosPendentes = VerificarSituacaoAbastecimentosPendentes(abastecimentosPendentes);
 
-            // The flag stays set for the whole loop and is cleared at the end on both the success
-            // and the failure path.
+            // The flag stays set for the whole loop and is cleared after it on the success and the
+            // failure path, also when an exception escapes.
             BaixandoAutomaticamenteAbastecimento = true;
             bool houveFalha = false;
+            try
+            {
             foreach (ResultadoSolicitacaoAcessoExclusivoAbastecimento resultadoSituacaoAbastecimentoPendente in situacaoAbastecimentosPendentes)
             {
                 // Dispensings that may not be sold are skipped silently and do not count as a
@@ -113,11 +115,15 @@ namespace Melnorel.RenlaZa.Business
                     break;
                 }
             }
+            }
+            finally
+            {
+                BaixandoAutomaticamenteAbastecimento = false;
+            }
                    
             if (!houveFalha)
                 CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
             
-            BaixandoAutomaticamenteAbastecimento = false;
             return !houveFalha;
         }
 
