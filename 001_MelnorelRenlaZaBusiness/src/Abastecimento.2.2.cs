@@ -198,7 +198,7 @@ namespace Melnorel.RenlaZa.Business
             }
             else if (ap.Situacao == SituacoesAbastecimentoPendente.Encerrado)
             {
-                rap.MensagemAcessoNegado = string.Format("Esse abastecimento já foi encerrado (vendido){0}.", (ap.NumeroPDV <= 0) ? string.Empty : " pelo PDV " + ap.NumeroPDV.ToString());
+                rap.MensagemAcessoNegado = string.Format("Esse abastecimento já foi encerrado (vendido){0}.", (ap.NumeroPDV <= 0) ? string.Empty : " pelo " + local + " " + idPDV.ToString());
             }
             else
             {
@@ -248,7 +248,7 @@ namespace Melnorel.RenlaZa.Business
 
         public static void LiberarReservasAbastecimentosPendentes()
         {
-            LiberarReservasAbastecimentosPendentes(Sistema.NumeroTerminal);
+            LiberarReservasAbastecimentosPendentes((short)(CacheDados.ExecutandoAplicativoPDA ? Sistema.NumeroTerminal + 2000 : Sistema.NumeroTerminal));
         }
 
         /// <param name="numeroPDVouTerminal">Número do PDV caso rodando pelo ECF ou número do Terminal caso rodando standalone.</param>
@@ -369,7 +369,7 @@ namespace Melnorel.RenlaZa.Business
 
                 string servico = "http://" + enderecoServidorPFCBI + "/estados_bicos.xml";
                 Util.GerarLog(TiposLog.Diagnostico, "Testando acesso ao endereço: " + servico);
-                webClient.OpenRead(servico);
+                webClient.OpenRead(servico).Close();
                 return true;
             }
             catch (Exception e)
@@ -439,9 +439,15 @@ namespace Melnorel.RenlaZa.Business
             datasetXML = new DataSet();
             if (fluxoRetorno != null)
             {
-                datasetXML.ReadXml(fluxoRetorno);
-                fluxoRetorno.Close();
-                fluxoRetorno.Dispose();
+                try
+                {
+                    datasetXML.ReadXml(fluxoRetorno);
+                }
+                finally
+                {
+                    fluxoRetorno.Close();
+                    fluxoRetorno.Dispose();
+                }
             }
             else if (utilizarDadosAmostra)
             {
@@ -637,12 +643,13 @@ namespace Melnorel.RenlaZa.Business
                 inicializarDadosConexaoPFCBI();
             }
 
-            object[] parametrosAlt = new object[2];
+            object[] parametrosAlt = new object[3];
             parametrosAlt[0] = comando;
             parametrosAlt[1] = bicos;
+            parametrosAlt[2] = retorno;
 
-            // The results list is shared through a static field, and the sending method updates it
-            // in place. In asynchronous mode it may still be changing after this method returns.
+            // The results list is also exposed through a static field; the sending method receives
+            // it and updates it in place. In asynchronous mode it may still be changing after this method returns.
             resultadoAlteracaoPrecosAutomacao = retorno;
             if (Sistema.HabilitarAlteracaoAssincronaPrecosAutomacaoBombas)
             {
@@ -685,6 +692,7 @@ namespace Melnorel.RenlaZa.Business
                 object[] parametros = (object[])parametrosRecebidos;
                 string comando = parametros[0].ToString();
                 List<Data.Bico> bicosComandados = (List<Data.Bico>)parametros[1];
+                List<RetornoAlteracaoPrecoBico> resultadosAlteracao = (List<RetornoAlteracaoPrecoBico>)parametros[2];
 
                 ConexaoWeb conexaoWebPFCBI = new ConexaoWeb();
                 conexaoWebPFCBI.WebPostRequest("http://" + enderecoServidorPFCBI + "/mudanca_preco_bico", true);
@@ -722,7 +730,7 @@ namespace Melnorel.RenlaZa.Business
 
                 foreach (XmlNode n in documento.GetElementsByTagName("MudancaPreco").Item(0).ChildNodes) //Vai vir sempre um response, mesmo de exceptions, portanto não vai nulo.
                 {
-                    foreach (RetornoAlteracaoPrecoBico res in resultadoAlteracaoPrecosAutomacao)
+                    foreach (RetornoAlteracaoPrecoBico res in resultadosAlteracao)
                     {
                         if (res.NumeroBico == Util.ToInt32(n.ChildNodes[0].InnerText))
                         {
@@ -739,7 +747,7 @@ namespace Melnorel.RenlaZa.Business
                 if (Sistema.HabilitarAlteracaoAssincronaPrecosAutomacaoBombas)
                 {
                     string logSincLento = "RESULTADOS DA ALTERAÇÃO DE PREÇOS:\r\n";
-                    foreach (RetornoAlteracaoPrecoBico res in resultadoAlteracaoPrecosAutomacao)
+                    foreach (RetornoAlteracaoPrecoBico res in resultadosAlteracao)
                     {
                         logSincLento += string.Format("Bico {0}: {1}\r\n", res.NumeroBico, ((res.Sucesso) ? "OK" : (res.Mensagem ?? "Sem mensagem")));
                     }
@@ -749,7 +757,7 @@ namespace Melnorel.RenlaZa.Business
                 else
                 {
                     List<object> listaObjetosPodemSalvar = new List<object>();
-                    foreach (RetornoAlteracaoPrecoBico res in resultadoAlteracaoPrecosAutomacao)
+                    foreach (RetornoAlteracaoPrecoBico res in resultadosAlteracao)
                     {
                         if (res.Sucesso)
                         {
@@ -790,6 +798,7 @@ namespace Melnorel.RenlaZa.Business
         public static List<EncerranteAtualBico> LerEncerrantesBicosAutomacao()
         {
             List<EncerranteAtualBico> encerrantesBicos = new List<EncerranteAtualBico>();
+            Stream fluxoRetorno = null;
             try
             {
                 CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Lendo encerrantes dos bicos");
@@ -802,7 +811,7 @@ namespace Melnorel.RenlaZa.Business
                 // Unlike ObterSituacaoBicos, this does not check for an empty address, and any
                 // failure, including a missing second table, returns null instead of an empty
                 // list.
-                Stream fluxoRetorno = webClient.OpenRead("http://" + enderecoServidorPFCBI + "/encerrantes.xml");
+                fluxoRetorno = webClient.OpenRead("http://" + enderecoServidorPFCBI + "/encerrantes.xml");
                 if (Sistema.GerarLogsAdicionais)
                 {
                     fluxoRetorno = Util.CopyStream(fluxoRetorno); //Streams não possuem recurso de leitura parcial. Lendo, o fluxo perde os dados e é preciso recopiar.
@@ -848,6 +857,10 @@ namespace Melnorel.RenlaZa.Business
             catch (Exception e)
             {
                 Util.GerarLog(TiposLog.Diagnostico, "Erro ao ler os encerrantes dos bicos: " + Util.GetExceptionDetails(e));
+                if (fluxoRetorno != null)
+                {
+                    fluxoRetorno.Close();
+                }
                 CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                 return null;
             }

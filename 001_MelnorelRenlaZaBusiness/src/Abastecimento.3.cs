@@ -392,12 +392,12 @@ namespace Melnorel.RenlaZa.Business
 				else if (ap.Situacao == SituacoesAbastecimentoPendente.Consumido)
 				{
 					// Consumed dispensings tied to a PAA client card stay sellable. Other consumed
-					// ones are refused, and the message names the stored PDV_ID when it is
-					// positive.
+					// ones are refused, and the message names the holder, decoded as above, when
+					// PDV_ID is positive.
 					if (ap.NumeroCartaoClientePAA != null)
 						resultado.VendaPermitida = true;
 					else 
-						resultado.MensagemAcessoNegado = string.Format("Esse abastecimento já foi encerrado (vendido){0}.", (ap.NumeroPDV <= 0 ? string.Empty : " pelo PDV " + ap.NumeroPDV.ToString()));
+						resultado.MensagemAcessoNegado = string.Format("Esse abastecimento já foi encerrado (vendido){0}.", (ap.NumeroPDV <= 0 ? string.Empty : " pelo " + nomeTerminalAtual + " " + numeroPDV.ToString()));
 
 				}
 				else
@@ -691,9 +691,15 @@ namespace Melnorel.RenlaZa.Business
 				//O arquivo deve ser um XML - estados_bicos.xml
 				if (stream != null)
 				{
-					datasetXML.ReadXml(stream);
-					stream.Close();
-					stream.Dispose();
+					try
+					{
+						datasetXML.ReadXml(stream);
+					}
+					finally
+					{
+						stream.Close();
+						stream.Dispose();
+					}
 				}
 				else if (deveEncerrarPFCBI)
 					datasetXML.ReadXml(@"c:\estados_bicos.xml");
