@@ -139,7 +139,8 @@ namespace Melnorel.RenlaZa.Business
 					"_TN" + caixaFechado.Turno.ToString("00") +
 					"_PDV" + Sistema.NumeroTerminal.ToString() + ".txt";
 
-				var file = new StreamWriter(Util.PastaLogs + @"\" + arquivoNomeDetalhamento);
+				using (var file = new StreamWriter(Util.PastaLogs + @"\" + arquivoNomeDetalhamento))
+				{
 				file.WriteLine(new string('=', 77));
 				file.WriteLine(String.Format(
 					"ABASTECIMENTOS PENDENTES - CX: " + @"{0}" + "  TURNO: {1}  PDV: {2}",
@@ -207,6 +208,7 @@ namespace Melnorel.RenlaZa.Business
 
 				file.Flush();
 				file.Close();
+				}
 			}
 		}
 
