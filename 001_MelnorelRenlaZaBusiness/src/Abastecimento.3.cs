@@ -467,8 +467,11 @@ namespace Melnorel.RenlaZa.Business
 		/// </summary>
 		public static void LiberarReservasAbastecimentosPendentes()
 		{
-			// Passes Sistema.NumeroTerminal as it is. This overload adds no PDA offset.
-			LiberarReservasAbastecimentosPendentes(Sistema.NumeroTerminal);
+			// Passes Sistema.NumeroTerminal, plus the 2000 offset on the PDA application, matching the
+			// value the reservation stored.
+			short numeroPDVouTerminal = Sistema.NumeroTerminal;
+			if (CacheDados.ExecutandoAplicativoPDA) numeroPDVouTerminal += 2000;
+			LiberarReservasAbastecimentosPendentes(numeroPDVouTerminal);
 		}
 
 
@@ -509,8 +512,8 @@ namespace Melnorel.RenlaZa.Business
 		/// <param name="id">Id do abastecimento pendente na tabela ABASTECIMENTO_PENDENTE</param>
 		public static void LiberarReservaAbastecimentoPendente(int id, ISession sessao, bool limparSessao, bool usarTransacao)
 		{
-			// Unlike LiberarReservasAbastecimentosPendentes, this method adds the 2000 PDA offset
-			// itself, matching the value the reservation stored, so only a row held by this
+			// Like the parameterless LiberarReservasAbastecimentosPendentes, this method adds the 2000
+			// PDA offset itself, matching the value the reservation stored, so only a row held by this
 			// terminal is released.
 			int numeroPDVouTerminal = Sistema.NumeroTerminal;
 			if (CacheDados.ExecutandoAplicativoPDA) numeroPDVouTerminal += 2000;
