@@ -46,7 +46,8 @@ namespace Melnorel.RenlaZa.Business
                 encerrantesAberturaFechamento = tratarUltimoEncerranteTurno(encerrantesTurnoAnterior, null, Bico.RecuperarTodos(false, false), caixa, ultimosEncerrantesAutomacao);
 
                 // Overlays saved Ids and, for editable nozzles, saved closing readings. It marks
-                // every reading as recovered, so the later steps no longer change EncerranteFinal.
+                // every reading with a saved row as recovered, so the later steps no longer change
+                // its EncerranteFinal.
                 encerrantesAberturaFechamento = tratarEncerrantesFinalTurnoAtual(caixa, encerrantesAberturaFechamento);
                 encerrantesAberturaFechamento = tratarAfericaoEncerranteTurno(caixa, encerrantesAberturaFechamento);
                 encerrantesAberturaFechamento = tratarPerdaConsumoEncerranteTurno(caixa, encerrantesAberturaFechamento);
@@ -409,16 +410,17 @@ namespace Melnorel.RenlaZa.Business
                 foreach (EncerranteTurno encTurno in encerranteTurno)
                 {
                     EncerranteTurno temp = encTurno;
+                    bool existeSalvo = encerrantesTurno.Any(e => e.Bico.Id.Equals(encTurno.Bico.Id));
                     // The saved closing reading replaces the computed one only for editable
-                    // nozzles not calculated from fuelings. A nozzle with no saved row gets 0 from
-                    // FirstOrDefault.
-                    if (!Bico.VerificarAtivacaoCalculoEncerranteAbastecimentoSemAutomacaoBicoEspecifico(temp.Bico) && encTurno.EncerranteFinalEditavel)
+                    // nozzles not calculated from fuelings. A nozzle with no saved row keeps its
+                    // computed reading.
+                    if (existeSalvo && !Bico.VerificarAtivacaoCalculoEncerranteAbastecimentoSemAutomacaoBicoEspecifico(temp.Bico) && encTurno.EncerranteFinalEditavel)
                         temp.EncerranteFinal = encerrantesTurno.Where(e => e.Bico.Id.Equals(encTurno.Bico.Id)).Select(e => e.EncerranteFinal).FirstOrDefault();
 
                     // Taking the saved Id makes the save update the existing row; 0 means the
                     // reading will be inserted.
                     temp.Id = encerrantesTurno.Where(t => t.Bico.Id.Equals(encTurno.Bico.Id)).Select(t => t.Id).FirstOrDefault();
-                    temp.EncerranteFinalRecuperadoBanco = true;
+                    temp.EncerranteFinalRecuperadoBanco = existeSalvo;
 
                     retorno.Add(temp);
                 }
