@@ -6,8 +6,8 @@
  * open sale first and then a stored procedure. It writes a fixed-width text report of pending
  * fuelings when a till closes, and filters out pending fuelings whose price, quantity or total is
  * inconsistent. The price change depends on static state shared by the caller and the sender:
- * enderecoServidorPFCBI, webClient and resultadoAlteracaoPrecosAutomacao, which must be assigned
- * before the sender runs.
+ * enderecoServidorPFCBI and webClient, which must be assigned before the sender runs; the results
+ * list goes to the sender with its parameters.
  */
 using System;
 using System.Collections;
@@ -117,6 +117,12 @@ namespace Melnorel.RenlaZa.Business
                     continue;
                 }
 
+                if (bico.Tanque == null || bico.Tanque.Combustivel == null)
+                {
+                    retornoAltPrecoBico.Mensagem = "Preço vigente do combustível não encontrado";
+                    continue;
+                }
+
                 if (!precosVerifiados.ContainsKey(bico.Tanque.Combustivel.Id))
                 {
                     PrecoCombustivel pc = Combustivel.RecuperarPrecoVigente(bico.Tanque.Combustivel, true);
@@ -214,9 +220,9 @@ namespace Melnorel.RenlaZa.Business
             // The sender takes a single object because it also serves as a thread start routine.
             // The array packs the XML with the same Bico instances, so the synchronous path can
             // update and save them.
-            object[] parametros = new object[] { xmlAlteraPreco, bicos };
-            // The shared static list must be assigned before the send starts, because the sender
-            // writes the server's replies into these objects.
+            object[] parametros = new object[] { xmlAlteraPreco, bicos, retornoAlteracaoPrecoBicos };
+            // The shared static list is assigned before the send starts; the sender writes the
+            // server's replies into the objects of the list it receives in the array.
             resultadoAlteracaoPrecosAutomacao = retornoAlteracaoPrecoBicos;
             if (Sistema.HabilitarAlteracaoAssincronaPrecosAutomacaoBombas)
             {
@@ -274,6 +280,7 @@ namespace Melnorel.RenlaZa.Business
 
                 string xmlAlteraPreco = parametros[0].ToString();
                 List<Data.Bico> bicos = (List<Data.Bico>)parametros[1];
+                List<RetornoAlteracaoPrecoBico> resultadosAlteracao = (List<RetornoAlteracaoPrecoBico>)parametros[2];
 
                 ConexaoWeb conexao = new ConexaoWeb();
                 conexao.WebPostRequest("http://" + enderecoServidorPFCBI + "/mudanca_preco_bico", true);
@@ -311,7 +318,7 @@ namespace Melnorel.RenlaZa.Business
                 // message. Nozzles absent from the reply keep their earlier values.
                 foreach (XmlNode noBico in xmlResultado.GetElementsByTagName("MudancaPreco").Item(0).ChildNodes)
                 {
-                    foreach (RetornoAlteracaoPrecoBico resultado in resultadoAlteracaoPrecosAutomacao)
+                    foreach (RetornoAlteracaoPrecoBico resultado in resultadosAlteracao)
                     {
                         // Matches on NumeroBico, which holds bico.Id, and stops at the first
                         // match.
@@ -332,7 +339,7 @@ namespace Melnorel.RenlaZa.Business
                     string resultadoAlteracaoPrecoString = "RESULTADOS DA ALTERAÇÃO DE PREÇOS:\r\n";
                     // Each line shows OK, or the server's message, or "Sem mensagem" when there is
                     // none.
-                    foreach (RetornoAlteracaoPrecoBico result in resultadoAlteracaoPrecosAutomacao)
+                    foreach (RetornoAlteracaoPrecoBico result in resultadosAlteracao)
                         resultadoAlteracaoPrecoString += String.Format("Bico {0}: {1}", result.NumeroBico, (result.Sucesso ? "OK" : (result.Mensagem ?? "Sem mensagem")) + "\r\n");
                     Util.GerarLog(TiposLog.ControleEstoque, resultadoAlteracaoPrecoString);
                 }
@@ -344,7 +351,7 @@ namespace Melnorel.RenlaZa.Business
                     // In synchronous mode only nozzles the server confirmed get their last sent
                     // price updated, so a failed nozzle still compares as different on the next
                     // run.
-                    foreach (RetornoAlteracaoPrecoBico resultado in resultadoAlteracaoPrecosAutomacao)
+                    foreach (RetornoAlteracaoPrecoBico resultado in resultadosAlteracao)
                     {
                         if (!resultado.Sucesso)
                             continue;
@@ -384,6 +391,7 @@ namespace Melnorel.RenlaZa.Business
         public static List<EncerranteAtualBico> LerEncerrantesBicosAutomacao()
         {
             List<EncerranteAtualBico> encerrantesBicos = new List<EncerranteAtualBico>();
+            Stream stream = null;
 
             try
             {
@@ -394,7 +402,7 @@ namespace Melnorel.RenlaZa.Business
                 if (webClient == null)
                     inicializarDadosConexaoPFCBI();
 
-                Stream stream = webClient.OpenRead("http://" + enderecoServidorPFCBI + "/encerrantes.xml");
+                stream = webClient.OpenRead("http://" + enderecoServidorPFCBI + "/encerrantes.xml");
 
                 // Grava nos Logs o retorno o XML com os encerrantes conforme PFCBI enviou
                 if (Sistema.GerarLogsAdicionais)
@@ -448,6 +456,8 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception ex)
             {
+                if (stream != null)
+                    stream.Close();
                 Util.GerarLog(TiposLog.ControleEstoque, "Erro ao ler os encerrantes dos bicos: " + Util.GetExceptionDetails(ex));
                 CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
 
@@ -575,6 +585,8 @@ namespace Melnorel.RenlaZa.Business
                 Dictionary<int, PrecoCombustivel> precosCombustivelVigente = new Dictionary<int, PrecoCombustivel>();
                 string nomeArquivo = "CFWin_AbastecimentosPendentes_" + caixaFechado.DataMovimento.ToString("ddMMyyyy") + "_TN" + caixaFechado.Turno.ToString("00") + "_PDV" + Sistema.NumeroTerminal.ToString() + ".txt";
                 StreamWriter sw = new StreamWriter(Util.PastaLogs + "\\" + nomeArquivo);
+                try
+                {
                 sw.WriteLine(new string('=', 77));
                 sw.WriteLine($"ABASTECIMENTOS PENDENTES - CX: {caixaFechado.DataMovimento.ToString("dd/MM/yyyy")}  TURNO: {caixaFechado.Turno}  PDV: {Sistema.NumeroTerminal}");
                 sw.WriteLine(new string('=', 77));
@@ -636,7 +648,11 @@ namespace Melnorel.RenlaZa.Business
 
                 }
                 sw.Flush();
-                sw.Close();
+                }
+                finally
+                {
+                    sw.Close();
+                }
             }
         }
 
