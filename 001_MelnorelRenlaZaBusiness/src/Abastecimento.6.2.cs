@@ -81,9 +81,8 @@ namespace Melnorel.RenlaZa.Business
 
             foreach (ItemSaldoCupomRemanescente itemSaldoCupomRemanescente in itensCupomRemanescente)
             {
-                // The return value of the PFWin adjustment is discarded, so QtdSaldo is not
-                // changed by this call.
-                acertarQtdSaldoRemanescenteConformeCalculoPFWin(itemSaldoCupomRemanescente.QtdSaldo, itemSaldoCupomRemanescente.ItemVendaResumido.ItemVenda.PrecoUnitario, itemSaldoCupomRemanescente.ItemVendaResumido.ItemVenda.Bico.Id);
+                // QtdSaldo is replaced by the value adjusted to the PFWin calculation.
+                itemSaldoCupomRemanescente.QtdSaldo = acertarQtdSaldoRemanescenteConformeCalculoPFWin(itemSaldoCupomRemanescente.QtdSaldo, itemSaldoCupomRemanescente.ItemVendaResumido.ItemVenda.PrecoUnitario, itemSaldoCupomRemanescente.ItemVendaResumido.ItemVenda.Bico.Id);
 
                 // The summary is rebuilt from the netted QtdSaldo, so the receipt line reflects
                 // the balance after offsetting.
@@ -246,6 +245,7 @@ namespace Melnorel.RenlaZa.Business
             if (Util.IsNullOrEmpty(bicosDisponiveisPDV))
             {
                 Util.GerarLog(TiposLog.Avisos, "Abortando cálculo de saldo remanescente PAF-ECF por não haver nenhum bico disponível para venda neste PDV");
+                CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                 return;
             }
             // Every saved control is loaded, not only the current shift's, because the period

@@ -167,6 +167,7 @@ namespace Melnorel.RenlaZa.Business
             if (Util.IsNullOrEmpty(bicosASeremConsiderados))
             {
                 Util.GerarLog(TiposLog.Apresentacao, "Abortando cálculo de saldo remanescente PAF-ECF por não haver nenhum bico disponível para venda neste PDV");
+                CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                 return;
             }
 
@@ -392,8 +393,8 @@ namespace Melnorel.RenlaZa.Business
                 // earlier ones.
                 DAO.ExecutarComandosTransacionados(comandos);
             }
-            // Hidden once after all nozzles. The early returns above leave the status shown before
-            // them untouched.
+            // Hidden once after all nozzles. The early returns before the status is shown leave it
+            // untouched.
             CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
         }
 
