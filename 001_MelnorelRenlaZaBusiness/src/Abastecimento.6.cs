@@ -139,7 +139,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Merges the incoming records with those already saved for the current shift. When nothing
         /// is saved, the input list comes back as is. Otherwise each record takes the saved Id for
-        /// its nozzle (0 if that nozzle has none saved) and is flagged
+        /// its nozzle (0 if that nozzle has none saved) and, when one is saved, is flagged
         /// EncerranteFinalRecuperadoBanco. That flag stops the later calibration, consumption and
         /// maintenance helpers from changing its closing. An empty input with saved records gives
         /// an empty list.
@@ -162,16 +162,17 @@ namespace Melnorel.RenlaZa.Business
                         EncerranteTurno aux = encTurno;
                         // Only nozzles without the no-automation calculation, whose closing is
                         // editable, take the saved closing. A nozzle missing from the saved list
-                        // gets the default value from FirstOrDefault.
+                        // keeps its current closing.
+                        EncerranteTurno salvo = encerrantesTurnoAtual.Where(e => e.Bico.Id.Equals(encTurno.Bico.Id)).FirstOrDefault();
                         if (!Bico.VerificarAtivacaoCalculoEncerranteAbastecimentoSemAutomacaoBicoEspecifico(aux.Bico))
                         {
-                            if (encTurno.EncerranteFinalEditavel)
-                                aux.EncerranteFinal = encerrantesTurnoAtual.Where(e => e.Bico.Id.Equals(encTurno.Bico.Id))
-                                                                .Select(e => e.EncerranteFinal).FirstOrDefault();
+                            if (encTurno.EncerranteFinalEditavel && !(salvo is null))
+                                aux.EncerranteFinal = salvo.EncerranteFinal;
                         }
                         aux.Id = encerrantesTurnoAtual.Where(t => t.Bico.Id.Equals(encTurno.Bico.Id))
                                                       .Select(t => t.Id).FirstOrDefault();
-                        aux.EncerranteFinalRecuperadoBanco = true;
+                        if (!(salvo is null))
+                            aux.EncerranteFinalRecuperadoBanco = true;
                         retorno.Add(aux);
                     }
                 }
