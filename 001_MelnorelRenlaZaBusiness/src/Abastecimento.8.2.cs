@@ -103,7 +103,7 @@ namespace Melnorel.RenlaZa.Business
                     {
                         // Pending fuel is matched to a reading by both the nozzle's tank and the
                         // fuel type.
-                        double qtdTotalPendenteTanque = Math.Round(aps.Where(ap => icmf.Tanque != null && ap.Bico.Tanque.Id == icmf.Tanque.Id && ap.Combustivel.Id == icmf.Combustivel.Id).Sum(ap => ap.Quantidade));
+                        double qtdTotalPendenteTanque = Math.Round(aps.Where(ap => icmf.Tanque != null && ap.Bico.Tanque.Id == icmf.Tanque.Id && ap.Combustivel.Id == icmf.Combustivel.Id).Sum(ap => ap.Quantidade), 3);
                         if (qtdTotalPendenteTanque > 0)
                         {
                             icmf.Volume = Math.Round(icmf.Volume - qtdTotalPendenteTanque, 3);
