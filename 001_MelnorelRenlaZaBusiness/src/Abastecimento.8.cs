@@ -310,6 +310,7 @@ namespace Melnorel.RenlaZa.Business
                         List<AbastecimentoAutomacao> abastecimentos = Fiscal.CriarAbastecimentosSaldoRemanescentePAFECF(bico, bico.Tanque.Combustivel, precoUnitario, controleCupomRemanescente.IdUltimoAbastecimentoRecebidoAutomacao + 1,
                             ultimoEncerranteBico.IdUltimoAbastecimentoRecebidoAutomacao, encerranteAnterior, encerranteAtual, saldoRemanescente, variacaoManutencoesPorBicoDesdeCupomRemanescenteAnterior);
 
+                        bool falhaImpressaoSaldoRemanescente = false;
                         foreach (AbastecimentoAutomacao abastecimento in abastecimentos)
                         {
                             ItemVendaResumido itemVenda = new ItemVendaResumido(new ItemVenda()
@@ -322,6 +323,18 @@ namespace Melnorel.RenlaZa.Business
                             });
 
                             ResultadoMetodo imprimirCupomAutomaticoSaldoRemanescente = Venda.ImprimirCupomAutomatico(new List<ItemVendaResumido>() { itemVenda }, TiposVenda.SaldoRemanescentePAFECF, Sistema.UltimoCaixa);
+                            if (!imprimirCupomAutomaticoSaldoRemanescente.Sucesso)
+                            {
+                                falhaImpressaoSaldoRemanescente = true;
+                                break;
+                            }
+                        }
+                        // Without every receipt printed, the control is not advanced and the
+                        // same period is recalculated on the next run.
+                        if (falhaImpressaoSaldoRemanescente)
+                        {
+                            Util.GerarLog(TiposLog.Apresentacao, "Não foi possível emitir o cupom de saldo remanescente do bico " + bico.Id.ToString() + " referente ao PAF-ECF");
+                            continue;
                         }
                     }
                     else
