@@ -144,7 +144,7 @@ namespace Melnorel.RenlaZa.Business
         /// <summary>
         /// Sells the permitted pending dispensings as one automatic receipt. The
         /// BaixandoAutomaticamenteAbastecimento flag keeps two calls from running at once; it is
-        /// reset at the end but not if an exception escapes.
+        /// reset at the end, also if an exception escapes.
         /// </summary>
         public static ResultadoMetodo ExecutarBaixaAutomaticaAbastecimentos(List<AbastecimentoPendente> abastecimentosPendentes, string mensagemLeiDeOlhoNoImposto)
         {
@@ -157,6 +157,8 @@ namespace Melnorel.RenlaZa.Business
             BaixandoAutomaticamenteAbastecimento = true;
 
             ResultadoMetodo resultado = new ResultadoMetodo(false);
+            try
+            {
             List<ItemVendaResumido> itensParaEmissao = new List<ItemVendaResumido>();
 
             // Only dispensings whose exclusive access was granted are sold; the rest are skipped
@@ -210,7 +212,11 @@ namespace Melnorel.RenlaZa.Business
                 LiberarReservasAbastecimentosPendentes();
             }
 
-            BaixandoAutomaticamenteAbastecimento = false;
+            }
+            finally
+            {
+                BaixandoAutomaticamenteAbastecimento = false;
+            }
 
             return resultado;
         }
