@@ -221,12 +221,13 @@ namespace Melnorel.RenlaZa.Business
             // once here and again inside it.
             DAO.LimparSessaoAcessoBancoDados(Sistema.Sessao);
             // The search uses this checkout's nozzles and leaves out reserved fuelings. The cap is
-            // applied to the newest rows before the age test below.
-            System.Collections.Generic.List<Melnorel.RenlaZa.Data.AbastecimentoPendente> lista = RecuperarListaAbastecimentosPendentes(true, 0, numeroMaximoAbastecimentos, false, false);
+            // applied after the age test below.
+            System.Collections.Generic.List<Melnorel.RenlaZa.Data.AbastecimentoPendente> lista = RecuperarListaAbastecimentosPendentes(true, 0, int.MaxValue, false, false);
 			// Keeps only the fetched rows older than the limit and sorts them oldest first. With a
-			// cap of 100 and a limit of 2 hours, the result holds those of the 100 newest fuelings
+			// cap of 100 and a limit of 2 hours, the result holds up to the 100 oldest fuelings
 			// that are more than 2 hours old.
-			lista = lista.Where(ap => ap.DataHoraAutomacao < DateTime.Now.AddHours(-limiteHoras)).OrderBy(ap => ap.DataHoraAutomacao).ToList();
+			lista = lista.Where(ap => ap.DataHoraAutomacao < DateTime.Now.AddHours(-limiteHoras)).OrderBy(ap => ap.DataHoraAutomacao)
+				.Take(numeroMaximoAbastecimentos > 0 ? numeroMaximoAbastecimentos : (Sistema.QuantidadeMaximaAbastecimentosPendentesSimultaneos > 0 ? Sistema.QuantidadeMaximaAbastecimentosPendentesSimultaneos : 500)).ToList();
             // The filtered list goes through validarCoerenciaDadosAbastecimentos a second time.
             return validarCoerenciaDadosAbastecimentos(lista);
         }                
