@@ -51,7 +51,7 @@ namespace Melnorel.RenlaZa.Business
 
                 // The response is returned whatever its status; only an OK result is logged, and
                 // the payload goes into the log only in development mode.
-                if (response.Status.Equals(HttpStatusCode.OK))
+                if (response != null && response.Status.Equals(HttpStatusCode.OK))
                 {
                     Util.GerarLog(TiposLog.Informativo, "CEP consultado com sucesso" + (Sistema.ModoDesenvolvimento ? ": Response: " + Util.ToJson(response.BeltaroCep) : string.Empty));
                 }
@@ -191,7 +191,7 @@ namespace Melnorel.RenlaZa.Business
             // Only the newest ApiCep token by Id is considered.
             Token tokenValido = Sistema.Sessao.QueryOver<Token>().Where(x => x.TipoTokenNumerico == Util.GetId(TipoToken.ApiCep)).OrderBy(x => x.Id).Desc.Take(1).SingleOrDefault();
 
-            if (tokenValido == null || tokenValido.DataExpiracao < DateTime.Now)
+            if (tokenValido == null || tokenValido.DataExpiracao < DateTime.UtcNow)
             {
                 Data.ApiCep apiCep = obterDadosApiCep();
 
@@ -240,6 +240,8 @@ namespace Melnorel.RenlaZa.Business
                         return null;
                     }
                 }
+                else
+                    return null;
             }
 
             return tokenValido;
