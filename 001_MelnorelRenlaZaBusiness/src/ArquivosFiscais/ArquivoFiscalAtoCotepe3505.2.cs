@@ -1013,8 +1013,8 @@ namespace Melnorel.RenlaZa.Business.ArquivosFiscais
                     }
 
                     // Obtém o código da natureza de operação relacionada ao CFOP da venda
-                    codigoNaturezaOperacao =
-                        tabelaNaturezasOperacao[tabelaCFOPNaturezaOperacao[venda.NotaFiscal.CFOP]].ToString();
+                    codigoNaturezaOperacao = tabelaCFOPNaturezaOperacao.ContainsKey(venda.NotaFiscal.CFOP) ?
+                        tabelaNaturezasOperacao[tabelaCFOPNaturezaOperacao[venda.NotaFiscal.CFOP]].ToString() : string.Empty;
 
 
                     valorTributadoTotal = 0;
@@ -1049,8 +1049,8 @@ namespace Melnorel.RenlaZa.Business.ArquivosFiscais
                     linhaRegistro.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 1, "0", true));
 
                     // Campo 4 - COD_PART - Texto: Código do participante
-                    linhaRegistro.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, tabelaParticipantes[cpfCnpjParticipante].ToString().Length,
-                        (tabelaParticipantes[cpfCnpjParticipante]), true));
+                    linhaRegistro.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, codigoSituacao == "02" ? 0 : tabelaParticipantes[cpfCnpjParticipante].ToString().Length,
+                        codigoSituacao == "02" ? string.Empty : tabelaParticipantes[cpfCnpjParticipante].ToString(), true));
 
                     // Campo 5 - COD_MOD_DOC- Numerico: Código do modelo do documento fiscal
                     linhaRegistro.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, 2, "55", true));
@@ -1176,6 +1176,7 @@ namespace Melnorel.RenlaZa.Business.ArquivosFiscais
                     }
 
                     // CST_ICMS - Código da Situação Tributária do ICMS – CST correspondente à Origem (Tabela A) e Tributação (Tabela B).
+                    codigoSituacaoTributaria = "";
                     switch (item.TipoTributacao)
                     {
                         case TiposTributacaoItemVenda.Tributado:
@@ -1197,8 +1198,7 @@ namespace Melnorel.RenlaZa.Business.ArquivosFiscais
 
                     // The CST is the item's origin code followed by the taxation code. Example:
                     // origin 0 and taxed gives "000". Service items have no origin, so they get
-                    // only "00". Types not covered by the switch keep the previous item's code, or
-                    // empty for the first item.
+                    // only "00". Types not covered by the switch get only the origin code.
                     codigoSituacaoTributaria = codigoOrigemMercadoria + codigoSituacaoTributaria;
 
                     double valorNTICMS, valorTributadoICMS;
@@ -1609,7 +1609,7 @@ namespace Melnorel.RenlaZa.Business.ArquivosFiscais
                                 {
                                     valorSubstitutoProdutos = Math.Round(valorSubstitutoProdutos + itemNotaFiscal.ValorTotal, 2);
                                 }
-                                else if (itemNotaFiscal.TipoTributacao == TiposTributacaoItemVenda.ISS)
+                                else if (itemNotaFiscal.TipoTributacao == TiposTributacaoItemVenda.Tributado)
                                 {
                                     valorImpostoProdutos = Math.Round(valorImpostoProdutos + itemNotaFiscal.ValorTotal * itemNotaFiscal.PercentualImposto / 100, 2);
                                     valorBaseCalculoProdutos = Math.Round(valorBaseCalculoProdutos + itemNotaFiscal.ValorTotal, 2);
@@ -1771,8 +1771,8 @@ namespace Melnorel.RenlaZa.Business.ArquivosFiscais
                     }
 
                     // Obtém o código da natureza de operação relacionada ao CFOP da venda
-                    codigoNaturezaOperacao =
-                        tabelaNaturezasOperacao[tabelaCFOPNaturezaOperacao[venda.NotaFiscal.CFOP]].ToString();
+                    codigoNaturezaOperacao = tabelaCFOPNaturezaOperacao.ContainsKey(venda.NotaFiscal.CFOP) ?
+                        tabelaNaturezasOperacao[tabelaCFOPNaturezaOperacao[venda.NotaFiscal.CFOP]].ToString() : string.Empty;
 
 
                     valorTributadoTotal = 0;
@@ -1817,12 +1817,11 @@ namespace Melnorel.RenlaZa.Business.ArquivosFiscais
                         }
 
                         // Within one CFOP and rate key, the base and exempt amounts add the
-                        // document's running totals at the time of each item, not the item's own
-                        // value. Example: two taxed items of 10.00 at the same rate add 10.00 and
-                        // then 20.00, giving a base of 30.00.
+                        // item's own value according to its taxation type.
                         valorICMS.ValorContabil += item.ValorTotal;
-                        valorICMS.ValorBaseCalculoICMS += valorTributadoTotal;
-                        valorICMS.ValorIsentoNaoTributadoICMS += valorIsentoTotal;
+                        valorICMS.ValorBaseCalculoICMS += item.TipoTributacao == TiposTributacaoItemVenda.Tributado ? item.ValorTotal : 0;
+                        valorICMS.ValorIsentoNaoTributadoICMS += (item.TipoTributacao == TiposTributacaoItemVenda.NaoIncidente ||
+                            item.TipoTributacao == TiposTributacaoItemVenda.Isento) ? item.ValorTotal : 0;
 
                         // Considera que o percentual do valor do ICMS é aplicado sobre a quantidade total dos produtos e/ou serviços
                         valorICMS.ValorICMS = valorICMS.ValorBaseCalculoICMS * item.PercentualImposto / 100;
@@ -1851,8 +1850,8 @@ namespace Melnorel.RenlaZa.Business.ArquivosFiscais
                     linhaRegistro.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 1, "0", true));
 
                     // Campo 4 - COD_PART - Texto: Código do participante
-                    linhaRegistro.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, tabelaParticipantes[cpfCnpjParticipante].ToString().Length,
-                        (tabelaParticipantes[cpfCnpjParticipante]), true));
+                    linhaRegistro.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, codigoSituacao == "02" ? 0 : tabelaParticipantes[cpfCnpjParticipante].ToString().Length,
+                        codigoSituacao == "02" ? string.Empty : tabelaParticipantes[cpfCnpjParticipante].ToString(), true));
 
                     // Campo 5 - COD_MOD - Numerico: Código do modelo do documento fiscal, conforme a Tabela 4.1.1
                     linhaRegistro.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, 2, "55", true));

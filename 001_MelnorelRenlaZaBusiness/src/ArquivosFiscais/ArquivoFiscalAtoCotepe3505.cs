@@ -507,7 +507,7 @@ namespace Melnorel.RenlaZa.Business.ArquivosFiscais
             {
                 // The nature is looked up from the CFOP's text. A null result skips the sale
                 // entirely, so its CFOP never enters tabelaCFOPNaturezaOperacao, and C020 and E020
-                // throw KeyNotFoundException when they look that CFOP up.
+                // write an empty nature code for that CFOP.
                 naturezaOperacao = NotaFiscalEletronica.ObterNaturezaOperacao(venda.NotaFiscal.CFOP.ToString());
 
                 if (naturezaOperacao == null)
@@ -778,8 +778,9 @@ namespace Melnorel.RenlaZa.Business.ArquivosFiscais
         /// <summary>
         /// Writes one row per NF sale that has a consumer CPF/CNPJ, skipping Inutilizada invoices
         /// but keeping Cancelada ones with situation "02". Each row is followed at once by that
-        /// invoice's C300 item rows. It needs 0150 and 0400 to have filled the participant and
-        /// nature tables, because a missing key throws KeyNotFoundException.
+        /// invoice's C300 item rows. It reads the participant and nature codes that 0150 and 0400
+        /// registered; a cancelled invoice has no participant code and a CFOP without a nature an
+        /// empty nature code.
         /// </summary>
         internal void GerarRegistroC020()
         {
@@ -811,7 +812,8 @@ namespace Melnorel.RenlaZa.Business.ArquivosFiscais
 
                     // Takes two steps, from CFOP to nature Id and then from nature Id to the 0400
                     // code. Example: CFOP 5102 gives Id 3, which gives code 1, printed as "1".
-                    codigoNaturezaOperacao = tabelaNaturezasOperacao[tabelaCFOPNaturezaOperacao[venda.NotaFiscal.CFOP]].ToString();
+                    codigoNaturezaOperacao = tabelaCFOPNaturezaOperacao.ContainsKey(venda.NotaFiscal.CFOP) ?
+                        tabelaNaturezasOperacao[tabelaCFOPNaturezaOperacao[venda.NotaFiscal.CFOP]].ToString() : string.Empty;
 
                     valorTotalServico = 0;
                     valorTotalMercadoria = 0;
@@ -1179,7 +1181,7 @@ namespace Melnorel.RenlaZa.Business.ArquivosFiscais
                                     valorVendaServicoNaoTributado = Math.Round(valorVendaServicoNaoTributado + iv.ValorTotal, 2);
                                 else if (iv.TipoTributacao == TiposTributacaoItemVenda.ExcentoServico)
                                     valorVendaExcentoServicoServico = Math.Round(valorVendaExcentoServicoServico + iv.ValorTotal, 2);
-                                else if (iv.TipoTributacao == TiposTributacaoItemVenda.TributadoServico)
+                                else if (iv.TipoTributacao == TiposTributacaoItemVenda.Tributado)
                                 {
                                     valorVendaTributado = Math.Round(valorVendaTributado + (iv.ValorTotal * iv.PercentualImposto / 100), 2);
 
@@ -1269,7 +1271,8 @@ namespace Melnorel.RenlaZa.Business.ArquivosFiscais
                     else
                         numeroCPFCNPJ = Util.ObterApenasNumeros(venda.ClienteAvulso.NumeroCPFCNPJ);
 
-                    codigoNaturezaOperacao = tabelaNaturezasOperacao[tabelaCFOPNaturezaOperacao[venda.NotaFiscal.CFOP]].ToString();
+                    codigoNaturezaOperacao = tabelaCFOPNaturezaOperacao.ContainsKey(venda.NotaFiscal.CFOP) ?
+                        tabelaNaturezasOperacao[tabelaCFOPNaturezaOperacao[venda.NotaFiscal.CFOP]].ToString() : string.Empty;
 
                     valorTotalServico = 0;
                     valorTotalMercadoria = 0;
