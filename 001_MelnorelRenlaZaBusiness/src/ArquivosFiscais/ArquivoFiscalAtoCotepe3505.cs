@@ -837,7 +837,7 @@ namespace Melnorel.RenlaZa.Business.ArquivosFiscais
                     linhaArquivoFiscal.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, 4, "C020"));
                     linhaArquivoFiscal.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 1, "1"));
                     linhaArquivoFiscal.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 1, "0"));
-                    linhaArquivoFiscal.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, tabelaParticipantes[numeroCPFCNPJ].ToString().Length, tabelaParticipantes[numeroCPFCNPJ]));
+                    linhaArquivoFiscal.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, codigoSituacao == "02" ? 0 : tabelaParticipantes[numeroCPFCNPJ].ToString().Length, codigoSituacao == "02" ? "" : tabelaParticipantes[numeroCPFCNPJ].ToString()));
                     linhaArquivoFiscal.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, 2, "55"));
                     linhaArquivoFiscal.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 2, codigoSituacao));
                     linhaArquivoFiscal.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, venda.NotaFiscal.NumeroSerie.Length, venda.NotaFiscal.NumeroSerie));
@@ -899,6 +899,7 @@ namespace Melnorel.RenlaZa.Business.ArquivosFiscais
                 if (item.Situacao == SituacoesItemVenda.Concluido)
                 {
                     codigoIR = "";
+                    codigoAliquota = "";
 
                     // Services get an empty NCM and no CTO prefix. Products read Produto, and
                     // every other kind falls to the else branch and reads Combustivel, which must
@@ -1304,13 +1305,13 @@ namespace Melnorel.RenlaZa.Business.ArquivosFiscais
                             valoresICMS = new ValoresICMS();
 
                         // ValorContabil adds only this item's ValorTotal. The base and exempt
-                        // amounts add the invoice's running totals as they stand after this item.
+                        // amounts add this item's ValorTotal when its tax type belongs to them.
                         // ValorICMS is then recomputed from the bucket's whole base at this item's
                         // rate, and ValorICMSST is always 0. Example: a single Tributado item of
                         // 100.00 at 18% gives accounting value 100.00, base 100.00 and ICMS 18.00.
                         valoresICMS.ValorContabil += iv.ValorTotal;
-                        valoresICMS.ValorBaseCalculoICMS += valorTotalMercadoria;
-                        valoresICMS.ValorIsentoNaoTributadoICMS += valorTotalIsencao;
+                        valoresICMS.ValorBaseCalculoICMS += iv.TipoTributacao == TiposTributacaoItemVenda.Tributado ? iv.ValorTotal : 0;
+                        valoresICMS.ValorIsentoNaoTributadoICMS += (iv.TipoTributacao == TiposTributacaoItemVenda.Isencao || iv.TipoTributacao == TiposTributacaoItemVenda.NaoTributado) ? iv.ValorTotal : 0;
                         valoresICMS.ValorICMS = valoresICMS.ValorBaseCalculoICMS * iv.PercentualImposto / 100;
                         valoresICMS.ValorICMSST = 0;
 
@@ -1327,7 +1328,7 @@ namespace Melnorel.RenlaZa.Business.ArquivosFiscais
                     linhaArquivoFiscal.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 1, "1"));
                     linhaArquivoFiscal.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 1, "0"));
                     // The participant code is looked up the same way as in C020.
-                    linhaArquivoFiscal.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, tabelaParticipantes[numeroCPFCNPJ].ToString().Length, tabelaParticipantes[numeroCPFCNPJ]));
+                    linhaArquivoFiscal.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, codigoSituacao == "02" ? 0 : tabelaParticipantes[numeroCPFCNPJ].ToString().Length, codigoSituacao == "02" ? "" : tabelaParticipantes[numeroCPFCNPJ].ToString()));
                     linhaArquivoFiscal.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, 2, "55"));
                     linhaArquivoFiscal.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 2, codigoSituacao));
                     linhaArquivoFiscal.Add(new CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, venda.NotaFiscal.NumeroSerie.Length, venda.NotaFiscal.NumeroSerie));
