@@ -117,7 +117,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 // The error is only logged and not rethrown, so the caller cannot tell that the
                 // row was not written.
-                Util.GerarLog(TiposLog.Informativo, "ERRO gravando trilha de auditoria: " + Util.GetExceptionDetails(ex));
+                Util.GerarLog(TiposLog.Erro, "ERRO gravando trilha de auditoria: " + Util.GetExceptionDetails(ex));
             }
         }
 
