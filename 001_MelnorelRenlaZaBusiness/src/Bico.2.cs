@@ -91,7 +91,7 @@ namespace Melnorel.RenlaZa.Business
                 string conteudoArquivoBicosDisponiveis = LeituraPerfis.LerValorPerfilBico(PerfisLogicos.RestricaoBicosPDVs, id);
                 // The profile holds a list of terminal numbers separated by ',' or ';'. Listed
                 // terminals may not sell from this nozzle.
-                string[] bicosDisponiveisNestePDVsArr = conteudoArquivoBicosDisponiveis.ToString().Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] bicosDisponiveisNestePDVsArr = (conteudoArquivoBicosDisponiveis ?? "").Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
                 List<short> bicosPDVs = new List<short>();
                 foreach (string bico in bicosDisponiveisNestePDVsArr)
                     bicosPDVs.Add(Util.ToInt16(bico));
@@ -307,7 +307,7 @@ namespace Melnorel.RenlaZa.Business
             foreach (Data.Bico bico in bicos)
             {
                 string conteudoArquivoBicosDisponiveis = LeituraPerfis.LerValorPerfilBico(PerfisLogicos.RestricaoBicosPDVs, bico.Id);
-                string[] bicosDisponiveisNestePDVsArr = conteudoArquivoBicosDisponiveis.ToString().Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] bicosDisponiveisNestePDVsArr = (conteudoArquivoBicosDisponiveis ?? "").Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
                 List<int> bicosPDVs = new List<int>();
                 foreach (string bicoPDV in bicosDisponiveisNestePDVsArr)
                     bicosPDVs.Add(Util.ToInt32(bicoPDV));
