@@ -659,7 +659,7 @@ namespace Melnorel.RenlaZa.Business
                                 return true;
                             }
                         }
-                        else if (quantidadeDescontinuavel >= 2000)
+                        else if (quantidadeDescontinuavel > 0.05)
                         {
                             if (PDV.VendaAtual != null && PDV.VendaAtual.Iniciada)
                             {

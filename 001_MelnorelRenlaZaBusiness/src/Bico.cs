@@ -118,7 +118,7 @@ namespace Melnorel.RenlaZa.Business
                 string perfilBico = LeituraPerfis.LerValorPerfilBico(Data.Enum.PerfisLogicos.TERMINAIS_QUE_PODEM_UTILIZAR_BICO, id);
                 // The profile value is a list of terminal numbers separated by commas or
                 // semicolons. Empty entries are dropped, so "3;;5" yields 3 and 5.
-                string[] numerosTerminais = perfilBico.Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] numerosTerminais = (perfilBico ?? string.Empty).Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
                 List<Int16> numerosTerminaisInt16 = new List<Int16>();
                 foreach (String numeroTerminal in numerosTerminais)
                 {
@@ -377,7 +377,7 @@ namespace Melnorel.RenlaZa.Business
                 foreach (Data.Bico bico in listaBicos)
                 {
                     string perfilBico = LeituraPerfis.LerValorPerfilBico(Data.Enum.PerfisLogicos.TERMINAIS_QUE_PODEM_UTILIZAR_BICO, bico.Id);
-                    string[] numerosTerminais = perfilBico.Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] numerosTerminais = (perfilBico ?? string.Empty).Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
                     List<Int32> numerosTerminaisInt32 = new List<Int32>();
                     foreach (String numeroTerminal in numerosTerminais)
                     {
@@ -607,8 +607,8 @@ namespace Melnorel.RenlaZa.Business
 
             // Se tem algum bico offline, filtra os bicos desativados
             if (!Util.IsNullOrEmpty(resultado) && !Util.IsNullOrEmpty(CacheDados.NumerosBicosAtivos))
-                resultado = resultado.Where(b => CacheDados.NumerosBicosAtivos.Contains(b.Id)).ToList();
-            // Records are kept only when the record's own Id is in CacheDados.NumerosBicosAtivos;
+                resultado = resultado.Where(b => CacheDados.NumerosBicosAtivos.Contains(b.Bico.Id)).ToList();
+            // Records are kept only when the record's nozzle Id is in CacheDados.NumerosBicosAtivos;
             // with that cache null or empty, the unfiltered list is returned.
             return resultado;
         }
@@ -780,11 +780,9 @@ namespace Melnorel.RenlaZa.Business
                         }
                         else
                         {
-                            // Gaps between 0.05 and the profile maximum prompt only from 2000 up.
-                            // Anything smaller, such as 12.25, falls through and the flag is
-                            // simply cleared. With a profile maximum below 2000, this branch is
-                            // never reached.
-                            if (novaQuantidadeDoEncerrante >= 2000)
+                            // Gaps between 0.05 and the profile maximum prompt the operator to
+                            // create the missing fueling or register a discontinuity.
+                            if (novaQuantidadeDoEncerrante > 0.05)
                             {
                                 if (PDV.VendaAtual != null && PDV.VendaAtual.Iniciada)
                                 {
