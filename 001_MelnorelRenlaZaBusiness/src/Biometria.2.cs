@@ -33,10 +33,10 @@ namespace Melnorel.RenlaZa.Business
         // Este método faz um load dos templates serializados no banco
         public void LoadTemplateFromDatabase(int pessoa_id, int numero_do_template)
         {
-            // UniqueResult expects at most one stored row per person; a second row for the same
-            // person makes this query fail instead of picking one.
+            // A person may have more than one stored row; only the first one returned is loaded.
             var template = Sistema.Sessao.CreateCriteria<Melnorel.RenlaZa.Data.Template>()
                 .Add(Restrictions.Eq("Pessoa", pessoa_id))
+                .SetMaxResults(1)
                 .UniqueResult<Melnorel.RenlaZa.Data.Template>();
 
             if (template != null)
@@ -387,6 +387,7 @@ namespace Melnorel.RenlaZa.Business
                 if(!item.IsValid())
                 {
                     error = ERROR_INVALID_TEMPLATE;
+                    continue;
                 }
 
                 error = this.GrFinger.Verify(ref FTemplate.Tpt, ref item.Tpt, ref score, 0);

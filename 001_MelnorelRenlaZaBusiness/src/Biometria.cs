@@ -113,9 +113,10 @@ namespace Melnorel.RenlaZa.Business
                 foreach (var tpt in this.Templates.Where(t => t.PessoaId.Equals(id)))
                 {
                     ret = 0;
-                    if (tpt.IsValid())
+                    if (!tpt.IsValid())
                     {
                         ret = ERROR_INVALID_TEMPLATE;
+                        continue;
                     }
                     ret = GrFinger.Verify(ref FTemplate.Tpt, ref tpt.Tpt, ref score, 0);
 

@@ -56,13 +56,13 @@ namespace Melnorel.RenlaZa.Business
         }
 
         /// <summary>
-        /// Finds the person's single row and copies one column, chosen by numero_do_template 1 to
-        /// 3. UniqueResult throws if the person has more than one row. If there is no row, nothing
+        /// Finds the person's first row and copies one column, chosen by numero_do_template 1 to
+        /// 3; a person with more than one row gets the first one returned. If there is no row, nothing
         /// changes. Any other number copies Id and PessoaId but keeps the previous Tpt and Size.
         /// </summary>
         public void LoadTemplateFromDatabase(int pessoa_id, int numero_do_template)
         {
-            var Template = Sistema.Sessao.CreateCriteria<Data.Template>().Add(Restrictions.Eq("Pessoa", pessoa_id)).UniqueResult<Data.Template>();
+            var Template = Sistema.Sessao.CreateCriteria<Data.Template>().Add(Restrictions.Eq("Pessoa", pessoa_id)).SetMaxResults(1).UniqueResult<Data.Template>();
           
             if (Template != null)
             {
