@@ -394,7 +394,10 @@ namespace Melnorel.RenlaZa.Business
                 //sendo migrado no mesmo ponto pdv, então nao existem itens nessas tabelas
                 //para acertar
                 if (!existeCampoDespesa || !existeCampoReceita)
+                {
+                    CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                     return;
+                }
 
                 /*monta comandos de alteracao*/
                 List<string> comandos = new List<string>();
