@@ -75,7 +75,10 @@ namespace Melnorel.RenlaZa.Business
                 // Both columns must exist. If either is missing, nothing is updated and the flag
                 // is not set.
                 if (!campoDespesaNivel3PermitirLancamentoCaixaExiste || !campoReceitaNivel3PermitirLancamentoCaixaExiste)
+                {
+                    CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                     return;
+                }
 
                 // Only NULL values become 1, so rows that already hold 0 or 1 keep their setting.
                 // Both statements run in one transaction, so either both tables change or neither
