@@ -63,20 +63,25 @@ namespace Melnorel.RenlaZa.Business
                     Data.Caixa caixa = criteria.UniqueResult<Data.Caixa>();
                     // The projected object is evicted so that the session never tracks this partly
                     // filled instance and never flushes it over the full row.
-                    Sistema.Sessao.Evict(caixa);
+                    if (caixa != null) Sistema.Sessao.Evict(caixa);
                     return caixa;
                 }
                 else
                 {
                     // With lazy loading, ForcarUnproxy is set only for the length of the call, so
-                    // that the tree is unproxied to depth 10. If that call throws, the flag is not
-                    // reset and stays true.
+                    // that the tree is unproxied to depth 10. The flag is reset even if that call
+                    // throws.
                     if (DAO.LazyLoad)
                     {
                         Data.CacheDados.ForcarUnproxy = true;
-                        Data.Caixa retorno = DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Data.Caixa>(Sistema.Sessao, criteria, 10);
-                        Data.CacheDados.ForcarUnproxy = false;
-                        return retorno;
+                        try
+                        {
+                            return DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Data.Caixa>(Sistema.Sessao, criteria, 10);
+                        }
+                        finally
+                        {
+                            Data.CacheDados.ForcarUnproxy = false;
+                        }
                     }
                     else
                     {
@@ -153,10 +158,10 @@ namespace Melnorel.RenlaZa.Business
                     Data.Extensions.SetAlias("StatusNumerico"));
                 criteria.SetResultTransformer(new AliasToBeanResultTransformer(typeof(Data.Caixa)));
                 Data.Caixa caixa = criteria.UniqueResult<Data.Caixa>();
-                // Eviction and the lazy-load branch below use Sistema.Sessao and not the sessao
+                // Eviction uses Sistema.Sessao and not the sessao
                 // argument. When a different session is passed in, the object is not evicted from
                 // the session that loaded it.
-                Sistema.Sessao.Evict(caixa);
+                if (caixa != null) Sistema.Sessao.Evict(caixa);
                 return caixa;
             }
             else
@@ -164,9 +169,14 @@ namespace Melnorel.RenlaZa.Business
                 if (DAO.LazyLoad)
                 {
                     Data.CacheDados.ForcarUnproxy = true;
-                    Data.Caixa retorno = DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Data.Caixa>(Sistema.Sessao, criteria, 10);
-                    Data.CacheDados.ForcarUnproxy = false;
-                    return retorno;
+                    try
+                    {
+                        return DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Data.Caixa>(sessao, criteria, 10);
+                    }
+                    finally
+                    {
+                        Data.CacheDados.ForcarUnproxy = false;
+                    }
                 }
                 else
                 {

@@ -84,11 +84,17 @@ namespace Melnorel.RenlaZa.Business
                 {
                     // With lazy loading on, the global ForcarUnproxy flag is raised only around
                     // this call, so the DAO helper replaces proxies down to depth 10. It is
-                    // lowered right after so later loads keep their normal behaviour.
+                    // lowered right after, even when the call throws, so later loads keep their
+                    // normal behaviour.
                     CacheDados.ForcarUnproxy = true;
-                    Data.Caixa caixaRetorno = DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Data.Caixa>(Sistema.Sessao, criteria, 10);
-                    CacheDados.ForcarUnproxy = false;
-                    return caixaRetorno;
+                    try
+                    {
+                        return DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Data.Caixa>(Sistema.Sessao, criteria, 10);
+                    }
+                    finally
+                    {
+                        CacheDados.ForcarUnproxy = false;
+                    }
                 }
                 else
                 {
@@ -163,9 +169,14 @@ namespace Melnorel.RenlaZa.Business
             else if (DAO.LazyLoad)
             {
                 CacheDados.ForcarUnproxy = true;
-                Data.Caixa caixaRetorno = DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Data.Caixa>(Sistema.Sessao, criteria, 10);
-                CacheDados.ForcarUnproxy = false;
-                return caixaRetorno;
+                try
+                {
+                    return DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Data.Caixa>(sessao, criteria, 10);
+                }
+                finally
+                {
+                    CacheDados.ForcarUnproxy = false;
+                }
             }
             else return DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Data.Caixa>(sessao, criteria, 3);
         }
