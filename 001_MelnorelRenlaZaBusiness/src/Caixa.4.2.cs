@@ -302,14 +302,15 @@ namespace Melnorel.RenlaZa.Business
 				sb.AppendLine(Util.SubstringEx("DATA        DOC  N.DOCUM.         VALOR R$", numeroColunasImpressora).PadRight(numeroColunasImpressora));
 				sb.AppendLine(Util.SubstringEx("===========================================", numeroColunasImpressora).PadRight(numeroColunasImpressora));
 
-				// The HAV negation is applied to the document object itself, not to a copy. The
+				// The HAV negation is applied to a local copy of the value, not to the document. The
 				// line printed here and totalValorNotas both use the negated value. For example, a
 				// HAV of 50.00 prints as -50.00 and subtracts 50 from the total.
 				foreach(var documento in quitacao.DocumentosQuitacao)
 				{
 					//Deixa negativo o valor do HAV, pois refere-se a um débito de cliente
+					var valorDocumento = documento.ValorTotal;
 					if(documento.Documento == "HAV")
-						documento.ValorTotal *= -1;
+						valorDocumento *= -1;
 			
 					string sigla = documento.Documento;
 					// CHQ_PAV is shortened to CHQ so that the code fits the three-character DOC
@@ -320,8 +321,8 @@ namespace Melnorel.RenlaZa.Business
 					// The date, code, number right-aligned to 8 characters and value right-aligned
 					// to 12 characters line up under the heading. For example: "05/03/2024  NF
 					// 123     " followed by "      150.00".
-					sb.AppendLine(Util.SubstringEx(string.Format("{0}  {1}  {2}     {3:c}", documento.DataMovimento.ToString("dd/MM/yyyy"), sigla.PadRight(3), documento.NumeroDocumentoFormatado.Trim().PadLeft(8), documento.ValorTotal.ToString("0.00").PadLeft(12)), numeroColunasImpressora).PadRight(numeroColunasImpressora));
-					totalValorNotas += Convert.ToDouble(documento.ValorTotal);
+					sb.AppendLine(Util.SubstringEx(string.Format("{0}  {1}  {2}     {3:c}", documento.DataMovimento.ToString("dd/MM/yyyy"), sigla.PadRight(3), documento.NumeroDocumentoFormatado.Trim().PadLeft(8), valorDocumento.ToString("0.00").PadLeft(12)), numeroColunasImpressora).PadRight(numeroColunasImpressora));
+					totalValorNotas += Convert.ToDouble(valorDocumento);
 				}
 			}
 

@@ -1509,10 +1509,10 @@ namespace Melnorel.RenlaZa.Business
             decimal valorTotalHaverQuitado = 0;
             foreach (DocumentoQuitacaoPostoFacil doc in quitacao.DocumentosQuitacao)
             {
-                // Haveres are stored as negative document values, so they are negated here to show
-                // as a positive deduction.
+                // Haveres are kept as positive document values, so they are added as they are to
+                // show as a positive deduction.
                 if (doc.Documento == "HAV")
-                    valorTotalHaverQuitado += (doc.ValorTotal * -1);
+                    valorTotalHaverQuitado += doc.ValorTotal;
                 else
                 {
                     if (doc.Desconto > 0)
