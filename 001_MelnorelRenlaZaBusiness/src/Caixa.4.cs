@@ -286,16 +286,16 @@ namespace Melnorel.RenlaZa.Business
                 }
                 // Non-digits are stripped first, and the line prints only if digits remain. The
                 // number is formatted as CPF or CNPJ by TipoPessoa alone, without the validity
-                // checks used on the advance slip. The cut and pad apply to the formatted number,
-                // not to the whole line with its "CPF/CNPJ: " prefix.
+                // checks used on the advance slip. The cut and pad apply to the whole line,
+                // including its "CPF/CNPJ: " prefix.
                 if (!Util.IsNullOrTrimEmpty(haverAdiantamento.Cliente.NumeroCPFCNPJ) &&
                     Util.ObterApenasNumeros(haverAdiantamento.Cliente.NumeroCPFCNPJ).Length > 0)
-                    textoImpressao.AppendLine(string.Format("CPF/CNPJ: {0}",
-                        Util.SubstringEx(haverAdiantamento.Cliente.TipoPessoa == "F"
+                    textoImpressao.AppendLine(Util.SubstringEx(string.Format("CPF/CNPJ: {0}",
+                        haverAdiantamento.Cliente.TipoPessoa == "F"
                                 ? Util.FormatarCPF(Util.ObterApenasNumeros(haverAdiantamento.Cliente.NumeroCPFCNPJ))
-                                : Util.FormatarCNPJ(Util.ObterApenasNumeros(haverAdiantamento.Cliente.NumeroCPFCNPJ)),
+                                : Util.FormatarCNPJ(Util.ObterApenasNumeros(haverAdiantamento.Cliente.NumeroCPFCNPJ))),
                             numeroColunasFitaDetalheImpressora).PadRight(
-                            numeroColunasFitaDetalheImpressora)));
+                            numeroColunasFitaDetalheImpressora));
                 textoImpressao.AppendLine();
                 textoImpressao.AppendLine(Util.FormatarTextoImpressao(string.Format("VALOR: {0:c}",
                                                                haverAdiantamento.Valor),
