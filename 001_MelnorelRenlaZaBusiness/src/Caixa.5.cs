@@ -1121,7 +1121,7 @@ namespace Melnorel.RenlaZa.Business
             }
 
             // Outras Saídas (modalidades de caixa)
-            foreach (ModalidadeCaixa moedc in modalidadesCaixa_NaoFiscais.OrderBy(mc => mc.TipoModalidadeCaixa.NaturezaFinanceira).OrderBy(mc => mc.Id))
+            foreach (ModalidadeCaixa moedc in modalidadesCaixa_NaoFiscais.OrderBy(mc => mc.TipoModalidadeCaixa.NaturezaFinanceira).ThenBy(mc => mc.Id))
             {
                 // Zero or negative modality values are skipped entirely, with no line and no
                 // effect on the exit total.
@@ -2026,7 +2026,7 @@ namespace Melnorel.RenlaZa.Business
                                 var produto = recarga.ElementAt(0).Produto;
                                 var nomeProduto = produto != null ? produto.Nome : null;
                                 if (Util.IsNullOrTrimEmpty(nomeProduto))
-                                    nomeProduto = (produto.Codigo ?? "DESCONHECIDO");
+                                    nomeProduto = ((produto != null ? produto.Codigo : null) ?? "DESCONHECIDO");
 
                                 buffer = Util.SubstringEx(nomeProduto, colunasImpressaoECF - 28);
                                 // Count followed by the amount padded to 12, right-aligned by the
