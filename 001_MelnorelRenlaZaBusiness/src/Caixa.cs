@@ -327,7 +327,7 @@ namespace Melnorel.RenlaZa.Business
                 }
                 else
                 {
-                    return (short)++caixa.Turno;
+                    return (short)(caixa.Turno + 1);
                 }
             }
         }
@@ -339,7 +339,14 @@ namespace Melnorel.RenlaZa.Business
         public static Data.Caixa AbrirProximoTurno(short numeroPDV, DateTime data, Data.Funcionario responsavel, Data.Caixa caixaAnterior, bool aberturaCaixaPaa = false)
         {
             caixaAbertoPeloPaa = aberturaCaixaPaa;
-            return Caixa.Abrir(numeroPDV, data, RecuperaProximoTurno(numeroPDV, data), responsavel, caixaAnterior);
+            try
+            {
+                return Caixa.Abrir(numeroPDV, data, RecuperaProximoTurno(numeroPDV, data), responsavel, caixaAnterior);
+            }
+            finally
+            {
+                caixaAbertoPeloPaa = false;
+            }
         }
 
         /// <summary>

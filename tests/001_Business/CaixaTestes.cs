@@ -116,5 +116,38 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.NotEqual(caixa.Id, proximo.Id);
             Assert.Equal(20, proximo.DinheiroContabil);
         });
+
+        [Fact]
+        public void AutoatendimentoAbreOProximoTurnoDoDiaSemMudarOTurnoDoCaixaAnterior() => PostoTeste.NoPrograma(() =>
+        {
+            // The installation with lazy loading (LazyLoad.cfg in the program's folder): the session is not cleared before each save.
+            string lazyLoad = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LazyLoad.cfg");
+            System.IO.File.WriteAllText(lazyLoad, "");
+            try
+            {
+                var posto = new PostoTeste("t1_proximoturno", (PerfisLogicos.NUMERO_INSTANCIA_VENDA, "0"));
+                Melnorel.RenlaZa.Business.DAO.Salvar(new Data.Funcionario { Id = 2, Codigo = 2, Nome = "AUTOATENDIMENTO", TipoPessoa = "F", Ativo = true });
+                posto.Iniciar();
+                Assert.Null(posto.Entrar("CAIXA", "4321"));
+                posto.EntrarNoPDV();
+                Data.Caixa caixa = posto.AbrirCaixa("1");
+                posto.Operador.Metodos["SolicitarConferenciaCaixa"] = a => new RetornoComunicacaoUsuario(TiposRetornoComunicacaoUsuario.Confirmou, new System.Collections.Generic.List<ModalidadeCaixa>());
+                Assert.True(Melnorel.RenlaZa.Business.Caixa.SolicitarFechamento(Sistema.UltimoCaixa, false, TiposSaidaRelatorioCaixa.Nenhuma), string.Join("|", posto.Operador.Mensagens));
+
+                // The self-service terminal with its base till's shift closed opens the day's next turn (PAA.ValidaTurno).
+                int numero = VendaAuto.RetornaNumeroPdv();
+                Data.Pessoa pessoa = Sistema.Sessao.QueryOver<Data.Pessoa>().Where(p => p.Nome == "AUTOATENDIMENTO" && p.Classe == 3).Take(1).SingleOrDefault();
+                Data.Funcionario usuario = Sistema.Sessao.QueryOver<Data.Funcionario>().Where(f => f.Id == pessoa.Id).SingleOrDefault();
+                Data.Caixa proximo = Melnorel.RenlaZa.Business.Caixa.AbrirProximoTurno((short)numero, DateTime.Now.Date, usuario, Sistema.UltimoCaixa, true);
+
+                Sistema.Sessao.Clear();
+                Assert.Equal(1, Sistema.Sessao.Get<Data.Caixa>(caixa.Id).Turno);
+                Assert.Equal(2, Sistema.Sessao.Get<Data.Caixa>(proximo.Id).Turno);
+            }
+            finally
+            {
+                System.IO.File.Delete(lazyLoad);
+            }
+        });
     }
 }
