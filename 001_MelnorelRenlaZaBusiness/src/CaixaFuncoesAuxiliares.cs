@@ -282,9 +282,10 @@ namespace Melnorel.RenlaZa.Business
             // The value line is not truncated or padded and has no bold formatting, unlike the
             // printer version.
             strBuilder.AppendLine(string.Format("VALOR: {0:c}", sangria.Valor));
-            // The employee line is written without the null check used in the printer withdrawal
-            // receipt.
-            strBuilder.AppendLine(Util.SubstringEx(string.Format("FUNCIONARIO RESP.: {0}-{1}", sangria.Funcionario.Codigo, sangria.Funcionario.Nome), layoutColumnsSmartPos).PadRight(layoutColumnsSmartPos));
+            // The employee line is written only when an employee with a positive Id is attached,
+            // as in the printer withdrawal receipt.
+            if (sangria.Funcionario != null && sangria.Funcionario.Id > 0)
+                strBuilder.AppendLine(Util.SubstringEx(string.Format("FUNCIONARIO RESP.: {0}-{1}", sangria.Funcionario.Codigo, sangria.Funcionario.Nome), layoutColumnsSmartPos).PadRight(layoutColumnsSmartPos));
             strBuilder.AppendLine();
             strBuilder.AppendLine(Util.CentralizarTexto("_________________________", layoutColumnsSmartPos));
             strBuilder.AppendLine(Util.CentralizarTexto("ASSINATURA DO RESPONSAVEL", layoutColumnsSmartPos));
@@ -429,8 +430,9 @@ namespace Melnorel.RenlaZa.Business
                 foreach (DocumentoQuitacaoPostoFacil documento in quitacao.DocumentosQuitacao)
                 {
                     // Se for Haver, inverte o sinal do valor
+                    var valorDocumento = documento.ValorTotal;
                     if (documento.Documento == "HAV")
-                        documento.ValorTotal = documento.ValorTotal * (-1);
+                        valorDocumento = valorDocumento * (-1);
 
                     string codigoDocFormatado = documento.Documento;
                     // CHQ_PAV is shown as CHQ to fit the three-character code column. PadRight(3)
@@ -445,11 +447,11 @@ namespace Melnorel.RenlaZa.Business
                                         , documento.DataMovimento.ToString("dd/MM/yyyy")
                                         , codigoDocFormatado.PadRight(3)
                                         , documento.NumeroDocumentoFormatado.Trim().PadLeft(8)
-                                        , documento.ValorTotal.ToString("0.00").PadLeft(12));
+                                        , valorDocumento.ToString("0.00").PadLeft(12));
                     strBuilder.AppendLine(Util.SubstringEx(txt, colunas).PadRight(colunas));
                     // The running total uses the possibly negated value, so it matches the amounts
                     // shown in the rows.
-                    valorTotalQuitado += Convert.ToDouble(documento.ValorTotal);
+                    valorTotalQuitado += Convert.ToDouble(valorDocumento);
                 }
             }
 

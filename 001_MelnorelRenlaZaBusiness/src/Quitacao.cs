@@ -1856,12 +1856,12 @@ namespace Melnorel.RenlaZa.Business
             decimal _DescontoConcedido = Convert.ToDecimal(quitacao.DescontoGerado), _AcrescimoCobrado = 0,
                             _Juros = Convert.ToDecimal(quitacao.JurosGerado), _HaverCliente = 0;
 
-            // Adjustments start from the values generated in the dialog. Credits add their negated
-            // total, so the credit line shows only when their ValorTotal sum is negative.
+            // Adjustments start from the values generated in the dialog. Credits add their total,
+            // kept positive in the documents, so the credit line shows when there are credits.
             foreach (DocumentoQuitacaoPostoFacil fin in quitacao.DocumentosQuitacao)
             {
                 if (fin.Documento == "HAV")
-                    _HaverCliente += fin.ValorTotal * -1;
+                    _HaverCliente += fin.ValorTotal;
                 else
                 {
                     if (fin.Desconto > 0)
