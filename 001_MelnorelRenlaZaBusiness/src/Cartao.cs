@@ -164,7 +164,7 @@ namespace Melnorel.RenlaZa.Business
 		/// <summary>
 		/// Builds the candidate list for a TransacaoCliSiTef: all active cards not tied to a WiFi
 		/// manager, ordered by Id. The list is narrowed by brand or network only when the profile
-		/// setting, lower-cased, reads "n". With any other setting, or a payment that is neither
+		/// setting, lower-cased, reads "s". With any other setting, or a payment that is neither
 		/// credit nor debit, every such active card is returned, and the caller has to narrow it by
 		/// leading digits or by the operator.
 		/// </summary>
@@ -174,7 +174,7 @@ namespace Melnorel.RenlaZa.Business
             criteria.Add(Restrictions.Eq("Ativo", true)).AddOrder(new Order("Id", true));
             criteria.CreateCriteria("this.GerenciadorTEF", "GerenciadorTEF", JoinType.LeftOuterJoin).Add(Restrictions.Or(Restrictions.IsNull("GerenciadorTEF.Id"), Restrictions.Not(Restrictions.Eq("GerenciadorTEF.TipoComunicacaoTEFNumerico", (short)TiposComunicacaoTEF.WiFi))));
 
-            if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Identificador_de_cartao_deve_obedecer_bandeira_e_rede).ToLower() == "n")
+            if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.Identificador_de_cartao_deve_obedecer_bandeira_e_rede).ToLower() == "s")
             {
                 if (transacaoRealizada.TipoPagamentoTEF == TiposPagamentoTEF.Credito)
                 {
@@ -1910,7 +1910,17 @@ namespace Melnorel.RenlaZa.Business
 
             if (File.Exists(nomeArquivoRelacao))
 			{
-				string[] linhasArquivo = File.ReadAllLines(nomeArquivoRelacao, Encoding.UTF7);
+				// The file is read as UTF-8; one that is not valid UTF-8 is read again with UTF-7, which
+				// keeps the accented letters of a file saved in the ANSI code page (as TEF writes it).
+				string[] linhasArquivo;
+				try
+				{
+					linhasArquivo = File.ReadAllLines(nomeArquivoRelacao, new UTF8Encoding(false, true));
+				}
+				catch (DecoderFallbackException)
+				{
+					linhasArquivo = File.ReadAllLines(nomeArquivoRelacao, Encoding.UTF7);
+				}
 				// Takes the first line that starts with "cartao padrao" after lower-casing,
 				// removing accents and trimming, in any group. For example, "Cartão Padrão=7"
 				// yields id 7. A line with more than one ':' or '=' is ignored, as is an id that
