@@ -633,7 +633,7 @@ using System.Collections.Generic;
 
                 if (!Util.IsNullOrEmpty(chequesDevolvidosTitular))
                 {
-                    chequesDevolvidos.AddRange(chequesDevolvidosTitular);
+                    chequesDevolvidos = chequesDevolvidos.Concat(chequesDevolvidosTitular).ToList();
                 }
             }
 
@@ -1256,10 +1256,9 @@ using System.Collections.Generic;
 
             if (consultarQtdTotalChequesPendentes)
             {
-                // The operators are grouped as (A && B) || C. When only one table comes back, C is
-                // still evaluated and Tables[1] throws. Rows[0] is read even when the second table
-                // has no rows.
-                if ((dadosConsulta.Tables.Count > 1 && Util.IsNullOrEmpty(dadosConsulta.Tables[1].Rows)) || (dadosConsulta.Tables[1].Columns != null && dadosConsulta.Tables[1].Columns.Count >= 2))
+                // The totals are read only when a second table comes back with rows and at least
+                // two columns.
+                if (dadosConsulta.Tables.Count > 1 && !Util.IsNullOrEmpty(dadosConsulta.Tables[1].Rows) && dadosConsulta.Tables[1].Columns != null && dadosConsulta.Tables[1].Columns.Count >= 2)
                 {
                     qtdTotalChequesPendentes = Util.ToInt32(dadosConsulta.Tables[1].Rows[0][0].ToString());
                     // Commas are replaced with dots before parsing, so a sum returned with a
