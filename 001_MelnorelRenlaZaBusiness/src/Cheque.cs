@@ -635,8 +635,8 @@ namespace Melnorel.RenlaZa.Business
             if (mostrarMsgAguarde)
                 CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
 
-            // A fresh List is returned, and ConsultarCheque relies on that when it appends the
-            // titular's returned cheques with AddRange.
+            // A fresh List is returned, so callers may change it without affecting the session's
+            // result.
             return lstChequesDev.ToList();
         }
 
@@ -802,7 +802,7 @@ namespace Melnorel.RenlaZa.Business
                 // Open cheques are not merged this way.
                 List<ChequeDevolvido> chequesDevolvidosTitular = ConsultarChequesDevolvidosCliente(cpf_cnpj_TitularCheque, true);
                 if (!chequesDevolvidosTitular.IsNullOrEmpty())
-                    chequesDevolvidos.AddRange(chequesDevolvidosTitular);
+                    chequesDevolvidos = (chequesDevolvidos ?? new List<ChequeDevolvido>()).Concat(chequesDevolvidosTitular).ToList();
             }
 
             // A null open list counts as zero cheques.
