@@ -285,10 +285,10 @@ namespace Melnorel.RenlaZa.Business
                 where += " and TRIM(COALESCE(pj.nome_fantasia, '')) <> ''";
             }
 
-            // With the large-customer-base setting on and no name given, the cashier must type 3
-            // to 20 characters. Cancelling returns null with consultaCancelada true, which callers
+            // With the large-customer-base setting on, no name given and the caller asking for it,
+            // the cashier must type 3 to 20 characters. Cancelling returns null with consultaCancelada true, which callers
             // must tell apart from an empty result.
-            if (Util.IsNullOrTrimEmpty(nomeParaFiltrar) && Sistema.AtivarTratamentoEspecialGrandeQuantidadeClientes)
+            if (solicitarInformacaoParteNomeClienteCasoNecessario && Util.IsNullOrTrimEmpty(nomeParaFiltrar) && Sistema.AtivarTratamentoEspecialGrandeQuantidadeClientes)
             {
                 Data.Interfaces.RetornoComunicacaoUsuario retornoEntrada = Data.CacheDados.ComunicacaoUsuario.SolicitarEntradaDadoAlfanumerico("Consulta de Clientes", "Digite parte do nome do cliente desejado",
                     3, 20, true, false, string.Empty);
@@ -476,11 +476,10 @@ namespace Melnorel.RenlaZa.Business
                         ((Data.Pessoa)cli).Enderecos.Add(endereco);
                     }
 
-                    // A row with no parameter yields id 0 here. Unlike the first-row branch, this
-                    // branch does not filter out 0, so a parameter with id 0 can be added when
-                    // other rows do carry parameters.
+                    // A row with no parameter yields id 0 here. As in the first-row branch, 0 is
+                    // filtered out.
                     int idParametro = (obj[9] as int?).GetValueOrDefault();
-                    if (!((Data.Pessoa)cli).Parametros.Any() || ((Data.Pessoa)cli).Parametros.FirstOrDefault(v => v.ParametroAtributoLogico.Id == idParametro) == null)
+                    if (idParametro > 0 && (!((Data.Pessoa)cli).Parametros.Any() || ((Data.Pessoa)cli).Parametros.FirstOrDefault(v => v.ParametroAtributoLogico.Id == idParametro) == null))
                     {
                         ((Data.Pessoa)cli).Parametros.Add(new Data.ValorParametroPessoa { Valor = obj[8] as string, ParametroAtributoLogico = new Data.ParametroAtributoLogico { Id = idParametro } });
                     }
