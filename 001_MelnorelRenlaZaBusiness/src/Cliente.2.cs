@@ -404,9 +404,9 @@ namespace Melnorel.RenlaZa.Business
                 wherePrincipal += " and TRIM(COALESCE(pj.nome_fantasia, '')) <> ''";
             }
             ISQLQuery query;
-            // The prompt appears only when no name was given and the large-client setting is on.
-            // Otherwise an empty filter lists every matching customer.
-            if ((Util.IsNullOrTrimEmpty(nomeParaFiltrar)) && (Sistema.AtivarTratamentoEspecialGrandeQuantidadeClientes))
+            // The prompt appears only when the caller asks for it, no name was given and the
+            // large-client setting is on. Otherwise an empty filter lists every matching customer.
+            if ((solicitarInformacaoParteNomeClienteCasoNecessario) && (Util.IsNullOrTrimEmpty(nomeParaFiltrar)) && (Sistema.AtivarTratamentoEspecialGrandeQuantidadeClientes))
             {
                 RetornoComunicacaoUsuario retorno =
                     Melnorel.RenlaZa.Data.CacheDados.ComunicacaoUsuario
@@ -601,7 +601,7 @@ namespace Melnorel.RenlaZa.Business
                     Int32 idParametro = ((l[9] as Int32?) ?? 0);
                     // Parameters are kept one per id, so the repeats caused by several addresses
                     // are ignored.
-                    if ((cliente.Parametros.Count == 0) || (cliente.Parametros.FirstOrDefault(v => v.ParametroAtributoLogico.Id == idParametro) == null))
+                    if ((idParametro > 0) && ((cliente.Parametros.Count == 0) || (cliente.Parametros.FirstOrDefault(v => v.ParametroAtributoLogico.Id == idParametro) == null)))
                         cliente.Parametros.Add(new ValorParametroPessoa { Valor = l[8] as String, ParametroAtributoLogico = new ParametroAtributoLogico { Id = idParametro } });
                 }
             }
