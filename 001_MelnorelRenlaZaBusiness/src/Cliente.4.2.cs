@@ -165,7 +165,7 @@ namespace Melnorel.RenlaZa.Business
                     // the same way as declining the prompt above.
                     if (usuarioLiberacao == null)
                     {
-                        if (realizandoAdiantamento)
+                        if (realizandoAdiantamento || finalidadeValidacao == FinalidadesValidacaoCliente.SelecionarClienteCartaFreteCaixa)
                             return false;
                         else if (liberarVendaAVistaClienteCreditoNaoAutorizado)
                         {

@@ -219,12 +219,12 @@ namespace Melnorel.RenlaZa.Business
                         usuarioLiberacao = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Liberação de pagamento com Nota a Prazo para cliente com notas vencidas", papelSenha);
 
                     // A null user means the password was not given or not accepted.
-                    // Advance/voucher is refused. Other purposes, freight letter included, fall
-                    // back to cash with term payment blocked when allowed, and are refused
-                    // otherwise.
+                    // Advance/voucher and freight letter are refused, as when the prompt above is
+                    // declined. Other purposes fall back to cash with term payment blocked when
+                    // allowed, and are refused otherwise.
                     if (usuarioLiberacao == null)
                     {
-                        if (buscandoHaver)
+                        if (buscandoHaver || finalidadeValidacao == FinalidadesValidacaoCliente.CartaFrete)
                             return false;
 
                         if (liberarVendaAVistaClienteCreditoNaoAutorizado)
