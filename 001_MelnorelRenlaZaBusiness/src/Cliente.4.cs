@@ -651,10 +651,9 @@ namespace Melnorel.RenlaZa.Business
 
                         if (dtBloq > DateTime.MinValue)
                         {
-                            // Unlike the person checks, the vehicle limit date is compared with
-                            // the machine's current date rather than the cash register's movement
-                            // date.
-                            if (dtBloq.Date < DateTime.Today)
+                            // As in the person checks, the vehicle limit date is compared with
+                            // the cash register's movement date.
+                            if (dtBloq.Date < Sistema.UltimoCaixa.DataMovimento)
                             {
                                 if (finalidadeValidacao == FinalidadesValidacaoCliente.NenhumaFinalidadeEspecifica ||
                                     finalidadeValidacao == FinalidadesValidacaoCliente.IdentificarComprador)
