@@ -141,8 +141,8 @@ namespace Melnorel.RenlaZa.Business
             if (lstCliente.Count > 1)
             {
                 List<Data.Interfaces.ColunaGridSelecao> colunas = new List<Data.Interfaces.ColunaGridSelecao>();
-                colunas.Add(new Data.Interfaces.ColunaGridSelecao("Codigo", "Código", 50.0, TiposCampoPesquisa.Texto));
-                colunas.Add(new Data.Interfaces.ColunaGridSelecao("Nome", "Nome", 170.0, TiposCampoPesquisa.Numero));
+                colunas.Add(new Data.Interfaces.ColunaGridSelecao("Codigo", "Código", 50.0, TiposCampoPesquisa.Numero));
+                colunas.Add(new Data.Interfaces.ColunaGridSelecao("Nome", "Nome", 170.0, TiposCampoPesquisa.Texto));
 
                 // The grid reopens until a record is chosen or the cancellation is confirmed;
                 // declining the confirmation shows the grid again.
