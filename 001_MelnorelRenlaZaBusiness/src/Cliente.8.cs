@@ -49,7 +49,7 @@ namespace Melnorel.RenlaZa.Business
                         // The plate is trimmed and upper-cased before the lookup, and this
                         // normalized text is also what the later checks use.
                         e.Texto = e.Texto.Trim().ToUpper();
-                        e.Veiculo = Veiculo.RecuperarPorPlaca(e.Texto);
+                        e.Veiculo = Veiculo.RecuperarPorPlaca(e.Texto.Replace("-", ""));
 
                         if (e.Veiculo == null)
                         {
