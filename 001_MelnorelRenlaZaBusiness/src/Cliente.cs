@@ -77,12 +77,12 @@ namespace Melnorel.RenlaZa.Business {
 
                         } else {
 
-                            // The lookup receives the trimmed, uppercased text, hyphen included.
+                            // The lookup receives the trimmed, uppercased text with the hyphen removed.
                             // An unregistered plate still becomes an unsaved Veiculo whose plate
                             // has the hyphen removed, so " abc-1234" becomes "ABC1234", and
                             // novaPlaca marks it as new.
                             e.Texto = e.Texto.Trim().ToUpper();
-                            e.Veiculo = Veiculo.RecuperarPorPlaca(e.Texto);
+                            e.Veiculo = Veiculo.RecuperarPorPlaca(e.Texto.Replace("-", ""));
 
                             if (e.Veiculo == null) {
 
@@ -205,7 +205,7 @@ namespace Melnorel.RenlaZa.Business {
                         placaPesquisada = true;
 
                         // Here the plate is looked up with the hyphen removed and in upper case,
-                        // unlike the vehicle-mode lookup above.
+                        // as in the vehicle-mode lookup above.
                         e.Veiculo = Veiculo.RecuperarPorPlaca(e.Texto.Replace("-", "").ToUpper());
 
                         if (e.Veiculo != null) {
