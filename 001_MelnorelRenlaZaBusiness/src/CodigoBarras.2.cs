@@ -49,9 +49,8 @@ namespace Melnorel.RenlaZa.Business
         }
 
         /// <summary>
-        /// Returns null when nothing matches, and also when any match belongs to a covenant member
-        /// whose conveniador is restricted. That single case discards the whole result, not just
-        /// the one entry.
+        /// Returns null when nothing matches. A match that belongs to a covenant member whose
+        /// conveniador is restricted is left out; the other entries are kept.
         /// </summary>
         public static List<CodigoBarra> RecuperarObjetosPorCodigosBarras(List<string> codigosBarras)
         {
@@ -73,7 +72,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 CodigoBarra codigoBarra = DAO.UnproxyTree<CodigoBarra>(codigoBarraIndividual);
                 if (codigoBarra != null && codigoBarra.Pessoa is Conveniado && ((Conveniado)codigoBarra.Pessoa).Conveniador.Restricao)
-                    return null;
+                    continue;
 
                 object objRetorno = codigoBarra.Veiculo ?? (object)codigoBarra.Pessoa;
                 // A barcode linked to neither a vehicle nor a person is left out.

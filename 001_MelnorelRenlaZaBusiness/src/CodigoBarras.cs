@@ -61,7 +61,7 @@ namespace Melnorel.RenlaZa.Business
 				if (objCodBarras != null && objCodBarras.Pessoa is Data.Conveniado)
 				{
 					var oConveniado = (Data.Conveniado)(objCodBarras.Pessoa);
-					if (oConveniado.Conveniador.Restricao) return null;
+					if (oConveniado.Conveniador.Restricao) continue;
 				}
 				var objRetorno = objCodBarras.Veiculo ?? (object)objCodBarras.Pessoa;
 				// Records linked to neither a vehicle nor a person are left out, and the list
