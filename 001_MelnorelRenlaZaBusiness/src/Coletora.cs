@@ -71,7 +71,7 @@ namespace Melnorel.RenlaZa.Business
         {
             // The stored buffer setting is a position in this list, so 0 gives 512 and 1 gives
             // 1024. ObtemBufferSize splits the list on '|'.
-            get { return "512|1024|2048|4096|5120|6144|7168|8192|9216|10240|11264|11288|13312|14336|15360"; }
+            get { return "512|1024|2048|4096|5120|6144|7168|8192|9216|10240|11264|12288|13312|14336|15360"; }
         }
         public static string RetornaModelosColetora
         {
