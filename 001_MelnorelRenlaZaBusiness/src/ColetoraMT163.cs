@@ -33,6 +33,11 @@ namespace Melnorel.RenlaZa.Business
         private static System.Timers.Timer TimerControleTravamentoCartao;
 
         /// <summary>
+        /// Held while a reply is awaited, so a lock timer tick does not clear the shared reply state.
+        /// </summary>
+        private static readonly object TravaComunicacao = new object();
+
+        /// <summary>
         /// Written by LigarLed and DesligarLed and also inside ProcessaResposta for the two LED
         /// commands. The final value a caller sees is the one assigned last in LigarLed or
         /// DesligarLed.
@@ -554,9 +559,12 @@ namespace Melnorel.RenlaZa.Business
 
             // The status reply gets at most five polls of 300 ms, 1.5 s in total.
             int timeout = 0;
+            bool travado = false;
 
             try
             {
+                Monitor.Enter(TravaComunicacao, ref travado);
+
                 //Envia comando de status da coletora
                 EnviarComando(ColetoraComando.StatusColetora);
 
@@ -636,6 +644,7 @@ namespace Melnorel.RenlaZa.Business
                 // Restores logging even though EnviarComandoLerNumeroCartaoAguardarResposta turned
                 // TituloLog off again and does not restore it itself.
                 TituloLog = true;
+                if (travado) Monitor.Exit(TravaComunicacao);
             }
         }
 
@@ -701,31 +710,34 @@ namespace Melnorel.RenlaZa.Business
             int timeout = 0;
             CacheDados.gravaLogPaa("Enviando comando de leitura do cartão para coletora e aguardando resposta em 5 tentativas");
 
-            //Envia comando para obter número do cartão
-            EnviarComando(ColetoraComando.LerNumeroCartao);
+            lock (TravaComunicacao)
+            {
+                //Envia comando para obter número do cartão
+                EnviarComando(ColetoraComando.LerNumeroCartao);
 
-            //Aguarda retorno do comando em até 5 tentativas
-            while (!IsRespostaPorta && timeout < 5)
-            {
-                CacheDados.gravaLogPaa(string.Format("Aguardando resposta leitura numero cartão {0}/5", timeout + 1));
-                Thread.Sleep(600);
-                timeout++;
-            }
+                //Aguarda retorno do comando em até 5 tentativas
+                while (!IsRespostaPorta && timeout < 5)
+                {
+                    CacheDados.gravaLogPaa(string.Format("Aguardando resposta leitura numero cartão {0}/5", timeout + 1));
+                    Thread.Sleep(600);
+                    timeout++;
+                }
 
-            //Ser sim foi recebido alguma informação processa
-            if (IsRespostaPorta)
-            {
-                CacheDados.gravaLogPaa("Foi recebida resposta do comando leitura cartão, iniciando processo de validação/processamento");
-                // On success Buffer and IsRespostaPorta are left set, because ProcessaResposta
-                // only clears them on its break paths.
-                return ProcessaResposta(ColetoraComando.LerNumeroCartao, out numeroCartao);
-            }
-            else
-            {
-                CacheDados.gravaLogPaa("A coletora não respondeu em tempo hábil o comando de leitura de cartão");
-                // The send result is not checked, so a failed write also ends here once the wait
-                // times out.
-                return false;
+                //Ser sim foi recebido alguma informação processa
+                if (IsRespostaPorta)
+                {
+                    CacheDados.gravaLogPaa("Foi recebida resposta do comando leitura cartão, iniciando processo de validação/processamento");
+                    // On success Buffer and IsRespostaPorta are left set, because ProcessaResposta
+                    // only clears them on its break paths.
+                    return ProcessaResposta(ColetoraComando.LerNumeroCartao, out numeroCartao);
+                }
+                else
+                {
+                    CacheDados.gravaLogPaa("A coletora não respondeu em tempo hábil o comando de leitura de cartão");
+                    // The send result is not checked, so a failed write also ends here once the wait
+                    // times out.
+                    return false;
+                }
             }
         }
 
@@ -980,8 +992,17 @@ namespace Melnorel.RenlaZa.Business
         private static void TimerControleTravamentoCartao_Elapsed(object sender, ElapsedEventArgs e)
         {
             // Runs on a thread-pool thread. It ignores the send result and never reads the reply,
-            // yet each call still clears the shared Buffer and IsRespostaPorta.
-            EnviarComando(ColetoraComando.BotaoTravarCartao);
+            // yet each call still clears the shared Buffer and IsRespostaPorta, so the tick is
+            // skipped while a reply is being awaited.
+            if (!Monitor.TryEnter(TravaComunicacao)) return;
+            try
+            {
+                EnviarComando(ColetoraComando.BotaoTravarCartao);
+            }
+            finally
+            {
+                Monitor.Exit(TravaComunicacao);
+            }
         }
     }
 
