@@ -412,25 +412,26 @@ namespace Melnorel.RenlaZa.Business
                 }
                 else
                 {
-                    ExtendedWebClient client = new ExtendedWebClient();
-
-                    int timeoutSegundos = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.pf248));
-                    // A zero, empty or unreadable timeout keeps the client's own default.
-                    if (timeoutSegundos > 0)
+                    using (ExtendedWebClient client = new ExtendedWebClient())
                     {
-                        client.TimeoutInSeconds = timeoutSegundos;
+                        int timeoutSegundos = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.pf248));
+                        // A zero, empty or unreadable timeout keeps the client's own default.
+                        if (timeoutSegundos > 0)
+                        {
+                            client.TimeoutInSeconds = timeoutSegundos;
+                        }
+
+                        Util.GerarLog(TiposLog.Informacao,
+                            $"Iniciando consulta da medição dos tanques através do PFCBI - time-out configurado: {client.TimeoutInSeconds} segundos");
+
+                        client.UseDefaultCredentials = true;
+                        client.Credentials = new NetworkCredential(" ", senha);
+
+                        saidaRecebidaPFCBI = client.DownloadString(urlFinal);
+                    
+                        Util.GerarLog(TiposLog.Informacao, "Dados recebidos do PFCBI ref. Medição Tanques:" + "\r\n" + (saidaRecebidaPFCBI ?? "NULO"));
+                        xmlRetorno.LoadXml(saidaRecebidaPFCBI);
                     }
-
-                    Util.GerarLog(TiposLog.Informacao,
-                        $"Iniciando consulta da medição dos tanques através do PFCBI - time-out configurado: {client.TimeoutInSeconds} segundos");
-
-                    client.UseDefaultCredentials = true;
-                    client.Credentials = new NetworkCredential(" ", senha);
-
-                    saidaRecebidaPFCBI = client.DownloadString(urlFinal);
-                
-                    Util.GerarLog(TiposLog.Informacao, "Dados recebidos do PFCBI ref. Medição Tanques:" + "\r\n" + (saidaRecebidaPFCBI ?? "NULO"));
-                    xmlRetorno.LoadXml(saidaRecebidaPFCBI);
                 }
 
                 // The service reports its own failures as a document whose third node is named
@@ -615,10 +616,14 @@ namespace Melnorel.RenlaZa.Business
                 .Add(Restrictions.Le("DataMovimento", dataMovimento));
 
             // A shift of zero or less searches every shift up to the given date; a positive shift
-            // limits the same date and every earlier date alike by that shift number.
+            // limits only the given date by that shift number, while earlier dates keep every shift.
             if (turno > 0)
             {
-                criteria.Add(Restrictions.Le("Turno", (short)turno));
+                criteria.Add(Restrictions.Or(
+                    Restrictions.Lt("DataMovimento", dataMovimento),
+                    Restrictions.And(
+                        Restrictions.Eq("DataMovimento", dataMovimento),
+                        Restrictions.Le("Turno", (short)turno))));
             }
 
             // Newest date first, then newest shift, so the single row returned is the latest price

@@ -479,26 +479,28 @@ namespace Melnorel.RenlaZa.Business
                 }
                 else
                 {
-                    ExtendedWebClient wb = new ExtendedWebClient();
-                    // The timeout from the profile applies only when it is a positive number of
-                    // seconds. Otherwise the client keeps its own default, which is the value the
-                    // following log line reports.
-                    int timeout = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TimeoutArquivoRespostaOpcional));
-                    if (timeout > 0)
-                        wb.TimeoutInSeconds = timeout;
-                    Util.GerarLog(TiposLog.Informacao, string.Format("Iniciando consulta da medição dos tanques através do PFCBI - time-out configurado: {0} segundos", 
-                            wb.TimeoutInSeconds));
+                    using (ExtendedWebClient wb = new ExtendedWebClient())
+                    {
+                        // The timeout from the profile applies only when it is a positive number of
+                        // seconds. Otherwise the client keeps its own default, which is the value the
+                        // following log line reports.
+                        int timeout = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.TimeoutArquivoRespostaOpcional));
+                        if (timeout > 0)
+                            wb.TimeoutInSeconds = timeout;
+                        Util.GerarLog(TiposLog.Informacao, string.Format("Iniciando consulta da medição dos tanques através do PFCBI - time-out configurado: {0} segundos", 
+                                wb.TimeoutInSeconds));
 
-                    wb.UseDefaultCredentials = true;
-                    wb.Credentials = new NetworkCredential(" ", senhaPFCBI);
-                    // DownloadString blocks until the reply arrives or the timeout expires. The
-                    // raw text is logged before parsing so that unreadable replies can still be
-                    // inspected.
-                    conteudo = wb.DownloadString(url);
-                    Util.GerarLog(TiposLog.Informacao, "Dados recebidos do PFCBI ref. Medição Tanques:\r\n" + 
-                        (conteudo ?? "NULO"));
+                        wb.UseDefaultCredentials = true;
+                        wb.Credentials = new NetworkCredential(" ", senhaPFCBI);
+                        // DownloadString blocks until the reply arrives or the timeout expires. The
+                        // raw text is logged before parsing so that unreadable replies can still be
+                        // inspected.
+                        conteudo = wb.DownloadString(url);
+                        Util.GerarLog(TiposLog.Informacao, "Dados recebidos do PFCBI ref. Medição Tanques:\r\n" + 
+                            (conteudo ?? "NULO"));
 
-                    xmlConsulta.LoadXml(conteudo);
+                        xmlConsulta.LoadXml(conteudo);
+                    }
                 }
 
                 // The document's third child node is treated as the payload root. When that node
@@ -655,7 +657,8 @@ namespace Melnorel.RenlaZa.Business
 
         /// <summary>
         /// Returns the most recent price on or before the date. A shift of zero or less drops the
-        /// shift bound; otherwise only prices with a shift up to the given one are considered.
+        /// shift bound; otherwise only the given date is limited to prices with a shift up to the
+        /// given one, while earlier dates keep every shift.
         /// Sorting by date and then by shift, both descending, picks the first row.
         /// </summary>
         public static PrecoCombustivel RecuperarPrecoCombustivelPorDataTurnoIgualOuAnterior(Data.Combustivel combustivel, DateTime dataMovimento, int turno)
@@ -664,7 +667,8 @@ namespace Melnorel.RenlaZa.Business
                 .Add(Restrictions.Eq("Combustivel", combustivel))
                 .Add(Restrictions.Le("DataMovimento", dataMovimento));
             if(turno > 0)
-                consulta.Add(Restrictions.Le("Turno", (short)turno));
+                consulta.Add(Restrictions.Or(Restrictions.Lt("DataMovimento", dataMovimento),
+                    Restrictions.And(Restrictions.Eq("DataMovimento", dataMovimento), Restrictions.Le("Turno", (short)turno))));
             consulta.AddOrder(Order.Desc("DataMovimento"))
                 .AddOrder(Order.Desc("Turno"))
                 .SetMaxResults(1);
