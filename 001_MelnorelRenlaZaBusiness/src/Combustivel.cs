@@ -388,6 +388,9 @@ namespace Melnorel.RenlaZa.Business
                     Util.GerarLog(TiposLog.Erro, "Conversão do conteúdo do parâmetro  'NumCasasDecimaisCombustivel' retornou erro " + e.Message);
                 }
 
+                if (listaNumCasasDecimaisCombustivel == null)
+                    return;
+
                 // The raw JSON text is what gets stored, not the parsed list, so it is parsed
                 // again on every read.
                 Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.NumCasasDecimaisCombustivel, numCasasDecimaisCombustivel);
