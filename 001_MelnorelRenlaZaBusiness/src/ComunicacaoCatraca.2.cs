@@ -171,8 +171,8 @@ namespace Melnorel.RenlaZa.Business
             if (!verificarUtilizacaoCatraca())
                 return;
 
-            // A release is sent only when the sale has at least one cancelled item.
-            bool encerrarFicha = venda.Itens.Any(i => i.Situacao == SituacoesItemVenda.Cancelado);
+            // A release is sent only when the sale has at least one valid item.
+            bool encerrarFicha = Venda.ObterQuantidadeItensValidos(venda) > 0;
             if (encerrarFicha)
             {
                 informarEncerramentoConsumoFicha(ficha);

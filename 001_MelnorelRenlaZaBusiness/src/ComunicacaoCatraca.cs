@@ -172,9 +172,9 @@ namespace Melnorel.RenlaZa.Business
         public static void InformarEncerramentoConsumoFicha(Data.FichaPreConta ficha, Data.Venda venda)
         {
             if (!verificarUtilizacaoCatraca()) return;
-            // Closing is sent only if some item is still in the PreConta situation, so a tab with
-            // no open items produces no file.
-            if (venda.Itens.Any(i => i.Situacao == SituacoesItemVenda.PreConta)) informarEncerramentoConsumoFicha(ficha);
+            // Closing is sent only if the sale has at least one valid item, so a tab with no
+            // consumed items produces no file.
+            if (Venda.ObterQuantidadeItensValidos(venda) > 0) informarEncerramentoConsumoFicha(ficha);
         }
 
         /// <summary>

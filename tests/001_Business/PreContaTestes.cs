@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
@@ -13,14 +14,20 @@ namespace Melnorel.RenlaZa.Tests.Business
     /// the tab card taken (PainelPreConta, PDV.PainelPreConta_RecuperarFicha), its items sold into it and its edition
     /// finished (PDV.finalizarAlteracoesPreConta); back in the till mode the card read into a sale
     /// (PDV_PFWIN.procurarBaixarFichaPreConta), paid in cash and finished. With the profile EnviarOrdemProducao the
-    /// finished edition sends the tab's products to their production queue (FilaProducao.EnviarOrdemProducao).
+    /// finished edition sends the tab's products to their production queue (FilaProducao.EnviarOrdemProducao). With
+    /// IntegracaoCatraca 1 the turnstile's folder (PastaComunicacaoCatraca) gets the card's events (ComunicacaoCatraca).
     /// </summary>
     public class PreContaTestes
     {
         [Fact]
         public void PreContaAbertaComItensViraVenda() => PostoTeste.NoPrograma(() =>
         {
-            var posto = new PostoTeste("t89_preconta", (PerfisLogicos.EnviarOrdemProducao, "s"));
+            string pastaCatraca = Path.Combine(Path.GetTempPath(), "t89_preconta_catraca");
+            if (Directory.Exists(pastaCatraca))
+                Directory.Delete(pastaCatraca, true);
+            Directory.CreateDirectory(pastaCatraca);
+            var posto = new PostoTeste("t89_preconta", (PerfisLogicos.EnviarOrdemProducao, "s"),
+                (PerfisLogicos.IntegracaoCatraca, "1"), (PerfisLogicos.PastaComunicacaoCatraca, pastaCatraca));
             posto.Iniciar();
             Assert.Null(posto.Entrar("CAIXA", "4321"));
             using (var transacao = Sistema.Sessao.BeginTransaction())
@@ -118,6 +125,10 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.Equal(SituacoesVenda.Finalizada, vendida.Situacao);
             Assert.Equal(2, vendida.Itens.Count(i => i.Situacao == SituacoesItemVenda.Valido));
             Assert.Equal(SituacoesFichaPreConta.Livre, Sistema.Sessao.Get<Data.FichaPreConta>(5).Situacao);
+            // The turnstile told the paid card is released: its file for the card holds the event L.
+            var evento = System.Xml.Linq.XDocument.Load(Path.Combine(pastaCatraca, "5.xml")).Descendants("ROW").Single();
+            Assert.Equal("5", (string)evento.Attribute("ID_COMANDA"));
+            Assert.Equal("L", (string)evento.Attribute("EVENTO"));
         });
     }
 }
