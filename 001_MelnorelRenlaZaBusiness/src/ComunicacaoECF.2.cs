@@ -300,7 +300,7 @@ namespace Melnorel.RenlaZa.Business
         {
             ret = ControleECF.Realizar(new VerificacaoEstadoImpressora());
 
-            if (!ret.SucessoComando)
+            if (!ret.SucessoComando && apresentarMensagemFalha)
             {
                 ComunicacaoECF.TratarRetornoECF(ret, mensagem, false);
             }
@@ -432,6 +432,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 bool ignorarTratamentoErro = false;
                 sairMetodo = false;
+                encerrarDocumentoAberto = false;
                 AcaoECF acaoECF = new VerificacaoDocumentoAberto();
                 // Tries once, with no retry dialog. If the printer does not answer, the loop stops
                 // and false is returned without showing an error.
@@ -1113,10 +1114,11 @@ namespace Melnorel.RenlaZa.Business
 
                     bool relatorioMedicaoTratado = Fiscal.TratarImpressaoRelatorioMensalMedicaoFisicaTanquesPAFECF(dadosReducaoZ.DataMovimento, false);
                     verificouSincronismoDadosECF = ControleECF.DadosECF.VerificouCadastrosECF;
-                    // When the report is not handled, the method switches to query mode and
-                    // returns. The processing status is not hidden on this path.
+                    // When the report is not handled, the method hides the processing status,
+                    // switches to query mode and returns.
                     if (!relatorioMedicaoTratado)
                     {
+                        CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                         Sistema.ModoConsulta = true;
                         return false;
                     }
@@ -1293,7 +1295,7 @@ namespace Melnorel.RenlaZa.Business
             }
 
             acaoECF = new LeituraCOO();
-            ret = ControleECF.Realizar(acaoECF, true);
+            ret = ControleECF.Realizar(acaoECF, permitirTratamentoErro);
             // During TEF printing a failed read returns false with no error event, so the TEF flow
             // is not interrupted by a message.
             if (ControleECF.ImprimindoTEF && !ret.SucessoComando)

@@ -283,10 +283,10 @@ namespace Melnorel.RenlaZa.Business
 		/// <returns>Resultado da verificação: true=sucesso, false=falha.</returns>
 		public static bool VerificarStatusECF(bool apresentarMensagemFalha, string mensagem)
 		{
-			// On failure the return goes to TratarRetornoECF with warnings suppressed, so only
-			// non-warning messages reach EventoErroECF.
+			// On failure, when apresentarMensagemFalha is true, the return goes to TratarRetornoECF
+			// with warnings suppressed, so only non-warning messages reach EventoErroECF.
 			ret = ControleECF.Realizar(new VerificacaoEstadoImpressora());
-			if (!ret.SucessoComando)
+			if (!ret.SucessoComando && apresentarMensagemFalha)
 				TratarRetornoECF(ret, mensagem, false);
 
 			return ret.SucessoComando;
@@ -422,6 +422,7 @@ namespace Melnorel.RenlaZa.Business
 			{
 				bool nenhumDocumentoTratado = false;
 				repetirTratamento = false;
+				falhaComunicacao = false;
 
 				AcaoECF acao = new VerificacaoDocumentoAberto();
 				ret = ControleECF.Realizar(acao, false);
@@ -1098,6 +1099,7 @@ namespace Melnorel.RenlaZa.Business
 
 					if (!fezTratamento)
 					{
+						CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
 						Sistema.ModoConsulta = true;
 						return false;
 					}
@@ -1275,7 +1277,7 @@ namespace Melnorel.RenlaZa.Business
 			if (Console) return true;
 
 			acaoECF = new LeituraCOO();
-			ret = Melnorel.RenlaZa.ECF.ControleECF.Realizar(acaoECF, true);
+			ret = Melnorel.RenlaZa.ECF.ControleECF.Realizar(acaoECF, permitirTratamentoErro);
 
 			// During TEF printing a failed read returns false quietly, without raising
 			// EventoErroECF.
