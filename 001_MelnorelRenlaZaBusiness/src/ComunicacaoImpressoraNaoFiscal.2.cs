@@ -17,6 +17,8 @@ namespace Melnorel.RenlaZa.Business
     {
         private static Dictionary<int, bool> impressoraConfigurada_PorThread;
 
+        private static readonly object lockImpressoraConfigurada_PorThread = new object();
+
         private static bool impressoraUnicaConfigurada;
 
         private static int numeroUltimoDocumentoImpresso;
@@ -41,9 +43,12 @@ namespace Melnorel.RenlaZa.Business
 
                     // A thread that never set the flag counts as not configured, so every print
                     // method on that thread quietly returns success without printing.
-                    if (Util.IsNullOrEmpty(impressoraConfigurada_PorThread) || !impressoraConfigurada_PorThread.ContainsKey(threadCorrente)) { return false; }
+                    lock (lockImpressoraConfigurada_PorThread)
+                    {
+                        if (Util.IsNullOrEmpty(impressoraConfigurada_PorThread) || !impressoraConfigurada_PorThread.ContainsKey(threadCorrente)) { return false; }
 
-                    return impressoraConfigurada_PorThread[threadCorrente];
+                        return impressoraConfigurada_PorThread[threadCorrente];
+                    }
                 }
                 else
                 {
@@ -56,23 +61,26 @@ namespace Melnorel.RenlaZa.Business
                 {
                     int threadCorrente = System.Threading.Thread.CurrentThread.ManagedThreadId;
 
-                    if (impressoraConfigurada_PorThread != null)
+                    lock (lockImpressoraConfigurada_PorThread)
                     {
-                        if (impressoraConfigurada_PorThread.ContainsKey(threadCorrente))
+                        if (impressoraConfigurada_PorThread != null)
                         {
-                            impressoraConfigurada_PorThread[threadCorrente] = value;
+                            if (impressoraConfigurada_PorThread.ContainsKey(threadCorrente))
+                            {
+                                impressoraConfigurada_PorThread[threadCorrente] = value;
+                            }
+                            else
+                            {
+                                impressoraConfigurada_PorThread.Add(threadCorrente, value);
+                            }
                         }
                         else
                         {
+                            // The dictionary is created lazily, under the same lock as every read
+                            // and write.
+                            impressoraConfigurada_PorThread = new Dictionary<int, bool>();
                             impressoraConfigurada_PorThread.Add(threadCorrente, value);
                         }
-                    }
-                    else
-                    {
-                        // The dictionary is created lazily and is not locked. Concurrent first
-                        // writes from two threads can race on this check and on Add.
-                        impressoraConfigurada_PorThread = new Dictionary<int, bool>();
-                        impressoraConfigurada_PorThread.Add(threadCorrente, value);
                     }
                 }
                 else
@@ -90,12 +98,14 @@ namespace Melnorel.RenlaZa.Business
         {
             if (!ImpressoraConfigurada) return true;
 
-            return ImpressoraNaoFiscal.ImpressoraNaoFiscal.ImprimirTexto(montarTextoAberturaDocumentoNaoFiscal(titulo, textoInicial)).SucessoComando;
+            return ImprimirTextoEmDocumentoNaoFiscal(montarTextoAberturaDocumentoNaoFiscal(titulo, textoInicial));
         }
 
         public static bool ImprimirFechamentoDocumentoNaoFiscal()
         {
             if (!ImpressoraConfigurada) return true;
+
+            if (UsarFilaImpressaoDocumentos) return GerenciadorTarefas.CriarTarefaImpressaoDocumento(montarTextoFechamentoDocumentoNaoFiscal());
 
             RetornoImpressoraNaoFiscal retornoImpressora = ImpressoraNaoFiscal.ImpressoraNaoFiscal.ImprimirTexto(montarTextoFechamentoDocumentoNaoFiscal());
             // Line feeds and the cut happen only after the text printed successfully. Their own
@@ -796,11 +806,15 @@ namespace Melnorel.RenlaZa.Business
             if (retornoAbrirPorta.SucessoComando)
             {
                 // The port counts as configured only if a status read succeeds after opening. An
-                // open port whose status read fails is left open, but printing stays disabled.
+                // open port whose status read fails is closed again, and printing stays disabled.
                 retornoAbrirPorta = ImpressoraNaoFiscal.ImpressoraNaoFiscal.LerStatus();
                 if (retornoAbrirPorta.SucessoComando)
                 {
                     ImpressoraConfigurada = true;
+                }
+                else
+                {
+                    ImpressoraNaoFiscal.ImpressoraNaoFiscal.FecharPorta();
                 }
 
                 // A successful status may still carry a warning text. It is shown to the user only

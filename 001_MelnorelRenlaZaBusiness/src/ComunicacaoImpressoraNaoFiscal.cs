@@ -976,9 +976,11 @@ namespace Melnorel.RenlaZa.Business
                 // Leitura de status da impressora
                 retorno = ImpressoraNaoFiscal.ImpressoraNaoFiscal.LerStatus();
                 // The configured flag is set only when both opening the port and reading status
-                // succeed. A port that opens but gives a bad status leaves the flag as it was, and
-                // IniciarComunicacaoImpressoraNaoFiscal has already cleared it by then.
+                // succeed. A port that opens but gives a bad status is closed again and leaves the
+                // flag as it was, and IniciarComunicacaoImpressoraNaoFiscal has already cleared it
+                // by then.
                 if (retorno.SucessoComando) ImpressoraConfigurada = true;
+                else ImpressoraNaoFiscal.ImpressoraNaoFiscal.FecharPorta();
 
                 // Apresenta o texto de status
                 if (retorno.SucessoComando && !retorno.Descricao.IsNullOrTrimEmpty() && !CacheDados.ExecutandoAplicativoGerenciadorTarefas)
