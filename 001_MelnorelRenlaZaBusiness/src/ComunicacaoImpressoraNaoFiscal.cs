@@ -39,6 +39,7 @@ namespace Melnorel.RenlaZa.Business
         /// Indica se a impressora foi instanciada e se a comunicacao esta OK (1 para cada thread)
         /// </summary>
         private static Dictionary<int, bool> impressoraConfigurada_PorThread;
+        private static readonly object lockImpressoraConfigurada_PorThread = new object();
         /// <summary>
         /// Holds the sequential number taken by the most recent header build. Every call to
         /// montarTextoAberturaDocumentoNaoFiscal overwrites it, whether the document is later
@@ -68,10 +69,13 @@ namespace Melnorel.RenlaZa.Business
 
                     // Treats a missing or empty dictionary the same as a missing key, so reading
                     // the flag before any thread has set it gives false instead of throwing.
-                    if (Util.IsNullOrEmpty(impressoraConfigurada_PorThread) || !impressoraConfigurada_PorThread.ContainsKey(threadAtualId))
-                        return false;
+                    lock (lockImpressoraConfigurada_PorThread)
+                    {
+                        if (Util.IsNullOrEmpty(impressoraConfigurada_PorThread) || !impressoraConfigurada_PorThread.ContainsKey(threadAtualId))
+                            return false;
 
-                    return impressoraConfigurada_PorThread[threadAtualId];
+                        return impressoraConfigurada_PorThread[threadAtualId];
+                    }
                 }
 
                 // In single-instance mode one flag is shared by all threads, so setting it on one
@@ -89,19 +93,22 @@ namespace Melnorel.RenlaZa.Business
 
                     // Updates the entry in place or adds it, so setting the flag twice on one
                     // thread never raises a duplicate-key error.
-                    if (impressoraConfigurada_PorThread != null)
+                    lock (lockImpressoraConfigurada_PorThread)
                     {
-                        if (impressoraConfigurada_PorThread.ContainsKey(threadAtualId))
-                            impressoraConfigurada_PorThread[threadAtualId] = value;
+                        if (impressoraConfigurada_PorThread != null)
+                        {
+                            if (impressoraConfigurada_PorThread.ContainsKey(threadAtualId))
+                                impressoraConfigurada_PorThread[threadAtualId] = value;
+                            else
+                                impressoraConfigurada_PorThread.Add(threadAtualId, value);
+                        }
                         else
+                        {
+                            // The dictionary is created lazily on the first write in per-thread mode;
+                            // until then the getter relies on the null check above.
+                            impressoraConfigurada_PorThread = new Dictionary<int, bool>();
                             impressoraConfigurada_PorThread.Add(threadAtualId, value);
-                    }
-                    else
-                    {
-                        // The dictionary is created lazily on the first write in per-thread mode;
-                        // until then the getter relies on the null check above.
-                        impressoraConfigurada_PorThread = new Dictionary<int, bool>();
-                        impressoraConfigurada_PorThread.Add(threadAtualId, value);
+                        }
                     }
                 }
                 else
@@ -158,6 +165,10 @@ namespace Melnorel.RenlaZa.Business
             // fails.
             string textoComandoImpressao = montarTextoAberturaDocumentoNaoFiscal(titulo, textoInicial);
 
+            // Envia o comando de impressão para a fila de impressão de documentos
+            if (UsarFilaImpressaoDocumentos)
+                return GerenciadorTarefas.CriarTarefaImpressaoDocumento(textoComandoImpressao);
+
             // Envia o comando de impressão para a impressora
             RetornoImpressoraNaoFiscal retorno = ImpressoraNaoFiscal.ImpressoraNaoFiscal.ImprimirTexto(textoComandoImpressao);
             // Only prints the header; nothing here feeds or cuts the paper. The caller adds the
@@ -176,6 +187,10 @@ namespace Melnorel.RenlaZa.Business
             // This is the closing half of a document opened by ImprimirAberturaDocumentoNaoFiscal;
             // calling it alone prints just a blank line and a dash rule.
             string textoComandoImpressao = montarTextoFechamentoDocumentoNaoFiscal();
+
+            // Envia o comando de impressão para a fila de impressão de documentos
+            if (UsarFilaImpressaoDocumentos)
+                return GerenciadorTarefas.CriarTarefaImpressaoDocumento(textoComandoImpressao);
 
             // Envia o comando de impressão para a impressora
             RetornoImpressoraNaoFiscal retorno = ImpressoraNaoFiscal.ImpressoraNaoFiscal.ImprimirTexto(textoComandoImpressao);
