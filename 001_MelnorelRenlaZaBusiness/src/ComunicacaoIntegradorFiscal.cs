@@ -97,7 +97,7 @@ namespace Melnorel.RenlaZa.Business
                         // random serial and a fixed CNPJ are sent.
                         dadosPagamento = new
                         {
-                            ChaveRequisicao = gerarChaveRequisicaoPorAdquirenteMFE(maquina.RedeAdministradoraCartao.Descricao),
+                            ChaveRequisicao = gerarChaveRequisicaoPorAdquirenteMFE(maquina.RedeAdministradoraCartao != null ? maquina.RedeAdministradoraCartao.Descricao : ""),
                             Estabelecimento = maquina.CodigoEstabelecimento,
                             SerialPos = Sistema.ModoDesenvolvimento ? new Random().Next(1, 999999).ToString() : maquina.SerialPOS,
                             Cnpj = Sistema.ModoDesenvolvimento ? "14200166000166" : Util.ObterApenasNumeros(Sistema.Empresa.CNPJ).PadLeft(14, '0'),
