@@ -444,7 +444,7 @@ namespace Melnorel.RenlaZa.Business
                         obsContList.Add(new { xCampo = "nBico", xTexto = nBico });
                         obsContList.Add(new { xCampo = "nBomba", xTexto = nBomba });
                         obsContList.Add(new { xCampo = "nTanque", xTexto = nTanque });
-                        obsContList.Add(new { xCampo = "vEncIni", xtexto = vEncIni });
+                        obsContList.Add(new { xCampo = "vEncIni", xTexto = vEncIni });
                         obsContList.Add(new { xCampo = "vEncFin", xTexto = vEncFin });
                     }
                 }
