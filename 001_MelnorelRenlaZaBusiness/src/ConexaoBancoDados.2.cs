@@ -136,10 +136,13 @@ namespace Melnorel.RenlaZa.Business
 				if (Sistema.UtilizarUmaConexaoBancoDadosDiferenteParaCadaThread)
 				{
 					int idCurrentThread = Thread.CurrentThread.ManagedThreadId;
-					if (conexoesPorThread.ContainsKey(idCurrentThread))
-						return conexoesPorThread[idCurrentThread];
-					else
-						return null;
+					lock (conexoesPorThread)
+					{
+						if (conexoesPorThread.ContainsKey(idCurrentThread))
+							return conexoesPorThread[idCurrentThread];
+						else
+							return null;
+					}
 				}
 				else
 				{
@@ -151,10 +154,13 @@ namespace Melnorel.RenlaZa.Business
 				if (Sistema.UtilizarUmaConexaoBancoDadosDiferenteParaCadaThread)
 				{
 					int idCurrentThread = Thread.CurrentThread.ManagedThreadId;
-					if (conexoesPorThread.ContainsKey(idCurrentThread))
-						conexoesPorThread[idCurrentThread] = value;
-					else
-						conexoesPorThread.Add(idCurrentThread, value);
+					lock (conexoesPorThread)
+					{
+						if (conexoesPorThread.ContainsKey(idCurrentThread))
+							conexoesPorThread[idCurrentThread] = value;
+						else
+							conexoesPorThread.Add(idCurrentThread, value);
+					}
 				}
 				else
 				{
@@ -215,9 +221,12 @@ namespace Melnorel.RenlaZa.Business
 				DbConnection.Close();
 
 				int idCurrentThread = Thread.CurrentThread.ManagedThreadId;
-				if (conexoesPorThread != null && conexoesPorThread.ContainsKey(idCurrentThread))
+				lock (conexoesPorThread)
 				{
-					conexoesPorThread.Remove(idCurrentThread);
+					if (conexoesPorThread != null && conexoesPorThread.ContainsKey(idCurrentThread))
+					{
+						conexoesPorThread.Remove(idCurrentThread);
+					}
 				}
 			}
 		}

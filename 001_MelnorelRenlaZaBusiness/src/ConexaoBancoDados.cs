@@ -138,11 +138,14 @@ namespace Melnorel.RenlaZa.Business
                     var threadId = Thread.CurrentThread.ManagedThreadId;
                     // A thread that never stored a connection gets null rather than another
                     // thread's connection.
-                    if (conexoesPorThread.ContainsKey(threadId))
+                    lock (conexoesPorThread)
                     {
-                        return conexoesPorThread[threadId];
+                        if (conexoesPorThread.ContainsKey(threadId))
+                        {
+                            return conexoesPorThread[threadId];
+                        }
+                        return null;
                     }
-                    return null;
                 }
                 return conexaoUnicaParaTodasThreads;
             }
@@ -153,10 +156,13 @@ namespace Melnorel.RenlaZa.Business
                 if (Sistema.UtilizarUmaConexaoBancoDadosDiferenteParaCadaThread)
                 {
                     var threadId = Thread.CurrentThread.ManagedThreadId;
-                    if (conexoesPorThread.ContainsKey(threadId))
-                        conexoesPorThread[threadId] = value;
-                    else
-                        conexoesPorThread.Add(threadId, value);
+                    lock (conexoesPorThread)
+                    {
+                        if (conexoesPorThread.ContainsKey(threadId))
+                            conexoesPorThread[threadId] = value;
+                        else
+                            conexoesPorThread.Add(threadId, value);
+                    }
                 }
                 else
                     conexaoUnicaParaTodasThreads = value;
@@ -265,8 +271,11 @@ namespace Melnorel.RenlaZa.Business
                 {
                     DbConnection.Close();
                     var threadId = Thread.CurrentThread.ManagedThreadId;
-                    if(this.conexoesPorThread != null && this.conexoesPorThread.ContainsKey(threadId))
-                        this.conexoesPorThread.Remove(threadId);
+                    lock (conexoesPorThread)
+                    {
+                        if(this.conexoesPorThread != null && this.conexoesPorThread.ContainsKey(threadId))
+                            this.conexoesPorThread.Remove(threadId);
+                    }
                 }
             }
             catch { }

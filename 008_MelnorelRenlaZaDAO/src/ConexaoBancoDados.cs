@@ -118,10 +118,13 @@ namespace Melnorel.RenlaZa.DAO
                 if (DBManager.UtilizarUmaConexaoBancoDadosDiferenteParaCadaThread)
                 {
                     int threadId = System.Threading.Thread.CurrentThread.ManagedThreadId;
-                    if (conexoesPorThread.ContainsKey(threadId))
-                        return conexoesPorThread[threadId];
-                    else
-                        return null;
+                    lock (conexoesPorThread)
+                    {
+                        if (conexoesPorThread.ContainsKey(threadId))
+                            return conexoesPorThread[threadId];
+                        else
+                            return null;
+                    }
                 }
                 return conexaoUnicaParaTodasThreads;
             }
@@ -132,10 +135,13 @@ namespace Melnorel.RenlaZa.DAO
                 if (DBManager.UtilizarUmaConexaoBancoDadosDiferenteParaCadaThread)
                 {
                     int threadId = System.Threading.Thread.CurrentThread.ManagedThreadId;
-                    if (conexoesPorThread.ContainsKey(threadId))
-                        conexoesPorThread[threadId] = value;
-                    else
-                        conexoesPorThread.Add(threadId, value);
+                    lock (conexoesPorThread)
+                    {
+                        if (conexoesPorThread.ContainsKey(threadId))
+                            conexoesPorThread[threadId] = value;
+                        else
+                            conexoesPorThread.Add(threadId, value);
+                    }
                 }
                 else
                     conexaoUnicaParaTodasThreads = value;
@@ -192,8 +198,11 @@ namespace Melnorel.RenlaZa.DAO
             {
                 DbConnection.Close();
                 int threadId = System.Threading.Thread.CurrentThread.ManagedThreadId;
-                if (conexoesPorThread != null && conexoesPorThread.ContainsKey(threadId))
-                    conexoesPorThread.Remove(threadId);
+                lock (conexoesPorThread)
+                {
+                    if (conexoesPorThread != null && conexoesPorThread.ContainsKey(threadId))
+                        conexoesPorThread.Remove(threadId);
+                }
             }
         }
     }
