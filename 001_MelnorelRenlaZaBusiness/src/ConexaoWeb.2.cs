@@ -83,10 +83,10 @@ namespace Melnorel.RenlaZa.Business
             // Timeout is in milliseconds, so 30 seconds becomes 30000.
             this.theRequest.Timeout = (segundosTimeout * 1000);
 
-            StreamWriter requestWriter = new StreamWriter(this.theRequest.GetRequestStream());
-
-            requestWriter.Write(postString);
-            requestWriter.Close();
+            using (StreamWriter requestWriter = new StreamWriter(this.theRequest.GetRequestStream()))
+            {
+                requestWriter.Write(postString);
+            }
         }
     }
 }

@@ -82,9 +82,10 @@ namespace Melnorel.RenlaZa.Business
 
             // Closing the writer closes the request stream, which must happen before GetResponse
             // is called on the request.
-            StreamWriter writer = new StreamWriter(theRequest.GetRequestStream());
-            writer.Write(queryString);
-            writer.Close();
+            using (StreamWriter writer = new StreamWriter(theRequest.GetRequestStream()))
+            {
+                writer.Write(queryString);
+            }
         }
     }
 }
