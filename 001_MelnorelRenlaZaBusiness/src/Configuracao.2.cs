@@ -206,14 +206,29 @@ namespace Melnorel.RenlaZa.Business
 		public static void ExtrairRecurso(Assembly assembly, string origem, string destino)
 		{
 			BinaryReader br = null;
-			// The whole resource is read into memory in one call, so its length must fit in an
-			// int.
-			br = new BinaryReader(assembly.GetManifestResourceStream(origem));
-			// FileMode.Create overwrites any file already at the destination.
-			FileStream fs = new FileStream(destino, FileMode.Create, FileAccess.Write);
-			fs.Write(br.ReadBytes((int)br.BaseStream.Length), 0, (int)br.BaseStream.Length);
-			fs.Flush();
-			fs.Close();
+			FileStream fs = null;
+			try
+			{
+				// The whole resource is read into memory in one call, so its length must fit in an
+				// int.
+				br = new BinaryReader(assembly.GetManifestResourceStream(origem));
+				// FileMode.Create overwrites any file already at the destination.
+				fs = new FileStream(destino, FileMode.Create, FileAccess.Write);
+				fs.Write(br.ReadBytes((int)br.BaseStream.Length), 0, (int)br.BaseStream.Length);
+				fs.Flush();
+				fs.Close();
+			}
+			finally
+			{
+				if (fs != null)
+				{
+					fs.Close();
+				}
+				if (br != null)
+				{
+					br.Close();
+				}
+			}
 			br = null;
 		}
 
