@@ -173,13 +173,23 @@ namespace Melnorel.RenlaZa.Business
 
 			// GetManifestResourceStream returns null for an unknown resource name, and the
 			// BinaryReader constructor then throws ArgumentNullException.
-			reader = new BinaryReader(assembly.GetManifestResourceStream(origem));
-			fileWriter = new FileStream(destino, FileMode.Create, FileAccess.Write);
-			// The whole resource is read into memory at once and written in a single call; its
-			// length is cast to int for both the read and the write.
-			fileWriter.Write(reader.ReadBytes((int)reader.BaseStream.Length), 0, (int)reader.BaseStream.Length);
-			fileWriter.Flush();
-			fileWriter.Close();
+			try
+			{
+				reader = new BinaryReader(assembly.GetManifestResourceStream(origem));
+				fileWriter = new FileStream(destino, FileMode.Create, FileAccess.Write);
+				// The whole resource is read into memory at once and written in a single call; its
+				// length is cast to int for both the read and the write.
+				fileWriter.Write(reader.ReadBytes((int)reader.BaseStream.Length), 0, (int)reader.BaseStream.Length);
+				fileWriter.Flush();
+				fileWriter.Close();
+			}
+			finally
+			{
+				if (fileWriter != null)
+					fileWriter.Close();
+				if (reader != null)
+					reader.Close();
+			}
 
 			reader = null;
 			fileWriter = null;
