@@ -299,10 +299,10 @@ namespace Melnorel.RenlaZa.Business
                         conveniado.Enderecos.Add(end);
                     }
 
-                    // A row with no parameter gives Id 0, and this branch can then add a
-                    // ValorParametroPessoa with Id 0 when one is not already there.
+                    // A row with no parameter gives Id 0, and such a row adds no
+                    // ValorParametroPessoa, as in the first-row branch.
                     int idParametro = (row[9] as int?).GetValueOrDefault();
-                    if (conveniado.Parametros.Count == 0 || conveniado.Parametros.Where(v => v.ParametroAtributoLogico.Id == idParametro).FirstOrDefault() == null)
+                    if (idParametro > 0 && (conveniado.Parametros.Count == 0 || conveniado.Parametros.Where(v => v.ParametroAtributoLogico.Id == idParametro).FirstOrDefault() == null))
                         conveniado.Parametros.Add(new ValorParametroPessoa { Valor = row[8] as string, ParametroAtributoLogico = new ParametroAtributoLogico() { Id = idParametro } });
                 }
             }
