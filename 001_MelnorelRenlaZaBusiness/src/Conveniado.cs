@@ -284,8 +284,8 @@ left outer join pessoa_pj pj on pj.pessoa_id = conv.pessoa_id" : string.Empty, c
                         int idParametro = (objs[9] as int?).GetValueOrDefault();
                         // Adds a parameter value only for an id not yet held, so rows repeated for
                         // other addresses do not duplicate it.
-                        if (conv.Parametros.Count == 0 ||
-                            conv.Parametros.FirstOrDefault(v => v.ParametroAtributoLogico.Id == idParametro) == null)
+                        if (idParametro > 0 && (conv.Parametros.Count == 0 ||
+                            conv.Parametros.FirstOrDefault(v => v.ParametroAtributoLogico.Id == idParametro) == null))
                             conv.Parametros.Add(new ValorParametroPessoa()
                             {
                                 Valor = objs[8] as string,
