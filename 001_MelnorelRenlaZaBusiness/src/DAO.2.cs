@@ -33,6 +33,7 @@ namespace Melnorel.RenlaZa.Business
         /// Vide método <see cref="UtilizarUmaConexaoBancoDadosDiferenteParaCadaThread"/>
         /// </summary>
         private static ITransaction transacaoUnica = null;
+        private static object lockTransacoesPorThread = new object();
         /// <summary>
         /// Transação aberta do NHibernate.
         /// </summary>
@@ -46,13 +47,16 @@ namespace Melnorel.RenlaZa.Business
                 if (Sistema.UtilizarUmaConexaoBancoDadosDiferenteParaCadaThread)
                 {
                     int threadId = System.Threading.Thread.CurrentThread.ManagedThreadId;
-                    if (transacoesPorThread != null && transacoesPorThread.ContainsKey(threadId))
+                    lock (lockTransacoesPorThread)
                     {
-                        return transacoesPorThread[threadId];
-                    }
-                    else
-                    {
-                        return null;
+                        if (transacoesPorThread != null && transacoesPorThread.ContainsKey(threadId))
+                        {
+                            return transacoesPorThread[threadId];
+                        }
+                        else
+                        {
+                            return null;
+                        }
                     }
                 }
                 else
@@ -66,17 +70,20 @@ namespace Melnorel.RenlaZa.Business
                 {
                     int threadId = System.Threading.Thread.CurrentThread.ManagedThreadId;
 
-                    // The dictionary is created and written without a lock, although in per-thread
+                    // The dictionary is created and written under a lock, since in per-thread
                     // mode several threads can reach this at the same time.
-                    if (transacoesPorThread == null)
-                        transacoesPorThread = new Dictionary<int, ITransaction>();
-                    if (transacoesPorThread.ContainsKey(threadId))
+                    lock (lockTransacoesPorThread)
                     {
-                        transacoesPorThread[threadId] = value;
-                    }
-                    else
-                    {
-                        transacoesPorThread.Add(threadId, value);
+                        if (transacoesPorThread == null)
+                            transacoesPorThread = new Dictionary<int, ITransaction>();
+                        if (transacoesPorThread.ContainsKey(threadId))
+                        {
+                            transacoesPorThread[threadId] = value;
+                        }
+                        else
+                        {
+                            transacoesPorThread.Add(threadId, value);
+                        }
                     }
                 }
                 else
@@ -747,10 +754,9 @@ namespace Melnorel.RenlaZa.Business
             //------------------------------------------------------ POSSÍVEL PROBLEMA DE DESEMPENHO ------------------------------------------------------
             if (limparSessao) LimparSessaoAcessoBancoDados(sessao);
 
-            // The return value is ignored, so when this call is nested inside a transaction
-            // already open on this thread, the FinalizarUsoTransacao calls below still commit or
-            // roll back that outer transaction.
-            ObterTransacao(sessao);
+            // Only the call that actually opened the transaction finishes it, so when this call is
+            // nested inside a transaction already open on this thread, the outer one is kept.
+            bool transacaoPropria = ObterTransacao(sessao);
 
             try
             {
@@ -773,7 +779,10 @@ namespace Melnorel.RenlaZa.Business
                 // are saved atomically with the data they describe.
                 Fiscal.AtualizarControleAlteracaoDados(sessao);
 
-                FinalizarUsoTransacao(true);
+                // A nested call only writes its work into the outer transaction, before the
+                // session may be cleared.
+                if (transacaoPropria) FinalizarUsoTransacao(true);
+                else sessao.Flush();
                 //------------------------------------------------------ POSSÍVEL PROBLEMA DE DESEMPENHO ------------------------------------------------------
                 if (limparSessao)
                     LimparSessaoAcessoBancoDados(sessao);
@@ -812,7 +821,7 @@ namespace Melnorel.RenlaZa.Business
             catch (Exception ex)
             {
                 Console.WriteLine(Util.GetExceptionDetails(ex));
-                FinalizarUsoTransacao(false);
+                if (transacaoPropria) FinalizarUsoTransacao(false);
                 // "throw ex" resets the stack trace to this line.
                 throw ex;
             }
@@ -879,18 +888,18 @@ namespace Melnorel.RenlaZa.Business
 
             int retorno;
 
-            if (usarTransacao) ObterTransacao(sessao);
+            bool transacaoPropria = usarTransacao && ObterTransacao(sessao);
             try
             {
                 // The text is run as native SQL through CreateSQLQuery, even though the parameter
                 // is named hql.
                 retorno = sessao.CreateSQLQuery(hql).ExecuteUpdate();
-                if (usarTransacao) FinalizarUsoTransacao(true);
+                if (transacaoPropria) FinalizarUsoTransacao(true);
             }
             catch (Exception ex)
             {
                 Console.WriteLine(Util.GetExceptionDetails(ex));
-                if (usarTransacao) FinalizarUsoTransacao(false);
+                if (transacaoPropria) FinalizarUsoTransacao(false);
                 throw ex;
             }
             return retorno;

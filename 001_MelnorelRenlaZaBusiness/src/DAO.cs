@@ -752,18 +752,18 @@ namespace Melnorel.RenlaZa.Business
             if (limparSessao)
                 LimparSessaoAcessoBancoDados(sessao);
             int resultado = 0;
-            if (usarTransacao)
-                ObterTransacao(sessao);
+            // A transaction this thread already holds is left for its owner to finish.
+            bool transacaoObtida = usarTransacao && ObterTransacao(sessao);
             try
             {
                 resultado = sessao.CreateSQLQuery(hql).ExecuteUpdate();
-                if (usarTransacao)
+                if (transacaoObtida)
                     FinalizarUsoTransacao(true);
             }
             catch (Exception ex)
             {
                 Console.WriteLine(Util.GetExceptionDetails(ex));
-                if (usarTransacao)
+                if (transacaoObtida)
                     FinalizarUsoTransacao(false);
                 throw ex;
             }
