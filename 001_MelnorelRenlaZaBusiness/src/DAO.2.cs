@@ -255,10 +255,23 @@ namespace Melnorel.RenlaZa.Business
                 if (commit)
                     transacao.Commit();
                 else
-                    transacao.Rollback();
+                {
+                    // A failed rollback is the last step, so the transaction is still disposed and
+                    // the slot emptied.
+                    try
+                    {
+                        transacao.Rollback();
+                    }
+                    catch
+                    {
+                        transacao.Dispose();
+                        transacao = null;
+                        throw;
+                    }
+                }
                 // The transaction is disposed and cleared after commit or rollback so the next
                 // ObterTransacao call can open a new one; if Commit throws, the reference is left
-                // set.
+                // set for the caller's rollback.
                 transacao.Dispose();
                 transacao = null;
             }

@@ -35,6 +35,10 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         private static Dictionary<int, ITransaction> transacoesPorThread = null;
         /// <summary>
+        /// Guards every access to transacoesPorThread.
+        /// </summary>
+        private static object lockTransacoesPorThread = new object();
+        /// <summary>
         /// The shared transaction in single mode. A non-null value means some thread owns it, and
         /// that is the condition that waiting threads poll on.
         /// </summary>
@@ -69,10 +73,13 @@ namespace Melnorel.RenlaZa.Business
                     int idThread = System.Threading.Thread.CurrentThread.ManagedThreadId;
                     // A thread with no entry gets null, which the rest of the class reads as
                     // having no transaction.
-                    if (transacoesPorThread != null && transacoesPorThread.ContainsKey(idThread))
-                        return transacoesPorThread[idThread];
-                    else
-                        return null;
+                    lock (lockTransacoesPorThread)
+                    {
+                        if (transacoesPorThread != null && transacoesPorThread.ContainsKey(idThread))
+                            return transacoesPorThread[idThread];
+                        else
+                            return null;
+                    }
                 }
                 else
                     return transacaoUnica;
@@ -82,12 +89,15 @@ namespace Melnorel.RenlaZa.Business
                 if (Sistema.UtilizarUmaConexaoBancoDadosDiferenteParaCadaThread)
                 {
                     int idThread = System.Threading.Thread.CurrentThread.ManagedThreadId;
-                    if (transacoesPorThread == null)
-                        transacoesPorThread = new Dictionary<int, ITransaction>();
-                    if (transacoesPorThread.ContainsKey(idThread))
-                        transacoesPorThread[idThread] = value;
-                    else
-                        transacoesPorThread.Add(idThread, value);
+                    lock (lockTransacoesPorThread)
+                    {
+                        if (transacoesPorThread == null)
+                            transacoesPorThread = new Dictionary<int, ITransaction>();
+                        if (transacoesPorThread.ContainsKey(idThread))
+                            transacoesPorThread[idThread] = value;
+                        else
+                            transacoesPorThread.Add(idThread, value);
+                    }
                 }
                 else
                 {
@@ -221,7 +231,21 @@ namespace Melnorel.RenlaZa.Business
                 if (commit)
                     transacao.Commit();
                 else
-                    transacao.Rollback();
+                {
+                    // A failed commit keeps the transaction for the caller's rollback. A failed
+                    // rollback is the last step, so the transaction is still disposed and the
+                    // slot emptied.
+                    try
+                    {
+                        transacao.Rollback();
+                    }
+                    catch
+                    {
+                        transacao.Dispose();
+                        transacao = null;
+                        throw;
+                    }
+                }
                 transacao.Dispose();
                 // Emptying the shared slot is what lets the threads waiting in ObterTransacao
                 // continue.
@@ -610,7 +634,8 @@ namespace Melnorel.RenlaZa.Business
         /// An empty or null list does nothing. Otherwise, in this order: PDA conversion, optional
         /// clearing of the session, obtaining the transaction, running each command, updating
         /// Fiscal's change control, committing, clearing again, and copying the PDA ids back. Any
-        /// exception rolls back and is rethrown.
+        /// exception rolls back and is rethrown. Commit and rollback happen only when this call
+        /// began the transaction.
         /// </summary>
         public static void ExecutarComandosTransacionados(List<ComandoBD> comandos, ISession sessao, bool limparSessao)
         {
@@ -633,9 +658,9 @@ namespace Melnorel.RenlaZa.Business
             // Clearing is skipped while LazyLoad is on; see LimparSessaoAcessoBancoDados.
             if (limparSessao)
                 LimparSessaoAcessoBancoDados(sessao);
-            // The return value is not used. FinalizarUsoTransacao below finishes whatever
-            // transaction is current, including one this thread already held before this call.
-            ObterTransacao(sessao);
+            // The transaction is finished here only when this call began it. One this thread
+            // already held before this call is left for its owner to finish.
+            bool transacaoObtida = ObterTransacao(sessao);
             try
             {
 
@@ -653,7 +678,12 @@ namespace Melnorel.RenlaZa.Business
                 // back together with the data.
                 Fiscal.AtualizarControleAlteracaoDados(sessao);
 
-                FinalizarUsoTransacao(true);
+                // A transaction begun by an outer call is left for that call to finish; this
+                // call's work is only written into it, before the session may be cleared.
+                if (transacaoObtida)
+                    FinalizarUsoTransacao(true);
+                else
+                    sessao.Flush();
                 if (limparSessao)
                     LimparSessaoAcessoBancoDados(sessao);
                 // Atualizar os IDs do PDA, se estes foram atualizados para manter atualizados
@@ -685,7 +715,8 @@ namespace Melnorel.RenlaZa.Business
                 // exception is thrown again.
                 String msg = Util.GetExceptionDetails(ex);
                 Console.WriteLine(msg);
-                FinalizarUsoTransacao(false);
+                if (transacaoObtida)
+                    FinalizarUsoTransacao(false);
                 throw ex;
             }
         }
