@@ -552,7 +552,7 @@ namespace Melnorel.RenlaZa.Business
                     preConta.DataHoraInicioOperacaoCPU = p.createdAt;
                     preConta.NomeConsumidor = p.customer != null ? p.customer.name : string.Empty;
                     preConta.Endereco_Consumidor = p.deliveryAddress != null ? p.deliveryAddress.ToString() : "";
-                    preConta.CPF_CNPJ_Consumidor = p.customer.CPFCNPJ != "" ? p.customer.CPFCNPJ : "";
+                    preConta.CPF_CNPJ_Consumidor = p.customer != null && p.customer.CPFCNPJ != "" ? p.customer.CPFCNPJ : "";
                     // Links a registered client only when one matches the consumer's CPF/CNPJ.
                     preConta.Cliente = (Data.Pessoa)Cliente.RecuperarPorCPF_CNPJ(preConta.CPF_CNPJ_Consumidor);
                     preConta.Situacao = Data.Enum.SituacoesVenda.Aberta;
@@ -591,6 +591,7 @@ namespace Melnorel.RenlaZa.Business
                             // Clears the items already built and stops reading the rest of this
                             // order's items.
                             preConta.Itens.Clear();
+                            preConta.ValorTotalLiquido = 0d;
                             break;
                         }
 

@@ -98,7 +98,8 @@ namespace Melnorel.RenlaZa.Tests.Business
         /// iFood delivery: the till's background tasks poll the iFood orders once the integration has
         /// started (GerenciadorDelivery: DeliveryIFood.Iniciar, then BuscarPedidos): the confirmed
         /// order of the station's merchant becomes an open pre-account on its ticket, with its items,
-        /// total and card payment, and the order is acknowledged to the iFood.
+        /// total and card payment, and the order is acknowledged to the iFood; so is an order that comes
+        /// without customer data.
         /// </summary>
         [Fact]
         public void PedidoDoIFoodViraPreContaNaFicha() => PostoTeste.NoPrograma(() =>
@@ -107,7 +108,9 @@ namespace Melnorel.RenlaZa.Tests.Business
                 ("pedidos/m-123/4321.json", "{\"customer\":{\"name\":\"MARIA CLIENTE\",\"taxPayerIdentificationNumber\":\"\"}," +
                     "\"items\":[{\"name\":\"AGUA\",\"quantity\":2,\"price\":3.5,\"externalCode\":\"2\"},{\"name\":\"OLEO\",\"quantity\":1,\"price\":30,\"externalCode\":\"1\"}]," +
                     "\"payments\":[{\"name\":\"VISA\",\"code\":\"VIS\",\"prepaid\":true}]," +
-                    "\"deliveryAddress\":{\"streetName\":\"RUA A\",\"streetNumber\":\"10\",\"city\":\"SAO PAULO\"}}"));
+                    "\"deliveryAddress\":{\"streetName\":\"RUA A\",\"streetNumber\":\"10\",\"city\":\"SAO PAULO\"}}"),
+                ("pedidos/m-123/4322.json", "{\"items\":[{\"name\":\"AGUA\",\"quantity\":1,\"price\":3.5,\"externalCode\":\"2\"}]," +
+                    "\"payments\":[{\"name\":\"VISA\",\"code\":\"VIS\",\"prepaid\":true}]}"));
             var servidor = new ServicoIFood.ServidorIFood("http://localhost:8210/", pasta);
             servidor.Iniciar();
             try
@@ -142,7 +145,8 @@ namespace Melnorel.RenlaZa.Tests.Business
                 Assert.Equal(37.0, preConta.ValorTotalLiquido);
                 Assert.Equal(new[] { 2, 1 }, preConta.Itens.OrderBy(i => i.NumeroItem).Select(i => i.Produto.Id));
                 Assert.Equal(37.0, preConta.Pagamentos.Single().Valor);
-                Assert.Equal(new[] { ficha.CodigoBarras }, File.ReadAllLines(Path.Combine(pasta, "reconhecidos.txt")));
+                Data.FichaPreConta semCliente = Melnorel.RenlaZa.Business.FichaPreConta.RecuperarFichaPorId(4322);
+                Assert.Equal(new[] { ficha.CodigoBarras, semCliente.CodigoBarras }, File.ReadAllLines(Path.Combine(pasta, "reconhecidos.txt")));
             }
             finally
             {
