@@ -350,7 +350,7 @@ namespace Melnorel.RenlaZa.Business
                     preContaGerada.DataHoraInicioOperacaoCPU = pedido.DataHora;
                     preContaGerada.NomeConsumidor = pedido.Cliente != null ? pedido.Cliente.Nome : string.Empty;
                     preContaGerada.Endereco_Consumidor = pedido.EnderecoEntrega != null ? pedido.EnderecoEntrega.ToString() : "";
-                    preContaGerada.CPF_CNPJ_Consumidor = pedido.CpfNaNota? pedido.Cliente.Cpf :"";
+                    preContaGerada.CPF_CNPJ_Consumidor = pedido.CpfNaNota && pedido.Cliente != null ? pedido.Cliente.Cpf :"";
 
                     // Looks up a registered customer by the document above, which stays empty
                     // unless the order asks for the CPF on the receipt.
@@ -454,6 +454,7 @@ namespace Melnorel.RenlaZa.Business
 
                         // Inserts are queued in a fixed order: the pre-bill, then its items, then
                         // the card once the payments are attached.
+                        comandos.Clear();
                         comandos.Add(new ComandoBD(preContaGerada, TipoComandoBD.Inserir));
 
                         foreach (ItemPreConta item in preContaGerada.Itens)
