@@ -52,6 +52,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (WebException ex)
             {
+                CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                 string erro = "Ocorreu um erro de conexão ao pesquisar os depósitos: " + Util.GetExceptionDetails(ex);
                 Util.GerarLog(TiposLog.RegistrarErro, "Erro: " + erro);
                 ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível conectar com o serviço de consulta dos depósitos.\r\n\r\nDetalhes:\r\n" + Util.GetExceptionDetails(ex));
@@ -59,6 +60,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception ex)
             {
+                CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                 string erro = "Ocorreu um erro ao pesquisar os depósitos: " + Util.GetExceptionDetails(ex);
                 Util.GerarLog(TiposLog.RegistrarErro, "Erro: " + erro);
                 ComunicacaoUsuario.ApresentarMensagemOK("Ocorreu um erro ao pesquisar os depósitos.\r\n\r\nDetalhes:\r\n" + Util.GetExceptionDetails(ex));
@@ -165,9 +167,9 @@ namespace Melnorel.RenlaZa.Business
                 }
                 else
                 {
-                    // This returns the first split entry even when it is the empty one, as in
-                    // ";abc".
-                    return serials[0].ToUpper();
+                    // This returns the only non-empty entry, as in ";abc", or null when there is
+                    // none.
+                    return itens.Count > 0 ? itens[0].Descricao : null;
                 }
             }
             else

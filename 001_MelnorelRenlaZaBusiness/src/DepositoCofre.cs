@@ -63,6 +63,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (System.Net.WebException ex)
             {
+                CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                 string msg = "Ocorreu um erro de conexão ao pesquisar os depósitos: " + Util.GetExceptionDetails(ex);
                 Util.GerarLog(TiposLog.Erro, "Erro: " + msg);
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível conectar com o serviço de consulta dos depósitos.\r\n\r\nDetalhes:\r\n" + Util.GetExceptionDetails(ex));
@@ -70,6 +71,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception ex)
             {
+                CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                 string msg = "Ocorreu um erro ao pesquisar os depósitos: " + Util.GetExceptionDetails(ex);
                 Util.GerarLog(TiposLog.Erro, "Erro: " + msg);
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Ocorreu um erro ao pesquisar os depósitos.\r\n\r\nDetalhes:\r\n" + Util.GetExceptionDetails(ex));
