@@ -181,9 +181,9 @@ namespace Melnorel.RenlaZa.Business
                 }
                 else
                 {
-                    // Reached when only one non-empty serial remains. For example, "abc;" gives
-                    // ongs[0] "abc" and returns "ABC".
-                    return ongs[0].ToUpper();
+                    // Reached when at most one non-empty serial remains. For example, "abc;" and
+                    // ";abc" both return "ABC".
+                    return itensLista.Count > 0 ? itensLista[0].Descricao : ongs[0].ToUpper();
                 }
             }
             else
