@@ -30,7 +30,7 @@ namespace Melnorel.RenlaZa.Business
 
             // With lazy loading the looked-up row stays attached to the session; evicting it lets
             // the passed instance, now carrying the same Id, be saved without a conflict.
-            if (DAO.LazyLoad)
+            if (DAO.LazyLoad && ecfBD != null)
                 Sistema.Sessao.Evict(ecfBD);
 
             DAO.Salvar(ecf);

@@ -53,7 +53,7 @@ namespace Melnorel.RenlaZa.Business
 
       // With lazy loading on, the loaded instance is evicted so the session does not hold two
       // objects with the same id when ecf is saved.
-      if (DAO.LazyLoad)
+      if (DAO.LazyLoad && ecfPersistida != null)
         Sistema.Sessao.Evict(ecfPersistida);
 
       DAO.Salvar(ecf);
