@@ -50,43 +50,45 @@ namespace Melnorel.RenlaZa.Business
                     }
                 }
             }
-            System.Net.Mail.SmtpClient envioSMTP = new System.Net.Mail.SmtpClient();
-            envioSMTP.Host = servidorSmtp;
-            envioSMTP.EnableSsl = true;
-            envioSMTP.Credentials = new System.Net.NetworkCredential(usuarioServidor, senhaServidorEmail);
-            // A port of 0 (unset or unparsable) keeps the SmtpClient default port.
-            if (portaSmtp > 0)
+            using (System.Net.Mail.SmtpClient envioSMTP = new System.Net.Mail.SmtpClient())
+            using (var msg = new System.Net.Mail.MailMessage())
             {
-                envioSMTP.Port = portaSmtp;
-            }
-            var msg = new System.Net.Mail.MailMessage();
-            // The From address is always the SMTP login user, which
-            // VerificarConfiguracaoEnvioEmail requires to be a valid e-mail address.
-            msg.From = new System.Net.Mail.MailAddress(usuarioServidor, nomeRemetente);
-            if (!envioEmail.Destinatarios.IsNullOrTrimEmpty())
-            {
-                // Commas are normalised to semicolons on the entity itself, so the stored
-                // recipient list changes too once comandarEnvioEmail saves it.
-                envioEmail.Destinatarios = envioEmail.Destinatarios.Replace(',', ';');
-                foreach (string email in envioEmail.Destinatarios.Split(';'))
+                envioSMTP.Host = servidorSmtp;
+                envioSMTP.EnableSsl = true;
+                envioSMTP.Credentials = new System.Net.NetworkCredential(usuarioServidor, senhaServidorEmail);
+                // A port of 0 (unset or unparsable) keeps the SmtpClient default port.
+                if (portaSmtp > 0)
                 {
-                    msg.To.Add(new System.Net.Mail.MailAddress(email));
+                    envioSMTP.Port = portaSmtp;
                 }
-            }
-            if (!envioEmail.Anexos.IsNullOrEmpty())
-            {
-                foreach (AnexoEmail anexoEmail in envioEmail.Anexos)
+                // The From address is always the SMTP login user, which
+                // VerificarConfiguracaoEnvioEmail requires to be a valid e-mail address.
+                msg.From = new System.Net.Mail.MailAddress(usuarioServidor, nomeRemetente);
+                if (!envioEmail.Destinatarios.IsNullOrTrimEmpty())
                 {
-                    // Each attachment is served from its stored bytes, so the original file no
-                    // longer needs to exist at send time.
-                    msg.Attachments.Add(new System.Net.Mail.Attachment(new MemoryStream(anexoEmail.Arquivo), anexoEmail.NomeArquivo));
+                    // Commas are normalised to semicolons on the entity itself, so the stored
+                    // recipient list changes too once comandarEnvioEmail saves it.
+                    envioEmail.Destinatarios = envioEmail.Destinatarios.Replace(',', ';');
+                    foreach (string email in envioEmail.Destinatarios.Split(';'))
+                    {
+                        msg.To.Add(new System.Net.Mail.MailAddress(email));
+                    }
                 }
+                if (!envioEmail.Anexos.IsNullOrEmpty())
+                {
+                    foreach (AnexoEmail anexoEmail in envioEmail.Anexos)
+                    {
+                        // Each attachment is served from its stored bytes, so the original file no
+                        // longer needs to exist at send time.
+                        msg.Attachments.Add(new System.Net.Mail.Attachment(new MemoryStream(anexoEmail.Arquivo), anexoEmail.NomeArquivo));
+                    }
+                }
+                msg.Subject = envioEmail.Titulo;
+                msg.Body = envioEmail.Mensagem;
+                msg.IsBodyHtml = true;
+                msg.Priority = System.Net.Mail.MailPriority.Normal;
+                envioSMTP.Send(msg);
             }
-            msg.Subject = envioEmail.Titulo;
-            msg.Body = envioEmail.Mensagem;
-            msg.IsBodyHtml = true;
-            msg.Priority = System.Net.Mail.MailPriority.Normal;
-            envioSMTP.Send(msg);
         }
 
         #endregion
