@@ -100,51 +100,55 @@ namespace Melnorel.RenlaZa.Business
                 }
             }
 
-            SmtpClient client = new SmtpClient();
-            client.Host = servidorSmtp;
-            client.EnableSsl = habilitarConexaoSegura;
-            // Credentials are always set from the cached user and password, which the
-            // configuration check has already required to be non-blank.
-            client.Credentials = new System.Net.NetworkCredential(usuarioServidor, senhaServidorEmail);
-            // A non-positive port leaves the SmtpClient default in place.
-            if (portaSmtp > 0)
+            using (SmtpClient client = new SmtpClient())
             {
-                client.Port = portaSmtp;
-            }
-
-            MailMessage mail = new MailMessage();
-            mail.From = new MailAddress(emailRemetente, nomeUsuarioFantasia);
-            if (!Util.IsNullOrTrimEmpty(envioEmail.Destinatarios))
-            {
-                // The normalized list is written back to the entity, so the row saved by
-                // comandarEnvioEmail afterwards holds only semicolons.
-                envioEmail.Destinatarios = envioEmail.Destinatarios.Replace(',', ';');
-                foreach (string destinatario in envioEmail.Destinatarios.Split(';'))
+                client.Host = servidorSmtp;
+                client.EnableSsl = habilitarConexaoSegura;
+                // Credentials are always set from the cached user and password, which the
+                // configuration check has already required to be non-blank.
+                client.Credentials = new System.Net.NetworkCredential(usuarioServidor, senhaServidorEmail);
+                // A non-positive port leaves the SmtpClient default in place.
+                if (portaSmtp > 0)
                 {
-                    // The recipient list was filtered by validarListaEmails when the task was
-                    // created, so each segment here is expected to be an address that passed
-                    // Util.ValidarEmail.
-                    mail.To.Add(new MailAddress(destinatario));
+                    client.Port = portaSmtp;
+                }
+
+                using (MailMessage mail = new MailMessage())
+                {
+                    mail.From = new MailAddress(emailRemetente, nomeUsuarioFantasia);
+                    if (!Util.IsNullOrTrimEmpty(envioEmail.Destinatarios))
+                    {
+                        // The normalized list is written back to the entity, so the row saved by
+                        // comandarEnvioEmail afterwards holds only semicolons.
+                        envioEmail.Destinatarios = envioEmail.Destinatarios.Replace(',', ';');
+                        foreach (string destinatario in envioEmail.Destinatarios.Split(';'))
+                        {
+                            // The recipient list was filtered by validarListaEmails when the task was
+                            // created, so each segment here is expected to be an address that passed
+                            // Util.ValidarEmail.
+                            mail.To.Add(new MailAddress(destinatario));
+                        }
+                    }
+
+                    if (!Util.IsNullOrEmpty(envioEmail.Anexos))
+                    {
+                        foreach (AnexoEmail anexo in envioEmail.Anexos)
+                        {
+                            // Each stored byte array is wrapped in a new MemoryStream, and the stored file
+                            // name becomes the attachment name.
+                            mail.Attachments.Add(new Attachment(new MemoryStream(anexo.Arquivo), anexo.NomeArquivo));
+                        }
+                    }
+
+                    mail.Subject = envioEmail.Titulo;
+                    mail.Body = envioEmail.Mensagem;
+                    // The body built by CriarTarefaEnvioEmail is already HTML, with its texts passed
+                    // through Util.ConverterParaHTML.
+                    mail.IsBodyHtml = true;
+                    mail.Priority = MailPriority.Normal;
+                    client.Send(mail);
                 }
             }
-
-            if (!Util.IsNullOrEmpty(envioEmail.Anexos))
-            {
-                foreach (AnexoEmail anexo in envioEmail.Anexos)
-                {
-                    // Each stored byte array is wrapped in a new MemoryStream, and the stored file
-                    // name becomes the attachment name.
-                    mail.Attachments.Add(new Attachment(new MemoryStream(anexo.Arquivo), anexo.NomeArquivo));
-                }
-            }
-
-            mail.Subject = envioEmail.Titulo;
-            mail.Body = envioEmail.Mensagem;
-            // The body built by CriarTarefaEnvioEmail is already HTML, with its texts passed
-            // through Util.ConverterParaHTML.
-            mail.IsBodyHtml = true;
-            mail.Priority = MailPriority.Normal;
-            client.Send(mail);
         }
 
         /// <summary>
@@ -912,9 +916,9 @@ namespace Melnorel.RenlaZa.Business
                         {
                             if (!listaEmails.Contains(emailDevolucao))
                             {
-                                // The filtered management addresses are joined with "\r\n" in this
+                                // The filtered management addresses are joined with ";" in this
                                 // step.
-                                if (emailsGerencialCancelamentoVenda.Length > 0) emailsGerencialCancelamentoVenda += "\r\n";
+                                if (emailsGerencialCancelamentoVenda.Length > 0) emailsGerencialCancelamentoVenda += ";";
                                 emailsGerencialCancelamentoVenda += emailDevolucao;
                             }
                         }
