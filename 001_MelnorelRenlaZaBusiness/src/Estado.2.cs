@@ -15,6 +15,8 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         public static List<Melnorel.RenlaZa.Data.Estado> Estados = new List<Melnorel.RenlaZa.Data.Estado>();
 
+        private static readonly object EstadosLock = new object();
+
         /// <summary>
         /// Appends the 27 states without clearing the list first. Calling it when the list already
         /// has entries adds a second copy of every state.
@@ -58,11 +60,14 @@ namespace Melnorel.RenlaZa.Business
         {
             // Loads the list lazily on first use. A list set to null by other code would make
             // SetEstados throw, because SetEstados adds to the same field.
-            if (Estados == null || Estados.Count == 0)
+            lock (EstadosLock)
             {
-                SetEstados();
+                if (Estados == null || Estados.Count == 0)
+                {
+                    SetEstados();
+                }
+                return Estados.FirstOrDefault(e => e.Sigla == Sigla);
             }
-            return Estados.FirstOrDefault(e => e.Sigla == Sigla);
         }
     }
 }

@@ -19,6 +19,7 @@ namespace Melnorel.RenlaZa.Business
         /// outside; the lookup below refills it only when it is null or empty.
         /// </summary>
         public static List<Data.Estado> Estados = new List<Data.Estado>();
+        private static readonly object EstadosLock = new object();
         /// <summary>
         /// Appends the 26 states and the Distrito Federal without clearing first, so a second
         /// direct call would hold every abbreviation twice; the lookup would still return the first
@@ -58,13 +59,17 @@ namespace Melnorel.RenlaZa.Business
         public static Data.Estado GetEstadoPorSigla(string Sigla)
         {
             // Fills the list only on the first lookup, so later calls skip straight to the search.
-            if (Estados == null || Estados.Count == 0) SetEstados();
+            // Filling and searching share one lock, so concurrent first lookups fill it once.
+            lock (EstadosLock)
+            {
+                if (Estados == null || Estados.Count == 0) SetEstados();
 
-            // Matching is exact and case-sensitive: "SP" returns Codigo 35, São Paulo, while "sp",
-            // " SP" or an unknown abbreviation returns null, which callers must handle.
-            var result = Estados.FirstOrDefault(e => e.Sigla == Sigla);
+                // Matching is exact and case-sensitive: "SP" returns Codigo 35, São Paulo, while "sp",
+                // " SP" or an unknown abbreviation returns null, which callers must handle.
+                var result = Estados.FirstOrDefault(e => e.Sigla == Sigla);
 
-            return result;
+                return result;
+            }
 
         }
     }
