@@ -89,7 +89,8 @@ namespace Melnorel.RenlaZa.Business
         /// <returns></returns>
         public static List<Data.FichaPreConta> RecuperarFichasPorNumero(int numero)
         {
-            ICriteria criteria = Sistema.Sessao.CreateCriteria(typeof(Data.FichaPreConta));
+            ICriteria criteria = Sistema.Sessao.CreateCriteria(typeof(Data.FichaPreConta))
+                .Add(Restrictions.Eq("Id", numero));
 
             List<Data.FichaPreConta> listaFichas = criteria.List<Data.FichaPreConta>().ToList();
 
