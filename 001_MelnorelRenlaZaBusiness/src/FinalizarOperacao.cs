@@ -1016,8 +1016,7 @@ namespace Melnorel.RenlaZa.Business
 				}
 				else
 				{
-					item.Produto = null;
-					break;
+					continue;
 				}
 
 				if (abastecimentoPendente != null)
@@ -1596,7 +1595,7 @@ namespace Melnorel.RenlaZa.Business
 				// For a nozzle the display id is the fuel's id when the tank has fuel, otherwise
 				// the tank product's id; a nozzle whose tank has no product must have a fuel with
 				// a type.
-				idProdExibicao = bico.Tanque.Combustivel != null ? bico.Tanque.Combustivel.Id : bico.Tanque.Produto.Id;
+				idProdExibicao = bico.Tanque.Combustivel != null ? bico.Tanque.Combustivel.Id : (bico.Tanque.Produto != null ? bico.Tanque.Produto.Id : 0);
 
 				if (bico.Tanque.Produto == null)
 				{

@@ -302,16 +302,15 @@ namespace Melnorel.RenlaZa.Business
             {
                 AbastecimentoPendente abastecentoPendente = new AbastecimentoPendente();
 
-                // The first item with no pending fueling has its product cleared and ends the
-                // loop, so items after it are not processed.
+                // Items with no pending fueling are skipped, and the items after them are still
+                // processed.
                 if (item.AbastecimentoPendente != null)
                 {
                     abastecentoPendente = DAO.RecuperarUnico<AbastecimentoPendente>(item.AbastecimentoPendente.Id);
                 }
                 else
                 {
-                    item.Produto = null;
-                    break;
+                    continue;
                 }
 
                 // A lookup that returns null adds no commands for that item.

@@ -284,8 +284,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
                 }
                 else
                 {
-                    itemPreConta.Produto = null;
-                    break;
+                    continue;
                 }
 
                 if (abastecimento != null)
