@@ -238,11 +238,11 @@ namespace Melnorel.RenlaZa.Business
 
         private static DefinicaoDocumentosFiscaisPermitidosPorUF obterDocumentosFiscaisPermitidosPorUF(string uf)
         {
-            // The result is cached in a static field after the first successful lookup, so the UF
-            // passed on that first call decides the answer for every later call, whatever UF they
-            // pass. A null result is not cached, so the lookup is retried until the configuration
-            // is available.
-            if (definicaoDocumentosFiscaisPermitidosPorUF == null)
+            // The result is cached in a static field after a successful lookup and reused while
+            // later calls pass the same UF; another UF triggers a new lookup. A null result is not
+            // cached, so the lookup is retried until the configuration is available.
+            if (definicaoDocumentosFiscaisPermitidosPorUF == null ||
+                (!uf.IsNullOrTrimEmpty() && definicaoDocumentosFiscaisPermitidosPorUF.UF.ToUpper().Trim() != uf.ToUpper().Trim()))
             {
                 // A blank or null UF returns null before anything is cached, so callers fall to
                 // their own defaults: no permission, receipt printing required, NFC-e as default.
@@ -323,9 +323,8 @@ namespace Melnorel.RenlaZa.Business
             if (Sistema.InformacoesAplicativo == null || Sistema.InformacoesAplicativo.UFs_PAFECF.IsNullOrEmpty() || !Sistema.InformacoesAplicativo.UFs_PAFECF.Contains(uf))
                 return false;
 
-            // This passes the given uf, but obterDocumentosFiscaisPermitidosPorUF returns the
-            // cached definition once one exists, so the result can belong to a UF resolved
-            // earlier.
+            // This passes the given uf, and obterDocumentosFiscaisPermitidosPorUF resolves the
+            // definition for that UF.
             DefinicaoDocumentosFiscaisPermitidosPorUF DefinicaoDocumentosFiscaisPermitidosPorUF = obterDocumentosFiscaisPermitidosPorUF(uf);
 
             // When no definition or no principal list exists for a listed UF, PAF-ECF is taken as

@@ -912,15 +912,17 @@ namespace Melnorel.RenlaZa.Business
 
 
         /// <summary>
-        /// Resolves the per-UF definition once and stores it in the cache. It first takes an entry
+        /// Resolves the per-UF definition and stores it in the cache. It first takes an entry
         /// whose UF matches ignoring case and surrounding spaces, and otherwise the entry named
-        /// "Padrao". Once the cache holds a value, that value is returned on every later call
-        /// whatever uf is passed. If the list is missing, uf is blank or neither entry exists, the
-        /// method returns null and caches nothing, so the next call searches again.
+        /// "Padrao". Once the cache holds a value, that value is returned while later calls pass
+        /// the same UF or a blank one; another UF searches again. If the list is missing, uf is
+        /// blank or neither entry exists, the method returns null and caches nothing, so the next
+        /// call searches again.
         /// </summary>
         private static DefinicaoDocumentosFiscaisPermitidosPorUF obterDocumentosFiscaisPermitidosPorUF(string uf)
         {
-            if (definicaoDocumentosFiscaisPermitidosPorUF == null)
+            if (definicaoDocumentosFiscaisPermitidosPorUF == null ||
+                (!Util.IsNullOrTrimEmpty(uf) && definicaoDocumentosFiscaisPermitidosPorUF.UF.ToUpper().Trim() != uf.ToUpper().Trim()))
             {
                 if (Sistema.InformacoesAplicativo == null || Sistema.InformacoesAplicativo.ControleDocumentosFiscaisPermitidosPorUF == null || Util.IsNullOrTrimEmpty(uf))
                     return null;

@@ -557,9 +557,8 @@ namespace Melnorel.RenlaZa.Business
             if (Sistema.InformacoesAplicativo == null || Sistema.InformacoesAplicativo.UFs_PAFECF.IsNullOrEmpty() || !Sistema.InformacoesAplicativo.UFs_PAFECF.Contains(uf))
                 return false;
 
-            // This passes the given uf, but obterDocumentosFiscaisPermitidosPorUF returns the
-            // cached definition once one exists, so the result can belong to a UF resolved
-            // earlier.
+            // This passes the given uf, and obterDocumentosFiscaisPermitidosPorUF resolves the
+            // definition for that UF.
             DefinicaoDocumentosFiscaisPermitidosPorUF DefinicaoDocumentosFiscaisPermitidosPorUF = obterDocumentosFiscaisPermitidosPorUF(uf);
 
             // When no definition or no principal list exists for a listed UF, PAF-ECF is taken as

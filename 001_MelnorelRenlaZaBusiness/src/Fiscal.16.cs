@@ -35,15 +35,17 @@ namespace Melnorel.RenlaZa.Business
         private static DefinicaoDocumentosFiscaisPermitidosPorUF definicaoDocumentosFiscaisPermitidosPorUF;
 
         /// <summary>
-        /// Resolves the per-UF definition once and stores it in the cache. It first takes an entry
+        /// Resolves the per-UF definition and stores it in the cache. It first takes an entry
         /// whose UF matches ignoring case and surrounding spaces, and otherwise the entry named
-        /// "Padrao". Once the cache holds a value, that value is returned on every later call
-        /// whatever uf is passed. If the list is missing, uf is blank or neither entry exists, the
-        /// method returns null and caches nothing, so the next call searches again.
+        /// "Padrao". Once the cache holds a value, that value is returned while later calls pass
+        /// the same UF or a blank one; another UF searches again. If the list is missing, uf is
+        /// blank or neither entry exists, the method returns null and caches nothing, so the next
+        /// call searches again.
         /// </summary>
         private static DefinicaoDocumentosFiscaisPermitidosPorUF obterDocumentosFiscaisPermitidosPorUF(string uf)
         {
-            if (definicaoDocumentosFiscaisPermitidosPorUF == null)
+            if (definicaoDocumentosFiscaisPermitidosPorUF == null ||
+                (!Util.IsNullOrTrimEmpty(uf) && definicaoDocumentosFiscaisPermitidosPorUF.UF.ToUpper().Trim() != uf.ToUpper().Trim()))
             {
                 if (Sistema.InformacoesAplicativo == null || Sistema.InformacoesAplicativo.ControleDocumentosFiscaisPermitidosPorUF == null || Util.IsNullOrTrimEmpty(uf))
                     return null;
@@ -158,9 +160,8 @@ namespace Melnorel.RenlaZa.Business
                 return false;
             else
             {
-                // This lookup goes through the shared cache with the uf given here. If the cache
-                // is still empty, this call fills it for this uf, and later checks that pass
-                // Sistema.Registro.UF reuse that result.
+                // This lookup goes through the shared cache with the uf given here and resolves
+                // the definition for that uf.
                 DefinicaoDocumentosFiscaisPermitidosPorUF criterioUF = obterDocumentosFiscaisPermitidosPorUF(uf);
                 if (criterioUF == null || Util.IsNullOrEmpty(criterioUF.DocumentosFiscaisPermitidos_Principal))
                     return true;
