@@ -282,8 +282,7 @@ namespace Melnorel.RenlaZa.Business
                 foreach (Data.FichaPreConta ficha in fichasPreContaAberto)
                 {
                     // Each tab becomes a sale, is paid in cash and is finalized. The first failure
-                    // stops the remaining tabs, but only a failure to convert the tab changes the
-                    // return value.
+                    // stops the remaining tabs and makes the return value false.
                     finalizarVendaPreContasOk = PreConta.EfetivarVendaPreConta(ficha, out _, out _);
 
                     if (!finalizarVendaPreContasOk)
@@ -293,6 +292,7 @@ namespace Melnorel.RenlaZa.Business
 
                     if (!PDV.FinalizarVendaPagamentoRapidoDinheiro())
                     {
+                        finalizarVendaPreContasOk = false;
                         break;
                     }
 
@@ -303,6 +303,7 @@ namespace Melnorel.RenlaZa.Business
                     // the returned value counts.
                     if (!(operacaoFinalizada = PDV.FinalizarOperacao(ref cancelou, ref operacaoFinalizada, ref fecharCaixa, false)))
                     {
+                        finalizarVendaPreContasOk = false;
                         break;
                     }
                 }
