@@ -189,7 +189,7 @@ namespace Melnorel.RenlaZa.Business
                                         }
 
                                         //Se o cupom das NF de acobertamento de cupom ainda não foi impresso, lança as vendas automaticamente nessa hora
-                                        if (!notaAcobertamentoCupomPendente.CupomImpresso)
+                                        if (!notaAcobertamentoCupomPendente.CupomImpresso && itemNota.AbastecimentoAutomacao != null)
                                         {
                                             //Recupera o abastecimento pendente vinculado ao abastecimento referente à nota pendente.
                                             AbastecimentoPendente abastecimentoPendente = Abastecimento.RecuperarPorId(itemNota.AbastecimentoAutomacao.IdAbastecimentoPendente);
@@ -274,9 +274,9 @@ namespace Melnorel.RenlaZa.Business
                                         //Liberar reserva dos abastecimentos
                                         foreach (ItemNotaFiscalAcobertamentoCupomPendente itemNota in notaAcobertamentoCupomPendente.Itens)
                                         {
-                                            // Every item of the invoice is released, including
-                                            // items of other nozzles.
-                                            Abastecimento.LiberarReservaAbastecimentoPendente(itemNota.AbastecimentoAutomacao.IdAbastecimentoPendente, Sistema.Sessao);
+                                            // Every item of the invoice with a fueling is released,
+                                            // including items of other nozzles.
+                                            if (itemNota.AbastecimentoAutomacao != null) Abastecimento.LiberarReservaAbastecimentoPendente(itemNota.AbastecimentoAutomacao.IdAbastecimentoPendente, Sistema.Sessao);
                                         }
 
                                         //Mensagem informando que houve problema na impressão das vendas para os abastecimentos pendentes, e deixa a tela aberta para tentar novamente, na próxima leitura automática de encerrantes
