@@ -321,9 +321,9 @@ namespace Melnorel.RenlaZa.Business
                 }
 
                 // The next gap starts where this range ends. Ranges are only sorted by start, so
-                // an overlapping range whose end is lower than a previous end moves the cursor
-                // back.
-                encerranteInicialIntervalo = intervalo.EncerranteFinal;
+                // an overlapping range whose end is lower than a previous end keeps the cursor
+                // where it is.
+                encerranteInicialIntervalo = Math.Max(encerranteInicialIntervalo, intervalo.EncerranteFinal);
             }
 
             List<AbastecimentoAutomacao> abastecimentosPendentesManuais = new List<AbastecimentoAutomacao>();

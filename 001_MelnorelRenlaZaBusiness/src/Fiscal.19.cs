@@ -417,7 +417,7 @@ namespace Melnorel.RenlaZa.Business {
             abastecimentosAutomacaoOriginais.ForEach(a => intervalosEncerrantesPreenchidos.Add(new IntervaloEncerrantes(a.EncerranteInicial, a.EncerranteFinal)));
             manutencoesBicosAEvitarConsiderar.ForEach(m => intervalosEncerrantesPreenchidos.Add(new IntervaloEncerrantes(m.EncerranteAnterior, m.EncerrantePosterior)));
             // Sorting by start lets one forward sweep find the gaps; the cursor moves to each
-            // interval's end in turn.
+            // interval's end in turn, never back to a lower end.
             intervalosEncerrantesPreenchidos = intervalosEncerrantesPreenchidos.OrderBy(i => i.EncerranteInicial).ToList();
 
             List<IntervaloEncerrantes> intervalosEncerrantesNaoPreenchidosParaConsiderar = new List<IntervaloEncerrantes>();
@@ -431,7 +431,7 @@ namespace Melnorel.RenlaZa.Business {
                 double intervaloNaoPreenchidoDisponivel = Math.Round(intervalo.EncerranteInicial - encerranteMinimoRestante, 3);
                 if (intervaloNaoPreenchidoDisponivel > 0.2)
                     intervalosEncerrantesNaoPreenchidosParaConsiderar.Add(new IntervaloEncerrantes(encerranteMinimoRestante, intervalo.EncerranteInicial));
-                encerranteMinimoRestante = intervalo.EncerranteFinal;
+                encerranteMinimoRestante = Math.Max(encerranteMinimoRestante, intervalo.EncerranteFinal);
             }
 
             List<AbastecimentoAutomacao> abastecimentosRemanescentes = new List<AbastecimentoAutomacao>();
