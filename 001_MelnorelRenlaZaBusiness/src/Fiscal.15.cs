@@ -344,8 +344,9 @@ namespace Melnorel.RenlaZa.Business
 			}
 			// Ties ExigirIdentificacaoConsumidorEmissaoNFCeContingencia to
 			// Sistema.ModoDesenvolvimento, so the flag is true only in development mode, and
-			// passes CPFouCNPJ_Nome as the level argument. With no PR record in the fallback JSON,
-			// the threshold is 0.0.
+			// passes CPFouCNPJ_Nome as the level argument outside development mode, or the
+			// configured level inside it (0 CPF_CNPJ, 1 CPF_CNPJ_Nome, 2 CPF_CNPJ_Nome_Endereco).
+			// With no PR record in the fallback JSON, the threshold is 0.0.
 			list2.Add(new DefinicaoDocumentosFiscaisPermitidosPorUF
 			{
 				UF = "PR",
@@ -362,7 +363,7 @@ namespace Melnorel.RenlaZa.Business
 				ImpressaoDanfeNFCeObrigatoria = false,
 				ValorMinimoNFCeExigenciaIdentificacaoCPFouCNPJ = ((list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "PR") != null) ? list.FirstOrDefault((ValorIdentificacaoObrigatoriaNFCE d) => d.UF == "PR").Valor.ToDouble() : 0.0),
 				ExigirIdentificacaoConsumidorEmissaoNFCeContingencia = Sistema.ModoDesenvolvimento,
-				NivelIdentificacaoConsumidorParaNFCeAcimaValorLimiteSemDestinatario = Fiscal.NivelIdentificacao("PR", list, NivelIdentificacaoConsumidor.CPFouCNPJ_Nome)
+				NivelIdentificacaoConsumidorParaNFCeAcimaValorLimiteSemDestinatario = Fiscal.NivelIdentificacao("PR", list, Sistema.ModoDesenvolvimento ? new[] { NivelIdentificacaoConsumidor.CPF_CNPJ, NivelIdentificacaoConsumidor.CPF_CNPJ_Nome, NivelIdentificacaoConsumidor.CPF_CNPJ_Nome_Endereco }[nivel] : NivelIdentificacaoConsumidor.CPFouCNPJ_Nome)
 			});
 			// The RJ record in the fallback JSON gives "2000,00", read here through the same
 			// double lookup used by every state.
