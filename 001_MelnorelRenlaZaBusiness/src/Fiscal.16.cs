@@ -571,13 +571,12 @@ namespace Melnorel.RenlaZa.Business
         }
 
         /// <summary>
-        /// The rate is converted to a fraction and rounded to two decimals before multiplying. A
-        /// rate of 12.5 therefore becomes 0.12 under Math.Round's default to-even rule, and a base
-        /// of 100 yields 12.00.
+        /// The rate is applied as a fraction without rounding; only the result is rounded to two
+        /// decimals. A rate of 12.5 on a base of 100 therefore yields 12.50.
         /// </summary>
         public static double CalcularValorICMS(double valorBaseCalculo, double percentualICMS)
         {
-            return Math.Round(valorBaseCalculo * Math.Round(percentualICMS / 100d, 2), 2);
+            return Math.Round(valorBaseCalculo * percentualICMS / 100d, 2);
         }
 
         /// <summary>
