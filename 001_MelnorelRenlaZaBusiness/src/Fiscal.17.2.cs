@@ -239,7 +239,17 @@ namespace Melnorel.RenlaZa.Business
             {
                 WSEnvioArquivosPAF.ValidarRequest request = new WSEnvioArquivosPAF.ValidarRequest(new WSEnvioArquivosPAF.ValidarRequestBody(validarPAFECFeECF, validarAssinaturaDigital, conteudoXML));
                 WSEnvioArquivosPAF.RecepcaoSoap cliente = new WSEnvioArquivosPAF.RecepcaoSoapClient("RecepcaoSoap", urlWS);
-                WSEnvioArquivosPAF.ValidarResponse resposta = cliente.Validar(request);
+                WSEnvioArquivosPAF.ValidarResponse resposta;
+                try
+                {
+                    resposta = cliente.Validar(request);
+                    ((WSEnvioArquivosPAF.RecepcaoSoapClient)cliente).Close();
+                }
+                catch
+                {
+                    ((WSEnvioArquivosPAF.RecepcaoSoapClient)cliente).Abort();
+                    throw;
+                }
 
                 if (resposta.Body != null)
                 {
@@ -261,7 +271,17 @@ namespace Melnorel.RenlaZa.Business
             else
             {
                 WSEnvioArquivosPAF.RecepcaoSoapClient cliente = new WSEnvioArquivosPAF.RecepcaoSoapClient("RecepcaoSoap", urlWS);
-                return cliente.Consultar(recibo);
+                try
+                {
+                    string retorno = cliente.Consultar(recibo);
+                    cliente.Close();
+                    return retorno;
+                }
+                catch
+                {
+                    cliente.Abort();
+                    throw;
+                }
             }
         }
 
