@@ -200,7 +200,10 @@ namespace Melnorel.RenlaZa.Business
 
                     // Passa para tela de Pagamento Rápido (Dinheiro)
                     if (!PDV.FinalizarVendaPagamentoRapidoDinheiro())
+                    {
+                        retorno = false;
                         break;
+                    }
 
                     // Finaliza operação evitando que continue na tela de PDV
                     bool continuaNaOperacaoAnterior = false, operadorTrocado = false;
@@ -208,7 +211,10 @@ namespace Melnorel.RenlaZa.Business
                     // Closing with false keeps the flow from staying on the sale screen, so the
                     // next tab starts from a closed operation.
                     if (!PDV.FinalizarOperacao(ref continuaNaOperacaoAnterior, ref operadorTrocado, ref abriuNovaOperacao, false))
+                    {
+                        retorno = false;
                         break;
+                    }
                 }
             }
 
@@ -218,7 +224,7 @@ namespace Melnorel.RenlaZa.Business
 
             CacheDados.ForcarLazyLoad = false;
 
-            // Only the outcome of EfetivarVendaPreConta for the last tab handled is reported here.
+            // A failure of any step for the last tab handled is reported here as false.
             return retorno;
         }
         #endregion
