@@ -43,6 +43,7 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.ServiceModel;
 using System.Xml.Linq;
 namespace Melnorel.RenlaZa.Business
 {
@@ -62,7 +63,7 @@ namespace Melnorel.RenlaZa.Business
         /// Registration decides PAF-ECF; the general cached flag is used only when there is no
         /// registration.
         /// </summary>
-        public static Boolean ER0204PAFECF { get { return Sistema.Registro.PafEcf || (Util.IsNullOrEmpty(Sistema.Registro) && CacheDados.PafEcfGeral); } }
+        public static Boolean ER0204PAFECF { get { return (Sistema.Registro != null && Sistema.Registro.PafEcf) || (Util.IsNullOrEmpty(Sistema.Registro) && CacheDados.PafEcfGeral); } }
 
         public static readonly String NomeArquivoCriptografadoPAF = "ControlePAF.bin";
         public static readonly String NomeArquivoCriptografadoPAFBackup = "ControlePAF.bkp";
@@ -219,7 +220,9 @@ namespace Melnorel.RenlaZa.Business
 
                 #region Executar o Serviço e Tratar Retorno 
                 RecepcaoSoap recepcaoSoap = new RecepcaoSoapClient("RecepcaoSoap", urlWebServiceEnvioArquivosSPED);
-                EnviarResponse enviarResponse = recepcaoSoap.Enviar(enviarRequest);
+                EnviarResponse enviarResponse;
+                try { enviarResponse = recepcaoSoap.Enviar(enviarRequest); }
+                finally { fecharCanal((ICommunicationObject)recepcaoSoap); }
 
                 if (enviarResponse.Body != null) { arquivoResposta = enviarResponse.Body.EnviarResult; }
 
@@ -293,10 +296,21 @@ namespace Melnorel.RenlaZa.Business
                 // Any failure, including an unparsable response, counts as not transmitted but not
                 // rejected.
                 Util.GerarLog(TiposLog.Normal, "ERRO no envio de arquivo xml PAF: " + Util.GetExceptionDetails(ex));
+                arquivoRejeitado = false;
                 return false;
             }
 
             return ret;
+        }
+
+        private static void fecharCanal(ICommunicationObject canal)
+        {
+            try
+            {
+                if (canal.State == CommunicationState.Faulted) { canal.Abort(); }
+                else { canal.Close(); }
+            }
+            catch (Exception) { canal.Abort(); }
         }
 
         public static ResultadoMetodo TratarPendenciaEnvioArquivoPAF()
