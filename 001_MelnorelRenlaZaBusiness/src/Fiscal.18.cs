@@ -164,7 +164,7 @@ namespace Melnorel.RenlaZa.Business
                                 // before it joins the receipt. Items whose pending fill is not
                                 // found, or whose sale is not allowed, are left out of the
                                 // receipt.
-                                if (!nfAux.CupomImpresso)
+                                if (!nfAux.CupomImpresso && itemAux.AbastecimentoAutomacao != null)
                                 {
                                     AbastecimentoPendente abastecimentoPendente = Abastecimento.RecuperarPorId(itemAux.AbastecimentoAutomacao.IdAbastecimentoPendente);
 
@@ -225,7 +225,7 @@ namespace Melnorel.RenlaZa.Business
                                 else
                                 {
                                     //liberar reservas
-                                    foreach (ItemNotaFiscalAcobertamentoCupomPendente itemAux in nfAux.Itens) Abastecimento.LiberarReservaAbastecimentoPendente(itemAux.AbastecimentoAutomacao.IdAbastecimentoPendente, Sistema.Sessao, false, false);
+                                    foreach (ItemNotaFiscalAcobertamentoCupomPendente itemAux in nfAux.Itens) if (itemAux.AbastecimentoAutomacao != null) Abastecimento.LiberarReservaAbastecimentoPendente(itemAux.AbastecimentoAutomacao.IdAbastecimentoPendente, Sistema.Sessao, false, false);
 
                                     // On failure, the reservations of all the invoice's items are
                                     // released, the operator sees any details, and false is
