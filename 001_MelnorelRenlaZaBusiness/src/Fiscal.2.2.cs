@@ -23,9 +23,9 @@ namespace Melnorel.RenlaZa.Business
                 int primeiraSequencia = 1;
                 return $"{Path.Combine(Util.PastaArquivosFiscais, $"LOG_PAFECF_MD5_{DateTime.Today:MMyy}")}_{primeiraSequencia}.txt";
             }
-            // Files are sorted by name as text, so "_10" comes before "_9" when sorted descending.
-            // The "newest" file is therefore the largest name as text, not the largest number.
-            FileInfo ultimoArquivo = new DirectoryInfo(Util.PastaArquivosFiscais).GetFiles(string.Format("LOG_PAFECF_MD5_{0:MMyy}*.txt", DateTime.Today)).OrderByDescending<FileInfo, string>(a => a.Name).FirstOrDefault<FileInfo>();
+            // Files are sorted by name length and then by name, so "_10" comes after "_9" when
+            // sorted descending. The newest file is therefore the one with the largest number.
+            FileInfo ultimoArquivo = new DirectoryInfo(Util.PastaArquivosFiscais).GetFiles(string.Format("LOG_PAFECF_MD5_{0:MMyy}*.txt", DateTime.Today)).OrderByDescending<FileInfo, int>(a => a.Name.Length).ThenByDescending<FileInfo, string>(a => a.Name).FirstOrDefault<FileInfo>();
             int sequencia = 1;
             if (ultimoArquivo.Length < 0x100000L)
             {
