@@ -175,14 +175,17 @@ namespace Melnorel.RenlaZa.Business
             string nomeArquivoMF = Path.Combine(Util.PastaArquivosFiscais, arquivoDestino);
 
             // Exclui TODOS os arquivos da pasta fiscal
-            if (File.Exists(nomeArquivoMF.Replace(".MF", ".*")))
+            if (Directory.Exists(Util.PastaArquivosFiscais))
             {
                 // A failure to delete is swallowed so that generation still goes on.
-                try
+                foreach (string arquivoExistente in Directory.GetFiles(Util.PastaArquivosFiscais, Path.GetFileName(nomeArquivoMF.Replace(".MF", ".*"))))
                 {
-                    File.Delete(nomeArquivoMF.Replace(".MF", ".*"));
+                    try
+                    {
+                        File.Delete(arquivoExistente);
+                    }
+                    catch { }
                 }
-                catch { }
             }
 
             // When the file belongs to the month's first Z reduction, no status or message is
@@ -279,13 +282,16 @@ namespace Melnorel.RenlaZa.Business
             string nomeArquivoMFD = Path.Combine(Util.PastaArquivosFiscais, arquivoDestino);
 
             // Exclui TODOS os arquivos da pasta fiscal
-            if (File.Exists(nomeArquivoMFD.Replace(".MFD", ".*")))
+            if (Directory.Exists(Util.PastaArquivosFiscais))
             {
-                try
+                foreach (string arquivoExistente in Directory.GetFiles(Util.PastaArquivosFiscais, Path.GetFileName(nomeArquivoMFD.Replace(".MFD", ".*"))))
                 {
-                    File.Delete(nomeArquivoMFD.Replace(".MFD", ".*"));
+                    try
+                    {
+                        File.Delete(arquivoExistente);
+                    }
+                    catch { }
                 }
-                catch { }
             }
 
             // This suppresses the UI for the first Z reduction of the month, as in the MF method.
@@ -861,8 +867,8 @@ namespace Melnorel.RenlaZa.Business
             }
             else
             {
-                // The file whose name sorts last in descending text order is taken as the latest.
-                FileInfo lastArq = filesInDir.OrderByDescending(a => a.Name).FirstOrDefault();
+                // The file with the highest number in its name is taken as the latest.
+                FileInfo lastArq = filesInDir.OrderByDescending(a => Util.ToInt32(Util.ObterApenasNumeros(a.Name.Replace(nomeArquivoLog, "").Replace(".txt", "")))).FirstOrDefault();
 
                 if (lastArq.Length < 1048576/*1024Kb--exatamente 1 MB */)
                 {
