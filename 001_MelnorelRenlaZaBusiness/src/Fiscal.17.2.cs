@@ -513,6 +513,10 @@ namespace Melnorel.RenlaZa.Business
             }
             else
             {
+                // A signature left on the file by an earlier attempt is removed first, so the
+                // content is signed again over the current credential number.
+                retirarAssinaturaXML(caminhoArquivo);
+                conteudoXml = XDocument.Parse(System.IO.File.ReadAllText(caminhoArquivo)).ToString(SaveOptions.DisableFormatting);
                 conteudoXmlEnvio = assinarArquivoXml(caminhoArquivo, conteudoXml, "Mensagem", tagDestino);
 
                 if (!Util.IsNullOrTrimEmpty(conteudoXmlEnvio))

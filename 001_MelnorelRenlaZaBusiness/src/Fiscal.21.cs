@@ -320,10 +320,16 @@ namespace Melnorel.RenlaZa.Business
                 // The client uses the "RecepcaoSoap" endpoint configuration, with its address
                 // replaced by the configured URL.
                 RecepcaoSoap rec = new RecepcaoSoapClient("RecepcaoSoap", endPoint);
-
-                ValidarResponse valRes = rec.Validar(val);
-                string res = null;
-                if (valRes.Body != null) res = valRes.Body.ValidarResult;
+                try
+                {
+                    ValidarResponse valRes = rec.Validar(val);
+                    string res = null;
+                    if (valRes.Body != null) res = valRes.Body.ValidarResult;
+                }
+                finally
+                {
+                    fecharCanalRecepcao((ICommunicationObject)rec);
+                }
             }
         }
 
@@ -338,8 +344,36 @@ namespace Melnorel.RenlaZa.Business
             else
             {
                 RecepcaoSoapClient rec = new RecepcaoSoapClient("RecepcaoSoap", endPoint);
-                string consulta = rec.Consultar(recibo);
-                return consulta;
+                try
+                {
+                    string consulta = rec.Consultar(recibo);
+                    return consulta;
+                }
+                finally
+                {
+                    fecharCanalRecepcao(rec);
+                }
+            }
+        }
+
+        private static void fecharCanalRecepcao(ICommunicationObject canal)
+        {
+            if (canal.State == CommunicationState.Faulted)
+            {
+                canal.Abort();
+                return;
+            }
+            try
+            {
+                canal.Close();
+            }
+            catch (CommunicationException)
+            {
+                canal.Abort();
+            }
+            catch (TimeoutException)
+            {
+                canal.Abort();
             }
         }
 
@@ -569,8 +603,9 @@ namespace Melnorel.RenlaZa.Business
             else
             {
                 // Any signature is removed from the file on disk. The signing then works on
-                // conteudoXMLSalvar, which was read before this removal.
+                // conteudoXMLSalvar, which is read again after this removal.
                 retirarAssinaturaXML(caminhoArquivo);
+                conteudoXMLSalvar = XDocument.Parse(File.ReadAllText(caminhoArquivo)).ToString(SaveOptions.DisableFormatting);
 
                 conteudoXMLEnviar =
                     assinarArquivoXml(caminhoArquivo, conteudoXMLSalvar, "Mensagem", tagDestino);
