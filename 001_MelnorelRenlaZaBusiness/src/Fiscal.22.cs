@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.ServiceModel;
 using System.Xml.Linq;
 
 using Melnorel.RenlaZa.Data;
@@ -214,10 +215,17 @@ namespace Melnorel.RenlaZa.Business
                 // replaced by the chosen URL.
                 RecepcaoSoap client = new RecepcaoSoapClient("RecepcaoSoap", urlEnvioXMLs);
 
-                var retorno = client.Enviar(requestWrapper);
+                try
+                {
+                    var retorno = client.Enviar(requestWrapper);
 
-                if (retorno.Body != null)
-                    arquivoResposta = retorno.Body.EnviarResult;
+                    if (retorno.Body != null)
+                        arquivoResposta = retorno.Body.EnviarResult;
+                }
+                finally
+                {
+                    fecharCanalRecepcao((ICommunicationObject)client);
+                }
 
                 // A missing body or a blank result leaves enviouComSucesso false, so the file
                 // counts as not sent.
