@@ -155,11 +155,18 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="tipoDownload">Tipo download MFD</param>
         public static void GerarArquivoAtoCotepe1704(object dadoInicial, object dadoFinal, string tipoDownload, TipoArquivoFiscal tipoArquivo)
         {
-            // A progress message is shown around the printer call and hidden again afterwards. The
-            // user number is taken from the startup data, and the last argument is always true.
+            // A progress message is shown around the printer call and hidden again afterwards,
+            // also when the call throws. The user number is taken from the startup data, and the
+            // last argument is always true.
             Melnorel.RenlaZa.Data.CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Gerando 'Arquivo AC 17/04'");
-            ComunicacaoECF.GerarArquivoAtoCotepe1704(dadoInicial, dadoFinal, tipoDownload, ControleECF.DadosECF.NumeroUsuario.ToString(), tipoArquivo, chavePublicaPAF_DLLBematech, chavePrivadaPAF_DLLBematech, true);
-            Melnorel.RenlaZa.Data.CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
+            try
+            {
+                ComunicacaoECF.GerarArquivoAtoCotepe1704(dadoInicial, dadoFinal, tipoDownload, ControleECF.DadosECF.NumeroUsuario.ToString(), tipoArquivo, chavePublicaPAF_DLLBematech, chavePrivadaPAF_DLLBematech, true);
+            }
+            finally
+            {
+                Melnorel.RenlaZa.Data.CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
+            }
         }
 
         /// <summary>

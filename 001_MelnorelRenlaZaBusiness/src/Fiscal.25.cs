@@ -185,6 +185,10 @@ namespace Melnorel.RenlaZa.Business
                 {
                     return new Data.ResultadoMetodo(false, "O arquivo '" + nomeArquivo.ToUpper() + "', necessário para o funcionamento correto do ECF, não foi encontrado");
                 }
+                else if (!File.Exists(Path.Combine(caminhoOrigemArquivos, nomeArquivo)))
+                {
+                    continue;
+                }
                 else
                 {
                     try
@@ -274,8 +278,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     // If the file cannot be opened for reading, for example because another
                     // process holds it, it is copied to "<nome>_2" and the hash is taken from the
-                    // copy. File.Copy throws when that name already exists, which lands in the
-                    // outer catch.
+                    // copy. An existing copy with that name is overwritten.
                     file = new FileStream(fileName, FileMode.Open, FileAccess.Read);
                 }
                 catch (Exception ex)
@@ -286,7 +289,7 @@ namespace Melnorel.RenlaZa.Business
 
                 if (criarCopiaArquivo)
                 {
-                    File.Copy(fileName, fileTemp);
+                    File.Copy(fileName, fileTemp, true);
                     Util.GerarLog(TiposLog.Sistema, "Terminou cópia");
                     excluirCopiaArquivo = true;
                     fileName = fileTemp;
@@ -641,11 +644,16 @@ namespace Melnorel.RenlaZa.Business
 
         public static void GerarArquivoAtoCotepe1704(Object dadoInicial, Object dadoFinal, string tipoDownload, Data.Enum.TipoArquivoFiscal tipoArquivo)
         {
-            // The status window is hidden only if generation returns normally; an exception leaves
-            // it on screen.
+            // The status window is hidden whether generation returns normally or throws.
             CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Gerando 'Arquivo AC 17/04'");
-            ComunicacaoECF.GerarArquivoAtoCotepe1704(dadoInicial, dadoFinal, tipoDownload, RenlaZa.ECF.ControleECF.DadosECF.NumeroUsuario.ToString(), tipoArquivo, chavePublicaPAF_DLLBematech, chavePrivadaPAF_DLLBematech, true);
-            CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
+            try
+            {
+                ComunicacaoECF.GerarArquivoAtoCotepe1704(dadoInicial, dadoFinal, tipoDownload, RenlaZa.ECF.ControleECF.DadosECF.NumeroUsuario.ToString(), tipoArquivo, chavePublicaPAF_DLLBematech, chavePrivadaPAF_DLLBematech, true);
+            }
+            finally
+            {
+                CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
+            }
         }
 
         /// <summary>
@@ -659,14 +667,17 @@ namespace Melnorel.RenlaZa.Business
             string nomeArquivoMF_ECF = string.Format("{0}_{1:yyyyMMdd}_{1:HHmmss}.MF", ComunicacaoECF.DadosECFAtual.NumeroSerie, DateTime.Now);
             string caminhoArquivoMF_ECF = Path.Combine(Util.PastaArquivosFiscais,
                                                        nomeArquivoMF_ECF);
-            if (File.Exists(caminhoArquivoMF_ECF.Replace(".MF", ".*")))
+            if (Directory.Exists(Util.PastaArquivosFiscais))
             {
-                try
+                foreach (string arquivoAnterior in Directory.GetFiles(Util.PastaArquivosFiscais, Path.GetFileName(caminhoArquivoMF_ECF.Replace(".MF", ".*"))))
                 {
-                    File.Delete(caminhoArquivoMF_ECF.Replace(".MF", ".*"));
-                }
-                catch
-                {
+                    try
+                    {
+                        File.Delete(arquivoAnterior);
+                    }
+                    catch
+                    {
+                    }
                 }
             }
 
@@ -744,14 +755,17 @@ namespace Melnorel.RenlaZa.Business
             // fiscal-files folder and then moved with its .txt signature.
             string nomeArquivoMFD_ECF = string.Format("{0}_{1:yyyyMMdd}_{1:HHmmss}.MFD", ComunicacaoECF.DadosECFAtual.NumeroSerie, DateTime.Now);
             string caminhoArquivoMFD_ECF = Path.Combine(Util.PastaArquivosFiscais, nomeArquivoMFD_ECF);
-            if (File.Exists(caminhoArquivoMFD_ECF.Replace(".MFD", ".*")))
+            if (Directory.Exists(Util.PastaArquivosFiscais))
             {
-                try
+                foreach (string arquivoAnterior in Directory.GetFiles(Util.PastaArquivosFiscais, Path.GetFileName(caminhoArquivoMFD_ECF.Replace(".MFD", ".*"))))
                 {
-                    File.Delete(caminhoArquivoMFD_ECF.Replace(".MFD", ".*"));
-                }
-                catch
-                {
+                    try
+                    {
+                        File.Delete(arquivoAnterior);
+                    }
+                    catch
+                    {
+                    }
                 }
             }
 

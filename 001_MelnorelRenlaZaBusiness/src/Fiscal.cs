@@ -300,9 +300,8 @@ namespace Melnorel.RenlaZa.Business
                 #region Se o sistema não puder abrir o arquivo de origem, vai fazer uma cópia para ele poder mandar o MD5 corretamente!
                 if (copiar)
                 {
-                    // The copy is made without overwrite, so a leftover file with the "_2" name
-                    // makes this throw and the outer catch returns the error text.
-                    File.Copy(fileName, nomeArquivoTemporario);
+                    // A leftover file with the "_2" name is overwritten.
+                    File.Copy(fileName, nomeArquivoTemporario, true);
                     Util.GerarLog(TiposLog.Erro, "Terminou cópia");
                     arquivoTemporario = true;
                     fileName = nomeArquivoTemporario;
