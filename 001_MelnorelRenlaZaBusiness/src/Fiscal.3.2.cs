@@ -3,6 +3,7 @@ using Melnorel.RenlaZa.Data.Enum;
 using log4net;
 using NHibernate;
 using System;
+using System.Globalization;
 using System.ServiceModel;
 using System.Timers;
 
@@ -19,10 +20,9 @@ namespace Melnorel.RenlaZa.Business
             switch (tipoTributacaoItemVenda)
             {
                 case TiposTributacaoItemVenda.PIS:
-                    // ToString uses the current culture and no fixed format, so a fractional
-                    // result such as 0.5 times 100 plus rounding noise can print decimals or a
-                    // comma separator.
-                    return ((Double)(aliquota * 100)).ToString();
+                    // The rate times 100 is rounded and formatted with the invariant culture,
+                    // so the printer always gets a plain integer code.
+                    return Math.Round((Double)(aliquota * 100)).ToString(CultureInfo.InvariantCulture);
                 case TiposTributacaoItemVenda.PisIsento:
                     return "F";
                 case TiposTributacaoItemVenda.PisNaoIncidencia:
@@ -54,7 +54,7 @@ namespace Melnorel.RenlaZa.Business
             switch (tipoTotalizarParcial)
             {
                 case TiposTotalizadorParcialReducaoZ.Pis:
-                    return ((Double)(aliquota * 100)).ToString();
+                    return Math.Round((Double)(aliquota * 100)).ToString(CultureInfo.InvariantCulture);
                 case TiposTotalizadorParcialReducaoZ.IsentoPIS:
                     return "F";
                 case TiposTotalizadorParcialReducaoZ.SubsituicaoPis:

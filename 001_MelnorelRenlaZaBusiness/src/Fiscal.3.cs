@@ -617,12 +617,13 @@ namespace Melnorel.RenlaZa.Business
         }
 
         /// <summary>
-        /// Normal items return the rate times 100 formatted in the current culture, so 0.25 gives
-        /// "25"; the ISS family returns "ISS", and types without a case return an empty string.
+        /// Normal items return the rate times 100 rounded to an integer, so 0.25 gives "25" and
+        /// 1.65 gives "165"; the ISS family returns "ISS", and types without a case return an
+        /// empty string.
         /// </summary>
         private static string obterSituacaoTributariaItemVenda(TiposTributacaoItemVenda tipoTributacaoItemVenda, double aliquota)
         {
-            if (tipoTributacaoItemVenda == TiposTributacaoItemVenda.Normal) return (aliquota * 100d).ToString();
+            if (tipoTributacaoItemVenda == TiposTributacaoItemVenda.Normal) return Math.Round(aliquota * 100d).ToString(System.Globalization.CultureInfo.InvariantCulture);
             switch (tipoTributacaoItemVenda)
             {
                 case TiposTributacaoItemVenda.SubstituicaoTributaria: return "F";

@@ -13,10 +13,10 @@ namespace Melnorel.RenlaZa.Business
     {
         private static string ObterSituacaoTributariaTotalizarReducaoZ(TiposTotalizadorParcialReducaoZ tipoTotalizarParcial, double aliquota)
         {
-            // The rate is multiplied by 100 and printed with the current culture's formatting, so
-            // a rate of 0.25 gives "25".
+            // The rate is multiplied by 100 and rounded to an integer, so a rate of 0.25 gives "25"
+            // and 1.65 gives "165".
             if (tipoTotalizarParcial == TiposTotalizadorParcialReducaoZ.ICMS)
-                return (aliquota * 100).ToString();
+                return System.Math.Round(aliquota * 100).ToString(System.Globalization.CultureInfo.InvariantCulture);
             // From here on the rate is ignored, and only the type decides the code.
             switch (tipoTotalizarParcial)
             {
