@@ -462,31 +462,36 @@ namespace Melnorel.RenlaZa.Business
             if (Sistema.VersaoClientePadraoNacional)
             {
                 // The session is cleared and lazy loading forced before the ECF is reloaded, so
-                // the files are built from fresh database state. ForcarLazyLoad is reset only on
-                // the normal path, and an exception from GerarArquivoRegistrosPAFECF would leave
-                // it set.
+                // the files are built from fresh database state. ForcarLazyLoad is reset on
+                // every path, including when GerarArquivoRegistrosPAFECF throws.
                 DAO.ForcarLimpezaSessaoAcessoBancoDados();
                 CacheDados.ForcarLazyLoad = true;
-                // rz is dereferenced here, so the null check below never filters anything.
-                rz.ECF = ECF.RecuperarPorId(rz.ECF.Id);
-                GerarArquivoRegistrosPAFECF(rz);
                 bool showUIMessage = false;
-                if (rz != null && ER0204PAFECF && Sistema.VersaoClientePadraoNacional)
+                try
                 {
-                    CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Executando procedimentos posteriores à Redução Z");
-                    showUIMessage = true;
-                    try
+                    // rz is dereferenced here, so the null check below never filters anything.
+                    rz.ECF = ECF.RecuperarPorId(rz.ECF.Id);
+                    GerarArquivoRegistrosPAFECF(rz);
+                    if (rz != null && ER0204PAFECF && Sistema.VersaoClientePadraoNacional)
                     {
-                        // A failure in the XML is only logged, so it does not block the steps
-                        // after the closing.
-                        gerarXMLReducaoZ_PAFECF(rz);
-                    }
-                    catch (Exception exception)
-                    {
-                        Util.GerarLog(TiposLog.Erro, "ERRO ao gerar o XML da Redução Z (PAF-ECF): " + Util.GetExceptionDetails(exception));
+                        CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Executando procedimentos posteriores à Redução Z");
+                        showUIMessage = true;
+                        try
+                        {
+                            // A failure in the XML is only logged, so it does not block the steps
+                            // after the closing.
+                            gerarXMLReducaoZ_PAFECF(rz);
+                        }
+                        catch (Exception exception)
+                        {
+                            Util.GerarLog(TiposLog.Erro, "ERRO ao gerar o XML da Redução Z (PAF-ECF): " + Util.GetExceptionDetails(exception));
+                        }
                     }
                 }
-                CacheDados.ForcarLazyLoad = false;
+                finally
+                {
+                    CacheDados.ForcarLazyLoad = false;
+                }
                 // The linked procedures run only when a pending closing was issued. Otherwise the
                 // output list stays null.
                 if (emitiuRZPendente)

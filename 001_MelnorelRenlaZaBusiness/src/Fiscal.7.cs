@@ -770,37 +770,42 @@ namespace Melnorel.RenlaZa.Business
             DAO.ForcarLimpezaSessaoAcessoBancoDados();
 
             // Lazy loading is forced only while the record files and the XML are generated, and it
-            // is switched off again below.
+            // is switched off again below, also when they throw.
             CacheDados.ForcarLazyLoad = true;
 
-            // The ECF is reloaded by id so that the files are built from the current database
-            // state after the session was cleared.
-            rz.ECF = ECF.RecuperarPorId(rz.ECF.Id);
-
-            // The record files are generated for every reduction, before the ER0204PAFECF check
-            // below.
-            GerarArquivoRegistrosPAFECF(rz);
-
             bool geradoProcedimentosIniciaisPAFECF = false;
-
-            if ((rz != null) && ER0204PAFECF && Sistema.VersaoClientePadraoNacional)
+            try
             {
-                CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Executando procedimentos posteriores à Redução Z");
+                // The ECF is reloaded by id so that the files are built from the current database
+                // state after the session was cleared.
+                rz.ECF = ECF.RecuperarPorId(rz.ECF.Id);
 
-                geradoProcedimentosIniciaisPAFECF = true;
-                // Marks that the status is already shown, so it is not shown a second time below.
-                try
+                // The record files are generated for every reduction, before the ER0204PAFECF
+                // check below.
+                GerarArquivoRegistrosPAFECF(rz);
+
+                if ((rz != null) && ER0204PAFECF && Sistema.VersaoClientePadraoNacional)
                 {
-                    GerarXMLReducaoZ_PAFECF(rz);
-                }
-                catch (Exception ex)
-                {
-                    // An XML failure is only logged, so the procedures after it still run.
-                    Util.GerarLog(TiposLog.Erro, "ERRO ao gerar o XML da Redução Z (PAF-ECF): " + Util.GetExceptionDetails(ex));
+                    CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Executando procedimentos posteriores à Redução Z");
+
+                    geradoProcedimentosIniciaisPAFECF = true;
+                    // Marks that the status is already shown, so it is not shown a second time
+                    // below.
+                    try
+                    {
+                        GerarXMLReducaoZ_PAFECF(rz);
+                    }
+                    catch (Exception ex)
+                    {
+                        // An XML failure is only logged, so the procedures after it still run.
+                        Util.GerarLog(TiposLog.Erro, "ERRO ao gerar o XML da Redução Z (PAF-ECF): " + Util.GetExceptionDetails(ex));
+                    }
                 }
             }
-
-            CacheDados.ForcarLazyLoad = false;
+            finally
+            {
+                CacheDados.ForcarLazyLoad = false;
+            }
 
 
             // The linked procedures run only when a pending reduction was issued; otherwise the
