@@ -192,33 +192,38 @@ namespace Melnorel.RenlaZa.Business
             return cads.First();
         }
 
+        private static readonly object bloqueioInclusoesExclusoesNaTransacaoPorThread = new object();
+
         public static void AdicionarOperacaoAControleInclusoesExclusoesNaTransacaoPorThread(Type tipoDado, int idTabela, DateTime data, ECF ecf, TiposControleAlteracaoDados tipoOperacao, int id)
         {
-            // The dictionaries are static and keyed by managed thread id, so each thread builds
-            // its own pending set; they are created without any lock.
-            if (listaInclusoesExclusoesNaTransacaoPorThread == null) listaInclusoesExclusoesNaTransacaoPorThread = new Dictionary<int, Dictionary<string, ControleInclusoesExclusoesTransacao>>();
-
-            int idThreadAtual = Thread.CurrentThread.ManagedThreadId;
-            if (!listaInclusoesExclusoesNaTransacaoPorThread.ContainsKey(idThreadAtual)) listaInclusoesExclusoesNaTransacaoPorThread.Add(idThreadAtual, new Dictionary<string, ControleInclusoesExclusoesTransacao>());
-
-            // The key groups operations by table, calendar day and ECF id, with 0 meaning no ECF,
-            // so ids added on the same day for the same ECF accumulate in one entry.
-            string chaveControleInclusoesExclusoes = string.Format("{0}|{1:dd/MM/yyyy}|{2}", idTabela, data.Date, ecf != null ? ecf.Id : 0);
-            if (!listaInclusoesExclusoesNaTransacaoPorThread[idThreadAtual].ContainsKey(chaveControleInclusoesExclusoes))
+            lock (bloqueioInclusoesExclusoesNaTransacaoPorThread)
             {
-                listaInclusoesExclusoesNaTransacaoPorThread[idThreadAtual].Add(chaveControleInclusoesExclusoes, new ControleInclusoesExclusoesTransacao()
-                {
-                    TipoDado = tipoDado,
-                    IdTabela = idTabela,
-                    Data = data.Date,
-                    ECF = ecf
-                });
-            }
+                // The dictionaries are static and keyed by managed thread id, so each thread builds
+                // its own pending set; they are created under a lock.
+                if (listaInclusoesExclusoesNaTransacaoPorThread == null) listaInclusoesExclusoesNaTransacaoPorThread = new Dictionary<int, Dictionary<string, ControleInclusoesExclusoesTransacao>>();
 
-            // Operation types other than Inclusao and Exclusao are ignored, although the entry for
-            // the key is still created.
-            if (tipoOperacao == TiposControleAlteracaoDados.Inclusao) listaInclusoesExclusoesNaTransacaoPorThread[idThreadAtual][chaveControleInclusoesExclusoes].IdsIncluidos.Add(id);
-            else if (tipoOperacao == TiposControleAlteracaoDados.Exclusao) listaInclusoesExclusoesNaTransacaoPorThread[idThreadAtual][chaveControleInclusoesExclusoes].IdsExcluidos.Add(id);
+                int idThreadAtual = Thread.CurrentThread.ManagedThreadId;
+                if (!listaInclusoesExclusoesNaTransacaoPorThread.ContainsKey(idThreadAtual)) listaInclusoesExclusoesNaTransacaoPorThread.Add(idThreadAtual, new Dictionary<string, ControleInclusoesExclusoesTransacao>());
+
+                // The key groups operations by table, calendar day and ECF id, with 0 meaning no ECF,
+                // so ids added on the same day for the same ECF accumulate in one entry.
+                string chaveControleInclusoesExclusoes = string.Format("{0}|{1:dd/MM/yyyy}|{2}", idTabela, data.Date, ecf != null ? ecf.Id : 0);
+                if (!listaInclusoesExclusoesNaTransacaoPorThread[idThreadAtual].ContainsKey(chaveControleInclusoesExclusoes))
+                {
+                    listaInclusoesExclusoesNaTransacaoPorThread[idThreadAtual].Add(chaveControleInclusoesExclusoes, new ControleInclusoesExclusoesTransacao()
+                    {
+                        TipoDado = tipoDado,
+                        IdTabela = idTabela,
+                        Data = data.Date,
+                        ECF = ecf
+                    });
+                }
+
+                // Operation types other than Inclusao and Exclusao are ignored, although the entry for
+                // the key is still created.
+                if (tipoOperacao == TiposControleAlteracaoDados.Inclusao) listaInclusoesExclusoesNaTransacaoPorThread[idThreadAtual][chaveControleInclusoesExclusoes].IdsIncluidos.Add(id);
+                else if (tipoOperacao == TiposControleAlteracaoDados.Exclusao) listaInclusoesExclusoesNaTransacaoPorThread[idThreadAtual][chaveControleInclusoesExclusoes].IdsExcluidos.Add(id);
+            }
         }
 
         public static void LimparControleInclusoesExclusoesNaTransacaoPorThread()

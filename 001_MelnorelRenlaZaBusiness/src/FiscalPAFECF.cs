@@ -216,34 +216,39 @@ namespace Melnorel.RenlaZa.Business
 			return lRetorno.First();
 		}
 		// Métodos para Controlar Inclusões e Exclusões em transação
+		private static readonly object bloqueioInclusoesExclusoesNaTransacaoPorThread = new object();
 		public static void AdicionarOperacaoAControleInclusoesExclusoesNaTransacaoPorThread(Type tipoDado, int idTabela, DateTime data, Data.ECF ecf,
 			TiposControleAlteracaoDados tipoOperacao, int id)
 		{
-			// Records are kept per managed thread id, then per table|date|ECF key, so concurrent
-			// transactions on different threads don't mix their ids.
-			if (listaInclusoesExclusoesNaTransacaoPorThread == null)
-				listaInclusoesExclusoesNaTransacaoPorThread = new Dictionary<int, Dictionary<string, ControleInclusoesExclusoesTransacao>>();
-			var thisThreadManagedId = System.Threading.Thread.CurrentThread.ManagedThreadId;
-			if (!listaInclusoesExclusoesNaTransacaoPorThread.ContainsKey(thisThreadManagedId))
-				listaInclusoesExclusoesNaTransacaoPorThread.Add(thisThreadManagedId, new Dictionary<string, ControleInclusoesExclusoesTransacao>());
-			// For table 7 and ECF 3, the key is "7|" plus the date with its time dropped plus
-			// "|3", so all operations of one day share an entry; without an ECF the last part is
-			// 0.
-			var ref_ = String.Format("{0}|{1:dd/MM/yyyy}|{2}", idTabela, data.Date, (ecf != null ? ecf.Id : 0));
-			if (!listaInclusoesExclusoesNaTransacaoPorThread[thisThreadManagedId].ContainsKey(ref_))
-				listaInclusoesExclusoesNaTransacaoPorThread[thisThreadManagedId].Add(ref_, new ControleInclusoesExclusoesTransacao()
-				{
-					TipoDado = tipoDado,
-					IdTabela = idTabela,
-					Data = data.Date,
-					ECF = ecf
-				});
-			// Operation types other than insertion and exclusion add no id, but the entry created
-			// above stays.
-			if (tipoOperacao == TiposControleAlteracaoDados.Insercao)
-				listaInclusoesExclusoesNaTransacaoPorThread[thisThreadManagedId][ref_].IdsIncluidos.Add(id);
-			else if (tipoOperacao == TiposControleAlteracaoDados.Exclusao)
-				listaInclusoesExclusoesNaTransacaoPorThread[thisThreadManagedId][ref_].IdsExcluidos.Add(id);
+			lock (bloqueioInclusoesExclusoesNaTransacaoPorThread)
+			{
+				// Records are kept per managed thread id, then per table|date|ECF key, so concurrent
+				// transactions on different threads don't mix their ids; the shared dictionary is
+				// written under a lock.
+				if (listaInclusoesExclusoesNaTransacaoPorThread == null)
+					listaInclusoesExclusoesNaTransacaoPorThread = new Dictionary<int, Dictionary<string, ControleInclusoesExclusoesTransacao>>();
+				var thisThreadManagedId = System.Threading.Thread.CurrentThread.ManagedThreadId;
+				if (!listaInclusoesExclusoesNaTransacaoPorThread.ContainsKey(thisThreadManagedId))
+					listaInclusoesExclusoesNaTransacaoPorThread.Add(thisThreadManagedId, new Dictionary<string, ControleInclusoesExclusoesTransacao>());
+				// For table 7 and ECF 3, the key is "7|" plus the date with its time dropped plus
+				// "|3", so all operations of one day share an entry; without an ECF the last part is
+				// 0.
+				var ref_ = String.Format("{0}|{1:dd/MM/yyyy}|{2}", idTabela, data.Date, (ecf != null ? ecf.Id : 0));
+				if (!listaInclusoesExclusoesNaTransacaoPorThread[thisThreadManagedId].ContainsKey(ref_))
+					listaInclusoesExclusoesNaTransacaoPorThread[thisThreadManagedId].Add(ref_, new ControleInclusoesExclusoesTransacao()
+					{
+						TipoDado = tipoDado,
+						IdTabela = idTabela,
+						Data = data.Date,
+						ECF = ecf
+					});
+				// Operation types other than insertion and exclusion add no id, but the entry created
+				// above stays.
+				if (tipoOperacao == TiposControleAlteracaoDados.Insercao)
+					listaInclusoesExclusoesNaTransacaoPorThread[thisThreadManagedId][ref_].IdsIncluidos.Add(id);
+				else if (tipoOperacao == TiposControleAlteracaoDados.Exclusao)
+					listaInclusoesExclusoesNaTransacaoPorThread[thisThreadManagedId][ref_].IdsExcluidos.Add(id);
+			}
 		}
 		/// <summary>
 		/// Empties only the current thread's entries and keeps its inner dictionary for reuse.
