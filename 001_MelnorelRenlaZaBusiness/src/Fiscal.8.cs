@@ -90,7 +90,7 @@ namespace Melnorel.RenlaZa.Business
 
                     if (obterDadosIniciais)
                     {
-                        obterUltimosIDsMovimentosBD(out maxVendaId, out maxAfericaoId, out maxVendaManualId, out maxManutencaoBicoId);
+                        obterUltimosIDsMovimentosBD(out maxVendaId, out maxVendaManualId, out maxAfericaoId, out maxManutencaoBicoId);
                         bicos = Bico.RecuperarTodos(false, false, false, true, true);
                     }
 
@@ -474,7 +474,7 @@ namespace Melnorel.RenlaZa.Business
                                     controleEnc.EncerranteUltimaRZ.ToString(formatacaoNroCasasDecimaisEncerrante),
                                     encerranteAtual.ToString(formatacaoNroCasasDecimaisEncerrante),
                                     qtdTotalAbastecidoPeriodo.ToString(formatacaoNroCasasDecimaisEncerrante),
-                                    bico.Tanque.Combustivel.Tipo.SiglaUnidadeMedida), nroColunas
+                                    bico.Tanque != null ? bico.Tanque.Combustivel.Tipo.SiglaUnidadeMedida : String.Empty), nroColunas
                             ));
                             linhasResumoEncerrantes.Add(referenciaBico);
                         }
