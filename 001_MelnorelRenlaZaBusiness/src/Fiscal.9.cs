@@ -564,7 +564,7 @@ namespace Melnorel.RenlaZa.Business
                                 // Ordering puts the payments of the same sale next to each other.
                                 // The dictionary-removal check inside the loop compares only a
                                 // payment with the next one, so it relies on this order.
-                                lstPagamentosECF = lstPagamentosECF.OrderBy(v => v.Venda.Id).ThenBy(v => v.VendaLancamentoManual.Id).ToList();
+                                lstPagamentosECF = lstPagamentosECF.OrderBy(v => v.Venda?.Id).ThenBy(v => v.VendaLancamentoManual?.Id).ToList();
 
                                 // Each payment is paired with its already-loaded sale, and the
                                 // dictionary entry is dropped once no following payment needs it.
