@@ -392,19 +392,18 @@ namespace Melnorel.RenlaZa.Business
                 {
                     incluirAssinatura = false;
                     string conteudoArquivo = File.ReadAllText(caminhoArquivo);
-                    // This branch only strips a signature preceded by a blank line
-                    // ("\r\n\r\nEAD"), and the marker must not be at position 0. When "\r\nEAD" is
-                    // found without the blank line, incluirAssinatura stays false and this call
-                    // leaves the file unsigned.
+                    // The marker must not be at position 0. The cut is made at the last blank
+                    // line plus "EAD" ("\r\n\r\nEAD") when there is one, and otherwise at the
+                    // last "\r\nEAD".
                     if (conteudoArquivo.LastIndexOf("\r\nEAD") > 0)
                     {
-                        if (conteudoArquivo.LastIndexOf("\r\n\r\nEAD") > 0)
-                        {
-                            conteudoArquivo = conteudoArquivo.Substring(0, conteudoArquivo.LastIndexOf("\r\n\r\nEAD"));
-                            conteudoArquivo = conteudoArquivo.TrimEnd('\r', '\n');
-                            File.WriteAllText(caminhoArquivo, conteudoArquivo);
-                            incluirAssinatura = true;
-                        }
+                        int posicaoAssinatura = conteudoArquivo.LastIndexOf("\r\n\r\nEAD");
+                        if (posicaoAssinatura <= 0)
+                            posicaoAssinatura = conteudoArquivo.LastIndexOf("\r\nEAD");
+                        conteudoArquivo = conteudoArquivo.Substring(0, posicaoAssinatura);
+                        conteudoArquivo = conteudoArquivo.TrimEnd('\r', '\n');
+                        File.WriteAllText(caminhoArquivo, conteudoArquivo);
+                        incluirAssinatura = true;
                     }
                     else
                     {
@@ -538,7 +537,7 @@ namespace Melnorel.RenlaZa.Business
                             {
                             }
                         }
-                        File.WriteAllText(nomeArquivoEAD, "EAD" + hash);
+                        File.WriteAllText(nomeArquivoEAD, "EAD" + hash.TrimEnd('\0'));
                     }
                 }
             }

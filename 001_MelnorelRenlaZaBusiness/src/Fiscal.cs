@@ -178,7 +178,7 @@ namespace Melnorel.RenlaZa.Business
         /// and then into the Windows system directory. The import of generateEAD looks up
         /// sign_bema.dll by name, so it has to be in one of the folders the loader searches. It
         /// returns a failed ResultadoMetodo on the first file that cannot be found or copied, and
-        /// success only after every file reaches both places.
+        /// success once every file is in place.
         /// </summary>
         public static ResultadoMetodo CopiarArquivosNecessariosParaAssinaturaEADPelaDLLBematech()
         {
@@ -203,6 +203,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     if (!File.Exists(Path.Combine(caminhoImpressoraECF, item)))
                         return new ResultadoMetodo(false, "O arquivo '" + item.ToUpper() + "', necessário para o funcionamento correto do ECF, não foi encontrado");
+                    continue;
                 }
                 try
                 {
@@ -405,10 +406,17 @@ namespace Melnorel.RenlaZa.Business
             // Lazy loading is forced only for the duration of the export and turned off again
             // right after.
             CacheDados.ForcarLazyLoad = true;
-            string retorno = gerarArquivoVendasIdentificadasCPFCNPJ();
-            CacheDados.ForcarLazyLoad = false;
+            string retorno;
+            try
+            {
+                retorno = gerarArquivoVendasIdentificadasCPFCNPJ();
+            }
+            finally
+            {
+                CacheDados.ForcarLazyLoad = false;
 
-            CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
+                CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
+            }
 
             // The inner method returns null on cancel and on success, so a message box appears
             // only for validation errors or an empty result.
@@ -615,18 +623,17 @@ namespace Melnorel.RenlaZa.Business
 
                     #region Procura uma assinatura antiga e substitui por uma nova retirando os \n a mais.
                     // This path uses index > 0, so a match at the very start of the file counts as
-                    // not found. It removes text only when the signature follows a blank line. If
-                    // the file has "\r\nEAD" without the blank line, nothing is rewritten,
-                    // arquivoPossuiConteudo stays false, and no new signature is added.
+                    // not found. The cut is made at the last blank line plus "EAD" when there is
+                    // one, and otherwise at the last "\r\nEAD".
                     if (assinaturaOriginal.LastIndexOf("\r\nEAD") > 0)
                     {
-                        if (assinaturaOriginal.LastIndexOf("\r\n\r\nEAD") > 0)
-                        {
-                            assinaturaOriginal = assinaturaOriginal.Substring(0, assinaturaOriginal.LastIndexOf("\r\n\r\nEAD"));
-                            assinaturaOriginal = assinaturaOriginal.TrimEnd(new char[] { '\r', '\n' });
-                            File.WriteAllText(caminhoArquivo, assinaturaOriginal);
-                            arquivoPossuiConteudo = true;
-                        }
+                        int posicaoAssinatura = assinaturaOriginal.LastIndexOf("\r\n\r\nEAD");
+                        if (posicaoAssinatura <= 0)
+                            posicaoAssinatura = assinaturaOriginal.LastIndexOf("\r\nEAD");
+                        assinaturaOriginal = assinaturaOriginal.Substring(0, posicaoAssinatura);
+                        assinaturaOriginal = assinaturaOriginal.TrimEnd(new char[] { '\r', '\n' });
+                        File.WriteAllText(caminhoArquivo, assinaturaOriginal);
+                        arquivoPossuiConteudo = true;
                     }
                     else
                     {
@@ -771,9 +778,8 @@ namespace Melnorel.RenlaZa.Business
                         {
                         }
                     }
-                    // The buffer is written as returned, so any unused null characters after the
-                    // signature text go into the file too.
-                    File.WriteAllText(arquivoEAD, "EAD" + ass);
+                    // Unused null characters after the signature text are dropped before writing.
+                    File.WriteAllText(arquivoEAD, "EAD" + ass.TrimEnd('\x0000'));
                 }
             }
 
