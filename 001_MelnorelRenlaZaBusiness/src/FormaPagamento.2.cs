@@ -428,7 +428,7 @@ namespace Melnorel.RenlaZa.Business
 
                     PDV.ControleValoresAutorizadosParaTroco.ValorTrocoCartaoAutorizado = totalTrocoMaximoEmCartao;
 
-                    totalTrocoMaximoPermitido = Math.Round(totalTrocoMaximoEmDinheiro + totalTrocoMaximoEmCheque + totalTrocoMaximoEmCartao, 2);
+                    totalTrocoMaximoPermitido = Math.Round(totalTrocoMaximoEmDinheiro + totalTrocoMaximoEmCheque + totalTrocoMaximoEmCartao + totalTrocoMaximoEmCartaFrete, 2);
 
                     if (valorTroco <= totalTrocoMaximoPermitido)
                         return true;
@@ -457,7 +457,7 @@ namespace Melnorel.RenlaZa.Business
 
                     PDV.ControleValoresAutorizadosParaTroco.ValorTrocoChequeAutorizado = totalTrocoMaximoEmCheque;
 
-                    totalTrocoMaximoPermitido = Math.Round(totalTrocoMaximoEmDinheiro + totalTrocoMaximoEmCheque + totalTrocoMaximoEmCartao, 2);
+                    totalTrocoMaximoPermitido = Math.Round(totalTrocoMaximoEmDinheiro + totalTrocoMaximoEmCheque + totalTrocoMaximoEmCartao + totalTrocoMaximoEmCartaFrete, 2);
 
                     if (valorTroco <= totalTrocoMaximoPermitido)
                         return true;

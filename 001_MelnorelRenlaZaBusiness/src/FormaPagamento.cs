@@ -541,10 +541,8 @@ namespace Melnorel.RenlaZa.Business
                             }
 
                             PDV.ControleValoresAutorizadosParaTroco.ValorTrocoCartaoAutorizado = valorTrocoCartaoNecessario;
-                            // Unlike the other available-change totals, this one leaves out the
-                            // freight-letter amount.
                             valorTrocoDisponivelSemSituacaoExcepcionalAutorizada = Math.Round(valorTrocoDinheiroNecessario +
-                                    valorTrocoChequeNecessario + valorTrocoCartaoNecessario, 2);
+                                    valorTrocoChequeNecessario + valorTrocoCartaoNecessario + valorTrocoPermitidoNaoSenha, 2);
 
                             if (valorTroco <= valorTrocoDisponivelSemSituacaoExcepcionalAutorizada)
                                 return true;
@@ -581,7 +579,7 @@ namespace Melnorel.RenlaZa.Business
 
                             PDV.ControleValoresAutorizadosParaTroco.ValorTrocoChequeAutorizado = valorTrocoChequeNecessario;
                             valorTrocoDisponivelSemSituacaoExcepcionalAutorizada = Math.Round(valorTrocoDinheiroNecessario +
-                                    valorTrocoChequeNecessario + valorTrocoCartaoNecessario, 2);
+                                    valorTrocoChequeNecessario + valorTrocoCartaoNecessario + valorTrocoPermitidoNaoSenha, 2);
 
                             if (valorTroco <= valorTrocoDisponivelSemSituacaoExcepcionalAutorizada)
                                 return true;
