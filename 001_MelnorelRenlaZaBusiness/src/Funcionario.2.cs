@@ -237,8 +237,12 @@ namespace Melnorel.RenlaZa.Business
                     {
                         // Matching the expected Id matters: a valid password of a different
                         // employee is still rejected.
-                        Data.Funcionario funcionarioDesejadoAtual = RecuperarPorSenha(retorno.Conteudo as string);
-                        if (funcionarioDesejadoAtual != null && funcionarioDesejadoAtual.Id == funcionario.Id)
+                        int funcionariosConferidos = Sistema.Sessao.CreateCriteria<Data.Funcionario>()
+                            .Add(Restrictions.IdEq(funcionario.Id))
+                            .Add(Expression.Sql("(CODIGO || SENHA_VENDA) = ?", retorno.Conteudo as string, NHibernateUtil.String))
+                            .SetProjection(Projections.RowCount())
+                            .UniqueResult<int>();
+                        if (funcionariosConferidos > 0)
                         {
                             senhaCorreta = true;
                         }

@@ -208,11 +208,15 @@ namespace Melnorel.RenlaZa.Business
                     }
                     else
                     {
-                        // Typed input goes through RecuperarPorSenha, so it must be code plus
-                        // sales password. Valid credentials of a different staff member are still
-                        // rejected.
-                        var funcAux = Funcionario.RecuperarPorSenha((retornoComunicacao.Conteudo as string));
-                        if (funcAux != null && funcAux.Id == funcionario.Id)
+                        // Typed input must be this staff member's code plus sales password,
+                        // checked on their own row. Valid credentials of a different staff member
+                        // are still rejected.
+                        var qtdFuncionarios = Sistema.Sessao.CreateCriteria<Data.Funcionario>()
+                            .Add(Restrictions.IdEq(funcionario.Id))
+                            .Add(Expression.Sql("(CODIGO || SENHA_VENDA) = ?", (retornoComunicacao.Conteudo as string) ?? string.Empty, NHibernate.NHibernateUtil.String))
+                            .SetProjection(Projections.RowCount())
+                            .UniqueResult<int>();
+                        if (qtdFuncionarios > 0)
                         {
                             valido = true;
                         }
