@@ -1114,7 +1114,10 @@ namespace Melnorel.RenlaZa.Business
             bool teveSucesso = aguardarTerminoExecucaoTarefa(tarefa);
 
             // The task is read again after the wait so the decision below uses its final state.
+            // The session still holds the copy the wait read last, so that copy is refreshed from
+            // the database.
             tarefa = DAO.RecuperarUnico<Tarefa>(tarefa.Id);
+            Sistema.Sessao.Refresh(tarefa);
             if (!teveSucesso)
             {
                 ret.DescricaoRetorno = "Comando SAT não executado.";

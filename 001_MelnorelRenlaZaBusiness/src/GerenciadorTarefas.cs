@@ -1135,8 +1135,10 @@ namespace Melnorel.RenlaZa.Business
             CacheDados.gravaLogPaa($"Recupera tarefa sat");
 
             // The reread picks up Resposta and Situacao as they are in the database after the
-            // wait.
+            // wait. The session still holds the copy the wait read last, so that copy is
+            // refreshed from the database.
             tarefa = DAO.RecuperarUnico<Tarefa>(tarefa.Id);
+            if (tarefa != null) Sistema.Sessao.Refresh(tarefa);
             if (CacheDados.ExecutandoAplicativoPOSWiFi || CacheDados.ExecutandoAplicativoPAA)
                 if (tarefa != null)
                 {
