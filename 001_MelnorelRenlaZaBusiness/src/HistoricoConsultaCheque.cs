@@ -72,9 +72,15 @@ namespace Melnorel.RenlaZa.Business
             if (DAO.LazyLoad)
             {
                 CacheDados.ForcarUnproxy = true;
-                List<Data.HistoricoConsultaCheque> historicos = DAO.RecuperarListaObjetosComCriteriaEUnproxyTree<Data.HistoricoConsultaCheque>(Sistema.Sessao, criteria, 3);
-                CacheDados.ForcarUnproxy = false;
-                return historicos;
+                try
+                {
+                    List<Data.HistoricoConsultaCheque> historicos = DAO.RecuperarListaObjetosComCriteriaEUnproxyTree<Data.HistoricoConsultaCheque>(Sistema.Sessao, criteria, 3);
+                    return historicos;
+                }
+                finally
+                {
+                    CacheDados.ForcarUnproxy = false;
+                }
             }
             else
                 return DAO.RecuperarListaObjetosComCriteriaEUnproxyTree<Data.HistoricoConsultaCheque>(Sistema.Sessao, criteria, 3);
