@@ -365,7 +365,7 @@ namespace Melnorel.RenlaZa.Business
                         // The rate code is a prefix plus the percentage rounded to two places with
                         // the dot removed. For example, 18 becomes T1800 and 7.5 becomes T0750.
                         // The S branch below follows the same rule.
-                        aliq = "T" + Util.ToString(Math.Round(iv.PercentualImposto, 2), "0.00", '.').Replace(".", "");
+                        aliq = "T" + Util.ToString(Math.Round(iv.PercentualImposto, 2), "00.00", '.').Replace(".", "");
                         break;
 
                     case TiposTributacaoItemVenda.ICMS_TAB_FCI:
@@ -381,7 +381,7 @@ namespace Melnorel.RenlaZa.Business
                         break;
 
                     case TiposTributacaoItemVenda.SubstituicaoTributaria_OUTROS_PRODUTOS_COM_CEST:
-                        aliq = "S" + Util.ToString(Math.Round(iv.PercentualImposto, 2), "0.00", '.').Replace(".", "");
+                        aliq = "S" + Util.ToString(Math.Round(iv.PercentualImposto, 2), "00.00", '.').Replace(".", "");
                         break;
                 }
 
