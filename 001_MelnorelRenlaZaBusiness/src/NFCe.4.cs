@@ -109,10 +109,10 @@ namespace Melnorel.RenlaZa.Business
             }
             else if (devePreencherCamposCSOSN900)
             {
-                // The rate is rounded to two decimal places as a fraction before it is applied.
-                // For example, with a total of 10.00 and a rate of 18.5%, 0.185 rounds to 0.19 and
-                // gives an ICMS of 1.90. An unrounded rate would give 1.85.
-                double valorICMS = Math.Round(iv.ValorTotal * Math.Round(((iv.PercentualImposto) / 100), 2), 2);
+                // The rate is applied as a fraction without rounding, and only the result is
+                // rounded to two places. For example, with a total of 10.00 and a rate of 18.5%,
+                // the ICMS is 1.85.
+                double valorICMS = Math.Round(iv.ValorTotal * ((iv.PercentualImposto) / 100), 2);
                 ret = API_NFCe.aCFConfICMSSN900_NFCe_Daruma(codProd, _campoCST, "3", Util.ToString(iv.ValorTotal, "0.00", '.'),
                     Util.ToString(iv.PercentualImposto, "0.00", '.'), Util.ToString(valorICMS, "0.00", '.'), "0", "0.00", "0.00", "0.00", "0.00", "0.00");
                 camposCSOSN900Preenchidos = true;
@@ -187,8 +187,8 @@ namespace Melnorel.RenlaZa.Business
                 cst = _cst;
 
                 // The base is the full item total, with no reduction applied. Only the tax value
-                // is computed: total × (rate/100 rounded to 2 places), rounded to 2 places.
-                double valorICMSST = Math.Round(iv.ValorTotal * Math.Round(((iv.PercentualImposto) / 100), 2), 2);
+                // is computed: total × rate/100, rounded to 2 places.
+                double valorICMSST = Math.Round(iv.ValorTotal * ((iv.PercentualImposto) / 100), 2);
 
                 modBC = "3"; //S1006-Base de Calculo = Valor da Venda
                 vBC = Util.ToString((iv.ValorTotal), "0.00", '.');
@@ -244,11 +244,11 @@ namespace Melnorel.RenlaZa.Business
                 cst = _cst;
 
                 // The base is reduced by the ICMS reduction percentage. The tax is then taken on
-                // that reduced base, and each factor is rounded to two places. For example, with a
+                // that reduced base, and each result is rounded to two places. For example, with a
                 // total of 100.00, a reduction of 40% and a rate of 18%, the base is 60.00 and the
                 // ICMS is 10.80.
-                double valorBase = Math.Round(iv.ValorTotal * Math.Round(((100 - iv.PercentualReducaoICMS.GetValueOrDefault()) / 100), 2), 2);
-                double valorICMS = Math.Round(valorBase * Math.Round(((iv.PercentualImposto) / 100), 2), 2);
+                double valorBase = Math.Round(iv.ValorTotal * ((100 - iv.PercentualReducaoICMS.GetValueOrDefault()) / 100), 2);
+                double valorICMS = Math.Round(valorBase * ((iv.PercentualImposto) / 100), 2);
 
                 modBC = "0";
                 pRedBC = Util.ToString(iv.PercentualReducaoICMS.GetValueOrDefault(), "0.00", '.');
@@ -261,7 +261,9 @@ namespace Melnorel.RenlaZa.Business
             API_NFCe.regAlterarValor_NFCe_Daruma("IMPOSTO\\ICMS\\ICMS20\\CST", cst ?? ""); //S1004-CST
             API_NFCe.regAlterarValor_NFCe_Daruma("IMPOSTO\\ICMS\\ICMS20\\modBC", modBC ?? ""); //S1006-modBC
             API_NFCe.regAlterarValor_NFCe_Daruma("IMPOSTO\\ICMS\\ICMS20\\pRedBC", pRedBC ?? "");
+            API_NFCe.regAlterarValor_NFCe_Daruma("IMPOSTO\\ICMS\\ICMS20\\vBC", vBC ?? "");
             API_NFCe.regAlterarValor_NFCe_Daruma("IMPOSTO\\ICMS\\ICMS20\\pICMS", pICMS ?? "");
+            API_NFCe.regAlterarValor_NFCe_Daruma("IMPOSTO\\ICMS\\ICMS20\\vICMS", vICMS ?? "");
         }
 
         /// <summary>
@@ -340,11 +342,11 @@ namespace Melnorel.RenlaZa.Business
                 OrigemMercadoria = _origemMercadoria;
                 cst = _cst;
 
-                // The reduction factor and the rate are each rounded to two places before they are
-                // applied. For example, with a total of 100.00, a reduction of 10% and a rate of
-                // 12%, the result is 90.00 × 0.12 = 10.80. vBC below still carries the unreduced
-                // total.
-                double valorBase = Math.Round(Math.Round(iv.ValorTotal * Math.Round(((100 - iv.PercentualReducaoICMS.GetValueOrDefault()) / 100), 2), 2) * Math.Round(((iv.PercentualImposto) / 100), 2), 2);
+                // The reduction factor and the rate are applied without rounding; the reduced base
+                // and the result are each rounded to two places. For example, with a total of
+                // 100.00, a reduction of 10% and a rate of 12%, the result is 90.00 × 0.12 = 10.80.
+                // vBC below still carries the unreduced total.
+                double valorBase = Math.Round(Math.Round(iv.ValorTotal * ((100 - iv.PercentualReducaoICMS.GetValueOrDefault()) / 100), 2) * ((iv.PercentualImposto) / 100), 2);
 
                 modBC = "3"; //S1006-Base de Calculo = Valor da Venda
                 vBC = Util.ToString(iv.ValorTotal, "0.00", '.');
