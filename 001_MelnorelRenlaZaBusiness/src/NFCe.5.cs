@@ -568,7 +568,7 @@ namespace Melnorel.RenlaZa.Business
 
       // Groups the key in blocks of 4 separated by spaces; 44 characters make 11 blocks. The
       // trailing space is removed after the loop.
-      foreach (char c in nfce.ChaveAcesso.ToCharArray())
+      foreach (char c in (nfce.ChaveAcesso ?? string.Empty).ToCharArray())
       {
         chaveAcessoLinha += c.ToString();
         if (chaveAcessoLinha.Length == 4)
@@ -577,7 +577,8 @@ namespace Melnorel.RenlaZa.Business
           chaveAcessoLinha = "";
         }
       }
-      chaveAcesso = chaveAcesso.Substring(0, chaveAcesso.Length - 1);
+      if (chaveAcesso.Length > 0)
+        chaveAcesso = chaveAcesso.Substring(0, chaveAcesso.Length - 1);
 
       txt += Util.FormatarTextoImpressao(chaveAcesso, FormatacoesTextoImpressao.Negrito);
 
