@@ -286,18 +286,11 @@ namespace Melnorel.RenlaZa.Business
                         nota.DataHoraProximaTentativaEnvioContingencia = null;
                         nota = atualizarSituacaoNota(nota, situacao, msgErro, null, protocolo, DateTime.MinValue, cancelamento ? MotivosAtualizacaoSituacaoNota.Cancelamento : MotivosAtualizacaoSituacaoNota.Geracao, true);
 
-                        if ((cancelamento && nota.SituacaoEnvioCancelamento == SituacoesEnvioCancelamentoNFCe.Autorizado)
-                            || (!cancelamento && (nota.SituacaoEnvioGeracao == SituacoesEnvioGeracaoNFCe.Autorizado || nota.SituacaoEnvioGeracao == SituacoesEnvioGeracaoNFCe.AutorizadoOffline)))
-                        {
-                            //Arquivos devem ser apagados
-                            movimentarArquivos = false;
-                        }
-
-                        // Files are moved only if the event did not end up authorized. An
-                        // authorized event leaves its files to the library. When no send was done,
-                        // this stays false and the error path below runs.
-                        movimentarArquivos = cancelamento ? nota.SituacaoEnvioCancelamento != SituacoesEnvioCancelamentoNFCe.Autorizado
-                            : nota.SituacaoEnvioGeracao != SituacoesEnvioGeracaoNFCe.Autorizado && nota.SituacaoEnvioGeracao != SituacoesEnvioGeracaoNFCe.AutorizadoOffline;
+                        // Once a send is done, the files are moved: a rejected event's files go to
+                        // the rejected folder, and any others left behind by the library go to the
+                        // folder of sent files. When no send was done, this stays false and the
+                        // error path below runs.
+                        movimentarArquivos = true;
                     }
 
                     if (movimentarArquivos)
