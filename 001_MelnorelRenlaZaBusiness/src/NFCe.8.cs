@@ -530,7 +530,7 @@ namespace Melnorel.RenlaZa.Business
 
             // 2 - Verificar se a inutilização do número em questão não está atingindo de errado uma nota que já recebeu número diferente da nota que originou o número sendo descartado!
             Int32 idNotaComMesmoNumero = Sistema.Sessao.QueryOver<Data.NFCe>()
-                                          .Where(n => n.Numero == nota.Numero && n.Serie == nota.Serie)
+                                          .Where(n => n.Numero == nota.Numero && n.Serie == nota.Serie && n.Id != nota.Id)
                                           .AndRestrictionOn(n => n.ResultadoTratamentoNumeroNumerico)
                                           .IsIn(
                                                 new short[]
