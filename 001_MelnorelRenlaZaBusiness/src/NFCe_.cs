@@ -480,7 +480,8 @@ namespace Melnorel.RenlaZa.Business
                     if (File.Exists(dllBinCFWIN))
                         File.SetAttributes(dllBinCFWIN, FileAttributes.Archive | FileAttributes.Normal);
 
-                    File.Copy(pastaConfig + @"\" + nomeArquivo, dllBinCFWIN, true);
+                    if (File.Exists(pastaConfig + @"\" + nomeArquivo))
+                        File.Copy(pastaConfig + @"\" + nomeArquivo, dllBinCFWIN, true);
                 }
                 catch (Exception ex)
                 {
