@@ -328,6 +328,9 @@ namespace Melnorel.RenlaZa.Business
             executandoTratamentoContingencias = true;
             dataHoraUltimaExecucaoTratamentosPeriodicos = DateTime.Now;
 
+            try
+            {
+
             // The connection to the service is tested at most once per run and only when there is
             // something to send or query. A failed test ends the run and starts the 10-minute
             // failure window.
@@ -578,7 +581,11 @@ namespace Melnorel.RenlaZa.Business
                 Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.NFCe_Contingencia_DataUltimoTratamento, DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"));                
             }
 
-            executandoTratamentoContingencias = false;
+            }
+            finally
+            {
+                executandoTratamentoContingencias = false;
+            }
         }
 
         /// <summary>
