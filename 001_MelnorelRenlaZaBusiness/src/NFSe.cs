@@ -275,7 +275,7 @@ namespace Melnorel.RenlaZa.Business
             String nomeArquivoEmProducao = Path.Combine(Util.PastaExecutavel, "nfseproducao.cfg");
             if (File.Exists(nomeArquivoEmProducao))
             {
-               if (File.GetCreationTime(nomeArquivoEmProducao).Day == DateTime.Today.Day)
+               if (File.GetCreationTime(nomeArquivoEmProducao).Date == DateTime.Today)
                {
                   Util.GerarLog(TiposLog.NFSe, "Encontrou arquivo 'nfseproducao.cfg' criado hoje.");
                   ambienteProducao = true;
@@ -366,25 +366,28 @@ namespace Melnorel.RenlaZa.Business
       {
          Int32 threadAtual = Thread.CurrentThread.ManagedThreadId;
          recepcao objWebService;
-         if (conexaoWS_PorThread.ContainsKey(threadAtual))
+         lock (conexaoWS_PorThread)
          {
-            objWebService = conexaoWS_PorThread[threadAtual];
-         }
-         else
-         {
-            // Estabelece a conexão com o Web Service
-            objWebService = new recepcao();
-
-            if (ambienteProducao)
+            if (conexaoWS_PorThread.ContainsKey(threadAtual))
             {
-               objWebService.Url = "https://nfse.invoicy.com.br/arecepcao.aspx";
+               objWebService = conexaoWS_PorThread[threadAtual];
             }
             else
             {
-               objWebService.Url = "https://homolog.invoicy.com.br/arecepcao.aspx";
-            }
+               // Estabelece a conexão com o Web Service
+               objWebService = new recepcao();
 
-            conexaoWS_PorThread.Add(threadAtual, objWebService);
+               if (ambienteProducao)
+               {
+                  objWebService.Url = "https://nfse.invoicy.com.br/arecepcao.aspx";
+               }
+               else
+               {
+                  objWebService.Url = "https://homolog.invoicy.com.br/arecepcao.aspx";
+               }
+
+               conexaoWS_PorThread.Add(threadAtual, objWebService);
+            }
          }
          
          // Timeout definido de acordo com o parâmetro usado (o sistema interpreta em milisegundos)
@@ -1550,7 +1553,7 @@ namespace Melnorel.RenlaZa.Business
                }
 
                // Telefone com DDI não é aceito pela prefeitura; envia vazio
-               if (parametroNFSeCidade.PadraoNFSe == PadroesNFSe.CampinasLocalWeb && tomaTelefone.Length > 10)
+               if (parametroNFSeCidade.PadraoNFSe == PadroesNFSe.CampinasLocalWeb && tomaTelefone != null && tomaTelefone.Length > 10)
                {
                   tomaTelefone = String.Empty;
                }
@@ -2168,16 +2171,16 @@ namespace Melnorel.RenlaZa.Business
 
          salvarAtualizacao = situacaoCancelamentoNota_Anterior != notaServico.SituacaoCancelamentoNFSe;            
 
+         if (notaServico.SituacaoCancelamentoNFSe == SituacoesCancelamentoNFSe.Cancelada)
+         {
+            moverXMLPastaNotasCanceladas(notaServico);
+         }
+
          if (salvarAtualizacao)
          {
             notaServico.DataHoraCPUEncerramento = DateTime.Now;
          }
          salvarNFSe(notaServico, venda, salvarAtualizacao);
-         
-         if (notaServico.SituacaoCancelamentoNFSe == SituacoesCancelamentoNFSe.Cancelada)
-         {
-            moverXMLPastaNotasCanceladas(notaServico);
-         }
          
          return (notaServico.SituacaoCancelamentoNFSe == SituacoesCancelamentoNFSe.AguardandoProcessamento || notaServico.SituacaoCancelamentoNFSe == SituacoesCancelamentoNFSe.EmProcessamentoPelaPrefeitura || notaServico.SituacaoCancelamentoNFSe == SituacoesCancelamentoNFSe.Cancelada || notaServico.SituacaoCancelamentoNFSe == SituacoesCancelamentoNFSe.NaoSolicitado);
       }
