@@ -7,6 +7,7 @@ using Melnorel.RenlaZa.Data.Enum;
 using System.Xml;
 using System.IO;
 using System.Globalization;
+using System.Security;
 
 namespace Melnorel.RenlaZa.Business
 {
@@ -204,12 +205,14 @@ namespace Melnorel.RenlaZa.Business
 
                         xmlRetorno = sbRetonoCANCEL.ToString();
 
-                        // The invoice is marked as cancelled after any reply that was not an
-                        // Exception and parsed without error. The status fields are not checked
-                        // here.
-                        NFe.Situacao = SituacoesNotaFiscal.Cancelada;
+                        // The invoice is marked as cancelled only after a reply that was not an
+                        // Exception, parsed without error and carries a non-negative return code.
+                        if (Util.ToInt32(codigoRetorno) >= 0)
+                        {
+                            NFe.Situacao = SituacoesNotaFiscal.Cancelada;
 
-                        DAO.Salvar(NFe);
+                            DAO.Salvar(NFe);
+                        }
                     }
                     break;
 
@@ -404,7 +407,7 @@ namespace Melnorel.RenlaZa.Business
                 }
                 else
                 {
-                    gerarXMLRetorno.AppendLine("       <Nome>" + Util.SubstringEx(Util.RemoverAcentos(vendaEfetuada.ClienteAvulso.Nome), 40) + "</Nome>");
+                    gerarXMLRetorno.AppendLine("       <Nome>" + SecurityElement.Escape(Util.SubstringEx(Util.RemoverAcentos(vendaEfetuada.ClienteAvulso.Nome), 40)) + "</Nome>");
                 }
                 gerarXMLRetorno.AppendLine("       <Num_cpf_cnpj>" + Util.ObterApenasNumeros(vendaEfetuada.ClienteAvulso.NumeroCPFCNPJ) + "</Num_cpf_cnpj>");
                 if (vendaEfetuada.ClienteAvulso.NumeroRGIE != null)
@@ -433,7 +436,7 @@ namespace Melnorel.RenlaZa.Business
                 }
                 gerarXMLRetorno.AppendLine(string.Format("       <IsContribuinte>{0}</IsContribuinte>", vendaEfetuada.ClienteAvulso.ContribuinteICMS ? 1 : 0));
                 gerarXMLRetorno.AppendLine("       <Endereco>");
-                gerarXMLRetorno.AppendLine("           <Logradouro>" + Util.SubstringEx(Util.RemoverAcentos(vendaEfetuada.ClienteAvulso.Logradouro), 40) + "</Logradouro>");
+                gerarXMLRetorno.AppendLine("           <Logradouro>" + SecurityElement.Escape(Util.SubstringEx(Util.RemoverAcentos(vendaEfetuada.ClienteAvulso.Logradouro), 40)) + "</Logradouro>");
 
                 string numeroClienteAvulso = Util.RemoverAcentos(vendaEfetuada.ClienteAvulso.Numero);
                 // A blank number, or one Util.ToInt32 reads as zero or less, is sent as "S/N".
@@ -446,17 +449,17 @@ namespace Melnorel.RenlaZa.Business
                 {
                     numeroClienteAvulso = numeroClienteAvulso.PadLeft(3, '0');
                 }
-                gerarXMLRetorno.AppendLine("           <Numero>" + numeroClienteAvulso + "</Numero>");
+                gerarXMLRetorno.AppendLine("           <Numero>" + SecurityElement.Escape(numeroClienteAvulso) + "</Numero>");
                 if (!Util.IsNullOrEmpty(vendaEfetuada.ClienteAvulso.Complemento))
                 {
-                    gerarXMLRetorno.AppendLine("           <Complemento>" + Util.RemoverAcentos(vendaEfetuada.ClienteAvulso.Complemento) + "</Complemento>");
+                    gerarXMLRetorno.AppendLine("           <Complemento>" + SecurityElement.Escape(Util.RemoverAcentos(vendaEfetuada.ClienteAvulso.Complemento)) + "</Complemento>");
                 }
-                gerarXMLRetorno.AppendLine("           <Bairro>" + Util.RemoverAcentos(vendaEfetuada.ClienteAvulso.Bairro) + "</Bairro>");
+                gerarXMLRetorno.AppendLine("           <Bairro>" + SecurityElement.Escape(Util.RemoverAcentos(vendaEfetuada.ClienteAvulso.Bairro)) + "</Bairro>");
                 gerarXMLRetorno.AppendLine("           <Cidade_id>" + vendaEfetuada.ClienteAvulso.Cidade.Id + "</Cidade_id>");
                 gerarXMLRetorno.AppendLine("           <CEP>" + vendaEfetuada.ClienteAvulso.CEP + "</CEP>");
                 gerarXMLRetorno.AppendLine("           <Telefone>" + Util.ObterApenasNumeros(vendaEfetuada.ClienteAvulso.NumeroTelefone1) + "</Telefone>");
                 gerarXMLRetorno.AppendLine("       </Endereco>");
-                gerarXMLRetorno.AppendLine("       <Emails>" + Util.RemoverAcentos(vendaEfetuada.ClienteAvulso.Email ?? String.Empty) + "</Emails>");
+                gerarXMLRetorno.AppendLine("       <Emails>" + SecurityElement.Escape(Util.RemoverAcentos(vendaEfetuada.ClienteAvulso.Email ?? String.Empty)) + "</Emails>");
             }
             gerarXMLRetorno.AppendLine("   </Destinatario>");
             gerarXMLRetorno.AppendLine("   <Transportador>");

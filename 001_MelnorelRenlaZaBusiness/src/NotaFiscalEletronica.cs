@@ -16,6 +16,7 @@ using System.Data.SqlClient;
 using System.Data.Common;
 using System.IO;
 using System.Text;
+using System.Security;
 using System.Xml;
 using NHibernate;
 using NHibernate.Criterion;
@@ -290,10 +291,13 @@ namespace Melnorel.RenlaZa.Business
                         if (!Util.IsNullOrTrimEmpty(numProtocoloCancelamento))
                             sbRetorno.AppendLine("Protocolo cancelamento: " + numProtocoloCancelamento);
 
-                        // Once the service accepted the request, the situation is set and saved
-                        // without looking at the reply's status or return code.
-                        NFe.Situacao = (isExcluir ? SituacoesNotaFiscal.Deletada : SituacoesNotaFiscal.Cancelada);
-                        DAO.Salvar(NFe);
+                        // Once the service accepted the request with a non-negative return code,
+                        // the situation is set and saved.
+                        if (Util.ToInt32(codRetorno) >= 0)
+                        {
+                            NFe.Situacao = (isExcluir ? SituacoesNotaFiscal.Deletada : SituacoesNotaFiscal.Cancelada);
+                            DAO.Salvar(NFe);
+                        }
 
                         comando = sbRetorno.ToString();
                         break;
@@ -764,7 +768,7 @@ namespace Melnorel.RenlaZa.Business
                 if (Util.IsNullOrTrimEmpty(vendaEfetuada.ClienteAvulso.Nome))
                     arquivo.AppendLine("       <Nome>AO CONSUMIDOR</Nome>");
                 else
-                    arquivo.AppendLine("       <Nome>" + Util.SubstringEx(Util.RemoverAcentos(vendaEfetuada.ClienteAvulso.Nome), 40) + "</Nome>");
+                    arquivo.AppendLine("       <Nome>" + SecurityElement.Escape(Util.SubstringEx(Util.RemoverAcentos(vendaEfetuada.ClienteAvulso.Nome), 40)) + "</Nome>");
                 // Only the digits of the CPF or CNPJ are sent, so dots, slashes and dashes typed
                 // by the user are dropped.
                 arquivo.AppendLine("       <Num_cpf_cnpj>" + Util.ObterApenasNumeros(vendaEfetuada.ClienteAvulso.NumeroCPFCNPJ) + "</Num_cpf_cnpj>");
@@ -793,7 +797,7 @@ namespace Melnorel.RenlaZa.Business
                 }
                 arquivo.AppendLine("       <IsContribuinte>" + (vendaEfetuada.ClienteAvulso.ContribuinteICMS ? 1 : 0) + "</IsContribuinte>");
                 arquivo.AppendLine("       <Endereco>");
-                arquivo.AppendLine("           <Logradouro>" + Util.SubstringEx(Util.RemoverAcentos(vendaEfetuada.ClienteAvulso.Logradouro), 40) + "</Logradouro>");
+                arquivo.AppendLine("           <Logradouro>" + SecurityElement.Escape(Util.SubstringEx(Util.RemoverAcentos(vendaEfetuada.ClienteAvulso.Logradouro), 40)) + "</Logradouro>");
 
                 string numeroDestinatario = Util.RemoverAcentos(vendaEfetuada.ClienteAvulso.Numero);
                 // A blank number, or one ToInt32 reads as zero or less, becomes S/N; shorter
@@ -804,19 +808,19 @@ namespace Melnorel.RenlaZa.Business
                 else if (numeroDestinatario.Length < 3)
                     numeroDestinatario = numeroDestinatario.PadLeft(3, '0');
 
-                arquivo.AppendLine("           <Numero>" + numeroDestinatario + "</Numero>");
+                arquivo.AppendLine("           <Numero>" + SecurityElement.Escape(numeroDestinatario) + "</Numero>");
                 // Complemento is optional and omitted when empty; Bairro, city id and CEP are
                 // always written.
                 if (!Util.IsNullOrEmpty(vendaEfetuada.ClienteAvulso.Complemento))
-                    arquivo.AppendLine("           <Complemento>" + Util.RemoverAcentos(vendaEfetuada.ClienteAvulso.Complemento) + "</Complemento>");
-                arquivo.AppendLine("           <Bairro>" + Util.RemoverAcentos(vendaEfetuada.ClienteAvulso.Bairro) + "</Bairro>");
+                    arquivo.AppendLine("           <Complemento>" + SecurityElement.Escape(Util.RemoverAcentos(vendaEfetuada.ClienteAvulso.Complemento)) + "</Complemento>");
+                arquivo.AppendLine("           <Bairro>" + SecurityElement.Escape(Util.RemoverAcentos(vendaEfetuada.ClienteAvulso.Bairro)) + "</Bairro>");
                 arquivo.AppendLine("           <Cidade_id>" + vendaEfetuada.ClienteAvulso.Cidade.Id + "</Cidade_id>");
                 arquivo.AppendLine("           <CEP>" + vendaEfetuada.ClienteAvulso.CEP + "</CEP>");
 
                 arquivo.AppendLine("           <Telefone>" + Util.ObterApenasNumeros(vendaEfetuada.ClienteAvulso.NumeroTelefone1) + "</Telefone>");
                 arquivo.AppendLine("       </Endereco>");
                 // A null e-mail is written as an empty Emails element.
-                arquivo.AppendLine("       <Emails>" + Util.RemoverAcentos(vendaEfetuada.ClienteAvulso.Email ?? string.Empty) + "</Emails>");
+                arquivo.AppendLine("       <Emails>" + SecurityElement.Escape(Util.RemoverAcentos(vendaEfetuada.ClienteAvulso.Email ?? string.Empty)) + "</Emails>");
             }
             arquivo.AppendLine("   </Destinatario>");
             //DESTINATARIO
