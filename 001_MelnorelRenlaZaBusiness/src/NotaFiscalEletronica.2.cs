@@ -719,8 +719,9 @@ namespace Melnorel.RenlaZa.Business
             }
 
             gerarXMLRetorno.AppendLine("       <Outras_informacoes>");
-            // The whole text has accents removed once more before it is placed in the request.
-            gerarXMLRetorno.AppendLine("           <Dados_adicionais>" + Util.RemoverAcentos(observacaoAdicional.ToString()) + "</Dados_adicionais>");
+            // The whole text has accents removed once more and is escaped before it is placed in
+            // the request.
+            gerarXMLRetorno.AppendLine("           <Dados_adicionais>" + SecurityElement.Escape(Util.RemoverAcentos(observacaoAdicional.ToString())) + "</Dados_adicionais>");
             gerarXMLRetorno.AppendLine("       </Outras_informacoes>");
             gerarXMLRetorno.AppendLine("   </Nf>");
 

@@ -439,11 +439,13 @@ namespace Melnorel.RenlaZa.Business
             List<NFe> notas = recuperarNotasNaoAutorizadas();
 
             // Finding no pending invoices drops the dictionary, which switches off the alert
-            // reported by VerificaExistenciaSituacaoAlerta and ObterMensagemAlertaNotas.
+            // reported by VerificaExistenciaSituacaoAlerta and ObterMensagemAlertaNotas, and the
+            // id list returned by ObterIDsNotasEmSituacaoAlerta.
             if (Util.IsNullOrEmpty(notas))
             {
                 Util.GerarLog(TiposLog.Log, "Não existem notas não autorizadas");
                 notasNaoAutorizadas = null;
+                idsNotasNaoAutorizadas = null;
             }
             else
             {
@@ -967,7 +969,7 @@ namespace Melnorel.RenlaZa.Business
                         // DataPgto is the date on which this XML is built.
                         arquivo.AppendLine("           <DataPgto>" + DateTime.Now.ToString("yyyy-MM-dd") + "</DataPgto>");
 
-                        if (tipoIntCartao.Equals("1"))
+                        if (tipoIntCartao == "1")
                         {
                             var pgtoTEF = Pagamento.IsPgtoRealizadoTEF(p);
                             // Terminal id and authorization come from QrBeltaro, given whether the
@@ -1150,7 +1152,7 @@ namespace Melnorel.RenlaZa.Business
             arquivo.AppendLine("       <Outras_informacoes>");
             // Accents are removed again from the whole text, covering segments appended without
             // it, such as the MD5 and the user's text.
-            arquivo.AppendLine("           <Dados_adicionais>" + Util.RemoverAcentos(str_Dados_Adicionais.ToString()) + "</Dados_adicionais>");
+            arquivo.AppendLine("           <Dados_adicionais>" + SecurityElement.Escape(Util.RemoverAcentos(str_Dados_Adicionais.ToString())) + "</Dados_adicionais>");
             arquivo.AppendLine("       </Outras_informacoes>");
 
             // Outras_informacoes sits inside Nf after the payment and intermediary blocks, so this
@@ -1359,9 +1361,9 @@ namespace Melnorel.RenlaZa.Business
             }
             else
             {
-                // Any exception from the send leaves ret empty, so the method returns null below;
-                // only a timeout produces a message, which asks the user to wait five minutes and
-                // check the invoice's pending status.
+                // Any exception from the send is logged and leaves ret empty, so the method returns
+                // null below; only a timeout produces a message, which asks the user to wait five
+                // minutes and check the invoice's pending status.
                 try
                 {
                     ret = ComunicacaoPFSOA.EnviarNfe(strEcf);
@@ -1369,6 +1371,7 @@ namespace Melnorel.RenlaZa.Business
                 catch (Exception ex)
                 {
                     
+                    Util.GerarLog(TiposLog.Log, "ERRO ao enviar NF-e: " + Util.GetExceptionDetails(ex));
                     if (Util.IsTimeoutException(ex))
                     {
                        
