@@ -168,7 +168,7 @@ namespace Melnorel.RenlaZa.Business
 
 			// The flag caches a passing check for the rest of the sale, so the next call returns
 			// false at the early exit without asking again; it is cleared in IniciarNovaOperacao.
-			Sistema.IdentificouAtendenteSemBloqueioFormaPagamentoSelecionada = !validacaoBloqueioFormaPagamento;
+			Sistema.IdentificouAtendenteSemBloqueioFormaPagamentoSelecionada = atendente != null && !validacaoBloqueioFormaPagamento;
 
 			return validacaoBloqueioFormaPagamento;
 		}

@@ -208,7 +208,7 @@ namespace Melnorel.RenlaZa.Business
 
 
             // The whole attendant check runs only when this profile reads exactly "s". Otherwise
-            // nothing is blocked and the cache flag below becomes true.
+            // nothing is blocked and, with no attendant identified, the cache flag below stays false.
             if (LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.BloqueioFormasPagtoUsaResponsavelCaixa) == "s")
             {
                 // The class maps to the code stored in parameter 97: 2 Dinheiro, 3 Cheque, 4 any
@@ -335,10 +335,10 @@ namespace Melnorel.RenlaZa.Business
                 }
             }
 
-            // Caches a clear result, so later calls return early at the cached-flag check while
-            // the flag stays true. A blocked result stores false, so the next operation is checked
-            // again.
-            Sistema.IdentificouAtendenteSemBloqueioFormaPagamentoSelecionada = !temFormaPagamentoBloqueada; //Se estiver bloqueado, grava false para ser validado novamente na proxima operação.
+            // Caches a clear result for an identified attendant, so later calls return early at the
+            // cached-flag check while the flag stays true. A blocked result, or no attendant
+            // identified, stores false, so the next operation is checked again.
+            Sistema.IdentificouAtendenteSemBloqueioFormaPagamentoSelecionada = funcionario != null && !temFormaPagamentoBloqueada; //Se estiver bloqueado, grava false para ser validado novamente na proxima operação.
 
             return temFormaPagamentoBloqueada;
         }
