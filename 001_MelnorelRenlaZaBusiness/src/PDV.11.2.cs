@@ -86,10 +86,10 @@ namespace Melnorel.RenlaZa.Business
                 siglaUnidadeMedida = abastecimentoPendente.Combustivel.Tipo.SiglaUnidadeMedida;
             }
 
-            // A product with components validates only its components, listed above. Every other
-            // entity, including a kit with no components, validates itself with the quantity as
-            // given.
-            if (tipoEntidade != TiposEntidadeItemVenda.Produto || produto.QuantidadeComponentes == 0)
+            // A product whose components were listed above validates only those components. Every
+            // other entity, including a kit with no components, validates itself with the quantity
+            // as given.
+            if (tipoEntidade != TiposEntidadeItemVenda.Produto || entidadesValidar.Count == 0)
                 entidadesValidar.Add(new DadosEntidadeValidar(entidade, tipoEntidade, idEntidade, descricao, siglaUnidadeMedida, quantidade));
 
             // O mesmo item validado há menos de 5 segundos não é validado novamente

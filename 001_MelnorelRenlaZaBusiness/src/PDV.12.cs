@@ -366,9 +366,9 @@ namespace Melnorel.RenlaZa.Business
             }
 
             // Adds the entity itself when it is neither a product nor a combo (service, fuel), or
-            // when it is a product without components. A product resolved from a tank or pending
-            // fueling is added as a ProdutoAvulso with its product object.
-            if ((produto == null && combo == null) || (produto != null && produto.QuantidadeComponentes == 0))
+            // when it is a product whose components were not listed above. A product resolved from
+            // a tank or pending fueling is added as a ProdutoAvulso with its product object.
+            if ((produto == null && combo == null) || (produto != null && lstDadosEntidadeValidar.Count == 0))
             {
                 lstDadosEntidadeValidar.Add(
                     new DadosEntidadeValidar(produto != null ? produto : entidade, produto != null ? TiposEntidadeItemVenda.ProdutoAvulso : tipoEntidade, codigoItemVenda, descricaoItemVenda, siglaUnidadeMedida, quantidade)
