@@ -120,7 +120,7 @@ namespace Melnorel.RenlaZa.Business
 
                         if (itemVenda.AbastecimentoAutomacao != null && itemVenda.AbastecimentoAutomacao.Id > 0)
                         {
-                            if (abastecimentoMaisRecente == null || abastecimentoMaisRecente.DataHora < dataAtual)
+                            if (abastecimentoMaisRecente == null || abastecimentoMaisRecente.DataHora < itemVenda.AbastecimentoAutomacao.DataHora)
                                 abastecimentoMaisRecente = itemVenda.AbastecimentoAutomacao;
                         }
                     }
