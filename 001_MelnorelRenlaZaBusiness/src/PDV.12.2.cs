@@ -305,9 +305,9 @@ namespace Melnorel.RenlaZa.Business
                         if (liberadoPor == null)
                             return false;
 
-                        // A surcharge released within the limit sets the CONCEDER_DESCONTOS flag,
-                        // while the over-limit release at line 289 sets CONCEDER_ACRESCIMOS.
-                        VendaAtual.FuncoesLiberadasComSenha |= FuncoesLiberadasComSenha.CONCEDER_DESCONTOS;
+                        // A surcharge released within the limit sets the CONCEDER_ACRESCIMOS flag,
+                        // as does the over-limit release below.
+                        VendaAtual.FuncoesLiberadasComSenha |= FuncoesLiberadasComSenha.CONCEDER_ACRESCIMOS;
 
                         Auditoria.Registrar(string.Format("Liberado acréscimo de {0}% sobre o {1} {2} - {3}", descontoAcrescimoPercentual, nomeEntidade, identificador, descricaoEntidade), OperacoesTrilhaAuditoria.SENHA_UTILIZADA, liberadoPor.Id);
                     }
