@@ -145,10 +145,9 @@ namespace Melnorel.RenlaZa.Business
 			else
 			{
 				// In this case ValorPreco is an absolute amount added to the unit price. As a
-				// discount it is returned unchanged, sign included, unlike the Percentual case
-				// above, which flips the sign.
+				// discount its sign is flipped, as in the Percentual case above.
 				if (retornarDesconto)
-					valor = preco.ValorPreco.GetValueOrDefault();
+					valor = preco.ValorPreco.GetValueOrDefault() * -1;
 				else
 					valor = precoUnitario + preco.ValorPreco.GetValueOrDefault();
 

@@ -226,9 +226,9 @@ namespace Melnorel.RenlaZa.Business
             else
             {
                 // Any other type is an absolute amount added to the price. Example: ValorPreco
-                // -0.30 on 10.00 returns -0.30 as the discount value or 9.70 as the price.
+                // -0.30 on 10.00 returns 0.30 as the discount value or 9.70 as the price.
                 if (retornarDesconto)
-                    retorno = precoEspecial.ValorPreco.GetValueOrDefault();
+                    retorno = precoEspecial.ValorPreco.GetValueOrDefault() * -1;
                 else
                     retorno = precoUnitario + precoEspecial.ValorPreco.GetValueOrDefault();
 
