@@ -330,7 +330,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 // The nozzle's id is taken from the tank's fuel when present, otherwise from the
                 // tank's product.
-                idEntidade = bico.Tanque.Combustivel != null ? bico.Tanque.Combustivel.Id : bico.Tanque.Produto.Id;
+                idEntidade = bico.Tanque.Combustivel != null ? bico.Tanque.Combustivel.Id : (bico.Tanque.Produto != null ? bico.Tanque.Produto.Id : 0);
 
                 // A nozzle is refused when its tank has no product and also has no fuel, or a fuel
                 // without a type.
@@ -831,7 +831,7 @@ namespace Melnorel.RenlaZa.Business
                 // The Fiscal call writes mensagemInconsistencia directly.
                 if (DocumentoFiscal.TipoDocumentoFiscalAtual == TiposDocumentoFiscal.DocFiscalNFe)
                 {
-                    if (!Util.IsNullOrEmpty(venda.Itens))
+                    if (venda != null && !Util.IsNullOrEmpty(venda.Itens))
                     {
                         if (!Fiscal.ValidarRegraCFOPsConflitantesNFe(venda, tipoEntidade, entidade, out mensagemInconsistencia))
                             return false;
@@ -848,7 +848,7 @@ namespace Melnorel.RenlaZa.Business
                 #region  A partir da NT 2018/005 NÃO É obrigatório informar Tag de chassi do veículo quando o CFOP do item de venda for de venda para “consumidor” (N53 e N53a) e N56 e N56a (Energia Elétrica).
                 //                Bloquear inclusão de itens que não sejam de abastecimento quando a venda for de maquina agricola.
 
-                if (venda.AbastecendoMaquinaAgricola && venda.Cliente != null)
+                if (venda != null && venda.AbastecendoMaquinaAgricola && venda.Cliente != null)
                 {
                     // A farm machinery fueling sale with a customer accepts only nozzle or pending
                     // fueling items; products, services and combos are refused.
