@@ -52,9 +52,11 @@ namespace Melnorel.RenlaZa.Business
                     continue;
                 }
 
-                // Cleared on every pass so totals from a rejected earlier choice never add into
-                // the new one.
+                // Cleared on every pass so totals and cheque lists from a rejected earlier choice
+                // never add into the new one.
                 itensTrocoPorForma.Clear();
+                chequesTerceirosTroco = null;
+                chequesProprioTroco = null;
                 formasTrocoOperacao = retornoTroco.Conteudo as List<ValorFormaTroco>;
                 exibirMensagemEscolherNovamenteFormaTroco = false;
                 // Resumindo os itens de troco por forma de forma a gerar apenas um movimento
