@@ -76,7 +76,7 @@ namespace Melnorel.RenlaZa.Business
                 if (Sistema.Sessao == null)
                     Sistema.ConfigurarSessao(Sistema.Conexao);
                 var client = Sistema.Sessao.QueryOver<Data.Cliente>().Where(c => c.Id == pessoa.Id).Take(1).SingleOrDefault();
-                if (client.GrupoPreco != null)
+                if (client != null && client.GrupoPreco != null)
                 {
                     pessoa.GrupoPreco = client.GrupoPreco;
                 }
@@ -625,16 +625,18 @@ namespace Melnorel.RenlaZa.Business
         //Metodo criado para recuperar o PrecoUnitario com 1 casa decimal caso necesario, e manter a validacao de quantidade original solicitada
         public static double CalcularPrecoUnitarioParaNotaFiscalEletronica(double valorTotalItem, double quantidade, int qtdCasasDecimais)
         {
-            // Like the truncating version, but it compares rounded cents and always steps by
-            // 0.001. Example: total 10.00, qty 3, 3 decimals: 3.333 × 3 = 9.999 rounds to 10.00,
+            // Like the truncating version, but it compares rounded cents and steps by 0.001, or by
+            // one unit of the last decimal when fewer than three decimals are used. Example: total
+            // 10.00, qty 3, 3 decimals: 3.333 × 3 = 9.999 rounds to 10.00,
             // so 3.333 is kept with no step.
             double valorPreco = Util.TruncarValor(valorTotalItem / quantidade, qtdCasasDecimais);
+            double passo = Math.Max(0.001, 1 / Math.Pow(10, qtdCasasDecimais));
 
             while (Math.Round(quantidade * valorPreco, 2) < valorTotalItem)
-                valorPreco = Math.Round(valorPreco + 0.001, qtdCasasDecimais);
+                valorPreco = Math.Round(valorPreco + passo, qtdCasasDecimais);
 
             if (Math.Round(quantidade * valorPreco, 2) > valorTotalItem)
-                valorPreco = Math.Round(valorPreco - 0.001, qtdCasasDecimais);
+                valorPreco = Math.Round(valorPreco - passo, qtdCasasDecimais);
 
             return valorPreco;
         }
