@@ -249,6 +249,8 @@ namespace Melnorel.RenlaZa.Business
                     // Cleared on every pass so that amounts and cheques from a rejected attempt
                     // are not added to the new attempt.
                     itensTrocoPorForma.Clear();
+                    chequesTerceirosTroco = null;
+                    chequesProprioTroco = null;
 
                     // Recupera as formas e os valores de troco informados
                     formasTrocoOperacao = ret1.Conteudo as List<ValorFormaTroco>;
