@@ -564,7 +564,7 @@ namespace Melnorel.RenlaZa.Business
             DadosProximoItemVenda = new ItemVenda
             {
                 Atendente = funcionario,
-                ModoIdentificacaoAtendente = item.Atendente == null ? ModosIdentificacaoPessoa.Codigo : item.Atendente.ModoIdentificacaoPessoa
+                ModoIdentificacaoAtendente = funcionario == null ? ModosIdentificacaoPessoa.Codigo : funcionario.ModoIdentificacaoPessoa
             };
 
             return new ResultadoMetodo(true);

@@ -646,9 +646,9 @@ namespace Melnorel.RenlaZa.Business
                 ListaItensGrid.Add(itemVendido);
             }
 
-            // The next item starts with the same default attendant, but takes its identification
-            // mode from this item's actual attendant. Credit blocks are reset to their defaults.
-            DadosProximoItemVenda = new ItemVenda { Atendente = atendentePadraoAtual, ModoIdentificacaoAtendente = itemVenda.Atendente != null ? itemVenda.Atendente.ModoIdentificacaoPessoa : ModosIdentificacaoPessoa.CodigoProprietario };
+            // The next item starts with the same default attendant and that attendant's
+            // identification mode. Credit blocks are reset to their defaults.
+            DadosProximoItemVenda = new ItemVenda { Atendente = atendentePadraoAtual, ModoIdentificacaoAtendente = atendentePadraoAtual != null ? atendentePadraoAtual.ModoIdentificacaoPessoa : ModosIdentificacaoPessoa.CodigoProprietario };
 
             return new ResultadoMetodo(true);
         }
