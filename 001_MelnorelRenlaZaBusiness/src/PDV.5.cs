@@ -322,6 +322,8 @@ namespace Melnorel.RenlaZa.Business
                         itemVenda.PercentualICMSEfetivo = itemVendido.ItemVenda.Produto.PercentualICMSEfetivo ?? itemVenda.PercentualImposto;
                         itemVenda.PercentualReducaoICMSEfetivo = itemVendido.ItemVenda.Produto.PercentualReducaoICMSEfetivo ?? 0;
                         itemVenda.TipoTributacao = Sistema.GetTipoTributacaoItemVenda(itemVendido.ItemVenda.Produto.CT);
+                        if (itemVenda.TipoTributacao == TiposTributacaoItemVenda.T)
+                            tipoTributacao = TipoTributacaoECF.Tributado;
                     }
 
                     // The reduction and relief fields are copied from the product in both
