@@ -81,6 +81,7 @@ namespace Melnorel.RenlaZa.Business
                     var resultadoConsultaIntegrador = ComunicacaoSAT.ConsultarIntegradorFiscalMFE();
                     if(!resultadoConsultaIntegrador.Sucesso)
                     {
+                        CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                         CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(resultadoConsultaIntegrador.Mensagem, TiposMensagem.Alerta);
                         return false;
                     }
