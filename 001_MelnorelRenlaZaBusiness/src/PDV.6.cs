@@ -112,11 +112,10 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         private static double calcularValorImpactoGT_ECF(ItemVenda itemVenda, ItemVendaResumido itemVendido)
         {
-            // Uses the rounding rule of itemVendido's entity type with the additive flag fixed to
-            // false. This differs from definirValorTotalLiquidoItemVenda, which passes
-            // AditivoReagente, so the two gross values can differ for additive items.
+            // Uses the rounding rule of itemVendido's entity type and its AditivoReagente flag, as
+            // definirValorTotalLiquidoItemVenda does, so the two gross values match.
             double totalImpactoNulo = Venda.CalcularValorTotalItem(itemVenda.Quantidade, itemVenda.PrecoUnitario,
-                Sistema.VerificarNecessidadeArredondarValorTotalItem(itemVendido.ItemVenda.TipoEntidade, false));
+                Sistema.VerificarNecessidadeArredondarValorTotalItem(itemVendido.ItemVenda.TipoEntidade, itemVendido.ItemVenda.AditivoReagente));
 
             // Valor de desconto ou acréscimo que completa o total NULO do item.
             if (itemVenda.TipoDescontoAcrescimo == TiposDescontoAcrescimo.ValorML)
