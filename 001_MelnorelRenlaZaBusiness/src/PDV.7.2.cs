@@ -110,13 +110,13 @@ namespace Melnorel.RenlaZa.Business
                     // Consultar perfil 72
                     bool abrirGaveta = true;
                     // The drawer stays shut only when there is no change to give, the generic
-                    // profile answers "n" and every payment is cash or cheque; any other payment
-                    // class forces it open.
+                    // profile answers "n" and no payment is cash or cheque; a cash or cheque
+                    // payment forces it open.
                     if (valorTroco <= 0 && LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.AbrirGavetaVendaSemMDIouCHQ) == "n")
                     {
                         bool possuiMDIouCHQ = false;
                         foreach (Pagamento pgto in pagamentosOperacao)
-                            if (pgto.FormaPagamento.Classe != ClassesFormaPagamento.Dinheiro && pgto.FormaPagamento.Classe != ClassesFormaPagamento.Cheque)
+                            if (pgto.FormaPagamento.Classe == ClassesFormaPagamento.Dinheiro || pgto.FormaPagamento.Classe == ClassesFormaPagamento.Cheque)
                             {
                                 possuiMDIouCHQ = true;
                                 break;
