@@ -1534,7 +1534,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 if (QuitacaoAtual.OcorreuErroImpressaoComprovante && QuitacaoAtual.Efetivada)
                 {
-                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("ATENÇÃO! Ocorreu um erro na impressão do comprovante, mas a quitação dos documentos FOI efetivada!", TiposMensagem.PERGUNTA_SIM_NAO_DEFAULT_SIM);
+                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("ATENÇÃO! Ocorreu um erro na impressão do comprovante, mas a quitação dos documentos FOI efetivada!", TiposMensagem.Aviso);
                 }
 
                 Quitacao.ImprimirRelatoriosQuitacao(QuitacaoAtual);
@@ -1545,7 +1545,7 @@ namespace Melnorel.RenlaZa.Business
             }
 
             // atualmente, quitação de termos de cheque apenas imprime em separado
-            if (quitacaoChequesTroco != null && VendaAtual == null)
+            if (quitacaoChequesTroco != null && !VendaAtual.Iniciada)
             {
                 Quitacao.ImprimirComprovantesQuitacaoChequesTerceiros(quitacaoChequesTroco);
             }
