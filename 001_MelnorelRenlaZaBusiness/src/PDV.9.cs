@@ -1043,6 +1043,8 @@ namespace Melnorel.RenlaZa.Business
                                     }
                                     catch (Exception e)
                                     {
+                                        Util.GerarLog(TiposLog.Informacao, "Erro ao retornar dados do SAT: " + Util.GetExceptionDetails(e));
+
                                         if (Melnorel.RenlaZa.Data.CacheDados.ExecutandoAplicativoPOSWiFi)
                                         {
                                             Melnorel.RenlaZa.Data.CacheDados.gravaLogSmartPos("Erro ao retornar dados do SAT");
@@ -1491,13 +1493,6 @@ namespace Melnorel.RenlaZa.Business
                     }
                 }
 
-                // A finalized sale also closes the sale with the bonus-campaign service.
-                if (VendaAtual.Situacao == SituacoesVenda.Finalizada)
-                {
-                    //Finaliza a venda com o CRMBonus
-                    APIs.CRMBonus.Servico.FinalizarVenda();
-                }
-
                 if (Melnorel.RenlaZa.Data.CacheDados.ExecutandoAplicativoPOSWiFi)
                     Melnorel.RenlaZa.Data.CacheDados.gravaLogSmartPos($"{Sistema.VersaoSmartPos}: SmartPOS/PDV/FinalizarOperacao - Verifica status da variável finalizouVenda: {finalizouVenda}");
 
@@ -1520,6 +1515,13 @@ namespace Melnorel.RenlaZa.Business
 
                     finalizouVenda = true;
                }
+
+                // A finalized sale also closes the sale with the bonus-campaign service.
+                if (VendaAtual.Situacao == SituacoesVenda.Finalizada)
+                {
+                    //Finaliza a venda com o CRMBonus
+                    APIs.CRMBonus.Servico.FinalizarVenda();
+                }
 
                 //Gerando quitação para os cheques usados no troco
                 if (!documentosQuitacao.IsNullOrEmpty())
@@ -2134,7 +2136,7 @@ namespace Melnorel.RenlaZa.Business
             }
 
             //Trata impressão de comprovantes de cheques de terceiros recebidos que foram usados como troco
-            if (quitacaoGeradaNaEfetivacaoCheques != null && VendaAtual == null)
+            if (quitacaoGeradaNaEfetivacaoCheques != null && (VendaAtual == null || !VendaAtual.Iniciada))
                 Quitacao.ImprimirComprovantesQuitacaoChequesTerceiros(quitacaoGeradaNaEfetivacaoCheques);
 
             //Trata comprovantes de cheques de terceiros recebidos e usados como troco
