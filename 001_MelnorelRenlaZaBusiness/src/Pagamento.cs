@@ -1463,7 +1463,7 @@ namespace Melnorel.RenlaZa.Business
                 string texto = null;
                 foreach (ItemVenda item in PDV.VendaAtual.Itens)
                 {
-                    if (item.Situacao != Data.Enum.SituacoesItemVenda.Cancelado)
+                    if (item.Situacao == Data.Enum.SituacoesItemVenda.Cancelado)
                         continue;
 
                     // Fuel items block instalments only when Perfil347 is "s" and more than one
