@@ -355,14 +355,14 @@ namespace Melnorel.RenlaZa.Business
             ValorPerfil valorPerfil = null;
 
             // A positive terminal number selects the value stored for that terminal. Zero or a
-            // negative number selects the store-wide value, which is matched only by setting id.
+            // negative number selects the store-wide value, which has no PDV or PDA link.
             if (numeroTerminal > 0)
             {
                 valorPerfil = RecuperarValorPerfil(perfilLogico, numeroTerminal);
             }
             else
             {
-                valorPerfil = RecuperarValorPerfilCobertura(perfilLogico);
+                valorPerfil = DAO.Query<ValorPerfil>(Sistema.Sessao).FirstOrDefault(p => p.PerfilGenerico != null && p.PerfilGenerico.Id == (int)perfilLogico && p.PDV == null && p.PDA == null);
             }
 
             if (valorPerfil == null)
