@@ -431,7 +431,7 @@ namespace Melnorel.RenlaZa.Business
 
 		/// <summary>
 		/// A positive numeroTerminal looks up the value stored for that terminal. Zero or a
-		/// negative number takes the first stored value of the setting, with no terminal filter.
+		/// negative number takes the stored value of the setting that is bound to no terminal.
 		/// </summary>
 		public static void AtualizarValorPerfil(int idConexaoBancoDados, PerfisLogicos perfilLogico, int numeroTerminal, string valor)
 		{
@@ -440,7 +440,8 @@ namespace Melnorel.RenlaZa.Business
 			if (numeroTerminal > 0)
 				valorPerfil = RecuperarValorPerfil(perfilLogico, numeroTerminal);
 			else
-				valorPerfil = RecuperarValorPerfilCobertura(perfilLogico);
+				valorPerfil = DAO.Query<ValorPerfil>(Sistema.Sessao)
+										.FirstOrDefault(p => p.PerfilGenerico != null && p.PerfilGenerico.Id == (int)perfilLogico && p.PDV == null && p.PDA == null);
 
 			// When no value exists, a new one is built. It is bound to a PDA or a PDV according to
 			// CacheDados.ExecutandoAplicativoPDA, and the other reference is set to null. With
