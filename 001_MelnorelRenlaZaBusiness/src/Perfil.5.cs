@@ -279,10 +279,11 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception ex)
             {
-                // Failures are written to the console and rolled back without being rethrown, so
-                // callers are not told that the save failed.
+                // Failures are written to the console, rolled back and rethrown, so callers are
+                // told that the save failed.
                 System.Console.WriteLine(Util.GetExceptionDetails(ex));
                 transaction.Rollback();
+                throw;
             }
         }
 
@@ -327,6 +328,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 System.Console.WriteLine(Util.GetExceptionDetails(ex));
                 transaction.Rollback();
+                throw;
             }
         }
 
@@ -393,6 +395,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 System.Console.WriteLine(Util.GetExceptionDetails(ex));
                 transaction.Rollback();
+                throw;
             }
         }
 
@@ -454,6 +457,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 System.Console.WriteLine(Util.GetExceptionDetails(ex));
                 transaction.Rollback();
+                throw;
             }
         }
 
