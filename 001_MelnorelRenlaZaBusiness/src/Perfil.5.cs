@@ -215,9 +215,8 @@ namespace Melnorel.RenlaZa.Business
         {
             if (!Util.IsNullOrTrimEmpty(perfil.CodigoApresentacaoTela))
             {
-                // IndexOf returns -1 when there is no '.', which makes Substring throw, so a
-                // non-blank code must contain a dot.
-                return Util.ToInt32(perfil.CodigoApresentacaoTela.Substring(0, perfil.CodigoApresentacaoTela.IndexOf('.'))) == 2;
+                // A code without a '.' is read whole, so "2" gives true.
+                return Util.ToInt32(perfil.CodigoApresentacaoTela.Split('.')[0]) == 2;
             }
             GrupoPerfil grupo = perfil.GrupoPerfil;
             if (grupo != null && grupo.Id > 0)

@@ -230,8 +230,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 // Parses the text before the first '.', so "2.4" gives 2 and returns true, while
                 // "1.3" returns false.
-                return Util.ToInt32(perfil.CodigoApresentacaoTela.Substring(0,
-                    perfil.CodigoApresentacaoTela.IndexOf('.'))) == 2;
+                return Util.ToInt32(perfil.CodigoApresentacaoTela.Split('.')[0]) == 2;
             }
             else
             {
@@ -289,10 +288,11 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception err)
             {
-                // Errors are written to the console and the transaction is rolled back. Nothing is
-                // rethrown, so callers cannot tell a failed save from a successful one.
+                // Errors are written to the console, the transaction is rolled back, and the error
+                // is rethrown to the caller.
                 Console.WriteLine(Util.GetExceptionDetails(err));
                 transacao.Rollback();
+                throw;
             }
         }
 
@@ -333,6 +333,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 Console.WriteLine(Util.GetExceptionDetails(err));
                 transacao.Rollback();
+                throw;
             }
         }
 
@@ -354,7 +355,7 @@ namespace Melnorel.RenlaZa.Business
                     {
                         // With no value yet for this terminal, a new one is created; a new value
                         // references a fresh `PerfilGenerico` carrying only the setting's Id.
-                        if (!perfil.Valores.Any(p => p.PDA != null && idTerminal.Equals(p.PDA.Id)))
+                        if (!perfil.Valores.Any(p => valorPertenceAoTerminal(p, idTerminal, true)))
                         {
                             perfil.Valores = perfil.Valores ?? new Iesi.Collections.Generic.HashedSet<ValorPerfil>();
                             valorPerfilTemp = new ValorPerfil()
@@ -374,8 +375,10 @@ namespace Melnorel.RenlaZa.Business
                         {
                             // Picks the first value linked to this terminal and clears the
                             // opposite link, so the row belongs to one terminal kind only.
-                            valorPerfilTemp = perfil.Valores.First(p => p.PDA != null && idTerminal.Equals(p.PDA.Id));
+                            valorPerfilTemp = perfil.Valores.First(p => valorPertenceAoTerminal(p, idTerminal, true));
                             valorPerfilTemp.PDV = null;
+                            if (idTerminal == 0)
+                                valorPerfilTemp.PDA = null;
                             valorPerfilTemp.Valor = valor ?? string.Empty;
                             valorPerfilTemp.PerfilGenerico = perfil;
                             sessao.Update(valorPerfilTemp);
@@ -384,7 +387,7 @@ namespace Melnorel.RenlaZa.Business
                     else
                     {
                         // The non-PDA path mirrors the PDA one but matches on PDV Id.
-                        if (!perfil.Valores.Any(p => p.PDV != null && idTerminal.Equals(p.PDV.Id)))
+                        if (!perfil.Valores.Any(p => valorPertenceAoTerminal(p, idTerminal, false)))
                         {
                             perfil.Valores = perfil.Valores ?? new Iesi.Collections.Generic.HashedSet<ValorPerfil>();
                             valorPerfilTemp = new ValorPerfil()
@@ -402,8 +405,10 @@ namespace Melnorel.RenlaZa.Business
                         }
                         else
                         {
-                            valorPerfilTemp = perfil.Valores.First(p => p.PDV != null && idTerminal.Equals(p.PDV.Id));
+                            valorPerfilTemp = perfil.Valores.First(p => valorPertenceAoTerminal(p, idTerminal, false));
                             valorPerfilTemp.PDA = null;
+                            if (idTerminal == 0)
+                                valorPerfilTemp.PDV = null;
                             valorPerfilTemp.Valor = valor ?? string.Empty;
                             valorPerfilTemp.PerfilGenerico = perfil;
                             sessao.Update(valorPerfilTemp);
@@ -434,7 +439,15 @@ namespace Melnorel.RenlaZa.Business
             {
                 Console.WriteLine(Util.GetExceptionDetails(err));
                 transacao.Rollback();
+                throw;
             }
+        }
+
+        private static bool valorPertenceAoTerminal(ValorPerfil v, int idTerminal, bool pda)
+        {
+            if (idTerminal == 0)
+                return (v.PDA == null || v.PDA.Id == 0) && (v.PDV == null || v.PDV.Id == 0);
+            return pda ? (v.PDA != null && v.PDA.Id == idTerminal) : (v.PDV != null && v.PDV.Id == idTerminal);
         }
 
         /// <summary>
@@ -494,10 +507,11 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception err)
             {
-                // Failures are logged to the console and rolled back without being rethrown, the
-                // same as the other writers.
+                // Failures are logged to the console, rolled back and rethrown, the same as the
+                // other writers.
                 Console.WriteLine(Util.GetExceptionDetails(err));
                 transacao.Rollback();
+                throw;
             }
         }
 
