@@ -238,8 +238,15 @@ namespace Melnorel.RenlaZa.Business
             projections.Add(Extensions.SetAlias("Cidade.Nome", "Enderecos.Cidade.Nome"));
             projections.Add(Extensions.SetAlias("Cidade.UF", "Enderecos.Cidade.UF"));
 
-            // idsParametrosDesejados is not applied to the criteria in this method.
-            criteria.CreateAlias("this.Parametros", "Parametros", JoinType.LeftOuterJoin);
+            // When idsParametrosDesejados has ids, only those parameters are joined.
+            if (idsParametrosDesejados.IsNullOrEmpty())
+            {
+                criteria.CreateAlias("this.Parametros", "Parametros", JoinType.LeftOuterJoin);
+            }
+            else
+            {
+                criteria.CreateAlias("this.Parametros", "Parametros", JoinType.LeftOuterJoin, Restrictions.In("Parametros.ParametroAtributoLogico.Id", idsParametrosDesejados));
+            }
             projections.Add(Extensions.SetAlias("Parametros.Valor"));
             projections.Add(Extensions.SetAlias("Parametros.ParametroAtributoLogico.Id"));
 
