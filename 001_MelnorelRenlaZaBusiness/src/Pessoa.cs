@@ -249,7 +249,10 @@ namespace Melnorel.RenlaZa.Business
 			projections.Add(Data.Extensions.SetAlias("Cidade.Nome", "Enderecos.Cidade.Nome"));
 			projections.Add(Data.Extensions.SetAlias("Cidade.UF", "Enderecos.Cidade.UF"));
 
-			criteria.CreateAlias("this.Parametros", "Parametros", JoinType.LeftOuterJoin);
+			if (!Util.IsNullOrEmpty(idsParametrosDesejados))
+				criteria.CreateAlias("this.Parametros", "Parametros", JoinType.LeftOuterJoin, NHibernate.Criterion.Restrictions.In("Parametros.ParametroAtributoLogico.Id", idsParametrosDesejados));
+			else
+				criteria.CreateAlias("this.Parametros", "Parametros", JoinType.LeftOuterJoin);
 			projections.Add(Data.Extensions.SetAlias("Parametros.Valor"));
 			projections.Add(Data.Extensions.SetAlias("Parametros.ParametroAtributoLogico.Id"));
 
