@@ -605,7 +605,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub {
             List<ItemVenda> itens = PDV.VendaAtual.Itens.OrderByDescending(i => i.Quantidade).ToList();
 
             int orderItemIndex = 0;
-            int lastProductCode = 0;
+            Dictionary<int, int> proximosIndices = new Dictionary<int, int>();
             foreach (ItemVenda item in itens) {
                 if (item.Combustivel != null && item.App99 == true) {
                     // The int code from the response is compared as text with ObterProductCode of
@@ -613,13 +613,10 @@ namespace Melnorel.RenlaZa.Business.PostosHub {
                     var groupData = groupDataOrderItems.FirstOrDefault(d => d.ProductCode.ToString().Equals(ObterProductCode(item.Combustivel.Id.ToString())));
 
                     if (groupData != null) {
-                        // The index into a group restarts when the matched product differs from
-                        // the previous one, so consecutive items of one product take successive
-                        // entries.
-                        if (lastProductCode != groupData.ProductCode) {
-                            orderItemIndex = 0;
-                            lastProductCode = groupData.ProductCode;
-                        }
+                        // Each product keeps its own index into its group, so items of one
+                        // product take successive entries even when other products lie between
+                        // them.
+                        proximosIndices.TryGetValue(groupData.ProductCode, out orderItemIndex);
 
                         if (orderItemIndex < groupData.Itens.Count) {
                             var orderItem = groupData.Itens[orderItemIndex];
@@ -648,6 +645,7 @@ namespace Melnorel.RenlaZa.Business.PostosHub {
                             }
 
                             orderItemIndex++;
+                            proximosIndices[groupData.ProductCode] = orderItemIndex;
                         }
                     }
                 }
@@ -995,8 +993,8 @@ namespace Melnorel.RenlaZa.Business.PostosHub {
                     if (resultadoReq?.StatusCode == Util.GetId(HttpStatusCode.OK)) {
                         // Applying the returned discounts happens here and not in EnviarDesconto,
                         // because only this method holds the response.
-                        if (tipoOperacao == TipoOperacaoApp99.EnvioDesconto) {
-                            AplicarDescontos(resultadoReq);
+                        if (tipoOperacao == TipoOperacaoApp99.EnvioDesconto && !AplicarDescontos(resultadoReq)) {
+                            break;
                         }
                         return true;
                     }
