@@ -119,6 +119,12 @@ namespace Melnorel.RenlaZa.Business.PostosHub
 		{
 			try
 			{
+				if (!string.IsNullOrEmpty(tokenJwt))
+				{
+					headers = headers == null ? new Dictionary<string, string>() : new Dictionary<string, string>(headers);
+					headers["Authorization"] = $"Bearer {tokenJwt}";
+				}
+
 				// The body is already written here, so a connection failure while sending it
 				// surfaces as a WebException below.
 				var request = PrepararRequisicao(url, endpoint, tipoMetodo, headers, bodyJson);
@@ -139,9 +145,17 @@ namespace Melnorel.RenlaZa.Business.PostosHub
 
 				// HTTP error statuses still carry a response, which is parsed like a success so
 				// callers can read both the status code and the returned body.
-				using (var response = (HttpWebResponse)e.Response)
+				try
 				{
-					return ProcessarResposta(response, url, endpoint, bodyJson);
+					using (var response = (HttpWebResponse)e.Response)
+					{
+						return ProcessarResposta(response, url, endpoint, bodyJson);
+					}
+				}
+				catch (Exception ex)
+				{
+					Util.GerarLog(TiposLog.Aplicacao, $"POSTOS HUB [ERRO: {endpoint}]: {Util.GetExceptionDetails(ex)}]");
+					return null;
 				}
 			}
 			catch (Exception ex)
