@@ -329,9 +329,11 @@ namespace Melnorel.RenlaZa.Business
                 }
 
                 CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Gerando arquivo de exportação de clientes para o " + ObterNomeServicoIntegradorExterno());
-                // If an exception is thrown after this point, the writer is never closed. The
-                // catch only logs and shows the error, so a partial file can remain.
+                // If an exception is thrown after this point, the writer is closed and the partial
+                // file is deleted before the error reaches the outer catch.
                 System.Xml.XmlTextWriter xmlEscrita = new System.Xml.XmlTextWriter(Path.Combine(diretorioIntegracaoServicoPreContas, nomeArquivoFinal), Encoding.UTF8);
+                try
+                {
 
                 xmlEscrita.Formatting = System.Xml.Formatting.Indented;
 
@@ -431,6 +433,13 @@ namespace Melnorel.RenlaZa.Business
 
                 xmlEscrita.WriteEndElement();
                 xmlEscrita.Close();
+                }
+                catch
+                {
+                    xmlEscrita.Close();
+                    File.Delete(Path.Combine(diretorioIntegracaoServicoPreContas, nomeArquivoFinal));
+                    throw;
+                }
 
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(String.Format("O arquivo de exportação de clientes para o {2} foi gerado, contendo {0} cliente{1}",
                     qtdRegistrosExportados, (qtdRegistrosExportados > 1 ? "s" : String.Empty), ObterNomeServicoIntegradorExterno()), TiposMensagem.Aviso);
@@ -494,7 +503,8 @@ namespace Melnorel.RenlaZa.Business
                 List<Data.Produto> produtos = Produto.RecuperarTodos("Id", true);
                 if (Util.IsNullOrEmpty(produtos))
                 {
-                    // The processing status shown earlier is not hidden on this path.
+                    // The processing status shown earlier is hidden on this path.
+                    CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foram encontrados produtos ativos");
                     return;
                 }
@@ -1514,10 +1524,9 @@ namespace Melnorel.RenlaZa.Business
 
             if (temItensEAvisouQueNaoTemItens)
             {
-                // True means more than one item, which picks the plural wording. The TiposMensagem
-                // argument is passed to String.Format, not to the message call.
+                // True means more than one item, which picks the plural wording.
                 bool temUmItem = itensTransferir.Count > 1 ? true : false;
-                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(String.Format("A transferência do{0} ite{1} foi realizada.", temUmItem ? "s" : String.Empty, temUmItem ? "ns" : "m", TiposMensagem.Aviso));
+                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(String.Format("A transferência do{0} ite{1} foi realizada.", temUmItem ? "s" : String.Empty, temUmItem ? "ns" : "m"), TiposMensagem.Aviso);
             }
         }
 
@@ -1917,6 +1926,9 @@ namespace Melnorel.RenlaZa.Business
             //itens
             foreach (ItemPreConta item in preConta.Itens)
             {
+                if (item.Situacao == SituacoesItemVenda.Cancelado)
+                    continue;
+
                 ItemVenda itemVenda = Util.ConverterTipoObjeto<ItemVenda>(item);
                 retMetodoTemp = Venda.ValidarItemVenda(itemVenda);
 

@@ -423,9 +423,11 @@ namespace Melnorel.RenlaZa.Business
 
                 CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Gerando arquivo de exportação de clientes para o " + ObterNomeServicoIntegradorExterno());
 
-                // The file is created before any row is written, so a crash partway leaves a
-                // truncated XML file in the folder.
+                // The file is created before any row is written; a crash partway closes the
+                // writer and deletes the truncated file before the error reaches the outer catch.
                 XmlTextWriter writer = new XmlTextWriter(Path.Combine(caminho, nomeArquivo), Encoding.UTF8);
+                try
+                {
                 writer.Formatting = Formatting.Indented;
 
                 writer.WriteStartDocument();
@@ -530,6 +532,13 @@ namespace Melnorel.RenlaZa.Business
                 writer.WriteEndElement();
 
                 writer.Close();
+                }
+                catch
+                {
+                    writer.Close();
+                    File.Delete(Path.Combine(caminho, nomeArquivo));
+                    throw;
+                }
 
                 // The plural "s" is added only when more than one customer was written.
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(String.Format("O arquivo de exportação de clientes para o {2} foi gerado, contendo {0} cliente{1}", qtdClientes, (qtdClientes > 1) ? "s" : String.Empty, ObterNomeServicoIntegradorExterno()), TiposMensagem.Alerta);
@@ -598,12 +607,11 @@ namespace Melnorel.RenlaZa.Business
                 #endregion
 
                 CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Recuperando produtos");
-                // The status panel raised here is not hidden when the list is empty and the method
-                // returns early.
                 List<Data.Produto> produtos = Produto.RecuperarTodos("Id", true);
 
                 if (produtos.IsNullOrEmpty())
                 {
+                    CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foram encontrados produtos ativos");
                     return;
                 }
@@ -2526,6 +2534,9 @@ namespace Melnorel.RenlaZa.Business
             // Items are sold in tab order, one by one. A failing item does not stop the rest.
             foreach (ItemPreConta itemServico in preConta.Itens)
             {
+                if (itemServico.Situacao == SituacoesItemVenda.Cancelado)
+                    continue;
+
                 ItemVenda itemVenda = Util.ConverterTipoObjeto<ItemVenda>(itemServico);
                 //Faz validações
                 retornoComunicacao = Venda.ValidarItemVenda(itemVenda);
