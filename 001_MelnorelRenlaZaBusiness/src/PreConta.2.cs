@@ -1479,9 +1479,9 @@ namespace Melnorel.RenlaZa.Business
                     }
 
                     itemTransferir.PreConta = fichaDestino.PreConta;
-                    // Numbering continues after the destination's current items, so moved items
-                    // are numbered from the end.
-                    itemTransferir.NumeroItem = (short)(fichaDestino.PreConta.Itens.Count + 1);
+                    // Numbering continues after the destination's highest item number, so moved
+                    // items are numbered from the end.
+                    itemTransferir.NumeroItem = (short)(fichaDestino.PreConta.Itens.Select(i => (int)i.NumeroItem).DefaultIfEmpty(0).Max() + 1);
                     fichaDestino.PreConta.Itens.Add(itemTransferir);
                     fichaDestino.PreConta.ValorTotalLiquido = Math.Round(fichaDestino.PreConta.ValorTotalLiquido + itemTransferir.ValorTotal, 2);
 

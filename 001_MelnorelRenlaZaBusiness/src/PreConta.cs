@@ -1932,10 +1932,10 @@ namespace Melnorel.RenlaZa.Business
                     // when the item update runs.
                     itemPreConta.PreConta = fichaDestino.PreConta;
                     //Gera novo número de item pois o banco não manteria o mesmo número por ter uma restrição de unicidade
-                    itemPreConta.NumeroItem = (short)(itemPreConta.PreConta.Itens.Count + 1);
+                    itemPreConta.NumeroItem = (short)(itemPreConta.PreConta.Itens.Select(i => (int)i.NumeroItem).DefaultIfEmpty(0).Max() + 1);
                     
-                    // Example: a destination tab with 3 items gives the moved item number 4 before
-                    // it is added.
+                    // Example: a destination tab whose highest item number is 3 gives the moved
+                    // item number 4 before it is added.
                     fichaDestino.PreConta.Itens.Add(itemPreConta);
                     fichaDestino.PreConta.ValorTotalLiquido = Math.Round(fichaDestino.PreConta.ValorTotalLiquido + itemPreConta.ValorTotal,2);
                     // The destination total is raised by the same rounded amount taken from the
