@@ -476,6 +476,8 @@ namespace Melnorel.RenlaZa.Business
 
             EstoqueProduto estoqueAtualProduto = null;
             int numMaxTentativas = 3;
+            double quantidadeLocalOriginal = estoqueProdutoLocal != null ? estoqueProdutoLocal.Quantidade : 0;
+            double quantidadeReservadaLocalOriginal = estoqueProdutoLocal != null ? estoqueProdutoLocal.QuantidadeReservada : 0;
             //tenta gravar o estoque até 3 vezes antes de gerar o erro no log
             int i = 1;
             while (i <= numMaxTentativas)
@@ -514,10 +516,10 @@ namespace Melnorel.RenlaZa.Business
                         if (quantidadeAlteradaEstoqueTotal != 0 || quantidadeAlteradaEstoqueReservado != 0)
                         {
                             estoqueProdutoLocal.Quantidade = Math.Round(
-                                estoqueProdutoLocal.Quantidade + quantidadeAlteradaEstoqueTotal, 3);
+                                quantidadeLocalOriginal + quantidadeAlteradaEstoqueTotal, 3);
 
                             estoqueProdutoLocal.QuantidadeReservada = Math.Round(
-                                estoqueProdutoLocal.QuantidadeReservada + quantidadeAlteradaEstoqueReservado, 3);
+                                quantidadeReservadaLocalOriginal + quantidadeAlteradaEstoqueReservado, 3);
                             if (estoqueProdutoLocal.QuantidadeReservada < 0)
                                 estoqueProdutoLocal.QuantidadeReservada = 0;
 
@@ -944,7 +946,7 @@ namespace Melnorel.RenlaZa.Business
                     double quantidade = Util.ToDouble(t[2].ToString());
                     if (Util.ToInt16(t[1].ToString()) == 2)
                         quantidade *= -1;
-                    dadosRetornar.Add(idProd, quantidade);
+                    dadosRetornar[idProd] = dadosRetornar.ContainsKey(idProd) ? dadosRetornar[idProd] + quantidade : quantidade;
                 }
             }
             while (!realizadoUltimaConsulta);

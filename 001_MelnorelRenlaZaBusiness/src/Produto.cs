@@ -638,6 +638,8 @@ namespace Melnorel.RenlaZa.Business {
 
 				//Realiza mais de 1 tentativa, para fazer nova tentativa de atualização caso seja gerado algum erro na BD na atualização, como por exemplo uma tentativa em paralelo
 				int maxTentativas = 3;
+				double quantidadeLocalOriginal = estoqueProdutoLocal != null ? estoqueProdutoLocal.Quantidade : 0;
+				double quantidadeReservadaLocalOriginal = estoqueProdutoLocal != null ? estoqueProdutoLocal.QuantidadeReservada : 0;
 				// An exception in any step waits 200 ms and tries again; only the third failure is
 				// logged, and the method then goes on without raising the error.
 				for (int numeroTentativa = 1; numeroTentativa <= maxTentativas; numeroTentativa++) {
@@ -678,8 +680,8 @@ namespace Melnorel.RenlaZa.Business {
 						if (estoqueProdutoLocal != null && ( quantidadeAlteradaEstoqueTotal != 0 || quantidadeAlteradaEstoqueReservado != 0 ) ) {
               //Vai atualizar também o estoque do local do estoque caso exista registro para ele com produto específico e cobertura específica
               
-              estoqueProdutoLocal.Quantidade = Math.Round(estoqueProdutoLocal.Quantidade + quantidadeAlteradaEstoqueTotal, 3);
-              estoqueProdutoLocal.QuantidadeReservada = Math.Round(estoqueProdutoLocal.QuantidadeReservada + quantidadeAlteradaEstoqueReservado, 3);
+              estoqueProdutoLocal.Quantidade = Math.Round(quantidadeLocalOriginal + quantidadeAlteradaEstoqueTotal, 3);
+              estoqueProdutoLocal.QuantidadeReservada = Math.Round(quantidadeReservadaLocalOriginal + quantidadeAlteradaEstoqueReservado, 3);
               if(estoqueProdutoLocal.QuantidadeReservada < 0 )
                 estoqueProdutoLocal.QuantidadeReservada = 0;
 
@@ -1167,7 +1169,7 @@ namespace Melnorel.RenlaZa.Business {
           double quantidade = Util.ToDouble(row[2].ToString());
           if (Util.ToInt16(row[1].ToString()) == 2)
             quantidade *= -1;
-          retorno.Add(idProduto, quantidade);
+          retorno[idProduto] = retorno.ContainsKey(idProduto) ? retorno[idProduto] + quantidade : quantidade;
         }
       } while (!encerrar);
       return retorno;
