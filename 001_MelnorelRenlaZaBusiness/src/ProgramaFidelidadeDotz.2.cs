@@ -524,6 +524,7 @@ namespace Melnorel.RenlaZa.Business
                 };
 
                 result = smcService.PartnerLogin(partnerInformationRequest, applicationInformationRequest);
+                smcService.Close();
 
             }
             catch (Exception ex)
@@ -643,6 +644,7 @@ namespace Melnorel.RenlaZa.Business
 
                 var emService = new EarnManagerSoapClient("EarnManagerSoap", dotzURLServiceEarnManager);
                 result = emService.CreditTransactionListEntry(creditTransactioListRequest, login.SessionContext.SessionToken);
+                emService.Close();
             }
             catch (Exception ex)
             {
