@@ -465,10 +465,11 @@ namespace Melnorel.RenlaZa.Business
             else
                 applicationCode = new Guid(Sistema.DotzApplicationCode);
 
+            SessionManagerSoapClient sessionClient = null;
             try
             {
                 //Instanciando cliente
-                SessionManagerSoapClient sessionClient = new SessionManagerSoapClient("SessionManagerSoap", urlWebServiceSessionManager);
+                sessionClient = new SessionManagerSoapClient("SessionManagerSoap", urlWebServiceSessionManager);
 
                 //Objetos passados como parâmetros no método
                 PartnerInformationRequest pInforReq = new PartnerInformationRequest();
@@ -480,10 +481,13 @@ namespace Melnorel.RenlaZa.Business
 
                 //Invocando operação
                 resposta = sessionClient.PartnerLogin(pInforReq, appInforRequest);
+                sessionClient.Close();
 
             }
             catch (Exception ex)
             {
+                if (sessionClient != null)
+                    sessionClient.Abort();
                 Util.GerarLog(TiposLog.Sistema, "ERRO no login no sistema Dotz: " + Util.GetExceptionDetails(ex));
                 return null;
             }
@@ -558,6 +562,7 @@ namespace Melnorel.RenlaZa.Business
             }
 
             CreditTransactionListResponse resultado = null;
+            EarnManagerSoapClient earnClient = null;
             
             try
             {
@@ -566,13 +571,16 @@ namespace Melnorel.RenlaZa.Business
                 request.ListCredits = creditTransactionList.ToArray();
 
                 //Instanciando serviço
-                EarnManagerSoapClient earnClient = new EarnManagerSoapClient("EarnManagerSoap", urlWebServiceEarnManager);
+                earnClient = new EarnManagerSoapClient("EarnManagerSoap", urlWebServiceEarnManager);
 
                 //Invocando operação do serviço web
                 resultado = earnClient.CreditTransactionListEntry(request, login.SessionContext.SessionToken);
+                earnClient.Close();
             }
             catch (Exception ex)
             {
+                if (earnClient != null)
+                    earnClient.Abort();
                 Util.GerarLog(TiposLog.Sistema, "ERRO no envio da pontuação para o sistema Dotz: " + Util.GetExceptionDetails(ex));
                 return null;
             }
