@@ -182,10 +182,9 @@ namespace Melnorel.RenlaZa.Business
                 if (qtdPontos > 0)
                 {
                     double pontosCartao = 0;
-                    // The balance is taken from the third field, so the two-field form "0;003,00"
-                    // prints no balance.
-                    if (colunasRetornoMarka.Length >= 3)
-                        pontosCartao = Util.ToDouble(colunasRetornoMarka[2]);
+                    // The balance is taken from the last field, so both reply forms print it.
+                    if (colunasRetornoMarka.Length >= 2)
+                        pontosCartao = Util.ToDouble(colunasRetornoMarka[colunasRetornoMarka.Length - 1]);
                     string linhaPontuacaoMarka;
                     if (pontosCartao > 0)
                     {

@@ -180,8 +180,8 @@ namespace Melnorel.RenlaZa.Business
             if (!leuArquivoRetorno)
                 return new ResultadoMetodo(false, $"Não foi possível ler o arquivo de retorno do programa '{nomeFantasiaPrograma}'");
 
-            // Reply fields are separated by ';'. Field 0 is the status code and field 2, when
-            // present, is the balance. A reply with fewer than two fields is rejected as invalid.
+            // Reply fields are separated by ';'. Field 0 is the status code and the last field is
+            // the balance. A reply with fewer than two fields is rejected as invalid.
             string[] dadosRetorno = conteudoArquivoRetorno.Split(';');
             if (dadosRetorno.Length < 2)
                 return new ResultadoMetodo(false, $"Conteúdo inválido no arquivo de retorno do programa '{nomeFantasiaPrograma}'");
@@ -210,11 +210,8 @@ namespace Melnorel.RenlaZa.Business
 
                 if (qtdPontosLancados > 0)
                 {
-                    // The balance stays 0 when the reply has only two fields, which selects the
-                    // formats without a balance.
-                    double saldo = 0;
-                    if (dadosRetorno.Length >= 3)
-                        saldo = Util.ToDouble(dadosRetorno[2]);
+                    // The balance is taken from the last field, so both reply forms print it.
+                    double saldo = Util.ToDouble(dadosRetorno[dadosRetorno.Length - 1]);
 
                     string textoLinha = null;
 
