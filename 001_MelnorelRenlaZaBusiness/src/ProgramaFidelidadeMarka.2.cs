@@ -482,6 +482,8 @@ namespace Melnorel.RenlaZa.Business
                     {
                         pontuacaoPF = new PontuacaoProgramaFidelidade(this.tipoProgramaFidelidade);
                         pontuacaoPF.NumeroCartao = resSolCPFCNPJ.Conteudo.ToString();
+                        if (!cpfCnpj_jaInformado.IsNullOrTrimEmpty() && pontuacaoPF.NumeroCartao.ToDouble() == cpfCnpj_jaInformado.ToDouble())
+                            pontuacaoPF.NumeroCartao = cpfCnpj_jaInformado;
                     }
                 }
             } while (repetirPerguntaCartao);

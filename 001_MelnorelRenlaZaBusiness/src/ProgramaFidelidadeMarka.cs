@@ -528,10 +528,13 @@ namespace Melnorel.RenlaZa.Business
                     else
                     {
                         // A new instance is created only when a value was entered. NumeroCartao
-                        // keeps the text as typed; it is reduced to letters and digits later, when
-                        // the request file is built.
+                        // keeps the text as typed, or the pre-informed text when the value was
+                        // kept; it is reduced to letters and digits later, when the request file
+                        // is built.
                         dadosPontuacao = new PontuacaoProgramaFidelidade(this.tipoProgramaFidelidade);
                         dadosPontuacao.NumeroCartao = (retornoDialogos.Conteudo).ToString();
+                        if (!Util.IsNullOrTrimEmpty(cpfCnpj_jaInformado) && Util.ToDouble(dadosPontuacao.NumeroCartao) == Util.ToDouble(cpfCnpj_jaInformado))
+                            dadosPontuacao.NumeroCartao = cpfCnpj_jaInformado;
                     }
                 }
             } while (repetirOperacoes);
