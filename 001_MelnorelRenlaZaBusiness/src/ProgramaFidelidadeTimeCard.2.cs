@@ -272,7 +272,7 @@ namespace Melnorel.RenlaZa.Business
                         CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(tituloEntradaCodCartao, Enum.TiposMensagem.Alerta);
                         solicitarCodigoCartao = true;
                     }
-                    else if (aceitaApenasCPF && !Util.CPFValido(retEntradaCodCartao.Conteudo.ToString()))
+                    else if (aceitaApenasCPF && !Util.CPFValido(retEntradaCodCartao.Conteudo.ToString().PadLeft(11, '0')))
                     {
                         CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O CPF informado é inválido", Enum.TiposMensagem.Alerta, this.nomeFantasiaPrograma);
                         solicitarCodigoCartao = true;
@@ -421,7 +421,7 @@ namespace Melnorel.RenlaZa.Business
             // Every file in the folder is uploaded, including ones left from earlier failed runs,
             // not only those created just now.
             DirectoryInfo dir = new DirectoryInfo(this.pastaArquivos);
-            FileInfo[] fileArray = dir.GetFiles();
+            FileInfo[] fileArray = dir.Exists ? dir.GetFiles() : new FileInfo[0];
 
             bool erroUpload = false;
             int quantidadeArquivosEnviados = 0;

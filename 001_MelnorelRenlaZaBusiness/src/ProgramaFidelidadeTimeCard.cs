@@ -371,7 +371,7 @@ namespace Melnorel.RenlaZa.Business
                         // In CPF-only mode an invalid CPF is rejected and the prompt repeats. In
                         // the other mode any non-empty value is accepted as a card number or tax
                         // id.
-                        if (soIntegraPelaCompra && !Util.CPFValido(retorno.Conteudo.ToString()))
+                        if (soIntegraPelaCompra && !Util.CPFValido(retorno.Conteudo.ToString().PadLeft(11, '0')))
                         {
                             CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O CPF informado é inválido", TiposMensagem.Alerta, this.nomeFantasiaPrograma);
                             repetirEntradaDados = true;
@@ -621,7 +621,7 @@ namespace Melnorel.RenlaZa.Business
             // Every file in the folder is uploaded, including files left by earlier failed runs.
             // Those files have no entry in the dictionary, so they are uploaded and deleted
             // without moving the stored id.
-            FileInfo[] arquivosEncontrados = di.GetFiles();
+            FileInfo[] arquivosEncontrados = di.Exists ? di.GetFiles() : new FileInfo[0];
             bool erroUpLoadArquivo = false;
             int cont = 0;
             
