@@ -241,10 +241,11 @@ namespace Melnorel.RenlaZa.Business.Programas_de_Fidelidade
 
             try
             {
+                CacheDados.NSUOperacaoUnico = null;
                 consultaCampanhaResponse = HttpRequest.Post<ConsultaCampanhaResponse>(URL_CONSULTA_CAMPANHA, consultaCampanha, TiposLog.Fidelidade_Unico_Online, token, null);
 
                 // Stored only after a successful post. If the post throws, or returns null so that
-                // reading Nsu throws, the previously cached NSU stays in place.
+                // reading Nsu throws, the cached NSU stays cleared.
                 CacheDados.NSUOperacaoUnico = consultaCampanhaResponse.Nsu;
             }
             catch (Exception ex)
