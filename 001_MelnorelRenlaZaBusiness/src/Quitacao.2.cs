@@ -383,7 +383,7 @@ namespace Melnorel.RenlaZa.Business
                                         // Example: total 200, limit "5" means at most 10.00, so an
                                         // extra of 12 is rejected and the amount is asked for
                                         // again.
-                                        if ((troco / valorTotal) * 100 > Decimal.Parse(valorPercentualACobrarNoTroco))
+                                        if (valorTotal == 0 || (troco / valorTotal) * 100 > Decimal.Parse(valorPercentualACobrarNoTroco))
                                         {
                                             CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(String.Format("O valor dos juros não pode ultrapassar {0}% (R$ {1})",
                                                 valorPercentualACobrarNoTroco, ((valorTotal * Decimal.Parse(valorPercentualACobrarNoTroco)) / 100).ToString("0.00")), TiposMensagem.Alerta);
@@ -430,7 +430,7 @@ namespace Melnorel.RenlaZa.Business
                                     //escolhido Juros
                                     else if (respostaDialog == 2 && validarValorInformado(troco, "Juros"))
                                     {
-                                        if ((troco / valorTotal) * 100 > Decimal.Parse(valorPercentualACobrarNoTroco))
+                                        if (valorTotal == 0 || (troco / valorTotal) * 100 > Decimal.Parse(valorPercentualACobrarNoTroco))
                                         {
                                             CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(String.Format("O valor dos juros não pode ultrapassar {0}%" +
                                                 " (R$ {1})", valorPercentualACobrarNoTroco, ((valorTotal * Decimal.Parse(valorPercentualACobrarNoTroco)) / 100).ToString("0.00")), TiposMensagem.Alerta);
