@@ -544,7 +544,7 @@ namespace Melnorel.RenlaZa.Business
                                     // For example, a net due of 200.00 with 220.00 entered gives
                                     // 20.00 of interest, which is 10%. With a limit of "5" this is
                                     // rejected with a cap of R$ 10.00 and the dialog returns.
-                                    decimal percentualJuros = valorHaverGerado / valor * 100;
+                                    decimal percentualJuros = valor == 0 ? decimal.MaxValue : valorHaverGerado / valor * 100;
                                     if (percentualJuros > decimal.Parse(percentualDescontoMaximo))
                                         CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(string.Format("O valor dos juros não pode ultrapassar {0}% (R$ {1})", percentualDescontoMaximo, (decimal.Parse(percentualDescontoMaximo) * valor / 100).ToString("0.00")), TiposMensagem.Advertencia);
                                     else
@@ -592,7 +592,7 @@ namespace Melnorel.RenlaZa.Business
                                         // Same percentage rule as the interest-only branch. For
                                         // example, 20.00 over 200.00 is 10%, compared with the
                                         // value of parameter 124.
-                                        decimal percentualJuros = valorHaverGerado / valor * 100;
+                                        decimal percentualJuros = valor == 0 ? decimal.MaxValue : valorHaverGerado / valor * 100;
                                         if (percentualJuros > decimal.Parse(percentualDescontoMaximo))
                                             CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(string.Format("O valor dos juros não pode ultrapassar {0}% (R$ {1})", percentualDescontoMaximo, (decimal.Parse(percentualDescontoMaximo) * valor / 100).ToString("0.00")), TiposMensagem.Advertencia);
                                         else
