@@ -763,6 +763,7 @@ namespace Melnorel.RenlaZa.Business
                 // it as a connection failure.
                 if (!xmlRetorno.Contains("<cellcard>"))
                 {
+                    CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Falha de autenticação no sistema da RV Tecnologia.\r\nPor favor, revise as configurações de login e senha.",
                         TiposMensagem.Advertencia, "Recarga de Celular");
                     return null;
@@ -775,6 +776,7 @@ namespace Melnorel.RenlaZa.Business
                     var codErro = erro.Element("codigo").Value;
                     var descricaoErro = erro.Element("mensagem").Value;
                     var descricaoErroOperadora = (erro.Element("erroOperadora") != null ? erro.Element("erroOperadora").Value : null);
+                    CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOKApenasESC(string.Format("A recarga não foi autorizada!\r\n\r\nCódigo: {0}\r\nMensagem: {1}{2}.",
                             codErro, descricaoErro, (Util.IsNullOrTrimEmpty(descricaoErroOperadora) ? string.Empty : "\r\nErro Operadora: " + descricaoErroOperadora)),
                         TiposMensagem.Advertencia, "Recarga de Celular");
@@ -786,6 +788,7 @@ namespace Melnorel.RenlaZa.Business
                 // answer belongs to another transaction, so nothing is recorded.
                 if (Util.ToInt64(cellcard.Element("codigo").Value) != identificadorRecargaTelefone)
                 {
+                    CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOKApenasESC("A recarga não foi autorizada!\r\n\r\nO código retornado não confere com o enviado!",
                         TiposMensagem.Advertencia, "Recarga de Celular");
                     return null;
@@ -856,6 +859,7 @@ namespace Melnorel.RenlaZa.Business
             catch (Exception ex)
             {
                 Util.GerarLog(TiposLog.Informativo, "ERRO na solicitação de autorização para Recarga de Celular: " + Util.GetExceptionDetails(ex));
+                CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível obter autorização para a recarga."
                             + "\r\n\r\nPor favor, verifique a conexão com a Internet e tente novamente.",
                             TiposMensagem.Advertencia, "Recarga de Celular");
@@ -917,8 +921,8 @@ namespace Melnorel.RenlaZa.Business
                 recargaCelular.Situacao = SituacoesRecargaTelefone.Confirmada;
             }
 
-            // Early returns inside the try leave the processing status on screen. Only this path
-            // hides it.
+            // Failure paths hide the processing status before their messages. This path hides it
+            // here.
             CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
             return recargaCelular;
         }
@@ -1007,9 +1011,10 @@ namespace Melnorel.RenlaZa.Business
 
                     if (!xmlRetorno.Contains("<cellcard>"))
                     {
-                        // This return leaves the processing status on screen and skips every
-                        // remaining item in the list.
-                        return new ResultadoMetodo(false, "Falha de autenticação no sistema da RV Tecnologia.\r\nPor favor, revise as configurações de login e senha.");
+                        // This item fails, and the remaining items in the list are still
+                        // processed.
+                        retorno = new ResultadoMetodo(false, "Falha de autenticação no sistema da RV Tecnologia.\r\nPor favor, revise as configurações de login e senha.");
+                        continue;
                     }
 
                     XDocument xdoc = XDocument.Parse(xmlRetorno);
@@ -1019,10 +1024,11 @@ namespace Melnorel.RenlaZa.Business
                         var codErro = erro.Element("codigo").Value;
                         var descricaoErro = erro.Element("mensagem").Value;
                         var descricaoErroOperadora = (erro.Element("erroOperadora") != null ? erro.Element("erroOperadora").Value : null);
-                        // Here too, the remaining items are not processed and the status message
-                        // stays visible.
-                        return new ResultadoMetodo(false, string.Format("A recarga não foi {2}!\r\nPor favor, avise ao cliente e inutilize o comprovante impresso.\r\n\r\nCódigo: {0}\r\nMensagem: {1}{3}.",
+                        // Here too, this item fails and the remaining items are still
+                        // processed.
+                        retorno = new ResultadoMetodo(false, string.Format("A recarga não foi {2}!\r\nPor favor, avise ao cliente e inutilize o comprovante impresso.\r\n\r\nCódigo: {0}\r\nMensagem: {1}{3}.",
                             codErro, descricaoErro, (confirmar ? "confirmada" : "cancelada"), (Util.IsNullOrTrimEmpty(descricaoErroOperadora) ? string.Empty : "\r\nErro Operadora: " + descricaoErroOperadora)));
+                        continue;
                     }
 
                     var cellcard = xdoc.Descendants("cellcard").First();

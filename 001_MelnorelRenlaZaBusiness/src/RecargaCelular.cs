@@ -1052,10 +1052,13 @@ namespace Melnorel.RenlaZa.Business
 
                     if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Comunicacao, (confirmar ? "Confirmando" : "Cancelando") + " recarga de celular. Retorno do WS:\r\n" + (retornoWS ?? "NULL"));
 
-                    // An authentication failure or a provider error returns at once, so the
-                    // top-ups after it in the list are not processed.
+                    // An authentication failure or a provider error fails this top-up, and the
+                    // top-ups after it in the list are still processed.
                     if (!retornoWS.Contains("<cellcard>"))
-                        return new ResultadoMetodo(false, "Falha de autenticação no sistema da RV Tecnologia.\r\nPor favor, revise as configurações de login e senha.");
+                    {
+                        resultado = new ResultadoMetodo(false, "Falha de autenticação no sistema da RV Tecnologia.\r\nPor favor, revise as configurações de login e senha.");
+                        continue;
+                    }
 
                     XDocument XMLRetorno = XDocument.Parse(retornoWS);
 
@@ -1069,7 +1072,8 @@ namespace Melnorel.RenlaZa.Business
 
                         // The provider error reaches the caller inside the result, with a request
                         // to warn the customer and void the printed receipt.
-                        return new ResultadoMetodo(false, string.Format("A recarga não foi {2}!\r\nPor favor, avise ao cliente e inutilize o comprovante impresso.\r\n\r\nCódigo: {0}\r\nMensagem: {1}{3}.", codigo, mensagem, confirmar ? "confirmada" : "cancelada", Util.IsNullOrTrimEmpty(erroOperadora) ? string.Empty : "\r\nErro Operadora: " + erroOperadora));
+                        resultado = new ResultadoMetodo(false, string.Format("A recarga não foi {2}!\r\nPor favor, avise ao cliente e inutilize o comprovante impresso.\r\n\r\nCódigo: {0}\r\nMensagem: {1}{3}.", codigo, mensagem, confirmar ? "confirmada" : "cancelada", Util.IsNullOrTrimEmpty(erroOperadora) ? string.Empty : "\r\nErro Operadora: " + erroOperadora));
+                        continue;
                     }
 
                     XElement elemCellCard = XMLRetorno.Descendants("cellcard").First();

@@ -74,6 +74,14 @@ namespace Melnorel.RenlaZa.Tests.Business
                 Assert.Equal("2025", gravada.Produto.Codigo);
                 Assert.False(gravada.Receita.EmAndamento);
                 Assert.Equal(string.Join(";", gravada.IdentificadorCFWin, "100001;000001;2025;11;987654321;25.00;;C"), File.ReadAllText(Path.Combine(pasta, "recargas.txt")).Trim());
+
+                // Undoing a list whose first top-up the RV no longer holds pending (it answers an error for it)
+                // still undoes the next one.
+                Data.RecargaCelular outra = Melnorel.RenlaZa.Business.RecargaCelular.SolicitarRecargaCelular(null);
+                Assert.True(outra != null, string.Join("|", posto.Operador.Mensagens));
+                Assert.False(Melnorel.RenlaZa.Business.RecargaCelular.DesfazerRecargasCelular(new List<Data.RecargaCelular> { gravada, outra }).Sucesso);
+                Assert.Equal(SituacoesRecargaTelefone.Cancelada, outra.Situacao);
+                Assert.EndsWith(";D", File.ReadAllLines(Path.Combine(pasta, "recargas.txt")).Last().Trim());
             }
             finally
             {
