@@ -796,6 +796,7 @@ namespace Melnorel.RenlaZa.Business
                 // authentication failure and nothing is saved.
                 if (!retornoWS.Contains("<cellcard>"))
                 {
+                    CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Falha de autenticação no sistema da RV Tecnologia.\r\nPor favor, revise as configurações de login e senha.", TiposMensagem.Erro, "Recarga de Celular");
                     return null;
                 }
@@ -812,6 +813,7 @@ namespace Melnorel.RenlaZa.Business
                     string mensagemErro = elemErro.Element("mensagem").Value;
                     string erroOperadora = elemErro.Element("erroOperadora") != null ? elemErro.Element("erroOperadora").Value : null;
 
+                    CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOKApenasESC(string.Format("A recarga não foi autorizada!\r\n\r\nCódigo: {0}\r\nMensagem: {1}{2}.", codigo, mensagemErro, Util.IsNullOrTrimEmpty(erroOperadora) ? string.Empty : "\r\nErro Operadora: " + erroOperadora), TiposMensagem.Erro, "Recarga de Celular");
                     return null;
                 }
@@ -822,6 +824,7 @@ namespace Melnorel.RenlaZa.Business
                 // meant for another request is rejected.
                 if (Util.ToInt64(elemCellCard.Element("codigo").Value) != idTransacao)
                 {
+                    CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOKApenasESC("A recarga não foi autorizada!\r\n\r\nO código retornado não confere com o enviado!", TiposMensagem.Erro, "Recarga de Celular");
                     return null;
                 }
@@ -879,6 +882,7 @@ namespace Melnorel.RenlaZa.Business
             catch (Exception ex)
             {
                 Util.GerarLog(TiposLog.Comunicacao, "ERRO na solicitação de autorização para Recarga de Celular: " + Util.GetExceptionDetails(ex));
+                CacheDados.ComunicacaoUsuario.OcultarStatusProcessamento();
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível obter autorização para a recarga.\r\n\r\nPor favor, verifique a conexão com a Internet e tente novamente.", TiposMensagem.Erro, "Recarga de Celular");
                 return null;
             }
