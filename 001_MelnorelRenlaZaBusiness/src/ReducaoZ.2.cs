@@ -15,10 +15,10 @@ namespace Melnorel.RenlaZa.Business
         /// <returns></returns>
         public static List<Data.ReducaoZ> RecuperarListaReducoesZPorPeriodo(DateTime dataInicial, DateTime dataFinal)
         {
-            // Moves the end date to 23:59 of the same day. Records stamped within the last minute
-            // fall outside the range.
-            dataFinal = dataFinal.AddHours(23.0);
-            dataFinal = dataFinal.AddMinutes(59.0);
+            // Moves the end date to the last millisecond of the same day, so the whole final day
+            // is included.
+            dataFinal = dataFinal.AddDays(1.0);
+            dataFinal = dataFinal.AddMilliseconds(-1.0);
 
             return (from rz in DAO.Query<Data.ReducaoZ>(Sistema.Sessao) where rz.DataMovimento >= dataInicial && rz.DataMovimento <= dataFinal select rz).ToList();
         }
