@@ -25,13 +25,16 @@ namespace Melnorel.RenlaZa.Business
     {
         /// <summary>
         /// The time of day on dataInicial is used unchanged. For the end bound, a date at midnight
-        /// is widened to 23:59 of that day. No ordering is applied.
+        /// is widened to the last millisecond of that day. No ordering is applied.
         /// </summary>
         public static List<Data.ReducaoZ> RecuperarListaReducoesZPorPeriodo(DateTime dataInicial, DateTime dataFinal)
         {
 
-            dataFinal = dataFinal.AddHours(23);
-            dataFinal = dataFinal.AddMinutes(59);
+            if (dataFinal.TimeOfDay == TimeSpan.Zero)
+            {
+                dataFinal = dataFinal.AddDays(1);
+                dataFinal = dataFinal.AddMilliseconds(-1);
+            }
 
             List<Data.ReducaoZ> retorno = DAO.Query<Data.ReducaoZ>(Sistema.Sessao).Where(a => a.DataMovimento >= dataInicial && a.DataMovimento <= dataFinal).ToList();
 
