@@ -134,6 +134,10 @@ namespace Melnorel.RenlaZa.Business
                 // Inactive employees stay in the record table but are left out of the result.
                 criteria.Add(Restrictions.Eq("Ativo", true));
             }
+            else
+            {
+                criteria = Sistema.Sessao.CreateCriteria<T>();
+            }
 
             criteria.Add(Restrictions.In("Id", consultaEntidades.Keys));
             IList<T> entidades = criteria.List<T>();
@@ -213,6 +217,10 @@ namespace Melnorel.RenlaZa.Business
                    Extensions.SetAlias("this.Id"),
                    Extensions.SetAlias("this.Nome"));
                 criteria.SetResultTransformer(new FullAliasToBeanResultTransformer(typeof(Funcionario)));
+            }
+            else
+            {
+                criteria = Sistema.Sessao.CreateCriteria<T>();
             }
 
             criteria.Add(Restrictions.In("Id", consultaEntidades.Keys));

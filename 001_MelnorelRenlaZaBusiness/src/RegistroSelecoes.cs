@@ -103,6 +103,8 @@ namespace Melnorel.RenlaZa.Business
                        .SetResultTransformer(new FullAliasToBeanResultTransformer(typeof(Data.Funcionario)))
                    .Add(Restrictions.Eq("Ativo", true));
             }
+            else
+                iCriteria = Sistema.Sessao.CreateCriteria<T>();
 
             iCriteria.Add(Restrictions.In("Id", retorno.Keys));
             IList<T> entidadesRecuperadas = iCriteria.List<T>();
@@ -173,6 +175,8 @@ namespace Melnorel.RenlaZa.Business
                         Extensions.SetAlias("this.Nome"))
                        .SetResultTransformer(new FullAliasToBeanResultTransformer(typeof(Data.Funcionario)));
             }
+            else
+                iCriteria = Sistema.Sessao.CreateCriteria<T>();
 
             iCriteria.Add(Restrictions.In("Id", retorno.Keys));
             IList<T> entidadesRecuperadas = iCriteria.List<T>();
