@@ -68,8 +68,9 @@ namespace Melnorel.RenlaZa.Business
             {
                 aguardarConclusaoReplicacao = false;
                 i++;
-                string status = obterCriteriaPesquisaSimples()
-                   .SetResultTransformer(new FullAliasToBeanResultTransformer(typeof(ReplicacaoStatus))).SetMaxResults(1).UniqueResult<ReplicacaoStatus>().Status;
+                ReplicacaoStatus replicacaoStatusAtual = obterCriteriaPesquisaSimples()
+                   .SetResultTransformer(new FullAliasToBeanResultTransformer(typeof(ReplicacaoStatus))).SetMaxResults(1).UniqueResult<ReplicacaoStatus>();
+                string status = replicacaoStatusAtual != null ? replicacaoStatusAtual.Status : null;
 
                 if (status == "1")
                 {
@@ -271,9 +272,9 @@ namespace Melnorel.RenlaZa.Business
                     try
                     {
                         // Lines are joined with '\n' when written, so splitting on '\n' restores
-                        // the same list. An empty list is written as an empty string, which the
-                        // blank-content check above skips.
-                        arquivoNaMemoria = Sistema.Criptografia.Descriptografar(Constantes.ChaveCriptografiaDados, conteudoArquivoNaMemoria).Split('\n');
+                        // the same list. An empty list is written as an empty string, so empty
+                        // entries are dropped.
+                        arquivoNaMemoria = Sistema.Criptografia.Descriptografar(Constantes.ChaveCriptografiaDados, conteudoArquivoNaMemoria).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
                     }
                     catch (Exception err)
                     {
@@ -691,7 +692,7 @@ namespace Melnorel.RenlaZa.Business
 
                 if (listaValores[0] == "BICO")
                 {
-                    ProcessarLinhaBicoTXT("DELETE", listaCampos, listaValores);
+                    ProcessarLinhaBicoTXT(TiposOperacaoReplicacao.Excluir.ToString(), listaCampos, listaValores);
                 }
             }
 
@@ -704,7 +705,7 @@ namespace Melnorel.RenlaZa.Business
 
                 if (listaValores[0] == "BOMBA")
                 {
-                    ProcessarLinhaBombaTXT("DELETE", listaCampos, listaValores);
+                    ProcessarLinhaBombaTXT(TiposOperacaoReplicacao.Excluir.ToString(), listaCampos, listaValores);
                 }
             }
 
@@ -717,7 +718,7 @@ namespace Melnorel.RenlaZa.Business
 
                 if (listaValores[0] == "TANQUE")
                 {
-                    ProcessarLinhaTanqueTXT("DELETE", listaCampos, listaValores);
+                    ProcessarLinhaTanqueTXT(TiposOperacaoReplicacao.Excluir.ToString(), listaCampos, listaValores);
                 }
             }
 
@@ -730,7 +731,7 @@ namespace Melnorel.RenlaZa.Business
 
                 if (listaValores[0] == "COMBUSTIVEL")
                 {
-                    ProcessarLinhaCombustivelTXT("DELETE", listaCampos, listaValores);
+                    ProcessarLinhaCombustivelTXT(TiposOperacaoReplicacao.Excluir.ToString(), listaCampos, listaValores);
                 }
             }
         }
