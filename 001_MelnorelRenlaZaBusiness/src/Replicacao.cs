@@ -307,7 +307,7 @@ namespace Melnorel.RenlaZa.Business
                 List<string> listaValoresMemoria;
 
                 ObterListasExclusaoStringParaReplicar(registroExclusaoNaMemoria, out listaCamposMemoria, out listaValoresMemoria);
-                string tabelaNaMemoria = listaValoresMemoria[0].ToUpper();
+                string tabelaNaMemoria = listaValoresMemoria.Count > 0 ? listaValoresMemoria[0].ToUpper() : "";
 
                 for (int i = 0; i < listaCamposMemoria.Count; i++)
                 {
@@ -576,7 +576,7 @@ namespace Melnorel.RenlaZa.Business
                 List<string> listaValoresMemoria;
 
                 ObterListasStringParaReplicar(registroNaMemoria, out listaCamposMemoria, out listaValoresMemoria);
-                if (listaValoresMemoria[0] == "BICO") ProcessarLinhaBicoTXT("DELETE", listaCamposMemoria, listaValoresMemoria);
+                if (listaValoresMemoria.Count > 0 && listaValoresMemoria[0] == "BICO") ProcessarLinhaBicoTXT("DELETE", listaCamposMemoria, listaValoresMemoria);
             }
 
             // Every pass reads the whole list again and keeps only lines for its own table; lines
@@ -587,7 +587,7 @@ namespace Melnorel.RenlaZa.Business
                 List<string> listaValoresMemoria;
 
                 ObterListasStringParaReplicar(registroExclusaoNaMemoria, out listaCamposMemoria, out listaValoresMemoria);
-                if (listaValoresMemoria[0] == "BOMBA") ProcessarLinhaBombaTXT("DELETE", listaCamposMemoria, listaValoresMemoria);
+                if (listaValoresMemoria.Count > 0 && listaValoresMemoria[0] == "BOMBA") ProcessarLinhaBombaTXT("DELETE", listaCamposMemoria, listaValoresMemoria);
             }
 
             foreach (var registroExclusaoNaMemoria in arquivoListString)
@@ -596,7 +596,7 @@ namespace Melnorel.RenlaZa.Business
                 List<string> listaValoresMemoria;
 
                 ObterListasStringParaReplicar(registroExclusaoNaMemoria, out listaCamposMemoria, out listaValoresMemoria);
-                if (listaValoresMemoria[0] == "TANQUE") ProcessarLinhaTanqueTXT("DELETE", listaCamposMemoria, listaValoresMemoria);
+                if (listaValoresMemoria.Count > 0 && listaValoresMemoria[0] == "TANQUE") ProcessarLinhaTanqueTXT("DELETE", listaCamposMemoria, listaValoresMemoria);
             }
 
             foreach (var registroExclusaoNaMemoria in arquivoListString)
@@ -605,7 +605,7 @@ namespace Melnorel.RenlaZa.Business
                 List<string> listaValoresMemoria;
 
                 ObterListasStringParaReplicar(registroExclusaoNaMemoria, out listaCamposMemoria, out listaValoresMemoria);
-                if (listaValoresMemoria[0] == "COMBUSTIVEL") ProcessarLinhaCombustivelTXT("DELETE", listaCamposMemoria, listaValoresMemoria);
+                if (listaValoresMemoria.Count > 0 && listaValoresMemoria[0] == "COMBUSTIVEL") ProcessarLinhaCombustivelTXT("DELETE", listaCamposMemoria, listaValoresMemoria);
             }
 
         }
