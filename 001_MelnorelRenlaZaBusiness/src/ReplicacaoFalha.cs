@@ -500,6 +500,7 @@ namespace Melnorel.RenlaZa.Business
             // Unlike RegistrarFalhasDeadlockPFWin, there is no try/catch here, so exceptions reach
             // the caller, and the Ids are processed in the order given.
             List<ComandoBD> comandosRegistro = new List<ComandoBD>();
+            int idMaiorFalhaResolvida = 0;
 
             foreach (int idItem in idsItensFalhaDescartar)
             {
@@ -513,6 +514,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     replicacaoFalha.Resolvida = true;
                     replicacaoFalha.DataHoraResolucao = DateTime.Now;
+                    idMaiorFalhaResolvida = Math.Max(idMaiorFalhaResolvida, replicacaoFalha.Id);
                     comandosRegistro.Add(new ComandoBD(replicacaoFalha, TipoComandoBD.Update));
                 }
 
@@ -532,13 +534,13 @@ namespace Melnorel.RenlaZa.Business
                     comandosRegistro.Clear();
                 }
             }
-            // Leftover commands run in one last batch; an empty input list never reaches Max(),
-            // which would throw on an empty sequence.
+            // Leftover commands run in one last batch, raising the status to the largest failure
+            // row Id resolved in this call.
             if (comandosRegistro.Count > 0)
             {
-                if (replicacaoStatus != null && replicacaoStatus.IdUltimaFalhaResolvida < idsItensFalhaDescartar.Max())
+                if (replicacaoStatus != null && replicacaoStatus.IdUltimaFalhaResolvida < idMaiorFalhaResolvida)
                 {
-                    replicacaoStatus.IdUltimaFalhaResolvida = idsItensFalhaDescartar.Max();
+                    replicacaoStatus.IdUltimaFalhaResolvida = idMaiorFalhaResolvida;
                     comandosRegistro.Add(new ComandoBD(replicacaoStatus, TipoComandoBD.Update));
                 }
                 DAO.ExecutarComandosTransacionados(comandosRegistro, sessao);
