@@ -249,7 +249,7 @@ namespace Melnorel.RenlaZa.Business
             string[] reservedWords = { "WHERE", "INNER", "LEFT", "RIGHT", "OUTER", "JOIN", "GROUP", "BY", "ON", "HAVING", "AS", "DISTINCT" };
             // The upper-cased, flattened copy is used only for analysis. When every column is
             // valid the original text is returned, preserving its case.
-            string instrucao = instrucaoRecebida.ToUpper().Replace("\n", "").Replace("\r", "").Replace("\t", "").Replace(" AS ", " ").Trim();
+            string instrucao = instrucaoRecebida.ToUpper().Replace("\n", " ").Replace("\r", " ").Replace("\t", " ").Replace(" AS ", " ").Trim();
             Dictionary<string, string> tabelasAlias = new Dictionary<string, string>(); //Aqui será armazenado o alias das tabelas nos campos das queries e a tabela correspondente. Key = Alias, Value = Tabela.
 
             //Detectando as colunas que desejam ser obtidas.

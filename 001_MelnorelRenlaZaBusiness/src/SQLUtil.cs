@@ -19,6 +19,7 @@ namespace Melnorel.RenlaZa.Business
         public static void ResetarListasEstruturaBancoPFWin()
         {
             tabelasVerificadasPFWin = null;
+            camposVerificadosPFWin = null;
             triggersCFWinVerificadasPFWin = null;
         }
 
@@ -78,7 +79,7 @@ namespace Melnorel.RenlaZa.Business
                         {
                             valorFormatadoCampoComando = valorFormatadoCampoComando.Replace("'", "''");
 
-                            if (!entreAspasResultado && valorFormatadoCampoComando.Any(x => !Char.IsNumber(x)))
+                            if (!entreAspasResultado && (valorFormatadoCampoComando.Length == 0 || valorFormatadoCampoComando.Any(x => !Char.IsNumber(x))))
                                 entreAspasResultado = true;
 
                             valorFormatadoCampoComando = entreAspasResultado ? valorFormatadoCampoComando.Quoted() : valorFormatadoCampoComando;
@@ -177,7 +178,8 @@ namespace Melnorel.RenlaZa.Business
             if (!SQLUtil.camposVerificadosPFWin.ContainsKey(chaveBlocoMemoria))
                 ObterTamanhoCampoTabelaPFWin(nomeTabela, nomeCampo);
 
-            return SQLUtil.camposVerificadosPFWin[chaveBlocoMemoria].Tamanho;
+            CampoPFWin campoVerificado;
+            return SQLUtil.camposVerificadosPFWin.TryGetValue(chaveBlocoMemoria, out campoVerificado) ? campoVerificado.Tamanho : 0;
         }
 
         public static List<String> ObterListaCamposTabelaPFWin(String nomeTabela)
@@ -266,7 +268,7 @@ namespace Melnorel.RenlaZa.Business
 
             String[] ignorarAliasPalavras = new String[] { "WHERE", "INNER", "LEFT", "RIGHT", "OUTER", "JOIN", "GROUP", "BY", "ON", "HAVING", "AS", "DISTINCT" };
 
-            String instrucao = instrucaoRecebida.ToUpper().Replace("\n", "").Replace("\r", "").Replace("\t", "").Replace(" AS ", " ").Trim();
+            String instrucao = instrucaoRecebida.ToUpper().Replace("\n", " ").Replace("\r", " ").Replace("\t", " ").Replace(" AS ", " ").Trim();
 
             Dictionary<String, String> dicTabelasNomesAlias = new Dictionary<String, String>();
 
@@ -380,7 +382,8 @@ namespace Melnorel.RenlaZa.Business
                 first = false;
             }
 
-            instrucao = instrucao + " FROM " + camposNomeTabela;
+            String instrucaoNormalizada = instrucaoRecebida.Replace("\n", " ").Replace("\r", " ").Replace("\t", " ").Trim();
+            instrucao = instrucao + " FROM " + instrucaoNormalizada.Substring(instrucaoNormalizada.ToUpper().IndexOf(" FROM ") + 6);
 
             return instrucao;
         }
