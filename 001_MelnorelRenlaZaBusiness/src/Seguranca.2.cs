@@ -68,6 +68,7 @@ namespace Melnorel.RenlaZa.Business {
 				}
 			} catch (Exception e) {
 				System.Console.WriteLine(Util.GetExceptionDetails(e));
+				throw;
 			}
 		}
 

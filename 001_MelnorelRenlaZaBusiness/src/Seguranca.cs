@@ -94,7 +94,7 @@ namespace Melnorel.RenlaZa.Business
                     }
                 }
             }
-            catch (Exception ex) {Console.WriteLine(Util.GetExceptionDetails(ex)); }
+            catch (Exception ex) {Console.WriteLine(Util.GetExceptionDetails(ex)); throw; }
         }
 
         /// <summary>
