@@ -1,5 +1,5 @@
 /*
- * Fetches a payment QR code through one shared HttpClient in strict order. A first token goes into
+ * Fetches a payment QR code through its own HttpClient in strict order. A first token goes into
  * the Authorization header, and a sign-up login POST is sent whose parsed reply is kept in a
  * field. A second token from that reply's first PDV credential then replaces the header. Only then
  * is the QR code request posted and its reply handed to ProcessarRespostaQrCode. If any token or
@@ -20,10 +20,10 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.QrCode
     public class ComunicaoQrCode
     {
         /// <summary>
-        /// Static, so it is shared across instances, and the Authorization value in its default
+        /// Owned by this instance, and the Authorization value in its default
         /// headers goes out with every later request through it.
         /// </summary>
-        private static HttpClient _client;
+        private HttpClient _client;
         private readonly ComunicacaoAbasteceAi _comunicacaoAbasteceAi;
         /// <summary>
         /// Holds the latest successful sign-up reply. A failed login does not clear it, so a reply
