@@ -23,15 +23,18 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
     public class ComunicacaoKmvIpiranga : IComunicacaoKmvIpiranga
     {
         /// <summary>
-        /// Static, so all instances share it, and each constructor call replaces it with a new
-        /// client.
+        /// Static, so all instances share it; the first constructor call creates it and later
+        /// calls reuse it.
         /// </summary>
         private static HttpClient _client;
         private ComunicacaoIpiranga _comunicacaoIpiranga;
 
         public ComunicacaoKmvIpiranga()
         {
-            _client = new HttpClient();
+            if (_client == null)
+            {
+                _client = new HttpClient();
+            }
             _client.DefaultRequestHeaders.Accept.Clear();
             // The same client instance is passed to ComunicacaoIpiranga, so any header it sets on
             // that client is present on the accumulation and redemption requests sent below.
