@@ -326,7 +326,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
 		/// Starts from the record's existing item set, or a new ordered set when that set is empty.
 		/// It adds one row per cart item not already present by sale-item id and partner code, and
 		/// queues an insert for each row added. Each row copies the item's current NSU, which
-		/// AtualizarNsuItens later uses to find it.
+		/// AtualizarNsuItens later renews.
 		/// </summary>
 		private Iesi.Collections.Generic.ISet<Data.IppKmvResgateItens> CarregarDadosIppKmvResgateItens ( Data.Venda venda , Data.Kmv_Json_Classes.Resgate.ResgateKmv dadosResgateKmv ,
 			IppKmvResgate ippKmvResgate )
@@ -423,15 +423,15 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
 		}
 
 		/// <summary>
-		/// Gives every cart item a new NSU and writes it onto the stored row that held the old one.
+		/// Gives every cart item a new NSU and writes it onto the stored row for the same sale item.
 		/// </summary>
 		public void AtualizarNsuItens (Data.Kmv_Json_Classes.Resgate.ResgateKmv dadosResgate , IppKmvResgate ippKmvResgate )
 		{
 			foreach ( ResgateItens item in dadosResgate.Carrinho.Itens )
 			{
-				// The match uses the NSU still on the cart item, so it must be found before the
-				// new value is assigned.
-				IppKmvResgateItens ippKmvResgateItem = ippKmvResgate.Itens.Where ( p => p.NsuOrigem == item.Resgate.NsuOrigem ).FirstOrDefault ();
+				// The match uses the sale-item id and partner code, since stored rows may still
+				// hold an NSU from an earlier attempt.
+				IppKmvResgateItens ippKmvResgateItem = ippKmvResgate.Itens.Where ( p => p.ItemVendaId == item.ItemVendaId && p.CodBarraIpp == item.CodigoInternoProdutoIpiranga ).FirstOrDefault ();
 				item.Resgate.NsuOrigem = GerarNovoNsuOrigem ();
 				ippKmvResgateItem.NsuOrigem = item.Resgate.NsuOrigem;
 			}
