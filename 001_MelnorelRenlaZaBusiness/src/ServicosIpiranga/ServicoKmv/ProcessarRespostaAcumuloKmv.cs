@@ -119,6 +119,9 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
             catch (System.Exception ex)
             {
                 Util.GerarLog(TiposLog.KMV, "Erro ao tentar validar retorno acúmulo: " + Util.GetExceptionDetails(ex) + "\r\nStackTrace: " + (ex.StackTrace ?? "NULO"), false);
+                AtualizarDadosIppKmvAcumulo(Util.GetExceptionDetails(ex), response.StatusCode.ToString());
+                // Passing null skips a second read of the body and only asks the operator about a retry.
+                ProcessarErrosServicoAcumuloIpiranga(null);
             }
         }
 

@@ -185,9 +185,12 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga.ServicoKmv
             }
             catch (System.Exception ex)
             {
-                // Any exception, e.g. a body without Details, is only logged; the flags keep their
-                // values and no message is shown.
+                // Any exception, e.g. a body without Details, is logged, stored on the record and
+                // the items, and the operator is asked about a retry.
                 Util.GerarLog(TiposLog.KMV, "Erro ao tentar validar retorno resgate: " + Util.GetExceptionDetails(ex) + "\r\nStackTrace: " + (ex.StackTrace ?? "NULO"), false);
+                AtualizarDadosIppKmvResgate(Util.GetExceptionDetails(ex), response.StatusCode.ToString());
+                // Passing null skips a second read of the body and only asks the operator about a retry.
+                ProcessarErrosServicoResgateIpiranga(null);
             }
         }
 
