@@ -280,11 +280,11 @@ namespace Melnorel.RenlaZa.Business
                 bool falhaImpressao = false;
 
                 string textoImpressao = string.Empty;
-                // textoImpressao is never cleared between transactions, so each call to the
-                // printer carries the text of every earlier transaction with vouchers as well as
-                // the current one.
+                // textoImpressao is cleared for each transaction, so each call to the printer
+                // carries only the text of the current transaction.
                 foreach (TransacaoDTEF transacao in conjuntoTransacoesDTEF.Transacoes)
                 {
+                    textoImpressao = string.Empty;
 
                     // Quando possuir Saque, o valor completo está em ValorSaque. O Valor apenas contém o que deve ser debitado da conta do cliente
                     if (!Util.IsNullOrTrimEmpty(transacao.ComprovanteVia1) || !Util.IsNullOrTrimEmpty(transacao.ComprovanteVia2))
@@ -426,6 +426,7 @@ namespace Melnorel.RenlaZa.Business
                 bool comprovanteCreditoDebitoAberto = false;
                 bool falhaAberturaComprovante = false;
                 bool sucesso = false;
+                var transacoesComSaqueSomado = new List<TransacaoDTEF>();
 
                 do
                 {
@@ -483,8 +484,9 @@ namespace Melnorel.RenlaZa.Business
                             if (!Util.IsNullOrTrimEmpty(transacao.ComprovanteVia1) || !Util.IsNullOrTrimEmpty(transacao.ComprovanteVia2))
                             {
 // Quando possuir Saque, o valor completo está em ValorSaque. O Valor apenas contém o que deve ser debitado da conta do cliente
-                                if (transacao.ValorSaque > 0)
+                                if (transacao.ValorSaque > 0 && !transacoesComSaqueSomado.Contains(transacao))
                                 {
+                                    transacoesComSaqueSomado.Add(transacao);
                                     transacao.Valor = Math.Round(transacao.Valor + transacao.ValorSaque, 2);
                                 }
 
@@ -751,6 +753,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 string notificacao = "Transação não efetuada. Favor reter o Cupom.";
                 Util.GerarLog(TiposLog.PDV, "Apresentou mensagem: " + notificacao);
+                CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(notificacao, TiposMensagem.Alerta);
             }
 
         }
