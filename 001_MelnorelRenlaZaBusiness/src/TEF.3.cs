@@ -434,7 +434,7 @@ namespace Melnorel.RenlaZa.Business
                             pagamento.DetalhePgtoCartao.TransacaoTEFDesfeita = true;
                             incluidoComandoBD = true;
 
-                            Util.GerarLog(TiposLog.TEFAuttar, "Marcando como desfeito no sistema o pagamento com cartão com ID = " + pagamento.Id.ToString() +
+                            Util.GerarLog(TiposLog.TEFQRBeltaro, "Marcando como desfeito no sistema o pagamento com cartão com ID = " + pagamento.Id.ToString() +
                                 " - Cupom ou ID: " + conjuntoTransacoes.IdentificacaoOperacao.ToString("000000"));
                         }
 
@@ -446,7 +446,7 @@ namespace Melnorel.RenlaZa.Business
                 }
             }
             else
-                Util.GerarLog(TiposLog.TEFAuttar, "NÃO encontrou os pagamentos da operação!");
+                Util.GerarLog(TiposLog.TEFQRBeltaro, "NÃO encontrou os pagamentos da operação!");
 
             // Every saved pendency of the set is deleted whether the set was confirmed or undone.
             if (conjuntoTransacoes != null && !Util.IsNullOrEmpty(conjuntoTransacoes.Transacoes))
@@ -622,11 +622,14 @@ namespace Melnorel.RenlaZa.Business
                 else if (p.TipoOperacaoCorrespondenteBancario != TipoOperacaoCorrespondenteBancario.Nenhuma)
                 {
                     IList<PagamentoConta> pagamentosCorrespondenteBancarioConfirmados = new List<PagamentoConta>();
+                    pagamentosOperacao = null;
 
                     if (p.OperacaoCorrespondenteBancarioConcluida)
                     {
                         if (p.TipoOperacaoCorrespondenteBancario == TipoOperacaoCorrespondenteBancario.Cancelamento)
                             pagamentosCorrespondenteBancarioConfirmados = ObterListaPagamentoConta(SituacaoPagamentoConta.Inativo);
+
+                        confirmar = true;
 
                         mensagemApresentar = "Transação TEF efetuada. Favor re-imprimir último cupom.";
                     }
