@@ -287,6 +287,7 @@ namespace Melnorel.RenlaZa.Business
             if (!tcpClient.Connected)
             {
                 transacaoSeicon.ErroConexao = true;
+                tcpClient.Close();
                 return transacaoSeicon;
             }
 
@@ -315,16 +316,15 @@ namespace Melnorel.RenlaZa.Business
                     // The reply uses the same framing: four bytes of ASCII digits giving the
                     // length, then the body. Convert.ToInt32 throws on non-numeric bytes, which
                     // lands in the catch and marks ErroRequisicao.
-                    stream.Read(bytes, 0, 4);
+                    lerBytesSeicon(stream, bytes);
 
                     int tamanhoResposta = Convert.ToInt32(Encoding.Default.GetString(bytes));
 
                     bytes = new byte[tamanhoResposta];
-                    // A single Read may return fewer bytes than requested. Any unfilled tail of
-                    // the buffer stays zero and is decoded as NUL characters. The 30-second
+                    // Reads repeat until the whole body has arrived. The 30-second
                     // ReceiveTimeout set in ConectarSeicon bounds each Read, and a timeout
                     // surfaces as an exception caught below.
-                    stream.Read(bytes, 0, tamanhoResposta);
+                    lerBytesSeicon(stream, bytes);
 
                     stringRecebida = Encoding.GetEncoding(1252).GetString(bytes);
 
@@ -351,6 +351,20 @@ namespace Melnorel.RenlaZa.Business
             }
 
             return transacaoSeicon;
+        }
+
+        private static void lerBytesSeicon(NetworkStream stream, byte[] bytes)
+        {
+            int lidos = 0;
+            while (lidos < bytes.Length)
+            {
+                int n = stream.Read(bytes, lidos, bytes.Length - lidos);
+                if (n <= 0)
+                {
+                    throw new System.IO.EndOfStreamException("Conexão encerrada antes do fim da resposta Seicon.");
+                }
+                lidos += n;
+            }
         }
 
         /// <summary>
