@@ -3258,6 +3258,7 @@ namespace Melnorel.RenlaZa.Business
                 bool ret = false;
 
                 bool emitirNNF = false;
+                HashSet<TransacaoQRBeltaro> transacoesComSaqueSomado = new HashSet<TransacaoQRBeltaro>();
 
                 do
                 {
@@ -3315,7 +3316,7 @@ namespace Melnorel.RenlaZa.Business
 
                             // Soma o Valor e ValorSaque apenas no cupom para que no BD e no SAT 
                             // não interfira e pegue apenas o valor da venda e não da operação
-                            if (transacaoTEF.ValorSaque > 0)
+                            if (transacaoTEF.ValorSaque > 0 && transacoesComSaqueSomado.Add(transacaoTEF))
                                 transacaoTEF.Valor = Math.Round(transacaoTEF.Valor + transacaoTEF.ValorSaque, 2);
 
                             // Caso não vá utilizar a impressão em relatório gerencial,

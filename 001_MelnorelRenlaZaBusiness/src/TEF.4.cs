@@ -447,6 +447,7 @@ namespace Melnorel.RenlaZa.Business
                 bool aberturaCupomRelatorio = false;
                 bool aberturaComprovanteCC = false;
                 bool successOnCommand;
+                HashSet<TransacaoDTEF> transacoesComSaqueSomado = new HashSet<TransacaoDTEF>();
 
                 // ECF path: each pass prints every transaction. On failure the pass repeats,
                 // always as a management report.
@@ -501,7 +502,7 @@ namespace Melnorel.RenlaZa.Business
                             if (Util.IsNullOrTrimEmpty(transacaoDTEF.ComprovanteVia1) && Util.IsNullOrTrimEmpty(transacaoDTEF.ComprovanteVia2))
                                 continue;
 
-                            if (transacaoDTEF.ValorSaque > 0)
+                            if (transacaoDTEF.ValorSaque > 0 && transacoesComSaqueSomado.Add(transacaoDTEF))
                                 transacaoDTEF.Valor = Math.Round(transacaoDTEF.Valor + transacaoDTEF.ValorSaque, 2);
 
                             // Without a report, each transaction gets its own credit/debit

@@ -216,6 +216,7 @@ namespace Melnorel.RenlaZa.Business
                 bool relatorioPrepostoAberto = false;
                 bool comprovanteCreditoDebitoAberto = false;
                 bool retorno = false;
+                HashSet<TransacaoAuttar> transacoesComSaqueSomado = new HashSet<TransacaoAuttar>();
 
                 do
                 {
@@ -269,7 +270,7 @@ namespace Melnorel.RenlaZa.Business
 
                             // In voucher mode the summed amount also becomes the voucher value
                             // passed when the voucher is opened.
-                            if (transacaoAuttar.ValorSaque > 0d)
+                            if (transacaoAuttar.ValorSaque > 0d && transacoesComSaqueSomado.Add(transacaoAuttar))
                                 transacaoAuttar.Valor = Math.Round(transacaoAuttar.Valor + transacaoAuttar.ValorSaque, 2);
 
                             if (!relatorioGerencial)
@@ -674,6 +675,7 @@ namespace Melnorel.RenlaZa.Business
                 bool relatorioPrepostoAberto = false;
                 bool comprovanteCreditoDebitoAberto = false;
                 bool retorno = false;
+                HashSet<TransacaoCliSiTef> transacoesComSaqueSomado = new HashSet<TransacaoCliSiTef>();
 
                 do
                 {
@@ -727,7 +729,7 @@ namespace Melnorel.RenlaZa.Business
 
                             // In voucher mode the summed amount also becomes the voucher value
                             // passed when the voucher is opened.
-                            if (transacaoCliSiTef.ValorSaque > 0d)
+                            if (transacaoCliSiTef.ValorSaque > 0d && transacoesComSaqueSomado.Add(transacaoCliSiTef))
                                 transacaoCliSiTef.Valor = Math.Round(transacaoCliSiTef.Valor + transacaoCliSiTef.ValorSaque, 2);
 
                             if (!relatorioGerencial)
