@@ -1020,9 +1020,11 @@ namespace Melnorel.RenlaZa.Business
         {
             try
             {
-                System.Diagnostics.Process programa = new System.Diagnostics.Process();
-                programa.StartInfo.FileName = gerenciador.Executavel;
-                programa.Start();
+                using (System.Diagnostics.Process programa = new System.Diagnostics.Process())
+                {
+                    programa.StartInfo.FileName = gerenciador.Executavel;
+                    programa.Start();
+                }
 
                 return true;
             }

@@ -1232,9 +1232,11 @@ namespace Melnorel.RenlaZa.Business
             // such as a missing executable, is logged with its details and becomes false.
             try
             {
-                Process proc = new Process();
-                proc.StartInfo.FileName = gerenciador.Executavel;
-                proc.Start();
+                using (Process proc = new Process())
+                {
+                    proc.StartInfo.FileName = gerenciador.Executavel;
+                    proc.Start();
+                }
                 return true;
             }
             catch (Exception e)
