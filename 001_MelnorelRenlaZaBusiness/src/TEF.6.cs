@@ -35,6 +35,7 @@ namespace Melnorel.RenlaZa.Business
 			CacheDados.GerenciadorTEF_Auttar = null;
 			CacheDados.GerenciadorTEF_QRBeltaro = null;
 			CacheDados.GerenciadorTEF_Veloe = null;
+			CacheDados.GerenciadorTEFSeicon = null;
 			utilizaTicketCarSiTef = false;
 			utilizaValeCardSiTef = false;
 			Sistema.UtilizaTEFSeicon = false;
@@ -187,9 +188,9 @@ namespace Melnorel.RenlaZa.Business
 							{ 
 								// The link is written only once and persisted, so on later
 								// startups this entry is treated as an alias by the check above.
-								// It relies on CacheDados.GerenciadorTEF_DTEF having been set by
+								// It is written only when CacheDados.GerenciadorTEF_DTEF was set by
 								// an earlier DTEF entry in this same loop.
-								if (gerenciadorTEF.IdGerenciadorUtilizado == 0)
+								if (gerenciadorTEF.IdGerenciadorUtilizado == 0 && CacheDados.GerenciadorTEF_DTEF != null)
 								{
 									gerenciadorTEF.IdGerenciadorUtilizado = CacheDados.GerenciadorTEF_DTEF.Id;
 									DAO.Salvar(gerenciadorTEF);
