@@ -527,7 +527,7 @@ namespace Melnorel.RenlaZa.Business
                     // A reversal is refused when the original bill payment belongs to a cash
                     // register session other than the current one. The SiTef set is closed without
                     // confirmation in that case.
-                    if (pagamentoContaEstorno != null && pagamentoContaEstorno.Receita.Caixa.Id != Sistema.UltimoCaixa.Id)
+                    if (pagamentoContaEstorno != null && pagamentoContaEstorno.Receita != null && pagamentoContaEstorno.Receita.Caixa.Id != Sistema.UltimoCaixa.Id)
                     {
                         TEF.FinalizarConjuntoTransacoesSiTef(PDV.ConjuntoTransacoesCliSiTef, false);
                         CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(

@@ -233,7 +233,7 @@ namespace Melnorel.RenlaZa.Business
                     // A reversal is refused only when the original payment exists and belongs to a
                     // different Caixa than the current one. When no original is found, the
                     // reversal goes ahead.
-                    if (pagamentoContaEstorno != null && pagamentoContaEstorno.Receita.Caixa.Id != Sistema.UltimoCaixa.Id)
+                    if (pagamentoContaEstorno != null && pagamentoContaEstorno.Receita != null && pagamentoContaEstorno.Receita.Caixa.Id != Sistema.UltimoCaixa.Id)
                     {
                         // Não será possível realizar o estorno de um pagamento realizado em outro turno.
                         FinalizarConjuntoTransacoesSiTef(PDV.ConjuntoTransacoesCliSiTef, false);
@@ -553,6 +553,7 @@ namespace Melnorel.RenlaZa.Business
             if (!conexaoSeicon.Connected)
             {
                 transacaoSeicon.ErroConexao = true;
+                conexaoSeicon.Close();
                 return transacaoSeicon;
             }
 
@@ -575,7 +576,14 @@ namespace Melnorel.RenlaZa.Business
                     byte[] tamanhoArray = new byte[4];
                     // The reply starts with a four-digit length in the same form. Convert.ToInt32
                     // throws on non-numeric bytes, and the catch below then flags ErroRequisicao.
-                    dados.Read(tamanhoArray, 0, 4);
+                    int totalLidoTamanho = 0;
+                    while (totalLidoTamanho < 4)
+                    {
+                        int lidoTamanho = dados.Read(tamanhoArray, totalLidoTamanho, 4 - totalLidoTamanho);
+                        if (lidoTamanho <= 0)
+                            break;
+                        totalLidoTamanho += lidoTamanho;
+                    }
                     Int32 tamanho = Convert.ToInt32(Encoding.Default.GetString(tamanhoArray));
                     byte[] arrayRespostas = new byte[tamanho];
 
