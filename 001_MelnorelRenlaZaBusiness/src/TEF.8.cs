@@ -409,8 +409,8 @@ namespace Melnorel.RenlaZa.Business
                         {
                             // Non-managerial printing attaches the receipt to the payment's fiscal
                             // document as a credit/debit voucher, using the payment's COO and
-                            // value. If the voucher cannot be opened, the break leaves the do loop
-                            // at once.
+                            // value. If the voucher cannot be opened, the pass starts again as a
+                            // managerial report.
                             retorno = ComunicacaoECF.AbrirComprovanteCreditoDebito(new AberturaComprovanteCreditoDebito()
                             {
                                 Coo = pgto.NumeroCOODocumentoECF,
@@ -422,7 +422,9 @@ namespace Melnorel.RenlaZa.Business
                             else
                             {
                                 imprimirDadosTransacaoCancelada = true;
-                                break;
+                                abrirNovamenteRelatorio = true;
+                                relatorioGerencial = true;
+                                continue;
                             }
                         }
 
