@@ -252,7 +252,8 @@ namespace Melnorel.RenlaZa.Business
                 // same way as on failure.
                 if (items.Count > 0)
                 {
-                    Sistema.Sessao.SaveOrUpdate("TEMPLATE", items);
+                    foreach (var registro in items)
+                        Sistema.Sessao.SaveOrUpdate(registro);
                     return true;
                 }
                 else

@@ -236,7 +236,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     // An Id change between consecutive entries starts a new row, so entries of one
                     // row must be adjacent in the list.
-                    if ((Template != null) && ((j == 3) || (Template.Id != tpt.Id)))
+                    if ((Template != null) && ((j > 3) || (Template.Id != tpt.Id)))
                     {
                         Lista.Add(Template);
                         Template = null;
@@ -265,9 +265,12 @@ namespace Melnorel.RenlaZa.Business
                     j++;
                 }
 
+                if (Template != null) Lista.Add(Template);
+
                 if (Lista.Count > 0)
                 {
-                    Sistema.Sessao.SaveOrUpdate("TEMPLATE", Lista);
+                    foreach (var registro in Lista)
+                        Sistema.Sessao.SaveOrUpdate(registro);
                     return true;
                 }
                 else
