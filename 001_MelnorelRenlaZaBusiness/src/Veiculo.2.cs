@@ -194,7 +194,7 @@ namespace Melnorel.RenlaZa.Business
 
 			// A stored reading of 0 means no usable previous sale, so the average cannot be
 			// computed.
-			if (veiculo.PenultimaKilometragem <= 0) return 0;
+			if (veiculo.PenultimaKilometragem <= 0 || kmInformado < veiculo.PenultimaKilometragem) return 0;
 
 			// Consumption is distance over volume: from 12,350 km to a previous 11,900 km with 30
 			// litres gives 450 / 30 = 15.00 km per litre. A zero quantity is not guarded here, so

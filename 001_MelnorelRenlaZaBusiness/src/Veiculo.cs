@@ -206,11 +206,11 @@ namespace Melnorel.RenlaZa.Business
 			if (!veiculo.PenultimaKilometragem.HasValue)
 				veiculo.PenultimaKilometragem = ObterUltimaQuilometragem(veiculo);
 
-			if (veiculo.PenultimaKilometragem <= 0)
+			if (veiculo.PenultimaKilometragem <= 0 || kmInformado < veiculo.PenultimaKilometragem)
 				return 0;
 
 			// Example: informed 10500, previous 10000, 40 litres gives 500 / 40 = 12.5. A reading
-			// below the previous one gives a negative average, and a quantity of zero gives an
+			// below the previous one gives 0, and a quantity of zero gives an
 			// infinite or NaN result.
 			int kmRodados = kmInformado - (int)veiculo.PenultimaKilometragem;
 
