@@ -65,6 +65,7 @@ namespace Melnorel.RenlaZa.Business
 
             //Retira o "and" logo após o where quando não existe filtro por caixa.
             hql = hql.Replace("where and", "where");
+            if (hql.EndsWith("where")) hql = hql.Substring(0, hql.Length - "where".Length);
             // Each row is an object array in the select's column order, so the indexes read below
             // must match that order. Adding or moving a column shifts every index after it.
             IList vendas = Sistema.Sessao.CreateSQLQuery(hql).List();
