@@ -150,7 +150,8 @@ namespace Melnorel.RenlaZa.Business
                             _venda.DocumentoFiscal = new NFSe { Id = documentoFiscalId };
                             break;
                     }
-                    _venda.DocumentoFiscal.NumeroIdentificacaoDocumento = (venda[24] as long?).GetValueOrDefault();
+                    if (_venda.DocumentoFiscal != null)
+                        _venda.DocumentoFiscal.NumeroIdentificacaoDocumento = (venda[24] as long?).GetValueOrDefault();
                 }
 
                 //#58487.A09

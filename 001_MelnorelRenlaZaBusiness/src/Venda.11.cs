@@ -380,6 +380,8 @@ namespace Melnorel.RenlaZa.Business
             // With document ids but no till, the text reads "where and df.documento_fiscal_id in
             // (...)", and this replace removes the dangling "and".
             sqlSelect = sqlSelect.Replace("where and", "where");
+            if (idCaixa <= 0 && Util.IsNullOrEmpty(idsDocumentosFiscais))
+                sqlSelect = sqlSelect.TrimEnd().Substring(0, sqlSelect.TrimEnd().Length - "where".Length);
 
             var query = Sistema.Sessao.CreateSQLQuery(sqlSelect);
 
@@ -472,7 +474,8 @@ namespace Melnorel.RenlaZa.Business
                     }
 
                     // The number is written to whichever document subclass the switch created.
-                    obj.DocumentoFiscal.NumeroIdentificacaoDocumento = (regd[24] as long?).GetValueOrDefault();
+                    if (obj.DocumentoFiscal != null)
+                        obj.DocumentoFiscal.NumeroIdentificacaoDocumento = (regd[24] as long?).GetValueOrDefault();
                 }
 
                 // A contingency-type sale still marked EmContingencia is returned as Aberta.
