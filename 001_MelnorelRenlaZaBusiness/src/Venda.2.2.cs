@@ -368,12 +368,12 @@ namespace Melnorel.RenlaZa.Business
                         {
                             // Uses only the first fuel item's quantity together with the sale's
                             // odometer reading.
-                            Double consumoMedioVeiculo = Veiculo.CalcularConsumoMedioVeiculo(venda.Veiculo, venda.Kilometragem, itemCombustivel.Quantidade);
+                            Double consumoMedioVeiculo = venda.Veiculo != null ? Veiculo.CalcularConsumoMedioVeiculo(venda.Veiculo, venda.Kilometragem, itemCombustivel.Quantidade) : 0;
                             String siglaUnidadeMedidaCombustivel = (itemCombustivel.Combustivel.Tipo != null && itemCombustivel.Combustivel.Tipo.Id > 0 ?
                                 itemCombustivel.Combustivel.Tipo.SiglaUnidadeMedida : "LT");
 
                             Util.GerarLog(TiposLog.Diagnostico, String.Format("Consumo médio calculado para o veículo {0}: {1:0.00} {2}",
-                                venda.Veiculo.Placa, consumoMedioVeiculo, siglaUnidadeMedidaCombustivel));
+                                (venda.Veiculo != null ? venda.Veiculo.Placa : venda.PlacaVeiculo), consumoMedioVeiculo, siglaUnidadeMedidaCombustivel));
 
                             // Apresenta dado de consumo medio caso esteja dentro de um intervalo para não imprimir consumo
                             // médio distorcido por decorrência de erros no preenchimento de KM e quantidade por atendente.
