@@ -614,8 +614,11 @@ namespace Melnorel.RenlaZa.Business
 
             // Exclui o último pagamento
             List<ComandoBD> comandos = new List<ComandoBD>();
-            // Only the payment itself is queued for deletion here. No installment commands are
-            // added.
+            // The payment's credit installments, if any, are queued for deletion ahead of the
+            // payment itself.
+            if (pagamentoDesfeito.DetalhePgtoNotaPrazo != null && !Util.IsNullOrEmpty(pagamentoDesfeito.DetalhePgtoNotaPrazo.Requisicao.Parcelas))
+                foreach (ParcelaCrediario parcela in pagamentoDesfeito.DetalhePgtoNotaPrazo.Requisicao.Parcelas)
+                    comandos.Add(new ComandoBD { Objeto = parcela, TipoComando = TipoComandoBD.Excluir });
             comandos.Add(new ComandoBD { Objeto = pagamentoDesfeito, TipoComando = TipoComandoBD.Excluir });
             DAO.ExecutarComandosTransacionados(comandos);
 

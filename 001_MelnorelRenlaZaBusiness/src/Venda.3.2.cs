@@ -653,8 +653,17 @@ namespace Melnorel.RenlaZa.Business
             venda.Pagamentos.Clear();
             venda.Pagamentos.AddAll(pgtosVenda);
 
-            //atualiza a venda excluindo o pagamento
-            DAO.ExecutarComandosTransacionados(new List<ComandoBD> { new ComandoBD { Objeto = pgtoVenda, TipoComando = TipoComandoBD.Excluir } });
+            //atualiza a venda excluindo o pagamento (e as parcelas, se for nota a prazo)
+            List<ComandoBD> comandosBD = new List<ComandoBD>();
+            if (pgtoVenda.DetalhePgtoNotaPrazo != null && !Util.IsNullOrEmpty(pgtoVenda.DetalhePgtoNotaPrazo.Requisicao.Parcelas))
+            {
+                foreach (Data.ParcelaCrediario parcela in pgtoVenda.DetalhePgtoNotaPrazo.Requisicao.Parcelas)
+                {
+                    comandosBD.Add(new ComandoBD { Objeto = parcela, TipoComando = TipoComandoBD.Excluir });
+                }
+            }
+            comandosBD.Add(new ComandoBD { Objeto = pgtoVenda, TipoComando = TipoComandoBD.Excluir });
+            DAO.ExecutarComandosTransacionados(comandosBD);
             // Only the removed payment is passed, so credit is recalculated for that payment
             // alone.
             Cliente.RecalcularPosicaoCreditoClientesPagamentosEstornados(new List<Data.Pagamento> { pgtoVenda }, venda);

@@ -49,7 +49,7 @@ namespace Melnorel.RenlaZa.Tests.Business
 
         // A sale to the customer as the till makes it, paid with the credit form (a note, or Crediário) as the payment
         // screen pays it: true when the payment was accepted and the sale finished.
-        private static bool VenderAPrazo(PostoTeste posto, int quantidade, ClassesFormaPagamento classe = ClassesFormaPagamento.NotaPrazo)
+        private static bool VenderAPrazo(PostoTeste posto, int quantidade, ClassesFormaPagamento classe = ClassesFormaPagamento.NotaPrazo, bool desfazerPagamento = false)
         {
             Melnorel.RenlaZa.Business.PDV.VendaAtual = new Data.Venda();
             Data.Cliente cliente = Melnorel.RenlaZa.Business.Cliente.RecuperarPorCodigo(10);
@@ -67,6 +67,12 @@ namespace Melnorel.RenlaZa.Tests.Business
             if (!Melnorel.RenlaZa.Business.PDV.ValidarValorPagamento(notaPrazo, null, venda.SaldoAPagar)
                 || !Melnorel.RenlaZa.Business.PDV.RealizarPagamento(notaPrazo, null, null, venda.SaldoAPagar, true, null, null, 1))
                 return false;
+            // Or the payment screen's undo of the last payment (PDV.cancelarUltimoPagamentoOperacaoAtual), the sale left open.
+            if (desfazerPagamento)
+            {
+                Melnorel.RenlaZa.Business.Venda.CancelarUltimoPagamento(venda);
+                return true;
+            }
             // The sale's finishing after its fiscal document (PDV.FinalizarOperacao), as the shift's closing test finishes it.
             Melnorel.RenlaZa.Business.Venda.Finalizar(venda);
             return true;
@@ -113,6 +119,13 @@ namespace Melnorel.RenlaZa.Tests.Business
             posto.Operador.Respostas["Dias entre as parcelas"] = "30";
             posto.Operador.Metodos["SolicitarDesdobramentoParcelasCrediario"] = a => new RetornoComunicacaoUsuario(TiposRetornoComunicacaoUsuario.ReceberDados, Enumerable.Range(0, (int)a[1]).Select(i =>
                 new ParcelaCrediario { NumeroParcela = i + 1, DataVencimento = Sistema.UltimoCaixa.DataMovimento.AddDays((int)a[2] * i), DiasParaVencimento = (int)a[2] * i, Valor = (double)a[0] / (int)a[1], PorcentagemValorTotalCrediario = 100.0 / (int)a[1] }).ToList());
+            // First that payment undone on the payment screen: the payment, its note and its 3 instalments deleted, the
+            // sale then cancelled.
+            Assert.True(VenderAPrazo(posto, 1, ClassesFormaPagamento.Crediario, true), string.Join("|", posto.Operador.Mensagens));
+            Assert.True(Melnorel.RenlaZa.Business.PDV.CancelarVenda(Melnorel.RenlaZa.Business.PDV.VendaAtual), string.Join("|", posto.Operador.Mensagens));
+            Sistema.Sessao.Clear();
+            Assert.Single(Sistema.Sessao.QueryOver<Data.Requisicao>().List());
+            Assert.Empty(Sistema.Sessao.QueryOver<Data.ParcelaCrediario>().List());
             Assert.True(VenderAPrazo(posto, 1, ClassesFormaPagamento.Crediario), string.Join("|", posto.Operador.Mensagens));
             Sistema.Sessao.Clear();
             Data.Requisicao crediario = Sistema.Sessao.QueryOver<Data.Requisicao>().Where(r => r.Id != nota.Id).List().Single();
