@@ -65,7 +65,7 @@ namespace Melnorel.RenlaZa.Business {
                 //verifica se ta cancelando ultima venda de ficha SIMPLIFICADA
                 if(LeituraPerfis.LerValorPerfilGenerico(Enum.PerfisLogicos.PERFIL_restauracao_automatica_ficha_simplificada).ToLower().Equals("s")) {
                     int idUltimaVendaEfetuada = RecuperarIdUltimaVendaEfetuadaNestePDV();
-                    reaberturaUltimaVenda = idUltimaVendaEfetuada == venda.Id;
+                    reaberturaUltimaVenda = reaberturaUltimaVenda || idUltimaVendaEfetuada == venda.Id;
 
                     if (reaberturaUltimaVenda)
                         idsItemPreContaPreContasBaixadasEParciais = obterIdsItemPreContaPreContasReabertasEPreContasBaixadasPorVenda(venda, out preContasNaoReabertas);
