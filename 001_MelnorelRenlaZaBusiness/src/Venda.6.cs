@@ -77,8 +77,10 @@ namespace Melnorel.RenlaZa.Business
             DAO.LimparSessaoAcessoBancoDados(Sistema.Sessao);
 
             NHibernate.ICriteria criteria = Sistema.Sessao.CreateCriteria<Data.Venda>();
-            // Every situation except Aberta counts, and there is no terminal filter, so this is
-            // the highest such id across all terminals.
+            // Every situation except Aberta counts, and only sales of this terminal are
+            // considered, so this is the highest such id for this terminal.
+            criteria.CreateCriteria("this.Caixa", "Caixa", NHibernate.SqlCommand.JoinType.InnerJoin);
+            criteria.Add(Restrictions.Eq("Caixa.PDV.Id", (int)Sistema.NumeroTerminal));
             criteria.Add(Restrictions.Not(Restrictions.Eq("SituacaoNumerica", (short)SituacoesVenda.Aberta)));
             criteria.SetProjection(NHibernate.Criterion.Projections.Max("Id"));
 
