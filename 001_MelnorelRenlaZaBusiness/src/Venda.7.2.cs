@@ -173,7 +173,7 @@ namespace Melnorel.RenlaZa.Business
         {
             //Filtra pelo tipo e aliquota de ICMS, e ordena do maior valor para o menor
             return venda.Itens.Where(i => i.Situacao == SituacoesItemVenda.Fiscal && i.TipoTributacao == converterTipoTributo(tipoTributo)
-            && ((tipoTributo != TiposTotalizadorParcialReducaoZ.I && tipoTributo != TiposTotalizadorParcialReducaoZ.N)
+            && (converterTipoTributo(tipoTributo) != TiposTributacaoItemVenda.ICMS
             || i.PercentualImposto == percentualAliquota)).OrderByDescending(i => i.ValorTotal).ToList();
         }
 
