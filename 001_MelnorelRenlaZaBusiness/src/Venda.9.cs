@@ -197,8 +197,8 @@ namespace Melnorel.RenlaZa.Business
                                 }
                             }
 
-                            // Any invalid address rejects the whole entry. The loop re-asks, and
-                            // none of this pass's addresses are stored.
+                            // Any invalid address rejects the whole entry. The loop re-asks, except
+                            // on the POS Wi-Fi app, and none of this pass's addresses are stored.
                             if (!Util.IsNullOrEmpty(listaErro))
                             {
                                 bool plural = listaErro.Count > 1;
@@ -210,7 +210,7 @@ namespace Melnorel.RenlaZa.Business
                                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(msgInformarEmail, TiposMensagem.Informacao);
                                 else
                                     CacheDados.gravaLogSmartPos(msgInformarEmail);
-                                repergunta = true;
+                                repergunta = !CacheDados.ExecutandoAplicativoPOSWiFi;
                             }
                             else
                             {
