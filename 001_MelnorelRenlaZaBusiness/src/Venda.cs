@@ -36,7 +36,8 @@ namespace Melnorel.RenlaZa.Business
             bool reimpressao, bool imprimindoComprovanteTrocaClienteVenda, bool imprimindoValePromocao, 
             bool imprimirBlocoDadosVeiculo)
         {
-            adicionarTextoCupomBlocoDadosClienteVenda(ref texto, venda, reimpressao, false, false, true, false);
+            adicionarTextoCupomBlocoDadosClienteVenda(ref texto, venda, reimpressao,
+                imprimindoComprovanteTrocaClienteVenda, imprimindoValePromocao, imprimirBlocoDadosVeiculo, false);
         }
 
         /// <summary>
@@ -543,7 +544,7 @@ namespace Melnorel.RenlaZa.Business
 
                         if (itemCombustivel != null)
                         {
-                            var consumoMedio = Veiculo.CalcularConsumoMedioVeiculo(venda.Veiculo,
+                            var consumoMedio = venda.Veiculo == null ? 0 : Veiculo.CalcularConsumoMedioVeiculo(venda.Veiculo,
                                 venda.Kilometragem, quantidadeCombustivelAtual);
                             // The unit comes from the fuel type's abbreviation and falls back to
                             // "LT" when no type is linked.
@@ -553,7 +554,7 @@ namespace Melnorel.RenlaZa.Business
                                 : "LT";
                             Util.GerarLog(TiposLog.Informacao,
                                 string.Format("Consumo médio calculado para o veículo {0}: {1:0.00} {2}",
-                                    venda.Veiculo.Placa, consumoMedio, unidadeMedida));
+                                    venda.PlacaVeiculo, consumoMedio, unidadeMedida));
 
                             // Averages outside the range (0, 80] are logged but not printed.
                             // Example: 40.000 LT over a 480 km reading difference gives 12.00,
