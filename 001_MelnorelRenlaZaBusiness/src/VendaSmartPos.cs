@@ -50,7 +50,9 @@ namespace Melnorel.RenlaZa.Business
             // With receipt there is no time limit, and every sale with that smart id matches the
             // criteria.
             var vendaAlias = Sistema.Sessao.CreateCriteria<Data.Venda>("v").CreateAlias("DocumentoFiscal", "doc", NHibernate.SqlCommand.JoinType.LeftOuterJoin, Restrictions.EqProperty("v.DocumentoFiscal.Id", "doc.Id"))
-                .Add(Restrictions.Eq("IdVendaSmart", codigoVenda));
+                .Add(Restrictions.Eq("IdVendaSmart", codigoVenda))
+                .AddOrder(Order.Desc("DataHoraInicioOperacaoCPU"))
+                .SetMaxResults(1);
 
             return DAO.RecuperarObjetoUnicoComCriteriaEUnproxyTree<Data.Venda>(Sistema.Sessao, vendaAlias, 6);
         }
