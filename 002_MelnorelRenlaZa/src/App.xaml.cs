@@ -294,7 +294,7 @@ namespace Melnorel.RenlaZa
                 }
                 catch (Exception ex)
                 {
-                    throw ex;
+                    throw;
                 }
             }
             else
