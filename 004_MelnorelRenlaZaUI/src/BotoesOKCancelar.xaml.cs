@@ -105,7 +105,7 @@ namespace Melnorel.RenlaZa.UI
         /// <param name="e"></param>
         public void buttonCancelar_Click(object sender, RoutedEventArgs e)
         {
-            EventoCancelarClick();
+            if (EventoCancelarClick != null) EventoCancelarClick();
         }
 
         /// <summary>
@@ -115,7 +115,7 @@ namespace Melnorel.RenlaZa.UI
         /// <param name="e"></param>
         public void buttonOK_Click(object sender, RoutedEventArgs e)
         {
-            EventoOKClick();
+            if (EventoOKClick != null) EventoOKClick();
         }
 
         /// <summary>
