@@ -220,7 +220,7 @@ namespace Melnorel.RenlaZa.UI
         /// </summary>
         public bool ImpedeTabStop
         {
-            get { return caixaTexto.IsTabStop; }
+            get { return !caixaTexto.IsTabStop; }
             set
             {
                 if (value)
