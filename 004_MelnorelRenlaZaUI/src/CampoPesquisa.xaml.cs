@@ -101,7 +101,8 @@ namespace Melnorel.RenlaZa.UI
                     // effect after the object is shown.
                     AtribuirObjeto(objeto);
 
-                    eventoObjetoSelecionado(objeto);
+                    if (eventoObjetoSelecionado != null)
+                        eventoObjetoSelecionado(objeto);
                 }
             }
         }
@@ -160,12 +161,14 @@ namespace Melnorel.RenlaZa.UI
 
             // The handler fills args.ObjetoSelecionado. Leaving it null means nothing was chosen,
             // and the current selection and focus are kept.
-            eventoPesquisaAcionada(args);                        
+            if (eventoPesquisaAcionada != null)
+                eventoPesquisaAcionada(args);                        
 
             if (args.ObjetoSelecionado != null)
             {
                 AtribuirObjeto(args.ObjetoSelecionado);
-                eventoObjetoSelecionado(args.ObjetoSelecionado);
+                if (eventoObjetoSelecionado != null)
+                    eventoObjetoSelecionado(args.ObjetoSelecionado);
                 
                 // The lost-focus handler is detached while focus moves to the next control, then
                 // reattached.
@@ -229,7 +232,8 @@ namespace Melnorel.RenlaZa.UI
             ObjetoSelecionado = null;
             textBoxDescricao.Clear();
             // Subscribers receive null to mean that no object is selected.
-            eventoObjetoSelecionado(null);
+            if (eventoObjetoSelecionado != null)
+                eventoObjetoSelecionado(null);
         }
 
         private void textBoxPesquisa_PreviewLostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
