@@ -92,6 +92,7 @@ namespace Melnorel.RenlaZa.UI
 			if (Situacao.HasValue && Situacao == _situacao) return;
 			Situacao = _situacao;
 			// Cleared here, so only the alert states below set it again.
+			if (mostrandoToolTipStatus) this.ToolTip = null;
 			mostrandoToolTipStatus = false;
 
 			switch (_situacao)
