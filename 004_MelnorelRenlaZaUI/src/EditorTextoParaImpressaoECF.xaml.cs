@@ -228,15 +228,15 @@ namespace Melnorel.RenlaZa.UI
                         if (curBlock != null)
                         {
                             Paragraph paragraph = curBlock as Paragraph;
-                            Inline run = new Run();
-                            if (negritoAtivo) run = new Bold(run);
-                            if (italicoAtivo) run = new Italic(run);
+                            Run inner = new Run(string.Empty, (negritoAtivo || italicoAtivo) ? null : curCaret);
+                            Inline run = inner;
+                            if (negritoAtivo) run = new Bold(run, italicoAtivo ? null : curCaret);
+                            if (italicoAtivo) run = new Italic(run, curCaret);
                             if (expandidoAtivo) run.FontSize = expandedFontSize;
                             else run.FontSize = normalFontSize;
-                            // The run is appended at the end of the paragraph, and the caret is
-                            // then moved into it.
-                            paragraph.Inlines.Add(run);
-                            target.CaretPosition = run.ElementStart;
+                            // The run is inserted at the caret, and the caret is then moved
+                            // into it.
+                            target.CaretPosition = inner.ContentStart;
                         }
                     }
                 }
