@@ -24,13 +24,17 @@ namespace Melnorel.RenlaZa.UI
         }
 
         /// <summary>
-        /// The level is kept in the combo's Tag, not taken from the selected item. Setting it does
-        /// not change the selection.
+        /// The level is taken from the Tag of the selected item. Setting it selects the item
+        /// with the matching level.
         /// </summary>
         public Data.Enum.NiveisAcesso NivelAcesso
         {
-            get { return (Data.Enum.NiveisAcesso)(comboNivelAcesso.Tag); }
-            set { comboNivelAcesso.Tag = value; }
+            get { return (Data.Enum.NiveisAcesso)((ComboBoxItem)comboNivelAcesso.SelectedItem).Tag; }
+            set
+            {
+                foreach (ComboBoxItem item in comboNivelAcesso.Items)
+                    if ((Data.Enum.NiveisAcesso)item.Tag == value) comboNivelAcesso.SelectedItem = item;
+            }
         }
 
         public string Descricao
