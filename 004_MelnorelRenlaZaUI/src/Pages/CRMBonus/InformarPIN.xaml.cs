@@ -223,9 +223,10 @@ namespace Melnorel.RenlaZa.UI.Pages.CRMBonus
         /// </summary>
         private void ButtonTop2_Click(object sender, RoutedEventArgs e)
         {
+            bool contadorAtivo = timer.Enabled;
             pausarContador();
 
-            if (!(OnClickValidarPin?.Invoke() ?? false))
+            if (!(OnClickValidarPin?.Invoke() ?? false) && contadorAtivo)
             {
                 continuarContador();
             }
