@@ -303,9 +303,13 @@ namespace Melnorel.RenlaZa.UI
 			if (clienteIdentificado)
 			{
 				// Any value other than "S" (case-insensitive), including a missing parameter,
-				// leaves the hour meter optional. The flag is only updated when a customer is
-				// given, so clearing the customer keeps the previous customer's rule.
+				// leaves the hour meter optional. With no customer the hour meter is not
+				// required by any customer rule.
 				this.obrigaDigitacaoHorimetroCliente = (cliente.LerParametro(Parametros.ExigirHorimetroVendasCliente) ?? "N").Equals("S", StringComparison.OrdinalIgnoreCase);
+			}
+			else
+			{
+				this.obrigaDigitacaoHorimetroCliente = false;
 			}
 			// The customer and partner block is rebuilt unless an unregistered CPF/CNPJ is on
 			// screen. That document survives a call with no customer unless
