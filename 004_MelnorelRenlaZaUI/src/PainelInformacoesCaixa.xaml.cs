@@ -70,8 +70,13 @@ namespace Melnorel.RenlaZa.UI
     {
       try
       {
-        // Unloaded disposes this timer and nothing recreates it. A later Loaded on the same
-        // instance can throw ObjectDisposedException here, and that exception is ignored.
+        // Unloaded disposes this timer and clears the field, so a later Loaded on the same
+        // instance creates it again here.
+        if (timerRelogio == null)
+        {
+          timerRelogio = new Timer(10000);
+          timerRelogio.Elapsed += new ElapsedEventHandler(timerRelogio_Elapsed);
+        }
         timerRelogio.Enabled = true;
       }
       catch (ObjectDisposedException ex) { }
@@ -79,8 +84,12 @@ namespace Melnorel.RenlaZa.UI
 
     private void UserControl_Unloaded(object sender, RoutedEventArgs e)
     {
-      timerRelogio.Enabled = false;
-      timerRelogio.Dispose();
+      if (timerRelogio != null)
+      {
+        timerRelogio.Enabled = false;
+        timerRelogio.Dispose();
+        timerRelogio = null;
+      }
     }
     #endregion Eventos
 
