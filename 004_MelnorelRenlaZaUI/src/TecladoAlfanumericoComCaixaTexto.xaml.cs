@@ -260,7 +260,7 @@ namespace Melnorel.RenlaZa.UI {
         }
 
         internal void OcultarBotoes(Key[] teclasAssociadas, bool mostrarTeclasAcentuacaoPontuacao, bool mostrarTeclaCliqueDireitoMouse) {
-            this.tecladoAlfanumerico.OcultarBotoes(teclasAssociadas, false, false);
+            this.tecladoAlfanumerico.OcultarBotoes(teclasAssociadas, mostrarTeclasAcentuacaoPontuacao, mostrarTeclaCliqueDireitoMouse);
         }
     }
 }
