@@ -15,6 +15,7 @@ namespace Melnorel.RenlaZa.UI {
         private bool permitirPesquisa=false;
         private string senhaDigitada = string.Empty;
         private bool manterZeroEsquerda=false;
+        private bool manterZeroEsquerdaDefinido=false;
         public bool HideBackspaceButton { set { tecladoNumerico.HideBackspaceButton = value; } }
         public bool HideEnterButton { set { tecladoNumerico.HideEnterButton = value; } }
         public bool HideEscButton { set { tecladoNumerico.HideEscButton = value; } }
@@ -124,6 +125,7 @@ namespace Melnorel.RenlaZa.UI {
         public bool ManterZeroEsquerda {
             set {
                 manterZeroEsquerda = value;
+                manterZeroEsquerdaDefinido = true;
                 TextBoxMask.SetManterZeroEsquerda(textBoxNumero, value);
             }
             get {
@@ -188,7 +190,8 @@ namespace Melnorel.RenlaZa.UI {
             else if (key == Key.Return)
                 return false;
             else if (key == Key.F2 && permitirPesquisa) {
-                this.EventoPesquisaAcionada();
+                if (this.EventoPesquisaAcionada != null)
+                    this.EventoPesquisaAcionada();
                 return true;
             }  
             else {
@@ -399,7 +402,8 @@ namespace Melnorel.RenlaZa.UI {
         private void UserControl_Loaded(object sender, System.Windows.RoutedEventArgs e) {
             passwordBox.Visibility = ((this.DigitacaoSenha) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
             textBoxNumero.Visibility = ((this.DigitacaoSenha==false) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
-            this.manterZeroEsquerda = true;
+            if (!this.manterZeroEsquerdaDefinido)
+                this.manterZeroEsquerda = true;
         }
 
         /// <summary>
@@ -410,7 +414,8 @@ namespace Melnorel.RenlaZa.UI {
         }
 
         private void buttonPesquisa_Click(object sender, System.Windows.RoutedEventArgs e) {
-            EventoPesquisaAcionada();
+            if (EventoPesquisaAcionada != null)
+                EventoPesquisaAcionada();
         }
 
         private void passwordBox_GotFocus(object sender, System.Windows.RoutedEventArgs e) {
@@ -418,11 +423,13 @@ namespace Melnorel.RenlaZa.UI {
         }
 
         private void Image_MouseDown(object sender, MouseButtonEventArgs e) {
-            EventoPesquisaAcionada();
+            if (EventoPesquisaAcionada != null)
+                EventoPesquisaAcionada();
         }
 
         private void Image_TouchDown(object sender, TouchEventArgs e) {
-            EventoPesquisaAcionada();
+            if (EventoPesquisaAcionada != null)
+                EventoPesquisaAcionada();
         }
     }
 }
