@@ -690,9 +690,10 @@ namespace Melnorel.RenlaZa.UI
 
         public void iniciarInclusaoNovaFilaSAT()
         {
-            // Clearing this makes obterIdFilaConfigurada fall through to the picked queue or 0, so
-            // the fields describe a new queue.
+            // Clearing these makes obterIdFilaConfigurada return 0, so the fields describe a new
+            // queue.
             roteamentoFilaSATPreConfigurado = null;
+            filaJaExistenteSelecionadaParaMonitoramento = null;
             textBoxNomeFilaSAT.Clear();
             comboBoxFabricanteSAT.SelectedIndex = -1;
             passwordBoxCodigoAtivacaoSAT.Clear();
