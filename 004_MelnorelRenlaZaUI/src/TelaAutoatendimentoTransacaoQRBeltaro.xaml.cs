@@ -36,6 +36,8 @@ namespace Melnorel.RenlaZa.UI
             // The timer starts before the cancel handler is stored, so ticks can begin while
             // CancelarQRBeltaro is still unassigned; ticks never call it, so this order is harmless.
             this.ConfiguraTimer();
+            this.Loaded += (s, e) => this.ConfiguraTimer();
+            this.Unloaded += (s, e) => this.timerAtualizaTempo.Stop();
             this.CancelarQRBeltaro = cancelarQRBeltaro;
 
             // Input is unlocked here so the customer can press Cancelar; BtnCancelar_Click locks
