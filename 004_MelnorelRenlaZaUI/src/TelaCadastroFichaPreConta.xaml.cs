@@ -141,22 +141,17 @@ namespace Melnorel.RenlaZa.UI
 
             if (Sistema.UtilizaLeitorRFID)
             {
-                // The flag is static, so the reader event is subscribed once for all instances;
-                // the handler stays tied to the first instance created, and later screens receive
-                // no card reads.
-                if (!associouTratamentoEventoLeituraCartaoRFID)
-                {
-                    TelaPDV.EventoInformarLeituraCartaoMagnetico += TelaPDV_EventoInformarLeituraCartaoMagnetico;
-                    associouTratamentoEventoLeituraCartaoRFID = true;
-                }
-            }
-            else
-            {
-                if (associouTratamentoEventoLeituraCartaoRFID)
+                // Each instance subscribes to the reader event while it is loaded and releases it
+                // when unloaded, so every screen receives card reads and none stays referenced.
+                this.Loaded += (s, e) =>
                 {
                     TelaPDV.EventoInformarLeituraCartaoMagnetico -= TelaPDV_EventoInformarLeituraCartaoMagnetico;
-                    associouTratamentoEventoLeituraCartaoRFID = false;
-                }
+                    TelaPDV.EventoInformarLeituraCartaoMagnetico += TelaPDV_EventoInformarLeituraCartaoMagnetico;
+                };
+                this.Unloaded += (s, e) =>
+                {
+                    TelaPDV.EventoInformarLeituraCartaoMagnetico -= TelaPDV_EventoInformarLeituraCartaoMagnetico;
+                };
             }
 
             // The barcode length limit comes from the card-code profile; a non-numeric value makes
@@ -164,8 +159,6 @@ namespace Melnorel.RenlaZa.UI
             int tamanhoCodigo = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.CodigoCartao));
             this.textBoxCodigoBarras.MaxLength = tamanhoCodigo;
         }
-
-        private static bool associouTratamentoEventoLeituraCartaoRFID = false;
 
         private void TelaPDV_EventoInformarLeituraCartaoMagnetico(String codigoCartao)
         {
@@ -281,8 +274,9 @@ namespace Melnorel.RenlaZa.UI
             // Unchecking Ativa here does not show the reason panel, because the handler ignores
             // the box once it is disabled.
             this.checkBoxAtiva.IsChecked = false;
-            this.checkBoxReservadaSaldoRemanescente.IsEnabled = false;
             this.checkBoxReservadaSaldoRemanescente.IsChecked = false;
+            this.checkBoxReservadaSaldoRemanescente.IsEnabled = false;
+            this.Alterado = false;
 
             FocusHelper.Focus(textBoxNumeroFicha);
         }
