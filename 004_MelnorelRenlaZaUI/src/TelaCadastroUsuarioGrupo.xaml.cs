@@ -82,7 +82,7 @@ namespace Melnorel.RenlaZa.UI
             buttonCancelar.Visibility = Visibility.Visible;
             buttonExcluir.Visibility = Visibility.Visible;
             buttonFechar.Visibility = Visibility.Collapsed;
-            buttonExcluir.IsEnabled = true;
+            buttonExcluir.IsEnabled = !novo;
             // Gravar stays disabled until the first edit sets Alterado.
             buttonGravar.IsEnabled = false;
 
