@@ -396,7 +396,7 @@ namespace Melnorel.RenlaZa.UI
                 // A loss within the tolerance is not charged at all in either mode. The stored
                 // value is reset to 0 here, and that zero is what the OK handler subtracts and
                 // what this box shows.
-                if (Math.Abs(this.totalQuebraEfetiva) < this.quebraMaximaPorKG)
+                if (Math.Abs(this.totalQuebraEfetiva) <= this.quebraMaximaPorKG)
                     this.quebraValorMercadoria = 0;
 
                 this.stackPanelValorMercadoriaPorKG.Visibility = Visibility.Visible;
@@ -472,7 +472,7 @@ namespace Melnorel.RenlaZa.UI
             if (e.NewFocus is ComboBoxItem)
                 return;
 
-            if (e.NewFocus.Equals(sender))     // Caso a caixinha fique selecionada só com o mouse passando por cima
+            if (e.NewFocus == null || e.NewFocus.Equals(sender))     // Caso a caixinha fique selecionada só com o mouse passando por cima
                 return;
 
             pesoEscolhido = this.comboBoxTipoPeso.SelectedIndex == 0 ? Util.ToDouble(this.textBoxPesoChegada.Text) : Util.ToDouble(this.textBoxPesoSaida.Text);
