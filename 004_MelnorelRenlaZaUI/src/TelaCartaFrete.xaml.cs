@@ -179,7 +179,10 @@ namespace Melnorel.RenlaZa.UI
         private void barraBotoesOkCancelar_eventoCancelarClick()
         {
             if (!CacheDados.ComunicacaoUsuario.ApresentarMensagemSimNao("Deseja realmente cancelar a entrada dos dados das Cartas Fretes?", TiposMensagem.Pergunta))
+            {
+                this.fechandoTela = false;
                 return;
+            }
 
             this.fechandoTela = true;
             // The closing flag is set before the event is raised, so that focus moving away from
@@ -332,6 +335,10 @@ namespace Melnorel.RenlaZa.UI
             {
                 rowHandle = this.listaCartasFretes.Count - 1;
             }
+            else
+            {
+                rowHandle = this.gridCartaFrete.GetRowListIndex(rowHandle);
+            }
 
             String codClienteInformado = (e.Value ?? String.Empty).ToString();
             int codigoCliente = Util.ToInt32(codClienteInformado);
@@ -457,10 +464,13 @@ namespace Melnorel.RenlaZa.UI
 
             if (rowHandle < 0)
                 rowHandle = this.listaCartasFretes.Count - 1;
+            else
+                rowHandle = this.gridCartaFrete.GetRowListIndex(rowHandle);
 
             this.listaCartasFretes[rowHandle].Cliente = cliente;
             this.gridCartaFrete.SetFocusedRowCellValue("CodigoCliente", cliente.Codigo.ToString());
             this.gridCartaFrete.SetFocusedRowCellValue("NomeCliente", cliente.Nome);
+            this.tableViewCartaFrete.ShowEditor();
             this.tableViewCartaFrete.ActiveEditor.EditValue = cliente.Codigo.ToString();
 
             this.tableViewCartaFrete.FocusedColumn = this.colNumero;
@@ -656,6 +666,8 @@ namespace Melnorel.RenlaZa.UI
                 // removing anything when that row has no data object or the index is out of range.
                 if (rowHandle == GridControl.NewItemRowHandle)
                     rowHandle = this.listaCartasFretes.Count - 1;
+                else
+                    rowHandle = this.gridCartaFrete.GetRowListIndex(rowHandle);
 
 
                 if (this.tableViewCartaFrete.FocusedRowData == null || this.tableViewCartaFrete.FocusedRowData.Row == null)

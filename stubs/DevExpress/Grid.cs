@@ -84,6 +84,9 @@ namespace DevExpress.Xpf.Grid
 
         public object GetFocusedRow() { return view == null ? null : GetRow(view.FocusedRowHandle); }
 
+        // The stand-in neither sorts nor groups, so a row handle is its list index.
+        public int GetRowListIndex(int rowHandle) { return rowHandle; }
+
         public object GetCellValue(int rowHandle, string fieldName)
         {
             object linha = GetRow(rowHandle);
