@@ -160,6 +160,7 @@ namespace Melnorel.RenlaZa.UI
 			ResultadoMetodo resultado = ComunicacaoECF.InicializarECF();
 			if (!resultado.Sucesso)
 			{
+				ComunicacaoUsuario.OcultarStatusProcessamento();
 				ComunicacaoUsuario.ApresentarMensagemOK("Falha na inicialização da comunicação com o ECF\r\n\r\n" + resultado.Mensagem, TiposMensagem.Erro);
 			}
 			else
@@ -179,6 +180,7 @@ namespace Melnorel.RenlaZa.UI
 						mensagemECF = "Não foi possível obter os dados do ECF.\r\n" +
 							"Após alterar o tipo de porta ou o número da porta serial nesta tela, pode ser necessário reiniciar o aplicativo para que ele consiga se conectar ao ECF.\r\n" +
 							"\r\nSe realmente não conseguir ler os dados do ECF, emita uma Leitura X através de aplicativo do fabricante e digite os dados nesta tela.";
+						ComunicacaoUsuario.OcultarStatusProcessamento();
 						ComunicacaoUsuario.ApresentarMensagemOK(mensagemECF, TiposMensagem.Erro);
 
 						return;
