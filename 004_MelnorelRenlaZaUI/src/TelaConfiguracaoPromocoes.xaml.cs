@@ -222,8 +222,6 @@ namespace Melnorel.RenlaZa.UI
         /// </summary>
         private void buttonGravar_Click(object sender, RoutedEventArgs e)
         {
-            if (!validarConfiguracoes())
-                return;
             // Focus moves to the tab's enable checkbox before reading values. This takes focus off
             // any cell or textbox still being edited, so a pending edit is committed first.
             if (tabControlPromocoes.SelectedIndex == 0)
@@ -236,6 +234,9 @@ namespace Melnorel.RenlaZa.UI
             // Flushes pending layout and binding work so the values read below include the edit
             // just committed.
             UIFunctions.ForcarAtualizacaoTela(this);
+
+            if (!validarConfiguracoes())
+                return;
 
             if (MessageBox.Show("Deseja realmente salvar as alterações?", "Configuração de Promoções", MessageBoxButton.YesNo,
                 MessageBoxImage.Question) == MessageBoxResult.No)
@@ -436,15 +437,16 @@ namespace Melnorel.RenlaZa.UI
                             if (PromocaoValeLavagem.ItensPromocao == null)
                                 PromocaoValeLavagem.ItensPromocao = new Iesi.Collections.Generic.OrderedSet<ItemPromocao>();
                             ItemPromocao item = PromocaoValeLavagem.ItensPromocao.Where(i => i.Combustivel != null && i.Combustivel.Id == combustivel.Id).FirstOrDefault();
+                            sequenciaItem++;
                             if (item == null)
                             {
                                 item = new ItemPromocao();
                                 item.Promocao = PromocaoValeLavagem;
                                 item.Combustivel = combustivel;
-                                // The counter only moves for new rows. Example: fuel 1 is stored
-                                // and fuel 2 is new, so fuel 2 gets sequence 1 even though it is
-                                // the second row.
-                                item.Sequencia = ++sequenciaItem;
+                                // The counter moves for every row. Example: fuel 1 is stored
+                                // and fuel 2 is new, so fuel 2 gets sequence 2 as the second
+                                // row.
+                                item.Sequencia = sequenciaItem;
                             }
 
                             itensPromocaoValeLavagem.Add(item);
@@ -847,10 +849,9 @@ namespace Melnorel.RenlaZa.UI
             {
                 if (itensPromocaoValeBrindeExcluidos == null)
                     itensPromocaoValeBrindeExcluidos = new List<ItemPromocao>();
-                // Finds the row to remove by Id and not by reference. First throws when no row has
-                // that Id. New unsaved rows likely share a default Id, so the first of them is
-                // removed whichever one was selected.
-                ItemPromocao itemExcluido = itensPromocaoValeBrinde.First(i => i.Id == args.ItemPromocao.Id);
+                // Finds the row to remove by reference, falling back to Id. First throws when no
+                // row matches either way.
+                ItemPromocao itemExcluido = itensPromocaoValeBrinde.FirstOrDefault(i => ReferenceEquals(i, args.ItemPromocao)) ?? itensPromocaoValeBrinde.First(i => i.Id == args.ItemPromocao.Id);
                 itensPromocaoValeBrindeExcluidos.Add(itemExcluido);
 
                 itensPromocaoValeBrinde.Remove(itemExcluido);
@@ -930,10 +931,9 @@ namespace Melnorel.RenlaZa.UI
                 {
                     if (itensPromocaoValePontosExcluidos == null)
                         itensPromocaoValePontosExcluidos = new List<ItemPromocao>();
-                    // Finds the row to remove by Id and not by reference. First throws when no row
-                    // has that Id. Rows added in this session likely share a default Id, so the
-                    // first match with that Id is the one removed.
-                    ItemPromocao itemExcluido = itensPromocaoValePontos.First(i => i.Id == args.ItemPromocao.Id);
+                    // Finds the row to remove by reference, falling back to Id. First throws when
+                    // no row matches either way.
+                    ItemPromocao itemExcluido = itensPromocaoValePontos.FirstOrDefault(i => ReferenceEquals(i, args.ItemPromocao)) ?? itensPromocaoValePontos.First(i => i.Id == args.ItemPromocao.Id);
                     itensPromocaoValePontosExcluidos.Add(itemExcluido);
 
                     itensPromocaoValePontos.Remove(itemExcluido);
