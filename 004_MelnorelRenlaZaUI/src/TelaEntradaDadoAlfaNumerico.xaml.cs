@@ -302,7 +302,7 @@ namespace Melnorel.RenlaZa.UI
                         // just added.
                         if (codigoBarras.Length > 47)
                         {
-                            textObservacao.Text = textObservacao.Text.Remove(posicaoAtual - 1,e.Changes.First().AddedLength);
+                            textObservacao.Text = textObservacao.Text.Remove(e.Changes.First().Offset,e.Changes.First().AddedLength);
                             codigoBarras = Regex.Replace(textObservacao.Text, @"[^0-9]", "");
                         }
                         else if (posicaoAtual == 6 || posicaoAtual == 12 || posicaoAtual == 18 || posicaoAtual == 25 || posicaoAtual == 31 || posicaoAtual == 38 || posicaoAtual == 40)
@@ -312,7 +312,7 @@ namespace Melnorel.RenlaZa.UI
                     {
                         if (codigoBarras.Length > 48)
                         {
-                            textObservacao.Text = textObservacao.Text.Remove(posicaoAtual - 1,e.Changes.First().AddedLength);
+                            textObservacao.Text = textObservacao.Text.Remove(e.Changes.First().Offset,e.Changes.First().AddedLength);
                             codigoBarras = Regex.Replace(textObservacao.Text, @"[^0-9]", "");
                         }
                         else if (posicaoAtual == 13 || posicaoAtual == 26 || posicaoAtual == 39)
