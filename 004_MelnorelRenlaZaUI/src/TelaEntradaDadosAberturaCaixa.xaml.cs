@@ -198,6 +198,7 @@ namespace Melnorel.RenlaZa.UI
             datePickerDataMovimento.SelectedDateChanged -= handlerDateChanged;
             datePickerDataMovimento.SelectedDate = dataSugeridaOriginal.Date;
             datePickerDataMovimento.SelectedDateChanged += handlerDateChanged;
+            sugerirTurnoETrocoInicial(null);
         }
 
         private bool validarDataMovimento(out short proximoTurno)
@@ -216,7 +217,7 @@ namespace Melnorel.RenlaZa.UI
             }
 
             // Caixa deverá ser maior OU IGUAL a 5 dias
-            if (ultimoCaixa == null)
+            if (ultimoCaixa == null || ultimoCaixa.Status != TiposStatusCaixa.Aberto)
             {
                 // Se caixa estivesse aberto, validar sem considerar 5 dias, pois nesse caso seria sempre igual a data do ultimo caixa
                 if (dataMovimento < DateTime.Today.AddDays(-5))
@@ -225,7 +226,7 @@ namespace Melnorel.RenlaZa.UI
                     return false;
                 }
             }
-            else
+            if (ultimoCaixa != null)
             {
                 if (ultimoCaixa.Status == TiposStatusCaixa.Fechado)
                 {
