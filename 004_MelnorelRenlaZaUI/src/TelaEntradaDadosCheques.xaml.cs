@@ -128,8 +128,9 @@ namespace Melnorel.RenlaZa.UI {
         public void ConfigurarTela(TiposPagamentoCheque TipoPagamentoCheque, List<Cheque> ChequesEsperados, double ValorEsperado) {
             stackPanelResultadoConsulta.Visibility = Visibility.Hidden;
 
-            foreach(Cheque chequeVerificacao in ChequesEsperados)
-                chequeVerificacao.DataDepositoOriginal = chequeVerificacao.DataDeposito;
+            if(ChequesEsperados != null)
+                foreach(Cheque chequeVerificacao in ChequesEsperados)
+                    chequeVerificacao.DataDepositoOriginal = chequeVerificacao.DataDeposito;
             valorRestanteCheques = ValorEsperado;
             tipoPagamentoCheque = TipoPagamentoCheque;
 
@@ -823,7 +824,7 @@ namespace Melnorel.RenlaZa.UI {
                         if(pessoaResponsavelOperacao != null && !Util.IsNullOrTrimEmpty(pessoaResponsavelOperacao.NumeroCPFCNPJ))
                             pessoaChequeValidacao = pessoaResponsavelOperacao;
                         else if(cheque.PessoaTitular != null && !Util.IsNullOrTrimEmpty(cheque.PessoaTitular.NumeroCPFCNPJ))
-                            pessoaChequeValidacao = pessoaTitularCheque;
+                            pessoaChequeValidacao = cheque.PessoaTitular;
 
                         if(pessoaChequeValidacao == null)
                             //Ignora cheques sem CPF/CNPJ informado (já ocorre apresentação de mensagem p/ outros/diferentes titulares de cheques de alguns pergfis)
@@ -1466,7 +1467,8 @@ namespace Melnorel.RenlaZa.UI {
 
             capturarDadosTela();
 
-                        numeroChequeApresentado++;
+            int numeroChequeOrigem = numeroChequeApresentado;
+            numeroChequeApresentado = ChequesEsperados.Count + 1;
 
             if(numeroChequeApresentado > ChequesEsperados.Count && tipoPagamentoCheque == TiposPagamentoCheque.AVista) {
                 double valorTotalCheques = 0;
@@ -1481,9 +1483,9 @@ namespace Melnorel.RenlaZa.UI {
 
             Cheque chequesIncluido = ChequesEsperados[ChequesEsperados.Count - 1];
 
-            chequesIncluido.CPF_CNPJ_Titular = Util.ObterApenasNumeros(ChequesEsperados[numeroChequeApresentado - 2].CPF_CNPJ_Titular);
-            chequesIncluido.NomeTitular = ChequesEsperados[numeroChequeApresentado - 2].NomeTitular;
-            chequesIncluido.PessoaTitular = ChequesEsperados[numeroChequeApresentado - 2].PessoaTitular;
+            chequesIncluido.CPF_CNPJ_Titular = Util.ObterApenasNumeros(ChequesEsperados[numeroChequeOrigem - 1].CPF_CNPJ_Titular);
+            chequesIncluido.NomeTitular = ChequesEsperados[numeroChequeOrigem - 1].NomeTitular;
+            chequesIncluido.PessoaTitular = ChequesEsperados[numeroChequeOrigem - 1].PessoaTitular;
 
             preencherCamposTela();
             acertarNavegacaoCheques();
