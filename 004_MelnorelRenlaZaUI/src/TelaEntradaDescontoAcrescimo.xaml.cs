@@ -103,9 +103,9 @@ namespace Melnorel.RenlaZa.UI
             else
             {
                 valorPercentual = valorInformado;
-                // The rate is rounded to a whole percent before multiplying: 12.5 on a 200.00 sale
-                // rounds 0.125 to 0.12 (round-half-to-even) and gives 24.00.
-                valorDesconto = Math.Round(Venda.ValorTotalLiquido * Math.Round(valorPercentual / 100, 2), 2);
+                // The rate is applied as entered and only the amount is rounded: 12.5 on a 200.00
+                // sale gives 25.00.
+                valorDesconto = Math.Round(Venda.ValorTotalLiquido * valorPercentual / 100, 2);
             }
 
             // On rejection the validator has already reset the screen to zero, so the rejected
