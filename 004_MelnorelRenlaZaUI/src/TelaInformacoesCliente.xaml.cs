@@ -103,7 +103,7 @@ namespace Melnorel.RenlaZa.UI
                 string numFone1 = Util.ObterApenasNumeros(cliente.Telefones.ElementAt(0).NumeroTelefone);
                 // Numbers shorter than 10 digits are left-padded with zeros, so "34567890" becomes
                 // "0034567890". Longer numbers are shown unchanged.
-                campoFone1.Text = (numFone1 == null || numFone1.Trim().Length < 10 ? numFone1.Trim().PadLeft(10, '0') : numFone1);
+                campoFone1.Text = (numFone1 == null || numFone1.Trim().Length < 10 ? (numFone1 ?? string.Empty).Trim().PadLeft(10, '0') : numFone1);
 
                 if (cliente.Telefones.Count > 1)
                 {
@@ -111,7 +111,7 @@ namespace Melnorel.RenlaZa.UI
                     // in range.
                     string numFone2 = Util.ObterApenasNumeros(cliente.Telefones.ElementAt(1).NumeroTelefone);
                     tipoFone2.SelectedIndex = (int)cliente.Telefones.ElementAt(1).TipoTelefone - 1;
-                    campoFone2.Text = (numFone2 == null || numFone2.Trim().Length < 10 ? numFone2.Trim().PadLeft(10, '0') : numFone2);
+                    campoFone2.Text = (numFone2 == null || numFone2.Trim().Length < 10 ? (numFone2 ?? string.Empty).Trim().PadLeft(10, '0') : numFone2);
                 }
             }
 
