@@ -76,6 +76,10 @@ namespace Melnorel.RenlaZa.UI
                 // When only cash was paid, third-party cheque is never offered. For Sangria, cash
                 // is disabled and own cheque depends on a profile value above zero. For other
                 // operation types, own cheque is disabled too.
+                buttonTrocoDinheiro.IsEnabled = true;
+                buttonTrocoDinheiro.Visibility = System.Windows.Visibility.Visible;
+                buttonTrocoHaver.IsEnabled = true;
+                buttonTrocoHaver.Visibility = System.Windows.Visibility.Visible;
                 if (_operacaoPossuiApenasPgtoDinheiro)
                 {
                     buttonTrocoChequeTerceiros.IsEnabled = false;
