@@ -144,6 +144,7 @@ namespace Melnorel.RenlaZa.UI
             // Typed text for jump-to-row is cleared 1 s after the last keystroke; the timer
             // restarts on each key.
             this.timerLimpezaBuffer = new Timer(1000);
+            this.timerLimpezaBuffer.AutoReset = false;
             this.timerLimpezaBuffer.Elapsed += timerLimpezaBuffer_Elapsed;
             this.timerLimpezaBuffer.Start();
 
@@ -283,11 +284,16 @@ namespace Melnorel.RenlaZa.UI
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread, not the UI thread; it only resets the string.
+        /// Runs on a thread-pool thread, not the UI thread; it only posts the reset of the string
+        /// to the UI thread, where it is skipped when a key has restarted the timer meanwhile.
         /// </summary>
         private void timerLimpezaBuffer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            textoDigitado = string.Empty;
+            this.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                if (!timerLimpezaBuffer.Enabled)
+                    textoDigitado = string.Empty;
+            }));
         }
 
         private void CheckBoxChequeSelecionado_Checked(object sender, RoutedEventArgs e)
