@@ -166,7 +166,8 @@ namespace Melnorel.RenlaZa.UI
                 if (((Button)e.NewFocus).Name == "buttonCancelar")
                     return;
 
-            ValidarCampoCPF();
+            if (!ValidarCampoCPF())
+                e.Handled = true;
         }
 
         //-------------------------------------------------------------------------------------
