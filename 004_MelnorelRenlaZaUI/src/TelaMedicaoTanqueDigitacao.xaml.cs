@@ -363,7 +363,7 @@ namespace Melnorel.RenlaZa.UI
                     erros.Add(string.Format("O volume do tanque {0} não pode ser maior que sua capacidade ({1})", medicao.Tanque.Codigo, medicao.Tanque.Tipo.CapacidadeTratada));
                 else
                     if (medicao.Quantidade.GetValueOrDefault() <= 0 && medicao.PodeEditarVolume)
-                    eAdvertencias.Add(string.Format("Tanque {0} - {1}", medicao.Tanque.Id, medicao.Combustivel.Descricao));
+                    eAdvertencias.Add(string.Format("Tanque {0} - {1}", medicao.Tanque.Codigo, medicao.Combustivel.Descricao));
             }
 
             if (Util.IsNullOrEmpty(erros))
