@@ -215,6 +215,7 @@ namespace Melnorel.RenlaZa.UI
             if (MessageBox.Show("Deseja cancelar a alteração?", "Ordem de Exposição da Prateleira", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
             {
                 CarregarListComBanco();
+                OrdenarGrid();
                 this.gridOrdemPrateleira.ItemsSource = produtosPrateleira;
                 this.gridOrdemPrateleira.RefreshData();
                 ModoTelaBrowser();
