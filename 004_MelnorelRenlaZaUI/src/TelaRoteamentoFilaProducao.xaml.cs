@@ -161,8 +161,7 @@ namespace Melnorel.RenlaZa.UI
         }
 
         /// <summary>
-        /// Clears the inputs of both tabs at once. The selected product fields are left to the
-        /// callers.
+        /// Clears the inputs of both tabs at once, together with the selected product fields.
         /// </summary>
         private void limparCampos()
         {
@@ -177,6 +176,9 @@ namespace Melnorel.RenlaZa.UI
             textBoxDescricaoProdutoNivel2.Clear();
             textBoxFilaProducaoAtualProdutoNivel2.Clear();
             comboFilasProducaoProdutoNivel2PDA.SelectedIndex = -1;
+
+            produtoSelecionado = null;
+            produtoNivel2Selecionado = null;
         }
 
         /// <summary>
