@@ -217,8 +217,9 @@ namespace Melnorel.RenlaZa.UI
         {
             InitializeComponent();
             // A System.Timers.Timer raises Elapsed on a thread-pool thread, not the UI thread. Its
-            // handler only resets the typed string.
+            // handler posts the reset of the typed string to the UI thread. It fires once per Start.
             timerLimpezaBuffer = new System.Timers.Timer(1000);
+            timerLimpezaBuffer.AutoReset = false;
             timerLimpezaBuffer.Elapsed += new System.Timers.ElapsedEventHandler(timerLimpezaBuffer_Elapsed);
             timerLimpezaBuffer.Start();
         }
@@ -321,7 +322,11 @@ namespace Melnorel.RenlaZa.UI
 
         private void timerLimpezaBuffer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            textoDigitado = String.Empty;
+            Dispatcher.BeginInvoke((Action)(() =>
+            {
+                if (!timerLimpezaBuffer.Enabled)
+                    textoDigitado = String.Empty;
+            }));
         }
 
         public bool TratarCamposDataDepositoENomeFavorecidoCheque { get; set; }
