@@ -274,9 +274,9 @@ namespace Melnorel.RenlaZa.UI
 
 		private void UserControl_Loaded(object sender, RoutedEventArgs e)
 		{
-			// On load, modoDigitacao is true with empty text and no instruction phrase, so the
-			// first Backspace gets past the early return and does nothing.
-			this.prepararDigitacao();
+			// On load, the instruction phrase is shown and modoDigitacao is false, so the
+			// first Backspace is caught by the early return.
+			this.prepararMensagemInstrucao();
 		}
 
 		private void selecionarItemLista(int indiceItem)
