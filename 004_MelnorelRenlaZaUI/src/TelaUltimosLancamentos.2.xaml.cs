@@ -266,9 +266,11 @@ namespace Melnorel.RenlaZa.UI
                             {
                                 // A cast is done for each property read. Reprint is offered only
                                 // when the RPS was not rejected and its cancellation status is
-                                // still the original one.
+                                // the original one, awaiting reply or registered with errors.
                                 if (Sistema.ExisteImpressoraConectada && ((lancamentoSelecionado.Venda.DocumentoFiscal as Data.NFSe).SituacaoProcessamentoRPS != SituacoesProcessamentoRPS.Rejeitado
-                                    && (lancamentoSelecionado.Venda.DocumentoFiscal as Data.NFSe).SituacaoCancelamentoNFSe == SituacoesCancelamentoNFSe.SituacaoOriginal))
+                                    && ((lancamentoSelecionado.Venda.DocumentoFiscal as Data.NFSe).SituacaoCancelamentoNFSe == SituacoesCancelamentoNFSe.SituacaoOriginal
+                                        || (lancamentoSelecionado.Venda.DocumentoFiscal as Data.NFSe).SituacaoCancelamentoNFSe == SituacoesCancelamentoNFSe.AguardandoRetorno
+                                        || (lancamentoSelecionado.Venda.DocumentoFiscal as Data.NFSe).SituacaoCancelamentoNFSe == SituacoesCancelamentoNFSe.RegistradoComErros)))
                                 {
                                     //So nao imprime aqui (de acordo com versao aprovada da especificacao) caso a situacao do cancelamento seja Confirmado, que sera impresso na reimpressao normal do documento
                                     itensLista.Add(new ItemListaOpcoes(1, "Reimpressão do comprovante"));
