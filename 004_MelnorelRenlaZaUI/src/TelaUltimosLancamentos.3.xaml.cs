@@ -73,6 +73,7 @@ namespace Melnorel.RenlaZa.UI
                 stackPanelDadosAfericao.Visibility = Visibility.Collapsed;
                 stackPanelGridItensLancamento.Visibility = Visibility.Collapsed;
                 stackPanelGridPagamentosLancamento.Visibility = Visibility.Collapsed;
+                dataGridPagamentosLancamento.Visibility = Visibility.Visible;
                 textBlockNenhumLancamentoSelecionado.Visibility = Visibility.Collapsed;
                 gridDetalhesLancamento.Visibility = Visibility.Collapsed;
                 stackPanelDadosHaver.Visibility = Visibility.Collapsed;
@@ -329,8 +330,8 @@ namespace Melnorel.RenlaZa.UI
                     dataGridItensLancamento.ItemsSource = lancamentoSelecionado.FichaPreConta.PreConta.Itens;
 
                     // The pre-order panel hides the payments grid itself, not just its panel. The
-                    // sale branch does not set the grid back to visible, so the grid's visibility
-                    // depends on what the XAML or other code sets.
+                    // reset above sets the grid back to visible, so the other types can show their
+                    // payments.
                     dataGridPagamentosLancamento.Visibility = Visibility.Collapsed;
 
                     //Definindo colunas visíveis
@@ -1341,7 +1342,7 @@ namespace Melnorel.RenlaZa.UI
                         }
 
                         //Veiculo
-                        if (lancamentoSelecionado.TrocaFormasPgto.Veiculo != null && !lancamentoSelecionado.TrocaFormasPgto.PlacaVeiculo.IsNullOrTrimEmpty())
+                        if (lancamentoSelecionado.TrocaFormasPgto.Veiculo != null && !lancamentoSelecionado.TrocaFormasPgto.Veiculo.Placa.IsNullOrTrimEmpty())
                         {
                             textBlockVeiculoTroca.Text = lancamentoSelecionado.TrocaFormasPgto.Veiculo.Placa + (lancamentoSelecionado.TrocaFormasPgto.Veiculo.Marca.IsNullOrTrimEmpty() ? String.Empty : " - " + lancamentoSelecionado.TrocaFormasPgto.Veiculo.Marca);
                             textBlockTituloVeiculoTroca.Visibility = Visibility.Visible;
