@@ -130,18 +130,18 @@ namespace Melnorel.RenlaZa.UI
         private static KeyboardFocusChangedEventHandler previewLostKeyboardFocusHandler = null;
 
         /// <summary>
-        /// e.OldValue is a MaskType here, never a TextBox, so the removal branch does not run;
-        /// reassigning the mask adds the handlers again.
+        /// Handlers of the previous mask are removed from the box before the new mask is applied,
+        /// so reassigning the mask does not add them again.
         /// </summary>
         private static void MaskChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             // remove mask from previous value if any
-            if (e.OldValue is TextBox)
+            if (d is TextBox)
             {
-                (e.OldValue as TextBox).PreviewTextInput -= TextBox_PreviewTextInput;
+                (d as TextBox).PreviewTextInput -= TextBox_PreviewTextInput;
                 if (previewLostKeyboardFocusHandler != null)
-                    (e.OldValue as TextBox).PreviewLostKeyboardFocus -= previewLostKeyboardFocusHandler;
-                DataObject.RemovePastingHandler((DependencyObject)(e.OldValue as TextBox), TextBoxPastingEventHandler);
+                    (d as TextBox).PreviewLostKeyboardFocus -= previewLostKeyboardFocusHandler;
+                DataObject.RemovePastingHandler(d, TextBoxPastingEventHandler);
             }
 
             TextBox tb = d as TextBox;
@@ -240,7 +240,7 @@ namespace Melnorel.RenlaZa.UI
                     if (tipoMascara == MaskType.Decimal)
                     {
                         int maxCasasDecimais = GetMaxDecimalDigits(tb);
-                        if (maxCasasDecimais > 0)
+                        if (maxCasasDecimais > 0 && !string.IsNullOrEmpty(tb.Text))
                         {
                             // Parse uses the current culture, matching the separators
                             // ValidateValue produced.
@@ -446,6 +446,7 @@ namespace Melnorel.RenlaZa.UI
                 // decimal point to the caret.
                 if (key == NumberFormatInfo.CurrentInfo.NumberDecimalSeparator || key == NumberFormatInfo.CurrentInfo.NumberGroupSeparator)
                 {
+                    key = NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
                     int indexDecimal;
 
                     // Any existing separator is removed so the text never holds two; the caret
@@ -499,7 +500,7 @@ namespace Melnorel.RenlaZa.UI
                 }
                 if (!replaceAll)
                 {
-                    text = text.Substring(0, caret) + key + (caret < _this.Text.Length ? text.Substring(caret) : string.Empty);
+                    text = text.Substring(0, caret) + key + (caret < text.Length ? text.Substring(caret) : string.Empty);
                     caret++;
                 }
 
