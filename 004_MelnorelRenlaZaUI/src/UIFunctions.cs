@@ -176,7 +176,7 @@ namespace Melnorel.RenlaZa.UI
                     if (cell == null)
                     {
                         // now try to bring into view and retreive the cell
-                        datagrid.ScrollIntoView(rowContainer, datagrid.Columns[column]);
+                        datagrid.ScrollIntoView(rowContainer.Item, datagrid.Columns[column]);
                         cell = (DataGridCell)presenter.ItemContainerGenerator.ContainerFromIndex(column);
                     }
                     return cell;
