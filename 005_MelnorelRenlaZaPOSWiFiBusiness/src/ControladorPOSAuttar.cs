@@ -284,6 +284,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             // Created before any step below can fail, so once startup gets this far
             // EncerrarOperacoesServico always finds it.
             POS = new InteracaoPOSAuttar();
+            IDisposable webApp = null;
             try
             {
                 UrlCTFClient = string.Format("http://localhost:{0}", portaComunicacaoCTFClient);
@@ -317,7 +318,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
 
                 // Starts the OWIN host with the Startup class on the base URL. The returned handle
                 // is what stops it, and the loop disposes it when it sees the shutdown flag.
-                IDisposable webApp = WebApp.Start<Startup>(url);
+                webApp = WebApp.Start<Startup>(url);
                 while (true)
                 {
                     Thread.Sleep(2000);
@@ -349,9 +350,12 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             }
             catch (Exception e)
             {
-                // Any exception from the loop ends up here. Only its message is written to the
-                // console, and Iniciar then returns.
+                // Any exception from the loop ends up here. Its message is written to the
+                // console, the web host is released and the exception goes on to Iniciar.
                 Console.Write(e.Message);
+                if (webApp != null)
+                    webApp.Dispose();
+                throw;
             }
         }
 
@@ -448,7 +452,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                             {
                                 if (pagamentoRecuperado != null)
                                 {
-                                    Util.GerarLog(TiposLog.Transacao, string.Format("encontrou pagamento - ", Util.ToJson(pagamentoRecuperado)));
+                                    Util.GerarLog(TiposLog.Transacao, string.Format("encontrou pagamento - {0}", Util.ToJson(pagamentoRecuperado)));
                                     AdicionarPagamento(pendente, pagamentoRecuperado);
                                 }
                                 else
