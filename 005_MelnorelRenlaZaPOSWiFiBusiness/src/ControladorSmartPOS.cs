@@ -358,6 +358,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             // Created before the parameter check, so EncerrarOperacoesServico can close its log
             // even when the check fails.
             POS = new InteracaoSmartPOS();
+            IDisposable servidorWeb = null;
 
             if (!ValidarParametroRemotoIntegracaoSmartPOS())
             {
@@ -373,7 +374,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                 String baseAddress = $"http://*:{portaComunicacaoAC}";
                 // Disposing the returned object stops the host; the loop does this when a stop is
                 // requested.
-                IDisposable servidorWeb = WebApp.Start<Startup>(url: baseAddress);
+                servidorWeb = WebApp.Start<Startup>(url: baseAddress);
                 while (true)
                 {
                     // Each pass sleeps two seconds. It then reopens the database connection if its
@@ -405,6 +406,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             {
                 // An exception from starting the host or from inside the loop ends the method
                 // after logging; the loop is not entered again.
+                servidorWeb?.Dispose();
                 Console.Write(ex.Message);
                 CacheDados.gravaLogSmartPos("Exception no serviço do SmartPOS");
                 CacheDados.gravaLogSmartPos(ex.Message);
