@@ -109,6 +109,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Controllers
 
             // A cache hit avoids the database query; the dictionary is reached through the
             // ControladorPOSAuttar type, so it outlives this request.
+            lock (ControladorPOSAuttar.Terminais)
             if (ControladorPOSAuttar.Terminais.ContainsKey(terminal))
             {
                 return ControladorPOSAuttar.Terminais[terminal];
