@@ -92,12 +92,19 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Filters
             }
 
             // The numeric status is padded to six characters and followed by the response body, or
-            // by nothing when there is no content, e.g. "200    {...}".
-            var mensagem = string.Format("{0, -6} {1}",
-                (int)actionExecutedContext.Response.StatusCode,
-                actionExecutedContext.Response.Content != null
-                    ? actionExecutedContext.Response.Content.ReadAsStringAsync().Result
-                    : "");
+            // by nothing when there is no content, e.g. "200    {...}". Without a response, the
+            // status is left blank and the exception message takes the place of the body.
+            var mensagem = actionExecutedContext.Response != null
+                ? string.Format("{0, -6} {1}",
+                    (int)actionExecutedContext.Response.StatusCode,
+                    actionExecutedContext.Response.Content != null
+                        ? actionExecutedContext.Response.Content.ReadAsStringAsync().Result
+                        : "")
+                : string.Format("{0, -6} {1}",
+                    "",
+                    actionExecutedContext.Exception != null
+                        ? actionExecutedContext.Exception.Message
+                        : "");
 
             if (idNormalizado > 0)                
                 _logService.GerarLog(mensagem, idNormalizado);
