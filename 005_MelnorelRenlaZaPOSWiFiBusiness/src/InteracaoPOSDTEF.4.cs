@@ -209,7 +209,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                     }
                     else
                     {
-                        ddt.Dados.mensagemErro = this.obterMensagemPreVendaNaoFinalizadaTransacaoDesfeita("", 0, mensagemErroResposta);
+                        ddt.Dados.mensagemErro = this.obterMensagemPreVendaNaoFinalizadaTransacaoDesfeita("", valorTotal, mensagemErroResposta);
                     }
                 }
                 else
