@@ -633,7 +633,16 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             // The beep goes out before the text is drawn, and its result does not affect the
             // return value.
             if (tipoAlertaSonoro != TiposAlertaSonoro.Nenhum)
-                this.DispararAlertaSonoro(numeroTerminal, tipoAlertaSonoro);
+            {
+                if (apresentandoMsgErroComando)
+                {
+                    Int16 retornoAlerta = 0;
+                    PayGoWiFi.PGW_Beep(_numeroTerminal, (Int16)tipoAlertaSonoro, ref retornoAlerta);
+                    this.tratarRetornoMetodo(numeroTerminal, retornoAlerta, true, true, true, true);
+                }
+                else
+                    this.DispararAlertaSonoro(numeroTerminal, tipoAlertaSonoro);
+            }
 
             Int16 retorno = 0;
             PayGoWiFi.PGW_Display(_numeroTerminal, _mensagem, ref retorno);
