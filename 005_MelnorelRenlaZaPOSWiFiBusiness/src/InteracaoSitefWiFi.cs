@@ -263,9 +263,10 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
 
             enviarMensagemPOS(numeroTerminal, mensagemEnviar, NID, out sucessoComando);
 
-            // The key is read whatever sucessoComando says; only the value 1 turns resposta into
+            // The key is read only when the command succeeded; only the value 1 turns resposta into
             // Sim.
-            teclaPressionada = (short)(CapturaCampoEspecifico(mensagemRecebida[numeroTerminal].Campos, 0x1009).ToInt32());
+            if (sucessoComando)
+                teclaPressionada = (short)(CapturaCampoEspecifico(mensagemRecebida[numeroTerminal].Campos, 0x1009).ToInt32());
 
             if (teclaPressionada == 1)
                 resposta = RespostaSimNao.Sim;
@@ -384,7 +385,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
 
             // Field 18 (0x12) is the same field enviarMensagemPOS compares with "00" for result
             // messages; here "02" marks a cancel by the user.
-            canceladoPeloUsuario = CapturaCampoEspecifico(mensagemRecebida[numeroTerminal].Campos, 18) == "02";
+            canceladoPeloUsuario = mensagemRecebida.ContainsKey(numeroTerminal) && mensagemRecebida[numeroTerminal] != null && CapturaCampoEspecifico(mensagemRecebida[numeroTerminal].Campos, 18) == "02";
 
             return sucessoComando;
         }
@@ -462,7 +463,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
         /// </summary>
         public override bool VerificarStatusTerminal(int numeroTerminal, out StatusTerminal status)
         {
-            if (mensagemRecebida.IsNullOrEmpty() || mensagemRecebida[numeroTerminal] == null || mensagemRecebida[numeroTerminal].Campos == null)
+            if (mensagemRecebida.IsNullOrEmpty() || !mensagemRecebida.ContainsKey(numeroTerminal) || mensagemRecebida[numeroTerminal] == null || mensagemRecebida[numeroTerminal].Campos == null)
                 status = StatusTerminal.Desconectado;
             else
             {
@@ -711,7 +712,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
         {
             sucessoComando = false;
 
-            if (!socketHandle.IsNullOrEmpty() && socketHandle[numeroTerminal] != null)
+            if (!socketHandle.IsNullOrEmpty() && socketHandle.ContainsKey(numeroTerminal) && socketHandle[numeroTerminal] != null)
             {
                 // With extra logging on, each field is logged as its type in four hex digits and
                 // its value as ASCII.
