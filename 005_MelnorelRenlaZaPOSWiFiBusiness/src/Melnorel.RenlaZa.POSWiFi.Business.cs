@@ -106,7 +106,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                     }
 
                     // Tratar requisicao POS.
-                    if (requisicaoPOSDTEFRecebida != null)
+                    if (Volatile.Read(ref requisicaoPOSDTEFRecebida) != null)
                     {
                         // A failure here is logged, rethrown and logged again by the outer catch,
                         // so one error produces two log entries.
@@ -170,8 +170,8 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             // session id.
             if (requisicaoPOSDTEFRecebida == null)
             {
-                requisicaoPOSDTEFRecebida = requisicaoPOSDTEF;
                 sessionIdRequisicaoPOSDTEFRecebida = sessionId;
+                Volatile.Write(ref requisicaoPOSDTEFRecebida, requisicaoPOSDTEF);
             }
             else
             {
@@ -296,7 +296,15 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                 // the request being answered.
                 message.SessionId = sessionIdRequisicaoPOSDTEFRecebida;
 
-                await sendSessionMessagesAsync(message, mensagem);
+                try
+                {
+                    await sendSessionMessagesAsync(message, mensagem);
+                }
+                catch (Exception ex)
+                {
+                    pos.GerarLog("Erro ao enviar resposta POS: " + Util.GetExceptionDetails(ex) +
+                                                          "\r\nStackTrace: " + (ex.StackTrace ?? "NULL"), numeroTerminal);
+                }
             }
             else
             {
