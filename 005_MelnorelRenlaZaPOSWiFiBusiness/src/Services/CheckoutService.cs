@@ -281,14 +281,14 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
         }
 
         /// <summary>
-        /// Any item whose FuellingId is 0 counts as a product, so an item identified only by
-        /// FuelPumpId also makes this return true.
+        /// An item counts as a product only when both FuellingId and FuelPumpId are 0, so an item
+        /// identified only by FuelPumpId is treated as fuel.
         /// </summary>
         private static bool VendaTemProduto(CheckoutRequest checkout)
         {
             foreach (ItemsCheckout item in checkout.Items)
             {
-                if (item.FuellingId == 0)
+                if (item.FuellingId == 0 && item.FuelPumpId == 0)
                 {
                     return true;
                 }
@@ -535,8 +535,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
 
         /// <summary>
         /// Used when there are no special prices: it sums item subtotals and forces Addition and
-        /// Discount to 0. Only those three fields are written here; Total and PriceRule are not
-        /// set.
+        /// Discount to 0. Total is set to the summed subtotal and PriceRule to "Nenhum".
         /// </summary>
         private static void PreencheTotaisResponse(CheckoutRequest checkoutRequest, CheckoutResponse checkoutResponse, int numeroTerminal)
         {
@@ -552,6 +551,8 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
                 checkoutResponse.Addition = 0;
                 checkoutResponse.Discount = 0;
             }
+            checkoutResponse.Total = checkoutResponse.Subtotal + checkoutResponse.Addition - checkoutResponse.Discount;
+            checkoutResponse.PriceRule = "Nenhum";
         }
 
         /// <summary>
