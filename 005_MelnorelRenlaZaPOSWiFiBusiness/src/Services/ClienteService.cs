@@ -147,7 +147,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
                         if (Business.Cliente.RecuperarPorId(Util.ToInt32(pesquisa)) != null)
                         {
                             //pesquisa por ID
-                            if (Business.Cliente.RecuperarPorCodigo(Util.ToInt32(pesquisa)).Id != Business.Cliente.RecuperarPorId(Util.ToInt32(pesquisa)).Id)
+                            if (Business.Cliente.RecuperarPorCodigo(Util.ToInt32(pesquisa)) == null || Business.Cliente.RecuperarPorCodigo(Util.ToInt32(pesquisa)).Id != Business.Cliente.RecuperarPorId(Util.ToInt32(pesquisa)).Id)
                             {
                                 clientes.Add(Business.Cliente.RecuperarPorId(Util.ToInt32(pesquisa)));
                                 clientes.Add(Business.Cliente.RecuperarPorCodigo(Util.ToInt32(pesquisa)));
@@ -611,7 +611,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
                         // The city is looked up again by state and name only when either differs
                         // from the stored one. An unknown pair stops the sale before the update
                         // command is issued.
-                        if (clienteAvulso.Cidade.Nome != customerSaleValidation.City || clienteAvulso.Cidade.UF != customerSaleValidation.State)
+                        if (clienteAvulso.Cidade == null || clienteAvulso.Cidade.Nome != customerSaleValidation.City || clienteAvulso.Cidade.UF != customerSaleValidation.State)
                         {
                             Cidade novaCidade = Business.CidadePais.RecuperarCidadePorUFNome(customerSaleValidation.State, customerSaleValidation.City);
                             if (novaCidade == null)
