@@ -36,7 +36,9 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
 
                 if (Util.CPFValido(pesquisa))
                 {
-                    funcionarios.Add(FuncionarioBusiness.RecuperarPorCPF(Util.ObterApenasNumeros(pesquisa)));
+                    Funcionario funcionarioCPF = FuncionarioBusiness.RecuperarPorCPF(Util.ObterApenasNumeros(pesquisa));
+                    if (funcionarioCPF != null)
+                        funcionarios.Add(funcionarioCPF);
                 }
                 else
                 {
