@@ -16,8 +16,8 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
             List<PaymentResponse> paymentResponseList = new List<PaymentResponse>();
             foreach (var item in setting.Payments)
             {
-                // A response is added for every incoming item, so a disabled or unknown method
-                // still appears, holding only default field values.
+                // A response is added only for an enabled, known method; a disabled or unknown
+                // method is skipped.
                 PaymentResponse paymentResponse = new PaymentResponse();
 
                 // DINHEIRO
@@ -68,6 +68,10 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
                     // Id 7 copies only Id and Name, like id 1.
                     paymentResponse.Id = item.Id;
                     paymentResponse.Name = item.Name;
+                }
+                else
+                {
+                    continue;
                 }
                 paymentResponseList.Add(paymentResponse);
             }
