@@ -213,6 +213,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
             {
                 Fj.CacheDados.gravaLogSmartPos(Business.Sistema.VersaoSmartPos + ": SmartPOS/PreContaService/PreencherVendaAtual - Erro ao preencher a venda Atual.");
                 Fj.CacheDados.gravaLogSmartPos(Business.Sistema.VersaoSmartPos + ": SmartPOS/PreContaService/PreencherVendaAtual - Exception: " + ex.Message);
+                throw;
             }
 
             return;
@@ -371,7 +372,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
                 descricaoFicha = String.Format("Ficha {0}", ficha.Id);
 
                 if (ficha.PreConta != null && !Util.IsNullOrTrimEmpty(ficha.PreConta.Observacao))
-                    mensagemErro = ficha.PreConta.Observacao;
+                    Fj.CacheDados.gravaLogSmartPos(Business.Sistema.VersaoSmartPos + ": SmartPOS/PreContaService/ProcurarBaixarFichaPreConta - Observação da preConta: " + ficha.PreConta.Observacao);
                     
                 if (situacaoAnteriorFicha == Fj.Enum.SituacoesFichaPreConta.Normal && ficha.PreConta != null && !Util.IsNullOrEmpty(ficha.PreConta.Itens))
                 {
@@ -487,6 +488,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
                     {
                         Fj.CacheDados.gravaLogSmartPos(Business.Sistema.VersaoSmartPos + ": SmartPOS/PreContaService/ProcurarBaixarFichaPreConta - Erro ao efetivar a venda");
                         Fj.CacheDados.gravaLogSmartPos(Business.Sistema.VersaoSmartPos + $": SmartPOS/PreContaService/ProcurarBaixarFichaPreConta - Exception: {ex.Message}");
+                        mensagemErro = "Falha na realização da venda. Por favor cancele a venda e tente novamente.";
                     }
                 }
                 else
@@ -546,6 +548,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
             {
                 Fj.CacheDados.gravaLogSmartPos(Business.Sistema.VersaoSmartPos + ": SmartPOS/PreContaService/RegistrarPagamentosPreEfetuadosPreConta - Erro ao Finalizar Operação");
                 Fj.CacheDados.gravaLogSmartPos(Business.Sistema.VersaoSmartPos + ": SmartPOS/PreContaService/RegistrarPagamentosPreEfetuadosPreConta - Exception: " + ex.Message);
+                throw;
             }
         }
 
@@ -736,7 +739,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
                 int preContaID = preConta.Id;
                 Fj.Funcionario funcionario = null;
                 IList<Fj.ItemPreConta> itensPreConta = null;
-                int[] ids = itensProduto.Where(x => x.ProductId > 0 && x.FuelPumpId == 0).Select(x => x.Id).ToArray();
+                int[] ids = itensProduto.Where(x => x.ProductId > 0 && x.FuelPumpId == 0).Select(x => x.ProductId).ToArray();
                 if (ids != null && ids.Length > 0)
                 {
                     if (preContaID > 0)
@@ -758,7 +761,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
 
                     if (possuiProdutos)
                     {
-                        itemPreConta = itensPreConta.Where(x => x.Id == item.ProductId).SingleOrDefault();
+                        itemPreConta = itensPreConta.Where(x => x.Produto != null && x.Produto.Id == item.ProductId).FirstOrDefault();
                     }
 
                     if (itemPreConta != null)
