@@ -62,5 +62,44 @@ namespace Melnorel.RenlaZa.Tests.POSWiFi
             Assert.Equal("Não há caixa vinculado", mensagemErro);
             Assert.Empty(vendasDoUid(uid));
         }
+
+        [Fact]
+        public void AbastecimentoDaVendaGanhaRegistroDaAutomacaoLigadoAoItemDaPreConta()
+        {
+            abrirBanco();
+            // A pending fuelling (number 4711 in the pump automation) reserved by an item of an
+            // order; the sale's item carries its own line id, unlike the fuelling's id.
+            int idPendente = Melnorel.RenlaZa.Business.DAO.ObterProximoIdTabela(Sistema.Sessao, "GEN_ABASTECIMENTO_PENDENTE_ID", 1);
+            var itemPreConta = new Data.ItemPreConta { Quantidade = 20, PrecoUnitario = 5.99, ValorTotal = 119.8, Situacao = SituacoesItemVenda.Normal };
+            using (var transacao = Sistema.Sessao.BeginTransaction())
+            {
+                var pendente = new Data.AbastecimentoPendente
+                {
+                    Id = idPendente, DataHora = DateTime.Now, DataHoraAutomacao = DateTime.Now, EncerranteInicial = 1000, EncerranteFinal = 1020,
+                    Quantidade = 20, PrecoUnitario = 5.99, ValorTotal = 119.8, IdAbastecimentoNaAutomacao = 4711, Situacao = SituacoesAbastecimentoPendente.Livre,
+                };
+                var preConta = new Data.PreConta { DataHoraInicioOperacaoCPU = DateTime.Now, Situacao = SituacoesVenda.Iniciada, ValorTotalLiquido = 119.8 };
+                Sistema.Sessao.Save(pendente);
+                Sistema.Sessao.Save(preConta);
+                itemPreConta.PreConta = preConta;
+                itemPreConta.AbastecimentoPendente = pendente;
+                Sistema.Sessao.Save(itemPreConta);
+                transacao.Commit();
+            }
+            Sistema.Sessao.Clear();
+
+            var sale = new SaleRequest { Uid = Guid.NewGuid(), Total = 119.8, Items = new List<Data.Items> { new Data.Items { Id = idPendente + 1, FuellingId = idPendente, Quantity = 20, UnitPrice = 5.99, Total = 119.8 } } };
+
+            // The steps of FinalizarOperacao that turn the fuelling into the sale's automation record.
+            VendaService.CriaAbastecimentoAutomacao(sale);
+            new VendaService().UpdateAbasAutomacaoItemPreConta(sale);
+
+            Sistema.Sessao.Clear();
+            Data.AbastecimentoAutomacao automacao = Assert.Single(Sistema.Sessao.QueryOver<Data.AbastecimentoAutomacao>().Where(a => a.IdAbastecimentoPendente == idPendente).List());
+            Assert.Equal(4711, automacao.IdAbastecimentoNaAutomacao);
+            Data.ItemPreConta item = Sistema.Sessao.Get<Data.ItemPreConta>(itemPreConta.Id);
+            Assert.NotNull(item.AbastecimentoAutomacao);
+            Assert.Equal(automacao.Id, item.AbastecimentoAutomacao.Id);
+        }
     }
 }

@@ -2613,7 +2613,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
                                 baba.NumeroCartaoAtendente = aba.NumeroCartaoAtendente;
                                 baba.NumeroCartaoDescontoAcrescimo = aba.NumeroCartaoDescontoAcrescimo;
                                 baba.PercentualDescontoAcrescimo = aba.PercentualDescontoAcrescimo;
-                                baba.IdAbastecimentoNaAutomacao = baba.IdAbastecimentoNaAutomacao;
+                                baba.IdAbastecimentoNaAutomacao = aba.IdAbastecimentoNaAutomacao;
                                 baba.ValorDescontoAcrescimo = aba.ValorDescontoAcrescimo;
                                 if (aba.ClienteConveniado != null)
                                     baba.ClienteConveniadoId = aba.ClienteConveniado.Id;
@@ -2697,7 +2697,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
             List<Items> itensSaleWithFuellingId = sale.Items.Where(x => x.FuellingId > 0).ToList();
             if (itensSaleWithFuellingId != null && itensSaleWithFuellingId.Count > 0)
             {
-                int[] ids = itensSaleWithFuellingId.Select(x => x.Id).ToArray();
+                int[] ids = itensSaleWithFuellingId.Select(x => x.FuellingId).ToArray();
                 if (ids != null && ids.Length > 0)
                 {
                     // Loads the non-cancelled pre-conta items whose pending fuelling id is among
