@@ -998,11 +998,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
 
                     descricaoProduto.Append("R$: " + itemTotalStr);
 
-                    //// Calcula a quantidade de caracteres em um produto com valor para {DescricaoProduto.lenght - (totalItem.Length) - 1} e valor máximo sendo de Max(DescricaoProduto.lenght)
-                    if (descricaoProduto.Length > numeroColunasImpressao - itemTotalStr.Length - 1)
-                    {
-                        danfe.AppendLine(descricaoProduto.ToString());
-                    }
+                    danfe.AppendLine(descricaoProduto.ToString());
 
                     // The net value and its discount, surcharge and net lines use the same
                     // arithmetic as the SAT body, so 10.00 with vDesc 1.50 gives 8.50.
@@ -1351,10 +1347,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
 
                 double valorLiquido = totalItem;
 
-                if (descricaoProduto.Length > _layoutColumns - itemTotalStr.Length - 1)
-                {
-                    extrato.AppendLine(descricaoProduto.ToString());
-                }
+                extrato.AppendLine(descricaoProduto.ToString());
 
                 // Same discount and surcharge rule as the other builders, with upper-case labels.
                 if (prod.Element("vDesc") != null || prod.Element("vOutro") != null)
