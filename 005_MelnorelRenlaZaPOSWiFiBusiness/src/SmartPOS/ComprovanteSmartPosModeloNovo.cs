@@ -632,7 +632,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
                 quilometragem = string.Format("KM: {0} ", venda.Kilometragem);
             if (venda.MarcaVeiculo != "")
                 marcaVeiculo = "MARCA: " + venda.MarcaVeiculo + " ";
-            left.Add("PLACA: " + placaVeiculo + " KM: " + quilometragem + " MARCA: " + marcaVeiculo);
+            left.Add(placaVeiculo + quilometragem + marcaVeiculo);
             if (venda.Motorista != "")
             {
                 left.Add("USUARIO: " + venda.Motorista + " ");
@@ -992,7 +992,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
         /// <summary>
         /// Builds the NF-e body: issuer and recipient blocks, item lines with discounts and
         /// surcharges, amount due, payment methods and additional information. It needs ide, emit,
-        /// dest with enderDest, total/ICMSTot, pag and infAdic with infCpl in the document.
+        /// dest with enderDest, total/ICMSTot and pag in the document; infAdic with infCpl is optional.
         /// </summary>
         public static CupomFiscalResponse.Commands gerarCorpoDanfeNFe(Venda venda, string xmlNFe, int numeroColunasImpressao, FormatacoesTextoImpressao formatacaoComprimida)
         {
@@ -1124,7 +1124,6 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
                 var valItemBruto = valorItemBruto.ToString("0.00");
 
 
-                center.Add("# COD DESC QTD UN VL UNIT VL TOTAL");
                 // The NF-e item line ends with the gross value. Example: "001 12 B03-DIESEL 20.000
                 // LX 5.990 R$: 119.80". No space is inserted between the unit and "X".
                 center.Add(string.Format("{0:000}", numeroItemDocumentoFiscal) + " " + codigoProduto + " " + descricaoItem + " " + qtde + " " + prod.Element("uCom").Value.Trim() + "X " + valorUnitVendaEmLitros + " R$: " + valItemBruto);
@@ -1171,8 +1170,8 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
 
             center.Add(strSeparador);
             center.Add("DADOS ADICIONAIS");
-            var adic = xml.Descendants("infAdic").First();
-            if (adic != null)
+            var adic = xml.Descendants("infAdic").FirstOrDefault();
+            if (adic != null && adic.Element("infCpl") != null)
                 center.Add(adic.Element("infCpl").Value.Trim());
 
             Util.GerarLog(TiposLog.SmartPOS, Sistema.VersaoSmartPos + ": SmartPOS/ComprovanteSmartPos/gerarCorpoDanfeNFe - Corpo NFe gerado");
@@ -1477,7 +1476,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
                 }
             }
 
-            if (xml.Descendants("infAdic") != null)
+            if (xml.Descendants("infAdic").Any())
             {
                 // The infAdFisco text is split on "::" with empty parts kept, so "A::B" prints two
                 // lines and "A::" prints "A" and a blank line.
@@ -1508,7 +1507,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
                 center.Add("EMITIDA EM AMBIENTE DE HOMOLOGAÇÃO - SEM VALOR FISCAL");
             }
 
-            if (xml.Descendants("infAdic") != null)
+            if (xml.Descendants("infAdic").Any())
             {
                 var infAdicionaisContribuinte = xml.Descendants("infAdic").First().Element("infCpl");
                 if (infAdicionaisContribuinte != null)
@@ -1612,7 +1611,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
                 quilometragem = string.Format("KM: {0} ", venda.Kilometragem);
             if (venda.MarcaVeiculo != "")
                 marcaVeiculo = "MARCA: " + venda.MarcaVeiculo + " ";
-            left.Add("PLACA: " + placaVeiculo + " KM: " + quilometragem + " MARCA: " + marcaVeiculo);
+            left.Add(placaVeiculo + quilometragem + marcaVeiculo);
             if (venda.Motorista != "")
             {
                 left.Add("USUARIO: " + venda.Motorista + " ");
