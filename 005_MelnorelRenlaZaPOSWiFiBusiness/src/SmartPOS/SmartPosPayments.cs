@@ -108,14 +108,15 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
 
         /// <summary>
         /// Routes a card payment on two independent fields. The first switch picks a builder by
-        /// AcquirerCode. The second switch always runs too and adds the PagSeguro or Safra builder
-        /// by TefModule. A payment that matches a case in both switches is therefore added twice.
+        /// AcquirerCode. The second switch adds the PagSeguro or Safra builder
+        /// by TefModule only when the first switch found no builder, so each payment is added once.
         /// One that matches neither is only logged for its unknown acquirer and adds nothing.
         /// </summary>
         public static void AddCardPayment(Payments payment, PreConta preConta, int numeroTerminal)
         {
             try
             {
+                bool adicionado = true;
                 switch (payment.Tefs.AcquirerCode)
                 {
                     // This numeric acquirer code takes the DTEF path. That path parses the date
@@ -137,10 +138,12 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
                         AddCardPaymentRede(payment, preConta, numeroTerminal);
                         break;
                     default:
+                        adicionado = false;
                         CacheDados.gravaLogSmartPos(Sistema.VersaoSmartPos + ": SmartPOS/SmartPosPayments/AddCardPayment - Não foi possivel adicionar a forma de pagamento em cartão: " + payment.Tefs.AcquirerCode);
                         break;
                 }
 
+                if (!adicionado)
                 switch (payment.TefModule)
                 {
                     case "PAGSEGURO":
@@ -775,6 +778,12 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
                     // voids the payment.
                     DetalhePagamentoCartao detalhePagamentoCartao = CarregaDetalhePagamentoCartao(transacaoPendenteTEF, detalhePgtoQrlinxPosWiFi.FormaPagamento, detalhePgtoQrlinxPosWiFi);
 
+                    // Asks the QR service for the payment's current status and stores the status
+                    // name on the card detail. Any exception from this lookup, or a null anywhere
+                    // in the returned chain, sends control to the catch before the payment is
+                    // added to the bill.
+                    detalhePagamentoCartao.SituacaoPgtoQRBeltaro = QrBeltaro.ConsultaPagamentoQRBeltaro(detalhePgtoQrlinxPosWiFi.PaymentId).Dados.PaymentStatus.Name;
+
                     Pagamento.AdicionarPagamento(preConta, formaPagamento, null, payment.Value, null, detalhePagamentoCartao, null, null);
 
                     CacheDados.gravaLogSmartPos(Sistema.VersaoSmartPos + ": SmartPOS/SmartPosPayments/AddQRBeltaroPayment - Valor: " + detalhePgtoQrlinxPosWiFi.Valor);
@@ -786,11 +795,6 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.SmartPOS
                     detalhePgtoQrlinxPosWiFi.Venda = PDV.VendaAtual;
                     DAO.Salvar(detalhePgtoQrlinxPosWiFi);
 
-                    // Asks the QR service for the payment's current status and stores the status
-                    // name on the card detail. Any exception from this lookup, or a null anywhere
-                    // in the returned chain, sends control to the catch. That catch voids the
-                    // payment even though it is already on the bill and counted in the total.
-                    detalhePagamentoCartao.SituacaoPgtoQRBeltaro = QrBeltaro.ConsultaPagamentoQRBeltaro(detalhePgtoQrlinxPosWiFi.PaymentId).Dados.PaymentStatus.Name;
                     DAO.Salvar(detalhePagamentoCartao);
                 }
             }
