@@ -180,7 +180,7 @@ namespace Melnorel.RenlaZa.SAT
 					itemNFCe.indIncentivo_ISSQN = SAT.ObterValorTagCFeSAT(dadosVenda, "indIncFisc", "ISSQN", true, nItem);
 				}
 
-				itemNFCe.vTotTrib = Convert.ToDouble(SAT.ObterValorTagCFeSAT(dadosVenda, "vItem12741", null, true, null), nfi);
+				itemNFCe.vTotTrib = Convert.ToDouble(SAT.ObterValorTagCFeSAT(dadosVenda, "vItem12741", null, true, nItem), nfi);
 
 				// Items are added in document order, not sorted by nItem.
 				ItemNFCeList.Add(itemNFCe);

@@ -189,7 +189,7 @@ namespace Melnorel.RenlaZa.MID
                     item.cNatOp_ISSQN = Util.ObterValorTagCFeSAT(dadosVenda, "cNatOp", "ISSQN", true, num);
                     item.indIncentivo_ISSQN = Util.ObterValorTagCFeSAT(dadosVenda, "indIncFisc", "ISSQN", true, num);
                 }
-                item.vTotTrib = Convert.ToDouble(Util.ObterValorTagCFeSAT(dadosVenda, "vItem12741", null, true), numberFormatInfo);
+                item.vTotTrib = Convert.ToDouble(Util.ObterValorTagCFeSAT(dadosVenda, "vItem12741", null, true, num), numberFormatInfo);
                 listaItensRetorno.Add(item);
             }
             // The item list is attached only after every det has been processed.
