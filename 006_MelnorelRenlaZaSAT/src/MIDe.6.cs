@@ -20,9 +20,9 @@ namespace Melnorel.RenlaZa.SAT
 
                 dynamic retObj = HttpRequest.Post<dynamic>(urlMIDeClient + "Integrador/ValidarPagamento", obj, TiposLog.XML);
 
-                // Indexed before any Count check, so an empty RetornoIntegradorList throws here
-                // and ends in the catch rather than reaching the cStat/xMotivo branch.
-                dynamic evfpe = retObj.RetornoIntegradorList[0];
+                // Indexed only when the list has entries, so an empty RetornoIntegradorList
+                // reaches the cStat/xMotivo branch.
+                dynamic evfpe = retObj.RetornoIntegradorList.Count > 0 ? retObj.RetornoIntegradorList[0] : null;
 
                 RetornoIntegradorFiscal retIntegrador = new RetornoIntegradorFiscal();
 

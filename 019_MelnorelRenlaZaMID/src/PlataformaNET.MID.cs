@@ -15,8 +15,9 @@ namespace Melnorel.RenlaZa.MID {
             try {
                 var parametros = new { idReferenciaClient = idReferenciaClient };
                 dynamic response = HttpRequest.Post<object>(urlMIDeClient + "Integrador/ValidarPagamento", parametros, TiposLog.MIDeClient);
-                // The first entry is read before any branch, so both success paths depend on it.
-                var retorno = response.RetornoIntegradorList[0];
+                // The first entry, when there is one, is read before any branch, so both success
+                // paths depend on it; an empty list reaches the status and reason branch.
+                var retorno = response.RetornoIntegradorList.Count > 0 ? response.RetornoIntegradorList[0] : null;
                 RetornoIntegradorFiscal validacaoFiscal = new RetornoIntegradorFiscal();
                 if (response.cStat == "MC010") {
                     validacaoFiscal.SucessoVFPe = false;
