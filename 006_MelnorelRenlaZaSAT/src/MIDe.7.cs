@@ -38,7 +38,7 @@ namespace Melnorel.RenlaZa.SAT
                 if (responseHttp.cStat != null)
                 {
                     retorno = tratarRespostaSATMIDe(numeroSessao, responseHttp, OperacaoSAT.Venda);
-                    if (responseHttp.RetornoIntegradorList.Count > 0)
+                    if (responseHttp.RetornoIntegradorList != null && responseHttp.RetornoIntegradorList.Count > 0)
                     {
                         foreach (var rint in responseHttp.RetornoIntegradorList)
                         {
@@ -50,7 +50,7 @@ namespace Melnorel.RenlaZa.SAT
                 {
                     // Error text precedence: xMotivo, then the first item's Mensagem, then a fixed
                     // fallback message.
-                    var msgRetorno = (responseHttp.xMotivo != null) ? responseHttp.xMotivo : responseHttp.RetornoIntegradorList.Count > 0 ? responseHttp.RetornoIntegradorList[0].Mensagem : "Ocorreu um problema na venda.";
+                    var msgRetorno = (responseHttp.xMotivo != null) ? responseHttp.xMotivo : (responseHttp.RetornoIntegradorList != null && responseHttp.RetornoIntegradorList.Count > 0) ? responseHttp.RetornoIntegradorList[0].Mensagem : "Ocorreu um problema na venda.";
                     retorno = msgRetorno;
                 }
             }

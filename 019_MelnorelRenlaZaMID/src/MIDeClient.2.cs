@@ -41,7 +41,7 @@ namespace Melnorel.RenlaZa.MID
                 {
                     mensagemRetorno = tratarRespostaSAT((string)oXMLJSONVenda.Protocolo, oResultMIDe, OperacaoMIDe.EnviarDados, TiposDocumentoFiscal.SAT);
 
-                    if (oResultMIDe.RetornoIntegradorList.Count > 0)
+                    if (oResultMIDe.RetornoIntegradorList != null && oResultMIDe.RetornoIntegradorList.Count > 0)
                     {
                         foreach (var RetornoIntegrador in oResultMIDe.RetornoIntegradorList)
                         {
@@ -58,11 +58,10 @@ namespace Melnorel.RenlaZa.MID
                 else
                 {
                     // Without cStat, the message falls back from xMotivo to the first entry's
-                    // Mensagem, then to a generic text; a null RetornoIntegradorList throws here
-                    // and ends in the catch.
+                    // Mensagem, then to a generic text.
                     mensagemRetorno = oResultMIDe.xMotivo != null
                         ? oResultMIDe.xMotivo
-                        : (oResultMIDe.RetornoIntegradorList.Count > 0
+                        : (oResultMIDe.RetornoIntegradorList != null && oResultMIDe.RetornoIntegradorList.Count > 0
                             ? oResultMIDe.RetornoIntegradorList[0].Mensagem
                             : "Ocorreu um problema na venda.");
                 }
