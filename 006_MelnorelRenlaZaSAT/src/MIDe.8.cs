@@ -65,7 +65,7 @@ namespace Melnorel.RenlaZa.SAT
                         CnpjRedeAdquirente = (!Util.IsNullOrTrimEmpty(pagamento.NomeRede)) ? pagamento.NomeRede : pagamento.CNPJRedeAdquirente,
                         QtdParcelas = pagamento.NumeroParcelas.ToString(),
                         NSUHost = pagamento.NSUHost,
-                        ValorPagamento = pagamento.Pagamento.Valor.ToString("0.00"),
+                        ValorPagamento = pagamento.Pagamento.Valor.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture),
                         TipoBandeiraMFE = pagamento.TipoBandeiraMFE,
                         UltimosQuatroDigitosCartao = pagamento.UltimosQuatroDigitosCartao.ToString()
                     });

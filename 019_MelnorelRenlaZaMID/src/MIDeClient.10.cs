@@ -53,7 +53,7 @@ namespace Melnorel.RenlaZa.MID {
                         InstituicaoFinanceira = !Util.IsNullOrTrimEmpty(pagamento.NomeRede) ? pagamento.NomeRede : pagamento.CNPJRedeAdquirente,
                         Parcelas = pagamento.NumeroParcelas.ToString(),
                         CodigoPagamento = pagamento.NSUHost,
-                        ValorPagamento = pagamento.Pagamento.Valor.ToString("0.00"),
+                        ValorPagamento = pagamento.Pagamento.Valor.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture),
                         Tipo = pagamento.TipoBandeiraMFE,
                         UltimosQuatroDigitos = pagamento.UltimosQuatroDigitosCartao.ToString()
                     });
