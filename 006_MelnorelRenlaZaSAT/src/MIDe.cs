@@ -49,12 +49,13 @@ namespace Melnorel.RenlaZa.SAT {
             string protocoloAutorizacao;
 
             // The sale XML is submitted as a SAT authorization request, and the protocol
-            // text that the client writes to its out argument becomes this method's return value.
-            MID.MIDeClient.SolicitarAutorizacaoDocumentoFiscal(out RetornoMIDe retornoArquivoFinal, out protocoloAutorizacao, out protocoloAutorizacao,
+            // text that the client writes to its out argument becomes this method's return value,
+            // or the error text when the client reports one.
+            MID.MIDeClient.SolicitarAutorizacaoDocumentoFiscal(out RetornoMIDe retornoArquivoFinal, out protocoloAutorizacao, out string msgErro,
                                                                dadosVenda,
                                                                TiposDocumentoFiscal.SAT);
 
-            return protocoloAutorizacao;
+            return msgErro ?? protocoloAutorizacao;
         }
 
         /// <summary>
