@@ -637,10 +637,9 @@ namespace Melnorel.RenlaZa.SAT
                     {
                         if (isMFE)
                         {
-                            // An MFE reply is marked successful before its return code is checked.
-                            // If the code does not end in "000", SucessoOperacao stays true and
-                            // only the later block is skipped.
-                            retornoSAT.SucessoOperacao = true;
+                            // An MFE reply is marked successful only when its return code ends in
+                            // "000". The later SAT-layout block is skipped for MFE replies.
+                            retornoSAT.SucessoOperacao = (arrRetornoSAT[1] ?? string.Empty).Trim().EndsWith("000");
                             retornoSAT.NumeroSessao = (arrRetornoSAT[0] ?? string.Empty).Trim();
                             retornoSAT.CodigoRetorno = (arrRetornoSAT[1] ?? string.Empty).Trim();
                             retornoSAT.DescricaoRetorno = apiSAT.AjustarEncoding((arrRetornoSAT[2] ?? string.Empty).Trim());
@@ -663,7 +662,7 @@ namespace Melnorel.RenlaZa.SAT
                         // Success is decided only by the last three digits of the code. For
                         // example, "06000" and "07000" both count as success. After that, fields 6
                         // to 11 are read by position and must be present.
-                        if (retornoSAT.CodigoRetorno.EndsWith("000"))
+                        if (!isMFE && retornoSAT.CodigoRetorno.EndsWith("000"))
                         {
                             retornoSAT.SucessoOperacao = true;
                             if (apiSAT is MIDe)
@@ -687,10 +686,9 @@ namespace Melnorel.RenlaZa.SAT
                             }
 
                             retornoSAT.ChaveAcessoCFe = (arrRetornoSAT[8] ?? string.Empty).Trim();
-                            // The dot is replaced by a comma and then parsed with the current
-                            // culture. For example, "12.50" becomes "12,50", which is 12.5 only
-                            // under a culture whose decimal separator is a comma.
-                            retornoSAT.ValorTotalCFe = Convert.ToDouble((arrRetornoSAT[9] ?? string.Empty).Trim().Replace('.', ','));
+                            // The dot is replaced by a comma and then parsed with the pt-BR
+                            // culture. For example, "12.50" becomes "12,50", which is 12.5.
+                            retornoSAT.ValorTotalCFe = Convert.ToDouble((arrRetornoSAT[9] ?? string.Empty).Trim().Replace('.', ','), CultureInfo.GetCultureInfo("pt-BR"));
                             retornoSAT.CPF_CNPJ = (arrRetornoSAT[10] ?? string.Empty).Trim();
                             retornoSAT.AssinaturaQRCode = (arrRetornoSAT[11] ?? string.Empty).Trim();
                         }

@@ -728,13 +728,13 @@ namespace Melnorel.RenlaZa.SAT
                         bool converteuDtHr;
 
                         // Test layout: description at 2, SEFAZ code at 3 and message at 4, Base64
-                        // CFe XML at 5, emission time at 6 and access key at 8. It succeeds
-                        // without checking the return code.
+                        // CFe XML at 5, emission time at 6 and access key at 8. It succeeds only
+                        // when the return code ends in 000.
                         if (testeFimAFim)
                         {
                             //Tratamento para quando enviar em ambiente de teste, que muda o leiaute de venda
                             Util.GerarLog(TiposLog.Completo_LogTodasRequisicoes, "Teste fim a fim");
-                            retorno.SucessoOperacao = true;
+                            retorno.SucessoOperacao = (aTmpRetorno[1] ?? string.Empty).Trim().EndsWith("000");
                             retorno.NumeroSessao = (aTmpRetorno[0] ?? string.Empty).Trim();
                             retorno.CodigoRetorno = (aTmpRetorno[1] ?? string.Empty).Trim();
                             retorno.DescricaoRetorno = apiSAT.AjustarEncoding((aTmpRetorno[2] ?? string.Empty).Trim());
@@ -760,8 +760,9 @@ namespace Melnorel.RenlaZa.SAT
                         }
 
                         // Only a code ending in 000 unlocks the CFe fields, so a rejection keeps
-                        // SucessoOperacao false and leaves those fields unset.
-                        if (retorno.CodigoRetorno.EndsWith("000"))
+                        // SucessoOperacao false and leaves those fields unset. The test layout
+                        // was read above.
+                        if (!testeFimAFim && retorno.CodigoRetorno.EndsWith("000"))
                         {
                             //verifica se o retorno corresponde a sucesso
                             Util.GerarLog(TiposLog.Completo_LogTodasRequisicoes, "Sucesso na operação");

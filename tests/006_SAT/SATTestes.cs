@@ -95,6 +95,19 @@ namespace Melnorel.RenlaZa.Tests.SATFiscal
         }
 
         [Fact]
+        public void TesteFimAFim_DevolveChaveEArquivoCFe()
+        {
+            RetornoSAT retorno = Melnorel.RenlaZa.SAT.SAT.TesteFimAFim(numeroSessao, codigoAtivacao, XmlVenda());
+
+            // The test reply has no error/alert field: CFe at 5, emission time at 6, key at 8.
+            Assert.True(retorno.IsValido, retorno.DescricaoRetorno);
+            Assert.True(retorno.SucessoOperacao, retorno.DescricaoRetorno);
+            Assert.Equal("09000", retorno.CodigoRetorno);
+            Assert.Matches(@"^CFe\d{44}$", retorno.ChaveAcessoCFe);
+            Assert.Equal(retorno.ChaveAcessoCFe, XDocument.Parse(retorno.ArquivoCFeSAT).Root.Element("infCFe").Attribute("Id").Value);
+        }
+
+        [Fact]
         public void EnviarDadosVenda_SATAusente_RetornoInvalido()
         {
             Environment.SetEnvironmentVariable("SAT_DESCONECTADO", "1");
