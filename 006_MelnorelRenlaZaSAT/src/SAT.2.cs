@@ -549,7 +549,7 @@ namespace Melnorel.RenlaZa.SAT
                         NumberFormatInfo provider = new NumberFormatInfo();
                         provider.NumberDecimalSeparator = ".";
 
-                        retornoSAT.VersaoLeiauteCFe = Convert.ToDouble(arrRetornoSAT[19] ?? "0", provider);
+                        retornoSAT.VersaoLeiauteCFe = Convert.ToDouble(Util.IsNullOrTrimEmpty(arrRetornoSAT[19]) ? "0" : arrRetornoSAT[19].Trim(), provider);
                         retornoSAT.VersaoSoftwareBasico = (arrRetornoSAT[18] ?? string.Empty).Trim();
 
                         // Vendors send dates either as yyyyMMddHHmmss or as dd/MM/yyyy HH:mm:ss.

@@ -621,7 +621,7 @@ namespace Melnorel.RenlaZa.SAT
                         NumberFormatInfo nfi = new NumberFormatInfo();
                         nfi.NumberDecimalSeparator = ".";
 
-                        retorno.VersaoLeiauteCFe = Convert.ToDouble(aTmpRetorno[19] ?? "0", nfi);
+                        retorno.VersaoLeiauteCFe = Convert.ToDouble(Util.IsNullOrTrimEmpty(aTmpRetorno[19]) ? "0" : aTmpRetorno[19].Trim(), nfi);
                         retorno.VersaoSoftwareBasico = (aTmpRetorno[18] ?? string.Empty).Trim();
 
                         // Device times are tried first in compact yyyyMMddHHmmss and then as
@@ -791,7 +791,7 @@ namespace Melnorel.RenlaZa.SAT
                             // QR-code signature, so a success reply needs all 12 fields. A shorter
                             // one throws IndexOutOfRangeException, handled by the catch below.
                             retorno.ChaveAcessoCFe = (aTmpRetorno[8] ?? string.Empty).Trim();
-                            retorno.ValorTotalCFe = Convert.ToDouble((aTmpRetorno[9] ?? string.Empty).Trim().Replace('.', ','));
+                            retorno.ValorTotalCFe = Convert.ToDouble((aTmpRetorno[9] ?? string.Empty).Trim().Replace(',', '.'), CultureInfo.InvariantCulture);
                             retorno.CPF_CNPJ = (aTmpRetorno[10] ?? string.Empty).Trim();
                             retorno.AssinaturaQRCode = (aTmpRetorno[11] ?? string.Empty).Trim();
                         }
@@ -1009,7 +1009,7 @@ namespace Melnorel.RenlaZa.SAT
             IList<RetornoIntegradorFiscal> retornoEnviarDadosVendaMFECartao = new List<RetornoIntegradorFiscal>();
 
             Util.GerarLog(TiposLog.Apenas_Comunicacao_SAT, Util.ObterNomeMetodoCorrente() + " - Parametros: Xml Venda: " + dadosVenda, TiposLogComunicacao.Entrada);
-            if (dadosVenda != null) CacheDados.gravaLogPaa(Util.ObterNomeMetodoCorrente() + " - Parametros: Xml Venda: dadosVenda");
+            if (dadosVenda != null) CacheDados.gravaLogPaa(Util.ObterNomeMetodoCorrente() + " - Parametros: Xml Venda: " + dadosVenda);
 
             // Casts apiSAT to MIDe, so this path works only after DefinirFabricanteSAT chose that
             // strategy; with any other an InvalidCastException is thrown. No activation code is
