@@ -97,6 +97,7 @@ namespace Melnorel.RenlaZa
         public static void ConsultarRequisicoesRemotas(long codigoEmpresa)
         {
             TiposLog tipoLog = Util.ExecutandoAplicativoReplicador ? TiposLog.Replicador : TiposLog.Geral;
+            StreamWriter logResposta = null;
 
             try
             {
@@ -144,11 +145,11 @@ namespace Melnorel.RenlaZa
                     CloudBlockBlob blobItem = blobParItem.Value as CloudBlockBlob;
                     // Takes the prefix off the blob name, leaving the request part, for example
                     // "12_PDV3_25-03-2017.logrequest" becomes "25-03-2017.logrequest".
-                    string nomeArquivoRequisicao = ((CloudBlob)blobItem).Name.Replace(blobParItem.Key, string.Empty);
+                    string nomeArquivoRequisicao = ((CloudBlob)blobItem).Name.Replace(codigoEmpresa + "_" + tipoExecutavel + "_", string.Empty);
                     Util.GerarLog(tipoLog, "Processando requisição remota: " + ((CloudBlob)blobItem).Name);
 
                     string arquivoResposta = Path.Combine(Util.PastaLogs, ((CloudBlob)blobItem).Name + ".resp");
-                    StreamWriter logResposta = new StreamWriter(arquivoResposta);
+                    logResposta = new StreamWriter(arquivoResposta);
                     escreverArquivoResposta(logResposta, "Iniciando processamento da requisição: " + ((CloudBlob)blobItem).Name);
 
                     // A request ending in ".desativarconsultareq" only writes the marker file
@@ -162,9 +163,10 @@ namespace Melnorel.RenlaZa
                         if (nomeArquivoRequisicao.Length < 10)
                         {
                             Util.GerarLog(tipoLog, "Consulta de requisições remotas - requisição inválida: " + ((CloudBlob)blobItem).Name);
-                            // This continue skips the request before its response writer is closed
-                            // and before the blob is deleted, so the same blob is found again on
-                            // the next check.
+                            // The response writer is closed and the invalid request blob is
+                            // deleted, so it is not found again on the next check.
+                            logResposta.Close();
+                            blobItem.Delete();
                             continue;
                         }
                         // The first ten characters must form a date in dd-MM-yyyy.
@@ -177,6 +179,8 @@ namespace Melnorel.RenlaZa
                         if (dataLogs < new DateTime(2000, 1, 1))
                         {
                             Util.GerarLog(tipoLog, "Consulta de requisições remotas - requisição de logs de data inválida: " + ((CloudBlob)blobItem).Name);
+                            logResposta.Close();
+                            blobItem.Delete();
                             continue;
                         }
 
@@ -268,12 +272,14 @@ namespace Melnorel.RenlaZa
             catch (Exception ex)
             {
                 dataHoraProximaConsultaRequisicoesRemotas = DateTime.Now.AddHours(1);
+                if (logResposta != null)
+                    logResposta.Close();
                 Util.GerarLog(tipoLog, "ERRO na consulta de requisições remotas: " + Util.GetExceptionDetails(ex));
             }
         }
 
         /// <summary>
-        /// Adds every blob found under the prefix to the dictionary, keyed by that prefix, and
+        /// Adds every blob found under the prefix to the dictionary, keyed by the blob address, and
         /// leaves the dictionary null when no blob matches.
         /// </summary>
         private static void consultarBlobsPorPrefixo(CloudBlobContainer container, string prefixo, TiposLog tipoLog, ref Dictionary<string, IListBlobItem> blobsEncontrados)
@@ -291,9 +297,8 @@ namespace Melnorel.RenlaZa
             int qtd = 0;
             foreach (IListBlobItem blobItem in blobs)
             {
-                // Dictionary.Add throws on a repeated key, so a second blob under the same prefix
-                // raises an exception here.
-                blobsEncontrados.Add(prefixo, blobItem);
+                // Each blob address is unique, so several blobs under the same prefix are kept.
+                blobsEncontrados[blobItem.Uri.AbsoluteUri] = blobItem;
                 qtd++;
             }
             Util.GerarLog(tipoLog, string.Format("Requisições (blobs) encontradas com o prefixo '{0}': {1}", prefixo, qtd));
