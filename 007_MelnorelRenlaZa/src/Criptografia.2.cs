@@ -143,6 +143,9 @@ namespace Melnorel.RenlaZa
 
             } while (!confirmado && tentativa < 3);
 
+            if (!confirmado && !valor.IsNullOrTrimEmpty())
+            { throw new InvalidOperationException("Não foi possível confirmar a criptografia após " + tentativa + " tentativas."); }
+
             return valorCriptografado;
         }
 
