@@ -172,6 +172,9 @@ namespace Melnorel.RenlaZa
                 }
             } while (!deuCerto && tentativa < 3);
 
+            if (!deuCerto && !valor.IsNullOrTrimEmpty())
+                throw new CryptoException("Falha na validação da criptografia após " + tentativa + " tentativas.");
+
             return retorno;
         }
 
@@ -203,6 +206,9 @@ namespace Melnorel.RenlaZa
                         Util.GerarLog(TiposLog.Geral, string.Format("ERRO de criptografia! Valor original contém {0} bytes e valor descriptografado contém {1} bytes (tentativa {2})", (valor.IsNullOrEmpty() ? 0 : valor.Length), (conferido.IsNullOrEmpty() ? 0 : conferido.Length), tentativa));
                 }
             } while (!deuCerto && tentativa < 3);
+
+            if (!deuCerto)
+                throw new CryptoException("Falha na validação da criptografia após " + tentativa + " tentativas.");
 
             return retorno;
         }
