@@ -13,8 +13,8 @@ namespace Melnorel.RenlaZa
         public FirebirdAlias(String aliasesLine)
         {
             string[] parts = aliasesLine.Split('=');
-            this.Name = parts[0];
-            this.FileName = parts[1];
+            this.Name = parts[0].Trim();
+            this.FileName = parts.Length > 1 ? parts[1].Trim() : null;
         }
 
         public FirebirdAlias(String name, String filename)
@@ -25,7 +25,7 @@ namespace Melnorel.RenlaZa
 
         public override string ToString()
         {
-            return String.Format("{0}={1}", this.Name, this.FileName);
+            return this.FileName == null ? this.Name : String.Format("{0}={1}", this.Name, this.FileName);
         }
     }
 

@@ -8,8 +8,8 @@ namespace Melnorel.RenlaZa
 		public FirebirdAlias(string aliasesLine)
 		{
 			string[] nameFile = aliasesLine.Split('=');
-			Name = nameFile[0];
-			FileName = nameFile[1];
+			Name = nameFile[0].Trim();
+			FileName = nameFile.Length > 1 ? nameFile[1].Trim() : null;
 		}
 
 		public FirebirdAlias(string name, string filename)
@@ -20,7 +20,7 @@ namespace Melnorel.RenlaZa
 
 		public override string ToString()
 		{
-			return string.Format("{0}={1}", Name, FileName);
+			return FileName == null ? Name : string.Format("{0}={1}", Name, FileName);
 		}
 	}
 }
