@@ -48,7 +48,13 @@ namespace Melnorel.RenlaZa
                 foreach (String line in lines)
                 {
                     if ((!line.IsNullOrTrimEmpty()) && (line[0] != '#'))
-                        this.Add(new FirebirdAlias(line));
+                    {
+                        FirebirdAlias alias = new FirebirdAlias(line);
+                        if (this[alias.Name] == null)
+                            base.Add(alias);
+                        else
+                            this[alias.Name].FileName = alias.FileName;
+                    }
                 }
             }
         }

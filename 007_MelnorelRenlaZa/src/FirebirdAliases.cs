@@ -26,7 +26,11 @@ namespace Melnorel.RenlaZa
                     if (line.IsNullOrTrimEmpty() || (line[0 /*this is allowed type of comment*/] == '#'))
 						continue;
 
-					this.Add(new FirebirdAlias(line));
+					FirebirdAlias fa = new FirebirdAlias(line);
+					if (this[fa.Name] == null)
+						base.Add(fa);
+					else
+						this[fa.Name].FileName = fa.FileName;
 				}
 			}
 		}
