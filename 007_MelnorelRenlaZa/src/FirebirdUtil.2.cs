@@ -16,13 +16,13 @@ namespace Melnorel.RenlaZa
         public const String FB_CLIENT_DLL = "FBCLIENT.DLL";
 
         [DllImport("kernel32.dll")]
-        private static extern int LoadLibrary([MarshalAs(UnmanagedType.LPStr)] string lpLibFileName);
+        private static extern IntPtr LoadLibrary([MarshalAs(UnmanagedType.LPStr)] string lpLibFileName);
 
         [DllImport("kernel32.dll")]
         private static extern IntPtr GetProcAddress(int hModule, [MarshalAs(UnmanagedType.LPStr)] string lpProcName);
 
         [DllImport("kernel32.dll")]
-        private static extern bool FreeLibrary(int hModule);
+        private static extern bool FreeLibrary(IntPtr hModule);
 
         public Boolean HasLocalService
         {
@@ -103,6 +103,7 @@ namespace Melnorel.RenlaZa
                     {
                         Util.GerarLog(TiposLog.Geral, "Firebird 4");
                         result = (string)regKey.GetValue("DefaultInstance", string.Empty);
+                        regKey.Dispose();
                     }
 
                     Util.GerarLog(TiposLog.Geral, "Firebird 5");
@@ -116,6 +117,7 @@ namespace Melnorel.RenlaZa
                         {
                             Util.GerarLog(TiposLog.Geral, "Firebird 7");
                             result = (string)regKey.GetValue("RootDirectory", string.Empty);
+                            regKey.Dispose();
                         }
                         Util.GerarLog(TiposLog.Geral, "Firebird 8");
                     }
@@ -136,11 +138,17 @@ namespace Melnorel.RenlaZa
                                 {
                                     Util.GerarLog(TiposLog.Geral, "Firebird 11");
                                     string imagePath = (string)regKey.GetValue("ImagePath", string.Empty);
+                                    regKey.Dispose();
                                     Util.GerarLog(TiposLog.Geral, "Firebird 12");
                                     if (!imagePath.IsNullOrTrimEmpty())
                                     {
                                         Util.GerarLog(TiposLog.Geral, "Firebird 13");
-                                        result = Path.GetDirectoryName(imagePath);
+                                        string exePath = imagePath.Trim();
+                                        if (exePath.StartsWith("\""))
+                                            exePath = exePath.Substring(1, exePath.IndexOf('"', 1) > 0 ? exePath.IndexOf('"', 1) - 1 : exePath.Length - 1);
+                                        result = Path.GetDirectoryName(exePath);
+                                        if (string.Equals(Path.GetFileName(result), "bin", StringComparison.OrdinalIgnoreCase))
+                                            result = Path.GetDirectoryName(result);
                                         Util.GerarLog(TiposLog.Geral, "Firebird 14");
                                     }
                                 }
@@ -153,6 +161,8 @@ namespace Melnorel.RenlaZa
                             result = string.Empty;
                         }
                     }
+                    if (i == 1)
+                        regHKLM.Dispose();
                 }
 
                 Util.GerarLog(TiposLog.Geral, "Firebird 17");
@@ -273,9 +283,9 @@ namespace Melnorel.RenlaZa
         {
             try
             {
-                int hDLL = LoadLibrary(FB_CLIENT_DLL);
-                Boolean result = (hDLL != 0);
-                if (hDLL != 0)
+                IntPtr hDLL = LoadLibrary(FB_CLIENT_DLL);
+                Boolean result = (hDLL != IntPtr.Zero);
+                if (hDLL != IntPtr.Zero)
                     FreeLibrary(hDLL);
                 return result;
             }

@@ -174,7 +174,12 @@ namespace Melnorel.RenlaZa
                                     if (!imagePath.IsNullOrTrimEmpty())
                                     {
                                         Util.GerarLog(TiposLog.Geral, "Firebird 13");
-                                        _path = Path.GetDirectoryName(imagePath);
+                                        string exePath = imagePath.Trim();
+                                        if (exePath.StartsWith("\""))
+                                            exePath = exePath.Substring(1, exePath.IndexOf('"', 1) > 0 ? exePath.IndexOf('"', 1) - 1 : exePath.Length - 1);
+                                        _path = Path.GetDirectoryName(exePath);
+                                        if (string.Equals(Path.GetFileName(_path), "bin", StringComparison.OrdinalIgnoreCase))
+                                            _path = Path.GetDirectoryName(_path);
                                         Util.GerarLog(TiposLog.Geral, "Firebird 14");
                                     }
                                 }
