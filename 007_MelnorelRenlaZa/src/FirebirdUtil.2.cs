@@ -131,7 +131,7 @@ namespace Melnorel.RenlaZa
                             using (ServiceController controller = new ServiceController(FIREBIRD_SERVICE_NAME))
                             {
                                 Util.GerarLog(TiposLog.Geral, "Firebird 10");
-                                regKey = regHKLM.OpenSubKey(String.Format(@"\System\CurrentControlSet\Services\{0}", controller.ServiceName));
+                                regKey = regHKLM.OpenSubKey(String.Format(@"System\CurrentControlSet\Services\{0}", controller.ServiceName));
                                 if (regKey == null)
                                     Util.GerarLog(TiposLog.Geral, "Firebird 10.1");
                                 else

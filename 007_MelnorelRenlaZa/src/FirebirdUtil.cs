@@ -19,11 +19,11 @@ namespace Melnorel.RenlaZa
         public const string FB_CLIENT_DLL = "FBCLIENT.DLL";
 
         [DllImport("kernel32.dll")]
-        private static extern int LoadLibrary([MarshalAs(UnmanagedType.LPStr)] string lpLibFileName);
+        private static extern IntPtr LoadLibrary([MarshalAs(UnmanagedType.LPStr)] string lpLibFileName);
         [DllImport("kernel32.dll")]
         private static extern IntPtr GetProcAddress(int hModule, [MarshalAs(UnmanagedType.LPStr)] string lpProcName);
         [DllImport("kernel32.dll")]
-        private static extern bool FreeLibrary(int hModule);
+        private static extern bool FreeLibrary(IntPtr hModule);
 
 		/// <summary>
 		/// True if Firebird is installed on this machine.
@@ -126,6 +126,7 @@ namespace Melnorel.RenlaZa
                     {
                         Util.GerarLog(TiposLog.Geral, "Firebird 4");
                         _path = (string)rkInstances.GetValue("DefaultInstance", string.Empty);
+                        rkInstances.Close();
                     }
 
 					Util.GerarLog(TiposLog.Geral, "Firebird 5");
@@ -142,6 +143,7 @@ namespace Melnorel.RenlaZa
                         {
                             Util.GerarLog(TiposLog.Geral, "Firebird 7");
                             _path = (string)rkInstances.GetValue("RootDirectory", string.Empty);
+                            rkInstances.Close();
                         }
 
                         Util.GerarLog(TiposLog.Geral, "Firebird 8");
@@ -159,7 +161,7 @@ namespace Melnorel.RenlaZa
 							{
                                 Util.GerarLog(TiposLog.Geral, "Firebird 10");
                                 rkInstances = localMachine.OpenSubKey(
-									string.Format(@"\System\CurrentControlSet\Services\{0}", sc.ServiceName));
+									string.Format(@"System\CurrentControlSet\Services\{0}", sc.ServiceName));
 
                                 if (rkInstances == null)
                                 {
@@ -169,6 +171,7 @@ namespace Melnorel.RenlaZa
                                 {
                                     Util.GerarLog(TiposLog.Geral, "Firebird 11");
                                     string imagePath = (string)rkInstances.GetValue("ImagePath", string.Empty);
+                                    rkInstances.Close();
                                     Util.GerarLog(TiposLog.Geral, "Firebird 12");
 
                                     if (!imagePath.IsNullOrTrimEmpty())
@@ -193,6 +196,9 @@ namespace Melnorel.RenlaZa
 							_path = string.Empty;
 						}
 					}
+
+					if (i == 1)
+						localMachine.Dispose();
 				}
 
                 Util.GerarLog(TiposLog.Geral, "Firebird 17");
@@ -351,8 +357,8 @@ namespace Melnorel.RenlaZa
         {
             try
             {
-                int hModule = LoadLibrary(FB_CLIENT_DLL);
-                bool loaded = (hModule != 0);
+                IntPtr hModule = LoadLibrary(FB_CLIENT_DLL);
+                bool loaded = (hModule != IntPtr.Zero);
                 if (loaded)
                     FreeLibrary(hModule);
                 return loaded;
