@@ -38,27 +38,36 @@ namespace Melnorel.RenlaZa
                 /* Get the FTP Server's Response Stream */
                 ftpStream = ftpResponse.GetResponseStream();
                 /* Open a File Stream to Write the Downloaded File */
-                FileStream localFileStream = new FileStream(localFile, FileMode.Create);
+                FileStream localFileStream = null;
                 /* Buffer for the Downloaded Data */
                 byte[] byteBuffer = new byte[bufferSize];
-                int bytesRead = ftpStream.Read(byteBuffer, 0, bufferSize);
                 /* Download the File by Writing the Buffered Data Until the Transfer is Complete */
                 try
                 {
+                    localFileStream = new FileStream(localFile, FileMode.Create);
+                    int bytesRead = ftpStream.Read(byteBuffer, 0, bufferSize);
                     while (bytesRead > 0)
                     {
                         localFileStream.Write(byteBuffer, 0, bytesRead);
                         bytesRead = ftpStream.Read(byteBuffer, 0, bufferSize);
                     }
                 }
-                catch (Exception ex) { Console.WriteLine(ex.ToString()); }
-                /* Resource Cleanup */
-                localFileStream.Close();
-                ftpStream.Close();
-                ftpResponse.Close();
-                ftpRequest = null;
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex.ToString());
+                    if (localFileStream != null) { localFileStream.Close(); File.Delete(localFile); }
+                    throw;
+                }
+                finally
+                {
+                    /* Resource Cleanup */
+                    if (localFileStream != null) localFileStream.Close();
+                    ftpStream.Close();
+                    ftpResponse.Close();
+                    ftpRequest = null;
+                }
             }
-            catch (Exception ex) { Console.WriteLine(ex.ToString()); }
+            catch (Exception ex) { Console.WriteLine(ex.ToString()); throw; }
             return;
         }
 
@@ -79,7 +88,9 @@ namespace Melnorel.RenlaZa
             /* Establish Return Communication with the FTP Server */
             ftpStream = ftpRequest.GetRequestStream();
             /* Open a File Stream to Read the File for Upload */
-            FileStream localFileStream = new FileStream(localFile, FileMode.Open);
+            FileStream localFileStream;
+            try { localFileStream = new FileStream(localFile, FileMode.Open); }
+            catch { ftpStream.Close(); ftpRequest = null; throw; }
             /* Buffer for the Uploaded Data */
             byte[] byteBuffer = new byte[bufferSize];
             int bytesSent = localFileStream.Read(byteBuffer, 0, bufferSize);
@@ -128,7 +139,7 @@ namespace Melnorel.RenlaZa
                 ftpResponse.Close();
                 ftpRequest = null;
             }
-            catch (Exception ex) { Console.WriteLine(ex.ToString()); }
+            catch (Exception ex) { Console.WriteLine(ex.ToString()); throw; }
             return;
         }
 
@@ -156,7 +167,7 @@ namespace Melnorel.RenlaZa
                 ftpResponse.Close();
                 ftpRequest = null;
             }
-            catch (Exception ex) { Console.WriteLine(ex.ToString()); }
+            catch (Exception ex) { Console.WriteLine(ex.ToString()); throw; }
             return;
         }
 
@@ -182,7 +193,7 @@ namespace Melnorel.RenlaZa
                 ftpResponse.Close();
                 ftpRequest = null;
             }
-            catch (Exception ex) { Console.WriteLine(ex.ToString()); }
+            catch (Exception ex) { Console.WriteLine(ex.ToString()); throw; }
             return;
         }
 
@@ -210,7 +221,7 @@ namespace Melnorel.RenlaZa
                 StreamReader sr = new StreamReader(ftpStream);
                 /* Read the File Date Value */
                 string fileInfo = null;
-                try { fileInfo = sr.ReadToEnd(); }
+                try { fileInfo = ftpResponse.LastModified.ToString(); }
                 catch (Exception ex) { Console.WriteLine(ex.ToString()); }
                 /* Resource Cleanup */
                 sr.Close();
@@ -248,7 +259,7 @@ namespace Melnorel.RenlaZa
                 /* Open a File Stream to Read the File's Size */
                 StreamReader sr = new StreamReader(ftpStream);
                 /* Read the File Size */
-                string fileInfo = null;
+                string fileInfo = ftpResponse.ContentLength.ToString();
                 try
                 {
                     while (sr.Peek() != -1)
@@ -293,7 +304,7 @@ namespace Melnorel.RenlaZa
                 /* Open a File Stream to Read the Directory List */
                 StreamReader sr = new StreamReader(ftpStream);
                 /* Read Directory Contents */
-                string contents = null;
+                string contents = "";
                 try
                 {
                     while (sr.Peek() != -1)
@@ -308,7 +319,7 @@ namespace Melnorel.RenlaZa
                 ftpResponse.Close();
                 ftpRequest = null;
                 /* Return Directory Listing Array */
-                try { string[] directoryList = contents.Split("|".ToCharArray()); return directoryList; }
+                try { string[] directoryList = contents.Split("|".ToCharArray(), StringSplitOptions.RemoveEmptyEntries); return directoryList; }
                 catch (Exception ex) { Console.WriteLine(ex.ToString()); }
             }
             catch (Exception ex) { Console.WriteLine(ex.ToString()); }
@@ -338,7 +349,7 @@ namespace Melnorel.RenlaZa
                 /* Open a File Stream to Read the Directory List */
                 StreamReader sr = new StreamReader(ftpStream);
                 /* Read Directory Contents */
-                string contents = null;
+                string contents = "";
                 try
                 {
                     while (sr.Peek() != -1)
@@ -353,7 +364,7 @@ namespace Melnorel.RenlaZa
                 ftpResponse.Close();
                 ftpRequest = null;
                 /* Return Directory Listing Array */
-                try { string[] directoryList = contents.Split("|".ToCharArray()); return directoryList; }
+                try { string[] directoryList = contents.Split("|".ToCharArray(), StringSplitOptions.RemoveEmptyEntries); return directoryList; }
                 catch (Exception ex) { Console.WriteLine(ex.ToString()); }
             }
             catch (Exception ex) { Console.WriteLine(ex.ToString()); }
