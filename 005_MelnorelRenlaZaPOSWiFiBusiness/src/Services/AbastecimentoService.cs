@@ -280,6 +280,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
                     {
                         CacheDados.gravaLogSmartPos(Sistema.VersaoSmartPos + ": " + String.Format("SmartPOS/AbastecimentoService/liberarAbastecimentosReservadosPorPreConta - Erro ao recuperar o abastecimento pendente: {0}", itemPreConta.AbastecimentoPendente.Id));
                         CacheDados.gravaLogSmartPos(Sistema.VersaoSmartPos + ": " + "SmartPOS/AbastecimentoService/liberarAbastecimentosReservadosPorPreConta - Exception: " + ex.Message);
+                        throw;
                     }
                 }
                 else
