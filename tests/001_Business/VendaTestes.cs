@@ -203,6 +203,7 @@ namespace Melnorel.RenlaZa.Tests.Business
             {
                 // The NFC-e library's files as the installation leaves them in ..\Config (NFCe.Inicializar copies them beside the program).
                 string pastaConfig = Path.Combine(Directory.GetParent(Util.PastaExecutavel).FullName, "Config");
+                Directory.CreateDirectory(pastaConfig);
                 foreach (string arquivo in new[] { "DarumaFrameWork.dll", "GNE_Framework.dll", "hwinterface.sys", "lebin.dll", "LeituraMFDBin.dll", "QrCode_DarumaFramework.dll", "WS_Framework.dll" })
                     if (!File.Exists(Path.Combine(pastaConfig, arquivo)))
                         File.WriteAllBytes(Path.Combine(pastaConfig, arquivo), new byte[0]);

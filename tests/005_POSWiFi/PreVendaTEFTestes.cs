@@ -46,6 +46,9 @@ namespace Melnorel.RenlaZa.Tests.POSWiFi
             string filaRequisicao = "smartposreq-11222333000181", filaResposta = "smartposresp", filaMortas = filaRequisicao + "/$DeadLetterQueue";
             var ini = new AMS.Profile.Ini(Path.Combine(Util.PastaExecutavel, @"..\Config\cfwin.ini"));
             ini.SetValue("POSDTEF", "ServiceBus", "Endpoint=sb://localhost:5672/;SharedAccessKeyName=guest;SharedAccessKey=guest");
+            // And the cfwin.cfg the installation leaves beside the program, which the start reads.
+            if (!File.Exists(Path.Combine(Util.PastaExecutavel, "cfwin.cfg")))
+                File.WriteAllText(Path.Combine(Util.PastaExecutavel, "cfwin.cfg"), string.Empty);
 
             var fabrica = new ConnectionFactory { HostName = "localhost", UserName = "guest", Password = "guest" };
             using (IConnection conexao = fabrica.CreateConnection())
