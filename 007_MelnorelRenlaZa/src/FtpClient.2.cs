@@ -312,12 +312,15 @@ namespace Melnorel.RenlaZa
                         contents += sr.ReadLine() + "|";
                     }
                 }
-                catch (Exception ex) { Console.WriteLine(ex.ToString()); }
-                /* Resource Cleanup */
-                sr.Close();
-                ftpStream.Close();
-                ftpResponse.Close();
-                ftpRequest = null;
+                catch (Exception ex) { Console.WriteLine(ex.ToString()); throw; }
+                finally
+                {
+                    /* Resource Cleanup */
+                    sr.Close();
+                    ftpStream.Close();
+                    ftpResponse.Close();
+                    ftpRequest = null;
+                }
                 /* Return Directory Listing Array */
                 try { string[] directoryList = contents.Split("|".ToCharArray(), StringSplitOptions.RemoveEmptyEntries); return directoryList; }
                 catch (Exception ex) { Console.WriteLine(ex.ToString()); }
@@ -357,12 +360,15 @@ namespace Melnorel.RenlaZa
                         contents += sr.ReadLine() + "|";
                     }
                 }
-                catch (Exception ex) { Console.WriteLine(ex.ToString()); }
-                /* Resource Cleanup */
-                sr.Close();
-                ftpStream.Close();
-                ftpResponse.Close();
-                ftpRequest = null;
+                catch (Exception ex) { Console.WriteLine(ex.ToString()); throw; }
+                finally
+                {
+                    /* Resource Cleanup */
+                    sr.Close();
+                    ftpStream.Close();
+                    ftpResponse.Close();
+                    ftpRequest = null;
+                }
                 /* Return Directory Listing Array */
                 try { string[] directoryList = contents.Split("|".ToCharArray(), StringSplitOptions.RemoveEmptyEntries); return directoryList; }
                 catch (Exception ex) { Console.WriteLine(ex.ToString()); }

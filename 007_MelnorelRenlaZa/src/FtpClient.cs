@@ -45,15 +45,17 @@ namespace Melnorel.RenlaZa
                 /* Get the FTP Server's Response Stream */
                 ftpStream = ftpResponse.GetResponseStream();
                 /* Open a File Stream to Write the Downloaded File */
-                FileStream localFileStream = new FileStream(localFile, FileMode.Create);
-
-                /* Buffer for the Downloaded Data */
-                byte[] byteBuffer = new byte[bufferSize];
-                int bytesRead = ftpStream.Read(byteBuffer, 0, bufferSize);
+                FileStream localFileStream = null;
 
                 /* Download the File by Writing the Buffered Data Until the Transfer is Complete */
                 try 
                 {
+                    localFileStream = new FileStream(localFile, FileMode.Create);
+
+                    /* Buffer for the Downloaded Data */
+                    byte[] byteBuffer = new byte[bufferSize];
+                    int bytesRead = ftpStream.Read(byteBuffer, 0, bufferSize);
+
                     while (bytesRead > 0) 
                     {
                         localFileStream.Write(byteBuffer, 0, bytesRead);
@@ -63,16 +65,27 @@ namespace Melnorel.RenlaZa
                 catch (Exception ex) 
                 {
                     Console.WriteLine(ex.ToString());
+                    if (localFileStream != null)
+                    {
+                        localFileStream.Close();
+                        File.Delete(localFile);
+                    }
+                    throw;
                 }
-                /* Resource Cleanup */
-                localFileStream.Close();
-                ftpStream.Close();
-                ftpResponse.Close();
-                ftpRequest = null;
+                finally
+                {
+                    /* Resource Cleanup */
+                    if (localFileStream != null)
+                        localFileStream.Close();
+                    ftpStream.Close();
+                    ftpResponse.Close();
+                    ftpRequest = null;
+                }
             }
             catch (Exception ex) 
             {
                 Console.WriteLine(ex.ToString());
+                throw;
             }
             return;
         }
@@ -93,7 +106,17 @@ namespace Melnorel.RenlaZa
             /* Establish Return Communication with the FTP Server */
             ftpStream = ftpRequest.GetRequestStream();
             /* Open a File Stream to Read the File for Upload */
-            FileStream localFileStream = new FileStream(localFile, FileMode.Open);
+            FileStream localFileStream;
+            try
+            {
+                localFileStream = new FileStream(localFile, FileMode.Open);
+            }
+            catch
+            {
+                ftpRequest.Abort();
+                ftpRequest = null;
+                throw;
+            }
             /* Buffer for the Uploaded Data */
             byte[] byteBuffer = new byte[bufferSize];
             int bytesSent = localFileStream.Read(byteBuffer, 0, bufferSize);
@@ -149,6 +172,7 @@ namespace Melnorel.RenlaZa
             catch (Exception ex) 
             { 
                 Console.WriteLine(ex.ToString());
+                throw;
             }
             return;
         }
@@ -179,6 +203,7 @@ namespace Melnorel.RenlaZa
             catch (Exception ex) 
             { 
                 Console.WriteLine(ex.ToString());
+                throw;
             }
             return;
         }
@@ -207,6 +232,7 @@ namespace Melnorel.RenlaZa
             catch (Exception ex) 
             { 
                 Console.WriteLine(ex.ToString());
+                throw;
             }
             return;
         }
@@ -249,7 +275,7 @@ namespace Melnorel.RenlaZa
                 ftpResponse.Close();
                 ftpRequest = null;
                 /* Return File Created Date Time */
-                return fileInfo;
+                return ftpResponse.LastModified.ToString();
             }
             catch (Exception ex) 
             { 
@@ -300,7 +326,7 @@ namespace Melnorel.RenlaZa
                 ftpResponse.Close();
                 ftpRequest = null;
                 /* Return File Size */
-                return fileInfo;
+                return ftpResponse.ContentLength.ToString();
             }
             catch (Exception ex) 
             { 
@@ -344,12 +370,16 @@ namespace Melnorel.RenlaZa
                 catch (Exception ex) 
                 {
                     Console.WriteLine(ex.ToString());
+                    throw;
                 }
-                /* Resource Cleanup */
-                ftpReader.Close();
-                ftpStream.Close();
-                ftpResponse.Close();
-                ftpRequest = null;
+                finally
+                {
+                    /* Resource Cleanup */
+                    ftpReader.Close();
+                    ftpStream.Close();
+                    ftpResponse.Close();
+                    ftpRequest = null;
+                }
                 /* Return the Directory Listing as a string Array by Parsing 'directoryRaw' with the Appended Delimiter */
                 try {
                     string[] directoryList = directoryRaw.Split("|".ToCharArray());
@@ -402,12 +432,16 @@ namespace Melnorel.RenlaZa
                 catch (Exception ex) 
                 {
                     Console.WriteLine(ex.ToString());
+                    throw;
                 }
-                /* Resource Cleanup */
-                ftpReader.Close();
-                ftpStream.Close();
-                ftpResponse.Close();
-                ftpRequest = null;
+                finally
+                {
+                    /* Resource Cleanup */
+                    ftpReader.Close();
+                    ftpStream.Close();
+                    ftpResponse.Close();
+                    ftpRequest = null;
+                }
                 /* Return the Directory Listing as a string Array by Parsing 'directoryRaw' with the Appended Delimiter */
                 try 
                 {
