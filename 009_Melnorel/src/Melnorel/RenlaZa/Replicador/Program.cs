@@ -60,9 +60,15 @@ namespace Melnorel.RenlaZa.Replicador
       // check, and then there is nothing to stop.
       if( replicacao != null )
       {
-        logDebug( "Executando STOP no serviço" );
-        Util.GerarLog( TiposLog.msgReplicador, "Executando STOP no serviço" );
-        replicacao.Stop();
+        try
+        {
+          logDebug( "Executando STOP no serviço" );
+          Util.GerarLog( TiposLog.msgReplicador, "Executando STOP no serviço" );
+        }
+        finally
+        {
+          replicacao.Stop();
+        }
       }
     }
     /// <summary>
@@ -71,7 +77,7 @@ namespace Melnorel.RenlaZa.Replicador
     /// <param name="s">s</param>
     public static void logDebug( string s )
     {
-      using( StreamWriter log = new StreamWriter( @"log.err", true ) )
+      using( StreamWriter log = new StreamWriter( Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "log.err" ), true ) )
       {
         log.WriteLine( String.Format( "{0:yyyy-MM-dd HH:mm:ss} - {1}", System.DateTime.Now, s ) );
         log.Flush();

@@ -39,16 +39,21 @@ namespace Beltaro.PostoFacil.AtualizadorCaixa
       }
       if (servico != null)
       {
-        logDebug("Executando STOP no serviço");
-        servico.Stop();
+        try
+        {
+          logDebug("Executando STOP no serviço");
+        }
+        finally
+        {
+          servico.Stop();
+        }
       }
     }
 
     public static void logDebug(string s)
     {
-      // The relative path puts log.err in the process's current directory, not in the Logs folder
-      // GerarLog uses.
-      using (System.IO.StreamWriter sr = new System.IO.StreamWriter("log.err", true))
+      // log.err goes in the program's folder, not in the Logs folder GerarLog uses.
+      using (System.IO.StreamWriter sr = new System.IO.StreamWriter(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log.err"), true))
       {
         sr.WriteLine(string.Format("{0:yyyy-MM-dd HH:mm:ss} - {1}", DateTime.Now, s));
         sr.Flush();
