@@ -131,6 +131,10 @@ namespace Melnorel.RenlaZa.Replicador
       {
         throw;
       }
+      finally
+      {
+        serviceController.Dispose();
+      }
     }
   }
 }
