@@ -94,21 +94,30 @@ namespace KillServicesAndProcess
 				for (int i = 0; i < count; i++)
 				{
 					var process = Process.GetProcessesByName(processName);
-
-					foreach (var item in process)
+					try
 					{
-						if (!item.HasExited)
+						foreach (var item in process)
 						{
-							item.Kill();
-							item.WaitForExit(timeoutMilliseconds);
-							// Refresh updates HasExited, which the check below reads.
-							item.Refresh();
+							if (!item.HasExited)
+							{
+								item.Kill();
+								item.WaitForExit(timeoutMilliseconds);
+								// Refresh updates HasExited, which the check below reads.
+								item.Refresh();
+							}
+						}
+						// All is true on an empty array, so a name with no running process counts as
+						// done; any exception ends all retries with false.
+						if (process.All(x => x.HasExited))
+							return true;
+					}
+					finally
+					{
+						foreach (var p in process)
+						{
+							p.Dispose();
 						}
 					}
-					// All is true on an empty array, so a name with no running process counts as
-					// done; any exception ends all retries with false.
-					if (process.All(x => x.HasExited))
-						return true;
 
 					Thread.Sleep(delay);
 				}
