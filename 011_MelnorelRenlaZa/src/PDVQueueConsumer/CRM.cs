@@ -39,7 +39,7 @@ namespace Melnorel.RenlaZa.PDVQueueConsumer
 			string iv = "-[--IV-[-" + Encoding.Default.GetString(aes.IV);
 
 			var encrypt = aes.CreateEncryptor(aes.Key, aes.IV);
-			byte[] xBuff = Encoding.ASCII.GetBytes(text);
+			byte[] xBuff = Encoding.Default.GetBytes(text);
 			string encriptar = Convert.ToBase64String(Encoding.Default.GetBytes(Encoding.Default.GetString(encrypt.TransformFinalBlock(xBuff, 0, xBuff.Length)) + iv));
 
 			if (url)
