@@ -376,7 +376,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal.API
         /// <param name="imageQty">image qty</param>
         /// <returns></returns> 
         [DllImport("HprtPrinter.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern int PrtDefineNVImageCompatibleW(IntPtr handle, string[] pathImages, int imageQty);
+        public static extern int PrtDefineNVImageCompatibleW(IntPtr handle, [In, MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] pathImages, int imageQty);
 
         /// <summary>
         /// Print image file dirctly
