@@ -15,10 +15,11 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 
         /// <summary>
         /// Keyed by ManagedThreadId and created lazily on the first per-thread assignment. Entries
-        /// are never removed, and the dictionary has no lock, so concurrent first assignments from
-        /// different threads share an unsynchronized Dictionary.
+        /// are never removed, and every access to the dictionary is guarded by impressoras_PorThreadLock.
         /// </summary>
         private static Dictionary<int, IImpressoraNaoFiscal> impressoras_PorThread;
+
+        private static readonly object impressoras_PorThreadLock = new object();
 
         private static IImpressoraNaoFiscal impressoraUnicaParaTodasThreads;
 
@@ -35,14 +36,17 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
                     // A thread that never assigned a driver gets null rather than an exception.
                     // Every pass-through method below then dereferences that null, so each thread
                     // must call InstanciarComunicacaoImpressoraNaoFiscal first.
-                    if ((impressoras_PorThread.IsNullOrEmpty()) || (!impressoras_PorThread.ContainsKey(threadId)))
+                    lock (impressoras_PorThreadLock)
                     {
-                        //Quer dizer q nesta thread ainda não foi definida um valor
-                        return null;
-                    }
-                    else
-                    {
-                        return impressoras_PorThread[threadId];
+                        if ((impressoras_PorThread.IsNullOrEmpty()) || (!impressoras_PorThread.ContainsKey(threadId)))
+                        {
+                            //Quer dizer q nesta thread ainda não foi definida um valor
+                            return null;
+                        }
+                        else
+                        {
+                            return impressoras_PorThread[threadId];
+                        }
                     }
                 }
                 else 
@@ -55,23 +59,26 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
                 if (UtilizarInstanciasDiferentesImpressoraPorThread)
                 {
                     var threadId = System.Threading.Thread.CurrentThread.ManagedThreadId;
-                    if (impressoras_PorThread != null)
+                    lock (impressoras_PorThreadLock)
                     {
-                        if (impressoras_PorThread.ContainsKey(threadId))
+                        if (impressoras_PorThread != null)
                         {
-                            impressoras_PorThread[threadId] = value;
+                            if (impressoras_PorThread.ContainsKey(threadId))
+                            {
+                                impressoras_PorThread[threadId] = value;
+                            }
+                            else
+                            {
+                                impressoras_PorThread.Add(threadId, value);
+                            }
                         }
                         else
                         {
+                            // The dictionary is only created here, which is why the getter must
+                            // tolerate it being null.
+                            impressoras_PorThread = new Dictionary<int, IImpressoraNaoFiscal>();
                             impressoras_PorThread.Add(threadId, value);
                         }
-                    }
-                    else
-                    {
-                        // The dictionary is only created here, which is why the getter must
-                        // tolerate it being null.
-                        impressoras_PorThread = new Dictionary<int, IImpressoraNaoFiscal>();
-                        impressoras_PorThread.Add(threadId, value);
                     }
                 }
                 else
@@ -120,30 +127,35 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
                 case FabricanteImpressoraNaoFiscal.Epson:
                     if ((impressora == null) || (!(impressora is Epson)))
                     {
+                        if (impressora != null) impressora.FecharPorta();
                         impressora = new Epson();
                     }
                     break;
                 case FabricanteImpressoraNaoFiscal.Daruma:
                     if ((impressora == null) || (!(impressora is Daruma)))
                     {
+                        if (impressora != null) impressora.FecharPorta();
                         impressora = new Daruma();
                     }
                     break;
                 case FabricanteImpressoraNaoFiscal.Bematech:
                     if ((impressora == null) || (!(impressora is Bematech)))
                     {
+                        if (impressora != null) impressora.FecharPorta();
                         impressora = new Bematech();
                     }
                     break;
                 case FabricanteImpressoraNaoFiscal.Sweda:
                     if ((impressora == null) || (!(impressora is Sweda)))
                     {
+                        if (impressora != null) impressora.FecharPorta();
                         impressora = new Sweda();
                     }
                     break;
                 case FabricanteImpressoraNaoFiscal.Elgin:
                     if ((impressora == null) || (!(impressora is Elgin)))
                     {
+                        if (impressora != null) impressora.FecharPorta();
                         impressora = new Elgin();
                     }
                     break;
