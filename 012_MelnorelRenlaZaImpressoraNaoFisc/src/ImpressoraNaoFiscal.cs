@@ -31,6 +31,11 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 		private static Dictionary<int, IImpressoraNaoFiscal> impressoras_PorThread;
 
 		/// <summary>
+		/// Objeto de sincronização do acesso ao dicionário de instâncias por thread.
+		/// </summary>
+		private static readonly object travaImpressoras_PorThread = new object();
+
+		/// <summary>
 		/// Variável que armazena a instância da impressora em todas as threads, caso a flag UtilizarInstanciasDiferentesImpressoraPorThread esteja false.
 		/// </summary>
 		private static IImpressoraNaoFiscal impressoraUnicaParaTodasThreads;
@@ -80,7 +85,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 				//Implementação sem comunicação com a impressora
 				case FabricanteImpressoraNaoFiscal.Homologacao:
 					//Só instancia caso ainda não tenha sido feito
-					impressora = impressora ?? new Homologacao();
+					if (impressora == null || impressora is Homologacao == false) { impressora?.FecharPorta(); impressora = new Homologacao(); }
 
 					//Sai da função
 					return true;
@@ -89,7 +94,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 				case FabricanteImpressoraNaoFiscal.Bematech:
 					// Each brand case keeps the current instance only when it is already of that
 					// brand's class; otherwise a new one is created.
-					if (impressora == null || impressora is Bematech == false) impressora = new Bematech();
+					if (impressora == null || impressora is Bematech == false) { impressora?.FecharPorta(); impressora = new Bematech(); }
 					// Break leads to the final check, which returns true because an instance was
 					// just ensured.
 					break;
@@ -97,16 +102,16 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 				// still matters later, when the footer image is chosen.
 				case FabricanteImpressoraNaoFiscal.Epson:
 				case FabricanteImpressoraNaoFiscal.EpsonEmulador:
-					if (impressora == null || impressora is Epson == false) impressora = new Epson();
+					if (impressora == null || impressora is Epson == false) { impressora?.FecharPorta(); impressora = new Epson(); }
 					break;
 				case FabricanteImpressoraNaoFiscal.Daruma:
-					if (impressora == null || impressora is Daruma == false) impressora = new Daruma();
+					if (impressora == null || impressora is Daruma == false) { impressora?.FecharPorta(); impressora = new Daruma(); }
 					break;
 				case FabricanteImpressoraNaoFiscal.Sweda:
-					if (impressora == null || impressora is Sweda == false) impressora = new Sweda();
+					if (impressora == null || impressora is Sweda == false) { impressora?.FecharPorta(); impressora = new Sweda(); }
 					break;
 				case FabricanteImpressoraNaoFiscal.Elgin:
-					if (impressora == null || impressora is Elgin == false) impressora = new Elgin();
+					if (impressora == null || impressora is Elgin == false) { impressora?.FecharPorta(); impressora = new Elgin(); }
 					break;
 
 				//Nenhuma impressora configurada
@@ -368,11 +373,14 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 					//Obtém o identificador da thread atual
 					var threadAtual = System.Threading.Thread.CurrentThread.ManagedThreadId;
 
+					lock (travaImpressoras_PorThread)
+					{
 					//Caso não tenha, retorna null para ser instanciado novamente
 					if (impressoras_PorThread.IsNullOrEmpty() || impressoras_PorThread.ContainsKey(threadAtual) == false) return null;
 
 					//Retorna a impressora da thread atual
 					return impressoras_PorThread[threadAtual];
+					}
 				}
 
 				//Retorna a impressora única
@@ -389,6 +397,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 					var threadAtual = System.Threading.Thread.CurrentThread.ManagedThreadId;
 
 					//Caso o dicionário já exista, altera o valor
+					lock (travaImpressoras_PorThread)
 					if (impressoras_PorThread != null)
 					{
 						//Caso já exista, substitui por value

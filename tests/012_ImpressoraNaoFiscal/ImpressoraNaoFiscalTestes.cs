@@ -116,5 +116,16 @@ namespace Melnorel.RenlaZa.Tests.NaoFiscal
             Assert.False(retorno.SucessoComando);
             Assert.Equal("Fim de papel da impressora", retorno.Descricao);
         }
+
+        [Fact]
+        public void HomologacaoDepoisDaSI300_NaoImprimeNaImpressora()
+        {
+            Assert.True(abrirPortaELerStatus().SucessoComando);
+
+            Assert.True(Impressora.InstanciarComunicacaoImpressoraNaoFiscal(FabricanteImpressoraNaoFiscal.Homologacao));
+            Assert.True(Impressora.ImprimirTexto("COMPROVANTE DE TESTE\r\n").SucessoComando);
+
+            Assert.False(File.Exists(saida) && File.ReadAllText(saida, Encoding.Default).Contains("COMPROVANTE DE TESTE"));
+        }
     }
 }
