@@ -135,8 +135,8 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
             };
 
             // Each file must exist in the Config folder or the local folder, otherwise the method
-            // stops with an error. Copy failures are ignored, so a file that exists only locally
-            // is left as it is.
+            // stops with an error. A failed local copy returns an error only when the file is still
+            // missing from the local folder, so a file that exists only locally is left as it is.
             foreach (var a in ArquivosNecessarios) {
 
                 // se não existe o arquivo da impressora na pasta de config nem na pasta local, retorna erro
@@ -158,7 +158,10 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
                     // because File.Copy cannot overwrite a read-only file.
                     File.Copy(Pasta + "\\" + a, origem, true);
 
-                } catch {
+                } catch (Exception ex) {
+                    if (!File.Exists(PastaLocal + "\\" + a)) {
+                        return new ResultadoMetodo(false, "Não foi possível copiar o arquivo '" + a.ToUpper() + "' para a pasta do programa: " + ex.Message);
+                    }
                 }
 
 

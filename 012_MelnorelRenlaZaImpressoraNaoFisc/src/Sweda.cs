@@ -61,9 +61,9 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
         /// <summary>
         /// Makes sure the native DLLs and Conversor.ini are present in the executable folder,
         /// taking them from ..\Config (resolved against the current working directory) and also
-        /// copying them into the system directory. It fails only when a file is in neither Config
-        /// nor the executable folder; every copy exception is swallowed, so a success result does
-        /// not mean every copy happened.
+        /// copying them into the system directory. It fails when a file is in neither Config nor
+        /// the executable folder, or when a DLL stays missing from the executable folder because
+        /// its copy failed; the other copy exceptions are swallowed.
         /// </summary>
         private ResultadoMetodo copiarArquivosNecessarios()
         {
@@ -80,7 +80,8 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
             listaArquivos.Add("zlib1.dll");
 
             // For each DLL, a copy in the executable folder alone passes the check; both copies
-            // below are still attempted, and their exceptions are ignored.
+            // below are still attempted, and their exceptions are ignored while the executable
+            // folder holds the file.
             foreach (string nomeArquivo in listaArquivos)
             {
                 if (!File.Exists(pastaConfig + "\\" + nomeArquivo))
@@ -99,7 +100,11 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
 
                     File.Copy(pastaConfig + "\\" + nomeArquivo, caminhoComNomeSW, true);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    if (!File.Exists(pastaExecutavel + "\\" + nomeArquivo))
+                        return new ResultadoMetodo(false, "Não foi possível copiar o arquivo '" + nomeArquivo.ToUpper() + "' para a pasta do programa: " + ex.Message);
+                }
 
                 // Same copy into the system directory; any exception, such as lacking rights, is
                 // ignored and the loop goes on to the next file.
