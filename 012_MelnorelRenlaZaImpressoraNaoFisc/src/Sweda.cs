@@ -348,7 +348,7 @@ namespace Melnorel.RenlaZa.ImpressoraNaoFiscal
             string tagDesativarQuadrado2x2 = "</b></ce>";
 
             string tagAtivarImpressaoBMP = "<ce><ibmp>";
-            string tagDesativarImpressaoBMP = "</ibmp><ce>";
+            string tagDesativarImpressaoBMP = "</ibmp></ce>";
 
             string tagQuebraLinhaSemFormatacao = "<l></l>";
 
