@@ -497,7 +497,7 @@ namespace Melnorel.RenlaZa
                             {
                                 // A rethrown exception reaches
                                 // Current_DispatcherUnhandledException, which ends the process.
-                                throw ex;
+                                throw;
                             }
 
                         }
