@@ -60,7 +60,7 @@ namespace Melnorel.RenlaZa.UI
         /// added to.
         /// </summary>
         static Window ownerWindow;
-        static EventHandler ownerActivated;
+        static EventHandler ownerActivated = new EventHandler(ownerActivatedWrapper);
         /// <summary>
         /// Read by the Closing handler: while false, every close attempt on the window, including
         /// one made by the user, is cancelled.
@@ -385,6 +385,7 @@ namespace Melnorel.RenlaZa.UI
                                 if (permitirCancelamento && !CacheDados.TelaStatusProcessamentoCancelada && !mensagem.Contains(mensagemComplementarTeclaCancelamento)) mensagem += mensagemComplementarTeclaCancelamento;
 
                                 AguardarProgresso.aguardarProgresso.textMenssagem.Text = mensagem;
+                                AguardarProgresso.aguardarProgresso.textMenssagem.Visibility = string.IsNullOrEmpty(mensagem) ? Visibility.Collapsed : Visibility.Visible;
                                 // Each text change also activates the window, bringing it back to
                                 // the front.
                                 AguardarProgresso.aguardarProgresso.Activate();
