@@ -56,8 +56,8 @@ namespace Melnorel.RenlaZa.UI
             }
 
             var novoPrecoUnitario = telaAlteracaoAbastecimentoPendente.TextBoxNovoPrecoUnitario.Text.ToDouble();
-            // Only an exact zero is rejected by this check.
-            if (novoPrecoUnitario == 0)
+            // Zero and negative prices are rejected by this check.
+            if (novoPrecoUnitario <= 0)
             {
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O novo preço deve ser maior que zero");
                 FocusHelper.Focus(telaAlteracaoAbastecimentoPendente.TextBoxNovoPrecoUnitario);
