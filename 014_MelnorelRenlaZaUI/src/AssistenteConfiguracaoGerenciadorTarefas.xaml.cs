@@ -49,6 +49,7 @@ namespace Melnorel.RenlaZa.UI
         /// filled when the SAT screen is part of the wizard.
         /// </summary>
         private List<Data.FilaSAT> todasFilasComandosSATEncontradasBDs = null;
+        private int maiorIdFilaSATEncontradaBDs = 0;
         private Data.RoteamentoFilaSAT roteamentoFilaSAT = null;
         /// <summary>
         /// Captured in Loaded from the stored SAT routing. The SAT commit uses it so that the check
@@ -157,6 +158,7 @@ namespace Melnorel.RenlaZa.UI
                 this.filasImpressao = new Dictionary<int, Data.FilaImpressao>();
                 this.todasFilasImpressaoEncontradasBDs = new Dictionary<int, Data.FilaImpressao>();
                 this.todasFilasComandosSATEncontradasBDs = new List<Data.FilaSAT>();
+                this.maiorIdFilaSATEncontradaBDs = 0;
                 // Each database is opened and authorized separately. The first failure or refused
                 // authorization stops the whole commit and keeps the user on this screen.
                 foreach (var conexaoBanco in this.conexoesBancoDados)
@@ -179,7 +181,7 @@ namespace Melnorel.RenlaZa.UI
                     catch (Exception ex)
                     {
                         Data.CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(string.Format(
-                            "Não foi possível conectar-se ao banco de dados '{0}'.\r\nPor favor, revise os dados de acesso informados.\r\n\r\n" + (Util.GetExceptionDetails(ex) ?? string.Empty), conexaoBanco.Apelido),
+                            "Não foi possível conectar-se ao banco de dados '{0}'.\r\nPor favor, revise os dados de acesso informados.\r\n\r\n{1}", conexaoBanco.Apelido, Util.GetExceptionDetails(ex) ?? string.Empty),
                             Data.Enum.TiposMensagem.Erro);
                         return false;
                     }
@@ -370,6 +372,7 @@ namespace Melnorel.RenlaZa.UI
             List<Data.FilaSAT> todasFilasSatCadastradasNoBanco = sessao.CreateCriteria<Data.FilaSAT>().List<Data.FilaSAT>().ToList();
             foreach ( Data.FilaSAT fila in todasFilasSatCadastradasNoBanco )
             {
+                maiorIdFilaSATEncontradaBDs = Math.Max(maiorIdFilaSATEncontradaBDs, fila.Id);
                 if (!todasFilasComandosSATEncontradasBDs.Any(x => x.Descricao == fila.Descricao))
                     todasFilasComandosSATEncontradasBDs.Add(fila);
             }
@@ -453,7 +456,7 @@ namespace Melnorel.RenlaZa.UI
         /// <summary>
         /// Assigns the next free SAT queue Id from the queues found in the databases. Example:
         /// found Ids 2 and 5 give 6; with none found the Id is 1. Queues that were filtered out as
-        /// duplicates by description are not considered.
+        /// duplicates by description are also considered.
         /// </summary>
         private Data.RoteamentoFilaSAT resolverIdFilaSAT(Data.RoteamentoFilaSAT rot)
         {
@@ -463,7 +466,7 @@ namespace Melnorel.RenlaZa.UI
             if (Util.IsNullOrEmpty(this.todasFilasComandosSATEncontradasBDs))
                 rot.IdFila = 1;
             else
-                rot.IdFila = this.todasFilasComandosSATEncontradasBDs.Max(x => x.Id) + 1;
+                rot.IdFila = this.maiorIdFilaSATEncontradaBDs + 1;
 
             return rot;
         }
