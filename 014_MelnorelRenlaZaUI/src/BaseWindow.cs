@@ -82,10 +82,8 @@ namespace Melnorel.RenlaZa.UI
                 w = Application.Current.Windows[Application.Current.Windows.Count - i++];
             };
 
-            if (w == null || !w.IsLoaded)
-                return;
-
-            UIFunctions.EscurecerJanela(w, false);
+            if (w != null && w.IsLoaded)
+                UIFunctions.EscurecerJanela(w, false);
             reloadSize();
         }
 
