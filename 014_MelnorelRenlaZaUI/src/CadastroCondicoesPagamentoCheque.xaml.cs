@@ -333,6 +333,12 @@ namespace Melnorel.RenlaZa.UI
                 numeroParcelas = Util.ToInt16(telaCadastroCondicoesPagamentoCheque.TextBoxNumeroParcelas.Text);
                 intervaloDias = Util.ToInt16(telaCadastroCondicoesPagamentoCheque.TextBoxIntervaloDias.Text);
                 primeiraParcelaAVista = telaCadastroCondicoesPagamentoCheque.CheckBoxPrimeiraParcelaAVista.IsChecked.GetValueOrDefault();
+
+                if (numeroParcelas < 2)
+                {
+                    MessageBox.Show(string.Format("O número de parcelas deve ser maior que {0}", 1), this.headerTitulo.Header as string, MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
             }
 
             if (Util.IsNullOrTrimEmpty(descricao))
