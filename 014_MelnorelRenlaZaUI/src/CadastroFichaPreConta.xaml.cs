@@ -586,7 +586,7 @@ namespace Melnorel.RenlaZa.UI
                 // profile length of 13, a 13-character code passes, a 16-character code passes
                 // only if UtilizaLeitorRFID is true, and a 12-character code fails.
                 MessageBox.Show(string.Format("De acordo com a parametrização do sistema, o código de barras da ficha deve ter {0} dígitos", tamanhoCodBarrasPerfil), this.headerTitulo.Header.ToString(), MessageBoxButton.OK, MessageBoxImage.Asterisk);
-                FocusHelper.Focus(telaCadastroFichaPreConta.TextBoxNumero);
+                FocusHelper.Focus(telaCadastroFichaPreConta.TextBoxCodigoBarras);
                 return false;
             }
 
