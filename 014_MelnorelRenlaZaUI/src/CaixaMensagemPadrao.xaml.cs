@@ -68,6 +68,11 @@ namespace Melnorel.RenlaZa.UI
 		/// the parts of the duration directly.
 		/// </summary>
 		DateTime dateTimeRestante;
+		/// <summary>
+		/// True while the countdown must end before the user may answer; buttons and keys stay
+		/// disabled until then.
+		/// </summary>
+		private bool aguardarTerminoContagemRegressiva = false;
 
 		#region Construtores
 		/// <summary>
@@ -314,6 +319,12 @@ namespace Melnorel.RenlaZa.UI
 				// Fills the time label before the first tick so it isn't blank during the first
 				// second.
 				this.atualizarTempoTela();
+
+				if (aguardarTerminoContagemRegressiva && botoes != BotoesMensagem.Esperar)
+				{
+					this.aguardarTerminoContagemRegressiva = true;
+					this.habilitarBotoes(false);
+				} // if (aguardarTerminoContagemRegressiva)
 			} // if (minutosEsperaNecessarios > 0)
 
 			if (this.botoesMensagem == BotoesMensagem.OKEsc)
@@ -723,8 +734,9 @@ namespace Melnorel.RenlaZa.UI
 
 		private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
 		{
-			// Keys are ignored before load, while hidden, and after closing has begun.
-			if (!(this.IsLoaded && this.IsVisible && !this.closing))
+			// Keys are ignored before load, while hidden, after closing has begun, and while a
+			// required countdown is still running.
+			if (!(this.IsLoaded && this.IsVisible && !this.closing) || this.aguardarTerminoContagemRegressiva)
 				return;
 
 			if (this.desconsiderarTeclaPressionada)
@@ -780,6 +792,13 @@ namespace Melnorel.RenlaZa.UI
 		{
 			this.ConfirmouLeitura = mensagemLida;
 		} // private void confirmarLeitura(bool mensagemLida)
+
+		private void habilitarBotoes(bool habilitar)
+		{
+			this.dockPanelBotoesOKCancelar.IsEnabled = habilitar;
+			this.dockPanelBotoesSimNao.IsEnabled = habilitar;
+			this.dockPanelBotoes123.IsEnabled = habilitar;
+		} // private void habilitarBotoes(bool habilitar)
 		#endregion
 
 		#region checkBoxMensagemLida
@@ -814,7 +833,8 @@ namespace Melnorel.RenlaZa.UI
 
 		/// <summary>
 		/// Each tick removes one second while at least one remains; at zero the label keeps its
-		/// last value, and the next tick stops the timer and closes. From 90 seconds that is 90
+		/// last value, and the next tick stops the timer and closes, or, when the countdown must
+		/// end before the user answers, enables the buttons instead. From 90 seconds that is 90
 		/// decrements and a close on the 91st tick. Closing this way sets no DialogResult, so
 		/// ShowDialog returns false.
 		/// </summary>
@@ -829,7 +849,13 @@ namespace Melnorel.RenlaZa.UI
 			else
 			{
 				this.dispatcherTimerMensagem.Stop();
-				this.Close();
+				if (this.aguardarTerminoContagemRegressiva)
+				{
+					this.aguardarTerminoContagemRegressiva = false;
+					this.habilitarBotoes(true);
+				} // if (this.aguardarTerminoContagemRegressiva)
+				else
+					this.Close();
 			} // else if (dateTimeRestante >= DateTime.MinValue.AddSeconds(1))
 		} // private void DispatcherTimerMensagem_Tick(object sender, EventArgs e)
 
