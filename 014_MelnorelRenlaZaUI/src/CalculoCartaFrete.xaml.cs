@@ -171,7 +171,7 @@ namespace Melnorel.RenlaZa.UI
                 }
                 else if (e.KeyboardDevice.FocusedElement is ComboBoxItem cbxi)
                 {
-                    if (cbxi.Parent is ComboBox cbxip)
+                    if (ItemsControl.ItemsControlFromItemContainer(cbxi) is ComboBox cbxip)
                     {
                         if (cbxip != null && cbxip.IsDropDownOpen)
                             return;
