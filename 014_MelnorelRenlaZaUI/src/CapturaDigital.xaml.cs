@@ -62,12 +62,16 @@ namespace Melnorel.RenlaZa.UI
             switch (Operacao)
             {
                 case TipoOperacao.CadastrarDigital:
-                    // With MaxTemplates 3, the fourth touch finds Count 3 and calls finaliza
-                    // instead of adding; MaxTemplates 0 finalizes on the first touch.
+                    // With MaxTemplates 3, the touch that adds the third template calls finaliza;
+                    // MaxTemplates 0 finalizes on the first touch.
                     if (Leitor.Templates.Count < MaxTemplates)
                     {
                         if (Leitor.Template.IsValid())
+                        {
                             Leitor.Templates.Add(Leitor.Template);
+                            if (Leitor.Templates.Count >= MaxTemplates)
+                                Leitor.finaliza();
+                        }
                     }
                     else
                         Leitor.finaliza();
