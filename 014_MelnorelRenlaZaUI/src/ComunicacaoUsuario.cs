@@ -546,7 +546,7 @@ namespace Melnorel.RenlaZa.UI
 
                 ListaOpcoes listaOpcoesTela = new ListaOpcoes(titulo, textos, instrucao, indiceOpcaoPreSelecionada);
                 // In self-service mode the window is created but never shown, and the first option
-                // is chosen automatically. The lock is not touched again on that branch. In both
+                // is chosen automatically. The lock is restored on that branch as well. In both
                 // modes opcoes must contain at least one item, because index 0 or the chosen index
                 // is read from it.
                 if (!CacheDados.ExecutandoAplicativoPAA)
@@ -564,7 +564,10 @@ namespace Melnorel.RenlaZa.UI
                         return new RetornoComunicacaoUsuario(TiposRetornoComunicacaoUsuario.VoltarPasso, null);
                 }
                 else
+                {
                     listaOpcoesTela.OpcaoSelecionada = 0;
+                    if (configurarTravamentoSetTimer) Sistema.TravarTecladoMouse(true);
+                }
 
                 // Example: options A, B and C with the operator picking the second row gives
                 // OpcaoSelecionada 1, and the ItemListaOpcoes for B (not its text) is returned.
@@ -617,16 +620,20 @@ namespace Melnorel.RenlaZa.UI
                 else
                 {
                     // The gate call is wrapped so an error is written to the console instead of
-                    // propagating. The selected option is still returned either way.
+                    // propagating. When the gate call fails the caller gets VoltarPasso.
                     try
                     {
                         AguardarProgresso.Exibir(UIFunctions.ObterJanelaAtiva(), "Realizando a abertura da cancela.");
                         Business.Cancela.AbrirCancela(listaCancela.IpCancela);
-                        AguardarProgresso.Ocultar();
                     }
                     catch (Exception ex)
                     {
                         Console.WriteLine(ex);
+                        return new RetornoComunicacaoUsuario(TiposRetornoComunicacaoUsuario.VoltarPasso, null);
+                    }
+                    finally
+                    {
+                        AguardarProgresso.Ocultar();
                     }
                     // The returned option comes from opcoes at the window's index, so the window's
                     // row order must match the order of opcoes.
@@ -959,7 +966,7 @@ namespace Melnorel.RenlaZa.UI
                 colunaPesquisa.CasasDecimais = coluna.NumeroCasasDecimais;
                 // Alignment is chosen from the field type: Texto and TextoMultilinha columns get
                 // one alignment and all other types the other.
-                colunaPesquisa.Alinhamento = (coluna.TipoCampo == Melnorel.RenlaZa.Data.Enum.TiposCampoPesquisa.Texto || coluna.TipoCampo == TiposCampoPesquisa.TextoMultilinha ? HorizontalAlignment.Right : HorizontalAlignment.Left);
+                colunaPesquisa.Alinhamento = (coluna.TipoCampo == Melnorel.RenlaZa.Data.Enum.TiposCampoPesquisa.Texto || coluna.TipoCampo == TiposCampoPesquisa.TextoMultilinha ? HorizontalAlignment.Left : HorizontalAlignment.Right);
                 colunaPesquisa.Pesquisa = true;
                 colunaPesquisa.ExibirNaLista = true;
 
@@ -1940,7 +1947,7 @@ namespace Melnorel.RenlaZa.UI
         public object ApresentarListagem(string titulo, bool somenteLeitura, string textoInstrucao, BotoesMensagem botoes, IEnumerable lista, IList<ColunaListagem> colunas, string rowStyleResourceName)
         {
             Listagem listagem = new Listagem(titulo, somenteLeitura, textoInstrucao, botoes);
-            return listagem.Selecionar(lista, colunas, (Style)Application.Current.Resources.FindName(rowStyleResourceName));
+            return listagem.Selecionar(lista, colunas, rowStyleResourceName == null ? null : (Style)Application.Current.TryFindResource(rowStyleResourceName));
         }
 
         /// <summary>
