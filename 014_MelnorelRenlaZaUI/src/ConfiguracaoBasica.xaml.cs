@@ -71,7 +71,7 @@ namespace Melnorel.RenlaZa.UI
         /// <summary>
         /// Created at construction, unlike the other connections. The back-office group binds to it
         /// as DataContext, the radio and proxy handlers write into it, and the OK handler passes it
-        /// to GravarConfiguracoesBasicasPostoFacil without checking any tab.
+        /// to GravarConfiguracoesBasicasPostoFacil only while the back-office tab is enabled.
         /// </summary>
         private ConexaoBancoDados conexaoPostoFacil = new ConexaoBancoDados();
 
@@ -1188,14 +1188,16 @@ namespace Melnorel.RenlaZa.UI
             {
                 if (possuiExecutavelPDV)
                 {
-                    // An empty box is reported before int.Parse is reached, and zero is reported
-                    // too. For example, "0" adds the message and "2" passes.
-                    if (Util.IsNullOrTrimEmpty(textCFNumeroPDV.Text) || int.Parse(textCFNumeroPDV.Text) == 0)
+                    // An empty box is reported before parsing, and non-numeric text and zero are
+                    // reported too. For example, "0" adds the message and "2" passes.
+                    int numeroPDV;
+                    if (Util.IsNullOrTrimEmpty(textCFNumeroPDV.Text) || !int.TryParse(textCFNumeroPDV.Text, out numeroPDV) || numeroPDV == 0)
                         listaErros.Add("(CF) Número do PDV deve ser maior que 0 (zero).");
                 }
                 if (possuiExecutavelPDA)
                 {
-                    if (Util.IsNullOrTrimEmpty(textCFNumeroPDA.Text) || int.Parse(textCFNumeroPDA.Text) == 0)
+                    int numeroPDA;
+                    if (Util.IsNullOrTrimEmpty(textCFNumeroPDA.Text) || !int.TryParse(textCFNumeroPDA.Text, out numeroPDA) || numeroPDA == 0)
                         listaErros.Add("(CF) Número do PDA deve ser maior que 0 (zero).");
                 }
 
@@ -1223,7 +1225,8 @@ namespace Melnorel.RenlaZa.UI
                 // alias, connection data or a password. For example, a row with all three empty is
                 // removed, while a row with only a password stays and then fails the completeness
                 // check.
-                listaConexoesReplicador = listaConexoesReplicador.Where(c => !(Util.IsNullOrTrimEmpty(c.Apelido) && Util.IsNullOrTrimEmpty(c.DadosConexao)) || !Util.IsNullOrTrimEmpty(c.Senha)).ToList();
+                listaConexoesReplicador = (listaConexoesReplicador ?? new List<ConexaoBancoDados>()).Where(c => !(Util.IsNullOrTrimEmpty(c.Apelido) && Util.IsNullOrTrimEmpty(c.DadosConexao)) || !Util.IsNullOrTrimEmpty(c.Senha)).ToList();
+                dataGridConexoesReplicador.ItemsSource = listaConexoesReplicador;
                 // Any remaining row that lacks an alias, connection data or a password adds one
                 // error for the whole grid.
                 if (listaConexoesReplicador.Exists(c => (Util.IsNullOrTrimEmpty(c.Apelido) || Util.IsNullOrTrimEmpty(c.DadosConexao) || Util.IsNullOrTrimEmpty(c.Senha))))
@@ -1515,8 +1518,9 @@ namespace Melnorel.RenlaZa.UI
             // without Config.ok.
             try
             {
-                // Written first, with no tab check.
-                Configuracao.GravarConfiguracoesBasicasPostoFacil(conexaoPostoFacil);
+                // Written first, when the back-office tab is enabled.
+                if (tabPostoFacil.IsEnabled)
+                    Configuracao.GravarConfiguracoesBasicasPostoFacil(conexaoPostoFacil);
 
                 // textIntervalo holds the clamped number left by atualizarSliderIntervalo or the
                 // slider. The batch size goes as text and the retry count through int.Parse.
