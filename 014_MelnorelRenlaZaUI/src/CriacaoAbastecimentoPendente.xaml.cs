@@ -258,10 +258,9 @@ namespace Melnorel.RenlaZa.UI
                 abastecimentoPendente.DataHoraAutomacao = DateTime.Now;
                 abastecimentoPendente.NumeroPDV = 0;
                 abastecimentoPendente.Situacao = SituacoesAbastecimentoPendente.ADESCARREGAR;
-                // Totals come from the fields filled by the calculation methods, not from
-                // re-reading the text boxes.
-                abastecimentoPendente.ValorTotal = this.valor;
-                abastecimentoPendente.Quantidade = this.quantidade;
+                // Totals are read from the text boxes, the same values that were validated.
+                abastecimentoPendente.ValorTotal = this.telaCriacaoAbastecimentoPendente.InfoTextBoxValor.Text.ToDouble();
+                abastecimentoPendente.Quantidade = this.telaCriacaoAbastecimentoPendente.InfoTextBoxQuantidade.Text.ToDouble();
                 abastecimentoPendente.PrecoUnitario = this.precoUnitario;
 
                 Business.DAO.Salvar(abastecimentoPendente);
