@@ -96,10 +96,10 @@ namespace Melnorel.RenlaZa.UI
 
         private int obterQtdTotalCuponsAEmitir()
         {
-            // In turn-opening mode the total counts items across all groups, e.g. groups of 2 and
-            // 3 items give 5; in any other mode it counts the lists in AgrupamentoItensVenda, one
-            // coupon per list.
-            if (ModoOperacaoTela == ModosOperacaoTelaEmissaoCuponsSaldoRemanescente.CuponsAutomaticosOriginadosPorAberturaTurno)
+            // When AgrupamentoItensVenda is null the total counts items across all groups, e.g.
+            // groups of 2 and 3 items give 5; otherwise it counts the lists in
+            // AgrupamentoItensVenda, one coupon per list.
+            if (AgrupamentoItensVenda == null)
                 return ListaGruposItensSaldoRemanescente.Sum(g => g.ItensVenda.Count);
             else
                 return AgrupamentoItensVenda.Count;
