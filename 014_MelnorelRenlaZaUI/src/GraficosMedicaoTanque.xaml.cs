@@ -327,7 +327,7 @@ namespace Melnorel.RenlaZa.UI
                     else
                     {
                         grafico = new GraficoCombustivel();
-                        grafico.AtualizarValores(itemConsultaMedicaoTanque.Volume, itemConsultaMedicaoTanque.VolumeComplementar, tanqueMedicao.Tipo.Capacidade, itemConsultaMedicaoTanque.Combustivel);
+                        grafico.AtualizarValores(itemConsultaMedicaoTanque.Volume, itemConsultaMedicaoTanque.VolumeComplementar, tanqueMedicao.Tipo.CapacidadeTratada, itemConsultaMedicaoTanque.Combustivel);
                         listaGraficosCombustiveis.Add(grafico);
                     }
                 }
