@@ -462,13 +462,13 @@ namespace Melnorel.RenlaZa.UI
             tipoFone1.SelectedIndex = tel1Preenchido ? fone1.TipoTelefone - 1 : -1;
             // Numbers shorter than 10 characters after trimming are left-padded with zeros; for
             // example "33221100" is shown as "0033221100". Longer numbers are shown untrimmed.
-            campoFone1.Text = tel1Preenchido ? (fone1.NumeroTelefone == null || fone1.NumeroTelefone.Trim().Length < 10 ? fone1.NumeroTelefone.Trim().PadLeft(10, '0') : fone1.NumeroTelefone) : String.Empty;
+            campoFone1.Text = tel1Preenchido ? (fone1.NumeroTelefone == null ? String.Empty : fone1.NumeroTelefone.Trim().Length < 10 ? fone1.NumeroTelefone.Trim().PadLeft(10, '0') : fone1.NumeroTelefone) : String.Empty;
 
             Telefone fone2 = cliente.Telefones.GetObjectInSpecifiedPosition(1);
             Boolean tel2Preenchido = fone2 != null;
 
             tipoFone2.SelectedIndex = tel2Preenchido ? fone2.TipoTelefone - 1 : -1;
-            campoFone2.Text = tel2Preenchido ? (fone2.NumeroTelefone == null || fone2.NumeroTelefone.Trim().Length < 10 ? fone2.NumeroTelefone.Trim().PadLeft(10, '0') : fone2.NumeroTelefone) : String.Empty;
+            campoFone2.Text = tel2Preenchido ? (fone2.NumeroTelefone == null ? String.Empty : fone2.NumeroTelefone.Trim().Length < 10 ? fone2.NumeroTelefone.Trim().PadLeft(10, '0') : fone2.NumeroTelefone) : String.Empty;
 
             if (bloquearCampos)
                 alterarBloqueioEdicaoCampos(false
@@ -1009,7 +1009,7 @@ namespace Melnorel.RenlaZa.UI
 
         /// <summary>
         /// With electronic invoicing active, the data is first checked for invoice readiness. The
-        /// registered customer is checked when the mode, as left by an earlier call, names a
+        /// registered customer is checked when a lookup found one or the mode names a new
         /// registered customer; otherwise the typed data is checked. A failed check keeps the
         /// window open. Afterwards a found customer is kept as is, while typed data must pass
         /// montarClienteInformado and validarDadosDigitadosClienteAvulso before the mode is
@@ -1019,7 +1019,7 @@ namespace Melnorel.RenlaZa.UI
         {
             if (Melnorel.RenlaZa.Business.Sistema.NFCeAtiva)
             {
-                if (this.ModoSelecaoClienteAvulso == ModoSelecaoClienteAvulso.PesquisaClienteCadastrado
+                if (clientePesquisado != null
                    || this.ModoSelecaoClienteAvulso == ModoSelecaoClienteAvulso.NovoClienteCadastrado)
                 {
                     if (NotaFiscalEletronica.ValidarClientePreparadoNotaFiscalEletronica(ClienteSelecionado) == false)
@@ -1452,8 +1452,8 @@ namespace Melnorel.RenlaZa.UI
         /// <summary>
         /// Records the CEP digits in cepInformado before querying, so leaving the field again with
         /// the same value does not repeat the call. On success it fills district, street, UF and
-        /// the city and country search fields and returns true. The city found is held in a local
-        /// variable and passed to the search fields; this method does not assign the cidade field.
+        /// the city and country search fields and returns true. The city found and its country are
+        /// stored in the cidade and pais fields and passed to the search fields.
         /// On failure it clears only the address parts, keeps cepInformado, shows a message and
         /// returns false. A field with no digits returns false without any call.
         /// </summary>
@@ -1469,7 +1469,8 @@ namespace Melnorel.RenlaZa.UI
                     var result = Business.ApiCep.ConsultarCep(cepInformado);
                     if (result != null && result.Status == HttpStatusCode.OK)
                     {
-                        Cidade cidade = CidadePais.RecuperarCidadePorCodigoIBGE(result.BeltaroCep.Ibge.Substring(2).ToInt32(), result.BeltaroCep.Uf);
+                        cidade = CidadePais.RecuperarCidadePorCodigoIBGE(result.BeltaroCep.Ibge.Substring(2).ToInt32(), result.BeltaroCep.Uf);
+                        pais = cidade?.Pais;
 
                         campoBairro.Text = result.BeltaroCep.Bairro;
                         campoLogradouro.Text = result.BeltaroCep.Logradourooficial;
@@ -1507,16 +1508,14 @@ namespace Melnorel.RenlaZa.UI
 
         /// <summary>
         /// Queries only when the CEP digits differ from the last value queried. Marking
-        /// PreviewLostKeyboardFocus handled cancels the focus change in WPF, so any false result
-        /// keeps focus in the CEP field. That includes a field emptied after an earlier lookup,
-        /// since its empty digits then differ from cepInformado and ConsultarCep returns false for
-        /// them.
+        /// PreviewLostKeyboardFocus handled cancels the focus change in WPF, so a false result
+        /// keeps focus in the CEP field. An emptied field does not hold focus and can be left.
         /// </summary>
         private void CampoCEP_PreviewLostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
         {
             if (!Melnorel.RenlaZa.Util.ObterApenasNumeros(campoCEP.Text).Equals(cepInformado))
             {
-                e.Handled = !ConsultarCep();
+                e.Handled = !ConsultarCep() && !Melnorel.RenlaZa.Util.IsNullOrTrimEmpty(Melnorel.RenlaZa.Util.ObterApenasNumeros(campoCEP.Text));
             }
         }
 
