@@ -60,8 +60,8 @@ namespace Melnorel.RenlaZa.UI
 		{
             {
 				// The currency symbol is stripped, an empty box counts as zero, and the rest is
-				// parsed with the current culture. Text that is not a decimal makes
-				// Convert.ToDecimal throw, and nothing here catches it.
+				// parsed with the current culture. An amount that is not a decimal is
+				// rejected with an error message.
 				string totalPagarTextBox = ((TextBox)telaInformacoesQuitacao.TextBoxTotalPagar).Text.Replace("R$", "").Trim();
 				if (totalPagarTextBox.Length == 0)
 					totalPagarTextBox = "0";
@@ -72,7 +72,13 @@ namespace Melnorel.RenlaZa.UI
 				if (valorPagamentoTextBox.Length == 0)
 					valorPagamentoTextBox = "0";
 
-                decimal valorPagamento = Convert.ToDecimal(valorPagamentoTextBox);
+                decimal valorPagamento;
+                if (!decimal.TryParse(valorPagamentoTextBox, out valorPagamento))
+                {
+                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("O valor informado não é válido.", TiposMensagem.Erro);
+                    FocusHelper.Focus(telaInformacoesQuitacao.TextBoxValorPagamento);
+                    return;
+                }
 
 				// A zero amount is rejected only when one of the two totals is zero. With both
 				// non-zero, for example notes 100 and credits 100, a zero amount passes this
