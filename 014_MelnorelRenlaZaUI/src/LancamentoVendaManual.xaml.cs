@@ -914,6 +914,10 @@ namespace Melnorel.RenlaZa.UI
             if (clienteDiferenteNaSelecao)
             {
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não é permitido baixar abastecimentos de clientes diferentes na mesma venda", TiposMensagem.Alerta);
+
+                foreach (AbastecimentoPendente abastecimentoRecusado in e.AbastecimentosSelecionados)
+                    Business.Abastecimento.LiberarReservaAbastecimentoPendente(abastecimentoRecusado.Id);
+
                 return;
             }
 
@@ -1094,7 +1098,7 @@ namespace Melnorel.RenlaZa.UI
 
                     FocusHelper.Focus(this.telaLancamentoVendaManual.TextBoxValorItem);
                 }
-                else if (itemSelecionadoVenda is List<Produto>)
+                else if (itemSelecionadoVenda is List<Produto> && ((List<Produto>)itemSelecionado).FirstOrDefault() != null)
                 {
                     // The list stays in the field. It is reduced to its first product only when
                     // the quantity is committed.
