@@ -484,10 +484,10 @@ namespace Melnorel.RenlaZa.UI
             // if cancelled.
             if (telaListagem.DataGrid.Items.Count > 0)
             {
-                if (index > 0)//caso seja indice 0 mantém 0, caso seja > 0 tem que verificar se é o primeiro da lista, primeiro da lista é 1.
+                if (index > 0)//caso seja indice 0 mantém 0, caso seja > 0 mantém o índice, limitado ao último da lista.
                 {
-                    if (index < telaListagem.DataGrid.Items.Count - 1) index = 1;
-                    else index = telaListagem.DataGrid.Items.Count - 1;
+                    if (index > telaListagem.DataGrid.Items.Count - 1)
+                        index = telaListagem.DataGrid.Items.Count - 1;
                 }
                 // The highlight and focus are moved to the chosen row so keyboard navigation keeps
                 // working after the removal.
