@@ -239,6 +239,7 @@ namespace Melnorel.RenlaZa.UI
             // the save below fails.
             itemSelecionado.ValorDescontoAcrescimo = abastecimentoPendente.ValorDescontoAcrescimo;
             itemSelecionado.ValorTotalTexto = abastecimentoPendente.ValorTotalRecalculado;
+            itemSelecionado.ValorTotalAbastecimento = abastecimentoPendente.ValorTotalRecalculado;
 
 
             // The discount/surcharge column may have been collapsed by Selecionar when no entry
@@ -698,6 +699,8 @@ namespace Melnorel.RenlaZa.UI
             {
                 this.listaAbastecimentos = this.novosAbastecimentosSelecionados;
                 this.PreencherGrid(this.novosAbastecimentosSelecionados);
+                telaListagemAbastecimento.DataGrid.ItemsSource = null;
+                telaListagemAbastecimento.Atualizar(0, 0.0);
             }
             else if (this.VerificarListas())
             {
