@@ -151,7 +151,8 @@ using PreConta = Melnorel.RenlaZa.Data.PreConta;
 
             string textoTesteExecucao = string.Empty;
             int            maxDigitsVersao = 4;
-            textoTesteExecucao = " - TESTES";
+            if (Sistema.ModoDesenvolvimento)
+                textoTesteExecucao = " - TESTES";
 
 			this.headerTitulo.Header = string.Format(Util.ModuloName + " - {0}", Sistema.Versao.ToString(maxDigitsVersao)) + textoTesteExecucao;
 
@@ -449,6 +450,7 @@ using PreConta = Melnorel.RenlaZa.Data.PreConta;
 						this.DialogResult = false;
 					}
 					IsEnabled = true;
+					this.Opacity = 1.0;
 				}
 				else
 				{
