@@ -256,6 +256,7 @@ namespace Melnorel.RenlaZa.UI
             // handler act. The nozzle field is locked so the record cannot be moved to another
             // nozzle.
             this.ManutencaoBicoCriada = manutencaoBicoSelecionada;
+            telaManutencaoBico.BotaoExcluir.Visibility = Visibility.Visible;
             telaManutencaoBico.CampoPesquisaBico.AlterarPermissaoAlteracao(false);
             // The stored date-time is split into the date picker and an HH:mm text field. Seconds
             // are not shown, and they are dropped when OK rebuilds the time.
