@@ -698,6 +698,7 @@ using Usuario = Melnorel.RenlaZa.Data.Usuario;
             if(imagem != null)
             {
                 TelaAutoatendimentoTransacaoQRBeltaro QRBeltaro = new TelaAutoatendimentoTransacaoQRBeltaro(imagem, new TelaAutoatendimentoTransacaoQRBeltaro.EventoCancelarQRBeltaro(PAACancelarPagamentoQRBeltaro));
+                ApresentarLogotipos = null;
                 ApresentarLogotipos += QRBeltaro.ApresentarLogotipos;
                 AddUserControl(QRBeltaro, true);
             }
@@ -1190,15 +1191,16 @@ using Usuario = Melnorel.RenlaZa.Data.Usuario;
             // tick.
             ControladorExecucaoTimerColetora(false);
 
+            // Any longer interval left by the previous read, such as 3000 ms after an empty
+            // search, is brought back to 1000 ms while the timer is stopped.
+            if (this.timerLeituraColetora != null && this.timerLeituraColetora.Interval > 1000)
+                this.timerLeituraColetora.Interval = 1000;
+
             //Reter o cartão caso esteja com algum cartão válido dentro da coletora
             ColetoraMT163.ReterCartaoNaPosicaoLeitura();
             // The read decides whether polling restarts: it restarts on an empty read or no
             // fuellings, and it stays stopped while a card with fuellings is being handled.
             PAALeituraStatusColetora();
-            // Any longer interval set during the read, such as 3000 ms after an empty search, is
-            // brought back to 1000 ms for later polls.
-            if (this.timerLeituraColetora != null && this.timerLeituraColetora.Interval > 1000)
-                this.timerLeituraColetora.Interval = 1000;
         }
         /// <summary>
         /// Handler for OK messages; it discards the click result.
@@ -1263,7 +1265,7 @@ using Usuario = Melnorel.RenlaZa.Data.Usuario;
             {
                 CarregarTela(TiposTelaAutoatendimento.MenuPrincipal);
             }
-            else
+            else if (!encerramentoSolicitado)
             {
                 encerrarPAA(true);
             }
@@ -1279,13 +1281,13 @@ using Usuario = Melnorel.RenlaZa.Data.Usuario;
         }
         /// <summary>
         /// Handles keys only while the main menu is shown, no message control is attached, and the
-        /// message area is still in its Collapsed state. Any such key stops card polling first.
+        /// message area is not visible. Any such key stops card polling first.
         /// </summary>
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             this.Dispatcher.Invoke(new Action(() =>
             {
-                if (viewboxBackground.Child is TelaAutoAtendimentoMenuPrincipal && !(viewboxBackgroundApresentarMensagem.Child is TelaAutoAtendimentoApresentarMensagemUsuario) && viewboxBackgroundApresentarMensagem.Visibility.Equals(Visibility.Collapsed))
+                if (viewboxBackground.Child is TelaAutoAtendimentoMenuPrincipal && !(viewboxBackgroundApresentarMensagem.Child is TelaAutoAtendimentoApresentarMensagemUsuario) && !viewboxBackgroundApresentarMensagem.Visibility.Equals(Visibility.Visible))
                 {
                     EncerrarLeituraCartaoColetora();
                     switch (e.Key)
@@ -1917,6 +1919,7 @@ using Usuario = Melnorel.RenlaZa.Data.Usuario;
                 ComunicacaoUsuario.AutoatendimentoApresentarMensagemSimNao -= new ComunicacaoUsuario.EventoAutoatendimentoApresentarMensagemSimNao(ApresentarMensagem);
                 ComunicacaoUsuario.AutoatendimentoSolicitarEntradaDadoNumerico -= new ComunicacaoUsuario.EventoAutoatendimentoSolicitarEntradaDadoNumerico(SolicitarEntradaDadoNumerico);
                 ComunicacaoUsuario.AutoatendimentoSolicitarEntradaDadoAlfanumerico -= new ComunicacaoUsuario.EventoAutoatendimentoSolicitarEntradaDadoAlfanumerico(SolicitarEntradaDadoAlfanumerico);
+                Business.PDV.EventoSolicitacaoEncerramento -= new Business.PDV.DelegateEventoSolicitacaoEncerramento(encerrarPAA);
 
                 Util.ExecutandoAplicativoPAA = false;
                 // Closing the window comes last, after the app flag is cleared.
