@@ -266,7 +266,7 @@ namespace Melnorel.RenlaZa.UI
                                             if (item.DetalhePgtoCartao.NSUHost == resultado.NSUTransacaoCancelada)
                                             {
                                                 nsuEncontrado = true;
-                                                break;
+                                                continue;
                                             }
                                             
                                             if (!nsuEncontrado)
