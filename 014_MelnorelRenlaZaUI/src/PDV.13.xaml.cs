@@ -456,6 +456,8 @@ namespace Melnorel.RenlaZa.UI
                                             string.Format("{0} - {1}", abastecimentoSelecionado.ClienteConveniado.Codigo, 
                                             abastecimentoSelecionado.ClienteConveniado.Nome) + "\r\n\r\n" +
                                             "Não é possível baixar esse abastecimento sem informar o conveniado.", TiposMensagem.Error);
+                                        Abastecimento.LiberarReservaAbastecimentoPendente(abastecimentoSelecionado.Id);
+                                        invocarMetodoAtualizarAbastecimentos();
                                         continue;
                                     }
                                 }
@@ -590,8 +592,8 @@ namespace Melnorel.RenlaZa.UI
                                 // The percentage card adjustment applies only with a positive
                                 // percentage, a card number and a sale that is not Provimento.
                                 // Example: a total of 100.00 at 5% gives descontoAcrescimo 5.00
-                                // and total 105.00. The special unit price is then derived from
-                                // 105.00 and the quantity with 3 decimals.
+                                // and total 95.00. The special unit price is then derived from
+                                // 95.00 and the quantity with 3 decimals.
                                 if (abastecimentoSelecionado.PercentualDescontoAcrescimo > 0 &&
                                     !Util.IsNullOrTrimEmpty(abastecimentoSelecionado.NumeroCartaoDescontoAcrescimo) &&
                                     Business.PDV.VendaAtual.TipoVenda != TiposVenda.Provimento
@@ -599,7 +601,7 @@ namespace Melnorel.RenlaZa.UI
                                 {
                                     tipoDescontoAcrescimo = TiposDescontoAcrescimo.Desconto;
                                     descontoAcrescimo = Math.Round(totalAbastecido * (abastecimentoSelecionado.PercentualDescontoAcrescimo / 100), 2);
-                                    totalAbastecido = Math.Round(totalAbastecido + descontoAcrescimo, 2);
+                                    totalAbastecido = Math.Round(totalAbastecido - descontoAcrescimo, 2);
                                     precoEspecial = Business.PDV.CalcularPrecoUnitarioUsandoTruncamentoValores(totalAbastecido, qtde, 3);
                                 }
                                 else
