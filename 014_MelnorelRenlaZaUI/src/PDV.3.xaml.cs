@@ -522,10 +522,11 @@ namespace Melnorel.RenlaZa.UI
                     validacaoOK = Business.PDV.ValidarDescontoAcrescimoItemVenda(e.TipoEntidadeItemVenda, e.EntidadeItemVenda, e.PrecoUnitarioOriginal, areaValorDescontoAcrescimoItem,
                                                                          valorDescontoAcrescimoItem, out msgValidacao);
 
-                    // The item is written to the screen with the new price and its discount or
-                    // increase.
-                    TelaPDV.AtribuirItemVenda(e.TipoEntidadeItemVenda, e.EntidadeItemVenda, e.Quantidade, e.PrecoUnitario, e.PrecoCusto, areaValorDescontoAcrescimoItem,
-                                               valorDescontoAcrescimoItem, TelaPDV.PainelVenda.PrecoUnitarioFaturamento, e.ModoIdentificacao);
+                    // When that check passes, the item is written to the screen with the new price
+                    // and its discount or increase.
+                    if (validacaoOK)
+                        TelaPDV.AtribuirItemVenda(e.TipoEntidadeItemVenda, e.EntidadeItemVenda, e.Quantidade, e.PrecoUnitario, e.PrecoCusto, areaValorDescontoAcrescimoItem,
+                                                   valorDescontoAcrescimoItem, TelaPDV.PainelVenda.PrecoUnitarioFaturamento, e.ModoIdentificacao);
                 }
 
                 // For a nozzle, a valid price is followed by the total field, and the item is not
