@@ -492,7 +492,7 @@ namespace Melnorel.RenlaZa.UI
                                             // 45.90 against a printer subtotal of 45.90 with the
                                             // same COO and CRO is resumed, while any difference
                                             // cancels both.
-                                            if (vendaSalva.ECF.NumeroSerie != ComunicacaoECF.DadosECFAtual.NumeroSerie || vendaSalva.NumeroCOO != cooECF || ComunicacaoECF.DadosECFAtual.ContadorReinicioOperacao != vendaSalva.NumeroCRO || vendaSalva.ValorTotalLiquido != subtotalCupomEcf)
+                                            if (vendaSalva.ECF == null || vendaSalva.ECF.NumeroSerie != ComunicacaoECF.DadosECFAtual.NumeroSerie || vendaSalva.NumeroCOO != cooECF || ComunicacaoECF.DadosECFAtual.ContadorReinicioOperacao != vendaSalva.NumeroCRO || vendaSalva.ValorTotalLiquido != subtotalCupomEcf)
                                             {
                                                 //Venda no ECF ou no banco estão diferentes (em COO, total ou CRO): Cancela no ECF e no banco.
                                                 cancelarSomenteNoBD = true;
