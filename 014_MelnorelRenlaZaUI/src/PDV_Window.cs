@@ -232,6 +232,7 @@ namespace Melnorel.RenlaZa.UI
                     // One Guid is shared by every item produced from this combo, so they can be
                     // recognised as a single combo sale.
                     Guid ctrlCombo = Guid.NewGuid();
+                    bool falhaCombo = false;
 
                     foreach (ComboGrupo grupo in comboMix.Grupos)
                     {
@@ -255,7 +256,7 @@ namespace Melnorel.RenlaZa.UI
                         var dsmp = ladoDireito * 100;
 
                         int contador = 0;
-                        int qtdeItens = grupo.Itens.Count();
+                        int qtdeItens = grupo.Itens.Count(p => p.Quantidade != 0);
 
                         foreach (ComboGrupoItem item in grupo.Itens)
                         {
@@ -302,7 +303,7 @@ namespace Melnorel.RenlaZa.UI
                                 PrecoUnitario = produto.PrecoVendaVista.GetValueOrDefault(),
                                 TipoDescontoAcrescimo = tipoDescontoAcrescimo,
                                 ValorDescontoAcrescimo = valorTotal,
-                                PrecoEspecial = tipoDescontoAcrescimo == TiposDescontoAcrescimo.Desconto ? (produto.PrecoVendaVista.GetValueOrDefault()) - (valorTotal / item.Quantidade) : (produto.PrecoVendaVista.GetValueOrDefault()) + (valorTotal / item.Quantidade),
+                                PrecoEspecial = tipoDescontoAcrescimo == TiposDescontoAcrescimo.Desconto ? (produto.PrecoVendaVista.GetValueOrDefault()) - (valorTotal / (TelaPDV.PainelVenda.Quantidade * item.Quantidade)) : (produto.PrecoVendaVista.GetValueOrDefault()) + (valorTotal / (TelaPDV.PainelVenda.Quantidade * item.Quantidade)),
                                 PercentualImposto = percentualImpostoCombustivel,
                                 AbastecimentoAutomacao = abastecimentoAutomacao,
                                 ModoIdentificacaoEntidadeItemVenda = ModosIdentificacaoEntidadeItemVenda.IdentificadorCombo,
@@ -311,11 +312,19 @@ namespace Melnorel.RenlaZa.UI
                             ivr.CtrlComboMix = ctrlCombo;
                             ivr.IdComboMix = comboMix.Id;
 
-                            // Each combo item is sold on its own, so ok ends up holding only the
-                            // last item's result.
+                            // Each combo item is sold on its own; the first refused item stops
+                            // the remaining ones.
                             ok = efetivarVendaItem(ivr);
                             produto = null;
+                            if (!ok)
+                            {
+                                falhaCombo = true;
+                                break;
+                            }
                         }
+
+                        if (falhaCombo)
+                            break;
                     }
                 }
                 else
