@@ -488,7 +488,7 @@ namespace Melnorel.RenlaZa.UI
             if (!ordem.IsNullOrTrimEmpty())
             {
                 telaPesquisa.DataGrid.Items.SortDescriptions.Clear();
-                telaPesquisa.DataGrid.Items.SortDescriptions.Add(new System.ComponentModel.SortDescription(ordem, System.ComponentModel.ListSortDirection.Ascending));
+                telaPesquisa.DataGrid.Items.SortDescriptions.Add(new System.ComponentModel.SortDescription("Objeto." + ordem, System.ComponentModel.ListSortDirection.Ascending));
             }
             // The source and the first filter are set before ShowDialog; since the window is not
             // yet visible, pesquisar skips the row selection, and Window_Loaded makes it.
@@ -496,6 +496,7 @@ namespace Melnorel.RenlaZa.UI
             pesquisar(filtro);
             this.selectLastItem = selectLastItem;
             telaPesquisa.TextPesquisar.Text = filtro;
+            this.delayTimer.Enabled = false;
             Owner = UIFunctions.ObterJanelaAtiva();
             return ShowDialog().GetValueOrDefault();
         }
