@@ -277,11 +277,22 @@ namespace Melnorel.RenlaZa.UI
 				int? ProdutoId = ((ComboGrupoItem)itemSelecionado.Objeto).ProdutoId;
 				if (((ComboGrupoItem)itemSelecionado.Objeto).Quantidade == 0)
 				{
-					TelaPesquisa.Itens.Remove(TelaPesquisa.Itens.Where(p => p.Id == ProdutoId).FirstOrDefault());
+					if (!comboMix.Grupos.Any(g => g.Itens.Any(p => p.ProdutoId == ProdutoId && p.Quantidade > 0)))
+						TelaPesquisa.Itens.Remove(TelaPesquisa.Itens.Where(p => p.Id == ProdutoId).FirstOrDefault());
 				}
 				else
 				{
-					TelaPesquisa.Itens.Where(p => p.Id == ProdutoId).FirstOrDefault().Quantidade = ((ComboGrupoItem)itemSelecionado.Objeto).Quantidade;
+					var produtoComboMix = TelaPesquisa.Itens.Where(p => p.Id == ProdutoId).FirstOrDefault();
+					if (produtoComboMix == null)
+					{
+						produtoComboMix = new DadosProdutoComboMix()
+						{
+							Id = ((ComboGrupoItem)itemSelecionado.Objeto).ProdutoId,
+							Descricao = ((ComboGrupoItem)itemSelecionado.Objeto).Produto.Descricao
+						};
+						TelaPesquisa.Itens.Add(produtoComboMix);
+					}
+					produtoComboMix.Quantidade = ((ComboGrupoItem)itemSelecionado.Objeto).Quantidade;
 				}
 
 				this.TelaPesquisa.AtualizarGridItens();
@@ -500,7 +511,7 @@ namespace Melnorel.RenlaZa.UI
 			{
 			    TelaPesquisa.DataGrid.Items.SortDescriptions.Clear();
 				TelaPesquisa.DataGrid.Items.SortDescriptions.Add(
-					new SortDescription(ordem, ListSortDirection.Ascending));
+					new SortDescription("Objeto.Produto." + ordem, ListSortDirection.Ascending));
 			}
 
 			ShowCurrentGroup();
