@@ -166,9 +166,11 @@ namespace Melnorel.RenlaZa.UI
                     AtribuirProdutoNivel2Selecionado(produtoNivel2Selecionado);
                 else
                 {
-                    // Returns straight after the message, without the theme call and focus move
-                    // that end the method.
+                    // On a missing code the handler restores focus to the text box and returns
+                    // early, so the final focus move to the combo does not happen.
                     CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Código não encontrado.");
+                    Util.CarregarTemaAntigo();
+                    FocusHelper.Focus(telaRoteamentoFilaProducao.SearchTextBoxProdutoNivel2.TextBox);
                     return;
                 }
             }
