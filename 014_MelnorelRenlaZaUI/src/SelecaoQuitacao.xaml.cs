@@ -190,7 +190,7 @@ namespace Melnorel.RenlaZa.UI
         /// </summary>
         private void DataGrid_Sorting(object sender, DataGridSortingEventArgs e)
         {
-            if (telaSelecaoQuitacao.DataGrid.Columns[0] == e.Column)
+            if (multiplaSelecao && telaSelecaoQuitacao.DataGrid.Columns[0] == e.Column)
             {
                 SelecionarItensGrid();
                 e.Handled = true;
@@ -659,13 +659,14 @@ namespace Melnorel.RenlaZa.UI
             if (e.Key == Key.Space
                 && e.KeyboardDevice.Modifiers == ModifierKeys.None)
             {
-                if (telaSelecaoQuitacao.DataGrid.SelectedItem != null)
+                if (multiplaSelecao && telaSelecaoQuitacao.DataGrid.SelectedItem != null)
                 {
                     ItemGridSelecaoListagem item = (ItemGridSelecaoListagem)telaSelecaoQuitacao.DataGrid.SelectedItem;
                     if (item.Selecionado)
                         item.Selecionado = false;
                     else
                         item.Selecionado = true;
+                    AtualizarDetalhesValores();
                     // The cursor advances only while it is not on the last row, so repeated Space
                     // presses stop at the end of the list.
                     if (telaSelecaoQuitacao.DataGrid.SelectedIndex > -1 && telaSelecaoQuitacao.DataGrid.SelectedIndex < telaSelecaoQuitacao.DataGrid.Items.Count - 1)
@@ -687,7 +688,8 @@ namespace Melnorel.RenlaZa.UI
             }
             else if (e.Key == Key.T
                 && e.KeyboardDevice.Modifiers == ModifierKeys.Control
-                && !TratarCamposDataDepositoENomeFavorecidoCheque)
+                && !TratarCamposDataDepositoENomeFavorecidoCheque
+                && multiplaSelecao)
             {
                 // Ctrl+T checks every row and rebuilds the index list to match, just like the
                 // header toggle; it is ignored while the cheque date and payee handling is on.
@@ -702,7 +704,8 @@ namespace Melnorel.RenlaZa.UI
                 e.Handled = true;
             }
             else if (e.Key == Key.L
-                && e.KeyboardDevice.Modifiers == ModifierKeys.Control)
+                && e.KeyboardDevice.Modifiers == ModifierKeys.Control
+                && multiplaSelecao)
             {
                 foreach (ItemGridSelecaoListagem item in telaSelecaoQuitacao.DataGrid.Items)
                     item.Selecionado = false;
