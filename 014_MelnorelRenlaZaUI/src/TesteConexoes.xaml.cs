@@ -143,6 +143,7 @@ namespace Melnorel.RenlaZa.UI
                         // The connection string is appended in parentheses. It stays empty when
                         // ObterStringConexaoFirebird itself threw.
                         teste.ResultadoTeste = Util.GetExceptionDetails(ex, false) + " (" + stringConexao + ")";
+                        conexao.Dispose();
                         conexao = new FirebirdSql.Data.FirebirdClient.FbConnection();
                     }
                 }
