@@ -210,6 +210,7 @@ namespace Melnorel.RenlaZa.UI
                         // Caso o conveniado tenha retornado como inválido, aborta a validação
                         if (!conveniadoValido)
                         {
+                            if (clienteValido) this.idUltimoClienteValidado = 0;
                             e.EntidadeInvalida = true;
                             return;
                         }
@@ -239,6 +240,8 @@ namespace Melnorel.RenlaZa.UI
                         // Caso o veículo tenha retornado como inválido, aborta a validação
                         if (!veiculoValido)
                         {
+                            if (clienteValido) this.idUltimoClienteValidado = 0;
+                            if (conveniadoValido) this.idUltimoConveniadoValidado = 0;
                             e.EntidadeInvalida = true;
                             return;
                         }
