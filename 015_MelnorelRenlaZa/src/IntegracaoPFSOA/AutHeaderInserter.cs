@@ -73,7 +73,7 @@ namespace Melnorel.RenlaZa.IntegracaoPFSOA
         /// <returns></returns>
         public object BeforeSendRequest(ref Message request, IClientChannel channel)
         {
-            if (idSessaoPFSOA == null)
+            if (string.IsNullOrEmpty(idSessaoPFSOA))
             {
                 return null;
             }
