@@ -66,7 +66,7 @@ namespace Melnorel.RenlaZa.IntegracaoPFSOA
 
         public static ResultadoMetodo CriarConexaoPFSOA(string cnpj)
         {
-            string hostPFSOA = null;
+            string hostPFSOA = LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.renlaza_host_ip_pfsoa);
 
             if (Util.IsNullOrTrimEmpty(hostPFSOA))
             {
