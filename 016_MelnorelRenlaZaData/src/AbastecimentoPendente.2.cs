@@ -320,7 +320,7 @@ namespace Melnorel.RenlaZa.Data
         public virtual string ObterDescricao()
         {
             // Bico 1 (Gasolina) - 13/05/2013 - R$ 135,15
-            return string.Format("Bico {0} ({1}) - {2} - {3}", Bico.Id, Combustivel.Descricao, this.DataHoraAutomacao, this.ValorTotal.ToString("c"));
+            return string.Format("Bico {0} ({1}) - {2} - {3}", Bico != null ? (object)Bico.Id : string.Empty, Combustivel.Descricao, this.DataHoraAutomacao, this.ValorTotal.ToString("c"));
         }
     }
 }

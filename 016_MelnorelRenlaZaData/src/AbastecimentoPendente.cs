@@ -480,7 +480,7 @@ namespace Melnorel.RenlaZa.Data
             {
                 descricaoCombustivel = this.Produto.Descricao;
             }
-            return string.Format("Bico {0} ({1}) - {2} - {3}", this.Bico.Id, descricaoCombustivel, this.DataHoraAutomacao, this.ValorTotal.ToString("c"));
+            return string.Format("Bico {0} ({1}) - {2} - {3}", this.Bico != null ? (object)this.Bico.Id : string.Empty, descricaoCombustivel, this.DataHoraAutomacao, this.ValorTotal.ToString("c"));
         }
     }
 }
