@@ -82,7 +82,7 @@ namespace Melnorel.RenlaZa.Data
             }
             set
             {
-                if (value != null) VersaoString = value.ToString(4);
+                if (value != null) VersaoString = new Version(value.Major, value.Minor, Math.Max(value.Build, 0), Math.Max(value.Revision, 0)).ToString(4);
                 else VersaoString = string.Empty;
             }
         }
