@@ -363,9 +363,9 @@ namespace Melnorel.RenlaZa.Data
 
             // Obtém o preço do combustível conforme o tipo de venda
             double precoUnitario = 0;
-            // A null or unrecognised TipoVenda leaves the price at 0, while DescricaoTipoVenda
-            // shows "À Vista" for the same value.
-            switch (TipoVenda)
+            // A null TipoVenda is priced as cash sale, matching DescricaoTipoVenda; an
+            // unrecognised value leaves the price at 0.
+            switch (TipoVenda ?? (int)Enum.TiposVenda.AVista)
             {
                 case (int)Enum.TiposVenda.AVista:
                     // A missing price for the matching sale type also yields 0.
