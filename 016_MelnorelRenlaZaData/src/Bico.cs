@@ -213,11 +213,12 @@ namespace Melnorel.RenlaZa.Data
 
             double result = 0;
             // 1, 2 and 3 pick the à vista, a prazo and promocional price, and each gives 0 when
-            // that price is null. A null or other TipoVenda leaves 0, while DescricaoTipoVenda
-            // labels those cases "À Vista".
+            // that price is null. A null or other TipoVenda uses the à vista price, matching the
+            // "À Vista" label that DescricaoTipoVenda gives those cases.
             switch (TipoVenda)
             {
                 case 1:  //"À Vista";
+                default:
                     result = precoComb.PrecoVendaVista ?? 0;
                     break;
 

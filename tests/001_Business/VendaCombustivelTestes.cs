@@ -105,5 +105,46 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.Empty(Abastecimento.RecuperarListaAbastecimentosPendentes(true));
             Assert.False(Abastecimento.ConsultarSituacaoAbastecimentoPendente(abastecimento.Id, Sistema.NumeroTerminal).VendaPermitida);
         });
+
+        [Fact]
+        public void AbastecimentoSemPrecoEmBicoSemTipoDeVendaListadoPeloPrecoAVista() => PostoTeste.NoPrograma(() =>
+        {
+            var posto = new PostoTeste("t5_bico_sem_tipo", (PerfisLogicos.TIPO_PONTO_VENDA, "s"));
+            // Nozzle 1 as the back office leaves it without a sale type (TIPO_VENDA_ID null).
+            using (var transacao = Sistema.Sessao.BeginTransaction())
+            {
+                var cobertura = Sistema.Sessao.Get<Cobertura>(1);
+                var tanque = new Tanque { Id = 1, Cobertura = cobertura, Combustivel = Sistema.Sessao.Get<Data.Combustivel>(1), DataInstalacao = DateTime.Today.AddYears(-1), TurnoInstalacao = 1 };
+                var bomba = new Data.Bomba { Id = 1, Ativa = true };
+                Sistema.Sessao.Save(tanque);
+                Sistema.Sessao.Save(bomba);
+                Sistema.Sessao.Save(new Data.Bico { Id = 1, Cobertura = cobertura, Tanque = tanque, Bomba = bomba, PrecisaoEncerrante = "6,3", AutomacaoBico = 1 });
+                Sistema.Sessao.CreateSQLQuery("UPDATE PERFIL_LOGICO SET TIPO_PERFIL = 2, VALOR_PADRAO = :valor WHERE PERFIL_LOGICO_ID = :id")
+                    .SetParameter("valor", "1000").SetParameter("id", (int)PerfisLogicos.ValorMaximosAceitosAbastecimentosAutomacao).ExecuteUpdate();
+                transacao.Commit();
+            }
+            Sistema.Sessao.Clear();
+            posto.Iniciar();
+            Assert.Null(posto.Entrar("CAIXA", "4321"));
+            posto.EntrarNoPDV();
+            posto.AbrirCaixa("1");
+
+            // The automation records 20.031 l on nozzle 1 without price or total: the till prices it at the nozzle's current price.
+            using (var transacao = Sistema.Sessao.BeginTransaction())
+            {
+                Sistema.Sessao.Save(new AbastecimentoPendente
+                {
+                    Id = Melnorel.RenlaZa.Business.DAO.ObterProximoIdTabela(Sistema.Sessao, "GEN_ABASTECIMENTO_PENDENTE_ID", 1),
+                    DataHora = DateTime.Now, DataHoraAutomacao = DateTime.Now, EncerranteInicial = 1000, EncerranteFinal = 1020.031, Quantidade = 20.031,
+                    Bico = Sistema.Sessao.Get<Data.Bico>(1), Combustivel = Sistema.Sessao.Get<Data.Combustivel>(1), Situacao = SituacoesAbastecimentoPendente.Livre,
+                });
+                transacao.Commit();
+            }
+
+            Melnorel.RenlaZa.Business.PDV.VendaAtual = new Data.Venda();
+            AbastecimentoPendente abastecimento = Assert.Single(Abastecimento.RecuperarListaAbastecimentosPendentes(true));
+            Assert.Equal(5.99, abastecimento.PrecoUnitario, 2);
+            Assert.Equal(119.98, abastecimento.ValorTotal, 2);
+        });
     }
 }
