@@ -10,6 +10,7 @@
 using Iesi.Collections.Generic;
 using Newtonsoft.Json;
 using System;
+using System.Globalization;
 
 namespace Melnorel.RenlaZa.Data
 {
@@ -38,9 +39,9 @@ namespace Melnorel.RenlaZa.Data
         public virtual double ValorBonus { get; set; }
 
         /// <summary>
-        /// Encoded form of ValorBonus as Base64 text. The number goes out through ToString and
-        /// comes back through TryParse, and both use the current culture, so a value round-trips
-        /// only when it is written and read under the same number format.
+        /// Encoded form of ValorBonus as Base64 text. The number goes out through ToString in the
+        /// current culture and comes back through TryParse with the invariant culture, falling
+        /// back to the current culture for values written in that culture's number format.
         /// </summary>
         public virtual string ValorBonusCriptografado
         {
@@ -69,7 +70,7 @@ namespace Melnorel.RenlaZa.Data
                         var bytes = Convert.FromBase64String(value);
                         var temp = Util.DescriptografarCompactado(bytes);
                         double valorBonus;
-                        if (double.TryParse(temp, out valorBonus))
+                        if (double.TryParse(temp, NumberStyles.Float, CultureInfo.InvariantCulture, out valorBonus) || double.TryParse(temp, out valorBonus))
                             ValorBonus = valorBonus;
                         else
                             Util.GerarLog(TiposLog.Erro, "CRMBonus - Erro ao converter ValorBonus para double.");
