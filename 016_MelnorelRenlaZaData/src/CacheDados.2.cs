@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.IO;
 using Melnorel.RenlaZa.Data.Interfaces;
 using Melnorel.RenlaZa.Data.Enum;
@@ -21,6 +22,7 @@ namespace Melnorel.RenlaZa.Data
         /// thread.
         /// </summary>
         private static Dictionary<int, bool> forcarLazyLoad_porThread;
+        private static readonly object travaForcarLazyLoad = new object();
 
         /// <summary>
         /// Each marker file is checked once per process and cached, so creating or deleting it
@@ -44,7 +46,7 @@ namespace Melnorel.RenlaZa.Data
         public static IComunicacaoUsuario ComunicacaoUsuario;
 
         public static DelegateForcarReplicacaoDados MetodoForcarReplicacaoDados = null;
-        private static IDictionary<int, bool> processandoReplicacaoDados_PorThread = null;
+        private static IDictionary<int, bool> processandoReplicacaoDados_PorThread = new ConcurrentDictionary<int, bool>();
 
         public static List<FormaPagamentoPadrao> FormasPagamentoPadrao { get; set; }
         public static List<CondicaoPagamento> CondicoesPagamento { get; set; }
@@ -603,11 +605,11 @@ namespace Melnorel.RenlaZa.Data
         public static bool ExibindoGridItensPromocao { get; set; }
         public static bool ExibindoGridModalidadesCaixa { get; set; }
 
-        private static IDictionary<int, int> idConexaoBancoDadosExecutandoReplicacao_PorThread;
+        private static IDictionary<int, int> idConexaoBancoDadosExecutandoReplicacao_PorThread = new ConcurrentDictionary<int, int>();
 
         /// <summary>
-        /// Same per-thread behaviour as ProcessandoReplicacaoDados. The dictionaries are plain
-        /// Dictionary instances with no locking.
+        /// Same per-thread behaviour as ProcessandoReplicacaoDados. Access to the dictionaries is
+        /// synchronized.
         /// </summary>
         public static bool ForcarLazyLoad
         {
@@ -615,30 +617,36 @@ namespace Melnorel.RenlaZa.Data
             {
                 var threadIdExecutando = Thread.CurrentThread.ManagedThreadId;
 
-                if (forcarLazyLoad_porThread == null || !forcarLazyLoad_porThread.ContainsKey(threadIdExecutando))
+                lock (travaForcarLazyLoad)
                 {
-                    return false;
-                }
+                    if (forcarLazyLoad_porThread == null || !forcarLazyLoad_porThread.ContainsKey(threadIdExecutando))
+                    {
+                        return false;
+                    }
 
-                return forcarLazyLoad_porThread[threadIdExecutando];
+                    return forcarLazyLoad_porThread[threadIdExecutando];
+                }
             }
 
             set
             {
-                if (forcarLazyLoad_porThread == null)
+                lock (travaForcarLazyLoad)
                 {
-                    forcarLazyLoad_porThread = new Dictionary<int, bool>();
-                }
+                    if (forcarLazyLoad_porThread == null)
+                    {
+                        forcarLazyLoad_porThread = new Dictionary<int, bool>();
+                    }
 
-                var threadIdExecutando = Thread.CurrentThread.ManagedThreadId;
+                    var threadIdExecutando = Thread.CurrentThread.ManagedThreadId;
 
-                if (forcarLazyLoad_porThread.ContainsKey(threadIdExecutando))
-                {
-                    forcarLazyLoad_porThread[threadIdExecutando] = value;
-                }
-                else
-                {
-                    forcarLazyLoad_porThread.Add(threadIdExecutando, value);
+                    if (forcarLazyLoad_porThread.ContainsKey(threadIdExecutando))
+                    {
+                        forcarLazyLoad_porThread[threadIdExecutando] = value;
+                    }
+                    else
+                    {
+                        forcarLazyLoad_porThread.Add(threadIdExecutando, value);
+                    }
                 }
             }
         }
