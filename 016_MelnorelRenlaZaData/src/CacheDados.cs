@@ -449,6 +449,8 @@ namespace Melnorel.RenlaZa.Data
         /// </summary>
         private static IDictionary<int, bool> processandoReplicacaoDados_PorThread;
 
+        private static readonly object bloqueioDadosPorThread = new object();
+
         public static double PercentualISSPadraoEmpresa = 0;
 
         /// <summary>
@@ -461,26 +463,32 @@ namespace Melnorel.RenlaZa.Data
             {
                 int idThread = Thread.CurrentThread.ManagedThreadId;
 
-                if (processandoReplicacaoDados_PorThread == null ||
-                    !processandoReplicacaoDados_PorThread.ContainsKey(idThread)) return false;
+                lock (bloqueioDadosPorThread)
+                {
+                    if (processandoReplicacaoDados_PorThread == null ||
+                        !processandoReplicacaoDados_PorThread.ContainsKey(idThread)) return false;
 
-                return processandoReplicacaoDados_PorThread[idThread];
+                    return processandoReplicacaoDados_PorThread[idThread];
+                }
             }
             set
             {
                 int idThread = Thread.CurrentThread.ManagedThreadId;
 
-                if (processandoReplicacaoDados_PorThread != null)
+                lock (bloqueioDadosPorThread)
                 {
-                    if (processandoReplicacaoDados_PorThread.ContainsKey(idThread))
-                        processandoReplicacaoDados_PorThread[idThread] = value;
+                    if (processandoReplicacaoDados_PorThread != null)
+                    {
+                        if (processandoReplicacaoDados_PorThread.ContainsKey(idThread))
+                            processandoReplicacaoDados_PorThread[idThread] = value;
+                        else
+                            processandoReplicacaoDados_PorThread.Add(idThread, value);
+                    }
                     else
+                    {
+                        processandoReplicacaoDados_PorThread = new Dictionary<int, bool>();
                         processandoReplicacaoDados_PorThread.Add(idThread, value);
-                }
-                else
-                {
-                    processandoReplicacaoDados_PorThread = new Dictionary<int, bool>();
-                    processandoReplicacaoDados_PorThread.Add(idThread, value);
+                    }
                 }
             }
         }
@@ -640,21 +648,27 @@ namespace Melnorel.RenlaZa.Data
             {
                 int idThread = Thread.CurrentThread.ManagedThreadId;
 
-                if (forcarLazyLoad_porThread == null ||
-                    !forcarLazyLoad_porThread.ContainsKey(idThread)) return false;
+                lock (bloqueioDadosPorThread)
+                {
+                    if (forcarLazyLoad_porThread == null ||
+                        !forcarLazyLoad_porThread.ContainsKey(idThread)) return false;
 
-                return forcarLazyLoad_porThread[idThread];
+                    return forcarLazyLoad_porThread[idThread];
+                }
             }
             set
             {
-                if (forcarLazyLoad_porThread == null) forcarLazyLoad_porThread = new Dictionary<int, bool>();
+                lock (bloqueioDadosPorThread)
+                {
+                    if (forcarLazyLoad_porThread == null) forcarLazyLoad_porThread = new Dictionary<int, bool>();
 
-                int idThread = Thread.CurrentThread.ManagedThreadId;
+                    int idThread = Thread.CurrentThread.ManagedThreadId;
 
-                if (forcarLazyLoad_porThread.ContainsKey(idThread))
-                    forcarLazyLoad_porThread[idThread] = value;
-                else
-                    forcarLazyLoad_porThread.Add(idThread, value);
+                    if (forcarLazyLoad_porThread.ContainsKey(idThread))
+                        forcarLazyLoad_porThread[idThread] = value;
+                    else
+                        forcarLazyLoad_porThread.Add(idThread, value);
+                }
             }
         }
         #endregion
@@ -773,26 +787,32 @@ namespace Melnorel.RenlaZa.Data
             {
                 int idThread = Thread.CurrentThread.ManagedThreadId;
 
-                if (Util.IsNullOrEmpty(idConexaoBancoDadosExecutandoReplicacao_PorThread) ||
-                    !idConexaoBancoDadosExecutandoReplicacao_PorThread.ContainsKey(idThread)) return 0;
+                lock (bloqueioDadosPorThread)
+                {
+                    if (Util.IsNullOrEmpty(idConexaoBancoDadosExecutandoReplicacao_PorThread) ||
+                        !idConexaoBancoDadosExecutandoReplicacao_PorThread.ContainsKey(idThread)) return 0;
 
-                return idConexaoBancoDadosExecutandoReplicacao_PorThread[idThread];
+                    return idConexaoBancoDadosExecutandoReplicacao_PorThread[idThread];
+                }
             }
             set
             {
                 int idThread = Thread.CurrentThread.ManagedThreadId;
 
-                if (idConexaoBancoDadosExecutandoReplicacao_PorThread != null)
+                lock (bloqueioDadosPorThread)
                 {
-                    if (idConexaoBancoDadosExecutandoReplicacao_PorThread.ContainsKey(idThread))
-                        idConexaoBancoDadosExecutandoReplicacao_PorThread[idThread] = value;
+                    if (idConexaoBancoDadosExecutandoReplicacao_PorThread != null)
+                    {
+                        if (idConexaoBancoDadosExecutandoReplicacao_PorThread.ContainsKey(idThread))
+                            idConexaoBancoDadosExecutandoReplicacao_PorThread[idThread] = value;
+                        else
+                            idConexaoBancoDadosExecutandoReplicacao_PorThread.Add(idThread, value);
+                    }
                     else
+                    {
+                        idConexaoBancoDadosExecutandoReplicacao_PorThread = new Dictionary<int, int>();
                         idConexaoBancoDadosExecutandoReplicacao_PorThread.Add(idThread, value);
-                }
-                else
-                {
-                    idConexaoBancoDadosExecutandoReplicacao_PorThread = new Dictionary<int, int>();
-                    idConexaoBancoDadosExecutandoReplicacao_PorThread.Add(idThread, value);
+                    }
                 }
             }
         }
