@@ -10,6 +10,8 @@ namespace Melnorel.RenlaZa.Data
 {
     public class CaixaResponsavel
     {
+        private int? cachedHashCode;
+
         public virtual int Id { get; set; }
         public virtual Caixa Caixa { get; set; }
         public virtual Funcionario Funcionario { get; set; }
@@ -21,6 +23,9 @@ namespace Melnorel.RenlaZa.Data
             // Runtime types must match exactly, so an instance of a derived type never equals this
             // one, even with the same values.
             if ((obj == null) || (obj.GetType() != GetType())) return false;
+
+            // Unsaved instances (Id 0) are only equal to themselves.
+            if (Id == 0 || ((CaixaResponsavel)obj).Id == 0) return false;
 
             System.Reflection.PropertyInfo[] properties = GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
             foreach (System.Reflection.PropertyInfo propriedade in properties.Cast<System.Reflection.PropertyInfo>().Where(p => p.PropertyType.IsPrimitive || new System.Type[] { typeof(string), typeof(System.DateTime), typeof(System.TimeSpan) }.Contains(p.PropertyType))) {
@@ -38,6 +43,12 @@ namespace Melnorel.RenlaZa.Data
         }
 
         public override int GetHashCode() {
+            if (cachedHashCode.HasValue) return cachedHashCode.Value;
+            if (Id == 0) {
+                cachedHashCode = base.GetHashCode();
+                return cachedHashCode.Value;
+            }
+
             System.Reflection.PropertyInfo[] properties = GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
 
             // Sorting by name fixes which slot each value fills, so equal objects build the same
@@ -57,6 +68,7 @@ namespace Melnorel.RenlaZa.Data
             // With Id 7 the pattern "{0}|{1}|" yields the formatted date followed by "|7|", since
             // DataHoraEntradaCPU sorts before Id; the date text follows the current culture.
             int hashCode = string.Format(repeatingStructure, parameters).GetHashCode();
+            cachedHashCode = hashCode;
 
             return hashCode;
         }
