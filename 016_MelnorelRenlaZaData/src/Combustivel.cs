@@ -1,9 +1,9 @@
 /*
  * Models a fuel with its ordering, fiscal and ticket codes. It also has a CodigoFiscal looked up
  * through CacheDados and three nullable ICMS percentages. The CST PIS/COFINS enum has an int twin
- * that only casts, giving the mapping a number to store. Equals and GetHashCode reflect over
- * public primitive, string, DateTime and TimeSpan properties, so the int twin and the looked-up
- * CodigoFiscal take part. Tipo, the nullable ids and the percentages do not.
+ * that only casts, giving the mapping a number to store. Equals reflects over public primitive,
+ * string, DateTime and TimeSpan properties, so the int twin and the looked-up CodigoFiscal take
+ * part. Tipo, the nullable ids and the percentages do not. GetHashCode uses the runtime type only.
  */
 using Melnorel.RenlaZa.Data.Enum;
 using System;
@@ -118,25 +118,9 @@ namespace Melnorel.RenlaZa.Data
 
         public override int GetHashCode()
         {
-            // Sorting by name, starting with Abreviacao and CodigoANP, fixes the placeholder order
-            // for the same values.
-            var campos = this.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
-                .Cast<PropertyInfo>().Where(p => p.PropertyType.IsPrimitive || new Type[] { typeof(string), typeof(DateTime), typeof(TimeSpan) }.Contains(p.PropertyType)).OrderBy(p => p.Name);
-
-            var camposFormatados = "";
-            var valoresCampos = new object[campos.Count()];
-
-            int i = 0;
-            foreach (var campo in campos)
-            {
-                camposFormatados += "{" + i.ToString() + "}|";
-                valoresCampos[i] = campo.GetValue(this, null);
-                i++;
-            }
-
-            // Values format with the current culture. The hash changes whenever a compared
+            // The hash depends only on the runtime type, so it stays the same when a compared
             // property changes or CacheDados returns a different code.
-            return string.Format(camposFormatados, valoresCampos).GetHashCode();
+            return this.GetType().GetHashCode();
         }
         #endregion
     }
