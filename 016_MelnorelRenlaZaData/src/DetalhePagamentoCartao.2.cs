@@ -238,13 +238,12 @@ namespace Melnorel.RenlaZa.Data
                         TipoTEF = tipoTEF;
                         NomeCartao = "Seicon";
                         NomeRede = "Seicon";
-                        // Unlike the other branches, Seicon instalments are not forced up to 1, so
-                        // 0 is stored as 0.
-                        NumeroParcelas = (short)transacaoSeicon.Parcelas;
+                        // Zero or negative instalment counts become 1, as in the other branches.
+                        NumeroParcelas = (short)Math.Max(transacaoSeicon.Parcelas, 1);
                         DataHoraTransacao = transacaoSeicon.DataHora;
-                        // Exactly one instalment counts as a regular sale; any other count,
-                        // including 0, counts as instalments financed by the card administrator.
-                        CondicaoPagamentoTEF = transacaoSeicon.Parcelas == 1 ? CondicoesPagamentoTEF.Comum : CondicoesPagamentoTEF.ParceladoAdministrador;
+                        // Exactly one instalment counts as a regular sale; any other count counts
+                        // as instalments financed by the card administrator.
+                        CondicaoPagamentoTEF = NumeroParcelas == 1 ? CondicoesPagamentoTEF.Comum : CondicoesPagamentoTEF.ParceladoAdministrador;
                         if (CacheDados.GerenciadorTEFSeicon != null && CacheDados.GerenciadorTEFSeicon.Id > 0)
                         {
                             GerenciadorId = CacheDados.GerenciadorTEFSeicon.Id;

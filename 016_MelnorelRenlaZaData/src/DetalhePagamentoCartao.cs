@@ -291,13 +291,15 @@ namespace Melnorel.RenlaZa.Data
                 // Both names get the fixed text "Seicon" instead of values from the transaction.
                 NomeCartao = "Seicon";
                 NomeRede = "Seicon";
-                // Parcelas is copied without the minimum of 1 that the other branches apply, so 0
-                // stays 0.
-                NumeroParcelas = (short)transacaoSeicon.Parcelas;
+                // Zero or negative installment counts become 1, as in the other branches.
+                if (transacaoSeicon.Parcelas > 0)
+                    NumeroParcelas = (short)transacaoSeicon.Parcelas;
+                else
+                    NumeroParcelas = 1;
                 DataHoraTransacao = transacaoSeicon.DataHora;
-                // Exactly one installment means AVista; any other count, including 0, means
-                // Parcelado. For example, 3 installments give Parcelado.
-                CondicaoPagamentoTEF = transacaoSeicon.Parcelas == 1 ? CondicoesPagamentoTEF.AVista : CondicoesPagamentoTEF.Parcelado;
+                // Exactly one installment means AVista; any other count means Parcelado. For
+                // example, 3 installments give Parcelado.
+                CondicaoPagamentoTEF = NumeroParcelas == 1 ? CondicoesPagamentoTEF.AVista : CondicoesPagamentoTEF.Parcelado;
                 if (CacheDados.GerenciadorTEFSeicon != null && CacheDados.GerenciadorTEFSeicon.Id > 0)
                     GerenciadorId = CacheDados.GerenciadorTEFSeicon.Id;
             }
