@@ -23,13 +23,14 @@ namespace Melnorel.RenlaZa.Data
         }
 
         /// <summary>
-        /// Only Id is a compared type here, so two records with the same Id are equal whatever
-        /// their Pagamento or cheques.
+        /// Only Id is a compared type here, so two saved records with the same Id are equal whatever
+        /// their Pagamento or cheques; an unsaved record equals only itself.
         /// </summary>
         public override bool Equals(object obj)
         {
             if (ReferenceEquals(this, obj)) return true;
             if (obj == null || obj.GetType() != GetType()) return false;
+            if (Id == 0) return false;
             var properties = GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public)
                 .Cast<PropertyInfo>()
                 .Where(p =>

@@ -2,8 +2,8 @@
  * Cheque payment record linking a payment to a set of cheques, with the same reflective equality
  * and hash as the other payment details. Only primitive, string, DateTime and TimeSpan properties
  * are compared, so Id is the only one that counts and Pagamento and Cheques are ignored. Two
- * records with equal Id are therefore equal whatever cheques they hold, and two unsaved records
- * with Id 0 are equal.
+ * saved records with equal Id are therefore equal whatever cheques they hold; an unsaved record
+ * (Id 0) equals only itself.
  */
 using System;
 using System.Linq;
@@ -41,6 +41,7 @@ namespace Melnorel.RenlaZa.Data
             // The same reference is always equal.
             if (ReferenceEquals(this, obj)) return true;
             if (obj == null || obj.GetType() != GetType()) return false;
+            if (Id == 0) return false;
 
             //pega as propriedades
             System.Reflection.PropertyInfo[] propriedades = this.GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
