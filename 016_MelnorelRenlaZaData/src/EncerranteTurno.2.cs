@@ -303,8 +303,8 @@ namespace Melnorel.RenlaZa.Data
         {
             get
             {
-                // Requires Bico; an Id of 4 gives "B4".
-                return "B" + this.Bico.Id.ToString();
+                // Empty without Bico; an Id of 4 gives "B4".
+                return this.Bico != null ? "B" + this.Bico.Id.ToString() : String.Empty;
             }
         }
 
@@ -314,8 +314,7 @@ namespace Melnorel.RenlaZa.Data
             if (obj == null || obj.GetType() != this.GetType()) return false;
 
             // Reflection also reads computed getters such as QuantidadeCalculada and
-            // DescricaoBicoFormatado. So Bico must be set before comparing, and the contents of
-            // ManutencoesBico affect equality.
+            // DescricaoBicoFormatado. So the contents of ManutencoesBico affect equality.
             foreach (var property in GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public).Cast<PropertyInfo>().Where(p => p.PropertyType.IsPrimitive || new[] {
                 typeof(string), 
                 typeof(DateTime), 
