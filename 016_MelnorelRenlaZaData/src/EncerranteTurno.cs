@@ -212,9 +212,9 @@ namespace Melnorel.RenlaZa.Data
         {
             get
             {
-                // Throws NullReferenceException when Bico is null; with Bico.Id 4 the text is
+                // Gives null when Bico is null; with Bico.Id 4 the text is
                 // "B4".
-                return "B" + Bico.Id;
+                return Bico != null ? "B" + Bico.Id : null;
             }
         }
 
@@ -228,7 +228,7 @@ namespace Melnorel.RenlaZa.Data
 
             // The derived read-only properties are public doubles, ints and strings too, so they
             // take part. The comparison reads QuantidadeCalculada, ValorMaximoEncerrante and
-            // DescricaoBicoFormatado (which needs Bico set), and the maintenance set counts
+            // DescricaoBicoFormatado (null without Bico), and the maintenance set counts
             // through VariacaoManutencaoBico.
             foreach (var prop in props.Cast<System.Reflection.PropertyInfo>().Where(p => p.PropertyType.IsPrimitive ||
                                                                                           (new Type[] { typeof(string), typeof(DateTime), typeof(TimeSpan) }).Contains(p.PropertyType)))
