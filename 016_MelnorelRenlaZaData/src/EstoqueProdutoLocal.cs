@@ -295,12 +295,13 @@ namespace Melnorel.RenlaZa.Data
                 //Prevenção para não ficar chamando o evento sem necessidade
                 if (this.qtdTransferidaDigitadaGrid == value) return;
 
-                // Raises only NovaQtdAtualCalculada, which depends on this value through
-                // QtdTransferidaDigitadaGridRelativa; no other name is raised here.
+                // Raises NovaQtdAtualCalculada, which depends on this value through
+                // QtdTransferidaDigitadaGridRelativa, and QtdSaldoRemanescente, which depends on it.
                 this.qtdTransferidaDigitadaGrid = value;
 
                 //Avisa também este campo fazendo o recálculo automática. Ignora a ação resultante de evitar multiplicação.
                 if (this.PropertyChanged != null) this.PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("NovaQtdAtualCalculada"));
+                if (this.PropertyChanged != null) this.PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("QtdSaldoRemanescente"));
             }
         }
 
@@ -393,6 +394,7 @@ namespace Melnorel.RenlaZa.Data
 
                 //Avisa também este campo fazendo o recálculo automática. Ignora a ação resultante de evitar multiplicação.
                 if (this.PropertyChanged != null) this.PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("NovaQtdAtualCalculada"));
+                if (this.PropertyChanged != null) this.PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("QtdSaldoRemanescente"));
             }
         }
 

@@ -69,9 +69,12 @@ namespace Melnorel.RenlaZa.Data
 					return;
 
 				this.qtdTransferidaDigitadaGrid = value;
-				// The notification names the dependent NovaQtdAtualCalculada, not this property.
+				// The notification names the dependents NovaQtdAtualCalculada and
+				// QtdSaldoRemanescente, not this property.
 				if (this.PropertyChanged != null)
 					this.PropertyChanged(this, new PropertyChangedEventArgs("NovaQtdAtualCalculada"));
+				if (this.PropertyChanged != null)
+					this.PropertyChanged(this, new PropertyChangedEventArgs("QtdSaldoRemanescente"));
 			}
 		}
 		public double QtdTransferidaDigitadaGridRelativa
@@ -127,6 +130,8 @@ namespace Melnorel.RenlaZa.Data
 				this.tipoOperacaoDigitadoGrid = value;
 				if (this.PropertyChanged != null)
 					this.PropertyChanged(this, new PropertyChangedEventArgs("NovaQtdAtualCalculada"));
+				if (this.PropertyChanged != null)
+					this.PropertyChanged(this, new PropertyChangedEventArgs("QtdSaldoRemanescente"));
 			}
 		}
 
