@@ -928,9 +928,9 @@ namespace Melnorel.RenlaZa.Data
         {
             get
             {
-                // The remainder is rounded to two places, while the totals keep three. A total of
-                // 10.126 with 2 issued gives 8.13.
-                return Math.Round(this.QtdTotalItens - this.SomaQtdItensCuponsEmitidos, 2);
+                // The remainder is rounded to three places, like the totals. A total of
+                // 10.126 with 2 issued gives 8.126.
+                return Math.Round(this.QtdTotalItens - this.SomaQtdItensCuponsEmitidos, 3);
             }
         }
 
