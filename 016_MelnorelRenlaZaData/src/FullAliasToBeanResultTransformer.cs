@@ -56,7 +56,7 @@ namespace Melnorel.RenlaZa.Data
 
             propertyReflector = new PropertyReflector(resultClass);
 
-            hashtable = new Hashtable();
+            hashtable = new Hashtable(StructuralComparisons.StructuralEqualityComparer);
             distinct = new ArrayList();
         }
 
@@ -97,18 +97,18 @@ namespace Melnorel.RenlaZa.Data
                 }
 
 
-                // Rows whose root gives an equal hash code reuse the first instance; distinct
-                // keeps first-seen order.
-                int Hash = result.GetHashCode();
+                // Rows whose root values are equal one by one (null apart from empty text) reuse
+                // the first instance; distinct keeps first-seen order.
+                object[] raiz = tuple.Where((valor, i) => !Indices.Contains(i)).ToArray();
 
-                if (hashtable.Contains(Hash) == false)
+                if (hashtable.Contains(raiz) == false)
                 {
-                    hashtable.Add(Hash, result);
+                    hashtable.Add(raiz, result);
                     distinct.Add(result);
                 }
                 else
                 {
-                    result = hashtable[Hash];
+                    result = hashtable[raiz];
                 }
 
 
