@@ -102,9 +102,8 @@ namespace Melnorel.RenlaZa.Data
         {
             get
             {
-                // Rounded to two decimals although quantities are kept to three, so 1.005 left
-                // shows as about 1.0.
-                return Math.Round(QtdTotalItens - SomaQtdItensCuponsEmitidos, 2);
+                // Rounded to three decimals, matching the precision quantities are kept to.
+                return Math.Round(QtdTotalItens - SomaQtdItensCuponsEmitidos, 3);
             }
         }
 
