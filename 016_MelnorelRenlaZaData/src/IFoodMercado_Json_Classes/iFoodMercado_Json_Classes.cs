@@ -250,7 +250,7 @@ namespace Melnorel.RenlaZa.Data.IFoodMercado_Json_Classes
             if (!Util.IsNullOrTrimEmpty(this.Cep))
                 endereco += ", " + this.Cep;
 
-            return endereco;
+            return Util.IsNullOrTrimEmpty(this.Logradouro) && endereco.Length > 0 ? endereco.Substring(2) : endereco;
         }
     }
 

@@ -129,8 +129,8 @@ namespace Melnorel.RenlaZa.Data.IFood_Json_Classes
         /// neighborhood, city, state, postal code, putting a comma and a space before every part
         /// after the street; country, formattedAddress and coordinates are never used. Example:
         /// streetName "Rua A", streetNumber "10", complement blank, city "Cidade" gives "Rua A, 10,
-        /// Cidade". If streetName is blank the text starts with the separator, as in ", 10,
-        /// Cidade", and if every part is blank the result is an empty string.
+        /// Cidade". If streetName is blank the separator before the first part is dropped, as in
+        /// "10, Cidade", and if every part is blank the result is an empty string.
         /// </summary>
         public override string ToString()
         {
@@ -151,7 +151,7 @@ namespace Melnorel.RenlaZa.Data.IFood_Json_Classes
             if (!Util.IsNullOrTrimEmpty(postalCode))
                 Endereco += ", " + postalCode;
 
-            return Endereco;
+            return Util.IsNullOrTrimEmpty(streetName) && Endereco.Length > 0 ? Endereco.Substring(2) : Endereco;
         }
     }
 
