@@ -99,7 +99,7 @@ namespace Melnorel.RenlaZa.Tests.Business
         /// started (GerenciadorDelivery: DeliveryIFood.Iniciar, then BuscarPedidos): the confirmed
         /// order of the station's merchant becomes an open pre-account on its ticket, with its items,
         /// total and card payment, and the order is acknowledged to the iFood; so is an order that comes
-        /// without customer data.
+        /// without customer data, whose item's sub-items cost cents.
         /// </summary>
         [Fact]
         public void PedidoDoIFoodViraPreContaNaFicha() => PostoTeste.NoPrograma(() =>
@@ -109,7 +109,8 @@ namespace Melnorel.RenlaZa.Tests.Business
                     "\"items\":[{\"name\":\"AGUA\",\"quantity\":2,\"price\":3.5,\"externalCode\":\"2\"},{\"name\":\"OLEO\",\"quantity\":1,\"price\":30,\"externalCode\":\"1\"}]," +
                     "\"payments\":[{\"name\":\"VISA\",\"code\":\"VIS\",\"prepaid\":true}]," +
                     "\"deliveryAddress\":{\"streetName\":\"RUA A\",\"streetNumber\":\"10\",\"city\":\"SAO PAULO\"}}"),
-                ("pedidos/m-123/4322.json", "{\"items\":[{\"name\":\"AGUA\",\"quantity\":1,\"price\":3.5,\"externalCode\":\"2\"}]," +
+                ("pedidos/m-123/4322.json", "{\"items\":[{\"name\":\"AGUA\",\"quantity\":1,\"price\":3.5,\"externalCode\":\"2\"," +
+                    "\"subItems\":[{\"name\":\"GELO\",\"quantity\":1,\"price\":0.5}],\"subItemsPrice\":0.5}]," +
                     "\"payments\":[{\"name\":\"VISA\",\"code\":\"VIS\",\"prepaid\":true}]}"));
             var servidor = new ServicoIFood.ServidorIFood("http://localhost:8210/", pasta);
             servidor.Iniciar();

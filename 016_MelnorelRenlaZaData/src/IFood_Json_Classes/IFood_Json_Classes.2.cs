@@ -31,7 +31,7 @@ namespace Melnorel.RenlaZa.Data.IFood_Json_Classes
         public double price { get; set; }
 
         [JsonProperty("subItemsPrice")]
-        public int subItemsPrice { get; set; }
+        public double subItemsPrice { get; set; }
 
         [JsonProperty("totalPrice")]
         public double totalPrice { get; set; }
