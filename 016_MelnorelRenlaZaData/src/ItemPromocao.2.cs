@@ -93,7 +93,7 @@ namespace Melnorel.RenlaZa.Data
 
             // The compared properties are Id, QtdReferencia, QtdMaxima, FatorCalculo and
             // Sequencia. QtdMaximaBD is nullable and not primitive, so a null maximum and a 0
-            // maximum compare equal. Promocao and Combustivel are ignored here.
+            // maximum compare equal. Promocao and Combustivel are compared after them.
             foreach (PropertyInfo propInfo in (from p in GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public).Cast<PropertyInfo>()
                                                where p.PropertyType.IsPrimitive || (new Type[] { typeof(string), typeof(DateTime), typeof(TimeSpan) }.Contains(p.PropertyType))
                                                select p))
@@ -117,6 +117,14 @@ namespace Melnorel.RenlaZa.Data
             }
 
             #endregion Verifica se cada propriedade dos objetos é igual (prevalece o valor primitivo, se o objeto não for primitivo utiliza o método Equals do próprio objeto)
+
+            ItemPromocao outro = (ItemPromocao)obj;
+            if ((this.Promocao == null) != (outro.Promocao == null) || (this.Combustivel == null) != (outro.Combustivel == null))
+                return false;
+            if (this.Promocao != null && !object.Equals(this.Promocao.TipoPromocaoNumerico, outro.Promocao.TipoPromocaoNumerico))
+                return false;
+            if (this.Combustivel != null && !object.Equals(this.Combustivel.Id, outro.Combustivel.Id))
+                return false;
 
             #region Resultado
 
