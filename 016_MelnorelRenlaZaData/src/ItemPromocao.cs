@@ -67,6 +67,13 @@ namespace Melnorel.RenlaZa.Data {
                 } else if ((value1 == null && value2 != null) || (value1 != null && value2 == null))
                     return false;
             }
+            var other = (ItemPromocao)obj;
+            if ((this.Promocao == null) != (other.Promocao == null) || (this.Combustivel == null) != (other.Combustivel == null))
+                return false;
+            if (this.Promocao != null && !object.Equals(this.Promocao.TipoPromocaoNumerico, other.Promocao.TipoPromocaoNumerico))
+                return false;
+            if (this.Combustivel != null && !object.Equals(this.Combustivel.Id, other.Combustivel.Id))
+                return false;
 
             return true;
         }
