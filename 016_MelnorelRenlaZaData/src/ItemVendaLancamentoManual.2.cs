@@ -262,11 +262,12 @@ namespace Melnorel.RenlaZa.Data
         {
             #region Ordena e acessa as propriedades, e gera um código hash
 
-            // Uses the same set of properties as Equals, sorted by name. The hash therefore also
-            // depends on related descriptions and fiscal codes, so editing a product's description
-            // changes the hash of every item that uses it.
+            // Uses the writable properties of the set compared in Equals, except Id, sorted by
+            // name. Read-only getters that read related entities are left out, so saving the item
+            // or editing a product's description does not change the hash.
             var propriedades = from p in this.GetType().GetProperties(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public).Cast<PropertyInfo>()
                                where p.PropertyType.IsPrimitive || (new Type[] { typeof(string), typeof(DateTime), typeof(TimeSpan) }.Contains(p.PropertyType))
+                               where p.CanWrite && p.Name != "Id"
                                orderby p.Name
                                select p;
 

@@ -2,8 +2,9 @@
  * Models one item of a manually entered sale, holding references to the product, service, nozzle,
  * fuel or automated fueling it came from, plus its quantity, price, total and tax data. Its fiscal
  * code, description and unit are read from whichever linked entity is filled, in a fixed priority
- * order. Equality and hashing are computed by reflection over every property of primitive, string,
- * DateTime or TimeSpan type, so these derived properties take part as well.
+ * order. Equality is computed by reflection over every property of primitive, string, DateTime
+ * or TimeSpan type, so these derived properties take part as well; hashing uses the writable ones
+ * except Id.
  */
 using System;
 using System.Linq;
@@ -151,8 +152,10 @@ namespace Melnorel.RenlaZa.Data {
 		public override int GetHashCode () {
 			// Properties are sorted by name so the composite string is built in a stable order.
 			// For example, three properties give the format "{0}|{1}|{2}|". Null values format as
-			// empty text, and doubles and dates follow the current culture.
-			var propriedades = GetType ().GetProperties ().Cast<PropertyInfo> ().Where (p => p.PropertyType.IsPrimitive || new Type[] { typeof (string), typeof (DateTime), typeof (TimeSpan) }.Contains (p.PropertyType)).OrderBy (p => p.Name);
+			// empty text, and doubles and dates follow the current culture. Id and the read-only
+			// getters that read related entities are left out, so saving the item or editing a
+			// product's description does not change the hash.
+			var propriedades = GetType ().GetProperties ().Cast<PropertyInfo> ().Where (p => p.PropertyType.IsPrimitive || new Type[] { typeof (string), typeof (DateTime), typeof (TimeSpan) }.Contains (p.PropertyType)).Where (p => p.CanWrite && p.Name != "Id").OrderBy (p => p.Name);
 			var format = string.Empty;
 			var args = new object[propriedades.Count ()];
 
