@@ -20,6 +20,11 @@ namespace Melnorel.RenlaZa.Data
             return serializer.Deserialize<TConcrete>(reader);
         }
 
+        public override bool CanWrite
+        {
+            get { return false; }
+        }
+
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
             serializer.Serialize(writer, value);

@@ -34,6 +34,11 @@ namespace Melnorel.RenlaZa.Data
 			return serializer.Deserialize<TConcrete>(reader);
 		}
 
+		public override bool CanWrite
+		{
+			get { return false; }
+		}
+
 		public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
 		{
 			// use the default serialization - it works fine
