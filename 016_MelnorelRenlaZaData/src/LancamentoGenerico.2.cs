@@ -313,7 +313,7 @@ namespace Melnorel.RenlaZa.Data
                 {
                     // Fiscal coupons are always padded. Other document types show their raw
                     // number, and only when it is above zero.
-                    if (Venda.TipoDocumentoFiscal == TiposDocumentoFiscal.CupomFiscal)
+                    if (Venda.TipoDocumentoFiscal == TiposDocumentoFiscal.CupomFiscal && Venda.DocumentoFiscal != null)
                     {
                         return Venda.DocumentoFiscal.NumeroIdentificacaoDocumento.ToString(formatNumICMS);
                     }

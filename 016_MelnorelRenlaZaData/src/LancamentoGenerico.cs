@@ -239,7 +239,7 @@ namespace Melnorel.RenlaZa.Data
                 {
                     // A fiscal-coupon sale is always padded to six digits; other sale types show
                     // the document number unpadded when it is positive.
-                    if(Venda.TipoDocumentoFiscal == TiposDocumentoFiscal.CupomFiscal)
+                    if(Venda.TipoDocumentoFiscal == TiposDocumentoFiscal.CupomFiscal && Venda.DocumentoFiscal != null)
                         return Venda.DocumentoFiscal.NumeroIdentificacaoDocumento.ToString(zeros);
                     else if (Venda.TipoDocumentoFiscal == TiposDocumentoFiscal.CFeSAT && Venda.NotaFiscal != null)
                         return Venda.NotaFiscal.NumeroNf.Substring(Util.ToInt32(zeros));
