@@ -111,7 +111,7 @@ namespace Melnorel.RenlaZa.Data
 
             foreach (PerfilCombustivel pc in pcs)
             {
-                string valor = pc.ValorPadrao.Trim();
+                string valor = (pc.ValorPadrao ?? "").Trim();
 
                 if (pc.TipoDado == "B")
                 {
@@ -172,7 +172,7 @@ namespace Melnorel.RenlaZa.Data
 
             foreach (PerfilBico pb in pbs)
             {
-                string valor = pb.ValorPadrao.Trim();
+                string valor = (pb.ValorPadrao ?? "").Trim();
 
                 if (pb.TipoDado == "B")
                 {

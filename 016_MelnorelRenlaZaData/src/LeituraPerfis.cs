@@ -102,7 +102,7 @@ namespace Melnorel.RenlaZa.Data
             {
                 // The default is only trimmed and, for booleans, lower-cased, with no limit check.
                 // It is always added, even when no fuel has its own value.
-                string valorBase2 = perfilCombustivel.ValorPadrao.Trim();
+                string valorBase2 = (perfilCombustivel.ValorPadrao ?? "").Trim();
                 if (perfilCombustivel.TipoDado == "B")
                     valorBase2 = valorBase2.ToLower();
 
@@ -150,7 +150,7 @@ namespace Melnorel.RenlaZa.Data
             List<LeituraPerfilBico> perfisBicos = new List<LeituraPerfilBico>();
             foreach (PerfilBico perfilBico in pbs)
             {
-                string valorBase4 = perfilBico.ValorPadrao.Trim();
+                string valorBase4 = (perfilBico.ValorPadrao ?? "").Trim();
                 if (perfilBico.TipoDado == "B")
                     valorBase4 = valorBase4.ToLower();
 
