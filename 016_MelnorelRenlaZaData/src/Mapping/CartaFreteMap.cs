@@ -27,7 +27,7 @@ namespace Melnorel.RenlaZa.Data.Mapping
 
 			// Cliente belongs to two indexes: IDX_CLIENTE_NUM_TIPO with document number and type,
 			// and IDX_CF_CLIENTE_SITUACAO with situation, each built as one composite index.
-			this.References<Pessoa>(x => x.Cliente, "CLIENTE_ID").ForeignKey("FK_CARTA_FRETE_CLIENTE").Index("IDX_CLIENTE_NUM_TIPO").Index("IDX_CF_CLIENTE_SITUACAO");
+			this.References<Pessoa>(x => x.Cliente, "CLIENTE_ID").ForeignKey("FK_CARTA_FRETE_CLIENTE").Index("IDX_CLIENTE_NUM_TIPO,IDX_CF_CLIENTE_SITUACAO");
 			this.Map(x => x.SituacaoNumerica, "SITUACAO").Index("IDX_CF_CLIENTE_SITUACAO");
 			this.Map(x => x.NumeroDocumento, "NUM_DOCUMENTO").Length(10).Index("IDX_CLIENTE_NUM_TIPO");
 			this.Map(x => x.TipoTexto, "TIPO_CARTA_FRETE").Length(1).Index("IDX_CLIENTE_NUM_TIPO");
