@@ -128,11 +128,11 @@ namespace Melnorel.RenlaZa.Data
                 if (Id > 0)
                     return Id;
 
-                // An unsaved row hashes by session plus payment type, provided both have positive
-                // ids. Otherwise it falls through to the value-based hash.
-                if (Caixa != null && Caixa.Id > 0 && TipoModalidadeCaixa != null && TipoModalidadeCaixa.Id > 0)
+                // An unsaved row hashes by payment type, provided it has a positive id, as Equals
+                // ignores the session. Otherwise it falls through to the value-based hash.
+                if (TipoModalidadeCaixa != null && TipoModalidadeCaixa.Id > 0)
                 {
-                    return string.Format("{0}|{1}", Caixa.Id, TipoModalidadeCaixa.Id).GetHashCode();
+                    return string.Format("{0}", TipoModalidadeCaixa.Id).GetHashCode();
                 }
             }
 

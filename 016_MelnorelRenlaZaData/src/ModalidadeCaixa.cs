@@ -114,7 +114,7 @@ namespace Melnorel.RenlaZa.Data
 
         /// <summary>
         /// While CacheDados.ExibindoGridModalidadesCaixa is true, Id 42 hashes to 42. Without an
-        /// Id, Caixa 7 and type 3 hash the text "7|3". Any other case, including a false flag,
+        /// Id, type 3 hashes the text "3". Any other case, including a false flag,
         /// falls through to hashing Credito, Debito, Id, IdTipoModalidadeCaixa and Valor, sorted by
         /// name.
         /// </summary>
@@ -127,9 +127,9 @@ namespace Melnorel.RenlaZa.Data
                     return Id;
                 else
                 {
-                    //Para outros casos usa a combinação caixa.id + tipomodalidadecaixa.id
-                    if (this.Caixa != null && this.Caixa.Id > 0 && this.TipoModalidadeCaixa != null && this.TipoModalidadeCaixa.Id > 0)
-                        return string.Format("{0}|{1}", this.Caixa.Id, this.TipoModalidadeCaixa.Id).GetHashCode();
+                    //Para outros casos usa tipomodalidadecaixa.id
+                    if (this.TipoModalidadeCaixa != null && this.TipoModalidadeCaixa.Id > 0)
+                        return string.Format("{0}", this.TipoModalidadeCaixa.Id).GetHashCode();
                 }
             }
 
