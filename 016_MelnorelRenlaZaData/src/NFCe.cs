@@ -173,11 +173,19 @@ namespace Melnorel.RenlaZa.Data {
         }
         
         /// <summary>
-        /// Unlike the other states, this enum has no short twin, so it takes no part in Equals or
+        /// Like the other states, this enum has a short twin, which brings it into Equals and
         /// GetHashCode.
         /// </summary>
         public virtual TiposSituacaoNFCe TipoSituacao {
             get; set;
+        }
+        public virtual short TipoSituacaoNumerico {
+            get {
+				return (short) TipoSituacao;
+			}
+			set {
+				TipoSituacao = (TiposSituacaoNFCe) value;
+			}
         }
         public virtual string ProtocoloEnvioMIDe {
             get; set;
