@@ -276,6 +276,12 @@ namespace Melnorel.RenlaZa.Data
                 }
             }
 
+            // The payment method is compared as well, so payments that differ only in method stay distinct.
+            if (!Object.Equals(this.FormaPagamento, ((Pagamento)obj).FormaPagamento))
+            {
+                return false;
+            }
+
             return true;
         }
 
