@@ -17,8 +17,8 @@ namespace Melnorel.RenlaZa.Data
     public class Pessoa
     {
         /// <summary>
-        /// Customer or supplier record. Equality and hashing use only the simple-typed property
-        /// values, including computed ones, not the references or collections.
+        /// Customer or supplier record. Equality uses only the simple-typed property values,
+        /// including computed ones, not the references or collections; hashing uses Id.
         /// </summary>
         public virtual int Id { get; set; }
         public virtual int Codigo { get; set; }
@@ -491,12 +491,11 @@ namespace Melnorel.RenlaZa.Data
         /// <returns>Código hash da string concatenada</returns>
         public override int GetHashCode()
         {
-            // Same property filter as Equals, sorted by name so the composite string has a fixed
-            // order.
+            // Only Id, which Equals also compares, so the hash does not follow parameters, the
+            // loaded cash session or other mutable state.
             var propriedades = this.GetType().GetProperties()
                 .Cast<System.Reflection.PropertyInfo>()
-                    .Where(p => p.PropertyType.IsPrimitive || new[] { typeof(string), typeof(DateTime), typeof(TimeSpan) }
-                    .Contains(p.PropertyType))
+                    .Where(p => p.Name == "Id" && p.PropertyType.IsPrimitive)
                     .OrderBy(p => p.Name);
 
             string strFormato = string.Empty;

@@ -542,10 +542,11 @@ namespace Melnorel.RenlaZa.Data
 
         public override int GetHashCode()
         {
-            // Sorting names alphabetically fixes the placeholder order, so every property value,
-            // computed ones included, goes into the hashed string in a stable sequence.
+            // Only Id goes into the hashed string, so the hash does not follow parameters, the
+            // loaded cash session or other mutable state; Equals compares Id too, so equal objects
+            // still hash alike.
             var propertyInfos = from p in GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public)
-                                where p.PropertyType.IsPrimitive || new[] { typeof(string), typeof(DateTime), typeof(TimeSpan) }.Contains(p.PropertyType)
+                                where p.Name == "Id" && p.PropertyType.IsPrimitive
                                 orderby p.Name
                                 select p;
 
