@@ -353,6 +353,8 @@ namespace Melnorel.RenlaZa.Data {
                 }
                 return this.ProdutoNivel1.Descricao;
             }
+            // The value comes from ProdutoNivel1, so a deserialized value is not stored.
+            private set { }
         }
         /// <summary>
         /// Retorna o IPPT simplificado, diferenciando produtos e componentes
