@@ -28,7 +28,7 @@ namespace Melnorel.RenlaZa.Data.QRBeltaro_Json_Classes
         public double Value { get; set; }
         [JsonProperty("cancel_numberext")]
         public string CancelNumberExt { get; set; }
-        [JsonProperty("reason_message ")]
+        [JsonProperty("reason_message")]
         public string ReasonMessage { get; set; }
     }
 
