@@ -29,8 +29,9 @@ namespace Melnorel.RenlaZa.Data
             if (obj == null || obj.GetType() != this.GetType())
                 return false;
             // Only Id passes the filter, so two links with the same Id are equal whatever their
-            // capacity, fuel type or vehicle. Two unsaved links that both hold Id 0 also compare
-            // equal.
+            // capacity, fuel type or vehicle. An unsaved link (Id 0) is equal only to itself.
+            if (Id == 0 || ((VeiculoTipoCombustivel)obj).Id == 0)
+                return false;
             System.Reflection.PropertyInfo[] properties = GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
             foreach (var p in properties.Cast<System.Reflection.PropertyInfo>().Where(p => p.PropertyType.IsPrimitive || new Type[] { typeof(String), typeof(DateTime), typeof(TimeSpan) }.Contains(p.PropertyType)))
             {
@@ -47,8 +48,12 @@ namespace Melnorel.RenlaZa.Data
             return true;
         }
 
+        private int? cachedHashCode;
+
         public override int GetHashCode()
         {
+            if (cachedHashCode.HasValue)
+                return cachedHashCode.Value;
             // Only Id passes the filter, so the pattern is "{0}|" and an Id of 12 hashes the
             // string "12|".
             var properties = GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
@@ -66,6 +71,7 @@ namespace Melnorel.RenlaZa.Data
                 i++;
             }
             var hashCode = String.Format(full, values).GetHashCode();
+            cachedHashCode = hashCode;
             return hashCode;
         }
         #endregion
