@@ -31,16 +31,16 @@ namespace Melnorel.RenlaZa.Data {
         public virtual string GerarResultadoOperacionalFormatado {
             get {
                 string gerarResultadoOperacional = string.Empty;
-                // This property throws NullReferenceException when GerarResultadoOperacional is
-                // null. The match is case-sensitive, and any value other than "S", "N" or "E"
+                // When GerarResultadoOperacional is null this property gives an empty string.
+                // The match is case-sensitive, and any value other than "S", "N" or "E"
                 // gives an empty string.
-                if (this.GerarResultadoOperacional.Equals("S")) {
+                if ("S".Equals(this.GerarResultadoOperacional)) {
                     gerarResultadoOperacional = "GERA RESULTADO OPERACIONAL";
 
-                } else if (this.GerarResultadoOperacional.Equals("N")) {
+                } else if ("N".Equals(this.GerarResultadoOperacional)) {
                     gerarResultadoOperacional = "NÃO GERA RESULTADO OPERACIONAL";
 
-                } else if (this.GerarResultadoOperacional.Equals("E")) {
+                } else if ("E".Equals(this.GerarResultadoOperacional)) {
                     gerarResultadoOperacional = "GERA RESULTADO NÃO OPERACIONAL";
                 } 
                 return gerarResultadoOperacional;
@@ -58,9 +58,9 @@ namespace Melnorel.RenlaZa.Data {
             if (obj == null || obj.GetType() != this.GetType()) {
                 return false;
             }
-            // Reading GerarResultadoOperacionalFormatado through reflection throws when
-            // GerarResultadoOperacional is null, so Equals and GetHashCode fail for such an
-            // instance.
+            // Reading GerarResultadoOperacionalFormatado through reflection gives an empty
+            // string when GerarResultadoOperacional is null, so Equals and GetHashCode work for
+            // such an instance.
             foreach (PropertyInfo prop in this.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).Cast<PropertyInfo>().Where(p => p.PropertyType.IsPrimitive || new[] { typeof(string), typeof(DateTime), typeof(TimeSpan) }.Contains(p.PropertyType))) {
                 object value1 = prop.GetValue(this, null);
                 object value2 = prop.GetValue(obj, null);
