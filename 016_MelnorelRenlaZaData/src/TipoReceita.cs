@@ -32,19 +32,19 @@ namespace Melnorel.RenlaZa.Data
         }
         /// <summary>
         /// Maps "S", "N" and "E" to their labels and any other code to an empty string. It calls
-        /// Equals on GerarResultadoOperacional, so that value must be non-null whenever this getter
-        /// is read. Equals and GetHashCode also read this getter.
+        /// Equals on each code, so a null GerarResultadoOperacional also yields an empty string.
+        /// Equals and GetHashCode also read this getter.
         /// </summary>
         public virtual string GerarResultadoOperacionalFormatado
         {
             get
             {
                 string retorno = string.Empty;
-                if(GerarResultadoOperacional.Equals("S"))
+                if("S".Equals(GerarResultadoOperacional))
                     retorno = "GERA RESULTADO OPERACIONAL";
-                else if(GerarResultadoOperacional.Equals("N"))
+                else if("N".Equals(GerarResultadoOperacional))
                     retorno = "NÃO GERA RESULTADO OPERACIONAL";
-                else if (GerarResultadoOperacional.Equals("E"))
+                else if ("E".Equals(GerarResultadoOperacional))
                     retorno = "GERA RESULTADO NÃO OPERACIONAL";
                 return retorno;
             }
