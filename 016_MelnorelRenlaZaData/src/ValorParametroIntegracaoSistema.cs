@@ -1,7 +1,7 @@
 /*
  * Stores one integration-parameter value as text, optionally scoped by product-level, product,
- * fuel, service and company ids. Equality and hashing look only at Id and Valor: the scope ids are
- * nullable ints, which are not primitive types, and Parametro is an entity reference.
+ * fuel, service and company ids. Equality and hashing look at Id, Valor, Parametro and the scope
+ * ids.
  */
 using System;
 using System.Reflection;
@@ -16,8 +16,8 @@ namespace Melnorel.RenlaZa.Data
 		public virtual int Id { get; set; }
 		public virtual ParametroIntegracaoSistema Parametro { get; set; }
 		/// <summary>
-		/// These are nullable, so null and 0 are different states; neither Equals nor GetHashCode
-		/// reads them.
+		/// These are nullable, so null and 0 are different states; Equals and GetHashCode both
+		/// read them.
 		/// </summary>
 		public virtual int? ProdutoNivel1Id { get; set; } // Produto Nível 1
 		public virtual int? ProdutoId { get; set; } // Produto
@@ -30,8 +30,8 @@ namespace Melnorel.RenlaZa.Data
 
         #region Sobrescritas de Comparação 
         /// <summary>
-        /// Example: two instances, both with Id 0 and Valor "S", are equal even if one has
-        /// ProdutoId 5 and the other EmpresaId 2, because only Id and Valor are compared.
+        /// Example: two instances, both with Id 0 and Valor "S", differ if one has
+        /// ProdutoId 5 and the other EmpresaId 2, because the scope ids are compared too.
         /// </summary>
         public override bool Equals(object obj) {
             if(this == obj)
@@ -45,9 +45,11 @@ namespace Melnorel.RenlaZa.Data
 
             var propertiesToCompare = properties.Cast<PropertyInfo>()
                                                 .Where(p => p.PropertyType.IsPrimitive || 
+                                                               (Nullable.GetUnderlyingType(p.PropertyType) ?? typeof(object)).IsPrimitive || 
                                                                (new Type[] { typeof(String), 
                                                                              typeof(DateTime), 
-                                                                             typeof(TimeSpan) 
+                                                                             typeof(TimeSpan), 
+                                                                             typeof(ParametroIntegracaoSistema) 
                                                                }).Contains(p.PropertyType));
 
             // Valor is compared ordinally, so "S", "s" and " S" are three different values.
@@ -69,16 +71,19 @@ namespace Melnorel.RenlaZa.Data
         }
 
         /// <summary>
-        /// Sorted by name the slots are Id then Valor, which gives text such as "0|S|". These are
+        /// Sorted by name the slots run from CombustivelId to Valor, which gives text such as
+        /// "||0|||||S|" when no scope is set. These are
         /// the same fields Equals reads, so equal instances hash alike.
         /// </summary>
         public override int GetHashCode() {
             var propertiesToCompare = GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public)
                                                 .Cast<PropertyInfo>()
                                                 .Where(p => p.PropertyType.IsPrimitive || 
+                                                             (Nullable.GetUnderlyingType(p.PropertyType) ?? typeof(object)).IsPrimitive || 
                                                              (new Type[] { typeof(String), 
                                                                              typeof(DateTime), 
-                                                                             typeof(TimeSpan) 
+                                                                             typeof(TimeSpan), 
+                                                                             typeof(ParametroIntegracaoSistema) 
                                                                }).Contains(p.PropertyType))
                                                 .OrderBy(p => p.Name);
 
