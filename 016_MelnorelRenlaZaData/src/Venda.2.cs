@@ -218,15 +218,18 @@ namespace Melnorel.RenlaZa.Data
             {
                 // Double.MinValue marks "not yet loaded"; reading
                 // SaldoCreditoPrazoApresentacaoTela overwrites the field with 0 or the found
-                // balance, so later reads reuse it.
+                // balance, so later reads reuse a found balance.
                 if (valorSaldoCreditoPrazoApresentacaoTela == Double.MinValue)
                 {
                     var dadosSaldo = this.SaldoCreditoPrazoApresentacaoTela;
 
-                    // With no applicable balance, 0 is returned, and the field was already set to
-                    // 0 by the getter, so later reads compute 0 minus the total.
+                    // With no applicable balance, 0 is returned and the field is marked as not
+                    // yet loaded again, so later reads also return 0.
                     if (dadosSaldo == null)
+                    {
+                        valorSaldoCreditoPrazoApresentacaoTela = Double.MinValue;
                         return 0;
+                    }
 
                     valorSaldoCreditoPrazoApresentacaoTela = dadosSaldo.ValorSaldo;
                 }
@@ -543,9 +546,9 @@ namespace Melnorel.RenlaZa.Data
         #region [ Implementação do Equals ]
 
         /// <summary>
-        /// Reflective equality as in Veiculo; it also reads computed properties such as
-        /// SaldoAPagar, SaldoNotaPrazoTelaTempoReal and NumeroDocumentoFiscal, which may hit
-        /// CacheDados or the payment set.
+        /// Reflective equality as in Veiculo over settable properties; computed read-only
+        /// properties such as SaldoAPagar, SaldoNotaPrazoTelaTempoReal and
+        /// NumeroDocumentoFiscal are not compared.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -559,7 +562,7 @@ namespace Melnorel.RenlaZa.Data
 
             foreach (var propertyInfo in type.GetProperties())
             {
-                if (propertyInfo.PropertyType.IsPrimitive || new[] { typeof(string), typeof(DateTime), typeof(TimeSpan) }.Contains(propertyInfo.PropertyType))
+                if (propertyInfo.CanWrite && (propertyInfo.PropertyType.IsPrimitive || new[] { typeof(string), typeof(DateTime), typeof(TimeSpan) }.Contains(propertyInfo.PropertyType)))
                 {
                     object propValueThis = propertyInfo.GetValue(this, null);
 
@@ -587,15 +590,15 @@ namespace Melnorel.RenlaZa.Data
         }
 
         /// <summary>
-        /// Hash built from the same properties as Equals; it changes whenever any of them,
-        /// including the computed balances, changes.
+        /// Hash built from the same properties as Equals; it changes whenever any of them
+        /// changes.
         /// </summary>
         public override int GetHashCode()
         {
             //Linha abaixo é responsável por obter todas as propriedades na classe que sejam primitivas
             //dados primitivos
             var primitives = GetType().GetProperties().Cast<System.Reflection.PropertyInfo>()
-              .Where(p => p.PropertyType.IsPrimitive || new[] { typeof(string), typeof(DateTime), typeof(TimeSpan) }.Contains(p.PropertyType))
+              .Where(p => p.CanWrite && (p.PropertyType.IsPrimitive || new[] { typeof(string), typeof(DateTime), typeof(TimeSpan) }.Contains(p.PropertyType)))
               .OrderBy(p => p.Name);
 
             string format = string.Empty;
