@@ -407,7 +407,10 @@ namespace Melnorel.RenlaZa.Data
 
                     // With no governing balance there is nothing to show, so 0 is returned.
                     if (pessoa == null)
+                    {
+                        valorSaldoCreditoPrazoApresentacaoTela = Double.MinValue;
                         return 0;
+                    }
 
                     valorSaldoCreditoPrazoApresentacaoTela = pessoa.ValorSaldo;
                 }
