@@ -1302,8 +1302,8 @@ namespace Melnorel.RenlaZa.ECF.API
                     break;
             }
 
-            // On success the object built above is dropped, and the result comes entirely from the
-            // four status bytes read by the call below.
+            // On success the object built above is dropped, and the result comes from the four
+            // status bytes read by the call below, or from its return code if that read fails.
             if (retornoECF.SucessoComando && analisarIndicadores)
             {
                 int ACK = 0;
@@ -1311,7 +1311,9 @@ namespace Melnorel.RenlaZa.ECF.API
                 int ST2 = 0;
                 int ST3 = 0;
 
-                Bematech_FI_RetornoImpressoraMFD(ref ACK, ref ST1, ref ST2, ref ST3);
+                int retornoStatus = Bematech_FI_RetornoImpressoraMFD(ref ACK, ref ST1, ref ST2, ref ST3);
+                if (retornoStatus != 1)
+                    return AnalisarRetornoECF(retornoStatus, false);
 
                 return AnalisarIndicadoresRetornoECF(ACK, ST1, ST2, ST3);
             }
