@@ -221,7 +221,7 @@ namespace Melnorel.RenlaZa.ECF.API
         [DllImport("Elgin.dll", EntryPoint = "Elgin_InicioFimCOOsMFD")]
         public static extern Int32 Elgin_InicioFimCOOsMFD([MarshalAs(UnmanagedType.VBByRefStr)] ref string cCOOIni, [MarshalAs(UnmanagedType.VBByRefStr)] ref string cCOOFim);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_InicioFimGTsMFD", SetLastError = true)]
-        public static extern short Elgin_InicioFimGTsMFD(object cGTIni, string cGTFim);
+        public static extern short Elgin_InicioFimGTsMFD([MarshalAs(UnmanagedType.AsAny)] object cGTIni, string cGTFim);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_InscricaoEstadualMFD", SetLastError = true)]
         public static extern short Elgin_InscricaoEstadualMFD([MarshalAs(UnmanagedType.VBByRefStr)] ref string InscricaoEstadual);
         [DllImport("Elgin.dll", CharSet = CharSet.Ansi, ExactSpelling = true, EntryPoint = "Elgin_InscricaoMunicipalMFD", SetLastError = true)]
@@ -568,7 +568,7 @@ namespace Melnorel.RenlaZa.ECF.API
                 // se foi com erro tem que tratar
                 if (!retorno.SucessoComando)
                 {
-                    retorno.RetornoDetalhadoECF = "\r\n\r\nErro " + respostaECF + ": " + MensagemESC;
+                    retorno.RetornoDetalhadoECF = "\r\n\r\nErro " + respostaECF + ": " + MensagemESC.Replace('\0', ' ').Trim();
                 }
                 retorno.Mensagem = MensagemESC.Replace('\0', ' ').Trim();
                 return retorno;
@@ -782,7 +782,7 @@ namespace Melnorel.RenlaZa.ECF.API
                     // The ST2 texts already end in a line break, so montarRetornoDetalhado adds no
                     // second one to the detailed text.
                     msg = "Tipo de parâmetro inválido\r\n";
-                    ret = ret + msg + "\r\n";
+                    ret = ret + msg;
                     retorno.RetornoDetalhadoECF = montarRetornoDetalhado(retorno.RetornoDetalhadoECF, cont, msg);
                 }
 
@@ -791,7 +791,7 @@ namespace Melnorel.RenlaZa.ECF.API
                 {
                     ST2 -= cont;
                     msg = "Memória fiscal lotada\r\n";
-                    ret = ret + msg + "\r\n";
+                    ret = ret + msg;
                     retorno.RetornoDetalhadoECF = montarRetornoDetalhado(retorno.RetornoDetalhadoECF, cont, msg);
                 }
 
@@ -800,7 +800,7 @@ namespace Melnorel.RenlaZa.ECF.API
                 {
                     ST2 -= cont;
                     msg = "Erro na Memória RAM\r\n";
-                    ret = ret + msg + "\r\n";
+                    ret = ret + msg;
                     retorno.RetornoDetalhadoECF = montarRetornoDetalhado(retorno.RetornoDetalhadoECF, cont, msg);
                 }
 
@@ -809,7 +809,7 @@ namespace Melnorel.RenlaZa.ECF.API
                 {
                     ST2 -= cont;
                     msg = "Alíquota não programada\r\n";
-                    ret = ret + msg + "\r\n";
+                    ret = ret + msg;
                     retorno.RetornoDetalhadoECF = montarRetornoDetalhado(retorno.RetornoDetalhadoECF, cont, msg);
                 }
 
@@ -818,7 +818,7 @@ namespace Melnorel.RenlaZa.ECF.API
                 {
                     ST2 -= cont;
                     msg = "Capacidade de alíquotas esgotada\r\n";
-                    ret = ret + msg + "\r\n";
+                    ret = ret + msg;
                     retorno.RetornoDetalhadoECF = montarRetornoDetalhado(retorno.RetornoDetalhadoECF, cont, msg);
                 }
 
@@ -827,7 +827,7 @@ namespace Melnorel.RenlaZa.ECF.API
                 {
                     ST2 -= cont;
                     msg = "Cancelamento não permitido\r\n";
-                    ret = ret + msg + "\r\n";
+                    ret = ret + msg;
                     retorno.RetornoDetalhadoECF = montarRetornoDetalhado(retorno.RetornoDetalhadoECF, cont, msg);
                 }
 
@@ -836,7 +836,7 @@ namespace Melnorel.RenlaZa.ECF.API
                 {
                     ST2 -= cont;
                     msg = "CNPJ/IE do proprietário não programados\r\n";
-                    ret = ret + msg + "\r\n";
+                    ret = ret + msg;
                     retorno.RetornoDetalhadoECF = montarRetornoDetalhado(retorno.RetornoDetalhadoECF, cont, msg);
                 }
 
@@ -850,7 +850,7 @@ namespace Melnorel.RenlaZa.ECF.API
                     retorno.TipoMensagem = TiposMensagemRetornoECF.Erro;
                     retorno.SucessoComando = false;
                     msg = "Comando não executado\r\n";
-                    ret = ret + msg + "\r\n";
+                    ret = ret + msg;
                     retorno.RetornoDetalhadoECF = montarRetornoDetalhado(retorno.RetornoDetalhadoECF, cont, msg);
                 }
             }
