@@ -656,9 +656,13 @@ namespace Melnorel.RenlaZa.ECF.API
                 // Set even when no flag turns out to be blocking, for example when only low paper
                 // is set, so the result still carries an Alerta.
                 possuiErroDeImpressao = true;
-                // This overwrites any message from the return-code branch. When both apply, the
-                // status text wins, while CodigosRetornoECF keeps the code.
-                retornoECF.Mensagem = obterMensagemEstadoImpressora(szEstado, out bool semPapel, out bool semComunicacao, out bool erroExecucaoComando);
+                // This overwrites the message from the return-code branch only when a blocking flag
+                // is set or the command succeeded, while CodigosRetornoECF keeps the code.
+                string mensagemEstado = obterMensagemEstadoImpressora(szEstado, out bool semPapel, out bool semComunicacao, out bool erroExecucaoComando);
+                if (erroExecucaoComando || retornoECF.SucessoComando)
+                {
+                    retornoECF.Mensagem = mensagemEstado;
+                }
                 retornoECF.SemPapel = semPapel;
                 retornoECF.SemComunicacao = semComunicacao;
                 // Only blocking flags mark the command failed. Drawer state and low paper leave
