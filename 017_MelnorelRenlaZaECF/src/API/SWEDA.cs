@@ -159,7 +159,7 @@ namespace Melnorel.RenlaZa.ECF.API
 
         [DllImport("Convecf.dll")] public static extern int ECF_FlagsFiscais(ref int FlagFis);
 
-        [DllImport("Convecf.dll")] public static extern int ECF_FlagsFiscaisStr(string Flags);
+        [DllImport("Convecf.dll")] public static extern int ECF_FlagsFiscaisStr([MarshalAs(UnmanagedType.VBByRefStr)]ref string Flags);
 
         [DllImport("Convecf.dll")] public static extern int ECF_UltimoDocumento([MarshalAs(UnmanagedType.VBByRefStr)]ref string Modo, [MarshalAs(UnmanagedType.VBByRefStr)]ref string Doc, [MarshalAs(UnmanagedType.VBByRefStr)]ref string Fase, [MarshalAs(UnmanagedType.VBByRefStr)]ref string COO);
 
@@ -245,7 +245,7 @@ namespace Melnorel.RenlaZa.ECF.API
 
         [DllImport("Convecf.dll")] public static extern int ECF_AcionaGaveta();
 
-        [DllImport("Convecf.dll")] public static extern int ECF_VerificaEstadoGavetaStr(string EstadoGav);
+        [DllImport("Convecf.dll")] public static extern int ECF_VerificaEstadoGavetaStr([MarshalAs(UnmanagedType.VBByRefStr)]ref string EstadoGav);
 
         [DllImport("Convecf.dll")] public static extern int ECF_ContadorCupomFiscalMFD([MarshalAs(UnmanagedType.VBByRefStr)]ref string CuponsEmitidos);
 
@@ -512,13 +512,11 @@ namespace Melnorel.RenlaZa.ECF.API
             string retornoECFAnalisado = string.Format("Retorno detalhado -> Resp:{0}, ACK:{1}, ST1:{2}, ST2:{3}, ST3:{4}",
                                                            respostaECF, ACK, ST1, ST2, ST3);
 
-            // Any ACK other than 6 marks the command as failed. It also sets SemPapel, which later
-            // suppresses the ST3 = 11 text and blocks the low-paper alert.
+            // Any ACK other than 6 marks the command as failed.
             if (ACK != 6)
             {
                 retornoECF.Mensagem = "Problemas ao enviar comando";
                 retornoECF.SucessoComando = false;
-                retornoECF.SemPapel = true;
             }
 
             #region [ " Estado Impressora ST1 " ]
@@ -529,6 +527,8 @@ namespace Melnorel.RenlaZa.ECF.API
             {
                 retornoECF.Mensagem = "Fim do papel, troque a bobina";
                 retornoECF.SucessoComando = false;
+                retornoECF.SemPapel = true;
+                impressoraForaPapel = true;
                 ST1 -= 128;
             }
             else if (ST1 >= 64)
@@ -537,15 +537,15 @@ namespace Melnorel.RenlaZa.ECF.API
                 // and ST2 = ST3 = 0, ST1 becomes 0, so low paper is reported as a successful
                 // alert. With ST1 = 65, ST1 becomes 1, the condition fails, and no message is set.
                 ST1 -= 64;
-                // The low-paper warning only applies when nothing else is flagged and the ACK
-                // check above did not set SemPapel. Otherwise SucessoComando keeps whatever value
+                // The low-paper warning only applies when nothing else is flagged, ACK is 6 and
+                // SemPapel is not set. Otherwise SucessoComando keeps whatever value
                 // it already has and the message stays empty or earlier.
-                if (!retornoECF.SemPapel && ST1 == 0 && ST2 == 0 && ST3 == 0)
+                if (ACK == 6 && !retornoECF.SemPapel && ST1 == 0 && ST2 == 0 && ST3 == 0)
                 {
                     retornoECF.Mensagem = "A impressora está com pouco papel";
 
                     // Success is set to true explicitly here, although a non-6 ACK would already
-                    // have made it false. That case is excluded by the SemPapel test above.
+                    // have made it false. That case is excluded by the ACK test above.
                     retornoECF.SucessoComando = true;
                     retornoECF.TipoMensagem = TiposMensagemRetornoECF.Alerta;
                     retornoECF.ErroImpedeInicializacao = false;
@@ -678,8 +678,8 @@ namespace Melnorel.RenlaZa.ECF.API
                 // ST3 = 11 with SemPapel already set keeps the earlier message instead of the ST3
                 // text.
                 if (ST3 == 11 && retornoECF.SemPapel) seuloader = false;//Erro de papel
-                // impressoraForaPapel starts false and is not changed in this method, so this test
-                // never clears seuloader.
+                // impressoraForaPapel is set when ST1 reports end of paper, and then this test
+                // keeps the earlier message.
                 if (ST3 == 7 && impressoraForaPapel) seuloader = false;//Erro Documento Fiscal Aberto
 
                 // ST3 = 13 is exposed as a flag separately from the message, so callers can detect
