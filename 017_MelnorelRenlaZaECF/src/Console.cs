@@ -552,11 +552,8 @@ namespace Melnorel.RenlaZa.ECF
 		/// </summary>
 		public int ObterCONF()
 		{
-			string CONF = new string(' ', 6);
-			ControleECF.UltimoRetornoECF = API.BEMATECH.AnalisarRetornoECF(API.BEMATECH.Bematech_FI_NumeroOperacoesNaoFiscais(ref CONF));
-
-			// The value is parsed from the six-character buffer that the call above fills in.
-			return Melnorel.RenlaZa.Util.ToInt32(CONF);
+			System.Console.WriteLine(System.Reflection.MethodBase.GetCurrentMethod().Name);
+			return 0;
 		}
 
 		/// <summary>
@@ -564,11 +561,8 @@ namespace Melnorel.RenlaZa.ECF
 		/// </summary>
 		public int ObterCRG()
 		{
-			// The buffer is pre-sized to six spaces because the call writes into it by reference.
-			string CRG = new string(' ', 6);
-			ControleECF.UltimoRetornoECF = API.BEMATECH.AnalisarRetornoECF(API.BEMATECH.Bematech_FI_ContadorRelatoriosGerenciaisMFD(ref CRG));
-
-			return Melnorel.RenlaZa.Util.ToInt32(CRG);
+			System.Console.WriteLine(System.Reflection.MethodBase.GetCurrentMethod().Name);
+			return 0;
 		}
 
 		/// <summary>
