@@ -790,8 +790,7 @@ namespace Melnorel.RenlaZa.ECF
             ControleECF.UltimoRetornoECF = BEMATECH.AnalisarRetornoECF(BEMATECH.Bematech_FI_NomeiaTotalizadorNaoSujeitoIcms(indiceProg, nome));
             if (ControleECF.UltimoRetornoECF.SucessoComando)
             {
-                if (totalizadoresNaoFiscais == null) totalizadoresNaoFiscais = new List<TotalizadorNaoFiscal>();
-                totalizadoresNaoFiscais.Add(new TotalizadorNaoFiscal() { Indice = indiceProg, Descricao = nome });
+                if (totalizadoresNaoFiscais != null) totalizadoresNaoFiscais.Add(new TotalizadorNaoFiscal() { Indice = indiceProg, Descricao = nome });
             }
             return indiceProg;
         }

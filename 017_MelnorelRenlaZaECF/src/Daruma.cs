@@ -329,7 +329,7 @@ namespace Melnorel.RenlaZa.ECF
 					// "T" setting written at initialization. Example: a base of 10.55 at 18% gives
 					// 189.9 / 100 = 1.89.
 					totalAliq.ValorTotalizador = (Math.Truncate(valorTotalizador * totalAliq.Percentual) / 100);
-					if (tiposAliquota.StartsWith("2"))
+					if (tiposAliquota.StartsWith("S"))
 						totalAliq.TipoTotalizador = TiposTotalizadorParcialReducaoZ.TributadoISSQN;
 					else
 						totalAliq.TipoTotalizador = TiposTotalizadorParcialReducaoZ.TributadoICMS;
@@ -1278,9 +1278,9 @@ namespace Melnorel.RenlaZa.ECF
 			prepararParametrosGerarAquivoMFeMFD(DadoInicial, DadoFinal, TipoDownload, out arquivoDestino,
 				out dadoInicial, out dadoFinal, TipoDownload == "C" ? "ATO_MFD_COO.TXT" : "ATO_MFD_DATA.TXT");
 
-			DARUMA.rEfetuarDownloadMFD_ECF_Daruma(TipoDownload, dadoInicial, dadoFinal, arquivoDadosTextoDestino);
+			DARUMA.rEfetuarDownloadMFD_ECF_Daruma(TipoDownload == "C" ? "COO" : "DATAM", dadoInicial, dadoFinal, arquivoDadosTextoDestino);
 
-			ControleECF.UltimoRetornoECF = DARUMA.AnalisarRetornoECF(DARUMA.rGerarRelatorioOffline_ECF_Daruma("MFD", TipoDownload == "C" ? "ATO_MFD_COO.TXT" : "ATO_MFD_DATA.TXT", dadoInicial, dadoFinal, "", arquivoDadosTextoDestino, ""));
+			ControleECF.UltimoRetornoECF = DARUMA.AnalisarRetornoECF(DARUMA.rGerarRelatorioOffline_ECF_Daruma("MFD", TipoDownload == "C" ? "COO" : "DATAM", dadoInicial, dadoFinal, "", arquivoDadosTextoDestino, ""));
 
 			if (ControleECF.UltimoRetornoECF.SucessoComando && System.IO.File.Exists(arquivoDestino))
 				ControleECF.UltimoRetornoECF.ArquivoGerado = arquivoDestino;
@@ -1385,9 +1385,8 @@ namespace Melnorel.RenlaZa.ECF
 
 			if (ControleECF.UltimoRetornoECF.SucessoComando)
 			{
-				if (totalizadoresNaoFiscais == null)
-					totalizadoresNaoFiscais = new List<TotalizadorNaoFiscal>();
-				totalizadoresNaoFiscais.Add(new TotalizadorNaoFiscal { Indice = indiceProgramado, Descricao = descricao });
+				if (totalizadoresNaoFiscais != null)
+					totalizadoresNaoFiscais.Add(new TotalizadorNaoFiscal { Indice = indiceProgramado, Descricao = descricao });
 			}
 
 

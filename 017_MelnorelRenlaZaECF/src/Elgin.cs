@@ -606,13 +606,10 @@ namespace Melnorel.RenlaZa.ECF
 
                 if (ControleECF.UltimoRetornoECF.SucessoComando)
                 {
-                    if (totalizadoresNaoFiscais == null)
-                    {
-                        totalizadoresNaoFiscais = new List<TotalizadorNaoFiscal>();
-                    }
-                    // The cache is updated in place, so later lookups see the new total without
-                    // reading the printer again.
-                    totalizadoresNaoFiscais.Add(new TotalizadorNaoFiscal() { Indice = idTot, Descricao = desc });
+                    // A cache already read is updated in place, so later lookups see the new total
+                    // without reading the printer again.
+                    if (totalizadoresNaoFiscais != null)
+                        totalizadoresNaoFiscais.Add(new TotalizadorNaoFiscal() { Indice = idTot, Descricao = desc });
                 }
             }
 

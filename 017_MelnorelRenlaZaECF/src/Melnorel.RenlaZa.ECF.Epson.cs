@@ -2203,12 +2203,10 @@ namespace Melnorel.RenlaZa.ECF
                 int retAux = 0;
                 ControleECF.UltimoRetornoECF = API.EPSON.AnalisarRetornoECF(API.EPSON.EPSON_Config_Totalizador_NaoFiscal(descricaoAux, ref retAux));
 
-                if (ControleECF.UltimoRetornoECF.SucessoComando)
+                if (ControleECF.UltimoRetornoECF.SucessoComando && this.totalizadoresNaoFiscais != null)
                 {
-                    // On success the cache gets the new entry, so the next lookup sees it without
-                    // reading the printer.
-                    if (this.totalizadoresNaoFiscais == null)
-                        this.totalizadoresNaoFiscais = new List<TotalizadorNaoFiscal>();
+                    // On success a cache already read gets the new entry, so the next lookup sees
+                    // it without reading the printer.
                     this.totalizadoresNaoFiscais.Add(new TotalizadorNaoFiscal()
                     {
                         Indice = retProgramarTotalizadorNaoFiscal,

@@ -1359,8 +1359,7 @@ namespace Melnorel.RenlaZa.ECF
                 ControleECF.UltimoRetornoECF = API.SWEDA.AnalisarRetornoECF(API.SWEDA.ECF_NomeiaTotalizadorNaoSujeitoIcms(indiceProg, nomeTermoUso));
                 if (ControleECF.UltimoRetornoECF.SucessoComando)
                 {
-                    if (totalizadoresNaoFiscais == null) totalizadoresNaoFiscais = new List<TotalizadorNaoFiscal>();
-                    totalizadoresNaoFiscais.Add(new TotalizadorNaoFiscal() { Indice = indiceProg, Descricao = nomeTermoUso });
+                    if (totalizadoresNaoFiscais != null) totalizadoresNaoFiscais.Add(new TotalizadorNaoFiscal() { Indice = indiceProg, Descricao = nomeTermoUso });
                 }
             }
 
