@@ -461,9 +461,8 @@ namespace Melnorel.RenlaZa.ECF
             string msg = dados.MensagemAplicativo1;
             // Pads the first message so that "Aplicativo:", the message and the padding fill 48
             // columns, the print width. For example, a 20-character message gets 48 − 11 − 20 = 17
-            // spaces. A message longer than 37 characters gives a negative count and the String
-            // constructor throws.
-            msg = msg + (new String(' ', 48 - "Aplicativo:".Length - msg.Length));
+            // spaces. A message longer than 37 characters gets no padding.
+            msg = msg + (new String(' ', Math.Max(0, 48 - "Aplicativo:".Length - msg.Length)));
             msg = msg + dados.MensagemAplicativo2;
 
             //Comando
@@ -507,7 +506,7 @@ namespace Melnorel.RenlaZa.ECF
 
             //Comando
             ControleECF.UltimoRetornoECF = API_BEMATECH.AnalisarRetornoECF
-                (API_ELGIN.Elgin_GeraArquivoATO17Binario(tdm, ArquivoMFD, dadoInicial, dadoFinal, TipoDownload[1], Usuario, "MF"));
+                (API_ELGIN.Elgin_GeraArquivoATO17Binario(tdm, ArquivoMFD, dadoInicial, dadoFinal, TipoDownload[0], Usuario, "MF"));
         }
 
         public void GerarArquivoMFD(
@@ -528,7 +527,7 @@ namespace Melnorel.RenlaZa.ECF
 
             //Comando
             ControleECF.UltimoRetornoECF = API_BEMATECH.AnalisarRetornoECF
-                (API_ELGIN.Elgin_GeraArquivoATO17Binario(tdm, ArquivoMFD,dadoInicial, dadoFinal, TipoDownload[1], Usuario, "MFD"));
+                (API_ELGIN.Elgin_GeraArquivoATO17Binario(tdm, ArquivoMFD,dadoInicial, dadoFinal, TipoDownload[0], Usuario, "MFD"));
         }
 
         private static void prepararParametrosGerarMFDeMF(object DadoInicial, object DadoFinal, string TipoDownload, out string dadoInicialStr, out string dadoFinalStr, out string tdm)
@@ -833,8 +832,8 @@ namespace Melnorel.RenlaZa.ECF
                 detalhes.DiaMovimentoAberto = dataMovimento;
                 // A day count above 0 means the movement began on an earlier day. For example, a
                 // movement on the 10th read on the 12th gives 2 and reports the reduction as
-                // overdue. Because the check uses "> 1", the "== 2" clause never changes the
-                // result.
+                // overdue. A movement from the previous day is also reported as overdue from
+                // 2:00 onwards.
                 int diasValidar = (dataHoraImpressora.Date).Subtract(dataMovimento.Date).Days;
 
                 if (diasValidar > 0)
@@ -842,7 +841,7 @@ namespace Melnorel.RenlaZa.ECF
                     detalhes.MovimentoAbertoDiaAnterior = true;
                 }
 
-                if ((diasValidar > 1) || ((diasValidar == 2) && (dataHoraImpressora.Hour >= 2))) //verificar após 2:00 do dia subsequente
+                if ((diasValidar > 1) || ((diasValidar == 1) && (dataHoraImpressora.Hour >= 2))) //verificar após 2:00 do dia subsequente
                 {
                     detalhes.Situacao = SituacoesReducaoZ.ReducaoAtrasadaOuAberta;
                     return detalhes;
@@ -864,8 +863,8 @@ namespace Melnorel.RenlaZa.ECF
                     throw new Exception(excMsg);
                 }
                 // The date of the last reduction is read from the last 6 characters of the
-                // 1279-character buffer, starting at offset 1274.
-                string dtStr1 = dados.Substring(1274, 6);
+                // 1279-character buffer, starting at offset 1273.
+                string dtStr1 = dados.Substring(1273, 6);
                 DateTime data1 = DateTime.MinValue;
                 if (!DateTime.TryParseExact(dtStr1, "ddMMyy", null, DateTimeStyles.NoCurrentDateDefault, out data1))
                 {
