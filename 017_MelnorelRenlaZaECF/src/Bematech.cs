@@ -704,6 +704,7 @@ namespace Melnorel.RenlaZa.ECF
 
             string retorno = new string(' ', 3016);
             ControleECF.UltimoRetornoECF = BEMATECH.AnalisarRetornoECF(BEMATECH.Bematech_FI_VerificaFormasPagamentoMFD(ref retorno));
+            if (!ControleECF.UltimoRetornoECF.SucessoComando) return new Dictionary<int, string>();
             formasPagamento = new Dictionary<int, string>();
             if (ControleECF.UltimoRetornoECF.SucessoComando)
             {

@@ -928,8 +928,9 @@ namespace Melnorel.RenlaZa.ECF
 			string resultado = new string(' ', 110 * 3);
 			ControleECF.UltimoRetornoECF = DARUMA.AnalisarRetornoECF(DARUMA.rLerMeiosPagto_ECF_Daruma(ref resultado));
 
-			// On a failed read the cache is left as an empty dictionary, so later calls return it
-			// empty without asking the printer again.
+			// A failed read is not cached, so the next call asks the printer again.
+			if (!ControleECF.UltimoRetornoECF.SucessoComando)
+				return new Dictionary<int, string>();
 			formasPagamento = new Dictionary<int, string>();
 
 			if (ControleECF.UltimoRetornoECF.SucessoComando && !Util.IsNullOrTrimEmpty(resultado))

@@ -260,8 +260,7 @@ namespace Melnorel.RenlaZa.ECF
                     if (!Util.IsNullOrEmpty(grupo.Trim()))
                         totalizadoresParciaisTributadosEIsentos.Add(grupo);
 
-                    codigosDosTotalizadoresParciaisComPercentual = codigosDosTotalizadoresParciaisComPercentual.Replace(
-                        grupo, string.Empty);
+                    codigosDosTotalizadoresParciaisComPercentual = codigosDosTotalizadoresParciaisComPercentual.Remove(0, 5);
 
                     // Groups starting with T or S, in either case, each have one 17-character
                     // field in the block at offset 383. This count is used to skip past those
@@ -885,14 +884,19 @@ namespace Melnorel.RenlaZa.ECF
         {
             List<AliquotaECF> aliquotasTipoInformado = ObterAliquotas().Where(a => a.TipoAliquota == tipoImposto).OrderBy(a => a.IndiceECF).ToList();
             int indiceAliquotaInformadaComTipo = 0;
+            bool aliquotaEncontrada = false;
             foreach (AliquotaECF aliquota in aliquotasTipoInformado)
             {
                 indiceAliquotaInformadaComTipo++;
-                // Rates are compared as doubles with exact equality, so the percentage must match
-                // the value read from the printer exactly.
-                if (aliquota.Percentual == percentualImposto)
+                // Rates are compared rounded to hundredths, the precision the printer stores.
+                if (Math.Round(aliquota.Percentual, 2) == Math.Round(percentualImposto, 2))
+                {
+                    aliquotaEncontrada = true;
                     break;
+                }
             }
+            if (!aliquotaEncontrada)
+                throw new Exception("Alíquota não programada no ECF: " + percentualImposto.ToString());
             return
                 (tipoImposto == TipoImpostoECF.ICMS ? "T" : "S")
             + Util.ConverterCodigoAsciiEmLetraAlfabeto(indiceAliquotaInformadaComTipo).ToLower();
@@ -1327,8 +1331,11 @@ namespace Melnorel.RenlaZa.ECF
 
             ControleECF.UltimoRetornoECF = API.EPSON.AnalisarRetornoECF(API.EPSON.EPSON_Obter_Tabela_Pagamentos(ref auxPagamentos));
 
-            // The cache is created before the result is checked, so it holds whatever was parsed,
-            // possibly nothing.
+            // A failed read is not cached, so the next call reads the printer again.
+            if (!ControleECF.UltimoRetornoECF.SucessoComando)
+                return new Dictionary<int, string>();
+
+            // The cache holds whatever was parsed, possibly nothing.
             formasPagamento = new Dictionary<int, string>();
 
             if (ControleECF.UltimoRetornoECF.SucessoComando && !auxPagamentos.IsNullOrTrimEmpty())
@@ -1343,9 +1350,9 @@ namespace Melnorel.RenlaZa.ECF
                     {
                         string dados = auxPagamentos.Substring(0, 44);
                         dados = dados.Substring(2, 15);
+                        auxPagamentos = auxPagamentos.Remove(0, 44);
                         if (!Util.IsNullOrEmpty(dados.Trim()))
                         {
-                            auxPagamentos = auxPagamentos.Remove(0, 44);
                             // Keys are 1-based and count only non-blank descriptions.
                             formasPagamento.Add(++indice, dados.Trim());
                         }
