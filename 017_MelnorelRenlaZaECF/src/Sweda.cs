@@ -110,9 +110,14 @@ namespace Melnorel.RenlaZa.ECF
             // a failed read.
             short crz = Util.ToInt16(dados[2]);
             // Every field read below this point relies on the record having at least 37 fields.
-            // The length check further down comes after several of those reads, so a short record
-            // can throw here before that check runs.
+            // A short record is refused right after this return, before any of those reads.
             if (crz <= 0) return reducaoZ;
+            // At least 69 fields are needed because the tax-type flags sit at indexes 39 to 68.
+            if (dados.Length < 69)
+            {
+                Util.GerarLog(TiposLog.ECF, "Os dados da RZ não foram recebidos completos (recebidos " + dados.Length.ToString() + "campos)");
+                return null;
+            }
 
             DateTime dh = DateTime.Now;
             string data = new string(' ', 6);
@@ -254,13 +259,6 @@ namespace Melnorel.RenlaZa.ECF
             string totalizadoresICMS = dados[35].Trim();
             string basesCalculoICMS = dados[16].Trim();
 
-            // At least 69 fields are needed because the tax-type flags sit at indexes 39 to 68.
-            if (dados.Length < 69)
-            {
-                Util.GerarLog(TiposLog.ECF, "Os dados da RZ não foram recebidos completos (recebidos " + dados.Length.ToString() + "campos)");
-                return null;
-            }
-
             List<Data.TiposTotalizadorParcialReducaoZ> tiposIssIcms = new List<Data.TiposTotalizadorParcialReducaoZ>();
             // The 30 flags give one tax type per rate index. A flag starting with "1" marks ISS
             // and anything else ICMS. Position i - 39 matches rate index i - 38.
@@ -365,13 +363,13 @@ namespace Melnorel.RenlaZa.ECF
             foreach (var linha in dados.Split(new char[] { ',' }))
             {
                 var totalizador = linha.Trim();
-                if (totalizador.Length == 0) continue;
+                if (totalizador.Length == 0) { i++; continue; }
 
                 //ignorando os totalizadores de sangria e suprimento
                 if (totalizador.ToLower() == "sangria" || totalizador.ToLower() == "suprimento") continue;
 
-                // The index counts only named, non-drop, non-supply entries. An empty or blank
-                // name does not advance it.
+                // The index skips drop and supply entries. An empty or blank name still advances
+                // it, so indexes keep their printer positions.
                 i++;
 
                 Data.TotalizadorNFReducaoZ t = new Data.TotalizadorNFReducaoZ();
@@ -472,7 +470,7 @@ namespace Melnorel.RenlaZa.ECF
                         totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.DT1706Diferenca_IDEnt_ISS;
                         break;
                     case 4:
-                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.DT1707Servicos;
+                        totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.TotalIOF;
                         break;
                     case 5:
                         totalizador.TipoTotalizador = Data.TiposTotalizadorParcialReducaoZ.DT1710ArredondamentoDeISS;
@@ -863,8 +861,9 @@ namespace Melnorel.RenlaZa.ECF
                 int resultado = API.SWEDA.ECF_VerificaFormasPagamentoMFD(ref retorno);
                 ControleECF.UltimoRetornoECF = API.SWEDA.AnalisarRetornoECF(resultado);
                 Util.GerarLog(TiposLog.ECF, string.Format("Retorno da leitura das formas de pagamento: Result:{0}, Ret:{1}", resultado, retorno), TiposLogComunicacao.Retorno);
-                // On a failed read an empty dictionary is cached, and later calls return it
-                // without asking the printer again.
+                // A failed read returns a fresh empty dictionary and leaves the cache null, so the
+                // next call asks the printer again.
+                if (!ControleECF.UltimoRetornoECF.SucessoComando) return new Dictionary<int, string>();
                 formasPagamento = new Dictionary<int, string>();
                 if (ControleECF.UltimoRetornoECF.SucessoComando && !Util.IsNullOrTrimEmpty(retorno.ToString()))
                 {
