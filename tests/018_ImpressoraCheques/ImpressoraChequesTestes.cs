@@ -8,8 +8,10 @@
  */
 using Melnorel.RenlaZa.ImpressoraCheques;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace Melnorel.RenlaZa.Tests.Cheques
@@ -70,6 +72,27 @@ namespace Melnorel.RenlaZa.Tests.Cheques
 
             string[] cheque = File.ReadAllLines(saida);
             Assert.Equal(new[] { "CHEQUE 1 (COM2)", "BANCO=001", "VALOR=1234,50", "FAVORECIDO=Jose da Conceicao", "CIDADE=Sao Paulo", "DATA=15/03/2024", "MENSAGEM=CHQ TROCO BOM P/ 20/03/24" }, cheque.Take(7));
+        }
+
+        [Fact]
+        public void Cheque_ValorComVirgulaNumaCulturaDePonto()
+        {
+            CultureInfo cultura = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+            try
+            {
+                IImpressoraCheque impressora = inicializar();
+                Assert.True(impressora.AbrirPorta(2).Sucesso);
+                Assert.True(impressora.TravarDocumento(true).Sucesso);
+                Assert.True(impressora.ImprimirCheque(1, 1234.5, "Jose", "Sao Paulo", new DateTime(2024, 3, 15), "").Sucesso);
+                Assert.True(impressora.FecharPorta().Sucesso);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = cultura;
+            }
+
+            Assert.Contains("VALOR=1234,50", File.ReadAllLines(saida));
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 using System.IO;
 
@@ -26,9 +27,9 @@ namespace Melnorel.RenlaZa.ImpressoraCheques
         private RetornoFuncaoImpressoraCheque copiarArquivosNecessarios()
         {
             string pastaWindows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-            // Relative path, resolved against the current working directory rather than the
-            // executable's folder.
-            string pastaConfig = @"..\Config";
+            // Relative path, resolved against the executable's folder rather than the current
+            // working directory.
+            string pastaConfig = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"..\Config");
 
             List<string> arquivos = new List<string>();
             arquivos.Add("BemaDP32.dll");
@@ -57,12 +58,18 @@ namespace Melnorel.RenlaZa.ImpressoraCheques
                             }
 
                             // The DLL is always overwritten when present in Config; errors are
-                            // swallowed, for example when the Windows copy is in use or Config
-                            // lacks the file.
+                            // ignored when the Windows folder already has the file, for example
+                            // when the Windows copy is in use or Config lacks the file.
                             File.Copy(pastaConfig + "\\" + arquivo, arquivoNoWindows, true);
 
                         }
-                        catch { }
+                        catch (Exception ex)
+                        {
+                            if (!File.Exists(pastaWindows + "\\" + arquivo))
+                            {
+                                return new RetornoFuncaoImpressoraCheque(false, Util.GetExceptionDetails(ex));
+                            }
+                        }
                     }
                 }
             }
@@ -116,7 +123,13 @@ namespace Melnorel.RenlaZa.ImpressoraCheques
 
                     File.Copy(pastaConfig + "\\" + arquivoIni, arquivoIniNoWindows, true);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    if (!File.Exists(pastaWindows + "\\" + arquivoIni))
+                    {
+                        return new RetornoFuncaoImpressoraCheque(false, Util.GetExceptionDetails(ex));
+                    }
+                }
             }
 
             return new RetornoFuncaoImpressoraCheque(true);
@@ -164,12 +177,12 @@ namespace Melnorel.RenlaZa.ImpressoraCheques
         	cidade = Util.RemoverCaracteresNaoImprimiveis(Util.RemoverAcentos(cidade ?? string.Empty));
         	mensagem = Util.RemoverCaracteresNaoImprimiveis(Util.RemoverAcentos(mensagem ?? string.Empty));
         	
-            // Bank 1 is sent as "001". The amount uses the current culture's decimal separator, so
-            // 12.5 becomes "12,50" under pt-BR. The payee is cut to 80 characters, the city to 30
+            // Bank 1 is sent as "001". The amount always uses a comma as decimal separator, so
+            // 12.5 becomes "12,50". The payee is cut to 80 characters, the city to 30
             // and the memo to 25.
-            Int32 retorno = API.BematechDP20.Bematech_DP_ImprimeCheque(numeroBanco.ToString("000"), valor.ToString("0.00"),
+            Int32 retorno = API.BematechDP20.Bematech_DP_ImprimeCheque(numeroBanco.ToString("000"), valor.ToString("0.00", CultureInfo.InvariantCulture).Replace('.', ','),
                                          Util.SubstringEx(favorecido, 80), Util.SubstringEx(cidade, 30),
-                                         data.ToString("dd/MM/yyyy"), Util.SubstringEx(mensagem, 25));
+                                         data.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), Util.SubstringEx(mensagem, 25));
             Util.GerarLog(TiposLog.DESCONHECIDO, "Imprimindo cheque. Retorno: " + retorno.ToString());
 
             if (retorno == 1)

@@ -152,9 +152,9 @@ namespace Melnorel.RenlaZa.ImpressoraCheques
             mensagem = Util.RemoverCaracteresNaoImprimiveis(Util.RemoverAcentos(mensagem ?? String.Empty));
 
 			// The bank is zero-padded to three digits, so 1 becomes "001". The amount always has
-			// two decimals, so 1234.5 becomes "1234.50", and the decimal separator follows the
-			// current culture ("1234,50" under pt-BR). The date is sent as day/month/year.
-			int retorno = API.BematechDP20.Bematech_DP_ImprimeCheque(numeroBanco.ToString("000"), valor.ToString("0.00"), Util.SubstringEx(favorecido, 80), Util.SubstringEx(cidade, 30), data.ToString("dd/MM/yyyy"), Util.SubstringEx(mensagem, 25));
+			// two decimals and a comma, whatever the culture, so 1234.5 becomes "1234,50". The date
+			// is sent as day/month/year with slashes.
+			int retorno = API.BematechDP20.Bematech_DP_ImprimeCheque(numeroBanco.ToString("000"), valor.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture).Replace('.', ','), Util.SubstringEx(favorecido, 80), Util.SubstringEx(cidade, 30), data.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture), Util.SubstringEx(mensagem, 25));
             Util.GerarLog(TiposLog.Debug, "Imprimindo cheque. Retorno: " + retorno.ToString());
    
             if (retorno == 1)
