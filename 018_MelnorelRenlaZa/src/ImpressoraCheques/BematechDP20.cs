@@ -37,7 +37,7 @@ namespace Melnorel.RenlaZa.ImpressoraCheques
 			try {
 				foreach (string arquivo in listaArquivos) {
 					// An error is returned only when the file exists in neither folder. If only
-					// the Windows copy exists, the File.Copy below throws, and the empty catch
+					// the Windows copy exists, the File.Copy below throws, and the catch
 					// keeps the already installed file.
 					if (!File.Exists(pastaOrigem + "\\" + arquivo))
 						if (!File.Exists(pastaDestino + "\\" + arquivo))
@@ -50,7 +50,9 @@ namespace Melnorel.RenlaZa.ImpressoraCheques
 							File.SetAttributes(arquivoDestino, FileAttributes.Archive | FileAttributes.Normal);
 						File.Copy(pastaOrigem + "\\" + arquivo, arquivoDestino, true);
 					}
-					catch {
+					catch (Exception ex) {
+						if (!File.Exists(pastaDestino + "\\" + arquivo))
+							return new RetornoFuncaoImpressoraCheque(false, Util.GetExceptionDetails(ex));
 					}
 				}
 			}
@@ -104,12 +106,14 @@ namespace Melnorel.RenlaZa.ImpressoraCheques
 						File.SetAttributes(arquivoDestino, FileAttributes.Archive | FileAttributes.Normal);
 					File.Copy(pastaOrigem + "\\" + arquivoIni, arquivoDestino, true);
 				}
-				catch {
+				catch (Exception ex) {
+					if (!existeIniDestino)
+						return new RetornoFuncaoImpressoraCheque(false, Util.GetExceptionDetails(ex));
 				}
 			}
 
-			// Success means each required file exists in at least one of the two folders; copy
-			// failures swallowed above do not change this result.
+			// Success means each required file exists in the Windows folder; copy failures are
+			// swallowed above only when the Windows folder already holds the file.
 			return new RetornoFuncaoImpressoraCheque(true);
         }
 
