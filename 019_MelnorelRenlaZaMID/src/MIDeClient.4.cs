@@ -26,7 +26,7 @@ namespace Melnorel.RenlaZa.MID
             string retorno = String.Empty;
             try
             {
-                var resultado = HttpRequest.Get<dynamic>($"{urlMIDeClient}SAT/AtualizarSB?codigoDeAtivacao={ codigoAtivacao }", TiposLog.MID_AtualizaSoftSAT);
+                var resultado = HttpRequest.Get<dynamic>($"{urlMIDeClient}SAT/AtualizarSB?codigoDeAtivacao={ Uri.EscapeDataString(codigoAtivacao ?? String.Empty) }", TiposLog.MID_AtualizaSoftSAT);
                 // A null cStat sends the whole reply to tratarRespostaSAT. Otherwise cStat and
                 // mensagem are joined as "code - message", for example a cStat of 100 gives "100 -
                 // " followed by the message.
