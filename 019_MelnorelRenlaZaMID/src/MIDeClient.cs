@@ -91,7 +91,7 @@ namespace Melnorel.RenlaZa.MID
                 catch (Exception ex)
                 {
                     enviada = false;
-                    Util.GerarLog(tipoLog, string.Format("Erro: " + ex.Message));
+                    Util.GerarLog(tipoLog, string.Format("Erro: {0}", ex.Message));
                     Util.GerarLog(tipoLog, string.Format("Erro na comunicação com o MID-e Client e a NFC-e vai entrar na fila de notas não enviadas com sucesso"));
                     return true;
                 }
