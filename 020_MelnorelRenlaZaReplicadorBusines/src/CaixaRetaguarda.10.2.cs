@@ -512,11 +512,14 @@ namespace Melnorel.RenlaZa.Replicador.Business
 			if (existeRegistro && registro.Quantidade == quantidade)
 				return;
 
+			// A delete with no local record has nothing to set to zero.
+			if (!existeRegistro && tipo == TiposOperacaoReplicacao.Excluir)
+				return;
+
 			if (!existeRegistro)
 			{
 				registro = new Data.EstoqueProduto();
-				// A new record needs the row's product id; on a delete with no existing record
-				// dadosPF is still read here.
+				// A new record needs the row's product id; deletes never reach this point.
 				registro.Produto = new Data.Produto { Id = Replicador.Field< Int32 >(dadosPF, "PRODUTO_ID") };
 			}
 

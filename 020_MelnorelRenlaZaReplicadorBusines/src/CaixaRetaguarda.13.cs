@@ -69,8 +69,11 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 return;
             }
 
-            // When no row exists a new one is built even for `Exclusao`, and then `PRODUTO_ID` is
-            // read from `dadosPF`.
+            // A delete with no local row has nothing to set to zero.
+            if (!bOEstoqueProdutoNaoNulo && tipo == TiposOperacaoReplicacao.Exclusao)
+                return;
+
+            // When no row exists a new one is built, and then `PRODUTO_ID` is read from `dadosPF`.
             if (!bOEstoqueProdutoNaoNulo)
             {
                 oEstoqueProduto = new EstoqueProduto();
