@@ -424,8 +424,8 @@ namespace Melnorel.RenlaZa.Replicador.Business
 				combustivel.CodigoCEST = dadosPF.Field<string>("CODIGO_CEST");
 				combustivel.CodigoTicketTefDedicado = dadosPF.Field<int?>("COD_TICKET_TEF") ?? 0;
 				combustivel.FolhamaticEFiscalCI = dadosPF.Field<string>("FOLHAMATIC_EFISCAL_CI");
-				// COD_TICKETCAR is a non-nullable int read here, so a null value throws.
-				combustivel.CodigoTicketTefDiscado = dadosPF.Field<int>("COD_TICKETCAR");
+				// A null COD_TICKETCAR gives 0.
+				combustivel.CodigoTicketTefDiscado = dadosPF.Field<int?>("COD_TICKETCAR") ?? 0;
 				// The accounting account ids stay null when the column is null.
 				combustivel.IdContaContabilCreditoRevenda = dadosPF.Field<int?>("CONTA_ID_CREDITO_REVENDA");
 				combustivel.IdContaContabilCreditoConsumo = dadosPF.Field<int?>("CONTA_ID_CREDITO_CONSUMO");

@@ -122,6 +122,24 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
         }
 
         [Fact]
+        public void CombustivelSemCodigoTicketCarChegaAoCaixa()
+        {
+            var conexao = prepararBancos("ticketcar");
+            // After the registration check: the till's company (its UF goes into the fuel's query).
+            typeof(ServicoReplicador).GetField("registroConexaoAtual", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .SetValue(null, new Registro { IdEmpresa = 1, UF = "SP", IdEmpresaClientes = 1, IdEmpresaContasCorrentes = 1 });
+            consultar(caixa, "INSERT INTO TIPO_COMBUSTIVEL (TIPO_COMBUSTIVEL_ID, DESCRICAO, CODNOME, ORDEM, UND_MEDIDA, SN_LMC, SN_COMBUSTIVEL) VALUES (1, 'GASOLINA', 'GAS', 1, 1, 1, 1)");
+            // The back office registers a fuel without a Ticket Car code; its inclusion is queued for the company.
+            consultar(retaguarda, "INSERT INTO COMBUSTIVEL (COMBUSTIVEL_ID, DESCRICAO, ABREVIACAO, CODNOME, TIPO_COMBUSTIVEL_ID, ORDEM, SECRETARIA_FAZENDA, CT, CTO) VALUES (3, 'GASOLINA COMUM', 'GC', 'GAS', 1, 1, 0, 1, 1)");
+            consultar(retaguarda, "INSERT INTO REPLICACAO_CFWIN (REPLICACAO_CFWIN_ID, EMPRESA_ID, TABELA, OPERACAO, CHAVE_PRIMARIA) VALUES (1, 1, 'COMBUSTIVEL', 'I', '3')");
+
+            passarRetaguardaParaCaixa(conexao);
+
+            Assert.Equal(0, ServicoReplicador.Caixa.QuantidadeErros);
+            Assert.Equal("GASOLINA COMUM", consultar(caixa, "SELECT DESCRICAO FROM COMBUSTIVEL WHERE COMBUSTIVEL_ID = 3"));
+        }
+
+        [Fact]
         public void PassagemDoCaixaParaARetaguardaAvancaOMarcador()
         {
             prepararBancos("marcador");
