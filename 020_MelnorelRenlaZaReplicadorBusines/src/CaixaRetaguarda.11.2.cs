@@ -61,7 +61,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
         /// <summary>
         /// Nothing changes when neither the percentage nor the ISS flag changed. Otherwise the old
         /// rate loses one user and the new rate gains one or is created with a count of 1. The old
-        /// rate is saved even when its count drops to 0.
+        /// rate is deleted when its count drops to 0.
         /// </summary>
         private void atualizarAliquotaAposAlteracaoProdutoServico(Aliquota aliquotaAntiga, Aliquota aliquotaNova)
         {
@@ -72,7 +72,15 @@ namespace Melnorel.RenlaZa.Replicador.Business
             if (aliquotaExistenteAnterior != null)
             {
                 aliquotaExistenteAnterior.QtdProdutosServicos--;
-                Sessao.SaveOrUpdateCopy(aliquotaExistenteAnterior);
+
+                if (aliquotaExistenteAnterior.QtdProdutosServicos > 0)
+                {
+                    Sessao.SaveOrUpdateCopy(aliquotaExistenteAnterior);
+                }
+                else
+                {
+                    Sessao.Delete(aliquotaExistenteAnterior);
+                }
             }
 
             Aliquota aliquotaExistenteNova = obterAliquota(aliquotaNova.Percentual, aliquotaNova.ISS);
