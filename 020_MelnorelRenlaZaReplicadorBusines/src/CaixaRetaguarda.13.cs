@@ -199,16 +199,18 @@ namespace Melnorel.RenlaZa.Replicador.Business
             if (aliquotaNova.ISS == aliquotaAntiga.ISS && aliquotaNova.Percentual == aliquotaAntiga.Percentual)
                 return;
 
-            // Moves one use from the old rate to the new one. The old rate is only decremented and
-            // saved, even when it reaches 0; deletion at zero happens only in the exclusion
-            // helper.
+            // Moves one use from the old rate to the new one. The old rate is decremented and
+            // saved, or deleted once it reaches 0, as in the exclusion helper.
             Aliquota oAliquotaNaBaseAntiga = obterAliquota(aliquotaAntiga.Percentual, aliquotaAntiga.ISS);
 
             if (oAliquotaNaBaseAntiga != null)
             {
                 oAliquotaNaBaseAntiga.QtdProdutosServicos--;
 
-                Sessao.SaveOrUpdateCopy(oAliquotaNaBaseAntiga);
+                if (oAliquotaNaBaseAntiga.QtdProdutosServicos > 0)
+                    Sessao.SaveOrUpdateCopy(oAliquotaNaBaseAntiga);
+                else
+                    Sessao.Delete(oAliquotaNaBaseAntiga);
             }
 
             // Same increment-or-create rule as the inclusion helper, applied to the new rate.
