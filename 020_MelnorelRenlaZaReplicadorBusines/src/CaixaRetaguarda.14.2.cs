@@ -401,11 +401,12 @@ namespace Melnorel.RenlaZa.Replicador.Business
             Alineas objetoExcluir = c.UniqueResult<Alineas>();
             Boolean objetoJaFoiLocalizadoPorIdOrigemFirebird = (objetoExcluir != null);
 
-            if (objetoJaFoiLocalizadoPorIdOrigemFirebird && tipo == TiposOperacaoReplicacao.Excluir)
+            if (tipo == TiposOperacaoReplicacao.Excluir)
             {
-                // A delete for a reason that is not found also falls into the else branch. That
-                // branch then reads dadosPF.
-                Sessao.Delete(objetoExcluir);
+                // A delete for a reason that is not found does nothing and does not read
+                // dadosPF.
+                if (objetoJaFoiLocalizadoPorIdOrigemFirebird)
+                    Sessao.Delete(objetoExcluir);
             }
             else
             {
