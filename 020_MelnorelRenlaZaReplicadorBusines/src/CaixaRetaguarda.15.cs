@@ -183,10 +183,14 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 var bicoId = dadosPF.Field<short?>("BICO_ID");
 
                 c = Sessao.CreateCriteria<Melnorel.RenlaZa.Data.PrecoCombustivelBico>()
-                .CreateAlias("PrecoCombustivel", "pc").Add(Restrictions.Eq("pc.PFWinId", precoCombustivel.PFWinId))
-                .Add(Restrictions.Eq("pc.DataMovimento", precoCombustivel.DataMovimento))
-                .Add(Restrictions.Eq("pc.Turno", precoCombustivel.Turno))
-                .Add(Restrictions.Eq("Bico.Id", (int)bicoId.Value));
+                .Add(bicoId == null ? (ICriterion)Restrictions.IsNull("Bico") : Restrictions.Eq("Bico.Id", (int)bicoId.Value));
+
+                if (precoCombustivel == null)
+                    c.Add(Restrictions.IsNull("PrecoCombustivel"));
+                else
+                    c.CreateAlias("PrecoCombustivel", "pc").Add(Restrictions.Eq("pc.PFWinId", precoCombustivel.PFWinId))
+                    .Add(Restrictions.Eq("pc.DataMovimento", precoCombustivel.DataMovimento))
+                    .Add(Restrictions.Eq("pc.Turno", precoCombustivel.Turno));
             }
 
             var tdb = c.UniqueResult<Melnorel.RenlaZa.Data.PrecoCombustivelBico>();
