@@ -577,6 +577,9 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 this.Sessao.Flush();
                 return;
             }
+            if (tipo == TiposOperacaoReplicacao.Excluir)
+                return;
+
             // Caso não exista
             alineas = alineas ?? new Alineas();
 
