@@ -189,6 +189,8 @@ namespace Melnorel.RenlaZa.Replicador.Business
 						coberturasPDV.Add(pdv.Cobertura.Id, pdv.Cobertura);
 					}
 				}
+				try
+				{
 				if (!Util.IsNullOrEmpty(coberturasPDV))
 				{
 					// Atualiza encerrantes dos bicos em CNETRetaguarda.
@@ -219,9 +221,13 @@ namespace Melnorel.RenlaZa.Replicador.Business
 					Util.GerarLog(TiposLog.Replicacao, "Replicação dos encerrantes NÃO foi realizada pois não foram encontradas coberturas ativas neste banco de dados");
 				}
 
-				// Restaura último caixa e a cobertura originais.
-				Sistema.RegistrarCobertura(coberturaOriginal);
-				Sistema.UltimoCaixa = caixaOriginal;
+				}
+				finally
+				{
+					// Restaura último caixa e a cobertura originais.
+					Sistema.RegistrarCobertura(coberturaOriginal);
+					Sistema.UltimoCaixa = caixaOriginal;
+				}
 
 				if (Sistema.GerarLogsAdicionais)
 					Util.GerarLog(TiposLog.Replicacao, "Atualização dos encerrantes concluída (preparação para replicação)");
