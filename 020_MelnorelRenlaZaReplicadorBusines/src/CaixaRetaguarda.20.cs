@@ -226,11 +226,10 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     }
 
                     //Recupera dados do registro atual
-                    idOriginal = Replicador.Field<string>(dadosReplicacao.Rows[i], "CHAVE_PRIMARIA").Replace("'", "''");
+                    idOriginal = Replicador.Field<string>(dadosReplicacao.Rows[i], "CHAVE_PRIMARIA");
                     // Any OPERACAO value other than "I" or "U" is treated as Delete. The key read
-                    // just above already has its single quotes doubled, so it can be placed inside
-                    // the quoted filter strings below; that doubled form is also what Processar
-                    // and the failure records receive.
+                    // just above is kept as it is; its single quotes are doubled only where it is
+                    // placed inside the quoted filter strings below.
                     tipoOperacao = Replicador.Field<string>(dadosReplicacao.Rows[i], "OPERACAO") == "I" ? TiposOperacaoReplicacao.Insert :
                                    Replicador.Field<string>(dadosReplicacao.Rows[i], "OPERACAO") == "U" ? TiposOperacaoReplicacao.Update :
                                    TiposOperacaoReplicacao.Delete;
@@ -286,7 +285,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                             && !dadosReplicacao
                                                     .Select(string.Format(
                                                         "OPERACAO = 'D' AND TABELA = '{0}' AND CHAVE_PRIMARIA = '{1}' AND REPLICACAO_CFWIN_ID > {2}",
-                                                                        tabela, idOriginal, idUltimaReplicacao))
+                                                                        tabela, idOriginal.Replace("'", "''"), idUltimaReplicacao))
                                                     .IsNullOrEmpty());
 
                         if (pularRegistro)
@@ -303,7 +302,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                             && !dadosReplicacao
                                                     .Select(string.Format(
                                                         "(OPERACAO = 'I' OR OPERACAO = 'U') AND TABELA = '{0}' AND REPLICACAO_CFWIN_ID < {1} AND CHAVE_PRIMARIA = '{2}'",
-                                                        tabela, idUltimaReplicacao, idOriginal))
+                                                        tabela, idUltimaReplicacao, idOriginal.Replace("'", "''")))
                                                     .IsNullOrEmpty());
 
                         if (pularRegistro)
@@ -332,7 +331,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             // Older task formats for two specific tables are looked up by special
                             // filters. Every other case falls through to the positional column
                             // lookup below.
-                            if (!realizarTratamentoEspecialTarefasReplicacaoAntigas(dadosPF, tabela, idOriginal, ref registros))
+                            if (!realizarTratamentoEspecialTarefasReplicacaoAntigas(dadosPF, tabela, idOriginal.Replace("'", "''"), ref registros))
                             {
                                 //A chave de pesquisa pode ser desde uma coluna (id) ate multiplas colunas (relacionamento) então foi
                                 //implementado um método que recebe diretamento a chave de pesquisa sem a necessidade específica de ser um int ou ser uma chave
@@ -352,7 +351,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                         if (!filtroColunas.IsNullOrTrimEmpty())
                                             filtroColunas += " AND ";
 
-                                        filtroColunas += dadosPF.Tables[tabela].Columns[idPosicao].ColumnName + "=" + Util.Quoted(idOrgArray[idPosicao]);
+                                        filtroColunas += dadosPF.Tables[tabela].Columns[idPosicao].ColumnName + "=" + Util.Quoted(idOrgArray[idPosicao].Replace("'", "''"));
                                     }
 
                                     registros = dadosPF.Tables[tabela].Select(filtroColunas);
@@ -363,7 +362,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                     // A simple key is always compared with the first column of the
                                     // source table.
                                     registros = dadosPF.Tables[tabela].Select(
-                                        dadosPF.Tables[tabela].Columns[0].ColumnName + "=" + Util.Quoted(idOriginal));
+                                        dadosPF.Tables[tabela].Columns[0].ColumnName + "=" + Util.Quoted(idOriginal.Replace("'", "''")));
                                 }
                             }
 
@@ -425,8 +424,8 @@ namespace Melnorel.RenlaZa.Replicador.Business
                         if (transaction != null)
                         {
                             // Stays true only when efetivarLoteReplicacao throws. The failure
-                            // handling below reads this to avoid replaying the batch's successful
-                            // tasks.
+                            // handling below reads this to leave the task blamed for the failed
+                            // commit out of the replay.
                             recomecarLoteReplicacao = true;
                             efetivarLoteReplicacao(transaction, replicacaoStatus, idUltimaReplicacao, idsReplicacaoSucesso);
                             recomecarLoteReplicacao = false;
@@ -510,12 +509,16 @@ namespace Melnorel.RenlaZa.Replicador.Business
                         //Instanciamos uma variável que irá conter todos os dados a partir do ID da falha para processar posteriormente
                         DataTable dadosReplicacaoPosFalha = null;
 
-                        // Replays the tasks the rollback undid. A commit failure skips this step.
+                        // Replays the tasks the rollback undid. After a commit failure the task
+                        // blamed for it is left out.
                         // If tasks 101 to 105 succeeded and 106 failed, the filter is
                         // REPLICACAO_CFWIN_ID IN (101,102,103,104,105). The list never exceeds 19
                         // IDs, because a count of 20 forces a commit. The replayed tasks go
                         // through the skip checks again, but only against this smaller table.
-                        if (!idsReplicacaoSucesso.IsNullOrEmpty() && !recomecarLoteReplicacao)
+                        if (recomecarLoteReplicacao)
+                            idsReplicacaoSucesso.Remove(idUltimaReplicacao);
+
+                        if (!idsReplicacaoSucesso.IsNullOrEmpty())
                         {
                             var dadosProcessarPosFalha = dadosReplicacao.Select(string.Format("REPLICACAO_CFWIN_ID IN ({0})", string.Join(",", idsReplicacaoSucesso)), 
                                 "REPLICACAO_CFWIN_ID ASC");

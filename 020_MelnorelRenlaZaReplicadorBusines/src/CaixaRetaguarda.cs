@@ -360,8 +360,8 @@ namespace Melnorel.RenlaZa.Replicador.Business
                         if (tx != null)
                         {
                             // Raised around the commit only. If `efetivarLoteReplicacao` throws,
-                            // the flag stays true and the catch block will not replay the batch's
-                            // successful tasks.
+                            // the flag stays true and the catch block leaves the task blamed for
+                            // the failed commit out of the replay.
                             falhouPorTransacao = true;
 
                             // The current task id is passed as the new resume point. This relies
@@ -423,8 +423,11 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             Sessao = Sistema.Sessao;
                         }
                         
+                        if (falhouPorTransacao)
+                            idsTarefasReplicacaoSucesso.Remove(idReplicacaoCfWin);
+
                         // É preciso processar os itens que deram sucesso mas que acarretaram em um commit
-                        if (!Util.IsNullOrEmpty(idsTarefasReplicacaoSucesso) && !falhouPorTransacao)
+                        if (!Util.IsNullOrEmpty(idsTarefasReplicacaoSucesso))
                         {
                             // Tasks that succeeded before the failure were rolled back with it.
                             // Their rows are copied into an empty clone of the task table, in
