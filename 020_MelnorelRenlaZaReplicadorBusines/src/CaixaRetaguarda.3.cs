@@ -57,6 +57,8 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     // decrypted here and then re-encrypted with the local data key below, so the
                     // entity holds both the plain and the locally encrypted value.
                     sat.CodigoAtivacao = Sistema.DescriptografarSenhaPFWin(Replicador.Field<string>(dadosPF, "CODIGO_ATIVACAO"), out erro);
+                    if (erro)
+                        throw new Exception(String.Format("Não foi possível descriptografar o código de ativação do SAT. Número de série: {0}", sat.NumeroSerie));
                     sat.CodigoAtivacaoCriptografado = Sistema.Criptografia.Criptografar(Constantes.ChaveCriptografiaDados, sat.CodigoAtivacao);
                     sat.PDV = Replicador.Field<int>(dadosPF, "PDV_ID");
                     // Origin is set to R for every row that arrives through this path, whatever
