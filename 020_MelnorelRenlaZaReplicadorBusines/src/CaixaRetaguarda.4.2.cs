@@ -529,7 +529,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             {
                                 // TURNO_ID is read as object and converted via text because the
                                 // column may be SMALLINT or INTEGER.
-                                if (Util.ToInt32(Replicador.Field<object>(dadosPF, "TURNO_ID").ToString()) > 0)
+                                if (Replicador.Field<object>(dadosPF, "TURNO_ID") != null && Util.ToInt32(Replicador.Field<object>(dadosPF, "TURNO_ID").ToString()) > 0)
                                 {
                                     c = Sessao.CreateCriteria<TransferenciaLocalEstoque>();
                                     c.Add(Restrictions.Eq("Produto.Id", Replicador.Field<int?>(dadosPF, "PRODUTO_ID").GetValueOrDefault()));
