@@ -428,6 +428,19 @@ namespace Melnorel.RenlaZa.Replicador.Business
                               Add(Restrictions.IdEq(combustivelId)).
                               UniqueResult<Combustivel>();
 
+                    if (combustivel == null)
+                    {
+                        this.replicarItemAvulsoDeRetaguardaParaCaixa("COMBUSTIVEL", combustivelId.ToString());
+                        combustivel = Sistema.Sessao.CreateCriteria<Combustivel>().
+                                  Add(Restrictions.IdEq(combustivelId)).
+                                  UniqueResult<Combustivel>();
+
+                        if (combustivel == null)
+                        {
+                            throw new Exception("Não foi encontrado no PFWin o Combustível com ID = " + combustivelId.ToString());
+                        }
+                    }
+
                     medicao.Combustivel = combustivel;
 
                     //Se for GNV não tem nada.
@@ -495,7 +508,10 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
                 updateItem = itemConsultaMedicao != null;
                 itemConsultaMedicao = itemConsultaMedicao ?? new ItemConsultaMedicaoFisica();
-                itemConsultaMedicao.SequenciaItem = consulta.Itens.Count + 1;
+                if (!updateItem)
+                {
+                    itemConsultaMedicao.SequenciaItem = consulta.Itens.Count + 1;
+                }
                 itemConsultaMedicao.CodigoAutomacao = medicao.Tanque.CodigoAutomacao;
                 itemConsultaMedicao.DataHoraLeitura = medicao.DataInclusao.GetValueOrDefault();
                 itemConsultaMedicao.Tanque = medicao.Tanque;
