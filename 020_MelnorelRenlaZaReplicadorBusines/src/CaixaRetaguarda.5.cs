@@ -540,7 +540,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     Replicador.Field<int?>(dadosPF, "PRODUTO_ID") > 0 &&
                     Replicador.Field<int?>(dadosPF, "LOCAL_ESTOQUE_ID") > 0 &&
                     Replicador.Field<DateTime?>(dadosPF, "DATA") > DateTime.MinValue &&
-                    Replicador.Field<object>(dadosPF, "TURNO_ID").ToString().ToInt32() > 0)
+                    (Replicador.Field<object>(dadosPF, "TURNO_ID") ?? 0).ToString().ToInt32() > 0)
                 {
                     criteria = Sessao.CreateCriteria<TransferenciaLocalEstoque>();
                     criteria.Add(Restrictions.Eq("Produto.Id", Replicador.Field<int?>(dadosPF, "PRODUTO_ID") ?? 0));
