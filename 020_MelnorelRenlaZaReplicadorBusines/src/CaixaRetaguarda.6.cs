@@ -446,6 +446,9 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     // the snapshot item below reads the tank's CodigoAutomacao.
                     Tanque tanque = Sistema.Sessao.CreateCriteria<Tanque>().Add(Restrictions.IdEq(idTanque)).UniqueResult<Tanque>();
 
+                    if (tanque == null)
+                        throw new Exception("Não foi encontrado no PFWin o Tanque com ID=" + idTanque.ToString());
+
                     objetoRetaguarda.Tanque = tanque;
                 }
 
@@ -454,6 +457,9 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 else
                 {
                     Combustivel combustivel = Sistema.Sessao.CreateCriteria<Combustivel>().Add(Restrictions.IdEq(idCombustivel)).UniqueResult<Combustivel>();
+
+                    if (combustivel == null)
+                        throw new Exception("Não foi encontrado no PFWin o Combustível com ID=" + idCombustivel.ToString());
 
                     objetoRetaguarda.Combustivel = combustivel;
 
@@ -519,9 +525,10 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
 
                 itemConsultaMedicaoFisica = itemConsultaMedicaoFisica ?? new ItemConsultaMedicaoFisica();
-                // The sequence is recomputed on every pass as the current item count plus one; a
-                // snapshot with two items gives a new tank item sequence 3.
-                itemConsultaMedicaoFisica.SequenciaItem = consultaMedicaoFisica.Itens.Count + 1;
+                // A new item's sequence is the current item count plus one; a snapshot with two
+                // items gives a new tank item sequence 3. An existing item keeps its sequence.
+                if (!existenteItemConsultaMedicaoFisica)
+                    itemConsultaMedicaoFisica.SequenciaItem = consultaMedicaoFisica.Itens.Count + 1;
                 itemConsultaMedicaoFisica.CodigoAutomacao = objetoRetaguarda.Tanque.CodigoAutomacao;
                 itemConsultaMedicaoFisica.DataHoraLeitura = objetoRetaguarda.DataInclusao.GetValueOrDefault();
                 itemConsultaMedicaoFisica.Tanque = objetoRetaguarda.Tanque;
