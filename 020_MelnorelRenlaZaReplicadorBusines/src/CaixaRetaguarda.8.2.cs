@@ -99,14 +99,14 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
             // Outside the initial replication, the record's customer goes on the credit-position
             // recalculation list. If the customer changed, the previous one goes on it too. The
-            // Contains checks keep each id on the list once. This block reads boleto.Cliente.Id,
-            // so it relies on the record having a customer after the insert or update.
+            // Contains checks keep each id on the list once. A record without a customer adds
+            // only the previous customer, if there was one.
             if (!Replicador.ProcessandoReplicacaoInicial)
             {
-                if (!Replicador.ListaIdsClientesRecalcularPosicaoCredito.Contains(boleto.Cliente.Id))
+                if (boleto.Cliente != null && !Replicador.ListaIdsClientesRecalcularPosicaoCredito.Contains(boleto.Cliente.Id))
                     Replicador.ListaIdsClientesRecalcularPosicaoCredito.Add(boleto.Cliente.Id);
                 // Verificar se houve alteração de Cliente. Calcular PosiçãoCrédito do Cliente anterior caso tenha mudado.
-                if (idClienteAnterior > 0 && (idClienteAnterior != boleto.Cliente.Id) && !Replicador.ListaIdsClientesRecalcularPosicaoCredito.Contains(idClienteAnterior))
+                if (idClienteAnterior > 0 && (boleto.Cliente == null || idClienteAnterior != boleto.Cliente.Id) && !Replicador.ListaIdsClientesRecalcularPosicaoCredito.Contains(idClienteAnterior))
                     Replicador.ListaIdsClientesRecalcularPosicaoCredito.Add(idClienteAnterior);
             }
         }
@@ -282,14 +282,14 @@ namespace Melnorel.RenlaZa.Replicador.Business
             }
             this.Sessao.Flush();
 
-            // Same credit-recalculation rule as for boletos. haver.Cliente must be set here for
-            // the Id to be read.
+            // Same credit-recalculation rule as for boletos, including records without a
+            // customer.
             if (!Replicador.ProcessandoReplicacaoInicial)
             {
-                if (!Replicador.ListaIdsClientesRecalcularPosicaoCredito.Contains(haver.Cliente.Id))
+                if (haver.Cliente != null && !Replicador.ListaIdsClientesRecalcularPosicaoCredito.Contains(haver.Cliente.Id))
                     Replicador.ListaIdsClientesRecalcularPosicaoCredito.Add(haver.Cliente.Id);
                 // Verificar se houve alteração de Cliente. Calcular PosiçãoCrédito do Cliente anterior caso tenha mudado.
-                if (idClienteAnterior > 0 && (idClienteAnterior != haver.Cliente.Id) && !Replicador.ListaIdsClientesRecalcularPosicaoCredito.Contains(idClienteAnterior))
+                if (idClienteAnterior > 0 && (haver.Cliente == null || idClienteAnterior != haver.Cliente.Id) && !Replicador.ListaIdsClientesRecalcularPosicaoCredito.Contains(idClienteAnterior))
                     Replicador.ListaIdsClientesRecalcularPosicaoCredito.Add(idClienteAnterior);
             }
         }
@@ -497,13 +497,13 @@ namespace Melnorel.RenlaZa.Replicador.Business
             }
 
             this.Sessao.Flush();
-            // Same credit-recalculation rule as above. requisicao.Cliente must be non-null here.
+            // Same credit-recalculation rule as above, including records without a customer.
             if (!Replicador.ProcessandoReplicacaoInicial)
             {
-                if (!Replicador.ListaIdsClientesRecalcularPosicaoCredito.Contains(requisicao.Cliente.Id))
+                if (requisicao.Cliente != null && !Replicador.ListaIdsClientesRecalcularPosicaoCredito.Contains(requisicao.Cliente.Id))
                     Replicador.ListaIdsClientesRecalcularPosicaoCredito.Add(requisicao.Cliente.Id);
                 // Verificar se houve alteração de Cliente. Calcular PosiçãoCrédito do Cliente anterior caso tenha mudado.
-                if (idClienteAnterior > 0 && (idClienteAnterior != requisicao.Cliente.Id) && !Replicador.ListaIdsClientesRecalcularPosicaoCredito.Contains(idClienteAnterior))
+                if (idClienteAnterior > 0 && (requisicao.Cliente == null || idClienteAnterior != requisicao.Cliente.Id) && !Replicador.ListaIdsClientesRecalcularPosicaoCredito.Contains(idClienteAnterior))
                     Replicador.ListaIdsClientesRecalcularPosicaoCredito.Add(idClienteAnterior);
             }
         }
