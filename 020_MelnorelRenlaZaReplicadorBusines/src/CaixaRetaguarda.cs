@@ -202,10 +202,10 @@ namespace Melnorel.RenlaZa.Replicador.Business
                         Fiscal.LimparControleInclusoesExclusoesNaTransacaoPorThread();
                     }
 
-                    // Single quotes are doubled because the key is placed inside quoted
+                    // Single quotes are doubled only where the key is placed inside quoted
                     // `DataTable.Select` filter strings below. A null CHAVE_PRIMARIA throws here
                     // and is handled as a failed task.
-                    id = dadosReplicacao.Rows[indexRow].Field<string>("CHAVE_PRIMARIA").Replace("'", "''");
+                    id = dadosReplicacao.Rows[indexRow].Field<string>("CHAVE_PRIMARIA").ToString();
 
                     // Any OPERACAO other than "I" or "U" is treated as a delete.
                     tipo = (dadosReplicacao.Rows[indexRow].Field<string>("OPERACAO") == "I" ? TiposOperacaoReplicacao.Insert :
@@ -249,7 +249,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                         // later delete of the same table and key, e.g. task 50 updating key 7 is
                         // skipped if task 63 deletes key 7.
                         pularTarefaReplicacao = (tipo == TiposOperacaoReplicacao.Insert || tipo == TiposOperacaoReplicacao.Update) &&
-                            !Util.IsNullOrEmpty(dadosReplicacao.Select(string.Format("OPERACAO = 'D' AND TABELA = '{0}' AND CHAVE_PRIMARIA = '{1}' AND REPLICACAO_CFWIN_ID > {2}", nomeTabela, id, idReplicacaoCfWin)));
+                            !Util.IsNullOrEmpty(dadosReplicacao.Select(string.Format("OPERACAO = 'D' AND TABELA = '{0}' AND CHAVE_PRIMARIA = '{1}' AND REPLICACAO_CFWIN_ID > {2}", nomeTabela, id.Replace("'", "''"), idReplicacaoCfWin)));
 
                         if (pularTarefaReplicacao)
                             tipoMotivoPular = 2;
@@ -262,7 +262,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                         // same key is in this batch. That earlier task copies the current source
                         // row, which already holds this change.
                         pularTarefaReplicacao = tipo == TiposOperacaoReplicacao.Update &&
-                            !Util.IsNullOrEmpty(dadosReplicacao.Select(string.Format("(OPERACAO = 'I' OR OPERACAO = 'U') AND TABELA = '{0}' AND REPLICACAO_CFWIN_ID < {1} AND CHAVE_PRIMARIA = '{2}'", nomeTabela, idReplicacaoCfWin, id)));
+                            !Util.IsNullOrEmpty(dadosReplicacao.Select(string.Format("(OPERACAO = 'I' OR OPERACAO = 'U') AND TABELA = '{0}' AND REPLICACAO_CFWIN_ID < {1} AND CHAVE_PRIMARIA = '{2}'", nomeTabela, idReplicacaoCfWin, id.Replace("'", "''"))));
 
                         if (pularTarefaReplicacao)
                             tipoMotivoPular = 3;
@@ -287,7 +287,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             // Returns true only for the two legacy key formats it recognises. In
                             // that case its row selection is used as is, even when it found
                             // nothing.
-                            bool realizouTratamentoEspecial = realizarTratamentoEspecialTarefasReplicacaoAntigas(dadosPF, nomeTabela, id, ref linhasProcessar);
+                            bool realizouTratamentoEspecial = realizarTratamentoEspecialTarefasReplicacaoAntigas(dadosPF, nomeTabela, id.Replace("'", "''"), ref linhasProcessar);
                             
                             if (!realizouTratamentoEspecial)
                             {
@@ -304,13 +304,13 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                         if (!Util.IsNullOrTrimEmpty(campos))
                                             campos += " AND ";
 
-                                        campos += dadosPF.Tables[nomeTabela].Columns[indexChaves].ColumnName + "=" + Util.Quoted(chaves[indexChaves]);
+                                        campos += dadosPF.Tables[nomeTabela].Columns[indexChaves].ColumnName + "=" + Util.Quoted(chaves[indexChaves].Replace("'", "''"));
                                     }
 
                                     linhasProcessar = dadosPF.Tables[nomeTabela].Select(campos);
                                 }
                                 else
-                                    linhasProcessar = dadosPF.Tables[nomeTabela].Select(dadosPF.Tables[nomeTabela].Columns[0].ColumnName + "=" + Util.Quoted(id));
+                                    linhasProcessar = dadosPF.Tables[nomeTabela].Select(dadosPF.Tables[nomeTabela].Columns[0].ColumnName + "=" + Util.Quoted(id.Replace("'", "''")));
                             }
 
                             // With no source row, the task is only skipped (reason 4) if a later
@@ -614,8 +614,8 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     {
                         foreach (DataRow row in Replicador.TarefasReplicacaoDelecaoPendentes.Rows)
                         {
-                            // Table names compare case-insensitively, keys exactly; the key
-                            // compared still has its single quotes doubled.
+                            // Table names compare case-insensitively, keys exactly, as they
+                            // are stored in the queue.
                             if (row.Field<string>(0).ToUpper() == nomeTabelaPFWin.ToUpper() && row.Field<string>(1) == chavePrimaria)
                             {
                                 encontrou = true;
