@@ -224,6 +224,21 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     temErro = true;
                     msg = Util.GetExceptionDetails(ex);
                     Util.GerarLog(TiposLog.Replicador, "ERRO no método Testar (CD): " + msg);
+
+                    // Se abriu conexão só para fazer o teste, fecha a conexão
+                    if (abrirNovaConexaoBD && conexao != null)
+                    {
+                        try
+                        {
+                            conexao.Close();
+                            conexao.Dispose();
+                        }
+                        catch
+                        {
+                        }
+
+                        conexao = null;
+                    }
                 }
 
                 // The qtdTentativas < 2 check caps the test at two attempts, so a second failure
@@ -471,11 +486,12 @@ namespace Melnorel.RenlaZa.Replicador.Business
             }
 
             FbTransaction tran = null;
+            bool abriuNovaConexao = false;
+            FbConnection conexao = null;
 
             try
             {
-                bool abriuNovaConexao;
-                var conexao = this.obterConexao(usuarioSYSDBA, out abriuNovaConexao);
+                conexao = this.obterConexao(usuarioSYSDBA, out abriuNovaConexao);
 
                 var fbTransactionOptions = new FbTransactionOptions();
                 fbTransactionOptions.TransactionBehavior = FbTransactionBehavior.Shared | FbTransactionBehavior.NoWait | FbTransactionBehavior.Write | FbTransactionBehavior.ReadCommitted;
@@ -516,11 +532,21 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     }
                 }
 
-                // The cached field is closed here even when the command ran on a separate admin
-                // connection.
+                // A separate admin connection is closed here when the command ran on one;
+                // otherwise the cached field is closed.
+                bool conexaoAdministradorSeparada = usuarioSYSDBA && abriuNovaConexao;
+
                 try
                 {
-                    if (connection != null)
+                    if (conexaoAdministradorSeparada)
+                    {
+                        if (conexao != null)
+                        {
+                            conexao.Close();
+                            conexao.Dispose();
+                        }
+                    }
+                    else if (connection != null)
                     {
                         connection.Close();
                         connection.Dispose();
@@ -530,7 +556,10 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 {
                 }
 
-                connection = null;
+                if (!conexaoAdministradorSeparada)
+                {
+                    connection = null;
+                }
 
                 if (global::Melnorel.RenlaZa.Business.Sistema.GerarLogsAdicionais)
                 {
@@ -755,7 +784,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                 // The failure record uses a single level of quote doubling,
                                 // because it is a direct statement. The error text is cut to 300
                                 // characters.
-                                this.ExecutarComando($"UPDATE OR INSERT INTO SCRIPT_CFWIN (SCRIPT_CFWIN_ID, FINALIDADE, DATA_HORA_EXECUCAO, STATUS, MSG_ERRO) VALUES ({scriptPFWin.Id}, '{Util.SubstringEx(Util.RemoverAcentos(scriptPFWin.Finalidade), 100)?.Replace("'", "''")}', CURRENT_TIMESTAMP, 2, '{Util.SubstringEx(msgErro.Replace("'", "''"), 300)}') MATCHING (SCRIPT_CFWIN_ID);");
+                                this.ExecutarComando($"UPDATE OR INSERT INTO SCRIPT_CFWIN (SCRIPT_CFWIN_ID, FINALIDADE, DATA_HORA_EXECUCAO, STATUS, MSG_ERRO) VALUES ({scriptPFWin.Id}, '{Util.SubstringEx(Util.RemoverAcentos(scriptPFWin.Finalidade), 100)?.Replace("'", "''")}', CURRENT_TIMESTAMP, 2, '{Util.SubstringEx(msgErro, 300)?.Replace("'", "''")}') MATCHING (SCRIPT_CFWIN_ID);");
                             }
                             catch (Exception exSCRIPT_PFWIN)
                             {
