@@ -241,7 +241,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 refazerTesteConexao = false;
                 retorno = string.Empty;
 
-                FbConnection conexacao;
+                FbConnection conexacao = null;
                 bool novaConexaoEfetivada = false;
                 bool ocorreuErro = false;
                 try
@@ -291,6 +291,19 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     ocorreuErro = true;
                     retorno = Util.GetExceptionDetails(ex);
                     Util.GerarLog(TiposLog.Replicador, "ERRO no método Testar (CD): " + retorno);
+
+                    if (abrirNovaConexaoBD && conexacao != null)
+                    {
+                        try
+                        {
+                            conexacao.Close();
+                            conexacao.Dispose();
+                        }
+                        catch
+                        {
+                        }
+                        conexacao = null;
+                    }
                 }
 
                 // Example: the first pass reuses the stored connection and the query throws, so
@@ -519,12 +532,13 @@ namespace Melnorel.RenlaZa.Replicador.Business
             if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Replicador, "Início método ExecutarComando (CD). Comando(s): " + comando);
 
             FbTransaction transacao = null;
+            FbConnection conn = null;
+            bool usouNovaConexao = false;
             try
             {
-                bool usouNovaConexao;
                 // May return the stored connection when it already runs under the admin login;
                 // usouNovaConexao is then false and it stays open.
-                FbConnection conn = obterConexao(usuarioSYSDBA, out usouNovaConexao);
+                conn = obterConexao(usuarioSYSDBA, out usouNovaConexao);
 
                 FbTransactionOptions transacOpt = new FbTransactionOptions();
                 // Read-committed write with NoWait; the write timeout is added below only when
@@ -561,6 +575,18 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 {
                     try { transacao.Rollback(); }
                     catch { }
+                }
+
+                if (usuarioSYSDBA && usouNovaConexao && conn != null)
+                {
+                    try
+                    {
+                        conn.Close();
+                        conn.Dispose();
+                    }
+                    catch
+                    {
+                    }
                 }
 
                 try
@@ -602,10 +628,11 @@ namespace Melnorel.RenlaZa.Replicador.Business
             if (Sistema.GerarLogsAdicionais) Util.GerarLog(TiposLog.Replicador, "Início método ExecutarComando (CD). Comando(s): " + comando);
 
             FbTransaction transacao = null;
+            FbConnection conn = null;
+            bool usouNovaConexao = false;
             try
             {
-                bool usouNovaConexao;
-                FbConnection conn = obterConexao(usuarioSYSDBA, out usouNovaConexao);
+                conn = obterConexao(usuarioSYSDBA, out usouNovaConexao);
 
                 FbTransactionOptions transacOpt = new FbTransactionOptions();
                 transacOpt.TransactionBehavior = FbTransactionBehavior.Shared | FbTransactionBehavior.NoWait | FbTransactionBehavior.Write | FbTransactionBehavior.ReadCommitted;
@@ -642,6 +669,18 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 {
                     try { transacao.Rollback(); }
                     catch { }
+                }
+
+                if (usuarioSYSDBA && usouNovaConexao && conn != null)
+                {
+                    try
+                    {
+                        conn.Close();
+                        conn.Dispose();
+                    }
+                    catch
+                    {
+                    }
                 }
 
                 try
@@ -850,7 +889,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             // and the error text is limited to 300 with SubstringEx.
                             this.ExecutarComando(string.Format("UPDATE OR INSERT INTO SCRIPT_CFWIN (SCRIPT_CFWIN_ID, FINALIDADE, DATA_HORA_EXECUCAO, STATUS, MSG_ERRO) " +
                                                                "VALUES ({0}, '{1}', CURRENT_TIMESTAMP, 2, '{2}') " +
-                                                               "MATCHING (SCRIPT_CFWIN_ID);", scriptPFWin.Id, (Util.SubstringEx(Util.RemoverAcentos(scriptPFWin.Finalidade), 100) ?? string.Empty).Replace("'", "''"), Util.SubstringEx(msgErro.Replace("'", "''"), 300)));
+                                                               "MATCHING (SCRIPT_CFWIN_ID);", scriptPFWin.Id, (Util.SubstringEx(Util.RemoverAcentos(scriptPFWin.Finalidade), 100) ?? string.Empty).Replace("'", "''"), (Util.SubstringEx(msgErro, 300) ?? string.Empty).Replace("'", "''")));
                         }
                         catch (Exception errGravarScriptPfWin)
                         {
