@@ -465,9 +465,9 @@ namespace Melnorel.RenlaZa.Replicador.Business
         {
             HttpWebRequest webRequest = base.GetWebRequest(uri) as HttpWebRequest;
             webRequest.KeepAlive = false;
-            // This replaces the User-Agent set from the entry assembly name when the service
+            // Keeps the User-Agent set from the entry assembly name when the service
             // object is created.
-            webRequest.UserAgent = "Connection Test";
+            webRequest.UserAgent = UserAgent;
             return webRequest;
         }
     }

@@ -574,16 +574,16 @@ namespace Melnorel.RenlaZa.Replicador.Business
     {
         /// <summary>
         /// Takes the request built by the generated proxy, with URL, credentials and proxy already
-        /// set, and changes only its connection header and User-Agent, so each call opens a new
+        /// set, and changes only its connection header, so each call opens a new
         /// connection that is closed after the reply.
         /// </summary>
         protected override System.Net.WebRequest GetWebRequest(Uri uri)
         {
             System.Net.HttpWebRequest webRequest = base.GetWebRequest(uri) as System.Net.HttpWebRequest;
             webRequest.KeepAlive = false;
-            // Overrides the User-Agent that criarObjetoWebservice set on the proxy, so requests
-            // from this class are sent with this fixed text instead of the entry assembly name.
-            webRequest.UserAgent = "Connection Test";
+            // Keeps the User-Agent that criarObjetoWebservice set on the proxy, so requests
+            // from this class are sent with the entry assembly name.
+            webRequest.UserAgent = UserAgent;
 
             return webRequest;
         }
