@@ -285,7 +285,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     GerarLogOperacaoPFWin(string.Format("Não vai testar a resolução do deadlock da tarefa com ID {0}, pois ela foi testada há menos de 1 minuto", idTarefaReplicacao), true);
                 }
 
-                if (!consultaExecutadaComSucesso)
+                if (tarefaInclusaTesteResolucaoDeadlock && !consultaExecutadaComSucesso)
                 {
                     // Caso a tarefa tenha sido incluida novamente para teste de re-processamento, então atualiza a data da última execução
                     if (tarefaInclusaTesteResolucaoDeadlock)

@@ -217,9 +217,8 @@ namespace Melnorel.RenlaZa.Replicador.Business {
             idsItensFalhasDeadlockReferentesTarefasInexistentes = null;
             dadosTarefasDeadlockResolvido = null;
 
-            // Counts tasks left unresolved since the last success, including tasks skipped by the
-            // one-minute rule; a success resets it, and at 5 the loop stops, leaving the remaining
-            // IDs for a later call.
+            // Counts tasks tested and left unresolved since the last success; a success resets it,
+            // and at 5 the loop stops, leaving the remaining IDs for a later call.
             int qtdTestes = 0;
             foreach (int idTarefaReplicacao in listaIdsTarefasComFalhasDeadlock) {
 
@@ -277,7 +276,7 @@ namespace Melnorel.RenlaZa.Replicador.Business {
 
 
                 // verifica se pode/deve tentar as tarefas seguintes em caso de tarefa com falha
-                if (!tarefaResolvidaDeadlock) {
+                if (verificandoDeadlock && !tarefaResolvidaDeadlock) {
                     // A timestamp is recorded only when a test actually ran, so a skipped task
                     // keeps its older time and can be retested sooner.
                     if (verificandoDeadlock) { usarControleTestesResolucaoDeadlocks(idTarefaReplicacao, TiposOperacaoControleTesteDeadlock.AtualizarHoraUltimoTeste); }
