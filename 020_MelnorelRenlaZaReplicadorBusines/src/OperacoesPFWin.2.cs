@@ -164,7 +164,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                 }
                             }
 
-                            idTarefaReferencia = idTarefa;
+                            idTarefaReferencia = Math.Max(idTarefaReferencia, idTarefa);
                         }
 
                         queryFinal = query + " WHERE " + filtroEmpresa + " AND " + filtroRegistros + " ORDER BY " + orderByComRowNumber;
@@ -194,7 +194,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     string queryFinal = query + " WHERE " + filtroEmpresa + " AND " + filtroRegistrosReferentesTarefasDeadlockResolvido + " ORDER BY " + orderByComRowNumber;
                     DataSet dstTarefas = obterDadosPFWin(comunicacaoRetaguarda, queryFinal, false, false, true);
                    
-                    if (Util.VerificarExistenciaConteudoDataSet(dstTarefas))
+                    if (dstItensReplicacao != null && Util.VerificarExistenciaConteudoDataSet(dstTarefas))
                     {
                         // Como é o conteúdo de uma segunda consulta, então copia a tabela que contém os dados solicitados para o primeiro DataSet que será retornado nesta função
                         DataTable dtb = dstTarefas.Tables[0];
@@ -479,10 +479,16 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             Encoding.Default
                         );
 
-                        objStreamW.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " - " + texto);
-                        objStreamW.Flush();
-                        objStreamW.Close();
-                        objStreamW.Dispose();
+                        try
+                        {
+                            objStreamW.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " - " + texto);
+                            objStreamW.Flush();
+                        }
+                        finally
+                        {
+                            objStreamW.Close();
+                            objStreamW.Dispose();
+                        }
                     }
                     catch (Exception ex)
                     {
@@ -495,10 +501,16 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                 true,
                                 Encoding.Default
                             );
-                            objStreamW.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " - " + Util.GetExceptionDetails(ex));
-                            objStreamW.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " - Texto Log: " + texto);
-                            objStreamW.Flush();
-                            objStreamW.Close();
+                            try
+                            {
+                                objStreamW.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " - " + Util.GetExceptionDetails(ex));
+                                objStreamW.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " - Texto Log: " + texto);
+                                objStreamW.Flush();
+                            }
+                            finally
+                            {
+                                objStreamW.Close();
+                            }
                         }
                         catch
                         {

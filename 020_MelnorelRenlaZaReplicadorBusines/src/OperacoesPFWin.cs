@@ -147,7 +147,7 @@ namespace Melnorel.RenlaZa.Replicador.Business {
                                 }
                             }
 
-                            idAnteriorReplicacao = idReplicacaoAtual;
+                            if (idReplicacaoAtual > idAnteriorReplicacao) { idAnteriorReplicacao = idReplicacaoAtual; }
                         }
 
                         // Repeats the query with the company filter so the returned rows are
@@ -183,7 +183,7 @@ namespace Melnorel.RenlaZa.Replicador.Business {
                 try {
                     string queryTarefasDeadlock = query + " WHERE " + filtroEmpresa + " AND " + whereTarefaDeadlockResolvido + " ORDER BY " + ordenacao;
                     DataSet dadosTarefasDeadlock = obterDadosPFWin(comunicacaoRetaguarda, queryTarefasDeadlock, false, false, true);
-                    if (Util.VerificarExistenciaConteudoDataSet(dadosTarefasDeadlock)) {
+                    if (dataSet != null && Util.VerificarExistenciaConteudoDataSet(dadosTarefasDeadlock)) {
                         DataTable tabelaDadosTarefasDeadlock = dadosTarefasDeadlock.Tables[0];
                         // The table is detached first because DataSet.Tables.Add throws for a
                         // table that still belongs to another DataSet.
@@ -420,10 +420,13 @@ namespace Melnorel.RenlaZa.Replicador.Business {
                         // opened in append mode and closed after each line while the lock is held,
                         // so concurrent calls do not collide on the file.
                         System.IO.StreamWriter sw = new System.IO.StreamWriter(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"..\Logs", string.Format("LogWS - {0:yyyy-MM-dd}.log", DateTime.Today)), true, Encoding.Default);
-                        sw.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " - " + texto);
-                        sw.Flush();
-                        sw.Close();
-                        sw.Dispose();
+                        try {
+                            sw.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " - " + texto);
+                            sw.Flush();
+                        } finally {
+                            sw.Close();
+                            sw.Dispose();
+                        }
                         sw = null;
 
                     } catch (Exception ex) {
@@ -432,10 +435,13 @@ namespace Melnorel.RenlaZa.Replicador.Business {
                         // the caller.
                         try {
                             System.IO.StreamWriter sw = new System.IO.StreamWriter(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"..\Logs", string.Format("ERRO - LogWS - {0:yyyy-MM-dd}.log", DateTime.Today)), true, Encoding.Default);
-                            sw.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " - " + Util.GetExceptionDetails(ex));
-                            sw.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " - Texto Log: " + texto);
-                            sw.Flush();
-                            sw.Close();
+                            try {
+                                sw.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " - " + Util.GetExceptionDetails(ex));
+                                sw.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + " - Texto Log: " + texto);
+                                sw.Flush();
+                            } finally {
+                                sw.Close();
+                            }
 
                         } catch {
                             // ignora

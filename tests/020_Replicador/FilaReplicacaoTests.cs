@@ -157,5 +157,29 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
             // The next pass starts after the task.
             Assert.Empty(TarefaReplicacaoNegocio.RecuperarReplicacoesPendentesEComFalha_OrigemCaixa(Sistema.Sessao, status().UltimoIdReplicadoOrigemCF));
         }
+
+        [Fact]
+        public void TarefaPresaNaRetaguardaEhAUnicaNovaFalhaComFalhaAntigaARefazer()
+        {
+            prepararBancos("presa");
+            consultar(retaguarda, "INSERT INTO REPLICACAO_CFWIN (REPLICACAO_CFWIN_ID, EMPRESA_ID, TABELA, OPERACAO, CHAVE_PRIMARIA) SELECT 3, 1, 'BANCO', 'I', '1' FROM RDB$DATABASE UNION ALL SELECT 11, 1, 'BANCO', 'I', '2' FROM RDB$DATABASE UNION ALL SELECT 13, 1, 'BANCO', 'I', '4' FROM RDB$DATABASE");
+            // Task 12 is being written in the back office: its transaction is still open while the queue is read.
+            using (var conexao = new FbConnection(retaguarda))
+            {
+                conexao.Open();
+                var transacao = conexao.BeginTransaction();
+                new FbCommand("INSERT INTO REPLICACAO_CFWIN (REPLICACAO_CFWIN_ID, EMPRESA_ID, TABELA, OPERACAO, CHAVE_PRIMARIA) VALUES (12, 1, 'BANCO', 'I', '3')", conexao, transacao).ExecuteNonQuery();
+
+                // Tasks up to 10 replicated, task 3 failed before and is retried.
+                List<int> novasFalhas, naoRetornadas;
+                List<Data.ReplicacaoFalha> deadlockParaPreencher;
+                DataSet controle = ServicoReplicador.ComunicacaoRetaguarda.ObterItensReplicacao("SELECT replicacao_cfwin_id, tabela, operacao, chave_primaria FROM replicacao_cfwin", "(empresa_id=1)",
+                    1000, 10, new List<int> { 3 }, null, null, out novasFalhas, out naoRetornadas, out deadlockParaPreencher);
+                transacao.Rollback();
+
+                Assert.Equal(3, controle.Tables[0].Rows.Count);
+                Assert.Equal(new List<int> { 12 }, novasFalhas);
+            }
+        }
     }
 }
