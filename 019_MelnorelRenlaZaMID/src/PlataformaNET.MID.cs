@@ -16,15 +16,15 @@ namespace Melnorel.RenlaZa.MID {
                 var parametros = new { idReferenciaClient = idReferenciaClient };
                 dynamic response = HttpRequest.Post<object>(urlMIDeClient + "Integrador/ValidarPagamento", parametros, TiposLog.MIDeClient);
                 // The first entry, when there is one, is read before any branch, so both success
-                // paths depend on it; an empty list reaches the status and reason branch.
-                var retorno = response.RetornoIntegradorList.Count > 0 ? response.RetornoIntegradorList[0] : null;
+                // paths depend on it; an empty or missing list reaches the status and reason branch.
+                var retorno = response.RetornoIntegradorList != null && response.RetornoIntegradorList.Count > 0 ? response.RetornoIntegradorList[0] : null;
                 RetornoIntegradorFiscal validacaoFiscal = new RetornoIntegradorFiscal();
                 if (response.cStat == "MC010") {
                     validacaoFiscal.SucessoVFPe = false;
                     validacaoFiscal.IDReferenciaClientMIDe = retorno.IdReferenciaClient;
                     resultado.Sucesso = true;
                     resultado.Resultado = validacaoFiscal;
-                } else if (response.RetornoIntegradorList.Count > 0 && response.RetornoIntegradorList[0] != null && response.RetornoIntegradorList[0].IdReferenciaClient > 0 && response.RetornoIntegradorList[0].IdFila > 0) {
+                } else if (retorno != null && retorno.IdReferenciaClient > 0 && retorno.IdFila > 0) {
                     validacaoFiscal.SucessoVFPe = true;
                     validacaoFiscal.IDFilaSefaz = retorno.IdFila;
                     validacaoFiscal.IDReferenciaClientMIDe = retorno.IdReferenciaClient;
