@@ -118,7 +118,10 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                 connection.Close();
                                 connection.Dispose();
                                 connection = null;
-                                conexoesBD.Remove(controleConexao);
+                                lock (lockObject)
+                                {
+                                    conexoesBD.Remove(controleConexao);
+                                }
                                 gerarLog(string.Format("Fechou conexao devido a erro: {0} - processo {1}", descricaoErro, idRequisicao));
                             }
                             catch
@@ -275,13 +278,16 @@ namespace Melnorel.RenlaZa.Replicador.Business
                         {
                             try
                             {
-                                if (connection != null && connection.State == ConnectionState.Open)
+                                if (connection != null)
                                 {
                                     connection.Close();
                                     connection.Dispose();
                                     connection = null;
                                 }
-                                conexoesBD.Remove(controleConexao);
+                                lock (lockObject)
+                                {
+                                    conexoesBD.Remove(controleConexao);
+                                }
                                 gerarLog("Fechou conexao devido a erro: " + descricaoErro);
                             }
                             catch
@@ -297,7 +303,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 }
                 else
                 {
-                    if (connection != null && connection.State == ConnectionState.Open)
+                    if (connection != null)
                     {
                         connection.Close();
                         connection.Dispose();
@@ -473,7 +479,10 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                 connection.Close();
                                 connection.Dispose();
                                 connection = null;
-                                conexoesBD.Remove(controleConexao);
+                                lock (lockObject)
+                                {
+                                    conexoesBD.Remove(controleConexao);
+                                }
                                 gerarLog("Fechou conexao devido a erro: " + descricaoErro);
                             }
                             catch
@@ -799,6 +808,10 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             gerarLog("Metodo ObterDados - CP 3.1 - processo " + idRequisicao);
 
                             FbCommand command = new FbCommand(listaSQL[i], connection, fbTransaction);
+                            if (adapter != null)
+                            {
+                                adapter.Dispose();
+                            }
                             adapter = new FbDataAdapter(command);
                             adapter.FillError += new FillErrorEventHandler(adapter_FillError);
 
@@ -898,6 +911,10 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
                 if (adapter != null)
                 {
+                    if (adapter.SelectCommand != null)
+                    {
+                        adapter.SelectCommand.Dispose();
+                    }
                     adapter.Dispose();
                     adapter = null;
                 }
@@ -923,7 +940,10 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                 connection.Close();
                                 connection.Dispose();
                                 connection = null;
-                                conexoesBD.Remove(controleConexao);
+                                lock (lockObject)
+                                {
+                                    conexoesBD.Remove(controleConexao);
+                                }
                                 gerarLog("Fechou conexao devido a erro: " + descricaoErro + " - processo " + idRequisicao);
                             }
                             catch
