@@ -2653,7 +2653,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     }
                 }
                 // A request to close the connection also closes the session.
-                if (fecharConexao || (fecharSessao && sessao != null && sessao.IsOpen))
+                if (sessao != null && (fecharConexao || (fecharSessao && sessao.IsOpen)))
                 {
                     sessao.Close();
                 }
