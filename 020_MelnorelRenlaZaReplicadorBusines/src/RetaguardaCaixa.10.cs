@@ -69,10 +69,10 @@ namespace Melnorel.RenlaZa.Replicador.Business {
 
                     #region Verifica total dos cartões da venda
 
-                    // The totals are compared exactly. For example, card payments of 50.00 and
+                    // The totals are compared to the cent. For example, card payments of 50.00 and
                     // 30.00 give 80.00: back-office rows summing to 50.00 trigger a rebuild, while
                     // rows summing to 80.00 only log.
-                    if(totalPgsCartaoCFWIN != totalPgsCartaoPFWin) {
+                    if(Math.Round(totalPgsCartaoCFWIN, 2) != Math.Round(totalPgsCartaoPFWin, 2)) {
                         Util.GerarLog(TiposLog.DIAGNOSTICOS, $"Replicando cartão com venda existente no PFWin: a venda {venda.Id} possui divergência de valores no total de cartões com a retaguarda. CFWIN: {totalPgsCartaoCFWIN.ToString("C")} | PFWin: {totalPgsCartaoPFWin.ToString("C")}");
 
                         #region Adiciona os deletes
