@@ -425,10 +425,8 @@ select A.ID_GRUPO_MIX
             catch
             {
                 Util.GerarLog(TiposLog.Replicacao, "Problema ao recuperar a venda CFWin.");
+                throw;
             }
-
-            // Reached only from the catch, so a sale that cannot be looked up is also skipped.
-            return true;
         }
 
         /// <summary>
@@ -534,8 +532,8 @@ select A.ID_GRUPO_MIX
         }
 
         /// <summary>
-        /// Only inclusions are replicated. Every exception is logged and swallowed, so the batch
-        /// loop sees success and advances the marker even when the insert failed.
+        /// Only inclusions are replicated. Every exception is logged and passed on, so the batch
+        /// loop treats the task as failed.
         /// </summary>
         private void processarTelefone(Telefone dadosCF, TiposOperacaoReplicacao tipo, bool reprocessandoTarefaComFalha)
         {
@@ -562,6 +560,7 @@ select A.ID_GRUPO_MIX
             catch (Exception ex)
             {
                 Util.GerarLog(TiposLog.Replicacao, ex.ToString());
+                throw;
             }
         }
 
