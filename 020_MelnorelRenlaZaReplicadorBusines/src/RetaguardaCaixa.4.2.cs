@@ -401,7 +401,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 caixaResponsavel.Caixa.DataMovimento,
                 caixaResponsavel.Caixa.Turno,
                 caixaResponsavel.Caixa.NumeroPDV,
-                caixaResponsavel.Funcionario.Id);
+                caixaResponsavel.Funcionario != null ? caixaResponsavel.Funcionario.Id : 0);
 
             var consultaExisteGenerica = string.Format("SELECT FIRST 1 PESSOA_ID FROM {0} {1}",tabela, whereClause );
 
