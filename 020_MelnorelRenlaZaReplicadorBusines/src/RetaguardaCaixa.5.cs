@@ -233,7 +233,10 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                 string.Join(",", chequesEmitidosProntosParaDeletarPFWin),
                                 campoAtendenteSendoReplicadoEnvio ? ", FUNCIONARIO_ID=null" : string.Empty);
 
-                        comandos.Add(comandoUpdateChequePendente);
+                        if (chequesEmitidosProntosParaDeletarPFWin.Count > 0)
+                        {
+                            comandos.Add(comandoUpdateChequePendente);
+                        }
                     }
 
                 // Fim deletar/zerar CHEQUE_EMITIDO do banco do retaguarda
