@@ -1931,8 +1931,8 @@ namespace Melnorel.RenlaZa.TEFDedicado
         #region Variáveis Membro
 
         /// <summary>
-        /// Created at the end of Inicializar; every callback forwards to it and most hand its
-        /// return value to the driver as their result.
+        /// Created in Inicializar before the driver is started; every callback forwards to it and
+        /// most hand its return value to the driver as their result.
         /// </summary>
         private static IGerenciadorTelas gerenciadorTelas;
         /// <summary>
@@ -1943,8 +1943,8 @@ namespace Melnorel.RenlaZa.TEFDedicado
         /// </summary>
         private static Melnorel.RenlaZa.Data.Enum.FuncoesEspecificasTEF ultimaFuncaoExecutada = Melnorel.RenlaZa.Data.Enum.FuncoesEspecificasTEF.Nenhuma;
         /// <summary>
-        /// Set only after the whole start-up succeeds; while it is true, Inicializar returns
-        /// success at once without touching the driver.
+        /// Set only after the whole start-up succeeds and cleared by Finalizar; while it is true,
+        /// Inicializar returns success at once without touching the driver.
         /// </summary>
         private static bool inicializacaoConcluida = false;
         /// <summary>
@@ -2198,6 +2198,10 @@ namespace Melnorel.RenlaZa.TEFDedicado
                 Util.GerarLog(TiposLog.Debug_TEF, "Carregou funções de callback que serão acionadas pela DLL");
                 #endregion
 
+                // Created before the driver is started, since the callbacks registered above all
+                // use it and the driver may call them during start-up.
+                gerenciadorTelas = new GerenciadorTelas();
+
                 //Inicializar a comunicação do POSTO com o DPOS;
                 //Todas as funções de callback,a partir desse ponto, deverão estar
                 //devidamente registradas;
@@ -2217,9 +2221,6 @@ namespace Melnorel.RenlaZa.TEFDedicado
                 // Every driver call in this class is followed by Util.ResetFloatingPoint, and
                 // start-up does the same after its last driver call.
                 Util.ResetFloatingPoint();
-                // Created only now, after the driver was started and identified; the callbacks
-                // registered above all use it.
-                gerenciadorTelas = new GerenciadorTelas();
 
                 Util.GerarLog(TiposLog.Debug_TEF, "D-TEF inicializado com sucesso");
                 // Set last, so any earlier failure leaves the flag false and a later call runs the
@@ -2339,6 +2340,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
                 // Unloaded only after FinalizaDPOS and after the handles are freed, since the
                 // shutdown call needs the library still mapped.
                 descarregarDLL();
+                inicializacaoConcluida = false;
         
                 Util.ResetFloatingPoint();
                 Util.GerarLog(TiposLog.Debug_TEF, "D-TEF finalizado");
@@ -2650,7 +2652,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             System.Text.StringBuilder pNumeroCupom = new System.Text.StringBuilder(String.Format("{0:d6}", numeroCupom));
             //Por enquanto, sempre serão cancelamentos não efetivados
             System.Text.StringBuilder pPermiteAlteracao = new System.Text.StringBuilder(FormataSimNaoDPOS(false));
-            byte[] baReservado = ASCIIEncoding.ASCII.GetBytes(String.Format("{0:-158}", string.Empty).ToCharArray());
+            byte[] baReservado = ASCIIEncoding.ASCII.GetBytes(String.Format("{0,-158}", string.Empty).ToCharArray());
 
             Util.GerarLog(TiposLog.Debug_TEF, String.Format("Iniciando transação de cancelamento direto: Valor: {0:c}, NumCupom: {1}, NumControle: {2}", valorTransacao, numeroCupom, numeroControle));
 
@@ -3190,13 +3192,13 @@ namespace Melnorel.RenlaZa.TEFDedicado
         }
 
         /// <summary>
-        /// Same as the two-decimal overload but with a chosen number of decimals, where 0 is
-        /// treated as 2. Scale 3 turns 1.5 into "1,500", then "1500", padded to "000000001500".
+        /// Same as the two-decimal overload but with a chosen number of decimals, where 0 gives a
+        /// whole number. Scale 3 turns 1.5 into "1,500", then "1500", padded to "000000001500".
         /// </summary>
         private static string FormataValorDPOS(int iQuantDigitos, double dValor, int casasDecimais)
         {
             if (casasDecimais == 0)
-                casasDecimais = 2;
+                return dValor.ToString("0").PadLeft(iQuantDigitos, '0');
 
             // Builds the custom format from the scale: 3 gives "0.000".
             string formato = "0." + new string('0', casasDecimais);
