@@ -140,6 +140,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
             else
             {
                 // The reply is split into pairs, for example "123456" becomes "12/34/56".
+                sDataValidade = sDataValidade.PadRight(6);
                 sDataValidade = sDataValidade.Substring(0, 2) + "/" + sDataValidade.Substring(2, 2) + "/" + sDataValidade.Substring(4, 2);
             }
 
