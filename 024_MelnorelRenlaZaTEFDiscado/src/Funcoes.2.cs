@@ -322,6 +322,12 @@ namespace Melnorel.RenlaZa.TEFDiscado
 
             TransacaoTEFDiscado transacaoTEFDiscado = aguardarRespostaGerenciador(gerenciador, idTransacao, TipoEsperaRespostaGerenciador.AguardandoRetornoTransacao);
 
+            if (transacaoTEFDiscado == null)
+            {
+                Util.GerarLog(TiposLog.Financeiro, "Não recebeu resposta válida do Gerenciador TEF");
+                return new TransacaoTEFDiscado() { ArquivoValido = false, Autorizada = false };
+            }
+
             // If the authorized amount exceeds the requested one and no withdrawal field came
             // back, the difference is taken as a withdrawal. For example, 120.00 authorized for
             // 100.00 gives 20.00.
@@ -668,8 +674,8 @@ namespace Melnorel.RenlaZa.TEFDiscado
                     if (!File.Exists(gerenciador.Executavel))
                         return null;
 
-                    Process resposta = Process.Start(gerenciador.Executavel);
-                    resposta.WaitForExit();
+                    using (Process resposta = Process.Start(gerenciador.Executavel))
+                        resposta.WaitForExit();
 
                     if (!File.Exists(Path.Combine(gerenciador.PastaResposta, nomeArquivoResposta)))
                     {
@@ -1734,8 +1740,8 @@ namespace Melnorel.RenlaZa.TEFDiscado
             }
 
             // Processar arquivo resposta enviado pelo Ticket
-            Process resposta = Process.Start(gerenciador.Executavel, "/a");
-            resposta.WaitForExit();
+            using (Process resposta = Process.Start(gerenciador.Executavel, "/a"))
+                resposta.WaitForExit();
 
             // The request is removed after processing so a later run can't resend it.
             if (File.Exists(Path.Combine(gerenciador.PastaRequisicao, "INTPRC.001")))
