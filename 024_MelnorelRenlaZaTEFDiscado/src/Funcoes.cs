@@ -347,6 +347,12 @@ namespace Melnorel.RenlaZa.TEFDiscado
             // FinalizarTransacao or TratarPendencia settles it.
             TransacaoTEFDiscado transacaoFinalizadaEmVermelho = aguardarRespostaGerenciador(gerenciador, idTransacao, TipoEsperaRespostaGerenciador.AguardandoRetornoTransacao);
 
+            if (transacaoFinalizadaEmVermelho == null)
+            {
+                Util.GerarLog(TiposLog.TEFDiscado, "Não recebeu resposta válida do Gerenciador TEF");
+                return new TransacaoTEFDiscado() { ArquivoValido = false, Autorizada = false };
+            }
+
 			// When the authorized amount exceeds the requested one and the manager sent no 708-000
 			// value, the difference becomes the cash withdrawal: 100.00 requested and 150.00
 			// returned give ValorSaque 50.00.
@@ -659,8 +665,8 @@ namespace Melnorel.RenlaZa.TEFDiscado
                     if (!File.Exists(gerenciador.Executavel)) return null;
                     // Blocks the calling thread until the external program exits; its response
                     // files are read only afterwards.
-                    Process proc = Process.Start(gerenciador.Executavel);
-                    proc.WaitForExit();
+                    using (Process proc = Process.Start(gerenciador.Executavel))
+                        proc.WaitForExit();
                     if (!File.Exists(Path.Combine(gerenciador.PastaResposta, arquivoEsperado)))
                     {
                         Util.GerarLog(TiposLog.TEFDiscado, "Arquivo de resposta NÃO recebido: " + Path.Combine(gerenciador.PastaResposta, arquivoEsperado));
@@ -1503,6 +1509,8 @@ namespace Melnorel.RenlaZa.TEFDiscado
         {
             // Reached only for COD_GERENCIADOR_MULTIPLAS_PENDENCIAS; true when the folder holds at
             // least one *.tef file.
+            if (!Directory.Exists(gerenciador.PastaTransacoesPendentesAnteriores))
+                return false;
             string[] arquivosOrigem = Directory.GetFiles(gerenciador.PastaTransacoesPendentesAnteriores, "*.tef");
             return !Util.IsNullOrEmpty(arquivosOrigem);
         }
@@ -1732,8 +1740,8 @@ namespace Melnorel.RenlaZa.TEFDiscado
                 return false;
             }
             // The executable gets the /a argument and runs to completion while this thread blocks.
-            Process proc = Process.Start(gerenciador.Executavel, "/a");
-            proc.WaitForExit();
+            using (Process proc = Process.Start(gerenciador.Executavel, "/a"))
+                proc.WaitForExit();
 
             //Excluir o arquivo de requisição
             if (File.Exists(Path.Combine(gerenciador.PastaRequisicao, "INTPRC.001")))
