@@ -103,7 +103,7 @@ namespace Beltaro.PostoFacil.Servicos
         // hashed and then deleted.
         if (erro)
         {
-          File.Copy(fileName, strsec);
+          File.Copy(fileName, strsec, true);
           dele = true;
           fileName = strsec;
           fileStream = new FileStream(fileName, FileMode.Open);
@@ -137,6 +137,7 @@ namespace Beltaro.PostoFacil.Servicos
       }
       catch (Exception)
       {
+        if (fileStream != null) fileStream.Close();
         return "Erro calculando o MD5";
       }
     }
