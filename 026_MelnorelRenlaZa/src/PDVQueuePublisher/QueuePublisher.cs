@@ -187,13 +187,13 @@ namespace Melnorel.RenlaZa.PDVQueuePublisher
                 // here indefinitely without reaching publicar.
                 if (!cargaInicialPFWinConcluida)
                 {
-                    Util.GerarLog(TiposLog.Servico_QueueConsumer, "Não pode iniciar a análise dos dados pois a carga inicial de dados (do PFWin para o CFWin) não foi concluída. Vai aguardar 2 minutos e verificar novamente.");
+                    Util.GerarLog(TiposLog.Servico_QueuePublisher, "Não pode iniciar a análise dos dados pois a carga inicial de dados (do PFWin para o CFWin) não foi concluída. Vai aguardar 2 minutos e verificar novamente.");
                     Comum.AguardarSemTravarSistema(2);
                 }
             }
             while (!cargaInicialPFWinConcluida);
 
-            Util.GerarLog(TiposLog.Servico_QueueConsumer, "A carga inicial de dados (do PFWin para o CFWin) está concluída.");
+            Util.GerarLog(TiposLog.Servico_QueuePublisher, "A carga inicial de dados (do PFWin para o CFWin) está concluída.");
         }
 
 
@@ -1174,10 +1174,9 @@ namespace Melnorel.RenlaZa.PDVQueuePublisher
             {
                 foreach (var tel in func.Telefones)
                 {
-                    // Only dashes, plus signs and spaces are removed, so other characters stay and
-                    // count toward the length: "(11) 98765-4321" becomes "+55(11)987654321" (16
-                    // characters) and is dropped.
-                    var phoneNumber = tel.NumeroTelefone.Replace("-", "").Replace("+", "").Replace(" ", "");
+                    // Same normalisation as for customer phones: digits only, "55" prefix, "+",
+                    // and kept only at 13 or 14 characters.
+                    var phoneNumber = Util.ObterApenasNumeros(tel.NumeroTelefone);
                     if (!phoneNumber.StartsWith("55"))
                         phoneNumber = "55" + phoneNumber;
 
