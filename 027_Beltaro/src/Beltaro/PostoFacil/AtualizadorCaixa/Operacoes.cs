@@ -198,6 +198,8 @@ namespace Beltaro.PostoFacil.AtualizadorCaixa
           }
           else
             GerarLog("Não conseguiu parar o serviço Replicador para reinicia-lo");
+          if (scReplicador != null)
+            scReplicador.Dispose();
         }
         else
           GerarLog("NÃO vai tentar reiniciar o serviço Replicador. O último indicador de atividade dele é de: " + (indicadorAtividadeReplicador ?? "NULO"));
@@ -232,6 +234,8 @@ namespace Beltaro.PostoFacil.AtualizadorCaixa
       sc = null;
       ServiceController[] scServices = ServiceController.GetServices();
       servicoInstalado = scServices.Any(s => s.ServiceName == nomeServico);
+      foreach (ServiceController servico in scServices)
+        servico.Dispose();
       if (servicoInstalado == false)
       {
         return true;
@@ -271,6 +275,12 @@ namespace Beltaro.PostoFacil.AtualizadorCaixa
         tentarNovamente = false;
         try
         {
+          sc.Refresh();
+          if (sc.Status == ServiceControllerStatus.Stopped)
+          {
+            GerarLog("Serviço parado");
+            break;
+          }
           GerarLog(string.Format("Parando o serviço - tentativa {0}", tentativa));
           sc.Stop();
           GerarLog("Aguardando a parada do serviço");
@@ -315,9 +325,11 @@ namespace Beltaro.PostoFacil.AtualizadorCaixa
       ServiceController[] scServices = ServiceController.GetServices();
 
       var servicoInstalado = scServices.Any(s => s.ServiceName == nomeServico);
+      foreach (ServiceController servico in scServices)
+        servico.Dispose();
       if (servicoInstalado == true)
       {
-        ServiceController sc = new ServiceController(nomeServico);
+        using (ServiceController sc = new ServiceController(nomeServico))
         if (sc.Status != ServiceControllerStatus.Running)
         {
           GerarLog("O serviço " + nomeServico + " não estava rodando e será iniciado");
