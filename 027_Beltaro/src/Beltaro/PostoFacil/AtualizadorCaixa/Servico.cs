@@ -15,7 +15,7 @@ namespace Beltaro.PostoFacil.AtualizadorCaixa
     public Servico()
     {
       InitializeComponent();
-      Operacoes.ModoTeste = true;
+      Operacoes.ModoTeste = Environment.UserInteractive;
       // Without the service control manager OnStart is never called, so an interactive run starts
       // the work thread here.
       if (Environment.UserInteractive)
