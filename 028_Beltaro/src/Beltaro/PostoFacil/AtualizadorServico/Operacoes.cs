@@ -159,16 +159,19 @@ namespace Beltaro.PostoFacil.AtualizadorServico {
                 return;
             }
 
-            bool servicoInstalado = ServiceController.GetServices().Any(s => s.ServiceName == nomeServicoMonitorado);
+            ServiceController[] scServices = ServiceController.GetServices();
+            bool servicoInstalado = scServices.Any(s => s.ServiceName == nomeServicoMonitorado);
+            foreach (ServiceController servico in scServices) servico.Dispose();
             if (servicoInstalado) {
-                ServiceController sc = new ServiceController(nomeServicoMonitorado);
-                GerarLog("Status do serviço: " + sc.Status.ToString());
-                if (sc.Status != ServiceControllerStatus.Running) {
-                    GerarLog("O serviço " + nomeServicoMonitorado + " não estava rodando e será iniciado");
-                    sc.Start();
-                    GerarLog("O serviço " + nomeServicoMonitorado + " foi iniciado");
-                } else {
-                    GerarLog("O serviço " + nomeServicoMonitorado + " já está rodando");
+                using (ServiceController sc = new ServiceController(nomeServicoMonitorado)) {
+                    GerarLog("Status do serviço: " + sc.Status.ToString());
+                    if (sc.Status != ServiceControllerStatus.Running) {
+                        GerarLog("O serviço " + nomeServicoMonitorado + " não estava rodando e será iniciado");
+                        sc.Start();
+                        GerarLog("O serviço " + nomeServicoMonitorado + " foi iniciado");
+                    } else {
+                        GerarLog("O serviço " + nomeServicoMonitorado + " já está rodando");
+                    }
                 }
             } else {
                 GerarLog("O serviço " + nomeServicoMonitorado + " não está instalado");
@@ -251,6 +254,7 @@ namespace Beltaro.PostoFacil.AtualizadorServico {
                 if (!confirmarDownload(urlAPI, cnpj, arq)) {
                     erro = true;
                     GerarLog("Não conseguiu confirmar o download, então vai abortar o processo");
+                    return;
                 }
 
                 //Descompacta o arquivo
@@ -258,7 +262,7 @@ namespace Beltaro.PostoFacil.AtualizadorServico {
                 descompactarArquivo(arquivoBaixado, pastaDescompactada);
 
                 //Atualiza o serviço
-                atualizarServico(pastaServicoMonitorado, pastaDescompactada, ref iniciouServico);
+                if (!atualizarServico(pastaServicoMonitorado, pastaDescompactada, ref iniciouServico)) erro = true;
             }
         }
 
@@ -308,12 +312,14 @@ namespace Beltaro.PostoFacil.AtualizadorServico {
                 } catch (Exception ex) {
                     GerarLog("Erro ao tentar inicializar o serviço: " + Comum.GetExceptionDetails(ex));
                 }
+                sc.Dispose();
                 sc = new ServiceController(nomeServicoMonitorado);
                 GerarLog("Status serviço: " + sc.Status.ToString());
                 if (sc.Status == ServiceControllerStatus.Running || sc.Status == ServiceControllerStatus.StartPending) {
                     iniciouServico = true;
                     GerarLog("Iniciou o serviço");
                 }
+                sc.Dispose();
             }
             return iniciouServico;
         }
@@ -328,6 +334,7 @@ namespace Beltaro.PostoFacil.AtualizadorServico {
                     //às vezes acontece de começar a copiar os arquivos, mas o serviço ainda estar rodando e por isso precisa esperar aqui
                     GerarLog(@"Vai confirmar se o serviço está mesmo parado, e tentar pará-lo novamente caso necessário");
                     pararServico(nomeServicoMonitorado, out bool servicoInstalado, out ServiceController sc);
+                    if (sc != null) sc.Dispose();
 
                     GerarLog("Vai esperar " + segundosParaTentarNovamente + " segundos para tentar novamente");
                     Comum.AguardarSemTravarSistema(0, segundosParaTentarNovamente);
@@ -360,7 +367,9 @@ namespace Beltaro.PostoFacil.AtualizadorServico {
 
         private static bool pararServico(string nomeServico, out bool servicoInstalado, out ServiceController sc) {
             sc = null;
-            servicoInstalado = ServiceController.GetServices().Any(s => s.ServiceName == nomeServico);
+            ServiceController[] scServices = ServiceController.GetServices();
+            servicoInstalado = scServices.Any(s => s.ServiceName == nomeServico);
+            foreach (ServiceController servico in scServices) servico.Dispose();
             if (!servicoInstalado) return true;
 
             try {
@@ -387,6 +396,11 @@ namespace Beltaro.PostoFacil.AtualizadorServico {
                 nroTentativa++;
                 erro = false;
                 try {
+                    sc.Refresh();
+                    if (sc.Status == ServiceControllerStatus.Stopped) {
+                        GerarLog(@"Serviço parado");
+                        break;
+                    }
                     GerarLog("Parando o serviço - tentativa " + nroTentativa);
                     sc.Stop();
                     GerarLog("Aguardando a parada do serviço");
@@ -547,7 +561,7 @@ namespace Beltaro.PostoFacil.AtualizadorServico {
 
             //O download é feito direto para um arquivo temporário com extensão diferente do ZIP para evitar problema
             //caso o arquivo ZIP se encontre parcialmente criado (verificação feita no início do download via MD5 não funcionaria nesse caso)
-            string arquivoTemporario = destino.Replace(".zip", ".tmp");
+            string arquivoTemporario = Path.ChangeExtension(destino, ".tmp");
 
             Directory.CreateDirectory(Path.GetDirectoryName(destino));
             if (File.Exists(arquivoTemporario)) File.Delete(arquivoTemporario);
@@ -557,7 +571,7 @@ namespace Beltaro.PostoFacil.AtualizadorServico {
             downloadCanceled = false;
             ultimoPercentualDownloadLogado = -1;
 
-            WebClient wc = new WebClient();
+            using WebClient wc = new WebClient();
             wc.DownloadProgressChanged += WebClient_DownloadProgressChanged;
             wc.DownloadFileCompleted += WebClient_DownloadFileCompleted;
             wc.DownloadFileAsync(new Uri(url), arquivoTemporario);
