@@ -145,8 +145,8 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
         }
 
         /// <summary>
-        /// Monitors are matched by IdFilaTarefas, not by reference, so a restarted monitor still
-        /// marks its original list entry. Example: with three monitors, two already Encerrado, the
+        /// Monitors are matched by IdFilaTarefas, not by reference, so a monitor marks the list
+        /// entry of its queue. Example: with three monitors, two already Encerrado, the
         /// third's end clears aindaExistemMonitoresVivos and raises EventoAvisoEncerramento.
         /// </summary>
         private static void monitorFilaTarefas_EventoEncerramentoMonitoramento(MonitorFilaTarefas monitor)
@@ -214,8 +214,16 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
                     
                     //Reinicia thread monitora da fila, com as mesmas configurações:
                     MonitorFilaTarefas novoMonitor = iniciarThreadMonitorFilaTarefas(monitor);
-                    // Only the local variable changes, so the log below reports the new monitor.
-                    // monitoresFilaTarefas keeps the original entry.
+                    // The list entry for this queue is replaced, so shutdown reaches the new monitor.
+                    lock (lockObject)
+                    {
+                        int indice = monitoresFilaTarefas.FindIndex(m => m.IdFilaTarefas == monitor.IdFilaTarefas);
+                        if (indice >= 0)
+                            monitoresFilaTarefas[indice] = novoMonitor;
+
+                        if (encerramentoSolicitado)
+                            novoMonitor.Encerrar();
+                    }
                     monitor = novoMonitor;
 
                     Util.GerarLog(TiposLog.GerenciadorFilas, string.Format("Reiniciou monitoramento da fila de {0} número {1}", monitor.TipoTarefas.GetDescription(), monitor.IdFilaTarefas));
@@ -242,9 +250,13 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
             else
             {
                 // Encerrar only requests the stop. EventoAvisoEncerramento is raised later from
-                // the end handler, once the last monitor reports.
-                foreach (MonitorFilaTarefas monitorFilaImpressao in monitoresFilaTarefas)
-                    monitorFilaImpressao.Encerrar();
+                // the end handler, once the last monitor reports. The lock keeps a restart from
+                // replacing a list entry during the loop.
+                lock (lockObject)
+                {
+                    foreach (MonitorFilaTarefas monitorFilaImpressao in monitoresFilaTarefas)
+                        monitorFilaImpressao.Encerrar();
+                }
             }
 
             Util.GerarLog(TiposLog.GerenciadorFilas, "Solicitado o encerramento do aplicativo 'Gerenciador de Filas' do Posto Fácil");
