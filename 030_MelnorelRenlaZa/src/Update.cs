@@ -112,6 +112,16 @@ namespace Melnorel.RenlaZa
         /// </summary>
         static bool   downloadCanceled  = false;
         /// <summary>
+        /// Set by the WebClient completion event when the transfer ended with an error or was
+        /// cancelled, so baixarArquivo does not move the temporary file.
+        /// </summary>
+        static bool   downloadFalhou    = false;
+        /// <summary>
+        /// Last session factory built by inicializarConexao; it is closed before the next one is
+        /// built.
+        /// </summary>
+        static ISessionFactory sessionFactoryAtual = null;
+        /// <summary>
         /// Text collected by backup_restore_ServiceOutput. GravarLogAtualizacaoVersaoFirebird
         /// writes it to a log file only when it is not blank.
         /// </summary>
@@ -715,6 +725,7 @@ namespace Melnorel.RenlaZa
             // Reset because the flags are static and a second download can follow in the same run.
             downloadCompleted = false;
             downloadCanceled = false;
+            downloadFalhou = false;
 
             System.Net.WebClient wc = new System.Net.WebClient();
             wc.DownloadProgressChanged += WebClient_DownloadProgressChanged;
@@ -745,6 +756,11 @@ namespace Melnorel.RenlaZa
                 wc.CancelAsync();
                 UI.AguardarProgresso.Ocultar();
             }
+            else if (downloadFalhou)
+            {
+                Util.GerarLog(TiposLog.UPDATE, $"Download não concluído");
+                UI.AguardarProgresso.Ocultar();
+            }
             else if (downloadCompleted)
             {
                 Util.GerarLog(TiposLog.UPDATE, $"Download concluído");
@@ -755,6 +771,10 @@ namespace Melnorel.RenlaZa
                 File.Move(destinoTemp, destino);
                 UI.AguardarProgresso.Ocultar();
             }
+
+            wc.DownloadProgressChanged -= WebClient_DownloadProgressChanged;
+            wc.DownloadFileCompleted -= WebClient_DownloadFileCompleted;
+            wc.Dispose();
         }
 
         /// <summary>
@@ -763,6 +783,7 @@ namespace Melnorel.RenlaZa
         /// </summary>
         static void WebClient_DownloadFileCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
+            downloadFalhou = e.Error != null || e.Cancelled;
             downloadCompleted = true;
         }
 
@@ -1569,7 +1590,8 @@ namespace Melnorel.RenlaZa
             if (conexao != null && conexao.DbConnection != null && conexao.DbConnection.State != System.Data.ConnectionState.Closed)
                 conexao.DbConnection.Close();
 
-            conexao.DbConnection = null;
+            if (conexao != null)
+                conexao.DbConnection = null;
             fluentCfg = null;
             nhibernateConfiguration = null;
 
@@ -1630,7 +1652,15 @@ namespace Melnorel.RenlaZa
                 // A new factory is built on every call from fluentCfg. The session uses the
                 // already open DbConnection instead of opening its own, so closing that connection
                 // also cuts off the session.
+                if (sessionFactoryAtual != null)
+                {
+                    if (conexao.Sessao != null && conexao.Sessao.SessionFactory == sessionFactoryAtual)
+                        conexao.Sessao.Dispose();
+                    sessionFactoryAtual.Close();
+                    sessionFactoryAtual = null;
+                }
                 ISessionFactory sessionFactory = fluentCfg.BuildSessionFactory();
+                sessionFactoryAtual            = sessionFactory;
                 conexao.Sessao                 = sessionFactory.OpenSession(conexao.DbConnection);
                 // With Commit, changes reach the database only on a transaction commit or an
                 // explicit Flush.
