@@ -126,7 +126,10 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                 connection.Close();
                                 connection.Dispose();
                                 connection = null;
-                                conexoesBD.Remove(controleConexao);
+                                lock (lockObject)
+                                {
+                                    conexoesBD.Remove(controleConexao);
+                                }
     
                                 gerarLog("Fechou conexao devido a erro: " + msgExcecao + " - processo " + idRequisicao);
                             }
@@ -283,13 +286,16 @@ namespace Melnorel.RenlaZa.Replicador.Business
                         {
                             try
                             {
-                                if (connection != null && connection.State == ConnectionState.Open)
+                                if (connection != null)
                                 {
                                     connection.Close();
                                     connection.Dispose();
                                     connection = null;
                                 }
-                                conexoesBD.Remove(controleConexao);
+                                lock (lockObject)
+                                {
+                                    conexoesBD.Remove(controleConexao);
+                                }
                                 gerarLog("Fechou conexao devido a erro: " + msgExcecao);
                             }
                             catch
@@ -303,7 +309,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 }
                 else
                 {
-                    if (connection != null && connection.State == ConnectionState.Open)
+                    if (connection != null)
                     {
                         connection.Close();
                         connection.Dispose();
@@ -469,7 +475,10 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                 connection.Close();
                                 connection.Dispose();
                                 connection = null;
-                                conexoesBD.Remove(controleConexao);
+                                lock (lockObject)
+                                {
+                                    conexoesBD.Remove(controleConexao);
+                                }
                                 gerarLog("Fechou conexao devido a erro: " + msgExcecao);
                             }
                             catch
@@ -702,6 +711,8 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     gerarLog("Metodo ObterDados - CP 3.1 - processo " + idRequisicao.ToString());
 
                     var command = new FbCommand(comandos[i], conn, transaction);
+                    if (adapter != null)
+                        adapter.Dispose();
                     adapter = new FbDataAdapter(command);
                     adapter.FillError += new FillErrorEventHandler(adapter_FillError);
 
@@ -786,6 +797,8 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 gerarLog("Metodo ObterDados - CP 6 - processo " + idRequisicao.ToString());
                 if (adapter != null)
                 {
+                    if (adapter.SelectCommand != null)
+                        adapter.SelectCommand.Dispose();
                     adapter.Dispose();
                     adapter = null;
                 }
@@ -813,7 +826,10 @@ namespace Melnorel.RenlaZa.Replicador.Business
                                 conn.Close();
                                 conn.Dispose();
                                 conn = null;
-                                conexoesBD.Remove(controleConexao);
+                                lock (lockObject)
+                                {
+                                    conexoesBD.Remove(controleConexao);
+                                }
                                 gerarLog("Fechou conexao devido a erro: " + descricaoErro + " - processo " + idRequisicao.ToString());
                             }
                             catch
