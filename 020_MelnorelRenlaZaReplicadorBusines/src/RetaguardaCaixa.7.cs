@@ -323,7 +323,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             // The existence key is company, movement date (yyyy-MM-dd), turn, PDV and person, so
             // one row is kept per cashier per shift.
             string where = string.Format("WHERE EMPRESA_ID = {0} AND DAT_MOVIMENTO = '{1:yyyy-MM-dd}' AND TURNO_ID = {2} AND PDV_ID = {3} AND PESSOA_ID = {4}", Replicador.RegistroConexaoAtual.IdEmpresa,
-                caixaResponsavel.Caixa.DataMovimento, caixaResponsavel.Caixa.Turno, caixaResponsavel.Caixa.NumeroPDV, caixaResponsavel.Funcionario.Id);
+                caixaResponsavel.Caixa.DataMovimento, caixaResponsavel.Caixa.Turno, caixaResponsavel.Caixa.NumeroPDV, caixaResponsavel.Funcionario != null ? caixaResponsavel.Funcionario.Id : 0);
 
             string consulta = String.Format("SELECT FIRST 1 PESSOA_ID FROM {0} {1}", tabelaPFWin, where);
 
