@@ -110,6 +110,34 @@ namespace Melnorel.RenlaZa.Tests.TEFDiscado
       Assert.Contains(File.ReadAllLines(Path.Combine(raiz, "gerenciador.jnl")), l => l.EndsWith("CNF " + cancelamento.IDTransacao + " NSU " + cancelamento.NSUTransacao));
     }
 
+    [Fact]
+    public void CompraCartao_GerenciadorDeMultiplasPendenciasAntesDeSuaPrimeiraPendenciaAnterior()
+    {
+      // The manager that defers confirmations (code 15); its folder of earlier pending
+      // transactions is made only when it defers the first one.
+      gerenciador.CodigoInterno = 15;
+      IniciarGerenciador(false);
+      bool reiniciarManualmente = false;
+      Assert.True(Funcoes.VerificarAtivacaoGerenciador(gerenciador, ref reiniciarManualmente));
+
+      TransacaoTEFDiscado transacao = Limitado(() => Funcoes.RealizarTransacaoCompraCartao(gerenciador, 57.9, 1234, null, null));
+
+      Assert.True(transacao.Autorizada);
+    }
+
+    [Fact]
+    public void CompraCartao_TicketCarSemSeuProgramaInstaladoNaoEAutorizada()
+    {
+      // Ticket Car (code 6) is run for its reply; its program is not installed here.
+      gerenciador.CodigoInterno = 6;
+      gerenciador.Executavel = Path.Combine(raiz, "TicketCar.exe");
+      Receita receita = new Receita { Valor = 25, TipoReceita = new TipoReceita { Id = 1, Descricao = "Receita" } };
+
+      TransacaoTEFDiscado transacao = Funcoes.RealizarTransacaoCompraCartao(gerenciador, 25, 1236, null, receita);
+
+      Assert.False(transacao.Autorizada);
+    }
+
     private void IniciarGerenciador(bool recusar)
     {
       var inicio = new ProcessStartInfo("mono", "\"" + gerenciador.Executavel + "\" \"" + gerenciador.PastaRequisicao + "\" \"" + gerenciador.PastaResposta + "\"")
