@@ -339,6 +339,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception ex)
             {
+                if (file != null) file.Close();
                 Util.GerarLog(TiposLog.Erro, "ERRO calculando o MD5 do arquivo " + fileNameOrig + " : " + Util.GetExceptionDetails(ex));
                 return "Erro calculando o MD5";
             }
