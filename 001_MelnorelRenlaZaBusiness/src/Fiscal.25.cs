@@ -326,6 +326,7 @@ namespace Melnorel.RenlaZa.Business
             }
             catch (Exception ex)
             {
+                if (file != null) file.Close();
                 Util.GerarLog(TiposLog.Sistema, "ERRO calculando o MD5 do arquivo " + arquivoOriginal + " : " + Util.GetExceptionDetails(ex));
                 // On any failure the method returns this fixed text instead of a hash, so callers
                 // cannot tell an error from a result by the return type alone.
