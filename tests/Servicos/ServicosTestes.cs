@@ -136,11 +136,20 @@ namespace Melnorel.RenlaZa.Tests.Servicos
       Assert.Empty(api.Confirmacoes);
     }
 
+    [Fact]
+    public void AtualizadorServico_AtualizaComExtensaoZipMaiuscula()
+    {
+      string leiaMe = PrepararAtualizacao(out _, zipMaiusculo: true);
+
+      Esperar(() => File.Exists(Path.Combine(bin, "AtualizadorCaixa", "LeiaMe.txt")), 90);
+      Assert.Equal(leiaMe, File.ReadAllText(Path.Combine(bin, "AtualizadorCaixa", "LeiaMe.txt")));
+    }
+
     /// <summary>
     /// 027 and 028 installed and the API stand-in serving a new PFAtualizadorCaixa (its files plus a
     /// LeiaMe.txt); 027 is started and starts 028, which updates 027. Returns LeiaMe.txt's text.
     /// </summary>
-    private string PrepararAtualizacao(out string pidAtualizadorCaixa, bool md5Errado = false)
+    private string PrepararAtualizacao(out string pidAtualizadorCaixa, bool md5Errado = false, bool zipMaiusculo = false)
     {
       string novaVersao = Path.Combine(raiz, "novaVersao");
       Directory.CreateDirectory(novaVersao);
@@ -155,6 +164,11 @@ namespace Melnorel.RenlaZa.Tests.Servicos
       escuta.Stop();
       api = new ApiArquivosDownload($"http://localhost:{porta}/", novaVersao, "1.0.0.1", Cnpj);
       if (md5Errado) api.Arquivo.hash = new string('0', 32);
+      if (zipMaiusculo)
+      {
+        api.Arquivo.nomearquivo = "PFAtualizadorCaixa.ZIP";
+        api.Arquivo.url = api.Arquivo.url.Replace(".zip", ".ZIP");
+      }
 
       Instalar("PFAtualizadorServico", Programa(bin, "AtualizadorServico", "PFAtualizadorServico.exe"));
       Instalar("PFAtualizadorCaixa", Programa(bin, "AtualizadorCaixa", "PFAtualizadorCaixa.exe"));
