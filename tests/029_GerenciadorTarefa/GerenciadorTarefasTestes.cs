@@ -16,6 +16,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Xml.Linq;
@@ -258,6 +259,31 @@ namespace Melnorel.RenlaZa.Tests.GerenciadorTarefa
             // The queue shows the failure to the operator, and nothing reached the paper.
             Assert.Contains("Falha na impressão\r\nNão foi possível localizar a imagem", lerDoBanco<FilaImpressao>(fila.Id).MensagemAvisoErro);
             Assert.False(File.Exists(saida) && File.ReadAllText(saida, Encoding.Default).Contains("COMPROVANTE"));
+        }
+
+        [Fact]
+        public void TarefaImpressao_ImpressoraDesligadaNoInicio_FilaReiniciadaImprimeEEncerra()
+        {
+            // The printer is off when the queue starts: its monitor fails and is started again 10 seconds
+            // later, the printer on by then, and prints the task; closing the manager ends that monitor.
+            var fila = new FilaImpressao { Id = 4, Descricao = "Documentos PDV 4", NumeroColunasImpressao = 48, Ativa = true, TipoFila = TiposFilaImpressao.Documentos };
+            var conexao = prepararBanco(fila);
+            Tarefa tarefa = enfileirarImpressao(fila, "VALE\r\n");
+            Environment.SetEnvironmentVariable("SI300_STATUS", "desligada");
+            // The program starts its monitors once a process, with the shutdown flag clear (an earlier test set it).
+            typeof(Operacao).GetField("encerramentoSolicitado", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+
+            iniciar(conexao, new List<RoteamentoFilaImpressao> { roteamentoSI300(fila) }, null);
+            DateTime limite = DateTime.Now.AddSeconds(40);
+            while (errosMonitoramento.Count == 0 && DateTime.Now < limite)
+                Thread.Sleep(250);
+            Environment.SetEnvironmentVariable("SI300_STATUS", null);
+            tarefa = aguardarTarefa(tarefa.Id, t => t.Situacao == SituacoesTarefa.Concluida);
+            encerrar();
+
+            Assert.Single(errosMonitoramento);
+            Assert.Equal(SituacoesTarefa.Concluida, tarefa.Situacao);
+            Assert.Contains("VALE", File.ReadAllText(saida, Encoding.Default));
         }
 
         private static string xmlVenda()
