@@ -404,7 +404,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
         }
 
         /// <summary>
-        /// Situação de um número de NFC-e pulado (NFCe.3.cs), nas colunas da NFC-e no caixa.
+        /// Situação de um número de NFC-e pulado (NFCe.AberturaItens.cs), nas colunas da NFC-e no caixa.
         /// </summary>
         private void processarSituacaoNumeroPuladoNFCe(NFCe nfce)
         {

@@ -1,6 +1,6 @@
 /*
  * What became of an NFC-e number (NFC_E.SITUACAO_NUMERO_PULADO). 0 is a number used normally and
- * not yet treated (NFCe.9 reads 0 as "not voided"); the spellings of the discarded number share
+ * not yet treated (NFCe.ClassesAuxiliares reads 0 as "not voided"); the spellings of the discarded number share
  * one number.
  */
 namespace Melnorel.RenlaZa.Data.Enum

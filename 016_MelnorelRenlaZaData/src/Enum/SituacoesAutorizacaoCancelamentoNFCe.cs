@@ -1,6 +1,6 @@
 /*
  * Cancellation authorisation state of an NFC-e (NFC_E.SITUACAO_AUTORIZACAO_CANC). 0 is no
- * cancellation and 2 an authorised one (the waiting-notes query in NFCe.8 leaves out 0 and 2);
+ * cancellation and 2 an authorised one (the waiting-notes query in NFCe.NumeroDescartado leaves out 0 and 2);
  * the spellings of the pending and of the rejected cancellation share one number each.
  */
 namespace Melnorel.RenlaZa.Data.Enum

@@ -1,6 +1,6 @@
 /*
  * Sending state of an NFC-e generation (NFC_E.SITUACAO_ENVIO_GERACAO). 1, 2 and 3 are the return
- * codes of the NFC-e library's close call that NFCe.4 stores as they come: 1 authorised (sent), 2
+ * codes of the NFC-e library's close call that NFCe.ImpostosEncerramento stores as they come: 1 authorised (sent), 2
  * issued entirely off-line, 3 in on-line contingency. The spellings of these states share their
  * number.
  */
