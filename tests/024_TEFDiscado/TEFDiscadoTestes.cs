@@ -2,7 +2,7 @@
  * TEF discado (024) against the TEF manager stand-in (stubs/GerenciadorTEFDiscado), run as its own
  * program on temporary request and response folders. The manager is set up as Business builds it
  * from the GerenciadorTEF settings (TEF.6.cs), and the calls follow Business: activation check
- * (TEF.5.cs VerificarAtivacaoGerenciador), card transaction (PDV.7.cs), then, once the receipt is
+ * (TEF.5.cs VerificarAtivacaoGerenciador), card transaction (PDV.PagamentoTEFPreSelecionado.cs), then, once the receipt is
  * printed, the pending transaction confirmed (TEF.5.cs tratarImpressaoComprovantesTEFDiscado).
  */
 using Melnorel.RenlaZa.Data;

@@ -298,7 +298,7 @@ namespace Melnorel.RenlaZa.Tests.Dados
             inserir("PRODUTO_NIVEL1", ("PRODUTO_NIVEL1_ID", 1901), ("DESCRICAO", "LUBRIFICANTES"));
             inserir("PRODUTO", ("PRODUTO_ID", 1901), ("DESCRICAO", "OLEO 1L"), ("PRODUTO_NIVEL1_ID", 1901));
             inserir("VENDA", ("VENDA_ID", 1901), ("CAIXA_ID", 1901), ("PLACA", "ABC1234"), ("MOTORISTA", "JOAO"));
-            // PDV.5 writes Registrado for a sold item; Venda cancels it with Cancelado.
+            // PDV.VendaItemSmartPos.cs writes Registrado for a sold item; Venda cancels it with Cancelado.
             inserir("ITEM_VENDA", ("ITEM_VENDA_ID", 1901), ("VENDA_ID", 1901), ("NUMERO_ITEM", 1), ("PRODUTO_ID", 1901), ("QTDE", 2.0), ("VAL_TOTAL", 50.0), ("SITUACAO", (short)SituacoesItemVenda.Registrado));
             inserir("ITEM_VENDA", ("ITEM_VENDA_ID", 1902), ("VENDA_ID", 1901), ("NUMERO_ITEM", 2), ("PRODUTO_ID", 1901), ("QTDE", 1.0), ("VAL_TOTAL", 25.0), ("SITUACAO", (short)SituacoesItemVenda.Cancelado));
             inserir("PAGAMENTO", ("PAGAMENTO_ID", 1901), ("VENDA_ID", 1901), ("VALOR", 50.0));
