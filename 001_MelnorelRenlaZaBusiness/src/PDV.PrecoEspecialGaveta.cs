@@ -665,7 +665,7 @@ namespace Melnorel.RenlaZa.Business
             }
 
             // The change the entered payment may give is checked on the operation being paid, and the
-            // amounts allowed are kept for AtribuirTrocoPorFormasPagamento (as Venda.8 does).
+            // amounts allowed are kept for AtribuirTrocoPorFormasPagamento (as Venda.CupomAutomatico.cs does).
             bool trocoCartaoAutorizado, trocoChequeAutorizado;
             if (VendaAtual.Iniciada)
                 return FormaPagamento.VerificarPermissaoTrocoVenda(formaPgto.Classe, valorPgto, VendaAtual.Pagamentos.ToList(), VendaAtual.ValorTotalLiquido, VendaAtual.Id, out trocoCartaoAutorizado, out trocoChequeAutorizado);
