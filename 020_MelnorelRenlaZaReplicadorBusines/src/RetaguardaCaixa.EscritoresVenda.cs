@@ -313,7 +313,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
             return (int)((venda.Situacao == SituacoesVenda.Cancelada || venda.Situacao == SituacoesVenda.CanceladaAposEncerramento) ? StatusNfPfWin.Cancelada : StatusNfPfWin.Autorizada);
         }
         /// <summary>
-        /// Troca do cliente de uma venda já finalizada (Cliente.6.cs): cliente, conveniado e veículo no documento fiscal da venda
+        /// Troca do cliente de uma venda já finalizada (Cliente.TrocaClienteVenda.cs): cliente, conveniado e veículo no documento fiscal da venda
         /// e o cliente das notas a prazo da venda.
         /// </summary>
         private void processarTrocaClienteVenda(Venda venda, TiposOperacaoReplicacao tipo)
