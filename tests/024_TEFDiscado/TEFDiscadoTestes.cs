@@ -1,9 +1,9 @@
 /*
  * TEF discado (024) against the TEF manager stand-in (stubs/GerenciadorTEFDiscado), run as its own
  * program on temporary request and response folders. The manager is set up as Business builds it
- * from the GerenciadorTEF settings (TEF.6.cs), and the calls follow Business: activation check
- * (TEF.5.cs VerificarAtivacaoGerenciador), card transaction (PDV.PagamentoTEFPreSelecionado.cs), then, once the receipt is
- * printed, the pending transaction confirmed (TEF.5.cs tratarImpressaoComprovantesTEFDiscado).
+ * from the GerenciadorTEF settings (TEF.InicializacaoGerenciadores.cs), and the calls follow Business: activation check
+ * (TEF.ComprovantesGerenciadoresDiscado.cs VerificarAtivacaoGerenciador), card transaction (PDV.PagamentoTEFPreSelecionado.cs), then, once the receipt is
+ * printed, the pending transaction confirmed (TEF.ComprovantesGerenciadoresDiscado.cs tratarImpressaoComprovantesTEFDiscado).
  */
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
@@ -35,7 +35,7 @@ namespace Melnorel.RenlaZa.Tests.TEFDiscado
         PastaResposta = Path.Combine(raiz, "Resp"),
         Executavel = Path.Combine(pastaTestes, "GerenciadorTEFDiscado.exe")
       };
-      // As TEF.6.cs fills it (the pending/confirmed folders under the temporary root instead of the program folder).
+      // As TEF.InicializacaoGerenciadores.cs fills it (the pending/confirmed folders under the temporary root instead of the program folder).
       gerenciador = new GerenciadorTEFDiscado();
       gerenciador.CodigoInterno = gerenciadorTEFReal.Id;
       gerenciador.Nome = gerenciadorTEFReal.NomeTela;
