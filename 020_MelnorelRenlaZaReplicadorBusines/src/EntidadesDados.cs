@@ -1,7 +1,7 @@
 /*
  * The entities of Melnorel.RenlaZa.Data that share their names with classes of Melnorel.RenlaZa.Business:
  * where this part names one of them as a type it means the entity (its Business twins are named
- * through RenlaZa.Business. where called). Caixa keeps a local alias in each file, as CaixaRetaguarda.12.cs does.
+ * through RenlaZa.Business. where called). Caixa keeps a local alias in each file, as CaixaRetaguarda.Produto.cs does.
  * The replication classes read the replicator's state (RegistroConexaoAtual, ComunicacaoRetaguarda, ...)
  * by its bare name, hence the using static of Replicador.
  */
