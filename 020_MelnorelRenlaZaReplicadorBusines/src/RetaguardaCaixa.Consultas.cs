@@ -1,6 +1,6 @@
 /*
  * Back-office (PFWin) queries of the tables that CaixaRetaguarda.Processar accepts, beside the
- * builders of RetaguardaCaixa.cs and .2.cs; ObterInstrucao (Lacunas.cs) dispatches to them. Each selects the columns its reader processarXxx reads, with the key columns
+ * builders of RetaguardaCaixa.cs and Despacho.cs; ObterInstrucao (Lacunas.cs) dispatches to them. Each selects the columns its reader processarXxx reads, with the key columns
  * first and in the order Processar joins them ("a|b|c"), because the batch finds a task's row by
  * position. Without ids a query brings the whole table; with ids only those keys: a one-column
  * key as an IN list, a composite key as (a AND b) OR ... Tables of one company (an EMPRESA_ID of

@@ -1,6 +1,6 @@
 /*
  * Writers of the sale path (till -> back office) that the sale's own writer (processarVenda,
- * RetaguardaCaixa.9.cs) and the dispatcher (Processar, RetaguardaCaixa.2.cs) call: the sale's fiscal
+ * RetaguardaCaixa.Venda.cs) and the dispatcher (Processar, RetaguardaCaixa.Despacho.cs) call: the sale's fiscal
  * document with its items and payments (ECF_CONSUMIDOR, ITEM_/PAGAMENTO_ECF_CONSUMIDOR, or their _CANC
  * tables, in the columns the cancellation path copies and Business.Venda.RecuperarVendasSelectDiretoPFWin
  * reads), its status in the back office (StatusNfPfWin, the values CaixaRetaguarda reads back), the

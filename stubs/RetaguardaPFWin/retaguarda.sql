@@ -950,7 +950,7 @@ CREATE TABLE ITEM_VENDA_CFWIN (
 );
 
 /* Documento fiscal da venda do caixa, seus itens e pagamentos (RetaguardaCaixa.EscritoresVenda.cs), e as tabelas
-   _CANC para onde o cancelamento os move com as mesmas colunas (RetaguardaCaixa.9.cs) */
+   _CANC para onde o cancelamento os move com as mesmas colunas (RetaguardaCaixa.Venda.cs) */
 CREATE TABLE ECF_CONSUMIDOR (
     EMPRESA_ID                     INTEGER,
     ECF_CONSUMIDOR_ID              INTEGER,
