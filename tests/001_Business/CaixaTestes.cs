@@ -21,7 +21,7 @@ namespace Melnorel.RenlaZa.Tests.Business
             posto.Iniciar();
             Assert.Null(posto.Entrar("CAIXA", "4321"));
             posto.EntrarNoPDV();
-            // The check an NFC-e or SAT till makes on entry (PDV.2.xaml.cs): the system's version is 5.0.0 or above.
+            // The check an NFC-e or SAT till makes on entry (PDV.CamposConstrutor.xaml.cs): the system's version is 5.0.0 or above.
             Assert.True(Sistema.VerificarPFWinPreparadoNFCe_e_SAT(out bool falhaAcessoBanco));
 
             Data.Caixa caixa = posto.AbrirCaixa("1");

@@ -19,8 +19,8 @@ namespace Melnorel.RenlaZa.Tests.Business
     public class CrmBonusTestes
     {
         /// <summary>
-        /// The till window's start of CRM Bonus (PDV.2.xaml.cs: Servico.Inicializar) signs the station in with the
-        /// back office's user and encrypted password; in a sale of 7.00 the CRM Bonus key (PDV.7.xaml.cs) sends the
+        /// The till window's start of CRM Bonus (PDV.CamposConstrutor.xaml.cs: Servico.Inicializar) signs the station in with the
+        /// back office's user and encrypted password; in a sale of 7.00 the CRM Bonus key (PDV.PromocoesDescontos.xaml.cs) sends the
         /// customer's PIN to his phone, validates it and takes his bonus balance (2.50) off the sale; the sale paid
         /// by credit card through the dial-up TEF (as PagamentoCartaoTestes) and in cash registers the campaign
         /// chosen and the sale, with its payments' methods, with the service.

@@ -243,7 +243,7 @@ namespace Melnorel.RenlaZa.Tests.Business
         }
 
         /// <summary>
-        /// The till window's start (014 PDV.2.xaml.cs constructor) behind its licence checks: the
+        /// The till window's start (014 PDV.CamposConstrutor.xaml.cs constructor) behind its licence checks: the
         /// profiles, the payment methods the till defines, the TEF managers, the fiscal printer
         /// the profiles name (the fiscal document's start, NFC-e or SAT, goes before it), the
         /// devices and the till's state (Business.PDV.Inicializar). Refused entry fails the test.
@@ -309,7 +309,7 @@ namespace Melnorel.RenlaZa.Tests.Business
 
         /// <summary>
         /// The fiscal document the profile TipoDocumentoFiscal names, started as the till window does
-        /// (PDV.2.xaml.cs) behind its checks (the state's permission from the licence certificate, the
+        /// (PDV.CamposConstrutor.xaml.cs) behind its checks (the state's permission from the licence certificate, the
         /// back office's version, the service licence): NFC-e (through the MID-e client when
         /// EMISSAO_SAT_NFCE_POR_MIDE is 1) or SAT (the device of the profile FabricanteSAT).
         /// </summary>

@@ -11,7 +11,7 @@ using Xunit;
 namespace Melnorel.RenlaZa.Tests.Business
 {
     /// <summary>
-    /// The till's mobile top-up (Menus.RecargaCelular, 014 PDV.8.xaml.cs recargaCelular) against the RV Tecnologia
+    /// The till's mobile top-up (Menus.RecargaCelular, 014 PDV.ServicosDocumentoFiscal.xaml.cs recargaCelular) against the RV Tecnologia
     /// stand-in (stubs/RecargaRV), its host in cfwin.cfg and its port in the profile PortaRV.
     /// </summary>
     public class RecargaCelularTestes

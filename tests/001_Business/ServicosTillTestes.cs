@@ -105,7 +105,7 @@ namespace Melnorel.RenlaZa.Tests.Business
         });
 
         /// <summary>
-        /// The till window's start with the pump automation on (014 PDV.2.xaml.cs): behind the automation's licence
+        /// The till window's start with the pump automation on (014 PDV.CamposConstrutor.xaml.cs): behind the automation's licence
         /// check, the link test with the PFCBI at profile 724 passes; then the online tank reading
         /// (GraficosMedicaoTanque, Medição online) brings the gauge's volumes to the tanks and is saved.
         /// </summary>

@@ -12,12 +12,12 @@ namespace Melnorel.RenlaZa.Tests.TEFDedicado
 {
     /// <summary>
     /// The till's services run through the CliSiTef client (the stand-in stubs/native/CliSiTef32I),
-    /// as the till window's menu reaches them (014 PDV.6.xaml.cs processarMenu).
+    /// as the till window's menu reaches them (014 PDV.ProcessamentoMenu.xaml.cs processarMenu).
     /// </summary>
     public class ServicosCliSiTefTestes
     {
         /// <summary>
-        /// Menus.CorrespondenteBancario (014 PDV.8.xaml.cs correspondenteBancario): the bill paid in cash
+        /// Menus.CorrespondenteBancario (014 PDV.ServicosDocumentoFiscal.xaml.cs correspondenteBancario): the bill paid in cash
         /// through the SiTef's correspondent, behind the profile that shows the menu.
         /// </summary>
         [Fact]
