@@ -449,7 +449,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
         }
 
         /// <summary>
-        /// Vínculo da venda à nota fiscal emitida para ela (Venda.4.cs): a nota no documento da venda e nas notas a prazo da venda.
+        /// Vínculo da venda à nota fiscal emitida para ela (Venda.FinalizacaoReimpressao.cs): a nota no documento da venda e nas notas a prazo da venda.
         /// </summary>
         private void processarVinculoVendaNF(Venda venda, TiposOperacaoReplicacao tipo)
         {

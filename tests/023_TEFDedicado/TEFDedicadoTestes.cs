@@ -2,7 +2,7 @@
  * TEF dedicado (023) against the device stand-ins stubs/native/CliSiTef32I and stubs/native/DPOSDRV
  * (the latter loaded through stubs/native/kernel32), with the calls in the order Business makes
  * them: CliSiTef configured as TEF.ComprovantesGerenciadoresDiscado.cs inicializarCliSiTef does, the transaction run as
- * TEF.10.cs RealizarTransacaoSiTef does and confirmed as the pending transaction is finished;
+ * TEF.TransacaoDTEF.cs RealizarTransacaoSiTef does and confirmed as the pending transaction is finished;
  * DTEF started as TEF.InicializacaoGerenciadores.cs InicializarDTEF does, the credit payment run and confirmed as TEF.TransacaoDTEF.cs
  * RealizarTransacaoDTEF and TEF.ConfirmacaoCancelamento.cs FinalizarConjuntoTransacoesDTEF do. The cashier answers
  * through ComunicacaoUsuarioTEF. The administrative cancellation undoes the sale's payment in a
