@@ -56,7 +56,7 @@ namespace Melnorel.RenlaZa.Business
             // three decimals. For example, 1234.567 becomes 1234567.
             line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 15, Math.Round((double) (abastecimento.EncerranteInicial * 1000.0), 0)));
             line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 15, Math.Round((double) (abastecimento.EncerranteFinal * 1000.0), 0)));
-            string str3 = "PENDENTE";
+            string descricaoSituacao = "PENDENTE";
             if (abastecimento.Situacao == SituacoesAbastecimentoAutomacao.EmitidoCupomFiscal)
             {
                 // When ER0204PAFECF is set, a coupon-issued dispensing gets a more detailed
@@ -64,41 +64,41 @@ namespace Melnorel.RenlaZa.Business
                 // and a sale counts as calibration only if its Id is greater than 0.
                 if (ER0204PAFECF)
                 {
-                    str3 = "EMIT CFN";
+                    descricaoSituacao = "EMIT CFN";
                     if (abastecimento.FinalidadeAbastecimento == FinalidadesAbastecimento.Completa)
                     {
-                        str3 = "EMIT CFM";
+                        descricaoSituacao = "EMIT CFM";
                     }
                     else if ((itemVendaComAutomacao != null) && ((itemVendaComAutomacao.Venda != null) && (itemVendaComAutomacao.Venda.Id > 0)))
                     {
                         if ((itemVendaComAutomacao.Venda.TipoVenda == TiposVenda.Afericao) || ((itemVendaComAutomacao.Venda.TipoVenda == TiposVenda.AfericaoComRetorno) || (itemVendaComAutomacao.Venda.TipoVenda == TiposVenda.AfericaoSemRetorno)))
                         {
-                            str3 = "EMIT CFA";
+                            descricaoSituacao = "EMIT CFA";
                         }
                         else if (!Util.IsNullOrTrimEmpty(itemVendaComAutomacao.Venda.DadosNFManualVinculada))
                         {
-                            str3 = "EMITIDA NF";
+                            descricaoSituacao = "EMITIDA NF";
                         }
                     }
                 }
                 else
                 {
-                    str3 = "EMITIDO CF";
+                    descricaoSituacao = "EMITIDO CF";
                 }
             }
             else if (abastecimento.Situacao == SituacoesAbastecimentoAutomacao.EmitidaNotaFiscal)
             {
-                str3 = "EMITIDA NF";
+                descricaoSituacao = "EMITIDA NF";
             }
             else if (abastecimento.Situacao == SituacoesAbastecimentoAutomacao.Afericao)
             {
-                str3 = "AFER\x00c7\x00c3O";
+                descricaoSituacao = "AFER\x00c7\x00c3O";
             }
             else if ((abastecimento.Situacao == SituacoesAbastecimentoAutomacao.Cancelado) && (ER0204PAFECF && VerificarAtivacaoFuncionalidadeEspecial(FuncionalidadesEspeciais.FiltrarCupomFiscalBomba)))
             {
-                str3 = "EMIT CFC";
+                descricaoSituacao = "EMIT CFC";
             }
-            line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, 10, str3));
+            line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, 10, descricaoSituacao));
             // The ECF serial and start time are filled only for coupon-issued dispensings that
             // have a sale item. Every other case writes blank fields of the same total width,
             // which keeps the columns aligned. Venda and ECF are read here without the null checks
@@ -133,21 +133,21 @@ namespace Melnorel.RenlaZa.Business
             {
                 line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 6, 0));
             }
-            double num = 0.0;
+            double quantidade = 0.0;
             if (abastecimento.Situacao == SituacoesAbastecimentoAutomacao.EmitidoCupomFiscal)
             {
                 if (itemVendaComAutomacao != null)
                 {
-                    num = itemVendaComAutomacao.Quantidade;
+                    quantidade = itemVendaComAutomacao.Quantidade;
                 }
             }
             else if ((abastecimento.Situacao == SituacoesAbastecimentoAutomacao.EmitidaNotaFiscal) && (itemVendaManualComAutomacao != null))
             {
-                num = itemVendaManualComAutomacao.Quantidade;
+                quantidade = itemVendaManualComAutomacao.Quantidade;
             }
             // The quantity comes from the coupon sale item or from the manual invoice item, and is
             // 0 when neither applies. It is scaled by 1000, as with the totalizers.
-            line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 10, Math.Round((double) (num * 1000.0), 0)));
+            line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 10, Math.Round((double) (quantidade * 1000.0), 0)));
             return line;
         }
 
@@ -163,115 +163,115 @@ namespace Melnorel.RenlaZa.Business
                 new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 14, cnpjEmpresa),
                 new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, 14, Venda.ObterCodigoFiscalItem(tipoItem, item))
             };
-            bool flag2 = false;
+            bool registroAlterado = false;
             string valor = string.Empty;
-            string str2 = string.Empty;
-            string str3 = string.Empty;
-            string str4 = string.Empty;
-            string str5 = string.Empty;
-            double num = 0.0;
-            double num2 = 0.0;
+            string siglaUnidadeMedida = string.Empty;
+            string iat = string.Empty;
+            string ippt = string.Empty;
+            string situacaoTributaria = string.Empty;
+            double aliquota = 0.0;
+            double precoVenda = 0.0;
             if (tipoItem == TiposEntidadeItemVenda.Produto)
             {
                 Melnorel.RenlaZa.Data.Produto produto = item as Melnorel.RenlaZa.Data.Produto;
-                flag2 = !(GerarHashCodePAFECF(produto) == produto.HashCodePAFECF);
+                registroAlterado = !(GerarHashCodePAFECF(produto) == produto.HashCodePAFECF);
                 valor = produto.Descricao;
-                str2 = produto.SiglaUnidadeMedida;
-                str3 = produto.IAT;
-                str4 = produto.IPPT;
+                siglaUnidadeMedida = produto.SiglaUnidadeMedida;
+                iat = produto.IAT;
+                ippt = produto.IPPT;
                 // Only the first letter of the tax situation code is used, upper-cased. An empty
                 // code makes Substring throw.
-                str5 = produto.CodigoSituacaoTributaria.Substring(0, 1).ToUpper();
-                num = 0.0;
-                if (str5 == "T")
+                situacaoTributaria = produto.CodigoSituacaoTributaria.Substring(0, 1).ToUpper();
+                aliquota = 0.0;
+                if (situacaoTributaria == "T")
                 {
                     // Only taxed ("T") products carry an ICMS rate. The rate is scaled by 100 for
                     // a 4-digit field, so 18.00 becomes 1800.
-                    num = Math.Round((double) ((produto.PercentualICMS ?? 0.0) * 100.0), 2);
+                    aliquota = Math.Round((double) ((produto.PercentualICMS ?? 0.0) * 100.0), 2);
                 }
                 // The cash price is used for price list 1, or when no positive credit price
                 // exists. For example, 4.99 becomes 499 cents in the 12-digit field.
                 if ((listaPrecoSelecionada == 1) || (produto.PrecoVendaPrazo ?? 0.0) <= 0.0)
                 {
-                    num2 = Math.Round((double) ((produto.PrecoVendaVista ?? 0.0) * 100.0), 2);
+                    precoVenda = Math.Round((double) ((produto.PrecoVendaVista ?? 0.0) * 100.0), 2);
                 }
                 else
                 {
-                    num2 = Math.Round((double) ((produto.PrecoVendaPrazo ?? 0.0) * 100.0), 2);
+                    precoVenda = Math.Round((double) ((produto.PrecoVendaPrazo ?? 0.0) * 100.0), 2);
                 }
             }
             else if (tipoItem == TiposEntidadeItemVenda.Servico)
             {
                 Melnorel.RenlaZa.Data.Servico servico = item as Melnorel.RenlaZa.Data.Servico;
-                flag2 = !(GerarHashCodePAFECF(servico) == servico.HashCodePAFECF);
+                registroAlterado = !(GerarHashCodePAFECF(servico) == servico.HashCodePAFECF);
                 valor = servico.Descricao;
-                str2 = servico.SiglaUnidadeMedida;
-                str3 = servico.IAT;
+                siglaUnidadeMedida = servico.SiglaUnidadeMedida;
+                iat = servico.IAT;
                 // Services always report "P" for this indicator, whatever the service record
                 // holds.
-                str4 = "P";
-                str5 = servico.CodigoSituacaoTributaria.Substring(0, 1).ToUpper();
-                num = 0.0;
-                if (str5 == "S")
+                ippt = "P";
+                situacaoTributaria = servico.CodigoSituacaoTributaria.Substring(0, 1).ToUpper();
+                aliquota = 0.0;
+                if (situacaoTributaria == "S")
                 {
-                    num = Math.Round((double) (servico.PercentualISSQNAplicavel * 100.0), 2);
+                    aliquota = Math.Round((double) (servico.PercentualISSQNAplicavel * 100.0), 2);
                 }
                 if ((listaPrecoSelecionada == 1) || servico.PrecoVendaPrazo <= 0.0)
                 {
-                    num2 = Math.Round((double) (servico.PrecoVendaVista * 100.0), 2);
+                    precoVenda = Math.Round((double) (servico.PrecoVendaVista * 100.0), 2);
                 }
                 else
                 {
-                    num2 = Math.Round((double) (servico.PrecoVendaPrazo * 100.0), 2);
+                    precoVenda = Math.Round((double) (servico.PrecoVendaPrazo * 100.0), 2);
                 }
             }
             else
             {
                 Melnorel.RenlaZa.Data.Combustivel combustivel = item as Melnorel.RenlaZa.Data.Combustivel;
                 valor = combustivel.Descricao;
-                str2 = combustivel.Tipo.SiglaUnidadeMedida;
-                str3 = "T";
-                str4 = "T";
-                str5 = "F";
-                num = 0.0;
-                flag2 = !(GerarHashCodePAFECF(combustivel) == combustivel.HashCodePAFECF);
+                siglaUnidadeMedida = combustivel.Tipo.SiglaUnidadeMedida;
+                iat = "T";
+                ippt = "T";
+                situacaoTributaria = "F";
+                aliquota = 0.0;
+                registroAlterado = !(GerarHashCodePAFECF(combustivel) == combustivel.HashCodePAFECF);
                 // Each later hash is checked only while the earlier ones passed. One mismatch on
                 // the fuel, its type or its current price marks the whole record.
-                if (!flag2)
+                if (!registroAlterado)
                 {
-                    flag2 = !(GerarHashCodePAFECF(combustivel.Tipo) == combustivel.Tipo.HashCodePAFECF);
+                    registroAlterado = !(GerarHashCodePAFECF(combustivel.Tipo) == combustivel.Tipo.HashCodePAFECF);
                 }
                 // With no current price, the price is written as 0 and the price's hash is not
                 // checked.
-                Melnorel.RenlaZa.Data.PrecoCombustivel combustivel2 = Combustivel.RecuperarPrecoVigente(combustivel);
-                if (combustivel2 == null)
+                Melnorel.RenlaZa.Data.PrecoCombustivel precoVigente = Combustivel.RecuperarPrecoVigente(combustivel);
+                if (precoVigente == null)
                 {
-                    num2 = 0.0;
+                    precoVenda = 0.0;
                 }
                 else
                 {
                     // The fuel price is truncated, not rounded, to 2 decimals before scaling. For
                     // example, 5.6789 gives 5.67 and is written as 567.
-                    num2 = Math.Round((double) (Util.TruncarValor((combustivel2.PrecoVendaVista ?? 0.0), 2) * 100.0), 2);
-                    if (!flag2)
+                    precoVenda = Math.Round((double) (Util.TruncarValor((precoVigente.PrecoVendaVista ?? 0.0), 2) * 100.0), 2);
+                    if (!registroAlterado)
                     {
-                        flag2 = !(GerarHashCodePAFECF(combustivel2) == combustivel2.HashCodePAFECF);
+                        registroAlterado = !(GerarHashCodePAFECF(precoVigente) == precoVigente.HashCodePAFECF);
                     }
                 }
             }
             line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, 50, valor));
             // Unlike C2, here it is the unit-of-measure field that carries the '?' marking for a
             // failed hash, not the description.
-            if (flag2)
+            if (registroAlterado)
             {
-                str2 = str2.Replace(' ', '?');
+                siglaUnidadeMedida = siglaUnidadeMedida.Replace(' ', '?');
             }
-            line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, 6, str2, (flag2 ? '?' : ' ')));
-            line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, 1, str3));
-            line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, 1, str4));
-            line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, 1, str5));
-            line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 4, num));
-            line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 12, num2));
+            line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, 6, siglaUnidadeMedida, (registroAlterado ? '?' : ' ')));
+            line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, 1, iat));
+            line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, 1, ippt));
+            line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Alfanumerico, 1, situacaoTributaria));
+            line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 4, aliquota));
+            line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 12, precoVenda));
             return line;
         }
 
@@ -291,14 +291,14 @@ namespace Melnorel.RenlaZa.Business
 
         private static void gerarArquivo(List<Melnorel.RenlaZa.Business.ArquivosFiscais.LinhaArquivoFiscal> linhas, string caminhoArquivo, bool incluirAssinaturaEAD, bool utilizaVerticalBar, bool mostrarMsgLocalArquivo)
         {
-            List<string> list = new List<string>();
+            List<string> linhasTexto = new List<string>();
             foreach (Melnorel.RenlaZa.Business.ArquivosFiscais.LinhaArquivoFiscal line in linhas)
             {
-                string str = string.Empty;
+                string textoLinha = string.Empty;
                 foreach (Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal campo in line)
                 {
-                    string str2 = string.Empty;
-                    string str3 = (campo.Valor != null) ? campo.Valor.ToString() : string.Empty;
+                    string textoCampo = string.Empty;
+                    string valorCampo = (campo.Valor != null) ? campo.Valor.ToString() : string.Empty;
                     switch (campo.Tipo)
                     {
                         case TiposCampoArquivoFiscal.Numerico:
@@ -306,7 +306,7 @@ namespace Melnorel.RenlaZa.Business
                             // are dropped and the value must already be scaled. For example,
                             // 12.345 litres arrives as 12345 and, with a width of 15, is written
                             // as 000000000012345.
-                            str2 = Util.SubstringEx(Util.ObterApenasNumeros(str3), campo.Tamanho).PadLeft(campo.Tamanho, campo.CaracterComplementoConteudoCampo ?? '0');
+                            textoCampo = Util.SubstringEx(Util.ObterApenasNumeros(valorCampo), campo.Tamanho).PadLeft(campo.Tamanho, campo.CaracterComplementoConteudoCampo ?? '0');
                             break;
 
                         case TiposCampoArquivoFiscal.Data:
@@ -316,38 +316,38 @@ namespace Melnorel.RenlaZa.Business
                             // Hora the fallback is the current time. A missing timestamp is
                             // therefore never written as blanks.
                             DateTime time = valor.HasValue ? valor.GetValueOrDefault() : DateTime.Today;
-                            str2 = time.Date.ToString("yyyyMMdd");
+                            textoCampo = time.Date.ToString("yyyyMMdd");
                             break;
                         }
                         case TiposCampoArquivoFiscal.Hora:
                         {
                             DateTime? nullable2 = campo.Valor as DateTime?;
                             DateTime time2 = nullable2.HasValue ? nullable2.GetValueOrDefault() : DateTime.Now;
-                            str2 = time2.ToString("HHmmss");
+                            textoCampo = time2.ToString("HHmmss");
                             break;
                         }
                         default:
-                            str2 = Util.SubstringEx(Util.RemoverAcentos(str3), campo.Tamanho).PadRight(campo.Tamanho, campo.CaracterComplementoConteudoCampo ?? ' ');
+                            textoCampo = Util.SubstringEx(Util.RemoverAcentos(valorCampo), campo.Tamanho).PadRight(campo.Tamanho, campo.CaracterComplementoConteudoCampo ?? ' ');
                             break;
                     }
                     if (utilizaVerticalBar)
                     {
                         // With the bar option each field is wrapped on both sides, which gives
                         // "||" between adjacent fields.
-                        str = str + "|" + str2 + "|";
+                        textoLinha = textoLinha + "|" + textoCampo + "|";
                     }
                     else
                     {
-                        str = str + str2;
+                        textoLinha = textoLinha + textoCampo;
                     }
                 }
-                list.Add(str);
+                linhasTexto.Add(textoLinha);
             }
             try
             {
                 // The signature is added only after the whole file has been written, because it is
                 // applied to the file on disk.
-                File.WriteAllLines(caminhoArquivo, list);
+                File.WriteAllLines(caminhoArquivo, linhasTexto);
                 if (incluirAssinaturaEAD)
                 {
                     IncluirAssinaturaDigitalEAD(caminhoArquivo);
@@ -373,14 +373,14 @@ namespace Melnorel.RenlaZa.Business
         /// </summary>
         private static void gerarArquivoSped(List<Melnorel.RenlaZa.Business.ArquivosFiscais.LinhaArquivoFiscal> linhas, string caminhoArquivo, bool incluirAssinaturaEAD)
         {
-            List<string> list = new List<string>();
+            List<string> linhasTexto = new List<string>();
             foreach (Melnorel.RenlaZa.Business.ArquivosFiscais.LinhaArquivoFiscal line in linhas)
             {
-                string str = string.Empty;
+                string textoLinha = string.Empty;
                 foreach (Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal campo in line)
                 {
-                    string str2 = string.Empty;
-                    string str3 = (campo.Valor != null) ? campo.Valor.ToString() : string.Empty;
+                    string textoCampo = string.Empty;
+                    string valorCampo = (campo.Valor != null) ? campo.Valor.ToString() : string.Empty;
                     switch (campo.Tipo)
                     {
                         case TiposCampoArquivoFiscal.Numerico:
@@ -388,11 +388,11 @@ namespace Melnorel.RenlaZa.Business
                             // the length of its content and is still truncated to Tamanho.
                             if (!campo.SuprimirEspacosEmBranco)
                             {
-                                str2 = Util.SubstringEx(str3, campo.Tamanho).PadLeft(campo.Tamanho, campo.CaracterComplementoConteudoCampo ?? '0');
+                                textoCampo = Util.SubstringEx(valorCampo, campo.Tamanho).PadLeft(campo.Tamanho, campo.CaracterComplementoConteudoCampo ?? '0');
                             }
                             else
                             {
-                                str2 = Util.SubstringEx(str3, campo.Tamanho);
+                                textoCampo = Util.SubstringEx(valorCampo, campo.Tamanho);
                             }
                             break;
 
@@ -400,35 +400,35 @@ namespace Melnorel.RenlaZa.Business
                         {
                             DateTime? valor = campo.Valor as DateTime?;
                             DateTime time = valor.HasValue ? valor.GetValueOrDefault() : DateTime.Today;
-                            str2 = time.Date.ToString("ddMMyyyy");
+                            textoCampo = time.Date.ToString("ddMMyyyy");
                             break;
                         }
                         case TiposCampoArquivoFiscal.Hora:
                         {
                             DateTime? nullable2 = campo.Valor as DateTime?;
                             DateTime time2 = nullable2.HasValue ? nullable2.GetValueOrDefault() : DateTime.Now;
-                            str2 = time2.ToString("HHmmss");
+                            textoCampo = time2.ToString("HHmmss");
                             break;
                         }
                         default:
                             if (campo.SuprimirEspacosEmBranco)
                             {
-                                str2 = Util.SubstringEx(Util.RemoverAcentos(str3), campo.Tamanho);
+                                textoCampo = Util.SubstringEx(Util.RemoverAcentos(valorCampo), campo.Tamanho);
                             }
                             else
                             {
-                                str2 = Util.SubstringEx(Util.RemoverAcentos(str3), campo.Tamanho).PadRight(campo.Tamanho, campo.CaracterComplementoConteudoCampo ?? ' ');
+                                textoCampo = Util.SubstringEx(Util.RemoverAcentos(valorCampo), campo.Tamanho).PadRight(campo.Tamanho, campo.CaracterComplementoConteudoCampo ?? ' ');
                             }
                             break;
                     }
-                    str = str + "|" + str2;
+                    textoLinha = textoLinha + "|" + textoCampo;
                 }
-                str = str + "|";
-                list.Add(str);
+                textoLinha = textoLinha + "|";
+                linhasTexto.Add(textoLinha);
             }
             try
             {
-                File.WriteAllLines(caminhoArquivo, list);
+                File.WriteAllLines(caminhoArquivo, linhasTexto);
                 if (incluirAssinaturaEAD)
                 {
                     IncluirAssinaturaDigitalEAD(caminhoArquivo);
