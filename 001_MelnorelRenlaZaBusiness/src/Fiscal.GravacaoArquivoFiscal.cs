@@ -54,8 +54,8 @@ namespace Melnorel.RenlaZa.Business
             line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Hora, 6, abastecimento.DataHoraAutomacao));
             // The totalizers are scaled by 1000 and rounded so that a 15-digit integer field keeps
             // three decimals. For example, 1234.567 becomes 1234567.
-            line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 15, Math.Round((double) (abastecimento.EncerranteInicial * 1000.0), 0)));
-            line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 15, Math.Round((double) (abastecimento.EncerranteFinal * 1000.0), 0)));
+            line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 15, Math.Round(abastecimento.EncerranteInicial * 1000.0, 0)));
+            line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 15, Math.Round(abastecimento.EncerranteFinal * 1000.0, 0)));
             string descricaoSituacao = "PENDENTE";
             if (abastecimento.Situacao == SituacoesAbastecimentoAutomacao.EmitidoCupomFiscal)
             {
@@ -147,7 +147,7 @@ namespace Melnorel.RenlaZa.Business
             }
             // The quantity comes from the coupon sale item or from the manual invoice item, and is
             // 0 when neither applies. It is scaled by 1000, as with the totalizers.
-            line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 10, Math.Round((double) (quantidade * 1000.0), 0)));
+            line.Add(new Melnorel.RenlaZa.Business.ArquivosFiscais.CampoArquivoFiscal(TiposCampoArquivoFiscal.Numerico, 10, Math.Round(quantidade * 1000.0, 0)));
             return line;
         }
 
@@ -187,17 +187,17 @@ namespace Melnorel.RenlaZa.Business
                 {
                     // Only taxed ("T") products carry an ICMS rate. The rate is scaled by 100 for
                     // a 4-digit field, so 18.00 becomes 1800.
-                    aliquota = Math.Round((double) ((produto.PercentualICMS ?? 0.0) * 100.0), 2);
+                    aliquota = Math.Round((produto.PercentualICMS ?? 0.0) * 100.0, 2);
                 }
                 // The cash price is used for price list 1, or when no positive credit price
                 // exists. For example, 4.99 becomes 499 cents in the 12-digit field.
                 if ((listaPrecoSelecionada == 1) || (produto.PrecoVendaPrazo ?? 0.0) <= 0.0)
                 {
-                    precoVenda = Math.Round((double) ((produto.PrecoVendaVista ?? 0.0) * 100.0), 2);
+                    precoVenda = Math.Round((produto.PrecoVendaVista ?? 0.0) * 100.0, 2);
                 }
                 else
                 {
-                    precoVenda = Math.Round((double) ((produto.PrecoVendaPrazo ?? 0.0) * 100.0), 2);
+                    precoVenda = Math.Round((produto.PrecoVendaPrazo ?? 0.0) * 100.0, 2);
                 }
             }
             else if (tipoItem == TiposEntidadeItemVenda.Servico)
@@ -214,15 +214,15 @@ namespace Melnorel.RenlaZa.Business
                 aliquota = 0.0;
                 if (situacaoTributaria == "S")
                 {
-                    aliquota = Math.Round((double) (servico.PercentualISSQNAplicavel * 100.0), 2);
+                    aliquota = Math.Round(servico.PercentualISSQNAplicavel * 100.0, 2);
                 }
                 if ((listaPrecoSelecionada == 1) || servico.PrecoVendaPrazo <= 0.0)
                 {
-                    precoVenda = Math.Round((double) (servico.PrecoVendaVista * 100.0), 2);
+                    precoVenda = Math.Round(servico.PrecoVendaVista * 100.0, 2);
                 }
                 else
                 {
-                    precoVenda = Math.Round((double) (servico.PrecoVendaPrazo * 100.0), 2);
+                    precoVenda = Math.Round(servico.PrecoVendaPrazo * 100.0, 2);
                 }
             }
             else
@@ -252,7 +252,7 @@ namespace Melnorel.RenlaZa.Business
                 {
                     // The fuel price is truncated, not rounded, to 2 decimals before scaling. For
                     // example, 5.6789 gives 5.67 and is written as 567.
-                    precoVenda = Math.Round((double) (Util.TruncarValor((precoVigente.PrecoVendaVista ?? 0.0), 2) * 100.0), 2);
+                    precoVenda = Math.Round(Util.TruncarValor((precoVigente.PrecoVendaVista ?? 0.0), 2) * 100.0, 2);
                     if (!registroAlterado)
                     {
                         registroAlterado = !(GerarHashCodePAFECF(precoVigente) == precoVigente.HashCodePAFECF);
