@@ -121,7 +121,7 @@ namespace Melnorel.RenlaZa.Business
                 var reducoesZ = ReducaoZ.RecuperarListaReducaoZPorPeriodo(dataInicial.AddDays(-10), dataFinal, ecf.Id);
 
                 //---Caso não tenha nenhuma e seja chamada na LEITURA X, pode não ter a persistência no banco mas sim a existência em MEMÓRIA (ano 2020),
-                //---então, deve verificar esse caso também (para iniciar o sistema com movimento no ECF em PT B2020) (Ticket #938166)
+                //---então, deve verificar esse caso também (para iniciar o sistema com movimento no ECF em PT B2020)
                 if (reducoesZ.IsNullOrEmpty() == true)
                 {
                     // With no persisted reduction in the window, the ECF is still processed if
@@ -769,7 +769,7 @@ namespace Melnorel.RenlaZa.Business
                                     verificarIntegridadeCRC = (GerarHashCodePAFECF(itemEstoque.EstoqueProdutoAtual) == itemEstoque.EstoqueProdutoAtual.HashCodePAFECF);
                                     if (verificarIntegridadeCRC == true)
                                     {
-                                        verificarIntegridadeCRC = (GerarHashCodePAFECF(itemEstoque.EstoqueProdutoAtual.Produto) == itemEstoque.EstoqueProdutoAtual.Produto.HashCodePAFECF); //---Ticket [#379781]
+                                        verificarIntegridadeCRC = (GerarHashCodePAFECF(itemEstoque.EstoqueProdutoAtual.Produto) == itemEstoque.EstoqueProdutoAtual.Produto.HashCodePAFECF);
                                     }
                                 }
                                 else if (itemEstoque.EstoqueCombustivelAtual != null)
@@ -780,7 +780,7 @@ namespace Melnorel.RenlaZa.Business
                                     verificarIntegridadeCRC = itemEstoque.EstoqueCombustivelAtual.HashCodeValido;
                                     if (verificarIntegridadeCRC == true)
                                     {
-                                        verificarIntegridadeCRC = (GerarHashCodePAFECF(itemEstoque.EstoqueCombustivelAtual.Combustivel) == itemEstoque.EstoqueCombustivelAtual.Combustivel.HashCodePAFECF); //---Ticket [#379781]
+                                        verificarIntegridadeCRC = (GerarHashCodePAFECF(itemEstoque.EstoqueCombustivelAtual.Combustivel) == itemEstoque.EstoqueCombustivelAtual.Combustivel.HashCodePAFECF);
                                     }
                                 }
                                 else if (itemEstoque.EstoqueProdutoInicioDia != null)
@@ -791,7 +791,7 @@ namespace Melnorel.RenlaZa.Business
                                     verificarIntegridadeCRC = (GerarHashCodePAFECF(itemEstoque.EstoqueProdutoInicioDia) == itemEstoque.EstoqueProdutoInicioDia.HashCodePAFECF);
                                     if (verificarIntegridadeCRC == true)
                                     {
-                                        verificarIntegridadeCRC = (GerarHashCodePAFECF(itemEstoque.EstoqueProdutoInicioDia.Produto) == itemEstoque.EstoqueProdutoInicioDia.Produto.HashCodePAFECF); //---Ticket [#379781]
+                                        verificarIntegridadeCRC = (GerarHashCodePAFECF(itemEstoque.EstoqueProdutoInicioDia.Produto) == itemEstoque.EstoqueProdutoInicioDia.Produto.HashCodePAFECF);
                                     }
                                 }
                                 else if (itemEstoque.EstoqueCombustivelInicioDia != null)
@@ -802,7 +802,7 @@ namespace Melnorel.RenlaZa.Business
                                     verificarIntegridadeCRC = (GerarHashCodePAFECF(itemEstoque.EstoqueCombustivelInicioDia) == itemEstoque.EstoqueCombustivelInicioDia.HashCodePAFECF);
                                     if (verificarIntegridadeCRC == true)
                                     {
-                                        verificarIntegridadeCRC = (GerarHashCodePAFECF(itemEstoque.EstoqueCombustivelInicioDia.Combustivel) == itemEstoque.EstoqueCombustivelInicioDia.Combustivel.HashCodePAFECF); //---Ticket [#379781]
+                                        verificarIntegridadeCRC = (GerarHashCodePAFECF(itemEstoque.EstoqueCombustivelInicioDia.Combustivel) == itemEstoque.EstoqueCombustivelInicioDia.Combustivel.HashCodePAFECF);
                                     }
                                 }
                                 else
@@ -1741,7 +1741,6 @@ namespace Melnorel.RenlaZa.Business
                         continue;
                     }
 
-                    //---Ticket #943826
                     if ((pagamento.Venda != null) && (pagamento.Venda.TipoVenda == TiposVenda.DevolucaoVasilhame))
                     {
                         continue;
@@ -2021,14 +2020,12 @@ namespace Melnorel.RenlaZa.Business
 
                 string caminhoArquivo = Path.Combine(Util.PastaArquivosFiscais, nomeArquivo);
 
-                //---Ticket #930311
                 var alertaSemMovimentoPAF = false;
 
                 // One file per ECF, written before the next ECF is processed.
                 gerarArquivo(linhasArquivoFiscal, caminhoArquivo, true, false, alertaSemMovimentoPAF);
                 uniArquivoGerado = true;
 
-                //---Ticket #930311
                 if ((alertaSemMovimentoPAF == false) && (File.Exists(caminhoArquivo) == true))
                 {
                     caminhosArquivosGerados.Add(caminhoArquivo);
