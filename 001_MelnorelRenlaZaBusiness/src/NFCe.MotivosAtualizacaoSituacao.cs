@@ -9,7 +9,7 @@ namespace Melnorel.RenlaZa.Business
         private enum MotivosAtualizacaoSituacaoNota
         {
             /// <summary>
-            /// Members get implicit values 0 to 3 in declaration order, so reordering them changes
+            /// Members get implicit values 0 to 5 in declaration order, so reordering them changes
             /// their numbers.
             /// </summary>
             EnviandoNotaGeradaContingenciaOffline,
