@@ -36,7 +36,7 @@ namespace Melnorel.RenlaZa.Business
         /// <returns>Lista contendo os movimentos de caixa feitos no caixa.</returns>
         internal static List<MovimentoCaixa> RecuperarMovimentosCaixaTelaUltimosLancamentos(Melnorel.RenlaZa.Data.Caixa caixa)
         {
-            #region 07/12/2016 #2280
+            #region Consulta SQL
             /*montagem da consulta*/
             string sqlQuery = @"
                 select
