@@ -361,7 +361,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 caixaPDVTransferencia = new Data.Caixa
                     {
-                        PDV = new Data.PDV { Id = (int)numeroPDV },
+                        PDV = new Data.PDV { Id = numeroPDV },
                         DataMovimento = dataMovimento.Date,
                         Turno = turno,
                         Status = Data.Enum.TiposStatusCaixa.Aberto,

@@ -502,7 +502,7 @@ namespace Melnorel.RenlaZa.Business
             exclusaoDepositoCofre.Depositos.AddAll(depositosSelecionados);
             exclusaoDepositoCofre.DataHoraExclusaoCPU = DateTime.Now;
             exclusaoDepositoCofre.DataMovimento = Sistema.UltimoCaixa.DataMovimento;
-            exclusaoDepositoCofre.Turno = (int)Sistema.UltimoCaixa.Turno;
+            exclusaoDepositoCofre.Turno = Sistema.UltimoCaixa.Turno;
             // The stored reason is cut to 100 characters, matching the limit of the prompt.
             exclusaoDepositoCofre.MotivoExclusao = Util.SubstringEx(retornoMotivo.Conteudo.ToString(), 100);
             exclusaoDepositoCofre.UsuarioAutorizador = usuarioAutorizador;

@@ -301,7 +301,7 @@ namespace Melnorel.RenlaZa.Business
 
                 Data.CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Pesquisando clientes");
 
-                nomeParaFiltrar = ((object)retornoEntrada.Conteudo).ToString();
+                nomeParaFiltrar = retornoEntrada.Conteudo.ToString();
                 nomeFiltrado = nomeParaFiltrar;
             }
 

@@ -22,7 +22,7 @@ namespace Melnorel.RenlaZa.Business
         public static void VerificarPreVendasTEFImpressaoPendente(Dispatcher dispatcherThreadPrincipal, CacheDados.DelegateMetodoVerificarEstadoInicioOperacao metodoVerificarEstadoInicioOperacao)
         {
             List<PreVendaTEF> pendentes = Sistema.Sessao.QueryOver<PreVendaTEF>()
-                .Where(p => p.NumeroPDVImpressao == (int)Sistema.NumeroTerminal && !p.Finalizado && p.SituacaoNumerica == (short)StatusPreVendaTEF.ImpressaoComprovanteTEFPendenteImpressoraCaixa)
+                .Where(p => p.NumeroPDVImpressao == Sistema.NumeroTerminal && !p.Finalizado && p.SituacaoNumerica == (short)StatusPreVendaTEF.ImpressaoComprovanteTEFPendenteImpressoraCaixa)
                 .OrderBy(p => p.Id).Asc
                 .List().ToList();
 
@@ -44,7 +44,7 @@ namespace Melnorel.RenlaZa.Business
         public static void TratarPreVendasTEFImpressaoIncompleta()
         {
             List<PreVendaTEF> incompletas = Sistema.Sessao.QueryOver<PreVendaTEF>()
-                .Where(p => p.NumeroPDVImpressao == (int)Sistema.NumeroTerminal && !p.Finalizado && p.SituacaoNumerica == (short)StatusPreVendaTEF.ProcessandoEmissaoComprovanteFiscal)
+                .Where(p => p.NumeroPDVImpressao == Sistema.NumeroTerminal && !p.Finalizado && p.SituacaoNumerica == (short)StatusPreVendaTEF.ProcessandoEmissaoComprovanteFiscal)
                 .List().ToList();
 
             foreach (PreVendaTEF preVendaTEF in incompletas)
