@@ -425,23 +425,23 @@ namespace Melnorel.RenlaZa.Business
 						return false;
 					}
 
-					ItemVenda item2 = itensValidos.ElementAt(0);
+					ItemVenda itemUnico = itensValidos.ElementAt(0);
 					// Products and services pass with no further check; only fuel needs extra
 					// configuration.
-					if (item2.Produto != null && item2.Produto.Id > 0)
+					if (itemUnico.Produto != null && itemUnico.Produto.Id > 0)
                     {
                     }
-                    else if (item2.Combustivel != null && item2.Combustivel.Id > 0)
+                    else if (itemUnico.Combustivel != null && itemUnico.Combustivel.Id > 0)
 					{
-						if (!(item2.Combustivel.CodigoTicketTefDiscado > 0))
+						if (!(itemUnico.Combustivel.CodigoTicketTefDiscado > 0))
 						{
 							// When the code is missing in memory it is re-read from the database
 							// and copied onto the item's fuel, so later checks on this item do not
 							// hit the database again.
-							Data.Combustivel combustivel = DAO.RecuperarUnico<Data.Combustivel>(item2.Combustivel.Id);
-							item2.Combustivel.CodigoTicketTefDiscado = combustivel.CodigoTicketTefDiscado;
+							Data.Combustivel combustivel = DAO.RecuperarUnico<Data.Combustivel>(itemUnico.Combustivel.Id);
+							itemUnico.Combustivel.CodigoTicketTefDiscado = combustivel.CodigoTicketTefDiscado;
 
-							if (!(item2.Combustivel.CodigoTicketTefDiscado > 0))
+							if (!(itemUnico.Combustivel.CodigoTicketTefDiscado > 0))
 							{
 								mensagemInconsistenciaGerenciadorTEF = "Esse combustível não possui o 'Código Ticket Car' configurado";
 								return false;
@@ -449,7 +449,7 @@ namespace Melnorel.RenlaZa.Business
 
 						}
 					}
-					else if (item2.Servico != null && item2.Servico.Id > 0)
+					else if (itemUnico.Servico != null && itemUnico.Servico.Id > 0)
 					{
 					}
 					else
