@@ -95,8 +95,7 @@ namespace Melnorel.RenlaZa.Business
                                                .AddOrder(new Order("DataMovimento", false))
                                                .AddOrder(new Order("Turno", false))
                                                .SetMaxResults(1);
-            EncerranteTurno encerranteTurnoAnterior = criteria.UniqueResult<EncerranteTurno>();
-            return encerranteTurnoAnterior;
+            return criteria.UniqueResult<EncerranteTurno>();
         }
         /// <summary>
         /// Maps each nozzle number to the last automation fill id received by that nozzle's most

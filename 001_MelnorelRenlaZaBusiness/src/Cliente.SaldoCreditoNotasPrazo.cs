@@ -256,8 +256,7 @@ namespace Melnorel.RenlaZa.Business
 
                 // The as-cast to double? yields null when the result is not a boxed double, for
                 // example a database null, and the balance then falls back to 0.
-                double valorSaldoCreditoPrazo = (retorno as Nullable<System.Double>).GetValueOrDefault();
-                return valorSaldoCreditoPrazo;
+                return (retorno as Nullable<System.Double>).GetValueOrDefault();
             }
         }
 

@@ -116,8 +116,7 @@ namespace Melnorel.RenlaZa.Business
 
             // The chosen row is reloaded by Id, so the caller receives the instance from
             // RecuperarPorId rather than the object held in the grid list.
-            Data.Cliente cliente = Business.Cliente.RecuperarPorId(((Data.Cliente)ret.Conteudo).Id);
-            return cliente;
+            return Business.Cliente.RecuperarPorId(((Data.Cliente)ret.Conteudo).Id);
         }
 
         /// <summary>

@@ -208,8 +208,7 @@ namespace Melnorel.RenlaZa.Business
             CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Realizando importação");
             // The configuration and both mappings are passed together, so the mappings only take
             // effect through this call.
-            bool resultado = Sistema.ImportarConfiguracao(configuracao, mapeamentoPDS, mapeamentoPDA);
-            return resultado;
+            return Sistema.ImportarConfiguracao(configuracao, mapeamentoPDS, mapeamentoPDA);
         }
 
         #endregion
