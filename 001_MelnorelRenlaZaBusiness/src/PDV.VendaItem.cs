@@ -76,7 +76,7 @@ namespace Melnorel.RenlaZa.Business
                 ComunicacaoECF.DesativarECF();
             }
 
-            //Verificar necessidade de definir o tipo de documento fiscal como Nota Fiscal de Consumidor para vendas na CFOP 5922 (Ajuste na Operação 7591 - OS 11515)
+            //Verificar necessidade de definir o tipo de documento fiscal como Nota Fiscal de Consumidor para vendas na CFOP 5922 (Ajuste na Operação 7591)
             if (DocumentoFiscal.VerificarNFeCFOP5922(VendaAtual))
             {
                 DocumentoFiscal.TipoDocumentoFiscalAtual = TiposDocumentoFiscal.NFC;
@@ -446,7 +446,7 @@ namespace Melnorel.RenlaZa.Business
             // also skews the next item's total.
             ultimoGT = gt;
 
-            //Atualizar controle de teste do totalizador geral (Monitoramento da emissão de cupons - ND006 e ND020) - OS 9656
+            //Atualizar controle de teste do totalizador geral (Monitoramento da emissão de cupons - ND006 e ND020)
             Fiscal.AtualizarControleTotalizadorGeralECF(ultimoGT);
 
             if (salvouValorImpactoGT)
@@ -646,7 +646,7 @@ namespace Melnorel.RenlaZa.Business
             {
                 valorTotalItemECF = diferencaGT;
 
-                //Ajuste OS 9656 - Desconto em Item ND6-ND20
+                //Desconto em Item ND6-ND20
                 if (itemVenda.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Desconto)
                 {
                     // The difference is reduced by the item discount here, and the result is
