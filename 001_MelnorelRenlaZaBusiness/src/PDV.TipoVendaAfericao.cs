@@ -177,8 +177,8 @@ namespace Melnorel.RenlaZa.Business
         /// <param name="valorPgto">Valor pago pelo cliente.</param>
         public static bool RealizarPagamento(Data.FormaPagamento formaPgto, Data.CondicaoPagamento condicaoPgto, double valorPgto, bool verificarPermissaoPagamento)
         {
-            // The cast picks the overload that takes an integrated-system payment, here with none.
-            return RealizarPagamento(formaPgto, condicaoPgto, (PagamentoEfetuadoSistemaIntegrado)null, valorPgto, verificarPermissaoPagamento);
+            // Hands on to the overload that takes an integrated-system payment, here with none.
+            return RealizarPagamento(formaPgto, condicaoPgto, null, valorPgto, verificarPermissaoPagamento);
         }
 
 
