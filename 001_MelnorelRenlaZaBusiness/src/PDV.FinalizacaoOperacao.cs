@@ -1967,8 +1967,8 @@ namespace Melnorel.RenlaZa.Business
                             numeroECF = VendaAtual.ECF?.NumeroECF ?? 0;
                             numeroCOO = VendaAtual.NumeroCOO;
                             dataMovimento = VendaAtual.Caixa.DataMovimento;
-                            turno = (int)VendaAtual.Caixa.Turno;
-                            numeroPDV = (int)VendaAtual.Caixa.NumeroPDV;
+                            turno = VendaAtual.Caixa.Turno;
+                            numeroPDV = VendaAtual.Caixa.NumeroPDV;
 
                             Pagamento.ImprimirComprovantesTrocaFormasPagamento(valorTotal, pagamentos, numeroECF, numeroCOO,
                                 dataMovimento, turno, numeroPDV, valorTotalPorFormasPagamento, itensTroco, false, chequesUsadosNoTroco, VendaAtual.HaverGerado);
@@ -1979,8 +1979,8 @@ namespace Melnorel.RenlaZa.Business
                             numeroECF = ReceitaAtual.ECF?.NumeroECF ?? 0;
                             numeroCOO = ReceitaAtual.NumeroCOO;
                             dataMovimento = ReceitaAtual.Caixa.DataMovimento;
-                            turno = (int)ReceitaAtual.Caixa.Turno;
-                            numeroPDV = (int)ReceitaAtual.Caixa.NumeroPDV;
+                            turno = ReceitaAtual.Caixa.Turno;
+                            numeroPDV = ReceitaAtual.Caixa.NumeroPDV;
 
                             Pagamento.ImprimirComprovantesTrocaFormasPagamento(valorTotal, pagamentos, numeroECF, numeroCOO,
                             dataMovimento, turno, numeroPDV, valorTotalPorFormasPagamento, itensTroco, false, chequesUsadosNoTroco, null);
@@ -1991,8 +1991,8 @@ namespace Melnorel.RenlaZa.Business
                             numeroECF = QuitacaoAtual.ECF?.NumeroECF ?? 0;
                             numeroCOO = QuitacaoAtual.NumeroCOO;
                             dataMovimento = QuitacaoAtual.Caixa.DataMovimento;
-                            turno = (int)QuitacaoAtual.Caixa.Turno;
-                            numeroPDV = (int)QuitacaoAtual.Caixa.NumeroPDV;
+                            turno = QuitacaoAtual.Caixa.Turno;
+                            numeroPDV = QuitacaoAtual.Caixa.NumeroPDV;
 
                             Pagamento.ImprimirComprovantesTrocaFormasPagamento(valorTotal, pagamentos, numeroECF, numeroCOO,
                             dataMovimento, turno, numeroPDV, valorTotalPorFormasPagamento, itensTroco, false, chequesUsadosNoTroco, null);

@@ -311,7 +311,7 @@ namespace Melnorel.RenlaZa.Business
                                     // true filled-in flag and the current time, and is then
                                     // attached to the own-cheque change item.
                                     c.DataMovimento = Sistema.UltimoCaixa.DataMovimento;
-                                    c.Turno = (int)Sistema.UltimoCaixa.Turno;
+                                    c.Turno = Sistema.UltimoCaixa.Turno;
                                     c.NumeroPDV = Sistema.NumeroTerminal;
                                     c.Tipo = "T";
                                     c.PreenchidoCFWIN = true;     
@@ -368,7 +368,7 @@ namespace Melnorel.RenlaZa.Business
                                         chequeEmitido.PFWinId = docQuitPosto.IdDocumento;
                                         // Recupera a data movimento e turno onde o caixa está atribuído
                                         chequeEmitido.DataMovimento = Sistema.UltimoCaixa.DataMovimento;
-                                        chequeEmitido.Turno = (int)Sistema.UltimoCaixa.Turno;
+                                        chequeEmitido.Turno = Sistema.UltimoCaixa.Turno;
                                         // The movement date and shift come from the current till,
                                         // but the PDV number and the inclusion date are taken from
                                         // the selected document, and the filled-in flag is false.
@@ -424,7 +424,7 @@ namespace Melnorel.RenlaZa.Business
 
                                                 // Recupera a data movimento, turno e PDV onde o caixa está atribuído
                                                 cheque.DataMovimento = Sistema.UltimoCaixa.DataMovimento;
-                                                cheque.Turno = (int)Sistema.UltimoCaixa.Turno;
+                                                cheque.Turno = Sistema.UltimoCaixa.Turno;
                                                 // The PDV number and inclusion date come from the
                                                 // matched document, while the movement date and
                                                 // shift come from the current till.

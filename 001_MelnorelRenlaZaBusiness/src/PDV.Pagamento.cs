@@ -799,7 +799,7 @@ namespace Melnorel.RenlaZa.Business
                     cheque.DataMovimento = Sistema.UltimoCaixa.DataMovimento;
                     cheque.NumeroCheque = transacao.NumeroCheque.ToInt64().ToString().SubstringEx(8);
                     cheque.NumeroPDV = Sistema.UltimoCaixa.NumeroPDV;
-                    cheque.Turno = (int)Sistema.UltimoCaixa.Turno;
+                    cheque.Turno = Sistema.UltimoCaixa.Turno;
                     cheque.Valor = transacao.Valor;
                     // Cheques verified through TEF start held.
                     cheque.Situacao = SituacoesCheque.Retido;
@@ -987,10 +987,10 @@ namespace Melnorel.RenlaZa.Business
                 foreach(var carta in retornoCartasFrete.Conteudo as List<Data.CartaFrete>)
                 {
                     carta.DataMovimento = Sistema.UltimoCaixa.DataMovimento;
-                    carta.Turno = (int)Sistema.UltimoCaixa.Turno;
+                    carta.Turno = Sistema.UltimoCaixa.Turno;
                     carta.Situacao = SituacoesNotaPrazo.Aberta;
                     carta.EmpresaId = Sistema.IdEmpresa;
-                    carta.NumeroPDV = (int)Sistema.NumeroTerminal;
+                    carta.NumeroPDV = Sistema.NumeroTerminal;
                     // Vehicle data is copied only during a sale; other operations keep what was
                     // typed.
                     if(VendaAtual != null && VendaAtual.Iniciada)

@@ -1108,7 +1108,7 @@ namespace Melnorel.RenlaZa.Business
                     cheque.DataMovimento = Sistema.UltimoCaixa.DataMovimento;
                     cheque.NumeroCheque = Util.SubstringEx(Util.ToInt64(transacaoTEFDiscado.NumeroCheque).ToString(), 8);
                     cheque.NumeroPDV = Sistema.UltimoCaixa.NumeroPDV;
-                    cheque.Turno = (int)Sistema.UltimoCaixa.Turno;
+                    cheque.Turno = Sistema.UltimoCaixa.Turno;
                     cheque.Valor = transacaoTEFDiscado.Valor;
                     cheque.Situacao = SituacoesCheque.EmSeuPoder;
                     cheque.CPF_CNPJ_Titular = transacaoTEFDiscado.CPF_CNPJ_Cheque;
@@ -1317,10 +1317,10 @@ namespace Melnorel.RenlaZa.Business
                 foreach (Data.CartaFrete cf in retorno.Conteudo as List<Data.CartaFrete>)
                 {
                     cf.DataMovimento = Sistema.UltimoCaixa.DataMovimento;
-                    cf.Turno = (int)Sistema.UltimoCaixa.Turno;
+                    cf.Turno = Sistema.UltimoCaixa.Turno;
                     cf.Situacao = SituacoesNotaPrazo.EmAberto;
                     cf.EmpresaId = Sistema.IdEmpresa;
-                    cf.NumeroPDV = (int)Sistema.NumeroTerminal;
+                    cf.NumeroPDV = Sistema.NumeroTerminal;
 
                     if (VendaAtual != null && VendaAtual.Iniciada)
                     {

@@ -48,7 +48,7 @@ namespace Melnorel.RenlaZa.Business
                         textoCartasFretes += string.Format("Cliente     : {0}-{1}", cartaFrete.Cliente.Codigo, cartaFrete.Cliente.Nome) + "\r\n";
                         textoCartasFretes += string.Format("Peso Chegada: {0}", cartaFrete.PesoChegada) + "\r\n";
                         // Any type other than Adiantamento is printed as "Saldo".
-                        textoCartasFretes += string.Format("Tipo de doc.: {0}", ((int)cartaFrete.Tipo == (int)TiposCartaFrete.Adiantamento ? "Adiantamento" : "Saldo")) + "\r\n";
+                        textoCartasFretes += string.Format("Tipo de doc.: {0}", (cartaFrete.Tipo == TiposCartaFrete.Adiantamento ? "Adiantamento" : "Saldo")) + "\r\n";
                         textoCartasFretes += string.Format("Número doc. : {0}", cartaFrete.NumeroDocumento) + "\r\n";
                         textoCartasFretes += string.Format("Valor (R$)  : {0:0.00}", cartaFrete.Valor) + "\r\n";
                         totalCartasFretes++;
