@@ -227,15 +227,13 @@ namespace Melnorel.RenlaZa.Business
 			string chaveAcesso;
 			// The access key output is dropped. The two shorter overloads differ only in clearing
 			// the session, which is true by default.
-			bool retorno = FinalizarOperacao(ref subtotalizouCupom, ref ocorreuFalha, ref retornarCaixaLivreMesmoEmCasoDeErro, true, out chaveAcesso);
-			return retorno;
+			return FinalizarOperacao(ref subtotalizouCupom, ref ocorreuFalha, ref retornarCaixaLivreMesmoEmCasoDeErro, true, out chaveAcesso);
 		}
 
 		public static bool FinalizarOperacao(ref bool subtotalizouCupom, ref bool ocorreuFalha, ref bool retornarCaixaLivreMesmoEmCasoDeErro, bool limparSessao)
 		{
 			string chaveAcesso;
-			bool retorno = FinalizarOperacao(ref subtotalizouCupom, ref ocorreuFalha, ref retornarCaixaLivreMesmoEmCasoDeErro, limparSessao, out chaveAcesso);
-			return retorno;
+			return FinalizarOperacao(ref subtotalizouCupom, ref ocorreuFalha, ref retornarCaixaLivreMesmoEmCasoDeErro, limparSessao, out chaveAcesso);
 		}
 		#endregion Métodos
 
