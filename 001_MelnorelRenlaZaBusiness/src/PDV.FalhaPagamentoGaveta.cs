@@ -173,19 +173,19 @@ namespace Melnorel.RenlaZa.Business
 					// false, while adding a payment of any other class sends the command.
 					if ((valorTroco <= 0) && LeituraPerfis.LerValorPerfilGenerico(Data.Enum.PerfisLogicos.AcionarGavetaDeDinheiroQuitacaoDocumentosApenasSeForDinheiro) == "n")
 					{
-						bool todoPagtoDinheiro = false;
+						bool existePagtoNaoTEF = false;
 
 						foreach (Data.Pagamento pagtoTotal in pagamentosOperacao)
 						{
 							if (pagtoTotal.FormaPagamento.Classe != Data.Enum.ClassesFormaPagamento.TEFDebito &&
 								pagtoTotal.FormaPagamento.Classe != Data.Enum.ClassesFormaPagamento.TEFCredito)
 							{
-								todoPagtoDinheiro = true;
+								existePagtoNaoTEF = true;
 								break;
 							}
 						}
 
-						if (!todoPagtoDinheiro) executarComando = false;
+						if (!existePagtoNaoTEF) executarComando = false;
 					}
 
 					if (executarComando)
