@@ -66,7 +66,7 @@ namespace Melnorel.RenlaZa.Business
 			// refused up front rather than stopped after some payments are already reversed.
 			if (!estornarApenasCCDs && pagamentosCartao.Count > 0)
 			{
-				bool todoTEFInativoParaPagtos = false;
+				bool algumTEFInativoParaPagtos = false;
 				foreach (Data.Pagamento pgto in pagamentosCartao)
 				{
 					// Payments of the Seicon manager are skipped here; they are handled separately
@@ -83,7 +83,7 @@ namespace Melnorel.RenlaZa.Business
 						if ((sistemaTEF == SistemasTEF.SiTef && !Sistema.SiTefInicializado) ||
 							(sistemaTEF == SistemasTEF.DTEF_Resende && !Sistema.DTEFInicializado))
 						{
-							todoTEFInativoParaPagtos = true;
+							algumTEFInativoParaPagtos = true;
 							break;
 						}
 					}
@@ -91,13 +91,13 @@ namespace Melnorel.RenlaZa.Business
 					{
 						// For dialed payments with a manager, one uninitialized manager is enough
 						// to block the cancellation.
-						todoTEFInativoParaPagtos = TEF.VerificarSeGerenciadorTEFDiscadoFoiInicializado(pgto.DetalhePgtoCartao.GerenciadorId) == false;
-						if (todoTEFInativoParaPagtos)
+						algumTEFInativoParaPagtos = TEF.VerificarSeGerenciadorTEFDiscadoFoiInicializado(pgto.DetalhePgtoCartao.GerenciadorId) == false;
+						if (algumTEFInativoParaPagtos)
 							break;
 					}
 				}
 
-				if (todoTEFInativoParaPagtos)
+				if (algumTEFInativoParaPagtos)
 				{
 					CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não é possível cancelar esta venda, pois para isso é necessário estornar os pagamentos em TEF, e o sistema de TEF não está ativo.", TiposMensagem.Erro);
 					return false;
