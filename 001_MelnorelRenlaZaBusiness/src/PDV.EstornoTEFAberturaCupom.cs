@@ -274,7 +274,7 @@ namespace Melnorel.RenlaZa.Business
 									// After a successful reversal for manager 19, the payment
 									// status is queried by host NSU and its name is saved on the
 									// card details.
-									if (resultado.Sucesso && pgto.DetalhePgtoCartao != null && pgto.DetalhePgtoCartao.GerenciadorId == 19)
+									if (resultado.Sucesso && pgto.DetalhePgtoCartao != null && pgto.DetalhePgtoCartao.GerenciadorId == (int)EnumGerenciadorTransacao.QRBeltaro)
 									{
 										Data.QRBeltaro_Json_Classes.ConsultaSituacaoPgtoQRBeltaroResponse consultaSituacaoPgtoQRBeltaroResponse = null;
 										var resultadoConsultaSituacaoPgtoQRBeltaro = QrBeltaro.ConsultaSituacaoPagamentoQRBeltaro(pgto.DetalhePgtoCartao.NSUHost);
