@@ -319,8 +319,7 @@ namespace Melnorel.RenlaZa.Business
 
             // Rows are ordered newest first by the combined movement date and start time.
             // OrderByDescending is stable, so ties keep the database order.
-            var resultado = result.OrderByDescending(v => v.DataHoraInicioOperacaoCPU).ToList();
-            return resultado;
+            return result.OrderByDescending(v => v.DataHoraInicioOperacaoCPU).ToList();
         }
 
 

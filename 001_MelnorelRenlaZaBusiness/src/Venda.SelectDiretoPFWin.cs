@@ -269,8 +269,7 @@ namespace Melnorel.RenlaZa.Business
                 }
                 // Sorts newest first by the combined date and time. OrderByDescending is stable,
                 // so sales with the same time keep the order the query returned them in.
-                System.Collections.Generic.List<Data.Venda> toReturn = listaVendasRecuperadas.OrderByDescending(v => v.DataHoraInicioOperacaoCPU).ToList();
-                return toReturn;
+                return listaVendasRecuperadas.OrderByDescending(v => v.DataHoraInicioOperacaoCPU).ToList();
             }
             return null;
         }

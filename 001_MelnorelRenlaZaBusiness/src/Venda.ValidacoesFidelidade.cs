@@ -207,8 +207,7 @@ namespace Melnorel.RenlaZa.Business
             // The second round trip loads full entities by id. No order is set on this query. The
             // program, situation, register and PDV filters were already applied when the ids were
             // chosen.
-            List<PontuacaoProgramaFidelidade> listaPontuacoes = Sistema.Sessao.QueryOver<PontuacaoProgramaFidelidade>().WhereRestrictionOn(x => x.Id).IsIn(listaPontuacoesIDs).List().ToList();
-            return listaPontuacoes;
+            return Sistema.Sessao.QueryOver<PontuacaoProgramaFidelidade>().WhereRestrictionOn(x => x.Id).IsIn(listaPontuacoesIDs).List().ToList();
 
         }
 
@@ -254,8 +253,7 @@ namespace Melnorel.RenlaZa.Business
 
             // The builder set DistinctRootEntityResultTransformer, so pontuações repeated by the
             // collection joins come back once each.
-            List<PontuacaoProgramaFidelidade> listaPontuacoes = criteria.List<PontuacaoProgramaFidelidade>().ToList();
-            return listaPontuacoes;
+            return criteria.List<PontuacaoProgramaFidelidade>().ToList();
         }
 
         /// <summary>
@@ -275,8 +273,7 @@ namespace Melnorel.RenlaZa.Business
             ICriteria criteria = obterCriteriaPontuacoesFidelidade(programa, recuperarProdutos, recuperarCodigosBarrasProdutos, recuperarPagamentosVendas, recuperarPontuacoesCaixaAberto)
                 .Add(Restrictions.Eq("Caixa.Id", caixa.Id));
 
-            List<PontuacaoProgramaFidelidade> listaPontuacoes = criteria.List<PontuacaoProgramaFidelidade>().ToList();
-            return listaPontuacoes;
+            return criteria.List<PontuacaoProgramaFidelidade>().ToList();
         }
 
         /// <summary>
@@ -312,8 +309,7 @@ namespace Melnorel.RenlaZa.Business
                  )
                  .AddOrder(new Order("this.Id", true)); ; // Ordenação por ID para ficar persistido no arquivo .SER por ordem de ID (visualização dos dados).
 
-            List<PontuacaoProgramaFidelidade> listaPontuacoes = criteria.List<PontuacaoProgramaFidelidade>().ToList();
-            return listaPontuacoes;
+            return criteria.List<PontuacaoProgramaFidelidade>().ToList();
         }
 
         /// <summary>
