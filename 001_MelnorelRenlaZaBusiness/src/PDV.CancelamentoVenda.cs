@@ -69,13 +69,13 @@ namespace Melnorel.RenlaZa.Business
                     // proof of the cancelled non-fiscal receipt.
                     if (sucessoCancelamento && ComunicacaoECF.Console && vendaACancelar.TipoDocumentoFiscal == TiposDocumentoFiscal.OUTROS && vendaACancelar.TipoVenda == TiposVenda.RecebimentoNaoFiscal)
                     {
-                        string t_RetornoPrinter = string.Empty;
+                        string msgErroImpressora = string.Empty;
 
                         StringBuilder strRelatorioGerencial = new StringBuilder();
                         strRelatorioGerencial.AppendLine(string.Format("Valor....: R$ {0:n2}", vendaACancelar.ValorTotalLiquido));
                         strRelatorioGerencial.AppendLine(string.Format("Data/hora: {0}", vendaACancelar.DataHoraInicioOperacaoCPU.ToString("dd/MM/yyyy HH:mm:ss")));
 
-                        ComunicacaoImpressoraNaoFiscal.ImprimirRelatorioGerencial("CANCELAMENTO RPS", strRelatorioGerencial.ToString(), out t_RetornoPrinter);
+                        ComunicacaoImpressoraNaoFiscal.ImprimirRelatorioGerencial("CANCELAMENTO RPS", strRelatorioGerencial.ToString(), out msgErroImpressora);
                     }
 
                     #endregion
@@ -100,19 +100,19 @@ namespace Melnorel.RenlaZa.Business
                             return false;
                         }
 
-                        // t_Detalhes may come back null; IsNullOrTrimEmpty below keeps the message
+                        // detalhes may come back null; IsNullOrTrimEmpty below keeps the message
                         // free of an empty details section.
-                        string t_Detalhes = null;
-                        bool t_MetodoEstourouExcessao;
-                        sucessoCancelamento = NFCe.CancelarNFCe(vendaACancelar, false, out t_MetodoEstourouExcessao, out t_Detalhes);
-                        // The receipt is printed only when the cancel succeeded and the method did
-                        // not report an exception.
-                        imprimirComprovanteCancelamento = sucessoCancelamento && !t_MetodoEstourouExcessao;
+                        string detalhes = null;
+                        bool nfceRejeitada;
+                        sucessoCancelamento = NFCe.CancelarNFCe(vendaACancelar, false, out nfceRejeitada, out detalhes);
+                        // The receipt is printed only when the cancel succeeded and the NFC-e was
+                        // not rejected.
+                        imprimirComprovanteCancelamento = sucessoCancelamento && !nfceRejeitada;
 
                         if (cancelamentoDevidoFalhaTEF && !sucessoCancelamento) //caso a venda não tenha sido cancelada por conta de falhas de comunicação com a NFC-e retorna sem mostrar a mensagem de erro pois esse será tratado na tela de PDV onde se dá início ao processo de cancelameto da venda
                             return false;
                         else if (!sucessoCancelamento)
-                            CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("ATENÇÃO! Não foi possível cancelar a venda." + (t_Detalhes.IsNullOrTrimEmpty() ? string.Empty : "\r\n\r\nDetalhes: " + t_Detalhes), TiposMensagem.Alerta);
+                            CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("ATENÇÃO! Não foi possível cancelar a venda." + (detalhes.IsNullOrTrimEmpty() ? string.Empty : "\r\n\r\nDetalhes: " + detalhes), TiposMensagem.Alerta);
                     }
                 }
 
@@ -183,14 +183,14 @@ namespace Melnorel.RenlaZa.Business
                             return false;
                         }
 
-                        string t_Detalhes = null;
-                        sucessoCancelamento = NFSe.CancelarNota(vendaACancelar, out t_Detalhes);
+                        string detalhes = null;
+                        sucessoCancelamento = NFSe.CancelarNota(vendaACancelar, out detalhes);
                         imprimirComprovanteCancelamento = sucessoCancelamento;
 
                         if (cancelamentoDevidoFalhaTEF && !sucessoCancelamento) //caso a venda não tenha sido cancelada por conta de falhas de comunicação com a NFS-e retorna sem mostrar a mensagem de erro pois esse será tratado na tela de PDV onde se dá início ao processo de cancelameto da venda
                             return false;
                         else if (!sucessoCancelamento)
-                            CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("ATENÇÃO! Não foi possível cancelar a venda." + (t_Detalhes.IsNullOrTrimEmpty() ? string.Empty : "\r\n\r\nDetalhes: " + t_Detalhes), TiposMensagem.Alerta);
+                            CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("ATENÇÃO! Não foi possível cancelar a venda." + (detalhes.IsNullOrTrimEmpty() ? string.Empty : "\r\n\r\nDetalhes: " + detalhes), TiposMensagem.Alerta);
                     }
                 }
 
