@@ -184,55 +184,55 @@ namespace Melnorel.RenlaZa.Business
 
             foreach (object[] regd in registrosDiretos)
             {
-                Data.Venda obj = new Data.Venda();
+                Data.Venda vendaRecuperada = new Data.Venda();
                 // The date part comes from the till's movement date and the time of day from the
                 // sale's CPU start. A sale started at 23:50 is therefore kept at 23:50 on the
                 // movement day, and seconds are the smallest unit kept. With no till, the date
                 // falls back to the first day of DateTime.MinValue.
                 var dataMovimento = (regd[0] as DateTime?).GetValueOrDefault();
-                obj.NumeroCOO = (regd[1] as int?).GetValueOrDefault();
+                vendaRecuperada.NumeroCOO = (regd[1] as int?).GetValueOrDefault();
                 var horaInicio = (regd[2] as DateTime?).GetValueOrDefault();
-                obj.DataHoraInicioOperacaoCPU = new DateTime(dataMovimento.Year, dataMovimento.Month, dataMovimento.Day,
+                vendaRecuperada.DataHoraInicioOperacaoCPU = new DateTime(dataMovimento.Year, dataMovimento.Month, dataMovimento.Day,
                     horaInicio.Hour, horaInicio.Minute, horaInicio.Second);
                 // The "as" casts yield null, and GetValueOrDefault then gives zero, whenever the
                 // provider's boxed type differs from the one named. Each cast must therefore match
                 // the column's actual type, or the field silently reads as zero.
-                obj.SituacaoNumerica = (regd[3] as short?).GetValueOrDefault();
-                obj.ValorTotalLiquido = (regd[4] as double?).GetValueOrDefault();
+                vendaRecuperada.SituacaoNumerica = (regd[3] as short?).GetValueOrDefault();
+                vendaRecuperada.ValorTotalLiquido = (regd[4] as double?).GetValueOrDefault();
 
                 // A client object is created only for a positive id; its code and name come from
                 // the same join.
                 var clienteId = (regd[12] as int?).GetValueOrDefault();
                 if (clienteId > 0)
                 {
-                    obj.Cliente = new Data.Cliente { Id = clienteId };
-                    obj.Cliente.Codigo = (regd[5] as int?).GetValueOrDefault();
-                    obj.Cliente.Nome = regd[6] as string;
+                    vendaRecuperada.Cliente = new Data.Cliente { Id = clienteId };
+                    vendaRecuperada.Cliente.Codigo = (regd[5] as int?).GetValueOrDefault();
+                    vendaRecuperada.Cliente.Nome = regd[6] as string;
                 }
 
                 // The conveniado is built the same way from its own join on v.conveniado_id.
                 var conveniadoId = (regd[13] as int?).GetValueOrDefault();
                 if (conveniadoId > 0)
                 {
-                    obj.Conveniado = new Data.Conveniado { Id = conveniadoId };
-                    obj.Conveniado.Codigo = (regd[7] as int?).GetValueOrDefault();
-                    obj.Conveniado.Nome = regd[8] as string;
+                    vendaRecuperada.Conveniado = new Data.Conveniado { Id = conveniadoId };
+                    vendaRecuperada.Conveniado.Codigo = (regd[7] as int?).GetValueOrDefault();
+                    vendaRecuperada.Conveniado.Nome = regd[8] as string;
                 }
 
-                obj.PlacaVeiculo = regd[9] as string;
-                obj.MarcaVeiculo = regd[10] as string;
-                obj.Id = (regd[11] as int?).GetValueOrDefault();
+                vendaRecuperada.PlacaVeiculo = regd[9] as string;
+                vendaRecuperada.MarcaVeiculo = regd[10] as string;
+                vendaRecuperada.Id = (regd[11] as int?).GetValueOrDefault();
 
-                obj.Motorista = regd[21] as string;
-                obj.Kilometragem = (regd[22] as int?).GetValueOrDefault();
-                obj.Horimetro = (regd[34] as int?).GetValueOrDefault();
+                vendaRecuperada.Motorista = regd[21] as string;
+                vendaRecuperada.Kilometragem = (regd[22] as int?).GetValueOrDefault();
+                vendaRecuperada.Horimetro = (regd[34] as int?).GetValueOrDefault();
 
                 // The ECF is attached only when the sale has one, with its number read as short.
                 var ecfId = (regd[23] as int?).GetValueOrDefault();
                 if (ecfId > 0)
                 {
                     var num = (regd[24] as short?).GetValueOrDefault();
-                    obj.ECF = new Data.ECF { Id = ecfId, NumeroECF = num };
+                    vendaRecuperada.ECF = new Data.ECF { Id = ecfId, NumeroECF = num };
                 }
 
                 // The till reuses the movement date read above and takes turno_id as its Turno. A
@@ -241,12 +241,12 @@ namespace Melnorel.RenlaZa.Business
                 if (caixaId > 0)
                 {
                     var num = (regd[25] as short?).GetValueOrDefault();
-                    obj.Caixa = new Data.Caixa { Id = caixaId, DataMovimento = dataMovimento, Turno = num };
+                    vendaRecuperada.Caixa = new Data.Caixa { Id = caixaId, DataMovimento = dataMovimento, Turno = num };
                     var pdvId = (regd[33] as int?).GetValueOrDefault();
                     if (pdvId > 0)
                     {
                         Data.PDV pdv = new Data.PDV { Id = pdvId };
-                        obj.Caixa.PDV = pdv;
+                        vendaRecuperada.Caixa.PDV = pdv;
                     }
                 }
 
@@ -254,19 +254,19 @@ namespace Melnorel.RenlaZa.Business
                 var nfId = (regd[14] as int?).GetValueOrDefault();
                 if (nfId > 0)
                 {
-                    obj.NotaFiscal = new NFModelo1 { Id = nfId };
-                    obj.NotaFiscal.NumeroNf = regd[15] as string;
-                    obj.NotaFiscal.NumeroSerie = regd[16] as string;
-                    obj.NotaFiscal.SituacaoNumerica = (regd[17] as short?).GetValueOrDefault();
-                    obj.NotaFiscal.StatusPFWinNumerico = (regd[18] as short?).GetValueOrDefault();
+                    vendaRecuperada.NotaFiscal = new NFModelo1 { Id = nfId };
+                    vendaRecuperada.NotaFiscal.NumeroNf = regd[15] as string;
+                    vendaRecuperada.NotaFiscal.NumeroSerie = regd[16] as string;
+                    vendaRecuperada.NotaFiscal.SituacaoNumerica = (regd[17] as short?).GetValueOrDefault();
+                    vendaRecuperada.NotaFiscal.StatusPFWinNumerico = (regd[18] as short?).GetValueOrDefault();
                 }
 
                 // The walk-in client keeps only its id and name.
                 var cliAvulsoId = (regd[19] as int?).GetValueOrDefault();
                 if (cliAvulsoId > 0)
                 {
-                    obj.ClienteAvulso = new Data.ClienteAvulso { Id = cliAvulsoId };
-                    obj.ClienteAvulso.Nome = regd[20] as string;
+                    vendaRecuperada.ClienteAvulso = new Data.ClienteAvulso { Id = cliAvulsoId };
+                    vendaRecuperada.ClienteAvulso.Nome = regd[20] as string;
                 }
 
                 // The concrete fiscal document class is chosen by tipo_documento. NFCe, NFe and
@@ -310,11 +310,11 @@ namespace Melnorel.RenlaZa.Business
                         // The document number is read as long, matching the type of the df.numero
                         // column.
                         doc.NumeroIdentificacaoDocumento = (regd[29] as long?).GetValueOrDefault();
-                        obj.DocumentoFiscal = doc;
+                        vendaRecuperada.DocumentoFiscal = doc;
                     }
                 }
 
-                result.Add(obj);
+                result.Add(vendaRecuperada);
             }
 
             // Rows are ordered newest first by the combined movement date and start time.
@@ -390,60 +390,60 @@ namespace Melnorel.RenlaZa.Business
 
             foreach (object[] regd in registrosDiretos)
             {
-                Data.Venda obj = new Data.Venda();
+                Data.Venda vendaRecuperada = new Data.Venda();
                 // Here the start time is taken as stored, without combining it with a movement
                 // date as the history search does.
-                obj.NumeroCOO = (regd[0] as int?).GetValueOrDefault();
-                obj.DataHoraInicioOperacaoCPU = (regd[1] as DateTime?).GetValueOrDefault();
-                obj.SituacaoNumerica = (regd[2] as short?).GetValueOrDefault();
-                obj.ValorTotalLiquido = (regd[3] as double?).GetValueOrDefault();
+                vendaRecuperada.NumeroCOO = (regd[0] as int?).GetValueOrDefault();
+                vendaRecuperada.DataHoraInicioOperacaoCPU = (regd[1] as DateTime?).GetValueOrDefault();
+                vendaRecuperada.SituacaoNumerica = (regd[2] as short?).GetValueOrDefault();
+                vendaRecuperada.ValorTotalLiquido = (regd[3] as double?).GetValueOrDefault();
 
                 var clienteId = (regd[11] as int?).GetValueOrDefault();
                 if (clienteId > 0)
                 {
-                    obj.Cliente = new Data.Cliente { Id = clienteId };
-                    obj.Cliente.Codigo = (regd[4] as int?).GetValueOrDefault();
-                    obj.Cliente.Nome = regd[5] as string;
+                    vendaRecuperada.Cliente = new Data.Cliente { Id = clienteId };
+                    vendaRecuperada.Cliente.Codigo = (regd[4] as int?).GetValueOrDefault();
+                    vendaRecuperada.Cliente.Nome = regd[5] as string;
                 }
 
                 var conveniadoId = (regd[12] as int?).GetValueOrDefault();
                 if (conveniadoId > 0)
                 {
-                    obj.Conveniado = new Data.Conveniado { Id = conveniadoId };
-                    obj.Conveniado.Codigo = (regd[6] as int?).GetValueOrDefault();
-                    obj.Conveniado.Nome = regd[7] as string;
+                    vendaRecuperada.Conveniado = new Data.Conveniado { Id = conveniadoId };
+                    vendaRecuperada.Conveniado.Codigo = (regd[6] as int?).GetValueOrDefault();
+                    vendaRecuperada.Conveniado.Nome = regd[7] as string;
                 }
 
-                obj.PlacaVeiculo = regd[8] as string;
-                obj.MarcaVeiculo = regd[9] as string;
-                obj.Motorista = regd[20] as string;
-                obj.Kilometragem = (regd[21] as int?).GetValueOrDefault();
-                obj.Horimetro = (regd[26] as int?).GetValueOrDefault();
-                obj.Id = (regd[10] as int?).GetValueOrDefault();
+                vendaRecuperada.PlacaVeiculo = regd[8] as string;
+                vendaRecuperada.MarcaVeiculo = regd[9] as string;
+                vendaRecuperada.Motorista = regd[20] as string;
+                vendaRecuperada.Kilometragem = (regd[21] as int?).GetValueOrDefault();
+                vendaRecuperada.Horimetro = (regd[26] as int?).GetValueOrDefault();
+                vendaRecuperada.Id = (regd[10] as int?).GetValueOrDefault();
                 // tipo_cupom is read into TipoVendaNumerico, which the contingency check below
                 // relies on.
-                obj.TipoVendaNumerico = (regd[25] as short?).GetValueOrDefault();
+                vendaRecuperada.TipoVendaNumerico = (regd[25] as short?).GetValueOrDefault();
 
 
                 var nfId = (regd[13] as int?).GetValueOrDefault();
                 if (nfId > 0)
                 {
-                    obj.NotaFiscal = new NFModelo1 { Id = nfId };
-                    obj.NotaFiscal.NumeroNf = regd[14] as string;
-                    obj.NotaFiscal.NumeroSerie = regd[15] as string;
-                    obj.NotaFiscal.SituacaoNumerica = (regd[16] as short?).GetValueOrDefault();
-                    obj.NotaFiscal.StatusPFWinNumerico = (regd[17] as short?).GetValueOrDefault();
+                    vendaRecuperada.NotaFiscal = new NFModelo1 { Id = nfId };
+                    vendaRecuperada.NotaFiscal.NumeroNf = regd[14] as string;
+                    vendaRecuperada.NotaFiscal.NumeroSerie = regd[15] as string;
+                    vendaRecuperada.NotaFiscal.SituacaoNumerica = (regd[16] as short?).GetValueOrDefault();
+                    vendaRecuperada.NotaFiscal.StatusPFWinNumerico = (regd[17] as short?).GetValueOrDefault();
                     // This loader also returns the note's return message and access key, which the
                     // history search does not read.
-                    obj.NotaFiscal.MsgRetornoNfPFWin = regd[27] as string;
-                    obj.NotaFiscal.ChaveAcessoNFe = regd[28] as string;
+                    vendaRecuperada.NotaFiscal.MsgRetornoNfPFWin = regd[27] as string;
+                    vendaRecuperada.NotaFiscal.ChaveAcessoNFe = regd[28] as string;
                 }
 
                 var cliAvulsoId = (regd[18] as int?).GetValueOrDefault();
                 if (cliAvulsoId > 0)
                 {
-                    obj.ClienteAvulso = new Data.ClienteAvulso { Id = cliAvulsoId };
-                    obj.ClienteAvulso.Nome = regd[19] as string;
+                    vendaRecuperada.ClienteAvulso = new Data.ClienteAvulso { Id = cliAvulsoId };
+                    vendaRecuperada.ClienteAvulso.Nome = regd[19] as string;
                 }
 
                 var documentoFiscalId = (regd[22] as int?).GetValueOrDefault();
@@ -455,37 +455,37 @@ namespace Melnorel.RenlaZa.Business
                     switch ((TiposDocumentoFiscal)tipoDoc)
                     {
                         case TiposDocumentoFiscal.CupomFiscal:
-                            obj.DocumentoFiscal = new CupomFiscal { Id = documentoFiscalId };
+                            vendaRecuperada.DocumentoFiscal = new CupomFiscal { Id = documentoFiscalId };
                             break;
                         case TiposDocumentoFiscal.NFCe:
-                            obj.DocumentoFiscal = new Data.NFCe { Id = documentoFiscalId };
+                            vendaRecuperada.DocumentoFiscal = new Data.NFCe { Id = documentoFiscalId };
                             break;
                         case TiposDocumentoFiscal.NFe:
-                            obj.DocumentoFiscal = new NFe { Id = documentoFiscalId };
+                            vendaRecuperada.DocumentoFiscal = new NFe { Id = documentoFiscalId };
                             break;
                         case TiposDocumentoFiscal.CFeSAT:
-                            obj.DocumentoFiscal = new CFeSAT { Id = documentoFiscalId };
+                            vendaRecuperada.DocumentoFiscal = new CFeSAT { Id = documentoFiscalId };
                             break;
                         case TiposDocumentoFiscal.NFSe:
-                            obj.DocumentoFiscal = new Data.NFSe { Id = documentoFiscalId };
+                            vendaRecuperada.DocumentoFiscal = new Data.NFSe { Id = documentoFiscalId };
                             break;
 
                     }
 
                     // The number is written to whichever document subclass the switch created.
-                    if (obj.DocumentoFiscal != null)
-                        obj.DocumentoFiscal.NumeroIdentificacaoDocumento = (regd[24] as long?).GetValueOrDefault();
+                    if (vendaRecuperada.DocumentoFiscal != null)
+                        vendaRecuperada.DocumentoFiscal.NumeroIdentificacaoDocumento = (regd[24] as long?).GetValueOrDefault();
                 }
 
                 // A contingency-type sale still marked EmContingencia is returned as Aberta.
                 // Contingency sales in any other situation keep it unchanged.
-                if (obj.TipoVenda == TiposVenda.Contingencia)
+                if (vendaRecuperada.TipoVenda == TiposVenda.Contingencia)
                 {
-                    if (obj.Situacao == SituacoesVenda.EmContingencia)
-                        obj.Situacao = SituacoesVenda.Aberta;
+                    if (vendaRecuperada.Situacao == SituacoesVenda.EmContingencia)
+                        vendaRecuperada.Situacao = SituacoesVenda.Aberta;
                 }
 
-                result.Add(obj);
+                result.Add(vendaRecuperada);
             }
 
             return result;
@@ -552,60 +552,60 @@ namespace Melnorel.RenlaZa.Business
 
             foreach (object[] regd in registrosDiretos)
             {
-                ItemVenda obj = new ItemVenda();
+                ItemVenda itemVendaRecuperado = new ItemVenda();
                 // numero_item is read as short, so a different boxed type would give item number
                 // zero.
-                obj.NumeroItem = (regd[0] as short?).GetValueOrDefault();
+                itemVendaRecuperado.NumeroItem = (regd[0] as short?).GetValueOrDefault();
 
                 var produtoId = (regd[1] as int?).GetValueOrDefault();
                 if (produtoId > 0)
                 {
-                    obj.Produto = new Data.Produto { Id = produtoId };
-                    obj.Produto.Descricao = regd[2] as string;
+                    itemVendaRecuperado.Produto = new Data.Produto { Id = produtoId };
+                    itemVendaRecuperado.Produto.Descricao = regd[2] as string;
                     // UnidadeVenda stays nullable, so a product with no sale unit keeps null
                     // instead of zero.
-                    obj.Produto.UnidadeVenda = regd[3] as int?;
+                    itemVendaRecuperado.Produto.UnidadeVenda = regd[3] as int?;
                 }
 
                 var servicoId = (regd[4] as int?).GetValueOrDefault();
                 if (servicoId > 0)
                 {
-                    obj.Servico = new Data.Servico { Id = servicoId };
-                    obj.Servico.Descricao = regd[5] as string;
+                    itemVendaRecuperado.Servico = new Data.Servico { Id = servicoId };
+                    itemVendaRecuperado.Servico.Descricao = regd[5] as string;
                 }
 
                 var combustivelId = (regd[6] as int?).GetValueOrDefault();
                 if (combustivelId > 0)
                 {
-                    obj.Combustivel = new Data.Combustivel { Id = combustivelId };
-                    obj.Combustivel.Descricao = regd[7] as string;
+                    itemVendaRecuperado.Combustivel = new Data.Combustivel { Id = combustivelId };
+                    itemVendaRecuperado.Combustivel.Descricao = regd[7] as string;
 
                     var tipoCombId = (regd[8] as int?).GetValueOrDefault();
                     if (tipoCombId > 0)
                     {
                         // The fuel type gets its id, and its Descricao receives tc.und_medida, the
                         // column aliased UnidMedTipoComb.
-                        obj.Combustivel.Tipo = new TipoCombustivel { Id = tipoCombId };
-                        obj.Combustivel.Tipo.Descricao = regd[9] as string;
+                        itemVendaRecuperado.Combustivel.Tipo = new TipoCombustivel { Id = tipoCombId };
+                        itemVendaRecuperado.Combustivel.Tipo.Descricao = regd[9] as string;
                     }
                 }
 
-                obj.Quantidade = (regd[10] as double?).GetValueOrDefault();
-                obj.PrecoUnitario = (regd[11] as double?).GetValueOrDefault();
+                itemVendaRecuperado.Quantidade = (regd[10] as double?).GetValueOrDefault();
+                itemVendaRecuperado.PrecoUnitario = (regd[11] as double?).GetValueOrDefault();
 
                 // tipo_desc_acres is read as short and cast through Int16 to
                 // TiposDescontoAcrescimo; a null column gives the enum's zero value.
-                obj.TipoDescontoAcrescimo =
+                itemVendaRecuperado.TipoDescontoAcrescimo =
                 (TiposDescontoAcrescimo)(Int16)((regd[12] as short?).GetValueOrDefault());
 
-                obj.ValorDescontoAcrescimo = (regd[13] as double?).GetValueOrDefault();
-                obj.ValorTotal = (regd[14] as double?).GetValueOrDefault();
-                obj.SituacaoNumerica = (regd[15] as short?).GetValueOrDefault();
-                obj.Id = (regd[16] as int?).GetValueOrDefault();
+                itemVendaRecuperado.ValorDescontoAcrescimo = (regd[13] as double?).GetValueOrDefault();
+                itemVendaRecuperado.ValorTotal = (regd[14] as double?).GetValueOrDefault();
+                itemVendaRecuperado.SituacaoNumerica = (regd[15] as short?).GetValueOrDefault();
+                itemVendaRecuperado.Id = (regd[16] as int?).GetValueOrDefault();
                 // The withheld ISS value defaults to zero when the column is null.
-                obj.ValorISSRetido = (regd[17] as double?).GetValueOrDefault();
+                itemVendaRecuperado.ValorISSRetido = (regd[17] as double?).GetValueOrDefault();
 
-                result.Add(obj);
+                result.Add(itemVendaRecuperado);
             }
 
             return result;
