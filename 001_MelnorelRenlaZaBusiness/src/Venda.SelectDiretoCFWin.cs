@@ -508,7 +508,7 @@ namespace Melnorel.RenlaZa.Business
 
         /// <summary>
         /// Recupera no mínimo os produtos,servicos,descrições,codigos,valor total e
-        /// no máximo pode carregar todos os itens com os produtos e serviços correspondentes, hahaha
+        /// no máximo pode carregar todos os itens com os produtos e serviços correspondentes
         /// </summary>
         public static OrderedSet<ItemVenda> RecuperarItensVendaSelectDireto(int idVenda)
         {
