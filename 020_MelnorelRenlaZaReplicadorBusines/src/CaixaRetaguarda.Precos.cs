@@ -53,20 +53,20 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
             // UniqueResult returns null when nothing matches and throws when more than one record
             // matches the criteria.
-            var tdb = c.UniqueResult<PrecoCombustivel>();
+            var precoCombustivel = c.UniqueResult<PrecoCombustivel>();
 
-            var existePreco = tdb != null;
+            var existePreco = precoCombustivel != null;
 
             if (tipo == Melnorel.RenlaZa.Data.Enum.TiposOperacaoReplicacao.Apagar)
             {
                 if (existePreco)
-                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(tdb, TipoComandoBD.Excluir));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(precoCombustivel, TipoComandoBD.Excluir));
             }
             else
             {
                 // A record flagged CadastradoPDV is only patched where it differs. A new record,
                 // or an existing one without the flag, is fully overwritten in the else branch.
-                if (existePreco && tdb.CadastradoPDV)
+                if (existePreco && precoCombustivel.CadastradoPDV)
                 {
                     // The decimal? columns are converted to double? with null kept, so the
                     // comparison below can tell a null price from 0.
@@ -85,77 +85,77 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     // A changed PFWinId alone is saved with ImpedirReplicacao = true. If prices
                     // also differ and the counter allows it, the block below sets it back to
                     // false.
-                    if (tdb.PFWinId != precoCombId)
+                    if (precoCombustivel.PFWinId != precoCombId)
                     {
                         precisaSalvar = true;
 
-                        tdb.PFWinId = precoCombId;
-                        tdb.ImpedirReplicacao = true;
+                        precoCombustivel.PFWinId = precoCombId;
+                        precoCombustivel.ImpedirReplicacao = true;
                     }
 
 
                     // Lifted != on double?: null vs null counts as equal and null vs a value
                     // counts as different. Any one differing field is enough.
-                    if (tdb.PrecoCusto != precoCusto || tdb.PrecoVendaVista != precoVendaVista ||
-                            tdb.PrecoVendaPrazo != precoVendaPrazo || tdb.PrecoVendaPromocao != precoVendaPromocao ||
-                            tdb.ValorComissao != valorComissao || tdb.PercentualComissao != percentualComissao || tdb.PercentualICMS != percentualICMS)
+                    if (precoCombustivel.PrecoCusto != precoCusto || precoCombustivel.PrecoVendaVista != precoVendaVista ||
+                            precoCombustivel.PrecoVendaPrazo != precoVendaPrazo || precoCombustivel.PrecoVendaPromocao != precoVendaPromocao ||
+                            precoCombustivel.ValorComissao != valorComissao || precoCombustivel.PercentualComissao != percentualComissao || precoCombustivel.PercentualICMS != percentualICMS)
                     {
 
                         //Controle de replicação para evitar replicação infinita, onde devido a divergência entre dados de uma tabela no CFWin e PFWin, o sistema fica replicando constantemente dados incorretos
 
-                        if (tdb.ContadorControleReplicacao > 10)
+                        if (precoCombustivel.ContadorControleReplicacao > 10)
                         {
                             // Nothing in this method lowers the counter. Starting from 0, eleven
                             // differing updates are accepted (counter 0..10); on the twelfth the
                             // counter is 11 > 10 and the prices are left as they are. A PFWinId
                             // change found above is still saved.
-                            Util.GerarLog(TiposLog.Erro, string.Format("Ignorando replicação de PRECO_COMBUSTIVEL PFWinId={0} para evitar looping infinito entre CFWin e PFWin. Contador = {1}", precoCombId, tdb.ContadorControleReplicacao));
+                            Util.GerarLog(TiposLog.Erro, string.Format("Ignorando replicação de PRECO_COMBUSTIVEL PFWinId={0} para evitar looping infinito entre CFWin e PFWin. Contador = {1}", precoCombId, precoCombustivel.ContadorControleReplicacao));
                         }
                         else
                         {
                             precisaSalvar = true;
-                            tdb.ContadorControleReplicacao++;
-                            tdb.ImpedirReplicacao = false;
+                            precoCombustivel.ContadorControleReplicacao++;
+                            precoCombustivel.ImpedirReplicacao = false;
                         }
                     }
 
                     // Only writes when the id or prices actually changed, so identical rows
                     // produce no update.
                     if (precisaSalvar)
-                        DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(tdb, TipoComandoBD.Atualizar));
+                        DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(precoCombustivel, TipoComandoBD.Atualizar));
                 }
                 else
                 {
 
                     // Reuses the found record if there is one, so its local Id is kept and every
                     // replicated field is overwritten.
-                    tdb = tdb ?? new PrecoCombustivel();
+                    precoCombustivel = precoCombustivel ?? new PrecoCombustivel();
                     // Combustivel is a stub that carries only the Id, which is enough for the
                     // reference to be saved.
-                    tdb.Combustivel = (dadosPF.Field<short?>("COMBUSTIVEL_ID") == null ? null : new Combustivel() { Id = (int)dadosPF.Field<short>("COMBUSTIVEL_ID") });
-                    tdb.DataMovimento = dadosPF.Field<DateTime?>("DAT_MOVIMENTO").GetValueOrDefault();
-                    tdb.Turno = dadosPF.Field<short>("TURNO_ID");
-                    tdb.PrecoCusto = dadosPF.Field<decimal?>("PRC_CUSTO") == null ? (double?)null : (double?)dadosPF.Field<decimal?>("PRC_CUSTO").GetValueOrDefault();
-                    tdb.PrecoVendaVista = dadosPF.Field<decimal?>("PRC_VEN_VISTA") == null ? (double?)null : (double?)dadosPF.Field<decimal?>("PRC_VEN_VISTA").GetValueOrDefault();
-                    tdb.PrecoVendaPrazo = dadosPF.Field<decimal?>("PRC_VEN_PRAZO") == null ? (double?)null : (double?)dadosPF.Field<decimal?>("PRC_VEN_PRAZO").GetValueOrDefault();
-                    tdb.PrecoVendaPromocao = dadosPF.Field<decimal?>("PRC_VEN_PROMOCAO") == null ? (double?)null : (double?)dadosPF.Field<decimal?>("PRC_VEN_PROMOCAO").GetValueOrDefault();
-                    tdb.ValorComissao = dadosPF.Field<decimal?>("VAL_COMISSAO") == null ? (double?)null : (double?)dadosPF.Field<decimal?>("VAL_COMISSAO").GetValueOrDefault();
-                    tdb.PercentualComissao = dadosPF.Field<decimal?>("PER_COMISSAO") == null ? (double?)null : (double?)dadosPF.Field<decimal?>("PER_COMISSAO").GetValueOrDefault();
-                    tdb.PercentualICMS = dadosPF.Field<decimal?>("PER_ICMS") == null ? (double?)null : (double?)dadosPF.Field<decimal?>("PER_ICMS").GetValueOrDefault();
+                    precoCombustivel.Combustivel = (dadosPF.Field<short?>("COMBUSTIVEL_ID") == null ? null : new Combustivel() { Id = (int)dadosPF.Field<short>("COMBUSTIVEL_ID") });
+                    precoCombustivel.DataMovimento = dadosPF.Field<DateTime?>("DAT_MOVIMENTO").GetValueOrDefault();
+                    precoCombustivel.Turno = dadosPF.Field<short>("TURNO_ID");
+                    precoCombustivel.PrecoCusto = dadosPF.Field<decimal?>("PRC_CUSTO") == null ? (double?)null : (double?)dadosPF.Field<decimal?>("PRC_CUSTO").GetValueOrDefault();
+                    precoCombustivel.PrecoVendaVista = dadosPF.Field<decimal?>("PRC_VEN_VISTA") == null ? (double?)null : (double?)dadosPF.Field<decimal?>("PRC_VEN_VISTA").GetValueOrDefault();
+                    precoCombustivel.PrecoVendaPrazo = dadosPF.Field<decimal?>("PRC_VEN_PRAZO") == null ? (double?)null : (double?)dadosPF.Field<decimal?>("PRC_VEN_PRAZO").GetValueOrDefault();
+                    precoCombustivel.PrecoVendaPromocao = dadosPF.Field<decimal?>("PRC_VEN_PROMOCAO") == null ? (double?)null : (double?)dadosPF.Field<decimal?>("PRC_VEN_PROMOCAO").GetValueOrDefault();
+                    precoCombustivel.ValorComissao = dadosPF.Field<decimal?>("VAL_COMISSAO") == null ? (double?)null : (double?)dadosPF.Field<decimal?>("VAL_COMISSAO").GetValueOrDefault();
+                    precoCombustivel.PercentualComissao = dadosPF.Field<decimal?>("PER_COMISSAO") == null ? (double?)null : (double?)dadosPF.Field<decimal?>("PER_COMISSAO").GetValueOrDefault();
+                    precoCombustivel.PercentualICMS = dadosPF.Field<decimal?>("PER_ICMS") == null ? (double?)null : (double?)dadosPF.Field<decimal?>("PER_ICMS").GetValueOrDefault();
 
 
-                    tdb.PFWinId = dadosPF.Field<int>("PRECO_COMB_ID");
-                    tdb.ImpedirReplicacao = true;
+                    precoCombustivel.PFWinId = dadosPF.Field<int>("PRECO_COMB_ID");
+                    precoCombustivel.ImpedirReplicacao = true;
                     // Overwritten records lose the CadastradoPDV flag, so later rows for them take
                     // this full-overwrite path again.
-                    tdb.CadastradoPDV = false;
+                    precoCombustivel.CadastradoPDV = false;
 
-                    // Insert or update depends on whether the lookup found a record, not on tdb,
+                    // Insert or update depends on whether the lookup found a record, not on precoCombustivel,
                     // which is never null here.
                     if (!existePreco)
-                        DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(tdb, TipoComandoBD.Salvar));
+                        DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(precoCombustivel, TipoComandoBD.Salvar));
                     else
-                        DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(tdb, TipoComandoBD.Atualizar));
+                        DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(precoCombustivel, TipoComandoBD.Atualizar));
                 }
             }
             // Runs on every path, including a delete that found nothing.
@@ -193,14 +193,14 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     .Add(Restrictions.Eq("pc.Turno", precoCombustivel.Turno));
             }
 
-            var tdb = c.UniqueResult<Melnorel.RenlaZa.Data.PrecoCombustivelBico>();
+            var precoCombustivelBico = c.UniqueResult<Melnorel.RenlaZa.Data.PrecoCombustivelBico>();
 
-            var existePreco = tdb != null;
+            var existePreco = precoCombustivelBico != null;
 
             if (tipo == Melnorel.RenlaZa.Data.Enum.TiposOperacaoReplicacao.Apagar)
             {
                 if (existePreco)
-                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(tdb, TipoComandoBD.Excluir));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(precoCombustivelBico, TipoComandoBD.Excluir));
             }
             else
             {
@@ -209,22 +209,22 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 // lookup branch.
                 var precoCombustivel = Melnorel.RenlaZa.Business.PrecoCombustivelBico.RecuperarPrecoCombustivelPorPfwinID(dadosPF.Field<int>("PRECO_COMB_ID"));
 
-                tdb = tdb ?? new Melnorel.RenlaZa.Data.PrecoCombustivelBico();
+                precoCombustivelBico = precoCombustivelBico ?? new Melnorel.RenlaZa.Data.PrecoCombustivelBico();
                 // The parent is linked through a stub holding only the local Id. A null parent
                 // leaves PrecoCombustivel null.
-                tdb.PrecoCombustivel = (precoCombustivel == null ? null : new PrecoCombustivel() { Id = precoCombustivel.Id });
-                tdb.Tanque = (dadosPF.Field<short?>("TANQUE_ID") == null ? null : new Tanque { Id = (int)dadosPF.Field<short>("TANQUE_ID") });
-                tdb.Bico = (dadosPF.Field<short?>("BICO_ID") == null ? null : new Bico { Id = (int)dadosPF.Field<short>("BICO_ID") });
+                precoCombustivelBico.PrecoCombustivel = (precoCombustivel == null ? null : new PrecoCombustivel() { Id = precoCombustivel.Id });
+                precoCombustivelBico.Tanque = (dadosPF.Field<short?>("TANQUE_ID") == null ? null : new Tanque { Id = (int)dadosPF.Field<short>("TANQUE_ID") });
+                precoCombustivelBico.Bico = (dadosPF.Field<short?>("BICO_ID") == null ? null : new Bico { Id = (int)dadosPF.Field<short>("BICO_ID") });
                 // TIPO_VENDA_ID is widened from short to int?, with null kept.
-                tdb.TipoVenda = (dadosPF.Field<short?>("TIPO_VENDA_ID") == null ? (int?)null : (int)dadosPF.Field<short?>("TIPO_VENDA_ID").GetValueOrDefault());
+                precoCombustivelBico.TipoVenda = (dadosPF.Field<short?>("TIPO_VENDA_ID") == null ? (int?)null : (int)dadosPF.Field<short?>("TIPO_VENDA_ID").GetValueOrDefault());
                 // The nozzle record keeps its own back-office key, PRECO_COMB_BICO_ID, which is
                 // separate from the parent's PRECO_COMB_ID.
-                tdb.PFWinId = dadosPF.Field<int>("PRECO_COMB_BICO_ID");
+                precoCombustivelBico.PFWinId = dadosPF.Field<int>("PRECO_COMB_BICO_ID");
 
                 if (!existePreco)
-                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(tdb, TipoComandoBD.Salvar));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(precoCombustivelBico, TipoComandoBD.Salvar));
                 else
-                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(tdb, TipoComandoBD.Atualizar));
+                    DAO.ExecutarComandoComTratamentoHashCodesPAFECF(this.Sessao, new ComandoBD(precoCombustivelBico, TipoComandoBD.Atualizar));
             }
             // Flushes both the delete and the insert/update paths.
             this.Sessao.Flush();
@@ -237,8 +237,8 @@ namespace Melnorel.RenlaZa.Replicador.Business
             ICriteria c = Sessao.CreateCriteria<PrecoEspecial>();
             c.Add(Restrictions.IdEq(id));
 
-            PrecoEspecial tdb = c.UniqueResult<PrecoEspecial>();
-            var existePreco = tdb != null;
+            PrecoEspecial precoEspecial = c.UniqueResult<PrecoEspecial>();
+            var existePreco = precoEspecial != null;
 
             if (tipo == Melnorel.RenlaZa.Data.Enum.TiposOperacaoReplicacao.Apagar)
             {
@@ -248,7 +248,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
 
                 // Unlike the fuel-price methods, this deletes through the session directly and not
                 // through a DAO command.
-                Sessao.Delete(tdb);
+                Sessao.Delete(precoEspecial);
             }
             else
             {
@@ -330,31 +330,31 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 #endregion
 
 
-                tdb = tdb ?? new PrecoEspecial();
-                tdb.Id = dadosPF.Field<int>("PRECO_ESPECIAL_ID");
+                precoEspecial = precoEspecial ?? new PrecoEspecial();
+                precoEspecial.Id = dadosPF.Field<int>("PRECO_ESPECIAL_ID");
                 // Person and group are linked as Id-only stubs, and a non-positive id leaves the
                 // reference null.
-                tdb.Pessoa = (pessoaId > 0 ? new Pessoa() { Id = pessoaId } : null);
-                tdb.GrupoPreco = (grupoPrecoId > 0 ? new GrupoPreco() { Id = grupoPrecoId } : null);
-                tdb.ProdutoNivel1 = (dadosPF.Field<int?>("PRODUTO_NIVEL1_ID") == null ? null : new ProdutoNivel1() { Id = dadosPF.Field<int>("PRODUTO_NIVEL1_ID") });
-                tdb.Produto = (dadosPF.Field<int?>("PRODUTO_ID") == null ? null : new Produto() { Id = dadosPF.Field<int>("PRODUTO_ID") });
-                tdb.Combustivel = (dadosPF.Field<short?>("COMBUSTIVEL_ID") == null ? null : new Combustivel() { Id = (int)dadosPF.Field<short>("COMBUSTIVEL_ID") });
-                tdb.Servico = (dadosPF.Field<int?>("SERVICO_ID") == null ? null : new Servico() { Id = dadosPF.Field<int>("SERVICO_ID") });
-                tdb.ServicoNivel1 = (dadosPF.Field<int?>("SERVICO_NIVEL1_ID") == null ? null : new ServicoNivel1() { Id = dadosPF.Field<int>("SERVICO_NIVEL1_ID") });
-                tdb.ValorPreco = (dadosPF.Field<decimal?>("VAL_PRC_ESPECIAL") == null ? (double?)null : (double?)dadosPF.Field<decimal?>("VAL_PRC_ESPECIAL").GetValueOrDefault());
+                precoEspecial.Pessoa = (pessoaId > 0 ? new Pessoa() { Id = pessoaId } : null);
+                precoEspecial.GrupoPreco = (grupoPrecoId > 0 ? new GrupoPreco() { Id = grupoPrecoId } : null);
+                precoEspecial.ProdutoNivel1 = (dadosPF.Field<int?>("PRODUTO_NIVEL1_ID") == null ? null : new ProdutoNivel1() { Id = dadosPF.Field<int>("PRODUTO_NIVEL1_ID") });
+                precoEspecial.Produto = (dadosPF.Field<int?>("PRODUTO_ID") == null ? null : new Produto() { Id = dadosPF.Field<int>("PRODUTO_ID") });
+                precoEspecial.Combustivel = (dadosPF.Field<short?>("COMBUSTIVEL_ID") == null ? null : new Combustivel() { Id = (int)dadosPF.Field<short>("COMBUSTIVEL_ID") });
+                precoEspecial.Servico = (dadosPF.Field<int?>("SERVICO_ID") == null ? null : new Servico() { Id = dadosPF.Field<int>("SERVICO_ID") });
+                precoEspecial.ServicoNivel1 = (dadosPF.Field<int?>("SERVICO_NIVEL1_ID") == null ? null : new ServicoNivel1() { Id = dadosPF.Field<int>("SERVICO_NIVEL1_ID") });
+                precoEspecial.ValorPreco = (dadosPF.Field<decimal?>("VAL_PRC_ESPECIAL") == null ? (double?)null : (double?)dadosPF.Field<decimal?>("VAL_PRC_ESPECIAL").GetValueOrDefault());
                 // A null TIPO_PRECO is stored as 0.
-                tdb.TipoPrecoEspecial = (dadosPF.Field<short?>("TIPO_PRECO") == null ? (short)0 : dadosPF.Field<short>("TIPO_PRECO"));
+                precoEspecial.TipoPrecoEspecial = (dadosPF.Field<short?>("TIPO_PRECO") == null ? (short)0 : dadosPF.Field<short>("TIPO_PRECO"));
 
                 // Runs on the fully populated record, so it sees the final Id and references
                 // before Save or Update.
-                trataDuplicidadePrecoEspecial(tdb);
+                trataDuplicidadePrecoEspecial(precoEspecial);
 
                 // Save or Update is chosen by the earlier lookup and called on the session
                 // directly.
                 if (!existePreco)
-                    this.Sessao.Save(tdb);
+                    this.Sessao.Save(precoEspecial);
                 else
-                    this.Sessao.Update(tdb);
+                    this.Sessao.Update(precoEspecial);
             }
             // Every path except the early returns reaches this Flush.
             this.Sessao.Flush();
