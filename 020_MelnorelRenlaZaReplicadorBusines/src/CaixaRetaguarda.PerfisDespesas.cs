@@ -163,20 +163,20 @@ namespace Melnorel.RenlaZa.Replicador.Business{
                 // The column's runtime type is not fixed, so it is read as object and narrowed by
                 // inspecting its type name. Example: a boxed Int32 of 2 takes the second branch
                 // and becomes Int16 2. A string "2" falls to Util.ToInt16. A null column leaves
-                // temp at 0.
+                // valorSubTipo at 0.
                 Object subTipo = Replicador.Field<object>(dadosPF, "SUB_TIPO_RECEITA");
-                Int16 temp = 0;
+                Int16 valorSubTipo = 0;
                 if (subTipo != null) {
                     if (subTipo.GetType().ToString().Contains("Int16"))
-                        temp = (subTipo as Int16?).GetValueOrDefault();
+                        valorSubTipo = (subTipo as Int16?).GetValueOrDefault();
                     else if (subTipo.GetType().ToString().Contains("Int32"))
-                        temp = (Int16)(subTipo as Int32?).GetValueOrDefault();
+                        valorSubTipo = (Int16)(subTipo as Int32?).GetValueOrDefault();
                     else
-                        temp = Util.ToInt16(subTipo.ToString());
+                        valorSubTipo = Util.ToInt16(subTipo.ToString());
                 }
                 // The cast to SubtipoReceita does not check that the number is a defined member,
                 // so an unknown code is stored as its raw value.
-                SubtipoReceita novoSubTipo = (SubtipoReceita)temp;
+                SubtipoReceita novoSubTipo = (SubtipoReceita)valorSubTipo;
                 reg.Subtipo = novoSubTipo;
                 if (!registroExiste) Sessao.Save(reg); else Sessao.Update(reg);
             }
