@@ -178,16 +178,16 @@ namespace Melnorel.RenlaZa.Replicador.Business
 				empresa.Cidade = cidade;
                 
                 // Verificando se a empresa tem logotipo
-				object temp = dadosPF.Field<object>("LOGO");
+				object logo = dadosPF.Field<object>("LOGO");
 				// Field<object> gives null for a DBNull column, so a missing logo reaches the
 				// empty-string default below.
 				bool   temLogo = false;
 
-				if (temp != null) {
+				if (logo != null) {
 					// Only a non-empty byte array counts as a logo. It is decoded with the
 					// machine's default ANSI code page, so the stored text depends on the host's
 					// regional settings.
-					byte[] vb = temp as byte[];
+					byte[] vb = logo as byte[];
 					if(!Util.IsNullOrEmpty(vb)) {
                         empresa.Logo = System.Text.Encoding.Default.GetString(vb);
                         temLogo = true;
