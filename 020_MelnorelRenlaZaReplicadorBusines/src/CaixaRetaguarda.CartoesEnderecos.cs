@@ -86,42 +86,42 @@ namespace Melnorel.RenlaZa.Replicador.Business
             var c = Sessao.CreateCriteria<GerenciadorTEF>();
             c.Add(Restrictions.IdEq(id));
 
-            GerenciadorTEF gUpd = c.UniqueResult<GerenciadorTEF>();
-            bool inc = gUpd == null;
+            GerenciadorTEF gerenciadorTEF = c.UniqueResult<GerenciadorTEF>();
+            bool inc = gerenciadorTEF == null;
 
             if (tipo == TiposOperacaoReplicacao.Delete)
             {
                 // Unlike the other methods, a Delete for a record that does not exist locally
                 // returns before the flush.
                 if (inc) return;
-                Sessao.Delete(gUpd);
+                Sessao.Delete(gerenciadorTEF);
             }
             else
             {
-                gUpd = gUpd ?? new GerenciadorTEF();
-                gUpd.Id = Replicador.Field<int>(dadosPF, "GERENCIADOR_TEF_ID");
-                gUpd.Descricao = Replicador.Field<string>(dadosPF, "DESCRICAO");
-                gUpd.Bandeira = Replicador.Field<string>(dadosPF, "BANDEIRA");
-                gUpd.PastaRequisicao = Replicador.Field<string>(dadosPF, "PASTA_REQ");
-                gUpd.PastaResposta = Replicador.Field<string>(dadosPF, "PASTA_RESP");
-                gUpd.Executavel = Replicador.Field<string>(dadosPF, "EXECUTAVEL");
-                gUpd.NomeApresentacao = Replicador.Field<string>(dadosPF, "NOME_APRESENTACAO");
+                gerenciadorTEF = gerenciadorTEF ?? new GerenciadorTEF();
+                gerenciadorTEF.Id = Replicador.Field<int>(dadosPF, "GERENCIADOR_TEF_ID");
+                gerenciadorTEF.Descricao = Replicador.Field<string>(dadosPF, "DESCRICAO");
+                gerenciadorTEF.Bandeira = Replicador.Field<string>(dadosPF, "BANDEIRA");
+                gerenciadorTEF.PastaRequisicao = Replicador.Field<string>(dadosPF, "PASTA_REQ");
+                gerenciadorTEF.PastaResposta = Replicador.Field<string>(dadosPF, "PASTA_RESP");
+                gerenciadorTEF.Executavel = Replicador.Field<string>(dadosPF, "EXECUTAVEL");
+                gerenciadorTEF.NomeApresentacao = Replicador.Field<string>(dadosPF, "NOME_APRESENTACAO");
                 // A null source value becomes 0.
-                gUpd.IdGerenciadorUtilizado = Replicador.Field<int?>(dadosPF, "GERENCIADOR_UTILIZADO_ID").GetValueOrDefault();
+                gerenciadorTEF.IdGerenciadorUtilizado = Replicador.Field<int?>(dadosPF, "GERENCIADOR_UTILIZADO_ID").GetValueOrDefault();
 
                 // A null TIPO_COMUNICACAO reads as 0, and that 0 goes through the same check. Any
                 // code that is not a member of TiposComunicacaoTEF falls back to Arquivo instead
                 // of being stored as an undefined enum value.
                 int tipoComunicacao = Replicador.Field<short?>(dadosPF, "TIPO_COMUNICACAO").GetValueOrDefault();
                 if (Enum.IsDefined(typeof(TiposComunicacaoTEF), tipoComunicacao))
-                    gUpd.TipoComunicacaoTEF = (TiposComunicacaoTEF)tipoComunicacao;
+                    gerenciadorTEF.TipoComunicacaoTEF = (TiposComunicacaoTEF)tipoComunicacao;
                 else
-                    gUpd.TipoComunicacaoTEF = TiposComunicacaoTEF.Arquivo;
+                    gerenciadorTEF.TipoComunicacaoTEF = TiposComunicacaoTEF.Arquivo;
 
                 if (inc)
-                    Sessao.Save(gUpd);
+                    Sessao.Save(gerenciadorTEF);
                 else
-                    Sessao.Update(gUpd);
+                    Sessao.Update(gerenciadorTEF);
             }
 
             Sessao.Flush();
@@ -135,68 +135,68 @@ namespace Melnorel.RenlaZa.Replicador.Business
             var c = Sessao.CreateCriteria<Cartao>();
             c.Add(Restrictions.IdEq(id));
 
-            Cartao cUpd = c.UniqueResult<Cartao>();
-            bool inc = cUpd == null;
+            Cartao cartao = c.UniqueResult<Cartao>();
+            bool inc = cartao == null;
 
             if (tipo == TiposOperacaoReplicacao.Delete)
             {
-                if (!inc) Sessao.Delete(cUpd);
+                if (!inc) Sessao.Delete(cartao);
             }
             else
             {
-                cUpd = cUpd ?? new Cartao();
+                cartao = cartao ?? new Cartao();
 
-                cUpd.Id = Replicador.Field<int>(dadosPF, "CARTAO_ID");
-                cUpd.Descricao = Replicador.Field<string>(dadosPF, "DESCRICAO");
-                cUpd.LiberaDataDeposito = Replicador.Field<short?>(dadosPF, "SN_LIBERA_DAT").GetValueOrDefault() == 1;
-                cUpd.ContraVale = Replicador.Field<short?>(dadosPF, "SN_CONTRA_VALE").GetValueOrDefault() == 1;
+                cartao.Id = Replicador.Field<int>(dadosPF, "CARTAO_ID");
+                cartao.Descricao = Replicador.Field<string>(dadosPF, "DESCRICAO");
+                cartao.LiberaDataDeposito = Replicador.Field<short?>(dadosPF, "SN_LIBERA_DAT").GetValueOrDefault() == 1;
+                cartao.ContraVale = Replicador.Field<short?>(dadosPF, "SN_CONTRA_VALE").GetValueOrDefault() == 1;
                 // The account link is always set. CONTA_CORRENTE_ID is read as a non-nullable int,
                 // unlike the optional links elsewhere.
-                cUpd.ContaCorrente = new ContaCorrente { Id = Replicador.Field<int>(dadosPF, "CONTA_CORRENTE_ID") };
-                cUpd.NumeroDiasReceber = Replicador.Field<Int32?>(dadosPF, "NUM_DIAS_RECEBER");
-                cUpd.PercentualTaxaAdministradora = (double?)Replicador.Field<decimal?>(dadosPF, "PER_TAXA_ADM");
-                cUpd.ValorCustoOperacao = (double?)Replicador.Field<decimal?>(dadosPF, "VAL_CUSTO_OPERACAO");
-                cUpd.Ativo = Replicador.Field<short?>(dadosPF, "SN_ATIVO").GetValueOrDefault() == 1;
+                cartao.ContaCorrente = new ContaCorrente { Id = Replicador.Field<int>(dadosPF, "CONTA_CORRENTE_ID") };
+                cartao.NumeroDiasReceber = Replicador.Field<Int32?>(dadosPF, "NUM_DIAS_RECEBER");
+                cartao.PercentualTaxaAdministradora = (double?)Replicador.Field<decimal?>(dadosPF, "PER_TAXA_ADM");
+                cartao.ValorCustoOperacao = (double?)Replicador.Field<decimal?>(dadosPF, "VAL_CUSTO_OPERACAO");
+                cartao.Ativo = Replicador.Field<short?>(dadosPF, "SN_ATIVO").GetValueOrDefault() == 1;
                 // A null PESSOA_ID becomes 0, which skips the supplier check below.
-                cUpd.IdFornecedorRedeAdministradora = Replicador.Field<int?>(dadosPF, "PESSOA_ID").GetValueOrDefault();
+                cartao.IdFornecedorRedeAdministradora = Replicador.Field<int?>(dadosPF, "PESSOA_ID").GetValueOrDefault();
 
                 // Verificar se o fornecedor vinculado ao cartão existe
-                if (cUpd.IdFornecedorRedeAdministradora > 0)
+                if (cartao.IdFornecedorRedeAdministradora > 0)
                 {
                     // The criteria variable is reused here for the supplier query. The card
                     // criteria are not needed any more because the card was already fetched.
                     c = Sessao.CreateCriteria<Fornecedor>();
-                    c.Add(Restrictions.IdEq(cUpd.IdFornecedorRedeAdministradora));
+                    c.Add(Restrictions.IdEq(cartao.IdFornecedorRedeAdministradora));
 
                     if (c.UniqueResult<Fornecedor>() == null)
                     {
                         // Pulls the missing supplier's PESSOA row across before the card is saved.
-                        replicarItemAvulsoDeRetaguardaParaCaixa("PESSOA", cUpd.IdFornecedorRedeAdministradora.ToString());
+                        replicarItemAvulsoDeRetaguardaParaCaixa("PESSOA", cartao.IdFornecedorRedeAdministradora.ToString());
 
                         // Running the same criteria again sends a fresh query, which now sees the
                         // supplier if that replication inserted it. If it is still missing, only a
                         // log entry is written and the card is saved anyway with its supplier key.
                         if (c.UniqueResult<Fornecedor>() == null)
-                            Util.GerarLog(TiposLog.Replicacao, "ERRO: O cartão ID = " + id + " está vinculado ao fornecedor " + cUpd.IdFornecedorRedeAdministradora.ToString() + ", que não foi encontrado no PFWin");
+                            Util.GerarLog(TiposLog.Replicacao, "ERRO: O cartão ID = " + id + " está vinculado ao fornecedor " + cartao.IdFornecedorRedeAdministradora.ToString() + ", que não foi encontrado no PFWin");
                     }
                 }
                 // A null GERENCIADOR_TEF_ID clears the link. Otherwise only the key is set on a
                 // fresh GerenciadorTEF.
-                cUpd.GerenciadorTEF = Replicador.Field<Int32?>(dadosPF, "GERENCIADOR_TEF_ID") == null ? null : new GerenciadorTEF { Id = Replicador.Field<int>(dadosPF, "GERENCIADOR_TEF_ID") };
+                cartao.GerenciadorTEF = Replicador.Field<Int32?>(dadosPF, "GERENCIADOR_TEF_ID") == null ? null : new GerenciadorTEF { Id = Replicador.Field<int>(dadosPF, "GERENCIADOR_TEF_ID") };
                 object redeAdministradoraId = Replicador.Field<object>(dadosPF, "REDE_ADMINISTRADORA_ID");
                 // The boxed column value may be a short or an int depending on the source column
                 // type. A boxed short must be unboxed as short before widening, because casting it
                 // straight to int would throw InvalidCastException.
-                cUpd.RedeAdministradoraId = redeAdministradoraId == null ? (int?)null : (redeAdministradoraId is short ? (short)redeAdministradoraId : (int)redeAdministradoraId);
+                cartao.RedeAdministradoraId = redeAdministradoraId == null ? (int?)null : (redeAdministradoraId is short ? (short)redeAdministradoraId : (int)redeAdministradoraId);
                 // When the card table itself has BANDEIRA_CARTAO_ID, the row carries that column
                 // under the suffixed name. Otherwise the plain BANDEIRA_CARTAO_ID column is read
                 // with the same short-or-int unboxing as above.
                 if (SQLUtil.VerificarExistenciaCampoTabelaPFWin("CARTAO", "BANDEIRA_CARTAO_ID"))
-                    cUpd.BandeiraCartaoId = Replicador.Field<Int32?>(dadosPF, "BANDEIRA_CARTAO_ID_TBL_CARTAO");
+                    cartao.BandeiraCartaoId = Replicador.Field<Int32?>(dadosPF, "BANDEIRA_CARTAO_ID_TBL_CARTAO");
                 else
                 {
                     object bandeiraCartaoId = Replicador.Field<object>(dadosPF, "BANDEIRA_CARTAO_ID");
-                    cUpd.BandeiraCartaoId = bandeiraCartaoId == null ? (int?)null : (bandeiraCartaoId is short ? (short)bandeiraCartaoId : (int)bandeiraCartaoId);
+                    cartao.BandeiraCartaoId = bandeiraCartaoId == null ? (int?)null : (bandeiraCartaoId is short ? (short)bandeiraCartaoId : (int)bandeiraCartaoId);
                 }
                 // Applies the same column-existence choice to TIPO_OPERACAO, picking the suffixed
                 // column when the card table has its own.
@@ -204,24 +204,24 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 // A null, empty or blank value means Ambos, and "C" means Credito after trimming
                 // and ignoring case. Any other value means Debito. For example, " c " gives
                 // Credito, while both "D" and "X" give Debito.
-                cUpd.TipoOperacao = Util.IsNullOrTrimEmpty(tipoOperacaoCartao) ? TiposCartao.Ambos : (tipoOperacaoCartao.ToUpper().Trim() == "C" ? TiposCartao.Credito : TiposCartao.Debito);
-                cUpd.Bins = Replicador.Field<string>(dadosPF, "BINS");
-                cUpd.PermitirTrocoCartaoFrete = Replicador.Field<short?>(dadosPF, "SN_PERMITIR_TROCO_CARTAO_FRETE").GetValueOrDefault() == 1;
+                cartao.TipoOperacao = Util.IsNullOrTrimEmpty(tipoOperacaoCartao) ? TiposCartao.Ambos : (tipoOperacaoCartao.ToUpper().Trim() == "C" ? TiposCartao.Credito : TiposCartao.Debito);
+                cartao.Bins = Replicador.Field<string>(dadosPF, "BINS");
+                cartao.PermitirTrocoCartaoFrete = Replicador.Field<short?>(dadosPF, "SN_PERMITIR_TROCO_CARTAO_FRETE").GetValueOrDefault() == 1;
                 // Null prazo and grace-period values become 0.
-                cUpd.IdPrazo = Replicador.Field<int?>(dadosPF, "PRAZO_ID").GetValueOrDefault();
-                cUpd.NumeroDiasCarenciaVencimentoLote = Replicador.Field<Int32?>(dadosPF, "NUM_DIAS_CARENCIA_VENC_LOTE").GetValueOrDefault();
+                cartao.IdPrazo = Replicador.Field<int?>(dadosPF, "PRAZO_ID").GetValueOrDefault();
+                cartao.NumeroDiasCarenciaVencimentoLote = Replicador.Field<Int32?>(dadosPF, "NUM_DIAS_CARENCIA_VENC_LOTE").GetValueOrDefault();
 
                 // Tipo de cálculo da data de depósito: a partir da data de emissão do cupom fiscal ou da data de finalização do pagamento do cartão.
                 short tipoCalculoDataDeposito = Replicador.Field<short?>(dadosPF, "TIPO_CALCULO_DAT_DEPOSITO").GetValueOrDefault();
                 // Only the exact code of DataEmissaoCupom selects it, and every other value
                 // selects DataDeFinalizarPgtoCartao. A null column reads as 0 and goes through the
                 // same comparison.
-                cUpd.TipoCalculoDataDeposito = tipoCalculoDataDeposito == (short)TiposCalculoDataDepositoCartao.DataEmissaoCupom ? TiposCalculoDataDepositoCartao.DataEmissaoCupom : TiposCalculoDataDepositoCartao.DataDeFinalizarPgtoCartao;
+                cartao.TipoCalculoDataDeposito = tipoCalculoDataDeposito == (short)TiposCalculoDataDepositoCartao.DataEmissaoCupom ? TiposCalculoDataDepositoCartao.DataEmissaoCupom : TiposCalculoDataDepositoCartao.DataDeFinalizarPgtoCartao;
 
                 if (inc)
-                    Sessao.Save(cUpd);
+                    Sessao.Save(cartao);
                 else
-                    Sessao.Update(cUpd);
+                    Sessao.Update(cartao);
             }
 
             Sessao.Flush();
@@ -235,29 +235,29 @@ namespace Melnorel.RenlaZa.Replicador.Business
             var c = Sessao.CreateCriteria<CartaoMagnetico>();
             c.Add(Restrictions.IdEq(id));
 
-            CartaoMagnetico cUpd = c.UniqueResult<CartaoMagnetico>();
-            bool inc = cUpd == null;
+            CartaoMagnetico cartaoMagnetico = c.UniqueResult<CartaoMagnetico>();
+            bool inc = cartaoMagnetico == null;
 
             if (tipo == TiposOperacaoReplicacao.Delete)
             {
-                if (!inc) Sessao.Delete(cUpd);
+                if (!inc) Sessao.Delete(cartaoMagnetico);
             }
             else
             {
-                cUpd = cUpd ?? new CartaoMagnetico();
-                cUpd.Id = Replicador.Field<int>(dadosPF, "CARTAO_MAGNETICO_ID");
+                cartaoMagnetico = cartaoMagnetico ?? new CartaoMagnetico();
+                cartaoMagnetico.Id = Replicador.Field<int>(dadosPF, "CARTAO_MAGNETICO_ID");
                 // A null PESSOA_ID leaves the magnetic card without a person. Otherwise only the
                 // key is set on a fresh Pessoa.
-                cUpd.Pessoa = Replicador.Field<int?>(dadosPF, "PESSOA_ID") == null ? null : new Pessoa { Id = Replicador.Field<int>(dadosPF, "PESSOA_ID") };
-                cUpd.NumeroCartao = Replicador.Field<string>(dadosPF, "NUM_CARTAO");
+                cartaoMagnetico.Pessoa = Replicador.Field<int?>(dadosPF, "PESSOA_ID") == null ? null : new Pessoa { Id = Replicador.Field<int>(dadosPF, "PESSOA_ID") };
+                cartaoMagnetico.NumeroCartao = Replicador.Field<string>(dadosPF, "NUM_CARTAO");
                 // A missing percentage is stored as 0. For example, 2.5 in the source becomes 2.5
                 // as a double.
-                cUpd.PercentualDescontoAcrescimo = (Double)(Replicador.Field<decimal?>(dadosPF, "PER_DESC_ACRES") ?? 0);
+                cartaoMagnetico.PercentualDescontoAcrescimo = (Double)(Replicador.Field<decimal?>(dadosPF, "PER_DESC_ACRES") ?? 0);
 
                 if (inc)
-                    Sessao.Save(cUpd);
+                    Sessao.Save(cartaoMagnetico);
                 else
-                    Sessao.Update(cUpd);
+                    Sessao.Update(cartaoMagnetico);
             }
 
             Sessao.Flush();
