@@ -103,7 +103,6 @@ select A.ID_GRUPO_MIX
                 // cannot leak into the next task's queries or flushes.
                 Replicador.Caixa.Sessao.Clear();
 
-                var dados = dadosReplicacao[i];
                 object dadosCF2 = null;
                 var repl = dadosReplicacao[i];
                 var erro = false;
@@ -136,7 +135,7 @@ select A.ID_GRUPO_MIX
                         }
                     }
                     // Verificar se a ID da replicacao ja foi replicada para a retaguarda.
-                    var replicandoTarefaJaProcessada = dados.Id <= replicacaoStatus.UltimoIdReplicadoOrigemCF;
+                    var replicandoTarefaJaProcessada = repl.Id <= replicacaoStatus.UltimoIdReplicadoOrigemCF;
 
                     // Exclusions go to the dispatcher with no object. The flag is true when this
                     // task's id is at or below the stored marker, which means it was already
