@@ -103,7 +103,7 @@ select A.ID_GRUPO_MIX
                 // cannot leak into the next task's queries or flushes.
                 Replicador.Caixa.Sessao.Clear();
 
-                object dadosCF2 = null;
+                object objetoReplicacao = null;
                 var repl = dadosReplicacao[i];
                 var erro = false;
                 var msgErro = string.Empty;
@@ -179,7 +179,7 @@ select A.ID_GRUPO_MIX
                                 {
                                     if (vendaPropr.GetValue(item, null).ToString() == chaveSplit[0] && seqPropr.GetValue(item, null).ToString() == chaveSplit[1])
                                     {
-                                        dadosCF2 = item;
+                                        objetoReplicacao = item;
                                         break;
                                     }
                                 }
@@ -197,7 +197,7 @@ select A.ID_GRUPO_MIX
                                 {
                                     if (prop.GetValue(item, null).ToString() == chave)
                                     {
-                                        dadosCF2 = item;
+                                        objetoReplicacao = item;
                                         break;
                                     }
                                 }
@@ -206,8 +206,8 @@ select A.ID_GRUPO_MIX
                             // If no object matches, the task becomes an error. It is then
                             // registered as a replication failure below instead of advancing
                             // silently.
-                            if (dadosCF2 != null)
-                                this.Processar(dadosCF2, repl, replicandoTarefaJaProcessada);
+                            if (objetoReplicacao != null)
+                                this.Processar(objetoReplicacao, repl, replicandoTarefaJaProcessada);
                             else
                             {
                                 erro = true;
@@ -272,8 +272,8 @@ select A.ID_GRUPO_MIX
                                     // Uses the matched object when one exists. Otherwise it
                                     // reloads the sale from the local session by a numeric id that
                                     // Util.ObterApenasNumeros takes from the primary key.
-                                    if (dadosCF2 != null)
-                                        venda = (Venda)dadosCF2;
+                                    if (objetoReplicacao != null)
+                                        venda = (Venda)objetoReplicacao;
                                     else
                                         venda = DAO.RecuperarUnico<Venda>(Replicador.Caixa.Sessao, Util.ToInt32(Util.ObterApenasNumeros(repl.ChavePrimaria)));
 
