@@ -1,6 +1,6 @@
 /*
  * Turns a terminal's payment request into a pre-sale that is paid and finalized, and reports the
- * outcome in the Api object `ddt`. The stages run in a fixed order: get the pre-sale, validate,
+ * outcome in the Api object `api`. The stages run in a fixed order: get the pre-sale, validate,
  * resolve the attendant, add the payment, finalize, then build the response. Each stage runs only
  * if the flag set by the one before it is true. When any stage fails, the code takes a single
  * failure branch. That branch sends an undo or error response and, if a pre-sale was obtained,
@@ -21,7 +21,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
     {
         private object apiRegistraPagamento2(int numeroTerminal, dynamic parametrosEntrada)
         {
-            Api ddt = new Api("apiRegistraPagamento");
+            Api api = new Api("apiRegistraPagamento");
             string nomeMetodo = "RegistraPagamento";
 
             pos.GerarLog(nomeMetodo + " - Inicio", this.numeroTerminal);
@@ -46,15 +46,15 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
 
             // These flags chain the stages. Each one stays false unless its stage succeeds, so an
             // early failure skips every later stage and falls through to the failure branch.
-            PreVendaTEF pv = null;
+            PreVendaTEF preVendaTEF = null;
             TransacaoDTEF dadosTransacaoTEF = null;
             bool registrouAbastecimento = false;
             bool validou = true;
             bool registrouPagamento = false;
             bool finalizouPreVenda = false;
-            AbastecimentoPendente ap = null;
+            AbastecimentoPendente abastecimentoPendente = null;
 
-            // A delivery code of zero or below leaves `pv` null and goes straight to the error
+            // A delivery code of zero or below leaves `preVendaTEF` null and goes straight to the error
             // response.
             if (codigoAbastecimento > 0)
             {
@@ -63,28 +63,28 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                 // is reloaded, so a repeated request continues that sale instead of reserving the
                 // delivery again.
                 if (this.obterPreVendaTEFEmAndamentoPorTerminal(this.numeroTerminal) == 0)
-                    pv = Operacao.RegistrarAbastecimentoSelecionadoPOSTEF(ControladorPOSDTEF.NumeroPDV, numeroTerminal, ControladorPOSDTEF.ImprimirDocumentoFiscalPOS, true, codigoAbastecimento, cpfCnpjCliente, null, out ap, out mensagemErro, out mensagem);
+                    preVendaTEF = Operacao.RegistrarAbastecimentoSelecionadoPOSTEF(ControladorPOSDTEF.NumeroPDV, numeroTerminal, ControladorPOSDTEF.ImprimirDocumentoFiscalPOS, true, codigoAbastecimento, cpfCnpjCliente, null, out abastecimentoPendente, out mensagemErro, out mensagem);
                 else
-                    pv = DAO.RecuperarUnico<PreVendaTEF>(obterPreVendaTEFEmAndamentoPorTerminal(this.numeroTerminal));
+                    preVendaTEF = DAO.RecuperarUnico<PreVendaTEF>(obterPreVendaTEFEmAndamentoPorTerminal(this.numeroTerminal));
 
                 // Records this pre-sale as the one in progress for the terminal, which is what the
                 // lookup above finds on the next request.
-                if (pv != null) this.atualizarPreVendaTEFEmAndamentoPorTerminal(pv.Id, this.numeroTerminal);
+                if (preVendaTEF != null) this.atualizarPreVendaTEFEmAndamentoPorTerminal(preVendaTEF.Id, this.numeroTerminal);
 
-                registrouAbastecimento = pv != null;
+                registrouAbastecimento = preVendaTEF != null;
             }
 
             if (registrouAbastecimento)
             {
 
-                pos.GerarLog(nomeMetodo + " - PreVendaId: " + pv.Id, this.numeroTerminal);
+                pos.GerarLog(nomeMetodo + " - PreVendaId: " + preVendaTEF.Id, this.numeroTerminal);
                 pos.GerarLog(nomeMetodo + " - Registrou abastecimento", this.numeroTerminal);
 
-                ddt.Dados.idOperacaoAC = pv.Id.ToString();
+                api.Dados.idOperacaoAC = preVendaTEF.Id.ToString();
 
                 // Only cash is checked here. For example, a total of 50.00 paid with 40.00 fails.
                 // A card amount is taken from the TEF data further on.
-                if (formaPagamentoEnum == ClassesFormaPagamento.Dinheiro && valorPago < pv.ValorTotal)
+                if (formaPagamentoEnum == ClassesFormaPagamento.Dinheiro && valorPago < preVendaTEF.ValorTotal)
                 {
                     validou = false;
                     mensagemErro = "Valor pago é menor que o valor total da operação.";
@@ -93,9 +93,9 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                 if (validou)
                 {
                     if (ControladorPOSDTEF.IdentificarFuncionarioAtravesSenha)
-                        pv.Atendente = Funcionario.RecuperarPorSenha(senhaFrentista);
+                        preVendaTEF.Atendente = Funcionario.RecuperarPorSenha(senhaFrentista);
                     else
-                        pv.Atendente = Funcionario.RecuperarPorCodigo(Util.ToInt32(codigoFrentista));
+                        preVendaTEF.Atendente = Funcionario.RecuperarPorCodigo(Util.ToInt32(codigoFrentista));
 
                     pos.GerarLog(nomeMetodo + " - Tratou atendente", this.numeroTerminal);
 
@@ -112,10 +112,10 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                     // resumed one, goes on to finalization without a second payment being added.
                     registrouPagamento = true;
 
-                    if (pv.ValorPago == 0)
+                    if (preVendaTEF.ValorPago == 0)
                     {
-                        pv.ValorPago = valorPago;
-                        registrouPagamento = Operacao.AdicionarPagamentoPreVendaTEF(pv, null, dadosTransacaoTEF);
+                        preVendaTEF.ValorPago = valorPago;
+                        registrouPagamento = Operacao.AdicionarPagamentoPreVendaTEF(preVendaTEF, null, dadosTransacaoTEF);
                     }
                 }
             }
@@ -124,58 +124,58 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             {
                 pos.GerarLog(nomeMetodo + " - Registrou pagamento", this.numeroTerminal);
 
-                pv = this.enviarPreVendaTEFParaFinalizacao(pv);
+                preVendaTEF = this.enviarPreVendaTEFParaFinalizacao(preVendaTEF);
 
-                // The pre-sale returned by finalization replaces `pv`, and its error flag decides
+                // The pre-sale returned by finalization replaces `preVendaTEF`, and its error flag decides
                 // which branch builds the response.
-                finalizouPreVenda = !pv.ErroNaFinalizacao;
+                finalizouPreVenda = !preVendaTEF.ErroNaFinalizacao;
             }
 
             if (finalizouPreVenda)
             {
                 pos.GerarLog(nomeMetodo + " - Tratou finalização da preVenda", this.numeroTerminal);
 
-                // This fills the fiscal receipt fields of `ddt` through the ref parameter. Its
+                // This fills the fiscal receipt fields of `api` through the ref parameter. Its
                 // result is only logged.
-                bool obteveComprovanteDocFiscal = this.obterComprovantes2(pv, false, ref ddt);
+                bool obteveComprovanteDocFiscal = this.obterComprovantes2(preVendaTEF, false, ref api);
 
                 pos.GerarLog(nomeMetodo + string.Format(" - Obteve comprovante doc. fiscal? {0}", obteveComprovanteDocFiscal.ToString().ToUpper()), this.numeroTerminal);
 
                 if (formaPagamentoEnum != ClassesFormaPagamento.Dinheiro)
                 {
-                    DetalhePagamentoCartao cartao = pv.PagamentosComCartao.FirstOrDefault();
+                    DetalhePagamentoCartao cartao = preVendaTEF.PagamentosComCartao.FirstOrDefault();
 
-                    ddt.Dados.resposta = "CONFIRMA";
+                    api.Dados.resposta = "CONFIRMA";
 
                     if (cartao != null)
                     {
-                        ddt.Dados.comprovante1Via = cartao.Comprovante1Via + this.saltoLinhas;
-                        ddt.Dados.comprovante2Via = cartao.Comprovante2Via + this.saltoLinhas;
+                        api.Dados.comprovante1Via = cartao.Comprovante1Via + this.saltoLinhas;
+                        api.Dados.comprovante2Via = cartao.Comprovante2Via + this.saltoLinhas;
                         // The date is written as day, month, four-digit year, so 5 March 2024
                         // becomes "05032024".
-                        ddt.Dados.dadosTransacaoTEF = new { nsu = cartao.NSUSistemaTEF.ToString(), data = cartao.DataHoraTransacao.ToString("ddMMyyyy") };
+                        api.Dados.dadosTransacaoTEF = new { nsu = cartao.NSUSistemaTEF.ToString(), data = cartao.DataHoraTransacao.ToString("ddMMyyyy") };
                     }
                 }
                 else
                 {
-                    double valorTroco = pv.ValorTroco;
+                    double valorTroco = preVendaTEF.ValorTroco;
 
                     // If no change is stored and the document is not emitted synchronously, change
                     // is worked out as paid minus total. For example, 100.00 − 82.35 gives 17.65.
                     // `ToString("0.00")` uses the current culture's decimal separator.
                     if (valorTroco == 0 && !ControladorPOSDTEF.EmitirDocumentoFiscalModoSincrono)
-                        valorTroco = pv.ValorPago - pv.ValorTotal;
+                        valorTroco = preVendaTEF.ValorPago - preVendaTEF.ValorTotal;
 
                     if (valorTroco == 0)
                     {
                         // No change is due, so the terminal is only told the fiscal document is
                         // ready.
-                        ddt.Dados.resposta = "DANFE";
+                        api.Dados.resposta = "DANFE";
                     }
                     else
                     {
-                        ddt.Dados.resposta = "TROCO";
-                        ddt.Dados.valorTroco = string.Format("R$ {0}", valorTroco.ToString("0.00"));
+                        api.Dados.resposta = "TROCO";
+                        api.Dados.valorTroco = string.Format("R$ {0}", valorTroco.ToString("0.00"));
                     }
                 }
             }
@@ -191,31 +191,31 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
 
                 // If registration failed before a pre-sale existed, the total comes from the
                 // pending delivery that registration returned.
-                if (pv != null) valorTotal = pv.ValorTotal;
-                else if (ap != null) valorTotal = ap.ValorTotal;
+                if (preVendaTEF != null) valorTotal = preVendaTEF.ValorTotal;
+                else if (abastecimentoPendente != null) valorTotal = abastecimentoPendente.ValorTotal;
 
                 if (formaPagamentoEnum != ClassesFormaPagamento.Dinheiro)
                 {
                     // `DESFAZ` tells the terminal to undo its card transaction. The NSU and date
                     // are sent only when a card payment was actually recorded on the pre-sale.
-                    ddt.Dados.resposta = "DESFAZ";
+                    api.Dados.resposta = "DESFAZ";
 
-                    DetalhePagamentoCartao cartao = pv != null ? pv.PagamentosComCartao.FirstOrDefault() : null;
+                    DetalhePagamentoCartao cartao = preVendaTEF != null ? preVendaTEF.PagamentosComCartao.FirstOrDefault() : null;
 
                     if (cartao != null)
                     {
-                        ddt.Dados.dadosTransacaoTEF = new { nsu = cartao.NSUSistemaTEF.ToString(), data = cartao.DataHoraTransacao.ToString("ddMMyyyy") };
-                        ddt.Dados.mensagemErro = this.obterMensagemPreVendaNaoFinalizadaTransacaoDesfeita(cartao.NSUSistemaTEF, valorTotal, mensagemErroResposta);
+                        api.Dados.dadosTransacaoTEF = new { nsu = cartao.NSUSistemaTEF.ToString(), data = cartao.DataHoraTransacao.ToString("ddMMyyyy") };
+                        api.Dados.mensagemErro = this.obterMensagemPreVendaNaoFinalizadaTransacaoDesfeita(cartao.NSUSistemaTEF, valorTotal, mensagemErroResposta);
                     }
                     else
                     {
-                        ddt.Dados.mensagemErro = this.obterMensagemPreVendaNaoFinalizadaTransacaoDesfeita("", valorTotal, mensagemErroResposta);
+                        api.Dados.mensagemErro = this.obterMensagemPreVendaNaoFinalizadaTransacaoDesfeita("", valorTotal, mensagemErroResposta);
                     }
                 }
                 else
                 {
-                    ddt.Dados.resposta = "ERRO";
-                    ddt.Dados.mensagemErro = this.obterMensagemPreVendaNaoFinalizada(mensagemErroResposta);
+                    api.Dados.resposta = "ERRO";
+                    api.Dados.mensagemErro = this.obterMensagemPreVendaNaoFinalizada(mensagemErroResposta);
                 }
 
 
@@ -227,15 +227,15 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                 {
                     pos.GerarLog(nomeMetodo + " - Vai liberar reserva abastecimento", this.numeroTerminal);
 
-                    pv = DAO.RecuperarUnico<PreVendaTEF>(pv.Id);
+                    preVendaTEF = DAO.RecuperarUnico<PreVendaTEF>(preVendaTEF.Id);
 
-                    if (pv != null)
+                    if (preVendaTEF != null)
                     {
-                        pv.Finalizado = true;
-                        pv.Situacao = StatusPreVendaTEF.PreVendaUsadaOutroTEF;
-                        Operacao.SalvarPreVendaTEF(pv, false, false);
+                        preVendaTEF.Finalizado = true;
+                        preVendaTEF.Situacao = StatusPreVendaTEF.PreVendaUsadaOutroTEF;
+                        Operacao.SalvarPreVendaTEF(preVendaTEF, false, false);
 
-                        Operacao.LiberarAbastecimentosReservadosPorPreVendaTEF(pv);
+                        Operacao.LiberarAbastecimentosReservadosPorPreVendaTEF(preVendaTEF);
                     }
 
                     pos.GerarLog(nomeMetodo + " - Liberou reserva abastecimento", this.numeroTerminal);
@@ -246,7 +246,7 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
 
             // The response is always wrapped under `apiRetorno`, whether the payment succeeded or
             // failed.
-            return new { apiRetorno = ddt };
+            return new { apiRetorno = api };
         }
 
     }
