@@ -36,19 +36,19 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
 
                 // The out value abastecimentoPendenteSelecionado is read only when a pre-sale
                 // comes back, and msgErro only when it does not.
-                PreVendaTEF preVendTEF = Operacao.RegistrarAbastecimentoSelecionadoPOSTEF(ControladorPOSDTEF.NumeroPDV, numeroTerminal, ControladorPOSDTEF.ImprimirDocumentoFiscalPOS, false, 
+                PreVendaTEF preVendaTEF = Operacao.RegistrarAbastecimentoSelecionadoPOSTEF(ControladorPOSDTEF.NumeroPDV, numeroTerminal, ControladorPOSDTEF.ImprimirDocumentoFiscalPOS, false, 
                     codigoAbastecimento, cpfCnpjCliente, null,
                     out abastecimentoPendenteSelecionado,
                     out msgErro,
                     out motivoMensagemRetornoWifi);
 
-                if (preVendTEF != null)
+                if (preVendaTEF != null)
                 {
                     //se o pRE VENDA JA existe nesta lista é por que ele estava em operacao na hora que caiu a comunicacao , e tem que recuperar a seleção dele
                     if (!ControladorPOSDTEF.PreVendaEmAndamentoPorTerminal.ContainsKey(numeroTerminal))
-                        ControladorPOSDTEF.PreVendaEmAndamentoPorTerminal.Add(numeroTerminal, preVendTEF.Id);
+                        ControladorPOSDTEF.PreVendaEmAndamentoPorTerminal.Add(numeroTerminal, preVendaTEF.Id);
                     else
-                        ControladorPOSDTEF.PreVendaEmAndamentoPorTerminal[numeroTerminal] = preVendTEF.Id;
+                        ControladorPOSDTEF.PreVendaEmAndamentoPorTerminal[numeroTerminal] = preVendaTEF.Id;
 
                     // Column width given to every JustificarTexto call, so all label and value
                     // rows line up at the same width.
@@ -70,8 +70,8 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                     // Sends an empty string when no Funcionario is attached, so the field is
                     // always present.
                     api.Dados.codigoAtendente = abastecimentoPendenteSelecionado.Funcionario != null ? abastecimentoPendenteSelecionado.Funcionario.Codigo.ToString() : "";
-                    api.Dados.cpfFidelidade = preVendTEF.CPFCNPJCliente;
-                    api.Dados.valorTransacao = preVendTEF.ValorTotal;
+                    api.Dados.cpfFidelidade = preVendaTEF.CPFCNPJCliente;
+                    api.Dados.valorTransacao = preVendaTEF.ValorTotal;
                     api.Dados.dadosAbastecimento = dadosAbastecimento.ToString();
                     api.Dados.mensagem = "";
                     api.Dados.resposta = "OK";
