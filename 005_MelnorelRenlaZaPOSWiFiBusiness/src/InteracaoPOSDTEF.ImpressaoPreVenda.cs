@@ -53,10 +53,10 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
 
             // The bool result decides whether an adjustment applies; the out values carry its
             // signed amount and its type.
-            var valorAbastecimentoComDesconto = AplicarDescontoAcrescimoClienteEspecial(cpfCnpjCliente, abastecimento,
+            var possuiDescontoAcrescimo = AplicarDescontoAcrescimoClienteEspecial(cpfCnpjCliente, abastecimento,
 				out descontoAcrescimo, out tipoDescontoAcrescimo, out valorAbastecimentoSemDesconto);
 
-			if (valorAbastecimentoComDesconto)
+			if (possuiDescontoAcrescimo)
             {
                 detalhes.AppendLine(string.Format("Subtotal: R$ {0}", valorAbastecimento.ToString("0.00")));
 
