@@ -475,23 +475,23 @@ namespace Melnorel.RenlaZa.UI
         var lancamentos = new ListaLancamentosGenericos();
         lancamentos.AdicionarListaVendas(documentos);
 
-        var lancamentosSuprimentos = lancamentos.OrderByDescending(l => l.DataHora).ToList();
+        var lancamentosDocumentosFiscais = lancamentos.OrderByDescending(l => l.DataHora).ToList();
 
-        var janela = new UltimosLancamentos(lancamentosSuprimentos);
+        var janela = new UltimosLancamentos(lancamentosDocumentosFiscais);
 
-        string messagens = string.Empty;
+        string mensagens = string.Empty;
         // The NFC-e sentence names the contingency period in days from
         // Sistema.PeriodoDiasTratamentoDocumentosContingencia.
         if (documentos.Any(v => v.TipoDocumentoFiscal == TiposDocumentoFiscal.NFCe))
-          messagens = string.Format("Documentos emitidos em contingência por este terminal nos últimos {0} dias que foram rejeitados ou estão com o envio/processamento atrasado.", Sistema.PeriodoDiasTratamentoDocumentosContingencia);
+          mensagens = string.Format("Documentos emitidos em contingência por este terminal nos últimos {0} dias que foram rejeitados ou estão com o envio/processamento atrasado.", Sistema.PeriodoDiasTratamentoDocumentosContingencia);
         if (documentos.Any(v => v.TipoDocumentoFiscal == TiposDocumentoFiscal.NFe))
         {
           // A line break separates the two sentences only when both document types are present; if
           // neither type matches, an empty message is passed.
-          if (!messagens.IsNullOrTrimEmpty()) messagens += "\n ";
-          messagens += "Notas fiscais não autorizadas emitidas por este terminal";
+          if (!mensagens.IsNullOrTrimEmpty()) mensagens += "\n ";
+          mensagens += "Notas fiscais não autorizadas emitidas por este terminal";
         }
-        janela.HabilitarGerenciamentoDocumentosFiscaisEmSituacaoAlerta(messagens);
+        janela.HabilitarGerenciamentoDocumentosFiscaisEmSituacaoAlerta(mensagens);
         janela.ShowActivated = true;
         janela.Owner = UIFunctions.ObterJanelaAtiva();
 
@@ -523,12 +523,12 @@ namespace Melnorel.RenlaZa.UI
         // Exige a senha de um usuário com o papel necessário para usar a funcionalidade.
         PapeisUsuario papelNecessario = Business.Usuario.ObterPapelUsuario(PerfisLogicos.PreContaPermiteAlterarCliente);
         // A null user means the operator cancelled or the password was invalid.
-        Data.Usuario u = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Troca de Cliente da Pré-Conta", papelNecessario);
-        if (u == null) return; // Cancelar ou senha inválida
+        Data.Usuario usuario = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Troca de Cliente da Pré-Conta", papelNecessario);
+        if (usuario == null) return; // Cancelar ou senha inválida
 
         // The audit entry records the open tab's Id, or 0 when no tab is in edit, together with
         // the authorizer's Id.
-        Auditoria.Registrar($"Autorizada a troca de cliente da pré-conta (ficha={(Business.PDV.FichaEmEdicao != null ? Business.PDV.FichaEmEdicao.Id.ToString() : "0")})", OperacoesTrilhaAuditoria.LiberacaoAtravesSenha, u.Id);
+        Auditoria.Registrar($"Autorizada a troca de cliente da pré-conta (ficha={(Business.PDV.FichaEmEdicao != null ? Business.PDV.FichaEmEdicao.Id.ToString() : "0")})", OperacoesTrilhaAuditoria.LiberacaoAtravesSenha, usuario.Id);
       }
 
       RetornoComunicacaoUsuario retornoIdentificacaoCliente;
