@@ -164,8 +164,8 @@ namespace Melnorel.RenlaZa.UI
 
                     // The prompt title appends the integration service name. A null user means
                     // authorization was refused or cancelled, so deletion is never offered.
-                    Usuario u = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Exclusão de OS " + Business.PreConta.ObterNomeServicoIntegradorExterno(), papelLiberacao);
-                    if (u != null)
+                    Usuario usuario = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Exclusão de OS " + Business.PreConta.ObterNomeServicoIntegradorExterno(), papelLiberacao);
+                    if (usuario != null)
                         solicitaSenha = true;
                 }
 
@@ -327,12 +327,12 @@ namespace Melnorel.RenlaZa.UI
                 else if (exibirTela == 2)
                     papelUsuario = PapeisUsuario.Caixa;
 
-                Usuario u = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Recarga de Celular", papelUsuario);
-                if (u == null)
+                Usuario usuario = CacheDados.ComunicacaoUsuario.SolicitarLiberacaoAtravesSenha("Recarga de Celular", papelUsuario);
+                if (usuario == null)
                     return;
 
                 // The Id of the user who authorized access is written to the audit trail.
-                Auditoria.Registrar("Autorizado o acesso à funcionalidade de Recarga de Celular", OperacoesTrilhaAuditoria.RECARGA_CEL, u.Id);
+                Auditoria.Registrar("Autorizado o acesso à funcionalidade de Recarga de Celular", OperacoesTrilhaAuditoria.RECARGA_CEL, usuario.Id);
             }
 
             // A revenue type tied to the phone top-up subtype is required, because it is assigned
