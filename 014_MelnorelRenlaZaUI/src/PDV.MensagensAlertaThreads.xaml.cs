@@ -20,7 +20,7 @@ using NFSe = Melnorel.RenlaZa.Data.NFSe;
 namespace Melnorel.RenlaZa.UI
 {
     using DAO = Melnorel.RenlaZa.Business.DAO;
-	#region ***********************************     *************************************
+	#region Mensagens de alerta e threads
 	/// <summary>
 	/// Interaction logic for PDV.xaml
 	/// </summary>
