@@ -31,10 +31,6 @@ namespace Melnorel.RenlaZa.UI
     public partial class PDV : BaseWindow
     {
 
-		#region Constantes
-
-        #endregion 'Constantes
-
         #region Eventos
 
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
