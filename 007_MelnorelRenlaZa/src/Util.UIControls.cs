@@ -41,8 +41,8 @@ namespace Melnorel.RenlaZa
         public static string ObterDescricaoTecla(Key tecla, ModifierKeys modificador = ModifierKeys.None)
         {
             string descricao;
-            if (tecla >= Key.D0 && tecla <= Key.D9) descricao = ((int)(tecla - Key.D0)).ToString();
-            else if (tecla >= Key.NumPad0 && tecla <= Key.NumPad9) descricao = ((int)(tecla - Key.NumPad0)).ToString();
+            if (tecla >= Key.D0 && tecla <= Key.D9) descricao = (tecla - Key.D0).ToString();
+            else if (tecla >= Key.NumPad0 && tecla <= Key.NumPad9) descricao = (tecla - Key.NumPad0).ToString();
             else if (tecla == Key.Return) descricao = "Enter";
             else if (tecla == Key.Escape) descricao = "Esc";
             else if (tecla == Key.Back) descricao = "Backspace";
