@@ -42,7 +42,7 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.True(Melnorel.RenlaZa.Business.Venda.ValidarPossibilidadeCancelarDocumentoFiscal(ultima), string.Join("|", posto.Operador.Mensagens));
             Assert.True(Melnorel.RenlaZa.Business.Venda.EfetuarCancelamentoVenda(ultima, true, "Deseja realmente cancelar a última venda?"), string.Join("|", posto.Operador.Mensagens));
 
-            int id = (int)ultima.Id;
+            int id = ultima.Id;
             Sistema.Sessao.Clear();
             Data.Venda cancelada = Sistema.Sessao.Get<Data.Venda>(id);
             Assert.Equal(SituacoesVenda.CanceladaAposECF, cancelada.Situacao);

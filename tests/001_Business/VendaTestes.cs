@@ -66,7 +66,7 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.True(Melnorel.RenlaZa.Business.PDV.FinalizarOperacao(ref encerrar, ref cupomCancelado, ref efetivou), string.Join("|", posto.Operador.Mensagens));
             Assert.Contains("Confirma o troco de R$ 16,00?", posto.Operador.Perguntas);
 
-            int id = (int)Melnorel.RenlaZa.Business.Venda.RecuperarUltimaVenda().Id;
+            int id = Melnorel.RenlaZa.Business.Venda.RecuperarUltimaVenda().Id;
             Sistema.Sessao.Clear();
             Data.Venda venda = Sistema.Sessao.Get<Data.Venda>(id);
             Assert.Equal(SituacoesVenda.Finalizada, venda.Situacao);
