@@ -37,7 +37,6 @@ namespace Melnorel.RenlaZa.Business
             XDocument xml = XDocument.Parse(xmlNFCe);
             Util.RemoverTodosNamespaceXml(xml);
             XElement infNFe = xml.Descendants("infNFe").First();
-            CultureInfo ponto = CultureInfo.InvariantCulture;
             Func<XElement, string, string> valor = (e, nome) => e?.Element(nome)?.Value ?? string.Empty;
             Func<string, string> moeda = v => Util.ToDouble(v.Replace(".", ",")).ToString("N2", new CultureInfo("pt-BR"));
             string linha = new string('-', numeroColunas);
