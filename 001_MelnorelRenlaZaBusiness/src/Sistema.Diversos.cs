@@ -217,8 +217,8 @@ namespace Melnorel.RenlaZa.Business
         public static bool VerificarPermissaoAcessoFuncionalidadeUsandoPadraoParametroPrivilegioMinimo(PerfisLogicos perfil, string funcionalidade, string mensagemNaoPermitido)
         {
             int privilegioMinimo = Util.ToInt32(LeituraPerfis.LerValorPerfilGenerico(perfil));
-            bool permitido = privilegioMinimo == 4 ||
-                             (privilegioMinimo != 0 && UsuarioAtual != null && Usuario.ValidarPermissaoPapel(UsuarioAtual, Usuario.ObterPapelUsuario(perfil)));
+            bool permitido = privilegioMinimo == (int)PrivilegioUsuario.NAO_NECESSITA ||
+                             (privilegioMinimo != (int)PrivilegioUsuario.PROIBIDO && UsuarioAtual != null && Usuario.ValidarPermissaoPapel(UsuarioAtual, Usuario.ObterPapelUsuario(perfil)));
             if (!permitido && CacheDados.ComunicacaoUsuario != null)
                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK(string.Format("{0}: {1}", funcionalidade, mensagemNaoPermitido), TiposMensagem.Aviso);
             return permitido;
