@@ -1,4 +1,5 @@
 using FluentNHibernate.Mapping;
+using Melnorel.RenlaZa.Data.Mapping.Conventions;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {
@@ -11,7 +12,7 @@ namespace Melnorel.RenlaZa.Data.Mapping
                .UnsavedValue(0)
                .GeneratedBy.Sequence("GEN_API_99_ID");
             Map(x => x.URLCriptografado, "URL")
-               .Length(2048);
+               .Length(Domains.URL);
             Map(x => x.KeyCriptografado, "CHAVE")
                .Length(1024);
             Map(x => x.SecretCriptografado, "SEGREDO")

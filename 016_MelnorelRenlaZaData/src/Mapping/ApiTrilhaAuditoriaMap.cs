@@ -1,4 +1,5 @@
 using FluentNHibernate.Mapping;
+using Melnorel.RenlaZa.Data.Mapping.Conventions;
 
 namespace Melnorel.RenlaZa.Data.Mapping
 {
@@ -13,7 +14,7 @@ namespace Melnorel.RenlaZa.Data.Mapping
             Map(x => x.DataRegistroEnvento, "DATA_REGISTRO_EVENTO");
             Map(x => x.TipoApiNumerico, "TIPO_API");
             Map(x => x.MetodoHttp, "METODO_HTTP").Length(10);
-            Map(x => x.Url, "URL").Length(2048);
+            Map(x => x.Url, "URL").Length(Domains.URL);
             Map(x => x.JsonRequisicao, "JSON_REQUISICAO").CustomType("StringClob").Length(1073741823);
             Map(x => x.JsonResposta, "JSON_RESPOSTA").CustomType("StringClob").Length(1073741823);
             Map(x => x.JsonErro, "JSON_ERRO").CustomType("StringClob").Length(1073741823);
