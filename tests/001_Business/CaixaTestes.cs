@@ -136,7 +136,7 @@ namespace Melnorel.RenlaZa.Tests.Business
 
                 // The self-service terminal with its base till's shift closed opens the day's next turn (PAA.ValidaTurno).
                 int numero = VendaAuto.RetornaNumeroPdv();
-                Data.Pessoa pessoa = Sistema.Sessao.QueryOver<Data.Pessoa>().Where(p => p.Nome == "AUTOATENDIMENTO" && p.Classe == 3).Take(1).SingleOrDefault();
+                Data.Pessoa pessoa = Sistema.Sessao.QueryOver<Data.Pessoa>().Where(p => p.Nome == "AUTOATENDIMENTO" && p.Classe == (int)ClassesPessoa.Funcionario).Take(1).SingleOrDefault();
                 Data.Funcionario usuario = Sistema.Sessao.QueryOver<Data.Funcionario>().Where(f => f.Id == pessoa.Id).SingleOrDefault();
                 Data.Caixa proximo = Melnorel.RenlaZa.Business.Caixa.AbrirProximoTurno((short)numero, DateTime.Now.Date, usuario, Sistema.UltimoCaixa, true);
 
