@@ -143,7 +143,7 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
         public void PassagemDoCaixaParaARetaguardaAvancaOMarcador()
         {
             prepararBancos("marcador");
-            var telefone = new Telefone { TipoTelefone = 1, NumeroTelefone = "1133334444" };
+            var telefone = new Telefone { TipoTelefone = (int)TipoTelefoneFone.Fixo, NumeroTelefone = "1133334444" };
             DAONegocio.Salvar(telefone);
             // A change of a phone: the back office takes only inclusions, so the task needs no back-office table.
             Replicacao.AdicionarTarefaFilaReplicacao(telefone.Id.ToString(), "TELEFONE");
