@@ -1,6 +1,6 @@
 /*
  * The initial load (Replicador.ReplicarTabelaPFWin, as ReplicadorTests calls it, from the point after the till's
- * registration check) of tables whose back-office query was missing (RetaguardaCaixa.Consultas.cs), against a
+ * registration check) of tables whose back-office query is in RetaguardaCaixa.Consultas.cs, against a
  * back office with the PFWin stand-in schema (stubs/RetaguardaPFWin).
  */
 using System.IO;
