@@ -32,21 +32,20 @@ namespace Melnorel.RenlaZa.Tests.TEFDedicado
     public override IMessage Invoke(IMessage msg)
     {
       var chamada = (IMethodCallMessage)msg;
-      object[] a = chamada.InArgs;
-      return new ReturnMessage(Responder(chamada.MethodName, a), null, 0, chamada.LogicalCallContext, chamada);
+      return new ReturnMessage(Responder(chamada.MethodName, chamada.InArgs), null, 0, chamada.LogicalCallContext, chamada);
     }
 
-    private object Responder(string metodo, object[] a)
+    private object Responder(string metodo, object[] argumentos)
     {
-      if (Metodos.TryGetValue(metodo, out var resposta0))
-        return resposta0(a);
+      if (Metodos.TryGetValue(metodo, out var respostaOutroFluxo))
+        return respostaOutroFluxo(argumentos);
       switch (metodo)
       {
         case "ExibirMensagemTela":
         case "ApresentarMensagemOK":
         case "ApresentarMensagemOKApenasESC":
         case "AguardarQualquerTeclaParaContinuar":
-          Mensagens.Add((string)a[0]);
+          Mensagens.Add((string)argumentos[0]);
           return null;
         case "LimparMensagemTela":
         case "ExibirStatusProcessamento":
@@ -55,19 +54,19 @@ namespace Melnorel.RenlaZa.Tests.TEFDedicado
         case "VerificarOpcaoCancelarEsperaRespostaPeriferico":
           return false;
         case "ApresentarMensagemSimNao":
-          Perguntas.Add((string)a[0]);
+          Perguntas.Add((string)argumentos[0]);
           return true;
         case "SolicitarEntradaDadoNumerico":
         case "SolicitarEntradaDadoAlfanumerico":
         case "SolicitarDigitacaoSenha":
-          Perguntas.Add((string)a[1]);
-          var resposta = Respostas.FirstOrDefault(r => ((string)a[1]).IndexOf(r.Key, StringComparison.OrdinalIgnoreCase) >= 0);
+          Perguntas.Add((string)argumentos[1]);
+          var resposta = Respostas.FirstOrDefault(r => ((string)argumentos[1]).IndexOf(r.Key, StringComparison.OrdinalIgnoreCase) >= 0);
           return resposta.Key == null
             ? new RetornoComunicacaoUsuario(TiposRetornoComunicacaoUsuario.Cancelar, null)
             : new RetornoComunicacaoUsuario(TiposRetornoComunicacaoUsuario.Confirmar, resposta.Value);
         case "ApresentarListaOpcoes":
-          Perguntas.Add((string)a[0]);
-          var opcao = ((List<ItemListaOpcoes>)a[1]).FirstOrDefault(o => OpcoesEscolhidas.Any(e => o.Descricao.IndexOf(e, StringComparison.OrdinalIgnoreCase) >= 0));
+          Perguntas.Add((string)argumentos[0]);
+          var opcao = ((List<ItemListaOpcoes>)argumentos[1]).FirstOrDefault(o => OpcoesEscolhidas.Any(e => o.Descricao.IndexOf(e, StringComparison.OrdinalIgnoreCase) >= 0));
           return opcao == null
             ? new RetornoComunicacaoUsuario(TiposRetornoComunicacaoUsuario.Cancelar, null)
             : new RetornoComunicacaoUsuario(TiposRetornoComunicacaoUsuario.Confirmar, opcao);
