@@ -23,10 +23,10 @@ namespace Melnorel.RenlaZa.Tests.Business
         private static Data.AbastecimentoPendente abastecimentoDaAutomacao(int id)
         {
             // As the automation hands it over: the pending record built from the automation's one.
-            var aa = new Data.AbastecimentoAutomacao { IdAbastecimentoPendente = id, DataHora = DateTime.Now, DataHoraAutomacao = DateTime.Now, EncerranteInicial = 1000, EncerranteFinal = 1020, Quantidade = 20, PrecoUnitario = 5, ValorTotal = 100 };
-            var ap = new Data.AbastecimentoPendente(aa) { AbastecimentoAutomacao = null };
-            Melnorel.RenlaZa.Business.DAO.Salvar(ap);
-            return ap;
+            var automacao = new Data.AbastecimentoAutomacao { IdAbastecimentoPendente = id, DataHora = DateTime.Now, DataHoraAutomacao = DateTime.Now, EncerranteInicial = 1000, EncerranteFinal = 1020, Quantidade = 20, PrecoUnitario = 5, ValorTotal = 100 };
+            var pendente = new Data.AbastecimentoPendente(automacao) { AbastecimentoAutomacao = null };
+            Melnorel.RenlaZa.Business.DAO.Salvar(pendente);
+            return pendente;
         }
 
         private static Data.AbastecimentoPendente lerAbastecimento(int id)
