@@ -193,19 +193,19 @@ namespace ServicoQrBeltaro
 
         (int, object) pagar(JObject pedido)
         {
-            var c = cobrancas.Values.FirstOrDefault(p => p.QrCode == (string)pedido["qrcode"]);
+            var cobranca = cobrancas.Values.FirstOrDefault(p => p.QrCode == (string)pedido["qrcode"]);
             string carteira = (string)pedido["wallet"];
-            if (c == null)
+            if (cobranca == null)
                 return erro(404, "QR code sem cobrança");
-            if (c.Carteira != null)
+            if (cobranca.Carteira != null)
                 return erro(409, "Cobrança já paga");
-            if (!ler("lojas.cfg")[terminais[c.Terminal].Loja].Split(';').Select(w => w.Trim()).Contains(carteira))
+            if (!ler("lojas.cfg")[terminais[cobranca.Terminal].Loja].Split(';').Select(w => w.Trim()).Contains(carteira))
                 return erro(409, "Carteira não aceita pela loja");
-            c.Carteira = carteira;
-            c.Metodo = (string)pedido["payment_method"] ?? "PIX";
-            c.Transacao = (cobrancas.Values.Count(p => p.Carteira != null)).ToString("000000");
-            c.FimAFim = "E" + Guid.NewGuid().ToString("N").Substring(0, 20).ToUpper();
-            return (200, new { success = true, message = "ok", data = new { payment_id = c.Id, value = c.Valor, transaction_id = c.Transacao } });
+            cobranca.Carteira = carteira;
+            cobranca.Metodo = (string)pedido["payment_method"] ?? "PIX";
+            cobranca.Transacao = (cobrancas.Values.Count(p => p.Carteira != null)).ToString("000000");
+            cobranca.FimAFim = "E" + Guid.NewGuid().ToString("N").Substring(0, 20).ToUpper();
+            return (200, new { success = true, message = "ok", data = new { payment_id = cobranca.Id, value = cobranca.Valor, transaction_id = cobranca.Transacao } });
         }
 
         (int, object) confirmar(JObject pedido)
