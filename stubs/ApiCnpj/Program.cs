@@ -87,13 +87,13 @@ namespace ServicoApiCnpj
                 : File.ReadAllLines(caminho, Encoding.UTF8).FirstOrDefault(l => l.Trim().StartsWith(cnpj + "="));
             if (linha == null)
                 return (404, new { message = "Office not found" });
-            string[] c = linha.Substring(linha.IndexOf('=') + 1).Split(';').Select(v => v.Trim()).Concat(Enumerable.Repeat(string.Empty, 12)).ToArray();
-            string valor(int i) => c[i].Length > 0 ? c[i] : null;
-            string telefone = new string(c[10].Where(char.IsDigit).ToArray());
+            string[] campos = linha.Substring(linha.IndexOf('=') + 1).Split(';').Select(v => v.Trim()).Concat(Enumerable.Repeat(string.Empty, 12)).ToArray();
+            string valor(int i) => campos[i].Length > 0 ? campos[i] : null;
+            string telefone = new string(campos[10].Where(char.IsDigit).ToArray());
             return (200, new JObject
             {
                 ["update"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"), ["taxID"] = cnpj, ["alias"] = valor(1), ["head"] = cnpj.Substring(8, 4) == "0001",
-                ["company"] = new JObject { ["name"] = c[0] },
+                ["company"] = new JObject { ["name"] = campos[0] },
                 ["statusDate"] = "2005-11-03", ["status"] = new JObject { ["id"] = 2, ["text"] = "Ativa" },
                 ["address"] = new JObject
                 {
@@ -102,8 +102,8 @@ namespace ServicoApiCnpj
                 },
                 ["phones"] = new JArray(telefone.Length < 10 ? new JObject[0] : new[] { new JObject
                     { ["type"] = telefone.Length == 11 ? "MOBILE" : "LANDLINE", ["area"] = telefone.Substring(0, 2), ["number"] = telefone.Substring(2) } }),
-                ["emails"] = new JArray(c[11].Length == 0 ? new JObject[0] : new[] { new JObject
-                    { ["ownership"] = "CORPORATE", ["address"] = c[11], ["domain"] = c[11].Substring(c[11].IndexOf('@') + 1) } }),
+                ["emails"] = new JArray(campos[11].Length == 0 ? new JObject[0] : new[] { new JObject
+                    { ["ownership"] = "CORPORATE", ["address"] = campos[11], ["domain"] = campos[11].Substring(campos[11].IndexOf('@') + 1) } }),
             });
         }
     }
