@@ -125,7 +125,7 @@ namespace ServicoKmvIpiranga
             var campos = corpo.Split('&').Where(c => c.Contains("=")).ToDictionary(c => WebUtility.UrlDecode(c.Substring(0, c.IndexOf('='))), c => WebUtility.UrlDecode(c.Substring(c.IndexOf('=') + 1)));
             campos.TryGetValue("client_id", out string id);
             campos.TryGetValue("client_secret", out string segredo);
-            bool valido = id != null && (ler("clientes.cfg").TryGetValue(id, out string s1) && s1 == segredo || clientesPdv.TryGetValue(id, out string s2) && s2 == segredo);
+            bool valido = id != null && (ler("clientes.cfg").TryGetValue(id, out string segredoCliente) && segredoCliente == segredo || clientesPdv.TryGetValue(id, out string segredoPdv) && segredoPdv == segredo);
             if (!campos.TryGetValue("grant_type", out string tipo) || tipo != "client_credentials" || !valido)
                 return (401, new { error = "invalid_client" });
             string novo = Guid.NewGuid().ToString("N");
