@@ -144,16 +144,16 @@ namespace RecargaRV
             string pin = online ? string.Empty : (p["compra"] + sequencia).GetHashCode().ToString("x8").ToUpper();
             File.AppendAllLines(Path.Combine(pasta, "recargas.txt"), new[] { string.Join(";", p["compra"], codOnline, nsu, produto[2],
                 p["ddd"], p["fone"], valor.ToString("0.00", inv), pin, "P") }, latin1);
-            var r = new XElement("cellcard", new XElement("codigo", p["compra"]), new XElement("cod_online", codOnline),
+            var resposta = new XElement("cellcard", new XElement("codigo", p["compra"]), new XElement("cod_online", codOnline),
                 new XElement("preco", valor.ToString("0.00", inv)), new XElement("face", valor.ToString("0.00", inv)),
                 new XElement("nsu", nsu), new XElement("produto", produto[2]), new XElement("dataRV", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")),
                 new XElement("mensagem", produto[3] + " - " + produto[1]));
             if (online)
-                r.Add(new XElement("ddd", p["ddd"]), new XElement("fone", p["fone"]));
+                resposta.Add(new XElement("ddd", p["ddd"]), new XElement("fone", p["fone"]));
             else
-                r.Add(new XElement("pin", pin), new XElement("lote", DateTime.Now.ToString("yyyyMMdd")), new XElement("serie", nsu),
+                resposta.Add(new XElement("pin", pin), new XElement("lote", DateTime.Now.ToString("yyyyMMdd")), new XElement("serie", nsu),
                     new XElement("vencimento", DateTime.Today.AddDays(int.Parse(produto[7]) > 0 ? int.Parse(produto[7]) : 180).ToString("yyyy-MM-dd")));
-            return r;
+            return resposta;
         }
 
         XElement finalizar(NameValueCollection p)
