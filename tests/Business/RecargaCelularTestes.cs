@@ -76,7 +76,9 @@ namespace Melnorel.RenlaZa.Tests.Business
                 Assert.Equal(string.Join(";", gravada.IdentificadorCFWin, "100001;000001;2025;11;987654321;25.00;;C"), File.ReadAllText(Path.Combine(pasta, "recargas.txt")).Trim());
 
                 // Undoing a list whose first top-up the RV no longer holds pending (it answers an error for it)
-                // still undoes the next one.
+                // still undoes the next one. The till numbers a top-up by its second and one random digit
+                // (RecargaCelular.gerarIdTransacao): a second later the next one has a number of its own.
+                System.Threading.Thread.Sleep(1000);
                 Data.RecargaCelular outra = Melnorel.RenlaZa.Business.RecargaCelular.SolicitarRecargaCelular(null);
                 Assert.True(outra != null, string.Join("|", posto.Operador.Mensagens));
                 Assert.False(Melnorel.RenlaZa.Business.RecargaCelular.DesfazerRecargasCelular(new List<Data.RecargaCelular> { gravada, outra }).Sucesso);
