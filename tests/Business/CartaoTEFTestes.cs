@@ -13,7 +13,7 @@ namespace Melnorel.RenlaZa.Tests.Business
     public class CartaoTEFTestes
     {
         /// <summary>
-        /// The till's administrative TEF function on the Auttar manager (014 PDV.10 iniciarTransacaoAdministrativaAuttar:
+        /// The till's administrative TEF function on the Auttar manager (014 PDV.OperacoesForaVenda.xaml.cs iniciarTransacaoAdministrativaAuttar:
         /// TEF.RealizarTransacaoAuttar with the administrative function) after a confirmed Auttar sale: the client's
         /// administrative menu cancels the sale the operator names by its NSU, the cancellation naming the NSU the till
         /// looks the payment up by.

@@ -10,7 +10,7 @@ namespace Melnorel.RenlaZa.Tests.Business
 {
     /// <summary>
     /// The fuel sale of the till with pump automation (014 PDV: PainelAbastecimentos,
-    /// ListagemAbastecimento, PDV.13 PainelAbastecimentos_SelecionarAbastecimento, the quick cash
+    /// ListagemAbastecimento, PDV.SelecaoAbastecimentos.xaml.cs PainelAbastecimentos_SelecionarAbastecimento, the quick cash
     /// payment): a dispensing the automation left pending (its automation record made by the till,
     /// USP_OBTEM_ABAST_AUTOMACAO) becomes the sale's item and the sale is paid.
     /// </summary>

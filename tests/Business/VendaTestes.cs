@@ -173,7 +173,7 @@ namespace Melnorel.RenlaZa.Tests.Business
         });
 
         /// <summary>
-        /// A code that is no product typed at the item field (PDV.14 tratarIdentificacaoItemVenda): not found
+        /// A code that is no product typed at the item field (014 PDV.LocalizacaoItemVenda.xaml.cs PainelVenda_LocalizarEntidadeItemVenda): not found
         /// locally, then searched as a description, then the operator is told.
         /// </summary>
         [Fact]

@@ -6,7 +6,7 @@
  * DTEF started as TEF.InicializacaoGerenciadores.cs InicializarDTEF does, the credit payment run and confirmed as TEF.TransacaoDTEF.cs
  * RealizarTransacaoDTEF and TEF.ConfirmacaoCancelamento.cs FinalizarConjuntoTransacoesDTEF do. The cashier answers
  * through ComunicacaoUsuarioTEF. The administrative cancellation undoes the sale's payment in a
- * fresh database as the till's Administr. TEF (014 PDV.2) does.
+ * fresh database as the till's Administr. TEF (014 PDV.ConsultasTEFDedicado.cs) does.
  */
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
@@ -113,7 +113,7 @@ namespace Melnorel.RenlaZa.Tests.TEFDedicado
       Assert.True(CliSiTef.FinalizarTransacao(conjunto, true));
     }
 
-    // Administr. TEF (014 PDV.2 iniciarTransacaoAdministrativaClisitef): TEF.RealizarTransacaoSiTef with no amount and
+    // Administr. TEF (014 PDV.ConsultasTEFDedicado.cs iniciarTransacaoAdministrativaClisitef): TEF.RealizarTransacaoSiTef with no amount and
     // the debit|credit|financed functions starts the client's function 0 without an amount.
     private TransacaoCliSiTef RealizarTransacaoAdministrativa(ConjuntoTransacoesCliSiTef conjunto)
     {
@@ -147,7 +147,7 @@ namespace Melnorel.RenlaZa.Tests.TEFDedicado
       Assert.Contains("NSU CANCELADO " + venda.NSUSitef, cancelamento.ComprovanteVia1);
       Assert.True(CliSiTef.FinalizarTransacao(conjuntoAdministrativo, true));
 
-      // Then the till (014 PDV.2) finds the payment to undo for a transaction of the kind it takes, by the
+      // Then the till (014 PDV.ConsultasTEFDedicado.cs) finds the payment to undo for a transaction of the kind it takes, by the
       // cancellation's card BIN and authorisation.
       Assert.Equal(TiposTransacaoCliSiTef.SaqueViaEstabelecimento, cancelamento.TipoTransacao);
       DetalhePagamentoCartao desfeito = Melnorel.RenlaZa.Business.Cartao.RecuperarPagamentoCartao(cancelamento.BinCartao, cancelamento.CodigoAutorizacao, TiposTEF.CliSiTef);
