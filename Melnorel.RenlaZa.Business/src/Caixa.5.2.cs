@@ -328,7 +328,7 @@ namespace Melnorel.RenlaZa.Business
                 }
                 else
                 {
-                    haveresAdiantamentos = RecuperarHaveresAdiantamentosCaixa(caixa);
+                    haveresAdiantamentos = RecuperarHaveresAdiantamentosCaixa(caixa, funcionarioFechamento.Id);
                 }
             }
             else

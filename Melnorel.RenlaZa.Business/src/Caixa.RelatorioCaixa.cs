@@ -427,7 +427,7 @@ namespace Melnorel.RenlaZa.Business
                 if (paramPerfil88)
                     haveresAdiantamentos = RecuperarHaveresAdiantamentosTurnoPDVsConsolidados(caixa.DataMovimento, caixa.Turno, funcionarioFechamento.Id);
                 else
-                    haveresAdiantamentos = RecuperarHaveresAdiantamentosCaixa(caixa);
+                    haveresAdiantamentos = RecuperarHaveresAdiantamentosCaixa(caixa, funcionarioFechamento.Id);
             }
             else
             {
