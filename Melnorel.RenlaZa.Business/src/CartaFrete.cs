@@ -297,10 +297,15 @@ namespace Melnorel.RenlaZa.Business
                     haverTroco = new Data.HaverAdiantamento();
                     haverTroco.EmpresaId = Sistema.IdEmpresa;
                     haverTroco.Tipo = TiposHaverAdiantamento.Adiantamento;
-                    haverTroco.Cliente = PDV.VendaAtual.Cliente;
+                    // The current sale gives the customer and the sale only when it is the
+                    // operation giving the change.
+                    if (nomeOperacao == "VENDA" && PDV.VendaAtual != null && PDV.VendaAtual.Id == idOperacao)
+                    {
+                        haverTroco.Cliente = PDV.VendaAtual.Cliente;
+                        haverTroco.VendaTroco = PDV.VendaAtual;
+                    }
                     haverTroco.Valor = itensTrocoPorForma[FormasTroco.HaverCliente].Valor;
                     haverTroco.TipoDocumento = TiposDocumentoHaver.DevolucaoMercadoria;
-                    haverTroco.VendaTroco = PDV.VendaAtual;
                     haverTroco.Caixa = Sistema.UltimoCaixa;
                     // Marked for replication and opened with the local machine time.
                     haverTroco.ColocarNaFilaReplicacao = true;
