@@ -579,7 +579,7 @@ namespace Melnorel.RenlaZa.Business
 
             // The JSON is built first with the real number, series, contingency flag and emission
             // time. Its send protocol is kept for the returned NFCe.
-            var jsonSempreGerada = gerarJsonMIDe(venda, ref textoComplementar, ref textoFisco, numeroNota, serieNota, TiposDocumentoFiscal.NFCe, emitirNFCeEmContingencia, out var protocoloEnvioMIDe, dataHoraEmissao);
+            var jsonSempreGerada = gerarJsonMIDe(venda, ref textoComplementar, ref textoFisco, numeroNota, serieNota, tipoDocumento, emitirNFCeEmContingencia, out var protocoloEnvioMIDe, dataHoraEmissao);
             if (CacheDados.ExecutandoAplicativoPOSWiFi)
                 CacheDados.gravaLogSmartPos($"JSON: {jsonSempreGerada}");
 
