@@ -231,7 +231,8 @@ namespace Melnorel.RenlaZa.Business
             if (listaInclusoesExclusoesNaTransacaoPorThread == null) return;
 
             int idThreadAtual = Thread.CurrentThread.ManagedThreadId;
-            if (listaInclusoesExclusoesNaTransacaoPorThread.ContainsKey(idThreadAtual)) listaInclusoesExclusoesNaTransacaoPorThread[idThreadAtual].Clear();
+            lock (bloqueioInclusoesExclusoesNaTransacaoPorThread)
+                if (listaInclusoesExclusoesNaTransacaoPorThread.ContainsKey(idThreadAtual)) listaInclusoesExclusoesNaTransacaoPorThread[idThreadAtual].Clear();
         }
 
         public static void AtualizarControleAlteracaoDados(ISession sessao)
@@ -239,9 +240,11 @@ namespace Melnorel.RenlaZa.Business
             if (!CacheDados.UFAdotaPAFECF) return;
 
             int idThreadAtual = Thread.CurrentThread.ManagedThreadId;
-            if (listaInclusoesExclusoesNaTransacaoPorThread == null || !listaInclusoesExclusoesNaTransacaoPorThread.ContainsKey(idThreadAtual)) return;
+            Dictionary<string, ControleInclusoesExclusoesTransacao> itensThreadAtual;
+            lock (bloqueioInclusoesExclusoesNaTransacaoPorThread)
+                if (listaInclusoesExclusoesNaTransacaoPorThread == null || !listaInclusoesExclusoesNaTransacaoPorThread.TryGetValue(idThreadAtual, out itensThreadAtual)) return;
 
-            foreach (var itens in listaInclusoesExclusoesNaTransacaoPorThread[idThreadAtual].Values)
+            foreach (var itens in itensThreadAtual.Values)
             {
                 // The date has the time removed here so that it matches the day-based key built
                 // when the operations were recorded.

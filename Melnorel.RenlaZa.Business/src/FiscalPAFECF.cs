@@ -258,18 +258,21 @@ namespace Melnorel.RenlaZa.Business
 			if (listaInclusoesExclusoesNaTransacaoPorThread == null)
 				return;
 			var thisThreadManagedId = System.Threading.Thread.CurrentThread.ManagedThreadId;
-			if (listaInclusoesExclusoesNaTransacaoPorThread.ContainsKey(thisThreadManagedId))
-				listaInclusoesExclusoesNaTransacaoPorThread[thisThreadManagedId].Clear();
+			lock (bloqueioInclusoesExclusoesNaTransacaoPorThread)
+				if (listaInclusoesExclusoesNaTransacaoPorThread.ContainsKey(thisThreadManagedId))
+					listaInclusoesExclusoesNaTransacaoPorThread[thisThreadManagedId].Clear();
 		}
 		public static void AtualizarControleAlteracaoDados(ISession sessao)
 		{
 			if (!CacheDados.UFAdotaPAFECF)
 				return;
 			var thisThreadManagedId = System.Threading.Thread.CurrentThread.ManagedThreadId;
-			if (listaInclusoesExclusoesNaTransacaoPorThread == null ||
-				!listaInclusoesExclusoesNaTransacaoPorThread.ContainsKey(thisThreadManagedId))
-				return;
-			foreach (var cis in listaInclusoesExclusoesNaTransacaoPorThread[thisThreadManagedId].Values)
+			Dictionary<string, ControleInclusoesExclusoesTransacao> controlesThread;
+			lock (bloqueioInclusoesExclusoesNaTransacaoPorThread)
+				if (listaInclusoesExclusoesNaTransacaoPorThread == null ||
+					!listaInclusoesExclusoesNaTransacaoPorThread.TryGetValue(thisThreadManagedId, out controlesThread))
+					return;
+			foreach (var cis in controlesThread.Values)
 			{
 				// The lookup uses the date part and the ECF, and the query filters on them only
 				// when the table defines those properties.
