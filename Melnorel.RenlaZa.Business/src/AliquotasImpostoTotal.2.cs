@@ -446,7 +446,7 @@ namespace Melnorel.RenlaZa.Business
             Sistema.ImpressaoAliquotasCupomAtivada = false;
 
             // passo 1 restructures the back office tables and passo 2 reloads all rates; the
-            // stored flag is "step|PDV id|date" while running and "step|OK" when done.
+            // stored flag is "step|PDV id|date time" while running and "step|OK" when done.
             int passo = 0;
 
             #region Verificar se já foi feita alguma mudança, para não repetir. Caso a flag esteja DESATIVADA em um PDV, deve ser ativada, caso a retaguarda esteja compatível
@@ -478,9 +478,9 @@ namespace Melnorel.RenlaZa.Business
                 if (flags[0] == "1" && flags.Length > 2)
                 {
                     // A step in progress is taken over by the same PDV, or by any PDV once the
-                    // lock is older than 60 minutes. Only the date is stored, so its time is
-                    // midnight: a flag from the previous day has already passed 60 minutes.
-                    if (flags[1] == Sistema.PDV.Id.ToString() || DateTime.Now.Subtract(DateTime.ParseExact(flags[2], "dd/MM/yyyy", null)).TotalMinutes > 60)
+                    // lock is older than 60 minutes. The date and time are stored; a flag holding
+                    // the date alone counts from midnight.
+                    if (flags[1] == Sistema.PDV.Id.ToString() || DateTime.Now.Subtract(DateTime.ParseExact(flags[2], new[] { "dd/MM/yyyy HH:mm:ss", "dd/MM/yyyy" }, null, System.Globalization.DateTimeStyles.None)).TotalMinutes > 60)
                     {
                         passo = 1;
                     }
@@ -500,10 +500,10 @@ namespace Melnorel.RenlaZa.Business
                 {
                     // The lock is written before ReestruturarTabelas runs so other PDVs skip the
                     // work while it runs.
-                    informacaoSistemaLeiImposto = String.Format("1|{0}|{1}", Sistema.PDV.Id, DateTime.Now.ToString("dd/MM/yyyy"));
+                    informacaoSistemaLeiImposto = String.Format("1|{0}|{1}", Sistema.PDV.Id, DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"));
                     Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.InstalacaoRenlaZa, informacaoSistemaLeiImposto);
 
-                    // If the restructure fails the flag stays "1|id|date", and it is retried by
+                    // If the restructure fails the flag stays "1|id|date time", and it is retried by
                     // this PDV or after the lock times out.
                     if (ReestruturarTabelas())
                     {
@@ -533,7 +533,7 @@ namespace Melnorel.RenlaZa.Business
 
                 if (flags[0] == "2" && flags.Length > 2)
                 {
-                    if (flags[1] == Sistema.PDV.Id.ToString() || DateTime.Now.Subtract(DateTime.ParseExact(flags[2], "dd/MM/yyyy", null)).TotalMinutes > 60)
+                    if (flags[1] == Sistema.PDV.Id.ToString() || DateTime.Now.Subtract(DateTime.ParseExact(flags[2], new[] { "dd/MM/yyyy HH:mm:ss", "dd/MM/yyyy" }, null, System.Globalization.DateTimeStyles.None)).TotalMinutes > 60)
                     {
                         passo = 2;
                     }
@@ -545,7 +545,7 @@ namespace Melnorel.RenlaZa.Business
             if (passo == 2 && RetaguardaComLeiDeOlhoNoImpostoReestruturada)
             {
                 // Quando a retaguarda está EFETIVAMENTE atualizada, apagar todos os dados e registrá-los novamente, para evitar inconsistência
-                informacaoSistemaLeiImposto = String.Format("2|{0}|{1}", Sistema.PDV.Id, DateTime.Now.ToString("dd/MM/yyyy"));
+                informacaoSistemaLeiImposto = String.Format("2|{0}|{1}", Sistema.PDV.Id, DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"));
                 Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.InstalacaoRenlaZa, informacaoSistemaLeiImposto);
 
                 // The delegate runs only if the delete worked; if either fails the flag stays at

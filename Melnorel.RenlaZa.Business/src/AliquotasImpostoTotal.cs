@@ -431,9 +431,9 @@ namespace Melnorel.RenlaZa.Business {
 
         /// <summary>
         /// The stored status string moves through these values: empty, "0" or "1", then
-        /// "1|pdv|date" while restructuring, "1|OK", "2|pdv|date" while migrating, "2|OK", and
-        /// finally "3|OK". Each value is written before its work starts, so an interrupted PDV
-        /// leaves a claim that others can see.
+        /// "1|pdv|date time" while restructuring, "1|OK", "2|pdv|date time" while migrating,
+        /// "2|OK", and finally "3|OK". Each value is written before its work starts, so an
+        /// interrupted PDV leaves a claim that others can see.
         /// </summary>
         public static void ReestruturarDadosLeiDeOlhoNoImposto(DelegateMetodoMigrarAliquotas metodoMigrarAliquotas) {
             // Printing stays off unless one of the later status checks turns it back on.
@@ -457,17 +457,17 @@ namespace Melnorel.RenlaZa.Business {
                     if (registroSIG == "1|OK") {
                         valorInformacao = 2;
                     } else {
-                        // A "1|pdv|date" claim is taken over when it belongs to this PDV or when
-                        // more than 60 minutes have passed since midnight of the recorded day,
-                        // since only the date is stored. A claim with fewer than three parts is
-                        // never taken over.
+                        // A "1|pdv|date time" claim is taken over when it belongs to this PDV or
+                        // when more than 60 minutes have passed since the recorded time (midnight
+                        // for a claim holding the date alone). A claim with fewer than three parts
+                        // is never taken over.
                         string[] descricaoInformacao = registroSIG.Split('|');
                         if (descricaoInformacao[0] == "1") {
                             if (
                                     descricaoInformacao.Length > 2
                                     && (
                                         descricaoInformacao[1] == Sistema.PDV.Id.ToString()
-                                        || DateTime.Now.Subtract(DateTime.ParseExact(descricaoInformacao[2], "dd/MM/yyyy", null)).TotalMinutes > 60
+                                        || DateTime.Now.Subtract(DateTime.ParseExact(descricaoInformacao[2], new[] { "dd/MM/yyyy HH:mm:ss", "dd/MM/yyyy" }, null, System.Globalization.DateTimeStyles.None)).TotalMinutes > 60
                                     )
                             ) {
                                 valorInformacao = 1;
@@ -483,7 +483,7 @@ namespace Melnorel.RenlaZa.Business {
                     if (RetaguardaComLeiDeOlhoNoImpostoReestruturada) {
                         valorInformacao = 2;
                     } else if (RetaguardaComLeiDeOlhoNoImposto) {
-                        registroSIG = string.Format("1|{0}|{1}", Sistema.PDV.Id, DateTime.Now.ToString("dd/MM/yyyy"));
+                        registroSIG = string.Format("1|{0}|{1}", Sistema.PDV.Id, DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"));
                         Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.Desabilitar_Preenchimento_InformacoesLeiOlhoImposto, registroSIG);
                         if (ReestruturarTabelas()) {
                             valorInformacao = 2;
@@ -497,8 +497,9 @@ namespace Melnorel.RenlaZa.Business {
                     }
                 }
                 // Decides whether to enter stage 2: right after stage 1 finishes, or when an
-                // existing "2|pdv|date" claim belongs to this PDV or is older than the 60-minute
-                // rule. "2|OK" splits into only two parts, so it does not restart the migration.
+                // existing "2|pdv|date time" claim belongs to this PDV or is older than the
+                // 60-minute rule. "2|OK" splits into only two parts, so it does not restart the
+                // migration.
                 if (registroSIG == "1|OK") {
                     valorInformacao = 2;
                 } else {
@@ -508,7 +509,7 @@ namespace Melnorel.RenlaZa.Business {
                                 descricaoInformacao.Length > 2
                                 && (
                                     descricaoInformacao[1] == Sistema.PDV.Id.ToString()
-                                    || DateTime.Now.Subtract(DateTime.ParseExact(descricaoInformacao[2], "dd/MM/yyyy", null)).TotalMinutes > 60
+                                    || DateTime.Now.Subtract(DateTime.ParseExact(descricaoInformacao[2], new[] { "dd/MM/yyyy HH:mm:ss", "dd/MM/yyyy" }, null, System.Globalization.DateTimeStyles.None)).TotalMinutes > 60
                                 )
                         ) {
                             valorInformacao = 2;
@@ -520,7 +521,7 @@ namespace Melnorel.RenlaZa.Business {
                 // a later start can retry.
                 if (valorInformacao == 2) {
                     if (RetaguardaComLeiDeOlhoNoImpostoReestruturada) {
-                        registroSIG = string.Format("2|{0}|{1}", Sistema.PDV.Id, DateTime.Now.ToString("dd/MM/yyyy"));
+                        registroSIG = string.Format("2|{0}|{1}", Sistema.PDV.Id, DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"));
                         Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.Desabilitar_Preenchimento_InformacoesLeiOlhoImposto, registroSIG);
                         if (ExcluirTodos()) {
                             bool sucesso = metodoMigrarAliquotas();
@@ -532,7 +533,7 @@ namespace Melnorel.RenlaZa.Business {
                     }
                 }
                 // Any status starting with "2" enables printing, including an unfinished
-                // "2|pdv|date" claim.
+                // "2|pdv|date time" claim.
                 if (registroSIG.ToUpper() == "1|OK" || registroSIG.StartsWith("2"))
                     Sistema.ImpressaoAliquotasCupomAtivada = true;
                 if (registroSIG == "2|OK") {

@@ -118,6 +118,30 @@ namespace Melnorel.RenlaZa.Tests.Business
         });
 
         [Fact]
+        public void EntradaNoPDVDeixaACargaDasAliquotasQueOutroPDVComecouHaMinutos() => PostoTeste.NoPrograma(() =>
+        {
+            var posto = new PostoTeste("t1_aliquotas");
+            posto.Iniciar();
+            Assert.Null(posto.Entrar("CAIXA", "4321"));
+            posto.EntrarNoPDV();
+            // The back office (its stand-in database, its tax-rate tables restructured) through the replication's channel.
+            BancoRetaguardaTeste.CriarBanco("/var/lib/renlaza/t1_aliquotas_retaguarda.fdb");
+            System.IO.File.WriteAllLines(System.IO.Path.Combine(Util.PastaExecutavel, "cfwin.cfg"), new[] { "NomeUsuarioAdmBD=" + Util.ASCIItoHEX(Util.Criptografar(Constantes.ChaveCriptografiaDados, "SYSDBA")), "SenhaUsuarioAdmBD=" + Util.ASCIItoHEX(Util.Criptografar(Constantes.ChaveCriptografiaDados, "masterkey")) });
+            Melnorel.RenlaZa.Replicador.Business.Replicador.Inicializar(false, new Melnorel.RenlaZa.Business.ConexaoBancoDados { ModoComunicacao = ModoComunicacaoPostoFacil.ConexaoDireta, Servidor = "localhost", Porta = "3050", Banco = "/var/lib/renlaza/t1_aliquotas_retaguarda.fdb" });
+
+            // PDV 99 entering its window (PDV.EventosTelaVenda.verificarRetaguardaPreparadaDeOlhoNoImposto) starts the
+            // reload of the rates, still running (here it fails and keeps its lock); this till enters its window minutes later.
+            Data.PDV pdv = Sistema.PDV;
+            Sistema.RegistrarPDV(new Data.PDV { Id = 99, Cobertura = pdv.Cobertura });
+            AliquotasImpostoTotal.ReestruturarDadosLeiDeOlhoNoImposto(() => false);
+            Sistema.RegistrarPDV(pdv);
+            bool recarregou = false;
+            AliquotasImpostoTotal.ReestruturarDadosLeiDeOlhoNoImposto(() => recarregou = true);
+            Assert.False(recarregou);
+            Assert.StartsWith("2|99|", Sistema.ObterInformacaoGeralSistema(InformacoesGeraisSistema.Desabilitar_Preenchimento_InformacoesLeiOlhoImposto));
+        });
+
+        [Fact]
         public void AutoatendimentoAbreOProximoTurnoDoDiaSemMudarOTurnoDoCaixaAnterior() => PostoTeste.NoPrograma(() =>
         {
             // The installation with lazy loading (LazyLoad.cfg in the program's folder): the session is not cleared before each save.
