@@ -663,7 +663,7 @@ namespace Melnorel.RenlaZa.Business
                             else
                             {
                                 if( pagamento.DetalhePgtoCartao.FuncaoEspecificaTEF == FuncoesEspecificasTEF.CarteiraDigital ) // Carteira Digital
-                                    resultado = FormaPagamentoDocumentoFiscal.ValeAlimentacao;
+                                    resultado = FormaPagamentoDocumentoFiscal.CarteiraDigital;
 
                                 else if( pagamento.DetalhePgtoCartao.FuncaoEspecificaTEF == FuncoesEspecificasTEF.Presente ) // Vale Presente 
                                     resultado = FormaPagamentoDocumentoFiscal.ValePresente;
