@@ -248,7 +248,7 @@ namespace Melnorel.RenlaZa.Business
                 Double diffValorArqControle = Math.Abs(Math.Round(gtECF - gtArquivo, 2));
                 // The stored value is also taken as an absolute value, so a negative operation
                 // value can still match the positive difference.
-                Double valOperacaoEmAndamento = Math.Abs(Util.ToDouble(Sistema.ObterInformacaoGeralSistema(InformacoesGeraisSistema.ValorUltimaOperacao)));
+                Double valOperacaoEmAndamento = Math.Abs(Util.ToDouble(Sistema.ObterInformacaoGeralSistema(InformacoesGeraisSistema.ValorImpactoGT_ECF)));
 
                 // The difference of 2.00 between file and printer is accepted when the last
                 // operation's value is also 2.00 (within one cent), which covers an operation the

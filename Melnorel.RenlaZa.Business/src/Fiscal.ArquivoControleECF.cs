@@ -303,7 +303,7 @@ namespace Melnorel.RenlaZa.Business
                 double diff = Math.Abs(Math.Round(gtLido - gtArquivo, 2));
 
                 //obtém o valor de alguma operação que não foi concluída no PDV
-                double _valorIncompleto = Math.Abs(Util.ToDouble(Sistema.ObterInformacaoGeralSistema(InformacoesGeraisSistema.ValorOperacaoPromocionalPIS)));
+                double _valorIncompleto = Math.Abs(Util.ToDouble(Sistema.ObterInformacaoGeralSistema(InformacoesGeraisSistema.ValorImpactoGT_ECF)));
 
                 // Accepts the mismatch when it equals, within one cent, the value saved for an
                 // operation left incomplete. With a pending value of 25.50 the gap is 0 and the
