@@ -334,7 +334,7 @@ namespace Melnorel.RenlaZa.Business
                     double valorImpacto = calcularValorImpactoGT_ECF(item, itemVendido);
                     // The impact is saved before the printer call so the SAT/NFC-e PIS/COFINS ST
                     // tag can read it; it is cleared to zero once the item is settled.
-                    Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.ValorImpactoUltimoItemVenda, Util.ToString(valorImpacto, "0.00", true), true);
+                    Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.ValorImpactoGT_ECF, Util.ToString(valorImpacto, "0.00", true), true);
                     salvouValorImpactoGT = true;
                 }
 
@@ -372,7 +372,7 @@ namespace Melnorel.RenlaZa.Business
                 // impact to zero.
                 if (salvouValorImpactoGT == false)
                 {
-                    Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.ValorImpactoUltimoItemVenda, 0, true);
+                    Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.ValorImpactoGT_ECF, 0, true);
                 }
             }
 
@@ -451,7 +451,7 @@ namespace Melnorel.RenlaZa.Business
 
             if (salvouValorImpactoGT)
             {
-                Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.ValorImpactoUltimoItemVenda, 0, true);
+                Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.ValorImpactoGT_ECF, 0, true);
             }
 
             // The signed value is negative for a discount, positive for a surcharge, and null when
