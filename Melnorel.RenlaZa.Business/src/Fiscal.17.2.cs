@@ -131,8 +131,8 @@ namespace Melnorel.RenlaZa.Business
                         double quantidadeTotal = itensNaoCancelados.Sum(i => i.Quantidade);
                         double valorTotalLiquido = itensNaoCancelados.Sum(i => i.ValorTotal);
 
-                        double valorDesconto = itensNaoCancelados.Where(i => i.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Valor).Sum(i => i.ValorDescontoAcrescimo);
-                        double valorAcrescimo = (itensNaoCancelados.Where(i => i.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Percentual).Sum(i => i.ValorDescontoAcrescimo));
+                        double valorDesconto = itensNaoCancelados.Where(i => i.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Desconto).Sum(i => i.ValorDescontoAcrescimo);
+                        double valorAcrescimo = (itensNaoCancelados.Where(i => i.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Acrescimo).Sum(i => i.ValorDescontoAcrescimo));
 
                         double valorCancelado = itensCancelados.Sum(i => i.ValorTotal);
 
