@@ -204,9 +204,9 @@ namespace Melnorel.RenlaZa.Business.Programas_de_Fidelidade
                 // gives 7.50, then adding 2 × 1.99 gives 11.48.
                 valorBruto = Math.Round(valorBruto + (item.PrecoUnitario * item.Quantidade), 2);
 
-                if (item.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Porcentagem)
+                if (item.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Desconto)
                     valorDescontos = Math.Round(valorDescontos + item.ValorDescontoAcrescimo, 2);
-                else if (item.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Valor)
+                else if (item.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Acrescimo)
                     valorAcrescimos = Math.Round(valorAcrescimos + item.ValorDescontoAcrescimo, 2);
             }
 
@@ -281,9 +281,9 @@ namespace Melnorel.RenlaZa.Business.Programas_de_Fidelidade
             {
                 valorBruto = Math.Round(valorBruto + (item.PrecoUnitario * item.Quantidade), 2);
 
-                if (item.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Porcentagem)
+                if (item.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Desconto)
                     valorDescontos = Math.Round(valorDescontos + item.ValorDescontoAcrescimo, 2);
-                else if (item.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Valor)
+                else if (item.TipoDescontoAcrescimo == TiposDescontoAcrescimo.Acrescimo)
                     valorAcrescimos = Math.Round(valorAcrescimos + item.ValorDescontoAcrescimo, 2);
             }
 
