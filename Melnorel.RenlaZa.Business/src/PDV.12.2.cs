@@ -31,6 +31,14 @@ namespace Melnorel.RenlaZa.Business
             Servico servico = tipoEntidade == TiposEntidadeItemVenda.Servico ? entidade as Servico : null;
             Bico bico = tipoEntidade == TiposEntidadeItemVenda.Combustivel ? entidade as Bico : null;
 
+            // A nozzle whose tank holds a product instead of a fuel is checked as that product, as
+            // the price check does.
+            if (bico != null && bico.Tanque.Combustivel == null && bico.Tanque.Produto != null)
+            {
+                tipoEntidade = TiposEntidadeItemVenda.Produto;
+                produto = bico.Tanque.Produto;
+            }
+
             if (tipoEntidade == TiposEntidadeItemVenda.Produto)
             {
                 identificador = produto.Id;

@@ -19,7 +19,7 @@ namespace Melnorel.RenlaZa.Tests.Business
         [Fact]
         public void AbastecimentoPendenteDaAutomacaoVendidoEmDinheiro() => PostoTeste.NoPrograma(() =>
         {
-            var posto = new PostoTeste("t5_combustivel", (PerfisLogicos.TIPO_PONTO_VENDA, "s"));
+            var posto = new PostoTeste("t5_combustivel", (PerfisLogicos.TIPO_PONTO_VENDA, "s"), (PerfisLogicos.PerfilGen32_DescontoMaximoPDVG1, "10"));
             // The back office's forecourt: tank 1 of GASOLINA COMUM, pump 1 and its nozzle 1.
             using (var transacao = Sistema.Sessao.BeginTransaction())
             {
@@ -80,6 +80,9 @@ namespace Melnorel.RenlaZa.Tests.Business
                 TipoDescontoAcrescimo = TiposDescontoAcrescimo.NaoIdentificado, ModoIdentificacaoEntidadeItemVenda = ModosIdentificacaoEntidadeItemVenda.ProdutoCombustivelServico,
             }));
             Assert.True(item.Sucesso, item.Mensagem);
+            // A 5% discount on a nozzle whose tank holds a product, not a fuel, is checked as that product's (limit 10%).
+            var bicoProduto = new Data.Bico { Id = 2, Tanque = new Tanque { Id = 2, Produto = Sistema.Sessao.Get<Data.Produto>(1) } };
+            Assert.True(Melnorel.RenlaZa.Business.PDV.ValidarDescontoAcrescimoItemVenda(TiposEntidadeItemVenda.Combustivel, bicoProduto, 10, TiposDescontoAcrescimo.Desconto, 0.5, out mensagem), mensagem);
 
             // The quick cash payment (PDV_Eventos.realizarPagamentoRapidoDinheiro); the closing with the fiscal
             // document (PDV.FinalizarOperacao, the device's job) ends with Venda.Finalizar.
