@@ -1440,9 +1440,9 @@ namespace Melnorel.RenlaZa.Business
                 string mensagemAtencao = null;
                 foreach (Data.ItemVenda i in PDV.VendaAtual.Itens.Where(i => i.Situacao == SituacoesItemVenda.Confirmado))
                 {
-                    // The combustible parcel rule only fires when the profile flag is "s", and the
-                    // first blocked item ends the check.
-                    if ((i.Combustivel != null && i.Combustivel.Id > 0) && permiteVendaCombustivelDebitoCartaoCredito && qtdParcelas > 1)
+                    // The combustible parcel rule only fires when the profile flag is not "s", and
+                    // the first blocked item ends the check.
+                    if ((i.Combustivel != null && i.Combustivel.Id > 0) && !permiteVendaCombustivelDebitoCartaoCredito && qtdParcelas > 1)
                     {
                         mensagemAtencao = "O pagamento parcelado com cartão de crédito (ou débito) não é permitido na venda de combustível";
                         break;

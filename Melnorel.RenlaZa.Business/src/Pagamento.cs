@@ -1466,9 +1466,9 @@ namespace Melnorel.RenlaZa.Business
                     if (item.Situacao == Data.Enum.SituacoesItemVenda.Cancelado)
                         continue;
 
-                    // Fuel items block instalments only when Perfil347 is "s" and more than one
-                    // instalment is asked for.
-                    if (item.Combustivel != null && item.Combustivel.Id > 0 && perfil347 && qtdParcelas > 1)
+                    // Fuel items block instalments only when Perfil347, which permits them, is not
+                    // "s" and more than one instalment is asked for.
+                    if (item.Combustivel != null && item.Combustivel.Id > 0 && !perfil347 && qtdParcelas > 1)
                     {
                         texto = "O pagamento parcelado com cartão de crédito (ou débito) não é permitido na venda de combustível";
                         break;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
 using Melnorel.RenlaZa.Data.Enum;
@@ -19,7 +20,8 @@ namespace Melnorel.RenlaZa.Tests.Business
         [Fact]
         public void AbastecimentoPendenteDaAutomacaoVendidoEmDinheiro() => PostoTeste.NoPrograma(() =>
         {
-            var posto = new PostoTeste("t5_combustivel", (PerfisLogicos.TIPO_PONTO_VENDA, "s"), (PerfisLogicos.PerfilGen32_DescontoMaximoPDVG1, "10"));
+            var posto = new PostoTeste("t5_combustivel", (PerfisLogicos.TIPO_PONTO_VENDA, "s"), (PerfisLogicos.PerfilGen32_DescontoMaximoPDVG1, "10"),
+                (PerfisLogicos.PermiteVendaDeCombustivelComCartaoCreditoDebitoParcelado, "s"));
             // The back office's forecourt: tank 1 of GASOLINA COMUM, pump 1 and its nozzle 1.
             using (var transacao = Sistema.Sessao.BeginTransaction())
             {
@@ -80,6 +82,9 @@ namespace Melnorel.RenlaZa.Tests.Business
                 TipoDescontoAcrescimo = TiposDescontoAcrescimo.NaoIdentificado, ModoIdentificacaoEntidadeItemVenda = ModosIdentificacaoEntidadeItemVenda.ProdutoCombustivelServico,
             }));
             Assert.True(item.Sucesso, item.Mensagem);
+            // Profile 347 permits the fuel's card payment in instalments (PDV.Pagamento's TEF branches ask Pagamento).
+            Assert.True((bool)typeof(Melnorel.RenlaZa.Business.Pagamento).GetMethod("ValidarPermissaoPagamentoCartao", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { TiposTEF.CliSiTef, TiposPagamentoTEF.Credito, 2 }), string.Join("|", posto.Operador.Mensagens));
             // A 5% discount on a nozzle whose tank holds a product, not a fuel, is checked as that product's (limit 10%).
             var bicoProduto = new Data.Bico { Id = 2, Tanque = new Tanque { Id = 2, Produto = Sistema.Sessao.Get<Data.Produto>(1) } };
             Assert.True(Melnorel.RenlaZa.Business.PDV.ValidarDescontoAcrescimoItemVenda(TiposEntidadeItemVenda.Combustivel, bicoProduto, 10, TiposDescontoAcrescimo.Desconto, 0.5, out mensagem), mensagem);
