@@ -174,7 +174,7 @@ namespace Melnorel.RenlaZa.Business
 
                 case "SP":
                     urlHomologacao_QRCode = "https://www.homologacao.nfce.fazenda.sp.gov.br/NFCeConsultaPublica/Paginas/ConsultaQRCode.aspx";
-                    urlProducao_QRCode = "https://www.homologacao.nfce.fazenda.sp.gov.br/NFCeConsultaPublica/Paginas/ConsultaQRCode.aspx";
+                    urlProducao_QRCode = "https://www.nfce.fazenda.sp.gov.br/NFCeConsultaPublica/Paginas/ConsultaQRCode.aspx";
                     break;
 
                 case "TO":

@@ -222,6 +222,8 @@ namespace Melnorel.RenlaZa.Tests.Business
                     // The first NFC-e start after the installation has the library write its settings files and asks
                     // for the program to start again; started again, the files are checked anew (a new process).
                     Assert.True(Melnorel.RenlaZa.Business.NFCe.Inicializar(out bool reiniciar).Sucesso && reiniciar);
+                    // The state's production QR-code address is the consumers' public portal, not the test one.
+                    Assert.Contains("<URLS><SP><Producao>https://www.nfce.fazenda.sp.gov.br/", File.ReadAllText(Path.Combine(Util.PastaExecutavel, "GNE_Framework.xml")));
                     CacheDados.ArquivosNFCeCopiados = false;
                 },
                     (PerfisLogicos.TipoDocumentoFiscal, Util.GetId(TiposDocumentoFiscalParametro.NFCePreferencial).ToString()),
