@@ -440,7 +440,8 @@ namespace Melnorel.RenlaZa.Business
                     }
                 }
             }
-            else if (nota.TipoUtilizacaoNumero == TiposUtilizacaoNumeroNFCe.LiberadoParaTratamentoDescartavelSequencia)
+            else if (nota.TipoUtilizacaoNumero == TiposUtilizacaoNumeroNFCe.LiberadoParaTratamentoDescartavelSequencia
+                     || nota.TipoUtilizacaoNumero == TiposUtilizacaoNumeroNFCe.EmissaoInterrompidaPorQuedaSistema)
             {
                 nota = atualizarSituacaoNotaAtravesConsultaInvoicy(nota, true, out erroConexaoInvoiCy, out msgErro, out codSituacao);
                 if (!erroConexaoInvoiCy

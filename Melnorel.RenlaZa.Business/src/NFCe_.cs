@@ -335,8 +335,8 @@ namespace Melnorel.RenlaZa.Business
                         nfce.IdVendaOrigem = idVendaProblemaImpressao;
                         nfce.SituacaoEnvioGeracao = 0;
                         nfce.SituacaoAutorizacaoGeracao = 0;
-                        nfce.TipoUtilizacaoNumero = TiposUtilizacaoNumeroNFCe.NumeroDescartadoAbortadoAntesUtilizacao;
-                        nfce.ResultadoTratamentoNumero = ResultadosTratamentoNumeroNFCe.InutilizacaoGravadaAposRejeicaoPeloServidorSefaz;
+                        nfce.TipoUtilizacaoNumero = TiposUtilizacaoNumeroNFCe.EmissaoInterrompidaPorQuedaSistema;
+                        nfce.ResultadoTratamentoNumero = ResultadosTratamentoNumeroNFCe.NumeroDescartado;
                         salvarNFCe(nfce);
 
                         Util.GerarLog(TiposLog.Extra, string.Format("A nota {0} foi gravada com o status 'EmissaoInterrompidaPorQuedaSistema' para que seja posteriormente descartada (cancelada ou inutilizada)", numNota));
