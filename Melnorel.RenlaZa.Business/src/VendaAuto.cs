@@ -357,10 +357,10 @@ namespace Melnorel.RenlaZa.Business
         }
 
         /// <summary>
-        /// Releases the card's fuellings and cancels the fiscal document when the sale is still
-        /// valid. It then cancels the sale locally, prints the cancellation receipt, starts a new
-        /// PDV operation and returns the sale id, state and card payments. Returns null with
-        /// mensagemErro when fiscal rules or the fiscal cancellation refuse.
+        /// Cancels the fiscal document when the sale is still valid, then releases the card's free
+        /// fuellings and this sale's. It then cancels the sale locally, prints the cancellation
+        /// receipt, starts a new PDV operation and returns the sale id, state and card payments.
+        /// Returns null with mensagemErro when fiscal rules or the fiscal cancellation refuse.
         /// </summary>
         public static VendaCanceladaResponseAutoAtendimento CancelarVenda(Data.Venda vendaACancelar, bool imprimirComprovantesCancelamentoPgtosTEF, bool cancelarPendenciasTEF, int numeroTerminal, out string mensagemErro)
         {
@@ -372,30 +372,6 @@ namespace Melnorel.RenlaZa.Business
             mensagemErro = string.Empty;
 
             var comandos = new List<Data.ComandoBD>();
-
-            // Takes every fuelling on the card whatever its situation, including ones already
-            // sold.
-            var _abastecimentos = Sistema.Sessao.QueryOver<AbastecimentoPendente>()
-                    .Where(ap => ap.NumeroCartaoClientePAA == vendaACancelar.NumCartaoClientePaa)
-                    .List().ToList();
-
-            foreach (var _abastecimento in _abastecimentos)
-            {
-                CacheDados.gravaLogPaa($"Liberando o abastecimento pendente: {_abastecimento.Id}");
-                CacheDados.gravaLogPaa($"Situação anterior: {_abastecimento.Situacao}");
-                _abastecimento.Situacao = SituacoesAbastecimentoPendente.Pendente;
-                CacheDados.gravaLogPaa($"Situação alterada para: {_abastecimento.Situacao}");
-                CacheDados.gravaLogPaa($"Numero PDV Anterior {_abastecimento.NumeroPDV}");
-                _abastecimento.NumeroPDV = 0;
-                CacheDados.gravaLogPaa($"Numero PDV alterado para {_abastecimento.NumeroPDV}");
-                CacheDados.gravaLogPaa($"Venda ID: {_abastecimento.IdVenda}");
-                _abastecimento.IdVenda = 0;
-                CacheDados.gravaLogPaa($"Venda ID Alterado para {_abastecimento.IdVenda}");
-                comandos.Add(new Data.ComandoBD(_abastecimento, TipoComandoBD.Atualizar));
-            }
-            // This update is committed before any fiscal check, so the fuellings stay released
-            // even when the method later returns null.
-            DAO.ExecutarComandosTransacionados(comandos);
 
             // The PDA application skips all fiscal checks and document cancellation and goes
             // straight to the local cancellation.
@@ -468,6 +444,29 @@ namespace Melnorel.RenlaZa.Business
                     }
                 }
             }
+
+            // Takes the fuellings on the card that are free or belong to this sale, leaving those
+            // sold in other sales.
+            var _abastecimentos = Sistema.Sessao.QueryOver<AbastecimentoPendente>()
+                    .Where(ap => ap.NumeroCartaoClientePAA == vendaACancelar.NumCartaoClientePaa && (ap.IdVenda == 0 || ap.IdVenda == vendaACancelar.Id))
+                    .List().ToList();
+
+            foreach (var _abastecimento in _abastecimentos)
+            {
+                CacheDados.gravaLogPaa($"Liberando o abastecimento pendente: {_abastecimento.Id}");
+                CacheDados.gravaLogPaa($"Situação anterior: {_abastecimento.Situacao}");
+                _abastecimento.Situacao = SituacoesAbastecimentoPendente.Pendente;
+                CacheDados.gravaLogPaa($"Situação alterada para: {_abastecimento.Situacao}");
+                CacheDados.gravaLogPaa($"Numero PDV Anterior {_abastecimento.NumeroPDV}");
+                _abastecimento.NumeroPDV = 0;
+                CacheDados.gravaLogPaa($"Numero PDV alterado para {_abastecimento.NumeroPDV}");
+                CacheDados.gravaLogPaa($"Venda ID: {_abastecimento.IdVenda}");
+                _abastecimento.IdVenda = 0;
+                CacheDados.gravaLogPaa($"Venda ID Alterado para {_abastecimento.IdVenda}");
+                comandos.Add(new Data.ComandoBD(_abastecimento, TipoComandoBD.Atualizar));
+            }
+            // Committed only once the fiscal checks and cancellation above have passed.
+            DAO.ExecutarComandosTransacionados(comandos);
 
             // Local cancellation happens only once the fiscal document has been cancelled or
             // needed no cancelling.

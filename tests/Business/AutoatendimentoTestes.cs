@@ -149,6 +149,12 @@ namespace Melnorel.RenlaZa.Tests.Business
             AbastecimentoPendente vendido = Sistema.Sessao.Get<AbastecimentoPendente>(idAbastecimento);
             Assert.Equal(SituacoesAbastecimentoPendente.Vendido, vendido.Situacao);
             Assert.Equal(gravada.Id, vendido.IdVenda);
+
+            // Another sale of the card whose cancellation the fiscal side refuses (NFC-e not started) leaves the
+            // fuelling sold in this one as it is.
+            Assert.Null(VendaAuto.CancelarVenda(new Data.Venda { NumCartaoClientePaa = cartao, DocumentoFiscal = new Data.NFCe { NumeroIdentificacaoDocumento = 1 }, Situacao = SituacoesVenda.Valida }, false, true, (int)Sistema.NumeroTerminal, out string _));
+            Sistema.Sessao.Clear();
+            Assert.Equal(gravada.Id, Sistema.Sessao.Get<AbastecimentoPendente>(idAbastecimento).IdVenda);
         });
     }
 }
