@@ -454,11 +454,11 @@ namespace Melnorel.RenlaZa.Business
         
         /// <summary>
         /// Returns a non-blank plate, or an empty string when the operator cancels. It starts from
-        /// the sale's plate as the default value, so vendaAtual must not be null.
+        /// the sale's plate as the default value, or from none outside a sale.
         /// </summary>
         private static string solicitarPlacaVeloe(Melnorel.RenlaZa.Data.Venda vendaAtual)
         {
-            string placa = vendaAtual.PlacaVeiculo;
+            string placa = vendaAtual != null ? vendaAtual.PlacaVeiculo : string.Empty;
             bool solicitarNumLimite;
 
             do

@@ -195,6 +195,24 @@ namespace Melnorel.RenlaZa.Tests.TEFDedicado
       Assert.True(DTEF.FinalizarConjuntoTransacoes(conjunto, true));
     }
 
+    // A toll-tag card payment outside a sale (TEF.TransacaoDTEF.cs RealizarTransacaoDTEF with the Veloe manager and no
+    // sale): the plate is asked with no default; the operator leaves it, so nothing is paid and no pending record stays.
+    [Fact]
+    public void DTEF_VeloeForaDaVendaPedeAPlaca()
+    {
+      var banco = BancoTeste.CriarBanco("i55_dtefveloe");
+      Melnorel.RenlaZa.Business.Sistema.ConfigurarSessao(new Melnorel.RenlaZa.Business.ConexaoBancoDados { Apelido = "i55_dtefveloe", DadosConexao = banco.DadosConexao, Senha = banco.Senha });
+      Melnorel.RenlaZa.Business.PDV.VendaAtual = new Venda();
+      ConjuntoTransacoesDTEF conjunto = DTEF.IniciarConjuntoTransacoes(5557, DateTime.Now);
+      TransacaoDTEF transacao = null;
+
+      Assert.False(Melnorel.RenlaZa.Business.TEF.RealizarTransacaoDTEF(conjunto, 25, FuncoesTEF.CartaoGenerico, ref transacao, null, 0, new GerenciadorTEF { Id = Melnorel.RenlaZa.Business.Veloe.IdGerenciadorTefIntegracaoVeloe }));
+
+      Assert.Contains("Informe a placa", operador.Perguntas);
+      Assert.Equal(0, Melnorel.RenlaZa.Business.Sistema.Sessao.QueryOver<PendenciaTEF>().RowCount());
+      Melnorel.RenlaZa.Business.PDV.VendaAtual = null;
+    }
+
     [Fact]
     public void DTEF_TransacaoNegadaPelaRede()
     {
