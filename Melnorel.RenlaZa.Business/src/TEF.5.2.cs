@@ -347,9 +347,8 @@ namespace Melnorel.RenlaZa.Business
                                     }
                                 }
 
-                                // A failed block stops all remaining copies. The outer breaks then
-                                // leave the do-while, so the retry prompt further down is not
-                                // reached for these failures.
+                                // A failed block stops all remaining copies; the open document
+                                // is then closed below or on the retry, and the prompt is shown.
                                 if (errorPrint) break;
 
                                 if (textoImpresso.Length > 0)
@@ -369,10 +368,9 @@ namespace Melnorel.RenlaZa.Business
                                     }
                                 }
                             }
-                            if (errorPrint) break;
                             // Only the voucher is closed here. A management report is closed after
                             // the if-block so that all copies share one report.
-                            if (!relatorioGerencial)
+                            if (!errorPrint && !relatorioGerencial)
                             {
                                 sucesso = ComunicacaoECF.FecharComprovanteCreditoDebito();
                                 if (sucesso)
@@ -382,7 +380,6 @@ namespace Melnorel.RenlaZa.Business
                                 else
                                 {
                                     errorPrint = true;
-                                    break;
                                 }
                             }
                         }
@@ -409,8 +406,7 @@ namespace Melnorel.RenlaZa.Business
                     }
                 }
 
-                // Only a failure to close the report reaches this prompt, because the print and
-                // voucher-close failures leave the loop through break. Answering yes repeats the
+                // Any print or close failure reaches this prompt. Answering yes repeats the
                 // whole print as a management report; any still-open document is closed at the top
                 // of the next pass.
                 if (errorPrint)

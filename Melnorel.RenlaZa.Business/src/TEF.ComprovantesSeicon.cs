@@ -501,7 +501,7 @@ namespace Melnorel.RenlaZa.Business
                                         retorno = ComunicacaoECF.ImprimirTextoEmComprovanteCreditoDebito(palavraPorPalavra);
                                     
                                     // A failed chunk stops this copy, and the checks after the
-                                    // loop then leave the do loop.
+                                    // loop then skip the voucher close and lead to the prompt.
                                     if (!retorno)
                                     {
                                         erroESemPapel = true;
@@ -536,13 +536,9 @@ namespace Melnorel.RenlaZa.Business
                                 }
                             }
                         }
-                        if (erroESemPapel)
-                        {
-                            break;
-                        }
                         // The voucher is closed once, after all copies; a failed close marks the
-                        // error and leaves the do loop.
-                        if (!relatorioGerencial)
+                        // error, which leads to the prompt.
+                        if (!erroESemPapel && !relatorioGerencial)
                         {
                             retorno = ComunicacaoECF.FecharComprovanteCreditoDebito();
                             if (retorno)
@@ -550,7 +546,6 @@ namespace Melnorel.RenlaZa.Business
                             else
                             {
                                 erroESemPapel = true;
-                                break;
                             }
                         }
                     }
