@@ -216,9 +216,9 @@ namespace Melnorel.RenlaZa.UI
                     {
                         PreContaExterna.PreConta.Itens.Single(i => i.NumeroItem == itemGrid.NumeroItem).ValorTotal = itemGrid.ValorTotal;
                         PreContaExterna.PreConta.Itens.Single(i => i.NumeroItem == itemGrid.NumeroItem).ValorDescontoAcrescimo = itemGrid.ValorDesconto;
-                        // Marks the item's adjustment type as a percentage discount, even though
-                        // the stored value is the currency amount computed in the grid.
-                        PreContaExterna.PreConta.Itens.Single(i => i.NumeroItem == itemGrid.NumeroItem).TipoDescontoAcrescimo = TiposDescontoAcrescimo.PorcentagemDesconto;
+                        // Marks the item's adjustment type as a discount, the currency amount
+                        // computed in the grid.
+                        PreContaExterna.PreConta.Itens.Single(i => i.NumeroItem == itemGrid.NumeroItem).TipoDescontoAcrescimo = TiposDescontoAcrescimo.Desconto;
                     }
                 }
             }
