@@ -13,8 +13,10 @@ namespace Melnorel.RenlaZa.UI
 
         public BotoesOKCancelar BarraBotoesOkCancelar { get { return barraBotoes; } set { barraBotoes = value; } }
         public DataGrid DataGrid { get { return dataGrid; } }
-        public CheckBox checkBoxAll { get { return checkBoxAll; } }
-        public CheckBox checkBoxSelecionado { get { return checkBoxSelecionado; } }
+        public CheckBox CheckBoxAll { get { return checkBoxAll; } }
+        // The row checkbox that was last checked or unchecked (each row has its own).
+        public CheckBox CheckBoxSelecionado { get { return checkBoxSelecionado; } }
+        private CheckBox checkBoxSelecionado;
 
         public event RoutedEventHandler CheckBoxChanged;
         public event RoutedEventHandler CheckBoxAllChanged;
@@ -82,6 +84,7 @@ namespace Melnorel.RenlaZa.UI
 
         private void checkBoxSelecionado_Changed(object sender, RoutedEventArgs e)
         {
+            checkBoxSelecionado = sender as CheckBox;
             CheckBoxChanged(sender, e);
         }
 
