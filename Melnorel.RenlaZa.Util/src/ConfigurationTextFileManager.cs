@@ -47,14 +47,15 @@ namespace Melnorel.RenlaZa
                 {
                     //Extrai o nome e o valor do parâmetro da linha de texto
                     int splitterPos = fileLine.IndexOf(separatorCharacter);
-                    // Lines without '=' or starting with it are kept unchanged. A repeated key
-                    // within one section makes Add throw.
+                    // Lines without '=' or starting with it are kept unchanged. A key repeated
+                    // within one section keeps its first value, the one read and rewritten.
                     if (splitterPos > 0)
                     {
                         string parameterName = fileLine.Substring(0, splitterPos).Trim();
                         string parameterValue = fileLine.Substring(splitterPos + 1).Trim();
                         string parameterIdentification = currentSection.ToUpper() + "|||" + parameterName.ToUpper();
-                        currentFileParameters.Add(parameterIdentification, new ConfigurationTextFileParameter(currentSection, parameterName, parameterValue));
+                        if (!currentFileParameters.ContainsKey(parameterIdentification))
+                            currentFileParameters.Add(parameterIdentification, new ConfigurationTextFileParameter(currentSection, parameterName, parameterValue));
                     }
                 }
             }

@@ -118,6 +118,14 @@ namespace Melnorel.RenlaZa.Tests.NaoFiscal
         }
 
         [Fact]
+        public void ConversorIniComChaveRepetida_PortaAbreComAPortaGravada()
+        {
+            File.WriteAllText(Path.Combine(raiz, "Config", "Conversor.ini"), "[SI300]\r\nPORTA=NULL\r\nPORTA=NULL\r\nVELOCIDADE=NULL\r\nMETODO_DE_COMUNICACAO=NULL\r\nIP_E_PORTA=NULL\r\n[SISTEMA]\r\nLOG=0\r\n");
+
+            Assert.True(abrirPortaELerStatus().SucessoComando);
+        }
+
+        [Fact]
         public void HomologacaoDepoisDaSI300_NaoImprimeNaImpressora()
         {
             Assert.True(abrirPortaELerStatus().SucessoComando);
