@@ -2,8 +2,8 @@
  * Builds the JSON-shaped message sent over a payment websocket, and the shape of its reply.
  * DadosWebSocket holds the action and a transacao built from the sale, with the QR code set after
  * construction. The transacao constructor copies the sale's net total and ECF start time. It maps
- * every item, whatever its Situacao, into a Cesta entry taken from the item's product: the
- * description, the ANP code as SKU, the box quantity and the initial cost price. The lowercase
+ * every item, whatever its Situacao, into a Cesta entry: the product's description and ANP code
+ * as SKU, and the item's quantity sold and unit price. The lowercase
  * property names are kept as they stand, since they set the message keys.
  */
 using System;
@@ -43,8 +43,8 @@ namespace Melnorel.RenlaZa.Business
             {
                 nome = x.Produto.Descricao,
                 produtoSku = x.Produto.CodigoANP,
-                quantidade = x.Produto.QuantidadeCaixa,
-                valor = x.Produto.PrecoCustoInicial
+                quantidade = x.Quantidade,
+                valor = x.PrecoUnitario
             }).ToArray();
         }
 

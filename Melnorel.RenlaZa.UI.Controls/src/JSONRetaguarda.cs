@@ -43,8 +43,9 @@ namespace Melnorel.RenlaZa.UI
         {
             this.valorTotal = venda.ValorTotalLiquido;
             this.dataHoraRequisicao = venda.DataHoraInicioOperacaoECF;
-            // Each basket entry is built only from product fields, not from the sale line itself.
-            this.cesta = venda.Itens.Select(x => new Cesta { nome = x.Produto.Descricao, produtoSku = x.Produto.CodigoANP, quantidade = x.Produto.QuantidadeCaixa, valor = x.Produto.PrecoCustoInicial }).ToArray();
+            // Each basket entry takes its name and SKU from the product, and the quantity sold and
+            // unit price from the sale line.
+            this.cesta = venda.Itens.Select(x => new Cesta { nome = x.Produto.Descricao, produtoSku = x.Produto.CodigoANP, quantidade = x.Quantidade, valor = x.PrecoUnitario }).ToArray();
         }
         public string codigoTerminal { get; set; }
         public string codigoPedido { get; set; }
