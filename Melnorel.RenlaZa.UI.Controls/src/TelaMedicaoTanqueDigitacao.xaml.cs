@@ -200,8 +200,8 @@ namespace Melnorel.RenlaZa.UI
                     }
 
                     bool alertado;
-                    // If the alert routine reports that it did not warn the user, a generic
-                    // message is shown, so the user always gets some warning on this path.
+                    // The alert routine's out value tells whether any tank matched a reading;
+                    // only when none did is the user also told that no valid measurement was found.
                     Abastecimento.AlertarMedicoesTanquesInvalidos(itensConsultaMedicaoPfc, tanquesHabilitados, TiposMedicaoTanque.MedicaoEstoqueFisico, out alertado);
                     if (!alertado)
                         CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Nenhuma medição válida foi encontrada.\r\nVerifique a configuração do campo 'Código de Automação' dos tanques.",
