@@ -744,15 +744,20 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                 if (aguardar)
                 {
                     bool tempoTimeOutExcedido = false;
+                    DateTime inicioEspera = DateTime.Now;
 
                     // Waits until InformarMensagemRecebida, on the listener's thread, has stored both
                     // a socket and a reply for this terminal, reading both again after each pause.
+                    // A terminal that has not answered within twice its wait (its own prompt time,
+                    // and as long again for the answer to arrive) is taken as gone.
                     while (socketHandle[numeroTerminal] == null || mensagemRecebida[numeroTerminal] == null)
                     {
+                        if (tempoTimeOutExcedido = DateTime.Now.Subtract(inicioEspera).TotalSeconds > 2 * this.timeOutSegundos)
+                            break;
                         System.Threading.Thread.Sleep(10);
                     }
 
-                    if (this.GerarLogsAdicionais)
+                    if (this.GerarLogsAdicionais && !tempoTimeOutExcedido)
                     {
                         GerarLog("Mensagem recebida do POS:", numeroTerminal);
 
@@ -762,9 +767,9 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                         }
                     }
 
-                    // The reply is rejected, and the terminal disconnected, when field 274 (the
-                    // same field as 0x112) is not empty or when field 0x115 differs from the NID
-                    // sent; NID 4521 needs 0x115 to read "4521".
+                    // The reply is rejected, and the terminal disconnected, when the wait timed
+                    // out, when field 274 (the same field as 0x112) is not empty or when field
+                    // 0x115 differs from the NID sent; NID 4521 needs 0x115 to read "4521".
                     if (tempoTimeOutExcedido ||
                         !CapturaCampoEspecifico(mensagemRecebida[numeroTerminal].Campos, 274).IsNullOrTrimEmpty() || 
                         this.CapturaCampoEspecifico(mensagemRecebida[numeroTerminal].Campos, 0x115) != nidTransacao.ToString())

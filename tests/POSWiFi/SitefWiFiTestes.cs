@@ -110,6 +110,29 @@ namespace Melnorel.RenlaZa.Tests.POSWiFi
         });
 
         /// <summary>
+        /// A POS switched off after its last message: the command is written on its connection and no
+        /// answer comes back, so the wait ends after twice the terminal's wait and the command fails.
+        /// </summary>
+        [Fact]
+        public void POSQueNaoRespondeOComandoFalhaAoFimDaEspera()
+        {
+            var escuta = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            escuta.Start();
+            using (var terminal = new TcpClient())
+            {
+                terminal.Connect(System.Net.IPAddress.Loopback, ((System.Net.IPEndPoint)escuta.LocalEndpoint).Port);
+                var pos = new InteracaoSitefWiFi(1, true);
+                pos.InformarMensagemRecebida(1, escuta.AcceptSocket(), null);
+                bool sucesso = true;
+                var envio = new Thread(() => sucesso = pos.ApresentarMensagemVisor(1, "Aguarde", TiposMensagemVisor.NaoAguardar, TiposAlertaSonoro.Nenhum)) { IsBackground = true };
+                envio.Start();
+                Assert.True(envio.Join(15000), "A espera pela resposta do POS não terminou");
+                Assert.False(sucesso);
+            }
+            escuta.Stop();
+        }
+
+        /// <summary>
         /// A command of the service: its message type and fields (tag and length as the service writes them).
         /// </summary>
         class Comando
