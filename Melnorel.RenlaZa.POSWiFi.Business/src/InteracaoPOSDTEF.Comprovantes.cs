@@ -25,10 +25,12 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             var resultado = true;
             var idPreVendaTEF = preVendaTEF.Id;
 
-            // Finishing is skipped once the pre-sale is in either finalized state or flagged
-            // Finalizado, so repeated calls for the same pre-sale do not finish it twice.
+            // Finishing is skipped once the pre-sale is in either finalized state, having its
+            // fiscal document issued or flagged Finalizado, so repeated calls for the same
+            // pre-sale do not finish it twice.
             if (preVendaTEF.Situacao != StatusPreVendaTEF.FinalizadaComComprovantes &&
                 preVendaTEF.Situacao != StatusPreVendaTEF.FinalizadaSemComprovantes &&
+                preVendaTEF.Situacao != StatusPreVendaTEF.ProcessandoEmissaoComprovanteFiscal &&
                 preVendaTEF.Finalizado == false)
                 Operacao.EfetivarPreVendaTEF(preVendaTEF.Id, ControladorPOSDTEF.NumeroPDV);
 
@@ -97,10 +99,11 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                 api.Dados.mensagemErro = "";
             }
             else if (preVendaTEF != null && ((preVendaTEF.Situacao == StatusPreVendaTEF.Finalizada ||
-                                              preVendaTEF.Situacao == StatusPreVendaTEF.FinalizadaSemComprovantes)))
+                                              preVendaTEF.Situacao == StatusPreVendaTEF.FinalizadaSemComprovantes ||
+                                              preVendaTEF.Situacao == StatusPreVendaTEF.ProcessandoEmissaoComprovanteFiscal)))
             {
-                // The sale is finished but the fiscal text is not ready yet; the result stays true
-                // so the terminal can ask again.
+                // The sale is finished or its fiscal document is being issued, but the fiscal
+                // text is not ready yet; the result stays true so the terminal can ask again.
                 api.Dados.resposta = "AGUARDADOCFISCAL";
             }
             else

@@ -110,11 +110,12 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             {
                 pos.GerarLog(acao + " - Obteve prevendaTEF - ID: " + preVendaTEF.Id, this.numeroTerminal);
 
-                // A pre-sale that is already finished or awaiting its fiscal receipt has been
-                // settled at the till, so it is not cancelled and its receipts are returned
-                // instead.
+                // A pre-sale that is already finished, awaiting its fiscal receipt or having it
+                // issued has been settled at the till, so it is not cancelled and its receipts
+                // are returned instead.
                 if (preVendaTEF.Situacao == StatusPreVendaTEF.Finalizada
-                    || preVendaTEF.Situacao == StatusPreVendaTEF.AguardandoComprovanteFiscal)
+                    || preVendaTEF.Situacao == StatusPreVendaTEF.AguardandoComprovanteFiscal
+                    || preVendaTEF.Situacao == StatusPreVendaTEF.ProcessandoEmissaoComprovanteFiscal)
                 {
                     pos.GerarLog(acao + " - PrevendaTEF já baixa ou em processo de baixa", this.numeroTerminal);
 

@@ -142,5 +142,30 @@ namespace Melnorel.RenlaZa.Tests.POSWiFi
             Assert.True(preVenda.Finalizado);
             Assert.True(preVenda.ErroNaFinalizacao);
         }
+
+        /// <summary>
+        /// The D-TEF POS asks to cancel (apiCancelaOperacao) while the till issues the fiscal document
+        /// of its latest pre-sale: the pre-sale is left as it is, not cancelled nor finished again.
+        /// </summary>
+        [Fact]
+        public void CancelamentoDoPOSDuranteAEmissaoDoDocumentoFiscalNaoCancelaAPreVenda()
+        {
+            Sistema.ConfigurarSessao(new Melnorel.RenlaZa.Business.ConexaoBancoDados { Apelido = "e5_prevendatef", DadosConexao = banco.Value.DadosConexao, Senha = banco.Value.Senha });
+            var preVenda = new PreVendaTEF { DataHoraCPU = DateTime.Now, NumeroTerminal = 7, Situacao = StatusPreVendaTEF.ProcessandoEmissaoComprovanteFiscal };
+            Melnorel.RenlaZa.Business.DAO.Salvar(preVenda);
+            ControladorPOSDTEF.POS = new POSLog();
+            ControladorPOSDTEF.POS.InicializarObjetosLogPorTerminal(0);
+
+            dynamic parametros = new System.Dynamic.ExpandoObject();
+            parametros.idOperacaoAC = "0";
+            parametros.formaPagamento = "1";
+            typeof(InteracaoPOSDTEF).GetMethod("apiCancelaOperacao", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(new InteracaoPOSDTEF("POS0007", null), new object[] { 7, parametros });
+
+            Sistema.Sessao.Clear();
+            preVenda = Melnorel.RenlaZa.Business.DAO.RecuperarUnico<PreVendaTEF>(preVenda.Id);
+            Assert.Equal(StatusPreVendaTEF.ProcessandoEmissaoComprovanteFiscal, preVenda.Situacao);
+            Assert.False(preVenda.Finalizado);
+        }
     }
 }
