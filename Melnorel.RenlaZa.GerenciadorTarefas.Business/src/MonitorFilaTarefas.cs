@@ -1047,11 +1047,13 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
         private bool aguardarDecisaoTipoTratamentoErro(ConexaoBancoDados conexao, ref Tarefa tarefa, out bool estourouTempoLimiteEspera)
         {
             // A choice already on the task decides at once: repeat returns true and ignore returns
-            // false, without waiting. Otherwise the task is saved with the error flag set and the
+            // false, without waiting. Repeat counts once: it is cleared, so the next failure asks
+            // again. Otherwise the task is saved with the error flag set and the
             // choice reset, then reloaded until the operator sets one of those two values.
             estourouTempoLimiteEspera = false;
             if (tarefa.TipoTratamentoErroExecucaoTarefa == TiposTratamentoErroExecucaoTarefa.Repetir) //caso já esteja na situação de repetir, repete
             {
+                tarefa.TipoTratamentoErroExecucaoTarefa = TiposTratamentoErroExecucaoTarefa.AguardandoDecisaoUsuario;
                 return true;
             }
             else if (tarefa.TipoTratamentoErroExecucaoTarefa == TiposTratamentoErroExecucaoTarefa.Abortar) // caso já tenha sido definido para ignorar permanente, apenaes ignora
@@ -1093,6 +1095,7 @@ namespace Melnorel.RenlaZa.GerenciadorTarefas.Business
                     {
                         gerarLog("Usuário optou por repetir a execução da tarefa com ID=" + tarefa.Id.ToString());
                         repetirSolicitacaoTipoTratamento = true;
+                        tarefa.TipoTratamentoErroExecucaoTarefa = TiposTratamentoErroExecucaoTarefa.AguardandoDecisaoUsuario;
                     }
                     else if (tarefa.TipoTratamentoErroExecucaoTarefa == TiposTratamentoErroExecucaoTarefa.Abortar)
                     {

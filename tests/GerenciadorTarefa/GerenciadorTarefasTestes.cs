@@ -262,6 +262,29 @@ namespace Melnorel.RenlaZa.Tests.GerenciadorTarefa
         }
 
         [Fact]
+        public void TarefaImpressao_RepetirUmaVezFalhaDeNovo_PerguntaAoOperadorOutraVez()
+        {
+            // The PDV waits on the task and the operator chose to repeat it; the printer refuses it again.
+            var fila = new FilaImpressao { Id = 5, Descricao = "Documentos PDV 5", NumeroColunasImpressao = 48, Ativa = true, TipoFila = TiposFilaImpressao.Documentos };
+            var conexao = prepararBanco(fila);
+            Tarefa tarefa = enfileirarImpressao(fila, "COMPROVANTE\r\n" + Util.TagAtivarImpressaoImagem + Path.Combine(raiz, "rodape.bmp") + Util.TagDesativarImpressaoImagem + "\r\n");
+            tarefa.AguardarDecisaoAposOcorrenciaErro = true;
+            tarefa.TipoTratamentoErroExecucaoTarefa = TiposTratamentoErroExecucaoTarefa.Repetir;
+            DAO.Salvar(tarefa);
+
+            iniciar(conexao, new List<RoteamentoFilaImpressao> { roteamentoSI300(fila) }, null);
+            // After the one repeat the queue waits for the operator's choice again, and takes it.
+            tarefa = aguardarTarefa(tarefa.Id, t => t.TipoTratamentoErroExecucaoTarefa == TiposTratamentoErroExecucaoTarefa.AguardandoDecisaoUsuario);
+            Assert.Equal(TiposTratamentoErroExecucaoTarefa.AguardandoDecisaoUsuario, tarefa.TipoTratamentoErroExecucaoTarefa);
+            tarefa.TipoTratamentoErroExecucaoTarefa = TiposTratamentoErroExecucaoTarefa.Abortar;
+            DAO.Salvar(tarefa);
+            tarefa = aguardarTarefa(tarefa.Id, t => t.Situacao == SituacoesTarefa.Concluida);
+            encerrar();
+
+            Assert.Equal(SituacoesTarefa.Concluida, tarefa.Situacao);
+        }
+
+        [Fact]
         public void TarefaImpressao_ImpressoraDesligadaNoInicio_FilaReiniciadaImprimeEEncerra()
         {
             // The printer is off when the queue starts: its monitor fails and is started again 10 seconds
