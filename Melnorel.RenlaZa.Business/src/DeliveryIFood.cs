@@ -669,6 +669,7 @@ namespace Melnorel.RenlaZa.Business
                         foreach (ItemPreConta item in preConta.Itens)
                             comandos.Add(new ComandoBD(item, TipoComandoBD.Criar));
 
+                        double valorDistribuido = 0d;
                         foreach (var pag in p.payments)
                         {
                             // Each payment gets a card detail for the delivery payment system, and
@@ -684,7 +685,11 @@ namespace Melnorel.RenlaZa.Business
                             // Every payment uses the default delivery-card payment method.
                             Data.FormaPagamento fp = FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CARTAO_DELIVERY);
 
-                            Pagamento.AdicionarPagamento(preConta, fp, null, preConta.ValorTotalLiquido, null, detalhe, null, null);
+                            // Each payment takes its part of the net total in proportion to its value, and the
+                            // last one what is left, so the payments add up to the total once.
+                            double valorPgto = pag == p.payments.Last() ? Math.Round(preConta.ValorTotalLiquido - valorDistribuido, 2) : Math.Round(preConta.ValorTotalLiquido * pag.value / p.payments.Sum(x => x.value), 2);
+                            valorDistribuido += valorPgto;
+                            Pagamento.AdicionarPagamento(preConta, fp, null, valorPgto, null, detalhe, null, null);
                         }
 
                         // The ticket goes last in the same transaction as the pre-bill and its

@@ -111,7 +111,7 @@ namespace Melnorel.RenlaZa.Tests.Business
                     "\"deliveryAddress\":{\"streetName\":\"RUA A\",\"streetNumber\":\"10\",\"city\":\"SAO PAULO\"}}"),
                 ("pedidos/m-123/4322.json", "{\"items\":[{\"name\":\"AGUA\",\"quantity\":1,\"price\":3.5,\"externalCode\":\"2\"," +
                     "\"subItems\":[{\"name\":\"GELO\",\"quantity\":1,\"price\":0.5}],\"subItemsPrice\":0.5}]," +
-                    "\"payments\":[{\"name\":\"VISA\",\"code\":\"VIS\",\"prepaid\":true}]}"));
+                    "\"payments\":[{\"name\":\"VISA\",\"code\":\"VIS\",\"prepaid\":true},{\"name\":\"VISA\",\"code\":\"VIS\",\"prepaid\":true}]}"));
             var servidor = new ServicoIFood.ServidorIFood("http://localhost:8210/", pasta);
             servidor.Iniciar();
             try
@@ -147,6 +147,9 @@ namespace Melnorel.RenlaZa.Tests.Business
                 Assert.Equal(new[] { 2, 1 }, preConta.Itens.OrderBy(i => i.NumeroItem).Select(i => i.Produto.Id));
                 Assert.Equal(37.0, preConta.Pagamentos.Single().Valor);
                 Data.FichaPreConta semCliente = Melnorel.RenlaZa.Business.FichaPreConta.RecuperarFichaPorId(4322);
+                // Paid with two cards, which together pay its total once.
+                Assert.Equal(2, semCliente.PreConta.Pagamentos.Count);
+                Assert.Equal(semCliente.PreConta.ValorTotalLiquido, semCliente.PreConta.Pagamentos.Sum(pg => pg.Valor), 2);
                 Assert.Equal(new[] { ficha.CodigoBarras, semCliente.CodigoBarras }, File.ReadAllLines(Path.Combine(pasta, "reconhecidos.txt")));
             }
             finally
