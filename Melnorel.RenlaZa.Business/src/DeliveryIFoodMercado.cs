@@ -464,6 +464,7 @@ namespace Melnorel.RenlaZa.Business
 
                         // Adds one card payment for each entry in pedido.Pagamentos, each linked
                         // to the integrated payment manager and marked as a delivery transaction.
+                        double valorDistribuido = 0d;
                         foreach(Data.IFoodMercado_Json_Classes.Pagamento pgto in pedido.Pagamentos)
                         {
                             DetalhePagamentoCartao detalhePgtoDelivery = Pagamento.CriarDetalhePgtoCartaoReferenteSistemaIntegrado(
@@ -472,9 +473,11 @@ namespace Melnorel.RenlaZa.Business
                             detalhePgtoDelivery.FuncaoEspecificaTEF = FuncoesEspecificasTEF.TransacaoDelivery;
                             
                             Data.FormaPagamento formaPgtoDelivery = FormaPagamento.ObterFormaPagamentoPadrao(ClassesFormaPagamento.CartaoCreditoRedeAdministradora);
-                            // The amount passed is the pre-bill's ValorTotalLiquido; the payment
-                            // entry's own fields are not read.
-                            Pagamento.AdicionarPagamento(preContaGerada, formaPgtoDelivery, null, preContaGerada.ValorTotalLiquido, null, detalhePgtoDelivery, null, null);
+                            // Each entry takes its part of the pre-bill's ValorTotalLiquido in proportion to
+                            // its Valor, and the last one what is left, so the entries add up to the total once.
+                            double valorPgto = pgto == pedido.Pagamentos.Last() ? Math.Round(preContaGerada.ValorTotalLiquido - valorDistribuido, 2) : Math.Round(preContaGerada.ValorTotalLiquido * pgto.Valor / pedido.Pagamentos.Sum(x => x.Valor), 2);
+                            valorDistribuido += valorPgto;
+                            Pagamento.AdicionarPagamento(preContaGerada, formaPgtoDelivery, null, valorPgto, null, detalhePgtoDelivery, null, null);
                         }
                         comandos.Add(new ComandoBD(fichaPreConta, TipoComandoBD.Inserir));
 

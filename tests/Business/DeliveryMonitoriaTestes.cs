@@ -172,7 +172,9 @@ namespace Melnorel.RenlaZa.Tests.Business
                 ("pedidos/555/812.json", "{\"cliente\":{\"nome\":\"JOSE CLIENTE\",\"cpf\":\"\"},\"cpfNaNota\":false," +
                     "\"items\":[{\"produto\":\"AGUA\",\"codigoBarra\":\"7890000000002\",\"plu\":\"2\",\"quantidade\":3,\"valor\":3.5}," +
                     "{\"produto\":\"OLEO\",\"codigoBarra\":\"7890000000001\",\"plu\":\"1\",\"quantidade\":1,\"valor\":30,\"desistencia\":true}]," +
-                    "\"pagamentos\":[{\"nome\":\"CREDITO\",\"tipo\":\"ONLINE\"}],\"enderecoEntrega\":{\"logradouro\":\"RUA B\",\"numero\":\"20\"}}"));
+                    "\"pagamentos\":[{\"nome\":\"CREDITO\",\"tipo\":\"ONLINE\"}],\"enderecoEntrega\":{\"logradouro\":\"RUA B\",\"numero\":\"20\"}}"),
+                ("pedidos/555/813.json", "{\"items\":[{\"produto\":\"OLEO\",\"codigoBarra\":\"7890000000001\",\"plu\":\"1\",\"quantidade\":1,\"valor\":30}]," +
+                    "\"pagamentos\":[{\"nome\":\"CREDITO\",\"tipo\":\"ONLINE\"},{\"nome\":\"CREDITO\",\"tipo\":\"ONLINE\"}]}"));
             var servidor = new ServicoSiteMercado.ServidorSiteMercado("http://localhost:8211/api/v1/", pasta);
             servidor.Iniciar();
             try
@@ -206,6 +208,9 @@ namespace Melnorel.RenlaZa.Tests.Business
                 Assert.Equal(10.5, preConta.ValorTotalLiquido);
                 Assert.Equal(new[] { 2 }, preConta.Itens.Select(i => i.Produto.Id));
                 Assert.Equal(10.5, preConta.Pagamentos.Single().Valor);
+                // An order paid with two cards: together they pay its total once.
+                Data.PreConta duasFormas = Melnorel.RenlaZa.Business.FichaPreConta.RecuperarFichaPorId(813).PreConta;
+                Assert.Equal(new[] { 15.0, 15.0 }, duasFormas.Pagamentos.Select(pg => pg.Valor));
             }
             finally
             {
