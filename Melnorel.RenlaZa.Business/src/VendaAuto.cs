@@ -94,8 +94,9 @@ namespace Melnorel.RenlaZa.Business
                     var _abastecimento = DAO.RecuperarLista<AbastecimentoPendente>().Where(x => x.NumeroCartaoClientePAA != null && x.Situacao == SituacoesAbastecimentoPendente.Pendente && x.Id == item.FuellingId).FirstOrDefault();
                     if (_abastecimento == null) continue;
 
-                    // preConta holds the pre-bill returned for the latest matching fuelling.
-                    preConta = AdicionarItemPreConta(null, _abastecimento, numeroTerminal, out mensagemErroVenda);
+                    // Passing preConta back in makes each later fuelling an item of the same
+                    // pre-bill.
+                    preConta = AdicionarItemPreConta(preConta, _abastecimento, numeroTerminal, out mensagemErroVenda);
                     // The filter above already requires Pendente, so this save keeps the fuelling
                     // pending.
                     _abastecimento.Situacao = SituacoesAbastecimentoPendente.Pendente;
@@ -264,7 +265,7 @@ namespace Melnorel.RenlaZa.Business
         }
 
         /// <summary>
-        /// Does the first half of FinalizarOperacao but passes the growing pre-bill into each call,
+        /// Does the first half of FinalizarOperacao: it passes the growing pre-bill into each call,
         /// so every matching fuelling lands in one pre-bill; nothing is paid or written off here.
         /// Returns null when no fuelling matches or passes validation, or on an exception.
         /// mensagemErroVenda keeps the message of the last processed item.

@@ -155,6 +155,31 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.Null(VendaAuto.CancelarVenda(new Data.Venda { NumCartaoClientePaa = cartao, DocumentoFiscal = new Data.NFCe { NumeroIdentificacaoDocumento = 1 }, Situacao = SituacoesVenda.Valida }, false, true, (int)Sistema.NumeroTerminal, out string _));
             Sistema.Sessao.Clear();
             Assert.Equal(gravada.Id, Sistema.Sessao.Get<AbastecimentoPendente>(idAbastecimento).IdVenda);
+
+            // VendaAuto.FinalizarOperacao with two fuellings of the card: both become items of one pre-account.
+            var idsDoPedido = new List<int>();
+            using (var transacao = Sistema.Sessao.BeginTransaction())
+            {
+                foreach (double encerrante in new[] { 1020.031, 1030.031 })
+                {
+                    var abastecimento = new AbastecimentoPendente
+                    {
+                        Id = Melnorel.RenlaZa.Business.DAO.ObterProximoIdTabela(Sistema.Sessao, "GEN_ABASTECIMENTO_PENDENTE_ID", 1),
+                        DataHora = DateTime.Now, DataHoraAutomacao = DateTime.Now, EncerranteInicial = encerrante, EncerranteFinal = encerrante + 10,
+                        Quantidade = 10, PrecoUnitario = 5.99, ValorTotal = 59.90, NumeroCartaoClientePAA = cartao,
+                        Bico = Sistema.Sessao.Get<Data.Bico>(1), Combustivel = Sistema.Sessao.Get<Data.Combustivel>(1), Situacao = SituacoesAbastecimentoPendente.Pendente,
+                    };
+                    Sistema.Sessao.Save(abastecimento);
+                    idsDoPedido.Add(abastecimento.Id);
+                }
+                transacao.Commit();
+            }
+            pedido = new SaleRequestAutoAtendimento { Uid = Guid.NewGuid(), Customers = new Customers { Id = -1 }, Items = idsDoPedido.Select(i => new Items { Id = i, FuellingId = i }).ToList(), Payments = new List<Payments>() };
+            VendaAuto.FinalizarOperacao(pedido, (int)Sistema.NumeroTerminal, out string _);
+            Sistema.Sessao.Clear();
+            IList<ItemPreConta> itensDoPedido = Sistema.Sessao.QueryOver<ItemPreConta>().WhereRestrictionOn(i => i.AbastecimentoPendente.Id).IsIn(idsDoPedido.ToArray()).List();
+            Assert.Equal(2, itensDoPedido.Count);
+            Assert.Single(itensDoPedido.Select(i => i.PreConta.Id).Distinct());
         });
     }
 }
