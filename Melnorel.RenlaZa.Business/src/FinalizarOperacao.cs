@@ -3,8 +3,8 @@
  * the current sale, the pre-account ticket being edited and the defaults for the next item.
  * SmartPos totals the payments, settles change, then emits a SAT receipt, NFC-e or NF-e, finalizes
  * the sale and starts a new operation; when the fiscal step fails it calls CancelarVendaSmartPos,
- * which asks the fiscal device to cancel and then has CancelarSmartPos queue every database
- * reversal into one transaction. EfetivarVendaPreConta turns the effective items of an open ticket
+ * which asks the fiscal device to cancel and, unless that fails, has CancelarSmartPos queue every
+ * database reversal into one transaction. EfetivarVendaPreConta turns the effective items of an open ticket
  * into sale items: each passes ValidarEntidadeItemVenda and the price, quantity and total checks,
  * then VenderItem opens the receipt on the first item and AdicionarItem persists it and moves
  * stock.
@@ -2367,6 +2367,10 @@ namespace Melnorel.RenlaZa.Business
                     }
                 }
             }
+			// A fiscal cancellation that failed leaves the sale and its document as they are.
+			if (!resultado)
+				return false;
+
 			// The local teardown runs after the fiscal step without releasing the ticket's pump
 			// reservations.
 			CancelarSmartPos(vendaACancelar, false, true, false);

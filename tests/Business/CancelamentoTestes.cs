@@ -49,6 +49,13 @@ namespace Melnorel.RenlaZa.Tests.Business
             var cfe = Sistema.Sessao.Get<CFeSAT>(cancelada.DocumentoFiscal.Id);
             Assert.Matches(@"^CFe\d{44}$", cfe.ChaveAcessoCancelamento);
             Assert.NotEqual(cfe.ChaveAcessoVenda, cfe.ChaveAcessoCancelamento);
+
+            // SmartPOS's cancellation of a sale with its receipt open whose CF-e the SAT refuses to cancel
+            // (no longer its last one) reports the failure and leaves the sale as it is.
+            cancelada.Situacao = SituacoesVenda.Iniciada;
+            cancelada.DocumentoFiscal = cfe;
+            Assert.False(Melnorel.RenlaZa.Business.FinalizarOperacao.CancelarVendaSmartPos(cancelada));
+            Assert.Equal(SituacoesVenda.Iniciada, cancelada.Situacao);
         });
     }
 }
