@@ -493,12 +493,13 @@ namespace Melnorel.RenlaZa.Business
                                 venda2.Itens.Add(itemVenda);
                             }
 
-                            // If this second note fails after the first was issued, the range is
-                            // not saved, and the next run will issue the first note again for the
-                            // same sales.
+                            // If this second note fails after the first was issued, the first is
+                            // cancelled and the range is not saved, so the next run issues both
+                            // notes again for the same sales.
                             var notaEmitida2 = NotaFiscalEletronica.EmitirNotaFiscalEletronica(venda2, "5926", false);
                             if (notaEmitida2 == null)
                             {
+                                NotaFiscalEletronica.RealizarOperacaoNFe(notaEmitida1, "cancelar", out bool _);
                                 CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não foi possível emitir as NFs de agregação de insumos", TiposMensagem.Erro);
                                 return;
                             }
