@@ -106,10 +106,9 @@ namespace Melnorel.RenlaZa.Business
             // password in SQL, so one typed value identifies and authenticates at once; "12" +
             // "345" matches input "12345". The column names are raw SQL, not mapped properties.
             criteria.Add(Expression.Sql("(CODIGO || SENHA_VENDA) = ?", senha, NHibernateUtil.String))
-                                       .SetResultTransformer(new FullAliasToBeanResultTransformer(typeof(Data.Funcionario)))
-                                       .SetMaxResults(1);
+                                       .SetResultTransformer(new FullAliasToBeanResultTransformer(typeof(Data.Funcionario)));
 
-            return criteria.UniqueResult<Data.Funcionario>();
+            return criteria.List<Data.Funcionario>().FirstOrDefault();
         }
 
         public static Data.Funcionario RecuperarPorId(int id)

@@ -91,14 +91,13 @@ namespace Melnorel.RenlaZa.Business
 
             // The input must equal the staff code followed directly by the sales password, for
             // example code 12 and password 345 match "12345". A null input is compared as an empty
-            // string. SetMaxResults(1) keeps UniqueResult to one row even when several staff or
-            // joined parameter rows match.
+            // string. Every joined parameter row is read, the transformer folds them into one
+            // staff member, and the first staff member is taken even when several match.
             criteria
                 .Add(Expression.Sql("(CODIGO || SENHA_VENDA) = ?", senha ?? string.Empty, NHibernate.NHibernateUtil.String))
-                .SetResultTransformer(new FullAliasToBeanResultTransformer(typeof(Data.Funcionario)))
-                .SetMaxResults(1);
+                .SetResultTransformer(new FullAliasToBeanResultTransformer(typeof(Data.Funcionario)));
 
-            var func = criteria.UniqueResult<Data.Funcionario>();
+            var func = criteria.List<Data.Funcionario>().FirstOrDefault();
             return func;
         }
 

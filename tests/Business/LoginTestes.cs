@@ -57,5 +57,33 @@ namespace Melnorel.RenlaZa.Tests.Business
             Assert.True(Seguranca.TemPermissao("2.1.1"));
             Assert.True(Sistema.VerificarPermissaoAcessoFuncionalidadeUsandoPadraoParametroPrivilegioMinimo(PerfisLogicos.PERMITIR_LANC_CONSUMO_PROPRIO, "Consumo Próprio", "O lançamento de Consumo Próprio não é permitido"));
         });
+
+        /// <summary>
+        /// The staff member identified by code and sales password (004 ControleIdentificacaoPessoa) with the
+        /// parameters asked for: each of them comes with him, not only the first.
+        /// </summary>
+        [Fact]
+        public void FuncionarioPelaSenhaTrazTodosOsParametrosPedidos() => PostoTeste.NoPrograma(() =>
+        {
+            var posto = new PostoTeste("t1_senhafuncionario");
+            using (var transacao = Sistema.Sessao.BeginTransaction())
+            {
+                var frentista = Sistema.Sessao.Get<Data.Funcionario>(1);
+                frentista.SenhaVenda = "345";
+                foreach (int id in new[] { 30, 31 })
+                {
+                    var atributo = new Data.ParametroAtributoLogico { Id = id, Descricao = "PARAMETRO " + id, TipoEntidade = 1, TipoClassePessoa = 0, TipoDado = "T" };
+                    Sistema.Sessao.Save(atributo);
+                    Sistema.Sessao.Save(new Data.ValorParametroPessoa { Pessoa = frentista, ParametroAtributoLogico = atributo, Valor = "V" + id });
+                }
+                transacao.Commit();
+            }
+            Sistema.Sessao.Clear();
+
+            Data.Funcionario pessoa = Melnorel.RenlaZa.Business.Funcionario.RecuperarPorSenha("1345", new System.Collections.Generic.List<int> { 30, 31 });
+
+            Assert.Equal("JOAO FRENTISTA", pessoa.Nome);
+            Assert.Equal(new[] { "V30", "V31" }, pessoa.Parametros.Select(p => p.Valor).OrderBy(v => v));
+        });
     }
 }
