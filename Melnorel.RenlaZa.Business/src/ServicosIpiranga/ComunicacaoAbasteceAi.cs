@@ -93,7 +93,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga
                 Util.GerarLog(TiposLog.Ipiranga, "ERRO na conversão do conteúdo do parâmetro remoto 'IntegracaoAbasteceAi': " + ex.GetExceptionDetails(), false);
             }
 
-            if (salvarParametroLocal)
+            if (salvarParametroLocal && parametros != null)
                 Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.ParametrosIntegracaoAbasteceAi, parametro);
 
             return parametros;

@@ -257,8 +257,8 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga
         /// <returns></returns>
         public ValorParametroIntegracaoKmv ObterParametros()
         {
-            // Only a value read from remote is written back, so the local copy is refreshed from
-            // remote and never rewritten with itself.
+            // Only a value read from remote that parses is written back, so the local copy is
+            // refreshed from remote and never rewritten with itself or with text that fails to parse.
             var salvarParametroLocal = true;
             //Obtém o parâmetro remoto
             string parametro = AdministracaoRemota.LerParametroRemoto("IntegracaoIpirangaKmv");
@@ -290,7 +290,7 @@ namespace Melnorel.RenlaZa.Business.ServicosIpiranga
                 Util.GerarLog(TiposLog.kmv, "O conteúdo do parâmetro possui " + parametro.Length + " caracteres");
             }
 
-            if (salvarParametroLocal)
+            if (salvarParametroLocal && dadosIntegracaoKMV != null)
             {
                 Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.ParametrosKmvIpiranga, parametro);
             }
