@@ -19,7 +19,7 @@ namespace Melnorel.RenlaZa.Data.Mapping
             Map(x => x.GerenciadorTEFId, "GERENCIADOR_TEF_ID");
             // The POS number is stored as a plain column, not as a reference.
             Map(x => x.PDV, "PDV_ID");
-            Map(x => x.NumeroTerminal, "NUMERO_TERMINAL").Length(10);
+            Map(x => x.NumeroTerminal, "NUMERO_TERMINAL").Length(20);
             Map(x => x.Ativo, "SN_ATIVO");
             Map(x => x.CodigoEstabelecimento, "CODIGO_ESTABELECIMENTO").Length(20);
             Map(x => x.SerialPOS, "SERIAL_POS").Length(30);
