@@ -3,9 +3,10 @@
  * existing row, then written as one MAPA_RESUMO row built from its partial totals, plus one
  * ALIQUOTA_MAPA_ECF row per ICMS rate, all sent in one batch. A manual sale is rebuilt as an
  * ordinary Venda and handed to processarVenda. The montarQuery helpers check the target table and
- * the ids, load the source row through Sistema.Sessao, and return one INSERT string or null,
- * logging what happened. montarQueryDescontoApp99 hands back, through its out parameter, the id
- * that montarQueryItemDescontoApp99 writes into each item row.
+ * the ids, load the source row through Sistema.Sessao, and return one INSERT string or null
+ * (montarQueryItemDescontoApp99 a list, one for each discounted item), logging what happened.
+ * montarQueryDescontoApp99 hands back, through its out parameter, the id that
+ * montarQueryItemDescontoApp99 writes into each item row.
  */
 using System;
 using System.Collections.Generic;
@@ -351,12 +352,13 @@ namespace Melnorel.RenlaZa.Replicador.Business
         }
 
         /// <summary>
-        /// Builds the insert for a sale's item discount. It links the row to the header id that
-        /// montarQueryDescontoApp99 returned through its out parameter.
+        /// Builds the inserts for a sale's item discounts, one for each item that has one. It links
+        /// the rows to the header id that montarQueryDescontoApp99 returned through its out parameter.
         /// </summary>
-        private string montarQueryItemDescontoApp99(Venda venda, int ecfConsumidorId, int desconto99EcfConsumidorId)
+        private List<string> montarQueryItemDescontoApp99(Venda venda, int ecfConsumidorId, int desconto99EcfConsumidorId)
         {
             string logMessage = null;
+            List<string> comandos = new List<string>();
             string tableName = "DESCONTO_ITEM_ECF_CONSUMIDOR_99";
             string tableNamePfWin = "DESC_ITEM_CONSUMIDOR_99";
 
@@ -394,13 +396,15 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             campos.Add(new CampoInstrucaoSQL("PARTNERSHIP_FEE", itemDesconto99Venda.PartnershipFee));
                             campos.Add(new CampoInstrucaoSQL("ORDER_ITEM_ID", itemDesconto99Venda.OrderItemId));
 
-                            return SQLUtil.ObterComandoSQL(tableName, campos, TiposComandoSQL.INSERT, null);
+                            comandos.Add(SQLUtil.ObterComandoSQL(tableName, campos, TiposComandoSQL.INSERT, null));
+                            continue;
                         }
 
                         // For an item without a discount row, the message is set and the loop
                         // moves on to the next item.
                         logMessage = string.Format("ATENÇÃO: O sistema não conseguiu recuperar os itens desconto 99 da venda id: {0} do ecf consumidor id: {1}", venda.Id, ecfConsumidorId);
                     }
+                    return comandos;
                 }
                 else
                 {

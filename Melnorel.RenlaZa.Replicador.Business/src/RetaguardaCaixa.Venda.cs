@@ -1256,11 +1256,11 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 if (comandoObsFiscApp != null)
                     comandosSQL.Add(comandoObsFiscApp);
 
-                // The item-level discount statement uses the header id from the previous call
+                // The item-level discount statements use the header id from the previous call
                 // together with the sale's items. A null return adds nothing.
-                String comandosObsFiscAppItens = montarQueryItemDescontoApp99(venda, idCupomFiscalPFW, idRegistoObsFiscDescApp99);
+                List<String> comandosObsFiscAppItens = montarQueryItemDescontoApp99(venda, idCupomFiscalPFW, idRegistoObsFiscDescApp99);
                 if (comandosObsFiscAppItens != null)
-                    comandosSQL.Add(comandosObsFiscAppItens);
+                    comandosSQL.AddRange(comandosObsFiscAppItens);
             }
 
             ///  Executa todos os comandos

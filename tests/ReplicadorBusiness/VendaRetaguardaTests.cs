@@ -55,7 +55,7 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
         // The back office and the till of a test, and the sale with a product and a fuel item paid in cash (40.00 of it
         // by Cartão POS when asked) that the till finishes (with an authorized NFC-e unless another fiscal document is given)
         // and the pass brings to the back office.
-        private void replicarVendaFinalizada(string nome, Data.DocumentoFiscal documentoFiscal = null, bool parteEmCartaoPOS = false)
+        private void replicarVendaFinalizada(string nome, Data.DocumentoFiscal documentoFiscal = null, bool parteEmCartaoPOS = false, bool descontoApp99 = false)
         {
             string arquivoRetaguarda = "/var/lib/renlaza/r3a_replic_retaguarda_" + nome + ".fdb";
             retaguarda = BancoRetaguardaTeste.CriarBanco(arquivoRetaguarda);
@@ -99,6 +99,14 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
             }
             foreach (object registro in new List<object> { itemOleo, itemGasolina }.Concat(pagamentos))
                 DAONegocio.Salvar(registro);
+            if (descontoApp99)
+            {
+                // The app's discount on the sale and on each of its two items, as PDV.AplicarDescontoApp99 keeps them.
+                venda.DescontoApp99 = new DescontoApp99 { Venda = venda, Codigo = "55", OrderId = "66", DataHoraMovimento = DateTime.Now };
+                DAONegocio.Salvar(venda.DescontoApp99);
+                foreach (var item in new[] { itemOleo, itemGasolina })
+                    DAONegocio.Salvar(new ItemDescontoApp99 { ItemVenda = item, DescontoApp99 = venda.DescontoApp99, ProductCode = item.Id.ToString(), OrderItemId = item.Id.ToString(), DiscountAmount = 1 });
+            }
             venda.Itens = new HashedSet<ItemVenda>(new List<ItemVenda> { itemOleo, itemGasolina });
             venda.Pagamentos = new HashedSet<Data.Pagamento>(pagamentos);
             Melnorel.RenlaZa.Business.PDV.VendaAtual = venda;
@@ -119,6 +127,15 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
             Assert.Equal(1m, consultar(retaguarda, "SELECT QTDE FROM MOVIMENTO_LOCAL_ESTOQUE WHERE PRODUTO_ID = 10 AND LOCAL_ESTOQUE_ID = 2 AND CFWIN_ID = " + itemOleo.Id));
             Assert.Equal(10m, consultar(retaguarda, "SELECT A.QTDE FROM ABASTECIMENTO_AUTOMACAO A JOIN ITEM_VENDA_CFWIN I ON I.ABASTECIMENTO_AUTOMACAO_ID = A.ABASTECIMENTO_AUTOMACAO_ID " +
                 "WHERE A.COMBUSTIVEL_ID = 3 AND A.ABASTECIMENTO_ID = 77 AND I.CFWIN_ID = " + itemGasolina.Id));
+        }
+
+        [Fact]
+        public void VendaComDescontoApp99EmDoisItensLevaODescontoDeCadaItemARetaguarda()
+        {
+            replicarVendaFinalizada("venda_desconto99", descontoApp99: true);
+
+            Assert.Equal(string.Format("{0}|{1}", itemOleo.Id, itemGasolina.Id), consultar(retaguarda, "SELECT LIST(PRODUCT_CODE, '|') FROM (SELECT D.PRODUCT_CODE FROM DESCONTO_ITEM_ECF_CONSUMIDOR_99 D " +
+                "JOIN ECF_CONSUMIDOR E ON E.ECF_CONSUMIDOR_ID = D.ECF_CONSUMIDOR_ID WHERE E.CFWIN_ID = " + venda.Id + " ORDER BY D.ORDER_ITEM_ID)"));
         }
 
         [Fact]
