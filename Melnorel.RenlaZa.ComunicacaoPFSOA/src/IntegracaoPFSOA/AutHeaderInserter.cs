@@ -14,7 +14,7 @@ namespace Melnorel.RenlaZa.IntegracaoPFSOA
     /// </summary>
     public class AutHeaderInserter : IClientMessageInspector
     {
-        private static string idSessaoPFSOA = string.Empty;
+        private string idSessaoPFSOA = string.Empty;
 
         private static XmlElement FindNodeByTitle(XmlDocument doc, string title)
         {
