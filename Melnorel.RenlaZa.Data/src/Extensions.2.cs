@@ -27,9 +27,9 @@ namespace Melnorel.RenlaZa.Data
             // registered with the session factory.
             Type persistentType = persistentObject.GetUnproxiedType();
             IClassMetadata classMetadata = sessionFactory.GetClassMetadata(persistentType);
-            // The copy is created from the runtime type, which for a proxy is the proxy class, and
-            // is cast back to T at the end.
-            var dto = Activator.CreateInstance(persistentObject.GetType());
+            // The copy is created from the mapped type, not from a proxy class, and is cast back
+            // to T at the end.
+            var dto = Activator.CreateInstance(persistentType);
 
             //Id
             object id = classMetadata.GetIdentifier(persistentObject, EntityMode.Poco);
@@ -58,15 +58,15 @@ namespace Melnorel.RenlaZa.Data
                         foreach (var item in (ICollection)itemParent)
                         {
                             // The target collection is created on the first item and typed from
-                            // that item's runtime type. An empty source collection leaves the
+                            // that item's mapped type. An empty source collection leaves the
                             // copy's property unassigned.
                             if (col == null)
                             {
                                 if (itemParent is Iesi.Collections.ISet)
-                                    dtoPropertyInfo.SetValue(dto, Activator.CreateInstance(typeof(Iesi.Collections.Generic.HashedSet<>).MakeGenericType(new[] { item.GetType() })), null);
+                                    dtoPropertyInfo.SetValue(dto, Activator.CreateInstance(typeof(Iesi.Collections.Generic.HashedSet<>).MakeGenericType(new[] { item.GetUnproxiedType() })), null);
 
                                 if (itemParent is IList)
-                                    dtoPropertyInfo.SetValue(dto, Activator.CreateInstance(typeof(List<>).MakeGenericType(new[] { item.GetType() })), null);
+                                    dtoPropertyInfo.SetValue(dto, Activator.CreateInstance(typeof(List<>).MakeGenericType(new[] { item.GetUnproxiedType() })), null);
 
                                 col = dtoPropertyInfo.GetValue(dto, null);
                             }

@@ -42,11 +42,11 @@ namespace Melnorel.RenlaZa.Data
         /// <typeparam name="T">Tipo do objeto</typeparam>
         public static T ConvertToDTO<T>(this T persistentObject, ISessionFactory sessionFactory) where T : class
         {
-            // The metadata lookup needs the mapped class rather than a proxy subclass, hence the
-            // unproxied type.
+            // The metadata lookup and the copy need the mapped class rather than a proxy subclass,
+            // hence the unproxied type.
             Type type = GetUnproxiedType(persistentObject);
             IClassMetadata meta = sessionFactory.GetClassMetadata(type);
-            object copy = Activator.CreateInstance(((object)persistentObject).GetType());
+            object copy = Activator.CreateInstance(type);
 
             //Copia o identificador.
             object id = meta.GetIdentifier(persistentObject, EntityMode.Poco);
@@ -73,17 +73,17 @@ namespace Melnorel.RenlaZa.Data
                         object newCollection = null;
                         foreach (object reference in (collection as ICollection))
                         {
-                            // The target collection is created from the first element's runtime
+                            // The target collection is created from the first element's mapped
                             // type. An initialized but empty collection therefore leaves the
                             // copy's property as its constructor set it.
                             if (newCollection == null)
                             {
                                 // Sets become HashedSet and lists become List, each parameterized
-                                // by the first element's runtime type.
+                                // by the first element's mapped type.
                                 if (collection is ISet)
-                                    attribute.SetValue(copy, Activator.CreateInstance(typeof(HashedSet<>).MakeGenericType(new Type[] { reference.GetType() })), null);
+                                    attribute.SetValue(copy, Activator.CreateInstance(typeof(HashedSet<>).MakeGenericType(new Type[] { reference.GetUnproxiedType() })), null);
                                 if (collection is IList)
-                                    attribute.SetValue(copy, Activator.CreateInstance(typeof(List<>).MakeGenericType(new Type[] { reference.GetType() })), null);
+                                    attribute.SetValue(copy, Activator.CreateInstance(typeof(List<>).MakeGenericType(new Type[] { reference.GetUnproxiedType() })), null);
 
                                 newCollection = attribute.GetValue(copy, null);
                             }

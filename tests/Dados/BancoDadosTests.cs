@@ -25,6 +25,36 @@ namespace Melnorel.RenlaZa.Tests.Dados
             Assert.Equal(2, ultimoId);
         }
 
+        // A sale with one item, written and then cleared from the session, so the next read of the sale can be a lazy proxy.
+        private static int salvarVendaComItem()
+        {
+            var terminal = new Data.PDV { Id = 1, Descricao = "PDV 1", Ativo = true };
+            var caixa = new Data.Caixa { PDV = terminal, DataMovimento = DateTime.Today, Turno = 1, Status = Data.Enum.TiposStatusCaixa.Aberto, DataHoraAberturaCPU = DateTime.Now };
+            var venda = new Data.Venda { Caixa = caixa, DataHoraInicioOperacaoCPU = DateTime.Now, ValorTotalLiquido = 30 };
+            using (var transacao = DBManager.Sessao.BeginTransaction())
+            {
+                foreach (object registro in new object[] { terminal, caixa, venda, new ItemVenda { Venda = venda, Quantidade = 1, PrecoUnitario = 30, ValorTotal = 30, Situacao = Data.Enum.SituacoesItemVenda.Ativo } })
+                    DBManager.Sessao.Save(registro);
+                transacao.Commit();
+            }
+            DBManager.Sessao.Clear();
+            return venda.Id;
+        }
+
+        [Fact]
+        public void EntidadeEmProxyConvertidaEmDTOViraOTipoMapeado()
+        {
+            ConexaoBancoDados conexao = BancoTeste.CriarBanco("dto_proxy");
+            DBManager.AbrirConexao(conexao);
+            int id = salvarVendaComItem();
+
+            var copia = DBManager.Sessao.Load<Data.Venda>(id).ConvertToDTO(DBManager.Sessao.SessionFactory);
+            DBManager.FecharConexao(conexao);
+
+            Assert.Equal(typeof(Data.Venda), copia.GetType());
+            Assert.Equal(id, copia.Id);
+        }
+
         [Fact]
         public void SenhaNaFormaGravadaVoltaPelaCriptografia()
         {
