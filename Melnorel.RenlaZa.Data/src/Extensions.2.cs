@@ -188,10 +188,10 @@ namespace Melnorel.RenlaZa.Data
                             if (parentType != null && member.GetUnproxiedType().Equals(parentType))
                                 break;
 
-                            // Passes the runtime type, which for a proxy is the proxy class, as
-                            // parentType for the children.
+                            // Passes the mapped type, not a proxy class, as parentType for the
+                            // children.
                             if (member != null)
-                                member.UnproxyObjectTree(sessionFactory, maxDepth - 1, persistentObject.GetType());
+                                member.UnproxyObjectTree(sessionFactory, maxDepth - 1, persistentType);
                         }
                     }
                 }
@@ -207,7 +207,7 @@ namespace Melnorel.RenlaZa.Data
                         //	retornar da hierarquia do itemvenda.
                         if (parentType == null || !entity.GetUnproxiedType().Equals(parentType))
                         {
-                            object obj = entity.UnproxyObjectTree(sessionFactory, maxDepth - 1, persistentObject.GetType());
+                            object obj = entity.UnproxyObjectTree(sessionFactory, maxDepth - 1, persistentType);
                             // SetValue can throw ArgumentException when the returned object's type
                             // does not fit the property. In that case the property keeps its
                             // previous value.

@@ -259,7 +259,7 @@ namespace Melnorel.RenlaZa.Data
                                 // The returned value is not stored, so collection items stay in
                                 // place. Only the properties of each item's underlying object are
                                 // rewritten by the recursive call.
-                                item.UnproxyObjectTree(sessionFactory, maxDepth - 1, persistentObject.GetType());
+                                item.UnproxyObjectTree(sessionFactory, maxDepth - 1, type);
                             }
                         }
                     }
@@ -282,7 +282,7 @@ namespace Melnorel.RenlaZa.Data
 
                         // Yields either the walked, unproxied value or, past the depth limit, a
                         // placeholder that replaces the reference.
-                        object trulyValue = value.UnproxyObjectTree(sessionFactory, maxDepth - 1, persistentObject.GetType());
+                        object trulyValue = value.UnproxyObjectTree(sessionFactory, maxDepth - 1, type);
                         try
                         {
                             attribute.SetValue(copy, trulyValue, null);

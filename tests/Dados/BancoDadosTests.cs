@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Melnorel.RenlaZa.DAO;
 using Melnorel.RenlaZa.Data;
 using Xunit;
@@ -53,6 +54,21 @@ namespace Melnorel.RenlaZa.Tests.Dados
 
             Assert.Equal(typeof(Data.Venda), copia.GetType());
             Assert.Equal(id, copia.Id);
+        }
+
+        [Fact]
+        public void ArvoreDeProxyMantemAReferenciaDoItemAVenda()
+        {
+            ConexaoBancoDados conexao = BancoTeste.CriarBanco("arvore_proxy");
+            DBManager.AbrirConexao(conexao);
+            var venda = DBManager.Sessao.Load<Data.Venda>(salvarVendaComItem());
+
+            venda.UnproxyObjectTree(DBManager.Sessao.SessionFactory, 1);
+            ItemVenda item = venda.Itens.Single();
+            DBManager.FecharConexao(conexao);
+
+            // The item's link back to its sale stays the sale itself, not an id-only copy.
+            Assert.Same(venda, item.Venda);
         }
 
         [Fact]
