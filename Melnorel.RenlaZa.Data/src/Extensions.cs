@@ -416,7 +416,6 @@ namespace Melnorel.RenlaZa.Data
             if (collection == null)
                 return default(T);
             IEnumerator enumerator = collection.GetEnumerator();
-            enumerator.Reset();
 
             // If index is not found, returns null.
             Boolean notFound = false;

@@ -72,6 +72,13 @@ namespace Melnorel.RenlaZa.Tests.Dados
         }
 
         [Fact]
+        public void PosicaoDeUmaSequenciaDeConsultaDevolveOItem()
+        {
+            // A query's enumerator cannot be reset; the item must still be found.
+            Assert.Equal("b", new[] { "a", "b" }.Select(s => s).GetObjectInSpecifiedPosition(1));
+        }
+
+        [Fact]
         public void SenhaNaFormaGravadaVoltaPelaCriptografia()
         {
             // The INI keeps a password as the hex text of its Blowfish form (Token keeps its
