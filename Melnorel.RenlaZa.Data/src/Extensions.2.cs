@@ -290,7 +290,6 @@ namespace Melnorel.RenlaZa.Data
             if (collection == null)
                 return default(T);
             IEnumerator enumerator = collection.GetEnumerator();
-            enumerator.Reset();
 
             bool positionFound = false;
 
