@@ -185,7 +185,7 @@ namespace Melnorel.RenlaZa.Data
                         foreach (object member in collection)
                         {
                             //	Se o pai deste pai é ele mesmo saia, ou seja, se esta voltando pra página principal.
-                            if (parentType != null && member.GetUnproxiedType().Equals(parentType))
+                            if (parentType != null && member != null && member.GetUnproxiedType().Equals(parentType))
                                 break;
 
                             // Passes the mapped type, not a proxy class, as parentType for the

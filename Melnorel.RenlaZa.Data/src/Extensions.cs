@@ -240,7 +240,7 @@ namespace Melnorel.RenlaZa.Data
                             // the object that led here. This cuts back-references such as a
                             // child's collection pointing at its parent, and later elements in
                             // that collection are not visited either.
-                            if (parentType != null)
+                            if (parentType != null && item != null)
                             {
                                 if (item.GetUnproxiedType().Equals(parentType))
                                 {
