@@ -79,6 +79,7 @@ namespace Melnorel.RenlaZa.Tests.TEFDedicado
     {
       Environment.SetEnvironmentVariable("CLISITEF_STANDIN_RECUSA", null);
       Environment.SetEnvironmentVariable("DPOS_STANDIN_RECUSA", null);
+      Environment.SetEnvironmentVariable("CLISITEF_STANDIN_CAMPO", null);
       CacheDados.ComunicacaoUsuario = null;
     }
 
@@ -165,6 +166,21 @@ namespace Melnorel.RenlaZa.Tests.TEFDedicado
 
       Assert.Empty(conjunto.Transacoes);
       Assert.Contains("Transação negada pelo SiTef", operador.Mensagens);
+    }
+
+    // A card payment outside a sale (a receipt, a settlement) whose client asks for the plate: the operator types it.
+    [Fact]
+    public void CliSiTef_PlacaPedidaForaDaVendaPerguntadaAoOperador()
+    {
+      Environment.SetEnvironmentVariable("CLISITEF_STANDIN_CAMPO", "1111:7:7:Placa do veiculo");
+      operador.OpcoesEscolhidas.Add("Credito");
+      operador.Respostas["placa"] = "ABC1234";
+      ConjuntoTransacoesCliSiTef conjunto = CliSiTef.IniciarConjuntoTransacoes(4325, DateTime.Now);
+
+      Assert.NotNull(RealizarTransacaoSiTef(conjunto, 30));
+
+      Assert.Contains("Placa do veiculo", operador.Perguntas);
+      Assert.True(CliSiTef.FinalizarTransacao(conjunto, true));
     }
 
     [Fact]

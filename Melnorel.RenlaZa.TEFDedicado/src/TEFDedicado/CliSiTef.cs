@@ -1148,7 +1148,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
                                     }
                                 }
                             }
-                            else if ((tipoCampo == 1111 || isCampoPlaca) && Util.ObterApenasLetrasENumeros(venda.PlacaVeiculo).Length > 5) //Placa do veículo
+                            else if ((tipoCampo == 1111 || isCampoPlaca) && venda != null && Util.ObterApenasLetrasENumeros(venda.PlacaVeiculo).Length > 5) //Placa do veículo
                             {
                                 ocultarMensagemLogTransacao = true;
                                 bufferResposta = Util.ObterApenasLetrasENumeros(venda.PlacaVeiculo);                                
@@ -1170,7 +1170,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
 
                                 break;
                             }   
-                            else if ((tipoCampo == 1112 || isCampoQuilometragem) && venda.Kilometragem > 0)
+                            else if ((tipoCampo == 1112 || isCampoQuilometragem) && venda != null && venda.Kilometragem > 0)
                             {
                                 ocultarMensagemLogTransacao = true;
                                 bufferResposta = venda.Kilometragem + string.Empty;                                
@@ -1186,7 +1186,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
                                 }
                                 break;
                             }
-                            else if (isCampoCondutor && !Util.IsNullOrTrimEmpty(venda.Motorista) && Util.ObterApenasNumeros(venda.Motorista) == venda.Motorista &&
+                            else if (isCampoCondutor && venda != null && !Util.IsNullOrTrimEmpty(venda.Motorista) && Util.ObterApenasNumeros(venda.Motorista) == venda.Motorista &&
                                      venda.Motorista.Length >= tamanhoMinimo && (venda.Motorista.Length <= tamanhoMaximo || tamanhoMaximo <= 0))
                             {
                                 ocultarMensagemLogTransacao = true;

@@ -23,6 +23,9 @@
  * the transaction at the authorisation step and the continuation returns that number (for
  * example -40, transaction refused by SiTef; any non-negative value is taken as -40).
  * Without ConfiguraIntSiTefInterativo first, IniciaFuncaoSiTefInterativo returns -1.
+ *
+ * Extra field: with CLISITEF_STANDIN_CAMPO set to "<field>:<minimum>:<maximum>:<prompt>", the
+ * client asks that field (command 30) once the amount is confirmed, before the authorisation.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -34,7 +37,7 @@
 #define MAX_PENDENTES 64
 
 enum Passo { CABECALHO, MENU, CARTAO, VALIDADE, CODIGO, PARCELAS, ADM_MENU, ADM_NSU, CONFIRMACAO,
-             PROCESSANDO, AUTORIZACAO, CAMPOS, FIM };
+             CAMPO_EXTRA, PROCESSANDO, AUTORIZACAO, CAMPOS, FIM };
 
 static int configurado = 0;
 static char servidor[128], loja[64], terminal[64];
@@ -338,9 +341,9 @@ intptr_t ContinuaFuncaoSiTefInterativo(intptr_t *comando, intptr_t *tipoCampo, i
     static const int camposCancelamento[] = { 40, 146, 105, 133, 134, 135, 136, 121, 122 };
     static const int camposReimpressao[] = { 121, 122 };
     const int *lista = campos;
-    int quantidadeCampos = (int)(sizeof(campos) / sizeof(campos[0])), i;
+    int quantidadeCampos = (int)(sizeof(campos) / sizeof(campos[0])), i, extra[3];
     char resposta[64], texto[2048];
-    const char *recusa;
+    const char *recusa, *campoExtra;
     int valido = 1;
 
     if (cb.ativa)
@@ -470,6 +473,15 @@ intptr_t ContinuaFuncaoSiTefInterativo(intptr_t *comando, intptr_t *tipoCampo, i
         snprintf(texto, sizeof(texto), f.nsuCancelado[0] ? "Confirma o cancelamento de R$ %s?" : "Confirma o valor de R$ %s?", f.valor);
         responder(comando, tipoCampo, tamMinimo, tamMaximo, buffer, tamBuffer, 20, -1, 0, 0, texto);
         break;
+    case CAMPO_EXTRA:
+        campoExtra = getenv("CLISITEF_STANDIN_CAMPO");
+        if (campoExtra != NULL && sscanf(campoExtra, "%d:%d:%d:%255[^\n]", &extra[0], &extra[1], &extra[2], texto) == 4)
+        {
+            responder(comando, tipoCampo, tamMinimo, tamMaximo, buffer, tamBuffer, 30, extra[0], extra[1], extra[2], texto);
+            break;
+        }
+        f.passo = PROCESSANDO;
+        /* fall through */
     case PROCESSANDO:
         responder(comando, tipoCampo, tamMinimo, tamMaximo, buffer, tamBuffer, 3, -1, 0, 0, "Aguarde, consultando o SiTef...");
         break;
