@@ -183,6 +183,24 @@ namespace Melnorel.RenlaZa.Tests.TEFDedicado
       Assert.True(CliSiTef.FinalizarTransacao(conjunto, true));
     }
 
+    // The Ticket Car product list (field 1115) goes in pieces of at most the field's maximum, cut after a "<#>":
+    // no maximum (0) takes it whole; a maximum shorter than its first product cancels the transaction.
+    [Theory]
+    [InlineData(0, true)]
+    [InlineData(20, false)]
+    public void CliSiTef_ListaProdutosTicketAlemDoTamanhoMaximo(int tamanhoMaximo, bool aprovada)
+    {
+      Environment.SetEnvironmentVariable("CLISITEF_STANDIN_CAMPO", "1115:0:" + tamanhoMaximo + ":Produtos");
+      operador.OpcoesEscolhidas.Add("Credito");
+      Assert.True(CliSiTef.Configurar("localhost", "00000000", "PV000001", string.Empty).Sucesso);
+      ConjuntoTransacoesCliSiTef conjunto = CliSiTef.IniciarConjuntoTransacoes(4326 + tamanhoMaximo, DateTime.Now);
+      TransacaoCliSiTef transacao = CliSiTef.IniciarTransacao(conjunto, 0, 40, 7, string.Empty);
+
+      Assert.Equal(aprovada, CliSiTef.ContinuarTransacao(conjunto, transacao, null, () => "Id=00000001,d=GASOLINA COMUM,IdHost=00001,VU=5899<#>", FuncoesTEF.AbrirMenuTransacoesFinanceiras));
+
+      CliSiTef.FinalizarTransacao(conjunto, true);
+    }
+
     [Fact]
     public void DTEF_CreditoParceladoAprovadoEConfirmado()
     {

@@ -1105,10 +1105,10 @@ namespace Melnorel.RenlaZa.TEFDedicado
                                         break;
                                     }
 
-                                    // A list that fits in tamanhoMaximo is sent whole and marked
-                                    // as fully sent, which makes the next yes/no question be
-                                    // answered "no".
-                                    if (listaProdutosTicket.Length <= tamanhoMaximo)
+                                    // A list that fits in tamanhoMaximo, or any list when there is
+                                    // no limit (0 or less), is sent whole and marked as fully
+                                    // sent, which makes the next yes/no question be answered "no".
+                                    if (listaProdutosTicket.Length <= tamanhoMaximo || tamanhoMaximo <= 0)
                                     {
                                         bufferResposta = listaProdutosTicket;
                                         listaProdutosTicket = string.Empty;
@@ -1122,8 +1122,7 @@ namespace Melnorel.RenlaZa.TEFDedicado
                                         // one character at a time until the piece ends with "<#>",
                                         // so no product is split between two messages. The rest
                                         // stays in listaProdutosTicket for the next request. If no
-                                        // "<#>" falls within the limit, this trimming runs out of
-                                        // characters.
+                                        // "<#>" falls within the limit, the transaction is cancelled.
                                         string novoBufferResposta = listaProdutosTicket.Substring(0, tamanhoMaximo);
                                         listaCompletaProdutosTicketEnviada = true;
 
@@ -1133,6 +1132,13 @@ namespace Melnorel.RenlaZa.TEFDedicado
                                             const string TOKEN_SEPARADOR = "<#>";
                                             if (!novoBufferResposta.EndsWith(TOKEN_SEPARADOR))
                                             {
+                                                if (novoBufferResposta.Length == 0)
+                                                {
+                                                    CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Há itens cujo cadastro excede o tamanho permitido pelo servidor do Sitef.", TiposMensagem.Mensagem, "TEF");
+                                                    transacaoCancelada = true;
+                                                    break;
+                                                }
+
                                                 novoBufferResposta = novoBufferResposta.Substring(0, novoBufferResposta.Length - 1);
                                                 executarLacoInterno = true;
                                                 continue;
