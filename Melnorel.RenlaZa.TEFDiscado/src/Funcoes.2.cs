@@ -241,7 +241,7 @@ namespace Melnorel.RenlaZa.TEFDiscado
                     valorUnitarioOperacao = Util.TruncarValor((valorTotalOperacao / quantidadeTotalOperacao) * 1000, 0);
                     descricaoEquipamentoFiscal = itemVenda.DescricaoItem;
                     idEquipamentoFiscal = CacheDados.ObterCodigoFiscalItem(tipoEntidade, objetoEquipamentoFiscal);
-                    ignorarTratamentoCodigoTicket = tipoEntidade == TiposEntidadeItemVenda.Servico;
+                    ignorarTratamentoCodigoTicket = false;
                 }
                 else if (receita != null && receita.Valor > 0)
                 {
@@ -263,7 +263,7 @@ namespace Melnorel.RenlaZa.TEFDiscado
                 builder.AppendLine("509-000 = " + idEquipamentoFiscal); //Código do item
                 builder.AppendLine("509-001 = " + Util.RemoverAcentos(descricaoEquipamentoFiscal)); //Descrição do item
                 builder.AppendLine("510-000 = " + valorTotalOperacao.ToString("000")); //Valor total da transação efetuada
-                // Services and revenues send 1 here. Their item code is not a Ticket fuel code.
+                // A revenue sends 1 here; a product, fuel or service sends 0.
                 builder.AppendLine("518-000 = " + (ignorarTratamentoCodigoTicket ? "1" : "0")); //Indica se o código do ticket car é válido
                 builder.AppendLine("519-000 = " + valorUnitarioOperacao.ToString("0000")); //Preço unitário
                 builder.AppendLine("520-000 = 1"); //1 – Uma identificação, 2 – Mais de uma identificação

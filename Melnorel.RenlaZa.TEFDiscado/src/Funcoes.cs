@@ -269,8 +269,8 @@ namespace Melnorel.RenlaZa.TEFDiscado
                     // EnviarAtualizacaoPrecosTicketCar uses for its D1 records, so both files name
                     // an item alike.
                     codigoItem = CacheDados.ObterCodigoFiscalItem(tipoItem, itemEntidade);
-                    // Services are flagged in 518-000 the same way as receitas.
-                    pagamentoReceita = tipoItem == TiposEntidadeItemVenda.Servico;
+                    // Products, fuels and services send 0 in 518-000; only a receita sends 1.
+                    pagamentoReceita = false;
                 }
                 else if (receita != null && receita.Valor > 0)
                 {

@@ -138,6 +138,20 @@ namespace Melnorel.RenlaZa.Tests.TEFDiscado
       Assert.False(transacao.Autorizada);
     }
 
+    [Fact]
+    public void CompraCartao_TicketCarServicoNaoEEnviadoComoReceita()
+    {
+      gerenciador.CodigoInterno = 6;
+      gerenciador.Executavel = Path.Combine(raiz, "TicketCar.exe");
+      Venda venda = new Venda { Iniciada = true };
+      venda.Itens.Add(new ItemVenda { Venda = venda, Servico = new Servico { Id = 4, Descricao = "LAVAGEM" }, Quantidade = 1, PrecoUnitario = 30, ValorTotal = 30, Situacao = SituacoesItemVenda.Ativo });
+
+      Funcoes.RealizarTransacaoCompraCartao(gerenciador, 30, 1237, venda, null);
+
+      // 518-000: 0 for a product, fuel or service, 1 for a distributor's receita.
+      Assert.Contains("518-000 = 0", File.ReadAllLines(Path.Combine(gerenciador.PastaRequisicao, "inttcs.001")));
+    }
+
     private void IniciarGerenciador(bool recusar)
     {
       var inicio = new ProcessStartInfo("mono", "\"" + gerenciador.Executavel + "\" \"" + gerenciador.PastaRequisicao + "\" \"" + gerenciador.PastaResposta + "\"")
