@@ -6,7 +6,7 @@
  * Processar and commits after every 20 successful tasks, advancing the last replicated ID in
  * ReplicacaoStatus. When a task fails, the uncommitted batch is rolled back and the session is
  * thrown away. The earlier successes are then replayed, the failure is recorded in the failure
- * table, and the tasks with higher IDs are processed by a recursive call. State is shared through
+ * table, and the loop goes on with a copy of the tasks with higher IDs. State is shared through
  * lists cached on Replicador and through the per-thread inclusion/exclusion control, which is
  * cleared whenever a transaction starts or is abandoned.
  */
@@ -173,9 +173,8 @@ namespace Melnorel.RenlaZa.Replicador.Business
         /// <summary>
         /// Processes the task rows in the order they appear in dadosReplicacao. It reads the
         /// columns CHAVE_PRIMARIA, OPERACAO, TABELA and REPLICACAO_CFWIN_ID, and expects each
-        /// source table in dadosPF to be named after TABELA. It returns after the last row, or
-        /// right after handling the first failure, because that handling itself processes the rest
-        /// recursively. Each failure therefore adds one level of recursion.
+        /// source table in dadosPF to be named after TABELA. It returns after the last row. After
+        /// handling a failure, the loop starts again on a copy of the tasks with higher IDs.
         /// </summary>
         private void processarLoteReplicacao(ConexaoBancoDados conexao, DataSet dadosPF, DataTable dadosReplicacao, ReplicacaoStatus replicacaoStatus)
         {
@@ -201,8 +200,8 @@ namespace Melnorel.RenlaZa.Replicador.Business
             //estoura e não perdemos tempo atraves de uma consulta SQL para cada registro pra verificar se é sucesso sem falha.
             var idsReplicacaoSucesso = new List<int>();
 
-            // Each iteration handles one task, and a failure ends this loop through the break at
-            // the bottom.
+            // Each iteration handles one task, and a failure restarts this loop on the remaining
+            // tasks at the bottom.
             for (var i = 0; i < totalRegistros; i++)
             {
                 //Flag que indica se estamos quebrando o loop apenas para recomeçar a transação;
@@ -276,10 +275,10 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     //Caso em que a tarefa atual é uma inclusão ou alteração e existe uma tarefa pendente de deletar este registro
                     if (!pularRegistro)
                     {
-                        // Checks only the rows of dadosReplicacao, which in a recursive call is a
-                        // subset. For example, an Update with task ID 10 for key 5 in a table is
-                        // skipped if a Delete of key 5 in the same table with ID 14 is also
-                        // present.
+                        // Checks only the rows of dadosReplicacao, which after a failure or in a
+                        // replay is a subset. For example, an Update with task ID 10 for key 5 in
+                        // a table is skipped if a Delete of key 5 in the same table with ID 14 is
+                        // also present.
                         pularRegistro = ((tipoOperacao == TiposOperacaoReplicacao.Insert
                                             || tipoOperacao == TiposOperacaoReplicacao.Update)
                                             && !dadosReplicacao
@@ -476,8 +475,8 @@ namespace Melnorel.RenlaZa.Replicador.Business
                     // touches the database.
                     Sessao = null;
                     RenlaZa.Business.Fiscal.LimparControleInclusoesExclusoesNaTransacaoPorThread();
-                    // Counts the failed task. Replayed and later tasks that fail in recursive
-                    // calls add to the same counter.
+                    // Counts the failed task. Replayed and later tasks that fail add to the same
+                    // counter.
                     QuantidadeErros++;
                 }
 
@@ -593,8 +592,8 @@ namespace Melnorel.RenlaZa.Replicador.Business
                         //1 - Recuperar a lista de IDs anteriores ao erro em questão, e realizar o processamento desses IDs normalmente, porque garantimos que
                         //    está processamento será efetuado com sucesso e sua replicação não falhará.
 
-                        //2 - Após realizar o processamento, chamamos o método de processamento novamente só que com a nova lista de IDs, para que agora já
-                        //    com a falha processada no primeiro método, a nova chamada ao método de replicação substituindo a variável com as novas tarefas
+                        //2 - Após realizar o processamento, recomeçamos o laço de processamento só que com a nova lista de IDs, para que agora já
+                        //    com a falha processada, o laço siga substituindo a variável com as novas tarefas
                         //    acima do ID que gerou erro.
                         DataRow[] dadosProcessarPosErro = dadosReplicacao.Select(string.Format("REPLICACAO_CFWIN_ID > {0}", idUltimaReplicacao), "REPLICACAO_CFWIN_ID ASC");
                         // By now the last replicated ID has been raised to the failed task's ID if
@@ -605,16 +604,17 @@ namespace Melnorel.RenlaZa.Replicador.Business
                         foreach (DataRow dr in dadosProcessarPosErro)
                             dadosReplicacaoPosFalha.ImportRow(dr);
 
-                        // The remaining tasks are processed by a recursive call, with new batches
-                        // and a new transaction.
-                        if (!dadosReplicacaoPosFalha.Rows.IsNullOrEmpty())
-                            processarLoteReplicacao(conexao, dadosPF, dadosReplicacaoPosFalha, replicacaoStatus);
+                        // The remaining tasks are processed by this loop from the copy's first row,
+                        // with new batches and a new transaction, so a failure adds no recursion.
+                        dadosReplicacao = dadosReplicacaoPosFalha;
+                        totalRegistros = dadosReplicacao.Rows.Count;
+                        idsReplicacaoSucesso.Clear();
+                        i = -1;
                     }
                     catch (Exception ex)
                     {
-                        // Logs the combined error, records an event and rethrows. In a nested
-                        // call, the outer level's handler catches and wraps this again, so the
-                        // message grows by one level for each failure.
+                        // Logs the combined error, records an event and rethrows. In a replay
+                        // call, the outer level's handler catches and wraps this again.
                         var msgErro = Util.GetExceptionDetails(ex);
                         var outputEx = "ERRO no tratamento de falha de replicação (R->C): " + msgErro + " - Erro original: " + mensagemException
                             + " - ID Replicação: " + idUltimaReplicacao.ToString();
@@ -624,10 +624,6 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             , outputEx));
                         throw new Exception(outputEx);
                     }
-
-                    // This loop stops here, because the replay and the recursive call have already
-                    // handled every remaining task.
-                    break;
                 }
             }
         }

@@ -5,7 +5,7 @@
  * checked, skipped when other tasks make it obsolete, and applied. Successes are committed in
  * groups of 20, and each group commit also moves `ReplicacaoStatus.UltimoIdReplicadoOrigemPF`
  * forward. A failed task rolls back its group, throws the session away and records or updates a
- * `ReplicacaoFalha`, then the rest of the queue is processed by a recursive call on fresh tables.
+ * `ReplicacaoFalha`, then the same loop goes on with a fresh table of the rest of the queue.
  */
 using Melnorel.RenlaZa.Business;
 using Melnorel.RenlaZa.Data;
@@ -166,8 +166,7 @@ namespace Melnorel.RenlaZa.Replicador.Business
         /// <summary>
         /// Applies the rows of `dadosReplicacao` in their order. Each row has REPLICACAO_CFWIN_ID,
         /// TABELA, CHAVE_PRIMARIA and OPERACAO. When a task fails, the method handles the failure
-        /// and then calls itself on a copy of the remaining rows, so the remaining rows are never
-        /// processed by this call's loop.
+        /// and then its loop starts again on a copy of the remaining rows.
         /// </summary>
         private void processarLoteReplicacao(ConexaoBancoDados conexao, DataSet dadosPF, DataTable dadosReplicacao, ReplicacaoStatus replicacaoStatus)
         {
@@ -365,8 +364,8 @@ namespace Melnorel.RenlaZa.Replicador.Business
                             falhouPorTransacao = true;
 
                             // The current task id is passed as the new resume point. This relies
-                            // on the rows being in ascending id order, as the recursive calls
-                            // build them.
+                            // on the rows being in ascending id order, as the copies made after
+                            // a failure hold them.
                             efetivarLoteReplicacao(tx, replicacaoStatus, idReplicacaoCfWin, idsTarefasReplicacaoSucesso);
 
                             falhouPorTransacao = false;
@@ -493,8 +492,12 @@ namespace Melnorel.RenlaZa.Replicador.Business
                         foreach (DataRow dr in linhasNaoProcessadas)
                             dtNaoProcessados.ImportRow(dr);
 
-                        if (!Util.IsNullOrEmpty(dtNaoProcessados.Rows))
-                            processarLoteReplicacao(conexao, dadosPF, dtNaoProcessados, replicacaoStatus);
+                        // This loop goes on with the copy from its first row, so a failure adds
+                        // no level of recursion.
+                        dadosReplicacao = dtNaoProcessados;
+                        quantidadeRegistros = dadosReplicacao.Rows.Count;
+                        idsTarefasReplicacaoSucesso.Clear();
+                        indexRow = -1;
                     }
                     catch (Exception e)
                     {
@@ -508,10 +511,6 @@ namespace Melnorel.RenlaZa.Replicador.Business
                         // original failure and the recovery error together.
                         throw new Exception(msgErro);
                     }
-
-                    // The remaining rows were already handled by the recursive call, so this
-                    // call's loop must not continue.
-                    return;
                 }
             }
         }

@@ -122,6 +122,23 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
         }
 
         [Fact]
+        public void MilTarefasQueFalhamNaoEstouramAPilhaDaPassagem()
+        {
+            var conexao = prepararBancos("milfalhas");
+            // A full queue (a pass reads 1000 tasks) of inclusions of banks the back office does not have: each one fails.
+            consultar(retaguarda, "EXECUTE BLOCK AS DECLARE I INTEGER = 1; BEGIN WHILE (I <= 1000) DO BEGIN INSERT INTO REPLICACAO_CFWIN (REPLICACAO_CFWIN_ID, EMPRESA_ID, TABELA, OPERACAO, CHAVE_PRIMARIA) VALUES (:I, 1, 'BANCO', 'I', :I); I = I + 1; END END");
+
+            // The pass runs on a thread of its own, as in the service, with the 1 MB stack such a thread has on Windows.
+            System.Exception erro = null;
+            var passagem = new System.Threading.Thread(() => { try { passarRetaguardaParaCaixa(conexao); } catch (System.Exception e) { erro = e; } }, 1024 * 1024);
+            passagem.Start();
+            passagem.Join();
+
+            Assert.Null(erro);
+            Assert.Equal(1000, ServicoReplicador.Caixa.QuantidadeErros);
+        }
+
+        [Fact]
         public void CombustivelSemCodigoTicketCarChegaAoCaixa()
         {
             var conexao = prepararBancos("ticketcar");
