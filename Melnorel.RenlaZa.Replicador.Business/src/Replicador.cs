@@ -1776,7 +1776,8 @@ namespace Melnorel.RenlaZa.Replicador.Business
         /// Fetches one table, or one page of it, from the back office and writes it into the till
         /// through caixa.Processar. The result table is renamed after the source table before it is
         /// handed over. In the initial load, when no errors were counted, the table name is added
-        /// to the checkpoint file, so a restart within 24 hours skips that table.
+        /// to the checkpoint file (for a paged table, with its last page), so a restart within 24
+        /// hours skips that table.
         /// </summary>
         public static DataSet ReplicarDadosPFWin(string script, string tabela, string nomeArquivoControleTabelasReplicadas, int offset, int count, bool replicacaoInicialSistema, DataSet dataSet, bool contemTabelaGrande)
         {
@@ -1823,9 +1824,10 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 qtdErros += caixa.QuantidadeErros;
             }
 
-            // The StreamWriter opens the file for appending and creates it if it is missing. Each
-            // page of a paged table adds the table name again.
-            if (qtdErros == 0 & replicacaoInicialSistema)
+            // The StreamWriter opens the file for appending and creates it if it is missing. A
+            // paged table is added only with its last page, the one shorter than count, so a load
+            // stopped between pages loads the table again.
+            if (qtdErros == 0 & replicacaoInicialSistema && (count == 0 || dataSet.Tables[0].Rows.Count != count))
             {
                 StreamWriter arquivoTexto = new StreamWriter(nomeArquivoControleTabelasReplicadas, true);
                 arquivoTexto.WriteLine(tabela);

@@ -58,6 +58,50 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
             }
         }
 
+        // A back office with the BANCO table and the given banks; the replicator reaches it, and Sistema the till's new database.
+        private static Melnorel.RenlaZa.Business.ConexaoBancoDados prepararBancos(string nome, params string[] bancos)
+        {
+            string arquivo = "/var/lib/renlaza/replicador_retaguarda_" + nome + ".fdb";
+            var retaguarda = new FbConnectionStringBuilder { DataSource = "localhost", Port = 3050, Database = arquivo, UserID = "SYSDBA", Password = "masterkey" }.ToString();
+            FbConnection.ClearAllPools();
+            FbConnection.CreateDatabase(retaguarda, 4096, true, true);
+            using (var conexao = new FbConnection(retaguarda))
+            {
+                conexao.Open();
+                new FbCommand("CREATE TABLE BANCO (BANCO_ID INTEGER NOT NULL PRIMARY KEY, NOM_BANCO VARCHAR(50) NOT NULL)", conexao).ExecuteNonQuery();
+                foreach (string banco in bancos)
+                    new FbCommand("INSERT INTO BANCO (BANCO_ID, NOM_BANCO) VALUES (" + banco + ")", conexao).ExecuteNonQuery();
+            }
+            var bdCaixa = BancoTeste.CriarBanco("replicador_caixa_" + nome);
+            prepararAcessoRetaguarda();
+            Assert.True(ServicoReplicador.Inicializar(false, conexaoRetaguarda("3050", arquivo)), ServicoReplicador.MensagemReplicador);
+            var caixa = new Melnorel.RenlaZa.Business.ConexaoBancoDados { Apelido = "CAIXA", DadosConexao = bdCaixa.DadosConexao, Senha = "masterkey" };
+            Sistema.ConfigurarSessao(caixa);
+            ServicoReplicador.Caixa.Sessao = Sistema.Sessao;
+            return caixa;
+        }
+
+        [Fact]
+        public void CargaInicialInterrompidaDepoisDaPrimeiraPaginaTrazORestoDaTabelaNaRetomada()
+        {
+            var caixa = prepararBancos("paginas", "341, 'BANCO DO TESTE'", "237, 'BANCO BRADESCO'");
+            string controle = Path.Combine(Util.PastaExecutavel, "ControleReplicacaoInicial.sys");
+            File.Delete(controle);
+            // The initial load reads the table in pages of one row, as ReplicarTabelaPFWin reads a paged table, and stops after the first.
+            ServicoReplicador.ReplicarDadosPFWin(ServicoReplicador.Retaguarda.ObterInstrucao("BANCO", null), "BANCO", controle, 0, 1, true, null, true);
+
+            // Started again within 24 hours.
+            int erros = 0;
+            ServicoReplicador.ReplicarTabelaPFWin("Bancos", "BANCO", ref erros);
+            File.Delete(controle);
+
+            using (var conexao = new FbConnection(caixa.ObterStringConexaoFirebird()))
+            {
+                conexao.Open();
+                Assert.Equal(2, System.Convert.ToInt32(new FbCommand("SELECT COUNT(*) FROM BANCO WHERE BANCO_ID IN (341, 237)", conexao).ExecuteScalar()));
+            }
+        }
+
         [Fact]
         public void TesteDeComunicacaoFalhaComARetaguardaInacessivel()
         {
