@@ -2788,119 +2788,125 @@ namespace Melnorel.RenlaZa.Replicador.Business
                 conexaoSessaoAntesSincronizacaoForcada = Sistema.Conexao;
             }
 
-            while (true)
+            try
             {
-                // Re-evaluated every round, so creating or deleting Log.cfg (or Log.cfg.txt) turns
-                // the extra logs on or off without a restart.
-                Sistema.GerarLogsAdicionais = (File.Exists(Path.Combine(Util.PastaExecutavel, "Log.cfg")) || File.Exists(Path.Combine(Util.PastaExecutavel, "Log.cfg.txt")));
-
-                if (Sistema.GerarLogsAdicionais && !forcado)
+                while (true)
                 {
-                    try
+                    // Re-evaluated every round, so creating or deleting Log.cfg (or Log.cfg.txt) turns
+                    // the extra logs on or off without a restart.
+                    Sistema.GerarLogsAdicionais = (File.Exists(Path.Combine(Util.PastaExecutavel, "Log.cfg")) || File.Exists(Path.Combine(Util.PastaExecutavel, "Log.cfg.txt")));
+
+                    if (Sistema.GerarLogsAdicionais && !forcado)
                     {
-                        Process proc = Process.GetCurrentProcess();
-                        // Integer division gives whole megabytes: 157,286,400 bytes give 150.
-                        long memMBreg1 = proc.PrivateMemorySize64 / 1024 / 1024;
-                        long memMBreg2 = proc.WorkingSet64 / 1024 / 1024;
-
-                        Util.GerarLog(TiposLog.Replicacao, string.Format("Nome da máquina: {0} / Memória em uso 1 (Repl): {1} MB / Memória em uso 2 (Repl): {2} MB", Environment.MachineName ?? "Desconhecido", memMBreg1, memMBreg2));
-                    }
-                    catch (Exception ex)
-                    {
-                        Util.GerarLog(TiposLog.Replicacao, "ERRO ao tentar obter o consumo de memória: " + Util.GetExceptionDetails(ex));
-                    }
-                }
-
-                IdConexaoBancoDadosExecutandoReplicacao = 0;
-                // Connections run one after another, never in parallel.
-                foreach (ConexaoBancoDados conexao in ListaConexoes)
-                {
-                    // Para evitar conflito (erro de deadlock na replicação de Caixa para Retaguarda) das transações de comandos em paralelo nos dois lados, o método de replicação da Retaguarda para o Caixa só será executado após o método de replicação do Caixa para a Retaguarda, logo a seguir abaixo
-                    IdConexaoBancoDadosExecutandoReplicacao++;
-                    // Copied into CacheDados for the round and reset to 0 after all connections.
-                    Melnorel.RenlaZa.Data.CacheDados.IdConexaoBancoDadosExecutandoReplicacao = IdConexaoBancoDadosExecutandoReplicacao;
-
-                    ErroConexaoWebService = false;
-
-                    // Obtém a UF de registro de cada conexão uma única vez
-                    if (!lstUFsRegistros.ContainsKey(IdConexaoBancoDadosExecutandoReplicacao))
-                    {
-                        string ufRegTmp = Melnorel.RenlaZa.Business.Sistema.ObterUFRegistro(conexao);
-                        ufRegTmp = (ufRegTmp ?? string.Empty).ToUpper();
-                        lstUFsRegistros.Add(IdConexaoBancoDadosExecutandoReplicacao, ufRegTmp);
-                    }
-
-                    Melnorel.RenlaZa.Data.CacheDados.UFRegistroCliente = lstUFsRegistros[IdConexaoBancoDadosExecutandoReplicacao];
-
-                    string mensagemWebservice = string.Empty;
-                    // Without a working link nothing is replicated for this connection. The
-                    // failure is written on its status row through TratarExcecao, which first
-                    // opens a session when caixa has none open.
-                    if (!TestarComunicacaoRetaguarda(false, out mensagemWebservice))
-                    {
-                        mensagemWebservice = "ERRO: Falha no teste de conexão com a Retaguarda: " + mensagemWebservice;
-                        Util.GerarLog(TiposLog.Replicacao, mensagemWebservice);
-                        Exception ex = new Exception("Sem conexão com o PFWin");
-
-                        if (caixa.Sessao == null || !caixa.Sessao.IsOpen)
+                        try
                         {
-                            if (caixa.Sessao != null) caixa.Sessao.Dispose();
-                            Melnorel.RenlaZa.Business.Sistema.ConfigurarSessao(conexao);
-                            caixa.Sessao = Melnorel.RenlaZa.Business.Sistema.Sessao;
+                            Process proc = Process.GetCurrentProcess();
+                            // Integer division gives whole megabytes: 157,286,400 bytes give 150.
+                            long memMBreg1 = proc.PrivateMemorySize64 / 1024 / 1024;
+                            long memMBreg2 = proc.WorkingSet64 / 1024 / 1024;
+
+                            Util.GerarLog(TiposLog.Replicacao, string.Format("Nome da máquina: {0} / Memória em uso 1 (Repl): {1} MB / Memória em uso 2 (Repl): {2} MB", Environment.MachineName ?? "Desconhecido", memMBreg1, memMBreg2));
                         }
-                        TratarExcecao(ref ex, caixa.Sessao);
-                        caixa.Sessao.Clear(); // Força apagar o cache da sessão, para não tratar uma exceção em cache falsa das rodadas futuras...
-                    }
-                    else
-                    {
-                        // Runs at most once every 24 hours, across all connections.
-                        verificarNecessidadeExecutarScriptsPFWin();
-
-                        replicarDeCaixaParaRetaguarda(conexao, forcado);
-
-                        if (!ErroConexaoWebService)
+                        catch (Exception ex)
                         {
-                            // Skipped when the first pass flagged a web communication error.
-                            replicarDeRetaguardaParaCaixa(conexao, forcado);
+                            Util.GerarLog(TiposLog.Replicacao, "ERRO ao tentar obter o consumo de memória: " + Util.GetExceptionDetails(ex));
+                        }
+                    }
+
+                    IdConexaoBancoDadosExecutandoReplicacao = 0;
+                    // Connections run one after another, never in parallel.
+                    foreach (ConexaoBancoDados conexao in ListaConexoes)
+                    {
+                        // Para evitar conflito (erro de deadlock na replicação de Caixa para Retaguarda) das transações de comandos em paralelo nos dois lados, o método de replicação da Retaguarda para o Caixa só será executado após o método de replicação do Caixa para a Retaguarda, logo a seguir abaixo
+                        IdConexaoBancoDadosExecutandoReplicacao++;
+                        // Copied into CacheDados for the round and reset to 0 after all connections.
+                        Melnorel.RenlaZa.Data.CacheDados.IdConexaoBancoDadosExecutandoReplicacao = IdConexaoBancoDadosExecutandoReplicacao;
+
+                        ErroConexaoWebService = false;
+
+                        // Obtém a UF de registro de cada conexão uma única vez
+                        if (!lstUFsRegistros.ContainsKey(IdConexaoBancoDadosExecutandoReplicacao))
+                        {
+                            string ufRegTmp = Melnorel.RenlaZa.Business.Sistema.ObterUFRegistro(conexao);
+                            ufRegTmp = (ufRegTmp ?? string.Empty).ToUpper();
+                            lstUFsRegistros.Add(IdConexaoBancoDadosExecutandoReplicacao, ufRegTmp);
                         }
 
-                        if (caixa.Sessao != null && caixa.Sessao.IsOpen)
+                        Melnorel.RenlaZa.Data.CacheDados.UFRegistroCliente = lstUFsRegistros[IdConexaoBancoDadosExecutandoReplicacao];
+
+                        string mensagemWebservice = string.Empty;
+                        // Without a working link nothing is replicated for this connection. The
+                        // failure is written on its status row through TratarExcecao, which first
+                        // opens a session when caixa has none open.
+                        if (!TestarComunicacaoRetaguarda(false, out mensagemWebservice))
                         {
+                            mensagemWebservice = "ERRO: Falha no teste de conexão com a Retaguarda: " + mensagemWebservice;
+                            Util.GerarLog(TiposLog.Replicacao, mensagemWebservice);
+                            Exception ex = new Exception("Sem conexão com o PFWin");
+
+                            if (caixa.Sessao == null || !caixa.Sessao.IsOpen)
+                            {
+                                if (caixa.Sessao != null) caixa.Sessao.Dispose();
+                                Melnorel.RenlaZa.Business.Sistema.ConfigurarSessao(conexao);
+                                caixa.Sessao = Melnorel.RenlaZa.Business.Sistema.Sessao;
+                            }
+                            TratarExcecao(ref ex, caixa.Sessao);
                             caixa.Sessao.Clear(); // Força apagar o cache da sessão, para não tratar uma exceção em cache falsa das rodadas futuras...
                         }
+                        else
+                        {
+                            // Runs at most once every 24 hours, across all connections.
+                            verificarNecessidadeExecutarScriptsPFWin();
 
-                        // Executa a consulta de requisições remotas depois de concluída a replicação de dados
-                        executarConsultaRequisicoesRemotas();
+                            replicarDeCaixaParaRetaguarda(conexao, forcado);
+
+                            if (!ErroConexaoWebService)
+                            {
+                                // Skipped when the first pass flagged a web communication error.
+                                replicarDeRetaguardaParaCaixa(conexao, forcado);
+                            }
+
+                            if (caixa.Sessao != null && caixa.Sessao.IsOpen)
+                            {
+                                caixa.Sessao.Clear(); // Força apagar o cache da sessão, para não tratar uma exceção em cache falsa das rodadas futuras...
+                            }
+
+                            // Executa a consulta de requisições remotas depois de concluída a replicação de dados
+                            executarConsultaRequisicoesRemotas();
+                        }
+                    }
+
+                    // deixa a variável de conexão vazia
+                    Melnorel.RenlaZa.Data.CacheDados.IdConexaoBancoDadosExecutandoReplicacao = 0;
+
+                    // Na sincronização forçada, executa apenas uma rodada
+                    if (forcado)
+                    {
+                        // A forced round ends here, with no sleep.
+                        break;
+                    }
+
+                    // Excluir arquivos de log mais antigos do que a data limite for definida no replicador
+                    Sistema.ExcluirLogsAntigos();
+
+                    int espera = 0;
+                    // Waits in 10 ms slices until the interval is reached.
+                    while (espera < intervalo)
+                    {
+                        Thread.Sleep(intervaloRepeticao);
+                        espera += intervaloRepeticao;
                     }
                 }
-
-                // deixa a variável de conexão vazia
-                Melnorel.RenlaZa.Data.CacheDados.IdConexaoBancoDadosExecutandoReplicacao = 0;
-
-                // Na sincronização forçada, executa apenas uma rodada
+            }
+            finally
+            {
                 if (forcado)
                 {
-                    // A forced round ends here, with no sleep.
-                    break;
+                    // Restores the session of the connection that was current before the forced round,
+                    // also when a connection's pass threw and perhaps opened no session.
+                    if (Sistema.Sessao != null && Sistema.Sessao.IsOpen) DAO.LimparSessaoAcessoBancoDados(Sistema.Sessao);
+                    Sistema.ConfigurarSessao(conexaoSessaoAntesSincronizacaoForcada);
                 }
-
-                // Excluir arquivos de log mais antigos do que a data limite for definida no replicador
-                Sistema.ExcluirLogsAntigos();
-
-                int espera = 0;
-                // Waits in 10 ms slices until the interval is reached.
-                while (espera < intervalo)
-                {
-                    Thread.Sleep(intervaloRepeticao);
-                    espera += intervaloRepeticao;
-                }
-            }
-
-            if (forcado)
-            {
-                // Restores the session of the connection that was current before the forced round.
-                DAO.LimparSessaoAcessoBancoDados(Sistema.Sessao);
-                Sistema.ConfigurarSessao(conexaoSessaoAntesSincronizacaoForcada);
             }
         }
 

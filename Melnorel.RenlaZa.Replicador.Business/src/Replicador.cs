@@ -2827,134 +2827,140 @@ namespace Melnorel.RenlaZa.Replicador.Business
             if (forcado)
                 conexaoOriginal = Sistema.Conexao;
 
-            while (true)
+            try
             {
-                // The activity file is written at the start of each cycle and after each
-                // direction, limited to one write every 2 minutes.
-                atualizarIndicadorAtividadeServicoReplicador();
-
-                // Extra logging follows whether Log.cfg or Log.cfg.txt exists, and is checked
-                // again every cycle, so adding the file turns it on without a restart.
-                Sistema.GerarLogsAdicionais = (File.Exists(Path.Combine(Util.PastaExecutavel, "Log.cfg")) ||
-                                               File.Exists(Path.Combine(Util.PastaExecutavel, "Log.cfg.txt")));
-
-                if (Sistema.GerarLogsAdicionais && !forcado)
+                while (true)
                 {
-                    // Para ajudar em análise de consumo de memória 
-                    try
+                    // The activity file is written at the start of each cycle and after each
+                    // direction, limited to one write every 2 minutes.
+                    atualizarIndicadorAtividadeServicoReplicador();
+
+                    // Extra logging follows whether Log.cfg or Log.cfg.txt exists, and is checked
+                    // again every cycle, so adding the file turns it on without a restart.
+                    Sistema.GerarLogsAdicionais = (File.Exists(Path.Combine(Util.PastaExecutavel, "Log.cfg")) ||
+                                                   File.Exists(Path.Combine(Util.PastaExecutavel, "Log.cfg.txt")));
+
+                    if (Sistema.GerarLogsAdicionais && !forcado)
                     {
-                        System.Diagnostics.Process proc = System.Diagnostics.Process.GetCurrentProcess();
-                        // Both figures are bytes divided by 1024 twice. Example: 52428800 bytes
-                        // logs as 50 MB.
-                        long mem1 = (proc.PrivateMemorySize64 / 1024 / 1024);
-                        long mem2 = (proc.WorkingSet64 / 1024 / 1024);
-                        Util.GerarLog(TiposLog.Replicador, string.Format("Nome da máquina: {0} / Memória em uso 1 (Repl): {1} MB / Memória em uso 2 (Repl): {2} MB", Environment.MachineName ?? "Desconhecido", mem1, mem2));
-                    }
-                    catch (Exception ex)
-                    {
-                        Util.GerarLog(TiposLog.Replicador, "ERRO ao tentar obter o consumo de memória: " + Util.GetExceptionDetails(ex));
-                    }
-                }
-
-                // Ponto de melhoria - Criar e fechar uma sessão por conexão ao invés de por ciclo de replicação
-                IdConexaoBancoDadosExecutandoReplicacao = 0;
-                // Positions restart at 1 each cycle, so a connection keeps its key in the
-                // per-connection caches only while ListaConexoes keeps its order.
-                foreach (ConexaoBancoDados conexao in ListaConexoes)
-                {
-                    IdConexaoBancoDadosExecutandoReplicacao++;
-                    CacheDados.IdConexaoBancoDadosExecutandoReplicacao = IdConexaoBancoDadosExecutandoReplicacao;
-
-                    ErroConexaoWebService = false;
-
-                    // The registration UF is read once per position during this call of Processar,
-                    // then set in CacheDados at the start of each turn.
-                    if (!ufAnteriorPorIDConexaoBancoDados.ContainsKey(IdConexaoBancoDadosExecutandoReplicacao))
-                    {
-                        string temp = Sistema.ObterUFRegistro(conexao);
-                        temp = (temp ?? string.Empty).ToUpper();
-                        ufAnteriorPorIDConexaoBancoDados.Add(IdConexaoBancoDadosExecutandoReplicacao, temp);
-                    }
-
-                    CacheDados.UFRegistroCliente = ufAnteriorPorIDConexaoBancoDados[IdConexaoBancoDadosExecutandoReplicacao];
-
-                    string msg = string.Empty;
-                    // When the back office cannot be reached, the connection's lock is released
-                    // with the message through TratarExcecao and the turn is skipped. A missing or
-                    // closed caixa session is replaced first, so the release has a session to use.
-                    if (!TestarComunicacaoRetaguarda(false, out msg))
-                    {
-                        msg = "ERRO: Falha no teste de conexão com a Retaguarda: " + msg;
-                        Util.GerarLog(TiposLog.Replicador, msg);
-                        Exception ex = new Exception("Sem conexão com o PFWin");
-
-                        if (caixa.Sessao == null || !caixa.Sessao.IsOpen)
+                        // Para ajudar em análise de consumo de memória 
+                        try
                         {
-                            if (caixa.Sessao != null)
-                                caixa.Sessao.Dispose();
+                            System.Diagnostics.Process proc = System.Diagnostics.Process.GetCurrentProcess();
+                            // Both figures are bytes divided by 1024 twice. Example: 52428800 bytes
+                            // logs as 50 MB.
+                            long mem1 = (proc.PrivateMemorySize64 / 1024 / 1024);
+                            long mem2 = (proc.WorkingSet64 / 1024 / 1024);
+                            Util.GerarLog(TiposLog.Replicador, string.Format("Nome da máquina: {0} / Memória em uso 1 (Repl): {1} MB / Memória em uso 2 (Repl): {2} MB", Environment.MachineName ?? "Desconhecido", mem1, mem2));
+                        }
+                        catch (Exception ex)
+                        {
+                            Util.GerarLog(TiposLog.Replicador, "ERRO ao tentar obter o consumo de memória: " + Util.GetExceptionDetails(ex));
+                        }
+                    }
 
-                            Sistema.ConfigurarSessao(conexao);
-                            caixa.Sessao = Sistema.Sessao;
+                    // Ponto de melhoria - Criar e fechar uma sessão por conexão ao invés de por ciclo de replicação
+                    IdConexaoBancoDadosExecutandoReplicacao = 0;
+                    // Positions restart at 1 each cycle, so a connection keeps its key in the
+                    // per-connection caches only while ListaConexoes keeps its order.
+                    foreach (ConexaoBancoDados conexao in ListaConexoes)
+                    {
+                        IdConexaoBancoDadosExecutandoReplicacao++;
+                        CacheDados.IdConexaoBancoDadosExecutandoReplicacao = IdConexaoBancoDadosExecutandoReplicacao;
+
+                        ErroConexaoWebService = false;
+
+                        // The registration UF is read once per position during this call of Processar,
+                        // then set in CacheDados at the start of each turn.
+                        if (!ufAnteriorPorIDConexaoBancoDados.ContainsKey(IdConexaoBancoDadosExecutandoReplicacao))
+                        {
+                            string temp = Sistema.ObterUFRegistro(conexao);
+                            temp = (temp ?? string.Empty).ToUpper();
+                            ufAnteriorPorIDConexaoBancoDados.Add(IdConexaoBancoDadosExecutandoReplicacao, temp);
                         }
 
-                        TratarExcecao(ref ex, caixa.Sessao);
+                        CacheDados.UFRegistroCliente = ufAnteriorPorIDConexaoBancoDados[IdConexaoBancoDadosExecutandoReplicacao];
 
-                        caixa.Sessao.Clear();
-                        continue;
+                        string msg = string.Empty;
+                        // When the back office cannot be reached, the connection's lock is released
+                        // with the message through TratarExcecao and the turn is skipped. A missing or
+                        // closed caixa session is replaced first, so the release has a session to use.
+                        if (!TestarComunicacaoRetaguarda(false, out msg))
+                        {
+                            msg = "ERRO: Falha no teste de conexão com a Retaguarda: " + msg;
+                            Util.GerarLog(TiposLog.Replicador, msg);
+                            Exception ex = new Exception("Sem conexão com o PFWin");
+
+                            if (caixa.Sessao == null || !caixa.Sessao.IsOpen)
+                            {
+                                if (caixa.Sessao != null)
+                                    caixa.Sessao.Dispose();
+
+                                Sistema.ConfigurarSessao(conexao);
+                                caixa.Sessao = Sistema.Sessao;
+                            }
+
+                            TratarExcecao(ref ex, caixa.Sessao);
+
+                            caixa.Sessao.Clear();
+                            continue;
+                        }
+
+                        // Verificar todas as vezes que for trocar de empresa
+                        verificarNecessidadeExecutarScriptsPFWin();
+
+                        // The push always runs first. An exception from it leaves Processar, which in
+                        // the service ends the loop.
+                        replicarDeCaixaParaRetaguarda(conexao, forcado);
+
+                        atualizarIndicadorAtividadeServicoReplicador();
+
+                        if (!ErroConexaoWebService)
+                            replicarDeRetaguardaParaCaixa(conexao, forcado);
+
+                        atualizarIndicadorAtividadeServicoReplicador();
+
+                        // Clearing the session after each connection drops the entities loaded for it
+                        // before the next database is used.
+                        if (caixa.Sessao != null && caixa.Sessao.IsOpen) caixa.Sessao.Clear();
+
+                        // Remote requests are checked only when running as the service.
+                        if (CacheDados.ExecutandoAplicativoReplicador)
+                            executarConsultaRequisicoesRemotas();
                     }
 
-                    // Verificar todas as vezes que for trocar de empresa
-                    verificarNecessidadeExecutarScriptsPFWin();
+                    CacheDados.IdConexaoBancoDadosExecutandoReplicacao = 0;
 
-                    // The push always runs first. An exception from it leaves Processar, which in
-                    // the service ends the loop.
-                    replicarDeCaixaParaRetaguarda(conexao, forcado);
+                    if (forcado)
+                    {
+                        break;
+                    }
 
-                    atualizarIndicadorAtividadeServicoReplicador();
+                    // Old log files are removed once per cycle, before the wait.
+                    Sistema.ExcluirLogsAntigos();
 
-                    if (!ErroConexaoWebService)
-                        replicarDeRetaguardaParaCaixa(conexao, forcado);
+                    // Aguarda o tempo de intervalo
+                    int ms = 0;
+                    while (ms < tempoEspera)
+                    {
+                        Thread.Sleep(segundosDescanso);
+                        ms += segundosDescanso;
+                    }
 
-                    atualizarIndicadorAtividadeServicoReplicador();
-
-                    // Clearing the session after each connection drops the entities loaded for it
-                    // before the next database is used.
-                    if (caixa.Sessao != null && caixa.Sessao.IsOpen) caixa.Sessao.Clear();
-
-                    // Remote requests are checked only when running as the service.
-                    if (CacheDados.ExecutandoAplicativoReplicador)
-                        executarConsultaRequisicoesRemotas();
+                    // Runs after the wait. The first check happens after the first cycle, and after
+                    // that at most once an hour.
+                    verificarExecucaoServicosDataLake();
                 }
-
-                CacheDados.IdConexaoBancoDadosExecutandoReplicacao = 0;
-
+            }
+            finally
+            {
                 if (forcado)
                 {
-                    break;
+                    // A forced run ends here, also when a connection's pass threw. It clears the
+                    // session, if that connection opened one, and points Sistema back at the
+                    // connection it had before the call.
+                    if (Sistema.Sessao != null && Sistema.Sessao.IsOpen) DAO.LimparSessaoAcessoBancoDados(Sistema.Sessao);
+                    Sistema.ConfigurarSessao(conexaoOriginal);
                 }
-
-                // Old log files are removed once per cycle, before the wait.
-                Sistema.ExcluirLogsAntigos();
-
-                // Aguarda o tempo de intervalo
-                int ms = 0;
-                while (ms < tempoEspera)
-                {
-                    Thread.Sleep(segundosDescanso);
-                    ms += segundosDescanso;
-                }
-
-                // Runs after the wait. The first check happens after the first cycle, and after
-                // that at most once an hour.
-                verificarExecucaoServicosDataLake();
-            }
-
-            if (forcado)
-            {
-                // Only a forced run reaches this point. It clears the session and points Sistema
-                // back at the connection it had before the call.
-                DAO.LimparSessaoAcessoBancoDados(Sistema.Sessao);
-                Sistema.ConfigurarSessao(conexaoOriginal);
             }
         }
 

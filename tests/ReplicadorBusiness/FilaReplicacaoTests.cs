@@ -139,6 +139,28 @@ namespace Melnorel.RenlaZa.Tests.ReplicadorBusiness
         }
 
         [Fact]
+        public void ReplicacaoForcadaComOBancoDeUmCaixaDesligadoVoltaAConexaoDoAplicativo()
+        {
+            var aplicativo = prepararBancos("forcada");
+            // The replicator, initialised, lists one till whose database is off.
+            var estaticos = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+            typeof(ServicoReplicador).GetField("listaConexoes", estaticos).SetValue(null, new List<ConexaoBancoDados>
+                { new ConexaoBancoDados { Apelido = "CAIXA2", DadosConexao = "localhost:3050;/var/lib/renlaza/e1_replic_caixa_desligado.fdb;SYSDBA", Senha = "masterkey" } });
+            typeof(ServicoReplicador).GetField("inicializado", estaticos).SetValue(null, true);
+            try
+            {
+                ServicoReplicador.ForcarReplicacao();
+            }
+            finally
+            {
+                typeof(ServicoReplicador).GetField("listaConexoes", estaticos).SetValue(null, null);
+                typeof(ServicoReplicador).GetField("inicializado", estaticos).SetValue(null, false);
+            }
+
+            Assert.Same(aplicativo, Sistema.Conexao);
+        }
+
+        [Fact]
         public void CombustivelSemCodigoTicketCarChegaAoCaixa()
         {
             var conexao = prepararBancos("ticketcar");
