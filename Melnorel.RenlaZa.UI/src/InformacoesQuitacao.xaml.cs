@@ -115,10 +115,10 @@ namespace Melnorel.RenlaZa.UI
                         string permitirReceberMaisNotas = LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.PERMITIR_RECEBER_MAIS_NOTAS);
                         string diferencaReceberMaisNotas = LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.DIFERENCA_AUMENTAR_VALOR_RECEBER_NOTAS);
 
-                        // Blocks only when receiving more is set to "n" and the allowed difference
-                        // is "0". Any other pair of profile values, such as a difference of "5",
-                        // lets the larger amount through with no limit check here.
-                        if (diferencaReceberMaisNotas == "0" && // inseriu 0 (zero) como ±valor limite?
+                        // Blocks when receiving more is set to "n" and the amount exceeds the total
+                        // by more than the allowed difference; for example, with a difference of
+                        // "5", 106 on a total of 100 is refused and 105 passes.
+                        if (valorPagamento - totalPagar > (decimal)Util.ToDouble(diferencaReceberMaisNotas) && // ultrapassou o ±valor limite?
                             permitirReceberMaisNotas == "n")
                         {
                             CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não é permitido receber um valor maior que o total dos documentos selecionados.", TiposMensagem.Erro);
@@ -129,8 +129,8 @@ namespace Melnorel.RenlaZa.UI
                         }
                     }
 
-                    // Same rule for paying less: blocked only when the profile is "n" and the
-                    // difference is "0".
+                    // Same rule for paying less: blocked when the profile is "n" and the amount
+                    // falls short of the total by more than the allowed difference.
                     if (valorPagamento < totalPagar)
                     {
                         // perfil impede que recebam a menor?
@@ -138,7 +138,7 @@ namespace Melnorel.RenlaZa.UI
                         string diferencaReceberMenorNotas = LeituraPerfis.LerValorPerfilGenerico(PerfisLogicos.DIFERENCIA_REDUZIR_VALOR_RECEBER_NOTAS);
 
                         if (permitirReceberMenorNotas == "n" && // configurou para NÃO permitir receber menor que o valor dos documentos selecionados?
-                            diferencaReceberMenorNotas == "0")  // inseriu 0 (zero) como ±valor limite?
+                            totalPagar - valorPagamento > (decimal)Util.ToDouble(diferencaReceberMenorNotas))  // ultrapassou o ±valor limite?
                         {
                             CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("Não é permitido receber um valor menor que o total dos documentos selecionados.", TiposMensagem.Erro);
                             FocusHelper.Focus(telaInformacoesQuitacao.TextBoxValorPagamento);
