@@ -1188,8 +1188,6 @@ namespace Melnorel.RenlaZa.UI
                 buttonAtualizarSAT.Visibility = System.Windows.Visibility.Visible;
 			else
                 buttonAtualizarSAT.Visibility = System.Windows.Visibility.Hidden;
-
-            buttonRoteamentoFilaProducaoPDA.Visibility = System.Windows.Visibility.Visible;
 		}
 
 		/// <summary>
