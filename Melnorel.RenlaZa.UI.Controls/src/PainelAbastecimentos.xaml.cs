@@ -386,7 +386,7 @@ namespace Melnorel.RenlaZa.UI {
         private void tratarManutencoesBicoDetectadas(List<int> idsAbastecimentosManutencaoDetectada) {
             Window windowParent = UIFunctions.ObterJanelaAtiva();
             if ((windowParent != null) && (windowParent.GetType() == CacheDados.TipoTelaPrincipal)) {
-                if (telaPDV.VerificarEstadoInicioOperacao()) {
+                if (telaPDV != null && telaPDV.VerificarEstadoInicioOperacao()) {
                     CacheDados.ComunicacaoUsuario.ExibirStatusProcessamento("Verificando manutenções de bico detectadas");
                     bool avisarPosteriormente = false;
                     // Each nozzle id in the list produces its own query and save.
@@ -532,13 +532,14 @@ namespace Melnorel.RenlaZa.UI {
 
         private bool executarBaixaAutomaticaAbastecimentos(List<AbastecimentoPendente> abastecimentosPendentes) {
             // Settles nothing while a sale or other operation is in progress, or unless the main
-            // POS window is active and idle.
+            // POS window is active and idle. Without the main screen found at initialization,
+            // nothing is settled either.
             if (Business.PDV.VerificarExistenciaOperacaoEmAndamento()) return false;
 
             Window windowParent = UIFunctions.ObterJanelaAtiva();
             if ((windowParent == null) || (windowParent.GetType() != CacheDados.TipoTelaPrincipal))
                 return false;
-            if (!telaPDV.VerificarEstadoInicioOperacao()) {
+            if (telaPDV == null || !telaPDV.VerificarEstadoInicioOperacao()) {
                 return false;
             }
 
