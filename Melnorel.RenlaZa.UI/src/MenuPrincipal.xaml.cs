@@ -2060,10 +2060,10 @@ namespace Melnorel.RenlaZa.UI
 
 		/// <summary>
 		/// With the SAT queue profile set to 1, the user is asked to confirm. The configured queue
-		/// is then loaded, reported when missing or not monitored, and assigned to ComunicacaoSAT
-		/// with UsarFilaSAT turned on. If the user confirmed, an activation code of 8 to 32
-		/// characters is requested and the manufacturer is set from the profile. The device data is
-		/// then read and the AC string binding runs.
+		/// is then loaded; when missing or not monitored it is reported and the operation ends,
+		/// otherwise it is assigned to ComunicacaoSAT with UsarFilaSAT turned on. If the user
+		/// confirmed, an activation code of 8 to 32 characters is requested and the manufacturer is
+		/// set from the profile. The device data is then read and the AC string binding runs.
 		/// </summary>
 		private void ButtonVincularStingSAT_Click(object sender, RoutedEventArgs e)
         {
@@ -2088,6 +2088,7 @@ namespace Melnorel.RenlaZa.UI
 				{
 					CacheDados.ComunicacaoUsuario.ApresentarMensagemOK("É necessário configurar uma fila SAT.", TiposMensagem.Negacao);
 					Util.GerarLog(TiposLog.Informacao, "Não configurou fila SAT.");
+					return;
 				}
 				else if (!FilaSat.MonitoramentoAtivo)
 				{
@@ -2095,6 +2096,7 @@ namespace Melnorel.RenlaZa.UI
 						"Fila SAT configurada ({0} - {1}) não está sendo monitorada. É necessário configurar o monitoramento desta fila no Gerenciador de Filas.",
 						FilaSat.Id, FilaSat.Descricao), TiposMensagem.Negacao);
 					Util.GerarLog(TiposLog.Informacao, "Não configurou fila SAT.");
+					return;
 				}
 
 				ComunicacaoSAT.FilaSAT = FilaSat;
