@@ -370,18 +370,24 @@ namespace Melnorel.RenlaZa.Business
             // stop and wait until it finishes.
             Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.PersonalizarReducaoZCalcularHashCodePAFECFRegistrosTabelas, Sistema.NumeroTerminal.ToString());
 
-            int qtdeLinhasAtualizar = 0;
-            bool retornoAtualizacao;
-            AtualizarHashCodesPAFECF(TiposAtualizacaoHashCodes.HashCodeTotalTabelas, true, ref idTabelaAtualizacaoHashCodeTotalNecessaria, 0, ref qtdeLinhasAtualizar, out retornoAtualizacao);
+            try
+            {
+                int qtdeLinhasAtualizar = 0;
+                bool retornoAtualizacao;
+                AtualizarHashCodesPAFECF(TiposAtualizacaoHashCodes.HashCodeTotalTabelas, true, ref idTabelaAtualizacaoHashCodeTotalNecessaria, 0, ref qtdeLinhasAtualizar, out retornoAtualizacao);
 
-            // The session is cleared so that the many entities loaded during the rebuild are not
-            // kept or flushed later.
-            Sistema.Sessao.Clear();
+                // The session is cleared so that the many entities loaded during the rebuild are not
+                // kept or flushed later.
+                Sistema.Sessao.Clear();
 
-            Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.VersaoComHashCodesHistoricoAtualizadasBancoDados, Sistema.Versao.ToString(4));
-            // The version is recorded first and the terminal mark removed last; if the process
-            // fails before this point, the mark stays and other terminals keep waiting.
-            Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.PersonalizarReducaoZCalcularHashCodePAFECFRegistrosTabelas, string.Empty);
+                Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.VersaoComHashCodesHistoricoAtualizadasBancoDados, Sistema.Versao.ToString(4));
+            }
+            finally
+            {
+                // The version is recorded first and the terminal mark removed last; the mark is
+                // removed even when the process fails, so other terminals do not keep waiting.
+                Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.PersonalizarReducaoZCalcularHashCodePAFECFRegistrosTabelas, string.Empty);
+            }
         }
 
         #endregion

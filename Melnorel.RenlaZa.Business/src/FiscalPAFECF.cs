@@ -406,32 +406,39 @@ namespace Melnorel.RenlaZa.Business
 				return;
 			// Registra que esta ECF está atualizando a tabela ControleAlteracaoDados.
 			Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.NumeroTerminalAtualizacaoHashCodesTotaisTabelasPAFECF, Sistema.NumeroTerminal.ToString());
-			// An empty list passes 0 as idAfiliacao once; otherwise each listed table id is passed
-			// in turn.
-			if (idsTabelaAtualizacaoHashCodeTotalNecessaria.IsNullOrEmpty())
+			try
 			{
-				int nRegistrosAtualizados = 0;
-				bool cancelar;
-				int idAfiliacao = 0;
-				AtualizarHashCodesPAFECF(TiposAtualizacaoHashCodes.HashCodePAFECF, true, ref idAfiliacao, 0, ref nRegistrosAtualizados, out cancelar);
-				// The shared session is cleared after each run, so objects loaded during the
-				// rebuild are not carried forward.
-				Sistema.Sessao.Clear();
-			}
-			else
-			{
-				foreach (var idTabela in idsTabelaAtualizacaoHashCodeTotalNecessaria)
+				// An empty list passes 0 as idAfiliacao once; otherwise each listed table id is passed
+				// in turn.
+				if (idsTabelaAtualizacaoHashCodeTotalNecessaria.IsNullOrEmpty())
 				{
 					int nRegistrosAtualizados = 0;
 					bool cancelar;
-					int idAfiliacao = idTabela;
+					int idAfiliacao = 0;
 					AtualizarHashCodesPAFECF(TiposAtualizacaoHashCodes.HashCodePAFECF, true, ref idAfiliacao, 0, ref nRegistrosAtualizados, out cancelar);
+					// The shared session is cleared after each run, so objects loaded during the
+					// rebuild are not carried forward.
 					Sistema.Sessao.Clear();
 				}
+				else
+				{
+					foreach (var idTabela in idsTabelaAtualizacaoHashCodeTotalNecessaria)
+					{
+						int nRegistrosAtualizados = 0;
+						bool cancelar;
+						int idAfiliacao = idTabela;
+						AtualizarHashCodesPAFECF(TiposAtualizacaoHashCodes.HashCodePAFECF, true, ref idAfiliacao, 0, ref nRegistrosAtualizados, out cancelar);
+						Sistema.Sessao.Clear();
+					}
+				}
+				// Registra a versão até a qual foi executado a atualização dos hash codes de acordo com a versão deste terminal
+				Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.Versao_AtualizacaoHashCodesPAFECF, Sistema.Versao.ToString(4));
 			}
-			// Registra a versão até a qual foi executado a atualização dos hash codes de acordo com a versão deste terminal
-			Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.Versao_AtualizacaoHashCodesPAFECF, Sistema.Versao.ToString(4));
-			Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.NumeroTerminalAtualizacaoHashCodesTotaisTabelasPAFECF, string.Empty);
+			finally
+			{
+				// The registration is released even when the rebuild fails, so other terminals do not wait on it.
+				Sistema.RegistrarValorInformacaoGeralSistema(InformacoesGeraisSistema.NumeroTerminalAtualizacaoHashCodesTotaisTabelasPAFECF, string.Empty);
+			}
 		}
 	}
 }
