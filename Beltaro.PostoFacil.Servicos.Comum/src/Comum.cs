@@ -181,12 +181,12 @@ namespace Beltaro.PostoFacil.Servicos
       {
         if (lin.Trim().ToLower().RemoverAcentos().StartsWith(param))
         {
-          // Separators are tried in the order "<=>", ":", "=", and a split counts only if it
-          // yields exactly two parts. The value keeps its spaces and case, so "host: srv" gives "
-          // srv".
+          // Separators are tried in the order "<=>", "=", ":", and a split counts only if it
+          // yields exactly two parts, so "pasta=C:\x" gives "C:\x". The value keeps its spaces
+          // and case, so "host: srv" gives " srv".
           string[] aux = lin.Split(new string[] { "<=>" }, StringSplitOptions.None);
-          if (aux.Length != 2) aux = lin.Split(':');
           if (aux.Length != 2) aux = lin.Split('=');
+          if (aux.Length != 2) aux = lin.Split(':');
 
           if (aux.Length == 2) valor = aux[1];
 

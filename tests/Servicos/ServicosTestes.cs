@@ -145,6 +145,12 @@ namespace Melnorel.RenlaZa.Tests.Servicos
       Assert.Equal(leiaMe, File.ReadAllText(Path.Combine(bin, "AtualizadorCaixa", "LeiaMe.txt")));
     }
 
+    [Fact]
+    public void AtualizadorServico_LeValorComLetraDeUnidadeDoConfigCfg()
+    {
+      Assert.Equal(@"C:\PostoFacil\bin", Beltaro.PostoFacil.Servicos.Comum.LerCFG(new[] { @"Pasta Instalacao=C:\PostoFacil\bin" }, "Pasta Instalacao"));
+    }
+
     /// <summary>
     /// 027 and 028 installed and the API stand-in serving a new PFAtualizadorCaixa (its files plus a
     /// LeiaMe.txt); 027 is started and starts 028, which updates 027. Returns LeiaMe.txt's text.
