@@ -2,8 +2,8 @@
  * Builds the JSON-shaped message sent over a payment websocket, and the shape of its reply.
  * DadosWebSocket holds the action and a transacao built from the sale, with the QR code set after
  * construction. The transacao constructor copies the sale's net total and ECF start time. It maps
- * every item, whatever its Situacao, into a Cesta entry: the product's description and ANP code
- * as SKU, and the item's quantity sold and unit price. The lowercase
+ * every active item (cancelled ones left out) into a Cesta entry: the product's description and
+ * ANP code as SKU, and the item's quantity sold and unit price. The lowercase
  * property names are kept as they stand, since they set the message keys.
  */
 using System;
@@ -39,7 +39,7 @@ namespace Melnorel.RenlaZa.Business
         {
             this.valorTotal = venda.ValorTotalLiquido;
             this.dataHoraRequisicao = venda.DataHoraInicioOperacaoECF;
-            this.cesta = venda.Itens.Select(x => new Cesta
+            this.cesta = venda.Itens.Where(x => x.Situacao == SituacoesItemVenda.Ativo).Select(x => new Cesta
             {
                 nome = x.Produto.Descricao,
                 produtoSku = x.Produto.CodigoANP,

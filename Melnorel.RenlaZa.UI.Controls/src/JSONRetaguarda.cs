@@ -1,4 +1,5 @@
 using Melnorel.RenlaZa.Data;
+using Melnorel.RenlaZa.Data.Enum;
 using System;
 using System.Linq;
 
@@ -43,9 +44,9 @@ namespace Melnorel.RenlaZa.UI
         {
             this.valorTotal = venda.ValorTotalLiquido;
             this.dataHoraRequisicao = venda.DataHoraInicioOperacaoECF;
-            // Each basket entry takes its name and SKU from the product, and the quantity sold and
-            // unit price from the sale line.
-            this.cesta = venda.Itens.Select(x => new Cesta { nome = x.Produto.Descricao, produtoSku = x.Produto.CodigoANP, quantidade = x.Quantidade, valor = x.PrecoUnitario }).ToArray();
+            // Each active item (cancelled ones left out) becomes a basket entry that takes its name
+            // and SKU from the product, and the quantity sold and unit price from the sale line.
+            this.cesta = venda.Itens.Where(x => x.Situacao == SituacoesItemVenda.Ativo).Select(x => new Cesta { nome = x.Produto.Descricao, produtoSku = x.Produto.CodigoANP, quantidade = x.Quantidade, valor = x.PrecoUnitario }).ToArray();
         }
         public string codigoTerminal { get; set; }
         public string codigoPedido { get; set; }

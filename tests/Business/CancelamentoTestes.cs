@@ -39,6 +39,8 @@ namespace Melnorel.RenlaZa.Tests.Business
             Data.Venda ultima = Melnorel.RenlaZa.Business.Venda.RecuperarUltimaVenda();
             Assert.Equal(SituacoesVenda.Finalizada, ultima.Situacao);
             Assert.Equal(new[] { (int)SituacoesItemVenda.Cancelado, (int)SituacoesItemVenda.Ativo }, ultima.Itens.OrderBy(i => i.NumeroItem).Select(i => (int)i.Situacao));
+            // The payment hub's CANCEL message (Venda.CancelarVendaWebSocket) carries only the item sold.
+            Assert.Equal(new double?[] { 30 }, new DadosWebSocket("CANCEL", null, ultima).transacao.cesta.Select(c => c.valor));
             Assert.True(Melnorel.RenlaZa.Business.Venda.ValidarPossibilidadeCancelarDocumentoFiscal(ultima), string.Join("|", posto.Operador.Mensagens));
             Assert.True(Melnorel.RenlaZa.Business.Venda.EfetuarCancelamentoVenda(ultima, true, "Deseja realmente cancelar a última venda?"), string.Join("|", posto.Operador.Mensagens));
 
