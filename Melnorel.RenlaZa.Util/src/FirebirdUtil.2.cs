@@ -233,7 +233,7 @@ namespace Melnorel.RenlaZa
                     using (ServiceController controller = new ServiceController(FIREBIRD_SERVICE_NAME))
                     {
                         controller.Stop();
-                        System.Threading.Thread.Sleep(200);
+                        controller.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 60));
                         retorno = true;
                         break;
                     }

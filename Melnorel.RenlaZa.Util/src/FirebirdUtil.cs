@@ -299,7 +299,7 @@ namespace Melnorel.RenlaZa
                     using (ServiceController sc = new ServiceController(FIREBIRD_SERVICE_NAME))
 					{
 						sc.Stop();
-						Thread.Sleep(200);
+						sc.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 60));
 						success = true;
 						break;
 					}
