@@ -97,7 +97,8 @@ namespace Melnorel.RenlaZa.ECF.API
         public static extern int EPSON_NaoFiscal_Vender_Item(string pszNumeroOperacao, string pszValorOperacao, int dwCasasDecimais);
 
         [System.Runtime.InteropServices.DllImport("InterfaceEpson.dll")]
-        public static extern int EPSON_NaoFiscal_Obter_SubTotal(string pszSubTotal);
+        public static extern int EPSON_NaoFiscal_Obter_SubTotal([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.VBByRefStr)]
+        ref string pszSubTotal);
 
         [System.Runtime.InteropServices.DllImport("InterfaceEpson.dll")]
         public static extern int EPSON_NaoFiscal_Desconto_Acrescimo_Item(string pszValor, int dwCasasDecimais, bool bDesconto, bool bPercentagem);
