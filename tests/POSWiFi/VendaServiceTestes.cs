@@ -101,5 +101,25 @@ namespace Melnorel.RenlaZa.Tests.POSWiFi
             Assert.NotNull(item.AbastecimentoAutomacao);
             Assert.Equal(automacao.Id, item.AbastecimentoAutomacao.Id);
         }
+
+        [Fact]
+        public void ConsultaDeCreditoPorParteDoNomeDeVariosClientesDevolveUmDeles()
+        {
+            abrirBanco();
+            // Two active customers whose names share the text searched, each with its credit position.
+            using (var transacao = Sistema.Sessao.BeginTransaction())
+            {
+                foreach (int id in new[] { 9101, 9102 })
+                {
+                    Sistema.Sessao.Save(new Data.Cliente { Id = id, Codigo = id, Nome = "CREDITO SMARTPOS " + id, TipoPessoa = "F", Ativo = true });
+                    Sistema.Sessao.Save(new Data.PosicaoCredito { Id = id });
+                }
+                transacao.Commit();
+            }
+            Sistema.Sessao.Clear();
+
+            RestricaoCreditoClienteResponse resposta = new ClienteService().ConsultarClienteRestricaoCredito("credito smartpos");
+            Assert.Contains(resposta.Details.CustomerCredit.Id, new[] { 9101, 9102 });
+        }
     }
 }

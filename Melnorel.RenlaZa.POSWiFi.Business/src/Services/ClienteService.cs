@@ -341,9 +341,11 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
             {
                 if (Util.ToInt32(pesquisa, -1) == -1)
                 {
+                    // Several names may contain the text; Take(1) keeps the first of them.
                     pessoa = Sessao.QueryOver<Pessoa>()
                                       .Where(p => p.Ativo == true && p.Restricao == false && (p.Classe == (int)Data.Enum.TiposEntidade.Cliente || p.Classe == (int)Data.Enum.TiposEntidade.Conveniado))
                                       .WhereRestrictionOn(p => p.Nome).IsLike(pesquisa.ToUpper(), MatchMode.Anywhere)
+                                      .Take(1)
                                       .SingleOrDefault();
                 }
                 else
