@@ -120,6 +120,8 @@ namespace Melnorel.RenlaZa.Tests.POSWiFi
 
             RestricaoCreditoClienteResponse resposta = new ClienteService().ConsultarClienteRestricaoCredito("credito smartpos");
             Assert.Contains(resposta.Details.CustomerCredit.Id, new[] { 9101, 9102 });
+            // A name that no one has, longer than a plate: not found.
+            Assert.Null(new ClienteService().ConsultarClienteRestricaoCredito("credito de ninguem"));
         }
     }
 }

@@ -357,11 +357,12 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
             }
 
             //se não encontrou, pesquisa por veiculo
-            if (pessoa == null)
+            if (pessoa == null && pesquisa.Length <= 7)
             {
-                // The plate fallback also accepts a driver as owner and keeps the stored plate.
-                // placaVeiculo stays empty otherwise, and is passed to the stored procedure for
-                // every driver's balance.
+                // Only a text no longer than a plate (7) is looked up as one, as in
+                // ObterClientesSmartPOS. The plate fallback also accepts a driver as owner and
+                // keeps the stored plate. placaVeiculo stays empty otherwise, and is passed to the
+                // stored procedure for every driver's balance.
                 Veiculo veiculo = Sessao.QueryOver<Veiculo>().Where(v => v.Placa == pesquisa.Trim().ToUpper()).SingleOrDefault();
                 if (veiculo != null && veiculo.Pessoa != null && veiculo.Pessoa.Ativo && !veiculo.Pessoa.Restricao && (veiculo.Pessoa.Classe == (int)Data.Enum.TiposEntidade.Cliente || veiculo.Pessoa.Classe == (int)Data.Enum.TiposEntidade.Conveniado))
                 {
