@@ -123,5 +123,29 @@ namespace Melnorel.RenlaZa.Tests.POSWiFi
             // A name that no one has, longer than a plate: not found.
             Assert.Null(new ClienteService().ConsultarClienteRestricaoCredito("credito de ninguem"));
         }
+
+        [Fact]
+        public void ConsultaDeCreditoPeloNomeDoMotoristaEncontraOMotorista()
+        {
+            abrirBanco();
+            // An active driver (with its payment term) of a customer with the same CPF, each with its credit position.
+            using (var transacao = Sistema.Sessao.BeginTransaction())
+            {
+                var prazo = new Data.Prazo { Id = 92, Descricao = "30 DIAS", TipoFechamento = 0, Dia1 = 30, Fechamento = false };
+                var conveniador = new Data.Cliente { Id = 9201, Codigo = 9201, Nome = "AUTONOMO FROTA", TipoPessoa = "F", NumeroCPFCNPJ = "52998224725", Ativo = true };
+                Sistema.Sessao.Save(prazo);
+                Sistema.Sessao.Save(conveniador);
+                Sistema.Sessao.Save(new Data.Conveniado { Id = 9202, Codigo = 9202, Nome = "MOTORISTA FROTA", TipoPessoa = "F", NumeroCPFCNPJ = "52998224725", Ativo = true, Conveniador = conveniador, Prazo = prazo });
+                foreach (int id in new[] { 9201, 9202 })
+                    Sistema.Sessao.Save(new Data.PosicaoCredito { Id = id });
+                transacao.Commit();
+            }
+            Sistema.Sessao.Clear();
+
+            RestricaoCreditoClienteResponse resposta = new ClienteService().ConsultarClienteRestricaoCredito("motorista frota");
+            Assert.NotNull(resposta);
+            Assert.Equal(9202, resposta.Details.CustomerCredit.Id);
+            Assert.Contains(new ClienteService().ConsultarClienteRestricaoCredito("52998224725").Details.CustomerCredit.Id, new[] { 9201, 9202 });
+        }
     }
 }

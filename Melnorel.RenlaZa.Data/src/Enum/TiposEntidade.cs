@@ -2,7 +2,8 @@ namespace Melnorel.RenlaZa.Data.Enum
 {
     public enum TiposEntidade
     {
-        Cliente = 0,
-        Conveniado = 1
+        // The person's class (CLASSE), as ClassesPessoa numbers it.
+        Cliente = 1,
+        Conveniado = 4
     }
 }

@@ -331,10 +331,11 @@ namespace Melnorel.RenlaZa.POSWiFi.Business.Services
             if (Util.CPFValido(pesquisa) || Util.CNPJValido(pesquisa))
             {
                 // The tax number is used as a LIKE pattern with no wildcards added, and both
-                // customers and drivers qualify; SingleOrDefault expects at most one match.
+                // customers and drivers qualify; Take(1) keeps the first when both have it.
                 pessoa = Sessao.QueryOver<Pessoa>()
                                   .Where(p => p.Ativo == true && p.Restricao == false && (p.Classe == (int)Data.Enum.TiposEntidade.Cliente || p.Classe == (int)Data.Enum.TiposEntidade.Conveniado))
                                   .WhereRestrictionOn(p => p.NumeroCPFCNPJ).IsLike((object)pesquisa)
+                                  .Take(1)
                                   .SingleOrDefault();
             }
             else
