@@ -836,12 +836,13 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
             if (preVenda.Situacao == StatusPreVendaTEF.ImpressaoComprovanteTEFPendenteImpressoraCaixa || preVenda.Situacao == StatusPreVendaTEF.ImpressaoComprovanteTEFPendenteImpressoraPOS)
                 aguardarImpressaoCupons(ref preVenda, preVenda.OperacaoAdministrativa);
 
-            // When the terminal prints on its own, a concluded pre-sale also prints the fiscal
-            // document and then the TEF receipt on the terminal. If either print fails, the status
-            // becomes ImpressaoFalhaDevidoErro.
+            // When the terminal prints on its own, a pre-sale pending on the terminal printer, or
+            // concluded by the till (which hands the document text over unprinted), prints the
+            // fiscal document and then the TEF receipt on the terminal. If either print fails, the
+            // status becomes ImpressaoFalhaDevidoErro.
             if (POS.ImpressaoViaPOS)
             {
-                if (preVenda.Situacao == StatusPreVendaTEF.ImpressaoTEFConcluida)
+                if (preVenda.Situacao == StatusPreVendaTEF.ImpressaoTEFConcluida || preVenda.Situacao == StatusPreVendaTEF.ImpressaoComprovanteTEFPendenteImpressoraPOS)
                 {
                     bool ok = POS.ImprimirDocumentoFiscal(numeroTerminal, preVenda.TextoDocumentoFiscal);
                     if (ok)
