@@ -1249,11 +1249,14 @@ namespace Melnorel.RenlaZa.POSWiFi.Business
                             msgView = string.Format("Aguardando impressão\r          {0}", (tempoMaximoAguardoMS - tempoAguardadoMS) / 1000);
                             tipoViewMsgMonitoramentoImpressao = TiposMensagemVisor.NaoAguardar;
                             break;
-                        // The terminal-printer state, and the till issuing the fiscal document
-                        // (TEF.ImprimirPreVendaTEF), only show the message. The one-second sleep
-                        // happens only in the cashier-printer state, so these states are reread
-                        // again right away.
+                        // The terminal-printer state leaves the loop: the caller prints on the
+                        // terminal.
                         case StatusPreVendaTEF.ImpressaoComprovanteTEFPendenteImpressoraPOS:
+                            continuar = false;
+                            break;
+                        // The till issuing the fiscal document (TEF.ImprimirPreVendaTEF) only
+                        // shows the message. The one-second sleep happens only in the
+                        // cashier-printer state, so this state is reread again right away.
                         case StatusPreVendaTEF.ProcessandoEmissaoComprovanteFiscal:
                             msgView = "Imprimindo...";
                             break;
